@@ -1,0 +1,9 @@
+namespace Octopus.Core.Authentication;
+
+/// <summary>
+/// Builds the token subject from the context's subject keys.
+/// </summary>
+public interface IOidcSubjectGenerator
+{
+    string Generate(OpenIdConnectContext context);
+}

@@ -1,0 +1,10 @@
+namespace Octopus.Core.Configuration
+{
+    /// <summary>
+    /// Holds this server node's name.
+    /// </summary>
+    public interface IServerNodeNameConfiguration
+    {
+        string ServerNodeName { get; set; }
+    }
+}

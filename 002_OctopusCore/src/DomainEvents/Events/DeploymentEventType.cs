@@ -1,0 +1,15 @@
+namespace Octopus.Core.DomainEvents.Events
+{
+    /// <summary>
+    /// Deployment lifecycle points that raise events.
+    /// </summary>
+    public enum DeploymentEventType
+    {
+        DeploymentStarted,
+        DeploymentResumed,
+        DeploymentSucceeded,
+        DeploymentFailed,
+        ManualInterventionInterruptionRaised,
+        GuidedFailureInterruptionRaised
+    }
+}

@@ -1,0 +1,10 @@
+namespace Octopus.Core.DomainEvents
+{
+    /// <summary>
+    /// Receives every raised domain event, of any type.
+    /// </summary>
+    public interface IObserveDomainEvents
+    {
+        void Raise(DomainEvent domainEvent);
+    }
+}

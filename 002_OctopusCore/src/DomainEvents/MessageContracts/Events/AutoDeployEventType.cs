@@ -1,0 +1,11 @@
+namespace Octopus.Core.DomainEvents.MessageContracts.Events
+{
+    /// <summary>
+    /// Result of an automatic deployment trigger.
+    /// </summary>
+    public enum AutoDeployEventType
+    {
+        AutoDeployTriggerSucceeded,
+        AutoDeployTriggerBlocked
+    }
+}

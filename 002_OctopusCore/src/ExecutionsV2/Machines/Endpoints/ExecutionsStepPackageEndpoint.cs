@@ -1,0 +1,19 @@
+using System.Collections.Generic;
+using Newtonsoft.Json;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
+
+namespace Octopus.Core.ExecutionsV2.Machines.Endpoints;
+
+public class ExecutionsStepPackageEndpoint : ExecutionsEndpoint
+{
+    public string StepPackageVersion { get; }
+    public IReadOnlyCollection<string> AccountIds { get; }
+    public string DeploymentTargetTypeId { get; }
+
+    /// <summary>
+    /// Alias of DeploymentTargetTypeId, left out of JSON so the value is serialized only once.
+    /// </summary>
+    [JsonIgnore]
+    public string StepPackageId => DeploymentTargetTypeId;
+}

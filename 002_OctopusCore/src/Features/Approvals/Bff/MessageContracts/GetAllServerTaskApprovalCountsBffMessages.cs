@@ -1,0 +1,38 @@
+using System.ComponentModel.DataAnnotations;
+using Octopus.Core.Features.Approvals.MessageContracts;
+using CalvaDor.MessageContracts;
+using CalvaDor.MessageContracts.Attributes;
+using CalvaDor.MessageContracts.Features.Approvals;
+using CalvaDor.MessageContracts.Features.Spaces;
+
+
+namespace Octopus.Core.Features.Approvals.Bff.MessageContracts;
+
+/// <summary>
+/// Counts requested for one space, optionally narrowed to a single approval provider.
+/// </summary>
+[MessageContract]
+public class GetAllServerTaskApprovalCountsBffRequest : IRequest<GetAllServerTaskApprovalCountsBffRequest, GetAllServerTaskApprovalCountsBffResponse>
+{
+    public GetAllServerTaskApprovalCountsBffRequest(SpaceId spaceId)
+    {           
+        SpaceId = spaceId;
+    }
+
+    [Required]
+    public SpaceId SpaceId { get; set; }
+    
+    [Optional]
+    public ApprovalProviderId? ProviderId { get; set; }
+}
+    
+[MessageContract]
+public class GetAllServerTaskApprovalCountsBffResponse
+{
+    /// <summary>
+    /// The three counts split approvals by stage: before approval, approved, and after approval.
+    /// </summary>
+    public int PreApproval { get; set; }
+    public int Approved { get; set; }
+    public int PostApproval { get; set; }
+}

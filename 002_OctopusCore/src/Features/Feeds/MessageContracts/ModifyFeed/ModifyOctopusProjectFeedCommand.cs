@@ -1,0 +1,28 @@
+using Newtonsoft.Json;
+using CalvaDor.MessageContracts;
+
+namespace Octopus.Core.Features.Feeds.MessageContracts.ModifyFeed
+{
+    /// <summary>
+    /// Update request for a project-backed feed. It carries nothing beyond the base fields: space,
+    /// id, name and type.
+    /// </summary>
+    [MessageContract]
+    public class ModifyOctopusProjectFeedCommand: ModifyFeedCommand, ICommand<ModifyOctopusProjectFeedCommand, ModifyFeedResponse>
+    { 
+        /// <summary>
+        /// Used when reading a message from JSON.
+        /// </summary>
+        protected ModifyOctopusProjectFeedCommand() //Needed for serialization
+        {
+        }
+        
+        public ModifyOctopusProjectFeedCommand(Server.MessageContracts.Features.Spaces.SpaceId spaceId,
+            Server.MessageContracts.Features.Feeds.FeedId id,
+            string name,
+            Server.MessageContracts.Features.Feeds.FeedType feedType)
+            : base(spaceId, id, name, feedType)
+        {
+        }
+    }
+}

@@ -1,0 +1,15 @@
+using System.Threading;
+using System.Threading.Tasks;
+using Octopus.Core.Model.GitHub;
+using CalvaDor.MessageContracts.Features.GitHubAppConnections;
+
+namespace Octopus.Core.Features.GitHub
+{
+    public interface IGetGitHubAppConnectionByIdService<TGitHubAppConnection> where TGitHubAppConnection : GitHubAppConnection
+    {
+        /// <summary>
+        /// The result type carries the outcome of the lookup instead of a bare connection.
+        /// </summary>
+        Task<GetGitHubAppConnectionByIdResult> GetConnectionById(GitHubAppConnectionId id, CancellationToken cancellationToken);
+    }
+}

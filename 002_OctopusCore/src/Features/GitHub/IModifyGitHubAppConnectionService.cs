@@ -1,0 +1,16 @@
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Octopus.Core.Model.GitHub;
+using CalvaDor.MessageContracts.Features.GitHubAppConnections;
+
+namespace Octopus.Core.Features.GitHub
+{
+    public interface IModifyGitHubAppConnectionService<TGitHubAppConnection> where TGitHubAppConnection : GitHubAppConnection
+    {
+        /// <summary>
+        /// Sets the repositories for an existing connection.
+        /// </summary>
+        Task ModifyConnection(IReadOnlyList<string> repositoryIds, GitHubAppConnectionId connectionId, CancellationToken cancellationToken);
+    }
+}

@@ -1,0 +1,45 @@
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+
+namespace Octopus.Core.Features.GitHub.MessageContracts
+{
+    /// <summary>
+    /// One page of repositories for an installation, with the paging figures alongside.
+    /// </summary>
+    public class GetGitHubRepositoriesForInstallationResponse
+    {
+        protected GetGitHubRepositoriesForInstallationResponse()
+        {
+        }
+
+        /// <summary>
+        /// The three counts are stored as given and not checked against each other or against the
+        /// list length.
+        /// </summary>
+        public GetGitHubRepositoriesForInstallationResponse(
+            IReadOnlyList<GitHubRepositoryResponse> repositories,
+            int itemsPerPage,
+            int totalResults,
+            int numberOfPages)
+        {
+            // The list is kept as passed and can only be replaced from this class or a subclass.
+            Repositories = repositories;
+            ItemsPerPage = itemsPerPage;
+            TotalResults = totalResults;
+            NumberOfPages = numberOfPages;
+        }
+
+        [Required]
+        public IReadOnlyList<GitHubRepositoryResponse> Repositories { get; protected set; }
+        
+        [Required]
+        public int ItemsPerPage { get; set; }
+        
+        [Required]
+        public int NumberOfPages { get; set; }
+        
+        [Required]
+        public int TotalResults { get; set; }
+
+    }
+}

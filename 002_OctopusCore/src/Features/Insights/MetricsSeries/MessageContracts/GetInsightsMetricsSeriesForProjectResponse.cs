@@ -1,0 +1,29 @@
+using System.Collections.Generic;
+using System.ComponentModel.DataAnnotations;
+using CalvaDor.MessageContracts.Attributes;
+
+namespace Octopus.Core.Features.Insights.MetricsSeries.MessageContracts
+{
+    /// <summary>
+    /// Response carrying one data series per metric name for a project request.
+    /// </summary>
+    [ExperimentalAttribute]
+    [MessageContract()]
+    public class GetInsightsMetricsSeriesForProjectResponse
+    {
+        public GetInsightsMetricsSeriesForProjectResponse(IReadOnlyList<InsightsDataSeriesResource> series)
+        {
+            Series = series;
+        }
+
+        /// <summary>
+        /// Used when the message is deserialised; Series is then set through its setter.
+        /// </summary>
+        protected GetInsightsMetricsSeriesForProjectResponse()
+        {
+        }
+        
+        [Required]
+        public IReadOnlyList<InsightsDataSeriesResource> Series { get; set; }
+    }
+}

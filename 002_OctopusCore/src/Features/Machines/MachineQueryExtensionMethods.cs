@@ -1,0 +1,72 @@
+using System.Linq;
+using System.Linq.Expressions;
+using Octopus.Core.Extensions;
+using Octopus.Core.Features.MachinePolicies;
+using Octopus.Core.Model.Machines;
+using Octopus.Core.Model.MachinePolicies;
+using Octopus.Core.Model.Machines.DeploymentTargets;
+using Octopus.Core.Model.Machines.Workers;
+using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
+using CalvaDor.MessageContracts.Features.Spaces;
+using CalvaDor.MessageContracts.Features.WorkerPools;
+
+namespace Octopus.Core.Features.Machines
+{
+    /// <summary>
+    /// Optional query filters for machines: a null argument leaves the query unchanged, so callers
+    /// can chain every filter and only the supplied ones narrow the result.
+    /// </summary>
+    public static class MachineQueryExtensionMethods
+    {
+        public static IQueryable<TMachine> WhereHaveSpaceId<TMachine>(
+            this IQueryable<TMachine> queryable,
+            SpaceId spaceId) where TMachine : Machine =>
+            spaceId != null
+                ? queryable.Where(x => x.SpaceId == spaceId)
+                : queryable;
+
+        /// <summary>
+        /// Compares against the policy id's Value rather than the typed id, so the stored
+        /// MachinePolicyId is matched as its underlying value.
+        /// </summary>
+        public static IQueryable<TMachine> WhereHaveMachinePolicy<TMachine>(
+            this IQueryable<TMachine> query,
+            MachinePolicyId machinePolicyId)
+            where TMachine : Machine =>
+            machinePolicyId != null
+                ? query.Where(x => x.MachinePolicyId == machinePolicyId.Value)
+                : query;
+
+        /// <summary>
+        /// A worker can sit in several pools; it matches when any of its pool ids equals the given
+        /// one.
+        /// </summary>
+        public static IQueryable<Worker> WhereInWorkerPool(
+            this IQueryable<Worker> query,
+            WorkerPoolId workerPoolId) =>
+            workerPoolId != null
+                ? query.Where(x => x.WorkerPoolIds.Contains(workerPoolId))
+                : query;
+
+        public static IQueryable<DeploymentTarget> WhereInEnvironment(
+            this IQueryable<DeploymentTarget> query,
+            DeploymentEnvironmentId environmentId) =>
+            environmentId != null
+                ? query.Where(x => x.EnvironmentIds.Contains(environmentId))
+                : query;
+
+        /// <summary>
+        /// Health is matched through a JSON path when the query runs on Entity Framework, and as a
+        /// plain property comparison for any other provider such as an in-memory source.
+        /// </summary>
+        public static IQueryable<TMachine> WhereHealthNotNull<TMachine>(this IQueryable<TMachine> query)
+            where TMachine : Machine
+        {
+            if (!query.IsEntityFrameworkQueryable())
+                return query.Where(m => m.Health != null);
+
+            // The "$.Health" path must stay in step with the property name Health on Machine.
+            return query.WhereJsonFieldNotNull("$.Health");
+        }
+    }
+}

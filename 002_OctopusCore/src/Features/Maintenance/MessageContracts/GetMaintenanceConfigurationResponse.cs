@@ -1,0 +1,19 @@
+using System.ComponentModel.DataAnnotations;
+using Octopus.Core.Resources;
+using CalvaDor.MessageContracts;
+
+namespace Octopus.Core.Features.Maintenance.MessageContracts;
+
+[MessageContract]
+public class GetMaintenanceConfigurationResponse
+{
+    protected GetMaintenanceConfigurationResponse() { }
+
+    public GetMaintenanceConfigurationResponse(MaintenanceConfigurationResource resource)
+    {
+        Resource = resource;
+    }
+
+    [Required]
+    public MaintenanceConfigurationResource Resource { get; set; }
+}

@@ -1,0 +1,24 @@
+using System.ComponentModel.DataAnnotations;
+using Octopus.Core.Resources;
+using CalvaDor.MessageContracts;
+
+namespace Octopus.Core.Features.ProjectGroups.MessageContracts;
+
+/// <summary>
+/// Returns the project group as it stands after the modification.
+/// </summary>
+[MessageContract]
+public class ModifyProjectGroupResponse
+{
+    protected ModifyProjectGroupResponse()
+    {
+    }
+
+    public ModifyProjectGroupResponse(ProjectGroupResource projectGroup)
+    {
+        ProjectGroup = projectGroup;
+    }
+
+    [Required]
+    public ProjectGroupResource ProjectGroup { get; set; }
+}

@@ -1,0 +1,28 @@
+using System.ComponentModel.DataAnnotations;
+using CalvaDor.MessageContracts;
+using CalvaDor.MessageContracts.Features.Projects;
+
+namespace Octopus.Core.Features.Projects.Bff.MessageContracts
+{
+    /// <summary>
+    /// Wraps the tag collection returned for a database-stored project.
+    /// </summary>
+    [MessageContract]
+    public class GetTagsForGitDependencyBffInDatabaseResponse
+    {
+        /// <summary>
+        /// Kept protected for deserialization; callers use the public constructor.
+        /// </summary>
+        protected GetTagsForGitDependencyBffInDatabaseResponse()
+        {
+        }
+
+        public GetTagsForGitDependencyBffInDatabaseResponse(ResourceCollection<GitTagResource> resource)
+        {
+            Resource = resource;
+        }
+
+        [Required]
+        public ResourceCollection<GitTagResource> Resource { get; set; } = null!;
+    }
+}

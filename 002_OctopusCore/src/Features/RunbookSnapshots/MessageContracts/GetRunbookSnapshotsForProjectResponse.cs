@@ -1,0 +1,25 @@
+using CalvaDor.MessageContracts;
+using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookSnapshots;
+using System.ComponentModel.DataAnnotations;
+
+namespace Octopus.Core.Features.RunbookSnapshots.MessageContracts
+{
+    [MessageContract]
+    public class GetRunbookSnapshotsForProjectResponse
+    {
+        protected GetRunbookSnapshotsForProjectResponse()
+        {
+        }
+
+        /// <summary>
+        /// The snapshot collection is stored by reference, as given.
+        /// </summary>
+        public GetRunbookSnapshotsForProjectResponse(ResourceCollection<RunbookSnapshotResource> runbookSnapshots)
+        {
+            RunbookSnapshots = runbookSnapshots;
+        }
+
+        [Required]
+        public ResourceCollection<RunbookSnapshotResource> RunbookSnapshots { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using CalvaDor.MessageContracts;
+
+namespace Octopus.Core.Features.Scim._2._0.MessageContracts
+{
+    /// <summary>
+    /// Empty on purpose: a successful delete carries no payload.
+    /// </summary>
+    [MessageContract]
+    public class DeleteUserResponse
+    {
+    }
+}

@@ -1,0 +1,18 @@
+using CalvaDor.Extensibility.Extensions.Infrastructure.Machines;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
+using CalvaDor.MessageContracts.Features.Endpoints;
+using CalvaDor.MessageContracts.Features.Tentacles.VersionDetection;
+
+namespace Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Events;
+
+/// <summary>
+/// Describes where a step ran: the location plus the target and worker identifiers, types and
+/// names. Every field may be null.
+/// </summary>
+public record ExecutionInfoProperties(
+    string? Location,
+    string? TargetId,
+    string? TargetType,
+    string? TargetName,
+    string? WorkerId,
+    string? WorkerType);

@@ -1,0 +1,9 @@
+namespace Octopus.Core.Features.Telemetry.Collectors;
+
+public interface ITelemetryCollector
+{
+    /// <summary>
+    /// Shared by all four collector kinds; identifies the collector.
+    /// </summary>
+    string TelemetryKey { get; }
+}

@@ -1,0 +1,55 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Octopus.Core.Extensions;
+using Octopus.Core.Model.Dashboards;
+using Octopus.Core.Persistence;
+using CalvaDor.MessageContracts.Features.Spaces;
+
+namespace Octopus.Core.Features.Telemetry.Collectors.SpaceCollectors
+{
+    /// <summary>
+    /// Collects data about the number of dashboard configurations filtered by tenant ID.
+    /// </summary>
+    public class DashboardConfigurationsWithTenantIdFilterCountCollector : ISpaceTelemetryCollector
+    {
+        readonly IReadOnlyDocumentStore<DashboardConfiguration, string> dashboardConfigurationStore;
+
+        public DashboardConfigurationsWithTenantIdFilterCountCollector(IReadOnlyDocumentStore<DashboardConfiguration, string> dashboardConfigurationStore)
+        {
+            this.dashboardConfigurationStore = dashboardConfigurationStore;
+        }
+
+        /// <summary>
+        /// The key is sent with the count, so renaming it starts a separate series in the usage
+        /// reports.
+        /// </summary>
+        public string TelemetryKey => "dashboardconfigurationswithtenantidfilter";
+
+        public async Task<KeyValuePair<string, object>> CollectForSpace(SpaceId spaceId, CancellationToken cancellationToken)
+        {
+            // The per-space count reads only that space's partition, so per-space results can be
+            // summed without counting a view twice.
+            var count = await GetCountWithTenantIdFilter(dashboardConfigurationStore.ForSpace(spaceId), cancellationToken);
+            return new KeyValuePair<string, object>(TelemetryKey, count);
+        }
+
+        public async Task<KeyValuePair<string, object>> CollectForAllSpaces(CancellationToken cancellationToken)
+        {
+            var count = await GetCountWithTenantIdFilter(dashboardConfigurationStore.ForAllSpacePartitions(), cancellationToken);
+            return new KeyValuePair<string, object>(TelemetryKey, count);
+        }
+
+        static async Task<int> GetCountWithTenantIdFilter(IReadOnlyDocumentStore<DashboardConfiguration, string> scopedDocumentStore, CancellationToken cancellationToken)
+        {
+            // Loads every saved view in scope into memory and filters here, so cost grows with the
+            // number of views.
+            var dashboardConfigurations = await scopedDocumentStore.Query().ToListAsync(cancellationToken);
+
+            // A view counts once if it names at least one tenant; an empty tenant list adds
+            // nothing.
+            return dashboardConfigurations.Count(dc => dc.IncludedTenantIds.Any());
+        }
+    }
+}

@@ -1,0 +1,29 @@
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Octopus.Core.Extensions;
+using Octopus.Core.Model.Users;
+using Octopus.Core.Persistence;
+
+namespace Octopus.Core.Features.Telemetry.Collectors.SystemCollectors;
+
+public class CustomUserRolesCountCollector : ISystemTelemetryCollector
+{
+    private readonly IReadOnlyDocumentStore<UserRole, string> userRoleDocumentStore;
+
+    public CustomUserRolesCountCollector(IReadOnlyDocumentStore<UserRole, string> userRoleDocumentStore)
+    {
+        this.userRoleDocumentStore = userRoleDocumentStore;
+    }
+        
+    public string TelemetryKey => "customuserroles";
+
+    /// <summary>
+    /// Counts every user role in the store under system context, whatever the name of the key says.
+    /// </summary>
+    public async Task<KeyValuePair<string, dynamic?>> Collect(CancellationToken cancellationToken)
+    {
+        var count = await userRoleDocumentStore.ForSystemContext().Query().CountAsync(cancellationToken);
+        return new KeyValuePair<string, dynamic?>(TelemetryKey, count);
+    }
+}

@@ -1,0 +1,15 @@
+using CalvaDor.MessageContracts;
+
+namespace Octopus.Core.Features.Tenants.MessageContracts
+{
+    /// <summary>
+    /// Empty acknowledgement; success carries no data.
+    /// </summary>
+    [MessageContract]
+    public class ModifyTenantLogoResponse
+    {
+        public ModifyTenantLogoResponse()
+        {
+        }
+    }
+}

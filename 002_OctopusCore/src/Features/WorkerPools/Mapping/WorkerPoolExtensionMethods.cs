@@ -1,0 +1,23 @@
+using System;
+using Octopus.Core.Model.WorkerPools;
+using CalvaDor.MessageContracts.Features.WorkerPools;
+
+namespace Octopus.Core.Features.WorkerPools.Mapping
+{
+    static class WorkerPoolExtensionMethods
+    {
+        /// <summary>
+        /// Dispatches on the runtime pool type. A new WorkerPool subclass needs its own case here,
+        /// or mapping it throws.
+        /// </summary>
+        public static WorkerPoolResource ToWorkerPoolResource(this WorkerPool source)
+        {
+            return source switch
+            {
+                StaticWorkerPool staticWorkerPool => staticWorkerPool.ToStaticWorkerPoolResource(),
+                DynamicWorkerPool dynamicWorkerPool => dynamicWorkerPool.ToDynamicWorkerPoolResource(),
+                _ => throw new InvalidOperationException("Cannot map WorkerPoolResource to unknown type")
+            };
+        }
+    }
+}

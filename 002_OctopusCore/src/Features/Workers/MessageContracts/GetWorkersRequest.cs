@@ -1,0 +1,69 @@
+using System.ComponentModel.DataAnnotations;
+using Octopus.Core.Routes;
+using CalvaDor.MessageContracts;
+using CalvaDor.MessageContracts.Attributes;
+using CalvaDor.MessageContracts.Features.Spaces;
+using CalvaDor.MessageContracts.Features.WorkerPools;
+using static Octopus.Core.Resources.WorkerHealthStatus;
+
+namespace Octopus.Core.Features.Workers.MessageContracts;
+
+/// <summary>
+/// Query contract for listing workers in one space. Every filter array defaults to empty rather
+/// than null, so handlers can test for emptiness without a null check.
+/// </summary>
+[MessageContract]
+public class GetWorkersRequest : IRequest<GetWorkersRequest, GetWorkersResponse>, IOptionalPaginationRequest, ISpaceScoped
+{
+    /// <summary>
+    /// Parameterless constructor for the message serializer; callers use the space-scoped overload.
+    /// </summary>
+    protected GetWorkersRequest()
+    {
+    }
+
+    public GetWorkersRequest(SpaceId spaceId)
+    {
+        SpaceId = spaceId;
+    }
+
+    [Optional] public string[] Ids { get; set; } = [];
+
+    [Optional] public WorkerPoolId[] WorkerPoolIds { get; set; } = [];
+
+    [Optional] public string[] ShellNames { get; set; } = [];
+
+    [Optional] public string[] OperatingSystemNames { get; set; } = [];
+
+    [Optional] public string[] HealthStatuses { get; set; } = [];
+
+    [Optional] public string[] CommStyles { get; set; } = [];
+
+    /// <summary>
+    /// The only required filter; every other filter narrows results within this space.
+    /// </summary>
+    [Required] public SpaceId SpaceId { get; set; }
+
+    /// <summary>
+    /// PartialName and Name are separate nullable filters, so null means "not filtering" for each.
+    /// </summary>
+    [Optional] public string? PartialName { get; set; }
+
+    [Optional] public string? Name { get; set; }
+
+    /// <summary>
+    /// Null means disabled and enabled workers are both included.
+    /// </summary>
+    [Optional] public bool? IsDisabled { get; set; }
+    
+    /// <summary>
+    /// Skip and Take are both optional; their attributes validate and describe them when supplied.
+    /// </summary>
+    [PaginationSkipValidator]
+    [PaginationSkipDescription]
+    [Optional] public int? Skip { get; set; }
+
+    [PaginationTakeValidator]
+    [PaginationTakeDescription]
+    [Optional] public int? Take { get; set; }
+}

@@ -1,0 +1,22 @@
+using Octopus.Core.Model.GitCredentials;
+using Octopus.Git.Credentials;
+
+namespace Octopus.Core.Git.Authentication.Conversion
+{
+    /// <summary>
+    /// Defines a mechanism capable of converting a <see cref="GitRepositoryAccessCredential" /> into another
+    /// commonly accepted credential type.
+    /// </summary>
+    /// <remarks>Useful because Server and Tentacle core share the same interface
+    /// such that it makes it impossible to provide different mechanisms that valid for either server
+    /// or Tentacle.</remarks>
+    public interface IUnrestrictedGitCredentialConverter : ICanConvertGitCredential
+    {
+        /// <summary>
+        /// Convert from <see cref="GitRepositoryAccessCredential" /> to another
+        /// commonly accepted credential type.
+        /// </summary>
+        /// <param name="credential">The credential to convert from.</param>
+        IRepositoryGitCredential Convert(GitRepositoryAccessCredential credential);
+    }
+}

@@ -1,0 +1,47 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using JetBrains.Annotations;
+using Octopus.Core.Model.Projects;
+using Octopus.Core.Persistence;
+using CalvaDor.MessageContracts.Features.GitCredentials;
+using Octopus.Core.Persistence.Indexing;
+
+namespace Octopus.Core.Git
+{
+    /// <summary>
+    /// Git project data access layer.
+    /// </summary>
+    public class GitProjectData : IGitProjectData
+    {
+        readonly IDocumentStore<Project, string> projectStore;
+
+        public GitProjectData(IDocumentStore<Project, string> projectStore)
+        {
+            this.projectStore = projectStore;
+        }
+
+        public async Task<IReadOnlyList<GitPersistenceSettings>> PersistenceSettingsForAllVersionControlledProjects(CancellationToken cancellationToken)
+        {
+            var projects = await projectStore.ListAll(cancellationToken);
+
+            // OfType keeps only git-backed persistence settings and drops the rest, so the list is
+            // empty when no project is git-backed or the store is empty.
+            return projects.Select(p => p.PersistenceSettings).OfType<GitPersistenceSettings>().ToList();
+        }
+
+        public async Task<IReadOnlyList<Project>> ProjectsUsingSharedCredential(GitCredentialId id, bool withAllPermissions, CancellationToken cancellationToken)
+        {
+            var projects = await projectStore.ListAll(cancellationToken);
+
+            // Matching uses value equality against a credential built from the id.
+            // withAllPermissions picks the wrapping type, so a project referencing the same id
+            // through the other type is not returned.
+            return projects.Where(p => p.VersionControlSettings!.Credentials.Equals(withAllPermissions
+                                     ? new GitCredentialWithAllPermissions(id)
+                                     : (GitCredentialPurposes)new GitCredentialRef(id)))
+                           .ToList();
+        }
+    }
+}

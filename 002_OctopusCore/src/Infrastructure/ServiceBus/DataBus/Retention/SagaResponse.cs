@@ -1,0 +1,13 @@
+namespace Octopus.Core.Infrastructure.ServiceBus.DataBus.Retention;
+
+/// <summary>
+/// Messages holds both commands and events; any entry that is neither is never sent or published.
+/// </summary>
+public record SagaResponse(bool IsComplete, object[] Messages)
+{
+    /// <summary>
+    /// Each call re-filters Messages, so these sequences are evaluated lazily on every enumeration.
+    /// </summary>
+    public IEnumerable<IEvent> Events => Messages.OfType<IEvent>();
+    public IEnumerable<ICommand> Commands => Messages.OfType<ICommand>();
+}

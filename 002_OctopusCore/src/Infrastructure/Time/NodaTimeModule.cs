@@ -1,0 +1,26 @@
+using Autofac;
+using NodaTime;
+
+namespace Octopus.Core.Infrastructure.Time
+{
+    public class NodaTimeModule : Module
+    {
+        protected override void Load(ContainerBuilder builder)
+        {
+            base.Load(builder);
+
+            // The system clock is a process-wide singleton, so ExternallyOwned keeps the container
+            // from disposing it.
+            builder.Register(_ => SystemClock.Instance).ExternallyOwned().InstancePerRootLifetimeScope();
+
+            // The zoned clock uses the host's default time zone from the TZDB provider and the ISO
+            // calendar, and is also exposed as IClock.
+            builder.Register(c => new ZonedClock(c.Resolve<SystemClock>(),
+                    DateTimeZoneProviders.Tzdb.GetSystemDefault(),
+                    CalendarSystem.Iso))
+                .AsSelf()
+                .As<IClock>()
+                .InstancePerRootLifetimeScope();
+        }
+    }
+}

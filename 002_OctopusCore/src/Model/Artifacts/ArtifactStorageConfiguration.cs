@@ -1,0 +1,15 @@
+using Nevermore.Contracts;
+
+namespace Octopus.Core.Model.Artifacts
+{
+    public class ArtifactStorageConfiguration : IId
+    {
+        /// <summary>
+        /// Fixed id under which the single artifact storage configuration document is stored.
+        /// </summary>
+        public static string SingletonId = "artifactstorage-single";
+        
+        public string Id { get; set; }
+        public string ArtifactsDirectory { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Octopus.Core.Model.Environments;
+
+/// <summary>
+/// State of an ephemeral environment as a whole.
+/// </summary>
+public enum EphemeralDeploymentEnvironmentState
+{
+    Available,
+    Deprovisioning
+}

@@ -1,0 +1,16 @@
+namespace Octopus.Core.Model.Events
+{
+    /// <summary>
+    /// Links the edit to the project. Action describes what changed.
+    /// </summary>
+    public class ProjectEditedEvent : Event
+    {
+        public ProjectEditedEvent(string projectId, string userId)
+        {
+            UserId = userId;
+            RelatedDocumentIds.Add(projectId);
+        }
+
+        public string Action { get; set; }
+    }
+}

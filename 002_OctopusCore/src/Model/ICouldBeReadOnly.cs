@@ -1,0 +1,10 @@
+namespace Octopus.Core.Model
+{
+    /// <summary>
+    /// Implementers report whether they may be changed.
+    /// </summary>
+    public interface ICouldBeReadOnly
+    {
+        bool IsReadOnly { get; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Octopus.Core.Model
+{
+    /// <summary>
+    /// A document that picks its own first ID.
+    /// </summary>
+    public interface IHaveCustomId
+    {
+        string GetInitialCustomId();
+    }
+}

@@ -1,0 +1,12 @@
+using Nevermore.Contracts;
+
+namespace Octopus.Core.Model
+{
+    /// <summary>
+    /// A document that carries tenant tags.
+    /// </summary>
+    public interface IHaveTenantTags
+    {
+        ReferenceCollection TenantTags { get; }
+    }
+}

@@ -1,0 +1,12 @@
+using CalvaDor.MessageContracts.Features.Users;
+
+namespace Octopus.Core.Model
+{
+    public interface IUserActionedEvent
+    {
+        /// <summary>
+        /// User who performed the action.
+        /// </summary>
+        UserId PerformedBy { get; }
+    }
+}

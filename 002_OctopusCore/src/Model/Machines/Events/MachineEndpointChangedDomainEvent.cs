@@ -1,0 +1,21 @@
+using Octopus.Core.Infrastructure.DomainEvents;
+using CalvaDor.MessageContracts;
+using CalvaDor.MessageContracts.Features.Machines;
+using CalvaDor.MessageContracts.Features.Machines.Events;
+
+namespace Octopus.Core.Model.Machines.Events;
+
+/// <summary>
+/// Record equality compares the machine reference, so two events for the same instance are equal.
+/// </summary>
+public record MachineEndpointChangedDomainEvent(Machine Machine) : IDomainEvent, IMapToApiEvent
+{
+    public IEvent ToApiEvent()
+        => new MachineEndpointChangedEvent(Machine.Id.ToMachineId());
+
+    /// <summary>
+    /// This event is routed to NServiceBus rather than the default destination.
+    /// </summary>
+    public MessageDestination PublishTo()
+        => MessageDestination.NServiceBus;
+}

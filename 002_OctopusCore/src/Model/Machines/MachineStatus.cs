@@ -1,0 +1,13 @@
+namespace Octopus.Core.Model.Machines
+{
+    /// <summary>
+    /// Machine health states.
+    /// </summary>
+    public enum MachineStatus
+    {
+        Healthy,
+        HasWarnings,
+        Unhealthy,
+        Unavailable
+    }
+}

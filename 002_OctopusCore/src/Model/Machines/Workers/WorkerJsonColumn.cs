@@ -1,0 +1,8 @@
+using Octopus.Data.Model.Cloning;
+
+namespace Octopus.Core.Model.Machines.Workers;
+
+[GenerateIDeepCloneable]
+public partial class WorkerJsonColumn : JsonColumn
+{
+}

@@ -1,0 +1,12 @@
+namespace Octopus.Core.Model.Policies
+{
+    /// <summary>
+    /// NeverUpdate is the default value.
+    /// </summary>
+    public enum KubernetesAgentUpdateBehavior
+    {
+        NeverUpdate,
+        Update,
+        Block,
+    }
+}

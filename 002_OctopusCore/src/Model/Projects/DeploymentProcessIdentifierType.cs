@@ -1,0 +1,10 @@
+namespace Octopus.Core.Model.Projects;
+
+/// <summary>
+/// Database is the default, because it is declared first.
+/// </summary>
+public enum DeploymentProcessIdentifierType
+{
+    Database,
+    Git
+}

@@ -1,0 +1,25 @@
+using Octopus.Core.Infrastructure.DomainEvents;
+using Octopus.Core.Resources.Projects;
+using Octopus.Data.Model.Events;
+using CalvaDor.MessageContracts.Features.Projects;
+using CalvaDor.MessageContracts.Features.Spaces;
+
+namespace Octopus.Core.Model.Projects.Events;
+
+public class ProjectCreatedDomainEvent : IDomainEvent, IMapToApiEvent
+{
+    /// <summary>
+    /// Holds the whole Project, but the API event carries only its space and id.
+    /// </summary>
+    public ProjectCreatedDomainEvent(Project project)
+    {
+        Project = project;
+    }
+
+    public Project Project { get; }
+    
+    public IEvent ToApiEvent()
+    {
+        return new Core.Features.Projects.MessageContracts.ProjectCreatedEvent(Project.SpaceId, Project.Id.ToProjectId());
+    }
+}

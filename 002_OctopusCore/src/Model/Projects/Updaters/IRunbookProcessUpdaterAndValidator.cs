@@ -1,0 +1,13 @@
+using FluentValidation.Results;
+using Octopus.Core.Features.Runbooks.MessageContracts;
+
+namespace Octopus.Core.Model.Projects.Updaters;
+
+/// <summary>
+/// Applies the resource to the process and returns the validation result, with failures in that
+/// result.
+/// </summary>
+public interface IRunbookProcessUpdaterAndValidator
+{
+    Task<ValidationResult> UpdateAndValidate(RunbookProcess process, RunbookProcessV2Resource resource, ProjectReference projectReference, Runbook runbook, CancellationToken cancellationToken);
+}

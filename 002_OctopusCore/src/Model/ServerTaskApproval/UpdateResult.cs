@@ -1,0 +1,14 @@
+namespace Octopus.Core.Model.ServerTaskApproval
+{
+    /// <summary>
+    /// Success is the default value.
+    /// </summary>
+    public enum UpdateResult
+    {
+        Success,
+
+        Unstable,
+
+        Failed
+    }
+}

@@ -1,0 +1,11 @@
+namespace Octopus.Core.Model.ServerTasks
+{
+    /// <summary>
+    /// Pending is the default value.
+    /// </summary>
+    public enum InterruptionStatus
+    {
+        Pending,
+        Submitted
+    }
+}

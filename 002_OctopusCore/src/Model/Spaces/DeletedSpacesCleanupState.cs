@@ -1,0 +1,11 @@
+namespace Octopus.Core.Model.Spaces
+{
+    /// <summary>
+    /// Running is the default value.
+    /// </summary>
+    public enum DeletedSpacesCleanupState
+    {
+        Running,
+        Complete
+    }
+}

@@ -1,0 +1,17 @@
+using Nevermore.Mapping;
+using Octopus.Core.Model.Mappings;
+
+namespace Octopus.Core.Model.TagSets
+{
+    public class TagSetMap : DocumentMap<TagSet>
+    {
+        public TagSetMap()
+        {
+            Column(m => m.Name);
+            Column(m => m.SortOrder);
+            Column(m => m.SpaceId);
+            // Tag set names need to be unique only within a space.
+            Unique("TagSetPerSpace", new[] { "Name", "SpaceId" }, "A tag set with this name already exists. Please choose a different name.");
+        }
+    }
+}

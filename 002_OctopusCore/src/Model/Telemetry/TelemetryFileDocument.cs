@@ -1,0 +1,11 @@
+using Octopus.Data.Model;
+
+namespace Octopus.Core.Model.Telemetry;
+
+/// <summary>
+/// Id has no setter, so it is only set by persistence or stays null.
+/// </summary>
+public class TelemetryFileDocument : ICanBePersisted
+{
+    public string Id { get; }
+}

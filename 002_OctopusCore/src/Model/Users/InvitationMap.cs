@@ -1,0 +1,15 @@
+using Nevermore.Mapping;
+using Octopus.Core.Model.Mappings;
+
+namespace Octopus.Core.Model.Users
+{
+    public class InvitationMap : DocumentMap<Invitation>
+    {
+        public InvitationMap()
+        {
+            // Mapped as a column so invitations can be looked up by code.
+            Column(m => m.InvitationCode);
+            Column(m => m.SpaceId);
+        }
+    }
+}

@@ -1,0 +1,11 @@
+namespace Octopus.Core.Model.Users
+{
+    /// <summary>
+    /// Configurable is the default value.
+    /// </summary>
+    public enum TeamType
+    {
+        Configurable,
+        Everyone
+    }
+}

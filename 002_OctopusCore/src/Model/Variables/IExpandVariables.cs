@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+
+namespace Octopus.Core.Model.Variables
+{
+    /// <summary>
+    /// Expands a variable into several.
+    /// </summary>
+    public interface IExpandVariables
+    {
+        bool CanExpandVariable(VariableDeclaration variable);
+        IEnumerable<VariableDeclaration> ExpandVariable(VariableDeclaration variable);
+    }
+}

@@ -1,0 +1,7 @@
+namespace Octopus.Core.Model.Variables;
+
+public enum VariableSetIdentifierType
+{
+    Database,
+    Git
+}

@@ -1,0 +1,11 @@
+namespace Octopus.Core.Model.Variables;
+
+public enum VariableSetOwnerType
+{
+    Project,
+    LibraryVariableSet,
+    ProcTemplateProject,
+    Deployment,
+    RunbookRun,
+    ProjectTemplate
+}

@@ -1,0 +1,17 @@
+using System.Net;
+using Octopus.Core.Http;
+using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
+
+namespace Octopus.Core.Orca
+{
+    public class OrcaProxyHttpClientFactory : HttpClientFactoryBase, IOctopusProxyHttpClientFactory
+    {
+        /// <summary>
+        /// Handler for general API traffic, with GZip and Deflate responses decompressed
+        /// automatically.
+        /// </summary>
+        public OrcaProxyHttpClientFactory() : base(OrcaHttpClientHandlerFactory.Create(DecompressionMethods.GZip | DecompressionMethods.Deflate))
+        {
+        }
+    }
+}

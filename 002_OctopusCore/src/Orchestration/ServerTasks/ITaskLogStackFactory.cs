@@ -1,0 +1,9 @@
+using CalvaDor.Extensibility.HostServices.Diagnostics;
+
+namespace Octopus.Core.Orchestration.ServerTasks;
+
+public interface ITaskLogStackFactory
+{
+    ITaskLog PeekTaskLog();
+    ITaskLog PeekRootTaskLog();
+}

@@ -1,0 +1,6 @@
+namespace Octopus.Core.Packages;
+
+public interface IFeedWithRegion : IFeed
+{
+    string Region { get; }
+}

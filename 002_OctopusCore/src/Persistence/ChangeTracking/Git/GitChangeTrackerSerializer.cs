@@ -1,0 +1,19 @@
+using Newtonsoft.Json;
+using Octopus.Core.Model.Git;
+using Octopus.Core.Model.ServerTasks;
+using Octopus.Core.Serialization.Json;
+using Octopus.Core.Serialization.Json.Converters;
+
+namespace Octopus.Core.Persistence.ChangeTracking.Git
+{
+    public class GitChangeTrackerSerializer : OctopusJsonSerializer
+    {
+        public GitChangeTrackerSerializer() : base(
+            new JsonSerializerSettings
+            {
+                TypeNameHandling = TypeNameHandling.Auto,
+                ReferenceLoopHandling = ReferenceLoopHandling.Ignore,
+            })
+        { }
+    }
+}

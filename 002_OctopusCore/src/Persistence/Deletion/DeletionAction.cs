@@ -1,0 +1,12 @@
+namespace Octopus.Core.Persistence.Deletion
+{
+    /// <summary>
+    /// Outcomes for a relationship on deletion.
+    /// </summary>
+    public enum DeletionAction
+    {
+        VetoDeletion,
+        SpecialAction,
+        ImplicitlyDelete
+    }
+}

@@ -1,0 +1,39 @@
+using System;
+using System.Diagnostics;
+using Newtonsoft.Json.Serialization;
+using Serilog;
+
+namespace Octopus.Core.RelationalStorage
+{
+    /// <summary>
+    /// Catches the serializer's "Writing type name" trace messages to learn which type names end up
+    /// in stored JSON.
+    /// </summary>
+    public class TypesInDatabaseSniffingTraceWriter : ITraceWriter
+    {
+        readonly ILogger logger;
+        readonly ITypesInDatabaseRecorder recorder;
+
+        public TypesInDatabaseSniffingTraceWriter(ILogger logger, ITypesInDatabaseRecorder recorder)
+        {
+            this.logger = logger;
+            this.recorder = recorder;
+        }
+
+        /// <summary>
+        /// Verbose is required, since the type-name messages only arrive at that level.
+        /// </summary>
+        public TraceLevel LevelFilter => TraceLevel.Verbose;
+        public void Trace(TraceLevel level, string message, Exception ex)
+        {
+            if (message.StartsWith("Writing type name", StringComparison.Ordinal))
+            {
+                // Skips the 18 characters of "Writing type name " (17 letters plus the space) and
+                // keeps the rest as the name.
+                var typeName = message[18..];
+                logger.Verbose("Type {TypeName} was written to the database", typeName);
+                recorder.Record(typeName);
+            }
+        }
+    }
+}

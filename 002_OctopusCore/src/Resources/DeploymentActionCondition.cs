@@ -1,0 +1,11 @@
+namespace Octopus.Core.Resources
+{
+    /// <summary>
+    /// Success is the zero value, so it is the default when unset.
+    /// </summary>
+    public enum DeploymentActionCondition
+    {
+        Success,
+        Variable
+    }
+}

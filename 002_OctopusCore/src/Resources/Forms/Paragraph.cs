@@ -1,0 +1,17 @@
+namespace Octopus.Core.Resources.Forms
+{
+    /// <summary>
+    /// Display-only text with no value; CoerceValue throws via Control.
+    /// </summary>
+    public class Paragraph : Control
+    {
+        public Paragraph(string text, bool resolveLinks = false)
+        {
+            Text = text;
+            ResolveLinks = resolveLinks;
+        }
+
+        public string Text { get; private set; }
+        public bool ResolveLinks { get; private set; }
+    }
+}

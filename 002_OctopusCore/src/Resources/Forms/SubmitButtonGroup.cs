@@ -1,0 +1,30 @@
+using System;
+using System.Collections.Generic;
+
+namespace Octopus.Core.Resources.Forms
+{
+    public class SubmitButtonGroup : Control
+    {
+        /// <summary>
+        /// The list is kept as given, not copied, so later changes to it show here.
+        /// </summary>
+        public SubmitButtonGroup(List<Button> buttons)
+        {
+            if (buttons == null) throw new ArgumentNullException(nameof(buttons));
+            Buttons = buttons;
+        }
+
+        public List<Button> Buttons { get; private set; }
+
+        public override object CoerceValue(string value)
+        {
+            // The chosen button's value is stored trimmed; a null value throws.
+            return value.Trim();
+        }
+
+        public override Type GetNativeValueType()
+        {
+            return typeof (string);
+        }
+    }
+}

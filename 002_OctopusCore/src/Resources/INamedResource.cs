@@ -1,0 +1,10 @@
+namespace Octopus.Core.Resources
+{
+    /// <summary>
+    /// Name is read-only through this interface.
+    /// </summary>
+    public interface INamedResource
+    {
+        string Name { get; }
+    }
+}

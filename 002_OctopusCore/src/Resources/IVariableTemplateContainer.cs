@@ -1,0 +1,12 @@
+using System.Collections.Generic;
+
+namespace Octopus.Core.Resources
+{
+    /// <summary>
+    /// Templates has no setter, but the List itself can still be changed in place.
+    /// </summary>
+    public interface IVariableTemplateContainer
+    {
+        List<ActionTemplateParameterResource> Templates { get; }
+    }
+}

@@ -1,0 +1,10 @@
+namespace Octopus.Core.Resources;
+
+/// <summary>
+/// The kind of interruption raised on a server task.
+/// </summary>
+public enum InterruptionType
+{
+    ManualIntervention,
+    GuidedFailure
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace Octopus.Core.Resources.Validation
+{
+    /// <summary>
+    /// Marker with no members or checks; it validates nothing by itself.
+    /// </summary>
+    [AttributeUsage(AttributeTargets.Property, Inherited = true, AllowMultiple = false)]
+    public class PathSegmentAttribute : Attribute
+    {
+    }
+}

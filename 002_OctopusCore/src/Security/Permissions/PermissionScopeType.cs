@@ -1,0 +1,9 @@
+namespace Octopus.Core.Security.Permissions;
+
+public enum PermissionScopeType
+{
+    Projects,
+    ProjectGroups,
+    Tenants,
+    Environments
+}

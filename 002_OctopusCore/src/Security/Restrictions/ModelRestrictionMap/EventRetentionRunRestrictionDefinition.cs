@@ -1,0 +1,16 @@
+using Octopus.Core.EventRetention.MessageContracts;
+using Octopus.Core.Model.EventRetentionRun;
+using Octopus.Core.Security.Restrictions.ModelRestrictionMap;
+using Octopus.Core.Security.Restrictions.PermissionMappingBuilder;
+
+namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
+{
+    public class EventRetentionRunRestrictionDefinition : SystemDocumentRestrictionDefinition<EventRetentionRun, EventRetentionRunId>
+    {
+        protected override IConfigurationComplete ConfigureRestriction(ISystemRestrictionBuilder<EventRetentionRun, EventRetentionRunId> restrictionBuilder)
+        {
+            // Retention runs are limited to system administrators for every operation.
+            return restrictionBuilder.SystemAdministratorsOnly();
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace Octopus.Core.Serialization.AuditModel;
+
+/// <summary>
+/// Applies only to the class it is placed on, not subclasses, and at most once.
+/// </summary>
+[AttributeUsage(AttributeTargets.Class, Inherited = false, AllowMultiple = false)]
+public class GenerateIAuditableAttribute : Attribute
+{
+    public string[]? IgnoreProperties { get; init; }
+}

@@ -1,0 +1,11 @@
+using System;
+
+namespace Octopus.Core.Serialization.Json;
+
+/// <summary>
+/// Marker for serializers that are registered by hand only.
+/// </summary>
+[AttributeUsage(AttributeTargets.Class, AllowMultiple = false)]
+public class ExplicitRegistrationSerializer : Attribute
+{
+}

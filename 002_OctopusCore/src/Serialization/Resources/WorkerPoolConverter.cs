@@ -1,0 +1,20 @@
+using Octopus.Core.Features.Machines.Endpoints;
+using CalvaDor.Extensibility.JsonConverters;
+using CalvaDor.MessageContracts.Features.WorkerPools;
+
+namespace Octopus.Core.Serialization.Resources;
+
+/// <summary>
+/// Picks the static or dynamic worker pool resource from the "WorkerPoolType" property.
+/// </summary>
+public class WorkerPoolConverter : InheritedClassConverter<WorkerPoolResource, WorkerPoolType>
+{
+    static readonly IDictionary<WorkerPoolType, Type> WorkerPoolTypeMappings = new Dictionary<WorkerPoolType, Type>
+    {
+        {WorkerPoolType.Static, typeof(StaticWorkerPoolResource)},
+        {WorkerPoolType.Dynamic, typeof(DynamicWorkerPoolResource)}
+    };
+
+    protected override IDictionary<WorkerPoolType, Type> DerivedTypeMappings => WorkerPoolTypeMappings;
+    protected override string TypeDesignatingPropertyName => "WorkerPoolType";
+}

@@ -1,0 +1,73 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+using Octopus.Core.RelationalStorage;
+using Octopus.Core.Security.MasterKey;
+
+namespace CalvaDor.Auditing
+{
+    /// <summary>
+    /// Stands in for master key encryption with a salted SHA1 hash; it only goes one way, and every
+    /// reverse operation throws.
+    /// </summary>
+    public class EventStoreHashCalculator : IMasterKeyEncryption
+    {
+        readonly byte[] salt;
+
+        public EventStoreHashCalculator(byte[] salt = null)
+        {
+            // A null salt gets 12 random bytes, so hashes from two instances differ for the same
+            // input.
+            this.salt = salt ?? GenerateSalt();
+        }
+
+        static byte[] GenerateSalt()
+        {
+            using (var generator = RandomNumberGenerator.Create())
+            {
+                var salt = new byte[12];
+                generator.GetBytes(salt);
+                return salt;
+            }
+        }
+
+        public EncryptedBytes ToCiphertext(byte[] plaintext)
+        {
+            using (var hashProvider = new SHA1CryptoServiceProvider())
+            {
+                // The salt is put in front of the plaintext before hashing, so equal secrets hash
+                // alike only under the same salt.
+                var hash = hashProvider.ComputeHash(salt.Concat(plaintext).ToArray());
+                // The salt is stored next to the hash, the way an IV would be.
+                return new EncryptedBytes(hash, salt);
+            }
+        }
+
+        public Stream WriteCiphertextTo(Stream stream)
+        {
+            throw NotSupported();
+        }
+
+        public byte[] ToPlaintext(EncryptedBytes encrypted)
+        {
+            throw NotSupported();
+        }
+
+        public Stream ReadAsCiphertext(Stream plaintext)
+        {
+            throw NotSupported();
+        }
+
+        public Stream ReadAsPlaintext(Stream ciphertext)
+        {
+            throw NotSupported();
+        }
+
+        NotSupportedException NotSupported()
+        {
+            return new NotSupportedException(
+                string.Format("{0} does not support unencrypting hashed data. This implementation is used to calculate a hash for things like audit events which should never be unencrypted.", GetType().Name));
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System.Reflection;
+
+namespace CalvaDor
+{
+    /// <summary>
+    /// Handle to the server assembly, so callers do not need a type from inside it.
+    /// </summary>
+    public static class CalvaDor
+    {
+        public static readonly Assembly Assembly = typeof(CalvaDor).Assembly;
+    }
+}

@@ -1,0 +1,45 @@
+using System.Collections.Generic;
+using Octopus.Core.Model.Accounts.PlatformHub;
+using CalvaDor.ExecutionsV2.Model;
+using CalvaDor.ExecutionsV2.Model.Accounts;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
+using CalvaDor.MessageContracts.Extensions;
+using Octopus.Variables;
+
+namespace CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
+
+/// <summary>
+/// Builds the execution read model from a platform hub account.
+/// </summary>
+public static class MapFromPlatformHubAccountToAccountReadModel
+{
+    public static AccountReadModel Map(PlatformHubAccount platformHubAccount)
+    {
+        var account = platformHubAccount.ToAccount();
+        var oidcAccountDetails = account.Details as IOpenIdConnectAccountDetails;
+
+        var id = account.Id;
+        var name = account.Name;
+        var slug = account.Slug;
+        var environmentIds = account.EnvironmentIds.ToReferenceCollection();
+        var tenantIds = account.TenantIds.ToReferenceCollection();
+        var tenantTags = account.TenantTags.ToReferenceCollection();
+        var tenantedDeploymentMode = account.TenantedDeploymentParticipation;
+
+        // Variable contribution is wrapped so a failure is kept in the result rather than thrown
+        // here. Consumers raise it later through GetOrThrow.
+        var contributedVariables = Attempted.FromCallback(() =>
+        {
+            var variables = new VariableCollection();
+            account.ContributeVariables(variables);
+            return variables;
+        });
+        var isOidc = oidcAccountDetails is not null;
+        // Accounts mapped from the platform hub are always marked as task execution accounts.
+        var isTaskExecutionAccount = true;
+        // Non-OIDC accounts get an empty claims dictionary instead of null.
+        var oidcCustomClaims = oidcAccountDetails?.CustomClaims ?? new Dictionary<string, string>();
+
+        return new AccountReadModel(id, name, slug, environmentIds, tenantIds, tenantTags, tenantedDeploymentMode, contributedVariables, isOidc, isTaskExecutionAccount, oidcCustomClaims);
+    }
+}

@@ -1,0 +1,17 @@
+using System.Collections.Generic;
+using CalvaDor.ExecutionsV2.Model;
+using Octopus.Variables;
+
+namespace CalvaDor.ExecutionsV2.Infrastructure.ExecutionProps
+{
+    /// <summary>
+    /// Every call returns a new resilient controller service that holds the tenant tags passed in.
+    /// </summary>
+    public class ResilientExecutionTaskControllerServiceFactory : IExecutionTaskControllerServiceFactory
+    {
+        public IExecutionTaskControllerService Create(IReadOnlyCollection<TenantTag> tags)
+        {
+            return new ResilientExecutionTaskControllerService(tags);
+        }
+    }
+}

@@ -1,0 +1,13 @@
+namespace CalvaDor.ExecutionsV2.Model;
+
+/// <summary>
+/// None means the action has not started.
+/// </summary>
+public enum ActionStatus
+{
+    None,
+    Running,
+    Succeeded,
+    Failed,
+    Skipped
+}

@@ -1,0 +1,22 @@
+using CalvaDor.ExecutionsV2.Model.Licensing;
+using CalvaDor.ExecutionsV2.Model.Machines;
+using CalvaDor.Extensibility.HostServices.Diagnostics;
+using CalvaDor.Orchestration.ServerTasks.Deploy;
+using Octopus.Variables;
+
+namespace CalvaDor.ExecutionsV2.Model.ExecutionProps
+{
+    /// <summary>
+    /// Bundles the plan, planner and the services a task controller needs so they travel as one
+    /// value. Being a record, instances with the same members compare equal, and changes go through
+    /// "with" copies.
+    /// </summary>
+    public record ExecutionTaskControllerServiceProps(
+        ExecutionPlan DeploymentPlan,
+        BaseExecutionPlanner DeploymentPlanner,
+        IDeploymentTargetsReadModel DeploymentTargetsReadModel,
+        ITaskLogFactory TaskLogFactory,
+        BaseTagTesterFactory TagTesterFactory,
+        LicenseCheckerFacade LicenseCheckerFacade,
+        ResilientExecutionTaskControllerServiceProps ResilientExecutionTaskControllerServiceProps);
+}

@@ -1,0 +1,9 @@
+namespace CalvaDor.ExecutionsV2.Model.Licensing;
+
+public enum ExecutionsLicenseMessageDisposition
+{
+    Information,
+    Notice,
+    Warning,
+    Error
+}

@@ -1,0 +1,7 @@
+namespace CalvaDor.ExecutionsV2.Model.Planning;
+
+public enum ArtifactType
+{
+    Package,
+    GitResource
+}

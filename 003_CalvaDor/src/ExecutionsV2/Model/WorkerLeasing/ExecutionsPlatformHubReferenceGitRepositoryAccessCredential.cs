@@ -1,0 +1,26 @@
+using CalvaDor.MessageContracts.Features.GitCredentials;
+
+namespace CalvaDor.ExecutionsV2.Model.WorkerLeasing
+{
+    // Git repositories are referenced in a few ways throughout the built-in Git resource support. Not all of them
+    // make sense for workers to be able to consume, but the ones that do are here. These types should remain mirrors
+    // of the corresponding versions found in GitPersistenceSettings.cs, so that they can be used in a more platform
+    // agnostic environment.
+
+    public record ExecutionsPlatformHubReferenceGitRepositoryAccessCredential
+        : ExecutionsGitRepositoryAccessCredential
+    {
+        /// <summary>
+        /// Reports the same Reference type as the plain reference credential, so code that switches
+        /// on Type alone cannot tell these two records apart; only the runtime type does.
+        /// </summary>
+        public ExecutionsPlatformHubReferenceGitRepositoryAccessCredential(GitCredentialId gitCredentialId)
+        {
+            GitCredentialId = gitCredentialId;
+        }
+
+        public override ExecutionsGitRepositoryAccessCredentialType Type => ExecutionsGitRepositoryAccessCredentialType.Reference;
+
+        public GitCredentialId GitCredentialId { get; }
+    }
+}

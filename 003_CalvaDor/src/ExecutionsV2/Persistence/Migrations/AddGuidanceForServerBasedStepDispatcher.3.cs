@@ -1,0 +1,8 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace CalvaDor.ExecutionsV2.Persistence.Migrations
+{
+    public partial class AddGuidanceForServerBasedStepDispatcher : Migration
+    {
+    }
+}

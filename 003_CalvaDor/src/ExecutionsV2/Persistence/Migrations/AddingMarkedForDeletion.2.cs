@@ -1,0 +1,18 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace CalvaDor.ExecutionsV2.Persistence.Migrations
+{
+    [DbContext(typeof(ExecutionsDbContext))]
+    [Migration("20250925011431_AddingMarkedForDeletion")]
+    public partial class AddingMarkedForDeletion : Migration
+    {
+        /// <summary>
+        /// EF Core instantiates migrations through a public parameterless constructor, so this must
+        /// stay.
+        /// </summary>
+        public AddingMarkedForDeletion()
+        {
+        }
+    }
+}

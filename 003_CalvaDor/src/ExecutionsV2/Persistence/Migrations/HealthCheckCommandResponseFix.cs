@@ -1,0 +1,3230 @@
+using System;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using CalvaDor.ExecutionsV2.Persistence;
+
+#nullable disable
+
+namespace CalvaDor.ExecutionsV2.Persistence.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(ExecutionsDbContext))]
+    [Migration("20250923035316_HealthCheckCommandResponseFix")]
+    public class HealthCheckCommandResponseFix : Migration
+    {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // The column is nullable, although the snapshot marks the property required on
+            // EventDrivenUpdateMachinesInDeploymentExecution. That subtype shares this table with
+            // its base type and every other discriminator value, so rows of other types have no
+            // value here. Rows that exist before this migration also get NULL, because no default
+            // is supplied.
+            migrationBuilder.AddColumn<string>(
+                name: "PersistUpdatedExecutionMachineVariablesCommandId",
+                schema: "Executions",
+                table: "UpdateMachinesInDeploymentExecution",
+                type: "nvarchar(max)",
+                nullable: true);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            // Rolling back deletes every stored command id in this column with no copy kept.
+            // Re-applying Up brings the column back as all NULL, not with the old values.
+            migrationBuilder.DropColumn(
+                name: "PersistUpdatedExecutionMachineVariablesCommandId",
+                schema: "Executions",
+                table: "UpdateMachinesInDeploymentExecution");
+        }
+        
+        /// <inheritdoc />
+        protected override void BuildTargetModel(ModelBuilder modelBuilder)
+        {
+#pragma warning disable 612, 618
+            // All tables below default to the Executions schema. The explicit schema given in each
+            // ToTable call is the same value.
+            modelBuilder
+                .HasDefaultSchema("Executions")
+                .HasAnnotation("ProductVersion", "8.0.20")
+                .HasAnnotation("Relational:MaxIdentifierLength", 128);
+
+            // Integer keys would become IDENTITY columns. In this model the keys are Guid or
+            // string, so values come from the application rather than the database.
+            SqlServerModelBuilderExtensions.UseIdentityColumns(modelBuilder);
+
+            modelBuilder.Entity("Octopus.Core.Diagnostics.TaskLogState", b =>
+                {
+                    // String keys and the foreign keys pointing at them use nvarchar(450). At 2
+                    // bytes per character that is 900 bytes, which fits within SQL Server's index
+                    // key limit. An nvarchar(max) column cannot be a key or an index key column.
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("CorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<bool>("IsChildContextState")
+                        .HasColumnType("bit");
+
+                    // Indexed, so it is sized nvarchar(450) rather than max. It is nullable, and
+                    // the cascade configured further down removes these rows with their
+                    // ProcessExecution.
+                    b.Property<string>("ProcessExecutionId")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("SensitiveValueMaskerStateId")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ProcessExecutionId");
+
+                    b.HasIndex("SensitiveValueMaskerStateId");
+
+                    b.ToTable("TaskLogState", "Executions");
+                });
+
+            modelBuilder.Entity("Octopus.Core.Orchestration.Targets.Scripting.ScriptOutputFilterState", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("Debug")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("Error")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("Output")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("ScriptOutputFilterState", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.CalamariExecutions.CalamariExecution", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    // This column is nvarchar(max) and has no index or foreign key. Making it a
+                    // relationship later would need it narrowed to nvarchar(450) first.
+                    b.Property<string>("ActionExecutionId")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("BootstrapperScriptGeneratorName")
+                        .HasColumnType("nvarchar(max)");
+
+                    // Serialized payloads are stored as varbinary(max). The database cannot query
+                    // into them, and their format is decided by the code that writes them.
+                    b.Property<byte[]>("CalamariExecutionParameters")
+                        .IsRequired()
+                        .HasColumnType("varbinary(max)");
+
+                    b.Property<string>("ChildTaskLogStateId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    // rowversion is set by SQL Server on every insert and update. As a concurrency
+                    // token, it makes an update or delete whose stored value no longer matches
+                    // affect zero rows. EF reports that as a concurrency exception instead of
+                    // overwriting another writer's change.
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<Guid?>("ErrorId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<bool>("HasCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<bool>("HasPassedPrecheck")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("LogCorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("MachineExecutionId")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("MachineId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("Platform")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("ProcessExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<bool>("RunningPackageCheckFragment")
+                        .HasColumnType("bit");
+
+                    b.Property<bool>("RunningToolInstallation")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("ServerTaskCorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("StepExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<int>("ToolExecutionAttempts")
+                        .HasColumnType("int");
+
+                    b.Property<string>("ToolFlavourIdsRequired")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<int>("ToolInstallationAttempts")
+                        .HasColumnType("int");
+
+                    b.Property<byte[]>("Worker")
+                        .HasColumnType("varbinary(max)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ErrorId");
+
+                    b.HasIndex("ProcessExecutionId");
+
+                    b.ToTable("CalamariExecution", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.CalamariExecutions.ScriptExecution", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("ActionExecutionId")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("CalamariExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("CalamariExecutionPhase")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<byte[]>("CollectedArtifacts")
+                        .IsRequired()
+                        .HasColumnType("varbinary(max)");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<Guid?>("ErrorId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<int?>("ExitCode")
+                        .HasColumnType("int");
+
+                    b.Property<bool>("IsComplete")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("IsolationMutexName")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    // Maps TimeSpan to SQL Server time. That type only holds values from 0 up to
+                    // just under 24 hours, so a negative timeout or one of a day or more cannot be
+                    // stored.
+                    b.Property<TimeSpan?>("IsolationMutexTimeout")
+                        .HasColumnType("time");
+
+                    b.Property<string>("MachineExecutionId")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("MachineId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<byte[]>("OutputVariables")
+                        .IsRequired()
+                        .HasColumnType("varbinary(max)");
+
+                    b.Property<string>("ProcessExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("ResultMessage")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<byte[]>("ScriptOutputActions")
+                        .IsRequired()
+                        .HasColumnType("varbinary(max)");
+
+                    b.Property<string>("ScriptOutputFilterStateId")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("ServerTaskCorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<bool>("StartScriptAttemptCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<int>("StatusCheckIteration")
+                        .HasColumnType("int");
+
+                    b.Property<string>("StepExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<byte[]>("Worker")
+                        .HasColumnType("varbinary(max)");
+
+                    b.HasKey("Id");
+
+                    // A unique index on the foreign key turns the relationship into one-to-one:
+                    // each CalamariExecution can have at most one ScriptExecution. A second insert
+                    // for the same CalamariExecutionId fails.
+                    b.HasIndex("CalamariExecutionId")
+                        .IsUnique();
+
+                    b.HasIndex("ErrorId");
+
+                    b.HasIndex("ScriptOutputFilterStateId");
+
+                    b.ToTable("ScriptExecution", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.ActionExecution", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<byte[]>("DeploymentTargetOnBehalfOf")
+                        .HasColumnType("varbinary(max)");
+
+                    b.Property<int>("ExecutionOrder")
+                        .HasColumnType("int");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("MachineExecutionId")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("PlannedActionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    // Fixed-length hex identifiers from W3C trace context: a span id is 16
+                    // characters and a trace id 32. A traceparent is "00-" + 32 + "-" + 16 + "-" +
+                    // 2, which is 2+1+32+1+16+1+2 = 55 characters, hence char(55) on TraceParent.
+                    // Shorter values would be padded with spaces.
+                    b.Property<string>("SpanId")
+                        .IsRequired()
+                        .HasColumnType("char(16)");
+
+                    b.Property<DateTimeOffset?>("StartTime")
+                        .HasColumnType("datetimeoffset");
+
+                    b.Property<string>("TaskLogForActionAndTargetCorrelationId")
+                        .HasColumnType("nvarchar(max)");
+
+                    // The full W3C traceparent header is always 55 characters (version, trace id,
+                    // span id and flags, separated by dashes).
+                    b.Property<string>("TraceParent")
+                        .IsRequired()
+                        .HasColumnType("char(55)");
+
+                    b.Property<Guid?>("TransientErrorDetectionExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<bool>("UseDeploymentTargetOnBehalfOf")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("WorkerName")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("MachineExecutionId");
+
+                    b.HasIndex("TransientErrorDetectionExecutionId");
+
+                    b.ToTable("ActionExecution", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.ActionExecutorExecution", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("ActionExecutorTargetName")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("ActionHandlerName")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<Guid?>("CalamariCommandExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<TimeSpan?>("ExecutionTimeout")
+                        .HasColumnType("time");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<Guid?>("ScriptOutputActionExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("CalamariCommandExecutionId");
+
+                    b.HasIndex("ScriptOutputActionExecutionId");
+
+                    b.ToTable("ActionExecutorExecution", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.ActionResumptionExecution", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("ActionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    // The discriminator holds the CLR type name that tells EF which subtype to
+                    // build for a row. Renaming a subtype class without migrating the stored
+                    // values leaves rows EF cannot map.
+                    b.Property<string>("Discriminator")
+                        .IsRequired()
+                        .HasMaxLength(55)
+                        .HasColumnType("nvarchar(55)");
+
+                    b.Property<Guid>("GuidanceExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<int>("OrdinalIndex")
+                        .HasColumnType("int");
+
+                    b.Property<string>("StepId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasKey("Id");
+
+                    // Unique, so each GuidanceForActionResumptionExecution owns at most one
+                    // resumption row. This matches the WithOne relationship configured below.
+                    b.HasIndex("GuidanceExecutionId")
+                        .IsUnique();
+
+                    b.ToTable("ActionResumptionExecution", "Executions");
+
+                    // The base type itself is a valid stored type, so rows may carry this value as
+                    // well as the subtype values.
+                    b.HasDiscriminator().HasValue("ActionResumptionExecution");
+
+                    // Table-per-hierarchy: every subtype's columns live in this one table. Any
+                    // column that only some subtypes use has to be nullable in the database.
+                    b.UseTphMappingStrategy();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.ActionRetryExecution", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<byte[]>("ActionExecutorExecutionSpecification")
+                        .IsRequired()
+                        .HasColumnType("varbinary(max)");
+
+                    b.Property<Guid?>("ActionTimeoutExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<Guid?>("DelayExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<TimeSpan?>("ExecutionTimeout")
+                        .HasColumnType("time");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<int>("MaximumRetries")
+                        .HasColumnType("int");
+
+                    b.Property<int>("MinimumBackOffInSeconds")
+                        .HasColumnType("int");
+
+                    b.Property<int>("RetryAttempts")
+                        .HasColumnType("int");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ActionTimeoutExecutionId");
+
+                    b.HasIndex("DelayExecutionId");
+
+                    b.ToTable("ActionRetryExecution", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.BaseActionTimeoutExecution", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<Guid?>("ActionExecutorExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    // Values such as "EventBasedActionTimeoutExecution" (32 characters) must fit
+                    // nvarchar(34). A subtype name longer than 34 needs the column widened.
+                    b.Property<string>("Discriminator")
+                        .IsRequired()
+                        .HasMaxLength(34)
+                        .HasColumnType("nvarchar(34)");
+
+                    b.Property<TimeSpan?>("ExecutionTimeout")
+                        .HasColumnType("time");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ActionExecutorExecutionId");
+
+                    b.ToTable("BaseActionTimeoutExecution", "Executions");
+
+                    b.HasDiscriminator().HasValue("BaseActionTimeoutExecution");
+
+                    b.UseTphMappingStrategy();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.BaseDispatcherExecution", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<string>("Discriminator")
+                        .IsRequired()
+                        .HasMaxLength(55)
+                        .HasColumnType("nvarchar(55)");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("ProcessExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(450)");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("BaseDispatcherExecution", "Executions");
+
+                    b.HasDiscriminator().HasValue("BaseDispatcherExecution");
+
+                    b.UseTphMappingStrategy();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.BaseInterruptionCreationExecution", b =>
+                {
+                    // ValueGeneratedOnAdd lets EF create the Guid key when an entity is added with
+                    // an empty Id. Entities whose Guid key lacks this must have their Id set by
+                    // the caller before saving.
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("Discriminator")
+                        .IsRequired()
+                        .HasMaxLength(55)
+                        .HasColumnType("nvarchar(55)");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("BaseInterruptionCreationExecution", "Executions");
+
+                    b.HasDiscriminator().HasValue("BaseInterruptionCreationExecution");
+
+                    b.UseTphMappingStrategy();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.BaseInterruptionExecution", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<string>("Discriminator")
+                        .IsRequired()
+                        .HasMaxLength(55)
+                        .HasColumnType("nvarchar(55)");
+
+                    b.Property<Guid>("ExecutionErrorId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<bool>("IsInterruptionOutcomeRetryExecution")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("ProcessExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(450)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ExecutionErrorId");
+
+                    b.HasIndex("ProcessExecutionId");
+
+                    b.ToTable("BaseInterruptionExecution", "Executions");
+
+                    b.HasDiscriminator().HasValue("BaseInterruptionExecution");
+
+                    b.UseTphMappingStrategy();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.BaseWaitForInterruptionExecution", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("Discriminator")
+                        .IsRequired()
+                        .HasMaxLength(55)
+                        .HasColumnType("nvarchar(55)");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("BaseWaitForInterruptionExecution", "Executions");
+
+                    b.HasDiscriminator().HasValue("BaseWaitForInterruptionExecution");
+
+                    b.UseTphMappingStrategy();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.BaseWorkerLeasingExecution", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<string>("Discriminator")
+                        .IsRequired()
+                        .HasMaxLength(34)
+                        .HasColumnType("nvarchar(34)");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<bool>("IsUsingPackageWorker")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("ProcessExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(450)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ProcessExecutionId");
+
+                    b.ToTable("BaseWorkerLeasingExecution", "Executions");
+
+                    b.HasDiscriminator().HasValue("BaseWorkerLeasingExecution");
+
+                    b.UseTphMappingStrategy();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.BaseWorkerReleasingExecution", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<string>("Discriminator")
+                        .IsRequired()
+                        .HasMaxLength(34)
+                        .HasColumnType("nvarchar(34)");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("ProcessExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(450)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ProcessExecutionId");
+
+                    b.ToTable("BaseWorkerReleasingExecution", "Executions");
+
+                    b.HasDiscriminator().HasValue("BaseWorkerReleasingExecution");
+
+                    b.UseTphMappingStrategy();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.CalamariCommandExecution.BaseCalamariCommandExecution", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    // The widest value held here is "EventBasedCalamariCommandExecution", exactly
+                    // 34 characters, which fills nvarchar(34) completely. Any new subtype with a
+                    // longer class name would fail on insert unless the column is widened first.
+                    b.Property<string>("Discriminator")
+                        .IsRequired()
+                        .HasMaxLength(34)
+                        .HasColumnType("nvarchar(34)");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("BaseCalamariCommandExecution", "Executions");
+
+                    b.HasDiscriminator().HasValue("BaseCalamariCommandExecution");
+
+                    b.UseTphMappingStrategy();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.CurrentlyExecutingStepsExecution", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("OnTaskFailure")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("ProcessExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<bool>("ShortCircuitOctoParallelExecution")
+                        .HasColumnType("bit");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("CurrentlyExecutingStepsExecution", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.DelayExecutions.BaseDelayExecution", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<string>("Discriminator")
+                        .IsRequired()
+                        .HasMaxLength(34)
+                        .HasColumnType("nvarchar(34)");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("StepExecutionId")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("StepExecutionId");
+
+                    b.ToTable("BaseDelayExecution", "Executions");
+
+                    b.HasDiscriminator().HasValue("BaseDelayExecution");
+
+                    b.UseTphMappingStrategy();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.GuidanceForActionDispatcherExecution", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<bool>("ActionIsRequiredToRun")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("ActionName")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<Guid?>("ExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<Guid?>("InterruptionExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<bool>("IsGuidanceEnabled")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("RelatedDocumentIds")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<int>("RetryCount")
+                        .HasColumnType("int");
+
+                    b.Property<string>("ServerTaskId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("TaskLogCorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ExecutionId");
+
+                    b.HasIndex("InterruptionExecutionId");
+
+                    b.ToTable("GuidanceForActionDispatcherExecution", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.GuidanceForActionResumptionExecution", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<bool>("ActionIsRequiredToRun")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("ActionName")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    // Unlike its siblings, this DataVersion is a plain required varbinary(max)
+                    // with no concurrency or generation setting. The application must supply a
+                    // value on every insert.
+                    b.Property<byte[]>("DataVersion")
+                        .IsRequired()
+                        .HasColumnType("varbinary(max)");
+
+                    b.Property<Guid?>("InterruptionExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<bool>("IsGuidanceEnabled")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("RelatedDocumentIds")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<int>("RetryCount")
+                        .HasColumnType("int");
+
+                    b.Property<string>("ServerTaskId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("TaskLogCorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<Guid>("TransientErrorDetectionExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("InterruptionExecutionId");
+
+                    // Unique, so a TransientErrorDetectionForActionResumptionExecution has at most
+                    // one guidance row. This is the one-to-one set up by WithOne below.
+                    b.HasIndex("TransientErrorDetectionExecutionId")
+                        .IsUnique();
+
+                    b.ToTable("GuidanceForActionResumptionExecution", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.GuidanceForNewActionDispatcherExecution", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<bool>("ActionIsRequiredToRun")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("ActionName")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<Guid?>("ExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<Guid?>("InterruptionExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<bool>("IsGuidanceEnabled")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("RelatedDocumentIds")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<int>("RetryCount")
+                        .HasColumnType("int");
+
+                    b.Property<string>("ServerTaskId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("TaskLogCorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ExecutionId");
+
+                    b.HasIndex("InterruptionExecutionId");
+
+                    b.ToTable("GuidanceForNewActionDispatcherExecution", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.HealthCheckExecution", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("Discriminator")
+                        .IsRequired()
+                        .HasMaxLength(34)
+                        .HasColumnType("nvarchar(34)");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("ProcessExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(450)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ProcessExecutionId");
+
+                    b.ToTable("HealthCheckExecution", "Executions");
+
+                    b.HasDiscriminator().HasValue("HealthCheckExecution");
+
+                    b.UseTphMappingStrategy();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.MachineExecution", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<string>("InContextCorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("InContextDeploymentTargetId")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("MachineName")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("RootCorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("SpanId")
+                        .IsRequired()
+                        .HasColumnType("char(16)");
+
+                    b.Property<DateTimeOffset?>("StartTime")
+                        .HasColumnType("datetimeoffset");
+
+                    b.Property<string>("StepExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("TraceParent")
+                        .IsRequired()
+                        .HasColumnType("char(55)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("StepExecutionId");
+
+                    b.ToTable("MachineExecution", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.MachineExecutionParallelSlot", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<Guid?>("CurrentExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<Guid?>("ParallelMachineExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("CurrentExecutionId");
+
+                    b.HasIndex("ParallelMachineExecutionId");
+
+                    b.ToTable("MachineExecutionParallelSlot", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.ParallelMachineExecution", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("OnTaskFailure")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("ProcessExecutionId")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<bool>("ShortCircuitOctoParallelExecution")
+                        .HasColumnType("bit");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ProcessExecutionId");
+
+                    b.ToTable("ParallelMachineExecution", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.PlannedExecution<CalvaDor.ExecutionsV2.Model.Executions.MachineExecution>", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("CorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<string>("Name")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<Guid?>("ParallelMachineExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("WorkItemId")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ParallelMachineExecutionId");
+
+                    b.HasIndex("WorkItemId");
+
+                    // The table name keeps the generic argument in angle brackets, so raw SQL must
+                    // quote it, as in [Executions].[PlannedExecution<MachineExecution>].
+                    b.ToTable("PlannedExecution<MachineExecution>", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.PlannedExecution<CalvaDor.ExecutionsV2.Model.StepExecutionBase>", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("CorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<Guid?>("CurrentlyExecutingStepsExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<Guid?>("ErrorId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("Name")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("WorkItemId")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("CurrentlyExecutingStepsExecutionId");
+
+                    b.HasIndex("ErrorId");
+
+                    b.HasIndex("WorkItemId");
+
+                    b.ToTable("PlannedExecution<StepExecutionBase>", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.ResumeCurrentStepsExecution", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("ProcessExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(450)");
+
+                    b.HasKey("Id");
+
+                    // At most one ResumeCurrentStepsExecution can exist per process execution. A
+                    // second insert for the same ProcessExecutionId violates this index.
+                    b.HasIndex("ProcessExecutionId")
+                        .IsUnique();
+
+                    b.ToTable("ResumeCurrentStepsExecution", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.ScriptOutputActionExecution.BaseScriptOutputActionExecution", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<string>("Discriminator")
+                        .IsRequired()
+                        .HasMaxLength(55)
+                        .HasColumnType("nvarchar(55)");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("StepExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(450)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("StepExecutionId");
+
+                    b.ToTable("BaseScriptOutputActionExecution", "Executions");
+
+                    b.HasDiscriminator().HasValue("BaseScriptOutputActionExecution");
+
+                    b.UseTphMappingStrategy();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.ServerActionHandlerExecution", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uniqueidentifier");
+
+                    // "HealthCheckActionHandlerExecution" is 33 characters and
+                    // "ManualActionHandlerExecution" is 28, so both fit this 34-character
+                    // discriminator.
+                    b.Property<string>("Discriminator")
+                        .IsRequired()
+                        .HasMaxLength(34)
+                        .HasColumnType("nvarchar(34)");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("ServerActionHandlerExecution", "Executions");
+
+                    b.HasDiscriminator().HasValue("ServerActionHandlerExecution");
+
+                    b.UseTphMappingStrategy();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep.GuidanceForMachineRetentionExecution", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<bool>("ActionIsRequiredToRun")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("ActionName")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<string>("ExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<Guid?>("InterruptionExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<bool>("IsGuidanceEnabled")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("RelatedDocumentIds")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<int>("RetryCount")
+                        .HasColumnType("int");
+
+                    b.Property<string>("ServerTaskId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("TaskLogCorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ExecutionId");
+
+                    b.HasIndex("InterruptionExecutionId");
+
+                    b.ToTable("GuidanceForMachineRetentionExecution", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep.MachineRetentionExecution", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("ApplyRetentionStepExecutionId")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("ChildBlockCorrelationId")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("CorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<int>("CurrentRetentionPolicySetIndex")
+                        .HasColumnType("int");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("MachineId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<int>("RetentionPeriodQuantityToKeep")
+                        .HasColumnType("int");
+
+                    b.Property<string>("RetentionPeriodUnit")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<byte[]>("RetentionPolicySets")
+                        .IsRequired()
+                        .HasColumnType("varbinary(max)");
+
+                    b.Property<Guid?>("TransientErrorDetectionExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ApplyRetentionStepExecutionId");
+
+                    b.HasIndex("TransientErrorDetectionExecutionId");
+
+                    b.ToTable("MachineRetentionExecution", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep.RetentionPolicyExecution", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("StepExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(450)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("StepExecutionId");
+
+                    b.ToTable("RetentionPolicyExecution", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep.TransientErrorDetectionForMachineRetentionExecution", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<Guid>("ExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ExecutionId");
+
+                    b.ToTable("TransientErrorDetectionForMachineRetentionExecution", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.StepsExecutionParallelSlot", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<Guid?>("CurrentExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<Guid?>("CurrentlyExecutingStepsExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("CurrentExecutionId");
+
+                    b.HasIndex("CurrentlyExecutingStepsExecutionId");
+
+                    b.ToTable("StepsExecutionParallelSlot", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.TransientErrorDetectionForActionDispatcherExecution", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<Guid?>("ExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ExecutionId");
+
+                    b.ToTable("TransientErrorDetectionForActionDispatcherExecution", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.TransientErrorDetectionForActionResumptionExecution", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .HasColumnType("uniqueidentifier");
+
+                    // This is a required binary value set by the application, not a rowversion, so
+                    // it takes no part in concurrency checks.
+                    b.Property<byte[]>("DataVersion")
+                        .IsRequired()
+                        .HasColumnType("varbinary(max)");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("ResumeCurrentStepsExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(450)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ResumeCurrentStepsExecutionId");
+
+                    b.ToTable("TransientErrorDetectionForActionResumptionExecution", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.UpdateMachinesInDeploymentExecution", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uniqueidentifier");
+
+                    // The discriminator must hold the longest subtype value stored in this table,
+                    // 46 characters, within a maximum length of 55.
+                    b.Property<string>("Discriminator")
+                        .IsRequired()
+                        .HasMaxLength(55)
+                        .HasColumnType("nvarchar(55)");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("ProcessExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(450)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ProcessExecutionId");
+
+                    b.ToTable("UpdateMachinesInDeploymentExecution", "Executions");
+
+                    b.HasDiscriminator().HasValue("UpdateMachinesInDeploymentExecution");
+
+                    b.UseTphMappingStrategy();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.KnownExecutionError", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<Guid?>("CurrentlyExecutingStepsExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("ErrorType")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("ExceptionTypeFullName")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<Guid?>("InnerErrorId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("Message")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("OriginalErrorAsString")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<Guid?>("ParallelMachineExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("StackTrace")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("CurrentlyExecutingStepsExecutionId");
+
+                    b.HasIndex("InnerErrorId");
+
+                    b.HasIndex("ParallelMachineExecutionId");
+
+                    b.ToTable("KnownExecutionError", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.PackageAcquisition.AcquisitionTaskPlanExecution", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<byte[]>("AcquisitionTaskPlan")
+                        .IsRequired()
+                        .HasColumnType("varbinary(max)");
+
+                    b.Property<string>("PackageAcquisitionExecutionId")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("ProcessExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("StepExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("PackageAcquisitionExecutionId");
+
+                    b.ToTable("AcquisitionTaskPlanExecution", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.ProcessExecution", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<DateTimeOffset>("Created")
+                        .HasColumnType("datetimeoffset");
+
+                    b.Property<Guid?>("CurrentlyExecutingStepsExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<byte[]>("ExecutionMetrics")
+                        .IsRequired()
+                        .HasColumnType("varbinary(max)");
+
+                    b.Property<DateTimeOffset?>("FinalStepCompletedAt")
+                        .HasColumnType("datetimeoffset");
+
+                    b.Property<bool>("IsCancelled")
+                        .HasColumnType("bit");
+
+                    b.Property<bool>("IsCancelling")
+                        .HasColumnType("bit");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<bool>("IsPaused")
+                        .HasColumnType("bit");
+
+                    b.Property<DateTimeOffset>("LastModified")
+                        .HasColumnType("datetimeoffset");
+
+                    b.Property<string>("Name")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<byte[]>("Plan")
+                        .IsRequired()
+                        .HasColumnType("varbinary(max)");
+
+                    b.Property<string>("ServerTaskCorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    // This key is limited to 50 characters and indexed under the fixed name
+                    // IX_ServerTaskId. Renaming that index in code would make the next migration
+                    // rename or rebuild it.
+                    b.Property<string>("ServerTaskId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(50)");
+
+                    b.Property<string>("SpaceId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("SpanId")
+                        .IsRequired()
+                        .HasColumnType("char(16)");
+
+                    b.Property<byte[]>("Tags")
+                        .IsRequired()
+                        .HasColumnType("varbinary(max)");
+
+                    // A W3C trace id is 32 hex characters, stored at fixed width.
+                    b.Property<string>("TraceId")
+                        .IsRequired()
+                        .HasColumnType("char(32)");
+
+                    b.Property<byte[]>("WorkerLeases")
+                        .HasColumnType("varbinary(max)");
+
+                    b.Property<byte[]>("WorkerPools")
+                        .IsRequired()
+                        .HasColumnType("varbinary(max)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("CurrentlyExecutingStepsExecutionId");
+
+                    b.HasIndex("ServerTaskId")
+                        .HasDatabaseName("IX_ServerTaskId");
+
+                    // This table is named in the plural, "ProcessExecutions", unlike the other
+                    // tables in the schema, so raw SQL must use this exact name.
+                    b.ToTable("ProcessExecutions", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.ServerTasks.ExecutionsBaseInterruption", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<DateTimeOffset?>("Completed")
+                        .HasColumnType("datetimeoffset");
+
+                    b.Property<string>("Discriminator")
+                        .IsRequired()
+                        .HasMaxLength(55)
+                        .HasColumnType("nvarchar(55)");
+
+                    b.Property<string>("ProcessExecutionId")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ProcessExecutionId");
+
+                    b.ToTable("ExecutionsBaseInterruption", "Executions");
+
+                    b.HasDiscriminator().HasValue("ExecutionsBaseInterruption");
+
+                    b.UseTphMappingStrategy();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.StepExecutionBase", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("Discriminator")
+                        .IsRequired()
+                        .HasMaxLength(34)
+                        .HasColumnType("nvarchar(34)");
+
+                    b.Property<Guid?>("ErrorId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<bool>("IsCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("LogCorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<byte[]>("PlannedStep")
+                        .IsRequired()
+                        .HasColumnType("varbinary(max)");
+
+                    b.Property<string>("ProcessExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("SpanId")
+                        .IsRequired()
+                        .HasColumnType("char(16)");
+
+                    b.Property<DateTimeOffset?>("StartTime")
+                        .HasColumnType("datetimeoffset");
+
+                    b.Property<string>("TraceParent")
+                        .IsRequired()
+                        .HasColumnType("char(55)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ErrorId");
+
+                    b.ToTable("StepExecutionBase", "Executions");
+
+                    b.HasDiscriminator().HasValue("StepExecutionBase");
+
+                    b.UseTphMappingStrategy();
+                });
+
+            modelBuilder.Entity("CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ServiceMessage", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("Name")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("ScriptExecutionId")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ScriptExecutionId");
+
+                    b.ToTable("ServiceMessage", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ServiceMessageProperty", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("Name")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<Guid?>("ServiceMessageId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("Value")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ServiceMessageId");
+
+                    b.ToTable("ServiceMessageProperty", "Executions");
+                });
+
+            modelBuilder.Entity("Octopus.Shared.Diagnostics.ExecutionsV2.SensitiveValueMaskerState<Octopus.Shared.Diagnostics.ExecutionsV2.WriteEventArgs>", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("SensitiveDataMaskStateId")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("SensitiveValues")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("SensitiveDataMaskStateId");
+
+                    // The generic type argument appears in the table name, which must be quoted in
+                    // raw SQL.
+                    b.ToTable("SensitiveValueMaskerState<WriteEventArgs>", "Executions");
+                });
+
+            modelBuilder.Entity("Octopus.Shared.Diagnostics.ExecutionsV2.WriteEventArgs", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("Category")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("CorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<int>("ProgressPercentage")
+                        .HasColumnType("int");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("WriteEventArgs", "Executions");
+                });
+
+            modelBuilder.Entity("Octopus.Shared.Security.Masking.DeferredActionArgs<Octopus.Shared.Diagnostics.ExecutionsV2.WriteEventArgs>", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("ActionArgsId")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<int>("Order")
+                        .HasColumnType("int");
+
+                    // The column name contains angle brackets,
+                    // "SensitiveDataMaskState<WriteEventArgs>Id", and must be bracket-quoted in
+                    // any hand-written SQL.
+                    b.Property<string>("SensitiveDataMaskStateId")
+                        .HasColumnType("nvarchar(450)")
+                        .HasColumnName("SensitiveDataMaskState<WriteEventArgs>Id");
+
+                    b.Property<string>("SerialisedText")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ActionArgsId");
+
+                    b.HasIndex("SensitiveDataMaskStateId");
+
+                    b.ToTable("DeferredActionArgs<WriteEventArgs>", "Executions");
+                });
+
+            modelBuilder.Entity("Octopus.Shared.Security.Masking.SensitiveDataMaskState<Octopus.Shared.Diagnostics.ExecutionsV2.WriteEventArgs>", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("LastSearchPath")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("SensitiveDataMaskState<WriteEventArgs>", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.ManualActionHandlerResumptionExecution", b =>
+                {
+                    b.HasBaseType("CalvaDor.ExecutionsV2.Model.Executions.ActionResumptionExecution");
+
+                    b.HasDiscriminator().HasValue("ManualActionHandlerResumptionExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.EventBasedActionTimeoutExecution", b =>
+                {
+                    b.HasBaseType("CalvaDor.ExecutionsV2.Model.Executions.BaseActionTimeoutExecution");
+
+                    b.Property<bool>("HasTimedOut")
+                        .HasColumnType("bit");
+
+                    b.HasDiscriminator().HasValue("EventBasedActionTimeoutExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.EventBasedOldActionDispatcherExecution", b =>
+                {
+                    b.HasBaseType("CalvaDor.ExecutionsV2.Model.Executions.BaseDispatcherExecution");
+
+                    b.Property<Guid?>("ServerActionHandlerExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.HasIndex("ServerActionHandlerExecutionId");
+
+                    b.HasDiscriminator().HasValue("EventBasedOldActionDispatcherExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.NewActionDispatcherExecution", b =>
+                {
+                    b.HasBaseType("CalvaDor.ExecutionsV2.Model.Executions.BaseDispatcherExecution");
+
+                    b.Property<Guid?>("ErrorDetectedId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<Guid?>("GuidanceForNewActionDispatcherExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<bool>("IsExecutingOnDeploymentTarget")
+                        .HasColumnType("bit");
+
+                    b.Property<bool>("RequiresRetentionPolicyPlanning")
+                        .HasColumnType("bit");
+
+                    b.Property<byte[]>("TargetManifest")
+                        .IsRequired()
+                        .HasColumnType("varbinary(max)");
+
+                    b.Property<Guid?>("WorkerLeasingExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<Guid?>("WorkerReleasingExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.HasIndex("ErrorDetectedId");
+
+                    b.HasIndex("GuidanceForNewActionDispatcherExecutionId");
+
+                    b.HasIndex("ProcessExecutionId");
+
+                    b.HasIndex("WorkerLeasingExecutionId");
+
+                    b.HasIndex("WorkerReleasingExecutionId");
+
+                    b.HasDiscriminator().HasValue("NewActionDispatcherExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.EventBasedInterruptionCreationExecution", b =>
+                {
+                    b.HasBaseType("CalvaDor.ExecutionsV2.Model.Executions.BaseInterruptionCreationExecution");
+
+                    b.Property<string>("SourceInterruptionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasDiscriminator().HasValue("EventBasedInterruptionCreationExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.NoOpEventBasedInterruptionExecution", b =>
+                {
+                    b.HasBaseType("CalvaDor.ExecutionsV2.Model.Executions.BaseInterruptionExecution");
+
+                    b.HasDiscriminator().HasValue("NoOpEventBasedInterruptionExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.EventBasedWaitForInterruptionExecution", b =>
+                {
+                    b.HasBaseType("CalvaDor.ExecutionsV2.Model.Executions.BaseWaitForInterruptionExecution");
+
+                    b.HasDiscriminator().HasValue("EventBasedWaitForInterruptionExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.EventBasedWorkerLeasingExecution", b =>
+                {
+                    b.HasBaseType("CalvaDor.ExecutionsV2.Model.Executions.BaseWorkerLeasingExecution");
+
+                    b.Property<byte[]>("Worker")
+                        .HasColumnType("varbinary(max)");
+
+                    b.HasDiscriminator().HasValue("EventBasedWorkerLeasingExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.EventBasedWorkerReleasingExecution", b =>
+                {
+                    b.HasBaseType("CalvaDor.ExecutionsV2.Model.Executions.BaseWorkerReleasingExecution");
+
+                    b.HasDiscriminator().HasValue("EventBasedWorkerReleasingExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.CalamariCommandExecution.EventBasedCalamariCommandExecution", b =>
+                {
+                    b.HasBaseType("CalvaDor.ExecutionsV2.Model.Executions.CalamariCommandExecution.BaseCalamariCommandExecution");
+
+                    b.Property<string>("CalamariExecutionId")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.HasIndex("CalamariExecutionId");
+
+                    b.HasDiscriminator().HasValue("EventBasedCalamariCommandExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.DelayExecutions.ResilientDelayExecution", b =>
+                {
+                    b.HasBaseType("CalvaDor.ExecutionsV2.Model.Executions.DelayExecutions.BaseDelayExecution");
+
+                    b.HasDiscriminator().HasValue("ResilientDelayExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.EventDrivenHealthCheckExecution", b =>
+                {
+                    b.HasBaseType("CalvaDor.ExecutionsV2.Model.Executions.HealthCheckExecution");
+
+                    b.Property<string>("HealthCheckId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasDiscriminator().HasValue("EventDrivenHealthCheckExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.ScriptOutputActionExecution.EventBasedScriptOutputActionExecution", b =>
+                {
+                    b.HasBaseType("CalvaDor.ExecutionsV2.Model.Executions.ScriptOutputActionExecution.BaseScriptOutputActionExecution");
+
+                    b.HasDiscriminator().HasValue("EventBasedScriptOutputActionExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.EmailActionHandlerExecution", b =>
+                {
+                    b.HasBaseType("CalvaDor.ExecutionsV2.Model.Executions.ServerActionHandlerExecution");
+
+                    b.Property<string>("EmailId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasDiscriminator().HasValue("EmailActionHandlerExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.HealthCheckActionHandlerExecution", b =>
+                {
+                    b.HasBaseType("CalvaDor.ExecutionsV2.Model.Executions.ServerActionHandlerExecution");
+
+                    // Both Guid foreign keys are non-nullable on this subtype only. The shared
+                    // ServerActionHandlerExecution table also holds email and manual rows, which
+                    // leave these columns empty.
+                    b.Property<Guid>("HealthCheckExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<Guid>("UpdateMachinesInDeploymentExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.HasIndex("HealthCheckExecutionId");
+
+                    b.HasIndex("UpdateMachinesInDeploymentExecutionId");
+
+                    b.HasDiscriminator().HasValue("HealthCheckActionHandlerExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.ManualActionHandlerExecution", b =>
+                {
+                    b.HasBaseType("CalvaDor.ExecutionsV2.Model.Executions.ServerActionHandlerExecution");
+
+                    // These required Guids belong only to the manual subtype. Other rows in the
+                    // same table-per-hierarchy table do not carry them.
+                    b.Property<Guid>("InterruptionCreationExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<Guid>("WaitForInterruptionExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.HasIndex("InterruptionCreationExecutionId");
+
+                    b.HasIndex("WaitForInterruptionExecutionId");
+
+                    b.HasDiscriminator().HasValue("ManualActionHandlerExecution");
+                });
+
+            // This subtype's discriminator value,
+            // "EventDrivenUpdateMachinesInDeploymentExecution", is 46 characters. It fits the
+            // nvarchar(55) Discriminator of the base table. A longer subtype name would need a
+            // wider column and another migration.
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.EventDrivenUpdateMachinesInDeploymentExecution", b =>
+                {
+                    b.HasBaseType("CalvaDor.ExecutionsV2.Model.Executions.UpdateMachinesInDeploymentExecution");
+
+                    // IsRequired is checked by EF when saving this subtype only. In the database
+                    // the column stays nullable, because the table is shared through
+                    // table-per-hierarchy. Code reading rows written before this migration can
+                    // still see NULL.
+                    b.Property<string>("PersistUpdatedExecutionMachineVariablesCommandId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasDiscriminator().HasValue("EventDrivenUpdateMachinesInDeploymentExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.ServerTasks.ExecutionsManualInterventionInterruption", b =>
+                {
+                    b.HasBaseType("CalvaDor.ExecutionsV2.Model.ServerTasks.ExecutionsBaseInterruption");
+
+                    b.Property<bool?>("CanProceed")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("Notes")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasDiscriminator().HasValue("ExecutionsManualInterventionInterruption");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.ProcessStepExecution", b =>
+                {
+                    b.HasBaseType("CalvaDor.ExecutionsV2.Model.StepExecutionBase");
+
+                    // The base StepExecutionBase declares no rowversion. Each subtype maps its own
+                    // DataVersion, and all of them land on the one shared column of the
+                    // StepExecutionBase table.
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<Guid?>("ParallelMachineExecutionId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.HasIndex("ParallelMachineExecutionId");
+
+                    // This index on ProcessExecutionId is declared on the subtype only. The base
+                    // entity indexes just ErrorId.
+                    b.HasIndex("ProcessExecutionId");
+
+                    b.HasDiscriminator().HasValue("ProcessStepExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep.ApplyRetentionStepExecution", b =>
+                {
+                    b.HasBaseType("CalvaDor.ExecutionsV2.Model.StepExecutionBase");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<byte[]>("OctoParallel")
+                        .IsRequired()
+                        .HasColumnType("varbinary(max)");
+
+                    b.HasDiscriminator().HasValue("ApplyRetentionStepExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.PackageAcquisition.PackageAcquisitionExecution", b =>
+                {
+                    b.HasBaseType("CalvaDor.ExecutionsV2.Model.StepExecutionBase");
+
+                    b.Property<string>("CurrentPhase")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<byte[]>("DependenciesRequiredByActionBeforeLeasing")
+                        .IsRequired()
+                        .HasColumnType("varbinary(max)");
+
+                    b.HasDiscriminator().HasValue("PackageAcquisitionExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.PackageAcquisition.ReleasePackageLocksStepExecution", b =>
+                {
+                    b.HasBaseType("CalvaDor.ExecutionsV2.Model.StepExecutionBase");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<bool>("ReleasePackageLocksHasSucceeded")
+                        .HasColumnType("bit");
+
+                    b.HasDiscriminator().HasValue("ReleasePackageLocksStepExecution");
+                });
+
+            modelBuilder.Entity("Octopus.Core.Diagnostics.TaskLogState", b =>
+                {
+                    // Deleting a ProcessExecution deletes its task log states in the database.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.ProcessExecution", null)
+                        .WithMany("TaskLogStates")
+                        .HasForeignKey("ProcessExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade);
+
+                    // With no OnDelete given, this optional relationship is not cascaded. Deleting
+                    // a masker state that is still referenced fails at the database.
+                    b.HasOne("Octopus.Shared.Diagnostics.ExecutionsV2.SensitiveValueMaskerState<Octopus.Shared.Diagnostics.ExecutionsV2.WriteEventArgs>", "SensitiveValueMaskerState")
+                        .WithMany()
+                        .HasForeignKey("SensitiveValueMaskerStateId");
+
+                    b.Navigation("SensitiveValueMaskerState");
+                });
+
+            modelBuilder.Entity("Octopus.Core.Orchestration.Targets.Scripting.ScriptOutputFilterState", b =>
+                {
+                    // Owned types mapped to their owner's table: DebugState, ErrorState and
+                    // OutputState become columns on ScriptOutputFilterState, prefixed by the
+                    // navigation name. All three use the same key as the owner row.
+                    b.OwnsOne("Octopus.Core.Orchestration.Targets.Scripting.ServiceMessageParserState", "DebugState", b1 =>
+                        {
+                            b1.Property<string>("ScriptOutputFilterStateId")
+                                .HasColumnType("nvarchar(450)");
+
+                            b1.Property<string>("BufferString")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("State")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.HasKey("ScriptOutputFilterStateId");
+
+                            b1.ToTable("ScriptOutputFilterState", "Executions");
+
+                            b1.WithOwner()
+                                .HasForeignKey("ScriptOutputFilterStateId");
+                        });
+
+                    b.OwnsOne("Octopus.Core.Orchestration.Targets.Scripting.ServiceMessageParserState", "ErrorState", b1 =>
+                        {
+                            b1.Property<string>("ScriptOutputFilterStateId")
+                                .HasColumnType("nvarchar(450)");
+
+                            b1.Property<string>("BufferString")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("State")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.HasKey("ScriptOutputFilterStateId");
+
+                            b1.ToTable("ScriptOutputFilterState", "Executions");
+
+                            b1.WithOwner()
+                                .HasForeignKey("ScriptOutputFilterStateId");
+                        });
+
+                    b.OwnsOne("Octopus.Core.Orchestration.Targets.Scripting.ServiceMessageParserState", "OutputState", b1 =>
+                        {
+                            b1.Property<string>("ScriptOutputFilterStateId")
+                                .HasColumnType("nvarchar(450)");
+
+                            b1.Property<string>("BufferString")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("State")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.HasKey("ScriptOutputFilterStateId");
+
+                            b1.ToTable("ScriptOutputFilterState", "Executions");
+
+                            b1.WithOwner()
+                                .HasForeignKey("ScriptOutputFilterStateId");
+                        });
+
+                    // Required owned navigations: a ScriptOutputFilterState row must carry all
+                    // three parser states, and their required columns are not null.
+                    b.Navigation("DebugState")
+                        .IsRequired();
+
+                    b.Navigation("ErrorState")
+                        .IsRequired();
+
+                    b.Navigation("OutputState")
+                        .IsRequired();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.CalamariExecutions.CalamariExecution", b =>
+                {
+                    // Deleting a KnownExecutionError deletes the CalamariExecutions that point at
+                    // it. This is not the same as ScriptExecution, whose reference to an error
+                    // uses Restrict.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.KnownExecutionError", "Error")
+                        .WithMany()
+                        .HasForeignKey("ErrorId")
+                        .OnDelete(DeleteBehavior.Cascade);
+
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.ProcessExecution", null)
+                        .WithMany()
+                        .HasForeignKey("ProcessExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    // ExecutionTargetDetails is stored in columns of the CalamariExecution row
+                    // itself, so reading it needs no separate table or join.
+                    b.OwnsOne("CalvaDor.Orchestration.ServerTasks.Deploy.ExecutionTargetDetails", "ExecutionTargetDetails", b1 =>
+                        {
+                            b1.Property<string>("CalamariExecutionId")
+                                .HasColumnType("nvarchar(450)");
+
+                            b1.Property<string>("Architecture")
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("BootstrapperName")
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<int?>("OperatingSystemMajorVersion")
+                                .HasColumnType("int");
+
+                            b1.Property<int?>("OperatingSystemMinorVersion")
+                                .HasColumnType("int");
+
+                            b1.Property<string>("OperatingSystemName")
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<bool>("SupportsSetSid")
+                                .HasColumnType("bit");
+
+                            b1.HasKey("CalamariExecutionId");
+
+                            b1.ToTable("CalamariExecution", "Executions");
+
+                            b1.WithOwner()
+                                .HasForeignKey("CalamariExecutionId");
+                        });
+
+                    b.Navigation("Error");
+
+                    b.Navigation("ExecutionTargetDetails");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.CalamariExecutions.ScriptExecution", b =>
+                {
+                    // Required one-to-one with cascade: deleting a CalamariExecution deletes its
+                    // ScriptExecution. A ScriptExecution cannot be saved without a parent.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.CalamariExecutions.CalamariExecution", null)
+                        .WithOne("CurrentScriptExecution")
+                        .HasForeignKey("CalvaDor.ExecutionsV2.Model.CalamariExecutions.ScriptExecution", "CalamariExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    // Restrict: deleting a KnownExecutionError that a ScriptExecution still
+                    // references fails. The reference has to be cleared, or the script execution
+                    // removed, first.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.KnownExecutionError", "Error")
+                        .WithMany()
+                        .HasForeignKey("ErrorId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.HasOne("Octopus.Core.Orchestration.Targets.Scripting.ScriptOutputFilterState", "ScriptOutputFilterState")
+                        .WithMany()
+                        .HasForeignKey("ScriptOutputFilterStateId");
+
+                    b.Navigation("Error");
+
+                    b.Navigation("ScriptOutputFilterState");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.ActionExecution", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.MachineExecution", null)
+                        .WithMany("ActionExecutions")
+                        .HasForeignKey("MachineExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade);
+
+                    // Restrict: the referenced transient-error detection row cannot be deleted
+                    // while an ActionExecution points at it.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.TransientErrorDetectionForActionDispatcherExecution", "TransientErrorDetectionExecution")
+                        .WithMany()
+                        .HasForeignKey("TransientErrorDetectionExecutionId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.Navigation("TransientErrorDetectionExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.ActionExecutorExecution", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.CalamariCommandExecution.BaseCalamariCommandExecution", "CalamariCommandExecution")
+                        .WithMany()
+                        .HasForeignKey("CalamariCommandExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade);
+
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.ScriptOutputActionExecution.BaseScriptOutputActionExecution", "ScriptOutputActionExecution")
+                        .WithMany()
+                        .HasForeignKey("ScriptOutputActionExecutionId");
+
+                    b.Navigation("CalamariCommandExecution");
+
+                    b.Navigation("ScriptOutputActionExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.ActionResumptionExecution", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.GuidanceForActionResumptionExecution", null)
+                        .WithOne("Execution")
+                        .HasForeignKey("CalvaDor.ExecutionsV2.Model.Executions.ActionResumptionExecution", "GuidanceExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.ActionRetryExecution", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.BaseActionTimeoutExecution", "ActionTimeoutExecution")
+                        .WithMany()
+                        .HasForeignKey("ActionTimeoutExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade);
+
+                    // Restrict here but Cascade on the timeout above. A referenced delay execution
+                    // must outlive the retry row, or the reference must be cleared before it is
+                    // deleted.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.DelayExecutions.BaseDelayExecution", "DelayExecution")
+                        .WithMany()
+                        .HasForeignKey("DelayExecutionId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.Navigation("ActionTimeoutExecution");
+
+                    b.Navigation("DelayExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.BaseActionTimeoutExecution", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.ActionExecutorExecution", "ActionExecutorExecution")
+                        .WithMany()
+                        .HasForeignKey("ActionExecutorExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade);
+
+                    b.Navigation("ActionExecutorExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.BaseInterruptionExecution", b =>
+                {
+                    // Required and cascaded: removing the error removes every interruption
+                    // execution built on it.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.KnownExecutionError", "ExecutionError")
+                        .WithMany()
+                        .HasForeignKey("ExecutionErrorId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.ProcessExecution", null)
+                        .WithMany()
+                        .HasForeignKey("ProcessExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("ExecutionError");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.BaseWorkerLeasingExecution", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.ProcessExecution", null)
+                        .WithMany()
+                        .HasForeignKey("ProcessExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.BaseWorkerReleasingExecution", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.ProcessExecution", null)
+                        .WithMany()
+                        .HasForeignKey("ProcessExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.DelayExecutions.BaseDelayExecution", b =>
+                {
+                    // Optional, since StepExecutionId is nullable, but still cascaded when the
+                    // step is deleted.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.StepExecutionBase", null)
+                        .WithMany()
+                        .HasForeignKey("StepExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade);
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.GuidanceForActionDispatcherExecution", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.BaseDispatcherExecution", "Execution")
+                        .WithMany()
+                        .HasForeignKey("ExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade);
+
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.BaseInterruptionExecution", "InterruptionExecution")
+                        .WithMany()
+                        .HasForeignKey("InterruptionExecutionId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.Navigation("Execution");
+
+                    b.Navigation("InterruptionExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.GuidanceForActionResumptionExecution", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.BaseInterruptionExecution", "InterruptionExecution")
+                        .WithMany()
+                        .HasForeignKey("InterruptionExecutionId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    // The foreign key lives on the guidance row and is required, so guidance
+                    // cannot exist without its transient-error detection parent. Deleting that
+                    // parent deletes it.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.TransientErrorDetectionForActionResumptionExecution", null)
+                        .WithOne("Execution")
+                        .HasForeignKey("CalvaDor.ExecutionsV2.Model.Executions.GuidanceForActionResumptionExecution", "TransientErrorDetectionExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("InterruptionExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.GuidanceForNewActionDispatcherExecution", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.ActionRetryExecution", "Execution")
+                        .WithMany()
+                        .HasForeignKey("ExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade);
+
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.BaseInterruptionExecution", "InterruptionExecution")
+                        .WithMany()
+                        .HasForeignKey("InterruptionExecutionId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.Navigation("Execution");
+
+                    b.Navigation("InterruptionExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.HealthCheckExecution", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.ProcessExecution", null)
+                        .WithMany()
+                        .HasForeignKey("ProcessExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.MachineExecution", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.StepExecutionBase", null)
+                        .WithMany()
+                        .HasForeignKey("StepExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.MachineExecutionParallelSlot", b =>
+                {
+                    // Restrict: a planned execution occupying a slot cannot be deleted while the
+                    // slot still points at it. Clear CurrentExecutionId first.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.PlannedExecution<CalvaDor.ExecutionsV2.Model.Executions.MachineExecution>", "CurrentExecution")
+                        .WithMany()
+                        .HasForeignKey("CurrentExecutionId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.ParallelMachineExecution", null)
+                        .WithMany("ParallelExecutionSlots")
+                        .HasForeignKey("ParallelMachineExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade);
+
+                    b.Navigation("CurrentExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.ParallelMachineExecution", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.ProcessExecution", null)
+                        .WithMany()
+                        .HasForeignKey("ProcessExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade);
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.PlannedExecution<CalvaDor.ExecutionsV2.Model.Executions.MachineExecution>", b =>
+                {
+                    // Restrict: a ParallelMachineExecution with planned executions cannot be
+                    // deleted until they are removed or detached. Its parallel slots, in contrast,
+                    // cascade.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.ParallelMachineExecution", null)
+                        .WithMany("PlannedExecutions")
+                        .HasForeignKey("ParallelMachineExecutionId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.MachineExecution", "WorkItem")
+                        .WithMany()
+                        .HasForeignKey("WorkItemId")
+                        .OnDelete(DeleteBehavior.Cascade);
+
+                    b.Navigation("WorkItem");
+                });
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.PlannedExecution<CalvaDor.ExecutionsV2.Model.StepExecutionBase>", b =>
+                {
+                    // Restrict: a CurrentlyExecutingStepsExecution cannot be deleted while planned
+                    // executions still reference it. Its slots cascade, but its errors and planned
+                    // executions must be handled first.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.CurrentlyExecutingStepsExecution", null)
+                        .WithMany("PlannedExecutions")
+                        .HasForeignKey("CurrentlyExecutingStepsExecutionId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.KnownExecutionError", null)
+                        .WithMany()
+                        .HasForeignKey("ErrorId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.StepExecutionBase", "WorkItem")
+                        .WithMany()
+                        .HasForeignKey("WorkItemId")
+                        .OnDelete(DeleteBehavior.Cascade);
+
+                    b.Navigation("WorkItem");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.ResumeCurrentStepsExecution", b =>
+                {
+                    // Required one-to-one: each ResumeCurrentStepsExecution belongs to exactly one
+                    // process execution and is deleted with it.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.ProcessExecution", null)
+                        .WithOne("ResumeCurrentStepsExecution")
+                        .HasForeignKey("CalvaDor.ExecutionsV2.Model.Executions.ResumeCurrentStepsExecution", "ProcessExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.ScriptOutputActionExecution.BaseScriptOutputActionExecution", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.StepExecutionBase", null)
+                        .WithMany()
+                        .HasForeignKey("StepExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep.GuidanceForMachineRetentionExecution", b =>
+                {
+                    // Required and cascaded: deleting a RetentionPolicyExecution deletes its
+                    // machine-retention guidance rows.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep.RetentionPolicyExecution", "Execution")
+                        .WithMany()
+                        .HasForeignKey("ExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.BaseInterruptionExecution", "InterruptionExecution")
+                        .WithMany()
+                        .HasForeignKey("InterruptionExecutionId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.Navigation("Execution");
+
+                    b.Navigation("InterruptionExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep.MachineRetentionExecution", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep.ApplyRetentionStepExecution", null)
+                        .WithMany("MachineRetentionExecutions")
+                        .HasForeignKey("ApplyRetentionStepExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade);
+
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep.TransientErrorDetectionForMachineRetentionExecution", "TransientErrorDetectionExecution")
+                        .WithMany()
+                        .HasForeignKey("TransientErrorDetectionExecutionId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.Navigation("TransientErrorDetectionExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep.RetentionPolicyExecution", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.StepExecutionBase", null)
+                        .WithMany()
+                        .HasForeignKey("StepExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep.TransientErrorDetectionForMachineRetentionExecution", b =>
+                {
+                    // Deleting the guidance row deletes the transient-error detection rows
+                    // pointing at it.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep.GuidanceForMachineRetentionExecution", "Execution")
+                        .WithMany()
+                        .HasForeignKey("ExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("Execution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.StepsExecutionParallelSlot", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.PlannedExecution<CalvaDor.ExecutionsV2.Model.StepExecutionBase>", "CurrentExecution")
+                        .WithMany()
+                        .HasForeignKey("CurrentExecutionId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.CurrentlyExecutingStepsExecution", null)
+                        .WithMany("ParallelExecutionSlots")
+                        .HasForeignKey("CurrentlyExecutingStepsExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade);
+
+                    b.Navigation("CurrentExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.TransientErrorDetectionForActionDispatcherExecution", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.GuidanceForActionDispatcherExecution", "Execution")
+                        .WithMany()
+                        .HasForeignKey("ExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade);
+
+                    b.Navigation("Execution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.TransientErrorDetectionForActionResumptionExecution", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.ResumeCurrentStepsExecution", null)
+                        .WithMany("WrappedActionResumptionExecutions")
+                        .HasForeignKey("ResumeCurrentStepsExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.UpdateMachinesInDeploymentExecution", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.ProcessExecution", null)
+                        .WithMany()
+                        .HasForeignKey("ProcessExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.KnownExecutionError", b =>
+                {
+                    // Restrict on all three error references: an error still linked from a steps
+                    // execution, a parallel machine execution or an outer error blocks deletion of
+                    // that principal.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.CurrentlyExecutingStepsExecution", null)
+                        .WithMany("AllErrors")
+                        .HasForeignKey("CurrentlyExecutingStepsExecutionId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    // Self-reference for chained errors. Because of Restrict, an inner error
+                    // cannot be deleted while an outer error still points at it, so a chain has to
+                    // be deleted outermost first.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.KnownExecutionError", "InnerError")
+                        .WithMany()
+                        .HasForeignKey("InnerErrorId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.ParallelMachineExecution", null)
+                        .WithMany("AllErrors")
+                        .HasForeignKey("ParallelMachineExecutionId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.Navigation("InnerError");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.PackageAcquisition.AcquisitionTaskPlanExecution", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.PackageAcquisition.PackageAcquisitionExecution", null)
+                        .WithMany("AcquisitionTaskPlanExecutions")
+                        .HasForeignKey("PackageAcquisitionExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade);
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.ProcessExecution", b =>
+                {
+                    // Restrict: a CurrentlyExecutingStepsExecution still set as a process's
+                    // current one cannot be deleted. Clear the reference first.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.CurrentlyExecutingStepsExecution", "CurrentlyExecutingStepsExecution")
+                        .WithMany()
+                        .HasForeignKey("CurrentlyExecutingStepsExecutionId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.Navigation("CurrentlyExecutingStepsExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.ServerTasks.ExecutionsBaseInterruption", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.ProcessExecution", null)
+                        .WithMany("Interruptions")
+                        .HasForeignKey("ProcessExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade);
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.StepExecutionBase", b =>
+                {
+                    // Restrict: a step's error record cannot be deleted while the step still
+                    // references it.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.KnownExecutionError", "Error")
+                        .WithMany()
+                        .HasForeignKey("ErrorId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.Navigation("Error");
+                });
+
+            modelBuilder.Entity("CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ServiceMessage", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.CalamariExecutions.ScriptExecution", null)
+                        .WithMany("ServiceMessages")
+                        .HasForeignKey("ScriptExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade);
+                });
+
+            modelBuilder.Entity("CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ServiceMessageProperty", b =>
+                {
+                    b.HasOne("CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ServiceMessage", null)
+                        .WithMany("PropertiesList")
+                        .HasForeignKey("ServiceMessageId")
+                        .OnDelete(DeleteBehavior.Cascade);
+                });
+            modelBuilder.Entity("Octopus.Shared.Diagnostics.ExecutionsV2.SensitiveValueMaskerState<Octopus.Shared.Diagnostics.ExecutionsV2.WriteEventArgs>", b =>
+                {
+                    b.HasOne("Octopus.Shared.Security.Masking.SensitiveDataMaskState<Octopus.Shared.Diagnostics.ExecutionsV2.WriteEventArgs>", "SensitiveDataMaskState")
+                        .WithMany()
+                        .HasForeignKey("SensitiveDataMaskStateId");
+
+                    b.Navigation("SensitiveDataMaskState");
+                });
+
+            modelBuilder.Entity("Octopus.Shared.Security.Masking.DeferredActionArgs<Octopus.Shared.Diagnostics.ExecutionsV2.WriteEventArgs>", b =>
+                {
+                    b.HasOne("Octopus.Shared.Diagnostics.ExecutionsV2.WriteEventArgs", "ActionArgs")
+                        .WithMany()
+                        .HasForeignKey("ActionArgsId")
+                        .OnDelete(DeleteBehavior.Cascade);
+
+                    // Cascaded: deleting a mask state deletes its deferred action arguments.
+                    // Deleting the WriteEventArgs they reference deletes them too.
+                    b.HasOne("Octopus.Shared.Security.Masking.SensitiveDataMaskState<Octopus.Shared.Diagnostics.ExecutionsV2.WriteEventArgs>", null)
+                        .WithMany("DeferredActionArgsList")
+                        .HasForeignKey("SensitiveDataMaskStateId")
+                        .OnDelete(DeleteBehavior.Cascade);
+
+                    b.Navigation("ActionArgs");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.EventBasedOldActionDispatcherExecution", b =>
+                {
+                    // Restrict: a ServerActionHandlerExecution referenced by an old-style
+                    // dispatcher cannot be deleted first.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.ServerActionHandlerExecution", "ServerActionHandlerExecution")
+                        .WithMany()
+                        .HasForeignKey("ServerActionHandlerExecutionId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.Navigation("ServerActionHandlerExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.NewActionDispatcherExecution", b =>
+                {
+                    // All four optional links to sub-executions are Restrict. Those rows must
+                    // outlive the dispatcher, or the link must be cleared before deleting them.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.KnownExecutionError", "ErrorDetected")
+                        .WithMany()
+                        .HasForeignKey("ErrorDetectedId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.GuidanceForNewActionDispatcherExecution", "GuidanceForNewActionDispatcherExecution")
+                        .WithMany()
+                        .HasForeignKey("GuidanceForNewActionDispatcherExecutionId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    // The dispatcher itself goes when its process execution is deleted.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.ProcessExecution", null)
+                        .WithMany()
+                        .HasForeignKey("ProcessExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.BaseWorkerLeasingExecution", "WorkerLeasingExecution")
+                        .WithMany()
+                        .HasForeignKey("WorkerLeasingExecutionId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.BaseWorkerReleasingExecution", "WorkerReleasingExecution")
+                        .WithMany()
+                        .HasForeignKey("WorkerReleasingExecutionId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.Navigation("ErrorDetected");
+
+                    b.Navigation("GuidanceForNewActionDispatcherExecution");
+
+                    b.Navigation("WorkerLeasingExecution");
+
+                    b.Navigation("WorkerReleasingExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.EventBasedWorkerLeasingExecution", b =>
+                {
+                    b.OwnsOne("CalvaDor.ExecutionsV2.Model.Executions.WorkerLeasedDetails", "WorkerLeasedDetails", b1 =>
+                        {
+                            b1.Property<Guid>("EventBasedWorkerLeasingExecutionId")
+                                .HasColumnType("uniqueidentifier");
+
+                            b1.Property<string>("WorkerId")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("WorkerPoolId")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("WorkerTaskLeaseId")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("WorkerTaskLeaseName")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            // An owned type split into its owner's table must share the owner's
+                            // rowversion. Mapping this shadow property onto the same DataVersion
+                            // column makes a change to the leased details alone still check and
+                            // bump the row's concurrency token.
+                            b1.Property<byte[]>("_TableSharingConcurrencyTokenConvention_DataVersion")
+                                .IsConcurrencyToken()
+                                .IsRequired()
+                                .ValueGeneratedOnAddOrUpdate()
+                                .HasColumnType("rowversion")
+                                .HasColumnName("DataVersion");
+
+                            b1.HasKey("EventBasedWorkerLeasingExecutionId");
+
+                            b1.ToTable("BaseWorkerLeasingExecution", "Executions");
+
+                            b1.WithOwner()
+                                .HasForeignKey("EventBasedWorkerLeasingExecutionId");
+                        });
+
+                    b.Navigation("WorkerLeasedDetails");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.EventBasedWorkerReleasingExecution", b =>
+                {
+                    b.OwnsOne("CalvaDor.ExecutionsV2.Model.Executions.WorkerLeasedDetails", "WorkerLeasedDetails", b1 =>
+                        {
+                            b1.Property<Guid>("EventBasedWorkerReleasingExecutionId")
+                                .HasColumnType("uniqueidentifier");
+
+                            b1.Property<string>("WorkerId")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("WorkerPoolId")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("WorkerTaskLeaseId")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("WorkerTaskLeaseName")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            // Same table-sharing rule as the leasing details: the owned part is
+                            // mapped onto the owner's DataVersion column so both halves of the row
+                            // use one rowversion.
+                            b1.Property<byte[]>("_TableSharingConcurrencyTokenConvention_DataVersion")
+                                .IsConcurrencyToken()
+                                .IsRequired()
+                                .ValueGeneratedOnAddOrUpdate()
+                                .HasColumnType("rowversion")
+                                .HasColumnName("DataVersion");
+
+                            b1.HasKey("EventBasedWorkerReleasingExecutionId");
+
+                            b1.ToTable("BaseWorkerReleasingExecution", "Executions");
+
+                            b1.WithOwner()
+                                .HasForeignKey("EventBasedWorkerReleasingExecutionId");
+                        });
+
+                    b.Navigation("WorkerLeasedDetails");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.CalamariCommandExecution.EventBasedCalamariCommandExecution", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.CalamariExecutions.CalamariExecution", "CalamariExecution")
+                        .WithMany()
+                        .HasForeignKey("CalamariExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade);
+
+                    b.Navigation("CalamariExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.HealthCheckActionHandlerExecution", b =>
+                {
+                    // Restrict on the health-check link but Cascade on the update-machines link.
+                    // Deleting an UpdateMachinesInDeploymentExecution removes this handler row,
+                    // while a referenced HealthCheckExecution cannot be deleted first.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.HealthCheckExecution", "HealthCheckExecution")
+                        .WithMany()
+                        .HasForeignKey("HealthCheckExecutionId")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.UpdateMachinesInDeploymentExecution", "UpdateMachinesInDeploymentExecution")
+                        .WithMany()
+                        .HasForeignKey("UpdateMachinesInDeploymentExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("HealthCheckExecution");
+
+                    b.Navigation("UpdateMachinesInDeploymentExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.ManualActionHandlerExecution", b =>
+                {
+                    // Both required links are Restrict. The interruption-creation and wait rows
+                    // must be deleted only after the manual handler row that needs them.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.BaseInterruptionCreationExecution", "InterruptionCreationExecution")
+                        .WithMany()
+                        .HasForeignKey("InterruptionCreationExecutionId")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.BaseWaitForInterruptionExecution", "WaitForInterruptionExecution")
+                        .WithMany()
+                        .HasForeignKey("WaitForInterruptionExecutionId")
+                        .OnDelete(DeleteBehavior.Restrict)
+                        .IsRequired();
+
+                    b.Navigation("InterruptionCreationExecution");
+
+                    b.Navigation("WaitForInterruptionExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.ServerTasks.ExecutionsManualInterventionInterruption", b =>
+                {
+                    // The responsible user is stored as columns on the shared
+                    // ExecutionsBaseInterruption row. Only Username is required when a user is
+                    // present.
+                    b.OwnsOne("CalvaDor.ExecutionsV2.Model.Users.ExecutionsUser", "ResponsibleUser", b1 =>
+                        {
+                            b1.Property<string>("ExecutionsManualInterventionInterruptionId")
+                                .HasColumnType("nvarchar(450)");
+
+                            b1.Property<string>("DisplayName")
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("EmailAddress")
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Id")
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("Username")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.HasKey("ExecutionsManualInterventionInterruptionId");
+
+                            b1.ToTable("ExecutionsBaseInterruption", "Executions");
+
+                            b1.WithOwner()
+                                .HasForeignKey("ExecutionsManualInterventionInterruptionId");
+                        });
+
+                    b.Navigation("ResponsibleUser");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.ProcessStepExecution", b =>
+                {
+                    // Restrict: a ParallelMachineExecution referenced by a step cannot be deleted
+                    // before the step, though the step is cascaded from its process.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.Executions.ParallelMachineExecution", "ParallelMachineExecution")
+                        .WithMany()
+                        .HasForeignKey("ParallelMachineExecutionId")
+                        .OnDelete(DeleteBehavior.Restrict);
+
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.ProcessExecution", null)
+                        .WithMany()
+                        .HasForeignKey("ProcessExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("ParallelMachineExecution");
+                });
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.CalamariExecutions.CalamariExecution", b =>
+                {
+                    // Required dependent navigation: EF expects a CalamariExecution to have its
+                    // CurrentScriptExecution when both are tracked. The database alone does not
+                    // force one to exist.
+                    b.Navigation("CurrentScriptExecution")
+                        .IsRequired();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.CalamariExecutions.ScriptExecution", b =>
+                {
+                    b.Navigation("ServiceMessages");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.CurrentlyExecutingStepsExecution", b =>
+                {
+                    b.Navigation("AllErrors");
+
+                    b.Navigation("ParallelExecutionSlots");
+
+                    b.Navigation("PlannedExecutions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.GuidanceForActionResumptionExecution", b =>
+                {
+                    // Required navigation, matching the required one-to-one configured on
+                    // ActionResumptionExecution.
+                    b.Navigation("Execution")
+                        .IsRequired();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.MachineExecution", b =>
+                {
+                    b.Navigation("ActionExecutions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.ParallelMachineExecution", b =>
+                {
+                    b.Navigation("AllErrors");
+
+                    b.Navigation("ParallelExecutionSlots");
+
+                    b.Navigation("PlannedExecutions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.ResumeCurrentStepsExecution", b =>
+                {
+                    b.Navigation("WrappedActionResumptionExecutions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.TransientErrorDetectionForActionResumptionExecution", b =>
+                {
+                    // Required navigation: the detection row is expected to have its guidance row,
+                    // as configured with WithOne above.
+                    b.Navigation("Execution")
+                        .IsRequired();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.ProcessExecution", b =>
+                {
+                    b.Navigation("Interruptions");
+
+                    b.Navigation("ResumeCurrentStepsExecution");
+
+                    b.Navigation("TaskLogStates");
+                });
+
+            modelBuilder.Entity("CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ServiceMessage", b =>
+                {
+                    b.Navigation("PropertiesList");
+                });
+
+            modelBuilder.Entity("Octopus.Shared.Security.Masking.SensitiveDataMaskState<Octopus.Shared.Diagnostics.ExecutionsV2.WriteEventArgs>", b =>
+                {
+                    b.Navigation("DeferredActionArgsList");
+                });
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep.ApplyRetentionStepExecution", b =>
+                {
+                    b.Navigation("MachineRetentionExecutions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.PackageAcquisition.PackageAcquisitionExecution", b =>
+                {
+                    b.Navigation("AcquisitionTaskPlanExecutions");
+                });
+            
+
+#pragma warning restore 612, 618
+        }
+    }
+}

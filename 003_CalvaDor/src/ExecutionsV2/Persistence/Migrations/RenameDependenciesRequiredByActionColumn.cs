@@ -1,0 +1,1017 @@
+using System;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Migrations;
+using Octopus.Core.Diagnostics;
+using Octopus.Core.Orchestration.Targets.Scripting;
+using CalvaDor.ExecutionsV2.Model;
+using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
+using CalvaDor.ExecutionsV2.Model.PackageAcquisition;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
+using Octopus.Shared.Diagnostics.ExecutionsV2;
+using Octopus.Shared.Security.Masking;
+
+#nullable disable
+
+namespace CalvaDor.ExecutionsV2.Persistence.Migrations
+{
+    /// <inheritdoc />
+    [DbContext(typeof(ExecutionsDbContext))]
+    [Migration("20241118031434_RenameDependenciesRequiredByActionColumn")]
+    public class RenameDependenciesRequiredByActionColumn : Migration
+    {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            // The rename keeps every row's stored dependencies in place, which dropping the old
+            // column and adding a new one would not. On SQL Server this is done with sp_rename.
+            // Code that still reads the old column name fails once this runs.
+            migrationBuilder.RenameColumn(
+                name: "DependenciesRequiredByAction",
+                table: "StepExecutionBase",
+                newName: "DependenciesRequiredByActionBeforeLeasing",
+                schema: "Executions");
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            // This must stay the exact inverse of Up, with the same table, the same schema and the
+            // two names swapped. If either name drifts, rolling back fails or leaves the column
+            // under a name the earlier model does not map.
+            migrationBuilder.RenameColumn(
+                name: "DependenciesRequiredByActionBeforeLeasing",
+                table: "StepExecutionBase",
+                newName: "DependenciesRequiredByAction",
+                schema: "Executions");
+        }
+
+        /// <inheritdoc />
+        protected override void BuildTargetModel(ModelBuilder modelBuilder)
+        {
+#pragma warning disable 612, 618
+            // This snapshot is the model as of this migration. EF diffs it against the current
+            // model to build the next migration, so it has to match the entity mappings and is not
+            // meant to be edited by hand.
+            modelBuilder
+                .HasDefaultSchema("Executions")
+                .HasAnnotation("ProductVersion", "8.0.10")
+                .HasAnnotation("Relational:MaxIdentifierLength", 128);
+
+            // Integer keys would default to IDENTITY columns. All keys in this model are strings
+            // or Guids, so this only affects types added later.
+            SqlServerModelBuilderExtensions.UseIdentityColumns(modelBuilder);
+
+            modelBuilder.Entity("Octopus.Core.Diagnostics.TaskLogState", b =>
+                {
+                    // Key and indexed string columns are nvarchar(450). At two bytes per character
+                    // that is 900 bytes, which fits SQL Server's index key size limit. An
+                    // nvarchar(max) column cannot be an index key at all.
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("CorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("DeploymentExecutionId")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<bool>("IsChildContextState")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("SensitiveValueMaskerStateId")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("DeploymentExecutionId");
+
+                    b.HasIndex("SensitiveValueMaskerStateId");
+
+                    b.ToTable("TaskLogState", "Executions");
+                });
+
+            modelBuilder.Entity("Octopus.Core.Orchestration.Targets.Scripting.ScriptOutputFilterState", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<int?>("Debug")
+                        .HasColumnType("int");
+
+                    b.Property<int?>("Error")
+                        .HasColumnType("int");
+
+                    b.Property<int?>("Output")
+                        .HasColumnType("int");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("ScriptOutputFilterState", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.ActionExecution", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<int>("ActionExecutionOrder")
+                        .HasColumnType("int");
+
+                    // This id is nvarchar(max) and has no foreign key or index here. Lookups on it
+                    // cannot use an index, and the database does not check that it refers to an
+                    // existing row.
+                    b.Property<string>("DeploymentExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("DeploymentTargetId")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<bool>("ExecuteOnDeploymentTarget")
+                        .HasColumnType("bit");
+
+                    b.Property<bool>("HasCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<bool>("HasIFailed")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("LogCorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("MachineExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<bool>("PlanForRetentionPolicyPlanning")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("PlannedActionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("StepExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("WorkerLeasingExecution")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("WorkerName")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("MachineExecutionId");
+
+                    b.ToTable("ActionExecution", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.CalamariExecutions.CalamariExecution", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("ActionExecutionId")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("BootstrapperScriptGeneratorName")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("CalamariExecutionParameters")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("ChildTaskLogStateId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    // SQL Server changes a rowversion value on every insert and update. As a
+                    // concurrency token it goes into the WHERE clause of updates, so saving a row
+                    // that someone else changed since it was loaded raises a concurrency exception
+                    // instead of overwriting their change.
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<string>("DeploymentExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<int>("Error")
+                        .HasColumnType("int");
+
+                    b.Property<bool>("HasCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<bool>("HasPassedPrecheck")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("LogCorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("MachineExecutionId")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("MachineId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("Platform")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<bool>("RunningPackageCheckFragment")
+                        .HasColumnType("bit");
+
+                    b.Property<bool>("RunningToolInstallation")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("ServerTaskCorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("StepExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<int>("ToolExecutionAttempts")
+                        .HasColumnType("int");
+
+                    b.Property<string>("ToolFlavourIdsRequired")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<int>("ToolInstallationAttempts")
+                        .HasColumnType("int");
+
+                    b.Property<string>("Worker")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasKey("Id");
+
+                    // A unique index on SQL Server allows only one NULL unless it is filtered. The
+                    // filter lets any number of CalamariExecutions have no ActionExecution, while
+                    // still limiting each ActionExecution to at most one.
+                    b.HasIndex("ActionExecutionId")
+                        .IsUnique()
+                        .HasFilter("[ActionExecutionId] IS NOT NULL");
+
+                    b.ToTable("CalamariExecution", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.CalamariExecutions.ScriptExecution", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("ActionExecutionId")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("CalamariExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("CollectedArtifacts")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<string>("DeploymentExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<int?>("ExitCode")
+                        .HasColumnType("int");
+
+                    b.Property<bool>("IsComplete")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("IsolationMutexName")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<long>("LastLogLine")
+                        .HasColumnType("bigint");
+
+                    b.Property<string>("MachineExecutionId")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("MachineId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("OutputVariables")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("ResultMessage")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("ScriptOutputActions")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("ScriptOutputFilterStateId")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("ServerTaskCorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<int>("StatusCheckIteration")
+                        .HasColumnType("int");
+
+                    b.Property<string>("StepExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("Worker")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("CalamariExecutionId")
+                        .IsUnique();
+
+                    b.HasIndex("ScriptOutputFilterStateId");
+
+                    b.ToTable("ScriptExecution", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.DeploymentExecution", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<DateTimeOffset>("Created")
+                        .HasColumnType("datetimeoffset");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<string>("DeploymentPlanning")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<DateTimeOffset?>("FinalStepCompletedAt")
+                        .HasColumnType("datetimeoffset");
+
+                    b.Property<bool>("HasCompleted")
+                        .HasColumnType("bit");
+
+                    b.Property<bool>("IsCancelled")
+                        .HasColumnType("bit");
+
+                    b.Property<DateTimeOffset>("LastModified")
+                        .HasColumnType("datetimeoffset");
+
+                    b.Property<string>("Name")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("ServerTaskCorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("ServerTaskId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("SpaceId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("WorkerLeases")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("DeploymentExecutions", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.MachineExecution", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("DeploymentExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("DeploymentTargetId")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("LogCorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("ServerTaskCorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("StepExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(450)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("StepExecutionId");
+
+                    b.ToTable("MachineExecution", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.PackageAcquisition.AcquisitionTaskPlanExecution", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("AcquisitionTaskPlan")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("CalamariExecutionForRegisteringPackageId")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("DeploymentExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<bool>("FailureOccurred")
+                        .HasColumnType("bit");
+
+                    b.Property<bool>("IsDownloadingOnAgent")
+                        .HasColumnType("bit");
+
+                    b.Property<bool>("OutputVariableProgressTracked")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("PackageAcquisitionExecutionId")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<bool>("PackageHasBeenRegisteredSuccessfully")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("StagedPackage")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("StepExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("CalamariExecutionForRegisteringPackageId");
+
+                    b.HasIndex("PackageAcquisitionExecutionId");
+
+                    b.ToTable("AcquisitionTaskPlanExecution", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.StepExecutionBase", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("DeploymentExecutionId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(450)");
+
+                    // Every discriminator value below has to fit in 34 characters. The longest
+                    // one, "ReleasePackageLocksStepExecution", is 32. A new step type with a
+                    // longer name needs this length widened by a migration.
+                    b.Property<string>("Discriminator")
+                        .IsRequired()
+                        .HasMaxLength(34)
+                        .HasColumnType("nvarchar(34)");
+
+                    b.Property<bool>("FailureOccurredAtStepLevel")
+                        .HasColumnType("bit");
+
+                    b.Property<string>("LogCorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("PlannedStep")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("DeploymentExecutionId");
+
+                    b.ToTable("StepExecutionBase", "Executions");
+
+                    b.HasDiscriminator().HasValue("StepExecutionBase");
+
+                    // StepExecutionBase and its three subtypes share one table, and the
+                    // Discriminator column picks the CLR type for each row. Columns that only a
+                    // subtype declares, such as the renamed one, sit alongside the base columns in
+                    // every row.
+                    b.UseTphMappingStrategy();
+                });
+
+            modelBuilder.Entity("CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ServiceMessage", b =>
+                {
+                    // Guid keys marked ValueGeneratedOnAdd get their value from EF when the entity
+                    // is added, not from an identity column.
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("Name")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("ScriptExecutionId")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ScriptExecutionId");
+
+                    b.ToTable("ServiceMessage", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ServiceMessageProperty", b =>
+                {
+                    b.Property<Guid>("Id")
+                        .ValueGeneratedOnAdd()
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("Name")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<Guid?>("ServiceMessageId")
+                        .HasColumnType("uniqueidentifier");
+
+                    b.Property<string>("Value")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ServiceMessageId");
+
+                    b.ToTable("ServiceMessageProperty", "Executions");
+                });
+
+            modelBuilder.Entity("Octopus.Shared.Diagnostics.ExecutionsV2.SensitiveValueMaskerState<Octopus.Shared.Diagnostics.ExecutionsV2.WriteEventArgs>", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("SensitiveDataMaskStateId")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("SensitiveValues")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("SensitiveDataMaskStateId");
+
+                    // Table names contain angle brackets taken from the closed generic type.
+                    // Hand-written SQL against these tables must bracket-quote them.
+                    b.ToTable("SensitiveValueMaskerState<WriteEventArgs>", "Executions");
+                });
+
+            modelBuilder.Entity("Octopus.Shared.Diagnostics.ExecutionsV2.WriteEventArgs", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<int>("Category")
+                        .HasColumnType("int");
+
+                    b.Property<string>("CorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<int>("ProgressPercentage")
+                        .HasColumnType("int");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("WriteEventArgs", "Executions");
+                });
+
+            modelBuilder.Entity("Octopus.Shared.Security.Masking.DeferredActionArgs<Octopus.Shared.Diagnostics.ExecutionsV2.WriteEventArgs>", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("ActionArgsId")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<int>("Order")
+                        .HasColumnType("int");
+
+                    // The explicit column name keeps the generic type name, angle brackets
+                    // included, in the column. SQL Server accepts it only because EF quotes
+                    // identifiers.
+                    b.Property<string>("SensitiveDataMaskStateId")
+                        .HasColumnType("nvarchar(450)")
+                        .HasColumnName("SensitiveDataMaskState<WriteEventArgs>Id");
+
+                    b.Property<string>("SerialisedText")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasKey("Id");
+
+                    b.HasIndex("ActionArgsId");
+
+                    b.HasIndex("SensitiveDataMaskStateId");
+
+                    b.ToTable("DeferredActionArgs<WriteEventArgs>", "Executions");
+                });
+
+            modelBuilder.Entity("Octopus.Shared.Security.Masking.SensitiveDataMaskState<Octopus.Shared.Diagnostics.ExecutionsV2.WriteEventArgs>", b =>
+                {
+                    b.Property<string>("Id")
+                        .HasColumnType("nvarchar(450)");
+
+                    b.Property<string>("LastSearchPath")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasKey("Id");
+
+                    b.ToTable("SensitiveDataMaskState<WriteEventArgs>", "Executions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.PackageAcquisition.PackageAcquisitionExecution", b =>
+                {
+                    b.HasBaseType("CalvaDor.ExecutionsV2.Model.StepExecutionBase");
+
+                    b.Property<int>("CurrentPhase")
+                        .HasColumnType("int");
+
+                    // PackageAcquisitionExecution and ReleasePackageLocksStepExecution both
+                    // declare DataVersion. Under the shared-table mapping they resolve to the same
+                    // column in StepExecutionBase.
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    // This is the renamed column. It is declared on PackageAcquisitionExecution
+                    // but lives in the shared StepExecutionBase table, because all step types map
+                    // to that one table. That is why Up renames it there.
+                    b.Property<string>("DependenciesRequiredByActionBeforeLeasing")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("FailureReason")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("PackageWorkerLeasingExecution")
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasDiscriminator().HasValue("PackageAcquisitionExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.PackageAcquisition.ReleasePackageLocksStepExecution", b =>
+                {
+                    b.HasBaseType("CalvaDor.ExecutionsV2.Model.StepExecutionBase");
+
+                    b.Property<byte[]>("DataVersion")
+                        .IsConcurrencyToken()
+                        .IsRequired()
+                        .ValueGeneratedOnAddOrUpdate()
+                        .HasColumnType("rowversion");
+
+                    b.Property<bool>("ReleasePackageLocksHasSucceeded")
+                        .HasColumnType("bit");
+
+                    b.HasDiscriminator().HasValue("ReleasePackageLocksStepExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.StepExecution", b =>
+                {
+                    b.HasBaseType("CalvaDor.ExecutionsV2.Model.StepExecutionBase");
+
+                    b.Property<int>("OnTaskFailure")
+                        .HasColumnType("int");
+
+                    b.Property<int>("Parallelism")
+                        .HasColumnType("int");
+
+                    b.Property<string>("ServerTaskCorrelationId")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.Property<string>("WorkerNameResolver")
+                        .IsRequired()
+                        .HasColumnType("nvarchar(max)");
+
+                    b.HasDiscriminator().HasValue("StepExecution");
+                });
+
+            modelBuilder.Entity("Octopus.Core.Diagnostics.TaskLogState", b =>
+                {
+                    // This relationship is optional and has no OnDelete, so deleting a
+                    // DeploymentExecution does not cascade to its TaskLogStates in the database.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.DeploymentExecution", null)
+                        .WithMany("TaskLogStates")
+                        .HasForeignKey("DeploymentExecutionId");
+
+                    b.HasOne("Octopus.Shared.Diagnostics.ExecutionsV2.SensitiveValueMaskerState<Octopus.Shared.Diagnostics.ExecutionsV2.WriteEventArgs>", "SensitiveValueMaskerState")
+                        .WithMany()
+                        .HasForeignKey("SensitiveValueMaskerStateId");
+
+                    b.Navigation("SensitiveValueMaskerState");
+                });
+
+            modelBuilder.Entity("Octopus.Core.Orchestration.Targets.Scripting.ScriptOutputFilterState", b =>
+                {
+                    // DebugState, ErrorState and OutputState are the same owned type stored three
+                    // times in the ScriptOutputFilterState row. EF keeps their columns apart with
+                    // a prefix taken from the navigation name. Renaming a navigation renames its
+                    // columns.
+                    b.OwnsOne("Octopus.Core.Orchestration.Targets.Scripting.ServiceMessageParserState", "DebugState", b1 =>
+                        {
+                            b1.Property<string>("ScriptOutputFilterStateId")
+                                .HasColumnType("nvarchar(450)");
+
+                            b1.Property<string>("BufferString")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<int>("State")
+                                .HasColumnType("int");
+
+                            b1.HasKey("ScriptOutputFilterStateId");
+
+                            b1.ToTable("ScriptOutputFilterState", "Executions");
+
+                            b1.WithOwner()
+                                .HasForeignKey("ScriptOutputFilterStateId");
+                        });
+
+                    b.OwnsOne("Octopus.Core.Orchestration.Targets.Scripting.ServiceMessageParserState", "ErrorState", b1 =>
+                        {
+                            b1.Property<string>("ScriptOutputFilterStateId")
+                                .HasColumnType("nvarchar(450)");
+
+                            b1.Property<string>("BufferString")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<int>("State")
+                                .HasColumnType("int");
+
+                            b1.HasKey("ScriptOutputFilterStateId");
+
+                            b1.ToTable("ScriptOutputFilterState", "Executions");
+
+                            b1.WithOwner()
+                                .HasForeignKey("ScriptOutputFilterStateId");
+                        });
+
+                    b.OwnsOne("Octopus.Core.Orchestration.Targets.Scripting.ServiceMessageParserState", "OutputState", b1 =>
+                        {
+                            b1.Property<string>("ScriptOutputFilterStateId")
+                                .HasColumnType("nvarchar(450)");
+
+                            b1.Property<string>("BufferString")
+                                .IsRequired()
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<int>("State")
+                                .HasColumnType("int");
+
+                            b1.HasKey("ScriptOutputFilterStateId");
+
+                            b1.ToTable("ScriptOutputFilterState", "Executions");
+
+                            b1.WithOwner()
+                                .HasForeignKey("ScriptOutputFilterStateId");
+                        });
+
+                    // Marking the owned states as required means a ScriptOutputFilterState is
+                    // never loaded without all three states present.
+                    b.Navigation("DebugState")
+                        .IsRequired();
+
+                    b.Navigation("ErrorState")
+                        .IsRequired();
+
+                    b.Navigation("OutputState")
+                        .IsRequired();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.ActionExecution", b =>
+                {
+                    // Only relationships marked required here are given cascade delete. Deleting a
+                    // MachineExecution removes its ActionExecutions. The same happens for
+                    // StepExecution to MachineExecution, DeploymentExecution to StepExecutionBase,
+                    // and CalamariExecution to ScriptExecution.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.MachineExecution", null)
+                        .WithMany("ActionExecutions")
+                        .HasForeignKey("MachineExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.CalamariExecutions.CalamariExecution", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.ActionExecution", null)
+                        .WithOne("CalamariExecution")
+                        .HasForeignKey("CalvaDor.ExecutionsV2.Model.CalamariExecutions.CalamariExecution", "ActionExecutionId");
+
+                    b.OwnsOne("CalvaDor.Orchestration.ServerTasks.Deploy.ExecutionTargetDetails", "ExecutionTargetDetails", b1 =>
+                        {
+                            b1.Property<string>("CalamariExecutionId")
+                                .HasColumnType("nvarchar(450)");
+
+                            b1.Property<string>("Architecture")
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<string>("BootstrapperName")
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<int?>("OperatingSystemMajorVersion")
+                                .HasColumnType("int");
+
+                            b1.Property<int?>("OperatingSystemMinorVersion")
+                                .HasColumnType("int");
+
+                            b1.Property<string>("OperatingSystemName")
+                                .HasColumnType("nvarchar(max)");
+
+                            b1.Property<bool>("SupportsSetSid")
+                                .HasColumnType("bit");
+
+                            b1.HasKey("CalamariExecutionId");
+
+                            b1.ToTable("CalamariExecution", "Executions");
+
+                            b1.WithOwner()
+                                .HasForeignKey("CalamariExecutionId");
+                        });
+
+                    b.Navigation("ExecutionTargetDetails");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.CalamariExecutions.ScriptExecution", b =>
+                {
+                    // The required one-to-one combined with the unique index on
+                    // CalamariExecutionId means each CalamariExecution has exactly one current
+                    // ScriptExecution row.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.CalamariExecutions.CalamariExecution", null)
+                        .WithOne("CurrentScriptExecution")
+                        .HasForeignKey("CalvaDor.ExecutionsV2.Model.CalamariExecutions.ScriptExecution", "CalamariExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.HasOne("Octopus.Core.Orchestration.Targets.Scripting.ScriptOutputFilterState", "ScriptOutputFilterState")
+                        .WithMany()
+                        .HasForeignKey("ScriptOutputFilterStateId");
+
+                    b.Navigation("ScriptOutputFilterState");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.MachineExecution", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.StepExecution", null)
+                        .WithMany("MachineExecutions")
+                        .HasForeignKey("StepExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.PackageAcquisition.AcquisitionTaskPlanExecution", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.CalamariExecutions.CalamariExecution", "CalamariExecutionForRegisteringPackage")
+                        .WithMany()
+                        .HasForeignKey("CalamariExecutionForRegisteringPackageId");
+
+                    // This link from an AcquisitionTaskPlanExecution to its
+                    // PackageAcquisitionExecution is optional. Its nvarchar(450) id points at a
+                    // row in the shared StepExecutionBase table.
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.PackageAcquisition.PackageAcquisitionExecution", null)
+                        .WithMany("AcquisitionTaskPlanExecutions")
+                        .HasForeignKey("PackageAcquisitionExecutionId");
+
+                    b.Navigation("CalamariExecutionForRegisteringPackage");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.StepExecutionBase", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.DeploymentExecution", "DeploymentExecution")
+                        .WithMany("StepExecutions")
+                        .HasForeignKey("DeploymentExecutionId")
+                        .OnDelete(DeleteBehavior.Cascade)
+                        .IsRequired();
+
+                    b.Navigation("DeploymentExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ServiceMessage", b =>
+                {
+                    b.HasOne("CalvaDor.ExecutionsV2.Model.CalamariExecutions.ScriptExecution", null)
+                        .WithMany("ServiceMessages")
+                        .HasForeignKey("ScriptExecutionId");
+                });
+
+            modelBuilder.Entity("CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ServiceMessageProperty", b =>
+                {
+                    b.HasOne("CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ServiceMessage", null)
+                        .WithMany("PropertiesList")
+                        .HasForeignKey("ServiceMessageId");
+                });
+
+            modelBuilder.Entity("Octopus.Shared.Diagnostics.ExecutionsV2.SensitiveValueMaskerState<Octopus.Shared.Diagnostics.ExecutionsV2.WriteEventArgs>", b =>
+                {
+                    b.HasOne("Octopus.Shared.Security.Masking.SensitiveDataMaskState<Octopus.Shared.Diagnostics.ExecutionsV2.WriteEventArgs>", "SensitiveDataMaskState")
+                        .WithMany()
+                        .HasForeignKey("SensitiveDataMaskStateId");
+
+                    b.Navigation("SensitiveDataMaskState");
+                });
+
+            modelBuilder.Entity("Octopus.Shared.Security.Masking.DeferredActionArgs<Octopus.Shared.Diagnostics.ExecutionsV2.WriteEventArgs>", b =>
+                {
+                    b.HasOne("Octopus.Shared.Diagnostics.ExecutionsV2.WriteEventArgs", "ActionArgs")
+                        .WithMany()
+                        .HasForeignKey("ActionArgsId");
+
+                    b.HasOne("Octopus.Shared.Security.Masking.SensitiveDataMaskState<Octopus.Shared.Diagnostics.ExecutionsV2.WriteEventArgs>", null)
+                        .WithMany("DeferredActionArgsList")
+                        .HasForeignKey("SensitiveDataMaskStateId");
+
+                    b.Navigation("ActionArgs");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.ActionExecution", b =>
+                {
+                    b.Navigation("CalamariExecution");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.CalamariExecutions.CalamariExecution", b =>
+                {
+                    // The CalamariExecution side requires CurrentScriptExecution, so EF expects a
+                    // CalamariExecution to be saved together with its ScriptExecution.
+                    b.Navigation("CurrentScriptExecution")
+                        .IsRequired();
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.CalamariExecutions.ScriptExecution", b =>
+                {
+                    b.Navigation("ServiceMessages");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.DeploymentExecution", b =>
+                {
+                    b.Navigation("StepExecutions");
+
+                    b.Navigation("TaskLogStates");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.MachineExecution", b =>
+                {
+                    b.Navigation("ActionExecutions");
+                });
+
+            modelBuilder.Entity("CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ServiceMessage", b =>
+                {
+                    b.Navigation("PropertiesList");
+                });
+
+            modelBuilder.Entity("Octopus.Shared.Security.Masking.SensitiveDataMaskState<Octopus.Shared.Diagnostics.ExecutionsV2.WriteEventArgs>", b =>
+                {
+                    b.Navigation("DeferredActionArgsList");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.PackageAcquisition.PackageAcquisitionExecution", b =>
+                {
+                    b.Navigation("AcquisitionTaskPlanExecutions");
+                });
+
+            modelBuilder.Entity("CalvaDor.ExecutionsV2.Model.StepExecution", b =>
+                {
+                    b.Navigation("MachineExecutions");
+                });
+#pragma warning restore 612, 618
+        }
+    }
+}

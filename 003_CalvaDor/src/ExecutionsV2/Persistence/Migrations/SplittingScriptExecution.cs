@@ -1,0 +1,7 @@
+using Microsoft.EntityFrameworkCore.Migrations;
+
+namespace CalvaDor.ExecutionsV2.Persistence.Migrations;
+
+public partial class SplittingScriptExecution : Migration
+{
+}

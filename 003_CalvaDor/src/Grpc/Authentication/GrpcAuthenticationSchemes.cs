@@ -1,0 +1,17 @@
+using Microsoft.AspNetCore.Authentication;
+using Octopus.Core.LPF;
+using Octopus.Core.Model.Grpc;
+using Octopus.FeatureToggles;
+using Octopus.FeatureToggles.Grpc;
+using CalvaDor.MessageContracts.Grpc;
+
+namespace CalvaDor.Grpc.Authentication;
+
+public static class GrpcAuthenticationSchemes
+{
+    /// <summary>
+    /// The scheme name must match the one registered with ASP.NET Core authentication for gRPC
+    /// client tokens.
+    /// </summary>
+    public const string ClientAuthenticationTokenScheme = "GrpcClientAuthenticationToken";
+}

@@ -1,0 +1,8 @@
+using System;
+
+namespace CalvaDor.Legacy
+{
+    public partial class LegacyOctopusImporter : ILegacyOctopusImporter, IDisposable
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace CalvaDor.Licensing
+{
+    public interface ILicenseEvaluator
+    {
+        ComplianceCheckResult Evaluate(LicenseEvaluationContext context);
+    }
+}

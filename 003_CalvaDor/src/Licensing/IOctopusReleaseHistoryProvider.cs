@@ -1,0 +1,12 @@
+using Octopus.Core.Resources.Versioning;
+
+namespace CalvaDor.Licensing
+{
+    public interface IOctopusReleaseHistoryProvider
+    {
+        /// <summary>
+        /// Returns the release history, given the current version.
+        /// </summary>
+        OctopusRelease[] GetReleaseHistory(SemanticVersion currentVersion);
+    }
+}

@@ -1,0 +1,83 @@
+using System;
+using NuGet;
+using Octopus.Core.Model.Clustering;
+using Octopus.Core.Model.Environments;
+using Octopus.Core.Model.Projects;
+using Octopus.Core.Model.Users;
+using Octopus.Core.RelationalStorage;
+using Octopus.Shared.Licensing;
+using Octopus.Shared.Time;
+using Octopus.Shared.Util;
+
+namespace CalvaDor.Licensing
+{
+    public class LicenseEvaluationContextProvider : ILicenseEvaluationContextProvider
+    {
+        private readonly IClock clock;
+        private readonly IRelationalTransaction transaction;
+        private readonly IOctopusReleaseHistoryProvider octopusReleaseHistoryProvider;
+
+
+        public LicenseEvaluationContextProvider(IClock clock, IRelationalTransaction transaction, IOctopusReleaseHistoryProvider octopusReleaseHistoryProvider)
+        {
+            this.clock = clock;
+            this.transaction = transaction;
+            this.octopusReleaseHistoryProvider = octopusReleaseHistoryProvider;
+        }
+
+        static Version GetRunningVersion()
+        {
+            return CalvaDor.Assembly.GetName().Version;
+        }
+
+        /// <summary>
+        /// Reads the build date stamped on the server assembly as an RFC1123 ("R") string. A
+        /// missing attribute or another format throws here.
+        /// </summary>
+        static DateTime GetRunningVersionBuildDateTimeUtc()
+        {
+            var buildDateAttribute = CalvaDor.Assembly.GetCustomAttribute<AssemblyBuildDateAttribute>();
+            return DateTime.ParseExact(buildDateAttribute.BuildDateTimeUtc, "R", System.Globalization.CultureInfo.InvariantCulture);
+        }
+
+        /// <summary>
+        /// Counts only enabled projects and machines, active users and every registered server
+        /// node, so disabled or inactive records never count against a licence limit.
+        /// </summary>
+        public LicenseEvaluationContext ForCompliance()
+        {
+            var numberOfProjects = transaction.Query<Project>().Where("IsDisabled = 0").Count();
+            var numberOfMachines = transaction.Query<Machine>().Where("IsDisabled = 0").Count();
+            var numberOfUsers = transaction.Query<User>().Where("IsActive = 1").Count();
+            var numberOfNodes = transaction.Query<CalvaDorNode>().Count();
+
+            var context = LicenseEvaluationContext.ForCompliance(
+                clock.GetUtcTime(),
+                numberOfProjects,
+                numberOfMachines,
+                numberOfUsers,
+                numberOfNodes,
+                GetRunningVersion(),
+                GetRunningVersionBuildDateTimeUtc(),
+                octopusReleaseHistoryProvider.GetReleaseHistory());
+
+            return context;
+        }
+
+        /// <summary>
+        /// With a null candidate this judges the running build itself; otherwise it judges the
+        /// candidate release's version and release date, as for an upgrade check.
+        /// </summary>
+        public LicenseEvaluationContext ForCompatibility(OctopusRelease candidate)
+        {
+            var context = LicenseEvaluationContext.ForCompatibility(
+                clock.GetUtcTime(),
+                candidate != null ? candidate.Version : GetRunningVersion(),
+                candidate != null ? candidate.Released : GetRunningVersionBuildDateTimeUtc(),
+                octopusReleaseHistoryProvider.GetReleaseHistory());
+
+            return context;
+        }
+
+    }
+}

@@ -1,0 +1,13 @@
+using Newtonsoft.Json;
+using Octopus.Core;
+using Octopus.Shared.Tasks;
+
+namespace CalvaDor.Orchestration.CommunityLibrarySynchronisation
+{
+    /// <summary>
+    /// Carries no data; the task needs no arguments.
+    /// </summary>
+    public class SynchronizeCommunityActionTemplatesTaskArguments
+    {
+    }
+}

@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+using Octopus.Shared.Tasks;
+
+namespace CalvaDor.Orchestration.Deploy.Acquire
+{
+    public interface IAcquisitionTaskPlanner
+    {
+        /// <summary>
+        /// Plans the acquisition tasks a deployment plan needs.
+        /// </summary>
+        IEnumerable<Planned<IAcquisitionTask>> PlanTasks(DeploymentPlan plan);
+    }
+}

@@ -1,0 +1,12 @@
+using Octopus.Core.Model;
+
+namespace CalvaDor.Orchestration
+{
+    /// <summary>
+    /// For types that expose a settable properties dictionary.
+    /// </summary>
+    public interface IHaveProperties
+    {
+        PropertiesDictionary Properties { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace CalvaDor.Orchestration.Retention
+{
+    public class ApplyRetentionPoliciesTaskArguments
+    {
+       
+    }
+}

@@ -1,0 +1,22 @@
+using Octopus.Core.Model.Variables;
+using Octopus.Core.Tasks;
+using Octopus.Extensibility.Actions.ActionHandlers;
+using Octopus.Shared.Contracts;
+
+namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch.ServiceMessageHandlers
+{
+    /// <summary>
+    /// CanHandleMessage lets a caller choose a handler for an action before calling
+    /// HandleServiceMessage.
+    /// </summary>
+    public interface IHandleServiceMessages
+    {
+        bool CanHandleMessage(ScriptOutputAction action);
+
+        void HandleServiceMessage(ScriptOutputAction action,
+            VariableCollection variables,
+            ITaskContext taskContext,
+            ActionCommand command
+        );
+    }
+}

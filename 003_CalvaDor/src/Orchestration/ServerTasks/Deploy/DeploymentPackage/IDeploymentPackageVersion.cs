@@ -1,0 +1,13 @@
+namespace CalvaDor.Orchestration.ServerTasks.Deploy.DeploymentPackage
+{
+    /// <summary>
+    /// Identifies a package version, with its combined id-and-version form and a tool id.
+    /// </summary>
+    public interface IDeploymentPackageVersion
+    {
+        string Version { get; }
+        string IdAndVersion { get; }
+        string PackageId { get; }
+        string ToolId { get; }
+    }
+}

@@ -1,0 +1,36 @@
+using System;
+using System.Collections.Generic;
+using Octopus.Core.ExecutionsV2.Planning;
+using Octopus.Core.Model.Machines;
+using Octopus.Core.Orchestration;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
+using Octopus.Variables.Special;
+
+namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Email
+{
+    /// <summary>
+    /// Registers the email step as a built-in, user-facing step whose handler is
+    /// EmailActionHandler, run against every deployment target.
+    /// </summary>
+    public class EmailDeploymentActionDefinition : IDeploymentActionDefinition
+    {
+        public string ActionType => SpecialVariables.Action.Email.ActionTypeName;
+        public Type ActionHandlerType => typeof(EmailActionHandler);
+        public bool OverrideMachineForChildActions => true;
+        public string Name => "Send an Email";
+        public string Description => "Sends an email using a configured SMTP server.";
+        public string Keywords => null;
+        public bool IsUserFacing => true;
+        public ActionHandlerCategory[] Categories => new[]
+                                                     {
+                                                         ActionHandlerCategory.BuiltInStep,
+                                                         ActionHandlerCategory.Other
+                                                     };
+        public IEnumerable<string> Features => null;
+        public MachineSelection GetMachineSelection(PlannedStep step, PlannedAction action)
+        {
+            // Step and action are ignored: every email action targets all deployment targets.
+            return MachineSelection.AllDeploymentTargets;
+        }
+    }
+}

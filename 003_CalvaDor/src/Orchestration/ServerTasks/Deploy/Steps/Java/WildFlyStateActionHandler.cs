@@ -1,0 +1,52 @@
+using CalvaDor.Extensibility.HostServices.Diagnostics;
+using CalvaDor.Extensibility.Kubernetes;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ConnectivityPolicy;
+using Octopus.Variables.Special;
+using System.Collections.Generic;
+
+namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Java
+{
+    /// <summary>
+    /// WildFly enable or disable step. It runs the java-library command with this handler's Id as
+    /// the actionType.
+    /// </summary>
+    public class WildFlyStateActionHandler : IActionHandler
+    {
+        public string Id => SpecialVariables.Action.WildFly.StateActionTypeName;
+        public string Name => "Enable or Disable deployment in WildFly or EAP";
+        public string Description => "Enable or Disable a Deployment in WildFly 10+, or Red Hat JBoss EAP 6+";
+        public string? Keywords { get; }
+        public bool ShowInStepTemplatePickerUI => true;
+
+        public bool WhenInAChildStepRunInTheContextOfTheTargetMachine => true;
+
+        public bool CanRunOnDeploymentTarget => true;
+
+
+        public ActionHandlerCategory[] Categories => new[]
+        {
+            ActionHandlerCategory.BuiltInStep,
+            ActionHandlerCategories.JavaAppServer
+        };
+
+        public IEnumerable<string>? Features { get; }
+
+
+        public IActionHandlerCommand GetCommand(IActionHandlerContext context, ITaskLog taskLog)
+        {
+            return GetCalamariCommand(context);
+        }
+
+        private ICalamariCommandBuilder GetCalamariCommand(IActionHandlerContext context)
+        {
+            // The same builder chain as the other java-library handlers. Only the Id passed as
+            // actionType differs.
+            var builder = context.CalamariCommand(Extensibility.Actions.Calamari.CalamariFlavours.CalamariStandard, "java-library")
+                                 .WithArgument("actionType", Id)
+                                 .WithTool(JavaTools.IntegrationLibrary);
+            return builder;
+        }
+    }
+}

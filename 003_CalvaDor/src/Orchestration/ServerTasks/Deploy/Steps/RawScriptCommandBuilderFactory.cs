@@ -1,0 +1,9 @@
+using Octopus.Extensibility.Actions.CommandBuilders;
+
+namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps
+{
+    /// <summary>
+    /// Factory delegate returning a raw script command builder.
+    /// </summary>
+    public delegate IRawScriptCommandBuilder RawScriptCommandBuilderFactory();
+}

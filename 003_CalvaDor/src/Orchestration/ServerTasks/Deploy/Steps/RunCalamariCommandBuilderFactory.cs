@@ -1,0 +1,10 @@
+using Octopus.Extensibility.Actions.Calamari;
+using Octopus.Extensibility.Actions.CommandBuilders;
+
+namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps
+{
+    /// <summary>
+    /// Returns a command builder for the given Calamari flavour and command name.
+    /// </summary>
+    public delegate IRunCalamariCommandBuilder RunCalamariCommandBuilderFactory(CalamariFlavour flavour, string calamariCommand);
+}

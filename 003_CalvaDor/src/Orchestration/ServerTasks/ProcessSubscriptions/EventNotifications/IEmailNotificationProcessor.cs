@@ -1,0 +1,21 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
+using Octopus.Core.Model.Configuration.Server;
+using Octopus.Core.Model.Events;
+using Octopus.Core.Model.Subscriptions;
+using Octopus.Core.RelationalStorage;
+using CalvaDor.Extensibility.HostServices.Diagnostics;
+
+namespace CalvaDor.Orchestration.ServerTasks.ProcessSubscriptions.EventNotifications
+{
+    public interface IEmailNotificationProcessor
+    {
+        /// <summary>
+        /// Sends emails for the events of one subscription within the window from lastProcessed to
+        /// processingDate; queryExecutor is supplied by the caller.
+        /// </summary>
+        Task ProcessEmailNotifications(ITaskLog taskLog, IOctopusQueryExecutor queryExecutor, Subscription subscription, List<Event> events, DateTimeOffset lastProcessed, DateTimeOffset processingDate, ServerConfiguration serverConfiguration, CancellationToken cancellationToken);
+    }
+}

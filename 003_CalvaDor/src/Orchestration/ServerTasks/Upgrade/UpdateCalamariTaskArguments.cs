@@ -1,0 +1,12 @@
+using Nevermore.Contracts;
+
+namespace CalvaDor.Orchestration.ServerTasks.Upgrade
+{
+    public class UpdateCalamariTaskArguments
+    {
+        /// <summary>
+        /// No initialiser, so this is null until assigned.
+        /// </summary>
+        public ReferenceCollection MachineIds { get; set; }
+    }
+}

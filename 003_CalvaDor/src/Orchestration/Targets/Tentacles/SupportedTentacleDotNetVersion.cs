@@ -1,0 +1,7 @@
+namespace CalvaDor.Orchestration.Targets.Tentacles;
+
+public enum SupportedTentacleDotNetVersion
+{
+    NetFramework,
+    Net
+}

@@ -1,0 +1,93 @@
+namespace CalvaDor.Orchestration.Workers;
+
+/// <summary>
+/// Resolves the leaser for a pool, falling back to the default pool or to the pool resolved from a
+/// target, and answers package-worker queries through one shared executor.
+/// </summary>
+public class WorkerLeaserFactory : IWorkerLeaserFactory
+{
+    readonly IWorkerLeaserService workerLeaserService;
+    readonly IWorkerPoolsProvider workerPoolsProvider;
+    readonly IWouldLeaseBuiltInWorker wouldLeaseBuiltInWorker;
+    readonly IWorkerLeaserExecutor workerLeaserExecutor;
+
+    public WorkerLeaserFactory(ITaskContext task,
+        IWorkerLeases workerLeases,
+        IWorkerLeaserService workerLeaserService,
+        IWorkerPoolsProvider workerPoolsProvider,
+        IWouldLeaseBuiltInWorker wouldLeaseBuiltInWorker,
+        ILogger logger)
+        : this(workerLeaserService,
+            workerPoolsProvider,
+            wouldLeaseBuiltInWorker,
+            new WorkerLeaserExecutor(task, workerLeases, workerPoolsProvider, wouldLeaseBuiltInWorker, logger))
+    {
+    }
+
+    WorkerLeaserFactory(
+        IWorkerLeaserService workerLeaserService,
+        IWorkerPoolsProvider workerPoolsProvider,
+        IWouldLeaseBuiltInWorker wouldLeaseBuiltInWorker,
+        IWorkerLeaserExecutor workerLeaserExecutor)
+    {
+        this.workerLeaserService = workerLeaserService;
+        this.workerPoolsProvider = workerPoolsProvider;
+        this.wouldLeaseBuiltInWorker = wouldLeaseBuiltInWorker;
+        this.workerLeaserExecutor = workerLeaserExecutor;
+    }
+
+    /// <summary>
+    /// A null pool id means the default pool; a given id is used as is and fails if the pool is
+    /// unknown.
+    /// </summary>
+    public async Task<IWorkerLeaser> GetLeaserForPool(WorkerPoolId? workerPoolId, CancellationToken cancellationToken)
+    {
+        if (workerPoolId == null)
+        {
+            var defaultWorkerPoolId = await DefaultWorkerPoolId(cancellationToken);
+            return await workerLeaserService.GetLeaserForResolvedPool(defaultWorkerPoolId, cancellationToken);
+        }
+
+        return await workerLeaserService.GetLeaserForResolvedPool(workerPoolId, cancellationToken);
+    }
+
+    async Task<WorkerPoolId> DefaultWorkerPoolId(CancellationToken cancellationToken)
+    {
+        var pools = await workerPoolsProvider.GetAllWorkerPools(cancellationToken);
+        // Relies on exactly-resolvable default pool among the loaded pools.
+        return pools.FindDefaultWorkerPool().Id.ToWorkerPoolId();
+    }
+
+    /// <summary>
+    /// Unlike the overload without a target, the target can change which pool is chosen before the
+    /// leaser is looked up.
+    /// </summary>
+    public async Task<IWorkerLeaser> GetLeaserForPool(WorkerPoolId? workerPoolId, ExecutionsDeploymentTarget target, CancellationToken cancellationToken)
+    {
+        var resolvedPoolId = await workerLeaserExecutor.ResolveWorkerPoolIdToUse(workerPoolId, target, cancellationToken);
+        return await workerLeaserService.GetLeaserForResolvedPool(resolvedPoolId, cancellationToken);
+    }
+
+    public async Task<bool> WouldLeaseBuiltInWorkerForPoolId(WorkerPoolId? workerPoolIdOrNull, CancellationToken cancellationToken)
+    {
+        var workerPoolId = workerPoolIdOrNull ?? (await workerPoolsProvider.GetAllWorkerPools(cancellationToken)).FindDefaultWorkerPool().Id.ToWorkerPoolId();
+        var workerLeaser = await workerLeaserService.GetLeaserForResolvedPool(workerPoolId, cancellationToken);
+        return await workerLeaser.WouldLeaseBuiltInWorker(cancellationToken);
+    }
+
+    public async Task<bool> WouldLeaseBuiltInWorkerForTarget(ExecutionsDeploymentTarget deploymentTarget, CancellationToken cancellationToken)
+    {
+        // Passing null as the pool lets the target alone decide the pool.
+        return await wouldLeaseBuiltInWorker.WouldRunOnBuiltInWorker(null, deploymentTarget, cancellationToken);
+    }
+
+    public bool HasPackageWorkerForTarget(PlannedAction action, ExecutionsDeploymentTarget target)
+    {
+        return workerLeaserExecutor.HasPackageWorkerForTarget(action, target);
+    }
+
+    public ExecutionsWorker? PackageWorkerForTarget(PlannedAction action, ExecutionsDeploymentTarget target)
+    {
+        return workerLeaserExecutor.PackageWorkerForTarget(action, target);
+    }
+}

@@ -1,0 +1,38 @@
+using Octopus.Core.Model.AutoDeploy;
+using Octopus.Core.Model.ServerTasks;
+using Octopus.Diagnostics;
+
+namespace CalvaDor.ScheduledJobs.Jobs.AutoDeployments.AutoDeployKeyFilters;
+
+/// <summary>
+/// Flags a key while a deployment for the same project, environment and tenant is listed as in
+/// progress.
+/// </summary>
+public class DeploymentInProgressForKeyFilter : AutoDeployKeyFilter
+{
+    readonly IReadOnlyList<ServerTask> inProgressDeployments;
+
+    DeploymentInProgressForKeyFilter(ILog log,
+        IReadOnlyList<ServerTask> inProgressDeployments) : base(log)
+    {
+        this.inProgressDeployments = inProgressDeployments;
+    }
+
+
+    public override bool MeetsCriteria(AutoDeployKey key, IReadOnlyList<string> machineIds)
+    {
+        var environmentId = key.EnvironmentId;
+        var tenantId = key.TenantId;
+        var projectId = key.ProjectId;
+
+        // Returning true here means the key is filtered out; returning false lets it through.
+        if (!inProgressDeployments.Any(d =>
+                d.ProjectId == projectId &&
+                d.EnvironmentId == environmentId &&
+                d.TenantId == tenantId))
+            return false;
+
+        LogFailedMatch(key, machineIds, "a deployment is currently in progress.");
+        return true;
+    }
+}

@@ -1,0 +1,11 @@
+namespace CalvaDor.Tasks
+{
+    /// <summary>
+    /// Starts and stops task processing.
+    /// </summary>
+    public interface ITaskQueue
+    {
+        void Start();
+        void Stop();
+    }
+}

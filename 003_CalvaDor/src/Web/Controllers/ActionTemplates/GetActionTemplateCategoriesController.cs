@@ -1,0 +1,18 @@
+namespace CalvaDor.Web.Controllers.ActionTemplates;
+
+public class GetActionTemplateCategoriesController : SpaceScopedWithDefaultSpaceApiController
+{
+    readonly IMediator mediator;
+    
+    public GetActionTemplateCategoriesController(IMediator mediator)
+    {
+        this.mediator = mediator;
+    }
+
+    /// <summary>
+    /// Returns only the categories array, dropping the rest of the response.
+    /// </summary>
+    [HttpGet("actiontemplates/categories")]
+    public async Task<ActionTemplateCategoryResource[]> GetActionTemplateCategories(GetActionTemplateCategoriesRequest request, CancellationToken cancellationToken)
+        => (await mediator.Request<GetActionTemplateCategoriesRequest, GetActionTemplateCategoriesResponse>(request, cancellationToken)).ActionTemplateCategories;
+}

@@ -1,0 +1,15 @@
+namespace CalvaDor.Web.Controllers.ActionTemplates;
+
+public class GetActionTemplateUsagesController : SpaceScopedWithDefaultSpaceApiController
+{
+    readonly IMediator mediator;
+
+    public GetActionTemplateUsagesController(IMediator mediator)
+    {
+        this.mediator = mediator;
+    }
+
+    [HttpGet("actiontemplates/{id}/usage")]
+    public async Task<IReadOnlyList<ActionTemplateUsageResource>> GetActionTemplateUsages(GetActionTemplateUsagesRequest request, CancellationToken cancellationToken)
+        => (await mediator.Request<GetActionTemplateUsagesRequest, GetActionTemplateUsagesResponse>(request, cancellationToken)).ActionTemplateUsageResources.ToList();
+}

@@ -1,0 +1,19 @@
+namespace CalvaDor.Web.Controllers.ApiKeys;
+
+public class CreateUserApiKeyController : SystemScopedApiController
+{
+    readonly IMediator mediator;
+
+    public CreateUserApiKeyController(IMediator mediator)
+    {
+        this.mediator = mediator;
+    }
+
+    /// <summary>
+    /// The route carries the target user; the handler behind the command decides whether the caller
+    /// may create a key for that user.
+    /// </summary>
+    [HttpPost("users/{userId}/apikeys")]
+    public async Task<ApiKeyCreatedResource> CreateUserApiKey(CreateUserApiKeyCommand command, CancellationToken cancellationToken)
+        => await mediator.Do(command, cancellationToken);
+}

@@ -1,0 +1,33 @@
+using System.Threading;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Mvc;
+using Octopus.Core.Features.ApprovalPolicies.MessageContracts;
+using Octopus.Core.Features.Approvals;
+using Octopus.FeatureToggles;
+using CalvaDor.Extensibility.Mediator;
+using CalvaDor.Extensibility.Web.Extensions;
+
+namespace CalvaDor.Web.Controllers.ApprovalPolicies
+{
+    [FeatureToggle(typeof(OctopusApprovalsFeatureToggle))]
+    public class CreateApprovalPolicyController : SpaceScopedApiController
+    {
+        readonly IMediator mediator;
+
+        public CreateApprovalPolicyController(IMediator mediator)
+        {
+            this.mediator = mediator;
+        }
+
+        [HttpPost("approvalpolicies")]
+        public async Task<CreatedResult<ApprovalPolicyResource>> CreateApprovalPolicy(CreateApprovalPolicyCommand command, CancellationToken cancellationToken)
+        {
+            var resource = await mediator.Do(command, cancellationToken);
+            
+            // The Location is built only from the id, so id ApprovalPolicies-1 gives
+            // api/approvalpolicies/ApprovalPolicies-1, a relative path with no leading slash. The
+            // created resource is also the body.
+            return new CreatedResult<ApprovalPolicyResource>($"api/approvalpolicies/{resource.Id}", resource);
+        }
+    }
+}

@@ -1,0 +1,13 @@
+using System.Collections.Generic;
+using Nevermore.Contracts;
+
+namespace CalvaDor.Web
+{
+    public interface IDocumentList<out TDocument> where TDocument : class, IId
+    {
+        /// <summary>
+        /// A read-only list of documents; it is covariant in the document type.
+        /// </summary>
+        IReadOnlyList<TDocument> Value { get; }
+    }
+}

@@ -1,0 +1,21 @@
+#nullable enable
+using Autofac;
+using Octopus.Core.Infrastructure.Spaces;
+using CalvaDor.Extensibility.Web.Api;
+
+namespace CalvaDor.Web.Infrastructure.Spaces
+{
+    /// <summary>
+    /// Each route scoping gets its own partition factory, resolved by key, so a route's scoping
+    /// value decides how its spaces are worked out.
+    /// </summary>
+    public class SpaceRoutingModule : Autofac.Module
+    {
+        protected override void Load(ContainerBuilder builder)
+        {
+            builder.RegisterType<SpaceScopedRequestSpacePartitionsDefinitionFactory>().Keyed<ISpacePartitionsDefinitionFactory>(RouteScoping.SpaceScoped);
+            builder.RegisterType<MixedScopedRequestSpacePartitionsDefinitionFactory>().Keyed<ISpacePartitionsDefinitionFactory>(RouteScoping.MixedScopedRequest);
+            builder.RegisterType<SystemRequestSpacePartitionsDefinitionFactory>().Keyed<ISpacePartitionsDefinitionFactory>(RouteScoping.SystemRequest);
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using CalvaDor.Extensibility.HostServices.Mapping;
+
+namespace CalvaDor.Web.Mapping
+{
+    public interface IResourceMappingContext
+    {
+        /// <summary>
+        /// Name and id translators used while mapping.
+        /// </summary>
+        ICanonicalTagNameMapper CanonicalTagNameMapper { get; }
+        ICanonicalActionNameMapper CanonicalActionNameMapper { get; }
+        IDeploymentActionPackageNameMapper DeploymentActionPackageNameMapper { get; }
+    }
+}

@@ -1,0 +1,13 @@
+using System;
+
+namespace CalvaDor.Web;
+
+public static class RequestExtensions
+{
+    static readonly string[] MutatingVerbs = ["POST", "PUT", "DELETE"];
+
+    /// <summary>
+    /// Case-sensitive match: "post" is not treated as mutating, and PATCH is not in the list.
+    /// </summary>
+    public static bool IsMutatingRequest(string method) => MutatingVerbs.Contains(method);
+}

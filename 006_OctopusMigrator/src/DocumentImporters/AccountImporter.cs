@@ -1,0 +1,60 @@
+using System.Linq;
+using Nevermore;
+using Octopus.Core.Model.Environments.Accounts;
+using Octopus.Core.Validation;
+using Octopus.Migrator.ImportProcess;
+using Octopus.Shared.Util;
+
+namespace Octopus.Migrator.DocumentImporters
+{
+    /// <summary>
+    /// Accounts are matched by source id, so an account keeps its identity across imports.
+    /// </summary>
+    public class AccountImporter : ConventionBasedImporter<Account, AccountValidator>
+    {
+        public override KeyAndOwner GetKeyForSource(ImportedDocument source, ImportContext context)
+        {
+            return new KeyAndOwner
+            {
+                Key = source.SourceId,
+                OwnerId = null
+            };
+        }
+
+        public override string GetKeyForDestination(IRelationalTransaction transaction, Account destination)
+        {
+            return destination.Id;
+        }
+
+
+        /// <summary>
+        /// Remaps environment and tenant references; an existing account keeps the ids the source
+        /// does not know.
+        /// </summary>
+        protected override Account Convert(ImportedDocument document, ImportContext context, string id, Account existing)
+        {
+            // Converts without the existing record so the merge below decides what survives.
+            var converted = base.Convert(document, context, id, null);
+            context.IdentityMap.Remap(converted.EnvironmentIds);
+            context.IdentityMap.Remap(converted.TenantIds);
+            context.IdentityMap.RemapOptional(converted.TenantTags);
+
+            // Source-known ids are replaced by the import, ids only present on the destination are
+            // appended back.
+            if (existing != null)
+            {
+                //Do not remove existing item
+                var toRemoveEnv = existing.EnvironmentIds.Where(environmentId => !context.IdentityMap.ExitsInSource(environmentId)).ToList();
+                existing.EnvironmentIds.ReplaceAll(converted.EnvironmentIds);
+                existing.EnvironmentIds.AddRange(toRemoveEnv);
+
+                var toRemoveTenant = existing.TenantIds.Where(tenantId => !context.IdentityMap.ExitsInSource(tenantId)).ToList();
+                existing.TenantIds.ReplaceAll(converted.TenantIds);
+                existing.TenantIds.AddRange(toRemoveTenant);
+                return existing;
+            }
+
+            return converted;
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Octopus.Migrator.DocumentImporters
+{
+    /// <summary>
+    /// Has no members.
+    /// </summary>
+    public class ActivityLogStorageConfigurationImporter
+    {
+    }
+}

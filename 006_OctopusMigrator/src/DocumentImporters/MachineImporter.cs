@@ -1,0 +1,81 @@
+using System;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using Octopus.Core.Model.Environments;
+using Octopus.Core.Model.Environments.Endpoints;
+using Octopus.Core.Resources;
+using Octopus.Core.Validation;
+using Octopus.Migrator.ImportProcess;
+using Octopus.Shared.Util;
+
+namespace Octopus.Migrator.DocumentImporters
+{
+    public class MachineImporter : ConventionBasedImporter<Machine, MachineValidator>
+    {
+        protected override Machine Convert(ImportedDocument source, ImportContext context, string id, Machine existing)
+        {
+            var machine = base.Convert(source, context, id, existing);
+            // Remapped before the default is applied, so the default id itself is never remapped.
+            machine.MachinePolicyId = context.IdentityMap.Remap(machine.MachinePolicyId);
+
+            RemapCommunicationStyle(source, machine);
+            SetMissingMachinePolicyToDefault(machine);
+            RemapEnvironmentMappings(context, machine, existing);
+            RemapTenantMappings(context, machine, existing);
+           
+            return machine;
+        }
+
+        private static void RemapTenantMappings(ImportContext context, Machine destination, Machine existing)
+        {
+            context.IdentityMap.Remap(destination.TenantIds);
+            context.IdentityMap.RemapOptional(destination.TenantTags);
+            if (existing != null)
+            {
+                // Ids that come from the source are already in destination lists; only the
+                // destination's own ids are added back, so a merge keeps both.
+                var merged = existing.TenantIds.Where(tenantId => !context.IdentityMap.ExitsInSource(tenantId));
+                destination.TenantIds.AddRange(merged);
+            }
+        }
+
+        private static void RemapEnvironmentMappings(ImportContext context, Machine destination, Machine existing)
+        {
+            context.IdentityMap.Remap(destination.EnvironmentIds);
+            if (existing != null)
+            {
+                var merged = existing.EnvironmentIds.Where(projectId => !context.IdentityMap.ExitsInSource(projectId));
+                destination.EnvironmentIds.AddRange(merged);
+            }
+        }
+
+        private static void SetMissingMachinePolicyToDefault(Machine destination)
+        {
+            if (string.IsNullOrEmpty(destination.MachinePolicyId))
+                destination.MachinePolicyId = "MachinePolicies-1";
+        }
+
+        private static void RemapCommunicationStyle(ImportedDocument source, Machine destination)
+        {
+            // Old exports keep endpoint data at the machine's top level; it is rebuilt as an
+            // endpoint object only when CommunicationStyle is there.
+            var tentacle = (string) ((JToken) source.Json).Value<string>("CommunicationStyle");
+            if (tentacle != null)
+            {
+                var uri = (string)((JToken)source.Json).Value<string>("Uri");
+                var thumprint = (string)((JToken)source.Json).Value<string>("Thumbprint");
+                var matchingSquidId = (string)((JToken)source.Json).Value<string>("Squid");
+                if ((CommunicationStyle)CommunicationStyle.Parse(typeof (CommunicationStyle), tentacle) == CommunicationStyle.TentaclePassive)
+                {
+                    destination.Endpoint = new ListeningTentacleEndpoint(uri, thumprint);
+                }
+                else
+                {
+                    // With no Squid value, a random 20-character identifier makes the polling
+                    // address.
+                    destination.Endpoint = new PollingTentacleEndpoint(new Uri("poll://" + (matchingSquidId ?? RandomStringGenerator.Generate(20)).ToLowerInvariant()), thumprint);
+                }
+            }
+        }
+    }
+}

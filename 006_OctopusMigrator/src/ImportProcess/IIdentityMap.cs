@@ -1,0 +1,33 @@
+using System;
+using System.Collections.Generic;
+using Nevermore;
+using Nevermore.Contracts;
+
+namespace Octopus.Migrator.ImportProcess
+{
+    /// <summary>
+    /// Tracks how source document ids map to ids in the destination database during an import.
+    /// </summary>
+    public interface IIdentityMap
+    {
+        string Remap(string id);
+        void Remap(ReferenceCollection ids);
+        string RemapOptional(string id);
+        /// <summary>
+        /// Returns a count, unlike the void Remap over a collection.
+        /// </summary>
+        int RemapOptional(ReferenceCollection ids);
+        string RemapOrCurrent(string id);
+        void MapAttachment(string sourceId, Type type, string destinationId);
+        Identity AddDestinationDocument<T>(IImporter<T> importer, T model) where T : IId;
+        Identity AddDestinationDocument<T>(string sourceId, T model) where T : IId;
+        /// <summary>
+        /// The allocator is called to make a new destination id when no existing document matches.
+        /// </summary>
+        Identity MatchImportedDocument(ImportContext context, IImporter importer, ImportedDocument source, Func<string> allocator);
+        IEnumerable<Identity> Identities { get; }
+        void TranslateId(string prefix);
+        Identity Lookup(ImportedDocument source);
+        bool ExitsInSource(string destinationId);
+    }
+}

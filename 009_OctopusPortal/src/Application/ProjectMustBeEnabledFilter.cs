@@ -1,0 +1,8 @@
+using System.Web.Mvc;
+
+namespace Octopus.Portal.Application
+{
+    public class ProjectMustBeEnabledFilter : ActionFilterAttribute
+    {
+    }
+}

@@ -1,0 +1,7 @@
+namespace Octopus.Portal.Models
+{
+    public class ManualStepModel : StepModel
+    {
+        public string Instructions { get; set; }
+    }
+}
