@@ -17,7 +17,7 @@ class NoopAuthCache : IAuthCache, IKeyedCache
    {
    }
 
-   public void InvalidateFor(Server.Extensibility.Authentication.HostServices.IOctopusPrincipal principal)
+   public void InvalidateFor(CalvaDor.Extensibility.Authentication.HostServices.IOctopusPrincipal principal)
    {
    }
 

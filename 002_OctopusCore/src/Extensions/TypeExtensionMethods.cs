@@ -171,8 +171,8 @@ namespace Octopus.Core.Extensions
             // the event type being handled.
             return handlerType.GetCompleteHierarchy()
                 .Where(t => t.IsConstructedGenericType
-                    && (t.GetGenericTypeDefinition() == typeof(Server.Extensibility.Mediator.IEventuallyHandleEvent<>)
-                        || t.GetGenericTypeDefinition() == typeof(Server.Extensibility.Mediator.IEventuallyHandleEventOnEveryNode<>))
+                    && (t.GetGenericTypeDefinition() == typeof(CalvaDor.Extensibility.Mediator.IEventuallyHandleEvent<>)
+                        || t.GetGenericTypeDefinition() == typeof(CalvaDor.Extensibility.Mediator.IEventuallyHandleEventOnEveryNode<>))
                 )
                 .Select(t => t.GenericTypeArguments.First())
                 .ToArray();

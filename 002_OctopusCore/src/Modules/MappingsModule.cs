@@ -59,7 +59,7 @@ namespace Octopus.Core.Modules
 
             // Extension configuration documents have a reserved type prefix, and an open ended range of 
             // sub types, so we can't use the generic mapping.
-            builder.Register((context) => new ExtensionConfigurationMapping<Server.Extensibility.Extensions.Infrastructure.Configuration.ExtensionConfigurationDocument>()).As<DocumentMap>();
+            builder.Register((context) => new ExtensionConfigurationMapping<CalvaDor.Extensibility.Extensions.Infrastructure.Configuration.ExtensionConfigurationDocument>()).As<DocumentMap>();
 
             // This is the list of IConfigurationDocumentMappers that are explicitly defined as services
             builder.RegisterType<WebPortalConfigurationMapping>().As<IConfigurationDocumentMapper>().InstancePerDependency();
@@ -80,7 +80,7 @@ namespace Octopus.Core.Modules
                 // Any document type deriving from ExtensionConfigurationDocument goes through the
                 // extension mapping, because those share a reserved type prefix; every other type
                 // gets the plain configuration mapping.
-                var mapperType = typeof(Server.Extensibility.Extensions.Infrastructure.Configuration.ExtensionConfigurationDocument).IsAssignableFrom(documentType)
+                var mapperType = typeof(CalvaDor.Extensibility.Extensions.Infrastructure.Configuration.ExtensionConfigurationDocument).IsAssignableFrom(documentType)
                     ? typeof(ExtensionConfigurationMapping<>)
                     : typeof(ConfigurationMapping<>);
 

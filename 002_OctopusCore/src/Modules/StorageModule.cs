@@ -121,7 +121,7 @@ namespace Octopus.Core.Modules
 
             builder.RegisterType<UserStore>()
                 .As<IUserStore>()
-                .As<Server.Extensibility.Authentication.HostServices.IUpdateableUserStore>()
+                .As<CalvaDor.Extensibility.Authentication.HostServices.IUpdateableUserStore>()
                 .As<IOctopusUserStore>()
                 .InstancePerDependency();
 
@@ -158,7 +158,7 @@ namespace Octopus.Core.Modules
                 .SingleInstance();
 
             builder.RegisterType<WebPortalConfigurationDatabaseInitializer>()
-                .As<Server.Extensibility.Extensions.Infrastructure.IExecuteWhenDatabaseInitializes>()
+                .As<CalvaDor.Extensibility.Extensions.Infrastructure.IExecuteWhenDatabaseInitializes>()
                 .InstancePerDependency();
 
             // The constructor's argument order is the order the initializers are handed over,

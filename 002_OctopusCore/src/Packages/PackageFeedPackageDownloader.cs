@@ -24,7 +24,7 @@ namespace Octopus.Core.Packages
             this.logger = logger;
         }
 
-        public async Task<StoredPackage> DownloadPackageFromCachedFeed(PackageIdentity identifier, IPackageFeedWithLocalCache cachedPackagedFeed, PackageCachePolicy packageCachePolicy, Server.Extensibility.HostServices.Diagnostics.ITaskLog log,
+        public async Task<StoredPackage> DownloadPackageFromCachedFeed(PackageIdentity identifier, IPackageFeedWithLocalCache cachedPackagedFeed, PackageCachePolicy packageCachePolicy, CalvaDor.Extensibility.HostServices.Diagnostics.ITaskLog log,
                                                                        CancellationToken cancellationToken)
         {
             // Only UseCache looks in the cache first. Any other policy always downloads.

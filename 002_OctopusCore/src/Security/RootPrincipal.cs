@@ -7,7 +7,7 @@ namespace Octopus.Core.Security
 {
     /// <summary>
     /// Overriding detaching the concrete type of the <see cref="IOctopusPrincipal"/> from
-    /// the host. This means that extensions cannot cast the <see cref="Server.Extensibility.Authentication.HostServices.IOctopusPrincipal"/>
+    /// the host. This means that extensions cannot cast the <see cref="CalvaDor.Extensibility.Authentication.HostServices.IOctopusPrincipal"/>
     /// to the concrete type <see cref="OctopusPrincipal"/> as it is a usage of host services that is not supported. 
     /// </summary>
     public class RootPrincipal(IOctopusPrincipalInternal principal)

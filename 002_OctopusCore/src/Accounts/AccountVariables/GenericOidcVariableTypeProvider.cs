@@ -10,5 +10,5 @@ namespace Octopus.Core.Accounts.AccountVariables;
 public class GenericOidcVariableTypeProvider : IVariableTypeProvider
 {
     public VariableType VariableType => GenericOidcVariableType.GenericOidcAccount;
-    public DocumentType? DocumentType => Server.Extensibility.Sashimi.Server.Contracts.DocumentType.Projects;
+    public DocumentType? DocumentType => CalvaDor.Extensibility.Sashimi.Server.Contracts.DocumentType.Projects;
 }

@@ -10,5 +10,5 @@ namespace Octopus.Core.Accounts.AccountVariables;
 public class UsernamePasswordVariableTypeProvider : IVariableTypeProvider
 {
     public VariableType VariableType => UsernamePasswordVariableType.UsernamePasswordAccount;
-    public DocumentType? DocumentType => Server.Extensibility.Sashimi.Server.Contracts.DocumentType.Projects;
+    public DocumentType? DocumentType => CalvaDor.Extensibility.Sashimi.Server.Contracts.DocumentType.Projects;
 }

@@ -32,7 +32,7 @@ namespace Octopus.Core.Features.Authentication
             await Task.CompletedTask;
             var resource = new AuthenticationResource
             {
-                AuthenticationProviders = authenticationProviders.Where(p => p.IsEnabled).Select(p => p.GetAuthenticationProviderElement()).OrderByDescending(p => p.IdentityType == Server.Extensibility.Authentication.Resources.IdentityType.UsernamePassword).ThenBy(p => p.FormsLoginEnabled).ThenBy(p => p.Name).ToList(),
+                AuthenticationProviders = authenticationProviders.Where(p => p.IsEnabled).Select(p => p.GetAuthenticationProviderElement()).OrderByDescending(p => p.IdentityType == CalvaDor.Extensibility.Authentication.Resources.IdentityType.UsernamePassword).ThenBy(p => p.FormsLoginEnabled).ThenBy(p => p.Name).ToList(),
                 AnyAuthenticationProvidersSupportPasswordManagement = authenticationProviders.Any(p => p.IsEnabled && p.SupportsPasswordManagement),
                 AutoLoginEnabled = authenticationConfigurationStore.GetIsAutoLoginEnabled(),
                 RememberMeEnabled = authenticationConfigurationStore.GetRememberMeEnabled(),

@@ -23,10 +23,10 @@ namespace Octopus.Core.Features.Environments
                 .Select(x => new DeploymentEnvironmentSettingsMetadata
                 {
                     ExtensionId = x.ExtensionId,
-                    Metadata = new Server.Extensibility.Metadata.Metadata
+                    Metadata = new CalvaDor.Extensibility.Metadata.Metadata
                     {
                         Description = x.ExtensionName,
-                        Types = new List<Server.Extensibility.Metadata.TypeMetadata>
+                        Types = new List<CalvaDor.Extensibility.Metadata.TypeMetadata>
                         {
                             new()
                             {

@@ -17,7 +17,7 @@ namespace Octopus.Core.Features.Environments
     using Core.Model.Tenants;    
     using Core.Persistence;
     using MessageContracts;
-    using Server.Extensibility.Mediator;
+    using CalvaDor.Extensibility.Mediator;
     using Server.MessageContracts.Features.DeploymentEnvironments;
     using Sashimi.Server.Contracts;
     using Tags;

@@ -176,7 +176,7 @@ namespace Octopus.Core.Features.ProcessTemplates
         /// Helm values sources that name a package parameter take the package id the using step
         /// supplies for that parameter.
         /// </summary>
-        static void UpdateHelmTemplateValuesSourcesWithUsagePackages(DeploymentAction expandedAction, Server.Extensibility.HostServices.Model.PackageReferenceCollection usageActionPackages)
+        static void UpdateHelmTemplateValuesSourcesWithUsagePackages(DeploymentAction expandedAction, CalvaDor.Extensibility.HostServices.Model.PackageReferenceCollection usageActionPackages)
         {
             const string helmTemplateValuesKey = "Octopus.Action.Helm.TemplateValuesSources";
             if (!expandedAction.Properties.TryGetValue(helmTemplateValuesKey, out var original) || string.IsNullOrWhiteSpace(original.Value))

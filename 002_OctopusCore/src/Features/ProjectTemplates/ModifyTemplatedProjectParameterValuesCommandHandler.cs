@@ -170,7 +170,7 @@ public class ModifyTemplatedProjectParameterValuesCommandHandler
             {
                 try
                 {
-                    var packageReference = JsonConvert.DeserializeObject<Server.Extensibility.HostServices.Model.PackageReference>(
+                    var packageReference = JsonConvert.DeserializeObject<CalvaDor.Extensibility.HostServices.Model.PackageReference>(
                         propertyValue.Value, JsonSerialization.GetBasicWebResponseSerializerSettings());
                     if (packageReference != null)
                     {

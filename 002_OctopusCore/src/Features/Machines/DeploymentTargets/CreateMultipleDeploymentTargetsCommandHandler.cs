@@ -118,7 +118,7 @@ namespace Octopus.Core.Features.Machines.DeploymentTargets
         /// Groups by target type so each type is checked with its total new count; the first type
         /// that exceeds its limit throws and later types are not checked.
         /// </summary>
-        internal static void EnsureLicenseAllowsMoreDeploymentTargets(ILicenseChecker licenseChecker, IEnumerable<Server.Extensibility.Sashimi.Server.Contracts.DeploymentTargetType> deploymentTargetTypes)
+        internal static void EnsureLicenseAllowsMoreDeploymentTargets(ILicenseChecker licenseChecker, IEnumerable<CalvaDor.Extensibility.Sashimi.Server.Contracts.DeploymentTargetType> deploymentTargetTypes)
         {
             var counts = from t in deploymentTargetTypes
                          group t by t

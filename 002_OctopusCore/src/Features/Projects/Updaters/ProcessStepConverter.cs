@@ -148,7 +148,7 @@ public class ProcessStepConverter
             IsRequired = action.IsRequired,
             WorkerPoolIdOrName = action.WorkerPoolId,
             WorkerPoolVariable = action.WorkerPoolVariable,
-            Container = new Server.Extensibility.Sashimi.Server.Contracts.Endpoints.DeploymentActionContainer
+            Container = new CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints.DeploymentActionContainer
             {
                 Image = action.Container.Image,
                 FeedIdOrName = action.Container.FeedId,

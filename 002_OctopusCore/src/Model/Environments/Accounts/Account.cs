@@ -212,7 +212,7 @@ namespace Octopus.Core.Model.Environments.Accounts
             if (Details is not IExpandVariableForAccountDetails expand)
                 return Enumerable.Empty<VariableDeclaration>();
 
-            var original = new Server.Extensibility.Sashimi.Server.Contracts.Variables.Variable(variableDeclaration.Name, variableDeclaration.Value, variableDeclaration.Type);
+            var original = new CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables.Variable(variableDeclaration.Name, variableDeclaration.Value, variableDeclaration.Type);
             return Details.ExpandVariable(original).Select(v => new VariableDeclaration(v.Name, v.Value, v.Type, variableDeclaration.Scope, variableDeclaration.Description));
         }
 

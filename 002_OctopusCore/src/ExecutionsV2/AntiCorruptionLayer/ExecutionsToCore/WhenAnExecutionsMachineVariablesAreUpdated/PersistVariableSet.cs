@@ -56,7 +56,7 @@ public class PersistVariableSet(
     }
 
     private async Task UpdateVariableSet(
-        Server.ExecutionsV2.MessageContracts.ServiceBus.TinyType.ModellingExecutionId modellingExecutionId,
+        CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType.ModellingExecutionId modellingExecutionId,
         VariableCollection variableCollection,
         CancellationToken cancellationToken)
     {
@@ -117,7 +117,7 @@ public class PersistVariableSet(
     }
 
     private async Task<VariableSetIdentifier> GetVariableSetIdentifierByModellingExecutionId(
-        Server.ExecutionsV2.MessageContracts.ServiceBus.TinyType.ModellingExecutionId modellingExecutionId,
+        CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType.ModellingExecutionId modellingExecutionId,
         CancellationToken cancellationToken)
     {
         string? variableSetId = null;

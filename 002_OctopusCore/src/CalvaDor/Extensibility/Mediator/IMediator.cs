@@ -1,0 +1,14 @@
+namespace CalvaDor.Extensibility.Mediator;
+
+/// <summary>
+/// Sends a command or a request to the one handler registered for its type and hands back that
+/// handler's response (Octopus.Core.Infrastructure.Mediator.AutofacMediator dispatches them).
+/// </summary>
+public interface IMediator
+{
+    Task<TResponse> Do<TCommand, TResponse>(ICommand<TCommand, TResponse> command, CancellationToken cancellationToken)
+        where TCommand : ICommand<TCommand, TResponse>;
+
+    Task<TResponse> Request<TRequest, TResponse>(IRequest<TRequest, TResponse> request, CancellationToken cancellationToken)
+        where TRequest : IRequest<TRequest, TResponse>;
+}
