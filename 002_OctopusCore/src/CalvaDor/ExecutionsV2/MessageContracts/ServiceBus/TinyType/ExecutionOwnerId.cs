@@ -1,0 +1,13 @@
+using Octopus.TinyTypes;
+
+namespace CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
+
+/// <summary>
+/// The id of the document that owns an execution: the project of a deployment or the runbook of a runbook run.
+/// </summary>
+public class ExecutionOwnerId : CaseSensitiveStringTinyType
+{
+    public ExecutionOwnerId(string value) : base(value)
+    {
+    }
+}

@@ -1,0 +1,13 @@
+using Octopus.TinyTypes;
+
+namespace CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
+
+/// <summary>
+/// The id, in the core model, of what a process execution runs: a deployment id or a runbook run id.
+/// </summary>
+public class ModellingExecutionId : CaseSensitiveStringTinyType
+{
+    public ModellingExecutionId(string value) : base(value)
+    {
+    }
+}
