@@ -1,7 +1,7 @@
 using System;
 using System.Net.Http;
 using Octopus.Core.Extensions;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
+using Octopus.Core.Http;
 using CalvaDor.Extensibility.HostServices.Licensing;
 using Octopus.DynamicWorkers.Client;
 

@@ -6,7 +6,6 @@ using System.Net.Http.Headers;
 using Microsoft.AspNetCore.Http;
 using Octopus.Core.Orca;
 using Octopus.Data.Model;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
 
 namespace Octopus.Core.Http
 {

@@ -1,6 +1,5 @@
 using System.Net;
 using Octopus.Core.Http;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
 
 namespace Octopus.Core.Orca
 {

@@ -10,7 +10,7 @@ using Octopus.Core.Persistence;
 using Octopus.Variables;
 using Octopus.Variables.Special;
 using CalvaDor.Extensibility.HostServices.Model;
-using CalvaDor.Extensibility.Resources;
+using Octopus.Core.Resources;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.Feeds;

@@ -8,7 +8,7 @@ using Octopus.Core.Features.Licensing;
 using Octopus.Core.Features.Licensing.LicenseKeys;
 using Octopus.Core.Properties;
 using Octopus.Data;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
+using Octopus.Core.Http;
 using Serilog;
 
 namespace Octopus.Core.StepPackages

@@ -1,6 +1,6 @@
 using System.Net.Http;
 using Octopus.Core.Model.Signing;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
+using Octopus.Core.Http;
 using CalvaDor.Extensibility.HostServices.AI;
 
 namespace Octopus.Core.Features.AI

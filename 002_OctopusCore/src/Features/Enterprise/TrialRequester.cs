@@ -6,7 +6,7 @@ using Octopus.Core.Features.Licensing;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence;
 using Octopus.Core.Security;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
+using Octopus.Core.Http;
 using CalvaDor.Extensibility.HostServices.Licensing;
 using CalvaDor.MessageContracts.Features.Users;
 

@@ -5,7 +5,7 @@ using System.Threading.Tasks;
 using Octopus.Core.Features.Licensing;
 using Octopus.Core.Persistence;
 using Octopus.Core.Security;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
+using Octopus.Core.Http;
 using CalvaDor.Extensibility.HostServices.Licensing;
 
 namespace Octopus.Core.Features.FeatureTrial;

@@ -8,7 +8,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Octopus.Core.Features.GitHub.AppClientContracts;
 using Octopus.Core.Model.GitHub;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
+using Octopus.Core.Http;
 using Serilog;
 
 namespace Octopus.Core.Features.GitHub;

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using Octokit;
 using Octopus.Core.Model.GitHub;
 using Octopus.Data.Model;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
+using Octopus.Core.Http;
 
 namespace Octopus.Core.Features.GitHub;
 

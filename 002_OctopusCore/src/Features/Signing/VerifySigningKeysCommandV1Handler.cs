@@ -11,7 +11,7 @@ using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Signing;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Authentication.HostServices;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
+using Octopus.Core.Http;
 using CalvaDor.Extensibility.Mediator;
 using JsonWebKey = Octopus.Core.Features.JsonWebKeys.MessageContracts.JsonWebKey;
 

@@ -11,7 +11,7 @@ using NuGet.Versioning;
 using Octopus.Core.Features.WorkerToolsLatestImages.MessageContracts;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Diagnostics;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
+using Octopus.Core.Http;
 using CalvaDor.Extensibility.Mediator;
 using Octopus.Time;
 

@@ -1,4 +1,4 @@
-using CalvaDor.Extensibility.Resources;
+using Octopus.Core.Resources;
 using CalvaDor.MessageContracts;
 
 namespace Octopus.Core.Mapping.Mappings;

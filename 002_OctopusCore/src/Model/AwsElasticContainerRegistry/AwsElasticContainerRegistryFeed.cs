@@ -5,7 +5,7 @@ using Octopus.Core.Model.Feeds;
 using Octopus.Core.Packages;
 using Octopus.Data.Model;
 using Octopus.Data.Model.Cloning;
-using CalvaDor.Extensibility.Resources;
+using Octopus.Core.Resources;
 using CalvaDor.MessageContracts.Features.Feeds;
 using CalvaDor.MessageContracts.Features.Spaces;
 

@@ -10,7 +10,7 @@ using Octopus.Core.Plugins.Deployment.Conventions;
 using Octopus.Data;
 using Octopus.Data.Model;
 using Octopus.Data.Storage.User;
-using CalvaDor.Extensibility.Resources;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Model.Docker
 {

@@ -4,7 +4,7 @@ using Newtonsoft.Json;
 using System.ComponentModel.DataAnnotations.Schema;
 using Octopus.Core.Packages;
 using Octopus.Core.Validation;
-using CalvaDor.Extensibility.Resources;
+using Octopus.Core.Resources;
 using Octopus.Data.Model.Cloning;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;

@@ -6,7 +6,7 @@ using Newtonsoft.Json;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Packages;
 using Octopus.Core.Validation;
-using CalvaDor.Extensibility.Resources;
+using Octopus.Core.Resources;
 using CalvaDor.MessageContracts.Features.Feeds;
 using CalvaDor.MessageContracts.Features.Spaces;
 using Net = System.Net;

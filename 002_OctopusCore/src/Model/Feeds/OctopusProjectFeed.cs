@@ -1,6 +1,6 @@
 using Octopus.Core.Packages;
 using Octopus.Data.Model.Cloning;
-using CalvaDor.Extensibility.Resources;
+using Octopus.Core.Resources;
 using CalvaDor.MessageContracts.Features.Feeds;
 using CalvaDor.MessageContracts.Features.Spaces;
 

@@ -6,7 +6,7 @@ using Octopus.Core.Packages;
 using Octopus.Core.Validation;
 using Octopus.Data.Model;
 using Octopus.Data.Model.Cloning;
-using CalvaDor.Extensibility.Resources;
+using Octopus.Core.Resources;
 using CalvaDor.MessageContracts.Features.Feeds;
 using CalvaDor.MessageContracts.Features.Spaces;
 using System.ComponentModel.DataAnnotations.Schema;

@@ -14,7 +14,6 @@ using Octopus.Core.Http;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Packages.Extraction;
 using Octopus.CoreUtilities.Extensions;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
 using Octopus.Shared.Util;
 using Path = System.IO.Path;
 

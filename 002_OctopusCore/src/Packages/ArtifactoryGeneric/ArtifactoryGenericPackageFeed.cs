@@ -11,7 +11,7 @@ using Octopus.Core.Features.FeedBatchOperations;
 using Octopus.Core.Model.Artifactory;
 using Octopus.Core.Model.Exceptions;
 using Octopus.CoreUtilities.Extensions;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
+using Octopus.Core.Http;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Mappings;
 using Octopus.Shared.Util;

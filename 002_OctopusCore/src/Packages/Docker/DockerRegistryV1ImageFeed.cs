@@ -22,7 +22,7 @@ using Octopus.Core.Packages.Common;
 using Octopus.Core.Packages.Metadata;
 using Octopus.Core.PackageVersionResolution;
 using Octopus.Core.PackageVersionResolution.Docker;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
+using Octopus.Core.Http;
 using Octopus.TinyTypes;
 using Serilog;
 

@@ -17,7 +17,6 @@ using Octopus.Core.Packages.Extraction;
 using Octopus.Core.Validation;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Diagnostics;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using Octopus.Shared.Util;
 using Octopus.Versioning;

@@ -6,7 +6,7 @@ using Octopus.Core.Model.Npm;
 using Octopus.Core.Validation;
 using Octopus.Data.Model;
 using Octopus.Diagnostics;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
+using Octopus.Core.Http;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using Octopus.Shared.Util;
 using Octopus.Versioning;

@@ -7,7 +7,7 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
+using Octopus.Core.Http;
 using Octopus.Core.Authentication;
 using Octopus.Core.Features.SmtpConfiguration;
 using Octopus.Core.Model.Smtp;

@@ -10,7 +10,7 @@ using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Security.Permissions;
 using Octopus.Data.Model;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Configuration;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
+using Octopus.Core.Http;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.IssueTrackers;
 using CalvaDor.MessageContracts.Features.IssueTrackers.GitHub;

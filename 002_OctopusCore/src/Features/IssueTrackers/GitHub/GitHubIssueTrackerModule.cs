@@ -3,7 +3,7 @@ using Octokit;
 using Octopus.Core.Features.IssueTrackers.GitHub.Configuration;
 using Octopus.Core.Features.IssueTrackers.GitHub.WorkItems;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Configuration;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
+using Octopus.Core.Http;
 using CalvaDor.Extensibility.Extensions.WorkItems;
 using Serilog;
 

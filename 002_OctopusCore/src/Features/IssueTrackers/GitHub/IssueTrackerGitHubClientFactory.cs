@@ -2,7 +2,7 @@ using System;
 using System.Reflection;
 using Octokit;
 using Octopus.Data.Model;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
+using Octopus.Core.Http;
 using Serilog;
 
 namespace Octopus.Core.Features.IssueTrackers.GitHub;

@@ -13,7 +13,7 @@ using Octopus.Core.Features.Licensing.LicenseKeys;
 using Octopus.Core.Features.Telemetry.SnapshotTelemetry.ExecutionsV2;
 using Octopus.Core.Properties;
 using Octopus.Diagnostics;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
+using Octopus.Core.Http;
 using CalvaDor.Extensibility.HostServices.Licensing;
 using Octopus.Shared.Util;
 using Octopus.Time;

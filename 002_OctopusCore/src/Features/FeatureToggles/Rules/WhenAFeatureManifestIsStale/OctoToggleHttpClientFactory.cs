@@ -2,7 +2,7 @@ using System;
 using System.Net.Http;
 using Octopus.Core.Model.FeatureToggles;
 using Octopus.Core.Model.Signing;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
+using Octopus.Core.Http;
 
 namespace Octopus.Core.Features.FeatureToggles.Rules.WhenAFeatureManifestIsStale;
 

@@ -18,7 +18,7 @@ using Octopus.Core.Model.Telemetry;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence;
 using Octopus.Core.Properties;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
+using Octopus.Core.Http;
 using CalvaDor.Extensibility.HostServices.Licensing;
 using CalvaDor.MessageContracts.Features.Users;
 using Octopus.Time;

@@ -1,5 +1,5 @@
 using System;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
+using Octopus.Core.Http;
 
 namespace Octopus.Core.Features.Toggles.Rules.WhenAFeatureIsCreatedOrModified
 {

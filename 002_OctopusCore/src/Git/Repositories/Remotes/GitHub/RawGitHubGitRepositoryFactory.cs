@@ -10,7 +10,7 @@ using Octopus.Git.Repositories;
 using Octopus.Git.Repositories.GitHub;
 using Octopus.Git.Repositories.GitHub.Caching;
 using Octopus.Git.Repositories.References;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
+using Octopus.Core.Http;
 
 namespace Octopus.Core.Git.Repositories.Remotes.GitHub
 {

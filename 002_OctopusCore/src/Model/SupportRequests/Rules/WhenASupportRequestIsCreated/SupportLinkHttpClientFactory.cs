@@ -1,5 +1,5 @@
 using Octopus.Core.Model.Signing;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
+using Octopus.Core.Http;
 
 namespace Octopus.Core.Model.SupportRequests.Rules.WhenASupportRequestIsCreated
 {

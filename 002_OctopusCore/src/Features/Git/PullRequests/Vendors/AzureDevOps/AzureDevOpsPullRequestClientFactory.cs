@@ -1,6 +1,6 @@
 using System.Net.Http.Headers;
 using Octopus.Git.Credentials;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
+using Octopus.Core.Http;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 
 namespace Octopus.Core.Features.Git.PullRequests.Vendors.AzureDevOps;
