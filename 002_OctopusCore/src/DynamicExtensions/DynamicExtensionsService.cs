@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Octopus.Core.Features.Licensing;
 using Octopus.Core.Serialization;
 using Octopus.Core.Http;
-using CalvaDor.Extensibility.HostServices.Licensing;
 
 namespace Octopus.Core.DynamicExtensions
 {

@@ -2,7 +2,7 @@ using System;
 using System.Net.Http;
 using Octopus.Core.Extensions;
 using Octopus.Core.Http;
-using CalvaDor.Extensibility.HostServices.Licensing;
+using Octopus.Core.Features.Licensing;
 using Octopus.DynamicWorkers.Client;
 
 namespace Octopus.Core.DynamicWorkerPool

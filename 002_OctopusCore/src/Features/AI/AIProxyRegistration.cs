@@ -11,7 +11,6 @@ using Octopus.Core.Features.Licensing;
 using Octopus.Core.Model.Signing;
 using Octopus.Core.Persistence;
 using Octopus.Core.Model.Signing.MessageContracts;
-using CalvaDor.Extensibility.HostServices.Licensing;
 using Serilog;
 
 #nullable enable

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using Octopus.Core.DynamicExtensions;
 using Octopus.Core.Features.DynamicExtensions.MessageContracts;
 using Octopus.Core.Resources;
-using CalvaDor.Extensibility.HostServices.Licensing;
+using Octopus.Core.Features.Licensing;
 using CalvaDor.Extensibility.Mediator;
 
 namespace Octopus.Core.Features.DynamicExtensions;

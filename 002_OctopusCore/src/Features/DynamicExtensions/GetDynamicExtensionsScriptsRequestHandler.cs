@@ -7,7 +7,6 @@ using Octopus.Core.Features.DynamicExtensions.MessageContracts;
 using Octopus.Core.Features.Licensing;
 using Octopus.Core.Properties;
 using Octopus.Core.Resources;
-using CalvaDor.Extensibility.HostServices.Licensing;
 using CalvaDor.Extensibility.Mediator;
 
 namespace Octopus.Core.Features.DynamicExtensions;

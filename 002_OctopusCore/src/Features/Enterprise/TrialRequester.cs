@@ -7,7 +7,6 @@ using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence;
 using Octopus.Core.Security;
 using Octopus.Core.Http;
-using CalvaDor.Extensibility.HostServices.Licensing;
 using CalvaDor.MessageContracts.Features.Users;
 
 namespace Octopus.Core.Features.Enterprise;

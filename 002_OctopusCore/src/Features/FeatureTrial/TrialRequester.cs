@@ -6,7 +6,6 @@ using Octopus.Core.Features.Licensing;
 using Octopus.Core.Persistence;
 using Octopus.Core.Security;
 using Octopus.Core.Http;
-using CalvaDor.Extensibility.HostServices.Licensing;
 
 namespace Octopus.Core.Features.FeatureTrial;
 

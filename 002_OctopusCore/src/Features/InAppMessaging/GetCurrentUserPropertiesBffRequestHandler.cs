@@ -9,7 +9,6 @@ using Octopus.Core.Model.Installation;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence;
 using Octopus.Core.Properties;
-using CalvaDor.Extensibility.HostServices.Licensing;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Users;
 

@@ -2,7 +2,7 @@ using System;
 using System.Data;
 using Octopus.Core.Model.Installation;
 using Octopus.Core.RelationalStorage;
-using CalvaDor.Extensibility.HostServices.Licensing;
+using Octopus.Core.Features.Licensing;
 
 namespace Octopus.Core.Features.Installations
 {

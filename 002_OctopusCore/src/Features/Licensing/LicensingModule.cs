@@ -7,7 +7,6 @@ using Octopus.Core.Features.Licensing.Schemes.Policies;
 using Octopus.Core.Features.ServerTasks;
 using Octopus.Core.Infrastructure.AssemblyScanning;
 using Octopus.Core.RelationalStorage;
-using CalvaDor.Extensibility.HostServices.Licensing;
 
 namespace Octopus.Core.Features.Licensing
 {

@@ -14,7 +14,6 @@ using Octopus.Core.Orchestration;
 using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
-using CalvaDor.Extensibility.HostServices.Licensing;
 using Octopus.TinyTypes;
 using Serilog;
 using Serilog.Context;

@@ -9,7 +9,7 @@ using Microsoft.IdentityModel.Tokens;
 using Octopus.Core.Configuration;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
-using CalvaDor.Extensibility.HostServices.Licensing;
+using Octopus.Core.Features.Licensing;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.FeatureToggles;
 using CalvaDor.MessageContracts.Features.Projects;

@@ -8,7 +8,6 @@ using Octopus.Core.Features.Licensing;
 using Octopus.Core.Model.Clustering;
 using Octopus.Core.Util.WebClient;
 using Octopus.Diagnostics;
-using CalvaDor.Extensibility.HostServices.Licensing;
 using Octopus.Shared.Util;
 
 namespace Octopus.Core.Features.Telemetry.Performance

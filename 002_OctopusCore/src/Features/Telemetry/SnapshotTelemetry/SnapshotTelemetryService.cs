@@ -14,7 +14,6 @@ using Octopus.Core.Features.Telemetry.SnapshotTelemetry.ExecutionsV2;
 using Octopus.Core.Properties;
 using Octopus.Diagnostics;
 using Octopus.Core.Http;
-using CalvaDor.Extensibility.HostServices.Licensing;
 using Octopus.Shared.Util;
 using Octopus.Time;
 using Serilog;

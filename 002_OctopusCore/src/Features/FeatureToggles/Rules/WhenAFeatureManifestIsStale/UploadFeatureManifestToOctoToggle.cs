@@ -14,7 +14,6 @@ using Octopus.Core.Model.Signing.MessageContracts;
 using Octopus.Core.Persistence;
 using Octopus.Core.Infrastructure.ServiceBus;
 using Octopus.Core.Util;
-using CalvaDor.Extensibility.HostServices.Licensing;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.FeatureToggles;
 using CalvaDor.MessageContracts.Features.FeatureToggles.Events;

@@ -3,7 +3,6 @@ using Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Amplitude;
 using Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Adora.MessageContracts;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence;
-using CalvaDor.Extensibility.HostServices.Licensing;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Users;
 

@@ -19,7 +19,6 @@ using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence;
 using Octopus.Core.Properties;
 using Octopus.Core.Http;
-using CalvaDor.Extensibility.HostServices.Licensing;
 using CalvaDor.MessageContracts.Features.Users;
 using Octopus.Time;
 

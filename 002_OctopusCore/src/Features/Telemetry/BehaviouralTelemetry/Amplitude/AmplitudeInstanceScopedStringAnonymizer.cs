@@ -1,4 +1,4 @@
-using CalvaDor.Extensibility.HostServices.Licensing;
+using Octopus.Core.Features.Licensing;
 
 namespace Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Amplitude;
 

@@ -1,5 +1,5 @@
 using Octopus.Data.Model.User;
-using CalvaDor.Extensibility.HostServices.Licensing;
+using Octopus.Core.Features.Licensing;
 
 namespace Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Amplitude;
 

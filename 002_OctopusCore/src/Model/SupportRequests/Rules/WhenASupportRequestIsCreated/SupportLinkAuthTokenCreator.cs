@@ -3,7 +3,7 @@ using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
 using Octopus.Core.Configuration;
 using Octopus.Core.Model.Signing;
-using CalvaDor.Extensibility.HostServices.Licensing;
+using Octopus.Core.Features.Licensing;
 
 namespace Octopus.Core.Model.SupportRequests.Rules.WhenASupportRequestIsCreated
 {

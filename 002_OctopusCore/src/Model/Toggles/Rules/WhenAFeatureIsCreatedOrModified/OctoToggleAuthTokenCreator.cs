@@ -4,7 +4,7 @@ using System.Security.Claims;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
 using Octopus.Core.Configuration;
-using CalvaDor.Extensibility.HostServices.Licensing;
+using Octopus.Core.Features.Licensing;
 using Octopus.Time;
 
 namespace Octopus.Core.Model.Toggles.Rules.WhenAFeatureIsCreatedOrModified;

@@ -14,7 +14,6 @@ using Octopus.Core.Features.Projects.MessageContracts;
 using Octopus.Core.Infrastructure.ServiceBus;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.HostServices.Licensing;
 using CalvaDor.MessageContracts.Features.Toggles;
 using CalvaDor.MessageContracts.Features.Toggles.Events;
 using Octopus.Core.Model.Projects;
