@@ -1,0 +1,20 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+
+namespace CalvaDor.MessageContracts.Attributes;
+
+/// <summary>
+/// A page's take must not be negative; a missing value passes.
+/// </summary>
+[AttributeUsage(AttributeTargets.Property)]
+public sealed class PaginationTakeValidatorAttribute : ValidationAttribute
+{
+    public PaginationTakeValidatorAttribute() : base("{0} must be zero or greater.")
+    {
+    }
+
+    public override bool IsValid(object? value)
+    {
+        return value is null || value is int take && take >= 0;
+    }
+}

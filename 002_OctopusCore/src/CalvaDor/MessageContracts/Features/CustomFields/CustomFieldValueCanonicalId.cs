@@ -1,0 +1,23 @@
+using System.Diagnostics.CodeAnalysis;
+using Octopus.TinyTypes;
+
+namespace CalvaDor.MessageContracts.Features.CustomFields;
+
+/// <summary>
+/// Holds the id of a custom field value canonical as a string, compared without regard to case.
+/// </summary>
+public class CustomFieldValueCanonicalId : CaseInsensitiveStringTinyType, IIdTinyType
+{
+    public CustomFieldValueCanonicalId(string value) : base(value)
+    {
+    }
+}
+
+public static class CustomFieldValueCanonicalIdExtensionMethods
+{
+    /// <summary>
+    /// A null string gives a null id, so optional values convert without a guard at the call site.
+    /// </summary>
+    [return: NotNullIfNotNull(nameof(value))]
+    public static CustomFieldValueCanonicalId? ToCustomFieldValueCanonicalId(this string? value) => value == null ? null : new CustomFieldValueCanonicalId(value);
+}

@@ -1,0 +1,23 @@
+using System.Diagnostics.CodeAnalysis;
+using Octopus.TinyTypes;
+
+namespace CalvaDor.MessageContracts.Features.ServerTasks;
+
+/// <summary>
+/// Holds the id of a external server task as a string, compared without regard to case.
+/// </summary>
+public class ExternalServerTaskId : CaseInsensitiveStringTinyType, IIdTinyType
+{
+    public ExternalServerTaskId(string value) : base(value)
+    {
+    }
+}
+
+public static class ExternalServerTaskIdExtensionMethods
+{
+    /// <summary>
+    /// A null string gives a null id, so optional values convert without a guard at the call site.
+    /// </summary>
+    [return: NotNullIfNotNull(nameof(value))]
+    public static ExternalServerTaskId? ToExternalServerTaskId(this string? value) => value == null ? null : new ExternalServerTaskId(value);
+}
