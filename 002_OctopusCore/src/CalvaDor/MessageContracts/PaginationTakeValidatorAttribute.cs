@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel.DataAnnotations;
 
-namespace CalvaDor.MessageContracts.Attributes;
+namespace CalvaDor.MessageContracts;
 
 /// <summary>
 /// A page's take must not be negative; a missing value passes.

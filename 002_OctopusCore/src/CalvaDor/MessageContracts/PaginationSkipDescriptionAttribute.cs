@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 
-namespace CalvaDor.MessageContracts.Attributes;
+namespace CalvaDor.MessageContracts;
 
 /// <summary>
 /// Describes a page's skip property for the API documentation.
