@@ -1,0 +1,8 @@
+namespace CalvaDor.MessageContracts;
+
+/// <summary>
+/// Marks a request message contract, one that only reads.
+/// </summary>
+public interface IRequestMessageContract
+{
+}

@@ -1,0 +1,45 @@
+using System;
+using System.Collections.Generic;
+
+namespace CalvaDor.MessageContracts;
+
+/// <summary>
+/// The links of an API resource by name ("Self", "Web", ...); names compare without regard to
+/// case, and adding a name again replaces its link.
+/// </summary>
+public class LinkCollection : Dictionary<string, Href>
+{
+    public LinkCollection() : base(StringComparer.OrdinalIgnoreCase)
+    {
+    }
+
+    /// <summary>
+    /// A collection holding only the resource's own link.
+    /// </summary>
+    public static LinkCollection Self(Href href)
+    {
+        return new LinkCollection().Add("Self", href);
+    }
+
+    /// <summary>
+    /// Adds the link and returns this collection, so that links can be chained.
+    /// </summary>
+    public new LinkCollection Add(string name, Href value)
+    {
+        this[name] = value;
+        return this;
+    }
+
+    /// <summary>
+    /// The links are read before this collection is cleared, so it can be replaced by itself.
+    /// </summary>
+    public void ReplaceAll(LinkCollection links)
+    {
+        var newLinks = new List<KeyValuePair<string, Href>>(links);
+        Clear();
+        foreach (var link in newLinks)
+        {
+            this[link.Key] = link.Value;
+        }
+    }
+}

@@ -1,0 +1,21 @@
+namespace CalvaDor.MessageContracts;
+
+/// <summary>
+/// The base of a resource the API returns: its id and its links, which start empty.
+/// </summary>
+public abstract class Resource : IResource
+{
+    public string Id { get; set; } = default!;
+
+    public LinkCollection Links { get; set; } = new();
+}
+
+/// <summary>
+/// The base of a resource whose id has a type of its own.
+/// </summary>
+public abstract class Resource<TId> : IResource<TId>
+{
+    public TId Id { get; set; } = default!;
+
+    public LinkCollection Links { get; set; } = new();
+}
