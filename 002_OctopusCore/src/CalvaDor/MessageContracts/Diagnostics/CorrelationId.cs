@@ -16,7 +16,7 @@ public class CorrelationId : CaseInsensitiveStringTinyType, IIdTinyType
 public static class CorrelationIdExtensionMethods
 {
     /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
+    /// A null string gives null, so optional values convert without a guard at the call site.
     /// </summary>
     [return: NotNullIfNotNull(nameof(value))]
     public static CorrelationId? ToCorrelationId(this string? value) => value == null ? null : new CorrelationId(value);

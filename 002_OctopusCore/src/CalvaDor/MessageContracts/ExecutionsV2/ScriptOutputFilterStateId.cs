@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using Octopus.TinyTypes;
 
 namespace CalvaDor.MessageContracts.ExecutionsV2;
@@ -11,13 +10,4 @@ public class ScriptOutputFilterStateId : CaseInsensitiveStringTinyType, IIdTinyT
     public ScriptOutputFilterStateId(string value) : base(value)
     {
     }
-}
-
-public static class ScriptOutputFilterStateIdExtensionMethods
-{
-    /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
-    /// </summary>
-    [return: NotNullIfNotNull(nameof(value))]
-    public static ScriptOutputFilterStateId? ToScriptOutputFilterStateId(this string? value) => value == null ? null : new ScriptOutputFilterStateId(value);
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using Octopus.TinyTypes;
 
 namespace CalvaDor.MessageContracts.Features.Approvals;
@@ -11,13 +10,4 @@ public class ApprovalId : CaseInsensitiveStringTinyType, IIdTinyType
     public ApprovalId(string value) : base(value)
     {
     }
-}
-
-public static class ApprovalIdExtensionMethods
-{
-    /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
-    /// </summary>
-    [return: NotNullIfNotNull(nameof(value))]
-    public static ApprovalId? ToApprovalId(this string? value) => value == null ? null : new ApprovalId(value);
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using Octopus.TinyTypes;
 
 namespace CalvaDor.MessageContracts.Features.CustomFields;
@@ -11,16 +10,4 @@ public class CustomFieldValueCanonicalIdOrName : CaseInsensitiveStringTinyType, 
     public CustomFieldValueCanonicalIdOrName(string value) : base(value)
     {
     }
-}
-
-public static class CustomFieldValueCanonicalIdOrNameExtensionMethods
-{
-    /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
-    /// </summary>
-    [return: NotNullIfNotNull(nameof(value))]
-    public static CustomFieldValueCanonicalIdOrName? ToCustomFieldValueCanonicalIdOrName(this string? value) => value == null ? null : new CustomFieldValueCanonicalIdOrName(value);
-
-    [return: NotNullIfNotNull(nameof(value))]
-    public static CustomFieldValueCanonicalIdOrName? ToCustomFieldValueCanonicalIdOrName(this CustomFieldValueCanonicalId? value) => value == null ? null : new CustomFieldValueCanonicalIdOrName(value.Value);
 }

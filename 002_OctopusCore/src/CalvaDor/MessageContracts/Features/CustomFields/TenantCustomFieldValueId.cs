@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using Octopus.TinyTypes;
 
 namespace CalvaDor.MessageContracts.Features.CustomFields;
@@ -11,13 +10,4 @@ public class TenantCustomFieldValueId : CaseInsensitiveStringTinyType, IIdTinyTy
     public TenantCustomFieldValueId(string value) : base(value)
     {
     }
-}
-
-public static class TenantCustomFieldValueIdExtensionMethods
-{
-    /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
-    /// </summary>
-    [return: NotNullIfNotNull(nameof(value))]
-    public static TenantCustomFieldValueId? ToTenantCustomFieldValueId(this string? value) => value == null ? null : new TenantCustomFieldValueId(value);
 }

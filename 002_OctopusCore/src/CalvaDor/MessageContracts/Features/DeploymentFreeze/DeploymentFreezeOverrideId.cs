@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using Octopus.TinyTypes;
 
 namespace CalvaDor.MessageContracts.Features.DeploymentFreeze;
@@ -11,13 +10,4 @@ public class DeploymentFreezeOverrideId : CaseInsensitiveStringTinyType, IIdTiny
     public DeploymentFreezeOverrideId(string value) : base(value)
     {
     }
-}
-
-public static class DeploymentFreezeOverrideIdExtensionMethods
-{
-    /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
-    /// </summary>
-    [return: NotNullIfNotNull(nameof(value))]
-    public static DeploymentFreezeOverrideId? ToDeploymentFreezeOverrideId(this string? value) => value == null ? null : new DeploymentFreezeOverrideId(value);
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using Octopus.TinyTypes;
 
 namespace CalvaDor.MessageContracts.Features.FeatureToggles;
@@ -11,13 +10,4 @@ public class FeatureToggleId : CaseInsensitiveStringTinyType, IIdTinyType
     public FeatureToggleId(string value) : base(value)
     {
     }
-}
-
-public static class FeatureToggleIdExtensionMethods
-{
-    /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
-    /// </summary>
-    [return: NotNullIfNotNull(nameof(value))]
-    public static FeatureToggleId? ToFeatureToggleId(this string? value) => value == null ? null : new FeatureToggleId(value);
 }

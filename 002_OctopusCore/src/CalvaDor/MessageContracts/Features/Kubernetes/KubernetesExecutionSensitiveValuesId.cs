@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using Octopus.TinyTypes;
 
 namespace CalvaDor.MessageContracts.Features.Kubernetes;
@@ -11,13 +10,4 @@ public class KubernetesExecutionSensitiveValuesId : CaseInsensitiveStringTinyTyp
     public KubernetesExecutionSensitiveValuesId(string value) : base(value)
     {
     }
-}
-
-public static class KubernetesExecutionSensitiveValuesIdExtensionMethods
-{
-    /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
-    /// </summary>
-    [return: NotNullIfNotNull(nameof(value))]
-    public static KubernetesExecutionSensitiveValuesId? ToKubernetesExecutionSensitiveValuesId(this string? value) => value == null ? null : new KubernetesExecutionSensitiveValuesId(value);
 }

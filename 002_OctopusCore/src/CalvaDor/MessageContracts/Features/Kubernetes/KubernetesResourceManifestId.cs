@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using Octopus.TinyTypes;
 
 namespace CalvaDor.MessageContracts.Features.Kubernetes;
@@ -11,13 +10,4 @@ public class KubernetesResourceManifestId : CaseInsensitiveStringTinyType, IIdTi
     public KubernetesResourceManifestId(string value) : base(value)
     {
     }
-}
-
-public static class KubernetesResourceManifestIdExtensionMethods
-{
-    /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
-    /// </summary>
-    [return: NotNullIfNotNull(nameof(value))]
-    public static KubernetesResourceManifestId? ToKubernetesResourceManifestId(this string? value) => value == null ? null : new KubernetesResourceManifestId(value);
 }

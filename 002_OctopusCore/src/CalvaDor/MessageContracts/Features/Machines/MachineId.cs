@@ -16,7 +16,7 @@ public class MachineId : CaseInsensitiveStringTinyType, IIdTinyType
 public static class MachineIdExtensionMethods
 {
     /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
+    /// A null string gives null, so optional values convert without a guard at the call site.
     /// </summary>
     [return: NotNullIfNotNull(nameof(value))]
     public static MachineId? ToMachineId(this string? value) => value == null ? null : new MachineId(value);

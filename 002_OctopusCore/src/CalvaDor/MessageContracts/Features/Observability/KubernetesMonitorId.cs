@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using Octopus.TinyTypes;
 
 namespace CalvaDor.MessageContracts.Features.Observability;
@@ -11,13 +10,4 @@ public class KubernetesMonitorId : CaseInsensitiveStringTinyType, IIdTinyType
     public KubernetesMonitorId(string value) : base(value)
     {
     }
-}
-
-public static class KubernetesMonitorIdExtensionMethods
-{
-    /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
-    /// </summary>
-    [return: NotNullIfNotNull(nameof(value))]
-    public static KubernetesMonitorId? ToKubernetesMonitorId(this string? value) => value == null ? null : new KubernetesMonitorId(value);
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using Octopus.TinyTypes;
 
 namespace CalvaDor.MessageContracts.Features.Projects;
@@ -11,13 +10,4 @@ public class RunbookName : CaseInsensitiveStringTinyType
     public RunbookName(string value) : base(value)
     {
     }
-}
-
-public static class RunbookNameExtensionMethods
-{
-    /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
-    /// </summary>
-    [return: NotNullIfNotNull(nameof(value))]
-    public static RunbookName? ToRunbookName(this string? value) => value == null ? null : new RunbookName(value);
 }

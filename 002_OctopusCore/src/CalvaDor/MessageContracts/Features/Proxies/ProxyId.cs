@@ -16,7 +16,7 @@ public class ProxyId : CaseInsensitiveStringTinyType, IIdTinyType
 public static class ProxyIdExtensionMethods
 {
     /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
+    /// A null string gives null, so optional values convert without a guard at the call site.
     /// </summary>
     [return: NotNullIfNotNull(nameof(value))]
     public static ProxyId? ToProxyId(this string? value) => value == null ? null : new ProxyId(value);

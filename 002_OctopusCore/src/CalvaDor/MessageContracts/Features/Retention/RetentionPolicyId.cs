@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using Octopus.TinyTypes;
 
 namespace CalvaDor.MessageContracts.Features.Retention;
@@ -11,13 +10,4 @@ public class RetentionPolicyId : CaseInsensitiveStringTinyType, IIdTinyType
     public RetentionPolicyId(string value) : base(value)
     {
     }
-}
-
-public static class RetentionPolicyIdExtensionMethods
-{
-    /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
-    /// </summary>
-    [return: NotNullIfNotNull(nameof(value))]
-    public static RetentionPolicyId? ToRetentionPolicyId(this string? value) => value == null ? null : new RetentionPolicyId(value);
 }

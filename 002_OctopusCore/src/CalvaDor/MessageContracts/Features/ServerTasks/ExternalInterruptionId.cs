@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using Octopus.TinyTypes;
 
 namespace CalvaDor.MessageContracts.Features.ServerTasks;
@@ -11,13 +10,4 @@ public class ExternalInterruptionId : CaseInsensitiveStringTinyType, IIdTinyType
     public ExternalInterruptionId(string value) : base(value)
     {
     }
-}
-
-public static class ExternalInterruptionIdExtensionMethods
-{
-    /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
-    /// </summary>
-    [return: NotNullIfNotNull(nameof(value))]
-    public static ExternalInterruptionId? ToExternalInterruptionId(this string? value) => value == null ? null : new ExternalInterruptionId(value);
 }

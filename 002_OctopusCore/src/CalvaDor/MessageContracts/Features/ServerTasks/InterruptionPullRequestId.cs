@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using Octopus.TinyTypes;
 
 namespace CalvaDor.MessageContracts.Features.ServerTasks;
@@ -11,13 +10,4 @@ public class InterruptionPullRequestId : CaseInsensitiveStringTinyType, IIdTinyT
     public InterruptionPullRequestId(string value) : base(value)
     {
     }
-}
-
-public static class InterruptionPullRequestIdExtensionMethods
-{
-    /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
-    /// </summary>
-    [return: NotNullIfNotNull(nameof(value))]
-    public static InterruptionPullRequestId? ToInterruptionPullRequestId(this string? value) => value == null ? null : new InterruptionPullRequestId(value);
 }

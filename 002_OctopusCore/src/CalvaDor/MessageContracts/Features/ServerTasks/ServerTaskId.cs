@@ -16,7 +16,7 @@ public class ServerTaskId : CaseInsensitiveStringTinyType, IIdTinyType
 public static class ServerTaskIdExtensionMethods
 {
     /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
+    /// A null string gives null, so optional values convert without a guard at the call site.
     /// </summary>
     [return: NotNullIfNotNull(nameof(value))]
     public static ServerTaskId? ToServerTaskId(this string? value) => value == null ? null : new ServerTaskId(value);

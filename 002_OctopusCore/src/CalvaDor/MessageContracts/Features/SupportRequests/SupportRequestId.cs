@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using Octopus.TinyTypes;
 
 namespace CalvaDor.MessageContracts.Features.SupportRequests;
@@ -11,13 +10,4 @@ public class SupportRequestId : CaseInsensitiveStringTinyType, IIdTinyType
     public SupportRequestId(string value) : base(value)
     {
     }
-}
-
-public static class SupportRequestIdExtensionMethods
-{
-    /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
-    /// </summary>
-    [return: NotNullIfNotNull(nameof(value))]
-    public static SupportRequestId? ToSupportRequestId(this string? value) => value == null ? null : new SupportRequestId(value);
 }

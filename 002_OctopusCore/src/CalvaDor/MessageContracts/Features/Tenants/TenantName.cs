@@ -16,7 +16,7 @@ public class TenantName : CaseInsensitiveStringTinyType
 public static class TenantNameExtensionMethods
 {
     /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
+    /// A null string gives null, so optional values convert without a guard at the call site.
     /// </summary>
     [return: NotNullIfNotNull(nameof(value))]
     public static TenantName? ToTenantName(this string? value) => value == null ? null : new TenantName(value);

@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using Octopus.TinyTypes;
 
 namespace CalvaDor.MessageContracts.Features.Toggles;
@@ -11,13 +10,4 @@ public class ClientIdentifierCacheEntryId : CaseInsensitiveStringTinyType, IIdTi
     public ClientIdentifierCacheEntryId(string value) : base(value)
     {
     }
-}
-
-public static class ClientIdentifierCacheEntryIdExtensionMethods
-{
-    /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
-    /// </summary>
-    [return: NotNullIfNotNull(nameof(value))]
-    public static ClientIdentifierCacheEntryId? ToClientIdentifierCacheEntryId(this string? value) => value == null ? null : new ClientIdentifierCacheEntryId(value);
 }

@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using Octopus.TinyTypes;
 
 namespace CalvaDor.MessageContracts.Features.Users;
@@ -11,13 +10,4 @@ public class InvitationId : CaseInsensitiveStringTinyType, IIdTinyType
     public InvitationId(string value) : base(value)
     {
     }
-}
-
-public static class InvitationIdExtensionMethods
-{
-    /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
-    /// </summary>
-    [return: NotNullIfNotNull(nameof(value))]
-    public static InvitationId? ToInvitationId(this string? value) => value == null ? null : new InvitationId(value);
 }

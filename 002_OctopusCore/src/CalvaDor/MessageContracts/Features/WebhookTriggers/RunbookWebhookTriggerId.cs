@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using Octopus.TinyTypes;
 
 namespace CalvaDor.MessageContracts.Features.WebhookTriggers;
@@ -11,13 +10,4 @@ public class RunbookWebhookTriggerId : CaseInsensitiveStringTinyType, IIdTinyTyp
     public RunbookWebhookTriggerId(string value) : base(value)
     {
     }
-}
-
-public static class RunbookWebhookTriggerIdExtensionMethods
-{
-    /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
-    /// </summary>
-    [return: NotNullIfNotNull(nameof(value))]
-    public static RunbookWebhookTriggerId? ToRunbookWebhookTriggerId(this string? value) => value == null ? null : new RunbookWebhookTriggerId(value);
 }

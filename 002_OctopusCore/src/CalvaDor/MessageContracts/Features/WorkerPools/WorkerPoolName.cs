@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using Octopus.TinyTypes;
 
 namespace CalvaDor.MessageContracts.Features.WorkerPools;
@@ -11,13 +10,4 @@ public class WorkerPoolName : CaseInsensitiveStringTinyType
     public WorkerPoolName(string value) : base(value)
     {
     }
-}
-
-public static class WorkerPoolNameExtensionMethods
-{
-    /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
-    /// </summary>
-    [return: NotNullIfNotNull(nameof(value))]
-    public static WorkerPoolName? ToWorkerPoolName(this string? value) => value == null ? null : new WorkerPoolName(value);
 }

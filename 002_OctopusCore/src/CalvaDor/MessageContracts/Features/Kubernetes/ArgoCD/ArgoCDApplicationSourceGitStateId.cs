@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using Octopus.TinyTypes;
 
 namespace CalvaDor.MessageContracts.Features.Kubernetes.ArgoCD;
@@ -11,13 +10,4 @@ public class ArgoCDApplicationSourceGitStateId : CaseInsensitiveStringTinyType, 
     public ArgoCDApplicationSourceGitStateId(string value) : base(value)
     {
     }
-}
-
-public static class ArgoCDApplicationSourceGitStateIdExtensionMethods
-{
-    /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
-    /// </summary>
-    [return: NotNullIfNotNull(nameof(value))]
-    public static ArgoCDApplicationSourceGitStateId? ToArgoCDApplicationSourceGitStateId(this string? value) => value == null ? null : new ArgoCDApplicationSourceGitStateId(value);
 }

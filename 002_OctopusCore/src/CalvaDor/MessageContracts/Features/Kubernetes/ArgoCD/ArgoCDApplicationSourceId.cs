@@ -1,4 +1,3 @@
-using System.Diagnostics.CodeAnalysis;
 using Octopus.TinyTypes;
 
 namespace CalvaDor.MessageContracts.Features.Kubernetes.ArgoCD;
@@ -11,13 +10,4 @@ public class ArgoCDApplicationSourceId : CaseInsensitiveStringTinyType, IIdTinyT
     public ArgoCDApplicationSourceId(string value) : base(value)
     {
     }
-}
-
-public static class ArgoCDApplicationSourceIdExtensionMethods
-{
-    /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
-    /// </summary>
-    [return: NotNullIfNotNull(nameof(value))]
-    public static ArgoCDApplicationSourceId? ToArgoCDApplicationSourceId(this string? value) => value == null ? null : new ArgoCDApplicationSourceId(value);
 }

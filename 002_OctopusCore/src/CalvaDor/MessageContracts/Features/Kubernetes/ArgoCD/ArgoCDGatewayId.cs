@@ -16,7 +16,7 @@ public class ArgoCDGatewayId : CaseInsensitiveStringTinyType, IIdTinyType
 public static class ArgoCDGatewayIdExtensionMethods
 {
     /// <summary>
-    /// A null string gives a null id, so optional values convert without a guard at the call site.
+    /// A null string gives null, so optional values convert without a guard at the call site.
     /// </summary>
     [return: NotNullIfNotNull(nameof(value))]
     public static ArgoCDGatewayId? ToArgoCDGatewayId(this string? value) => value == null ? null : new ArgoCDGatewayId(value);
