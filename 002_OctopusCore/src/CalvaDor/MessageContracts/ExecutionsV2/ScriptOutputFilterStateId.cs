@@ -1,0 +1,13 @@
+using Octopus.TinyTypes;
+
+namespace CalvaDor.MessageContracts.ExecutionsV2;
+
+/// <summary>
+/// Holds the id of a script output filter state as a string, compared without regard to case.
+/// </summary>
+public class ScriptOutputFilterStateId : CaseInsensitiveStringTinyType, IIdTinyType
+{
+    public ScriptOutputFilterStateId(string value) : base(value)
+    {
+    }
+}
