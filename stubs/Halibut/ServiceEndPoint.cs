@@ -2,8 +2,9 @@
 // A server that commands other machines is not rebuilt here: these are the values the program builds and compares,
 // with real equality and parsing; nothing here opens a connection to an agent.
 using Halibut.Diagnostics;
+using Halibut.Transport.Proxy;
 
-namespace Halibut
+namespace Halibut.Transport.Proxy
 {
     public enum ProxyType
     {
@@ -12,7 +13,10 @@ namespace Halibut
         SOCKS4,
         SOCKS5
     }
+}
 
+namespace Halibut
+{
     /// <summary>A proxy to reach an agent through.</summary>
     public class ProxyDetails : IEquatable<ProxyDetails>
     {
