@@ -24,6 +24,8 @@ namespace Octopus.SourceGenerators
         const string DefaultClonerAttribute = "Octopus.Data.Model.Cloning.DefaultDeepClonerAttribute";
         const string MemberClonerAttribute = "Octopus.Data.Model.Cloning.DeepClonerAttribute`2";
         const string ClonerInterface = "Octopus.Data.Model.Cloning.IDeepCloner`1";
+        const string AuditableAttribute = "Octopus.Core.Serialization.AuditModel.GenerateIAuditableAttribute";
+        const string ExportableAttribute = "Octopus.Core.Serialization.ExportModel.GenerateIExportableAttribute";
         const string Cloning = "global::Octopus.Data.Model.Cloning.DeepCloning";
         const string Equality = "global::Octopus.Data.Model.Equatable.ValueEquality";
 
@@ -44,7 +46,9 @@ namespace Octopus.SourceGenerators
         {
             var cloneAttribute = compilation.GetTypeByMetadataName(CloneAttribute);
             var equatableAttribute = compilation.GetTypeByMetadataName(EquatableAttribute);
-            if (cloneAttribute == null && equatableAttribute == null)
+            var auditableAttribute = compilation.GetTypeByMetadataName(AuditableAttribute);
+            var exportableAttribute = compilation.GetTypeByMetadataName(ExportableAttribute);
+            if (cloneAttribute == null && equatableAttribute == null && auditableAttribute == null && exportableAttribute == null)
                 return;
 
             var generator = new Generation(compilation, cloneAttribute, equatableAttribute);
@@ -53,7 +57,9 @@ namespace Octopus.SourceGenerators
                 context.CancellationToken.ThrowIfCancellationRequested();
                 var clone = generator.Has(type, cloneAttribute);
                 var equatable = generator.Has(type, equatableAttribute);
-                if (!clone && !equatable)
+                var auditable = generator.Has(type, auditableAttribute);
+                var exportable = generator.Has(type, exportableAttribute);
+                if (!clone && !equatable && !auditable && !exportable)
                     continue;
                 if (type.TypeKind != TypeKind.Class || type.IsStatic)
                     continue;
@@ -61,11 +67,12 @@ namespace Octopus.SourceGenerators
                 if (!IsPartialAll(type))
                 {
                     var location = type.Locations.FirstOrDefault();
-                    context.ReportDiagnostic(Diagnostic.Create(NotPartial, location, type.ToDisplayString(), clone ? "GenerateIDeepCloneable" : "GenerateIEquatable"));
+                    context.ReportDiagnostic(Diagnostic.Create(NotPartial, location, type.ToDisplayString(),
+                        clone ? "GenerateIDeepCloneable" : equatable ? "GenerateIEquatable" : auditable ? "GenerateIAuditable" : "GenerateIExportable"));
                     continue;
                 }
 
-                var source = generator.Write(type, clone, equatable);
+                var source = generator.Write(type, clone, equatable, auditable, exportable);
                 if (source != null)
                     context.AddSource(HintName(type), source);
             }
@@ -126,6 +133,7 @@ namespace Octopus.SourceGenerators
             static readonly SymbolDisplayFormat TypeFormat = SymbolDisplayFormat.FullyQualifiedFormat
                 .WithMiscellaneousOptions(SymbolDisplayFormat.FullyQualifiedFormat.MiscellaneousOptions | SymbolDisplayMiscellaneousOptions.IncludeNullableReferenceTypeModifier);
 
+            readonly Compilation compilation;
             readonly INamedTypeSymbol cloneAttribute;
             readonly INamedTypeSymbol equatableAttribute;
             readonly INamedTypeSymbol memberClonerAttribute;
@@ -133,6 +141,7 @@ namespace Octopus.SourceGenerators
 
             public Generation(Compilation compilation, INamedTypeSymbol cloneAttribute, INamedTypeSymbol equatableAttribute)
             {
+                this.compilation = compilation;
                 this.cloneAttribute = cloneAttribute;
                 this.equatableAttribute = equatableAttribute;
                 memberClonerAttribute = compilation.GetTypeByMetadataName(MemberClonerAttribute);
@@ -158,7 +167,7 @@ namespace Octopus.SourceGenerators
             public bool Has(ISymbol symbol, INamedTypeSymbol attribute)
                 => attribute != null && symbol.GetAttributes().Any(a => SymbolEqualityComparer.Default.Equals(a.AttributeClass, attribute));
 
-            public string Write(INamedTypeSymbol type, bool clone, bool equatable)
+            public string Write(INamedTypeSymbol type, bool clone, bool equatable, bool auditable, bool exportable)
             {
                 var state = State(type).ToList();
                 var interfaces = new List<string>();
@@ -169,6 +178,10 @@ namespace Octopus.SourceGenerators
                     WriteDeepClone(type, self, state, interfaces, members);
                 if (equatable)
                     WriteEquality(type, self, state, interfaces, members);
+                if (auditable)
+                    WriteAuditable(type, self, interfaces);
+                if (exportable)
+                    WriteExportable(type, self, interfaces, members);
 
                 if (members.Length == 0 && interfaces.Count == 0)
                     return null;
@@ -332,6 +345,62 @@ namespace Octopus.SourceGenerators
                     builder.Append(char.IsLetterOrDigit(c) ? c : '_');
                 return builder.ToString();
             }
+
+            /// <summary>
+            /// The audit model is the class named like the entity with "Audit" after it, made by the
+            /// entity's Audit(): the entity is given the interface when it lacks it.
+            /// </summary>
+            void WriteAuditable(INamedTypeSymbol type, string self, List<string> interfaces)
+            {
+                var model = Model(type, "Audit");
+                if (model == null || Implements(type, "Octopus.Core.Serialization.AuditModel.IAuditable`1"))
+                    return;
+                if (type.GetMembers("Audit").OfType<IMethodSymbol>().Any(m => m.Parameters.Length == 0 && SymbolEqualityComparer.Default.Equals(m.ReturnType, model)))
+                    interfaces.Add("global::Octopus.Core.Serialization.AuditModel.IAuditable<" + model.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat) + ">");
+            }
+
+            /// <summary>
+            /// The export model is the class named like the entity with "Export" after it. Export()
+            /// is written when the model has a constructor that takes the entity, Import when the
+            /// entity has one that takes the model; with both, the entity gets the interface.
+            /// </summary>
+            void WriteExportable(INamedTypeSymbol type, string self, List<string> interfaces, StringBuilder members)
+            {
+                var model = Model(type, "Export");
+                if (model == null || Implements(type, "Octopus.Core.Serialization.ExportModel.IExportable`2"))
+                    return;
+                var modelName = model.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat);
+                var hasExport = type.GetMembers("Export").OfType<IMethodSymbol>().Any(m => m.Parameters.Length == 0 && !m.IsStatic);
+                var hasImport = type.GetMembers("Import").OfType<IMethodSymbol>().Any(m => m.IsStatic && m.Parameters.Length == 1 && SymbolEqualityComparer.Default.Equals(m.Parameters[0].Type, model));
+                if (!hasExport && model.InstanceConstructors.Any(c => c.DeclaredAccessibility == Accessibility.Public && c.Parameters.Length == 1 && SymbolEqualityComparer.Default.Equals(c.Parameters[0].Type, type)))
+                {
+                    members.Append("    public ").Append(modelName).Append(" Export() => new ").Append(modelName).AppendLine("(this);");
+                    members.AppendLine();
+                    hasExport = true;
+                }
+
+                if (!hasImport && !type.IsAbstract && type.InstanceConstructors.Any(c => c.Parameters.Length == 1 && SymbolEqualityComparer.Default.Equals(c.Parameters[0].Type, model)))
+                {
+                    members.Append("    public static ").Append(self).Append(" Import(").Append(modelName).Append(" other) => new ").Append(self).AppendLine("(other);");
+                    members.AppendLine();
+                    hasImport = true;
+                }
+
+                if (hasExport && hasImport)
+                    interfaces.Add("global::Octopus.Core.Serialization.ExportModel.IExportable<" + self + ", " + modelName + ">");
+            }
+
+            INamedTypeSymbol Model(INamedTypeSymbol type, string suffix)
+            {
+                var ns = type.ContainingNamespace;
+                var name = (ns == null || ns.IsGlobalNamespace ? "" : ns.ToDisplayString() + ".") + type.Name + suffix;
+                return compilation.GetTypeByMetadataName(name)
+                       ?? type.GetTypeMembers(type.Name + suffix).FirstOrDefault()
+                       ?? type.ContainingType?.GetTypeMembers(type.Name + suffix).FirstOrDefault();
+            }
+
+            static bool Implements(INamedTypeSymbol type, string metadataName)
+                => type.AllInterfaces.Any(i => i.OriginalDefinition.ContainingNamespace.ToDisplayString() + "." + i.OriginalDefinition.MetadataName == metadataName);
 
             void WriteEquality(INamedTypeSymbol type, string self, List<StateMember> state, List<string> interfaces, StringBuilder members)
             {
