@@ -1,0 +1,196 @@
+// Stand-in for the Octopus.Shared library (outside code that no registry here serves): written from this program's calls.
+using System.Collections;
+using System.ComponentModel;
+using System.Globalization;
+
+namespace Octopus.Shared.Internals.Options;
+
+/// <summary>An argument that does not fit the option it was given to.</summary>
+public class OptionException : Exception
+{
+    public OptionException(string message, string optionName) : base(message)
+    {
+        OptionName = optionName;
+    }
+
+    public OptionException(string message, string optionName, Exception innerException) : base(message, innerException)
+    {
+        OptionName = optionName;
+    }
+
+    public string OptionName { get; }
+}
+
+/// <summary>
+/// One command-line option. The prototype names it, with aliases split by '|'
+/// ("b|backup="); a trailing '=' means it takes a value, a trailing ':' that the value may be left out.
+/// </summary>
+public class Option
+{
+    readonly Action<string?> action;
+
+    internal Option(string prototype, string description, Action<string?> action, bool hide, bool password, bool requiresArgument)
+    {
+        if (string.IsNullOrWhiteSpace(prototype)) throw new ArgumentException("An option needs a name.", nameof(prototype));
+        Prototype = prototype;
+        Description = description;
+        this.action = action;
+        Hidden = hide;
+        Password = password;
+        RequiresArgument = requiresArgument;
+
+        var last = prototype[^1];
+        TakesValue = last == '=' || last == ':';
+        ValueIsOptional = last == ':';
+        Names = (TakesValue ? prototype[..^1] : prototype).Split('|', StringSplitOptions.RemoveEmptyEntries);
+    }
+
+    public string Prototype { get; }
+    public string Description { get; }
+    public string[] Names { get; }
+    public bool TakesValue { get; }
+    public bool ValueIsOptional { get; }
+
+    /// <summary>Left out of the option list that help prints.</summary>
+    public bool Hidden { get; }
+
+    /// <summary>The value is a secret: help and logs never show it.</summary>
+    public bool Password { get; }
+
+    /// <summary>The option is of no use without a value that is not empty.</summary>
+    public bool RequiresArgument { get; }
+
+    internal void Invoke(string name, string? value)
+    {
+        if (RequiresArgument && string.IsNullOrEmpty(value))
+            throw new OptionException($"A value must be given for the option '{name}'.", name);
+        action(value);
+    }
+}
+
+/// <summary>The options one command understands, and the parser that hands each argument to its option.</summary>
+public class OptionSet : IEnumerable<Option>
+{
+    readonly List<Option> options = new();
+    readonly Dictionary<string, Option> byName = new(StringComparer.OrdinalIgnoreCase);
+
+    public OptionSet Add(string prototype, string description, Action<string> action, bool hide = false, bool password = false, bool requiresArgument = false)
+        => Add(new Option(prototype, description, v => action(v!), hide, password, requiresArgument));
+
+    public OptionSet Add<T>(string prototype, string description, Action<T> action, bool hide = false, bool password = false, bool requiresArgument = false)
+        => Add(new Option(prototype, description, v => action(Convert<T>(prototype, v)), hide, password, requiresArgument));
+
+    public OptionSet Add(Option option)
+    {
+        foreach (var name in option.Names)
+        {
+            if (byName.ContainsKey(name))
+                throw new ArgumentException($"The option '{name}' is already defined.", nameof(option));
+        }
+        options.Add(option);
+        foreach (var name in option.Names) byName[name] = option;
+        return this;
+    }
+
+    static T Convert<T>(string prototype, string? value)
+    {
+        if (value == null) return default!;
+        try
+        {
+            var converter = TypeDescriptor.GetConverter(typeof(T));
+            return (T)converter.ConvertFromString(null, CultureInfo.InvariantCulture, value)!;
+        }
+        catch (Exception ex)
+        {
+            throw new OptionException($"Could not convert the value '{value}' of the option '{prototype}' to {typeof(T).Name}.", prototype, ex);
+        }
+    }
+
+    /// <summary>
+    /// Hands each known option ("-name", "--name" or "/name", its value after '=' or ':' or as the
+    /// next argument) to its action, in order, and returns the arguments no option took.
+    /// </summary>
+    public List<string> Parse(IEnumerable<string> arguments)
+    {
+        var unprocessed = new List<string>();
+        var args = arguments.ToList();
+        for (var i = 0; i < args.Count; i++)
+        {
+            var argument = args[i];
+            if (argument == "--")
+            {
+                unprocessed.AddRange(args.Skip(i + 1));
+                break;
+            }
+
+            if (!TrySplit(argument, out var name, out var inlineValue) || !byName.TryGetValue(name, out var option))
+            {
+                unprocessed.Add(argument);
+                continue;
+            }
+
+            if (!option.TakesValue)
+            {
+                option.Invoke(name, inlineValue ?? name);
+                continue;
+            }
+
+            if (inlineValue != null)
+            {
+                option.Invoke(name, inlineValue);
+            }
+            else if (i + 1 < args.Count && !(option.ValueIsOptional && LooksLikeOption(args[i + 1])))
+            {
+                option.Invoke(name, args[++i]);
+            }
+            else if (option.ValueIsOptional)
+            {
+                option.Invoke(name, null);
+            }
+            else
+            {
+                throw new OptionException($"Missing required value for option '{argument}'.", name);
+            }
+        }
+        return unprocessed;
+    }
+
+    bool LooksLikeOption(string argument) => TrySplit(argument, out var name, out _) && byName.ContainsKey(name);
+
+    static bool TrySplit(string argument, out string name, out string? value)
+    {
+        name = string.Empty;
+        value = null;
+        string rest;
+        if (argument.StartsWith("--")) rest = argument[2..];
+        else if (argument.StartsWith("-") || argument.StartsWith("/")) rest = argument[1..];
+        else return false;
+        if (rest.Length == 0) return false;
+
+        var separator = rest.IndexOfAny(new[] { '=', ':' });
+        if (separator > 0)
+        {
+            name = rest[..separator];
+            value = rest[(separator + 1)..];
+        }
+        else
+        {
+            name = rest;
+        }
+        return true;
+    }
+
+    /// <summary>Prints the options that are not hidden, one a line, with their descriptions.</summary>
+    public void WriteOptionDescriptions(TextWriter output)
+    {
+        foreach (var option in options.Where(o => !o.Hidden))
+        {
+            var names = string.Join(", ", option.Names.Select(n => (n.Length == 1 ? "-" : "--") + n + (option.TakesValue ? (option.ValueIsOptional ? "[=VALUE]" : "=VALUE") : "")));
+            output.WriteLine("      " + names.PadRight(30) + " " + option.Description);
+        }
+    }
+
+    public IEnumerator<Option> GetEnumerator() => options.GetEnumerator();
+
+    IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
+}
