@@ -50,18 +50,6 @@ public class CrontabSchedule
         return new CrontabSchedule(format, filters);
     }
 
-    public static CrontabSchedule? TryParse(string expression, CronStringFormat format = CronStringFormat.Default)
-    {
-        try
-        {
-            return Parse(expression, format);
-        }
-        catch (CrontabException)
-        {
-            return null;
-        }
-    }
-
     /// <summary>The first occurrence after the base time, or DateTime.MaxValue when there is none.</summary>
     public DateTime GetNextOccurrence(DateTime baseTime) => GetNextOccurrence(baseTime, DateTime.MaxValue);
 
@@ -114,11 +102,6 @@ public class CrontabSchedule
                 break;
         }
         return DateTime.MinValue;
-    }
-
-    public override string ToString()
-    {
-        return string.Join(" ", FieldKinds(Format).Select(kind => string.Join(",", Filters[kind].Select(f => f.ToString()))));
     }
 
     DateTime? FindNext(DateTime baseTime, DateTime endTime)

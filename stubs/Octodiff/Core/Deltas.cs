@@ -30,8 +30,6 @@ public class DeltaBuilder
 {
     const int MaximumPendingData = 1024 * 1024;
 
-    public IProgressReporter ProgressReporter { get; set; } = new NullProgressReporter();
-
     public void BuildDelta(Stream newFileStream, ISignatureReader signatureReader, IDeltaWriter deltaWriter)
     {
         var signature = signatureReader.ReadSignature();
@@ -43,7 +41,6 @@ public class DeltaBuilder
 
         using var newFileHash = IncrementalHash.CreateHash(HashAlgorithmName.SHA1);
         var buffer = new byte[Math.Max(4 * chunkSize, 4 * MaximumPendingData)];
-        var bufferStart = 0L; // file position of buffer[0]
         var filled = 0;
         var position = 0; // window start, as an index into buffer
         var pendingStart = 0; // start of bytes not yet written, as an index into buffer
@@ -82,12 +79,10 @@ public class DeltaBuilder
                 FlushPending(position);
                 var keep = filled - pendingStart;
                 Array.Copy(buffer, pendingStart, buffer, 0, keep);
-                bufferStart += pendingStart;
                 position -= pendingStart;
                 filled = keep;
                 pendingStart = 0;
                 Fill();
-                ProgressReporter.ReportProgress("Building delta", bufferStart + position, newFileStream.CanSeek ? newFileStream.Length : bufferStart + filled);
             }
 
             if (filled - position < chunkSize)

@@ -63,31 +63,13 @@ static class FileFormat
 /// <summary>Builds the signature of a basis file, chunk by chunk.</summary>
 public class SignatureBuilder
 {
-    public const short DefaultChunkSize = 2048;
-    public const short MinimumChunkSize = 128;
-    public const short MaximumChunkSize = 31 * 1024;
-
-    short chunkSize = DefaultChunkSize;
-
-    public IProgressReporter ProgressReporter { get; set; } = new NullProgressReporter();
-
-    public short ChunkSize
-    {
-        get => chunkSize;
-        set
-        {
-            if (value < MinimumChunkSize || value > MaximumChunkSize)
-                throw new ArgumentOutOfRangeException(nameof(value), $"The chunk size must be between {MinimumChunkSize} and {MaximumChunkSize} bytes.");
-            chunkSize = value;
-        }
-    }
+    const short ChunkSize = 2048;
 
     public void Build(Stream baseFile, ISignatureWriter signatureWriter)
     {
         signatureWriter.WriteMetadata(ChunkSize);
         var buffer = new byte[ChunkSize];
         long start = 0;
-        long? total = baseFile.CanSeek ? baseFile.Length : null;
         int read;
         while ((read = ReadFull(baseFile, buffer)) > 0)
         {
@@ -99,7 +81,6 @@ public class SignatureBuilder
                 Hash = FileFormat.Hash(buffer, 0, read)
             });
             start += read;
-            ProgressReporter.ReportProgress("Building signatures", start, total ?? start);
         }
     }
 
