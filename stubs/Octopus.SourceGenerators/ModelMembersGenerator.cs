@@ -17,7 +17,7 @@ namespace Octopus.SourceGenerators
     /// (in partial containers) can be given members: others get a warning.
     /// </summary>
     [Generator(LanguageNames.CSharp)]
-    public sealed class ModelMembersGenerator : IIncrementalGenerator
+    public sealed partial class ModelMembersGenerator : IIncrementalGenerator
     {
         const string CloneAttribute = "Octopus.Data.Model.Cloning.GenerateIDeepCloneableAttribute";
         const string EquatableAttribute = "Octopus.Data.Model.Equatable.GenerateIEquatableAttribute";

@@ -12,7 +12,7 @@ namespace Octopus.Core.Authentication;
 /// Singleton settings document. Values live in JsonData and are exposed through unmapped
 /// properties.
 /// </summary>
-public class AuthenticationConfiguration : ConfigurationDocument
+public partial class AuthenticationConfiguration : ConfigurationDocument
 {
     /// <summary>
     /// These defaults satisfy ChangeApiKeyExpiry's rules: 1 ≤ 180 ≤ 366 ≤ 1096.

@@ -11,7 +11,7 @@ namespace Octopus.Core.Configuration;
 /// Stored singleton document for archive size limits; only overrides are persisted and defaults
 /// come from environment variables.
 /// </summary>
-public class ArchiveLimitConfiguration : ConfigurationDocument
+public partial class ArchiveLimitConfiguration : ConfigurationDocument
 {
     public JsonData Json { get; } = new();
 

@@ -7,7 +7,7 @@ using Octopus.Data.Model.Equatable;
 
 namespace Octopus.Core.Configuration;
 
-public class EventRetentionConfiguration : ConfigurationDocument
+public partial class EventRetentionConfiguration : ConfigurationDocument
 {
     /// <summary>
     /// Read once per process from the environment, default 3650, so changing it needs a restart.

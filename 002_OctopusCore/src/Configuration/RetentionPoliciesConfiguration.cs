@@ -8,7 +8,7 @@ using Octopus.Data.Model.Equatable;
 
 namespace Octopus.Core.Configuration;
 
-public class RetentionPoliciesConfiguration : ConfigurationDocument
+public partial class RetentionPoliciesConfiguration : ConfigurationDocument
 {
     /// <summary>
     /// Minute 0 of every fourth hour, in standard five-field cron.

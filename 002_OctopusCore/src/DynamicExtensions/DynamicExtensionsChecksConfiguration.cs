@@ -8,7 +8,7 @@ namespace Octopus.Core.DynamicExtensions
     /// <summary>
     /// Singleton configuration document for extension checks, stored under SingletonId.
     /// </summary>
-    public class DynamicExtensionsChecksConfiguration : ConfigurationDocument
+    public partial class DynamicExtensionsChecksConfiguration : ConfigurationDocument
     {
         public static string SingletonId = "dynamic-extensions-checks";
 

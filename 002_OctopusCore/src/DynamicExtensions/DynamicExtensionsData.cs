@@ -117,7 +117,7 @@ namespace Octopus.Core.DynamicExtensions
         }
     }
 
-    public class DynamicExtensionsScriptsConfiguration : ConfigurationDocument
+    public partial class DynamicExtensionsScriptsConfiguration : ConfigurationDocument
     {
         /// <summary>
         /// Fixed id, so only one of these documents exists and the store always reads and writes

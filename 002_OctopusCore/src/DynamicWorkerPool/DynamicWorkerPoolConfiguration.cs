@@ -13,7 +13,7 @@ namespace Octopus.Core.DynamicWorkerPool
     /// Singleton configuration document for leased worker pools. Its settings live in one JSON
     /// payload and change only through SetEnabled or SetDisabled.
     /// </summary>
-    public class DynamicWorkerPoolConfiguration : ConfigurationDocument
+    public partial class DynamicWorkerPoolConfiguration : ConfigurationDocument
     {
         [GenerateIDeepCloneable]
         [GenerateIEquatable]

@@ -12,7 +12,7 @@ namespace Octopus.Core.Packages
     /// </summary>
     [GenerateIDeepCloneable]
     [GenerateIEquatable]
-    public class ReleasePackageLocksPlan : IDeepCloneable<ReleasePackageLocksPlan>, IEquatable<ReleasePackageLocksPlan>
+    public partial class ReleasePackageLocksPlan : IDeepCloneable<ReleasePackageLocksPlan>, IEquatable<ReleasePackageLocksPlan>
     {
         public ReleasePackageLocksPlan(ExecutionsMachine destinationMachine)
         {

@@ -15,7 +15,7 @@ namespace Octopus.Core.Packages
     /// </summary>
     [GenerateIDeepCloneable]
     [GenerateIEquatable]
-    public class StagedPackage : IVersionedPackage, IDeepCloneable<StagedPackage>, IEquatable<StagedPackage>
+    public partial class StagedPackage : IVersionedPackage, IDeepCloneable<StagedPackage>, IEquatable<StagedPackage>
     {
         /// <summary>
         /// Json.NET binds these parameters by name to the JSON properties, so renaming a parameter

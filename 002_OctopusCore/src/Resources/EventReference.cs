@@ -7,7 +7,7 @@ namespace Octopus.Core.Resources;
 /// Defines a reference to a document
 /// </summary>
 [GenerateIEquatable]
-public class EventReference(string referencedDocumentId, int startIndex, int length) : IEquatable<EventReference>
+public partial class EventReference(string referencedDocumentId, int startIndex, int length) : IEquatable<EventReference>
 {
     /// <summary>
     /// The id of the referenced document

@@ -12,7 +12,7 @@ namespace Octopus.Core.Resources
     /// </summary>
     [GenerateIExportable]
     [GenerateIAuditable]
-    public class NamedReferenceItem : IExportable<NamedReferenceItem, NamedReferenceItemExport>, IAuditable<NamedReferenceItemAudit>
+    public partial class NamedReferenceItem : IExportable<NamedReferenceItem, NamedReferenceItemExport>, IAuditable<NamedReferenceItemAudit>
     {
         public NamedReferenceItem(string id, string displayName, bool displayIdAndName)
         {

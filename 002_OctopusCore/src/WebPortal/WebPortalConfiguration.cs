@@ -12,7 +12,7 @@ namespace Octopus.Core.WebPortal
     /// <summary>
     /// Single stored document; every instance uses the same id, "webportal".
     /// </summary>
-    public class WebPortalConfiguration : ConfigurationDocument
+    public partial class WebPortalConfiguration : ConfigurationDocument
     {
         public static string SingletonId = "webportal";
         
@@ -44,7 +44,7 @@ namespace Octopus.Core.WebPortal
         /// </summary>
         [GenerateIDeepCloneable]
         [GenerateIEquatable]
-        public class JsonColumn
+        public partial class JsonColumn
         {
             public string ConfigurationSchemaVersion { get; set; }
             public WebPortalSecurity Security { get; set; } = new WebPortalSecurity();
@@ -59,7 +59,7 @@ namespace Octopus.Core.WebPortal
     
     [GenerateIDeepCloneable]
     [GenerateIEquatable]
-    public class WebPortalSecurity
+    public partial class WebPortalSecurity
     {
         public string ReferrerPolicy { get; set; } = "no-referrer";
         public bool ContentSecurityPolicyEnabled { get; set; } = true;
@@ -76,7 +76,7 @@ namespace Octopus.Core.WebPortal
     
     [GenerateIDeepCloneable]
     [GenerateIEquatable]
-    public class XOptions
+    public partial class XOptions
     {
         public string? XFrameOptionAllowFrom { get; set; }
         /// <summary>
@@ -87,7 +87,7 @@ namespace Octopus.Core.WebPortal
     
     [GenerateIDeepCloneable]
     [GenerateIEquatable]
-    public class WebPortalLogging
+    public partial class WebPortalLogging
     {
         public string[] TrustedProxies { get; set; } = [];
     }

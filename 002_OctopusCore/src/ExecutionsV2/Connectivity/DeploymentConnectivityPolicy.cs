@@ -7,7 +7,7 @@ using CalvaDor.MessageContracts;
 namespace Octopus.Core.ExecutionsV2.Connectivity;
 
 [GenerateIEquatable, GenerateIDeepCloneable]
-public class DeploymentConnectivityPolicy : IDeepCloneable<DeploymentConnectivityPolicy>, IEquatable<DeploymentConnectivityPolicy>
+public partial class DeploymentConnectivityPolicy : IDeepCloneable<DeploymentConnectivityPolicy>, IEquatable<DeploymentConnectivityPolicy>
 {
     /// <summary>
     /// A new sequential GUID id is made for each instance; the constructor never takes an id.

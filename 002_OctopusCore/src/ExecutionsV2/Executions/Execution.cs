@@ -17,7 +17,7 @@ namespace Octopus.Core.ExecutionsV2.Executions;
 /// from a constructor argument.
 /// </summary>
 [GenerateIEquatable, GenerateIDeepCloneable]
-public class Execution : IExecution, IEquatable<Execution>
+public partial class Execution : IExecution, IEquatable<Execution>
 {
     /// <summary>
     /// Each new instance gets a fresh sequential GUID, so two executions built from the same

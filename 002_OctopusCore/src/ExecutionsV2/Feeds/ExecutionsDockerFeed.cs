@@ -11,7 +11,7 @@ namespace Octopus.Core.ExecutionsV2.Feeds;
 /// properties.
 /// </summary>
 [GenerateIEquatable, GenerateIDeepCloneable]
-public class ExecutionsDockerFeed : ExecutionsFeed, IDeepCloneable<ExecutionsDockerFeed>, IEquatable<ExecutionsDockerFeed>
+public partial class ExecutionsDockerFeed : ExecutionsFeed, IDeepCloneable<ExecutionsDockerFeed>, IEquatable<ExecutionsDockerFeed>
 {
     /// <summary>
     /// Credentials and the acquisition URI go to the base constructor; only the registry path and

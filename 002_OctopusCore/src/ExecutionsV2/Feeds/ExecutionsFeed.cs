@@ -11,7 +11,7 @@ namespace Octopus.Core.ExecutionsV2.Feeds;
 /// part in both.
 /// </summary>
 [GenerateIEquatable, GenerateIDeepCloneable]
-public class ExecutionsFeed : IDeepCloneable<ExecutionsFeed>, IEquatable<ExecutionsFeed>
+public partial class ExecutionsFeed : IDeepCloneable<ExecutionsFeed>, IEquatable<ExecutionsFeed>
 {
     public ExecutionsFeed(FeedId id, string name, string username, SensitiveString password, string feedUriForAcquisition)
     {

@@ -26,7 +26,7 @@ namespace Octopus.Core.ExecutionsV2.Machines
     /// </summary>
     [GenerateIDeepCloneable]
     [GenerateIEquatable]
-    public class ExecutionsDeploymentTarget : ExecutionsMachine, IEquatable<ExecutionsDeploymentTarget>, IDeepCloneable<ExecutionsDeploymentTarget>
+    public partial class ExecutionsDeploymentTarget : ExecutionsMachine, IEquatable<ExecutionsDeploymentTarget>, IDeepCloneable<ExecutionsDeploymentTarget>
     {
         /// <summary>
         /// Starts as a freshly generated id, so an instance built without one still has a distinct

@@ -9,7 +9,7 @@ using Octopus.Versioning.Semver;
 namespace Octopus.Core.ExecutionsV2.Machines
 {
     [GenerateIDeepCloneable]
-    public abstract class ExecutionsMachine : IEquatable<ExecutionsMachine>, IDeepCloneable<ExecutionsMachine>
+    public abstract partial class ExecutionsMachine : IEquatable<ExecutionsMachine>, IDeepCloneable<ExecutionsMachine>
     {
         /// <summary>
         /// Each concrete machine returns a copy of its own type.

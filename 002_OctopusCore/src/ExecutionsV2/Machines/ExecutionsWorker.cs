@@ -11,7 +11,7 @@ namespace Octopus.Core.ExecutionsV2.Machines
 {
     [GenerateIDeepCloneable]
     [GenerateIEquatable]
-    public class ExecutionsWorker : ExecutionsMachine, IEquatable<ExecutionsWorker>, IDeepCloneable<ExecutionsWorker>
+    public partial class ExecutionsWorker : ExecutionsMachine, IEquatable<ExecutionsWorker>, IDeepCloneable<ExecutionsWorker>
     {
         /// <summary>
         /// Get-only, so it is set only by the constructors.

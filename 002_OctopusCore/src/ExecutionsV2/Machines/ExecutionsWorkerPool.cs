@@ -6,7 +6,7 @@ namespace Octopus.Core.ExecutionsV2.Machines
 {
     [GenerateIDeepCloneable]
     [GenerateIEquatable]
-    public class ExecutionsWorkerPool: IDeepCloneable<ExecutionsWorkerPool>, IEquatable<ExecutionsWorkerPool>
+    public partial class ExecutionsWorkerPool: IDeepCloneable<ExecutionsWorkerPool>, IEquatable<ExecutionsWorkerPool>
     {
         /// <summary>
         /// Private parameterless constructor for deserialization; Id and Name stay null until set.

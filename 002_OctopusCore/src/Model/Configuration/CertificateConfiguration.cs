@@ -13,7 +13,7 @@ namespace Octopus.Core.Model.Configuration
     /// Singleton configuration document; every instance uses GlobalId, which the discriminator
     /// mapping also uses to pick this type.
     /// </summary>
-    public class CertificateConfiguration : ConfigurationDocument, ICertificateConfiguration
+    public partial class CertificateConfiguration : ConfigurationDocument, ICertificateConfiguration
     {
         /// <summary>
         /// Must match the discriminator value registered for this type. Changing it leaves existing

@@ -13,7 +13,7 @@ namespace Octopus.Core.Model.Configuration
     /// Singleton configuration document for the gRPC certificate; every instance uses SingletonId,
     /// which the discriminator mapping also uses to pick this type.
     /// </summary>
-    public class GrpcCertificateConfiguration : ConfigurationDocument, ICertificateConfiguration
+    public partial class GrpcCertificateConfiguration : ConfigurationDocument, ICertificateConfiguration
     {
         /// <summary>
         /// Must match the discriminator value registered for this type and differ from the global

@@ -10,7 +10,7 @@ namespace Octopus.Core.Model.Configuration;
 /// Folder locations for server storage, kept in one configuration record under the path store's
 /// singleton id.
 /// </summary>
-public class PathConfiguration : ConfigurationDocument
+public partial class PathConfiguration : ConfigurationDocument
 {
     public PathConfiguration() : base(PathConfigurationStore.SingletonId)
     {

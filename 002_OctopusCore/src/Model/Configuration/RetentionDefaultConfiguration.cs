@@ -12,7 +12,7 @@ namespace Octopus.Core.Model.Configuration;
 /// <summary>
 /// Server-wide default for how many days data is kept; null means no default has been set.
 /// </summary>
-public class RetentionDefaultConfiguration : ConfigurationDocument, INamed
+public partial class RetentionDefaultConfiguration : ConfigurationDocument, INamed
 {
     public const string SingletonId = "retention-default";
 

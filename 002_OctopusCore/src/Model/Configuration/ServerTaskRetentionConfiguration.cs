@@ -9,7 +9,7 @@ namespace Octopus.Core.Model.Configuration;
 /// Limits on how much server task history is kept, stored as one record under the
 /// "servertaskretention" id.
 /// </summary>
-public class ServerTaskRetentionConfiguration : ConfigurationDocument
+public partial class ServerTaskRetentionConfiguration : ConfigurationDocument
 {
     public const string SingletonId = "servertaskretention";
 

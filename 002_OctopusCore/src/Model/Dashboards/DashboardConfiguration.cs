@@ -24,7 +24,7 @@ namespace Octopus.Core.Model.Dashboards
     /// </summary>
     [GenerateIExportable]
     [GenerateIAuditable]
-    public class DashboardConfiguration : IDocument, ICanChangeSpace, IExportable<DashboardConfiguration, DashboardConfigurationExport>, IAuditable<DashboardConfigurationAudit>
+    public partial class DashboardConfiguration : IDocument, ICanChangeSpace, IExportable<DashboardConfiguration, DashboardConfigurationExport>, IAuditable<DashboardConfigurationAudit>
     {
         /// <summary>
         /// Holds the three settings kept in the single JSON column. The value comparer depends on
@@ -33,7 +33,7 @@ namespace Octopus.Core.Model.Dashboards
         /// </summary>
         [GenerateIDeepCloneable]
         [GenerateIEquatable]
-        internal class JsonColumn : IDeepCloneable<JsonColumn>, IEquatable<JsonColumn>
+        internal partial class JsonColumn : IDeepCloneable<JsonColumn>, IEquatable<JsonColumn>
         {
             public ReferenceCollection<ReleaseId> IncludedReleaseIds { get; set; } = new();
             public int? ProjectLimit { get; set; }

@@ -15,7 +15,7 @@ namespace Octopus.Core.Model.DeploymentFreezes;
 /// reason and user live in a JSON column.
 /// </summary>
 [GenerateIAuditable]
-public class AutoScaleDeploymentFreezeOverride : DeploymentFreezeOverride, IAuditable<AutoScaleDeploymentFreezeOverrideAudit>, IAmExcludedFromAuditFilterDocumentTypes
+public partial class AutoScaleDeploymentFreezeOverride : DeploymentFreezeOverride, IAuditable<AutoScaleDeploymentFreezeOverrideAudit>, IAmExcludedFromAuditFilterDocumentTypes
 {
     protected JsonColumn Json { get; set; } = new();
 

@@ -26,7 +26,7 @@ namespace Octopus.Core.Model.DeploymentFreezes {
     
 
     [GenerateIAuditable]
-    public class ManualDeploymentFreezeOverride : DeploymentFreezeOverride, IAuditable<ManualDeploymentFreezeOverrideAudit>, IAmExcludedFromAuditFilterDocumentTypes {
+    public partial class ManualDeploymentFreezeOverride : DeploymentFreezeOverride, IAuditable<ManualDeploymentFreezeOverrideAudit>, IAmExcludedFromAuditFilterDocumentTypes {
         /// <summary>
         /// Holds the fields stored together in the single "Json" column, so they are persisted as
         /// one serialized value rather than as separate table columns.

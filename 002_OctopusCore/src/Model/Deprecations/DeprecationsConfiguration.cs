@@ -14,7 +14,7 @@ namespace Octopus.Core.Model.Deprecations
     /// "deprecations".
     /// </summary>
     [SkipAutomaticAuditing]
-    public class DeprecationsConfiguration : ConfigurationDocument
+    public partial class DeprecationsConfiguration : ConfigurationDocument
     {
         /// <summary>
         /// Mutable static; changing it at runtime would change the id used by later instances.

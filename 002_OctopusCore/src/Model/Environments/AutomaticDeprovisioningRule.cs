@@ -9,7 +9,7 @@ namespace Octopus.Core.Model.Environments;
 /// Expiry rule for short-lived environments, stored as whole days plus an hour part.
 /// </summary>
 [GenerateIEquatable]
-public class AutomaticDeprovisioningRule : IDeepCloneable<AutomaticDeprovisioningRule>, IEquatable<AutomaticDeprovisioningRule>
+public partial class AutomaticDeprovisioningRule : IDeepCloneable<AutomaticDeprovisioningRule>, IEquatable<AutomaticDeprovisioningRule>
 {
     /// <summary>
     /// Used by deserialization, which bypasses the range checks in the public constructor.

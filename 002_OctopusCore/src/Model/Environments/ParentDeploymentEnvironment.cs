@@ -20,7 +20,7 @@ namespace Octopus.Core.Model.Environments
     /// NotMapped read and write that column.
     /// </summary>
     [DisplayName("Parent Environment")]
-    public class ParentDeploymentEnvironment : DeploymentEnvironmentBase, IAuditable<ParentDeploymentEnvironmentAudit>
+    public partial class ParentDeploymentEnvironment : DeploymentEnvironmentBase, IAuditable<ParentDeploymentEnvironmentAudit>
     {
         ParentDeploymentEnvironment.JsonColumn Json { get; set; } = new JsonColumn();
 

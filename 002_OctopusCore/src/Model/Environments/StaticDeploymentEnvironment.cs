@@ -19,7 +19,7 @@ namespace Octopus.Core.Model.Environments
     [GenerateIExportable]
     [GenerateIAuditable]
     [DisplayName("Environment")]
-    public class StaticDeploymentEnvironment : DeploymentEnvironmentBase, IAuditable<StaticDeploymentEnvironmentAudit>, IExportable<StaticDeploymentEnvironment, StaticDeploymentEnvironmentExport>
+    public partial class StaticDeploymentEnvironment : DeploymentEnvironmentBase, IAuditable<StaticDeploymentEnvironmentAudit>, IExportable<StaticDeploymentEnvironment, StaticDeploymentEnvironmentExport>
     {
         StaticDeploymentEnvironment.JsonColumn Json { get; set; } = new();
 

@@ -23,7 +23,7 @@ namespace Octopus.Core.Model.Events
     /// filtering stay as separate columns.
     /// </summary>
     [CanBeInSystemPartition]
-    public class Event : IReferenceRelatedDocuments, IDocument, ICanChangeSpace
+    public partial class Event : IReferenceRelatedDocuments, IDocument, ICanChangeSpace
     {
         public const string JsonColumnName = nameof(Json);
         public const string JsonBlobColumnName = nameof(JsonBlob);
@@ -184,7 +184,7 @@ namespace Octopus.Core.Model.Events
         public SpaceId? SpaceId { get; private set; }
 
         [GenerateIDeepCloneable, GenerateIEquatable]
-        internal class JsonColumn
+        internal partial class JsonColumn
         {
             [DeepCloner<EventMessageReferencesCloner, List<Resources.EventReference>>]
             public List<Resources.EventReference> MessageReferences { get; set; } = new();

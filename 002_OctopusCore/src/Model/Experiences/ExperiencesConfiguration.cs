@@ -11,7 +11,7 @@ namespace Octopus.Core.Model.Experiences
     /// Single document holding the on/off switch for guided experiences.
     /// </summary>
     [DisplayName("Experiences Configuration")]
-    public class ExperiencesConfiguration : ConfigurationDocument
+    public partial class ExperiencesConfiguration : ConfigurationDocument
     {
         public const string SingletonId = "experiences";
 

@@ -6,7 +6,7 @@ using CalvaDor.MessageContracts.Features.GitCredentials;
 namespace Octopus.Core.Model.GitCredentials;
 
 [GenerateIEquatable]
-public abstract class GitCredentialDetails : IDeepCloneable<GitCredentialDetails>, IEquatable<GitCredentialDetails>
+public abstract partial class GitCredentialDetails : IDeepCloneable<GitCredentialDetails>, IEquatable<GitCredentialDetails>
 {
     public abstract GitCredentialType Type { get; }
 

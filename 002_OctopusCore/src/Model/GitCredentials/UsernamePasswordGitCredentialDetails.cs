@@ -10,7 +10,7 @@ using SensitiveStringOctostache = Octopus.Data.Model.SensitiveString;
 namespace Octopus.Core.Model.GitCredentials;
 
 [GenerateIEquatable]
-public class UsernamePasswordGitCredentialDetails : GitCredentialDetails, IEquatable<UsernamePasswordGitCredentialDetails>
+public partial class UsernamePasswordGitCredentialDetails : GitCredentialDetails, IEquatable<UsernamePasswordGitCredentialDetails>
 {
     /// <summary>
     /// Leaves Username and Password unset. Only the public constructor validates them.

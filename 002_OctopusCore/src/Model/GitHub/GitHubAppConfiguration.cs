@@ -13,7 +13,7 @@ namespace Octopus.Core.Model.GitHub
     /// <summary>
     /// Exactly one document of this type exists, and it is stored under the fixed SingletonId.
     /// </summary>
-    public class GitHubAppConfiguration : ConfigurationDocument
+    public partial class GitHubAppConfiguration : ConfigurationDocument
     {
         /// <summary>
         /// Every repository method loads by this id. Changing it orphans the existing stored row.

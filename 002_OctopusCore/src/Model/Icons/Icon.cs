@@ -14,7 +14,7 @@ namespace Octopus.Core.Model.Icons
     [GenerateIAuditable]
     [GenerateIDeepCloneable]
     [GenerateIEquatable]
-    public class Icon: IExportable<Icon, IconExport>, IAuditable<IconAudit>, IDeepCloneable<Icon>, IEquatable<Icon> 
+    public partial class Icon: IExportable<Icon, IconExport>, IAuditable<IconAudit>, IDeepCloneable<Icon>, IEquatable<Icon> 
     {
         public Icon(string id, string color)
         {

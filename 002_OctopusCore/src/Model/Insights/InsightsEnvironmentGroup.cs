@@ -13,7 +13,7 @@ namespace Octopus.Core.Model.Insights
     /// </summary>
     [GenerateIDeepCloneable]
     [GenerateIEquatable]
-    public class InsightsEnvironmentGroup : INamed, IDeepCloneable<InsightsEnvironmentGroup>, IEquatable<InsightsEnvironmentGroup>
+    public partial class InsightsEnvironmentGroup : INamed, IDeepCloneable<InsightsEnvironmentGroup>, IEquatable<InsightsEnvironmentGroup>
     {
         public InsightsEnvironmentGroup(string name, ReferenceCollection<DeploymentEnvironmentId> environments)
         {

@@ -24,7 +24,7 @@ namespace Octopus.Core.Model.Insights
     /// spaces.
     /// </summary>
     [UniqueConstraint("InsightsReportUniqueNamePerSpace", "A Insights Report with this name already exists. Please choose a different name.", nameof(Name), nameof(SpaceId))]
-    public class InsightsReport : Aggregate, ICanChangeSpace, IMayHaveSpace, IHaveIconLogo
+    public partial class InsightsReport : Aggregate, ICanChangeSpace, IMayHaveSpace, IHaveIconLogo
     {
         /// <summary>
         /// EnvironmentGroups and the built-in icon fields live inside this one serialized column
@@ -207,7 +207,7 @@ namespace Octopus.Core.Model.Insights
 
         [GenerateIDeepCloneable]
         [GenerateIEquatable]
-        protected internal class JsonColumn : IDeepCloneable<JsonColumn>, IEquatable<JsonColumn>
+        protected internal partial class JsonColumn : IDeepCloneable<JsonColumn>, IEquatable<JsonColumn>
         {
             public JsonColumn()
             {

@@ -13,7 +13,7 @@ using Octopus.Versioning;
 namespace Octopus.Core.Model.Installation
 {
     // Singleton table
-    public class UpgradeAvailability : ConfigurationDocument
+    public partial class UpgradeAvailability : ConfigurationDocument
     {
         /// <summary>
         /// Every instance uses this id, so the table holds a single row.
@@ -63,7 +63,7 @@ namespace Octopus.Core.Model.Installation
 
         [GenerateIDeepCloneable]
         [GenerateIEquatable]
-        public sealed class JsonColumn : IDeepCloneable<JsonColumn>, IEquatable<JsonColumn>
+        public sealed partial class JsonColumn : IDeepCloneable<JsonColumn>, IEquatable<JsonColumn>
         {
             /// <summary>
             /// Read-only, so it is not part of equality, hashing or cloning.

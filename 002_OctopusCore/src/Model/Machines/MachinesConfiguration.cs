@@ -4,7 +4,7 @@ using Octopus.Data.Model.Configuration;
 
 namespace Octopus.Core.Model.Machines
 {
-    public class MachinesConfiguration : ConfigurationDocument
+    public partial class MachinesConfiguration : ConfigurationDocument
     {
         public const string SingletonId = "machines";
         public MachinesConfiguration() : base(SingletonId)

@@ -17,7 +17,7 @@ namespace Octopus.Core.Model.ProcessTemplates;
 /// order.
 /// </summary>
 [GenerateIEquatable]
-public class ProcessTemplateParameter : ITemplateParameter, IDeepCloneable<ProcessTemplateParameter>, IEquatable<ProcessTemplateParameter>
+public partial class ProcessTemplateParameter : ITemplateParameter, IDeepCloneable<ProcessTemplateParameter>, IEquatable<ProcessTemplateParameter>
 {
     public string Name { get; set; } = string.Empty;
 

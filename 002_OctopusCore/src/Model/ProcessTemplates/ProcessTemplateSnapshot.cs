@@ -15,7 +15,7 @@ namespace Octopus.Core.Model.ProcessTemplates
     /// Snapshot of a published process template; steps and parameters live in a single JSON column
     /// rather than separate tables.
     /// </summary>
-    public class ProcessTemplateSnapshot
+    public partial class ProcessTemplateSnapshot
     {
         /// <summary>
         /// Entity Framework maps the private Json property by this name, so renaming the property

@@ -17,7 +17,7 @@ namespace Octopus.Core.Model.ProjectTemplates
     /// case.
     /// </summary>
     [GenerateIEquatable]
-    public class ProjectTemplateParameter : ITemplateParameter, INamed, IDeepCloneable<ProjectTemplateParameter>, IEquatable<ProjectTemplateParameter>
+    public partial class ProjectTemplateParameter : ITemplateParameter, INamed, IDeepCloneable<ProjectTemplateParameter>, IEquatable<ProjectTemplateParameter>
     {
         public string Name { get; set; } = string.Empty;
         public string Label { get; set; } = string.Empty;

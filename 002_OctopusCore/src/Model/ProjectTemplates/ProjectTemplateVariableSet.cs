@@ -24,7 +24,7 @@ namespace Octopus.Core.Model.ProjectTemplates;
 [CanBeVersionControlled("variables")]
 [UniqueConstraint("ProjectTemplateVariableSet_ProjectTemplateSlug", "A project template variable set with this slug already exists.", nameof(ProjectTemplateSlug))]
 [Table("ProjectTemplateVariableSet", Schema = "PlatformHub")]
-public class ProjectTemplateVariableSet
+public partial class ProjectTemplateVariableSet
     : Aggregate, IHaveProjectTemplateSlug, IId<ProjectTemplateVariableSetIdentifier>, ICanBePersisted, IAmExcludedFromAuditFilterDocumentTypes
 {
     public const string CompoundIdPrefix = "projecttemplatevariableset";
@@ -129,7 +129,7 @@ public class ProjectTemplateVariableSet
     }
 
     [GenerateIDeepCloneable]
-    public class JsonColumn : IDeepCloneable<JsonColumn>
+    public partial class JsonColumn : IDeepCloneable<JsonColumn>
     {
         public VariableCollection Variables { get; set; } = new VariableCollection();
 

@@ -31,7 +31,7 @@ namespace Octopus.Core.Model.Projects;
     "Name", "SpaceId")]
 [GenerateIExportable]
 #nullable disable
-public class ActionTemplate : Aggregate, IActionTemplate, IHaveLogo, IDeepCloneable<ActionTemplate>, IExportable<ActionTemplate, ActionTemplateExport>
+public partial class ActionTemplate : Aggregate, IActionTemplate, IHaveLogo, IDeepCloneable<ActionTemplate>, IExportable<ActionTemplate, ActionTemplateExport>
 {
     public const string JsonColumnName = "Json";
 
@@ -357,7 +357,7 @@ public class ActionTemplate : Aggregate, IActionTemplate, IHaveLogo, IDeepClonea
     IActionTemplate IDeepCloneable<IActionTemplate>.DeepClone() => DeepClone();
     
     [GenerateIDeepCloneable]
-    public class JsonData : IDeepCloneable<JsonData>
+    public partial class JsonData : IDeepCloneable<JsonData>
     {
         public JsonData()
         {

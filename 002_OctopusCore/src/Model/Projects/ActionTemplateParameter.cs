@@ -13,7 +13,7 @@ namespace Octopus.Core.Model.Projects
 {
     /// <summary>Represents a variable required by an <see cref="ActionTemplate"/>.</summary>
     [GenerateIEquatable]
-    public class ActionTemplateParameter : ITemplateParameter, INamed, IDeepCloneable<ActionTemplateParameter>, IEquatable<ActionTemplateParameter>
+    public partial class ActionTemplateParameter : ITemplateParameter, INamed, IDeepCloneable<ActionTemplateParameter>, IEquatable<ActionTemplateParameter>
     {
             public string Id { get; init; } = string.Empty;
 #nullable disable

@@ -17,12 +17,12 @@ namespace Octopus.Core.Model.Projects
     /// </summary>
     [UniqueConstraint("CommunityActionTemplateName", "A community action template with this name already exists. Please choose a different name.", new[] { nameof(Name) })]
     [UniqueConstraint("CommunityActionTemplateExternalId", "A community action template with this external id already exists. Please choose a different external id.", new[] { nameof(ExternalId) })]
-    public class CommunityActionTemplate : IDocument, IHaveLogo, IHaveAttachments, IMayBeFromAStepPackage
+    public partial class CommunityActionTemplate : IDocument, IHaveLogo, IHaveAttachments, IMayBeFromAStepPackage
     {
         // Everything in this class is stored together as one serialized column; only Id, Name and
         // ExternalId are stored as their own columns.
         [GenerateIDeepCloneable]
-        internal class JsonColumn : IDeepCloneable<JsonColumn>
+        internal partial class JsonColumn : IDeepCloneable<JsonColumn>
         {
             public string Description { get; set; }
             public int Version { get; set; }

@@ -15,7 +15,7 @@ namespace Octopus.Core.Model.Projects
     /// </summary>
     [GenerateIDeepCloneable]
     [GenerateIEquatable]
-    public class CommunityActionTemplateSnapshot : IDeepCloneable<CommunityActionTemplateSnapshot>,
+    public partial class CommunityActionTemplateSnapshot : IDeepCloneable<CommunityActionTemplateSnapshot>,
         IEquatable<CommunityActionTemplateSnapshot?>
     {
         public CommunityActionTemplateSnapshot()

@@ -3,7 +3,7 @@ using Octopus.Data.Model.Cloning;
 namespace Octopus.Core.Model.Projects
 {
     [GenerateIDeepCloneable]
-    public class DatabasePersistenceSettings : PersistenceSettings
+    public partial class DatabasePersistenceSettings : PersistenceSettings
     {
         public DatabasePersistenceSettings()
         {

@@ -44,7 +44,7 @@ namespace Octopus.Core.Model.Projects
     [GenerateIDeepCloneable]
     [GenerateIEquatable]
     [DebuggerDisplay("{Name} ({ActionType})")]
-    public class DeploymentAction : IContributeVariables, ICanChangeSlug, IMayBeFromAStepPackage, IDeepCloneable<DeploymentAction>, IEquatable<DeploymentAction>
+    public partial class DeploymentAction : IContributeVariables, ICanChangeSlug, IMayBeFromAStepPackage, IDeepCloneable<DeploymentAction>, IEquatable<DeploymentAction>
     {
         public const string InputsVariable = "Octopus.StepPackages.StepExecutorInputs";
         /// <summary>

@@ -20,7 +20,7 @@ namespace Octopus.Core.Model.Projects;
 
 [CanBeVersionControlled]
 [CompoundId(CompoundIdPrefix)]
-public class DeploymentProcess : IProcess, IHaveResolvedSteps, IHaveOrderedProcessElements, IHaveSteps, IIncrementVersion, IHaveOwnerId, IRelatedDocuments, ICanChangeSpace, IMayHaveSpace, IHaveSnapshots<DeploymentProcessIdentifier>, IId<DeploymentProcessIdentifier>, ICanBePersisted, IHaveProject, IDocument<DeploymentProcessIdentifier>, INamed, IContributeAuditFilterDocumentTypes, IExportable<DeploymentProcess, DeploymentProcessExport>, IExportable, IDeepCloneable<DeploymentProcess>
+public partial class DeploymentProcess : IProcess, IHaveResolvedSteps, IHaveOrderedProcessElements, IHaveSteps, IIncrementVersion, IHaveOwnerId, IRelatedDocuments, ICanChangeSpace, IMayHaveSpace, IHaveSnapshots<DeploymentProcessIdentifier>, IId<DeploymentProcessIdentifier>, ICanBePersisted, IHaveProject, IDocument<DeploymentProcessIdentifier>, INamed, IContributeAuditFilterDocumentTypes, IExportable<DeploymentProcess, DeploymentProcessExport>, IExportable, IDeepCloneable<DeploymentProcess>
 {
     public const int  IdMaxLengthOverride = 150;
 
@@ -538,7 +538,7 @@ public class DeploymentProcess : IProcess, IHaveResolvedSteps, IHaveOrderedProce
     }
     
     [GenerateIDeepCloneable]
-    public class JsonColumn : IDeepCloneable<JsonColumn>
+    public partial class JsonColumn : IDeepCloneable<JsonColumn>
     {
         public List<DeploymentStep> Steps { get; set; } = new List<DeploymentStep>();
         public List<ProcessTemplateUsage> ProcessTemplateUsages { get; set; } = new List<ProcessTemplateUsage>();

@@ -7,4 +7,4 @@ namespace Octopus.Core.Model.Projects;
 /// Deep-clone support is generated; record equality compares both members.
 /// </summary>
 [GenerateIDeepCloneable]
-public record ProjectTemplateDetails(ProjectTemplateVersionIdentifier Identifier, UpgradeConstraint UpgradeConstraint);
+public partial record ProjectTemplateDetails(ProjectTemplateVersionIdentifier Identifier, UpgradeConstraint UpgradeConstraint);

@@ -9,7 +9,7 @@ namespace Octopus.Core.Model.Projects
     /// resolved for a project.
     /// </summary>
     [GenerateIDeepCloneable]
-    public record ResolvedProjectTemplateDetails(
+    public partial record ResolvedProjectTemplateDetails(
         ProjectTemplateVersionIdentifier Identifier,
         UpgradeConstraint? UpgradeConstraint,
         bool IsShared);

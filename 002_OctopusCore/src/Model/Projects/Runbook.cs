@@ -42,7 +42,7 @@ namespace Octopus.Core.Model.Projects
         "A runbook with this slug already exists. Please choose a different slug.",
         nameof(SpaceId), nameof(ProjectId),
         nameof(Slug))]
-    public class Runbook :
+    public partial class Runbook :
         Aggregate,
         IDocument<RunbookIdentifier>,
         INamed,
@@ -376,7 +376,7 @@ namespace Octopus.Core.Model.Projects
         /// here changes the stored shape.
         /// </summary>
         [GenerateIDeepCloneable]
-        internal class JsonColumn
+        internal partial class JsonColumn
         {
             public string Description { get; set; } = null!;
             public TenantedDeploymentMode MultiTenancyMode { get; set; }

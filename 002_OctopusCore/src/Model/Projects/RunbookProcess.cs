@@ -35,7 +35,7 @@ namespace Octopus.Core.Model.Projects;
 
 [CanBeVersionControlled]
 [CompoundId("RunbookProcess")]
-public class RunbookProcess : IDocument<RunbookProcessIdentifier>,
+public partial class RunbookProcess : IDocument<RunbookProcessIdentifier>,
     IProcess,
     IHaveResolvedSteps,
     IHaveOrderedProcessElements,
@@ -54,7 +54,7 @@ public class RunbookProcess : IDocument<RunbookProcessIdentifier>,
     public const int IdMaxLengthOverride = 150;
 
     [GenerateIDeepCloneable]
-    public class JsonColumn: IDeepCloneable<JsonColumn>
+    public partial class JsonColumn: IDeepCloneable<JsonColumn>
     {
         public List<DeploymentStep> Steps { get; set; } = new();
         public List<ProcessTemplateUsage> ProcessTemplateUsages { get; set; } = new();

@@ -21,7 +21,7 @@ namespace Octopus.Core.Model.Projects
     [CompoundId("templatedprojectvalues")]
     [Table("TemplatedProjectValues")]
     [CanBeVersionControlled]
-    public class TemplatedProjectValues : Aggregate, IDocument<TemplatedProjectValuesIdentifier>, IDeepCloneable<TemplatedProjectValues>, IHaveProject, IMayHaveSpace, IHaveParameterValues, IContributeAuditFilterDocumentTypes
+    public partial class TemplatedProjectValues : Aggregate, IDocument<TemplatedProjectValuesIdentifier>, IDeepCloneable<TemplatedProjectValues>, IHaveProject, IMayHaveSpace, IHaveParameterValues, IContributeAuditFilterDocumentTypes
     {
         internal const string CompoundIdPrefix = "templatedprojectvalues";
 
@@ -139,7 +139,7 @@ namespace Octopus.Core.Model.Projects
         }
 
         [GenerateIDeepCloneable]
-        public class JsonColumn : IDeepCloneable<JsonColumn>
+        public partial class JsonColumn : IDeepCloneable<JsonColumn>
         {
             public JsonColumn()
             {

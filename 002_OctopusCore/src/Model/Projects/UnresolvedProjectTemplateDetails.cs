@@ -9,7 +9,7 @@ namespace Octopus.Core.Model.Projects
     /// Template reference by slug, with the constraint on which versions an upgrade may move to.
     /// </summary>
     [GenerateIDeepCloneable]
-    public record UnresolvedProjectTemplateDetails(ProjectTemplateSlug Slug, UpgradeConstraint UpgradeConstraint) : IDeepCloneable<UnresolvedProjectTemplateDetails>
+    public partial record UnresolvedProjectTemplateDetails(ProjectTemplateSlug Slug, UpgradeConstraint UpgradeConstraint) : IDeepCloneable<UnresolvedProjectTemplateDetails>
     {
         /// <summary>
         /// Both members are passed through as they are, so the clone holds the same slug and

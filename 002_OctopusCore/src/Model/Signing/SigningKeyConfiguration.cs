@@ -12,7 +12,7 @@ namespace Octopus.Core.Model.Signing
     /// The settings are stored as one JSON document under the id "signing-key". The properties
     /// below are NotMapped because they read and write that JSON.
     /// </summary>
-    public class SigningKeyConfiguration : ConfigurationDocument
+    public partial class SigningKeyConfiguration : ConfigurationDocument
     {
         JsonData Json { get; } = new();
 

@@ -13,7 +13,7 @@ namespace Octopus.Core.Model.Telemetry;
 /// Single settings document stored under a fixed id, so there is at most one row.
 /// </summary>
 [DisplayName("Telemetry Configuration")]
-public class TelemetryConfiguration : ConfigurationDocument
+public partial class TelemetryConfiguration : ConfigurationDocument
 {
     public const string SingletonId = "telemetry";
 

@@ -94,7 +94,7 @@ namespace Octopus.Core.Model.Users
     [UniqueConstraint("ApiKeyUnique", "An error occurred when generating an API key.", nameof(ApiKey.ApiKeyHashed))]
     [GenerateIExportable(IgnoreProperties = [nameof(ApiKey.LastModified)])]
     [GenerateIAuditable(IgnoreProperties = [nameof(ApiKey.LastModified)])]
-    public class ApiKey : Aggregate, IDocument, IExportable<ApiKey, ApiKeyExport>, IAuditable<ApiKeyAudit>
+    public partial class ApiKey : Aggregate, IDocument, IExportable<ApiKey, ApiKeyExport>, IAuditable<ApiKeyAudit>
     {
         /// <summary>
         /// The number of key characters after the prefix that stay unmasked in the UI to

@@ -22,7 +22,7 @@ namespace Octopus.Core.Model.Users
     [UniqueConstraint("InvitationCodeUnique", "An invitation with this code already exists.", nameof(InvitationCode))]
     [Table("Invitation")]
     [GenerateIAuditable]
-    public class Invitation : IDocument<InvitationId>, INamed, ICanChangeSpace, IAuditable<InvitationAudit>
+    public partial class Invitation : IDocument<InvitationId>, INamed, ICanChangeSpace, IAuditable<InvitationAudit>
     {
         /// <summary>
         /// New invitations expire this many hours after creation. For example, one created at 10:00

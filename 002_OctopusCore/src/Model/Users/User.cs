@@ -29,7 +29,7 @@ namespace Octopus.Core.Model.Users
     [Table("User")]
     [GenerateIExportable]
     [GenerateIAuditable]
-    public class User : Aggregate, IDocument<UserId>, IUser
+    public partial class User : Aggregate, IDocument<UserId>, IUser
     {
         public static readonly UserId GuestUserId = "users-guest".ToUserId();
         public static readonly UserId SystemUserId = "users-system".ToUserId();

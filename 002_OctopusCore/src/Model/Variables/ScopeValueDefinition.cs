@@ -10,7 +10,7 @@ namespace Octopus.Core.Model.Variables;
 /// interchangeable as keys.
 /// </summary>
 [GenerateIEquatable]
-public class ScopeValueDefinition : IDeepCloneable<ScopeValueDefinition>, IEquatable<ScopeValueDefinition>
+public partial class ScopeValueDefinition : IDeepCloneable<ScopeValueDefinition>, IEquatable<ScopeValueDefinition>
 {
     public ScopeValueDefinition(ScopeField field, string id, string name)
     {

@@ -19,7 +19,7 @@ namespace CalvaDor.Orchestration.ServerTasks
     /// </summary>
     [GenerateIDeepCloneable]
     [GenerateIEquatable]
-    public class TargetManifest
+    public partial class TargetManifest
     {
         /// <summary>
         /// When no key is given, a fresh random one is made, so two manifests built from the same

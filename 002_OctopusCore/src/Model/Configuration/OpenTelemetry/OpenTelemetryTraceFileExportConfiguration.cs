@@ -13,7 +13,7 @@ namespace Octopus.Core.Model.Configuration.OpenTelemetry
     /// Singleton settings for exporting OpenTelemetry traces to files. Stored values apply only
     /// after a user has changed them, otherwise the built-in defaults apply.
     /// </summary>
-    public class OpenTelemetryTraceFileExportConfiguration : ConfigurationDocument
+    public partial class OpenTelemetryTraceFileExportConfiguration : ConfigurationDocument
     {
         public const string SingletonId = "opentelemetry-trace-file-export";
 

@@ -14,7 +14,7 @@ namespace Octopus.Core.Model.Configuration.Performance
     /// Singleton settings document holding the dashboard render mode. Its state lives in JsonData,
     /// which the entity configuration below maps through a JSON converter and comparer.
     /// </summary>
-    public class PerformanceConfiguration : ConfigurationDocument, INamed
+    public partial class PerformanceConfiguration : ConfigurationDocument, INamed
     {
         /// <summary>
         /// Always the document id, both here and in PerformanceConfigurationStore.Id. The two must

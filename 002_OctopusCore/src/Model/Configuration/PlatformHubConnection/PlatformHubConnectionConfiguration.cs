@@ -9,7 +9,7 @@ namespace Octopus.Core.Model.Configuration.PlatformHubConnection;
 /// <summary>
 /// The shared Git connection; it stays null until persistence settings are saved.
 /// </summary>
-public class PlatformHubConnectionConfiguration : ConfigurationDocument
+public partial class PlatformHubConnectionConfiguration : ConfigurationDocument
 {
     public PlatformHubConnectionConfiguration() : base(SingletonId) { }
 

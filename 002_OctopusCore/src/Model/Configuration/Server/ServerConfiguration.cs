@@ -11,7 +11,7 @@ using Octopus.Data.Model.Equatable;
 /// Holds the server's public address as a single record; an empty string means no address has been
 /// set.
 /// </summary>
-public class ServerConfiguration : ConfigurationDocument, INamed
+public partial class ServerConfiguration : ConfigurationDocument, INamed
 {
     /// <summary>
     /// The parameterless constructor starts with an empty address, which ChangeServerUri accepts

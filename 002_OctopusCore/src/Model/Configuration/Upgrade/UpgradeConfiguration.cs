@@ -13,7 +13,7 @@ namespace Octopus.Core.Model.Configuration.Upgrade;
 /// Upgrade-check preferences, which can only be changed through the Change methods because the
 /// setters are private.
 /// </summary>
-public class UpgradeConfiguration : ConfigurationDocument, INamed
+public partial class UpgradeConfiguration : ConfigurationDocument, INamed
 {
     public static readonly string SingletonId = "upgrades";
 

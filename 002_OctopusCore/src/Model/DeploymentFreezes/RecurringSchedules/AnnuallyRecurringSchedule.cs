@@ -10,7 +10,7 @@ namespace Octopus.Core.Model.DeploymentFreezes.RecurringSchedules {
     /// state.
     /// </summary>
     [GenerateIDeepCloneable, GenerateIEquatable]
-    public class AnnuallyRecurringSchedule : RecurringSchedule, IDeepCloneable<AnnuallyRecurringSchedule>, IEquatable<AnnuallyRecurringSchedule> {
+    public partial class AnnuallyRecurringSchedule : RecurringSchedule, IDeepCloneable<AnnuallyRecurringSchedule>, IEquatable<AnnuallyRecurringSchedule> {
         /// <summary>
         /// The unit passes through ChangeUnit, so whatever that rule is applies here too, and the
         /// schedule type is always fixed to Annually.

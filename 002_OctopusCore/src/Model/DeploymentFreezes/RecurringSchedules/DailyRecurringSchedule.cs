@@ -10,7 +10,7 @@ namespace Octopus.Core.Model.DeploymentFreezes.RecurringSchedules {
     /// base differs.
     /// </summary>
     [GenerateIDeepCloneable, GenerateIEquatable]
-    public class DailyRecurringSchedule : RecurringSchedule, IDeepCloneable<DailyRecurringSchedule>, IEquatable<DailyRecurringSchedule> {
+    public partial class DailyRecurringSchedule : RecurringSchedule, IDeepCloneable<DailyRecurringSchedule>, IEquatable<DailyRecurringSchedule> {
         /// <summary>
         /// The unit passes through ChangeUnit; end settings default to never ending.
         /// </summary>

@@ -8,7 +8,7 @@ using DayOfWeek = CalvaDor.MessageContracts.Features.ProjectTriggers.DayOfWeek;
 
 namespace Octopus.Core.Model.DeploymentFreezes.RecurringSchedules {
     [GenerateIDeepCloneable, GenerateIEquatable]
-    public class MonthlyRecurringSchedule : RecurringSchedule, IDeepCloneable<MonthlyRecurringSchedule>, IEquatable<MonthlyRecurringSchedule> {
+    public partial class MonthlyRecurringSchedule : RecurringSchedule, IDeepCloneable<MonthlyRecurringSchedule>, IEquatable<MonthlyRecurringSchedule> {
         /// <summary>
         /// Only the unit is checked. The day fields are stored as given, whatever
         /// MonthlyScheduleType is chosen.

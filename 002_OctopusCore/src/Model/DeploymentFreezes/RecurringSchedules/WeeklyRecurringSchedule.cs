@@ -7,7 +7,7 @@ namespace Octopus.Core.Model.DeploymentFreezes.RecurringSchedules;
 
 [GenerateIDeepCloneable]
 [GenerateIEquatable]
-public class WeeklyRecurringSchedule : RecurringSchedule, IDeepCloneable<WeeklyRecurringSchedule>, IEquatable<WeeklyRecurringSchedule>
+public partial class WeeklyRecurringSchedule : RecurringSchedule, IDeepCloneable<WeeklyRecurringSchedule>, IEquatable<WeeklyRecurringSchedule>
 {
     /// <summary>
     /// The type is fixed to Weekly and the end settings pass straight to the base; unit and days

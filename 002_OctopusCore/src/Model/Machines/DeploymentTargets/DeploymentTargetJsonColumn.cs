@@ -10,7 +10,7 @@ using CalvaDor.MessageContracts.Features.Tenants;
 namespace Octopus.Core.Model.Machines.DeploymentTargets
 {
     [GenerateIDeepCloneable]
-    public class DeploymentTargetJsonColumn : JsonColumn, IDeepCloneable<DeploymentTargetJsonColumn>
+    public partial class DeploymentTargetJsonColumn : JsonColumn, IDeepCloneable<DeploymentTargetJsonColumn>
     {
         public bool IsDynamic { get; set; }
         public bool IsCreatedByScript { get; set; }

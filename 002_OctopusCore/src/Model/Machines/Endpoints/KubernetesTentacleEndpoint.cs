@@ -12,7 +12,7 @@ using Octopus.Variables.Special;
 namespace Octopus.Core.Model.Machines.Endpoints
 {
     [GenerateIDeepCloneable]
-    public class KubernetesTentacleEndpoint: Endpoint, IEndpointWithThumbprint, IEndpointWithProxy, IEndpointAcquiresContainerDependencies, IEndpointDoesNotHaveADeploymentJournal, IDeepCloneable<KubernetesTentacleEndpoint>
+    public partial class KubernetesTentacleEndpoint: Endpoint, IEndpointWithThumbprint, IEndpointWithProxy, IEndpointAcquiresContainerDependencies, IEndpointDoesNotHaveADeploymentJournal, IDeepCloneable<KubernetesTentacleEndpoint>
     {
         /// <summary>
         /// Defaults to a polling configuration, so a freshly constructed endpoint always has a

@@ -10,7 +10,7 @@ using Octopus.Variables.Special;
 namespace Octopus.Core.Model.Machines.Endpoints
 {
     [GenerateIDeepCloneable]
-    public class ListeningTentacleEndpoint : TentacleEndpoint, IEndpointWithHostname, IEndpointWithProxy, IListeningTentacleEndpoint, IDeepCloneable<ListeningTentacleEndpoint>
+    public partial class ListeningTentacleEndpoint : TentacleEndpoint, IEndpointWithHostname, IEndpointWithProxy, IListeningTentacleEndpoint, IDeepCloneable<ListeningTentacleEndpoint>
     {
         public static readonly DeploymentTargetType ListeningTentacleDeploymentTargetType = new DeploymentTargetType("TentaclePassive", "Listening Tentacle");
         

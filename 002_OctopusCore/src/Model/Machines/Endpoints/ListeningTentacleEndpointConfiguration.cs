@@ -10,7 +10,7 @@ using Octopus.Variables.Special;
 namespace Octopus.Core.Model.Machines.Endpoints
 {
     [GenerateIDeepCloneable]
-    public class ListeningTentacleEndpointConfiguration : TentacleEndpointConfiguration, IEndpointWithHostname, IEndpointWithProxy, IListeningTentacleEndpoint
+    public partial class ListeningTentacleEndpointConfiguration : TentacleEndpointConfiguration, IEndpointWithHostname, IEndpointWithProxy, IListeningTentacleEndpoint
     {
         public ListeningTentacleEndpointConfiguration()
         {

@@ -8,7 +8,7 @@ namespace Octopus.Core.Model.Machines.Endpoints
     /// Holds only a value type and a string, so a member-wise copy is a full deep copy.
     /// </summary>
     [GenerateIDeepCloneable]
-    public class OfflineDropDestination : IDeepCloneable<OfflineDropDestination>
+    public partial class OfflineDropDestination : IDeepCloneable<OfflineDropDestination>
     {
         public OfflineDropDestinationType DestinationType { get; set; }
         public string DropFolderPath { get; set; }

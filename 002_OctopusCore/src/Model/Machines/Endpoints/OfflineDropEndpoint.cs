@@ -9,7 +9,7 @@ using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 namespace Octopus.Core.Model.Machines.Endpoints
 {
     [GenerateIDeepCloneable]
-    public class OfflineDropEndpoint: Endpoint, IDeepCloneable<OfflineDropEndpoint>
+    public partial class OfflineDropEndpoint: Endpoint, IDeepCloneable<OfflineDropEndpoint>
     {
         public static readonly DeploymentTargetType OfflineDropDeploymentTargetType =  new DeploymentTargetType("OfflineDrop", "Offline Drop");
 

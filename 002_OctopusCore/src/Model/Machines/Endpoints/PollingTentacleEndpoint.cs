@@ -8,7 +8,7 @@ using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 namespace Octopus.Core.Model.Machines.Endpoints
 {
     [GenerateIDeepCloneable]
-    public class PollingTentacleEndpoint : TentacleEndpoint, IPollingTentacleEndpoint, IDeepCloneable<PollingTentacleEndpoint>
+    public partial class PollingTentacleEndpoint : TentacleEndpoint, IPollingTentacleEndpoint, IDeepCloneable<PollingTentacleEndpoint>
     {
         public static readonly DeploymentTargetType PollingTentacleDeploymentTargetType = new DeploymentTargetType("TentacleActive", "Polling Tentacle");
 

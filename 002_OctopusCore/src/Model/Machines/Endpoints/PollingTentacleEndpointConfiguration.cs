@@ -8,7 +8,7 @@ using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 namespace Octopus.Core.Model.Machines.Endpoints
 {
     [GenerateIDeepCloneable]
-    public class PollingTentacleEndpointConfiguration : TentacleEndpointConfiguration, IPollingTentacleEndpoint
+    public partial class PollingTentacleEndpointConfiguration : TentacleEndpointConfiguration, IPollingTentacleEndpoint
     {
         public PollingTentacleEndpointConfiguration()
         {

@@ -10,7 +10,7 @@ using Octopus.Variables.Special;
 namespace Octopus.Core.Model.Machines.Endpoints
 {
     [GenerateIDeepCloneable]
-    public class SshEndpoint : Endpoint, IEndpointWithAccount, IEndpointWithHostname, IEndpointWithProxy, IEndpointWithFingerprint, IDeepCloneable<SshEndpoint>
+    public partial class SshEndpoint : Endpoint, IEndpointWithAccount, IEndpointWithHostname, IEndpointWithProxy, IEndpointWithFingerprint, IDeepCloneable<SshEndpoint>
     {
         public override string Description => new UriBuilder("ssh", Host, Port).ToString();
         

@@ -12,7 +12,7 @@ using CalvaDor.MessageContracts;
 namespace Octopus.Core.Model.Machines.Endpoints
 {
     [GenerateIDeepCloneable]
-    public class StepPackageEndpoint : Endpoint, IMayBeFromAStepPackage, IRunsOnAWorker, IDeepCloneable<StepPackageEndpoint>
+    public partial class StepPackageEndpoint : Endpoint, IMayBeFromAStepPackage, IRunsOnAWorker, IDeepCloneable<StepPackageEndpoint>
     {
         /// <summary>
         /// Names of the variables that carry the target's inputs and step package version.

@@ -6,7 +6,7 @@ using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
 namespace Octopus.Core.Model.Machines.Endpoints
 {
     [GenerateIDeepCloneable]
-    public abstract class TentacleEndpoint : Endpoint, IEndpointWithThumbprint, ITentacleEndpoint, IDeepCloneable<TentacleEndpoint>
+    public abstract partial class TentacleEndpoint : Endpoint, IEndpointWithThumbprint, ITentacleEndpoint, IDeepCloneable<TentacleEndpoint>
     {
         // Used by the repository. If you use this directly, be sure to set the Uri and Thumbprint.
         protected TentacleEndpoint()

@@ -8,7 +8,7 @@ using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 namespace Octopus.Core.Model.Machines.Endpoints
 {
     [GenerateIDeepCloneable]
-    public abstract class TentacleEndpointConfiguration: IEndpointWithThumbprint, ITentacleEndpoint, IDeepCloneable<TentacleEndpointConfiguration>
+    public abstract partial class TentacleEndpointConfiguration: IEndpointWithThumbprint, ITentacleEndpoint, IDeepCloneable<TentacleEndpointConfiguration>
     {
         /// <summary>
         /// Each subclass fixes whether the server listens or the agent polls.

@@ -19,7 +19,7 @@ namespace Octopus.Core.Model.ProjectTemplates.Snapshot
     /// A snapshot of a deployment action, used by ProjectTemplateSnapshot.
     /// </summary>
     [GenerateIEquatable]
-    public record ProjectTemplateActionSnapshot
+    public partial record ProjectTemplateActionSnapshot
         : IDeepCloneable<ProjectTemplateActionSnapshot>, IMayBeFromAStepPackage
     {
         /// <summary>

@@ -16,7 +16,7 @@ namespace Octopus.Core.Model.ProjectTemplates.Snapshot
     /// published, so later edits to the live step never alter a published version.
     /// </summary>
     [GenerateIEquatable]
-    public class ProjectTemplateStepSnapshot : IDeepCloneable<ProjectTemplateStepSnapshot>, IEquatable<ProjectTemplateStepSnapshot>
+    public partial class ProjectTemplateStepSnapshot : IDeepCloneable<ProjectTemplateStepSnapshot>, IEquatable<ProjectTemplateStepSnapshot>
     {
         /// <summary>
         /// Used by Json.NET when reading a stored snapshot. It sets no Condition, StartTrigger or

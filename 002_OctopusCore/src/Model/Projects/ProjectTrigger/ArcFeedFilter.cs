@@ -10,7 +10,7 @@ namespace Octopus.Core.Model.Projects.ProjectTrigger
     /// Trigger filter that holds the list of packages it applies to.
     /// </summary>
     [GenerateIDeepCloneable]
-    public class ArcFeedFilter : TriggerFilter
+    public partial class ArcFeedFilter : TriggerFilter
     {
         public List<DeploymentActionPackage> Packages { get; set; } = new List<DeploymentActionPackage>();
 

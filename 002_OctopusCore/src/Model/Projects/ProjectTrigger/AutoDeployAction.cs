@@ -12,7 +12,7 @@ namespace Octopus.Core.Model.Projects.ProjectTrigger
     /// redeployed.
     /// </summary>
     [GenerateIDeepCloneable]
-    public class AutoDeployAction : TriggerAction, IDeploymentTriggerAction
+    public partial class AutoDeployAction : TriggerAction, IDeploymentTriggerAction
     {
         public AutoDeployAction() : base(TriggerActionType.AutoDeploy)
         {

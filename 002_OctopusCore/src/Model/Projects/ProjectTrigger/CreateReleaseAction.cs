@@ -11,7 +11,7 @@ namespace Octopus.Core.Model.Projects.ProjectTrigger
     /// Trigger action that creates a release in a single channel.
     /// </summary>
     [GenerateIDeepCloneable]
-    public class CreateReleaseAction : TriggerAction, IDeploymentTriggerAction
+    public partial class CreateReleaseAction : TriggerAction, IDeploymentTriggerAction
     {
         /// <summary>
         /// Parameterless constructor exists for deserialisation, which sets ChannelId afterwards.

@@ -20,7 +20,7 @@ namespace Octopus.Core.Model.Projects.ProjectTrigger
     /// both, and always at least one environment.
     /// </summary>
     [GenerateIDeepCloneable]
-    public class RunRunbookAction : TriggerAction, IRunbookTriggerAction
+    public partial class RunRunbookAction : TriggerAction, IRunbookTriggerAction
     {
         const string RunbookMissing = "Please select a runbook to run";
         const string RunbookOrTagsMissing = "Please select either a runbook or runbook tags";

@@ -11,7 +11,7 @@ namespace Octopus.Core.Model.Projects.ProjectTrigger
     /// concrete class restores it.
     /// </summary>
     [GenerateIDeepCloneable]
-    public abstract class TriggerAction : IDeepCloneable<TriggerAction>
+    public abstract partial class TriggerAction : IDeepCloneable<TriggerAction>
     {
         /// <summary>
         /// Excluded from JSON because each subclass constructor passes its own type.

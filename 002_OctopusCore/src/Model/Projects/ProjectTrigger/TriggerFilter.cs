@@ -10,7 +10,7 @@ namespace Octopus.Core.Model.Projects.ProjectTrigger
     /// concrete class restores it.
     /// </summary>
     [GenerateIDeepCloneable]
-    public abstract class TriggerFilter : IDeepCloneable<TriggerFilter>
+    public abstract partial class TriggerFilter : IDeepCloneable<TriggerFilter>
     {
         /// <summary>
         /// Excluded from JSON because each subclass constructor passes its own type.

@@ -19,7 +19,7 @@ namespace CalvaDor.ExecutionsV2.Model.CalamariExecutions
     /// </summary>
     [GenerateIDeepCloneable]
     [GenerateIEquatable]
-    public class CalamariExecutionParameters
+    public partial class CalamariExecutionParameters
     {
         public CalamariFlavour CalamariFlavour { get; private set; }
         public string CalamariCommand { get; private set; }

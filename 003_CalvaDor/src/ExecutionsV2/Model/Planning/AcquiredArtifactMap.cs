@@ -22,7 +22,7 @@ namespace CalvaDor.ExecutionsV2.Model.Planning
     /// </summary>
     [GenerateIDeepCloneable]
     [GenerateIEquatable]
-    public abstract class AcquiredArtifactMap : IDeepCloneable<AcquiredArtifactMap>, IEquatable<AcquiredArtifactMap>
+    public abstract partial class AcquiredArtifactMap : IDeepCloneable<AcquiredArtifactMap>, IEquatable<AcquiredArtifactMap>
     {
         /// <summary>
         /// Guards every collection below so that concurrent Set, Forget and ContributeVariables

@@ -5,7 +5,7 @@ namespace CalvaDor.ExecutionsV2.Model.Planning;
 
 [GenerateIDeepCloneable]
 [GenerateIEquatable]
-public class AcquiredGitResourceMap : AcquiredArtifactMap
+public partial class AcquiredGitResourceMap : AcquiredArtifactMap
 {
     /// <summary>
     /// Fixes the artifact type to GitResource, so the map holds only acquired Git resources.

@@ -5,7 +5,7 @@ namespace CalvaDor.ExecutionsV2.Model.Planning;
 
 [GenerateIDeepCloneable]
 [GenerateIEquatable]
-public class AcquiredPackageMap : AcquiredArtifactMap
+public partial class AcquiredPackageMap : AcquiredArtifactMap
 {
     /// <summary>
     /// Fixes the artifact type to Package, so the map holds only acquired packages.

@@ -11,7 +11,7 @@ namespace CalvaDor.ExecutionsV2.Model.Planning
     /// </summary>
     [GenerateIDeepCloneable]
     [GenerateIEquatable]
-    public class ActionPackageReferenceName : IDeepCloneable<ActionPackageReferenceName>, IEquatable<ActionPackageReferenceName>
+    public partial class ActionPackageReferenceName : IDeepCloneable<ActionPackageReferenceName>, IEquatable<ActionPackageReferenceName>
     {
         const char Delimiter = ':';
 

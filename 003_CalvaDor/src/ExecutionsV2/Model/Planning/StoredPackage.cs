@@ -13,7 +13,7 @@ namespace CalvaDor.ExecutionsV2.Model.Planning
     /// </summary>
     [GenerateIDeepCloneable]
     [GenerateIEquatable]
-    public class StoredPackage : IDeepCloneable<StoredPackage>, IEquatable<StoredPackage>
+    public partial class StoredPackage : IDeepCloneable<StoredPackage>, IEquatable<StoredPackage>
     {
         public StoredPackage(string packageId, IVersion version, string fullPath, string hash, long size, string fileExtension)
         {

@@ -9,7 +9,7 @@ namespace CalvaDor.ExecutionsV2.Model.Process;
 
 [GenerateIDeepCloneable]
 [GenerateIEquatable]
-public class ExecutionProcess
+public partial class ExecutionProcess
 {
     public string OwnerId { get; private set; }
     public List<ExecutionStep> Steps { get; private set; }

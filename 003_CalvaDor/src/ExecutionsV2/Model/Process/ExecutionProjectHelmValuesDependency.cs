@@ -8,7 +8,7 @@ namespace CalvaDor.ExecutionsV2.Model.Process;
 /// </summary>
 [GenerateIDeepCloneable]
 [GenerateIEquatable]
-public class ExecutionProjectHelmValuesDependency
+public partial class ExecutionProjectHelmValuesDependency
 {
     public string GitDependencyName { get; private set; }
     /// <summary>

@@ -11,7 +11,7 @@ namespace CalvaDor.ExecutionsV2.Model.Process;
 /// </summary>
 [GenerateIDeepCloneable]
 [GenerateIEquatable]
-public class ExecutionStep
+public partial class ExecutionStep
 {
     public string Id { get; private set; }
     public string Name { get; private set; }

@@ -11,7 +11,7 @@ namespace CalvaDor.ExecutionsV2.Model.WorkerLeasing
     /// </summary>
     [GenerateIDeepCloneable]
     [GenerateIEquatable]
-    public class ExecutionsNoPackageRequiredByActionBeforeLeasing : ExecutionsDependencyRequiredByActionBeforeLeasing, IDeepCloneable<ExecutionsNoPackageRequiredByActionBeforeLeasing>, IEquatable<ExecutionsNoPackageRequiredByActionBeforeLeasing>
+    public partial class ExecutionsNoPackageRequiredByActionBeforeLeasing : ExecutionsDependencyRequiredByActionBeforeLeasing, IDeepCloneable<ExecutionsNoPackageRequiredByActionBeforeLeasing>, IEquatable<ExecutionsNoPackageRequiredByActionBeforeLeasing>
     {
         public ExecutionsPackageIdentity Identifier { get; private set; }
 

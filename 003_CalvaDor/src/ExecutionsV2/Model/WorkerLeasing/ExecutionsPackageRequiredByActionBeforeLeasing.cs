@@ -12,7 +12,7 @@ namespace CalvaDor.ExecutionsV2.Model.WorkerLeasing
     /// </summary>
     [GenerateIDeepCloneable]
     [GenerateIEquatable]
-    public class ExecutionsPackageRequiredByActionBeforeLeasing : ExecutionsDependencyRequiredByActionBeforeLeasing, IDeepCloneable<ExecutionsPackageRequiredByActionBeforeLeasing>, IEquatable<ExecutionsPackageRequiredByActionBeforeLeasing>
+    public partial class ExecutionsPackageRequiredByActionBeforeLeasing : ExecutionsDependencyRequiredByActionBeforeLeasing, IDeepCloneable<ExecutionsPackageRequiredByActionBeforeLeasing>, IEquatable<ExecutionsPackageRequiredByActionBeforeLeasing>
     {
         public ExecutionsPackageIdentity PackageIdentity { get; private set; }
         /// <summary>

@@ -6,7 +6,7 @@ namespace CalvaDor.ExecutionsV2.Model.WorkerLeasing
 {
     [GenerateIDeepCloneable]
     [GenerateIEquatable]
-    public class ExecutionsWorkerLease : IDeepCloneable<ExecutionsWorkerLease>, IEquatable<ExecutionsWorkerLease>
+    public partial class ExecutionsWorkerLease : IDeepCloneable<ExecutionsWorkerLease>, IEquatable<ExecutionsWorkerLease>
     {
         /// <summary>
         /// All three values are set once here and exposed read-only; equality and cloning come from

@@ -8,7 +8,7 @@ namespace CalvaDor.ExecutionsV2.Model.WorkerLeasing
 {
     [GenerateIDeepCloneable]
     [GenerateIEquatable]
-    public class ExecutionsWorkerLeaseRequestForMachineRequiringPackage : IDeepCloneable<ExecutionsWorkerLeaseRequestForMachineRequiringPackage>, IEquatable<ExecutionsWorkerLeaseRequestForMachineRequiringPackage>, IMachineRequiringPackage
+    public partial class ExecutionsWorkerLeaseRequestForMachineRequiringPackage : IDeepCloneable<ExecutionsWorkerLeaseRequestForMachineRequiringPackage>, IEquatable<ExecutionsWorkerLeaseRequestForMachineRequiringPackage>, IMachineRequiringPackage
     {
         /// <summary>
         /// Stores every argument without checks; the acquisition list is kept by reference, so it

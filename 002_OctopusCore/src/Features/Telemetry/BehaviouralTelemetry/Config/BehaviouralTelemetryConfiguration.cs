@@ -5,7 +5,7 @@ using Octopus.Data.Model.Equatable;
 
 namespace Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Config
 {
-    public class BehaviouralTelemetryConfiguration : ConfigurationDocument
+    public partial class BehaviouralTelemetryConfiguration : ConfigurationDocument
     {
         /// <summary>
         /// Single fixed id, so there is only ever one telemetry configuration document.

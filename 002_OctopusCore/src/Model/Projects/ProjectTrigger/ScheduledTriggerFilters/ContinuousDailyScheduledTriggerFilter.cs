@@ -12,7 +12,7 @@ namespace Octopus.Core.Model.Projects.ProjectTrigger.ScheduledTriggerFilters
     /// minute step.
     /// </summary>
     [GenerateIDeepCloneable]
-    public class ContinuousDailyScheduledTriggerFilter : ScheduleTriggerFilter
+    public partial class ContinuousDailyScheduledTriggerFilter : ScheduleTriggerFilter
     {
         [JsonConstructor]
         protected ContinuousDailyScheduledTriggerFilter() : base(TriggerFilterType.ContinuousDailySchedule)

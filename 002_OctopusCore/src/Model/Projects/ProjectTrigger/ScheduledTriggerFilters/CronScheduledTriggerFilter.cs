@@ -12,7 +12,7 @@ namespace Octopus.Core.Model.Projects.ProjectTrigger.ScheduledTriggerFilters
     /// A schedule given as a cron expression, which is checked by parsing it at every assignment.
     /// </summary>
     [GenerateIDeepCloneable]
-    public class CronScheduledTriggerFilter : ScheduleTriggerFilter
+    public partial class CronScheduledTriggerFilter : ScheduleTriggerFilter
     {
         [JsonConstructor]
         protected CronScheduledTriggerFilter() : base(TriggerFilterType.CronExpressionSchedule)

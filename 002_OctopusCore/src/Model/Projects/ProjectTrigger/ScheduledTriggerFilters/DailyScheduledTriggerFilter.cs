@@ -11,7 +11,7 @@ namespace Octopus.Core.Model.Projects.ProjectTrigger.ScheduledTriggerFilters
     /// run types are allowed.
     /// </summary>
     [GenerateIDeepCloneable]
-    public class DailyScheduledTriggerFilter : ScheduleTriggerFilter
+    public partial class DailyScheduledTriggerFilter : ScheduleTriggerFilter
     {
         [JsonConstructor]
         protected DailyScheduledTriggerFilter() : base(TriggerFilterType.DailySchedule)

@@ -12,7 +12,7 @@ namespace Octopus.Core.Model.Projects.ProjectTrigger.ScheduledTriggerFilters
     /// the second Tuesday.
     /// </summary>
     [GenerateIDeepCloneable]
-    public class DaysPerMonthScheduledTriggerFilter : ScheduleTriggerFilter
+    public partial class DaysPerMonthScheduledTriggerFilter : ScheduleTriggerFilter
     {
 
         [JsonConstructor]

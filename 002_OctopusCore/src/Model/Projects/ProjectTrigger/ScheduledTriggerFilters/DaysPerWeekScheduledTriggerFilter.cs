@@ -22,7 +22,7 @@ using Octopus.Versioning.Octopus;
 namespace Octopus.Core.Model.Projects.ProjectTrigger.ScheduledTriggerFilters;
 
 [GenerateIDeepCloneable]
-public class DaysPerWeekScheduledTriggerFilter : DailyScheduledTriggerFilter
+public partial class DaysPerWeekScheduledTriggerFilter : DailyScheduledTriggerFilter
 {
     [JsonConstructor]
     protected DaysPerWeekScheduledTriggerFilter() : base(TriggerFilterType.DaysPerWeekSchedule)

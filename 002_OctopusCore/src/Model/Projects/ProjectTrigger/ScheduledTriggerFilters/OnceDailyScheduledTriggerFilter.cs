@@ -20,7 +20,7 @@ using Octopus.Data.Model.Cloning;
 namespace Octopus.Core.Model.Projects.ProjectTrigger.ScheduledTriggerFilters
 {
     [GenerateIDeepCloneable]
-    public class OnceDailyScheduledTriggerFilter : ScheduleTriggerFilter
+    public partial class OnceDailyScheduledTriggerFilter : ScheduleTriggerFilter
     {
         [JsonConstructor]
         protected OnceDailyScheduledTriggerFilter() : base(TriggerFilterType.OnceDailySchedule) { }

@@ -24,7 +24,7 @@ using Octopus.Versioning.Octopus;
 namespace Octopus.Core.Model.Projects.ProjectTrigger.ScheduledTriggerFilters
 {
     [GenerateIDeepCloneable]
-    public abstract class ScheduleTriggerFilter : TriggerFilter
+    public abstract partial class ScheduleTriggerFilter : TriggerFilter
     {
         public abstract override ScheduleTriggerFilter DeepClone();
 

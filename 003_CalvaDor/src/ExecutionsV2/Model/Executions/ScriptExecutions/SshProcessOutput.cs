@@ -10,7 +10,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions.ScriptExecutions;
 /// </summary>
 [GenerateIDeepCloneable]
 [GenerateIEquatable]
-public class SshProcessOutput : IDeepCloneable<SshProcessOutput>, IEquatable<SshProcessOutput>
+public partial class SshProcessOutput : IDeepCloneable<SshProcessOutput>, IEquatable<SshProcessOutput>
 {
     public SshProcessOutput(
         ProcessOutputSource source,

@@ -15,7 +15,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions.ScriptExecutions;
 /// </summary>
 [GenerateIDeepCloneable]
 [GenerateIEquatable]
-public class SshProgressUpdate : IDeepCloneable<SshProgressUpdate>, IEquatable<SshProgressUpdate>, ILongRunningProcessProgressUpdate
+public partial class SshProgressUpdate : IDeepCloneable<SshProgressUpdate>, IEquatable<SshProgressUpdate>, ILongRunningProcessProgressUpdate
 {
     public SshProgressUpdate(
         int iteration,

@@ -15,7 +15,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire
     /// </summary>
     [GenerateIDeepCloneable]
     [GenerateIEquatable]
-    public class ServerPackageAcquisitionTaskPlan : AcquisitionTaskPlan, IDeepCloneable<ServerPackageAcquisitionTaskPlan>, IEquatable<ServerPackageAcquisitionTaskPlan>
+    public partial class ServerPackageAcquisitionTaskPlan : AcquisitionTaskPlan, IDeepCloneable<ServerPackageAcquisitionTaskPlan>, IEquatable<ServerPackageAcquisitionTaskPlan>
     {
         public ServerPackageAcquisitionTaskPlan(DependencyIdentity dependencyIdentity,
             ActionPackageReferenceName[] actionPackagesReferences,
