@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Octopus.Git.Repositories.References;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Git;
+using Octopus.TinyTypes;
 
 namespace Octopus.Core.Git;
 

@@ -10,6 +10,7 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Model.Certificates;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Exceptions;
+using Octopus.Core.Model.Tenants;
 using Octopus.Data;
 using Octopus.Data.Model;
 using Octopus.Data.Model.Cloning;

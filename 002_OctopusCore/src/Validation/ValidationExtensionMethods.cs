@@ -21,7 +21,7 @@ using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Spaces;
 using Octopus.Variables;
 using Octopus.Variables.Special;
-using IIdTinyType = CalvaDor.MessageContracts.IIdTinyType;
+using IIdTinyType = Octopus.TinyTypes.IIdTinyType;
 
 namespace Octopus.Core.Validation
 {

@@ -20,6 +20,7 @@ using CalvaDor.MessageContracts.Features.Projects.Releases;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.ServerTasks;
+using Octopus.Core.Resources;
 using Octopus.Shared.Util;
 using Octopus.Time;
 using TaskState = CalvaDor.MessageContracts.Features.ServerTasks.TaskState;

@@ -1,4 +1,5 @@
 using System.Linq;
+using CalvaDor.MessageContracts.Features.FeatureToggles;
 using Octopus.Core.Features.Toggles;
 using Octopus.Core.Model.Toggles;
 using Octopus.Core.Persistence;

@@ -11,7 +11,6 @@ using Octopus.Core.Model.GitHub;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Authentication;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
 
 namespace Octopus.Core.Features.GitHub
 {

@@ -11,7 +11,6 @@ using Octopus.Core.Investigations;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.GitHub;
 using Octopus.Core.Persistence;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
 using Octopus.TinyTypes;
 
 namespace Octopus.Core.Features.GitHub

@@ -6,7 +6,6 @@ using Octopus.Core.Features.GitHub.MessageContracts;
 using Octopus.Core.Model.GitHub;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
 
 namespace Octopus.Core.Features.GitHub
 {

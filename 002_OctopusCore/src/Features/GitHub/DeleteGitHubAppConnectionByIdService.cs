@@ -6,7 +6,7 @@ using Octopus.Core.Features.GitHub.Settings;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.GitHub;
 using Octopus.Core.Persistence;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
+using Octopus.Core.Features.GitHub.MessageContracts;
 
 namespace Octopus.Core.Features.GitHub
 {

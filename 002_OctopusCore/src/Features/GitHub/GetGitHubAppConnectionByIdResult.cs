@@ -1,4 +1,3 @@
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
 using Octopus.Core.Features.GitHub.MessageContracts;
 
 namespace Octopus.Core.Features.GitHub;

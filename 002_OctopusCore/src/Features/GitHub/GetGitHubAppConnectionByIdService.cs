@@ -6,7 +6,6 @@ using Octopus.Core.Features.GitHub.Settings;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.GitHub;
 using Octopus.Core.Persistence;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
 
 namespace Octopus.Core.Features.GitHub;
 

@@ -6,7 +6,7 @@ using Octopus.Core.Model.GitHub;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Database;
 using Octopus.Data.Model;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
+using Octopus.Core.Features.GitHub.MessageContracts;
 using Octopus.Time;
 
 namespace Octopus.Core.Features.GitHub;

@@ -16,7 +16,6 @@ using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Database;
 using Octopus.Core.Security;
 using Octopus.Data.Model;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
 using CalvaDor.MessageContracts.Features.Users;
 using Octopus.Time;
 using Serilog;

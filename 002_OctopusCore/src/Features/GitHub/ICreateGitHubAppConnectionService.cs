@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Features.GitHub.MessageContracts;
 using Octopus.Core.Model.GitHub;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
 
 namespace Octopus.Core.Features.GitHub
 {

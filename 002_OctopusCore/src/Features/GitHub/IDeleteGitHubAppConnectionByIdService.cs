@@ -1,7 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Model.GitHub;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
+using Octopus.Core.Features.GitHub.MessageContracts;
 
 namespace Octopus.Core.Features.GitHub
 {

@@ -3,7 +3,7 @@ using System.Threading.Tasks;
 using Octokit;
 using Octopus.Core.Model.GitHub;
 using Octopus.Data.Model;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
+using Octopus.Core.Features.GitHub.MessageContracts;
 
 namespace Octopus.Core.Features.GitHub
 {

@@ -1,6 +1,6 @@
 using Octopus.Core.Model.GitHub;
 using Octopus.Data.Model;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
+using Octopus.Core.Features.GitHub.MessageContracts;
 using Octokit;
 
 namespace Octopus.Core.Features.GitHub;

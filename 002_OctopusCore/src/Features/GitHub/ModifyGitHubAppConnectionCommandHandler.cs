@@ -7,7 +7,6 @@ using Octopus.Core.Model.GitHub;
 using Octopus.Core.Persistence;
 using Octopus.Core.Security.Permissions;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
 
 namespace Octopus.Core.Features.GitHub
 {

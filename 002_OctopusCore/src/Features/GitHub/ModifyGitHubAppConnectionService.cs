@@ -7,7 +7,7 @@ using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.GitHub;
 using Octopus.Core.Persistence;
 using Octopus.Core.Security.Permissions;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
+using Octopus.Core.Features.GitHub.MessageContracts;
 
 namespace Octopus.Core.Features.GitHub;
 

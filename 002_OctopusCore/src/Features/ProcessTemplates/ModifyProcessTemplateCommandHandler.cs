@@ -20,7 +20,7 @@ using Octopus.Data.Model;
 using CalvaDor.Extensibility.Mediator;
 using Octopus.Core.Model.PlatformHub;
 using Octopus.Core.Git;
-using CalvaDor.MessageContracts.SensitiveValue;
+using static CalvaDor.MessageContracts.SensitiveValue;
 using CalvaDor.MessageContracts;
 using Octopus.Shared.Util;
 using Octopus.Variables;

@@ -14,6 +14,7 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Persistence;
+using Octopus.Core.Resources;
 using Octopus.Core.Routes;
 using Octopus.CoreUtilities;
 using Octopus.CoreUtilities.Extensions;

@@ -13,7 +13,7 @@ using Octopus.Git;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Git;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
+using Octopus.Core.Features.GitHub.MessageContracts;
 using Octopus.Shared.Util;
 using Octopus.Variables;
 using MessageCategory = CalvaDor.MessageContracts.Features.Projects.MessageCategory;

@@ -2,6 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using Octopus.Core.Model.Accounts.Spaces;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 using CalvaDor.MessageContracts.Features.Tenants;
+using Octopus.Core.Model.Tenants;
 
 namespace Octopus.Core.Features.Tenants;
 

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using CalvaDor.MessageContracts.Features.Tenants;
+using Octopus.Core.Model.Tenants;
 
 namespace Octopus.Core.Features.Tenants;
 

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using CalvaDor.MessageContracts.Features.Tenants;
+using Octopus.Core.Model.Tenants;
 using Octopus.Variables;
 
 namespace Octopus.Core.Features.Tenants;

@@ -2,6 +2,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using CalvaDor.Extensibility.Mediator;
+using CalvaDor.MessageContracts.Features.FeatureToggles;
 using Microsoft.EntityFrameworkCore;
 using Octopus.Core.Persistence;
 using CalvaDor.MessageContracts.Features.Toggles;

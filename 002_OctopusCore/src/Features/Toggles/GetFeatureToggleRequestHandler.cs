@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using CalvaDor.MessageContracts.Features.FeatureToggles;
 using Microsoft.EntityFrameworkCore;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Toggles;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using CalvaDor.MessageContracts.Features.FeatureToggles;
 using Microsoft.EntityFrameworkCore;
 using Octopus.Core.Model.Toggles;
 using Octopus.Core.Persistence;

@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Linq.Expressions;
+using CalvaDor.MessageContracts.Features.FeatureToggles;
 using Octopus.Core.Extensions;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Toggles;

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using Octopus.Core.Features.GitHub;
 using Octopus.Core.Model.GitHub.Spaces;
 using Octopus.Git.Credentials;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
+using Octopus.Core.Features.GitHub.MessageContracts;
 
 namespace Octopus.Core.Git.Authentication;
 

@@ -7,6 +7,7 @@ using Octopus.Core.Persistence.Git;
 using Octopus.Git.Credentials;
 using Octopus.Git.Repositories;
 using CalvaDor.MessageContracts;
+using Octopus.TinyTypes;
 using IGitRepositoryAccessSettings = Octopus.Core.Model.Git.IGitRepositoryAccessSettings;
 using ProjectId = CalvaDor.MessageContracts.Features.Projects.ProjectId;
 

@@ -4,6 +4,7 @@ using Octopus.Core.Model.PlatformHub;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using CalvaDor.MessageContracts;
+using Octopus.TinyTypes;
 using ProjectId = CalvaDor.MessageContracts.Features.Projects.ProjectId;
 
 namespace Octopus.Core.Git.Repositories;

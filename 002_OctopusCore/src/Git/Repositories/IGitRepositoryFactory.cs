@@ -2,6 +2,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Model.Git;
 using CalvaDor.MessageContracts;
+using Octopus.TinyTypes;
 
 namespace Octopus.Core.Git.Repositories;
 

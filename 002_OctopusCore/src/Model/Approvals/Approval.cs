@@ -1,6 +1,7 @@
 using System.ComponentModel.DataAnnotations.Schema;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using Octopus.Core.Model.ServerTaskApproval;
 using Octopus.Core.Validation;
 using Octopus.Data.Model;
 using CalvaDor.MessageContracts.Features.Approvals;

@@ -1,6 +1,7 @@
 using Octopus.Core.Packages;
 using Nevermore.Contracts;
 using Newtonsoft.Json;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Model.Feed
 {

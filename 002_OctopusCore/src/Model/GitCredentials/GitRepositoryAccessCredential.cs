@@ -1,6 +1,6 @@
 #nullable enable
 using CalvaDor.Extensibility.JsonConverters;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
+using Octopus.Core.Features.GitHub.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects;
 using Octopus.Data.Model.Cloning;
 

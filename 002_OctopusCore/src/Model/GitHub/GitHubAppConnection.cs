@@ -3,7 +3,6 @@ using System.Text.Json.Serialization;
 using Octopus.Core.Features.GitHub.MessageContracts;
 using Octopus.Core.Security;
 using Octopus.Data.Model;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
 
 namespace Octopus.Core.Model.GitHub
 {

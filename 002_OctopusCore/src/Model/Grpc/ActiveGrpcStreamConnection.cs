@@ -2,6 +2,7 @@ using System;
 using System.ComponentModel.DataAnnotations.Schema;
 using Newtonsoft.Json;
 using CalvaDor.MessageContracts.Grpc;
+using Octopus.Core.Grpc.Stream;
 
 namespace Octopus.Core.Model.Grpc
 {

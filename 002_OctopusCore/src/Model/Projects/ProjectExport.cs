@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using Octopus.Core.Model.Icons;
+using Octopus.Core.Model.Tenants;
 using Octopus.Core.Serialization.ExportModel;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks;

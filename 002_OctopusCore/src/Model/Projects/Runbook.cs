@@ -8,6 +8,7 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.RunbookTags;
+using Octopus.Core.Model.Tenants;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Persistence;
 using Octopus.Core.Validation;

@@ -1,4 +1,5 @@
 using CalvaDor.MessageContracts.Features.Tenants;
+using Octopus.Core.Model.Tenants;
 
 namespace Octopus.Core.Model.Projects
 {

@@ -1,3 +1,4 @@
+using CalvaDor.MessageContracts.Features.FeatureToggles;
 using Octopus.Core.Infrastructure;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Toggles.Events;
@@ -6,7 +7,6 @@ using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.Tenants;
-using CalvaDor.MessageContracts.Features.Toggles;
 using Octopus.Core.Persistence.Database;
 using Octopus.Core.Validation;
 using Octopus.Data;

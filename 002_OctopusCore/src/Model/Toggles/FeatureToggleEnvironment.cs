@@ -1,10 +1,10 @@
 using System.Collections.Generic;
 using System.Linq;
+using CalvaDor.MessageContracts.Features.FeatureToggles;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Toggles.Rules.WhenAFeatureIsCreatedOrModified;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Tenants;
-using CalvaDor.MessageContracts.Features.Toggles;
 using Octopus.Versioning.Octopus;
 
 namespace Octopus.Core.Model.Toggles;

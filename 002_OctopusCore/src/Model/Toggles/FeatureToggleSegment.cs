@@ -1,5 +1,5 @@
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
-using CalvaDor.MessageContracts.Features.Toggles;
+using CalvaDor.MessageContracts.Features.FeatureToggles;
 
 namespace Octopus.Core.Model.Toggles;
 

@@ -1,6 +1,6 @@
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
+using CalvaDor.MessageContracts.Features.FeatureToggles;
 using CalvaDor.MessageContracts.Features.Tenants;
-using CalvaDor.MessageContracts.Features.Toggles;
 
 namespace Octopus.Core.Model.Toggles;
 

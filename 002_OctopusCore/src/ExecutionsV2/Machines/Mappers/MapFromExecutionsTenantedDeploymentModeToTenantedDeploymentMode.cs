@@ -1,5 +1,6 @@
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.MessageContracts.Features.Tenants;
+using Octopus.Core.Model.Tenants;
 
 namespace Octopus.Core.ExecutionsV2.Machines.Mappers;
 

@@ -1,6 +1,7 @@
 using System;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.MessageContracts.Features.Tenants;
+using Octopus.Core.Model.Tenants;
 
 namespace Octopus.Core.ExecutionsV2.Machines.Mappers;
 

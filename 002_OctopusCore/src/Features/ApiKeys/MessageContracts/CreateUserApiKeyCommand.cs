@@ -35,7 +35,7 @@ namespace Octopus.Core.Features.ApiKeys.MessageContracts
         /// Null is written out rather than dropped, and when the property is absent it keeps
         /// DateTimeOffset.MinValue, so an absent value can be told apart from an explicit null.
         /// </summary>
-        [CalvaDor.MessageContracts.Attributes.Optional]
+        [CalvaDor.MessageContracts.Base.Attributes.Optional]
         [JsonProperty(NullValueHandling = NullValueHandling.Include)]
         public DateTimeOffset? Expires { get; set; } = DateTimeOffset.MinValue;
     }

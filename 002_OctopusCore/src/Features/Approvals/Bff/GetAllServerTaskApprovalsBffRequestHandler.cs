@@ -13,6 +13,7 @@ using Octopus.Core.Infrastructure;
 using Octopus.Core.Model.ApprovalPolicy;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects;
+using Octopus.Core.Model.ServerTaskApproval;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence;

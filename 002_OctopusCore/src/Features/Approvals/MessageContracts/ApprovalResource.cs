@@ -2,6 +2,7 @@ using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Approvals;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.Users;
+using Octopus.Core.Model.ServerTaskApproval;
 
 namespace Octopus.Core.Features.Approvals.MessageContracts;
 

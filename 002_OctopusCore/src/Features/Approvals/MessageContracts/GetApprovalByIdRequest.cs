@@ -2,6 +2,7 @@ using System.ComponentModel.DataAnnotations;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Approvals;
 using CalvaDor.MessageContracts.Features.Spaces;
+using Octopus.Core.Model.ServerTaskApproval;
 
 namespace Octopus.Core.Features.Approvals.MessageContracts;
 

@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using Octopus.Core.Model.ServerTaskApproval;
 using Octopus.Core.Resources;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;

@@ -6,6 +6,7 @@ using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Tenants;
 using Octopus.Core.Model.ServerTasks;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.Dashboard.Bff
 {

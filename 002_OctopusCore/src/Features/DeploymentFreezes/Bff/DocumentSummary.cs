@@ -1,5 +1,6 @@
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Spaces;
+using Octopus.TinyTypes;
 
 namespace Octopus.Core.Features.DeploymentFreezes.Bff;
 

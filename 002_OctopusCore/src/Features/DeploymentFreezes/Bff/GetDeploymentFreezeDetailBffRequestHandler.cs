@@ -21,6 +21,7 @@ using CalvaDor.MessageContracts.Features.DeploymentFreeze.RecurringSchedule;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Tenants;
 using Octopus.Time;
+using Octopus.TinyTypes;
 
 namespace Octopus.Core.Features.DeploymentFreezes.Bff
 {

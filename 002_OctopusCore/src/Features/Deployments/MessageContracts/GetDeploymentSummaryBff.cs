@@ -6,6 +6,7 @@ using CalvaDor.MessageContracts.Features.Projects.DeploymentProcesses;
 using CalvaDor.MessageContracts.Features.Projects.Releases;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.Spaces;
+using Octopus.Core.Features.DeploymentProcesses.MessageContracts;
 
 namespace Octopus.Core.Features.Deployments.MessageContracts
 {

@@ -11,6 +11,7 @@ using System;
 using Octopus.Core.Model.ServerTasks;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Spaces;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.Deployments.MessageContracts
 {

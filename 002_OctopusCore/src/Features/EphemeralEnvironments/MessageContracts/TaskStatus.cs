@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using CalvaDor.MessageContracts.Features.ServerTasks;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.EphemeralEnvironments.MessageContracts
 {

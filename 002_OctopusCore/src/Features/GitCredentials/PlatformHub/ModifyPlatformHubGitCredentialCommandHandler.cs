@@ -12,7 +12,7 @@ using Octopus.Core.Model.GitCredentials;
 using Octopus.Core.Model.GitCredentials.PlatformHub;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.MessageContracts.SensitiveValue;
+using static CalvaDor.MessageContracts.SensitiveValue;
 
 namespace Octopus.Core.Features.GitCredentials.PlatformHub;
 

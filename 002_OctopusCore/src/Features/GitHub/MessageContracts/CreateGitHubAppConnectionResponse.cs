@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
 
 namespace Octopus.Core.Features.GitHub.MessageContracts
 {

@@ -1,6 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using CalvaDor.MessageContracts;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
 using CalvaDor.MessageContracts.Features.Spaces;
 
 namespace Octopus.Core.Features.GitHub.MessageContracts;

@@ -5,7 +5,6 @@ using CalvaDor.MessageContracts.Attributes;
 using Octopus.TinyTypes;
 using CalvaDor.MessageContracts.Features.Spaces;
 using System.Collections.Generic;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
 
 namespace Octopus.Core.Features.GitHub.MessageContracts
 {

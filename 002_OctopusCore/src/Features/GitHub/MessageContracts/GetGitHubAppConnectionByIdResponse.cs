@@ -1,7 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
 using CalvaDor.MessageContracts.Features.Spaces;
 
 namespace Octopus.Core.Features.GitHub.MessageContracts;

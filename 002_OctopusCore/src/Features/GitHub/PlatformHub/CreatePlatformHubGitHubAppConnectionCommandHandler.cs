@@ -5,7 +5,7 @@ using Octopus.Core.Features.ProcessTemplates;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.GitHub.PlatformHub;
 using CalvaDor.Extensibility.Mediator.Requests;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
+using Octopus.Core.Features.GitHub.MessageContracts;
 
 namespace Octopus.Core.Features.GitHub.PlatformHub;
 

@@ -9,7 +9,6 @@ using Octopus.Core.Model.GitHub;
 using Octopus.Core.Model.GitHub.PlatformHub;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
 
 namespace Octopus.Core.Features.GitHub.PlatformHub;
 

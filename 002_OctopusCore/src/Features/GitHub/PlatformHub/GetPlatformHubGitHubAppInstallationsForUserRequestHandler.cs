@@ -8,7 +8,6 @@ using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.GitHub.PlatformHub;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
 
 namespace Octopus.Core.Features.GitHub.PlatformHub;
 

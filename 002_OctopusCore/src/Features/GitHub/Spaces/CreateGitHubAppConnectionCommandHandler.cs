@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Octopus.Core.Features.GitHub.MessageContracts;
 using Octopus.Core.Model.GitHub.Spaces;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
 
 namespace Octopus.Core.Features.GitHub.Spaces;
 

@@ -10,7 +10,6 @@ using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.GitHub.Spaces;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator.Requests;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
 
 namespace Octopus.Core.Features.GitHub.Spaces;
 

@@ -21,6 +21,7 @@ using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.MachinePolicies;
 using Octopus.Core.Model.Policies;
 using Octopus.Core.Model.TargetTags;
+using Octopus.Core.Model.Tenants;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence;
 using Octopus.Core.Resources.Endpoints;

@@ -1,6 +1,6 @@
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.GitHub.Spaces;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
+using Octopus.Core.Features.GitHub.MessageContracts;
 using Serilog;
 
 namespace Octopus.Core.Features.MasterKey.Actions;

@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using CalvaDor.MessageContracts;
 
 namespace Octopus.Core.Features.ProjectTemplates.MessageContracts;

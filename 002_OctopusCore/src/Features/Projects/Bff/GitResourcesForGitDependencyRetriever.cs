@@ -20,7 +20,7 @@ using Octopus.Git.Credentials;
 using Octopus.Git.Repositories.References;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.GitCredentials;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
+using Octopus.Core.Features.GitHub.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects.Channels;
 using CalvaDor.MessageContracts.Features.Projects.Releases;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks;

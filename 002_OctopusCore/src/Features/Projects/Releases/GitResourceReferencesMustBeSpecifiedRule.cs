@@ -18,7 +18,7 @@ using Octopus.Core.Persistence;
 using Octopus.Core.VersionControlSystemStorage;
 using Octopus.Git;
 using CalvaDor.MessageContracts.Features.GitCredentials;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
+using Octopus.Core.Features.GitHub.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Git;
 using Octopus.TinyTypes;

@@ -1,3 +1,5 @@
+using Octopus.Core.Model.Projects;
+using Octopus.Core.Model.Tenants;
 using Octopus.Core.Validation.ValidationAttributes;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;

@@ -6,6 +6,7 @@ using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Tenants;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.Runbooks.MessageContracts
 {

@@ -6,6 +6,7 @@ using CalvaDor.MessageContracts.Features.ProjectGroups;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.Tenants;
+using Octopus.Core.Model.Projects;
 
 namespace Octopus.Core.Features.ScopedUserRoles.MessageContracts
 {

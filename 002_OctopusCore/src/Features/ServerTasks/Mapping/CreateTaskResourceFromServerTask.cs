@@ -13,6 +13,7 @@ using Octopus.Core.Model;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Persistence.Database;
 using Octopus.Core.RelationalStorage;
+using Octopus.Core.Resources;
 using Octopus.Core.Routes;
 using Octopus.Core.Routes.Api;
 using Octopus.Core.Security.MasterKey;

@@ -1,5 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using CalvaDor.MessageContracts;
+using Octopus.TinyTypes;
 
 namespace Octopus.Core.Features.Workers.MessageContracts;
 

@@ -7,6 +7,7 @@ using NodaTime;
 using Octopus.Core.Features.AccessControl;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Exceptions;
+using Octopus.Core.Model.Tenants;
 using Octopus.Core.Persistence.Database.ValueConverters;
 using Octopus.Core.Serialization.ExportModel;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;

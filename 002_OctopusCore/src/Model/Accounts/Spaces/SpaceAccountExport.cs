@@ -1,3 +1,4 @@
+using Octopus.Core.Model.Tenants;
 using Octopus.Core.Serialization.ExportModel;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 using CalvaDor.MessageContracts;

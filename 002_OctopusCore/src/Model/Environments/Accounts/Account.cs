@@ -5,6 +5,7 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using Octopus.Core.Extensions;
 using Octopus.Core.Model.Exceptions;
+using Octopus.Core.Model.Tenants;
 using Octopus.Core.Validation;
 using Octopus.Data.Model;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;

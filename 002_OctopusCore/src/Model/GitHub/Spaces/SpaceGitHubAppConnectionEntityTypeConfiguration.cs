@@ -5,7 +5,7 @@ using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Data.Sql.EntityFramework;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
+using Octopus.Core.Features.GitHub.MessageContracts;
 using CalvaDor.MessageContracts.Features.Spaces;
 
 namespace Octopus.Core.Model.GitHub.Spaces;

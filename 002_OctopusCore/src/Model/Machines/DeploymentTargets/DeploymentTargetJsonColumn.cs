@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Octopus.Core.Model.TargetTags;
+using Octopus.Core.Model.Tenants;
 using Octopus.Core.Persistence.Database.ValueConverters;
 using Octopus.Data.Model.Cloning;
 using CalvaDor.MessageContracts;

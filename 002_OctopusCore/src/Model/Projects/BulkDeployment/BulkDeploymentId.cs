@@ -6,7 +6,7 @@ namespace Octopus.Core.Model.Projects.BulkDeployment
     /// <summary>
     /// Ids carry the "BulkDeployments-" prefix followed by a number.
     /// </summary>
-    public class BulkDeploymentId: PrefixedNumericStringTinyType, CalvaDor.MessageContracts.IIdTinyType
+    public class BulkDeploymentId: PrefixedNumericStringTinyType, IIdTinyType
     {
         public BulkDeploymentId(string value)
             : base(value, "BulkDeployments-")

@@ -1,5 +1,5 @@
+using CalvaDor.MessageContracts.Features.FeatureToggles;
 using Octopus.Core.Model.Toggles;
-using CalvaDor.MessageContracts.Features.Toggles;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
 {

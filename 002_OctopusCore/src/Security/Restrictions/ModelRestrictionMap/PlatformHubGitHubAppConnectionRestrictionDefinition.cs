@@ -2,7 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using Octopus.Core.Model.GitHub.PlatformHub;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.ModelRestrictionMap;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
+using Octopus.Core.Features.GitHub.MessageContracts;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap;
 

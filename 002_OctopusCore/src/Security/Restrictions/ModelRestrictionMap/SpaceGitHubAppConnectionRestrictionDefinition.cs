@@ -1,6 +1,6 @@
 using Octopus.Core.Model.GitHub.Spaces;
 using Octopus.Core.Resources;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
+using Octopus.Core.Features.GitHub.MessageContracts;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
 {

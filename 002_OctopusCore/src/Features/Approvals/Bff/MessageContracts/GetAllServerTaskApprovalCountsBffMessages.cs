@@ -4,6 +4,7 @@ using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
 using CalvaDor.MessageContracts.Features.Approvals;
 using CalvaDor.MessageContracts.Features.Spaces;
+using Octopus.Core.Model.ServerTaskApproval;
 
 
 namespace Octopus.Core.Features.Approvals.Bff.MessageContracts;

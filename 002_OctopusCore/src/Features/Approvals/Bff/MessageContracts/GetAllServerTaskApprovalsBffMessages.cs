@@ -1,6 +1,7 @@
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using Octopus.Core.Features.Approvals.MessageContracts;
+using Octopus.Core.Model.ServerTaskApproval;
 using Octopus.Core.Resources;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;

@@ -3,6 +3,7 @@ using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
 using CalvaDor.MessageContracts.Features.ProjectGroups;
 using CalvaDor.MessageContracts.Features.Spaces;
+using Octopus.Core.Model.Projects;
 
 namespace Octopus.Core.Features.Dashboard.Bff.MessageContracts
 {

@@ -4,6 +4,7 @@ using System.Linq;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using Octopus.Core.Model.Projects;
+using Octopus.Core.Model.Tenants;
 using Octopus.Core.Resources;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;

@@ -6,6 +6,8 @@ using CalvaDor.MessageContracts.Features.ProjectGroups;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
+using Octopus.Core.Model.Projects;
+using Octopus.Core.Model.Tenants;
 
 namespace Octopus.Core.Features.Dashboard.Bff.MessageContracts
 {

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Tenants;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.Dashboard.Bff.MessageContracts;
 

@@ -8,6 +8,7 @@ using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.MessageContracts.Features.Spaces;
+using Octopus.TinyTypes;
 
 namespace Octopus.Core.Features.DeploymentFreezes.Bff.MessageContracts
 {

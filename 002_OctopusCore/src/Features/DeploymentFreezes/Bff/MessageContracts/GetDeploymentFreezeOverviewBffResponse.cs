@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using CalvaDor.MessageContracts;
+using Octopus.TinyTypes;
 using Octopus.TinyTypes.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
 using CalvaDor.MessageContracts.Features.DeploymentFreeze;

@@ -1,6 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using CalvaDor.MessageContracts;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
+using Octopus.Core.Features.GitHub.MessageContracts;
 
 namespace Octopus.Core.Features.GitHub.PlatformHub.MessageContracts;
 

@@ -2,7 +2,6 @@ using System.ComponentModel.DataAnnotations;
 using Octopus.Core.Features.GitHub.MessageContracts;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
 
 namespace Octopus.Core.Features.GitHub.PlatformHub.MessageContracts;
 

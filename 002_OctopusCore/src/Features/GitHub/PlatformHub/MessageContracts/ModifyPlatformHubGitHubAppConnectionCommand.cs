@@ -1,7 +1,7 @@
 using System.ComponentModel.DataAnnotations;
 using JetBrains.Annotations;
 using CalvaDor.MessageContracts;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
+using Octopus.Core.Features.GitHub.MessageContracts;
 
 namespace Octopus.Core.Features.GitHub.PlatformHub.MessageContracts;
 

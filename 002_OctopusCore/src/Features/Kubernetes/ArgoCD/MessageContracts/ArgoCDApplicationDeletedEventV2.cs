@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Kubernetes.ArgoCD;
 using CalvaDor.MessageContracts.Features.Spaces;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using Octopus.Core.Extensions;
+using Octopus.Core.Model.Tenants;
 using Octopus.Core.Resources.Endpoints;
 using Octopus.Core.Resources.Validation;
 using CalvaDor.MessageContracts;

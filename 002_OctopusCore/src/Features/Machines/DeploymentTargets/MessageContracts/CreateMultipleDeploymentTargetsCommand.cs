@@ -1,4 +1,5 @@
 using Octopus.Core.Model.MachinePolicies;
+using Octopus.Core.Model.Tenants;
 using Octopus.Core.Resources.Validation;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;

@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using Octopus.Core.Resources.ProjectTemplates;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;

@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
 using CalvaDor.MessageContracts.Features.Projects;

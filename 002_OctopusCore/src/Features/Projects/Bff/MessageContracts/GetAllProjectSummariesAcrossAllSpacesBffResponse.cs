@@ -3,6 +3,7 @@ using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.Tenants;
+using Octopus.Core.Model.Tenants;
 
 namespace Octopus.Core.Features.Projects.Bff.MessageContracts;
 

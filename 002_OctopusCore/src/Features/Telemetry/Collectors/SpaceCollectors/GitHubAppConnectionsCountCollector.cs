@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using Octopus.Core.Model.GitHub.PlatformHub;
 using Octopus.Core.Model.GitHub.Spaces;
 using Octopus.Core.Persistence;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
+using Octopus.Core.Features.GitHub.MessageContracts;
 using CalvaDor.MessageContracts.Features.Spaces;
 namespace Octopus.Core.Features.Telemetry.Collectors.SpaceCollectors;
 

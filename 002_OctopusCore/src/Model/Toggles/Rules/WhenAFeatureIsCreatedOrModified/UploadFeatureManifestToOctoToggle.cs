@@ -7,6 +7,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using CalvaDor.MessageContracts.Features.FeatureToggles;
 using Octopus.Core.Features.Licensing;
 #nullable enable
 using NServiceBus;
