@@ -51,7 +51,7 @@ namespace Octopus.Core.BuildInformation
         /// the resource carries an empty work-item array.
         /// </summary>
         OctopusPackageVersionBuildInformationMappedResource Map(
-            Server.MessageContracts.Features.Spaces.SpaceId spaceId,
+            CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
             string id,
             string packageId,
             Octopus.Versioning.IVersion version,

@@ -34,7 +34,7 @@ public class BuiltInPackageRepository(IOctopusFileSystem fileSystem, IOctopusPat
     readonly Lazy<string> packagesDirectory = new(() => octopusPaths.PackagesDirectory);
 
     public bool SupportsDownloadOnAgent => false;
-    public static Feed FeedConfiguration(SpaceId spaceId, Server.MessageContracts.Features.Feeds.FeedId id)
+    public static Feed FeedConfiguration(SpaceId spaceId, CalvaDor.MessageContracts.Features.Feeds.FeedId id)
     {
         var configuration = new Model.Feeds.BuiltInFeed(spaceId, id, "CalvaDor (built-in)", "calvador-built-in");
         return configuration;

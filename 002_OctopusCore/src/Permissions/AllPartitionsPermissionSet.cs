@@ -115,7 +115,7 @@ namespace Octopus.Core.Permissions
                 projects.ToLookup(p => p.ProjectGroupId.ToProjectGroupId(), p => p.Id.ToProjectId())
             );
             var projectIdsByTenantId = new Lazy<IDictionary<TenantId, ReferenceCollection<ProjectId>>>(() => tenants.ToDictionary(t => t.Id.ToTenantId(), t => t.GetConnectedProjectIds().ToReferenceCollection()));
-            var ephemeralEnvironmentIdsByParentEnvironment = new Lazy<ILookup<Server.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId, Server.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId>>(() => ephemeralEnvironments.ToLookup(e => e.ParentEnvironmentId.ToDeploymentEnvironmentId(), e => e.Id.ToDeploymentEnvironmentId()));
+            var ephemeralEnvironmentIdsByParentEnvironment = new Lazy<ILookup<CalvaDor.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId, CalvaDor.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId>>(() => ephemeralEnvironments.ToLookup(e => e.ParentEnvironmentId.ToDeploymentEnvironmentId(), e => e.Id.ToDeploymentEnvironmentId()));
             // Throws on duplicate role ids. Lookups by id elsewhere throw when an assignment names
             // a role that was not supplied.
             var userRoleById = roles.ToDictionary(r => r.Id.ToUserRoleId());
@@ -145,7 +145,7 @@ namespace Octopus.Core.Permissions
             Dictionary<Model.Projects.UserRoleId, UserRole> userRoleById,
             Lazy<ILookup<ProjectGroupId, ProjectId>> projectIdsByProjectGroup,
             Lazy<IDictionary<TenantId, ReferenceCollection<ProjectId>>> projectIdsByTenantId,
-            Lazy<ILookup<Server.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId, Server.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId>> ephemeralEnvironmentIdsByParentEnvironment)
+            Lazy<ILookup<CalvaDor.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId, CalvaDor.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId>> ephemeralEnvironmentIdsByParentEnvironment)
         {
             // Assignments are grouped per space; a space gets an entry only if at least one
             // assignment targets it.

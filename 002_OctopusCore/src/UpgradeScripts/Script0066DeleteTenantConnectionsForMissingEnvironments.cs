@@ -59,7 +59,7 @@ namespace Octopus.Core.UpgradeScripts
             dynamic tenant = JsonConvert.DeserializeObject(tenantJson, jsonSettings)!;
             // Reparsed through ReferenceCollection so RemoveWhere is available; the dynamic tenant
             // value is turned back into text first.
-            var projectEnvironments = (IDictionary<string, Server.MessageContracts.ReferenceCollection>)JsonConvert.DeserializeObject<IDictionary<string, Server.MessageContracts.ReferenceCollection>>(tenant.ProjectEnvironments.ToString(), jsonSettings)!;
+            var projectEnvironments = (IDictionary<string, CalvaDor.MessageContracts.ReferenceCollection>)JsonConvert.DeserializeObject<IDictionary<string, CalvaDor.MessageContracts.ReferenceCollection>>(tenant.ProjectEnvironments.ToString(), jsonSettings)!;
 
             foreach (var key in projectEnvironments.Values)
                 key.RemoveWhere(environment => environments.Contains(environment) == false);

@@ -29,16 +29,16 @@ namespace Octopus.Core.Validation
             this.endpointService = endpointService;
             DefaultValidatorOptions.OverridePropertyName<DeploymentTarget, string>(RuleFor(p => p.Name).MustBeAValidName<DeploymentTarget>(), "Display name");
             RuleFor(p => p.Slug).MustBeAValidSlug<DeploymentTarget>();
-            DefaultValidatorOptions.OverridePropertyName<DeploymentTarget, Server.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId>(
-                RuleForEach(p => p.EnvironmentIds).MustBeAValidId<DeploymentTarget, Server.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId>(),
+            DefaultValidatorOptions.OverridePropertyName<DeploymentTarget, CalvaDor.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId>(
+                RuleForEach(p => p.EnvironmentIds).MustBeAValidId<DeploymentTarget, CalvaDor.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId>(),
                 "Environments");
-            RuleFor(p => p.EnvironmentIds).MustBeANonEmptyCollection<DeploymentTarget, Server.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId>("Please select at least one environment for this deployment target.");
+            RuleFor(p => p.EnvironmentIds).MustBeANonEmptyCollection<DeploymentTarget, CalvaDor.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId>("Please select at least one environment for this deployment target.");
             RuleForEach(p => p.Roles)
                 .MustBeAValidId<DeploymentTarget>()
                 .MustNotContainPipeCharacters<DeploymentTarget>();
             RuleFor(p => p.Roles).MustBeANonEmptyCollection<DeploymentTarget, string>("Please select or add at least one target tag (e.g. cluster, web, database, ...) for this deployment target.");
             RuleFor(p => p.Endpoint).NotNull();
-            RuleForEach(p => p.TenantIds).MustBeAValidId<DeploymentTarget, Server.MessageContracts.Features.Tenants.TenantId>();
+            RuleForEach(p => p.TenantIds).MustBeAValidId<DeploymentTarget, CalvaDor.MessageContracts.Features.Tenants.TenantId>();
 
             // The step-package validator goes first, then one validator per registered target
             // type; this list is built once per validator instance.

@@ -48,7 +48,7 @@ namespace Octopus.Core.Features.ActionTemplates
         public DeploymentActionUpdateResult Update(
             DeploymentActionToUpdate subject,
             IActionTemplate targetVersion,
-            Server.MessageContracts.Features.Projects.ProjectId projectId,
+            CalvaDor.MessageContracts.Features.Projects.ProjectId projectId,
             DeploymentSettingsIdentifier deploymentSettingsId,
             ILogger log,
             ActionTemplateVersion currentVersion = null,
@@ -302,7 +302,7 @@ namespace Octopus.Core.Features.ActionTemplates
             DeploymentActionToUpdate subject,
             IActionTemplate targetVersion,
             ActionTemplateVersion? currentVersion,
-            Server.MessageContracts.Features.Projects.ProjectId projectId,
+            CalvaDor.MessageContracts.Features.Projects.ProjectId projectId,
             DeploymentSettingsIdentifier deploymentSettingsId)
         {
             // Without a known current version there is nothing to compare against, and runbooks

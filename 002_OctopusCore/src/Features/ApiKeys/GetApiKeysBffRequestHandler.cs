@@ -24,13 +24,13 @@ namespace Octopus.Core.Features.ApiKeys
     class GetApiKeysBffRequestHandler : IHandleRequest<GetApiKeysBffRequest, GetApiKeysBffResponse>
     {
         readonly IReadOnlyDocumentStore<ApiKey, string> apiKeyDocumentStore;
-        readonly IReadOnlyDocumentStore<Model.Users.User, Server.MessageContracts.Features.Users.UserId> userDocumentStore;
+        readonly IReadOnlyDocumentStore<Model.Users.User, CalvaDor.MessageContracts.Features.Users.UserId> userDocumentStore;
         readonly ICreateUserResourceFromUser userResourceCreator;
         readonly IClock clock;
 
         public GetApiKeysBffRequestHandler(
             IReadOnlyDocumentStore<ApiKey, string> apiKeyDocumentStore,
-            IReadOnlyDocumentStore<Model.Users.User, Server.MessageContracts.Features.Users.UserId> userDocumentStore,
+            IReadOnlyDocumentStore<Model.Users.User, CalvaDor.MessageContracts.Features.Users.UserId> userDocumentStore,
             ICreateUserResourceFromUser userResourceCreator,
             IClock clock)
         {

@@ -26,9 +26,9 @@ public class GetServerTaskApprovalByTaskIdRequestHandler : IHandleRequest<GetSer
     readonly IReadOnlyDocumentStore<ServerTask, string> serverTaskStore;
     readonly IReadOnlyDocumentStore<Project, string> projectStore;
     readonly IReadOnlyDocumentStore<Core.Model.Environments.StaticDeploymentEnvironment, string> environmentStore;
-    readonly IReadOnlyDocumentStore<ServerTaskApproval, Server.MessageContracts.Features.Approvals.ServerTaskApprovalId> serverTaskApprovalStore;
-    readonly IReadOnlyDocumentStore<Core.Model.Approvals.Approval, Server.MessageContracts.Features.Approvals.ApprovalId> approvalStore;
-    readonly IReadOnlyDocumentStore<User, Server.MessageContracts.Features.Users.UserId> userStore;
+    readonly IReadOnlyDocumentStore<ServerTaskApproval, CalvaDor.MessageContracts.Features.Approvals.ServerTaskApprovalId> serverTaskApprovalStore;
+    readonly IReadOnlyDocumentStore<Core.Model.Approvals.Approval, CalvaDor.MessageContracts.Features.Approvals.ApprovalId> approvalStore;
+    readonly IReadOnlyDocumentStore<User, CalvaDor.MessageContracts.Features.Users.UserId> userStore;
     readonly IReadOnlyDocumentStore<Team, string> teamStore;
     readonly IApprovalPolicyResolver approvalPolicyResolver;
 
@@ -36,9 +36,9 @@ public class GetServerTaskApprovalByTaskIdRequestHandler : IHandleRequest<GetSer
         IReadOnlyDocumentStore<ServerTask, string> serverTaskStore,
         IReadOnlyDocumentStore<Project, string> projectStore,
         IReadOnlyDocumentStore<Core.Model.Environments.StaticDeploymentEnvironment, string> environmentStore,
-        IReadOnlyDocumentStore<ServerTaskApproval, Server.MessageContracts.Features.Approvals.ServerTaskApprovalId> serverTaskApprovalStore,
-        IReadOnlyDocumentStore<Core.Model.Approvals.Approval, Server.MessageContracts.Features.Approvals.ApprovalId> approvalStore,
-        IReadOnlyDocumentStore<User, Server.MessageContracts.Features.Users.UserId> userStore,
+        IReadOnlyDocumentStore<ServerTaskApproval, CalvaDor.MessageContracts.Features.Approvals.ServerTaskApprovalId> serverTaskApprovalStore,
+        IReadOnlyDocumentStore<Core.Model.Approvals.Approval, CalvaDor.MessageContracts.Features.Approvals.ApprovalId> approvalStore,
+        IReadOnlyDocumentStore<User, CalvaDor.MessageContracts.Features.Users.UserId> userStore,
         IReadOnlyDocumentStore<Team, string> teamStore,
         IApprovalPolicyResolver approvalPolicyResolver)
     {

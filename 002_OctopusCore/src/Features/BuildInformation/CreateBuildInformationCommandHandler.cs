@@ -121,14 +121,14 @@ namespace Octopus.Core.Features.BuildInformation
         /// Overwrites package ID, version and build details on the target model. The version is
         /// parsed again from the raw string rather than reusing the value validated in Handle.
         /// </summary>
-        private static void Map(string packageId, string version, Server.MessageContracts.Features.BuildInformation.OctopusBuildInformation octopusBuildInformation, BuildInformationPersistenceModel buildInformation)
+        private static void Map(string packageId, string version, CalvaDor.MessageContracts.Features.BuildInformation.OctopusBuildInformation octopusBuildInformation, BuildInformationPersistenceModel buildInformation)
         {
             buildInformation.PackageId = packageId;
             buildInformation.Version = new SemanticVersion(version);
             buildInformation.OctopusBuildInformation = NormalizeVcsRoot(octopusBuildInformation);
         }
 
-        private static Server.MessageContracts.Features.BuildInformation.OctopusBuildInformation NormalizeVcsRoot(Server.MessageContracts.Features.BuildInformation.OctopusBuildInformation buildInformation)
+        private static CalvaDor.MessageContracts.Features.BuildInformation.OctopusBuildInformation NormalizeVcsRoot(CalvaDor.MessageContracts.Features.BuildInformation.OctopusBuildInformation buildInformation)
         {
             buildInformation.VcsRoot = !string.IsNullOrEmpty(buildInformation.VcsRoot) && buildInformation.VcsRoot.EndsWith(".git")
                 ? buildInformation.VcsRoot.Substring(0, buildInformation.VcsRoot.Length - ".git".Length)
@@ -141,7 +141,7 @@ namespace Octopus.Core.Features.BuildInformation
         /// Returns null when no record in the space matches both package ID and version, which
         /// sends Handle down the create path.
         /// </summary>
-        private async Task<BuildInformationPersistenceModel> TryGetPackageBuildInformation(Server.MessageContracts.Features.Spaces.SpaceId spaceId, string packageId, IVersion version, CancellationToken cancellationToken)
+        private async Task<BuildInformationPersistenceModel> TryGetPackageBuildInformation(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId, string packageId, IVersion version, CancellationToken cancellationToken)
         {
             return await store.ForSpace(spaceId)
                 .Query()

@@ -79,7 +79,7 @@ namespace Octopus.Core.Features.Certificates
             return certificateUsages;
         }
 
-        async Task<IReadOnlyCollection<Server.MessageContracts.Features.Machines.MachineResource>> LoadReadModelDeploymentTargets(CertificateUsagesReadModel usagesReadModel, CancellationToken cancellationToken)
+        async Task<IReadOnlyCollection<CalvaDor.MessageContracts.Features.Machines.MachineResource>> LoadReadModelDeploymentTargets(CertificateUsagesReadModel usagesReadModel, CancellationToken cancellationToken)
         {
             var deploymentTargetIds = usagesReadModel.Usages.Where(u => u.ReferrerType == CertificateUsageReferrerType.Machine)
                 .Select(u => u.ReferrerId).ToList();
@@ -94,7 +94,7 @@ namespace Octopus.Core.Features.Certificates
             return await machineResourceCreator.CreateMany(deploymentTargets, cancellationToken);
         }
 
-        async IAsyncEnumerable<Server.MessageContracts.Features.Projects.ProjectResource> LoadReadModelVariableSetUsages(CertificateUsagesReadModel usagesReadModel, [EnumeratorCancellation] CancellationToken cancellationToken)
+        async IAsyncEnumerable<CalvaDor.MessageContracts.Features.Projects.ProjectResource> LoadReadModelVariableSetUsages(CertificateUsagesReadModel usagesReadModel, [EnumeratorCancellation] CancellationToken cancellationToken)
         {
             var projectIds = usagesReadModel.Usages
                 .Where(u => u.ReferrerType == CertificateUsageReferrerType.Project).Select(u => u.ReferrerId)
@@ -114,7 +114,7 @@ namespace Octopus.Core.Features.Certificates
             }
         }
 
-        async IAsyncEnumerable<Server.MessageContracts.Features.LibraryVariableSets.LibraryVariableSetResource> LoadReadModelLibraryVariableSetUsage(CertificateUsagesReadModel usagesReadModel, [EnumeratorCancellation] CancellationToken cancellationToken)
+        async IAsyncEnumerable<CalvaDor.MessageContracts.Features.LibraryVariableSets.LibraryVariableSetResource> LoadReadModelLibraryVariableSetUsage(CertificateUsagesReadModel usagesReadModel, [EnumeratorCancellation] CancellationToken cancellationToken)
         {
             var libraryVariableSetIds = usagesReadModel.Usages
                 .Where(u => u.ReferrerType == CertificateUsageReferrerType.LibraryVariableSet).Select(u => u.ReferrerId)
@@ -131,7 +131,7 @@ namespace Octopus.Core.Features.Certificates
             }
         }
 
-        async IAsyncEnumerable<Server.MessageContracts.Features.Tenants.TenantResource> LoadReadModelTenantUsage(CertificateUsagesReadModel usagesReadModel, [EnumeratorCancellation] CancellationToken cancellationToken)
+        async IAsyncEnumerable<CalvaDor.MessageContracts.Features.Tenants.TenantResource> LoadReadModelTenantUsage(CertificateUsagesReadModel usagesReadModel, [EnumeratorCancellation] CancellationToken cancellationToken)
         {
             var tenantIds = usagesReadModel.Usages
                 .Where(u => u.ReferrerType == CertificateUsageReferrerType.Tenant).Select(u => u.ReferrerId)

@@ -67,7 +67,7 @@ public class CreateCompliancePolicyCommandHandler :
         return (await SaveCompliancePolicy(command, gitReference, cancellationToken)).ToResource();
     }
     
-    async Task<Server.MessageContracts.Git.GitRef> ResolveGitReference(Server.MessageContracts.Git.GitUnknownRef? gitRef, CancellationToken cancellationToken)
+    async Task<CalvaDor.MessageContracts.Git.GitRef> ResolveGitReference(CalvaDor.MessageContracts.Git.GitUnknownRef? gitRef, CancellationToken cancellationToken)
     {
         // A null GitRef from the command is passed through to the resolver, which may supply a
         // default branch; only a null result is rejected.
@@ -79,7 +79,7 @@ public class CreateCompliancePolicyCommandHandler :
         return resolvedGitRef;
     }
     
-    async Task<CompliancePolicy> SaveCompliancePolicy(Features.CompliancePolicies.MessageContracts.CreateCompliancePolicyCommand command, Server.MessageContracts.Git.GitRef gitReference, CancellationToken cancellationToken)
+    async Task<CompliancePolicy> SaveCompliancePolicy(Features.CompliancePolicies.MessageContracts.CreateCompliancePolicyCommand command, CalvaDor.MessageContracts.Git.GitRef gitReference, CancellationToken cancellationToken)
     {
         var identifier = new CompliancePolicyIdentifier(gitReference, command.Slug);
         // Parse uses the invariant culture so the action text is matched the same way on every
@@ -171,7 +171,7 @@ public class CreateCompliancePolicyCommandHandler :
         return validationFailures;
     }
     
-    async Task<HashSet<string>> LoadExistingCompliancePolicySlugs(Server.MessageContracts.Git.GitRef gitReference, CancellationToken cancellationToken)
+    async Task<HashSet<string>> LoadExistingCompliancePolicySlugs(CalvaDor.MessageContracts.Git.GitRef gitReference, CancellationToken cancellationToken)
     {
         IReadOnlyList<string> compliancePolicySlugs;
         

@@ -10,10 +10,10 @@ namespace Octopus.Core.Features.DeploymentFreezes
 {
     public class GetDeploymentFreezeByIdRequestHandler : IHandleRequest<GetDeploymentFreezeByIdRequest, GetDeploymentFreezeByIdResponse>
     {
-        readonly IReadOnlyDocumentStore<Model.DeploymentFreezes.DeploymentFreeze, Server.MessageContracts.Features.DeploymentFreeze.DeploymentFreezeId> deploymentFreezeDocumentStore;
+        readonly IReadOnlyDocumentStore<Model.DeploymentFreezes.DeploymentFreeze, CalvaDor.MessageContracts.Features.DeploymentFreeze.DeploymentFreezeId> deploymentFreezeDocumentStore;
         readonly IClock clock;
 
-        public GetDeploymentFreezeByIdRequestHandler(IReadOnlyDocumentStore<Model.DeploymentFreezes.DeploymentFreeze, Server.MessageContracts.Features.DeploymentFreeze.DeploymentFreezeId> deploymentFreezeDocumentStore, IClock clock)
+        public GetDeploymentFreezeByIdRequestHandler(IReadOnlyDocumentStore<Model.DeploymentFreezes.DeploymentFreeze, CalvaDor.MessageContracts.Features.DeploymentFreeze.DeploymentFreezeId> deploymentFreezeDocumentStore, IClock clock)
         {
             this.deploymentFreezeDocumentStore = deploymentFreezeDocumentStore;
             this.clock = clock;

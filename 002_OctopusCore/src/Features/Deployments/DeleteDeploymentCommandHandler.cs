@@ -12,9 +12,9 @@ namespace Octopus.Core.Features.Deployments;
 /// </summary>
 public class DeleteDeploymentCommandHandler : IHandleCommand<DeleteDeploymentCommand, DeleteDeploymentResponse>
 {
-    readonly IDocumentStore<Model.Projects.Deployment, Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentDocumentStore;
+    readonly IDocumentStore<Model.Projects.Deployment, CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentDocumentStore;
 
-    public DeleteDeploymentCommandHandler(IDocumentStore<Model.Projects.Deployment, Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentDocumentStore)
+    public DeleteDeploymentCommandHandler(IDocumentStore<Model.Projects.Deployment, CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentDocumentStore)
     {
         this.deploymentDocumentStore = deploymentDocumentStore;
     }

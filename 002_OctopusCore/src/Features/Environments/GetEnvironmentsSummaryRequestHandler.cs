@@ -18,7 +18,7 @@ namespace Octopus.Core.Features.Environments
     using Core.Persistence;
     using MessageContracts;
     using CalvaDor.Extensibility.Mediator;
-    using Server.MessageContracts.Features.DeploymentEnvironments;
+    using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
     using Sashimi.Server.Contracts;
     using Tags;
     using TagSets;

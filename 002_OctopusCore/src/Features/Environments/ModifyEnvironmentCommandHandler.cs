@@ -89,7 +89,7 @@ public class ModifyEnvironmentCommandHandler : IHandleCommand<ModifyEnvironmentC
         {
             // Validation runs before any tag is built, so an invalid assignment fails the whole
             // command and nothing is saved.
-            var environmentTagCanonicalIds = tagSetTypeValidator.ValidateAndConvertTagAssignments(command.EnvironmentTags.ToList(), Server.MessageContracts.Features.TagSets.TagSetScopes.Environment);
+            var environmentTagCanonicalIds = tagSetTypeValidator.ValidateAndConvertTagAssignments(command.EnvironmentTags.ToList(), CalvaDor.MessageContracts.Features.TagSets.TagSetScopes.Environment);
             var allTags = new List<EnvironmentTag>();
             foreach (var tagId in environmentTagCanonicalIds)
             {

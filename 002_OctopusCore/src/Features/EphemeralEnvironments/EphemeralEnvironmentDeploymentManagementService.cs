@@ -19,13 +19,13 @@ namespace Octopus.Core.Features.EphemeralEnvironments;
 public class EphemeralEnvironmentDeploymentManagementService
 {
     private readonly ITaskLogFactory taskLogFactory;
-    private readonly IReadOnlyDocumentStore<Deployment, Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentStore;
+    private readonly IReadOnlyDocumentStore<Deployment, CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentStore;
     private readonly IReadOnlyDocumentStore<DeploymentEnvironmentBase, string> environmentStore;
     private readonly IReadOnlyDocumentStore<Project, string> projectStore;
 
     public EphemeralEnvironmentDeploymentManagementService(
         ITaskLogFactory taskLogFactory,
-        IReadOnlyDocumentStore<Deployment, Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentStore,
+        IReadOnlyDocumentStore<Deployment, CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentStore,
         IReadOnlyDocumentStore<DeploymentEnvironmentBase, string> environmentStore,
         IReadOnlyDocumentStore<Project, string> projectStore)
     {

@@ -124,7 +124,7 @@ public class GetEphemeralEnvironmentsOnboardingDataBffRequestHandler(
     /// Git. Both out values are then set; otherwise both are null.
     /// </summary>
     private static bool IsGitRunbookProject(Project project,
-        [NotNullWhen(true)] out Server.MessageContracts.Git.GitBranch? defaultBranch,
+        [NotNullWhen(true)] out CalvaDor.MessageContracts.Git.GitBranch? defaultBranch,
         [NotNullWhen(true)] out bool? defaultBranchIsProtected)
     {
         if (project.PersistenceSettings is GitPersistenceSettings { ConversionState.RunbooksAreInGit: true } gitPersistenceSettings)

@@ -31,16 +31,16 @@ namespace Octopus.Core.Features.EphemeralEnvironments
     {
         private readonly IRunGitRunbookService runGitRunbookService;
         private readonly IReadOnlyDocumentStore<Runbook, RunbookIdentifier> runbookStore;
-        private readonly IReadOnlyDocumentStore<Deployment, Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentStore;
-        private readonly IReadOnlyDocumentStore<Release, Server.MessageContracts.Features.Projects.Releases.ReleaseId> releaseStore;
+        private readonly IReadOnlyDocumentStore<Deployment, CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentStore;
+        private readonly IReadOnlyDocumentStore<Release, CalvaDor.MessageContracts.Features.Projects.Releases.ReleaseId> releaseStore;
         private readonly IRunbookRunCreator runbookRunCreator;
         private readonly IClock clock;
         private readonly ILogger logger;
 
         public ProvisionEphemeralEnvironmentService(IRunGitRunbookService runGitRunbookService,
                                                     IReadOnlyDocumentStore<Runbook, RunbookIdentifier> runbookStore,
-                                                    IReadOnlyDocumentStore<Deployment, Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentStore,
-                                                    IReadOnlyDocumentStore<Release, Server.MessageContracts.Features.Projects.Releases.ReleaseId> releaseStore,
+                                                    IReadOnlyDocumentStore<Deployment, CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentStore,
+                                                    IReadOnlyDocumentStore<Release, CalvaDor.MessageContracts.Features.Projects.Releases.ReleaseId> releaseStore,
                                                     IRunbookRunCreator runbookRunCreator,
                                                     IClock clock,
                                                     ILogger logger)
@@ -240,7 +240,7 @@ namespace Octopus.Core.Features.EphemeralEnvironments
         private async Task<RunbookRun> RunProvisioningGitRunbook(Project project,
                                                                  EphemeralDeploymentEnvironment environment,
                                                                  RunbookId runbookId,
-                                                                 Server.MessageContracts.Git.GitRef gitRef,
+                                                                 CalvaDor.MessageContracts.Git.GitRef gitRef,
                                                                  CancellationToken cancellationToken)
         {
             var runbookGitId = new RunbookGitId(project.Id.ToProjectId(), gitRef, runbookId.Value);

@@ -48,7 +48,7 @@ namespace Octopus.Core.Features.Events
             List<string> eventGroups,
             List<string> eventCategories,
             List<string> tags,
-            List<Server.MessageContracts.Features.Tenants.TenantId> tenants,
+            List<CalvaDor.MessageContracts.Features.Tenants.TenantId> tenants,
             List<string> documentTypes,
             long? fromAutoId,
             long? toAutoId,

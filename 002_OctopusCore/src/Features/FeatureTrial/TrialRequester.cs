@@ -17,11 +17,11 @@ public class TrialRequester : ITrialRequester
 {
     readonly IOctopusHttpClientFactory httpClientFactory;
     readonly IOctopusPrincipalProvider octopusPrincipalProvider;
-    readonly IDocumentStore<Model.Users.User, Server.MessageContracts.Features.Users.UserId> userStore;
+    readonly IDocumentStore<Model.Users.User, CalvaDor.MessageContracts.Features.Users.UserId> userStore;
     readonly ILicenseChecker licenseChecker;
     readonly IInstallationIdProvider installationIdProvider;
 
-    public TrialRequester(IOctopusHttpClientFactory httpClientFactory, IOctopusPrincipalProvider octopusPrincipalProvider, IDocumentStore<Model.Users.User, Server.MessageContracts.Features.Users.UserId> userStore, ILicenseChecker licenseChecker, IInstallationIdProvider installationIdProvider)
+    public TrialRequester(IOctopusHttpClientFactory httpClientFactory, IOctopusPrincipalProvider octopusPrincipalProvider, IDocumentStore<Model.Users.User, CalvaDor.MessageContracts.Features.Users.UserId> userStore, ILicenseChecker licenseChecker, IInstallationIdProvider installationIdProvider)
     {
         this.httpClientFactory = httpClientFactory;
         this.octopusPrincipalProvider = octopusPrincipalProvider;

@@ -21,13 +21,13 @@ namespace Octopus.Core.Features.GitHub
     public class GetGitHubAppConnectionByIdRequestHandler : IHandleRequest<GetGitHubAppConnectionByIdRequest, GetGitHubAppConnectionByIdResponse>
     {
         readonly IGitHubAppService gitHubAppService;
-        readonly IReadOnlyDocumentStore<GitHubAppConnection, Server.MessageContracts.Features.GitHubAppConnections.GitHubAppConnectionId> connectionStore;
+        readonly IReadOnlyDocumentStore<GitHubAppConnection, CalvaDor.MessageContracts.Features.GitHubAppConnections.GitHubAppConnectionId> connectionStore;
         readonly IGitHubAccountCacheService cacheService;
         readonly IGitHubRepositoryCacheService repositoryCacheService;
 
         public GetGitHubAppConnectionByIdRequestHandler(
             IGitHubAppService gitHubAppService,
-            IReadOnlyDocumentStore<GitHubAppConnection, Server.MessageContracts.Features.GitHubAppConnections.GitHubAppConnectionId> connectionStore,
+            IReadOnlyDocumentStore<GitHubAppConnection, CalvaDor.MessageContracts.Features.GitHubAppConnections.GitHubAppConnectionId> connectionStore,
             IGitHubAccountCacheService cacheService,
             IGitHubRepositoryCacheService repositoryCacheService)
         {

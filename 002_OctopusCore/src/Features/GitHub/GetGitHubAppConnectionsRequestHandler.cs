@@ -16,11 +16,11 @@ namespace Octopus.Core.Features.GitHub
     /// </summary>
     public class GetGitHubAppConnectionsRequestHandler : IHandleRequest<GetGitHubAppConnectionsRequest, GetGitHubAppConnectionsResponse>
     {
-        readonly IReadOnlyDocumentStore<GitHubAppConnection, Server.MessageContracts.Features.GitHubAppConnections.GitHubAppConnectionId> connectionStore;
+        readonly IReadOnlyDocumentStore<GitHubAppConnection, CalvaDor.MessageContracts.Features.GitHubAppConnections.GitHubAppConnectionId> connectionStore;
         readonly IGitHubAccountCacheService accountCacheService;
 
         public GetGitHubAppConnectionsRequestHandler(
-            IReadOnlyDocumentStore<GitHubAppConnection, Server.MessageContracts.Features.GitHubAppConnections.GitHubAppConnectionId> connectionStore,
+            IReadOnlyDocumentStore<GitHubAppConnection, CalvaDor.MessageContracts.Features.GitHubAppConnections.GitHubAppConnectionId> connectionStore,
             IGitHubAccountCacheService accountCacheService)
         {
             this.connectionStore = connectionStore;

@@ -20,7 +20,7 @@ namespace Octopus.Core.Features.InAppMessaging;
 public class GetCurrentUserPropertiesBffRequestHandler : IHandleRequest<GetCurrentUserPropertiesBffRequest, GetCurrentUserPropertiesBffResponse>
 {
     readonly IOctopusPrincipalInternal userPrincipal;
-    readonly IReadOnlyDocumentStore<User, Server.MessageContracts.Features.Users.UserId> userDocumentStore;
+    readonly IReadOnlyDocumentStore<User, CalvaDor.MessageContracts.Features.Users.UserId> userDocumentStore;
     readonly IReadOnlyDocumentStore<CalvaDorInstallationHistory, string> installationHistoryStore;
     readonly IInstallationIdProvider installationIdProvider;
     readonly IEndUserIdGenerator endUserIdGenerator;
@@ -28,7 +28,7 @@ public class GetCurrentUserPropertiesBffRequestHandler : IHandleRequest<GetCurre
 
     public GetCurrentUserPropertiesBffRequestHandler(
         IOctopusPrincipalInternal userPrincipal,
-        IReadOnlyDocumentStore<User, Server.MessageContracts.Features.Users.UserId> userDocumentStore,
+        IReadOnlyDocumentStore<User, CalvaDor.MessageContracts.Features.Users.UserId> userDocumentStore,
         IReadOnlyDocumentStore<CalvaDorInstallationHistory, string> installationHistoryStore,
         IInstallationIdProvider installationIdProvider,
         IEndUserIdGenerator endUserIdGenerator,

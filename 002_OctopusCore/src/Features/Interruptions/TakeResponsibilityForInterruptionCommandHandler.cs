@@ -29,7 +29,7 @@ public class TakeResponsibilityForInterruptionCommandHandler : IHandleCommand<Ta
 {
     readonly IOctopusPrincipalProvider principalProvider;
     readonly IDocumentStore<Interruption, string> interruptionStore;
-    readonly IReadOnlyDocumentStore<User, Server.MessageContracts.Features.Users.UserId> userStore;
+    readonly IReadOnlyDocumentStore<User, CalvaDor.MessageContracts.Features.Users.UserId> userStore;
     readonly ICreateUserResourceFromUser userResourceCreator;
     readonly IEventStore eventStore;
     readonly Lazy<ISpacePartition> spacePartition;
@@ -37,7 +37,7 @@ public class TakeResponsibilityForInterruptionCommandHandler : IHandleCommand<Ta
     public TakeResponsibilityForInterruptionCommandHandler(
         IOctopusPrincipalProvider principalProvider,
         IDocumentStore<Interruption, string> interruptionStore,
-        IReadOnlyDocumentStore<User, Server.MessageContracts.Features.Users.UserId> userStore,
+        IReadOnlyDocumentStore<User, CalvaDor.MessageContracts.Features.Users.UserId> userStore,
         ICreateUserResourceFromUser userResourceCreator,
         IEventStore eventStore,
         Lazy<ISpacePartition> spacePartition)

@@ -61,7 +61,7 @@ public class SampleProjectHistoricalLogCreationService
         // Both document stores share one unit of work, so deployments and tasks are saved
         // together.
         await unitOfWorkExecutor.Execute<IDocumentStore<Core.Model.ServerTasks.ServerTask, string>,
-                IDocumentStore<Core.Model.Projects.Deployment, Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId>>(
+                IDocumentStore<Core.Model.Projects.Deployment, CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId>>(
             async (serverTaskDocumentStore, deploymentDocumentStore, ct) =>
             {
                 foreach (var environment in environments)

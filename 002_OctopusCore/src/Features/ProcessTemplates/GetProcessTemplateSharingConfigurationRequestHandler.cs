@@ -32,7 +32,7 @@ namespace Octopus.Core.Features.ProcessTemplates
             // never get null back.
             if (existingConfig == null)
             {
-                return new(Array.Empty<Server.MessageContracts.Features.Spaces.SpaceId>(), false);
+                return new(Array.Empty<CalvaDor.MessageContracts.Features.Spaces.SpaceId>(), false);
             }
 
             return new(existingConfig.Spaces.Select(s => s.SpaceId).ToArray(), existingConfig.SharedToAllSpaces);

@@ -140,7 +140,7 @@ namespace Octopus.Core.Features.ProcessTemplates
             var processTemplateSummaryResources = new List<ProcessTemplateSummaryResource>();
             foreach (var pt in filteredProcessTemplateSummaries)
             {
-                var icon = pt.Icon == null ? null : new Server.MessageContracts.Features.Icons.IconResource(pt.Icon.Id, pt.Icon.Color);
+                var icon = pt.Icon == null ? null : new CalvaDor.MessageContracts.Features.Icons.IconResource(pt.Icon.Id, pt.Icon.Color);
                 var version = processTemplateVersions.FirstOrDefault(v => v.ProcessTemplate.Slug == pt.Id.Slug);
                 var resource = new ProcessTemplateSummaryResource(
                     pt.Name,

@@ -59,7 +59,7 @@ namespace Octopus.Core.Features.Progression
             {
                 Environments = environmentsHash
                     .OrderBy(e => e.SortOrder)
-                    .Select(e => new Server.MessageContracts.Features.ReferenceDataItem(e.Id, e.Name))
+                    .Select(e => new CalvaDor.MessageContracts.Features.ReferenceDataItem(e.Id, e.Name))
                     .ToList(),
 
                 RunbookRuns = items.UnrestrictedItems.Select(x => runbooksDashboardItemConverter.Convert(x))

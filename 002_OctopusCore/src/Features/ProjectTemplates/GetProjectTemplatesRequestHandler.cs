@@ -122,7 +122,7 @@ namespace Octopus.Core.Features.ProjectTemplates
         }
 
         async Task<IReadOnlyList<ProjectTemplateSummary>> MapToSummaries(IReadOnlyList<ProjectTemplate> projectTemplates,
-                                                                         Server.MessageContracts.Git.GitRef gitRef,
+                                                                         CalvaDor.MessageContracts.Git.GitRef gitRef,
                                                                          CancellationToken cancellationToken)
         {
             // This is a deferred sequence, used inside the store query below.
@@ -144,8 +144,8 @@ namespace Octopus.Core.Features.ProjectTemplates
 
             foreach (var projectTemplate in projectTemplates)
             {
-                Server.MessageContracts.Features.Icons.IconResource? iconResource =
-                    projectTemplate.Icon != null ? new Server.MessageContracts.Features.Icons.IconResource(projectTemplate.Icon.Id, projectTemplate.Icon.Color) : null;
+                CalvaDor.MessageContracts.Features.Icons.IconResource? iconResource =
+                    projectTemplate.Icon != null ? new CalvaDor.MessageContracts.Features.Icons.IconResource(projectTemplate.Icon.Id, projectTemplate.Icon.Color) : null;
 
                 var projectTemplateVersion = projectTemplateVersions.FirstOrDefault(v => v.ProjectTemplate.Slug.Value == projectTemplate.Slug);
 

@@ -76,7 +76,7 @@ namespace Octopus.Core.Features.ProjectTemplates
             return await ShareProjectTemplateToIndividualSpaces(command.Slug, gitRef, command.IndividuallySharedSpaceIds.ToList(), cancellationToken);
         }
 
-        private async Task ValidateSpaceIds(Server.MessageContracts.Features.Spaces.SpaceId[] spaceIds, CancellationToken cancellationToken)
+        private async Task ValidateSpaceIds(CalvaDor.MessageContracts.Features.Spaces.SpaceId[] spaceIds, CancellationToken cancellationToken)
         {
             // An empty list skips the database query entirely, so sharing to no individual spaces
             // is accepted.
@@ -102,7 +102,7 @@ namespace Octopus.Core.Features.ProjectTemplates
             }
         }
 
-        private async Task<ShareProjectTemplateResponse> ShareProjectTemplateToAllSpaces(string slug, Server.MessageContracts.Git.GitRef gitRef, CancellationToken cancellationToken)
+        private async Task<ShareProjectTemplateResponse> ShareProjectTemplateToAllSpaces(string slug, CalvaDor.MessageContracts.Git.GitRef gitRef, CancellationToken cancellationToken)
         {
             var projectTemplate = await projectTemplateDocumentStore.GetAsync(new ProjectTemplateIdentifier(gitRef, slug.ToProjectTemplateSlug()), cancellationToken);
             

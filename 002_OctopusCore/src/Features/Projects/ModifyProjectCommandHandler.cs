@@ -418,7 +418,7 @@ namespace Octopus.Core.Features.Projects
                 throw new EntityNotFoundException($"Couldn't find Project Group with ID '{projectGroupId}'.");
         }
 
-        async Task EnsureLifecycleExists(Server.MessageContracts.Features.Projects.LifecycleId lifecycleId, CancellationToken cancellationToken)
+        async Task EnsureLifecycleExists(CalvaDor.MessageContracts.Features.Projects.LifecycleId lifecycleId, CancellationToken cancellationToken)
         {
             var lifecycle = await lifecycleDocumentStore.AsSystemRunner().GetOrNullAsync(lifecycleId.Value, cancellationToken);
             if (lifecycle == null)

@@ -21,12 +21,12 @@ namespace Octopus.Core.Features.Releases
     {
         private readonly IEventStore eventStore;
         private readonly IReadOnlyDocumentStore<Project, string> projectDocumentStore;
-        private readonly IDocumentStore<Release, Server.MessageContracts.Features.Projects.Releases.ReleaseId> releaseDocumentStore;
+        private readonly IDocumentStore<Release, CalvaDor.MessageContracts.Features.Projects.Releases.ReleaseId> releaseDocumentStore;
         private readonly IAccessChecker<ModelRestrictionMap.DefectReportRequest> defectReportRequestAccessChecker;
 
         public CreateReleaseDefectCommandHandler(IEventStore eventStore,
             IReadOnlyDocumentStore<Project, string> projectDocumentStore,
-            IDocumentStore<Release, Server.MessageContracts.Features.Projects.Releases.ReleaseId> releaseDocumentStore,
+            IDocumentStore<Release, CalvaDor.MessageContracts.Features.Projects.Releases.ReleaseId> releaseDocumentStore,
             IAccessChecker<ModelRestrictionMap.DefectReportRequest> defectReportRequestAccessChecker)
         {
             this.eventStore = eventStore;
@@ -79,7 +79,7 @@ namespace Octopus.Core.Features.Releases
             var routes = Route.Api.ForSpace(command.SpaceId);
             var resource = new DefectResource(command.Description)
             {
-                Links = new Server.MessageContracts.LinkCollection()
+                Links = new CalvaDor.MessageContracts.LinkCollection()
                             .Add("Release", UrlTemplate.Resolve(routes.Deployments.Get, new { id = release.Id }, false))
                             .Add("ResolveDefect", UrlTemplate.Resolve(routes.Defects.Resolve, new { id = release.Id }, false))
             };

@@ -16,9 +16,9 @@ namespace Octopus.Core.Features.Releases
 {
     public class DeleteReleaseByIdCommandHandler : IHandleCommand<DeleteReleaseByIdCommand, DeleteReleaseByIdResponse>
     {
-        private readonly IDocumentStore<Model.Projects.Release, Server.MessageContracts.Features.Projects.Releases.ReleaseId> releaseStore;
+        private readonly IDocumentStore<Model.Projects.Release, CalvaDor.MessageContracts.Features.Projects.Releases.ReleaseId> releaseStore;
         private readonly IDomainEventBroker domainEventBroker;
-        public DeleteReleaseByIdCommandHandler(IDocumentStore<Model.Projects.Release, Server.MessageContracts.Features.Projects.Releases.ReleaseId> releaseStore, IDomainEventBroker domainEventBroker)
+        public DeleteReleaseByIdCommandHandler(IDocumentStore<Model.Projects.Release, CalvaDor.MessageContracts.Features.Projects.Releases.ReleaseId> releaseStore, IDomainEventBroker domainEventBroker)
         {
             this.releaseStore = releaseStore;
             this.domainEventBroker = domainEventBroker;

@@ -17,11 +17,11 @@ namespace Octopus.Core.Features.Releases;
 public class GetReleaseByProjectAndVersionRequestHandler : IHandleRequest<GetReleaseByProjectAndVersionRequest, GetReleaseByProjectAndVersionResponse>
 {
     readonly IReadOnlyDocumentStore<Project, string> projectStore;
-    readonly IReadOnlyDocumentStore<Release, Server.MessageContracts.Features.Projects.Releases.ReleaseId> releaseStore;
+    readonly IReadOnlyDocumentStore<Release, CalvaDor.MessageContracts.Features.Projects.Releases.ReleaseId> releaseStore;
 
     public GetReleaseByProjectAndVersionRequestHandler(
         IReadOnlyDocumentStore<Project, string> projectStore,
-        IReadOnlyDocumentStore<Release, Server.MessageContracts.Features.Projects.Releases.ReleaseId> releaseStore)
+        IReadOnlyDocumentStore<Release, CalvaDor.MessageContracts.Features.Projects.Releases.ReleaseId> releaseStore)
     {
         this.projectStore = projectStore;
         this.releaseStore = releaseStore;

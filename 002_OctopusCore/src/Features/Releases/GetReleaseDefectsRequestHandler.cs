@@ -20,9 +20,9 @@ namespace Octopus.Core.Features.Releases;
 /// </summary>
 public class GetReleaseDefectsRequestHandler : IHandleRequest<GetReleaseDefectsRequest, GetReleaseDefectsResponse>
 {
-    readonly IReadOnlyDocumentStore<Release, Server.MessageContracts.Features.Projects.Releases.ReleaseId> releaseDocumentStore;
+    readonly IReadOnlyDocumentStore<Release, CalvaDor.MessageContracts.Features.Projects.Releases.ReleaseId> releaseDocumentStore;
 
-    public GetReleaseDefectsRequestHandler(IReadOnlyDocumentStore<Release, Server.MessageContracts.Features.Projects.Releases.ReleaseId> releaseDocumentStore)
+    public GetReleaseDefectsRequestHandler(IReadOnlyDocumentStore<Release, CalvaDor.MessageContracts.Features.Projects.Releases.ReleaseId> releaseDocumentStore)
     {
         this.releaseDocumentStore = releaseDocumentStore;
     }

@@ -20,7 +20,7 @@ namespace Octopus.Core.Features.Releases;
 
 public class GetReleaseDetailBffRequestHandler(
     IMediator mediator,
-    IReadOnlyDocumentStore<ReleaseAlias, Server.MessageContracts.Features.Projects.Releases.ReleaseId> releaseStore,
+    IReadOnlyDocumentStore<ReleaseAlias, CalvaDor.MessageContracts.Features.Projects.Releases.ReleaseId> releaseStore,
     IOctopusQueryExecutor executor,
     IReadOnlyDocumentStore<ServerTask, string> taskStore,
     IReadOnlyDocumentStore<Interruption, string> interruptionStore,
@@ -124,8 +124,8 @@ public class GetReleaseDetailBffRequestHandler(
     }
 
     async Task<GetReleaseDetailBffResponse.Progression> GetLifecycleProgression(
-        Server.MessageContracts.Features.Spaces.SpaceId spaceId,
-        Server.MessageContracts.Features.Projects.Releases.ReleaseId releaseId,
+        CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
+        CalvaDor.MessageContracts.Features.Projects.Releases.ReleaseId releaseId,
         CancellationToken cancellationToken)
     {
         var releaseProgressionResponse =

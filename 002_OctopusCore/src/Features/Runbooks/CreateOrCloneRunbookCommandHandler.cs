@@ -26,7 +26,7 @@ using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks;
 using CalvaDor.MessageContracts.Features.ProjectTriggers;
 using CalvaDor.MessageContracts.Features.TagSets;
-using GuidedFailureMode = CalvaDor.MessageContracts.Features.Projects.GuidedFailureMode;
+using GuidedFailureMode = Octopus.Core.Model.Projects.GuidedFailureMode;
 
 namespace Octopus.Core.Features.Runbooks
 {

@@ -84,8 +84,8 @@ namespace Octopus.Core.Features.Runbooks
                 runbookRun.ForcePackageDownload,
                 false,
                 runbookRun.UseGuidedFailure,
-                new Server.MessageContracts.Features.Projects.Releases.Deployments.DebugModeValue.DebugModeValue(runbookRun.DebugMode.ToString()),
-                new Server.MessageContracts.Features.Projects.Releases.Deployments.PriorityModeValue(runbookRun.Priority.ToString()),
+                new CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DebugModeValue.DebugModeValue(runbookRun.DebugMode.ToString()),
+                new CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.PriorityModeValue(runbookRun.Priority.ToString()),
                 runbookRun.FailTargetDiscovery,
                 snapshot.Id,
                 runbookRun.Comments,
@@ -136,7 +136,7 @@ namespace Octopus.Core.Features.Runbooks
         /// Returns the resolved reference only when the ref still exists and still targets the
         /// snapshot commit; otherwise it throws.
         /// </summary>
-        private async Task<Server.MessageContracts.Git.GitRef> CheckSnapshotCommitIsValid(Server.MessageContracts.Features.Projects.ProjectId projectId, string snapshotGitRef, string snapshotCommit, CancellationToken cancellationToken)
+        private async Task<CalvaDor.MessageContracts.Git.GitRef> CheckSnapshotCommitIsValid(CalvaDor.MessageContracts.Features.Projects.ProjectId projectId, string snapshotGitRef, string snapshotCommit, CancellationToken cancellationToken)
         {
             var repository = await gitRepositoryFactory.GetOrCreate(projectId, cancellationToken);
             var gitReference = await repository.ResolveGitRefOrNull(snapshotGitRef, cancellationToken);

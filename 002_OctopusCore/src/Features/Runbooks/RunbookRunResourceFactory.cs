@@ -54,25 +54,25 @@ namespace Octopus.Core.Features.Runbooks
         /// or tags are given. For example, 2 environments and 3 distinct tenants give 6 runs. Any
         /// failure throws and no runs are returned.
         /// </summary>
-        public async Task<IEnumerable<Server.MessageContracts.Features.Projects.Runbooks.RunbookRuns.RunbookRunResource>> CreateRunsFor(
+        public async Task<IEnumerable<CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookRuns.RunbookRunResource>> CreateRunsFor(
             RunbookIdentifier runbookId,
-            Server.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId[] environmentIds,
-            Server.MessageContracts.Features.Tenants.TenantId[] tenantIds,
+            CalvaDor.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId[] environmentIds,
+            CalvaDor.MessageContracts.Features.Tenants.TenantId[] tenantIds,
             string[] tenantTagNames,
             string[] specificMachineIds,
             string[] excludeMachineIds,
             IReadOnlyDictionary<string, string> forms,
-            Server.MessageContracts.ReferenceCollection skipActions,
+            CalvaDor.MessageContracts.ReferenceCollection skipActions,
             DateTimeOffset? queueTime,
             DateTimeOffset? queueTimeExpiry,
             bool forcePackageDownload,
             bool? useGuidedFailure,
             DebugMode? debugMode,
-            Server.MessageContracts.Features.Projects.Releases.Deployments.PriorityMode? priorityMode,
+            CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.PriorityMode? priorityMode,
             bool failTargetDiscovery,
             string runbookSnapshotNameOrId,
             Runbook runbook,
-            Server.MessageContracts.Features.Itsm.ChangeRequestSettings[] changeRequestSettings,
+            CalvaDor.MessageContracts.Features.Itsm.ChangeRequestSettings[] changeRequestSettings,
             CancellationToken cancellationToken)
         {
             // At least one environment is required; every run is created per environment, so an
@@ -89,8 +89,8 @@ namespace Octopus.Core.Features.Runbooks
             // one untenanted run per environment.
             var useTenantFilter = tenantIds.Any() || tenantTagNames.Any();
 
-            var runbookRuns = new List<Server.MessageContracts.Features.Projects.Runbooks.RunbookRuns.RunbookRunResource>();
-            var deployTenants = new List<Server.MessageContracts.Features.Tenants.TenantId>();
+            var runbookRuns = new List<CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookRuns.RunbookRunResource>();
+            var deployTenants = new List<CalvaDor.MessageContracts.Features.Tenants.TenantId>();
 
             if (useTenantFilter)
             {
@@ -200,25 +200,25 @@ namespace Octopus.Core.Features.Runbooks
         /// are worked out again on every call, so a multi-tenant request repeats these lookups for
         /// each tenant.
         /// </summary>
-        internal async Task<Server.MessageContracts.Features.Projects.Runbooks.RunbookRuns.RunbookRunResource> CreateRunbookRunResource(
-            Server.MessageContracts.Features.Spaces.SpaceId spaceId,
-            Server.MessageContracts.Features.Projects.ProjectId projectId,
-            Server.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId environmentId,
+        internal async Task<CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookRuns.RunbookRunResource> CreateRunbookRunResource(
+            CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
+            CalvaDor.MessageContracts.Features.Projects.ProjectId projectId,
+            CalvaDor.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId environmentId,
             RunbookIdentifier runbookId,
             bool forcePackageDownload,
             DebugMode? debugMode,
-            Server.MessageContracts.Features.Projects.Releases.Deployments.PriorityMode? priorityMode,
+            CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.PriorityMode? priorityMode,
             string snapshotNameOrId,
             string[] specificMachineIds,
             string[] excludeMachineIds,
             IReadOnlyDictionary<string, string> forms,
-            Server.MessageContracts.ReferenceCollection skipActions,
+            CalvaDor.MessageContracts.ReferenceCollection skipActions,
             bool? useGuidedFailure,
             bool failTargetDiscovery,
             DateTimeOffset? queueTime,
             DateTimeOffset? queueTimeExpiry,
-            Server.MessageContracts.Features.Itsm.ChangeRequestSettings[] changeRequestSettings,
-            Server.MessageContracts.Features.Tenants.TenantId? tenantId,
+            CalvaDor.MessageContracts.Features.Itsm.ChangeRequestSettings[] changeRequestSettings,
+            CalvaDor.MessageContracts.Features.Tenants.TenantId? tenantId,
             CancellationToken cancellationToken)
         {
             // If no value is provided for UseGuidedFailure, we use the environment default.
@@ -252,7 +252,7 @@ namespace Octopus.Core.Features.Runbooks
                 throw new RunbookRunCreationFailedException(excludedMachines.Message, true);
             }
 
-            return new Server.MessageContracts.Features.Projects.Runbooks.RunbookRuns.RunbookRunResource
+            return new CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookRuns.RunbookRunResource
             {
                 EnvironmentId = environmentId,
                 RunbookId = runbookId.ToLegacyStringId(),
@@ -261,7 +261,7 @@ namespace Octopus.Core.Features.Runbooks
                 ForcePackageDownload = forcePackageDownload,
                 UseGuidedFailure = resolvedGuidedFailure,
                 DebugMode = debugMode == null ? null : new CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DebugModeValue.DebugModeValue(debugMode.Value.ToString()),
-                Priority = priorityMode.HasValue ? new Server.MessageContracts.Features.Projects.Releases.Deployments.PriorityModeValue(priorityMode.Value.ToString()) : null,
+                Priority = priorityMode.HasValue ? new CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.PriorityModeValue(priorityMode.Value.ToString()) : null,
                 FailTargetDiscovery = failTargetDiscovery,
                 SpecificMachineIds = specificMachines.Machines,
                 ExcludedMachineIds = excludedMachines.Machines,
@@ -276,7 +276,7 @@ namespace Octopus.Core.Features.Runbooks
         }
 
         internal async Task<VariableResult> TryResolvePromptedVariablesByNameOrId(RunbookSnapshot snapshot,
-            Server.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId environmentId,
+            CalvaDor.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId environmentId,
             RunbookIdentifier runbookId,
             IReadOnlyDictionary<string, string> userProvidedVariables,
             CancellationToken cancellationToken)
@@ -306,7 +306,7 @@ namespace Octopus.Core.Features.Runbooks
             return variableResult;
         }
 
-        internal static async Task<string> ResolveSnapshotByNameOrId(string snapshotNameOrId, Server.MessageContracts.Features.Projects.ProjectId projectId, IOctopusQueryExecutor queryExecutor, CancellationToken cancellationToken)
+        internal static async Task<string> ResolveSnapshotByNameOrId(string snapshotNameOrId, CalvaDor.MessageContracts.Features.Projects.ProjectId projectId, IOctopusQueryExecutor queryExecutor, CancellationToken cancellationToken)
         {
             // The value is tried first as a snapshot id and only then as a name within this
             // project, so a name that happens to equal another snapshot's id resolves to that id.
@@ -320,7 +320,7 @@ namespace Octopus.Core.Features.Runbooks
             return resolvedSnapshotId.Id;
         }
 
-        public static async Task<bool> ResolveGuidedFailure(Server.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId environmentId, IOctopusQueryExecutor queryExecutor, CancellationToken cancellationToken)
+        public static async Task<bool> ResolveGuidedFailure(CalvaDor.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId environmentId, IOctopusQueryExecutor queryExecutor, CancellationToken cancellationToken)
         {
             // The environment is loaded without a null check, so an unknown environment id fails
             // here instead of giving a clear message.
@@ -330,7 +330,7 @@ namespace Octopus.Core.Features.Runbooks
 
         public static async Task<bool> ResolveGitRunbookGuidedFailure(
             Runbook runbook,
-            Server.MessageContracts.Features.Projects.Runbooks.RunGitRunbookRun run,
+            CalvaDor.MessageContracts.Features.Projects.Runbooks.RunGitRunbookRun run,
             IOctopusQueryExecutor queryExecutor,
             CancellationToken cancellationToken)
         {
@@ -340,9 +340,9 @@ namespace Octopus.Core.Features.Runbooks
 
             switch (runbook.DefaultGuidedFailureMode)
             {
-                case Server.MessageContracts.Features.Projects.GuidedFailureMode.Off:
+                case CalvaDor.MessageContracts.Features.Projects.GuidedFailureMode.Off:
                     return false;
-                case Server.MessageContracts.Features.Projects.GuidedFailureMode.On:
+                case CalvaDor.MessageContracts.Features.Projects.GuidedFailureMode.On:
                     return true;
                 // Any mode other than Off or On defers to the target environment's own guided
                 // failure setting.

@@ -25,15 +25,15 @@ namespace Octopus.Core.Features.ServerStatus
     {
         private readonly ICountDocuments<Space, string> spaceCounter;
         private readonly ICountDocuments<Team, string> teamCounter;
-        private readonly ICountDocuments<User, Server.MessageContracts.Features.Users.UserId> userCounter;
+        private readonly ICountDocuments<User, CalvaDor.MessageContracts.Features.Users.UserId> userCounter;
         private readonly ICountDocuments<StaticDeploymentEnvironment, string> environmentCounter;
         private readonly ICountDocuments<Tenant, string> tenantCounter;
         private readonly ICountDocuments<DeploymentTarget, string> deploymentTargetCounter;
         private readonly ICountDocuments<Worker, string> workerCounter;
         private readonly ICountDocuments<WorkerPool, string> workerPoolCounter;
         private readonly ICountDocuments<Project, string> projectCounter;
-        private readonly ICountDocuments<Deployment, Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentCounter;
-        private readonly ICountDocuments<Release, Server.MessageContracts.Features.Projects.Releases.ReleaseId> releaseCounter;
+        private readonly ICountDocuments<Deployment, CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentCounter;
+        private readonly ICountDocuments<Release, CalvaDor.MessageContracts.Features.Projects.Releases.ReleaseId> releaseCounter;
         private readonly ICountDocuments<Runbook, RunbookIdentifier> runbookCounter;
         private readonly ICountDocuments<RunbookRun, string> runbookRunCounter;
         private readonly ICountDocuments<Certificate, string> certificateCounter;
@@ -43,15 +43,15 @@ namespace Octopus.Core.Features.ServerStatus
         public GetServerDocumentCountsRequestHandler(
             ICountDocuments<Space, string> spaceCounter,
             ICountDocuments<Team, string> teamCounter,
-            ICountDocuments<User, Server.MessageContracts.Features.Users.UserId> userCounter,
+            ICountDocuments<User, CalvaDor.MessageContracts.Features.Users.UserId> userCounter,
             ICountDocuments<StaticDeploymentEnvironment, string> environmentCounter,
             ICountDocuments<Tenant, string> tenantCounter,
             ICountDocuments<DeploymentTarget, string> deploymentTargetCounter,
             ICountDocuments<Worker, string> workerCounter,
             ICountDocuments<WorkerPool, string> workerPoolCounter,
             ICountDocuments<Project, string> projectCounter,
-            ICountDocuments<Deployment, Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentCounter,
-            ICountDocuments<Release, Server.MessageContracts.Features.Projects.Releases.ReleaseId> releaseCounter,
+            ICountDocuments<Deployment, CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentCounter,
+            ICountDocuments<Release, CalvaDor.MessageContracts.Features.Projects.Releases.ReleaseId> releaseCounter,
             ICountDocuments<Runbook, RunbookIdentifier> runbookCounter,
             ICountDocuments<RunbookRun, string> runbookRunCounter,
             ICountDocuments<Certificate, string> certificateCounter,

@@ -32,7 +32,7 @@ namespace Octopus.Core.Features.ServerTasks
         readonly IClock clock;
         readonly ICreateTaskResourceFromServerTask taskResourceFromServerTaskCreator;
         readonly IReadOnlyDocumentStore<ServerTask, string> serverTaskDocumentStore;
-        readonly IReadOnlyDocumentStore<Deployment, Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentDocumentStore;
+        readonly IReadOnlyDocumentStore<Deployment, CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentDocumentStore;
         readonly IReadOnlyDocumentStore<RunbookRun, string> runbookRunDocumentStore;
 
         public GetServerTaskRawRequestHandler(ITaskDetailsReader detailsReader,
@@ -40,7 +40,7 @@ namespace Octopus.Core.Features.ServerTasks
             IClock clock,
             ICreateTaskResourceFromServerTask taskResourceFromServerTaskCreator,
             IReadOnlyDocumentStore<ServerTask, string> serverTaskDocumentStore,
-            IReadOnlyDocumentStore<Deployment, Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentDocumentStore,
+            IReadOnlyDocumentStore<Deployment, CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentDocumentStore,
             IReadOnlyDocumentStore<RunbookRun, string> runbookRunDocumentStore)
         {
             this.detailsReader = detailsReader;
@@ -69,7 +69,7 @@ namespace Octopus.Core.Features.ServerTasks
             return new GetServerTaskRawResponse(new TaskRawRenderer(clock).Render(task, taskDetails.ActivityLogs, relatedIds), $"{task.Id}.log.txt");
         }
 
-        async Task<(ServerTask Task, IList<string> RelatedIds)> LoadTaskAndRelatedIds(Server.MessageContracts.Features.ServerTasks.ServerTaskId id, CancellationToken token)
+        async Task<(ServerTask Task, IList<string> RelatedIds)> LoadTaskAndRelatedIds(CalvaDor.MessageContracts.Features.ServerTasks.ServerTaskId id, CancellationToken token)
         {
             var task = await serverTaskDocumentStore.GetAsync(id.Value, token);
 

@@ -107,16 +107,16 @@ namespace Octopus.Core.Features.Subscriptions
                 {
                     switch (source.WebhookHeaderValue.SensitiveValue.Action)
                     {
-                        case Server.MessageContracts.SensitiveValue.InboundAction.ClearExistingValue:
+                        case CalvaDor.MessageContracts.SensitiveValue.InboundAction.ClearExistingValue:
                             break;
 
-                        case Server.MessageContracts.SensitiveValue.InboundAction.UpdateNewValue:
+                        case CalvaDor.MessageContracts.SensitiveValue.InboundAction.UpdateNewValue:
                             // Only this branch accepts a new secret, and it is stored flagged as
                             // sensitive.
                             target.WebhookHeaderValue = new PropertyValue(source.WebhookHeaderValue.SensitiveValue.NewValue, true);
                             break;
 
-                        case Server.MessageContracts.SensitiveValue.InboundAction.RemoveSensitiveValue:
+                        case CalvaDor.MessageContracts.SensitiveValue.InboundAction.RemoveSensitiveValue:
                             // Removing the sensitive value drops the header value entirely, not
                             // only its sensitive flag.
                             target.WebhookHeaderValue = null;

@@ -25,7 +25,7 @@ namespace Octopus.Core.Features.Teams
     class ModifyTeamCommandHandler : IHandleCommand<ModifyTeamCommand, ModifyTeamResponse>
     {
         readonly IDocumentStore<Team, string> teamDocumentStore;
-        readonly IReadOnlyDocumentStore<User, Server.MessageContracts.Features.Users.UserId> userDocumentStore;
+        readonly IReadOnlyDocumentStore<User, CalvaDor.MessageContracts.Features.Users.UserId> userDocumentStore;
         readonly IDomainEventBroker domainEventBroker;
         readonly ILogger logger;
         readonly DisposableCollection disposables;
@@ -35,7 +35,7 @@ namespace Octopus.Core.Features.Teams
         readonly ISlugProvider<Team, string> slugProvider;
 
         public ModifyTeamCommandHandler(IDocumentStore<Team, string> teamDocumentStore,
-            IReadOnlyDocumentStore<User, Server.MessageContracts.Features.Users.UserId> userDocumentStore,
+            IReadOnlyDocumentStore<User, CalvaDor.MessageContracts.Features.Users.UserId> userDocumentStore,
             IDomainEventBroker domainEventBroker,
             ILogger logger,
             DisposableCollection disposables,

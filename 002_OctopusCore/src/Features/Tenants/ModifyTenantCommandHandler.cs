@@ -107,7 +107,7 @@ namespace Octopus.Core.Features.Tenants
 
             // Tag references are validated against the tenant tag-set scope before being assigned;
             // invalid tags stop the edit here.
-            var tenantTags = tagSetTypeValidator.ValidateAndConvertTagAssignments(command.TenantTags.Select(t => t.ToTagCanonicalIdOrName()).ToList(), Server.MessageContracts.Features.TagSets.TagSetScopes.Tenant);
+            var tenantTags = tagSetTypeValidator.ValidateAndConvertTagAssignments(command.TenantTags.Select(t => t.ToTagCanonicalIdOrName()).ToList(), CalvaDor.MessageContracts.Features.TagSets.TagSetScopes.Tenant);
             existingTenant.ChangeTenantTags(tenantTags);
 
             // The disabled-changed event is published only when the flag actually flips; a command

@@ -24,6 +24,6 @@ public class GetUserIdentityMetadataRequestHandler : IHandleRequest<GetUserIdent
         // handler signature.
         await Task.CompletedTask;
         return new GetUserIdentityMetadataResponse(externalIdentityProviders.Select(p => p.GetMetadata()).ToArray(),
-            new Server.MessageContracts.LinkCollection());
+            new CalvaDor.MessageContracts.LinkCollection());
     }
 }

@@ -49,7 +49,7 @@ public class RevokeUserSessionsCommandHandler(
         return new();
     }
 
-    async Task RevokeActiveSessions(Server.MessageContracts.Features.Users.UserId userId, CancellationToken cancellationToken)
+    async Task RevokeActiveSessions(CalvaDor.MessageContracts.Features.Users.UserId userId, CancellationToken cancellationToken)
     {
         // One timestamp is used for both the query and the revocation, so each session's revoke
         // time matches the cut-off it was selected by.

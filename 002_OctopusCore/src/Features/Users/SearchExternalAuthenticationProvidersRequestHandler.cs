@@ -37,7 +37,7 @@ public class SearchExternalAuthenticationProvidersRequestHandler : IHandleReques
             .Select(x => x.Value)
             .ToArray();
 
-        var linkCollection = new Server.MessageContracts.LinkCollection();
+        var linkCollection = new CalvaDor.MessageContracts.LinkCollection();
 
         return new SearchExternalAuthenticationProvidersResponse(succesfulResults, linkCollection);
     }

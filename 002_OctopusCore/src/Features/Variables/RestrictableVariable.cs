@@ -26,10 +26,10 @@ public class RestrictableVariable : ICanChangeSpace, IMayHaveSpace
     /// </summary>
     public string Id => variable.Id;
     public string OwnerId { get; }
-    public Server.MessageContracts.Features.Spaces.SpaceId SpaceId { get; set; }
+    public CalvaDor.MessageContracts.Features.Spaces.SpaceId SpaceId { get; set; }
     public ScopeSpecification Scope => variable.Scope;
 
-    public void ChangeSpaceId(Server.MessageContracts.Features.Spaces.SpaceId spaceId)
+    public void ChangeSpaceId(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId)
     {
         SpaceId = spaceId;
     }

@@ -41,11 +41,11 @@ namespace Octopus.Core.Model.Docker
         {
         }
 
-        public DockerFeed(Server.MessageContracts.Features.Spaces.SpaceId spaceId, Server.MessageContracts.Features.Feeds.FeedId id, string name, string slug) : base(FeedType.Docker, spaceId, id, name, slug)
+        public DockerFeed(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId, CalvaDor.MessageContracts.Features.Feeds.FeedId id, string name, string slug) : base(FeedType.Docker, spaceId, id, name, slug)
         {
         }
 
-        protected DockerFeed(FeedType feedType, Server.MessageContracts.Features.Spaces.SpaceId spaceId, Server.MessageContracts.Features.Feeds.FeedId id, string name, string slug) : base(feedType, spaceId, id, name, slug)
+        protected DockerFeed(FeedType feedType, CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId, CalvaDor.MessageContracts.Features.Feeds.FeedId id, string name, string slug) : base(feedType, spaceId, id, name, slug)
         {
         }
 

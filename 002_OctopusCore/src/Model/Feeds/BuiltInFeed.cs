@@ -59,7 +59,7 @@ namespace Octopus.Core.Model.Feeds
 
         // Required by EF Core
         protected BuiltInFeed() : base(FeedType.BuiltIn) { }
-        public BuiltInFeed(Server.MessageContracts.Features.Spaces.SpaceId spaceId, Server.MessageContracts.Features.Feeds.FeedId id, string name, string slug) : base(FeedType.BuiltIn, spaceId, id, name, slug) { }
+        public BuiltInFeed(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId, CalvaDor.MessageContracts.Features.Feeds.FeedId id, string name, string slug) : base(FeedType.BuiltIn, spaceId, id, name, slug) { }
 
         /// <summary>
         /// NotMapped properties have no column of their own. They read and write Json, so they are

@@ -59,7 +59,7 @@ namespace Octopus.Core.Model.Lifecycles
         /// This builds the same summaries in memory from deployments already loaded, with no extra
         /// query. It keeps only those whose release matches releaseId.
         /// </summary>
-        public IUnrestrictedDeploymentSummaries MapMatchingReleasesToUnrestrictedDeploymentSummaries(UnrestrictedDeploymentsForRelease deploymentsForRelease, Server.MessageContracts.Features.Projects.Releases.ReleaseId releaseId)
+        public IUnrestrictedDeploymentSummaries MapMatchingReleasesToUnrestrictedDeploymentSummaries(UnrestrictedDeploymentsForRelease deploymentsForRelease, CalvaDor.MessageContracts.Features.Projects.Releases.ReleaseId releaseId)
         {
             return new UnrestrictedDeploymentSummaries(deploymentsForRelease.UnrestrictedItems.Where(d => d.ReleaseId == releaseId)
                                                                 .Select(d => new DeploymentSummary { Created = d.Created, DeploymentId = d.Id, EnvironmentId = d.EnvironmentId, ReleaseId = d.ReleaseId, TaskState = d.State, TenantId = d.TenantId })

@@ -51,7 +51,7 @@ namespace Octopus.Core.Model.Projects
         /// initialized empty one.
         /// </summary>
         [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
-        public ReferenceCollection<Server.MessageContracts.Features.TagSets.TagCanonicalIdOrName> TenantTags { get; private set; } = [];
+        public ReferenceCollection<CalvaDor.MessageContracts.Features.TagSets.TagCanonicalIdOrName> TenantTags { get; private set; } = [];
 
         /// <summary>
         /// Description, IsDefault and all rule lists live in this single serialized column, so the

@@ -10,7 +10,7 @@ using Octopus.Data.Model.Equatable;
 using CalvaDor.MessageContracts.Features.Approvals;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Spaces;
-using ServerTaskApprovalId = CalvaDor.MessageContracts.Features.Approvals.ServerTaskApprovalId;
+using ServerTaskApprovalId = Octopus.Core.Model.ServerTaskApproval.ServerTaskApprovalId;
 
 namespace Octopus.Core.Model.ServerTaskApproval
 {

@@ -12,7 +12,7 @@ using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.Teams;
 using CalvaDor.MessageContracts.Features.Tenants;
-using InterruptionType = CalvaDor.MessageContracts.Features.ServerTasks.InterruptionType;
+using InterruptionType = Octopus.Core.Resources.InterruptionType;
 
 namespace Octopus.Core.Model.ServerTasks
 {

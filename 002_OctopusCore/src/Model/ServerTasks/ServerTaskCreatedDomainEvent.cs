@@ -23,7 +23,7 @@ public class ServerTaskCreatedDomainEvent : IDomainEvent, IMapToApiEvent
     /// <summary>
     /// Only the task id and space are sent in the API event, not the task itself.
     /// </summary>
-    public Server.MessageContracts.IEvent ToApiEvent()
+    public CalvaDor.MessageContracts.IEvent ToApiEvent()
     {
         return new ServerTaskCreatedEvent(ServerTask.Id.ToServerTaskId(), SpaceId);
     }

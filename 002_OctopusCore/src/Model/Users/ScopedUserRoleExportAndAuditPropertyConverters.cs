@@ -46,9 +46,9 @@ static class ScopedUserRoleExportAndAuditPropertyConverters
     /// </summary>
     internal class AssociatedDeploymentEnvironments : IExportablePropertyConverter<
         IReadOnlySet<ScopedUserRoleDeploymentEnvironment>,
-        Server.MessageContracts.ReferenceCollection<DeploymentEnvironmentId>>,
+        CalvaDor.MessageContracts.ReferenceCollection<DeploymentEnvironmentId>>,
         IAuditablePropertyConverter<IReadOnlySet<ScopedUserRoleDeploymentEnvironment>,
-            Server.MessageContracts.ReferenceCollection<DeploymentEnvironmentId>>
+            CalvaDor.MessageContracts.ReferenceCollection<DeploymentEnvironmentId>>
     {
         public static IReadOnlySet<ScopedUserRoleDeploymentEnvironment> Import(
             ReferenceCollection<DeploymentEnvironmentId> input) =>

@@ -49,7 +49,7 @@ public class GitRepositoryInitializer : IGitRepositoryInitializer
         // This startup task pre-pulls Git repositories only for the projects which have been used recently (eg deployments)
         await runWithDatabaseAccess.GetExecutor()
             .Execute<
-                IDocumentStore<Deployment, Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId>,
+                IDocumentStore<Deployment, CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId>,
                 IDocumentStore<Project, string>,
                 Octopus.Core.Git.Repositories.IGitRepositoryFactory>(CloneRecentlyUsedRepositories, cancellationToken);
     }
@@ -59,7 +59,7 @@ public class GitRepositoryInitializer : IGitRepositoryInitializer
     /// Git settings used in recent deployments (which in turn gives us recent projects)
     /// </summary>
     private async Task<List<GitPersistenceSettings>> RecentlyDeployedProjectGitSettings(
-        IDocumentStore<Deployment, Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentHistoryStore,
+        IDocumentStore<Deployment, CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentHistoryStore,
         IDocumentStore<Project, string> projectStore,
         CancellationToken cancellationToken)
     {
@@ -89,7 +89,7 @@ public class GitRepositoryInitializer : IGitRepositoryInitializer
     }
 
     private async Task CloneRecentlyUsedRepositories(
-        IDocumentStore<Deployment, Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentHistoryStore,
+        IDocumentStore<Deployment, CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentHistoryStore,
         IDocumentStore<Project, string> projectStore,
         Octopus.Core.Git.Repositories.IGitRepositoryFactory gitRepositoryFactory,
         CancellationToken ct)

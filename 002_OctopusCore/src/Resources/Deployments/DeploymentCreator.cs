@@ -39,7 +39,7 @@ namespace Octopus.Core.Resources.Deployments
         readonly ILifecycleService lifecycleService;
         readonly IDeploymentSummaryService deploymentSummaryService;
         readonly IReadOnlyDocumentStore<Project, string> projectStore;
-        readonly IReadOnlyDocumentStore<Release, Server.MessageContracts.Features.Projects.Releases.ReleaseId> releaseStore;
+        readonly IReadOnlyDocumentStore<Release, CalvaDor.MessageContracts.Features.Projects.Releases.ReleaseId> releaseStore;
         readonly IReadOnlyDocumentStore<DeploymentEnvironmentBase, string> deploymentEnvironmentStore;
         readonly IReadOnlyDocumentStore<Tenant, string> tenantStore;
         readonly IReadOnlyDocumentStore<User, UserId> userStore;
@@ -58,7 +58,7 @@ namespace Octopus.Core.Resources.Deployments
             ILifecycleService lifecycleService,
             IDeploymentSummaryService deploymentSummaryService,
             IReadOnlyDocumentStore<Project, string> projectStore,
-            IReadOnlyDocumentStore<Release, Server.MessageContracts.Features.Projects.Releases.ReleaseId> releaseStore, IReadOnlyDocumentStore<DeploymentEnvironmentBase, string> deploymentEnvironmentStore, IReadOnlyDocumentStore<Tenant, string> tenantStore,
+            IReadOnlyDocumentStore<Release, CalvaDor.MessageContracts.Features.Projects.Releases.ReleaseId> releaseStore, IReadOnlyDocumentStore<DeploymentEnvironmentBase, string> deploymentEnvironmentStore, IReadOnlyDocumentStore<Tenant, string> tenantStore,
             IReadOnlyDocumentStore<User, UserId> userStore,
             IReadOnlyDocumentStore<DeploymentFreeze, DeploymentFreezeId> freezeStore,
             IDocumentStore<DeploymentFreezeOverride, DeploymentFreezeOverrideId> deploymentFreezeOverrideStore,
@@ -257,7 +257,7 @@ namespace Octopus.Core.Resources.Deployments
                 SkipActions = resource.SkipActions,
                 ForcePackageDownload = resource.ForcePackageDownload,
                 ForcePackageRedeployment = resource.ForcePackageRedeployment,
-                DeployedToMachineIds = new Server.MessageContracts.ReferenceCollection(resource.DeployedToMachineIds),
+                DeployedToMachineIds = new CalvaDor.MessageContracts.ReferenceCollection(resource.DeployedToMachineIds),
                 UseGuidedFailure = resource.UseGuidedFailure,
                 ChangeRequestSettings = resource.ChangeRequestSettings,
                 FailTargetDiscovery = resource.FailTargetDiscovery,
@@ -272,7 +272,7 @@ namespace Octopus.Core.Resources.Deployments
         /// Only loads the release and its project. Any exception from these reads stops creation
         /// before the schedule and licence checks.
         /// </summary>
-        async Task CheckPermissions(Server.MessageContracts.Features.Projects.Releases.ReleaseId releaseId, CancellationToken cancellationToken)
+        async Task CheckPermissions(CalvaDor.MessageContracts.Features.Projects.Releases.ReleaseId releaseId, CancellationToken cancellationToken)
         {
             var release = await releaseStore.GetAsync(releaseId, cancellationToken);
             await projectStore.GetAsync(release.ProjectId.Value, cancellationToken);

@@ -113,10 +113,10 @@ namespace Octopus.Core.Resources.ProjectTemplates
             return result;
         }
 
-        static Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentActionResource
+        static CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentActionResource
             ToDeploymentActionResource(this ProjectTemplateActionSnapshot action)
         {
-            var result = new Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentActionResource();
+            var result = new CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentActionResource();
 
             result.Id = action.Id;
             result.Name = action.Name;
@@ -145,9 +145,9 @@ namespace Octopus.Core.Resources.ProjectTemplates
         /// <summary>
         /// FeedIdOrName is copied into FeedId, so FeedId may hold a feed name rather than an id.
         /// </summary>
-        static Server.MessageContracts.Features.Projects.DeploymentActionContainerResource
+        static CalvaDor.MessageContracts.Features.Projects.DeploymentActionContainerResource
             ToDeploymentActionContainerResource(this ProjectTemplateDeploymentActionContainerSnapshot container)
-            => new Server.MessageContracts.Features.Projects.DeploymentActionContainerResource()
+            => new CalvaDor.MessageContracts.Features.Projects.DeploymentActionContainerResource()
             {
                 Image = container.Image,
                 FeedId = container.FeedIdOrName,

@@ -8,7 +8,7 @@ using CalvaDor.MessageContracts.Attributes;
 namespace Octopus.Core.Resources.SmtpConfiguration
 {
     [MessageContract]
-    public class SmtpConfigurationResource : Server.MessageContracts.Resource
+    public class SmtpConfigurationResource : CalvaDor.MessageContracts.Resource
     {
         [Optional]
         public string SmtpHost { get; set; }

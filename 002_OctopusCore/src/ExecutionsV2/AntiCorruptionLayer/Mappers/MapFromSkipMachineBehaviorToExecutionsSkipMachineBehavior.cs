@@ -8,12 +8,12 @@ public static class MapFromSkipMachineBehaviorToExecutionsSkipMachineBehavior
     /// Only None and SkipUnavailableMachines are known; any other value throws instead of being
     /// guessed.
     /// </summary>
-    public static SkipMachineBehavior Map(Server.MessageContracts.Features.Projects.SkipMachineBehavior skipMachineBehavior)
+    public static SkipMachineBehavior Map(CalvaDor.MessageContracts.Features.Projects.SkipMachineBehavior skipMachineBehavior)
     {
         return skipMachineBehavior switch
         {
-            Server.MessageContracts.Features.Projects.SkipMachineBehavior.None => SkipMachineBehavior.None,
-            Server.MessageContracts.Features.Projects.SkipMachineBehavior.SkipUnavailableMachines => SkipMachineBehavior.SkipUnavailableMachines,
+            CalvaDor.MessageContracts.Features.Projects.SkipMachineBehavior.None => SkipMachineBehavior.None,
+            CalvaDor.MessageContracts.Features.Projects.SkipMachineBehavior.SkipUnavailableMachines => SkipMachineBehavior.SkipUnavailableMachines,
             _ => throw new InvalidOperationException($"Unable to map {skipMachineBehavior} to {nameof(SkipMachineBehavior)}")
         };
     }

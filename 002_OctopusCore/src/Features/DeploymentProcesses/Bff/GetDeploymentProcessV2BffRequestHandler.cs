@@ -63,7 +63,7 @@ public class GetDeploymentProcessV2BffRequestHandler : IHandleRequest<GetDeploym
     /// Both routes share this path. The project reference decides which store the process
     /// identifier points into.
     /// </summary>
-    async Task<Server.MessageContracts.Features.Projects.DeploymentProcessResource> HandleInternal(ProjectReference projectReference, CancellationToken cancellationToken)
+    async Task<CalvaDor.MessageContracts.Features.Projects.DeploymentProcessResource> HandleInternal(ProjectReference projectReference, CancellationToken cancellationToken)
     {
         var deploymentProcess = await deploymentProcessStore.GetAsync(projectReference.DeploymentProcessId, cancellationToken);
 

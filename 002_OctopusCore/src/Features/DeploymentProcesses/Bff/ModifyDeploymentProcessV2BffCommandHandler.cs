@@ -78,7 +78,7 @@ public class ModifyDeploymentProcessV2BffCommandHandler : IHandleCommand<ModifyD
         return new ModifyDeploymentProcessV2BffInGitResponse(deploymentProcess);
     }
 
-    async Task<Server.MessageContracts.Features.Projects.DeploymentProcessResource> HandleInternal(ProjectReference projectReference,
+    async Task<CalvaDor.MessageContracts.Features.Projects.DeploymentProcessResource> HandleInternal(ProjectReference projectReference,
                                                                                                    IModifyDeploymentProcessV2BffCommand command,
                                                                                                    CancellationToken cancellationToken)
     {
@@ -94,7 +94,7 @@ public class ModifyDeploymentProcessV2BffCommandHandler : IHandleCommand<ModifyD
 
         // The incoming steps are wrapped in a full resource so they go through the same updater
         // and validator as a complete process.
-        var resource = new Server.MessageContracts.Features.Projects.DeploymentProcessResource
+        var resource = new CalvaDor.MessageContracts.Features.Projects.DeploymentProcessResource
         {
             SpaceId = command.SpaceId,
             ProjectId = command.ProjectId,

@@ -15,7 +15,7 @@ namespace Octopus.Core.Features.Feeds.Mapping
     /// Provides extension methods to support the mapping of <see cref="DockerFeed"/>
     /// to and from the corresponding resource.
     /// </summary>
-    /// <seealso cref="Server.MessageContracts.Features.Feeds.FeedResource"/>
+    /// <seealso cref="CalvaDor.MessageContracts.Features.Feeds.FeedResource"/>
     internal static class DockerFeedExtensionMethods
     {
         /// <summary>

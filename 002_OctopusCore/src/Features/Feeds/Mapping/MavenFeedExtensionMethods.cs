@@ -10,7 +10,7 @@ namespace Octopus.Core.Features.Feeds.Mapping
     /// Provides extension methods to support the mapping of <see cref="MavenFeed"/>
     /// to and from the corresponding resource.
     /// </summary>
-    /// <seealso cref="Server.MessageContracts.Features.Feeds.FeedResource"/>
+    /// <seealso cref="CalvaDor.MessageContracts.Features.Feeds.FeedResource"/>
     internal static class MavenFeedExtensionMethods
     {
         /// <summary>

@@ -20,7 +20,7 @@ public static class PackageDescriptionExtensionMethods
             Description = model.Description,
             Id = model.PackageId,
             LatestVersion = model.LatestVersion?.OriginalString,
-            Links = new Server.MessageContracts.LinkCollection().Add(
+            Links = new CalvaDor.MessageContracts.LinkCollection().Add(
                 "SearchPackageVersionsTemplate",
                 UrlTemplate.Resolve(
                     Route.Api.ForSpace(spaceId).Feeds.SearchPackageVersionsWithPackageId,

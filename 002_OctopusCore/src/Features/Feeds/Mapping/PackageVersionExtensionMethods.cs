@@ -22,7 +22,7 @@ public static class PackageVersionExtensionMethods
             Id = PackageResourceHelper.GetResourceId(feed.FeedType, feed.Id, model.PackageId, model.Version),
             PackageId = model.PackageId,
             ReleaseNotes = model.ReleaseNotes,
-            Links = new Server.MessageContracts.LinkCollection().Add(
+            Links = new CalvaDor.MessageContracts.LinkCollection().Add(
                 "Feed",
                 UrlTemplate.Resolve(Route.Api.ForSpace(feed.SpaceId).Feeds.Get, new { id = feed.Id }, false))
         };

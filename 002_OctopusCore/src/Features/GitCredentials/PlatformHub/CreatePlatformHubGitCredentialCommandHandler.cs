@@ -50,7 +50,7 @@ public class CreatePlatformHubGitCredentialCommandHandler : IHandleCommand<Creat
     {
         // Creation requires an explicit new password value; any other action, or a null or empty
         // value, is rejected as a validation failure.
-        if (command.Details.Password is not { Action: Server.MessageContracts.SensitiveValue.InboundAction.IsNewOrOverwrite } ||
+        if (command.Details.Password is not { Action: CalvaDor.MessageContracts.SensitiveValue.InboundAction.IsNewOrOverwrite } ||
             string.IsNullOrEmpty(command.Details.Password.NewValue))
         {
             throw new DomainValidationException(

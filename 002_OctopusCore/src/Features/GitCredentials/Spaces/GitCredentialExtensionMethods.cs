@@ -67,7 +67,7 @@ public static class GitCredentialExtensionMethods
             UsernamePasswordGitCredentialDetails d => new UsernamePasswordGitCredentialDetailsResource()
             {
                 Username = d.Username,
-                Password = Server.MessageContracts.SensitiveValue.ForOutbound(d.Password.Value)
+                Password = CalvaDor.MessageContracts.SensitiveValue.ForOutbound(d.Password.Value)
             },
             _ => throw new NotSupportedException($"Can not map {details.GetType()} to {nameof(GitCredentialResource)}.{nameof(GitCredentialResource.Details)}. No mapping is defined.")
         };

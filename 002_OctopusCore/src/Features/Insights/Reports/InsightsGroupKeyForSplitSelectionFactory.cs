@@ -42,7 +42,7 @@ namespace Octopus.Core.Features.Insights.Reports
         /// </summary>
         public async Task<Func<InsightsDeploymentStream, IReadOnlyList<string>>> GetGroupingKeysSelector(Model.Insights.InsightsReport report,
                                                                                                           InsightsMetricsSplit split,
-                                                                                                          Server.MessageContracts.Features.TagSets.TagSetId tagSetId,
+                                                                                                          CalvaDor.MessageContracts.Features.TagSets.TagSetId tagSetId,
                                                                                                           IReadOnlyList<InsightsDeployment> deployments,
                                                                                                           CancellationToken cancellationToken)
         {
@@ -111,7 +111,7 @@ namespace Octopus.Core.Features.Insights.Reports
         /// A tenant carrying tags A and B from the chosen tag set is keyed under both tag names.
         /// Tags from other tag sets are ignored.
         /// </summary>
-        async Task<Func<InsightsDeploymentStream, IReadOnlyList<string>>> CreateByTagSet(IReadOnlyList<InsightsDeployment> deployments, Server.MessageContracts.Features.TagSets.TagSetId tagSetId, CancellationToken cancellationToken)
+        async Task<Func<InsightsDeploymentStream, IReadOnlyList<string>>> CreateByTagSet(IReadOnlyList<InsightsDeployment> deployments, CalvaDor.MessageContracts.Features.TagSets.TagSetId tagSetId, CancellationToken cancellationToken)
         {
             var tenantIds = deployments.Where(d => d.TenantId != null).Select(d => d.TenantId.Value).Distinct().ToArray();
             var tenants = await tenantStore.TryGetManyAsync(tenantIds, cancellationToken);

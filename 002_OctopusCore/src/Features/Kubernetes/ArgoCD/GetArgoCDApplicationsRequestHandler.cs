@@ -18,13 +18,13 @@ namespace Octopus.Core.Features.Kubernetes.ArgoCD
     public class GetArgoCDApplicationsRequestHandler : IHandleRequest<GetArgoCDApplicationsRequest, GetArgoCDApplicationsResponse>
     {
         private readonly IQueryExecutorProvider queryExecutorProvider;
-        private readonly IReadOnlyDocumentStore<ArgoCDApplication, Server.MessageContracts.Features.Kubernetes.ArgoCD.ArgoCDApplicationId> applicationDocumentStore;
+        private readonly IReadOnlyDocumentStore<ArgoCDApplication, CalvaDor.MessageContracts.Features.Kubernetes.ArgoCD.ArgoCDApplicationId> applicationDocumentStore;
         private readonly IReadOnlyDocumentStore<SpaceGitCredential, string> gitCredentialStore;
         private readonly SpaceGitCredentialSelector.Factory gitCredentialSelectorFactory;
 
         public GetArgoCDApplicationsRequestHandler(
             IQueryExecutorProvider queryExecutorProvider,
-            IReadOnlyDocumentStore<ArgoCDApplication, Server.MessageContracts.Features.Kubernetes.ArgoCD.ArgoCDApplicationId> applicationDocumentStore,
+            IReadOnlyDocumentStore<ArgoCDApplication, CalvaDor.MessageContracts.Features.Kubernetes.ArgoCD.ArgoCDApplicationId> applicationDocumentStore,
             IReadOnlyDocumentStore<SpaceGitCredential, string> gitCredentialStore,
             SpaceGitCredentialSelector.Factory gitCredentialSelectorFactory
             )

@@ -27,7 +27,7 @@ internal partial class GetTasksForDeploymentTargetRequestHandler : IHandleReques
 {
     readonly IReadOnlyDocumentStore<DeploymentTarget, string> deploymentTargetStore;
     readonly IReadOnlyDocumentStore<ServerTask, string> serverTaskStore;
-    readonly IReadOnlyDocumentStore<Deployment, Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentDocumentStore;
+    readonly IReadOnlyDocumentStore<Deployment, CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentDocumentStore;
     readonly IReadOnlyDocumentStore<RunbookRun, string> runbookRunDocumentStore;
     readonly IQueryExecutorProvider queryExecutorProvider;
     readonly ICreateTaskResourceFromServerTask taskResourceFromServerTaskCreator;
@@ -36,7 +36,7 @@ internal partial class GetTasksForDeploymentTargetRequestHandler : IHandleReques
     public GetTasksForDeploymentTargetRequestHandler(
         IReadOnlyDocumentStore<DeploymentTarget, string> deploymentTargetStore,
         IReadOnlyDocumentStore<ServerTask, string> serverTaskStore,
-        IReadOnlyDocumentStore<Deployment, Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentDocumentStore,
+        IReadOnlyDocumentStore<Deployment, CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentDocumentStore,
         IReadOnlyDocumentStore<RunbookRun, string> runbookRunDocumentStore,
         IQueryExecutorProvider queryExecutorProvider,
         ICreateTaskResourceFromServerTask taskResourceFromServerTaskCreator,

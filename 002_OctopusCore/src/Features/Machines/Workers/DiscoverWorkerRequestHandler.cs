@@ -65,14 +65,14 @@ class DiscoverWorkerRequestHandler : IHandleRequest<DiscoverWorkerRequest, Disco
 
         // The result describes a machine that is not yet registered: it is enabled, reported
         // healthy, and named after the upper-cased host, so "worker01" becomes "WORKER01".
-        var discovered = new Server.MessageContracts.Features.Workers.WorkerResource
+        var discovered = new CalvaDor.MessageContracts.Features.Workers.WorkerResource
         {
             Endpoint = endpointResource,
             IsDisabled = false,
             Name = request.Host.ToUpperInvariant(),
-            HealthStatus = Server.MessageContracts.Features.Machines.MachineModelHealthStatus.Healthy,
+            HealthStatus = CalvaDor.MessageContracts.Features.Machines.MachineModelHealthStatus.Healthy,
             StatusSummary = "The machine is ready to connect to the Octopus Deploy installation.",
-            Links = Server.MessageContracts.LinkCollection.Self(UrlTemplate.Resolve(routes.Discover, new
+            Links = CalvaDor.MessageContracts.LinkCollection.Self(UrlTemplate.Resolve(routes.Discover, new
                 {
                     request.Host,
                     request.Port

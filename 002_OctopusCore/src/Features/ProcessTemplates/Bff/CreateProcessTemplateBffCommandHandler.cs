@@ -80,7 +80,7 @@ public class CreateProcessTemplateBffCommandHandler :
         return new CreateProcessTemplateBffResponse(processTemplateResourceCreator.Create(processTemplate));
     }
 
-    async Task<Server.MessageContracts.Git.GitRef> ResolveGitReference(Server.MessageContracts.Git.GitUnknownRef gitRef, CancellationToken cancellationToken)
+    async Task<CalvaDor.MessageContracts.Git.GitRef> ResolveGitReference(CalvaDor.MessageContracts.Git.GitUnknownRef gitRef, CancellationToken cancellationToken)
     {
         var result = await gitReferenceResolver.Resolve(platformHubConnectionId, gitRef, cancellationToken);
         // A ref that cannot be resolved stops creation, since the template's identity includes the
@@ -91,7 +91,7 @@ public class CreateProcessTemplateBffCommandHandler :
 
     async Task<ProcessTemplate> SaveProcessTemplate(
         CreateProcessTemplateBffCommand command,
-        Server.MessageContracts.Git.GitRef gitReference,
+        CalvaDor.MessageContracts.Git.GitRef gitReference,
         HashSet<string> existingProcessTemplateSlugs,
         CancellationToken cancellationToken)
     {
@@ -104,7 +104,7 @@ public class CreateProcessTemplateBffCommandHandler :
     }
 
     static ProcessTemplate BuildNewProcessTemplate(
-        Server.MessageContracts.Git.GitRef gitReference,
+        CalvaDor.MessageContracts.Git.GitRef gitReference,
         string name,
         string description,
         HashSet<string> existingProcessTemplateSlugs)
@@ -115,7 +115,7 @@ public class CreateProcessTemplateBffCommandHandler :
         return new ProcessTemplate(new ProcessTemplateIdentifier(gitReference, templateSlug), name, templateSlug, description);
     }
 
-    async Task<HashSet<string>> LoadExistingProcessTemplateSlugs(Server.MessageContracts.Git.GitRef gitReference, CancellationToken cancellationToken)
+    async Task<HashSet<string>> LoadExistingProcessTemplateSlugs(CalvaDor.MessageContracts.Git.GitRef gitReference, CancellationToken cancellationToken)
     {
         IReadOnlyList<string> existingTemplateSlugs;
 

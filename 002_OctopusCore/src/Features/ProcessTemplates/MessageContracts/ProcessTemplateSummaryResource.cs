@@ -10,7 +10,7 @@ namespace Octopus.Core.Features.ProcessTemplates.MessageContracts;
 /// </summary>
 public class ProcessTemplateSummaryResource(
     string name,
-    Server.MessageContracts.Git.GitRef gitRef,
+    CalvaDor.MessageContracts.Git.GitRef gitRef,
     string slug,
     string? description,
     IconResource? icon,
@@ -25,7 +25,7 @@ public class ProcessTemplateSummaryResource(
     /// </summary>
     public string Id => new ProcessTemplateIdentifier(GitRef, Slug).ToString();
     public string Name { get; set; } = name;
-    public Server.MessageContracts.Git.GitRef GitRef { get; set; } = gitRef;
+    public CalvaDor.MessageContracts.Git.GitRef GitRef { get; set; } = gitRef;
     public string Slug { get; set; } = slug;
     public string? Description { get; set; } = description;
     public IconResource? Icon { get; set; } = icon;

@@ -106,7 +106,7 @@ public class ModifyTemplatedProjectParameterValuesCommandHandler :
     async Task<TemplatedProjectParameterValuesResource> HandleInternal(
         Project project,
         TemplatedProjectValuesIdentifier templatedProjectValuesIdentifier,
-        Dictionary<string, Server.MessageContracts.PropertyValueResource> parameterValues,
+        Dictionary<string, CalvaDor.MessageContracts.PropertyValueResource> parameterValues,
         CancellationToken cancellationToken)
     {
         // Only projects linked to a template by slug can hold parameter values.
@@ -152,7 +152,7 @@ public class ModifyTemplatedProjectParameterValuesCommandHandler :
     /// values the request sends back. With no existing document there is nothing to keep.
     /// </summary>
     public static Dictionary<string, PropertyValue> ConvertParameterValues(
-        Dictionary<string, Server.MessageContracts.PropertyValueResource> newParameterValues,
+        Dictionary<string, CalvaDor.MessageContracts.PropertyValueResource> newParameterValues,
         TemplatedProjectValues? existingValues)
     {
         // The supplied parameter values can contain secrets. However, the UI will always contain a sentinel

@@ -42,7 +42,7 @@ public class GetAllProjectSummariesBffRequestHandler : IHandleRequest<GetAllProj
     {
         var projectId = project.Id.ToProjectId();
         var projectPath = project.PersistenceSettings is GitPersistenceSettings
-            ? (projectId, gitRef: (Server.MessageContracts.Git.GitRef?)null).ToProjectPathOrTemplate()
+            ? (projectId, gitRef: (CalvaDor.MessageContracts.Git.GitRef?)null).ToProjectPathOrTemplate()
             : projectId.ToProjectPath();
         return new(
                 project.Id,

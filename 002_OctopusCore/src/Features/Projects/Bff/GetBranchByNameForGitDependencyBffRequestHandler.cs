@@ -87,7 +87,7 @@ namespace Octopus.Core.Features.Projects.Bff
                 // Names the entity as a GitBranch with the requested name, so the caller gets a
                 // not-found error rather than an empty body.
                 throw new EntityNotFoundException($"No branch with the name '{request.BranchName}' exists in the repository")
-                    .WithEntityType<Server.MessageContracts.Git.GitBranch>().WithEntityName<Server.MessageContracts.Git.GitBranch>(request.BranchName);
+                    .WithEntityType<CalvaDor.MessageContracts.Git.GitBranch>().WithEntityName<CalvaDor.MessageContracts.Git.GitBranch>(request.BranchName);
             }
 
             return branch;

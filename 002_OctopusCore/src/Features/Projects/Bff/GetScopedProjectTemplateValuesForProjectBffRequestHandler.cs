@@ -67,7 +67,7 @@ namespace Octopus.Core.Features.Projects.Bff
                 workerPoolResources);
         }
 
-        async Task<(IReadOnlyCollection<Tenant>, IReadOnlyDictionary<ScopedTenantVariableCombinationKey, TenantVariable>, Project)> LoadData(Server.MessageContracts.Features.Projects.ProjectId projectId, CancellationToken cancellationToken)
+        async Task<(IReadOnlyCollection<Tenant>, IReadOnlyDictionary<ScopedTenantVariableCombinationKey, TenantVariable>, Project)> LoadData(CalvaDor.MessageContracts.Features.Projects.ProjectId projectId, CancellationToken cancellationToken)
         {
             // The tenant list comes from a full table cache, so it may not reflect writes made
             // moments earlier.

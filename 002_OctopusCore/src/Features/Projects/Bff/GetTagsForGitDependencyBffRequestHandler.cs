@@ -44,7 +44,7 @@ namespace Octopus.Core.Features.Projects.Bff
             project.ThrowNonVersionControlledRouteErrorIfInGit();
 
             return new GetTagsForGitDependencyBffInDatabaseResponse(
-                await gitResourceRetriever.GetGitResources<Server.MessageContracts.Git.GitTag, GitTagResource>(
+                await gitResourceRetriever.GetGitResources<CalvaDor.MessageContracts.Git.GitTag, GitTagResource>(
                     new DatabaseProjectReference(project),
                     request,
                     async (gitRepositoryReferences, credential, ct) => await gitRepositoryReferences.Tags(credential, ct),
@@ -67,7 +67,7 @@ namespace Octopus.Core.Features.Projects.Bff
             var resolvedRef = await gitRefResolver.Resolve(request.ProjectId, request.GitRef, cancellationToken);
 
             return new GetTagsForGitDependencyBffInGitResponse(
-                await gitResourceRetriever.GetGitResources<Server.MessageContracts.Git.GitTag, GitTagResource>(
+                await gitResourceRetriever.GetGitResources<CalvaDor.MessageContracts.Git.GitTag, GitTagResource>(
                     new GitProjectReference(project, resolvedRef),
                     request,
                     async (gitRepositoryReferences, credential, ct) => await gitRepositoryReferences.Tags(credential, ct),

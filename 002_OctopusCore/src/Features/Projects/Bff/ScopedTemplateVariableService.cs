@@ -109,7 +109,7 @@ public class ScopedTemplateVariableService
     public static TenantTemplateCombinationInfo ProcessTenantTemplateCombination(
         ActionTemplateParameter template,
         TenantId tenantId,
-        Dictionary<TenantId, HashSet<Server.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId>> tenantEnvironmentMap,
+        Dictionary<TenantId, HashSet<CalvaDor.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId>> tenantEnvironmentMap,
         Dictionary<(string templateId, TenantId tenantId), ScopedTenantVariableCombinationKey[]> existingKeysLookup,
         IReadOnlyDictionary<ScopedTenantVariableCombinationKey, TenantVariable> tenantVariables)
     {
@@ -117,10 +117,10 @@ public class ScopedTemplateVariableService
         // fully covered.
         var environmentIds = tenantEnvironmentMap.TryGetValue(tenantId, out var envIds)
             ? envIds
-            : new HashSet<Server.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId>();
+            : new HashSet<CalvaDor.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId>();
 
         // An empty environment set marks the unscoped variable that applies to every environment.
-        var defaultKey = new ScopedTenantVariableCombinationKey(template.Id, tenantId, new HashSet<Server.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId>());
+        var defaultKey = new ScopedTenantVariableCombinationKey(template.Id, tenantId, new HashSet<CalvaDor.MessageContracts.Features.DeploymentEnvironments.DeploymentEnvironmentId>());
         var existingKeys = existingKeysLookup.TryGetValue((template.Id, tenantId), out var keys) ? keys : Array.Empty<ScopedTenantVariableCombinationKey>();
 
         // A tenant counts as fully covered only when every one of its environments appears in some

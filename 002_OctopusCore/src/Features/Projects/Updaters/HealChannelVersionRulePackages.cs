@@ -59,7 +59,7 @@ namespace Octopus.Core.Features.Projects.Updaters
                 cancellationToken);
         }
 
-        async Task HealPackages(DeploymentAction newAction, DeploymentAction oldAction, Server.MessageContracts.Features.Projects.ProjectId projectId, CancellationToken cancellationToken)
+        async Task HealPackages(DeploymentAction newAction, DeploymentAction oldAction, CalvaDor.MessageContracts.Features.Projects.ProjectId projectId, CancellationToken cancellationToken)
         {
             var project = await projectDocumentStore.GetAsync(projectId.Value, cancellationToken);
             // Git-backed projects are skipped here, so their channel rules are left untouched by

@@ -14,7 +14,7 @@ public class SpaceDefaultLifecycleReleaseRetentionPolicyResource(SpaceId spaceId
     /// <summary>
     /// This is fully qualified because another RetentionPeriodStrategy is in scope.
     /// </summary>
-    public Server.MessageContracts.RetentionPeriodStrategy Strategy { get; set; } = null!;
+    public CalvaDor.MessageContracts.RetentionPeriodStrategy Strategy { get; set; } = null!;
     public int? QuantityToKeep { get; set; }
     public LifecycleReleaseRetentionUnit? Unit { get; set; }
 }
@@ -24,7 +24,7 @@ public class SpaceDefaultLifecycleTentacleRetentionPolicyResource(SpaceId spaceI
 {
     public override RetentionTypeResource RetentionType { get; protected set; } = RetentionTypeResource.LifecycleTentacle;
 
-    public Server.MessageContracts.RetentionPeriodStrategy Strategy { get; set; } = null!;
+    public CalvaDor.MessageContracts.RetentionPeriodStrategy Strategy { get; set; } = null!;
     public int? QuantityToKeep { get; set; }
     public LifecycleTentacleRetentionUnit? Unit { get; set; }
 }

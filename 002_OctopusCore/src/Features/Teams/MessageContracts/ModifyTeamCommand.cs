@@ -34,7 +34,7 @@ namespace Octopus.Core.Features.Teams.MessageContracts
         {
         }
 
-        public ModifyTeamCommand(Server.MessageContracts.Features.Teams.TeamId id, string name)
+        public ModifyTeamCommand(CalvaDor.MessageContracts.Features.Teams.TeamId id, string name)
         {
             Id = id;
             Name = name;

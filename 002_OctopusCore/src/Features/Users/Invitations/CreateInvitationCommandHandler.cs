@@ -54,7 +54,7 @@ namespace Octopus.Core.Features.Users.Invitations
         /// id that is absent.
         /// </summary>
         static async Task<IReadOnlyList<Team>> GetManyTeamsRaisingValidationExceptionIfSomeAreMissing(IReadOnlyDocumentStore<Team, string> teamDocumentStore,
-            Server.MessageContracts.Features.Spaces.SpaceId spaceId,
+            CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
             string[] requiredIds,
             string propertyName,
             CancellationToken cancellationToken)

@@ -131,10 +131,10 @@ public class CreateDeploymentSettingsResourceFromDeploymentSettings : ICreateDep
     /// The Self link is the unresolved settings route, while the Project link is resolved with no
     /// values.
     /// </summary>
-    Server.MessageContracts.LinkCollection GetLinks(SpaceId spaceId, IHaveProject source)
+    CalvaDor.MessageContracts.LinkCollection GetLinks(SpaceId spaceId, IHaveProject source)
     {
         var routes = Route.Api.ForSpace(spaceId).ForProject(source.ProjectPath);
-        return Server.MessageContracts.LinkCollection.Self(routes.DeploymentSettings.Get)
+        return CalvaDor.MessageContracts.LinkCollection.Self(routes.DeploymentSettings.Get)
             .Add("Project", UrlTemplate.Resolve(routes.Get, new { }));
     }
 

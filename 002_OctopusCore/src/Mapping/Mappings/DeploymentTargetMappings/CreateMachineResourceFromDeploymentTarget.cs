@@ -72,13 +72,13 @@ public class CreateMachineResourceFromDeploymentTarget : ICreateMachineResourceF
         resource.TenantTags.ReplaceAll(tenantTags);
         // This overwrites the Roles assigned in the initializer with a sorted copy, so roles
         // always come back in a stable order.
-        resource.Roles = new Server.MessageContracts.ReferenceCollection(source.Roles.OrderBy(o => o));
+        resource.Roles = new CalvaDor.MessageContracts.ReferenceCollection(source.Roles.OrderBy(o => o));
 
         var machineRoutes = Core.Routes.Route.Api.ForSpace(resource.SpaceId).Machines;
             
         // TasksTemplate and SinglyScopedVariableDetails are resolved only partially, leaving later
         // placeholders for the client to fill.
-        resource.Links = Server.MessageContracts.LinkCollection.Self(UrlTemplate.Resolve(machineRoutes.Get, new {id = source.Id}))
+        resource.Links = CalvaDor.MessageContracts.LinkCollection.Self(UrlTemplate.Resolve(machineRoutes.Get, new {id = source.Id}))
             .Add("Connection", UrlTemplate.Resolve(machineRoutes.GetConnection, new {id = source.Id}))
             .Add("TasksTemplate", UrlTemplate.ResolvePartial(machineRoutes.GetTasks, new { id = source.Id }))
             .Add("SinglyScopedVariableDetails", UrlTemplate.ResolvePartial(machineRoutes.GetSinglyScopedVariableDetails, new { id = source.Id }));

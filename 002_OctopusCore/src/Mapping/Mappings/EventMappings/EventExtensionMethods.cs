@@ -46,7 +46,7 @@ public static class EventExtensionMethods
             UserId = source.UserId.Value,
             Username = source.Username,
             MessageHtml = Model.Events.EventFormatter.ToHtml(source, HttpUtility.HtmlEncode),
-            Links = Server.MessageContracts.LinkCollection.Self(UrlTemplate.Resolve(Route.Api.ForMixed().Events.Get, new {id = source.Id}))
+            Links = CalvaDor.MessageContracts.LinkCollection.Self(UrlTemplate.Resolve(Route.Api.ForMixed().Events.Get, new {id = source.Id}))
         };
     }
 

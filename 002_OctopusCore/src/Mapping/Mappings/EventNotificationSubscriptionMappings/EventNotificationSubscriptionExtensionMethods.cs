@@ -28,7 +28,7 @@ public static class EventNotificationSubscriptionExtensionMethods
             Filter = source.Filter.ToEventNotificationSubscriptionFilterResource(),
             WebhookHeaderKey = source.WebhookHeaderKey,
             WebhookHeaderValue = source.WebhookHeaderValue?.HasValue ?? false
-                ? new Server.MessageContracts.PropertyValueResource(
+                ? new CalvaDor.MessageContracts.PropertyValueResource(
                     source.WebhookHeaderValue.Value,
                     source.WebhookHeaderValue.IsSensitive)
                 : null,

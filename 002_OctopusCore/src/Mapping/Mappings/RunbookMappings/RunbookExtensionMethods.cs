@@ -94,8 +94,8 @@ public static class RunbookExtensionMethods
         {
             Model.Projects.CountBasedRunbookRetentionPolicy countBased => countBased.Unit switch
             {
-                RunbookRetentionUnit.Days => RunbookRetentionPolicy.Count(countBased.QuantityToKeep, Server.MessageContracts.Features.Projects.Runbooks.RunbookRetentionUnit.Days),
-                RunbookRetentionUnit.Items => RunbookRetentionPolicy.Count(countBased.QuantityToKeep, Server.MessageContracts.Features.Projects.Runbooks.RunbookRetentionUnit.Items),
+                RunbookRetentionUnit.Days => RunbookRetentionPolicy.Count(countBased.QuantityToKeep, CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookRetentionUnit.Days),
+                RunbookRetentionUnit.Items => RunbookRetentionPolicy.Count(countBased.QuantityToKeep, CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookRetentionUnit.Items),
                 _ => throw new ArgumentOutOfRangeException($"Retention policy unit is {countBased.Unit} not supported")
             },
             ForeverRunbookRetentionPolicy => RunbookRetentionPolicy.Forever(),
@@ -116,9 +116,9 @@ public static class RunbookExtensionMethods
 
         if (resource.Strategy == RetentionPeriodStrategy.Count)
         {
-            if (resource.Unit == Server.MessageContracts.Features.Projects.Runbooks.RunbookRetentionUnit.Items)
+            if (resource.Unit == CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookRetentionUnit.Items)
                 return new CountBasedRunbookRetentionPolicy(resource.QuantityToKeep, RunbookRetentionUnit.Items);
-            if (resource.Unit == Server.MessageContracts.Features.Projects.Runbooks.RunbookRetentionUnit.Days)
+            if (resource.Unit == CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookRetentionUnit.Days)
                 return new CountBasedRunbookRetentionPolicy(resource.QuantityToKeep, RunbookRetentionUnit.Days);
             // A Count strategy with an unrecognised unit is rejected here instead of falling back
             // to a default.

@@ -26,7 +26,7 @@ public static class TelemetryConfigurationExtensionMethods
             LastModifiedOn = metadata.LastModifiedOn,
             ShowAsNewUntil = source.ShowAsNewUntil,
             IsTelemetryEnforced = licenseChecker.IsTelemetryEnforced,
-            Links = Server.MessageContracts.LinkCollection.Self(UrlTemplate.Resolve(Route.Api.ForSystem().TelemetryConfiguration.Template, new { }))
+            Links = CalvaDor.MessageContracts.LinkCollection.Self(UrlTemplate.Resolve(Route.Api.ForSystem().TelemetryConfiguration.Template, new { }))
         };
     }
 }

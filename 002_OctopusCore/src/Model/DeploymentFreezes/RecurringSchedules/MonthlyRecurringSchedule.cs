@@ -1,4 +1,5 @@
 using System;
+using Octopus.Core.Resources.Triggers.ScheduledTriggers;
 using Octopus.Data.Model.Cloning;
 using Octopus.Data.Model.Equatable;
 using CalvaDor.MessageContracts.Features.DeploymentFreeze;

@@ -52,7 +52,7 @@ namespace Octopus.Core.Model.Projects.Updaters
             await HealPackages(toAction, fromAction, e.ProjectId, cancellationToken);
         }
 
-        async Task HealPackages(DeploymentAction newAction, DeploymentAction oldAction, Server.MessageContracts.Features.Projects.ProjectId projectId, CancellationToken cancellationToken)
+        async Task HealPackages(DeploymentAction newAction, DeploymentAction oldAction, CalvaDor.MessageContracts.Features.Projects.ProjectId projectId, CancellationToken cancellationToken)
         {
             var project = await projectDocumentStore.GetAsync(projectId.Value, cancellationToken);
             // Git-backed projects are left untouched; only database channels are rewritten.

@@ -15,7 +15,7 @@ namespace Octopus.Core.Model.Tenants.Events
         }
 
         public Tenant Tenant { get; }
-        public Server.MessageContracts.Features.Spaces.SpaceId SpaceId => Tenant.SpaceId;
+        public CalvaDor.MessageContracts.Features.Spaces.SpaceId SpaceId => Tenant.SpaceId;
         public TenantId TenantId => Tenant.Id.ToTenantId();
     }
 }

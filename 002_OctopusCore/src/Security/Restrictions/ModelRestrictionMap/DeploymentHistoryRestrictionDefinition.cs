@@ -6,9 +6,9 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
     /// <summary>
     /// History is written by the system alone; users can only view it with DeploymentView.
     /// </summary>
-    public class DeploymentHistoryRestrictionDefinition : SpaceDocumentRestrictionDefinition<DeploymentHistory, Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId>
+    public class DeploymentHistoryRestrictionDefinition : SpaceDocumentRestrictionDefinition<DeploymentHistory, CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId>
     {
-        protected override IConfigurationComplete ConfigureRestriction(ISpaceRestrictionBuilder<DeploymentHistory, Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> restrictionBuilder)
+        protected override IConfigurationComplete ConfigureRestriction(ISpaceRestrictionBuilder<DeploymentHistory, CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> restrictionBuilder)
         {
             // The scoped rule limits viewing to records whose project, environment and tenant the
             // user can see.

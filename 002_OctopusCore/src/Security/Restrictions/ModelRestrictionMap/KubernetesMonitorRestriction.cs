@@ -66,7 +66,7 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
                 : principal.HasPermission(Permission.MachineDelete).And(deploymentTargetAccessChecker.CanUpdate(deploymentTarget));
         }
 
-        DeploymentTarget GetMachine(Server.MessageContracts.Features.Machines.MachineId machineId)
+        DeploymentTarget GetMachine(CalvaDor.MessageContracts.Features.Machines.MachineId machineId)
         {
             // The target is loaded with full rights so that it can be read whatever the caller may
             // see; the access checker then applies the caller's own permissions.

@@ -23,21 +23,21 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
 
         public override RestrictionResult CanView(ApiKey model, ISystemPartitionPrincipal principal, IOctopusQueryExecutor queryExecutor)
         {
-            var owner = queryExecutor.LoadRequired<User, Server.MessageContracts.Features.Users.UserId>(model.UserId);
+            var owner = queryExecutor.LoadRequired<User, CalvaDor.MessageContracts.Features.Users.UserId>(model.UserId);
 
             return IsKeyOwnedByServiceAccount(owner, "view").Or(IsKeyOwnerManageable(owner, queryExecutor, principal, "view"));
         }
 
         public override RestrictionResult CanCreate(ApiKey model, ISystemPartitionPrincipal principal, IOctopusQueryExecutor queryExecutor)
         {
-            var owner = queryExecutor.LoadRequired<User, Server.MessageContracts.Features.Users.UserId>(model.UserId);
+            var owner = queryExecutor.LoadRequired<User, CalvaDor.MessageContracts.Features.Users.UserId>(model.UserId);
 
             return IsKeyOwnedByServiceAccount(owner, "create").And(IsKeyOwnerManageable(owner, queryExecutor, principal, "create"));
         }
 
         public override RestrictionResult CanDelete(ApiKey model, ISystemPartitionPrincipal principal, IOctopusQueryExecutor queryExecutor)
         {
-            var owner = queryExecutor.LoadRequired<User, Server.MessageContracts.Features.Users.UserId>(model.UserId);
+            var owner = queryExecutor.LoadRequired<User, CalvaDor.MessageContracts.Features.Users.UserId>(model.UserId);
             return IsKeyOwnerManageable(owner, queryExecutor, principal, "revoke");
         }
 

@@ -119,7 +119,7 @@ namespace Octopus.Core.ExecutionsV2.AntiCorruptionLayer.ExecutionsToCore.WhenACh
 
             // The deployment lookup runs in its own unit of work, separate from the later
             // variable-set load, so the two reads need not see a single snapshot.
-            return await unitOfWorkExecutor.Execute<IReadOnlyDocumentStore<Deployment, Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId>, DeploymentIds>(async (store, ct) =>
+            return await unitOfWorkExecutor.Execute<IReadOnlyDocumentStore<Deployment, CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId>, DeploymentIds>(async (store, ct) =>
             {
                 var deployment = await store.GetAsync(deploymentId, ct);
 
@@ -197,11 +197,11 @@ namespace Octopus.Core.ExecutionsV2.AntiCorruptionLayer.ExecutionsToCore.WhenACh
         record DeploymentInfo(DeploymentIds Ids, OutputVariableDto[] OutputVariables);
 
         record DeploymentIds(
-            Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId DeploymentId,
+            CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId DeploymentId,
             ExternalServerTaskId ExternalId,
             ServerTaskId ParentServerTaskId,
             ServerTaskId ChildServerTaskId,
             string? ManifestVariableSetId,
-            Server.MessageContracts.Features.Spaces.SpaceId SpaceId);
+            CalvaDor.MessageContracts.Features.Spaces.SpaceId SpaceId);
     }
 }

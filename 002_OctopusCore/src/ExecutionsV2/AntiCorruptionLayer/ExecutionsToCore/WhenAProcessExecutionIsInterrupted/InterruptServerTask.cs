@@ -23,7 +23,7 @@ public class InterruptServerTask(
     IIdAllocator idAllocator,
     IDocumentStore<Interruption, string> interruptionDocumentStore,
     IDocumentStore<Team, string> teamDocumentStore,
-    IExecutionStore<Deployment, Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentStore,
+    IExecutionStore<Deployment, CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentStore,
     IExecutionStore<RunbookRun, string> runbookRunStore,
     IMediator mediator,
     ILogger logger

@@ -15,7 +15,7 @@ namespace Octopus.Core.ExecutionsV2.AntiCorruptionLayer.ExecutionsToCore.WhenAnE
 
 [Endpoint("CoreEndpoint")]
 public class PersistVariableSet(
-    IDocumentStore<Deployment, Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentStore,
+    IDocumentStore<Deployment, CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentStore,
     IDocumentStore<RunbookRun, string> runbookRunStore,
     IDocumentStore<VariableSet, VariableSetIdentifier> variableSetDocumentStore,
     ILogger logger)
@@ -82,7 +82,7 @@ public class PersistVariableSet(
         await variableSetDocumentStore.Update(variableSet, cancellationToken);
     }
 
-    private VariableSetIdentifier GetVariableSetIdentifierByServerTaskId(Server.MessageContracts.Features.ServerTasks.ServerTaskId serverTaskId)
+    private VariableSetIdentifier GetVariableSetIdentifierByServerTaskId(CalvaDor.MessageContracts.Features.ServerTasks.ServerTaskId serverTaskId)
     {
         // Stays null when neither a deployment nor a runbook run owns the task, which the check
         // below turns into a DomainException.

@@ -40,7 +40,7 @@ public class UpdateEphemeralEnvironment(
     /// All three outcomes share this path; the service receives the task and decides what its
     /// outcome means.
     /// </summary>
-    private async Task HandleServerTaskEvent(Server.MessageContracts.Features.ServerTasks.ServerTaskId serverTaskId, CancellationToken cancellationToken)
+    private async Task HandleServerTaskEvent(CalvaDor.MessageContracts.Features.ServerTasks.ServerTaskId serverTaskId, CancellationToken cancellationToken)
     {
         var serverTask = await serverTaskStore.GetOrNullAsync(serverTaskId.Value, cancellationToken);
         // Tasks that no longer exist or have no space are ignored, since the service must run in a

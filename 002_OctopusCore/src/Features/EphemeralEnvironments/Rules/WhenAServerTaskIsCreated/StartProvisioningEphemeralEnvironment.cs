@@ -26,18 +26,18 @@ namespace Octopus.Core.Features.EphemeralEnvironments.Rules.WhenAServerTaskIsCre
         ISpaceContextSwitcher spaceContextSwitcher,
         IReadOnlyDocumentStore<ServerTask, string> serverTaskStore,
         IReadOnlyDocumentStore<Project, string> projectStore,
-        IReadOnlyDocumentStore<Model.Projects.Deployment, Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentStore,
+        IReadOnlyDocumentStore<Model.Projects.Deployment, CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentStore,
         IDocumentStore<Model.Environments.DeploymentEnvironmentBase, string> environmentStore,
-        IReadOnlyDocumentStore<Release, Server.MessageContracts.Features.Projects.Releases.ReleaseId> releaseStore,
+        IReadOnlyDocumentStore<Release, CalvaDor.MessageContracts.Features.Projects.Releases.ReleaseId> releaseStore,
         ILogger logger)
         : IEventuallyHandleEvent<ServerTaskCreatedEvent>
     {
         readonly ISpaceContextSwitcher spaceContextSwitcher = spaceContextSwitcher;
         readonly IReadOnlyDocumentStore<ServerTask, string> serverTaskStore = serverTaskStore;
         readonly IReadOnlyDocumentStore<Project, string> projectStore = projectStore;
-        readonly IReadOnlyDocumentStore<Model.Projects.Deployment, Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentStore = deploymentStore;
+        readonly IReadOnlyDocumentStore<Model.Projects.Deployment, CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentStore = deploymentStore;
         readonly IDocumentStore<Model.Environments.DeploymentEnvironmentBase, string> environmentStore = environmentStore;
-        readonly IReadOnlyDocumentStore<Release, Server.MessageContracts.Features.Projects.Releases.ReleaseId> releaseStore = releaseStore;
+        readonly IReadOnlyDocumentStore<Release, CalvaDor.MessageContracts.Features.Projects.Releases.ReleaseId> releaseStore = releaseStore;
 
         public async Task Handle(ServerTaskCreatedEvent e, CancellationToken cancellationToken)
         {

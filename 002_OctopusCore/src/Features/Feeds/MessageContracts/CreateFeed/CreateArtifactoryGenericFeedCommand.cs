@@ -21,9 +21,9 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.CreateFeed
         {
         }
         
-        public CreateArtifactoryGenericFeedCommand(Server.MessageContracts.Features.Spaces.SpaceId spaceId,
+        public CreateArtifactoryGenericFeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
             string name,
-            Server.MessageContracts.Features.Feeds.FeedType feedType,
+            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType,
             string feedUri,
             string repository)
             : base(spaceId, name, feedType)

@@ -22,9 +22,9 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.CreateFeed
         {
         }
         
-        public CreateAwsElasticContainerRegistryFeedCommand(Server.MessageContracts.Features.Spaces.SpaceId spaceId,
+        public CreateAwsElasticContainerRegistryFeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
             string name,
-            Server.MessageContracts.Features.Feeds.FeedType feedType,
+            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType,
             string region,
             bool useMachineCredentials)
             : base(spaceId, name, feedType)

@@ -23,9 +23,9 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.CreateFeed
         {
         }
         
-        public CreateAzureContainerRegistryFeedCommand(Server.MessageContracts.Features.Spaces.SpaceId spaceId,
+        public CreateAzureContainerRegistryFeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
             string name,
-            Server.MessageContracts.Features.Feeds.FeedType feedType,
+            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType,
             int downloadAttempts,
             int downloadRetryBackoffSeconds,
             string feedUri)

@@ -20,9 +20,9 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.CreateFeed
         {
         }
         
-        public CreateBuiltInFeedCommand(Server.MessageContracts.Features.Spaces.SpaceId spaceId,
+        public CreateBuiltInFeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
             string name,
-            Server.MessageContracts.Features.Feeds.FeedType feedType,
+            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType,
             bool isBuiltInRepoSyncEnabled)
             : base(spaceId, name, feedType)
         {

@@ -43,9 +43,9 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.CreateFeed
         /// Arguments overwrite the defaults as given. The caps are checked only at validation, so a
         /// count of 6 is stored here and rejected later.
         /// </summary>
-        public CreateDockerFeedCommand(Server.MessageContracts.Features.Spaces.SpaceId spaceId,
+        public CreateDockerFeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
             string name,
-            Server.MessageContracts.Features.Feeds.FeedType feedType,
+            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType,
             int downloadAttempts,
             int downloadRetryBackoffSeconds,
             string feedUri)

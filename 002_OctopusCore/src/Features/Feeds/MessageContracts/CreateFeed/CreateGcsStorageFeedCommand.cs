@@ -42,9 +42,9 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.CreateFeed
         /// Only the key flag is a constructor argument. Retry settings keep their defaults unless
         /// they are set afterwards.
         /// </summary>
-        public CreateGcsStorageFeedCommand(Server.MessageContracts.Features.Spaces.SpaceId spaceId, 
+        public CreateGcsStorageFeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId, 
             string name,
-            Server.MessageContracts.Features.Feeds.FeedType feedType,
+            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType,
             bool useServiceAccountKey
         ) : base(spaceId, name, feedType)
         {

@@ -42,9 +42,9 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.CreateFeed
         /// Arguments replace the defaults as given. Range checks happen only at validation, so a
         /// backoff of -1 is stored here and rejected later.
         /// </summary>
-        public CreateGitHubFeedCommand(Server.MessageContracts.Features.Spaces.SpaceId spaceId,
+        public CreateGitHubFeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
             string name,
-            Server.MessageContracts.Features.Feeds.FeedType feedType,
+            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType,
             int downloadAttempts,
             int downloadRetryBackoffSeconds,
             string feedUri)

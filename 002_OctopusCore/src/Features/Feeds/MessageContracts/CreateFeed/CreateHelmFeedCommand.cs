@@ -20,9 +20,9 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.CreateFeed
         {
         }
         
-        public CreateHelmFeedCommand(Server.MessageContracts.Features.Spaces.SpaceId spaceId,
+        public CreateHelmFeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
             string name,
-            Server.MessageContracts.Features.Feeds.FeedType feedType,
+            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType,
             string feedUri)
             : base(spaceId, name, feedType)
         {

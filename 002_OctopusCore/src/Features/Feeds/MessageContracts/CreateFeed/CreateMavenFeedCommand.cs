@@ -42,9 +42,9 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.CreateFeed
         /// Arguments overwrite the defaults. Ranges are enforced only by validation, so 0 attempts
         /// is stored here and fails validation afterwards.
         /// </summary>
-        public CreateMavenFeedCommand(Server.MessageContracts.Features.Spaces.SpaceId spaceId,
+        public CreateMavenFeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
             string name,
-            Server.MessageContracts.Features.Feeds.FeedType feedType,
+            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType,
             int downloadAttempts,
             int downloadRetryBackoffSeconds,
             string feedUri)

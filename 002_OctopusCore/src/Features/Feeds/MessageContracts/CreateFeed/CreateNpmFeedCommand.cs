@@ -41,9 +41,9 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.CreateFeed
         /// Arguments overwrite the defaults. Validation later requires at least 1 attempt and a
         /// backoff of at least 0.
         /// </summary>
-        public CreateNpmFeedCommand(Server.MessageContracts.Features.Spaces.SpaceId spaceId,
+        public CreateNpmFeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
             string name,
-            Server.MessageContracts.Features.Feeds.FeedType feedType,
+            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType,
             int downloadAttempts,
             int downloadRetryBackoffSeconds,
             string feedUri)

@@ -26,10 +26,10 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.ModifyFeed
         /// Download attempts, backoff and address are passed straight to the Docker base, which
         /// holds their ranges.
         /// </summary>
-        public ModifyGoogleContainerRegistryFeedCommand(Server.MessageContracts.Features.Spaces.SpaceId spaceId,
-            Server.MessageContracts.Features.Feeds.FeedId id,
+        public ModifyGoogleContainerRegistryFeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
+            CalvaDor.MessageContracts.Features.Feeds.FeedId id,
             string name,
-            Server.MessageContracts.Features.Feeds.FeedType feedType,
+            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType,
             int downloadAttempts,
             int downloadRetryBackoffSeconds,
             string feedUri) : base(spaceId, id, name, feedType, downloadAttempts, downloadRetryBackoffSeconds, feedUri)

@@ -20,10 +20,10 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.ModifyFeed
         {
         }
         
-        public ModifyHelmFeedCommand(Server.MessageContracts.Features.Spaces.SpaceId spaceId,
-            Server.MessageContracts.Features.Feeds.FeedId id,
+        public ModifyHelmFeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
+            CalvaDor.MessageContracts.Features.Feeds.FeedId id,
             string name,
-            Server.MessageContracts.Features.Feeds.FeedType feedType,
+            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType,
             string feedUri)
             : base(spaceId, id, name, feedType)
         {

@@ -42,10 +42,10 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.ModifyFeed
         /// Whatever the caller passes replaces the defaults. Range checks run later, so 0 attempts
         /// is stored here and only rejected by validation.
         /// </summary>
-        public ModifyMavenFeedCommand(Server.MessageContracts.Features.Spaces.SpaceId spaceId,
-            Server.MessageContracts.Features.Feeds.FeedId id,
+        public ModifyMavenFeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
+            CalvaDor.MessageContracts.Features.Feeds.FeedId id,
             string name,
-            Server.MessageContracts.Features.Feeds.FeedType feedType,
+            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType,
             int downloadAttempts,
             int downloadRetryBackoffSeconds,
             string feedUri)

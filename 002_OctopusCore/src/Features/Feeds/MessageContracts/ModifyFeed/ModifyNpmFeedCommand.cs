@@ -43,10 +43,10 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.ModifyFeed
         /// Every argument overwrites its property as given. Range rules apply only when the command
         /// is validated, for example attempts of at least 1 and backoff of at least 0.
         /// </summary>
-        public ModifyNpmFeedCommand(Server.MessageContracts.Features.Spaces.SpaceId spaceId,
-            Server.MessageContracts.Features.Feeds.FeedId id,
+        public ModifyNpmFeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
+            CalvaDor.MessageContracts.Features.Feeds.FeedId id,
             string name,
-            Server.MessageContracts.Features.Feeds.FeedType feedType,
+            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType,
             int downloadAttempts,
             int downloadRetryBackoffSeconds,
             string feedUri)

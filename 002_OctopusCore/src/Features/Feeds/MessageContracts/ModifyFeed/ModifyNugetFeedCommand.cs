@@ -49,10 +49,10 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.ModifyFeed
         /// <summary>
         /// The enhanced-mode flag is a constructor argument, so every caller chooses it explicitly.
         /// </summary>
-        public ModifyNugetFeedCommand(Server.MessageContracts.Features.Spaces.SpaceId spaceId,
-            Server.MessageContracts.Features.Feeds.FeedId id,
+        public ModifyNugetFeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
+            CalvaDor.MessageContracts.Features.Feeds.FeedId id,
             string name,
-            Server.MessageContracts.Features.Feeds.FeedType feedType,
+            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType,
             int downloadAttempts,
             int downloadRetryBackoffSeconds,
             bool enhancedMode,

@@ -19,10 +19,10 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.ModifyFeed
         {
         }
         
-        public ModifyOciRegistryFeedCommand(Server.MessageContracts.Features.Spaces.SpaceId spaceId,
-            Server.MessageContracts.Features.Feeds.FeedId id,
+        public ModifyOciRegistryFeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
+            CalvaDor.MessageContracts.Features.Feeds.FeedId id,
             string name,
-            Server.MessageContracts.Features.Feeds.FeedType feedType,
+            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType,
             string feedUri)
             : base(spaceId, id, name, feedType)
         {

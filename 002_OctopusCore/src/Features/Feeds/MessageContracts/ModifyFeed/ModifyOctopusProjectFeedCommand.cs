@@ -17,10 +17,10 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.ModifyFeed
         {
         }
         
-        public ModifyOctopusProjectFeedCommand(Server.MessageContracts.Features.Spaces.SpaceId spaceId,
-            Server.MessageContracts.Features.Feeds.FeedId id,
+        public ModifyOctopusProjectFeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
+            CalvaDor.MessageContracts.Features.Feeds.FeedId id,
             string name,
-            Server.MessageContracts.Features.Feeds.FeedType feedType)
+            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType)
             : base(spaceId, id, name, feedType)
         {
         }

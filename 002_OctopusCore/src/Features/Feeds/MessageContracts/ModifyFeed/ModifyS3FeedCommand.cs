@@ -19,10 +19,10 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.ModifyFeed
         {
         }
 
-        public ModifyS3FeedCommand(Server.MessageContracts.Features.Spaces.SpaceId spaceId,
-            Server.MessageContracts.Features.Feeds.FeedId id,
+        public ModifyS3FeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
+            CalvaDor.MessageContracts.Features.Feeds.FeedId id,
             string name,
-            Server.MessageContracts.Features.Feeds.FeedType feedType,
+            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType,
             bool useMachineCredentials)
             : base(spaceId, id, name, feedType)
         {

@@ -23,14 +23,14 @@ namespace Octopus.Core.Features.Kubernetes.ArgoCD.Git
         private readonly ArgoCDImageUpdateTarget target;
         private readonly VirtualFileSystemOperation fileSystem;
         protected readonly ICommitMessageGenerator commitMessageGenerator;
-        private readonly Server.MessageContracts.Git.GitCommit commitToEdit;
+        private readonly CalvaDor.MessageContracts.Git.GitCommit commitToEdit;
         protected readonly IGitRepository gitRepository;
 
         public abstract Task<bool> TryCommitChanges(ImageUpdateChanges changes, GitCommitMessage commitMessage, ITaskLog taskLog, CancellationToken ct);
 
         protected ArgoCDGitOpsRepositoryBase(ArgoCDImageUpdateTarget target,
                                              IGitRepository gitRepository,
-                                             Server.MessageContracts.Git.GitCommit commitToEdit,
+                                             CalvaDor.MessageContracts.Git.GitCommit commitToEdit,
                                              VirtualFileSystemOperation fileSystem,
                                              ICommitMessageGenerator commitMessageGenerator)
         {
@@ -73,7 +73,7 @@ namespace Octopus.Core.Features.Kubernetes.ArgoCD.Git
         /// Returns the new commit's value, or null when the repository gives back no result. The
         /// change set is applied on top of commitToEdit, not the branch head read here.
         /// </summary>
-        protected async Task<string> CommitChangesToBranch(ImageUpdateChanges changes, Server.MessageContracts.Git.GitBranch gitBranch, GitCommitMessage commitMessage, CancellationToken ct)
+        protected async Task<string> CommitChangesToBranch(ImageUpdateChanges changes, CalvaDor.MessageContracts.Git.GitBranch gitBranch, GitCommitMessage commitMessage, CancellationToken ct)
         {
             var commitString = commitMessageGenerator.GenerateForImageUpdates(commitMessage, changes.UpdatedImageReferences);
             

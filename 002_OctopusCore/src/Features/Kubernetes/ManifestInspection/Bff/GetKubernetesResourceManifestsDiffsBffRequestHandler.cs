@@ -19,8 +19,8 @@ using CalvaDor.Extensibility.Mediator;
 namespace Octopus.Core.Features.Kubernetes.ManifestInspection.Bff;
 
 public class GetKubernetesResourceManifestsDiffsBffRequestHandler(
-    IReadOnlyDocumentStore<Model.Projects.Release, Server.MessageContracts.Features.Projects.Releases.ReleaseId> releaseDocumentStore,
-    IReadOnlyDocumentStore<Model.Projects.Deployment, Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentDocumentStore,
+    IReadOnlyDocumentStore<Model.Projects.Release, CalvaDor.MessageContracts.Features.Projects.Releases.ReleaseId> releaseDocumentStore,
+    IReadOnlyDocumentStore<Model.Projects.Deployment, CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId> deploymentDocumentStore,
     IReadOnlyDocumentStore<Model.Projects.DeploymentProcess, DeploymentProcessIdentifier> deploymentProcessDocumentStore,
     IReadOnlyDocumentStore<KubernetesResourceManifest, KubernetesResourceManifestId> resourceManifestDocumentStore,
     IReadOnlyDocumentStore<KubernetesTaskResourceStatus, KubernetesTaskResourceStatusId> resourceStatusDocumentStore,

@@ -64,7 +64,7 @@ public class CreateProjectTemplateBffCommandHandler : IHandleCommand<CreateProje
     /// Resolving can yield null when the unknown reference does not match anything, and a template
     /// cannot be stored without a concrete reference.
     /// </summary>
-    async Task<Server.MessageContracts.Git.GitRef> ResolveGitReference(GitUnknownRef gitRef, CancellationToken cancellationToken)
+    async Task<CalvaDor.MessageContracts.Git.GitRef> ResolveGitReference(GitUnknownRef gitRef, CancellationToken cancellationToken)
     {
         var gitReference = await gitReferenceResolver.Resolve(platformHubConnectionId, gitRef, cancellationToken);
         if (gitReference is null)
@@ -73,7 +73,7 @@ public class CreateProjectTemplateBffCommandHandler : IHandleCommand<CreateProje
         return gitReference;
     }
 
-    async Task<HashSet<string>> LoadExistingProjectTemplateSlugs(Server.MessageContracts.Git.GitRef gitReference, CancellationToken cancellationToken)
+    async Task<HashSet<string>> LoadExistingProjectTemplateSlugs(CalvaDor.MessageContracts.Git.GitRef gitReference, CancellationToken cancellationToken)
     {
         var existing = await projectTemplateQuery.QueryAsync(platformHubConnectionId, gitReference, cancellationToken);
 
@@ -82,7 +82,7 @@ public class CreateProjectTemplateBffCommandHandler : IHandleCommand<CreateProje
 
     async Task<ProjectTemplate> SaveProjectTemplate(
         CreateProjectTemplateBffCommand command,
-        Server.MessageContracts.Git.GitRef gitReference,
+        CalvaDor.MessageContracts.Git.GitRef gitReference,
         HashSet<string> existingProjectTemplateSlugs,
         CancellationToken cancellationToken)
     {
@@ -96,7 +96,7 @@ public class CreateProjectTemplateBffCommandHandler : IHandleCommand<CreateProje
     }
 
     static ProjectTemplate BuildNewProjectTemplate(
-        Server.MessageContracts.Git.GitRef gitReference,
+        CalvaDor.MessageContracts.Git.GitRef gitReference,
         string name,
         string description,
         HashSet<string> existingProjectTemplateSlugs)

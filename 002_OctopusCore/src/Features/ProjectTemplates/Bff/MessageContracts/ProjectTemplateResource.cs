@@ -108,7 +108,7 @@ public class GetProjectTemplatesBffRequestHandler : IHandleRequest<GetProjectTem
             .ToList();
     }
 
-    public static IReadOnlyList<ProjectTemplateSummary> MapToSummaries(IReadOnlyList<ProjectTemplate> projectTemplates, Server.MessageContracts.Git.GitRef gitRef)
+    public static IReadOnlyList<ProjectTemplateSummary> MapToSummaries(IReadOnlyList<ProjectTemplate> projectTemplates, CalvaDor.MessageContracts.Git.GitRef gitRef)
     {
         return projectTemplates
             .Select(projectTemplate => new ProjectTemplateSummary(

@@ -14,7 +14,7 @@ namespace Octopus.Core.Features.ProjectTemplates.TemplatedProjects.MessageContra
 [MessageContract]
 public class GetTemplatedProjectDeploymentProcessRequest : IRequest<GetTemplatedProjectDeploymentProcessRequest, GetTemplatedProjectDeploymentProcessResponse>, ISpaceScoped
 {
-    public GetTemplatedProjectDeploymentProcessRequest(SpaceId spaceId, Server.MessageContracts.Features.Projects.ProjectId projectId)
+    public GetTemplatedProjectDeploymentProcessRequest(SpaceId spaceId, CalvaDor.MessageContracts.Features.Projects.ProjectId projectId)
     {
         SpaceId = spaceId;
         ProjectId = projectId;
@@ -28,5 +28,5 @@ public class GetTemplatedProjectDeploymentProcessRequest : IRequest<GetTemplated
     public SpaceId SpaceId { get; set; }
 
     [Required]
-    public Server.MessageContracts.Features.Projects.ProjectId ProjectId { get; set; }
+    public CalvaDor.MessageContracts.Features.Projects.ProjectId ProjectId { get; set; }
 }

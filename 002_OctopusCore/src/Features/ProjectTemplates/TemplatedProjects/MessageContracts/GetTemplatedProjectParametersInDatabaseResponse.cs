@@ -13,7 +13,7 @@ public class GetTemplatedProjectParametersInDatabaseResponse
     /// Returns the template's parameter definitions together with the current values, keyed by
     /// parameter name.
     /// </summary>
-    public GetTemplatedProjectParametersInDatabaseResponse(IList<ProjectTemplateParameterResource> parameters, Dictionary<string, Server.MessageContracts.PropertyValueResource> parameterValues)
+    public GetTemplatedProjectParametersInDatabaseResponse(IList<ProjectTemplateParameterResource> parameters, Dictionary<string, CalvaDor.MessageContracts.PropertyValueResource> parameterValues)
     {
         Parameters = parameters;
         ParameterValues = parameterValues;
@@ -27,5 +27,5 @@ public class GetTemplatedProjectParametersInDatabaseResponse
     public IList<ProjectTemplateParameterResource> Parameters { get; set; }
 
     [Required]
-    public Dictionary<string, Server.MessageContracts.PropertyValueResource> ParameterValues { get; set; }
+    public Dictionary<string, CalvaDor.MessageContracts.PropertyValueResource> ParameterValues { get; set; }
 }

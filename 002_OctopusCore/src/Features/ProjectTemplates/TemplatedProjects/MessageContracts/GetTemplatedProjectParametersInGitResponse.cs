@@ -12,7 +12,7 @@ public class GetTemplatedProjectParametersInGitResponse
     /// <summary>
     /// Same shape as the database response: definitions plus values keyed by parameter name.
     /// </summary>
-    public GetTemplatedProjectParametersInGitResponse(IList<ProjectTemplateParameterResource> parameters, Dictionary<string, Server.MessageContracts.PropertyValueResource> parameterValues)
+    public GetTemplatedProjectParametersInGitResponse(IList<ProjectTemplateParameterResource> parameters, Dictionary<string, CalvaDor.MessageContracts.PropertyValueResource> parameterValues)
     {
         Parameters = parameters;
         ParameterValues = parameterValues;
@@ -26,5 +26,5 @@ public class GetTemplatedProjectParametersInGitResponse
     public IList<ProjectTemplateParameterResource> Parameters { get; set; }
 
     [Required]
-    public Dictionary<string, Server.MessageContracts.PropertyValueResource> ParameterValues { get; set; }
+    public Dictionary<string, CalvaDor.MessageContracts.PropertyValueResource> ParameterValues { get; set; }
 }

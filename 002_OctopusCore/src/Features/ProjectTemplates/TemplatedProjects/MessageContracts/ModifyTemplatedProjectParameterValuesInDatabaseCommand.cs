@@ -21,7 +21,7 @@ public class ModifyTemplatedProjectParameterValuesInDatabaseCommand : ICommand<M
     public ModifyTemplatedProjectParameterValuesInDatabaseCommand(
         SpaceId spaceId,
         ProjectId projectId,
-        Dictionary<string, Server.MessageContracts.PropertyValueResource> parameterValues)
+        Dictionary<string, CalvaDor.MessageContracts.PropertyValueResource> parameterValues)
     {
         SpaceId = spaceId;
         ProjectId = projectId;
@@ -39,5 +39,5 @@ public class ModifyTemplatedProjectParameterValuesInDatabaseCommand : ICommand<M
     /// then kept.
     /// </summary>
     [Required]
-    public Dictionary<string, Server.MessageContracts.PropertyValueResource> ParameterValues { get; set; }
+    public Dictionary<string, CalvaDor.MessageContracts.PropertyValueResource> ParameterValues { get; set; }
 }

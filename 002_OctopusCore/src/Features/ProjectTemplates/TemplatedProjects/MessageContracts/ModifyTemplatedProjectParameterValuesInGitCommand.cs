@@ -23,7 +23,7 @@ public class ModifyTemplatedProjectParameterValuesInGitCommand : ICommand<Modify
         SpaceId spaceId,
         ProjectId projectId,
         GitUnknownRef gitRef,
-        Dictionary<string, Server.MessageContracts.PropertyValueResource> parameterValues)
+        Dictionary<string, CalvaDor.MessageContracts.PropertyValueResource> parameterValues)
     {
         SpaceId = spaceId;
         ProjectId = projectId;
@@ -44,5 +44,5 @@ public class ModifyTemplatedProjectParameterValuesInGitCommand : ICommand<Modify
     public GitUnknownRef GitRef { get; set; }
 
     [Required]
-    public Dictionary<string, Server.MessageContracts.PropertyValueResource> ParameterValues { get; set; }
+    public Dictionary<string, CalvaDor.MessageContracts.PropertyValueResource> ParameterValues { get; set; }
 }

@@ -91,7 +91,7 @@ public class GetResolvedDeploymentProcessBffRequestHandler : IHandleRequest<
     /// Shared path: the project reference decides whether the process is read from the database or
     /// from the resolved Git ref.
     /// </summary>
-    async Task<Server.MessageContracts.Features.Projects.DeploymentProcessResource> HandleInternal(
+    async Task<CalvaDor.MessageContracts.Features.Projects.DeploymentProcessResource> HandleInternal(
         ProjectReference projectReference,
         CancellationToken cancellationToken)
     {

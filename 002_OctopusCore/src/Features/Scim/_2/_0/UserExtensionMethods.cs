@@ -143,8 +143,8 @@ namespace Octopus.Core.Features.Scim._2._0
         /// Lazy: the warnings are logged only as the result is enumerated, and once for each
         /// enumeration.
         /// </summary>
-        public static IEnumerable<Server.MessageContracts.Features.Users.UserId> OmitTeamIdsWithScimWarning(
-            this IEnumerable<Server.MessageContracts.Features.Users.UserId> source, ILogger logger)
+        public static IEnumerable<CalvaDor.MessageContracts.Features.Users.UserId> OmitTeamIdsWithScimWarning(
+            this IEnumerable<CalvaDor.MessageContracts.Features.Users.UserId> source, ILogger logger)
         {
             foreach (var teamId in source)
             {

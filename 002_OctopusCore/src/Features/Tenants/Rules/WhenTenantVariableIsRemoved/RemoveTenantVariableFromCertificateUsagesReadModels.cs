@@ -100,7 +100,7 @@ namespace Octopus.Core.Features.Tenants.Rules.WhenTenantVariableIsRemoved
             return template.IsCertificate();
         }
 
-        async Task<bool> IsStillReferenced(Server.MessageContracts.Features.Tenants.TenantId tenantId, CertificateId certificateId, string removedTenantVariableId, CancellationToken cancellationToken)
+        async Task<bool> IsStillReferenced(CalvaDor.MessageContracts.Features.Tenants.TenantId tenantId, CertificateId certificateId, string removedTenantVariableId, CancellationToken cancellationToken)
         {
             // Find all the TenantVariables in the Tenant for this cert
             var existingTenantVariablesForCertificate = await tenantVariableStore.Query()

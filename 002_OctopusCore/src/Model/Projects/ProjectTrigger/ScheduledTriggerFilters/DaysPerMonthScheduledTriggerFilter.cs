@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Resources.Triggers;
+using Octopus.Core.Resources.Triggers.ScheduledTriggers;
 using Octopus.Data.Model.Cloning;
 using CalvaDor.MessageContracts.Features.ProjectTriggers;
 using DayOfWeek = CalvaDor.MessageContracts.Features.ProjectTriggers.DayOfWeek;

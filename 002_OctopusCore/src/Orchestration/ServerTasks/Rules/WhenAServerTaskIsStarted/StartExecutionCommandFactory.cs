@@ -40,7 +40,7 @@ namespace Octopus.Core.Orchestration.ServerTasks.Rules.WhenAServerTaskIsStarted
         const string RunbookRunExecutionTypeName = "runbook run";
         
         readonly IReadOnlyDocumentStore<Model.Projects.Deployment, DeploymentId> deploymentDocumentStore;
-        readonly IReadOnlyDocumentStore<Model.Projects.Release, Server.MessageContracts.Features.Projects.Releases.ReleaseId> releaseDocumentStore;
+        readonly IReadOnlyDocumentStore<Model.Projects.Release, CalvaDor.MessageContracts.Features.Projects.Releases.ReleaseId> releaseDocumentStore;
         readonly IReadOnlyDocumentStore<Tenant, string> tenantDocumentStore;
         readonly IReadOnlyDocumentStore<DeploymentProcess, DeploymentProcessIdentifier> deploymentProcessDocumentStore;
         readonly IReadOnlyDocumentStore<TagSet, string> tagSetDocumentStore;
@@ -60,7 +60,7 @@ namespace Octopus.Core.Orchestration.ServerTasks.Rules.WhenAServerTaskIsStarted
 
         public StartExecutionCommandFactory(
             IReadOnlyDocumentStore<Model.Projects.Deployment, DeploymentId> deploymentDocumentStore,
-            IReadOnlyDocumentStore<Model.Projects.Release, Server.MessageContracts.Features.Projects.Releases.ReleaseId> releaseDocumentStore,
+            IReadOnlyDocumentStore<Model.Projects.Release, CalvaDor.MessageContracts.Features.Projects.Releases.ReleaseId> releaseDocumentStore,
             IReadOnlyDocumentStore<Tenant, string> tenantDocumentStore,
             IReadOnlyDocumentStore<DeploymentProcess, DeploymentProcessIdentifier> deploymentProcessDocumentStore,
             IReadOnlyDocumentStore<TagSet, string> tagSetDocumentStore,

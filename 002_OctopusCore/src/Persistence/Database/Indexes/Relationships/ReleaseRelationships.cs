@@ -16,7 +16,7 @@ namespace Octopus.Core.Persistence.Database.Indexes.Relationships
             // The project link is raw SQL because the release id only appears inside the project's
             // JSON column, matched as a quoted "ReleaseId":"<id>" pair.
             relationships
-                .AddRelationship<Release, Deployment, Server.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId>(RelationshipIdentifier.DeploymentToRelease,
+                .AddRelationship<Release, Deployment, CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentId>(RelationshipIdentifier.DeploymentToRelease,
                     (release, query) => query.Where(d => d.ReleaseId == release.Id))
                 .AddRelationship<Release, VariableSet, VariableSetIdentifier>(RelationshipIdentifier.ReleaseToProjectVariableSetSnapshot,
                     (release, query) => query.Where(v => v.Id == new VariableSetDatabaseId(release.ProjectVariableSetSnapshotId)))

@@ -44,7 +44,7 @@ namespace Octopus.Core.Resources.Machines.Rules.WhenAMachineIsDeleted
             await Handle(e.Worker.SpaceId, e.Worker, cancellationToken);
         }
 
-        async Task Handle(SpaceId spaceId, Server.MessageContracts.Features.Machines.MachineBasedResource machine, CancellationToken cancellationToken)
+        async Task Handle(SpaceId spaceId, CalvaDor.MessageContracts.Features.Machines.MachineBasedResource machine, CancellationToken cancellationToken)
         {
             // Only tentacle endpoints have Halibut connections. A null machine or any other
             // endpoint type returns without disconnecting anything.

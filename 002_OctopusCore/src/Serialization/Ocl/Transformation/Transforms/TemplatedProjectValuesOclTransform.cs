@@ -31,7 +31,7 @@ public class TemplatedProjectValuesOclTransform : IOclTransform<TemplatedProject
     }
 
     public async Task<TemplatedProjectValues> TransformFromOcl(string ocl, GitDocumentContext context,
-        Server.MessageContracts.Git.GitRef gitRef,
+        CalvaDor.MessageContracts.Git.GitRef gitRef,
         OclFileInfo fileInfo,
         CancellationToken cancellationToken)
     {

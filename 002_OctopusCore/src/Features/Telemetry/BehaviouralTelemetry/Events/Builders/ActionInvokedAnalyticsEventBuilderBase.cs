@@ -31,7 +31,7 @@ public abstract class ActionInvokedAnalyticsEventBuilderBase<T> : IBuildAnalytic
     protected abstract Task<IReadOnlyList<T>> Build(
         IExecution deployment,
         string id,
-        Server.MessageContracts.Features.Projects.Releases.Deployments.ActionEvent sourceEvent,
+        CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.ActionEvent sourceEvent,
         DeploymentAction action,
         CancellationToken cancellationToken);
 
@@ -117,7 +117,7 @@ public abstract class ActionInvokedAnalyticsEventBuilderBase<T> : IBuildAnalytic
     /// Searches all resolved actions and takes the first whose id matches; returns null when none
     /// matches.
     /// </summary>
-    private static DeploymentAction? GetAction(Server.MessageContracts.Features.Projects.Releases.Deployments.ActionEvent sourceEvent, IProcess process)
+    private static DeploymentAction? GetAction(CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.ActionEvent sourceEvent, IProcess process)
     {
         return process.GetAllResolvedActions().Where(deploymentAction =>
             deploymentAction.Id == sourceEvent.ActionId).FirstOrDefault();

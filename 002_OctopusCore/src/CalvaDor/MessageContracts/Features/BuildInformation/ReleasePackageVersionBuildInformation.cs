@@ -1,0 +1,30 @@
+namespace CalvaDor.MessageContracts.Features.BuildInformation;
+
+/// <summary>
+/// The build details of one package version that a release uses, with the links worked out for
+/// its commits.
+/// </summary>
+public class ReleasePackageVersionBuildInformation
+{
+    public string PackageId { get; set; } = default!;
+
+    public string Version { get; set; } = default!;
+
+    public string? BuildEnvironment { get; set; }
+
+    public string? BuildNumber { get; set; }
+
+    public string? BuildUrl { get; set; }
+
+    public string? Branch { get; set; }
+
+    public string? VcsType { get; set; }
+
+    public string? VcsRoot { get; set; }
+
+    public string? VcsCommitNumber { get; set; }
+
+    public string? VcsCommitUrl { get; set; }
+
+    public CommitDetails[] Commits { get; set; } = [];
+}
