@@ -1,5 +1,6 @@
 using Octopus.Core.Features.Feeds.MessageContracts.CreateFeed;
 using CalvaDor.MessageContracts.Features.Feeds;
+using Octopus.Core.Packages;
 
 namespace Octopus.Core.Resources
 {

@@ -1,5 +1,6 @@
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Feeds;
+using Octopus.Core.Packages;
 
 namespace Octopus.Core.Resources;
 

@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.ExecutionsV2.Connectivity;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.ProcessTemplates;
 using Octopus.Core.Features.ProjectTemplates;

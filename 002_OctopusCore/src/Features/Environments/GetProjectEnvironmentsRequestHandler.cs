@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.Features.Environments.MessageContracts;
 using Octopus.Core.Infrastructure;
 using Octopus.Core.Mapping.Mappings.DeploymentEnvironmentMappings;
 using Octopus.Core.Model.Environments;

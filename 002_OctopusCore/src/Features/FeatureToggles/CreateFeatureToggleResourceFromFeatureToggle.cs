@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Model.FeatureToggles;
+using Octopus.Core.Model.Toggles;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.MessageContracts.Features.FeatureToggles;
 using CalvaDor.MessageContracts.Features.TagSets;

@@ -7,6 +7,7 @@ using Octopus.Core.Model.FeatureToggles;
 using Octopus.Core.Model.FeatureToggles.Events;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Tenants;
+using Octopus.Core.Model.Toggles;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;

@@ -10,7 +10,6 @@ using Octopus.Core.Model.Policies;
 using Octopus.Core.Persistence;
 using Octopus.Core.Routes;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.MessageContracts.Features.Workers;
 
 namespace Octopus.Core.Features.MachinePolicies
 {

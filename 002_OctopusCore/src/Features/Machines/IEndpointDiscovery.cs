@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Octopus.Core.Features.Machines.Discovery;
 using Octopus.Core.Model.Machines;
 using CalvaDor.MessageContracts.Features.Machines;
+using Octopus.Core.Resources.Endpoints;
 
 namespace Octopus.Core.Features.Machines;
 

@@ -33,6 +33,7 @@ using Octopus.Core.Model.SampleProjects;
 using Octopus.Core.Persistence;
 using Octopus.Core.Resources;
 using Octopus.Core.Resources.Endpoints;
+using Octopus.Core.Resources.Projects;
 using Octopus.Core.Security;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Octopus.Core.Model.Projects;
+using Octopus.Core.Resources;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Data;
 using CalvaDor.Extensibility.HostServices.Model;

@@ -14,6 +14,7 @@ using Octopus.Core.Model.Users;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Persistence;
 using Octopus.Core.RelationalStorage;
+using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
 using Octopus.Git;
 using CalvaDor.MessageContracts;

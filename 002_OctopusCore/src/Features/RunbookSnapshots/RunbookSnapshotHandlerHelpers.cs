@@ -11,6 +11,7 @@ using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
+using Octopus.Core.Resources;
 using Octopus.Data;
 using CalvaDor.MessageContracts.Features.Projects;
 using Octopus.Variables;

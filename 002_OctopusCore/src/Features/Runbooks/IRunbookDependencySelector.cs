@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Model.Projects;
 using CalvaDor.MessageContracts.Features.Projects;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.Runbooks;
 

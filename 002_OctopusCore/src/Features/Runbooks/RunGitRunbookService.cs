@@ -11,6 +11,7 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Orchestration.ServerTasks.Deploy;
 using Octopus.Core.Persistence;
 using Octopus.Core.RelationalStorage;
+using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
 using Octopus.Git;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;

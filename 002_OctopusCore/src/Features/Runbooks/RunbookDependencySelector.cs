@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.Resources;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Data.Model.User;
 using CalvaDor.MessageContracts.Features.Feeds;

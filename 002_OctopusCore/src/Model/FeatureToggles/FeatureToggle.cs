@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore.Metadata;
+using Octopus.Core.Model.Toggles;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Data.Model;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;

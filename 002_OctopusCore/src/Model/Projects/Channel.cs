@@ -11,6 +11,7 @@ using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Newtonsoft.Json;
+using Octopus.Core.Model.Tenants;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Data.Model;
 using Octopus.Data.Model.Cloning;

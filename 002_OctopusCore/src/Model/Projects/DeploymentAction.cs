@@ -9,6 +9,7 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Features.Projects.Releases;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Exceptions;
+using Octopus.Core.Model.Tenants;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Resources;
 using Octopus.Core.Validation;

@@ -7,6 +7,7 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Features.Kubernetes;
 using Octopus.Core.Features.Kubernetes.ArgoCD;
 using Octopus.Core.Model.Environments;
+using Octopus.Core.Model.Tenants;
 using Octopus.Core.Model.Variables;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Kubernetes;

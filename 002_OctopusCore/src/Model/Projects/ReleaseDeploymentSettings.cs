@@ -1,4 +1,5 @@
 using CalvaDor.MessageContracts.Features.Projects;
+using Octopus.Core.ExecutionsV2.Connectivity;
 
 namespace Octopus.Core.Model.Projects
 {

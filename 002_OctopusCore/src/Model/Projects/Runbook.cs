@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
+using Octopus.Core.ExecutionsV2.Connectivity;
 using Octopus.Core.Extensions;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Exceptions;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Linq;
 using Newtonsoft.Json;
+using Octopus.Core.ExecutionsV2.Connectivity;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.Variables;
 using Octopus.Data.Model;

@@ -7,6 +7,7 @@ using Newtonsoft.Json;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Variables.Events;
+using Octopus.Core.Resources;
 using Octopus.Core.Serialization.ExportModel;
 using Octopus.Data.Model;
 using Octopus.Data.Model.Cloning;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using Octopus.Core.Model.Projects;
+using Octopus.Core.Resources;
 using Octopus.Core.Serialization.ExportModel;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.VariableSets;

@@ -2,6 +2,7 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Features.Machines.Endpoints;
 using CalvaDor.Extensibility.JsonConverters;
 using CalvaDor.MessageContracts.Features.Machines;
+using Octopus.Core.Resources.Endpoints;
 
 namespace Octopus.Core.Serialization.Resources;
 

@@ -1,6 +1,7 @@
 using Octopus.Core.Features.Machines.Endpoints;
 using CalvaDor.Extensibility.JsonConverters;
 using CalvaDor.MessageContracts.Features.WorkerPools;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Serialization.Resources;
 

@@ -4,6 +4,7 @@ using Octopus.Core.ExecutionsV2.AntiCorruptionLayer.Mappers;
 using Octopus.Core.Features.Kubernetes;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartExecution;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartExecution.ActionCustomProperties;
+using Octopus.Core.Model.Tenants;
 using Octopus.Variables;
 
 namespace Octopus.Core.ExecutionsV2.AntiCorruptionLayer.Mappers;

@@ -4,6 +4,7 @@ using Octopus.Core.ExecutionsV2.AntiCorruptionLayer.Mappers;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartExecution;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartExecution.ActionCustomProperties;
 using CalvaDor.MessageContracts.Features.Projects;
+using Octopus.Core.Model.Tenants;
 using Octopus.Variables;
 
 namespace Octopus.Core.ExecutionsV2.AntiCorruptionLayer.Mappers;

@@ -1,7 +1,7 @@
 using System.ComponentModel.DataAnnotations;
 using Octopus.Core.Model.Projects;
 using CalvaDor.MessageContracts;
-using CalvaDor.MessageContracts.Annotations;
+using JetBrains.Annotations;
 using CalvaDor.MessageContracts.Features.Spaces;
 
 namespace Octopus.Core.Features.ActionTemplates.MessageContracts

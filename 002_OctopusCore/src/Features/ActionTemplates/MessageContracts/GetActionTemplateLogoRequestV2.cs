@@ -1,6 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using CalvaDor.MessageContracts;
-using CalvaDor.MessageContracts.Annotations;
+using JetBrains.Annotations;
 using CalvaDor.MessageContracts.Attributes;
 using CalvaDor.MessageContracts.Features.Spaces;
 

@@ -5,6 +5,7 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Model.Projects;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Channels;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.Channels.Mapping
 {

@@ -10,6 +10,7 @@ using Octopus.Core.Features.Tags;
 using Octopus.Core.Model.Lifecycles;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
+using Octopus.Core.Resources;
 using Octopus.Core.Routes.Api;
 using Octopus.Core.ShouldNeverHappen;
 using Octopus.Core.Util;

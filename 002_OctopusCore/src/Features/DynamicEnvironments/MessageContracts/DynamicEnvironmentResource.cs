@@ -2,6 +2,7 @@ using System;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features;
 using CalvaDor.MessageContracts.Features.Spaces;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.DynamicEnvironments.MessageContracts;
 

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel.DataAnnotations;
+using Octopus.Core.Resources;
 using Octopus.Core.Validation;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;

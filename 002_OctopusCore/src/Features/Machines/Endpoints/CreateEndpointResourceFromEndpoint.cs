@@ -5,6 +5,7 @@ using Octopus.Core.Model.Machines.Endpoints;
 using Octopus.Core.Model.Machines.Proxies;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
 using CalvaDor.MessageContracts.Features.Machines;
+using Octopus.Core.Resources.Endpoints;
 
 namespace Octopus.Core.Features.Machines.Endpoints
 {

@@ -2,6 +2,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
 using CalvaDor.MessageContracts.Features.Machines;
+using Octopus.Core.Resources.Endpoints;
 
 namespace Octopus.Core.Features.Machines.Endpoints
 {

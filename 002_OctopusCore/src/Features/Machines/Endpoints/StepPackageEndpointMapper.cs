@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Machines.Endpoints;
 using Octopus.Core.Model.Projects;
+using Octopus.Core.Resources.Endpoints;
 using Octopus.Core.StepPackages;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
 using CalvaDor.MessageContracts;

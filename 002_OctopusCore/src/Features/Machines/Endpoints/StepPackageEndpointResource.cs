@@ -1,5 +1,6 @@
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Machines;
+using Octopus.Core.Resources.Endpoints;
 
 namespace Octopus.Core.Features.Machines.Endpoints
 {

@@ -65,7 +65,7 @@ class DiscoverWorkerRequestHandler : IHandleRequest<DiscoverWorkerRequest, Disco
 
         // The result describes a machine that is not yet registered: it is enabled, reported
         // healthy, and named after the upper-cased host, so "worker01" becomes "WORKER01".
-        var discovered = new CalvaDor.MessageContracts.Features.Workers.WorkerResource
+        var discovered = new Octopus.Core.Resources.WorkerResource
         {
             Endpoint = endpointResource,
             IsDisabled = false,

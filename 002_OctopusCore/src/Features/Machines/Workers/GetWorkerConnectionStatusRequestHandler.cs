@@ -13,7 +13,6 @@ using Octopus.Core.Routes;
 using Octopus.Core.Util;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
-using CalvaDor.MessageContracts.Features.Workers;
 
 namespace Octopus.Core.Features.Machines.Workers;
 

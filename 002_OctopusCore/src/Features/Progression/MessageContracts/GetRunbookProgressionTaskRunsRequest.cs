@@ -8,6 +8,7 @@ using CalvaDor.MessageContracts.Features.Projects.Runbooks;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.Tenants;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.Progression.MessageContracts
 {

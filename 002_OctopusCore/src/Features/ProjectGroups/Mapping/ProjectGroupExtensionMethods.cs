@@ -1,6 +1,7 @@
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Extensions;
 using Octopus.Core.Resources;
+using Octopus.Core.Resources.Projects;
 using Octopus.Core.Routes;
 using Octopus.Core.Routes.Api;
 using Octopus.Core.Util;

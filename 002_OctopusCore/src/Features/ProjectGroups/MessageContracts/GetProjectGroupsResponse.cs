@@ -1,6 +1,7 @@
 using System.ComponentModel.DataAnnotations;
 using Octopus.Core.Resources;
 using CalvaDor.MessageContracts;
+using Octopus.Core.Resources.Projects;
 
 namespace Octopus.Core.Features.ProjectGroups.MessageContracts;
 

@@ -16,7 +16,6 @@ using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.TagSets;
 using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.MessageContracts.Features.WorkerPools;
-using CalvaDor.MessageContracts.Features.Workers;
 namespace Octopus.Core.Features.Projects.Bff;
 
 public class GetScopedCommonTemplateValuesForProjectBffRequestHandler : IHandleRequest<GetScopedCommonTemplateValuesForProjectBffRequest, GetScopedCommonTemplateValuesForProjectBffResponse>

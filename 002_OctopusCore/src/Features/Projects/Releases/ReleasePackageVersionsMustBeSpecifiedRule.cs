@@ -4,6 +4,7 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Features.Packages;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects;
+using Octopus.Core.Resources;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Data;
 using CalvaDor.MessageContracts.Features.Projects;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Octopus.Core.Features.Packages;
+using Octopus.Core.Resources;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects;

@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects.Channels;
 using CalvaDor.MessageContracts.Features.Spaces;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.Releases.CreateReleases;
 

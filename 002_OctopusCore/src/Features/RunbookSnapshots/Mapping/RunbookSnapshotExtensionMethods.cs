@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Octopus.Core.Extensions;
 using Octopus.Core.Model.Projects;
+using Octopus.Core.Resources;
 using Octopus.Core.Routes;
 using Octopus.Core.Util;
 using CalvaDor.MessageContracts;

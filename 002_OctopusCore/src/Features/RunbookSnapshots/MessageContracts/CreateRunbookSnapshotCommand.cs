@@ -6,6 +6,7 @@ using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookSnapshots;
 using CalvaDor.MessageContracts.Features.Spaces;
+using Octopus.Core.Resources;
 
 // ReSharper disable once CheckNamespace
 namespace Octopus.Core.Features.RunbookSnapshots.MessageContracts

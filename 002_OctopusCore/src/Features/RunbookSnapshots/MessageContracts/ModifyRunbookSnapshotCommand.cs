@@ -5,6 +5,7 @@ using CalvaDor.MessageContracts.Attributes;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookSnapshots;
 using CalvaDor.MessageContracts.Features.Spaces;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.RunbookSnapshots.MessageContracts
 {

@@ -5,6 +5,7 @@ using Octopus.Core.Features.Git;
 using Octopus.Core.Features.Packages;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookSnapshots;
+using Octopus.Core.Resources;
 using Octopus.TinyTypes;
 
 namespace Octopus.Core.Features.Runbooks.CreateGitRunbooks

@@ -1,5 +1,6 @@
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
+using Octopus.Core.ExecutionsV2.Connectivity;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Validation.ValidationAttributes;

@@ -1,3 +1,4 @@
+using Octopus.Core.ExecutionsV2.Connectivity;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Validation.ValidationAttributes;

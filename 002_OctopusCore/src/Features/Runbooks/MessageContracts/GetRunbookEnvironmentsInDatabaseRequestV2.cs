@@ -5,6 +5,7 @@ using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks;
 using CalvaDor.MessageContracts.Features.Spaces;
+using Octopus.Core.Features.Environments.MessageContracts;
 
 namespace Octopus.Core.Features.Runbooks.MessageContracts
 {

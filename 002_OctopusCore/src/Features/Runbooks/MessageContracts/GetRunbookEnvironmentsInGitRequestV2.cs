@@ -7,6 +7,7 @@ using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Git;
+using Octopus.Core.Features.Environments.MessageContracts;
 
 namespace Octopus.Core.Features.Runbooks.MessageContracts
 {

@@ -7,6 +7,7 @@ using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookSnapshots;
 using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.MessageContracts.Features.TagSets;
 using CalvaDor.MessageContracts.Features.Spaces;
+using Octopus.Core.ExecutionsV2.Connectivity;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Tenants;
 

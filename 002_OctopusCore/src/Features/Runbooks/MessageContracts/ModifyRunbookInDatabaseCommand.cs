@@ -8,6 +8,7 @@ using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.TagSets;
 using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.MessageContracts.Validation;
+using Octopus.Core.ExecutionsV2.Connectivity;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Tenants;
 

@@ -9,6 +9,7 @@ using CalvaDor.MessageContracts.Features.TagSets;
 using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.MessageContracts.Git;
 using CalvaDor.MessageContracts.Validation;
+using Octopus.Core.ExecutionsV2.Connectivity;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Tenants;
 

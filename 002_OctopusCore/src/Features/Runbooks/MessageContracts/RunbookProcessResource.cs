@@ -4,6 +4,7 @@ using System.Linq;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.Runbooks.MessageContracts
 {

@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using Octopus.Core.Model.Permissions;
 using Octopus.Core.Model.Projects;
 using CalvaDor.MessageContracts;
 

@@ -1,6 +1,7 @@
 using System;
 using Octopus.Core.Model.WorkerPools;
 using CalvaDor.MessageContracts.Features.WorkerPools;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.WorkerPools.Mapping
 {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.WorkerPools;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.WorkerPools.MessageContracts
 {

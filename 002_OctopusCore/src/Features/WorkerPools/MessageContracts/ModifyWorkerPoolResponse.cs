@@ -1,6 +1,7 @@
 using System.ComponentModel.DataAnnotations;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.WorkerPools;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.WorkerPools.MessageContracts
 {

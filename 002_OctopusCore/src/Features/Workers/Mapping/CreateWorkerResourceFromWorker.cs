@@ -5,10 +5,10 @@ using Octopus.Core.Features.Machines;
 using Octopus.Core.Features.Machines.DeploymentTargets.Mapping;
 using Octopus.Core.Features.Machines.Endpoints;
 using Octopus.Core.Model.Machines.Workers;
+using Octopus.Core.Resources;
 using Octopus.Core.Routes;
 using Octopus.Core.Util;
 using CalvaDor.MessageContracts;
-using CalvaDor.MessageContracts.Features.Workers;
 
 namespace Octopus.Core.Features.Workers.Mapping;
 

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Model.Machines.Workers;
-using CalvaDor.MessageContracts.Features.Workers;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.Workers.Mapping
 {

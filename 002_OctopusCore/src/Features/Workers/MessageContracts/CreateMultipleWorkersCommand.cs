@@ -1,12 +1,13 @@
 using System.ComponentModel.DataAnnotations;
 using Octopus.Core.Model.MachinePolicies;
+using Octopus.Core.Resources;
+using Octopus.Core.Resources.Endpoints;
 using Octopus.Core.Resources.Validation;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
 using CalvaDor.MessageContracts.Features.Machines;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.WorkerPools;
-using CalvaDor.MessageContracts.Features.Workers;
 
 namespace Octopus.Core.Features.Workers.MessageContracts
 {

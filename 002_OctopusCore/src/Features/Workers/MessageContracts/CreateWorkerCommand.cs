@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using Octopus.Core.Model.MachinePolicies;
+using Octopus.Core.Resources.Endpoints;
 using Octopus.Core.Resources.Validation;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;

@@ -1,6 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using CalvaDor.MessageContracts;
-using CalvaDor.MessageContracts.Features.Workers;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.Workers.MessageContracts
 {

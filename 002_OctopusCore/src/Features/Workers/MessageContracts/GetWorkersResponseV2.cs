@@ -1,8 +1,8 @@
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
+using Octopus.Core.Resources;
 using Octopus.Core.Routes.Api;
 using CalvaDor.MessageContracts;
-using CalvaDor.MessageContracts.Features.Workers;
 
 namespace Octopus.Core.Features.Workers.MessageContracts;
 

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Octopus.Core.Features.Environments.MessageContracts;
 using Octopus.Core.Model.Environments;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.TagSets;

@@ -1,5 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.ExecutionsV2.Connectivity;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.DeploymentProcesses;
 using Octopus.Core.Features.ProcessTemplates;

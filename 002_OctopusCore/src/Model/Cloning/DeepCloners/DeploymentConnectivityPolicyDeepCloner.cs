@@ -1,3 +1,4 @@
+using Octopus.Core.ExecutionsV2.Connectivity;
 using Octopus.Data.Model.Cloning;
 using CalvaDor.MessageContracts.Features.Projects;
 

@@ -1,4 +1,5 @@
 using Octopus.Core.Infrastructure.DomainEvents;
+using Octopus.Core.Model.Permissions;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Resources.ScopedUserRoles.Events;
 using CalvaDor.MessageContracts;

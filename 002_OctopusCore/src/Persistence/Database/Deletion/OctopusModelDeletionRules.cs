@@ -18,6 +18,7 @@ using Octopus.Core.Model.Tenants;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.RelationalStorage;
+using Octopus.Core.Resources;
 using Octopus.Core.Spaces;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Data.Model;

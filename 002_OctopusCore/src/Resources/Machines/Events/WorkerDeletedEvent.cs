@@ -1,6 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using CalvaDor.MessageContracts;
-using CalvaDor.MessageContracts.Features.Workers;
 
 namespace Octopus.Core.Resources.Machines.Events;
 

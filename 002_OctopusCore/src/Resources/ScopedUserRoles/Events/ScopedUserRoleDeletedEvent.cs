@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using Newtonsoft.Json;
+using Octopus.Core.Model.Permissions;
 using Octopus.Core.Model.Projects;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;

@@ -2,6 +2,7 @@ using Newtonsoft.Json;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Feeds;
 using CalvaDor.MessageContracts.Features.Spaces;
+using Octopus.Core.Packages;
 
 namespace Octopus.Core.Features.Feeds.MessageContracts.CreateFeed
 {

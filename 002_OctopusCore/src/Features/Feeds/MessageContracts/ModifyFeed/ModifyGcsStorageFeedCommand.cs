@@ -4,6 +4,7 @@ using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
 using CalvaDor.MessageContracts.Features.Feeds;
 using CalvaDor.MessageContracts.Features.Spaces;
+using Octopus.Core.Packages;
 
 namespace Octopus.Core.Features.Feeds.MessageContracts.ModifyFeed;
 

@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using Octopus.Core.Packages;
 using Octopus.Core.Validation.ValidationAttributes;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;

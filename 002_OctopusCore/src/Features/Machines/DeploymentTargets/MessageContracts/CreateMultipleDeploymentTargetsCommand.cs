@@ -1,5 +1,6 @@
 using Octopus.Core.Model.MachinePolicies;
 using Octopus.Core.Model.Tenants;
+using Octopus.Core.Resources.Endpoints;
 using Octopus.Core.Resources.Validation;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;

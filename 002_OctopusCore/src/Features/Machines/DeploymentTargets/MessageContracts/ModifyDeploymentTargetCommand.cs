@@ -1,6 +1,7 @@
 using System.ComponentModel.DataAnnotations;
 using Octopus.Core.Model.MachinePolicies;
 using Octopus.Core.Model.Tenants;
+using Octopus.Core.Resources.Endpoints;
 using Octopus.Core.Resources.Validation;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;

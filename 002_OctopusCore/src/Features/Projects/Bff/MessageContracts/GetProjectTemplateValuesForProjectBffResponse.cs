@@ -4,6 +4,7 @@ using Octopus.Core.Model.Certificates;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Accounts;
 using CalvaDor.MessageContracts.Features.WorkerPools;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.Projects.Bff.MessageContracts;
 

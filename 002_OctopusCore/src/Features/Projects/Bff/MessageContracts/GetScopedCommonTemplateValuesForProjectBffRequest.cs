@@ -12,6 +12,7 @@ using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.MessageContracts.Features.WorkerPools;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.Projects.Bff.MessageContracts
 {

@@ -17,6 +17,7 @@ using CalvaDor.MessageContracts.Features.Accounts;
 using CalvaDor.MessageContracts.Features.Certificates;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.WorkerPools;
+using Octopus.Core.Resources;
 using Octopus.TinyTypes;
 using CalvaDor.Extensibility.Sashimi.Aws.Common.ControlTypes;
 using CalvaDor.Extensibility.Sashimi.Azure.Common.ControlTypes;

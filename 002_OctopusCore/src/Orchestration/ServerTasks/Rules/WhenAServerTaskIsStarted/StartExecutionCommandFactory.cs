@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.ExecutionsV2.Connectivity;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Model.ServerTasks;
