@@ -23,7 +23,7 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.CreateFeed
         
         public CreateArtifactoryGenericFeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
             string name,
-            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType,
+            Octopus.Core.Packages.FeedType feedType,
             string feedUri,
             string repository)
             : base(spaceId, name, feedType)

@@ -24,7 +24,7 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.CreateFeed
         
         public CreateAwsElasticContainerRegistryFeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
             string name,
-            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType,
+            Octopus.Core.Packages.FeedType feedType,
             string region,
             bool useMachineCredentials)
             : base(spaceId, name, feedType)

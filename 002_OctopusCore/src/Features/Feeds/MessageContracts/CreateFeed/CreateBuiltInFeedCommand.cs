@@ -22,7 +22,7 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.CreateFeed
         
         public CreateBuiltInFeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
             string name,
-            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType,
+            Octopus.Core.Packages.FeedType feedType,
             bool isBuiltInRepoSyncEnabled)
             : base(spaceId, name, feedType)
         {

@@ -45,7 +45,7 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.CreateFeed
         /// </summary>
         public CreateDockerFeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
             string name,
-            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType,
+            Octopus.Core.Packages.FeedType feedType,
             int downloadAttempts,
             int downloadRetryBackoffSeconds,
             string feedUri)

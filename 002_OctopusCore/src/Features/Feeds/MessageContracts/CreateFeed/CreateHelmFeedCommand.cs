@@ -22,7 +22,7 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.CreateFeed
         
         public CreateHelmFeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
             string name,
-            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType,
+            Octopus.Core.Packages.FeedType feedType,
             string feedUri)
             : base(spaceId, name, feedType)
         {

@@ -45,7 +45,7 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.ModifyFeed
         public ModifyMavenFeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
             CalvaDor.MessageContracts.Features.Feeds.FeedId id,
             string name,
-            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType,
+            Octopus.Core.Packages.FeedType feedType,
             int downloadAttempts,
             int downloadRetryBackoffSeconds,
             string feedUri)

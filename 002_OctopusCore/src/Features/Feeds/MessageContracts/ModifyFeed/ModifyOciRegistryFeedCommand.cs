@@ -22,7 +22,7 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.ModifyFeed
         public ModifyOciRegistryFeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
             CalvaDor.MessageContracts.Features.Feeds.FeedId id,
             string name,
-            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType,
+            Octopus.Core.Packages.FeedType feedType,
             string feedUri)
             : base(spaceId, id, name, feedType)
         {

@@ -20,7 +20,7 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.ModifyFeed
         public ModifyOctopusProjectFeedCommand(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId,
             CalvaDor.MessageContracts.Features.Feeds.FeedId id,
             string name,
-            CalvaDor.MessageContracts.Features.Feeds.FeedType feedType)
+            Octopus.Core.Packages.FeedType feedType)
             : base(spaceId, id, name, feedType)
         {
         }
