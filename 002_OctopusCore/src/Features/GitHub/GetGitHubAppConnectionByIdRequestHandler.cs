@@ -21,13 +21,13 @@ namespace Octopus.Core.Features.GitHub
     public class GetGitHubAppConnectionByIdRequestHandler : IHandleRequest<GetGitHubAppConnectionByIdRequest, GetGitHubAppConnectionByIdResponse>
     {
         readonly IGitHubAppService gitHubAppService;
-        readonly IReadOnlyDocumentStore<GitHubAppConnection, CalvaDor.MessageContracts.Features.GitHubAppConnections.GitHubAppConnectionId> connectionStore;
+        readonly IReadOnlyDocumentStore<GitHubAppConnection, Octopus.Core.Features.GitHub.MessageContracts.GitHubAppConnectionId> connectionStore;
         readonly IGitHubAccountCacheService cacheService;
         readonly IGitHubRepositoryCacheService repositoryCacheService;
 
         public GetGitHubAppConnectionByIdRequestHandler(
             IGitHubAppService gitHubAppService,
-            IReadOnlyDocumentStore<GitHubAppConnection, CalvaDor.MessageContracts.Features.GitHubAppConnections.GitHubAppConnectionId> connectionStore,
+            IReadOnlyDocumentStore<GitHubAppConnection, Octopus.Core.Features.GitHub.MessageContracts.GitHubAppConnectionId> connectionStore,
             IGitHubAccountCacheService cacheService,
             IGitHubRepositoryCacheService repositoryCacheService)
         {

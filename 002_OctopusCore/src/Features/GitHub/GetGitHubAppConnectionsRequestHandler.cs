@@ -16,11 +16,11 @@ namespace Octopus.Core.Features.GitHub
     /// </summary>
     public class GetGitHubAppConnectionsRequestHandler : IHandleRequest<GetGitHubAppConnectionsRequest, GetGitHubAppConnectionsResponse>
     {
-        readonly IReadOnlyDocumentStore<GitHubAppConnection, CalvaDor.MessageContracts.Features.GitHubAppConnections.GitHubAppConnectionId> connectionStore;
+        readonly IReadOnlyDocumentStore<GitHubAppConnection, Octopus.Core.Features.GitHub.MessageContracts.GitHubAppConnectionId> connectionStore;
         readonly IGitHubAccountCacheService accountCacheService;
 
         public GetGitHubAppConnectionsRequestHandler(
-            IReadOnlyDocumentStore<GitHubAppConnection, CalvaDor.MessageContracts.Features.GitHubAppConnections.GitHubAppConnectionId> connectionStore,
+            IReadOnlyDocumentStore<GitHubAppConnection, Octopus.Core.Features.GitHub.MessageContracts.GitHubAppConnectionId> connectionStore,
             IGitHubAccountCacheService accountCacheService)
         {
             this.connectionStore = connectionStore;

@@ -18,11 +18,11 @@ namespace Octopus.Core.Features.GitHub
     public class GetGitHubAppInstallationsForUserRequestHandler : IHandleRequest<GetGitHubAppInstallationsForUserRequest, GetGitHubAppInstallationsForUserResponse>
     {
         readonly IGitHubAppService gitHubAppService;
-        readonly IReadOnlyDocumentStore<GitHubAppConnection, CalvaDor.MessageContracts.Features.GitHubAppConnections.GitHubAppConnectionId> connectionStore;
+        readonly IReadOnlyDocumentStore<GitHubAppConnection, Octopus.Core.Features.GitHub.MessageContracts.GitHubAppConnectionId> connectionStore;
 
         public GetGitHubAppInstallationsForUserRequestHandler(
             IGitHubAppService gitHubAppService,
-            IReadOnlyDocumentStore<GitHubAppConnection, CalvaDor.MessageContracts.Features.GitHubAppConnections.GitHubAppConnectionId> connectionStore)
+            IReadOnlyDocumentStore<GitHubAppConnection, Octopus.Core.Features.GitHub.MessageContracts.GitHubAppConnectionId> connectionStore)
         {
             this.gitHubAppService = gitHubAppService;
             this.connectionStore = connectionStore;

@@ -18,11 +18,11 @@ namespace Octopus.Core.Features.GitHub
     public class GetGitHubRepositoriesForConnectionRequestHandler : IHandleRequest<GetGitHubRepositoriesForConnectionRequest, GetGitHubRepositoriesForConnectionResponse>
     {
         readonly IGitHubAppService gitHubAppService;
-        readonly IReadOnlyDocumentStore<GitHubAppConnection, CalvaDor.MessageContracts.Features.GitHubAppConnections.GitHubAppConnectionId> connectionStore;
+        readonly IReadOnlyDocumentStore<GitHubAppConnection, Octopus.Core.Features.GitHub.MessageContracts.GitHubAppConnectionId> connectionStore;
 
         public GetGitHubRepositoriesForConnectionRequestHandler(
             IGitHubAppService gitHubAppService,
-            IReadOnlyDocumentStore<GitHubAppConnection, CalvaDor.MessageContracts.Features.GitHubAppConnections.GitHubAppConnectionId> connectionStore)
+            IReadOnlyDocumentStore<GitHubAppConnection, Octopus.Core.Features.GitHub.MessageContracts.GitHubAppConnectionId> connectionStore)
         {
             this.gitHubAppService = gitHubAppService;
             this.connectionStore = connectionStore;
@@ -37,7 +37,7 @@ namespace Octopus.Core.Features.GitHub
                             .ToArray());
         }
 
-        async Task<IReadOnlyList<Repository>> GetRepositoriesForConnection(CalvaDor.MessageContracts.Features.GitHubAppConnections.GitHubAppConnectionId connectionId, CancellationToken cancellationToken)
+        async Task<IReadOnlyList<Repository>> GetRepositoriesForConnection(Octopus.Core.Features.GitHub.MessageContracts.GitHubAppConnectionId connectionId, CancellationToken cancellationToken)
         {
             // Loads the stored connection first, then requests a client scoped to it by its stored
             // id.

@@ -9,7 +9,7 @@ public static class MapFromDeploymentConnectivityPolicyToDeploymentConnectivityP
     /// Takes the message-contract policy type, not the connectivity model, and passes target roles
     /// through without copying.
     /// </summary>
-    public static DeploymentConnectivityPolicyDto Map(CalvaDor.MessageContracts.Features.Projects.DeploymentConnectivityPolicy deploymentConnectivityPolicy)
+    public static DeploymentConnectivityPolicyDto Map(Octopus.Core.ExecutionsV2.Connectivity.DeploymentConnectivityPolicy deploymentConnectivityPolicy)
     {
         return new DeploymentConnectivityPolicyDto(
             MapFromSkipMachineBehaviorToExecutionsSkipMachineBehavior.Map(deploymentConnectivityPolicy
