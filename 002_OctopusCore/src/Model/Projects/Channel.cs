@@ -11,6 +11,7 @@ using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Newtonsoft.Json;
+using Octopus.Core.Model.Tenants;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Data.Model;
 using Octopus.Data.Model.Cloning;
@@ -51,7 +52,7 @@ namespace Octopus.Core.Model.Projects
         /// initialized empty one.
         /// </summary>
         [JsonProperty(ObjectCreationHandling = ObjectCreationHandling.Replace)]
-        public ReferenceCollection<Server.MessageContracts.Features.TagSets.TagCanonicalIdOrName> TenantTags { get; private set; } = [];
+        public ReferenceCollection<CalvaDor.MessageContracts.Features.TagSets.TagCanonicalIdOrName> TenantTags { get; private set; } = [];
 
         /// <summary>
         /// Description, IsDefault and all rule lists live in this single serialized column, so the

@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using Octopus.Core.Resources.ProjectTemplates;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
@@ -12,7 +13,7 @@ public class GetTemplatedProjectParametersInDatabaseResponse
     /// Returns the template's parameter definitions together with the current values, keyed by
     /// parameter name.
     /// </summary>
-    public GetTemplatedProjectParametersInDatabaseResponse(IList<ProjectTemplateParameterResource> parameters, Dictionary<string, Server.MessageContracts.PropertyValueResource> parameterValues)
+    public GetTemplatedProjectParametersInDatabaseResponse(IList<ProjectTemplateParameterResource> parameters, Dictionary<string, CalvaDor.MessageContracts.PropertyValueResource> parameterValues)
     {
         Parameters = parameters;
         ParameterValues = parameterValues;
@@ -26,5 +27,5 @@ public class GetTemplatedProjectParametersInDatabaseResponse
     public IList<ProjectTemplateParameterResource> Parameters { get; set; }
 
     [Required]
-    public Dictionary<string, Server.MessageContracts.PropertyValueResource> ParameterValues { get; set; }
+    public Dictionary<string, CalvaDor.MessageContracts.PropertyValueResource> ParameterValues { get; set; }
 }

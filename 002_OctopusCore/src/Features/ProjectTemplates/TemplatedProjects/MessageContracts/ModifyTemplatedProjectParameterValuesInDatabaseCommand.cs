@@ -1,3 +1,4 @@
+using System.ComponentModel.DataAnnotations;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
 using CalvaDor.MessageContracts.Features.Projects;
@@ -20,7 +21,7 @@ public class ModifyTemplatedProjectParameterValuesInDatabaseCommand : ICommand<M
     public ModifyTemplatedProjectParameterValuesInDatabaseCommand(
         SpaceId spaceId,
         ProjectId projectId,
-        Dictionary<string, Server.MessageContracts.PropertyValueResource> parameterValues)
+        Dictionary<string, CalvaDor.MessageContracts.PropertyValueResource> parameterValues)
     {
         SpaceId = spaceId;
         ProjectId = projectId;
@@ -38,5 +39,5 @@ public class ModifyTemplatedProjectParameterValuesInDatabaseCommand : ICommand<M
     /// then kept.
     /// </summary>
     [Required]
-    public Dictionary<string, Server.MessageContracts.PropertyValueResource> ParameterValues { get; set; }
+    public Dictionary<string, CalvaDor.MessageContracts.PropertyValueResource> ParameterValues { get; set; }
 }
