@@ -1,0 +1,46 @@
+// Stand-in for the Octopus.CoreUtilities library (outside code that no registry here serves): written from this program's calls.
+namespace Octopus.CoreUtilities.Extensions;
+
+public static class EnumerableExtensionMethods
+{
+    /// <summary>True when the sequence has no items.</summary>
+    public static bool None<T>(this IEnumerable<T> items) => !items.Any();
+
+    /// <summary>True when no item matches.</summary>
+    public static bool None<T>(this IEnumerable<T> items, Func<T, bool> predicate) => !items.Any(predicate);
+
+    /// <summary>True for a null or an empty sequence.</summary>
+    public static bool IsNullOrEmpty<T>(this IEnumerable<T>? items) => items is null || !items.Any();
+
+    public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T?> items) where T : class
+        => items.Where(i => i is not null)!;
+
+    public static IEnumerable<T> WhereNotNull<T>(this IEnumerable<T?> items) where T : struct
+        => items.Where(i => i.HasValue).Select(i => i!.Value);
+
+    public static IEnumerable<string> WhereNotNullOrWhiteSpace(this IEnumerable<string?> items)
+        => items.Where(i => !string.IsNullOrWhiteSpace(i))!;
+
+    /// <summary>Runs the action on each item, in order.</summary>
+    public static void ForEach<T>(this IEnumerable<T> items, Action<T> action)
+    {
+        foreach (var item in items)
+            action(item);
+    }
+
+    /// <summary>A sequence of the one item.</summary>
+    public static IEnumerable<T> ToEnumerable<T>(this T item)
+    {
+        yield return item;
+    }
+
+    /// <summary>The items, read once, as a list that cannot be changed.</summary>
+    public static IReadOnlyList<T> AsReadOnly<T>(this IEnumerable<T> items)
+        => items as IReadOnlyList<T> ?? items.ToList().AsReadOnly();
+
+    public static string StringJoin(this IEnumerable<string?> items, string separator) => string.Join(separator, items);
+
+    /// <summary>'a', 'b', 'c'</summary>
+    public static string ToSingleQuotedCommaSeperated(this IEnumerable<string?> items)
+        => string.Join(", ", items.Select(i => $"'{i}'"));
+}

@@ -1,0 +1,20 @@
+// Stand-in for the Octopus.Time library (outside code that no registry here serves): written from this program's calls.
+namespace Octopus.Time;
+
+/// <summary>Waiting, asked through one seam so that a wait can be shortened where time is faked.</summary>
+public interface ISleep
+{
+    /// <summary>Blocks the calling thread for the given number of milliseconds.</summary>
+    void For(int milliseconds);
+
+    /// <summary>Waits for the given time without blocking a thread; ends early (throwing) when the token is cancelled.</summary>
+    Task ForAsync(TimeSpan duration, CancellationToken cancellationToken);
+}
+
+/// <summary>Waits for real.</summary>
+public class DefaultSleep : ISleep
+{
+    public void For(int milliseconds) => Thread.Sleep(milliseconds);
+
+    public Task ForAsync(TimeSpan duration, CancellationToken cancellationToken) => Task.Delay(duration, cancellationToken);
+}
