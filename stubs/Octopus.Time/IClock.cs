@@ -3,17 +3,17 @@ using NodaTime;
 
 namespace Octopus.Time;
 
-/// <summary>The time now, asked through one seam so that the program never reads the machine clock directly.</summary>
-public interface IClock
+/// <summary>
+/// The time now, asked through one seam so that the program never reads the machine clock directly.
+/// It is also a NodaTime clock (GetCurrentInstant), so it can be handed to NodaTime code.
+/// </summary>
+public interface IClock : NodaTime.IClock
 {
     /// <summary>Now, in UTC (offset zero).</summary>
     DateTimeOffset GetUtcTime();
 
     /// <summary>Now, at this machine's local offset.</summary>
     DateTimeOffset GetLocalTime();
-
-    /// <summary>Now, as a NodaTime instant.</summary>
-    Instant GetCurrentInstant();
 }
 
 /// <summary>The clock that reads the machine's time.</summary>

@@ -1,7 +1,7 @@
 // Stand-in for the Octopus.CoreUtilities library (outside code that no registry here serves): written from this program's calls.
 namespace Octopus.CoreUtilities.Extensions;
 
-public static class EnumerableExtensionMethods
+public static class EnumerableExtensions
 {
     /// <summary>True when the sequence has no items.</summary>
     public static bool None<T>(this IEnumerable<T> items) => !items.Any();
