@@ -10,7 +10,6 @@ using Octopus.Core.RelationalStorage;
 using Octopus.Core.Serialization;
 using Octopus.Core.Serialization.ContractResolver;
 using Octopus.CoreUtilities.Extensions;
-using Octopus.CoreUtilities.System.Text.Json;
 using CalvaDor.Extensibility.Extensions.Infrastructure;
 using CalvaDor.Extensibility.HostServices.Diagnostics.Logging;
 using CalvaDor.Extensibility.HostServices.Infrastructure;

@@ -2,6 +2,7 @@ using System;
 using NodaTime;
 using NodaTime.Text;
 using Octopus.Time;
+using IClock = Octopus.Time.IClock;
 
 namespace Octopus.Core.Extensions;
 

@@ -4,6 +4,7 @@ using Nevermore;
 using NodaTime;
 using NodaTime.Text;
 using Octopus.Time;
+using IClock = Octopus.Time.IClock;
 
 namespace Octopus.Core.Extensions
 {

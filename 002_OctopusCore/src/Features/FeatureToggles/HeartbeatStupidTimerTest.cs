@@ -16,6 +16,7 @@ using Octopus.Diagnostics.OpenTelemetry;
 using Octopus.FeatureToggles;
 using Octopus.Shared.Util;
 using Octopus.Time;
+using IClock = Octopus.Time.IClock;
 using Serilog;
 
 namespace Octopus.Core.Features.FeatureToggles

@@ -3,6 +3,7 @@ using Octopus.Core.Features.Licensing;
 using Octopus.Core.Features.Licensing.Features;
 using Octopus.Core.Features.Licensing.LicenseKeys;
 using Octopus.Time;
+using IClock = Octopus.Time.IClock;
 
 namespace Octopus.Core.Features.ProcessTemplates
 {

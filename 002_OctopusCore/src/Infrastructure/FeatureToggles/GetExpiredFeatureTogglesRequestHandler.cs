@@ -5,6 +5,7 @@ using Octopus.Core.Infrastructure.FeatureToggles.MessageContracts;
 using Octopus.FeatureToggles;
 using CalvaDor.Extensibility.Mediator;
 using Octopus.Time;
+using IClock = Octopus.Time.IClock;
 
 namespace Octopus.Core.Infrastructure.FeatureToggles;
 

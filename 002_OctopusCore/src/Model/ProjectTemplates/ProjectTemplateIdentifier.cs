@@ -9,7 +9,6 @@ using Octopus.Core.Persistence;
 using Octopus.Git;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Git;
-using Octopus.TinyTypes.Newtonsoft;
 
 namespace Octopus.Core.Model.ProjectTemplates;
 

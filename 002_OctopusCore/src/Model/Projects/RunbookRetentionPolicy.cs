@@ -14,7 +14,6 @@ using CalvaDor.MessageContracts.Features.TenantedDeploymentModes;
 using Octopus.Shared.Extensions;
 using Octopus.Shared.Util;
 using Octopus.TinyTypes;
-using Octopus.TinyTypes.Collections;
 using Octopus.Ocl.Converters;
 
 namespace Octopus.Core.Model.Projects

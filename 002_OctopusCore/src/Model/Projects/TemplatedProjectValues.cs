@@ -10,7 +10,6 @@ using Octopus.Data.Model.Cloning;
 using Octopus.Ocl.Converters;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
-using Octopus.TinyTypes.Conversion;
 
 namespace Octopus.Core.Model.Projects
 {

@@ -16,7 +16,6 @@ using Octopus.FeatureToggles;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.Subscriptions;
 using CalvaDor.MessageContracts.Metrics;
-using Octopus.Time.Cron;
 
 namespace Octopus.Core.Model.Subscriptions
 {

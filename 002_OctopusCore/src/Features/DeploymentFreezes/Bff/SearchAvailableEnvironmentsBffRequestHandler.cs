@@ -13,7 +13,6 @@ using CalvaDor.MessageContracts.Extensions;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Tenants;
-using Octopus.TinyTypes.MessageContracts;
 
 namespace Octopus.Core.Features.DeploymentFreezes.Bff
 {

@@ -6,6 +6,7 @@ using Octopus.Core.Features.Licensing.LicenseKeys;
 using Octopus.Core.Features.Licensing.Schemes.Policies;
 using Octopus.Shared.Util;
 using Octopus.Time;
+using IClock = Octopus.Time.IClock;
 
 namespace Octopus.Core.Features.Insights.License
 {

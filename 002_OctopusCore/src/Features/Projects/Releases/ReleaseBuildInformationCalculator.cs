@@ -14,7 +14,6 @@ using CalvaDor.Extensibility.HostServices.Model;
 using CalvaDor.MessageContracts.Features.BuildInformation;
 using CalvaDor.MessageContracts.Features.IssueTrackers;
 using CalvaDor.MessageContracts.Features.Projects;
-using Octopus.TinyTypes.Extensions;
 using Octopus.Versioning.Semver;
 using Octostache;
 using Serilog;

@@ -2,6 +2,7 @@ using NodaTime;
 using Octopus.Core.Properties;
 using Octopus.Core.Util;
 using Octopus.Time;
+using IClock = Octopus.Time.IClock;
 
 namespace Octopus.Core.Features.ScheduledJobs.Scheduling
 {

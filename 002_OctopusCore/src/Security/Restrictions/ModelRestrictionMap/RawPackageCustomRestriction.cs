@@ -12,7 +12,6 @@ using Octopus.Core.Security.Permissions;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Extensibility.Extensions.Mappings.Restrictions;
 using CalvaDor.MessageContracts.Features.Projects;
-using Octopus.TinyTypes.ExpressionExtensions;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
 {

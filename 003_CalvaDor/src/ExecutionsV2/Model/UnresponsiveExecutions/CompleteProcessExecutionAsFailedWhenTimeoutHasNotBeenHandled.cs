@@ -7,6 +7,7 @@ using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.ExecutionUpdated;
 using CalvaDor.MessageContracts.ServiceBus.Shared;
 using Octopus.Time;
+using IClock = Octopus.Time.IClock;
 using Octopus.Variables;
 using Octopus.Variables.Special;
 using NodaTime;

@@ -2,6 +2,7 @@ using System.Diagnostics;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.MessageContracts.ServiceBus.Shared;
 using Octopus.Time;
+using IClock = Octopus.Time.IClock;
 using Octopus.Core.Infrastructure.OpenTelemetry;
 using Octopus.Core.Infrastructure.ServiceBus;
 using Octopus.Core.Infrastructure.Logging;

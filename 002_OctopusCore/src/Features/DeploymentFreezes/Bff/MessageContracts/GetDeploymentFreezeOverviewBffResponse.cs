@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using CalvaDor.MessageContracts;
 using Octopus.TinyTypes;
-using Octopus.TinyTypes.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
 using CalvaDor.MessageContracts.Features.DeploymentFreeze;
 using CalvaDor.MessageContracts.Features.DeploymentFreeze.RecurringSchedule;

@@ -8,6 +8,7 @@ using Octopus.Core.RelationalStorage;
 using Octopus.Shared.Links;
 using Octopus.Shared.Util;
 using Octopus.Time;
+using IClock = Octopus.Time.IClock;
 
 namespace Octopus.Core.Features.Licensing.Schemes.Policies;
 

@@ -7,6 +7,7 @@ using Octopus.Core.Model.Licensing;
 using Octopus.Shared.Links;
 using Octopus.Shared.Util;
 using Octopus.Time;
+using IClock = Octopus.Time.IClock;
 
 namespace Octopus.Core.Features.Licensing.Schemes.Policies
 {
