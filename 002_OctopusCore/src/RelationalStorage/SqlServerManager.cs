@@ -5,7 +5,6 @@ using Microsoft.Win32;
 using Octopus.Core.Configuration;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Database;
-using CalvaDor.Configuration;
 using Serilog;
 
 namespace Octopus.Core.RelationalStorage;

@@ -16,7 +16,6 @@ using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Accounts;
 using Octopus.Core.Validation;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.Notifications;
 using CalvaDor.Extensibility.Sashimi.AzureCloudService;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 using CalvaDor.MessageContracts.Features.Accounts;

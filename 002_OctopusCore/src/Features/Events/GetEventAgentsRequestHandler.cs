@@ -7,7 +7,6 @@ using Octopus.Core.Model;
 using Octopus.Core.Model.Events;
 using Octopus.Core.RelationalStorage;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.Requests;
 
 namespace Octopus.Core.Features.Events
 {

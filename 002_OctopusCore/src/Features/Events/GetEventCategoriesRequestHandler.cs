@@ -6,7 +6,6 @@ using Octopus.Core.Features.Events.MessageContracts;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Events;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.Requests;
 
 namespace Octopus.Core.Features.Events
 {

@@ -11,7 +11,6 @@ using Octopus.Core.Persistence;
 using Octopus.Core.RelationalStorage.Converters;
 using Octopus.Data.Model.Configuration;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.Requests;
 using Octopus.Shared.Util;
 
 namespace Octopus.Core.Features.Events

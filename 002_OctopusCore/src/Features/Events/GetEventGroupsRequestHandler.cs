@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Octopus.Core.Features.Events.MessageContracts;
 using Octopus.Core.Model.Events;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.Requests;
 
 namespace Octopus.Core.Features.Events
 {

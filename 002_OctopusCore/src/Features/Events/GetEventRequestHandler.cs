@@ -13,7 +13,6 @@ using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Database;
 using Octopus.Core.RelationalStorage;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.Requests;
 using Serilog;
 
 namespace Octopus.Core.Features.Events

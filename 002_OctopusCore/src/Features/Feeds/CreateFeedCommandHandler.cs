@@ -4,7 +4,6 @@ using Octopus.Core.Features.Feeds.MessageContracts;
 using Octopus.Core.Features.Feeds.MessageContracts.CreateFeed;
 using Octopus.Core.Model.Exceptions;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.Requests;
 
 namespace Octopus.Core.Features.Feeds;
 

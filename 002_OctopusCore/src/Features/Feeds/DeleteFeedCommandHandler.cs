@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using Octopus.Core.Features.Feeds.MessageContracts;
 using Octopus.Core.Model.Feeds;
 using Octopus.Core.Persistence;
-using CalvaDor.Extensibility.Mediator.Requests;
+using CalvaDor.Extensibility.Mediator;
 
 namespace Octopus.Core.Features.Feeds;
 

@@ -6,7 +6,7 @@ using Octopus.Core.Features.Feeds.Mapping;
 using Octopus.Core.Model.Feeds;
 using Octopus.Core.Persistence;
 using Octopus.Core.Spaces;
-using CalvaDor.Extensibility.Mediator.Requests;
+using CalvaDor.Extensibility.Mediator;
 
 namespace Octopus.Core.Features.Feeds;
 

@@ -6,7 +6,7 @@ using Octopus.Core.Features.Feeds.Mapping;
 using Octopus.Core.Model.Feeds;
 using Octopus.Core.Packages;
 using Octopus.Core.Persistence;
-using CalvaDor.Extensibility.Mediator.Requests;
+using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Feeds;
 using Serilog;
 

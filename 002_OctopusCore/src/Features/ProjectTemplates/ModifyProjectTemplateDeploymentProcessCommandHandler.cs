@@ -12,7 +12,6 @@ using Octopus.Core.Model.ProjectTemplates;
 using Octopus.Core.Persistence;
 using Octopus.Core.VersionControlSystemStorage;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.Validation;
 using CalvaDor.MessageContracts.Git;
 
 namespace Octopus.Core.Features.ProjectTemplates

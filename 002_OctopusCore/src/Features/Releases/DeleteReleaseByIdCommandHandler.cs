@@ -10,7 +10,6 @@ using Octopus.Core.Model.Releases;
 using Octopus.Core.Persistence;
 using Octopus.Core.Util;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.Dispatcher;
 
 namespace Octopus.Core.Features.Releases
 {

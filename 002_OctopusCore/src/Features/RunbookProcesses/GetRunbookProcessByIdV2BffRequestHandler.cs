@@ -4,8 +4,6 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using Octopus.Core.Resources;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.Requests;
-using CalvaDor.Extensibility.Mediator.Subscribers;
 
 namespace Octopus.Core.Features.RunbookProcesses;
 

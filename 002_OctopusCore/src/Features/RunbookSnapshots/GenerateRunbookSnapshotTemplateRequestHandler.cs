@@ -10,7 +10,6 @@ using Octopus.Core.Model.ProcessTemplates;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.Requests;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookSnapshots;
 
 namespace Octopus.Core.Features.RunbookSnapshots;

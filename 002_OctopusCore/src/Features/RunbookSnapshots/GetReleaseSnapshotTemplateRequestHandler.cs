@@ -28,7 +28,6 @@ using Octopus.Core.Model.Tenants;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.Requests;
 using CalvaDor.Extensibility.ResourceMappers.Projects;
 using CalvaDor.MessageContracts.Features.ProjectEnvironments.ProjectEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;

@@ -4,7 +4,6 @@ using Octopus.Core.Features.ServerTasks.Mapping;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.Requests;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 
 namespace Octopus.Core.Features.ServerTasks

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Octopus.Core.Features.Signing.MessageContracts;
 using Octopus.Core.Infrastructure.Signing;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.RequestHandling;
 
 namespace Octopus.Core.Features.Signing;
 

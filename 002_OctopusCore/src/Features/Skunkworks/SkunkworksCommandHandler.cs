@@ -2,7 +2,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Features.Projects.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.RequestHandling;
 
 namespace Octopus.Core.Features.Skunkworks
 {

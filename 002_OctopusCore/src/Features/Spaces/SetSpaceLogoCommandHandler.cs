@@ -8,7 +8,6 @@ using Octopus.Core.Persistence;
 using Octopus.Core.Util;
 using Octopus.Data.Model;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.RequestHandling;
 
 namespace Octopus.Core.Features.Spaces
 {

@@ -7,7 +7,6 @@ using Octopus.Core.ExecutionsV2.Infrastructure;
 using Octopus.Core.Model;
 using Octopus.Diagnostics.OpenTelemetry;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.Request;
 using Serilog;
 
 namespace Octopus.Core.Infrastructure.DomainEvents;

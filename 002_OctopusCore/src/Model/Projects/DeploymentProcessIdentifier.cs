@@ -3,7 +3,6 @@ using Octopus.Core.Model.Git;
 using Octopus.Core.Persistence;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Git;
-using CalvaDor.MessageEndpoints.Git.Logic;
 
 namespace Octopus.Core.Model.Projects;
 

@@ -9,7 +9,6 @@ using Octopus.Data.Model;
 using Octopus.Data.Model.Cloning;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.MessageEndpoints.Variables;
 
 namespace Octopus.Core.Model.Projects
 {

@@ -1,8 +1,11 @@
+using CalvaDor.MessageContracts;
+
 namespace CalvaDor.Extensibility.Mediator;
 
 /// <summary>
 /// Sends a command or a request to the one handler registered for its type and hands back that
-/// handler's response (Octopus.Core.Infrastructure.Mediator.AutofacMediator dispatches them).
+/// handler's response, and publishes an event to every handler registered for its type
+/// (Octopus.Core.Infrastructure.Mediator.AutofacMediator dispatches them).
 /// </summary>
 public interface IMediator
 {
@@ -11,4 +14,6 @@ public interface IMediator
 
     Task<TResponse> Request<TRequest, TResponse>(IRequest<TRequest, TResponse> request, CancellationToken cancellationToken)
         where TRequest : IRequest<TRequest, TResponse>;
+
+    Task Publish<TEvent>(TEvent @event, CancellationToken cancellationToken) where TEvent : IEvent;
 }

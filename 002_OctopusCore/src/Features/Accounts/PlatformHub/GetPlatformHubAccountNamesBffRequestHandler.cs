@@ -2,7 +2,6 @@ using Octopus.Core.Features.Accounts.PlatformHub.MessageContracts;
 using Octopus.Core.Model.Accounts.PlatformHub;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.Middleware;
 
 namespace Octopus.Core.Features.Accounts.PlatformHub;
 

@@ -17,7 +17,6 @@ using Octopus.Core.Persistence.Database;
 using Octopus.Core.RelationalStorage;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.Requests;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.DeploymentFreeze;

@@ -4,7 +4,7 @@ using Octopus.Core.Features.GitHub.PlatformHub.MessageContracts;
 using Octopus.Core.Features.ProcessTemplates;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.GitHub.PlatformHub;
-using CalvaDor.Extensibility.Mediator.Requests;
+using CalvaDor.Extensibility.Mediator;
 using Octopus.Core.Features.GitHub.MessageContracts;
 
 namespace Octopus.Core.Features.GitHub.PlatformHub;

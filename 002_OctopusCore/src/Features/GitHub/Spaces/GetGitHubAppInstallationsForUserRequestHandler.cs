@@ -9,7 +9,7 @@ using Octopus.Core.Features.GitHub.Settings;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.GitHub.Spaces;
 using Octopus.Core.Persistence;
-using CalvaDor.Extensibility.Mediator.Requests;
+using CalvaDor.Extensibility.Mediator;
 
 namespace Octopus.Core.Features.GitHub.Spaces;
 

@@ -2,7 +2,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Features.GitHub.MessageContracts;
 using Octopus.Core.Model.GitHub.Spaces;
-using CalvaDor.Extensibility.Mediator.Requests;
+using CalvaDor.Extensibility.Mediator;
 
 namespace Octopus.Core.Features.GitHub.Spaces;
 

@@ -12,7 +12,6 @@ using Octopus.Core.Routes;
 using Octopus.Core.Routes.Api;
 using Octopus.Core.Util;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.Query;
 using CalvaDor.MessageContracts.Extensions;
 using Octopus.Versioning;
 

@@ -3,7 +3,6 @@ using Octopus.Core.Features.Tenants.Bff.MessageContracts;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.Query;
 
 namespace Octopus.Core.Features.Tenants.Bff
 {

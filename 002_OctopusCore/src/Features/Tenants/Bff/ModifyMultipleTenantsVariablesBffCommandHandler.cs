@@ -6,7 +6,6 @@ using Octopus.Core.Model.Variables;
 using Octopus.Core.Persistence;
 using Octopus.Core.Resources;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.Command;
 using CalvaDor.MessageContracts.Features.Tenants;
 
 namespace Octopus.Core.Features.Tenants.Bff;

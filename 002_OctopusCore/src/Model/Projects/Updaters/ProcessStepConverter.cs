@@ -21,8 +21,6 @@ using CalvaDor.Extensibility.Extensions.Models;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.HostServices.Model;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.Notifications;
-using CalvaDor.Extensibility.Mediator.Requests;
 using CalvaDor.Extensibility.Nuget.Models;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;

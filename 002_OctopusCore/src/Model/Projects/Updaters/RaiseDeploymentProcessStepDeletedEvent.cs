@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Octopus.Core.Features.Projects.Updaters.MessageContracts;
 using Octopus.Core.Persistence.ChangeTracking;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.Notifications;
 using CalvaDor.MessageContracts.Features.Projects;
 
 namespace Octopus.Core.Model.Projects.Updaters

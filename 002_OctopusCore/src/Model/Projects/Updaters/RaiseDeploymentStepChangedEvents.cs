@@ -5,7 +5,6 @@ using Octopus.Core.Features.ProcessTemplates;
 using Octopus.Core.Features.Projects.Updaters.MessageContracts;
 using Octopus.Core.Persistence.ChangeTracking;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.Notifications;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 

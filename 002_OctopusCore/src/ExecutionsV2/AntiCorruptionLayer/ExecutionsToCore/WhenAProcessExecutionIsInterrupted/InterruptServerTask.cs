@@ -9,7 +9,6 @@ using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api.Pagination;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.Messages.Spaces;
 using CalvaDor.Extensibility.Resources.Identities;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Spaces;

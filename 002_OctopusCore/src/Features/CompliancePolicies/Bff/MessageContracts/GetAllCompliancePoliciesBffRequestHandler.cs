@@ -6,7 +6,6 @@ using Octopus.Core.Model.PlatformHub;
 using Octopus.Core.Persistence.Git;
 using Octopus.Git;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.Middleware;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Git;

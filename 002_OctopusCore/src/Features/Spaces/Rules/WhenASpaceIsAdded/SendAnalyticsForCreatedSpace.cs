@@ -9,7 +9,6 @@ using Octopus.Core.Infrastructure.ServiceBus;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Resources.Spaces.Events;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Mediator.RequestHandling;
 using Serilog;
 
 namespace Octopus.Core.Features.Spaces.Rules.WhenASpaceIsAdded

@@ -1,0 +1,11 @@
+using System.Net.Http;
+
+namespace Octopus.Core.Orca;
+
+/// <summary>
+/// Creates HTTP clients whose traffic goes through the server's outbound proxy.
+/// </summary>
+public interface IOctopusProxyHttpClientFactory
+{
+    HttpClient CreateClient();
+}
