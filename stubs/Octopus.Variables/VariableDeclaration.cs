@@ -1,0 +1,107 @@
+// Stand-in for the Octopus.Variables library (outside code that no registry here serves): written from this program's calls.
+#nullable disable annotations
+using Newtonsoft.Json;
+
+namespace Octopus.Variables
+{
+    /// <summary>
+    /// Read-only from outside; changes go through VariableDeclarationBuilder, which creates a new
+    /// instance.
+    /// </summary>
+    public class VariableDeclaration
+    {
+        public VariableDeclaration()
+        {
+            Id = Guid.NewGuid().ToString();
+        }
+
+        /// <summary>
+        /// Json deserialization uses this constructor; it keeps the given Id over the one generated
+        /// by this().
+        /// </summary>
+        [JsonConstructor]
+        public VariableDeclaration(string id, string name, string value, VariableType type, ScopeSpecification? scope = null, VariablePromptOptions? prompt = null, string? description = null) : this()
+        {
+            Id = id;
+            Scope = scope ?? new ScopeSpecification();
+            Name = name;
+            Value = value;
+            Type = type;
+            Prompt = prompt;
+            Description = description;
+        }
+
+        public VariableDeclaration(string name, string value, bool isSensitive, ScopeSpecificationBuilder scope, string? description = null) :
+            this(name, value, isSensitive, scope?.Build(), description)
+        {
+        }
+
+        public VariableDeclaration(string name, string value, bool isSensitive, ScopeSpecification? scope = null, string? description = null) : this()
+        {
+            Scope = scope ?? new ScopeSpecification();
+            Name = name;
+            Value = value;
+            // The sensitive flag maps only to the Sensitive or String type.
+            Type = isSensitive ? VariableType.Sensitive : VariableType.String;
+            Description = description;
+        }
+
+        public VariableDeclaration(string name, PropertyValue value, bool isSensitive) : this(name, value?.Value, isSensitive)
+        {
+        }
+
+        public VariableDeclaration(string name, PropertyValue value, ScopeSpecification? scope = null, string? description = null) : this(name, value?.Value, value?.IsSensitive ?? false, scope, description)
+        {
+        }
+
+        public ScopeSpecification Scope { get; private set; } = new ScopeSpecification();
+        public string Id { get; private set; }
+        public string Name { get; private set; }
+        public string Description { get; private set; }
+        public string Value { get; private set; }
+        /// <summary>
+        /// Sensitive is derived from Type, so it cannot disagree with it.
+        /// </summary>
+        public bool IsSensitive => Type == VariableType.Sensitive;
+        public VariableType Type { get; private set; }
+        public VariablePromptOptions Prompt { get; private set; }
+        public bool IsPrompted => Prompt != null;
+
+        public override string ToString()
+        {
+            // The value is masked only when it is sensitive and not null.
+            if (Value != null && IsSensitive)
+            {
+                return $"{Name} = ******** in {Scope}";
+            }
+
+            return $"{Name} = {Value} in {Scope}";
+        }
+
+        public VariableDeclarationBuilder Builder()
+        {
+            return new VariableDeclarationBuilder(this);
+        }
+
+        /// <summary>
+        /// Gives the copy a new Id before the modifications run, so they can still set the Id.
+        /// </summary>
+        public VariableDeclaration Duplicate(Action<VariableDeclarationBuilder> modifications)
+        {
+            var builder = new VariableDeclarationBuilder(this);
+            builder.NewId();
+            modifications(builder);
+            return builder.Build();
+        }
+
+        /// <summary>
+        /// Keeps the source Id, so the result can replace the original with Replace.
+        /// </summary>
+        public VariableDeclaration DuplicateWithId(Action<VariableDeclarationBuilder> modifications)
+        {
+            var builder = new VariableDeclarationBuilder(this);
+            modifications(builder);
+            return builder.Build();
+        }
+    }
+}
