@@ -1,6 +1,5 @@
 #nullable disable
 using System;
-using Octopus.Attributes;
 using Octopus.Configuration;
 
 namespace Octopus.Core.Configuration

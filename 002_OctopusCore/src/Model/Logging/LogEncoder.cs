@@ -5,7 +5,6 @@ using System.Text;
 using Newtonsoft.Json;
 using CalvaDor.MessageContracts.Diagnostics;
 using Octopus.Shared.Blob;
-using Octopus.Systems;
 using Octopus.TinyTypes;
 
 namespace Octopus.Core.Model.Logging

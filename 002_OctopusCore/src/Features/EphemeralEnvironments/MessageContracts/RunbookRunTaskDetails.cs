@@ -1,4 +1,3 @@
-using Octopus.Tasks.MessageContracts;
 
 namespace Octopus.Core.Features.EphemeralEnvironments.MessageContracts;
 
