@@ -30,7 +30,6 @@ using Octopus.Core.Serialization.Yaml;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.PropertyValueResource;
 using CalvaDor.MessageContracts.ReleaseDetail;
-using Octopus.Tentacle.Contracts.Accounts;
 using Octopus.TinyTypes.Json;
 using Serilog;
 using YamlDotNet.Serialization.NamingConventions;

@@ -9,7 +9,6 @@ using System.Text.RegularExpressions;
 using Microsoft.Extensions.Caching.Memory;
 using Octopus.Core.Model.Features;
 using Octopus.Core.Orca;
-using Octopus.Tentacle.Contracts.Metrics;
 using Serilog;
 using Octopus.Shared.Handlers;
 using Octopus.Core.Model.Docker;

@@ -11,7 +11,6 @@ using CalvaDor.Extensibility.HostServices.Diagnostics;
 using Octopus.Shared.Packages;
 using Octopus.Shared.Util;
 using Octopus.Tentacle.Contracts;
-using Octopus.Tentacle.Contracts.PerformanceInfo;
 using Octopus.Versioning;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
