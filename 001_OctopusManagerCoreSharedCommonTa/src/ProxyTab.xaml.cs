@@ -6,12 +6,12 @@ using Octopus.Manager.Core.Shared.Shell;
 
 namespace Octopus.Manager.Core.Shared.CommonTabs {
     public class ProxyTabViewModel : ViewModel {
-        private readonly Octopus.Shared.Configuration.IProxyConfiguration proxyConfiguration;
+        private readonly Octopus.Shared.Configuration.IWritableProxyConfiguration proxyConfiguration;
         private string proxyUsername;
         private string proxyPassword;
         private bool useDefaultProxy;
 
-        public ProxyTabViewModel(Octopus.Shared.Configuration.IProxyConfiguration proxyConfiguration) {
+        public ProxyTabViewModel(Octopus.Shared.Configuration.IWritableProxyConfiguration proxyConfiguration) {
             this.proxyConfiguration = proxyConfiguration;
             Load();
         }
