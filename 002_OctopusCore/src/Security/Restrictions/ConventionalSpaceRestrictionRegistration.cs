@@ -61,7 +61,7 @@ namespace Octopus.Core.Security.Restrictions
             if (restriction is IConventionalSpaceCustomRestriction<TDocument> conventionalRestriction)
                 conventionalRestriction.ConfigurePermissions(conventions, scopes);
             else
-                throw new ArgumentException($"Expected a {nameof(IConventionalCustomRestriction)} during restriction initialization, but received a {restriction.GetType()}", nameof(restriction));
+                throw new ArgumentException($"Expected a {nameof(IConventionalSpaceCustomRestriction<TDocument>)} during restriction initialization, but received a {restriction.GetType()}", nameof(restriction));
         }
 
         /// <summary>

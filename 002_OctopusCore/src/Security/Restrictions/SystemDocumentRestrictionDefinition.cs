@@ -197,7 +197,7 @@ class ConventionalSystemRestrictionRegistration<TDocument, TKey> : IRestrictionR
         // anything else throws during activation.
         if (restriction is IConventionalSystemCustomRestriction conventionalCustomRestriction)
             conventionalCustomRestriction.ConfigurePermissions(conventions);
-        else throw new ArgumentException($"Expected a {nameof(IConventionalCustomRestriction)} during restriction initialization, but received a {restriction.GetType()}", nameof(restriction));
+        else throw new ArgumentException($"Expected a {nameof(IConventionalSystemCustomRestriction)} during restriction initialization, but received a {restriction.GetType()}", nameof(restriction));
     }
 }
 
