@@ -107,7 +107,7 @@ namespace Octopus.Core.Features.Projects.Mapping
             subject.Templates = source.Templates.Select(t => t.ToActionTemplateParameterResource()).ToList();
 
             subject.AutoDeployReleaseOverrides.AddRange(source.AutoDeployReleaseOverrides.Select(r =>
-                new AutoDeployReleaseOverrideResource(r.EnvironmentId.Value, r.TenantId, r.ReleaseId.Value)));
+                new AutoDeployReleaseOverrideResource(r.EnvironmentId.Value, r.TenantId?.Value, r.ReleaseId.Value)));
 
             // Only version-controlled projects set IsVersionControlled; any other persistence type
             // leaves PersistenceSettings unset.
