@@ -5,6 +5,7 @@ using System.Text;
 using Octopus.Core.Features.Licensing.LicenseKeys;
 using Octopus.Core.Model;
 using CalvaDor.MessageContracts;
+using RetentionUnit = Octopus.Core.Resources.RetentionUnit;
 using Octopus.Shared.Util;
 
 namespace Octopus.Core.Features.Licensing;

@@ -2,6 +2,7 @@ using System;
 using Octopus.Core.Features.Retention.MessageContracts;
 using Octopus.Core.Model.Lifecycles;
 using CalvaDor.MessageContracts;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.Lifecycles.Mapping
 {

@@ -10,6 +10,7 @@ using CalvaDor.Extensibility.Authentication.HostServices;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 using CalvaDor.MessageContracts;
+using Octopus.Core.Resources;
 using CalvaDor.MessageContracts.Features.Feeds;
 using CalvaDor.MessageContracts.Features.TagSets;
 using Octopus.Core.Features.Kubernetes;
