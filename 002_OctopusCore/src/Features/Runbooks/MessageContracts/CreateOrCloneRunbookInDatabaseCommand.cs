@@ -9,6 +9,7 @@ using CalvaDor.MessageContracts.Attributes;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks;
+using RunbookRetentionPolicy = CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookRetentionPolicy;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookProcesses;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookSnapshots;
 using CalvaDor.MessageContracts.Features.Spaces;

@@ -2,6 +2,7 @@ using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks;
+using RunbookRetentionPolicy = CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookRetentionPolicy;
 using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.MessageContracts.Features.TagSets;
 using CalvaDor.MessageContracts.Features.Spaces;
