@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Octopus.Core.Model.Variables;
-using CalvaDor.MessageContracts.Features.VariableSets;
 
 namespace Octopus.Core.Extensions
 {

@@ -20,7 +20,6 @@ using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.ActionTemplates;
 using CalvaDor.MessageContracts.Features.Projects;
-using CalvaDor.MessageContracts.Shared;
 using CalvaDor.MessageContracts.Shared.Projects;
 using Octopus.Shared.Util;
 using Serilog;

@@ -13,7 +13,6 @@ using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.ProjectTriggers;
 using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.MessageContracts.Features.Users;
-using CalvaDor.MessageContracts.Features.Variables;
 using Octopus.TinyTypes;
 using AccountId = CalvaDor.MessageContracts.Features.Accounts.AccountId;
 using Environment = Octopus.Core.Model.Environment;

@@ -15,7 +15,6 @@ using Octopus.Git;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.MessageContracts.Features.Variables;
 using CalvaDor.MessageContracts.Git;
 using Octopus.TinyTypes;
 using Octopus.Variables;

@@ -17,7 +17,6 @@ using Octopus.Data.Model;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.MessageContracts.Shared;
 using Octopus.TinyTypes;
 using Octopus.Variables;
 using Octopus.Variables.Special;

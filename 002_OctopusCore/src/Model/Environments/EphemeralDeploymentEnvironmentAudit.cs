@@ -1,7 +1,6 @@
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.MessageContracts.Shared;
 using Octopus.Variables;
 
 namespace Octopus.Core.Model.Environments;

@@ -7,7 +7,6 @@ using Octopus.Core.Resources.Resource;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.MessageContracts.Shared;
 using Octopus.Variables;
 using Octopus.Variables.Special;
 

@@ -12,7 +12,6 @@ using CalvaDor.MessageContracts.Extensions;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.MessageContracts.Shared;
 using Octopus.CoreUtilities.Extensions;
 
 namespace Octopus.Core.Model.Lifecycles

@@ -21,7 +21,6 @@ using Octopus.Data;
 using Octopus.Data.Model;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features;
-using CalvaDor.MessageContracts.Features.Configuration;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.DeploymentTargetTag;
 using CalvaDor.MessageContracts.Features.Itsm;

@@ -26,7 +26,6 @@ using CalvaDor.MessageContracts.Features.Projects.Runbooks;
 using CalvaDor.MessageContracts.Features.Spaces;
 using Octopus.Ocl.Converters;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
-using CalvaDor.MessageContracts.Shared;
 using CalvaDor.MessageContracts.Features.TagSets;
 using Octopus.Variables;
 using Octopus.Variables.Special;

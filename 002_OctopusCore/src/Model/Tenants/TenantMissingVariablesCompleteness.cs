@@ -13,7 +13,6 @@ using Octopus.Data.Model;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.Tenants;
-using CalvaDor.MessageContracts.Features.Variables;
 
 namespace Octopus.Core.Model.Tenants
 {

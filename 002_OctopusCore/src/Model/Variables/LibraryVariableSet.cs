@@ -12,7 +12,6 @@ using Octopus.Core.Serialization.ExportModel;
 using Octopus.Data.Model;
 using Octopus.Data.Model.Cloning;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.MessageContracts.Features.VariableSets;
 
 namespace Octopus.Core.Model.Variables
 {

@@ -6,7 +6,6 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Resources;
 using Octopus.Core.Serialization.ExportModel;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.MessageContracts.Features.VariableSets;
 
 namespace Octopus.Core.Model.Variables;
 

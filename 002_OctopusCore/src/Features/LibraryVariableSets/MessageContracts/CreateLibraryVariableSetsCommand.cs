@@ -6,7 +6,6 @@ using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
 using CalvaDor.MessageContracts.Features.LibraryVariableSets;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.MessageContracts.Features.VariableSets;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Actions.Templates;
 using CalvaDor.Extensibility.HostServices.Model.Eventing;
 

@@ -18,7 +18,6 @@ using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.MessageContracts.Features.Tenants.Variables;
-using CalvaDor.MessageContracts.Shared;
 using Octopus.TinyTypes;
 using Serilog;
 

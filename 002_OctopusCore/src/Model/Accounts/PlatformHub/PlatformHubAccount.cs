@@ -5,7 +5,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Octopus.Core.Persistence.Database.ValueConverters;
 using CalvaDor.MessageContracts.Extensions;
-using CalvaDor.MessageContracts.Features.Versioning;
 using Octopus.Time;
 
 namespace Octopus.Core.Model.Accounts.PlatformHub;

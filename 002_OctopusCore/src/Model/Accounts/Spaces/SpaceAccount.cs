@@ -17,7 +17,6 @@ using CalvaDor.MessageContracts.Features.Accounts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.Tenants;
-using CalvaDor.MessageContracts.Features.Versioning;
 using Octopus.Time;
 
 namespace Octopus.Core.Model.Accounts.Spaces;

@@ -5,7 +5,6 @@ using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Differences;
 using CalvaDor.MessageContracts.Features.Projects.Channels;
 using CalvaDor.MessageContracts.Features.Tenants;
-using CalvaDor.MessageContracts.Features.Variables;
 
 namespace Octopus.Core.Model.Projects.ProjectTrigger
 {

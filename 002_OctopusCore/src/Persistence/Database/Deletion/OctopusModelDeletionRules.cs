@@ -25,7 +25,6 @@ using Octopus.Data.Model;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects.Channels;
 using CalvaDor.MessageContracts.Features.Projects.Releases;
-using CalvaDor.MessageContracts.Features.VariableSets;
 using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using Octopus.Core.Features.GitHub.MessageContracts;

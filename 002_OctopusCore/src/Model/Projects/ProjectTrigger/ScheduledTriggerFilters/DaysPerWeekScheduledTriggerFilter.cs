@@ -15,8 +15,6 @@ using CalvaDor.MessageContracts.Features.Capabilities;
 using CalvaDor.MessageContracts.Features.LifeCycles;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.MessageContracts.Features.Variables;
-using CalvaDor.MessageContracts.Features.Versioning;
 using Octopus.Versioning.Octopus;
 
 namespace Octopus.Core.Model.Projects.ProjectTrigger.ScheduledTriggerFilters;

@@ -9,8 +9,6 @@ using Octopus.Core.Resources.Security.Users;
 using CalvaDor.MessageContracts.Features.Capabilities;
 using CalvaDor.MessageContracts.Features.LifeCycles;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.MessageContracts.Features.Variables;
-using CalvaDor.MessageContracts.Features.Versioning;
 using Octopus.Versioning.Octopus;
 using Octopus.Core.Infrastructure.DomainEvents;
 using Octopus.Core.Infrastructure.Validation;
