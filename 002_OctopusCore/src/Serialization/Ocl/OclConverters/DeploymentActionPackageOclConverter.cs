@@ -4,7 +4,6 @@ using Octopus.Core.Model.Projects;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Ocl;
 using Octopus.Ocl.Converters;
-using Octopus.Ocl.Extensions;
 using CalvaDor.MessageContracts.Features.Feeds;
 using CalvaDor.MessageContracts.Features.Projects;
 using System;

@@ -6,7 +6,6 @@ using Octopus.Core.Model.Projects;
 using Octopus.Ocl;
 using Octopus.Ocl.Converters;
 using Octopus.Ocl.Namers;
-using Octopus.Ocl.Types;
 
 namespace Octopus.Core.Serialization.Ocl.OclConverters
 {

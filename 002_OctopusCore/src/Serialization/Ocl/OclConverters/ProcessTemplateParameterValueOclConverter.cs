@@ -141,7 +141,7 @@ namespace Octopus.Core.Serialization.Ocl.OclConverters
 
         static bool ValueIsSingleLineString(ProcessTemplateParameterValue value)
         {
-            return OclStringLiteral.Create(value.Value).Format == OclStringLiteralFormat.SingleLine;
+            return OclStringLiteral.Create(value.Value).Format == OclStringLiteralFormat.SingleLineQuote;
         }
 
         static bool ShouldSerialize(PropertyInfo property)

@@ -7,7 +7,6 @@ using Octopus.Core.Model.ProjectTemplates;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Serialization.Ocl.OclConverters;
 using Octopus.Ocl;
-using Octopus.Ocl.Transformations;
 using CalvaDor.MessageContracts.Git;
 
 namespace Octopus.Core.Serialization.Ocl.Transformation.Transforms

@@ -14,7 +14,6 @@ using Octopus.CoreUtilities;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Data;
 using Octopus.Ocl;
-using Octopus.Ocl.Extensions;
 using CalvaDor.Extensibility.HostServices.Model;
 using Octopus.TinyTypes;
 using Octopus.Variables;
