@@ -6,6 +6,7 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using Octopus.Core.Routes.Api;
 using Octopus.Core.VersionControlSystemStorage.Git.Internals;
+using Octopus.Git;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects;
 

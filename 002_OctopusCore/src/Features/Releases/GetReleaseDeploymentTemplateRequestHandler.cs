@@ -29,6 +29,7 @@ using CalvaDor.MessageContracts.Features.Projects.Releases;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.Tenants;
 using Octopus.TinyTypes;
+using Octopus.Git;
 
 namespace Octopus.Core.Features.Releases;
 

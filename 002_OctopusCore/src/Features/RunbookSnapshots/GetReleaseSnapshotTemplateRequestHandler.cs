@@ -35,6 +35,7 @@ using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Releases;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookSnapshots;
 using Octopus.Variables;
+using Octopus.Git;
 
 namespace Octopus.Core.Features.RunbookSnapshots
 {

@@ -171,7 +171,7 @@ namespace Octopus.Core.Git.Repositories
             await repositoryClone.EnsureCanConnectToRemote(credential, cancellationToken);
         }
 
-        public virtual async Task<(GitRef resolvedGitRef, GitCommit? gitCommit, IReadOnlyFileSystem fileSystem)> GetCommitReader(GitRef gitRef, IRepositoryGitCredential credential, CancellationToken cancellationToken)
+        public virtual async Task<(GitRef GitRef, GitCommit? GitCommit, IReadOnlyFileSystem FileSystem)> GetCommitReader(GitRef gitRef, IRepositoryGitCredential credential, CancellationToken cancellationToken)
         {
             using var activity = this.StartGitActivity();
 

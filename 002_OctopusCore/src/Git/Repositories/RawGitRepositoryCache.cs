@@ -7,7 +7,6 @@ using Octopus.Core.Configuration;
 using Octopus.Core.Extensions;
 using Octopus.Core.Threading;
 using Octopus.CoreUtilities.Extensions;
-using Octopus.Git.Evidence;
 using Octopus.Git.Repositories;
 using CalvaDor.Extensibility.Diagnostics;
 using Octopus.Shared.Util;

@@ -27,6 +27,7 @@ using CalvaDor.MessageContracts.Features.Projects.Runbooks;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookSnapshots;
 using CalvaDor.MessageContracts.Git;
 using Octopus.Variables;
+using Octopus.Git;
 
 namespace Octopus.Core.Features.Projects.Bff
 {
