@@ -6,10 +6,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
 using Octopus.Core.Configuration;
-using Octopus.Core.Migration;
 using Octopus.Core.Model.Installation;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.WebPortal;
+using Octopus.Configuration;
 using Octopus.Manager.Server.Infrastructure;
 using Octopus.Manager.Server.Shared.Controls;
 using Octopus.Manager.Server.Util;
@@ -330,7 +330,7 @@ namespace Octopus.Manager.Server.OctopusConfiguration
             // Null on the first load; otherwise the watcher from the previous load is disposed
             // before it is replaced.
             if (octopusServiceWatcher != null) octopusServiceWatcher.Dispose();
-            ServiceWatcher = new ComposedServiceWatcher(new ServiceWatcher(ApplicationName.Server, applicationInstance.InstanceName, CommandLine.PathToCalvaDorExe()));
+            ServiceWatcher = new ComposedServiceWatcher(new[] {new ServiceWatcher(ApplicationName.Server, applicationInstance.InstanceName, CommandLine.PathToCalvaDorExe())});
         }
 
         /// <summary>

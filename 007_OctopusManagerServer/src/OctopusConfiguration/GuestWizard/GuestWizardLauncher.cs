@@ -1,7 +1,7 @@
 using System.Windows;
 using Autofac;
-using Octopus.Manager.Core.Shared.CommonTabs;
-using Octopus.Manager.Core.Shared.Shell;
+using Octopus.Manager.Server.Shared.CommonTabs;
+using Octopus.Manager.Server.Shared.Shell;
 using Octopus.Manager.Server.OctopusConfiguration.GuestWizard.Views;
 
 namespace Octopus.Manager.Server.OctopusConfiguration.GuestWizard

@@ -1,8 +1,9 @@
 using System.Collections.Generic;
 using FluentValidation;
-using Octopus.Manager.Core.Infrastructure;
+using Octopus.Manager.Server.Infrastructure;
 using Octopus.Shared.Configuration;
-using Octopus.Shared.Tools;
+using Octopus.Shared.Configuration.Instances;
+using Octopus.Manager.Server.Util;
 using Octopus.Shared.Util;
 
 namespace Octopus.Manager.Server.OctopusConfiguration.GuestWizard

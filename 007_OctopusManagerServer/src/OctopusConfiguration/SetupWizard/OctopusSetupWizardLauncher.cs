@@ -2,7 +2,6 @@ using System.ServiceProcess;
 using System.Windows;
 using System.Windows.Controls;
 using Autofac;
-using Octopus.Manager.Server.OctopusConfiguration.Databases;
 using Octopus.Manager.Server.OctopusConfiguration.SetupWizard.Views;
 using Octopus.Manager.Server.Shared.CommonTabs;
 using Octopus.Manager.Server.Shared.Shell;

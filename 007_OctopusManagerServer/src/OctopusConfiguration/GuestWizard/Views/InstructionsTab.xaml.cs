@@ -1,7 +1,7 @@
 using System;
 using System.Windows;
-using Octopus.Manager.Core.Shared.Shell;
-using Octopus.Manager.Core.Util;
+using Octopus.Manager.Server.Shared.Shell;
+using Octopus.Manager.Server.Util;
 
 namespace Octopus.Manager.Server.OctopusConfiguration.GuestWizard.Views
 {

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using Octopus.Manager.Server.Shared.Shell;
 using Octopus.Manager.Server.Util;
-using Octopus.Shared.Core.Validation;
 using Octopus.Shared.Links;
 
 namespace Octopus.Manager.Server.OctopusConfiguration.SetupWizard.Views

@@ -6,8 +6,6 @@ using System.Windows.Input;
 using Octopus.Manager.Server.Shared.Controls;
 using Octopus.Manager.Server.Shared.Shell;
 using Octopus.Manager.Server.Util;
-using Octopus.Shared.Core.Validation;
-using Octopus.Shared.Licensing;
 using Octopus.Shared.Links;
 using Octopus.Shared.Util;
 
