@@ -77,6 +77,10 @@ public class OptionSet : IEnumerable<Option>
     public OptionSet Add(string prototype, string description, Action<string> action, bool hide = false, bool password = false, bool requiresArgument = false)
         => Add(new Option(prototype, description, v => action(v!), hide, password, requiresArgument));
 
+    /// <summary>An option without a help line (a switch the program reads for itself).</summary>
+    public OptionSet Add(string prototype, Action<string> action)
+        => Add(prototype, string.Empty, action, hide: true);
+
     public OptionSet Add<T>(string prototype, string description, Action<T> action, bool hide = false, bool password = false, bool requiresArgument = false)
         => Add(new Option(prototype, description, v => action(Convert<T>(prototype, v)), hide, password, requiresArgument));
 
