@@ -1,5 +1,5 @@
 using Octopus.Shared.Contracts;
-using Octopus.Shared.Variables;
+using Octopus.Variables.Special;
 using Octostache;
 
 namespace Octopus.Worker

@@ -5,7 +5,7 @@ using Nevermore.Mapping;
 using Nevermore.Serialization;
 using Octopus.Core.Model.Accounts;
 using Octopus.Core.Security.MasterKey;
-using Octopus.Shared.Model;
+using Octopus.Core.Model;
 
 namespace Octopus.Core.RelationalStorage
 {

@@ -8,7 +8,7 @@ using Nevermore;
 using Nevermore.Mapping;
 using Octopus.Core.Model.Accounts;
 using Octopus.Core.Security.MasterKey;
-using Octopus.Shared.Model;
+using Octopus.Core.Model;
 
 namespace Octopus.Core.RelationalStorage
 {

@@ -12,7 +12,7 @@ using Octopus.Core.Model.Accounts;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Properties;
 using Octopus.Core.Security.MasterKey;
-using Octopus.Shared.Model;
+using Octopus.Core.Model;
 
 namespace Octopus.Core.RelationalStorage
 {

@@ -5,7 +5,6 @@ using Newtonsoft.Json.Serialization;
 using Octopus.Core.Model;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Security.MasterKey;
-using Octopus.Shared.Model;
 
 namespace CalvaDor.Auditing
 {

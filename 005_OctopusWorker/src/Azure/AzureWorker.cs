@@ -8,7 +8,7 @@ using Octopus.Shared.Contracts;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Tasks;
 using Octopus.Shared.Util;
-using Octopus.Shared.Variables;
+using Octopus.Variables.Special;
 using Octopus.Shared.Versioning;
 using Octopus.Worker.Common;
 using Octopus.Worker.Precondition;

@@ -5,7 +5,7 @@ using Octopus.Core.Packages;
 using Octopus.Core.Resources.Versioning;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Util;
-using Octopus.Shared.Variables;
+using Octopus.Variables.Special;
 using Octopus.Worker.Scripting;
 
 namespace Octopus.Worker.Common

@@ -16,7 +16,7 @@ using Octopus.Shared.Scripts;
 using Octopus.Shared.Security;
 using Octopus.Shared.Tasks;
 using Octopus.Shared.Util;
-using Octopus.Shared.Variables;
+using Octopus.Variables.Special;
 using Octopus.Time;
 using Octopus.Worker.Common;
 using Octopus.Worker.OfflineDrop.Journal;

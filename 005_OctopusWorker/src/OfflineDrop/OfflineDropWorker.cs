@@ -10,7 +10,7 @@ using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Scripts;
 using Octopus.Shared.Tasks;
 using Octopus.Shared.Util;
-using Octopus.Shared.Variables;
+using Octopus.Variables.Special;
 using Octopus.Shared.Versioning;
 using Octopus.Time;
 using Octopus.Worker.Common;

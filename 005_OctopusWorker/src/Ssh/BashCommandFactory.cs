@@ -15,7 +15,7 @@ using Octopus.Shared.Contracts;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Tasks;
 using Octopus.Shared.Util;
-using Octopus.Shared.Variables;
+using Octopus.Variables.Special;
 using Octopus.Worker.Common;
 using Octopus.Worker.Scripting;
 using Octopus.Worker.Scripting.Bootstrappers;

@@ -8,7 +8,7 @@ using Octopus.Shared.BuiltInFeed;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Packages;
 using Octopus.Shared.Util;
-using Octopus.Shared.Variables;
+using Octopus.Variables.Special;
 using Octopus.Worker.Scripting;
 
 namespace Octopus.Worker.Tentacles

@@ -14,7 +14,7 @@ using Octopus.Core.Resources;
 using Octopus.Shared.Contracts;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Tasks;
-using Octopus.Shared.Variables;
+using Octopus.Variables.Special;
 using Octopus.Worker.Common;
 using Octopus.Worker.Scripting;
 using Octopus.Worker.Scripting.Bootstrappers;

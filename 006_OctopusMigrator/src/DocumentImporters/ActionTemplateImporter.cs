@@ -4,7 +4,7 @@ using Octopus.Core.Model;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Validation;
 using Octopus.Migrator.ImportProcess;
-using Octopus.Shared.Variables;
+using Octopus.Variables.Special;
 
 namespace Octopus.Migrator.DocumentImporters
 {

@@ -7,7 +7,7 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Validation;
 using Octopus.Migrator.ImportProcess;
 using Octopus.Shared.Util;
-using Octopus.Shared.Variables;
+using Octopus.Variables.Special;
 using Nevermore;
 
 namespace Octopus.Migrator.DocumentImporters

@@ -25,7 +25,7 @@ using Octopus.Core.WebPortal;
 using Octopus.Diagnostics;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Util;
-using Octopus.Shared.Variables;
+using Octopus.Variables.Special;
 using Octopus.Time;
 
 namespace Octopus.Migrator.ExportProcess

@@ -1,7 +1,7 @@
 using System;
 using Newtonsoft.Json;
 using Nevermore.Contracts;
-using Octopus.Shared.Model;
+using Octopus.Core.Model;
 
 namespace Octopus.Migrator.ExportProcess
 {

@@ -46,7 +46,7 @@ using Octopus.Shared.Configuration;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.MultiTenancy;
 using Octopus.Shared.Util;
-using Octopus.Shared.Variables;
+using Octopus.Variables.Special;
 using Feed = Octopus.Core.Model.Feed.Feed;
 using ProjectGroup = Octopus.Core.Model.Projects.ProjectGroup;
 using Release = Octopus.Core.Model.Projects.Release;

@@ -7,7 +7,7 @@ using Nevermore.Contracts;
 using Octopus.Core.Resources;
 using Octopus.Core.Resources.Settings;
 using Octopus.Core.Resources.StepTemplates;
-using Octopus.Shared.Model;
+using Octopus.Core.Model;
 
 namespace Octopus.Core.Model.Feed
 {

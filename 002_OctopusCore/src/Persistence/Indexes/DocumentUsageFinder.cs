@@ -14,7 +14,7 @@ using Octopus.Core.Model.Users;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Persistence.Deletion;
 using Octopus.Core.RelationalStorage;
-using Octopus.Shared.Variables;
+using Octopus.Variables.Special;
 
 namespace Octopus.Core.Persistence.Indexes
 {

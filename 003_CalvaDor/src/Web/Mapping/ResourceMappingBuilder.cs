@@ -15,7 +15,7 @@ using Octopus.Data.Resources.Attributes;
 using CalvaDor.Extensibility.HostServices.Mapping;
 using CalvaDor.Web.Routes;
 using CalvaDor.Web.Infrastructure.Spaces;
-using Octopus.Shared.Model;
+using Octopus.Core.Model;
 using Octopus.Shared.Util;
 
 namespace CalvaDor.Web.Mapping

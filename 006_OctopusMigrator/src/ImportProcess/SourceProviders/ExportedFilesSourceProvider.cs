@@ -7,7 +7,7 @@ using Octopus.Core.Security.MasterKey;
 using Octopus.Diagnostics;
 using Octopus.Migrator.ImportProcess.TaskLogs;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Model;
+using Octopus.Core.Model;
 using Octopus.Shared.Util;
 
 namespace Octopus.Migrator.ImportProcess.SourceProviders

@@ -3,7 +3,7 @@ using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Security.MasterKey;
-using Octopus.Shared.Model;
+using Octopus.Core.Model;
 using System.Linq;
 using System.Reflection;
 

@@ -16,7 +16,7 @@ using Octopus.Migrator.ImportProcess.TaskLogs;
 using Octopus.Migrator.Pipeline;
 using Octopus.Shared;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Model;
+using Octopus.Core.Model;
 
 namespace Octopus.Migrator.ImportProcess.SourceProviders
 {

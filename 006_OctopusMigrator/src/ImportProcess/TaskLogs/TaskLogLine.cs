@@ -1,5 +1,5 @@
 using Octopus.Core.Model.Logging;
-using Octopus.Shared.Model;
+using Octopus.Core.Model;
 using Octopus.Shared.Util;
 
 namespace Octopus.Migrator.ImportProcess.TaskLogs

@@ -1,7 +1,7 @@
 using Newtonsoft.Json;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Resources.Accounts;
-using Octopus.Shared.Model;
+using Octopus.Core.Model;
 
 namespace Octopus.Core.Model.Environments.Accounts
 {

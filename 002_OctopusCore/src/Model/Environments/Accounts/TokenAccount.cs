@@ -1,5 +1,5 @@
 using Octopus.Core.Variables;
-using Octopus.Shared.Model;
+using Octopus.Core.Model;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Resources.Accounts;
 

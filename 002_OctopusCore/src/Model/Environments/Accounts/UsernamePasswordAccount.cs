@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 using Octopus.Core.Variables;
-using Octopus.Shared.Model;
+using Octopus.Core.Model;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Resources.Accounts;
 
