@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using FluentValidation;
-using Octopus.Extensibility.Actions.Sashimi;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ServiceMessages;
 
@@ -25,7 +24,7 @@ namespace Octopus.Core.Accounts
         public IValidator Validator { get; } = new GenericOidcAccountValidator();
         public IMapAccountDetails Mapper { get; } = new GenericOidcAccountDetailsMapper();
 
-        public IEnumerable<(string Description, object Data)> GetFeatureUsage(IAccountMetricContext context)
+        public IEnumerable<(string Name, object Value)> GetFeatureUsage(IAccountMetricContext context)
         {
             // Reports the number of generic OIDC account details visible through the metric
             // context.

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Newtonsoft.Json;
-using Octopus.Extensibility.Actions.Sashimi;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 using Octopus.TinyTypes;

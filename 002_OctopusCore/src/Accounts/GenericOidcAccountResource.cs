@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Octopus.Extensibility.Actions.Sashimi;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 
 namespace Octopus.Core.Accounts;

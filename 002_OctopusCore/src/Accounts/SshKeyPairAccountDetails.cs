@@ -11,7 +11,7 @@ namespace Octopus.Core.Accounts;
 /// </summary>
 public class SshKeyPairAccountDetails : AccountDetails
 {
-    public override AccountType AccountType => Octopus.Extensibility.Actions.Sashimi.AccountTypes.SshKeyPairAccountType;
+    public override AccountType AccountType => AccountTypes.SshKeyPairAccountType;
     public string Username { get; init; }
 
     public SensitiveString PrivateKeyFile { get; init; }

@@ -1,6 +1,5 @@
 #nullable enable
 using System.ComponentModel.DataAnnotations;
-using Octopus.Extensibility.Actions.Sashimi;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 using CalvaDor.MessageContracts;
 

@@ -28,7 +28,7 @@ namespace Octopus.Core.Accounts
         }
 
         public SensitiveString Token { get; init; }
-        public override AccountType AccountType => Octopus.Extensibility.Actions.Sashimi.AccountTypes.TokenAccountType;
+        public override AccountType AccountType => AccountTypes.TokenAccountType;
 
         public override IEnumerable<Variable> ContributeVariables()
         {

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using Octopus.Extensibility.Actions.Sashimi;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 using CalvaDor.MessageContracts;
 

@@ -15,7 +15,7 @@ namespace Octopus.Core.Accounts
     /// </summary>
     public class UsernamePasswordAccountDetails : AccountDetails, IExpandVariableForAccountDetails
     {
-        public override AccountType AccountType => Octopus.Extensibility.Actions.Sashimi.AccountTypes.UsernamePasswordAccountType;
+        public override AccountType AccountType => AccountTypes.UsernamePasswordAccountType;
         public string Username { get; init; }
         public SensitiveString Password { get; init; }
 
@@ -81,7 +81,7 @@ namespace Octopus.Core.Accounts
             Password = new SensitiveValue();
         }
 
-        public override AccountType AccountType => Octopus.Extensibility.Actions.Sashimi.AccountTypes.UsernamePasswordAccountType;
+        public override AccountType AccountType => AccountTypes.UsernamePasswordAccountType;
         
         [System.ComponentModel.DataAnnotations.Required(ErrorMessage = "Please provide a username.")]
         public string Username { get; set; }

@@ -20,7 +20,7 @@ using Octopus.Core.Orchestration;
 using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Orchestration.ServerTasks.Rules.WhenAServerTaskIsStarted;
 using Octopus.Core.Persistence;
-using Octopus.Extensibility.Actions.Sashimi;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.Constants;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartExecution;

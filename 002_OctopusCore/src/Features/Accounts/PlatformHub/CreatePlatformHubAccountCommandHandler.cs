@@ -7,7 +7,6 @@ using Octopus.Core.Model.Accounts.PlatformHub;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Slugs;
 using Octopus.Core.Validation;
-using Octopus.Extensibility.Actions.Sashimi;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Sashimi.AzureCloudService;
 using CalvaDor.Extensibility.Sashimi.Extensions;

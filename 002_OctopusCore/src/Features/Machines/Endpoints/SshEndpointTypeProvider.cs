@@ -8,7 +8,6 @@ using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Machines.Endpoints;
 using Octopus.Core.Persistence;
 using Octopus.Core.Validation;
-using Octopus.Extensibility.Actions.Sashimi;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;

@@ -49,7 +49,7 @@ namespace Octopus.Core.Model.Machines.DeploymentTargets
         public IEnumerable<AccountType> SupportedAccountTypes { get; }
         public ICreateTargetServiceMessageHandler? CreateTargetServiceMessageHandler => null;
 
-        public IEnumerable<(string Usage, dynamic Value)> GetFeatureUsage(IEndpointMetricContext context)
+        public IEnumerable<(string, object)> GetFeatureUsage(IEndpointMetricContext context)
         {
             var stepPackageEndpoints = context.GetEndpoints<StepPackageEndpoint>()
                 .Where(x => x.DeploymentTargetTypeId == stepPackage.Identifier.Id);

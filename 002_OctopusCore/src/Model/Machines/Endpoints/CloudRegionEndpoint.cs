@@ -19,7 +19,7 @@ public partial class CloudRegionEndpoint : Endpoint, IRunsOnAWorker, IDeepClonea
     /// <summary>
     /// Reports the default worker pool as related only when one is set; empty yields nothing.
     /// </summary>
-    public override IEnumerable<(string Id, DocumentType DocumentType)> GetRelatedDocuments()
+    public override IEnumerable<(string RelatedDocumentId, DocumentType documentType)> GetRelatedDocuments()
     {
         if (!string.IsNullOrEmpty(DefaultWorkerPoolId))
         {

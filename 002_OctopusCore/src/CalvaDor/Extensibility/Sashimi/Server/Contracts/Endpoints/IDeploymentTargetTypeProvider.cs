@@ -1,0 +1,32 @@
+using Autofac;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ServiceMessages;
+using FluentValidation;
+
+namespace CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
+
+/// <summary>
+/// Makes a kind of deployment target known to the server: its type, the API resource and validator
+/// of its endpoint, the accounts it takes, its usage figures and the mapper between endpoint and
+/// resource.
+/// </summary>
+public interface IDeploymentTargetTypeProvider
+{
+    DeploymentTargetType DeploymentTargetType { get; }
+
+    Type ApiType { get; }
+
+    IValidator Validator { get; }
+
+    IEnumerable<AccountType> SupportedAccountTypes { get; }
+
+    /// <summary>
+    /// The handler that creates a target of this type from a script's service message; none unless
+    /// the type has one.
+    /// </summary>
+    ICreateTargetServiceMessageHandler? CreateTargetServiceMessageHandler => null;
+
+    IEnumerable<(string, object)> GetFeatureUsage(IEndpointMetricContext context);
+
+    IMapEndpoint GetMapper(ILifetimeScope lifetimeScope);
+}
