@@ -1,0 +1,35 @@
+using System.Collections.ObjectModel;
+
+namespace CalvaDor.Extensibility.HostServices.Model;
+
+/// <summary>
+/// The packages an action uses; at most one of them is the primary package (the one with no name).
+/// </summary>
+public class PackageReferenceCollection : Collection<PackageReference>
+{
+    public PackageReferenceCollection()
+    {
+    }
+
+    public PackageReferenceCollection(IEnumerable<PackageReference> packages) : base(packages.ToList())
+    {
+    }
+
+    public bool HasPrimaryPackage => this.Any(p => p.IsPrimaryPackage);
+
+    /// <summary>
+    /// The primary package, or null when the action has none.
+    /// </summary>
+    public PackageReference? PrimaryPackage => this.FirstOrDefault(p => p.IsPrimaryPackage);
+
+    /// <summary>
+    /// Puts <paramref name="packages"/> in place of all the packages held.
+    /// </summary>
+    public void ReplaceAll(IEnumerable<PackageReference> packages)
+    {
+        var replacements = packages.ToList();
+        Clear();
+        foreach (var package in replacements)
+            Add(package);
+    }
+}
