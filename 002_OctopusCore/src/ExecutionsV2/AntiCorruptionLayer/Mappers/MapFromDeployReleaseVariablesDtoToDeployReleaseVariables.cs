@@ -1,6 +1,6 @@
 using DeployReleaseVariables =
     Octopus.Core.ExecutionsV2.AntiCorruptionLayer.ExecutionsToCore.WhenAChildDeploymentIsRequested.DeployRelease.Variables;
-using MessageContracts = Octopus.Core.MessageContracts.ServiceBus.ChildDeployments;
+using ChildDeploymentContracts = Octopus.Core.MessageContracts.ServiceBus.ChildDeployments;
 
 namespace Octopus.Core.ExecutionsV2.AntiCorruptionLayer.Mappers;
 
@@ -9,7 +9,7 @@ public static class MapFromDeployReleaseVariablesDtoToDeployReleaseVariables
     /// <summary>
     /// Wraps the deployment condition in a new value while the other fields pass through unchanged.
     /// </summary>
-    public static DeployReleaseVariables Map(MessageContracts.DeployReleaseVariablesDto dto)
+    public static DeployReleaseVariables Map(ChildDeploymentContracts.DeployReleaseVariablesDto dto)
     {
         return new DeployReleaseVariables(dto.ProjectId,
             dto.PackageVersion,

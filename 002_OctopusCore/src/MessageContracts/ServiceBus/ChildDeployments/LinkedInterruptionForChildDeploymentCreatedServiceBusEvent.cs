@@ -1,0 +1,27 @@
+using CalvaDor.MessageContracts;
+using CalvaDor.MessageContracts.Features.ServerTasks;
+using CalvaDor.MessageContracts.Features.Spaces;
+
+namespace Octopus.Core.MessageContracts.ServiceBus.ChildDeployments;
+
+/// <summary>
+/// The parent's linked interruption was raised; carries its id and the ids of the child
+/// interruptions linked to it, which may be none.
+/// </summary>
+public class LinkedInterruptionForChildDeploymentCreatedServiceBusEvent : IEvent
+{
+    public LinkedInterruptionForChildDeploymentCreatedServiceBusEvent(ServerTaskId parentServerTaskId, ServerTaskId childServerTaskId, SpaceId spaceId, InterruptionId parentInterruptionId, InterruptionId[] childInterruptionIds)
+    {
+        ParentServerTaskId = parentServerTaskId;
+        ChildServerTaskId = childServerTaskId;
+        SpaceId = spaceId;
+        ParentInterruptionId = parentInterruptionId;
+        ChildInterruptionIds = childInterruptionIds;
+    }
+
+    public ServerTaskId ParentServerTaskId { get; }
+    public ServerTaskId ChildServerTaskId { get; }
+    public SpaceId SpaceId { get; }
+    public InterruptionId ParentInterruptionId { get; }
+    public InterruptionId[] ChildInterruptionIds { get; }
+}
