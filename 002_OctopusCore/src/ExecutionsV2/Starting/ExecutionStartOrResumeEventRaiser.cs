@@ -2,7 +2,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.DomainEvents;
 using Octopus.Core.Features.Runbooks.MessageContracts;
-using Octopus.Core.MessageContracts.ServiceBus.Releases;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Diagnostics;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
