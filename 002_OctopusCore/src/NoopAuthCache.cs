@@ -13,7 +13,7 @@ class NoopAuthCache : IAuthCache, IKeyedCache
    /// The key is the class name, so it stays the same across instances.
    /// </summary>
    public CacheKeyId CacheKeyId { get; } = new CacheKeyId(nameof(NoopAuthCache));
-   public void InvalidateFor(Data.Model.User.IUser user)
+   public void InvalidateFor(Octopus.Data.Model.User.IUser user)
    {
    }
 

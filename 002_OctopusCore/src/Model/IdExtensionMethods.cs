@@ -40,7 +40,7 @@ namespace Octopus.Core.Model
                 // yeah this is super hacky.
                 // this is the cleanest way I could find without Reflection-level hackery to overcome scenario where the document
                 // type doesn't have an id that's configured to be mapped
-                if (!(item is Data.Model.Configuration.IConfigurationDocument))
+                if (!(item is Octopus.Data.Model.Configuration.IConfigurationDocument))
                 {
                     throw new ArgumentException($"{item.GetType()} must have a private or public setter for its Id property");
                 }

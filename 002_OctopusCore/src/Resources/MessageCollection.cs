@@ -18,7 +18,7 @@ namespace Octopus.Core.Resources
     /// ModifyEventCollection and be stored later.
     /// </summary>
     public class ModifyEvent<TDocument, TKey> : IModifyEvent
-        where TDocument : class, Data.Model.IId<TKey>
+        where TDocument : class, Octopus.Data.Model.IId<TKey>
     {
         public ModifyEvent(Model.Events.EventBuilder<TDocument> updateEvent)
         {

@@ -13,7 +13,7 @@ namespace Octopus.Core.ExecutionsV2.Machines
         /// Each parameterless construction mints a new sequential GUID string, so two default-built
         /// ids never compare equal.
         /// </summary>
-        public ExecutionDeploymentTargetId() : this(Data.Model.SequentialGuidValueGenerator.SingleString())
+        public ExecutionDeploymentTargetId() : this(Octopus.Data.Model.SequentialGuidValueGenerator.SingleString())
         {
         }
     }

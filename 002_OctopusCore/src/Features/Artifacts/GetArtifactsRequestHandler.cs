@@ -151,6 +151,6 @@ class GetArtifactsRequestHandler : IHandleRequest<Artifacts.MessageContracts.Get
     /// Each prefix comes from the document type's table name, so these checks follow however the
     /// table names are configured.
     /// </summary>
-    string GetPrefix<TDocument>() where TDocument : Data.Model.IId<object>
+    string GetPrefix<TDocument>() where TDocument : Octopus.Data.Model.IId<object>
         => KeyCreation.GetPrefixFor<TDocument>(tableNameProvider.GetTableNameFor<TDocument>());
 }

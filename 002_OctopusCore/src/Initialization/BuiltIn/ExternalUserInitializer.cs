@@ -19,7 +19,7 @@ namespace Octopus.Core.Initialization.BuiltIn;
 
 // ReSharper disable InconsistentNaming
 [System.ComponentModel.DataAnnotations.Schema.Table("User")]
-public class UserWithExternalId : Data.Model.IId, Data.Model.IId<string>, Data.Model.ICanBePersisted
+public class UserWithExternalId : Octopus.Data.Model.IId, Octopus.Data.Model.IId<string>, Octopus.Data.Model.ICanBePersisted
 {
     /// <summary>
     /// The properties map the raw SQL columns of the User table, which are read before any

@@ -138,7 +138,7 @@ namespace Octopus.Core.Model.Docker
         /// Serialized shape of the feed's JSON column; new settings added here need adding to
         /// DeepClone too.
         /// </summary>
-        protected internal class JsonColumn : Data.Model.Cloning.IDeepCloneable<JsonColumn>
+        protected internal class JsonColumn : Octopus.Data.Model.Cloning.IDeepCloneable<JsonColumn>
         {
             public string Username { get; set; } = string.Empty;
             public SensitiveString? Password { get; set; }

@@ -2,7 +2,7 @@ using System;
 
 namespace Octopus.Core.Model.Policies
 {
-    public class MachineCleanupPolicy : Data.Model.Cloning.IDeepCloneable<MachineCleanupPolicy>
+    public class MachineCleanupPolicy : Octopus.Data.Model.Cloning.IDeepCloneable<MachineCleanupPolicy>
     {
         /// <summary>
         /// Both members are copied. A new member must be added here, or clones lose it.

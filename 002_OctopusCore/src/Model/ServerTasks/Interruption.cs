@@ -91,7 +91,7 @@ namespace Octopus.Core.Model.ServerTasks
         }
         
         public string Id { get; private set; }
-        string Data.Model.INamed.Name => Title;
+        string Octopus.Data.Model.INamed.Name => Title;
         public string Title { get; private set; }
         public InterruptionType Type { get; private set; }
         [System.ComponentModel.DataAnnotations.Schema.NotMapped]

@@ -371,7 +371,7 @@ namespace Octopus.Core.Security.Restrictions
         public static MismatchedSpaceIdException BuildMismatchedSpaceIdException(object document, string actionDescription)
         {
             var spaceId = document is IMayHaveSpace withSpace ? withSpace.SpaceId : null;
-            var documentId = document is Data.Model.IId iId ? iId.Id : null;
+            var documentId = document is Octopus.Data.Model.IId iId ? iId.Id : null;
             return new MismatchedSpaceIdException(spaceId, documentId, actionDescription);
         }
 

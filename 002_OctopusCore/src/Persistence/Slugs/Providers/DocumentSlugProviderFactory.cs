@@ -19,7 +19,7 @@ public class DocumentSlugProviderFactory : IDocumentSlugProviderFactory
     }
 
     public IDocumentSlugProvider<TDocument> GetForDocumentStore<TDocument, TKey>(
-        IDocumentStore<TDocument, TKey> documentStore) where TDocument : class, Data.Model.IId<TKey>
+        IDocumentStore<TDocument, TKey> documentStore) where TDocument : class, Octopus.Data.Model.IId<TKey>
     {
         // The given store is passed to the provider's constructor, in place of the registered
         // store.

@@ -8,7 +8,7 @@ namespace Octopus.Core.Persistence.Slugs.Providers;
 /// <summary>
 /// Assigns a unique slug built from the document's Name, only when the slug is empty.
 /// </summary>
-public class GenericSlugProvider<TDocument> : IDocumentSlugProvider<TDocument> where TDocument : class, Data.Model.IId, ICanChangeSlug
+public class GenericSlugProvider<TDocument> : IDocumentSlugProvider<TDocument> where TDocument : class, Octopus.Data.Model.IId, ICanChangeSlug
 {
     readonly IDocumentStore<TDocument, string> documentStore;
 

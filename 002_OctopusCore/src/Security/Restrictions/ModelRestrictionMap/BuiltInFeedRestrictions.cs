@@ -60,7 +60,7 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
 
     public class UnmodifiedBuiltInFeedData
     {
-        public UnmodifiedBuiltInFeedData(FeedType feedType, string username, Data.Model.SensitiveString password)
+        public UnmodifiedBuiltInFeedData(FeedType feedType, string username, Octopus.Data.Model.SensitiveString password)
         {
             FeedType = feedType;
             Username = username;
@@ -69,6 +69,6 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
 
         public FeedType FeedType { get; }
         public string Username { get; }
-        public Data.Model.SensitiveString Password { get; }
+        public Octopus.Data.Model.SensitiveString Password { get; }
     }
 }

@@ -10,7 +10,7 @@ namespace Octopus.Core.Serialization.Ocl.Documents;
 /// </summary>
 public class GitOclDocumentService(IOclFileHandlers fileHandlers) : IGitOclDocumentService
 {
-    public async Task<IReadOnlyList<TDocument>> GetAllDocuments<TDocument, TKey>(GitDocumentContext context, GitRef gitRef, IReadWriteVirtualFileSystem fileSystem, CancellationToken cancellationToken) where TDocument : class, Data.Model.IId<TKey>
+    public async Task<IReadOnlyList<TDocument>> GetAllDocuments<TDocument, TKey>(GitDocumentContext context, GitRef gitRef, IReadWriteVirtualFileSystem fileSystem, CancellationToken cancellationToken) where TDocument : class, Octopus.Data.Model.IId<TKey>
     {
         var result = await fileHandlers.GetForType<TDocument, TKey>()
             .ReadAllOclDocuments(context, gitRef, fileSystem, cancellationToken);
@@ -19,19 +19,19 @@ public class GitOclDocumentService(IOclFileHandlers fileHandlers) : IGitOclDocum
         return result.ToList();
     }
 
-    public async Task<TDocument> GetDocument<TDocument, TKey>(TKey id, GitDocumentContext context, GitRef gitRef, IReadWriteVirtualFileSystem fileSystem, CancellationToken cancellationToken) where TDocument : class, Data.Model.IId<TKey>
+    public async Task<TDocument> GetDocument<TDocument, TKey>(TKey id, GitDocumentContext context, GitRef gitRef, IReadWriteVirtualFileSystem fileSystem, CancellationToken cancellationToken) where TDocument : class, Octopus.Data.Model.IId<TKey>
     {
         return await fileHandlers.GetForType<TDocument, TKey>()
             .ReadOclDocument(id, context, gitRef, fileSystem, cancellationToken);
     }
 
-    public async Task UpdateDocument<TDocument, TKey>(TDocument document, GitDocumentContext context, IReadWriteVirtualFileSystem fileSystem, CancellationToken cancellationToken) where TDocument : class, Data.Model.IId<TKey>
+    public async Task UpdateDocument<TDocument, TKey>(TDocument document, GitDocumentContext context, IReadWriteVirtualFileSystem fileSystem, CancellationToken cancellationToken) where TDocument : class, Octopus.Data.Model.IId<TKey>
     {
         await fileHandlers.GetForType<TDocument, TKey>()
             .WriteOclDocument(document, context, fileSystem, cancellationToken);
     }
 
-    public async Task RemoveDocument<TDocument, TKey>(TDocument document, IReadWriteVirtualFileSystem fileSystem, CancellationToken cancellationToken) where TDocument : class, Data.Model.IId<TKey>
+    public async Task RemoveDocument<TDocument, TKey>(TDocument document, IReadWriteVirtualFileSystem fileSystem, CancellationToken cancellationToken) where TDocument : class, Octopus.Data.Model.IId<TKey>
     {
         await fileHandlers.GetForType<TDocument, TKey>()
             .RemoveOclDocument(document, fileSystem, cancellationToken);

@@ -59,7 +59,7 @@ namespace Octopus.Core.Features.Scim._2._0
             // changes always have a target.
             if (identity == null)
             {
-                identity = new Data.Model.User.Identity(identityProviderName);
+                identity = new Octopus.Data.Model.User.Identity(identityProviderName);
                 identities.Add(identity);
             }
 
@@ -107,11 +107,11 @@ namespace Octopus.Core.Features.Scim._2._0
                     throw new NotSupportedException($"The attribute '{operation.Path.Attribute}' and operation '{operation.Op}' is not supported.");
                 }
             }
-            Data.Model.User.IUser createdUser;
+            Octopus.Data.Model.User.IUser createdUser;
 
             try
             {
-                createdUser = await mediator.Do<ModifyUserInternalCommand, Data.Model.User.IUser>(modifyUserCommand, cancellationToken);
+                createdUser = await mediator.Do<ModifyUserInternalCommand, Octopus.Data.Model.User.IUser>(modifyUserCommand, cancellationToken);
             }
             catch (DomainException ex) when (ex.Message.StartsWith("This username has already been taken") || ex.Message.StartsWith("A user with a matching external login already exists."))
             {
@@ -138,7 +138,7 @@ namespace Octopus.Core.Features.Scim._2._0
         /// Required attributes accept only Replace; Add and Remove return false, and the caller
         /// reports that as not supported.
         /// </summary>
-        private static bool TryPatchRequiredSingleValueAttribute<T>(PatchOperation operation, ModifyUserInternalCommand modifyUserCommand, Data.Model.User.Identity providerIdentity, Func<ModifyUserInternalCommand, Data.Model.User.Identity, T, bool> replaceValue)
+        private static bool TryPatchRequiredSingleValueAttribute<T>(PatchOperation operation, ModifyUserInternalCommand modifyUserCommand, Octopus.Data.Model.User.Identity providerIdentity, Func<ModifyUserInternalCommand, Octopus.Data.Model.User.Identity, T, bool> replaceValue)
         {
             var op = operation.Op;
 
@@ -156,7 +156,7 @@ namespace Octopus.Core.Features.Scim._2._0
         /// Used for optional attributes: Add, Replace and Remove all pass, and Remove passes
         /// default(T) (null for string), which clears the value.
         /// </summary>
-        private static bool TryPatchOptionalSingleValueAttribute<T>(PatchOperation operation, ModifyUserInternalCommand modifyUserCommand, Data.Model.User.Identity identity, Func<ModifyUserInternalCommand, Data.Model.User.Identity, T, bool> replaceValue)
+        private static bool TryPatchOptionalSingleValueAttribute<T>(PatchOperation operation, ModifyUserInternalCommand modifyUserCommand, Octopus.Data.Model.User.Identity identity, Func<ModifyUserInternalCommand, Octopus.Data.Model.User.Identity, T, bool> replaceValue)
         {
             // Filters such as externalId[...] are not supported for single-valued attributes.
             if (operation.Path?.Filter != null)
@@ -171,7 +171,7 @@ namespace Octopus.Core.Features.Scim._2._0
             return replaceValue(modifyUserCommand, identity, value);
         }
 
-        private static bool ReplaceExternalId(ModifyUserInternalCommand _, Data.Model.User.Identity providerIdentity, string externalId)
+        private static bool ReplaceExternalId(ModifyUserInternalCommand _, Octopus.Data.Model.User.Identity providerIdentity, string externalId)
         {
             providerIdentity.SetScimExternalId(externalId);
 
@@ -182,14 +182,14 @@ namespace Octopus.Core.Features.Scim._2._0
         /// Convert.ToBoolean takes "true" or "false" in any letter case and throws FormatException
         /// on other text, such as "1"; null gives false.
         /// </summary>
-        private bool ReplaceIsActive(ModifyUserInternalCommand modifyUserCommand, Data.Model.User.Identity identity, string isActive)
+        private bool ReplaceIsActive(ModifyUserInternalCommand modifyUserCommand, Octopus.Data.Model.User.Identity identity, string isActive)
         {
             modifyUserCommand.IsActive = Convert.ToBoolean(isActive);
 
             return true;
         }
 
-        private static bool TryPatchEmails(PatchOperation operation, ModifyUserInternalCommand modifyUserCommand, Data.Model.User.Identity providerIdentity)
+        private static bool TryPatchEmails(PatchOperation operation, ModifyUserInternalCommand modifyUserCommand, Octopus.Data.Model.User.Identity providerIdentity)
         {
             string type = null;
             // Only a filter of the form type eq "x" is recognised; active is false when there is
@@ -235,7 +235,7 @@ namespace Octopus.Core.Features.Scim._2._0
 
         }
 
-        private static void ReplaceEmailAddress(Data.Model.User.Identity providerIdentity, string newEmailAddress)
+        private static void ReplaceEmailAddress(Octopus.Data.Model.User.Identity providerIdentity, string newEmailAddress)
         {
             // As per the RFC7644, an add operation "The target location specified by a multi-valued attribute selection path is not equal to a value selector or specifies an attribute that does not exist, the server SHALL add a new attribute value to the attribute."
             // this means that we need to handle client add E-mail attribute both when it exists and when it doesn't
@@ -247,7 +247,7 @@ namespace Octopus.Core.Features.Scim._2._0
             );
         }
 
-        private static bool ReplaceDisplayName(ModifyUserInternalCommand modifyUserInternalCommand, Data.Model.User.Identity providerIdentity, string newDisplayName)
+        private static bool ReplaceDisplayName(ModifyUserInternalCommand modifyUserInternalCommand, Octopus.Data.Model.User.Identity providerIdentity, string newDisplayName)
         {
             // As per the RFC7644, an add operation "The target location specified by a multi-valued attribute selection path is not equal to a value selector or specifies an attribute that does not exist, the server SHALL add a new attribute value to the attribute."
             // this means that we need to handle client add displayName attribute both when it exists and when it doesn't
@@ -260,7 +260,7 @@ namespace Octopus.Core.Features.Scim._2._0
             return true;
         }
 
-        private static bool ReplaceUserName(ModifyUserInternalCommand modifyUserCommand, Data.Model.User.Identity _, string newUserName)
+        private static bool ReplaceUserName(ModifyUserInternalCommand modifyUserCommand, Octopus.Data.Model.User.Identity _, string newUserName)
         {
             modifyUserCommand.Username = newUserName;
             return true;

@@ -54,7 +54,7 @@ namespace Octopus.Core.Features.Scim._2._0
             // have a target.
             if (identity == null)
             {
-                identity = new Data.Model.User.Identity(identityProviderName);
+                identity = new Octopus.Data.Model.User.Identity(identityProviderName);
                 identities.Add(identity);
             }
 
@@ -71,10 +71,10 @@ namespace Octopus.Core.Features.Scim._2._0
                 Identities = identities.ToArray()
             };
 
-            Data.Model.User.IUser createdUser;
+            Octopus.Data.Model.User.IUser createdUser;
             try
             {
-                createdUser = await mediator.Do<ModifyUserInternalCommand, Data.Model.User.IUser>(modifyUserCommand, cancellationToken);
+                createdUser = await mediator.Do<ModifyUserInternalCommand, Octopus.Data.Model.User.IUser>(modifyUserCommand, cancellationToken);
             }
             catch (DomainException ex) when (ex.Message.StartsWith("This username has already been taken") || ex.Message.StartsWith("A user with a matching external login already exists"))
             {
@@ -95,13 +95,13 @@ namespace Octopus.Core.Features.Scim._2._0
             return response;
         }
 
-        private static void ReplaceExternalId(Data.Model.User.Identity providerIdentity, string externalId)
+        private static void ReplaceExternalId(Octopus.Data.Model.User.Identity providerIdentity, string externalId)
         {
             // Not a patch, so the id is removed when no value is present
             providerIdentity.SetScimExternalId(externalId);
         }
 
-        private static void ReplaceDisplayName(Data.Model.User.Identity providerIdentity, string newDisplayName)
+        private static void ReplaceDisplayName(Octopus.Data.Model.User.Identity providerIdentity, string newDisplayName)
         {
             // Unlike the PATCH handler, updateExisting: false is passed here, so a dn claim that
             // is already there is handled differently from the email claim below.
@@ -113,7 +113,7 @@ namespace Octopus.Core.Features.Scim._2._0
             );
         }
 
-        private static void ReplaceEmailAddress(Data.Model.User.Identity providerIdentity, string newEmailAddress)
+        private static void ReplaceEmailAddress(Octopus.Data.Model.User.Identity providerIdentity, string newEmailAddress)
         {
             //Unlike other updates, if the email address is not present, we want to remove it from the identity (not just ignore it)
             providerIdentity.MergeClaim(
