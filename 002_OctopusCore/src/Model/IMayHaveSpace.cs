@@ -6,7 +6,6 @@ namespace Octopus.Core.Model
 	/// <summary>
 	/// Implemented by entities that have some space support
 	/// </summary>
-	[DebuggerDisplay("{SpaceId}")]
 	public interface IMayHaveSpace
 	{
 		/// <summary>

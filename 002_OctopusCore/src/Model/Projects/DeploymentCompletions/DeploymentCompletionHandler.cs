@@ -9,7 +9,6 @@ using Octopus.Core.Spaces;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Spaces;
-using Octopus.Data.Model.Events;
 using CalvaDor.MessageContracts.Features.Events;
 using NodaTime;
 

@@ -1,6 +1,6 @@
 using Octopus.Core.Infrastructure.DomainEvents;
 using Octopus.Core.Resources.Projects;
-using Octopus.Data.Model.Events;
+using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Events;
 
