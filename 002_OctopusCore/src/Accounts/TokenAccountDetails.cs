@@ -33,7 +33,7 @@ namespace Octopus.Core.Accounts
         public override IEnumerable<Variable> ContributeVariables()
         {
             // Throws if Token is null, since its value is read without a null check.
-            yield return new Variable(SpecialVariables.Account.Token, Token.Value, Variables.VariableType.Sensitive);
+            yield return new Variable(SpecialVariables.Account.Token, Token.Value, Octopus.Variables.VariableType.Sensitive);
         }
 
         /// <summary>
