@@ -1,6 +1,7 @@
 // Stand-in for the Tulpep.ActiveDirectoryObjectPicker library (outside code that no registry here serves): written from this program's calls.
 // Plain stand-in: the real dialog is the operating system's directory object picker, which is not rebuilt.
 // This dialog shows nothing and answers Cancel, so the caller keeps the account it has.
+using System.ComponentModel;
 using System.Windows.Forms;
 
 namespace Tulpep.ActiveDirectoryObjectPicker
@@ -42,12 +43,17 @@ namespace Tulpep.ActiveDirectoryObjectPicker
 
     public class DirectoryObjectPickerDialog : CommonDialog
     {
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
         public ObjectTypes AllowedObjectTypes { get; set; } = ObjectTypes.All;
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
         public ObjectTypes DefaultObjectTypes { get; set; } = ObjectTypes.All;
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
         public Locations AllowedLocations { get; set; } = Locations.All;
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
         public Locations DefaultLocations { get; set; } = Locations.None;
 
         /// <summary>The picked object; null until the dialog answers OK.</summary>
+        [DesignerSerializationVisibility(DesignerSerializationVisibility.Hidden)]
         public DirectoryObject? SelectedObject { get; private set; }
 
         public override void Reset()
