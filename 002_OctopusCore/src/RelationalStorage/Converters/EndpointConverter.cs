@@ -4,7 +4,6 @@ using Newtonsoft.Json.Linq;
 using Octopus.Data;
 using Octopus.Data.Model;
 using Octopus.Kubernetes;
-using Octopus.Kubernetes.Provider;
 using CalvaDor.Extensibility.JsonConverters;
 using CalvaDor.Extensibility.Sashimi.AzureAppService.Endpoints;
 using CalvaDor.Extensibility.Sashimi.AzureCloudService.Endpoints;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Machines.Endpoints;
 using Octopus.Core.Model.Machines.Workers;
-using Octopus.Kubernetes.Provider;
 using CalvaDor.Extensibility.Sashimi.AzureAppService.Endpoints;
 using CalvaDor.Extensibility.Sashimi.AzureServiceFabric.Endpoints;
 

@@ -12,7 +12,7 @@ using CalvaDor.Extensibility.Mediator;
 namespace CalvaDor.Grpc.ArgoCDGateway.Services;
 
 public class PruneApplicationsService(IMediator mediator)
-    : ArgoCD.Gateway.MessageContracts.PruneApplicationsService.PruneApplicationsServiceBase
+    : Octopus.ArgoCD.Gateway.MessageContracts.PruneApplicationsService.PruneApplicationsServiceBase
 {
     public override async Task<PruneApplicationsResponse> PruneStaleApplications(
         PruneApplicationsRequest request,

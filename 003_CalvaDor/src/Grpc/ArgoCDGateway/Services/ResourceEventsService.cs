@@ -11,7 +11,7 @@ namespace CalvaDor.Grpc.ArgoCDGateway.Services;
 public class ResourceEventsService(
     IHostApplicationLifetime hostApplicationLifetime,
     IUnaryStreamConnectionManager<GetResourceEventsResponse, GetResourceEventsRequest> connectionManager)
-    : ArgoCD.Gateway.MessageContracts.ResourceEventsService.ResourceEventsServiceBase
+    : Octopus.ArgoCD.Gateway.MessageContracts.ResourceEventsService.ResourceEventsServiceBase
 {
     public override async Task GetResourceEvents(IAsyncStreamReader<GetResourceEventsResponse> requestStream,
         IServerStreamWriter<GetResourceEventsRequest> responseStream, ServerCallContext context)
