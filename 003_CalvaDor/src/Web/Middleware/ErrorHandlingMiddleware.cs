@@ -249,7 +249,7 @@ namespace CalvaDor.Web.Middleware
                 HelpLink = e.HelpLink
             };
             apiErrorMapper.Register<StreamConnectionNotFoundException>(exceptionWithHelpLink);
-            apiErrorMapper.Register<KubernetesMonitorConnectionNotFoundException>(exceptionWithHelpLink);
+            apiErrorMapper.Register<MonitorConnectionNotFoundException>(exceptionWithHelpLink);
 
             apiErrorMapper.Register<DockerOAuthException>(e => new ErrorInfo(e.Message, ErrorKind.Internal, ErrorSafety.Safe));
 
