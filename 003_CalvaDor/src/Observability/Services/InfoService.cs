@@ -17,10 +17,10 @@ public class InfoService : global::Octopus.Observability.MessageContracts.InfoSe
 {
     private const string KubernetesMonitorInstallationIdHeaderKey = "installation-id";
     private readonly IHostApplicationLifetime hostApplicationLifetime;
-    private readonly IStreamConnectionManager<GetInfoRequest, GetInfoResponse> connectionManager;
+    private readonly IUnaryStreamConnectionManager<GetInfoRequest, GetInfoResponse> connectionManager;
 
     public InfoService(IHostApplicationLifetime hostApplicationLifetime,
-                       IStreamConnectionManager<GetInfoRequest, GetInfoResponse> connectionManager)
+                       IUnaryStreamConnectionManager<GetInfoRequest, GetInfoResponse> connectionManager)
     {
         this.hostApplicationLifetime = hostApplicationLifetime;
         this.connectionManager = connectionManager;

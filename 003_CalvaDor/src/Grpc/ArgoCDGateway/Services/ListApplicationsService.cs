@@ -16,9 +16,9 @@ namespace CalvaDor.Grpc.ArgoCDGateway.Services
         /// The type arguments are reversed relative to the RPC: responses arrive on the request
         /// stream and requests are written out.
         /// </summary>
-        private readonly IStreamConnectionManager<ListApplicationsResponse, ListApplicationsRequest> connectionManager;
+        private readonly IUnaryStreamConnectionManager<ListApplicationsResponse, ListApplicationsRequest> connectionManager;
 
-        public ListApplicationsService(IHostApplicationLifetime hostApplicationLifetime, IStreamConnectionManager<ListApplicationsResponse, ListApplicationsRequest> connectionManager)
+        public ListApplicationsService(IHostApplicationLifetime hostApplicationLifetime, IUnaryStreamConnectionManager<ListApplicationsResponse, ListApplicationsRequest> connectionManager)
         {
             this.hostApplicationLifetime = hostApplicationLifetime;
             this.connectionManager = connectionManager;
