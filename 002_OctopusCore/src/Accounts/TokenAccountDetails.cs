@@ -28,12 +28,12 @@ namespace Octopus.Core.Accounts
         }
 
         public SensitiveString Token { get; init; }
-        public override AccountType AccountType => Octopus.Extensibility.Actions.Sashimi.AccountTypes.TokenAccountType;
+        public override AccountType AccountType => AccountTypes.TokenAccountType;
 
         public override IEnumerable<Variable> ContributeVariables()
         {
             // Throws if Token is null, since its value is read without a null check.
-            yield return new Variable(SpecialVariables.Account.Token, Token.Value, Variables.VariableType.Sensitive);
+            yield return new Variable(SpecialVariables.Account.Token, Token.Value, Octopus.Variables.VariableType.Sensitive);
         }
 
         /// <summary>
