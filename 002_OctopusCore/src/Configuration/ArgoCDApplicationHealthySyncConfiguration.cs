@@ -1,5 +1,4 @@
 using System;
-using Octopus.Core.Features.ArgoCD.Applications;
 using Octopus.Core.Properties;
 
 namespace Octopus.Core.Configuration;

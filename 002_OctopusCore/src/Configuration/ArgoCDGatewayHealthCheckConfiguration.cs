@@ -1,5 +1,4 @@
 using System;
-using Octopus.Core.Features.ArgoCD.Gateway.Health;
 using Octopus.Core.Properties;
 
 namespace Octopus.Core.Configuration;

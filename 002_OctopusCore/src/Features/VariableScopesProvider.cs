@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Features.ProjectTemplates;
 using Octopus.Core.Features.Projects.Channels;
-using Octopus.Core.Features.Projects.Runbooks;
 using Octopus.Core.Features.Tenants;
 using Octopus.Core.Features.TagSets;
 using Octopus.Core.Git.Schema.Exceptions;

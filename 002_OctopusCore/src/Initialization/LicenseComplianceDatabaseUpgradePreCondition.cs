@@ -1,7 +1,6 @@
 using System;
 using Octopus.Configuration;
 using Octopus.Core.Features.Licensing;
-using Octopus.Core.Features.Licensing.LicenseExpiryReporting;
 using Octopus.Diagnostics;
 
 namespace Octopus.Core.Initialization

@@ -3,8 +3,6 @@ using Newtonsoft.Json;
 using Octopus.Core.Serialization;
 using Octopus.Core.Serialization.AuditModel;
 using Octopus.Core.Serialization.ExportModel;
-using Octopus.Core.Serialization.ImportModel;
-using Octopus.Core.Serialization.ImportModel.Hooks;
 
 namespace Octopus.Core.Model;
 

@@ -1,5 +1,4 @@
 using Octopus.Core.Persistence;
-using Octopus.Core.Persistence.AzureElasticSearch.DocumentStore;
 using Octopus.Core.RelationalStorage.Converters;
 using Octopus.Data.Model;
 

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Octopus.Core.Management.Security;
 
 namespace Octopus.Core.Resources
 {

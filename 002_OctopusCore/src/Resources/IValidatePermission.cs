@@ -1,8 +1,6 @@
 using System;
 using Octopus.Core.Model.Spaces;
 using Octopus.Core.Model.Users;
-using Octopus.Core.Projects;
-using Octopus.Core.Search;
 using CalvaDor.Extensibility.Authentication.HostServices;
 using CalvaDor.Extensibility.Authentication.Permissions;
 using CalvaDor.MessageContracts.Features.Accounts;

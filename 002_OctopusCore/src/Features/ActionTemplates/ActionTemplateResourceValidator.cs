@@ -2,7 +2,6 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Model.Feeds;
 using Octopus.Core.Persistence;
 using Octopus.Core.Resources;
-using Octopus.Core.Resources.Context;
 using Octopus.Core.Validation;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Feeds;

@@ -12,7 +12,6 @@ using Octopus.Core.Model.ApprovalPolicy;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence;
-using Octopus.Core.Persistence.OctoSql;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Extensions;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Approvals.Mapping;
 using Octopus.Core.Features.Approvals.MessageContracts;
-using Octopus.Core.Features.Approvals.Resolution;
 using Octopus.Core.Persistence;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Approvals;

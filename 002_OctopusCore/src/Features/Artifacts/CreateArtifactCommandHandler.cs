@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Octopus.Core.Authorisation;
 using Octopus.Core.Features.Artifacts.MessageContracts;
 using Octopus.Core.Features.Artifacts.Mapping;
 using Octopus.Core.Model;

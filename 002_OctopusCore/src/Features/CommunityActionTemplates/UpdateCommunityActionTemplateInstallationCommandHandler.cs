@@ -5,7 +5,6 @@ using Autofac;
 using FluentValidation;
 using FluentValidation.Results;
 using CalvaDor.Extensibility.Mediator;
-using Octopus.Core.Features.Editor;
 using Octopus.Core.Features.CommunityActionTemplates.MessageContracts;
 using Octopus.Core.Mapping.Mappings.ActionTemplateMappings;
 using Octopus.Core.Model.Projects;

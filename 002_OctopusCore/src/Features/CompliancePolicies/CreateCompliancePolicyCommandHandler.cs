@@ -5,7 +5,6 @@ using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.PlatformHub;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Git;
-using Octopus.Core.Persistence.Ocl.ProcessTemplates;
 using Octopus.Core.Serialization.Ocl;
 using Octopus.Core.VersionControlSystemStorage;
 using CalvaDor.Extensibility.Mediator;

@@ -10,7 +10,6 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Spaces;
 using Octopus.Core.Model.TagSets;
 using Octopus.Core.Model.Tenants;
-using Octopus.Core.ReleaseSource.Octopus.PackageVersionResolution.Utils;
 using Octopus.Core.Resources;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.BuildInformation;

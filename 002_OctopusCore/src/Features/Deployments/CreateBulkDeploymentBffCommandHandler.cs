@@ -12,7 +12,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Data.Model;
-using Octopus.Core.Resources.BuiltInTasks.BulkDeployment;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.DeploymentFreeze;
 using CalvaDor.MessageContracts.Features.Tenants;

@@ -1,5 +1,4 @@
 using Autofac;
-using Octopus.Core.ApplicationSetup.Modules;
 using Octopus.Core.Features.DeploymentEnvironments;
 using Octopus.Core.Features.DeploymentSettings;
 using Octopus.Core.Features.Deployments.Mapping;
@@ -11,8 +10,6 @@ using Octopus.Core.Features.Projects.Updaters.UpdatedActionsValidators;
 using Octopus.Core.Features.RunbookProcesses.Mapping;
 using Octopus.Core.Features.Runbooks;
 using Octopus.Core.Features.Runbooks.MessageContracts;
-using Octopus.Core.Infrastructure.Data;
-using Octopus.Core.Infrastructure.Mappings;
 using Octopus.Core.Mapping.Mappings.DeploymentProcessMappings;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.ProcessTemplates;

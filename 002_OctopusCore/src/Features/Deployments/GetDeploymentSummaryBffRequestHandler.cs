@@ -4,7 +4,6 @@ using Octopus.Core.Features.Deployments.MessageContracts;
 using Octopus.Core.Features.Projects.MessageContracts;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Database;
-using Octopus.Core.Persistence.Database.EventSourcing;
 using Octopus.Core.RelationalStorage;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;

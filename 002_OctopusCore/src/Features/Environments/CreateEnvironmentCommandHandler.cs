@@ -1,6 +1,5 @@
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Environments.MessageContracts;
-using Octopus.Core.Features.Roles;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Features.TagSets;
 using Octopus.Core.Mapping.Mappings;
@@ -8,7 +7,6 @@ using Octopus.Core.Mapping.Mappings.DeploymentEnvironmentMappings;
 using Octopus.Core.Model.EnvironmentTags;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Persistence;
-using Octopus.Core.Persistence.FeatureToggles;
 using Octopus.Core.Persistence.Slugs;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;

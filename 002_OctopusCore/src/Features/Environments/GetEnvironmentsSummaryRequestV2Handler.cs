@@ -15,7 +15,6 @@ using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.TagSets;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Persistence;
-using Octopus.Core.Persistence.Query;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;

@@ -2,7 +2,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Persistence;
-using Octopus.Core.Persistence.Query;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using MessageContracts = Octopus.Core.Features.Environments.MessageContracts;

@@ -2,7 +2,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Environments.MessageContracts;
-using Octopus.Core.Features.RelationalStorageDocuments;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Lifecycles;
 using Octopus.Core.Persistence;

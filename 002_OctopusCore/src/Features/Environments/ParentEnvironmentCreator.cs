@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Projects;
-using Octopus.Core.Features.RelationalStorageDocuments;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Lifecycles;
 using Octopus.Core.Model.Lifecycles.Retention;

@@ -5,7 +5,6 @@ using Octopus.CoreUtilities.Extensions;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Variables;
-using Octopus.Core.Variables.ValueConverters;
 using Octopus.Variables;
 
 namespace Octopus.Core.Features.EphemeralEnvironments;

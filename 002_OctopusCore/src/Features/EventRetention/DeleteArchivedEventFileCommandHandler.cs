@@ -4,7 +4,6 @@ using Octopus.Core.Features.EventRetention.MessageContracts;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Security;
 using Octopus.Core.Model.Exceptions;
-using Octopus.Core.Features.TaskEvents;
 using Octopus.Core.Security.Permissions;
 using Octopus.Core.Spaces;
 using Octopus.Core.Threading;
@@ -13,7 +12,6 @@ using CalvaDor.MessageContracts.Features.Spaces;
 using Octopus.Shared.Util;
 using Octopus.Core.Configuration;
 using Serilog;
-using Octopus.Core.Smtp;
 using Octopus.Time;
 
 namespace Octopus.Core.Features.EventRetention;

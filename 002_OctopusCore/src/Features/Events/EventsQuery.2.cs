@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Octopus.Core.Diagnostics;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Tags;
-using Octopus.Core.Mapping.Mappings.DocumentSummaryMappings;
 using Octopus.Core.Model;
 using Octopus.Core.Persistence;
 using Octopus.Core.RelationalStorage;

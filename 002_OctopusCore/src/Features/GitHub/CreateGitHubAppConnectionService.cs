@@ -7,7 +7,6 @@ using Octokit;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.GitHub.MessageContracts;
 using Octopus.Core.Features.GitHub.Settings;
-using Octopus.Core.Investigations;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.GitHub;
 using Octopus.Core.Persistence;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Octokit;
 using Octopus.Core.Features.GitHub.AppClientContracts;
 using Octopus.Core.Features.GitHub.MessageContracts;
-using Octopus.Core.Features.GitHub.MessageContracts.RequestHandling;
 using Octopus.Core.Model.GitHub;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Octokit;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.GitHub.MessageContracts;
-using Octopus.Core.Features.GitHub.MessageContracts.RequestHandling;
 using Octopus.Core.Model.GitHub;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Microsoft.IdentityModel.JsonWebTokens;
 using Microsoft.IdentityModel.Tokens;
 using Octopus.Core.Features.Licensing;
-using Octopus.Core.Features.License.Checker.Extensions;
 using Octopus.Core.Features.GitHub.MessageContracts;
 using Octopus.Core.Infrastructure.Signing;
 using Octopus.Time;

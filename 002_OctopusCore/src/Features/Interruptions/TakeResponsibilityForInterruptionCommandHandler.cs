@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Interruptions.MessageContracts;
 using Octopus.Core.Features.Users.Mapping;
-using Octopus.Core.Features.WebPortal.NowServing;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.ServerTasks;

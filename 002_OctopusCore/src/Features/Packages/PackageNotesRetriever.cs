@@ -5,7 +5,6 @@ using Microsoft.Extensions.Caching.Memory;
 using Octopus.Core.Model.Feeds;
 using Octopus.Core.Packages;
 using Octopus.Core.Persistence;
-using Octopus.Core.Retriable;
 using Octopus.Versioning;
 using Serilog;
 

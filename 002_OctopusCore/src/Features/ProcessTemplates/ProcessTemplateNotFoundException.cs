@@ -5,7 +5,6 @@ using Octopus.Core.Model.Feeds;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.ProcessTemplates;
 using Octopus.Core.Persistence;
-using Octopus.Core.Validation.Exceptions;
 
 namespace Octopus.Core.Features.ProcessTemplates;
 

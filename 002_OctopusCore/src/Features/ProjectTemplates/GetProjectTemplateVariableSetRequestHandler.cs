@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Octopus.Core.Features.ProjectTemplates.Mapping;
 using Octopus.Core.Features.ProjectTemplates.MessageContracts;
 using Octopus.Core.Git;
 using Octopus.Core.Model.ExecutionsV2;

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Projects.Mapping;
-using Octopus.Core.Features.ProjectTemplates.Mapping;
 using Octopus.Core.Features.ProjectTemplates.MessageContracts;
 using Octopus.Core.Git;
 using Octopus.Core.Mapping.Mappings.SpaceMappings;

@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Linq.Expressions;
 using Octopus.Core.Extensions;
-using Octopus.Core.Features.Filtering;
 using Octopus.Core.Model.Projects.ProjectTrigger;
 using Octopus.Core.Resources;
 using Octopus.Core.Resources.Triggers;

@@ -1,9 +1,7 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Octopus.Core.Features.Receipts.Cleanup.DelayedDelete;
 using Octopus.Core.Features.Releases.MessageContracts;
-using Octopus.Core.Infrastructure.DelayedDelete;
 using Octopus.Core.Infrastructure.DomainEvents;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Releases;

@@ -6,10 +6,8 @@ using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Orchestration;
 using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Persistence;
-using Octopus.Core.Persistence.Specifications;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks;
 using Octopus.Core.Model.Projects;
-using Octopus.Core.Orchestration.ServerTasks.ExecutionContext;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.Projects;
 

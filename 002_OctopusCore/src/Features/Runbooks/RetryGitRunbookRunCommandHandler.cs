@@ -7,7 +7,6 @@ using Octopus.Core.Features.Runbooks.Mapping;
 using Octopus.Core.Features.Runbooks.Telemetry;
 using Octopus.Core.Git;
 using Octopus.Core.Git.Repositories;
-using Octopus.Core.Git.Repositories.References;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects;

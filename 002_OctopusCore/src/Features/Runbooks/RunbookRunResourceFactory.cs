@@ -4,7 +4,6 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Threading;
 using System.Threading.Tasks;
-using Octopus.Core.Features.Projects.Runbooks;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Features.Variables;
 using Octopus.Core.Model.Channels;

@@ -1,6 +1,5 @@
 using Autofac;
 using Octopus.Core.Diagnostics;
-using Octopus.Core.Diagnostics.Logging.FileProvider;
 using Octopus.Core.Features.Scim._2._0;
 using Octopus.Core.Features.Scim.Metrics;
 

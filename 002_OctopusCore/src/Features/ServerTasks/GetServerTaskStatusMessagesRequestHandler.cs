@@ -6,7 +6,6 @@ using Octopus.Core.Mapping.Mappings.ServerTaskMappings;
 using Octopus.Core.Features.ServerTasks.MessageContracts;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Persistence;
-using Octopus.Core.Resources.Tasks;
 using CalvaDor.Extensibility.Mediator;
 
 namespace Octopus.Core.Features.ServerTasks

@@ -2,7 +2,6 @@ using System.IO;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Icons;
 using Octopus.Core.Features.Spaces.MessageContracts;
-using Octopus.Core.Features.Validation;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Artifacts;
 using Octopus.Core.Model.Spaces;

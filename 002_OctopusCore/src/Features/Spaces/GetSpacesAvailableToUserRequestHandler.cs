@@ -1,5 +1,4 @@
 using Octopus.Core.Extensions;
-using Octopus.Core.Features.Validation;
 using Octopus.Core.Mapping.Mappings.SpaceMappings;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Spaces;

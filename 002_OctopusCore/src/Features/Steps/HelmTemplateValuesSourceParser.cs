@@ -1,7 +1,6 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Octopus.Core.Extensions;
-using Octopus.Core.Features.Steps.TemplateValuesSources;
 using Octopus.Variables;
 using Serilog;
 

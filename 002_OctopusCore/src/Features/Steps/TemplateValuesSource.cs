@@ -1,4 +1,3 @@
-using Octopus.Core.Features.Steps.TemplateValuesSources;
 
 namespace Octopus.Core.Features.Steps;
 

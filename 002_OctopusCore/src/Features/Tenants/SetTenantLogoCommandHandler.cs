@@ -1,7 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Features.Tenants.MessageContracts;
-using Octopus.Core.Infrastructure.MappableFile;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Artifacts;
 using Octopus.Core.Model.Exceptions;

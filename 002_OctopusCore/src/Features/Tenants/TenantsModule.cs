@@ -1,11 +1,8 @@
 using Octopus.Core.Features.Tenants.Bff;
-using Octopus.Core.Features.Tenants.ExecutionsTable;
 using Octopus.Core.Features.Tenants.Mapping;
 using Octopus.Core.Features.Tenants.Variables;
 using Octopus.Core.Features.Tenants.Variables.Validation;
-using Octopus.Core.Features.Variables.Resource;
 using Octopus.Core.Features.Tags;
-using Octopus.Core.Json;
 using Module = Autofac.Module;
 
 namespace Octopus.Core.Features.Tenants;

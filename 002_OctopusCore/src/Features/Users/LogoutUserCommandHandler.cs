@@ -1,7 +1,6 @@
 using Octopus.Core.Authentication;
 using Octopus.Core.Features.Users.MessageContracts;
 using Octopus.Core.Infrastructure.DomainEvents;
-using Octopus.Core.Infrastructure.Server;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Users;
 

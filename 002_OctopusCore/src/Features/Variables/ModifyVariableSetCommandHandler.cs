@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Variables.Mapping;
 using Octopus.Core.Features.Variables.MessageContracts;
-using Octopus.Core.Infrastructure.Queries;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Variables;

@@ -7,10 +7,8 @@ using Octopus.Core.Features.Spaces;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
 using Octopus.Core.Model.Variables;
-using Octopus.Core.Resources.Mappers;
 using Octopus.Core.Security.Permissions;
 using Octopus.Core.Spaces;
-using Octopus.Core.Spaces.Model;
 using Octopus.Variables;
 
 namespace Octopus.Core.Features.Variables;

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Extensions;
 using Octopus.Core.Infrastructure.BackgroundServices;
-using Octopus.Core.Infrastructure.Locking;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Spaces;
 using Octopus.Core.Persistence;

@@ -1,7 +1,6 @@
 using Autofac;
 using Octopus.Core.Git;
 using Octopus.Core.Infrastructure.Caching;
-using Octopus.Core.Infrastructure.Data;
 using Octopus.Core.Modules;
 using Octopus.Core.RelationalStorage;
 using Serilog;

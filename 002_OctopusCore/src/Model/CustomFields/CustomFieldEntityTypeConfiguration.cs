@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
-using Octopus.Core.Infrastructure.Data.EntityFramework.EntityTypeConfigurations;
 
 namespace Octopus.Core.Model.CustomFields;
 

@@ -5,8 +5,6 @@ using Octopus.Core.Packages;
 using Octopus.Core.RelationalStorage;
 using Nevermore.Contracts;
 using Octopus.Core.Resources;
-using Octopus.Core.Resources.Settings;
-using Octopus.Core.Resources.StepTemplates;
 using Octopus.Shared.Model;
 
 namespace Octopus.Core.Model.Feed

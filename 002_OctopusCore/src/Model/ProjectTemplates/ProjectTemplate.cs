@@ -1,4 +1,3 @@
-using Octopus.Core.Infrastructure.VersionControl;
 using Octopus.Core.Model.Icons;
 using Octopus.Core.Validation;
 using Octopus.Data.Model;

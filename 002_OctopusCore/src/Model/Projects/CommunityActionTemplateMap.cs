@@ -1,5 +1,4 @@
 using Nevermore.Mapping;
-using Octopus.Core.Support.Projects;
 
 namespace Octopus.Core.Model.Projects
 {

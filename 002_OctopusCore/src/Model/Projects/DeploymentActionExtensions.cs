@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Octopus.Core.Constants.Azure;
 using Octopus.Core.Resources;
 using Octopus.Core.Variables;
 

@@ -1,6 +1,5 @@
 using System;
 using Nevermore.Mapping;
-using Octopus.Core.Constants.Projects;
 
 namespace Octopus.Core.Model.Projects
 {

@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using System.Text;
-using Octopus.Core.Infrastructure.Json;
 using Octopus.Data.Model.Cloning;
 using CalvaDor.MessageContracts.Features.Feeds;
 using Octopus.Variables;

@@ -1,5 +1,4 @@
 using System.Text;
-using Octopus.Core.Infrastructure.Json;
 using Octopus.Data.Model.Cloning;
 using Octopus.Variables;
 

@@ -1,4 +1,3 @@
-using Octopus.Core.Infrastructure.ResourceAccess;
 using Octopus.Core.Model.Exceptions;
 
 namespace Octopus.Core.Model.Projects;

@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using Octopus.Core.Infrastructure.Serialization.JsonNet;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Serialization;
 using CalvaDor.MessageContracts.Features.Projects;

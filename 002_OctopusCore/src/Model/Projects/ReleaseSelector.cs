@@ -11,8 +11,6 @@ using Octopus.Core.Model.Projects.Steps;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Persistence;
 using Octopus.Core.RelationalStorage;
-using Octopus.Core.RelationalStorage.DataModel;
-using Octopus.Core.RelationalStorage.Persistence.DataModel;
 using Octopus.Core.Util;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Data.Model;

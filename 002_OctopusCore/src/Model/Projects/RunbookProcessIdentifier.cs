@@ -2,7 +2,6 @@ using System;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Octopus.Core.Persistence;
-using Octopus.Core.Serialization.Services;
 using CalvaDor.Extensibility.JsonConverters;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Git;

@@ -4,7 +4,6 @@ using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Newtonsoft.Json;
 using Octopus.Core.Features.SampleProjects.MessageContracts;
 using Octopus.Core.Model.Projects;
-using Octopus.Core.Resources.SampleProjects;
 using Octopus.Data.Model;
 using Octopus.Data.Model.Versioned;
 using CalvaDor.MessageContracts.Features.Projects;

@@ -1,4 +1,3 @@
-using Octopus.Core.Features.DomainEvents;
 
 namespace Octopus.Core.Model.ServerTaskApproval
 {

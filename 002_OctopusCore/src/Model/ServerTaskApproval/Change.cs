@@ -1,5 +1,4 @@
 using System;
-using Octopus.Core.Features.ServerTaskApprovalConnections.MessageContracts;
 using Octopus.Data.Model;
 using Octopus.Data.Model.Cloning;
 using Octopus.Data.Model.Equatable;

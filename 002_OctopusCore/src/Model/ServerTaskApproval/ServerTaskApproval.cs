@@ -1,6 +1,4 @@
 using System;
-using Octopus.Core.Features.DomainEvents;
-using Octopus.Core.Features.ServerTaskApprovalConnections.MessageContracts;
 using Octopus.Core.Features.Spaces;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Persistence.Auditing;

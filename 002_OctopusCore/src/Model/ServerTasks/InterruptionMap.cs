@@ -1,7 +1,6 @@
 using System;
 using Nevermore.Contracts;
 using Nevermore.Mapping;
-using Octopus.Core.Constants.ServerTask;
 using Octopus.Core.Model.Projects;
 
 namespace Octopus.Core.Model.ServerTasks

@@ -4,7 +4,6 @@ using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Microsoft.IdentityModel.Tokens;
 using Octopus.Core.Infrastructure.Signing;
 using Octopus.Core.Persistence.Auditing;
-using Octopus.Core.ProjectExport;
 using Octopus.Data.Model;
 using CalvaDor.MessageContracts.Features.SupportRequests;
 using Octopus.Time;

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel.DataAnnotations.Schema;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
-using Octopus.Core.Feature.Toggle;
 using Octopus.Core.Persistence.Auditing;
 using Octopus.Data.Model;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;

@@ -5,7 +5,6 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Resources;
 using Octopus.Core.Serialization.ExportModel;
-using Octopus.Core.Serialization.ImportModel;
 using Octopus.Data.Model.User;
 using Octopus.Data.Storage.User;
 using CalvaDor.MessageContracts.Features.Spaces;

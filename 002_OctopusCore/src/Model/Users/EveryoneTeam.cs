@@ -1,5 +1,4 @@
 using Octopus.Core.Model.Users;
-using Octopus.Core.Serialization.ImportModel;
 using Octopus.Data.Model.User;
 using Octopus.Data.Storage.User;
 using CalvaDor.MessageContracts.Features.Spaces;

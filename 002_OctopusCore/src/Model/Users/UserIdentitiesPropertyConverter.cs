@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Octopus.Core.Serialization.AuditModel;
 using Octopus.Core.Serialization.ExportModel;
-using Octopus.Core.Serialization.IdentityExportAuditModel;
 using Octopus.Data.Model.User;
 
 namespace Octopus.Core.Model.Users

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Model.Docker;
-using Octopus.Core.Packages.Docker.Models;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using Octopus.Variables;
 using Octopus.Versioning;

@@ -6,7 +6,6 @@ using System.Linq.Expressions;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Diagnostics;
-using Octopus.Core.Exceptions;
 using Octopus.Core.Extensions;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Environments;

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Octopus.Core.Extensions;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Projects;
-using Octopus.Core.Persistence.Specifications;
 using Octopus.Data.Model;
 using CalvaDor.MessageContracts.Git;
 

@@ -1,5 +1,4 @@
 using System;
-using Octopus.Core.Routes.Extensions;
 
 namespace Octopus.Core.Routes.Api
 {

@@ -1,6 +1,5 @@
 using Octopus.Core.Extensions;
 using Octopus.Core.Model.Projects;
-using Octopus.Core.Routes.Api.LinkObjects;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Git;

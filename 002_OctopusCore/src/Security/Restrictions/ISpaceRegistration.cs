@@ -2,7 +2,6 @@ using System.Linq.Expressions;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Security.Permissions;
-using Octopus.Core.Security.Restrictions.ConventionalRestrictions;
 using Octopus.Core.Startup;
 using Octopus.Data.Model;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;

@@ -1,7 +1,6 @@
 using Octopus.Core.Model;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Security.Permissions;
-using Octopus.Core.Security.Restrictions.ConventionalRestrictions;
 using Octopus.Data.Model;
 
 namespace Octopus.Core.Security.Restrictions

@@ -1,6 +1,5 @@
 using Octopus.Core.Model.Users;
 using Octopus.Core.Security.Permissions;
-using Octopus.Core.Security.Restrictions.ConventionalRestrictions;
 using Octopus.Data.Model;
 
 namespace Octopus.Core.Security.Restrictions

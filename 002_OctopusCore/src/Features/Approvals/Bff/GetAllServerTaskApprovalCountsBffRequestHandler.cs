@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Octopus.Core.Features.Approvals.Bff.MessageContracts;
 using Octopus.Core.Persistence; 
 using Octopus.Core.Model.ServerTaskApproval;
-using Octopus.Core.Persistence.Queries;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Approvals;
 

@@ -1,6 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using Octopus.Core.Model.Tenants;
-using Octopus.Core.Validation.ValidationAttributes;
 using Octopus.Core.Resources;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;

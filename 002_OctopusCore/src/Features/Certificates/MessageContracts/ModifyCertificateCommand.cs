@@ -1,7 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using Octopus.Core.Model.Certificates;
 using Octopus.Core.Model.Tenants;
-using Octopus.Core.Validation.ValidationAttributes;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;

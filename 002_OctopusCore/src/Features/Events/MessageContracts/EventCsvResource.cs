@@ -1,5 +1,4 @@
 using System;
-using Octopus.Core.Features.CodedTags;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Events;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;

@@ -3,7 +3,6 @@ using Octopus.Core.Features.Feeds.MessageContracts;
 using Octopus.Core.Features.Feeds.MessageContracts.CreateFeed;
 using Octopus.Core.Features.Feeds.Mapping;
 using Octopus.Core.Features.Licensing;
-using Octopus.Core.Features.Releases.MessageContracts.GetRelease;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Feeds;
 using Octopus.Core.Persistence;

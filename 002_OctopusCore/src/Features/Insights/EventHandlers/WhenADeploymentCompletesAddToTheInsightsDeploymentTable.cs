@@ -2,7 +2,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using NodaTime;
 using NodaTime.Extensions;
-using Octopus.Core.Features.Insights.Data.Queries;
 using Octopus.Core.Features.ServerTasks.MessageContracts;
 using Octopus.Core.Infrastructure.ServiceBus;
 using Octopus.Core.Model.Insights;

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using JetBrains.Annotations;
 using Octopus.Core.Features.Insights.Data;
 using Octopus.Core.Features.Insights.MetricsSeries.MessageContracts;
-using Octopus.Core.Features.Insights.ReportDataTransformation.Queries;
 using Octopus.Core.Model.Insights;
 using CalvaDor.Extensibility.Reporting.Aggregation;
 using CalvaDor.MessageContracts.Features.TagSets;

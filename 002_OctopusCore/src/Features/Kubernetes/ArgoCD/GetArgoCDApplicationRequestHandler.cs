@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Kubernetes.ArgoCD.Git;
-using Octopus.Core.Features.Kubernetes.ArgoCD.Mapping;
 using Octopus.Core.Model.GitCredentials.Spaces;
 using Octopus.Core.Model.Kubernetes.ArgoCD;
 using Octopus.Core.Persistence;

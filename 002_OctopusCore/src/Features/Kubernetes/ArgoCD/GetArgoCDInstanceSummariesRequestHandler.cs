@@ -1,6 +1,5 @@
 using System.Linq.Expressions;
 using Octopus.Core.Extensions;
-using Octopus.Core.Features.Kubernetes.ArgoCD.Mapping;
 using Octopus.Core.Features.Kubernetes.ArgoCD.MessageContracts;
 using Octopus.Core.Model.Kubernetes.ArgoCD;
 using Octopus.Core.Persistence;

@@ -1,7 +1,6 @@
 using System.Linq.Expressions;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Kubernetes.ArgoCD.Git;
-using Octopus.Core.Features.Kubernetes.ArgoCD.Mapping;
 using Octopus.Core.Features.Kubernetes.ArgoCD.MessageContracts;
 using Octopus.Core.Model.GitCredentials.Spaces;
 using Octopus.Core.Model.Kubernetes.ArgoCD;

@@ -6,7 +6,6 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Kubernetes.ArgoCD;
 using Octopus.Core.Persistence;
-using Octopus.Core.Static;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Kubernetes.ArgoCD;
 using Serilog;

@@ -3,8 +3,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Features.Projects.Bff.MessageContracts;
-using Octopus.Core.Features.Projects.Tenanted;
-using Octopus.Core.Features.Projects.Tenanted.MessageContracts;
 using Octopus.Core.Features.Tenants;
 using Octopus.Core.Infrastructure.DomainEvents;
 using Octopus.Core.Model.ProjectAndTenantConnections;

@@ -1,4 +1,3 @@
-using Octopus.Core.Features.Resources;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Variables;

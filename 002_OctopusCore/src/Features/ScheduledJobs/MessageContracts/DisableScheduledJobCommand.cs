@@ -1,4 +1,3 @@
-using Octopus.Core.Infrastructure.Json;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
 

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using Octopus.Core.Infrastructure.Json;
 using CalvaDor.MessageContracts;
 
 namespace Octopus.Core.Features.ScheduledJobs.MessageContracts

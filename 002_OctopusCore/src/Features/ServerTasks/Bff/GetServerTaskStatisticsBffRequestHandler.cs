@@ -7,8 +7,6 @@ using Octopus.Core.Features.ServerTasks.Bff.MessageContracts;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Persistence;
-using Octopus.Core.Persistence.Query;
-using Octopus.Core.Persistence.Query.Domain;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Spaces;
 using CalvaDor.Extensibility.Mediator;

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Octopus.Core.Resources.Tasks;
 using CalvaDor.MessageContracts.Attributes;
 using CalvaDor.MessageContracts.Features.Spaces;
 

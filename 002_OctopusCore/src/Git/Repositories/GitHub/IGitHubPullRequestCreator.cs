@@ -1,4 +1,3 @@
-using Octopus.Core.Features.Issues;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts.Git;
 

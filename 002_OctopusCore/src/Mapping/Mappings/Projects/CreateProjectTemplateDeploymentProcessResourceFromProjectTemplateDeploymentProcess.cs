@@ -3,7 +3,6 @@ using System.Linq;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Web.Mapping;
 using Octopus.Core.Extensions;
-using Octopus.Core.Features.Mapping;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.ProjectTemplates;
 using Octopus.Core.Resources.ProjectTemplates;

@@ -7,7 +7,6 @@ using Octopus.Core.Model.Icons;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Database.ValueConverters;
-using Octopus.Core.Persistence.IntegrityChecking.Constraints;
 using Octopus.Core.Resources;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Data.Model;

@@ -4,7 +4,6 @@ using System.ComponentModel.DataAnnotations.Schema;
 using System.Linq;
 using FluentValidation.Results;
 using Octopus.Core.Features.ServerTasks.TaskArguments;
-using Octopus.Core.FluentValidation;
 using Octopus.Core.Infrastructure.DomainEvents;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects.DebugMode;

@@ -4,7 +4,6 @@ using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Model.TaskHistory;
 using Octopus.Core.Persistence;
-using Octopus.Core.Resources.TaskHistory;
 using Octopus.Core.Spaces;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.ServerTasks;

@@ -1,6 +1,5 @@
 using System.Diagnostics.CodeAnalysis;
 using Newtonsoft.Json;
-using Octopus.Core.Null;
 using Octopus.Data.Model;
 using Octopus.Data.Model.Cloning;
 using Octopus.Core.Resources.Triggers;

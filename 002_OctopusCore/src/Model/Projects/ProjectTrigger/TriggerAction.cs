@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using Octopus.Core.Null;
 using Octopus.Data.Model;
 using Octopus.Data.Model.Cloning;
 using Octopus.Core.Resources.Triggers;

@@ -2,7 +2,6 @@ using Newtonsoft.Json;
 using Octopus.Core.Model.Git;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Serialization.Json;
-using Octopus.Core.Serialization.Json.Converters;
 
 namespace Octopus.Core.Persistence.ChangeTracking.Git
 {

@@ -1,4 +1,3 @@
-using Octopus.Core.Persistence.Database.ValueConverters.Initialization;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.RelationalStorage.Caching;
 using Octopus.Core.RelationalStorage.Converters;

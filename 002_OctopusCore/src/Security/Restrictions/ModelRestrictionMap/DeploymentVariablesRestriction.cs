@@ -1,4 +1,3 @@
-using Octopus.Core.Features.Projects.Variables;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;

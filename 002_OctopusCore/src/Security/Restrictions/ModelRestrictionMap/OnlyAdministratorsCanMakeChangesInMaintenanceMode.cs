@@ -1,4 +1,3 @@
-using Octopus.Core.Documents.Maintenance;
 using Octopus.Core.Features.Maintenance;
 using Octopus.Core.Model.Maintenance;
 using Octopus.Core.Model.Users;

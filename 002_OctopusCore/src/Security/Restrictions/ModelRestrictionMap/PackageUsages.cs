@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Runtime.CompilerServices;
 using Microsoft.EntityFrameworkCore;
-using Octopus.Core.DependencyInjection;
 using Octopus.Core.RelationalStorage;
 using CalvaDor.MessageContracts.Features.Projects;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Octopus.Core.Features.Projects.Triggers.MessageContracts;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Projects.ProjectTrigger;

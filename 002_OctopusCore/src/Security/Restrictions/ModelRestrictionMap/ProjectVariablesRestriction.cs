@@ -1,9 +1,6 @@
-using Octopus.Core.Documents.Releases;
-using Octopus.Core.Documents.Variables;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.RelationalStorage;
-using Octopus.Core.RelationalStorage.SqlExtensions.Variables;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
 using Octopus.Diagnostics;

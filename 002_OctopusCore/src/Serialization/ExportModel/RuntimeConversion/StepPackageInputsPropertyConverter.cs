@@ -1,6 +1,5 @@
 using Newtonsoft.Json.Linq;
 using Octopus.Core.Model.Projects;
-using Octopus.Core.Serialization.ExportModel.Steps;
 
 namespace Octopus.Core.Serialization.ExportModel.RuntimeConversion
 {

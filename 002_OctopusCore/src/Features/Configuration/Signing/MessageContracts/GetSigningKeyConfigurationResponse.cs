@@ -1,6 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using Octopus.Core.Resources;
-using Octopus.Core.Resources.Configuration;
 using CalvaDor.MessageContracts;
 
 namespace Octopus.Core.Features.Configuration.Signing.MessageContracts

@@ -1,6 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using Newtonsoft.Json;
-using Octopus.Core.Validation.ValidationAttributes;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
 

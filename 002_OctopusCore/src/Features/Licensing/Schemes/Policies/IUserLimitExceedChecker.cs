@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using JetBrains.Annotations;
 using Octopus.Core.Features.Licensing.LicenseKeys;
-using Octopus.Core.Infrastructure.Authentication.UserUsage;
 using Octopus.Core.Model.Users;
 using CalvaDor.Extensibility;
 

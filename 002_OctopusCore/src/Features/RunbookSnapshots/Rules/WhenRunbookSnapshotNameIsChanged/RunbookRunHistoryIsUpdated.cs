@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Features.RunbookSnapshots.MessageContracts;
 using Octopus.Core.Infrastructure.ServiceBus;
-using Octopus.Core.Infrastructure.Transactions;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Database;

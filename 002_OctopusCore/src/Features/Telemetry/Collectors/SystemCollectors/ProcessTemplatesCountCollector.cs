@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Extensions;
-using Octopus.Core.Features.Commercial;
 using Octopus.Core.Features.Telemetry.Collectors.SystemCollectors;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Configuration.PlatformHubConnection;

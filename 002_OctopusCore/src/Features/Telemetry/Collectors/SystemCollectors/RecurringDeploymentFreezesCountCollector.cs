@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Extensions;
-using Octopus.Core.Features.Commercial;
 using Octopus.Core.Features.DeploymentFreezes;
 using Octopus.Core.Features.Telemetry.Collectors.SystemCollectors;
 using Octopus.Core.Model.DeploymentFreezes;

@@ -6,15 +6,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Octopus.Core.Config;
 using Octopus.Core.Features.Telemetry.Collectors.SystemCollectors;
 using Octopus.Core.Features.Telemetry.Collectors.SpaceCollectors;
-using Octopus.Core.Features.Telemetry.TriggerHandlers;
 using Octopus.Core.Model.Events.Events;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Database;
 using Octopus.Core.RelationalStorage;
-using Octopus.Core.Sqlite;
 
 namespace Octopus.Core.Features.Telemetry.Collectors.SystemCollectors;
 

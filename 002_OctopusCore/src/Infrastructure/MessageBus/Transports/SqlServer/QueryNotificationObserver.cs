@@ -6,7 +6,6 @@ using Microsoft.Data.SqlClient;
 using Octopus.Core.Extensions;
 using Octopus.Core.Infrastructure.Persistence.RetryPolicies;
 using Octopus.Core.RelationalStorage;
-using Octopus.Core.Threading.Barrier;
 using Octopus.Diagnostics.OpenTelemetry;
 using Serilog;
 

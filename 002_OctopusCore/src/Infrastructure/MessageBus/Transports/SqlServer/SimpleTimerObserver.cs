@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
-using Octopus.Core.Threading.Barrier;
 using Serilog;
 
 namespace Octopus.Core.Infrastructure.MessageBus.Transports.SqlServer

@@ -1,12 +1,10 @@
 using System;
 using Newtonsoft.Json;
-using Octopus.Core.Features.Capabilities.Attributes;
 using Octopus.Core.Infrastructure.DomainEvents;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects.Events;
 using Octopus.Core.Resources;
 using Octopus.Core.Resources.Projects;
-using Octopus.Core.Resources.Security.Users;
 using Octopus.Core.Resources.Triggers;
 using Octopus.Core.Resources.Triggers.ScheduledTriggers;
 using Octopus.Core.Util;

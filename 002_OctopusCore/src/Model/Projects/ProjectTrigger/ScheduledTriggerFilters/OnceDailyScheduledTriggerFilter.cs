@@ -4,8 +4,6 @@ using Octopus.Core.Resources;
 using Newtonsoft.Json;
 using Octopus.Core.Resources.Projects;
 using Octopus.Core.Resources.Triggers;
-using Octopus.Core.Features.Capabilities.Attributes;
-using Octopus.Core.Resources.Security.Users;
 using CalvaDor.MessageContracts.Features.Capabilities;
 using CalvaDor.MessageContracts.Features.LifeCycles;
 using CalvaDor.MessageContracts.Features.Spaces;
@@ -13,7 +11,6 @@ using CalvaDor.MessageContracts.Features.Variables;
 using CalvaDor.MessageContracts.Features.Versioning;
 using Octopus.Versioning.Octopus;
 using Octopus.Core.Infrastructure.DomainEvents;
-using Octopus.Core.Infrastructure.Validation;
 using Octopus.Core.Model.Projects.Events;
 using Octopus.Data.Model.Cloning;
 

@@ -1,10 +1,6 @@
 using System.Linq;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence.Database.Deletion;
-using Octopus.Core.Persistence.Database.Storage;
-using Octopus.Core.Persistence.Database.Storage.Sql.Extensions;
-using Octopus.Core.Persistence.Querying.Query;
-using Octopus.Core.Persistence.Querying.Specifications;
 
 namespace Octopus.Core.Persistence.Database.Indexes.Relationships
 {

@@ -1,9 +1,6 @@
 using System.Linq;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence.Database.Deletion;
-using Octopus.Core.Persistence.Database.Storage;
-using Octopus.Core.Persistence.Querying.Query;
-using Octopus.Core.Persistence.Querying.Specifications;
 
 namespace Octopus.Core.Persistence.Database.Indexes.Relationships
 {

@@ -1,8 +1,6 @@
 using Octopus.Core.Model.GitCredentials.Spaces;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence.Database.Deletion;
-using Octopus.Core.Persistence.Database.Storage;
-using Octopus.Core.Persistence.Database.Storage.Sql.Extensions;
 
 namespace Octopus.Core.Persistence.Database.Indexes.Relationships
 {

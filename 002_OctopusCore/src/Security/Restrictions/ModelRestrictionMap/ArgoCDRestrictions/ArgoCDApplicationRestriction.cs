@@ -2,7 +2,6 @@ using Octopus.Core.Model.Kubernetes.ArgoCD;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
-using Octopus.Core.Security.Permissions.Scoping.Builders;
 using CalvaDor.MessageContracts.Features.Kubernetes.ArgoCD;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ArgoCDRestrictions;

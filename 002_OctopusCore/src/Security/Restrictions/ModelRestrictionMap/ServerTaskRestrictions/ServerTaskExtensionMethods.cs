@@ -2,9 +2,7 @@
 using Newtonsoft.Json.Linq;
 using Octopus.Core.Extensions;
 using Octopus.Core.Model.ServerTasks;
-using Octopus.Core.Resources.BuiltInTasks.Health;
 using Octopus.Core.Security.Permissions;
-using Octopus.Core.Zip;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using Octopus.Core.Features.ServerTasks.TaskArguments;
-using Octopus.Core.Management.Core.Portability;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Machines.DeploymentTargets;
@@ -11,7 +10,6 @@ using Octopus.Core.Persistence;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
-using Octopus.Core.System;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestrictions;
 

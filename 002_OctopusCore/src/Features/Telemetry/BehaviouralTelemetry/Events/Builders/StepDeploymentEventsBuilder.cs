@@ -18,7 +18,6 @@ using CalvaDor.MessageContracts.Features.Users;
 using Octopus.Time;
 using Octopus.Variables.Special;
 using Newtonsoft.Json;
-using Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Events.Builders.Events;
 using Octopus.Core.Model.Lifecycles;
 using Octopus.Core.Model.Logging;
 using Octopus.Core.Model.Machines;
