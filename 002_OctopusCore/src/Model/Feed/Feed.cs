@@ -5,7 +5,7 @@ using Octopus.Core.Packages;
 using Octopus.Core.RelationalStorage;
 using Nevermore.Contracts;
 using Octopus.Core.Resources;
-using Octopus.Shared.Model;
+using Octopus.Core.Model;
 
 namespace Octopus.Core.Model.Feed
 {

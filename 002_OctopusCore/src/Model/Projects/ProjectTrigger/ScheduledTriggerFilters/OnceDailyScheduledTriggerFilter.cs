@@ -7,8 +7,6 @@ using Octopus.Core.Resources.Triggers;
 using CalvaDor.MessageContracts.Features.Capabilities;
 using CalvaDor.MessageContracts.Features.LifeCycles;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.MessageContracts.Features.Variables;
-using CalvaDor.MessageContracts.Features.Versioning;
 using Octopus.Versioning.Octopus;
 using Octopus.Core.Infrastructure.DomainEvents;
 using Octopus.Core.Model.Projects.Events;
