@@ -1,5 +1,4 @@
 using System;
-using Octopus.Core.Assent;
 using Octopus.Data.Storage.Configuration;
 using CalvaDor.Extensibility.Authentication.HostServices;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Configuration;

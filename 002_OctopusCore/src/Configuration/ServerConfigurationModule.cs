@@ -1,8 +1,5 @@
 using Autofac;
 using Autofac.Core;
-using Octopus.Core.Configuration.ArgoCD;
-using Octopus.Core.Configuration.Encryption;
-using Octopus.Core.Configuration.Octopus.Core.Configuration.Legacy;
 using Octopus.Core.RelationalStorage;
 using CalvaDor.Extensibility.Configuration;
 using CalvaDor.Extensibility.Configuration.KeyValueStore;

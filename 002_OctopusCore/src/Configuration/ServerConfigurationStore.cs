@@ -1,7 +1,6 @@
 using System;
 using Octopus.Core.Model.Configuration.Server;
 using Octopus.Core.Serialization;
-using Octopus.Core.Serialization.ContractResolver;
 using Octopus.Data.Storage.Configuration;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Configuration;
 using CalvaDor.Extensibility.HostServices.Configuration;

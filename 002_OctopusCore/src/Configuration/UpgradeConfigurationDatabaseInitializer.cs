@@ -8,7 +8,6 @@ using Octopus.Configuration;
 using Octopus.Core.Model.Configuration.Upgrade;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Serialization;
-using Octopus.Core.Serialization.ContractResolver;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Extensibility.Extensions.Infrastructure;
 using CalvaDor.Extensibility.HostServices.Diagnostics.Logging;

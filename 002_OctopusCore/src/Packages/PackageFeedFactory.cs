@@ -38,7 +38,6 @@ using Octopus.Core.Persistence;
 using CalvaDor.MessageContracts.Features.Projects.Releases;
 using Octopus.Shared.Util;
 using Octopus.Core.Features.Packages.Mapping;
-using Octopus.Core.Packages.Docker.FeedProviders;
 using Octopus.Core.Persistence.Database;
 
 namespace Octopus.Core.Packages

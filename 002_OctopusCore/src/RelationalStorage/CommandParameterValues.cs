@@ -2,7 +2,6 @@ using System.Collections;
 using System.Text.RegularExpressions;
 using Microsoft.Data.SqlClient;
 using Octopus.Core.Persistence;
-using Octopus.Core.Persistence.AzureElasticSearch.DocumentStore;
 using Octopus.TinyTypes;
 
 namespace Octopus.Core.RelationalStorage;

@@ -1,6 +1,5 @@
 using Autofac;
 using Octopus.Core.Configuration;
-using Octopus.Core.Logging;
 using Octopus.Core.Repositories;
 using Octopus.Data;
 using Octopus.Data.Storage.User;

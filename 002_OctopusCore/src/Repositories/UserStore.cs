@@ -7,7 +7,6 @@ using Microsoft.Data.SqlClient;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Licensing;
 using Octopus.Core.Features.ServiceAccountOidcIdentities.MessageContracts;
-using Octopus.Core.Features.ServiceAccounts.MessageContracts;
 using Octopus.Core.Features.Users.MessageContracts;
 using Octopus.Core.Infrastructure.DomainEvents;
 using Octopus.Core.Infrastructure.UnitsOfWork;

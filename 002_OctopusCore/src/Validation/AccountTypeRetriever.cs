@@ -1,6 +1,4 @@
 using Octopus.Core.Accounts;
-using Octopus.Core.Features.Validation;
-using Octopus.Core.Features.Validation.Internal;
 using Octopus.Core.Model.Accounts.Spaces;
 using Octopus.Core.RelationalStorage;
 using Octopus.Data.Formats;

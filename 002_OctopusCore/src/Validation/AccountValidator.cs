@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using FluentValidation;
 using Octopus.CoreUtilities.Extensions;
-using Octopus.Core.Features.Validation;
 using Octopus.Core.Model.Accounts.Spaces;
 
 namespace Octopus.Core.Validation;

@@ -3,7 +3,6 @@ using System.Linq;
 using FluentValidation;
 using FluentValidation.Results;
 using Octopus.Core.Features.Machines.Endpoints;
-using Octopus.Core.Infrastructure.Configuration;
 using Octopus.Core.Model.Accounts;
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Machines.DeploymentTargets;

@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using FluentValidation;
-using Octopus.Core.Exceptions;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.StepPackages;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.Validation;

@@ -14,7 +14,6 @@ using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Slugs;
-using Octopus.Core.Tenants;
 using Octopus.Core.Validation;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Extensibility.Mediator;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Features.Accounts.MessageContracts;
-using Octopus.Core.Features.Logging;
 using Octopus.Core.Features.RelatedDocuments;
 using Octopus.Core.Model.Accounts.Spaces;
 using Octopus.Core.Model.Machines.DeploymentTargets;

@@ -5,7 +5,6 @@ using Octopus.Core.Persistence;
 using Octopus.Core.Extensions;
 using Octopus.Core.Model.Approvals;
 using Octopus.Core.Model.ServerTaskApproval;
-using Octopus.Core.Persistence.Queries;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Approvals;

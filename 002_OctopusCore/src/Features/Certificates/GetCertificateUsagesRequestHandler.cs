@@ -1,6 +1,5 @@
 using System.Runtime.CompilerServices;
 using Octopus.Core.Features.Certificates.MessageContracts;
-using Octopus.Core.Features.LibraryVariableSets.Access;
 using Octopus.Core.Features.LibraryVariableSets.Mapping;
 using Octopus.Core.Features.Projects.Mapping;
 using Octopus.Core.Features.Tenants.Mapping;

@@ -8,7 +8,6 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Runtime;
 using Octopus.Core.Model.Scripting;
 using Octopus.Core.Orchestration.ServerTasks.Deploy;
-using Octopus.Core.Orchestration.ServerTasks.Deploy.ExecutionTarget;
 using Octopus.Core.Persistence;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Progression.EphemeralEnvironments;

@@ -8,7 +8,6 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Features.Capabilities.MessageContracts;
 using Octopus.Core.Features.DeploymentProcesses;
 using Octopus.Core.Features.DeploymentProcesses.Ocl.MessageContracts;
-using Octopus.Core.Features.DeploymentSettings.Queries;
 using Octopus.Core.Features.Environments.MessageContracts;
 using Octopus.Core.Features.Feeds.MessageContracts;
 using Octopus.Core.Features.Icons.MessageContracts;

@@ -3,7 +3,6 @@ using Serilog;
 using Newtonsoft.Json;
 using Octopus.Core.Features.Runbooks.MessageContracts;
 using Octopus.Core.Routes;
-using Octopus.Core.Routes.Api.FilterBuilders;
 using Octopus.Core.Util;
 using Octopus.Data;
 using Octopus.Data.Model;

@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Features.Releases.MessageContracts;
-using Octopus.Core.Infrastructure.Ddd.Workflow.Domain.Messaging;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects;

@@ -11,7 +11,6 @@ using Octopus.Core.Features.ProcessTemplates;
 using Octopus.Core.Features.Runbooks.MessageContracts;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Mapping.Mappings.RunbookMappings;
-using Octopus.Core.Mapping.Mappings.TagMappings;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Projects.ProjectTrigger;

@@ -1,9 +1,7 @@
 using System.Linq;
 using Autofac;
-using Octopus.Core.Features.ScheduledJobs.Jobs.CheckForOctopusUpgradesJob;
 using Octopus.Core.Features.ScheduledJobs.Scheduling;
 using Octopus.Core.Infrastructure.AssemblyScanning;
-using Octopus.Core.Infrastructure.Integration.Licensing.Internal;
 using Octopus.Core.Util;
 
 namespace Octopus.Core.Features.ScheduledJobs

@@ -22,7 +22,6 @@ using Octopus.Core.Model.Spaces;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Database;
-using Octopus.Core.Persistence.Database.Queryable;
 using Octopus.Diagnostics;
 using Octopus.Diagnostics.OpenTelemetry;
 using CalvaDor.Extensibility.HostServices.Diagnostics;

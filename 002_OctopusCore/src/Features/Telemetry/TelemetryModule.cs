@@ -5,7 +5,6 @@ using Octopus.Core.Features.Telemetry.Collectors.Decorators;
 using Octopus.Core.Features.Telemetry.Performance;
 using Octopus.Core.Features.Telemetry.SnapshotTelemetry;
 using Octopus.Core.Infrastructure.AssemblyScanning;
-using Octopus.Core.Infrastructure.ExtensionMethods;
 using Octopus.Core.Features.Telemetry.BehaviouralTelemetry;
 using Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Amplitude;
 using Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Events;

@@ -3,7 +3,6 @@ using Octopus.Core.Features.GitHub.MessageContracts;
 using Octopus.Core.Model.GitHub;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence;
-using Octopus.Core.Persistence.AsyncLinq;
 using Octopus.Core.Security;
 using Octopus.Git.Credentials;
 using Octopus.Git.Repositories;

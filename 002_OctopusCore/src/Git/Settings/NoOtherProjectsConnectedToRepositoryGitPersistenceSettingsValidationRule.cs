@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
-using Octopus.Core.Persistence.IndexedDocumentStore;
 using Octopus.Core.Security.Permissions;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects;

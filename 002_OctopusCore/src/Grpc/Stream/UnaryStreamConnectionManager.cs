@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Google.Protobuf;
 using Grpc.Core;
 using Octopus.Core.Features.Kubernetes;
-using Octopus.Core.Grpc.Stream.Exceptions;
 using Octopus.Core.Grpc.Stream.Rules;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using CalvaDor.Extensibility.Mediator;

@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Diagnostics.Contracts;
 using Newtonsoft.Json;
 using Octopus.Core.Extensions;
-using Octopus.Core.Features.DisplaySettings;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Serialization.ExportModel;

@@ -5,8 +5,6 @@ using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Feeds;
 using Octopus.Core.Model.NuGet;
 using Octopus.Core.Packages;
-using Octopus.Core.Persistence.Database.ValueConverters.PrimitiveWrapperTypeValueConverters;
-using Octopus.Core.Plugins.Deployment.Conventions;
 using Octopus.Data;
 using Octopus.Data.Model;
 using Octopus.Data.Storage.User;

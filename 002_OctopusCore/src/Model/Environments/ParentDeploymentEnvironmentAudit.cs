@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Octopus.Core.Extensions;
 using Octopus.Core.Model.Exceptions;
-using Octopus.Core.Resources.Resource;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Spaces;

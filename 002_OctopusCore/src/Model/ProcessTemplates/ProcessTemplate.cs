@@ -2,7 +2,6 @@ using System.ComponentModel;
 using Newtonsoft.Json;
 using Octopus.Core.Features.ProcessTemplates.MessageContracts;
 using Octopus.Core.Git;
-using Octopus.Core.Git.References;
 using Octopus.Core.Model.Git;
 using Octopus.Core.Model.Icons;
 using Octopus.Core.Model.PlatformHub;

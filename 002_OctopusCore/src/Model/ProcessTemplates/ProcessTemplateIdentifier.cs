@@ -2,7 +2,6 @@ using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using Octopus.Core.Git;
-using Octopus.Core.Git.References;
 using Octopus.Core.Model.PlatformHub;
 using Octopus.Core.Persistence;
 using Octopus.Data.Model;

@@ -8,7 +8,6 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Features.ActionTemplates;
 using Octopus.Core.Features.ActionTemplates.MessageContracts;
 using Octopus.Core.Features.ProcessTemplates.MessageContracts;
-using Octopus.Core.Features.ProcessTemplates.Queries;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using Octopus.Core.Resources;

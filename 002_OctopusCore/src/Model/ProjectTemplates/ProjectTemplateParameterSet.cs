@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
-using Octopus.Core.Features.PlatformHub.Persistence;
 using Octopus.Core.Features.ProjectTemplates.MessageContracts;
 using Octopus.Core.Persistence.Auditing;
 using Octopus.Data.Model;

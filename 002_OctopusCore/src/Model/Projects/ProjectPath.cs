@@ -2,7 +2,6 @@ using System;
 using System.Data.Common;
 using System.Text.RegularExpressions;
 using System.Web;
-using Octopus.Core.Git.ProjectModel;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Git;
 using Octopus.Git;

@@ -7,7 +7,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Persistence;
-using Octopus.Core.Serialization.Services;
 using CalvaDor.Extensibility.JsonConverters;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.TenantedDeploymentModes;

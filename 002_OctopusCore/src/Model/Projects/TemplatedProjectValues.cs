@@ -4,7 +4,6 @@ using System.ComponentModel.DataAnnotations.Schema;
 using System.Linq;
 using Newtonsoft.Json;
 using Octopus.Core.Persistence;
-using Octopus.Core.Validation.ValueConverters;
 using Octopus.Data.Model;
 using Octopus.Data.Model.Cloning;
 using Octopus.Ocl.Converters;

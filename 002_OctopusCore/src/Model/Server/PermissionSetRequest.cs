@@ -15,7 +15,6 @@ using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
-using Octopus.Core.Resources.Identities;
 using Octopus.Core.Security;
 using Octopus.Core.Security.Permissions;
 using Octopus.Core.Spaces;

@@ -1,6 +1,5 @@
 using System;
 using Nevermore.Mapping;
-using Octopus.Core.Constants.ServerTask;
 
 namespace Octopus.Core.Model.ServerTasks
 {

@@ -2,7 +2,6 @@ using System.ComponentModel.DataAnnotations.Schema;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Octopus.Core.Infrastructure.Mediator.Blobs;
 using Octopus.Core.Model.SupportRequests.Events;
-using Octopus.Core.Persistence.Versioning;
 using Octopus.Data.Model;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.SupportRequests;

@@ -15,7 +15,6 @@ using CalvaDor.MessageContracts.Extensions;
 using CalvaDor.MessageContracts.Features.OctopusVersions;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
-using Octopus.Core.Intelligence.JsonSchema;
 using Octopus.Core.Model.Attachments;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Icons;

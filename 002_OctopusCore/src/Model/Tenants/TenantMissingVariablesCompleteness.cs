@@ -6,7 +6,6 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Spaces;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Persistence.Auditing;
-using Octopus.Core.Resources.Indexing;
 using Octopus.Core.Security.Permissions;
 using Octopus.Core.Security.Restrictions;
 using Octopus.Data.Model;

@@ -9,7 +9,6 @@ using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence.Auditing;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
-using Octopus.Core.Resources.Indexing;
 using Octopus.Core.Security.Permissions;
 using Octopus.Core.Security.Restrictions;
 using Octopus.Data.Model;

@@ -5,7 +5,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Serialization.AuditModel;
-using Octopus.Core.Serialization.ImportModel.UpdateProperty;
 using Octopus.Data.Model;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.Teams;

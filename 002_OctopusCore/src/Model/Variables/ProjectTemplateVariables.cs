@@ -4,8 +4,6 @@ using Octopus.Core.Model.Spaces;
 using Octopus.Core.Serialization;
 using Octopus.Core.Serialization.AuditModel;
 using Octopus.Core.Serialization.ExportModel;
-using Octopus.Core.Serialization.ImportModel;
-using Octopus.Core.Serialization.ImportModel.Hooks;
 using Octopus.Data.Model;
 using Octopus.Ocl.Converters;
 using CalvaDor.MessageContracts.Features.Projects;

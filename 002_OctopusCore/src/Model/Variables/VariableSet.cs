@@ -9,7 +9,6 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Model.Accounts.Spaces;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Variables.Events;
-using Octopus.Core.Serialization.Attributes;
 using Octopus.Core.Serialization.AuditModel;
 using Octopus.Core.Util;
 using Octopus.Data.Model;

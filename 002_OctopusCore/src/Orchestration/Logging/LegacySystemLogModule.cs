@@ -1,5 +1,4 @@
 using Autofac;
-using Octopus.Core.Orchestration.Scheduling.Impl;
 using Octopus.Diagnostics;
 using Octopus.Diagnostics.OpenTelemetry;
 using Octopus.Shared.Infrastructure.Logging;

@@ -9,7 +9,6 @@ using Google.Api.Gax;
 using Google.Apis.Download;
 using Google.Apis.Storage.v1.Data;
 using Google.Cloud.Storage.V1;
-using Octopus.Core.ExternalFeeds.OciRegistry;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Diagnostics;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Variables;

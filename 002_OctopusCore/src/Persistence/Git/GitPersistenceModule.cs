@@ -4,8 +4,6 @@ using Autofac.Core.Registration;
 using Octopus.Core.Features.Runbooks;
 using Octopus.Core.Git;
 using Octopus.Core.Git.Authentication.Conversion;
-using Octopus.Core.Git.BackgroundTasks;
-using Octopus.Core.Git.DataModel;
 using Octopus.Core.Git.LinkProviders;
 using Octopus.Core.Git.Metadata;
 using Octopus.Core.Git.Repositories;

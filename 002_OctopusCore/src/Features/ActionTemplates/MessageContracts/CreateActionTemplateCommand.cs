@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Diagnostics.CodeAnalysis;
 using Octopus.Core.Model.Projects;
-using Octopus.Core.Validation.ValidationAttributes;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Attributes;

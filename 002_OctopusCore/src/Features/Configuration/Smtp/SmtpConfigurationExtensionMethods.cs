@@ -1,4 +1,3 @@
-using Octopus.Core.Crypto;
 using Octopus.Core.Model.Smtp;
 using Octopus.Core.Resources.SmtpConfiguration;
 using Octopus.Core.Util;

@@ -5,7 +5,6 @@ using Octopus.Core.Model.TagSets;
 using Octopus.Core.Resources;
 using Octopus.Core.Routes;
 using Octopus.Core.Util;
-using Octopus.Core.Util.Extensions;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features;
 using CalvaDor.MessageContracts.Features.CustomFields;

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Core.Features.Dashboard.Bff.MessageContracts;
-using Octopus.Core.Features.Dashboard.Bff.Status;
 using Octopus.Core.Features.Dashboard.ExternalDashboard;
 using Octopus.Core.Features.DashboardConfiguration;
 using Octopus.Core.Model;

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Dashboard.ExternalDashboard;
-using Octopus.Core.Features.Dashboard.Instrumentation;
 using Octopus.Core.Features.Environments;
 using Octopus.Core.Features.Projects;
 using Octopus.Core.Features.Tags;

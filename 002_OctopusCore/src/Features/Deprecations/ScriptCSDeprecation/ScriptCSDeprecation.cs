@@ -3,8 +3,6 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using NodaTime;
-using Octopus.Core.Features.Deprecations.Queries.Features;
-using Octopus.Core.Features.FeatureConfiguration;
 using Octopus.Core.Model.Deprecations;
 using Octopus.FeatureToggles;
 using CalvaDor.Extensibility.HostServices.Diagnostics;

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using Octopus.Core.Validation;
-using Octopus.Core.Validation.ValidationAttributes;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
 using CalvaDor.MessageContracts.Features.Spaces;

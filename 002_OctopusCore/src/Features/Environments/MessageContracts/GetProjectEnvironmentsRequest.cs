@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations;
-using Octopus.Core.Features.Paging;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;

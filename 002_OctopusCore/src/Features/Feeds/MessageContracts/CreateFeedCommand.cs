@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using Octopus.Core.Packages;
-using Octopus.Core.Validation.ValidationAttributes;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
 using CalvaDor.MessageContracts.Features.Feeds;

@@ -6,7 +6,6 @@ using Octopus.Core.Model.Features;
 using Octopus.Core.Model.NuGet;
 using Octopus.Core.Persistence;
 using Octopus.Core.RelationalStorage;
-using Octopus.Core.RelationalStorage.Queries;
 using CalvaDor.Extensibility.HostServices.Mapping;
 using CalvaDor.Extensibility.Mediator;
 

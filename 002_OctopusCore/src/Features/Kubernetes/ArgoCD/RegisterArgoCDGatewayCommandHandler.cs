@@ -4,7 +4,6 @@ using FluentValidation.Results;
 using NodaTime;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Kubernetes.ArgoCD.Events;
-using Octopus.Core.Features.Kubernetes.ArgoCD.Mapping;
 using Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Amplitude;
 using Octopus.Core.Grpc.Authentication;
 using Octopus.Core.Model.Configuration;

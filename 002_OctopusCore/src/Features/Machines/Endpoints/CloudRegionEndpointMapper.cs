@@ -4,7 +4,6 @@ using Octopus.Core.Model.Machines.Endpoints;
 using Octopus.Core.Model.Machines.Endpoints.Logging.V2;
 using Octopus.Core.Model.Machines.Proxies;
 using Octopus.Core.Resources.Endpoints;
-using Octopus.Core.Resources.Operations.V2.Logging;
 using Octopus.Core.Resources.Proxies;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
 using CalvaDor.MessageContracts.Features.ActionTemplates;

@@ -1,4 +1,3 @@
-using Octopus.Core.ContentTypeHandlers;
 using Octopus.Core.Extensions;
 using Octopus.Core.Model.Packages;
 using CalvaDor.MessageContracts;

@@ -1,5 +1,4 @@
 using Octopus.Core.BuiltInFeed;
-using Octopus.Core.ContentTypeHandlers;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Packages.MessageContracts;
 using Octopus.Core.Model;

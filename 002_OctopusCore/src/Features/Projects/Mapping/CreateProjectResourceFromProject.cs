@@ -13,7 +13,6 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.ProjectTemplates.Snapshot;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Persistence;
-using Octopus.Core.Persistence.Extensions;
 using Octopus.Core.Routes;
 using Octopus.Core.Routes.Api;
 using Octopus.Core.Util;

@@ -1,5 +1,4 @@
 using System;
-using Octopus.Core.Infrastructure.Helpers;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.ProjectTemplates.Snapshot;

@@ -10,7 +10,6 @@ using Octopus.Core.Features.Projects.Channels;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Features.Variables;
 using Octopus.Core.Git.Repositories;
-using Octopus.Core.Git.Repositories.References;
 using Octopus.Core.Mapping.Mappings.ReleaseMappings;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Exceptions;

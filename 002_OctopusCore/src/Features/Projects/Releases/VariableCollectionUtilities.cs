@@ -19,7 +19,6 @@ using Octopus.Core.Features.Projects;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Features.Variables;
 using Octopus.Core.Model.TagSets;
-using Octopus.Core.Features.Warnings;
 using Octopus.Core.Model.Channels;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Projects;

@@ -3,7 +3,6 @@ using System.ComponentModel.DataAnnotations;
 using Octopus.Core.ExecutionsV2.Connectivity;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Tenants;
-using Octopus.Core.Validation.ValidationAttributes;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;

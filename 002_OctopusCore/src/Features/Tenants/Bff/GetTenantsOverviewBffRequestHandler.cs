@@ -1,5 +1,4 @@
 using System.Linq.Expressions;
-using Octopus.Core.Commands.DocumentSecurityCommandDispatchBehaviors;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Tenants.Bff.MessageContracts;
 using Octopus.Core.Features.Tenants.Variables;

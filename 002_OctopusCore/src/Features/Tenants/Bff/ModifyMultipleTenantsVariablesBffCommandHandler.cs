@@ -1,4 +1,3 @@
-using Octopus.Core.Commands.DocumentSecurityCommandDispatchBehaviors;
 using Octopus.Core.Features.Tenants.Bff.MessageContracts;
 using Octopus.Core.Features.Tenants.MessageContracts;
 using Octopus.Core.Model.DocumentSecurity;

@@ -1,6 +1,5 @@
 using System.Linq;
 using Octopus.Core.Extensions;
-using Octopus.Core.Manager.Users;
 using Octopus.Core.Resources;
 using Octopus.Core.Routes;
 using Octopus.Core.Security;

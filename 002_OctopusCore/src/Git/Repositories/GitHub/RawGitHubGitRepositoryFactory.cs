@@ -3,7 +3,6 @@ using Octokit;
 using Octokit.Internal;
 using Octopus.Core.Extensions;
 using Octopus.Core.Git;
-using Octopus.Core.Logging.TraceWait;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Git;
 using Octopus.Core.Properties;

@@ -1,6 +1,5 @@
 using Autofac;
 using FluentValidation;
-using Octopus.Core.Features.Scheduling.ScheduledTaskBackgroundHost.Processing;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.ShouldNeverHappen;
 using CalvaDor.MessageContracts;

@@ -3,7 +3,6 @@ using Autofac.Extensions.DependencyInjection;
 using Octopus.Core.ShouldNeverHappen;
 using CalvaDor.MessageContracts;
 using System.ComponentModel.DataAnnotations;
-using Octopus.Core.Features.Scheduling.ScheduledTaskBackgroundHost.Processing;
 using Octopus.Core.Model.Exceptions;
 
 namespace Octopus.Core.Infrastructure.Mediator.Extensions;

@@ -5,7 +5,6 @@ using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Host;
 using CalvaDor.MessageContracts.Features.Projects;
 using Octopus.Core.Extensions;
-using Octopus.Core.Features.Mapping;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Resources;
 using Octopus.Core.Routes;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Octopus.Core.Features.Licensing;
-using Octopus.Core.Features.Licensing.Extensions;
 using Octopus.Core.Features.Licensing.LicenseKeys;
 using Octopus.Core.Model.Machines.Endpoints;
 using Octopus.Core.Resources;

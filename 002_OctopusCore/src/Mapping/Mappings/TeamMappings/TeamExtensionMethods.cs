@@ -3,7 +3,6 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Resources;
 using Octopus.Core.Routes;
-using Octopus.Core.Routes.Extensions;
 using Octopus.Core.Util;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Extensions;

@@ -4,7 +4,6 @@ using Newtonsoft.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using NodaTime;
-using Octopus.Core.Features.AccessControl;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Tenants;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autofac;
 using FluentValidation;
-using Octopus.Core.Features.Endpoints;
 using Octopus.Core.Features.Machines.Endpoints;
 using Octopus.Core.Model.Machines.Endpoints;
 using Octopus.Core.Resources.Endpoints;

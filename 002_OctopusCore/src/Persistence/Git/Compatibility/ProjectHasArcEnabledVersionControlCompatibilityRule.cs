@@ -1,4 +1,3 @@
-using Octopus.Core.Extensions.Server;
 using Octopus.Core.Model.Projects;
 using CalvaDor.MessageContracts.Features.Projects;
 using Octopus.Shared;

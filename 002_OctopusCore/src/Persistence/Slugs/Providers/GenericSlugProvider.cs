@@ -1,6 +1,4 @@
 using Octopus.Core.Model;
-using Octopus.Core.Persistence.Specifications;
-using Octopus.Core.Resources.Filters;
 using Octopus.Shared.Util;
 
 namespace Octopus.Core.Persistence.Slugs.Providers;

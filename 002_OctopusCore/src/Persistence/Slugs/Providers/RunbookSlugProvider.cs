@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Octopus.Core.Exceptions;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence.Git;
 using CalvaDor.MessageContracts.Features.Projects;

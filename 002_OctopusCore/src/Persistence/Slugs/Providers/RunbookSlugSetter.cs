@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence.Git;
-using Octopus.Core.Persistence.Specifications;
 using Octopus.Shared.Util;
 
 namespace Octopus.Core.Persistence.Slugs.Providers;

@@ -1,6 +1,5 @@
 using Octopus.Core.Configuration;
 using Octopus.Core.Security.Restrictions.ModelRestrictionMap;
-using Octopus.Core.Security.Restrictions.PermissionMappingBuilder;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
 {

@@ -1,7 +1,6 @@
 using Octopus.Core.Features.EventRetention;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Restrictions.ModelRestrictionMap;
-using Octopus.Core.Security.Restrictions.PermissionMappingBuilder;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
 {

@@ -1,7 +1,6 @@
 using Octopus.Core.EventRetention.MessageContracts;
 using Octopus.Core.Model.EventRetentionRun;
 using Octopus.Core.Security.Restrictions.ModelRestrictionMap;
-using Octopus.Core.Security.Restrictions.PermissionMappingBuilder;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
 {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Linq.Expressions;
 using Octopus.Core.Model.Events;
-using Octopus.Core.Orchestration.Restrictions;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
 using Octopus.TinyTypes;

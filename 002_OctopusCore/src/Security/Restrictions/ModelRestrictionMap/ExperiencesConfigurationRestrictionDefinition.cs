@@ -2,7 +2,6 @@ using Octopus.Core.Configuration;
 using Octopus.Core.Model.Experiences;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Restrictions.ModelRestrictionMap;
-using Octopus.Core.Security.Restrictions.PermissionMappingBuilder;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
 {

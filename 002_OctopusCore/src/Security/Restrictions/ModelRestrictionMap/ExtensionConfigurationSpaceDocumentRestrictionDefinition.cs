@@ -1,6 +1,4 @@
-using Octopus.Core.Extensions.Infrastructure.Configuration;
 using Octopus.Core.Security.Restrictions.ModelRestrictionMap;
-using Octopus.Core.Security.Restrictions.PermissionMappingBuilder;
 using Octopus.Data.Model;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Configuration;
 

@@ -1,4 +1,3 @@
-using Octopus.Core.Documents.Signing;
 using Octopus.Core.Model.Signing;
 using Octopus.Core.Model.Signing.MessageContracts;
 

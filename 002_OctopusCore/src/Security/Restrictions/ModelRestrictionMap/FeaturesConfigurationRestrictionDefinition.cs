@@ -1,8 +1,5 @@
 using Octopus.Core.Model.Features;
 using Octopus.Core.Security.Restrictions.ModelRestrictionMap;
-using Octopus.Core.Security.Restrictions.PermissionMappingBuilder;
-using Octopus.Core.Security.Restrictions.SpecificRestrictions;
-using Octopus.Core.Security.Restrictions.SpecificRestrictions.Features;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
 {

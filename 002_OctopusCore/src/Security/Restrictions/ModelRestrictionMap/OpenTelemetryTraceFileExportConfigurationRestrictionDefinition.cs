@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using Octopus.Core.Features.Telemetry.TraceFileExport;
 using Octopus.Core.Model.Configuration.OpenTelemetry;
-using Octopus.Core.Security.ModelRestrictionMap;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap;
 

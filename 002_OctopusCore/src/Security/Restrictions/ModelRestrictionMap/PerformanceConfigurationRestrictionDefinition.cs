@@ -1,5 +1,4 @@
 using Octopus.Core.Model.Configuration.Performance;
-using Octopus.Core.Security.ModelRestrictionMap;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap;
 

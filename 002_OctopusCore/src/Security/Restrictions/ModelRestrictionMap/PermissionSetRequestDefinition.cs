@@ -1,5 +1,4 @@
 using Octopus.Core.Model.Server;
-using Octopus.Core.Security.ModelRestrictionMap;
 using CalvaDor.MessageContracts.Features.Users;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap;

@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using Octopus.Core.Model.GitHub.PlatformHub;
 using Octopus.Core.Resources;
-using Octopus.Core.Security.ModelRestrictionMap;
 using Octopus.Core.Features.GitHub.MessageContracts;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap;

@@ -1,7 +1,6 @@
 using Octopus.Core.Features.ProcessTemplates.MessageContracts;
 using Octopus.Core.Model.ProcessTemplates;
 using Octopus.Core.Resources;
-using Octopus.Core.Security.ModelRestrictionMap;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap;
 

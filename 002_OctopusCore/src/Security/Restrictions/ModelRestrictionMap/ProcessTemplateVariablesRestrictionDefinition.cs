@@ -1,6 +1,5 @@
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Resources;
-using Octopus.Core.Security.ModelRestrictionMap;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap;
 

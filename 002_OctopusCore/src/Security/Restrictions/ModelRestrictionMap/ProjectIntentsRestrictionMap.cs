@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using Octopus.Core.Features.Contracts;
 using Octopus.Core.Model.ProjectIntents;
 using Octopus.Core.Resources;
-using Octopus.Core.Security.ModelRestrictionMap;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap;
 

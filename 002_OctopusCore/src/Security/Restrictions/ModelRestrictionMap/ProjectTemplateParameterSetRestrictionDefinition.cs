@@ -1,7 +1,6 @@
 using System.Diagnostics.CodeAnalysis;
 using Octopus.Core.Model.ProjectTemplates;
 using Octopus.Core.Resources;
-using Octopus.Core.Security.ModelRestrictionMap;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap;
 

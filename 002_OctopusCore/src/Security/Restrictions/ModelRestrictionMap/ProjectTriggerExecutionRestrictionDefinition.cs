@@ -1,4 +1,3 @@
-using Octopus.Core.Features.Projects.Triggers.MessageContracts;
 using Octopus.Core.Model.Projects.ProjectTrigger;
 using Octopus.Core.Resources;
 

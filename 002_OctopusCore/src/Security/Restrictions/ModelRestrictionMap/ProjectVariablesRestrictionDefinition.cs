@@ -1,8 +1,6 @@
-using Octopus.Core.Documents.Variables;
 using Octopus.Core.Features.Variables;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.RelationalStorage;
-using Octopus.Core.RelationalStorage.SqlExtensions;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
 using CalvaDor.Extensibility.Extensions.Mappings.Restrictions;

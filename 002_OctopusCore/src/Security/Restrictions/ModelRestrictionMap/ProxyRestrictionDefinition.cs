@@ -1,8 +1,6 @@
 using Octopus.Core.Features.Machines;
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Resources;
-using Octopus.Core.Security.Permissions.Conventions;
-using Octopus.Core.Security.Permissions.Documents;
 using Serilog;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap

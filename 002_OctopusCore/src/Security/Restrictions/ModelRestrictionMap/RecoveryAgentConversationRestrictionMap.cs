@@ -1,9 +1,7 @@
-using Octopus.Core.Documents.ServerTasks;
 using Octopus.Core.Features.RecoveryAgent;
 using Octopus.Core.Features.RecoveryAgent.MessageContracts;
 using Octopus.Core.Model.RecoveryAgent;
 using Octopus.Core.Model.ServerTasks;
-using Octopus.Core.RelationalStorage.SqlExtensions;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
 using CalvaDor.Extensibility.Authentication.HostServices;

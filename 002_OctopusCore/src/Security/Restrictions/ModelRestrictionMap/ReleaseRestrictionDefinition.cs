@@ -1,8 +1,5 @@
-using Octopus.Core.Documents.Releases;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Resources;
-using Octopus.Core.Security.Permissions.Conventions;
-using Octopus.Core.Security.Permissions.Documents;
 using CalvaDor.MessageContracts.Features.Projects.Releases;
 using CalvaDor.MessageContracts.Features.Projects.RelationalExtensions;
 using Serilog;

@@ -1,4 +1,3 @@
-using Octopus.Core.Documents.Variables;
 using Octopus.Core.Features.Variables;
 using Octopus.Core.Security.Permissions;
 

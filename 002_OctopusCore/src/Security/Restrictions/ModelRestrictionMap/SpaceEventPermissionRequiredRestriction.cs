@@ -14,8 +14,6 @@ using Octopus.Core.RelationalStorage;
 using Octopus.Core.RelationalStorage.Converters;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
-using Octopus.Core.Security.Restrictions.PermissionMappingBuilder;
-using Octopus.Core.Security.Restrictions.SpecificRestrictions;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Octopus.Core.Features.Kubernetes.ArgoCD.Git.Operations;
 using Octopus.Core.Features.Kubernetes.ArgoCD.Models;
 using Octopus.Core.Git;
 using Octopus.Core.Git.Repositories;

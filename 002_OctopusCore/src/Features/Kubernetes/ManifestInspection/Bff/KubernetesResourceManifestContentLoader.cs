@@ -7,7 +7,6 @@ using Octopus.Core.Features.Kubernetes.ManifestInspection.Bff.Mapping;
 using Octopus.Core.Model.Kubernetes;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
-using Octopus.Core.Resources.Kubernetes;
 using CalvaDor.MessageContracts.Features.Kubernetes;
 
 namespace Octopus.Core.Features.Kubernetes.ManifestInspection.Bff

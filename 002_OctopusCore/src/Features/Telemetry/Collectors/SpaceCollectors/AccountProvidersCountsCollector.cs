@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Octopus.Core.Accounts;
 using Octopus.Core.Features.Accounts;
 using Octopus.Core.Extensions;
-using Octopus.Core.Features.Commercial;
 using Octopus.Core.Model.Accounts.Spaces;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;

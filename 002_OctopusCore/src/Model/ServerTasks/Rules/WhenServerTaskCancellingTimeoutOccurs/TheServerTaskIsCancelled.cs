@@ -1,5 +1,4 @@
 using NServiceBus;
-using Octopus.Core.Execution;
 using Octopus.Core.ExecutionsV2;
 using Octopus.Core.Infrastructure.Logging;
 using Octopus.Core.Infrastructure.ServiceBus;

@@ -1,9 +1,6 @@
 using System.Linq;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Persistence.Database.Deletion;
-using Octopus.Core.Persistence.Database.Storage;
-using Octopus.Core.Persistence.Querying.Query;
-using Octopus.Core.Persistence.Querying.Specifications;
 using CalvaDor.MessageContracts.Features.Approvals;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 

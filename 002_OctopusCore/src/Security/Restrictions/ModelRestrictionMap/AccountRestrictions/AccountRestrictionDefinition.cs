@@ -2,7 +2,6 @@ using Octopus.Core.Model.Accounts.PlatformHub;
 using Octopus.Core.Model.Accounts.Spaces;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
-using Octopus.Core.Security.Restrictions.PermissionAuthorization;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Tenants;
 

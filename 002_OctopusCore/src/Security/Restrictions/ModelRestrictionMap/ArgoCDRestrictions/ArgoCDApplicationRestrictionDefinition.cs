@@ -1,5 +1,4 @@
 using Octopus.Core.Model.Kubernetes.ArgoCD;
-using Octopus.Core.Security.Permissions.Scoping.Builders;
 using CalvaDor.MessageContracts.Features.Kubernetes.ArgoCD;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ArgoCDRestrictions;

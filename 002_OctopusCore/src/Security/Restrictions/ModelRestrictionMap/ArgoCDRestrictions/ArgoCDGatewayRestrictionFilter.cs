@@ -9,7 +9,6 @@ using Octopus.Core.Model.Users;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
-using Octopus.Core.Security.Restrictions.PermissionAuthorization;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ArgoCDRestrictions;
 

@@ -2,7 +2,6 @@ using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
-using Octopus.Core.Security.Permissions.Scoping.Builders;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Tenants;

@@ -2,7 +2,6 @@ using System;
 using System.Linq.Expressions;
 using Newtonsoft.Json;
 using Octopus.Core.Features.ServerTasks.TaskArguments;
-using Octopus.Core.Management.Core.Portability;
 using Octopus.Core.Model;
 using Octopus.Core.Model.DeploymentTargets;
 using Octopus.Core.Model.Environments;
@@ -15,10 +14,7 @@ using Octopus.Core.Model.Tenants;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence;
 using Octopus.Core.Resources;
-using Octopus.Core.Security.Notifications;
 using Octopus.Core.Security.Permissions;
-using Octopus.Core.System;
-using Octopus.Core.Zip;
 using Octopus.TinyTypes.Json;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestrictions;

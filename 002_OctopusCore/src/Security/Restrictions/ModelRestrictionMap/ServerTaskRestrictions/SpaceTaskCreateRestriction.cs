@@ -5,7 +5,6 @@ using Newtonsoft.Json.Linq;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.ServerTasks.TaskArguments;
-using Octopus.Core.Features.ServerTasks.TaskErrors;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.ServerTasks;

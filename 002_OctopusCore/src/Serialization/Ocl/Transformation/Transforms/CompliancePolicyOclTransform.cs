@@ -1,6 +1,5 @@
 using Octopus.Core.Git;
 using Octopus.Core.Model.CompliancePolicies;
-using Octopus.Core.Serialization.Ocl.Exceptions;
 using Octopus.Core.Serialization.Ocl.OclConverters;
 using Octopus.Ocl;
 using CalvaDor.MessageContracts.Git;

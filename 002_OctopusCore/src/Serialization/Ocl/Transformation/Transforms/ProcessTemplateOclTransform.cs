@@ -2,7 +2,6 @@ using FluentValidation;
 using FluentValidation.Results;
 using Octopus.Core.Git;
 using Octopus.Core.Model.ProcessTemplates;
-using Octopus.Core.Serialization.Ocl.Exceptions;
 using Octopus.Core.Serialization.Ocl.OclConverters;
 using Octopus.Core.Validation;
 using Octopus.Ocl;

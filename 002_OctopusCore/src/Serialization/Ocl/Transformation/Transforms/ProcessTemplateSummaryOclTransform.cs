@@ -1,6 +1,5 @@
 using Octopus.Core.Git;
 using Octopus.Core.Model.ProcessTemplates;
-using Octopus.Core.Serialization.Ocl.Exceptions;
 using Octopus.Ocl;
 using CalvaDor.MessageContracts.Git;
 

@@ -6,7 +6,6 @@ using Octopus.Core.Model.Lifecycles;
 using Octopus.Core.Model.Observability;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
-using Octopus.Core.Persistence.Query;
 using CalvaDor.MessageContracts.Features.Observability;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.Users;

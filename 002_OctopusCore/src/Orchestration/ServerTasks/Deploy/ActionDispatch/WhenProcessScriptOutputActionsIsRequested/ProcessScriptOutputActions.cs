@@ -10,7 +10,6 @@ using Octopus.Core.Infrastructure.ServiceBus.OpenTelemetry;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.MessageContracts.ServiceBus;
 using Octopus.Core.Tasks;
-using Octopus.Core.UnitOfWork;
 using Octopus.Diagnostics;
 using Octopus.Diagnostics.OpenTelemetry;
 using CalvaDor.Extensibility.HostServices.Diagnostics;

@@ -7,7 +7,6 @@ using Octopus.Core.Infrastructure.ServiceBus;
 using Octopus.Core.Infrastructure.ServiceBus.OpenTelemetry;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.MessageContracts.ServiceBus;
-using Octopus.Core.Orchestration.ServerTasks.Deploy.ActionDispatch.ReportActionCommandAcknowledgements;
 using Octopus.Core.Tasks;
 using Octopus.Diagnostics.OpenTelemetry;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
