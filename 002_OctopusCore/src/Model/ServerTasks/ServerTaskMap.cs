@@ -1,6 +1,6 @@
 using System;
 using Nevermore.Mapping;
-using Octopus.Core.Constants.ServerTask;
+using Octopus.Core.ServerTasks;
 
 namespace Octopus.Core.Model.ServerTasks
 {

@@ -1,0 +1,30 @@
+using System.ComponentModel.DataAnnotations;
+using Newtonsoft.Json;
+using CalvaDor.MessageContracts;
+using CalvaDor.MessageContracts.Attributes;
+using CalvaDor.MessageContracts.Features.Spaces;
+using CalvaDor.MessageContracts.Features.Teams;
+
+namespace Octopus.Core.Resources.Teams.Events;
+
+/// <summary>
+/// Built through Create; the space id is null for a system team.
+/// </summary>
+[MessageContract]
+public class TeamModifiedEvent : IEvent
+{
+    [JsonConstructor]
+    TeamModifiedEvent(SpaceId? spaceId, TeamId teamId)
+    {
+        SpaceId = spaceId;
+        TeamId = teamId;
+    }
+
+    [Optional]
+    public SpaceId? SpaceId { get; }
+
+    [Required]
+    public TeamId TeamId { get; }
+
+    public static TeamModifiedEvent Create(SpaceId? spaceId, TeamId teamId) => new(spaceId, teamId);
+}
