@@ -4,14 +4,11 @@ using Octopus.Core.Resources;
 using Newtonsoft.Json;
 using Octopus.Core.Resources.Projects;
 using Octopus.Core.Resources.Triggers;
-using Octopus.Core.Features.Capabilities.Attributes;
-using Octopus.Core.Resources.Security.Users;
 using CalvaDor.MessageContracts.Features.Capabilities;
 using CalvaDor.MessageContracts.Features.LifeCycles;
 using CalvaDor.MessageContracts.Features.Spaces;
 using Octopus.Versioning.Octopus;
 using Octopus.Core.Infrastructure.DomainEvents;
-using Octopus.Core.Infrastructure.Validation;
 using Octopus.Core.Model.Projects.Events;
 using Octopus.Data.Model.Cloning;
 
