@@ -35,7 +35,7 @@ using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
 using CalvaDor.Orchestration.ServerTasks.Deploy.V2;
-using CalvaDor.Orchestration.ServerTasks.OctoParallel;
+using static CalvaDor.Orchestration.ServerTasks.OctoParallel;
 using Octopus.ServiceBus.Abstractions;
 using Octopus.Variables;
 using Octopus.Variables.Special;

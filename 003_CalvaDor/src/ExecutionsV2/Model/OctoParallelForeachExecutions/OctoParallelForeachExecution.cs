@@ -4,7 +4,7 @@ using Octopus.Diagnostics;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.Executions;
 using CalvaDor.Orchestration.ServerTasks;
-using CalvaDor.Orchestration.ServerTasks.OctoParallel;
+using static CalvaDor.Orchestration.ServerTasks.OctoParallel;
 
 namespace CalvaDor.ExecutionsV2.Model.OctoParallelForeachExecutions
 {

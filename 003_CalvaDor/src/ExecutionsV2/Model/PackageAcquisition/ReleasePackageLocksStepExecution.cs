@@ -19,7 +19,7 @@ using CalvaDor.MessageContracts.Diagnostics;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
 using CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers;
-using CalvaDor.Orchestration.ServerTasks.OctoParallel;
+using static CalvaDor.Orchestration.ServerTasks.OctoParallel;
 using Octopus.Core.ExecutionsV2.Planning;
 using Octopus.Diagnostics.OpenTelemetry;
 using NServiceBus;

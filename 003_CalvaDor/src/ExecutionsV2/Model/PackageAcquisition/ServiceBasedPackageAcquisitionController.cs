@@ -10,7 +10,7 @@ using CalvaDor.Orchestration.ServerTasks.Deploy;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
 using CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers.PackageAcquisition;
 using CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers.PackageAcquisition.SinglePackageAcquisition;
-using CalvaDor.Orchestration.ServerTasks.OctoParallel;
+using static CalvaDor.Orchestration.ServerTasks.OctoParallel;
 using Octopus.Core.ExecutionsV2.OpenTelemetry;
 using Octopus.Core.ExecutionsV2.Planning;
 using CalvaDor.ExecutionsV2.Model.WorkerLeasing;

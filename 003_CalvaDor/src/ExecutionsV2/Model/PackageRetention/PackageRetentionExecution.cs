@@ -26,7 +26,7 @@ using CalvaDor.Orchestration.ServerTasks.Deploy.ActionContainers;
 using CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers.PackageAcquisition.SinglePackageRetention;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire.PackageRetention;
-using CalvaDor.Orchestration.ServerTasks.OctoParallel;
+using static CalvaDor.Orchestration.ServerTasks.OctoParallel;
 using Octopus.Tentacle.Contracts;
 using Octopus.Variables;
 using Octopus.Variables.Special;

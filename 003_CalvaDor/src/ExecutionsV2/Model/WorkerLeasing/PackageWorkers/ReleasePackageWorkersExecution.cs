@@ -10,7 +10,7 @@ using CalvaDor.ExecutionsV2.Model.Executions;
 using CalvaDor.ExecutionsV2.Model.OctoParallelForeachExecutions;
 using CalvaDor.ExecutionsV2.Model.Planning;
 using CalvaDor.MessageContracts.Diagnostics;
-using CalvaDor.Orchestration.ServerTasks.OctoParallel;
+using static CalvaDor.Orchestration.ServerTasks.OctoParallel;
 using Octopus.Shared.Util;
 
 namespace CalvaDor.ExecutionsV2.Model.WorkerLeasing.PackageWorkers

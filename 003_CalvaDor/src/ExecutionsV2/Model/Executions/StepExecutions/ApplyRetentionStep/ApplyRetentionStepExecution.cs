@@ -14,7 +14,7 @@ using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Diagnostics;
 using CalvaDor.MessageContracts.Features.Machines;
 using CalvaDor.Orchestration.ServerTasks;
-using CalvaDor.Orchestration.ServerTasks.OctoParallel;
+using static CalvaDor.Orchestration.ServerTasks.OctoParallel;
 using MachineId = CalvaDor.MessageContracts.Features.Machines.MachineId;
 
 namespace CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep;

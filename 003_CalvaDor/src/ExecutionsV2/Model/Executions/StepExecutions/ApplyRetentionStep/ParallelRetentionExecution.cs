@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 using CalvaDor.ExecutionsV2.Model.OctoParallelForeachExecutions;
-using CalvaDor.Orchestration.ServerTasks.OctoParallel;
+using static CalvaDor.Orchestration.ServerTasks.OctoParallel;
 
 namespace CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep
 {

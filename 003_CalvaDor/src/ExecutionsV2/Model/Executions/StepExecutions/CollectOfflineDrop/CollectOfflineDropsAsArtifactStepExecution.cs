@@ -8,7 +8,7 @@ using CalvaDor.ExecutionsV2.Model.OctoParallelForeachExecutions;
 using CalvaDor.ExecutionsV2.MessageContracts.Executions;
 using CalvaDor.MessageContracts.Features.Machines;
 using CalvaDor.Orchestration.ServerTasks;
-using CalvaDor.Orchestration.ServerTasks.OctoParallel;
+using static CalvaDor.Orchestration.ServerTasks.OctoParallel;
 using NServiceBus;
 
 namespace CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.CollectOfflineDrop;

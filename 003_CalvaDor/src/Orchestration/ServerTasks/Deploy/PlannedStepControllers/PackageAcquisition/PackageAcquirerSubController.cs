@@ -15,7 +15,7 @@ using CalvaDor.ExecutionsV2.Model.OctoParallelForeachExecutions.ExecutionSlotPro
 using CalvaDor.ExecutionsV2.Model.Planning.Revisions;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.Orchestration.ServerTasks;
-using CalvaDor.Orchestration.ServerTasks.OctoParallel;
+using static CalvaDor.Orchestration.ServerTasks.OctoParallel;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers.PackageAcquisition
 {
