@@ -5,8 +5,8 @@ namespace CalvaDor
     /// <summary>
     /// Handle to the server assembly, so callers do not need a type from inside it.
     /// </summary>
-    public static class CalvaDor
+    public static class CalvaDorServer
     {
-        public static readonly Assembly Assembly = typeof(CalvaDor).Assembly;
+        public static readonly Assembly Assembly = typeof(CalvaDorServer).Assembly;
     }
 }

@@ -27,7 +27,7 @@ namespace CalvaDor.Licensing
 
         static Version GetRunningVersion()
         {
-            return CalvaDor.Assembly.GetName().Version;
+            return CalvaDorServer.Assembly.GetName().Version;
         }
 
         /// <summary>
@@ -36,7 +36,7 @@ namespace CalvaDor.Licensing
         /// </summary>
         static DateTime GetRunningVersionBuildDateTimeUtc()
         {
-            var buildDateAttribute = CalvaDor.Assembly.GetCustomAttribute<AssemblyBuildDateAttribute>();
+            var buildDateAttribute = CalvaDorServer.Assembly.GetCustomAttribute<AssemblyBuildDateAttribute>();
             return DateTime.ParseExact(buildDateAttribute.BuildDateTimeUtc, "R", System.Globalization.CultureInfo.InvariantCulture);
         }
 

@@ -45,7 +45,7 @@ namespace CalvaDor.Licensing
         {
             // The build date attribute must be an RFC1123 ("R") string, or ParseExact throws; a
             // missing attribute ends in a NullReferenceException.
-            return DateTime.ParseExact(CalvaDor.Assembly.GetCustomAttribute<AssemblyBuildDateAttribute>().BuildDateTimeUtc, "R", System.Globalization.CultureInfo.InvariantCulture);
+            return DateTime.ParseExact(CalvaDorServer.Assembly.GetCustomAttribute<AssemblyBuildDateAttribute>().BuildDateTimeUtc, "R", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         public LicenseUsage ForCompliance(IRelationalTransaction transaction)

@@ -84,7 +84,7 @@ namespace CalvaDor.Orchestration.Calamari
         {
             var version = GetVersion(packageId);
 
-            var serverAssemblyDir = Path.GetDirectoryName(CalvaDor.Assembly.FullLocalPath());
+            var serverAssemblyDir = Path.GetDirectoryName(CalvaDorServer.Assembly.FullLocalPath());
             var tarPackageFile = Path.Combine(serverAssemblyDir, string.Format("{0}.{1}.tar.gz", packageId, version));
             // An existing file is reused as is, so a partly written tar from an earlier failed
             // conversion would be served.
@@ -129,7 +129,7 @@ namespace CalvaDor.Orchestration.Calamari
         /// </summary>
         IPackage GetDefaultPackage(string packageId)
         {
-            return new ZipPackage(Path.Combine(Path.GetDirectoryName(CalvaDor.Assembly.FullLocalPath()), packageId + Constants.PackageExtension));
+            return new ZipPackage(Path.Combine(Path.GetDirectoryName(CalvaDorServer.Assembly.FullLocalPath()), packageId + Constants.PackageExtension));
         }
 
         public IPackageExtractor GetPackageExtractor()

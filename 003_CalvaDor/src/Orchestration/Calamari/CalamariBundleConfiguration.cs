@@ -94,7 +94,7 @@ namespace CalvaDor.Orchestration.Calamari
         IPackage GetDefaultPackage()
         {
             // Expects Calamari.nupkg next to the server assembly.
-            var nugetPackagePath = Path.Combine(Path.GetDirectoryName(CalvaDor.Assembly.FullLocalPath()), "Calamari.nupkg");
+            var nugetPackagePath = Path.Combine(Path.GetDirectoryName(CalvaDorServer.Assembly.FullLocalPath()), "Calamari.nupkg");
             return new ZipPackage(nugetPackagePath);
         }
 

@@ -1,3 +1,8 @@
+using Octopus.Core.ExecutionsV2.Machines;
+using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
+using CalvaDor.MessageContracts.Features.ServerTasks;
+using CalvaDor.MessageContracts.Features.WorkerPools;
+
 namespace CalvaDor.Orchestration.Workers;
 
 /// <summary>

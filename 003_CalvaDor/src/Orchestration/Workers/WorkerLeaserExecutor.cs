@@ -1,3 +1,16 @@
+using Octopus.Core.ExecutionsV2.Machines;
+using Octopus.Core.ExecutionsV2.Planning;
+using Octopus.Core.Packages;
+using Octopus.Core.Tasks;
+using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
+using CalvaDor.ExecutionsV2.Infrastructure.ExecutionProps;
+using CalvaDor.ExecutionsV2.Model.WorkerLeasing;
+using CalvaDor.Extensibility.HostServices.Diagnostics;
+using CalvaDor.MessageContracts.Features.ServerTasks;
+using CalvaDor.MessageContracts.Features.WorkerPools;
+using CalvaDor.Orchestration.Workers.WorkerPools;
+using Serilog;
+
 namespace CalvaDor.Orchestration.Workers;
 
 /// <summary>

@@ -1,3 +1,9 @@
+using Octopus.Core.Tasks;
+using CalvaDor.ExecutionsV2.Infrastructure.ExecutionProps;
+using CalvaDor.ExecutionsV2.Model.WorkerLeasing;
+using CalvaDor.Orchestration.Workers.WorkerPools;
+using Serilog;
+
 namespace CalvaDor.Orchestration.Workers;
 
 /// <summary>

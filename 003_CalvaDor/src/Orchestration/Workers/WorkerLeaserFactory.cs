@@ -1,3 +1,12 @@
+using Octopus.Core.ExecutionsV2.Machines;
+using Octopus.Core.ExecutionsV2.Planning;
+using Octopus.Core.Tasks;
+using CalvaDor.ExecutionsV2.Infrastructure.ExecutionProps;
+using CalvaDor.ExecutionsV2.Model.WorkerLeasing;
+using CalvaDor.MessageContracts.Features.WorkerPools;
+using CalvaDor.Orchestration.Workers.WorkerPools;
+using Serilog;
+
 namespace CalvaDor.Orchestration.Workers;
 
 /// <summary>

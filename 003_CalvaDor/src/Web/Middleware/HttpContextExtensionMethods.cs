@@ -1,3 +1,5 @@
+using Microsoft.AspNetCore.Http;
+
 namespace CalvaDor.Web.Middleware
 {
     public static class HttpContextExtensionMethods

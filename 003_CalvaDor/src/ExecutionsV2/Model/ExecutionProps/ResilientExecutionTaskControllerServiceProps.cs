@@ -1,3 +1,5 @@
+using CalvaDor.ExecutionsV2.Services;
+
 namespace CalvaDor.ExecutionsV2.Model.ExecutionProps;
 
 public record ResilientExecutionTaskControllerServiceProps(

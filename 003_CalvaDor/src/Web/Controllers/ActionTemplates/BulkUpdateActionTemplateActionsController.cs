@@ -1,3 +1,7 @@
+using Microsoft.AspNetCore.Mvc;
+using Octopus.Core.Features.ActionTemplates.MessageContracts;
+using CalvaDor.Extensibility.Mediator;
+
 namespace CalvaDor.Web.Controllers.ActionTemplates;
 
 public class BulkUpdateActionTemplateActionsController : SpaceScopedWithDefaultSpaceApiController

@@ -1,3 +1,11 @@
+using Microsoft.AspNetCore.Mvc;
+using Octopus.Core.Features.ActionTemplates.MessageContracts;
+using Octopus.Core.Model.Projects;
+using CalvaDor.Caching.Logo;
+using CalvaDor.Extensibility.Mediator;
+using CalvaDor.Extensibility.Web.Extensions;
+using CalvaDor.Web.Swagger;
+
 namespace CalvaDor.Web.Controllers.ActionTemplates;
 
 /// <summary>

@@ -1,3 +1,8 @@
+using Microsoft.AspNetCore.Mvc;
+using Octopus.Core.Features.ActionTemplates.MessageContracts;
+using Octopus.Core.Resources;
+using CalvaDor.Extensibility.Mediator;
+
 namespace CalvaDor.Web.Controllers.ActionTemplates;
 
 public class GetActionTemplateUsagesController : SpaceScopedWithDefaultSpaceApiController

@@ -1,3 +1,10 @@
+using Microsoft.AspNetCore.Mvc;
+using Octopus.Core.Features.ActionTemplates.MessageContracts;
+using Octopus.Core.Model.Projects;
+using CalvaDor.Caching.Logo;
+using CalvaDor.Extensibility.Mediator;
+using CalvaDor.Web.Swagger;
+
 namespace CalvaDor.Web.Controllers.ActionTemplates;
 
 public class GetActionTemplateVersionLogoController : SpaceScopedWithDefaultSpaceApiController

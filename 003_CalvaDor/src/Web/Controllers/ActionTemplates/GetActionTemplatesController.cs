@@ -1,3 +1,10 @@
+using Microsoft.AspNetCore.Mvc;
+using Octopus.Core.Features.ActionTemplates.MessageContracts;
+using Octopus.Core.Resources;
+using CalvaDor.Extensibility.Mediator;
+using CalvaDor.MessageContracts;
+using CalvaDor.Web.Infrastructure.Binders;
+
 namespace CalvaDor.Web.Controllers.ActionTemplates;
 
 public class GetActionTemplatesController : SpaceScopedWithDefaultSpaceApiController

@@ -1,3 +1,7 @@
+using Microsoft.AspNetCore.Mvc;
+using Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Adora.MessageContracts;
+using CalvaDor.Extensibility.Mediator;
+
 namespace CalvaDor.Web.Controllers.Adora;
 
 public class GetAdoraUserPropertiesBffController : SystemScopedBffController

@@ -1,3 +1,8 @@
+using Microsoft.AspNetCore.Mvc;
+using Octopus.Core.Features.ApiKeys.MessageContracts;
+using CalvaDor.Extensibility.Mediator;
+using CalvaDor.Extensibility.Web.Extensions;
+
 namespace CalvaDor.Web.Controllers.ApiKeys;
 
 public class DeleteUserApiKeyByIdController : SystemScopedApiController

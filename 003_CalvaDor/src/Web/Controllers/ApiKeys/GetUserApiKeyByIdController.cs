@@ -1,3 +1,9 @@
+using Microsoft.AspNetCore.Mvc;
+using Octopus.Core.Features.ApiKeys.MessageContracts;
+using Octopus.Core.Resources;
+using CalvaDor.Extensibility.Mediator;
+using CalvaDor.Extensibility.Web.Extensions;
+
 namespace CalvaDor.Web.Controllers.ApiKeys;
 
 public class GetUserApiKeyByIdController : SystemScopedApiController

@@ -1,3 +1,10 @@
+using Microsoft.AspNetCore.Mvc;
+using Octopus.Core.Features.ApiKeys.MessageContracts;
+using Octopus.Core.Resources;
+using CalvaDor.Extensibility.Mediator;
+using CalvaDor.Extensibility.Web.Extensions;
+using CalvaDor.MessageContracts;
+
 namespace CalvaDor.Web.Controllers.ApiKeys;
 
 public class GetUserApiKeysController : SystemScopedApiController

@@ -1,3 +1,7 @@
+using Microsoft.AspNetCore.Mvc;
+using Octopus.Core.Features.ApiKeys.MessageContracts;
+using CalvaDor.Extensibility.Mediator;
+
 namespace CalvaDor.Web.Controllers.ApiKeys.Bff;
 
 /// <summary>
