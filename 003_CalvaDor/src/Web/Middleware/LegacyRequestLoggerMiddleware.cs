@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Octopus.Core.WebPortal;
 using Octopus.Shared.Configuration;
 using Octopus.Shared.Util;

@@ -1,4 +1,5 @@
 using System.Linq;
+using Microsoft.AspNetCore.Http;
 using Octopus.Core.Infrastructure.Correlation;
 using Octopus.CoreUtilities.Extensions;
 using Serilog.Context;

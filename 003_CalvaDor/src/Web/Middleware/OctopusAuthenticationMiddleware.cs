@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
 using Octopus.Core.Security;
 using Octopus.Diagnostics.OpenTelemetry;

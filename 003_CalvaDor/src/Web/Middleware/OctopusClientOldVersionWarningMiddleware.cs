@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Http;
 using Octopus.Core.AutomationContexts;
 using Octopus.Versioning.Semver;
 

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.Releases.MessageContracts;
 using Octopus.Core.Resources;
 using CalvaDor.Extensibility.Mediator;

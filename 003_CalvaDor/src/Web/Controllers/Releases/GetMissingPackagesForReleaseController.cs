@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Mvc;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
 using CalvaDor.MessageContracts.Features.Projects.Releases;

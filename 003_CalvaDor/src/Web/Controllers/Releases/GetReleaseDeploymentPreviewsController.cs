@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.Releases.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects.Releases;

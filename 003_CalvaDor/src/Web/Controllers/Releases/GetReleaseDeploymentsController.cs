@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Mvc;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects.Releases;

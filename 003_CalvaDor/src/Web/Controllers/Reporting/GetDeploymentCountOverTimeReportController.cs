@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.Reporting.MessageContracts;
 using Octopus.Core.Resources;
 using CalvaDor.Extensibility.Mediator;

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.Reporting.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Web.Infrastructure;

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.Retention.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 

@@ -1,3 +1,4 @@
+using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.Runbooks.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookProcesses;
 using CalvaDor.Extensibility.Mediator;
