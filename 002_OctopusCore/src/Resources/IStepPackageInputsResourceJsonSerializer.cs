@@ -3,11 +3,6 @@ using CalvaDor.MessageContracts;
 
 namespace Octopus.Core.Resources;
 
-public interface IStepPackageInputsResourceJsonSerializer
-{
-    void Serialize(JsonWriter writer, IMayBeFromAStepPackageResource value, JsonSerializer serializer);
-}
-
 /// <summary>
 /// Writes the value with the given serializer as is. No sensitive values are blanked here.
 /// </summary>

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Octopus.Core.Diagnostics;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Tags;
-using Octopus.Core.Mapping.Mappings.DocumentSummaryMappings;
 using Octopus.Core.Model;
 using Octopus.Core.Persistence;
 using Octopus.Core.RelationalStorage;
@@ -15,7 +14,6 @@ using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.MessageContracts.Features.Users;
 using Octopus.TinyTypes;
 using AccountId = CalvaDor.MessageContracts.Features.Accounts.AccountId;
-using Environment = Octopus.Core.Model.Environment;
 using Project = Octopus.Core.Model.Projects.Project;
 
 namespace Octopus.Core.Features.Events

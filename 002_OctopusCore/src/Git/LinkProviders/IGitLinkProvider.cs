@@ -4,14 +4,6 @@ using CalvaDor.MessageContracts.Git;
 
 namespace Octopus.Core.Git.LinkProviders;
 
-public interface IGitLinkProvider
-{
-    Task<IGitLinkResult> TryGetCreatePullRequestLink(Project project,
-        GitBranch targetBranch,
-        GitBranch sourceBranch,
-        CancellationToken cancellationToken);
-}
-
 /// <summary>
 /// Callers tell the outcomes apart by checking the concrete record type.
 /// </summary>

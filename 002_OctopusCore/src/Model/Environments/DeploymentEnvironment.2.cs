@@ -5,6 +5,7 @@ using Nevermore.Contracts;
 using Nevermore.Mapping;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Variables;
+using Octopus.Variables;
 
 namespace Octopus.Core.Model.Environments
 {

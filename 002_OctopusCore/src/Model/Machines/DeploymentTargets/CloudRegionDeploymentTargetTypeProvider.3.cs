@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autofac;
 using FluentValidation;
-using Octopus.Core.Features.Endpoints;
 using Octopus.Core.Features.Machines.Endpoints;
 using Octopus.Core.Model.Machines.Endpoints;
 using Octopus.Core.Resources.Endpoints;
@@ -37,7 +36,7 @@ class CloudRegionDeploymentTargetTypeProvider : IDeploymentTargetTypeProvider
 
     public IEnumerable<CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts.AccountType> SupportedAccountTypes => [];
 
-    public IEnumerable<(string Key, object Value)> GetFeatureUsage(IEndpointMetricContext context)
+    public IEnumerable<(string, object)> GetFeatureUsage(IEndpointMetricContext context)
     {
         // Usage is reported under "cloudregions" as the count of cloud region endpoints, so zero
         // targets still yields an entry with value 0.

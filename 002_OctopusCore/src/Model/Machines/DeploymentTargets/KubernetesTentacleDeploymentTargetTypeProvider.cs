@@ -26,6 +26,7 @@ namespace Octopus.Core.Model.Machines.DeploymentTargets
         public DeploymentTargetType DeploymentTargetType => KubernetesConstants.KubernetesTentacleDeploymentTargetType;
         public Type ApiType => typeof(KubernetesTentacleEndpointResource);
         public IValidator Validator => new KubernetesTentacleEndpointValidator();
+        private const string FeatureUsageKey = "kubernetestentacles";
         public IEnumerable<CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts.AccountType> SupportedAccountTypes
         {
             // Yields nothing, so this target type takes no account types.

@@ -22,6 +22,7 @@ namespace Octopus.Core.Model.Machines.DeploymentTargets
         /// A fresh validator instance is created on every read of this property.
         /// </summary>
         public IValidator Validator => new ListeningTentacleEndpointValidator();
+        private const string FeatureUsageKey = "listeningtentacles";
 
         public IEnumerable<CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts.AccountType> SupportedAccountTypes
         {

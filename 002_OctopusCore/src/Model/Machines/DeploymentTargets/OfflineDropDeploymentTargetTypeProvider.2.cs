@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Autofac;
 using FluentValidation;
-using Octopus.Core.Features.Endpoints;
 using Octopus.Core.Features.Machines.Endpoints;
 using Octopus.Core.Model.Machines.Endpoints;
 using Octopus.Core.Resources.Endpoints;
@@ -35,7 +34,7 @@ namespace Octopus.Core.Model.Machines.DeploymentTargets
 
         public IEnumerable<CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts.AccountType> SupportedAccountTypes => [];
 
-        public IEnumerable<(string Key, object Value)> GetFeatureUsage(IEndpointMetricContext context)
+        public IEnumerable<(string, object)> GetFeatureUsage(IEndpointMetricContext context)
         {
             // Reports "offlinedrops" with the offline drop endpoint count, including zero.
             yield return (FeatureUsageKey, context.GetEndpoints<OfflineDropEndpoint>().Count());
