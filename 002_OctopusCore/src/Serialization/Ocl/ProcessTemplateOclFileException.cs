@@ -13,6 +13,13 @@ namespace Octopus.Core.Serialization.Ocl
         public IReadOnlyList<ProcessTemplateExceptionWithFileInfo> Exceptions { get; private set; }
         public IReadOnlyList<T> ProcessTemplates { get; private set; }
 
+        public ProcessTemplateOclFileException(IReadOnlyList<ProcessTemplateExceptionWithFileInfo> exceptions, IReadOnlyList<T> processTemplates)
+            : base(CreateCombinedMessage(exceptions))
+        {
+            Exceptions = exceptions;
+            ProcessTemplates = processTemplates;
+        }
+
         private static string CreateCombinedMessage(IEnumerable<ProcessTemplateExceptionWithFileInfo> exceptions)
         {
             // Produces one line per failing file in the form "name: message", under a single
