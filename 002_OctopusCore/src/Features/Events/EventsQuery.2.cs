@@ -14,7 +14,6 @@ using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.MessageContracts.Features.Users;
 using Octopus.TinyTypes;
 using AccountId = CalvaDor.MessageContracts.Features.Accounts.AccountId;
-using Environment = Octopus.Core.Model.Environment;
 using Project = Octopus.Core.Model.Projects.Project;
 
 namespace Octopus.Core.Features.Events

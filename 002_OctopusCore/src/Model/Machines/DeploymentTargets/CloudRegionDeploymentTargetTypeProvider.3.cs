@@ -36,7 +36,7 @@ class CloudRegionDeploymentTargetTypeProvider : IDeploymentTargetTypeProvider
 
     public IEnumerable<CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts.AccountType> SupportedAccountTypes => [];
 
-    public IEnumerable<(string Key, object Value)> GetFeatureUsage(IEndpointMetricContext context)
+    public IEnumerable<(string, object)> GetFeatureUsage(IEndpointMetricContext context)
     {
         // Usage is reported under "cloudregions" as the count of cloud region endpoints, so zero
         // targets still yields an entry with value 0.

@@ -34,7 +34,7 @@ namespace Octopus.Core.Model.Machines.DeploymentTargets
 
         public IEnumerable<CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts.AccountType> SupportedAccountTypes => [];
 
-        public IEnumerable<(string Key, object Value)> GetFeatureUsage(IEndpointMetricContext context)
+        public IEnumerable<(string, object)> GetFeatureUsage(IEndpointMetricContext context)
         {
             // Reports "offlinedrops" with the offline drop endpoint count, including zero.
             yield return (FeatureUsageKey, context.GetEndpoints<OfflineDropEndpoint>().Count());
