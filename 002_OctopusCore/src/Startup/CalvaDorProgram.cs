@@ -54,7 +54,7 @@ namespace Octopus.Core.Startup
             string[] environmentInformation,
             string[] commandLineArguments)
             : this(displayName, version, informationalVersion, environmentInformation, commandLineArguments,
-                Log.Logger.ForContext("SourceContext", typeof(CalvaDorProgram).FullName))
+                Serilog.Log.Logger.ForContext("SourceContext", typeof(CalvaDorProgram).FullName))
         {
         }
 

@@ -179,6 +179,18 @@ public static class AssemblyExtensionMethods
         return location;
     }
 
+    /// <summary>
+    /// The full path of the assembly's file. An assembly bundled into a single-file program has no
+    /// file of its own: it is given the path its file would have in the program's folder.
+    /// </summary>
+    public static string FullLocalPath(this System.Reflection.Assembly assembly)
+    {
+        var location = assembly.Location;
+        if (!string.IsNullOrEmpty(location))
+            return Path.GetFullPath(location);
+        return Path.Combine(AppContext.BaseDirectory, (assembly.GetName().Name ?? "program") + ".dll");
+    }
+
     /// <summary>The file version the assembly was built with.</summary>
     public static string? GetFileVersion(this System.Reflection.Assembly assembly)
     {
