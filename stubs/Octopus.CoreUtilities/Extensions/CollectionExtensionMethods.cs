@@ -12,6 +12,13 @@ public static class CollectionExtensionMethods
             collection.Add(item);
     }
 
+    /// <summary>Adds every item, in order.</summary>
+    public static void AddRange<T>(this ICollection<T> collection, IEnumerable<T> items)
+    {
+        foreach (var item in items)
+            collection.Add(item);
+    }
+
     /// <summary>Adds each item that the collection does not hold yet.</summary>
     public static void AddRangeUnique<T>(this ICollection<T> collection, IEnumerable<T> items)
     {

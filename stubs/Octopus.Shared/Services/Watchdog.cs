@@ -4,6 +4,7 @@ using System.Runtime.Versioning;
 using System.Xml.Linq;
 using Octopus.Configuration;
 using Octopus.Shared.Configuration;
+using Octopus.Shared.Util;
 
 namespace Octopus.Shared.Services;
 
@@ -11,6 +12,11 @@ namespace Octopus.Shared.Services;
 public interface IWatchdog
 {
     WatchdogConfiguration GetConfiguration();
+
+    /// <summary>Sets the watchdog up to run "checkservices --instances" for the instances every <paramref name="interval"/> minutes.</summary>
+    void Create(string instances, int interval);
+
+    void Delete();
 }
 
 /// <summary>Whether the watchdog is on, how often it checks (minutes) and which instances it checks.</summary>
@@ -52,6 +58,39 @@ public class Watchdog : IWatchdog
     }
 
     public string TaskName => $"{applicationName} Watchdog";
+
+    public void Create(string instances, int interval)
+    {
+        var executable = System.Reflection.Assembly.GetEntryAssembly()?.FullProcessPath() ?? Environment.ProcessPath
+            ?? throw new ControlledFailureException("The path of this program could not be found, so the watchdog cannot run it.");
+        RunSchtasks("/create", "/tn", TaskName, "/tr", $"\"{executable}\" checkservices --instances \"{instances}\"",
+            "/sc", "MINUTE", "/mo", interval.ToString(System.Globalization.CultureInfo.InvariantCulture), "/ru", "SYSTEM", "/rl", "HIGHEST", "/f");
+    }
+
+    public void Delete()
+    {
+        if (QueryTask() != null)
+            RunSchtasks("/delete", "/tn", TaskName, "/f");
+    }
+
+    static void RunSchtasks(params string[] arguments)
+    {
+        var startInfo = new ProcessStartInfo("schtasks.exe")
+        {
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+            UseShellExecute = false,
+            CreateNoWindow = true
+        };
+        foreach (var argument in arguments)
+            startInfo.ArgumentList.Add(argument);
+
+        using var process = Process.Start(startInfo) ?? throw new ControlledFailureException("schtasks.exe could not be started.");
+        var output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        if (process.ExitCode != 0)
+            throw new ControlledFailureException($"schtasks.exe failed with exit code {process.ExitCode}: {output.Trim()}");
+    }
 
     public WatchdogConfiguration GetConfiguration()
     {
@@ -121,4 +160,11 @@ public class Watchdog : IWatchdog
 public class NullWatchdog : IWatchdog
 {
     public WatchdogConfiguration GetConfiguration() => new(false, 0, string.Empty);
+
+    public void Create(string instances, int interval)
+        => throw new ControlledFailureException("The watchdog is a Windows scheduled task; there is none on this operating system.");
+
+    public void Delete()
+    {
+    }
 }

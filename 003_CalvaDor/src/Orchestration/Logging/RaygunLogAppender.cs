@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Autofac.Core;
 using Mindscape.Raygun4Net;
+using Octopus.Diagnostics;
 using Octopus.Shared.Configuration;
 using Octopus.Shared.Contracts;
 using Octopus.Shared.Diagnostics;

@@ -1,6 +1,7 @@
 // Stand-in for the Octopus.Shared library (outside code that no registry here serves): written from this program's calls.
 using Newtonsoft.Json;
 using Octopus.Configuration;
+using Octopus.Shared.Startup;
 using Octopus.Shared.Util;
 
 namespace Octopus.Shared.Configuration.Instances;
@@ -40,38 +41,6 @@ public class ApplicationInstanceConfiguration
     public string? ConfigurationPath { get; }
     public IKeyValueStore Configuration { get; }
     public IWritableKeyValueStore WritableConfiguration { get; }
-}
-
-/// <summary>How the process was told which instance it is.</summary>
-public abstract class StartUpInstanceRequest
-{
-}
-
-/// <summary>An instance named on the command line, looked up in the list of instances of this machine.</summary>
-public class StartUpRegistryInstanceRequest : StartUpInstanceRequest
-{
-    public StartUpRegistryInstanceRequest(string instanceName)
-    {
-        InstanceName = instanceName;
-    }
-
-    public string InstanceName { get; }
-}
-
-/// <summary>An instance given by the path of its settings file.</summary>
-public class StartUpConfigFileInstanceRequest : StartUpInstanceRequest
-{
-    public StartUpConfigFileInstanceRequest(string configFile)
-    {
-        ConfigFile = configFile;
-    }
-
-    public string ConfigFile { get; }
-}
-
-/// <summary>No instance given: the default instance when there is one, else settings from the environment alone.</summary>
-public class StartUpDynamicInstanceRequest : StartUpInstanceRequest
-{
 }
 
 public interface IApplicationInstanceStore
@@ -152,21 +121,33 @@ public interface IApplicationInstanceSelector
     bool CanLoadCurrentInstance();
 }
 
-/// <summary>Finds the instance the start-up request names, once, and keeps it for the life of the process.</summary>
+/// <summary>
+/// Finds the instance the start-up request names, once, and keeps it for the life of the process.
+/// A process started without an instance runs as the default instance (or the only one) of this
+/// machine; when there is none, on the settings the configuration contributors give (environment
+/// variables, the env file), if they give any.
+/// </summary>
 public class ApplicationInstanceSelector : IApplicationInstanceSelector
 {
     readonly StartUpInstanceRequest startUpInstanceRequest;
     readonly IApplicationInstanceStore instanceStore;
     readonly IOctopusFileSystem fileSystem;
+    readonly IEnumerable<IApplicationConfigurationContributor> configurationContributors;
     readonly object gate = new();
     ApplicationInstanceConfiguration? current;
 
     public ApplicationInstanceSelector(ApplicationName applicationName, StartUpInstanceRequest startUpInstanceRequest, IApplicationInstanceStore instanceStore, IOctopusFileSystem fileSystem)
+        : this(applicationName, startUpInstanceRequest, instanceStore, fileSystem, Array.Empty<IApplicationConfigurationContributor>())
+    {
+    }
+
+    public ApplicationInstanceSelector(ApplicationName applicationName, StartUpInstanceRequest startUpInstanceRequest, IApplicationInstanceStore instanceStore, IOctopusFileSystem fileSystem, IEnumerable<IApplicationConfigurationContributor> configurationContributors)
     {
         ApplicationName = applicationName;
         this.startUpInstanceRequest = startUpInstanceRequest;
         this.instanceStore = instanceStore;
         this.fileSystem = fileSystem;
+        this.configurationContributors = configurationContributors;
     }
 
     public ApplicationName ApplicationName { get; }
@@ -213,10 +194,28 @@ public class ApplicationInstanceSelector : IApplicationInstanceSelector
                 var instances = instanceStore.ListInstances();
                 if (instances.Count == 1)
                     return FromFile(instances[0].InstanceName, instances[0].ConfigurationFilePath);
+                if (instances.Count == 0 && TryLoadContributedConfiguration() is { } contributed)
+                    return contributed;
                 throw new ControlledFailureException(instances.Count == 0
                     ? $"There are no instances of {ApplicationName} configured on this machine. Please run the setup wizard, configure an instance using the command-line interface, specify a configuration file, or set the required environment variables."
                     : $"There is more than one instance of {ApplicationName} configured on this machine. Please pass --instance=INSTANCENAME when invoking this command. Available instances: {string.Join(", ", instances.Select(i => i.InstanceName))}.");
         }
+    }
+
+    /// <summary>The contributed settings, later contributors winning (environment variables over the env file); null when none gives any.</summary>
+    ApplicationInstanceConfiguration? TryLoadContributedConfiguration()
+    {
+        var stores = configurationContributors
+            .Select(c => c.LoadContributedConfiguration())
+            .Where(s => s != null)
+            .Select(s => s!)
+            .Reverse()
+            .ToList();
+        if (stores.Count == 0)
+            return null;
+
+        var store = new ContributedKeyValueStore(stores);
+        return new ApplicationInstanceConfiguration(null, null, store, store);
     }
 
     ApplicationInstanceConfiguration FromFile(string? instanceName, string configurationFile)
@@ -270,4 +269,70 @@ public class ApplicationInstanceManager : IApplicationInstanceManager
             throw new ControlledFailureException($"Instance {instanceName} was not found.");
         instanceStore.DeleteInstance(record);
     }
+}
+
+/// <summary>
+/// The settings of a process without an instance: read from the contributed stores (the first that
+/// has a setting answers). There is no file behind them, so a setting changed here lasts only as
+/// long as the process, and saving reports that nothing was saved.
+/// </summary>
+public class ContributedKeyValueStore : IWritableKeyValueStore
+{
+    readonly IReadOnlyList<IKeyValueStore> stores;
+    readonly Dictionary<string, string?> changes = new(StringComparer.OrdinalIgnoreCase);
+
+    public ContributedKeyValueStore(IReadOnlyList<IKeyValueStore> stores)
+    {
+        this.stores = stores;
+    }
+
+    public string? Get(string name, ProtectionLevel protectionLevel = ProtectionLevel.None)
+    {
+        lock (changes)
+        {
+            if (changes.TryGetValue(name, out var changed)) return changed;
+        }
+        return stores.Select(s => s.Get(name, protectionLevel)).FirstOrDefault(v => v != null);
+    }
+
+    public TData Get<TData>(string name, TData defaultValue = default!, ProtectionLevel protectionLevel = ProtectionLevel.None)
+    {
+        lock (changes)
+        {
+            if (changes.TryGetValue(name, out var changed))
+            {
+                if (string.IsNullOrWhiteSpace(changed)) return defaultValue;
+                var type = Nullable.GetUnderlyingType(typeof(TData)) ?? typeof(TData);
+                if (type == typeof(string)) return (TData)(object)changed;
+                if (type.IsEnum) return (TData)Enum.Parse(type, changed, true);
+                return (TData)System.ComponentModel.TypeDescriptor.GetConverter(type).ConvertFromInvariantString(changed)!;
+            }
+        }
+        foreach (var store in stores)
+        {
+            if (store.Get(name, protectionLevel) != null)
+                return store.Get(name, defaultValue, protectionLevel);
+        }
+        return defaultValue;
+    }
+
+    public bool Set(string name, string? value, ProtectionLevel protectionLevel = ProtectionLevel.None)
+    {
+        lock (changes) changes[name] = value;
+        return true;
+    }
+
+    public bool Set<TData>(string name, TData value, ProtectionLevel protectionLevel = ProtectionLevel.None)
+        => Set(name, value switch
+        {
+            null => null,
+            string text => text,
+            bool b => b ? "True" : "False",
+            IFormattable f => f.ToString(null, System.Globalization.CultureInfo.InvariantCulture),
+            _ => JsonConvert.SerializeObject(value)
+        }, protectionLevel);
+
+    public bool Remove(string name) => Set(name, (string?)null);
+
+    public bool Save() => false;
 }

@@ -29,7 +29,7 @@ public class Option
 {
     readonly Action<string?> action;
 
-    internal Option(string prototype, string description, Action<string?> action, bool hide, bool password, bool requiresArgument)
+    internal Option(string prototype, string description, Action<string?> action, bool hide, bool password, bool requiresArgument, bool required = false, bool handlesHelp = false)
     {
         if (string.IsNullOrWhiteSpace(prototype)) throw new ArgumentException("An option needs a name.", nameof(prototype));
         Prototype = prototype;
@@ -38,6 +38,8 @@ public class Option
         Hidden = hide;
         Password = password;
         RequiresArgument = requiresArgument;
+        Required = required;
+        HandlesHelp = handlesHelp;
 
         var last = prototype[^1];
         TakesValue = last == '=' || last == ':';
@@ -60,6 +62,12 @@ public class Option
     /// <summary>The option is of no use without a value that is not empty.</summary>
     public bool RequiresArgument { get; }
 
+    /// <summary>The option must be given: parsing fails without it.</summary>
+    public bool Required { get; }
+
+    /// <summary>A required option that need not be given when help is asked for (--help).</summary>
+    public bool HandlesHelp { get; }
+
     internal void Invoke(string name, string? value)
     {
         if (RequiresArgument && string.IsNullOrEmpty(value))
@@ -74,15 +82,15 @@ public class OptionSet : IEnumerable<Option>
     readonly List<Option> options = new();
     readonly Dictionary<string, Option> byName = new(StringComparer.OrdinalIgnoreCase);
 
-    public OptionSet Add(string prototype, string description, Action<string> action, bool hide = false, bool password = false, bool requiresArgument = false)
-        => Add(new Option(prototype, description, v => action(v!), hide, password, requiresArgument));
+    public OptionSet Add(string prototype, string description, Action<string> action, bool hide = false, bool password = false, bool requiresArgument = false, bool required = false, bool handlesHelp = false)
+        => Add(new Option(prototype, description, v => action(v!), hide, password, requiresArgument, required, handlesHelp));
 
     /// <summary>An option without a help line (a switch the program reads for itself).</summary>
     public OptionSet Add(string prototype, Action<string> action)
         => Add(prototype, string.Empty, action, hide: true);
 
-    public OptionSet Add<T>(string prototype, string description, Action<T> action, bool hide = false, bool password = false, bool requiresArgument = false)
-        => Add(new Option(prototype, description, v => action(Convert<T>(prototype, v)), hide, password, requiresArgument));
+    public OptionSet Add<T>(string prototype, string description, Action<T> action, bool hide = false, bool password = false, bool requiresArgument = false, bool required = false, bool handlesHelp = false)
+        => Add(new Option(prototype, description, v => action(Convert<T>(prototype, v)), hide, password, requiresArgument, required, handlesHelp));
 
     public OptionSet Add(Option option)
     {
@@ -112,12 +120,14 @@ public class OptionSet : IEnumerable<Option>
 
     /// <summary>
     /// Hands each known option ("-name", "--name" or "/name", its value after '=' or ':' or as the
-    /// next argument) to its action, in order, and returns the arguments no option took.
+    /// next argument) to its action, in order, and returns the arguments no option took. A required
+    /// option that was not given fails the parse.
     /// </summary>
     public List<string> Parse(IEnumerable<string> arguments)
     {
         var unprocessed = new List<string>();
         var args = arguments.ToList();
+        var given = new HashSet<Option>();
         for (var i = 0; i < args.Count; i++)
         {
             var argument = args[i];
@@ -133,6 +143,7 @@ public class OptionSet : IEnumerable<Option>
                 continue;
             }
 
+            given.Add(option);
             if (!option.TakesValue)
             {
                 option.Invoke(name, inlineValue ?? name);
@@ -156,6 +167,11 @@ public class OptionSet : IEnumerable<Option>
                 throw new OptionException($"Missing required value for option '{argument}'.", name);
             }
         }
+
+        var helpAsked = args.Any(a => TrySplit(a, out var n, out _) && string.Equals(n, "help", StringComparison.OrdinalIgnoreCase));
+        var missing = options.FirstOrDefault(o => o.Required && !given.Contains(o) && !(o.HandlesHelp && helpAsked));
+        if (missing != null)
+            throw new OptionException($"The option '--{missing.Names[0]}' is required.", missing.Names[0]);
         return unprocessed;
     }
 
