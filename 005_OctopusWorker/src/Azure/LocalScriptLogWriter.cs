@@ -1,4 +1,4 @@
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Scripts;
 using Octopus.Worker.Scripting;
 

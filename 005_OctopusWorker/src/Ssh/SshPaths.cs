@@ -1,6 +1,6 @@
 using Octopus.Diagnostics;
 using Octopus.Shared.Configuration;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Util;
 using Octopus.Worker.Common;

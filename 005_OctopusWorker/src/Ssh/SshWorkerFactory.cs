@@ -5,7 +5,7 @@ using Octopus.Core.Model.Environments.Endpoints;
 using Octopus.Core.Packages;
 using Nevermore;
 using Octopus.Shared.Configuration;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Tasks;
 using Octopus.Shared.Util;
 using Octopus.Shared.Versioning;
