@@ -73,7 +73,7 @@ namespace Octopus.Core.Configuration
 
             var features = await transaction.LoadRequiredAsync<FeaturesConfiguration>(FeaturesConfiguration.SingletonId, cancellationToken);
 
-            result.Add(new ConfigurationValue<bool>("Octopus.BuiltInWorker.Enabled", features.IsBuiltInWorkerEnabled, totalKeyLengthLeqThan32: true, description: "Enabled"));
+            result.Add(new ConfigurationValue<bool>("Octopus.BuiltInWorker.Enabled", features.IsBuiltInWorkerEnabled, showInPortalSummary: true, description: "Enabled"));
 
             // The run-as account is listed only when the built-in worker is enabled. When it is
             // disabled, only the flag is reported.
@@ -82,7 +82,7 @@ namespace Octopus.Core.Configuration
                 // Here the default text is capitalised, unlike the lower-case text from
                 // GetBuiltInWorkerUserDescription.
                 var value = IsUsingDefaultAccount ? "The CalvaDor" : GetFormattedUsername();
-                result.Add(new ConfigurationValue<string>("Octopus.BuiltInWorker.ConfigurationDescription", value, totalKeyLengthLeqThan32: true, description: "Runs as"));
+                result.Add(new ConfigurationValue<string>("Octopus.BuiltInWorker.ConfigurationDescription", value, showInPortalSummary: true, description: "Runs as"));
             }
 
             return result;

@@ -35,11 +35,11 @@ class AuthenticationConfigurationSettingsProvider : ConfigurationSettingsProvide
         return ValueTask.FromResult(new List<IConfigurationValue>
         {
             new ConfigurationValue<string>("Octopus.WebPortal.TrustedRedirectUrls", string.Join(", ", ConfigurationDocumentStore.GetTrustedRedirectUrls()), ConfigurationDocumentStore.GetTrustedRedirectUrls().Any(u => !string.IsNullOrWhiteSpace(u)), "Trusted Redirect Urls"),
-            new ConfigurationValue<bool>("Octopus.WebPortal.AutoLoginEnabled", ConfigurationDocumentStore.GetIsAutoLoginEnabled(), allowEmpty: true, "Auto login enabled"),
-            new ConfigurationValue<string>("Octopus.WebPortal.CookieDomain", ConfigurationDocumentStore.GetCookieDomain(), allowEmpty: true, "Specific domain for issued cookies"),
-            new ConfigurationValue<int>("Octopus.WebPortal.SessionTimeoutInSeconds", Convert.ToInt32(ConfigurationDocumentStore.GetSessionTimeout().TotalSeconds), allowEmpty: false, "Session timeout for issued cookies (seconds)"),
-            new ConfigurationValue<int>("Octopus.WebPortal.MaximumSessionDurationInSeconds", Convert.ToInt32(ConfigurationDocumentStore.GetMaximumSessionDuration().TotalSeconds), allowEmpty: false, "Maximum session duration for issued cookies (seconds)"),
-            new ConfigurationValue<bool>("Octopus.WebPortal.RememberMeEnabled", ConfigurationDocumentStore.GetRememberMeEnabled(), allowEmpty: false, "Allow 'Remember me' option")
+            new ConfigurationValue<bool>("Octopus.WebPortal.AutoLoginEnabled", ConfigurationDocumentStore.GetIsAutoLoginEnabled(), showInPortalSummary: true, "Auto login enabled"),
+            new ConfigurationValue<string>("Octopus.WebPortal.CookieDomain", ConfigurationDocumentStore.GetCookieDomain(), showInPortalSummary: true, "Specific domain for issued cookies"),
+            new ConfigurationValue<int>("Octopus.WebPortal.SessionTimeoutInSeconds", Convert.ToInt32(ConfigurationDocumentStore.GetSessionTimeout().TotalSeconds), showInPortalSummary: false, "Session timeout for issued cookies (seconds)"),
+            new ConfigurationValue<int>("Octopus.WebPortal.MaximumSessionDurationInSeconds", Convert.ToInt32(ConfigurationDocumentStore.GetMaximumSessionDuration().TotalSeconds), showInPortalSummary: false, "Maximum session duration for issued cookies (seconds)"),
+            new ConfigurationValue<bool>("Octopus.WebPortal.RememberMeEnabled", ConfigurationDocumentStore.GetRememberMeEnabled(), showInPortalSummary: false, "Allow 'Remember me' option")
         });
     }
 
