@@ -1,5 +1,4 @@
 using Octopus.Core.RelationalStorage;
-using CalvaDor.Extensibility.HostServices.MasterKey;
 using CalvaDor.Extensibility.MasterKey;
 using Serilog;
 

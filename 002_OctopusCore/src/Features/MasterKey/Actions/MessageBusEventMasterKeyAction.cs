@@ -3,7 +3,6 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Infrastructure.MessageBus;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Persistence.Database;
-using CalvaDor.Extensibility.HostServices.MasterKey;
 using CalvaDor.Extensibility.MasterKey;
 using Serilog;
 
