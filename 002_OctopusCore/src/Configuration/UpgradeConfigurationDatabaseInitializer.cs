@@ -12,7 +12,6 @@ using Octopus.Core.Serialization.ContractResolver;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Extensibility.Extensions.Infrastructure;
 using CalvaDor.Extensibility.HostServices.Diagnostics.Logging;
-using CalvaDor.Extensibility.HostServices.Infrastructure;
 using Serilog;
 
 namespace Octopus.Core.Configuration

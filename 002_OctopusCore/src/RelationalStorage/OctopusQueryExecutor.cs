@@ -17,7 +17,6 @@ using Octopus.Core.Security.Permissions;
 using Octopus.Core.Security.Restrictions;
 using Octopus.Core.Spaces;
 using Octopus.Data.Model;
-using CalvaDor.Extensibility.HostServices.Infrastructure;
 
 namespace Octopus.Core.RelationalStorage
 {

@@ -1,4 +1,5 @@
 using System.Collections.ObjectModel;
+using Octopus.Data;
 
 namespace CalvaDor.Extensibility.HostServices.Model;
 
@@ -31,5 +32,18 @@ public class PackageReferenceCollection : Collection<PackageReference>
         Clear();
         foreach (var package in replacements)
             Add(package);
+    }
+
+    /// <summary>
+    /// The package whose id, or else whose name, is <paramref name="idOrName"/>; a failure when the
+    /// action has none. An empty name finds the primary package.
+    /// </summary>
+    public IResult<PackageReference> TryGetByIdOrName(string idOrName)
+    {
+        var package = this.FirstOrDefault(p => p.Id == idOrName)
+                      ?? this.FirstOrDefault(p => string.Equals(p.Name, idOrName ?? string.Empty, StringComparison.OrdinalIgnoreCase));
+        return package is not null
+            ? Result<PackageReference>.Success(package)
+            : Result<PackageReference>.Failed($"The action has no package with the id or name '{idOrName}'.");
     }
 }
