@@ -1,5 +1,6 @@
 using Autofac;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ServiceMessages;
 using FluentValidation;
 
@@ -25,6 +26,16 @@ public interface IDeploymentTargetTypeProvider
     /// the type has one.
     /// </summary>
     ICreateTargetServiceMessageHandler? CreateTargetServiceMessageHandler => null;
+
+    /// <summary>
+    /// The step that checks the health of a target of this type; none unless the type has its own.
+    /// </summary>
+    IActionHandler? HealthCheckActionHandlerForTargetType => null;
+
+    /// <summary>
+    /// The step that discovers targets of this type; none unless the type has one.
+    /// </summary>
+    IActionHandler? DiscoveryActionHandlerForTargetType => null;
 
     IEnumerable<(string, object)> GetFeatureUsage(IEndpointMetricContext context);
 

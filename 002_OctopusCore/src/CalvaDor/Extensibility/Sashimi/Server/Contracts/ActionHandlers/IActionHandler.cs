@@ -1,0 +1,29 @@
+namespace CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
+
+/// <summary>
+/// A kind of deployment step: how it is shown in the step picker (id, name, description, search
+/// keywords, categories, the features it brings) and where it runs.
+/// </summary>
+public interface IActionHandler
+{
+    string Id { get; }
+
+    string Name { get; }
+
+    string Description { get; }
+
+    string? Keywords { get; }
+
+    bool ShowInStepTemplatePickerUI { get; }
+
+    /// <summary>
+    /// Whether, inside a child step, the step runs as on the parent step's target machine.
+    /// </summary>
+    bool WhenInAChildStepRunInTheContextOfTheTargetMachine { get; }
+
+    bool CanRunOnDeploymentTarget { get; }
+
+    ActionHandlerCategory[] Categories { get; }
+
+    IEnumerable<string>? Features { get; }
+}
