@@ -11,7 +11,6 @@ using Octopus.Core.Serialization;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Extensibility.Extensions.Infrastructure;
 using CalvaDor.Extensibility.HostServices.Diagnostics.Logging;
-using CalvaDor.Extensibility.HostServices.Infrastructure;
 using Serilog;
 
 namespace Octopus.Core.Configuration
