@@ -2,7 +2,6 @@
 using System.Collections;
 using System.Data;
 using System.Globalization;
-using Nevermore.Contracts;
 
 namespace Nevermore.Mapping
 {
@@ -33,14 +32,12 @@ namespace Nevermore.Mapping
             {
                 case null:
                     return DBNull.Value;
-                case ReferenceCollection references:
-                    return references.ToString();
                 case Enum e:
                     return e.ToString();
                 case string or byte[]:
                     return value;
-                case IEnumerable<string> strings:
-                    return new ReferenceCollection(strings).ToString();
+                case IEnumerable items:
+                    return ToPiped(items);
             }
 
             var type = value.GetType();
@@ -59,8 +56,8 @@ namespace Nevermore.Mapping
             var type = System.Nullable.GetUnderlyingType(targetType) ?? targetType;
             if (type.IsInstanceOfType(value))
                 return value;
-            if (type == typeof(ReferenceCollection))
-                return ReferenceCollection.Parse(value.ToString());
+            if (value is string list && ItemTypeOf(type) is { } itemType && type != typeof(string))
+                return FromPiped(list, type, itemType);
             if (type.IsEnum)
                 return value is string s ? Enum.Parse(type, s, true) : Enum.ToObject(type, value);
             if (type == typeof(string))
@@ -75,8 +72,6 @@ namespace Nevermore.Mapping
                 return TimeSpan.Parse(ts, CultureInfo.InvariantCulture);
             if (value is IConvertible && typeof(IConvertible).IsAssignableFrom(type))
                 return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
-            if (type.IsAssignableFrom(typeof(ReferenceCollection)) && value is string piped)
-                return ReferenceCollection.Parse(piped);
 
             // a type made from its text (an id type): a constructor or a static Parse taking a string
             var text = value.ToString();
@@ -87,6 +82,52 @@ namespace Nevermore.Mapping
             if (parse != null && parse.IsStatic)
                 return parse.Invoke(null, new object[] { text });
             throw new InvalidCastException($"The column value '{text}' cannot be read as {type.Name}.");
+        }
+
+        /// <summary>A set of ids (a reference collection) is stored pipe-delimited: "|a|b|", or "" when empty.</summary>
+        static string ToPiped(IEnumerable items)
+        {
+            var values = items.Cast<object>().Where(i => i != null).Select(i => Convert.ToString(i, CultureInfo.InvariantCulture)).ToList();
+            return values.Count == 0 ? "" : "|" + string.Join("|", values) + "|";
+        }
+
+        /// <summary>The item type of a collection type read from a piped column (null for other types).</summary>
+        static Type ItemTypeOf(Type type)
+        {
+            var enumerable = type.IsGenericType && type.GetGenericTypeDefinition() == typeof(IEnumerable<>)
+                ? type
+                : type.GetInterfaces().FirstOrDefault(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IEnumerable<>));
+            return enumerable?.GetGenericArguments()[0];
+        }
+
+        /// <summary>
+        /// Reads "|a|b|" (or "a,b") into the collection type: through its constructor taking the
+        /// items, or a list or set when the type is an interface.
+        /// </summary>
+        static object FromPiped(string text, Type type, Type itemType)
+        {
+            var items = text.Split(new[] { '|', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(v => v.Trim()).Where(v => v.Length > 0)
+                .Select(v => FromDatabase(v, itemType)).ToList();
+            var typed = (IList)Activator.CreateInstance(typeof(List<>).MakeGenericType(itemType))!;
+            foreach (var item in items) typed.Add(item);
+            if (type.IsArray)
+            {
+                var array = Array.CreateInstance(itemType, typed.Count);
+                typed.CopyTo(array, 0);
+                return array;
+            }
+
+            if (type.IsInterface)
+                return type.IsInstanceOfType(typed) ? typed : Activator.CreateInstance(typeof(HashSet<>).MakeGenericType(itemType), typed);
+
+            var enumerableType = typeof(IEnumerable<>).MakeGenericType(itemType);
+            var ctor = type.GetConstructor(new[] { enumerableType });
+            if (ctor != null) return ctor.Invoke(new object[] { typed });
+            var collection = Activator.CreateInstance(type, true);
+            var add = type.GetMethod("Add", new[] { itemType });
+            if (add == null) throw new InvalidCastException($"The column value '{text}' cannot be read as {type.Name}.");
+            foreach (var item in typed) add.Invoke(collection, new[] { item });
+            return collection;
         }
 
         /// <summary>Whether a parameter value is a list that "IN @name" expands to one parameter each.</summary>

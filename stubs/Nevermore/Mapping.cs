@@ -2,7 +2,6 @@
 using System.Data;
 using System.Linq.Expressions;
 using System.Reflection;
-using Nevermore.Contracts;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 

@@ -1,5 +1,5 @@
 // Stand-in for the Nevermore library (outside code that no registry here serves): written from this program's calls.
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 
 namespace Nevermore.RelatedDocuments
 {

@@ -368,7 +368,7 @@ namespace Nevermore
                 });
             }
 
-            if (relatedDocumentStore != null && instance is Contracts.IId)
+            if (relatedDocumentStore != null && instance is Octopus.Data.Model.IId)
                 PopulateRelatedDocuments(instance);
         }
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
+using CalvaDor.MessageContracts;
 
 namespace Octopus.Core.Extensions
 {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 
 namespace Octopus.Core.Extensions
 {

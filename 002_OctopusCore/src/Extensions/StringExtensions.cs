@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.Common;
 using System.Linq;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 
 namespace Octopus.Core.Extensions
 {

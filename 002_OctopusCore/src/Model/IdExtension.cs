@@ -1,5 +1,5 @@
 using System.Reflection;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 
 namespace Octopus.Core.Model
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Runtime.CompilerServices;
 using Autofac;
 using Nevermore;
-using Nevermore.Contracts;
 using Nevermore.Mapping;
 using Newtonsoft.Json;
 using Octopus.Core.Initialization;

@@ -1,4 +1,4 @@
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Nevermore.Mapping;
 
 namespace Octopus.Core.RelationalStorage

@@ -1,6 +1,6 @@
 using System.Linq;
 using Nevermore;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Nevermore.RelatedDocuments;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Projects;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using Nevermore;
-using Nevermore.Contracts;
 using Nevermore.Mapping;
 using Nevermore.RelatedDocuments;
 using Newtonsoft.Json;

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Nevermore.Contracts;
+using ReferenceCollection = CalvaDor.MessageContracts.ReferenceCollection;
 using Octopus.Data.Resources;
 using Octopus.Data.Resources.Attributes;
 

@@ -1,4 +1,4 @@
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Octopus.Data.Model;
 using Octopus.Data.Resources.Attributes;
 using Octopus.Data.Resources.Validation;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Octopus.Core.Model.Environments;
 
 namespace Octopus.Core.Util

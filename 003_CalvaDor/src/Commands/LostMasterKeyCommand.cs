@@ -11,7 +11,7 @@ using System.Text;
 using Autofac;
 using Nancy.Bootstrappers.Autofac;
 using Nevermore;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Newtonsoft.Json;
 using Octopus.Core.Configuration;
 using Octopus.Core.Initialization;

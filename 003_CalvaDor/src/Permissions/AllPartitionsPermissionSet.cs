@@ -9,7 +9,7 @@ using Octopus.Core.Model.Users;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
 using Octopus.Core.Spaces;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using CalvaDor.Web.Infrastructure.Security.DocumentRestrictions;
 
 namespace CalvaDor.Permissions

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Util;

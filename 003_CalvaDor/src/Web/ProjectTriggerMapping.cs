@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Projects.ProjectTrigger;
 using Octopus.Core.Model.Projects.ProjectTrigger.ScheduledTriggerFilters;

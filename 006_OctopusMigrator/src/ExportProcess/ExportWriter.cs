@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Text;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Newtonsoft.Json;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Artifacts;

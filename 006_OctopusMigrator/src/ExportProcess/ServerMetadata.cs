@@ -1,6 +1,6 @@
 using System;
 using Newtonsoft.Json;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Octopus.Shared.Model;
 
 namespace Octopus.Migrator.ExportProcess

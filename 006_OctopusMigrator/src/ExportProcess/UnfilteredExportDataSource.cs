@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Nevermore;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Octopus.Core.Model.Configuration;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Environments.Accounts;

@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
 using Nevermore;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
+using CalvaDor.MessageContracts;
 
 namespace Octopus.Migrator.ImportProcess
 {

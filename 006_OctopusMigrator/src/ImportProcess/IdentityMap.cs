@@ -3,7 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Nevermore;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
+using CalvaDor.MessageContracts;
 using Octopus.Core.Model.Installation;
 using Octopus.Migrator.ExportProcess;
 using Octopus.Shared;
@@ -177,7 +178,7 @@ namespace Octopus.Migrator.ImportProcess
 
         public Identity AddDestinationDocument<T>(IImporter<T> importer, T model) where T : IId
         {
-            var name = model is Nevermore.Contracts.INamed hasName ? hasName.Name : null;
+            var name = model is Octopus.Data.Model.INamed hasName ? hasName.Name : null;
             var key = importer.GetKeyForDestination(transaction, model);
             // Documents without a key are never added and cannot be matched. A License is expected
             // to have none, so its warning is suppressed.
@@ -196,7 +197,7 @@ namespace Octopus.Migrator.ImportProcess
 
         public Identity AddDestinationDocument<T>(string sourceId, T model) where T : IId
         {
-            var name = model is Nevermore.Contracts.INamed hasName ? hasName.Name : null;
+            var name = model is Octopus.Data.Model.INamed hasName ? hasName.Name : null;
             var identity = Identity.FromDestination(sourceId, model.Id, typeof(T), name);
             identities.Add(identity);
             return identity;

@@ -5,7 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using Nevermore;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Newtonsoft.Json.Linq;
 using Octopus.Core.DataStructures;
 using Octopus.Core.Extensions;

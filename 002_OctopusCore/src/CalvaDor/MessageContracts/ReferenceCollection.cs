@@ -18,6 +18,10 @@ public class ReferenceCollection : HashSet<string>
     {
     }
 
+    public ReferenceCollection(string singleValue) : this(new[] { singleValue })
+    {
+    }
+
     public static ReferenceCollection One(string value)
     {
         return new ReferenceCollection { value };

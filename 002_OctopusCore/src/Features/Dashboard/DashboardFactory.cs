@@ -4,7 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Nevermore;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Nevermore.Mapping;
 using Octopus.Core.DomainEvents;
 using Octopus.Core.DomainEvents.Events;

@@ -2,7 +2,7 @@ using Octopus.Core.Model.Tenants;
 using Octopus.Core.Model.TagSets;
 using Octopus.Shared.Util;
 using System.Linq;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 
 namespace Octopus.Core.Features.Tags
 {

@@ -1,4 +1,3 @@
-using Nevermore.Contracts;
 using Nevermore.Mapping;
 using Octopus.Core.Resources;
 

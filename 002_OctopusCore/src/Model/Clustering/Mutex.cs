@@ -1,5 +1,5 @@
 using Nevermore;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Nevermore.Mapping;
 using Octopus.Core.Resources;
 

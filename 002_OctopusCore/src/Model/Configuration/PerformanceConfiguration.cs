@@ -1,4 +1,4 @@
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Octopus.Core.Resources;
 
 namespace Octopus.Core.Model.Configuration

@@ -1,4 +1,4 @@
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Nevermore.Mapping;
 
 namespace Octopus.Core.Model.Dashboards

@@ -1,7 +1,7 @@
 using System.ComponentModel;
 using System.Globalization;
 using Newtonsoft.Json;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Nevermore.Mapping;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Variables;

@@ -1,6 +1,6 @@
 using System;
 using Nevermore;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Nevermore.Mapping;
 
 namespace Octopus.Core.Model.Events

@@ -1,6 +1,5 @@
 using Octopus.Core.Packages;
 using Octopus.Core.RelationalStorage;
-using Nevermore.Contracts;
 using Newtonsoft.Json;
 
 namespace Octopus.Core.Model.Feed

@@ -3,7 +3,6 @@ using Newtonsoft.Json;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Packages;
 using Octopus.Core.RelationalStorage;
-using Nevermore.Contracts;
 using Octopus.Core.Resources;
 using Octopus.Core.Resources.Settings;
 using Octopus.Core.Resources.StepTemplates;

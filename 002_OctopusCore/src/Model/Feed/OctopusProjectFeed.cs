@@ -1,5 +1,4 @@
 using Octopus.Core.Packages;
-using Nevermore.Contracts;
 using Newtonsoft.Json;
 using Octopus.Core.Resources;
 

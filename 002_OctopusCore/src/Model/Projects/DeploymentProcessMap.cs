@@ -1,5 +1,4 @@
 using System;
-using Nevermore.Contracts;
 using Nevermore.Mapping;
 using Octopus.Core.Support.Projects;
 

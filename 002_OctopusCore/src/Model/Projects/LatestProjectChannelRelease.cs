@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Nevermore.Mapping;
 using Octopus.Core.Model.Variables;
 

@@ -1,5 +1,4 @@
 using System;
-using Nevermore.Contracts;
 using Nevermore.Mapping;
 using Octopus.Core.Constants.ServerTask;
 using Octopus.Core.Model.Projects;

@@ -10,17 +10,17 @@ namespace Octopus.Core.Model.TagSets
     /// </summary>
     public class TagTester
     {
-        readonly Dictionary<string, Nevermore.Contracts.ReferenceCollection> availableComponents;
-        private readonly Nevermore.Contracts.ReferenceCollection tagsAvailable;
+        readonly Dictionary<string, CalvaDor.MessageContracts.ReferenceCollection> availableComponents;
+        private readonly CalvaDor.MessageContracts.ReferenceCollection tagsAvailable;
 
         public TagTester(IReadOnlyCollection<string> tagsAvailable)
         {
-            this.tagsAvailable = new Nevermore.Contracts.ReferenceCollection(tagsAvailable);
+            this.tagsAvailable = new CalvaDor.MessageContracts.ReferenceCollection(tagsAvailable);
             // Groups the available tags by tag set name so each rule group is checked against its
             // own set.
             availableComponents = tagsAvailable.Select(CanonicalTagName.FromFormattedName)
                 .GroupBy(r => r.TagSetName)
-                .ToDictionary(r => r.Key, r => new Nevermore.Contracts.ReferenceCollection(r.Select(t => t.TagName)));
+                .ToDictionary(r => r.Key, r => new CalvaDor.MessageContracts.ReferenceCollection(r.Select(t => t.TagName)));
         }
 
         public bool AreRulesSatisfied(IReadOnlyCollection<string> tagRules)

@@ -1,4 +1,4 @@
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 
 namespace Octopus.Core.Model.Tenants
 {

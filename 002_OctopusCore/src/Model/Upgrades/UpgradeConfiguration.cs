@@ -1,5 +1,5 @@
 using Nevermore;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Octopus.Core.Resources;
 
 namespace Octopus.Core.Model.Upgrades

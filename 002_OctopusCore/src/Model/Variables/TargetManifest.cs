@@ -56,9 +56,9 @@ namespace Octopus.Core.Model.Variables
         {
             // TargetedRoles keeps only the action's target roles that the machine also has. Target
             // roles "web,db" and machine roles "db" give "db".
-            var roles = new Nevermore.Contracts.ReferenceCollection(variables.GetStrings(SpecialVariables.Action.TargetRoles));
-            var machineRoles = new Nevermore.Contracts.ReferenceCollection(variables.GetStrings(SpecialVariables.Machine.Roles));
-            var intersectionRoles = new Nevermore.Contracts.ReferenceCollection(roles.Intersect(machineRoles));
+            var roles = new CalvaDor.MessageContracts.ReferenceCollection(variables.GetStrings(SpecialVariables.Action.TargetRoles));
+            var machineRoles = new CalvaDor.MessageContracts.ReferenceCollection(variables.GetStrings(SpecialVariables.Machine.Roles));
+            var intersectionRoles = new CalvaDor.MessageContracts.ReferenceCollection(roles.Intersect(machineRoles));
             variables.SetStrings(SpecialVariables.Tentacle.CurrentDeployment.TargetedRoles, intersectionRoles);
         }
 

@@ -1,5 +1,5 @@
 using System;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Newtonsoft.Json;
 using Octopus.Core.Resources;
 

@@ -1,6 +1,6 @@
 using System;
 using Nevermore;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Octopus.Core.RelationalStorage;
 
 namespace Octopus.Core.Persistence.Deletion

@@ -1,6 +1,7 @@
 using System.Linq;
 using Nevermore;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
+using CalvaDor.MessageContracts;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Artifacts;
 using Octopus.Core.Model.Events;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Nevermore;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Octopus.Core.Persistence.Deletion;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Spaces;

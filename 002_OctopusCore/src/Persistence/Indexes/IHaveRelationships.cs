@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Nevermore;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Octopus.Core.Persistence.Deletion;
 
 namespace Octopus.Core.Persistence.Indexes

@@ -1,5 +1,5 @@
 using Nevermore;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Octopus.Core.RelationalStorage;
 
 namespace Octopus.Core.Persistence.Indexes

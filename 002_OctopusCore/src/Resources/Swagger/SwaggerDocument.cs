@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using Nevermore;
-using Nevermore.Contracts;
 using Newtonsoft.Json;
 using Octopus.Data.Model;
 using Octopus.Data.Resources;

@@ -1,5 +1,4 @@
 using System;
-using Nevermore.Contracts;
 
 namespace Octopus.Core.Security.Permissions
 {

@@ -1,4 +1,4 @@
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using System.Collections.Generic;
 
 namespace Octopus.Core.Security.Permissions

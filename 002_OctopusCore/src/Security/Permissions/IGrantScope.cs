@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 
 namespace Octopus.Core.Security.Permissions
 {

@@ -7,11 +7,11 @@ namespace Octopus.Core.Security.Permissions
     /// </summary>
     public interface ITypeRestrictionResolver
     {
-        IRestriction<TDocument> Resolve<TDocument>() where TDocument : class, Nevermore.Contracts.IId;
+        IRestriction<TDocument> Resolve<TDocument>() where TDocument : class, Octopus.Data.Model.IId;
         /// <summary>
         /// This overload takes the instance's runtime Type, so the resolved restriction can follow
         /// a subtype while it is still typed as TDocument.
         /// </summary>
-        IRestriction<TDocument> Resolve<TDocument>(Type documentInstanceType) where TDocument : class, Nevermore.Contracts.IId;
+        IRestriction<TDocument> Resolve<TDocument>(Type documentInstanceType) where TDocument : class, Octopus.Data.Model.IId;
     }
 }

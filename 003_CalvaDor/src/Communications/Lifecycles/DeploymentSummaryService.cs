@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Nevermore;
-using Nevermore.Contracts;
 using Nevermore.Joins;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.ServerTasks;

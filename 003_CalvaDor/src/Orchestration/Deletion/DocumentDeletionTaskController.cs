@@ -11,7 +11,7 @@ using Octopus.Core.Persistence.Indexes;
 using Octopus.Diagnostics;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Tasks;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 
 namespace CalvaDor.Orchestration.Deletion
 {
@@ -158,7 +158,7 @@ namespace CalvaDor.Orchestration.Deletion
                                 case DeletionAction.VetoDeletion:
                                     // The veto check runs after the deletion has begun, so it only
                                     // logs a warning and does not stop the delete.
-                                    VetoDeletion(rule, doc as Nevermore.Contracts.IDocument, referencingDocument);
+                                    VetoDeletion(rule, doc as Octopus.Data.Model.IDocument, referencingDocument);
                                     break;
                                 case DeletionAction.SpecialCase:
                                     // The special case runs in a separate transaction that commits
@@ -185,7 +185,7 @@ namespace CalvaDor.Orchestration.Deletion
             }
         }
 
-        private void VetoDeletion(DeletionRule rule, Nevermore.Contracts.IDocument document, ReferencingDocument referencingDocument)
+        private void VetoDeletion(DeletionRule rule, Octopus.Data.Model.IDocument document, ReferencingDocument referencingDocument)
         {
             bool vetoed = rule.CheckVetoCondition(document, referencingDocument);
 

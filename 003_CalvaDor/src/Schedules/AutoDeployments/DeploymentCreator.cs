@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Nancy.Extensions;
 using Nevermore;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Octopus.Core.Data;
 using Octopus.Core.DomainEvents;
 using Octopus.Core.Exceptions;

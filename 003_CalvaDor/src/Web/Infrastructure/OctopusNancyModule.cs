@@ -9,7 +9,7 @@ using Nancy.Responses.Negotiation;
 using Nancy.Routing;
 using Nancy.Validation;
 using Nancy.ViewEngines;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Spaces;

@@ -4,7 +4,7 @@ using System;
 using System.Collections.Generic;
 using NCrontab.Advanced.Extensions;
 using Nevermore;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Users;
 using Octopus.Core.RelationalStorage;

@@ -1,6 +1,5 @@
 using System.Data.Common;
 using Nevermore;
-using Nevermore.Contracts;
 using Octopus.Core.Resources;
 using Octopus.Data;
 using CalvaDor.Web.Infrastructure.Api;

@@ -1,5 +1,5 @@
 using System.Linq;
-using Nevermore.Contracts;
+using ReferenceCollection = CalvaDor.MessageContracts.ReferenceCollection;
 using Octopus.Core.Extensions;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Model.Users;

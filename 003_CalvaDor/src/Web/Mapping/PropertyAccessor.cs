@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Nevermore.Mapping;
 using Octopus.Core.Resources;
 using Octopus.Shared.Util;

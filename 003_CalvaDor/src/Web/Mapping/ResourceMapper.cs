@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using Autofac;
 using Nevermore;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Nevermore.Mapping;
 using Octopus.Core.Model;
 using Octopus.Core.Resources;

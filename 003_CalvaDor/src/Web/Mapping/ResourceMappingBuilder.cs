@@ -7,7 +7,7 @@ using System.Reflection;
 using Autofac;
 using Newtonsoft.Json.Linq;
 using Nevermore;
-using Nevermore.Contracts;
+using ReferenceCollection = CalvaDor.MessageContracts.ReferenceCollection;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Core.Resources;
 using Octopus.Data.Resources;

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Octopus.Core.Model.Tenants;
 using Octopus.Shared.Util;
 

@@ -1,6 +1,6 @@
 using System.Linq;
 using Nevermore;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Octopus.Core.Model.Dashboards;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Environments.Accounts;

@@ -1,5 +1,4 @@
 using Nevermore;
-using Nevermore.Contracts;
 using Octopus.Core.Model.Dashboards;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Projects.ProjectTrigger;

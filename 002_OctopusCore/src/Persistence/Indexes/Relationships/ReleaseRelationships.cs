@@ -1,6 +1,5 @@
 using System.Linq;
 using Nevermore;
-using Nevermore.Contracts;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Persistence.Deletion;

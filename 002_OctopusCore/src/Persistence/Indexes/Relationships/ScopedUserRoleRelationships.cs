@@ -1,5 +1,4 @@
 using Nevermore;
-using Nevermore.Contracts;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence.Deletion;
 

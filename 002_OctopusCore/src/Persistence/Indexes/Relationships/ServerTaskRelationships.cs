@@ -1,5 +1,4 @@
 using Nevermore;
-using Nevermore.Contracts;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Persistence.Deletion;

@@ -1,6 +1,6 @@
 using System.Linq;
 using Nevermore;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Model.Users;

@@ -1,5 +1,5 @@
 using System;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Extensibility.Actions;

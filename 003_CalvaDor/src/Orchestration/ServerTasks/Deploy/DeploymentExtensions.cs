@@ -1,7 +1,7 @@
 using System.Linq;
 using Nevermore;
 using Nevermore.AST;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Resources.Extensions;

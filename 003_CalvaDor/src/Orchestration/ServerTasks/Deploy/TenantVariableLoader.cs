@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Nevermore;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Model.Variables;

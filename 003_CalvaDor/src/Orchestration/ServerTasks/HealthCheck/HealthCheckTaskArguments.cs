@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Octopus.Core.Resources;
 
 namespace CalvaDor.Orchestration.ServerTasks.HealthCheck

@@ -1,5 +1,5 @@
 using System.Linq;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Octopus.Core.Resources;
 
 namespace CalvaDor.Orchestration.ServerTasks.Upgrade

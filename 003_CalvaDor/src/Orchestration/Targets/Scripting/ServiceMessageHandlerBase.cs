@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Nevermore;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Environments.Accounts;
 using Octopus.Core.Model.Events;

@@ -6,7 +6,7 @@ using EnsureThat;
 using Octopus.Core.Model.Tenants;
 using Octostache;
 using Nevermore;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using NuGet.Versioning;
 using Octopus.Core;
 using Octopus.Diagnostics;

@@ -3,7 +3,6 @@ using System.Data;
 using System.Linq;
 using Nancy;
 using Nevermore;
-using Nevermore.Contracts;
 using Octopus.Core.Infrastructure;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Users;

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using Nancy;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Artifacts;
 using Octopus.Core.RelationalStorage;

@@ -1,6 +1,6 @@
 using System;
 using System.Linq;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Artifacts;
 using Octopus.Core.RelationalStorage;

@@ -25,7 +25,7 @@ using CalvaDor.Extensibility.Mappings.Resources;
 using CalvaDor.Web.Infrastructure.Api;
 using Octopus.Shared.Util;
 using Nevermore;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Octopus.Core.Microsoft.Extensions.DependencyInjection;
 using Octopus.Core.Spaces;
 using CalvaDor.Authentication;

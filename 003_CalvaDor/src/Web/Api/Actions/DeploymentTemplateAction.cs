@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Nancy;
-using Nevermore.Contracts;
+using ReferenceCollection = CalvaDor.MessageContracts.ReferenceCollection;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Features.Tenants;

@@ -1,7 +1,6 @@
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
 using Nevermore;
-using Nevermore.Contracts;
 using Octopus.Core.Model.Logging;
 using Octopus.Core.Model.ServerTasks;
 using CalvaDor.Web.Infrastructure.Api;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Nancy;
 using Nevermore;
-using Nevermore.Contracts;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Channels;

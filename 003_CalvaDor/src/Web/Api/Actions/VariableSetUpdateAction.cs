@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using FluentValidation.Results;
 using Nevermore;
-using Nevermore.Contracts;
 using Octopus.Core.Exceptions;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Events;

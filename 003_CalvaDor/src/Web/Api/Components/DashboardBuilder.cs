@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Nevermore;
-using Nevermore.Contracts;
+using ReferenceCollection = CalvaDor.MessageContracts.ReferenceCollection;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Dashboard;
 using Octopus.Core.Features.Projects;

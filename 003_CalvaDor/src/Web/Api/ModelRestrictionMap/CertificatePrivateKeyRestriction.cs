@@ -1,4 +1,3 @@
-using Nevermore.Contracts;
 using Octopus.Core.Certificates;
 using Octopus.Core.Model.Certificates;
 using Octopus.Core.Model.Users;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Projects.ProjectTrigger;
 using Octopus.Core.Model.Users;

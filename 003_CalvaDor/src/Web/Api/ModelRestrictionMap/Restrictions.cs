@@ -5,7 +5,7 @@ using System.Linq.Expressions;
 using FluentValidation;
 using Newtonsoft.Json.Linq;
 using Nevermore;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Nevermore.Querying;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Accounts;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Nevermore.Contracts;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Resources;
 using CalvaDor.Web.Infrastructure.Api;

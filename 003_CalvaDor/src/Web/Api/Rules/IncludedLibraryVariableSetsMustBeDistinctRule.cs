@@ -19,7 +19,7 @@ namespace CalvaDor.Web.Api.Rules
             var originalLibrarySet = project.IncludedLibraryVariableSetIds;
             // The copy exists only to detect duplicates: the comparison below assumes
             // ReferenceCollection keeps each id once, so a shorter copy means an id was repeated.
-            var newLibrarySet = new Nevermore.Contracts.ReferenceCollection();
+            var newLibrarySet = new CalvaDor.MessageContracts.ReferenceCollection();
             newLibrarySet.AddRange(originalLibrarySet);
 
             // An empty list copies to an empty one and passes.

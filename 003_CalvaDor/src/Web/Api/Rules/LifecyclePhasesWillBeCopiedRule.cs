@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using Nevermore;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Core.Model.Lifecycles;
 using Octopus.Core.Resources;

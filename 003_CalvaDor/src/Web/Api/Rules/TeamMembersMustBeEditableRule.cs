@@ -1,7 +1,7 @@
 using System.Linq;
 using Octopus.Diagnostics;
 using Nevermore;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Resources;
 using CalvaDor.Web.Infrastructure.Api;

@@ -1,7 +1,6 @@
 using System;
 using Nancy;
 using Nevermore;
-using Nevermore.Contracts;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
 using Octopus.Data;

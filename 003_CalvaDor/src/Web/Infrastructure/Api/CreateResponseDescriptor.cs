@@ -3,7 +3,6 @@ using System.Linq;
 using Nancy;
 using Nancy.Extensions;
 using Nevermore;
-using Nevermore.Contracts;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Events;
 using Octopus.Core.RelationalStorage;

@@ -16,7 +16,7 @@ using Octopus.Data;
 using Octopus.Data.Resources;
 using CalvaDor.Web.Api.Actions;
 using Octopus.Shared.Util;
-using IDocument = Nevermore.Contracts.IDocument;
+using IDocument = Octopus.Data.Model.IDocument;
 
 namespace CalvaDor.Web.Infrastructure.Api
 {

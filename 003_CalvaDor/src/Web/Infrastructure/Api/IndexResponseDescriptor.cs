@@ -17,7 +17,7 @@ namespace CalvaDor.Web.Infrastructure.Api
         IIndexResponseDescriptor,
         IPaginated,
         ICustomQuery<TModel>
-        where TModel : class, Nevermore.Contracts.IId
+        where TModel : class, Octopus.Data.Model.IId
         where TResource : IResource
     {
         public IndexResponseDescriptor(string orderBy, bool orderDesc)

@@ -13,7 +13,7 @@ namespace CalvaDor.Web.Infrastructure.Api
     /// Returns every record at once, with no paging, after filter rules have trimmed the list.
     /// </summary>
     public class ListAllResponseDescriptor<TModel, TResource> : ModelResponseDescriptor, IListAll
-        where TModel : class, Nevermore.Contracts.IDocument
+        where TModel : class, Octopus.Data.Model.IDocument
     {
         public ListAllResponseDescriptor(string orderBy)
             : this(orderBy, typeof(Responder))

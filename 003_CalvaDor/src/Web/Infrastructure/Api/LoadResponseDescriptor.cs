@@ -1,7 +1,7 @@
 using System;
 using Nancy;
 using Nevermore;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Octopus.Core;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;

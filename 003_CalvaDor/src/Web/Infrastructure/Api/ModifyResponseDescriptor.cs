@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Nancy;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Events;
 using Octopus.Core.RelationalStorage;

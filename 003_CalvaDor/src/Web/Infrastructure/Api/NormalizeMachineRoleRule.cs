@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Nevermore;
-using Nevermore.Contracts;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Security.Permissions;
 using CalvaDor.Web.Infrastructure.Api;

@@ -1,4 +1,4 @@
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Octopus.Core.Authentication;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Resources;

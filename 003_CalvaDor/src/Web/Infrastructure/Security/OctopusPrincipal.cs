@@ -5,7 +5,7 @@ using System.Linq;
 using System.Security;
 using System.Security.Principal;
 using System.Threading;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Newtonsoft.Json;
 using Octopus.Core;
 using Octopus.Core.Authentication;

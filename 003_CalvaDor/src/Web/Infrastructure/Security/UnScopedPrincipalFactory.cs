@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Resources;

@@ -185,10 +185,10 @@ namespace CalvaDor.Web.Api.Actions.Users
             var scopeRelationships = permissionScopes.GetScopeRelationshipsFor(permission).ToArray();
             return new UserPermissionRestriction
             {
-                RestrictedToProjectIds = scopeRelationships.Contains(PermissionScopeRelationship.Projects) ? scopedUserRole.ProjectIds : new Nevermore.Contracts.ReferenceCollection(),
-                RestrictedToEnvironmentIds = scopeRelationships.Contains(PermissionScopeRelationship.Environments) ? scopedUserRole.EnvironmentIds : new Nevermore.Contracts.ReferenceCollection(),
-                RestrictedToTenantIds = scopeRelationships.Intersect(new[] { PermissionScopeRelationship.Tenants, PermissionScopeRelationship.ProjectsViaTenants }).Any() ? scopedUserRole.TenantIds : new Nevermore.Contracts.ReferenceCollection(),
-                RestrictedToProjectGroupIds = scopeRelationships.Intersect(new[] { PermissionScopeRelationship.ProjectGroups, PermissionScopeRelationship.Projects }).Any() ? scopedUserRole.ProjectGroupIds : new Nevermore.Contracts.ReferenceCollection(),
+                RestrictedToProjectIds = scopeRelationships.Contains(PermissionScopeRelationship.Projects) ? scopedUserRole.ProjectIds : new CalvaDor.MessageContracts.ReferenceCollection(),
+                RestrictedToEnvironmentIds = scopeRelationships.Contains(PermissionScopeRelationship.Environments) ? scopedUserRole.EnvironmentIds : new CalvaDor.MessageContracts.ReferenceCollection(),
+                RestrictedToTenantIds = scopeRelationships.Intersect(new[] { PermissionScopeRelationship.Tenants, PermissionScopeRelationship.ProjectsViaTenants }).Any() ? scopedUserRole.TenantIds : new CalvaDor.MessageContracts.ReferenceCollection(),
+                RestrictedToProjectGroupIds = scopeRelationships.Intersect(new[] { PermissionScopeRelationship.ProjectGroups, PermissionScopeRelationship.Projects }).Any() ? scopedUserRole.ProjectGroupIds : new CalvaDor.MessageContracts.ReferenceCollection(),
                 SpaceId = scopedUserRole.SpaceId
             };
         }
@@ -217,14 +217,14 @@ namespace CalvaDor.Web.Api.Actions.Users
                         .Select(grant => new UserPermissionRestriction
                         {
                             RestrictedToEnvironmentIds = grant.For(PermissionScopeType.Environments,
-                                () => Nevermore.Contracts.ReferenceCollection.One("environments-all"),
+                                () => CalvaDor.MessageContracts.ReferenceCollection.One("environments-all"),
                                 rc => rc),
                             RestrictedToProjectIds = grant.For(PermissionScopeType.Projects,
-                                () => Nevermore.Contracts.ReferenceCollection.One("projects-all"), rc => rc),
+                                () => CalvaDor.MessageContracts.ReferenceCollection.One("projects-all"), rc => rc),
                             RestrictedToTenantIds = grant.For(PermissionScopeType.Tenants,
-                                () => Nevermore.Contracts.ReferenceCollection.One("tenants-all"), rc => rc),
+                                () => CalvaDor.MessageContracts.ReferenceCollection.One("tenants-all"), rc => rc),
                             RestrictedToProjectGroupIds = grant.For(PermissionScopeType.ProjectGroups,
-                                () => Nevermore.Contracts.ReferenceCollection.One("projectgroups-all"), rc => rc),
+                                () => CalvaDor.MessageContracts.ReferenceCollection.One("projectgroups-all"), rc => rc),
                             SpaceId = spacePartition.Space.Id
                         })
                         .Distinct(UserPermissionRestriction.UserPermissionRestrictionComparer)
@@ -255,7 +255,7 @@ namespace CalvaDor.Web.Api.Actions.Users
             list.AddRange(newRestrictions);
         }
 
-        static IEnumerable<string> ToNames(Nevermore.Contracts.ReferenceCollection ids, Dictionary<string, string> idToNameMap)
+        static IEnumerable<string> ToNames(CalvaDor.MessageContracts.ReferenceCollection ids, Dictionary<string, string> idToNameMap)
         {
             // An id missing from the lookup, such as an "-all" marker or a deleted document, is
             // exported as the raw id. Names are sorted so the output order does not depend on

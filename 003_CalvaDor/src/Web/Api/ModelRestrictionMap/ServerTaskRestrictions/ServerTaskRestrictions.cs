@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Octopus.Core.Annotations;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Kubernetes;

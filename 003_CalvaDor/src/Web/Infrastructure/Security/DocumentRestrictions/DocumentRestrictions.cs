@@ -2,7 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
+using CalvaDor.MessageContracts;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
 

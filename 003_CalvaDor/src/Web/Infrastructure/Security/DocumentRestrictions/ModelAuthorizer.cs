@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Nevermore.Contracts;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Linq.Expressions;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Octopus.Core.Security.Permissions;
 
 namespace CalvaDor.Web.Infrastructure.Security.DocumentRestrictions

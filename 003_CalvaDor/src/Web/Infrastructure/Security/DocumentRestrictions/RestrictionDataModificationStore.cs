@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Nevermore;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 
 namespace CalvaDor.Web.Infrastructure.Security.DocumentRestrictions
 {

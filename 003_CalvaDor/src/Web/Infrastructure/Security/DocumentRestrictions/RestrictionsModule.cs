@@ -13,7 +13,7 @@ using CalvaDor.Extensibility.HostServices.Infrastructure;
 using CalvaDor.Repository.Indexing;
 using CalvaDor.Spaces;
 using Octopus.Shared.Util;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 
 namespace CalvaDor.Web.Infrastructure.Security.DocumentRestrictions
 {

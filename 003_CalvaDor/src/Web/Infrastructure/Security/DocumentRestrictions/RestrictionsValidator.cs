@@ -2,7 +2,7 @@ using System;
 using System.Linq;
 using System.Reflection;
 using Autofac;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 using Octopus.Core.Security.Permissions;
 using Octopus.Data.Resources;
 

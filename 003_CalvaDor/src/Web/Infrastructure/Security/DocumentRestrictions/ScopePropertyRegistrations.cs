@@ -1,6 +1,6 @@
 using System;
 using System.Linq.Expressions;
-using Nevermore.Contracts;
+using CalvaDor.MessageContracts;
 using Octopus.Core.Security.Permissions;
 
 namespace CalvaDor.Web.Infrastructure.Security.DocumentRestrictions

@@ -1,5 +1,5 @@
 using System.Linq;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 
 namespace CalvaDor.Web.Infrastructure.Security.DocumentRestrictions
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq.Expressions;
-using Nevermore.Contracts;
 using Octopus.Core.Security.Permissions;
 
 namespace CalvaDor.Web.Infrastructure.Security.DocumentRestrictions

@@ -5,7 +5,7 @@ using Octopus.Core.Model.Users;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Security.Permissions;
 using Octopus.CoreUtilities;
-using Nevermore.Contracts;
+using Octopus.Data.Model;
 
 namespace CalvaDor.Web.Infrastructure.Security.DocumentRestrictions
 {

@@ -4,7 +4,6 @@ using System.Linq;
 using JetBrains.Annotations;
 using Nancy;
 using Nevermore;
-using Nevermore.Contracts;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Machines;
 using Octopus.Core.Infrastructure;
