@@ -4,6 +4,7 @@ using System.Data.SqlClient;
 using System.Diagnostics;
 using System.Threading;
 using Nevermore;
+using CommandParameterValues = Nevermore.CommandParameterValues;
 using Nevermore.Transient;
 using Octopus.Core.RelationalStorage;
 using log = Octopus.Diagnostics.ILog;

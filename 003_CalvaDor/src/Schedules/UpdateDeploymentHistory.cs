@@ -1,6 +1,7 @@
 using System;
 using System.Data;
 using Nevermore;
+using CommandParameterValues = Nevermore.CommandParameterValues;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Spaces;
 

@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Nevermore;
+using CommandParameterValues = Nevermore.CommandParameterValues;
 using CalvaDor.MessageContracts;
 using Nevermore.Mapping;
 using Octopus.Core.DomainEvents;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Nevermore;
+using CommandParameterValues = Nevermore.CommandParameterValues;
 using Octopus.Data.Model;
 using CalvaDor.MessageContracts;
 using Octopus.Core.Model;

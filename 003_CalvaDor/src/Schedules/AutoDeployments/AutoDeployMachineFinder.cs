@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Nevermore;
+using CommandParameterValues = Nevermore.CommandParameterValues;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Machines;
 using Octopus.Core.Model.AutoDeploy;

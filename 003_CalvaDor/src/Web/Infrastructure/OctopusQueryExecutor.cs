@@ -4,6 +4,7 @@ using System;
 using System.Collections.Generic;
 using NCrontab.Advanced.Extensions;
 using Nevermore;
+using CommandParameterValues = Nevermore.CommandParameterValues;
 using Octopus.Data.Model;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Users;

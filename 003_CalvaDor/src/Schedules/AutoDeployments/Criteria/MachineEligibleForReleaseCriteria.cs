@@ -12,6 +12,7 @@ using CalvaDor.Extensibility.Resources.Diagnostics;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
 using CalvaDor.Web.Infrastructure;
 using Nevermore;
+using CommandParameterValues = Nevermore.CommandParameterValues;
 
 namespace CalvaDor.Schedules.AutoDeployments.Criteria
 {

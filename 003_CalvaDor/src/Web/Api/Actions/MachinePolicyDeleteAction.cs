@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using Nancy;
 using Nevermore;
+using CommandParameterValues = Nevermore.CommandParameterValues;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Policies;
 using Octopus.Core.RelationalStorage;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Nancy;
 using Nevermore;
+using CommandParameterValues = Nevermore.CommandParameterValues;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Tenants;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Nevermore;
+using CommandParameterValues = Nevermore.CommandParameterValues;
 using CalvaDor.MessageContracts;
 using Octopus.Core.Model;
 using Octopus.Core.RelationalStorage;
