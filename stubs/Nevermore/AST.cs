@@ -115,7 +115,13 @@ namespace Nevermore
         GreaterThan,
         GreaterThanOrEqual,
         LessThan,
-        LessThanOrEqual
+        LessThanOrEqual,
+
+        /// <summary>
+        /// For a condition given on the query to be joined (see JoinExtensions.On): the left field
+        /// is table 1's, the query it is joined to, and equals the right field of the joined one.
+        /// </summary>
+        Table1
     }
 }
 

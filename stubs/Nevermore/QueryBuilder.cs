@@ -279,7 +279,7 @@ namespace Nevermore
         {
             var op = operand switch
             {
-                JoinOperand.Equal => "=",
+                JoinOperand.Equal or JoinOperand.Table1 => "=",
                 JoinOperand.NotEqual => "<>",
                 JoinOperand.GreaterThan => ">",
                 JoinOperand.GreaterThanOrEqual => ">=",
@@ -426,12 +426,34 @@ namespace Nevermore
 
     public static class JoinExtensions
     {
-        /// <summary>Joins another query, whose parameters come along.</summary>
+        /// <summary>Join conditions given on a query before it is joined, kept until InnerJoin takes it.</summary>
+        static readonly System.Runtime.CompilerServices.ConditionalWeakTable<object, List<(string leftField, JoinOperand operand, string rightField)>> conditionsForJoining = new();
+
+        /// <summary>
+        /// Gives the join condition on the query to be joined: <c>a.InnerJoin(b.On("OwnerId", JoinOperand.Table1, "Id"))</c>
+        /// joins b on a's OwnerId = b's Id. The left field is always table 1's (the query joined to).
+        /// </summary>
+        public static ISubquerySourceBuilder<TRecord> On<TRecord>(this ITableSourceQueryBuilder<TRecord> query, string leftField, JoinOperand operand, string rightField)
+            where TRecord : class
+        {
+            var source = query.Subquery();
+            lock (conditionsForJoining)
+                conditionsForJoining.GetOrCreateValue(source).Add((leftField, operand, rightField));
+            return source;
+        }
+
+        /// <summary>Joins another query, whose parameters (and any join condition given on it) come along.</summary>
         public static IJoinSourceQueryBuilder<TRecord> InnerJoin<TRecord, TOther>(this IQueryBuilder<TRecord> query, IQueryBuilder<TOther> other)
             where TRecord : class where TOther : class
         {
             var source = other is ISubquerySourceBuilder<TOther> subquery ? subquery.AsSource() : other.Subquery().AsSource();
-            return query.Join(source, JoinType.InnerJoin, other.ParameterValues, other.Parameters, other.ParameterDefaults);
+            var join = query.Join(source, JoinType.InnerJoin, other.ParameterValues, other.Parameters, other.ParameterDefaults);
+            List<(string leftField, JoinOperand operand, string rightField)> conditions;
+            lock (conditionsForJoining)
+                conditions = conditionsForJoining.TryGetValue(other, out var given) ? given.ToList() : new();
+            foreach (var (leftField, operand, rightField) in conditions)
+                join = join.On(leftField, operand, rightField);
+            return join;
         }
 
         public static IJoinSourceQueryBuilder<TRecord> InnerJoin<TRecord>(this IQueryBuilder<TRecord> query, IAliasedSelectSource source)
