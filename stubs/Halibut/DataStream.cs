@@ -25,6 +25,15 @@ namespace Halibut
             this.writer = writer;
         }
 
+        /// <summary>A writer that writes synchronously.</summary>
+        public DataStream(long length, Action<Stream> writer) : this(length, (stream, _) =>
+        {
+            writer(stream);
+            return Task.CompletedTask;
+        })
+        {
+        }
+
         public Guid Id { get; }
         public long Length { get; }
 

@@ -11,7 +11,10 @@ namespace Halibut.Transport.Proxy
         None,
         HTTP,
         SOCKS4,
-        SOCKS5
+        SOCKS5,
+        Http = HTTP,
+        Socks4 = SOCKS4,
+        Socks5 = SOCKS5
     }
 }
 
@@ -58,6 +61,21 @@ namespace Halibut
         {
         }
 
+        public ServiceEndPoint(string baseUri, string remoteThumbprint, ProxyDetails proxy)
+            : this(new Uri(baseUri), remoteThumbprint, proxy, null)
+        {
+        }
+
+        public ServiceEndPoint(Uri baseUri, string remoteThumbprint, ProxyDetails proxy)
+            : this(baseUri, remoteThumbprint, proxy, null)
+        {
+        }
+
+        public ServiceEndPoint(string baseUri, string remoteThumbprint, ProxyDetails proxy, HalibutTimeoutsAndLimits halibutTimeoutsAndLimits)
+            : this(new Uri(baseUri), remoteThumbprint, proxy, halibutTimeoutsAndLimits)
+        {
+        }
+
         public ServiceEndPoint(Uri baseUri, string remoteThumbprint, ProxyDetails proxy, HalibutTimeoutsAndLimits halibutTimeoutsAndLimits)
         {
             BaseUri = NormalizeBaseUri(baseUri ?? throw new ArgumentNullException(nameof(baseUri)));
@@ -86,7 +104,7 @@ namespace Halibut
         public bool IsPollingEndpoint => BaseUri.Scheme == "poll";
 
         /// <summary>A base address always ends with "/" and has a lower-case scheme and host.</summary>
-        static Uri NormalizeBaseUri(Uri uri)
+        internal static Uri NormalizeBaseUri(Uri uri)
         {
             if (!uri.IsAbsoluteUri) return uri;
             var builder = new UriBuilder(uri) { Scheme = uri.Scheme.ToLowerInvariant(), Host = uri.Host.ToLowerInvariant() };
