@@ -7,6 +7,7 @@ using Halibut.Diagnostics.LogWriters;
 using NodaTime;
 using Serilog;
 using Serilog.Events;
+using LogEvent = Halibut.Diagnostics.LogEvent;
 
 namespace CalvaDor.Orchestration.Targets.Tentacles.Observability;
 
