@@ -1,28 +1,9 @@
 // Stand-in for the Nevermore library (outside code that no registry here serves): written from this program's calls.
 namespace Nevermore.AST
 {
-    public enum UnarySqlOperand
-    {
-        Equal = 0,
-        NotEqual = 1,
-        GreaterThan = 2,
-        GreaterThanOrEqual = 3,
-        LessThan = 4,
-        LessThanOrEqual = 5,
-        Like = 6,
-        NotLike = 7
-    }
-
     public enum BinarySqlOperand
     {
         Between
-    }
-
-    public enum ArraySqlOperand
-    {
-        In,
-        IsIn = In,
-        NotIn
     }
 
     public enum JoinType
@@ -90,6 +71,25 @@ namespace Nevermore.AST
 
 namespace Nevermore
 {
+    public enum UnarySqlOperand
+    {
+        Equal = 0,
+        NotEqual = 1,
+        GreaterThan = 2,
+        GreaterThanOrEqual = 3,
+        LessThan = 4,
+        LessThanOrEqual = 5,
+        Like = 6,
+        NotLike = 7
+    }
+
+    public enum ArraySqlOperand
+    {
+        In,
+        IsIn = In,
+        NotIn
+    }
+
     /// <summary>The operands of Where(field, operand, value); the first ones match UnarySqlOperand.</summary>
     public enum SqlOperand
     {
