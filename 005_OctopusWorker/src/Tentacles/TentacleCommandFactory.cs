@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Halibut;
-using Nevermore.Util;
 using Newtonsoft.Json;
 using Octopus.Core.Extensions;
 using Octopus.Core.Model.Docker;

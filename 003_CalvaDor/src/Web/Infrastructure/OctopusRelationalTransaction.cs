@@ -2,7 +2,6 @@ using Autofac;
 using JetBrains.Annotations;
 using Nevermore;
 using Nevermore.AST;
-using Nevermore.Diagnositcs;
 using Octopus.Core.Diagnostics.RelationalStorage;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence.Relational;

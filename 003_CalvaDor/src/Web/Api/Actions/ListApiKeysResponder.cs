@@ -8,7 +8,6 @@ using CalvaDor.Web.Infrastructure;
 using CalvaDor.Web.Infrastructure.Api;
 using Octopus.Shared.Util;
 using Octopus.Shared.Web;
-using Nevermore.Querying;
 
 namespace CalvaDor.Web.Api.Actions
 {

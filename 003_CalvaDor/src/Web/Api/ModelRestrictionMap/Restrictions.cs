@@ -6,7 +6,6 @@ using FluentValidation;
 using Newtonsoft.Json.Linq;
 using Nevermore;
 using CalvaDor.MessageContracts;
-using Nevermore.Querying;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Accounts;
 using Octopus.Core.Model.Environments;

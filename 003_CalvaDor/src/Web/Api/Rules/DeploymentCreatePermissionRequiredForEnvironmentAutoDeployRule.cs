@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using Nevermore;
-using Nevermore.Fragments;
 using Octopus.Core.Extensions;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Lifecycles;

@@ -1,5 +1,4 @@
 using Nevermore;
-using Nevermore.Util;
 using CalvaDor.Web.Infrastructure.Api;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Projects;

@@ -1,6 +1,5 @@
 using System;
 using Nevermore;
-using Nevermore.Util;
 using CalvaDor.Web.Infrastructure.Api;
 using CalvaDor.Web.Mapping;
 using Octopus.Core.Model.Projects;
