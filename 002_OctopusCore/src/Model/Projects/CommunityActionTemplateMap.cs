@@ -11,7 +11,7 @@ namespace Octopus.Core.Model.Projects
 
             // Community template names are unique across the whole server, not per space.
             Unique("CommunityActionTemplateUniqueName", "Name", "A community action template with this name already exists. Please choose a different name.");
-            Unique("CommunityActionTemplateExternalId", "ExteranalId", "A community action template with this external id already exists. Please choose a different external id.");
+            Unique("CommunityActionTemplateExternalId", "ExternalId", "A community action template with this external id already exists. Please choose a different external id.");
         }
     }
 }
