@@ -36,6 +36,11 @@ public class PropertyValueResource
         SensitiveValue = sensitiveValue;
     }
 
+    /// <summary>
+    /// A string is a plain value.
+    /// </summary>
+    public static implicit operator PropertyValueResource(string? value) => new(value);
+
     public bool IsSensitive { get; }
 
     public string? Value { get; }

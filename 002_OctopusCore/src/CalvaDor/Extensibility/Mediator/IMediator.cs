@@ -4,7 +4,8 @@ namespace CalvaDor.Extensibility.Mediator;
 
 /// <summary>
 /// Sends a command or a request to the one handler registered for its type and hands back that
-/// handler's response, and publishes an event to every handler registered for its type
+/// handler's response, streams a broadcast request's responses from every handler registered for
+/// its type, and publishes an event to every handler registered for its type
 /// (Octopus.Core.Infrastructure.Mediator.AutofacMediator dispatches them).
 /// </summary>
 public interface IMediator
@@ -14,6 +15,9 @@ public interface IMediator
 
     Task<TResponse> Request<TRequest, TResponse>(IRequest<TRequest, TResponse> request, CancellationToken cancellationToken)
         where TRequest : IRequest<TRequest, TResponse>;
+
+    IAsyncEnumerable<TResponse> BroadcastRequest<TRequest, TResponse>(IBroadcastRequest<TRequest, TResponse> request, CancellationToken cancellationToken)
+        where TRequest : IBroadcastRequest<TRequest, TResponse>;
 
     Task Publish<TEvent>(TEvent @event, CancellationToken cancellationToken) where TEvent : IEvent;
 }
