@@ -5,6 +5,7 @@ using Newtonsoft.Json.Linq;
 using Nevermore.Contracts;
 using Octopus.Data.Resources;
 using Octopus.Data.Resources.Attributes;
+using CalvaDor.MessageContracts.Features.Projects;
 
 namespace Octopus.Core.Resources
 {
