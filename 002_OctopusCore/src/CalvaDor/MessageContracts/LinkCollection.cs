@@ -31,6 +31,27 @@ public class LinkCollection : Dictionary<string, Href>
     }
 
     /// <summary>
+    /// Adds the links of a page of items: the current page, the previous and the next one where
+    /// they exist, and the last page. <paramref name="linkForPage"/> makes a page's link from its
+    /// skip and take.
+    /// </summary>
+    public LinkCollection Pagination(Func<int, int, Href> linkForPage, int skip, int take, int totalItems)
+    {
+        Add("Page.Current", linkForPage(skip, take));
+        if (take <= 0)
+            return this;
+
+        if (skip > 0)
+            Add("Page.Previous", linkForPage(Math.Max(0, skip - take), take));
+        if ((long)skip + take < totalItems)
+            Add("Page.Next", linkForPage(skip + take, take));
+
+        var lastPageSkip = totalItems <= 0 ? 0 : (totalItems - 1) / take * take;
+        Add("Page.Last", linkForPage(lastPageSkip, take));
+        return this;
+    }
+
+    /// <summary>
     /// The links are read before this collection is cleared, so it can be replaced by itself.
     /// </summary>
     public void ReplaceAll(LinkCollection links)
