@@ -1,8 +1,10 @@
+using CalvaDor.MessageContracts.Features.IssueTrackers;
+
 namespace CalvaDor.MessageContracts.Features.BuildInformation;
 
 /// <summary>
-/// The build details of one package version that a release uses, with the links worked out for
-/// its commits.
+/// The build details of one package version that a release uses, with its work items and the
+/// links worked out for its commits.
 /// </summary>
 public class ReleasePackageVersionBuildInformation
 {
@@ -25,6 +27,8 @@ public class ReleasePackageVersionBuildInformation
     public string? VcsCommitNumber { get; set; }
 
     public string? VcsCommitUrl { get; set; }
+
+    public WorkItemLink[] WorkItems { get; set; } = [];
 
     public CommitDetails[] Commits { get; set; } = [];
 }

@@ -69,6 +69,8 @@ public class DeploymentResource : Resource<DeploymentId>
 
     public RetentionPeriod? TentacleRetentionPeriod { get; set; }
 
+    public List<ReleaseChangesResource> Changes { get; set; } = new();
+
     public string? ChangesMarkdown { get; set; }
 
     public string DeployedBy { get; set; } = default!;
