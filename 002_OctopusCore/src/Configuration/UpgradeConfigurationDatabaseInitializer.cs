@@ -8,11 +8,9 @@ using Octopus.Configuration;
 using Octopus.Core.Model.Configuration.Upgrade;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Serialization;
-using Octopus.Core.Serialization.ContractResolver;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Extensibility.Extensions.Infrastructure;
 using CalvaDor.Extensibility.HostServices.Diagnostics.Logging;
-using CalvaDor.Extensibility.HostServices.Infrastructure;
 using Serilog;
 
 namespace Octopus.Core.Configuration

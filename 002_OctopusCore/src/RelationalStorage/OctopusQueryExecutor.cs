@@ -9,15 +9,12 @@ using Microsoft.EntityFrameworkCore.Internal;
 using Microsoft.EntityFrameworkCore.Query.Internal;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Core.Extensions;
-using Octopus.Core.Manager.Logic;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Database;
-using Octopus.Core.Persistence.Performance;
 using Octopus.Core.Security.Permissions;
 using Octopus.Core.Security.Restrictions;
 using Octopus.Core.Spaces;
 using Octopus.Data.Model;
-using CalvaDor.Extensibility.HostServices.Infrastructure;
 
 namespace Octopus.Core.RelationalStorage
 {
