@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.ActionTemplates.MessageContracts;
 using Octopus.Core.Resources;
 using CalvaDor.Extensibility.Mediator;
+using CalvaDor.Extensibility.Web.Extensions;
 
 namespace CalvaDor.Web.Controllers.ActionTemplates;
 

@@ -13,9 +13,9 @@ namespace CalvaDor.Web.Infrastructure.Spaces
     {
         protected override void Load(ContainerBuilder builder)
         {
-            builder.RegisterType<SpaceScopedRequestSpacePartitionsDefinitionFactory>().Keyed<ISpacePartitionsDefinitionFactory>(RouteScoping.SpaceScoped);
-            builder.RegisterType<MixedScopedRequestSpacePartitionsDefinitionFactory>().Keyed<ISpacePartitionsDefinitionFactory>(RouteScoping.MixedScopedRequest);
-            builder.RegisterType<SystemRequestSpacePartitionsDefinitionFactory>().Keyed<ISpacePartitionsDefinitionFactory>(RouteScoping.SystemRequest);
+            builder.RegisterType<SpaceScopedRequestSpacePartitionsDefinitionFactory>().Keyed<ISpacePartitionsDefinitionFactory>(RouteScoping.Space);
+            builder.RegisterType<MixedScopedRequestSpacePartitionsDefinitionFactory>().Keyed<ISpacePartitionsDefinitionFactory>(RouteScoping.Mixed);
+            builder.RegisterType<SystemRequestSpacePartitionsDefinitionFactory>().Keyed<ISpacePartitionsDefinitionFactory>(RouteScoping.System);
         }
     }
 }
