@@ -36,7 +36,6 @@ using Octopus.Core.Spaces;
 using Octopus.Core.WebPortal;
 using Octopus.Diagnostics.OpenTelemetry;
 using Octopus.FeatureToggles;
-using CalvaDor.Extensibility.Web.Features;
 using CalvaDor.MessageContracts.Diagnostics;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.Web.Controllers.LegacyExtensibility;

@@ -1,5 +1,4 @@
 using Microsoft.AspNetCore.Http;
-using CalvaDor.Extensibility.Web.ServerRootUrls;
 
 namespace CalvaDor.Web.Infrastructure
 {

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.Dashboard.MessageContracts;
 using CalvaDor.Caching.DataVersion;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Web.RouteDecorators;
 using CalvaDor.Web.Infrastructure.Binders;
 using Octopus.Core.Resources;
 using Swashbuckle.AspNetCore.Annotations;

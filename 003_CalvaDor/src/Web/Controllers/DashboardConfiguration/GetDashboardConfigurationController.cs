@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.DashboardConfiguration.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Web.RouteDecorators;
 using Octopus.Core.Resources;
 using Swashbuckle.AspNetCore.Annotations;
 

@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using System.Threading.Tasks;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
-using CalvaDor.Extensibility.Web.RouteDecorators;
 using CalvaDor.Extensibility.Web.TypeBinders;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using Swashbuckle.AspNetCore.Annotations;

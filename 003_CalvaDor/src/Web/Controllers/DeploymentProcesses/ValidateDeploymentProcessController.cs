@@ -2,7 +2,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Web.RouteDecorators;
 using CalvaDor.Extensibility.Web.TypeBinders;
 using CalvaDor.MessageContracts.Features.Projects.DeploymentProcesses;
 using Swashbuckle.AspNetCore.Annotations;

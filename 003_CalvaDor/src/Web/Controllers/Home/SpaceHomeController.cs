@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Resources;
 using Octopus.Core.Routes;
 using Octopus.Core.Util;
-using CalvaDor.Extensibility.Web.Authentication;
 using CalvaDor.Extensibility.Web.Extensions;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Spaces;

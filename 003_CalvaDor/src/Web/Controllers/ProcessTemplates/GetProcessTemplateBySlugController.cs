@@ -2,7 +2,6 @@
 using System.Threading.Tasks;
 using Octopus.Core.Features.ProcessTemplates.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Web.Api.OpenApi;
 using Microsoft.AspNetCore.Mvc;
 using CalvaDor.Extensibility.Web.Extensions;
 using System.Threading;

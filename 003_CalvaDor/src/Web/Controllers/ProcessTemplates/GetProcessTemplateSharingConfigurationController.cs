@@ -1,7 +1,6 @@
 #nullable enable
 using System.Threading.Tasks;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Web.Api.OpenApi;
 using Microsoft.AspNetCore.Mvc;
 using CalvaDor.Extensibility.Web.Extensions;
 using Octopus.Core.Features.ProcessTemplates.MessageContracts;

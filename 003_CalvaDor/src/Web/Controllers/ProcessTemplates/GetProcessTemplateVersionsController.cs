@@ -3,7 +3,6 @@
 using System.Threading.Tasks;
 using Octopus.Core.Features.ProcessTemplates.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Web.Api.OpenApi;
 using Microsoft.AspNetCore.Mvc;
 using CalvaDor.Extensibility.Web.Extensions;
 using CalvaDor.MessageContracts;

@@ -7,7 +7,6 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Resources;
 using CalvaDor.Caching.DataVersion;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Web.Api.OpenApi;
 using CalvaDor.Web.Controllers;
 
 namespace CalvaDor.Web.Controllers.ProjectGroups;

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.ProjectTemplates.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
-using CalvaDor.Extensibility.Web.Middleware.Experimental;
 
 namespace CalvaDor.Web.Controllers.ProjectTemplates;
 

@@ -5,7 +5,6 @@ using Octopus.Core.Features.Signing.MessageContracts;
 using Octopus.FeatureToggles;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
-using CalvaDor.Extensibility.Web.Swagger.Filters;
 
 namespace CalvaDor.Web.Controllers.Signing;
 

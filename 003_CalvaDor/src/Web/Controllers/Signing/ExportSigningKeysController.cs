@@ -5,7 +5,6 @@ using Microsoft.Net.Http.Headers;
 using Octopus.Core.Features.Signing.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
-using CalvaDor.Extensibility.Web.Swagger.Filters;
 
 namespace CalvaDor.Web.Controllers.Signing;
 

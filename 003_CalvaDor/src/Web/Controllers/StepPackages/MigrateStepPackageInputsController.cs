@@ -3,7 +3,6 @@ using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.StepPackages.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
-using CalvaDor.Extensibility.Web.Swagger.Filters;
 
 namespace CalvaDor.Web.Controllers.StepPackages;
 

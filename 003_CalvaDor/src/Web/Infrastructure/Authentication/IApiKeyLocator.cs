@@ -1,5 +1,4 @@
 using CalvaDor.Extensibility.Authentication.JsonWebToken;
-using CalvaDor.Extensibility.Web.Authentication;
 using CalvaDor.Web.Security;
 using Microsoft.AspNetCore.Http;
 

@@ -8,7 +8,6 @@ using CalvaDor.Extensibility.Authentication.Extensions;
 using CalvaDor.Extensibility.Authentication.HostServices;
 using CalvaDor.Extensibility.Authentication.JsonWebToken;
 using CalvaDor.Extensibility.Authentication.Resources;
-using CalvaDor.Extensibility.Web.Authentication;
 using CalvaDor.Infrastructure;
 using CalvaDor.Web.Extensibility;
 using CalvaDor.Web.Infrastructure.Repositories;

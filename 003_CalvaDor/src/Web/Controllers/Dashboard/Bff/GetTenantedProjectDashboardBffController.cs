@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.Dashboard.Bff.MessageContracts;
 using CalvaDor.Caching.DataVersion;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Web.RouteDecorators;
 using CalvaDor.Web.Infrastructure.Binders;
 
 namespace CalvaDor.Web.Controllers.Dashboard.Bff

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.PlatformHub.Bff.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
-using CalvaDor.Extensibility.Web.Middleware.Experimental;
 using CalvaDor.MessageContracts.Features.Projects;
 
 namespace CalvaDor.Web.Controllers.PlatformHub.Bff;

@@ -8,7 +8,6 @@ using Octopus.Core.Features.ProcessTemplates.MessageContracts;
 using Octopus.Core.Features.ProcessTemplates.Shared.Resources;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
-using CalvaDor.Extensibility.Web.Middleware.Experimental;
 
 namespace CalvaDor.Web.Controllers.ProcessTemplates.Bff;
 

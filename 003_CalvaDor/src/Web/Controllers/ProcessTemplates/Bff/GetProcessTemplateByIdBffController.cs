@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.ProcessTemplates.Bff.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Web.Middleware.Experimental;
 
 namespace CalvaDor.Web.Controllers.ProcessTemplates.Bff;
 

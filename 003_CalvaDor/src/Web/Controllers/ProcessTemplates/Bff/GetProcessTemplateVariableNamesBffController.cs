@@ -6,7 +6,6 @@ using Octopus.Core.Features.ProcessTemplates.Bff.Mapping;
 using Octopus.Core.Features.ProcessTemplates.Bff.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
-using CalvaDor.Extensibility.Web.Middleware.Experimental;
 
 namespace CalvaDor.Web.Controllers.ProcessTemplates.Bff;
 

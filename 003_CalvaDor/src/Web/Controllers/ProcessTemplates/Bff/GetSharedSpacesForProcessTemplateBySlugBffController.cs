@@ -5,7 +5,6 @@ using Octopus.Core.Features.ProcessTemplates.Bff.MessageContracts;
 using Octopus.Core.Features.SpaceTemplates.Mapping;
 using Octopus.Core.Features.SpaceTemplates.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Web.Middleware.Experimental;
 
 namespace CalvaDor.Web.Controllers.ProcessTemplates.Bff;
 

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.RunbookProcesses.Bff.MessageContracts;
 using Octopus.Core.Features.Runbooks.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Web.Middleware;
 
 namespace CalvaDor.Web.Controllers.RunbookProcesses.Bff;
 
