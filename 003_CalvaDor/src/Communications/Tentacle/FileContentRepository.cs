@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Halibut;
 using Halibut.Queue.Redis.MessageStorage;
+using CalvaDor.Communications.Tentacle.DataStreamSerialization;
 using Octopus.Core.Configuration;
 using Octopus.Core.Diagnostics;
 using Octopus.Core.Util;

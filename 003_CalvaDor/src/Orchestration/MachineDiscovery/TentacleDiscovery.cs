@@ -1,6 +1,5 @@
 using Halibut;
 using Octopus.Core.Resources.Endpoints;
-using CalvaDor.Orchestration.LegacyHalibut;
 using Octopus.Shared;
 using Serilog;
 

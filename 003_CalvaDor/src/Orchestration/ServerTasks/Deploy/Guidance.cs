@@ -167,7 +167,7 @@ public class Guidance : IGuidance
 
             switch (outcome)
             {
-                case GuidanceOutcome.ExcludeTargetMachine:
+                case GuidanceOutcome.Exclude:
                     if (actionIsRequiredToRun)
                     {
                         taskLog.Warn("An interruption was submitted to exclude a machine however this is a required action that must be run on all machines.");

@@ -2,6 +2,7 @@ using System;
 using Octopus.Core.Model.Forms;
 using Octopus.Core.Model.ServerTasks;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
+using CalvaDor.MessageContracts.Features.ServerTasks;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy
 {
