@@ -46,7 +46,7 @@ namespace CalvaDor.Commands
         readonly Lazy<ISqlDatabaseConnectionStringConfiguration> databaseConfiguration;
         readonly IOctopusFileSystem octopusFileSystem;
 
-        ServiceMode serviceMode = ServiceMode.Undefined;
+        ServiceMode serviceMode = ServiceMode.Unknown;
 
         public RunCommand(
             IApplicationInstanceSelector selector,
