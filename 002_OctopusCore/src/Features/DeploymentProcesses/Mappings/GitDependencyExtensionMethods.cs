@@ -26,8 +26,8 @@ public static class GitDependencyExtensionMethods
         // Writes the enum name, so a round trip through ToGitDependency yields the same type.
         return new GitDependencyResource(source.Name, source.RepositoryUri, source.DefaultBranch, source.GitCredentialType.ToString())
         {
-            GitCredentialId = source.GitCredentialId,
-            GitHubConnectionId = source.GitHubConnectionId,
+            GitCredentialId = source.GitCredentialId?.Value,
+            GitHubConnectionId = source.GitHubConnectionId?.Value,
             StepPackageInputsReferenceId = source.StepPackageInputsReferenceId,
             FilePathFilters = source.FilePathFilters,
         };

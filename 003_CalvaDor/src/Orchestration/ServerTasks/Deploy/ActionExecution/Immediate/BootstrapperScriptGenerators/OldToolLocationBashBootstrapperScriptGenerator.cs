@@ -1,4 +1,5 @@
 using CalvaDor.Orchestration.Targets.Ssh;
+using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartPackageInstallation;
 using CalvaDor.Orchestration.ServerTasks.Deploy.DeploymentPackage;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.Immediate.BootstrapperScriptGenerators

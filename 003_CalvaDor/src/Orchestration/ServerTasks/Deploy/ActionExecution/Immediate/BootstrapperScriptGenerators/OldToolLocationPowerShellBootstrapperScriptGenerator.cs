@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartPackageInstallation;
 using CalvaDor.Orchestration.ServerTasks.Deploy.DeploymentPackage;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.Immediate.BootstrapperScriptGenerators

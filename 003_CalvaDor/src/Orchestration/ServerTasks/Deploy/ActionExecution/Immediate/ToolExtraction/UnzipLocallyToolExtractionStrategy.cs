@@ -3,6 +3,7 @@ using System.IO;
 using Octopus.Core.Packages.Extraction;
 using Octopus.Diagnostics;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.Immediate.BootstrapperScriptGenerators;
+using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartPackageInstallation;
 using CalvaDor.Orchestration.ServerTasks.Deploy.DeploymentPackage;
 using CalvaDor.Orchestration.Targets.Common;
 using CalvaDor.Orchestration.Targets.Scripting;

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
-using Octopus.Extensibility.Actions;
+using Octopus.Variables;
 
-namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.CommandBuilders
+namespace CalvaDor.ExecutionsV2.MessageContracts.ServiceBus
 {
     /// <summary>
     /// Maps each script syntax to one script body. A second Add for the same syntax throws, as
@@ -11,6 +11,8 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.CommandBuild
     {
         public ScriptCollection() { }
 
-        public ScriptCollection(ScriptSyntax syntax, string script) => Add(syntax, script);
+        public ScriptCollection(ScriptSyntax scriptSyntax, string scriptBody) => Add(scriptSyntax, scriptBody);
+
+        public ScriptCollection(IEnumerable<KeyValuePair<ScriptSyntax, string>> scripts) : base(scripts) { }
     }
 }

@@ -1,4 +1,4 @@
-namespace CalvaDor.Orchestration.ServerTasks.Deploy.DeploymentPackage
+namespace CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartPackageInstallation
 {
     /// <summary>
     /// Identifies a package version, with its combined id-and-version form and a tool id.
