@@ -22,6 +22,7 @@ namespace Octopus.Variables
 
         public string[] GetSensitiveValues() => variables.GetSensitiveValues();
         public VariableDictionary ToDictionary() => variables.ToDictionary();
+        public VariableDictionary ToDictionary(ScopeScenario scenario, BaseTagTesterFactory tagTesterFactory) => variables.ToDictionary(scenario, tagTesterFactory);
 
         /// <summary>A changeable copy.</summary>
         public VariableCollection ToVariableCollection() => new(variables);

@@ -20,28 +20,46 @@ namespace Octopus.Variables
         }
 
         /// <summary>True when a field the scenario sets rules the scope out; fields the scenario leaves unset never exclude.</summary>
-        public bool Excludes(ScopeSpecification scope)
+        public bool Excludes(ScopeSpecification scope) => Excludes(scope, null);
+
+        /// <summary>
+        /// As <see cref="Excludes(ScopeSpecification)"/>, with tenant tags matched through the
+        /// factory's tags, so a rule by canonical id meets a tag by canonical name and the reverse.
+        /// </summary>
+        public bool Excludes(ScopeSpecification scope, BaseTagTesterFactory? tagTesterFactory)
         {
             foreach (var rule in scope)
-                if (scenario.TryGetValue(rule.Key, out var scenarioValue) && !IsMatched(rule.Key, rule.Value, scenarioValue))
+                if (scenario.TryGetValue(rule.Key, out var scenarioValue) && !IsMatched(rule.Key, rule.Value, scenarioValue, tagTesterFactory))
                     return true;
             return false;
         }
 
-        public bool AppliesTo(ScopeSpecification scope)
+        public bool AppliesTo(ScopeSpecification scope) => AppliesTo(scope, null);
+
+        /// <summary>
+        /// As <see cref="AppliesTo(ScopeSpecification)"/>, with tenant tags matched through the
+        /// factory's tags.
+        /// </summary>
+        public bool AppliesTo(ScopeSpecification scope, BaseTagTesterFactory? tagTesterFactory)
         {
             foreach (var rule in scope)
             {
                 var scenarioValue = scenario.TryGetValue(rule.Key, out var value) ? value : new ScopeValue();
-                if (!IsMatched(rule.Key, rule.Value, scenarioValue))
+                if (!IsMatched(rule.Key, rule.Value, scenarioValue, tagTesterFactory))
                     return false;
             }
 
             return true;
         }
 
-        static bool IsMatched(ScopeField field, ScopeValue ruleValue, ScopeValue scenarioValue)
-            => field == ScopeField.TenantTag ? AreTagRulesSatisfied(ruleValue, scenarioValue) : ruleValue.Overlaps(scenarioValue);
+        static bool IsMatched(ScopeField field, ScopeValue ruleValue, ScopeValue scenarioValue, BaseTagTesterFactory? tagTesterFactory)
+        {
+            if (field != ScopeField.TenantTag)
+                return ruleValue.Overlaps(scenarioValue);
+            return tagTesterFactory == null
+                ? AreTagRulesSatisfied(ruleValue, scenarioValue)
+                : tagTesterFactory.For(scenarioValue).AreRulesSatisfied(ruleValue);
+        }
 
         static bool AreTagRulesSatisfied(ScopeValue tagRules, ScopeValue tagsAvailable)
         {

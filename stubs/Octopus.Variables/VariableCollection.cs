@@ -189,10 +189,13 @@ namespace Octopus.Variables
         /// Keeps the variables whose scope applies to the scenario, and for each name (ignoring
         /// case) the one with the highest scope rank. When ranks tie, the first in list order wins.
         /// </summary>
-        public VariableCollection Select(ScopeScenario scopeScenario)
+        public VariableCollection Select(ScopeScenario scopeScenario) => Select(scopeScenario, null);
+
+        /// <summary>As <see cref="Select(ScopeScenario)"/>, with tenant tags matched through the factory's tags.</summary>
+        public VariableCollection Select(ScopeScenario scopeScenario, BaseTagTesterFactory? tagTesterFactory)
         {
             return new VariableCollection(
-                this.Where(v => scopeScenario.AppliesTo(v.Scope))
+                this.Where(v => scopeScenario.AppliesTo(v.Scope, tagTesterFactory))
                     .GroupBy(g => g.Name, StringComparer.OrdinalIgnoreCase)
                     .Select(g => g.OrderByDescending(a => a.Scope.Rank()).First()));
         }
@@ -217,15 +220,21 @@ namespace Octopus.Variables
         /// Unlike Select, this keeps every variable the scenario does not exclude, including
         /// several with the same name.
         /// </summary>
-        public VariableCollection Slice(ScopeScenario scopeScenario)
+        public VariableCollection Slice(ScopeScenario scopeScenario) => Slice(scopeScenario, null);
+
+        /// <summary>As <see cref="Slice(ScopeScenario)"/>, with tenant tags matched through the factory's tags.</summary>
+        public VariableCollection Slice(ScopeScenario scopeScenario, BaseTagTesterFactory? tagTesterFactory)
         {
-            return new VariableCollection(items.Where(v => !scopeScenario.Excludes(v.Scope)));
+            return new VariableCollection(items.Where(v => !scopeScenario.Excludes(v.Scope, tagTesterFactory)));
         }
 
-        public VariableDictionary ToDictionary(ScopeScenario scenario)
+        public VariableDictionary ToDictionary(ScopeScenario scenario) => ToDictionary(scenario, null);
+
+        /// <summary>As <see cref="ToDictionary(ScopeScenario)"/>, with tenant tags matched through the factory's tags.</summary>
+        public VariableDictionary ToDictionary(ScopeScenario scenario, BaseTagTesterFactory? tagTesterFactory)
         {
             var result = new VariableDictionary();
-            foreach (var variable in Select(scenario))
+            foreach (var variable in Select(scenario, tagTesterFactory))
             {
                 result.Set(variable.Name, variable.Value);
             }

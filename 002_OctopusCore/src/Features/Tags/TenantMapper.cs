@@ -13,7 +13,7 @@ public static class TenantMapper
     /// checker.
     /// </summary>
     [return: NotNullIfNotNull(nameof(tenant))]
-    public static TenantTags? Map(Tenant? tenant)
+    public static TenantTags? Map(this Tenant? tenant)
     {
         if (tenant != null)
             return new TenantTags(tenant.Id.ToTenantId(), tenant.GetTenantTags());

@@ -1,4 +1,5 @@
-using CalvaDor.MessageContracts;
+using CalvaDor.MessageContracts.Features.TagSets;
+using CalvaDor.MessageContracts.Features.Tenants;
 
 namespace Octopus.Core.Model.Tenants
 {
@@ -11,7 +12,7 @@ namespace Octopus.Core.Model.Tenants
         /// <summary>
         /// tenantRequired defaults to false.
         /// </summary>
-        bool AreRulesSatisfied(ReferenceCollection tenantIds, ReferenceCollection tenantTags, bool tenantRequired = false);
-        bool AreRulesSatisfied(ReferenceCollection tenantTags, bool blockUntenanted = false);
+        bool AreRulesSatisfied(IEnumerable<TenantId> tenantIds, IEnumerable<TagCanonicalIdOrName> tenantTags, bool tenantRequired = false);
+        bool AreRulesSatisfied(IEnumerable<TagCanonicalIdOrName> tenantTags, bool matchWhenNoRulesExist = false);
     }
 }
