@@ -1,7 +1,7 @@
 using System.IO;
 using Octopus.Client.Model;
 using Octopus.Shared;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Packages;
 using Octopus.Shared.Variables;
 using Octostache;

@@ -1,4 +1,4 @@
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Variables.Special;
 using Octostache;
 

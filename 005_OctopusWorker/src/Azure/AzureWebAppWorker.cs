@@ -1,7 +1,7 @@
 using Octopus.Core.Packages;
 using Octopus.Core.Model.Variables;
 using System.Collections.Generic;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Tasks;
 using Octopus.Shared.Util;
 using Octopus.Shared.Versioning;

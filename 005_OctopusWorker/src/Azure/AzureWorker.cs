@@ -4,7 +4,7 @@ using Octopus.Core.Packages;
 using Octopus.Core.Resources;
 using Octopus.Core.Model.Variables;
 using Octopus.Diagnostics;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Tasks;
 using Octopus.Shared.Util;

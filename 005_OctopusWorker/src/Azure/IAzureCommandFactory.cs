@@ -1,6 +1,6 @@
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Resources;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Worker.Common;
 using System.Collections.Generic;
 

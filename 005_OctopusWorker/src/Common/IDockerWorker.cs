@@ -1,7 +1,7 @@
 using Octopus.Core.Packages;
 using Octopus.Core.Resources;
 using Octopus.Core.Model.Variables;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Worker.Scripting;
 
 namespace Octopus.Worker.Common

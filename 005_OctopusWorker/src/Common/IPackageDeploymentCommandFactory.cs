@@ -3,7 +3,7 @@ using System.IO;
 using Octopus.Core.Packages;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Resources;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 
 namespace Octopus.Worker.Common
 {

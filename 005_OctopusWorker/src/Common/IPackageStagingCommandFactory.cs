@@ -1,7 +1,7 @@
 using Octopus.Core.Packages;
 using System.Collections.Generic;
 using System.IO;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 
 namespace Octopus.Worker.Common
 {

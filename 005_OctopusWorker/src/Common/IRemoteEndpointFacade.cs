@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Halibut;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Worker.Scripting;
 
 namespace Octopus.Worker.Common

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using EnsureThat;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Tasks;
 using Octopus.Shared.Util;
 using Octopus.Worker.Common;

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Octopus.Core.Model.Environments;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Tasks;
 using Octopus.Shared.Util;
 using Octopus.Worker.Common;

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using Halibut;
 using Octopus.Diagnostics;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Scripts;
 using Octopus.Shared.Security;

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Octopus.Core.Packages;
 using Octopus.Core.Resources;
 using Octopus.Core.Model.Variables;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Worker.Common;
 
 namespace Octopus.Worker.Server

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Packages;
 using Octopus.Core.Resources;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Tasks;
 using Octopus.Worker.Common;
 using Octopus.Worker.Scripting;

@@ -9,7 +9,7 @@ using Octopus.Diagnostics;
 using Octopus.Worker.Artifacts;
 using Octopus.Worker.Scripting;
 using Octopus.Shared;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Scripts;
 using Octopus.Shared.Security;

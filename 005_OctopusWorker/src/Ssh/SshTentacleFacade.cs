@@ -1,6 +1,6 @@
 using System.IO;
 using System.Text;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Scripts;
 using Octopus.Worker.Artifacts;

@@ -8,7 +8,7 @@ using Octopus.Core.Packages;
 using Octopus.Core.Resources;
 using Octopus.Diagnostics;
 using Octopus.Shared;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Tasks;
 using Octopus.Shared.Util;
@@ -136,7 +136,7 @@ namespace Octopus.Worker.Ssh
             // long-running deployment holding the script mutex.
             var command = new StartScriptCommandBuilder()
                 .WithScriptBody("exit 0")
-                .WithIsolation(ScriptIsolationLevel.NoMutex)
+                .WithIsolation(ScriptIsolationLevel.NoIsolation)
                 .WithMutexTimeout(WorkerScriptMutexTimeouts.HealthCheck)
                 .WithTaskId(taskContext.TaskId)
                 .Build();

@@ -4,7 +4,7 @@ using Halibut;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Resources;
 using Octopus.Shared;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Util;
 
 namespace Octopus.Worker.Ssh

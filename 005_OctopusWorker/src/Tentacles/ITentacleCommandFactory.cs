@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using Octopus.Core.Model.Variables;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Worker.Common;
 using Octopus.Worker.Scripting;
 

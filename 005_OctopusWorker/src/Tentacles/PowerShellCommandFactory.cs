@@ -1,7 +1,7 @@
 using System.IO;
 using System.Text;
 using Octopus.Client.Model;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Packages;
 using Octostache;
@@ -75,7 +75,7 @@ namespace Octopus.Worker.Tentacles
             var command = new StringBuilder(LoadEmbeddedResource("ExtractCalamariPackage.ps1"));
             command.Replace("{{CalamariVersion}}", calamariVersion);
 
-            return new StartScriptCommand(command.ToString(), ScriptIsolationLevel.Mutex, new[]
+            return new StartScriptCommand(command.ToString(), ScriptIsolationLevel.FullIsolation, new[]
             {
                 new ScriptFile("Calamari." + calamariVersion + ".nupkg",
                     Halibut.DataStream.FromStream(calamariPackageFile, p => log.UpdateProgress(p, "Uploading Calamari package")))

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Tasks;
 using Octopus.Time;
 using Octopus.Worker.Scripting;

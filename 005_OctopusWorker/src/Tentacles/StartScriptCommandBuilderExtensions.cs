@@ -1,7 +1,7 @@
 using Halibut;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Resources;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Tasks;
 using Octopus.Shared.Util;
 using Octopus.Worker.Ssh;

@@ -10,7 +10,7 @@ using Octopus.Core.Model.NuGet;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Packages;
 using Octopus.Core.Resources;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Tasks;
 using Octopus.Variables.Special;

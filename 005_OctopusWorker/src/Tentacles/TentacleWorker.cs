@@ -3,7 +3,7 @@ using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Packages;
 using Octopus.Core.Resources;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Tasks;
 using Octopus.Shared.Util;
 using Octopus.Worker.Common;

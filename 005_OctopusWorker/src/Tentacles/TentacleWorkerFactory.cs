@@ -2,7 +2,7 @@ using Halibut;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Environments.Endpoints;
 using Octopus.Core.Packages;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Tasks;
 using Octopus.Shared.Util;
 using Octopus.Time;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 
 namespace Octopus.Worker.Spaces.Migration
 {

@@ -8,7 +8,7 @@ using Octopus.Core.Model.Variables;
 using Octopus.Core.Packages;
 using Octopus.Core.Resources;
 using Octopus.Shared.Configuration;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Tasks;
 using Octopus.Worker.Common;
