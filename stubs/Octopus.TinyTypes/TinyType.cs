@@ -80,6 +80,14 @@ public abstract class GuidTinyType : TinyType<Guid>
     }
 }
 
+/// <summary>A tiny type over an int.</summary>
+public abstract class IntTinyType : TinyType<int>
+{
+    protected IntTinyType(int value) : base(value)
+    {
+    }
+}
+
 /// <summary>
 /// A document id of the form prefix + number ("Projects-12"), kept exactly as given and compared
 /// without regard to case.

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Octopus.Core.Persistence.Database;
 using Octopus.Data.Model;
 using Octopus.Data.Storage;
-using Octopus.Data.Storage.Documents;
 
 namespace Octopus.Core.RelationalStorage
 {

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel.DataAnnotations.Schema;
 using Octopus.Core.Persistence.Auditing;
 using Octopus.Data.Model;
-using CalvaDor.MessageContracts.Features.Nodes;
 
 namespace Octopus.Core.Model.Clustering
 {

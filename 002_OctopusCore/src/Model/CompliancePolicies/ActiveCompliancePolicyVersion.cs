@@ -13,9 +13,9 @@ namespace Octopus.Core.Model.CompliancePolicies
     /// same slug fails with this message, so callers must Replace the existing row.
     /// </summary>
     [UniqueConstraint(
-        name: "ActiveCompliancePolicyVersionUniquePolicySlug",
-        message: "An active compliance policy version for this slug already exists. Please update existing record instead",
-        properties: ["PolicySlug"]
+        "ActiveCompliancePolicyVersionUniquePolicySlug",
+        "An active compliance policy version for this slug already exists. Please update existing record instead",
+        ["PolicySlug"]
     )]
     public class ActiveCompliancePolicyVersion : Aggregate, IId<ActiveCompliancePolicyVersionId>, ICanBePersisted
     {

@@ -5,7 +5,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using Newtonsoft.Json;
 using Octopus.Core.Extensions;
-using Octopus.Core.Model.DeploymentEnvironments;
 using Octopus.Core.Model.DeploymentFreezes.RecurringSchedules;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects;

@@ -69,17 +69,17 @@ public static class DeploymentEnvironmentDocumentStoreExtensionMethods
 /// Names and slugs are unique only within a space; the same name can exist in different spaces.
 /// </summary>
 [UniqueConstraint(
-    name: "DeploymentEnvironmentNameUniquePerSpace",
-    message: "An environment with this name already exists in this space. Please choose a different name.",
-    columns: new []
+    "DeploymentEnvironmentNameUniquePerSpace",
+    "An environment with this name already exists in this space. Please choose a different name.",
+    new []
     {
         nameof(Name),
         nameof(SpaceId)
     })]
 [UniqueConstraint(
-    name: "DeploymentEnvironmentSlugUnique",
-    message: "An environment with this slug already exists in this space. Please choose a different slug.",
-    columns: new []
+    "DeploymentEnvironmentSlugUnique",
+    "An environment with this slug already exists in this space. Please choose a different slug.",
+    new []
     {
         nameof(SpaceId),
         nameof(Slug)

@@ -20,9 +20,7 @@ using Octopus.Core.Model.Artifactory;
 using Octopus.Core.Model.GitHub;
 using Octopus.Core.Model.Helm;
 using Octopus.Core.Model.Maven;
-using Octopus.Core.Model.Npm;
 using Octopus.Core.Model.NuGet;
-using Octopus.Core.Model.Oci;
 using Octopus.Core.Model.S3;
 using Octopus.Core.Model.GcsStorage;
 

@@ -8,7 +8,6 @@ using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Lifecycles.Retention;
 using Octopus.Core.Persistence.Database.ValueConverters;
 using Octopus.Core.Validation;
-using Octopus.Data.EntityFramework;
 using Octopus.Data.Model;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;

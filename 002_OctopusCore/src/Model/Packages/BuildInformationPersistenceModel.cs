@@ -18,8 +18,8 @@ namespace Octopus.Core.Model.Packages
     /// Each package ID and version pair may occur only once per space. Rows live in the
     /// BuildInformation table.
     /// </summary>
-    [UniqueConstraint(nameof(SpaceId), nameof(PackageId), nameof(Version), ErrorMessage = "A build with this package and version already exists in this space. Please choose a different package or version.",
-        ConstraintName = "BuildInformationPackageIdAndVersionUniquePerSpace")]
+    [UniqueConstraint("BuildInformationPackageIdAndVersionUniquePerSpace", "A build with this package and version already exists in this space. Please choose a different package or version.",
+        nameof(SpaceId), nameof(PackageId), nameof(Version))]
     [Table("BuildInformation")]
     public class BuildInformationPersistenceModel : IDocument, ICanChangeSpace
     {

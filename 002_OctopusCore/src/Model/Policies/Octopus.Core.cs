@@ -21,8 +21,8 @@ namespace Octopus.Core.Model.Policies
     /// Json column.
     /// </summary>
     [DisplayName("Machine Policy")]
-    [UniqueConstraint(nameof(Name), "SpaceId", ErrorMessage = "A Machine Policy with this name already exists. Please choose a different name.",
-        ConstraintName = "MachinePolicyNameUniquePerSpace")]
+    [UniqueConstraint("MachinePolicyNameUniquePerSpace", "A Machine Policy with this name already exists. Please choose a different name.",
+        nameof(Name), "SpaceId")]
     public class MachinePolicy : IDocument, ICanChangeSpace, ICanBeFullTableCached, IHaveDataVersion
     {
         public const string DefaultMachinePolicyId = "MachinePolicies-1";

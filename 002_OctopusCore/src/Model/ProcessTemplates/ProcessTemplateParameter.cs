@@ -4,10 +4,6 @@ using Octopus.Data.Model;
 using Octopus.Data.Model.Cloning;
 using Octopus.Data.Model.Equatable;
 using Octopus.Ocl.Converters;
-using CalvaDor.Extensibility.Sashimi.Aws.Common.ControlTypes;
-using CalvaDor.Extensibility.Sashimi.Azure.Common.ControlTypes;
-using CalvaDor.Extensibility.Sashimi.GoogleCloud.Accounts.ControlTypes;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.Actions.Templates;
 using CalvaDor.MessageContracts;
 
 namespace Octopus.Core.Model.ProcessTemplates;

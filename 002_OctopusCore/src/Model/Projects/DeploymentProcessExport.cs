@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using Octopus.Core.Serialization.ExportModel;
-using CalvaDor.MessageContracts.Features.Projects.Deployments;
 
 namespace Octopus.Core.Model.Projects
 {

@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel.DataAnnotations.Schema;
 using Newtonsoft.Json;
-using Octopus.Core.CodeAnalysis;
 using Octopus.Core.ExecutionsV2.Connectivity;
 using Octopus.Core.Model.Cloning;
 using Octopus.Core.Model.Environments;

@@ -9,7 +9,6 @@ using Octopus.Variables;
 using Octopus.Core.Validation;
 using System.Linq;
 using CalvaDor.Extensibility.HostServices.Model;
-using CalvaDor.Extensibility.HostServices.Model.PackageMetadata;
 
 namespace Octopus.Core.Model.Projects
 {

@@ -5,7 +5,6 @@ using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.JsonConverters;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Git;
-using Octopus.Shared.Extensions;
 using Octopus.TinyTypes;
 
 namespace Octopus.Core.Model.Projects

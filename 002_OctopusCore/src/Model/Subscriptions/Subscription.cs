@@ -21,9 +21,9 @@ namespace Octopus.Core.Model.Subscriptions
     /// Names must be unique within a space. The same name may be reused in a different space.
     /// </summary>
     [UniqueConstraint(
-        name: "SubscriptionNameUniquePerSpace",
-        message: "A subscription with this name already exists. Please choose a different name.",
-        properties: new[] { nameof(Name), nameof(SpaceId) }
+        "SubscriptionNameUniquePerSpace",
+        "A subscription with this name already exists. Please choose a different name.",
+        new[] { nameof(Name), nameof(SpaceId) }
     ),
     DisplayName("Subscription")]
     public class Subscription : IDocument, ICanChangeSpace, ICanBeFullTableCached

@@ -10,11 +10,9 @@ using Octopus.Core.Serialization;
 using Octopus.Core.Validation;
 using Octopus.Data.Model;
 using Octopus.Data.Model.Cloning;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.AuditLogging.AuditDiff;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.TagSets;
-using TypeConverter = Octopus.Data.Model.Cloning.TypeConverter;
 
 namespace Octopus.Core.Model.TagSets
 {

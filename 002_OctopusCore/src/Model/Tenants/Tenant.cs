@@ -12,7 +12,6 @@ using Octopus.Data;
 using Octopus.Data.Model;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Extensions;
-using CalvaDor.MessageContracts.Features.OctopusVersions;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
 using Octopus.Core.Model.Attachments;

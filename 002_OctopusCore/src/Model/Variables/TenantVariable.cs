@@ -7,7 +7,6 @@ using Newtonsoft.Json;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Data.Model;
 using Octopus.Data.Model.Cloning;
-using CalvaDor.Extensibility.Authentication.Resources;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Spaces;

@@ -1,5 +1,4 @@
 using System.ComponentModel.DataAnnotations.Schema;
-using CalvaDor.Extensibility.Authentication.Resources;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Tenants;
 

@@ -28,7 +28,6 @@ namespace Octopus.Core.Infrastructure.Mediator.Decorators
         public async Task<TResponse> Do<TCommand, TResponse>(ICommand<TCommand, TResponse> command,
             CancellationToken cancellationToken)
             where TCommand : ICommand<TCommand, TResponse>
-            where TResponse : IResponse
         {
             // ResolveOptional returns null when no validator is registered, and then the command
             // passes through unchecked.
@@ -63,7 +62,6 @@ namespace Octopus.Core.Infrastructure.Mediator.Decorators
         public async Task<TResponse> Request<TRequest, TResponse>(IRequest<TRequest, TResponse> request,
             CancellationToken cancellationToken)
             where TRequest : IRequest<TRequest, TResponse>
-            where TResponse : IResponse
         {
             var requestValidator = scope.ResolveOptional<IValidator<TRequest>>();
             if (requestValidator is not null)
@@ -92,7 +90,6 @@ namespace Octopus.Core.Infrastructure.Mediator.Decorators
             IBroadcastRequest<TRequest, TResponse> request,
             [EnumeratorCancellation] CancellationToken cancellationToken)
             where TRequest : IBroadcastRequest<TRequest, TResponse>
-            where TResponse : IResponse
         {
             // This is an async iterator, so none of this body runs until the caller starts
             // enumerating. An invalid request therefore throws on the first MoveNextAsync, not

@@ -33,14 +33,12 @@ public class MessageBusSiphoningDecorator : IMediator
 
     public async Task<TResponse> Do<TCommand, TResponse>(ICommand<TCommand, TResponse> command, CancellationToken cancellationToken)
         where TCommand : ICommand<TCommand, TResponse>
-        where TResponse : IResponse
     {
         return await inner.Do(command, cancellationToken);
     }
 
     public async Task<TResponse> Request<TRequest, TResponse>(IRequest<TRequest, TResponse> request, CancellationToken cancellationToken)
         where TRequest : IRequest<TRequest, TResponse>
-        where TResponse : IResponse
     {
         return await inner.Request(request, cancellationToken);
     }
@@ -51,7 +49,6 @@ public class MessageBusSiphoningDecorator : IMediator
     /// </summary>
     public async IAsyncEnumerable<TResponse> BroadcastRequest<TRequest, TResponse>(IBroadcastRequest<TRequest, TResponse> request, [EnumeratorCancellation] CancellationToken cancellationToken)
         where TRequest : IBroadcastRequest<TRequest, TResponse>
-        where TResponse : IResponse
     {
         await foreach (var broadcastRequest in inner.BroadcastRequest(request, cancellationToken))
         {

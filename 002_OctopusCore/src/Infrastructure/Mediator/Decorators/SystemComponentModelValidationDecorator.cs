@@ -27,7 +27,6 @@ public class SystemComponentModelValidationDecorator : IMediator
 
     public async Task<TResponse> Do<TCommand, TResponse>(ICommand<TCommand, TResponse> command, CancellationToken cancellationToken)
         where TCommand : ICommand<TCommand, TResponse>
-        where TResponse : IResponse
     {
         // Runs before the inner call, so an invalid command throws a ValidationException and its
         // handler never executes.
@@ -48,7 +47,6 @@ public class SystemComponentModelValidationDecorator : IMediator
 
     public async Task<TResponse> Request<TRequest, TResponse>(IRequest<TRequest, TResponse> request, CancellationToken cancellationToken)
         where TRequest : IRequest<TRequest, TResponse>
-        where TResponse : IResponse
     {
         Validator.ValidateObject(request, new ValidationContext(request));
         var response = await inner.Request(request, cancellationToken);
@@ -69,7 +67,6 @@ public class SystemComponentModelValidationDecorator : IMediator
     /// </summary>
     public async IAsyncEnumerable<TResponse> BroadcastRequest<TRequest, TResponse>(IBroadcastRequest<TRequest, TResponse> request, [EnumeratorCancellation] CancellationToken cancellationToken)
         where TRequest : IBroadcastRequest<TRequest, TResponse>
-        where TResponse : IResponse
     {
         Validator.ValidateObject(request, new ValidationContext(request));
         // This list is shared by every response in the stream and is never cleared, so a failure

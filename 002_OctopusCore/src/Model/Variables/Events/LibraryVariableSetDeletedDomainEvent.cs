@@ -1,6 +1,5 @@
 using Octopus.Core.Infrastructure.DomainEvents;
 using CalvaDor.MessageContracts;
-using CalvaDor.MessageContracts.Features.LibraryVariableSets.Events;
 
 namespace Octopus.Core.Model.Variables.Events
 {
