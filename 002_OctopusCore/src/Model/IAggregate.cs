@@ -25,7 +25,6 @@ namespace Octopus.Core.Model
         void TimePasses(DateTimeOffset now);
     }
 
-    [DebuggerDisplay("{" + nameof(Slug) + "}")]
     public interface IHaveSlug : INamed
     {
         string Slug { get; }

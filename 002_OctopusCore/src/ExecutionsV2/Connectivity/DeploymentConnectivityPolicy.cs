@@ -1,6 +1,7 @@
 using System;
 using Octopus.Data.Model.Cloning;
 using Octopus.Data.Model.Equatable;
+using Octopus.Core.Resources;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.MessageContracts;
 

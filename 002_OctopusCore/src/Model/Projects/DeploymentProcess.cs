@@ -264,7 +264,7 @@ public partial class DeploymentProcess : IProcess, IHaveResolvedSteps, IHaveOrde
 
     [Newtonsoft.Json.JsonIgnore]
     [System.ComponentModel.DataAnnotations.Schema.NotMapped]
-    public IEnumerable<(string id, Type type)> RelatedDocuments
+    public IEnumerable<(string relatedDocumentId, Type type)> RelatedDocuments
     {
         get
         {

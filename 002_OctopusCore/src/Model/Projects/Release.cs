@@ -143,7 +143,7 @@ namespace Octopus.Core.Model.Projects
         /// VariableSet.
         /// </summary>
         [JsonIgnore]
-        public IEnumerable<(string DocumentId, Type DocumentType)> RelatedDocuments => LibraryVariableSetSnapshots.Select(s => (s.VariableSetSnapshotId, typeof(VariableSet)));
+        public IEnumerable<(string relatedDocumentId, Type type)> RelatedDocuments => LibraryVariableSetSnapshots.Select(s => (s.VariableSetSnapshotId, typeof(VariableSet)));
 
         /// <summary>
         /// Holds every NotMapped property above; the wrappers read and write through it, so

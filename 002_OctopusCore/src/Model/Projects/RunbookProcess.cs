@@ -307,7 +307,7 @@ public partial class RunbookProcess : IDocument<RunbookProcessIdentifier>,
     public IEnumerable<DeploymentAction> AllActions => Steps.SelectMany(s => s.Actions);
 
     [JsonIgnore]
-    public IEnumerable<(string Id, Type Type)> RelatedDocuments
+    public IEnumerable<(string relatedDocumentId, Type type)> RelatedDocuments
     {
         get
         {

@@ -152,7 +152,7 @@ namespace Octopus.Core.Model.Projects
         public bool ForcePackageRedeployment => true;
 
         [JsonIgnore]
-        public IEnumerable<(string id, Type type)> RelatedDocuments => DeployedToMachineIds.Select(id => (id, type: typeof(DeploymentTarget)));
+        public IEnumerable<(string relatedDocumentId, Type type)> RelatedDocuments => DeployedToMachineIds.Select(id => (id, type: typeof(DeploymentTarget)));
         [AuditRelated]
         public DeploymentEnvironmentId EnvironmentId { get; set; }
 

@@ -9,6 +9,7 @@ using Octopus.Core.Model.Icons;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Validation;
 using Octopus.Data.Model;
+using CalvaDor.MessageContracts.Features.Spaces;
 using Octopus.Variables;
 using Octopus.Variables.Special;
 

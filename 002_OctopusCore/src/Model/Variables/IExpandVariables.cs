@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Octopus.Variables;
 
 namespace Octopus.Core.Model.Variables
 {

@@ -107,7 +107,7 @@ public class TenantVariable : Aggregate, IDocument, IDocument<string>, ICanBePer
     public string RelatedDocumentId { get; set; }
 
     [JsonIgnore]
-    public IEnumerable<(string RelatedDocumentId, Type RelatedDocumentType)> RelatedDocuments
+    public IEnumerable<(string relatedDocumentId, Type type)> RelatedDocuments
     {
         get
         {

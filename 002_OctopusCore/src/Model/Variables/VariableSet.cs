@@ -137,7 +137,7 @@ namespace Octopus.Core.Model.Variables
         /// related to the SpaceAccount document type.
         /// </summary>
         [JsonIgnore]
-        public IEnumerable<(string Id, Type Type)> RelatedDocuments =>
+        public IEnumerable<(string relatedDocumentId, Type type)> RelatedDocuments =>
             Variables
                 .Where(v => !v.IsSensitive && SpaceAccount.LooksLikeAnAccountId(v.Value))
                 .Select(v => (v.Value, typeof(SpaceAccount)));
