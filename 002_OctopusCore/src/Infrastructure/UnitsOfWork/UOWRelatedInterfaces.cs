@@ -86,6 +86,13 @@ namespace Octopus.Core.Infrastructure.UnitsOfWork
         ISystemScopedUnitOfWorkExecutor GetExecutor();
     }
 
+    /// <summary>
+    /// An executor whose scopes act as the principal it was made for.
+    /// </summary>
+    public interface IPrincipalScopedUnitOfWorkExecutor : IUnitOfWorkExecutor
+    {
+    }
+
     public interface IPrincipalScopedUnitOfWorkExecutorProvider
     {
         /// <summary>
