@@ -7,7 +7,6 @@ using Newtonsoft.Json;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Data.Model;
 using Octopus.Data.Model.Cloning;
-using CalvaDor.Extensibility.Authentication.Resources;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Spaces;
@@ -108,7 +107,7 @@ public class TenantVariable : Aggregate, IDocument, IDocument<string>, ICanBePer
     public string RelatedDocumentId { get; set; }
 
     [JsonIgnore]
-    public IEnumerable<(string RelatedDocumentId, Type RelatedDocumentType)> RelatedDocuments
+    public IEnumerable<(string relatedDocumentId, Type type)> RelatedDocuments
     {
         get
         {
