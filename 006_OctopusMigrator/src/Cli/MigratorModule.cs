@@ -3,8 +3,8 @@ using Octopus.Core.AutomationContexts;
 using Octopus.Core.Features.Telemetry.Performance;
 using Octopus.Core.Security;
 using Octopus.Migrator.Cli.Plumbing;
-using Octopus.Migrator.Core.DocumentImporters;
-using Octopus.Migrator.Core.ImportProcess;
+using Octopus.Migrator.DocumentImporters;
+using Octopus.Migrator.ImportProcess;
 using Octopus.Shared.Configuration.EnvironmentVariableMappings;
 
 namespace Octopus.Migrator.Cli

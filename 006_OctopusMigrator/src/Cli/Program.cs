@@ -42,6 +42,7 @@ using Octopus.Core.Features.AuditStream;
 using Octopus.Core.Features.Telemetry.BehaviouralTelemetry;
 using Octopus.Core.Security;
 using Octopus.Core.Startup;
+using Octopus.Core.Properties;
 using Octopus.TinyTypes;
 
 namespace Octopus.Migrator.Cli
@@ -51,6 +52,16 @@ namespace Octopus.Migrator.Cli
         protected override ApplicationName ApplicationName
         {
             get { return ApplicationName.OctopusMigrator; }
+        }
+
+        public Program(string[] commandLineArguments)
+            : base("CalvaDor: Migrator",
+                   OctopusApplication.VersionString,
+                   OctopusApplication.InformationalVersion,
+                   OctopusApplication.EnvironmentInformation,
+                   commandLineArguments)
+        {
+            ExceptionKnowledgeBaseInitializer.Initialize();
         }
 
         /// <summary>
@@ -164,6 +175,9 @@ namespace Octopus.Migrator.Cli
             builder.RegisterCommand<ImportFilesCommand>("import", "Imports data from an Octopus 3.0+ export directory");
             builder.RegisterCommand<ExportCommand>("export", "Exports all configuration data to a directory");
             builder.RegisterCommand<PartialExportCommand>("partial-export", "Exports configuration data to a directory filtered by projects");
+            builder.RegisterCommand<Octopus.Migrator.Commands.SpaceImportFilesCommand>("space-import", "Imports data from an Octopus Space export directory");
+            builder.RegisterCommand<Octopus.Migrator.Commands.SpaceExportCommand>("space-export", "Exports all Octopus Space configuration data to a directory");
+            builder.RegisterCommand<Octopus.Migrator.Commands.SpacePartialExportCommand>("space-partial-export", "Exports Octopus Space configuration data to a directory filtered by projects");
         }
     }
 }
