@@ -1,5 +1,6 @@
 using Autofac;
 using Autofac.Core;
+using Autofac.Core.Registration;
 using Autofac.Core.Resolving.Pipeline;
 using Microsoft.Extensions.Logging;
 using Octopus.Core.Configuration;
