@@ -32,6 +32,18 @@ namespace Octopus.Migrator
             };
         }
 
+        /// <summary>
+        /// The exported-files settings with the relational storage converters added, so documents
+        /// are written and read the way the store serializes them; sensitive values use the
+        /// export's encryption.
+        /// </summary>
+        public static JsonSerializerSettings ForExportedFiles(IMasterKeyEncryption encryption, IRelationalStorageSerializationConvertersRegistry convertersRegistry)
+        {
+            var settings = ForExportedFiles(encryption);
+            convertersRegistry.AddRelationalStorageSerializerSettings(settings, encryption);
+            return settings;
+        }
+
         public static JsonSerializerSettings ForLegacyBackups(IMasterKeyEncryption encryption)
         {
             return new JsonSerializerSettings

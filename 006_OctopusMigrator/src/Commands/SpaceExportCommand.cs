@@ -1,9 +1,11 @@
 using System;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using Nevermore;
 using Newtonsoft.Json;
 using Octopus.Core;
-using Octopus.Core.Crypto;
+using Octopus.Core.Initialization;
 using Octopus.Core.Model.Artifacts;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.RelationalStorage;
@@ -13,6 +15,7 @@ using Octopus.Migrator.ExportProcess;
 using Octopus.Migrator.Pipeline;
 using Octopus.Shared;
 using Octopus.Shared.Configuration;
+using Octopus.Shared.Configuration.Instances;
 using Octopus.Shared.Startup;
 using Octopus.Shared.Util;
 using Octopus.Time;
@@ -40,7 +43,9 @@ namespace Octopus.Migrator.Commands
             Lazy<IAttachmentStore> attachmentStore,
             Lazy<IOctopusFileSystem> octopusFileSystem,
             IApplicationInstanceSelector instanceSelector,
-            IClock clock) : base(instanceSelector)
+            IClock clock,
+            Serilog.ILogger logger,
+            ILogFileOnlyLogger logFileOnlyLogger) : base(instanceSelector, logger, logFileOnlyLogger)
         {
             this.storeInitializer = storeInitializer;
             this.storageEngine = storageEngine;
@@ -54,9 +59,9 @@ namespace Octopus.Migrator.Commands
             Options.Add("include-tasklogs", "Include the task log folder as part of the export", s => includeTaskLogs = true);
         }
 
-        protected override void Start()
+        protected override async Task Start(ICommandRuntime commandRuntime, CancellationToken cancellationToken)
         {
-            base.Start();
+            await base.Start(commandRuntime, cancellationToken);
 
             AssertNotNullOrWhitespace(directory, "directory");
             // The target must not be a special location, since --clean may remove everything in
@@ -79,9 +84,9 @@ namespace Octopus.Migrator.Commands
             fileSystem.EnsureDiskHasEnoughFreeSpace(directory, 2 * 1024L * 1024);
 
             // The store is initialized only after all argument and disk checks pass.
-            storeInitializer.Value.Initialize();
+            await storeInitializer.Value.Initialize(cancellationToken);
 
-            var controller = new ExportController(config, database, attachmentStore.Value, fileSystem, clock);
+            var controller = new ExportController(config, ExportController.OpenDocumentStore(database), attachmentStore.Value, fileSystem, clock);
             controller.Export();
         }
 

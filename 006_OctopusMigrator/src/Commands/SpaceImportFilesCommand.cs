@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
 using Nevermore;
 using Newtonsoft.Json;
 using Octopus.Core;
-using Octopus.Core.Crypto;
+using Octopus.Core.Initialization;
 using Octopus.Core.Model.Artifacts;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Security.MasterKey;
@@ -15,6 +17,7 @@ using Octopus.Migrator.ImportProcess;
 using Octopus.Migrator.ImportProcess.SourceProviders;
 using Octopus.Shared;
 using Octopus.Shared.Configuration;
+using Octopus.Shared.Configuration.Instances;
 using Octopus.Shared.Startup;
 using Octopus.Shared.Util;
 
@@ -49,7 +52,9 @@ namespace Octopus.Migrator.Commands
             Lazy<IOctopusFileSystem> octopusFileSystem,
             IEnumerable<IImporter> importers,
             ImportOrder importOrder,
-            IApplicationInstanceSelector instanceSelector) : base(instanceSelector)
+            IApplicationInstanceSelector instanceSelector,
+            Serilog.ILogger logger,
+            ILogFileOnlyLogger logFileOnlyLogger) : base(instanceSelector, logger, logFileOnlyLogger)
         {
             this.loggingConfiguration = loggingConfiguration;
             this.storeInitializer = storeInitializer;
@@ -66,9 +71,9 @@ namespace Octopus.Migrator.Commands
             Options.Add("include-tasklogs", "Include the task log folder as part of the import process", s => includeTaskLogs = true);
         }
 
-        protected override void Start()
+        protected override async Task Start(ICommandRuntime commandRuntime, CancellationToken cancellationToken)
         {
-            base.Start();
+            await base.Start(commandRuntime, cancellationToken);
 
             AssertNotNullOrWhitespace(directory, "directory");
             AssertNotNullOrWhitespace(password, "password");
@@ -102,9 +107,9 @@ namespace Octopus.Migrator.Commands
             // No age limit is applied to imported history, and raw logs use the default behaviour.
             var config = new ImporterConfiguration(importers, importOrder, commitBehavior, existingDocumentAction, null, RawLogImportBehaviour.Default, includeTaskLogs);
 
-            storeInitializer.Value.Initialize();
+            await storeInitializer.Value.Initialize(cancellationToken);
 
-            var controller = new ImportController(config, database, attachmentStore.Value, loggingConfiguration.Value, serverMetadata);
+            var controller = new ImportController(config, ExportController.OpenDocumentStore(database), attachmentStore.Value, loggingConfiguration.Value, serverMetadata);
             controller.Import(source);
         }
     }

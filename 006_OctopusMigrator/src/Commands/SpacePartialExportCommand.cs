@@ -1,14 +1,19 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Nevermore;
 using Newtonsoft.Json;
+using Octopus.Core.Initialization;
 using Octopus.Core.Model.Artifacts;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Security.MasterKey;
 using Octopus.Migrator.ExportProcess;
 using Octopus.Shared;
 using Octopus.Shared.Configuration;
+using Octopus.Shared.Configuration.Instances;
+using Octopus.Shared.Startup;
 using Octopus.Shared.Util;
 using Octopus.Time;
 
@@ -34,8 +39,10 @@ namespace Octopus.Migrator.Commands
             Lazy<IAttachmentStore> attachmentStore,
             Lazy<IOctopusFileSystem> octopusFileSystem,
             IApplicationInstanceSelector instanceSelector,
-            IClock clock) : base(storeInitializer, storageEngine, attachmentStore,
-            octopusFileSystem, instanceSelector, clock)
+            IClock clock,
+            Serilog.ILogger logger,
+            ILogFileOnlyLogger logFileOnlyLogger) : base(storeInitializer, storageEngine, attachmentStore,
+            octopusFileSystem, instanceSelector, clock, logger, logFileOnlyLogger)
         {
             Options.Add("project=", "Project to filter export for. Specify this argument multiple times to add multiple projects", v => projectNames.Add(v));
             Options.Add("releaseVersion=", "[Optional] Release of provided project to filter export for (only to be used when specifying a single project)", v => releaseVersion = v);
@@ -45,7 +52,7 @@ namespace Octopus.Migrator.Commands
             Options.Add("ignore-tenants", "[Optional] Excludes tenants from partial export", v => ignoreTenants = true);
         }
 
-        protected override void Start()
+        protected override async Task Start(ICommandRuntime commandRuntime, CancellationToken cancellationToken)
         {
             var projectNameCount = projectNames.Count;
             // Only the first name is checked for blank, so "--project= --project=A" fails but
@@ -64,7 +71,7 @@ namespace Octopus.Migrator.Commands
             
             // Filter arguments are validated before the base checks on directory, password and
             // disk space.
-            base.Start();   
+            await base.Start(commandRuntime, cancellationToken);   
         }
 
         /// <summary>

@@ -20,6 +20,8 @@ using Octopus.Core.Model.TagSets;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Model.Variables;
+using Octopus.Core.Configuration;
+using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
 using Octopus.Core.WebPortal;
 using Octopus.Diagnostics;
@@ -38,8 +40,9 @@ namespace Octopus.Migrator.ExportProcess
     {
         private readonly ExporterConfiguration configuration;
         private readonly ExportWriter writer;
-        private readonly ILogWithContext log = Log.Octopus();
+        private readonly ILog log = Log.Octopus();
         private readonly IRelationalStore sourceStore;
+        private readonly IOctopusPaths octopusPaths;
 
         private readonly IOctopusFileSystem fileSystem;
         private readonly IClock clock;
@@ -55,6 +58,26 @@ namespace Octopus.Migrator.ExportProcess
             this.fileSystem = fileSystem;
             this.clock = clock;
             writer = new ExportWriter(configuration, fileSystem, attachmentStore);
+        }
+
+        /// <summary>
+        /// Reads the documents from the same database as the raw store, through a document store
+        /// opened on its connection string with the program's document mappings.
+        /// </summary>
+        public ExportController(ExporterConfiguration configuration, IRawRelationalStore sourceStore, IAttachmentStore attachmentStore, IOctopusFileSystem fileSystem, IClock clock, IOctopusPaths octopusPaths, IRawEventStore eventStore, ISystemLog systemLog)
+            : this(configuration, OpenDocumentStore(sourceStore), attachmentStore, fileSystem, clock)
+        {
+            this.octopusPaths = octopusPaths;
+            log = systemLog;
+        }
+
+        internal static IRelationalStore OpenDocumentStore(IRawRelationalStore rawStore)
+        {
+#pragma warning disable CS0618 // the document store needs the connection string itself
+            var connectionString = rawStore.ConnectionString;
+#pragma warning restore CS0618
+            return new RelationalStore(() => connectionString, "Octopus Migrator", new SqlCommandFactory(), RelationalMappingsFactory.StaticMappings,
+                new Newtonsoft.Json.JsonSerializerSettings { TypeNameHandling = Newtonsoft.Json.TypeNameHandling.Auto }, null);
         }
 
         /// <summary>
@@ -577,8 +600,9 @@ namespace Octopus.Migrator.ExportProcess
         {
             if (configuration.IncludeTaskLogs)
             {
-                var storageConfig = transaction.LoadRequired<ActivityLogStorageConfiguration>(ActivityLogStorageConfiguration.SingletonId);
-                writer.CopyLogsDirectory(storageConfig.LogsDirectory);
+                // The instance's own task log folder, when known, is where the logs are.
+                var logsDirectory = octopusPaths?.TaskLogDirectory ?? transaction.LoadRequired<ActivityLogStorageConfiguration>(ActivityLogStorageConfiguration.SingletonId).LogsDirectory;
+                writer.CopyLogsDirectory(logsDirectory);
             }
         }
 

@@ -40,7 +40,6 @@ using Octopus.Diagnostics;
 using Octopus.Migrator.DocumentImporters;
 using Octopus.Migrator.ExportProcess;
 using Octopus.Migrator.Pipeline;
-using Octopus.Migrator.TableImporters;
 using Octopus.Shared;
 using Octopus.Shared.Configuration;
 using Octopus.Shared.Diagnostics;
@@ -64,7 +63,7 @@ namespace Octopus.Migrator.ImportProcess
         private readonly ILoggingConfiguration loggingConfiguration;
         private readonly ServerMetadata exportServerMetadata;
         private readonly ImportOrder importOrder;
-        readonly ILogWithContext log = Log.Octopus();
+        readonly ILog log = Log.Octopus();
 
         public ImportController(ImporterConfiguration configuration, IRelationalStore destinationStore, IAttachmentStore attachmentStore, ILoggingConfiguration loggingConfiguration, ServerMetadata exportServerMetadata)
         {
@@ -75,6 +74,16 @@ namespace Octopus.Migrator.ImportProcess
             this.importOrder = configuration.ImportOrder;
             this.loggingConfiguration = loggingConfiguration;
             this.exportServerMetadata = exportServerMetadata;
+        }
+
+        /// <summary>
+        /// Writes into the same database as the raw store, through a document store opened on its
+        /// connection string with the program's document mappings.
+        /// </summary>
+        public ImportController(ImporterConfiguration configuration, Core.RelationalStorage.IRawRelationalStore destinationStore, IAttachmentStore attachmentStore, ILoggingConfiguration loggingConfiguration, ServerMetadata exportServerMetadata, Core.Configuration.IOctopusPaths octopusPaths, IRawEventStore eventStore, ISystemLog systemLog, Core.Persistence.IOctopusKeyAllocator keyAllocator)
+            : this(configuration, ExportController.OpenDocumentStore(destinationStore), attachmentStore, loggingConfiguration, exportServerMetadata)
+        {
+            log = systemLog;
         }
 
         /// <summary>
@@ -203,7 +212,7 @@ namespace Octopus.Migrator.ImportProcess
         /// </summary>
         void CommitOperation(bool hasErrors, ImportContext context, IRelationalTransaction transaction)
         {
-            if (configuration.CommitBehavior == ImportCommitBehavior.Force)
+            if (configuration.CommitBehavior == ImportCommitBehavior.CommitDespiteValidationErrors)
             {
                 ReportHeading(hasErrors ? "Document import complete, committing transaction despite errors" : "Document Import complete, committing transaction");
                 transaction.Commit();

@@ -8,7 +8,6 @@ using Octopus.Core.Model.Artifacts;
 using Octopus.Core.Model.Events;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
-using Octopus.Core.Resources.Diagnostics;
 using Octopus.Core.Resources.Users;
 using Octopus.Core.Security.MasterKey;
 using Octopus.Core.StepPackages;

@@ -13,7 +13,6 @@ using Octopus.Core.Persistence;
 using Octopus.Core.Properties;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
-using Octopus.Core.Resources.Diagnostics;
 using Octopus.Core.Resources.Users;
 using Octopus.Core.Security.MasterKey;
 using Octopus.Core.StepPackages;
@@ -143,7 +142,7 @@ namespace Octopus.Migrator.Cli.Commands
             // The metadata carries a marker that only reads back as "Hello" when decrypted with
             // the export password, so a wrong password or a missing or unreadable marker fails
             // here before anything is written.
-            if (metadata?.Hello?.Value != "Hello")
+            if (metadata?.Hello != "Hello")
             {
                 throw new ControlledFailureException(
                     "The password provided was incorrect, and did not match the password used when the data was exported.");
@@ -157,22 +156,22 @@ namespace Octopus.Migrator.Cli.Commands
             var fileSystem = octopusFileSystem.Value;
             var backup = new ExportedFilesSourceProvider(directory, encryption, fileSystem, jsonSettings, systemLog);
             // Dry run takes precedence over force: with both flags set, nothing is committed.
-            var commitBehavior = isDryRun ? ImportCommitBehavior.DryRun : isForced ? ImportCommitBehavior.Force : ImportCommitBehavior.Standard;
+            var commitBehavior = isDryRun ? ImportCommitBehavior.Rollback : isForced ? ImportCommitBehavior.CommitDespiteValidationErrors : ImportCommitBehavior.Commit;
             
             var configuration = new ImporterConfiguration(
                                                         importers.Value,
                                                         importOrder.Value,
                                                         commitBehavior,
                                                         existingDocumentAction,
-                                                        rawLogImportBehaviour: RawLogImportBehaviour.Standard,
-                                                        includeTaskLogs: includeTaskLogs);
+                                                        rawLogImportBehaviour: RawLogImportBehaviour.Default,
+                                                        importTaskLogs: includeTaskLogs);
             
             // CancellationToken.None is passed, so cancelling the command does not interrupt store
             // or step package initialization.
             await storeInitializer.Value.Initialize(CancellationToken.None);
             await stepPackageInitializer.Initialize(CancellationToken.None);
 
-            using (analyticsService.Value.PostCommandUsageEvent("ImportFilesCommand"))
+            using (analyticsService.Value.PostCommandUsageEvent("ImportFilesCommand", cancellationToken))
             {
                 new ImportController(
                                     configuration,

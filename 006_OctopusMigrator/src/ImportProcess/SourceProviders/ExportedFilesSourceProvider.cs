@@ -18,7 +18,7 @@ namespace Octopus.Migrator.ImportProcess.SourceProviders
         private readonly IMasterKeyEncryption encryption;
         private readonly JsonSerializerSettings jsonSerializerSettings;
         private readonly IOctopusFileSystem fileSystem;
-        private readonly ILogWithContext log = Octopus.Shared.Diagnostics.Log.Octopus();
+        private readonly Octopus.Diagnostics.ILog log = Octopus.Shared.Diagnostics.Log.Octopus();
 
         public ExportedFilesSourceProvider(string directoryPath, IMasterKeyEncryption encryption, IOctopusFileSystem fileSystem, JsonSerializerSettings jsonSerializerSettings)
         {
@@ -26,6 +26,12 @@ namespace Octopus.Migrator.ImportProcess.SourceProviders
             this.encryption = encryption;
             this.fileSystem = fileSystem;
             this.jsonSerializerSettings = jsonSerializerSettings;
+        }
+
+        public ExportedFilesSourceProvider(string directoryPath, IMasterKeyEncryption encryption, IOctopusFileSystem fileSystem, JsonSerializerSettings jsonSerializerSettings, Octopus.Diagnostics.ISystemLog systemLog)
+            : this(directoryPath, encryption, fileSystem, jsonSerializerSettings)
+        {
+            log = systemLog;
         }
 
         public IEnumerable<ImportedDocument> ReadDocuments()

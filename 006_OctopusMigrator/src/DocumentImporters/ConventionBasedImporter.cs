@@ -1,0 +1,141 @@
+using System;
+using System.Linq;
+using FluentValidation;
+using Nevermore;
+using Octopus.Data.Model;
+using Octopus.Migrator.ImportProcess;
+using Octopus.Shared;
+using Octopus.Shared.Diagnostics;
+using Octopus.Shared.Util;
+
+namespace Octopus.Migrator.DocumentImporters
+{
+    /// <summary>
+    /// Imports one document type by convention: a document is matched on its name (or, with
+    /// SpecialIds, on its id), read from the export, validated with TValidator and inserted or
+    /// updated in the destination transaction. Importers override the steps that differ.
+    /// </summary>
+    public abstract class ConventionBasedImporter<TDocument, TValidator> : IImporter<TDocument>
+        where TDocument : class, IId
+        where TValidator : IValidator<TDocument>, new()
+    {
+        readonly TValidator validator = new TValidator();
+        bool matchOnIds;
+
+        protected ILogWithContext Log { get; } = Octopus.Shared.Diagnostics.Log.Octopus();
+
+        public Type Type => typeof(TDocument);
+
+        /// <summary>
+        /// Documents with fixed, well-known ids are matched on those ids instead of on their names.
+        /// </summary>
+        protected void SpecialIds()
+        {
+            matchOnIds = true;
+        }
+
+        public virtual bool Filter(ImportedDocument source, ImportContext context)
+        {
+            return true;
+        }
+
+        public virtual KeyAndOwner GetKeyForSource(ImportedDocument source, ImportContext context)
+        {
+            return new KeyAndOwner
+            {
+                Key = matchOnIds ? source.SourceId : source.Name ?? source.SourceId,
+                OwnerId = null
+            };
+        }
+
+        public virtual string GetKeyForDestination(IRelationalTransaction transaction, TDocument destinationDocument)
+        {
+            if (matchOnIds)
+                return destinationDocument.Id;
+            return destinationDocument is INamed named && named.Name != null ? named.Name : destinationDocument.Id;
+        }
+
+        /// <summary>
+        /// Skips documents whose dependencies were not found, keeps a matched destination document
+        /// when overwrites are off, and otherwise writes the converted document under the id the
+        /// identity map chose for it.
+        /// </summary>
+        public void Import(ImportedDocument document, ImportContext context)
+        {
+            var typeName = typeof(TDocument).Name;
+            var identity = context.IdentityMap.Lookup(document);
+            if (!identity.DependenciesSatisfied)
+            {
+                Log.WarnFormat("  Skipping {0} '{1}' ({2}) because its dependencies were not satisfied", typeName, document.Name, document.SourceId);
+                context.Result.Increment(ReplaceStatus.MissingDependencies, typeName);
+                return;
+            }
+
+            var existing = GetExistingItem(document, context, identity);
+            if (existing != null && context.ExistingDocumentAction == ExistingDocumentAction.Skip)
+            {
+                Log.VerboseFormat("  {0} '{1}' ({2}) skipped because no overwrites selected", typeName, document.Name, document.SourceId);
+                context.Result.Increment(ReplaceStatus.SkippedNoOverwrite, typeName);
+                return;
+            }
+
+            TDocument converted;
+            try
+            {
+                converted = Convert(document, context, identity.DestinationId, existing);
+            }
+            catch (MissingDependencyException e)
+            {
+                Log.WarnFormat("  Skipping {0} '{1}' ({2}) because it is missing {3}", typeName, document.Name, document.SourceId, e.Dependency);
+                context.Result.Increment(ReplaceStatus.MissingDependencies, typeName);
+                return;
+            }
+
+            if (converted == null)
+            {
+                context.Result.Increment(ReplaceStatus.SkippedNull, typeName);
+                return;
+            }
+
+            var validation = validator.Validate(converted);
+            if (!validation.IsValid)
+                throw new ControlledFailureException(string.Join(Environment.NewLine, validation.Errors.Select(e => e.ErrorMessage)));
+
+            if (existing != null)
+            {
+                context.Transaction.Update(converted);
+                context.Result.Increment(ReplaceStatus.Updated, typeName);
+            }
+            else
+            {
+                context.Transaction.Insert(converted, identity.DestinationId);
+                context.Result.Increment(ReplaceStatus.Created, typeName);
+            }
+            identity.CreatedInDestination(converted.Id);
+        }
+
+        /// <summary>
+        /// The destination document the source was matched to, or null when it is new.
+        /// </summary>
+        protected virtual TDocument GetExistingItem(ImportedDocument document, ImportContext context, Identity identity)
+        {
+            // A newly allocated id has no row yet, so the load finds nothing for new documents.
+            return identity.DestinationId == null ? null : context.Transaction.Load<TDocument>(identity.DestinationId);
+        }
+
+        /// <summary>
+        /// Reads the source document as TDocument and gives it the destination id. The existing
+        /// destination document is replaced by it as a whole; importers that keep parts of the
+        /// existing document merge them in their own Convert.
+        /// </summary>
+        protected virtual TDocument Convert(ImportedDocument source, ImportContext context, string id, TDocument existing)
+        {
+            var converted = source.As<TDocument>();
+            if (converted == null)
+                return null;
+            var idProperty = converted.GetType().GetProperty(nameof(IId.Id));
+            idProperty?.GetSetMethod(true)?.Invoke(converted, new object[] { id ?? existing?.Id });
+            return converted;
+        }
+    }
+}
