@@ -1,8 +1,11 @@
+using CalvaDor.Extensibility.HostServices.Diagnostics;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
+
 namespace CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 
 /// <summary>
 /// A kind of deployment step: how it is shown in the step picker (id, name, description, search
-/// keywords, categories, the features it brings) and where it runs.
+/// keywords, categories, the features it brings), where it runs and the command it runs.
 /// </summary>
 public interface IActionHandler
 {
@@ -26,4 +29,10 @@ public interface IActionHandler
     ActionHandlerCategory[] Categories { get; }
 
     IEnumerable<string>? Features { get; }
+
+    /// <summary>
+    /// The command for one action, made with the builders the context hands out; a step that
+    /// passes the work to another handler may have none.
+    /// </summary>
+    IActionHandlerCommand? GetCommand(IActionHandlerContext context, ITaskLog taskLog);
 }

@@ -1,4 +1,6 @@
 using CalvaDor.Extensibility.HostServices.Diagnostics;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 using CalvaDor.MessageContracts.Features.Tenants;
 
@@ -6,7 +8,8 @@ namespace CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 
 /// <summary>
 /// What an action handler knows while it runs one action: its log, the variables scoped to the
-/// action and its target, and the target, environment and tenant it runs for.
+/// action and its target, the target, environment and tenant it runs for, and the builders for the
+/// command it returns.
 /// </summary>
 public interface IActionHandlerContext
 {
@@ -26,4 +29,17 @@ public interface IActionHandlerContext
     TenantId? TenantId { get; }
 
     bool NoOpCommandSupportIsEnabled { get; }
+
+    /// <summary>
+    /// The properties the step kind loaded for this action, if it loads any.
+    /// </summary>
+    ActionCustomProperties? CustomProperties { get; }
+
+    IRawShellCommandBuilder RawShellCommand();
+
+    IScriptCommandBuilder ScriptCommand();
+
+    ICalamariCommandBuilder CalamariCommand(CalamariFlavour flavour, string calamariCommand);
+
+    ICustomActionCommand CustomActionCommand(RunCustomAction executeDelegate);
 }
