@@ -19,6 +19,11 @@ public partial class DeploymentConnectivityPolicy : IDeepCloneable<DeploymentCon
     /// The parameter order differs from the assignment order; ExcludeUnhealthyTargets comes second
     /// among the parameters.
     /// </summary>
+    public DeploymentConnectivityPolicy()
+    {
+        TargetRoles = new ReferenceCollection();
+    }
+
     public DeploymentConnectivityPolicy(
         SkipMachineBehavior skipMachineBehavior,
         bool excludeUnhealthyTargets,
@@ -29,7 +34,8 @@ public partial class DeploymentConnectivityPolicy : IDeepCloneable<DeploymentCon
         ExcludeUnhealthyTargets = excludeUnhealthyTargets;
     }
 
-    public SkipMachineBehavior SkipMachineBehavior { get; private set; }
-    public ReferenceCollection TargetRoles { get; private set; }
-    public bool ExcludeUnhealthyTargets { get; private set; }
+    public SkipMachineBehavior SkipMachineBehavior { get; set; }
+    public ReferenceCollection TargetRoles { get; set; }
+    public bool AllowDeploymentsToNoTargets { get; set; }
+    public bool ExcludeUnhealthyTargets { get; set; }
 }

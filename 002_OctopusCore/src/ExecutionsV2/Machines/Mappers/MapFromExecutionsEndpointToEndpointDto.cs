@@ -105,7 +105,7 @@ public class MapFromExecutionsEndpointToEndpointDto
             ThumbPrint: endpoint.ThumbPrint,
             AccountId: endpoint.AccountId,
             new OfflineDropDestinationDto(
-                ExecutionsOfflineDropDestinationType: endpoint.ExecutionsOfflineDropDestination.OfflineDropDestinationType,
+                OfflineDropDestinationType: endpoint.ExecutionsOfflineDropDestination.OfflineDropDestinationType,
                 endpoint.ExecutionsOfflineDropDestination.DropFolderPath
             ),
             endpoint.SensitiveVariablesEncryptionPassword,
