@@ -1,7 +1,6 @@
 using System;
 using Octopus.Data.Model.Cloning;
 using Octopus.Data.Model.Equatable;
-using Octopus.Core.Resources;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.MessageContracts;
 
