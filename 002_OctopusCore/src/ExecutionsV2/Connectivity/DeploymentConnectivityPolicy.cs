@@ -1,7 +1,6 @@
 using System;
 using Octopus.Data.Model.Cloning;
 using Octopus.Data.Model.Equatable;
-using Octopus.Core.Resources;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.MessageContracts;
 
@@ -19,6 +18,11 @@ public partial class DeploymentConnectivityPolicy : IDeepCloneable<DeploymentCon
     /// The parameter order differs from the assignment order; ExcludeUnhealthyTargets comes second
     /// among the parameters.
     /// </summary>
+    public DeploymentConnectivityPolicy()
+    {
+        TargetRoles = new ReferenceCollection();
+    }
+
     public DeploymentConnectivityPolicy(
         SkipMachineBehavior skipMachineBehavior,
         bool excludeUnhealthyTargets,
@@ -29,7 +33,8 @@ public partial class DeploymentConnectivityPolicy : IDeepCloneable<DeploymentCon
         ExcludeUnhealthyTargets = excludeUnhealthyTargets;
     }
 
-    public SkipMachineBehavior SkipMachineBehavior { get; private set; }
-    public ReferenceCollection TargetRoles { get; private set; }
-    public bool ExcludeUnhealthyTargets { get; private set; }
+    public SkipMachineBehavior SkipMachineBehavior { get; set; }
+    public ReferenceCollection TargetRoles { get; set; }
+    public bool AllowDeploymentsToNoTargets { get; set; }
+    public bool ExcludeUnhealthyTargets { get; set; }
 }
