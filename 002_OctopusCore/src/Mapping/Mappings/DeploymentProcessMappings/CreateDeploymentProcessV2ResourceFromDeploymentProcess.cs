@@ -1,7 +1,6 @@
 using System.Linq;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.MessageContracts;
-using CalvaDor.MessageContracts.Features.Host;
 using CalvaDor.MessageContracts.Features.Projects;
 using Octopus.Core.Extensions;
 using Octopus.Core.Model.Projects;

@@ -1,0 +1,32 @@
+using System.ComponentModel.DataAnnotations;
+using CalvaDor.MessageContracts.Features.Spaces;
+using CalvaDor.MessageContracts.Git;
+
+namespace CalvaDor.MessageContracts.Features.Projects.DeploymentProcesses;
+
+/// <summary>
+/// Reads the deployment process of a project kept in Git, at the given reference.
+/// </summary>
+[MessageContract]
+public class GetDeploymentProcessInGitRequest : IRequest<GetDeploymentProcessInGitRequest, GetDeploymentProcessInGitResponse>, ISpaceScoped
+{
+    protected GetDeploymentProcessInGitRequest()
+    {
+    }
+
+    public GetDeploymentProcessInGitRequest(SpaceId spaceId, ProjectId projectId, GitUnknownRef gitRef)
+    {
+        SpaceId = spaceId;
+        ProjectId = projectId;
+        GitRef = gitRef;
+    }
+
+    [Required]
+    public SpaceId SpaceId { get; set; } = default!;
+
+    [Required]
+    public ProjectId ProjectId { get; set; } = default!;
+
+    [Required]
+    public GitUnknownRef GitRef { get; set; } = default!;
+}
