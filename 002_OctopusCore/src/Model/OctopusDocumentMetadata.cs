@@ -1,5 +1,4 @@
 using System;
-using CalvaDor.MessageContracts.Audit;
 
 namespace Octopus.Core.Model
 {

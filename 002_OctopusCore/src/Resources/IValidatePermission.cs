@@ -5,11 +5,8 @@ using CalvaDor.Extensibility.Authentication.HostServices;
 using CalvaDor.Extensibility.Authentication.Permissions;
 using CalvaDor.MessageContracts.Features.Accounts;
 using CalvaDor.MessageContracts.Features.Certificates;
-using CalvaDor.MessageContracts.Features.DeploymentFreezes;
 using CalvaDor.MessageContracts.Features.Deployments;
-using CalvaDor.MessageContracts.Features.Environments;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.MessageContracts.Spaces;
 
 namespace Octopus.Core.Resources
 {

@@ -10,7 +10,6 @@ using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Diagnostics;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
-using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.ToBeMoved;
 using static CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentEventType;
 
 namespace Octopus.Core.ExecutionsV2.Completion;

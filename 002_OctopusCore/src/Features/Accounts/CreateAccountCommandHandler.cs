@@ -19,7 +19,6 @@ using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Sashimi.AzureCloudService;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 using CalvaDor.MessageContracts.Features.Accounts;
-using CalvaDor.MessageContracts.Features.Groups;
 using CalvaDor.MessageContracts.Features.Tenants;
 
 namespace Octopus.Core.Features.Accounts

@@ -14,7 +14,6 @@ using Octopus.Core.Model.ApprovalPolicy;
 using Octopus.Core.Persistence;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.MessageContracts.Features.Permissions;
 
 namespace Octopus.Core.Features.ApprovalPolicies
 {

@@ -13,9 +13,7 @@ using Octopus.Core.Persistence;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Variables;
 using CalvaDor.MessageContracts.Features.Deployments;
-using CalvaDor.MessageContracts.Features.Machines.ServicingTasks;
 using CalvaDor.MessageContracts.Features.ServerTasks;
-using CalvaDor.MessageContracts.Variables;
 using Octopus.Shared.Util;
 
 namespace Octopus.Core.Features.Deployments

@@ -25,7 +25,6 @@ using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Releases;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.ServerTasks;
-using CalvaDor.MessageContracts.Variables;
 using Octopus.Shared.Util;
 
 namespace Octopus.Core.Features.Deployments

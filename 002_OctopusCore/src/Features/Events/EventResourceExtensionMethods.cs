@@ -2,7 +2,6 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Resources;
 using Octopus.Core.Routes;
-using CalvaDor.MessageContracts.Features.System;
 
 namespace Octopus.Core.Features.Events
 {

@@ -23,7 +23,6 @@ using Octopus.Git;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects;
-using CalvaDor.MessageContracts.Features.ProjectTemplates;
 
 namespace Octopus.Core.Features.ProjectTemplates
 {

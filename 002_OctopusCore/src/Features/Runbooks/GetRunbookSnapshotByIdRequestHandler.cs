@@ -2,7 +2,6 @@ using Octopus.Core.Features.RunbookSnapshots.Mapping;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookSnapshots;
-using CalvaDor.MessageContracts.Features.RunbookSnapshots;
 
 namespace Octopus.Core.Features.Runbooks
 {

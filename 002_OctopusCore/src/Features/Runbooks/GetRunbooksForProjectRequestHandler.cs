@@ -13,7 +13,6 @@ using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookSnapshots;
-using CalvaDor.MessageContracts.Features.RunbookSnapshots;
 using CalvaDor.MessageContracts.Features.TagSets;
 
 namespace Octopus.Core.Features.Runbooks

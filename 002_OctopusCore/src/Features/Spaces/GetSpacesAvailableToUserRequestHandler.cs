@@ -7,7 +7,6 @@ using Octopus.Core.Persistence;
 using Octopus.Core.Features.Spaces.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Users;
-using CalvaDor.MessageContracts.Features.Users.UserPermissions;
 using CalvaDor.MessageContracts.Features.Spaces;
 
 

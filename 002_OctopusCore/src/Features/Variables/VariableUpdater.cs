@@ -14,7 +14,6 @@ using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
 using Octopus.Core.Spaces;
 using Octopus.Core.Validation;
-using CalvaDor.MessageContracts.Features.VariableSets;
 using Octopus.Variables;
 using Octopus.Variables.Special;
 using VariableType = Octopus.Variables.VariableType;

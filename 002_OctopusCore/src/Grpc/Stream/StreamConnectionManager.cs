@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Google.Protobuf;
 using CalvaDor.MessageContracts.Grpc;
-using CalvaDor.MessageContracts.Grpc.Health;
 using Octopus.Core.Features.Kubernetes;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using CalvaDor.Extensibility.Mediator;

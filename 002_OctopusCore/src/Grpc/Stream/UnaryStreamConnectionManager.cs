@@ -9,7 +9,6 @@ using Octopus.Core.Grpc.Stream.Rules;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Grpc;
-using CalvaDor.MessageContracts.Grpc.UnitOfWorks;
 using Serilog;
 
 namespace Octopus.Core.Grpc.Stream;

@@ -13,8 +13,6 @@ using Octopus.Core.Persistence;
 using Octopus.Core.Resources;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.MessageContracts;
-using CalvaDor.MessageContracts.Features.ClusterLeadership;
-using CalvaDor.MessageContracts.Features.Documents;
 using CalvaDor.MessageContracts.Features.Spaces;
 using Octopus.Variables.Special;
 using Octopus.Versioning.Semver;

@@ -18,13 +18,11 @@ using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.HostServices.Model.EnvironmentResources;
 using CalvaDor.Extensibility.HostServices.Model.Progression;
 using CalvaDor.Extensibility.HostServices.Model.Projects;
-using CalvaDor.MessageContracts.Features.Deployment.Kubernetes;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Channels;
 using CalvaDor.MessageContracts.Features.Projects.Releases;
 using CalvaDor.MessageContracts.Features.Tenants;
-using CalvaDor.MessageContracts.Kubernetes;
 using ILifecycleService = Octopus.Core.Model.Lifecycles.ILifecycleService;
 using ILog = Serilog.ILogger;
 

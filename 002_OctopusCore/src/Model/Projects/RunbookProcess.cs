@@ -21,7 +21,6 @@ using Octopus.CoreUtilities;
 using Octopus.Data.Model.Cloning;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Channels;
-using CalvaDor.MessageContracts.Features.Projects.Exports;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks;
 using CalvaDor.MessageContracts.Features.Spaces;
 using Octopus.Ocl.Converters;

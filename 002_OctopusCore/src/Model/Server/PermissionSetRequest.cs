@@ -10,7 +10,6 @@ using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.MessageContracts.Features.Users;
-using CalvaDor.MessageContracts.SpaceContext;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence;
 using Octopus.Core.RelationalStorage;

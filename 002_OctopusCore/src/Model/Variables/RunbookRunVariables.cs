@@ -4,7 +4,6 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Releases;
 using Octopus.Core.Serialization.AuditModel;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
-using CalvaDor.MessageContracts.Features.Projects.Releases.Runbooks;
 using CalvaDor.MessageContracts.Features.Spaces;
 using Octopus.Variables;
 

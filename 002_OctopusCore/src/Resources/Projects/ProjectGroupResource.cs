@@ -1,6 +1,5 @@
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features;
-using CalvaDor.MessageContracts.Features.Projects.Environments;
 using CalvaDor.MessageContracts.Features.Spaces;
 
 namespace Octopus.Core.Resources.Projects

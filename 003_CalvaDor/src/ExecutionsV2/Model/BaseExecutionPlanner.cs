@@ -41,7 +41,6 @@ using CalvaDor.Extensibility.Sashimi.Server.Contracts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Tasks;
 using CalvaDor.ExecutionsV2.MessageContracts.Actions;
 using Octopus.Variables.StepStatuses.Extensions;
-using CalvaDor.MessageContracts.Diagnostics.Logging;
 
 namespace CalvaDor.ExecutionsV2.Model
 {

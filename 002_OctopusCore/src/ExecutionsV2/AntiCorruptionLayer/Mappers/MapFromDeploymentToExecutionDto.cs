@@ -5,10 +5,7 @@ using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Channels;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DebugModeValue;
-using CalvaDor.MessageContracts.Features.Projects.Releases.Tenants;
 using CalvaDor.MessageContracts.Projects;
-using CalvaDor.MessageContracts.Projects.Releases;
-using CalvaDor.MessageContracts.Variables;
 
 namespace Octopus.Core.ExecutionsV2.AntiCorruptionLayer.Mappers;
 

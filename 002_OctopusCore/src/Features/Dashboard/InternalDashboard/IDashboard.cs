@@ -1,5 +1,4 @@
 using Octopus.Core.Model.Projects;
-using CalvaDor.MessageContracts.Features.Authorization;
 
 namespace Octopus.Core.Features.Dashboard.InternalDashboard
 {

@@ -8,7 +8,6 @@ using Octopus.Core.Features.DeploymentFreezes.Bff.MessageContracts;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
-using CalvaDor.MessageContracts.Exceptions;
 using CalvaDor.MessageContracts.Extensions;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;

@@ -1,7 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
-using CalvaDor.MessageContracts.Features.ExtensionSettings;
 using CalvaDor.MessageContracts.Features.Spaces;
 
 namespace Octopus.Core.Features.Environments.MessageContracts;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using Octopus.Core.Resources;
 using CalvaDor.MessageContracts;
-using CalvaDor.MessageContracts.Features.Releases;
 using CalvaDor.MessageContracts.Features.Spaces;
 
 namespace Octopus.Core.Features.Events.MessageContracts

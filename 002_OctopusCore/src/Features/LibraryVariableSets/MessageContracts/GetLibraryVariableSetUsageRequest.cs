@@ -4,7 +4,6 @@ using Octopus.Core.Util;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Releases;
-using CalvaDor.MessageContracts.Features.RunbookRuns;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.Extensibility.HostServices.Model.Eventing;
 

@@ -15,7 +15,6 @@ using CalvaDor.Extensibility.Execution.Mediator;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.MessageContracts.Features.Projects;
-using CalvaDor.MessageContracts.Features.Tenants.Bff;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Extensions;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;

@@ -1,7 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
-using CalvaDor.MessageContracts.Features.Events;
 
 namespace Octopus.Core.Features.Signing.MessageContracts;
 

@@ -1,5 +1,4 @@
 using CalvaDor.MessageContracts;
-using CalvaDor.MessageContracts.Features.Events;
 
 namespace Octopus.Core.Features.Signing.MessageContracts;
 

@@ -13,7 +13,6 @@ using Octopus.CoreUtilities.Extensions;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Tenants;
-using CalvaDor.MessageContracts.Variables;
 using Octopus.Shared.Util;
 using Octopus.TinyTypes;
 using Project = Octopus.Core.Model.Projects.Project;

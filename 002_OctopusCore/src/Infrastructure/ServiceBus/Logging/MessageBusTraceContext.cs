@@ -6,7 +6,6 @@ using NServiceBus.Extensibility;
 using NServiceBus.Pipeline;
 using Octopus.Core.Infrastructure.OpenTelemetry;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
-using CalvaDor.MessageContracts.Features.Leases;
 using Serilog;
 using Serilog.Core;
 using Serilog.Events;

@@ -7,7 +7,6 @@ using Octopus.Core.Routes;
 using Octopus.Core.Util;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Extensions;
-using CalvaDor.MessageContracts.Features.Tasks.Interruptions;
 using Octopus.TinyTypes;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.RelationalStorage.Caching;

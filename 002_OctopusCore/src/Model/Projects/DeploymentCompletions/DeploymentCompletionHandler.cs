@@ -8,7 +8,6 @@ using Octopus.Core.Spaces;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.MessageContracts.Features.Events;
 using NodaTime;
 
 namespace Octopus.Core.Model.Projects.DeploymentCompletions;

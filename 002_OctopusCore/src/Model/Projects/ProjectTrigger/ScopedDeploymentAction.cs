@@ -2,7 +2,6 @@ using System.ComponentModel.DataAnnotations;
 using Newtonsoft.Json;
 using Octopus.Core.Resources.Triggers;
 using CalvaDor.MessageContracts;
-using CalvaDor.MessageContracts.Features.Differences;
 using CalvaDor.MessageContracts.Features.Projects.Channels;
 using CalvaDor.MessageContracts.Features.Tenants;
 

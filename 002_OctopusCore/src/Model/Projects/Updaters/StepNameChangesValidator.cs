@@ -1,5 +1,4 @@
 using Octopus.Data.Model;
-using CalvaDor.MessageContracts.Features.Actions;
 using FluentValidation.Results;
 using Octopus.Data;
 using System.Text.RegularExpressions;

@@ -1,6 +1,5 @@
 using Octopus.Core.Infrastructure.DomainEvents;
 using CalvaDor.MessageContracts;
-using CalvaDor.MessageContracts.Features.Toggles.Events;
 
 namespace Octopus.Core.Model.Toggles.Events;
 

@@ -11,7 +11,6 @@ using Octopus.Core.Resources;
 using Octopus.Core.Resources.Triggers;
 using Octopus.Core.Security.Permissions;
 using CalvaDor.MessageContracts;
-using CalvaDor.MessageContracts.Environments;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Tenants;

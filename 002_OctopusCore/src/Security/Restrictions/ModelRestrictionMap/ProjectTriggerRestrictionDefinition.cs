@@ -8,7 +8,6 @@ using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
 using CalvaDor.MessageContracts;
-using CalvaDor.MessageContracts.Environments;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Tenants;

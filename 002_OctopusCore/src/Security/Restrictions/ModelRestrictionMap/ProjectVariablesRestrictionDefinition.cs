@@ -5,7 +5,6 @@ using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
 using CalvaDor.Extensibility.Extensions.Mappings.Restrictions;
 using CalvaDor.MessageContracts.Features.Projects;
-using CalvaDor.MessageContracts.Features.Projects.RelationalExtensions;
 using CalvaDor.MessageContracts.Features.Tenants;
 using Serilog;
 

@@ -1,7 +1,6 @@
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Resources;
 using CalvaDor.MessageContracts.Features.Projects.Releases;
-using CalvaDor.MessageContracts.Features.Projects.RelationalExtensions;
 using Serilog;
 
 #nullable enable

@@ -1,6 +1,5 @@
 using Octopus.Core.Model.GitCredentials;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.PackageAcquisition;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
 
 namespace CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers
 {

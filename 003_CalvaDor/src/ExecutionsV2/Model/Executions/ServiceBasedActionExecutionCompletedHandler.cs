@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Octopus.Core.ExecutionsV2.Planning;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
-using CalvaDor.MessageContracts.Deploy;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
 using CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers;
 

@@ -11,7 +11,6 @@ using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Feeds;
 using CalvaDor.MessageContracts.Features.GitCredentials;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.WorkerPools;
 using Octopus.Variables;

@@ -3,7 +3,6 @@ using Octopus.Data.Model.Cloning;
 using Octopus.Data.Model.Equatable;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.MessageContracts.Features.GitCredentials;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
 
 namespace CalvaDor.ExecutionsV2.Model.Process
 {

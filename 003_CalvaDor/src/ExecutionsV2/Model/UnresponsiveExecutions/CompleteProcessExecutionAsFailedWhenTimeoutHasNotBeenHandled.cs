@@ -5,7 +5,6 @@ using Octopus.Core.Infrastructure.OpenTelemetry;
 using Octopus.Core.Infrastructure.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.ExecutionUpdated;
-using CalvaDor.MessageContracts.ServiceBus.Shared;
 using Octopus.Time;
 using IClock = Octopus.Time.IClock;
 using Octopus.Variables;

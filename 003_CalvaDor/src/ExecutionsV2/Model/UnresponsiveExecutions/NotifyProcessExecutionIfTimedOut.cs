@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
-using CalvaDor.MessageContracts.ServiceBus.Shared;
 using Octopus.Time;
 using IClock = Octopus.Time.IClock;
 using Octopus.Core.Infrastructure.OpenTelemetry;

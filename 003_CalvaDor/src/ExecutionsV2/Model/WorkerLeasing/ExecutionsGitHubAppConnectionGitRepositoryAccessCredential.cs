@@ -1,4 +1,3 @@
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
 
 namespace CalvaDor.ExecutionsV2.Model.WorkerLeasing;
 

@@ -11,7 +11,6 @@ using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 using CalvaDor.ExecutionsV2.Model.PackageAcquisition;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
-using CalvaDor.MessageContracts.Features.Executions;
 using Octopus.Shared.Diagnostics.ExecutionsV2;
 using Octopus.Shared.Security.Masking;
 #nullable disable

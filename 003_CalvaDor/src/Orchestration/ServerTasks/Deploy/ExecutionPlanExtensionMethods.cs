@@ -12,7 +12,6 @@ using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.BuiltInStepExecution;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 using CalvaDor.MessageContracts.Diagnostics;
-using CalvaDor.MessageContracts.Features.CalvaDorNodes;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.Tenants;

@@ -7,7 +7,6 @@ using Octopus.Extensibility.Actions.Calamari;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.ExecutionsV2.Model.PackageRetention;
-using CalvaDor.MessageContracts.Telemetry.Breadcrumbs;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch;
 using CalvaDor.Orchestration.ServerTasks.PackageLocks;
 using Octopus.Shared.Util;

@@ -25,7 +25,6 @@ using CalvaDor.ExecutionsV2.Model.ServerTasks;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.MessageContracts.Telemetry.Breadcrumbs;
 using Octopus.TinyTypes;
 using ProjectId = CalvaDor.MessageContracts.Features.Projects.ProjectId;
 using SpaceId = CalvaDor.MessageContracts.Features.Spaces.SpaceId;

@@ -7,7 +7,6 @@ using Octopus.Core.Orchestration.Targets.Scripting;
 using Serilog;
 using CalvaDor.Orchestration.Targets.Scripting;
 using CalvaDor.Orchestration.Targets.Ssh.Connectivity;
-using CalvaDor.MessageContracts.Features.Scripts;
 using Octopus.Tentacle.Client.Scripts.Models;
 using Octopus.Tentacle.Contracts;
 using Path = System.IO.Path;

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.GitHub.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
 
 namespace CalvaDor.Web.Controllers.GitHub
 {

@@ -7,7 +7,6 @@ using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Machines;
-using CalvaDor.MessageContracts.Features.Workers;
 using CalvaDor.Web.Infrastructure.Binders;
 using CalvaDor.Web.Infrastructure.Mvc;
 

@@ -5,7 +5,6 @@ using Octopus.Core.Features.MachinePolicies.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
 using CalvaDor.MessageContracts;
-using CalvaDor.MessageContracts.Features.Workers;
 
 namespace CalvaDor.Web.Controllers.MachinePolicies
 {

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.WorkerPools.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
-using CalvaDor.MessageContracts.Features.Workers;
 using CalvaDor.Web.Infrastructure.Binders;
 
 namespace CalvaDor.Web.Controllers.WorkerPools

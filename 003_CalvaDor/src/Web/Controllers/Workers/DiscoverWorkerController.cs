@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.Workers.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.MessageContracts.Features.Workers;
 
 namespace CalvaDor.Web.Controllers.Workers
 {

@@ -5,7 +5,6 @@ using Octopus.Core.Features.Workers.MessageContracts;
 using Octopus.Core.Model.Machines.Workers;
 using CalvaDor.Caching.DataVersion;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.MessageContracts.Features.Workers;
 using CalvaDor.Web.Infrastructure.Binders;
 
 namespace CalvaDor.Web.Controllers.Workers

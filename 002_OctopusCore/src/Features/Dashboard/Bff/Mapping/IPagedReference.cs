@@ -1,8 +1,6 @@
 using Octopus.Core.Model.Projects;
-using CalvaDor.MessageContracts.Features.Dashboards;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using Octopus.Core.Resources;
-using CalvaDor.MessageContracts.Utilities;
 
 namespace Octopus.Core.Features.Dashboard.Bff.Mapping
 {

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using Octopus.Core.Model.DeploymentFreezes;
 using Octopus.Core.Model.Projects;
-using CalvaDor.MessageContracts.Features.DeploymentFreezes.AutoScaleOverride;
-using CalvaDor.MessageContracts.Features.DeploymentFreezes.Override;
 using CalvaDor.MessageContracts.Features.Projects.Releases;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.Spaces;

@@ -1,7 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
-using CalvaDor.MessageContracts.Features.Keys;
 using CalvaDor.MessageContracts.Features.Kubernetes.ArgoCD;
 using CalvaDor.MessageContracts.Features.Spaces;
 

@@ -1,6 +1,5 @@
 using Octopus.Core.Features.Licensing.LicenseKeys;
 using Octopus.Core.RelationalStorage;
-using CalvaDor.MessageContracts.Features.Licensing;
 using Octopus.Shared.Licensing;
 using Octopus.Shared.Util;
 

@@ -4,7 +4,6 @@ using CalvaDor.MessageContracts.Features.Projects.Channels;
 using CalvaDor.MessageContracts.Features.Projects.Releases;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookSnapshots;
-using CalvaDor.MessageContracts.Features.Projects.Runs;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Git;
 

@@ -1,7 +1,5 @@
 using CalvaDor.Extensibility.Extensions.Infrastructure.Machines;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
-using CalvaDor.MessageContracts.Features.Endpoints;
-using CalvaDor.MessageContracts.Features.Tentacles.VersionDetection;
 
 namespace Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Events;
 

@@ -2,7 +2,6 @@ using System.Net;
 using Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Amplitude;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
-using CalvaDor.MessageContracts.Features.Web;
 using Octopus.Time;
 
 namespace Octopus.Core.Features.Telemetry.BehaviouralTelemetry.MessageContracts

@@ -6,7 +6,6 @@ using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.MessageContracts.Features.Spaces.Quotas.Validation;
 using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.MessageContracts.Validation;
 

@@ -7,7 +7,6 @@ using Octopus.Core.Model.Certificates;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Database;
-using CalvaDor.MessageContracts.Features.VariableSets.CertificateUsages;
 using CalvaDor.MessageContracts.Features.VariableSets.Events;
 using CertificateUsageReferrerType = Octopus.Core.Model.Certificates.CertificateUsageReferrerType;
 using VariableType = Octopus.Variables.VariableType;

@@ -9,8 +9,6 @@ using Octopus.Core.Resources.Triggers;
 using Octopus.Core.Resources.Triggers.ScheduledTriggers;
 using Octopus.Core.Util;
 using Octopus.Data.Model.Cloning;
-using CalvaDor.MessageContracts.Features.Capabilities;
-using CalvaDor.MessageContracts.Features.LifeCycles;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
 using Octopus.Versioning.Octopus;

@@ -4,8 +4,6 @@ using Octopus.Core.Resources;
 using Newtonsoft.Json;
 using Octopus.Core.Resources.Projects;
 using Octopus.Core.Resources.Triggers;
-using CalvaDor.MessageContracts.Features.Capabilities;
-using CalvaDor.MessageContracts.Features.LifeCycles;
 using CalvaDor.MessageContracts.Features.Spaces;
 using Octopus.Versioning.Octopus;
 using Octopus.Core.Infrastructure.DomainEvents;

@@ -11,8 +11,6 @@ using Octopus.Core.Resources.Triggers;
 using Octopus.Core.Util;
 using Octopus.Data.Model;
 using Octopus.Data.Model.Cloning;
-using CalvaDor.MessageContracts.Features.Capabilities;
-using CalvaDor.MessageContracts.Features.LifeCycles;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
 using Octopus.Versioning.Octopus;

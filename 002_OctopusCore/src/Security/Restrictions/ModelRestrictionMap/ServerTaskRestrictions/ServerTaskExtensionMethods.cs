@@ -7,7 +7,6 @@ using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Tenants;
-using CalvaDor.MessageContracts.Features.Tenants.Tags;
 using CalvaDor.MessageContracts.Features.WorkerPools;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestrictions

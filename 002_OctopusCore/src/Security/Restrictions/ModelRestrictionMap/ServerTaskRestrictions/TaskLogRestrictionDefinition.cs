@@ -4,7 +4,6 @@ using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
-using CalvaDor.MessageContracts.Features.TaskLogs;
 using Permission = Octopus.Core.Resources.Permission;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestrictions

@@ -5,7 +5,6 @@ using Octopus.Core.Model.ProcessTemplates;
 using Octopus.Core.Serialization.Ocl.OclConverters;
 using Octopus.Core.Validation;
 using Octopus.Ocl;
-using CalvaDor.MessageContracts.Features.Steps;
 using CalvaDor.MessageContracts.Git;
 
 namespace Octopus.Core.Serialization.Ocl.Transformation.Transforms;

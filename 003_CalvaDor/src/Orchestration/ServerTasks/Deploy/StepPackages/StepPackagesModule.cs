@@ -8,8 +8,6 @@ using Octopus.Core.Resources;
 using Octopus.Core.StepPackages;
 using Octopus.Core.StepPackages.Compatibility;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
-using CalvaDor.MessageContracts.Features.ActionComplete;
-using CalvaDor.MessageContracts.Features.ReferencePackages;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch.ServiceMessageHandlers;
 using CalvaDor.Orchestration.ServerTasks.Deploy.StepPackages.DeploymentTarget;
 using CalvaDor.Orchestration.ServerTasks.Deploy.StepPackages.ReplacedExecution;

@@ -3,7 +3,6 @@ using Octopus.Core.Features.GitHub.PlatformHub.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Controllers;
 using CalvaDor.Extensibility.Web.Extensions;
-using CalvaDor.MessageContracts.Features.GitHubAppConnections;
 
 namespace CalvaDor.Web.Controllers.GitHub.PlatformHub
 {

@@ -4,7 +4,6 @@ using NodaTime;
 using Octopus.Core.Features.Insights.Bff.MessageContracts;
 using Octopus.Core.Features.Insights.Data;
 using CalvaDor.MessageContracts.Attributes;
-using CalvaDor.MessageContracts.Features.Insights;
 using CalvaDor.MessageContracts.Features.Projects.Releases;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.Tenants;

@@ -3,7 +3,6 @@ using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using Octopus.Core.Features.Insights.Bff.MessageContracts;
 using Octopus.Core.Features.Insights.Data;
-using CalvaDor.MessageContracts.Features.Insights;
 using CalvaDor.MessageContracts.Features.Projects.Releases;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.Tenants;

@@ -16,7 +16,6 @@ using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.WorkerLeasing;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch;
 using CalvaDor.Orchestration.Workers;
-using CalvaDor.MessageContracts.Features.WorkerLeaser;
 using Octopus.Shared;
 using Serilog;
 

@@ -5,7 +5,6 @@ using Octopus.Core.Grpc.Stream;
 using Octopus.Core.Resources.KubernetesMonitors.Events;
 using Octopus.Observability.Features.Caching;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.MessageContracts.Features.KubernetesMonitors;
 using CalvaDor.MessageContracts.Grpc;
 
 namespace CalvaDor.Web.Controllers.Observability.Rules.WhenAKubernetesMonitorIsDeleted
