@@ -16,6 +16,7 @@ using Octopus.Core.Infrastructure.ServiceBus;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Toggles;
+using CalvaDor.MessageContracts.Features.FeatureToggles.Events;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Extensions;
 using Octopus.Core.Util;
