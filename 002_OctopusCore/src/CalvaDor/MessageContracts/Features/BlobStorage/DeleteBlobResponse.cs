@@ -1,0 +1,9 @@
+namespace CalvaDor.MessageContracts.Features.BlobStorage;
+
+/// <summary>
+/// The blob is gone.
+/// </summary>
+[MessageContract]
+public class DeleteBlobResponse
+{
+}
