@@ -35,9 +35,9 @@ namespace Octopus.Core.Resources
             this.stepPackageInputsJsonSerializer = stepPackageInputsJsonSerializer;
 
             serializationTransformer = (s, c) => s.ToWireFormat(
-                stepPackageId: c.StepPackageId,
-                stepPackageVersion: c.StepPackageVersion,
-                containerToModify: c.Inputs);
+                id: c.StepPackageId,
+                version: c.StepPackageVersion,
+                inputs: c.Inputs);
             deserializationTransformer = (_, _) =>
                 throw new NotImplementedException("Transformation from wire format not supported");
         }
