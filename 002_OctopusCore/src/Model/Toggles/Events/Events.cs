@@ -1,6 +1,6 @@
 using Octopus.Core.Infrastructure.DomainEvents;
 using CalvaDor.MessageContracts;
-using CalvaDor.MessageContracts.Features.Toggles.Events;
+using CalvaDor.MessageContracts.Features.FeatureToggles.Events;
 
 namespace Octopus.Core.Model.Toggles.Events;
 
