@@ -75,7 +75,7 @@ namespace Octopus.Core.Features.Dashboard.Bff
                     Id = null,
                     Name = "Untenanted",
                     TenantTags = new(),
-                    ProjectEnvironments = new(),
+                    ProjectEnvironments = new Dictionary<ProjectId, ReadOnlyReferenceCollection<DeploymentEnvironmentId>>(),
                     Links = new()
                 });
 
