@@ -23,6 +23,6 @@ namespace Octopus.Core.Resources
 
     public class OctopusProjectFeedResource : FeedResource
     {
-        public override FeedType FeedType => FeedType.Octopus;
+        public override FeedType FeedType => FeedType.OctopusProject;
     }
 }
