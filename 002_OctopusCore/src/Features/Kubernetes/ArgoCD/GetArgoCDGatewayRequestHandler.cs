@@ -1,5 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.Features.Kubernetes.ArgoCD.Mapping;
 using Octopus.Core.Features.Kubernetes.ArgoCD.MessageContracts;
 using Octopus.Core.Model.Kubernetes.ArgoCD;
 using Octopus.Core.Persistence;

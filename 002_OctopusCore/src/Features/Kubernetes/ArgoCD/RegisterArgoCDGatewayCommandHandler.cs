@@ -16,6 +16,7 @@ using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Users;
 using CalvaDor.MessageContracts.Features.Kubernetes.ArgoCD;
 using CalvaDor.MessageContracts.Grpc;
+using Octopus.Core.Features.Kubernetes.ArgoCD.Mapping;
 using Octopus.Core.Features.Kubernetes.ArgoCD.MessageContracts;
 
 #endregion
