@@ -1,5 +1,3 @@
-using Octopus.Core.Model.Disk;
-using Octopus.Core.Model.CalvaDorProcesses;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Spaces;
 

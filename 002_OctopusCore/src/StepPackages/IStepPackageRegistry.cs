@@ -1,5 +1,4 @@
 using Octopus.Core.Extensions;
-using Octopus.Core.Model.ActionTemplates;
 
 namespace Octopus.Core.StepPackages
 {

@@ -1,5 +1,4 @@
 using Octopus.Core.Extensions;
-using Octopus.Core.Model.Timeout;
 
 namespace Octopus.Core.Tasks
 {

@@ -1,6 +1,5 @@
 using System;
 using Octopus.Core.Extensions;
-using Octopus.Core.Model.Timeout;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 

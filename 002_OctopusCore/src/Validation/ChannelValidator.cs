@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using FluentValidation;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Features.Feeds;
-using Octopus.Core.Model.Projects.DeploymentProcessStore;
 using Octopus.Core.Packages;
 using Octopus.Core.Packages.Ranges;
 using Octopus.Core.Persistence;

@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.ActionTemplates.MessageContracts;
-using Octopus.Core.Model.MultiTenancy;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Spaces;
 using Octopus.Core.Persistence;

@@ -4,7 +4,6 @@ using System.Linq;
 using Octopus.Core.Features.Projects;
 using Octopus.Core.Model;
 using Octopus.Core.Model.CompliancePolicies;
-using Octopus.Core.Model.DeploymentEnvironments;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Spaces;

@@ -11,7 +11,6 @@ using Octopus.Core.Features.Projects.Releases.Deployments;
 using Octopus.Core.Features.ServerTasks;
 using Octopus.Core.Features.Tenants;
 using Octopus.Core.Model.Dashboards;
-using Octopus.Core.Model.LicenseFeatures;
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.ServerTasks;

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.EphemeralEnvironments.MessageContracts;
 using Octopus.Core.Model.Environments;
-using Octopus.Core.Model.Progression;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;

@@ -1,12 +1,9 @@
 using Octopus.Core.Features.Runbooks;
 using Octopus.Core.Git;
-using Octopus.Core.Model.EphemeralEnvironments;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Feeds;
 using Octopus.Core.Model.Projects;
-using Octopus.Core.Model.Runtime;
-using Octopus.Core.Model.Scripting;
 using Octopus.Core.Orchestration.ServerTasks.Deploy;
 using Octopus.Core.Persistence;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;

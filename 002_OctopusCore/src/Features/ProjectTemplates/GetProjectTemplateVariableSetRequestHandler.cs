@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Features.ProjectTemplates.MessageContracts;
 using Octopus.Core.Git;
-using Octopus.Core.Model.ExecutionsV2;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.PlatformHub;
 using Octopus.Core.Model.ProjectTemplates;

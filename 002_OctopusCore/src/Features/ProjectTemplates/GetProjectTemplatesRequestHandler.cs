@@ -8,7 +8,6 @@ using Octopus.Core.Features.Projects.Mapping;
 using Octopus.Core.Features.ProjectTemplates.MessageContracts;
 using Octopus.Core.Git;
 using Octopus.Core.Mapping.Mappings.SpaceMappings;
-using Octopus.Core.Model.ExecutionsV2;
 using Octopus.Core.Model.PlatformHub;
 using Octopus.Core.Model.ProjectTemplates;
 using Octopus.Core.Model.ProjectTemplates.Snapshot;

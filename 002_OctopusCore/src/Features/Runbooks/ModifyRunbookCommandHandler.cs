@@ -14,7 +14,6 @@ using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.RunbookTags;
 using Octopus.Core.Model.Runbooks;
-using Octopus.Core.Model.Triggers;
 using Octopus.Core.Persistence;
 using Octopus.Core.VersionControlSystemStorage;
 using Octopus.CoreUtilities.Extensions;

@@ -11,7 +11,6 @@ using Octopus.Core.BuiltInFeed;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Spaces;
 using Octopus.Core.Model;
-using Octopus.Core.Model.Activity;
 using Octopus.Core.Model.Artifacts;
 using Octopus.Core.Model.Attachments;
 using Octopus.Core.Model.Kubernetes.ArgoCD;

@@ -5,7 +5,6 @@ using NodaTime;
 using Octopus.Core.ExecutionsV2.Machines;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Tenants;
-using Octopus.Core.Model.Candidates;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.Machines.Endpoints;

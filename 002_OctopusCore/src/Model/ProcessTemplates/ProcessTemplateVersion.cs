@@ -5,7 +5,6 @@ using Octopus.Core.Features.ProcessTemplates;
 using Octopus.Core.Features.ProcessTemplates.MessageContracts;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Icons;
-using Octopus.Core.Model.MASTER_MOVED_TO_SHARED.Aggregates.Persistence;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Persistence.ChangeTracking;

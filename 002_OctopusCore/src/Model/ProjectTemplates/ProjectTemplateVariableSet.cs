@@ -4,7 +4,6 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Newtonsoft.Json;
 using Octopus.Core.Model.Cloning;
 using Octopus.Core.Model.Variables;
-using Octopus.Core.Model.Versioning;
 using Octopus.Core.Persistence.Auditing;
 using Octopus.Core.Persistence.Database.ValueConverters;
 using Octopus.Data.Model;

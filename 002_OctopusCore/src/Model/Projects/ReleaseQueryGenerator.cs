@@ -1,7 +1,6 @@
 using System.Collections.Immutable;
 using Microsoft.EntityFrameworkCore;
 using Octopus.Core.Model.Lifecycles;
-using Octopus.Core.Model.Projects.Queries;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Database.Functions.Relational;

@@ -7,7 +7,6 @@ using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Feeds;
 using Octopus.Core.Model.Lifecycles;
-using Octopus.Core.Model.Projects.Steps;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Persistence;
 using Octopus.Core.RelationalStorage;

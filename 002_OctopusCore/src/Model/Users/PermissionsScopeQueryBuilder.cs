@@ -1,5 +1,4 @@
 using System;
-using Octopus.Core.Model.DeploymentEnvironments;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Tenants;

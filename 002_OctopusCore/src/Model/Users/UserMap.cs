@@ -1,5 +1,4 @@
 using Nevermore.Mapping;
-using Octopus.Core.Model.Mappings;
 
 namespace Octopus.Core.Model.Users
 {

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Octopus.Core.Model.SecurityAttributes;
 using Octopus.Core.RelationalStorage;
 using Octopus.Data.Model;
 

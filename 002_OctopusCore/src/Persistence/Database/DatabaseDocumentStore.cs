@@ -7,7 +7,6 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Infrastructure;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Exceptions;
-using Octopus.Core.Model.Privilege;
 using Octopus.Core.Model.Security;
 using Octopus.Core.RelationalStorage;
 using Octopus.Data;

@@ -7,7 +7,6 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Git.Transactions;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Exceptions;
-using Octopus.Core.Model.QueryExecution;
 using Octopus.Core.Persistence.Auditing;
 using Octopus.Core.Persistence.ChangeTracking.Git;
 using Octopus.Core.RelationalStorage;

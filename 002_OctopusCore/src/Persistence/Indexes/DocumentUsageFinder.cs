@@ -6,7 +6,6 @@ using Octopus.Core.Model;
 using Octopus.Core.Model.Dashboards;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Environments.Accounts;
-using Octopus.Core.Model.Environments.Endpoints;
 using Octopus.Core.Model.Lifecycles;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.ServerTasks;

@@ -4,7 +4,6 @@ using Octopus.Core.Features.Projects.Permissions;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Insights;
 using Octopus.Core.Model.Projects;
-using Octopus.Core.Model.Projects.Validators;
 using Octopus.Core.Spaces;
 using Octopus.Core.Validation;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;

@@ -15,7 +15,6 @@ using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.Machines.Endpoints;
-using Octopus.Core.Model.Machines.Health;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Persistence;
 using Octopus.Core.Security.Permissions;

@@ -3,8 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
 using Octopus.Core.Model.Machines.Endpoints;
-using Octopus.Core.Model.Machines.Endpoints.Logging.V2;
-using Octopus.Core.Model.Machines.Proxies;
 using Octopus.Core.Resources.Endpoints;
 using Octopus.Core.Resources.Proxies;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;

@@ -2,7 +2,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Autofac;
 using Octopus.Core.Model.Machines.Endpoints;
-using Octopus.Core.Model.Machines.Proxies;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
 using CalvaDor.MessageContracts.Features.Machines;
 using Octopus.Core.Resources.Endpoints;

@@ -10,7 +10,6 @@ using Octopus.Core.Model;
 using Octopus.Core.Model.Accounts.Spaces;
 using Octopus.Core.Model.Certificates;
 using Octopus.Core.Model.Events;
-using Octopus.Core.Model.Keys;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Model.Tenants;

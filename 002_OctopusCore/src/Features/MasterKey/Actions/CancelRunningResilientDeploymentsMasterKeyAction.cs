@@ -8,7 +8,6 @@ using Octopus.Core.Features.ExecutionsV2.ResilienceTimeouts;
 using Octopus.Core.Infrastructure.ExecutionsV2.Handlers;
 using Octopus.Core.Infrastructure.ExecutionsV2.Protocol;
 using Octopus.Core.Model;
-using Octopus.Core.Model.Execution;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.RelationalStorage;
 using CalvaDor.Extensibility.Execution.Timeouts;

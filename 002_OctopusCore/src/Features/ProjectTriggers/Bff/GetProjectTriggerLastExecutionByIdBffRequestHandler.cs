@@ -2,7 +2,6 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Features.ProjectTriggers.Bff.Mapping;
 using Octopus.Core.Features.ProjectTriggers.Bff.MessageContracts;
 using Octopus.Core.Model.Exceptions;
-using Octopus.Core.Model.Identities;
 using Octopus.Core.Model.Projects.ProjectTrigger;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;

@@ -1,6 +1,5 @@
 using System.Linq.Expressions;
 using Octopus.Core.Features.Releases.Bff.MessageContracts;
-using Octopus.Core.Model.Features.Spaces;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Routes;
 using Octopus.Core.Security.Permissions;

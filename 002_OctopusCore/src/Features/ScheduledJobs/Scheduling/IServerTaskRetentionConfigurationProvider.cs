@@ -2,7 +2,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Model.Configuration;
-using Octopus.Core.Model.FeatureToggles.Definitions;
 
 // ReSharper disable once CheckNamespace
 namespace Octopus.Core.Features.ScheduledJobs.Scheduling;

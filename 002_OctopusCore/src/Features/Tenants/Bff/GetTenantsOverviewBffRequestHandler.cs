@@ -3,7 +3,6 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Features.Tenants.Bff.MessageContracts;
 using Octopus.Core.Features.Tenants.Variables;
 using Octopus.Core.Model;
-using Octopus.Core.Model.DocumentSecurity;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Persistence;

@@ -1,6 +1,5 @@
 using Octopus.Core.Features.Tenants.Bff.MessageContracts;
 using Octopus.Core.Features.Tenants.MessageContracts;
-using Octopus.Core.Model.DocumentSecurity;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Persistence;
 using Octopus.Core.Resources;

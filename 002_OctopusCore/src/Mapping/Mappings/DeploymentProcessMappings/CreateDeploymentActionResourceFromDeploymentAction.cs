@@ -15,11 +15,8 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Features.DeploymentProcesses.Mappings;
 using Octopus.Core.Features.Mapping;
 using Octopus.Core.Features.Tags;
-using Octopus.Core.Model.Astra;
 using Octopus.Core.Model.Feeds;
 using Octopus.Core.Model.Projects;
-using Octopus.Core.Resources.Mappers;
-using Octopus.Core.Resources.Mappers.Astra;
 using Octopus.Core.StepPackages;
 using CalvaDor.Extensibility.HostServices.Model;
 

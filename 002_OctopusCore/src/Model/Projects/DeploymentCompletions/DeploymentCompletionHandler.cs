@@ -2,7 +2,6 @@ using Octopus.Core.Infrastructure.DomainEvents;
 using Octopus.Core.Mapping.Mappings.ServerTaskMappings;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.ServerTasks;
-using Octopus.Core.Model.TaskHistory;
 using Octopus.Core.Persistence;
 using Octopus.Core.Spaces;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;

@@ -2,7 +2,6 @@ using Autofac;
 using Octopus.Core.Features.Dashboard.InternalDashboard;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.ServerTasks;
-using Octopus.Core.Model.TaskHistory;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Persistence.Database;
 using Octopus.Core.RelationalStorage;

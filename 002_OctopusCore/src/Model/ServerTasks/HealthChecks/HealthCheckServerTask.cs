@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Newtonsoft.Json;
-using Octopus.Core.Model.MachineModel;
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.MachinePolicies;
 using Octopus.Core.Model.Policies;

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Text;
 using Octopus.Core.Model.Logging;
-using Octopus.Core.Model.Logging.Processing;
 using Octopus.Shared.Util;
 using CalvaDor.MessageContracts.Diagnostics;
 

@@ -1,5 +1,4 @@
 using Octopus.Core.Model.Features;
-using Octopus.Core.Model.Multiplatform.Users;
 using Octopus.Core.Model.Users;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;

@@ -3,7 +3,6 @@ using System.Globalization;
 using NodaTime;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Licensing.LicenseKeys;
-using Octopus.Core.Model.Licensing;
 using Octopus.Shared.Links;
 using Octopus.Shared.Util;
 using Octopus.Time;

@@ -9,10 +9,8 @@ using Octopus.Core.Features.Telemetry.SnapshotTelemetry.ExecutionsV2.MessageCont
 using Octopus.Core.Infrastructure.DomainEvents;
 using Octopus.Core.Infrastructure.Logging;
 using Octopus.Core.Model;
-using Octopus.Core.Model.Deployments;
 using Octopus.Core.Model.Logging;
 using Octopus.Core.Model.Projects;
-using Octopus.Core.Model.RunbookRuns;
 using Octopus.Core.Model.ServerTasks;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.ServerTasks;

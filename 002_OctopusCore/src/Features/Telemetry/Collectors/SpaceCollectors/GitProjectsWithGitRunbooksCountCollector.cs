@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Octopus.Core.Model.Deployments;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using Octopus.Core.Resources;

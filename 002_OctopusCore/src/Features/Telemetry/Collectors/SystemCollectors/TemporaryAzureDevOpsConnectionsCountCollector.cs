@@ -8,7 +8,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Octopus.Core.Features.Telemetry.Collectors.SystemCollectors;
 using Octopus.Core.Features.Telemetry.Collectors.SpaceCollectors;
-using Octopus.Core.Model.Events.Events;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Database;
 using Octopus.Core.RelationalStorage;

@@ -9,7 +9,6 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Features.Telemetry.Collectors.SystemCollectors;
 using Octopus.Core.Features.Events;
 using Octopus.Core.Model.Events;
-using Octopus.Core.Model.Events.Events;
 using Octopus.Core.Persistence;
 using Octopus.Core.Util;
 

@@ -3,7 +3,6 @@ using System.Linq.Expressions;
 using Newtonsoft.Json;
 using Octopus.Core.Features.ServerTasks.TaskArguments;
 using Octopus.Core.Model;
-using Octopus.Core.Model.DeploymentTargets;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.Projects;

@@ -12,7 +12,6 @@ using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
-using Octopus.Core.Resources.BuiltInTasks;
 using Octopus.Core.Security.Permissions;
 using Octopus.CoreUtilities;
 using Octopus.CoreUtilities.Extensions;

@@ -1,5 +1,4 @@
 using Octopus.Core.Model;
-using Octopus.Core.Model.Activities;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.RelationalStorage;
