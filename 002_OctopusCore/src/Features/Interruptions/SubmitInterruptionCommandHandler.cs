@@ -9,6 +9,7 @@ using Octopus.Core.Mapping.Mappings.InterruptionMappings;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Exceptions;
+using Octopus.Core.Model.Forms;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Persistence;
 using Octopus.Core.Security;

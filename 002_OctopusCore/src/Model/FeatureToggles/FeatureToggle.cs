@@ -5,6 +5,7 @@ using Octopus.Data.Model;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using Octopus.Core.Model.Exceptions;
 using CalvaDor.MessageContracts.Features.FeatureToggles;
+using Octopus.Core.Model.FeatureToggles.Events;
 using CalvaDor.MessageContracts.Features.Projects;
 using Octopus.Core.Model.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Octopus.Core.Extensions;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model;
+using Octopus.Core.Model.Forms;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.MessageContracts.ServiceBus.ChildDeployments;
 using Octopus.Core.Persistence;
