@@ -19,7 +19,6 @@ using Octopus.CoreUtilities;
 using Octopus.Data.Model.Cloning;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Channels;
-using CalvaDor.MessageContracts.Features.Projects.Exports;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks;
 using CalvaDor.MessageContracts.Features.Spaces;
 using Octopus.Ocl.Converters;
@@ -308,7 +307,7 @@ public partial class RunbookProcess : IDocument<RunbookProcessIdentifier>,
     public IEnumerable<DeploymentAction> AllActions => Steps.SelectMany(s => s.Actions);
 
     [JsonIgnore]
-    public IEnumerable<(string Id, Type Type)> RelatedDocuments
+    public IEnumerable<(string relatedDocumentId, Type type)> RelatedDocuments
     {
         get
         {
