@@ -7,7 +7,6 @@ using Octopus.Git.Repositories.References;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Git;
-using CalvaDor.MessageContracts.Logging;
 using Octopus.TinyTypes;
 
 namespace Octopus.Core.Git;

@@ -1,7 +1,6 @@
 #nullable enable
 using System.Collections.Generic;
 using Octopus.Core.Model.Logging;
-using CalvaDor.MessageContracts.Logging;
 
 namespace Octopus.Core.Features.ScheduledJobs;
 

@@ -17,13 +17,13 @@ public class PersistAppliedResourceManifestCommandHandler : IHandleCommand<Persi
     private readonly IReadOnlyDocumentStore<Model.Machines.DeploymentTargets.DeploymentTarget, string> deploymentTargetDocumentStore;
     private readonly IReadOnlyDocumentStore<Model.Machines.Workers.Worker, string> workerDocumentStore;
     private readonly ILogger logger;
-    private readonly IDocumentStore<KubernetesResourceManifest, MessageContracts.Features.Kubernetes.KubernetesResourceManifestId> resourceManifestDocumentStore;
+    private readonly IDocumentStore<KubernetesResourceManifest, CalvaDor.MessageContracts.Features.Kubernetes.KubernetesResourceManifestId> resourceManifestDocumentStore;
     private readonly IEncryptedAttachmentStore attachmentStore;
     private readonly AppliedManifestProcessor appliedManifestProcessor;
 
     public PersistAppliedResourceManifestCommandHandler(
         ILogger logger,
-        IDocumentStore<KubernetesResourceManifest, MessageContracts.Features.Kubernetes.KubernetesResourceManifestId> manifestDocumentStore,
+        IDocumentStore<KubernetesResourceManifest, CalvaDor.MessageContracts.Features.Kubernetes.KubernetesResourceManifestId> manifestDocumentStore,
         IEncryptedAttachmentStore attachmentStore,
         AppliedManifestProcessor appliedManifestProcessor,
         IReadOnlyDocumentStore<Model.Machines.DeploymentTargets.DeploymentTarget, string> deploymentTargetDocumentStore,
@@ -92,7 +92,7 @@ public class PersistAppliedResourceManifestCommandHandler : IHandleCommand<Persi
         // before anything is added to the store.
         KubernetesResourceManifest resourceManifest = command switch
         {
-            MessageContracts.Features.Kubernetes.ManifestInspection.PersistDeploymentAppliedResourceManifestCommand deploymentCommand =>
+            CalvaDor.MessageContracts.Features.Kubernetes.ManifestInspection.PersistDeploymentAppliedResourceManifestCommand deploymentCommand =>
                 new DeploymentKubernetesResourceManifest(
                     id,
                     resourceDetails.Name,
@@ -106,7 +106,7 @@ public class PersistAppliedResourceManifestCommandHandler : IHandleCommand<Persi
                     resourceDetails.Namespace.ToKubernetesNamespace(),
                     new KubernetesGroupVersionKind(resourceDetails.Group, resourceDetails.Version, resourceDetails.Kind),
                     deploymentCommand.DeploymentId),
-            MessageContracts.Features.Kubernetes.ManifestInspection.PersistRunbookRunAppliedResourceManifestCommand runbookCommand =>
+            CalvaDor.MessageContracts.Features.Kubernetes.ManifestInspection.PersistRunbookRunAppliedResourceManifestCommand runbookCommand =>
                 new RunbookRunKubernetesResourceManifest(
                     id,
                     resourceDetails.Name,
@@ -128,7 +128,7 @@ public class PersistAppliedResourceManifestCommandHandler : IHandleCommand<Persi
         return resourceManifest;
     }
 
-    async Task<string> LoadMachineName(MessageContracts.Features.Machines.MachineId machineId, CancellationToken ct)
+    async Task<string> LoadMachineName(CalvaDor.MessageContracts.Features.Machines.MachineId machineId, CancellationToken ct)
     {
         // Machine ids are looked up as deployment targets first, then as workers.
         var machineName = (await deploymentTargetDocumentStore.GetOrNullAsync(machineId.Value, ct))?.Name;

@@ -16,7 +16,6 @@ using CalvaDor.MessageContracts.Features;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Tenants;
-using CalvaDor.MessageContracts.Features.Tenants.Variables;
 
 namespace Octopus.Core.Features.Projects.Bff
 {

@@ -17,7 +17,6 @@ using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Tenants;
-using CalvaDor.MessageContracts.Features.Tenants.Variables;
 using Octopus.TinyTypes;
 using Serilog;
 
