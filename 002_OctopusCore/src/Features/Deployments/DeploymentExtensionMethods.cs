@@ -2,20 +2,15 @@ using System;
 using System.Collections.Immutable;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Projects.Releases.Deployments;
-using Octopus.Core.Model.LicenseFeatures;
 using Octopus.Core.Model.Machines;
-using Octopus.Core.Model.MachineCollections;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Model.Tenants;
-using Octopus.Core.Model.Tenants.TenantVariables;
 using Octopus.Core.Persistence;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Variables;
 using CalvaDor.MessageContracts.Features.Deployments;
-using CalvaDor.MessageContracts.Features.Machines.ServicingTasks;
 using CalvaDor.MessageContracts.Features.ServerTasks;
-using CalvaDor.MessageContracts.Variables;
 using Octopus.Shared.Util;
 
 namespace Octopus.Core.Features.Deployments

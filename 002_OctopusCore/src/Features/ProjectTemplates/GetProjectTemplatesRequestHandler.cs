@@ -8,7 +8,6 @@ using Octopus.Core.Features.Projects.Mapping;
 using Octopus.Core.Features.ProjectTemplates.MessageContracts;
 using Octopus.Core.Git;
 using Octopus.Core.Mapping.Mappings.SpaceMappings;
-using Octopus.Core.Model.ExecutionsV2;
 using Octopus.Core.Model.PlatformHub;
 using Octopus.Core.Model.ProjectTemplates;
 using Octopus.Core.Model.ProjectTemplates.Snapshot;
@@ -23,7 +22,6 @@ using Octopus.Git;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects;
-using CalvaDor.MessageContracts.Features.ProjectTemplates;
 
 namespace Octopus.Core.Features.ProjectTemplates
 {

@@ -2,13 +2,11 @@ using Octopus.Core.Infrastructure.DomainEvents;
 using Octopus.Core.Mapping.Mappings.ServerTaskMappings;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.ServerTasks;
-using Octopus.Core.Model.TaskHistory;
 using Octopus.Core.Persistence;
 using Octopus.Core.Spaces;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.MessageContracts.Features.Events;
 using NodaTime;
 
 namespace Octopus.Core.Model.Projects.DeploymentCompletions;
