@@ -42,8 +42,7 @@ public static class DelayedMessageHeaders
 
 /// <summary>
 /// Sends commands and publishes events inside the caller's open SQL transaction, so that they leave
-/// only if that transaction commits. The transaction travels in the options' extension bag (the
-/// place the SQL transport reads a caller's transaction from).
+/// only if that transaction commits (the SQL transport's UseCustomSqlTransaction).
 /// </summary>
 public static class NServiceBusDispatcher
 {
@@ -53,7 +52,7 @@ public static class NServiceBusDispatcher
         if (sqlTransaction == null) throw new ArgumentNullException(nameof(sqlTransaction));
 
         var options = new SendOptions();
-        options.GetExtensions().Set(sqlTransaction);
+        options.UseCustomSqlTransaction(sqlTransaction);
 
         // A delayed command is unwrapped: the inner command goes out now, carrying the time it is
         // due, and the wrapper itself is never sent.
@@ -73,7 +72,7 @@ public static class NServiceBusDispatcher
         if (sqlTransaction == null) throw new ArgumentNullException(nameof(sqlTransaction));
 
         var options = new PublishOptions();
-        options.GetExtensions().Set(sqlTransaction);
+        options.UseCustomSqlTransaction(sqlTransaction);
         await publisher.Publish(fact, options, cancellationToken).ConfigureAwait(false);
     }
 }
