@@ -42,7 +42,6 @@ using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.ExecutionsV2;
 using CalvaDor.ExecutionsV2.Infrastructure.ExecutionEndpoints;
 using CalvaDor.Infrastructure;
-using CalvaDor.Infrastructure.AssemblyResolvers;
 using CalvaDor.Infrastructure.Logging;
 using CalvaDor.Infrastructure.MessageBus;
 using CalvaDor.Infrastructure.OpenTelemetry;
