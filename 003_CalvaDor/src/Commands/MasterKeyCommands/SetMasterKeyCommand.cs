@@ -7,7 +7,6 @@ using Octopus.Core.RelationalStorage;
 using Octopus.Shared;
 using Octopus.Shared.Configuration.Instances;
 using Octopus.Shared.Startup;
-using Octopus.Shared.UX;
 using Serilog;
 
 namespace CalvaDor.Commands.MasterKeyCommands

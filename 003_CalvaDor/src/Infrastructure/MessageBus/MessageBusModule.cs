@@ -15,7 +15,7 @@ using Octopus.Core.Model.Users;
 using Octopus.Core.Modules;
 using Octopus.Core.Security;
 using Octopus.Core.Spaces;
-using Octopus.Core.Threading.Barrier;
+using Octopus.Core.Threading;
 using CalvaDor.Extensibility.Mediator;
 using Serilog;
 
@@ -26,7 +26,7 @@ namespace CalvaDor.Infrastructure.MessageBus
     /// itself, the two decorators around it, and every event handler and middleware type found by
     /// assembly scanning.
     /// </summary>
-    public class MessageBusModule : Module
+    public class MessageBusModule : Autofac.Module
     {
         protected override void Load(ContainerBuilder builder)
         {
