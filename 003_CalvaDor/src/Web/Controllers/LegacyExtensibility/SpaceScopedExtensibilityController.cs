@@ -9,7 +9,7 @@ using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Serialization.Json;
 using CalvaDor.Extensibility;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api.RegistersEndpoints;
+using static CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api.RegistersEndpoints;
 using CalvaDor.Orchestration.Logging;
 using CalvaDor.Web.Middleware.ActionFilters;
 

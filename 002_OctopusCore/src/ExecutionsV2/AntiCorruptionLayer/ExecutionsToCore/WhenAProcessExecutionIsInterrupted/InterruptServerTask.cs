@@ -6,7 +6,6 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api.Pagination;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Resources.Identities;
