@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Halibut;
 using Octopus.Core.ExecutionsV2.Machines;
 using Octopus.Extensibility.Actions;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using Octopus.Diagnostics;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;

@@ -7,7 +7,7 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 using NServiceBus;
 using Octopus.Core.ExecutionsV2.Planning;
 using Octopus.Extensibility.Actions;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 using CalvaDor.ExecutionsV2.Model.Cancellation;

@@ -3,7 +3,7 @@ using System.Threading;
 using Octopus.Core.ExecutionsV2.Machines;
 using Octopus.Core.Model.Packages.PackageLocks;
 using Octopus.Core.Services.Processing;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.ExecutionsV2.Model.PackageRetention;

@@ -8,7 +8,7 @@ using Octopus.Core.Model.Accounts.Spaces;
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Orchestration.Artifacts;
 using Octopus.Diagnostics;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;

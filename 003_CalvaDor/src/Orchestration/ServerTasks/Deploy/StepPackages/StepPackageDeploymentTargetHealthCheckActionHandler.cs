@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Octopus.Core.StepPackages;
 using Octopus.Diagnostics;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
 using CalvaDor.Extensibility.HostServices.Diagnostics;

@@ -7,7 +7,7 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.StepPackages;
 using Octopus.Diagnostics;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;

@@ -3,7 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Orchestration.ServerTasks;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch;
 

@@ -9,7 +9,7 @@ using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.Immediate.Bootst
 using CalvaDor.Orchestration.Targets.Scripting;
 using CalvaDor.Orchestration.Targets.Scripting.Bootstrappers;
 using CalvaDor.Orchestration.Targets.Ssh;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using Octopus.Core.Extensions;
 using Octopus.Variables;
 

@@ -4,7 +4,7 @@ using Octopus.Core.Model.Docker;
 using Octopus.Core.Model.Feeds;
 using Octopus.Core.Packages;
 using Octopus.Extensibility.Actions;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;

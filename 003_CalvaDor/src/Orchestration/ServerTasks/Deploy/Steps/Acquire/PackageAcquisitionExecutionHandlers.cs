@@ -10,7 +10,7 @@ using Octopus.Core.Infrastructure.Logging;
 using Octopus.Core.Packages;
 using Octopus.Diagnostics;
 using Octopus.Extensibility.Actions;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.MessageContracts.Features.ServerTasks;

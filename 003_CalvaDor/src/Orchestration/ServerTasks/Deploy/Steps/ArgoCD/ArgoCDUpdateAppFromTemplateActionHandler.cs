@@ -10,7 +10,7 @@ using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.Kubernetes.ArgoCD;
 using Octopus.Core.Persistence;
 using Octopus.Extensibility.Actions;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using Octopus.Kubernetes;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;

@@ -6,7 +6,7 @@ using Octopus.Core.Features.Kubernetes.ArgoCD;
 using Octopus.Core.Extensions;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Diagnostics;
-using Octopus.Extensibility.Actions;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using Octopus.Kubernetes;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;

@@ -15,7 +15,7 @@ using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.GitCredentials;
 using Octopus.Core.Persistence;
 using Octopus.Extensibility.Actions;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using Octopus.FeatureToggles;
 using Octopus.Kubernetes;
 using CalvaDor.Extensibility.HostServices.Diagnostics;

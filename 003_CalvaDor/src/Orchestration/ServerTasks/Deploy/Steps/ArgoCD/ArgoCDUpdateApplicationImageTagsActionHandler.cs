@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Octopus.Core.Features.Kubernetes.ArgoCD;
-using Octopus.Extensibility.Actions;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using Octopus.Kubernetes;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Kubernetes.ArgoCD;

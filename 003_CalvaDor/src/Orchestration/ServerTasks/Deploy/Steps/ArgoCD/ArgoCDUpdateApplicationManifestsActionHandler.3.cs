@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Octopus.Diagnostics;
 using Octopus.Extensibility.Actions;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Kubernetes.ArgoCD;
 using Octopus.Core.Features.Kubernetes.ArgoCD.Calamari;

@@ -6,7 +6,7 @@ using Newtonsoft.Json;
 using Octopus.Core.Features.Kubernetes.ArgoCD.Calamari;
 using Octopus.Core.Features.Kubernetes.ArgoCD.Execution;
 using Octopus.Core.Features.Kubernetes.ArgoCD.Executions;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
 using Octopus.Diagnostics;
 using CalvaDor.Extensibility.HostServices.Diagnostics;

@@ -4,7 +4,7 @@ using Octopus.Core.RelationalStorage;
 using Octopus.Core.Variables;
 using Octopus.Extensibility.Actions;
 using Octopus.Extensibility.Actions.ActionHandlers;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using Octopus.Extensibility.Actions.Variables;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Azure

@@ -5,7 +5,7 @@ using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ConnectivityPolicy;
 using Octopus.Variables.Special;
 using System.Collections.Generic;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Certificates

@@ -1,6 +1,6 @@
 using CalvaDor.Extensibility.Kubernetes;
 using System.Collections.Generic;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.IntegrationServices;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;

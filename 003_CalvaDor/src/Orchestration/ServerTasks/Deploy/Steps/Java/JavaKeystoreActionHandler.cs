@@ -44,7 +44,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Java
         {
             // The java-library command decides what to do from the actionType argument, so Id must
             // stay unique and match what that command expects.
-            var builder = context.CalamariCommand(Extensibility.Actions.Calamari.CalamariFlavours.CalamariStandard, "java-library")
+            var builder = context.CalamariCommand(Extensibility.Sashimi.Server.Contracts.Calamari.CalamariFlavours.CalamariStandard, "java-library")
                                  .WithArgument("actionType", Id)
                                  .WithTool(JavaTools.IntegrationLibrary);
             return builder;

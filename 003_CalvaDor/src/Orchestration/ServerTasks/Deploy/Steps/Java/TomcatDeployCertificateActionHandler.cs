@@ -44,7 +44,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Java
         {
             // Passing Id as actionType ties this step's behaviour to the value of
             // CertificateActionTypeName. Changing that constant changes which operation runs.
-            var builder = context.CalamariCommand(Extensibility.Actions.Calamari.CalamariFlavours.CalamariStandard, "java-library")
+            var builder = context.CalamariCommand(Extensibility.Sashimi.Server.Contracts.Calamari.CalamariFlavours.CalamariStandard, "java-library")
                                  .WithArgument("actionType", Id)
                                  .WithTool(JavaTools.IntegrationLibrary);
             return builder;

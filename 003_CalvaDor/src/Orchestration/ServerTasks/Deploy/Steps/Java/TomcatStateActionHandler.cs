@@ -43,7 +43,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Java
         {
             // The same builder chain as the other java-library handlers. Only the Id passed as
             // actionType differs.
-            var builder = context.CalamariCommand(Extensibility.Actions.Calamari.CalamariFlavours.CalamariStandard, "java-library")
+            var builder = context.CalamariCommand(Extensibility.Sashimi.Server.Contracts.Calamari.CalamariFlavours.CalamariStandard, "java-library")
                                  .WithArgument("actionType", Id)
                                  .WithTool(JavaTools.IntegrationLibrary);
             return builder;

@@ -43,7 +43,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Java
         {
             // Which operation java-library runs is chosen by the actionType value, here WildFly's
             // CertificateActionTypeName.
-            var builder = context.CalamariCommand(Extensibility.Actions.Calamari.CalamariFlavours.CalamariStandard, "java-library")
+            var builder = context.CalamariCommand(Extensibility.Sashimi.Server.Contracts.Calamari.CalamariFlavours.CalamariStandard, "java-library")
                                  .WithArgument("actionType", Id)
                                  .WithTool(JavaTools.IntegrationLibrary);
             return builder;

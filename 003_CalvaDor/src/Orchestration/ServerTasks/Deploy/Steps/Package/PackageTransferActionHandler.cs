@@ -8,7 +8,7 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Packages;
 using Octopus.Diagnostics;
 using Octopus.Extensibility.Actions;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using Octopus.Kubernetes;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.HostServices.Web;

@@ -5,7 +5,7 @@ using Autofac;
 using Octopus.Core;
 using Octopus.Core.Extensions;
 using Octopus.Extensibility.Actions;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using Octopus.FeatureToggles;
 using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.Planning;

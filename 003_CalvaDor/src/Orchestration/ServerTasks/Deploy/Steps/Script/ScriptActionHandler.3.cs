@@ -5,7 +5,7 @@ using Octopus.Core.Configuration;
 using Octopus.Core.RelationalStorage;
 using Octopus.Extensibility.Actions;
 using Octopus.Extensibility.Actions.ActionHandlers;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using Octopus.Extensibility.Actions.CommandBuilders;
 using Octopus.Extensibility.Actions.Variables;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Azure;

@@ -4,7 +4,7 @@ using System.Linq;
 using Autofac;
 using Octopus.Diagnostics;
 using Octopus.Extensibility.Actions;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using Octopus.FeatureToggles;
 using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.Extensibility.HostServices.Diagnostics;

@@ -3,7 +3,7 @@ using System.Linq;
 using Autofac;
 using Octopus.Diagnostics;
 using Octopus.Extensibility.Actions;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Encryption;
 using CalvaDor.Extensibility.HostServices.Diagnostics;

@@ -8,7 +8,7 @@ using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.Connectivity;
 using Octopus.Core.Model.Machines;
 using Octopus.Extensibility.Actions;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch;

@@ -8,7 +8,7 @@ using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Machines.Connectivity;
 using Octopus.Core.Model.Policies;
 using Octopus.Extensibility.Actions;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using CalvaDor.ExecutionsV2.Model.Duplicated;
 using Octopus.Core.ExecutionsV2.Machines;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
