@@ -30,7 +30,7 @@ public static class ActionHandlerContextExtensionMethods
         // exclusively. Any other value throws here, before the isolation name is set.
         commandContext.WithIsolation(executionParameters.ScriptIsolationLevel switch
         {
-            ScriptIsolationLevel.NoIsolation => ExecutionIsolation.Parallel,
+            ScriptIsolationLevel.NoIsolation => ExecutionIsolation.None,
             ScriptIsolationLevel.FullIsolation => ExecutionIsolation.Exclusive,
             _ => throw new NotImplementedException($"Unknown script isolation level: {executionParameters.ScriptIsolationLevel}")
         });

@@ -52,7 +52,7 @@ public class NoOpExecutor : IExecutor
         CancellationToken cancellationToken,
         ScriptOutputActionHandler scriptOutputActionHandler,
         TimeSpan? isolationMutexTimeout = null,
-        ExecutionIsolation isolationLevel = ExecutionIsolation.Step,
+        ExecutionIsolation isolationLevel = ExecutionIsolation.None,
         string? kubernetesScriptPodServiceAccountName = null)
     {
         throw new InvalidOperationException("This should never happen! The V2 pipeline should never use this class!");

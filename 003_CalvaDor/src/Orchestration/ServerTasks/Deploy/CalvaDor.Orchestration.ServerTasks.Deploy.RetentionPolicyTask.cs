@@ -91,7 +91,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
                             .WithArgument(
                                 retentionPeriod.Unit == RetentionUnit.Days ? "days" : "releases",
                                 retentionPeriod.QuantityToKeep.ToString())
-                            .WithIsolation(ExecutionIsolation.Mutex)),
+                            .WithIsolation(ExecutionIsolation.Exclusive)),
                     taskLog,
                     cancellationToken
                 );

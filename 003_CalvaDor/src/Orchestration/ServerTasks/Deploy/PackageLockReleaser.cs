@@ -40,7 +40,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
             {
                 return context.CalamariCommand(CalamariFlavours.CalamariStandard, "release-package-lock")
                               .WithArgument("taskId", taskId)
-                              .WithIsolation(Server.Extensibility.Sashimi.Server.Contracts.CommandBuilders.ExecutionIsolation.Mutex)
+                              .WithIsolation(Server.Extensibility.Sashimi.Server.Contracts.CommandBuilders.ExecutionIsolation.Exclusive)
                               .WithIsolationName(PackageRetentionExecution.PackageRetentionIsolationName);
             }));
 

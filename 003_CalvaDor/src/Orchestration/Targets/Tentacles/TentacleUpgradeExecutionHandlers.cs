@@ -54,7 +54,7 @@ public class TentacleUpgradeExecutionHandlers
         var result = await Invoke(context =>
                 context.CalamariCommand(CalamariFlavours.CalamariStandard, "run-script")
                     .WithVariable(SpecialVariables.Action.PowerShell.ExecuteWithoutProfile, "true")
-                    .WithIsolation(ExecutionIsolation.Parallel)
+                    .WithIsolation(ExecutionIsolation.None)
                     .WithVariable(KnownVariables.Action.Script.ScriptBodyBySyntax(ScriptSyntax.PowerShell), LoadScript("VersionCheck.ps1"))
                     .WithVariable(KnownVariables.Action.Script.ScriptBodyBySyntax(ScriptSyntax.Bash), LoadScript("VersionCheck.sh")),
             taskLog, cancellationToken);
@@ -155,7 +155,7 @@ public class TentacleUpgradeExecutionHandlers
             var result = await Invoke(context =>
                             context.CalamariCommand(CalamariFlavours.CalamariStandard, "run-script")
                                 .WithVariable(SpecialVariables.Action.PowerShell.ExecuteWithoutProfile, "true")
-                                .WithIsolation(ExecutionIsolation.Parallel)
+                                .WithIsolation(ExecutionIsolation.None)
                                 .WithVariable(KnownVariables.Action.Script.ScriptBodyBySyntax(ScriptSyntax.Bash), LoadScript("TryUpgradeViaAptOrYum.sh"))
                                 .WithVariable("TentacleVersion", tentacleVersion),
                         taskLog, cancellationToken);

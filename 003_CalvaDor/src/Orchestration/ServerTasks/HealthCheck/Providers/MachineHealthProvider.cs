@@ -296,7 +296,7 @@ public abstract class MachineHealthProvider : IMachineHealthProvider, ICanUpdate
             new ActionHandlerCommandBuilder(context =>
             {
                 var commandBuilder = context.ScriptCommand()
-                    .WithIsolation(ExecutionIsolation.Partial)
+                    .WithIsolation(ExecutionIsolation.None)
                     .WithIsolationTimeout(cancellationTimeout);
 
                 if (script.PowershellScript is not null)

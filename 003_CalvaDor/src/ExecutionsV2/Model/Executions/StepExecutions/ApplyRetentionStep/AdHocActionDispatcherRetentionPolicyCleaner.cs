@@ -31,7 +31,7 @@ public class AdHocActionDispatcherRetentionPolicyCleaner(IAdHocActionDispatcher 
                 .CalamariCommand(CalamariFlavours.CalamariStandard, "clean")
                 .WithArgument("retentionPolicySet", retentionPolicySet)
                 .WithArgument(retentionOption, retentionPeriodQuantityToKeep.ToString())
-                .WithIsolation(ExecutionIsolation.NoMutex);
+                .WithIsolation(ExecutionIsolation.None);
         }), taskLog, cancellationToken, null);
     }
 }

@@ -27,7 +27,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.CommandBuild
         /// Defaults to shared isolation, so a script only gets exclusive execution when
         /// WithIsolation asks for it.
         /// </summary>
-        ExecutionIsolation isolationLevel = ExecutionIsolation.Shared;
+        ExecutionIsolation isolationLevel = ExecutionIsolation.None;
         /// <summary>
         /// Stays null unless WithIsolationTimeout is called, and the executor receives that null as
         /// is.

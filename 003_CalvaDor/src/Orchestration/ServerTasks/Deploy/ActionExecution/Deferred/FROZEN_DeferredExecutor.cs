@@ -69,7 +69,7 @@ public class FROZEN_DeferredExecutor : IExecutor
     public async Task<IActionHandlerResult> ExecuteRawScript(ScriptCollection scripts, IReadOnlyList<ScriptFile> files,
         bool isRaw, ITaskLog taskLog, CancellationToken cancellationToken,
         ScriptOutputActionHandler scriptOutputActionHandler, TimeSpan? isolationMutexTimeout = null,
-        ExecutionIsolation isolationLevel = ExecutionIsolation.Allow, string? kubernetesScriptPodServiceAccountName = null)
+        ExecutionIsolation isolationLevel = ExecutionIsolation.None, string? kubernetesScriptPodServiceAccountName = null)
     {
         await Task.CompletedTask; // keep til we need an async await
         throw new ControlledFailureException("Cannot run raw scripts on offline-drop endpoints");

@@ -104,12 +104,12 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.Immediate
             CancellationToken cancellationToken,
             ScriptOutputActionHandler scriptOutputActionHandler,
             TimeSpan? isolationMutexTimeout = null,
-            ExecutionIsolation isolationLevel = ExecutionIsolation.Command,
+            ExecutionIsolation isolationLevel = ExecutionIsolation.None,
             string? kubernetesScriptPodServiceAccountName = null)
         {
             var builder = executeScriptCommandBuilderFactory.Create()
                 .WithFiles(files)
-                .WithIsolationLevel(isolationLevel == ExecutionIsolation.Command
+                .WithIsolationLevel(isolationLevel == ExecutionIsolation.None
                     ? ScriptIsolationLevel.NoIsolation
                     : ScriptIsolationLevel.FullIsolation)
                 // Raw scripts only ever run in a POST_DEPLOY context which always has a mutex name of RunningScript.

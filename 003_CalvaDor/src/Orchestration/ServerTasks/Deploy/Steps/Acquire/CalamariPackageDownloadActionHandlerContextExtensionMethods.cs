@@ -51,7 +51,7 @@ public static class CalamariPackageDownloadActionHandlerContextExtensionMethods
                                                    .WithArgument("feedUri", feedUri)
                                                    .WithArgument("attempts", attemptCount.ToString())
                                                    .WithArgument("attemptBackoffSeconds", backoffSeconds.ToString())
-                                                   .WithIsolation(ExecutionIsolation.Mutex);
+                                                   .WithIsolation(ExecutionIsolation.Exclusive);
 
         // Blank or whitespace usernames and passwords are left off entirely, so the download runs
         // without credentials rather than with empty ones.

@@ -63,7 +63,7 @@ public class PackageAcquisitionExecutionHandlers : IPackageAcquisitionService
                 .WithArgument("packageVersionFormat", version.Format.ToString())
                 .WithArgument("packagePath", packagePath)
                 .WithArgument("taskId", taskId)
-                .WithIsolation(CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders.ExecutionIsolation.Inhibit)
+                .WithIsolation(CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders.ExecutionIsolation.None)
                 .WithIsolationName(CalvaDor.ExecutionsV2.Model.PackageRetention.PackageRetentionExecution.PackageRetentionIsolationName)),
             taskLog,
             cancellationToken);
@@ -83,7 +83,7 @@ public class PackageAcquisitionExecutionHandlers : IPackageAcquisitionService
                 .WithArgument("packageVersionFormat", version.Format.ToString())
                 .WithArgument("packageHash", packageHash)
                 .WithArgument("exactMatch", (packageSearchOptions == PackageSearchOptions.ExactMatch).ToString())
-                .WithIsolation(CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders.ExecutionIsolation.Inhibit)),
+                .WithIsolation(CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders.ExecutionIsolation.None)),
             taskLog,
             cancellationToken);
         return new FindPackageActionResult(result);
@@ -135,7 +135,7 @@ public class PackageAcquisitionExecutionHandlers : IPackageAcquisitionService
                 .WithArgument("newFileName", newFileName)
                 .WithArgument("progress")
                 .WithDataStream_DangerousInResilientPipeline(packageDeltaFile, deltaFileName)
-                .WithIsolation(CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders.ExecutionIsolation.Inhibit)),
+                .WithIsolation(CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders.ExecutionIsolation.None)),
             taskLog,
             cancellationToken);
 

@@ -51,7 +51,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Certificates
             // variable that is absent keeps the import isolated.
             if (context.Variables.Get(SpecialVariables.BypassDeploymentMutex) == null)
             {
-                builder.WithIsolation(ExecutionIsolation.Mutex);
+                builder.WithIsolation(ExecutionIsolation.Exclusive);
             }
             return builder;
         }

@@ -91,7 +91,7 @@ public class FROZEN_PackageRetentionRunner : FROZEN_IPackageRetentionRunner
                     // Shared isolation plus a fixed isolation name serialises retention with other
                     // work that uses the same name on the target.
                     var builder = context.CalamariCommand(CalamariFlavours.CalamariStandard, KnownCalamariCommands.PerformPackageRetention)
-                        .WithIsolation(ExecutionIsolation.Shared)
+                        .WithIsolation(ExecutionIsolation.None)
                         .WithIsolationName(PackageRetentionIsolationName);
 
                     // The free-disk-space variable is sent only when set, so Calamari falls back
