@@ -336,7 +336,7 @@ fi");
 
         private static ScriptCollection CreateScriptCollection(string script)
         {
-            return new ScriptCollection(Variables.ScriptSyntax.Bash, script);
+            return new ScriptCollection(Octopus.Variables.ScriptSyntax.Bash, script);
         }
 
         private string GenerateDockerCommand(ActionContainerDetails actionContainer)

@@ -393,7 +393,7 @@ if ((Test-Path ""{GetPackageFolder(packageVer, PackageFolderUsage.InliningInScri
             return GetPackageFolder(t, PackageFolderUsage.InliningInScript);
         }
 
-        static ScriptCollection CreateScriptCollection(string script) => new(Variables.ScriptSyntax.PowerShell, script);
+        static ScriptCollection CreateScriptCollection(string script) => new(Octopus.Variables.ScriptSyntax.PowerShell, script);
 
         static IEnumerable<string> DefaultMappedVolumes(string homeFolder) => new string[] { "${PWD}", homeFolder };
 
