@@ -71,7 +71,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps
             return scriptCommandBuilderFactory();
         }
 
-        public ICalamariCommandBuilder CalamariCommand(Calamari.CalamariFlavour flavour, string calamariCommand)
+        public ICalamariCommandBuilder CalamariCommand(Extensibility.Sashimi.Server.Contracts.Calamari.CalamariFlavour flavour, string calamariCommand)
         {
             return calamariCommandBuilderFactory(flavour, calamariCommand);
         }
