@@ -3,7 +3,7 @@ using System.Threading;
 using Octopus.Core.ExecutionsV2.Machines;
 using Octopus.Core.Model.Packages.PackageLocks;
 using Octopus.Core.Services.Processing;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.ExecutionsV2.Model.PackageRetention;
@@ -39,7 +39,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
             {
                 return context.CalamariCommand(CalamariFlavours.CalamariStandard, "release-package-lock")
                               .WithArgument("taskId", taskId)
-                              .WithIsolation(Server.Extensibility.Sashimi.Server.Contracts.CommandBuilders.ExecutionIsolation.Mutex)
+                              .WithIsolation(Server.Extensibility.Sashimi.Server.Contracts.CommandBuilders.ExecutionIsolation.Exclusive)
                               .WithIsolationName(PackageRetentionExecution.PackageRetentionIsolationName);
             }));
 

@@ -4,7 +4,7 @@ using Octopus.Core.Model.Docker;
 using Octopus.Core.Model.Feeds;
 using Octopus.Core.Packages;
 using Octopus.Extensibility.Actions;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
@@ -51,7 +51,7 @@ public static class CalamariPackageDownloadActionHandlerContextExtensionMethods
                                                    .WithArgument("feedUri", feedUri)
                                                    .WithArgument("attempts", attemptCount.ToString())
                                                    .WithArgument("attemptBackoffSeconds", backoffSeconds.ToString())
-                                                   .WithIsolation(ExecutionIsolation.Mutex);
+                                                   .WithIsolation(ExecutionIsolation.Exclusive);
 
         // Blank or whitespace usernames and passwords are left off entirely, so the download runs
         // without credentials rather than with empty ones.

@@ -5,7 +5,7 @@ using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ConnectivityPolicy;
 using Octopus.Variables.Special;
 using System.Collections.Generic;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Certificates
@@ -51,7 +51,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Certificates
             // variable that is absent keeps the import isolated.
             if (context.Variables.Get(SpecialVariables.BypassDeploymentMutex) == null)
             {
-                builder.WithIsolation(ExecutionIsolation.Mutex);
+                builder.WithIsolation(ExecutionIsolation.Exclusive);
             }
             return builder;
         }
