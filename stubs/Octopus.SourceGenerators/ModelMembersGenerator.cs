@@ -24,6 +24,7 @@ namespace Octopus.SourceGenerators
         const string DefaultClonerAttribute = "Octopus.Data.Model.Cloning.DefaultDeepClonerAttribute";
         const string MemberClonerAttribute = "Octopus.Data.Model.Cloning.DeepClonerAttribute`2";
         const string ClonerInterface = "Octopus.Data.Model.Cloning.IDeepCloner`1";
+        const string MemberComparerAttribute = "Octopus.Data.Model.Equatable.EqualityComparerAttribute`2";
         const string AuditableAttribute = "Octopus.Core.Serialization.AuditModel.GenerateIAuditableAttribute";
         const string ExportableAttribute = "Octopus.Core.Serialization.ExportModel.GenerateIExportableAttribute";
         const string Cloning = "global::Octopus.Data.Model.Cloning.DeepCloning";
@@ -137,6 +138,7 @@ namespace Octopus.SourceGenerators
             readonly INamedTypeSymbol cloneAttribute;
             readonly INamedTypeSymbol equatableAttribute;
             readonly INamedTypeSymbol memberClonerAttribute;
+            readonly INamedTypeSymbol memberComparerAttribute;
             readonly Dictionary<ITypeSymbol, INamedTypeSymbol> defaultCloners = new Dictionary<ITypeSymbol, INamedTypeSymbol>(SymbolEqualityComparer.Default);
 
             public Generation(Compilation compilation, INamedTypeSymbol cloneAttribute, INamedTypeSymbol equatableAttribute)
@@ -145,6 +147,7 @@ namespace Octopus.SourceGenerators
                 this.cloneAttribute = cloneAttribute;
                 this.equatableAttribute = equatableAttribute;
                 memberClonerAttribute = compilation.GetTypeByMetadataName(MemberClonerAttribute);
+                memberComparerAttribute = compilation.GetTypeByMetadataName(MemberComparerAttribute);
                 var defaultClonerAttribute = compilation.GetTypeByMetadataName(DefaultClonerAttribute);
                 var clonerInterface = compilation.GetTypeByMetadataName(ClonerInterface);
                 if (defaultClonerAttribute == null || clonerInterface == null)
@@ -430,7 +433,7 @@ namespace Octopus.SourceGenerators
                     if (baseEquality)
                         members.Append("        if (!base.Equals((").Append(isRecord ? baseType.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat) + "?" : "object").AppendLine(")other)) return false;");
                     foreach (var member in state)
-                        members.Append("        if (!").Append(Equality).Append(".AreEqual(this.").Append(member.Access).Append(", other.").Append(member.Access).AppendLine(")) return false;");
+                        members.Append("        if (!").Append(EqualsExpression(member, "this." + member.Access, "other." + member.Access)).AppendLine(") return false;");
                     members.AppendLine("        return true;");
                     members.AppendLine("    }");
                     members.AppendLine();
@@ -450,7 +453,7 @@ namespace Octopus.SourceGenerators
                     if (baseEquality)
                         members.AppendLine("        hash.Add(base.GetHashCode());");
                     foreach (var member in state)
-                        members.Append("        hash.Add(").Append(Equality).Append(".GetHashCode(this.").Append(member.Access).AppendLine("));");
+                        members.Append("        hash.Add(").Append(HashExpression(member, "this." + member.Access)).AppendLine(");");
                     members.AppendLine("        return hash.ToHashCode();");
                     members.AppendLine("    }");
                     members.AppendLine();
@@ -462,6 +465,39 @@ namespace Octopus.SourceGenerators
                     members.Append("    public static bool operator !=(").Append(nullableSelf).Append(" left, ").Append(nullableSelf).AppendLine(" right) => !(left == right);");
                     members.AppendLine();
                 }
+            }
+
+            /// <summary>The comparer named by the member's [EqualityComparer&lt;TComparer, T&gt;], if it has one.</summary>
+            string MemberComparer(StateMember member)
+            {
+                var attribute = member.Symbol.GetAttributes()
+                    .Concat(member.Field.GetAttributes())
+                    .FirstOrDefault(a => memberComparerAttribute != null && SymbolEqualityComparer.Default.Equals(a.AttributeClass?.OriginalDefinition, memberComparerAttribute));
+                return attribute?.AttributeClass.TypeArguments[0].ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat);
+            }
+
+            string EqualsExpression(StateMember member, string value, string otherValue)
+            {
+                var comparer = MemberComparer(member);
+                return comparer != null
+                    ? comparer + ".Equals(" + value + ", " + otherValue + ")"
+                    : Equality + ".AreEqual(" + value + ", " + otherValue + ")";
+            }
+
+            /// <summary>A member's hash: its comparer's (0 for null, which the comparer is not given), or the value's own.</summary>
+            string HashExpression(StateMember member, string value)
+            {
+                var comparer = MemberComparer(member);
+                if (comparer == null)
+                    return Equality + ".GetHashCode(" + value + ")";
+                if (member.Type.IsValueType)
+                {
+                    return member.Type is INamedTypeSymbol named && named.OriginalDefinition.SpecialType == SpecialType.System_Nullable_T
+                        ? value + ".HasValue ? " + comparer + ".GetHashCode(" + value + ".Value) : 0"
+                        : comparer + ".GetHashCode(" + value + ")";
+                }
+
+                return value + " is null ? 0 : " + comparer + ".GetHashCode(" + value + ")";
             }
 
             /// <summary>A base class whose Equals compares values: generated, or written over object's.</summary>

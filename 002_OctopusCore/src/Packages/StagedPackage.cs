@@ -4,7 +4,6 @@ using Octopus.Core.Model.Cloning.DeepCloners;
 using Octopus.Core.RelationalStorage;
 using Octopus.Data.Model.Cloning;
 using Octopus.Data.Model.Equatable;
-using CalvaDor.Extensibility.Data;
 using CalvaDor.Extensibility.EqualityComparers;
 using Octopus.Versioning;
 

@@ -8,6 +8,7 @@ using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Newtonsoft.Json;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Persistence.Database.ValueConverters;
+using Octopus.Core.Resources;
 using Octopus.Data.Model;
 using Octopus.Data.Model.Cloning;
 using CalvaDor.MessageContracts.Features.Machines;

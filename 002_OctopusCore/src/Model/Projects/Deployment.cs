@@ -31,7 +31,7 @@ using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.Tenants;
-using CalvaDor.MessageContracts.ProductVersion;
+using Octopus.Variables;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
 using Octopus.Shared.Util;
 using Octopus.Variables.Special;

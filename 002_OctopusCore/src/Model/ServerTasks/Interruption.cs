@@ -20,7 +20,7 @@ namespace Octopus.Core.Model.ServerTasks
     /// A pause in a server task that waits for a person to answer a form; it is mutable only while
     /// Status is Pending.
     /// </summary>
-    public class Interruption : Aggregate, IReferenceRelatedDocuments, ICanChangeSpace
+    public class Interruption : Aggregate, Octopus.Data.Model.IDocument, IReferenceRelatedDocuments, ICanChangeSpace
     {
         public ReferenceCollection RelatedDocumentIds { get; private set; } = new ReferenceCollection();
         public ReferenceCollection<TeamId> ResponsibleTeamIds { get; private set; } = new ReferenceCollection<TeamId>();

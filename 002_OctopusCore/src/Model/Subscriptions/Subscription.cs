@@ -13,7 +13,7 @@ using Octopus.Data.Model.Cloning;
 using Octopus.FeatureToggles;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.Subscriptions;
-using CalvaDor.MessageContracts.Metrics;
+using Microsoft.EntityFrameworkCore;
 
 namespace Octopus.Core.Model.Subscriptions
 {

@@ -1,7 +1,7 @@
 using Octopus.Data.Model.Equatable;
 using Octopus.Versioning;
 
-namespace CalvaDor.ExecutionsV2.Model.Planning;
+namespace CalvaDor.Extensibility.EqualityComparers;
 
 public class VersionEqualityComparer: IStaticEqualityComparer<IVersion>
 {
