@@ -300,4 +300,55 @@ namespace Octopus.Core.Model.Policies
             ScriptBody = ScriptBody
         };
     }
+
+    /// <summary>
+    /// How and when machines are health checked: the script run for each shell, and either an
+    /// interval or a cron expression (read in its timezone) for scheduling.
+    /// </summary>
+    public class MachineHealthCheckPolicy : IDeepCloneable<MachineHealthCheckPolicy>
+    {
+        public MachineScriptPolicy PowerShellHealthCheckPolicy { get; set; } = new();
+        public MachineScriptPolicy BashHealthCheckPolicy { get; set; } = new();
+
+        /// <summary>
+        /// Null when the checks are scheduled by cron instead; the default is one day.
+        /// </summary>
+        public TimeSpan? HealthCheckInterval { get; set; } = TimeSpan.FromDays(1);
+        public string? HealthCheckCron { get; set; }
+        public string? HealthCheckCronTimezone { get; set; }
+        public HealthCheckType HealthCheckType { get; set; }
+
+        /// <summary>
+        /// The script policies are cloned; every other member is immutable and copied.
+        /// </summary>
+        public MachineHealthCheckPolicy DeepClone() => new()
+        {
+            PowerShellHealthCheckPolicy = PowerShellHealthCheckPolicy?.DeepClone()!,
+            BashHealthCheckPolicy = BashHealthCheckPolicy?.DeepClone()!,
+            HealthCheckInterval = HealthCheckInterval,
+            HealthCheckCron = HealthCheckCron,
+            HealthCheckCronTimezone = HealthCheckCronTimezone,
+            HealthCheckType = HealthCheckType
+        };
+    }
+
+    /// <summary>
+    /// When Calamari, Tentacle and the Kubernetes agent are updated on the policy's machines, and
+    /// the account Tentacle updates use.
+    /// </summary>
+    public class MachineUpdatePolicy : IDeepCloneable<MachineUpdatePolicy>
+    {
+        public CalamariUpdateBehavior CalamariUpdateBehavior { get; set; }
+        public TentacleUpdateBehavior TentacleUpdateBehavior { get; set; }
+        public KubernetesAgentUpdateBehavior KubernetesAgentUpdateBehavior { get; set; }
+        public string? TentacleUpdateAccountId { get; set; }
+
+        public MachineUpdatePolicy DeepClone() => new()
+        {
+            CalamariUpdateBehavior = CalamariUpdateBehavior,
+            TentacleUpdateBehavior = TentacleUpdateBehavior,
+            KubernetesAgentUpdateBehavior = KubernetesAgentUpdateBehavior,
+            TentacleUpdateAccountId = TentacleUpdateAccountId
+        };
+    }
 }

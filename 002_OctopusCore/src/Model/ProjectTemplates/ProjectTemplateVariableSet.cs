@@ -1,5 +1,6 @@
 using System.ComponentModel.DataAnnotations.Schema;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Newtonsoft.Json;
 using Octopus.Core.Model.Cloning;
@@ -162,6 +163,16 @@ partial class ProjectTemplateVariableSetEntityTypeConfiguration
     {
         this.jsonConverter = jsonConverter;
         this.jsonComparer = jsonComparer;
+    }
+
+    public void Configure(EntityTypeBuilder<ProjectTemplateVariableSet> builder)
+    {
+        builder.HasKey(v => v.Id);
+        // Only database ids can be stored; the converter writes the prefixed slug.
+        builder.Property(v => v.Id).HasConversion(new ProjectTemplateVariablesIdentifierValueConverter());
+        // Json has no setter, so it is mapped by name onto its backing field.
+        builder.Property(nameof(ProjectTemplateVariableSet.Json)).HasConversion(jsonConverter, jsonComparer);
+        builder.Property(v => v.DataVersion).IsRowVersion().IsConcurrencyToken(false);
     }
 
     class ProjectTemplateVariablesIdentifierValueConverter : ValueConverter<ProjectTemplateVariableSetIdentifier, string>

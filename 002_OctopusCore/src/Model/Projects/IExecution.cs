@@ -67,4 +67,12 @@ namespace Octopus.Core.Model.Projects
         void UpdateState(DeploymentState deploymentState);
         void UpdateExecutionPlanLogContext(ExecutionPlanLogContext executionPlanLogContext);
     }
+
+    /// <summary>
+    /// An execution stored under a key of type <typeparamref name="TKey"/>: a deployment or a
+    /// runbook run, loaded and saved by that key.
+    /// </summary>
+    public interface IExecution<out TKey> : IExecution, IId<TKey>
+    {
+    }
 }

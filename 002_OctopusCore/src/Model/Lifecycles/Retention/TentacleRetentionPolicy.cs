@@ -26,3 +26,41 @@ public abstract class TentacleRetentionPolicy : IEquatable<TentacleRetentionPoli
     public static bool operator ==(TentacleRetentionPolicy left, TentacleRetentionPolicy right) => Equals(left, right);
     public static bool operator !=(TentacleRetentionPolicy left, TentacleRetentionPolicy right) => !Equals(left, right);
 }
+
+/// <summary>
+/// Defers to the default retention of deployed files.
+/// Every instance is equal to every other and shares one hash code.
+/// </summary>
+public class DefaultTentacleRetentionPolicy : TentacleRetentionPolicy
+{
+    public override TentacleRetentionPolicyType Type => TentacleRetentionPolicyType.Default;
+
+    public override bool Equals(TentacleRetentionPolicy? other) => other is not null && other.Type == TentacleRetentionPolicyType.Default;
+
+    public override bool Equals(object? obj) => obj is TentacleRetentionPolicy other && Equals(other);
+
+    public override int GetHashCode() => Type.GetHashCode();
+
+    public override string ToString() => "Default";
+
+    public override DefaultTentacleRetentionPolicy DeepClone() => new();
+}
+
+/// <summary>
+/// Keeps every deployed file.
+/// Every instance is equal to every other and shares one hash code.
+/// </summary>
+public class ForeverTentacleRetentionPolicy : TentacleRetentionPolicy
+{
+    public override TentacleRetentionPolicyType Type => TentacleRetentionPolicyType.Forever;
+
+    public override bool Equals(TentacleRetentionPolicy? other) => other is not null && other.Type == TentacleRetentionPolicyType.Forever;
+
+    public override bool Equals(object? obj) => obj is TentacleRetentionPolicy other && Equals(other);
+
+    public override int GetHashCode() => Type.GetHashCode();
+
+    public override string ToString() => "Keep forever";
+
+    public override ForeverTentacleRetentionPolicy DeepClone() => new();
+}
