@@ -1,14 +1,8 @@
 using Autofac;
 using Autofac.Core;
 using Octopus.Core.RelationalStorage;
-using CalvaDor.Extensibility.Configuration;
-using CalvaDor.Extensibility.Configuration.KeyValueStore;
-using CalvaDor.Extensibility.Filters.Authentication;
-using CalvaDor.Extensibility.HostServices.Communications;
 using CalvaDor.Extensibility.HostServices.Configuration;
 using CalvaDor.Extensibility.HostServices.Infrastructure;
-using CalvaDor.Extensibility.HostServices.Model.Triggers.ExternalFeed;
-using CalvaDor.Extensibility.Mapping;
 
 namespace Octopus.Core.Configuration
 {

@@ -1,5 +1,4 @@
 using System.Linq;
-using System.Reflection;
 using Autofac;
 using Autofac.Core;
 using Octopus.Core.Accounts;
@@ -15,8 +14,6 @@ using CalvaDor.Extensibility.Sashimi.Azure.Accounts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.Services.Accounts;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.Services.Machines;
 
 namespace Octopus.Core.Startup
 {
