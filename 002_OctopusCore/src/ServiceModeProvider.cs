@@ -33,7 +33,7 @@ namespace Octopus.Core
         public async Task<ServiceMode> SetServiceMode(ServiceMode mode, CancellationToken cancellationToken)
         {
             using var transaction = await store.BeginTransactionAsync("ServiceModeProvider", cancellationToken);
-            var node = await transaction.LoadAsync<CalvaDorNode>(CalvaDorNode.BuildId(serverNodeNameConfiguration.ServerNodeName), cancellationToken);
+            var node = await transaction.LoadAsync<CalvaDorNode, string>(CalvaDorNode.BuildId(serverNodeNameConfiguration.ServerNodeName), cancellationToken);
             // A node with no stored record has no task cap to check, so the requested mode is
             // applied as is.
             if (node == null)

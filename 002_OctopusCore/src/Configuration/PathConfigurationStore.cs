@@ -26,7 +26,7 @@ public class PathConfigurationStore : ConfigurationDocumentStore<PathConfigurati
     {
         // Each call opens and disposes its own read-committed transaction.
         using var tx = store.BeginTransaction(nameof(PathConfigurationStore), IsolationLevel.ReadCommitted);
-        return tx.LoadRequired<PathConfiguration>(SingletonId);
+        return tx.LoadRequired<PathConfiguration, string>(SingletonId);
     }
 
     /// <summary>

@@ -3,8 +3,11 @@ using Octopus.Core.Configuration;
 using Octopus.Core.Repositories;
 using Octopus.Data;
 using Octopus.Data.Storage.User;
+using Octopus.Extensibility.Actions.HostServices.Users;
 using CalvaDor.Extensibility.Authentication.HostServices;
 using CalvaDor.Extensibility.HostServices.Configuration;
+using CalvaDor.Extensibility.HostServices.Model.Environments;
+using CalvaDor.Extensibility.HostServices.Model.Projects;
 
 namespace Octopus.Core.Repositories
 {

@@ -2,6 +2,7 @@ using System.Linq;
 using Autofac;
 using FluentValidation;
 using Octopus.Core.Infrastructure.AssemblyScanning;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.Validation;
 
 namespace Octopus.Core.Validation
 {
@@ -13,7 +14,7 @@ namespace Octopus.Core.Validation
             // interfaces, with the default lifetime.
             base.Load(builder);
             builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypesInThisRepository
-                    .Where(t => t.Assembly == ThisAssembly && t.IsAssignableTo<IValidator>()))
+                    .Where(t => t.Assembly == ThisAssembly && t.IsAssignableTo<IValidator>()).ToArray())
                 .AsImplementedInterfaces();
 
             // Registered again here so it shares one instance per root scope; this registration
@@ -24,7 +25,7 @@ namespace Octopus.Core.Validation
 
             // Scan for the action validators and register as IDeploymentActionValidator.
             builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypesInThisRepository
-                .Where(t => t.IsAssignableTo<IDeploymentActionValidator>())).As<IDeploymentActionValidator>();
+                .Where(t => t.IsAssignableTo<IDeploymentActionValidator>()).ToArray()).As<IDeploymentActionValidator>();
             
             // Shared per root scope; DeploymentTargetValidator passes it to every
             // AccountTypeValidator it creates.

@@ -21,6 +21,15 @@ public static class EnumerableExtensions
     public static IEnumerable<string> WhereNotNullOrWhiteSpace(this IEnumerable<string?> items)
         => items.Where(i => !string.IsNullOrWhiteSpace(i))!;
 
+    /// <summary>The one item of a sequence that has exactly one; otherwise (none or several) the default.</summary>
+    public static T? OnlyOrDefault<T>(this IEnumerable<T> items)
+    {
+        using var e = items.GetEnumerator();
+        if (!e.MoveNext()) return default;
+        var only = e.Current;
+        return e.MoveNext() ? default : only;
+    }
+
     /// <summary>Runs the action on each item, in order.</summary>
     public static void ForEach<T>(this IEnumerable<T> items, Action<T> action)
     {

@@ -20,7 +20,7 @@ public class DeprecationUsageTracker : IDeprecationUsageTracker
     {
         try
         {
-            await unitOfWorkExecutor.Execute(async (deprecationUsageDocumentStore, ct) =>
+            await unitOfWorkExecutor.Execute<IDocumentStore<DeprecationUsage, DeprecationUsageId>>(async (deprecationUsageDocumentStore, ct) =>
             {
                 // Runs as the system so counting does not depend on the caller's permissions.
                 var systemDocumentStore = deprecationUsageDocumentStore.AsSystemRunner();

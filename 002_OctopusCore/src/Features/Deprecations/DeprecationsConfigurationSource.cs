@@ -18,7 +18,7 @@ public class DeprecationsConfigurationSource : IDeprecationsConfigurationSource
     /// </summary>
     public async Task<DeprecationsConfiguration> GetDeprecationsConfiguration(CancellationToken cancellationToken)
     {
-        return await unitOfWorkExecutor.Execute(async (deprecationsDocumentStore, ct) =>
+        return await unitOfWorkExecutor.Execute<Persistence.IDocumentStore<DeprecationsConfiguration, string>, DeprecationsConfiguration>(async (deprecationsDocumentStore, ct) =>
         {
             return await deprecationsDocumentStore.GetAsync(DeprecationsConfiguration.SingletonId, ct);
         }, cancellationToken, nameof(GetDeprecationsConfiguration));

@@ -30,7 +30,7 @@ namespace Octopus.Core.Features.Installations
                 using var tx = store.BeginTransaction("InstallationIdProvider", IsolationLevel.ReadCommitted);
                 // LoadRequired fails instead of returning null when the singleton record is
                 // missing, so the Value read below always has a value.
-                var upgradeAvailability = tx.LoadRequired<UpgradeAvailability>(UpgradeAvailability.SingletonId);
+                var upgradeAvailability = tx.LoadRequired<UpgradeAvailability, string>(UpgradeAvailability.SingletonId);
                 installationId = upgradeAvailability.InstallationId;
             }
 

@@ -3,6 +3,7 @@ using Octopus.Core.Features.Tenants.Mapping;
 using Octopus.Core.Features.Tenants.Variables;
 using Octopus.Core.Features.Tenants.Variables.Validation;
 using Octopus.Core.Features.Tags;
+using Autofac;
 using Module = Autofac.Module;
 
 namespace Octopus.Core.Features.Tenants;

@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Reflection;
 using Autofac;
+using Module = Autofac.Module;
 using Octopus.Core.Infrastructure.AssemblyScanning;
 using Octopus.Core.Infrastructure.BackgroundServices;
 using Octopus.Core.Infrastructure.Hosting;

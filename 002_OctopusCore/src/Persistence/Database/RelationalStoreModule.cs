@@ -13,6 +13,8 @@ using Octopus.Core.RelationalStorage.Diagnostics;
 using CalvaDor.Extensibility.Extensions.Infrastructure;
 using Octopus.Upgraders;
 using Serilog;
+using ILatestAndCountsFetcher = Octopus.Core.RelationalStorage.Caching.ILatestAndCountsFetcher;
+using LatestAndCountsFetcher = Octopus.Core.RelationalStorage.Caching.LatestAndCountsFetcher;
 
 namespace Octopus.Core.Persistence.Database;
 
@@ -28,7 +30,7 @@ public class RelationalStoreModule : Module
 
         // Every non-abstract scanned type implementing IExecuteWhenDatabaseInitializes is exposed
         // under all its interfaces, with a new instance per resolution.
-        builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.IsAssignableTo<IExecuteWhenDatabaseInitializes>()))
+        builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.IsAssignableTo<IExecuteWhenDatabaseInitializes>()).ToArray())
             .AsImplementedInterfaces()
             .InstancePerDependency();
 
@@ -37,7 +39,7 @@ public class RelationalStoreModule : Module
 
         // Scanned initializers are registered only as their concrete types, so they must be
         // resolved by type, not through IInitializeRelationalStore.
-        builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.IsAssignableTo<IInitializeRelationalStore>()))
+        builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.IsAssignableTo<IInitializeRelationalStore>()).ToArray())
             .AsSelf();
         builder.RegisterType<StoreInitializer>().As<IStoreInitializer>();
 

@@ -14,7 +14,7 @@ using CalvaDor.MessageContracts.Extensions;
 
 namespace Octopus.Core.Features.Accounts.Mapping;
 
-interface ICreateAccountResourceFromAccount
+public interface ICreateAccountResourceFromAccount
 {
     AccountResource Create(SpaceAccount source);
     PlatformHubAccountResource Create(PlatformHubAccount account);

@@ -64,7 +64,7 @@ namespace Octopus.Core.Features.Dashboard.DashboardBuilder
         /// after project filtering, so groups emptied by the filters also go. The highest-version
         /// restriction runs last, on the items that remain.
         /// </summary>
-        public async Task<DashboardResource> CreateForCurrentUser(DashboardConfiguration configuration, bool highestLatestVersionPerProjectAndEnvironment, 
+        public async Task<DashboardResource> CreateForCurrentUser(Model.Dashboards.DashboardConfiguration configuration, bool highestLatestVersionPerProjectAndEnvironment, 
             bool includePreviousSuccessfulItems, bool includeEmptyProjectGroups, CancellationToken cancellationToken)
         {
             DashboardResourceSourceData dashboardResourceSourceData;
@@ -235,7 +235,7 @@ namespace Octopus.Core.Features.Dashboard.DashboardBuilder
         /// IsFiltered is true only when a project, environment, tenant or tenant tag filter
         /// applied. A release id filter on its own removes items but leaves IsFiltered false.
         /// </summary>
-        private async Task RemoveBasedOnConfiguration(DashboardResource userBoard, DashboardConfiguration configuration, CancellationToken cancellationToken)
+        private async Task RemoveBasedOnConfiguration(DashboardResource userBoard, Model.Dashboards.DashboardConfiguration configuration, CancellationToken cancellationToken)
         {
             // We will be filtering the data provided by the sourceData; so track how many times we've filtered it to see if we can set isFiltered.
             var filters = 0;

@@ -11,7 +11,7 @@ namespace Octopus.Core.Features.Dashboard.ExternalDashboard
         /// Scoped to the current user, so the result can differ between users for the same
         /// configuration.
         /// </summary>
-        Task<DashboardResource> CreateForCurrentUser(DashboardConfiguration configuration,
+        Task<DashboardResource> CreateForCurrentUser(Model.Dashboards.DashboardConfiguration configuration,
             bool highestLatestVersionPerProjectAndEnvironment, bool includePreviousSuccessfulItems,
             bool includeEmptyProjectGroups, CancellationToken cancellationToken);
     }

@@ -10,6 +10,7 @@ using Octopus.Core.Infrastructure.ServiceBus;
 using Octopus.Core.Persistence.Database;
 using CalvaDor.MessageContracts;
 using Octopus.ServiceBus.Abstractions;
+using IEvent = CalvaDor.MessageContracts.IEvent;
 
 namespace Octopus.Core.Infrastructure.MessageBus.ServiceBus;
 
