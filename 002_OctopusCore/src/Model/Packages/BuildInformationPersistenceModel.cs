@@ -137,7 +137,7 @@ namespace Octopus.Core.Model.Packages
             builder.Property(m => m.PackageId)
                 .HasMaxLength(450);
             builder.Property(m => m.Version)
-                .HasConversion(new OctopusSemanticVersionValueConverter(), new OctopusSemanticVersionValueComparer())
+                .HasConversion(new VersionValueConverter(), new VersionValueComparer())
                 .HasMaxLength(350);
             builder.Property(BuildInformationPersistenceModel.JsonColumnName)
                 .HasConversion(jsonValueConverter, jsonValueComparer);

@@ -29,7 +29,6 @@ using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Channels;
 using CalvaDor.MessageContracts.Features.TagSets;
 using CalvaDor.MessageContracts.Features.WorkerPools;
-using Octopus.Shared.Model.Variables;
 using Octopus.Variables;
 using Octopus.Variables.Special;
 using SpecialVariables = Octopus.Variables.Special.SpecialVariables;

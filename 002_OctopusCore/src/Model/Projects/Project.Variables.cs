@@ -3,7 +3,7 @@ using Octopus.Variables.Special;
 
 namespace Octopus.Core.Model.Projects
 {
-    public partial class Project : Variables.IContributeVariables
+    public partial class Project : Variables.IContributeVariables, Variables.IHaveVariables
     {
         public void ContributeVariables(VariableCollection variables)
         {
