@@ -1,0 +1,23 @@
+using System.ComponentModel.DataAnnotations;
+using Octopus.Versioning;
+
+namespace CalvaDor.MessageContracts.Features.Projects.Releases;
+
+/// <summary>
+/// The page of releases, with the total and the links to the pages beside it.
+/// </summary>
+[MessageContract]
+public class GetReleasesResponse
+{
+    protected GetReleasesResponse()
+    {
+    }
+
+    public GetReleasesResponse(ResourceCollection<ReleaseResource> releases)
+    {
+        Releases = releases;
+    }
+
+    [Required]
+    public ResourceCollection<ReleaseResource> Releases { get; set; } = default!;
+}
