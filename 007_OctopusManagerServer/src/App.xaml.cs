@@ -22,6 +22,7 @@ using Octopus.Shared.Configuration.Instances;
 using Octopus.Shared.Internals.Options;
 using Octopus.Shared.Util;
 using Serilog;
+using RawSqlQueryExecutorModule = Octopus.Core.Persistence.Database.RawSqlQueryExecutorModule;
 
 namespace Octopus.Manager.Server
 {

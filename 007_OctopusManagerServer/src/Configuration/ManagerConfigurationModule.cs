@@ -1,6 +1,7 @@
 using Autofac;
 using Octopus.Shared.Configuration;
 using Octopus.Shared.Configuration.Instances;
+using Octopus.Shared.Services;
 using Octopus.Shared.Startup;
 
 namespace Octopus.Manager.Server.Configuration

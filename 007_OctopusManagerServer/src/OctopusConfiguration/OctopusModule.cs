@@ -53,7 +53,7 @@ namespace Octopus.Manager.Server.OctopusConfiguration
             builder.RegisterModule<LoggingModule>();
 
             // Datastore configuration
-            builder.RegisterRelationalStoreServices();
+            RelationalStoreModule.RegisterRelationalStoreServices(builder);
         }
 
         /// <summary>

@@ -18,12 +18,11 @@ public class ApplicationInstanceRecord
     public string InstanceName { get; }
     public string ConfigurationFilePath { get; }
 
-    /// <summary>The name the instance gets when none is given.</summary>
-    public static string GetDefaultInstance(ApplicationName applicationName) => applicationName switch
-    {
-        ApplicationName.Octopus or ApplicationName.OctopusDeploy or ApplicationName.Server => "OctopusServer",
-        _ => applicationName.ToString()
-    };
+    /// <summary>
+    /// The name the instance gets when none is given. The server goes by several names (CalvaDor,
+    /// Octopus, OctopusDeploy, Server), and the migrator works on the server's instances, so all share one.
+    /// </summary>
+    public static string GetDefaultInstance(ApplicationName applicationName) => "OctopusServer";
 }
 
 /// <summary>The instance this process runs as: its name (none for a dynamic instance), its settings file and its settings.</summary>
@@ -52,23 +51,22 @@ public interface IApplicationInstanceStore
 }
 
 /// <summary>
-/// The instances of one program on this machine, kept as one small JSON file per instance under
-/// the machine-wide application data folder.
+/// The server's instances on this machine, kept as one small JSON file per instance under the
+/// machine-wide application data folder. Every name the server goes by, and the migrator (which works
+/// on the server's instances), reads and writes this one list.
 /// </summary>
 public class ApplicationInstanceStore : IApplicationInstanceStore
 {
-    readonly ApplicationName applicationName;
     readonly IOctopusFileSystem fileSystem;
 
     public ApplicationInstanceStore(ApplicationName applicationName, IOctopusFileSystem fileSystem)
     {
-        this.applicationName = applicationName;
         this.fileSystem = fileSystem;
     }
 
     string InstancesFolder => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData, Environment.SpecialFolderOption.Create),
-        "CalvaDor", applicationName.ToString(), "Instances");
+        "CalvaDor", "Instances");
 
     string InstanceFile(string instanceName) => Path.Combine(InstancesFolder, fileSystem.RemoveInvalidFileNameChars(instanceName).ToLowerInvariant() + ".config");
 
