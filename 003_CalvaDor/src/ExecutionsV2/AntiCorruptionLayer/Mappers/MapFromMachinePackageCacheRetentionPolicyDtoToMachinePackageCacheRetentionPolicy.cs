@@ -1,6 +1,7 @@
 using System;
 using Octopus.Core.Model.Policies;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.PackageAcquisition;
+using MachinePackageCacheRetentionStrategy = Octopus.Core.Model.Policies.MachinePackageCacheRetentionStrategy;
 
 namespace CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
 

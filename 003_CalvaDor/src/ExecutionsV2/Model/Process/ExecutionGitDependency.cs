@@ -3,6 +3,7 @@ using Octopus.Data.Model.Cloning;
 using Octopus.Data.Model.Equatable;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.MessageContracts.Features.GitCredentials;
+using Octopus.Core.Features.GitHub.MessageContracts;
 
 namespace CalvaDor.ExecutionsV2.Model.Process
 {
