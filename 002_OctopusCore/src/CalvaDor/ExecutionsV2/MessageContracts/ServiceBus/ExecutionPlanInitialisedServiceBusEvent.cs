@@ -1,0 +1,9 @@
+using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.ExecutionUpdated;
+using NServiceBus;
+
+namespace CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
+
+/// <summary>
+/// A process execution's plan has been initialised and is to be persisted.
+/// </summary>
+public record ExecutionPlanInitialisedServiceBusEvent(ExecutionPlanPersistenceDetailsDto ExecutionPlanPersistenceDetailsDto) : IEvent;
