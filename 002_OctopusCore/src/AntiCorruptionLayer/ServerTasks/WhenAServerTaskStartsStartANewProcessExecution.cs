@@ -20,7 +20,6 @@ using Octopus.Core.Orchestration.ServerTasks.Rules.WhenAServerTaskIsStarted;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
-using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.Constants;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartExecution;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts;

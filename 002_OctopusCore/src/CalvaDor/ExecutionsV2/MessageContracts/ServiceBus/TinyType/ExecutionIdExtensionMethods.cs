@@ -9,4 +9,6 @@ public static class ExecutionIdExtensionMethods
     public static ExecutionOwnerId ToExecutionOwnerId(this string value) => new(value);
 
     public static ExecutionSnapshotId ToExecutionSnapshotId(this string value) => new(value);
+
+    public static CalamariExecutionId ToCalamariExecutionId(this string value) => new(value);
 }

@@ -1,0 +1,18 @@
+using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
+using CalvaDor.MessageContracts.Features.Machines;
+using NServiceBus;
+using Octopus.Common.MessageContracts.ServiceBus;
+using System.Collections.Generic;
+
+namespace CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.OfflineDrop;
+
+/// <summary>
+/// An offline drop target's journal could not be read.
+/// </summary>
+public record OfflineDropGetAllJournalEntriesFailedServiceBusEvent(
+    ProcessExecutionId ProcessExecutionId,
+    RetentionPolicyExecutionId RetentionPolicyExecutionId,
+    StepExecutionId StepExecutionId,
+    MachineId MachineId,
+    KnownExecutionErrorDto Error,
+    List<LogEventDto> LogEvents) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId, IHaveRetentionPolicyExecutionId;

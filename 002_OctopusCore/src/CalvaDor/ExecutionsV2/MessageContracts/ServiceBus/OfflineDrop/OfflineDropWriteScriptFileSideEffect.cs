@@ -1,0 +1,19 @@
+using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
+using CalvaDor.MessageContracts.Features.Machines;
+using Octopus.ServiceBus.Abstractions;
+using Octopus.Tentacle.Contracts;
+
+namespace CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.OfflineDrop;
+
+/// <summary>
+/// Asks for a script file to be written into an offline drop under the given file name.
+/// </summary>
+public record OfflineDropWriteScriptFileSideEffect(
+    OfflineDropOperationId OperationId,
+    ProcessExecutionId ProcessExecutionId,
+    StepExecutionId StepExecutionId,
+    MachineExecutionId MachineExecutionId,
+    string PlannedActionId,
+    MachineId DeploymentTargetId,
+    ScriptFile ScriptFile,
+    string FileName) : ISideEffect, IHaveProcessExecutionId, IHaveStepExecutionId;
