@@ -12,4 +12,4 @@ public record OfflineDropCollectArtifactFailedServiceBusEvent(
     ProcessExecutionId ProcessExecutionId,
     StepExecutionId StepExecutionId,
     KnownExecutionErrorDto Error,
-    List<LogEventDto> LogEvents) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId;
+    List<LogEventDto> TaskLogs) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId;

@@ -16,4 +16,4 @@ public record OfflineDropCollectArtifactSucceededServiceBusEvent(
     ContentAttachmentKey ContentAttachmentKey,
     string ArtifactName,
     CorrelationId CorrelationId,
-    List<LogEventDto> LogEvents) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId;
+    List<LogEventDto> TaskLogs) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId;

@@ -16,4 +16,4 @@ public record OfflineDropDeleteDropLocationFailedServiceBusEvent(
     MachineId MachineId,
     string DroppedTo,
     KnownExecutionErrorDto Error,
-    List<LogEventDto> LogEvents) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId, IHaveRetentionPolicyExecutionId;
+    List<LogEventDto> TaskLogs) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId, IHaveRetentionPolicyExecutionId;

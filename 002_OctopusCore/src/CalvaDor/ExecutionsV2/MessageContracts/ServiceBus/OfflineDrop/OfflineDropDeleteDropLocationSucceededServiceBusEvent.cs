@@ -14,4 +14,4 @@ public record OfflineDropDeleteDropLocationSucceededServiceBusEvent(
     StepExecutionId StepExecutionId,
     MachineId MachineId,
     string DroppedTo,
-    List<LogEventDto> LogEvents) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId, IHaveRetentionPolicyExecutionId;
+    List<LogEventDto> TaskLogs) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId, IHaveRetentionPolicyExecutionId;

@@ -14,4 +14,4 @@ public record OfflineDropGetAllJournalEntriesSucceededServiceBusEvent(
     StepExecutionId StepExecutionId,
     MachineId MachineId,
     List<OfflineDropJournalEntryDto> JournalEntries,
-    List<LogEventDto> LogEvents) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId, IHaveRetentionPolicyExecutionId;
+    List<LogEventDto> TaskLogs) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId, IHaveRetentionPolicyExecutionId;

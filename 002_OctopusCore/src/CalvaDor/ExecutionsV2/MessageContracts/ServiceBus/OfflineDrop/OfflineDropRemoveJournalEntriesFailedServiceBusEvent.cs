@@ -15,4 +15,4 @@ public record OfflineDropRemoveJournalEntriesFailedServiceBusEvent(
     StepExecutionId StepExecutionId,
     MachineId MachineId,
     KnownExecutionErrorDto Error,
-    List<LogEventDto> LogEvents) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId, IHaveRetentionPolicyExecutionId;
+    List<LogEventDto> TaskLogs) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId, IHaveRetentionPolicyExecutionId;

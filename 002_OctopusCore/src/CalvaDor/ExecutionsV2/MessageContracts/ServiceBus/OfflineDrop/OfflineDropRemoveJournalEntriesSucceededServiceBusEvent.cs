@@ -13,4 +13,4 @@ public record OfflineDropRemoveJournalEntriesSucceededServiceBusEvent(
     RetentionPolicyExecutionId RetentionPolicyExecutionId,
     StepExecutionId StepExecutionId,
     MachineId MachineId,
-    List<LogEventDto> LogEvents) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId, IHaveRetentionPolicyExecutionId;
+    List<LogEventDto> TaskLogs) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId, IHaveRetentionPolicyExecutionId;

@@ -21,5 +21,5 @@ public record ArtifactsCollectedServiceBusEvent(
     Instant CreatedAt,
     string? ActionId,
     MachineId? DeploymentTargetOnBehalfOf,
-    List<LogEventDto> LogEvents,
-    CommandContextDto? ContextForNextCommand) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId;
+    List<LogEventDto> TaskLogs,
+    CommandContextDto? ContextForNextCommand) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId;

@@ -23,5 +23,5 @@ public record ArtifactsCollectionFailedServiceBusEvent(
     Instant CreatedAt,
     string? ActionId,
     MachineId? DeploymentTargetOnBehalfOf,
-    List<LogEventDto> LogEvents,
-    CommandContextDto? ContextForNextCommand) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId;
+    List<LogEventDto> TaskLogs,
+    CommandContextDto? ContextForNextCommand) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId;

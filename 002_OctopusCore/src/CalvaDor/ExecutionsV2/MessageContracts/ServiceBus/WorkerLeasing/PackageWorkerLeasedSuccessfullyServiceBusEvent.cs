@@ -23,6 +23,6 @@ public record PackageWorkerLeasedSuccessfullyServiceBusEvent(
     LeaseKey LeaseKey,
     string ActionId,
     MachineId DeploymentTargetOnBehalfOf,
-    List<LogEventDto> LogEvents,
+    List<LogEventDto> TaskLogs,
     ExecutionsDependencyActionExecutionId ExecutionsDependencyActionExecutionId,
-    ExecutionsMachineRequiringPackageExecutionId ExecutionsMachineRequiringPackageExecutionId) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId;
+    ExecutionsMachineRequiringPackageExecutionId ExecutionsMachineRequiringPackageExecutionId) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId;

@@ -10,4 +10,4 @@ namespace CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.WorkerLeasing;
 public record PackageWorkerReleasedSuccessfullyServiceBusEvent(
     ProcessExecutionId ProcessExecutionId,
     DischargePackageWorkerExecutionId DischargePackageWorkerExecutionId,
-    List<LogEventDto> LogEvents) : IEvent, IHaveProcessExecutionId;
+    List<LogEventDto> TaskLogs) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId;

@@ -12,4 +12,4 @@ public record PackageWorkerReleasingFailedServiceBusEvent(
     ProcessExecutionId ProcessExecutionId,
     DischargePackageWorkerExecutionId DischargePackageWorkerExecutionId,
     KnownExecutionErrorDto Exception,
-    List<LogEventDto> LogEvents) : IEvent, IHaveProcessExecutionId;
+    List<LogEventDto> TaskLogs) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId;

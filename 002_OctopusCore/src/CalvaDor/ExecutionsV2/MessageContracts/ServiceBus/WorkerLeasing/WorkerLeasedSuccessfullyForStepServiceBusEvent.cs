@@ -25,4 +25,4 @@ public record WorkerLeasedSuccessfullyForStepServiceBusEvent(
     ActionExecutionId ActionExecutionId,
     string ActionId,
     MachineId? DeploymentTargetOnBehalfOf,
-    List<LogEventDto> LogEvents) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId;
+    List<LogEventDto> TaskLogs) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId;

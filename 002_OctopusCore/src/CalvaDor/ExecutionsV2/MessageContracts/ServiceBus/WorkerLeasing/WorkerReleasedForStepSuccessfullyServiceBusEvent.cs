@@ -18,4 +18,4 @@ public record WorkerReleasedForStepSuccessfullyServiceBusEvent(
     ActionExecutionId ActionExecutionId,
     string ActionId,
     MachineId? DeploymentTargetOnBehalfOf,
-    List<LogEventDto> LogEvents) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId;
+    List<LogEventDto> TaskLogs) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId;

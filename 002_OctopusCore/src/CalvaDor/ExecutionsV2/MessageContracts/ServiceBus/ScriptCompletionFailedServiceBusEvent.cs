@@ -1,0 +1,25 @@
+using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
+using CalvaDor.MessageContracts.Features.Machines;
+using NServiceBus;
+using NodaTime;
+using Octopus.Common.MessageContracts.ServiceBus;
+using System.Collections.Generic;
+
+namespace CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
+
+/// <summary>
+/// A finished script could not be completed on its machine, with the error.
+/// </summary>
+public record ScriptCompletionFailedServiceBusEvent(
+    CalamariExecutionId CalamariExecutionId,
+    ScriptExecutionId ScriptExecutionId,
+    ProcessExecutionId ProcessExecutionId,
+    StepExecutionId StepExecutionId,
+    MachineExecutionId MachineExecutionId,
+    ActionExecutionId ActionExecutionId,
+    CalamariExecutionPhase CalamariExecutionPhase,
+    KnownExecutionErrorDto Error,
+    Instant CreatedAt,
+    string? ActionId,
+    MachineId? DeploymentTargetOnBehalfOf,
+    List<LogEventDto> TaskLogs) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId;

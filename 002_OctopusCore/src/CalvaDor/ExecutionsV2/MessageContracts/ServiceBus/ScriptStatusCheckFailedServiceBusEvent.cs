@@ -1,0 +1,26 @@
+using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
+using CalvaDor.MessageContracts.Features.Machines;
+using NServiceBus;
+using NodaTime;
+using Octopus.Common.MessageContracts.ServiceBus;
+using System.Collections.Generic;
+
+namespace CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
+
+/// <summary>
+/// The status of a script could not be read from its machine, with the error.
+/// </summary>
+public record ScriptStatusCheckFailedServiceBusEvent(
+    CalamariExecutionId CalamariExecutionId,
+    ScriptExecutionId ScriptExecutionId,
+    ProcessExecutionId ProcessExecutionId,
+    StepExecutionId StepExecutionId,
+    MachineExecutionId MachineExecutionId,
+    ActionExecutionId ActionExecutionId,
+    CalamariExecutionPhase CalamariExecutionPhase,
+    KnownExecutionErrorDto Error,
+    Instant CreatedAt,
+    string? ActionId,
+    MachineId? DeploymentTargetOnBehalfOf,
+    List<LogEventDto> TaskLogs,
+    CommandContextDto? ContextForNextCommand) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId;
