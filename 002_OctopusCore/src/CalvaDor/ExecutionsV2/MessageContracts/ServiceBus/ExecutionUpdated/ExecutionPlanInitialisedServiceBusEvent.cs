@@ -1,7 +1,6 @@
-using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.ExecutionUpdated;
 using NServiceBus;
 
-namespace CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
+namespace CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.ExecutionUpdated;
 
 /// <summary>
 /// A process execution's plan has been initialised and is to be persisted.
