@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.MessageContracts.Features.Machines;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartExecution;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.MessageContracts.Diagnostics;
@@ -23,4 +24,4 @@ public record CheckScriptStatusSideEffect(
     string? ActionId,
     MachineId? DeploymentTargetOnBehalfOf,
     CorrelationId TaskLogCorrelationId,
-    CommandContextDto? CommandContext) : ISideEffect, IHaveProcessExecutionId, IHaveStepExecutionId;
+    CommandContextDto? CommandContext) : ISideEffect, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId, ICanHaveActionExecutionId;

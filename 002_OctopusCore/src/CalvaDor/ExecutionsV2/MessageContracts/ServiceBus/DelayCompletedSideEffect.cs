@@ -10,4 +10,4 @@ public record DelayCompletedSideEffect(
     DelayExecutionId DelayExecutionId,
     ProcessExecutionId ProcessExecutionId,
     StepExecutionId StepExecutionId,
-    MachineExecutionId MachineExecutionId) : ISideEffect, IHaveProcessExecutionId, IHaveStepExecutionId;
+    MachineExecutionId MachineExecutionId) : ISideEffect, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId;

@@ -22,4 +22,4 @@ public record EmailCommand(
     string? CcTeamIds,
     string? BccAddresses,
     string? BccTeamIds,
-    string? Priority) : ICommand, IHaveProcessExecutionId, IHaveStepExecutionId;
+    string? Priority) : ICommand, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId;

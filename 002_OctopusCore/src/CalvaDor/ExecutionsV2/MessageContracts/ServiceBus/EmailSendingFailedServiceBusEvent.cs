@@ -12,4 +12,4 @@ public record EmailSendingFailedServiceBusEvent(
     ProcessExecutionId ProcessExecutionId,
     StepExecutionId StepExecutionId,
     MachineExecutionId MachineExecutionId,
-    KnownExecutionErrorDto Error) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId;
+    KnownExecutionErrorDto Error) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId;

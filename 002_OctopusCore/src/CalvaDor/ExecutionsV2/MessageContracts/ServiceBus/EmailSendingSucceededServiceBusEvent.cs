@@ -10,4 +10,4 @@ public record EmailSendingSucceededServiceBusEvent(
     EmailId EmailId,
     ProcessExecutionId ProcessExecutionId,
     StepExecutionId StepExecutionId,
-    MachineExecutionId MachineExecutionId) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId;
+    MachineExecutionId MachineExecutionId) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId;

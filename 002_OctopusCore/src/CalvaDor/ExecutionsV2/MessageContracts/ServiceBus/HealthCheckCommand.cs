@@ -21,4 +21,4 @@ public record HealthCheckCommand(
     string[] ExcludedMachines,
     CorrelationId TaskLogCorrelationId,
     TenantId? TenantId,
-    DeploymentEnvironmentId EnvironmentId) : ICommand, IHaveProcessExecutionId, IHaveStepExecutionId;
+    DeploymentEnvironmentId EnvironmentId) : ICommand, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId;

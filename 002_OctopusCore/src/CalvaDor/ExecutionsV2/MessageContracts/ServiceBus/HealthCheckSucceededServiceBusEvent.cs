@@ -10,4 +10,4 @@ public record HealthCheckSucceededServiceBusEvent(
     HealthCheckId HealthCheckId,
     ProcessExecutionId ProcessExecutionId,
     StepExecutionId StepExecutionId,
-    MachineExecutionId MachineExecutionId) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId;
+    MachineExecutionId MachineExecutionId) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId;

@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.MessageContracts.Features.Machines;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.MessageContracts.Features.Machines;
 using NServiceBus;
@@ -24,7 +25,7 @@ public record ScriptCancellationAttemptedServiceBusEventV2(
     CommandContextDto ContextForNextCommand,
     ProcessState ProcessState,
     int? ExitCode,
-    ScriptCancellationAttemptedServiceBusEventV2.OutputResponse Output) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId
+    ScriptCancellationAttemptedServiceBusEventV2.OutputResponse Output) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId, ICanHaveActionExecutionId
 {
     /// <summary>
     /// The task log entries written while the machine was asked, carried in <see cref="Output"/>.

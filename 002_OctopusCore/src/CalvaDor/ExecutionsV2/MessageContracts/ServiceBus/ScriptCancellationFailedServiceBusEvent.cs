@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.MessageContracts.Features.Machines;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.MessageContracts.Features.Machines;
 using NServiceBus;
@@ -20,4 +21,4 @@ public record ScriptCancellationFailedServiceBusEvent(
     KnownExecutionErrorDto Error,
     Instant CreatedAt,
     string? ActionId,
-    MachineId? DeploymentTargetOnBehalfOf) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId;
+    MachineId? DeploymentTargetOnBehalfOf) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId, ICanHaveActionExecutionId;

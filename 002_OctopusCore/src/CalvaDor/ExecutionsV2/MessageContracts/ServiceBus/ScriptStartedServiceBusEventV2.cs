@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.MessageContracts.Features.Machines;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.MessageContracts.Features.Machines;
 using NServiceBus;
@@ -25,7 +26,7 @@ public record ScriptStartedServiceBusEventV2(
     CommandContextDto ContextForNextCommand,
     ProcessState ProcessState,
     int? ExitCode,
-    ScriptStartedServiceBusEventV2.OutputResponse Output) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId
+    ScriptStartedServiceBusEventV2.OutputResponse Output) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId, ICanHaveActionExecutionId
 {
     /// <summary>
     /// The task log entries written while the machine was asked, carried in <see cref="Output"/>.

@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.MessageContracts.Features.Machines;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.MessageContracts.Features.Machines;
 using NServiceBus;
@@ -23,4 +24,4 @@ public record ScriptStatusCheckFailedServiceBusEvent(
     string? ActionId,
     MachineId? DeploymentTargetOnBehalfOf,
     List<LogEventDto> TaskLogs,
-    CommandContextDto? ContextForNextCommand) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId;
+    CommandContextDto? CommandContextUsedInFailedCommand) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId, ICanHaveActionExecutionId;

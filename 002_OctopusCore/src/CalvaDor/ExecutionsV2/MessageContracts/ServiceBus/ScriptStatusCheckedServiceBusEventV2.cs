@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.MessageContracts.Features.Machines;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.MessageContracts.Diagnostics;
 using CalvaDor.MessageContracts.Features.Machines;
@@ -27,7 +28,7 @@ public record ScriptStatusCheckedServiceBusEventV2(
     string? ActionId,
     MachineId? DeploymentTargetOnBehalfOf,
     CommandContextDto ContextForNextCommand,
-    ScriptStatusCheckedServiceBusEventV2.OutputResponse Output) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId
+    ScriptStatusCheckedServiceBusEventV2.OutputResponse Output) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId, ICanHaveActionExecutionId
 {
     /// <summary>
     /// The task log entries written while the machine was asked, carried in <see cref="Output"/>.

@@ -13,4 +13,4 @@ public record VerifyExecutionCompletedWithinTimeoutCommand(
     MachineExecutionId MachineExecutionId,
     ActionTimeoutExecutionId ActionTimeoutExecutionId,
     string PlannedActionId,
-    MachineId? DeploymentTargetOnBehalfOfId) : ICommand, IHaveProcessExecutionId, IHaveStepExecutionId;
+    MachineId? DeploymentTargetOnBehalfOfId) : ICommand, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId;

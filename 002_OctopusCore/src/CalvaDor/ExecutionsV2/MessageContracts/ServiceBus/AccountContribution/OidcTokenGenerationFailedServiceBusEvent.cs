@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.MessageContracts.Features.Machines;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using NServiceBus;
 using Octopus.Data.Model;
@@ -13,4 +14,4 @@ public record OidcTokenGenerationFailedServiceBusEvent(
     MachineExecutionId MachineExecutionId,
     StepExecutionId StepExecutionId,
     ActionExecutionId ActionExecutionId,
-    SensitiveString ErrorMessage) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId;
+    SensitiveString ErrorMessage) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId, ICanHaveActionExecutionId;

@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.MessageContracts.Features.Machines;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using NServiceBus;
 
@@ -11,4 +12,4 @@ public record OidcTokensGeneratedServiceBusEvent(
     MachineExecutionId MachineExecutionId,
     StepExecutionId StepExecutionId,
     ActionExecutionId ActionExecutionId,
-    OidcTokenRequestResultDto[] OidcTokenRequestResults) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId;
+    OidcTokenRequestResultDto[] OidcTokenRequestResults) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId, ICanHaveActionExecutionId;

@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.MessageContracts.Features.Machines;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using Octopus.ServiceBus.Abstractions;
 
@@ -11,4 +12,4 @@ public record RequestOidcTokensSideEffect(
     MachineExecutionId MachineExecutionId,
     StepExecutionId StepExecutionId,
     ActionExecutionId ActionExecutionId,
-    OidcTokenRequestDto[] OidcTokenRequests) : ISideEffect, IHaveProcessExecutionId, IHaveStepExecutionId;
+    OidcTokenRequestDto[] OidcTokenRequests) : ISideEffect, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId, ICanHaveActionExecutionId;

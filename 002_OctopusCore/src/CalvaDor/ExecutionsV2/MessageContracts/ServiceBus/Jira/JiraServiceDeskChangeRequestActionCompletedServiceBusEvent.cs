@@ -13,4 +13,4 @@ public record JiraServiceDeskChangeRequestActionCompletedServiceBusEvent(
     StepExecutionId StepExecutionId,
     MachineExecutionId MachineExecutionId,
     JiraExecutionId JiraExecutionId,
-    JiraDeploymentPublishResultDto JiraDeploymentPublishResult) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId;
+    JiraDeploymentPublishResultDto JiraDeploymentPublishResult) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId;

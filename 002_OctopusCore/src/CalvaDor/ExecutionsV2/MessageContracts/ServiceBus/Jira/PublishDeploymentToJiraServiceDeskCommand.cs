@@ -17,4 +17,4 @@ public record PublishDeploymentToJiraServiceDeskCommand(
     MachineExecutionId MachineExecutionId,
     JiraExecutionId JiraExecutionId,
     DeploymentId DeploymentId,
-    SensitiveString ServiceId) : ICommand, IHaveProcessExecutionId, IHaveStepExecutionId;
+    SensitiveString ServiceId) : ICommand, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId;

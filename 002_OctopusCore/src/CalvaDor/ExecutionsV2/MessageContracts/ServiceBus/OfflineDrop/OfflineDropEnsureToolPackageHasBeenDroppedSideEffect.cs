@@ -19,4 +19,4 @@ public record OfflineDropEnsureToolPackageHasBeenDroppedSideEffect(
     IDeploymentPackageVersion PackageVersion,
     string ExecutionDirectory,
     CorrelationId TaskLogCorrelationId,
-    string MutexName) : ISideEffect, IHaveProcessExecutionId, IHaveStepExecutionId;
+    string MutexName) : ISideEffect, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId;

@@ -14,4 +14,4 @@ public record OfflineDropOperationFailedServiceBusEvent(
     StepExecutionId StepExecutionId,
     MachineExecutionId MachineExecutionId,
     KnownExecutionErrorDto Error,
-    List<LogEventDto> TaskLogs) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId;
+    List<LogEventDto> TaskLogs) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId;

@@ -12,4 +12,4 @@ public record OfflineDropOperationSucceededServiceBusEvent(
     ProcessExecutionId ProcessExecutionId,
     StepExecutionId StepExecutionId,
     MachineExecutionId MachineExecutionId,
-    List<LogEventDto> TaskLogs) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId;
+    List<LogEventDto> TaskLogs) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId;

@@ -25,4 +25,4 @@ public record OfflineDropWriteCommandFilesSideEffect(
     string ResourceDirectory,
     List<OfflineDropCommandFileDto> CommandFiles,
     string ExecutionPowershellStatement,
-    string MutexName) : ISideEffect, IHaveProcessExecutionId, IHaveStepExecutionId;
+    string MutexName) : ISideEffect, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId;

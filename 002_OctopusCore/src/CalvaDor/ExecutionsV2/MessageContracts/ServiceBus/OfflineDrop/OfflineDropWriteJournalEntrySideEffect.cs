@@ -17,4 +17,4 @@ public record OfflineDropWriteJournalEntrySideEffect(
     MachineId DeploymentTargetId,
     OfflineDropJournalEntryDto OfflineDropJournalEntry,
     CorrelationId TaskLogCorrelationId,
-    string? ProjectExecutionsDirectory) : ISideEffect, IHaveProcessExecutionId, IHaveStepExecutionId;
+    string? ProjectExecutionsDirectory) : ISideEffect, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId;

@@ -12,4 +12,4 @@ public record OfflineDropWriteJournalEntrySucceededServiceBusEvent(
     ProcessExecutionId ProcessExecutionId,
     StepExecutionId StepExecutionId,
     MachineExecutionId MachineExecutionId,
-    List<LogEventDto> TaskLogs) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId;
+    List<LogEventDto> TaskLogs) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId;

@@ -16,4 +16,4 @@ public record OfflineDropWriteScriptFileSideEffect(
     string PlannedActionId,
     MachineId DeploymentTargetId,
     ScriptFile ScriptFile,
-    string FileName) : ISideEffect, IHaveProcessExecutionId, IHaveStepExecutionId;
+    string FileName) : ISideEffect, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId;

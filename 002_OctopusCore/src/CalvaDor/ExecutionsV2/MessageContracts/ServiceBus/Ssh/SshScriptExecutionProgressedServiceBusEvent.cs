@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.MessageContracts.Features.Machines;
 using System.Collections.Generic;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.MessageContracts.Diagnostics;
@@ -25,7 +26,7 @@ public record SshScriptExecutionProgressedServiceBusEvent(
     int Iteration,
     string? ActionId,
     MachineId? DeploymentTargetOnBehalfOf,
-    SshScriptExecutionProgressedServiceBusEvent.OutputResponse Output) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId
+    SshScriptExecutionProgressedServiceBusEvent.OutputResponse Output) : IEvent, IEventWithTaskLogs, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId, ICanHaveActionExecutionId
 {
     /// <summary>
     /// The task log entries written since the last report, carried in <see cref="Output"/>.

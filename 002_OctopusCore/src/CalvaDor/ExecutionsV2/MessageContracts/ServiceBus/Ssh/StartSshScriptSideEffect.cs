@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.MessageContracts.Features.Machines;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.PackageAcquisition;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ScriptFileSpec;
@@ -30,4 +31,4 @@ public record StartSshScriptSideEffect(
     string? ActionId,
     MachineId? DeploymentTargetOnBehalfOf,
     CorrelationId TaskLogCorrelationId,
-    StepwiseConfiguration ProgressUpdateConfiguration) : ISideEffect, IHaveStartExecuteScriptCommandData, IHaveProcessExecutionId, IHaveStepExecutionId;
+    StepwiseConfiguration ProgressUpdateConfiguration) : ISideEffect, IHaveStartExecuteScriptCommandData, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId, ICanHaveActionExecutionId;

@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.MessageContracts.Features.Machines;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using NServiceBus;
 
@@ -14,4 +15,4 @@ public record VerifySshScriptStillRunningCommand(
     StepExecutionId StepExecutionId,
     MachineExecutionId MachineExecutionId,
     ActionExecutionId ActionExecutionId,
-    int UpdatesReceivedCountSnapshot) : ICommand, IVerifyLongRunningOperationCommand, IHaveProcessExecutionId, IHaveStepExecutionId;
+    int UpdatesReceivedCountSnapshot) : ICommand, IVerifyLongRunningOperationCommand, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId, ICanHaveActionExecutionId;

@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.MessageContracts.Features.Machines;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartExecution;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ScriptFileSpec;
@@ -34,4 +35,4 @@ public record StartKubernetesScriptSideEffect(
     KubernetesImageConfigurationDto? KubernetesImageConfiguration,
     string? ServiceAccountName,
     KubernetesAgentAuthContext? AuthContext,
-    string? TargetPlatform) : ISideEffect, IStartScriptOnTentacleSideEffect, IHaveStartExecuteScriptCommandData, IHaveProcessExecutionId, IHaveStepExecutionId;
+    string? TargetPlatform) : ISideEffect, IStartScriptOnTentacleSideEffect, IHaveStartExecuteScriptCommandData, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId, ICanHaveActionExecutionId;

@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.MessageContracts.Features.Machines;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartExecution;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ScriptFileSpec;
@@ -29,4 +30,4 @@ public record StartScriptSideEffect(
     ScriptFileWithContent[] ScriptFiles,
     string? ActionId,
     MachineId? DeploymentTargetOnBehalfOf,
-    CorrelationId TaskLogCorrelationId) : ISideEffect, IStartScriptOnTentacleSideEffect, IHaveStartExecuteScriptCommandData, IHaveProcessExecutionId, IHaveStepExecutionId;
+    CorrelationId TaskLogCorrelationId) : ISideEffect, IStartScriptOnTentacleSideEffect, IHaveStartExecuteScriptCommandData, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId, ICanHaveActionExecutionId;

@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.MessageContracts.Features.Machines;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using NServiceBus;
 
@@ -12,4 +13,4 @@ public record VerifyStartScriptAtMostOnceWasSuccessfulCommand(
     ProcessExecutionId ProcessExecutionId,
     StepExecutionId StepExecutionId,
     MachineExecutionId MachineExecutionId,
-    ActionExecutionId ActionExecutionId) : ICommand, IHaveProcessExecutionId, IHaveStepExecutionId;
+    ActionExecutionId ActionExecutionId) : ICommand, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId, ICanHaveActionExecutionId;

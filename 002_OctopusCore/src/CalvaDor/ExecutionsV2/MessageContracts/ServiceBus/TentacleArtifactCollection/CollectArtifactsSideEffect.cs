@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.MessageContracts.Features.Machines;
 using System.Collections.Generic;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartExecution;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
@@ -25,4 +26,4 @@ public record CollectArtifactsSideEffect(
     MachineId? DeploymentTargetOnBehalfOf,
     CorrelationId? TaskLogCorrelationId,
     CommandContextDto? CommandContext,
-    List<CollectedArtifactDto> Artifacts) : ISideEffect, IHaveProcessExecutionId, IHaveStepExecutionId;
+    List<CollectedArtifactDto> Artifacts) : ISideEffect, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId, ICanHaveActionExecutionId;

@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.MessageContracts.Features.Machines;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.MessageContracts.Diagnostics;
 using CalvaDor.MessageContracts.Features.Machines;
@@ -21,4 +22,4 @@ public record ReleaseWorkerForStepSideEffect(
     ActionExecutionId ActionExecutionId,
     string ActionId,
     MachineId? DeploymentTargetOnBehalfOf,
-    CorrelationId TaskLogCorrelationId) : ISideEffect, IHaveProcessExecutionId, IHaveStepExecutionId;
+    CorrelationId TaskLogCorrelationId) : ISideEffect, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId, ICanHaveActionExecutionId;
