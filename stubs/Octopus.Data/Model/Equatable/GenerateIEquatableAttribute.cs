@@ -15,16 +15,3 @@ public sealed class GenerateIEquatableAttribute : Attribute
 public sealed class IncludeInEqualsAttribute : Attribute
 {
 }
-
-/// <summary>Makes equality compare (and hash) the member it is placed on with <typeparamref name="TComparer"/>.</summary>
-[AttributeUsage(AttributeTargets.Property | AttributeTargets.Field, Inherited = true, AllowMultiple = false)]
-public sealed class EqualityComparerAttribute<TComparer, T> : Attribute where TComparer : IStaticEqualityComparer<T>
-{
-}
-
-/// <summary>Equality and hashing of <typeparamref name="T"/> as static members, so a comparer is named by its type alone.</summary>
-public interface IStaticEqualityComparer<T>
-{
-    static abstract bool Equals(T? x, T? y);
-    static abstract int GetHashCode(T obj);
-}
