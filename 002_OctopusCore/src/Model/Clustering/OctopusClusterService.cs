@@ -360,7 +360,7 @@ namespace Octopus.Core.Model.Clustering
                 .Where(t => t.State == ServerTaskState.Running || t.State == ServerTaskState.Queued)
                 .ToListAsync(cancellationToken);
 
-            var sagaTaskNames = sagaServerTaskNames.GetSagaTaskNames();
+            var sagaTaskNames = sagaServerTaskNames.GetNames();
             // Saga tasks are excluded by name, so they stay as they are even when their node is
             // gone.
             var notSagaTasks = runningTasks.Where(t => !sagaTaskNames.Contains(t.Name));
