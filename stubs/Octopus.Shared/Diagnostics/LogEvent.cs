@@ -1,5 +1,6 @@
 // Stand-in for the Octopus.Shared library (outside code that no registry here serves): written from this program's calls.
 using Octopus.Diagnostics;
+using Octopus.Shared.Util;
 
 namespace Octopus.Shared.Diagnostics;
 
@@ -31,28 +32,6 @@ public class LogEvent
 
 public static class ExceptionExtensions
 {
-    /// <summary>The exception that matters: the single inner exception of aggregate, reflection and type-initializer wrappers.</summary>
-    public static Exception UnpackFromContainers(this Exception error)
-    {
-        while (true)
-        {
-            switch (error)
-            {
-                case AggregateException aggregate when aggregate.InnerExceptions.Count == 1:
-                    error = aggregate.InnerExceptions[0];
-                    continue;
-                case System.Reflection.TargetInvocationException { InnerException: not null } invocation:
-                    error = invocation.InnerException;
-                    continue;
-                case TypeInitializationException { InnerException: not null } initialization:
-                    error = initialization.InnerException;
-                    continue;
-                default:
-                    return error;
-            }
-        }
-    }
-
     /// <summary>The message of the exception and of each inner one, with the stack traces unless asked not to.</summary>
     public static string PrettyPrint(this Exception error, bool printStackTrace = true)
     {

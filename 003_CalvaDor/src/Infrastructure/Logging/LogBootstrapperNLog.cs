@@ -52,7 +52,7 @@ namespace CalvaDor.Infrastructure.Logging
                 LogManager.LoadConfiguration(config);
 
                 // Initialize the NLogAppender, so that legacy log messages will be delivered to NLog
-                Shared.Diagnostics.Log.AddAppender(new NLogAppender());
+                Octopus.Shared.Diagnostics.Log.AddAppender(new NLogAppender());
 
                 AssertLoggingConfigurationIsCorrect();
             }
