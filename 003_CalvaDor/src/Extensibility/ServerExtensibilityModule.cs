@@ -105,7 +105,7 @@ namespace CalvaDor.Extensibility
             // up classes such as JiraServiceDeskApiService. Each is registered under every
             // interface it implements, with a new instance per resolve.
             builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypesInThisRepository
-                    .Where(t => t.Assembly == ThisAssembly && t.IsAssignableTo<ApiImplementations.IExtensionApiImplementation>()))
+                    .Where(t => t.Assembly == ThisAssembly && t.IsAssignableTo<ApiImplementations.IExtensionApiImplementation>()).ToArray())
                 .AsImplementedInterfaces()
                 .InstancePerDependency();
         }
@@ -134,7 +134,7 @@ namespace CalvaDor.Extensibility
                 assemblies.Contains(t.Assembly) && t.IsAssignableTo<RegistersEndpoints>());
             // One instance per lifetime scope, resolvable both as RegistersEndpoints and as its
             // concrete type.
-            builder.RegisterTypes(types).As<RegistersEndpoints>().AsSelf().InstancePerLifetimeScope();
+            builder.RegisterTypes(types.ToArray()).As<RegistersEndpoints>().AsSelf().InstancePerLifetimeScope();
         }
     }
 }

@@ -104,7 +104,7 @@ namespace CalvaDor.Orchestration
             // Every non-abstract ITaskController in this repository is picked up by scanning and
             // registered under its own concrete type only. A new controller needs no line here,
             // but it must be resolved by its class, not by ITaskController.
-            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypesInThisRepository.Where(t => t.IsAssignableTo<ITaskController>())).AsSelf().InstancePerDependency();
+            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypesInThisRepository.Where(t => t.IsAssignableTo<ITaskController>()).ToArray()).AsSelf().InstancePerDependency();
             builder.RegisterType<TransientErrorDetectionExecutor>().As<ITransientErrorDetectionExecutor>().InstancePerDependency();
             builder.RegisterType<LetsEncryptWrapper>().As<ILetsEncryptWrapper>().InstancePerDependency();
             builder.RegisterType<NodeMaintenanceModeHelper>().As<INodeMaintenanceModeHelper>().InstancePerDependency();
@@ -210,7 +210,7 @@ namespace CalvaDor.Orchestration
                 .As<IBuiltInWorkerPackageDownloader>();
 
             // System integrity checks
-            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => typeof(ServerTasks.SystemIntegrityCheck.ISystemIntegrityCheck).IsAssignableFrom(t)))
+            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => typeof(ServerTasks.SystemIntegrityCheck.ISystemIntegrityCheck).IsAssignableFrom(t)).ToArray())
                 .As<ServerTasks.SystemIntegrityCheck.ISystemIntegrityCheck>()
                 .InstancePerDependency();
 
@@ -299,7 +299,7 @@ namespace CalvaDor.Orchestration
             builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypesInThisRepository
                     .Where(t => t.IsAssignableTo<IConvertServiceMessageToCommand>() &&
                                 t.GetInterfaces().Any(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IConvertServiceMessageToCommand<,>))
-                    ))
+                    ).ToArray())
                 .AsClosedTypesOf(typeof(IConvertServiceMessageToCommand<,>))
                 .As<IConvertServiceMessageToCommand>()
                 .InstancePerDependency();

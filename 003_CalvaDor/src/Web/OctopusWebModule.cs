@@ -39,7 +39,7 @@ using Octopus.Upgraders;
 
 namespace CalvaDor.Web
 {
-    public class OctopusWebModule : Module
+    public class OctopusWebModule : Autofac.Module
     {
         protected override void Load(ContainerBuilder builder)
         {

@@ -137,7 +137,7 @@ namespace CalvaDor.Infrastructure.MessageBus
             // as each closed interface and as itself, one per lifetime scope.
             builder.RegisterTypes(types.Where(t => t.GetInterfaces().Any(i =>
                                 i.IsGenericType &&
-                                i.GetGenericTypeDefinition() == typeof(IEventuallyHandleEvent<>))))
+                                i.GetGenericTypeDefinition() == typeof(IEventuallyHandleEvent<>))).ToArray())
                        .AsClosedTypesOf(typeof(IEventuallyHandleEvent<>))
                        .AsSelf()
                        .InstancePerLifetimeScopeOnly();
@@ -145,14 +145,14 @@ namespace CalvaDor.Infrastructure.MessageBus
             // Same scan for handlers that run on every node rather than on one.
             builder.RegisterTypes(types.Where(t => t.GetInterfaces().Any(i =>
                                 i.IsGenericType &&
-                                i.GetGenericTypeDefinition() == typeof(IEventuallyHandleEventOnEveryNode<>))))
+                                i.GetGenericTypeDefinition() == typeof(IEventuallyHandleEventOnEveryNode<>))).ToArray())
                        .AsClosedTypesOf(typeof(IEventuallyHandleEventOnEveryNode<>))
                        .AsSelf()
                        .InstancePerLifetimeScopeOnly();
 
             // Middleware types are registered as themselves so UseMiddleware<T> can resolve them
             // inside each handler scope.
-            builder.RegisterTypes(types.Where(t => t.IsAssignableTo<IMessageBusMiddleware>())).AsSelf().InstancePerLifetimeScopeOnly();
+            builder.RegisterTypes(types.Where(t => t.IsAssignableTo<IMessageBusMiddleware>()).ToArray()).AsSelf().InstancePerLifetimeScopeOnly();
             builder.RegisterType<ServiceBrokerStatusChecker>().As<IServiceBrokerStatusChecker>().InstancePerRootLifetimeScope();
         }
     }

@@ -38,7 +38,7 @@ namespace CalvaDor.Infrastructure.OpenTelemetry
             // Every non-abstract producer type is registered once per root scope, resolvable by
             // its own type or as IMetricProducer.
             builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes
-                    .Where(t => t.IsAssignableTo<IMetricProducer>()))
+                    .Where(t => t.IsAssignableTo<IMetricProducer>()).ToArray())
                 .AsSelf()
                 .As<IMetricProducer>()
                 .InstancePerRootLifetimeScope();

@@ -23,12 +23,12 @@ public class PipelineSelectorModule : Module
         builder.RegisterType<PreventExecutionOnV2PipelineWhenAnAnomalyExists>().As<IPreventExecutionOnV2PipelineWhenAnAnomalyExists>().InstancePerLifetimeScope();
         // Every non-abstract anomaly rule in the repository is registered both under the rule
         // interface and as its own type, so all of them resolve together as a collection.
-        builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypesInThisRepository.Where(t => t.IsAssignableTo<IDetectServerTaskExecutionAnomalyRule>())).As<IDetectServerTaskExecutionAnomalyRule>().AsSelf().InstancePerLifetimeScope();
+        builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypesInThisRepository.Where(t => t.IsAssignableTo<IDetectServerTaskExecutionAnomalyRule>()).ToArray()).As<IDetectServerTaskExecutionAnomalyRule>().AsSelf().InstancePerLifetimeScope();
         // Registered without a scope, so each resolution gets a new instance.
         builder.RegisterType<DetectAllServerTaskExecutionAnomaliesPipeline>().As<IDetectAllServerTaskExecutionAnomaliesPipeline>();
         // Compatibility rules are registered only under their interface, so a rule cannot be
         // resolved by its concrete type.
-        builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypesInThisRepository.Where(t => t.IsAssignableTo<IV2PipelineCompatibilityRule>())).AssignableTo<IV2PipelineCompatibilityRule>().As<IV2PipelineCompatibilityRule>().InstancePerLifetimeScope();
+        builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypesInThisRepository.Where(t => t.IsAssignableTo<IV2PipelineCompatibilityRule>()).ToArray()).AssignableTo<IV2PipelineCompatibilityRule>().As<IV2PipelineCompatibilityRule>().InstancePerLifetimeScope();
         // A single instance shared by the root scope, so any state it keeps lives as long as the
         // container.
         builder.RegisterType<KnownVariableDetector>().InstancePerRootLifetimeScope().As<IKnownVariableDetector>();

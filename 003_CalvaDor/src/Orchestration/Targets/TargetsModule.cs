@@ -99,7 +99,7 @@ namespace CalvaDor.Orchestration.Targets
             // All scanned tools share one service type, so resolving a single IDeploymentTool
             // returns the last one registered. Callers wanting every tool should resolve
             // IEnumerable<IDeploymentTool>.
-            builder.RegisterTypes(deploymentToolsToRegister).As<IDeploymentTool>()
+            builder.RegisterTypes(deploymentToolsToRegister.ToArray()).As<IDeploymentTool>()
                 .InstancePerRootLifetimeScope();
 
             builder.RegisterType<BundledPackageStoreCache>()

@@ -1,3 +1,4 @@
+using Autofac;
 using Octopus.Core.DynamicWorkerPool;
 using Octopus.Core.Infrastructure.AssemblyScanning;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch;
@@ -33,7 +34,7 @@ namespace CalvaDor.Orchestration.Workers
 
             // Every concrete leaser in this assembly is registered per dependency, so each factory
             // call builds a new leaser for its pool.
-            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.Assembly == typeof(WorkersModule).Assembly && t.IsAssignableTo<IWorkerLeaser>()))
+            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.Assembly == typeof(WorkersModule).Assembly && t.IsAssignableTo<IWorkerLeaser>()).ToArray())
                 .AsSelf()
                 .As<IWorkerLeaser>()
                 .InstancePerDependency();

@@ -13,7 +13,7 @@ namespace CalvaDor.Web.Routes
     /// Autofac module that registers every route type for injection, each scoped per lifetime scope
     /// so one request shares instances.
     /// </summary>
-    public class RoutesModule : Module
+    public class RoutesModule : Autofac.Module
     {
         protected override void Load(ContainerBuilder builder)
         {

@@ -246,7 +246,7 @@ namespace CalvaDor.ExecutionsV2.Infrastructure.ExecutionEndpoints
         }
     }
 
-    public class LongRunningNetworkBoundAtMostOnceConfiguredEndpointModule : Module
+    public class LongRunningNetworkBoundAtMostOnceConfiguredEndpointModule : Autofac.Module
     {
         protected override void Load(ContainerBuilder builder)
         {

@@ -77,7 +77,7 @@ public class DeploymentModule : Autofac.Module
         // StepPackageDeploymentActionDefinitionAdapter is excluded from the scan, so this module
         // never registers it.
         builder
-            .RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.IsAssignableTo<IDeploymentActionDefinition>() && t != typeof(StepPackageDeploymentActionDefinitionAdapter)))
+            .RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.IsAssignableTo<IDeploymentActionDefinition>() && t != typeof(StepPackageDeploymentActionDefinitionAdapter)).ToArray())
             .AsSelf()
             .As<IDeploymentActionDefinition>()
             .InstancePerRootLifetimeScope();
@@ -89,7 +89,7 @@ public class DeploymentModule : Autofac.Module
         // "Octopus.Migrator" are skipped, and the null-conditional check keeps types with no
         // namespace in the scan.
         builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.IsAssignableTo<IActionHandler>() && t != typeof(StepPackageStepActionHandler) && t != typeof(StepPackageDeploymentTargetHealthCheckActionHandler)
-                                                                                  && t != typeof(StepPackageDeploymentTargetDiscoveryActionHandler) && t.Namespace?.StartsWith("Octopus.Migrator") != true))
+                                                                                  && t != typeof(StepPackageDeploymentTargetDiscoveryActionHandler) && t.Namespace?.StartsWith("Octopus.Migrator") != true).ToArray())
             .AsSelf()
             .As<IActionHandler>()
             .InstancePerLifetimeScopeOnly();
@@ -116,12 +116,12 @@ public class DeploymentModule : Autofac.Module
         // registered as service interfaces, so callers have to ask for the class itself. Each
         // resolve creates a new instance.
         builder
-            .RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.IsAssignableTo<IServerActionHandler>()))
+            .RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.IsAssignableTo<IServerActionHandler>()).ToArray())
             .AsSelf()
             .InstancePerDependency();
 
         builder
-            .RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.IsAssignableTo<ITargetActionHandler>()))
+            .RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.IsAssignableTo<ITargetActionHandler>()).ToArray())
             .AsSelf()
             .InstancePerDependency();
 

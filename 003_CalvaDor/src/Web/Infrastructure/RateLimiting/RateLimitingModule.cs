@@ -16,7 +16,7 @@ namespace CalvaDor.Web.Infrastructure.RateLimiting
         protected override void Load(ContainerBuilder builder)
         {
             base.Load(builder);
-            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.IsAssignableTo<IRateLimitingBucket>()))
+            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.IsAssignableTo<IRateLimitingBucket>()).ToArray())
                 .As<IRateLimitingBucket>().InstancePerRootLifetimeScope();
             builder.Register(c =>
                 {

@@ -28,7 +28,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers
             // Registers every concrete IPlannedStepController in this assembly, keyed by its type
             // name. Renaming a controller class changes its key.
             builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypesInThisRepository
-                                                  .Where(t => t.Assembly == ThisAssembly && t.IsAssignableTo<IPlannedStepController>()))
+                                                  .Where(t => t.Assembly == ThisAssembly && t.IsAssignableTo<IPlannedStepController>()).ToArray())
                    .Keyed<IPlannedStepController>(type => type.Name)
                    .InstancePerDependency();
 

@@ -87,7 +87,7 @@ public class StepPackagesModule : Module
         // Every non-abstract scanned type implementing the mapper interface is registered, so a
         // new mapper needs no change here.
         builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes
-                .Where(t => t.IsAssignableTo<IStepPackageReplacementActionMapper>()))
+                .Where(t => t.IsAssignableTo<IStepPackageReplacementActionMapper>()).ToArray())
             .As<IStepPackageReplacementActionMapper>()
             .InstancePerDependency();
 

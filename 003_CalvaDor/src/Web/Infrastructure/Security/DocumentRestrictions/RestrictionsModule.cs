@@ -17,7 +17,7 @@ using Octopus.Data.Model;
 
 namespace CalvaDor.Web.Infrastructure.Security.DocumentRestrictions
 {
-    public class RestrictionsModule : Module
+    public class RestrictionsModule : Autofac.Module
     {
         public static IEnumerable<Assembly> AssembliesThatProvideDocumentTypes => ExtensionAssemblies.GetAll().Select(ea => ea.Item1)
             .Union(new[] {typeof(Core.Model.Projects.Project).Assembly});
