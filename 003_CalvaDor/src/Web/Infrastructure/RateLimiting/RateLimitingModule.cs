@@ -1,7 +1,6 @@
 using System.Linq;
 using Autofac;
 using Octopus.Core.Infrastructure.AssemblyScanning;
-using Octopus.Core.IoC;
 using CalvaDor.Web.Infrastructure.RateLimiting.Buckets;
 using Octopus.Shared.Configuration.EnvironmentVariableMappings;
 
