@@ -1,7 +1,6 @@
 using System.Linq;
 using Autofac;
 using Octopus.Core.Infrastructure.AssemblyScanning;
-using Octopus.Core.IoC;
 using CalvaDor.Web.Infrastructure.RateLimiting.Buckets;
 using Octopus.Shared.Configuration.EnvironmentVariableMappings;
 
@@ -16,7 +15,7 @@ namespace CalvaDor.Web.Infrastructure.RateLimiting
         protected override void Load(ContainerBuilder builder)
         {
             base.Load(builder);
-            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.IsAssignableTo<IRateLimitingBucket>()))
+            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.IsAssignableTo<IRateLimitingBucket>()).ToArray())
                 .As<IRateLimitingBucket>().InstancePerRootLifetimeScope();
             builder.Register(c =>
                 {
