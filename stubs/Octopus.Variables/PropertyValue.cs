@@ -30,5 +30,6 @@ namespace Octopus.Variables
 
         public override string ToString() => Value;
         public PropertyValue Clone() => new(Value, IsSensitive);
+        public PropertyValue DeepClone() => Clone();
     }
 }

@@ -361,7 +361,7 @@ namespace Octopus.Core.Model
         /// Keep this list in step with the suffixes produced by ExpandVariable; the sensitive flags
         /// here differ from it for PrivateKey and PrivateKeyPem.
         /// </summary>
-        public IReadOnlyList<(string Key, bool IsSensitive)> GetVariableReferencePropertiesToExpand(VariableType variableType)
+        public IReadOnlyList<(string name, bool isSensitive)> GetVariableReferencePropertiesToExpand(VariableType variableType)
         {
             if (variableType != ExpandableVariableType)
                 throw new InvalidOperationException($"Can only expand variables for type {ExpandableVariableType}");

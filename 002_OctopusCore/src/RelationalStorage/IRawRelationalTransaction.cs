@@ -22,6 +22,15 @@ public interface IRawRelationalTransaction : IDisposable
     List<TDocument> LoadManyRequired<TDocument, TKey>(IEnumerable<TKey> ids) where TDocument : class, IId<TKey>;
     List<TDocument> LoadManyRequired<TDocument, TKey>(params TKey[] ids) where TDocument : class, IId<TKey>;
     Task<List<TDocument>> LoadManyRequiredAsync<TDocument, TKey>(IEnumerable<TKey> ids, CancellationToken cancellationToken) where TDocument : class, IId<TKey>;
+
+    // The string-key overloads forward with TKey set to string, as on IReadQueryExecutor.
+    TDocument? Load<TDocument>(string id) where TDocument : class, IId<string> => Load<TDocument, string>(id);
+    Task<TDocument?> LoadAsync<TDocument>(string id, CancellationToken cancellationToken) where TDocument : class, IId<string> => LoadAsync<TDocument, string>(id, cancellationToken);
+    List<TDocument> LoadMany<TDocument>(params string[] ids) where TDocument : class, IId<string> => LoadMany<TDocument, string>(ids);
+    List<TDocument> LoadMany<TDocument>(IEnumerable<string> ids) where TDocument : class, IId<string> => LoadMany<TDocument, string>(ids);
+    TDocument LoadRequired<TDocument>(string id) where TDocument : class, IId<string> => LoadRequired<TDocument, string>(id);
+    Task<TDocument> LoadRequiredAsync<TDocument>(string id, CancellationToken cancellationToken) where TDocument : class, IId<string> => LoadRequiredAsync<TDocument, string>(id, cancellationToken);
+
     IQueryable<TDocument> Query<TDocument>() where TDocument : class, ICanBePersisted;
     IQueryable<TDocument> QueryFromSql<TDocument>(FormattableString sql) where TDocument : class, ICanBePersisted;
 

@@ -4,6 +4,7 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Octopus.Diagnostics;
 using Octopus.Versioning;
+using Octopus.Versioning.Semver;
 
 namespace Octopus.Core.RelationalStorage
 {

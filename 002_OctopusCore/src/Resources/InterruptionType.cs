@@ -6,5 +6,9 @@ namespace Octopus.Core.Resources;
 public enum InterruptionType
 {
     ManualIntervention,
-    GuidedFailure
+    GuidedFailure,
+    Guidance,
+    ArgoCDApplicationSync,
+    PullRequestCompletion,
+    ManualValidationGatedPullRequest
 }

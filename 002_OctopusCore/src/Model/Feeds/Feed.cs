@@ -21,6 +21,8 @@ using Octopus.Core.Model.GitHub;
 using Octopus.Core.Model.Helm;
 using Octopus.Core.Model.Maven;
 using Octopus.Core.Model.NuGet;
+using Octopus.Core.Model.Npm;
+using Octopus.Core.Model.Oci;
 using Octopus.Core.Model.S3;
 using Octopus.Core.Model.GcsStorage;
 

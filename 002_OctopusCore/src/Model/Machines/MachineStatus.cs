@@ -8,6 +8,9 @@ namespace Octopus.Core.Model.Machines
         Healthy,
         HasWarnings,
         Unhealthy,
-        Unavailable
+        Unavailable,
+        Online,
+        NeedsUpgradeCheck,
+        CalamariNotFound
     }
 }

@@ -7,6 +7,7 @@ using Microsoft.EntityFrameworkCore.Storage;
 using Octopus.Diagnostics.OpenTelemetry;
 using Octopus.Data.Model;
 using Octopus.Core.Model;
+using Octopus.Core.Persistence.Database.EntityFramework;
 using Octopus.Core.Persistence.Database.Functions;
 using Octopus.Core.Persistence.Database.Interceptors;
 using Octopus.Core.Persistence.Database.ValueConverters;

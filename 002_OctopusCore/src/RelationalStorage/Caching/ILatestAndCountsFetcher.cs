@@ -20,16 +20,16 @@ namespace Octopus.Core.RelationalStorage.Caching
         /// The two- and three-type overloads fetch several tables in one call. Results come back as
         /// a tuple in the same order as the type parameters.
         /// </summary>
-        Task<(LatestAndCountsForPartitions<T1Model> t1, LatestAndCountsForPartitions<T2Model> t2)>
+        Task<(LatestAndCountsForPartitions<T1Model> FirstQueryLatestAndCounts, LatestAndCountsForPartitions<T2Model> SecondQueryLatestAndCounts)>
             GetLatestAndCounts<T1Model, T1Key, T2Model, T2Key>(OctopusDbContext dbContext,
                 SpacePartitionsDefinition partitions,
                 CancellationToken cancellationToken)
             where T1Model : class, ICanBeFullTableCached<T1Key>
             where T2Model : class, ICanBeFullTableCached<T2Key>;
 
-        Task<(LatestAndCountsForPartitions<T1Model> t1,
-            LatestAndCountsForPartitions<T2Model> t2,
-            LatestAndCountsForPartitions<T3Model> t3)>
+        Task<(LatestAndCountsForPartitions<T1Model> FirstQueryLatestAndCounts,
+            LatestAndCountsForPartitions<T2Model> SecondQueryLatestAndCounts,
+            LatestAndCountsForPartitions<T3Model> ThirdQueryLatestAndCounts)>
             GetLatestAndCounts<T1Model, T1Key, T2Model, T2Key, T3Model, T3Key>(OctopusDbContext dbContext,
                 SpacePartitionsDefinition partitions,
                 CancellationToken cancellationToken)
