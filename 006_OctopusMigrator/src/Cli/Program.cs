@@ -74,7 +74,7 @@ namespace Octopus.Migrator.Cli
             RegisterTinyTypeConverters();
             var result = await new Program(args).Run(LogBootstrapper.Teardown);
             LogBootstrapper.Teardown();
-            return result.ExitCode;
+            return result.Item1;
         }
 
         /// <summary>
