@@ -38,7 +38,7 @@ namespace Octopus.Core.Model.Helm
         public override PackageAcquisitionLocation[] PackageAcquisitionLocationOptions => new[]
         {
             PackageAcquisitionLocation.ExecutionTarget,
-            PackageAcquisitionLocation.CalvaDor,
+            PackageAcquisitionLocation.Server,
             PackageAcquisitionLocation.NotAcquired
         };
 

@@ -14,9 +14,9 @@ public
 #endif
     record DashboardResourceSourceData
     (
-        IReadOnlyList<(Project Project, ReferenceCollection<DeploymentEnvironmentId> EnvironmentIds)> ProjectsWithEnvironmentIds,
+        IReadOnlyList<(Project project, ReferenceCollection<DeploymentEnvironmentId> environmentIds)> ProjectsWithEnvironmentIds,
         IReadOnlyList<StaticDeploymentEnvironment> Environments,
-        IReadOnlyList<(ProjectGroup ProjectGroup, ReferenceCollection<DeploymentEnvironmentId> EnvironmentIds)> ProjectGroupsWithEnvironmentIds,
-        IReadOnlyList<(Model.Tenants.Tenant Tenant, ReferenceCollection Projects)> Tenants,
+        IReadOnlyList<(ProjectGroup projectGroup, ReferenceCollection<DeploymentEnvironmentId> environmentIds)> ProjectGroupsWithEnvironmentIds,
+        IReadOnlyList<(Model.Tenants.Tenant tenant, ReferenceCollection tenantTags)> Tenants,
         IReadOnlyList<DashboardItem> DashboardItems
     );

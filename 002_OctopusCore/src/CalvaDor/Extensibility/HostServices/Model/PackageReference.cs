@@ -17,10 +17,11 @@ public class PackageReference
     }
 
     /// <summary>
-    /// A primary package from no feed yet, under a new id.
+    /// The primary package under the given reference id (a new id when none is given), with no
+    /// package or feed chosen yet.
     /// </summary>
-    public PackageReference(string packageId)
-        : this(packageId, null!, string.Empty)
+    public PackageReference(string id)
+        : this(string.IsNullOrEmpty(id) ? Guid.NewGuid().ToString() : id, string.Empty, string.Empty, null!, string.Empty)
     {
     }
 
