@@ -39,7 +39,7 @@ public class AccountValidator : AbstractValidator<SpaceAccount>, IDocumentValida
         // before the standard rules run.
         var errors = contributedValidators
             .Where(v => v.CanValidateInstancesOfType(instance.Details.GetType()))
-            .SelectMany(x => x.Validate(instance.Details).Errors);
+            .SelectMany(x => x.Validate(new ValidationContext<object>(instance.Details)).Errors);
         result.Errors.AddRange(errors);
 
         // Returning true lets the Name, Slug and TenantIds rules still run after contributed

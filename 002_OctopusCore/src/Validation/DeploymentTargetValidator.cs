@@ -79,7 +79,7 @@ namespace Octopus.Core.Validation
 
             // Validators whose type does not match the endpoint are skipped; if none match, only
             // the base failures remain.
-            var endpointValidation = validators.Where(v => v.CanValidateInstancesOfType(currentDeploymentTarget.Endpoint.GetType())).SelectMany(x => x.Validate(currentDeploymentTarget.Endpoint).Errors);
+            var endpointValidation = validators.Where(v => v.CanValidateInstancesOfType(currentDeploymentTarget.Endpoint.GetType())).SelectMany(x => x.Validate(new ValidationContext<object>(currentDeploymentTarget.Endpoint)).Errors);
             return new ValidationResult(baseValidations.Concat(endpointValidation));
         }
     }

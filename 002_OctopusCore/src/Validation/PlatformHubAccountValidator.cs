@@ -44,7 +44,7 @@ namespace Octopus.Core.Validation
             var errors =
                 contributedValidators
                     .Where(v => v.CanValidateInstancesOfType(instance.Details.GetType()))
-                    .SelectMany(x => x.Validate(instance.Details).Errors);
+                    .SelectMany(x => x.Validate(new ValidationContext<object>(instance.Details)).Errors);
 
             result.Errors.AddRange(errors);
 

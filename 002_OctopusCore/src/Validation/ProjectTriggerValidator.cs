@@ -61,7 +61,7 @@ namespace Octopus.Core.Validation
             // may be checked by several validators; when none match, no failures are added.
             return filterValidators
                 .Where(v => v.CanValidateInstancesOfType(filter.GetType()))
-                .SelectMany(x => x.Validate(filter).Errors);
+                .SelectMany(x => x.Validate(new ValidationContext<object>(filter)).Errors);
         }
 
         IEnumerable<ValidationFailure> ValidateTriggerAction(TriggerAction action)
@@ -73,7 +73,7 @@ namespace Octopus.Core.Validation
 
             return actionValidators
                 .Where(v => v.CanValidateInstancesOfType(action.GetType()))
-                .SelectMany(x => x.Validate(action).Errors);
+                .SelectMany(x => x.Validate(new ValidationContext<object>(action)).Errors);
         }
     }
 }
