@@ -8,6 +8,7 @@ using Octopus.Core.Infrastructure.Persistence.RetryPolicies;
 using Octopus.Core.RelationalStorage;
 using Octopus.Diagnostics.OpenTelemetry;
 using Serilog;
+using static Octopus.Core.Threading.Barrier;
 
 namespace Octopus.Core.Infrastructure.MessageBus.Transports.SqlServer
 {

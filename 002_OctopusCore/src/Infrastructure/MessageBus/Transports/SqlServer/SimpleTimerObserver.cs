@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using Serilog;
+using static Octopus.Core.Threading.Barrier;
 
 namespace Octopus.Core.Infrastructure.MessageBus.Transports.SqlServer
 {

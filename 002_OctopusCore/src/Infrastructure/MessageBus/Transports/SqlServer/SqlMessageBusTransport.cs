@@ -13,7 +13,7 @@ using Octopus.Core.Persistence.Database.Functions.Relational.Queryable;
 using Octopus.Core.Persistence.DatabaseContexts.MessageBus;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.ShouldNeverHappen;
-using Octopus.Core.Threading.Barrier;
+using static Octopus.Core.Threading.Barrier;
 using Octopus.Core.Util;
 using Octopus.Diagnostics.OpenTelemetry;
 using Octopus.Time;
