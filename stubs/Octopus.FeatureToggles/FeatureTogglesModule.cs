@@ -20,6 +20,7 @@ public class FeatureTogglesModule : Module
     {
         builder.RegisterType<EnvironmentInstanceFeatureToggleSource>().As<IInstanceFeatureToggleSource>().SingleInstance().IfNotRegistered(typeof(IInstanceFeatureToggleSource));
         builder.RegisterType<EnvironmentOctopusFeatureToggleSource>().As<IOctopusFeatureToggleSource>().SingleInstance().IfNotRegistered(typeof(IOctopusFeatureToggleSource));
+        builder.RegisterType<FeatureToggleInitialization>().As<IFeatureToggleInitialization>().InstancePerLifetimeScope();
 
         Type[] kinds = [typeof(InstanceFeatureToggle), typeof(EnvironmentVariableOnlyFeatureToggle), typeof(RuntimeFeatureToggle), typeof(OctopusFeatureToggle)];
         foreach (var type in types.Where(t => t is { IsClass: true, IsAbstract: false, IsGenericTypeDefinition: false }))

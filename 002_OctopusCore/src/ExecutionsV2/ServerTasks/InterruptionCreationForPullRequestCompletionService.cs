@@ -110,7 +110,7 @@ public class InterruptionCreationForPullRequestCompletionService
             spaceId,
             id,
             actionName,
-            InterruptionType.PullRequest,
+            InterruptionType.PullRequestCompletion,
             taskLog.CorrelationId,
             serverTaskId.Value);
 

@@ -7,7 +7,6 @@ using Octopus.Common.MessageContracts.ServiceBus;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.ExecutionsV2.MessageContracts;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
-using CalvaDor.ExecutionsV2.MessageContracts.Tentacle;
 using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.ExecutionEnvironments;
@@ -39,7 +38,6 @@ using Octopus.Core.Model.Variables;
 using Octopus.Core.Extensions;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Tasks;
-using CalvaDor.ExecutionsV2.MessageContracts.Actions;
 using Octopus.Variables.StepStatuses.Extensions;
 
 namespace CalvaDor.ExecutionsV2.Model

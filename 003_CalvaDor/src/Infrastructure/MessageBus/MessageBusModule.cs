@@ -16,6 +16,7 @@ using Octopus.Core.Modules;
 using Octopus.Core.Security;
 using Octopus.Core.Spaces;
 using Octopus.Core.Threading;
+using static Octopus.Core.Threading.Barrier;
 using CalvaDor.Extensibility.Mediator;
 using Serilog;
 

@@ -37,7 +37,6 @@ using CalvaDor.ExecutionsV2.Model.Machines;
 using CalvaDor.ExecutionsV2.Model.OctoParallelForeachExecutions.ExecutionSlotProcessor;
 using CalvaDor.ExecutionsV2.Model.PackageAcquisition;
 using CalvaDor.ExecutionsV2.Model.WorkerLeasing;
-using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.BaseDeploymentTargetDiscoveryExecutions;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.WorkerLeasing;
 using CalvaDor.Extensibility.HostServices.Diagnostics;

@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using NodaTime;
 using NServiceBus;
 using Octopus.Core.ExecutionsV2;
+using Octopus.Core.Infrastructure.ServiceBus;
 using CalvaDor.ExecutionsV2.Integrations.Tentacle.Client;
 using CalvaDor.ExecutionsV2.Integrations.TaskLogs;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;

@@ -10,7 +10,6 @@ using CalvaDor.ExecutionsV2.Integrations.TaskLogs;
 using CalvaDor.ExecutionsV2.Integrations.WorkerPool.WorkerLeaser;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartExecution;
-using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StepPackage;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.WorkerLeasing;
 using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.FeatureReferences;

@@ -49,7 +49,7 @@ public class ExecutionsCertificate : IExpandVariables
     /// <summary>
     /// Always throws; callers must expand through ExpandVariable instead.
     /// </summary>
-    public IReadOnlyList<(string propertyName, bool isSecret)> GetVariableReferencePropertiesToExpand(VariableType variableType)
+    public IReadOnlyList<(string name, bool isSensitive)> GetVariableReferencePropertiesToExpand(VariableType variableType)
     {
         throw new System.NotSupportedException("GetVariableReferencePropertiesToExpand is not supported for ExecutionsCertificate");
     }

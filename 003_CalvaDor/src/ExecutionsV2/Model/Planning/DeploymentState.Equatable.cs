@@ -8,7 +8,6 @@ using Octopus.Core.ExecutionsV2.Planning;
 using Octopus.Core.Model.Cloning.DeepCloners;
 using Octopus.Core.Packages;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
-using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.Offline;
 using Octopus.Data.Model.Cloning;
 using Octopus.Data.Model.Equatable;
 using CalvaDor.Extensibility.DeepCloners;

@@ -5,7 +5,6 @@ using Octopus.Core.ExecutionsV2.Infrastructure.Mementos;
 using Octopus.Core.ExecutionsV2.Planning;
 using Octopus.Core.Packages;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
-using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.Offline;
 using Octopus.Data.Model.Cloning;
 using Octopus.Data.Model.Equatable;
 using CalvaDor.Extensibility.DeepCloners;

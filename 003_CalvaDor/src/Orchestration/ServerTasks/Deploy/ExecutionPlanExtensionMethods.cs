@@ -2,7 +2,6 @@ using Octopus.Core.ExecutionsV2.Connectivity;
 using Octopus.Core.ExecutionsV2.Executions;
 using Octopus.Core.ExecutionsV2.Planning;
 using Octopus.Core.Extensions;
-using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.Executions.Steps;
 using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.PackageAcquisition;

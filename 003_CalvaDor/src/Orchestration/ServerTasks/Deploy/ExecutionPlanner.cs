@@ -17,7 +17,6 @@ using Octopus.Core.Resources.Flags;
 using Octopus.Core.Utilities;
 using Octopus.OpenFeature.Provider;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
-using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.Executions.Steps;
 using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.ActionPackages;
 using CalvaDor.ExecutionsV2.Model.Cancellation;

@@ -16,7 +16,6 @@ using Octopus.Core.Tasks;
 using Octopus.Extensibility.Utils.TinyTypes;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
-using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.Containers;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;

@@ -9,7 +9,6 @@ using Octopus.Core.ExecutionsV2.Machines.Endpoints;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
-using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.DataVersions;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.OfflineDrop;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.ExecutionsV2.Model.Cancellation;

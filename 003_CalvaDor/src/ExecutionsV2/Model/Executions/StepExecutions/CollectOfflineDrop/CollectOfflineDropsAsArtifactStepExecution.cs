@@ -5,7 +5,6 @@ using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.Executions.StepExecutions;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;
 using CalvaDor.ExecutionsV2.Model.OctoParallelForeachExecutions;
-using CalvaDor.ExecutionsV2.MessageContracts.Executions;
 using CalvaDor.MessageContracts.Features.Machines;
 using CalvaDor.Orchestration.ServerTasks;
 using static CalvaDor.Orchestration.ServerTasks.OctoParallel;

@@ -8,7 +8,6 @@ using Octopus.Core.Extensions;
 using CalvaDor.ExecutionsV2.Model.PackageAcquisition;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.WorkerLeasing;
-using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.WorkerLeasing.BlockingReasons;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Orchestration.Workers;
 

@@ -22,7 +22,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers.Packa
         public async Task<ExecutionOutcome> RunRetention(
             PackageRetentionOnMachineTransientAndGuidanceProps props,
             IdempotentCalamariCommand command,
-            Server.ExecutionsV2.MessageContracts.ServiceBus.TinyType.PackageRetentionOnMachineCommandExecutionId executionId,
+            CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType.PackageRetentionOnMachineCommandExecutionId executionId,
             IExecutionCancellation executionCancellation)
         {
             // Keeps the method async with nothing to await, so it fits the Task-returning
