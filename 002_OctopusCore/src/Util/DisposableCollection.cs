@@ -5,9 +5,10 @@ namespace Octopus.Core.Util
 {
     /// <summary>
     /// Holds things to dispose together: disposing the collection disposes each item added, the
-    /// last added first. Items added after that are disposed at once.
+    /// last added first. Items added after that are disposed at once. It can be made empty with a
+    /// collection expression (<c>[]</c>), so it enumerates the items it holds.
     /// </summary>
-    public class DisposableCollection : IDisposable
+    public class DisposableCollection : IDisposable, IEnumerable<IDisposable>
     {
         readonly object gate = new();
         readonly List<IDisposable> items = new();
@@ -30,6 +31,18 @@ namespace Octopus.Core.Util
             item.Dispose();
             return item;
         }
+
+        public IEnumerator<IDisposable> GetEnumerator()
+        {
+            IDisposable[] snapshot;
+            lock (gate)
+            {
+                snapshot = items.ToArray();
+            }
+            return ((IEnumerable<IDisposable>)snapshot).GetEnumerator();
+        }
+
+        System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 
         public void Dispose()
         {

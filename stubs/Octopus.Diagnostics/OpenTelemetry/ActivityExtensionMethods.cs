@@ -8,6 +8,13 @@ public static class ActivityExtensionMethods
 {
     const string SpanIdPropertyName = "Octopus.Diagnostics.AssignedSpanId";
 
+    /// <summary>The activity itself, then its parent, its parent's parent and so on up to the root (in-process parents only).</summary>
+    public static IEnumerable<Activity> SelfAndAncestors(this Activity activity)
+    {
+        for (var current = activity; current != null; current = current.Parent)
+            yield return current;
+    }
+
     /// <summary>
     /// Asks for the span id an activity gets when it starts (call it before Start), so that a span can
     /// be given an id that was stored earlier. It takes effect only while the listener from

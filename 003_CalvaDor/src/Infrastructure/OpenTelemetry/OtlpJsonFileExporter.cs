@@ -43,7 +43,7 @@ public class OtlpJsonFileExporter : BaseExporter<Activity>
     readonly Queue<Activity> startupBuffer = new();
     Resource? resource;
 
-    public OtlpJsonFileExporter(IOpenTelemetryTraceFileExportStateProvider stateProvider, Func<Activity, bool>? activityFilter)
+    public OtlpJsonFileExporter(IOpenTelemetryTraceFileExportStateProvider stateProvider, Func<Activity, bool>? activityFilter = null)
     {
         this.stateProvider = stateProvider;
         this.activityFilter = activityFilter;
@@ -158,7 +158,7 @@ public class OtlpJsonFileExporter : BaseExporter<Activity>
         // rotation check.
         using (var compressionStream = new ZstdSharp.CompressionStream(compressedBuffer, compressor, 0, true, true))
         {
-            OtlpJsonTraceSerializer.Serialize(batch, Resource, serialisationBuffer, compressionStream, activityFilter, initialBufferSize: 1_000);
+            OtlpJsonTraceSerializer.Serialize(batch, Resource, serialisationBuffer, compressionStream, activityFilter, maxActivitiesPerLine: 1_000);
         }
 
         var now = DateTimeOffset.UtcNow;
