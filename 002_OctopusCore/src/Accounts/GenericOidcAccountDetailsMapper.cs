@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.Projects;
 using Octopus.TinyTypes;
 
 namespace Octopus.Core.Accounts;

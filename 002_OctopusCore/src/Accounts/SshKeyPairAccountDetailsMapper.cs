@@ -1,7 +1,5 @@
 using CalvaDor.Extensibility.HostServices.Mapping;
-using CalvaDor.Extensibility.HostServices.Model.Projects;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.Projects;
 
 namespace Octopus.Core.Accounts;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using CalvaDor.Extensibility.Results;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.Projects;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ServiceMessages;
 using FluentValidation;
 

@@ -1,6 +1,4 @@
 using CalvaDor.Extensibility.HostServices.Mapping;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.Projects;
-using CalvaDor.Extensibility.HostServices.Model.Projects;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 
 namespace Octopus.Core.Accounts

@@ -1,5 +1,4 @@
 using System;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Authentication;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Configuration;
 
 namespace Octopus.Core.Authentication

@@ -1,4 +1,3 @@
-using CalvaDor.Extensibility.Authentication.Issuers;
 
 namespace Octopus.Core.Authentication;
 

@@ -10,7 +10,6 @@ using Octopus.Core.RelationalStorage;
 using Octopus.Core.Serialization;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Extensibility.Extensions.Infrastructure;
-using CalvaDor.Extensibility.HostServices.Diagnostics.Logging;
 using Serilog;
 
 namespace Octopus.Core.Configuration

@@ -2,7 +2,6 @@ using System;
 using Octopus.Core.Model.Spaces;
 using Octopus.Core.Model.Users;
 using CalvaDor.Extensibility.Authentication.HostServices;
-using CalvaDor.Extensibility.Authentication.Permissions;
 using CalvaDor.MessageContracts.Features.Accounts;
 using CalvaDor.MessageContracts.Features.Certificates;
 using CalvaDor.MessageContracts.Features.Deployments;

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Octopus.Core.Model.Users;
 using Octopus.Data.Model.User;
-using CalvaDor.Extensibility.HostServices.Model.User;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.Teams;
 using CalvaDor.MessageContracts.Features.Users;

@@ -1,5 +1,4 @@
 using Autofac;
-using CalvaDor.Extensibility.Metadata;
 
 namespace Octopus.Core.Startup;
 

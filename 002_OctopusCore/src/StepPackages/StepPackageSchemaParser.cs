@@ -7,7 +7,6 @@ using Newtonsoft.Json.Linq;
 using NJsonSchema;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Serialization.Json;
-using CalvaDor.Extensibility.Sashimi.Azure.Accounts;
 
 namespace Octopus.Core.StepPackages
 {

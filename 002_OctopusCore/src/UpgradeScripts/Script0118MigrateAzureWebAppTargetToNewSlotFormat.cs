@@ -6,7 +6,6 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Octopus.Core.Initialization;
 using Octopus.Core.Serialization;
-using CalvaDor.Extensibility.HostServices.Mapping.Converter;
 
 namespace Octopus.Core.UpgradeScripts;
 

@@ -2,7 +2,6 @@ using FluentValidation;
 using Octopus.Core.Model.Projects;
 using CalvaDor.Extensibility.HostServices.Model;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Actions;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.Validation;
 
 namespace Octopus.Core.Validation;
 

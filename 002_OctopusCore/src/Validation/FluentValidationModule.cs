@@ -2,7 +2,6 @@ using System.Linq;
 using Autofac;
 using FluentValidation;
 using Octopus.Core.Infrastructure.AssemblyScanning;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.Validation;
 
 namespace Octopus.Core.Validation
 {

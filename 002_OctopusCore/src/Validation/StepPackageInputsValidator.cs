@@ -11,7 +11,6 @@ using Jint.Native.Object;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Octopus.Data;
-using CalvaDor.Extensibility.Extensions.Conventions;
 using CalvaDor.Extensibility.Extensions.Infrastructure;
 using Serilog;
 

@@ -1,11 +1,6 @@
 using Autofac;
-using CalvaDor.Extensibility.Configuration.KeyValueStore;
-using CalvaDor.Extensibility.Extensions.Events;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Configuration;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Controllers;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Web;
-using CalvaDor.Extensibility.Filters.Authorization;
-using CalvaDor.Extensibility.Startup;
 
 namespace Octopus.Core.Configuration.UpgradeCheck
 {

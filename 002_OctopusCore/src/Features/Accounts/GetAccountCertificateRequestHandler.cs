@@ -5,7 +5,6 @@ using Octopus.Core.Model.Accounts.Spaces;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Sashimi.AzureCloudService;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 using Octopus.Shared.Security.Certificates;
 using Serilog;

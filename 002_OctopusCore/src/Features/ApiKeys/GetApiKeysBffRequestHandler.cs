@@ -11,7 +11,6 @@ using Octopus.Core.Persistence;
 using Octopus.Core.Resources;
 using Octopus.Core.Routes;
 using Octopus.Core.Util;
-using CalvaDor.Extensibility.HostServices.LinkTemplateResolver;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
 using Octopus.Time;

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Octopus.Core.Features.Certificates.MessageContracts;
 using Octopus.Core.Model;
 using Octopus.Core.Persistence;
-using CalvaDor.Extensibility.Authorization.Resources;
 using Octopus.CoreUtilities;
 using CalvaDor.Extensibility.Mediator;
 using Octopus.Time;

@@ -1,6 +1,5 @@
 using Autofac;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.CloudTemplates;
 using Serilog;
 using AutofacRegistrationExtensions = Autofac.RegistrationExtensions;
 

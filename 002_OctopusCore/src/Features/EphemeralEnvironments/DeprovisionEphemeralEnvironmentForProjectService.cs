@@ -7,7 +7,6 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Orchestration.ServerTasks.Deploy;
 using Octopus.Core.Persistence;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
-using CalvaDor.MessageContracts.Features.Progression.EphemeralEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookRuns;

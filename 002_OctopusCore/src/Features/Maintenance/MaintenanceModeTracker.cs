@@ -1,6 +1,5 @@
 using Nito.AsyncEx;
 using Octopus.Core.Extensions;
-using CalvaDor.Extensibility.Extensions.Features;
 using Serilog;
 
 namespace Octopus.Core.Features.Maintenance;

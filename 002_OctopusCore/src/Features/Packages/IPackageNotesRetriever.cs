@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using JetBrains.Annotations;
 using Octopus.Core.Packages;
 using Octopus.Core.Resources;
-using CalvaDor.Extensibility.Extensions.Infrastructure.KeyValues;
 using CalvaDor.MessageContracts.Features.Tenants;
 
 namespace Octopus.Core.Features.Packages;

@@ -2,8 +2,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Octopus.Core.StepPackages;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
-using AzureAccountTypes = CalvaDor.Extensibility.Sashimi.Azure.Accounts.AccountTypes;
-using AwsAccountTypes = CalvaDor.Extensibility.Sashimi.Aws.Accounts.AccountTypes;
+using AzureAccountTypes = CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts.AccountTypes;
+using AwsAccountTypes = CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts.AccountTypes;
 
 namespace Octopus.Core.Features.StepPackages
 {

@@ -8,7 +8,6 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Threading;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Git.Repositories;
-using CalvaDor.Extensibility.Diagnostics;
 using Octopus.Shared.Util;
 
 namespace Octopus.Core.Git.Repositories

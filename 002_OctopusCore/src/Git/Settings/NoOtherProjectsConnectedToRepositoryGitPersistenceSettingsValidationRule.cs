@@ -7,7 +7,6 @@ using Octopus.Core.Security.Permissions;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.MessageContracts.Logging;
 using Octopus.Shared.Util;
 
 namespace Octopus.Core.Git.Settings

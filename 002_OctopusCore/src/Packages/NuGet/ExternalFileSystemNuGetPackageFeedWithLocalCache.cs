@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Model.NuGet;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
-using CalvaDor.Extensibility.HostServices.Model.PackageMetadata;
 using Octopus.Shared.Util;
 using Octopus.Versioning;
 

@@ -12,7 +12,6 @@ using Octopus.Core.Resources;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Diagnostics;
-using CalvaDor.Extensibility.Authentication.Credentials;
 using Octopus.Shared;
 using Octopus.Shared.Util;
 using Octopus.Versioning;

@@ -6,8 +6,6 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Repositories;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.HostServices.Model;
-using CalvaDor.Extensibility.HostServices.Model.PackageMetadata;
-using CalvaDor.Extensibility.HostServices.Model.PackageRetention;
 using CalvaDor.MessageContracts.Features.Accounts;
 using CalvaDor.MessageContracts.Features.Feeds;
 using CalvaDor.MessageContracts.Features.Projects;

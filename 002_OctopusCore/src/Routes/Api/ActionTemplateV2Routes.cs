@@ -1,4 +1,3 @@
-using CalvaDor.MessageContracts.Features.ActionTemplates;
 
 namespace Octopus.Core.Routes.Api
 {

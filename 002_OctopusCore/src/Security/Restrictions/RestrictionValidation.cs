@@ -10,7 +10,6 @@ using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Extensibility.Authentication.HostServices;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Tenants;
-using CalvaDor.Extensibility.Extensions.Conventions;
 
 namespace Octopus.Core.Security.Restrictions
 {

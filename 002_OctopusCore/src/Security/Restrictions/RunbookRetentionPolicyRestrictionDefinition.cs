@@ -1,8 +1,6 @@
 using Autofac;
 using Octopus.Core.Model.Retention;
 using Octopus.Core.Resources;
-using CalvaDor.Extensibility.Extensions.Conventions;
-using CalvaDor.Extensibility.Extensions.Model.EntityFramework;
 
 namespace Octopus.Core.Security.Restrictions
 {

@@ -5,7 +5,6 @@ using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Channels;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DebugModeValue;
-using CalvaDor.MessageContracts.Projects;
 
 namespace Octopus.Core.ExecutionsV2.AntiCorruptionLayer.Mappers;
 

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using NodaTime;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
-using CalvaDor.Extensibility.Sashimi.AzureCloudService;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 
 namespace Octopus.Core.Features.Deprecations.AzureCloudServiceDeprecation

@@ -6,7 +6,6 @@ using JetBrains.Annotations;
 using Octopus.Core.Features.Insights.Data;
 using Octopus.Core.Features.Insights.MetricsSeries.MessageContracts;
 using Octopus.Core.Model.Insights;
-using CalvaDor.Extensibility.Reporting.Aggregation;
 using CalvaDor.MessageContracts.Features.TagSets;
 
 namespace Octopus.Core.Features.Insights.Reports;

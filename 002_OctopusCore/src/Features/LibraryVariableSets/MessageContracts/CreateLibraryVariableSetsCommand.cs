@@ -7,7 +7,6 @@ using CalvaDor.MessageContracts.Attributes;
 using CalvaDor.MessageContracts.Features.LibraryVariableSets;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Actions.Templates;
-using CalvaDor.Extensibility.HostServices.Model.Eventing;
 
 namespace Octopus.Core.Features.LibraryVariableSets.MessageContracts
 {

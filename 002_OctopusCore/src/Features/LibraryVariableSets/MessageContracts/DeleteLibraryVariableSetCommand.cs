@@ -2,7 +2,6 @@ using System.ComponentModel.DataAnnotations;
 using Octopus.Core.Model.Variables;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.Extensibility.HostServices.Model.Eventing;
 
 namespace Octopus.Core.Features.LibraryVariableSets.MessageContracts
 {

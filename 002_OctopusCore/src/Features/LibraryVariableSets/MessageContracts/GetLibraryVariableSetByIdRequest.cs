@@ -3,7 +3,6 @@ using Octopus.Core.Model.Variables;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.LibraryVariableSets;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.Extensibility.HostServices.Model.Eventing;
 
 namespace Octopus.Core.Features.LibraryVariableSets.MessageContracts
 {

@@ -5,7 +5,6 @@ using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Releases;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.Extensibility.HostServices.Model.Eventing;
 
 namespace Octopus.Core.Features.LibraryVariableSets.MessageContracts
 {

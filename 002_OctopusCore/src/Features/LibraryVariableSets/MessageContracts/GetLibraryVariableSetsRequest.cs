@@ -5,7 +5,6 @@ using CalvaDor.MessageContracts.Attributes;
 using CalvaDor.MessageContracts.Features.LibraryVariableSets;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.Extensibility.HostServices.Model.Eventing;
 
 namespace Octopus.Core.Features.LibraryVariableSets.MessageContracts
 {

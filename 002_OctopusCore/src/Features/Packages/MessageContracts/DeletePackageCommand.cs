@@ -2,7 +2,6 @@ using System.ComponentModel.DataAnnotations;
 using Octopus.Core.Model.Projects;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Spaces;
-using IMessage = CalvaDor.MessageContracts.IMessage;
 
 namespace Octopus.Core.Features.Packages.MessageContracts
 {

@@ -5,7 +5,6 @@ using Octopus.Core.Routes;
 using Octopus.Core.Security;
 using Octopus.Core.Util;
 using Octopus.Data.Model.User;
-using CalvaDor.Extensibility.Authentication.Model;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Teams;
 using CalvaDor.MessageContracts.Features.Users;

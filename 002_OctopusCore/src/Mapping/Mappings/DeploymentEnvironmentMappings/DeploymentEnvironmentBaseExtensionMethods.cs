@@ -4,7 +4,6 @@ using Octopus.Core.Features.Environments.MessageContracts;
 using Octopus.Core.Model.Environments;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.TagSets;
-using CalvaDor.MessageContracts.Features.Tags;
 
 namespace Octopus.Core.Mapping.Mappings.DeploymentEnvironmentMappings;
 

@@ -3,7 +3,6 @@ using Octopus.Core.Model.Variables;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
-using CalvaDor.Extensibility.Extensions.Mappings.Restrictions;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Tenants;
 using Serilog;

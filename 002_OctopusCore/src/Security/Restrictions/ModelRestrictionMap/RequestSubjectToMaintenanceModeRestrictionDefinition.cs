@@ -3,7 +3,6 @@ using Octopus.Core.Model.Maintenance;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
-using CalvaDor.Extensibility.Extensions.Mappings.Restrictions;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
 {

@@ -2,7 +2,6 @@ using System.ComponentModel.DataAnnotations;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Spaces;
 using Octopus.Core.Model.Certificates;
-using IRequest = CalvaDor.MessageContracts.IRequest;
 
 namespace Octopus.Core.Features.Certificates.Bff.MessageContracts;
 

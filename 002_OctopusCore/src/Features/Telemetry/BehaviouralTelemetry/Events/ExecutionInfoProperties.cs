@@ -1,4 +1,3 @@
-using CalvaDor.Extensibility.Extensions.Infrastructure.Machines;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
 
 namespace Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Events;

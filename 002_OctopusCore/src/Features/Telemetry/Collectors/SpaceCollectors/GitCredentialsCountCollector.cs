@@ -1,6 +1,5 @@
 using Octopus.Core.Model.GitCredentials;
 using Octopus.Core.Persistence;
-using CalvaDor.Extensibility.HostServices.Telemetry;
 using CalvaDor.MessageContracts.Features.Spaces;
 
 namespace Octopus.Core.Features.Telemetry.Collectors.SpaceCollectors;

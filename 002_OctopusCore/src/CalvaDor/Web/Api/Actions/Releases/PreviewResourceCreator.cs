@@ -11,7 +11,6 @@ using Octopus.Core.Model.Variables;
 using Octopus.Core.Orchestration.ServerTasks.Deploy;
 using Octopus.Core.Persistence;
 using Octopus.CoreUtilities.Extensions;
-using CalvaDor.Extensibility.HostServices.Model.Actions;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Actions.Templates;
 using CalvaDor.MessageContracts.Features;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;

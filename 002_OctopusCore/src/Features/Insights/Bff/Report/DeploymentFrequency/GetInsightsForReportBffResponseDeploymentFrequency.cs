@@ -8,7 +8,6 @@ using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Releases;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.Tenants;
-using CalvaDor.MessageContracts.Features.TaskQueue;
 
 namespace Octopus.Core.Features.Insights.Bff.Report.DeploymentFrequency
 {

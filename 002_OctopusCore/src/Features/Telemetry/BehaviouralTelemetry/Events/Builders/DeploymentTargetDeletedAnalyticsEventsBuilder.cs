@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Octopus.Core.Features.Machines.Endpoints;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Resources.Machines.Events;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Machines;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
 using Octopus.Time;
 

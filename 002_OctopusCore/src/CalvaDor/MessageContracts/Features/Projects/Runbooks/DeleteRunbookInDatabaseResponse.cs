@@ -1,0 +1,9 @@
+namespace CalvaDor.MessageContracts.Features.Projects.Runbooks;
+
+/// <summary>
+/// Carries nothing: the runbook is gone.
+/// </summary>
+[MessageContract]
+public class DeleteRunbookInDatabaseResponse
+{
+}
