@@ -5,6 +5,8 @@ using CalvaDor.MessageContracts.Features.LibraryVariableSets;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.TagSets;
+using Octopus.Core.ExecutionsV2.Connectivity;
+using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Resources;
 
@@ -79,4 +81,19 @@ public class ProjectResource : Resource
     public string? LastModifiedBy { get; set; }
 
     public DateTimeOffset? LastModifiedOn { get; set; }
+
+    /// <summary>The deployment settings' fields, copied onto the project for older clients.</summary>
+    public string? DeploymentChangesTemplate { get; set; }
+
+    public string? ReleaseNotesTemplate { get; set; }
+
+    public bool DefaultToSkipIfAlreadyInstalled { get; set; }
+
+    public DeploymentConnectivityPolicy? ProjectConnectivityPolicy { get; set; }
+
+    public GuidedFailureMode DefaultGuidedFailureMode { get; set; }
+
+    public VersioningStrategyResource? VersioningStrategy { get; set; }
+
+    public bool ForcePackageDownload { get; set; }
 }
