@@ -1,4 +1,5 @@
 using Autofac;
+using CalvaDor.Extensibility.Metadata;
 
 namespace Octopus.Core.Startup;
 

@@ -10,6 +10,7 @@ using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.RelationalStorage;
 using Octopus.Variables.Special;
+using CalvaDor.Extensibility.Sashimi.Azure.Accounts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;

@@ -6,6 +6,7 @@ using Octopus.Core.Model.GitCredentials.Spaces;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.HostServices.Model;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Validation;
 using Octopus.Variables.Special;
 
 namespace Octopus.Core.Validation;

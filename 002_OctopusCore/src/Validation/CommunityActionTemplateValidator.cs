@@ -2,6 +2,7 @@ using FluentValidation;
 using Octopus.Core.Model.Projects;
 using CalvaDor.Extensibility.HostServices.Model;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Actions;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Validation;
 
 namespace Octopus.Core.Validation;
 

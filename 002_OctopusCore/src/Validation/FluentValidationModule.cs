@@ -2,6 +2,7 @@ using System.Linq;
 using Autofac;
 using FluentValidation;
 using Octopus.Core.Infrastructure.AssemblyScanning;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.Validation;
 
 namespace Octopus.Core.Validation
 {

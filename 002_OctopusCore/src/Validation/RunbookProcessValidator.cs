@@ -2,6 +2,7 @@ using System.Collections.Immutable;
 using FluentValidation;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.StepPackages;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.Validation;
 
 namespace Octopus.Core.Validation;
 

@@ -16,6 +16,7 @@ using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects;
 using Octopus.Data.Model;
 using CalvaDor.Extensibility.HostServices.Model;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Validation;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Spaces;
 using Octopus.Variables;

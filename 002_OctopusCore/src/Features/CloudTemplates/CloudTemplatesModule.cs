@@ -1,5 +1,6 @@
 using Autofac;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.CloudTemplates;
 using Serilog;
 using AutofacRegistrationExtensions = Autofac.RegistrationExtensions;
 

@@ -38,6 +38,7 @@ using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Extensions;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
+using CalvaDor.MessageContracts.Features.DeploymentSettings;
 using CalvaDor.MessageContracts.Features.ProjectGroups;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Channels;

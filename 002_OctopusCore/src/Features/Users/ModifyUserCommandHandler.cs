@@ -8,6 +8,7 @@ using Octopus.Core.Model.Users.Events;
 using Octopus.Core.Persistence;
 using Octopus.Core.Repositories;
 using Octopus.Data.Model.User;
+using CalvaDor.Extensibility.Authentication.Resources.Identities;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Users;
 

@@ -17,6 +17,7 @@ using Octopus.Core.Persistence.Database;
 using Octopus.Core.Spaces;
 using Octopus.Core.Threading;
 using Octopus.Core.Util;
+using CalvaDor.Extensibility.Authentication.Resources.Identities;
 using CalvaDor.Extensibility.Mediator;
 using Serilog;
 

@@ -22,6 +22,7 @@ using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Slugs;
 using Octopus.Core.Resources;
 using Octopus.Core.Resources.Endpoints;
+using CalvaDor.Extensibility.Authentication.Resources.Identities;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
 using CalvaDor.MessageContracts;

@@ -20,6 +20,7 @@ using Octopus.Core.Persistence;
 using Octopus.Core.Resources.Endpoints;
 using Octopus.Core.Resources.Machines.Events;
 using Octopus.Core.Persistence.Slugs;
+using CalvaDor.Extensibility.Authentication.Resources.Identities;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;

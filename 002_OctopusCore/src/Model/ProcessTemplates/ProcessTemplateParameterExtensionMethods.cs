@@ -1,4 +1,7 @@
 using Octopus.Core.Features.ProcessTemplates.MessageContracts;
+using CalvaDor.Extensibility.Sashimi.Aws.Common.ControlTypes;
+using CalvaDor.Extensibility.Sashimi.Azure.Common.ControlTypes;
+using CalvaDor.Extensibility.Sashimi.GoogleCloud.Accounts.ControlTypes;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Actions.Templates;
 using CalvaDor.MessageContracts;
 

@@ -21,6 +21,7 @@ using Octopus.Core.Security.Permissions;
 using Octopus.Core.Util;
 using Octopus.Core.Validation;
 using Octopus.CoreUtilities.Extensions;
+using CalvaDor.Extensibility.Sashimi.AzureCloudService.Endpoints;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
 using CalvaDor.MessageContracts.Features.Tenants;
 

@@ -6,6 +6,8 @@ using System.Threading.Tasks;
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Machines.Endpoints;
 using Octopus.Core.Model.Machines.Workers;
+using CalvaDor.Extensibility.Sashimi.AzureAppService.Endpoints;
+using CalvaDor.Extensibility.Sashimi.AzureServiceFabric.Endpoints;
 
 namespace Octopus.Core.Features.ServerTasks.ExecutionsV2Compatibility;
 

@@ -19,6 +19,9 @@ using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.WorkerPools;
 using Octopus.Core.Resources;
 using Octopus.TinyTypes;
+using CalvaDor.Extensibility.Sashimi.Aws.Common.ControlTypes;
+using CalvaDor.Extensibility.Sashimi.Azure.Common.ControlTypes;
+using CalvaDor.Extensibility.Sashimi.GoogleCloud.Accounts.ControlTypes;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Actions.Templates;
 

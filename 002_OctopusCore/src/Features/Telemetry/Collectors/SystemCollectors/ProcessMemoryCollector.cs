@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Configuration;
+using CalvaDor.Extensibility.Authentication.Extensions;
 
 namespace Octopus.Core.Features.Telemetry.Collectors.SystemCollectors
 {
