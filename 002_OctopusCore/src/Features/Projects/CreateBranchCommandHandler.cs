@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Octopus.Core.Features.Deprecations.CreateBranchDeprecation;
 using Octopus.Git;
 using CalvaDor.Extensibility.Authentication.HttpContext;
-using CalvaDor.Extensibility.Extensions.Infrastructure.ControllerResources;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Git;

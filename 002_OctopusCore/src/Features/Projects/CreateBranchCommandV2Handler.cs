@@ -7,7 +7,6 @@ using Octopus.Core.Routes.Api;
 using Octopus.Core.Security.Permissions;
 using Octopus.Core.VersionControlSystemStorage.Git.Internals;
 using Octopus.Git;
-using CalvaDor.Extensibility.Extensions.Infrastructure.ControllerResources;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Git;
