@@ -1,0 +1,112 @@
+using System.ComponentModel.DataAnnotations;
+using CalvaDor.MessageContracts.Features.Spaces;
+using CalvaDor.MessageContracts.Features.TagSets;
+using Octopus.Core.ExecutionsV2.Connectivity;
+using Octopus.Core.Model.Projects;
+using Octopus.Core.Model.Tenants;
+using Octopus.Core.Resources;
+
+namespace CalvaDor.MessageContracts.Features.Projects;
+
+/// <summary>
+/// Creates a project in a group with a lifecycle, optionally as a clone of another project or from a project template, with its first deployment settings.
+/// </summary>
+[MessageContract]
+public class CreateProjectCommand : ICommand<CreateProjectCommand, CreateProjectResponse>, ISpaceScoped
+{
+    protected CreateProjectCommand()
+    {
+    }
+
+    public CreateProjectCommand(SpaceId spaceId, string name, ProjectGroupId projectGroupId, LifecycleId lifecycleId)
+    {
+        SpaceId = spaceId;
+        Name = name;
+        ProjectGroupId = projectGroupId;
+        LifecycleId = lifecycleId;
+    }
+
+    [Required]
+    public SpaceId SpaceId { get; set; } = default!;
+
+    [Required]
+    public string Name { get; set; } = default!;
+
+    [Required]
+    public ProjectGroupId ProjectGroupId { get; set; } = default!;
+
+    [Required]
+    public LifecycleId LifecycleId { get; set; } = default!;
+
+    [Optional]
+    public string? Description { get; set; }
+
+    [Optional]
+    public string? Slug { get; set; }
+
+    [Optional]
+    public ProjectId? Clone { get; set; }
+
+    [Optional]
+    public bool IsDisabled { get; set; }
+
+    [Optional]
+    public bool AutoCreateRelease { get; set; }
+
+    [Optional]
+    public bool DiscreteChannelRelease { get; set; }
+
+    [Optional]
+    public bool ExecuteDeploymentsOnResilientPipeline { get; set; }
+
+    [Optional]
+    public List<string> IncludedLibraryVariableSetIds { get; set; } = new();
+
+    [Optional]
+    public TenantedDeploymentMode? TenantedDeploymentMode { get; set; }
+
+    [Optional]
+    public bool? AllowIgnoreChannelRules { get; set; }
+
+    [Optional]
+    public bool? CombineHealthAndSyncStatusInDashboardLiveStatus { get; set; }
+
+    [Optional]
+    public List<ActionTemplateParameterResource> Templates { get; set; } = new();
+
+    [Optional]
+    public List<AutoDeployReleaseOverrideResource> AutoDeployReleaseOverrides { get; set; } = new();
+
+    [Optional]
+    public List<ExtensionSettingsValues> ExtensionSettings { get; set; } = new();
+
+    [Optional]
+    public ResolvedProjectTemplateDetailsResource? ProjectTemplateDetails { get; set; }
+
+    [Optional]
+    public TagCanonicalIdOrName[] ProjectTags { get; set; } = [];
+
+    [Optional]
+    public PersistenceSettingsResource? PersistenceSettings { get; set; }
+
+    [Optional]
+    public VersioningStrategyResource? VersioningStrategy { get; set; }
+
+    [Optional]
+    public DeploymentConnectivityPolicy? ProjectConnectivityPolicy { get; set; }
+
+    [Optional]
+    public string? ReleaseNotesTemplate { get; set; }
+
+    [Optional]
+    public string? DeploymentChangesTemplate { get; set; }
+
+    [Optional]
+    public GuidedFailureMode DefaultGuidedFailureMode { get; set; }
+
+    [Optional]
+    public bool DefaultToSkipIfAlreadyInstalled { get; set; }
+
+    [Optional]
+    public bool ForcePackageDownload { get; set; }
+}
