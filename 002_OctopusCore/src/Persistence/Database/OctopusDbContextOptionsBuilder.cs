@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.Extensions.Logging;
 using Octopus.Core.Infrastructure.ResolutionTracking;
+using Octopus.Core.Persistence.Database.EntityFramework;
 using Octopus.Core.Persistence.Database.Functions.Relational;
 using Octopus.Core.Persistence.Database.Interceptors;
 using Octopus.Core.RelationalStorage;
@@ -26,7 +27,7 @@ namespace Octopus.Core.Persistence.Database
         readonly ContainerProvenance containerProvenance;
         readonly ISqlConnectionStringProvider connectionStringProvider;
         readonly DbContextTracker dbContextTracker;
-        readonly ILogger logger;
+        readonly Serilog.ILogger logger;
         readonly IClock clock;
         readonly ITransactionTelemetry telemetry;
 
@@ -36,7 +37,7 @@ namespace Octopus.Core.Persistence.Database
                                               ContainerProvenance containerProvenance,
                                               ISqlConnectionStringProvider connectionStringProvider,
                                               DbContextTracker dbContextTracker,
-                                              ILogger logger,
+                                              Serilog.ILogger logger,
                                               IClock clock,
                                               ITransactionTelemetry telemetry)
         {
