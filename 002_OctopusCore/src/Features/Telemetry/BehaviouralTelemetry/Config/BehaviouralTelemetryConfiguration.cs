@@ -1,6 +1,7 @@
 using System.ComponentModel.DataAnnotations.Schema;
 using Octopus.Data.Model;
 using Octopus.Data.Model.Cloning;
+using Octopus.Data.Model.Configuration;
 using Octopus.Data.Model.Equatable;
 
 namespace Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Config
