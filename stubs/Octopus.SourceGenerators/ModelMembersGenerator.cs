@@ -153,14 +153,15 @@ namespace Octopus.SourceGenerators
                 if (defaultClonerAttribute == null || clonerInterface == null)
                     return;
 
-                // The cloners marked [DefaultDeepCloner], here and in the referenced assemblies that build on the same library.
+                // The cloners marked [DefaultDeepCloner], here and in the referenced assemblies that build on the same library
+                // (those this assembly can reach: another assembly's internal cloner is not).
                 var assemblies = new List<IAssemblySymbol> { compilation.Assembly };
                 assemblies.AddRange(compilation.SourceModule.ReferencedAssemblySymbols
                     .Where(a => a.Modules.Any(m => m.ReferencedAssemblies.Any(r => r.Name == clonerInterface.ContainingAssembly.Name))));
                 foreach (var assembly in assemblies)
                 foreach (var type in AllTypes(assembly.GlobalNamespace))
                 {
-                    if (type.IsAbstract || type.IsGenericType || !Has(type, defaultClonerAttribute))
+                    if (type.IsAbstract || type.IsGenericType || !Has(type, defaultClonerAttribute) || !compilation.IsSymbolAccessibleWithin(type, compilation.Assembly))
                         continue;
                     foreach (var implemented in type.AllInterfaces.Where(i => SymbolEqualityComparer.Default.Equals(i.OriginalDefinition, clonerInterface)))
                         defaultCloners[implemented.TypeArguments[0]] = type;
