@@ -46,6 +46,15 @@ namespace Octopus.Variables
             Description = description;
         }
 
+        public VariableDeclaration(string name, string value, VariableType type, ScopeSpecification? scope = null, string? description = null) : this()
+        {
+            Scope = scope ?? new ScopeSpecification();
+            Name = name;
+            Value = value;
+            Type = type;
+            Description = description;
+        }
+
         public VariableDeclaration(string name, PropertyValue value, bool isSensitive) : this(name, value?.Value, isSensitive)
         {
         }

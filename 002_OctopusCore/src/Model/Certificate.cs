@@ -15,6 +15,7 @@ using Octopus.Data;
 using Octopus.Data.Model;
 using Octopus.Data.Model.Cloning;
 using CalvaDor.MessageContracts;
+using CalvaDor.MessageContracts.Extensions;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.Tenants;
@@ -331,7 +332,7 @@ namespace Octopus.Core.Model
                 new(variableDeclaration.Name + ".Pfx", System.Convert.ToBase64String(CertificateExporter.Export(this, CertificateFormat.Pkcs12)), true, variableDeclaration.Scope),
                 new(variableDeclaration.Name + ".Certificate", System.Convert.ToBase64String(CertificateExporter.Export(this, CertificateFormat.Der)), false, variableDeclaration.Scope),
                 new(variableDeclaration.Name + ".CertificatePem", System.Text.Encoding.ASCII.GetString(CertificateExporter.Export(this, CertificateFormat.Pem)), false, variableDeclaration.Scope),
-                new(variableDeclaration.Name + ".ChainPem", CertificateExporter.ExportPem(this, includePrivate: false, includeLeaf: false, includeIssuers: true) ?? "", false, variableDeclaration.Scope)
+                new(variableDeclaration.Name + ".ChainPem", CertificateExporter.ExportPem(this, includePrivateKey: false, includePrimaryCertificate: false, includeChainCertificates: true) ?? "", false, variableDeclaration.Scope)
             };
 
             // Reparses the stored data because the metadata does not carry the key itself.
@@ -349,7 +350,7 @@ namespace Octopus.Core.Model
                 result.Add(
                     new VariableDeclaration(
                         KnownVariables.Certificate.PrivateKeyPem(variableDeclaration.Name),
-                        CertificateExporter.ExportPem(this, includeIssuers: false, includePrivate: true, includeLeaf: false),
+                        CertificateExporter.ExportPem(this, includeChainCertificates: false, includePrivateKey: true, includePrimaryCertificate: false),
                         true,
                         variableDeclaration.Scope));
             }

@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Octopus.Diagnostics;
+using Octopus.Shared.Diagnostics;
 using Octopus.Versioning;
 using Octopus.Versioning.Semver;
 

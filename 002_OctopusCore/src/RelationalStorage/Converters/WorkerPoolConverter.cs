@@ -17,8 +17,8 @@ namespace Octopus.Core.RelationalStorage.Converters
         /// </summary>
         private static readonly IDictionary<string, Type> mappings = new Dictionary<string, Type>
         {
-            {WorkerPoolType.Dynamic.ToString(), typeof(DynamicWorkerPool)},
-            {WorkerPoolType.Static.ToString(), typeof(StaticWorkerPool)}
+            {WorkerPoolType.DynamicWorkerPool.ToString(), typeof(DynamicWorkerPool)},
+            {WorkerPoolType.StaticWorkerPool.ToString(), typeof(StaticWorkerPool)}
         };
 
         protected override string TypeDesignatingPropertyName => nameof(WorkerPool.WorkerPoolType);

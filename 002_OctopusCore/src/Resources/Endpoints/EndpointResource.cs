@@ -1,3 +1,4 @@
+using CalvaDor.MessageContracts.Features.Machines;
 using Octopus.Data.Resources;
 
 namespace Octopus.Core.Resources.Endpoints

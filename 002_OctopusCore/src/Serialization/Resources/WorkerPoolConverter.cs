@@ -12,8 +12,8 @@ public class WorkerPoolConverter : InheritedClassConverter<WorkerPoolResource, W
 {
     static readonly IDictionary<WorkerPoolType, Type> WorkerPoolTypeMappings = new Dictionary<WorkerPoolType, Type>
     {
-        {WorkerPoolType.Static, typeof(StaticWorkerPoolResource)},
-        {WorkerPoolType.Dynamic, typeof(DynamicWorkerPoolResource)}
+        {WorkerPoolType.StaticWorkerPool, typeof(StaticWorkerPoolResource)},
+        {WorkerPoolType.DynamicWorkerPool, typeof(DynamicWorkerPoolResource)}
     };
 
     protected override IDictionary<WorkerPoolType, Type> DerivedTypeMappings => WorkerPoolTypeMappings;

@@ -1,4 +1,4 @@
-namespace Octopus.Core.Resources
+namespace CalvaDor.MessageContracts.Features.Machines
 {
     /// <summary>
     /// How the server reaches a deployment target: through one of the built-in agents or
