@@ -1,5 +1,6 @@
 using System.Linq;
 using Octopus.CoreUtilities.Extensions;
+using CalvaDor.MessageContracts.Features.Machines;
 
 namespace Octopus.Core.Resources.Accounts
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Octopus.CoreUtilities.Extensions;
+using CalvaDor.MessageContracts.Features.Machines;
 
 namespace Octopus.Core.Resources.Endpoints
 {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
 using Octopus.Core.Resources;
+using CalvaDor.MessageContracts.Features.Machines;
 using Octopus.Core.Variables;
 using Octopus.Extensibility.Actions;
 using SpecialVariables = Octopus.Core.Variables.SpecialVariables;
