@@ -231,6 +231,20 @@ public class UserStore(
         return result;
     }
 
+    async Task<IResult<IUser>> IUpdateableUserStore.CreateAsync(string username, string displayName, string emailAddress,
+        CancellationToken cancellationToken, ProviderUserGroups? providerGroups, IEnumerable<Identity>? identities,
+        ApiKeyDescriptor? apiKeyDescriptor, bool isService, bool allowExistingUser, string? password,
+        Guid? identificationToken, OidcIdentityDescriptor? oidcIdentity)
+    {
+        // An existing user of that name is the result, not a failure, when the caller allows it.
+        if (allowExistingUser && GetByUsername(username) is { } existingUser)
+            return Result<IUser>.Success(existingUser);
+
+        return await CreateAsync(username, displayName, emailAddress, cancellationToken, providerGroups, identities,
+            apiKeyDescriptor, isService, password: password, identificationToken: identificationToken,
+            oidcIdentityDescriptor: oidcIdentity);
+    }
+
     public async Task<IResult> TryAddApiKey(IWriteQueryExecutor transaction, UserId userId,
         ApiKeyDescriptor apiKeyDescriptor, CancellationToken cancellationToken)
     {

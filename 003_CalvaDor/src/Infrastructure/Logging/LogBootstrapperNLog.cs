@@ -25,8 +25,8 @@ namespace CalvaDor.Infrastructure.Logging
             lock (locker)
             {
                 // Register custom layout renderers
-                ConfigurationItemFactory.Default.LayoutRenderers
-                    .RegisterDefinition("octopusLogsDirectory", typeof(OctopusLogsDirectoryRenderer));
+                NLog.LayoutRenderers.LayoutRenderer
+                    .Register("octopusLogsDirectory", typeof(OctopusLogsDirectoryRenderer));
 
                 // Don't auto-flush the logs; we'll do that when the process shuts down.
                 LogManager.AutoShutdown = false;

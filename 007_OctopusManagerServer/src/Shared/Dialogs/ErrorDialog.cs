@@ -1,5 +1,6 @@
 using System;
 using System.Windows;
+using Octopus.Diagnostics;
 using Octopus.Shared.Diagnostics;
 
 namespace Octopus.Manager.Server.Shared.Dialogs
