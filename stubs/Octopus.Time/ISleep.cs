@@ -10,11 +10,3 @@ public interface ISleep
     /// <summary>Waits for the given time without blocking a thread; ends early (throwing) when the token is cancelled.</summary>
     Task ForAsync(TimeSpan duration, CancellationToken cancellationToken);
 }
-
-/// <summary>Waits for real.</summary>
-public class DefaultSleep : ISleep
-{
-    public void For(int milliseconds) => Thread.Sleep(milliseconds);
-
-    public Task ForAsync(TimeSpan duration, CancellationToken cancellationToken) => Task.Delay(duration, cancellationToken);
-}

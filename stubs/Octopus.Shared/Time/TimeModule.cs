@@ -11,6 +11,6 @@ public class TimeModule : Module
     {
         base.Load(builder);
         builder.RegisterInstance(DefaultClock.Instance).As<IClock>();
-        builder.RegisterType<DefaultSleep>().As<ISleep>().SingleInstance();
+        builder.RegisterType<Sleep>().As<ISleep>().SingleInstance();
     }
 }

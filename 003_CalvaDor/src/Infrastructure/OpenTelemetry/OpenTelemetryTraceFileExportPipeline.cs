@@ -67,14 +67,14 @@ public class OpenTelemetryTraceFileExportPipeline : IOpenTelemetryTraceFileExpor
                 var updated = await TryEnable(cancellationToken);
                 return updated
                     ? IOpenTelemetryTraceFileExportPipeline.UpdateConfigurationOutcome.Enabled
-                    : IOpenTelemetryTraceFileExportPipeline.UpdateConfigurationOutcome.NoChange;
+                    : IOpenTelemetryTraceFileExportPipeline.UpdateConfigurationOutcome.Updated;
             }
             else
             {
                 var updated = await TryDisable(cancellationToken);
                 return updated
                     ? IOpenTelemetryTraceFileExportPipeline.UpdateConfigurationOutcome.Disabled
-                    : IOpenTelemetryTraceFileExportPipeline.UpdateConfigurationOutcome.NoChange;
+                    : IOpenTelemetryTraceFileExportPipeline.UpdateConfigurationOutcome.Updated;
             }
         }
         finally
