@@ -16,6 +16,11 @@ public static class UrlTemplate
 
     public static string Resolve(string template, object parameters) => Expand(template, ParametersToDictionary(parameters), keepUnresolved: false);
 
+    /// <summary>
+    /// With <paramref name="keepUnresolved"/> set, expressions nothing fills are kept, as ResolvePartial does.
+    /// </summary>
+    public static string Resolve(string template, object parameters, bool keepUnresolved) => Expand(template, ParametersToDictionary(parameters), keepUnresolved);
+
     public static string ResolvePartial(string template, object parameters) => Expand(template, ParametersToDictionary(parameters), keepUnresolved: true);
 
     public static IDictionary<string, object?> ParametersToDictionary(object? parameters)

@@ -23,4 +23,14 @@ public static class TenantIdOrSlugExtensionMethods
 
     [return: NotNullIfNotNull(nameof(value))]
     public static TenantIdOrSlug? ToTenantIdOrSlug(this TenantId? value) => value == null ? null : new TenantIdOrSlug(value.Value);
+
+    /// <summary>
+    /// The value read as an id; whether it is one is only known by looking it up (callers try it as both).
+    /// </summary>
+    public static string AsId(this TenantIdOrSlug idOrSlug) => idOrSlug.Value;
+
+    /// <summary>
+    /// The value read as a slug; callers try it as an id too.
+    /// </summary>
+    public static string AsSlug(this TenantIdOrSlug idOrSlug) => idOrSlug.Value;
 }

@@ -9,7 +9,7 @@ public static class MachineTypeExtensionMethods
     {
         // Only the exact Kubernetes tentacle type id is renamed; every other type, including
         // "None" and "Unknown", passes through unchanged.
-        return machineType == Kubernetes.KubernetesConstants.KubernetesTentacleDeploymentTargetType.Id
+        return machineType == Octopus.Kubernetes.KubernetesConstants.KubernetesTentacleDeploymentTargetType.Id
             ? "KubernetesAgent"
             : machineType;
     }
