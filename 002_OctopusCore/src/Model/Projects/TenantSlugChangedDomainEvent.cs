@@ -1,4 +1,5 @@
 using Octopus.Core.Features.Projects.MessageContracts;
+using Octopus.Core.Features.Tenants.MessageContracts;
 using Octopus.Core.Infrastructure.DomainEvents;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Tenants;

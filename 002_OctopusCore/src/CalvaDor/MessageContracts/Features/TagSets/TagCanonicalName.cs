@@ -11,6 +11,18 @@ public class TagCanonicalName : CaseInsensitiveStringTinyType
     public TagCanonicalName(string value) : base(value)
     {
     }
+
+    /// <summary>
+    /// "TagSetName/TagName". Tag set names hold no "/", so the first one separates the parts
+    /// (a tag name may hold more when its set allows them).
+    /// </summary>
+    public TagCanonicalName(TagSetName tagSetName, TagName tagName) : base(tagSetName.Value + "/" + tagName.Value)
+    {
+    }
+
+    public TagSetName TagSetName => new(Value.Split('/', 2)[0]);
+
+    public TagName TagName => new(Value.Split('/', 2) is [_, var name] ? name : "");
 }
 
 public static class TagCanonicalNameExtensionMethods

@@ -20,4 +20,15 @@ public static class TagNameExtensionMethods
     /// </summary>
     [return: NotNullIfNotNull(nameof(value))]
     public static TagName? ToTagName(this string? value) => value == null ? null : new TagName(value);
+
+    /// <summary>
+    /// A tag name for a set that does or does not allow "/" in its tag names; a "/" where the set
+    /// allows none would make the canonical name "TagSetName/TagName" read wrongly.
+    /// </summary>
+    public static TagName ToTagName(this string value, bool allowSlashes)
+    {
+        if (!allowSlashes && value.Contains('/'))
+            throw new ArgumentException($"The tag name '{value}' cannot contain '/'.", nameof(value));
+        return new TagName(value);
+    }
 }
