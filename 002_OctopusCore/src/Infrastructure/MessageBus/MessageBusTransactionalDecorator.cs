@@ -38,7 +38,7 @@ namespace Octopus.Core.Infrastructure.MessageBus
             await inner.Publish(eventsAndMetadata, cancellationToken);
         }
 
-        public async Task Publish(IReadOnlyCollection<(IEvent @event, IReadOnlyDictionary<string, object> metadata)> eventsAndMetadata, CancellationToken cancellationToken)
+        public async Task Publish(IReadOnlyCollection<(IEvent Event, IReadOnlyDictionary<string, object> Metadata)> eventsAndMetadata, CancellationToken cancellationToken)
         {
             // Publish only buffers; callers return before anything reaches the inner bus.
             await Task.CompletedTask; // To get rid of the warning about an async method lacking an await (and we won't want to await these)

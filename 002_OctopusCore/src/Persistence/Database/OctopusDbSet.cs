@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Internal;
+using Octopus.Core.Persistence.Database.EntityFramework;
 using Octopus.Core.Model;
 using Octopus.Time;
 

@@ -3,8 +3,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Octopus.Core.Model;
 using Octopus.Data.Model;
-using Octopus.Data.Storage.Relational;
-using Octopus.Data.Storage.Relational.Sql;
 using Octopus.Diagnostics;
 using CalvaDor.MessageContracts.Features.Spaces;
 

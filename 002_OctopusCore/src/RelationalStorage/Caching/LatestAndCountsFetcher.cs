@@ -11,7 +11,6 @@ using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Database;
 using Octopus.Core.Spaces;
 using Octopus.CoreUtilities.Extensions;
-using Octopus.Data.Storage.Relational.Sql;
 
 namespace Octopus.Core.RelationalStorage.Caching
 {
@@ -168,7 +167,7 @@ namespace Octopus.Core.RelationalStorage.Caching
                     .SelectMany(x => tableNameTypeMapper.GetTypes(x.Schema, x.TableName),
                         (x, t) => new { EntityType = t, Metadata = x })
                     .GroupBy(x => x.EntityType, x => x.Metadata)
-                    .ToDictionary(g => g.Key, g => g.Select(x => x.Metadata));
+                    .ToDictionary(g => g.Key, g => g.AsEnumerable());
         }
 
         // We want to avoid subqueries here, e.g. we want a result like

@@ -137,7 +137,7 @@ namespace Octopus.Core.Persistence.Database.Interceptors
 
                 foreach (var relatedDocumentId in idsToInsert)
                 {
-                    dbSet.Add(new EventRelatedDocument
+                    dbSet.Add(new EventRelatedDocument(0)
                     {
                         RelatedDocumentId = relatedDocumentId,
                         EventId = @event.Id
@@ -183,7 +183,7 @@ namespace Octopus.Core.Persistence.Database.Interceptors
 
                 foreach (var relatedDocumentId in idsToInsert)
                 {
-                    dbSet.Add(new EventRelatedDocument
+                    dbSet.Add(new EventRelatedDocument(0)
                     {
                         RelatedDocumentId = relatedDocumentId,
                         EventId = @event.Id
@@ -493,7 +493,7 @@ namespace Octopus.Core.Persistence.Database.Interceptors
                         // on Id and Table together.
                         var table = entry.Metadata.GetTableName()!;
                         var documentRelatedDocuments = entity.RelatedDocuments
-                            .Select(r => new RelatedDocument(id, table, r.Id, TableName.For(r.Type)))
+                            .Select(r => new RelatedDocument(id, table, r.relatedDocumentId, TableName.For(r.type)))
                             .ToArray();
 
                         // An added entity with no related documents needs nothing, because it

@@ -90,7 +90,7 @@ namespace Octopus.Core.Infrastructure.MessageBus.Transports.SqlServer
                             dependency.OnChange += (_, args) =>
                             {
                                 // If we get a message that we changed, we release.
-                                if (args.Info == SqlNotificationInfo.Change)
+                                if (args.Type == SqlNotificationType.Change)
                                     barrier.Release();
 
                                 //  We don't need release the barrier if something else happens.

@@ -4,13 +4,11 @@ using Microsoft.Data.SqlClient;
 using Nito.AsyncEx;
 using Octopus.Core.Extensions;
 using Octopus.Core.Infrastructure.Hosting;
-using Octopus.Core.Infrastructure.MessageBus.Observers;
 using Octopus.Core.Infrastructure.Persistence.RetryPolicies;
 using Octopus.Core.Infrastructure.OpenTelemetry.MetricProducers;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Database;
 using Octopus.Core.Persistence.Database.Functions.Relational.Queryable;
-using Octopus.Core.Persistence.DatabaseContexts.MessageBus;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.ShouldNeverHappen;
 using static Octopus.Core.Threading.Barrier;
@@ -384,7 +382,7 @@ namespace Octopus.Core.Infrastructure.MessageBus.Transports.SqlServer
             using var transaction = await store.BeginTransactionAsync("SqlMessageBusTransport.EnsureCursorExists", cancellationToken, IsolationLevel.ReadCommitted);
 
             // Fastest path - a cursor already exists in the database - track for future calls.
-            if (await transaction.Query<MessageBusCursor>().AnyAsync(x => x.ConsumerGroupId == consumerGroupId, cancellationToken))
+            if (await transaction.Query<MessageBusCursor>().Where(x => x.ConsumerGroupId == consumerGroupId).AnyAsync(cancellationToken))
             {
                 cursorsKnownToExist.Add(consumerGroupId);
             }

@@ -39,7 +39,7 @@ namespace Octopus.Core.Persistence.Database.Extensions.ReferenceCollections
         {
             // Only the method name is checked here; the collection type check follows after the
             // instance and argument have been worked out.
-            if (method.Name != nameof(IReferenceCollection.Contains))
+            if (method.Name != nameof(ReferenceCollection.Contains))
                 return null;
 
             // This supports calling Contains like je.Payload.UsedActionTemplates.Contains(a => a.ActionId == "X")
