@@ -1,24 +1,22 @@
 namespace Octopus.Core.Util;
 
 /// <summary>
-/// Delays that start at an initial value and grow by a factor with each attempt. With
-/// onlyApplyMaximumDelayOnceMaxValueReached the growth runs freely until it reaches the maximum,
-/// and from then on every attempt waits the maximum; without it, the maximum caps every delay
-/// the same way but is only reached by the computed value, never by overflow.
+/// Delays that start at an initial value and grow by a factor with each attempt until they reach
+/// the maximum; from then on every attempt waits the maximum (large attempt numbers cannot
+/// overflow). RetryForeverWithExponentialBackoffPolicy passes onlyApplyMaximumDelayOnceMaxValueReached:
+/// true, which names this behaviour; the flag is kept for that call and changes nothing else.
 /// </summary>
 public class ExponentialBackoff
 {
     readonly TimeSpan initialDelay;
     readonly TimeSpan maximumDelay;
     readonly double factor;
-    readonly bool onlyApplyMaximumDelayOnceMaxValueReached;
 
     public ExponentialBackoff(TimeSpan initialDelay, TimeSpan maximumDelay, double factor, bool onlyApplyMaximumDelayOnceMaxValueReached = false)
     {
         this.initialDelay = initialDelay;
         this.maximumDelay = maximumDelay;
         this.factor = factor;
-        this.onlyApplyMaximumDelayOnceMaxValueReached = onlyApplyMaximumDelayOnceMaxValueReached;
     }
 
     /// <summary>
@@ -32,8 +30,7 @@ public class ExponentialBackoff
         if (double.IsNaN(milliseconds) || double.IsInfinity(milliseconds) || milliseconds >= maximumDelay.TotalMilliseconds)
             return maximumDelay;
 
-        var delay = TimeSpan.FromMilliseconds(milliseconds);
-        return onlyApplyMaximumDelayOnceMaxValueReached ? delay : Min(delay, maximumDelay);
+        return TimeSpan.FromMilliseconds(milliseconds);
     }
 
     static TimeSpan Min(TimeSpan a, TimeSpan b) => a < b ? a : b;
