@@ -22,6 +22,18 @@ namespace Octopus.Core.Certificates
         }
 
         /// <summary>
+        /// The same certificate, reloaded without X509KeyStorageFlags.Exportable so that its
+        /// private key cannot be exported again.
+        /// </summary>
+        public X509Certificate2 GenerateNewNonExportable(string fullName)
+        {
+            using (var certificate = Generate(fullName, clock.GetUtcTime()))
+            {
+                return X509CertificateLoader.LoadPkcs12(certificate.Export(X509ContentType.Pkcs12), null, X509KeyStorageFlags.DefaultKeySet);
+            }
+        }
+
+        /// <summary>
         /// Creates a self-signed certificate with an RSA key and a SHA-256 signature. The subject
         /// is taken from fullName as a distinguished name.
         /// </summary>

@@ -23,7 +23,7 @@ public static class NodaLocalDateExtensionMethods
     /// Parsing throws if the text is not exactly yyyy-MM-dd, because Value is read without checking
     /// success.
     /// </summary>
-    public static LocalDate FromShortFormat(string shortDate) => LicenceDateParser.Parse(shortDate).Value;
+    public static LocalDate FromShortFormat(this string shortDate) => LicenceDateParser.Parse(shortDate).Value;
 
     /// <summary>
     /// Negative when laterDate is before earlierDate.

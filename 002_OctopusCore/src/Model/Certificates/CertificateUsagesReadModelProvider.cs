@@ -8,12 +8,6 @@ using Octopus.Core.Persistence;
 
 namespace Octopus.Core.Model.Certificates;
 
-public interface ICertificateUsagesReadModelProvider
-{
-    Task<CertificateUsagesReadModel> Get(CertificateId id, CancellationToken cancellationToken);
-    Task<IReadOnlyCollection<CertificateUsagesReadModel>> TryGetMany(IReadOnlyCollection<CertificateId> ids, CancellationToken cancellationToken);
-}
-
 /// <summary>
 /// Serves a cached usage record per certificate and builds and stores one on first request, so the
 /// cache is filled lazily.

@@ -10,7 +10,6 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Model;
 using Octopus.Core.Util;
 using Octopus.CoreUtilities.Extensions;
-using CalvaDor.Extensibility.Features.Licensing;
 using Octopus.Shared.Util;
 using Serilog;
 
