@@ -3,7 +3,7 @@ using System.Linq;
 using System.Reflection;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Octopus.Core.Resources.Forms;
+using CalvaDor.MessageContracts.Features.Forms;
 
 namespace Octopus.Core.Serialization
 {

@@ -5,7 +5,7 @@ using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using System.Reflection;
 using Newtonsoft.Json.Serialization;
-using Octopus.Core.Resources.Forms;
+using CalvaDor.MessageContracts.Features.Forms;
 
 namespace Octopus.Core.Resources.Swagger
 {

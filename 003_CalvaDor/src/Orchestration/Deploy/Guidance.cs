@@ -11,7 +11,7 @@ using Octopus.Core.Model.Retention;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Resources;
 using Octopus.Core.Resources.BuiltInTasks;
-using Octopus.Core.Resources.Forms;
+using CalvaDor.MessageContracts.Features.Forms;
 using Octopus.Diagnostics;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Tasks;

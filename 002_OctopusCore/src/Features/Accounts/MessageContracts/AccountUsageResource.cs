@@ -29,18 +29,3 @@ public class AccountUsageResource
 
     public ICollection<CommonTenantVariableUsage> CommonTenantVariables { get; set; } = new List<CommonTenantVariableUsage>();
 }
-
-/// <summary>
-/// A project's own variable set that holds the account, with the releases and runbook snapshots
-/// that captured it. IsCurrentlyBeingUsedInProject tells whether the project's current variables
-/// still hold it, not only captured copies.
-/// </summary>
-public class ProjectVariableSetUsage
-{
-    public ProjectId? ProjectId { get; set; }
-    public string? ProjectName { get; set; }
-    public string? ProjectSlug { get; set; }
-    public ICollection<ReleaseUsageEntry> Releases { get; set; } = new List<ReleaseUsageEntry>();
-    public ICollection<RunbookSnapshotUsageEntry> RunbookSnapshots { get; set; } = new List<RunbookSnapshotUsageEntry>();
-    public bool IsCurrentlyBeingUsedInProject { get; set; }
-}

@@ -10,7 +10,7 @@ using Octopus.Core.Model.Forms;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Model.Users;
-using Octopus.Core.Resources.Forms;
+using CalvaDor.MessageContracts.Features.Forms;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Tasks;
 using Octopus.Shared.Util;

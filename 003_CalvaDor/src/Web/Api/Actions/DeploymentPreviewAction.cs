@@ -14,7 +14,7 @@ using Octopus.Core.Model.Users;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
-using Octopus.Core.Resources.Forms;
+using CalvaDor.MessageContracts.Features.Forms;
 using Octopus.Core.Resources.Permissions;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
 using CalvaDor.Web.Infrastructure.Api;

@@ -5,7 +5,7 @@ using CalvaDor.Web.Mapping;
 using System.Collections.Generic;
 using Octopus.Core.Model.Logging;
 using Octopus.Core.Model.ServerTasks;
-using Octopus.Core.Resources.Forms;
+using CalvaDor.MessageContracts.Features.Forms;
 using CalvaDor.Web.Routes.Api;
 
 namespace CalvaDor.Web.Api.Actions

@@ -1,26 +1,26 @@
-namespace CalvaDor.MessageContracts.Features.Forms;
+using System;
 
-/// <summary>
-/// One button of a submit button group. Value defaults to the text, so Button("Retry", ...) submits
-/// "Retry".
-/// </summary>
-public class Button
+namespace CalvaDor.MessageContracts.Features.Forms
 {
-    public Button(string text, ButtonType type, string? value = null, bool isCancelButton = false)
+    public class Button
     {
-        ArgumentNullException.ThrowIfNull(text);
+        /// <summary>
+        /// Value defaults to the text, so Button("Save") submits "Save".
+        /// </summary>
+        public Button(string text, ButtonType type, string value = null, bool isCancelButton = false)
+        {
+            if (text == null)
+                throw new ArgumentNullException(nameof(text));
 
-        Text = text;
-        Type = type;
-        Value = value ?? text;
-        IsCancelButton = isCancelButton;
+            Value = value ?? text;
+            Text = text;
+            Type = type;
+            IsCancelButton = isCancelButton;
+        }
+
+        public string Text { get; private set; }
+        public object Value { get; private set; }
+        public ButtonType Type { get; private set; }
+        public bool IsCancelButton { get; private set; }
     }
-
-    public string Text { get; }
-
-    public ButtonType Type { get; }
-
-    public string Value { get; }
-
-    public bool IsCancelButton { get; }
 }

@@ -1,23 +1,23 @@
-namespace CalvaDor.MessageContracts.Features.Forms;
+using System;
 
-/// <summary>
-/// A control on a form. The base takes no value: controls without input, such as Paragraph, keep these
-/// defaults, and a null native type means the control has no value.
-/// </summary>
-public abstract class Control
+namespace CalvaDor.MessageContracts.Features.Forms
 {
-    public abstract FormElementControlType Type { get; }
-
     /// <summary>
-    /// Turns a submitted string into the control's value.
+    /// The base rejects values; controls without input, such as Paragraph, keep these defaults, and
+    /// a null type means no value.
     /// </summary>
-    public virtual object? CoerceValue(string value)
+    public abstract class Control
     {
-        throw new InvalidOperationException("The control does not support values");
-    }
+        public abstract FormElementControlType Type { get; }
 
-    public virtual Type? GetNativeValueType()
-    {
-        return null;
+        public virtual object CoerceValue(string value)
+        {
+            throw new InvalidOperationException("The control does not support values");
+        }
+
+        public virtual Type GetNativeValueType()
+        {
+            return null;
+        }
     }
 }

@@ -1,20 +1,19 @@
-namespace CalvaDor.MessageContracts.Features.Forms;
-
-/// <summary>
-/// Display-only text with no value; CoerceValue throws via Control. Rich text is shown as markup
-/// rather than as plain text.
-/// </summary>
-public class Paragraph : Control
+namespace CalvaDor.MessageContracts.Features.Forms
 {
-    public Paragraph(string text, bool isRichText = false)
+    /// <summary>
+    /// Display-only text with no value; CoerceValue throws via Control.
+    /// </summary>
+    public class Paragraph : Control
     {
-        Text = text;
-        IsRichText = isRichText;
+        public Paragraph(string text, bool resolveLinks = false)
+        {
+            Text = text;
+            ResolveLinks = resolveLinks;
+        }
+
+        public override FormElementControlType Type => FormElementControlType.Paragraph;
+
+        public string Text { get; private set; }
+        public bool ResolveLinks { get; private set; }
     }
-
-    public override FormElementControlType Type => FormElementControlType.Paragraph;
-
-    public string Text { get; }
-
-    public bool IsRichText { get; }
 }

@@ -1,31 +1,32 @@
-namespace CalvaDor.MessageContracts.Features.Forms;
+using System;
+using System.Collections.Generic;
 
-/// <summary>
-/// A row of buttons that submits the form; the value is the chosen button's value.
-/// </summary>
-public class SubmitButtonGroup : Control
+namespace CalvaDor.MessageContracts.Features.Forms
 {
-    /// <summary>
-    /// The list is kept as given, not copied, so later changes to it show here.
-    /// </summary>
-    public SubmitButtonGroup(List<Button> buttons)
+    public class SubmitButtonGroup : Control
     {
-        ArgumentNullException.ThrowIfNull(buttons);
-        Buttons = buttons;
-    }
+        /// <summary>
+        /// The list is kept as given, not copied, so later changes to it show here.
+        /// </summary>
+        public SubmitButtonGroup(List<Button> buttons)
+        {
+            if (buttons == null) throw new ArgumentNullException(nameof(buttons));
+            Buttons = buttons;
+        }
 
-    public override FormElementControlType Type => FormElementControlType.SubmitButtonGroup;
+        public override FormElementControlType Type => FormElementControlType.SubmitButtonGroup;
 
-    public List<Button> Buttons { get; }
+        public List<Button> Buttons { get; private set; }
 
-    public override object? CoerceValue(string value)
-    {
-        // The chosen button's value is stored trimmed.
-        return value.Trim();
-    }
+        public override object CoerceValue(string value)
+        {
+            // The chosen button's value is stored trimmed; a null value throws.
+            return value.Trim();
+        }
 
-    public override Type? GetNativeValueType()
-    {
-        return typeof(string);
+        public override Type GetNativeValueType()
+        {
+            return typeof (string);
+        }
     }
 }

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
+using CalvaDor.MessageContracts.Features.Projects;
 
-namespace Octopus.Core.Resources.Accounts
+namespace Octopus.Core.Features.Accounts.MessageContracts
 {
     /// <summary>
     /// Represents a Project's VariableSet (at least where it is directly under the Project not some sub level variable)
@@ -18,8 +19,9 @@ namespace Octopus.Core.Resources.Accounts
 
         public string ProjectSlug { get; set; }
         public string ProjectName { get; set; }
-        public string ProjectId { get; set; }
+        public ProjectId? ProjectId { get; set; }
         public ICollection<ReleaseUsageEntry> Releases { get; set; }
+        public ICollection<RunbookSnapshotUsageEntry> RunbookSnapshots { get; set; } = new List<RunbookSnapshotUsageEntry>();
 
 
         /// <summary>
