@@ -42,7 +42,7 @@ namespace Octopus.Core.ExecutionsV2.Infrastructure
             await sender.Publish(fact, messageOptions, cancellationToken);
         }
 
-        public async Task Send(ICommand command, CancellationToken cancellationToken)
+        public async Task Send(NServiceBus.ICommand command, CancellationToken cancellationToken)
         {
             var sqlTransaction = await GetSqlTransaction(cancellationToken);
 

@@ -28,7 +28,7 @@ namespace Octopus.Core.ExecutionsV2.Infrastructure
                 : Task.CompletedTask;
         }
 
-        public Task Send(ICommand command, CancellationToken cancellationToken)
+        public Task Send(NServiceBus.ICommand command, CancellationToken cancellationToken)
         {
             return isActive
                 ? coreServiceBus.Send(command, cancellationToken)

@@ -1,20 +1,19 @@
-using System;
+using Octopus.Core.Resources;
+using Octopus.Core.Validation;
+using Octopus.Data.Resources;
+using Octopus.Diagnostics;
 
-namespace CalvaDor.MessageContracts.Features.Configuration.Certificates;
-
-/// <summary>
-/// The server's own certificate as the API returns it: its name, thumbprint and signature
-/// algorithm, and who changed it last.
-/// </summary>
-public class CertificateConfigurationResource : Resource
+namespace CalvaDor.MessageContracts.Features.Configuration.Certificates
 {
-    public string Name { get; set; } = default!;
-
-    public string Thumbprint { get; set; } = default!;
-
-    public string? SignatureAlgorithm { get; set; }
-
-    public string? LastModifiedBy { get; set; }
-
-    public DateTimeOffset? LastModifiedOn { get; set; }
+    /// <summary>
+    /// Certificate details exposed as a named resource.
+    /// </summary>
+    public class CertificateConfigurationResource : Resource, INamedResource
+    {
+        public string Name { get; set; }
+        public string Thumbprint { get; set; }
+        public string SignatureAlgorithm { get; set; }
+        public string LastModifiedBy { get; set; }
+        public DateTimeOffset? LastModifiedOn { get; set; }
+    }
 }

@@ -421,7 +421,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.DeployRelease
             var deploymentUrl = WebUrlResolver.ResolveDeploymentWebUrl(spaceId, deploymentId);
 
             var instructions = $"Child deployment of [{releaseDescription}]({deploymentUrl}) requires manual intervention";
-            parentTaskInterruption.Form.AddElement("Instructions", new Paragraph(instructions, isRichText: true));
+            parentTaskInterruption.Form.AddElement("Instructions", new Paragraph(instructions, resolveLinks: true));
             
             await mediator.Publish(new DeploymentEvent(DeploymentEventType.WaitingForManualIntervention,
                     command.Deployment.Id.ToDeploymentId(),
