@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using Newtonsoft.Json;
 
-namespace Octopus.Core.Resources
+namespace CalvaDor.MessageContracts.Features.Projects
 {
     public class AutoDeployReleaseOverrideResource
     {

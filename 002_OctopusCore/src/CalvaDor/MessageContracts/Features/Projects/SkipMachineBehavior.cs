@@ -1,4 +1,4 @@
-namespace Octopus.Core.Resources
+namespace CalvaDor.MessageContracts.Features.Projects
 {
     /// <summary>
     /// None is 0, so skipping happens only when set explicitly.
