@@ -26,7 +26,7 @@ public class GetServerTaskApprovalByTaskIdRequestHandler : IHandleRequest<GetSer
     readonly IReadOnlyDocumentStore<ServerTask, string> serverTaskStore;
     readonly IReadOnlyDocumentStore<Project, string> projectStore;
     readonly IReadOnlyDocumentStore<Core.Model.Environments.StaticDeploymentEnvironment, string> environmentStore;
-    readonly IReadOnlyDocumentStore<ServerTaskApproval, CalvaDor.MessageContracts.Features.Approvals.ServerTaskApprovalId> serverTaskApprovalStore;
+    readonly IReadOnlyDocumentStore<ServerTaskApproval, ServerTaskApprovalId> serverTaskApprovalStore;
     readonly IReadOnlyDocumentStore<Core.Model.Approvals.Approval, CalvaDor.MessageContracts.Features.Approvals.ApprovalId> approvalStore;
     readonly IReadOnlyDocumentStore<User, CalvaDor.MessageContracts.Features.Users.UserId> userStore;
     readonly IReadOnlyDocumentStore<Team, string> teamStore;
@@ -36,7 +36,7 @@ public class GetServerTaskApprovalByTaskIdRequestHandler : IHandleRequest<GetSer
         IReadOnlyDocumentStore<ServerTask, string> serverTaskStore,
         IReadOnlyDocumentStore<Project, string> projectStore,
         IReadOnlyDocumentStore<Core.Model.Environments.StaticDeploymentEnvironment, string> environmentStore,
-        IReadOnlyDocumentStore<ServerTaskApproval, CalvaDor.MessageContracts.Features.Approvals.ServerTaskApprovalId> serverTaskApprovalStore,
+        IReadOnlyDocumentStore<ServerTaskApproval, ServerTaskApprovalId> serverTaskApprovalStore,
         IReadOnlyDocumentStore<Core.Model.Approvals.Approval, CalvaDor.MessageContracts.Features.Approvals.ApprovalId> approvalStore,
         IReadOnlyDocumentStore<User, CalvaDor.MessageContracts.Features.Users.UserId> userStore,
         IReadOnlyDocumentStore<Team, string> teamStore,
