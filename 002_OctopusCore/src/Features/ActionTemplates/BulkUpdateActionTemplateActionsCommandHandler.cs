@@ -6,7 +6,7 @@ using FluentValidation.Results;
 using Octopus.Core.Features.ActionTemplates.MessageContracts;
 using Octopus.Core.Features.ServerTasks.Create.MessageContracts;
 using Octopus.Core.Resources;
-using Octopus.Core.Resources.BuiltInTasks;
+using static Octopus.Core.Resources.BuiltInTasks;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using Serilog;
