@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Octopus.Core.Extensions;
 using Octopus.Core.Infrastructure.DomainEvents;
 using Octopus.Core.Model.Forms;
+using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Persistence;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Octopus.Core.RelationalStorage;
+using Octopus.Data.Model;
 
 namespace Octopus.Core.Model.Logging
 {

@@ -1,3 +1,4 @@
+using Nevermore.Mapping;
 using Octopus.Core.Model.Logging;
 using Octopus.Core.RelationalStorage;
 

@@ -5,6 +5,7 @@ using System.Linq;
 using Newtonsoft.Json;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Util;
+using OctopusClientResourceValidation = Octopus.Core.Util.OctopusClientResourceValidation;
 using CalvaDor.MessageContracts.Diagnostics;
 
 namespace Octopus.Core.Model.Logging

@@ -16,6 +16,6 @@ namespace Octopus.Core.Model.Logging
     public interface ILogEncoder
     {
         string Encode(CorrelationId correlationId, ActivityLogEntry entry);
-        IEnumerable<(CorrelationId, ActivityLogEntry)> DecodeAll(StreamReader reader, IncompleteLogStrategy incompleteLogStrategy);
+        IEnumerable<(CorrelationId correlationId, ActivityLogEntry entry)> DecodeAll(StreamReader reader, IncompleteLogStrategy incompleteLogStrategy);
     }
 }

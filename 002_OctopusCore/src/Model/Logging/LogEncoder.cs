@@ -4,7 +4,6 @@ using System.IO;
 using System.Text;
 using Newtonsoft.Json;
 using CalvaDor.MessageContracts.Diagnostics;
-using Octopus.Shared.Blob;
 using Octopus.TinyTypes;
 
 namespace Octopus.Core.Model.Logging

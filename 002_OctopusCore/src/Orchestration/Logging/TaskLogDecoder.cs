@@ -13,7 +13,7 @@ public class TaskLogDecoder(ILogEncoder logEncoder) : ITaskLogDecoder
     /// Reads several log files together and returns their entries merged into one list ordered by
     /// occurrence time.
     /// </summary>
-    public IReadOnlyList<(CorrelationId correlationId, ActivityLogEntry logEntry)> DecodeLogEntriesFromFiles(IEnumerable<string> filePaths)
+    public IReadOnlyList<(CorrelationId correlationId, ActivityLogEntry entry)> DecodeLogEntriesFromFiles(IEnumerable<string> filePaths)
     {
         // The streams stay open until ToList has run, and are disposed when the method returns.
         using var disposables = new DisposableCollection();
@@ -26,7 +26,7 @@ public class TaskLogDecoder(ILogEncoder logEncoder) : ITaskLogDecoder
             .Select(reader => logEncoder.DecodeAll(reader, IncompleteLogStrategy.ThrowOnIncompleteLine))
             .Select(e => e)
             .SelectMany(e => e)
-            .OrderBy(e => e.logEntry.OccurredAt)
+            .OrderBy(e => e.entry.OccurredAt)
             .ToList();
     }
 }

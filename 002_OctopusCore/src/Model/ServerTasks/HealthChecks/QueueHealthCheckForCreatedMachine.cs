@@ -49,6 +49,8 @@ namespace Octopus.Core.Model.ServerTasks.HealthChecks
             this.logger = logger;
         }
 
+        Task IHandleMessages<MachineCreatedEventV2>.Handle(MachineCreatedEventV2 message, IMessageHandlerContext context) => Handle(message, context.CancellationToken);
+
         public async Task Handle(MachineCreatedEventV2 e, CancellationToken cancellationToken)
         {
             if (e.SkipInitialHealthCheck)

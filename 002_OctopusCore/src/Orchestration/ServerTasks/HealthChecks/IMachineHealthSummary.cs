@@ -1,4 +1,5 @@
 using CalvaDor.MessageContracts.Features.Machines;
+using Octopus.Core.Model.Machines;
 
 namespace Octopus.Core.Orchestration.ServerTasks.HealthChecks;
 

@@ -42,6 +42,8 @@ namespace Octopus.Core.Features.ServerTasks.Rules.WhenAServerTaskIsCreated
             this.retryServerTaskInitialisationWhenDbTimesOutFeatureToggle = retryServerTaskInitialisationWhenDbTimesOutFeatureToggle;
         }
 
+        Task IHandleMessages<ServerTaskCreatedEvent>.Handle(ServerTaskCreatedEvent message, IMessageHandlerContext context) => Handle(message, context.CancellationToken);
+
         public async Task Handle(ServerTaskCreatedEvent e, CancellationToken cancellationToken)
         {
             // The feature toggle picks between retrying on SQL command timeouts and failing the

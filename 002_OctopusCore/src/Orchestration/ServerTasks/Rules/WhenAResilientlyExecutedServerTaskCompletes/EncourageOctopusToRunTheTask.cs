@@ -24,6 +24,8 @@ public class EncourageOctopusToRunTheTask :
         this.blockingThreadCoordinator = blockingThreadCoordinator;
     }
 
+    Task IServiceBusHandle.Handle(ServerTaskCompletedEvent message, NServiceBus.IMessageHandlerContext context) => Handle(message, context.CancellationToken);
+
     /// <summary>
     /// The completed event is ignored; returning a completed task avoids the async state machine.
     /// </summary>

@@ -20,6 +20,8 @@ public class EncourageOctopusToRunTheTask : IEventuallyHandleEvent<ServerTaskQue
         this.blockingThreadCoordinator = blockingThreadCoordinator;
     }
 
+    Task NServiceBus.IHandleMessages<ServerTaskQueuedEvent>.Handle(ServerTaskQueuedEvent message, NServiceBus.IMessageHandlerContext context) => Handle(message, context.CancellationToken);
+
     /// <summary>
     /// Pulsing only wakes workers waiting on "ServerTaskQueue"; the event's contents are never
     /// read.
