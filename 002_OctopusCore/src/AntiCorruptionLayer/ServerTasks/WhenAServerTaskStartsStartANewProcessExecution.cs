@@ -25,7 +25,6 @@ using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Spaces;
-using Octopus.Versioning.Artifact;
 using Serilog;
 using Octopus.Core.Features.ServerTaskProcessExecutions.MessageContracts;
 

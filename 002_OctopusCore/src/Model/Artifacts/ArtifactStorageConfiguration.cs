@@ -2,7 +2,7 @@ using Octopus.Data.Model;
 
 namespace Octopus.Core.Model.Artifacts
 {
-    public class ArtifactStorageConfiguration : IId
+    public class ArtifactStorageConfiguration : Octopus.Data.Model.Configuration.IConfigurationDocument
     {
         /// <summary>
         /// Fixed id under which the single artifact storage configuration document is stored.

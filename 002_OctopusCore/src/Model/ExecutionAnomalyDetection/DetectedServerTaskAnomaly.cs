@@ -12,7 +12,7 @@ namespace Octopus.Core.Model.ExecutionAnomalyDetection
     /// and the type is kept out of the audit filter types.
     /// </summary>
     [SkipAutomaticAuditing]
-    public class DetectedServerTaskAnomaly : Aggregate, IMayHaveSpace, IAmExcludedFromAuditFilterDocumentTypes
+    public class DetectedServerTaskAnomaly : Aggregate, Octopus.Data.Model.IId<DetectedServerTaskAnomalyId>, IMayHaveSpace, IAmExcludedFromAuditFilterDocumentTypes
     {
         /// <summary>
         /// The ids are passed as non-null values, although the properties are nullable for rows

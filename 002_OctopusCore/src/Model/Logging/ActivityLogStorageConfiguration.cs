@@ -2,7 +2,7 @@ using Octopus.Data.Model;
 
 namespace Octopus.Core.Model.Logging
 {
-    public class ActivityLogStorageConfiguration : IId
+    public class ActivityLogStorageConfiguration : Octopus.Data.Model.Configuration.IConfigurationDocument
     {
         /// <summary>
         /// Fixed id under which the single record of this configuration is stored.
