@@ -1,12 +1,10 @@
 using System.Linq;
-using Octopus.Core.Error;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Diagnostics;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.ServerTasks.Bff.MessageContracts;
 using Octopus.Core.Features.ServerTasks.MessageContracts;
-using Octopus.Core.Features.ServerTasks.RecentTasks.MessageContracts;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Infrastructure;
 using Octopus.Core.Model.ServerTasks;
