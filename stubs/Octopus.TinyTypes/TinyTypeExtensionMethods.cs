@@ -16,6 +16,10 @@ public static class TinyTypeExtensionMethods
     public static TTinyType? ToTinyType<TTinyType>(this string? value) where TTinyType : TinyType<string>
         => value is null ? null : TinyType<string>.Create<TTinyType>(value);
 
+    /// <summary>Makes the tiny type <typeparamref name="TTinyType"/> from a string through its one-argument constructor.</summary>
+    public static TTinyType Create<TTinyType>(this string value) where TTinyType : TinyType<string>
+        => TinyType<string>.Create<TTinyType>(value);
+
     static Type? FindTinyTypeBase(Type? type)
     {
         for (; type is not null && type != typeof(object); type = type.BaseType)

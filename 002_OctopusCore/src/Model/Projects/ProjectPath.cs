@@ -146,4 +146,22 @@ namespace Octopus.Core.Model.Projects
         public override ProjectId ProjectId { get; }
         public GitRef GitRef { get; }
     }
+
+    /// <summary>
+    /// Route segment naming a project without a Git ref: the project id alone ("Projects-1").
+    /// </summary>
+    public class BareProjectPath : ProjectPath
+    {
+        internal static readonly Regex ValidationExpression = new(@"^(Projects-\d+)$",
+            RegexOptions.IgnoreCase | RegexOptions.Compiled | RegexOptions.CultureInvariant);
+
+        protected BareProjectPath(string value) : base(value)
+        {
+            if (!ValidationExpression.IsMatch(value))
+                throw new ArgumentException("An invalid project path was supplied", nameof(value));
+            ProjectId = value.ToProjectId();
+        }
+
+        public override ProjectId ProjectId { get; }
+    }
 }

@@ -13,6 +13,12 @@ namespace Octopus.Core.Model.Projects
 
         public GitRef GitRef { get; }
 
+        public ProjectTemplatePathWithGitRef(ProjectTemplateSlug projectTemplateSlug, GitRef gitRef) : base($"{projectTemplateSlug}/{GitRefParameter(gitRef)}")
+        {
+            ProjectTemplateSlug = projectTemplateSlug;
+            GitRef = gitRef;
+        }
+
         /// <summary>
         /// Null, or a ref already holding the literal placeholder, gives back "{gitRef}" unencoded
         /// so it stays a template parameter. Otherwise the canonical name is URL-encoded, so
