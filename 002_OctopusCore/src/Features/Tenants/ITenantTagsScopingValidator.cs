@@ -10,7 +10,7 @@ namespace Octopus.Core.Features.Tenants;
 /// </summary>
 public interface ITenantTagsScopingValidator
 {
-    (bool isAvailable, IReadOnlyList<string> unavailableDependencyKeys) IsAvailableToTenant(
+    (bool IsValid, IReadOnlyList<string> ReasonsForIneligibility) IsAvailableToTenant(
         IReadOnlySet<string> tenantTagsFromResource,
         IReadOnlySet<TenantId> tenantIdsFromResource,
         TenantedDeploymentMode tenantedDeploymentMode,
