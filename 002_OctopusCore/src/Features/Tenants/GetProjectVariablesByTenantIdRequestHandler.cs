@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.ActionTemplates.Mappings;
 using Octopus.Core.Features.Projects.Mapping;
-using Octopus.Core.Features.Resources.ResourceCreator;
 using Octopus.Core.Features.Tenants.MessageContracts;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects;

@@ -11,6 +11,7 @@ using Octopus.Core.Routes.Api;
 using Octopus.Core.Util;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Extensions;
+using CalvaDor.MessageContracts.Features.Tenants;
 using Octopus.Versioning;
 
 namespace Octopus.Core.Features.Tenants.Bff;
