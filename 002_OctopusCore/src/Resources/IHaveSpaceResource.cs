@@ -1,3 +1,5 @@
+using CalvaDor.MessageContracts.Features.Spaces;
+
 namespace Octopus.Core.Resources
 {
     /// <summary>
@@ -5,6 +7,6 @@ namespace Octopus.Core.Resources
     /// </summary>
     public interface IHaveSpaceResource
     {
-        string SpaceId { get; set; }
+        SpaceId SpaceId { get; set; }
     }
 }

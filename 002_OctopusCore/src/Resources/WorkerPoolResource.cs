@@ -1,5 +1,6 @@
 using Octopus.Data.Resources;
 using Octopus.Data.Resources.Attributes;
+using CalvaDor.MessageContracts.Features.Spaces;
 
 namespace Octopus.Core.Resources
 {
@@ -13,7 +14,7 @@ namespace Octopus.Core.Resources
         [Writeable] [Trim] public string Description { get; set; }
         [Writeable] public bool IsDefault { get; set; }
         [Writeable] public int SortOrder { get; set; }
-        public string SpaceId { get; set; }
+        public SpaceId SpaceId { get; set; }
 
         public WorkerPoolResource()
         {

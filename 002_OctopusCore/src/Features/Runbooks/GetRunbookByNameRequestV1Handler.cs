@@ -15,7 +15,6 @@ using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks;
-using CalvaDor.MessageContracts.Features.Tags;
 
 namespace Octopus.Core.Features.Runbooks;
 

@@ -85,7 +85,7 @@ public static class DeploymentEnvironmentDocumentStoreExtensionMethods
         nameof(Slug)
     })]
 [Table("DeploymentEnvironment")]
-public abstract class DeploymentEnvironmentBase : Aggregate, ICanChangeSlug, IContributeVariables, ICanBeFullTableCached<string>, ICanChangeSpace, IMayHaveSpace, ITagSetProvider
+public abstract class DeploymentEnvironmentBase : Aggregate, IDocument, ICanChangeSlug, IContributeVariables, ICanBeFullTableCached<string>, ICanChangeSpace, IMayHaveSpace, ITagSetProvider
 {
     [JsonConstructor]
     protected DeploymentEnvironmentBase()

@@ -1,5 +1,6 @@
 using System;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
+using Octopus.Core.Features.Environments;
 
 namespace Octopus.Core.Model.Environments
 {

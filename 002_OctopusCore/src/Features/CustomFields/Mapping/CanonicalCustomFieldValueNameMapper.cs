@@ -5,7 +5,6 @@ using FluentValidation.Results;
 using Octopus.Core.Model.CustomFields;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Persistence;
-using Octopus.Core.Persistence.Specifications;
 using CalvaDor.MessageContracts.Features.CustomFields;
 
 namespace Octopus.Core.Features.CustomFields.Mapping

@@ -38,6 +38,7 @@ public class BaseEnvironmentV2Resource
     /// Not set by the constructor, so it is null until assigned.
     /// </summary>
     public IList<CustomFieldValueSelectionResource> CustomFields { get; set; }
+    public List<string> EnvironmentTags { get; set; }
 }
 
 /// <summary>

@@ -9,7 +9,7 @@ using Octopus.CoreUtilities.Extensions;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.TagSets;
-using CalvaDor.MessageContracts.Features.Tags;
+using Octopus.Core.Features.Environments.MessageContracts;
 
 namespace Octopus.Core.Mapping.Mappings.DeploymentEnvironmentMappings
 {
