@@ -10,7 +10,6 @@ using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Slugs;
 using Octopus.Core.RelationalStorage;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
-using CalvaDor.MessageContracts.Features.Lifecycles;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
 

@@ -13,12 +13,10 @@ using Octopus.Core.Model.TagSets;
 using Octopus.Core.Persistence;
 using Octopus.Core.RelationalStorage;
 using Octopus.CoreUtilities.Extensions;
-using Octopus.Data.Storage.Relational;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features;
 using CalvaDor.MessageContracts.Features.TagSets;
-using Octopus.Shared.Extensions;
 using Serilog;
 
 namespace Octopus.Core.Features.TagSets

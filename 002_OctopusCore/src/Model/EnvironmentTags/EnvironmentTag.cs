@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations.Schema;
+using Octopus.Data.Model;
 
 namespace Octopus.Core.Model.EnvironmentTags;
 
@@ -7,4 +8,4 @@ namespace Octopus.Core.Model.EnvironmentTags;
 /// set.
 /// </summary>
 [Table("EnvironmentTag")]
-public record EnvironmentTag(string EnvironmentId, string TagId);
+public record EnvironmentTag(string EnvironmentId, string TagId) : ICanBePersisted;
