@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Core.Extensions;
+using Octopus.Core.Features.DeploymentEnvironments;
 using Octopus.Core.Features.Projects.Channels;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Lifecycles;

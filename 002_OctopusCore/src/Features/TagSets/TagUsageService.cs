@@ -28,7 +28,7 @@ namespace Octopus.Core.Features.TagSets
         readonly IReadOnlyDocumentStore<Model.Machines.DeploymentTargets.DeploymentTarget, string> deploymentTargetDocumentStore;
         readonly IReadOnlyDocumentStore<Model.Accounts.Spaces.SpaceAccount, string> accountDocumentStore;
         readonly IReadOnlyDocumentStore<Model.Certificate, string> certificateDocumentStore;
-        readonly IReadOnlyDocumentStore<Model.Insights.InsightsReport, Features.Insights.Reports.MessageContracts.InsightsReportId> insightsReportDocumentStore;
+        readonly IReadOnlyDocumentStore<Model.Insights.InsightsReport, Insights.Reports.MessageContracts.InsightsReportId> insightsReportDocumentStore;
         readonly IRelatedDocumentLoader relatedDocumentLoader;
         readonly IReadOnlyDocumentStore<Model.Projects.RunbookProcess, RunbookProcessIdentifier> runbookProcessStore;
         readonly IReadOnlyDocumentStore<Model.Environments.StaticDeploymentEnvironment, string> environmentDocumentStore;
@@ -47,7 +47,7 @@ namespace Octopus.Core.Features.TagSets
             IReadOnlyDocumentStore<Model.Machines.DeploymentTargets.DeploymentTarget, string> deploymentTargetDocumentStore,
             IReadOnlyDocumentStore<Model.Accounts.Spaces.SpaceAccount, string> accountDocumentStore,
             IReadOnlyDocumentStore<Model.Certificate, string> certificateDocumentStore,
-            IReadOnlyDocumentStore<Model.Insights.InsightsReport, Features.Insights.Reports.MessageContracts.InsightsReportId> insightsReportDocumentStore,
+            IReadOnlyDocumentStore<Model.Insights.InsightsReport, Insights.Reports.MessageContracts.InsightsReportId> insightsReportDocumentStore,
             IRelatedDocumentLoader relatedDocumentLoader,
             IReadOnlyDocumentStore<Model.Projects.RunbookProcess, RunbookProcessIdentifier> runbookProcessStore,
             IReadOnlyDocumentStore<Model.Environments.StaticDeploymentEnvironment, string> environmentDocumentStore,

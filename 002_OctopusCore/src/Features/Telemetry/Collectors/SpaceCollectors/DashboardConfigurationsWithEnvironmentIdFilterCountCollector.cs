@@ -10,6 +10,9 @@ using System.Threading.Tasks;
 
 namespace Octopus.Core.Features.Telemetry.Collectors.SpaceCollectors
 {
+    // The namespace Octopus.Core.Features.DashboardConfiguration would win the plain name here.
+    using DashboardConfiguration = Octopus.Core.Model.Dashboards.DashboardConfiguration;
+
     /// <summary>
     /// Counts dashboard configurations that restrict the dashboard to at least one environment.
     /// </summary>

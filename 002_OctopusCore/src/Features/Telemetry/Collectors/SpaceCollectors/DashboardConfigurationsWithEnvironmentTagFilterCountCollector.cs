@@ -9,6 +9,9 @@ using CalvaDor.MessageContracts.Features.Spaces;
 
 namespace Octopus.Core.Features.Telemetry.Collectors.SpaceCollectors
 {
+    // The namespace Octopus.Core.Features.DashboardConfiguration would win the plain name here.
+    using DashboardConfiguration = Octopus.Core.Model.Dashboards.DashboardConfiguration;
+
     /// <summary>
     /// Collects data about the number of dashboard configurations filtered by environment tag.
     /// </summary>
