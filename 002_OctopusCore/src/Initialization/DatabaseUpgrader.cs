@@ -14,6 +14,7 @@ using DbUp.Engine.Output;
 using DbUp.Engine.Transactions;
 using DbUp.Helpers;
 using DbUp.Support;
+using DbUp.SqlServer;
 using Microsoft.Data.SqlClient;
 using Octopus.Core.Infrastructure.Logging;
 using Octopus.Core.Properties;

@@ -6,8 +6,8 @@ public interface ICanBePersisted
 {
 }
 
-/// <summary>Something with an id of type <typeparamref name="TKey"/>.</summary>
-public interface IId<out TKey>
+/// <summary>Something stored with an id of type <typeparamref name="TKey"/>.</summary>
+public interface IId<out TKey> : ICanBePersisted
 {
     TKey Id { get; }
 }

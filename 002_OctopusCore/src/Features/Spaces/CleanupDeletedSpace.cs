@@ -21,6 +21,7 @@ using Octopus.Core.Model.Spaces;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Database;
+using Octopus.Core.Persistence.Database.EntityFramework;
 using Octopus.Diagnostics;
 using Octopus.Diagnostics.OpenTelemetry;
 using CalvaDor.Extensibility.HostServices.Diagnostics;

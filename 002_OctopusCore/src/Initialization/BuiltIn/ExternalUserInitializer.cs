@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 using Octopus.Core.Extensions;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence;
+using Octopus.Core.Persistence.Database;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Repositories;
 using Octopus.CoreUtilities.Extensions;

@@ -3,6 +3,7 @@ using Octopus.Core.Model.Variables;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.ChangeTracking;
 using Octopus.Core.Persistence.Database;
+using Octopus.Core.Persistence.Database.EntityFramework;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;

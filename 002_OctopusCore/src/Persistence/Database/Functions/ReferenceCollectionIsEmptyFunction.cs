@@ -6,6 +6,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Query.SqlExpressions;
 using Microsoft.EntityFrameworkCore.Storage;
 using Octopus.Core.Extensions;
+using Octopus.CoreUtilities.Extensions;
 using CalvaDor.MessageContracts;
 using Octopus.TinyTypes;
 

@@ -10,7 +10,6 @@ using Microsoft.Data.SqlClient.Server;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Diagnostics;
-using Octopus.Core.Extensions;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Projects;

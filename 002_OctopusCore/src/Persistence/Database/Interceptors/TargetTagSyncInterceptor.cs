@@ -6,7 +6,6 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Diagnostics;
-using Octopus.Core.Extensions;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.TagSets;
 using Octopus.Core.Model.TargetTags;

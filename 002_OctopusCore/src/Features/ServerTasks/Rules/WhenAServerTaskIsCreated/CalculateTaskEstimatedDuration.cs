@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Octopus.Core.Infrastructure.DomainEvents;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Persistence.Database;
+using Octopus.Core.Persistence.Database.EntityFramework;
 
 namespace Octopus.Core.Features.ServerTasks.Rules.WhenAServerTaskIsCreated
 {
