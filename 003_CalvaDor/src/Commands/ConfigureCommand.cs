@@ -16,7 +16,6 @@ using Octopus.Core.WebPortal;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Configuration;
 using CalvaDor.Extensibility.HostServices.Configuration;
 using CalvaDor.Orchestration.Targets.Common.BundledPackages;
-using CalvaDor.Tenants.SpaceDefault;
 using Octopus.Shared;
 using Octopus.Shared.Configuration;
 using Octopus.Shared.Configuration.Instances;

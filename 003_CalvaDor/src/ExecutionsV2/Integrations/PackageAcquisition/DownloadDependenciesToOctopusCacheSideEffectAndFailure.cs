@@ -1,5 +1,5 @@
 using Octopus.ServiceBus.Abstractions;
-using CalvaDor.ExecutionsV2.Integrations.PackageAcquisition.Integration;
+using NServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.PackageAcquisition;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
