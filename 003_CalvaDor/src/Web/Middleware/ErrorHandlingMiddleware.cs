@@ -26,6 +26,7 @@ using Octopus.Ocl;
 using Octopus.Observability;
 using CalvaDor.Extensibility.Authentication.HostServices;
 using CalvaDor.Web.Infrastructure;
+using CalvaDor.Web.FeatureToggles;
 using CalvaDor.Web.Infrastructure.Api;
 using Octopus.Shared;
 using Octopus.Shared.Diagnostics;

@@ -17,6 +17,7 @@ using CalvaDor.ExecutionsV2.Model.Executions;
 using CalvaDor.ExecutionsV2.Model.UnresponsiveExecutions;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartPackageInstallation;
+using CalvaDor.Orchestration.Targets.Common;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartScript;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TentacleArtifactCollection;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;

@@ -13,6 +13,7 @@ using Octopus.Core.Orchestration.Targets.Scripting;
 using CalvaDor.Diagnostics.Logging;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartPackageInstallation;
+using CalvaDor.Orchestration.Targets.Common;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartScript;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;

@@ -21,6 +21,7 @@ using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartScript;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartPackageInstallation;
+using CalvaDor.Orchestration.Targets.Common;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TentacleArtifactCollection;
 using CalvaDor.ExecutionsV2.Model.UnresponsiveExecutions;
 using CalvaDor.Extensibility.HostServices.Diagnostics;

@@ -6,7 +6,7 @@ using Octopus.Variables.Special;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch;
 
-public static class PlannedActionExtensionMethods
+public static partial class PlannedActionExtensionMethods
 {
     /// <summary>
     /// True only for package steps or offline-drop targets whose endpoint keeps a deployment

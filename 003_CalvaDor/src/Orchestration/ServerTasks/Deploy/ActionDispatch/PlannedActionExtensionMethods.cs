@@ -14,7 +14,7 @@ using Octostache.Templates;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch
 {
-    public static class PlannedActionExtensionMethods
+    public static partial class PlannedActionExtensionMethods
     {
         /// <summary>
         /// Decides whether the step runs on a worker. If the variables cannot be evaluated, it

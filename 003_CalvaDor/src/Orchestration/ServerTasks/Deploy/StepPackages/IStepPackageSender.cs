@@ -1,6 +1,7 @@
 using System.IO;
 using System.IO.Compression;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartPackageInstallation;
+using CalvaDor.Orchestration.Targets.Common;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.StepPackages;

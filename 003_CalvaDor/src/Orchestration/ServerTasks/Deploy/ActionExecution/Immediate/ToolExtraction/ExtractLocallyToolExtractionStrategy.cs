@@ -9,6 +9,7 @@ using Octopus.Diagnostics;
 using Octopus.Diagnostics.OpenTelemetry;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartPackageInstallation;
+using CalvaDor.Orchestration.Targets.Common;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.Immediate.Builders;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.Immediate.BootstrapperScriptGenerators;
