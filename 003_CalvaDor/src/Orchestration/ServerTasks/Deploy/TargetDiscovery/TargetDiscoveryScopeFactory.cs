@@ -45,5 +45,3 @@ public static class TargetDiscoveryScopeFactory
         return null;
     }
 }
-
-public record FeedImage(string ImageNameAndTag, string FeedIdOrName);
