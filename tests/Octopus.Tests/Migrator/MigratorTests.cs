@@ -17,7 +17,7 @@ public class MigratorTests
     [Fact]
     public async Task Migrate_job_parses_its_options_then_refuses_the_old_backup_migration()
     {
-        ICommand command = new MigrateCommand(Substitute.For<IApplicationInstanceSelector>(), Substitute.For<Serilog.ILogger>(), Substitute.For<ILogFileOnlyLogger>());
+        Octopus.Shared.Startup.ICommand command = new MigrateCommand(Substitute.For<IApplicationInstanceSelector>(), Substitute.For<Serilog.ILogger>(), Substitute.For<ILogFileOnlyLogger>());
 
         var error = await Assert.ThrowsAsync<Exception>(() => command.Start(
             new[] { "--file=backup.octobak", "--master-key=abc", "--dry-run", "--maxage=30", "--nologs" },
