@@ -1,8 +1,7 @@
 namespace Octopus.Core.Infrastructure.ServiceBus
 {
     /// <summary>
-    /// The names of the service bus endpoints that handlers are placed on with
-    /// <see cref="EndpointAttribute"/>; the same names the endpoint configuration switches on.
+    /// The names of the service bus endpoints, as the Endpoint attribute takes them.
     /// </summary>
     public static class EndpointNames
     {
