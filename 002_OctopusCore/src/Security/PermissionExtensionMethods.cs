@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Security
 {

@@ -6,6 +6,7 @@ using Octopus.Core.Features.Permissions.MessageContracts;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
 using CalvaDor.Extensibility.Mediator;
+using Octopus.Core.Security.Roles;
 
 namespace Octopus.Core.Features.Permissions
 {

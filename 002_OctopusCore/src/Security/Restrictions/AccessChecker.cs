@@ -54,7 +54,7 @@ namespace Octopus.Core.Security.Restrictions
         /// Yields one result per partition that can hold TModel. Evaluation is deferred until the
         /// sequence is enumerated.
         /// </summary>
-        public IEnumerable<(ISpacePartition partition, RestrictionResult result)> CanDeleteDocumentType()
+        public IEnumerable<(ISpacePartition Partition, RestrictionResult Result)> CanDeleteDocumentType()
         {
             var spacesOfDocument = allSpacePartitions.AllFor(typeof(TModel));
             return spacesOfDocument.Select(partition => (partition, CanDeleteDocumentTypeInPartition(partition.GetSpaceIdOrSystemId())));
@@ -67,7 +67,7 @@ namespace Octopus.Core.Security.Restrictions
             return restriction.CanDeleteDocumentType(principalForPartition);
         }
 
-        public IEnumerable<(ISpacePartition partition, RestrictionResult result)> CanViewDocumentType()
+        public IEnumerable<(ISpacePartition Partition, RestrictionResult Result)> CanViewDocumentType()
         {
             var spacesOfDocument = allSpacePartitions.AllFor(typeof(TModel));
             return spacesOfDocument.Select(partition => (partition, CanViewDocumentTypeInPartition(partition.GetSpaceIdOrSystemId())));

@@ -1,5 +1,6 @@
 using System;
 using Octopus.Core.Resources;
+using Octopus.Core.Security.Roles;
 
 namespace Octopus.Core.Security.Restrictions;
 

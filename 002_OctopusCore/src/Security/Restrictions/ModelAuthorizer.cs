@@ -4,6 +4,7 @@ using Octopus.Core.Model.Users;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
 using CalvaDor.Extensibility.Authentication.HostServices;
+using Octopus.Core.Security.Roles;
 
 namespace Octopus.Core.Security.Restrictions
 {

@@ -8,6 +8,7 @@ using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
 using Octopus.Data.Model;
+using Octopus.Core.Security.Roles;
 
 namespace Octopus.Core.Security.Restrictions
 {

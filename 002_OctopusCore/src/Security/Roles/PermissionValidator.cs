@@ -1,5 +1,6 @@
 using System;
 using Octopus.Core.Model.Users;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Security.Roles
 {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using Octopus.Core.Resources;
 using CalvaDor.MessageContracts;
+using Octopus.Core.Security.Roles;
 
 namespace Octopus.Core.Features.Permissions.MessageContracts
 {

@@ -3,6 +3,8 @@ using Octopus.Core.Model.TagSets;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
 using CalvaDor.MessageContracts.Features.TagSets;
+using Octopus.Core.Model.Users;
+using Octopus.Core.RelationalStorage;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
 {

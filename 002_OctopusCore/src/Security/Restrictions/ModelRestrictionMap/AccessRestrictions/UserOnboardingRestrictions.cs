@@ -1,6 +1,7 @@
 using Octopus.Core.Model.Users;
 using Octopus.Core.RelationalStorage;
 using CalvaDor.MessageContracts.Features.Users;
+using Octopus.Core.Security.Permissions;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.AccessRestrictions;
 

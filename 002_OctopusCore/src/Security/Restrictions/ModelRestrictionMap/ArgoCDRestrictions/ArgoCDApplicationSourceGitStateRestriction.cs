@@ -1,6 +1,8 @@
 using Octopus.Core.Model.Kubernetes.ArgoCD;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
+using Octopus.Core.Model.Users;
+using Octopus.Core.RelationalStorage;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ArgoCDRestrictions;
 /// <summary>

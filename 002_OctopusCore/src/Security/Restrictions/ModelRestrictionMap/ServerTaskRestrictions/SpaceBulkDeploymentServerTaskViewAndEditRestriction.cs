@@ -15,6 +15,8 @@ using Octopus.Core.Persistence;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
 using Octopus.TinyTypes.Json;
+using Octopus.Core.Security.Roles;
+using Octopus.Core.RelationalStorage;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestrictions;
 
