@@ -23,7 +23,7 @@ namespace Octopus.Core.Features.Users;
 /// </summary>
 public class RevokeUserSessionsCommandHandler(
     IDocumentStore<User, UserId> userStore,
-    IDocumentStore<UserSession, Features.UserSessions.MessageContracts.UserSessionId> userSessionDocumentStore,
+    IDocumentStore<UserSession, UserSessions.MessageContracts.UserSessionId> userSessionDocumentStore,
     IUserSessionCache userSessionCache,
     IDomainEventBroker domainEventBroker,
     INonThrottledClusterWideMutex mutex,

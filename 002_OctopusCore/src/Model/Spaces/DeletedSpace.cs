@@ -2,6 +2,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Octopus.Core.Persistence.Auditing;
 using Octopus.Data.Model;
+using Microsoft.EntityFrameworkCore;
 
 namespace Octopus.Core.Model.Spaces
 {

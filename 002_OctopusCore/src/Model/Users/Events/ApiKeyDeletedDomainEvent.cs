@@ -1,4 +1,5 @@
 using Octopus.Core.Model.Projects;
+using CalvaDor.MessageContracts.Features.Users;
 
 namespace Octopus.Core.Model.Users.Events;
 
