@@ -34,7 +34,7 @@ namespace Octopus.Core.Model.Feeds
     [Table("Feed")]
     [UniqueConstraint("FeedUniqueNamePerSpace", "A feed with this name already exists. Please choose a different name.", nameof(Name), nameof(SpaceId))]
     [UniqueConstraint("FeedSlugUnique", "A feed with this slug already exists. Please choose a different slug.", nameof(SpaceId), nameof(Slug))]
-    public abstract class Feed : Aggregate, IFeed, ICanBeFullTableCached
+    public abstract class Feed : Aggregate, IFeed, ICanBeFullTableCached, IMayHaveSpace
     {
         /// <summary>
         /// The length of this prefix is taken from the name limit in ChangeName.

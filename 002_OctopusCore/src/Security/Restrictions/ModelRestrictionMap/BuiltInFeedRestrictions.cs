@@ -7,6 +7,7 @@ using Octopus.Core.Security.Permissions;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
 {
+    using BuiltInFeed = Octopus.Core.Model.Feeds.BuiltInFeed;
     public class BuiltInFeedRestrictionDefinition : SpaceDocumentRestrictionDefinition<BuiltInFeed, string>
     {
         protected override IConfigurationComplete ConfigureRestriction(ISpaceRestrictionBuilder<BuiltInFeed, string> restrictionBuilder)

@@ -32,5 +32,5 @@ public class WorkerPoolRestrictionDefinition<T> : SpaceDocumentRestrictionDefini
 public class StaticWorkerPoolRestriction : WorkerPoolRestrictionDefinition<StaticWorkerPool>
 { }
 
-public class DynamicWorkerPoolRestriction : WorkerPoolRestrictionDefinition<DynamicWorkerPool>
+public class DynamicWorkerPoolRestriction : WorkerPoolRestrictionDefinition<Model.WorkerPools.DynamicWorkerPool>
 { }
