@@ -9,7 +9,7 @@ namespace Octopus.Core.Features.Variables;
 /// Wraps a variable declaration with an owner and space so it can be checked as a space-scoped
 /// item.
 /// </summary>
-public class RestrictableVariable : ICanChangeSpace, IMayHaveSpace
+public class RestrictableVariable : ICanChangeSpace, IMayHaveSpace, Octopus.Data.Model.IId
 {
     readonly VariableDeclaration variable;
 

@@ -5,7 +5,7 @@ using Octopus.Data.Model;
 namespace Octopus.Core.Infrastructure.BlobStorage
 {
     [Table("Blob")]
-    public class BlobDocument : Aggregate, ICanBePersisted
+    public class BlobDocument : Aggregate, ICanBePersisted, IId
     {
         /// <summary>
         /// Takes an already wrapped array; the public constructor wraps raw bytes.

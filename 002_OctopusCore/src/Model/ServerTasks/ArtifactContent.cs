@@ -10,7 +10,7 @@ namespace Octopus.Core.Model.ServerTasks
     /// Narrow view of an artifact carrying only its identity and scoping ids, not the filename,
     /// source or attachment key.
     /// </summary>
-    public class ArtifactContent : ICanBePersisted, ICanChangeSpace
+    public class ArtifactContent : ICanBePersisted, ICanChangeSpace, IId
     {
         public ArtifactContent(Artifact artifact)
         {

@@ -13,7 +13,7 @@ namespace Octopus.Core.Model.Projects.DeploymentCompletions;
 /// deployment.
 /// </summary>
 [SkipAutomaticAuditing]
-public class DeploymentCompletion : IMayHaveSpace, ICanChangeSpace, INamed
+public class DeploymentCompletion : IMayHaveSpace, ICanChangeSpace, INamed, IId
 {
     public DeploymentCompletion(
         string id,
