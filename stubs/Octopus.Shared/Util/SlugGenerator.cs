@@ -3,38 +3,34 @@ using System.Text;
 
 namespace Octopus.Shared.Util;
 
-/// <summary>Makes URL slugs ("My Web App" → "my-web-app") for named documents.</summary>
+/// <summary>
+/// Makes a slug from a name: lower-case letters and digits in runs joined by single dashes
+/// ("My Tenant (EU)" → "my-tenant-eu"), the form the slug check accepts.
+/// </summary>
 public static class SlugGenerator
 {
     /// <summary>
-    /// The slug of the name: lower-case letters and digits, every other run of characters made one
-    /// dash, no dash at either end. When <paramref name="isTaken"/> says the slug is in use, "-1",
-    /// "-2", ... is appended until a free one is found.
+    /// The slug of <paramref name="name"/>; while <paramref name="isTaken"/> says it is in use, the
+    /// next of "slug-1", "slug-2", ... is tried.
     /// </summary>
     public static string GenerateSlug(string name, Func<string, bool> isTaken)
     {
-        var baseSlug = ToSlug(name);
-        if (!isTaken(baseSlug))
-            return baseSlug;
-
-        for (var suffix = 1; ; suffix++)
-        {
-            var candidate = $"{baseSlug}-{suffix}";
-            if (!isTaken(candidate))
-                return candidate;
-        }
+        var baseSlug = Slugify(name);
+        var slug = baseSlug;
+        for (var i = 1; isTaken(slug); i++)
+            slug = $"{baseSlug}-{i}";
+        return slug;
     }
 
-    static string ToSlug(string name)
+    static string Slugify(string? name)
     {
-        var builder = new StringBuilder(name.Length);
+        var builder = new StringBuilder();
         var pendingDash = false;
-        foreach (var c in name.Normalize(NormalizationForm.FormKD))
+        foreach (var c in (name ?? string.Empty).Normalize(NormalizationForm.FormD))
         {
-            if (c < 128 && char.IsLetterOrDigit(c))
+            if (char.IsLetterOrDigit(c))
             {
-                if (pendingDash && builder.Length > 0)
-                    builder.Append('-');
+                if (pendingDash && builder.Length > 0) builder.Append('-');
                 builder.Append(char.ToLowerInvariant(c));
                 pendingDash = false;
             }
@@ -44,6 +40,6 @@ public static class SlugGenerator
             }
         }
 
-        return builder.Length == 0 ? "slug" : builder.ToString();
+        return builder.ToString();
     }
 }
