@@ -17,7 +17,7 @@ public sealed class OctoSqlServerQueryableMethodTranslatingExpressionVisitorFact
     {
         // The cast assumes the SQL Server provider. Any other compilation context throws
         // InvalidCastException here.
-        return new OctopusSqlServerQueryableMethodTranslatingExpressionVisitor(dependencies,
+        return new RelationalQueryableMethodTranslatingExpressionVisitor(dependencies,
             relationalDependencies,
             (SqlServerQueryCompilationContext)queryCompilationContext,
             sqlServerSingletonOptions);
