@@ -229,6 +229,15 @@ namespace Octopus.Core.Model.Events
             return new EventBuilder(category, spaceId);
         }
 
+        /// <summary>
+        /// A system event, such as a change to server configuration or a user: it belongs to no
+        /// space, so its SpaceId stays null.
+        /// </summary>
+        public static EventBuilder Build(EventCategory category)
+        {
+            return new EventBuilder(category, null!);
+        }
+
         public static EventBuilder Created<TModel, TKey>(SpaceId spaceId, TModel model) where TModel : class, IId<TKey>
         {
             return Build(EventCategory.Created, spaceId)

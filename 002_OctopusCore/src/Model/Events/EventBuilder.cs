@@ -76,6 +76,13 @@ namespace Octopus.Core.Model.Events
         }
 
         /// <summary>
+        /// The same as AppendReference&lt;TDocument, TKey&gt;, with the key type read from the
+        /// document's IId&lt;TKey&gt;.
+        /// </summary>
+        public EventBuilder AppendReference<TKey>(IId<TKey> document)
+            => AppendReference<IId<TKey>, TKey>(document);
+
+        /// <summary>
         /// The reference spans the displayed text: a message "Deploy " then "Web" gives start 7,
         /// length 3; null text gives length 0.
         /// </summary>
