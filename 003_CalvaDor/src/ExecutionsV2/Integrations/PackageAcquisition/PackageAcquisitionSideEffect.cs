@@ -1,5 +1,5 @@
 using Octopus.ServiceBus.Abstractions;
-using NServiceBus;
+using ICommand = NServiceBus.ICommand;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.PackageAcquisition;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
