@@ -30,7 +30,6 @@ using CalvaDor.MessageContracts.Features.Forms;
 using CalvaDor.MessageContracts.Features.Machines;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Releases;
-using Octopus.Shared.Contracts;
 using Octopus.Variables;
 
 namespace Octopus.Core.Features.Deployments

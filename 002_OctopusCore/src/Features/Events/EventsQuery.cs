@@ -17,6 +17,7 @@ using Octopus.Core.Persistence.Database.Functions.Relational.Queryable;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Restrictions;
+using ModelRestrictionMap = Octopus.Core.Security.Restrictions.ModelRestrictionMap;
 using Octopus.Core.Util.Expressions;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.MessageContracts.Features.Users;

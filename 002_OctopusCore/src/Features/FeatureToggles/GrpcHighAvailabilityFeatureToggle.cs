@@ -1,6 +1,6 @@
 using Octopus.FeatureToggles;
 
-namespace Octopus.Core.Features.FeatureToggles
+namespace Octopus.Core.Grpc.Stream
 {
     /// <summary>
     /// High-availability switch for the gRPC feature. It is on unless the toggle source turns it

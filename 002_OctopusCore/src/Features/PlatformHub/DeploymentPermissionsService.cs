@@ -9,6 +9,7 @@ using Octopus.Core.RelationalStorage;
 using Octopus.Core.Security;
 using Octopus.Core.Security.Permissions;
 using Octopus.Core.Security.Restrictions;
+using ModelRestrictionMap = Octopus.Core.Security.Restrictions.ModelRestrictionMap;
 using Octopus.Diagnostics.OpenTelemetry;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;

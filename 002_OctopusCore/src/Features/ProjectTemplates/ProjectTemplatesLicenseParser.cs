@@ -1,7 +1,6 @@
 using System.Xml.Linq;
 using Octopus.Core.Features.Licensing.Features;
 using Octopus.Core.Features.Licensing.LicenseKeys;
-using Octopus.Shared.Licensing;
 
 namespace Octopus.Core.Features.ProjectTemplates;
 

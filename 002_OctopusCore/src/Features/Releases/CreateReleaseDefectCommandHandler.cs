@@ -10,6 +10,7 @@ using Octopus.Core.Resources;
 using Octopus.Core.Routes;
 using Octopus.Core.Security.Permissions;
 using Octopus.Core.Security.Restrictions;
+using ModelRestrictionMap = Octopus.Core.Security.Restrictions.ModelRestrictionMap;
 using Octopus.Core.Util;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects;

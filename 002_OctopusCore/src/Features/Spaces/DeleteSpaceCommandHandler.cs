@@ -1,4 +1,3 @@
-using Octopus.Core.Features.Validation;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Spaces;
 

@@ -1,5 +1,4 @@
 using System.Threading.Tasks;
-using Octopus.Core.Features.Validation;
 using Octopus.Core.Mapping.Mappings.SpaceMappings;
 using Octopus.Core.Model.Spaces;
 using Octopus.Core.Persistence;

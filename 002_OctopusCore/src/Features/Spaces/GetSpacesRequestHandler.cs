@@ -1,6 +1,5 @@
 using System.Threading.Tasks;
 using Octopus.Core.Extensions;
-using Octopus.Core.Features.Validation;
 using Octopus.Core.Mapping.Mappings.SpaceMappings;
 using Octopus.Core.Model.Spaces;
 using Octopus.Core.Persistence;

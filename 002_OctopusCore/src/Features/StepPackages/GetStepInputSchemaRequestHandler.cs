@@ -1,7 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Model.Exceptions;
-using Octopus.Core.Serialisation;
 using Octopus.Core.StepPackages;
 using Octopus.Data;
 using CalvaDor.Extensibility.Mediator;

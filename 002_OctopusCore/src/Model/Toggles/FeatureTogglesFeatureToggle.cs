@@ -1,7 +1,7 @@
 using NodaTime;
 using Octopus.FeatureToggles;
 
-namespace Octopus.Core.Model.Toggles;
+namespace Octopus.Core.Model.FeatureToggles;
 
 public class FeatureTogglesFeatureToggle : InstanceFeatureToggle
 {

@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using CalvaDor.MessageContracts;
+using Octopus.Data.Model;
 
 namespace Octopus.Core.Resources.ArchiveLimits
 {

@@ -1,7 +1,7 @@
 using System;
 using Octopus.Core.Model.Users;
 
-namespace Octopus.Core.Security.Roles
+namespace Octopus.Core.Resources
 {
     public class PermissionValidator : IValidatePermission
     {

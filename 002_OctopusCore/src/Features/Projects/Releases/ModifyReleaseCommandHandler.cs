@@ -10,7 +10,6 @@ using Octopus.Core.Features.Releases.CustomFields;
 using Octopus.Core.Features.Releases.Git;
 using Octopus.Core.Features.Releases.Packages;
 using Octopus.Core.Features.Releases.Versioning;
-using Octopus.Core.Features.Validation.Actions;
 using Octopus.Core.Features.Variables;
 using Octopus.Core.Mapping.Events.Actions;
 using Octopus.Core.Mapping.Events.Packages;

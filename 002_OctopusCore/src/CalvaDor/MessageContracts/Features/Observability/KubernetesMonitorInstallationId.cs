@@ -20,4 +20,9 @@ public static class KubernetesMonitorInstallationIdExtensionMethods
     /// </summary>
     [return: NotNullIfNotNull(nameof(value))]
     public static KubernetesMonitorInstallationId? ToKubernetesMonitorInstallationId(this string? value) => value == null ? null : new KubernetesMonitorInstallationId(value);
+
+    /// <summary>
+    /// A monitor installation signs in as the gRPC client of the same id.
+    /// </summary>
+    public static CalvaDor.MessageContracts.Grpc.GrpcClientId ToGrpcClientId(this KubernetesMonitorInstallationId installationId) => new(installationId.Value);
 }

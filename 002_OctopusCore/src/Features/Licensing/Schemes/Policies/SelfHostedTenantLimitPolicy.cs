@@ -1,7 +1,6 @@
 using Octopus.Core.Features.Licensing.LicenseKeys;
 using Octopus.Core.RelationalStorage;
 using Octopus.Data;
-using Octopus.Shared.Licensing;
 using Octopus.Shared.Util;
 
 namespace Octopus.Core.Features.Licensing.Schemes.Policies

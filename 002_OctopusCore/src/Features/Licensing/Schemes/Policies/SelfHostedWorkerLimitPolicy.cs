@@ -1,6 +1,5 @@
 using Octopus.Core.Features.Licensing.LicenseKeys;
 using Octopus.Core.RelationalStorage;
-using Octopus.Shared.Licensing;
 using Octopus.Shared.Util;
 
 namespace Octopus.Core.Features.Licensing.Schemes.Policies
