@@ -2,7 +2,7 @@ using System;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Resources;
 
-namespace Octopus.Core.Security.Roles
+namespace Octopus.Core.Resources
 {
     public class PermissionValidator : IValidatePermission
     {
