@@ -1,7 +1,8 @@
 using CalvaDor.MessageContracts;
+using CalvaDor.MessageContracts.Features.Machines;
+using CalvaDor.MessageContracts.Features.WorkerPools;
 using Octopus.Data.Model;
 using Octopus.Data.Resources.Attributes;
-using Octopus.Data.Resources.Validation;
 
 namespace Octopus.Core.Resources
 {
@@ -13,12 +14,10 @@ namespace Octopus.Core.Resources
         public WorkerResource ()
         {
             // Starts empty, never null, so ids can be added at once.
-            WorkerPoolIds = new ReferenceCollection();
+            WorkerPoolIds = new ReferenceCollection<WorkerPoolId>();
         }
 
         [Writeable]
-        public ReferenceCollection WorkerPoolIds { get; set; }
-
-        public string SpaceId { get; set; }
+        public ReferenceCollection<WorkerPoolId> WorkerPoolIds { get; set; }
     }
 }

@@ -1,5 +1,6 @@
 using Octopus.Core.Features.Machines.MessageContracts;
 using Octopus.Core.Mapping.Mappings;
+using DeploymentTargetMappings = Octopus.Core.Mapping.Mappings.DeploymentTargetMappings;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Persistence;

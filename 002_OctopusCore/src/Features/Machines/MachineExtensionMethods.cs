@@ -5,6 +5,7 @@ using System.Linq.Expressions;
 using Octopus.Core.Extensions;
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Machines.Endpoints;
+using Octopus.Core.Resources;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts;
 using CalvaDor.MessageContracts.Features.Machines;

@@ -1,4 +1,4 @@
-using Octopus.Core.Model.Environments.Accounts;
+using Octopus.Core.Model.Accounts;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.Projects;
 

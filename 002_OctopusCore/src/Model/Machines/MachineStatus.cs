@@ -11,6 +11,9 @@ namespace Octopus.Core.Model.Machines
         Unavailable,
         Online,
         NeedsUpgradeCheck,
-        CalamariNotFound
+        CalamariNotFound,
+        NeedsUpgrade,
+        ConnectionFailed,
+        Offline
     }
 }

@@ -1,6 +1,7 @@
 using System;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
+using Octopus.Core.Model.Machines;
 using CalvaDor.MessageContracts.Features.Machines;
 
 namespace Octopus.Core.RelationalStorage.Converter

@@ -1,4 +1,5 @@
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
+using Octopus.Core.Model.Machines;
 using CalvaDor.MessageContracts.Features.Machines;
 
 namespace Octopus.Core.ExecutionsV2.Machines.Mappers;

@@ -5,6 +5,7 @@ using Octopus.Core.Features.Machines.DeploymentTargets.Mapping;
 using Octopus.Core.Features.Machines.DeploymentTargets.MessageContracts;
 using Octopus.Core.Infrastructure.DomainEvents;
 using Octopus.Core.Mapping.Mappings;
+using DeploymentTargetMappings = Octopus.Core.Mapping.Mappings.DeploymentTargetMappings;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Machines.Events;
 using Octopus.Core.Persistence;

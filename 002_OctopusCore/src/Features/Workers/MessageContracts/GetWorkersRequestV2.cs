@@ -4,7 +4,6 @@ using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.WorkerPools;
-using static Octopus.Core.Resources.WorkerHealthStatus;
 
 namespace Octopus.Core.Features.Workers.MessageContracts;
 
