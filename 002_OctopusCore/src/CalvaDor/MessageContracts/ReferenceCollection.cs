@@ -79,6 +79,8 @@ public class ReferenceCollection<T> : HashSet<T> where T : notnull
         UnionWith(newValues);
     }
 
+    public ReferenceCollection<T> Clone() => new(this);
+
     public override string ToString()
     {
         return string.Join(", ", this);
