@@ -272,12 +272,12 @@ namespace Octopus.Core.Model.Projects
                 return false;
             }
 
-            if (idOrName.Value.EqualsIgnoreCase(Id))
+            if (Octopus.Core.Extensions.StringExtensionMethods.EqualsIgnoreCase(idOrName.Value, Id))
             {
                 return true;
             }
 
-            if (idOrName.Value.EqualsIgnoreCase(Name))
+            if (Octopus.Core.Extensions.StringExtensionMethods.EqualsIgnoreCase(idOrName.Value, Name))
             {
                 return true;
             }

@@ -2,6 +2,7 @@ using Octopus.Core.Infrastructure.DomainEvents;
 using Octopus.Core.Resources.Projects;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects;
+using CalvaDor.MessageContracts.Features.Projects.Events;
 
 namespace Octopus.Core.Model.Projects.Events;
 
