@@ -10,7 +10,7 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Retention;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Resources;
-using Octopus.Core.Resources.BuiltInTasks;
+using static Octopus.Core.Resources.BuiltInTasks;
 using CalvaDor.MessageContracts.Features.Forms;
 using Octopus.Diagnostics;
 using Octopus.Shared.Diagnostics;

@@ -35,7 +35,7 @@ using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Orchestration.ServerTasks.Deploy;
 using Octopus.Core.Persistence;
 using Octopus.Core.RelationalStorage;
-using Octopus.Core.Resources.BuiltInTasks;
+using static Octopus.Core.Resources.BuiltInTasks;
 using Octopus.Core.WebPortal;
 using Octopus.Data.Model.User;
 using Octopus.FeatureToggles;

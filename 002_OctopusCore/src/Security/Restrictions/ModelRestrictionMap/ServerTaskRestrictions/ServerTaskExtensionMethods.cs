@@ -2,6 +2,7 @@
 using Newtonsoft.Json.Linq;
 using Octopus.Core.Extensions;
 using Octopus.Core.Model.ServerTasks;
+using static Octopus.Core.Resources.BuiltInTasks.Health;
 using Octopus.Core.Security.Permissions;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;

@@ -12,6 +12,7 @@ using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
+using static Octopus.Core.Resources.BuiltInTasks;
 using Octopus.Core.Security.Permissions;
 using Octopus.CoreUtilities;
 using Octopus.CoreUtilities.Extensions;

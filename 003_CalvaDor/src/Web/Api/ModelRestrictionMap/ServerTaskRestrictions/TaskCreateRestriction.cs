@@ -7,7 +7,7 @@ using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Model.Users;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
-using Octopus.Core.Resources.BuiltInTasks;
+using static Octopus.Core.Resources.BuiltInTasks;
 using Octopus.Core.Security.Permissions;
 using CalvaDor.Extensibility.Authentication.HostServices;
 using CalvaDor.Orchestration.ServerTasks;
