@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Extensions;
-using Octopus.Core.Features.CompliancePolicies.Documents;
 using Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Amplitude;
 using Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Events;
 using Octopus.Core.Features.Tags;
