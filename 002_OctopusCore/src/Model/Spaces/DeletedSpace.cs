@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Octopus.Core.Persistence.Auditing;
 using Octopus.Data.Model;
+using Microsoft.EntityFrameworkCore;
 
 namespace Octopus.Core.Model.Spaces
 {
