@@ -5,6 +5,7 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.ProcessTemplates;
 using Octopus.Variables.Special;
 using Octopus.Core.Features.Kubernetes;
+using Octopus.Core.Features.Steps;
 
 namespace Octopus.Core.Features.ProcessTemplates
 {
@@ -81,9 +82,9 @@ namespace Octopus.Core.Features.ProcessTemplates
                     // TryAdd keeps any value already set on the template action. The origin
                     // markers and the passed-through step properties never overwrite template
                     // values.
-                    duplicateAction.Properties.TryAdd(SpecialVariables.Action.ProcessTemplate.ConsumingActionName, new Variables.PropertyValue(processTemplateReferenceAction.Name, false));
-                    duplicateAction.Properties.TryAdd(SpecialVariables.Action.ProcessTemplate.OriginatingProcessTemplateSlug, new Variables.PropertyValue(processTemplate.Slug, false));
-                    duplicateAction.Properties.TryAdd(SpecialVariables.Action.ProcessTemplate.OriginatingProcessTemplateVersion, new Variables.PropertyValue(processTemplateVersion.Version, false));
+                    duplicateAction.Properties.TryAdd(SpecialVariables.Action.ProcessTemplate.ConsumingActionName, new Octopus.Variables.PropertyValue(processTemplateReferenceAction.Name, false));
+                    duplicateAction.Properties.TryAdd(SpecialVariables.Action.ProcessTemplate.OriginatingProcessTemplateSlug, new Octopus.Variables.PropertyValue(processTemplate.Slug, false));
+                    duplicateAction.Properties.TryAdd(SpecialVariables.Action.ProcessTemplate.OriginatingProcessTemplateVersion, new Octopus.Variables.PropertyValue(processTemplateVersion.Version, false));
 
                     foreach (var propertyInStep in propertiesInStep)
                     {
@@ -142,7 +143,7 @@ namespace Octopus.Core.Features.ProcessTemplates
 
             var updatedStepIds = originalStepIds.Select(item => stepId+"-"+item.Trim()).ToList();
             var updatedValue = string.Join(",", updatedStepIds);
-            action.Properties[SpecialVariables.Action.Docker.RemoveSteps] = new Variables.PropertyValue(updatedValue, false);
+            action.Properties[SpecialVariables.Action.Docker.RemoveSteps] = new Octopus.Variables.PropertyValue(updatedValue, false);
         }
 
         /// <summary>
@@ -167,7 +168,7 @@ namespace Octopus.Core.Features.ProcessTemplates
                 if (stepNameParameter.Name != null && action.Properties.TryGetValue(stepNameParameter.Name, out var original) && !string.IsNullOrWhiteSpace(original?.Value))
                 {
                     var updateStepName = stepName + "-" + original.Value;
-                    action.Properties[stepNameParameter.Name] = new Variables.PropertyValue(updateStepName, false);
+                    action.Properties[stepNameParameter.Name] = new Octopus.Variables.PropertyValue(updateStepName, false);
                 }
             }
         }
@@ -205,7 +206,7 @@ namespace Octopus.Core.Features.ProcessTemplates
             if (!wasModified) 
                 return;
             var jsonResult = HelmTemplateValuesSourceParser.ConvertTemplateValuesSourcesToJson(parsedSources);
-            expandedAction.Properties[helmTemplateValuesKey] = new Variables.PropertyValue(jsonResult, false);
+            expandedAction.Properties[helmTemplateValuesKey] = new Octopus.Variables.PropertyValue(jsonResult, false);
         }
     }
 }

@@ -1,6 +1,7 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Octopus.Core.Extensions;
+using Octopus.Core.Features.Kubernetes;
 using Octopus.Variables;
 using Serilog;
 

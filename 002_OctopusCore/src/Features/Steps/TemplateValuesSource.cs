@@ -1,3 +1,4 @@
+using Octopus.Core.Features.Kubernetes;
 
 namespace Octopus.Core.Features.Steps;
 

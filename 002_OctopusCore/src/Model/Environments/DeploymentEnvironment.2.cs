@@ -6,6 +6,7 @@ using Nevermore.Mapping;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Variables;
 using Octopus.Variables;
+using Octopus.Variables.Special;
 
 namespace Octopus.Core.Model.Environments
 {

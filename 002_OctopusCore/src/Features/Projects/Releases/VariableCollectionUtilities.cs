@@ -25,7 +25,6 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Spaces;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Model.Variables;
-using Octopus.Core.Model.Versioning;
 using Octopus.Core.Persistence;
 using Octopus.Variables;
 using Octopus.Variables.Special;
