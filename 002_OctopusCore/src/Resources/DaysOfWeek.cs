@@ -1,5 +1,6 @@
 using System;
 using Newtonsoft.Json;
+using Octopus.Core.UpgradeScripts.Helpers;
 
 namespace Octopus.Core.Resources
 {

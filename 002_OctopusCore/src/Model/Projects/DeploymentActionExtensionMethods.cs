@@ -16,6 +16,7 @@ using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Extensions;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
+using Octopus.Core.Features.Steps;
 using Octopus.Variables;
 using Octopus.Variables.Special;
 

@@ -5,8 +5,6 @@ using Octopus.Core.Persistence;
 using Octopus.Core.Model.Git;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Git;
-using Octopus.Shared.Git;
-using Octopus.Shared.Serialization;
 using Octopus.TinyTypes;
 
 namespace Octopus.Core.Model.Projects

@@ -16,6 +16,7 @@ using CalvaDor.MessageContracts.Features.TagSets;
 using Octopus.Core.Features.Kubernetes;
 using Octopus.Core.Features.ProcessTemplates;
 using Octopus.Core.Features.Projects;
+using Octopus.Core.Features.Steps;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Features.Variables;
 using Octopus.Core.Model.TagSets;
