@@ -11,6 +11,7 @@ namespace Octopus.Core.Resources
     [Flags]
     public enum DaysOfWeek
     {
+        None = 0,
         Sunday = 1 << 0,
         Monday = 1 << 1,
         Tuesday = 1 << 2,

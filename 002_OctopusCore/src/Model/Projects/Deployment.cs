@@ -271,7 +271,7 @@ namespace Octopus.Core.Model.Projects
 
         public void ChangeDebugMode(CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DebugModeValue.DebugModeValue debugMode)
         {
-            var debugValue = DebugMode.None;
+            var debugValue = Octopus.Core.Model.Projects.DebugMode.DebugMode.None;
             // Parsing is case-insensitive, and a null or empty value resets the mode to None
             // instead of keeping the current one.
             if (!string.IsNullOrEmpty(debugMode?.Value) && !Enum.TryParse(debugMode.Value, true, out debugValue))

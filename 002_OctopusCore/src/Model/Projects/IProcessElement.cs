@@ -7,6 +7,8 @@ namespace Octopus.Core.Model.Projects;
 /// </summary>
 public interface IProcessElement : ICanChangeSlug, IHaveSlug, INamed
 {
+    string Id { get; }
+
     /// <summary>
     /// Assigns a slug only when one is missing, and checks it against the other elements so slugs
     /// stay unique.

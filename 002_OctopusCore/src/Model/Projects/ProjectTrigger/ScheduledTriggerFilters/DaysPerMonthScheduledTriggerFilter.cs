@@ -66,7 +66,7 @@ namespace Octopus.Core.Model.Projects.ProjectTrigger.ScheduledTriggerFilters
         public void ChangeDateOfMonth(string? dateOfMonth)
         {
             // OnDate needs a date; the string's content is not checked here.
-            if(MonthlyScheduleType == MonthlyScheduleType.OnDate && dateOfMonth == null)
+            if(MonthlyScheduleType == MonthlyScheduleType.DateOfMonth && dateOfMonth == null)
                 throw new DomainException("The specific date of the month must be set for days per month type scheduled triggers");
 
             DateOfMonth = dateOfMonth;
@@ -76,7 +76,7 @@ namespace Octopus.Core.Model.Projects.ProjectTrigger.ScheduledTriggerFilters
         {
             // OnDayOfWeek needs both this ordinal and a weekday; each setter checks only its own
             // value.
-            if(MonthlyScheduleType == MonthlyScheduleType.OnDayOfWeek && dayNumberOfMonth == null)
+            if(MonthlyScheduleType == MonthlyScheduleType.DayOfMonth && dayNumberOfMonth == null)
                 throw new DomainException("The specific day of the week ordinal must be set on day of the week of every month type scheduled triggers");
 
             DayNumberOfMonth = dayNumberOfMonth;
@@ -84,7 +84,7 @@ namespace Octopus.Core.Model.Projects.ProjectTrigger.ScheduledTriggerFilters
 
         public void ChangeDayOfWeek(DayOfWeek? dayOfWeek)
         {
-            if(MonthlyScheduleType == MonthlyScheduleType.OnDayOfWeek && dayOfWeek == null)
+            if(MonthlyScheduleType == MonthlyScheduleType.DayOfMonth && dayOfWeek == null)
                 throw new DomainException("The specific day of the week must be set on day of the week of every month type scheduled triggers");
 
             // Stored even for OnDate, so a weekday may remain from an earlier schedule type.
