@@ -130,7 +130,7 @@ namespace Octopus.Core.Model.Server
             var permissionsBySpace = new Dictionary<Resources.Permission, List<UserPermissionRestriction>>();
 
             foreach (var permission in ((Resources.Permission[])Enum.GetValues(typeof(Resources.Permission)))
-                     .Where(p => p.CanApplyAtSpaceLevel()))
+                     .Where(p => PermissionExtensionMethods.CanApplyAtSpaceLevel(p)))
             {
                 // Each specific space is checked separately, so a permission can collect
                 // restrictions from many spaces under one key.
