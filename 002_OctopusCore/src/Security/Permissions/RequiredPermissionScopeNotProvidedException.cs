@@ -13,7 +13,7 @@ namespace Octopus.Core.Security.Permissions
     class RequiredPermissionScopeNotProvidedException : Exception
     {
         public RequiredPermissionScopeNotProvidedException(Permission permission, List<string> scopeTypes)
-            : base($"Attempted to perform a permissions query for {permission:G} but did not specify the required scope {"constraint".Plural(2)} for {scopeTypes.EnglishAnd()}")
+            : base($"Attempted to perform a permissions query for {permission:G} but did not specify the required scope {"constraint".Plural(2)} for {Octopus.Core.Extensions.StringExtensionMethods.EnglishAnd(scopeTypes)}")
         {
         }
     }

@@ -22,7 +22,7 @@ namespace Octopus.Core.Security.Permissions
             // Any count other than one takes the plural wording. Two names, for example, are
             // joined with "and".
             if (scopeTypes.Count != 1)
-                return $"Attempted to constrain {permission:G} by the {scopeTypes.EnglishAnd()} scopes, but these scopes do not apply for this permission. These constraints should be removed.";
+                return $"Attempted to constrain {permission:G} by the {StringExtensionMethods.EnglishAnd(scopeTypes)} scopes, but these scopes do not apply for this permission. These constraints should be removed.";
 
             return $"Attempted to constrain {permission:G} by the {scopeTypes.Single()} scope, but this scope does not apply for this permission. This constraint should be removed.";
         }
