@@ -102,7 +102,7 @@ public class ScheduledTriggerFilterToCronExpressionConverter : IScheduledTrigger
             return $"{start.Second} {start.Minute} {start.Hour} {daysPerMonthTriggerSchedule.DateOfMonth} * *";
         }
 
-        if (daysPerMonthTriggerSchedule.MonthlyScheduleType == MonthlyScheduleType.DayOfWeek)
+        if (daysPerMonthTriggerSchedule.MonthlyScheduleType == MonthlyScheduleType.DayOfMonth)
         {
             if (!daysPerMonthTriggerSchedule.DayOfWeek.HasValue)
             {
