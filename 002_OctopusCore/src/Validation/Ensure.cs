@@ -66,7 +66,7 @@ namespace Octopus.Core.Validation
             if (value == string.Empty) throw new DomainException($"{propertyName} must not be empty.");
         }
 
-        public static void IsNotNullOrWhitespace(string? value, string propertyName)
+        public static void IsNotNullOrWhitespace(string? value, [System.Runtime.CompilerServices.CallerArgumentExpression(nameof(value))] string propertyName = "")
         {
             if (string.IsNullOrWhiteSpace(value)) throw new DomainException($"{propertyName} must not be empty or whitespace.");
         }
