@@ -1,5 +1,6 @@
 using System;
 using Newtonsoft.Json;
+using Octopus.Core.UpgradeScripts.Helpers;
 
 namespace Octopus.Core.Resources
 {
@@ -10,6 +11,7 @@ namespace Octopus.Core.Resources
     [Flags]
     public enum DaysOfWeek
     {
+        None = 0,
         Sunday = 1 << 0,
         Monday = 1 << 1,
         Tuesday = 1 << 2,
