@@ -6,7 +6,7 @@ namespace Octopus.Core.Features.Retention.MessageContracts;
 /// The release resource fixes its RetentionType through the override initializer, so clients can
 /// tell policy shapes apart.
 /// </summary>
-public class SpaceDefaultLifecycleReleaseRetentionPolicyResource(SpaceId spaceId, string retentionPolicyId, string name)
+public class SpaceDefaultLifecycleReleaseRetentionPolicyResource(SpaceId spaceId, string retentionPolicyId, string name, CalvaDor.MessageContracts.RetentionPeriodStrategy strategy, int? quantityToKeep, LifecycleReleaseRetentionUnit? unit)
     : SpaceDefaultRetentionPolicyResource(spaceId, retentionPolicyId, name)
 {
     public override RetentionTypeResource RetentionType { get; protected set; } = RetentionTypeResource.LifecycleRelease;
@@ -14,30 +14,30 @@ public class SpaceDefaultLifecycleReleaseRetentionPolicyResource(SpaceId spaceId
     /// <summary>
     /// This is fully qualified because another RetentionPeriodStrategy is in scope.
     /// </summary>
-    public CalvaDor.MessageContracts.RetentionPeriodStrategy Strategy { get; set; } = null!;
-    public int? QuantityToKeep { get; set; }
-    public LifecycleReleaseRetentionUnit? Unit { get; set; }
+    public CalvaDor.MessageContracts.RetentionPeriodStrategy Strategy { get; set; } = strategy;
+    public int? QuantityToKeep { get; set; } = quantityToKeep;
+    public LifecycleReleaseRetentionUnit? Unit { get; set; } = unit;
 }
 
-public class SpaceDefaultLifecycleTentacleRetentionPolicyResource(SpaceId spaceId, string retentionPolicyId, string name)
+public class SpaceDefaultLifecycleTentacleRetentionPolicyResource(SpaceId spaceId, string retentionPolicyId, string name, CalvaDor.MessageContracts.RetentionPeriodStrategy strategy, int? quantityToKeep, LifecycleTentacleRetentionUnit? unit)
     : SpaceDefaultRetentionPolicyResource(spaceId, retentionPolicyId, name)
 {
     public override RetentionTypeResource RetentionType { get; protected set; } = RetentionTypeResource.LifecycleTentacle;
 
-    public CalvaDor.MessageContracts.RetentionPeriodStrategy Strategy { get; set; } = null!;
-    public int? QuantityToKeep { get; set; }
-    public LifecycleTentacleRetentionUnit? Unit { get; set; }
+    public CalvaDor.MessageContracts.RetentionPeriodStrategy Strategy { get; set; } = strategy;
+    public int? QuantityToKeep { get; set; } = quantityToKeep;
+    public LifecycleTentacleRetentionUnit? Unit { get; set; } = unit;
 }
 
 /// <summary>
 /// Strategy is a plain string here, unlike the typed strategy on the lifecycle resources.
 /// </summary>
-public class SpaceDefaultMachinePackageCacheRetentionPolicyResource(SpaceId spaceId, string retentionPolicyId, string name)
+public class SpaceDefaultMachinePackageCacheRetentionPolicyResource(SpaceId spaceId, string retentionPolicyId, string name, string strategy)
     : SpaceDefaultRetentionPolicyResource(spaceId, retentionPolicyId, name)
 {
     public override RetentionTypeResource RetentionType { get; protected set; } = RetentionTypeResource.MachinePackageCache;
 
-    public string Strategy { get; set; } = null!;
+    public string Strategy { get; set; } = strategy;
 
     public int? QuantityOfPackagesToKeep { get; set; }
 
@@ -76,12 +76,12 @@ public abstract class SpaceDefaultRetentionPolicyResource
 /// <summary>
 /// Strategy and Unit are plain strings, matching the runbook command's untyped Unit.
 /// </summary>
-public class SpaceDefaultRunbookRetentionPolicyResource(SpaceId spaceId, string retentionPolicyId, string name)
+public class SpaceDefaultRunbookRetentionPolicyResource(SpaceId spaceId, string retentionPolicyId, string name, string strategy)
     : SpaceDefaultRetentionPolicyResource(spaceId, retentionPolicyId, name)
 {
     public override RetentionTypeResource RetentionType { get; protected set; } = RetentionTypeResource.RunbookRetention;
 
-    public string Strategy { get; set; } = null!;
+    public string Strategy { get; set; } = strategy;
     public int? QuantityToKeep { get; set; }
     public string? Unit { get; set; }
 }

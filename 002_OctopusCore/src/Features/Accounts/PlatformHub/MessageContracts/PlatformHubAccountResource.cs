@@ -10,7 +10,7 @@ namespace Octopus.Core.Features.Accounts.PlatformHub.MessageContracts;
 /// Resource shape returned for organisation-level accounts by the get and list handlers.
 /// </summary>
 [MessageContract]
-public class PlatformHubAccountResource : INamedResource
+public class PlatformHubAccountResource : Octopus.Core.Resources.INamedResource
 {
     [Required]
     public required AccountId Id { get; set; }
