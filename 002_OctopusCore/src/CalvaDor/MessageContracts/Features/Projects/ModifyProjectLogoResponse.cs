@@ -1,0 +1,9 @@
+namespace CalvaDor.MessageContracts.Features.Projects;
+
+/// <summary>
+/// Empty: the logo was changed.
+/// </summary>
+[MessageContract]
+public class ModifyProjectLogoResponse
+{
+}

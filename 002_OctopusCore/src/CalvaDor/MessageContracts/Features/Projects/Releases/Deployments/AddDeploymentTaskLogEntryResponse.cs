@@ -1,0 +1,9 @@
+namespace CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
+
+/// <summary>
+/// Empty: the entry was written.
+/// </summary>
+[MessageContract]
+public class AddDeploymentTaskLogEntryResponse
+{
+}

@@ -1,0 +1,22 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace CalvaDor.MessageContracts.Features.Projects.Runbooks;
+
+/// <summary>
+/// Wraps the runbook's run template.
+/// </summary>
+[MessageContract]
+public class GetRunbookTemplateInDatabaseResponse
+{
+    protected GetRunbookTemplateInDatabaseResponse()
+    {
+    }
+
+    public GetRunbookTemplateInDatabaseResponse(RunbookRunTemplateResource resource)
+    {
+        Resource = resource;
+    }
+
+    [Required]
+    public RunbookRunTemplateResource Resource { get; set; } = null!;
+}

@@ -1,0 +1,22 @@
+using System.ComponentModel.DataAnnotations;
+
+namespace CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookRuns;
+
+/// <summary>
+/// Wraps the runbook run preview.
+/// </summary>
+[MessageContract]
+public class GetRunbookRunPreviewWithoutRequiredTenantInDatabaseResponse
+{
+    protected GetRunbookRunPreviewWithoutRequiredTenantInDatabaseResponse()
+    {
+    }
+
+    public GetRunbookRunPreviewWithoutRequiredTenantInDatabaseResponse(RunbookRunPreviewResource resource)
+    {
+        Resource = resource;
+    }
+
+    [Required]
+    public RunbookRunPreviewResource Resource { get; set; } = null!;
+}

@@ -1,0 +1,9 @@
+namespace Octopus.Core.Features.Projects.MessageContracts;
+
+/// <summary>
+/// Empty: the project's variables were moved into Git.
+/// </summary>
+[MessageContract]
+public class ConvertProjectVariablesToGitResponse
+{
+}
