@@ -1,3 +1,5 @@
+using CalvaDor.MessageContracts;
+
 namespace Octopus.Core.Features.Projects.MessageContracts;
 
 /// <summary>
