@@ -54,7 +54,7 @@ namespace Octopus.Core.Resources
             string teamName, 
             IEnumerable<NamedReferenceItem> externalSecurityGroups, 
             IEnumerable<UserId> memberUserIds,
-            SpaceId spaceId) : this(user, teamId, teamName, externalSecurityGroups, memberUserIds.Contains(user.Id), spaceId)
+            SpaceId spaceId) : this(user, teamId, teamName, externalSecurityGroups, memberUserIds.Contains(((Octopus.Data.Model.IId<UserId>)user).Id), spaceId)
         {
         }
 

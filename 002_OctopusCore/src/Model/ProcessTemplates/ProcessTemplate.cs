@@ -22,7 +22,7 @@ namespace Octopus.Core.Model.ProcessTemplates;
 /// identified by a Git reference plus slug.
 /// </summary>
 [CanBeVersionControlled]
-public class ProcessTemplate : Aggregate, IDocument<ProcessTemplateIdentifier>, INamed, ICanChangeSlug, IHaveSlug, IHaveSteps
+public class ProcessTemplate : Aggregate, IDocument<ProcessTemplateIdentifier>, INamed, ICanChangeSlug, IHaveSlug, IHaveSteps, IHaveTemplateSteps
 {
     /// <summary>
     /// Matched case-insensitively by ContainsUnsupportedActionTypes; adding an action type here

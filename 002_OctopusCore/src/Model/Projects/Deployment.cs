@@ -353,7 +353,7 @@ namespace Octopus.Core.Model.Projects
             var taskDescription = GetTaskDescription(project, release, environment, tenant);
             // The task is created Pending and then immediately moved to a final state below, so it
             // never appears as running.
-            var serverTask = Octopus.Core.Model.ServerTasks.ServerTask.CreateHistorical(Octopus.Core.Model.ServerTasks.ServerTaskState.Pending,
+            var serverTask = Octopus.Core.Model.ServerTasks.ServerTask.CreateHistorical(Octopus.Core.Model.ServerTasks.ServerTaskState.New,
                 project.SpaceId,
                 serverTaskId,
                 "Deploy",

@@ -371,7 +371,7 @@ public static class DeploymentActionExtensionMethods
             // sensitive; an empty remainder still writes the property.
             environments.Remove(staleEnvironments);
             action.Properties[SpecialVariables.Action.ArgoCD.PullRequest.Environments] =
-                new PropertyValue(environments.Select(e => e.Value).ToCsv(), false);
+                new PropertyValue(Octopus.Core.Extensions.StringExtensionMethods.ToCsv(environments.Select(e => e.Value)), false);
         }
     }
 
@@ -425,10 +425,10 @@ public static class DeploymentActionExtensionMethods
     /// <summary>
     /// Either the environment id or its name may match, both ignoring case.
     /// </summary>
-    public static bool IdOrNameMatchesEnvironment(DeploymentEnvironmentIdOrName idOrName, DeploymentEnvironmentId queryEnv, string? envName)
+    public static bool IdOrNameMatchesEnvironment(this DeploymentEnvironmentIdOrName idOrName, DeploymentEnvironmentId queryEnv, string? envName)
     {
         // We might have been supplied a name, so check against that too
-        return idOrName.Value.EqualsIgnoreCase(queryEnv.Value) || idOrName.Value.EqualsIgnoreCase(envName);
+        return Octopus.Core.Extensions.StringExtensionMethods.EqualsIgnoreCase(idOrName.Value, queryEnv.Value) || Octopus.Core.Extensions.StringExtensionMethods.EqualsIgnoreCase(idOrName.Value, envName);
     }
 
     /// <summary>

@@ -3,6 +3,7 @@ using GlobExpressions;
 using Newtonsoft.Json;
 using CalvaDor.MessageContracts.Git;
 using Octopus.TinyTypes;
+using Octopus.Core.VersionControlSystemStorage.Git.Internals;
 
 namespace Octopus.Core.Model.Projects;
 

@@ -23,5 +23,23 @@ namespace Octopus.Core.Model.Projects
             // the first is returned.
             return packageReferences.FirstOrDefault(p => p.IsMatch(idOrName));
         }
+
+        /// <summary>
+        /// The reference whose name matches <paramref name="name"/> (see NameMatches); throws when the
+        /// collection holds none.
+        /// </summary>
+        public static PackageReference GetByName(this PackageReferenceCollection packageReferences, string name)
+        {
+            return packageReferences.FirstOrDefault(p => p.NameMatches(name))
+                   ?? throw new System.Collections.Generic.KeyNotFoundException($"No package reference named '{name}'");
+        }
+
+        /// <summary>
+        /// A new collection holding a deep copy of each reference.
+        /// </summary>
+        public static PackageReferenceCollection DeepClone(this PackageReferenceCollection packageReferences)
+        {
+            return new PackageReferenceCollection(packageReferences.Select(p => p.DeepClone()));
+        }
     }
 }

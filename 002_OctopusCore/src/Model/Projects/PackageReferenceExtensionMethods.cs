@@ -20,6 +20,32 @@ namespace Octopus.Core.Model.Projects
             return false;
         }
 
+        /// <summary>
+        /// The primary package (empty Name) matches only a null or empty name; named references
+        /// match ignoring case.
+        /// </summary>
+        public static bool NameMatches(this PackageReference packageReference, string? name)
+        {
+            return packageReference.Name == ""
+                ? string.IsNullOrEmpty(name)
+                : packageReference.Name.Equals(name, StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// A copy with the same id, name, package, feed and version and its own properties.
+        /// </summary>
+        public static PackageReference DeepClone(this PackageReference packageReference)
+        {
+            var clone = new PackageReference(packageReference.Id, packageReference.Name, packageReference.PackageId, packageReference.FeedIdOrName, packageReference.AcquisitionLocation)
+            {
+                Version = packageReference.Version,
+                StepPackageInputsReferenceId = packageReference.StepPackageInputsReferenceId
+            };
+            foreach (var property in packageReference.Properties)
+                clone.Properties[property.Key] = property.Value;
+            return clone;
+        }
+
         public static bool AreEqual(this PackageReference left, PackageReference right)
         {
             if (ReferenceEquals(left, right)) return true;

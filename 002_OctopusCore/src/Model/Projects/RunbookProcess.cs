@@ -393,7 +393,7 @@ public partial class RunbookProcess : IDocument<RunbookProcessIdentifier>,
     {
         // The snapshot id is derived from the live id, owner and version, so two snapshots of one
         // version get the same id.
-        var snapshot = new RunbookProcess(new RunbookProcessDatabaseId(Id.ToLegacyStringId().GenerateSnapshotId(OwnerId, Version)), SpaceId)
+        var snapshot = new RunbookProcess(new RunbookProcessDatabaseId(IdManipulation.GenerateSnapshotId(Id.ToLegacyStringId(), OwnerId, Version)), SpaceId)
         {
             OwnerId = OwnerId,
             IsFrozen = true,
@@ -448,7 +448,7 @@ public partial class RunbookProcess : IDocument<RunbookProcessIdentifier>,
 
     public bool HasChangedSinceLastSnapshot(IHaveSnapshots<RunbookProcessIdentifier> lastSnapshot)
     {
-        var lastSteps = lastSnapshot.GetResolvedSteps();
+        var lastSteps = ((IHaveResolvedSteps)lastSnapshot).GetResolvedSteps();
         // A count mismatch short-circuits the costlier serialisation comparison.
         if (GetResolvedSteps().Count != lastSteps.Count)
             return true;
@@ -456,7 +456,7 @@ public partial class RunbookProcess : IDocument<RunbookProcessIdentifier>,
         // Change is detected by comparing serialised JSON text, so any difference in property
         // order or formatting also counts as a change.
         var current = JsonConvert.SerializeObject(GetResolvedSteps());
-        var previous = JsonConvert.SerializeObject(lastSnapshot.GetResolvedSteps());
+        var previous = JsonConvert.SerializeObject(((IHaveResolvedSteps)lastSnapshot).GetResolvedSteps());
 
         return current != previous;
     }

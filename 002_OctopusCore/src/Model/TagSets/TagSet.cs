@@ -31,6 +31,30 @@ namespace Octopus.Core.Model.TagSets
         /// </summary>
         internal static readonly HashSet<char> InvalidCharsForCanonicalComponent = ['/', '\\', ',', '&', '?', '"'];
 
+        /// <summary>
+        /// A new set, named, typed and scoped through the same checks as later changes.
+        /// </summary>
+        public TagSet(SpaceId spaceId, TagSetId tagSetId, string name, TagSetType type, TagSetScope[] scopes, int sortOrder)
+        {
+            Id = tagSetId.Value;
+            SpaceId = spaceId;
+            Json = new JsonData();
+            Scopes = new ReferenceCollection<TagSetScope>();
+            ChangeName(name);
+            ChangeType(type);
+            ChangeScope(scopes);
+            ChangeSortOrder(sortOrder);
+        }
+
+        /// <summary>
+        /// For loading from the database, which fills in every member.
+        /// </summary>
+        private TagSet()
+        {
+            Id = null!;
+            Json = new JsonData();
+        }
+
         public string Id { get; private set; }
 
         public string Name { get; private set; } = null!;

@@ -34,7 +34,7 @@ namespace Octopus.Core.Model.UserSessions
         public UserSession(UserSessionId userSessionId, IUser user, DateTimeOffset validToDate)
         {
             Id = userSessionId;
-            UserId = user.Id;
+            UserId = ((IId<UserId>)user).Id;
             ValidToDate = validToDate;
         }
 

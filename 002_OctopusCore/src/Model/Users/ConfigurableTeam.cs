@@ -73,7 +73,7 @@ namespace Octopus.Core.Model.Users
         {
             // Relies on TeamMember equality by user id, since a new instance is built just for the
             // lookup.
-            return TeamMembers.Contains(new TeamMember(user.Id));
+            return TeamMembers.Contains(new TeamMember(((Octopus.Data.Model.IId<UserId>)user).Id));
         }
 
         public void AddExternalSecurityGroup(NamedReferenceItem externalSecurityGroup)

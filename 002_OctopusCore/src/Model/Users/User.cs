@@ -369,7 +369,7 @@ namespace Octopus.Core.Model.Users
         public void AddIdentities(params Identity[] identities)
         {
             // A new identity is rejected when it matches any identity the user already has.
-            if (this.identities.Any(i => identities.Any(n => n.Matches(i))))
+            if (this.identities.Any(i => identities.Any(n => IdentityExtensionMethods.Matches(n, i))))
             {
                 throw new DomainException("You cannot add multiple logins for the same identity provider.");
             }

@@ -18,7 +18,7 @@ namespace Octopus.Core.Model.Users
         public UserOnboarding(UserOnboardingId id, IUser user)
         {
             Id = id;
-            UserId = user.Id;
+            UserId = ((IId<UserId>)user).Id;
         }
 
         /// <summary>

@@ -4,6 +4,7 @@ using Octopus.Core.Features.Environments.MessageContracts;
 using Octopus.Core.Model.Environments;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.TagSets;
+using Octopus.CoreUtilities.Extensions;
 
 namespace Octopus.Core.Mapping.Mappings.DeploymentEnvironmentMappings;
 
