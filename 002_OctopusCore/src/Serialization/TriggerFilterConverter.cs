@@ -1,4 +1,5 @@
 using System;
+using CalvaDor.Extensibility.JsonConverters;
 using System.Collections.Generic;
 using Octopus.Core.Resources.Triggers;
 using Octopus.Core.Resources.Triggers.ScheduledTriggers;

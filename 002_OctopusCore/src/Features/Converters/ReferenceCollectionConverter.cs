@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using Autofac;
 using Newtonsoft.Json;
 using Octopus.Core.Serialization;
+using Octopus.Core.RelationalStorage.Converters;
 using CalvaDor.MessageContracts;
 using Octopus.TinyTypes;
 using System.Linq;

@@ -10,7 +10,7 @@ namespace Octopus.Core.Serialization.Json;
 /// <summary>
 /// Chooses the concrete create-feed command from the FeedType property of the incoming JSON.
 /// </summary>
-public class CreateFeedCommandConverter : InheritedClassConverter<CreateFeedCommand, FeedType?>
+public class CreateFeedCommandConverter : InheritedClassConverter<CreateFeedCommand, FeedType>
 {
     /// <summary>
     /// Each FeedType value needs an entry here before a command for that feed type can be

@@ -10,7 +10,7 @@ namespace Octopus.Core.Serialization.Json;
 /// <summary>
 /// Chooses the concrete modify-feed command from the FeedType property of the incoming JSON.
 /// </summary>
-public class ModifyFeedCommandConverter : InheritedClassConverter<ModifyFeedCommand, FeedType?>
+public class ModifyFeedCommandConverter : InheritedClassConverter<ModifyFeedCommand, FeedType>
 {
     /// <summary>
     /// Each FeedType value needs an entry here before a modify command for that feed type can be
