@@ -1,6 +1,7 @@
 using System;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using Octopus.Variables;
 
 namespace CalvaDor.MessageContracts;
 
@@ -46,6 +47,11 @@ public class PropertyValueResource
     public string? Value { get; }
 
     public SensitiveValue? SensitiveValue { get; }
+
+    /// <summary>
+    /// The stored form: a plain value as it is, a sensitive one by the new value it carries.
+    /// </summary>
+    public PropertyValue ToModel() => IsSensitive ? new PropertyValue(SensitiveValue?.NewValue, true) : new PropertyValue(Value);
 
     /// <summary>
     /// Writes a plain value as a JSON string and a sensitive one as its object; reads either back.
