@@ -5,6 +5,8 @@ using NodaTime.Serialization.JsonNet;
 using Octopus.Core.Accounts;
 using Octopus.Core.Converters;
 using Octopus.Core.Features.Accounts.MessageContracts;
+using Octopus.Core.Features.Converters;
+using CalvaDor.MessageContracts;
 using Octopus.Core.Features.Accounts.PlatformHub.MessageContracts;
 using Octopus.Core.Features.Machines.Endpoints;
 using Octopus.Core.Infrastructure.AssemblyScanning;
@@ -132,8 +134,8 @@ namespace Octopus.Core.Serialization
             settings.Converters.Add(NodaConverters.DurationConverter);
             settings.Converters.Add(new ControlConverter());
             settings.Converters.Add(new ProcessElementResourceConverter());
-            settings.Converters.Add(new TriggerActionConverter());
-            settings.Converters.Add(new TriggerFilterConverter());
+            settings.Converters.Add(new Octopus.Core.Serialization.Resources.TriggerActionConverter());
+            settings.Converters.Add(new Octopus.Core.Serialization.Resources.TriggerFilterConverter());
             settings.Converters.Add(new Octopus.Kubernetes.EndpointWithMultipleAuthenticationConverter());
             settings.Converters.Add(new ProjectImportSourceConverter());
             settings.Converters.Add(new PersistenceSettingsJsonConverter());
@@ -162,7 +164,7 @@ namespace Octopus.Core.Serialization
             settings.Converters.Add(new AccountCommandConverter<CreatePlatformHubAccountCommand>());
             settings.Converters.Add(new AccountCommandConverter<ModifyPlatformHubAccountCommand>());
             settings.Converters.Add(new FeedConverter());
-            settings.Converters.Add(new WorkerPoolConverter());
+            settings.Converters.Add(new Octopus.Core.Serialization.Resources.WorkerPoolConverter());
             settings.Converters.Add(new ModifyDefaultRetentionPolicyCommandConverter());
             settings.Converters.Add(new ReleaseRetentionPolicyJsonConverter());
             settings.Converters.Add(new ProcessTemplateUsageParameterValueResourceConverter());

@@ -26,7 +26,7 @@ public class SmtpCredentialDetailsResourceConverter : InheritedClassConverter<Sm
     private static readonly Type defaultType = typeof(UsernamePasswordSmtpConfigurationResource);
 
     protected override IDictionary<SmtpCredentialType, Type> DerivedTypeMappings => SmtpCredentialTypeMappings;
-    protected override string TypeDesignatingPropertyName => nameof(IHaveSmtpCredentialType.CredentialType);
+    protected override string TypeDesignatingPropertyName => nameof(SmtpCredentialDetailsResource.CredentialType);
     protected override Type DefaultType { get; } = defaultType;
 
     protected override TypeInfo GetTypeInfoFromDerivedType(string derivedType)
