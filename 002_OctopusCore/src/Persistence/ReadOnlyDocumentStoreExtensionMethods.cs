@@ -71,11 +71,11 @@ namespace Octopus.Core.Persistence
         public static async Task<TDocument> Get<TDocument, TKey>(
             this IReadOnlyDocumentStore<TDocument, TKey> documentStore,
             TKey id,
-            IQueryOptions options,
+            IQueryOptions queryOptions,
             CancellationToken cancellationToken
             ) where TDocument : class, IId<TKey>
         {
-            return await documentStore.WithQueryOptions(options).GetAsync(id, cancellationToken);
+            return await documentStore.WithQueryOptions(queryOptions).GetAsync(id, cancellationToken);
         }
 
         /// <summary>

@@ -27,7 +27,7 @@ namespace Octopus.Core.RelationalStorage.Converters
         /// </summary>
         static readonly IDictionary<string, Type> mappings = new Dictionary<string, Type>
         {
-            { "BuiltIn", typeof(BuiltInFeed) },
+            { "BuiltIn", typeof(Model.Feeds.BuiltInFeed) },
             { "NuGet", typeof(NuGetFeed) },
             { "Docker", typeof(DockerFeed) },
             { "Maven", typeof(MavenFeed) },

@@ -17,7 +17,7 @@ namespace Octopus.Core.RelationalStorage.Converters
         /// </summary>
         private static readonly IDictionary<string, Type> mappings = new Dictionary<string, Type>
         {
-            {WorkerPoolType.DynamicWorkerPool.ToString(), typeof(DynamicWorkerPool)},
+            {WorkerPoolType.DynamicWorkerPool.ToString(), typeof(Model.WorkerPools.DynamicWorkerPool)},
             {WorkerPoolType.StaticWorkerPool.ToString(), typeof(StaticWorkerPool)}
         };
 
