@@ -60,6 +60,10 @@ public abstract class CaseInsensitiveStringTinyType : TinyType<string>
     }
 
     protected override IEqualityComparer<string> Comparer => StringComparer.OrdinalIgnoreCase;
+
+    /// <summary>Orders by value without regard to case; null sorts first.</summary>
+    public int CompareTo(CaseInsensitiveStringTinyType? other)
+        => other is null ? 1 : StringComparer.OrdinalIgnoreCase.Compare(Value, other.Value);
 }
 
 /// <summary>A string tiny type whose values compare case by case.</summary>

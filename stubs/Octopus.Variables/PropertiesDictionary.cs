@@ -20,6 +20,23 @@ namespace Octopus.Variables
         {
         }
 
+        /// <summary>Layers the maps: a key takes its value from the first map that holds it.</summary>
+        public PropertiesDictionary(IEnumerable<PropertiesDictionary> layers) : this()
+        {
+            foreach (var layer in layers)
+                foreach (var kvp in layer)
+                    TryAdd(kvp.Key, kvp.Value);
+        }
+
+        /// <summary>A copy whose values are copies too.</summary>
+        public PropertiesDictionary DeepClone()
+        {
+            var result = new PropertiesDictionary();
+            foreach (var kvp in this)
+                result[kvp.Key] = kvp.Value?.DeepClone()!;
+            return result;
+        }
+
         /// <summary>Gets a value and evaluates it against the other entries. Builds a variable dictionary on each call.</summary>
         public string? GetAndEvaluate(string key) => BuildVariableDictionary().Get(key);
 

@@ -26,7 +26,7 @@ namespace Octopus.Variables
         public static bool operator !=(PropertyValue? left, PropertyValue? right) => !Equals(left, right);
 
         public static explicit operator string?(PropertyValue? v) => v?.Value;
-        public static explicit operator PropertyValue(string v) => new(v);
+        public static implicit operator PropertyValue(string v) => new(v);
 
         public override string ToString() => Value;
         public PropertyValue Clone() => new(Value, IsSensitive);

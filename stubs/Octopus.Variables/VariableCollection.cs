@@ -117,14 +117,17 @@ namespace Octopus.Variables
             }
         }
 
-        public void AddOrReplace(VariableDeclaration variable)
+        /// <summary>Returns the variables it displaced.</summary>
+        public IReadOnlyList<VariableDeclaration> AddOrReplace(VariableDeclaration variable)
         {
             lock (sync)
             {
                 // A variable is replaced only when both the name (ignoring case) and the scope are
                 // equal, so the same name under another scope is kept.
-                items = items.RemoveAll(x => x.Name.Equals(variable.Name, StringComparison.OrdinalIgnoreCase) && x.Scope.Equals(variable.Scope));
+                var displaced = items.Where(x => x.Name.Equals(variable.Name, StringComparison.OrdinalIgnoreCase) && x.Scope.Equals(variable.Scope)).ToArray();
+                items = items.RemoveRange(displaced);
                 items = items.Add(variable);
+                return displaced;
             }
         }
 
@@ -166,14 +169,17 @@ namespace Octopus.Variables
             }
         }
 
-        public void Replace(VariableDeclaration remove, VariableDeclaration add)
+        /// <summary>Returns whether the variable to remove was present (and so replaced).</summary>
+        public bool Replace(VariableDeclaration remove, VariableDeclaration add)
         {
             lock (sync)
             {
                 // Does nothing when the variable to remove is not present, so the new variable is
                 // not added either.
-                if (items.Contains(remove))
-                    items = items.Replace(remove, add);
+                if (!items.Contains(remove))
+                    return false;
+                items = items.Replace(remove, add);
+                return true;
             }
         }
 
@@ -271,9 +277,10 @@ namespace Octopus.Variables
         /// For example, say a variable is scoped to A and C, then when removing A,
         /// it will lose its scope to A. When it is empty, the variable is dropped.
         /// </summary>
-        public bool ModifyReferencesInFieldRemovingVariablesWhereAllRefsAreRemoved(ScopeField field, Func<ScopeValue, IEnumerable<string>> modification)
+        public ModifyReferencesResult ModifyReferencesInFieldRemovingVariablesWhereAllRefsAreRemoved(ScopeField field, Func<ScopeValue, IEnumerable<string>> modification)
         {
-            var modified = false;
+            var added = new List<VariableDeclaration>();
+            var removed = new List<VariableDeclaration>();
 
             lock (sync)
             {
@@ -294,7 +301,7 @@ namespace Octopus.Variables
                         }
                     }
 
-                    modified = true;
+                    removed.Add(variable);
 
                     // A variable that has lost all its references in this field is removed, not
                     // left with an empty scope.
@@ -307,13 +314,18 @@ namespace Octopus.Variables
                         var newVariable = variable.Builder();
                         newVariable.Scope[field] = new ScopeValue(newRefs);
 
-                        items = items.Replace(variable, newVariable.Build());
+                        var replacement = newVariable.Build();
+                        added.Add(replacement);
+                        items = items.Replace(variable, replacement);
                     }
                 }
             }
 
-            return modified;
+            return new ModifyReferencesResult(added, removed);
         }
+
+        /// <summary>A read-only snapshot of the current variables.</summary>
+        public ReadOnlyVariableCollection AsReadOnly() => new(items);
 
         public IEnumerator<VariableDeclaration> GetEnumerator()
         {
@@ -335,6 +347,17 @@ namespace Octopus.Variables
             {
                 Add(variable);
             }
+        }
+
+        /// <summary>
+        /// What a reference modification did: a variable whose scope changed is listed as removed
+        /// (old declaration) and added (new declaration); a dropped variable only as removed.
+        /// </summary>
+        public sealed record ModifyReferencesResult(IReadOnlyCollection<VariableDeclaration> Added, IReadOnlyCollection<VariableDeclaration> Removed)
+        {
+            public bool WasModified => Removed.Count > 0;
+
+            public static implicit operator bool(ModifyReferencesResult result) => result.WasModified;
         }
 
         internal sealed class VariableCollectionDebugView

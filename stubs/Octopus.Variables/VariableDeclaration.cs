@@ -17,18 +17,19 @@ namespace Octopus.Variables
 
         /// <summary>
         /// Json deserialization uses this constructor; it keeps the given Id over the one generated
-        /// by this().
+        /// by this(). Template code passes a slug unique within the set, which serves as the Id, and
+        /// the parameter's help text as the description.
         /// </summary>
         [JsonConstructor]
-        public VariableDeclaration(string id, string name, string value, VariableType type, ScopeSpecification? scope = null, VariablePromptOptions? prompt = null, string? description = null) : this()
+        public VariableDeclaration([JsonProperty("Id")] string slug, string name, string value, VariableType type, ScopeSpecification? scope = null, VariablePromptOptions? prompt = null, [JsonProperty("Description")] string? helpText = null) : this()
         {
-            Id = id;
+            Id = slug;
             Scope = scope ?? new ScopeSpecification();
             Name = name;
             Value = value;
             Type = type;
             Prompt = prompt;
-            Description = description;
+            Description = helpText;
         }
 
         public VariableDeclaration(string name, string value, bool isSensitive, ScopeSpecificationBuilder scope, string? description = null) :

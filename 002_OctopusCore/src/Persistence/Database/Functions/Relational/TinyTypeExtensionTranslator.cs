@@ -49,7 +49,7 @@ namespace Octopus.Core.Persistence.Database.Functions.Relational
 
             // Keeps the same table and column and only changes the CLR type, because a tiny type
             // and its value share one stored column.
-            return clause.CreateColumnExpression(arg.Table, arg.Name, method.ReturnType);
+            return clause.CreateColumnExpression(clause.Tables.Single(t => t.Alias == arg.TableAlias), arg.Name, method.ReturnType, null);
         }
 
         public SqlExpression? Translate(SqlExpression? instance, MemberInfo member, Type returnType, IDiagnosticsLogger<DbLoggerCategory.Query> logger)
@@ -79,13 +79,7 @@ namespace Octopus.Core.Persistence.Database.Functions.Relational
             if (clause == null)
                 return null;
 
-            return clause.CreateColumnExpression(columnExpression.Table, columnExpression.Name, returnType);
-        }
-
-        SelectExpression CreateSelectExpression(ColumnExpression instance)
-        {
-            var entityType = ((TableExpression) instance.Table).Table.EntityTypeMappings.First().TypeBase.ContainingEntityType;
-            return sqlExpressionFactory.Select(entityType, instance.Table);
+            return clause.CreateColumnExpression(clause.Tables.Single(t => t.Alias == columnExpression.TableAlias), columnExpression.Name, returnType, null);
         }
 
         /// <summary>
