@@ -7,6 +7,18 @@ namespace Octopus.Core.Model.Projects
     [GenerateIDeepCloneable, GenerateIEquatable]
     public abstract partial class PersistenceSettings
     {
+        protected PersistenceSettings()
+        {
+        }
+
+        /// <summary>
+        /// The copy constructor the subclasses' own copy constructors build on; this class holds no
+        /// state of its own to copy.
+        /// </summary>
+        protected PersistenceSettings(PersistenceSettings source)
+        {
+        }
+
         public abstract PersistenceSettingsType Type { get; }
     }
 

@@ -210,7 +210,7 @@ namespace Octopus.Core.Model.Projects
         }
 
         [NotMapped]
-        public ProjectTemplateDetails? ProjectTemplateDetails
+        public UnresolvedProjectTemplateDetails? ProjectTemplateDetails
         {
             get => Json.ProjectTemplateDetails;
             private set => Json.ProjectTemplateDetails = value;
@@ -324,7 +324,7 @@ namespace Octopus.Core.Model.Projects
 
         public void ChangeVersioningStrategy(VersioningStrategy? versioningStrategy) => VersioningStrategy = versioningStrategy;
 
-        public void ChangeProjectTemplateDetails(ProjectTemplateDetails? projectTemplateDetails) => ProjectTemplateDetails = projectTemplateDetails;
+        public void ChangeProjectTemplateDetails(UnresolvedProjectTemplateDetails? projectTemplateDetails) => ProjectTemplateDetails = projectTemplateDetails;
 
         /// <summary>
         /// A null runbook clears the provisioning runbook.
@@ -431,7 +431,7 @@ namespace Octopus.Core.Model.Projects
             public bool CombineHealthAndSyncStatusInDashboardLiveStatus { get; set; }
             public PowerShellEdition? DefaultPowerShellEdition { get; set; }
             public VersioningStrategy? VersioningStrategy { get; set; }
-            public ProjectTemplateDetails? ProjectTemplateDetails { get; set; }
+            public UnresolvedProjectTemplateDetails? ProjectTemplateDetails { get; set; }
         }
     }
 }
