@@ -102,7 +102,7 @@ namespace Octopus.Core.Serialization
             // 2024-01-02T03:04:05.678+10:00.
             converters.Add(new IsoDateTimeConverter { DateTimeFormat = "yyyy'-'MM'-'dd'T'HH':'mm':'ss.fffK" });
             converters.Add(new SimplifiedLocalDateConverter());
-            converters.Add(new PropertyValueJsonConverter());
+            converters.Add(new PropertyValueResource.PropertyValueJsonConverter());
             // The href converter is added last among the basic converters, so every earlier
             // converter that matches a type takes precedence over it.
             converters.Add(hrefConverter);
