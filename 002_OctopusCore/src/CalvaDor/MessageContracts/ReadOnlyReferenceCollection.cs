@@ -11,6 +11,7 @@ namespace CalvaDor.MessageContracts;
 public class ReadOnlyReferenceCollection : IReadOnlySet<string>
 {
     readonly HashSet<string> values;
+    readonly IReadOnlyList<string>? sorted;
 
     public ReadOnlyReferenceCollection() : this(Enumerable.Empty<string>())
     {
@@ -21,6 +22,16 @@ public class ReadOnlyReferenceCollection : IReadOnlySet<string>
         this.values = new HashSet<string>(values ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
     }
 
+    /// <summary>
+    /// With sortReferences the references are enumerated (and so written) in ordinal order, so
+    /// equal sets give the same output whatever order they came in.
+    /// </summary>
+    public ReadOnlyReferenceCollection(IEnumerable<string> values, bool sortReferences) : this(values)
+    {
+        if (sortReferences)
+            sorted = this.values.OrderBy(v => v, StringComparer.Ordinal).ToList();
+    }
+
     public int Count => values.Count;
     public bool Contains(string item) => values.Contains(item);
     public bool IsProperSubsetOf(IEnumerable<string> other) => values.IsProperSubsetOf(other);
@@ -29,10 +40,10 @@ public class ReadOnlyReferenceCollection : IReadOnlySet<string>
     public bool IsSupersetOf(IEnumerable<string> other) => values.IsSupersetOf(other);
     public bool Overlaps(IEnumerable<string> other) => values.Overlaps(other);
     public bool SetEquals(IEnumerable<string> other) => values.SetEquals(other);
-    public IEnumerator<string> GetEnumerator() => values.GetEnumerator();
+    public IEnumerator<string> GetEnumerator() => sorted?.GetEnumerator() ?? values.GetEnumerator();
     IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
-    public override string ToString() => string.Join(", ", values);
+    public override string ToString() => string.Join(", ", this);
 }
 
 /// <summary>
