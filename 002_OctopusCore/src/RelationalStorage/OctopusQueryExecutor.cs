@@ -34,7 +34,7 @@ namespace Octopus.Core.RelationalStorage
             IIdAllocator idAllocator,
             IAccessCheckerResolver.Factory accessCheckerResolverFactory,
             IOctopusQueryContext octopusQueryContext,
-            bool ignoreScoping)
+            bool ignoreScoping = false)
         {
             this.dbContext = dbContext;
             this.idAllocator = idAllocator;
