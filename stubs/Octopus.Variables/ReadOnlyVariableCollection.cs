@@ -24,13 +24,6 @@ namespace Octopus.Variables
         public VariableDictionary ToDictionary() => variables.ToDictionary();
         public VariableDictionary ToDictionary(ScopeScenario scenario, BaseTagTesterFactory tagTesterFactory) => variables.ToDictionary(scenario, tagTesterFactory);
 
-        /// <summary>
-        /// The dictionary a template step's own settings are evaluated in: the variables that apply
-        /// when only the step (action) is known, the step-scoped ones winning over unscoped ones.
-        /// </summary>
-        public VariableDictionary CreateVariableDictionaryScopedToTemplateContext(string actionId, BaseTagTesterFactory tagTesterFactory)
-            => variables.ToDictionary(new ScopeScenario(new ScopeSpecification(ScopeField.Action, actionId)), tagTesterFactory);
-
         /// <summary>A changeable copy.</summary>
         public VariableCollection ToVariableCollection() => new(variables);
 
