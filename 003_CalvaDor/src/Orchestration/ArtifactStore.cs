@@ -6,7 +6,7 @@ using Octopus.Core.Model.Artifacts;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.RelationalStorage;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 using Octopus.Worker.Artifacts;
 
 namespace CalvaDor.Orchestration

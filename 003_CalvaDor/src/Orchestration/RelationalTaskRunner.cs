@@ -15,7 +15,7 @@ using Octopus.Diagnostics;
 using CalvaDor.Communications.Lifecycles;
 using Octopus.Shared;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 using Octopus.Shared.Util;
 
 namespace CalvaDor.Orchestration

@@ -1,5 +1,5 @@
 using Octopus.Core.Variables;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octostache;
 
 namespace CalvaDor.Orchestration

@@ -8,7 +8,7 @@ using System.ServiceModel.Channels;
 using System.ServiceModel.Security;
 using log4net;
 using Octopus.Core.Model;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Security;
 
 namespace CalvaDor.Proxies

@@ -9,7 +9,6 @@ using Octopus.Core.Model.Events;
 using Octopus.Core.Persistance;
 using Octopus.Core.Tasks;
 using CalvaDor.Proxies;
-using Octopus.Shared.Tasks;
 using Octopus.Shared.Util;
 using Raven.Abstractions.Data;
 using Raven.Client;

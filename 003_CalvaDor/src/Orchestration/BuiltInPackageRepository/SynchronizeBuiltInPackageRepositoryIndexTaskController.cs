@@ -12,7 +12,7 @@ using Octopus.Core.Packages.Extraction;
 using Octopus.Diagnostics;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Diagnostics.KnowledgeBase;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 using Octopus.Shared.Time;
 using Octopus.Shared.Util;
 

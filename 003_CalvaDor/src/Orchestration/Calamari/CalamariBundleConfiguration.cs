@@ -4,7 +4,7 @@ using System.Linq;
 using NuGet;
 using Octopus.Shared.Configuration;
 using Octopus.Shared.PackageConversion.Archives;
-using Octopus.Shared.Packages;
+using Octopus.Core.Packages;
 using Octopus.Shared.Util;
 using Octopus.Worker.Tentacles;
 

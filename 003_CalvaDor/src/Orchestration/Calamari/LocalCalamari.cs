@@ -7,7 +7,7 @@ using Octopus.Shared;
 using Octopus.Diagnostics;
 using Octopus.Shared.Configuration;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Packages;
+using Octopus.Core.Packages;
 using Octopus.Shared.Util;
 using Octopus.Worker.Common;
 

@@ -3,7 +3,8 @@ using System.Linq;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Projects;
 using Octopus.Shared.Util;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 
 namespace CalvaDor.Orchestration.CommunityLibrarySynchronisation
 {

@@ -1,6 +1,6 @@
 using Newtonsoft.Json;
 using Octopus.Core;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 
 namespace CalvaDor.Orchestration.CommunityLibrarySynchronisation
 {

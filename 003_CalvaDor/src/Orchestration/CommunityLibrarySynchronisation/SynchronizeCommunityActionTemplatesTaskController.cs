@@ -16,7 +16,7 @@ using Octopus.Diagnostics;
 using CalvaDor.Orchestration.CommunityLibrarySynchronisation.Json;
 using CalvaDor.Properties;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 using Nevermore;
 
 namespace CalvaDor.Orchestration.CommunityLibrarySynchronisation

@@ -10,7 +10,7 @@ using Octopus.Core.Persistence.Deletion;
 using Octopus.Core.Persistence.Indexes;
 using Octopus.Diagnostics;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 using Octopus.Data.Model;
 
 namespace CalvaDor.Orchestration.Deletion

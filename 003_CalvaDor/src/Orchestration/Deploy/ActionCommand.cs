@@ -5,7 +5,8 @@ using Octopus.Core.Model.Variables;
 using Octopus.Core.Packages;
 using Octopus.Diagnostics;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 using Octostache;
 
 namespace CalvaDor.Orchestration.Deploy

@@ -28,7 +28,8 @@ using CalvaDor.Orchestration.Tags;
 using CalvaDor.Web;
 using CalvaDor.Web.Api.Actions;
 using Octopus.Shared.Util;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 using Octopus.Time;
 
 namespace CalvaDor.Orchestration.Deploy

@@ -10,9 +10,10 @@ using Octopus.Core.Resources;
 using Octopus.Diagnostics;
 using CalvaDor.Orchestration.ServerTasks;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 using Octopus.Shared.Util;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 
 namespace CalvaDor.Orchestration.Deploy
 {

@@ -9,9 +9,10 @@ using Octopus.Core.Persistence;
 using CalvaDor.Orchestration.Tags;
 using Octopus.Shared;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 using Octopus.Shared.Util;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 
 namespace CalvaDor.Orchestration.Deploy
 {

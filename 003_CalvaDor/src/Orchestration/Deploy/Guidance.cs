@@ -14,7 +14,7 @@ using static Octopus.Core.Resources.BuiltInTasks;
 using CalvaDor.MessageContracts.Features.Forms;
 using Octopus.Diagnostics;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 using Octopus.Shared.Util;
 using Octopus.Time;
 

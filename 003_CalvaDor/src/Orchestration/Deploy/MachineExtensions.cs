@@ -6,7 +6,8 @@ using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Projects;
 using Octopus.Shared.Util;
 using Octostache;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 
 namespace CalvaDor.Orchestration.Deploy
 {

@@ -7,7 +7,7 @@ using Octopus.Diagnostics;
 using CalvaDor.Orchestration.Deploy.Email;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Security.Masking;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 
 namespace CalvaDor.Orchestration.Email
 {

@@ -6,7 +6,7 @@ using Octopus.Diagnostics;
 using CalvaDor.Orchestration.Deploy;
 using CalvaDor.Orchestration.ServerTasks;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 using Octopus.Shared.Util;
 using Octopus.Worker;
 using Octopus.Worker.Scripting;

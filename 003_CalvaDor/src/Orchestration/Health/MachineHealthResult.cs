@@ -2,7 +2,8 @@ using System;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Resources.Versioning;
 using Octopus.Shared.Util;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 using Octopus.Worker.Scripting;
 
 namespace CalvaDor.Orchestration.Health

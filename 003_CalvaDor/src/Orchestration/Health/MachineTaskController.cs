@@ -9,7 +9,7 @@ using CalvaDor.Orchestration.Deploy;
 using CalvaDor.Orchestration.ServerTasks;
 using CalvaDor.Orchestration.Upgrade;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 using Octopus.Shared.Util;
 using Octopus.Worker;
 using Octopus.Worker.Scripting;

@@ -29,8 +29,8 @@ using Octopus.Core.Resources;
 using Octopus.Core.Configuration;
 using Octopus.Shared;
 using Octopus.Shared.Configuration;
-using Octopus.Shared.Contracts;
-using Octopus.Shared.Tasks;
+using Octopus.Tentacle.Contracts;
+using Octopus.Core.Tasks;
 using Octopus.Shared.Util;
 
 namespace CalvaDor.Orchestration.LetsEncrypt

@@ -3,7 +3,7 @@ using Autofac.Core;
 using Mindscape.Raygun4Net;
 using Octopus.Diagnostics;
 using Octopus.Shared.Configuration;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Diagnostics;
 
 namespace CalvaDor.Orchestration.Logging

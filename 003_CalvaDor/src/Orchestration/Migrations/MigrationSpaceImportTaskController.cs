@@ -11,11 +11,11 @@ using Octopus.Core.Security.MasterKey;
 using Octopus.Core.Resources.Migrations;
 using Octopus.Core.Resources.Versioning;
 using CalvaDor.Orchestration.Migrations.Util;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Scripts;
 using Octopus.Shared.Security;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 using Octopus.Worker.Spaces.Migration;
 using Octopus.Worker.Scripting;
 

@@ -10,7 +10,8 @@ using Octopus.Core.Resources;
 using CalvaDor.Orchestration.Deploy.Manifest;
 using CalvaDor.Web.Api.Rules;
 using Octopus.Shared.Util;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 using IPackage = Octopus.Core.Packages.IPackage;
 
 namespace CalvaDor.Orchestration.ReleaseCreation

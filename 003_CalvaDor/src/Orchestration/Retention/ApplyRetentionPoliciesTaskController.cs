@@ -6,7 +6,7 @@ using Nevermore;
 using Octopus.Diagnostics;
 using Octopus.Shared;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 using Octopus.Core;
 using Octopus.Core.BuiltInFeed;
 using Octopus.Core.Model;

@@ -16,7 +16,7 @@ using Octopus.Core.Model.Lifecycles;
 using Octopus.Core.Model.ServerTasks;
 using CalvaDor.Orchestration.Deletion;
 using CalvaDor.Orchestration.Retention.Lifecycles;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 
 namespace CalvaDor.Orchestration.Retention
 {

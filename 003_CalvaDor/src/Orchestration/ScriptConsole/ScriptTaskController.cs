@@ -17,8 +17,9 @@ using CalvaDor.Extensibility.Mappings;
 using CalvaDor.Storage.Model;
 using Octopus.Shared;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Tasks;
-using Octopus.Shared.Variables;
+using Octopus.Core.Tasks;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 using Octopus.Worker.Scripting;
 
 namespace CalvaDor.Orchestration.ScriptConsole

@@ -5,7 +5,7 @@ using Octopus.Core.Model.Subscriptions;
 using Octopus.Core.Resources;
 using CalvaDor.Schedules.EventNotifications;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 
 namespace CalvaDor.Orchestration.Subscriptions
 {

@@ -10,7 +10,7 @@ using Octopus.Core.Tasks;
 using Octopus.Core.Variables;
 using Octopus.CoreUtilities;
 using Octopus.Extensibility.Actions;
-using Octopus.Extensibility.Actions.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using Octopus.Extensibility.Actions.Extensions.Orchestration;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Manifest;

@@ -2,7 +2,7 @@ using System.Threading;
 using Nevermore;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Clustering;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 
 namespace CalvaDor.Orchestration.Tasks
 {

@@ -11,7 +11,7 @@ using Octopus.Core.Resources.Accounts;
 using Octopus.Diagnostics;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Diagnostics.KnowledgeBase;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 using Octopus.Worker.Azure;
 
 namespace CalvaDor.Orchestration.TestAccount

@@ -7,8 +7,9 @@ using Octopus.Core.Resources;
 using Octopus.Diagnostics;
 using CalvaDor.Orchestration.Health;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Tasks;
-using Octopus.Shared.Variables;
+using Octopus.Core.Tasks;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 using Octopus.Worker;
 
 namespace CalvaDor.Orchestration.Upgrade

@@ -5,8 +5,8 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Model;
 using Octopus.Shared;
 using Octopus.Shared.Activities;
-using Octopus.Shared.Contracts;
-using Octopus.Shared.Packages;
+using Octopus.Tentacle.Contracts;
+using Octopus.Core.Packages;
 
 namespace CalvaDor.Tasks.Deploy
 {

@@ -1,9 +1,9 @@
 using Octopus.Core;
 using Octopus.Shared.Activities;
-using Octopus.Shared.Packages;
+using Octopus.Core.Packages;
 using Octopus.Core.Model;
 using Octopus.Shared;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 
 namespace CalvaDor.Tasks.Deploy
 {

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using Octopus.Core.Model;
 using Octopus.Shared.Activities;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Web;
 
 namespace CalvaDor.Tasks.Deploy

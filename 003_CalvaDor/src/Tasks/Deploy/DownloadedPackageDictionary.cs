@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Octopus.Core.Model;
-using Octopus.Shared.Packages;
+using Octopus.Core.Packages;
 
 namespace CalvaDor.Tasks.Deploy
 {

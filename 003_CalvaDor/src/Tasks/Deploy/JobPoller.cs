@@ -4,7 +4,7 @@ using Octopus.Core.Model;
 using CalvaDor.Proxies;
 using Octopus.Shared;
 using Octopus.Shared.Activities;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 
 namespace CalvaDor.Tasks.Deploy
 {

@@ -3,8 +3,8 @@ using System.Linq;
 using Octopus.Core.Model;
 using CalvaDor.Proxies;
 using Octopus.Shared.Activities;
-using Octopus.Shared.Contracts;
-using Octopus.Shared.Packages;
+using Octopus.Tentacle.Contracts;
+using Octopus.Core.Packages;
 using Octopus.Shared.Time;
 
 namespace CalvaDor.Tasks.Deploy

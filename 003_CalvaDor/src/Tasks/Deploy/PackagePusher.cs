@@ -4,8 +4,8 @@ using log4net;
 using Octopus.Core.Model;
 using CalvaDor.Proxies;
 using Octopus.Shared.Activities;
-using Octopus.Shared.Contracts;
-using Octopus.Shared.Packages;
+using Octopus.Tentacle.Contracts;
+using Octopus.Core.Packages;
 using Octopus.Shared.Util;
 
 namespace CalvaDor.Tasks.Deploy

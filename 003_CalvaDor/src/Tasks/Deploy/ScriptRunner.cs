@@ -3,7 +3,7 @@ using System.Linq;
 using Octopus.Core.Model;
 using CalvaDor.Proxies;
 using Octopus.Shared.Activities;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 
 namespace CalvaDor.Tasks.Deploy
 {

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using Octopus.Core.Model;
 using Octopus.Shared.Activities;
 using Octopus.Shared.Conventions;
-using Octopus.Shared.Packages;
+using Octopus.Core.Packages;
 using Octopus.Shared.Util;
 using Octopus.Shared.Configuration;
 

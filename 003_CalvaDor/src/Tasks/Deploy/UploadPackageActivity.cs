@@ -1,6 +1,6 @@
 using Octopus.Core.Model;
 using Octopus.Shared.Activities;
-using Octopus.Shared.Packages;
+using Octopus.Core.Packages;
 
 namespace CalvaDor.Tasks.Deploy
 {

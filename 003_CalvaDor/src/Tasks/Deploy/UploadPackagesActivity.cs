@@ -2,8 +2,8 @@ using System;
 using System.Linq;
 using Octopus.Core.Model;
 using Octopus.Shared.Activities;
-using Octopus.Shared.Contracts;
-using Octopus.Shared.Packages;
+using Octopus.Tentacle.Contracts;
+using Octopus.Core.Packages;
 
 namespace CalvaDor.Tasks.Deploy
 {

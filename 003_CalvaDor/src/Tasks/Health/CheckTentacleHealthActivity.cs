@@ -2,7 +2,7 @@ using System;
 using Octopus.Core.Model;
 using CalvaDor.Proxies;
 using Octopus.Shared.Activities;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 
 namespace CalvaDor.Tasks.Health
 {

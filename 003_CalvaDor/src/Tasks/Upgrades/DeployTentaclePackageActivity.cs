@@ -2,8 +2,8 @@ using System.Collections.Generic;
 using Octopus.Core.Model;
 using CalvaDor.Tasks.Deploy;
 using Octopus.Shared.Activities;
-using Octopus.Shared.Packages;
-using Octopus.Shared.Contracts;
+using Octopus.Core.Packages;
+using Octopus.Tentacle.Contracts;
 using Task = System.Threading.Tasks.Task;
 
 namespace CalvaDor.Tasks.Upgrades

@@ -3,7 +3,7 @@ using System.ServiceModel;
 using Octopus.Core.Model;
 using CalvaDor.Proxies;
 using Octopus.Shared.Activities;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Time;
 using Task = System.Threading.Tasks.Task;
 

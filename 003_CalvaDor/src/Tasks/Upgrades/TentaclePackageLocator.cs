@@ -1,6 +1,6 @@
 using System.IO;
-using Octopus.Shared.Contracts;
-using Octopus.Shared.Packages;
+using Octopus.Tentacle.Contracts;
+using Octopus.Core.Packages;
 
 namespace CalvaDor.Tasks.Upgrades
 {

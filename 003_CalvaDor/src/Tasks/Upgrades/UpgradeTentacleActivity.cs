@@ -1,7 +1,7 @@
 using Octopus.Core.Model;
 using CalvaDor.Tasks.Deploy;
 using Octopus.Shared.Activities;
-using Octopus.Shared.Packages;
+using Octopus.Core.Packages;
 using Task = System.Threading.Tasks.Task;
 
 namespace CalvaDor.Tasks.Upgrades

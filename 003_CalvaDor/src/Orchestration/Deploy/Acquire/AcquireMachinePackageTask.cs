@@ -5,7 +5,7 @@ using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Packages;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 using Octopus.Shared.Util;
 using Octopus.Worker;
 using Octopus.Worker.Packages;

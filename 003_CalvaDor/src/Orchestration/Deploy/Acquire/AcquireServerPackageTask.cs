@@ -2,7 +2,7 @@ using System.Linq;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Packages;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 using Octopus.Shared.Util;
 
 namespace CalvaDor.Orchestration.Deploy.Acquire

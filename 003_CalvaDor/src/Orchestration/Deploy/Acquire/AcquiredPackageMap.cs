@@ -4,7 +4,8 @@ using Newtonsoft.Json;
 using NuGet;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Packages;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 using Octopus.Client.Model;
 
 namespace CalvaDor.Orchestration.Deploy.Acquire

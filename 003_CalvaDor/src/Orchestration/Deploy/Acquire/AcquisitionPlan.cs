@@ -5,8 +5,9 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Variables;
 using Octopus.Shared;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Packages;
-using Octopus.Shared.Variables;
+using Octopus.Core.Packages;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 using Octostache;
 
 namespace CalvaDor.Orchestration.Deploy.Acquire

@@ -10,9 +10,10 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Packages;
 using Octopus.Core.Resources;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 using Octopus.Shared.Util;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 using Octostache;
 
 namespace CalvaDor.Orchestration.Deploy.Acquire

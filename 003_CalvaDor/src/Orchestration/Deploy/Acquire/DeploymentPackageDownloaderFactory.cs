@@ -3,7 +3,7 @@ using Nevermore;
 using Octopus.Core.Model.Feed;
 using Octopus.Core.Packages;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 
 namespace CalvaDor.Orchestration.Deploy.Acquire
 {

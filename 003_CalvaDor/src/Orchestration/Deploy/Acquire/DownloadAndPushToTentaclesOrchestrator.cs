@@ -17,7 +17,7 @@ using Octopus.Platform.Documents.Model.NuGet;
 using Octopus.Platform.Documents.Persistence;
 using Octopus.Platform.Util;
 using Octopus.Platform.Variables;
-using Octopus.Shared.Packages;
+using Octopus.Core.Packages;
 using Pipefish;
 using Pipefish.Supervision;
 using Raven.Client;

@@ -1,7 +1,7 @@
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Packages;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 
 namespace CalvaDor.Orchestration.Deploy.Acquire
 {

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 
 namespace CalvaDor.Orchestration.Deploy.Acquire
 {

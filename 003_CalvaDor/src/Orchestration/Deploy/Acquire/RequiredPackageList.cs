@@ -8,7 +8,8 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Packages;
 using Octopus.Core.Resources;
 using Octopus.Shared;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 using Octostache;
 using Nevermore;
 

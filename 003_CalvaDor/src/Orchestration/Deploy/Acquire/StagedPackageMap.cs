@@ -3,9 +3,10 @@ using System.Collections.Generic;
 using NuGet;
 using Octopus.Client.Model;
 using Octopus.Core.Model.Variables;
-using Octopus.Shared.Packages;
+using Octopus.Core.Packages;
 using Octostache;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 
 namespace CalvaDor.Orchestration.Deploy.Acquire
 {

@@ -1,5 +1,6 @@
 using System;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 
 namespace CalvaDor.Orchestration.Deploy.Azure
 {

@@ -7,11 +7,12 @@ using Octopus.Core.Model.Environments.Accounts;
 using Octopus.Core.Model.Variables;
 using CalvaDor.Orchestration.Calamari;
 using Octopus.Shared;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Scripts;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 using Octopus.Shared.Util;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 using Octopus.Worker.Common;
 using Octopus.Worker.Scripting;
 

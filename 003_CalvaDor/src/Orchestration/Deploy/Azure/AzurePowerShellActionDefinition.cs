@@ -1,5 +1,6 @@
 using Octopus.Core.Extensions;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 using System;
 
 namespace CalvaDor.Orchestration.Deploy.Azure

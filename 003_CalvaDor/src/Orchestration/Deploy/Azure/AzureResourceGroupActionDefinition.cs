@@ -1,4 +1,5 @@
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 using System;
 
 namespace CalvaDor.Orchestration.Deploy.Azure

@@ -3,11 +3,12 @@ using Nevermore;
 using Octopus.Core.Configuration;
 using Octopus.Core.Model.Variables;
 using CalvaDor.Orchestration.Calamari;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Scripts;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 using Octopus.Shared.Util;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 using Octopus.Worker.Common;
 using Octopus.Worker.Scripting;
 

@@ -4,7 +4,8 @@ using CalvaDor.Expressions;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Model.Editors;
 using Octopus.Shared.Resources.Tools;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 
 namespace CalvaDor.Orchestration.Deploy.Azure
 {

@@ -10,7 +10,8 @@ using Octopus.Diagnostics;
 using CalvaDor.Extensibility.Extensions.Server.Orchestration.ServerTasks.Deploy;
 using Octopus.Shared;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 
 namespace CalvaDor.Orchestration.Deploy.Email
 {

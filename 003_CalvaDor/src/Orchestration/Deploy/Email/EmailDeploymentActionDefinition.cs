@@ -1,7 +1,8 @@
 using System;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Projects;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 
 namespace CalvaDor.Orchestration.Deploy.Email
 {

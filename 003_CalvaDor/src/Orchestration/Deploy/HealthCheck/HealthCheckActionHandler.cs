@@ -11,8 +11,9 @@ using CalvaDor.Orchestration.Deploy.Manifest;
 using CalvaDor.Orchestration.Health;
 using CalvaDor.Orchestration.Tags;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Tasks;
-using Octopus.Shared.Variables;
+using Octopus.Core.Tasks;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 
 namespace CalvaDor.Orchestration.Deploy.HealthCheck
 {

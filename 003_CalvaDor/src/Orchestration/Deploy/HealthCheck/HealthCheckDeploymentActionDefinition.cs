@@ -2,7 +2,8 @@ using System;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Projects;
 using CalvaDor.Orchestration.Deploy.HealthCheck;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 
 namespace CalvaDor.Orchestration.Deploy.HealthCheck
 {

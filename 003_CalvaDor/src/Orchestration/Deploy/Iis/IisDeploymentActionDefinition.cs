@@ -1,5 +1,6 @@
 using CalvaDor.Orchestration.Deploy.Package;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 
 namespace CalvaDor.Orchestration.Deploy.Iis
 {

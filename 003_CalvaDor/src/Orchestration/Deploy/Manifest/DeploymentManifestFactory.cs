@@ -18,7 +18,8 @@ using CalvaDor.Web;
 using CalvaDor.Web.Api.Actions;
 using CalvaDor.Web.Infrastructure;
 using Octopus.Shared.Util;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 using Octopus.Shared.Web;
 using Octostache;
 

@@ -4,7 +4,8 @@ using System.Linq;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Resources;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 using Nevermore;
 
 namespace CalvaDor.Orchestration.Deploy.Manifest

@@ -12,9 +12,10 @@ using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Model.Users;
 using CalvaDor.MessageContracts.Features.Forms;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 using Octopus.Shared.Util;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 using Octopus.Time;
 
 namespace CalvaDor.Orchestration.Deploy.Manual

@@ -2,7 +2,8 @@ using System;
 using CalvaDor.Orchestration.Deploy.Package;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Projects;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 
 namespace CalvaDor.Orchestration.Deploy.Package
 {

@@ -3,7 +3,8 @@ using Octopus.Core.Resources;
 using Octopus.Core.Packages;
 using Octopus.Diagnostics;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Variables;
 

@@ -1,7 +1,7 @@
 using System.Threading;
 using EnsureThat;
 using CalvaDor.Orchestration.Calamari;
-using Octopus.Shared.Tasks;
+using Octopus.Core.Tasks;
 using Octopus.Worker.Precondition;
 using Octopus.Worker.Scripting;
 

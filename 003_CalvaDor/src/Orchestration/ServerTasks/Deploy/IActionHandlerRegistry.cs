@@ -1,5 +1,5 @@
 using Octopus.Core.Model.Projects;
-using Octopus.Extensibility.Actions.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy
 {

@@ -1,7 +1,7 @@
 using System;
 using Octopus.CoreUtilities;
 using Octopus.Extensibility.Actions;
-using Octopus.Extensibility.Actions.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using Octopus.Extensibility.Actions.Extensions.Orchestration;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Azure;
 

@@ -4,7 +4,7 @@ using Octopus.Core.Model.Variables;
 using Octopus.Core.Packages;
 using Octopus.Core.Resources;
 using Octopus.Extensibility.Actions;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 
 namespace CalvaDor.Orchestration.Targets.Common
 {

@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using Octopus.Core.Packages;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Versioning;
 
 namespace CalvaDor.Orchestration.Targets.Common

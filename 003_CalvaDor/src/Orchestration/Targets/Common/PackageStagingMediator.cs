@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Octopus.CoreUtilities;
 using Octopus.Diagnostics;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using CalvaDor.Orchestration.Targets.Scripting;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Util;

@@ -9,7 +9,7 @@ using Octopus.Core.Model.Machines;
 using Octopus.Core.Tasks;
 using Octopus.Core.Threading;
 using Octopus.Extensibility.Actions;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Util;
 using Octopus.Core.Model.Variables;
 

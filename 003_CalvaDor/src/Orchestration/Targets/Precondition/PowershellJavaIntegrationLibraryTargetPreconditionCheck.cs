@@ -4,7 +4,7 @@ using Octopus.Core.Threading;
 using CalvaDor.Orchestration.Targets.Common;
 using CalvaDor.Orchestration.Targets.Preconditions;
 using CalvaDor.Orchestration.Targets.Tentacles;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 
 namespace CalvaDor.Orchestration.Targets.Precondition
 {

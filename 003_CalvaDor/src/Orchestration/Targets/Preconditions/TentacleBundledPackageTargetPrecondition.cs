@@ -7,7 +7,7 @@ using Octopus.Core.Threading;
 using CalvaDor.Orchestration.Targets.Common;
 using CalvaDor.Orchestration.Targets.Scripting;
 using CalvaDor.Orchestration.Targets.Tentacles;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Util;
 
 namespace CalvaDor.Orchestration.Targets.Preconditions

@@ -26,7 +26,6 @@ using CalvaDor.MessageContracts.Features.ServerTasks;
 using Octopus.Shared;
 using Octopus.Shared.Scripts;
 using Octopus.Shared.Util;
-using Octopus.Shared.Variables;
 using Octopus.Tentacle.Client.Scripts.Models;
 using Octopus.Tentacle.Contracts;
 using Octopus.Variables;

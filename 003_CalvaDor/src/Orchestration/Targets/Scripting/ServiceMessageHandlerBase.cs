@@ -13,7 +13,7 @@ using Octopus.Core.Model.Tenants;
 using Octopus.Core.Model.WorkerPools;
 using Octopus.Core.RelationalStorage;
 using Octopus.Diagnostics;
-using Octopus.Extensibility.Actions.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 
 namespace CalvaDor.Orchestration.Targets.Scripting
 {

@@ -18,7 +18,7 @@ using CalvaDor.Orchestration.Targets.Common;
 using CalvaDor.Orchestration.Targets.Scripting;
 using CalvaDor.Orchestration.Targets.Scripting.Bootstrappers;
 using CalvaDor.Orchestration.Targets.Tentacles;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Util;
 using Octopus.Versioning;
 

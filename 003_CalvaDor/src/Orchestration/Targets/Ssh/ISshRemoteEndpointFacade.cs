@@ -1,6 +1,6 @@
 using CalvaDor.Orchestration.Targets.Common;
 using CalvaDor.Orchestration.Targets.Scripting;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 
 namespace CalvaDor.Orchestration.Targets.Ssh
 {

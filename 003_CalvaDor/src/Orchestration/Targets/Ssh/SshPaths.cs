@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CalvaDor.Orchestration.Targets.Common;
 using Octopus.Shared.Configuration;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 
 namespace CalvaDor.Orchestration.Targets.Ssh
 {

@@ -8,12 +8,12 @@ using Octopus.Core.Tasks;
 using Octopus.Core.Threading;
 using Octopus.Core.Variables;
 using Octopus.Diagnostics;
-using Octopus.Extensibility.Actions.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Orchestration.Targets.Common;
 using CalvaDor.Orchestration.Targets.Precondition;
 using CalvaDor.Orchestration.Targets.Scripting;
 using CalvaDor.Orchestration.Targets.Ssh.Connectivity;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Diagnostics;
 
 namespace CalvaDor.Orchestration.Targets.Ssh

@@ -10,7 +10,7 @@ using Octopus.Core.Util;
 using CalvaDor.Orchestration.Targets.Common;
 using CalvaDor.Orchestration.Targets.Scripting;
 using CalvaDor.Orchestration.Targets.Ssh.Connectivity;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Util;
 
 namespace CalvaDor.Orchestration.Targets.Ssh

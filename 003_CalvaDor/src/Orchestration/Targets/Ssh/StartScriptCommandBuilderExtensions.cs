@@ -1,7 +1,7 @@
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Resources;
 using Octopus.Extensibility.Actions;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Util;
 using System.Collections.Generic;
 

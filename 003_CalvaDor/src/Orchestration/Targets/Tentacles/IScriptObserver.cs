@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using CalvaDor.Orchestration.Targets.Scripting;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 
 namespace CalvaDor.Orchestration.Targets.Tentacles
 {

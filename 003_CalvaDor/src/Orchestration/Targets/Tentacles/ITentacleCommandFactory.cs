@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.IO;
 using Octopus.Core.Model.Variables;
 using CalvaDor.Orchestration.Targets.Common;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 
 namespace CalvaDor.Orchestration.Targets.Tentacles
 {

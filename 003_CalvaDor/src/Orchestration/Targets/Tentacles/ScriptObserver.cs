@@ -1,6 +1,6 @@
 using Octopus.Core.Tasks;
 using CalvaDor.Orchestration.Targets.Scripting;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using System;
 using System.Collections.Generic;
 

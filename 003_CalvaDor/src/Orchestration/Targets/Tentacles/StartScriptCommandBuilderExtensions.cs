@@ -4,7 +4,7 @@ using Octopus.Core.Model.Variables;
 using Octopus.Core.Resources;
 using Octopus.Extensibility.Actions;
 using CalvaDor.Orchestration.Targets.Ssh;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Util;
 
 namespace CalvaDor.Orchestration.Targets.Tentacles

@@ -17,7 +17,7 @@ using CalvaDor.Orchestration.Client.TargetContext;
 using CalvaDor.Orchestration.Targets.Common;
 using CalvaDor.Orchestration.Targets.Scripting;
 using CalvaDor.Orchestration.Targets.Scripting.Bootstrappers;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Diagnostics;
 using Octopus.Versioning;
 

@@ -11,7 +11,7 @@ using CalvaDor.Orchestration.Targets.Common;
 using CalvaDor.Orchestration.Targets.Preconditions;
 using CalvaDor.Orchestration.Targets.Precondition;
 using CalvaDor.Orchestration.Targets.Scripting;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Core.Extensions;
 
 namespace CalvaDor.Orchestration.Targets.Tentacles

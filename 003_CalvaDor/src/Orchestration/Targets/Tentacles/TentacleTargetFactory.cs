@@ -11,7 +11,7 @@ using Octopus.Core.Util;
 using CalvaDor.Orchestration.Targets.Artifacts;
 using CalvaDor.Orchestration.Targets.Common;
 using CalvaDor.Orchestration.Targets.Scripting;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Util;
 
 namespace CalvaDor.Orchestration.Targets.Tentacles

@@ -1,7 +1,8 @@
 using Octopus.Core.Extensions;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Projects;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 
 namespace CalvaDor.Web.Api.Actions
 {

@@ -15,7 +15,8 @@ using Octopus.Core.RelationalStorage;
 using CalvaDor.Communications.Packages;
 using CalvaDor.Web.Infrastructure.Api;
 using Octopus.Shared.Util;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 
 namespace CalvaDor.Web.Api.NuGet
 {

@@ -11,7 +11,8 @@ using CalvaDor.Web.Api.Actions;
 using CalvaDor.Web.Infrastructure.Api;
 using CalvaDor.Web.Infrastructure.Security;
 using Octopus.Shared.Util;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 
 namespace CalvaDor.Web.Api.Rules
 {

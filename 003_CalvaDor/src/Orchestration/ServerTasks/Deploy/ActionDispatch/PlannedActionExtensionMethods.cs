@@ -8,7 +8,7 @@ using Octopus.CoreUtilities;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
 using Octopus.Variables.Special;
 using Octostache.Templates;
 

@@ -1,6 +1,6 @@
 using Octopus.CoreUtilities;
 using Octopus.Diagnostics;
-using Octopus.Extensibility.Actions.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.CommandBuilders;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Octopus.Extensibility.Actions.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Orchestration.Targets.Scripting;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps

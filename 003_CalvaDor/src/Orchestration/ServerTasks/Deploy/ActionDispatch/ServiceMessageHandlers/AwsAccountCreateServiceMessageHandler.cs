@@ -12,7 +12,7 @@ using Octopus.Core.Tasks;
 using Octopus.Core.Variables;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Diagnostics;
-using Octopus.Extensibility.Actions.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using Octostache;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Script;
 

@@ -5,7 +5,7 @@ using Octopus.Core.RelationalStorage;
 using Octopus.Core.Tasks;
 using Octopus.Core.Variables;
 using Octopus.Diagnostics;
-using Octopus.Extensibility.Actions.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Spaces;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Manifest;

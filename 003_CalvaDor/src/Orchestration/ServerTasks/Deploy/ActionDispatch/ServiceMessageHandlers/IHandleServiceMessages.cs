@@ -1,7 +1,7 @@
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Tasks;
-using Octopus.Extensibility.Actions.ActionHandlers;
-using Octopus.Shared.Contracts;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
+using Octopus.Tentacle.Contracts;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch.ServiceMessageHandlers
 {

@@ -17,7 +17,7 @@ using Octopus.Core.Spaces;
 using Octopus.Core.Tasks;
 using Octopus.Core.Variables;
 using Octopus.Diagnostics;
-using Octopus.Extensibility.Actions.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Manifest;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.HealthCheck;
 using CalvaDor.Orchestration.ServerTasks.HealthCheck;

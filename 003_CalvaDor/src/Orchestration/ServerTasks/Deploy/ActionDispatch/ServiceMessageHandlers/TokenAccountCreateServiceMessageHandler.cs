@@ -11,7 +11,7 @@ using Octopus.Core.Spaces;
 using Octopus.Core.Tasks;
 using Octopus.Core.Variables;
 using Octopus.Diagnostics;
-using Octopus.Extensibility.Actions.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Script;
 using Octostache;
 

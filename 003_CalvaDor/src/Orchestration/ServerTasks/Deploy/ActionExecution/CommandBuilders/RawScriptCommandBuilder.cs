@@ -1,5 +1,5 @@
 using Octopus.Extensibility.Actions;
-using Octopus.Extensibility.Actions.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using Octopus.Extensibility.Actions.CommandBuilders;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.CommandBuilders

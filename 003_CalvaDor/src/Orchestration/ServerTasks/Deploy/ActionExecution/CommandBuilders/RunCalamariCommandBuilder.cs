@@ -4,13 +4,13 @@ using Octopus.Extensibility.Actions.Calamari;
 using Octopus.Extensibility.Actions.CommandBuilders;
 using Octopus.Extensibility.Actions.DeploymentTool;
 using Octopus.Extensibility.Actions.Variables;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Util;
 using Octostache;
 using Halibut;
 using Octopus.Core.Model.Variables;
 using Octopus.CoreUtilities;
-using Octopus.Extensibility.Actions.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.CommandBuilders
 {

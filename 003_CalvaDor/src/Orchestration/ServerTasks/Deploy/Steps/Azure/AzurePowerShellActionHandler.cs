@@ -3,7 +3,7 @@ using Octopus.Core.Configuration;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Variables;
 using Octopus.Extensibility.Actions;
-using Octopus.Extensibility.Actions.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using Octopus.Extensibility.Actions.Variables;
 

@@ -2,7 +2,7 @@ using System;
 using Octopus.Core.Variables;
 using Octopus.CoreUtilities;
 using Octopus.Extensibility.Actions;
-using Octopus.Extensibility.Actions.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using Octopus.Extensibility.Actions.Calamari;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Azure;
 using Octopus.Shared;

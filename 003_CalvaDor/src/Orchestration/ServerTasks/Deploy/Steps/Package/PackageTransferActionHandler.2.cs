@@ -5,7 +5,7 @@ using Octopus.Core.Packages;
 using Octopus.Core.Resources;
 using Octopus.Core.Variables;
 using Octopus.Diagnostics;
-using Octopus.Extensibility.Actions.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Orchestration.Targets;
 using CalvaDor.Orchestration.Targets.Scripting;
 using Octopus.Shared.Diagnostics;

@@ -4,7 +4,7 @@ using Octopus.CoreUtilities.Extensions;
 using Octopus.Core.Configuration;
 using Octopus.Core.RelationalStorage;
 using Octopus.Extensibility.Actions;
-using Octopus.Extensibility.Actions.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using Octopus.Extensibility.Actions.CommandBuilders;
 using Octopus.Extensibility.Actions.Variables;

@@ -1,7 +1,7 @@
 using System;
 using Octopus.Core.Model.Execution;
 using Octopus.Core.Variables;
-using Octopus.Extensibility.Actions.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using Octopus.Extensibility.Actions.Calamari;
 using CalvaDor.Extensibility.Scripting;
 using CalvaDor.Extensibility.Scripting.CommandBuilders;

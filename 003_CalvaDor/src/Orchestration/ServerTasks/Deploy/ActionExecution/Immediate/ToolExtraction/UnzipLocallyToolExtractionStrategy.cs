@@ -7,7 +7,7 @@ using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartPackageInstallation
 using CalvaDor.Orchestration.ServerTasks.Deploy.DeploymentPackage;
 using CalvaDor.Orchestration.Targets.Common;
 using CalvaDor.Orchestration.Targets.Scripting;
-using Octopus.Shared.Packages;
+using Octopus.Core.Packages;
 using Octopus.Shared.Util;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.Immediate.ToolExtraction
