@@ -8,7 +8,6 @@ using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Caching.DataVersion;
 using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.Web.Infrastructure.Binders;
-using CalvaDor.Extensibility.Utilities;
 
 namespace CalvaDor.Web.Controllers.Tenants
 {

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Mvc;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Tenants;
-using CalvaDor.Extensibility.Utilities;
 
 namespace CalvaDor.Web.Controllers.Tenants
 {

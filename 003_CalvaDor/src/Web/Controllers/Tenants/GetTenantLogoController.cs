@@ -7,7 +7,6 @@ using CalvaDor.Caching.Logo;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Web.Swagger;
-using CalvaDor.Extensibility.Utilities;
 using CalvaDor.MessageContracts.Features.Tenants;
 
 namespace CalvaDor.Web.Controllers.Tenants

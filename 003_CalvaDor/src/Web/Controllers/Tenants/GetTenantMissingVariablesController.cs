@@ -5,7 +5,6 @@ using Octopus.Core.Features.Tenants.MessageContracts;
 using Octopus.Core.Resources;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Utilities;
 
 namespace CalvaDor.Web.Controllers.Tenants
 {

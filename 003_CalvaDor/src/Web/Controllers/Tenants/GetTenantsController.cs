@@ -6,7 +6,6 @@ using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.Web.Infrastructure.Binders;
-using CalvaDor.Extensibility.Utilities;
 
 namespace CalvaDor.Web.Controllers.Tenants
 {

@@ -6,7 +6,6 @@ using Octopus.Core.Model.Variables;
 using Octopus.FeatureToggles;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Utilities;
 
 namespace CalvaDor.Web.Controllers.Tenants
 {

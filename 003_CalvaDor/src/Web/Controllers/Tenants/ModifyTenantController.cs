@@ -5,7 +5,6 @@ using Octopus.Core.Features.Tenants.MessageContracts;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Tenants;
-using CalvaDor.Extensibility.Utilities;
 
 namespace CalvaDor.Web.Controllers.Tenants
 {

@@ -8,7 +8,6 @@ using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.Web.Infrastructure.Binders;
-using CalvaDor.Extensibility.Utilities;
 
 namespace CalvaDor.Web.Controllers.Tenants
 {

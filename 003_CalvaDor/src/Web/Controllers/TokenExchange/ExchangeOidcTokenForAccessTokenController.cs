@@ -11,7 +11,6 @@ using Octopus.Core.Model.Exceptions;
 using CalvaDor.Extensibility.Authentication.TokenExchange;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Utilities;
 using CalvaDor.Extensibility.Web.Extensions;
 using CalvaDor.MessageContracts.Features;
 using CalvaDor.Web.Infrastructure.Binders;
