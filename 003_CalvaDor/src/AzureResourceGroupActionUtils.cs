@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Net.Http;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Octopus.Extensibility.Actions.Variables;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 
 public static class AzureResourceGroupActionUtils
 {

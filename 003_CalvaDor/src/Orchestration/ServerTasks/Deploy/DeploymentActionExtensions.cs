@@ -1,7 +1,7 @@
 using System.Linq;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Variables;
-using Octopus.Extensibility.Actions.Variables;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy
 {

@@ -7,8 +7,8 @@ using Octopus.Core.Packages.Extraction;
 using Octopus.Core.Packages.NuGet;
 using Octopus.Core.Packages.PackageConversion.Archives;
 using Octopus.CoreUtilities;
-using Octopus.Extensibility.Actions.Calamari;
-using Octopus.Extensibility.Actions.DeploymentTool;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.DeploymentTools;
 using Octopus.Shared.Configuration;
 using Octopus.Shared.Util;
 

@@ -1,7 +1,7 @@
 using System.IO;
 using Octopus.CoreUtilities;
-using Octopus.Extensibility.Actions.Calamari;
-using Octopus.Extensibility.Actions.DeploymentTool;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.DeploymentTools;
 using Octopus.Core.Packages.Extraction;
 
 namespace CalvaDor.Orchestration.Targets.Common

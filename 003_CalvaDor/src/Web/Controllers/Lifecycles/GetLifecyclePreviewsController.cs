@@ -6,7 +6,6 @@ using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.Web.Infrastructure.Binders;
-using CalvaDor.Web.Infrastructure.Mvc;
 
 namespace CalvaDor.Web.Controllers.Lifecycles
 {

@@ -5,7 +5,6 @@ using Octopus.Core.Features.Lifecycles.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
 using CalvaDor.MessageContracts.Features.Projects;
-using CalvaDor.Web.Infrastructure.Mvc;
 
 namespace CalvaDor.Web.Controllers.Lifecycles
 {

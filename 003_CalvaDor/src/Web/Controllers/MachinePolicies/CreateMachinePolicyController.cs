@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.MachinePolicies.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
-using CalvaDor.Web.Infrastructure.Mvc;
 
 namespace CalvaDor.Web.Controllers.MachinePolicies
 {

@@ -8,7 +8,6 @@ using CalvaDor.Extensibility.Web.Extensions;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Machines;
 using CalvaDor.Web.Infrastructure.Binders;
-using CalvaDor.Web.Infrastructure.Mvc;
 
 namespace CalvaDor.Web.Controllers.MachinePolicies
 {

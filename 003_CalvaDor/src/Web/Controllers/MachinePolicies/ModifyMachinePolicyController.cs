@@ -5,7 +5,6 @@ using Octopus.Core.Features.MachinePolicies.MessageContracts;
 using Octopus.Core.Resources;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
-using CalvaDor.Web.Infrastructure.Mvc;
 
 namespace CalvaDor.Web.Controllers.MachinePolicies
 {

@@ -1,4 +1,4 @@
-using Octopus.Extensibility.Actions.CommandBuilders;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps
 {

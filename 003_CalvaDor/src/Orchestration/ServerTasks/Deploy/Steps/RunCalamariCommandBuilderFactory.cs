@@ -1,5 +1,5 @@
-using Octopus.Extensibility.Actions.Calamari;
-using Octopus.Extensibility.Actions.CommandBuilders;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps
 {

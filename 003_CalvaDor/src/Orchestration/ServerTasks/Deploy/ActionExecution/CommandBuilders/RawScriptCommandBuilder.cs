@@ -1,6 +1,6 @@
 using Octopus.Extensibility.Actions;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
-using Octopus.Extensibility.Actions.CommandBuilders;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.CommandBuilders
 {

@@ -1,9 +1,9 @@
 using System;
 using System.Collections.Generic;
-using Octopus.Extensibility.Actions.Calamari;
-using Octopus.Extensibility.Actions.CommandBuilders;
-using Octopus.Extensibility.Actions.DeploymentTool;
-using Octopus.Extensibility.Actions.Variables;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.DeploymentTools;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Util;
 using Octostache;

@@ -5,7 +5,7 @@ using Octopus.Core.Variables;
 using Octopus.Extensibility.Actions;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
-using Octopus.Extensibility.Actions.Variables;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Azure
 {

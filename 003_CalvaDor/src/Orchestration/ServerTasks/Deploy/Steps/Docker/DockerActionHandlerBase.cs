@@ -5,7 +5,6 @@ using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.IntegrationServices;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.ConnectivityPolicy;
 using CalvaDor.Orchestration.Targets.Scripting;
 using Octopus.Variables;
 using Octopus.Variables.Special;

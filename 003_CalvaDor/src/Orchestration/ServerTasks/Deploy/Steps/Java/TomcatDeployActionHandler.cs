@@ -1,5 +1,4 @@
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.ConnectivityPolicy;
 using Octopus.Variables.Special;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Java

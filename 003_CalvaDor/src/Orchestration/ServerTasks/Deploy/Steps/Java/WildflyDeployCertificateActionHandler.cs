@@ -1,8 +1,6 @@
 using CalvaDor.Extensibility.HostServices.Diagnostics;
-using CalvaDor.Extensibility.Kubernetes;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.ConnectivityPolicy;
 using Octopus.Variables.Special;
 using System.Collections.Generic;
 

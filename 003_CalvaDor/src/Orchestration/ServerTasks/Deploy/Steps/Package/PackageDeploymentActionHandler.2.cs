@@ -3,7 +3,7 @@ using Octopus.Core.Variables;
 using Octopus.CoreUtilities;
 using Octopus.Extensibility.Actions;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Azure;
 using Octopus.Shared;
 

@@ -6,8 +6,8 @@ using Octopus.Core.RelationalStorage;
 using Octopus.Extensibility.Actions;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
-using Octopus.Extensibility.Actions.CommandBuilders;
-using Octopus.Extensibility.Actions.Variables;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Azure;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Script

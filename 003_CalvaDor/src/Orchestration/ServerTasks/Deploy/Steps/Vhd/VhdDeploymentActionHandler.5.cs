@@ -1,7 +1,7 @@
 using Octopus.Core.Model.Execution;
 using Octopus.Core.Variables;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using CalvaDor.Extensibility.Scripting;
 using CalvaDor.Extensibility.Scripting.CommandBuilders;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Package;
