@@ -1,4 +1,5 @@
 using Octopus.Core.Model;
+using Octopus.Variables;
 
 namespace CalvaDor.Orchestration
 {

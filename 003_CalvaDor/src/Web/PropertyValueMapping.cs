@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Octopus.Core.Model;
+using Octopus.Variables;
 using Octopus.Core.Resources;
 
 namespace CalvaDor.Web

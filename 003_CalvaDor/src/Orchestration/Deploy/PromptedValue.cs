@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using Octopus.Core.Resources;
 
 namespace CalvaDor.Orchestration.Deploy

@@ -8,6 +8,7 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Spaces;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using Octopus.Core.Packages;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;

@@ -8,6 +8,7 @@ using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using Octopus.Core.Resources;
 using Octopus.Core.Resources.Versioning;
 using CalvaDor.Web;

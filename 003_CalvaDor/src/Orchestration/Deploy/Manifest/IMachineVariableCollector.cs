@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using Octostache;
 
 namespace CalvaDor.Orchestration.Deploy.Manifest

@@ -1,6 +1,7 @@
 using System;
 using CalvaDor.MessageContracts;
 using Octopus.Core.Model;
+using Octopus.Variables;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Extensibility.Actions;
 

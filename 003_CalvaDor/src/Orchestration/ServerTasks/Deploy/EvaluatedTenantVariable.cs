@@ -1,4 +1,5 @@
 using Octopus.Core.Model;
+using Octopus.Variables;
 using Octopus.Core.Model.Projects;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using Octopus.Core.Packages;
 using Octopus.Core.Resources;
 using Octopus.Extensibility.Actions;

@@ -12,6 +12,7 @@ using Octopus.Core;
 using Octopus.Diagnostics;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.KeyVaults;
 using Octopus.Core.Model.Machines;

@@ -10,6 +10,7 @@ using Octopus.Core.Model.AwsElasticContainerRegistry;
 using Octopus.Core.Model.Docker;
 using Octopus.Core.Model.NuGet;
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using Octopus.Core.Resources;
 using Octopus.Core.Tasks;
 using Octopus.Core.Variables;

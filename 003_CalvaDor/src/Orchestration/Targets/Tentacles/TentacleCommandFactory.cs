@@ -7,6 +7,7 @@ using Octopus.Core.Model.AwsElasticContainerRegistry;
 using Octopus.Core.Model.Docker;
 using Octopus.Core.Model.NuGet;
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using Octopus.Core.Packages;
 using Octopus.Core.Packages.AwsElasticContainerRegistry;
 using Octopus.Core.Resources;

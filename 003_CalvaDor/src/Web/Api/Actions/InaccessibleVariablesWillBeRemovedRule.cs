@@ -12,6 +12,7 @@ using Octopus.Core.Model.TagSets;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
 using Octopus.Core.Util;

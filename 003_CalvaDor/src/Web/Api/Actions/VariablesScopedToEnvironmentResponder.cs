@@ -3,6 +3,7 @@ using Nevermore;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using Octopus.Core.Resources;
 using CalvaDor.Web.Infrastructure.Api;
 

@@ -1,4 +1,5 @@
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using CalvaDor.Web.Infrastructure.Security;
 using CalvaDor.Web.Infrastructure.Security.DocumentRestrictions;
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Octopus.Client.Model;
 using Octopus.Core.Model;
+using Octopus.Variables;
 
 namespace CalvaDor.Web.Api.Rules
 {

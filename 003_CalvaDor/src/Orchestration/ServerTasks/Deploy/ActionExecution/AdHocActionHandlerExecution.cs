@@ -9,6 +9,7 @@ using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.Machines.Workers;
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using Octopus.Core.Tasks;
 using Octopus.Shared;
 using Octopus.Core.Variables;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using Octopus.CoreUtilities;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.Immediate.BootstrapperScriptGenerators;
 using CalvaDor.Orchestration.ServerTasks.Deploy.DeploymentPackage;

@@ -5,6 +5,7 @@ using Octopus.Core.Model;
 using Octopus.Core.Model.Environments.Accounts;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources.Accounts;
 using Octopus.Core.Spaces;

@@ -1,6 +1,7 @@
 using System.Linq;
 using Nevermore;
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Tasks;
 using Octopus.Core.Variables;

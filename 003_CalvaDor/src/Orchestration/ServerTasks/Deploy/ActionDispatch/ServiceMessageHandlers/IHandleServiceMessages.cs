@@ -1,4 +1,5 @@
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using Octopus.Core.Tasks;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using Octopus.Tentacle.Contracts;

@@ -10,6 +10,7 @@ using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.Machines.Endpoints;
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
 using Octopus.Core.Resources.Accounts;

@@ -9,6 +9,7 @@ using Octopus.Shared.Util;
 using Octostache;
 using Halibut;
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using Octopus.CoreUtilities;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 
