@@ -1,7 +1,7 @@
 using System.Xml.Linq;
 using Nevermore;
 using Octopus.Core.Model.Installation;
-using Octopus.Shared.Licensing;
+using Octopus.Core.Licensing;
 
 namespace CalvaDor.Licensing
 {

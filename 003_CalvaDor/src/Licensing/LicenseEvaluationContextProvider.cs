@@ -5,7 +5,7 @@ using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Users;
 using Octopus.Core.RelationalStorage;
-using Octopus.Shared.Licensing;
+using Octopus.Core.Licensing;
 using Octopus.Shared.Time;
 using Octopus.Shared.Util;
 

@@ -9,7 +9,7 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Resources.Versioning;
 using CalvaDor.Properties;
-using Octopus.Shared.Licensing;
+using Octopus.Core.Licensing;
 using Octopus.Time;
 
 namespace CalvaDor.Licensing

@@ -1,5 +1,5 @@
 using Autofac;
-using Octopus.Shared.Licensing;
+using Octopus.Core.Licensing;
 
 namespace CalvaDor.Licensing
 {

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.Icons.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
-using CalvaDor.Web.Api.Infrastructure.Controllers;
 
 namespace CalvaDor.Web.Controllers.Icons;
 

@@ -3,8 +3,6 @@ using Octopus.Core.Features.Insights.Reports.MessageContracts;
 using Octopus.Core.Resources;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
-using CalvaDor.Web.Api.Infrastructure.Controllers;
-using CalvaDor.Web.Infrastructure.Controllers;
 using CalvaDor.Web.OpenApi;
 using CalvaDor.Web.Swagger;
 

@@ -3,7 +3,6 @@ using Octopus.Core.Features.Insights.Reports.Logo.MessageContracts;
 using Octopus.Core.Resources;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
-using CalvaDor.Web.Infrastructure.Controllers;
 
 namespace CalvaDor.Web.Controllers.Insights;
 

@@ -6,8 +6,6 @@ using Octopus.Core.Routes;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
 using CalvaDor.MessageContracts;
-using CalvaDor.Web.Api.Infrastructure.Controllers;
-using CalvaDor.Web.Infrastructure.Controllers;
 
 namespace CalvaDor.Web.Controllers.Insights;
 

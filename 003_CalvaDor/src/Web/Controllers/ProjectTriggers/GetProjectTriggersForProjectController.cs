@@ -6,7 +6,6 @@ using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
 using CalvaDor.MessageContracts;
 using CalvaDor.Web.Infrastructure.Binders;
-using CalvaDor.Web.Infrastructure.Controllers;
 
 namespace CalvaDor.Web.Controllers.ProjectTriggers
 {

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.Insights.Upsell.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Web.Api.Infrastructure.Controllers;
 
 namespace CalvaDor.Web.Controllers.Insights.Bff;
 

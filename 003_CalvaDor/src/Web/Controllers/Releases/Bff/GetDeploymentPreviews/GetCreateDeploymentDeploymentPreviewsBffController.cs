@@ -7,7 +7,6 @@ using Octopus.Core.Features.ProjectTriggers.MessageContracts;
 using Octopus.Core.Features.Releases.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
-using CalvaDor.Web.Infrastructure.Controllers;
 
 namespace CalvaDor.Web.Controllers.Releases.Bff.GetDeploymentPreviews
 {
