@@ -4,7 +4,7 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Model.Feeds;
 using Octopus.Core.Packages;
 using Octopus.Data.Model;
-using CalvaDor.Extensibility.Resources;
+using Octopus.Core.Resources;
 using CalvaDor.ExecutionsV2.Model.Duplicated;
 using CalvaDor.MessageContracts.Features.Feeds;
 

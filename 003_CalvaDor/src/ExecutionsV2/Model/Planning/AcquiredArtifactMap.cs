@@ -6,7 +6,6 @@ using Octopus.CoreUtilities.Extensions;
 using Octopus.Data.Model.Cloning;
 using Octopus.Data.Model.Equatable;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
-using CalvaDor.Extensibility.DeepCloners;
 using CalvaDor.Extensibility.EqualityComparers;
 using Octopus.Variables;
 using Octopus.Variables.Special;

@@ -7,7 +7,6 @@ using Octopus.Core.Packages;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using Octopus.Data.Model.Cloning;
 using Octopus.Data.Model.Equatable;
-using CalvaDor.Extensibility.DeepCloners;
 using CalvaDor.Extensibility.EqualityComparers;
 using Octopus.Variables;
 

@@ -7,7 +7,6 @@ using Octopus.Core.Model.Cloning.DeepCloners;
 using Octopus.Data.Model.Cloning;
 using Octopus.Data.Model.Equatable;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
-using CalvaDor.Extensibility.DeepCloners;
 using CalvaDor.Extensibility.EqualityComparers;
 
 namespace CalvaDor.ExecutionsV2.Model.Planning;

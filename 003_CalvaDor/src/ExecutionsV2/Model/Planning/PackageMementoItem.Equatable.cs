@@ -8,7 +8,6 @@ using Octopus.Core.ExecutionsV2.Infrastructure.EqualityComparers;
 using Octopus.Data.Model.Cloning;
 using Octopus.Data.Model.Equatable;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
-using CalvaDor.Extensibility.DeepCloners;
 using CalvaDor.Extensibility.EqualityComparers;
 
 namespace CalvaDor.ExecutionsV2.Model.Planning;

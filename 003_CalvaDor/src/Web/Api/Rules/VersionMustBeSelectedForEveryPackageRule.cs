@@ -5,7 +5,6 @@ using Nevermore;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
-using CalvaDor.Extensibility.Resources;
 using CalvaDor.Web.Api.Resources;
 using CalvaDor.Web.Infrastructure.Api;
 using Octopus.Shared.Util;

@@ -10,7 +10,7 @@ using CalvaDor.ExecutionsV2.Model.PackageAcquisition;
 using CalvaDor.ExecutionsV2.Model.Planning;
 using CalvaDor.ExecutionsV2.Model.Process;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
-using CalvaDor.Extensibility.Resources;
+using Octopus.Core.Resources;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 using CalvaDor.MessageContracts.Features.Feeds;
 using CalvaDor.Orchestration.ServerTasks.Common.Logging;
