@@ -5,7 +5,6 @@ using Octopus.Core.Infrastructure.ServiceBus;
 using CalvaDor.ExecutionsV2.AntiCorruptionLayer;
 using CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.CollectOfflineDrop;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.OfflineDrop;
-using CalvaDor.Extensibility.HostServices.Mappings.Halibut;
 
 #pragma warning disable CS0618
 

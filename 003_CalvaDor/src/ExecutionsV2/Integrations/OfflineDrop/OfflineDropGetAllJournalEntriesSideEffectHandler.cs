@@ -8,7 +8,6 @@ using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
 using CalvaDor.ExecutionsV2.Integrations.TaskLogs;
 using CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.OfflineDrop;
-using CalvaDor.Extensibility.HostServices.Mappings.Halibut;
 
 namespace CalvaDor.ExecutionsV2.Integrations.OfflineDrop;
 

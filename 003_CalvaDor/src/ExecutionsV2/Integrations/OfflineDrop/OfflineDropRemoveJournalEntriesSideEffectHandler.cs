@@ -6,7 +6,6 @@ using CalvaDor.ExecutionsV2.AntiCorruptionLayer;
 using CalvaDor.ExecutionsV2.Integrations.TaskLogs;
 using CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.OfflineDrop;
-using CalvaDor.Extensibility.HostServices.Mappings.Halibut;
 
 #pragma warning disable CS0618
 

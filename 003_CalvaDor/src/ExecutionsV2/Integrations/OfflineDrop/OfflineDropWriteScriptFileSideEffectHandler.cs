@@ -8,7 +8,6 @@ using CalvaDor.ExecutionsV2.AntiCorruptionLayer;
 using CalvaDor.ExecutionsV2.Model.Executions.CommandExecution.OfflineDrop;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.OfflineDrop;
-using CalvaDor.Extensibility.HostServices.Mappings.Halibut;
 using Octopus.Tentacle.Contracts;
 #pragma warning disable CS0618
 

@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.Events.MessageContracts;
 using Octopus.Core.Resources;
-using CalvaDor.Extensibility.Authentication.HttpContext;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
 

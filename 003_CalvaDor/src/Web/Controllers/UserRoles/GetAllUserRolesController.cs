@@ -5,7 +5,6 @@ using Octopus.Core.Features.UserRoles.MessageContracts;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Resources;
 using CalvaDor.Caching.DataVersion;
-using CalvaDor.Extensibility.Authentication.HttpContext;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
 

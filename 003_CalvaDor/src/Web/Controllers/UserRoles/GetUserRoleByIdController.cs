@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.UserRoles.MessageContracts;
 using Octopus.Core.Resources;
-using CalvaDor.Extensibility.Authentication.HttpContext;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
 
