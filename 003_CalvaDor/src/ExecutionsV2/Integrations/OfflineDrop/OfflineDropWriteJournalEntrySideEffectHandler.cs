@@ -4,7 +4,6 @@ using Octopus.Core.ExecutionsV2;
 using Octopus.Core.Infrastructure.ServiceBus;
 using CalvaDor.ExecutionsV2.AntiCorruptionLayer;
 using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
-using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
 using CalvaDor.ExecutionsV2.Integrations.TaskLogs;
 using CalvaDor.ExecutionsV2.Model.Executions.CommandExecution.OfflineDrop;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.OfflineDrop;
