@@ -1,10 +1,11 @@
 using System.Collections.Generic;
 using System.IO;
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using Octopus.Core.Packages;
 using Octopus.Core.Resources;
 using Octopus.Extensibility.Actions;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 
 namespace CalvaDor.Orchestration.Targets.Common
 {

@@ -10,6 +10,7 @@ using Octopus.Core.Model.AwsElasticContainerRegistry;
 using Octopus.Core.Model.Docker;
 using Octopus.Core.Model.NuGet;
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using Octopus.Core.Resources;
 using Octopus.Core.Tasks;
 using Octopus.Core.Variables;
@@ -18,7 +19,7 @@ using CalvaDor.Orchestration.Targets.Common;
 using CalvaDor.Orchestration.Targets.Scripting;
 using CalvaDor.Orchestration.Targets.Scripting.Bootstrappers;
 using CalvaDor.Orchestration.Targets.Tentacles;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Util;
 using Octopus.Versioning;
 

@@ -7,6 +7,7 @@ using Octopus.Core.Model.AwsElasticContainerRegistry;
 using Octopus.Core.Model.Docker;
 using Octopus.Core.Model.NuGet;
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using Octopus.Core.Packages;
 using Octopus.Core.Packages.AwsElasticContainerRegistry;
 using Octopus.Core.Resources;
@@ -17,7 +18,7 @@ using CalvaDor.Orchestration.Client.TargetContext;
 using CalvaDor.Orchestration.Targets.Common;
 using CalvaDor.Orchestration.Targets.Scripting;
 using CalvaDor.Orchestration.Targets.Scripting.Bootstrappers;
-using Octopus.Shared.Contracts;
+using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Diagnostics;
 using Octopus.Versioning;
 

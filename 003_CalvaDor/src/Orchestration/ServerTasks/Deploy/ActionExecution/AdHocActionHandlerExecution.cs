@@ -1,6 +1,6 @@
 using Octopus.CoreUtilities;
 using Octopus.Diagnostics;
-using Octopus.Extensibility.Actions.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.CommandBuilders;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps;
@@ -9,6 +9,7 @@ using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.Machines.Workers;
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using Octopus.Core.Tasks;
 using Octopus.Shared;
 using Octopus.Core.Variables;

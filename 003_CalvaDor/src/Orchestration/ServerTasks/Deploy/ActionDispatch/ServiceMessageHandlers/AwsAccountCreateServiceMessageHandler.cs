@@ -5,6 +5,7 @@ using Octopus.Core.Model;
 using Octopus.Core.Model.Environments.Accounts;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources.Accounts;
 using Octopus.Core.Spaces;
@@ -12,7 +13,7 @@ using Octopus.Core.Tasks;
 using Octopus.Core.Variables;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Diagnostics;
-using Octopus.Extensibility.Actions.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using Octostache;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Script;
 

@@ -1,11 +1,12 @@
 using System.Linq;
 using Nevermore;
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Tasks;
 using Octopus.Core.Variables;
 using Octopus.Diagnostics;
-using Octopus.Extensibility.Actions.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Spaces;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Manifest;

@@ -1,7 +1,8 @@
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using Octopus.Core.Tasks;
-using Octopus.Extensibility.Actions.ActionHandlers;
-using Octopus.Shared.Contracts;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
+using Octopus.Tentacle.Contracts;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch.ServiceMessageHandlers
 {

@@ -5,13 +5,14 @@ using Octopus.CoreUtilities.Extensions;
 using Octopus.Core.Model.Environments.Accounts;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Variables;
+using Octopus.Variables;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources.Accounts;
 using Octopus.Core.Spaces;
 using Octopus.Core.Tasks;
 using Octopus.Core.Variables;
 using Octopus.Diagnostics;
-using Octopus.Extensibility.Actions.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Script;
 using Octostache;
 

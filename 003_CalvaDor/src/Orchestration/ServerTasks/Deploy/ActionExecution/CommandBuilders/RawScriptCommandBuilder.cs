@@ -1,6 +1,6 @@
 using Octopus.Extensibility.Actions;
-using Octopus.Extensibility.Actions.ActionHandlers;
-using Octopus.Extensibility.Actions.CommandBuilders;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.CommandBuilders
 {

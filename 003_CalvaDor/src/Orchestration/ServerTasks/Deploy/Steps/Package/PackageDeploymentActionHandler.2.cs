@@ -2,8 +2,8 @@ using System;
 using Octopus.Core.Variables;
 using Octopus.CoreUtilities;
 using Octopus.Extensibility.Actions;
-using Octopus.Extensibility.Actions.ActionHandlers;
-using Octopus.Extensibility.Actions.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Azure;
 using Octopus.Shared;
 
