@@ -11,7 +11,6 @@ using Octopus.Core.Model;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.RelationalStorage.Caching;
-using Octopus.Data.Audit;
 using Octopus.Data.Model;
 using CalvaDor.MessageContracts.Features;
 

@@ -1,6 +1,5 @@
 using Octopus.Data;
 using Octopus.Data.Model;
-using Octopus.Data.Storage.Documents;
 
 namespace Octopus.Core.Persistence.Slugs.Providers
 {
