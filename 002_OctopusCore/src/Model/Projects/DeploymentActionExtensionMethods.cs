@@ -369,7 +369,7 @@ public static class DeploymentActionExtensionMethods
             var environments = action.Properties[SpecialVariables.Action.ArgoCD.PullRequest.Environments].Value.SplitCsv<DeploymentEnvironmentIdOrName>();
             // The property is then replaced with the remaining ids or names as CSV, not marked
             // sensitive; an empty remainder still writes the property.
-            environments.Remove(staleEnvironments);
+            environments.ExceptWith(staleEnvironments);
             action.Properties[SpecialVariables.Action.ArgoCD.PullRequest.Environments] =
                 new PropertyValue(Octopus.Core.Extensions.StringExtensionMethods.ToCsv(environments.Select(e => e.Value)), false);
         }

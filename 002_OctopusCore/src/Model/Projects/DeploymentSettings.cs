@@ -179,7 +179,7 @@ namespace Octopus.Core.Model.Projects
                 VersioningStrategy = VersioningStrategy.DeepClone(),
                 ReleaseNotesTemplate = ReleaseNotesTemplate,
                 DefaultToSkipIfAlreadyInstalled = DefaultToSkipIfAlreadyInstalled,
-                ConnectivityPolicy = DeepCloners.DeploymentConnectivityPolicyDeepCloner.DeepClone(ConnectivityPolicy),
+                ConnectivityPolicy = Cloning.DeepCloners.DeploymentConnectivityPolicyDeepCloner.DeepClone(ConnectivityPolicy),
                 DeploymentChangesTemplate = DeploymentChangesTemplate,
                 DefaultGuidedFailureMode = DefaultGuidedFailureMode,
                 ForcePackageDownload = ForcePackageDownload,

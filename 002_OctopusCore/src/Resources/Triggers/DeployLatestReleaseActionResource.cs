@@ -1,0 +1,20 @@
+using CalvaDor.MessageContracts;
+using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
+
+namespace Octopus.Core.Resources.Triggers
+{
+    /// <summary>
+    /// Deploys the latest release found in the source environments to the destination environment.
+    /// </summary>
+    public class DeployLatestReleaseActionResource : ScopedDeploymentActionResource
+    {
+        public override TriggerActionType ActionType => TriggerActionType.DeployLatestRelease;
+        public ReferenceCollection<DeploymentEnvironmentId> SourceEnvironmentIds { get; set; } = new();
+        public DeploymentEnvironmentId? DestinationEnvironmentId { get; set; }
+        public string? Variables { get; set; }
+        /// <summary>
+        /// Defaults to true, as the stored action does.
+        /// </summary>
+        public bool ShouldRedeployWhenReleaseIsCurrent { get; set; } = true;
+    }
+}
