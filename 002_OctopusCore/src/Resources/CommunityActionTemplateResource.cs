@@ -8,7 +8,7 @@ namespace Octopus.Core.Resources;
 /// its website and history, the action type, packages, properties and parameters it installs with
 /// (or the inputs of its step package), and links to its logo and to installing it.
 /// </summary>
-public class CommunityActionTemplateResource : Resource
+public class CommunityActionTemplateResource : Resource, IMayBeFromAStepPackageResource
 {
     public string Type { get; set; } = default!;
 
@@ -23,6 +23,11 @@ public class CommunityActionTemplateResource : Resource
     public string? Website { get; set; }
 
     public string? HistoryUrl { get; set; }
+
+    /// <summary>
+    /// A step package's id is the action type it installs, as for action templates.
+    /// </summary>
+    public string? StepPackageId => Type;
 
     public string? StepPackageVersion { get; set; }
 

@@ -1,6 +1,7 @@
 using Octopus.Core.ExecutionsV2.Connectivity;
 using Octopus.Data.Model.Cloning;
 using CalvaDor.MessageContracts.Features.Projects;
+using CalvaDor.MessageContracts;
 
 namespace Octopus.Core.Model.Cloning.DeepCloners
 {
@@ -16,7 +17,7 @@ namespace Octopus.Core.Model.Cloning.DeepCloners
             return new DeploymentConnectivityPolicy
             {
                 SkipMachineBehavior = input.SkipMachineBehavior,
-                TargetRoles = input.TargetRoles.Clone(),
+                TargetRoles = new ReferenceCollection(input.TargetRoles),
                 AllowDeploymentsToNoTargets = input.AllowDeploymentsToNoTargets,
                 ExcludeUnhealthyTargets = input.ExcludeUnhealthyTargets
             };
