@@ -128,6 +128,11 @@ public class OctopusPrincipal : ClaimsPrincipal, IOctopusPrincipalInternal, IOct
         return string.Equals(EstablishedWith, "AuthProcessor", StringComparison.OrdinalIgnoreCase);
     }
 
+    /// <summary>
+    /// True for the impersonated system admin that runs work as a user with all permissions.
+    /// </summary>
+    public bool IsImpersonatedUserWithAllPermissions() => Username == UnScopedPrincipalFactory.ImpersonatedSystemAdminId;
+
     public bool IsInTeam(string teamId)
     {
         return TeamIds.Contains(teamId);

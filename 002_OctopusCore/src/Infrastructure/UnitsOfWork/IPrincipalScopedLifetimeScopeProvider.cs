@@ -6,7 +6,6 @@ namespace Octopus.Core.Infrastructure.UnitsOfWork;
 /// Builds a child lifetime scope in which one principal is the current user, so the work run in
 /// it acts as that user.
 /// </summary>
-public interface IPrincipalScopedLifetimeScopeProvider
+public interface IPrincipalScopedLifetimeScopeProvider : ILifetimeScopeProvider
 {
-    ILifetimeScope Build();
 }

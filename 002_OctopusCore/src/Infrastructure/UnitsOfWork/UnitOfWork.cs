@@ -219,7 +219,7 @@ namespace Octopus.Core.Infrastructure.UnitsOfWork
             var eventsFromAllAggregates = gitChangeTracker
                 .GetAddedDocuments()
                 .OfType<IAggregate>()
-                .Concat(gitChangeTracker.GetChangedDocuments().Select(d => d.newDocument).OfType<IAggregate>())
+                .Concat(gitChangeTracker.GetChangedDocuments().Select(d => d.Item2).OfType<IAggregate>())
                 .Concat(gitChangeTracker.GetDeletedDocuments().OfType<IAggregate>())
                 .SelectMany(e => e.DomainEvents.GetAndClear());
 

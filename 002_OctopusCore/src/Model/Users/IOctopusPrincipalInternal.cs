@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using CalvaDor.Extensibility.Authentication.HostServices;
 using Octopus.Core.Security.Permissions;
 
@@ -16,6 +17,8 @@ namespace Octopus.Core.Model.Users
         IAllPartitionsPermissionSet PermissionSet { get; }
         bool IsGuestUser();
         bool IsUnauthenticated();
+        bool IsImpersonatedUserWithAllPermissions();
+        IList<string> GetTeams();
 
         /// <summary>
         /// A value that represents the most recent time that the user's permissions were last read.

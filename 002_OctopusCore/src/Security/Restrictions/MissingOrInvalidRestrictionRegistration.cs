@@ -4,6 +4,6 @@ namespace Octopus.Core.Security.Restrictions;
 /// Lists every restriction type missing a valid registration in one message, so all of them can be
 /// fixed together.
 /// </summary>
-public class MissingOrInvalidRestrictionRegistration(IEnumerable<Type> restrictionTypes) : Exception($"The following restriction implementations do not provide a valid {nameof(IRegisteredRestriction).WrapForegroundInCode()}: {string.Join(", ", restrictionTypes.Select(t => t.Name))}")
+public class MissingOrInvalidRestrictionRegistration(IEnumerable<Type> restrictionTypes) : Exception($"The following restriction implementations do not provide a valid {nameof(IRestrictionRegistration).WrapForegroundInCode()}: {string.Join(", ", restrictionTypes.Select(t => t.Name))}")
 {
 }

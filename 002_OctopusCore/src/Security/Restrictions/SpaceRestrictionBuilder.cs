@@ -21,7 +21,7 @@ class CompositionRootNodeSpaceRestrictionBuilder<TDocument, TKey> : ISpaceRestri
         configureRestrictions(this);
         // The configuration must choose a restriction; otherwise the document type would have
         // none, so this throws.
-        if (Registration == null) throw new MissingOrInvalidRestrictionRegistration(typeof(TDocument));
+        if (Registration == null) throw new MissingOrInvalidRestrictionRegistration(new[] { typeof(TDocument) });
         return Registration;
     }
 

@@ -27,7 +27,7 @@ public class UnmodifiedDataProvider<TModel, TKey> where TModel : class, IId<TKey
         {
             // For Git-backed ids a missing document gives a new empty TModel, so the caller always
             // gets a non-null value to compare against.
-            return gitTransactionFactory.Value.BeginOrAdoptExisting(gitId.ToPathWithGitRef()).GetDocumentOrNull<TModel, TKey>(model.Id).AsSync() ?? Activator.CreateInstance<TModel>();
+            return gitTransactionFactory.Value.BeginOrAdoptExisting(gitId.ToPathWithGitRef()).GetDocumentOrNull<TModel, TKey>(model.Id, CancellationToken.None).AsSync() ?? Activator.CreateInstance<TModel>();
         }
 
         // If the query executor holds no original, the document is loaded again as the system
