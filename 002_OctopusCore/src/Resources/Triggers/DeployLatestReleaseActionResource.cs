@@ -10,11 +10,8 @@ namespace Octopus.Core.Resources.Triggers
     {
         public override TriggerActionType ActionType => TriggerActionType.DeployLatestRelease;
         public ReferenceCollection<DeploymentEnvironmentId> SourceEnvironmentIds { get; set; } = new();
-        public DeploymentEnvironmentId? DestinationEnvironmentId { get; set; }
-        public string? Variables { get; set; }
-        /// <summary>
-        /// Defaults to true, as the stored action does.
-        /// </summary>
+        public DeploymentEnvironmentId DestinationEnvironmentId { get; set; } = default!;
         public bool ShouldRedeployWhenReleaseIsCurrent { get; set; } = true;
+        public string? Variables { get; set; }
     }
 }

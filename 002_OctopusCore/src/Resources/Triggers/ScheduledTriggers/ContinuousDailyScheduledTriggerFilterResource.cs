@@ -3,13 +3,12 @@ using System;
 namespace Octopus.Core.Resources.Triggers.ScheduledTriggers
 {
     /// <summary>
-    /// A schedule that repeats at an hour or minute interval between RunAfter and RunUntil on each
-    /// chosen day of the week.
+    /// A schedule that repeats at the interval between RunAfter and RunUntil on each of the chosen
+    /// days.
     /// </summary>
     public class ContinuousDailyScheduledTriggerFilterResource : TriggerFilterResource
     {
         public override TriggerFilterType FilterType => TriggerFilterType.ContinuousDailySchedule;
-
         public DateTime RunAfter { get; set; }
         public DateTime RunUntil { get; set; }
         public DailyScheduledTriggerInterval Interval { get; set; }

@@ -6,7 +6,6 @@ namespace Octopus.Core.Resources.Triggers.ScheduledTriggers
     public class CronScheduledTriggerFilterResource : TriggerFilterResource
     {
         public override TriggerFilterType FilterType => TriggerFilterType.CronExpressionSchedule;
-
         public string? CronExpression { get; set; }
         public string? Timezone { get; set; }
     }
