@@ -18,10 +18,8 @@ using Octopus.Core.Model.Tenants;
 using Octopus.Core.Model.Variables;
 using Octopus.Data;
 using Octopus.Data.Model;
-using Octopus.Extensibility.Extensions.Domain;
 using CalvaDor.Extensibility.HostServices.Model;
 using CalvaDor.Extensibility.HostServices.Model.Environments;
-using CalvaDor.Extensibility.HostServices.Model.Users;
 using CalvaDor.Extensibility.Results;
 using Octopus.TinyTypes;
 
@@ -65,9 +63,9 @@ namespace Octopus.Core.RelationalStorage.Converters
             return returnVal;
         }
         
-        public static object CreateKeyFor<TDocument>(Type keyType, long key, string tableName) where TDocument : ICanBePersisted
+        public static TKey CreateKeyFor<TDocument, TKey>(long key, string tableName) where TDocument : ICanBePersisted
         {
-            return CreateKeyFor(typeof(TDocument), keyType, key, tableName);
+            return (TKey)CreateKeyFor(typeof(TDocument), typeof(TKey), key, tableName);
         }
 
         /// <summary>
@@ -89,7 +87,7 @@ namespace Octopus.Core.RelationalStorage.Converters
             if (keyType.IsAssignableTo(typeof(TinyType<int>)))
             {
                 // Integer tiny types use the number alone, with no prefix.
-                return TinyType<int>.Create(keyType, key) ?? throw new InvalidOperationException($"Unable to create {keyType}");
+                return TinyType<int>.Create(keyType, (int)key) ?? throw new InvalidOperationException($"Unable to create {keyType}");
             }
 
             if (keyType.IsAssignableTo(typeof(RunbookProcessIdentifier)))
