@@ -815,7 +815,7 @@ public static class VariableCollectionUtilities
         result.Add(new VariableDeclaration(SpecialVariables.RetentionPolicySet, $"{groupingTags}/#{{Octopus.Tentacle.CurrentDeployment.RetentionPolicySubset}}"));
 
         // Keep-forever policies get only the grouping variables and no item or day count.
-        if (retentionPolicy.ShouldKeepForever)
+        if (retentionPolicy.Strategy == RetentionPeriodStrategy.Forever)
         {
             return;
         }
