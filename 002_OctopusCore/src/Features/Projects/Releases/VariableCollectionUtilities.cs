@@ -916,7 +916,7 @@ public static class VariableCollectionUtilities
     /// Builds a dictionary for one action. It keeps only unscoped variables and those whose scope
     /// fields all fall in the allowed set, then slices with that action id.
     /// </summary>
-    public static VariableDictionary CreateVariableDictionaryScopedToTemplateContext(ReadOnlyVariableCollection variables, string actionId, BaseTagTesterFactory tagTesterFactory)
+    public static VariableDictionary CreateVariableDictionaryScopedToTemplateContext(this ReadOnlyVariableCollection variables, string actionId, BaseTagTesterFactory tagTesterFactory)
     {
         // Project-template mode is detected by any variable carrying the template set-type scope,
         // as set in CollectUserVariables.
