@@ -55,7 +55,7 @@ internal class AuditingDocumentStoreDecorator<TDocument, TKey> : IDocumentStore<
         {
             // On create, the document is passed as both sides of the diff.
             eventBuilder.WithChangeDetails(ChangeDetails(document, document));
-            await eventStore.StoreAsync(eventBuilder.ForModel(document), cancellationToken);
+            await eventStore.StoreAsync<TDocument, TKey>(eventBuilder.ForModel(document), cancellationToken);
         }
     }
 
@@ -91,7 +91,7 @@ internal class AuditingDocumentStoreDecorator<TDocument, TKey> : IDocumentStore<
         // The contributor receives the passed document as the new value, while the diff uses the
         // entry's current value.
         await foreach (var eventBuilder in eventContributor.Modified(fromDocument, document, cancellationToken))
-            await eventStore.StoreAsync(eventBuilder.WithChangeDetails(ChangeDetails(fromDocument, toDocument)).ForModel(document), cancellationToken);
+            await eventStore.StoreAsync<TDocument, TKey>(eventBuilder.WithChangeDetails(ChangeDetails(fromDocument, toDocument)).ForModel(document), cancellationToken);
     }
 
     public async Task Remove(TDocument document, CancellationToken cancellationToken, bool enforceVetoRules = true)
@@ -101,7 +101,7 @@ internal class AuditingDocumentStoreDecorator<TDocument, TKey> : IDocumentStore<
         if (!ShouldStoreEvent(document)) return;
 
         await foreach (var eventBuilder in eventContributor.Deleted(document, cancellationToken))
-            await eventStore.StoreAsync(eventBuilder.WithChangeDetails(ChangeDetails(document, null)).ForModel(document), cancellationToken);
+            await eventStore.StoreAsync<TDocument, TKey>(eventBuilder.WithChangeDetails(ChangeDetails(document, null)).ForModel(document), cancellationToken);
     }
 
     public async ValueTask<TKey> AllocateId(CancellationToken cancellationToken) => await inner.AllocateId(cancellationToken);
