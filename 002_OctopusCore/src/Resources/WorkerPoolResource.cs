@@ -1,7 +1,6 @@
 using Octopus.Data.Resources;
 using Octopus.Data.Resources.Attributes;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.MessageContracts.Features.WorkerPools;
 
 namespace Octopus.Core.Resources
 {
@@ -16,11 +15,6 @@ namespace Octopus.Core.Resources
         [Writeable] public bool IsDefault { get; set; }
         [Writeable] public int SortOrder { get; set; }
         public SpaceId SpaceId { get; set; }
-        public string Slug { get; set; }
-        /// <summary>
-        /// Names the subclass, static or dynamic, that the JSON converter reads the pool as.
-        /// </summary>
-        public WorkerPoolType WorkerPoolType { get; set; }
 
         public WorkerPoolResource()
         {
