@@ -20,13 +20,13 @@ public class GitAccessChecker<TDocument> : IGitAccessChecker<TDocument> where TD
         dbAccessChecker = queryExecutorProvider.Get().GetAccessChecker<TDocument>();
     }
 
-    public virtual IEnumerable<(ISpacePartition spacePartition, RestrictionResult result)> CanViewDocumentType() =>
+    public virtual IEnumerable<(ISpacePartition Partition, RestrictionResult Result)> CanViewDocumentType() =>
         dbAccessChecker.CanViewDocumentType();
 
     /// <summary>
     /// Always throws, because Git persistence has no delete support.
     /// </summary>
-    public virtual IEnumerable<(ISpacePartition spacePartition, RestrictionResult result)> CanDeleteDocumentType()
+    public virtual IEnumerable<(ISpacePartition Partition, RestrictionResult Result)> CanDeleteDocumentType()
         => throw new NotImplementedException("Deleting entities is not currently supported for Git persistence");
 
     public Expression<Func<TDocument, bool>> GetQueryFilterExpression() => dbAccessChecker.GetQueryFilterExpression();
