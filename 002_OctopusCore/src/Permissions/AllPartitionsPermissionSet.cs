@@ -153,7 +153,7 @@ namespace Octopus.Core.Permissions
 
             var roleSetsByPartition = roleGroupsBySpace.ToDictionary(
                 group => group.Key,
-                group => SpacePartitionPermissionSet.Create(group.ToArray(), userRoleById, projectIdsByProjectGroup, projectIdsByTenantId, ephemeralEnvironmentIdsByParentEnvironment, permissionScopes));
+                group => (ISpacePartitionPermissionSet)SpacePartitionPermissionSet.Create(group.ToArray(), userRoleById, projectIdsByProjectGroup, projectIdsByTenantId, ephemeralEnvironmentIdsByParentEnvironment, permissionScopes));
 
             return roleSetsByPartition;
         }

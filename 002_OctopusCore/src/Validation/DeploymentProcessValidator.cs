@@ -13,7 +13,6 @@ using Octopus.Core.RelationalStorage;
 using Octopus.Core.StepPackages;
 using CalvaDor.MessageContracts.Features.Feeds;
 using CalvaDor.MessageContracts.Features.Projects;
-using CalvaDor.Extensibility.HostServices.Model.PackageMetadata;
 
 namespace Octopus.Core.Validation
 {
@@ -105,7 +104,7 @@ namespace Octopus.Core.Validation
         }
 
         void ValidateDeploymentProcessChangeDoesNotImpactArcSettings(DeploymentProcess deploymentProcess,
-            IRawRelationalTransaction t, FluentValidation.Validators.CustomContext context)
+            IRawRelationalTransaction t, ValidationContext<DeploymentProcess> context)
         {
             var project = t.Load<Project>(deploymentProcess.ProjectId.Value);
             // With no saved project or no matching package there is no ARC link to protect, so

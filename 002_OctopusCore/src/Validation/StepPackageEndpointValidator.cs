@@ -13,7 +13,7 @@ public class StepPackageEndpointValidator : AbstractValidator<StepPackageEndpoin
         // Input failures are added under the endpoint's own property path, so each one points at
         // the field that caused it.
         RuleFor(x => x.Inputs)
-            .CustomAsync(async (StepPackageInputs inputs, CustomContext context, CancellationToken innerCancellationToken) =>
+            .CustomAsync(async (StepPackageInputs inputs, ValidationContext<StepPackageEndpoint> context, CancellationToken innerCancellationToken) =>
             {
                 var endpoint = context.InstanceToValidate as StepPackageEndpoint;
 

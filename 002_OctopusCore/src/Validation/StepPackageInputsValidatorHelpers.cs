@@ -22,7 +22,7 @@ public static class StepPackageInputsValidatorHelpers
             () =>
             {
                 validator.RuleFor(x => x.Inputs)
-                    .CustomAsync(async (StepPackageInputs inputs, CustomContext context, CancellationToken innerCancellationToken) =>
+                    .CustomAsync(async (StepPackageInputs inputs, ValidationContext<T> context, CancellationToken innerCancellationToken) =>
                     {
                         var subject = context.InstanceToValidate as IMayBeFromAStepPackage;
 
