@@ -815,7 +815,7 @@ public static class VariableCollectionUtilities
         result.Add(new VariableDeclaration(SpecialVariables.RetentionPolicySet, $"{groupingTags}/#{{Octopus.Tentacle.CurrentDeployment.RetentionPolicySubset}}"));
 
         // Keep-forever policies get only the grouping variables and no item or day count.
-        if (retentionPolicy.ShouldKeepForever)
+        if (retentionPolicy.Strategy == RetentionPeriodStrategy.Forever)
         {
             return;
         }
@@ -916,7 +916,7 @@ public static class VariableCollectionUtilities
     /// Builds a dictionary for one action. It keeps only unscoped variables and those whose scope
     /// fields all fall in the allowed set, then slices with that action id.
     /// </summary>
-    public static VariableDictionary CreateVariableDictionaryScopedToTemplateContext(ReadOnlyVariableCollection variables, string actionId, BaseTagTesterFactory tagTesterFactory)
+    public static VariableDictionary CreateVariableDictionaryScopedToTemplateContext(this ReadOnlyVariableCollection variables, string actionId, BaseTagTesterFactory tagTesterFactory)
     {
         // Project-template mode is detected by any variable carrying the template set-type scope,
         // as set in CollectUserVariables.

@@ -4,13 +4,12 @@ using Octopus.Core.Model.Projects.ProjectTrigger.ScheduledTriggerFilters;
 namespace Octopus.Core.Resources.Triggers.ScheduledTriggers
 {
     /// <summary>
-    /// A schedule that runs each day, once at a start time or repeatedly at an hour or minute
-    /// interval, in the given time zone.
+    /// A schedule that runs once a day, once an hour or every few minutes, from an optional start
+    /// time, in the given time zone.
     /// </summary>
     public class DailyScheduledTriggerFilterResource : TriggerFilterResource
     {
         public override TriggerFilterType FilterType => TriggerFilterType.DailySchedule;
-
         public DateTime? StartTime { get; set; }
         public ScheduledTriggerFilterRunType RunType { get; set; }
         public DailyScheduledTriggerInterval Interval { get; set; }

@@ -1,12 +1,11 @@
 namespace Octopus.Core.Resources.Triggers.ScheduledTriggers
 {
     /// <summary>
-    /// A daily schedule limited to the days of the week that are switched on.
+    /// A daily schedule that runs only on the weekdays set to true.
     /// </summary>
     public class DaysPerWeekScheduledTriggerFilterResource : DailyScheduledTriggerFilterResource
     {
         public override TriggerFilterType FilterType => TriggerFilterType.DaysPerWeekSchedule;
-
         public bool Monday { get; set; }
         public bool Tuesday { get; set; }
         public bool Wednesday { get; set; }
