@@ -72,7 +72,7 @@ public class OctopusPrincipal : ClaimsPrincipal, IOctopusPrincipalInternal, IOct
 
         var result = new OctopusPrincipal
         {
-            Id = user.Id.Value,
+            Id = ((Octopus.Data.Model.IId<CalvaDor.MessageContracts.Features.Users.UserId>)user).Id.Value,
             Username = user.Username,
             DisplayName = user.DisplayName,
             EmailAddress = user.EmailAddress,

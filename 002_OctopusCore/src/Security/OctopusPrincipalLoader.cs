@@ -62,7 +62,7 @@ namespace Octopus.Core.Security
             // any space are found.
             var (teams, userRoles, scopedUserRoles) = await rawFullTableCache.Get<Team, string, UserRole, string, ScopedUserRole, string>(transaction.DbContext, SpacePartitionsDefinition.AllPartitions(), cancellationToken);
             var thisUsersTeamIds = user.FilterToTeamIdsUserIsMemberOf(teams).ToArray()!;
-            logger.Verbose("User {UserId} ({UserName}) is a member of {Teams}", user.Id, user.DisplayName, thisUsersTeamIds);
+            logger.Verbose("User {UserId} ({UserName}) is a member of {Teams}", ((Octopus.Data.Model.IId<UserId>)user).Id, user.DisplayName, thisUsersTeamIds);
 
             // Under the Restricted permissions mode no roles are consulted, and the principal gets
             // the unrestricted set over all partitions. Otherwise the set is built from the teams'

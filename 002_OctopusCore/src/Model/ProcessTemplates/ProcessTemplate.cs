@@ -9,7 +9,6 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using Octopus.Core.Validation;
 using Octopus.CoreUtilities.Extensions;
-using Octopus.Data.Attributes;
 using Octopus.Data.Model;
 using Octopus.Ocl.Converters;
 using CalvaDor.MessageContracts.Git;

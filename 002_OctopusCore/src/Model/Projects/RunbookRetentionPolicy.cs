@@ -9,7 +9,6 @@ using Octopus.Core.Model.Environments;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.JsonConverters;
 using CalvaDor.MessageContracts.Features.Spaces;
-using Octopus.Shared.Extensions;
 using Octopus.Shared.Util;
 using Octopus.TinyTypes;
 using Octopus.Ocl.Converters;

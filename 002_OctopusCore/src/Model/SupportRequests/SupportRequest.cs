@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations.Schema;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Octopus.Core.Infrastructure.Mediator.Blobs;
 using Octopus.Core.Model.SupportRequests.Events;

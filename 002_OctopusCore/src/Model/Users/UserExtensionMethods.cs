@@ -37,7 +37,7 @@ namespace Octopus.Core.Model.Users
         {
             // Direct membership is checked first so the security-group lookup only runs when it is
             // needed.
-            if (teamMemberUserIds.Contains(user.Id))
+            if (teamMemberUserIds.Contains(((Octopus.Data.Model.IId<UserId>)user).Id))
             {
                 return true;
             }
