@@ -1,8 +1,6 @@
 using Octopus.Core.Model;
 using Octopus.Core.RelationalStorage;
 using Octopus.Data.Model;
-using Octopus.Data.Storage.Document;
-using Octopus.Data.Storage.Document.Cache;
 
 namespace Octopus.Core.Persistence.ChangeTracking.Git;
 
@@ -27,7 +25,7 @@ public class GitChangeTrackingDocumentStoreDecorator<TDocument, TKey> : IDocumen
         await inner.Add(document, cancellationToken);
         // Tracking happens only after the inner add completes, so a failed add leaves nothing
         // tracked.
-        tracker.TrackAdded(document);
+        tracker.TrackAdded<TDocument, TKey>(document);
     }
 
     /// <summary>
@@ -48,7 +46,7 @@ public class GitChangeTrackingDocumentStoreDecorator<TDocument, TKey> : IDocumen
         {
             // The returned instance may differ from the one loaded, because an already tracked
             // document can replace it; callers must use the returned value.
-            result = tracker.TrackOrReplace(result);
+            result = tracker.TrackOrReplace<TDocument, TKey>(result);
         }
 
         return result;
@@ -59,7 +57,7 @@ public class GitChangeTrackingDocumentStoreDecorator<TDocument, TKey> : IDocumen
         var results = await inner.TryGetManyAsync(ids, cancellationToken);
 
         // The returned list may contain tracked instances in place of the ones loaded.
-        return tracker.TrackOrReplace(results);
+        return tracker.TrackOrReplace<TDocument, TKey>(results);
     }
 
     public TDocument? GetOrNull(TKey id)
@@ -68,7 +66,7 @@ public class GitChangeTrackingDocumentStoreDecorator<TDocument, TKey> : IDocumen
 
         if (result is not null)
         {
-            result = tracker.TrackOrReplace(result);
+            result = tracker.TrackOrReplace<TDocument, TKey>(result);
         }
 
         return result;
@@ -78,7 +76,7 @@ public class GitChangeTrackingDocumentStoreDecorator<TDocument, TKey> : IDocumen
     {
         var results = inner.TryGetMany(ids);
 
-        return tracker.TrackOrReplace(results);
+        return tracker.TrackOrReplace<TDocument, TKey>(results);
     }
 
     public async Task Update(TDocument document, CancellationToken cancellationToken)
@@ -108,7 +106,7 @@ public class GitChangeTrackingDocumentStoreDecorator<TDocument, TKey> : IDocumen
 
         // The deletion is tracked before the inner remove, so it stays tracked even if that remove
         // throws.
-        tracker.TrackDeletion(document);
+        tracker.TrackDeletion<TDocument, TKey>(document);
 
         await inner.Remove(document, cancellationToken, enforceVetoRules);
     }
