@@ -103,7 +103,18 @@ public abstract class PrefixedNumericStringTinyType : CaseInsensitiveStringTinyT
         Prefix = prefix;
     }
 
+    protected PrefixedNumericStringTinyType(long value, string prefix) : this(prefix + value.ToString(System.Globalization.CultureInfo.InvariantCulture), prefix)
+    {
+    }
+
     public string Prefix { get; }
+
+    /// <summary>The number after the prefix, or the default when the value carries no valid number there.</summary>
+    protected long GetNumericValueOrInvalid(long defaultValue)
+        => Value.StartsWith(Prefix, StringComparison.OrdinalIgnoreCase)
+           && long.TryParse(Value.AsSpan(Prefix.Length), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var number)
+            ? number
+            : defaultValue;
 }
 
 /// <summary>Marks a tiny type that is the id of a document.</summary>

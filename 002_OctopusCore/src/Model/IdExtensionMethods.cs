@@ -1,3 +1,4 @@
+using System.Reflection;
 using Octopus.Data.Model;
 
 namespace Octopus.Core.Model
@@ -29,7 +30,7 @@ namespace Octopus.Core.Model
         /// </summary>
         static void SetId(object item, object id)
         {
-            var idProperty = item.GetType().TryGetSettableProperty(nameof(IId.Id));
+            var idProperty = item.GetType().TryGetSettableProperty(nameof(IId.Id), BindingFlags.Public | BindingFlags.Instance);
 
             if (idProperty != null)
             {

@@ -18,7 +18,7 @@ namespace Octopus.Core.RelationalStorage
             // A null PartitionId marks the system partition. A repeated partition id would make
             // ToDictionary throw.
             latestAndCountsForSpacePartitions = allLatestAndCounts[typeof(T)]
-                .ToDictionary(r => r.PartitionId ?? SystemPartition.Key, r => r);
+                .ToDictionary(r => r.PartitionId ?? SystemPartition.Key.Value, r => r);
         }
 
         /// <summary>
@@ -37,7 +37,7 @@ namespace Octopus.Core.RelationalStorage
         LatestAndCountForTablePartition GetLatestAndCountForPartition(ISpacePartition spacePartition)
         {
             // Throws KeyNotFoundException for a partition that was not part of the fetch.
-            return latestAndCountsForSpacePartitions[spacePartition.Visit(p => p.Space.Id, _ => SystemPartition.Key)];
+            return latestAndCountsForSpacePartitions[spacePartition.Visit(p => p.Space.Id, _ => SystemPartition.Key.Value)];
         }
     }
 

@@ -7,6 +7,7 @@ using Octopus.Core.Model;
 using CalvaDor.MessageContracts;
 using RetentionUnit = Octopus.Core.Resources.RetentionUnit;
 using Octopus.Shared.Util;
+using NCrontab.Advanced.Extensions;
 
 namespace Octopus.Core.Features.Licensing;
 

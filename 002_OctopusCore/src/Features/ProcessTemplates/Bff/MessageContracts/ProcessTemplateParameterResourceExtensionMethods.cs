@@ -12,7 +12,7 @@ public static class ProcessTemplateParameterResourceExtensionMethods
     /// <summary>
     /// Every value gets the same variable type, worked out once from the parameter's control type.
     /// </summary>
-    public static Core.Model.ProcessTemplates.ProcessTemplateParameter ToModel(this ProcessTemplateParameterResource resource, IControlTypeRegistry controlTypeRegistry)
+    public static Core.Model.ProcessTemplates.ProcessTemplateParameter ToModel(this Core.Features.ProcessTemplates.MessageContracts.ProcessTemplateParameterResource resource, IControlTypeRegistry controlTypeRegistry)
     {
         return new()
         {
@@ -29,9 +29,9 @@ public static class ProcessTemplateParameterResourceExtensionMethods
     /// <summary>
     /// Null when the display settings hold no control-type key.
     /// </summary>
-    public static string? GetControlType(this ProcessTemplateParameterResource ptp) => ptp.DisplaySettings.TryGetValue(ControlTypeDisplayExtensionMethods.DisplaySettingsKey, out var controlType) ? controlType : null;
+    public static string? GetControlType(this Core.Features.ProcessTemplates.MessageContracts.ProcessTemplateParameterResource ptp) => ptp.DisplaySettings.TryGetValue(ControlTypeDisplayExtensionMethods.DisplaySettingsKey, out var controlType) ? controlType : null;
 
-    public static VariableType GetVariableType(this ProcessTemplateParameterResource ptp, IControlTypeRegistry controlTypeRegistry)
+    public static VariableType GetVariableType(this Core.Features.ProcessTemplates.MessageContracts.ProcessTemplateParameterResource ptp, IControlTypeRegistry controlTypeRegistry)
     {
         var controlType = ptp.GetControlType();
         // A parameter with no control type is treated as a plain string.
