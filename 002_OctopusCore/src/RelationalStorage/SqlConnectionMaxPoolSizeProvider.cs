@@ -3,11 +3,6 @@ using Octopus.Core.Persistence;
 
 namespace Octopus.Core.RelationalStorage;
 
-public interface ISqlConnectionMaxPoolSizeProvider
-{
-    int GetMaxPoolSize();
-}
-
 /// <summary>
 /// Reports the Max Pool Size the configured connection string actually yields, which is the library
 /// default when the string does not set it.

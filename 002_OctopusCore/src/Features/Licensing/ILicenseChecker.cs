@@ -25,7 +25,7 @@ namespace Octopus.Core.Features.Licensing
         /// <summary>
         /// Filters out releases that the current license does not allow.
         /// </summary>
-        Model.OctopusRelease[] RemoveReleasesNotCompliantWithCurrentLicense(Model.OctopusRelease[] candidateReleases);
+        OctopusRelease[] RemoveReleasesNotCompliantWithCurrentLicense(OctopusRelease[] candidateReleases);
         bool CanSafelyAddNodes(int count = 1);
         /// <summary>
         /// The new user may be null.

@@ -65,6 +65,13 @@ namespace Octopus.Core.Features.ScheduledJobs.Scheduling
             return GetNextBasedOnUtcCronWithScheduleOffset(cron, scheduleOffset, lastRun);
         }
 
+        public bool ShouldRunBasedOnCronWithScheduleOffset(string cron, Duration runWindowDuration)
+        {
+            // True when an occurrence of the (offset) cron fell within the run window that ends now.
+            var now = Instant.FromDateTimeUtc(clock.GetUtcTime().UtcDateTime);
+            return GetNextBasedOnUtcCronWithScheduleOffset(cron, scheduleOffset, now - runWindowDuration) <= now;
+        }
+
         private Instant GetNextBasedOnUtcCronWithScheduleOffset(string cron, Duration scheduleOffset, Instant lastRun)
         {
             // The cron is evaluated on a clock shifted back by the offset, and the offset is added
