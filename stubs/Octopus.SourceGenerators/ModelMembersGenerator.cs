@@ -1,6 +1,7 @@
 // Stand-in for the source generators that write IEquatable and IDeepCloneable members (outside code that no registry here serves): written from this program's calls.
 using System;
 using System.Collections.Generic;
+using System.Collections.Immutable;
 using System.Linq;
 using System.Text;
 using Microsoft.CodeAnalysis;
@@ -182,6 +183,8 @@ namespace Octopus.SourceGenerators
                     WriteDeepClone(type, self, state, interfaces, members);
                 if (equatable)
                     WriteEquality(type, self, state, interfaces, members);
+                if (clone || equatable)
+                    WriteInterfaceBridges(type, self, clone, equatable, members);
                 if (auditable)
                     WriteAuditable(type, self, interfaces);
                 if (exportable)
@@ -217,6 +220,29 @@ namespace Octopus.SourceGenerators
                 if (hasNamespace)
                     text.AppendLine("}");
                 return text.ToString();
+            }
+
+            /// <summary>
+            /// An interface the class implements may itself ask to be cloned and compared as that interface
+            /// (IDeepCloneable&lt;IFoo&gt;, IEquatable&lt;IFoo&gt;): those go to the class's own members.
+            /// </summary>
+            static void WriteInterfaceBridges(INamedTypeSymbol type, string self, bool clone, bool equatable, StringBuilder members)
+            {
+                var inherited = type.BaseType?.AllInterfaces ?? ImmutableArray<INamedTypeSymbol>.Empty;
+                foreach (var i in type.AllInterfaces)
+                {
+                    if (i.TypeArguments.Length != 1 || i.TypeArguments[0].TypeKind != TypeKind.Interface || inherited.Contains(i, SymbolEqualityComparer.Default))
+                        continue;
+                    var name = i.OriginalDefinition.ContainingNamespace.ToDisplayString() + "." + i.OriginalDefinition.MetadataName;
+                    var argument = i.TypeArguments[0].ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat);
+                    var written = type.GetMembers().OfType<IMethodSymbol>().Any(m => m.ExplicitInterfaceImplementations.Any(e => SymbolEqualityComparer.Default.Equals(e.ContainingType, i)));
+                    if (written)
+                        continue;
+                    if (clone && name == "Octopus.Data.Model.Cloning.IDeepCloneable`1")
+                        members.Append("    ").Append(argument).Append(' ').Append(i.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat)).AppendLine(".DeepClone() => DeepClone();").AppendLine();
+                    else if (equatable && name == "System.IEquatable`1")
+                        members.Append("    bool ").Append(i.ToDisplayString(SymbolDisplayFormat.FullyQualifiedFormat)).Append(".Equals(").Append(argument).Append("? other) => other is ").Append(self).AppendLine(" o && Equals(o);").AppendLine();
+                }
             }
 
             void WriteDeepClone(INamedTypeSymbol type, string self, List<StateMember> state, List<string> interfaces, StringBuilder members)

@@ -43,6 +43,9 @@ public abstract class TinyType<T> : IEquatable<TinyType<T>> where T : notnull
 
     public override bool Equals(object? obj) => obj is TinyType<T> other && Equals(other);
 
+    /// <summary>Orders by the held values; a missing value comes first.</summary>
+    public int CompareTo(TinyType<T>? other) => other is null ? 1 : Comparer<T>.Default.Compare(Value, other.Value);
+
     public override int GetHashCode() => Comparer.GetHashCode(Value);
 
     public override string ToString() => Value.ToString() ?? string.Empty;

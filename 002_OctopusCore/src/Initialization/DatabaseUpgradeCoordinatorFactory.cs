@@ -102,7 +102,7 @@ namespace Octopus.Core.Initialization
                 ))
                 .AsSelf()
                 .InstancePerRootLifetimeScope();
-            containerBuilder.RegisterRelationalStoreServices();
+            RelationalStoreModule.RegisterRelationalStoreServices(containerBuilder);
             containerBuilder
                 .RegisterType<DatabaseUpgradeIndexMaintainer>()
                 .As<IDatabaseUpgradeIndexMaintainer>();

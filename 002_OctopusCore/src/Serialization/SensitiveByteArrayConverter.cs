@@ -2,6 +2,7 @@ using System;
 using Newtonsoft.Json;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Users;
+using Octopus.Core.RelationalStorage;
 using Octopus.Core.Security.MasterKey;
 
 namespace Octopus.Core.Serialization

@@ -35,9 +35,9 @@ public class BuiltInTeamInitializer : IInitializeRelationalStore
         // role Ids.
         await EnsureBuiltInRolesExist(transaction, cancellationToken);
         await EnsureTeamExists(transaction, Team.OctopusAdministratorsTeamId, "Octopus Administrators",
-            (UserRole.SystemAdministratorId, ScopedUserRole.OctopusAdministratorsSystem), cancellationToken);
+            (UserRole.SystemAdministratorRole, ScopedUserRole.OctopusAdministratorsSystem), cancellationToken);
         await EnsureTeamExists(transaction, Team.OctopusManagersTeamId, "Octopus Managers",
-            (UserRole.SystemManagerId, ScopedUserRole.OctopusManagersSystem), cancellationToken);
+            (UserRole.SystemManagerRole, ScopedUserRole.OctopusManagersSystem), cancellationToken);
         await EnsureEveryoneTeamExists(transaction, cancellationToken);
 
         await transaction.CommitAsync(cancellationToken);
@@ -530,8 +530,8 @@ public class BuiltInTeamInitializer : IInitializeRelationalStore
             
             // don't change names, we want this to be easy to keep in sync with built-in role definitions
             // we also don't want to sync the permissions of custom created roles
-            if (existingRoleWithSameId.Id is UserRole.SystemAdministratorId or UserRole.SystemManagerId
-                or UserRole.SpaceManagerId)
+            if (existingRoleWithSameId.Id is UserRole.SystemAdministratorRole or UserRole.SystemManagerRole
+                or UserRole.SpaceManagerRole)
             {
                 // The |= operator is used instead of || so every comparison runs and each
                 // differing field is updated, even after an earlier one has already changed.

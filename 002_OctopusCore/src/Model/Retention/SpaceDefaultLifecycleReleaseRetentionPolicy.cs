@@ -16,6 +16,14 @@ public class SpaceDefaultLifecycleReleaseRetentionPolicy : RetentionPolicyBase
     // This is only used when the Retention Strategy is Count
     public RetentionPolicyUnit? RetentionUnit { get; protected set; }
 
+    public SpaceDefaultLifecycleReleaseRetentionPolicy(SpaceId spaceId, string id, string name, ReleaseRetentionPolicyType strategy, int? quantityToKeep, RetentionPolicyUnit? retentionUnit)
+        : base(spaceId, id, name)
+    {
+        Strategy = strategy;
+        QuantityToKeep = quantityToKeep;
+        RetentionUnit = retentionUnit;
+    }
+
     /// <summary>
     /// Clears the count fields so that Forever never carries a stale quantity or unit.
     /// </summary>

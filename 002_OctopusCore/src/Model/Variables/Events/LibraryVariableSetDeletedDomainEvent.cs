@@ -1,5 +1,6 @@
 using Octopus.Core.Infrastructure.DomainEvents;
 using CalvaDor.MessageContracts;
+using CalvaDor.MessageContracts.Features.LibraryVariableSets.Events;
 
 namespace Octopus.Core.Model.Variables.Events
 {
