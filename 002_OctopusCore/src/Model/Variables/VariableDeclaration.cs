@@ -65,10 +65,6 @@ namespace Octopus.Core.Model.Variables
         /// </summary>
         public bool IsSensitive => Type == VariableType.Sensitive;
         public VariableType Type { get; private set; }
-
-        // Newtonsoft's ShouldSerialize convention: a missing description and the plain String type are left out.
-        public bool ShouldSerializeDescription() => !string.IsNullOrEmpty(Description);
-        public bool ShouldSerializeType() => Type != null && !Type.Equals(VariableType.String);
         public VariablePromptOptions Prompt { get; private set; }
         public bool IsPrompted => Prompt != null;
 
