@@ -9,7 +9,7 @@ using Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Config;
 using Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Amplitude;
 using Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Events;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
-using CalvaDor.Extensibility.HostServices.Licensing;
+using Octopus.Core.Http;
 using Octopus.Core.Properties;
 using Octopus.Time;
 using Octopus.Core.Features.Telemetry.BehaviouralTelemetry;

@@ -58,7 +58,7 @@ public class NullPerformanceTelemetry : IPerformanceTelemetry
     {
     }
 
-    public IImmutableList<(LocalDate day, PerformanceAggregatedTelemetry telemetry)> GetCompletedTelemetry()
+    public IImmutableList<(LocalDate TelemetryDate, PerformanceAggregatedTelemetry AggregatedTelemetry)> GetCompletedTelemetry()
     {
         // Always empty, since nothing is recorded; callers iterating completed telemetry simply
         // send nothing.
