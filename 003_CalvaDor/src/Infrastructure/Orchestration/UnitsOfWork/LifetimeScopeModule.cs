@@ -12,7 +12,7 @@ namespace CalvaDor.Infrastructure.Orchestration.UnitsOfWork
             // The provider captures the resolving scope, so each scope's provider builds children
             // of that same scope, carrying IGuidanceState across.
             builder.Register(ctx => new InheritedScopeLifetimeScopeProvider(ctx.Resolve<ILifetimeScope>(),
-                    typeof(IGuidanceState)))
+                    new[] { typeof(IGuidanceState) }))
                 .InstancePerLifetimeScopeOnly()
                 .As<ILifetimeScopeProvider>();
         }
