@@ -43,6 +43,9 @@ public abstract class TinyType<T> : IEquatable<TinyType<T>> where T : notnull
 
     public override bool Equals(object? obj) => obj is TinyType<T> other && Equals(other);
 
+    /// <summary>Orders by the held values; a missing value comes first.</summary>
+    public int CompareTo(TinyType<T>? other) => other is null ? 1 : Comparer<T>.Default.Compare(Value, other.Value);
+
     public override int GetHashCode() => Comparer.GetHashCode(Value);
 
     public override string ToString() => Value.ToString() ?? string.Empty;
@@ -103,7 +106,18 @@ public abstract class PrefixedNumericStringTinyType : CaseInsensitiveStringTinyT
         Prefix = prefix;
     }
 
+    protected PrefixedNumericStringTinyType(long value, string prefix) : this(prefix + value.ToString(System.Globalization.CultureInfo.InvariantCulture), prefix)
+    {
+    }
+
     public string Prefix { get; }
+
+    /// <summary>The number after the prefix, or the default when the value carries no valid number there.</summary>
+    protected long GetNumericValueOrInvalid(long defaultValue)
+        => Value.StartsWith(Prefix, StringComparison.OrdinalIgnoreCase)
+           && long.TryParse(Value.AsSpan(Prefix.Length), System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var number)
+            ? number
+            : defaultValue;
 }
 
 /// <summary>Marks a tiny type that is the id of a document.</summary>

@@ -72,7 +72,7 @@ public class OctopusPrincipal : ClaimsPrincipal, IOctopusPrincipalInternal, IOct
 
         var result = new OctopusPrincipal
         {
-            Id = user.Id.Value,
+            Id = ((Octopus.Data.Model.IId<CalvaDor.MessageContracts.Features.Users.UserId>)user).Id.Value,
             Username = user.Username,
             DisplayName = user.DisplayName,
             EmailAddress = user.EmailAddress,
@@ -127,6 +127,11 @@ public class OctopusPrincipal : ClaimsPrincipal, IOctopusPrincipalInternal, IOct
         // IsAuthenticated.
         return string.Equals(EstablishedWith, "AuthProcessor", StringComparison.OrdinalIgnoreCase);
     }
+
+    /// <summary>
+    /// True for the impersonated system admin that runs work as a user with all permissions.
+    /// </summary>
+    public bool IsImpersonatedUserWithAllPermissions() => Username == UnScopedPrincipalFactory.ImpersonatedSystemAdminId;
 
     public bool IsInTeam(string teamId)
     {
