@@ -39,7 +39,7 @@ public class DatabaseUpgradeIndexMaintainer : IDatabaseUpgradeIndexMaintainer
 
             // Indexes are rebuilt one at a time, in the order returned. If one rebuild throws, the
             // rest are skipped and neither timed operation is completed.
-            await maintenanceQueries.RebuildIndex(index.IndexDefinition, cancellationToken);
+            await maintenanceQueries.RebuildIndex(index.IndexDefinition, cancellationToken, resumable: false, online: false);
             indexTimedOperation.Complete();
         }
 

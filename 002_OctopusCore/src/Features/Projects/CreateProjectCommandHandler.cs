@@ -45,6 +45,7 @@ using CalvaDor.MessageContracts.Features.Projects.Releases;
 using Runbook = Octopus.Core.Model.Projects.Runbook;
 
 namespace Octopus.Core.Features.Projects;
+using DeploymentSettings = Octopus.Core.Model.Projects.DeploymentSettings;
 
 public class CreateProjectCommandHandler : IHandleCommand<CreateProjectCommand, CreateProjectResponse>
 {

@@ -12,6 +12,7 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Mapping.Mappings.DeploymentSettingsMappings;
 
 namespace Octopus.Core.Features.Projects;
+using DeploymentSettings = Octopus.Core.Model.Projects.DeploymentSettings;
 
 public class GetAllProjectsRequestHandler : IHandleRequest<GetAllProjectsRequest, GetAllProjectsResponse>
 {

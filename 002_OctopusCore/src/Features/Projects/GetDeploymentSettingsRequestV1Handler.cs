@@ -13,6 +13,7 @@ using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Git;
 
 namespace Octopus.Core.Features.Projects;
+using DeploymentSettings = Octopus.Core.Model.Projects.DeploymentSettings;
 
 /// <summary>
 /// Returns deployment settings for a project given either its id or its name, picking the Git or

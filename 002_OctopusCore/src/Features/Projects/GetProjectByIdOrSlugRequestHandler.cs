@@ -10,6 +10,7 @@ using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects;
 
 namespace Octopus.Core.Features.Projects;
+using DeploymentSettings = Octopus.Core.Model.Projects.DeploymentSettings;
 
 /// <summary>
 /// Returns a project looked up by id or slug; for database-backed projects it also fills in

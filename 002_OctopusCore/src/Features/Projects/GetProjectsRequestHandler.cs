@@ -11,6 +11,7 @@ using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects;
 
 namespace Octopus.Core.Features.Projects;
+using DeploymentSettings = Octopus.Core.Model.Projects.DeploymentSettings;
 
 public class GetProjectsRequestHandler(
     IReadOnlyDocumentStore<Project, string> projectsDocumentStore,

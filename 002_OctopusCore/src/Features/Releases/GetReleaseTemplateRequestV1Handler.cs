@@ -23,6 +23,7 @@ using CalvaDor.MessageContracts.Features.Projects.Releases;
 
 namespace Octopus.Core.Features.Releases
 {
+    using DeploymentSettings = Octopus.Core.Model.Projects.DeploymentSettings;
     /// <summary>
     /// Builds the template for creating a new release, for projects stored in the database or in
     /// version control. Both routes share one pipeline once the project has been checked against

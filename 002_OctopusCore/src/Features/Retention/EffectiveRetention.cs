@@ -7,6 +7,7 @@ using Octopus.Core.Model.Lifecycles.Retention;
 
 namespace Octopus.Core.Features.Retention
 {
+    using BuiltInFeed = Octopus.Core.Model.Feeds.BuiltInFeed;
     public class EffectiveRetention
     {
         /// <summary>

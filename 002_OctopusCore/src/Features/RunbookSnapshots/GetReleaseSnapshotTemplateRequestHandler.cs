@@ -29,6 +29,7 @@ using Octopus.Git;
 
 namespace Octopus.Core.Features.RunbookSnapshots
 {
+    using DeploymentSettings = Octopus.Core.Model.Projects.DeploymentSettings;
     /// <summary>
     /// Builds the release template for a deployment process. It gathers deployment settings,
     /// channels, variables, the latest release per channel, and feeds.

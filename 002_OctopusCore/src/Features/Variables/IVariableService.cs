@@ -18,7 +18,7 @@ public interface IVariableService
     /// <returns>
     /// Item 1: your variables; Item 2: sensitive variables
     /// </returns>
-    Task<(VariableCollection, VariableCollection)> GetVariables(RunbookSnapshot runbookSnapshot, CancellationToken cancellationToken);
+    Task<(VariableCollection projectVariables, VariableCollection libraryVariables)> GetVariables(RunbookSnapshot runbookSnapshot, CancellationToken cancellationToken);
 
     /// <summary>
     /// Gets the project variables, for the last release in the channel and project
@@ -27,7 +27,7 @@ public interface IVariableService
     /// <returns>
     /// Item 1: your variables; Item 2: sensitive variables
     /// </returns>
-    Task<(VariableCollection, VariableCollection)> GetVariables(ProjectReference projectReference, CancellationToken cancellationToken);
+    Task<(VariableCollection projectVariables, VariableCollection libraryVariables)> GetVariables(ProjectReference projectReference, CancellationToken cancellationToken);
 
     /// <summary>
     /// Run the same methods as <see cref="VariableService"/> but run them as if they were the system.

@@ -25,7 +25,7 @@ public class DatabaseMaintenanceResource : CalvaDor.MessageContracts.Resource
     /// Converts the domain state enum into its string tiny type, so clients receive the state's
     /// name as text.
     /// </summary>
-    public DatabaseMaintenanceResource(DatabaseMaintenanceId databaseMaintenanceId, Features.MaintenanceOperations.DatabaseMaintenanceState state)
+    public DatabaseMaintenanceResource(DatabaseMaintenanceId databaseMaintenanceId, Octopus.Core.Features.MaintenanceOperations.DatabaseMaintenanceState state)
     {
         DatabaseMaintenanceId = databaseMaintenanceId;
         // The type named here is the message-contract string type. The parameter is the domain

@@ -19,7 +19,7 @@ public class DatabaseMaintenanceState : CaseInsensitiveStringTinyType
     /// Uses the domain value's ToString name, so renaming a domain state changes the text clients
     /// see.
     /// </summary>
-    public DatabaseMaintenanceState(Features.MaintenanceOperations.DatabaseMaintenanceState value) : this(value.ToString())
+    public DatabaseMaintenanceState(Octopus.Core.Features.MaintenanceOperations.DatabaseMaintenanceState value) : this(value.ToString())
     {
     }
 }

@@ -30,7 +30,7 @@ public class GetDatabaseMaintenanceByIdResponse
     /// <summary>
     /// Carries only the state, not the id. The caller already knows the id it asked for.
     /// </summary>
-    public GetDatabaseMaintenanceByIdResponse(Features.MaintenanceOperations.DatabaseMaintenanceState state)
+    public GetDatabaseMaintenanceByIdResponse(Octopus.Core.Features.MaintenanceOperations.DatabaseMaintenanceState state)
     {
         State = new DatabaseMaintenanceState(state);
     }

@@ -95,7 +95,7 @@ namespace Octopus.Core.Features.MasterKey.Actions
             // destroys values; a rotation keeps them.
             if (!rotate)
                 await eventStore.StoreAsync(transactionProvider.WriteTransaction,
-                    new EventBuilder(EventCategory.Modified).Append("Scrubbed sensitive values")
+                    new EventBuilder(EventCategory.Modified, null!).Append("Scrubbed sensitive values")
                         .ForModel(config),
                     cancellationToken);
 

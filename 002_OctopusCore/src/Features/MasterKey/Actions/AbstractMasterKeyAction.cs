@@ -122,7 +122,7 @@ public abstract class AbstractMasterKeyAction<TModel, TKey> : IMasterKeyAction w
 
                 var row = TransactionProvider.WriteTransaction.DbContext.Entry(model);
 
-                var aggregates = row.GetAggregateEntities();
+                var aggregates = row.GetAggregateEntities(loadedOnly: false);
 
                 // Force the changes to be written
                 foreach (var aggregate in aggregates)

@@ -14,7 +14,7 @@ public class MessageBusEventMasterKeyAction : AbstractMasterKeyAction<MessageBus
     /// Events are streamed untracked and in SequenceNumber order, and the count is read first so
     /// progress can be reported.
     /// </summary>
-    protected override async Task<(int Count, IEnumerable<MessageBusEvent> EntityStream)> GetCountAndStream(OctopusDbContext dbContext,
+    protected override async Task<(int count, IEnumerable<MessageBusEvent> models)> GetCountAndStream(OctopusDbContext dbContext,
         CancellationToken cancellationToken)
     {
         var queryable = dbContext.Set<MessageBusEvent>();

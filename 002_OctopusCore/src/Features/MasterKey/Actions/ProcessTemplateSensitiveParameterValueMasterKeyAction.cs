@@ -20,7 +20,7 @@ public class ProcessTemplateSensitiveParameterValueMasterKeyAction : AbstractMas
     /// Overrides how records are gathered: the count is taken first so progress can be reported,
     /// then the rows are streamed untracked rather than loaded at once.
     /// </summary>
-    protected override async Task<(int Count, IEnumerable<ProcessTemplateSensitiveParameterValue> Items)> GetCountAndStream(OctopusDbContext dbContext, CancellationToken cancellationToken)
+    protected override async Task<(int count, IEnumerable<ProcessTemplateSensitiveParameterValue> models)> GetCountAndStream(OctopusDbContext dbContext, CancellationToken cancellationToken)
     {
         var query = dbContext.Set<ProcessTemplateSensitiveParameterValue>();
         var count = await query.CountAsync(cancellationToken);

@@ -34,6 +34,7 @@ using Serilog;
 
 namespace Octopus.Core.Features.Projects.Releases
 {
+    using DeploymentSettings = Octopus.Core.Model.Projects.DeploymentSettings;
     /// <summary>
     /// Handles a create-release command end to end: validates the request, snapshots the process
     /// and variables, applies package, git resource and channel rules, stores the release and

@@ -1,6 +1,7 @@
 using Octopus.Core.Model.Projects;
 
 namespace Octopus.Core.Features.Projects.Releases;
+using DeploymentSettings = Octopus.Core.Model.Projects.DeploymentSettings;
 
 public static class ReleaseDeploymentSettingsExtensionMethods
 {

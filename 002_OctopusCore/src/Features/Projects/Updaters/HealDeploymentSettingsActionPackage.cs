@@ -13,6 +13,7 @@ using CalvaDor.MessageContracts.Features.Projects;
 
 namespace Octopus.Core.Features.Projects.Updaters
 {
+    using DeploymentSettings = Octopus.Core.Model.Projects.DeploymentSettings;
     /// <summary>
     /// Keeps the versioning donor package in deployment settings pointing at a real action and
     /// package after a step is renamed or its packages change.

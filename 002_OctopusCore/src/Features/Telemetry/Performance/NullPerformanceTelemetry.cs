@@ -51,7 +51,7 @@ namespace Octopus.Core.Features.Telemetry.Performance
         {
         }
 
-        public IImmutableList<(LocalDate date, PerformanceAggregatedTelemetry aggregatedTelemetry)> GetCompletedTelemetry()
+        public IImmutableList<(LocalDate TelemetryDate, PerformanceAggregatedTelemetry AggregatedTelemetry)> GetCompletedTelemetry()
         {
             return ImmutableList<(LocalDate date, PerformanceAggregatedTelemetry aggregatedTelemetry)>.Empty;
         }

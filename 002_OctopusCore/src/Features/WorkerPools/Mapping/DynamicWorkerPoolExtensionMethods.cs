@@ -5,6 +5,7 @@ using CalvaDor.MessageContracts.Features.WorkerPools;
 
 namespace Octopus.Core.Features.WorkerPools.Mapping
 {
+    using DynamicWorkerPool = Octopus.Core.Model.WorkerPools.DynamicWorkerPool;
     static class DynamicWorkerPoolExtensionMethods
     {
         /// <summary>

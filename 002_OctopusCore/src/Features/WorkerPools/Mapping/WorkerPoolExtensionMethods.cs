@@ -5,6 +5,7 @@ using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.WorkerPools.Mapping
 {
+    using DynamicWorkerPool = Octopus.Core.Model.WorkerPools.DynamicWorkerPool;
     static class WorkerPoolExtensionMethods
     {
         /// <summary>

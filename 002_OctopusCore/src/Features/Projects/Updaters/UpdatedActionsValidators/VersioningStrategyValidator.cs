@@ -8,6 +8,7 @@ using CalvaDor.Extensibility.HostServices.Model;
 using CalvaDor.MessageContracts.Features.Projects;
 
 namespace Octopus.Core.Features.Projects.Updaters.UpdatedActionsValidators;
+using DeploymentSettings = Octopus.Core.Model.Projects.DeploymentSettings;
 
 using FluentValidation.Results;
 using Octopus.TinyTypes;

@@ -7,6 +7,7 @@ using System.Threading.Tasks;
 
 namespace Octopus.Core.Features.Telemetry.Collectors.SpaceCollectors
 {
+    using DashboardConfiguration = Octopus.Core.Model.Dashboards.DashboardConfiguration;
     /// <summary>
     /// Reports the number of dashboard configurations, per space or across the whole system, using
     /// the counter rather than a query.

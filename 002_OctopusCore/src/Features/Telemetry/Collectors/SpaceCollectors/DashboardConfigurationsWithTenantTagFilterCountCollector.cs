@@ -9,6 +9,7 @@ using CalvaDor.MessageContracts.Features.Spaces;
 
 namespace Octopus.Core.Features.Telemetry.Collectors.SpaceCollectors
 {
+    using DashboardConfiguration = Octopus.Core.Model.Dashboards.DashboardConfiguration;
     /// <summary>
     /// Collects data about the number of dashboard configurations filtered by tenant tag.
     /// </summary>
