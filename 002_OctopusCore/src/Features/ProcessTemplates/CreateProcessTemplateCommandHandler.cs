@@ -32,7 +32,7 @@ namespace Octopus.Core.Features.ProcessTemplates
         private readonly IGitRefResolver gitReferenceResolver;
 
         private readonly IReadOnlyGitDocumentQuery<ProcessTemplate, ProcessTemplateIdentifier> processTemplateQuery;
-        private readonly ICreateProcessTemplateResourceFromProcessTemplate processTemplateResourceCreator;
+        private readonly Mapping.ICreateProcessTemplateResourceFromProcessTemplate processTemplateResourceCreator;
         private readonly IDocumentStore<ProcessTemplate, ProcessTemplateIdentifier> processTemplateDocumentStore;
         private readonly IGitTransactionMetadata gitTransactionMetadata;
         private readonly ProcessTemplatesLicenseChecker processTemplatesLicenseChecker;
@@ -46,7 +46,7 @@ namespace Octopus.Core.Features.ProcessTemplates
         public CreateProcessTemplateCommandHandler(
             IGitRefResolver gitReferenceResolver,
             IReadOnlyGitDocumentQuery<ProcessTemplate, ProcessTemplateIdentifier> processTemplateQuery,
-            ICreateProcessTemplateResourceFromProcessTemplate processTemplateResourceCreator,
+            Mapping.ICreateProcessTemplateResourceFromProcessTemplate processTemplateResourceCreator,
             IDocumentStore<ProcessTemplate, ProcessTemplateIdentifier> processTemplateDocumentStore,
             IGitTransactionMetadata gitTransactionMetadata,
             ProcessTemplatesLicenseChecker processTemplatesLicenseChecker,

@@ -28,11 +28,11 @@ namespace Octopus.Core.Features.ProcessTemplates
         readonly IGitRepositoryFactory repositoryFactory;
         readonly IClock clock;
         readonly IGitRefResolver gitRefResolver;
-        readonly ICreateProcessTemplateVersionResourceFromProcessTemplateVersion processTemplateVersionResourceCreator;
+        readonly Mapping.ICreateProcessTemplateVersionResourceFromProcessTemplateVersion processTemplateVersionResourceCreator;
         readonly ProcessTemplatesLicenseChecker processTemplatesLicenseChecker;
 
         public CreateProcessTemplateVersionCommandHandler(IDocumentStore<ProcessTemplateVersion, ProcessTemplateVersionId> processTemplateVersionDocumentStore, IPlatformHubConnectionConfigurationStore platformHubConnectionConfigurationDocumentStore,
-            IGitRepositoryFactory repositoryFactory, IReadOnlyDocumentStore<ProcessTemplate, ProcessTemplateIdentifier> processTemplateDocumentStore, IClock clock, IGitRefResolver gitRefResolver, ICreateProcessTemplateVersionResourceFromProcessTemplateVersion processTemplateVersionResourceCreator,
+            IGitRepositoryFactory repositoryFactory, IReadOnlyDocumentStore<ProcessTemplate, ProcessTemplateIdentifier> processTemplateDocumentStore, IClock clock, IGitRefResolver gitRefResolver, Mapping.ICreateProcessTemplateVersionResourceFromProcessTemplateVersion processTemplateVersionResourceCreator,
             ProcessTemplatesLicenseChecker processTemplatesLicenseChecker)
         {
             this.processTemplateVersionDocumentStore = processTemplateVersionDocumentStore;

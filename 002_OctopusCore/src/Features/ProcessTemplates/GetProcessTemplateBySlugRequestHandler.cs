@@ -16,11 +16,11 @@ namespace Octopus.Core.Features.ProcessTemplates
     public class GetProcessTemplateBySlugRequestHandler : IHandleRequest<GetProcessTemplateBySlugRequest, ProcessTemplateResource>
     {
         readonly IReadOnlyDocumentStore<ProcessTemplate, ProcessTemplateIdentifier> processTemplateDocumentStore;
-        readonly ICreateProcessTemplateResourceFromProcessTemplate processTemplateResourceCreator;
+        readonly Mapping.ICreateProcessTemplateResourceFromProcessTemplate processTemplateResourceCreator;
         readonly IGitRefResolver gitRefResolver;
         readonly ProcessTemplatesLicenseChecker processTemplatesLicenseChecker;
 
-        public GetProcessTemplateBySlugRequestHandler(IReadOnlyDocumentStore<ProcessTemplate, ProcessTemplateIdentifier> processTemplateDocumentStore, ICreateProcessTemplateResourceFromProcessTemplate processTemplateResourceCreator, IGitRefResolver gitRefResolver, ProcessTemplatesLicenseChecker processTemplatesLicenseChecker)
+        public GetProcessTemplateBySlugRequestHandler(IReadOnlyDocumentStore<ProcessTemplate, ProcessTemplateIdentifier> processTemplateDocumentStore, Mapping.ICreateProcessTemplateResourceFromProcessTemplate processTemplateResourceCreator, IGitRefResolver gitRefResolver, ProcessTemplatesLicenseChecker processTemplatesLicenseChecker)
         {
             this.processTemplateDocumentStore = processTemplateDocumentStore;
             this.processTemplateResourceCreator = processTemplateResourceCreator;

@@ -16,10 +16,10 @@ namespace Octopus.Core.Features.ProcessTemplates
     public class GetProcessTemplateByVersionMaskRequestHandler : IHandleRequest<GetProcessTemplateByVersionMaskRequest, GetProcessTemplateByVersionMaskResponse>
     {
         readonly IReadOnlyDocumentStore<ProcessTemplateVersion, ProcessTemplateVersionId> processTemplateVersionDocumentStore;
-        readonly ICreateProcessTemplateResourceFromProcessTemplate processTemplateResourceCreator;
+        readonly Mapping.ICreateProcessTemplateResourceFromProcessTemplate processTemplateResourceCreator;
         readonly IReadOnlyDocumentStore<ProcessTemplateShare, ProcessTemplateShareId> processTemplateShareDocumentStore;
 
-        public GetProcessTemplateByVersionMaskRequestHandler(ICreateProcessTemplateResourceFromProcessTemplate processTemplateResourceCreator,
+        public GetProcessTemplateByVersionMaskRequestHandler(Mapping.ICreateProcessTemplateResourceFromProcessTemplate processTemplateResourceCreator,
             IReadOnlyDocumentStore<ProcessTemplateVersion, ProcessTemplateVersionId> processTemplateVersionDocumentStore,
             IReadOnlyDocumentStore<ProcessTemplateShare, ProcessTemplateShareId> processTemplateShareDocumentStore)
         {

@@ -14,11 +14,11 @@ namespace Octopus.Core.Features.ProcessTemplates;
 public class GetProcessTemplateVersionsRequestHandler : IHandleRequest<GetProcessTemplateVersionsRequest, ProcessTemplateVersionResource[]>
 {
     readonly IReadOnlyDocumentStore<ProcessTemplateVersion, ProcessTemplateVersionId> processTemplateVersionDocumentStore;
-    readonly ICreateProcessTemplateVersionResourceFromProcessTemplateVersion processTemplateVersionResourceCreator;
+    readonly Mapping.ICreateProcessTemplateVersionResourceFromProcessTemplateVersion processTemplateVersionResourceCreator;
 
     public GetProcessTemplateVersionsRequestHandler(
         IReadOnlyDocumentStore<ProcessTemplateVersion, ProcessTemplateVersionId> processTemplateVersionDocumentStore,
-        ICreateProcessTemplateVersionResourceFromProcessTemplateVersion processTemplateVersionResourceCreator)
+        Mapping.ICreateProcessTemplateVersionResourceFromProcessTemplateVersion processTemplateVersionResourceCreator)
     {
         this.processTemplateVersionDocumentStore = processTemplateVersionDocumentStore;
         this.processTemplateVersionResourceCreator = processTemplateVersionResourceCreator;

@@ -17,11 +17,11 @@ namespace Octopus.Core.Features.ProcessTemplates
         readonly IGitRefResolver gitRefResolver;
         readonly ProcessTemplatesLicenseChecker processTemplatesLicenseChecker;
         readonly IReadOnlyGitDocumentQuery<ProcessTemplate, ProcessTemplateIdentifier> processTemplateGitDocumentQuery;
-        readonly ICreateProcessTemplateResourceFromProcessTemplate processTemplateResourceCreator;
+        readonly Mapping.ICreateProcessTemplateResourceFromProcessTemplate processTemplateResourceCreator;
 
         public GetProcessTemplatesRequestHandler(IGitRefResolver gitRefResolver,
             ProcessTemplatesLicenseChecker processTemplatesLicenseChecker,
-            ICreateProcessTemplateResourceFromProcessTemplate processTemplateResourceCreator,
+            Mapping.ICreateProcessTemplateResourceFromProcessTemplate processTemplateResourceCreator,
             IReadOnlyGitDocumentQuery<ProcessTemplate, ProcessTemplateIdentifier> processTemplateGitDocumentQuery)
         {
             this.gitRefResolver = gitRefResolver;

@@ -12,11 +12,11 @@ namespace Octopus.Core.Features.ProcessTemplates;
 public class GetPublishedProcessTemplateByVersionMaskRequestHandler :
     IHandleRequest<GetPublishedProcessTemplateByVersionMaskRequest, GetPublishedProcessTemplateByVersionMaskResponse>
 {
-    readonly ICreateProcessTemplateResourceFromProcessTemplate processTemplateResourceCreator;
+    readonly Mapping.ICreateProcessTemplateResourceFromProcessTemplate processTemplateResourceCreator;
     readonly IReadOnlyDocumentStore<ProcessTemplateVersion, ProcessTemplateVersionId> processTemplateVersionDocumentStore;
 
     public GetPublishedProcessTemplateByVersionMaskRequestHandler(
-        ICreateProcessTemplateResourceFromProcessTemplate processTemplateResourceCreator,
+        Mapping.ICreateProcessTemplateResourceFromProcessTemplate processTemplateResourceCreator,
         IReadOnlyDocumentStore<ProcessTemplateVersion, ProcessTemplateVersionId> processTemplateVersionDocumentStore)
     {
         this.processTemplateResourceCreator = processTemplateResourceCreator;

@@ -26,13 +26,15 @@ using Octopus.Shared.Util;
 using Octopus.Variables;
 
 namespace Octopus.Core.Features.ProcessTemplates;
+using ProcessTemplateResource = Octopus.Core.Features.ProcessTemplates.MessageContracts.ProcessTemplateResource;
+using ProcessTemplateParameterResource = Octopus.Core.Features.ProcessTemplates.MessageContracts.ProcessTemplateParameterResource;
 
 public class ModifyProcessTemplateCommandHandler :
     IHandleCommand<ModifyProcessTemplateCommand, ProcessTemplateResource>
 {
     readonly IDocumentStore<ProcessTemplate, ProcessTemplateIdentifier> processTemplateDocumentStore;
     readonly IDocumentStore<ProcessTemplateSensitiveParameterValue, ProcessTemplateSensitiveParameterValueId> sensitiveParameterValueDocumentStore;
-    readonly ICreateProcessTemplateResourceFromProcessTemplate processTemplateResourceCreator;
+    readonly Mapping.ICreateProcessTemplateResourceFromProcessTemplate processTemplateResourceCreator;
     readonly ProcessTemplateProcessStepConverter processTemplateProcessStepConverter;
     readonly IControlTypeRegistry controlTypeRegistry;
     readonly IGitTransactionMetadata gitTransactionMetadata;
@@ -43,7 +45,7 @@ public class ModifyProcessTemplateCommandHandler :
 
     public ModifyProcessTemplateCommandHandler(
         IDocumentStore<ProcessTemplate, ProcessTemplateIdentifier> processTemplateDocumentStore,
-        ICreateProcessTemplateResourceFromProcessTemplate processTemplateResourceCreator,
+        Mapping.ICreateProcessTemplateResourceFromProcessTemplate processTemplateResourceCreator,
         ProcessTemplateProcessStepConverter processTemplateProcessStepConverter,
         IControlTypeRegistry controlTypeRegistry,
         IGitTransactionMetadata gitTransactionMetadata,

@@ -7,6 +7,7 @@ using Octopus.Core.Model.ProcessTemplates;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using CalvaDor.MessageContracts.Features.Spaces;
+using Octopus.Core.Features.ProcessTemplates.MessageContracts;
 
 namespace Octopus.Core.Features.ProcessTemplates;
 

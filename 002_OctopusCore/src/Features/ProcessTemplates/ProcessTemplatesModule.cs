@@ -16,6 +16,8 @@ public class ProcessTemplatesModule : Module
 
         builder.RegisterType<CreateProcessTemplateResourceFromProcessTemplate>().As<ICreateProcessTemplateResourceFromProcessTemplate>();
         builder.RegisterType<CreateProcessTemplateVersionResourceFromProcessTemplateVersion>().As<ICreateProcessTemplateVersionResourceFromProcessTemplateVersion>();
+        builder.RegisterType<Mapping.CreateProcessTemplateResourceFromProcessTemplate>().As<Mapping.ICreateProcessTemplateResourceFromProcessTemplate>();
+        builder.RegisterType<Mapping.CreateProcessTemplateVersionResourceFromProcessTemplateVersion>().As<Mapping.ICreateProcessTemplateVersionResourceFromProcessTemplateVersion>();
         // Registered as itself because the modify handler depends on the concrete converter type.
         builder.RegisterType<ProcessTemplateProcessStepConverter>().AsSelf();
         builder.RegisterType<ProcessTemplateStepExpander>().As<IProcessTemplateStepExpander>();

@@ -32,6 +32,7 @@ using Octopus.TinyTypes;
 using Octopus.Git;
 
 namespace Octopus.Core.Features.Releases;
+using LibraryVariableSetSnapshot = Octopus.Core.Model.Projects.LibraryVariableSetSnapshot;
 
 class GetReleaseDeploymentTemplateRequestHandler : IHandleRequest<MessageContracts.GetReleaseDeploymentTemplateRequest, MessageContracts.GetReleaseDeploymentTemplateResponse>
 {

@@ -23,6 +23,7 @@ using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookSnapshots;
 using CalvaDor.MessageContracts.Features.Tenants;
 
 namespace Octopus.Core.Features.Runbooks;
+using LibraryVariableSetSnapshot = Octopus.Core.Model.Projects.LibraryVariableSetSnapshot;
 
 class GetRunbookRunTemplateForRunbookSnapshotRequestHandler : IHandleRequest<GetRunbookRunTemplateForRunbookSnapshotRequest, GetRunbookRunTemplateForRunbookSnapshotResponse>
 {

@@ -2,6 +2,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Features.Projects.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
+using Octopus.Core.Features.Skunkworks.MessageContracts;
 
 namespace Octopus.Core.Features.Skunkworks
 {

@@ -3,6 +3,7 @@ using Octopus.Core.Features.Machines;
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Machines.Endpoints;
 using CalvaDor.MessageContracts.Features.Machines;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.Summary
 {

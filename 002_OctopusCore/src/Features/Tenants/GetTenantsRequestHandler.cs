@@ -57,9 +57,9 @@ class GetTenantsRequestHandler :
         return new GetTenantsResponse(
             tenantResources.ToPaginatedCollection(
                 Route.Api.ForSpace(request.SpaceId).Tenants.Index,
-                start: skip,
-                limit: take,
-                totalCount: totalCount,
-                paginationRequest: request));
+                skip: skip,
+                take: take,
+                totalItems: totalCount,
+                objectToInspectForAdditionalParameters: request));
     }
 }

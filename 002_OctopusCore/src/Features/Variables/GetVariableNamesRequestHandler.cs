@@ -19,6 +19,7 @@ using CalvaDor.MessageContracts.Git;
 using Octopus.TinyTypes;
 using Octopus.Variables;
 using Octopus.Variables.Special;
+using Octopus.Core.Features.Variables.MessageContracts;
 
 namespace Octopus.Core.Features.Variables;
 

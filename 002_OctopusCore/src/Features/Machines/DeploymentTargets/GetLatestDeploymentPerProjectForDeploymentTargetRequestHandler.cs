@@ -1,3 +1,22 @@
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Octopus.Core.Extensions;
+using Octopus.Core.Features.Machines.DeploymentTargets.MessageContracts;
+using Octopus.Core.Features.ServerTasks.Mapping;
+using Octopus.Core.Features.UserFavouriteProjects.Bff.Mapping;
+using Octopus.Core.Infrastructure;
+using Octopus.Core.Model.Projects;
+using Octopus.Core.Model.ServerTasks;
+using Octopus.Core.Persistence;
+using Octopus.Core.Persistence.Database;
+using CalvaDor.Extensibility.Mediator;
+using CalvaDor.MessageContracts;
+using CalvaDor.MessageContracts.Features.Projects;
+using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
+using DeploymentTarget = Octopus.Core.Model.Machines.DeploymentTargets.DeploymentTarget;
+
 namespace Octopus.Core.Features.Machines.DeploymentTargets;
 
 public class GetLatestDeploymentPerProjectForDeploymentTargetRequestHandler(

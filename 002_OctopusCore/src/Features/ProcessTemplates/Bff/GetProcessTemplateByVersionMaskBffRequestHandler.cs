@@ -5,6 +5,7 @@ using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.ProcessTemplates;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
+using Octopus.Core.Features.ProcessTemplates.MessageContracts;
 
 namespace Octopus.Core.Features.ProcessTemplates.Bff;
 

@@ -10,6 +10,7 @@ using Octopus.Core.Features.ProcessTemplates.Bff.MessageContracts;
 using Octopus.Data;
 using CalvaDor.Extensibility.Mediator;
 using Octopus.Variables.Special;
+using Octopus.Core.Features.ProcessTemplates.MessageContracts;
 
 namespace Octopus.Core.Features.ProcessTemplates.Bff
 {

@@ -7,6 +7,7 @@ using Octopus.Core.Model.ProcessTemplates;
 using Octopus.Core.Persistence;
 using Octopus.Core.Features.ProcessTemplates.Bff.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
+using Octopus.Core.Features.ProcessTemplates.MessageContracts;
 
 namespace Octopus.Core.Features.ProcessTemplates.Bff
 {

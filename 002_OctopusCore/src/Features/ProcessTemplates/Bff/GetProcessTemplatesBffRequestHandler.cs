@@ -17,8 +17,10 @@ using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Icons;
 using CalvaDor.MessageContracts.Git;
+using Octopus.Core.Features.ProcessTemplates.MessageContracts;
 
 namespace Octopus.Core.Features.ProcessTemplates.Bff;
+using ProcessTemplateSummary = Octopus.Core.Features.ProcessTemplates.Bff.MessageContracts.ProcessTemplateSummary;
 
 /// <summary>
 /// Lists templates at a Git ref with name search and paging; files that fail to parse still appear

@@ -7,6 +7,8 @@ using Octopus.Core.Model.ProcessTemplates;
 using Octopus.Core.Persistence;
 using Octopus.Core.Features.ProcessTemplates.Bff.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
+using Octopus.Core.Features.ProcessTemplates.MessageContracts;
+using ProcessTemplateVersionResource = Octopus.Core.Features.ProcessTemplates.Bff.MessageContracts.ProcessTemplateVersionResource;
 
 namespace Octopus.Core.Features.ProcessTemplates.Bff
 {

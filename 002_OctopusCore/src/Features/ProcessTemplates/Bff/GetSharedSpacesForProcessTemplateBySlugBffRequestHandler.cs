@@ -8,6 +8,7 @@ using Octopus.Core.Persistence;
 using Octopus.Core.Features.ProcessTemplates.Bff.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Spaces;
+using Octopus.Core.Features.ProcessTemplates.MessageContracts;
 
 namespace Octopus.Core.Features.ProcessTemplates.Bff
 {

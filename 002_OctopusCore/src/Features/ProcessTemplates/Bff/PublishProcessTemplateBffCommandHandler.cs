@@ -13,6 +13,7 @@ using Octopus.Core.Validation;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Git;
 using Octopus.Time;
+using Octopus.Core.Features.ProcessTemplates.MessageContracts;
 
 namespace Octopus.Core.Features.ProcessTemplates.Bff
 {

@@ -13,6 +13,7 @@ using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Git;
+using Octopus.Core.Features.ProcessTemplates.MessageContracts;
 
 namespace Octopus.Core.Features.ProcessTemplates.Bff
 {

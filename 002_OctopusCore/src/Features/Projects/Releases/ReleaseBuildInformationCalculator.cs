@@ -17,6 +17,7 @@ using CalvaDor.MessageContracts.Features.Projects;
 using Octopus.Versioning.Semver;
 using Octostache;
 using Serilog;
+using Octopus.Core.FeatureToggles;
 
 namespace Octopus.Core.Features.Projects.Releases
 {

@@ -1,3 +1,4 @@
+using Octopus.Core.Features.Projects.Releases.Deployments;
 namespace Octopus.Core.Features.Projects.Releases
 {
     /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using Octopus.Time;
+using Octopus.Core.Features.Projects.Releases.Deployments;
 
 namespace Octopus.Core.Features.Projects.Releases
 {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using CalvaDor.MessageContracts.Features.DeploymentFreeze;
+using Octopus.Core.Features.Projects.Releases.Deployments;
 
 namespace Octopus.Core.Features.Projects.Releases
 {

@@ -15,6 +15,7 @@ using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Tenants;
 using Octopus.Shared.Util;
 using Octopus.TinyTypes;
+using CalvaDor.MessageContracts.Extensions;
 using Project = Octopus.Core.Model.Projects.Project;
 using Tenant = Octopus.Core.Model.Tenants.Tenant;
 

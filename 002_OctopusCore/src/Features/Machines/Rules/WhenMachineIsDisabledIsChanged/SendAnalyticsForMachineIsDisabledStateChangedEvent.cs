@@ -36,4 +36,6 @@ public class SendAnalyticsForMachineIsDisabledStateChangedEvent : IEventuallyHan
         var events = await analyticsEventBuilder.Build(e, cancellationToken);
         await analyticsService.PostBackendEvents(events, cancellationToken);
     }
+
+    Task NServiceBus.IHandleMessages<MachineIsDisabledChangedEvent>.Handle(MachineIsDisabledChangedEvent message, NServiceBus.IMessageHandlerContext context) => Handle(message, context.CancellationToken);
 }

@@ -2,6 +2,7 @@ using System.ComponentModel.DataAnnotations;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Icons;
 using CalvaDor.MessageContracts.Git;
+using Octopus.Core.Features.ProcessTemplates.MessageContracts;
 
 namespace Octopus.Core.Features.ProcessTemplates.Bff.MessageContracts;
 

@@ -62,4 +62,6 @@ public class DeploymentHistoryIsUpdated : IEventuallyHandleEvent<ProjectNameChan
                         new CommandParameterValues {{ "projectName", project.Name }, { "projectId", e.ProjectId }});
             }, cancellationToken);
     }
+
+    Task NServiceBus.IHandleMessages<ProjectNameChangedEvent>.Handle(ProjectNameChangedEvent message, NServiceBus.IMessageHandlerContext context) => Handle(message, context.CancellationToken);
 }

@@ -64,4 +64,6 @@ public class DeploymentHistoryIsUpdated : IEventuallyHandleEvent<ProjectSlugChan
                         new CommandParameterValues {{ "projectSlug", project.Slug }, { "projectId", e.ProjectId }});
             }, cancellationToken);
     }
+
+    Task NServiceBus.IHandleMessages<ProjectSlugChangedEvent>.Handle(ProjectSlugChangedEvent message, NServiceBus.IMessageHandlerContext context) => Handle(message, context.CancellationToken);
 }

@@ -63,4 +63,6 @@ public class RunbookRunHistoryIsUpdated : IEventuallyHandleEvent<ProjectSlugChan
                         new CommandParameterValues {{ "projectSlug", project.Slug }, { "projectId", e.ProjectId }});
             }, cancellationToken);
     }
+
+    Task NServiceBus.IHandleMessages<ProjectSlugChangedEvent>.Handle(ProjectSlugChangedEvent message, NServiceBus.IMessageHandlerContext context) => Handle(message, context.CancellationToken);
 }

@@ -24,4 +24,6 @@ public class SendAnalyticsForProjectIsDisabledStateChangedEvent(
         var events = await analyticsEventBuilder.Build(e, cancellationToken);
         await analyticsService.PostBackendEvents(events, cancellationToken);
     }
+
+    Task NServiceBus.IHandleMessages<ProjectIsDisabledChangedEvent>.Handle(ProjectIsDisabledChangedEvent message, NServiceBus.IMessageHandlerContext context) => Handle(message, context.CancellationToken);
 }

@@ -19,7 +19,7 @@ namespace Octopus.Core.Features.Releases.Rules.WhenAReleaseVersionIsChanged
     /// Runs on the message bus endpoint, so the update happens after the version change, not in the
     /// same request.
     /// </summary>
-    [Endpoint(EndpointType.MessageBusEndpoint)]
+    [Endpoint("MessageBusEndpoint")]
     public class DeploymentHistoryIsUpdated : IEventuallyHandleEvent<ReleaseVersionChangedEvent>
     {
         private readonly ILogger logger;

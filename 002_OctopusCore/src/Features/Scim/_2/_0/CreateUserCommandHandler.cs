@@ -10,6 +10,7 @@ using CalvaDor.Extensibility.Mediator;
 using MetricsScimApiMetricCollector = Octopus.Core.Features.Scim.Metrics.IScimApiMetricCollector;
 
 namespace Octopus.Core.Features.Scim._2._0;
+using CreateUserCommand = Octopus.Core.Features.Scim._2._0.MessageContracts.CreateUserCommand;
 
 public class CreateUserCommandHandler : ScimHandleCommand<CreateUserCommand, CreateUserResponse>
 {

@@ -17,6 +17,8 @@ using Octopus.TinyTypes;
 
 namespace Octopus.Core.Features.Scim._2._0
 {
+    using ModifyUserResponse = Octopus.Core.Features.Scim._2._0.MessageContracts.ModifyUserResponse;
+    using ModifyUserCommand = Octopus.Core.Features.Scim._2._0.MessageContracts.ModifyUserCommand;
     /// <summary>
     /// Handles a SCIM PATCH on a user: every operation is applied to one copy of the user command
     /// and the provider's identity, then saved once through the mediator.

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using CalvaDor.MessageContracts.Features.GitCredentials;
+using Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Events.Builders;
 
 namespace Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Events;
 

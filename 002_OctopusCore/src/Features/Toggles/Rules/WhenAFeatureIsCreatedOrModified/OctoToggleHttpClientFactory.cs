@@ -1,5 +1,8 @@
 using System;
 using Octopus.Core.Http;
+using Octopus.Core.Model.FeatureToggles;
+using Octopus.Core.Model.Toggles;
+using Octopus.Core.Model.Toggles.Rules.WhenAFeatureIsCreatedOrModified;
 
 namespace Octopus.Core.Features.Toggles.Rules.WhenAFeatureIsCreatedOrModified
 {

@@ -7,6 +7,7 @@ using CalvaDor.MessageContracts.Git;
 
 namespace Octopus.Core.Features.UserFavouriteProjects.Bff.Mapping
 {
+    using ProjectSummary = Octopus.Core.Features.UserFavouriteProjects.Bff.MessageContracts.ProjectSummary;
     static class ProjectExtensionMethods
     {
         /// <summary>

@@ -45,4 +45,6 @@ public class AnAnalyticsEventIsPublished : IEventuallyHandleEvent<MachineCreated
             logger.Warning(ex, $"Failed to send telemetry event");
         }
     }
+
+    Task NServiceBus.IHandleMessages<MachineCreatedEventV2>.Handle(MachineCreatedEventV2 message, NServiceBus.IMessageHandlerContext context) => Handle(message, context.CancellationToken);
 }

@@ -25,6 +25,7 @@ using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.Machines.Workers;
 using Octopus.Core.Model.ServerTasks;
 using Octostache;
+using Octopus.Variables;
 
 namespace Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Events.Builders
 {
