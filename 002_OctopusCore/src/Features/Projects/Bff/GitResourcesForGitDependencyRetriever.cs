@@ -103,7 +103,7 @@ namespace Octopus.Core.Features.Projects.Bff
             );
 
             // Defaults to the first 30 references when the request gives no paging values.
-            var (skip, take) = request.GetPaginationValues(skip: 0, take: 30);
+            var (skip, take) = request.GetPaginationValues(defaultSkip: 0, defaultTake: 30);
 
             var gitRepositoryReferences = new GitRepositoryReferences(referenceRetrieverFactory(gitRepoUri));
 

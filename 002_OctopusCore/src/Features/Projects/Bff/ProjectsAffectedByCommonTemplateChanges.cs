@@ -55,9 +55,9 @@ public static class ProjectsAffectedByCommonTemplateChanges
             .ToArray();
 
         return new GetProjectsAffectedByChangeBffResponse(
-            TotalCount: affectedProjects.Count,
-            SampleNames: sampleNames,
-            RemainingCount: affectedProjects.Count - sampleNames.Length);
+            totalCount: affectedProjects.Count,
+            displayedProjects: sampleNames,
+            hiddenProjectsCount: affectedProjects.Count - sampleNames.Length);
     }
 
     static IReadOnlyDictionary<LibraryVariableSetId, HashSet<ProjectId>> GroupProjectsByIncludedSet(

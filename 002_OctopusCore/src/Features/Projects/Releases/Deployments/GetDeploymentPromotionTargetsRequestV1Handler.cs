@@ -73,15 +73,15 @@ namespace Octopus.Core.Features.Projects.Releases.Deployments
             var availablePromoteTo = new List<DeploymentPromotionTarget>();
             // Promotion targets come from different templates: the project template for regular
             // channels, the release deployment template for ephemeral ones.
-            if (channel.Type == ChannelType.Regular)
+            if (channel.Type == ChannelType.Lifecycle)
             {
                 availablePromoteTo = (await mediator.Request<GetTemplateRequest, GetTemplateResponse>(new GetTemplateRequest(request.ProjectName, request.Version), cancellationToken)).DeploymentTemplate.PromoteTo;
             }
             else if (channel.Type == ChannelType.EphemeralEnvironment)
             {
-                availablePromoteTo = (await mediator.Request<Features.Releases.MessageContracts.GetReleaseDeploymentTemplateRequest,
-                    Features.Releases.MessageContracts.GetReleaseDeploymentTemplateResponse>(
-                    new Features.Releases.MessageContracts.GetReleaseDeploymentTemplateRequest(releaseDocument.SpaceId, releaseDocument.Id), cancellationToken)).Resource.PromoteTo;
+                availablePromoteTo = (await mediator.Request<Octopus.Core.Features.Releases.MessageContracts.GetReleaseDeploymentTemplateRequest,
+                    Octopus.Core.Features.Releases.MessageContracts.GetReleaseDeploymentTemplateResponse>(
+                    new Octopus.Core.Features.Releases.MessageContracts.GetReleaseDeploymentTemplateRequest(releaseDocument.SpaceId, releaseDocument.Id), cancellationToken)).Resource.PromoteTo;
             }
 
             var response = new List<DeploymentPromotionTarget>();
@@ -110,7 +110,7 @@ namespace Octopus.Core.Features.Projects.Releases.Deployments
         {
             switch (channelType)
             {
-                case ChannelType.Regular:
+                case ChannelType.Lifecycle:
                     return DeploymentEnvironmentType.Static;
                 case ChannelType.EphemeralEnvironment:
                     return DeploymentEnvironmentType.Ephemeral;
