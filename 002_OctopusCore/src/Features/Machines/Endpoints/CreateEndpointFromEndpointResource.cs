@@ -6,7 +6,6 @@ using Octopus.Core.Model.Machines.Endpoints;
 using Octopus.Core.Resources.Endpoints;
 using Octopus.Core.Resources.Proxies;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
-using CalvaDor.MessageContracts.Features.ActionTemplates;
 using CalvaDor.MessageContracts.Features.Machines;
 
 namespace Octopus.Core.Features.Machines.Endpoints
