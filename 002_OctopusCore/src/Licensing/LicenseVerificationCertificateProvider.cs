@@ -1,13 +1,8 @@
 using System.Security.Cryptography.X509Certificates;
-using Octopus.Shared.Security;
+using Octopus.Shared.Security.Certificates;
 
 namespace Octopus.Core.Licensing
 {
-    public interface ILicenseVerificationCertificateProvider
-    {
-        X509Certificate2 GetCertificate();
-    }
-
     public class LicenseVerificationCertificateProvider : ILicenseVerificationCertificateProvider
     {
         /// <summary>

@@ -1,6 +1,7 @@
 using System.Linq;
 using Autofac;
 using Octopus.Core.Features.Deployments;
+using Octopus.Core.Features.Installations;
 using Octopus.Core.Features.Licensing.LicenseKeys;
 using Octopus.Core.Features.Licensing.Schemes;
 using Octopus.Core.Features.Licensing.Schemes.Policies;
@@ -87,7 +88,7 @@ namespace Octopus.Core.Features.Licensing
             // generic checker can be given its TLicenseFeature argument.
             builder
                 .RegisterTypes(AppDomainScanner.NonAbstractOctopusTypesInThisRepository
-                                               .Where(t => t.IsAssignableTo<ILicenseFeature>()))
+                                               .Where(t => t.IsAssignableTo<ILicenseFeature>()).ToArray())
                 .AsImplementedInterfaces()
                 .AsSelf()
                 .InstancePerLifetimeScope();
@@ -96,7 +97,7 @@ namespace Octopus.Core.Features.Licensing
             // implement the interface to be registered.
             builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypesInThisRepository
                                                   .Where(t => t.IsAssignableTo<ILicenseFeatureParser>() ||
-                                                              t.IsAssignableTo<ILicenseFeaturePolicy>()))
+                                                              t.IsAssignableTo<ILicenseFeaturePolicy>()).ToArray())
                    .AsImplementedInterfaces()
                    .InstancePerLifetimeScope();
         }

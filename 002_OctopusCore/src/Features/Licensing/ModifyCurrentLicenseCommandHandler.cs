@@ -26,6 +26,8 @@ using Serilog;
 
 namespace Octopus.Core.Features.Licensing
 {
+    using BuiltInFeed = Octopus.Core.Model.Feeds.BuiltInFeed;
+
     /// <summary>
     /// Applies a new license key: rejects empty or unparseable text, checks it for compliance, then
     /// stores it, records an event, tightens retention to the new limits, enforces telemetry and

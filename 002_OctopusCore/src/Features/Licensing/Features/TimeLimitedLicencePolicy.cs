@@ -45,19 +45,19 @@ namespace Octopus.Core.Features.Licensing.Features
             if (IsExpired(license))
             {
                 resultBuilder.AddErrorMessageAndPreventActivities(license.Id,
-                    $"Your licence for '{displayName}' expired on {formattedValidTo} ({expiredDaysAgo} {"day".Plural(expiredDaysAgo)} ago). You will be prevented from using features provided by the '{displayName}' feature. {SalesCallout}", licenseMessagePolicy: LicenseMessagePolicy.TimeLimitedPolicy);
+                    $"Your licence for '{displayName}' expired on {formattedValidTo} ({expiredDaysAgo} {"day".Plural(expiredDaysAgo)} ago). You will be prevented from using features provided by the '{displayName}' feature. {SalesCallout}", messagePolicy: LicenseMessagePolicy.TimeLimitedPolicy);
             }
             else if (IsNearlyExpired(license))
             {
                 // expiredDaysAgo is negative here, so it is negated to show the number of days
                 // remaining.
                 resultBuilder.AddWarningMessage(license.Id,
-                    $"Your licence for '{displayName}' will expire on {formattedValidTo} (in {-expiredDaysAgo} {"day".Plural(expiredDaysAgo)}). You will be prevented from using features provided by the '{displayName}' feature. {SalesCallout}", licenseMessagePolicy: LicenseMessagePolicy.TimeLimitedPolicy);
+                    $"Your licence for '{displayName}' will expire on {formattedValidTo} (in {-expiredDaysAgo} {"day".Plural(expiredDaysAgo)}). You will be prevented from using features provided by the '{displayName}' feature. {SalesCallout}", messagePolicy: LicenseMessagePolicy.TimeLimitedPolicy);
             }
             else if (JustExpired(license))
             {
                 resultBuilder.AddErrorMessageAndPreventActivities(license.Id,
-                    $"Your licence for '{displayName}' expired on {formattedValidTo} ({expiredDaysAgo} {"day".Plural(expiredDaysAgo)} ago). You will be prevented from using features provided by the '{displayName}' feature on {license.ValidTo.PlusDays(GraceExpiryInDays).ToString("D", CultureInfo.InvariantCulture)}. {SalesCallout}", licenseMessagePolicy: LicenseMessagePolicy.TimeLimitedPolicy);
+                    $"Your licence for '{displayName}' expired on {formattedValidTo} ({expiredDaysAgo} {"day".Plural(expiredDaysAgo)} ago). You will be prevented from using features provided by the '{displayName}' feature on {license.ValidTo.PlusDays(GraceExpiryInDays).ToString("D", CultureInfo.InvariantCulture)}. {SalesCallout}", messagePolicy: LicenseMessagePolicy.TimeLimitedPolicy);
             }
         }
 

@@ -7,6 +7,6 @@ namespace Octopus.Core.Features.Licensing.MessageContracts;
 /// Asks which licence features are enabled; it takes no input and applies to the whole system.
 /// </summary>
 [MessageContract]
-public class GetCurrentLicenseFeaturesRequest : ISystemScopedRequest<GetCurrentLicenseFeaturesRequest, GetCurrentLicenseFeaturesResponse>
+public class GetCurrentLicenseFeaturesRequest : IRequest<GetCurrentLicenseFeaturesRequest, GetCurrentLicenseFeaturesResponse>, ISystemScoped
 {
 }

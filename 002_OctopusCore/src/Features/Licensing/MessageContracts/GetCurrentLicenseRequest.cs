@@ -7,6 +7,6 @@ namespace Octopus.Core.Features.Licensing.MessageContracts;
 /// Asks for the current licence; it takes no input.
 /// </summary>
 [MessageContract]
-public class GetCurrentLicenseRequest : ISystemScopedRequest<GetCurrentLicenseRequest, GetCurrentLicenseResponse>
+public class GetCurrentLicenseRequest : IRequest<GetCurrentLicenseRequest, GetCurrentLicenseResponse>, ISystemScoped
 {
 }

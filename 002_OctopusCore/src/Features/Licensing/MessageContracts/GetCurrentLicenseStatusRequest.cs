@@ -7,6 +7,6 @@ namespace Octopus.Core.Features.Licensing.MessageContracts;
 /// Asks for the status of the current licence; it takes no input.
 /// </summary>
 [MessageContract]
-public class GetCurrentLicenseStatusRequest : ISystemScopedRequest<GetCurrentLicenseStatusRequest, GetCurrentLicenseStatusResponse>
+public class GetCurrentLicenseStatusRequest : IRequest<GetCurrentLicenseStatusRequest, GetCurrentLicenseStatusResponse>, ISystemScoped
 {
 }

@@ -7,6 +7,6 @@ namespace Octopus.Core.Features.Licensing.MessageContracts;
 /// Asks for the current licence usage; it takes no input.
 /// </summary>
 [MessageContract]
-public class GetCurrentLicenseUsageRequest : ISystemScopedRequest<GetCurrentLicenseUsageRequest, GetCurrentLicenseUsageResponse>
+public class GetCurrentLicenseUsageRequest : IRequest<GetCurrentLicenseUsageRequest, GetCurrentLicenseUsageResponse>, ISystemScoped
 {
 }

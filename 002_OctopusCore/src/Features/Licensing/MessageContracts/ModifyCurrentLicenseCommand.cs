@@ -7,7 +7,7 @@ namespace Octopus.Core.Features.Licensing.MessageContracts;
 /// Both fields are optional, so either new licence text or a serial number can be given.
 /// </summary>
 [MessageContract]
-public class ModifyCurrentLicenseCommand : ISystemScopedCommand<ModifyCurrentLicenseCommand, ModifyCurrentLicenseResponse>
+public class ModifyCurrentLicenseCommand : ICommand<ModifyCurrentLicenseCommand, ModifyCurrentLicenseResponse>, ISystemScoped
 {
     [Optional]
     public string? LicenseText { get; set; }

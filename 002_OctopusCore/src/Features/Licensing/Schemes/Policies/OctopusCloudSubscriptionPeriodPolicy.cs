@@ -43,18 +43,18 @@ namespace Octopus.Core.Features.Licensing.Schemes.Policies
             {
                 resultBuilder.AddErrorMessageAndPreventActivities(LicenseKey.CoreLicenseFeatureId,
                     $"Your Octopus Cloud subscription expired on {expiryDate.ToString("D", CultureInfo.InvariantCulture)} ({expiredFor} {"day".Plural(expiredFor)} ago) has not been renewed. You will be prevented from performing key activities, like creating and deploying releases. {MoreInformationMessage}",
-                    licensePolicyId: LicenseMessagePolicy.LicensePeriodPolicy);
+                    messagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
             }
             else if (expiredFor > 0)
             {
                 resultBuilder.AddWarningMessage(LicenseKey.CoreLicenseFeatureId,
                     $"Your Octopus Cloud subscription expired on {expiryDate.ToString("D", CultureInfo.InvariantCulture)} ({expiredFor} {"day".Plural(expiredFor)} ago) has not been renewed. We have given you a grace period of {GracePeriodInDays} extra {"day".Plural(GracePeriodInDays)}. Once this grace period expires you will be prevented performing key activities, like creating and deploying releases. {MoreInformationMessage}",
-                    licensePolicyId: LicenseMessagePolicy.LicensePeriodPolicy);
+                    messagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
             }
             else if (license == 0)
             {
                 resultBuilder.AddWarningMessage(LicenseKey.CoreLicenseFeatureId, $"Your Octopus Cloud subscription expires today. {MoreInformationMessage}",
-                    licensePolicyId: LicenseMessagePolicy.LicensePeriodPolicy);
+                    messagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
             }
             else
             {
@@ -62,7 +62,7 @@ namespace Octopus.Core.Features.Licensing.Schemes.Policies
                 // no notice for an approaching expiry.
                 resultBuilder.AddInfoMessage(LicenseKey.CoreLicenseFeatureId,
                     $"Your Octopus Cloud subscription is valid until {expiryDate.ToString("D", CultureInfo.InvariantCulture)} ({license} {"day".Plural(license)} away). {MoreInformationMessage}",
-                    licensePolicyId: LicenseMessagePolicy.LicensePeriodPolicy);
+                    messagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
             }
         }
     }

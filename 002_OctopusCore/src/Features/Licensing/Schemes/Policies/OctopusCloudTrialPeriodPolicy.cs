@@ -40,30 +40,30 @@ namespace Octopus.Core.Features.Licensing.Schemes.Policies
             {
                 resultBuilder.AddErrorMessageAndPreventActivities(LicenseKey.CoreLicenseFeatureId,
                     $"Your Octopus Cloud Trial expired on {expiryDate.ToString("D", CultureInfo.InvariantCulture)} ({expiredFor} {"day".Plural(expiredFor)} ago) has not been renewed. You will be prevented from performing key activities, like creating and deploying releases. {MoreInformationMessage}",
-                    licensePolicyId: LicenseMessagePolicy.LicensePeriodPolicy);
+                    messagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
             }
             else if (expiredFor > 0)
             {
                 resultBuilder.AddWarningMessage(LicenseKey.CoreLicenseFeatureId,
                     $"Your Octopus Cloud Trial expired on {expiryDate.ToString("D", CultureInfo.InvariantCulture)} ({expiredFor} {"day".Plural(expiredFor)} ago) has not been renewed. We have given you a grace period of {GracePeriodInDays} extra {"day".Plural(GracePeriodInDays)}. Once this grace period expires you will be prevented performing key activities, like creating and deploying releases. {MoreInformationMessage}",
-                    licensePolicyId: LicenseMessagePolicy.LicensePeriodPolicy);
+                    messagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
             }
             else if (license == 0)
             {
                 resultBuilder.AddWarningMessage(LicenseKey.CoreLicenseFeatureId, $"Your Octopus Cloud Trial expires today. {MoreInformationMessage}",
-                    licensePolicyId: LicenseMessagePolicy.LicensePeriodPolicy);
+                    messagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
             }
             else if (license < 7)
             {
                 resultBuilder.AddNoticeMessage(LicenseKey.CoreLicenseFeatureId,
                     $"Your Octopus Cloud Trial is valid until {expiryDate.ToString("D", CultureInfo.InvariantCulture)} ({license} {"day".Plural(license)} away). {MoreInformationMessage}",
-                    licensePolicyId: LicenseMessagePolicy.LicensePeriodPolicy);
+                    messagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
             }
             else
             {
                 resultBuilder.AddInfoMessage(LicenseKey.CoreLicenseFeatureId,
                     $"Your Octopus Cloud Trial is valid until {expiryDate.ToString("D", CultureInfo.InvariantCulture)} ({license} {"day".Plural(license)} away). {MoreInformationMessage}",
-                    licensePolicyId: LicenseMessagePolicy.LicensePeriodPolicy);
+                    messagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
             }
         }
     }

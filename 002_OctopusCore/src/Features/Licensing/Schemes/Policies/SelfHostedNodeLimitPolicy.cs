@@ -90,7 +90,7 @@ public class SelfHostedNodeLimitPolicy : ILicensingPolicy
                 "Your CalvaDor cluster is only highly available once you have multiple nodes. Please contact us if you would like help getting your CalvaDor cluster configured for high availability.");
             resultBuilder.AddWarningMessage(LicenseKey.CoreLicenseFeatureId,
                 "Your CalvaDor cluster is only highly available once you have multiple nodes. Please contact us if you would like help getting your CalvaDor cluster configured for high availability.",
-                licenseMessagePolicy: LicenseMessagePolicy.NodeLimitPolicy);
+                messagePolicy: LicenseMessagePolicy.NodeLimitPolicy);
         }
         else if (licenseLimit.IsUnlimited)
         {
@@ -135,7 +135,7 @@ public class SelfHostedNodeLimitPolicy : ILicensingPolicy
 
         // The schema is checked on every call, so the same code runs whether or not LastSeen
         // exists on the node table.
-        var query = queryExecutor.ColumnExists(CalvaDorNodeTableName, nameof(CalvaDorNode.LastSeen))
+        var query = queryExecutor.ColumnExists(CalvaDorNodeTableName, nameof(CalvaDorNodeStatus.LastSeen))
             ? QueryAgainstCalvaDorNodeTable
             : QueryAgainstCalvaDorNodeStatusTable;
 

@@ -42,7 +42,7 @@ public class SelfHostedStarterExpiryPolicy : ILicensingPolicy
             resultBuilder.AddErrorMessageAndPreventActivities(
                 LicenseKey.CoreLicenseFeatureId,
                 $"Your CalvaDor: Starter license expired on {expiryDate.ToString("D", CultureInfo.InvariantCulture)} ({daysAgoExpired} {"day".Plural(daysAgoExpired)} ago) and has not been renewed. You will be prevented from performing {ThingsThatWillBeDisrupted}. {HowToRenewMessage}",
-                licenseMessagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
+                messagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
         }
         else if (daysAgoExpired > 0)
         {
@@ -50,7 +50,7 @@ public class SelfHostedStarterExpiryPolicy : ILicensingPolicy
                 LicenseKey.CoreLicenseFeatureId,
                 $"Your CalvaDor: Starter license expired on {expiryDate.ToString("D", CultureInfo.InvariantCulture)} ({daysAgoExpired} {"day".Plural(daysAgoExpired)} ago) and has not been renewed. We have given you a grace period of {GracePeriodInDays} extra {"day".Plural(GracePeriodInDays)}. Once this grace period expires you will be prevented performing {ThingsThatWillBeDisrupted}. {HowToRenewMessage}",
                 true,
-                licenseMessagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
+                messagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
         }
         else if (daysUntilExpiry == 0)
         {
@@ -58,28 +58,28 @@ public class SelfHostedStarterExpiryPolicy : ILicensingPolicy
                 LicenseKey.CoreLicenseFeatureId,
                 $"Your CalvaDor: Starter license expires today. Please renew and update your license to avoid disruption to key activities, like creating and deploying releases. {HowToRenewMessage}",
                 true,
-                licenseMessagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
+                messagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
         }
         else if (daysUntilExpiry <= 30)
         {
             resultBuilder.AddWarningMessage(
                 LicenseKey.CoreLicenseFeatureId,
                 $"Your CalvaDor: Starter license expires in {daysUntilExpiry} {"day".Plural(daysUntilExpiry)}. To prevent disruption to {ThingsThatWillBeDisrupted}, please renew your license and apply it before your current license expires on {expiryDate.ToString("D", CultureInfo.InvariantCulture)}. {HowToRenewMessage}",
-                licenseMessagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
+                messagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
         }
         else if (daysUntilExpiry <= 60)
         {
             resultBuilder.AddWarningMessage(
                 LicenseKey.CoreLicenseFeatureId,
                 $"Your CalvaDor: Starter license expires in {daysUntilExpiry} {"day".Plural(daysUntilExpiry)}, and should be renewed and updated before {expiryDate.ToString("D", CultureInfo.InvariantCulture)}. {HowToRenewMessage}",
-                licenseMessagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
+                messagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
         }
         else
         {
             resultBuilder.AddInfoMessage(
                 LicenseKey.CoreLicenseFeatureId,
                 $"Your CalvaDor: Starter license is valid until {expiryDate.ToString("D", CultureInfo.InvariantCulture)} ({daysUntilExpiry} {"day".Plural(daysUntilExpiry)} away). {HowToRenewMessage}",
-                licenseMessagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
+                messagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
         }
     }
 }

@@ -37,7 +37,7 @@ public class SelfHostedSubscriptionExpiryPolicy : ILicensingPolicy
             resultBuilder.AddErrorMessageAndPreventActivities(
                 LicenseKey.CoreLicenseFeatureId,
                 $"Your CalvaDor subscription expired on {expiryDate.ToString("D", CultureInfo.InvariantCulture)} ({daysAgoExpired} {"day".Plural(daysAgoExpired)} ago) and has not been renewed. You will be prevented from performing {ThingsThatWillBeDisrupted}. {MoreInformationMessage}",
-                licenseMessagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
+                messagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
         }
         else if (daysUntilExpiry == 0)
         {
@@ -45,28 +45,28 @@ public class SelfHostedSubscriptionExpiryPolicy : ILicensingPolicy
                 LicenseKey.CoreLicenseFeatureId,
                 $"Your CalvaDor subscription expires today. Please renew and update your license to avoid disruption to key activities, like creating and deploying releases. {MoreInformationMessage}",
                 true,
-                licenseMessagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
+                messagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
         }
         else if (daysUntilExpiry <= 30)
         {
             resultBuilder.AddWarningMessage(
                 LicenseKey.CoreLicenseFeatureId,
                 $"Your CalvaDor subscription expires in {daysUntilExpiry} {"day".Plural(daysUntilExpiry)}. To prevent disruption to {ThingsThatWillBeDisrupted}, please renew your license and apply it before your current license expires on {expiryDate.ToString("D", CultureInfo.InvariantCulture)}. {MoreInformationMessage}",
-                licenseMessagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
+                messagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
         }
         else if (daysUntilExpiry <= 60)
         {
             resultBuilder.AddWarningMessage(
                 LicenseKey.CoreLicenseFeatureId,
                 $"Your CalvaDor subscription expires in {daysUntilExpiry} {"day".Plural(daysUntilExpiry)}, and should be renewed and updated before {expiryDate.ToString("D", CultureInfo.InvariantCulture)}. {MoreInformationMessage}",
-                licenseMessagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
+                messagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
         }
         else
         {
             resultBuilder.AddInfoMessage(
                 LicenseKey.CoreLicenseFeatureId,
                 $"Your CalvaDor subscription is valid until {expiryDate.ToString("D", CultureInfo.InvariantCulture)} ({daysUntilExpiry} {"day".Plural(daysUntilExpiry)} away). {MoreInformationMessage}",
-                licenseMessagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
+                messagePolicy: LicenseMessagePolicy.LicensePeriodPolicy);
         }
     }
 }
