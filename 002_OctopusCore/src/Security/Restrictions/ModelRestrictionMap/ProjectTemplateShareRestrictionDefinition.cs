@@ -1,3 +1,4 @@
+using Octopus.Core.Features.ProjectTemplates.MessageContracts;
 using Octopus.Core.Model.ProjectTemplates;
 using Octopus.Core.Resources;
 

@@ -17,6 +17,8 @@ using CalvaDor.MessageContracts.Features.Tenants;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
 {
+    using Variables = global::Octopus.Variables;
+
     /// <summary>
     /// Unscoped variable permissions apply only to projects. Library variable set permissions apply
     /// to tenants and environments but not projects.

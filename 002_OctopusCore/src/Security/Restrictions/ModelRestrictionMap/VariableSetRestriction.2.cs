@@ -3,6 +3,7 @@ using System.Linq;
 using System.Linq.Expressions;
 using System.Reflection;
 using Octopus.Core.Extensions;
+using Octopus.CoreUtilities.Extensions;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Model.Variables;

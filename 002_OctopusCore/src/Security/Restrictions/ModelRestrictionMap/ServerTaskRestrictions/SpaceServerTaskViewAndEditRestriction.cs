@@ -421,6 +421,21 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestr
                 this.baseImplementation = baseImplementation;
             }
 
+            public System.Linq.Expressions.Expression<Func<ServerTask, bool>> CreateExpressionFilterConditionFor(ISpacePartitionPrincipal principal, IQueryFactory queryFactory)
+            {
+                // The query filter keeps the import/export rule of ShouldInclude, as the generic
+                // version of this restriction does.
+                var expression = baseImplementation.CreateExpressionFilterConditionFor(principal, queryFactory);
+                if (!HasPermissionsToImportExportTasks(principal))
+                {
+                    System.Linq.Expressions.Expression<Func<ServerTask, bool>> notImportExportFilter = st =>
+                        !new[] { "ImportProjects", "ExportProjects" }.Contains(st.Name);
+                    return expression.CombineWithAnd(notImportExportFilter);
+                }
+
+                return expression;
+            }
+
             public RestrictionResult ShouldInclude(ServerTask model,
                 ISpacePartitionPrincipal principal,
                 IOctopusQueryExecutor queryExecutor)
