@@ -85,6 +85,32 @@ WHERE [PolicyJson] IS NOT NULL";
             return isNonCompliant;
         }
 
+        /// <summary>
+        /// Rates one retention setting against the limit: a release retention policy, a space default
+        /// release retention policy, or a package retention period in days (null keeps packages
+        /// without end, so it breaks any limit). The stored-policy scan rates against the effective
+        /// limit (the licensed limit plus its overrun); compareExactValue rates a proposed policy
+        /// against the licensed limit itself. An unlimited limit passes everything.
+        /// </summary>
+        internal static bool IsNonCompliant<T>(T retentionPolicy, RetentionLicenseLimit limit, bool compareExactValue = false)
+        {
+            if (limit.IsUnlimited)
+            {
+                return false;
+            }
+
+            var limitToCheckAgainst = compareExactValue ? limit.LicensedLimit : limit.EffectiveLimit;
+
+            return retentionPolicy switch
+            {
+                ReleaseRetentionPolicy releasePolicy => IsReleaseRetentionPolicyNonCompliant(releasePolicy, limitToCheckAgainst),
+                SpaceDefaultLifecycleReleaseRetentionPolicy spaceDefaultPolicy => IsSpaceDefaultRetentionPolicyNonCompliant(spaceDefaultPolicy, limitToCheckAgainst),
+                int days => days > limitToCheckAgainst,
+                null => true,
+                _ => throw new InvalidOperationException($"Unknown retention policy: {retentionPolicy}")
+            };
+        }
+
         static bool IsReleaseRetentionPolicyNonCompliant(ReleaseRetentionPolicy releasePolicy, int limitToCheckAgainst)
         {
             // Only a count-based policy in days at or under the limit complies; with a limit of

@@ -434,6 +434,51 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestr
             return string.Equals(model.Arguments.Value<string>(Health.Arguments.RestrictedTo), restrictedTo);
         }
 
+        /// <summary>
+        /// Returns false with no environments when no machines are named (no check was made);
+        /// otherwise true with the environments of the named deployment targets. A target passes
+        /// when one of its environments grants EnvironmentView and one grants MachineEdit; an id
+        /// that is no deployment target is taken as a worker and needs WorkerEdit. A failed check
+        /// throws, as the environment checks beside it do.
+        /// </summary>
+        private (bool, List<DeploymentEnvironmentId>) VerifyMachineAccess(ISpacePartitionPrincipal principal, ReferenceCollection machineIds, IOctopusQueryExecutor queryExecutor)
+        {
+            var environmentIds = new List<DeploymentEnvironmentId>();
+            if (!machineIds.Any())
+            {
+                return (false, environmentIds);
+            }
+
+            var deploymentTargets = deploymentTargetDocumentStore.WithQueryContext(queryExecutor.QueryContext);
+            foreach (var id in machineIds)
+            {
+                var machine = deploymentTargets.GetOrNull(id);
+                if (machine != null)
+                {
+                    environmentIds.AddRange(machine.EnvironmentIds);
+
+                    if (!machine.EnvironmentIds.Any(e => principal.HasEnvironmentView(e)))
+                    {
+                        throw new UserDoesNotHaveAccessException(Permission.EnvironmentView, "You must have permission to view at least one of the environments that this machine belongs to.");
+                    }
+
+                    if (!machine.EnvironmentIds.Any(e => principal.HasMachineEdit(e)))
+                    {
+                        throw new UserDoesNotHaveAccessException(Permission.MachineEdit, "You must have permission to edit machines in at least one of the environments that this machine belongs to.");
+                    }
+
+                    continue;
+                }
+
+                if (!principal.HasWorkerEdit())
+                {
+                    throw new UserDoesNotHaveAccessException(Permission.WorkerEdit, "You must have permission to edit workers.");
+                }
+            }
+
+            return (true, environmentIds);
+        }
+
         private bool VerifyEnvironmentAccess(ISpacePartitionPrincipal principal, DeploymentEnvironmentId environmentId)
         {
             return VerifyEnvironmentAccess(principal, environmentId == null ? new ReferenceCollection<DeploymentEnvironmentId>() : new ReferenceCollection<DeploymentEnvironmentId>(new[] { environmentId }));
