@@ -1,6 +1,7 @@
 using Octopus.Core.Features.CustomFields;
 using Octopus.Core.Model.CustomFields;
 using Octopus.Core.Security.Restrictions;
+using Octopus.Core.Resources;
 using CalvaDor.MessageContracts.Features.CustomFields;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap

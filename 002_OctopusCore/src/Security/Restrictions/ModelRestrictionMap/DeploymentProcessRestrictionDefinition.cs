@@ -1,4 +1,5 @@
 using Octopus.Core.Model.Projects;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap;
 

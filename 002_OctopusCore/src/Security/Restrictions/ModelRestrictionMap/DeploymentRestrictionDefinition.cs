@@ -1,4 +1,5 @@
 using Octopus.Core.Model.Projects;
+using Octopus.Core.Resources;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap;

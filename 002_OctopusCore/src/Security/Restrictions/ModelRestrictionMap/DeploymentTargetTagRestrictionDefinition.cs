@@ -1,4 +1,5 @@
 using Octopus.Core.Model.DeploymentTargetTags;
+using Octopus.Core.Resources;
 using CalvaDor.MessageContracts.Features.DeploymentTargetTag;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap;

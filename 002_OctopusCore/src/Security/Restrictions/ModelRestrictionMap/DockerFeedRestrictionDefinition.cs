@@ -1,4 +1,5 @@
 using Octopus.Core.Model.Docker;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap;
 

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using Microsoft.EntityFrameworkCore;
 using Octopus.Core.Extensions;
 using Octopus.Core.Model.Users;
 using Octopus.Core.RelationalStorage;

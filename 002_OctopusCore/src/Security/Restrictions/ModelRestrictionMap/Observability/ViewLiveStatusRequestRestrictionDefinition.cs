@@ -1,5 +1,6 @@
 using System;
 using System.Linq.Expressions;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.Observability
 {
