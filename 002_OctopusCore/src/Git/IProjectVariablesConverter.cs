@@ -23,5 +23,5 @@ public interface IProjectVariablesConverter
     /// 2. This method intentionally does not try to combine <see cref="LibraryVariableSet"/> references since the information in the model is insufficient to convert it to the Git format.
     /// </summary>
     /// <returns>Item 1 = Variable set, Item 2 = Sensitive variables set</returns>
-    (ReadOnlyVariableCollection, ReadOnlyVariableCollection) Convert(ReadOnlyVariableCollection variables);
+    (ReadOnlyVariableCollection ProjectVariables, ReadOnlyVariableCollection ProjectVariablesToConvert) Convert(ReadOnlyVariableCollection variables);
 }

@@ -459,10 +459,10 @@ namespace Octopus.Core.Initialization
                     // one. Either mismatch means the engine's transaction setup and the command it
                     // handed out disagree, so the statement is refused rather than run with the
                     // wrong rollback behaviour.
-                    case not TransactionMode.None when cmd.Transaction == null:
+                    case not TransactionMode.NoTransaction when cmd.Transaction == null:
                         throw new Exception(
                             $"The transaction mode for this upgrade is {transactionMode} but the database command is not executing within a transaction.");
-                    case TransactionMode.None when cmd.Transaction != null:
+                    case TransactionMode.NoTransaction when cmd.Transaction != null:
                         throw new Exception(
                             $"The transaction mode for this upgrade is {transactionMode} but the database command is executing within a transaction.");
                 }

@@ -3,6 +3,7 @@ using System.Data;
 using System.Linq;
 using DbUp.Engine.Output;
 using Microsoft.Data.SqlClient;
+using Octopus.Core.Initialization;
 using Octopus.Core.Serialization;
 using Octopus.Core.UpgradeScripts.Helpers;
 

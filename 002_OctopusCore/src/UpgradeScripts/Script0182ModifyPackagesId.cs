@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using DbUp.Engine.Output;
 using Microsoft.Data.SqlClient;
+using Octopus.Core.Initialization;
 using Octopus.Core.UpgradeScripts.Helpers;
 
 namespace Octopus.Core.UpgradeScripts;

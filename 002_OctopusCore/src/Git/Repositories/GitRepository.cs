@@ -89,7 +89,7 @@ public class GitRepository : IGitRepository
         return await inner.ResolveGitRef(gitRefName, credential, cancellationToken);
     }
 
-    public async Task<(GitRef GitRef, GitCommit GitCommit, IReadOnlyFileSystem ReadOnlyFileSystem)> GetCommitReader(GitRef gitRef, CancellationToken cancellationToken)
+    public async Task<(GitRef gitRef, GitCommit commit, IReadOnlyFileSystem fileSystem)> GetCommitReader(GitRef gitRef, CancellationToken cancellationToken)
     {
         return await inner.GetCommitReader(gitRef, credential, cancellationToken);
     }

@@ -10,6 +10,8 @@ using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Git;
 using Octopus.Core.Model.PlatformHub;
 using Octopus.Core.Model.Projects;
+using Octopus.Core.Persistence;
+using Octopus.Core.Persistence.Git;
 using CalvaDor.MessageContracts.Features.Projects;
 
 namespace Octopus.Core.Git.Transactions

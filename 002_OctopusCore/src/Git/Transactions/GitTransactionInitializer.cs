@@ -1,3 +1,4 @@
+using Octopus.Core.Persistence.Git;
 using Octopus.Core.Git.Repositories;
 using Octopus.Git.Repositories;
 using CalvaDor.MessageContracts.Git;

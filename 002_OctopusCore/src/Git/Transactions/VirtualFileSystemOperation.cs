@@ -147,8 +147,8 @@ public class VirtualFileSystemOperation : IVirtualFileSystemOperation, IReadWrit
     }
 
     public (
-        (string Name, string Content)[] ChangedFiles,
-        string[] RemovedFiles
+        (string fileName, string fileContent)[] writes,
+        string[] deletes
     ) GetChanges()
     {
         var modified = modifiedFiles.Select(pair => (pair.Key, pair.Value)).ToArray();

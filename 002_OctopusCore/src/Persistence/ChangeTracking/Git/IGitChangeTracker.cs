@@ -31,7 +31,7 @@ public interface IGitChangeTracker
     /// <summary>
     /// Each pair holds a tracked document's current value and its value at the loaded commit.
     /// </summary>
-    IReadOnlyCollection<(object Head, object Sha)> GetChangedDocuments();
+    IReadOnlyCollection<(object OriginalValue, object UpdatedValue)> GetChangedDocuments();
     IReadOnlyCollection<object> GetDeletedDocuments();
     IReadOnlyCollection<object> GetAddedDocuments();
 }
