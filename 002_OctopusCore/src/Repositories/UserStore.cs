@@ -26,7 +26,6 @@ using Octopus.Data.Storage.User;
 using CalvaDor.Extensibility.Authentication.HostServices;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Users;
-using Octopus.Shared.Model.User;
 using Octopus.Shared.Util;
 using Octopus.Time;
 using IUserStore = Octopus.Data.Storage.User.IUserStore;

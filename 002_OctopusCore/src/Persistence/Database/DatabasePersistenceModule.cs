@@ -59,10 +59,10 @@ public class DatabasePersistenceModule : Module
         // scope that first resolves it.
         builder.Register<OctopusQueryContext>(ctx =>
                 new OctopusQueryContext(
-                    user: ctx.Resolve<IOctopusPrincipalInternal>(),
-                    spacePartitions: ctx.Resolve<SpacePartitionsDefinition>(),
+                    principal: ctx.Resolve<IOctopusPrincipalInternal>(),
+                    spacePartitionsDefinition: ctx.Resolve<SpacePartitionsDefinition>(),
                     systemRunner: ctx.Resolve<IUnScopedPrincipalFactory>().SystemRunner(),
-                    systemAdmin: ctx.Resolve<IUnScopedPrincipalFactory>().SystemAdmin()))
+                    userWithAllPermissions: ctx.Resolve<IUnScopedPrincipalFactory>().SystemAdmin()))
             .As<IOctopusQueryContext>()
             .InstancePerLifetimeScope();
 

@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.RelationalStorage.Caching;
+using Octopus.Core.Persistence.Database.EntityFramework;
 
 namespace Octopus.Core.Persistence.Database
 {

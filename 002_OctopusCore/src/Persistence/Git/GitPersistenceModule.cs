@@ -75,11 +75,11 @@ namespace Octopus.Core.Persistence.Git
             // another assembly is not picked up here even if it implements the interface. A type
             // that also implements IUnrestrictedGitCredentialConverter gets a separate
             // registration below, so the two interfaces resolve to different instances.
-            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypesInThisRepository.Where(t => t.Assembly == ThisAssembly && t.IsAssignableTo<IGitCredentialConverter>()))
+            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypesInThisRepository.Where(t => t.Assembly == ThisAssembly && t.IsAssignableTo<IGitCredentialConverter>()).ToArray())
                 .As<IGitCredentialConverter>()
                 .InstancePerLifetimeScope();
 
-            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypesInThisRepository.Where(t => t.Assembly == ThisAssembly && t.IsAssignableTo<IUnrestrictedGitCredentialConverter>()))
+            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypesInThisRepository.Where(t => t.Assembly == ThisAssembly && t.IsAssignableTo<IUnrestrictedGitCredentialConverter>()).ToArray())
                 .As<IUnrestrictedGitCredentialConverter>()
                 .InstancePerLifetimeScope();
 
@@ -154,7 +154,7 @@ namespace Octopus.Core.Persistence.Git
             
             // Validation rules are found by scanning this assembly, so a new rule class here is
             // included with no further registration. Each resolution creates a fresh instance.
-            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypesInThisRepository.Where(t => t.Assembly == ThisAssembly && t.IsAssignableTo<IGitPersistenceSettingsValidationRule>()))
+            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypesInThisRepository.Where(t => t.Assembly == ThisAssembly && t.IsAssignableTo<IGitPersistenceSettingsValidationRule>()).ToArray())
                 .As<IGitPersistenceSettingsValidationRule>()
                 .InstancePerDependency();
 
@@ -169,7 +169,7 @@ namespace Octopus.Core.Persistence.Git
 
             // Provider-specific link providers are collected by the same assembly scan and, going
             // by its dependencies, are consumed as a set through GitLinkProvider.
-            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypesInThisRepository.Where(t => t.Assembly == ThisAssembly && t.IsAssignableTo<IProviderSpecificGitLinkProvider>()))
+            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypesInThisRepository.Where(t => t.Assembly == ThisAssembly && t.IsAssignableTo<IProviderSpecificGitLinkProvider>()).ToArray())
                 .As<IProviderSpecificGitLinkProvider>()
                 .InstancePerLifetimeScope();
             builder.RegisterType<GitLinkProvider>()

@@ -2,6 +2,7 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Persistence.Database.Deletion;
 using Octopus.Core.Security.Restrictions;
+using Octopus.Data.Model;
 
 namespace Octopus.Core.Persistence.Database.Indexes.Relationships
 {
