@@ -20,7 +20,7 @@ namespace Octopus.Core.Git.Schema
 
             // Every non-nested concrete step in the steps assembly is registered. Nested types are
             // left out so helper classes inside steps are not picked up as steps.
-            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.Assembly == typeof(IMigrationStep).Assembly && t.IsAssignableTo<IMigrationStep>() && !t.IsNested)
+            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.Assembly == typeof(IMigrationStep).Assembly && t.IsAssignableTo<IMigrationStep>() && !t.IsNested).ToArray()
             ).As<IMigrationStep>();
         }
     }

@@ -42,6 +42,7 @@ namespace Octopus.Core.Git.Schema
             bool newProject,
             CancellationToken cancellationToken)
         {
+            MigrationContext context;
             // This is a local function so it can use context, which is declared further down. It
             // must not be called before that assignment.
             async Task MigrateInternal(MigrationManifestEntry entry, bool incrementVersion = true)
@@ -88,7 +89,7 @@ namespace Octopus.Core.Git.Schema
             var originalVersion = await gitSchemaVersion.LoadSchemaVersions(projectId, fileSystemOperation, cancellationToken);
             var version = await gitSchemaVersion.LoadSchemaVersions(projectId, fileSystemOperation, cancellationToken);
 
-            var context = new MigrationContext(newProject,
+            context = new MigrationContext(newProject,
                 projectId,
                 spaceId,
                 persistenceSettings,

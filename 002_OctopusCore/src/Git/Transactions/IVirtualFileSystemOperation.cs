@@ -23,8 +23,8 @@ namespace Octopus.Core.Git.Transactions
         /// </summary>
         bool HasChanges();
         (
-            (string fileName, string fileContent)[] writes,
-            string[] deletes
+            (string Path, string Data)[] modified,
+            string[] removed
         ) GetChanges();
     }
 }

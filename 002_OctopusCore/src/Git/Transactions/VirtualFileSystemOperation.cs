@@ -147,8 +147,8 @@ public class VirtualFileSystemOperation : IVirtualFileSystemOperation, IReadWrit
     }
 
     public (
-        (string fileName, string fileContent)[] writes,
-        string[] deletes
+        (string Path, string Data)[] modified,
+        string[] removed
     ) GetChanges()
     {
         var modified = modifiedFiles.Select(pair => (pair.Key, pair.Value)).ToArray();

@@ -7,7 +7,7 @@ namespace Octopus.Core.Git.Schema.Exceptions
         /// <summary>
         /// The messages are passed through unchanged to GitException.
         /// </summary>
-        public GitSchemaException(params string[] messages) : base(messages)
+        public GitSchemaException(params string[] messages) : base(string.Join(Environment.NewLine, messages))
         {
         }
     }

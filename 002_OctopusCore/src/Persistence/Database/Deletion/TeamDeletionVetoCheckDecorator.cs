@@ -18,7 +18,7 @@ namespace Octopus.Core.Persistence.Database.Deletion
         {
             // The built-in check runs before the wrapped check, so built-in teams fail fast with
             // this message.
-            if (!model.CanBeDeleted) throw new CannotDeleteReferencedResourceException("The built-in teams cannot be deleted.");
+            if (!model.CanBeDeleted) throw new CannotDeleteReferencedResourceException(new[] { "The built-in teams cannot be deleted." });
             await deletionVeto.EnsureCanBeDeleted(model, cancellationToken);
         }
     }

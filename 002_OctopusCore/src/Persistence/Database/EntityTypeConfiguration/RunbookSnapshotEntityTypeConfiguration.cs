@@ -27,7 +27,7 @@ namespace Octopus.Core.Persistence.Database.EntityTypeConfiguration
                 .HasConversion<RunbookProcessIdentifierValueConverter>();
             // DataVersion is a row version but is explicitly not used as a concurrency token, so
             // concurrent updates overwrite each other.
-            builder.Property(r => r.DataVersion).IsRowVersion().IsConcurrencyToken(value: false);
+            builder.Property(r => r.DataVersion).IsRowVersion().IsConcurrencyToken(concurrencyToken: false);
 
             // Mapped by column name because the Json property is not public; the comparer lets EF
             // Core track changes inside the object.

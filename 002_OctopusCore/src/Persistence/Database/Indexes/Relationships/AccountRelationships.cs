@@ -22,13 +22,13 @@ namespace Octopus.Core.Persistence.Database.Indexes.Relationships
             // needs.
             relationships
                 .AddRelationshipsUsingRelatedDocumentTableWithProjection<SpaceAccount, DeploymentTarget, string, DeploymentTargetUsage>(
-                    RelationshipIdentifier.AccountDependantDeploymentTargets,
+                    RelationshipIdentifier.DeploymentTargetToAccount,
                     target => new DeploymentTargetUsage()
                     {
                         Id = target.Id, Name = target.Name
                     })
                 .AddRelationshipsUsingRelatedDocumentTableWithProjection<SpaceAccount, Worker, string, WorkerUsage>(
-                    RelationshipIdentifier.AccountDependantWorkers,
+                    RelationshipIdentifier.WorkerToAccount,
                     worker => new WorkerUsage()
                     {
                         Id = worker.Id, Name = worker.Name

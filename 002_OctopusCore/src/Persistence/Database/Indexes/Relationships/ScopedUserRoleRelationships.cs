@@ -11,11 +11,11 @@ namespace Octopus.Core.Persistence.Database.Indexes.Relationships
             // A scoped role can be reached from both its user role and its team, so it is
             // registered as dependent on each.
             relationships.AddRelationship<UserRole, ScopedUserRole>(RelationshipIdentifier.UserRoleToScopedUserRole,
-                userRole => q => q.Where(usr => usr.UserRoleId == userRole.Id));
+                (userRole, q) => q.Where(usr => usr.UserRoleId == userRole.Id));
 
             // The same child type under a second parent; each registration has its own identifier.
             relationships.AddRelationship<Team, ScopedUserRole>(RelationshipIdentifier.TeamToScopedUserRole,
-                team => q => q.Where(usr => usr.TeamId == team.Id));
+                (team, q) => q.Where(usr => usr.TeamId == team.Id));
         }
     }
 }

@@ -11,14 +11,14 @@ namespace Octopus.Core.Persistence.Database.Indexes.Relationships
         public void ContributeRelationships(IHaveRelationships relationships)
         {
             relationships.AddRelationship<ServerTask, Artifact>(RelationshipIdentifier.ServerTaskToArtifact,
-                task => q => q.Where(a => a.ServerTaskId == task.Id));
+                (task, q) => q.Where(a => a.ServerTaskId == task.Id));
 
             // Interruptions link by TaskId rather than ServerTaskId, unlike artifacts above.
             relationships.AddRelationship<ServerTask, Interruption>(RelationshipIdentifier.InterruptionToTask,
-                task => q => q.Where(i => i.TaskId == task.Id));
+                (task, q) => q.Where(i => i.TaskId == task.Id));
 
             relationships.AddRelationship<ServerTask, Octopus.Core.Model.ServerTaskApproval.ServerTaskApproval, ServerTaskApprovalId>(RelationshipIdentifier.ServerTaskToServerTaskApproval,
-                task => q => q.Where(s => s.ServerTaskId == task.Id.ToServerTaskId()));
+                (task, q) => q.Where(s => s.ServerTaskId == task.Id.ToServerTaskId()));
         }
     }
 }
