@@ -5,6 +5,7 @@ using Octopus.Core.Serialization;
 using Octopus.Core.UpgradeScripts.Helpers;
 using DbUp.Engine.Output;
 using CalvaDor.MessageContracts.Features.Tenants;
+using Octopus.Core.Model.Tenants;
 
 namespace Octopus.Core.UpgradeScripts
 {

@@ -87,7 +87,7 @@ public class Script0162MigrateTeamsToNewStructure : DbCommandUpgradeScript
 
     void UpdateTeam(string teamId, NewStyleJson json, Func<IDbCommand> commandFactory)
     {
-        ScriptQueryHelpers.UpdateJson(commandFactory, "Team", teamId, JsonConvert.SerializeObject(json, jsonSettings));
+        QueryHelperExtensionMethods.UpdateJson(commandFactory, "Team", teamId, JsonConvert.SerializeObject(json, jsonSettings));
     }
 
     public static OldTeam CreateOldTeam(string id,

@@ -106,7 +106,7 @@ public class Script0168MigrateConfigurationToFeed : DbCommandUpgradeScript
                 {
                     IsCommunityActionTemplatesEnabled = oldFeaturesConfiguration!.IsCommunityActionTemplatesEnabled
                 }, jsonSettings);
-            ScriptQueryHelpers.UpdateJson(commandFactory, "Configuration", "features", jsonToPersist);
+            QueryHelperExtensionMethods.UpdateJson(commandFactory, "Configuration", "features", jsonToPersist);
         }
 
         if (oldBuiltInRepositoryConfiguration == null)
@@ -129,7 +129,7 @@ public class Script0168MigrateConfigurationToFeed : DbCommandUpgradeScript
                     PackagesDirectory = oldBuiltInRepositoryConfiguration!.PackagesDirectory
                 }, jsonSettings);
 
-            ScriptQueryHelpers.UpdateJson(commandFactory, "Configuration", "builtinrepositoryconfigurations-single", jsonToPersist);
+            QueryHelperExtensionMethods.UpdateJson(commandFactory, "Configuration", "builtinrepositoryconfigurations-single", jsonToPersist);
         }
     }
 
