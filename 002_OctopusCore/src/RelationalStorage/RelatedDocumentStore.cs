@@ -14,7 +14,7 @@ namespace Octopus.Core.RelationalStorage
     /// </summary>
     public class RelatedDocumentStore : IRelatedDocumentStore
     {
-        public void PopulateRelatedDocuments<TDocument>(Nevermore.IRelationalTransaction transaction, TDocument instance)
+        public void PopulateRelatedDocuments<TDocument>(IRelationalTransaction transaction, TDocument instance)
             where TDocument : class, IId
         {
             // The exact runtime type is compared, so subclasses of Event or Deployment get no link
@@ -31,7 +31,7 @@ namespace Octopus.Core.RelationalStorage
             }
         }
 
-        void PopulateDeploymentRelatedMachines(Nevermore.IRelationalTransaction transaction,
+        void PopulateDeploymentRelatedMachines(IRelationalTransaction transaction,
             Deployment deployment)
         {
             // Every existing row for this deployment is deleted first, so the links always match
@@ -61,7 +61,7 @@ namespace Octopus.Core.RelationalStorage
             }
         }
 
-        void PopulateEventRelatedDocuments(Nevermore.IRelationalTransaction transaction,
+        void PopulateEventRelatedDocuments(IRelationalTransaction transaction,
             Event @event)
         {
             // Same delete-then-insert pattern as for deployments: an empty RelatedDocumentIds list

@@ -74,7 +74,7 @@ namespace Octopus.Core.UpgradeScripts
 
                 if (dirty)
                 {
-                    var newJson = JsonConvert.SerializeObject(parsed, jsonSettings);
+                    string newJson = JsonConvert.SerializeObject(parsed, jsonSettings);
                     using (var transaction = commandFactory())
                     {
                         transaction.CommandText = "UPDATE [dbo].[Deployment] SET JSON=@JSON WHERE Id=@Id;";

@@ -18,7 +18,7 @@ public class Script0237DynamicExtensions : DbCommandExecutorUpgradeScript
         log.LogInformation("Creating default dynamic extensions configuration");
 
         // enable feature check to enable dynamic extensions in the future
-        commandExecutor.ExecuteNonQuery("INSERT INTO dbo.Configuration (Id, JSON) VALUES (@id, @json)", new()
+        commandExecutor.ExecuteNonQuery("INSERT INTO dbo.Configuration (Id, JSON) VALUES (@id, @json)", new Dictionary<string, object>()
         {
             // since we are not using ConfigurationValues, we need to write the whole property explicitly
             ["id"] = "dynamic-extensions-checks",
@@ -26,7 +26,7 @@ public class Script0237DynamicExtensions : DbCommandExecutorUpgradeScript
         });
 
         // enable scripts configuration for future dynamic extensions
-        commandExecutor.ExecuteNonQuery("INSERT INTO dbo.Configuration (Id, JSON) VALUES (@id, '{}')", new()
+        commandExecutor.ExecuteNonQuery("INSERT INTO dbo.Configuration (Id, JSON) VALUES (@id, '{}')", new Dictionary<string, object>()
         {
             ["id"] = "dynamic-extensions-scripts"
         });

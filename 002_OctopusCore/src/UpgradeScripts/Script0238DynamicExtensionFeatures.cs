@@ -14,7 +14,7 @@ public class Script0238DynamicExtensionFeatures : DbCommandExecutorUpgradeScript
         log.LogInformation("Creating default dynamic extensions features");
 
         // enable dynamic extensions feature
-        commandExecutor.ExecuteNonQuery("INSERT INTO dbo.Configuration (Id, JSON) VALUES (@id, '{}')", new()
+        commandExecutor.ExecuteNonQuery("INSERT INTO dbo.Configuration (Id, JSON) VALUES (@id, '{}')", new Dictionary<string, object>()
         {
             ["id"] = "dynamic-extensions-features"
         });

@@ -46,7 +46,7 @@ public class Script0242SetDefaultHealthCheckIntervalTo1Day : DbCommandExecutorUp
             // The TimeSpan text format is days.hours:minutes:seconds, so "1.00:00:00" is one day.
             obj.MachineHealthCheckPolicy.HealthCheckInterval = "1.00:00:00";
 
-            var updatedJson = JsonConvert.SerializeObject(obj, jsonSettings);
+            string updatedJson = JsonConvert.SerializeObject(obj, jsonSettings);
             dbCommandExecutor.UpdateJson("MachinePolicy", policy.Id, updatedJson);
         }
     }
