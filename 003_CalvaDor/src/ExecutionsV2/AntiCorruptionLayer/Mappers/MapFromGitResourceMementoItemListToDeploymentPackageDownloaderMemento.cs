@@ -3,6 +3,7 @@ using System.Linq;
 using Octopus.Core.Packages;
 using CalvaDor.ExecutionsV2.Model.Planning;
 using Octopus.Core.Packages.DeploymentPackageDownloader;
+using StoredPackage = Octopus.Core.Packages.StoredPackage;
 
 namespace CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
 

@@ -34,6 +34,7 @@ using CalvaDor.Orchestration.Targets.Tasks;
 using Octopus.TinyTypes;
 using NServiceBus;
 using Octopus.Shared;
+using StoredPackage = Octopus.Core.Packages.StoredPackage;
 
 namespace CalvaDor.ExecutionsV2.Model.PackageAcquisition;
 

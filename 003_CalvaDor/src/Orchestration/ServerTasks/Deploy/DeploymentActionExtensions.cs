@@ -2,6 +2,7 @@ using System.Linq;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Variables;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
+using Octopus.Core.Features.ServerTasks;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy
 {
@@ -14,7 +15,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
         /// </summary>
         public static bool WillWholeStepOnlyRunOnAWorker(this DeploymentAction action, IImmutableVariableDictionary actionVariables, IActionHandlerRegistry deploymentActionRegistry)
         {
-            var handler = deploymentActionRegistry.GetHandler(action);
+            var handler = deploymentActionRegistry.GetHandler(action.ActionType, action.StepPackageVersion);
             return !(handler?.CanRunOnDeploymentTarget ?? true) ||
                    !actionVariables.GetStrings(Core.Variables.SpecialVariables.Action.TargetRoles).Any() ||
                    action.HasWorkerPoolSet ||

@@ -14,6 +14,7 @@ using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
 using Octopus.Shared.Util;
 using Octopus.Tentacle.Contracts;
 using Octopus.Variables;
+using StoredPackage = Octopus.Core.Packages.StoredPackage;
 
 namespace CalvaDor.Orchestration.Targets.Common;
 

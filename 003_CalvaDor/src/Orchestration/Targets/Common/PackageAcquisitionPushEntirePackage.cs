@@ -10,6 +10,7 @@ using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using Octopus.Shared.Util;
 using Serilog;
+using StoredPackage = Octopus.Core.Packages.StoredPackage;
 
 namespace CalvaDor.Orchestration.Targets.Common;
 

@@ -3,6 +3,7 @@ using Octopus.Core.Packages;
 using CalvaDor.ExecutionsV2.Model.Planning;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
+using StoredPackage = Octopus.Core.Packages.StoredPackage;
 
 
 namespace CalvaDor.Orchestration.Targets.Common

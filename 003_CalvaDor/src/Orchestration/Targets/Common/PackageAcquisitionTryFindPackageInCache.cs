@@ -3,6 +3,7 @@ using CalvaDor.ExecutionsV2.Model.Planning;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using Octopus.Shared.Util;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
+using StoredPackage = Octopus.Core.Packages.StoredPackage;
 
 
 namespace CalvaDor.Orchestration.Targets.Common

@@ -3,6 +3,7 @@ using CalvaDor.ExecutionsV2.Model.Planning;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using Octopus.Shared.Util;
+using StoredPackage = Octopus.Core.Packages.StoredPackage;
 
 
 namespace CalvaDor.Orchestration.Targets.Common

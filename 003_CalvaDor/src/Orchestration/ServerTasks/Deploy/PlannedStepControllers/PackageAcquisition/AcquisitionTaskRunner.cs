@@ -15,6 +15,7 @@ using CalvaDor.Orchestration.ServerTasks;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
 using CalvaDor.Orchestration.ServerTasks.Plumbing;
 using Serilog;
+using StoredPackage = Octopus.Core.Packages.StoredPackage;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers.PackageAcquisition
 {

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Octopus.Core.Packages;
 using CalvaDor.ExecutionsV2.Model.Planning;
+using StoredPackage = Octopus.Core.Packages.StoredPackage;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
 

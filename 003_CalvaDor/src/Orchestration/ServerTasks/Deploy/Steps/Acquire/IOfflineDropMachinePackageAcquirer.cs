@@ -5,6 +5,7 @@ using CalvaDor.Extensibility.HostServices.Diagnostics;
 using Octopus.Core.ExecutionsV2.Machines;
 using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Packages;
+using StagedPackage = Octopus.Core.Packages.StagedPackage;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire
 {

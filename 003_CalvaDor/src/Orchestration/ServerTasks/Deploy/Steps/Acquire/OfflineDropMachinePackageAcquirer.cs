@@ -11,6 +11,7 @@ using CalvaDor.ExecutionsV2.Model.Planning;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Orchestration.Targets.OfflineDrop;
 using Octopus.Shared.Util;
+using StagedPackage = Octopus.Core.Packages.StagedPackage;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
 

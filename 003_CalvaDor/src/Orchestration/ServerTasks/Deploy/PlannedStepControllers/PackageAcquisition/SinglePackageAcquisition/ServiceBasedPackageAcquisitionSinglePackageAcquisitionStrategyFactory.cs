@@ -17,6 +17,7 @@ using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts.Diagnostics;
 using Serilog;
+using StoredPackage = Octopus.Core.Packages.StoredPackage;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers.PackageAcquisition.SinglePackageAcquisition;
 
