@@ -14,7 +14,7 @@ using System.Threading.Tasks;
 using Octopus.Core.Configuration;
 using Octopus.Core.Security;
 using Octopus.Diagnostics;
-using CalvaDor.Orchestration.Targets.Scripting.LocalScriptRunner;
+using static CalvaDor.Orchestration.Targets.Scripting.LocalScriptRunner;
 using Octopus.Shared;
 using Octopus.Shared.Configuration;
 using Octopus.Shared.Configuration.Instances;

@@ -11,14 +11,12 @@ using Octopus.Core.Initialization;
 using Octopus.Core.Model.Configuration;
 using Octopus.Core.RelationalStorage;
 using CalvaDor.Configuration;
-using CalvaDor.Shared.Configuration;
-using CalvaDor.Shared.Configuration.Host;
+using Octopus.Shared.Configuration.Instances;
 using Octopus.Shared;
 using Octopus.Shared.Internals.Options;
 using Octopus.Shared.Security.Certificates;
 using Octopus.Shared.Startup;
 using Octopus.Shared.Util;
-using Octopus.Shared.Validation;
 using Serilog;
 
 namespace CalvaDor.Commands

@@ -15,16 +15,12 @@ using Octopus.Core.Threading;
 using Octopus.FeatureToggles;
 using CalvaDor.Configuration;
 using CalvaDor.MessageContracts;
-using CalvaDor.Shared.Configuration;
-using CalvaDor.Shared.Configuration.Host;
+using Octopus.Shared.Configuration.Instances;
 using Octopus.Shared;
-using Octopus.Shared.EncryptionKeys;
 using Octopus.Shared.Internals.Options;
-using Octopus.Shared.Messages;
 using Octopus.Shared.Security.Certificates;
 using Octopus.Shared.Startup;
 using Octopus.Shared.Util;
-using Octopus.Shared.Validation;
 using Serilog;
 
 namespace CalvaDor.Commands

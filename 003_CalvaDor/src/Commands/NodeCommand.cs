@@ -9,7 +9,7 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Initialization;
 using Octopus.Core.Model.Clustering;
-using Octopus.Core.Model.Enums.ServerTasks;
+using TaskState = Octopus.Core.Model.ServerTasks.ServerTaskState;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Persistence;

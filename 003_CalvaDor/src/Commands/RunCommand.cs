@@ -15,8 +15,6 @@ using Octopus.Diagnostics.OpenTelemetry;
 using Octopus.FeatureToggles;
 using CalvaDor.Diagnostics;
 using CalvaDor.Extensibility.HostServices.Web;
-using CalvaDor.Extensions;
-using CalvaDor.Web.Support;
 using Octopus.Shared;
 using Octopus.Shared.Configuration;
 using Octopus.Shared.Configuration.Instances;

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Octopus.Configuration;
 using Octopus.Core;
 using Octopus.Core.Configuration;
-using Octopus.Core.Crypto;
 using Octopus.Core.Model.Installation;
 using Octopus.Core.RelationalStorage;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Configuration;
