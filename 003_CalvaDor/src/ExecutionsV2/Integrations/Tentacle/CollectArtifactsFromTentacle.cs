@@ -20,6 +20,7 @@ using CalvaDor.MessageContracts.Features.Machines;
 using CalvaDor.Orchestration.Targets.Tentacles;
 using Octopus.Tentacle.Client;
 using Serilog;
+using ITentacleClientFactory = CalvaDor.ExecutionsV2.Integrations.Tentacle.Client.ITentacleClientFactory;
 
 namespace CalvaDor.ExecutionsV2.Integrations.Tentacle
 {

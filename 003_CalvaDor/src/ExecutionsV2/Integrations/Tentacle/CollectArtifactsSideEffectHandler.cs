@@ -18,6 +18,7 @@ using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TentacleArtifactCollecti
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.Orchestration.Targets.Tentacles;
 using Octopus.Tentacle.Client;
+using ITentacleClientFactory = CalvaDor.ExecutionsV2.Integrations.Tentacle.Client.ITentacleClientFactory;
 
 namespace CalvaDor.ExecutionsV2.Integrations.Tentacle;
 

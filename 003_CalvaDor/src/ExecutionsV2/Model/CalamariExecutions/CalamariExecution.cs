@@ -32,6 +32,7 @@ using CalvaDor.Orchestration.Targets.Scripting;
 using CalvaDor.Orchestration.Targets.Tasks;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using Octopus.Tentacle.Contracts;
+using ExecutionOutcome = CalvaDor.ExecutionsV2.Model.Executions.ExecutionOutcome;
 
 namespace CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 

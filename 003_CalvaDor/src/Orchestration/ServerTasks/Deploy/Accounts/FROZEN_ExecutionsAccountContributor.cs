@@ -32,6 +32,7 @@ using CalvaDor.Orchestration.ServerTasks;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 
 using Octopus.Variables;
+using ExecutionOutcome = CalvaDor.ExecutionsV2.Model.Executions.ExecutionOutcome;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Accounts
 {

@@ -29,6 +29,7 @@ using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.Orchestration.ServerTasks;
 using Octopus.TinyTypes;
 using Octopus.Variables;
+using ExecutionOutcome = CalvaDor.ExecutionsV2.Model.Executions.ExecutionOutcome;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Accounts;
 
