@@ -1,14 +1,10 @@
 using System;
-using Octopus.Core.Features.Processes.Steps;
 using Octopus.Core.Infrastructure;
-using Octopus.Core.Model.BetaFeatures;
-using Octopus.Core.Model.Deployments;
 using Octopus.Core.Model.Projects;
 using Octopus.Data.Model;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.HostServices;
 using CalvaDor.Infrastructure;
 using CalvaDor.Orchestration.Logging;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Package;
