@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Octopus.Core.Persistence.Database.ValueConverters;
-using Octopus.Data.Confidentiality;
 using Octopus.Data.Model;
 
 namespace Octopus.Core.Model.Insights

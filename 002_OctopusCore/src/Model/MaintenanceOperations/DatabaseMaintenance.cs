@@ -3,6 +3,7 @@ using Newtonsoft.Json;
 using NodaTime;
 using Octopus.Core.Features.MaintenanceOperations;
 using Octopus.Core.Features.MaintenanceOperations.MessageContracts;
+using DatabaseMaintenanceState = Octopus.Core.Features.MaintenanceOperations.DatabaseMaintenanceState;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.MaintenanceOperations.Cancellation;
 using Octopus.Core.Persistence.Auditing;

@@ -2,7 +2,6 @@ using System.ComponentModel.DataAnnotations.Schema;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Octopus.Core.Persistence;
-using Octopus.Data.Attributes;
 using Octopus.Data.Model;
 using Octopus.TinyTypes;
 

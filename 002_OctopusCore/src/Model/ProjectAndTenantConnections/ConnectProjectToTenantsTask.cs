@@ -6,6 +6,7 @@ using Octopus.Core.Model.Tenants;
 using Octopus.Data.Model;
 using Octopus.Data.Model.Cloning;
 using Octopus.CoreUtilities.Extensions;
+using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Extensions;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;

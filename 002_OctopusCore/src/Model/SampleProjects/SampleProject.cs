@@ -5,7 +5,6 @@ using Newtonsoft.Json;
 using Octopus.Core.Features.SampleProjects.MessageContracts;
 using Octopus.Core.Model.Projects;
 using Octopus.Data.Model;
-using Octopus.Data.Model.Versioned;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
 

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Raven.Imports.Newtonsoft.Json;
+using Newtonsoft.Json;
 
 namespace Octopus.Core.Model.Security
 {

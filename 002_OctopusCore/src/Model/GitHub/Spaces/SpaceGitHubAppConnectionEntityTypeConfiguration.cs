@@ -4,7 +4,6 @@ using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Octopus.Core.Model.Exceptions;
-using Octopus.Data.Sql.EntityFramework;
 using Octopus.Core.Features.GitHub.MessageContracts;
 using CalvaDor.MessageContracts.Features.Spaces;
 
@@ -21,8 +20,8 @@ public class SpaceGitHubAppConnection : GitHubAppConnection, IMayHaveSpace
     public SpaceGitHubAppConnection(
         GitHubAppConnectionId id,
         SpaceId spaceId,
-        Features.GitHub.MessageContracts.GitHubAppExternalConnectionId externalConnectionId,
-        Features.GitHub.MessageContracts.GitHubAppInstallationId installationId)
+        GitHubAppExternalConnectionId externalConnectionId,
+        GitHubAppInstallationId installationId)
         : base(id, externalConnectionId, installationId)
     {
         SpaceId = spaceId;

@@ -26,7 +26,7 @@ namespace Octopus.Core.Model.ProjectTemplates.Snapshot
         "ProjectTemplateVersionVersionUniquePerProjectTemplateSlug",
         "A project template with this version already exists. Please choose a new version.",
         nameof(Version),
-        $"{nameof(ProjectTemplateSnapshot.JsonColumn.ProjectTemplateSlug)}"
+        $"{nameof(ProjectTemplate)}{nameof(ProjectTemplateSnapshot.Slug)}"
     )]
     [CanBeInSystemPartition]
     public class ProjectTemplateVersion : Aggregate, IId<ProjectTemplateVersionId>, ICanBePersisted, IAmExcludedFromAuditFilterDocumentTypes

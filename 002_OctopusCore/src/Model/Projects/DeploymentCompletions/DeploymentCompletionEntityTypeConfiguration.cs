@@ -3,8 +3,6 @@ using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Octopus.Core.Infrastructure.DomainEvents;
 using Octopus.Core.Persistence;
 using Octopus.Core.Spaces;
-using Octopus.Data.Model.AutoMapper;
-using Octopus.Data.Storage.EntityFramework.DomainEvents;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.Spaces;
 

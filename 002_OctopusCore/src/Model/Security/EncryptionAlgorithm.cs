@@ -1,0 +1,9 @@
+namespace Octopus.Core.Model.Security
+{
+    public abstract class EncryptionAlgorithm
+    {
+        public abstract EncryptResult Encrypt(string plainText);
+
+        public abstract string Decrypt(byte[] cipherText, byte[] salt);
+    }
+}
