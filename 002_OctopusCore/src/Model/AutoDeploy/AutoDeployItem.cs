@@ -18,7 +18,7 @@ namespace Octopus.Core.Model.AutoDeploy
             DeploymentId = deploymentId;
             SpaceId = spaceId;
             Machines = new HashSet<AutoDeployMachine>();
-            ProjectTriggers = new HashSet<ProjectTrigger.ProjectTrigger>();
+            ProjectTriggers = new HashSet<Projects.ProjectTrigger.ProjectTrigger>();
         }
         
         public AutoDeployItem(string projectId, string environmentId, string tenantId, string releaseId, string deploymentId, string spaceId) :
@@ -31,7 +31,7 @@ namespace Octopus.Core.Model.AutoDeploy
         public string DeploymentId { get; }
         public string SpaceId { get; }
         public ISet<AutoDeployMachine> Machines { get; }
-        public ISet<ProjectTrigger.ProjectTrigger> ProjectTriggers { get; }
+        public ISet<Projects.ProjectTrigger.ProjectTrigger> ProjectTriggers { get; }
             
         /// <summary>
         /// Two items are equal when their runtime types match and their keys are equal; null equals

@@ -7,7 +7,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.ExecutionsV2;
 using Octopus.Core.Extensions;
-using Octopus.Core.Features.Leases;
 using Octopus.Core.Features.Licensing;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Machines.Workers;

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.RelationalStorage;
+using Nevermore.Mapping;
+using Octopus.Data.Model;
 
 namespace Octopus.Core.Model.Projects
 {

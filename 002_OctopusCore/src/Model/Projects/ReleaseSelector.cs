@@ -14,8 +14,6 @@ using Octopus.Core.Util;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Data.Model;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
-using CalvaDor.Extensibility.HostServices.Model.EnvironmentResources;
-using CalvaDor.Extensibility.HostServices.Model.Progression;
 using CalvaDor.Extensibility.HostServices.Model.Projects;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;

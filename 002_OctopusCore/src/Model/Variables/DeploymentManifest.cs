@@ -9,8 +9,9 @@ using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Resources;
 using Octopus.Core.Tasks;
 using Octopus.Core.Variables;
-using Octopus.Extensibility.Actions.ActionHandlers;
-using Octopus.Extensibility.Actions.Variables;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
+using Octopus.Variables;
 using Octostache;
 
 namespace Octopus.Core.Model.Variables

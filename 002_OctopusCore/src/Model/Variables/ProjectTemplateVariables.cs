@@ -7,9 +7,7 @@ using Octopus.Core.Serialization.ExportModel;
 using Octopus.Data.Model;
 using Octopus.Ocl.Converters;
 using CalvaDor.MessageContracts.Features.Projects;
-using CalvaDor.MessageContracts.Features.VariablesAudits;
 using Octopus.Variables;
-using Octopus.Variables.Converters;
 using ProjectTemplateAggregateRootId = CalvaDor.MessageContracts.Features.Projects.ProjectTemplateSlug;
 
 namespace Octopus.Core.Model.Variables;

@@ -2,7 +2,8 @@ using System;
 using System.Linq;
 using System.Security.Cryptography;
 using Octopus.Core.Variables;
-using Octopus.Extensibility.Actions.Variables;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
+using Octopus.Variables;
 using Octostache;
 
 namespace Octopus.Core.Model.Variables

@@ -10,7 +10,7 @@ using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Extensions;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
-using CalvaDor.MessageContracts.Features.TaskHistory;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Model.Projects.DeploymentManifestCleaner;
 

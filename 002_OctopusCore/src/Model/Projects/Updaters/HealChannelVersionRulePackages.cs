@@ -19,13 +19,13 @@ namespace Octopus.Core.Model.Projects.Updaters
         readonly IDocumentStore<Project, string> projectDocumentStore;
         readonly IDocumentStore<Channel, string> channelDocumentStore;
         readonly IChangesProvider changesProvider;
-        readonly Features.ProcessTemplates.IProcessTemplateStepExpander processTemplateStepExpander;
+        readonly Octopus.Core.Features.ProcessTemplates.IProcessTemplateStepExpander processTemplateStepExpander;
 
         public HealChannelVersionRulePackages(
             IDocumentStore<Project, string> projectDocumentStore,
             IDocumentStore<Channel, string> channelDocumentStore,
             IChangesProvider changesProvider,
-            Features.ProcessTemplates.IProcessTemplateStepExpander processTemplateStepExpander)
+            Octopus.Core.Features.ProcessTemplates.IProcessTemplateStepExpander processTemplateStepExpander)
         {
             this.projectDocumentStore = projectDocumentStore;
             this.channelDocumentStore = channelDocumentStore;

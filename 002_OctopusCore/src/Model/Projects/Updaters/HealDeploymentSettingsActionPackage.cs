@@ -21,13 +21,13 @@ namespace Octopus.Core.Model.Projects.Updaters
         readonly IDocumentStore<DeploymentSettings, DeploymentSettingsIdentifier> deploymentSettingsDocumentStore;
         private readonly IDocumentStore<DeploymentProcess, DeploymentProcessIdentifier> deploymentProcessDocumentStore;
         readonly IChangesProvider changesProvider;
-        private readonly Features.ProcessTemplates.IProcessTemplateStepExpander processTemplateStepExpander;
+        private readonly Octopus.Core.Features.ProcessTemplates.IProcessTemplateStepExpander processTemplateStepExpander;
 
         public HealDeploymentSettingsActionPackage(
             IDocumentStore<DeploymentSettings, DeploymentSettingsIdentifier> deploymentSettingsDocumentStore,
             IDocumentStore<DeploymentProcess, DeploymentProcessIdentifier> deploymentProcessDocumentStore,
             IChangesProvider changesProvider,
-            Features.ProcessTemplates.IProcessTemplateStepExpander processTemplateStepExpander)
+            Octopus.Core.Features.ProcessTemplates.IProcessTemplateStepExpander processTemplateStepExpander)
         {
             this.deploymentSettingsDocumentStore = deploymentSettingsDocumentStore;
             this.deploymentProcessDocumentStore = deploymentProcessDocumentStore;

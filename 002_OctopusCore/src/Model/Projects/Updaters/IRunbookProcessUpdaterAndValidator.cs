@@ -1,5 +1,6 @@
 using FluentValidation.Results;
 using Octopus.Core.Features.Runbooks.MessageContracts;
+using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookProcesses;
 
 namespace Octopus.Core.Model.Projects.Updaters;
 

@@ -5,6 +5,7 @@ using Newtonsoft.Json.Linq;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.DeploymentProcesses.Mappings;
 using Octopus.Core.Features.Runbooks.MessageContracts;
+using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookProcesses;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Model.Projects;
 using CalvaDor.Extensibility.HostServices.Model;

@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using FluentValidation.Results;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Runbooks.MessageContracts;
+using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookProcesses;
 using Octopus.Core.Model;
 using Octopus.Core.Model.ProcessTemplates;
 
