@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
 using System.Diagnostics.CodeAnalysis;
+using Octopus.Core.Git;
 using Octopus.Core.Model.Git;
 using Octopus.Core.Model.PlatformHub;
 using Octopus.Core.Persistence;

@@ -4,6 +4,7 @@ using Octopus.Core.Features.ProcessTemplates;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Machines.Workers;
 using Octopus.Core.Model.Projects;
+using Octopus.Core.Model.Tenants;
 using Octopus.Core.Model.WorkerPools;
 using Octopus.Core.Persistence;
 using CalvaDor.MessageContracts.Features.Spaces;

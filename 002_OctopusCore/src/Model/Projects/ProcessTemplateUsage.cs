@@ -17,7 +17,7 @@ namespace Octopus.Core.Model.Projects
     /// </summary>
     [GenerateIDeepCloneable]
     [GenerateIEquatable]
-    public partial class ProcessTemplateUsage : IProcessElement, ICanChangeSlug
+    public partial class ProcessTemplateUsage : IProcessElement, ICanChangeSlug, IHaveParameterValues
     {
         /// <summary>
         /// The slug is validated through ChangeSlug, so an invalid slug makes the constructor

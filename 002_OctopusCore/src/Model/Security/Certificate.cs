@@ -1,6 +1,6 @@
 using System;
 using System.Security.Cryptography.X509Certificates;
-using Octopus.Shared.Security;
+using Octopus.Shared.Security.Certificates;
 
 namespace Octopus.Core.Model.Security
 {

@@ -172,7 +172,7 @@ namespace Octopus.Core.Model.Subscriptions
 
             // Json is protected, so it is mapped by name. The comparer decides when EF Core treats
             // the column as changed.
-            builder.Property(nameof(Subscription.Json)).HasConversion(converter, jsonValueComparer);
+            builder.Property("Json").HasConversion(converter, jsonValueComparer);
         }
     }
 }

@@ -73,6 +73,9 @@ namespace Octopus.Core.Model.DeploymentFreezes.RecurringSchedules
             };
         }
 
+        public bool IsWithinSchedule(DateTimeOffset time, DateTimeOffset freezeStart, DateTimeOffset freezeEnd)
+            => GetCurrentScheduleDates(time, freezeStart, freezeEnd) != null;
+
         public (DateTimeOffset start, DateTimeOffset end)? GetUpcomingScheduleDates(DateTimeOffset time,
             DateTimeOffset freezeStart,
             DateTimeOffset freezeEnd)

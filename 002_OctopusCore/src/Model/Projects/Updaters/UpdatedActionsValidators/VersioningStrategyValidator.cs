@@ -29,7 +29,7 @@ internal class VersioningStrategyValidator : IResolvedUpdatedActionsValidator
     public List<ValidationFailure> Validate(ProjectReference projectReference, IReadOnlyList<DeploymentAction> originalActions, IReadOnlyList<DeploymentAction> newActions)
     {
         // This blocks on the async store call because the validator interface is synchronous.
-        var deploymentSettings = deploymentSettingsDocumentStore.GetAsync(projectReference.DeploymentSettingsId).AsSync();
+        var deploymentSettings = deploymentSettingsDocumentStore.GetAsync(projectReference.DeploymentSettingsId, CancellationToken.None).AsSync();
         var errors = new List<ValidationFailure>();
 
         if (!TryGetDeploymentActionPackage(deploymentSettings, out var donorPackage))
