@@ -1,5 +1,9 @@
 using System.Collections.Generic;
 using Octopus.Core.Model.Projects.ProjectTrigger;
+using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
+using CalvaDor.MessageContracts.Features.Projects;
+using CalvaDor.MessageContracts.Features.Spaces;
+using CalvaDor.MessageContracts.Features.Tenants;
 
 namespace Octopus.Core.Model.AutoDeploy
 {
@@ -22,7 +26,7 @@ namespace Octopus.Core.Model.AutoDeploy
         }
         
         public AutoDeployItem(string projectId, string environmentId, string tenantId, string releaseId, string deploymentId, string spaceId) :
-            this(new AutoDeployKey(projectId, environmentId, tenantId), releaseId, deploymentId, spaceId)
+            this(new AutoDeployKey(projectId.ToProjectId(), environmentId.ToDeploymentEnvironmentId(), tenantId.ToTenantId(), spaceId.ToSpaceId()), releaseId, deploymentId, spaceId)
         {
         }
         

@@ -20,6 +20,6 @@ public static class IGitCredentialRepositorySecuritySettingsExtensionMethods
 
         // One matching entry is enough; an enabled list that matches nothing refuses the
         // repository.
-        return storeCredential.UrlAllowListSettings.UrlAllowList.Any(u => RepositoryUrlMatcher.IsMatch(uri, u));
+        return storeCredential.UrlAllowListSettings.UrlAllowList.Any(u => RepositoryUrlMatcher.IsMatch(uri, new RepositoryUrlPattern(u)));
     }
 }

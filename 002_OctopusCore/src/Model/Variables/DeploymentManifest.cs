@@ -12,6 +12,7 @@ using Octopus.Core.Variables;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 using Octopus.Variables;
+using Octopus.Variables.Special;
 using Octostache;
 
 namespace Octopus.Core.Model.Variables

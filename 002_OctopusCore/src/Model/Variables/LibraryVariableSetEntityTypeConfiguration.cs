@@ -22,7 +22,7 @@ namespace Octopus.Core.Model.Variables
 
         public void Configure(EntityTypeBuilder<LibraryVariableSet> builder)
         {
-            builder.Property(nameof(LibraryVariableSet.Json))
+            builder.Property("Json")
                 .HasConversion(converter, jsonValueComparer);
             
             builder.Property(e => e.DataVersion)

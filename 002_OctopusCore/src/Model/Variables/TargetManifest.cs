@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using Octopus.Core.Variables;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 using Octopus.Variables;
+using Octopus.Variables.Special;
 using Octostache;
 
 namespace Octopus.Core.Model.Variables

@@ -124,7 +124,7 @@ namespace Octopus.Core.Model.ProjectTemplates.Snapshot
                 p => p.ProjectTemplate,
                 p =>
                 {
-                    p.Property(nameof(ProjectTemplateSnapshot.JsonColumn.Json))
+                    p.Property(ProjectTemplateSnapshot.JsonPropertyName)
                         .HasConversion(jsonConverter, jsonValueComparer);
                     p.OwnsOne(
                         s => s.Icon);
@@ -158,8 +158,7 @@ namespace Octopus.Core.Model.ProjectTemplates.Snapshot
                 .GroupBy(pt => pt.ProjectTemplate.Slug.Value)
                 .Select(g => g.OrderByDescending(x => x.PublishedDate).FirstOrDefault());
 
-            var results = await query
-                .ToListAsync(cancellationToken);
+            var results = await QueryableExtensionMethods.ToListAsync(query, cancellationToken);
 
             // FirstOrDefault in the grouped projection is typed as nullable, so nulls are filtered
             // out before returning.

@@ -1,5 +1,6 @@
 using Octopus.Core.Features.ScopedUserRoles.MessageContracts;
 using Octopus.Core.Infrastructure.DomainEvents;
+using Octopus.Core.Model.Permissions;
 using Octopus.Core.Model.Projects;
 using CalvaDor.MessageContracts;
 
