@@ -1,5 +1,9 @@
 using System.Collections.Generic;
 using Octopus.Core.Model.Projects.ProjectTrigger;
+using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
+using CalvaDor.MessageContracts.Features.Projects;
+using CalvaDor.MessageContracts.Features.Spaces;
+using CalvaDor.MessageContracts.Features.Tenants;
 
 namespace Octopus.Core.Model.AutoDeploy
 {
@@ -18,11 +22,11 @@ namespace Octopus.Core.Model.AutoDeploy
             DeploymentId = deploymentId;
             SpaceId = spaceId;
             Machines = new HashSet<AutoDeployMachine>();
-            ProjectTriggers = new HashSet<ProjectTrigger.ProjectTrigger>();
+            ProjectTriggers = new HashSet<Projects.ProjectTrigger.ProjectTrigger>();
         }
         
         public AutoDeployItem(string projectId, string environmentId, string tenantId, string releaseId, string deploymentId, string spaceId) :
-            this(new AutoDeployKey(projectId, environmentId, tenantId), releaseId, deploymentId, spaceId)
+            this(new AutoDeployKey(projectId.ToProjectId(), environmentId.ToDeploymentEnvironmentId(), tenantId.ToTenantId(), spaceId.ToSpaceId()), releaseId, deploymentId, spaceId)
         {
         }
         
@@ -31,7 +35,7 @@ namespace Octopus.Core.Model.AutoDeploy
         public string DeploymentId { get; }
         public string SpaceId { get; }
         public ISet<AutoDeployMachine> Machines { get; }
-        public ISet<ProjectTrigger.ProjectTrigger> ProjectTriggers { get; }
+        public ISet<Projects.ProjectTrigger.ProjectTrigger> ProjectTriggers { get; }
             
         /// <summary>
         /// Two items are equal when their runtime types match and their keys are equal; null equals
