@@ -2,7 +2,6 @@ using System;
 using Octopus.Core.Configuration;
 using CalvaDor.Extensibility.Authentication.HostServices;
 using CalvaDor.Extensibility.Extensions.Infrastructure;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Time;
 using Octopus.Versioning;
 
 namespace Octopus.Core.Authentication

@@ -407,7 +407,7 @@ public class BuiltInPackageRepository(IOctopusFileSystem fileSystem, IOctopusPat
         return Path.Combine(packagesDirectory.Value, spaceId.Value, "feeds-builtin");
     }
 
-    public async Task<(PackageDescription[] Packages, int TotalResults)> SearchPackages(string term, ILogger logger, CancellationToken cancellationToken, int skip = 0, int take = 30)
+    public async Task<(PackageDescription[] packageDescriptions, int totalResults)> SearchPackages(string term, ILogger logger, CancellationToken cancellationToken, int skip = 0, int take = 30)
     {
         var (packages, totalResults) = await GetPackagesContaining(term, cancellationToken, skip, take);
 
@@ -423,7 +423,7 @@ public class BuiltInPackageRepository(IOctopusFileSystem fileSystem, IOctopusPat
         return (descriptions, totalResults);
     }
 
-    public async Task<(PackageVersion[] Packages, int TotalResults)> ListVersions(
+    public async Task<(PackageVersion[] packageVersions, int totalResults)> ListVersions(
         string packageId,
         ILogger logger,
         PackageVersionSearchOptions searchOptions,
@@ -495,7 +495,7 @@ public class BuiltInPackageRepository(IOctopusFileSystem fileSystem, IOctopusPat
         return new BuiltInPackageIndex(queryExecutor).GetPackage(packageId, version);
     }
 
-    public async Task<(IndexedPackage[] Packages, int TotalResults)> GetVersions(string packageId, CancellationToken cancellationToken, int skip = 0, int take = 30, bool allowPreRelease = true)
+    public async Task<(IndexedPackage[] Packages, int TotalCount)> GetVersions(string packageId, CancellationToken cancellationToken, int skip = 0, int take = 30, bool allowPreRelease = true)
     {
         return await unitOfWorkExecutor.Execute(async (queryExecutor, ct) =>
         {
@@ -555,7 +555,7 @@ public class BuiltInPackageRepository(IOctopusFileSystem fileSystem, IOctopusPat
         }
     }
 
-    public async Task<(IndexedPackage[] Packages, int TotalResults)> GetPackagesContaining(string searchTerm, CancellationToken cancellationToken, int skip = 0, int take = 30, bool allowPreRelease = true, bool descriptionsOptional = false)
+    public async Task<(IndexedPackage[] Packages, int TotalCount)> GetPackagesContaining(string searchTerm, CancellationToken cancellationToken, int skip = 0, int take = 30, bool allowPreRelease = true, bool descriptionsOptional = false)
     {
         return await unitOfWorkExecutor.Execute(async (queryExecutor, innerCancellationToken) =>
         {

@@ -53,7 +53,7 @@ namespace Octopus.Core.BuiltInReleaseFeed
 
         public string GetDescription() => GetConfiguration().Name;
 
-        public async Task<(PackageDescription[] Descriptions, int TotalResults)> SearchPackages(string term,
+        public async Task<(PackageDescription[] packageDescriptions, int totalResults)> SearchPackages(string term,
             ILogger logger,
             CancellationToken cancellationToken,
             int skip = 0,
@@ -105,7 +105,7 @@ namespace Octopus.Core.BuiltInReleaseFeed
                 "SearchPackages");
         }
 
-        public async Task<(PackageVersion[] Packages, int TotalResults)> ListVersions(string packageId,
+        public async Task<(PackageVersion[] packageVersions, int totalResults)> ListVersions(string packageId,
             ILogger logger,
             PackageVersionSearchOptions searchOptions,
             CancellationToken cancellationToken,

@@ -17,7 +17,7 @@ namespace Octopus.Core.Packages
 
         static readonly IVersionRuleSpecification VersionRuleSpecificationStrategy = new VersionRuleSpecificationStrategy();
 
-        public bool SatisfiesVersion(Versioning.IVersion version)
+        public bool SatisfiesVersion(Octopus.Versioning.IVersion version)
         {
             // Pre-releases are allowed by default and are rejected only when this is explicitly
             // false.

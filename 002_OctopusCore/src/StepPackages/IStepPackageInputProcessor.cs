@@ -16,7 +16,7 @@ namespace Octopus.Core.StepPackages
         /// Yields each account type and id that the inputs reference for that target type and
         /// version.
         /// </summary>
-        IEnumerable<(string AccountType, string AccountId)> GetAccountIds(string deploymentTargetTypeId, string version, StepPackageInputs inputs);
+        IEnumerable<(string JsonPath, string AccountId)> GetAccountIds(string deploymentTargetTypeId, string version, StepPackageInputs inputs);
         void ProcessStepInputs(string stepId, string version, IImmutableVariableDictionary variables, Action<string, string, bool> setVariable, IPackageInformationRetriever packageInformationRetriever, ILog log);
         /// <summary>
         /// Account details come from the caller's callback, not a lookup here.

@@ -23,7 +23,7 @@ public static class UrlTemplate
 
     public static string ResolvePartial(string template, object parameters) => Expand(template, ParametersToDictionary(parameters), keepUnresolved: true);
 
-    public static IDictionary<string, object?> ParametersToDictionary(object? parameters)
+    public static IDictionary<string, object?> ParametersToDictionary(this object? parameters)
     {
         var result = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
         switch (parameters)

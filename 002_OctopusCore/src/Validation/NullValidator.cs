@@ -27,7 +27,7 @@ public class NullValidator : IValidator
         throw CreateUsageWarningException();
     }
 
-    public ValidationResult Validate(ValidationContext context)
+    public ValidationResult Validate(IValidationContext context)
     {
         throw CreateUsageWarningException();
     }
@@ -38,7 +38,7 @@ public class NullValidator : IValidator
         throw CreateUsageWarningException();
     }
 
-    public async Task<ValidationResult> ValidateAsync(ValidationContext context, CancellationToken cancellation = new())
+    public async Task<ValidationResult> ValidateAsync(IValidationContext context, CancellationToken cancellation = new())
     {
         throw CreateUsageWarningException();
     }

@@ -21,7 +21,7 @@ public class StepPackageEndpointValidator : AbstractValidator<StepPackageEndpoin
                 // Inputs.Value is set; otherwise this throws.
                 var validationMessages = await inputsValidator.Validate(endpoint!.DeploymentTargetTypeId, endpoint.StepPackageVersion, inputs.Value!, innerCancellationToken);
                 //The property name of the Inputs field will be different in the UI, so we use the parent context which is assumed to be the endpoint's property name
-                var inputsPropertyPath = StepPackageInputPath.CreateFromPath(context.ParentContext!.PropertyChain.BuildPropertyName(nameof(StepPackageEndpoint.Inputs)));
+                var inputsPropertyPath = StepPackageInputPath.CreateFromPath(((IValidationContext)context).ParentContext!.PropertyChain.BuildPropertyName(nameof(StepPackageEndpoint.Inputs)));
 
                 validationMessages.ForEach(validationError =>
                 {

@@ -30,7 +30,7 @@ public static class StepPackageInputsValidatorHelpers
                         // IsFromStepPackage is true.
                         var validationMessages = await inputsValidator.Validate(subject!.StepPackageId!, subject.StepPackageVersion!, inputs.Value!, innerCancellationToken);
                         //The property name of the Inputs field will be different in the UI, so we use the parent context which is assumed to be the endpoint's property name
-                        var inputsPropertyPath = StepPackageInputPath.CreateFromPath(context.ParentContext!.PropertyChain.BuildPropertyName(nameof(IMayBeFromAStepPackage.Inputs)));
+                        var inputsPropertyPath = StepPackageInputPath.CreateFromPath(((IValidationContext)context).ParentContext!.PropertyChain.BuildPropertyName(nameof(IMayBeFromAStepPackage.Inputs)));
 
                         validationMessages.ForEach(validationError =>
                         {

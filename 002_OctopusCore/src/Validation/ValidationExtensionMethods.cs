@@ -130,23 +130,23 @@ namespace Octopus.Core.Validation
             return ruleBuilder.Cascade(CascadeMode.Stop)
                 .NotNull()
                 .NotEmpty()
-                .SetValidator(new LengthValidator(1, maxLength))
+                .SetValidator(new LengthValidator<T>(1, maxLength))
                 .WithMessage("{PropertyName} must be a valid Id with no more than {MaxLength} characters.");
         }
 
         public static IRuleBuilderOptions<T, string> MustBeAValidId<T>(this IRuleBuilder<T, string> ruleBuilder, int maxLength = 50)
         {
             return ruleBuilder
-                    .SetValidator(new LengthValidator(1, maxLength))
+                    .SetValidator(new LengthValidator<T>(1, maxLength))
                     .WithMessage("{PropertyName} must be a valid Id with no more than {MaxLength} characters.");
         }
 
         public static IRuleBuilderOptions<T, IIdTinyType> MustBeAValidId<T>(this IRuleBuilder<T, IIdTinyType> ruleBuilder, int maxLength = 50)
         {
             return ruleBuilder
-                    .SetValidator(new NotNullValidator())
+                    .SetValidator(new NotNullValidator<T, IIdTinyType>())
                     .WithMessage("'{PropertyName}' must not be empty")
-                    .SetValidator(new LengthValidator(1, maxLength))
+                    .SetValidator(new IdLengthValidator<T, IIdTinyType>(1, maxLength))
                     .WithMessage("{PropertyName} must be a valid Id with no more than {MaxLength} characters.");
         }
 
@@ -154,9 +154,9 @@ namespace Octopus.Core.Validation
             where TId: IIdTinyType
         {
             return ruleBuilder
-                .SetValidator(new NotNullValidator())
+                .SetValidator(new NotNullValidator<T, TId>())
                 .WithMessage("'{PropertyName}' must not be empty")
-                .SetValidator(new LengthValidator(1, maxLength))
+                .SetValidator(new IdLengthValidator<T, TId>(1, maxLength))
                 .WithMessage("{PropertyName} must be a valid Id with no more than {MaxLength} characters.");
         }
         
@@ -181,7 +181,7 @@ namespace Octopus.Core.Validation
         public static IRuleBuilderOptions<T, string> MustBeAValidHostWithoutProtocolOrPort<T>(this IRuleBuilder<T, string> ruleBuilder)
         {
             return ruleBuilder
-                .SetValidator(new LengthValidator(1, 200)).WithMessage("{PropertyName} must be a valid host name up to {MaxLength} characters.")
+                .SetValidator(new LengthValidator<T>(1, 200)).WithMessage("{PropertyName} must be a valid host name up to {MaxLength} characters.")
                 .Must(v => v == null || !v.Contains("://")).WithMessage("{PropertyName} may not contain a protocol prefix (eg http://)")
                 .Must(v => v == null || !Regex.IsMatch(v, ":[0-9]+")).WithMessage("{PropertyName} may not contain a port number");
         }
@@ -390,7 +390,7 @@ namespace Octopus.Core.Validation
             // {InvalidIds}.
             ruleBuilder.Must((document, ids, context) =>
                         {
-                            var namedIds = ids.Select(id => new NamedId() { PropertyName = context.PropertyName, Id = id.Value }).ToList();
+                            var namedIds = ids.Select(id => new NamedId() { PropertyName = context.PropertyPath, Id = id.Value }).ToList();
                             var invalidIdErrors = existenceChecker.GetMissingIdErrors(spaceId, namedIds, namedId => namedId.Id);
                             if (invalidIdErrors.Any())
                             {

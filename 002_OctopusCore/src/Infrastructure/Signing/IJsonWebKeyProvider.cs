@@ -8,6 +8,6 @@ namespace Octopus.Core.Infrastructure.Signing
         /// <summary>
         /// Set includeExpiredKeys to false to get only the keys that have not expired.
         /// </summary>
-        IReadOnlyList<JsonWebKey> GetKeysForValidation(bool includeExpiredKeys);
+        IReadOnlyList<Microsoft.IdentityModel.Tokens.JsonWebKey> GetKeysForValidation(bool includeExpiredKeys);
     }
 }

@@ -14,5 +14,11 @@ namespace Octopus.Core.Infrastructure.Signing
         {
             return new PublicSigningKey(signingKey.Id.Value, signingKey.PublicKey.Value);
         }
+
+        /// <summary>A key counts as activated once an activation time is recorded on it.</summary>
+        public static bool IsActivated(this SigningKey signingKey) => signingKey.Activated.HasValue;
+
+        /// <summary>A key counts as expired once an expiry time is recorded on it.</summary>
+        public static bool IsExpired(this SigningKey signingKey) => signingKey.Expired.HasValue;
     }
 }

@@ -12,7 +12,6 @@ using Octopus.Core.Model.Signing.MessageContracts;
 using Octopus.Core.Persistence;
 using Octopus.Core.Threading;
 using Octopus.Diagnostics.OpenTelemetry;
-using Octopus.Versioning.Extensions;
 using Octopus.Versioning.Octopus;
 using Serilog;
 

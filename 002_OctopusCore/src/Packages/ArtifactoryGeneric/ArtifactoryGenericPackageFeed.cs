@@ -65,7 +65,7 @@ namespace Octopus.Core.Packages.ArtifactoryGeneric
 
         public Uri FeedUri => new Uri(feed.FeedUri);
 
-        public async Task<(PackageDescription[] collection, int totalResults)> SearchPackages(string term,
+        public async Task<(PackageDescription[] packageDescriptions, int totalResults)> SearchPackages(string term,
             ILogger logger,
             CancellationToken cancellationToken,
             int skip = 0,
@@ -88,7 +88,7 @@ namespace Octopus.Core.Packages.ArtifactoryGeneric
             return (results, numberOfResults);
         }
 
-        public async Task<(PackageVersion[] collection, int totalResults)> ListVersions(
+        public async Task<(PackageVersion[] packageVersions, int totalResults)> ListVersions(
             string packageId,
             ILogger logger,
             PackageVersionSearchOptions searchOptions,

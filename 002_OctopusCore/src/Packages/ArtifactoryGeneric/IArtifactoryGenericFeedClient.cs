@@ -25,7 +25,7 @@ namespace Octopus.Core.Packages.ArtifactoryGeneric
         /// Returns null when no download location is found, and is the only member here that
         /// accepts null credentials.
         /// </summary>
-        Task<(Uri DownloadUri, string FileName)?> GetDownloadPackagePath(Uri feedUri, string repository, string packageId, Func<ArtifactoryArtifact, Match> packageMatcher, ICredentials? credentials, CancellationToken cancellationToken);
+        Task<(Uri DownloadUri, string PackageExtension)?> GetDownloadPackagePath(Uri feedUri, string repository, string packageId, Func<ArtifactoryArtifact, Match> packageMatcher, ICredentials? credentials, CancellationToken cancellationToken);
         Task<ArtifactoryArtifact> GetPackageDetails(Uri feedUri, string repository, string packageId, Func<ArtifactoryArtifact, Match> packageMatcher, ICredentials credentials, CancellationToken cancellationToken);
         /// <summary>
         /// The caller owns the returned response and must dispose it once the package stream has

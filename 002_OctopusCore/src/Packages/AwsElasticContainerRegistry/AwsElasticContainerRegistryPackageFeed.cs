@@ -32,7 +32,7 @@ namespace Octopus.Core.Packages.AwsElasticContainerRegistry
             this.dockerClient = dockerClient;
         }
 
-        public async Task<(PackageDescription[] Items, int TotalResults)> SearchPackages(string term, ILogger logger, CancellationToken cancellationToken, int skip = 0, int take = 30)
+        public async Task<(PackageDescription[] packageDescriptions, int totalResults)> SearchPackages(string term, ILogger logger, CancellationToken cancellationToken, int skip = 0, int take = 30)
         {
             // When credentials cannot be obtained for a machine-credential feed, the search
             // returns no results with a total of zero.
@@ -61,7 +61,7 @@ namespace Octopus.Core.Packages.AwsElasticContainerRegistry
             return new DockerRegistryV2ImageFeed(dockerClient, dockerFeed);
         }
 
-        public async Task<(PackageVersion[] Items, int TotalResults)> ListVersions(string packageId, ILogger logger, PackageVersionSearchOptions searchOptions, CancellationToken cancellationToken, int skip = 0, int take = 30, bool includeReleaseNotes = false)
+        public async Task<(PackageVersion[] packageVersions, int totalResults)> ListVersions(string packageId, ILogger logger, PackageVersionSearchOptions searchOptions, CancellationToken cancellationToken, int skip = 0, int take = 30, bool includeReleaseNotes = false)
         {
             // If no feed is available, the result is an empty version list with a total of zero.
             var dockerFeedWithCredentials = TryGetDockerFeedWithCredentials(feed.UseMachineCredentials);

@@ -129,7 +129,7 @@ namespace Octopus.Core.Packages.Docker
             return await new DockerAdditionalVariablesContributor(client, taskLog).Contribute(feed, packageId, version, cancellationToken);
         }
 
-        public async Task<(PackageDescription[] Page, int TotalResults)> SearchPackages(string term, ILogger logger, CancellationToken cancellationToken, int skip = 0, int take = 30)
+        public async Task<(PackageDescription[] packageDescriptions, int totalResults)> SearchPackages(string term, ILogger logger, CancellationToken cancellationToken, int skip = 0, int take = 30)
         {
             var normalizedRepositorySearchTerm = term.ToLower().Trim();
 
@@ -147,7 +147,7 @@ namespace Octopus.Core.Packages.Docker
             return (repositories, repositories.Length);
         }
 
-        public async Task<(PackageVersion[] Page, int TotalResults)> ListVersions(string packageId, ILogger logger, PackageVersionSearchOptions searchOptions, CancellationToken cancellationToken, int skip = 0, int take = 30, bool includeReleaseNotes = false)
+        public async Task<(PackageVersion[] packageVersions, int totalResults)> ListVersions(string packageId, ILogger logger, PackageVersionSearchOptions searchOptions, CancellationToken cancellationToken, int skip = 0, int take = 30, bool includeReleaseNotes = false)
         {
             // n=1000 is the page size requested per call; GetAllPages gathers every page before
             // any sorting, so ordering is over all tags, not only the first page.

@@ -27,7 +27,7 @@ namespace Octopus.Core.Packages.Docker
         public bool SupportsDownloadOnAgent => dockerFeed.SupportsDownloadOnAgent;
         public Uri FeedUri => dockerFeed.FeedUri;
 
-        public async Task<(PackageDescription[] Page, int TotalResults)> SearchPackages(string term, ILogger logger, CancellationToken cancellationToken, int skip = 0, int take = 30)
+        public async Task<(PackageDescription[] packageDescriptions, int totalResults)> SearchPackages(string term, ILogger logger, CancellationToken cancellationToken, int skip = 0, int take = 30)
         {
             // Only a full name such as "owner/image" can be looked up, since search here is done
             // by listing that image's tags.
@@ -68,7 +68,7 @@ namespace Octopus.Core.Packages.Docker
         /// <summary>
         /// Every other member forwards unchanged to the wrapped feed.
         /// </summary>
-        public async Task<(PackageVersion[] Page, int TotalResults)> ListVersions(string packageId, ILogger logger, PackageVersionSearchOptions searchOptions, CancellationToken cancellationToken, int skip = 0, int take = 30, bool includeReleaseNotes = false)
+        public async Task<(PackageVersion[] packageVersions, int totalResults)> ListVersions(string packageId, ILogger logger, PackageVersionSearchOptions searchOptions, CancellationToken cancellationToken, int skip = 0, int take = 30, bool includeReleaseNotes = false)
         {
             return await dockerFeed.ListVersions(packageId, logger, searchOptions, cancellationToken, skip, take, includeReleaseNotes);
         }

@@ -11,7 +11,6 @@ using Google.Apis.Storage.v1.Data;
 using Google.Cloud.Storage.V1;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Diagnostics;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Variables;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using Octopus.Shared.Util;
 using Octopus.Versioning;
@@ -93,7 +92,7 @@ public class GcsStoragePackageFeed(
         }
     }
 
-    public async Task<(PackageDescription[], int TotalResults)> SearchPackages(string term, ILogger logger,
+    public async Task<(PackageDescription[] packageDescriptions, int totalResults)> SearchPackages(string term, ILogger logger,
                                                                                CancellationToken cancellationToken,
                                                                                int skip = 0, int take = 30)
     {
@@ -173,7 +172,7 @@ public class GcsStoragePackageFeed(
         return packages;
     }
 
-    public async Task<(PackageVersion[], int TotalResults)> ListVersions(string packageId, ILogger logger,
+    public async Task<(PackageVersion[] packageVersions, int totalResults)> ListVersions(string packageId, ILogger logger,
                                                                          PackageVersionSearchOptions searchOptions,
                                                                          CancellationToken cancellationToken,
                                                                          int skip = 0,

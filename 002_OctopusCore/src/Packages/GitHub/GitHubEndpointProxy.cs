@@ -327,14 +327,14 @@ namespace Octopus.Core.Packages.GitHub
         // Helper class, only exists to improve the ergonomics slightly for the callers of PageTagRequestsAsToken
         public class VersionToken
         {
-            public VersionToken(JToken token, Versioning.IVersion version)
+            public VersionToken(JToken token, Octopus.Versioning.IVersion version)
             {
                 Token = token;
                 Version = version;
             }
 
             public JToken Token { get; }
-            public Versioning.IVersion Version { get; }
+            public Octopus.Versioning.IVersion Version { get; }
         }
     }
 }

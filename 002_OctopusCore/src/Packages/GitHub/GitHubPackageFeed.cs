@@ -84,7 +84,7 @@ namespace Octopus.Core.Packages.GitHub
             return (packages, TotalResults: totalResults);
         }
 
-        public async Task<(PackageVersion[] versions, int totalResults)> ListVersions(string packageId, ILogger logger, PackageVersionSearchOptions searchOptions, CancellationToken cancellationToken,
+        public async Task<(PackageVersion[] packageVersions, int totalResults)> ListVersions(string packageId, ILogger logger, PackageVersionSearchOptions searchOptions, CancellationToken cancellationToken,
             int skip = 0, int take = 30, bool includeReleaseNotes = false)
         {
             using var activity = OpenTelemetry.ActivitySources.Default.StartActivity("GitHubPackageFeed.ListVersions");

@@ -45,7 +45,7 @@ namespace Octopus.Core.Packages.Helm
 
         public bool SupportsDownloadOnAgent => true;
 
-        public async Task<(PackageDescription[] packages, int itemsTotalCount)> SearchPackages(string term, ILogger logger, CancellationToken cancellationToken, int skip = 0, int take = 30)
+        public async Task<(PackageDescription[] packageDescriptions, int totalResults)> SearchPackages(string term, ILogger logger, CancellationToken cancellationToken, int skip = 0, int take = 30)
         {
             // An empty or null term matches every chart. Otherwise the term is a case-insensitive
             // prefix of the chart name.

@@ -70,7 +70,7 @@ namespace Octopus.Core.Packages.Maven
 
         public bool SupportsDownloadOnAgent => true;
 
-        public async Task<(PackageDescription[] packages, int totalResults)> SearchPackages(string term,
+        public async Task<(PackageDescription[] packageDescriptions, int totalResults)> SearchPackages(string term,
             ILogger logger,
             CancellationToken cancellationToken,
             int skip = 0,
@@ -114,7 +114,7 @@ namespace Octopus.Core.Packages.Maven
             return (result.ToArray(), result.Count);
         }
 
-        public async Task<(PackageVersion[] packages, int totalResults)> ListVersions(string packageId,
+        public async Task<(PackageVersion[] packageVersions, int totalResults)> ListVersions(string packageId,
             ILogger logger,
             PackageVersionSearchOptions searchOptions,
             CancellationToken cancellationToken,

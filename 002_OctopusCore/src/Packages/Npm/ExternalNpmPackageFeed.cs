@@ -72,7 +72,7 @@ namespace Octopus.Core.Packages.Npm
 
         public bool SupportsDownloadOnAgent => true;
 
-        public async Task<(PackageDescription[] Packages, int TotalResults)> SearchPackages(string term, ILogger logger, CancellationToken cancellationToken, int skip = 0, int take = 30)
+        public async Task<(PackageDescription[] packageDescriptions, int totalResults)> SearchPackages(string term, ILogger logger, CancellationToken cancellationToken, int skip = 0, int take = 30)
         {
             try
             {
@@ -132,7 +132,7 @@ namespace Octopus.Core.Packages.Npm
             }
         }
 
-        public async Task<(PackageVersion[] Versions, int TotalResults)> ListVersions(string packageId, ILogger logger, PackageVersionSearchOptions searchOptions, CancellationToken cancellationToken, int skip = 0, int take = 30, bool includeReleaseNotes = false)
+        public async Task<(PackageVersion[] packageVersions, int totalResults)> ListVersions(string packageId, ILogger logger, PackageVersionSearchOptions searchOptions, CancellationToken cancellationToken, int skip = 0, int take = 30, bool includeReleaseNotes = false)
         {
             if (string.IsNullOrWhiteSpace(packageId))
                 throw new InvalidOperationException("Package ID cannot be empty");

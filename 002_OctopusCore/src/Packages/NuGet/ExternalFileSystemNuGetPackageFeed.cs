@@ -107,7 +107,7 @@ namespace Octopus.Core.Packages.NuGet
             }).ToArray(), results.Count());
         }
 
-        public async Task<(PackageVersion[], int)> ListVersions(string packageId, Serilog.ILogger logger, PackageVersionSearchOptions searchOptions, CancellationToken cancellationToken, int skip = 0,
+        public async Task<(PackageVersion[] packageVersions, int totalResults)> ListVersions(string packageId, Serilog.ILogger logger, PackageVersionSearchOptions searchOptions, CancellationToken cancellationToken, int skip = 0,
             int take = 30, bool includeReleaseNotes = false)
         {
             await Task.CompletedTask;

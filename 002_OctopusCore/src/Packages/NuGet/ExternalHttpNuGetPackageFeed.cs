@@ -120,7 +120,7 @@ namespace Octopus.Core.Packages.NuGet
         /// skip is not passed on; the search always starts at zero, so TotalResults is the count of
         /// this page, not the feed-wide total.
         /// </summary>
-        public async Task<(PackageDescription[] Items, int TotalResults)> SearchPackages(string term, ILogger logger, CancellationToken cancellationToken, int skip = 0, int take = 30)
+        public async Task<(PackageDescription[] packageDescriptions, int totalResults)> SearchPackages(string term, ILogger logger, CancellationToken cancellationToken, int skip = 0, int take = 30)
         {
             var results = await SearchForPackagesNamedLike(term, take, cancellationToken);
 
@@ -144,7 +144,7 @@ namespace Octopus.Core.Packages.NuGet
         /// Every version is fetched before filtering and paging, so skip and take only trim the
         /// in-memory list and cost grows with the package's version count.
         /// </summary>
-        public async Task<(PackageVersion[] Items, int TotalResults)> ListVersions(
+        public async Task<(PackageVersion[] packageVersions, int totalResults)> ListVersions(
             string packageId,
             ILogger logger,
             PackageVersionSearchOptions searchOptions,

@@ -18,7 +18,7 @@ public interface IOciRegistryClient
     /// <summary>
     /// The extension and digest returned here are the values DownloadPackage expects as input.
     /// </summary>
-    Task<(string Extension, string Digest)> GetPackageDetails(Uri url, string packageId, IVersion version, ICredentials? credentials, CancellationToken cancellationToken);
+    Task<(string? Digest, string Extension)> GetPackageDetails(Uri url, string packageId, IVersion version, ICredentials? credentials, CancellationToken cancellationToken);
     /// <summary>
     /// Returns a string, presumably the path of the downloaded file inside the directory.
     /// </summary>

@@ -80,7 +80,7 @@ namespace Octopus.Core.Packages.S3
             };
         }
 
-        public async Task<(PackageDescription[] Packages, int TotalResults)> SearchPackages(string term,
+        public async Task<(PackageDescription[] packageDescriptions, int totalResults)> SearchPackages(string term,
             ILogger logger,
             CancellationToken cancellationToken,
             int skip = 0,
@@ -169,7 +169,7 @@ namespace Octopus.Core.Packages.S3
 
         }
 
-        public async Task<(PackageVersion[] Packages, int TotalResults)> ListVersions(string packageId,
+        public async Task<(PackageVersion[] packageVersions, int totalResults)> ListVersions(string packageId,
             ILogger logger,
             PackageVersionSearchOptions searchOptions,
             CancellationToken cancellationToken,

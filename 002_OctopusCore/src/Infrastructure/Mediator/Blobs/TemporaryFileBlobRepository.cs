@@ -24,7 +24,7 @@ public class TemporaryFileBlobRepository : IBlobRepository
     }
 
 
-    public async Task<(Stream stream, BlobId id)> Create(CancellationToken cancellationToken)
+    public async Task<(Stream Stream, BlobId Id)> Create(CancellationToken cancellationToken)
     {
         await Task.CompletedTask;
         // The GUID makes each name unique within the shared temp folder; the prefix marks these
