@@ -66,5 +66,13 @@ namespace Octopus.Core.Packages.Maven
         /// whatever IVersion type was passed in.
         /// </summary>
         public bool IsReleaseVersion() => !new MavenVersionParser().Parse(Version.ToString()).IsPrerelease;
+
+        /// <summary>
+        /// A version listed by a feed carries no package content, so it has no size or hash; as
+        /// with the other listed packages, asking for them is a mistake.
+        /// </summary>
+        public long GetSize() => throw new InvalidOperationException("A Maven package listed by a feed holds no content to measure.");
+
+        public string CalculateHash() => throw new InvalidOperationException("A Maven package listed by a feed holds no content to hash.");
     }
 }

@@ -55,7 +55,7 @@ namespace Octopus.Core.Packages.NuGet
             {
             }
 
-            public override string GetInstallPath(PackageIdentity packageIdentity)
+            public override string GetInstallPath(global::NuGet.Packaging.Core.PackageIdentity packageIdentity)
             {
                 return Root;
             }
