@@ -14,14 +14,14 @@ public static class UrlTemplate
 {
     const string Reserved = ":/?#[]@!$&'()*+,;=";
 
-    public static string Resolve(string template, object parameters) => Expand(template, ParametersToDictionary(parameters), keepUnresolved: false);
+    public static string Resolve(this string template, object parameters) => Expand(template, ParametersToDictionary(parameters), keepUnresolved: false);
 
     /// <summary>
     /// With <paramref name="keepUnresolved"/> set, expressions nothing fills are kept, as ResolvePartial does.
     /// </summary>
-    public static string Resolve(string template, object parameters, bool keepUnresolved) => Expand(template, ParametersToDictionary(parameters), keepUnresolved);
+    public static string Resolve(this string template, object parameters, bool keepUnresolved) => Expand(template, ParametersToDictionary(parameters), keepUnresolved);
 
-    public static string ResolvePartial(string template, object parameters) => Expand(template, ParametersToDictionary(parameters), keepUnresolved: true);
+    public static string ResolvePartial(this string template, object parameters) => Expand(template, ParametersToDictionary(parameters), keepUnresolved: true);
 
     public static IDictionary<string, object?> ParametersToDictionary(this object? parameters)
     {

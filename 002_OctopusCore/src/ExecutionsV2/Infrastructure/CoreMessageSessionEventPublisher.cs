@@ -17,7 +17,7 @@ namespace Octopus.Core.ExecutionsV2.Infrastructure
             this.coreMessageSession = coreMessageSession;
         }
 
-        public async Task Publish(IEvent fact, PublishOptions options, CancellationToken cancellationToken)
+        public async Task Publish(CalvaDor.MessageContracts.IEvent fact, PublishOptions options, CancellationToken cancellationToken)
         {
             await coreMessageSession.Publish(fact, options, cancellationToken);
         }

@@ -28,7 +28,7 @@ namespace Octopus.Core.ExecutionsV2.Infrastructure
             this.coreMessageSession = coreMessageSession;
         }
 
-        public async Task Publish(IEvent fact, CancellationToken cancellationToken)
+        public async Task Publish(CalvaDor.MessageContracts.IEvent fact, CancellationToken cancellationToken)
         {
             // Fetched before building the sender so a missing transaction fails before the session
             // is touched.

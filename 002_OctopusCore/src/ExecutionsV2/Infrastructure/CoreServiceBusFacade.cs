@@ -21,7 +21,7 @@ namespace Octopus.Core.ExecutionsV2.Infrastructure
             isActive = serviceBusIsActive.Value;
         }
 
-        public Task Publish(IEvent fact, CancellationToken cancellationToken)
+        public Task Publish(CalvaDor.MessageContracts.IEvent fact, CancellationToken cancellationToken)
         {
             return isActive
                 ? coreServiceBus.Publish(fact, cancellationToken)

@@ -10,7 +10,7 @@ namespace Octopus.Core.ExecutionsV2.Infrastructure;
 /// </summary>
 public class NoOpCoreServiceBus : ICoreServiceBus
 {
-    public async Task Publish(IEvent fact, CancellationToken cancellationToken)
+    public async Task Publish(CalvaDor.MessageContracts.IEvent fact, CancellationToken cancellationToken)
     {
         await Task.CompletedTask;
     }

@@ -13,7 +13,6 @@ using CalvaDor.MessageContracts.Features.TagSets;
 using CalvaDor.Web.Mapping;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.DeploymentProcesses.Mappings;
-using Octopus.Core.Features.Mapping;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Model.Feeds;
 using Octopus.Core.Model.Projects;

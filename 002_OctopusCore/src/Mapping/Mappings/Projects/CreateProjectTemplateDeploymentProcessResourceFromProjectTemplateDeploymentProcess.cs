@@ -3,6 +3,7 @@ using System.Linq;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Web.Mapping;
 using Octopus.Core.Extensions;
+using Octopus.Core.Mapping.Mappings.DeploymentProcessMappings;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.ProjectTemplates;
 using Octopus.Core.Resources.ProjectTemplates;

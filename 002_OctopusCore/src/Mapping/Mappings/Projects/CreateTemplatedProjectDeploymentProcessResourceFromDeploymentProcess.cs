@@ -3,6 +3,7 @@ using Octopus.CoreUtilities.Extensions;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects;
 using Octopus.Core.Extensions;
+using Octopus.Core.Mapping.Mappings.DeploymentProcessMappings;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Resources.ProjectTemplates.TemplatedProjects;
 using Octopus.Core.Routes;

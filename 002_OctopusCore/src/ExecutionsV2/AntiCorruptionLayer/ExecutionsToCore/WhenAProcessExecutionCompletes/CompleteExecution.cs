@@ -11,7 +11,6 @@ using Octopus.Core.Model.ServerTaskProcessExecutions;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Documents;
 using Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestrictions;
-using Octopus.Core.ExecutionsV2.AntiCorruptionLayer.ExecutionsToCore.ServiceBus;
 using MapFromExecutionPlanLogContextDtoToExecutionPlanLogContext = Octopus.Core.ExecutionsV2.AntiCorruptionLayer.Mappers.MapFromExecutionPlanLogContextDtoToExecutionPlanLogContext;
 using Octopus.Core.Infrastructure.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;

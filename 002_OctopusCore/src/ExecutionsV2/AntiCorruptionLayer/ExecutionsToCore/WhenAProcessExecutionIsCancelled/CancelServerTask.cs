@@ -6,7 +6,6 @@ using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Model.ServerTaskProcessExecutions;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Documents;
-using Octopus.Core.ExecutionsV2.AntiCorruptionLayer.ExecutionsToCore.ServiceBus;
 using Octopus.Core.Infrastructure.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using Serilog;

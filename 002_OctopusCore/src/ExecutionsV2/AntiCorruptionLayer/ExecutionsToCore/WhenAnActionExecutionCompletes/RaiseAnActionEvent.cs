@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using NServiceBus;
 using Octopus.Core.ExecutionsV2.ActionEvents;
-using Octopus.Core.ExecutionsV2.AntiCorruptionLayer.ExecutionsToCore.ServiceBus;
 using Octopus.Core.Infrastructure.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 
