@@ -11,7 +11,7 @@ public class EnvironmentVariableConfigurationModule : Module
         // Registers each non-abstract configuration type as itself and the interface, so both
         // resolve to one shared root-scope instance.
         builder
-            .RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.IsAssignableTo<IEnvironmentVariableConfiguration>()))
+            .RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.IsAssignableTo<IEnvironmentVariableConfiguration>()).ToArray())
             .AsSelf()
             .As<IEnvironmentVariableConfiguration>()
             .OnActivating(e =>

@@ -52,6 +52,23 @@ public abstract class ConfigurationDocumentStore<TDocument> : IConfigurationDocu
         => getter(await LoadRequiredAsync(cancellationToken));
 
     /// <summary>
+    /// Reads one property when the document is stored; returns false, with the default value,
+    /// when it is not.
+    /// </summary>
+    protected bool TryGetProperty<TProperty>(Func<TDocument, TProperty> getter, out TProperty value)
+    {
+        var document = GetConfiguration();
+        if (document is null)
+        {
+            value = default!;
+            return false;
+        }
+
+        value = getter(document);
+        return true;
+    }
+
+    /// <summary>
     /// Loads the document, lets <paramref name="callback"/> change it and stores it again.
     /// </summary>
     protected virtual void SetProperty(Action<TDocument> callback)
