@@ -32,7 +32,7 @@ namespace Octopus.Core.Features.ActionTemplates
         private readonly IMediator mediator;
 
         private readonly FluentValidation.IValidator<DeploymentAction> deploymentActionValidator;
-        private readonly IReadOnlyDocumentStore<DeploymentSettings, DeploymentSettingsIdentifier> deploymentSettingsDocumentStore;
+        private readonly IReadOnlyDocumentStore<Model.Projects.DeploymentSettings, DeploymentSettingsIdentifier> deploymentSettingsDocumentStore;
         private readonly IReadOnlyDocumentStore<Project, string> projectDocumentStore;
         private readonly IDocumentStore<DeploymentProcess, DeploymentProcessIdentifier> processStore;
         private readonly IDocumentStore<RunbookProcess, RunbookProcessIdentifier> runbookProcessDocumentStore;
@@ -45,7 +45,7 @@ namespace Octopus.Core.Features.ActionTemplates
         public ActionTemplateActionsUpdater(
             IMediator mediator,
             IValidator<DeploymentAction> deploymentActionValidator,
-            IReadOnlyDocumentStore<DeploymentSettings, DeploymentSettingsIdentifier> deploymentSettingsDocumentStore,
+            IReadOnlyDocumentStore<Model.Projects.DeploymentSettings, DeploymentSettingsIdentifier> deploymentSettingsDocumentStore,
             IReadOnlyDocumentStore<Project, string> projectDocumentStore,
             IReadOnlyDocumentStore<ActionTemplateVersion, string> actionTemplateVersionDocumentStore,
             IReadOnlyDocumentStore<Feed, string> feedDocumentStore,

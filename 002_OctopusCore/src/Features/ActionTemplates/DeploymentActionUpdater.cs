@@ -32,11 +32,11 @@ namespace Octopus.Core.Features.ActionTemplates
         public const string UsafeControlTypeConversionTemplate = "Unsafe conversion from '{0}' to '{1}'";
         public const string PropertyMightBeEmptyReason = "Empty value";
 
-        readonly IReadOnlyDocumentStore<DeploymentSettings, DeploymentSettingsIdentifier> deploymentSettingsDocumentStore;
+        readonly IReadOnlyDocumentStore<Model.Projects.DeploymentSettings, DeploymentSettingsIdentifier> deploymentSettingsDocumentStore;
         readonly IReadOnlyDocumentStore<Channel, string> channelDocumentStore;
         readonly IReadOnlyDocumentStore<Feed, string> feedDocumentStore;
 
-        public DeploymentActionUpdater(IReadOnlyDocumentStore<DeploymentSettings, DeploymentSettingsIdentifier> deploymentSettingsDocumentStore,
+        public DeploymentActionUpdater(IReadOnlyDocumentStore<Model.Projects.DeploymentSettings, DeploymentSettingsIdentifier> deploymentSettingsDocumentStore,
                                        IReadOnlyDocumentStore<Channel, string> channelDocumentStore,
                                        IReadOnlyDocumentStore<Feed, string> feedDocumentStore)
         {

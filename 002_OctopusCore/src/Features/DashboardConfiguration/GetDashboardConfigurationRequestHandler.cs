@@ -2,6 +2,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Features.DashboardConfiguration.MessageContracts;
 using Octopus.Core.Mapping.Mappings;
+using DashboardConfigurationMappings = Octopus.Core.Mapping.Mappings.DashboardConfigurationMappings;
 using Octopus.Core.Security;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Spaces;

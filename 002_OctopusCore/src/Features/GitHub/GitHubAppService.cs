@@ -19,6 +19,7 @@ using Octopus.Data.Model;
 using CalvaDor.MessageContracts.Features.Users;
 using Octopus.Time;
 using Serilog;
+using User = Octopus.Core.Model.Users.User;
 
 namespace Octopus.Core.Features.GitHub
 {

@@ -1,6 +1,5 @@
 using CalvaDor.MessageContracts;
 using Octopus.Core.Resources;
-using Optional = CalvaDor.MessageContracts.Base.Attributes.OptionalAttribute;
 using CalvaDor.MessageContracts.Features.Users;
 
 namespace Octopus.Core.Features.ApiKeys.MessageContracts

@@ -2,7 +2,6 @@ using System;
 using System.ComponentModel.DataAnnotations;
 using CalvaDor.MessageContracts;
 using Octopus.Core.Resources;
-using Optional = CalvaDor.MessageContracts.Base.Attributes.OptionalAttribute;
 using CalvaDor.MessageContracts.Features.Users;
 
 namespace Octopus.Core.Features.ApiKeys.MessageContracts

@@ -2,7 +2,6 @@ using System.ComponentModel.DataAnnotations;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Users;
 using Octopus.Core.Resources;
-using Optional = CalvaDor.MessageContracts.Base.Attributes.OptionalAttribute;
 
 namespace Octopus.Core.Features.ApiKeys.MessageContracts
 {

@@ -25,7 +25,6 @@ using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.TagSets;
 using CalvaDor.MessageContracts.Features.Tenants;
 using Octopus.Versioning.Octopus;
-using HashSetExtensionMethods = Octopus.Core.Extensions.HashSetExtensionMethods;
 using TagCanonicalIdExtensionMethods = CalvaDor.MessageContracts.Features.TagSets.TagCanonicalIdExtensionMethods;
 using TenantIdExtensionMethods = CalvaDor.MessageContracts.Features.Tenants.TenantIdExtensionMethods;
 using Serilog;

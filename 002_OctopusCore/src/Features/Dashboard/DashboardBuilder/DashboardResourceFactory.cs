@@ -23,6 +23,7 @@ using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
+using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.TagSets;
 using CalvaDor.MessageContracts.Features.Tenants;
 

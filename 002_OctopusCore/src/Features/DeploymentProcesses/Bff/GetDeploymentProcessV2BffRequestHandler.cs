@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Octopus.Core.Features.DeploymentProcesses.Bff.MessageContracts;
 using Octopus.Core.Git;
 using Octopus.Core.Mapping.Mappings;
+using DeploymentProcessMappings = Octopus.Core.Mapping.Mappings.DeploymentProcessMappings;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;

@@ -5,6 +5,7 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Features.DeploymentProcesses.Bff.MessageContracts;
 using Octopus.Core.Git;
 using Octopus.Core.Mapping.Mappings;
+using DeploymentProcessMappings = Octopus.Core.Mapping.Mappings.DeploymentProcessMappings;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Feeds;

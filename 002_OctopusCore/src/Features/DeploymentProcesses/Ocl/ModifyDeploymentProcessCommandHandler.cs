@@ -7,6 +7,7 @@ using Octopus.Core.Features.DeploymentProcesses.MessageContracts;
 using Octopus.Core.Features.DeploymentProcesses.Ocl.MessageContracts;
 using Octopus.Core.Git;
 using Octopus.Core.Mapping.Mappings;
+using DeploymentProcessMappings = Octopus.Core.Mapping.Mappings.DeploymentProcessMappings;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Feeds;
 using Octopus.Core.Model.Projects;

@@ -17,7 +17,7 @@ namespace Octopus.Core.Features.Feeds.Mapping
         /// Maps the built-in feed, including its retention settings, and adds push links that other
         /// feed types do not get.
         /// </summary>
-        public static BuiltInFeedResource ToBuiltInFeedResource(this BuiltInFeed source)
+        public static BuiltInFeedResource ToBuiltInFeedResource(this Octopus.Core.Model.Feeds.BuiltInFeed source)
         {
             var metadata = source.GetMetadata();
             

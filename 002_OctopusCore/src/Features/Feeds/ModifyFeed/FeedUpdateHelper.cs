@@ -195,7 +195,7 @@ namespace Octopus.Core.Features.Feeds.ModifyFeed
             }
         }
 
-        async Task MapBuiltInFeed(BuiltInFeedResource source, BuiltInFeed target, CancellationToken cancellationToken)
+        async Task MapBuiltInFeed(BuiltInFeedResource source, Octopus.Core.Model.Feeds.BuiltInFeed target, CancellationToken cancellationToken)
         {
             target.ChangeDeleteUnreleasedPackagesAfterDays(source.DeleteUnreleasedPackagesAfterDays);
             target.ChangeDeletePackagesAssociatedWithReleases(source.DeletePackagesAssociatedWithReleases);

@@ -3,6 +3,7 @@ using Octopus.Core.Features.Insights.Reports.MessageContracts;
 using Octopus.Core.Features.Licensing;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Mapping.Mappings;
+using InsightsReportMappings = Octopus.Core.Mapping.Mappings.InsightsReportMappings;
 using Octopus.Core.Model.Insights;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;

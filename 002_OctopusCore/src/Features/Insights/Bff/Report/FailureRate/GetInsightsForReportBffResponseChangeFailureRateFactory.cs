@@ -2,7 +2,6 @@ using System.Linq;
 using System.Collections.Generic;
 using Octopus.Core.Features.Insights.Bff.MessageContracts;
 using Octopus.Core.Features.Insights.Data;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Serialization;
 
 
 namespace Octopus.Core.Features.Insights.Bff.Report.FailureRate;
