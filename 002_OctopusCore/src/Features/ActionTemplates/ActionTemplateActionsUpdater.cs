@@ -18,9 +18,7 @@ using Octopus.CoreUtilities.Extensions;
 using Octopus.Git;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
-using CalvaDor.MessageContracts.Features.ActionTemplates;
 using CalvaDor.MessageContracts.Features.Projects;
-using CalvaDor.MessageContracts.Shared.Projects;
 using Octopus.Shared.Util;
 using Serilog;
 

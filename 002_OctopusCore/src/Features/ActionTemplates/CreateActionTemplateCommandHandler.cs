@@ -18,7 +18,6 @@ using Octopus.Core.Validation;
 using CalvaDor.Extensibility.HostServices.Model;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
-using CalvaDor.MessageContracts.Features.ActionTemplates;
 
 namespace Octopus.Core.Features.ActionTemplates;
 

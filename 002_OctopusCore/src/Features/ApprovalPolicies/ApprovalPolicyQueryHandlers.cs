@@ -14,6 +14,7 @@ using Octopus.Core.Model.ApprovalPolicy;
 using Octopus.Core.Persistence;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Extensibility.Mediator;
+using CalvaDor.MessageContracts;
 
 namespace Octopus.Core.Features.ApprovalPolicies
 {

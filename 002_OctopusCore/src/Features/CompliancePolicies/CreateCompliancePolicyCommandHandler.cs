@@ -13,8 +13,8 @@ namespace Octopus.Core.Features.CompliancePolicies;
 
 public class CreateCompliancePolicyCommandHandler :
     IHandleCommand<
-        Features.CompliancePolicies.MessageContracts.CreateCompliancePolicyCommand,
-        Features.CompliancePolicies.MessageContracts.CompliancePolicyResource>
+        MessageContracts.CreateCompliancePolicyCommand,
+        MessageContracts.CompliancePolicyResource>
 {
     readonly CompliancePoliciesLicenseChecker compliancePoliciesLicenseChecker;
     readonly IReadOnlyGitDocumentQuery<CompliancePolicy, CompliancePolicyIdentifier> compliancePolicyQuery;
@@ -38,8 +38,8 @@ public class CreateCompliancePolicyCommandHandler :
         this.compliancePolicyEngine = compliancePolicyEngine;
     }
 
-    public async Task<Features.CompliancePolicies.MessageContracts.CompliancePolicyResource> Handle(
-        Features.CompliancePolicies.MessageContracts.CreateCompliancePolicyCommand command,
+    public async Task<MessageContracts.CompliancePolicyResource> Handle(
+        MessageContracts.CreateCompliancePolicyCommand command,
         CancellationToken cancellationToken)
     {
         // Licence is checked first so an unlicensed caller never triggers Git resolution or reads.
@@ -78,7 +78,7 @@ public class CreateCompliancePolicyCommandHandler :
         return resolvedGitRef;
     }
     
-    async Task<CompliancePolicy> SaveCompliancePolicy(Features.CompliancePolicies.MessageContracts.CreateCompliancePolicyCommand command, CalvaDor.MessageContracts.Git.GitRef gitReference, CancellationToken cancellationToken)
+    async Task<CompliancePolicy> SaveCompliancePolicy(MessageContracts.CreateCompliancePolicyCommand command, CalvaDor.MessageContracts.Git.GitRef gitReference, CancellationToken cancellationToken)
     {
         var identifier = new CompliancePolicyIdentifier(gitReference, command.Slug);
         // Parse uses the invariant culture so the action text is matched the same way on every
@@ -114,7 +114,7 @@ public class CreateCompliancePolicyCommandHandler :
     /// Returns every slug rule that fails, so one response can report both a bad first character
     /// and bad characters elsewhere.
     /// </summary>
-    static List<ValidationFailure> ValidateSlugForPackageName(Features.CompliancePolicies.MessageContracts.CreateCompliancePolicyCommand command)
+    static List<ValidationFailure> ValidateSlugForPackageName(MessageContracts.CreateCompliancePolicyCommand command)
     {
         var failures = new List<ValidationFailure>();
 

@@ -107,7 +107,7 @@ namespace Octopus.Core.Features.DeploymentFreezes
         /// <summary>
         /// Only the name filter is applied, and it matches on part of the name.
         /// </summary>
-        public static IQueryable<DeploymentFreeze> FilterBy(this IQueryable<DeploymentFreeze> query, Features.DeploymentFreezes.Bff.MessageContracts.DeploymentFreezeOverviewFilter filter)
+        public static IQueryable<DeploymentFreeze> FilterBy(this IQueryable<DeploymentFreeze> query, Bff.MessageContracts.DeploymentFreezeOverviewFilter filter)
             => query.FilterByPartialName(filter.FilterByName);
     }
 }

@@ -40,7 +40,7 @@ namespace Octopus.Core.Features.Feeds.Mapping
                 AccessKey = source.AccessKey?.Trim(),
                 UseMachineCredentials = source.UseMachineCredentials,
                 OidcAuthentication = oidcDetails != null
-                    ? new Features.Feeds.MessageContracts.ModifyFeed.EcrOidcFeedAuthentication(oidcDetails.RoleArn)
+                    ? new MessageContracts.ModifyFeed.EcrOidcFeedAuthentication(oidcDetails.RoleArn)
                     {
                         SessionDuration = oidcDetails.SessionDuration,
                         Audience = oidcDetails.Audience,

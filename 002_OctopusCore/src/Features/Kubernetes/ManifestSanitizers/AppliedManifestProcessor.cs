@@ -2,6 +2,7 @@ using YamlDotNet.RepresentationModel;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Kubernetes;
+using KubernetesTinyTypes = CalvaDor.MessageContracts.Features.Kubernetes.KubernetesTinyTypes;
 using CalvaDor.MessageContracts.Features.Tenants;
 
 namespace Octopus.Core.Features.Kubernetes.ManifestSanitizers;
