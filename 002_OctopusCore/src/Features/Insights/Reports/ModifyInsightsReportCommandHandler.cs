@@ -7,7 +7,6 @@ using InsightsReportMappings = Octopus.Core.Mapping.Mappings.InsightsReportMappi
 using Octopus.Core.Model.Insights;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
-using CalvaDor.Extensibility.Extensions.Stores;
 using Octopus.Core.Extensions;
 using CalvaDor.MessageContracts;
 using FluentValidation;

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
+using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;
 
 namespace Octopus.Core.Features.Insights.MetricsSeries.MessageContracts
