@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Features.Accounts.MessageContracts;
+using Octopus.Core.Features.DeploymentTargets.View;
 using Octopus.Core.Features.RelatedDocuments;
 using Octopus.Core.Model.Accounts.Spaces;
 using Octopus.Core.Model.Machines.DeploymentTargets;

@@ -14,7 +14,6 @@ using Octopus.Core.Features.Tags;
 using Octopus.Core.Features.Tenants;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Environments;
-using Octopus.Core.Model.LoadBalancers;
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.Projects;

@@ -10,7 +10,7 @@ namespace Octopus.Core.Features.Environments
     using Core.Features.Summary;
     using Core.Mapping.Mappings;
     using Core.Mapping.Mappings.DeploymentEnvironmentMappings;
-    using Core.Mapping.Mappings.DeploymentTargets;
+    using Core.Mapping.Mappings.DeploymentTargetMappings;
     using Core.Model.Environments;
     using Core.Model.Machines.DeploymentTargets;
     using Core.Model.TagSets;
@@ -19,7 +19,7 @@ namespace Octopus.Core.Features.Environments
     using MessageContracts;
     using CalvaDor.Extensibility.Mediator;
     using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
-    using Sashimi.Server.Contracts;
+    using CalvaDor.Extensibility.Sashimi.Server.Contracts;
     using Tags;
     using TagSets;
     using Tenants;
