@@ -240,7 +240,7 @@ class GetTemplateRequestHandler : IHandleRequest<GetTemplateRequest, GetTemplate
     /// release, and false for a release with no library snapshots. Each LoadRequired fails if its
     /// document is missing, so a deleted library variable set stops the whole request.
     /// </summary>
-    bool HaveLibraryVariablesChanged(IEnumerable<LibraryVariableSetSnapshot> libraryVariableSetSnapshots)
+    bool HaveLibraryVariablesChanged(IEnumerable<Model.Projects.LibraryVariableSetSnapshot> libraryVariableSetSnapshots)
     {
         foreach (var libraryVariableSetSnapshot in libraryVariableSetSnapshots)
         {

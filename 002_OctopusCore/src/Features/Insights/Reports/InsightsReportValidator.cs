@@ -1,6 +1,5 @@
 using System.Linq;
 using FluentValidation;
-using Octopus.Core.Features.Projects.Permissions;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Insights;
 using Octopus.Core.Model.Projects;
