@@ -20,6 +20,7 @@ public static class ArgoCDConstants
         public const string Prefix = "argo.octopus.com/";
         public const string Project = Prefix + "project";
         public const string Environment = Prefix + "environment";
+        public const string Tenant = Prefix + "tenant";
 
         /// <summary>
         /// A project annotation counts whether it scopes the whole application
