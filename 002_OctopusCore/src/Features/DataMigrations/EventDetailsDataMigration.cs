@@ -44,7 +44,7 @@ public class EventDetailsDataMigration : ILongRunningDataMigration<EventDetailsD
         var startTimestamp = Stopwatch.GetTimestamp();
         // The end id is taken once on the first run, so events added later are outside the
         // migration.
-        if (state.Status == EventDetailsMigrationStatus.Awaiting)
+        if (state.Status == DataMigrationStatus.NotStarted)
         {
             state.EndEventId = await transaction.DbContext.Database.ExecuteScalarAsync<long>("SELECT MAX([AutoId]) FROM [dbo].[Event]", cancellationToken);
         }

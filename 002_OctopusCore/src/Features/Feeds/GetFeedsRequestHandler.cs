@@ -76,4 +76,9 @@ internal partial class GetFeedsRequestHandler : IHandleRequest<GetFeedsRequest, 
     /// Case-insensitive whole-name match.
     /// </summary>
     System.Linq.Expressions.Expression<Func<Model.Feeds.Feed, bool>> ExactNameFilter(string name) => feed => string.Equals(feed.Name, name, StringComparison.InvariantCultureIgnoreCase);
+
+    /// <summary>
+    /// Feeds whose id is one of those given.
+    /// </summary>
+    System.Linq.Expressions.Expression<Func<Model.Feeds.Feed, bool>> FeedIdsFilter(string[] ids) => feed => ids.Contains(feed.Id);
 }

@@ -30,7 +30,7 @@ namespace Octopus.Core.Features.LibraryVariableSets
             // inclusion; the string records the reason for the elevation.
             var specificProjects = (await store.AsUserWithAllPermissions("The library variable sets to be included with a templated project can't be script modules.")
                 .Query()
-                .Where(lvs => ids.Contains(lvs.Id) && lvs.ContentType == LibraryVariableSetContentType.ScriptModule)
+                .Where(lvs => ids.Contains(lvs.Id) && lvs.ContentType == Octopus.Core.Resources.VariableSetContentType.ScriptModule)
                 .ToListAsync(cancellationToken));
 
             if (specificProjects.Any())
