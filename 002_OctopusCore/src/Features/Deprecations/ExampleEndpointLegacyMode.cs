@@ -34,7 +34,7 @@ public class ExampleEndpointLegacyMode : RuntimeFeatureToggle
     {
         return await unitOfWorkExecutor.Execute<IDocumentStore<Model.Deprecations.DeprecationsConfiguration, string>, bool>(async (deprecationsDocumentStore, ct) =>
         {
-            return (await deprecationsDocumentStore.GetAsync(Model.Deprecations.DeprecationsConfiguration.SingletonId, ct)).ExampleEndpointLegacyMode;
+            return (await deprecationsDocumentStore.GetAsync(Model.Deprecations.DeprecationsConfiguration.SingletonId, ct)).ExampleEndpointLegacyMode.Enabled;
         }, cancellationToken, nameof(GetConfiguredValue));
     }
 

@@ -26,7 +26,7 @@ public class ScriptCSMigrationLegacyMode : RuntimeFeatureToggle
     {
         return await unitOfWorkExecutor.Execute<IReadOnlyDocumentStore<Model.Deprecations.DeprecationsConfiguration, string>, bool>(async (configStore, ct) =>
         {
-            return (await configStore.GetAsync(Model.Deprecations.DeprecationsConfiguration.SingletonId, ct)).ScriptCSMigrationLegacyMode;
+            return (await configStore.GetAsync(Model.Deprecations.DeprecationsConfiguration.SingletonId, ct)).ScriptCSLegacyMode.Enabled;
         }, cancellationToken, nameof(GetConfiguredValue));
     }
 

@@ -41,6 +41,6 @@ public class AzureCloudServiceLegacyMode : RuntimeFeatureToggle
     async Task<bool> GetConfiguredValue(CancellationToken cancellationToken)
     {
         var deprecations = await deprecationsConfigurationSource.GetDeprecationsConfiguration(cancellationToken);
-        return deprecations.AzureCloudServiceLegacyMode;
+        return deprecations.AzureCloudServiceLegacyMode.Enabled;
     }
 }

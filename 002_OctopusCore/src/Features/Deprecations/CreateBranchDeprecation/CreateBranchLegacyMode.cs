@@ -27,7 +27,7 @@ public class CreateBranchLegacyMode : RuntimeFeatureToggle
         return await unitOfWorkExecutor.Execute<IReadOnlyDocumentStore<Model.Deprecations.DeprecationsConfiguration, string>, bool>(async (configurationDocumentStore, ct) =>
         {
             var configuration = await configurationDocumentStore.GetAsync(Model.Deprecations.DeprecationsConfiguration.SingletonId, ct);
-            return configuration.CreateBranchLegacyMode;
+            return configuration.CreateBranchLegacyMode.Enabled;
         }, cancellationToken, nameof(GetConfiguredValue));
     }
 

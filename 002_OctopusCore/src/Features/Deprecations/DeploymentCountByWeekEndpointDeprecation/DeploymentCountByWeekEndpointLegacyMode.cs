@@ -31,7 +31,7 @@ public class DeploymentCountByWeekEndpointLegacyMode : RuntimeFeatureToggle
         return await unitOfWorkExecutor.Execute<IReadOnlyDocumentStore<Model.Deprecations.DeprecationsConfiguration, string>, bool>(async (configurationDocumentStore, ct) =>
         {
             var configuration = await configurationDocumentStore.GetAsync(Model.Deprecations.DeprecationsConfiguration.SingletonId, ct);
-            return configuration.DeploymentCountByWeekEndpointLegacyMode;
+            return configuration.DeploymentCountByWeekEndpointLegacyMode.Enabled;
         }, cancellationToken, nameof(GetConfiguredValue));
     }
 

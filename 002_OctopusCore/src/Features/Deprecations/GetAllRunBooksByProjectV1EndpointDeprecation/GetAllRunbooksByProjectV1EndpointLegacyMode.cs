@@ -29,7 +29,7 @@ public class GetAllRunbooksByProjectV1EndpointLegacyMode : RuntimeFeatureToggle
         return await unitOfWorkExecutor.Execute<IReadOnlyDocumentStore<Model.Deprecations.DeprecationsConfiguration, string>, bool>(async (configStore, ct) =>
         {
             var configuration = await configStore.GetAsync(Model.Deprecations.DeprecationsConfiguration.SingletonId, ct);
-            return configuration.GetAllRunbooksByProjectV1EndpointLegacyMode;
+            return configuration.GetAllRunbooksByProjectV1EndpointLegacyMode.Enabled;
         }, cancellationToken, nameof(GetConfiguredValue));
     }
 
