@@ -120,12 +120,14 @@ public abstract class PrefixedNumericStringTinyType : CaseInsensitiveStringTinyT
             : defaultValue;
 }
 
-/// <summary>Marks a tiny type that is the id of a document.</summary>
+/// <summary>Marks a tiny type that is the id of a document; its text is the id as written.</summary>
 public interface IIdTinyType
 {
+    string Value { get; }
 }
 
-/// <summary>Marks a tiny type that holds either a document's id or its name.</summary>
+/// <summary>Marks a tiny type that holds either a document's id or its name, as written.</summary>
 public interface IIdOrNameTinyType
 {
+    string Value { get; }
 }

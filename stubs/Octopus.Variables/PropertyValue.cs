@@ -7,10 +7,10 @@ namespace Octopus.Variables
     /// </summary>
     public class PropertyValue : IEquatable<PropertyValue>
     {
-        public PropertyValue(string? value, bool sensitive = false)
+        public PropertyValue(string? value, bool isSensitive = false)
         {
             Value = value ?? string.Empty;
-            IsSensitive = sensitive;
+            IsSensitive = isSensitive;
         }
 
         public string Value { get; }

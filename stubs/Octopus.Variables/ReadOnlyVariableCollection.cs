@@ -9,6 +9,9 @@ namespace Octopus.Variables
     {
         readonly VariableCollection variables;
 
+        /// <summary>A collection with no variables; being read-only, one instance serves every caller.</summary>
+        public static ReadOnlyVariableCollection Empty { get; } = new();
+
         public ReadOnlyVariableCollection() : this(Array.Empty<VariableDeclaration>())
         {
         }

@@ -27,20 +27,20 @@ public static class VersionFactory
     public static IVersion? TryCreateVersion(string? input)
         => (IVersion?)TryCreateSemanticVersion(input) ?? TryCreateOctopusVersion(input);
 
-    public static SemanticVersion CreateSemanticVersion(string input, bool preserveMissingComponents = false)
+    public static Semver.SemanticVersion CreateSemanticVersion(string input, bool preserveMissingComponents = false)
         => TryCreateSemanticVersion(input, preserveMissingComponents) ?? throw new ArgumentException($"'{input}' is not a valid version string.", nameof(input));
 
     /// <param name="preserveMissingComponents">When true the version prints as written ("1.2"); otherwise in normal form ("1.2.0").</param>
-    public static SemanticVersion? TryCreateSemanticVersion(string? input, bool preserveMissingComponents = false)
+    public static Semver.SemanticVersion? TryCreateSemanticVersion(string? input, bool preserveMissingComponents = false)
         => SemVerFactory.TryCreateVersion(input, getNormalized: !preserveMissingComponents);
 
-    public static SemanticVersion CreateSemanticVersion(int major, int minor, int patch, string? releaseLabel = null)
+    public static Semver.SemanticVersion CreateSemanticVersion(int major, int minor, int patch, string? releaseLabel = null)
         => new(major, minor, patch, releaseLabel);
 
-    public static SemanticVersion CreateSemanticVersion(Version version, string? releaseLabel = null, string? metadata = null)
+    public static Semver.SemanticVersion CreateSemanticVersion(Version version, string? releaseLabel = null, string? metadata = null)
         => new(version, releaseLabel, metadata);
 
-    public static SemanticVersion CreateSemanticVersion(Version version, IEnumerable<string>? releaseLabels, string? metadata, string? originalString)
+    public static Semver.SemanticVersion CreateSemanticVersion(Version version, IEnumerable<string>? releaseLabels, string? metadata, string? originalString)
         => new(version, releaseLabels, metadata, originalString);
 
     public static OctopusVersion CreateOctopusVersion(string input) => new OctopusVersionParser().Parse(input);

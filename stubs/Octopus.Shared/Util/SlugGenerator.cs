@@ -22,6 +22,35 @@ public static class SlugGenerator
         return slug;
     }
 
+    /// <summary>
+    /// As <see cref="GenerateSlug"/>, with a check that asks a store whether a slug is in use.
+    /// </summary>
+    public static Task<string> GenerateSlugAsync(string name, Func<string, CancellationToken, Task<bool>> isTaken, CancellationToken cancellationToken)
+        => GenerateSlugAsync(name, isTaken, int.MaxValue, cancellationToken);
+
+    /// <summary>
+    /// As above, with the base slug cut to leave room for the "-n" suffix, so that no slug tried is
+    /// longer than <paramref name="maximumLength"/>.
+    /// </summary>
+    public static async Task<string> GenerateSlugAsync(string name, Func<string, CancellationToken, Task<bool>> isTaken, int maximumLength, CancellationToken cancellationToken)
+    {
+        if (maximumLength < 1) throw new ArgumentOutOfRangeException(nameof(maximumLength), maximumLength, "A slug needs room for at least one character.");
+        var baseSlug = Slugify(name);
+        var slug = Truncate(baseSlug, maximumLength);
+        for (var i = 1; await isTaken(slug, cancellationToken); i++)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            var suffix = $"-{i}";
+            if (suffix.Length >= maximumLength) throw new InvalidOperationException($"No free slug of at most {maximumLength} characters is left for '{name}'.");
+            slug = Truncate(baseSlug, maximumLength - suffix.Length).TrimEnd('-') + suffix;
+        }
+
+        return slug;
+    }
+
+    static string Truncate(string slug, int maximumLength)
+        => slug.Length <= maximumLength ? slug : slug.Substring(0, maximumLength).TrimEnd('-');
+
     static string Slugify(string? name)
     {
         var builder = new StringBuilder();
