@@ -1,0 +1,67 @@
+// Stand-in for the Octopus.Shared library (outside code that no registry here serves): written from this program's calls.
+// Namespaces of the library that this program's files import (a using line) while calling nothing in them
+// that the stand-in does not already hold elsewhere. A namespace exists only through a type declared in it,
+// so each one gets an empty internal class: callers cannot see or use it, and it does no work.
+
+namespace Octopus.Shared.Handlers
+{
+    internal static class ImportedNamespace
+    {
+    }
+}
+
+namespace Octopus.Shared.Leases
+{
+    internal static class ImportedNamespace
+    {
+    }
+}
+
+namespace Octopus.Shared.LogFormatters
+{
+    internal static class ImportedNamespace
+    {
+    }
+}
+
+namespace Octopus.Shared.Model.User
+{
+    internal static class ImportedNamespace
+    {
+    }
+}
+
+namespace Octopus.Shared.Packages
+{
+    internal static class ImportedNamespace
+    {
+    }
+}
+
+namespace Octopus.Shared.Properties
+{
+    internal static class ImportedNamespace
+    {
+    }
+}
+
+namespace Octopus.Shared.Services.Logging
+{
+    internal static class ImportedNamespace
+    {
+    }
+}
+
+namespace Octopus.Shared.Tentacle
+{
+    internal static class ImportedNamespace
+    {
+    }
+}
+
+namespace Octopus.Shared.Web
+{
+    internal static class ImportedNamespace
+    {
+    }
+}
