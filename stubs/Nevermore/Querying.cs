@@ -105,6 +105,17 @@ namespace Nevermore
         IQueryBuilder<TRecord> Parameter(Parameter parameter);
         IQueryBuilder<TRecord> ParameterDefault(Parameter parameter, object defaultValue);
         IQueryBuilder<TRecord> Parameter(Parameter parameter, object value);
+
+        /// <summary>Gives the named parameter ("name" or "@name") its value.</summary>
+        IQueryBuilder<TRecord> Parameter(string name, object value) => Parameter(new Parameter(name), value);
+
+        /// <summary>A LIKE parameter matching the value anywhere: "%value%".</summary>
+        IQueryBuilder<TRecord> LikeParameter(string name, object value)
+            => Parameter(name, "%" + QueryBuilderExtensions.EscapeLike(value?.ToString()) + "%");
+
+        /// <summary>A LIKE parameter matching one id of a pipe-delimited column: "%|value|%".</summary>
+        IQueryBuilder<TRecord> LikePipedParameter(string name, object value)
+            => Parameter(name, "%|" + QueryBuilderExtensions.EscapeLike(value?.ToString()) + "|%");
         IJoinSourceQueryBuilder<TRecord> Join(IAliasedSelectSource source, JoinType joinType, CommandParameterValues parameterValues, Parameters parameters, ParameterDefaults parameterDefaults);
         ISubquerySourceBuilder<TRecord> Union(IQueryBuilder<TRecord> queryBuilder);
         ISubquerySourceBuilder<TRecord> Subquery();
@@ -175,16 +186,8 @@ namespace Nevermore
     /// <summary>The parameter and condition helpers the program writes its queries with.</summary>
     public static class QueryBuilderExtensions
     {
-        public static IQueryBuilder<TRecord> Parameter<TRecord>(this IQueryBuilder<TRecord> query, string name, object value) where TRecord : class
-            => query.Parameter(new Parameter(name), value);
-
-        /// <summary>A LIKE parameter matching the value anywhere: "%value%".</summary>
-        public static IQueryBuilder<TRecord> LikeParameter<TRecord>(this IQueryBuilder<TRecord> query, string name, object value) where TRecord : class
-            => query.Parameter(name, "%" + EscapeLike(value?.ToString()) + "%");
-
-        /// <summary>A LIKE parameter matching one id of a pipe-delimited column: "%|value|%".</summary>
-        public static IQueryBuilder<TRecord> LikePipedParameter<TRecord>(this IQueryBuilder<TRecord> query, string name, object value) where TRecord : class
-            => query.Parameter(name, "%|" + EscapeLike(value?.ToString()) + "|%");
+        // Parameter(name, value), LikeParameter and LikePipedParameter are members of IQueryBuilder itself
+        // (the program calls them without importing this namespace).
 
         public static IQueryBuilder<TRecord> Where<TRecord>(this IQueryBuilder<TRecord> query, string fieldName, UnarySqlOperand operand, object value) where TRecord : class
             => query.WhereParameterised(fieldName, operand, new Parameter(QueryBuilderHelpers.ParameterNameFor(query, fieldName))).ParameterValue(value);
@@ -225,7 +228,7 @@ namespace Nevermore
         static System.Collections.IEnumerable DatabaseListValues(object value)
             => value is System.Collections.IEnumerable e and not string ? e : new[] { value };
 
-        static string EscapeLike(string value)
+        internal static string EscapeLike(string value)
             => (value ?? "").Replace("[", "[[]").Replace("%", "[%]").Replace("_", "[_]");
     }
 

@@ -8,7 +8,7 @@ public enum ProtectionLevel
     MachineKey
 }
 
-/// <summary>Reads the named settings of one server instance.</summary>
+/// <summary>Reads and sets the named settings of one server instance.</summary>
 public interface IKeyValueStore
 {
     /// <summary>The setting as text, or null when it is not set.</summary>
@@ -16,15 +16,16 @@ public interface IKeyValueStore
 
     /// <summary>The setting converted to <typeparamref name="TData"/>, or <paramref name="defaultValue"/> when it is not set.</summary>
     TData Get<TData>(string name, TData defaultValue = default!, ProtectionLevel protectionLevel = ProtectionLevel.None);
+
+    /// <summary>Changes a setting; false when this store cannot hold it.</summary>
+    bool Set(string name, string? value, ProtectionLevel protectionLevel = ProtectionLevel.None);
+
+    bool Set<TData>(string name, TData value, ProtectionLevel protectionLevel = ProtectionLevel.None);
 }
 
 /// <summary>Reads and changes the named settings of one server instance; changes last once saved.</summary>
 public interface IWritableKeyValueStore : IKeyValueStore
 {
-    bool Set(string name, string? value, ProtectionLevel protectionLevel = ProtectionLevel.None);
-
-    bool Set<TData>(string name, TData value, ProtectionLevel protectionLevel = ProtectionLevel.None);
-
     bool Remove(string name);
 
     bool Save();

@@ -23,6 +23,9 @@ namespace Octopus.Variables
         {
         }
 
+        /// <summary>A single value (an environment id, a process owner id); a missing one stays missing.</summary>
+        public static implicit operator ScopeValue?(string? value) => value is null ? null : new ScopeValue(value);
+
         public int Count => items.Count;
         public bool Contains(string value) => set.Contains(value);
         public bool Overlaps(IEnumerable<string> values) => set.Overlaps(values);

@@ -92,6 +92,46 @@ namespace Octopus.Variables
             return $"{Name} = {Value} in {Scope}";
         }
 
+        /// <summary>
+        /// True when the other declaration is this variable unchanged: same id, name, value, type,
+        /// description, scope and prompt (label, description, required flag and display settings).
+        /// </summary>
+        public bool IsEquivalent(VariableDeclaration? other)
+        {
+            if (other is null) return false;
+            if (ReferenceEquals(this, other)) return true;
+            return string.Equals(Id, other.Id, StringComparison.Ordinal)
+                   && string.Equals(Name, other.Name, StringComparison.Ordinal)
+                   && string.Equals(Value, other.Value, StringComparison.Ordinal)
+                   && Equals(Type, other.Type)
+                   && string.Equals(Description ?? string.Empty, other.Description ?? string.Empty, StringComparison.Ordinal)
+                   && Equals(Scope ?? new ScopeSpecification(), other.Scope ?? new ScopeSpecification())
+                   && PromptsAreEquivalent(Prompt, other.Prompt);
+        }
+
+        static bool PromptsAreEquivalent(VariablePromptOptions? left, VariablePromptOptions? right)
+        {
+            if (left is null || right is null) return left is null && right is null;
+            return string.Equals(left.Label, right.Label, StringComparison.Ordinal)
+                   && string.Equals(left.Description, right.Description, StringComparison.Ordinal)
+                   && left.Required == right.Required
+                   && DisplaySettingsAreEquivalent(left.DisplaySettings, right.DisplaySettings);
+        }
+
+        static bool DisplaySettingsAreEquivalent(IDictionary<string, string>? left, IDictionary<string, string>? right)
+        {
+            left ??= new Dictionary<string, string>();
+            right ??= new Dictionary<string, string>();
+            if (left.Count != right.Count) return false;
+            foreach (var pair in left)
+            {
+                if (!right.TryGetValue(pair.Key, out var value) || !string.Equals(pair.Value, value, StringComparison.Ordinal))
+                    return false;
+            }
+
+            return true;
+        }
+
         public VariableDeclarationBuilder Builder()
         {
             return new VariableDeclarationBuilder(this);

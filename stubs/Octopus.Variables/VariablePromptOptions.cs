@@ -7,14 +7,15 @@ namespace Octopus.Variables
         public string? Label { get; set; }
         public string? Description { get; set; }
         public bool Required { get; set; }
-        public PropertiesDictionary DisplaySettings { get; set; } = new();
+        /// <summary>How the prompt is drawn (control type and its options), by setting name.</summary>
+        public IDictionary<string, string> DisplaySettings { get; set; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
         public VariablePromptOptions Clone() => new()
         {
             Label = Label,
             Description = Description,
             Required = Required,
-            DisplaySettings = new PropertiesDictionary(DisplaySettings.ToDictionary(p => p.Key, p => p.Value.Clone()))
+            DisplaySettings = new Dictionary<string, string>(DisplaySettings ?? new Dictionary<string, string>(), StringComparer.OrdinalIgnoreCase)
         };
     }
 }

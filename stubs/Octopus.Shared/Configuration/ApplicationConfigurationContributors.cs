@@ -119,4 +119,9 @@ class MappedConfiguration : IKeyValueStore
         var converter = System.ComponentModel.TypeDescriptor.GetConverter(type);
         return (TData)converter.ConvertFromInvariantString(text)!;
     }
+
+    /// <summary>These settings come from the environment variables the server started with: they cannot be changed here.</summary>
+    public bool Set(string name, string? value, ProtectionLevel protectionLevel = ProtectionLevel.None) => false;
+
+    public bool Set<TData>(string name, TData value, ProtectionLevel protectionLevel = ProtectionLevel.None) => false;
 }

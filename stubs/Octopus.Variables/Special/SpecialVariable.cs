@@ -25,3 +25,12 @@ namespace Octopus.Variables.Special
         public override string ToString() => Name;
     }
 }
+
+namespace Octopus.Variables.Special
+{
+    /// <summary>Marks a constant of <see cref="SpecialVariables"/> that is a variable's name (not an option value), so the collector lists it.</summary>
+    [AttributeUsage(AttributeTargets.Field)]
+    internal sealed class VariableNameAttribute : Attribute
+    {
+    }
+}

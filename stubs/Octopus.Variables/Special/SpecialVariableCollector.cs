@@ -33,8 +33,11 @@ namespace Octopus.Variables.Special
 
         internal static IEnumerable<SpecialVariable> VariablesDeclaredIn(Type type)
             => type.GetFields(BindingFlags.Public | BindingFlags.Static)
-                .Where(f => f.FieldType == typeof(SpecialVariable))
-                .Select(f => (SpecialVariable)f.GetValue(null)!);
+                .Where(f => f.FieldType == typeof(SpecialVariable)
+                            || (f.IsLiteral && f.FieldType == typeof(string) && f.IsDefined(typeof(VariableNameAttribute), false)))
+                .Select(f => f.FieldType == typeof(SpecialVariable)
+                    ? (SpecialVariable)f.GetValue(null)!
+                    : new SpecialVariable((string)f.GetRawConstantValue()!));
 
         static IEnumerable<(Type, SpecialVariable)> Collect(Type type)
         {

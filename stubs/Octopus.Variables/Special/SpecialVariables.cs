@@ -3,171 +3,173 @@
 // ("SpecialVariables.Action.Package.FeedId" is "Octopus.Action.Package.FeedId") except where the
 // program's own literals show another name; action type names and option values are plain strings.
 // Generated from the member paths the program uses; the name-building methods are in SpecialVariables.Methods.cs.
+// A name the program uses as plain text (in string arrays, as dictionary keys) is a constant marked
+// [VariableName]; a name that carries deprecated aliases or is written as a template is a SpecialVariable.
 namespace Octopus.Variables.Special
 {
     public static partial class SpecialVariables
     {
-        public static readonly SpecialVariable AllowInteractivePowerShell = new("Octopus.AllowInteractivePowerShell");
-        public static readonly SpecialVariable BypassDeploymentMutex = new("Octopus.BypassDeploymentMutex");
-        public static readonly SpecialVariable DeleteScriptsOnCleanup = new("Octopus.DeleteScriptsOnCleanup");
-        public static readonly SpecialVariable EnabledFeatureToggles = new("Octopus.EnabledFeatureToggles");
-        public static readonly SpecialVariable FailTargetDiscovery = new("Octopus.FailTargetDiscovery");
-        public static readonly SpecialVariable FailureEncountered = new("Octopus.FailureEncountered");
-        public static readonly SpecialVariable HasLatestCalamariVersion = new("Octopus.HasLatestCalamariVersion");
-        public static readonly SpecialVariable HasWarnings = new("Octopus.HasWarnings");
-        public static readonly SpecialVariable HealthCheckMessages = new("Octopus.HealthCheckMessages");
-        public static readonly SpecialVariable PrintEvaluatedVariables = new("Octopus.PrintEvaluatedVariables");
-        public static readonly SpecialVariable PrintVariables = new("Octopus.PrintVariables");
-        public static readonly SpecialVariable RetentionPolicyDaysToKeep = new("Octopus.RetentionPolicyDaysToKeep");
-        public static readonly SpecialVariable RetentionPolicyItemsToKeep = new("Octopus.RetentionPolicyItemsToKeep");
-        public static readonly SpecialVariable RetentionPolicySet = new("Octopus.RetentionPolicySet");
-        public static readonly SpecialVariable StagedPackageFullPathOnRemoteMachine = new("Octopus.StagedPackageFullPathOnRemoteMachine");
-        public static readonly SpecialVariable StagedPackageHash = new("Octopus.StagedPackageHash");
-        public static readonly SpecialVariable StagedPackageSize = new("Octopus.StagedPackageSize");
-        public static readonly SpecialVariable SuppressDuplicateVariableWarning = new("Octopus.SuppressDuplicateVariableWarning");
-        public static readonly SpecialVariable SuppressNestedScriptWarning = new("Octopus.SuppressNestedScriptWarning");
-        public static readonly SpecialVariable UseGuidedFailure = new("Octopus.UseGuidedFailure");
-        public static readonly SpecialVariable UseNakedScript = new("Octopus.UseNakedScript");
-        public static readonly SpecialVariable UseRawScript = new("Octopus.UseRawScript");
+        [VariableName] public const string AllowInteractivePowerShell = "Octopus.AllowInteractivePowerShell";
+        [VariableName] public const string BypassDeploymentMutex = "Octopus.BypassDeploymentMutex";
+        [VariableName] public const string DeleteScriptsOnCleanup = "Octopus.DeleteScriptsOnCleanup";
+        [VariableName] public const string EnabledFeatureToggles = "Octopus.EnabledFeatureToggles";
+        [VariableName] public const string FailTargetDiscovery = "Octopus.FailTargetDiscovery";
+        [VariableName] public const string FailureEncountered = "Octopus.FailureEncountered";
+        [VariableName] public const string HasLatestCalamariVersion = "Octopus.HasLatestCalamariVersion";
+        [VariableName] public const string HasWarnings = "Octopus.HasWarnings";
+        [VariableName] public const string HealthCheckMessages = "Octopus.HealthCheckMessages";
+        [VariableName] public const string PrintEvaluatedVariables = "Octopus.PrintEvaluatedVariables";
+        [VariableName] public const string PrintVariables = "Octopus.PrintVariables";
+        [VariableName] public const string RetentionPolicyDaysToKeep = "Octopus.RetentionPolicyDaysToKeep";
+        [VariableName] public const string RetentionPolicyItemsToKeep = "Octopus.RetentionPolicyItemsToKeep";
+        [VariableName] public const string RetentionPolicySet = "Octopus.RetentionPolicySet";
+        [VariableName] public const string StagedPackageFullPathOnRemoteMachine = "Octopus.StagedPackageFullPathOnRemoteMachine";
+        [VariableName] public const string StagedPackageHash = "Octopus.StagedPackageHash";
+        [VariableName] public const string StagedPackageSize = "Octopus.StagedPackageSize";
+        [VariableName] public const string SuppressDuplicateVariableWarning = "Octopus.SuppressDuplicateVariableWarning";
+        [VariableName] public const string SuppressNestedScriptWarning = "Octopus.SuppressNestedScriptWarning";
+        [VariableName] public const string UseGuidedFailure = "Octopus.UseGuidedFailure";
+        [VariableName] public const string UseNakedScript = "Octopus.UseNakedScript";
+        [VariableName] public const string UseRawScript = "Octopus.UseRawScript";
 
         public static partial class Account
         {
-            public static readonly SpecialVariable AccountType = new("Octopus.Account.AccountType");
-            public static readonly SpecialVariable Id = new("Octopus.Account.Id");
-            public static readonly SpecialVariable Name = new("Octopus.Account.Name");
-            public static readonly SpecialVariable Password = new("Octopus.Account.Password");
-            public static readonly SpecialVariable Token = new("Octopus.Account.Token");
-            public static readonly SpecialVariable Username = new("Octopus.Account.Username");
+            [VariableName] public const string AccountType = "Octopus.Account.AccountType";
+            [VariableName] public const string Id = "Octopus.Account.Id";
+            [VariableName] public const string Name = "Octopus.Account.Name";
+            [VariableName] public const string Password = "Octopus.Account.Password";
+            [VariableName] public const string Token = "Octopus.Account.Token";
+            [VariableName] public const string Username = "Octopus.Account.Username";
             public static partial class OpenIdConnect
             {
-                public static readonly SpecialVariable Audience = new("Octopus.Account.OpenIdConnect.Audience");
+                [VariableName] public const string Audience = "Octopus.Account.OpenIdConnect.Audience";
             }
         }
         public static partial class Acquire
         {
-            public static readonly SpecialVariable DeltaCompressionEnabled = new("Octopus.Acquire.DeltaCompressionEnabled");
-            public static readonly SpecialVariable MaxParallelism = new("Octopus.Acquire.MaxParallelism");
+            [VariableName] public const string DeltaCompressionEnabled = "Octopus.Acquire.DeltaCompressionEnabled";
+            [VariableName] public const string MaxParallelism = "Octopus.Acquire.MaxParallelism";
         }
         public static partial class Action
         {
-            public static readonly SpecialVariable ConditionVariableExpression = new("Octopus.Action.ConditionVariableExpression");
-            public static readonly SpecialVariable EnabledFeatures = new("Octopus.Action.EnabledFeatures");
-            public static readonly SpecialVariable Id = new("Octopus.Action.Id");
-            public static readonly SpecialVariable IsSkipped = new("Octopus.Action.IsSkipped");
-            public static readonly SpecialVariable MaxParallelism = new("Octopus.Action.MaxParallelism");
-            public static readonly SpecialVariable Name = new("Octopus.Action.Name");
-            public static readonly SpecialVariable Number = new("Octopus.Action.Number");
-            public static readonly SpecialVariable RunOnServer = new("Octopus.Action.RunOnServer");
-            public static readonly SpecialVariable SkipDeploymentJournal = new("Octopus.Action.SkipDeploymentJournal");
-            public static readonly SpecialVariable StepName = new("Octopus.Action.StepName");
-            public static readonly SpecialVariable StructuredConfigurationVariablesTargets = new("Octopus.Action.StructuredConfigurationVariablesTargets");
-            public static readonly SpecialVariable TargetRoles = new("Octopus.Action.TargetRoles");
+            [VariableName] public const string ConditionVariableExpression = "Octopus.Action.ConditionVariableExpression";
+            [VariableName] public const string EnabledFeatures = "Octopus.Action.EnabledFeatures";
+            [VariableName] public const string Id = "Octopus.Action.Id";
+            [VariableName] public const string IsSkipped = "Octopus.Action.IsSkipped";
+            [VariableName] public const string MaxParallelism = "Octopus.Action.MaxParallelism";
+            [VariableName] public const string Name = "Octopus.Action.Name";
+            [VariableName] public const string Number = "Octopus.Action.Number";
+            [VariableName] public const string RunOnServer = "Octopus.Action.RunOnServer";
+            [VariableName] public const string SkipDeploymentJournal = "Octopus.Action.SkipDeploymentJournal";
+            [VariableName] public const string StepName = "Octopus.Action.StepName";
+            [VariableName] public const string StructuredConfigurationVariablesTargets = "Octopus.Action.StructuredConfigurationVariablesTargets";
+            [VariableName] public const string TargetRoles = "Octopus.Action.TargetRoles";
             public static partial class Amazon
             {
-                public static readonly SpecialVariable AccessKey = new("Octopus.Action.Amazon.AccessKey");
-                public static readonly SpecialVariable SecretKey = new("Octopus.Action.Amazon.SecretKey");
+                [VariableName] public const string AccessKey = "Octopus.Action.Amazon.AccessKey";
+                [VariableName] public const string SecretKey = "Octopus.Action.Amazon.SecretKey";
             }
             public static partial class ArgoCD
             {
                 public static partial class Git
                 {
-                    public static readonly SpecialVariable CommitMessageSummary = new("Octopus.Action.ArgoCD.Git.CommitMessageSummary");
-                    public static readonly SpecialVariable CommitMethod = new("Octopus.Action.ArgoCD.Git.CommitMethod");
+                    [VariableName] public const string CommitMessageSummary = "Octopus.Action.ArgoCD.Git.CommitMessageSummary";
+                    [VariableName] public const string CommitMethod = "Octopus.Action.ArgoCD.Git.CommitMethod";
                 }
                 public static partial class Input
                 {
-                    public static readonly SpecialVariable TriggeringActionName = new("Octopus.Action.ArgoCD.Input.TriggeringActionName");
+                    [VariableName] public const string TriggeringActionName = "Octopus.Action.ArgoCD.Input.TriggeringActionName";
                 }
                 public static partial class Output
                 {
-                    public static readonly SpecialVariable GatewayIds = new("Octopus.Action.ArgoCD.Output.GatewayIds");
-                    public static readonly SpecialVariable GitUris = new("Octopus.Action.ArgoCD.Output.GitUris");
-                    public static readonly SpecialVariable MatchingApplicationMatchingSourceCounts = new("Octopus.Action.ArgoCD.Output.MatchingApplicationMatchingSourceCounts");
-                    public static readonly SpecialVariable MatchingApplicationTotalSourceCounts = new("Octopus.Action.ArgoCD.Output.MatchingApplicationTotalSourceCounts");
-                    public static readonly SpecialVariable MatchingApplications = new("Octopus.Action.ArgoCD.Output.MatchingApplications");
-                    public static readonly SpecialVariable UpdatedApplicationSourceCounts = new("Octopus.Action.ArgoCD.Output.UpdatedApplicationSourceCounts");
-                    public static readonly SpecialVariable UpdatedApplications = new("Octopus.Action.ArgoCD.Output.UpdatedApplications");
-                    public static readonly SpecialVariable UpdatedImages = new("Octopus.Action.ArgoCD.Output.UpdatedImages");
-                    public static readonly SpecialVariable VerifyArgoApplicationSyncResult = new("Octopus.Action.ArgoCD.Output.VerifyArgoApplicationSyncResult");
+                    [VariableName] public const string GatewayIds = "Octopus.Action.ArgoCD.Output.GatewayIds";
+                    [VariableName] public const string GitUris = "Octopus.Action.ArgoCD.Output.GitUris";
+                    [VariableName] public const string MatchingApplicationMatchingSourceCounts = "Octopus.Action.ArgoCD.Output.MatchingApplicationMatchingSourceCounts";
+                    [VariableName] public const string MatchingApplicationTotalSourceCounts = "Octopus.Action.ArgoCD.Output.MatchingApplicationTotalSourceCounts";
+                    [VariableName] public const string MatchingApplications = "Octopus.Action.ArgoCD.Output.MatchingApplications";
+                    [VariableName] public const string UpdatedApplicationSourceCounts = "Octopus.Action.ArgoCD.Output.UpdatedApplicationSourceCounts";
+                    [VariableName] public const string UpdatedApplications = "Octopus.Action.ArgoCD.Output.UpdatedApplications";
+                    [VariableName] public const string UpdatedImages = "Octopus.Action.ArgoCD.Output.UpdatedImages";
+                    [VariableName] public const string VerifyArgoApplicationSyncResult = "Octopus.Action.ArgoCD.Output.VerifyArgoApplicationSyncResult";
                 }
                 public static partial class PullRequest
                 {
-                    public static readonly SpecialVariable Create = new("Octopus.Action.ArgoCD.PullRequest.Create");
-                    public static readonly SpecialVariable Environments = new("Octopus.Action.ArgoCD.PullRequest.Environments");
-                    public static readonly SpecialVariable EnvironmentsTemplateParameter = new("Octopus.Action.ArgoCD.PullRequest.EnvironmentsTemplateParameter");
+                    [VariableName] public const string Create = "Octopus.Action.ArgoCD.PullRequest.Create";
+                    [VariableName] public const string Environments = "Octopus.Action.ArgoCD.PullRequest.Environments";
+                    [VariableName] public const string EnvironmentsTemplateParameter = "Octopus.Action.ArgoCD.PullRequest.EnvironmentsTemplateParameter";
                 }
                 public static partial class StepVerification
                 {
-                    public static readonly SpecialVariable Method = new("Octopus.Action.ArgoCD.StepVerification.Method");
-                    public static readonly SpecialVariable Timeout = new("Octopus.Action.ArgoCD.StepVerification.Timeout");
+                    [VariableName] public const string Method = "Octopus.Action.ArgoCD.StepVerification.Method";
+                    [VariableName] public const string Timeout = "Octopus.Action.ArgoCD.StepVerification.Timeout";
                 }
                 public static partial class Sync
                 {
-                    public static readonly SpecialVariable Environments = new("Octopus.Action.ArgoCD.Sync.Environments");
-                    public static readonly SpecialVariable EnvironmentsTemplateParameter = new("Octopus.Action.ArgoCD.Sync.EnvironmentsTemplateParameter");
-                    public static readonly SpecialVariable Mode = new("Octopus.Action.ArgoCD.Sync.Mode");
+                    [VariableName] public const string Environments = "Octopus.Action.ArgoCD.Sync.Environments";
+                    [VariableName] public const string EnvironmentsTemplateParameter = "Octopus.Action.ArgoCD.Sync.EnvironmentsTemplateParameter";
+                    [VariableName] public const string Mode = "Octopus.Action.ArgoCD.Sync.Mode";
                 }
             }
             public static partial class AutoRetry
             {
-                public static readonly SpecialVariable CurrentCount = new("Octopus.Action.AutoRetry.CurrentCount");
-                public static readonly SpecialVariable MaximumCount = new("Octopus.Action.AutoRetry.MaximumCount");
-                public static readonly SpecialVariable MinimumBackoff = new("Octopus.Action.AutoRetry.MinimumBackoff");
+                [VariableName] public const string CurrentCount = "Octopus.Action.AutoRetry.CurrentCount";
+                [VariableName] public const string MaximumCount = "Octopus.Action.AutoRetry.MaximumCount";
+                [VariableName] public const string MinimumBackoff = "Octopus.Action.AutoRetry.MinimumBackoff";
             }
             public static partial class Azure
             {
-                public static readonly SpecialVariable AccountId = new("Octopus.Action.Azure.AccountId");
+                [VariableName] public const string AccountId = "Octopus.Action.Azure.AccountId";
                 public const string ActionTypeNameForDeprecatedAzureStep = "Octopus.Azure";
-                public static readonly SpecialVariable ClientId = new("Octopus.Action.Azure.ClientId");
-                public static readonly SpecialVariable IsLegacyMode = new("Octopus.Action.Azure.IsLegacyMode");
-                public static readonly SpecialVariable Password = new("Octopus.Action.Azure.Password");
-                public static readonly SpecialVariable SubscriptionId = new("Octopus.Action.Azure.SubscriptionId");
-                public static readonly SpecialVariable TenantId = new("Octopus.Action.Azure.TenantId");
+                [VariableName] public const string ClientId = "Octopus.Action.Azure.ClientId";
+                [VariableName] public const string IsLegacyMode = "Octopus.Action.Azure.IsLegacyMode";
+                [VariableName] public const string Password = "Octopus.Action.Azure.Password";
+                [VariableName] public const string SubscriptionId = "Octopus.Action.Azure.SubscriptionId";
+                [VariableName] public const string TenantId = "Octopus.Action.Azure.TenantId";
             }
             public static partial class AzureCloudServices
             {
-                public static readonly SpecialVariable CloudServiceConfigurationFileRelativePath = new("Octopus.Action.Azure.CloudServiceConfigurationFileRelativePath");
-                public static readonly SpecialVariable PackageExtractionPath = new("Octopus.Action.Azure.PackageExtractionPath");
+                [VariableName] public const string CloudServiceConfigurationFileRelativePath = "Octopus.Action.Azure.CloudServiceConfigurationFileRelativePath";
+                [VariableName] public const string PackageExtractionPath = "Octopus.Action.Azure.PackageExtractionPath";
             }
             public static partial class AzureResourceGroup
             {
-                public static readonly SpecialVariable ResourceGroupDeploymentMode = new("Octopus.Action.Azure.ResourceGroupDeploymentMode");
-                public static readonly SpecialVariable ResourceGroupTemplate = new("Octopus.Action.Azure.ResourceGroupTemplate");
-                public static readonly SpecialVariable ResourceGroupTemplateParameters = new("Octopus.Action.Azure.ResourceGroupTemplateParameters");
-                public static readonly SpecialVariable TemplateSource = new("Octopus.Action.Azure.TemplateSource");
+                [VariableName] public const string ResourceGroupDeploymentMode = "Octopus.Action.Azure.ResourceGroupDeploymentMode";
+                [VariableName] public const string ResourceGroupTemplate = "Octopus.Action.Azure.ResourceGroupTemplate";
+                [VariableName] public const string ResourceGroupTemplateParameters = "Octopus.Action.Azure.ResourceGroupTemplateParameters";
+                [VariableName] public const string TemplateSource = "Octopus.Action.Azure.TemplateSource";
             }
             public static partial class AzureWebApp
             {
-                public static readonly SpecialVariable AppOffline = new("Octopus.Action.Azure.AppOffline");
-                public static readonly SpecialVariable PhysicalPath = new("Octopus.Action.Azure.PhysicalPath");
-                public static readonly SpecialVariable PreserveAppData = new("Octopus.Action.Azure.PreserveAppData");
-                public static readonly SpecialVariable RemoveAdditionalFiles = new("Octopus.Action.Azure.RemoveAdditionalFiles");
-                public static readonly SpecialVariable UseChecksum = new("Octopus.Action.Azure.UseChecksum");
-                public static readonly SpecialVariable WebAppName = new("Octopus.Action.Azure.WebAppName");
-                public static readonly SpecialVariable WebAppSlot = new("Octopus.Action.Azure.DeploymentSlot");
+                [VariableName] public const string AppOffline = "Octopus.Action.Azure.AppOffline";
+                [VariableName] public const string PhysicalPath = "Octopus.Action.Azure.PhysicalPath";
+                [VariableName] public const string PreserveAppData = "Octopus.Action.Azure.PreserveAppData";
+                [VariableName] public const string RemoveAdditionalFiles = "Octopus.Action.Azure.RemoveAdditionalFiles";
+                [VariableName] public const string UseChecksum = "Octopus.Action.Azure.UseChecksum";
+                [VariableName] public const string WebAppName = "Octopus.Action.Azure.WebAppName";
+                [VariableName] public const string WebAppSlot = "Octopus.Action.Azure.DeploymentSlot";
             }
             public static partial class Certificate
             {
                 public const string ActionTypeName = "Octopus.Certificate";
-                public static readonly SpecialVariable CertificateVariable = new("Octopus.Action.Certificate.CertificateVariable");
-                public static readonly SpecialVariable StoreLocation = new("Octopus.Action.Certificate.StoreLocation");
-                public static readonly SpecialVariable StoreName = new("Octopus.Action.Certificate.StoreName");
+                [VariableName] public const string CertificateVariable = "Octopus.Action.Certificate.CertificateVariable";
+                [VariableName] public const string StoreLocation = "Octopus.Action.Certificate.StoreLocation";
+                [VariableName] public const string StoreName = "Octopus.Action.Certificate.StoreName";
             }
             public static partial class Container
             {
-                public static readonly SpecialVariable Dockerfile = new("Octopus.Action.Container.Dockerfile");
-                public static readonly SpecialVariable Feed = new("Octopus.Action.Container.Feed");
-                public static readonly SpecialVariable GitUrl = new("Octopus.Action.Container.GitUrl");
-                public static readonly SpecialVariable Image = new("Octopus.Action.Container.Image");
-                public static readonly SpecialVariable Options = new("Octopus.Action.Container.Options");
+                [VariableName] public const string Dockerfile = "Octopus.Action.Container.Dockerfile";
+                [VariableName] public const string Feed = "Octopus.Action.Container.Feed";
+                [VariableName] public const string GitUrl = "Octopus.Action.Container.GitUrl";
+                [VariableName] public const string Image = "Octopus.Action.Container.Image";
+                [VariableName] public const string Options = "Octopus.Action.Container.Options";
             }
             public static partial class DeployRelease
             {
                 public const string ActionTypeName = "Octopus.DeployRelease";
-                public static readonly SpecialVariable DeploymentCondition = new("Octopus.Action.DeployRelease.DeploymentCondition");
-                public static readonly SpecialVariable IsChildDeployment = new("Octopus.Action.DeployRelease.IsChildDeployment");
+                [VariableName] public const string DeploymentCondition = "Octopus.Action.DeployRelease.DeploymentCondition";
+                [VariableName] public const string IsChildDeployment = "Octopus.Action.DeployRelease.IsChildDeployment";
                 public static readonly SpecialVariable ProjectId = new("Octopus.Action.DeployRelease.ProjectId");
-                public static readonly SpecialVariable Variables = new("Octopus.Action.DeployRelease.Variables");
+                [VariableName] public const string Variables = "Octopus.Action.DeployRelease.Variables";
                 public static partial class DeploymentConditionValue
                 {
                     public const string Always = "Always";
@@ -181,54 +183,54 @@ namespace Octopus.Variables.Special
                 public const string ActionTypeNameForNetwork = "Octopus.DockerNetwork";
                 public const string ActionTypeNameForRun = "Octopus.DockerRun";
                 public const string ActionTypeNameForStop = "Octopus.DockerStop";
-                public static readonly SpecialVariable AddedHost = new("Octopus.Action.Docker.AddedHost");
-                public static readonly SpecialVariable Args = new("Octopus.Action.Docker.Args");
-                public static readonly SpecialVariable Command = new("Octopus.Action.Docker.Command");
-                public static readonly SpecialVariable DontRun = new("Octopus.Action.Docker.DontRun");
-                public static readonly SpecialVariable EnvVariable = new("Octopus.Action.Docker.EnvVariable");
-                public static readonly SpecialVariable NetworkAlias = new("Octopus.Action.Docker.NetworkAlias");
-                public static readonly SpecialVariable NetworkContainer = new("Octopus.Action.Docker.NetworkContainer");
-                public static readonly SpecialVariable NetworkCustomDriver = new("Octopus.Action.Docker.NetworkCustomDriver");
-                public static readonly SpecialVariable NetworkGateway = new("Octopus.Action.Docker.NetworkGateway");
-                public static readonly SpecialVariable NetworkIPRange = new("Octopus.Action.Docker.NetworkIPRange");
-                public static readonly SpecialVariable NetworkName = new("Octopus.Action.Docker.NetworkName");
-                public static readonly SpecialVariable NetworkSubnet = new("Octopus.Action.Docker.NetworkSubnet");
-                public static readonly SpecialVariable NetworkType = new("Octopus.Action.Docker.NetworkType");
-                public static readonly SpecialVariable PortAutoMap = new("Octopus.Action.Docker.PortAutoMap");
-                public static readonly SpecialVariable PortMapping = new("Octopus.Action.Docker.PortMapping");
-                public static readonly SpecialVariable Remove = new("Octopus.Action.Docker.Remove");
-                public static readonly SpecialVariable RemoveAll = new("Octopus.Action.Docker.RemoveAll");
-                public static readonly SpecialVariable RemoveByEnvironment = new("Octopus.Action.Docker.RemoveByEnvironment");
-                public static readonly SpecialVariable RemoveByRelease = new("Octopus.Action.Docker.RemoveByRelease");
-                public static readonly SpecialVariable RemoveByTenant = new("Octopus.Action.Docker.RemoveByTenant");
-                public static readonly SpecialVariable RemoveCustomTags = new("Octopus.Action.Docker.RemoveCustomTags");
-                public static readonly SpecialVariable RemoveSteps = new("Octopus.Action.Docker.RemoveSteps");
-                public static readonly SpecialVariable RestartPolicy = new("Octopus.Action.Docker.RestartPolicy");
-                public static readonly SpecialVariable RestartPolicyMax = new("Octopus.Action.Docker.RestartPolicyMax");
-                public static readonly SpecialVariable StopTimeout = new("Octopus.Action.Docker.StopTimeout");
-                public static readonly SpecialVariable VolumeBindings = new("Octopus.Action.Docker.VolumeBindings");
-                public static readonly SpecialVariable VolumeDriver = new("Octopus.Action.Docker.VolumeDriver");
-                public static readonly SpecialVariable VolumesFrom = new("Octopus.Action.Docker.VolumesFrom");
+                [VariableName] public const string AddedHost = "Octopus.Action.Docker.AddedHost";
+                [VariableName] public const string Args = "Octopus.Action.Docker.Args";
+                [VariableName] public const string Command = "Octopus.Action.Docker.Command";
+                [VariableName] public const string DontRun = "Octopus.Action.Docker.DontRun";
+                [VariableName] public const string EnvVariable = "Octopus.Action.Docker.EnvVariable";
+                [VariableName] public const string NetworkAlias = "Octopus.Action.Docker.NetworkAlias";
+                [VariableName] public const string NetworkContainer = "Octopus.Action.Docker.NetworkContainer";
+                [VariableName] public const string NetworkCustomDriver = "Octopus.Action.Docker.NetworkCustomDriver";
+                [VariableName] public const string NetworkGateway = "Octopus.Action.Docker.NetworkGateway";
+                [VariableName] public const string NetworkIPRange = "Octopus.Action.Docker.NetworkIPRange";
+                [VariableName] public const string NetworkName = "Octopus.Action.Docker.NetworkName";
+                [VariableName] public const string NetworkSubnet = "Octopus.Action.Docker.NetworkSubnet";
+                [VariableName] public const string NetworkType = "Octopus.Action.Docker.NetworkType";
+                [VariableName] public const string PortAutoMap = "Octopus.Action.Docker.PortAutoMap";
+                [VariableName] public const string PortMapping = "Octopus.Action.Docker.PortMapping";
+                [VariableName] public const string Remove = "Octopus.Action.Docker.Remove";
+                [VariableName] public const string RemoveAll = "Octopus.Action.Docker.RemoveAll";
+                [VariableName] public const string RemoveByEnvironment = "Octopus.Action.Docker.RemoveByEnvironment";
+                [VariableName] public const string RemoveByRelease = "Octopus.Action.Docker.RemoveByRelease";
+                [VariableName] public const string RemoveByTenant = "Octopus.Action.Docker.RemoveByTenant";
+                [VariableName] public const string RemoveCustomTags = "Octopus.Action.Docker.RemoveCustomTags";
+                [VariableName] public const string RemoveSteps = "Octopus.Action.Docker.RemoveSteps";
+                [VariableName] public const string RestartPolicy = "Octopus.Action.Docker.RestartPolicy";
+                [VariableName] public const string RestartPolicyMax = "Octopus.Action.Docker.RestartPolicyMax";
+                [VariableName] public const string StopTimeout = "Octopus.Action.Docker.StopTimeout";
+                [VariableName] public const string VolumeBindings = "Octopus.Action.Docker.VolumeBindings";
+                [VariableName] public const string VolumeDriver = "Octopus.Action.Docker.VolumeDriver";
+                [VariableName] public const string VolumesFrom = "Octopus.Action.Docker.VolumesFrom";
             }
             public static partial class Email
             {
                 public const string ActionTypeName = "Octopus.Email";
-                public static readonly SpecialVariable Bcc = new("Octopus.Action.Email.Bcc");
-                public static readonly SpecialVariable BccTeamIds = new("Octopus.Action.Email.BccTeamIds");
-                public static readonly SpecialVariable Body = new("Octopus.Action.Email.Body");
-                public static readonly SpecialVariable CC = new("Octopus.Action.Email.CC");
-                public static readonly SpecialVariable CCTeamIds = new("Octopus.Action.Email.CCTeamIds");
-                public static readonly SpecialVariable IsHtml = new("Octopus.Action.Email.IsHtml");
-                public static readonly SpecialVariable Priority = new("Octopus.Action.Email.Priority");
-                public static readonly SpecialVariable Subject = new("Octopus.Action.Email.Subject");
-                public static readonly SpecialVariable To = new("Octopus.Action.Email.To");
-                public static readonly SpecialVariable ToTeamIds = new("Octopus.Action.Email.ToTeamIds");
+                [VariableName] public const string Bcc = "Octopus.Action.Email.Bcc";
+                [VariableName] public const string BccTeamIds = "Octopus.Action.Email.BccTeamIds";
+                [VariableName] public const string Body = "Octopus.Action.Email.Body";
+                [VariableName] public const string CC = "Octopus.Action.Email.CC";
+                [VariableName] public const string CCTeamIds = "Octopus.Action.Email.CCTeamIds";
+                [VariableName] public const string IsHtml = "Octopus.Action.Email.IsHtml";
+                [VariableName] public const string Priority = "Octopus.Action.Email.Priority";
+                [VariableName] public const string Subject = "Octopus.Action.Email.Subject";
+                [VariableName] public const string To = "Octopus.Action.Email.To";
+                [VariableName] public const string ToTeamIds = "Octopus.Action.Email.ToTeamIds";
             }
             public static partial class ExecutionContext
             {
-                public static readonly SpecialVariable IsDynamicWorker = new("Octopus.Action.ExecutionContext.IsDynamicWorker");
-                public static readonly SpecialVariable Location = new("Octopus.Action.ExecutionContext.Location");
-                public static readonly SpecialVariable WorkerId = new("Octopus.Action.ExecutionContext.WorkerId");
+                [VariableName] public const string IsDynamicWorker = "Octopus.Action.ExecutionContext.IsDynamicWorker";
+                [VariableName] public const string Location = "Octopus.Action.ExecutionContext.Location";
+                [VariableName] public const string WorkerId = "Octopus.Action.ExecutionContext.WorkerId";
                 public static partial class ExecutionLocation
                 {
                     public const string DeploymentTarget = "DeploymentTarget";
@@ -238,7 +240,7 @@ namespace Octopus.Variables.Special
             }
             public static partial class ExecutionTimeout
             {
-                public static readonly SpecialVariable Minutes = new("Octopus.Action.ExecutionTimeout.Minutes");
+                [VariableName] public const string Minutes = "Octopus.Action.ExecutionTimeout.Minutes";
             }
             public static partial class Ftp
             {
@@ -246,21 +248,21 @@ namespace Octopus.Variables.Special
             }
             public static partial class Git
             {
-                public static readonly SpecialVariable InputPath = new("Octopus.Action.Git.InputPath");
-                public static readonly SpecialVariable Recursive = new("Octopus.Action.Git.Recursive");
+                [VariableName] public const string InputPath = "Octopus.Action.Git.InputPath";
+                [VariableName] public const string Recursive = "Octopus.Action.Git.Recursive";
             }
             public static partial class GitRepository
             {
-                public static readonly SpecialVariable FilePathFilters = new("Octopus.Action.GitRepository.FilePathFilters");
+                [VariableName] public const string FilePathFilters = "Octopus.Action.GitRepository.FilePathFilters";
                 public static readonly SpecialVariable Source = new("Octopus.Action.GitRepository.Source");
             }
             public static partial class GitResource
             {
-                public static readonly SpecialVariable CommitHash = new("Octopus.Action.GitResource.CommitHash");
+                [VariableName] public const string CommitHash = "Octopus.Action.GitResource.CommitHash";
             }
             public static partial class GitResources
             {
-                public static readonly SpecialVariable GitResourceCollection = new("Octopus.Action.GitResource");
+                [VariableName] public const string GitResourceCollection = "Octopus.Action.GitResource";
             }
             public static partial class GoogleCloud
             {
@@ -269,9 +271,9 @@ namespace Octopus.Variables.Special
             public static partial class HealthCheck
             {
                 public const string ActionTypeName = "Octopus.HealthCheck";
-                public static readonly SpecialVariable ErrorHandling = new("Octopus.Action.HealthCheck.ErrorHandling");
-                public static readonly SpecialVariable IncludeMachinesInDeployment = new("Octopus.Action.HealthCheck.IncludeMachinesInDeployment");
-                public static readonly SpecialVariable Type = new("Octopus.Action.HealthCheck.Type");
+                [VariableName] public const string ErrorHandling = "Octopus.Action.HealthCheck.ErrorHandling";
+                [VariableName] public const string IncludeMachinesInDeployment = "Octopus.Action.HealthCheck.IncludeMachinesInDeployment";
+                [VariableName] public const string Type = "Octopus.Action.HealthCheck.Type";
             }
             public static partial class Iis
             {
@@ -284,26 +286,26 @@ namespace Octopus.Variables.Special
                 }
                 public static partial class VirtualDirectory
                 {
-                    public static readonly SpecialVariable VirtualPath = new("Octopus.Action.IISWebSite.VirtualDirectory.VirtualPath");
-                    public static readonly SpecialVariable WebSiteName = new("Octopus.Action.IISWebSite.VirtualDirectory.WebSiteName");
+                    [VariableName] public const string VirtualPath = "Octopus.Action.IISWebSite.VirtualDirectory.VirtualPath";
+                    [VariableName] public const string WebSiteName = "Octopus.Action.IISWebSite.VirtualDirectory.WebSiteName";
                 }
                 public static partial class WebApplication
                 {
-                    public static readonly SpecialVariable ApplicationPoolName = new("Octopus.Action.IISWebSite.WebApplication.ApplicationPoolName");
-                    public static readonly SpecialVariable VirtualPath = new("Octopus.Action.IISWebSite.WebApplication.VirtualPath");
-                    public static readonly SpecialVariable WebSiteName = new("Octopus.Action.IISWebSite.WebApplication.WebSiteName");
+                    [VariableName] public const string ApplicationPoolName = "Octopus.Action.IISWebSite.WebApplication.ApplicationPoolName";
+                    [VariableName] public const string VirtualPath = "Octopus.Action.IISWebSite.WebApplication.VirtualPath";
+                    [VariableName] public const string WebSiteName = "Octopus.Action.IISWebSite.WebApplication.WebSiteName";
                 }
                 public static partial class WebSite
                 {
-                    public static readonly SpecialVariable ApplicationPoolIdentityType = new("Octopus.Action.IISWebSite.ApplicationPoolIdentityType");
-                    public static readonly SpecialVariable ApplicationPoolName = new("Octopus.Action.IISWebSite.ApplicationPoolName");
-                    public static readonly SpecialVariable ApplicationPoolUserName = new("Octopus.Action.IISWebSite.ApplicationPoolUserName");
-                    public static readonly SpecialVariable Bindings = new("Octopus.Action.IISWebSite.Bindings");
+                    [VariableName] public const string ApplicationPoolIdentityType = "Octopus.Action.IISWebSite.ApplicationPoolIdentityType";
+                    [VariableName] public const string ApplicationPoolName = "Octopus.Action.IISWebSite.ApplicationPoolName";
+                    [VariableName] public const string ApplicationPoolUserName = "Octopus.Action.IISWebSite.ApplicationPoolUserName";
+                    [VariableName] public const string Bindings = "Octopus.Action.IISWebSite.Bindings";
                     public static readonly SpecialVariable DeploymentType = new("Octopus.Action.IISWebSite.DeploymentType");
-                    public static readonly SpecialVariable EnableAnonymousAuthentication = new("Octopus.Action.IISWebSite.EnableAnonymousAuthentication");
-                    public static readonly SpecialVariable EnableBasicAuthentication = new("Octopus.Action.IISWebSite.EnableBasicAuthentication");
-                    public static readonly SpecialVariable EnableWindowsAuthentication = new("Octopus.Action.IISWebSite.EnableWindowsAuthentication");
-                    public static readonly SpecialVariable WebSiteName = new("Octopus.Action.IISWebSite.WebSiteName");
+                    [VariableName] public const string EnableAnonymousAuthentication = "Octopus.Action.IISWebSite.EnableAnonymousAuthentication";
+                    [VariableName] public const string EnableBasicAuthentication = "Octopus.Action.IISWebSite.EnableBasicAuthentication";
+                    [VariableName] public const string EnableWindowsAuthentication = "Octopus.Action.IISWebSite.EnableWindowsAuthentication";
+                    [VariableName] public const string WebSiteName = "Octopus.Action.IISWebSite.WebSiteName";
                 }
             }
             public static partial class JavaArchive
@@ -313,18 +315,18 @@ namespace Octopus.Variables.Special
             public static partial class JavaKeystore
             {
                 public const string CertificateActionTypeName = "Octopus.JavaKeystore";
-                public static readonly SpecialVariable KeystoreAlias = new("Octopus.Action.JavaKeystore.KeystoreAlias");
-                public static readonly SpecialVariable KeystoreFilename = new("Octopus.Action.JavaKeystore.KeystoreFilename");
-                public static readonly SpecialVariable Password = new("Octopus.Action.JavaKeystore.Password");
-                public static readonly SpecialVariable Variable = new("Octopus.Action.JavaKeystore.Variable");
+                [VariableName] public const string KeystoreAlias = "Octopus.Action.JavaKeystore.KeystoreAlias";
+                [VariableName] public const string KeystoreFilename = "Octopus.Action.JavaKeystore.KeystoreFilename";
+                [VariableName] public const string Password = "Octopus.Action.JavaKeystore.Password";
+                [VariableName] public const string Variable = "Octopus.Action.JavaKeystore.Variable";
             }
             public static partial class Kubernetes
             {
-                public static readonly SpecialVariable AksClusterName = new("Octopus.Action.Kubernetes.AksClusterName");
-                public static readonly SpecialVariable AksClusterResourceGroup = new("Octopus.Action.Kubernetes.AksClusterResourceGroup");
-                public static readonly SpecialVariable ClientCertificate = new("Octopus.Action.Kubernetes.ClientCertificate");
-                public static readonly SpecialVariable ClusterCertificate = new("Octopus.Action.Kubernetes.ClusterCertificate");
-                public static readonly SpecialVariable ClusterUrl = new("Octopus.Action.Kubernetes.ClusterUrl");
+                [VariableName] public const string AksClusterName = "Octopus.Action.Kubernetes.AksClusterName";
+                [VariableName] public const string AksClusterResourceGroup = "Octopus.Action.Kubernetes.AksClusterResourceGroup";
+                [VariableName] public const string ClientCertificate = "Octopus.Action.Kubernetes.ClientCertificate";
+                [VariableName] public const string ClusterCertificate = "Octopus.Action.Kubernetes.ClusterCertificate";
+                [VariableName] public const string ClusterUrl = "Octopus.Action.Kubernetes.ClusterUrl";
                 public const string DeployConfigMapActionTypeName = "Octopus.KubernetesDeployConfigMap";
                 public const string DeployContainersActionTypeName = "Octopus.KubernetesDeployContainers";
                 public const string DeployIngressActionTypeName = "Octopus.KubernetesDeployIngress";
@@ -332,45 +334,45 @@ namespace Octopus.Variables.Special
                 public const string DeploySecretActionTypeName = "Octopus.KubernetesDeploySecret";
                 public const string DeployServiceActionTypeName = "Octopus.KubernetesDeployService";
                 public const string DeployWithKustomizeActionTypeName = "Octopus.Kubernetes.Kustomize";
-                public static readonly SpecialVariable EksClusterName = new("Octopus.Action.Kubernetes.EksClusterName");
+                [VariableName] public const string EksClusterName = "Octopus.Action.Kubernetes.EksClusterName";
                 public const string HelmChartUpgradeActionTypeName = "Octopus.HelmChartUpgrade";
-                public static readonly SpecialVariable Namespace = new("Octopus.Action.Kubernetes.Namespace");
-                public static readonly SpecialVariable ProxyId = new("Octopus.Action.Kubernetes.ProxyId");
+                [VariableName] public const string Namespace = "Octopus.Action.Kubernetes.Namespace";
+                [VariableName] public const string ProxyId = "Octopus.Action.Kubernetes.ProxyId";
                 public const string RunKubectlScriptActionTypeName = "Octopus.KubernetesRunScript";
-                public static readonly SpecialVariable SkipTlsVerification = new("Octopus.Action.Kubernetes.SkipTlsVerification");
+                [VariableName] public const string SkipTlsVerification = "Octopus.Action.Kubernetes.SkipTlsVerification";
                 public static partial class ServerSideApply
                 {
-                    public static readonly SpecialVariable Enabled = new("Octopus.Action.Kubernetes.ServerSideApply.Enabled");
-                    public static readonly SpecialVariable ForceConflicts = new("Octopus.Action.Kubernetes.ServerSideApply.ForceConflicts");
+                    [VariableName] public const string Enabled = "Octopus.Action.Kubernetes.ServerSideApply.Enabled";
+                    [VariableName] public const string ForceConflicts = "Octopus.Action.Kubernetes.ServerSideApply.ForceConflicts";
                 }
             }
             public static partial class Manual
             {
                 public const string ActionTypeName = "Octopus.Manual";
-                public static readonly SpecialVariable BlockConcurrentDeployments = new("Octopus.Action.Manual.BlockConcurrentDeployments");
-                public static readonly SpecialVariable Instructions = new("Octopus.Action.Manual.Instructions");
-                public static readonly SpecialVariable ResponsibleTeamIds = new("Octopus.Action.Manual.ResponsibleTeamIds");
+                [VariableName] public const string BlockConcurrentDeployments = "Octopus.Action.Manual.BlockConcurrentDeployments";
+                [VariableName] public const string Instructions = "Octopus.Action.Manual.Instructions";
+                [VariableName] public const string ResponsibleTeamIds = "Octopus.Action.Manual.ResponsibleTeamIds";
                 public const string ResponsibleTeamIdsSeparator = ",";
                 public static partial class Output
                 {
-                    public static readonly SpecialVariable Approved = new("Octopus.Action.Manual.Output.Approved");
-                    public static readonly SpecialVariable Notes = new("Octopus.Action.Manual.Output.Notes");
+                    [VariableName] public const string Approved = "Octopus.Action.Manual.Output.Approved";
+                    [VariableName] public const string Notes = "Octopus.Action.Manual.Output.Notes";
                     public static partial class ResponsibleUser
                     {
-                        public static readonly SpecialVariable DisplayName = new("Octopus.Action.Manual.Output.ResponsibleUser.DisplayName");
-                        public static readonly SpecialVariable EmailAddress = new("Octopus.Action.Manual.Output.ResponsibleUser.EmailAddress");
-                        public static readonly SpecialVariable Id = new("Octopus.Action.Manual.Output.ResponsibleUser.Id");
-                        public static readonly SpecialVariable Username = new("Octopus.Action.Manual.Output.ResponsibleUser.Username");
+                        [VariableName] public const string DisplayName = "Octopus.Action.Manual.Output.ResponsibleUser.DisplayName";
+                        [VariableName] public const string EmailAddress = "Octopus.Action.Manual.Output.ResponsibleUser.EmailAddress";
+                        [VariableName] public const string Id = "Octopus.Action.Manual.Output.ResponsibleUser.Id";
+                        [VariableName] public const string Username = "Octopus.Action.Manual.Output.ResponsibleUser.Username";
                     }
                 }
             }
             public static partial class Nginx
             {
                 public const string ActionTypeName = "Octopus.Nginx";
-                public static readonly SpecialVariable Bindings = new("Octopus.Action.Nginx.Server.Bindings");
-                public static readonly SpecialVariable HostName = new("Octopus.Action.Nginx.Server.HostName");
-                public static readonly SpecialVariable Locations = new("Octopus.Action.Nginx.Server.Locations");
-                public static readonly SpecialVariable ServerConfigName = new("Octopus.Action.Nginx.Server.ConfigName");
+                [VariableName] public const string Bindings = "Octopus.Action.Nginx.Server.Bindings";
+                [VariableName] public const string HostName = "Octopus.Action.Nginx.Server.HostName";
+                [VariableName] public const string Locations = "Octopus.Action.Nginx.Server.Locations";
+                [VariableName] public const string ServerConfigName = "Octopus.Action.Nginx.Server.ConfigName";
             }
             public static partial class Output
             {
@@ -379,105 +381,105 @@ namespace Octopus.Variables.Special
             public static partial class Package
             {
                 public const string ActionTypeName = "Octopus.TentaclePackage";
-                public static readonly SpecialVariable AdditionalXmlConfigurationTransforms = new("Octopus.Action.Package.AdditionalXmlConfigurationTransforms");
-                public static readonly SpecialVariable AutomaticallyRunConfigurationTransformationFiles = new("Octopus.Action.Package.AutomaticallyRunConfigurationTransformationFiles");
-                public static readonly SpecialVariable AutomaticallyUpdateAppSettingsAndConnectionStrings = new("Octopus.Action.Package.AutomaticallyUpdateAppSettingsAndConnectionStrings");
-                public static readonly SpecialVariable CustomInstallationDirectory = new("Octopus.Action.Package.CustomInstallationDirectory");
-                public static readonly SpecialVariable CustomInstallationDirectoryShouldBePurgedBeforeDeployment = new("Octopus.Action.Package.CustomInstallationDirectoryShouldBePurgedBeforeDeployment");
+                [VariableName] public const string AdditionalXmlConfigurationTransforms = "Octopus.Action.Package.AdditionalXmlConfigurationTransforms";
+                [VariableName] public const string AutomaticallyRunConfigurationTransformationFiles = "Octopus.Action.Package.AutomaticallyRunConfigurationTransformationFiles";
+                [VariableName] public const string AutomaticallyUpdateAppSettingsAndConnectionStrings = "Octopus.Action.Package.AutomaticallyUpdateAppSettingsAndConnectionStrings";
+                [VariableName] public const string CustomInstallationDirectory = "Octopus.Action.Package.CustomInstallationDirectory";
+                [VariableName] public const string CustomInstallationDirectoryShouldBePurgedBeforeDeployment = "Octopus.Action.Package.CustomInstallationDirectoryShouldBePurgedBeforeDeployment";
                 public static readonly SpecialVariable FeedId = new("Octopus.Action.Package.FeedId", "Octopus.Action.Package.NuGetFeedId");
-                public static readonly SpecialVariable IgnoreConfigTransformationErrors = new("Octopus.Action.Package.IgnoreConfigTransformationErrors");
-                public static readonly SpecialVariable IgnoreVariableReplacementErrors = new("Octopus.Action.Package.IgnoreVariableReplacementErrors");
-                public static readonly SpecialVariable NuGetFeedId = new("Octopus.Action.Package.NuGetFeedId");
-                public static readonly SpecialVariable NuGetPackageId = new("Octopus.Action.Package.NuGetPackageId");
-                public static readonly SpecialVariable NuGetPackageVersion = new("Octopus.Action.Package.NuGetPackageVersion");
-                public static readonly SpecialVariable OriginalFileName = new("Octopus.Action.Package.OriginalFileName");
+                [VariableName] public const string IgnoreConfigTransformationErrors = "Octopus.Action.Package.IgnoreConfigTransformationErrors";
+                [VariableName] public const string IgnoreVariableReplacementErrors = "Octopus.Action.Package.IgnoreVariableReplacementErrors";
+                [VariableName] public const string NuGetFeedId = "Octopus.Action.Package.NuGetFeedId";
+                [VariableName] public const string NuGetPackageId = "Octopus.Action.Package.NuGetPackageId";
+                [VariableName] public const string NuGetPackageVersion = "Octopus.Action.Package.NuGetPackageVersion";
+                [VariableName] public const string OriginalFileName = "Octopus.Action.Package.OriginalFileName";
                 public static readonly SpecialVariable PackageId = new("Octopus.Action.Package.PackageId", "Octopus.Action.Package.NuGetPackageId");
-                public static readonly SpecialVariable PackageParameterName = new("Octopus.Action.Package.PackageParameterName");
-                public static readonly SpecialVariable PackageSelectionMode = new("Octopus.Action.Package.PackageSelectionMode");
+                [VariableName] public const string PackageParameterName = "Octopus.Action.Package.PackageParameterName";
+                [VariableName] public const string PackageSelectionMode = "Octopus.Action.Package.PackageSelectionMode";
                 public static readonly SpecialVariable PackageVersion = new("Octopus.Action.Package.PackageVersion", "Octopus.Action.Package.NuGetPackageVersion");
-                public static readonly SpecialVariable ShouldDownloadOnTentacle = new("Octopus.Action.Package.ShouldDownloadOnTentacle");
-                public static readonly SpecialVariable SkipIfAlreadyInstalled = new("Octopus.Action.Package.SkipIfAlreadyInstalled");
+                [VariableName] public const string ShouldDownloadOnTentacle = "Octopus.Action.Package.ShouldDownloadOnTentacle";
+                [VariableName] public const string SkipIfAlreadyInstalled = "Octopus.Action.Package.SkipIfAlreadyInstalled";
                 public const string TransferPackageActionTypeName = "Octopus.TransferPackage";
-                public static readonly SpecialVariable TransferPath = new("Octopus.Action.Package.TransferPath");
-                public static readonly SpecialVariable TreatConfigTransformationWarningsAsErrors = new("Octopus.Action.Package.TreatConfigTransformationWarningsAsErrors");
-                public static readonly SpecialVariable UpdateIisWebsite = new("Octopus.Action.Package.UpdateIisWebsite");
-                public static readonly SpecialVariable UpdateIisWebsiteName = new("Octopus.Action.Package.UpdateIisWebsiteName");
+                [VariableName] public const string TransferPath = "Octopus.Action.Package.TransferPath";
+                [VariableName] public const string TreatConfigTransformationWarningsAsErrors = "Octopus.Action.Package.TreatConfigTransformationWarningsAsErrors";
+                [VariableName] public const string UpdateIisWebsite = "Octopus.Action.Package.UpdateIisWebsite";
+                [VariableName] public const string UpdateIisWebsiteName = "Octopus.Action.Package.UpdateIisWebsiteName";
                 public static partial class Output
                 {
-                    public static readonly SpecialVariable DirectoryPath = new("Octopus.Action.Package.Output.DirectoryPath");
-                    public static readonly SpecialVariable FileName = new("Octopus.Action.Package.Output.FileName");
-                    public static readonly SpecialVariable FilePath = new("Octopus.Action.Package.Output.FilePath");
+                    [VariableName] public const string DirectoryPath = "Octopus.Action.Package.Output.DirectoryPath";
+                    [VariableName] public const string FileName = "Octopus.Action.Package.Output.FileName";
+                    [VariableName] public const string FilePath = "Octopus.Action.Package.Output.FilePath";
                 }
             }
             public static partial class Packages
             {
-                public static readonly SpecialVariable PackageCollection = new("Octopus.Action.Package");
+                [VariableName] public const string PackageCollection = "Octopus.Action.Package";
             }
             public static partial class PowerShell
             {
-                public static readonly SpecialVariable Edition = new("Octopus.Action.PowerShell.Edition");
-                public static readonly SpecialVariable ExecuteWithoutProfile = new("Octopus.Action.PowerShell.ExecuteWithoutProfile");
-                public static readonly SpecialVariable Password = new("Octopus.Action.PowerShell.Password");
-                public static readonly SpecialVariable UniqueCachePath = new("Octopus.Action.PowerShell.UniqueCachePath");
-                public static readonly SpecialVariable UserName = new("Octopus.Action.PowerShell.UserName");
+                [VariableName] public const string Edition = "Octopus.Action.PowerShell.Edition";
+                [VariableName] public const string ExecuteWithoutProfile = "Octopus.Action.PowerShell.ExecuteWithoutProfile";
+                [VariableName] public const string Password = "Octopus.Action.PowerShell.Password";
+                [VariableName] public const string UniqueCachePath = "Octopus.Action.PowerShell.UniqueCachePath";
+                [VariableName] public const string UserName = "Octopus.Action.PowerShell.UserName";
             }
             public static partial class ProcessTemplate
             {
                 public const string ActionTypeName = "Octopus.ProcessTemplate";
-                public static readonly SpecialVariable ConsumingActionName = new("Octopus.Action.ProcessTemplate.ConsumingActionName");
-                public static readonly SpecialVariable OriginatingProcessTemplateSlug = new("Octopus.Action.ProcessTemplate.OriginatingProcessTemplateSlug");
-                public static readonly SpecialVariable OriginatingProcessTemplateVersion = new("Octopus.Action.ProcessTemplate.OriginatingProcessTemplateVersion");
-                public static readonly SpecialVariable ProcessTemplateSlug = new("Octopus.Action.ProcessTemplate.ProcessTemplateSlug");
-                public static readonly SpecialVariable ProcessTemplateVersionMask = new("Octopus.Action.ProcessTemplate.ProcessTemplateVersionMask");
+                [VariableName] public const string ConsumingActionName = "Octopus.Action.ProcessTemplate.ConsumingActionName";
+                [VariableName] public const string OriginatingProcessTemplateSlug = "Octopus.Action.ProcessTemplate.OriginatingProcessTemplateSlug";
+                [VariableName] public const string OriginatingProcessTemplateVersion = "Octopus.Action.ProcessTemplate.OriginatingProcessTemplateVersion";
+                [VariableName] public const string ProcessTemplateSlug = "Octopus.Action.ProcessTemplate.ProcessTemplateSlug";
+                [VariableName] public const string ProcessTemplateVersionMask = "Octopus.Action.ProcessTemplate.ProcessTemplateVersionMask";
             }
             public static partial class ProjectTemplate
             {
-                public static readonly SpecialVariable LogoTypeName = new("Octopus.Action.ProjectTemplate.LogoTypeName");
+                [VariableName] public const string LogoTypeName = "Octopus.Action.ProjectTemplate.LogoTypeName";
             }
             public static partial class Script
             {
                 public const string ActionTypeName = "Octopus.Script";
-                public static readonly SpecialVariable ScriptBody = new("Octopus.Action.Script.ScriptBody");
-                public static readonly SpecialVariable ScriptFileName = new("Octopus.Action.Script.ScriptFileName");
-                public static readonly SpecialVariable ScriptSource = new("Octopus.Action.Script.ScriptSource");
-                public static readonly SpecialVariable Syntax = new("Octopus.Action.Script.Syntax");
+                [VariableName] public const string ScriptBody = "Octopus.Action.Script.ScriptBody";
+                [VariableName] public const string ScriptFileName = "Octopus.Action.Script.ScriptFileName";
+                [VariableName] public const string ScriptSource = "Octopus.Action.Script.ScriptSource";
+                [VariableName] public const string Syntax = "Octopus.Action.Script.Syntax";
             }
             public static partial class ServiceFabric
             {
-                public static readonly SpecialVariable AadClientCredentialSecret = new("Octopus.Action.ServiceFabric.AadClientCredentialSecret");
-                public static readonly SpecialVariable AadCredentialType = new("Octopus.Action.ServiceFabric.AadCredentialType");
-                public static readonly SpecialVariable AadUserCredentialPassword = new("Octopus.Action.ServiceFabric.AadUserCredentialPassword");
-                public static readonly SpecialVariable AadUserCredentialUsername = new("Octopus.Action.ServiceFabric.AadUserCredentialUsername");
-                public static readonly SpecialVariable ApplicationPackagePath = new("Octopus.Action.ServiceFabric.ApplicationPackagePath");
-                public static readonly SpecialVariable CertificateFindType = new("Octopus.Action.ServiceFabric.CertificateFindType");
-                public static readonly SpecialVariable CertificateFindValueOverride = new("Octopus.Action.ServiceFabric.CertificateFindValueOverride");
-                public static readonly SpecialVariable CertificateStoreLocation = new("Octopus.Action.ServiceFabric.CertificateStoreLocation");
-                public static readonly SpecialVariable CertificateStoreName = new("Octopus.Action.ServiceFabric.CertificateStoreName");
-                public static readonly SpecialVariable ClientCertVariable = new("Octopus.Action.ServiceFabric.ClientCertVariable");
-                public static readonly SpecialVariable ConnectionEndpoint = new("Octopus.Action.ServiceFabric.ConnectionEndpoint");
-                public static readonly SpecialVariable CopyPackageTimeoutSec = new("Octopus.Action.ServiceFabric.CopyPackageTimeoutSec");
-                public static readonly SpecialVariable DeployOnly = new("Octopus.Action.ServiceFabric.DeployOnly");
-                public static readonly SpecialVariable IsLegacyMode = new("Octopus.Action.ServiceFabric.IsLegacyMode");
-                public static readonly SpecialVariable LogExtractedApplicationPackage = new("Octopus.Action.ServiceFabric.LogExtractedApplicationPackage");
-                public static readonly SpecialVariable OverrideUpgradeBehavior = new("Octopus.Action.ServiceFabric.OverrideUpgradeBehavior");
-                public static readonly SpecialVariable OverwriteBehavior = new("Octopus.Action.ServiceFabric.OverwriteBehavior");
-                public static readonly SpecialVariable PublishProfileFile = new("Octopus.Action.ServiceFabric.PublishProfileFile");
-                public static readonly SpecialVariable RegisterApplicationTypeTimeoutSec = new("Octopus.Action.ServiceFabric.RegisterApplicationTypeTimeoutSec");
-                public static readonly SpecialVariable SecurityMode = new("Octopus.Action.ServiceFabric.SecurityMode");
-                public static readonly SpecialVariable ServerCertThumbprint = new("Octopus.Action.ServiceFabric.ServerCertThumbprint");
-                public static readonly SpecialVariable SkipPackageValidation = new("Octopus.Action.ServiceFabric.SkipPackageValidation");
-                public static readonly SpecialVariable UnregisterUnusedApplicationVersionsAfterUpgrade = new("Octopus.Action.ServiceFabric.UnregisterUnusedApplicationVersionsAfterUpgrade");
+                [VariableName] public const string AadClientCredentialSecret = "Octopus.Action.ServiceFabric.AadClientCredentialSecret";
+                [VariableName] public const string AadCredentialType = "Octopus.Action.ServiceFabric.AadCredentialType";
+                [VariableName] public const string AadUserCredentialPassword = "Octopus.Action.ServiceFabric.AadUserCredentialPassword";
+                [VariableName] public const string AadUserCredentialUsername = "Octopus.Action.ServiceFabric.AadUserCredentialUsername";
+                [VariableName] public const string ApplicationPackagePath = "Octopus.Action.ServiceFabric.ApplicationPackagePath";
+                [VariableName] public const string CertificateFindType = "Octopus.Action.ServiceFabric.CertificateFindType";
+                [VariableName] public const string CertificateFindValueOverride = "Octopus.Action.ServiceFabric.CertificateFindValueOverride";
+                [VariableName] public const string CertificateStoreLocation = "Octopus.Action.ServiceFabric.CertificateStoreLocation";
+                [VariableName] public const string CertificateStoreName = "Octopus.Action.ServiceFabric.CertificateStoreName";
+                [VariableName] public const string ClientCertVariable = "Octopus.Action.ServiceFabric.ClientCertVariable";
+                [VariableName] public const string ConnectionEndpoint = "Octopus.Action.ServiceFabric.ConnectionEndpoint";
+                [VariableName] public const string CopyPackageTimeoutSec = "Octopus.Action.ServiceFabric.CopyPackageTimeoutSec";
+                [VariableName] public const string DeployOnly = "Octopus.Action.ServiceFabric.DeployOnly";
+                [VariableName] public const string IsLegacyMode = "Octopus.Action.ServiceFabric.IsLegacyMode";
+                [VariableName] public const string LogExtractedApplicationPackage = "Octopus.Action.ServiceFabric.LogExtractedApplicationPackage";
+                [VariableName] public const string OverrideUpgradeBehavior = "Octopus.Action.ServiceFabric.OverrideUpgradeBehavior";
+                [VariableName] public const string OverwriteBehavior = "Octopus.Action.ServiceFabric.OverwriteBehavior";
+                [VariableName] public const string PublishProfileFile = "Octopus.Action.ServiceFabric.PublishProfileFile";
+                [VariableName] public const string RegisterApplicationTypeTimeoutSec = "Octopus.Action.ServiceFabric.RegisterApplicationTypeTimeoutSec";
+                [VariableName] public const string SecurityMode = "Octopus.Action.ServiceFabric.SecurityMode";
+                [VariableName] public const string ServerCertThumbprint = "Octopus.Action.ServiceFabric.ServerCertThumbprint";
+                [VariableName] public const string SkipPackageValidation = "Octopus.Action.ServiceFabric.SkipPackageValidation";
+                [VariableName] public const string UnregisterUnusedApplicationVersionsAfterUpgrade = "Octopus.Action.ServiceFabric.UnregisterUnusedApplicationVersionsAfterUpgrade";
             }
             public static partial class Status
             {
-                public static readonly SpecialVariable Code = new("Octopus.Action.Status.Code");
-                public static readonly SpecialVariable Error = new("Octopus.Action.Status.Error");
-                public static readonly SpecialVariable ErrorDetail = new("Octopus.Action.Status.ErrorDetail");
+                [VariableName] public const string Code = "Octopus.Action.Status.Code";
+                [VariableName] public const string Error = "Octopus.Action.Status.Error";
+                [VariableName] public const string ErrorDetail = "Octopus.Action.Status.ErrorDetail";
             }
             public static partial class Template
             {
-                public static readonly SpecialVariable Id = new("Octopus.Action.Template.Id");
-                public static readonly SpecialVariable Version = new("Octopus.Action.Template.Version");
+                [VariableName] public const string Id = "Octopus.Action.Template.Id";
+                [VariableName] public const string Version = "Octopus.Action.Template.Version";
             }
             public static partial class Terraform
             {
@@ -488,58 +490,58 @@ namespace Octopus.Variables.Special
             }
             public static partial class Tomcat
             {
-                public static readonly SpecialVariable Controller = new("Octopus.Action.Tomcat.Controller");
+                [VariableName] public const string Controller = "Octopus.Action.Tomcat.Controller";
                 public const string DeployActionTypeName = "Octopus.TomcatDeploy";
-                public static readonly SpecialVariable DeployName = new("Octopus.Action.Tomcat.DeployName");
-                public static readonly SpecialVariable Enabled = new("Octopus.Action.Tomcat.Enabled");
-                public static readonly SpecialVariable Password = new("Octopus.Action.Tomcat.Password");
+                [VariableName] public const string DeployName = "Octopus.Action.Tomcat.DeployName";
+                [VariableName] public const string Enabled = "Octopus.Action.Tomcat.Enabled";
+                [VariableName] public const string Password = "Octopus.Action.Tomcat.Password";
                 public const string StateActionTypeName = "Octopus.TomcatState";
-                public static readonly SpecialVariable User = new("Octopus.Action.Tomcat.User");
-                public static readonly SpecialVariable Version = new("Octopus.Action.Tomcat.Version");
+                [VariableName] public const string User = "Octopus.Action.Tomcat.User";
+                [VariableName] public const string Version = "Octopus.Action.Tomcat.Version";
             }
             public static partial class TomcatDeployCertificate
             {
-                public static readonly SpecialVariable CatalinaBase = new("Octopus.Action.TomcatDeployCertificate.CatalinaBase");
-                public static readonly SpecialVariable CatalinaHome = new("Octopus.Action.TomcatDeployCertificate.CatalinaHome");
+                [VariableName] public const string CatalinaBase = "Octopus.Action.TomcatDeployCertificate.CatalinaBase";
+                [VariableName] public const string CatalinaHome = "Octopus.Action.TomcatDeployCertificate.CatalinaHome";
                 public const string CertificateActionTypeName = "Octopus.TomcatDeployCertificate";
-                public static readonly SpecialVariable Default = new("Octopus.Action.TomcatDeployCertificate.Default");
-                public static readonly SpecialVariable Hostname = new("Octopus.Action.TomcatDeployCertificate.Hostname");
-                public static readonly SpecialVariable Implementation = new("Octopus.Action.TomcatDeployCertificate.Implementation");
-                public static readonly SpecialVariable Port = new("Octopus.Action.TomcatDeployCertificate.Port");
-                public static readonly SpecialVariable PrivateKeyFilename = new("Octopus.Action.TomcatDeployCertificate.PrivateKeyFilename");
-                public static readonly SpecialVariable PublicKeyFilename = new("Octopus.Action.TomcatDeployCertificate.PublicKeyFilename");
-                public static readonly SpecialVariable Service = new("Octopus.Action.TomcatDeployCertificate.Service");
+                [VariableName] public const string Default = "Octopus.Action.TomcatDeployCertificate.Default";
+                [VariableName] public const string Hostname = "Octopus.Action.TomcatDeployCertificate.Hostname";
+                [VariableName] public const string Implementation = "Octopus.Action.TomcatDeployCertificate.Implementation";
+                [VariableName] public const string Port = "Octopus.Action.TomcatDeployCertificate.Port";
+                [VariableName] public const string PrivateKeyFilename = "Octopus.Action.TomcatDeployCertificate.PrivateKeyFilename";
+                [VariableName] public const string PublicKeyFilename = "Octopus.Action.TomcatDeployCertificate.PublicKeyFilename";
+                [VariableName] public const string Service = "Octopus.Action.TomcatDeployCertificate.Service";
             }
             public static partial class Vhd
             {
                 public const string ActionTypeName = "Octopus.Vhd";
-                public static readonly SpecialVariable ApplicationPath = new("Octopus.Action.Vhd.ApplicationPath");
-                public static readonly SpecialVariable DeployVhdToVm = new("Octopus.Action.Vhd.DeployVhdToVm");
-                public static readonly SpecialVariable VmName = new("Octopus.Action.Vhd.VmName");
+                [VariableName] public const string ApplicationPath = "Octopus.Action.Vhd.ApplicationPath";
+                [VariableName] public const string DeployVhdToVm = "Octopus.Action.Vhd.DeployVhdToVm";
+                [VariableName] public const string VmName = "Octopus.Action.Vhd.VmName";
             }
             public static partial class WildFly
             {
                 public const string CertificateActionTypeName = "Octopus.WildFlyCertificateDeploy";
-                public static readonly SpecialVariable CertificateProfiles = new("Octopus.Action.WildFly.CertificateProfiles");
-                public static readonly SpecialVariable CertificateRelativeTo = new("Octopus.Action.WildFly.CertificateRelativeTo");
-                public static readonly SpecialVariable Controller = new("Octopus.Action.WildFly.Controller");
+                [VariableName] public const string CertificateProfiles = "Octopus.Action.WildFly.CertificateProfiles";
+                [VariableName] public const string CertificateRelativeTo = "Octopus.Action.WildFly.CertificateRelativeTo";
+                [VariableName] public const string Controller = "Octopus.Action.WildFly.Controller";
                 public const string DeployActionTypeName = "Octopus.WildFlyDeploy";
-                public static readonly SpecialVariable DeployCertificate = new("Octopus.Action.WildFly.DeployCertificate");
-                public static readonly SpecialVariable DeployName = new("Octopus.Action.WildFly.DeployName");
-                public static readonly SpecialVariable DisabledServerGroup = new("Octopus.Action.WildFly.DisabledServerGroup");
-                public static readonly SpecialVariable ElytronKeymanagerName = new("Octopus.Action.WildFly.ElytronKeymanagerName");
-                public static readonly SpecialVariable ElytronKeystoreName = new("Octopus.Action.WildFly.ElytronKeystoreName");
-                public static readonly SpecialVariable ElytronSSLContextName = new("Octopus.Action.WildFly.ElytronSSLContextName");
-                public static readonly SpecialVariable Enabled = new("Octopus.Action.WildFly.Enabled");
-                public static readonly SpecialVariable EnabledServerGroup = new("Octopus.Action.WildFly.EnabledServerGroup");
-                public static readonly SpecialVariable HTTPSPortBindingName = new("Octopus.Action.WildFly.HTTPSPortBindingName");
-                public static readonly SpecialVariable Password = new("Octopus.Action.WildFly.Password");
-                public static readonly SpecialVariable Port = new("Octopus.Action.WildFly.Port");
-                public static readonly SpecialVariable Protocol = new("Octopus.Action.WildFly.Protocol");
-                public static readonly SpecialVariable SecurityRealmName = new("Octopus.Action.WildFly.SecurityRealmName");
-                public static readonly SpecialVariable ServerType = new("Octopus.Action.WildFly.ServerType");
+                [VariableName] public const string DeployCertificate = "Octopus.Action.WildFly.DeployCertificate";
+                [VariableName] public const string DeployName = "Octopus.Action.WildFly.DeployName";
+                [VariableName] public const string DisabledServerGroup = "Octopus.Action.WildFly.DisabledServerGroup";
+                [VariableName] public const string ElytronKeymanagerName = "Octopus.Action.WildFly.ElytronKeymanagerName";
+                [VariableName] public const string ElytronKeystoreName = "Octopus.Action.WildFly.ElytronKeystoreName";
+                [VariableName] public const string ElytronSSLContextName = "Octopus.Action.WildFly.ElytronSSLContextName";
+                [VariableName] public const string Enabled = "Octopus.Action.WildFly.Enabled";
+                [VariableName] public const string EnabledServerGroup = "Octopus.Action.WildFly.EnabledServerGroup";
+                [VariableName] public const string HTTPSPortBindingName = "Octopus.Action.WildFly.HTTPSPortBindingName";
+                [VariableName] public const string Password = "Octopus.Action.WildFly.Password";
+                [VariableName] public const string Port = "Octopus.Action.WildFly.Port";
+                [VariableName] public const string Protocol = "Octopus.Action.WildFly.Protocol";
+                [VariableName] public const string SecurityRealmName = "Octopus.Action.WildFly.SecurityRealmName";
+                [VariableName] public const string ServerType = "Octopus.Action.WildFly.ServerType";
                 public const string StateActionTypeName = "Octopus.WildFlyState";
-                public static readonly SpecialVariable User = new("Octopus.Action.WildFly.User");
+                [VariableName] public const string User = "Octopus.Action.WildFly.User";
             }
             public static partial class WindowsService
             {
@@ -548,214 +550,214 @@ namespace Octopus.Variables.Special
         }
         public static partial class Agent
         {
-            public static readonly SpecialVariable ProgramDirectoryPath = new("Octopus.Agent.ProgramDirectoryPath");
+            [VariableName] public const string ProgramDirectoryPath = "Octopus.Agent.ProgramDirectoryPath";
         }
         public static partial class Calamari
         {
-            public static readonly SpecialVariable CopyWorkingDirectoryIncludingKeyTo = new("Octopus.Calamari.CopyWorkingDirectoryIncludingKeyTo");
-            public static readonly SpecialVariable Executable = new("Octopus.Calamari.Executable");
-            public static readonly SpecialVariable MachinePackageCacheRetentionPackageUnit = new("Octopus.Calamari.MachinePackageCacheRetentionPackageUnit");
-            public static readonly SpecialVariable MachinePackageCacheRetentionQuantityOfPackagesToKeep = new("Octopus.Calamari.MachinePackageCacheRetentionQuantityOfPackagesToKeep");
-            public static readonly SpecialVariable MachinePackageCacheRetentionQuantityOfVersionsToKeep = new("Octopus.Calamari.MachinePackageCacheRetentionQuantityOfVersionsToKeep");
-            public static readonly SpecialVariable MachinePackageCacheRetentionStrategy = new("Octopus.Calamari.MachinePackageCacheRetentionStrategy");
-            public static readonly SpecialVariable MachinePackageCacheRetentionVersionUnit = new("Octopus.Calamari.MachinePackageCacheRetentionVersionUnit");
-            public static readonly SpecialVariable PackageRetentionPercentFreeDiskSpaceRequired = new("Octopus.Calamari.PackageRetentionPercentFreeDiskSpaceRequired");
+            [VariableName] public const string CopyWorkingDirectoryIncludingKeyTo = "Octopus.Calamari.CopyWorkingDirectoryIncludingKeyTo";
+            [VariableName] public const string Executable = "Octopus.Calamari.Executable";
+            [VariableName] public const string MachinePackageCacheRetentionPackageUnit = "Octopus.Calamari.MachinePackageCacheRetentionPackageUnit";
+            [VariableName] public const string MachinePackageCacheRetentionQuantityOfPackagesToKeep = "Octopus.Calamari.MachinePackageCacheRetentionQuantityOfPackagesToKeep";
+            [VariableName] public const string MachinePackageCacheRetentionQuantityOfVersionsToKeep = "Octopus.Calamari.MachinePackageCacheRetentionQuantityOfVersionsToKeep";
+            [VariableName] public const string MachinePackageCacheRetentionStrategy = "Octopus.Calamari.MachinePackageCacheRetentionStrategy";
+            [VariableName] public const string MachinePackageCacheRetentionVersionUnit = "Octopus.Calamari.MachinePackageCacheRetentionVersionUnit";
+            [VariableName] public const string PackageRetentionPercentFreeDiskSpaceRequired = "Octopus.Calamari.PackageRetentionPercentFreeDiskSpaceRequired";
             public static partial class ArchiveLimits
             {
-                public static readonly SpecialVariable Enabled = new("Octopus.Calamari.ArchiveLimits.Enabled");
-                public static readonly SpecialVariable MaximumCompressionRatio = new("Octopus.Calamari.ArchiveLimits.MaximumCompressionRatio");
-                public static readonly SpecialVariable MaximumUncompressedSize = new("Octopus.Calamari.ArchiveLimits.MaximumUncompressedSize");
-                public static readonly SpecialVariable MetricsEnabled = new("Octopus.Calamari.ArchiveLimits.MetricsEnabled");
+                [VariableName] public const string Enabled = "Octopus.Calamari.ArchiveLimits.Enabled";
+                [VariableName] public const string MaximumCompressionRatio = "Octopus.Calamari.ArchiveLimits.MaximumCompressionRatio";
+                [VariableName] public const string MaximumUncompressedSize = "Octopus.Calamari.ArchiveLimits.MaximumUncompressedSize";
+                [VariableName] public const string MetricsEnabled = "Octopus.Calamari.ArchiveLimits.MetricsEnabled";
             }
             public static partial class Bootstrapper
             {
-                public static readonly SpecialVariable ModulePaths = new("Octopus.Calamari.Bootstrapper.ModulePaths");
+                [VariableName] public const string ModulePaths = "Octopus.Calamari.Bootstrapper.ModulePaths";
             }
         }
         public static partial class Date
         {
-            public static readonly SpecialVariable Day = new("Octopus.Date.Day");
-            public static readonly SpecialVariable DayOfYear = new("Octopus.Date.DayOfYear");
-            public static readonly SpecialVariable Month = new("Octopus.Date.Month");
-            public static readonly SpecialVariable Year = new("Octopus.Date.Year");
+            [VariableName] public const string Day = "Octopus.Date.Day";
+            [VariableName] public const string DayOfYear = "Octopus.Date.DayOfYear";
+            [VariableName] public const string Month = "Octopus.Date.Month";
+            [VariableName] public const string Year = "Octopus.Date.Year";
         }
         public static partial class Deployment
         {
-            public static readonly SpecialVariable AutomaticallyExcludedMachines = new("Octopus.Deployment.AutomaticallyExcludedMachines");
-            public static readonly SpecialVariable Changes = new("Octopus.Deployment.Changes");
-            public static readonly SpecialVariable ChangesMarkdown = new("Octopus.Deployment.ChangesMarkdown");
-            public static readonly SpecialVariable Comments = new("Octopus.Deployment.Comments");
-            public static readonly SpecialVariable Created = new("Octopus.Deployment.Created");
-            public static readonly SpecialVariable CreatedUtc = new("Octopus.Deployment.CreatedUtc");
-            public static readonly SpecialVariable DeployToDisabledMachines = new("Octopus.Deployment.DeployToDisabledMachines");
-            public static readonly SpecialVariable Error = new("Octopus.Deployment.Error");
-            public static readonly SpecialVariable ErrorDetail = new("Octopus.Deployment.ErrorDetail");
-            public static readonly SpecialVariable ExcludedMachines = new("Octopus.Deployment.ExcludedMachines");
-            public static readonly SpecialVariable ForcePackageDownload = new("Octopus.Deployment.ForcePackageDownload");
-            public static readonly SpecialVariable Id = new("Octopus.Deployment.Id");
-            public static readonly SpecialVariable Machines = new("Octopus.Deployment.Machines");
-            public static readonly SpecialVariable Name = new("Octopus.Deployment.Name");
-            public static readonly SpecialVariable PackageBuildInformation = new("Octopus.Deployment.PackageBuildInformation");
-            public static readonly SpecialVariable PackageBuildMetadata = new("Octopus.Deployment.PackageBuildMetadata");
-            public static readonly SpecialVariable SpecificMachines = new("Octopus.Deployment.SpecificMachines");
-            public static readonly SpecialVariable SpecificTargetTagIds = new("Octopus.Deployment.SpecificTargetTagIds");
-            public static readonly SpecialVariable SpecificTargetTagNames = new("Octopus.Deployment.SpecificTargetTagNames");
-            public static readonly SpecialVariable WorkItems = new("Octopus.Deployment.WorkItems");
-            public static readonly SpecialVariable WorkerLeaseCap = new("Octopus.Deployment.WorkerLeaseCap");
+            [VariableName] public const string AutomaticallyExcludedMachines = "Octopus.Deployment.AutomaticallyExcludedMachines";
+            [VariableName] public const string Changes = "Octopus.Deployment.Changes";
+            [VariableName] public const string ChangesMarkdown = "Octopus.Deployment.ChangesMarkdown";
+            [VariableName] public const string Comments = "Octopus.Deployment.Comments";
+            [VariableName] public const string Created = "Octopus.Deployment.Created";
+            [VariableName] public const string CreatedUtc = "Octopus.Deployment.CreatedUtc";
+            [VariableName] public const string DeployToDisabledMachines = "Octopus.Deployment.DeployToDisabledMachines";
+            [VariableName] public const string Error = "Octopus.Deployment.Error";
+            [VariableName] public const string ErrorDetail = "Octopus.Deployment.ErrorDetail";
+            [VariableName] public const string ExcludedMachines = "Octopus.Deployment.ExcludedMachines";
+            [VariableName] public const string ForcePackageDownload = "Octopus.Deployment.ForcePackageDownload";
+            [VariableName] public const string Id = "Octopus.Deployment.Id";
+            [VariableName] public const string Machines = "Octopus.Deployment.Machines";
+            [VariableName] public const string Name = "Octopus.Deployment.Name";
+            [VariableName] public const string PackageBuildInformation = "Octopus.Deployment.PackageBuildInformation";
+            [VariableName] public const string PackageBuildMetadata = "Octopus.Deployment.PackageBuildMetadata";
+            [VariableName] public const string SpecificMachines = "Octopus.Deployment.SpecificMachines";
+            [VariableName] public const string SpecificTargetTagIds = "Octopus.Deployment.SpecificTargetTagIds";
+            [VariableName] public const string SpecificTargetTagNames = "Octopus.Deployment.SpecificTargetTagNames";
+            [VariableName] public const string WorkItems = "Octopus.Deployment.WorkItems";
+            [VariableName] public const string WorkerLeaseCap = "Octopus.Deployment.WorkerLeaseCap";
             public static partial class CreatedBy
             {
-                public static readonly SpecialVariable DisplayName = new("Octopus.Deployment.CreatedBy.DisplayName");
-                public static readonly SpecialVariable EmailAddress = new("Octopus.Deployment.CreatedBy.EmailAddress");
-                public static readonly SpecialVariable Id = new("Octopus.Deployment.CreatedBy.Id");
-                public static readonly SpecialVariable Username = new("Octopus.Deployment.CreatedBy.Username");
+                [VariableName] public const string DisplayName = "Octopus.Deployment.CreatedBy.DisplayName";
+                [VariableName] public const string EmailAddress = "Octopus.Deployment.CreatedBy.EmailAddress";
+                [VariableName] public const string Id = "Octopus.Deployment.CreatedBy.Id";
+                [VariableName] public const string Username = "Octopus.Deployment.CreatedBy.Username";
             }
             public static partial class PreviousSuccessful
             {
-                public static readonly SpecialVariable Id = new("Octopus.Deployment.PreviousSuccessful.Id");
+                [VariableName] public const string Id = "Octopus.Deployment.PreviousSuccessful.Id";
             }
             public static partial class ProjectTemplate
             {
-                public static readonly SpecialVariable GitRef = new("Octopus.Deployment.ProjectTemplate.GitRef");
-                public static readonly SpecialVariable Version = new("Octopus.Deployment.ProjectTemplate.Version");
+                [VariableName] public const string GitRef = "Octopus.Deployment.ProjectTemplate.GitRef";
+                [VariableName] public const string Version = "Octopus.Deployment.ProjectTemplate.Version";
             }
             public static partial class Tenant
             {
-                public static readonly SpecialVariable Id = new("Octopus.Deployment.Tenant.Id");
-                public static readonly SpecialVariable Name = new("Octopus.Deployment.Tenant.Name");
-                public static readonly SpecialVariable Slug = new("Octopus.Deployment.Tenant.Slug");
-                public static readonly SpecialVariable Tags = new("Octopus.Deployment.Tenant.Tags");
+                [VariableName] public const string Id = "Octopus.Deployment.Tenant.Id";
+                [VariableName] public const string Name = "Octopus.Deployment.Tenant.Name";
+                [VariableName] public const string Slug = "Octopus.Deployment.Tenant.Slug";
+                [VariableName] public const string Tags = "Octopus.Deployment.Tenant.Tags";
             }
             public static partial class Trigger
             {
-                public static readonly SpecialVariable Id = new("Octopus.Deployment.Trigger.Id");
-                public static readonly SpecialVariable Name = new("Octopus.Deployment.Trigger.Name");
+                [VariableName] public const string Id = "Octopus.Deployment.Trigger.Id";
+                [VariableName] public const string Name = "Octopus.Deployment.Trigger.Name";
             }
         }
         public static partial class Environment
         {
-            public static readonly SpecialVariable Id = new("Octopus.Environment.Id");
-            public static readonly SpecialVariable Name = new("Octopus.Environment.Name");
-            public static readonly SpecialVariable ParentEnvironmentId = new("Octopus.Environment.ParentEnvironmentId");
-            public static readonly SpecialVariable Slug = new("Octopus.Environment.Slug");
-            public static readonly SpecialVariable SortOrder = new("Octopus.Environment.SortOrder");
+            [VariableName] public const string Id = "Octopus.Environment.Id";
+            [VariableName] public const string Name = "Octopus.Environment.Name";
+            [VariableName] public const string ParentEnvironmentId = "Octopus.Environment.ParentEnvironmentId";
+            [VariableName] public const string Slug = "Octopus.Environment.Slug";
+            [VariableName] public const string SortOrder = "Octopus.Environment.SortOrder";
         }
         public static partial class FeatureToggles
         {
-            public static readonly SpecialVariable ClientIdentifier = new("Octopus.FeatureToggles.ClientIdentifier");
+            [VariableName] public const string ClientIdentifier = "Octopus.FeatureToggles.ClientIdentifier";
         }
         public static partial class Machine
         {
             public static readonly SpecialVariable CommunicationStyle = new("Octopus.Machine.CommunicationStyle");
             public static readonly SpecialVariable DeploymentTargetType = new("Octopus.Machine.DeploymentTargetType");
-            public static readonly SpecialVariable Hostname = new("Octopus.Machine.Hostname");
-            public static readonly SpecialVariable Id = new("Octopus.Machine.Id");
-            public static readonly SpecialVariable Name = new("Octopus.Machine.Name");
-            public static readonly SpecialVariable Roles = new("Octopus.Machine.Roles");
-            public static readonly SpecialVariable Tags = new("Octopus.Machine.Tags");
-            public static readonly SpecialVariable TenantIds = new("Octopus.Machine.TenantIds");
+            [VariableName] public const string Hostname = "Octopus.Machine.Hostname";
+            [VariableName] public const string Id = "Octopus.Machine.Id";
+            [VariableName] public const string Name = "Octopus.Machine.Name";
+            [VariableName] public const string Roles = "Octopus.Machine.Roles";
+            [VariableName] public const string Tags = "Octopus.Machine.Tags";
+            [VariableName] public const string TenantIds = "Octopus.Machine.TenantIds";
         }
         public static partial class Project
         {
-            public static readonly SpecialVariable Id = new("Octopus.Project.Id");
-            public static readonly SpecialVariable Name = new("Octopus.Project.Name");
-            public static readonly SpecialVariable Slug = new("Octopus.Project.Slug");
+            [VariableName] public const string Id = "Octopus.Project.Id";
+            [VariableName] public const string Name = "Octopus.Project.Name";
+            [VariableName] public const string Slug = "Octopus.Project.Slug";
             public static partial class Git
             {
-                public static readonly SpecialVariable BasePath = new("Octopus.Project.Git.BasePath");
+                [VariableName] public const string BasePath = "Octopus.Project.Git.BasePath";
             }
         }
         public static partial class ProjectGroup
         {
-            public static readonly SpecialVariable Id = new("Octopus.ProjectGroup.Id");
-            public static readonly SpecialVariable Name = new("Octopus.ProjectGroup.Name");
-            public static readonly SpecialVariable Slug = new("Octopus.ProjectGroup.Slug");
+            [VariableName] public const string Id = "Octopus.ProjectGroup.Id";
+            [VariableName] public const string Name = "Octopus.ProjectGroup.Name";
+            [VariableName] public const string Slug = "Octopus.ProjectGroup.Slug";
         }
         public static partial class Release
         {
-            public static readonly SpecialVariable Created = new("Octopus.Release.Created");
-            public static readonly SpecialVariable CreatedUtc = new("Octopus.Release.CreatedUtc");
-            public static readonly SpecialVariable Id = new("Octopus.Release.Id");
-            public static readonly SpecialVariable Notes = new("Octopus.Release.Notes");
-            public static readonly SpecialVariable Number = new("Octopus.Release.Number");
-            public static readonly SpecialVariable WorkItems = new("Octopus.Release.WorkItems");
+            [VariableName] public const string Created = "Octopus.Release.Created";
+            [VariableName] public const string CreatedUtc = "Octopus.Release.CreatedUtc";
+            [VariableName] public const string Id = "Octopus.Release.Id";
+            [VariableName] public const string Notes = "Octopus.Release.Notes";
+            [VariableName] public const string Number = "Octopus.Release.Number";
+            [VariableName] public const string WorkItems = "Octopus.Release.WorkItems";
             public static partial class BuildInformation
             {
             }
             public static partial class Channel
             {
-                public static readonly SpecialVariable Id = new("Octopus.Release.Channel.Id");
-                public static readonly SpecialVariable Name = new("Octopus.Release.Channel.Name");
+                [VariableName] public const string Id = "Octopus.Release.Channel.Id";
+                [VariableName] public const string Name = "Octopus.Release.Channel.Name";
             }
             public static partial class CurrentForEnvironment
             {
-                public static readonly SpecialVariable Id = new("Octopus.Release.CurrentForEnvironment.Id");
-                public static readonly SpecialVariable Number = new("Octopus.Release.CurrentForEnvironment.Number");
+                [VariableName] public const string Id = "Octopus.Release.CurrentForEnvironment.Id";
+                [VariableName] public const string Number = "Octopus.Release.CurrentForEnvironment.Number";
             }
             public static partial class CustomFields
             {
             }
             public static partial class Git
             {
-                public static readonly SpecialVariable BranchName = new("Octopus.Release.Git.BranchName");
-                public static readonly SpecialVariable CommitHash = new("Octopus.Release.Git.CommitHash");
-                public static readonly SpecialVariable Ref = new("Octopus.Release.Git.Ref");
-                public static readonly SpecialVariable TagName = new("Octopus.Release.Git.TagName");
+                [VariableName] public const string BranchName = "Octopus.Release.Git.BranchName";
+                [VariableName] public const string CommitHash = "Octopus.Release.Git.CommitHash";
+                [VariableName] public const string Ref = "Octopus.Release.Git.Ref";
+                [VariableName] public const string TagName = "Octopus.Release.Git.TagName";
             }
             public static partial class Previous
             {
-                public static readonly SpecialVariable Id = new("Octopus.Release.Previous.Id");
-                public static readonly SpecialVariable Number = new("Octopus.Release.Previous.Number");
+                [VariableName] public const string Id = "Octopus.Release.Previous.Id";
+                [VariableName] public const string Number = "Octopus.Release.Previous.Number";
             }
             public static partial class PreviousForEnvironment
             {
-                public static readonly SpecialVariable Id = new("Octopus.Release.PreviousForEnvironment.Id");
-                public static readonly SpecialVariable Number = new("Octopus.Release.PreviousForEnvironment.Number");
+                [VariableName] public const string Id = "Octopus.Release.PreviousForEnvironment.Id";
+                [VariableName] public const string Number = "Octopus.Release.PreviousForEnvironment.Number";
             }
         }
         public static partial class Runbook
         {
-            public static readonly SpecialVariable Id = new("Octopus.Runbook.Id");
-            public static readonly SpecialVariable Name = new("Octopus.Runbook.Name");
+            [VariableName] public const string Id = "Octopus.Runbook.Id";
+            [VariableName] public const string Name = "Octopus.Runbook.Name";
         }
         public static partial class RunbookRun
         {
-            public static readonly SpecialVariable Comments = new("Octopus.RunbookRun.Comments");
-            public static readonly SpecialVariable Created = new("Octopus.RunbookRun.Created");
-            public static readonly SpecialVariable CreatedUtc = new("Octopus.RunbookRun.CreatedUtc");
-            public static readonly SpecialVariable ForcePackageDownload = new("Octopus.RunbookRun.ForcePackageDownload");
-            public static readonly SpecialVariable Id = new("Octopus.RunbookRun.Id");
-            public static readonly SpecialVariable Name = new("Octopus.RunbookRun.Name");
+            [VariableName] public const string Comments = "Octopus.RunbookRun.Comments";
+            [VariableName] public const string Created = "Octopus.RunbookRun.Created";
+            [VariableName] public const string CreatedUtc = "Octopus.RunbookRun.CreatedUtc";
+            [VariableName] public const string ForcePackageDownload = "Octopus.RunbookRun.ForcePackageDownload";
+            [VariableName] public const string Id = "Octopus.RunbookRun.Id";
+            [VariableName] public const string Name = "Octopus.RunbookRun.Name";
             public static partial class Git
             {
-                public static readonly SpecialVariable BranchName = new("Octopus.RunbookRun.Git.BranchName");
-                public static readonly SpecialVariable CommitHash = new("Octopus.RunbookRun.Git.CommitHash");
-                public static readonly SpecialVariable Ref = new("Octopus.RunbookRun.Git.Ref");
-                public static readonly SpecialVariable TagName = new("Octopus.RunbookRun.Git.TagName");
+                [VariableName] public const string BranchName = "Octopus.RunbookRun.Git.BranchName";
+                [VariableName] public const string CommitHash = "Octopus.RunbookRun.Git.CommitHash";
+                [VariableName] public const string Ref = "Octopus.RunbookRun.Git.Ref";
+                [VariableName] public const string TagName = "Octopus.RunbookRun.Git.TagName";
             }
             public static partial class PreviousSuccessful
             {
-                public static readonly SpecialVariable Id = new("Octopus.RunbookRun.PreviousSuccessful.Id");
+                [VariableName] public const string Id = "Octopus.RunbookRun.PreviousSuccessful.Id";
             }
         }
         public static partial class RunbookSnapshot
         {
-            public static readonly SpecialVariable Id = new("Octopus.RunbookSnapshot.Id");
-            public static readonly SpecialVariable Name = new("Octopus.RunbookSnapshot.Name");
-            public static readonly SpecialVariable Notes = new("Octopus.RunbookSnapshot.Notes");
+            [VariableName] public const string Id = "Octopus.RunbookSnapshot.Id";
+            [VariableName] public const string Name = "Octopus.RunbookSnapshot.Name";
+            [VariableName] public const string Notes = "Octopus.RunbookSnapshot.Notes";
             public static partial class CurrentForEnvironment
             {
-                public static readonly SpecialVariable Id = new("Octopus.RunbookSnapshot.CurrentForEnvironment.Id");
-                public static readonly SpecialVariable Name = new("Octopus.RunbookSnapshot.CurrentForEnvironment.Name");
+                [VariableName] public const string Id = "Octopus.RunbookSnapshot.CurrentForEnvironment.Id";
+                [VariableName] public const string Name = "Octopus.RunbookSnapshot.CurrentForEnvironment.Name";
             }
             public static partial class Previous
             {
-                public static readonly SpecialVariable Id = new("Octopus.RunbookSnapshot.Previous.Id");
-                public static readonly SpecialVariable Name = new("Octopus.RunbookSnapshot.Previous.Name");
+                [VariableName] public const string Id = "Octopus.RunbookSnapshot.Previous.Id";
+                [VariableName] public const string Name = "Octopus.RunbookSnapshot.Previous.Name";
             }
             public static partial class PreviousForEnvironment
             {
-                public static readonly SpecialVariable Id = new("Octopus.RunbookSnapshot.PreviousForEnvironment.Id");
-                public static readonly SpecialVariable Name = new("Octopus.RunbookSnapshot.PreviousForEnvironment.Name");
+                [VariableName] public const string Id = "Octopus.RunbookSnapshot.PreviousForEnvironment.Id";
+                [VariableName] public const string Name = "Octopus.RunbookSnapshot.PreviousForEnvironment.Name";
             }
         }
         public static partial class Script
@@ -765,30 +767,30 @@ namespace Octopus.Variables.Special
         }
         public static partial class ServerTask
         {
-            public static readonly SpecialVariable ConcurrencyTag = new("Octopus.Task.ConcurrencyTag");
-            public static readonly SpecialVariable Id = new("Octopus.Task.Id");
-            public static readonly SpecialVariable Name = new("Octopus.Task.Name");
-            public static readonly SpecialVariable QueueTime = new("Octopus.Task.QueueTime");
-            public static readonly SpecialVariable QueueTimeExpiry = new("Octopus.Task.QueueTimeExpiry");
+            [VariableName] public const string ConcurrencyTag = "Octopus.Task.ConcurrencyTag";
+            [VariableName] public const string Id = "Octopus.Task.Id";
+            [VariableName] public const string Name = "Octopus.Task.Name";
+            [VariableName] public const string QueueTime = "Octopus.Task.QueueTime";
+            [VariableName] public const string QueueTimeExpiry = "Octopus.Task.QueueTimeExpiry";
         }
         public static partial class Space
         {
-            public static readonly SpecialVariable Id = new("Octopus.Space.Id");
-            public static readonly SpecialVariable Name = new("Octopus.Space.Name");
-            public static readonly SpecialVariable Slug = new("Octopus.Space.Slug");
+            [VariableName] public const string Id = "Octopus.Space.Id";
+            [VariableName] public const string Name = "Octopus.Space.Name";
+            [VariableName] public const string Slug = "Octopus.Space.Slug";
         }
         public static partial class Step
         {
-            public static readonly SpecialVariable ConditionVariableExpression = new("Octopus.Step.ConditionVariableExpression");
-            public static readonly SpecialVariable Id = new("Octopus.Step.Id");
-            public static readonly SpecialVariable Name = new("Octopus.Step.Name");
-            public static readonly SpecialVariable Number = new("Octopus.Step.Number");
-            public static readonly SpecialVariable Slug = new("Octopus.Step.Slug");
+            [VariableName] public const string ConditionVariableExpression = "Octopus.Step.ConditionVariableExpression";
+            [VariableName] public const string Id = "Octopus.Step.Id";
+            [VariableName] public const string Name = "Octopus.Step.Name";
+            [VariableName] public const string Number = "Octopus.Step.Number";
+            [VariableName] public const string Slug = "Octopus.Step.Slug";
             public static partial class Status
             {
-                public static readonly SpecialVariable Code = new("Octopus.Step.Status.Code");
-                public static readonly SpecialVariable Error = new("Octopus.Step.Status.Error");
-                public static readonly SpecialVariable ErrorDetail = new("Octopus.Step.Status.ErrorDetail");
+                [VariableName] public const string Code = "Octopus.Step.Status.Code";
+                [VariableName] public const string Error = "Octopus.Step.Status.Error";
+                [VariableName] public const string ErrorDetail = "Octopus.Step.Status.ErrorDetail";
             }
         }
         public static partial class TagSets
@@ -798,70 +800,70 @@ namespace Octopus.Variables.Special
         {
             public static partial class Agent
             {
-                public static readonly SpecialVariable ApplicationDirectoryPath = new("Octopus.Tentacle.Agent.ApplicationDirectoryPath");
-                public static readonly SpecialVariable InstanceName = new("Octopus.Tentacle.Agent.InstanceName");
-                public static readonly SpecialVariable ProgramDirectoryPath = new("Octopus.Tentacle.Agent.ProgramDirectoryPath");
+                [VariableName] public const string ApplicationDirectoryPath = "Octopus.Tentacle.Agent.ApplicationDirectoryPath";
+                [VariableName] public const string InstanceName = "Octopus.Tentacle.Agent.InstanceName";
+                [VariableName] public const string ProgramDirectoryPath = "Octopus.Tentacle.Agent.ProgramDirectoryPath";
             }
             public static partial class CurrentDeployment
             {
-                public static readonly SpecialVariable PackageFilePath = new("Octopus.Tentacle.CurrentDeployment.PackageFilePath");
-                public static readonly SpecialVariable RetentionPolicySubset = new("Octopus.Tentacle.CurrentDeployment.RetentionPolicySubset");
-                public static readonly SpecialVariable TargetedRoles = new("Octopus.Tentacle.CurrentDeployment.TargetedRoles");
+                [VariableName] public const string PackageFilePath = "Octopus.Tentacle.CurrentDeployment.PackageFilePath";
+                [VariableName] public const string RetentionPolicySubset = "Octopus.Tentacle.CurrentDeployment.RetentionPolicySubset";
+                [VariableName] public const string TargetedRoles = "Octopus.Tentacle.CurrentDeployment.TargetedRoles";
             }
         }
         public static partial class Time
         {
-            public static readonly SpecialVariable Hour = new("Octopus.Time.Hour");
-            public static readonly SpecialVariable Minute = new("Octopus.Time.Minute");
-            public static readonly SpecialVariable Second = new("Octopus.Time.Second");
+            [VariableName] public const string Hour = "Octopus.Time.Hour";
+            [VariableName] public const string Minute = "Octopus.Time.Minute";
+            [VariableName] public const string Second = "Octopus.Time.Second";
         }
         public static partial class Version
         {
-            public static readonly SpecialVariable LastBuild = new("Octopus.Version.LastBuild");
+            [VariableName] public const string LastBuild = "Octopus.Version.LastBuild";
             public static readonly SpecialVariable LastMajor = new("Octopus.Version.LastMajor");
             public static readonly SpecialVariable LastMinor = new("Octopus.Version.LastMinor");
-            public static readonly SpecialVariable LastPatch = new("Octopus.Version.LastPatch");
-            public static readonly SpecialVariable LastRevision = new("Octopus.Version.LastRevision");
-            public static readonly SpecialVariable LastSuffix = new("Octopus.Version.LastSuffix");
-            public static readonly SpecialVariable NextBuild = new("Octopus.Version.NextBuild");
-            public static readonly SpecialVariable NextMajor = new("Octopus.Version.NextMajor");
-            public static readonly SpecialVariable NextMinor = new("Octopus.Version.NextMinor");
+            [VariableName] public const string LastPatch = "Octopus.Version.LastPatch";
+            [VariableName] public const string LastRevision = "Octopus.Version.LastRevision";
+            [VariableName] public const string LastSuffix = "Octopus.Version.LastSuffix";
+            [VariableName] public const string NextBuild = "Octopus.Version.NextBuild";
+            [VariableName] public const string NextMajor = "Octopus.Version.NextMajor";
+            [VariableName] public const string NextMinor = "Octopus.Version.NextMinor";
             public static readonly SpecialVariable NextPatch = new("Octopus.Version.NextPatch");
-            public static readonly SpecialVariable NextRevision = new("Octopus.Version.NextRevision");
-            public static readonly SpecialVariable NextSuffix = new("Octopus.Version.NextSuffix");
+            [VariableName] public const string NextRevision = "Octopus.Version.NextRevision";
+            [VariableName] public const string NextSuffix = "Octopus.Version.NextSuffix";
             public static partial class Channel
             {
-                public static readonly SpecialVariable LastBuild = new("Octopus.Version.Channel.LastBuild");
+                [VariableName] public const string LastBuild = "Octopus.Version.Channel.LastBuild";
                 public static readonly SpecialVariable LastMajor = new("Octopus.Version.Channel.LastMajor");
                 public static readonly SpecialVariable LastMinor = new("Octopus.Version.Channel.LastMinor");
-                public static readonly SpecialVariable LastPatch = new("Octopus.Version.Channel.LastPatch");
-                public static readonly SpecialVariable LastRevision = new("Octopus.Version.Channel.LastRevision");
-                public static readonly SpecialVariable LastSuffix = new("Octopus.Version.Channel.LastSuffix");
-                public static readonly SpecialVariable NextBuild = new("Octopus.Version.Channel.NextBuild");
-                public static readonly SpecialVariable NextMajor = new("Octopus.Version.Channel.NextMajor");
-                public static readonly SpecialVariable NextMinor = new("Octopus.Version.Channel.NextMinor");
+                [VariableName] public const string LastPatch = "Octopus.Version.Channel.LastPatch";
+                [VariableName] public const string LastRevision = "Octopus.Version.Channel.LastRevision";
+                [VariableName] public const string LastSuffix = "Octopus.Version.Channel.LastSuffix";
+                [VariableName] public const string NextBuild = "Octopus.Version.Channel.NextBuild";
+                [VariableName] public const string NextMajor = "Octopus.Version.Channel.NextMajor";
+                [VariableName] public const string NextMinor = "Octopus.Version.Channel.NextMinor";
                 public static readonly SpecialVariable NextPatch = new("Octopus.Version.Channel.NextPatch");
-                public static readonly SpecialVariable NextRevision = new("Octopus.Version.Channel.NextRevision");
-                public static readonly SpecialVariable NextSuffix = new("Octopus.Version.Channel.NextSuffix");
+                [VariableName] public const string NextRevision = "Octopus.Version.Channel.NextRevision";
+                [VariableName] public const string NextSuffix = "Octopus.Version.Channel.NextSuffix";
             }
         }
         public static partial class Web
         {
-            public static readonly SpecialVariable BaseUrl = new("Octopus.Web.BaseUrl");
-            public static readonly SpecialVariable DeploymentLink = new("Octopus.Web.DeploymentLink");
-            public static readonly SpecialVariable ProjectLink = new("Octopus.Web.ProjectLink");
-            public static readonly SpecialVariable ReleaseLink = new("Octopus.Web.ReleaseLink");
-            public static readonly SpecialVariable RunbookRunLink = new("Octopus.Web.RunbookRunLink");
-            public static readonly SpecialVariable RunbookSnapshotLink = new("Octopus.Web.RunbookSnapshotLink");
-            public static readonly SpecialVariable ServerUri = new("Octopus.Web.ServerUri");
+            [VariableName] public const string BaseUrl = "Octopus.Web.BaseUrl";
+            [VariableName] public const string DeploymentLink = "Octopus.Web.DeploymentLink";
+            [VariableName] public const string ProjectLink = "Octopus.Web.ProjectLink";
+            [VariableName] public const string ReleaseLink = "Octopus.Web.ReleaseLink";
+            [VariableName] public const string RunbookRunLink = "Octopus.Web.RunbookRunLink";
+            [VariableName] public const string RunbookSnapshotLink = "Octopus.Web.RunbookSnapshotLink";
+            [VariableName] public const string ServerUri = "Octopus.Web.ServerUri";
         }
         public static partial class WorkerPool
         {
-            public static readonly SpecialVariable Id = new("Octopus.WorkerPool.Id");
-            public static readonly SpecialVariable Name = new("Octopus.WorkerPool.Name");
+            [VariableName] public const string Id = "Octopus.WorkerPool.Id";
+            [VariableName] public const string Name = "Octopus.WorkerPool.Name";
             public static partial class DynamicWorkerPool
             {
-                public static readonly SpecialVariable WorkerType = new("Octopus.WorkerPool.DynamicWorkerPool.WorkerType");
+                [VariableName] public const string WorkerType = "Octopus.WorkerPool.DynamicWorkerPool.WorkerType";
             }
         }    }
 }

@@ -15,6 +15,12 @@ public interface IUser
     Guid IdentificationToken { get; }
     IReadOnlyCollection<Identity> Identities { get; }
 
+    /// <summary>When the account was made.</summary>
+    DateTimeOffset Created { get; }
+
+    /// <summary>False when the user has revoked tokens issued at that moment (for example all tokens issued before some time).</summary>
+    bool ValidateAccessToken(DateTimeOffset tokenIssuedAt);
+
     /// <summary>The external security groups of every identity provider.</summary>
     IEnumerable<string> GetSecurityGroups();
 
