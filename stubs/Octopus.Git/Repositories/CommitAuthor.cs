@@ -1,6 +1,4 @@
 // Stand-in for the Octopus.Git library (outside code that no registry here serves): written from this program's calls.
-using LibGit2Sharp;
-
 namespace Octopus.Git.Repositories;
 
 /// <summary>
@@ -22,14 +20,4 @@ public class CommitAuthor
     public string? Email { get; }
 
     public override string ToString() => Email is null ? Name ?? string.Empty : $"{Name} <{Email}>";
-}
-
-public static class CommitAuthorExtensionMethods
-{
-    /// <summary>
-    /// A git signature at the given time. Git needs a name, so an author without one is signed as the
-    /// server; a missing email is left empty.
-    /// </summary>
-    public static Signature ToLibGit2SharpSignature(this CommitAuthor author, DateTimeOffset when)
-        => new(string.IsNullOrWhiteSpace(author.Name) ? CommitAuthor.Octopus.Name : author.Name, author.Email ?? string.Empty, when);
 }
