@@ -29,6 +29,9 @@ namespace Octopus.Variables
             AddRange(variables);
         }
 
+        /// <summary>A copy whose declarations (scope and prompt included) are copies too, so that neither side sees the other's edits.</summary>
+        public VariableCollection DeepClone() => new(items.Select(v => v.DuplicateWithId(_ => { })));
+
         /// <summary>
         /// Takes the value and its sensitive flag from the PropertyValue and leaves the variable
         /// unscoped.
