@@ -8,7 +8,7 @@ namespace Octopus.Data.Model.Equatable;
 public static class EquatableHelpers
 {
     /// <summary>The same items in the same order.</summary>
-    public static bool EnumerablesEqual<T>(IEnumerable<T>? x, IEnumerable<T>? y)
+    public static bool EnumerablesEqual<T>(this IEnumerable<T>? x, IEnumerable<T>? y)
     {
         if (ReferenceEquals(x, y)) return true;
         if (x is null || y is null) return false;
@@ -16,7 +16,7 @@ public static class EquatableHelpers
     }
 
     /// <summary>The same items, in any order.</summary>
-    public static bool ReadOnlySetsEqual<T>(IReadOnlySet<T>? x, IReadOnlySet<T>? y)
+    public static bool ReadOnlySetsEqual<T>(this IReadOnlySet<T>? x, IReadOnlySet<T>? y)
     {
         if (ReferenceEquals(x, y)) return true;
         if (x is null || y is null) return false;
