@@ -1,6 +1,6 @@
 using System.Linq;
 using Nevermore;
-using Octopus.Core.Model.Environments.Accounts;
+using Octopus.Core.Model.Accounts.Spaces;
 using Octopus.Core.Validation;
 using Octopus.Migrator.ImportProcess;
 using Octopus.Shared.Util;
@@ -10,7 +10,7 @@ namespace Octopus.Migrator.DocumentImporters
     /// <summary>
     /// Accounts are matched by source id, so an account keeps its identity across imports.
     /// </summary>
-    public class AccountImporter : ConventionBasedImporter<Account, AccountValidator>
+    public class AccountImporter : ConventionBasedImporter<SpaceAccount, AccountValidator>
     {
         public override KeyAndOwner GetKeyForSource(ImportedDocument source, ImportContext context)
         {
@@ -21,7 +21,7 @@ namespace Octopus.Migrator.DocumentImporters
             };
         }
 
-        public override string GetKeyForDestination(IRelationalTransaction transaction, Account destination)
+        public override string GetKeyForDestination(IRelationalTransaction transaction, SpaceAccount destination)
         {
             return destination.Id;
         }
@@ -31,7 +31,7 @@ namespace Octopus.Migrator.DocumentImporters
         /// Remaps environment and tenant references; an existing account keeps the ids the source
         /// does not know.
         /// </summary>
-        protected override Account Convert(ImportedDocument document, ImportContext context, string id, Account existing)
+        protected override SpaceAccount Convert(ImportedDocument document, ImportContext context, string id, SpaceAccount existing)
         {
             // Converts without the existing record so the merge below decides what survives.
             var converted = base.Convert(document, context, id, null);

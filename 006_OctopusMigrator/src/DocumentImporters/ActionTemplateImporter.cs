@@ -4,6 +4,7 @@ using Octopus.Core.Model;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Validation;
 using Octopus.Migrator.ImportProcess;
+using Octopus.Variables;
 using Octopus.Variables.Special;
 
 namespace Octopus.Migrator.DocumentImporters

@@ -2,7 +2,7 @@ using Nevermore;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Validation;
 using Octopus.Migrator.ImportProcess;
-using Octopus.Shared.Variables;
+using Octopus.Variables;
 
 namespace Octopus.Migrator.DocumentImporters
 {

@@ -6,6 +6,7 @@ using Octopus.Core.Model;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Validation;
 using Octopus.Migrator.ImportProcess;
+using Octopus.Variables;
 using Octopus.Shared.Util;
 using Octopus.Variables.Special;
 using Nevermore;

@@ -1,7 +1,7 @@
 using System;
 using Nevermore;
 using Octopus.Core.Model;
-using Octopus.Core.Model.Feed;
+using Octopus.Core.Model.Feeds;
 using Octopus.Core.Model.NuGet;
 using Octopus.Core.Validation;
 using Octopus.Migrator.ImportProcess;

@@ -2,7 +2,8 @@ using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
 using Octopus.Core.Model.Environments;
-using Octopus.Core.Model.Environments.Endpoints;
+using Octopus.Core.Model.Machines.DeploymentTargets;
+using Octopus.Core.Model.Machines.Endpoints;
 using Octopus.Core.Resources;
 using Octopus.Core.Validation;
 using Octopus.Migrator.ImportProcess;
@@ -10,9 +11,9 @@ using Octopus.Shared.Util;
 
 namespace Octopus.Migrator.DocumentImporters
 {
-    public class MachineImporter : ConventionBasedImporter<Machine, MachineValidator>
+    public class MachineImporter : ConventionBasedImporter<DeploymentTarget, DeploymentTargetValidator>
     {
-        protected override Machine Convert(ImportedDocument source, ImportContext context, string id, Machine existing)
+        protected override DeploymentTarget Convert(ImportedDocument source, ImportContext context, string id, DeploymentTarget existing)
         {
             var machine = base.Convert(source, context, id, existing);
             // Remapped before the default is applied, so the default id itself is never remapped.
@@ -26,7 +27,7 @@ namespace Octopus.Migrator.DocumentImporters
             return machine;
         }
 
-        private static void RemapTenantMappings(ImportContext context, Machine destination, Machine existing)
+        private static void RemapTenantMappings(ImportContext context, DeploymentTarget destination, DeploymentTarget existing)
         {
             context.IdentityMap.Remap(destination.TenantIds);
             context.IdentityMap.RemapOptional(destination.TenantTags);
@@ -39,7 +40,7 @@ namespace Octopus.Migrator.DocumentImporters
             }
         }
 
-        private static void RemapEnvironmentMappings(ImportContext context, Machine destination, Machine existing)
+        private static void RemapEnvironmentMappings(ImportContext context, DeploymentTarget destination, DeploymentTarget existing)
         {
             context.IdentityMap.Remap(destination.EnvironmentIds);
             if (existing != null)
@@ -49,13 +50,13 @@ namespace Octopus.Migrator.DocumentImporters
             }
         }
 
-        private static void SetMissingMachinePolicyToDefault(Machine destination)
+        private static void SetMissingMachinePolicyToDefault(DeploymentTarget destination)
         {
             if (string.IsNullOrEmpty(destination.MachinePolicyId))
                 destination.MachinePolicyId = "MachinePolicies-1";
         }
 
-        private static void RemapCommunicationStyle(ImportedDocument source, Machine destination)
+        private static void RemapCommunicationStyle(ImportedDocument source, DeploymentTarget destination)
         {
             // Old exports keep endpoint data at the machine's top level; it is rebuilt as an
             // endpoint object only when CommunicationStyle is there.

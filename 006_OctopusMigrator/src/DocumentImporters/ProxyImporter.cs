@@ -1,5 +1,6 @@
 using Octopus.Core;
 using Octopus.Core.Model.Environments;
+using Octopus.Core.Model.Machines;
 using Octopus.Core.Validation;
 using Octopus.Migrator.ImportProcess;
 

@@ -6,6 +6,7 @@ using Octopus.Core.Model.Variables;
 using Octopus.Core.Validation;
 using Octopus.Migrator.ImportProcess;
 using Octopus.Shared.Util;
+using LibraryVariableSetSnapshot = Octopus.Core.Model.Projects.LibraryVariableSetSnapshot;
 
 namespace Octopus.Migrator.DocumentImporters
 {

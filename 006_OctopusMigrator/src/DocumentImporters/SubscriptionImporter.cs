@@ -1,6 +1,5 @@
 using System.Linq;
 using Nevermore;
-using Octopus.Core.Model.Settings;
 using Octopus.Core.Model.Subscriptions;
 using Octopus.Core.Validation;
 using Octopus.Migrator.ImportProcess;

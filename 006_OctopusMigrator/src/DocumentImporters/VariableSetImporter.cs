@@ -9,6 +9,7 @@ using Octopus.Core.Model.Variables;
 using Octopus.Core.Resources;
 using Octopus.Core.Validation;
 using Octopus.Migrator.ImportProcess;
+using Octopus.Variables;
 using Octopus.Shared;
 
 namespace Octopus.Migrator.DocumentImporters

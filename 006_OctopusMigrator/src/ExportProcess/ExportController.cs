@@ -29,6 +29,7 @@ using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Util;
 using Octopus.Variables.Special;
 using Octopus.Time;
+using IRelationalTransaction = Nevermore.IRelationalTransaction;
 
 namespace Octopus.Migrator.ExportProcess
 {

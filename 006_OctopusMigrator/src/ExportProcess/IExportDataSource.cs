@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using Octopus.Core.Model.Configuration;
 using Octopus.Core.Model.Environments;
-using Octopus.Core.Model.Environments.Accounts;
+using Octopus.Core.Model.Accounts;
 using Octopus.Core.Model.Events;
-using Octopus.Core.Model.Feed;
+using Octopus.Core.Model.Feeds;
 using Octopus.Core.Model.Installation;
 using Octopus.Core.Model.Lifecycles;
 using Octopus.Core.Model.Policies;
@@ -15,6 +15,8 @@ using Octopus.Core.Model.Users;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Smtp;
+using Octopus.Core.Model.Machines;
+using License = Octopus.Core.Model.Installation.License;
 
 namespace Octopus.Migrator.ExportProcess
 {

@@ -9,14 +9,14 @@ using Octopus.Core.Infrastructure;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Configuration;
 using Octopus.Core.Model.Environments;
-using Octopus.Core.Model.Environments.Accounts;
+using Octopus.Core.Model.Accounts;
 using Octopus.Core.Model.Events;
-using Octopus.Core.Model.Feed;
+using Octopus.Core.Model.Feeds;
 using Octopus.Core.Model.Installation;
 using Octopus.Core.Model.Lifecycles;
+using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Policies;
 using Octopus.Core.Model.Projects;
-using Octopus.Core.Model.Scripts;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Model.Smtp;
 using Octopus.Core.Model.Subscriptions;
@@ -24,11 +24,12 @@ using Octopus.Core.Model.Tenants;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Resources;
-using Octopus.Core.Resources.Versioning;
-using Octopus.Core.Triggers;
+using Octopus.Versioning.Semver;
+using Octopus.Core.Resources.Triggers;
 using Octopus.Shared;
 using Octopus.Shared.Util;
 using Deployment = Octopus.Core.Model.Projects.Deployment;
+using License = Octopus.Core.Model.Installation.License;
 
 namespace Octopus.Migrator.ExportProcess
 {
@@ -448,7 +449,7 @@ namespace Octopus.Migrator.ExportProcess
             return new Event[0];
         }
 
-        public IEnumerable<Core.Model.Feed.Feed> GetFeeds()
+        public IEnumerable<Core.Model.Feeds.Feed> GetFeeds()
         {
             var feedIds = deploymentProcessSteps.Value
                 .SelectMany(step => step.Actions

@@ -3,11 +3,12 @@ using Nevermore;
 using Octopus.Data.Model;
 using Octopus.Core.Model.Configuration;
 using Octopus.Core.Model.Environments;
-using Octopus.Core.Model.Environments.Accounts;
+using Octopus.Core.Model.Accounts;
 using Octopus.Core.Model.Events;
-using Octopus.Core.Model.Feed;
+using Octopus.Core.Model.Feeds;
 using Octopus.Core.Model.Installation;
 using Octopus.Core.Model.Lifecycles;
+using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Policies;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.ServerTasks;
@@ -94,9 +95,9 @@ namespace Octopus.Migrator.ExportProcess
             return Get<Octopus.Core.Model.Events.Event>();
         }
 
-        public virtual IEnumerable<Octopus.Core.Model.Feed.Feed> GetFeeds()
+        public virtual IEnumerable<Octopus.Core.Model.Feeds.Feed> GetFeeds()
         {
-            return Get<Octopus.Core.Model.Feed.Feed>();
+            return Get<Octopus.Core.Model.Feeds.Feed>();
         }
 
         public virtual IEnumerable<LibraryVariableSet> GetLibraryVariableSets()

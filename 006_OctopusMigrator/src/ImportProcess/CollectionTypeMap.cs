@@ -40,7 +40,7 @@ namespace Octopus.Migrator.ImportProcess
                     return typeof(Octopus.Core.Model.Projects.ProjectGroup);
                 case "Feed":
                 case "Feeds":
-                    return typeof(Octopus.Core.Model.Feed.Feed);
+                    return typeof(Octopus.Core.Model.Feeds.Feed);
                 case "ActionTemplate":
                 case "ActionTemplates":
                     return typeof(Octopus.Core.Model.Projects.ActionTemplate);
@@ -49,7 +49,7 @@ namespace Octopus.Migrator.ImportProcess
                     return typeof(Octopus.Core.Model.Lifecycles.Lifecycle);
                 case "Machine":
                 case "Machines":
-                    return typeof(Octopus.Core.Model.Environments.Machine);
+                    return typeof(Octopus.Core.Model.Machines.DeploymentTargets.DeploymentTarget);
                 case "MachinePolicy":
                 case "MachinePolicies":
                     return typeof(Octopus.Core.Model.Policies.MachinePolicy);

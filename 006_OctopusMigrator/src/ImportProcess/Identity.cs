@@ -5,7 +5,7 @@ using Octopus.Core.Model.Extensions;
 using Octopus.Shared.Util;
 using Nevermore;
 using Octopus.Core.Model.Users;
-using Octopus.Core.Model.Feed;
+using Octopus.Core.Model.Feeds;
 
 namespace Octopus.Migrator.ImportProcess
 {

@@ -8,8 +8,6 @@ using CalvaDor.MessageContracts;
 using Octopus.Core.Model.Installation;
 using Octopus.Migrator.ExportProcess;
 using Octopus.Shared;
-using Octopus.Shared.Contracts;
-using Octopus.Shared.Contracts.Migrator;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Util;
 
