@@ -1,6 +1,7 @@
 // ReSharper disable ObjectCreationAsStatement
 using Newtonsoft.Json;
 using Octopus.Core.RelationalStorage;
+using Octopus.Core.RelationalStorage.Converter;
 using Octopus.Core.Security.MasterKey;
 using Octopus.Migrator.ExportProcess;
 using Octopus.Migrator.ImportProcess.SourceProviders;

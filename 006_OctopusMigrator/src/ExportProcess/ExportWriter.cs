@@ -9,6 +9,7 @@ using Octopus.Core.Model;
 using Octopus.Core.Model.Artifacts;
 using Octopus.Core.Model.Attachments;
 using Octopus.Core.Model.ServerTasks;
+using Octopus.Core.Validation;
 using Octopus.Diagnostics;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Util;
