@@ -27,11 +27,11 @@ public static class VersionFactory
     public static IVersion? TryCreateVersion(string? input)
         => (IVersion?)TryCreateSemanticVersion(input) ?? TryCreateOctopusVersion(input);
 
-    public static Semver.SemanticVersion CreateSemanticVersion(string input, bool preserveMissingComponents = false)
+    public static Semver.SemanticVersion CreateSemanticVersion(string input, bool preserveMissingComponents = true)
         => TryCreateSemanticVersion(input, preserveMissingComponents) ?? throw new ArgumentException($"'{input}' is not a valid version string.", nameof(input));
 
     /// <param name="preserveMissingComponents">When true the version prints as written ("1.2"); otherwise in normal form ("1.2.0").</param>
-    public static Semver.SemanticVersion? TryCreateSemanticVersion(string? input, bool preserveMissingComponents = false)
+    public static Semver.SemanticVersion? TryCreateSemanticVersion(string? input, bool preserveMissingComponents = true)
         => SemVerFactory.TryCreateVersion(input, getNormalized: !preserveMissingComponents);
 
     public static Semver.SemanticVersion CreateSemanticVersion(int major, int minor, int patch, string? releaseLabel = null)

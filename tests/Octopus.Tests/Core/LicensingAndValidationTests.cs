@@ -1,3 +1,7 @@
+using NodaTime;
+using Octopus.Core.Features.Licensing;
+using Octopus.Core.Features.Licensing.LicenseKeys;
+using Octopus.Core.Features.Licensing.Schemes.Policies;
 using Octopus.Core.Licensing;
 using Octopus.Core.Model.Policies;
 using Octopus.Core.Validation;
@@ -26,6 +30,29 @@ public class LicensingAndValidationTests
         Assert.True(Compliant(new TrialLicenseEvaluator(Now.AddDays(-1)), 10));
         Assert.False(Compliant(new TrialLicenseEvaluator(Now.AddDays(-3)), 2));
         Assert.True(Compliant(new TrialLicenseEvaluator(Now.AddDays(-3)), 1));
+    }
+
+    sealed class FixedClock(DateTimeOffset now) : Octopus.Time.IClock
+    {
+        public DateTimeOffset GetUtcTime() => now;
+        public DateTimeOffset GetLocalTime() => now;
+        public Instant GetCurrentInstant() => Instant.FromDateTimeOffset(now);
+    }
+
+    static LicenseCheckResult SubscriptionCheck(LocalDate validTo)
+    {
+        var builder = new LicenseCheckResultBuilder(new LicenseKey { Kind = LicenseKey.LicenseKind.Subscription, ValidTo = validTo });
+        new SelfHostedSubscriptionExpiryPolicy(new FixedClock(Now)).Apply(builder);
+        return builder.Build();
+    }
+
+    [Fact]
+    public void Subscription_past_its_end_date_prevents_activities_while_its_last_day_only_warns()
+    {
+        Assert.False(SubscriptionCheck(new LocalDate(2026, 5, 31)).IsCompliant);
+        var lastDay = SubscriptionCheck(new LocalDate(2026, 6, 1));
+        Assert.True(lastDay.IsCompliant);
+        Assert.True(lastDay.HasWarnings());
     }
 
     static MachinePackageCacheRetentionPolicy Quantities(int? packages, int? versions)
