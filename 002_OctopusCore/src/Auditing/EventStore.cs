@@ -46,5 +46,11 @@ namespace Octopus.Core.Auditing
             var executor = await queryExecutorProvider.GetAsync(cancellationToken);
             return await rawEventStore.StoreAsync<TDocument, TKey>(executor, eventBuilder, cancellationToken);
         }
+
+        public Event Store<TDocument>(EventBuilder<TDocument> eventBuilder) where TDocument : class
+            => rawEventStore.Store(queryExecutorProvider.Get(), eventBuilder);
+
+        public async Task<Event> StoreAsync<TDocument>(EventBuilder<TDocument> eventBuilder, CancellationToken cancellationToken) where TDocument : class
+            => await rawEventStore.StoreAsync(await queryExecutorProvider.GetAsync(cancellationToken), eventBuilder, cancellationToken);
     }
 }

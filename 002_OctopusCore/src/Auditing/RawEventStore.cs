@@ -60,33 +60,45 @@ public class RawEventStore : IRawEventStore
         return this;
     }
 
-    public void Store(IWriteQueryExecutor session, Event @event)
+    public void Store(IWriteQueryExecutor session, Event @event) =>
+        Store(@event, e => ElevateQueryExecutorForModel<IWriteQueryExecutor, string>(session, e).Insert(e));
+
+    // The write itself comes from the caller: an elevated query executor, or a raw transaction,
+    // which sees every row already and is used as given.
+    void Store(Event @event, Action<Event> insert)
     {
         CaptureEventOccurredAt(@event);
         CaptureEventIdentity(@event);
         CaptureEventAutomationContext(@event);
 
-        ElevateQueryExecutorForModel<IWriteQueryExecutor, string>(session, @event)
-            .Insert(@event);
+        insert(@event);
 
         // The event is streamed only after the insert returns, so an insert that throws sends
         // nothing.
         this.auditStreamer.EventRaised(@event);
     }
 
-    public async Task StoreAsync(IWriteQueryExecutor session, Event @event, CancellationToken cancellationToken)
+    public Task StoreAsync(IWriteQueryExecutor session, Event @event, CancellationToken cancellationToken) =>
+        StoreAsync(@event, e => ElevateQueryExecutorForModel<IWriteQueryExecutor, string>(session, e).InsertAsync(e, cancellationToken));
+
+    async Task StoreAsync(Event @event, Func<Event, Task> insertAsync)
     {
         CaptureEventOccurredAt(@event);
         CaptureEventIdentity(@event);
         CaptureEventAutomationContext(@event);
 
-        await ElevateQueryExecutorForModel<IWriteQueryExecutor, string>(session, @event)
-            .InsertAsync(@event, cancellationToken);
+        await insertAsync(@event);
 
         this.auditStreamer.EventRaised(@event);
     }
 
     public void Store<TDocument, TKey>(IWriteQueryExecutor session, Event @event, TDocument model)
+        where TDocument : class, IId<TKey> =>
+        Store<TDocument, TKey>(@event, model,
+            m => ElevateQueryExecutorForModel<IWriteQueryExecutor, TKey>(session, m).GetUnmodifiedOriginalDocument<TDocument, TKey>(m),
+            e => ElevateQueryExecutorForModel<IWriteQueryExecutor, string>(session, e).Insert(e));
+
+    void Store<TDocument, TKey>(Event @event, TDocument model, Func<TDocument, TDocument?> loadOriginal, Action<Event> insert)
         where TDocument : class, IId<TKey>
     {
         // Metadata is stamped before the diff is captured, so the new LastModifiedBy and
@@ -107,20 +119,28 @@ public class RawEventStore : IRawEventStore
 
         DenormalizeReleaseAndDeployment(@event);
 
-        CaptureDiff<TDocument, TKey>(session, @event, model);
+        CaptureDiff<TDocument, TKey>(@event, model, loadOriginal);
 
         CaptureSpace(@event, model);
 
-        ElevateQueryExecutorForModel<IWriteQueryExecutor, string>(session, @event)
-            .Insert(@event);
+        insert(@event);
 
         this.auditStreamer.EventRaised(@event);
     }
 
-    public async Task StoreAsync<TDocument, TKey>(IWriteQueryExecutor session,
+    public Task StoreAsync<TDocument, TKey>(IWriteQueryExecutor session,
         Event @event,
         TDocument model,
         CancellationToken cancellationToken)
+        where TDocument : class, IId<TKey> =>
+        StoreAsync<TDocument, TKey>(@event, model,
+            m => ElevateQueryExecutorForModel<IWriteQueryExecutor, TKey>(session, m).GetUnmodifiedOriginalDocumentAsync<TDocument, TKey>(m, cancellationToken)!,
+            e => ElevateQueryExecutorForModel<IWriteQueryExecutor, string>(session, e).InsertAsync(e, cancellationToken));
+
+    async Task StoreAsync<TDocument, TKey>(Event @event,
+        TDocument model,
+        Func<TDocument, Task<TDocument?>> loadOriginalAsync,
+        Func<Event, Task> insertAsync)
         where TDocument : class, IId<TKey>
     {
         if (model is IDocument<TKey> octopusModel)
@@ -137,7 +157,7 @@ public class RawEventStore : IRawEventStore
 
         DenormalizeReleaseAndDeployment(@event);
 
-        await CaptureDiffAsync<TDocument, TKey>(session, @event, model, cancellationToken);
+        await CaptureDiffAsync<TDocument, TKey>(@event, model, loadOriginalAsync);
 
         CaptureSpace(@event, model);
 
@@ -145,8 +165,7 @@ public class RawEventStore : IRawEventStore
         // after it; a failed insert still leaves the event in the stream.
         this.auditStreamer.EventRaised(@event);
 
-        await ElevateQueryExecutorForModel<IWriteQueryExecutor, string>(session, @event)
-            .InsertAsync(@event, cancellationToken);
+        await insertAsync(@event);
     }
 
     public Event Store(IWriteQueryExecutor session, EventBuilder eventBuilder)
@@ -187,6 +206,64 @@ public class RawEventStore : IRawEventStore
         return @event;
     }
 
+    public Event Store(IRawWriteQueryExecutor session, EventBuilder eventBuilder)
+    {
+        var @event = eventBuilder.Build(this.idAllocator.AllocateId<Event, string>());
+        Store(@event, session.Insert);
+        return @event;
+    }
+
+    public async Task<Event> StoreAsync(IRawWriteQueryExecutor session, EventBuilder eventBuilder, CancellationToken cancellationToken)
+    {
+        var @event = eventBuilder.Build(await this.idAllocator.AllocateIdAsync<Event, string>(cancellationToken));
+        await StoreAsync(@event, e => session.InsertAsync(e, cancellationToken));
+        return @event;
+    }
+
+    public Event Store<TDocument, TKey>(IRawWriteQueryExecutor session, EventBuilder<TDocument> eventBuilder)
+        where TDocument : class, IId<TKey>
+    {
+        var @event = eventBuilder.Build(this.idAllocator.AllocateId<Event, string>());
+        Store<TDocument, TKey>(@event, eventBuilder.Model, session.GetUnmodifiedOriginalDocument<TDocument, TKey>, session.Insert);
+        return @event;
+    }
+
+    public async Task<Event> StoreAsync<TDocument, TKey>(IRawWriteQueryExecutor session, EventBuilder<TDocument> eventBuilder, CancellationToken cancellationToken)
+        where TDocument : class, IId<TKey>
+    {
+        var @event = eventBuilder.Build(await this.idAllocator.AllocateIdAsync<Event, string>(cancellationToken));
+        await StoreAsync<TDocument, TKey>(@event, eventBuilder.Model,
+            m => session.GetUnmodifiedOriginalDocumentAsync<TDocument, TKey>(m, cancellationToken),
+            e => session.InsertAsync(e, cancellationToken));
+        return @event;
+    }
+
+    // Callers that build with ForModel(model) name no key type; it is read from the model's IId<TKey>.
+    public Event Store<TDocument>(IWriteQueryExecutor session, EventBuilder<TDocument> eventBuilder) where TDocument : class =>
+        (Event)CallWithKey<TDocument>(nameof(Store), typeof(IWriteQueryExecutor), session, eventBuilder);
+
+    public Task<Event> StoreAsync<TDocument>(IWriteQueryExecutor session, EventBuilder<TDocument> eventBuilder, CancellationToken cancellationToken) where TDocument : class =>
+        (Task<Event>)CallWithKey<TDocument>(nameof(StoreAsync), typeof(IWriteQueryExecutor), session, eventBuilder, cancellationToken);
+
+    public Event Store<TDocument>(IRawWriteQueryExecutor session, EventBuilder<TDocument> eventBuilder) where TDocument : class =>
+        (Event)CallWithKey<TDocument>(nameof(Store), typeof(IRawWriteQueryExecutor), session, eventBuilder);
+
+    public Task<Event> StoreAsync<TDocument>(IRawWriteQueryExecutor session, EventBuilder<TDocument> eventBuilder, CancellationToken cancellationToken) where TDocument : class =>
+        (Task<Event>)CallWithKey<TDocument>(nameof(StoreAsync), typeof(IRawWriteQueryExecutor), session, eventBuilder, cancellationToken);
+
+    object CallWithKey<TDocument>(string methodName, Type sessionType, params object[] arguments)
+    {
+        var keyType = typeof(TDocument).GetInterfaces()
+            .First(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IId<>))
+            .GetGenericArguments()[0];
+        var method = typeof(RawEventStore).GetMethods().Single(m => m.Name == methodName
+                                                                   && m.GetGenericArguments().Length == 2
+                                                                   && m.GetParameters()[0].ParameterType == sessionType
+                                                                   && m.GetParameters()[1].ParameterType.IsGenericType);
+        return method.MakeGenericMethod(typeof(TDocument), keyType)
+            .Invoke(this, BindingFlags.DoNotWrapExceptions, null, arguments, null)!;
+    }
+
     void CaptureSpace<TDocument>(Event @event, TDocument model)
         where TDocument : class
     {
@@ -197,6 +274,11 @@ public class RawEventStore : IRawEventStore
     }
 
     public void CaptureDiff<TDocument, TKey>(IWriteQueryExecutor session, Event @event, TDocument? model)
+        where TDocument : class, IId<TKey> =>
+        CaptureDiff<TDocument, TKey>(@event, model,
+            m => ElevateQueryExecutorForModel<IWriteQueryExecutor, TKey>(session, m).GetUnmodifiedOriginalDocument<TDocument, TKey>(m));
+
+    void CaptureDiff<TDocument, TKey>(Event @event, TDocument? model, Func<TDocument, TDocument?> loadOriginal)
         where TDocument : class, IId<TKey>
     {
         // A caller that already set Differences keeps it; a diff is only computed when none is
@@ -231,8 +313,7 @@ public class RawEventStore : IRawEventStore
 
         // The original is read with system rights scoped to the model's space, so the lookup is
         // not limited by the current user's permissions.
-        var originalDocument = ElevateQueryExecutorForModel<IWriteQueryExecutor, TKey>(session, model)
-            .GetUnmodifiedOriginalDocument<TDocument, TKey>(model);
+        var originalDocument = loadOriginal(model);
 
         // With no stored original, a delete falls back to the model itself as the "before" state;
         // any other event treats the record as new and diffs from an empty object.
@@ -245,10 +326,17 @@ public class RawEventStore : IRawEventStore
         @event.ChangeDetails = this.diffGenerator.GenerateDiff(originalJson, modifiedJson);
     }
 
-    public async Task CaptureDiffAsync<TDocument, TKey>(IWriteQueryExecutor session,
+    public Task CaptureDiffAsync<TDocument, TKey>(IWriteQueryExecutor session,
         Event @event,
         TDocument? model,
         CancellationToken cancellationToken)
+        where TDocument : class, IId<TKey> =>
+        CaptureDiffAsync<TDocument, TKey>(@event, model,
+            m => ElevateQueryExecutorForModel<IWriteQueryExecutor, TKey>(session, m).GetUnmodifiedOriginalDocumentAsync<TDocument, TKey>(m, cancellationToken)!);
+
+    async Task CaptureDiffAsync<TDocument, TKey>(Event @event,
+        TDocument? model,
+        Func<TDocument, Task<TDocument?>> loadOriginalAsync)
         where TDocument : class, IId<TKey>
     {
         // Mirrors CaptureDiff step for step; keep the two in sync when changing either.
@@ -277,8 +365,7 @@ public class RawEventStore : IRawEventStore
             ? new JObject()
             : this.diffGenerator.SerializeDocument(model);
 
-        var originalDocument = await ElevateQueryExecutorForModel<IWriteQueryExecutor, TKey>(session, model)
-            .GetUnmodifiedOriginalDocumentAsync<TDocument, TKey>(model, cancellationToken);
+        var originalDocument = await loadOriginalAsync(model);
 
         var originalJson = originalDocument != null
             ? this.diffGenerator.SerializeDocument(originalDocument)

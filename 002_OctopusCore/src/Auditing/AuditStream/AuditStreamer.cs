@@ -1,8 +1,11 @@
 using Microsoft.Extensions.Caching.Memory;
 using Octopus.Core.Features.AuditStream.License;
 using Octopus.Core.Features.Licensing;
+using Octopus.Core.Model.Events;
 using Serilog;
 using Serilog.Core;
+using Serilog.Events;
+using Serilog.Parsing;
 
 namespace Octopus.Core.Auditing.AuditStream;
 
@@ -40,6 +43,30 @@ public class AuditStreamer(
         // Clears the cached license answer so the next check after a reconfiguration queries the
         // feature checker again.
         cache.Remove(CacheKey);
+    }
+
+    public void EventRaised(Event @event)
+    {
+        // Nothing is sent while the stream is inactive or the license does not include the feature.
+        var logger = auditLogger;
+        if (!active || logger == null || !IsAuditStreamFeatureAvailable())
+        {
+            return;
+        }
+
+        // The message is written as plain text, so braces in it are not read as placeholders.
+        var logEvent = new LogEvent(@event.Occurred, LogEventLevel.Information, null,
+                new MessageTemplate(new[] { new TextToken(@event.Message ?? string.Empty) }), Array.Empty<LogEventProperty>())
+            .AddPropertyIfNonNull(nameof(Event.Id), @event.Id)
+            .AddPropertyIfNonNull(nameof(Event.Category), @event.Category.ToString())
+            .AddPropertyIfNonNull(nameof(Event.UserId), @event.UserId?.Value)
+            .AddPropertyIfNonNull(nameof(Event.Username), @event.Username)
+            .AddPropertyIfNonNull(nameof(Event.IpAddress), @event.IpAddress)
+            .AddPropertyIfNonNull(nameof(Event.UserAgent), @event.UserAgent)
+            .AddPropertyIfNonNull(nameof(Event.SpaceId), @event.SpaceId?.Value)
+            .AddListPropertyIfNotNullOrEmpty(nameof(Event.RelatedDocumentIds), @event.RelatedDocumentIds.ToList());
+
+        logger.Write(logEvent);
     }
 
     bool IsAuditStreamFeatureAvailable()

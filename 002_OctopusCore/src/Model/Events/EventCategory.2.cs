@@ -285,5 +285,14 @@ namespace Octopus.Core.Model.Events
         
         [FriendlyName("Compliance Policy evaluated as non-compliant with warning outcome")]
         CompliancePolicyEvaluatedNonCompliantWarned,
+
+        [FriendlyName("General")]
+        General,
+
+        [FriendlyName("Configuration changed")]
+        ConfigChanged,
+
+        [FriendlyName("Errored")]
+        Errored,
     }
 }

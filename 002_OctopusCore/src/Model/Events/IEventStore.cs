@@ -14,5 +14,7 @@ namespace Octopus.Core.Model.Events
         Task<Event> StoreAsync(EventBuilder eventBuilder, CancellationToken cancellationToken);
         Event Store<TDocument, TKey>(EventBuilder<TDocument> eventBuilder) where TDocument : class, IId<TKey>;
         Task<Event> StoreAsync<TDocument, TKey>(EventBuilder<TDocument> eventBuilder, CancellationToken cancellationToken) where TDocument : class, IId<TKey>;
+        Event Store<TDocument>(EventBuilder<TDocument> eventBuilder) where TDocument : class;
+        Task<Event> StoreAsync<TDocument>(EventBuilder<TDocument> eventBuilder, CancellationToken cancellationToken) where TDocument : class;
     }
 }

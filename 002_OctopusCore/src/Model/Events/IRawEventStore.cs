@@ -16,6 +16,14 @@ namespace Octopus.Core.Model.Events
         Task<Event> StoreAsync(IWriteQueryExecutor session, EventBuilder eventBuilder, CancellationToken cancellationToken);
         Event Store<TDocument, TKey>(IWriteQueryExecutor session, EventBuilder<TDocument> eventBuilder) where TDocument : class, IId<TKey>;
         Task<Event> StoreAsync<TDocument, TKey>(IWriteQueryExecutor session, EventBuilder<TDocument> eventBuilder, CancellationToken cancellationToken) where TDocument : class, IId<TKey>;
+        Event Store<TDocument>(IWriteQueryExecutor session, EventBuilder<TDocument> eventBuilder) where TDocument : class;
+        Task<Event> StoreAsync<TDocument>(IWriteQueryExecutor session, EventBuilder<TDocument> eventBuilder, CancellationToken cancellationToken) where TDocument : class;
+        Event Store(IRawWriteQueryExecutor session, EventBuilder eventBuilder);
+        Task<Event> StoreAsync(IRawWriteQueryExecutor session, EventBuilder eventBuilder, CancellationToken cancellationToken);
+        Event Store<TDocument, TKey>(IRawWriteQueryExecutor session, EventBuilder<TDocument> eventBuilder) where TDocument : class, IId<TKey>;
+        Task<Event> StoreAsync<TDocument, TKey>(IRawWriteQueryExecutor session, EventBuilder<TDocument> eventBuilder, CancellationToken cancellationToken) where TDocument : class, IId<TKey>;
+        Event Store<TDocument>(IRawWriteQueryExecutor session, EventBuilder<TDocument> eventBuilder) where TDocument : class;
+        Task<Event> StoreAsync<TDocument>(IRawWriteQueryExecutor session, EventBuilder<TDocument> eventBuilder, CancellationToken cancellationToken) where TDocument : class;
         /// <summary>
         /// Reads the current auto-increment id from the database context.
         /// </summary>
