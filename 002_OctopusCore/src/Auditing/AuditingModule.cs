@@ -40,7 +40,7 @@ namespace Octopus.Core.Auditing
             builder
                 .RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes
                     .Where(t => t != typeof(DefaultEventContributor<,>))
-                    .Where(t => t.GetInterfaces().Any(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IContributeEvent<,>))))
+                    .Where(t => t.GetInterfaces().Any(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IContributeEvent<,>))).ToArray())
                 .AsImplementedInterfaces()
                 .InstancePerLifetimeScope();
 

@@ -7,6 +7,7 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Model;
 using Octopus.Core.Persistence.ChangeTracking;
 using Octopus.Core.Persistence.Database;
+using Octopus.Core.Persistence.Database.EntityFramework;
 
 namespace Octopus.Core.Auditing
 {
@@ -94,7 +95,7 @@ namespace Octopus.Core.Auditing
             }
 
             // Deleted untracked documents are not audited here.
-            if (changeEntry != null && changeEntry.State == ChangeEntry.ChangeEntryState.Deleted)
+            if (changeEntry != null && changeEntry.State == ChangeEntryState.Deleted)
             {
                 return false;
             }

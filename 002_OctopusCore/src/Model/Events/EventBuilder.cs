@@ -57,6 +57,11 @@ namespace Octopus.Core.Model.Events
         }
 
         /// <summary>
+        /// Appends the message with its placeholders filled from the arguments, as string.Format does.
+        /// </summary>
+        public EventBuilder WithMessage(string format, params object?[] args) => Append(string.Format(format, args));
+
+        /// <summary>
         /// Named documents with an invalid id are written as plain text with no link; unnamed ones
         /// need a valid id or this throws.
         /// </summary>
