@@ -6,7 +6,6 @@ using JetBrains.Annotations;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using CalvaDor.MessageContracts.Features.GitCredentials;
-using Octopus.Core.Persistence.Indexing;
 
 namespace Octopus.Core.Git
 {

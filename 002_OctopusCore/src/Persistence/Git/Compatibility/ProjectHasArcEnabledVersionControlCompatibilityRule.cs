@@ -1,6 +1,6 @@
 using Octopus.Core.Model.Projects;
 using CalvaDor.MessageContracts.Features.Projects;
-using Octopus.Shared;
+using Octopus.Shared.Links;
 
 namespace Octopus.Core.Persistence.Git.Compatibility;
 
@@ -16,7 +16,7 @@ public class ProjectHasArcEnabledVersionControlCompatibilityRule : IProjectVersi
         await Task.CompletedTask;
         if (project.AutoCreateRelease)
         {
-            compatibilityResponse.Errors.Add($"[Automatic Release Creation (ARC)]({Links.OctoLink.Create("AutoReleaseCreation")}) is not supported in Git projects. Clear the ARC configuration before converting.");
+            compatibilityResponse.Errors.Add($"[Automatic Release Creation (ARC)]({OctoLink.Create("AutoReleaseCreation")}) is not supported in Git projects. Clear the ARC configuration before converting.");
         }
     }
 }

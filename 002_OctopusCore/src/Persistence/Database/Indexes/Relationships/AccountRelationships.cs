@@ -1,3 +1,4 @@
+using Octopus.Core.Features.DeploymentTargets.View;
 using Octopus.Core.Model.Accounts.Spaces;
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Machines.DeploymentTargets;
