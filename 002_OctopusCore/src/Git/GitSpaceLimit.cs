@@ -23,7 +23,7 @@ public class GitSpaceLimit : IGitSpaceLimit
     }
 
     private string ErrorMessage =>
-        $"Unable to perform this operation as the local git cache is using more space than is available as set by the configured limit of {gitCacheConfiguration.GitRepositoryCacheFullThresholdBytes.ToFileSizeString()}. Please use a smaller repository or remove any not in use.";
+        $"Unable to perform this operation as the local git cache is using more space than is available as set by the configured limit of {((long)gitCacheConfiguration.GitRepositoryCacheFullThresholdBytes).ToFileSizeString()}. Please use a smaller repository or remove any not in use.";
 
     /// <summary>
     /// A threshold of zero means no limit, and every check below is skipped.

@@ -82,7 +82,7 @@ namespace Octopus.Core.Git.Repositories
                 // must fetch.
                 if (LastObservedReferenceHash.Length == 0) return true;
 
-                var highWatermark = await scopedUnitOfWorkExecutorProvider.GetExecutor().Execute(async (documentStore, ctExecutor) =>
+                var highWatermark = await scopedUnitOfWorkExecutorProvider.GetExecutor().Execute(async (IDocumentStore<GitRepositoryReferenceCacheHighWatermark, string> documentStore, CancellationToken ctExecutor) =>
                     {
                         return await documentStore.GetOrNullAsync(highWatermarkId, ctExecutor);
                     }, cancellationToken, "HasExpiredOrMoved");
@@ -106,7 +106,7 @@ namespace Octopus.Core.Git.Repositories
                 return await CreateDbRetryPolicy($"Failed to set high watermark {highWatermarkId}. Retrying...")
                     .ExecuteAsync(async ctPolicy =>
                     {
-                        var result = await scopedUnitOfWorkExecutorProvider.GetExecutor().Execute(async (documentStore, ctExecutor) =>
+                        var result = await scopedUnitOfWorkExecutorProvider.GetExecutor().Execute(async (IDocumentStore<GitRepositoryReferenceCacheHighWatermark, string> documentStore, CancellationToken ctExecutor) =>
                         {
                             var highWatermark = await documentStore.GetOrNullAsync(highWatermarkId, ctExecutor);
 
@@ -145,7 +145,7 @@ namespace Octopus.Core.Git.Repositories
                 await CreateDbRetryPolicy($"Failed to Reset high watermark {highWatermarkId}. Retrying...")
                     .ExecuteAsync(async ctPolicy =>
                     {
-                        await scopedUnitOfWorkExecutorProvider.GetExecutor().Execute(async (documentStore, ctExecutor) =>
+                        await scopedUnitOfWorkExecutorProvider.GetExecutor().Execute(async (IDocumentStore<GitRepositoryReferenceCacheHighWatermark, string> documentStore, CancellationToken ctExecutor) =>
                         {
                             var highWatermark = await documentStore.GetOrNullAsync(highWatermarkId, ctExecutor);
 

@@ -218,7 +218,7 @@ public class RepositoryClone : IRepositoryClone, IDisposable
                     // DoOperationWithProgressHandler may call, for example when the space limit is
                     // hit during transfer.
                     gitSpaceLimit.DoOperationWithProgressHandler(
-                        progressHandler: progressHandler =>
+                        operation: progressHandler =>
                         {
                             var cloneOptions = new CloneOptions
                             {
@@ -233,7 +233,7 @@ public class RepositoryClone : IRepositoryClone, IDisposable
                             };
                             Repository.Clone(uri.AbsoluteUri, cloneDirectory.FullName, cloneOptions);
                         },
-                        operation: async () => await PurgeDirectory(cancellationToken));
+                        onUserCancelledOperation: async () => await PurgeDirectory(cancellationToken));
                 }
                 catch (Exception e)
                 {
@@ -381,7 +381,7 @@ public class RepositoryClone : IRepositoryClone, IDisposable
                 repository.Network.Remotes.Update(remote.Name, ru => ru.FetchRefSpecs = new List<string>());
                 using var fetchActivity = StartGitActivity(name: $"{nameof(Fetch)}.Fetching");
                 gitSpaceLimit.DoOperationWithProgressHandler(
-                    progressHandler: onTransferProgress =>
+                    operation: onTransferProgress =>
                     {
                         var fetchOptions = new FetchOptions
                         {
@@ -394,7 +394,7 @@ public class RepositoryClone : IRepositoryClone, IDisposable
                         };
                         repository.Network.Fetch(remote.Name, refSpecs, fetchOptions);
                     },
-                    operation: null);
+                    onUserCancelledOperation: null);
             }, cancellationToken).ConfigureAwait(false);
         }
         finally
