@@ -27,6 +27,11 @@ namespace Octopus.Variables
         public VariableDictionary ToDictionary() => variables.ToDictionary();
         public VariableDictionary ToDictionary(ScopeScenario scenario, BaseTagTesterFactory tagTesterFactory) => variables.ToDictionary(scenario, tagTesterFactory);
 
+        /// <summary>The variables that apply in the scenario, as a new collection.</summary>
+        public VariableCollection Select(ScopeScenario scopeScenario) => variables.Select(scopeScenario);
+
+        public IReadOnlyList<string> GetUserVariableNamesThatOverrideNonUserActionVariables(ScopeScenario scopeScenario) => variables.GetUserVariableNamesThatOverrideNonUserActionVariables(scopeScenario);
+
         /// <summary>A changeable copy.</summary>
         public VariableCollection ToVariableCollection() => new(variables);
 

@@ -32,8 +32,8 @@ namespace Octopus.Variables
             Description = helpText;
         }
 
-        public VariableDeclaration(string name, string value, bool isSensitive, ScopeSpecificationBuilder scope, string? description = null) :
-            this(name, value, isSensitive, scope?.Build(), description)
+        public VariableDeclaration(string name, string value, bool isSensitive, ScopeSpecificationBuilder scopeSpecification, string? description = null) :
+            this(name, value, isSensitive, scopeSpecification?.Build(), description)
         {
         }
 

@@ -28,10 +28,13 @@ public static class Humanize
 
     public static string QuantityString(this string word, long quantity) => quantity.ToString(CultureInfo.InvariantCulture) + " " + Plural(word, quantity);
 
-    /// <summary>"a", "a and b", "a, b and c" (the binder word is "and" unless given).</summary>
-    public static string ReadableJoin(this IEnumerable<string> items, string binder = "and")
+    /// <summary>
+    /// "a", "a and b", "a, b and c" (the binder word is "and" unless given). Null or empty entries
+    /// are left out, so callers can collect checks that passed as nulls and join what remains.
+    /// </summary>
+    public static string ReadableJoin(this IEnumerable<string?> items, string binder = "and")
     {
-        var list = items.ToList();
+        var list = items.Where(i => !string.IsNullOrEmpty(i)).Select(i => i!).ToList();
         return list.Count switch
         {
             0 => string.Empty,
@@ -39,6 +42,10 @@ public static class Humanize
             _ => string.Join(", ", list.Take(list.Count - 1)) + " " + binder + " " + list[^1]
         };
     }
+
+    /// <summary>The same join over any items, each written as its text.</summary>
+    public static string ReadableJoin<T>(this IEnumerable<T> items, string binder = "and") =>
+        ReadableJoin(items.Select(i => i?.ToString()), binder);
 
     public static string NewLineSeparate(this IEnumerable<string> items) => string.Join(Environment.NewLine, items);
 
@@ -58,17 +65,20 @@ public static class Humanize
     public static string FriendlyDuration(this TimeSpan? duration) => duration.HasValue ? FriendlyDuration(duration.Value) : string.Empty;
 
     /// <summary>A size in bytes in the largest unit that keeps it at or above one ("512 B", "1.5 MB").</summary>
-    public static string ToFileSizeString(this long bytes)
+    public static string ToFileSizeString(this long bytes) => FileSize(bytes, bytes.ToString(CultureInfo.InvariantCulture));
+
+    public static string ToFileSizeString(this ulong bytes) => FileSize(bytes, bytes.ToString(CultureInfo.InvariantCulture));
+
+    static string FileSize(double size, string wholeBytes)
     {
-        string[] units = { "B", "KB", "MB", "GB", "TB", "PB" };
-        double size = bytes;
+        string[] units = { "B", "KB", "MB", "GB", "TB", "PB", "EB" };
         var unit = 0;
         while (Math.Abs(size) >= 1024 && unit < units.Length - 1)
         {
             size /= 1024;
             unit++;
         }
-        return unit == 0 ? $"{bytes} B" : size.ToString("0.##", CultureInfo.InvariantCulture) + " " + units[unit];
+        return unit == 0 ? $"{wholeBytes} B" : size.ToString("0.##", CultureInfo.InvariantCulture) + " " + units[unit];
     }
 
     public static string ToFileSizeString(this int bytes) => ToFileSizeString((long)bytes);
