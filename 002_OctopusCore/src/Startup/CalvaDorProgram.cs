@@ -97,7 +97,7 @@ namespace Octopus.Core.Startup
             return commonOptions;
         }
 
-        public virtual async Task<(int, Exception)> Run(Action onShutdown = null)
+        public virtual async Task<(int exitCode, Exception exception)> Run(Action onShutdown = null)
         {
             using var startupActivity = ActivitySources.Startup.StartActivity("Start program", ActivityKind.Internal);
 
