@@ -38,7 +38,7 @@ namespace Octopus.Core.Serialization
             builder
                 .RegisterTypes(AppDomainScanner
                     .NonAbstractOctopusTypes
-                    .Where(t => t.IsAssignableTo<OctopusJsonSerializer>() && !t.IsDefined(typeof(ExplicitRegistrationSerializer), true)))
+                    .Where(t => t.IsAssignableTo<OctopusJsonSerializer>() && !t.IsDefined(typeof(ExplicitRegistrationSerializer), true)).ToArray())
                 .AsSelf()
                 .InstancePerRootLifetimeScope();
 

@@ -2,6 +2,7 @@ using System;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Octopus.Core.Model.Users;
+using Octopus.Core.RelationalStorage;
 using Octopus.Core.Security.MasterKey;
 using CalvaDor.MessageContracts;
 

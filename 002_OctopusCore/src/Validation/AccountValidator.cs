@@ -19,9 +19,9 @@ public class AccountValidator : AbstractValidator<SpaceAccount>, IDocumentValida
             contributedValidators.Add(accountDetailsWithState.Validator);
         }
 
-        RuleFor(p => p.Name).MustBeAValidName(generalMaxLength: 200);
+        RuleFor(p => p.Name).MustBeAValidName(maxLength: 200);
         RuleFor(p => p.Slug).MustBeAValidSlug();
-        RuleForEach(p => p.TenantIds).MustBeAValidId(generalMaxLength: 2000);
+        RuleForEach(p => p.TenantIds).MustBeAValidId(maxLength: 2000);
     }
 
     protected override bool PreValidate(ValidationContext<SpaceAccount> context, FluentValidation.Results.ValidationResult result)

@@ -10,4 +10,11 @@ public class ScriptOutputFilterStateId : CaseInsensitiveStringTinyType, IIdTinyT
     public ScriptOutputFilterStateId(string value) : base(value)
     {
     }
+
+    /// <summary>
+    /// A new state gets a fresh id of its own.
+    /// </summary>
+    public ScriptOutputFilterStateId() : this(Guid.NewGuid().ToString())
+    {
+    }
 }

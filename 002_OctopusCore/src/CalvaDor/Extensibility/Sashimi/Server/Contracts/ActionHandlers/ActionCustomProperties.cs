@@ -6,4 +6,8 @@ namespace CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 /// </summary>
 public abstract class ActionCustomProperties
 {
+    /// <summary>
+    /// A copy the step kind can change without touching this instance.
+    /// </summary>
+    public abstract ActionCustomProperties DeepClone();
 }
