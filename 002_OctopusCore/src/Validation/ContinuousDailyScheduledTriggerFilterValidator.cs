@@ -1,5 +1,6 @@
 using FluentValidation;
 using Octopus.Core.Model.Projects.ProjectTrigger.ScheduledTriggerFilters;
+using Octopus.Core.Resources;
 using Octopus.Core.Resources.Triggers.ScheduledTriggers;
 
 namespace Octopus.Core.Validation;

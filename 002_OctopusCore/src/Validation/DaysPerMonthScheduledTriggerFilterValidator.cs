@@ -2,6 +2,7 @@ using System.Linq.Expressions;
 using FluentValidation;
 using Octopus.Core.Model.Projects.ProjectTrigger.ScheduledTriggerFilters;
 using CalvaDor.MessageContracts.Features.ProjectTriggers;
+using Octopus.Core.Resources.Triggers.ScheduledTriggers;
 
 namespace Octopus.Core.Validation
 {
@@ -23,12 +24,12 @@ namespace Octopus.Core.Validation
 
             // A DayOfWeek schedule needs both the weekday and which occurrence of it in the month;
             // each field gets its own NotNull rule.
-            When(p => p.MonthlyScheduleType == MonthlyScheduleType.DayOfWeek, () =>
+            When(p => p.MonthlyScheduleType == MonthlyScheduleType.DayOfMonth, () =>
             {
                 RuleFor(p => p.DayOfWeek).NotNull();
             });
 
-            When(p => p.MonthlyScheduleType == MonthlyScheduleType.DayOfWeek, () =>
+            When(p => p.MonthlyScheduleType == MonthlyScheduleType.DayOfMonth, () =>
             {
                 RuleFor(p => p.DayNumberOfMonth).NotNull();
             });

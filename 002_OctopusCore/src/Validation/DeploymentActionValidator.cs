@@ -257,7 +257,7 @@ namespace Octopus.Core.Validation
                 .WithMessage("OIDC feed authentication on Kubernetes steps is not supported");
 
             // Rule to check whether list of bindings has bindings properly serialize
-            RuleFor(a => a.Properties).Cascade(CascadeMode.StopOnFirstFailure).MustHaveDeserializableSetProperty(SpecialVariables.Action.Iis.WebSite.Bindings, $"IIS bindings ({SpecialVariables.Action.Iis.WebSite.Bindings}) are invalid: {{ExceptionMessage}}")
+            RuleFor(a => a.Properties).Cascade(CascadeMode.Stop).MustHaveDeserializableSetProperty(SpecialVariables.Action.Iis.WebSite.Bindings, $"IIS bindings ({SpecialVariables.Action.Iis.WebSite.Bindings}) are invalid: {{ExceptionMessage}}")
                 .MustHaveNonEmptySetProperty(SpecialVariables.Action.Iis.WebSite.Bindings, "Please add at least one IIS binding")
                 .When(a => a.IsIisWebsiteDeploymentType());
 

@@ -11,7 +11,7 @@ namespace Octopus.Core.Validation
         public DeploymentEnvironmentValidator()
         {
             RuleFor(p => p.Name)
-                .Cascade(CascadeMode.StopOnFirstFailure)
+                .Cascade(CascadeMode.Stop)
                 .NotEmpty().WithMessage("Name must be set.")
                 .Length(1, 50).WithMessage("Name must be between 1 and 50 characters.")
                 .Must((v, n) => PathSegmentValidator.IsValid(n)).WithMessage("Name can only contain letters, numbers, periods, commas, dashes, underscores or hashes.");

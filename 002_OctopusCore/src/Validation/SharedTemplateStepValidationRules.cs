@@ -381,7 +381,7 @@ public class SharedTemplateStepValidationRules
             .When(p => p.Condition == DeploymentActionCondition.Variable);
 
         validator.RuleFor(p => p.Properties)
-            .Cascade(CascadeMode.StopOnFirstFailure)
+            .Cascade(CascadeMode.Stop)
             .MustHaveDeserializableSetProperty(SpecialVariables.Action.Iis.WebSite.Bindings,
                 "IIS bindings (" + SpecialVariables.Action.Iis.WebSite.Bindings + ") are invalid: {ExceptionMessage}")
             .MustHaveNonEmptySetProperty(SpecialVariables.Action.Iis.WebSite.Bindings,

@@ -10,7 +10,7 @@ public class SshEndpointValidator : AbstractValidator<SshEndpoint>
         // StopOnFirstFailure keeps an empty host from also reporting the format error, so only one
         // message is shown.
         RuleFor(p => p.Host)
-            .Cascade(CascadeMode.StopOnFirstFailure)
+            .Cascade(CascadeMode.Stop)
             .NotEmpty()
             .WithMessage("Please provide host address.")
             .MustBeAValidHostWithoutProtocolOrPort()
@@ -23,7 +23,7 @@ public class SshEndpointValidator : AbstractValidator<SshEndpoint>
         // Both failures share one message, so an empty account and a malformed id read the same to
         // the user.
         RuleFor(p => p.AccountId)
-            .Cascade(CascadeMode.StopOnFirstFailure)
+            .Cascade(CascadeMode.Stop)
             .NotEmpty()
             .WithMessage("Please specify an account.")
             .MustBeAValidId(210)
