@@ -46,7 +46,7 @@ public class CertificateValidator : AbstractValidator<Model.Certificate>, IDocum
                     return;
                 }
 
-                if (format != CertificateFormat.PKCS12)
+                if (format != CertificateFormat.Pkcs12)
                 {
                     // All we're trying to check here is the password, and currently only PKCS12 files may have a password.
                     // So for any other format just ignore checking the password.
