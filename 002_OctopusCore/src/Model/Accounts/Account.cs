@@ -20,7 +20,7 @@ namespace Octopus.Core.Model.Accounts;
 /// Base for accounts: name, slug and details are validated on every change, and the account type is
 /// fixed once first set.
 /// </summary>
-public abstract class Account : Aggregate, IAmAnAccount
+public abstract class Account : Aggregate, IAmAnAccount, IDocument
 {
     protected Account(AccountId id, string name, string slug, AccountDetails details)
     {

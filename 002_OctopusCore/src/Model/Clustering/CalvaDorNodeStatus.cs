@@ -6,7 +6,7 @@ using Octopus.Data.Model;
 namespace Octopus.Core.Model.Clustering
 {
     [Table("CalvaDorNodeStatus")]
-    public class CalvaDorNodeStatus : IDocument<string>, IAmExcludedFromAuditFilterDocumentTypes
+    public class CalvaDorNodeStatus : IDocument<string>, IDocument, IAmExcludedFromAuditFilterDocumentTypes
     {
         /// <summary>
         /// A node whose last heartbeat is older than this is treated as not alive by IsAlive.

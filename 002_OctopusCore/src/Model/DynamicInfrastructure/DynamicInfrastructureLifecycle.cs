@@ -40,7 +40,7 @@ namespace Octopus.Core.Model.DynamicInfrastructure
     /// Automatic auditing is skipped for this aggregate.
     /// </summary>
     [SkipAutomaticAuditing]
-    public class DynamicInfrastructureLifecycle : Aggregate, IBusinessProcess, ICanChangeSpace
+    public class DynamicInfrastructureLifecycle : Aggregate, IBusinessProcess, ICanChangeSpace, IId<DynamicInfrastructureLifecycleId>
     {
         DynamicInfrastructureLifecycle()
         {

@@ -25,7 +25,7 @@ using Endpoint = CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints.Endpo
 
  namespace Octopus.Core.Model.Machines
 {
-    public abstract class Machine : Aggregate, IContributeVariables, IDocument<string>, IEquatable<Machine>, IRelatedDocuments, ICanChangeSpace, ICanChangeSlug
+    public abstract class Machine : Aggregate, IContributeVariables, IDocument<string>, IDocument, IEquatable<Machine>, IRelatedDocuments, ICanChangeSpace, ICanChangeSlug
     {
         /// <summary>
         /// Backing store for the JSON-serialised state; Endpoint, Health, Architecture and

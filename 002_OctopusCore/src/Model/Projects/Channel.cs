@@ -39,7 +39,7 @@ namespace Octopus.Core.Model.Projects
     [UniqueConstraint("ChannelUniqueNamePerProjectPerSpace", "A channel with this name already exists for this project. Please choose a different name.", nameof(Name), nameof(ProjectId), nameof(SpaceId))]
     [UniqueConstraint("ChannelSlugUnique", "A channel with this slug already exists. Please choose a different slug.", nameof(SpaceId), nameof(ProjectId), nameof(Slug))]
     [Table("Channel")]
-    public partial class Channel : Aggregate, ICanChangeSlug, ICanChangeSpace, IHaveProject, IContributeVariables, ICanBeFullTableCached
+    public partial class Channel : Aggregate, ICanChangeSlug, ICanChangeSpace, IHaveProject, IContributeVariables, ICanBeFullTableCached, IDocument
     {
         /// <summary>
         /// Name of the shadow property that ChannelEntityTypeConfiguration maps; it must match the

@@ -17,7 +17,7 @@ namespace Octopus.Core.Model.Projects
     /// </summary>
     [CompoundId("deploymentsettings")]
     [CanBeVersionControlled]
-    public class DeploymentSettings : IMayHaveSpace, ICanChangeSpace, ICanBeFullTableCached<DeploymentSettingsIdentifier>, IHaveDataVersion, IHaveProject, IContributeAuditFilterDocumentTypes, INamed
+    public class DeploymentSettings : IMayHaveSpace, ICanChangeSpace, ICanBeFullTableCached<DeploymentSettingsIdentifier>, IHaveDataVersion, IHaveProject, IContributeAuditFilterDocumentTypes, INamed, IDocument<DeploymentSettingsIdentifier>
     {
         public const string CompoundIdPrefix = "deploymentsettings";
 

@@ -19,7 +19,7 @@ namespace Octopus.Core.Model.Projects
     [System.ComponentModel.DataAnnotations.Schema.Table("ProjectGroup")]
     [GenerateIAuditable]
     [GenerateIExportable(IgnoreProperties = new[] { nameof(LastModified) })]
-    public partial class ProjectGroup : Aggregate, ICanChangeSlug, ICanBeFullTableCached, IHaveDataVersion, IContributeVariables, ICanChangeSpace, IMayHaveSpace, ICanBeFullTableCached<string>,
+    public partial class ProjectGroup : Aggregate, Octopus.Data.Model.IDocument, ICanChangeSlug, ICanBeFullTableCached, IHaveDataVersion, IContributeVariables, ICanChangeSpace, IMayHaveSpace, ICanBeFullTableCached<string>,
         IExportable<ProjectGroup, ProjectGroupExport>, IAuditable<ProjectGroupAudit>
     {
         // New groups start with no description and no data version, which the database assigns on

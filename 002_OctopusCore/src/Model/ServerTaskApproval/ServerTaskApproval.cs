@@ -14,7 +14,7 @@ namespace Octopus.Core.Model.ServerTaskApproval
 {
     [SkipAutomaticAuditing]
     [UniqueConstraint("ServerTaskApproval_ServerTaskApprovalProvider", "A server task approval with this approval provider already exists. Please choose a different approval provider.", nameof(ApprovalProviderId))]
-    public partial class ServerTaskApproval : Aggregate, ICanChangeSpace, IBusinessProcess
+    public partial class ServerTaskApproval : Aggregate, ICanChangeSpace, IBusinessProcess, IId<ServerTaskApprovalId>
     {
         /// <summary>
         /// Number of refresh failures in a row that fails the approval. With 3, the third failure

@@ -43,7 +43,7 @@ namespace Octopus.Core.Model.Tenants
         "A tenant with this slug already exists. Please choose a different slug.", nameof(Slug), nameof(SpaceId))]
     [Table("Tenant")]
     [SplitQuery]
-    public class Tenant : Aggregate, IHaveIconLogo, IHaveAttachments, ICanChangeSpace, IMayHaveSpace, ICanBeFullTableCached, IHaveDataVersion, ICanChangeSlug, IExportable<Tenant, TenantExport>, IAuditable<TenantAudit>, ITagSetProvider
+    public class Tenant : Aggregate, IHaveIconLogo, IHaveAttachments, ICanChangeSpace, IMayHaveSpace, ICanBeFullTableCached, IDocument, IHaveDataVersion, ICanChangeSlug, IExportable<Tenant, TenantExport>, IAuditable<TenantAudit>, ITagSetProvider
     {
         readonly List<TenantProjectEnvironments> projectEnvironments = new List<TenantProjectEnvironments>();
         readonly HashSet<TenantTag> tenantTags = new HashSet<TenantTag>();

@@ -22,7 +22,7 @@ namespace Octopus.Core.Model.Users
     [GenerateIExportable]
     [GenerateIAuditable]
     [SplitQuery]
-    public partial class ScopedUserRole : Aggregate, ICanChangeSpace,  ICanBeFullTableCached<string>, IExportable<ScopedUserRole, ScopedUserRoleExport>, IAuditable<ScopedUserRoleAudit>
+    public partial class ScopedUserRole : Aggregate, ICanChangeSpace,  ICanBeFullTableCached<string>, IDocument, IExportable<ScopedUserRole, ScopedUserRoleExport>, IAuditable<ScopedUserRoleAudit>
     {
         public static readonly string OctopusAdministratorsSystem = "scopeduserroles-administrators-system"; // make sure to update this in the FeatureMetaData `MigrateScopedUserRolesFromSystemToSpacesRelease.cs`
         public static readonly string OctopusManagersSystem = "scopeduserroles-managers-system"; // make sure to update this in the FeatureMetaData `MigrateScopedUserRolesFromSystemToSpacesRelease.cs`

@@ -28,7 +28,7 @@ namespace Octopus.Core.Model.Users;
 [UniqueConstraint("TeamUserUnique", "A team with this user already exists. Please choose a different user.", nameof(Id))]
 [SplitQuery]
 [Table("Team")]
-public abstract class Team : Aggregate, IId<string>, INamed, ICanChangeSlug, IHaveSlug, ICanChangeSpace, ICanBeFullTableCached<string>, IAuditable<TeamAudit>, IExportable<Team, TeamExport>
+public abstract class Team : Aggregate, IId<string>, INamed, IDocument, ICanChangeSlug, IHaveSlug, ICanChangeSpace, ICanBeFullTableCached<string>, IAuditable<TeamAudit>, IExportable<Team, TeamExport>
 {
     public abstract bool CanChangeMembers { get; }
     public void ChangeSpaceId(SpaceId? spaceId)

@@ -445,7 +445,7 @@ namespace Octopus.Core.Model.Variables
 
     [Table("VariableSet")]
     [CanBeVersionControlled("variables")]
-    public class ProjectVariables : VariableSet, IHaveProject, IAuditable<ProjectVariables>
+    public class ProjectVariables : VariableSet, IHaveProject, IAuditable<ProjectVariables>, IDocument<VariableSetIdentifier>
     {
         /// <summary>
         /// Creates an empty instance, used when materializing from the database and when creating audit copies.

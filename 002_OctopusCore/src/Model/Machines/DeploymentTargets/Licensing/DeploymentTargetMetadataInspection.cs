@@ -103,7 +103,7 @@ namespace Octopus.Core.Model.Machines.DeploymentTargets.Licensing
     /// Excluded from automatic auditing.
     /// </summary>
     [SkipAutomaticAuditing]
-    public class DeploymentTargetMetadataInspection : Aggregate, ICanChangeSpace, IAmExcludedFromAuditFilterDocumentTypes
+    public class DeploymentTargetMetadataInspection : Aggregate, ICanChangeSpace, IAmExcludedFromAuditFilterDocumentTypes, IId<DeploymentTargetMetadataInspectionId>
     {
         protected DeploymentTargetMetadataInspection(DeploymentTargetMetadataInspectionId id, SpaceId spaceId, string deploymentTargetId, DeploymentTargetMetadata deploymentTargetMetadata, DateTimeOffset capturedAt)
         {
