@@ -24,7 +24,7 @@ namespace Octopus.Core.Model.Insights
     /// spaces.
     /// </summary>
     [UniqueConstraint("InsightsReportUniqueNamePerSpace", "A Insights Report with this name already exists. Please choose a different name.", nameof(Name), nameof(SpaceId))]
-    public partial class InsightsReport : Aggregate, ICanChangeSpace, IMayHaveSpace, IHaveIconLogo, IId<InsightsReportId>
+    public partial class InsightsReport : Aggregate, ICanChangeSpace, IMayHaveSpace, IHaveIconLogo, IId<InsightsReportId>, IDocument
     {
         /// <summary>
         /// EnvironmentGroups and the built-in icon fields live inside this one serialized column
