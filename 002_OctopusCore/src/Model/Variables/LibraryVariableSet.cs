@@ -22,7 +22,7 @@ namespace Octopus.Core.Model.Variables
     [DisplayName("Library Variable Set")]
     [UniqueConstraint("LibraryVariableSetNameUniquePerSpace", "A library variable set or script module with this name already exists. Please choose a different name.", nameof(Name), nameof(SpaceId))]
     [GenerateIExportable]
-    public partial class LibraryVariableSet : Aggregate, IHaveVariables, INamed, IHaveTemplates, ICanChangeSpace, IMayHaveSpace, IExportable<LibraryVariableSet, LibraryVariableSetExport>
+    public partial class LibraryVariableSet : Aggregate, IHaveVariables, INamed, IDocument, IHaveTemplates, ICanChangeSpace, IMayHaveSpace, IExportable<LibraryVariableSet, LibraryVariableSetExport>
     {
         /// <summary>
         /// Description and templates live in one serialized column rather than their own database

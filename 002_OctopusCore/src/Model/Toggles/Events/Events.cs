@@ -2,7 +2,7 @@ using Octopus.Core.Infrastructure.DomainEvents;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.FeatureToggles.Events;
 
-namespace Octopus.Core.Model.Toggles.Events;
+namespace Octopus.Core.Model.FeatureToggles.Events;
 
 /// <summary>
 /// Raised when a feature toggle is created; maps to an API event carrying only the space, feature
