@@ -102,7 +102,7 @@ namespace Octopus.Core.Features.Licensing
                     var newLicense = new License(candidateLicenseKey);
                     logger.Information("There was no existing license");
 
-                    await eventStore.StoreAsync(
+                    await eventStore.StoreAsync<License, string>(
                         Event.Build(EventCategory.Created)
                             .Append("Now using your new license. Happy deployments!")
                             .ForModel(newLicense),
@@ -123,7 +123,7 @@ namespace Octopus.Core.Features.Licensing
                     // The existing document is changed in place and updated, which keeps
                     // License.CurrentId as the single current-license record.
                     existingLicense.ChangeLicense(candidateLicenseKey);
-                    await eventStore.StoreAsync(
+                    await eventStore.StoreAsync<License, string>(
                         Event.Build(EventCategory.Modified)
                             .Append("Now using your new license. Happy deployments!")
                             .ForModel(existingLicense),
