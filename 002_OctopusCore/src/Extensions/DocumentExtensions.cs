@@ -14,7 +14,7 @@ namespace Octopus.Core.Extensions
 
         public static IEnumerable<T> FilterByIdCsv<T>(this IEnumerable<T> items, string csv) where T : IId
         {
-            var ids = StringExtensions.SplitCsv(csv);
+            var ids = StringExtensionMethods.SplitCsv(csv);
             // An empty or blank CSV means no filter, so all items are returned.
             return ids.Count == 0 ? items : items.Where(i => ids.Contains(i.Id));
         }
