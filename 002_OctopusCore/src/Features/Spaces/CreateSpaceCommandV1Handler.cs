@@ -187,7 +187,7 @@ public class CreateSpaceCommandV1Handler(
             var feedId = await spaceScopedQueryExecutor.AllocateIdAsync<Feed, string>(cancellationToken);
             var feed = (Octopus.Core.Model.Feeds.BuiltInFeed)BuiltInPackageRepository.FeedConfiguration(id, feedId.ToFeedId());
             // Set the feed unreleased packages based on the license limit
-            if (retentionLimit.Unit == RetentionUnit.Days)
+            if (retentionLimit.Unit == RetentionPolicyUnit.Days)
             {
                 feed.ChangeDeleteUnreleasedPackagesAfterDays(retentionLimit.QuantityToKeep);
             }

@@ -164,7 +164,7 @@ public class ModifySpaceCommandV1Handler : IHandleCommand<ModifySpaceCommandV1, 
         {
             // Every user id must exist before membership changes. The field name passed here names
             // the offending input in the error.
-            Features.Teams.ChangeMembersQueries.EnsureUsersExist(existenceChecker, spaceManagersTeamMembers, "SpaceManagersTeamMembers", spaceId);
+            Core.Features.Teams.ChangeMembersQueries.EnsureUsersExist(existenceChecker, spaceManagersTeamMembers, "SpaceManagersTeamMembers", spaceId);
             spaceManagerTeam.ChangeMembers(spaceManagersTeamMembers);
 
             await eventStore.StoreAsync(

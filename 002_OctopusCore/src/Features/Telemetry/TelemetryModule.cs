@@ -101,7 +101,7 @@ namespace Octopus.Core.Features.Telemetry
             builder.RegisterType<DeploymentCompletedEventsBuilder>().As<IBuildAnalyticsEvents<MessageContracts.Features.Projects.Releases.Deployments.DeploymentEvent, DeploymentCompletedAnalyticsEvent>>()
                 .InstancePerDependency();
 
-            builder.RegisterType<RunbookRunCompletedEventsBuilder>().As<IBuildAnalyticsEvents<Features.Runbooks.MessageContracts.RunbookRunEventV2, Features.Runbooks.Telemetry.RunbookRunCompletedAnalyticsEvent>>()
+            builder.RegisterType<RunbookRunCompletedEventsBuilder>().As<IBuildAnalyticsEvents<Core.Features.Runbooks.MessageContracts.RunbookRunEventV2, Core.Features.Runbooks.Telemetry.RunbookRunCompletedAnalyticsEvent>>()
                 .InstancePerDependency();
 
             builder.RegisterType<ReleaseCreatedEventsBuilder>().As<IBuildAnalyticsEvents<Core.Resources.Releases.Events.ReleaseCreatedEventV2, ReleaseCreatedAnalyticsEvent>>()
@@ -157,13 +157,13 @@ namespace Octopus.Core.Features.Telemetry
             builder.RegisterType<ProjectTriggerModifiedEventsBuilder>().As<IBuildAnalyticsEvents<Core.Resources.Triggers.Events.ProjectTriggerModifiedEvent, ProjectTriggerModifiedAnalyticsEvent>>()
                 .InstancePerDependency();
 
-            builder.RegisterType<TenantIsDisabledChangedAnalyticsEventsBuilder>().As<IBuildAnalyticsEvents<Features.Tenants.MessageContracts.TenantIsDisabledChangedEvent, TenantIsDisabledChangedAnalyticsEvent>>()
+            builder.RegisterType<TenantIsDisabledChangedAnalyticsEventsBuilder>().As<IBuildAnalyticsEvents<Core.Features.Tenants.MessageContracts.TenantIsDisabledChangedEvent, TenantIsDisabledChangedAnalyticsEvent>>()
                 .InstancePerDependency();
 
-            builder.RegisterType<ProjectIsDisabledChangedAnalyticsEventsBuilder>().As<IBuildAnalyticsEvents<Features.Projects.MessageContracts.ProjectIsDisabledChangedEvent, ProjectIsDisabledChangedAnalyticsEvent>>()
+            builder.RegisterType<ProjectIsDisabledChangedAnalyticsEventsBuilder>().As<IBuildAnalyticsEvents<Core.Features.Projects.MessageContracts.ProjectIsDisabledChangedEvent, ProjectIsDisabledChangedAnalyticsEvent>>()
                 .InstancePerDependency();
 
-            builder.RegisterType<MachineIsDisabledChangedAnalyticsEventsBuilder>().As<IBuildAnalyticsEvents<Features.Machines.MessageContracts.MachineIsDisabledChangedEvent, MachineIsDisabledChangedAnalyticsEvent>>()
+            builder.RegisterType<MachineIsDisabledChangedAnalyticsEventsBuilder>().As<IBuildAnalyticsEvents<Core.Features.Machines.MessageContracts.MachineIsDisabledChangedEvent, MachineIsDisabledChangedAnalyticsEvent>>()
                 .InstancePerDependency();
 
             builder.RegisterType<ArgoCDActionInvokedAnalyticsEventBuilder>()
@@ -182,12 +182,12 @@ namespace Octopus.Core.Features.Telemetry
             builder.RegisterDecorator<TimedSpaceTelemetryCollectionCollectorDecorator, ISpaceTelemetryCollectionCollector>();
             builder.RegisterType<TimedCollectorExecutor>().As<ITimedCollectorExecutor>();
 
-            builder.RegisterType<WorkerCreatedAnalyticsEventBuilder>().As<IBuildAnalyticsEvents<Features.Machines.DeploymentTargets.MessageContracts.MachineCreatedEventV2, WorkerCreatedAnalyticsEvent>>()
+            builder.RegisterType<WorkerCreatedAnalyticsEventBuilder>().As<IBuildAnalyticsEvents<Core.Features.Machines.DeploymentTargets.MessageContracts.MachineCreatedEventV2, WorkerCreatedAnalyticsEvent>>()
                 .InstancePerDependency();
 
             // InstancePerLifetimeScopeOnly limits resolution to a child lifetime scope, not the
             // root.
-            builder.RegisterType<Features.Runbooks.Telemetry.RunbookTelemetryService>().As<Features.Runbooks.Telemetry.IRunbookTelemetryService>().InstancePerLifetimeScopeOnly();
+            builder.RegisterType<Core.Features.Runbooks.Telemetry.RunbookTelemetryService>().As<Core.Features.Runbooks.Telemetry.IRunbookTelemetryService>().InstancePerLifetimeScopeOnly();
         }
     }
 

@@ -35,7 +35,7 @@ namespace Octopus.Core.Features.Users.Mapping
             var metadata = source.GetMetadata();
             var resource = new UserResource
             {
-                Id = source.Id.Value,
+                Id = ((Octopus.Data.Model.IId<UserId>)source).Id.Value,
                 DisplayName = !string.IsNullOrEmpty(source.DisplayName) ? source.DisplayName : string.Empty,
                 EmailAddress = !string.IsNullOrEmpty(source.EmailAddress) ? source.EmailAddress : string.Empty,
                 Identities = source.Identities.Select(i => i.ToResource()).ToArray(),
@@ -52,22 +52,23 @@ namespace Octopus.Core.Features.Users.Mapping
 
         void EnrichResource(IUser source, UserResource target)
         {
+            var sourceId = ((Octopus.Data.Model.IId<UserId>)source).Id;
             // Compares against the principal making the current request, so the same user maps
             // differently per caller.
-            target.IsRequestor = source.Id == principalProvider.UserId;
+            target.IsRequestor = sourceId == principalProvider.UserId;
 
             var systemScoped = Route.Api.ForSystem();
             var mixedScoped = Route.Api.ForMixed();
 
             // Links use partial resolution where the template keeps optional parameters for the
             // client to fill.
-            target.Links = LinkCollection.Self(UrlTemplate.Resolve(systemScoped.Users.Get, new { id = source.Id }))
-                .Add("Permissions", UrlTemplate.ResolvePartial(mixedScoped.UserPermissions.Index, new { id = source.Id }))
-                .Add("PermissionsConfiguration", UrlTemplate.ResolvePartial(mixedScoped.UserPermissions.Configuration, new { id = source.Id }))
-                .Add("Spaces", UrlTemplate.ResolvePartial(systemScoped.Users.Spaces, new { id = source.Id }))
-                .Add("Teams", UrlTemplate.ResolvePartial(mixedScoped.UserTeams.Index, new { id = source.Id }))
-                .Add("ApiKeys", UrlTemplate.ResolvePartial(systemScoped.UserApiKeys.Template, new { userId = source.Id }))
-                .Add("RevokeSessions", UrlTemplate.ResolvePartial(systemScoped.Users.RevokeSessions, new { id = source.Id }))
+            target.Links = LinkCollection.Self(UrlTemplate.Resolve(systemScoped.Users.Get, new { id = sourceId }))
+                .Add("Permissions", UrlTemplate.ResolvePartial(mixedScoped.UserPermissions.Index, new { id = sourceId }))
+                .Add("PermissionsConfiguration", UrlTemplate.ResolvePartial(mixedScoped.UserPermissions.Configuration, new { id = sourceId }))
+                .Add("Spaces", UrlTemplate.ResolvePartial(systemScoped.Users.Spaces, new { id = sourceId }))
+                .Add("Teams", UrlTemplate.ResolvePartial(mixedScoped.UserTeams.Index, new { id = sourceId }))
+                .Add("ApiKeys", UrlTemplate.ResolvePartial(systemScoped.UserApiKeys.Template, new { userId = sourceId }))
+                .Add("RevokeSessions", UrlTemplate.ResolvePartial(systemScoped.Users.RevokeSessions, new { id = sourceId }))
                 .Add("AccessToken", UrlTemplate.Resolve(systemScoped.AccessTokens.GenerateAccessToken));
 
             // Whitespace-only addresses get no avatar link, since the address feeds the Gravatar

@@ -25,6 +25,6 @@ public record AmplitudeUserInfo(UserId UserId, string HashedUserId, string? User
         var hashedUserId = endUserIdGenerator.GenerateHashedId(user);
 
         // A user without an email address gets a null domain.
-        return new AmplitudeUserInfo(user.Id, hashedUserId, user.EmailAddress?.GetDomainFromEmail());
+        return new AmplitudeUserInfo(((Octopus.Data.Model.IId<UserId>)user).Id, hashedUserId, user.EmailAddress?.GetDomainFromEmail());
     }
 }
