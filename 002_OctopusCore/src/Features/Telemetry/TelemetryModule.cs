@@ -98,7 +98,7 @@ namespace Octopus.Core.Features.Telemetry
                 .As<IAmplitudeAnalyticsService>()
                 .InstancePerDependency();
 
-            builder.RegisterType<DeploymentCompletedEventsBuilder>().As<IBuildAnalyticsEvents<MessageContracts.Features.Projects.Releases.Deployments.DeploymentEvent, DeploymentCompletedAnalyticsEvent>>()
+            builder.RegisterType<DeploymentCompletedEventsBuilder>().As<IBuildAnalyticsEvents<CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentEvent, DeploymentCompletedAnalyticsEvent>>()
                 .InstancePerDependency();
 
             builder.RegisterType<RunbookRunCompletedEventsBuilder>().As<IBuildAnalyticsEvents<Core.Features.Runbooks.MessageContracts.RunbookRunEventV2, Core.Features.Runbooks.Telemetry.RunbookRunCompletedAnalyticsEvent>>()
@@ -110,20 +110,20 @@ namespace Octopus.Core.Features.Telemetry
             // One builder instance serves both deployment and runbook action events, so it must
             // handle either input type.
             builder.RegisterType<KubernetesActionInvokedAnalyticsEventBuilder>()
-                .As<IBuildAnalyticsEvents<MessageContracts.Features.Projects.Releases.Deployments.DeploymentActionEvent, KubernetesActionInvokedAnalyticsEvent>>()
+                .As<IBuildAnalyticsEvents<CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentActionEvent, KubernetesActionInvokedAnalyticsEvent>>()
                 .As<IBuildAnalyticsEvents<global::CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.RunbookRunActionEvent, KubernetesActionInvokedAnalyticsEvent>>()
                 .InstancePerDependency();
 
-            builder.RegisterType<KubernetesObjectTypeAnalyticsEventBuilder>().As<IBuildAnalyticsEvents<MessageContracts.Features.Projects.Releases.Deployments.DeploymentActionEvent, KubernetesObjectTypeAnalyticsEvent>>()
-                .As<IBuildAnalyticsEvents<MessageContracts.Features.Projects.Releases.Deployments.RunbookRunActionEvent, KubernetesObjectTypeAnalyticsEvent>>()
+            builder.RegisterType<KubernetesObjectTypeAnalyticsEventBuilder>().As<IBuildAnalyticsEvents<CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentActionEvent, KubernetesObjectTypeAnalyticsEvent>>()
+                .As<IBuildAnalyticsEvents<CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.RunbookRunActionEvent, KubernetesObjectTypeAnalyticsEvent>>()
                 .InstancePerDependency();
 
-            builder.RegisterType<KubernetesManifestsAnalyticsEventBuilder>().As<IBuildAnalyticsEvents<MessageContracts.Features.Projects.Releases.Deployments.DeploymentActionEvent, KubernetesManifestsAnalyticsEvent>>()
-                .As<IBuildAnalyticsEvents<MessageContracts.Features.Projects.Releases.Deployments.RunbookRunActionEvent, KubernetesManifestsAnalyticsEvent>>()
+            builder.RegisterType<KubernetesManifestsAnalyticsEventBuilder>().As<IBuildAnalyticsEvents<CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentActionEvent, KubernetesManifestsAnalyticsEvent>>()
+                .As<IBuildAnalyticsEvents<CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.RunbookRunActionEvent, KubernetesManifestsAnalyticsEvent>>()
                 .InstancePerDependency();
 
             builder.RegisterType<HelmActionInvokedAnalyticsEventBuilder>()
-                .As<IBuildAnalyticsEvents<MessageContracts.Features.Projects.Releases.Deployments.DeploymentActionEvent, HelmActionInvokedAnalyticsEvent>>()
+                .As<IBuildAnalyticsEvents<CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentActionEvent, HelmActionInvokedAnalyticsEvent>>()
                 .As<IBuildAnalyticsEvents<global::CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.RunbookRunActionEvent, HelmActionInvokedAnalyticsEvent>>()
                 .InstancePerDependency();
 
@@ -133,10 +133,10 @@ namespace Octopus.Core.Features.Telemetry
             builder.RegisterType<DeploymentTargetDeletedAnalyticsEventsBuilder>().As<IBuildAnalyticsEvents<Core.Resources.Machines.Events.DeploymentTargetDeletedEvent, DeploymentTargetDeletedAnalyticsEvent>>()
                 .InstancePerDependency();
 
-            builder.RegisterType<UploadS3BucketPackageContentHashUsageEventsBuilder>().As<IBuildAnalyticsEvents<MessageContracts.Features.Projects.Releases.Deployments.DeploymentEvent, UploadS3BucketPackageOptionsUsageEvent>>()
+            builder.RegisterType<UploadS3BucketPackageContentHashUsageEventsBuilder>().As<IBuildAnalyticsEvents<CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentEvent, UploadS3BucketPackageOptionsUsageEvent>>()
                 .InstancePerDependency();
 
-            builder.RegisterType<StepDeploymentEventsBuilder>().As<IBuildAnalyticsEvents<MessageContracts.Features.Projects.Releases.Deployments.DeploymentEvent, StepDeploymentEvent>>()
+            builder.RegisterType<StepDeploymentEventsBuilder>().As<IBuildAnalyticsEvents<CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentEvent, StepDeploymentEvent>>()
                 .InstancePerDependency();
 
             // Enhancers have no explicit lifetime and take the container default; all
@@ -167,7 +167,7 @@ namespace Octopus.Core.Features.Telemetry
                 .InstancePerDependency();
 
             builder.RegisterType<ArgoCDActionInvokedAnalyticsEventBuilder>()
-                .As<IBuildAnalyticsEvents<MessageContracts.Features.Projects.Releases.Deployments.DeploymentActionEvent, ArgoCDActionInvokedAnalyticsEvent>>()
+                .As<IBuildAnalyticsEvents<CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DeploymentActionEvent, ArgoCDActionInvokedAnalyticsEvent>>()
                 .As<IBuildAnalyticsEvents<global::CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.RunbookRunActionEvent, ArgoCDActionInvokedAnalyticsEvent>>()
                 .InstancePerDependency();
 

@@ -9,6 +9,7 @@ using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Persistence.Database;
 using Octopus.Core.RelationalStorage;
+using Octopus.Core.Resources;
 using Octopus.Core.Threading;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;

@@ -161,7 +161,7 @@ namespace Octopus.Core.Features.ServerTasks.Mapping
             target.HasBeenPickedUpByProcessor = !source.State.IsQueued();
             // This reads target.State, so it depends on TaskResourceFrom having already mapped the
             // state.
-            target.Completed = ServerTaskMappings.TaskCompletionStatus.Generate(source.CompletedTime, target.State);
+            target.Completed = Octopus.Core.Mapping.Mappings.ServerTaskMappings.TaskCompletionStatus.Generate(source.CompletedTime, target.State);
             // A task that was never updated reports its queue time as the last update.
             target.LastUpdatedTime = (source.LastUpdatedTime ?? source.QueueTime).UtcDateTime;
             target.Duration = source.GetDuration(clock.GetUtcTime()).FriendlyDuration();
