@@ -24,7 +24,7 @@ public class EndUserIdGenerator : IEndUserIdGenerator
         // Users with an email hash the same value on every instance, while those without are
         // prefixed with the installation id, e.g. "<installation>-Users-1", so equal user ids on
         // different instances don't collide.
-        var previouslyHashedValue = string.IsNullOrWhiteSpace(user.EmailAddress) ? $"{installationIdProvider.GetInstallationId()}-{user.Id}" : user.EmailAddress;
+        var previouslyHashedValue = string.IsNullOrWhiteSpace(user.EmailAddress) ? $"{installationIdProvider.GetInstallationId()}-{((Octopus.Data.Model.IId<CalvaDor.MessageContracts.Features.Users.UserId>)user).Id}" : user.EmailAddress;
         // A whitespace-only email falls into the instance-scoped branch, just like a missing one.
         return stringAnonymizer.Anonymize(previouslyHashedValue);
     }
