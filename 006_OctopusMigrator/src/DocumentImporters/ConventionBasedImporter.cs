@@ -16,7 +16,7 @@ namespace Octopus.Migrator.DocumentImporters
     /// updated in the destination transaction. Importers override the steps that differ.
     /// </summary>
     public abstract class ConventionBasedImporter<TDocument, TValidator> : IImporter<TDocument>
-        where TDocument : class, IId
+        where TDocument : class, IId<object> // string ids and the typed ids (ReleaseId, UserId, VariableSetIdentifier, ...) alike
         where TValidator : IValidator<TDocument>, new()
     {
         readonly TValidator validator = new TValidator();
@@ -51,8 +51,8 @@ namespace Octopus.Migrator.DocumentImporters
         public virtual string GetKeyForDestination(IRelationalTransaction transaction, TDocument destinationDocument)
         {
             if (matchOnIds)
-                return destinationDocument.Id;
-            return destinationDocument is INamed named && named.Name != null ? named.Name : destinationDocument.Id;
+                return destinationDocument.Id?.ToString();
+            return destinationDocument is INamed named && named.Name != null ? named.Name : destinationDocument.Id?.ToString();
         }
 
         /// <summary>
@@ -111,7 +111,7 @@ namespace Octopus.Migrator.DocumentImporters
                 context.Transaction.Insert(converted, identity.DestinationId);
                 context.Result.Increment(ReplaceStatus.Created, typeName);
             }
-            identity.CreatedInDestination(converted.Id);
+            identity.CreatedInDestination(converted.Id?.ToString());
         }
 
         /// <summary>
@@ -134,7 +134,12 @@ namespace Octopus.Migrator.DocumentImporters
             if (converted == null)
                 return null;
             var idProperty = converted.GetType().GetProperty(nameof(IId.Id));
-            idProperty?.GetSetMethod(true)?.Invoke(converted, new object[] { id ?? existing?.Id });
+            object newId = id ?? existing?.Id?.ToString();
+            // A typed id (a tiny type over the string) is built from the string; an abstract one keeps the id read from the source.
+            if (newId != null && idProperty != null && idProperty.PropertyType != typeof(string))
+                newId = idProperty.PropertyType.IsAbstract ? null : Activator.CreateInstance(idProperty.PropertyType, newId);
+            if (newId != null)
+                idProperty?.GetSetMethod(true)?.Invoke(converted, new object[] { newId });
             return converted;
         }
     }
