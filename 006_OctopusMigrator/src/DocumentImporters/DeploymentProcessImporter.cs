@@ -33,7 +33,7 @@ namespace Octopus.Migrator.DocumentImporters
         public override string GetKeyForDestination(IRelationalTransaction transaction, DeploymentProcess destination)
         {
            
-            return destination.Id;
+            return destination.Id.ToString();
         }
 
         protected override DeploymentProcess Convert(ImportedDocument source, ImportContext context, string id, DeploymentProcess existing)

@@ -44,7 +44,7 @@ namespace Octopus.Migrator.DocumentImporters
         
         public override string GetKeyForDestination(IRelationalTransaction transaction, VariableSet destination)
         {
-            return destination.Id;
+            return destination.Id.ToString();
         }
         
         protected override VariableSet Convert(ImportedDocument source, ImportContext context, string id, VariableSet existing)
