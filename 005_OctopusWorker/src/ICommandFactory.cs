@@ -2,7 +2,6 @@ using System.IO;
 using Octopus.Client.Model;
 using Octopus.Shared;
 using Octopus.Tentacle.Contracts;
-using Octopus.Shared.Packages;
 using Octopus.Shared.Variables;
 using Octostache;
 

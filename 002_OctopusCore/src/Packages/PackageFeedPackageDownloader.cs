@@ -5,9 +5,7 @@ using System.Threading.Tasks;
 using Octopus.Core.Extensions;
 using Octopus.Diagnostics;
 using Octopus.Shared;
-using Octopus.Shared.Packages;
 using Octopus.Shared.Util;
-using Octopus.Shared.Web;
 using Serilog;
 
 namespace Octopus.Core.Packages

@@ -1,7 +1,6 @@
 using Octopus.Core.Accounts;
 using Octopus.Core.Model.Accounts.Spaces;
 using Octopus.Core.RelationalStorage;
-using Octopus.Data.Formats;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 
 namespace Octopus.Core.Validation;

@@ -26,7 +26,6 @@ using Octopus.Data.Model;
 using CalvaDor.Web.Infrastructure;
 using CalvaDor.Web.Infrastructure.Security;
 using Octopus.Shared.Util;
-using Octopus.Shared.Web;
 
 namespace CalvaDor.Web
 {

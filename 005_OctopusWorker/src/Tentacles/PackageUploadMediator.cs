@@ -6,7 +6,6 @@ using Octopus.Client.Model;
 using Octopus.Shared;
 using Octopus.Shared.BuiltInFeed;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Packages;
 using Octopus.Shared.Util;
 using Octopus.Variables.Special;
 using Octopus.Worker.Scripting;

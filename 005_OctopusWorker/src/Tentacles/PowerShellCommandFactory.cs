@@ -3,7 +3,6 @@ using System.Text;
 using Octopus.Client.Model;
 using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Packages;
 using Octostache;
 
 namespace Octopus.Worker.Tentacles

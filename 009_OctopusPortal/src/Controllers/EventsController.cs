@@ -2,7 +2,6 @@ using System.Web.Mvc;
 using Octopus.Portal.Application;
 using Octopus.Portal.Application.Authentication;
 using Octopus.Portal.ViewModels.Events;
-using Octopus.Shared.Web;
 using Raven.Client;
 
 namespace Octopus.Portal.Controllers

@@ -5,7 +5,6 @@ using Octopus.Core.Model;
 using Octopus.Portal.Application;
 using Octopus.Portal.Application.Authentication;
 using Octopus.Shared.Contracts;
-using Octopus.Shared.Web;
 using Raven.Client;
 
 namespace Octopus.Portal.Controllers

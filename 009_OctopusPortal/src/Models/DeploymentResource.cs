@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel.DataAnnotations;
 using Octopus.Core.Model;
-using Octopus.Shared.Web;
 using Newtonsoft.Json;
 
 namespace Octopus.Portal.Models

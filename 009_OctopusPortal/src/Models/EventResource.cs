@@ -3,7 +3,6 @@ using Octopus.Core.Model.Events;
 using System.Collections.Generic;
 using Octopus.Portal.Application;
 using Octopus.Portal.ViewModels.Dashboard;
-using Octopus.Shared.Web;
 using System.Linq;
 
 namespace Octopus.Portal.Models

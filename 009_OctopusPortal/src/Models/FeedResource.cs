@@ -1,7 +1,6 @@
 using System.ComponentModel.DataAnnotations;
 using Octopus.Core.Model;
 using Octopus.Portal.Application.Validation;
-using Octopus.Shared.Web;
 using Octopus.Shared.Web.Mvc;
 using Octopus.Shared.Web.Routes;
 

@@ -7,7 +7,6 @@ using Newtonsoft.Json;
 using Octopus.Core.Model;
 using Octopus.Portal.Application;
 using Octopus.Shared.Extensions;
-using Octopus.Shared.Web;
 
 namespace Octopus.Portal.Models
 {

@@ -1,6 +1,5 @@
 using System;
 using Octopus.Core.Model;
-using Octopus.Shared.Web;
 using Octopus.Shared.Web.Routes;
 
 namespace Octopus.Portal.Models

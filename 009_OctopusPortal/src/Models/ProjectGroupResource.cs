@@ -1,6 +1,5 @@
 using System.ComponentModel.DataAnnotations;
 using Octopus.Core.Model;
-using Octopus.Shared.Web;
 
 namespace Octopus.Portal.Models
 {

@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Newtonsoft.Json;
 using Octopus.Core.Model;
-using Octopus.Shared.Web;
 
 namespace Octopus.Portal.Models
 {

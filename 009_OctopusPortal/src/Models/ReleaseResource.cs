@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Octopus.Core.Model;
-using Octopus.Shared.Web;
 
 namespace Octopus.Portal.Models
 {

@@ -3,7 +3,6 @@ using System.Linq;
 using Newtonsoft.Json;
 using Octopus.Core.Model;
 using Octopus.Portal.Application.Authentication;
-using Octopus.Shared.Web;
 
 namespace Octopus.Portal.Models
 {

@@ -9,8 +9,6 @@ using System.Threading.Channels;
 using System.Threading.Tasks;
 using NodaTime;
 using Octopus.Core.Infrastructure.Hosting;
-using Octopus.Data.Storage.BuildingBlocks;
-using Octopus.Data.Storage.Persistence;
 using Octopus.Diagnostics;
 using Octopus.Diagnostics.OpenTelemetry;
 using Octopus.FeatureToggles;

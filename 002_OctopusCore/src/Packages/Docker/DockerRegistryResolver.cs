@@ -10,7 +10,6 @@ using Microsoft.Extensions.Caching.Memory;
 using Octopus.Core.Model.Features;
 using Octopus.Core.Orca;
 using Serilog;
-using Octopus.Shared.Handlers;
 using Octopus.Core.Model.Docker;
 using Octopus.Core.Persistence.Database;
 using Octopus.Core.RelationalStorage;

@@ -8,7 +8,6 @@ using System.Threading.Tasks.Sources;
 using Octopus.Variables;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
-using Octopus.Shared.Packages;
 using Octopus.Shared.Util;
 using Octopus.Tentacle.Contracts;
 using Octopus.Versioning;

@@ -20,8 +20,6 @@ using Octopus.Core.Packages.PackageConversion.Archives;
 using Octopus.Diagnostics.OpenTelemetry;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using Octopus.Shared.Util;
-using Octopus.Versioning.SemanticVersion;
-using Octopus.Versioning.Strict2;
 using Serilog;
 
 namespace Octopus.Core.Packages.GitHub

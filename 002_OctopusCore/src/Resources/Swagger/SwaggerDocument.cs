@@ -3,7 +3,6 @@ using Nevermore;
 using Newtonsoft.Json;
 using Octopus.Data.Model;
 using Octopus.Data.Resources;
-using Octopus.Data.Resources.Validation;
 using YamlDotNet.Serialization;
 
 namespace Octopus.Core.Resources.Swagger

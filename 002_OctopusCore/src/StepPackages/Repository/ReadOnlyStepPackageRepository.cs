@@ -15,7 +15,6 @@ using Octopus.Core.Model.Exceptions;
 using Octopus.Core.RelationalStorage;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Data;
-using Octopus.Data.Model.Foundation.Attachments;
 
 namespace Octopus.Core.StepPackages.Repository
 {

@@ -32,13 +32,11 @@ using Octostache;
 using Octopus.Core.ExecutionsV2.Planning;
 using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Tasks;
-using Octopus.Variables.StepStatuses;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Extensions;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Tasks;
-using Octopus.Variables.StepStatuses.Extensions;
 
 namespace CalvaDor.ExecutionsV2.Model
 {

@@ -5,7 +5,6 @@ using System.Security.Cryptography.X509Certificates;
 using Octopus.Core.Model;
 using Octopus.Shared.Activities;
 using Octopus.Tentacle.Contracts;
-using Octopus.Shared.Web;
 
 namespace CalvaDor.Tasks.Deploy
 {

@@ -21,7 +21,6 @@ using CalvaDor.Web.Api.NuGet;
 using CalvaDor.Web.Api.Rules;
 using CalvaDor.Web.Infrastructure.Api;
 using CalvaDor.Web.Infrastructure.Security;
-using Octopus.Shared.Web;
 
 namespace CalvaDor.Web.Api
 {

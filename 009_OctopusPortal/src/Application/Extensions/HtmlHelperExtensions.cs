@@ -16,7 +16,6 @@ using Octopus.Shared.Variables;
 using Octopus.Portal.Application.Http;
 using Octopus.Portal.ViewModels.Shared;
 using Octopus.Shared.Extensions;
-using Octopus.Shared.Web;
 using MarkdownSharp;
 
 namespace Octopus.Portal.Application.Extensions

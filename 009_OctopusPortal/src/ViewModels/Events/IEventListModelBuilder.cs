@@ -1,4 +1,3 @@
-using Octopus.Shared.Web;
 
 namespace Octopus.Portal.ViewModels.Events
 {

@@ -19,13 +19,11 @@ using Octopus.Core.StepPackages;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Data.Storage;
 using Octopus.Data.Storage.User;
-using Octopus.Data.Storage.User.V1;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Extensions;
 using CalvaDor.MessageContracts.Features.TagSets;
 using Octopus.Variables;
 using Octopus.Variables.Special;
-using Octopus.Versioning.Exceptions;
 using Octopus.Versioning.Semver;
 
 namespace Octopus.Core.Features.Projects.Updaters;

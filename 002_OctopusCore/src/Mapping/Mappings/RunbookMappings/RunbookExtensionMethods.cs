@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Octogit.Extensions;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Model.Projects;

@@ -2,7 +2,6 @@ using Octopus.Core.RelationalStorage;
 using Octopus.Core.RelationalStorage.Caching;
 using Octopus.Core.RelationalStorage.Converters;
 using Octopus.Data.Storage.Database;
-using Octopus.Data.Storage.Database.Reflection;
 using Octopus.Diagnostics;
 using Octopus.FeatureToggles;
 using Serilog;

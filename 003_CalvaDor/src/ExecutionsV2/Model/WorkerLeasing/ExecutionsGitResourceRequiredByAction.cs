@@ -3,7 +3,6 @@ using JetBrains.Annotations;
 using Newtonsoft.Json;
 using Octopus.Data.Model.Cloning;
 using Octopus.Data.Model.Equatable;
-using Octopus.Diagnostics.Redaction;
 using CalvaDor.ExecutionsV2.Model.PackageAcquisition;
 using CalvaDor.ExecutionsV2.Model.Planning;
 using CalvaDor.MessageContracts.Git;

@@ -14,9 +14,7 @@ using CalvaDor.ExecutionsV2.Model.Executions;
 using CalvaDor.ExecutionsV2.Model.PackageAcquisition;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
 using Octopus.Shared.Diagnostics.ExecutionsV2;
-using Octopus.Shared.Leases;
 using Octopus.Shared.Security.Masking;
-using Octopus.Shared.Tentacle;
 
 #nullable disable
 

@@ -20,7 +20,6 @@ using CalvaDor.Web.Infrastructure;
 using Octopus.Shared.Util;
 using Octopus.Variables;
 using Octopus.Variables.Special;
-using Octopus.Shared.Web;
 using Octostache;
 
 namespace CalvaDor.Orchestration.Deploy.Manifest

@@ -67,7 +67,6 @@ using Octopus.Shared;
 using Octopus.Shared.Helpers;
 using Octopus.Shared.Links;
 using Octopus.Variables;
-using Octopus.Variables.Maps;
 using Octopus.Variables.Special;
 using LifecycleId = Octopus.Core.Model.Projects.LifecycleId;
 

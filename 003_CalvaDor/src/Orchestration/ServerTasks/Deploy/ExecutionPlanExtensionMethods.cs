@@ -20,7 +20,6 @@ using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.GitAcquisition;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.PackageAcquisition;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Targets;
 using Octopus.TinyTypes;
-using Octopus.Variables.Packages;
 using Octopus.Variables.Special;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy

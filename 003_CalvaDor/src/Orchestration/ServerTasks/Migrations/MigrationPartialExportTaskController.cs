@@ -29,7 +29,6 @@ using CalvaDor.Orchestration.Targets.Scripting;
 using Octopus.Shared.Configuration;
 using Octopus.Shared.Configuration.Instances;
 using Octopus.Shared.Extensions.Files;
-using Octopus.Shared.LogFormatters;
 using Octopus.Shared.Scripts;
 using Octopus.Shared.Security;
 using Octopus.Shared.Storage.Backup;

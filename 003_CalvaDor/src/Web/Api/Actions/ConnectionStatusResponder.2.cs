@@ -10,7 +10,6 @@ using CalvaDor.Communications.Diagnostics;
 using CalvaDor.Web.Infrastructure;
 using CalvaDor.Web.Infrastructure.Api;
 using CalvaDor.Web.Infrastructure.Security.DocumentRestrictions;
-using Octopus.Shared.Web;
 
 namespace CalvaDor.Web.Api.Actions
 {

@@ -8,7 +8,6 @@ using CalvaDor.Web.Api.Actions.MachineDiscovery;
 using CalvaDor.Web.Infrastructure;
 using CalvaDor.Web.Infrastructure.Api;
 using Octopus.Shared;
-using Octopus.Shared.Web;
 
 namespace CalvaDor.Web.Api.Actions
 {

@@ -7,7 +7,6 @@ using Octopus.Data.Model;
 using CalvaDor.Web.Infrastructure;
 using CalvaDor.Web.Infrastructure.Api;
 using Octopus.Shared.Util;
-using Octopus.Shared.Web;
 
 namespace CalvaDor.Web.Api.Actions
 {

@@ -5,7 +5,6 @@ using Octopus.Client.Model;
 using Octopus.Core.Model.NuGet;
 using Octopus.Core.Packages;
 using Octopus.Shared.Util;
-using Octopus.Shared.Web;
 
 namespace CalvaDor.Web.Api.Actions
 {

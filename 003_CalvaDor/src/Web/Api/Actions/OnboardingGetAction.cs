@@ -13,7 +13,6 @@ using Octopus.Core.Resources;
 using Octopus.Data.Model;
 using CalvaDor.Web.Infrastructure;
 using CalvaDor.Web.Infrastructure.Api;
-using Octopus.Shared.Web;
 
 namespace CalvaDor.Web.Api.Actions
 {

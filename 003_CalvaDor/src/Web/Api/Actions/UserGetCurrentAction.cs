@@ -6,7 +6,6 @@ using Octopus.Data.Storage.User;
 using CalvaDor.Extensibility.Authentication.HostServices;
 using CalvaDor.Web.Infrastructure;
 using CalvaDor.Web.Infrastructure.Api;
-using Octopus.Shared.Web;
 using Octopus.Core.Resources;
 
 namespace CalvaDor.Web.Api.Actions

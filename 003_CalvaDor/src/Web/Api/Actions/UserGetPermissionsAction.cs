@@ -13,7 +13,6 @@ using CalvaDor.Extensibility.Authentication.HostServices;
 using CalvaDor.Web.Infrastructure;
 using CalvaDor.Web.Infrastructure.Api;
 using CalvaDor.Web.Infrastructure.Authentication;
-using Octopus.Shared.Web;
 
 namespace CalvaDor.Web.Api.Actions
 {

@@ -4,7 +4,6 @@ using Octopus.Core.Resources;
 using CalvaDor.Web.Api.Rules;
 using CalvaDor.Web.Infrastructure;
 using CalvaDor.Web.Infrastructure.Api;
-using Octopus.Shared.Web;
 
 namespace CalvaDor.Web.Api.NancyModules
 {

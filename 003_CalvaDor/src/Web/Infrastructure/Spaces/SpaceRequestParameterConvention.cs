@@ -1,5 +1,4 @@
 using Octopus.Core.Spaces;
-using Octopus.Shared.Properties;
 
 namespace CalvaDor.Web.Infrastructure.Spaces
 {

@@ -6,7 +6,6 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Database;
 using Octopus.CoreUtilities.Extensions;
-using Octopus.Data.Util;
 using CalvaDor.MessageContracts.Features.Spaces;
 using Octopus.Variables.Special;
 

@@ -17,11 +17,7 @@ using Octopus.Ocl;
 using CalvaDor.Extensibility.HostServices.Model;
 using Octopus.TinyTypes;
 using Octopus.Variables;
-using Octopus.Variables.Conversion;
-using Octopus.Variables.Extensions;
-using Octopus.Variables.Mapping;
 using Octopus.Variables.Special;
-using Octopus.Variables.Template.Serialization;
 using Serilog;
 
 namespace Octopus.Core.Serialization.Ocl.Transformation.Transforms;

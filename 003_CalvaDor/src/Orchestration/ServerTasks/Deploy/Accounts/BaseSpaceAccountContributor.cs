@@ -14,7 +14,6 @@ using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables.Data;
 using Octopus.Shared;
-using Octopus.Shared.Services.Logging;
 using Octopus.Variables;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Accounts

@@ -27,7 +27,6 @@ using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.ScriptFunctionContribution;
 using Octopus.Variables;
 using Octopus.Variables.Special;
-using Octopus.Variables.Templates;
 using Serilog;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Manifest

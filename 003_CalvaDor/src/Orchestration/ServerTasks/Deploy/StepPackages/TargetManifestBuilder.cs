@@ -1,7 +1,6 @@
 using CalvaDor.Extensibility.Extensions.Domain;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 using Octopus.Variables;
-using Octopus.Variables.Sensitive;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.StepPackages;
 

@@ -11,7 +11,6 @@ using Octopus.Core.Resources;
 using Octopus.Core.Resources.Mappers;
 using Octopus.Core.Spaces;
 using Octopus.Data;
-using Octopus.Data.ResourceMapping;
 using Octopus.Diagnostics;
 using CalvaDor.Extensibility.Authentication.HostServices;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;

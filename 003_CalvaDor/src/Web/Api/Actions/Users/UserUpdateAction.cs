@@ -10,7 +10,6 @@ using Octopus.Core.Resources;
 using Octopus.Core.Resources.Mappers;
 using Octopus.Data;
 using Octopus.Data.Model.User;
-using Octopus.Data.ResourceMapping;
 using CalvaDor.Extensibility.Authentication.HostServices;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Conventions;
 using CalvaDor.Web.Infrastructure.Api;

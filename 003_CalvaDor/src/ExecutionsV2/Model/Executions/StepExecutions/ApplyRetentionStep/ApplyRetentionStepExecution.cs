@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using NServiceBus;
 using Octopus.Core.ExecutionsV2.Planning;
-using Octopus.Data.Attributes;
 using Octopus.Diagnostics;
 using Octopus.Diagnostics.OpenTelemetry;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;

@@ -1,4 +1,3 @@
-using Octopus.Data.Attributes;
 using CalvaDor.ExecutionsV2.Model.Executions.Ids;
 
 namespace CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep;

@@ -9,7 +9,6 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Tenants;
-using Octopus.Shared.Services.Logging;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch.ServiceMessageHandlers
 {

@@ -35,7 +35,6 @@ using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Teams;
 using CalvaDor.MessageContracts.Features.Users;
 using Octopus.Time;
-using Octopus.Variables.Deployments;
 using Octopus.Variables.Special;
 using Serilog;
 

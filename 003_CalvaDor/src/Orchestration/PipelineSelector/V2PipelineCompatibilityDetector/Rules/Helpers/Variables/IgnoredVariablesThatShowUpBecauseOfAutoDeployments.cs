@@ -1,5 +1,4 @@
 using Octopus.Variables.Special;
-using Octopus.Variables.Special.Machine;
 
 namespace CalvaDor.Orchestration.PipelineSelector.V2PipelineCompatibilityDetector.Rules.Helpers.Variables;
 
