@@ -34,11 +34,11 @@ namespace Octopus.Core.DomainEvents
         {
             // The transaction is only used to look up names for the event; it is never committed.
             using (var transaction =
-                store.BeginTransaction(RetriableOperation.Insert | RetriableOperation.Select, "DomainEventService"))
+                store.BeginTransaction("DomainEventService"))
             {
                 // Project and channel are loaded so observers get names as well as IDs.
-                var project = transaction.Load<Model.Projects.Project>(release.ProjectId);
-                var channel = transaction.Load<Model.Projects.Channel>(release.ChannelId);
+                var project = transaction.Load<Model.Projects.Project>(release.ProjectId.Value);
+                var channel = transaction.Load<Model.Projects.Channel>(release.ChannelId.Value);
                 var releaseCreatedEvent = new ReleaseCreatedEvent
                 {
                     ProjectId = project.Id,

@@ -1,3 +1,5 @@
+using CalvaDor.MessageContracts.Features.Users;
+
 namespace Octopus.Core.Model.Events
 {
     /// <summary>
@@ -7,7 +9,7 @@ namespace Octopus.Core.Model.Events
     {
         public ProjectEditedEvent(string projectId, string userId)
         {
-            UserId = userId;
+            UserId = userId.ToUserId();
             RelatedDocumentIds.Add(projectId);
         }
 

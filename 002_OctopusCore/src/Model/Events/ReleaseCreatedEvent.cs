@@ -1,3 +1,5 @@
+using CalvaDor.MessageContracts.Features.Users;
+
 namespace Octopus.Core.Model.Events
 {
     /// <summary>
@@ -13,7 +15,7 @@ namespace Octopus.Core.Model.Events
             RelatedDocumentIds.Add(releaseId);
             RelatedDocumentIds.Add(ProjectId);
 
-            UserId = userId;
+            UserId = userId.ToUserId();
         }
 
         public string ProjectId { get; set; }

@@ -1,3 +1,5 @@
+using CalvaDor.MessageContracts.Features.Users;
+
 namespace Octopus.Core.Model.Events
 {
     /// <summary>
@@ -10,7 +12,7 @@ namespace Octopus.Core.Model.Events
             ProjectId = projectId;
             ReleaseVersion = releaseVersion;
             RelatedDocumentIds.Add(releaseId);
-            UserId = userId;
+            UserId = userId.ToUserId();
         }
 
         public string ProjectId { get; set; }

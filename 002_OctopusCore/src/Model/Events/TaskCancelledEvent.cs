@@ -1,3 +1,5 @@
+using CalvaDor.MessageContracts.Features.Users;
+
 namespace Octopus.Core.Model.Events
 {
     /// <summary>
@@ -8,7 +10,7 @@ namespace Octopus.Core.Model.Events
         public TaskCancelledEvent(string taskId, string userId)
         {
             RelatedDocumentIds.Add(taskId);
-            UserId = userId;
+            UserId = userId.ToUserId();
         }
     }
 }

@@ -270,14 +270,14 @@ namespace Octopus.Core.Features.Licensing.LicenseKeys
             return features.ContainsKey(id) ? features[id] : null;
         }
 
-        public ILicenseFeature? GetFeature<T>() where T : ILicenseFeature
+        public T? GetFeature<T>() where T : ILicenseFeature
         {
             var fromFeatures = features.Values.FirstOrDefault(f => f is T);
             if (fromFeatures == null)
-                return null;
+                return default;
             if (fromFeatures is T converted)
                 return converted;
-            return null;
+            return default;
         }
 
         /// <summary>

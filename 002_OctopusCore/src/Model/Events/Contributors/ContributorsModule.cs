@@ -20,7 +20,7 @@ namespace Octopus.Core.Model.Events.Contributors
             var types = new[]
             {
                 typeof(ConfigurationDocumentEventContributor<FeaturesConfiguration>),
-                typeof(ConfigurationDocumentEventContributor<SmtpConfiguration>),
+                typeof(ConfigurationDocumentEventContributor<Smtp.SmtpConfiguration>),
                 typeof(ConfigurationDocumentEventContributor<PerformanceConfiguration>),
                 typeof(ConfigurationDocumentEventContributor<ServerConfiguration>),
                 typeof(ConfigurationDocumentEventContributor<UpgradeConfiguration>),

@@ -3,6 +3,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Features.Signing.MessageContracts;
+using Octopus.Core.Infrastructure.Signing;
 using Octopus.Core.Model.Signing;
 
 namespace Octopus.Core.Model.Events.Contributors;

@@ -80,7 +80,7 @@ public class TenantVariableEventContributor : DefaultEventContributor<TenantVari
     /// this fallback covers a template missing from the owner's Templates, not a missing owner.
     /// </summary>
     async Task<string> GetTemplateNameOrId(TenantVariable document, CancellationToken cancellationToken) =>
-        (document.OwnerType == ResourceType.Project
+        (document.OwnerType == TenantVariableSetOwnerType.Project
             ? (await projectDocumentStore.GetAsync(document.OwnerId, cancellationToken)).Templates.FirstOrDefault(t => t.Id == document.VariableTemplateId)?.Name
             : (await libraryVariableSetDocumentStore.GetAsync(document.OwnerId, cancellationToken)).Templates.FirstOrDefault(t => t.Id == document.VariableTemplateId)?.Name) ?? document.VariableTemplateId;
 

@@ -84,7 +84,7 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
 
         LookupDataApplier GetLookupDataApplier(string ownerId, IOctopusQueryExecutor queryExecutor)
         {
-            var lookupData = lookupDataByVariableOwnerId.GetOrDefault(ownerId);
+            var lookupData = lookupDataByVariableOwnerId.GetValueOrDefault(ownerId);
 
             if (lookupData != null)
             {
@@ -320,7 +320,7 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
         public DeploymentTarget GetMachineById(string id)
         {
             // Returns null for an unknown id instead of throwing.
-            return deploymentTargetsById.GetOrDefault(id);
+            return deploymentTargetsById.GetValueOrDefault(id);
         }
 
         public TenantId[] ResolveTenantsForTag(string tenantTagId)

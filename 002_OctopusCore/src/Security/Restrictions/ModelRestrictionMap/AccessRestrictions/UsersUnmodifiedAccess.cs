@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Octopus.Core.Extensions;
+using static Microsoft.EntityFrameworkCore.RelationalQueryableExtensions;
 using Octopus.Core.Model.Users;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;

@@ -130,28 +130,28 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestr
                         queryExecutor,
                         (HealthCheckTaskArguments)serverTaskRegistrations
                             .GetControllerAndArgumentsForTask(model)
-                            .Arguments);
+                            .Item2);
 
                 case "Upgrade":
                     return CanCancelUpgradeTask(principal,
                         queryExecutor,
                         (UpgradeTaskArguments)serverTaskRegistrations
                             .GetControllerAndArgumentsForTask(model)
-                            .Arguments);
+                            .Item2);
 
                 case "UpdateCalamari":
                     return CanCancelUpdateCalamariTask(principal,
                         queryExecutor,
                         (UpdateCalamariTaskArguments)serverTaskRegistrations
                             .GetControllerAndArgumentsForTask(model)
-                            .Arguments);
+                            .Item2);
 
                 case "AdHocScript":
                     return CanCancelAdHocScriptTask(principal,
                         queryExecutor,
                         (ScriptTaskArguments)serverTaskRegistrations
                             .GetControllerAndArgumentsForTask(model)
-                            .Arguments);
+                            .Item2);
 
                 case "Deploy":
                 case "RunbookRun":
