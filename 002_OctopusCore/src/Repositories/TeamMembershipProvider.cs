@@ -38,6 +38,6 @@ public class TeamMembershipProvider : ITeamMembershipProvider
 
         // Materialised with ToArray so the filter runs once here rather than on each enumeration
         // by the caller.
-        return users.Where(u => directlyAssignedUserIds.Contains(u.Id) || externalSecurityGroupIdsFromTeams.Overlaps(u.GetSecurityGroups())).ToArray();
+        return users.Where(u => directlyAssignedUserIds.Contains(((Octopus.Data.Model.IId<UserId>)u).Id) || externalSecurityGroupIdsFromTeams.Overlaps(u.GetSecurityGroups())).ToArray();
     }
 }

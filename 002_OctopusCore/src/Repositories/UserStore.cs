@@ -1,6 +1,5 @@
 using System.Data;
 using Autofac;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Query;
 using Microsoft.Data.SqlClient;
@@ -66,7 +65,7 @@ public class UserStore(
         return GetByIdentity(identityToMatch, transaction, IdentitySearchMode.PartialMatch);
     }
 
-    public IUser[] GetByIdentity(Identity identityToMatch, IRelationalTransaction queryExecutor,
+    public IUser[] GetByIdentity(Identity identityToMatch, IRawRelationalTransaction queryExecutor,
         IdentitySearchMode searchMode)
     {
         var provider = identityToMatch.IdentityProviderName;
@@ -136,8 +135,8 @@ public class UserStore(
                 i++;
             }
 
-            var userIds = queryExecutor.DbContext.Database
-                .SqlQueryRaw<string>(sqlQuery, sqlParameters.ToArray())
+            var userIds = Microsoft.EntityFrameworkCore.RelationalDatabaseFacadeExtensions
+                .SqlQueryRaw<string>(queryExecutor.DbContext.Database, sqlQuery, sqlParameters.ToArray())
                 .ToArray()
                 .Select(value => value.ToUserId())
                 .ToArray();
@@ -206,7 +205,7 @@ public class UserStore(
                     {
                         // user is non-null here because it was taken from the same success result
                         // that guards this block.
-                        if (await TryAddApiKey(transaction, user!.Id, apiKeyDescriptor, ct) is IFailureResult apiKeyFailure)
+                        if (await TryAddApiKey(transaction, ((Octopus.Data.Model.IId<UserId>)user!).Id, apiKeyDescriptor, ct) is IFailureResult apiKeyFailure)
                         {
                             result = Result<IUser>.Failed(apiKeyFailure.Errors);
                         }
@@ -343,7 +342,7 @@ public class UserStore(
         }
         // Duplicate external identities are checked with exact matching through the same
         // transaction, so identities inserted but not yet committed within it are also seen.
-        if (identities != null && identities.Any(i => GetByIdentity(i, transaction, IdentitySearchMode.ExactMatch).Any()))
+        if (identities != null && identities.Any(i => GetByIdentity(i, new RawRelationalTransaction(transaction.DbContext), IdentitySearchMode.ExactMatch).Any()))
         {
             // More graceful duplicate exception
             return Result<IUser>.Failed("A user with a matching external identity already exists.");

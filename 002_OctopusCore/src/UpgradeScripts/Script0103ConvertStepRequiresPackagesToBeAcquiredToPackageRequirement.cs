@@ -66,7 +66,7 @@ namespace Octopus.Core.UpgradeScripts
                 JObject newStep = step;
                 newStep.Remove("RequiresPackagesToBeAcquired");
                 // True maps to LetOctopusDecide and false to BeforeDeployment.
-                step.PackageRequirement = requiresPackagesToBeAcquired ? DeploymentStepPackageRequirement.LetOctopusDecide : DeploymentStepPackageRequirement.BeforeDeployment;
+                step.PackageRequirement = requiresPackagesToBeAcquired ? DeploymentStepPackageRequirement.LetOctopusDecide : DeploymentStepPackageRequirement.BeforePackageAcquisition;
             }
 
             return JsonConvert.SerializeObject(originalData, jsonSettings) as string;

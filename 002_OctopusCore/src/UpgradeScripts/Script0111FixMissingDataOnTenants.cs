@@ -133,7 +133,7 @@ namespace Octopus.Core.UpgradeScripts
             var shouldFixProjectIds = !tenant.ProjectIds.SequenceEqual(filteredProjectEnvironments.Keys);
 
             var updatedProjectIds = shouldFixProjectIds
-                ? filteredProjectEnvironments.Select(p => p.Key).ToList().ToReferenceCollectionFormat()
+                ? RelatedDocumentIdPopulator.ToReferenceCollectionFormat(filteredProjectEnvironments.Select(p => p.Key).ToList())
                 : null;
 
             if (projectEnvironments.Count == filteredProjectEnvironments.Count && rewriteEnvIdsCount == 0)

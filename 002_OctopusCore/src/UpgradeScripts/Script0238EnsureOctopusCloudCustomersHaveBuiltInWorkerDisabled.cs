@@ -26,7 +26,7 @@ public class Script0238EnsureOctopusCloudCustomersHaveBuiltInWorkerDisabled : Db
             return;
 
         // otherwise we will need to check if Cloud is enabled and apply a MODIFIED features config as appropriate
-        if(!LicenseKey.TryParse(JObject.Parse(licenseJson).GetValue("LicenseText")!.Value<string>(), out var license, out _))
+        if(!LicenseKey.TryParse(JObject.Parse(licenseJson).GetValue("LicenseText")!.Value<string>(), out var license, out _, []))
             return;
 
         // Self-hosted licences keep the built-in worker as configured.

@@ -152,7 +152,7 @@ namespace Octopus.Core.Git.Repositories
                             if (highWatermark != null)
                             {
                                 // A hard delete makes every observer find no row and refetch.
-                                await documentStore.Remove(highWatermark, ctExecutor, hardDelete: true);
+                                await documentStore.Remove(highWatermark, ctExecutor);
                             }
                         }, ctPolicy, "Reset");
 

@@ -70,7 +70,7 @@ namespace Octopus.Core.Git.Settings
             // If the project is not yet in Git, or it uses another credential kind, the existing
             // reference is null. Any new reference then counts as a change.
             var existingCredentialReference = existingSettings?.Credentials is ReferenceGitRepositoryAccessCredential existingCredential ? existingCredential.GitCredentialId.Value : null;
-            return newCredential.Id.Value != existingCredentialReference;
+            return newCredential.Id != existingCredentialReference;
         }
 
         bool UrlIsGoingToChange(GitPersistenceSettings existingSettings, GitPersistenceSettingsResource newSettings)

@@ -26,7 +26,7 @@ public class SlugProvider<TModel, TId> : ISlugProvider<TModel, TId> where TModel
 
                 // A candidate counts as taken if any in-scope document already has exactly this
                 // slug.
-                return await docs.AnyAsync(x => x.Slug == value, ct);
+                return await docs.Where(x => x.Slug == value).AnyAsync(ct);
             },
             cancellationToken
         );
@@ -45,7 +45,7 @@ public class SlugProvider<TModel, TId> : ISlugProvider<TModel, TId> where TModel
                 var docs = documentStore.WithoutScoping().Query()
                     .Where(scopeExpression);
 
-                return await docs.AnyAsync(x => x.Slug == value, ct);
+                return await docs.Where(x => x.Slug == value).AnyAsync(ct);
             },
             maximumLength,
             cancellationToken

@@ -11,6 +11,7 @@ using Octopus.Core.Model.Variables;
 using Octopus.Core.Persistence;
 using Octopus.Core.Serialization.Ocl.Documents;
 using Octopus.Variables;
+using CalvaDor.MessageContracts.Features.Projects;
 using Serilog;
 
 namespace Octopus.Core.Git.Schema.Migrations;

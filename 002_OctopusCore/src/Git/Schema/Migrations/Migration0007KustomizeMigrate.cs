@@ -171,7 +171,7 @@ public class Migration0007KustomizeMigrate : ModifyStep<DeploymentProcess, Deplo
                 // SingleOrDefault throws.
                 if (substituteInFiles.SingleOrDefault() is OclAttribute { Name: "filesToTarget", Value: not null } targets)
                 {
-                    properties.Add(Variables.KnownVariables.Action.SubstituteInFiles.Targets, targets.Value);
+                    properties.Add(Octopus.Variables.KnownVariables.Action.SubstituteInFiles.Targets, targets.Value);
                 }
             }
         }
