@@ -4,6 +4,7 @@ using Octopus.Core.Model.Projects.ProjectTrigger;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Model.WebhookTriggers;
 using Octopus.Core.Persistence.Database.Deletion;
+using CalvaDor.MessageContracts.Features.WebhookTriggers;
 
 namespace Octopus.Core.Persistence.Database.Indexes.Relationships
 {

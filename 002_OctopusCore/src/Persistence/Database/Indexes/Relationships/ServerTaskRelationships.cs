@@ -3,6 +3,7 @@ using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Persistence.Database.Deletion;
 using CalvaDor.MessageContracts.Features.Approvals;
 using CalvaDor.MessageContracts.Features.ServerTasks;
+using Octopus.Core.Model.ServerTaskApproval;
 
 namespace Octopus.Core.Persistence.Database.Indexes.Relationships
 {
