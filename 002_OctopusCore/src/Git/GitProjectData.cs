@@ -3,6 +3,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using JetBrains.Annotations;
+using Octopus.Core.Extensions;
+using Octopus.Core.Model.GitCredentials;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using CalvaDor.MessageContracts.Features.GitCredentials;
@@ -23,7 +25,7 @@ namespace Octopus.Core.Git
 
         public async Task<IReadOnlyList<GitPersistenceSettings>> PersistenceSettingsForAllVersionControlledProjects(CancellationToken cancellationToken)
         {
-            var projects = await projectStore.ListAll(cancellationToken);
+            var projects = await projectStore.Query().ToListAsync(cancellationToken);
 
             // OfType keeps only git-backed persistence settings and drops the rest, so the list is
             // empty when no project is git-backed or the store is empty.
@@ -32,14 +34,12 @@ namespace Octopus.Core.Git
 
         public async Task<IReadOnlyList<Project>> ProjectsUsingSharedCredential(GitCredentialId id, bool withAllPermissions, CancellationToken cancellationToken)
         {
-            var projects = await projectStore.ListAll(cancellationToken);
+            var projects = await (withAllPermissions ? projectStore.AsUserWithAllPermissions() : projectStore).Query().ToListAsync(cancellationToken);
 
-            // Matching uses value equality against a credential built from the id.
-            // withAllPermissions picks the wrapping type, so a project referencing the same id
-            // through the other type is not returned.
-            return projects.Where(p => p.VersionControlSettings!.Credentials.Equals(withAllPermissions
-                                     ? new GitCredentialWithAllPermissions(id)
-                                     : (GitCredentialPurposes)new GitCredentialRef(id)))
+            // Matching uses value equality against a credential reference built from the id.
+            // withAllPermissions bypasses project access scoping, as the interface describes.
+            return projects.Where(p => p.PersistenceSettings is GitPersistenceSettings gitSettings
+                                       && gitSettings.Credentials.Equals(new ReferenceGitRepositoryAccessCredential(id)))
                            .ToList();
         }
     }
