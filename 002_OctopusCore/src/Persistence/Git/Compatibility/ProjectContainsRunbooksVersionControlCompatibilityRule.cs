@@ -2,6 +2,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Git;
 using Octopus.Core.Model.Projects;
+using Octopus.Core.Persistence.Database;
 using Octopus.Core.RelationalStorage;
 using CalvaDor.MessageContracts.Features.Projects;
 using Octopus.Shared.Links;
@@ -37,7 +38,7 @@ namespace Octopus.Core.Persistence.Git.Compatibility
             }
 
             // Any runbook row for the project triggers the notice; the exact count is not used.
-            if (await queryExecutor.ExecuteScalarAsync<int>(
+            if (await queryExecutor.DbContext.Database.ExecuteScalarAsync<int>(
                     "SELECT count(*) FROM [Runbook] WHERE [ProjectId] = @projectId", cancellationToken,
                     new CommandParameterValues
                     {
