@@ -64,7 +64,7 @@ namespace Octopus.Core.UpgradeScripts
                         // Names are matched case-insensitively, so a stored
                         // "octopus.action.script.scriptbody" is removed just like the canonical
                         // spelling.
-                        properties.RemoveWhere(p => propertiesToRemove.Contains((string)((dynamic)p).Name, StringComparer.OrdinalIgnoreCase));
+                        properties.RemoveWhere<JToken>(p => propertiesToRemove.Contains((string)((dynamic)p).Name, StringComparer.OrdinalIgnoreCase));
                     }
                 }
             }

@@ -61,7 +61,7 @@ namespace Octopus.Core.UpgradeScripts
                 // Matching is case-insensitive, so a property stored with different casing from
                 // the special variable name is still removed. Properties not in the list are left
                 // untouched.
-                properties.RemoveWhere(p => propertiesToRemove.Contains((string)((dynamic)p).Name, StringComparer.OrdinalIgnoreCase));
+                properties.RemoveWhere<JToken>(p => propertiesToRemove.Contains((string)((dynamic)p).Name, StringComparer.OrdinalIgnoreCase));
 
                 UpdateDatabase(commandFactory, actionTemplateId, deploymentProcess);
             }
