@@ -65,7 +65,7 @@ namespace Octopus.Core.UpgradeScripts
                 var requiresPackagesToBeAcquired = bool.Parse(step.RequiresPackagesToBeAcquired.ToString());
                 JObject newStep = step;
                 newStep.Remove("RequiresPackagesToBeAcquired");
-                // True maps to LetOctopusDecide and false to BeforeDeployment.
+                // True maps to LetOctopusDecide and false to BeforePackageAcquisition.
                 step.PackageRequirement = requiresPackagesToBeAcquired ? DeploymentStepPackageRequirement.LetOctopusDecide : DeploymentStepPackageRequirement.BeforePackageAcquisition;
             }
 
