@@ -8,7 +8,7 @@ namespace Octopus.TinyTypes;
 /// compiler tells one kind of id from another. Two tiny types are equal when they are of the same
 /// type and hold equal values.
 /// </summary>
-public abstract class TinyType<T> : IEquatable<TinyType<T>> where T : notnull
+public abstract class TinyType<T> : IEquatable<TinyType<T>>, IComparable where T : notnull
 {
     protected TinyType(T value)
     {
@@ -45,6 +45,9 @@ public abstract class TinyType<T> : IEquatable<TinyType<T>> where T : notnull
 
     /// <summary>Orders by the held values; a missing value comes first.</summary>
     public int CompareTo(TinyType<T>? other) => other is null ? 1 : Comparer<T>.Default.Compare(Value, other.Value);
+
+    /// <summary>The same order for callers that compare untyped (validation rules such as GreaterThan).</summary>
+    public int CompareTo(object? obj) => obj is null or TinyType<T> ? CompareTo(obj as TinyType<T>) : throw new ArgumentException($"{obj.GetType().Name} is not a {GetType().Name}", nameof(obj));
 
     public override int GetHashCode() => Comparer.GetHashCode(Value);
 

@@ -84,8 +84,8 @@ public class ActionTemplateValidator :
 
         // Script and Git dependency rules apply only when the action type is a script type.
         StepPackageInputsValidatorHelpers.ValidateStepPackageInputs(this, stepPackageValidator);
-        DeploymentActionValidator.ScriptActionRules(this, p => p.Properties, p => p.Packages, p => p.ActionType.IsActionTypeAScriptActionType());
-        DeploymentActionValidator.GitDependencyRules(this, p => p.Properties, p => p.GitDependencies, p => p.ActionType.IsActionTypeAScriptActionType(), gitCredentialDocumentStore);
+        DeploymentActionValidator.ScriptActionRules(this, p => p.Properties, p => p.Packages, p => DeploymentActionExtensionMethods.IsActionTypeAScriptActionType(p.ActionType));
+        DeploymentActionValidator.GitDependencyRules(this, p => p.Properties, p => p.GitDependencies, p => DeploymentActionExtensionMethods.IsActionTypeAScriptActionType(p.ActionType), gitCredentialDocumentStore);
     }
 
     /// <summary>

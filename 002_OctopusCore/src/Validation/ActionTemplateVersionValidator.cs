@@ -39,6 +39,6 @@ public class ActionTemplateVersionValidator :
 
         // Unlike the template validator, a saved version is not checked for package selection
         // mode, package parameters or Git dependencies.
-        DeploymentActionValidator.ScriptActionRules(this, p => p.Properties, p => p.Packages, p => p.ActionType.IsActionTypeAScriptActionType());
+        DeploymentActionValidator.ScriptActionRules(this, p => p.Properties, p => p.Packages, p => DeploymentActionExtensionMethods.IsActionTypeAScriptActionType(p.ActionType));
     }
 }

@@ -41,6 +41,6 @@ public class CommunityActionTemplateValidator : AbstractValidator<CommunityActio
             this,
             p => p.Properties,
             p => p.Packages,
-            p => p.ActionType.IsActionTypeAScriptActionType());
+            p => DeploymentActionExtensionMethods.IsActionTypeAScriptActionType(p.ActionType));
     }
 }

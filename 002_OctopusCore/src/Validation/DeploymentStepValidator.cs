@@ -77,7 +77,7 @@ namespace Octopus.Core.Validation
                     .RuleFor(pair => pair.Value.Value)
                     .Configure(rule =>
                     {
-                        rule.DisplayName = new StaticStringSource("Target Role");
+                        rule.SetDisplayName("Target Role");
                     })
                     .MustNotContainPipeCharacters());
 

@@ -1,5 +1,6 @@
 using FluentValidation;
 using Octopus.Core.Model.Projects.ProjectTrigger.ScheduledTriggerFilters;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Validation;
 
@@ -18,6 +19,6 @@ public class OnceDailyScheduledTriggerFilterValidator : ScheduledTriggerFilterVa
         // Validates the whole filter so the failure is not tied to the DaysOfWeek property; a
         // filter with no days fails with NoDaysSelected.
         RuleFor(p => p)
-           .Must((p) => p.DaysOfWeek != ValidationConstants.Scheduling.DayOfWeek.None).WithMessage(NoDaysSelected);
+           .Must((p) => p.DaysOfWeek != DaysOfWeek.None).WithMessage(NoDaysSelected);
     }
 }

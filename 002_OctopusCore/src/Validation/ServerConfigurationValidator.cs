@@ -1,5 +1,5 @@
 using FluentValidation;
-using Octopus.Core.Model.Configuration.Server;
+using Octopus.Core.Model.Server;
 
 namespace Octopus.Core.Validation
 {

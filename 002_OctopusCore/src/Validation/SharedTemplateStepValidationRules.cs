@@ -199,7 +199,7 @@ public class SharedTemplateStepValidationRules
             .Where(p => p.Key == SpecialVariables.Action.TargetRoles)
             .ChildRules(
                 p => p.RuleFor(pair => pair.Value.Value)
-                    .Configure(rule => rule.DisplayName = new StaticStringSource("Target Role"))
+                    .Configure(rule => rule.SetDisplayName("Target Role"))
                     .MustNotContainPipeCharacters());
 
         stepValidator

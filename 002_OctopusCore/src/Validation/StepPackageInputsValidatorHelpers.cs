@@ -13,7 +13,7 @@ public static class StepPackageInputsValidatorHelpers
     /// Otherwise.
     /// </summary>
     public static IConditionBuilder ValidateStepPackageInputs<T>(
-        AbstractValidator<T> validator,
+        this AbstractValidator<T> validator,
         IStepPackageInputsValidator inputsValidator)
         where T : IMayBeFromAStepPackage
     {

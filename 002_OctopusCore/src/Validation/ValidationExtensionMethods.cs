@@ -217,6 +217,12 @@ namespace Octopus.Core.Validation
             return ruleBuilder.SetValidator(new UniqueValidator<TCollectionElement>(x => x.Name, singular, plural, StringComparer.OrdinalIgnoreCase));
         }
 
+        public static IRuleBuilderOptions<T, IEnumerable<TCollectionElement>> MustBeDistinct<T, TCollectionElement>(this IRuleBuilder<T, IEnumerable<TCollectionElement>> ruleBuilder, Func<TCollectionElement, string> keySelector,
+            string singular, string plural)
+        {
+            return ruleBuilder.SetValidator(new UniqueValidator<TCollectionElement>(keySelector, singular, plural));
+        }
+
         public static IRuleBuilderOptions<T, IEnumerable<TCollectionElement>> MustHaveUniqueIds<T, TCollectionElement>(this IRuleBuilder<T, IEnumerable<TCollectionElement>> ruleBuilder, string singular,
             string plural) where TCollectionElement : IId
         {

@@ -1,4 +1,6 @@
 using Autofac;
+using FluentValidation;
+using Octopus.Core.Validation;
 using Octopus.Core.AutomationContexts;
 using Octopus.Core.Features.Telemetry.Performance;
 using Octopus.Core.Security;
@@ -16,7 +18,9 @@ namespace Octopus.Migrator.Cli
             base.Load(builder);
             // Every IImporter in the importer assembly is registered, so adding an importer class
             // needs no change here.
-            builder.RegisterAssemblyTypes(typeof(IImporter).Assembly).AssignableTo<IImporter>().AsImplementedInterfaces();
+            builder.RegisterAssemblyTypes(typeof(IImporter).Assembly).AssignableTo<IImporter>().AsImplementedInterfaces().PropertiesAutowired();
+            // The importers' validators are resolved by their own type (FluentValidationModule registers them by interface).
+            builder.RegisterAssemblyTypes(typeof(IDocumentValidator<>).Assembly).AssignableTo<IValidator>().AsSelf();
 
             // One shared ImportOrder per root scope, so every resolver sees the same instance.
             builder.RegisterType<ImportOrder>().InstancePerRootLifetimeScope();

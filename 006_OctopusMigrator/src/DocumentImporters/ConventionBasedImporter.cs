@@ -17,9 +17,10 @@ namespace Octopus.Migrator.DocumentImporters
     /// </summary>
     public abstract class ConventionBasedImporter<TDocument, TValidator> : IImporter<TDocument>
         where TDocument : class, IId<object> // string ids and the typed ids (ReleaseId, UserId, VariableSetIdentifier, ...) alike
-        where TValidator : IValidator<TDocument>, new()
+        where TValidator : IValidator<TDocument>
     {
-        readonly TValidator validator = new TValidator();
+        // Set by the container (MigratorModule autowires importer properties), which builds the validator with what it needs.
+        public TValidator Validator { protected get; set; }
         bool matchOnIds;
 
         protected ILogWithContext Log { get; } = Octopus.Shared.Diagnostics.Log.Octopus();
@@ -97,7 +98,7 @@ namespace Octopus.Migrator.DocumentImporters
                 return;
             }
 
-            var validation = validator.Validate(converted);
+            var validation = Validator.Validate(converted);
             if (!validation.IsValid)
                 throw new ControlledFailureException(string.Join(Environment.NewLine, validation.Errors.Select(e => e.ErrorMessage)));
 

@@ -17,6 +17,7 @@ using Octopus.Core.Model;
 using Octopus.Core.Model.Smtp;
 using Octopus.Core.Model.Machines;
 using License = Octopus.Core.Model.Installation.License;
+using SmtpConfiguration = Octopus.Core.Model.Smtp.SmtpConfiguration;
 
 namespace Octopus.Migrator.ExportProcess
 {

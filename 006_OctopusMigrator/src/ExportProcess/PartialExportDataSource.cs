@@ -30,6 +30,7 @@ using Octopus.Shared;
 using Octopus.Shared.Util;
 using Deployment = Octopus.Core.Model.Projects.Deployment;
 using License = Octopus.Core.Model.Installation.License;
+using SmtpConfiguration = Octopus.Core.Model.Smtp.SmtpConfiguration;
 
 namespace Octopus.Migrator.ExportProcess
 {
