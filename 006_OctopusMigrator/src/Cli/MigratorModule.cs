@@ -3,6 +3,7 @@ using FluentValidation;
 using Octopus.Core.Validation;
 using Octopus.Core.AutomationContexts;
 using Octopus.Core.Features.Telemetry.Performance;
+using NullPerformanceTelemetry = Octopus.Migrator.Cli.Plumbing.NullPerformanceTelemetry;
 using Octopus.Core.Security;
 using Octopus.Migrator.Cli.Plumbing;
 using Octopus.Migrator.DocumentImporters;

@@ -7,6 +7,7 @@ using Octopus.Migrator.ImportProcess;
 using Octopus.Shared;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Util;
+using Octopus.TinyTypes;
 
 namespace Octopus.Migrator.DocumentImporters
 {
@@ -113,6 +114,26 @@ namespace Octopus.Migrator.DocumentImporters
                 context.Result.Increment(ReplaceStatus.Created, typeName);
             }
             identity.CreatedInDestination(converted.Id?.ToString());
+        }
+
+        /// <summary>
+        /// Remaps an optional reference of the source document; a reference with no destination
+        /// counterpart is logged as a warning and becomes null.
+        /// </summary>
+        protected string RemapOrLogWarning(ImportContext context, string id, string sourceId)
+        {
+            var remapped = context.IdentityMap.RemapOptional(id);
+            if (id != null && remapped == null)
+                Log.WarnFormat("  {0} '{1}' refers to '{2}', which was not found in the destination", typeof(TDocument).Name, sourceId, id);
+            return remapped;
+        }
+
+        protected TId RemapOrLogWarning<TId>(ImportContext context, TId id, string sourceId) where TId : TinyType<string>
+        {
+            var remapped = context.IdentityMap.RemapOptional(id);
+            if (id != null && remapped == null)
+                Log.WarnFormat("  {0} '{1}' refers to '{2}', which was not found in the destination", typeof(TDocument).Name, sourceId, id.Value);
+            return remapped;
         }
 
         /// <summary>

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Nevermore;
 using Octopus.Data.Model;
 using CalvaDor.MessageContracts;
+using Octopus.TinyTypes;
 
 namespace Octopus.Migrator.ImportProcess
 {
@@ -19,6 +20,11 @@ namespace Octopus.Migrator.ImportProcess
         /// </summary>
         int RemapOptional(ReferenceCollection ids);
         string RemapOrCurrent(string id);
+        // Typed ids (tiny types over the string id) are remapped as their strings and keep their type.
+        TId Remap<TId>(TId id) where TId : TinyType<string>;
+        TId RemapOptional<TId>(TId id) where TId : TinyType<string>;
+        void Remap<TId>(ReferenceCollection<TId> ids) where TId : TinyType<string>;
+        int RemapOptional<TId>(ReferenceCollection<TId> ids) where TId : TinyType<string>;
         void MapAttachment(string sourceId, Type type, string destinationId);
         Identity AddDestinationDocument<T>(IImporter<T> importer, T model) where T : IId;
         Identity AddDestinationDocument<T>(string sourceId, T model) where T : IId;

@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using Nevermore;
 using Octopus.Data.Model;
 using CalvaDor.MessageContracts;
+using Octopus.TinyTypes;
 using Octopus.Core.Model.Installation;
 using Octopus.Migrator.ExportProcess;
 using Octopus.Shared;
@@ -234,6 +235,44 @@ namespace Octopus.Migrator.ImportProcess
             // the source ids of the dropped entries.
             ids.ReplaceAll(set);
             return count;
+        }
+
+        public TId Remap<TId>(TId id) where TId : TinyType<string> => Typed(id, Remap(id?.Value, false));
+
+        public TId RemapOptional<TId>(TId id) where TId : TinyType<string> => Typed(id, Remap(id?.Value, true));
+
+        public void Remap<TId>(ReferenceCollection<TId> ids) where TId : TinyType<string>
+        {
+            Remap(ids, false);
+        }
+
+        public int RemapOptional<TId>(ReferenceCollection<TId> ids) where TId : TinyType<string>
+        {
+            return Remap(ids, true);
+        }
+
+        // Same rules as the string collection: unmapped ids are dropped and counted.
+        int Remap<TId>(ReferenceCollection<TId> ids, bool optional) where TId : TinyType<string>
+        {
+            var count = 0;
+            var remapped = new List<TId>();
+            foreach (var id in ids)
+            {
+                var destinationId = Typed(id, Remap(id.Value, optional));
+                if (destinationId != null)
+                    remapped.Add(destinationId);
+                else
+                    count++;
+            }
+
+            ids.ReplaceAll(remapped.Distinct());
+            return count;
+        }
+
+        // The destination id in the tiny type of the source id; null stays null.
+        static TId Typed<TId>(TId sourceId, string destinationId) where TId : TinyType<string>
+        {
+            return destinationId == null ? null : (TId)TinyType<string>.Create(sourceId.GetType(), destinationId);
         }
 
         public string Remap(string id)
