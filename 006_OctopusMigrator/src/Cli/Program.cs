@@ -14,6 +14,7 @@ using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Database;
 using Octopus.Core.Persistence.Git;
 using Octopus.Core.Threading;
+using Octopus.Core.Threading.Pessimistic;
 using Octopus.Core.Certificates;
 using Octopus.Core.Features.CloudTemplates;
 using Octopus.Core.Features.Dashboard;

@@ -24,6 +24,12 @@ namespace Octopus.Migrator.DocumentImporters
         public TValidator Validator { protected get; set; }
         bool matchOnIds;
 
+        /// <summary>
+        /// Set by importers whose source documents always replace the destination's, even when
+        /// overwrites are off.
+        /// </summary>
+        protected bool ForceOverwrite { get; set; }
+
         protected ILogWithContext Log { get; } = Octopus.Shared.Diagnostics.Log.Octopus();
 
         public Type Type => typeof(TDocument);
@@ -74,7 +80,7 @@ namespace Octopus.Migrator.DocumentImporters
             }
 
             var existing = GetExistingItem(document, context, identity);
-            if (existing != null && context.ExistingDocumentAction == ExistingDocumentAction.Skip)
+            if (existing != null && context.ExistingDocumentAction == ExistingDocumentAction.Skip && !ForceOverwrite)
             {
                 Log.VerboseFormat("  {0} '{1}' ({2}) skipped because no overwrites selected", typeName, document.Name, document.SourceId);
                 context.Result.Increment(ReplaceStatus.SkippedNoOverwrite, typeName);

@@ -22,6 +22,7 @@ using Octopus.Core.Model.Users;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Configuration;
 using Octopus.Core.Validation;
+using Octopus.Core.Versioning;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
 using Octopus.Core.WebPortal;

@@ -42,12 +42,17 @@ using Octopus.Shared;
 using Octopus.Shared.Configuration;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Util;
+using Octopus.Core.Validation;
+using Octopus.Core.Versioning;
 using Octopus.Variables.Special;
 using Feed = Octopus.Core.Model.Feeds.Feed;
 using ProjectGroup = Octopus.Core.Model.Projects.ProjectGroup;
 using Release = Octopus.Core.Model.Projects.Release;
 using Team = Octopus.Core.Model.Users.Team;
 using User = Octopus.Core.Model.Users.User;
+using License = Octopus.Core.Model.Installation.License;
+using SmtpConfiguration = Octopus.Core.Model.Smtp.SmtpConfiguration;
+using Invitation = Octopus.Core.Model.Users.Invitation;
 
 namespace Octopus.Migrator.ImportProcess
 {

@@ -66,7 +66,7 @@ namespace Octopus.Migrator.ImportProcess
             return currentSummary.ToString();
         }
 
-        internal string ToStringRecursive(int skip, int limit, int indent)
+        internal string ToStringRecursive(int skip = 0, int limit = 100, int indent = 2)
         {
             return currentSummary.ToStringRecursive(skip, limit, indent);
         }

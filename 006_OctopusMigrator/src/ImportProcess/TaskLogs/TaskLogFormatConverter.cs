@@ -4,6 +4,7 @@ using Newtonsoft.Json;
 using Octopus.Core.Model.Logging;
 using Octopus.Diagnostics;
 using Octopus.Shared.Diagnostics;
+using Octopus.Shared.Util;
 
 namespace Octopus.Migrator.ImportProcess.TaskLogs
 {
