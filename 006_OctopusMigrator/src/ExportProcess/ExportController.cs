@@ -32,6 +32,7 @@ using Octopus.Shared.Util;
 using Octopus.Variables.Special;
 using Octopus.Time;
 using IRelationalTransaction = Nevermore.IRelationalTransaction;
+using PropertyValue = Octopus.Variables.PropertyValue;
 
 namespace Octopus.Migrator.ExportProcess
 {
@@ -475,7 +476,7 @@ namespace Octopus.Migrator.ExportProcess
         /// Writes a batch through the writer and tallies one status per document under the same
         /// noun.
         /// </summary>
-        protected void Write(string singularNoun, IEnumerable<IId> documents)
+        protected void Write(string singularNoun, IEnumerable<IId<object>> documents)
         {
             var statuses = writer.WriteDocuments(singularNoun, documents);
             foreach (var status in statuses)

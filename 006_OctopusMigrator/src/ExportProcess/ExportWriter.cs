@@ -30,7 +30,7 @@ namespace Octopus.Migrator.ExportProcess
             this.configuration = configuration;
         }
 
-        public IEnumerable<ReplaceStatus> WriteDocuments(string singularNoun, IEnumerable<IId> documents)
+        public IEnumerable<ReplaceStatus> WriteDocuments(string singularNoun, IEnumerable<IId<object>> documents)
         {
             // The folder name is the noun with an "s" appended, so "Project" gives "Projects"
             // under the export directory.
@@ -47,7 +47,7 @@ namespace Octopus.Migrator.ExportProcess
                 if (serverTask != null)
                     filename = serverTask.Id + ".json";
                 else if (document != null)
-                    filename = (((INamed)document).Name ?? doc.Id) + ".json";
+                    filename = (((INamed)document).Name ?? doc.Id?.ToString()) + ".json";
                 else
                     filename = doc.Id + ".json";
 
@@ -90,7 +90,7 @@ namespace Octopus.Migrator.ExportProcess
             }
         }
 
-        public ReplaceStatus WriteFile(string directory, string filename, IId obj)
+        public ReplaceStatus WriteFile(string directory, string filename, IId<object> obj)
         {
             // A null record writes nothing and is reported as skipped, not as an error.
             if (obj == null) return ReplaceStatus.SkippedNull;
@@ -104,7 +104,7 @@ namespace Octopus.Migrator.ExportProcess
             return result;
         }
 
-        ReplaceStatus WriteAnyObjectToFile(string directory, string filename, IId obj)
+        ReplaceStatus WriteAnyObjectToFile(string directory, string filename, IId<object> obj)
         {
             fileSystem.EnsureDirectoryExists(directory);
             var filePath = Path.Combine(directory, PathSegmentValidator.MakeValid(filename));
@@ -119,7 +119,7 @@ namespace Octopus.Migrator.ExportProcess
             }
         }
 
-        void ExportAttachments(IId obj)
+        void ExportAttachments(IId<object> obj)
         {
             var attachmentHolder = obj as IHaveAttachments;
             if (attachmentHolder != null)
@@ -157,7 +157,7 @@ namespace Octopus.Migrator.ExportProcess
             }
         }
 
-        string Serialize(IId obj)
+        string Serialize(IId<object> obj)
         {
             using (var outputFile = new StringWriter())
             using (var textFile = new JsonTextWriter(outputFile))

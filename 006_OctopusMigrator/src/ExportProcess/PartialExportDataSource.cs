@@ -31,6 +31,7 @@ using Octopus.Shared.Util;
 using Deployment = Octopus.Core.Model.Projects.Deployment;
 using License = Octopus.Core.Model.Installation.License;
 using SmtpConfiguration = Octopus.Core.Model.Smtp.SmtpConfiguration;
+using PropertyValue = Octopus.Variables.PropertyValue;
 
 namespace Octopus.Migrator.ExportProcess
 {
@@ -113,7 +114,7 @@ namespace Octopus.Migrator.ExportProcess
             return values.Distinct().ToArray();
         }
 
-        private IEnumerable<T> Get<T>() where T : class, IId
+        private IEnumerable<T> Get<T>() where T : class, IId<object>
         {
             return transaction.Query<T>().Stream();
         }

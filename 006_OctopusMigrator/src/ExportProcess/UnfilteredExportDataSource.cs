@@ -37,7 +37,7 @@ namespace Octopus.Migrator.ExportProcess
         /// <summary>
         /// Streams rows lazily, so the transaction must stay open while the sequence is enumerated.
         /// </summary>
-        private IEnumerable<T> Get<T>() where T : class, IId
+        private IEnumerable<T> Get<T>() where T : class, IId<object>
         {
             return transaction.Query<T>().Stream();
         }

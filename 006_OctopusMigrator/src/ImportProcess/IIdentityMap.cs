@@ -26,8 +26,8 @@ namespace Octopus.Migrator.ImportProcess
         void Remap<TId>(ReferenceCollection<TId> ids) where TId : TinyType<string>;
         int RemapOptional<TId>(ReferenceCollection<TId> ids) where TId : TinyType<string>;
         void MapAttachment(string sourceId, Type type, string destinationId);
-        Identity AddDestinationDocument<T>(IImporter<T> importer, T model) where T : IId;
-        Identity AddDestinationDocument<T>(string sourceId, T model) where T : IId;
+        Identity AddDestinationDocument<T>(IImporter<T> importer, T model) where T : IId<object>;
+        Identity AddDestinationDocument<T>(string sourceId, T model) where T : IId<object>;
         /// <summary>
         /// The allocator is called to make a new destination id when no existing document matches.
         /// </summary>

@@ -175,7 +175,7 @@ namespace Octopus.Migrator.ImportProcess
             return true;
         }
 
-        public Identity AddDestinationDocument<T>(IImporter<T> importer, T model) where T : IId
+        public Identity AddDestinationDocument<T>(IImporter<T> importer, T model) where T : IId<object>
         {
             var name = model is Octopus.Data.Model.INamed hasName ? hasName.Name : null;
             var key = importer.GetKeyForDestination(transaction, model);
@@ -189,15 +189,15 @@ namespace Octopus.Migrator.ImportProcess
                 }
                 return null;
             }
-            var identity = Identity.FromDestination(key, transaction, this, model.Id, typeof(T), name);
+            var identity = Identity.FromDestination(key, transaction, this, model.Id?.ToString(), typeof(T), name);
             identities.Add(identity);
             return identity;
         }
 
-        public Identity AddDestinationDocument<T>(string sourceId, T model) where T : IId
+        public Identity AddDestinationDocument<T>(string sourceId, T model) where T : IId<object>
         {
             var name = model is Octopus.Data.Model.INamed hasName ? hasName.Name : null;
-            var identity = Identity.FromDestination(sourceId, model.Id, typeof(T), name);
+            var identity = Identity.FromDestination(sourceId, model.Id?.ToString(), typeof(T), name);
             identities.Add(identity);
             return identity;
         }

@@ -53,6 +53,7 @@ using User = Octopus.Core.Model.Users.User;
 using License = Octopus.Core.Model.Installation.License;
 using SmtpConfiguration = Octopus.Core.Model.Smtp.SmtpConfiguration;
 using Invitation = Octopus.Core.Model.Users.Invitation;
+using PropertyValue = Octopus.Variables.PropertyValue;
 
 namespace Octopus.Migrator.ImportProcess
 {
@@ -386,7 +387,7 @@ namespace Octopus.Migrator.ImportProcess
         /// and mapped on 4 parallel workers. A null identity from AddDestinationDocument is not
         /// counted.
         /// </summary>
-        int AddTable<T>(ImportContext context) where T: class, IId
+        int AddTable<T>(ImportContext context) where T: class, IId<object>
         {
             if (!importers.TryGetValue(typeof(T), out var importer))
             {
