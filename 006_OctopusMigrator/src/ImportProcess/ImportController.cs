@@ -53,6 +53,7 @@ using User = Octopus.Core.Model.Users.User;
 using License = Octopus.Core.Model.Installation.License;
 using SmtpConfiguration = Octopus.Core.Model.Smtp.SmtpConfiguration;
 using Invitation = Octopus.Core.Model.Users.Invitation;
+using Machine = Octopus.Core.Model.Machines.Machine;
 using PropertyValue = Octopus.Variables.PropertyValue;
 
 namespace Octopus.Migrator.ImportProcess
