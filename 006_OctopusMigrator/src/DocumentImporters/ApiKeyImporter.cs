@@ -34,7 +34,7 @@ namespace Octopus.Migrator.DocumentImporters
 
             var converted = base.Convert(document, context, id, null);
             // The owning user must already be mapped.
-            converted.UserId = context.IdentityMap.Remap(converted.UserId);
+            converted.ChangeUser(context.IdentityMap.Remap(converted.UserId));
             return converted;
         }
     }

@@ -23,7 +23,7 @@ namespace Octopus.Migrator.DocumentImporters
             {
                 var sourceId = tag.Id;
                 var canonicalName = CanonicalTagName.FromParts(destination.Id, CanonicalTagName.FromFormattedName(sourceId).TagName);
-                tag.WithId(canonicalName.FormattedName);
+                IdExtensionMethods.WithId(tag, canonicalName.FormattedName);
 
                 context.IdentityMap.AddDestinationDocument(sourceId, tag);
             }

@@ -54,7 +54,7 @@ namespace Octopus.Migrator.DocumentImporters
             if (destination.OwnerId == null)
                 throw new ControlledFailureException("Missing SOURCE owner for " + source.SourceId);
                         
-            destination.OwnerId = context.IdentityMap.Remap(destination.OwnerId);
+            destination.ChangeOwnerId(context.IdentityMap.Remap(destination.OwnerId));
             if (destination.OwnerId == null)
                 throw new ControlledFailureException("Missing DESTINATION owner for " + source.SourceId);
 
