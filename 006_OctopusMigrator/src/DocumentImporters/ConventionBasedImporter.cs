@@ -7,6 +7,7 @@ using Octopus.Migrator.ImportProcess;
 using Octopus.Shared;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Util;
+using Octopus.TinyTypes;
 
 namespace Octopus.Migrator.DocumentImporters
 {
@@ -17,10 +18,17 @@ namespace Octopus.Migrator.DocumentImporters
     /// </summary>
     public abstract class ConventionBasedImporter<TDocument, TValidator> : IImporter<TDocument>
         where TDocument : class, IId<object> // string ids and the typed ids (ReleaseId, UserId, VariableSetIdentifier, ...) alike
-        where TValidator : IValidator<TDocument>, new()
+        where TValidator : IValidator<TDocument>
     {
-        readonly TValidator validator = new TValidator();
+        // Set by the container (MigratorModule autowires importer properties), which builds the validator with what it needs.
+        public TValidator Validator { protected get; set; }
         bool matchOnIds;
+
+        /// <summary>
+        /// Set by importers whose source documents always replace the destination's, even when
+        /// overwrites are off.
+        /// </summary>
+        protected bool ForceOverwrite { get; set; }
 
         protected ILogWithContext Log { get; } = Octopus.Shared.Diagnostics.Log.Octopus();
 
@@ -72,7 +80,7 @@ namespace Octopus.Migrator.DocumentImporters
             }
 
             var existing = GetExistingItem(document, context, identity);
-            if (existing != null && context.ExistingDocumentAction == ExistingDocumentAction.Skip)
+            if (existing != null && context.ExistingDocumentAction == ExistingDocumentAction.Skip && !ForceOverwrite)
             {
                 Log.VerboseFormat("  {0} '{1}' ({2}) skipped because no overwrites selected", typeName, document.Name, document.SourceId);
                 context.Result.Increment(ReplaceStatus.SkippedNoOverwrite, typeName);
@@ -97,7 +105,7 @@ namespace Octopus.Migrator.DocumentImporters
                 return;
             }
 
-            var validation = validator.Validate(converted);
+            var validation = Validator.Validate(converted);
             if (!validation.IsValid)
                 throw new ControlledFailureException(string.Join(Environment.NewLine, validation.Errors.Select(e => e.ErrorMessage)));
 
@@ -112,6 +120,26 @@ namespace Octopus.Migrator.DocumentImporters
                 context.Result.Increment(ReplaceStatus.Created, typeName);
             }
             identity.CreatedInDestination(converted.Id?.ToString());
+        }
+
+        /// <summary>
+        /// Remaps an optional reference of the source document; a reference with no destination
+        /// counterpart is logged as a warning and becomes null.
+        /// </summary>
+        protected string RemapOrLogWarning(ImportContext context, string id, string sourceId)
+        {
+            var remapped = context.IdentityMap.RemapOptional(id);
+            if (id != null && remapped == null)
+                Log.WarnFormat("  {0} '{1}' refers to '{2}', which was not found in the destination", typeof(TDocument).Name, sourceId, id);
+            return remapped;
+        }
+
+        protected TId RemapOrLogWarning<TId>(ImportContext context, TId id, string sourceId) where TId : TinyType<string>
+        {
+            var remapped = context.IdentityMap.RemapOptional(id);
+            if (id != null && remapped == null)
+                Log.WarnFormat("  {0} '{1}' refers to '{2}', which was not found in the destination", typeof(TDocument).Name, sourceId, id.Value);
+            return remapped;
         }
 
         /// <summary>

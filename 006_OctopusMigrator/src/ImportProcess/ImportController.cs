@@ -42,12 +42,19 @@ using Octopus.Shared;
 using Octopus.Shared.Configuration;
 using Octopus.Shared.Diagnostics;
 using Octopus.Shared.Util;
+using Octopus.Core.Validation;
+using Octopus.Core.Versioning;
 using Octopus.Variables.Special;
 using Feed = Octopus.Core.Model.Feeds.Feed;
 using ProjectGroup = Octopus.Core.Model.Projects.ProjectGroup;
 using Release = Octopus.Core.Model.Projects.Release;
 using Team = Octopus.Core.Model.Users.Team;
 using User = Octopus.Core.Model.Users.User;
+using License = Octopus.Core.Model.Installation.License;
+using SmtpConfiguration = Octopus.Core.Model.Smtp.SmtpConfiguration;
+using Invitation = Octopus.Core.Model.Users.Invitation;
+using Machine = Octopus.Core.Model.Machines.Machine;
+using PropertyValue = Octopus.Variables.PropertyValue;
 
 namespace Octopus.Migrator.ImportProcess
 {
@@ -381,7 +388,7 @@ namespace Octopus.Migrator.ImportProcess
         /// and mapped on 4 parallel workers. A null identity from AddDestinationDocument is not
         /// counted.
         /// </summary>
-        int AddTable<T>(ImportContext context) where T: class, IId
+        int AddTable<T>(ImportContext context) where T: class, IId<object>
         {
             if (!importers.TryGetValue(typeof(T), out var importer))
             {
