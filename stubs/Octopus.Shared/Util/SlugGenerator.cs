@@ -14,13 +14,13 @@ public static class SlugGenerator
     /// next of "slug-1", "slug-2", ... is tried.
     /// </summary>
     public static string GenerateSlug(string name, Func<string, bool> isTaken)
-    {
-        var baseSlug = Slugify(name);
-        var slug = baseSlug;
-        for (var i = 1; isTaken(slug); i++)
-            slug = $"{baseSlug}-{i}";
-        return slug;
-    }
+        => GenerateSlug(name, isTaken, int.MaxValue);
+
+    /// <summary>
+    /// As above, with no slug tried longer than <paramref name="maximumLength"/> (see <see cref="GenerateSlugAsync(string, Func{string, CancellationToken, Task{bool}}, int, CancellationToken)"/>).
+    /// </summary>
+    public static string GenerateSlug(string name, Func<string, bool> isTaken, int maximumLength)
+        => GenerateSlugAsync(name, (slug, _) => Task.FromResult(isTaken(slug)), maximumLength, CancellationToken.None).GetAwaiter().GetResult();
 
     /// <summary>
     /// As <see cref="GenerateSlug"/>, with a check that asks a store whether a slug is in use.
