@@ -56,7 +56,7 @@ namespace Octopus.Core.Model
 
             builder.RegisterType<OctopusTeamRepository>().As<IOctopusTeamRepository>().InstancePerDependency();
 
-            builder.RegisterType<LetsEncryptChallengeRepository>().As<ILetsEncryptChallengeRepository>().InstancePerRootLifetimeScope();
+            builder.RegisterType<Octopus.Core.Features.LetsEncrypt.LetsEncryptChallengeRepository>().As<Octopus.Core.Features.LetsEncrypt.ILetsEncryptChallengeRepository>().InstancePerRootLifetimeScope();
 
             builder.RegisterType<ServiceAccountOidcIdentitiesRepository>().As<IServiceAccountOidcIdentitiesRepository>().InstancePerDependency();
 

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
-using Octopus.Core.Artifacts;
 using Octopus.Core.Model;
 using Octopus.Core.Security.MasterKey;
 using Octopus.Shared.Util;

@@ -167,7 +167,21 @@ namespace Octopus.Core.Model.Clustering
 
         public async Task<CalvaDorNode> GetCurrentNode(IReadQueryExecutor transaction, CancellationToken cancellationToken)
         {
-            return await transaction.LoadAsync<CalvaDorNode>(CalvaDorNode.BuildId(serverNodeName), cancellationToken);
+            return await transaction.LoadAsync<CalvaDorNode, string>(CalvaDorNode.BuildId(serverNodeName), cancellationToken);
+        }
+
+        // The same reads inside this service's own raw transactions.
+        async Task<CalvaDorNodeStatus> GetCurrentNodesStatus(IRawReadQueryExecutor transaction, CancellationToken cancellationToken)
+        {
+            var nodeId = CalvaDorNode.BuildId(serverNodeName);
+            return await transaction.Query<CalvaDorNodeStatus>()
+                .Where(status => status.CalvaDorNodeId == nodeId)
+                .FirstOrDefaultAsync(cancellationToken);
+        }
+
+        async Task<CalvaDorNode> GetCurrentNode(IRawReadQueryExecutor transaction, CancellationToken cancellationToken)
+        {
+            return await transaction.LoadAsync<CalvaDorNode, string>(CalvaDorNode.BuildId(serverNodeName), cancellationToken);
         }
 
         public async Task<List<CalvaDorNode>> GetAllActiveNodes(CancellationToken cancellationToken)
