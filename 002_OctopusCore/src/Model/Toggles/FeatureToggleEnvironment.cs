@@ -5,6 +5,7 @@ using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Toggles.Rules.WhenAFeatureIsCreatedOrModified;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Tenants;
+using CalvaDor.MessageContracts.Features.TagSets;
 using Octopus.Versioning.Octopus;
 
 namespace Octopus.Core.Model.Toggles;
@@ -29,6 +30,21 @@ public class FeatureToggleEnvironment
         Segments = new HashSet<FeatureToggleSegment>();
     }
 
+    /// <summary>
+    /// An entry that keeps the date it was first added to the toggle; it starts enabled and
+    /// targeting all tenants, with empty tenant, tag and segment sets.
+    /// </summary>
+    public FeatureToggleEnvironment(FeatureToggleId featureToggleId, DeploymentEnvironmentId deploymentEnvironmentId, DateTimeOffset created)
+        : this(featureToggleId, deploymentEnvironmentId, ToggleStrategy.EntireEnvironment)
+    {
+        Created = created;
+    }
+
+    /// <summary>
+    /// Two entries are equal when every setting is the same, tenants, tags and segments included.
+    /// </summary>
+    public static IEqualityComparer<FeatureToggleEnvironment> AllValuesComparer { get; } = new AllValuesEqualityComparer();
+
     public FeatureToggleId FeatureToggleId { get; private set; } = null!;
     public DeploymentEnvironmentId DeploymentEnvironmentId { get; private set; } = null!;
     public bool IsEnabled { get; private set; }
@@ -39,6 +55,9 @@ public class FeatureToggleEnvironment
     public IReadOnlySet<FeatureToggleTenant> ExcludedTenants { get; private set; } = null!;
     public IReadOnlySet<FeatureToggleSegment> Segments { get; private set; } = null!;
     public string? MinimumVersion { get; protected set; }
+    public DateTimeOffset Created { get; private set; }
+    public IReadOnlySet<FeatureToggleTenantTag> TenantTags { get; private set; } = new HashSet<FeatureToggleTenantTag>();
+    public IReadOnlySet<FeatureToggleTenantTag> ExcludedTenantTags { get; private set; } = new HashSet<FeatureToggleTenantTag>();
 
     public void Enable()
     {
@@ -68,6 +87,17 @@ public class FeatureToggleEnvironment
     public void ExcludingTenants(IEnumerable<TenantId> tenantIds)
     {
         ExcludedTenants = new HashSet<FeatureToggleTenant>(tenantIds.Select(id => new FeatureToggleTenant(FeatureToggleId, DeploymentEnvironmentId, id)));
+    }
+
+    // Like the tenant sets, each call replaces the whole tag set.
+    public void ForTenantTags(IEnumerable<TagCanonicalId> tagCanonicalIds)
+    {
+        TenantTags = new HashSet<FeatureToggleTenantTag>(tagCanonicalIds.Select(id => new FeatureToggleTenantTag(FeatureToggleId, DeploymentEnvironmentId, id)));
+    }
+
+    public void ExcludingTenantTags(IEnumerable<TagCanonicalId> tagCanonicalIds)
+    {
+        ExcludedTenantTags = new HashSet<FeatureToggleTenantTag>(tagCanonicalIds.Select(id => new FeatureToggleTenantTag(FeatureToggleId, DeploymentEnvironmentId, id)));
     }
 
     /// <summary>
@@ -107,5 +137,29 @@ public class FeatureToggleEnvironment
         }
 
         MinimumVersion = minimumVersion;
+    }
+
+    sealed class AllValuesEqualityComparer : IEqualityComparer<FeatureToggleEnvironment>
+    {
+        public bool Equals(FeatureToggleEnvironment? x, FeatureToggleEnvironment? y)
+        {
+            if (ReferenceEquals(x, y)) return true;
+            if (x is null || y is null) return false;
+
+            return Equals(x.FeatureToggleId, y.FeatureToggleId)
+                   && Equals(x.DeploymentEnvironmentId, y.DeploymentEnvironmentId)
+                   && x.IsEnabled == y.IsEnabled
+                   && x.ToggleStrategy == y.ToggleStrategy
+                   && x.TenantTargetingStrategy == y.TenantTargetingStrategy
+                   && x.RolloutPercentage == y.RolloutPercentage
+                   && x.MinimumVersion == y.MinimumVersion
+                   && x.Tenants.Select(t => t.TenantId).ToHashSet().SetEquals(y.Tenants.Select(t => t.TenantId))
+                   && x.ExcludedTenants.Select(t => t.TenantId).ToHashSet().SetEquals(y.ExcludedTenants.Select(t => t.TenantId))
+                   && x.TenantTags.Select(t => t.TagCanonicalId).ToHashSet().SetEquals(y.TenantTags.Select(t => t.TagCanonicalId))
+                   && x.ExcludedTenantTags.Select(t => t.TagCanonicalId).ToHashSet().SetEquals(y.ExcludedTenantTags.Select(t => t.TagCanonicalId))
+                   && x.Segments.Select(s => (s.Key, s.Value)).ToHashSet().SetEquals(y.Segments.Select(s => (s.Key, s.Value)));
+        }
+
+        public int GetHashCode(FeatureToggleEnvironment obj) => HashCode.Combine(obj.FeatureToggleId, obj.DeploymentEnvironmentId, obj.IsEnabled);
     }
 }

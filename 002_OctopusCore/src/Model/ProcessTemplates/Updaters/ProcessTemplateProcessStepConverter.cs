@@ -141,7 +141,7 @@ namespace Octopus.Core.Model.ProcessTemplates.Updaters
                 } catch(System.Exception) {
                     return t.Value;
                 }
-            }).ToReferenceCollection());
+            }).Select(x => new CalvaDor.MessageContracts.Features.TagSets.TagCanonicalIdOrName(x)));
             actionCopy.Packages.ReplaceAll(action.Packages.Select(p => p.ToPackageReference()));
             var gitDependencies = action.GitDependencies.Select(g => g.ToGitDependency());
             actionCopy.GitDependencies.ReplaceAll(gitDependencies);

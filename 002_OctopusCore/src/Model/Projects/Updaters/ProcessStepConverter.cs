@@ -193,7 +193,7 @@ namespace Octopus.Core.Model.Projects.Updaters
                 {
                     return t.Value;
                 }
-            }).ToReferenceCollection());
+            }).Select(x => new CalvaDor.MessageContracts.Features.TagSets.TagCanonicalIdOrName(x)));
             actionCopy.Packages.ReplaceAll(action.Packages.Select(p => p.ToPackageReference()));
             actionCopy.GitDependencies.ReplaceAll(action.GitDependencies.Select(g => g.ToGitDependency()));
 

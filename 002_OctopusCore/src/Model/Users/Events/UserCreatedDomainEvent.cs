@@ -19,6 +19,6 @@ public class UserCreatedDomainEvent : IDomainEvent, IMapToApiEvent
 
     public IEvent ToApiEvent()
     {
-        return new UserCreatedEvent(User.Id);
+        return new UserCreatedEvent(((Octopus.Data.Model.IId<CalvaDor.MessageContracts.Features.Users.UserId>)User).Id);
     }
 }
