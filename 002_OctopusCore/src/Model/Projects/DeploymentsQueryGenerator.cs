@@ -98,7 +98,7 @@ ever exist in a different space to its associated deployment, scoping serves no 
             // it uses a plain Contains. For example, 999 IDs take the parameterised path and 1000
             // take the Contains path.
             filtered = projectIds.Length < 1000
-                ? filtered.Where(ExpressionUtil.ParameterisedContains(projectIds.Select(p => p.ToProjectId()).ToArray(), g => g.Deployment.ProjectId))
+                ? filtered.Where(ExpressionUtil.ParameterisedContains<DeploymentWithCompletionAndRank, ProjectId>(projectIds.Select(p => p.ToProjectId()).ToArray(), g => g.Deployment.ProjectId))
                 : filtered.Where(g => projectIds.Select(p => p.ToProjectId()).Contains(g.Deployment.ProjectId));
         }
 

@@ -61,7 +61,7 @@ namespace Octopus.Core.Model.Projects
         /// </summary>
         public async Task<Release?> GetCurrentSuccessfulRelease(Project project, StaticDeploymentEnvironment environment, Channel? channel, CancellationToken cancellationToken)
         {
-            return await unitOfWorkExecutor.Execute(async (transaction, ct) =>
+            return await unitOfWorkExecutor.Execute<IOctopusQueryExecutor, Release?>(async (transaction, ct) =>
             {
                 var query = ReleaseSelectorQueryGenerator.GetCurrentReleaseQuery(transaction, project, environment, channel, null);
                 var result = await query.FirstOrDefaultAsync(ct);
@@ -72,7 +72,7 @@ namespace Octopus.Core.Model.Projects
         public async Task<IReadOnlyDictionary<Tenant, Release?>> GetCurrentSuccessfulRelease(Project project,
             StaticDeploymentEnvironment environment, Channel? channel, IReadOnlyCollection<Tenant> tenants, CancellationToken cancellationToken)
         {
-            return await unitOfWorkExecutor.Execute(async (transaction, ct) =>
+            return await unitOfWorkExecutor.Execute<IOctopusQueryExecutor, IReadOnlyDictionary<Tenant, Release?>>(async (transaction, ct) =>
             {
                 var query = ReleaseSelectorQueryGenerator.GetCurrentReleaseQuery(transaction, project, environment, channel, tenants);
                 var currentReleases = await query.ToListAsync(ct);

@@ -1,6 +1,7 @@
 using System.Threading;
 using Octopus.Core.Infrastructure.DomainEvents;
 using Octopus.Core.Persistence;
+using Octopus.Core.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;

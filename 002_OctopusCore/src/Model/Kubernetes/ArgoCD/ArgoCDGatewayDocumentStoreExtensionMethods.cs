@@ -24,7 +24,7 @@ namespace Octopus.Core.Model.Kubernetes.ArgoCD
             CancellationToken cancellationToken
         )
         {
-            var query = documentStore.Query().FilterByEnvironmentIds(environmentId);
+            var query = documentStore.Query().FilterByEnvironmentIds(new[] { environmentId });
             // With a null tenant, the tenant filter is skipped and any gateway for the environment
             // can match.
             if (tenantId != null)
