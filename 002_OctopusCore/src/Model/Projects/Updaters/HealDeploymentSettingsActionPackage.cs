@@ -70,7 +70,7 @@ namespace Octopus.Core.Model.Projects.Updaters
 
             // Git processes have settings per Git ref; database processes have one settings
             // document per project.
-            var identifier = processId switch
+            DeploymentSettingsIdentifier identifier = processId switch
             {
                 DeploymentProcessGitId gitId => new DeploymentSettingsGitId(projectId, gitId.GitRef),
                 _ => DeploymentSettingsDatabaseId.DeriveFromProjectId(projectId)
@@ -125,7 +125,7 @@ namespace Octopus.Core.Model.Projects.Updaters
                 // The old reference may match a package by id or by name; on no match the healing
                 // lookup below picks one, and its result may be null.
                 var result = action.Packages.TryGetByIdOrName(originalPackage.PackageReferenceId.Value);
-                if (result is Data.ISuccessResult<PackageReference> successResult)
+                if (result is Octopus.Data.ISuccessResult<PackageReference> successResult)
                     return new DeploymentActionPackage(action.Name, successResult.Value.Name);
             }
 
