@@ -301,7 +301,7 @@ namespace CalvaDor.Commands
                 user.IsActive = true;
                 Logger.Information("User was disabled; re-enabling");
                 transaction.Update(user);
-                await eventStore.Value.StoreAsync(transaction, Event.Build(EventCategory.Edited).Append(user.GetType().DisplayName()).Append(" ").AppendReference(user.Username, user.Id).Append(" was re-enabled using the admin command line"), cancellationToken);
+                await eventStore.Value.StoreAsync(transaction, Event.Build(EventCategory.Modified).Append(user.GetType().DisplayName()).Append(" ").AppendReference(user.Username, user.Id).Append(" was re-enabled using the admin command line"), cancellationToken);
             }
 
             if (identificationToken != null)
@@ -323,7 +323,7 @@ namespace CalvaDor.Commands
                     user.ChangeIdentificationToken((Guid)identificationToken);
                     transaction.Update(user);
 
-                    await eventStore.Value.StoreAsync(transaction, Event.Build(EventCategory.Edited).Append(user.GetType().DisplayName()).Append(" ").AppendReference(user.Username, user.Id).Append(" set ExternalId using the admin command line"), cancellationToken);
+                    await eventStore.Value.StoreAsync(transaction, Event.Build(EventCategory.Modified).Append(user.GetType().DisplayName()).Append(" ").AppendReference(user.Username, user.Id).Append(" set ExternalId using the admin command line"), cancellationToken);
                 }
                 catch (Exception e)
                 {
@@ -339,7 +339,7 @@ namespace CalvaDor.Commands
                 user.SetPassword(password);
                 transaction.Update(user);
 
-                await eventStore.Value.StoreAsync(transaction, Event.Build(EventCategory.Edited).Append(user.GetType().DisplayName()).Append(" ").AppendReference(user.Username, user.Id).Append(" set password using the admin command line"), cancellationToken);
+                await eventStore.Value.StoreAsync(transaction, Event.Build(EventCategory.Modified).Append(user.GetType().DisplayName()).Append(" ").AppendReference(user.Username, user.Id).Append(" set password using the admin command line"), cancellationToken);
             }
 
             // For a user created above, the key already went to CreateAsync, and this adds it
@@ -418,7 +418,7 @@ namespace CalvaDor.Commands
                 Logger.Information("Adding user {Username} to the {TeamName} team", username, team.Name);
                 team.AddTeamMember(user.Id);
                 transaction.Update(team);
-                await eventStore.Value.StoreAsync(transaction, Event.Build(EventCategory.Edited).Append(user.GetType().DisplayName()).Append(" ").AppendReference(user.Username, user.Id).Append(" was added to ").AppendReference(team.Name, team.Id).Append(" using the admin command line"), cancellationToken);
+                await eventStore.Value.StoreAsync(transaction, Event.Build(EventCategory.Modified).Append(user.GetType().DisplayName()).Append(" ").AppendReference(user.Username, user.Id).Append(" was added to ").AppendReference(team.Name, team.Id).Append(" using the admin command line"), cancellationToken);
             }
         }
 
@@ -473,7 +473,7 @@ namespace CalvaDor.Commands
             team.AddExternalSecurityGroup(new NamedReferenceItem(externalSecurityGroup.Id, externalSecurityGroup.DisplayName, externalSecurityGroup.DisplayIdAndName));
             Logger.Information("Adding group {GroupName} to the {TeamName} team", externalSecurityGroup.DisplayName, team.Name);
             transaction.Update(team);
-            await eventStore.Value.StoreAsync(transaction, Event.Build(EventCategory.Edited).Append("Group " + externalSecurityGroup.DisplayName + " was added to ").AppendReference(team.Name, team.Id).Append(" using the admin command line"), cancellationToken);
+            await eventStore.Value.StoreAsync(transaction, Event.Build(EventCategory.Modified).Append("Group " + externalSecurityGroup.DisplayName + " was added to ").AppendReference(team.Name, team.Id).Append(" using the admin command line"), cancellationToken);
         }
 
         async Task AddAdminOAuthGroupOrRole(IRawWriteQueryExecutor transaction, CancellationToken cancellationToken)
@@ -497,7 +497,7 @@ namespace CalvaDor.Commands
             team.AddExternalSecurityGroup(new NamedReferenceItem(groupOrRoleId, groupOrRoleDescription, true));
             Logger.Information("Adding group/role {TeamId} to the {TeamName} team", groupOrRoleId, team.Name);
             transaction.Update(team);
-            await eventStore.Value.StoreAsync(transaction, Event.Build(EventCategory.Edited).Append("Group/role Id " + groupOrRoleId + " was added to ").AppendReference(team.Name, team.Id).Append(" using the admin command line"), cancellationToken);
+            await eventStore.Value.StoreAsync(transaction, Event.Build(EventCategory.Modified).Append("Group/role Id " + groupOrRoleId + " was added to ").AppendReference(team.Name, team.Id).Append(" using the admin command line"), cancellationToken);
         }
 
         /// <summary>

@@ -121,7 +121,7 @@ namespace CalvaDor.Commands
                             throw new ControlledFailureException("You cannot use the initialisation license. " +
                                                                  "Attempting to use the initialisation license would make this server non-compliant." +
                                                                  Environment.NewLine +
-                                                                 result.GetMessages(LicenseMessageDisposition.NonCompliantMessages).NewLineSeparate());
+                                                                 result.GetMessages(LicenseMessageDisposition.Warning, LicenseMessageDisposition.Error).NewLineSeparate());
                         }
                     }
 
@@ -176,7 +176,7 @@ namespace CalvaDor.Commands
                         throw new ControlledFailureException("Whoa there! " +
                                                              "Applying this license key would make this server non-compliant. " +
                                                              "Here is a summary of the problems which would occur if you applied this license:" + Environment.NewLine +
-                                                             $"{result.GetMessages(LicenseMessageDisposition.NonCompliantMessages).NewLineSeparate()}" + Environment.NewLine +
+                                                             $"{result.GetMessages(LicenseMessageDisposition.Warning, LicenseMessageDisposition.Error).NewLineSeparate()}" + Environment.NewLine +
                                                              "If you really want to apply this license key, run the same command again adding the --skipLicenseCheck flag.");
                     }
                 }

@@ -163,7 +163,7 @@ namespace CalvaDor.Commands
                     if (resilientExecutionsFeatureToggle.IsEnabled)
                     {
                         taskQuery = taskQuery
-                            .Where(t => t.ExecutionPipeline != ExecutionPipeline.V1Only);
+                            .Where(t => t.ExecutionPipeline != ExecutionPipeline.V1);
                     }
 
                     var tasks = await taskQuery.ToListAsync(ct);
@@ -177,7 +177,7 @@ namespace CalvaDor.Commands
                         // Only the cancellation request is recorded here. The task keeps running
                         // on its node until it stops, which is why the follow-up wait below is
                         // needed.
-                        task.Cancel(wasScheduled: false,
+                        task.Cancel(cancelImmediately: false,
                                            clock.GetUtcTime(),
                                            "The task was executing, but was canceled as task cancellation was requested when the CalvaDor node that was executing the task was put into drain mode.");
 
@@ -291,7 +291,7 @@ namespace CalvaDor.Commands
             if (resilientExecutionsFeatureToggle.IsEnabled)
             {
                 tasks = tasks
-                    .Where(t => t.ExecutionPipeline != ExecutionPipeline.V1Only);
+                    .Where(t => t.ExecutionPipeline != ExecutionPipeline.V1);
             }
 
             var runningTasks = await tasks.ToListAsync(cancellationToken);
@@ -341,7 +341,7 @@ namespace CalvaDor.Commands
 
             SetCommandPropertiesOnNode(node);
 
-            await eventStore.Value.StoreAsync(queryExecutor, Event.Build(EventCategory.Changed)
+            await eventStore.Value.StoreAsync(queryExecutor, Event.Build(EventCategory.Modified)
                 .Append(node.GetType().DisplayName())
                 .Append(" ").AppendReference(node.Name, node.Id)
                 .Append(" was modified using the admin command line")

@@ -11,6 +11,7 @@ using Octopus.Core.Configuration;
 using Octopus.Core.Model.Installation;
 using Octopus.Core.RelationalStorage;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Configuration;
+using CalvaDor.Extensibility.HostServices.Configuration;
 using CalvaDor.Orchestration.Targets.Common.BundledPackages;
 using Octopus.Shared;
 using Octopus.Shared.Configuration;

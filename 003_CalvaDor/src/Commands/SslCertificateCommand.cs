@@ -49,7 +49,7 @@ public class SslCertificateCommand : AbstractStandardCommand
         // This flag takes no value. If it is present, date validation is skipped; if it is absent,
         // the enum's default applies.
         Options.Add("skip-certificate-date-validation", "Skips the certificate date validation and only logs a warning message instead.",
-            _ => validationOption = CertificateValidation.Skip);
+            _ => validationOption = CertificateValidation.AllowInvalidDate);
     }
 
     protected override async Task Start(ICommandRuntime commandRuntime, CancellationToken cancellationToken)

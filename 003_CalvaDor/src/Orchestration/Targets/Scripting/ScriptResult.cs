@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using Octopus.Core.Orchestration.Targets.Scripting;
+using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 
