@@ -1,3 +1,5 @@
+using Octopus.Core.Model.Logging;
+
 namespace CalvaDor.Orchestration.Logging
 {
     public interface IServerLogService
@@ -5,7 +7,7 @@ namespace CalvaDor.Orchestration.Logging
         /// <summary>
         /// Returns the log file path for a root correlation id.
         /// </summary>
-        string GetFilePath(string rootCorrelationId);
+        string GetFilePath(RootCorrelationId rootCorrelationId);
         string LogsRoot { get; }
     }
 }

@@ -48,7 +48,7 @@ public class WorkerLeaserExecutor : IWorkerLeaserExecutor
     /// Returns at most one non-null value: a worker to use now, or arguments for leasing one. Both
     /// null means the step runs on the built-in worker.
     /// </summary>
-    public async Task<(ExecutionsWorker? Worker, LeaseWorkerArguments? LeaseWorkerArguments)> GetPackageWorker(string actionId,
+    public async Task<(ExecutionsWorker? worker, LeaseWorkerArguments? leaseWorkerArguments)> GetPackageWorker(string actionId,
         WorkerPoolId? workerPoolIdOrNull,
         List<PackageIdentity> packagesIdsToConsiderForAcquisition,
         ExecutionsDeploymentTarget target,

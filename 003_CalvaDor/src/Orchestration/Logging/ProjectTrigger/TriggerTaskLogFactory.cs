@@ -197,6 +197,18 @@ namespace CalvaDor.Orchestration.Logging.ProjectTrigger
 
                 return taskLog;
             }
+
+            public void Dispose()
+            {
+                // Blocks were added parent first, so they are finished in reverse: each trigger
+                // and project before the block that holds it.
+                for (var i = allTaskLogBlocks.Count - 1; i >= 0; i--)
+                {
+                    taskLogFactory.Finish(allTaskLogBlocks[i]);
+                }
+
+                allTaskLogBlocks = new List<ITaskLog>();
+            }
         }
     }
 }

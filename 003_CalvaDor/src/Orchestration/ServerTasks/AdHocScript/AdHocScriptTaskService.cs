@@ -110,7 +110,7 @@ namespace CalvaDor.Orchestration.ServerTasks.AdHocScript
         /// A step template id takes precedence over the ScriptBody and Syntax given directly in the
         /// arguments.
         /// </summary>
-        public async Task<(ScriptSyntax Syntax, string ScriptBody)> LoadScript(CancellationToken cancellationToken)
+        public async Task<(ScriptSyntax Syntax, string Body)> LoadScript(CancellationToken cancellationToken)
         {
             if (arguments.ActionTemplateId is not null)
                 return await LoadActionTemplate(cancellationToken);

@@ -58,7 +58,7 @@ namespace CalvaDor.Orchestration.ServerTasks.ExternalFeedTriggers
             this.processTemplateStepExpander = processTemplateStepExpander;
         }
 
-        public async Task<FeedTrigger[]> GetFeedTriggersWithEvaluatedPackageReferences(IReadOnlyCollection<ProjectTrigger.ProjectTrigger> projectTriggers,
+        public async Task<FeedTrigger[]> GetFeedTriggersWithEvaluatedPackageReferences(IReadOnlyCollection<ProjectTrigger> projectTriggers,
             ITriggerLogs triggerLogs,
             CancellationToken ct)
         {
@@ -264,7 +264,7 @@ namespace CalvaDor.Orchestration.ServerTasks.ExternalFeedTriggers
         /// </summary>
         private record FeedProjectTrigger(
             ProjectTriggerId ProjectTriggerId,
-            ProjectTrigger.ProjectTrigger ProjectTrigger,
+            ProjectTrigger ProjectTrigger,
             CreateReleaseAction Action, FeedFilter Filter) : IHaveProjectTriggerId;
     }
 }

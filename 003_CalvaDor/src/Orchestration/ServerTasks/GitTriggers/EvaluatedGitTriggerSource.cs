@@ -84,7 +84,7 @@ public class GitTriggerChangeEvaluator
         return evaluatedSources.ToArray();
     }
     
-    private async Task<bool> ShouldCreateReleaseFromGitChanges(GitTriggerSource source, GitRepositoryReference comparisonReference, Diagnostics.ILog taskLog, CancellationToken cancellationToken)
+    private async Task<bool> ShouldCreateReleaseFromGitChanges(GitTriggerSource source, GitRepositoryReference comparisonReference, Octopus.Diagnostics.ILog taskLog, CancellationToken cancellationToken)
     {
         using var activity = ActivitySources.Default.StartActivity($"{nameof(EvaluatedGitTriggerSource)}.{nameof(ShouldCreateReleaseFromGitChanges)}");
 

@@ -240,8 +240,8 @@ namespace CalvaDor.Orchestration.PipelineSelector.V2PipelineCompatibilityDetecto
 
 #pragma warning disable CS1573
         public async Task<(
-            ReferenceCollection DeployedToMachineIds,
-            ServerTaskId? FoundInServerTaskId)> DeployedToMachineIdsOfMostRecentSuccessfulSimilarTask(
+            ReferenceCollection machineIds,
+            ServerTaskId? serverTaskId)> DeployedToMachineIdsOfMostRecentSuccessfulSimilarTask(
                 ServerTask serverTask,
                 CancellationToken cancellationToken)
 #pragma warning restore CS1573
