@@ -103,7 +103,7 @@ public class FileBasedServerLog : IFileBasedServerLog
     {
         using var stream = OpenTaskLogAsFileStream(filePath);
         using var reader = new StreamReader(stream);
-        return ActivityLogEntriesToTreeNodesMapper.MapActivityLogEntriesToTreeNodes(logEncoder.DecodeAll(reader, IncompleteLogStrategy.ReadAttempt), correlationId, taskState, options);
+        return ActivityLogEntriesToTreeNodesMapper.MapActivityLogEntriesToTreeNodes(logEncoder.DecodeAll(reader, IncompleteLogStrategy.BreakOnIncompleteLine), correlationId, taskState, options);
     }
 
     /// <summary>
@@ -132,7 +132,7 @@ public class FileBasedServerLog : IFileBasedServerLog
 
         return ActivityLogEntriesToTreeNodesMapper.MapActivityLogEntriesToTreeNodes(
             readeresAsParallelIEnumerable
-                .Select(reader => logEncoder.DecodeAll(reader, IncompleteLogStrategy.ReadAttempt))
+                .Select(reader => logEncoder.DecodeAll(reader, IncompleteLogStrategy.BreakOnIncompleteLine))
                 .ToList()
                 .MergeAlreadySortedEnumerables(e => e.Item2.OccurredAt),
             correlationId,

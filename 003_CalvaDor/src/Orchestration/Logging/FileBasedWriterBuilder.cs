@@ -44,7 +44,7 @@ public class FileBasedWriterBuilder : IWriterBuilder
 
             // The circuit breaker is listed first so it processes each entry before the file
             // append.
-            return new ServerLogWriter(rootCorrelationId, new ILogEntryProcessor[] {earlyWarningCircuitBreaker, appendToLogFile}, logger);
+            return new ServerLogWriter(rootCorrelationId, new Core.Orchestration.Logging.Processing.ILogEntryProcessor[] {earlyWarningCircuitBreaker, appendToLogFile}, logger);
         }
         catch
         {

@@ -8,6 +8,8 @@ namespace CalvaDor.Orchestration.Logging
         /// Returns the log file path for a root correlation id.
         /// </summary>
         string GetFilePath(RootCorrelationId rootCorrelationId);
+        string GetServerLogPathForThisServerNode(RootCorrelationId rootCorrelationId);
+        string GetServerLogDirectoryForServerTask(RootCorrelationId rootCorrelationId);
         string LogsRoot { get; }
     }
 }

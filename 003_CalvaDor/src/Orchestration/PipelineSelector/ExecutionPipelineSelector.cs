@@ -47,7 +47,7 @@ public class ExecutionPipelineSelector(
         {
             if (hasProjectOptedIntoV2Pipeline.Value)
             {
-                logger.ForExecutionsPipelineSelectorOutcome(serverTask, isCompatible, ExecutionPipeline.V2).Information(
+                logger.ForExecutionsPipelineSelectorOutcome(serverTask, isCompatible, ExecutionPipeline.V2Resilient).Information(
                     "The {ServerTaskName} server task should be executed in the v2 pipeline because: The project has opted into the V2 pipeline.", serverTask.Name);
                 return true;
             }
@@ -91,7 +91,7 @@ public class ExecutionPipelineSelector(
 
                 // A null compatibility counts as incompatible here, so v2 needs a definite true
                 // from the detector.
-                var pipeline = isCompatible.GetValueOrDefault() ? ExecutionPipeline.V2 : ExecutionPipeline.V1;
+                var pipeline = isCompatible.GetValueOrDefault() ? ExecutionPipeline.V2Resilient : ExecutionPipeline.V1;
                 logger.ForExecutionsPipelineSelectorOutcome(serverTask, isCompatible, pipeline).Information(
                 "Process is {IsCompatible} with the V2 pipeline and the AutomaticPipelineSelectorFeatureToggle is enabled, so it should be run using the {ExecutionPipeline} pipeline.", isCompatible.GetValueOrDefault() ? "compatible" : "incompatible", isCompatible.GetValueOrDefault() ? "v2" : "v1");
                 return isCompatible.GetValueOrDefault();

@@ -53,7 +53,7 @@ namespace CalvaDor.Orchestration.Workers
 
         public WorkerPool Pool => myLeaser.Pool;
 
-        public async Task<(WorkerTaskLease Lease, Worker Worker)> TryLeaseWorker(string taskId, ILog taskLog, CancellationToken cancellationToken)
+        public async Task<(WorkerTaskLease lease, Worker worker)> TryLeaseWorker(string taskId, ILog taskLog, CancellationToken cancellationToken)
         {
             if (await WouldLeaseBuiltInWorker(cancellationToken))
             {

@@ -1,4 +1,10 @@
 using Octopus.Core.Infrastructure.UnitsOfWork;
+using Octopus.Core.Model.WorkerPools;
+using CalvaDor.MessageContracts.Features.WorkerPools;
+using CalvaDor.Orchestration.Workers.Dynamic;
+using CalvaDor.Orchestration.Workers.WorkerPools;
+using Octopus.Shared;
+using Octopus.Shared.Links;
 
 namespace CalvaDor.Orchestration.Workers;
 

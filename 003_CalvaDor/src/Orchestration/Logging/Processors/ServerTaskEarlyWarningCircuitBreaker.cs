@@ -15,7 +15,7 @@ namespace CalvaDor.Orchestration.Logging.Processors
     /// Sets HasWarningsOrErrors on the server task as soon as the first warning, error or fatal
     /// entry is seen, instead of waiting for the task to end.
     /// </summary>
-    public class ServerTaskEarlyWarningCircuitBreaker : ILogEntryProcessor
+    public class ServerTaskEarlyWarningCircuitBreaker : Core.Orchestration.Logging.Processing.ILogEntryProcessor
     {
         readonly RootCorrelationId rootCorrelationId;
         readonly IRawRelationalStore store;
@@ -54,7 +54,7 @@ namespace CalvaDor.Orchestration.Logging.Processors
             {
                 try
                 {
-                    using var tx = await store.BeginTransactionAsync("ServerTaskEarlyWarningCircuitBreaker");
+                    using var tx = await store.BeginTransactionAsync("ServerTaskEarlyWarningCircuitBreaker", CancellationToken.None);
 
                     // For server tasks, the root correlation id is in the form "servertasks-{taskId}" or "servertasks-{taskId}_{namespace}"
                     // when the task runs in a child process with a namespace suffix. Strip the suffix to get the actual task id and
