@@ -78,7 +78,7 @@ namespace CalvaDor.Orchestration.Logging.Processors
                             .Where(t => t.CorrelationId == correlationIdValue && !t.HasWarningsOrErrors)
                             .ExecuteUpdateAsync(pc => pc.SetProperty(st => st.HasWarningsOrErrors, true));
                     }
-                    await tx.CommitAsync();
+                    await tx.CommitAsync(CancellationToken.None);
                 }
                 catch (Exception ex)
                 {
