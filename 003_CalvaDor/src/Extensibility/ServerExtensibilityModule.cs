@@ -14,26 +14,16 @@ using Octopus.Core.Security;
 using CalvaDor.Extensibility.Authentication.HostServices;
 using CalvaDor.Extensibility.Authentication.Ldap;
 using CalvaDor.Extensibility.Authentication.UsernamePassword;
-using CalvaDor.Extensibility.BackgroundTasks.Api;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Configuration;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Mappings;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api.Actions;
-using CalvaDor.Extensibility.Extensions.Mappings;
 using CalvaDor.Extensibility.HostServices.Web;
 using CalvaDor.Extensibility.ITSM.Core;
 using CalvaDor.Extensibility.ServiceNowIntegration;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
-using CalvaDor.MessageContracts.Features.AuditLogs;
-using CalvaDor.MessageContracts.Features.Communications;
-using CalvaDor.MessageContracts.Features.Communications.Response;
-using CalvaDor.MessageContracts.Features.CommunicationStyles;
-using CalvaDor.MessageContracts.Features.LifecycleProgression.ExecutionEnvironments;
-using CalvaDor.MessageContracts.Features.TaskQueue;
 using CalvaDor.MessageContracts.Features.Users;
 using CalvaDor.MessageContracts.Grpc;
-using CalvaDor.MessageContracts.Logging;
 using OctoVisibilityAttribute = CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api.OctoVisibilityAttribute;
 
 namespace CalvaDor.Extensibility
