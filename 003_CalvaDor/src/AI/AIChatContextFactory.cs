@@ -3,7 +3,6 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Features.Projects.MessageContracts;
 using Octopus.Core.Features.RunbookProcesses.MessageContracts;
 using Octopus.Core.Model.Projects;
-using Octopus.Core.Model.Projects.DeploymentProcesses;
 using Octopus.Core.Persistence;
 using Octopus.Git;
 using CalvaDor.Extensibility.Mediator;

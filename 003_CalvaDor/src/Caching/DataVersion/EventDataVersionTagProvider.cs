@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Octopus.Core.Features.System.Spaces;
 using Octopus.Core.Model.Events;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Spaces;

@@ -3,7 +3,6 @@ using System.Collections.Concurrent;
 using System.Collections.Immutable;
 using System.Reflection;
 using CalvaDor.MessageContracts.Attributes;
-using CalvaDor.Web.Api.Helpers;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 
 namespace CalvaDor.Web.Infrastructure.Binders
