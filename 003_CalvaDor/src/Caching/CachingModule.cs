@@ -1,5 +1,6 @@
 using System;
 using Autofac;
+using Autofac.Features.AttributeFilters;
 using Microsoft.Extensions.Caching.SqlServer;
 using Octopus.Core.RelationalStorage;
 using CalvaDor.Caching.DataVersion;

@@ -60,7 +60,7 @@ public class PollingEndpointDistributor(
         if (!string.IsNullOrWhiteSpace(configuration.WebSocketPrefix))
         {
             halibut.ListenWebSocket(configuration.WebSocketPrefix);
-            serverRuntimeNetworkInformation.SetListeningHalibutWebSocketPrefixes(configuration.WebSocketPrefix);
+            serverRuntimeNetworkInformation.SetListeningHalibutWebSocketPrefixes(new[] { configuration.WebSocketPrefix });
         }
 
         // The callback is hooked up before Reconfigure. Clients that are unknown to the trust list

@@ -72,7 +72,7 @@ namespace CalvaDor.Caching.DataVersion
             // Bytes are hashed through a stream into a NullStream, so only the digest is kept and
             // no buffer grows.
             using var crypto = SHA256.Create();
-            using var nStream = new NullStream();
+            using var nStream = Stream.Null;
             using var hashStream = new CryptoStream(nStream, crypto, CryptoStreamMode.Write);
 
             // Move to the first record of the results

@@ -151,7 +151,7 @@ public class CommunicationLogFactory : ICommunicationLogFactory
         // Logs with no timestamp sort last, and only the newest MaxLogEventsStored survive across
         // all nodes combined, not per node.
         var mergedLogs = allLogs
-            .OrderByDescending(log => log.OccurredAt ?? DateTimeOffset.MinValue)
+            .OrderByDescending(log => log.OccurredAt)
             .Take(InMemoryConnectionLogLimits.MaxLogEventsStored)
             .ToList();
 

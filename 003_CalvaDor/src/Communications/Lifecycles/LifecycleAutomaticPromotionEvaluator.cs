@@ -56,7 +56,7 @@ namespace CalvaDor.Communications.Lifecycles
                     if (mostRecent)
                         return true;
 
-                    var anySuccessfulAndUnsuccessful = a.mostRecent.TaskState is ServerTaskState.Cancelled or ServerTaskState.Failed or ServerTaskState.TimedOut &&
+                    var anySuccessfulAndUnsuccessful = a.mostRecent.TaskState is ServerTaskState.Canceled or ServerTaskState.Failed or ServerTaskState.TimedOut &&
                                                        a.g.Any(d => d.TaskState == ServerTaskState.Success);
 
                     return anySuccessfulAndUnsuccessful;

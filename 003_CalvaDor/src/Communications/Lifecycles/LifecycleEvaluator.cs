@@ -417,7 +417,7 @@ public class LifecycleEvaluator : ILifecycleEvaluator
     {
         var possibleTenants = new List<Tenant?>();
 
-        if (project.CanPerformTenantedDeployments)
+        if (project.CanPerformTenantedDeployments())
         {
             var projectId = project.Id.ToProjectId();
             // The tenants come from the full table cache for the project. The channel filter runs
@@ -427,7 +427,7 @@ public class LifecycleEvaluator : ILifecycleEvaluator
             possibleTenants.AddRange(results);
         }
 
-        if (project.CanPerformUntenantedDeployments)
+        if (project.CanPerformUntenantedDeployments())
         {
             // The untenanted entry is added only when the channel has no tenant tags. A channel
             // restricted by tags therefore never auto-deploys without a tenant.

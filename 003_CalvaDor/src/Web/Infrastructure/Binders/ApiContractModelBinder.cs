@@ -89,7 +89,7 @@ namespace CalvaDor.Web.Infrastructure.Binders
 
                 var createdType = typeBuilder.CreateType();
                 if (createdType == null)
-                    ShouldNeverHappen.ThisShouldNeverHappen
+                    Octopus.Core.ShouldNeverHappen.ThisShouldNeverHappen
                         .Since("2022-11-22")
                         .But("the container was unable to be deserialized");
 
@@ -433,7 +433,7 @@ namespace CalvaDor.Web.Infrastructure.Binders
 
         object ConvertUsingAmazingConverter(Type targetType, object value)
         {
-            var convertedValue = value.Convert(targetType);
+            var convertedValue = AmazingConverter.Convert(value, targetType);
 
             //Unable to convert it though...
             if (convertedValue == null || !convertedValue.GetType().IsAssignableTo(targetType))
@@ -541,7 +541,7 @@ namespace CalvaDor.Web.Infrastructure.Binders
 
             // Each element is converted on its own; the cast in ConvertToTypedArray throws if any
             // conversion did not yield the element type, for example "abc" for an int list.
-            var valuesAsType = incomingValues.Select(x => x.Convert(elementType)).ToArray();
+            var valuesAsType = incomingValues.Select(x => AmazingConverter.Convert(x, elementType)).ToArray();
 
             return typedConvertMethod.Invoke(null, new object[] {valuesAsType})!;
         }
