@@ -61,7 +61,7 @@ public class AIChatContextFactory : IAIChatContextFactory
         };
 
         // Load project info from serverTask.ProjectId
-        if (serverTask.ProjectId.IsNotNull())
+        if (serverTask.ProjectId is not null)
         {
             // Set before the project lookup, so the id is present even if that request throws.
             projectContext.ProjectId = serverTask.ProjectId;

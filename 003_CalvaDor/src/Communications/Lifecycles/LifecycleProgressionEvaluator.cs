@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Octopus.CoreUtilities.Extensions;
+using Octopus.Core.Extensions;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Lifecycles;
 using Octopus.Core.Model.Lifecycles.Retention;
