@@ -35,9 +35,9 @@ namespace CalvaDor.Caching.Logo
             // filter's constructor exactly, because Activator matches by position.
             return (IFilterMetadata)Activator.CreateInstance(typeof(LogoCacheResourceFilter<>).MakeGenericType(ResourceType),
                 Permissions,
-                serviceProvider.GetRequiredService<Lazy<Core.RelationalStorage.IOctopusRelationalStore>>(),
-                serviceProvider.GetRequiredService<Core.Model.Artifacts.IAttachmentStore>(),
-                serviceProvider.GetRequiredService<Time.IClock>());
+                serviceProvider.GetRequiredService<Lazy<Octopus.Core.RelationalStorage.IOctopusRelationalStore>>(),
+                serviceProvider.GetRequiredService<Octopus.Core.Model.Artifacts.IAttachmentStore>(),
+                serviceProvider.GetRequiredService<Octopus.Time.IClock>());
         }
     }
 }

@@ -62,7 +62,7 @@ namespace CalvaDor.Caching.Logo
         private async Task<string> GetEtag(string resourceId, CancellationToken cancellationToken)
         {
             using var activity = ActivitySources.Default.StartActivity(nameof(LogoCacheResourceFilter<T>) + "." + nameof(GetEtag));
-            using var transaction = await store.Value.BeginTransactionAsync(nameof(LogoCacheResourceFilter<T>) + "." + nameof(GetEtag));
+            using var transaction = await store.Value.BeginTransactionAsync(nameof(LogoCacheResourceFilter<T>) + "." + nameof(GetEtag), cancellationToken);
             IOctopusQueryExecutor octopusQueryExecutor;
             // AllPermissions loads the resource regardless of the caller's permissions. Otherwise
             // the load runs as the current user.
