@@ -3,7 +3,6 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Features.Projects.MessageContracts;
 using Octopus.Core.Features.RunbookProcesses.MessageContracts;
 using Octopus.Core.Model.Projects;
-using Octopus.Core.Model.Projects.DeploymentProcesses;
 using Octopus.Core.Persistence;
 using Octopus.Git;
 using CalvaDor.Extensibility.Mediator;
@@ -62,7 +61,7 @@ public class AIChatContextFactory : IAIChatContextFactory
         };
 
         // Load project info from serverTask.ProjectId
-        if (serverTask.ProjectId.IsNotNull())
+        if (serverTask.ProjectId is not null)
         {
             // Set before the project lookup, so the id is present even if that request throws.
             projectContext.ProjectId = serverTask.ProjectId;
