@@ -6,7 +6,6 @@ using Octopus.Core.Model.Accounts;
 using Octopus.Core.Model.Feeds;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Projects.ProjectTrigger.ScheduledTriggerFilters;
-using Octopus.Core.Model.DeploymentFreezes.RecurringSchedules;
 using Octopus.Core.Model.DeploymentFreezes;
 using Octopus.Core.Resources;
 using Octopus.Core.RelationalStorage;

@@ -12,7 +12,7 @@ public class TestAccountModule : Module
         // Every non-abstract scanned type implementing IVerifyAccount is registered, so a new
         // verifier needs no registration line here.
         builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes
-                .Where(t => t.IsAssignableTo<IVerifyAccount>())
+                .Where(t => t.IsAssignableTo<IVerifyAccount>()).ToArray()
             )
             .As<IVerifyAccount>()
             .InstancePerDependency();

@@ -16,7 +16,7 @@ namespace Octopus.Core.Features.DataMigrations
             // interface, exposed as each closed form, so adding a migration class needs no change
             // here.
             builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypesInThisRepository
-                    .Where(t => t.Assembly == typeof(DataMigrationsModule).Assembly && t.GetInterfaces().Any(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(ILongRunningDataMigration<>))))
+                    .Where(t => t.Assembly == typeof(DataMigrationsModule).Assembly && t.GetInterfaces().Any(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(ILongRunningDataMigration<>))).ToArray())
                 .AsClosedTypesOf(typeof(ILongRunningDataMigration<>))
                 .AsImplementedInterfaces();
 

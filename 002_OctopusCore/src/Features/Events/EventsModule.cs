@@ -12,7 +12,7 @@ namespace Octopus.Core.Features.Events
             // that scope.
             builder.RegisterType<EventsQuery>().As<IEventsQuery>().InstancePerLifetimeScope();
 
-            builder.RegisterType<EventRetention.EventRetention>()
+            builder.RegisterType<Octopus.Core.EventRetention.EventRetention>()
                 .As<IEventRetention>()
                 .InstancePerLifetimeScope();
             builder.RegisterType<EventRetentionStore>()

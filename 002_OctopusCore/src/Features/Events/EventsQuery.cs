@@ -95,7 +95,7 @@ namespace Octopus.Core.Features.Events
             {
                 // This is equivalent to erKeys.Any(er => er.RelatedDocumentId == regardingId)
                 var relatedDocumentQuery = RelationalQueryFactory()
-                    .Where(ExpressionUtil.ParameterisedContains(regardingAnyIds, er => er.RelatedDocumentId))
+                    .Where(ExpressionUtil.ParameterisedContains(regardingAnyIds, (EventRelatedDocument er) => er.RelatedDocumentId))
                     .Select(er => er.EventId);
                 qr = qr.Where(e => relatedDocumentQuery.Contains(e.Id));
             }
@@ -115,7 +115,7 @@ namespace Octopus.Core.Features.Events
             if (userIds.Any())
             {
                 var relatedDocumentQuery = RelationalQueryFactory()
-                    .Where(ExpressionUtil.ParameterisedContains(userIds, er => er.RelatedDocumentId))
+                    .Where(ExpressionUtil.ParameterisedContains(userIds, (EventRelatedDocument er) => er.RelatedDocumentId))
                     .Select(er => er.EventId);
 
                 // Keep the event query and related document query separate, note the or condition for Event.UserId
@@ -125,14 +125,14 @@ namespace Octopus.Core.Features.Events
                 // related-document link to that user. The subquery is kept separate so it runs as
                 // one database operation rather than once per result.
                 qr = qr.Where(ExpressionUtil
-                    .ParameterisedContains(users, e => e.UserId)
+                    .ParameterisedContains(users, (Event e) => e.UserId)
                     .CombineWithOr(e => relatedDocumentQuery.Contains(e.Id)));
             }
 
             if (projects.Any())
             {
                 var relatedDocumentQuery = RelationalQueryFactory()
-                    .Where(ExpressionUtil.ParameterisedContains(projects, er => er.RelatedDocumentId))
+                    .Where(ExpressionUtil.ParameterisedContains(projects, (EventRelatedDocument er) => er.RelatedDocumentId))
                     .Select(er => er.EventId);
                 qr = qr.Where(e => relatedDocumentQuery.Contains(e.Id));
             }
@@ -144,7 +144,7 @@ namespace Octopus.Core.Features.Events
                 // project lookup runs here, in memory, before the event query is built.
                 var projectIds = projectDocumentStore.ForProjectGroups(projectGroupIds).Select(x => x.Id).AsEnumerable().Concat(projectGroupIds).ToList();
                 var relatedDocumentQuery = RelationalQueryFactory()
-                    .Where(ExpressionUtil.ParameterisedContains(projectIds, er => er.RelatedDocumentId))
+                    .Where(ExpressionUtil.ParameterisedContains(projectIds, (EventRelatedDocument er) => er.RelatedDocumentId))
                     .Select(er => er.EventId);
                 qr = qr.Where(e => relatedDocumentQuery.Contains(e.Id));
             }
@@ -152,7 +152,7 @@ namespace Octopus.Core.Features.Events
             if (environments.Any())
             {
                 var relatedDocumentQuery = RelationalQueryFactory()
-                    .Where(ExpressionUtil.ParameterisedContains(environments, er => er.RelatedDocumentId))
+                    .Where(ExpressionUtil.ParameterisedContains(environments, (EventRelatedDocument er) => er.RelatedDocumentId))
                     .Select(er => er.EventId);
                 qr = qr.Where(e => relatedDocumentQuery.Contains(e.Id));
             }
@@ -170,13 +170,13 @@ namespace Octopus.Core.Features.Events
                 .Distinct()
                 .ToList();
 
-                qr = qr.Where(ExpressionUtil.ParameterisedContains(categories, e => e.Category));
+                qr = qr.Where(ExpressionUtil.ParameterisedContains(categories, (Event e) => e.Category));
             }
 
             if (eventCategories.Any())
             {
                 var categories = eventCategories.Select(s => s.ToEnum<EventCategory>()).ToList();
-                qr = qr.Where(ExpressionUtil.ParameterisedContains(categories, e => e.Category));
+                qr = qr.Where(ExpressionUtil.ParameterisedContains(categories, (Event e) => e.Category));
             }
 
             if (tags.Any())
@@ -207,7 +207,7 @@ namespace Octopus.Core.Features.Events
             {
                 var tenantIds = tenants.Select(t => t.Value).ToList();
                 var relatedDocumentQuery = RelationalQueryFactory()
-                    .Where(ExpressionUtil.ParameterisedContains(tenantIds, er => er.RelatedDocumentId))
+                    .Where(ExpressionUtil.ParameterisedContains(tenantIds, (EventRelatedDocument er) => er.RelatedDocumentId))
                     .Select(er => er.EventId);
                 qr = qr.Where(e => relatedDocumentQuery.Contains(e.Id));
             }
@@ -215,7 +215,7 @@ namespace Octopus.Core.Features.Events
             if (documentTypes.Any())
             {
                 var relatedDocumentQuery = RelationalQueryFactory()
-                    .Where(ExpressionUtil.ParameterisedContains(documentTypes, er => er.RelatedDocumentIdPrefix))
+                    .Where(ExpressionUtil.ParameterisedContains(documentTypes, (EventRelatedDocument er) => er.RelatedDocumentIdPrefix))
                     .Select(er => er.EventId);
                 qr = qr.Where(e => relatedDocumentQuery.Contains(e.Id));
             }
@@ -360,7 +360,7 @@ namespace Octopus.Core.Features.Events
                     eventGroups,
                     eventCategories,
                     tags,
-                    tenants,
+                    tenants.Select(t => new CalvaDor.MessageContracts.Features.Tenants.TenantId(t)).ToList(),
                     documentTypes,
                     fromAutoId,
                     toAutoId,
@@ -400,7 +400,7 @@ namespace Octopus.Core.Features.Events
             // Reads unscoped across all events to find the distinct user agents. Built-in agents
             // and web client agents are excluded here because they are added as fixed entries
             // below.
-            var userAgents = await queryExecutor
+            var userAgents = await QueryableExtensionMethods.ToListAsync(queryExecutor
                 .WithoutScoping("we need to look across all events in the system to determine the unique user agents")
                 .Query<Event>()
                 .Where(e =>
@@ -409,8 +409,7 @@ namespace Octopus.Core.Features.Events
                     e.UserAgent != SystemAutomationContext.UserAgent &&
                     !e.UserAgent.StartsWith("OctopusClient-js"))
                 .Select(e => e.UserAgent)
-                .Distinct()
-                .ToListAsync(cancellationToken);
+                .Distinct(), cancellationToken);
 
             var apiClientToolUserAgents = new Dictionary<string, EventAgentResource>();
 

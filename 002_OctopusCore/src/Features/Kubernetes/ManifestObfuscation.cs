@@ -57,8 +57,8 @@ public static class ManifestObfuscation
     /// </summary>
     public static void RedactLastApplied(YamlMappingNode rootNode)
     {
-        var metadataNode = rootNode.TryGetChildNodeIfExists<YamlMappingNode>("metadata");
-        var annotationsNode = metadataNode?.TryGetChildNodeIfExists<YamlMappingNode>("annotations");
+        var metadataNode = rootNode.GetChildNodeIfExists<YamlMappingNode>("metadata");
+        var annotationsNode = metadataNode?.GetChildNodeIfExists<YamlMappingNode>("annotations");
         var lastAppliedConfigurationNode =
             annotationsNode?.Children.Keys.FirstOrDefault(k => k is YamlScalarNode scalarNode && scalarNode.Value == "kubectl.kubernetes.io/last-applied-configuration");
 

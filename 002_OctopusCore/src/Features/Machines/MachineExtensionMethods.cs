@@ -162,7 +162,7 @@ namespace Octopus.Core.Features.Machines
         /// Order matters: disabled wins over everything, so a disabled in-process machine is
         /// Unknown, and in-process machines are Healthy whatever their stored health.
         /// </summary>
-        public static MachineModelHealthStatus GetMachineHealthStatusSummary(Machine machine)
+        public static MachineModelHealthStatus GetMachineHealthStatusSummary(this Machine machine)
         {
             if (machine.IsDisabled)
                 return MachineModelHealthStatus.Unknown;

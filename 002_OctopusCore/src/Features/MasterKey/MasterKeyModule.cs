@@ -17,7 +17,7 @@ namespace Octopus.Core.Features.MasterKey
             base.Load(builder);
             // Without this exclusion ScrubPiiAction would also be resolved as an IMasterKeyAction
             // and run with every other action.
-            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.IsAssignableTo<IMasterKeyAction>() && t != typeof(ScrubPiiAction)))
+            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.IsAssignableTo<IMasterKeyAction>() && t != typeof(ScrubPiiAction)).ToArray())
                 .As<IMasterKeyAction>()
                 .InstancePerDependency();
 

@@ -32,17 +32,17 @@ namespace Octopus.Core.Features.ScheduledJobs
 
             // Jobs are found by scanning and built fresh on each resolve. The ConcreteType
             // metadata lets a job be picked by type without constructing it.
-            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.IsAssignableTo<IEveryNodeJob>()))
+            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.IsAssignableTo<IEveryNodeJob>()).ToArray())
                 .As<IEveryNodeJob>().AsSelf().InstancePerDependency()
                 .WithMetadata("ConcreteType", type => type);
 
-            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.IsAssignableTo<IOnePerClusterJob>()))
+            builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes.Where(t => t.IsAssignableTo<IOnePerClusterJob>()).ToArray())
                 .As<IOnePerClusterJob>().AsSelf().InstancePerDependency()
                 .WithMetadata("ConcreteType", type => type);
 
             builder.RegisterType<ServerTaskCleaner>().As<IServerTaskCleaner>();
 
-            builder.RegisterType<DataService>().As<IDataService>();
+            builder.RegisterType<Jobs.CheckForOctopusUpgradesJob.DataService>().As<Jobs.CheckForOctopusUpgradesJob.IDataService>();
         }
     }
 }

@@ -13,7 +13,6 @@ using Octopus.Core.Persistence;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Tenants;
-using CalvaDor.MessageContracts.Features.VariableScopeValues;
 using Octopus.Shared.Util;
 
 namespace Octopus.Core.Features.Projects.Bff;
