@@ -26,6 +26,16 @@ namespace Octopus.Core.Features.Machines
                 : queryable;
 
         /// <summary>
+        /// An empty or null id list leaves the query unchanged.
+        /// </summary>
+        public static IQueryable<TMachine> WhereHaveMachineIds<TMachine>(
+            this IQueryable<TMachine> query,
+            string[] machineIds) where TMachine : Machine =>
+            machineIds != null && machineIds.Length > 0
+                ? query.Where(x => machineIds.Contains(x.Id))
+                : query;
+
+        /// <summary>
         /// Compares against the policy id's Value rather than the typed id, so the stored
         /// MachinePolicyId is matched as its underlying value.
         /// </summary>

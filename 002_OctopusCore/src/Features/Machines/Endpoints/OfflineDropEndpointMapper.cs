@@ -7,6 +7,7 @@ using Octopus.Core.Resources.Endpoints;
 using CalvaDor.Extensibility.HostServices.Mapping;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
 using CalvaDor.MessageContracts.Features.Machines;
+using Octopus.Data.Model;
 
 namespace Octopus.Core.Features.Machines.Endpoints
 {

@@ -14,6 +14,7 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Persistence.Database;
+using Octopus.Core.Persistence.Database.EntityFramework;
 using Octopus.Data.Model;
 using CalvaDor.Extensibility.MasterKey;
 using Serilog;

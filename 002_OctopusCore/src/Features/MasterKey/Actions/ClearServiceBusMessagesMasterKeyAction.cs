@@ -1,3 +1,4 @@
+using Octopus.Core.Persistence.Database;
 using Octopus.Core.RelationalStorage;
 using CalvaDor.Extensibility.MasterKey;
 using Serilog;

@@ -10,6 +10,15 @@ public class IdentityProviderName : CaseInsensitiveStringTinyType
     public static string OktaProviderName = "Okta";
 
     public string Key { get; }
+
+    /// <summary>
+    /// Built from the provider key in the route ("entraid" or "okta"); the value is the provider's
+    /// display name that identities are stored under.
+    /// </summary>
+    public IdentityProviderName(string identityProvider) : base(GetIdentityProviderName(identityProvider))
+    {
+        Key = identityProvider;
+    }
     
     /// <summary>
     /// Matching ignores case, so "Okta" and "OKTA" both map; any other value throws
