@@ -34,7 +34,7 @@ public class IsMultiTenancyEnabledProvider : IIsMultiTenancyEnabledProvider
 
     private static async Task<bool> GetValue(IUnitOfWorkExecutor unitOfWorkExecutor, CancellationToken cancellationToken)
     {
-        return await unitOfWorkExecutor.Execute(async (queryExecutor, ct) =>
+        return await unitOfWorkExecutor.Execute<IOctopusQueryExecutor, bool>(async (queryExecutor, ct) =>
         {
             // Queries as a user with all permissions so the answer does not depend on the caller's
             // visibility.

@@ -134,7 +134,7 @@ namespace Octopus.Core.Features.Tenants
             foreach (var projectVariables in state.DesiredState.ProjectVariables.Values)
             {
                 var projectId = projectVariables.ProjectId;
-                var project = state.ConnectedProjects.FirstOrDefault(p => p.Id == projectId);
+                var project = state.ConnectedProjects.FirstOrDefault(p => p.Id == projectId.Value);
 
                 // Posted values for a project that is not connected to the tenant are ignored.
                 if (project is null) continue;

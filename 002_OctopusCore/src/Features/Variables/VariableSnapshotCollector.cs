@@ -37,7 +37,7 @@ public class VariableSnapshotCollector : IVariableSnapshotCollector
         {
             var libraryVariableSetIds = runbookSnapshot.LibraryVariableSetSnapshots.Select(l => new VariableSetDatabaseId(l.VariableSetSnapshotId)).ToList();
             // One batched read for all library sets instead of a read per id.
-            var libraryVariableSets = await variableSetStore.GetAsync(libraryVariableSetIds, cancellationToken);
+            var libraryVariableSets = await variableSetStore.GetManyAsync<VariableSet, VariableSetIdentifier>(libraryVariableSetIds, cancellationToken);
 
             result.AddRange(libraryVariableSets);
         }

@@ -1,4 +1,5 @@
 using System.Threading.Tasks;
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.Tenants.Bff.MessageContracts;
 using Octopus.Core.Features.Tenants.Variables;
 using Octopus.Core.Model.Environments;

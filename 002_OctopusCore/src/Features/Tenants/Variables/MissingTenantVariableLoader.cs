@@ -14,6 +14,7 @@ using Octopus.CoreUtilities;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Data.Model;
 using CalvaDor.MessageContracts;
+using CalvaDor.MessageContracts.Extensions;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Tenants;
