@@ -42,7 +42,7 @@ namespace Octopus.Core.Features.Feeds.Mapping
                 HelmFeed helmFeed => HelmFeedExtensionMethods.ToHelmFeedResource(helmFeed),
                 OciRegistryFeed ociRegistryFeed => OciRegistryFeedExtensionMethods.ToOciRegistryFeedResource(ociRegistryFeed),
                 OctopusProjectFeed octopusProjectFeed => OctopusProjectFeedExtensionMethods.ToOctopusProjectFeedResource(octopusProjectFeed),
-                BuiltInFeed builtInFeed => BuiltInFeedExtensionMethods.ToBuiltInFeedResource(builtInFeed),
+                Octopus.Core.Model.Feeds.BuiltInFeed builtInFeed => BuiltInFeedExtensionMethods.ToBuiltInFeedResource(builtInFeed),
                 MavenFeed mavenFeed => MavenFeedExtensionMethods.ToMavenFeedResource(mavenFeed),
                 NpmFeed npmFeed => NpmFeedExtensionMethods.ToNpmFeedResource(npmFeed),
                 NuGetFeed nuGetFeed => NuGetFeedExtensionMethods.ToNuGetFeedResource(nuGetFeed),

@@ -81,7 +81,7 @@ namespace Octopus.Core.Features.Feeds.ModifyFeed
                 case AwsElasticContainerRegistryFeedResource ecrFeedSource when target is AwsElasticContainerRegistryFeed ecrFeedTarget:
                     await MapAwsElasticContainerRegistryFeed(ecrFeedSource, ecrFeedTarget, cancellationToken);
                     break;
-                case BuiltInFeedResource builtInFeedSource when target is BuiltInFeed builtInFeedTarget:
+                case BuiltInFeedResource builtInFeedSource when target is Octopus.Core.Model.Feeds.BuiltInFeed builtInFeedTarget:
                     await MapBuiltInFeed(builtInFeedSource, builtInFeedTarget, cancellationToken);
                     break;
                 case AzureContainerRegistryFeedResource acrFeedSource when target is AzureContainerRegistryFeed acrFeedTarget:
@@ -382,6 +382,6 @@ namespace Octopus.Core.Features.Feeds.ModifyFeed
         /// ChangeSpaceId where they have one, so the scope uses the space that was just set.
         /// </summary>
         async Task<string> GetSlug(FeedResource source, Feed target, CancellationToken cancellationToken) =>
-            source.Slug ?? await SlugProvider.GetExistingOrNewSlug(target, SlugScoping.ForSpace(target.SpaceId), cancellationToken);
+            source.Slug ?? await SlugProvider.GetExistingOrNewSlug(target, SlugScoping.ForSpace<Feed>(target.SpaceId), cancellationToken);
     }
 }
