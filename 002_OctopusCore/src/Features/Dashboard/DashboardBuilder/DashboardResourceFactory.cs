@@ -22,6 +22,8 @@ using Octopus.CoreUtilities.Extensions;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
+using CalvaDor.MessageContracts.Features.Projects.Channels;
+using CalvaDor.MessageContracts.Features.Projects.Releases;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.TagSets;
