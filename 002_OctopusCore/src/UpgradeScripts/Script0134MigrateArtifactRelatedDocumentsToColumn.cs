@@ -8,6 +8,7 @@ using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Persistence;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Extensions;
+using Octopus.Core.Extensions;
 
 namespace Octopus.Core.UpgradeScripts;
 

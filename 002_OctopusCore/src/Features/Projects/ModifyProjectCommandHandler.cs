@@ -29,6 +29,7 @@ using Octopus.Core.Persistence.Slugs;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Extensions;
+using Octopus.Core.Extensions;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Releases;
 using CalvaDor.MessageContracts.Git;

@@ -6,6 +6,7 @@ using Octopus.Core.RelationalStorage;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Extensions;
+using Octopus.Core.Extensions;
 using Octopus.Shared.Util;
 
 namespace Octopus.Core.Model.Machines

@@ -9,6 +9,7 @@ using Octopus.Core.Initialization;
 using Octopus.Shared.Util;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Extensions;
+using Octopus.Core.Extensions;
 
 namespace Octopus.Core.UpgradeScripts.Helpers;
 

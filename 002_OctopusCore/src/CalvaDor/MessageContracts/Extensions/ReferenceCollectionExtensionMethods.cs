@@ -5,11 +5,6 @@ namespace CalvaDor.MessageContracts.Extensions;
 
 public static class ReferenceCollectionExtensionMethods
 {
-    public static ReferenceCollection ToReferenceCollection(this IEnumerable<string> values)
-    {
-        return new ReferenceCollection(values);
-    }
-
     public static ReferenceCollection<T> ToReferenceCollection<T>(this IEnumerable<T> values) where T : notnull
     {
         return new ReferenceCollection<T>(values);

@@ -12,6 +12,7 @@ using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Extensions;
+using Octopus.Core.Extensions;
 
 namespace Octopus.Core.Features.Projects.Bff;
 

@@ -13,6 +13,7 @@ using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.MessageContracts.Features.Users;
 using CalvaDor.MessageContracts.Extensions;
+using Octopus.Core.Extensions;
 
 namespace Octopus.Core.Features.Projects.Bff
 {

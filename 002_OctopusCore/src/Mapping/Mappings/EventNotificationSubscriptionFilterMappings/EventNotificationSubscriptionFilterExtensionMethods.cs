@@ -1,6 +1,7 @@
 using Octopus.Core.Model.Subscriptions;
 using Octopus.Core.Resources;
 using CalvaDor.MessageContracts.Extensions;
+using Octopus.Core.Extensions;
 
 namespace Octopus.Core.Mapping.Mappings.EventNotificationSubscriptionFilterMappings;
 

@@ -3,6 +3,7 @@ using Octopus.Core.Mapping.Mappings.EventNotificationSubscriptionFilterMappings;
 using Octopus.Core.Model.Subscriptions;
 using Octopus.Core.Resources;
 using CalvaDor.MessageContracts.Extensions;
+using Octopus.Core.Extensions;
 using EmailPriority = Octopus.Core.Resources.EmailPriority;
 
 namespace Octopus.Core.Mapping.Mappings.EventNotificationSubscriptionMappings;

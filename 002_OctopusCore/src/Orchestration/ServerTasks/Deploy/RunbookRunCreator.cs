@@ -18,6 +18,7 @@ using Octopus.Core.Model.Projects.DebugMode;
 using Octopus.Core.Model.Users;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Extensions;
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.Projects.Releases;
 using Octopus.Core.Features.Projects.Releases.Deployments;
 using Octopus.Core.Model.Environments;

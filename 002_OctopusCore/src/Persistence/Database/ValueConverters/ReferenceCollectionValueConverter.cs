@@ -4,6 +4,7 @@ using System.Linq;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Extensions;
+using Octopus.Core.Extensions;
 using Octopus.TinyTypes;
 
 namespace Octopus.Core.Persistence.Database.ValueConverters;

@@ -4,6 +4,7 @@ using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.Accounts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 using CalvaDor.MessageContracts.Extensions;
+using Octopus.Core.Extensions;
 using Octopus.Variables;
 
 namespace CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;

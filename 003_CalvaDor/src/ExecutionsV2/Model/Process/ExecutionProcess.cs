@@ -3,6 +3,7 @@ using Octopus.Data.Model.Cloning;
 using Octopus.Data.Model.Equatable;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Extensions;
+using Octopus.Core.Extensions;
 using CalvaDor.MessageContracts.Features.Projects;
 
 namespace CalvaDor.ExecutionsV2.Model.Process;

@@ -25,6 +25,7 @@ using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DebugMode
 using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.MessageContracts.Features.Users;
 using CalvaDor.MessageContracts.Extensions;
+using Octopus.Core.Extensions;
 using CalvaDor.Orchestration.ServerTasks;
 using Octopus.Shared;
 using Octopus.Shared.Util;
