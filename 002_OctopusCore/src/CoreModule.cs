@@ -126,7 +126,7 @@ namespace Octopus.Core
             builder.RegisterModule<Features.MasterKey.MasterKeyModule>();
             builder.RegisterModule<LegacySystemLogModule>();
             builder.RegisterModule<OctopusFileSystemModule>();
-            builder.RegisterModule<RawSqlQueryExecutorModule>();
+            builder.RegisterModule<Persistence.Database.RawSqlQueryExecutorModule>();
             builder.RegisterModule<WebClientModule>();
             builder.RegisterModule<CertificatesModule>();
             builder.RegisterModule<SpacesModule>();

@@ -159,6 +159,17 @@ public static class AutofacExtensionMethods
     }
 
     /// <summary>
+    /// Registers each of the given types (as Autofac's params overload does), so a filtered scan
+    /// result can be passed without turning it into an array first.
+    /// </summary>
+    public static IRegistrationBuilder<object, ScanningActivatorData, DynamicRegistrationStyle> RegisterTypes(
+        this ContainerBuilder builder,
+        IEnumerable<Type> types)
+    {
+        return builder.RegisterTypes(types.ToArray());
+    }
+
+    /// <summary>
     /// Records the runtime type of source, not the declared type.
     /// </summary>
     public static ContainerBuilder RegisterProvenance(

@@ -22,7 +22,7 @@ using CalvaDor.Extensibility.Extensions.Infrastructure.Configuration;
 
 namespace Octopus.Core.Modules
 {
-    public class MappingsModule : Module
+    public class MappingsModule : Autofac.Module
     {
         /// <summary>
         /// Every DocumentMap must be registered here before Nevermore builds its mappings; a
