@@ -1,6 +1,7 @@
 using System;
 using Octopus.Core.Model.DeploymentFreezes.RecurringSchedules;
 using Octopus.Core.Resources;
+using Octopus.Core.Resources.Triggers.ScheduledTriggers;
 using CalvaDor.MessageContracts.Features.DeploymentFreeze.RecurringSchedule;
 using CalvaDor.MessageContracts.Features.ProjectTriggers;
 

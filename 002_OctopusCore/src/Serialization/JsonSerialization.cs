@@ -152,7 +152,7 @@ namespace Octopus.Core.Serialization
             settings.Converters.Add(new CrossPlatformDateTimeZoneJsonConverter());
             settings.Converters.Add(new AuditStreamConfigurationConverter());
             settings.Converters.Add(new ChangeRequestSettingsJsonConverter());
-            settings.Converters.Add(new RecurringScheduleConverter());
+            settings.Converters.Add(new Octopus.Core.Serialization.Resources.RecurringScheduleConverter());
             settings.Converters.Add(new SmtpCredentialDetailsResourceConverter());
             settings.Converters.Add(new AccountResourceConverter<AccountResource>());
             settings.Converters.Add(new AccountResourceConverter<PlatformHubAccountResource>());
