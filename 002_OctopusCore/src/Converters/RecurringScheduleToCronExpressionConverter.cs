@@ -110,7 +110,7 @@ public class RecurringScheduleToCronExpressionConverter : IRecurringScheduleToCr
 
                 return
                     $"{GetOnceDailyTriggerScheduleIntervalSection(freezeStart)} {daysPerMonthRecurringSchedule.DateOfMonth} {GetEveryOrEveryNth(freezeStart.Month, daysPerMonthRecurringSchedule.Unit)} *";
-            case MonthlyScheduleType.DayOfWeek:
+            case MonthlyScheduleType.DayOfMonth:
                 if (!daysPerMonthRecurringSchedule.DayOfWeek.HasValue)
                 {
                     throw new Exception(

@@ -141,13 +141,12 @@ public abstract class BaseStreamConnectionManager<TIncomingMessage, TOutgoingMes
                 var dbContext = await provider.GetAsync(ct);
                 // Rows from any node count here, not just this one, as long as they were seen
                 // within the stale timeout.
-                return await dbContext.Set<ActiveGrpcStreamConnection>()
+                return await QueryableExtensionMethods.AnyAsync(dbContext.Set<ActiveGrpcStreamConnection>()
                     .WhereConnectionIdAndType(connectionId, managerType)
                     .Where(c =>
                         c.LastSeen >
                         timeProvider.GetUtcNow().Subtract(StaleConnectionTimeout)
-                    )
-                    .AnyAsync(ct);
+                    ), ct);
             },
             cancellationToken,
             nameof(ConnectionExistsAnywhere));
@@ -222,10 +221,9 @@ public abstract class BaseStreamConnectionManager<TIncomingMessage, TOutgoingMes
             {
                 var dbContext = await provider.GetAsync(ct);
                 var managerType = GetType().FriendlyName();
-                var connectionRecord = await dbContext.Set<ActiveGrpcStreamConnection>()
+                var connectionRecord = await QueryableExtensionMethods.FirstOrDefaultAsync(dbContext.Set<ActiveGrpcStreamConnection>()
                     .WhereConnectionIdAndType(connection.ConnectionId, managerType)
-                    .ForNode(transientNodeId)
-                    .FirstOrDefaultAsync(ct);
+                    .ForNode(transientNodeId), ct);
 
                 if (connectionRecord == null)
                 {
@@ -321,11 +319,10 @@ public abstract class BaseStreamConnectionManager<TIncomingMessage, TOutgoingMes
                     var dbContext = await provider.GetAsync(ct);
                     // Checked again inside a new unit of work, so rows added since the update are
                     // not inserted a second time.
-                    var existing = await dbContext.Set<ActiveGrpcStreamConnection>()
+                    var existing = await QueryableExtensionMethods.ToListAsync(dbContext.Set<ActiveGrpcStreamConnection>()
                         .Where(x => connectionIds.Contains(x.StreamConnectionId) && x.Type == managerType)
                         .ForNode(transientNodeId)
-                        .Select(x => x.StreamConnectionId)
-                        .ToListAsync(ct);
+                        .Select(x => x.StreamConnectionId), ct);
 
                     var missing = connectionIds.Except(existing).ToList();
 

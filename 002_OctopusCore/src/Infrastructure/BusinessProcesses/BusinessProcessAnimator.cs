@@ -68,7 +68,7 @@ class BusinessProcessAnimator<T, TTKey> : IPeriodicBackgroundService
         // Ordering by LastModified works together with BumpLastModified below: each processed
         // record moves to the back of the queue.
         var entity = await documentStore.Query()
-            .Where(x => x.BusinessProcessState != BusinessProcessState.Complete)
+            .Where(x => x.BusinessProcessState != BusinessProcessState.Completed)
             .Where(predicate)
             .OrderBy(x => x.LastModified)
             .FirstOrDefaultAsync(cancellationToken);

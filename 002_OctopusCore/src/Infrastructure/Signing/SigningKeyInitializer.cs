@@ -48,7 +48,7 @@ namespace Octopus.Core.Infrastructure.Signing
 
         public async Task Initialize(CancellationToken token)
         {
-            using var _ = OpenTelemetry.ActivitySources.Startup.StartActivity("SigningKeyInitializer.Initialize");
+            using var _ = ActivitySources.Startup.StartActivity("SigningKeyInitializer.Initialize");
             
             // We only want to create signing keys in one node so we aquire a distributed mutual exclusion for that creation.
             // It is not a big deal if two nodes race to create a key, but it would spam the logs (and ultimately it is unnecessary at all).

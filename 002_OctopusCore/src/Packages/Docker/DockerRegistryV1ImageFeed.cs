@@ -8,6 +8,7 @@ using System.Threading.Tasks.Sources;
 using Octopus.Variables;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
+using Octopus.Shared;
 using Octopus.Shared.Util;
 using Octopus.Tentacle.Contracts;
 using Octopus.Versioning;

@@ -5,6 +5,7 @@ using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Feeds;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Teams;
+using Octopus.Core.Serialization.Ocl.TinyTypeConversion;
 using Octopus.TinyTypes;
 using Octopus.Variables.Special;
 

@@ -19,7 +19,7 @@ public class FluentValidationsExtension : IMediatorExtension
         var validator = scope.ResolveOptional<IValidator<TRequest>>();
         if (validator is not null)
         {
-            var response = await validator.ValidateAsync(request, cancellationToken);
+            var response = await validator.ValidateAsync((TRequest)request, cancellationToken);
             // A bad incoming request is a caller error, so it surfaces as a DomainException
             // carrying every failure message, and the handler never runs.
             if (!response.IsValid) throw new DomainException(response.ToString()!);
@@ -52,7 +52,7 @@ public class FluentValidationsExtension : IMediatorExtension
         var validator = scope.ResolveOptional<IValidator<TCommand>>();
         if (validator is not null)
         {
-            var response = await validator.ValidateAsync(command, cancellationToken);
+            var response = await validator.ValidateAsync((TCommand)command, cancellationToken);
             if (!response.IsValid) throw new DomainException(response.ToString()!);
         }
     }
@@ -80,7 +80,7 @@ public class FluentValidationsExtension : IMediatorExtension
         var validator = scope.ResolveOptional<IValidator<TRequest>>();
         if (validator is not null)
         {
-            var response = await validator.ValidateAsync(request, cancellationToken);
+            var response = await validator.ValidateAsync((TRequest)request, cancellationToken);
             if (!response.IsValid) throw new DomainException(response.ToString()!);
         }
     }

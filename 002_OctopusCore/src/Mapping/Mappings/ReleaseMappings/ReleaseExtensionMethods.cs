@@ -3,6 +3,7 @@ using Octopus.Core.BuildInformation;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Packages;
 using Octopus.Core.Model.Projects;
+using Octopus.Core.Resources;
 using Octopus.Core.Routes;
 using Octopus.Core.Util;
 using Octopus.Git;
