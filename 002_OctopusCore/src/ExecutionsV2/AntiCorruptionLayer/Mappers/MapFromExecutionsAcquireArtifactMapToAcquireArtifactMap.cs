@@ -36,7 +36,7 @@ public abstract class MapFromExecutionsAcquireArtifactMapToAcquireArtifactMap<TF
         {
             // Variables are added as duplicates rather than shared, so the rebuilt map does not
             // hold the DTO's declaration instances.
-            to.Variables.Add(variableDeclaration.DuplicateWithId());
+            to.Variables.Add(variableDeclaration.DuplicateWithId(_ => { }));
         }
         
         foreach (var (stepDeploymentActionId, packageAcquisitionInformationDtos) in acquiredPackageMap.PackageAcquisitionInformation)

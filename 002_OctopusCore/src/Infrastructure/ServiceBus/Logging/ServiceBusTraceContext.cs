@@ -107,7 +107,7 @@ namespace Octopus.Core.Infrastructure.ServiceBus.Logging
             CorrelationId ??= headers.GetValueOrDefault(Headers.CorrelationId);
             MessageId ??= headers.GetValueOrDefault(Headers.MessageId);
             ConversationId ??= headers.GetValueOrDefault(Headers.ConversationId);
-            Retries ??= headers.GetValueOrDefault(Headers.Retries);
+            Retries ??= headers.GetValueOrDefault(Headers.DelayedRetries);
             SagaId ??= headers.GetValueOrDefault(Headers.SagaId);
 
             if (!SentAt.HasValue && headers.TryGetValue(Headers.TimeSent, out var sentAt))

@@ -1,3 +1,5 @@
+using CalvaDor.MessageContracts.Features.IssueTrackers;
+
 namespace CalvaDor.MessageContracts.Features.BuildInformation;
 
 /// <summary>
@@ -27,6 +29,8 @@ public class ReleasePackageVersionBuildInformationResource
     public string? VcsCommitUrl { get; set; }
 
     public string? IssueTrackerName { get; set; }
+
+    public WorkItemLink[] WorkItems { get; set; } = [];
 
     public CommitDetails[] Commits { get; set; } = [];
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.TagSets;
+using Octopus.Core.ExecutionsV2.Connectivity;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Tenants;
 
@@ -29,6 +30,8 @@ public class RunbookResource : Resource
     public string? PublishedRunbookSnapshotId { get; set; }
 
     public TenantedDeploymentMode MultiTenancyMode { get; set; }
+
+    public DeploymentConnectivityPolicy ConnectivityPolicy { get; set; } = default!;
 
     public RunbookEnvironmentScope EnvironmentScope { get; set; }
 
