@@ -1,6 +1,7 @@
 using System;
 using Octopus.Core.Model.DeploymentFreezes.RecurringSchedules;
 using Octopus.Core.Resources;
+using Octopus.Core.Resources.Triggers.ScheduledTriggers;
 using CalvaDor.MessageContracts.Features.DeploymentFreeze.RecurringSchedule;
 using CalvaDor.MessageContracts.Features.ProjectTriggers;
 
@@ -109,7 +110,7 @@ public class RecurringScheduleToCronExpressionConverter : IRecurringScheduleToCr
 
                 return
                     $"{GetOnceDailyTriggerScheduleIntervalSection(freezeStart)} {daysPerMonthRecurringSchedule.DateOfMonth} {GetEveryOrEveryNth(freezeStart.Month, daysPerMonthRecurringSchedule.Unit)} *";
-            case MonthlyScheduleType.DayOfWeek:
+            case MonthlyScheduleType.DayOfMonth:
                 if (!daysPerMonthRecurringSchedule.DayOfWeek.HasValue)
                 {
                     throw new Exception(
