@@ -9,6 +9,12 @@ public static class EnumerableExtensions
     /// <summary>True when no item matches.</summary>
     public static bool None<T>(this IEnumerable<T> items, Func<T, bool> predicate) => !items.Any(predicate);
 
+    /// <summary>
+    /// True when the sequence has an item; null counts as empty. Called as a static method (not an
+    /// extension, which would clash with LINQ's Any wherever this namespace is imported).
+    /// </summary>
+    public static bool Any<T>(IEnumerable<T>? items) => items != null && items.Any();
+
     /// <summary>True for a null or an empty sequence.</summary>
     public static bool IsNullOrEmpty<T>(this IEnumerable<T>? items) => items is null || !items.Any();
 

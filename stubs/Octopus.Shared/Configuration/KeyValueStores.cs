@@ -4,6 +4,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Xml.Linq;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Octopus.Configuration;
 using Octopus.Shared.Util;
 
@@ -134,12 +135,34 @@ public class XmlFileKeyValueStore : DictionaryKeyValueStore
 
     protected override void SaveSettings(IDictionary<string, string?> settingsToSave)
     {
-        var root = new XElement("octopus-settings",
-            settingsToSave.Where(kv => kv.Value != null).Select(kv => new XElement("set", new XAttribute("key", kv.Key), kv.Value)));
         var directory = Path.GetDirectoryName(configurationFile);
         if (!string.IsNullOrEmpty(directory)) fileSystem.EnsureDirectoryExists(directory);
-        fileSystem.OverwriteFile(configurationFile, new XDocument(new XDeclaration("1.0", "utf-8", null), root).ToString());
+        fileSystem.OverwriteFile(configurationFile, ToXml(settingsToSave));
     }
+
+    internal static string ToXml(IDictionary<string, string?> settingsToSave)
+    {
+        var root = new XElement("octopus-settings",
+            settingsToSave.Where(kv => kv.Value != null).Select(kv => new XElement("set", new XAttribute("key", kv.Key), kv.Value)));
+        return new XDocument(new XDeclaration("1.0", "utf-8", null), root).ToString();
+    }
+}
+
+/// <summary>Writes the settings, in the XML file's form, to the console (or any line writer) when saved; it reads nothing.</summary>
+public class XmlConsoleKeyValueStore : DictionaryKeyValueStore
+{
+    readonly Action<string> writeLine;
+
+    public XmlConsoleKeyValueStore(Action<string> writeLine) : base(autoSaveOnSet: false, isWriteOnly: true)
+    {
+        this.writeLine = writeLine;
+    }
+
+    protected override void LoadSettings(IDictionary<string, string?> settingsToFill)
+    {
+    }
+
+    protected override void SaveSettings(IDictionary<string, string?> settingsToSave) => writeLine(XmlFileKeyValueStore.ToXml(settingsToSave));
 }
 
 /// <summary>The settings of one instance in a JSON file, as one flat object of name/value pairs.</summary>
@@ -170,6 +193,118 @@ public class JsonFileKeyValueStore : DictionaryKeyValueStore
         if (!string.IsNullOrEmpty(directory)) fileSystem.EnsureDirectoryExists(directory);
         fileSystem.OverwriteFile(configurationFile, JsonConvert.SerializeObject(settingsToSave, Formatting.Indented));
     }
+}
+
+/// <summary>Writes the settings, as the JSON file's flat object, to the console (or any line writer) when saved; it reads nothing.</summary>
+public class JsonConsoleKeyValueStore : DictionaryKeyValueStore
+{
+    readonly Action<string> writeLine;
+
+    public JsonConsoleKeyValueStore(Action<string> writeLine) : base(autoSaveOnSet: false, isWriteOnly: true)
+    {
+        this.writeLine = writeLine;
+    }
+
+    protected override void LoadSettings(IDictionary<string, string?> settingsToFill)
+    {
+    }
+
+    protected override void SaveSettings(IDictionary<string, string?> settingsToSave) => writeLine(JsonConvert.SerializeObject(settingsToSave, Formatting.Indented));
+}
+
+/// <summary>
+/// The settings of one instance in a JSON file as nested objects: each '.' of a setting's name
+/// opens an object ("Octopus.Home" is {"Octopus": {"Home": ...}}). A name part that already holds a
+/// value keeps the rest of the name whole at that level, so reading joins every path back.
+/// </summary>
+public class JsonHierarchicalFileKeyValueStore : DictionaryKeyValueStore
+{
+    readonly IOctopusFileSystem fileSystem;
+    readonly string configurationFile;
+
+    public JsonHierarchicalFileKeyValueStore(string configurationFile, IOctopusFileSystem fileSystem, bool autoSaveOnSet = true, bool isWriteOnly = false)
+        : base(autoSaveOnSet, isWriteOnly)
+    {
+        this.fileSystem = fileSystem;
+        this.configurationFile = fileSystem.GetFullPath(configurationFile);
+    }
+
+    protected override void LoadSettings(IDictionary<string, string?> settingsToFill)
+    {
+        if (!fileSystem.FileExists(configurationFile)) return;
+        var text = fileSystem.ReadAllText(configurationFile);
+        if (string.IsNullOrWhiteSpace(text)) return;
+        Flatten(JObject.Parse(text), null, settingsToFill);
+    }
+
+    protected override void SaveSettings(IDictionary<string, string?> settingsToSave)
+    {
+        var directory = Path.GetDirectoryName(configurationFile);
+        if (!string.IsNullOrEmpty(directory)) fileSystem.EnsureDirectoryExists(directory);
+        fileSystem.OverwriteFile(configurationFile, ToHierarchicalJson(settingsToSave));
+    }
+
+    static void Flatten(JObject node, string? prefix, IDictionary<string, string?> settingsToFill)
+    {
+        foreach (var property in node.Properties())
+        {
+            var name = prefix == null ? property.Name : prefix + "." + property.Name;
+            if (property.Value is JObject child)
+                Flatten(child, name, settingsToFill);
+            else
+                settingsToFill[name] = property.Value is JValue value
+                    ? System.Convert.ToString(value.Value, CultureInfo.InvariantCulture)
+                    : property.Value.ToString(Formatting.None);
+        }
+    }
+
+    internal static string ToHierarchicalJson(IDictionary<string, string?> settingsToSave)
+    {
+        var root = new JObject();
+        foreach (var setting in settingsToSave.Where(kv => kv.Value != null).OrderBy(kv => kv.Key, StringComparer.OrdinalIgnoreCase))
+        {
+            var parts = setting.Key.Split('.');
+            var node = root;
+            var i = 0;
+            for (; i < parts.Length - 1; i++)
+            {
+                var existing = node[parts[i]];
+                if (existing == null)
+                {
+                    var child = new JObject();
+                    node[parts[i]] = child;
+                    node = child;
+                }
+                else if (existing is JObject child)
+                {
+                    node = child;
+                }
+                else
+                {
+                    break;
+                }
+            }
+            node[string.Join(".", parts.Skip(i))] = setting.Value;
+        }
+        return root.ToString(Formatting.Indented);
+    }
+}
+
+/// <summary>Writes the settings, as the hierarchical JSON file's nested objects, to the console (or any line writer) when saved; it reads nothing.</summary>
+public class JsonHierarchicalConsoleKeyValueStore : DictionaryKeyValueStore
+{
+    readonly Action<string> writeLine;
+
+    public JsonHierarchicalConsoleKeyValueStore(Action<string> writeLine) : base(autoSaveOnSet: false, isWriteOnly: true)
+    {
+        this.writeLine = writeLine;
+    }
+
+    protected override void LoadSettings(IDictionary<string, string?> settingsToFill)
+    {
+    }
+
+    protected override void SaveSettings(IDictionary<string, string?> settingsToSave) => writeLine(JsonHierarchicalFileKeyValueStore.ToHierarchicalJson(settingsToSave));
 }
 
 /// <summary>

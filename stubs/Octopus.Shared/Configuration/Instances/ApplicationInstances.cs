@@ -117,6 +117,9 @@ public interface IApplicationInstanceSelector
     ApplicationInstanceConfiguration GetCurrentInstance();
 
     bool CanLoadCurrentInstance();
+
+    /// <summary>True once the current instance has been loaded; asking never loads it.</summary>
+    bool CurrentInstanceIsLoaded { get; }
 }
 
 /// <summary>
@@ -151,6 +154,17 @@ public class ApplicationInstanceSelector : IApplicationInstanceSelector
     public ApplicationName ApplicationName { get; }
 
     public ApplicationInstanceConfiguration Current => GetCurrentInstance();
+
+    public bool CurrentInstanceIsLoaded
+    {
+        get
+        {
+            lock (gate)
+            {
+                return current != null;
+            }
+        }
+    }
 
     public ApplicationInstanceConfiguration GetCurrentInstance()
     {

@@ -29,7 +29,7 @@ public class Option
 {
     readonly Action<string?> action;
 
-    internal Option(string prototype, string description, Action<string?> action, bool hide, bool password, bool requiresArgument, bool required = false, bool handlesHelp = false)
+    internal Option(string prototype, string description, Action<string?> action, bool hide, bool password, bool requiresArgument, bool required = false, bool handlesHelp = false, bool getDefaultValue = false, bool isExperimental = false)
     {
         if (string.IsNullOrWhiteSpace(prototype)) throw new ArgumentException("An option needs a name.", nameof(prototype));
         Prototype = prototype;
@@ -40,6 +40,8 @@ public class Option
         RequiresArgument = requiresArgument;
         Required = required;
         HandlesHelp = handlesHelp;
+        GetDefaultValue = getDefaultValue;
+        IsExperimental = isExperimental;
 
         var last = prototype[^1];
         TakesValue = last == '=' || last == ':';
@@ -68,6 +70,12 @@ public class Option
     /// <summary>A required option that need not be given when help is asked for (--help).</summary>
     public bool HandlesHelp { get; }
 
+    /// <summary>Left out, the command takes the value it already has (the instance's settings).</summary>
+    public bool GetDefaultValue { get; }
+
+    /// <summary>Not settled yet: help marks it as experimental.</summary>
+    public bool IsExperimental { get; }
+
     internal void Invoke(string name, string? value)
     {
         if (RequiresArgument && string.IsNullOrEmpty(value))
@@ -82,15 +90,15 @@ public class OptionSet : IEnumerable<Option>
     readonly List<Option> options = new();
     readonly Dictionary<string, Option> byName = new(StringComparer.OrdinalIgnoreCase);
 
-    public OptionSet Add(string prototype, string description, Action<string> action, bool hide = false, bool password = false, bool requiresArgument = false, bool required = false, bool handlesHelp = false)
-        => Add(new Option(prototype, description, v => action(v!), hide, password, requiresArgument, required, handlesHelp));
+    public OptionSet Add(string prototype, string description, Action<string> action, bool hide = false, bool password = false, bool requiresArgument = false, bool required = false, bool handlesHelp = false, bool isHidden = false, bool getDefaultValue = false, bool isExperimental = false)
+        => Add(new Option(prototype, description, v => action(v!), hide || isHidden, password, requiresArgument, required, handlesHelp, getDefaultValue, isExperimental));
 
     /// <summary>An option without a help line (a switch the program reads for itself).</summary>
     public OptionSet Add(string prototype, Action<string> action)
         => Add(prototype, string.Empty, action, hide: true);
 
-    public OptionSet Add<T>(string prototype, string description, Action<T> action, bool hide = false, bool password = false, bool requiresArgument = false, bool required = false, bool handlesHelp = false)
-        => Add(new Option(prototype, description, v => action(Convert<T>(prototype, v)), hide, password, requiresArgument, required, handlesHelp));
+    public OptionSet Add<T>(string prototype, string description, Action<T> action, bool hide = false, bool password = false, bool requiresArgument = false, bool required = false, bool handlesHelp = false, bool isHidden = false, bool getDefaultValue = false, bool isExperimental = false)
+        => Add(new Option(prototype, description, v => action(Convert<T>(prototype, v)), hide || isHidden, password, requiresArgument, required, handlesHelp, getDefaultValue, isExperimental));
 
     public OptionSet Add(Option option)
     {
@@ -200,13 +208,19 @@ public class OptionSet : IEnumerable<Option>
         return true;
     }
 
-    /// <summary>Prints the options that are not hidden, one a line, with their descriptions.</summary>
+    /// <summary>
+    /// Prints the options that are not hidden, one a line, with their descriptions; an experimental
+    /// option is marked so.
+    /// </summary>
     public void WriteOptionDescriptions(TextWriter output)
     {
         foreach (var option in options.Where(o => !o.Hidden))
         {
             var names = string.Join(", ", option.Names.Select(n => (n.Length == 1 ? "-" : "--") + n + (option.TakesValue ? (option.ValueIsOptional ? "[=VALUE]" : "=VALUE") : "")));
-            output.WriteLine("      " + names.PadRight(30) + " " + option.Description);
+            var description = option.Description;
+            if (option.IsExperimental && !description.StartsWith("Experimental", StringComparison.OrdinalIgnoreCase))
+                description = "Experimental: " + description;
+            output.WriteLine("      " + names.PadRight(30) + " " + description);
         }
     }
 
