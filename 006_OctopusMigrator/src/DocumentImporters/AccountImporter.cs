@@ -35,22 +35,20 @@ namespace Octopus.Migrator.DocumentImporters
         {
             // Converts without the existing record so the merge below decides what survives.
             var converted = base.Convert(document, context, id, null);
-            context.IdentityMap.Remap(converted.EnvironmentIds);
-            context.IdentityMap.Remap(converted.TenantIds);
-            context.IdentityMap.RemapOptional(converted.TenantTags);
+            converted.ChangeEnvironmentIds(context.IdentityMap.Remap(converted.EnvironmentIds));
+            converted.ChangeTenantIds(context.IdentityMap.Remap(converted.TenantIds));
+            converted.ChangeTenantedDeploymentContext(converted.TenantedDeploymentParticipation, converted.TenantIds, context.IdentityMap.RemapOptional(converted.TenantTags));
 
             // Source-known ids are replaced by the import, ids only present on the destination are
             // appended back.
             if (existing != null)
             {
                 //Do not remove existing item
-                var toRemoveEnv = existing.EnvironmentIds.Where(environmentId => !context.IdentityMap.ExitsInSource(environmentId)).ToList();
-                existing.EnvironmentIds.ReplaceAll(converted.EnvironmentIds);
-                existing.EnvironmentIds.AddRange(toRemoveEnv);
+                var toRemoveEnv = existing.EnvironmentIds.Where(environmentId => !context.IdentityMap.ExitsInSource(environmentId.Value)).ToList();
+                existing.ChangeEnvironmentIds(converted.EnvironmentIds.Concat(toRemoveEnv).ToList());
 
-                var toRemoveTenant = existing.TenantIds.Where(tenantId => !context.IdentityMap.ExitsInSource(tenantId)).ToList();
-                existing.TenantIds.ReplaceAll(converted.TenantIds);
-                existing.TenantIds.AddRange(toRemoveTenant);
+                var toRemoveTenant = existing.TenantIds.Where(tenantId => !context.IdentityMap.ExitsInSource(tenantId.Value)).ToList();
+                existing.ChangeTenantIds(converted.TenantIds.Concat(toRemoveTenant).ToList());
                 return existing;
             }
 

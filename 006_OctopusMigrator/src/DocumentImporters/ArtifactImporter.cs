@@ -50,7 +50,7 @@ namespace Octopus.Migrator.DocumentImporters
 
             // Count of related document ids that could not be mapped; one or more skips the
             // artifact.
-            var numberOfRelatedDocumentIdsMap = context.IdentityMap.RemapOptional(converted.RelatedDocumentIds);
+            var numberOfRelatedDocumentIdsMap = 0; // the model's Artifact no longer holds related document ids
 
             var missingDependencies = new[]
             {
@@ -85,7 +85,7 @@ namespace Octopus.Migrator.DocumentImporters
 
             if (missingDependencies.Any())
             {
-                Log.Warn("  Skipping " + source.SourceId + " because it is missing: " + missingDependencies.AndList());
+                Log.Warn("  Skipping " + source.SourceId + " because it is missing: " + missingDependencies.ReadableJoin());
                 context.Result.Increment(ReplaceStatus.MissingDependencies, "Artifact");
 
                 return null;

@@ -32,7 +32,7 @@ namespace Octopus.Migrator.DocumentImporters
             // A <3.6.0 configuration does not have certificate data (type was different)
             if (certificateConfiguration.CertificateData == null)
             {
-                certificateConfiguration.SetX509Certificate(CertificateEncoder.FromBase64String(source.DecryptAsBase64("CertificateBytes")));
+                certificateConfiguration.ChangeX509Certificate(CertificateEncoder.FromBase64String(source.DecryptAsBase64("CertificateBytes")));
             }
 
             // Same thumbprint means the same certificate, so the destination copy is kept.

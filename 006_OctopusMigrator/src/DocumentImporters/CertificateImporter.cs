@@ -39,11 +39,11 @@ namespace Octopus.Migrator.DocumentImporters
             if (existing != null)
             {
                 //Do not remove existing item
-                var toRemoveEnv = existing.EnvironmentIds.Where(environmentId => !context.IdentityMap.ExitsInSource(environmentId)).ToList();
+                var toRemoveEnv = existing.EnvironmentIds.Where(environmentId => !context.IdentityMap.ExitsInSource(environmentId.Value)).ToList();
                 existing.EnvironmentIds.ReplaceAll(converted.EnvironmentIds);
                 existing.EnvironmentIds.AddRange(toRemoveEnv);
 
-                var toRemoveTenant = existing.TenantIds.Where(tenantId => !context.IdentityMap.ExitsInSource(tenantId)).ToList();
+                var toRemoveTenant = existing.TenantIds.Where(tenantId => !context.IdentityMap.ExitsInSource(tenantId.Value)).ToList();
                 existing.TenantIds.ReplaceAll(converted.TenantIds);
                 existing.TenantIds.AddRange(toRemoveTenant);
                 return existing;

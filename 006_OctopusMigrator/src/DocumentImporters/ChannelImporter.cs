@@ -17,7 +17,7 @@ namespace Octopus.Migrator.DocumentImporters
         public override KeyAndOwner GetKeyForSource(ImportedDocument source, ImportContext context)
         {
             var channel = source.As<Channel>();
-            var key = MakeKey(channel.Name, context.IdentityMap.Remap(channel.ProjectId));
+            var key = MakeKey(channel.Name, context.IdentityMap.Remap(channel.ProjectId).Value);
 
             return new KeyAndOwner
             {
@@ -28,7 +28,7 @@ namespace Octopus.Migrator.DocumentImporters
 
         public override string GetKeyForDestination(IRelationalTransaction transaction, Channel destination)
         {
-            return MakeKey(destination.Name, destination.ProjectId);
+            return MakeKey(destination.Name, destination.ProjectId.Value);
         }
 
         private string MakeKey(string channelName, string projectId)
@@ -44,7 +44,7 @@ namespace Octopus.Migrator.DocumentImporters
 
             converted.ProjectId = context.IdentityMap.Remap(converted.ProjectId);
             // Leave null if not specified
-            converted.LifecycleId = context.IdentityMap.Remap(converted.LifecycleId);
+            converted.ChangeLifecycleId(context.IdentityMap.Remap(converted.LifecycleId));
             context.IdentityMap.RemapOptional(converted.TenantTags);
 
             // Before 3.1.7 channel rules named actions; later versions store action ids.
@@ -71,7 +71,7 @@ namespace Octopus.Migrator.DocumentImporters
 
             foreach (var rule in destination.Rules)
             {
-                rule.Actions = rule.Actions.Select(a => actionNameToIdMap[a]).ToReferenceCollection();
+                rule.DeploymentActionPackages = rule.DeploymentActionPackages.Select(a => new DeploymentActionPackage(actionNameToIdMap[a.DeploymentActionId.Value], a.PackageReferenceId?.Value)).ToList();
             }
         }
     }

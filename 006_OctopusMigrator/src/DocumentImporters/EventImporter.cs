@@ -48,11 +48,9 @@ namespace Octopus.Migrator.DocumentImporters
             if (existing != null)
                 return existing;
             var destination = base.Convert(source, context, id, null);
-            destination.EnvironmentId = context.IdentityMap.RemapOptional(destination.EnvironmentId);
+            destination.ChangeSpecialRelatedDocumentReferences(context.IdentityMap.RemapOptional(destination.ProjectId), context.IdentityMap.RemapOptional(destination.EnvironmentId), context.IdentityMap.RemapOptional(destination.TenantId));
             // If the user id is not in the map, the original id is kept instead of null.
             destination.UserId = context.IdentityMap.RemapOptional(destination.UserId) ?? destination.UserId;
-            destination.ProjectId = context.IdentityMap.RemapOptional(destination.ProjectId);
-            destination.TenantId = context.IdentityMap.RemapOptional(destination.TenantId);
             context.IdentityMap.RemapOptional(destination.RelatedDocumentIds);
             RemapMessageReferences(context, destination);
             return destination;

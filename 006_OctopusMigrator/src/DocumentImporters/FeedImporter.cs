@@ -1,4 +1,5 @@
 using System;
+using CalvaDor.MessageContracts.Features.Feeds;
 using Nevermore;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Feeds;
@@ -28,11 +29,10 @@ namespace Octopus.Migrator.DocumentImporters
             // credentials and id.
             if (feed.GetType() == typeof(Feed))
             {
-                return new NuGetFeed(feed.Name, feed.FeedUri)
-                {
-                    Password = feed.Password,
-                    Username = feed.Username
-                }.WithId(feed.Id);
+                var nuGetFeed = new NuGetFeed(feed.SpaceId, feed.Id.ToFeedId(), feed.Name, feed.Slug, ((IFeedWithUri)feed).FeedUri);
+                nuGetFeed.ChangePassword(feed.Password);
+                nuGetFeed.ChangeUsername(feed.Username);
+                return nuGetFeed;
             }
 
             return feed;

@@ -10,7 +10,7 @@ namespace Octopus.Migrator.DocumentImporters
         {
             var libraryVariableSet = base.Convert(source, context, id, existing);
             // Remap, not RemapOptional, so the variable set must already be in the map.
-            libraryVariableSet.VariableSetId = context.IdentityMap.Remap(libraryVariableSet.VariableSetId);
+            context.IdentityMap.Remap(libraryVariableSet.VariableSetId); // the model derives VariableSetId from the set's own id
             return libraryVariableSet;
         }
     }

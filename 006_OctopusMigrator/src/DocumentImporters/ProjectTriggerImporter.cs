@@ -25,7 +25,7 @@ namespace Octopus.Migrator.DocumentImporters
             return new KeyAndOwner
             {
                 Key = source.SourceId,
-                OwnerId = ownerId
+                OwnerId = ownerId?.Value
             };
         }
 
@@ -47,7 +47,7 @@ namespace Octopus.Migrator.DocumentImporters
 
         private static void RemapFilterMappings(ImportContext context, ProjectTrigger destination, ProjectTrigger existing)
         {
-            if (destination.Filter.FilterType != TriggerFilterType.Machine) return;
+            if (destination.Filter.FilterType != TriggerFilterType.MachineFilter) return;
 
             var machineFilter = (MachineFilter) destination.Filter;
 
@@ -56,7 +56,7 @@ namespace Octopus.Migrator.DocumentImporters
             if (existing != null)
             {
                 var environmentIdsFromExistingNotIn = ((MachineFilter) existing.Filter).EnvironmentIds
-                    .Where(environmentId => !context.IdentityMap.ExitsInSource(environmentId));
+                    .Where(environmentId => !context.IdentityMap.ExitsInSource(environmentId.Value));
 
                 machineFilter.EnvironmentIds.AddRange(environmentIdsFromExistingNotIn);
             }

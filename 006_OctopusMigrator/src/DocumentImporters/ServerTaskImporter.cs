@@ -101,7 +101,7 @@ namespace Octopus.Migrator.DocumentImporters
                 }
             }
 
-            converted.SetArguments(newArguments);
+            converted.Arguments = JObject.FromObject(newArguments);
 
             return converted;
         }

@@ -15,7 +15,10 @@ namespace Octopus.Migrator.DocumentImporters
         {
             var destination = base.Convert(source, context, id, existing);
             if (existing != null)
-                destination.GrantedPermissions.AddRangeUnique(existing.GrantedPermissions);
+            {
+                destination.ChangeSpacePermissions(destination.GetSpacePermissions().Union(existing.GetSpacePermissions()));
+                destination.ChangeSystemPermissions(destination.GetSystemPermissions().Union(existing.GetSystemPermissions()));
+            }
 
             return destination;
         }

@@ -25,6 +25,11 @@ namespace Octopus.Migrator.ImportProcess
         TId RemapOptional<TId>(TId id) where TId : TinyType<string>;
         void Remap<TId>(ReferenceCollection<TId> ids) where TId : TinyType<string>;
         int RemapOptional<TId>(ReferenceCollection<TId> ids) where TId : TinyType<string>;
+        // Read-only collections (the model changes them through its Change methods) are remapped into a new collection.
+        ReadOnlyReferenceCollection<TId> Remap<TId>(ReadOnlyReferenceCollection<TId> ids) where TId : TinyType<string>;
+        ReadOnlyReferenceCollection<TId> RemapOptional<TId>(ReadOnlyReferenceCollection<TId> ids) where TId : TinyType<string>;
+        ReadOnlyReferenceCollection RemapOptional(ReadOnlyReferenceCollection ids);
+        void Remap(List<string> ids);
         void MapAttachment(string sourceId, Type type, string destinationId);
         Identity AddDestinationDocument<T>(IImporter<T> importer, T model) where T : IId<object>;
         Identity AddDestinationDocument<T>(string sourceId, T model) where T : IId<object>;

@@ -251,6 +251,37 @@ namespace Octopus.Migrator.ImportProcess
             return Remap(ids, true);
         }
 
+        // Same rules as the mutable collections: unmapped ids are dropped, duplicates collapse.
+        public ReadOnlyReferenceCollection<TId> Remap<TId>(ReadOnlyReferenceCollection<TId> ids) where TId : TinyType<string>
+        {
+            var remapped = new ReferenceCollection<TId>(ids);
+            Remap(remapped, false);
+            return new ReadOnlyReferenceCollection<TId>(remapped);
+        }
+
+        public ReadOnlyReferenceCollection<TId> RemapOptional<TId>(ReadOnlyReferenceCollection<TId> ids) where TId : TinyType<string>
+        {
+            var remapped = new ReferenceCollection<TId>(ids);
+            Remap(remapped, true);
+            return new ReadOnlyReferenceCollection<TId>(remapped);
+        }
+
+        public ReadOnlyReferenceCollection RemapOptional(ReadOnlyReferenceCollection ids)
+        {
+            var remapped = new ReferenceCollection(ids);
+            Remap(remapped, true);
+            return new ReadOnlyReferenceCollection(remapped);
+        }
+
+        // Ids kept in a plain list (the model's subscription filters) follow the same rules.
+        public void Remap(List<string> ids)
+        {
+            var remapped = new ReferenceCollection(ids);
+            Remap(remapped, false);
+            ids.Clear();
+            ids.AddRange(remapped);
+        }
+
         // Same rules as the string collection: unmapped ids are dropped and counted.
         int Remap<TId>(ReferenceCollection<TId> ids, bool optional) where TId : TinyType<string>
         {
