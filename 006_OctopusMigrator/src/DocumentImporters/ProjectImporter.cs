@@ -1,5 +1,8 @@
 using System.Linq;
+using CalvaDor.MessageContracts.Features.Projects;
+using CalvaDor.MessageContracts.Features.Projects.Channels;
 using Nevermore;
+using Octopus.Core.Model;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Validation;
 using Octopus.Migrator.ImportProcess;
@@ -12,20 +15,20 @@ namespace Octopus.Migrator.DocumentImporters
         {
             var converted = base.Convert(source, context, id, existing);
 
-            converted.LifecycleId = context.IdentityMap.Remap(converted.LifecycleId);
-            converted.ProjectGroupId = context.IdentityMap.Remap(converted.ProjectGroupId);
-            converted.VariableSetId = context.IdentityMap.Remap(converted.VariableSetId);
-            converted.DeploymentProcessId = context.IdentityMap.Remap(converted.DeploymentProcessId);
+            converted.ChangeLifecycleId(context.IdentityMap.Remap(converted.LifecycleId));
+            converted.ChangeProjectGroupId(context.IdentityMap.Remap(converted.ProjectGroupId));
+            converted.ChangeVariableSetId(context.IdentityMap.Remap(converted.VariableSetId));
+            converted.ChangeDeploymentProcessId(context.IdentityMap.Remap(converted.DeploymentProcessId));
 
             CreateDefaultChannelIfMissing(converted, context, id);
 
             if (converted.LogoAttachmentKey != null)
-                converted.LogoAttachmentKey = context.IdentityMap.Remap(converted.LogoAttachmentKey);
+                converted.ChangeLogo(context.IdentityMap.Remap(converted.LogoAttachmentKey), converted.LogoAttachmentMimeType);
             else
             {
                 var key = "attachments/" + source.SourceId.ToLowerInvariant() + "/logo";
-                converted.LogoAttachmentKey = context.IdentityMap.RemapOptional(key);
-                if (converted.LogoAttachmentKey != null) converted.LogoAttachmentMimeType = "image/jpeg";
+                var logoAttachmentKey = context.IdentityMap.RemapOptional(key);
+                if (logoAttachmentKey != null) converted.ChangeLogo(new LogoAttachmentKey(logoAttachmentKey), new LogoAttachmentMimeType("image/jpeg"));
             }
 
             if (!string.IsNullOrEmpty(converted.ReleaseCreationStrategy?.ChannelId))
@@ -43,7 +46,7 @@ namespace Octopus.Migrator.DocumentImporters
 
             if (context.Transaction.Query<Channel>().Where("[ProjectId] = @projectId").Parameter("projectID", id).Count() > 0) return;
 
-            var channel = Channel.DefaultChannel(project.Id);
+            var channel = Channel.DefaultChannel(project.SpaceId, project.Id.ToProjectId(), context.Transaction.AllocateId(typeof(Channel)).ToChannelId());
             context.Transaction.Insert(channel);
         }
     }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using CalvaDor.MessageContracts.Features.Projects.Channels;
 using Nevermore;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Variables;
@@ -20,7 +21,7 @@ namespace Octopus.Migrator.DocumentImporters
             return new KeyAndOwner
             {
                 Key = key,
-                OwnerId = ownerId
+                OwnerId = ownerId?.Value
             };
         }
 
@@ -66,12 +67,12 @@ namespace Octopus.Migrator.DocumentImporters
         {
             var converted = base.Convert(source, context, id, existing);
 
-            converted.ProjectId = RemapOrLogWarning(context, converted.ProjectId, source.SourceId);
-            converted.ChannelId = RemapOrLogWarning(context, converted.ChannelId, source.SourceId);
+            converted.ChangeProjectId(RemapOrLogWarning(context, converted.ProjectId, source.SourceId));
+            converted.ChangeChannelId(RemapOrLogWarning(context, converted.ChannelId, source.SourceId));
             AssignMissingChannel(converted, context);
             var mappedLibraryVariableSetSnapshots = converted.LibraryVariableSetSnapshots.Select(x => MapLibraryVariableSetSnapshot(context, x, source)).ToList();
             converted.LibraryVariableSetSnapshots = mappedLibraryVariableSetSnapshots.Where(x => x != null).ToList();
-            converted.ProjectDeploymentProcessSnapshotId = RemapOrLogWarning(context, converted.ProjectDeploymentProcessSnapshotId, source.SourceId);
+            converted.ChangeProjectDeploymentProcessSnapshotId(RemapOrLogWarning(context, converted.ProjectDeploymentProcessSnapshotId?.ToLegacyStringId(), source.SourceId) is { } snapshotId ? new DeploymentProcessDatabaseId(snapshotId) : null);
             converted.ProjectVariableSetSnapshotId = RemapOrLogWarning(context, converted.ProjectVariableSetSnapshotId, source.SourceId);
 
             var noProject = converted.ProjectId == null;
@@ -112,9 +113,9 @@ namespace Octopus.Migrator.DocumentImporters
 
         private void AssignMissingChannel(Release release, ImportContext context)
         {
-            if (!string.IsNullOrWhiteSpace(release.ChannelId)) return;
+            if (!string.IsNullOrWhiteSpace(release.ChannelId?.Value)) return;
 
-            if (string.IsNullOrEmpty(release.ProjectId))
+            if (string.IsNullOrEmpty(release.ProjectId?.Value))
             {
                 Log.WarnFormat("   Could not assign release {0} to a channel because the project id is {1}.", release.Id, release.ProjectId);
                 return;
@@ -127,7 +128,7 @@ namespace Octopus.Migrator.DocumentImporters
             if (projectChannels.Count == 1)
             {
                 var onlyChannel = projectChannels.Single();
-                release.ChannelId = onlyChannel.Id;
+                release.ChangeChannelId(onlyChannel.Id.ToChannelId());
                 return;
             }
 
@@ -136,13 +137,13 @@ namespace Octopus.Migrator.DocumentImporters
                 var defaultChannel = projectChannels.SingleOrDefault(c => c.IsDefault);
                 if (defaultChannel == null) return;
 
-                release.ChannelId = defaultChannel.Id;
+                release.ChangeChannelId(defaultChannel.Id.ToChannelId());
                 return;
             }
 
-            var channel = Channel.DefaultChannel(release.ProjectId);
+            var channel = Channel.DefaultChannel(release.SpaceId, release.ProjectId, context.Transaction.AllocateId(typeof(Channel)).ToChannelId());
             context.Transaction.Insert(channel);
-            release.ChannelId = channel.Id;
+            release.ChangeChannelId(channel.Id.ToChannelId());
         }
     }
 }

@@ -67,23 +67,25 @@ namespace Octopus.Migrator.DocumentImporters
         {
             // A copy is iterated because each variable is replaced in the collection inside the
             // loop.
+            var variables = destination.Variables.ToList();
             foreach (var originalVariable in destination.Variables.ToArray())
             {
                 // Names are trimmed so surrounding whitespace never reaches the target.
                 var builder = originalVariable.Builder().SetName(originalVariable.Name.Trim());
 
                 // Remap AccountOrCertificate variable properties
-                if (originalVariable.Type == VariableType.AccountOrCertificate)
+                if (originalVariable.Type == VariableType.Certificate || originalVariable.Type.Value.EndsWith("Account"))
                     builder.SetValue(map.Remap(originalVariable.Value));
 
                 RemapVariables(builder, map);
-                destination.Variables.Replace(originalVariable, builder.Build());
+                variables[variables.IndexOf(originalVariable)] = builder.Build();
             }
+            destination.ReplaceAllVariables(new ReadOnlyVariableCollection(variables));
 
             // Variables only in the target are kept on merge; a matching id means the imported
             // version wins.
             if (existing != null)
-                destination.Variables.AddRange(existing.Variables.Where(v => destination.Variables.All(w => w.Id != v.Id)));
+                destination.AddVariables(existing.Variables.Where(v => destination.Variables.All(w => w.Id != v.Id)));
         }
 
         static void RemapVariables(VariableDeclarationBuilder builder, IIdentityMap map)

@@ -16,7 +16,7 @@ namespace Octopus.Migrator.ImportProcess
             Octopus.Core.Model.NuGet.BuiltInRepositoryConfiguration.SingletonId,
             CertificateConfiguration.LegacyAzureManagementCertificateId,
             CertificateConfiguration.GlobalId,
-            Feed.BuiltInId,
+            Feed.BuiltIn.Value,
             "license",
             Octopus.Core.Model.Smtp.SmtpConfiguration.SingletonId,
             Team.EveryoneTeamId,

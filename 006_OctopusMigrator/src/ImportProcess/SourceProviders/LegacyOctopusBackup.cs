@@ -126,7 +126,7 @@ namespace Octopus.Migrator.ImportProcess.SourceProviders
                 var id = jsonDocumentPart.Value<string>("Key");
                 var encryptedContent = jsonDocumentPart.Value<string>("Data");
 
-                var importedAttachment = new ImportedAttachment(encryption.ToDecryptedBytes(encryptedContent), id);
+                var importedAttachment = new ImportedAttachment(encryption.ToDecryptedBytes(new MemoryStream(Convert.FromBase64String(encryptedContent))), id);
 
                 yield return importedAttachment;
             }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using CalvaDor.MessageContracts.Diagnostics;
 using Newtonsoft.Json;
 using Octopus.Core.Model.Logging;
 using Octopus.Diagnostics;
@@ -105,7 +106,7 @@ namespace Octopus.Migrator.ImportProcess.TaskLogs
         {
             var encoder = new LogEncoder();
             var sw = new StringWriter();
-            encoder.Encode(correlationId, entry, sw);
+            sw.Write(encoder.Encode(correlationId.ToCorrelationId(), entry));
             // The trailing newline written by the encoder is trimmed because the file writer
             // handles line breaks.
             return sw.ToString().TrimEnd();

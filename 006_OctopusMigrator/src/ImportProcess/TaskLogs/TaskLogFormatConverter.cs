@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using CalvaDor.MessageContracts.Diagnostics;
 using Newtonsoft.Json;
 using Octopus.Core.Model.Logging;
 using Octopus.Diagnostics;
@@ -72,7 +73,7 @@ namespace Octopus.Migrator.ImportProcess.TaskLogs
         static ActivityLogEntry ConvertEntry(JsonReader reader, out string correlationId)
         {
             var parsed = LogEncoder.ParseJson(reader);
-            correlationId = parsed.Item1;
+            correlationId = parsed.Item1?.Value;
             return parsed.Item2;
         }
 
@@ -80,7 +81,7 @@ namespace Octopus.Migrator.ImportProcess.TaskLogs
         {
             var encoder = new LogEncoder();
             var writer = new StringWriter();
-            encoder.Encode(correlationId, entry, writer);
+            writer.Write(encoder.Encode(correlationId.ToCorrelationId(), entry));
             // Removes the trailing newline that the encoder writes, because the file writer adds
             // its own with WriteLine.
             return writer.ToString().TrimEnd();
