@@ -1,4 +1,5 @@
 using System.Linq;
+using CalvaDor.MessageContracts.Features.Projects.Channels;
 using Nevermore;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Users;
@@ -33,7 +34,7 @@ namespace Octopus.Migrator.DocumentImporters
             return new KeyAndOwner
             {
                 Key = key,
-                OwnerId = owner
+                OwnerId = owner?.Value
             };
         }
 
@@ -90,15 +91,15 @@ namespace Octopus.Migrator.DocumentImporters
 
             // Missing references are checked only after remapping, so an id that failed to remap
             // also counts as missing.
-            var required = new[] { new { item = deployment.ProjectId, name = "project" },
-                new { item = deployment.ReleaseId, name = "release" },
-                new { item = deployment.EnvironmentId, name = "environment" },
-                new { item = deployment.TaskId, name = "task" },
-                new { item=deployment.ChannelId,name = "channel" }}.Where(x => x.item == null).Select(x => x.name).ToArray();
+            var required = new[] { new { item = (object)deployment.ProjectId, name = "project" },
+                new { item = (object)deployment.ReleaseId, name = "release" },
+                new { item = (object)deployment.EnvironmentId, name = "environment" },
+                new { item = (object)deployment.TaskId, name = "task" },
+                new { item=(object)deployment.ChannelId,name = "channel" }}.Where(x => x.item == null).Select(x => x.name).ToArray();
 
             if (required.Any())
             {
-                Log.Warn("  Skipping " + source.SourceId + " because it is missing: " + required.AndList());
+                Log.Warn("  Skipping " + source.SourceId + " because it is missing: " + required.ReadableJoin());
                 // Returning null skips the deployment instead of failing the whole import.
                 return null;
             }
@@ -113,8 +114,8 @@ namespace Octopus.Migrator.DocumentImporters
         /// </summary>
         private void AssignMissingChannel(Deployment deployment, ImportContext context)
         {
-            if (!string.IsNullOrWhiteSpace(deployment.ChannelId)) return;
-            if (string.IsNullOrEmpty(deployment.ReleaseId))
+            if (!string.IsNullOrWhiteSpace(deployment.ChannelId?.Value)) return;
+            if (string.IsNullOrEmpty(deployment.ReleaseId?.Value))
             {
                 Log.WarnFormat("   Could not assign deployment {0} to a channel because the release id is empty.",
                                deployment.Id);
@@ -127,7 +128,7 @@ namespace Octopus.Migrator.DocumentImporters
                 return;
             }
 
-            if (string.IsNullOrEmpty(deployment.ProjectId))
+            if (string.IsNullOrEmpty(deployment.ProjectId?.Value))
             {
                 Log.WarnFormat("   Could not assign deployment {0} to a channel because the project id is empty.",
                                deployment.Id);
@@ -137,7 +138,7 @@ namespace Octopus.Migrator.DocumentImporters
             if (channels.Count == 1)
             {
                 var channel = channels.Single();
-                deployment.ChannelId = channel.Id;
+                deployment.ChannelId = channel.Id.ToChannelId();
                 return;
             }
             if (channels.Count > 1)
@@ -147,13 +148,13 @@ namespace Octopus.Migrator.DocumentImporters
                 {
                     return;
                 }
-                deployment.ChannelId = channel.Id;
+                deployment.ChannelId = channel.Id.ToChannelId();
                 return;
             }
             // Only reached when the project has no channels.
-            var defaultChannel = Channel.DefaultChannel(deployment.ProjectId);
+            var defaultChannel = Channel.DefaultChannel(deployment.SpaceId, deployment.ProjectId, context.Transaction.AllocateId(typeof(Channel)).ToChannelId());
             context.Transaction.Insert(defaultChannel);
-            deployment.ChannelId = defaultChannel.Id;
+            deployment.ChannelId = defaultChannel.Id.ToChannelId();
 
         }
     }

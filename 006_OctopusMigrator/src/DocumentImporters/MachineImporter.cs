@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Newtonsoft.Json.Linq;
+using CalvaDor.MessageContracts.Features.Machines;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.Machines.Endpoints;
@@ -17,7 +18,7 @@ namespace Octopus.Migrator.DocumentImporters
         {
             var machine = base.Convert(source, context, id, existing);
             // Remapped before the default is applied, so the default id itself is never remapped.
-            machine.MachinePolicyId = context.IdentityMap.Remap(machine.MachinePolicyId);
+            machine.ChangeMachinePolicy(context.IdentityMap.Remap(machine.MachinePolicyId));
 
             RemapCommunicationStyle(source, machine);
             SetMissingMachinePolicyToDefault(machine);
@@ -35,7 +36,7 @@ namespace Octopus.Migrator.DocumentImporters
             {
                 // Ids that come from the source are already in destination lists; only the
                 // destination's own ids are added back, so a merge keeps both.
-                var merged = existing.TenantIds.Where(tenantId => !context.IdentityMap.ExitsInSource(tenantId));
+                var merged = existing.TenantIds.Where(tenantId => !context.IdentityMap.ExitsInSource(tenantId.Value));
                 destination.TenantIds.AddRange(merged);
             }
         }
@@ -45,7 +46,7 @@ namespace Octopus.Migrator.DocumentImporters
             context.IdentityMap.Remap(destination.EnvironmentIds);
             if (existing != null)
             {
-                var merged = existing.EnvironmentIds.Where(projectId => !context.IdentityMap.ExitsInSource(projectId));
+                var merged = existing.EnvironmentIds.Where(projectId => !context.IdentityMap.ExitsInSource(projectId.Value));
                 destination.EnvironmentIds.AddRange(merged);
             }
         }
@@ -53,7 +54,7 @@ namespace Octopus.Migrator.DocumentImporters
         private static void SetMissingMachinePolicyToDefault(DeploymentTarget destination)
         {
             if (string.IsNullOrEmpty(destination.MachinePolicyId))
-                destination.MachinePolicyId = "MachinePolicies-1";
+                destination.ChangeMachinePolicy("MachinePolicies-1");
         }
 
         private static void RemapCommunicationStyle(ImportedDocument source, DeploymentTarget destination)
@@ -68,13 +69,13 @@ namespace Octopus.Migrator.DocumentImporters
                 var matchingSquidId = (string)((JToken)source.Json).Value<string>("Squid");
                 if ((CommunicationStyle)CommunicationStyle.Parse(typeof (CommunicationStyle), tentacle) == CommunicationStyle.TentaclePassive)
                 {
-                    destination.Endpoint = new ListeningTentacleEndpoint(uri, thumprint);
+                    destination.ChangeEndpoint(new ListeningTentacleEndpoint(uri, thumprint));
                 }
                 else
                 {
                     // With no Squid value, a random 20-character identifier makes the polling
                     // address.
-                    destination.Endpoint = new PollingTentacleEndpoint(new Uri("poll://" + (matchingSquidId ?? RandomStringGenerator.Generate(20)).ToLowerInvariant()), thumprint);
+                    destination.ChangeEndpoint(new PollingTentacleEndpoint(new Uri("poll://" + (matchingSquidId ?? RandomStringGenerator.Generate(20)).ToLowerInvariant()), thumprint));
                 }
             }
         }
