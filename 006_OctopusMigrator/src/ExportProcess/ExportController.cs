@@ -205,8 +205,8 @@ namespace Octopus.Migrator.ExportProcess
             return Event.Build(EventCategory.General)
                                .Append(message)
                                .Append(configuration.Directory)
-                               .By(System.Environment.UserName, System.Environment.UserDomainName)
-                               .Build();
+                               .WithUsername(System.Environment.UserName)
+                               .Build(transaction.AllocateId(typeof(Event)));
         }
 
         /// <summary>
@@ -323,7 +323,7 @@ namespace Octopus.Migrator.ExportProcess
                 {
                     var project = projects.First(p => p.Id.Equals(deployment.ProjectId));
                     var safeProjectName = PathSegmentValidator.MakeValid(project.Name);
-                    var deploymentDirectoryPath = Path.Combine(configuration.Directory, "Deployments", safeProjectName, deployment.Id);
+                    var deploymentDirectoryPath = Path.Combine(configuration.Directory, "Deployments", safeProjectName, deployment.Id.Value);
                     var status = writer.WriteFile(deploymentDirectoryPath, "deployment.json", deployment);
                     result.Increment(status, "Deployment");
 
@@ -407,7 +407,7 @@ namespace Octopus.Migrator.ExportProcess
         private void WriteDeploymentProcessSnapshot(Release release, string directoryPath)
         {
             log.VerboseFormat("  Writing deployment process snapshots for release {0}", release.Id);
-            var deploymentProcessSnapshot = transaction.Load<DeploymentProcess>(release.ProjectDeploymentProcessSnapshotId);
+            var deploymentProcessSnapshot = transaction.Load<DeploymentProcess>(release.ProjectDeploymentProcessSnapshotId.ToLegacyStringId());
 
             var status = writer.WriteFile(directoryPath, "deployment-process-snapshot.json", deploymentProcessSnapshot);
             result.Increment(status, "DeploymentProcess", "ReleaseSnapshot");
@@ -693,7 +693,7 @@ namespace Octopus.Migrator.ExportProcess
 
         private void WriteWebConfig()
         {
-            var webPortal = transaction.Load<WebPortalConfiguration>(WebPortalConfigurationStore.SingletonId);
+            var webPortal = transaction.Load<WebPortalConfiguration>(WebPortalConfiguration.SingletonId);
 
             if (webPortal == null)
                 return;

@@ -274,8 +274,8 @@ namespace Octopus.Migrator.ImportProcess
         {
             var auditMessage = Event.Build(EventCategory.FeatureToggleFirstUse)
                 .Append($"Imported {importType} using Octopus migration tools")
-                .By(Environment.UserName, Environment.UserDomainName)
-                .Build();
+                .WithUsername(Environment.UserName)
+                .Build(transaction.AllocateId(typeof(Event)));
             auditMessage.Details = context.Result.ToString();
             transaction.Insert(auditMessage);
         }
@@ -349,7 +349,7 @@ namespace Octopus.Migrator.ImportProcess
                 count += AddOne(context, context.Transaction.Load<CertificateConfiguration>(CertificateConfiguration.LegacyAzureManagementCertificateId));
                 count += AddOne(context, context.Transaction.Load<FeaturesConfiguration>(FeaturesConfiguration.SingletonId));
                 count += AddOne(context, context.Transaction.Load<ServerConfiguration>(ServerConfiguration.SingletonId));
-                count += AddOne(context, context.Transaction.Load<WebPortalConfiguration>(WebPortalConfigurationStore.SingletonId));
+                count += AddOne(context, context.Transaction.Load<WebPortalConfiguration>(WebPortalConfiguration.SingletonId));
                 count += AddTable<ExtensionConfiguration>(context);
                 count += AddTable<DashboardConfiguration>(context);
                 count += AddTable<DeploymentEnvironment>(context);
@@ -399,7 +399,7 @@ namespace Octopus.Migrator.ImportProcess
             var result = 0;
             var cts = new CancellationTokenSource();
 
-            foreach (var identity in context.Transaction.Query<T>().Stream().Start(4, cts.Token).Then(item => context.IdentityMap.AddDestinationDocument(importerForT, item), 4).Where(identity=>identity != null))
+            foreach (var identity in Pipeline.Pipeline.Start(context.Transaction.Query<T>().Stream(), 4, cts.Token).Then(item => context.IdentityMap.AddDestinationDocument(importerForT, item), 4).Where(identity=>identity != null))
             {
                 log.Verbose("  " + identity);
                 result++;

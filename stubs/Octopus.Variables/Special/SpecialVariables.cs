@@ -436,6 +436,11 @@ namespace Octopus.Variables.Special
             {
                 [VariableName] public const string LogoTypeName = "Octopus.Action.ProjectTemplate.LogoTypeName";
             }
+            public static partial class CustomScripts
+            {
+                // Property names "Octopus.Action.CustomScripts.<script>.<ext>", as the pipeline compatibility rule reads them.
+                public const string Prefix = "Octopus.Action.CustomScripts.";
+            }
             public static partial class Script
             {
                 public const string ActionTypeName = "Octopus.Script";
