@@ -28,6 +28,7 @@ using Octopus.Versioning.Semver;
 using Octopus.Core.Resources.Triggers;
 using Octopus.Shared;
 using Octopus.Shared.Util;
+using Octopus.CoreUtilities.Extensions;
 using Deployment = Octopus.Core.Model.Projects.Deployment;
 using License = Octopus.Core.Model.Installation.License;
 using SmtpConfiguration = Octopus.Core.Model.Smtp.SmtpConfiguration;
@@ -106,7 +107,7 @@ namespace Octopus.Migrator.ExportProcess
 
                         return actionTemplateId.Value;
                     }))
-                .NotNull();
+                .WhereNotNull();
 
             if (!unique)
                 return values.ToArray();
@@ -215,7 +216,7 @@ namespace Octopus.Migrator.ExportProcess
                     // Include the max version in the search.
                     return minVersionToExport <= version && version <= maxVersionToExport;
                 })
-                .Select(release => release.Id);
+                .Select(release => release.Id.Value);
 
             releaseIds = matchingReleases.ToList();
 
@@ -238,7 +239,7 @@ namespace Octopus.Migrator.ExportProcess
 
             return lifecycles
                 .Value
-                .SelectMany(life => life.BuildPhaseView(allEnvironments))
+                .SelectMany(life => life.BuildPhaseView(allEnvironments.OfType<StaticDeploymentEnvironment>().ToList()))
                 .SelectMany(phase => phase.AutomaticDeploymentTargets.Concat(phase.OptionalDeploymentTargets))
                 .Select(envId => allEnvironments.First(env => env.Id.Equals(envId)))
                 .Distinct()
@@ -273,7 +274,7 @@ namespace Octopus.Migrator.ExportProcess
 
                         return rolesProperty.Value.Split(',').Select(role => role.Trim());
                     })
-                    .NotNull()
+                    .WhereNotNull()
                 );
 
             // A machine is kept only when it has one of those roles and sits in at least one
@@ -470,10 +471,10 @@ namespace Octopus.Migrator.ExportProcess
 
                                             return null;
                                         }))
-                .NotNull()
+                .WhereNotNull()
                 .Distinct();
 
-            return transaction.Query<Core.Model.Feed.Feed>()
+            return transaction.Query<Core.Model.Feeds.Feed>()
                 .Where("[Id] IN @feedIds")
                 .Parameter("feedIds", feedIds)
                 .Stream();
@@ -545,7 +546,7 @@ namespace Octopus.Migrator.ExportProcess
                 .Where("[ReleaseId] IN @releaseIds")
                 .Parameter("releaseIds", releaseIds)
                 .Stream()
-                .Select(r => r.Id)
+                .Select(r => r.Id.Value)
                 .ToList();
 
             return transaction.Query<ServerTask>()
