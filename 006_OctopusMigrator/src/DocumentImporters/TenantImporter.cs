@@ -1,4 +1,5 @@
 using System.Linq;
+using Octopus.Core.Model;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Validation;
 using Octopus.Migrator.ImportProcess;
@@ -27,7 +28,7 @@ namespace Octopus.Migrator.DocumentImporters
             // A key stored on the document only needs translating to the target identity.
             if (destination.LogoAttachmentKey != null)
             {
-                destination.LogoAttachmentKey = context.IdentityMap.Remap(destination.LogoAttachmentKey);
+                destination.ChangeLogo(context.IdentityMap.Remap(destination.LogoAttachmentKey), destination.LogoAttachmentMimeType);
                 return;
             }
 
@@ -36,49 +37,37 @@ namespace Octopus.Migrator.DocumentImporters
             var logoAttachmentKey = $"attachments/{source.SourceId.ToLowerInvariant()}/logo";
             // RemapOptional yields null when no logo attachment was imported, so the tenant then
             // stays without a logo.
-            destination.LogoAttachmentKey = context.IdentityMap.RemapOptional(logoAttachmentKey);
-            if (destination.LogoAttachmentKey != null)
+            var remappedLogoAttachmentKey = context.IdentityMap.RemapOptional(logoAttachmentKey);
+            if (remappedLogoAttachmentKey != null)
             {
                 // The mime type is set only when a conventional logo was found; a key carried on
                 // the document keeps its own type.
-                destination.LogoAttachmentMimeType = "image/jpeg";
+                destination.ChangeLogo(new LogoAttachmentKey(remappedLogoAttachmentKey), new LogoAttachmentMimeType("image/jpeg"));
             }
         }
 
         static void RemapProjectMappings(ImportContext context, Tenant destination, Tenant existing)
         {
-            context.IdentityMap.Remap(destination.ProjectIds);
-
-            // The list is materialised before Clear, because the query reads the same dictionary
-            // that is then emptied.
-            var kvps = destination.ProjectEnvironments.Select(kvp =>
-            {
-                context.IdentityMap.Remap(kvp.Value);
-                return new { ProjectId = context.IdentityMap.Remap(kvp.Key), Environments = kvp.Value };
-            }).ToList();
-
-            destination.ProjectEnvironments.Clear();
-            foreach (var kvp in kvps)
-                destination.ProjectEnvironments.Add(kvp.ProjectId, kvp.Environments);
+            // The model's project ids are the keys of its project environments.
+            var kvps = destination.GetProjectEnvironments().ToDictionary(kvp => context.IdentityMap.Remap(kvp.Key), kvp => context.IdentityMap.Remap(kvp.Value));
 
             if (existing != null) // in case of merge; don't lose any mappings that don't exist on the source
             {
                 // Only projects unknown to the source are kept from the target; projects present
                 // in the source take the imported mapping.
-                var projectIdsMissingInSource = existing.ProjectIds.Where(projectId => !context.IdentityMap.ExitsInSource(projectId));
-                destination.ProjectIds.AddRange(projectIdsMissingInSource);
-
-                var projectEnvironmentsToAdd = existing.ProjectEnvironments.Keys
-                    .Where(projectId => !context.IdentityMap.ExitsInSource(projectId) && !destination.ProjectEnvironments.ContainsKey(projectId));
+                var existingProjectEnvironments = existing.GetProjectEnvironments();
+                var projectEnvironmentsToAdd = existingProjectEnvironments.Keys
+                    .Where(projectId => !context.IdentityMap.ExitsInSource(projectId.Value) && !kvps.ContainsKey(projectId));
 
                 foreach (var projectId in projectEnvironmentsToAdd)
-                    destination.ProjectEnvironments.Add(projectId, existing.ProjectEnvironments[projectId]);
+                    kvps.Add(projectId, existingProjectEnvironments[projectId]);
             }
+            destination.ChangeProjectEnvironments(kvps);
         }
 
         static void RemapTags(ImportContext context, Tenant destination)
         {
-            context.IdentityMap.RemapOptional(destination.TenantTags);
+            destination.ChangeTenantTags(context.IdentityMap.RemapOptional(new CalvaDor.MessageContracts.ReadOnlyReferenceCollection(destination.GetTenantTags())));
         }
     }
 }
