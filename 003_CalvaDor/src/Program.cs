@@ -393,7 +393,7 @@ namespace CalvaDor
             builder.RegisterType<HttpClientProxyConfiguration>()
                    .InstancePerRootLifetimeScope();
             builder.RegisterType<OctopusHttpClientFactory>()
-                   .As<Extensibility.Extensions.Infrastructure.Web.Api.IOctopusHttpClientFactory>()
+                   .As<IOctopusHttpClientFactory>()
                    .InstancePerRootLifetimeScope();
             builder.RegisterType<OctopusHttpFileDownloadClientFactory>()
                    .AsSelf()

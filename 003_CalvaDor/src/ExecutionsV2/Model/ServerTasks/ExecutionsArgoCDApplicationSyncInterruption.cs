@@ -1,5 +1,4 @@
 using System;
-using Octopus.Core.TinyIds;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 

@@ -1,7 +1,6 @@
 using System;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.ExecutionsV2.Model.Users;
-using CalvaDor.Orchestration.ServerTasks.Interruptions;
 
 namespace CalvaDor.ExecutionsV2.Model.ServerTasks;
 

@@ -1,5 +1,4 @@
 using System;
-using Octopus.Core.TinyIds;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.ExecutionsV2.Model.Users;
 using CalvaDor.MessageContracts.Features.ServerTasks;

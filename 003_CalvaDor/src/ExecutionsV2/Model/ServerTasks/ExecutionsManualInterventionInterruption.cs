@@ -1,8 +1,6 @@
 using System;
-using Octopus.Core.TinyIds;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.ExecutionsV2.Model.Users;
-using CalvaDor.Orchestration.ServerTasks.Interruptions;
 
 namespace CalvaDor.ExecutionsV2.Model.ServerTasks;
 
@@ -19,7 +17,7 @@ public class ExecutionsManualInterventionInterruption : ExecutionsBaseInterrupti
     /// null.
     /// </summary>
     ExecutionsManualInterventionInterruption()
-        : this(new ExecutionsInterruptionId(), null, null, false, null)
+        : this(new ExecutionsInterruptionId(string.Empty), null, null, false, null)
     {
     }
     ExecutionsManualInterventionInterruption(

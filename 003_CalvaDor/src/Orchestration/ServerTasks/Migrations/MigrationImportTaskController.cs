@@ -7,6 +7,7 @@ using Octopus.Core.BuiltInFeed;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.ServerTasks.TaskArguments;
 using Octopus.Core.Infrastructure.IO.Extensions;
+using Octopus.Core.Http;
 using Octopus.Core.Infrastructure.Pagination;
 using Octopus.Core.Infrastructure.TransparentEncryption;
 using Octopus.Core.Model.Events;

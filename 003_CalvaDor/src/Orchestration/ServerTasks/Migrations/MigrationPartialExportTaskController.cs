@@ -12,6 +12,7 @@ using Octopus.Core.Model.Events;
 using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Orchestration.Targets.Scripting;
 using Octopus.Core.Packages.Extraction;
+using Octopus.Core.Http;
 using Octopus.Core.Persistence;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.MasterKey;

@@ -7,6 +7,7 @@ using System.Net.Http.Headers;
 using System.Threading;
 using JetBrains.Annotations;
 using Newtonsoft.Json;
+using Octopus.Core.Http;
 using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Properties;
 using Octopus.Core.Serialization;

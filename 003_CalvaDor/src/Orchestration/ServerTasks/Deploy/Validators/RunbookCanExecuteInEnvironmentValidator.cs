@@ -38,12 +38,12 @@ public class RunbookCanExecuteInEnvironmentValidator : IValidateRunbookCanExecut
                 {
                     if (!runbook.Environments.Contains(ephemeralEnvironment.ParentEnvironmentId.ToDeploymentEnvironmentId()))
                     {
-                        throw new DeploymentCreationFailedException($"Runbook cannot be executed for parent environment {ephemeralEnvironment.ParentEnvironmentId}. Please check your runbook Environment settings", validationOutcome: true);
+                        throw new DeploymentCreationFailedException($"Runbook cannot be executed for parent environment {ephemeralEnvironment.ParentEnvironmentId}. Please check your runbook Environment settings", appendRemedy: true);
                     }
                 }
                 else if (!runbook.Environments.Contains(environment.Id.ToDeploymentEnvironmentId()))
                 {
-                    throw new DeploymentCreationFailedException($"Runbook cannot be executed for environment {environment.Id}. Please check your runbook Environment settings", validationOutcome: true);
+                    throw new DeploymentCreationFailedException($"Runbook cannot be executed for environment {environment.Id}. Please check your runbook Environment settings", appendRemedy: true);
                 }
 
                 break;
@@ -55,7 +55,7 @@ public class RunbookCanExecuteInEnvironmentValidator : IValidateRunbookCanExecut
                 var validEnvironmentsForThisProject = await lifecycleService.GetEnvironmentsForChannelReferencedLifecycles(project, cancellationToken);
                 if (validEnvironmentsForThisProject.None(lifecycleEnvironment => lifecycleEnvironment.Id == environment.Id))
                 {
-                    throw new DeploymentCreationFailedException($"Runbook cannot be executed for environment {environment.Id}.  Runbook can only be run for Environments within this Project's Lifecycles", validationOutcome: true);
+                    throw new DeploymentCreationFailedException($"Runbook cannot be executed for environment {environment.Id}.  Runbook can only be run for Environments within this Project's Lifecycles", appendRemedy: true);
                 }
 
                 // Any other scope value falls through with no check, so the run is allowed.
