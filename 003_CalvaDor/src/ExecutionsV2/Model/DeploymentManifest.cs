@@ -18,6 +18,7 @@ using Octostache;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using Octopus.Data.Model.Cloning;
 using Octopus.Data.Model.Equatable;
+using TargetManifest = CalvaDor.Orchestration.ServerTasks.TargetManifest;
 
 namespace CalvaDor.ExecutionsV2.Model
 {

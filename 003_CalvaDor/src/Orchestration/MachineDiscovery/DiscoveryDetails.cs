@@ -1,4 +1,5 @@
 using CalvaDor.MessageContracts.Features.Machines;
+using Octopus.Core.Resources.Endpoints;
 
 namespace CalvaDor.Orchestration.MachineDiscovery;
 

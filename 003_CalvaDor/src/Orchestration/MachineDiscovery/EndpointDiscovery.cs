@@ -6,6 +6,7 @@ using Octopus.Core.Features.Machines;
 using Octopus.Core.Features.Machines.Discovery;
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Resources;
+using Octopus.Core.Resources.Endpoints;
 using CalvaDor.MessageContracts.Features.Machines;
 using Serilog;
 

@@ -3,7 +3,6 @@ using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
 using Octopus.Core.ExecutionsV2.Infrastructure.Cloners;
-using Octopus.Core.ExecutionsV2.Infrastructure.Mementos;
 using Octopus.Core.ExecutionsV2.Planning;
 using Octopus.Core.Model.Cloning.DeepCloners;
 using Octopus.Core.Packages;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using Octopus.Core.ExecutionsV2.Infrastructure.Mementos;
 using Octopus.Core.ExecutionsV2.Planning;
 using Octopus.Core.Packages;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
