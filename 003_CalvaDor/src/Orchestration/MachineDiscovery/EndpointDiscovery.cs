@@ -31,7 +31,7 @@ public class EndpointDiscovery : IEndpointDiscovery
     {
         switch (endpointDetails.DiscoverableEndpointType)
         {
-            case DiscoverableEndpointType.Tentacle:
+            case DiscoverableEndpointType.TentacleActive:
             case DiscoverableEndpointType.TentaclePassive:
                 var details = await new TentacleDiscovery(logger, halibut).Discover(endpointDetails.Host, endpointDetails.Port,
                     endpointDetails.ProxyDetails, cancellationToken);

@@ -31,7 +31,7 @@ public class RunbookCanExecuteInEnvironmentValidator : IValidateRunbookCanExecut
         var userScopedOctopusExecutor = queryExecutor.AsUserWithAllPermissions();
         switch (runbook.EnvironmentScope)
         {
-            case RunbookEnvironmentScope.SpecificEnvironments:
+            case RunbookEnvironmentScope.Specified:
                 // An ephemeral environment is checked through its parent, since the runbook's list
                 // holds only the environments it was set up with.
                 if (environment is EphemeralDeploymentEnvironment ephemeralEnvironment)
@@ -50,7 +50,7 @@ public class RunbookCanExecuteInEnvironmentValidator : IValidateRunbookCanExecut
 
             // Here the allowed set comes from the lifecycles referenced by the project's channels,
             // not from the runbook itself.
-            case RunbookEnvironmentScope.ProjectLifecycleEnvironments:
+            case RunbookEnvironmentScope.FromProjectLifecycles:
                 var project = userScopedOctopusExecutor.LoadRequired<Project>(runbook.ProjectId.Value);
                 var validEnvironmentsForThisProject = await lifecycleService.GetEnvironmentsForChannelReferencedLifecycles(project, cancellationToken);
                 if (validEnvironmentsForThisProject.None(lifecycleEnvironment => lifecycleEnvironment.Id == environment.Id))
