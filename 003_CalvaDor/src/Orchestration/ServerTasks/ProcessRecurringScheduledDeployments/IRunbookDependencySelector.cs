@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Model.Projects;
 using CalvaDor.MessageContracts.Features.Projects;
+using Octopus.Core.Resources;
 
 namespace CalvaDor.Orchestration.ServerTasks.ProcessRecurringScheduledDeployments
 {

@@ -16,6 +16,7 @@ using Octopus.Core.Security;
 using Octopus.Git;
 using CalvaDor.MessageContracts.Features.Feeds;
 using CalvaDor.MessageContracts.Features.Projects;
+using Octopus.Core.Resources;
 using CalvaDor.MessageContracts.Git;
 using Serilog;
 using Octopus.CoreUtilities.Extensions;
