@@ -6,6 +6,7 @@ using Octopus.Core.Features.Machines;
 using Octopus.Core.Features.Machines.Discovery;
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Resources;
+using Octopus.Core.Resources.Endpoints;
 using CalvaDor.MessageContracts.Features.Machines;
 using Serilog;
 
@@ -30,7 +31,7 @@ public class EndpointDiscovery : IEndpointDiscovery
     {
         switch (endpointDetails.DiscoverableEndpointType)
         {
-            case DiscoverableEndpointType.Tentacle:
+            case DiscoverableEndpointType.TentacleActive:
             case DiscoverableEndpointType.TentaclePassive:
                 var details = await new TentacleDiscovery(logger, halibut).Discover(endpointDetails.Host, endpointDetails.Port,
                     endpointDetails.ProxyDetails, cancellationToken);

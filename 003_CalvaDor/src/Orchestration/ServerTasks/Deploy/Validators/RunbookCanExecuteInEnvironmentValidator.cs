@@ -31,31 +31,31 @@ public class RunbookCanExecuteInEnvironmentValidator : IValidateRunbookCanExecut
         var userScopedOctopusExecutor = queryExecutor.AsUserWithAllPermissions();
         switch (runbook.EnvironmentScope)
         {
-            case RunbookEnvironmentScope.SpecificEnvironments:
+            case RunbookEnvironmentScope.Specified:
                 // An ephemeral environment is checked through its parent, since the runbook's list
                 // holds only the environments it was set up with.
                 if (environment is EphemeralDeploymentEnvironment ephemeralEnvironment)
                 {
                     if (!runbook.Environments.Contains(ephemeralEnvironment.ParentEnvironmentId.ToDeploymentEnvironmentId()))
                     {
-                        throw new DeploymentCreationFailedException($"Runbook cannot be executed for parent environment {ephemeralEnvironment.ParentEnvironmentId}. Please check your runbook Environment settings", validationOutcome: true);
+                        throw new DeploymentCreationFailedException($"Runbook cannot be executed for parent environment {ephemeralEnvironment.ParentEnvironmentId}. Please check your runbook Environment settings", appendRemedy: true);
                     }
                 }
                 else if (!runbook.Environments.Contains(environment.Id.ToDeploymentEnvironmentId()))
                 {
-                    throw new DeploymentCreationFailedException($"Runbook cannot be executed for environment {environment.Id}. Please check your runbook Environment settings", validationOutcome: true);
+                    throw new DeploymentCreationFailedException($"Runbook cannot be executed for environment {environment.Id}. Please check your runbook Environment settings", appendRemedy: true);
                 }
 
                 break;
 
             // Here the allowed set comes from the lifecycles referenced by the project's channels,
             // not from the runbook itself.
-            case RunbookEnvironmentScope.ProjectLifecycleEnvironments:
+            case RunbookEnvironmentScope.FromProjectLifecycles:
                 var project = userScopedOctopusExecutor.LoadRequired<Project>(runbook.ProjectId.Value);
                 var validEnvironmentsForThisProject = await lifecycleService.GetEnvironmentsForChannelReferencedLifecycles(project, cancellationToken);
                 if (validEnvironmentsForThisProject.None(lifecycleEnvironment => lifecycleEnvironment.Id == environment.Id))
                 {
-                    throw new DeploymentCreationFailedException($"Runbook cannot be executed for environment {environment.Id}.  Runbook can only be run for Environments within this Project's Lifecycles", validationOutcome: true);
+                    throw new DeploymentCreationFailedException($"Runbook cannot be executed for environment {environment.Id}.  Runbook can only be run for Environments within this Project's Lifecycles", appendRemedy: true);
                 }
 
                 // Any other scope value falls through with no check, so the run is allowed.
