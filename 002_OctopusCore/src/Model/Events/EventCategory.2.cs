@@ -294,5 +294,19 @@ namespace Octopus.Core.Model.Events
 
         [FriendlyName("Errored")]
         Errored,
+
+        [FriendlyName("Permanent")]
+        Permanent,
+
+        [FriendlyName("Task cancellation requested")]
+        TaskCancellationRequested,
+
+        [FriendlyName("Release created")]
+        [AppliesTo(typeof(Release))]
+        ReleaseCreated,
+
+        [FriendlyName("Release created by Git trigger")]
+        [AppliesTo(typeof(Release))]
+        ReleaseCreatedByGitTrigger,
     }
 }

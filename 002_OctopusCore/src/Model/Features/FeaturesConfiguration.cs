@@ -23,7 +23,7 @@ namespace Octopus.Core.Model.Features
     /// Feature switches stored as one JSON document under a fixed singleton id; each public
     /// property forwards to the JSON data so that only the JSON is persisted.
     /// </summary>
-    public partial class FeaturesConfiguration : ConfigurationDocument
+    public partial class FeaturesConfiguration : ConfigurationDocument, INamed
     {
         public const string TelemetryKey = "featuresconfiguration";
         public static string SingletonId = "features";

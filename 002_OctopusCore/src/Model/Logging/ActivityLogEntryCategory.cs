@@ -20,6 +20,7 @@ namespace Octopus.Core.Model.Logging
         Updated,
         Finished,
         Abandoned,
-        Retry
+        Retry,
+        Progress
     }
 }

@@ -35,6 +35,18 @@ namespace Octopus.Core.Model.Projects
         /// </summary>
         public DeploymentActionPackage DeepClone() => new(DeploymentActionId, PackageReferenceId);
 
+        /// <summary>
+        /// The same package of the given action referenced the other way: by names when this
+        /// reference names the action by its id, by ids otherwise. A primary package stays null.
+        /// </summary>
+        public DeploymentActionPackage ConvertToAlternatePackageReference(DeploymentAction action)
+        {
+            var package = PackageReferenceId is null ? null : action.Packages.FirstOrDefault(p => p.IsMatch(PackageReferenceId));
+            return DeploymentActionId.Value.Equals(action.Id, StringComparison.OrdinalIgnoreCase)
+                ? new DeploymentActionPackage(action.Name, package?.Name ?? PackageReferenceId?.Value)
+                : new DeploymentActionPackage(action.Id, package?.Id ?? PackageReferenceId?.Value);
+        }
+
         public bool Equals(DeploymentActionPackage? other)
         {
             if (other is null) return false;

@@ -66,6 +66,26 @@ namespace Octopus.Core.Model.Projects
             GitRef = gitRef;
         }
 
+        /// <summary>
+        /// Builds a new release from its settings; the process snapshot id is set afterwards
+        /// through ChangeProjectDeploymentProcessSnapshotId.
+        /// </summary>
+        public Release(ReleaseId id,
+            SpaceId spaceId,
+            ProjectId projectId,
+            ChannelId channelId,
+            string? version,
+            ReleaseDeploymentSettings releaseDeploymentSettings,
+            DateTimeOffset? releaseCreated,
+            string? releaseNotes,
+            SnapshotGitReference? versionControlReference)
+            : this(id, spaceId, projectId, channelId, version!, null, null!, new JsonColumn(releaseDeploymentSettings), releaseCreated ?? default, null)
+        {
+            ReleaseNotes = releaseNotes;
+            if (versionControlReference is not null)
+                ChangeVersionControlReference(versionControlReference);
+        }
+
         public ReleaseId Id { get; protected internal set; }
         string ISnapshot.Id => Id.Value;
         public SpaceId SpaceId { get; private set; }

@@ -19,7 +19,7 @@ namespace Octopus.Core.Model.Projects
     /// </summary>
     public static class ReleaseQueryGenerator
     {
-        public static IQueryable<Release> GetLatestByProjectChannelQuery(IReadOnlyDocumentStore<Release, ReleaseId> releaseDocumentStore, params string[] projectIds)
+        public static IQueryable<Release> GetLatestByProjectChannelQuery(this IReadOnlyDocumentStore<Release, ReleaseId> releaseDocumentStore, params string[] projectIds)
         {
             var releases = releaseDocumentStore.Query();
 

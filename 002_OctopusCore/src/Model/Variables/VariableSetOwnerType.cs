@@ -7,5 +7,6 @@ public enum VariableSetOwnerType
     ProcTemplateProject,
     Deployment,
     RunbookRun,
-    ProjectTemplate
+    ProjectTemplate,
+    Tenant
 }

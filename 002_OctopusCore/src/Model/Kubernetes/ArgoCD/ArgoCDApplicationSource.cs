@@ -9,6 +9,7 @@ using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Persistence.Auditing;
+using Octopus.Data.Model;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Kubernetes.ArgoCD;
@@ -23,7 +24,7 @@ namespace Octopus.Core.Model.Kubernetes.ArgoCD
     /// </summary>
     [SkipAutomaticAuditing]
     [Table("ArgoCDApplicationSource")]
-    public class ArgoCDApplicationSource : IMayHaveSpace, IAmExcludedFromAuditFilterDocumentTypes
+    public class ArgoCDApplicationSource : IMayHaveSpace, IAmExcludedFromAuditFilterDocumentTypes, IId<ArgoCDApplicationSourceId>
     {
         /// <summary>
         /// Takes ids directly; EF and subclasses use this, while the public constructor derives the
@@ -104,6 +105,8 @@ namespace Octopus.Core.Model.Kubernetes.ArgoCD
         /// </summary>
         public ArgoCDApplicationId ArgoCDApplicationId { get; private set; }
         public int Index { get; private set; }
+        // The source has no id column of its own: its key is the owning application and its position.
+        ArgoCDApplicationSourceId IId<ArgoCDApplicationSourceId>.Id => new($"{ArgoCDApplicationId?.Value}/{Index}");
         public Uri? RepositoryUrl { get; private set; }
         public string? TargetRevision { get; private set; }
         public SourceType? SourceType { get; private set; }
