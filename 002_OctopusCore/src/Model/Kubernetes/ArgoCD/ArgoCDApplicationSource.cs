@@ -40,10 +40,10 @@ namespace Octopus.Core.Model.Kubernetes.ArgoCD
             string? name,
             string? syncRevision,
             int index,
-            string? path,
-            string? @ref,
-            SourceType? sourceType,
-            IList<string>? valueFiles)
+            string? path = null,
+            string? @ref = null,
+            SourceType? sourceType = null,
+            IList<string>? valueFiles = null)
         {
             SpaceId = spaceId;
             ProjectId = projectId;

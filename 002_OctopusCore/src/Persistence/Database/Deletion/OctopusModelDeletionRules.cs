@@ -1095,7 +1095,7 @@ namespace Octopus.Core.Persistence.Database.Deletion
             // A package reference is kept if it matches a remaining action by id or by name,
             // because the reference value may hold either.
             var allActionIds = new HashSet<DeploymentActionId>(deploymentProcess.GetAllResolvedActions().Select(a => a.Id.ToDeploymentActionId()));
-            var allActionNames = new HashSet<DeploymentActionName>(deploymentProcess.GetAllResolvedActions().Select(a => a.Name.ToDeploymentActionName()));
+            var allActionNames = new HashSet<DeploymentActionIdOrName>(deploymentProcess.GetAllResolvedActions().Select(a => a.Name.ToDeploymentActionIdOrName()));
 
             var projectId = deploymentProcess.ProjectId;
             var channels = queryExecutor.Query<Channel>().Where(c => c.ProjectId == projectId).ToList();
@@ -1110,7 +1110,7 @@ namespace Octopus.Core.Persistence.Database.Deletion
                 {
                     // RemoveWhere returns the number removed, and the running total decides
                     // whether the channel is saved.
-                    rulesModified += rule.DeploymentActionPackages.RemoveWhere(x => !allActionIds.Contains(x.DeploymentActionId.Value.ToDeploymentActionId()) && !allActionNames.Contains(x.DeploymentActionId.Value.ToDeploymentActionName()));
+                    rulesModified += rule.DeploymentActionPackages.RemoveWhere(x => !allActionIds.Contains(x.DeploymentActionId.Value.ToDeploymentActionId()) && !allActionNames.Contains(x.DeploymentActionId));
 
                     if (rule.DeploymentActionPackages.Count == 0)
                         channel.Rules.Remove(rule);

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Core.Model.FeatureToggles;
+using Octopus.Core.Model.Toggles;
 using Octopus.Core.Model.Users;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
@@ -47,7 +48,7 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
         {
             // With no stored copy, the update is treated as a create and checked against every
             // environment in the new model.
-            var previous = queryExecutor.GetUnmodifiedOriginalDocument(model);
+            var previous = queryExecutor.GetUnmodifiedOriginalDocument<FeatureToggle, FeatureToggleId>(model);
 
             if (previous is null)
                 return CanCreate(model, principal, queryExecutor);
