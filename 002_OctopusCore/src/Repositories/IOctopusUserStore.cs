@@ -53,6 +53,10 @@ namespace Octopus.Core.Repositories
             UserId userId, 
             ApiKeyDescriptor apiKeyDescriptor, 
             CancellationToken cancellationToken);
+        Task<IResult> TryAddApiKey(IRawWriteQueryExecutor transaction,
+            UserId userId,
+            ApiKeyDescriptor apiKeyDescriptor,
+            CancellationToken cancellationToken);
         /// <summary>
         /// GetAllActive narrows GetAll to active users.
         /// </summary>

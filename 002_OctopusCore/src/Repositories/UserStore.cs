@@ -243,13 +243,21 @@ public class UserStore(
             oidcIdentityDescriptor: oidcIdentity);
     }
 
-    public async Task<IResult> TryAddApiKey(IWriteQueryExecutor transaction, UserId userId,
+    public Task<IResult> TryAddApiKey(IWriteQueryExecutor transaction, UserId userId,
         ApiKeyDescriptor apiKeyDescriptor, CancellationToken cancellationToken)
+        => TryAddApiKey(id => transaction.LoadAsync<ApiKey>(id, cancellationToken)!, e => transaction.InsertAsync(e, cancellationToken), userId, apiKeyDescriptor);
+
+    public Task<IResult> TryAddApiKey(IRawWriteQueryExecutor transaction, UserId userId,
+        ApiKeyDescriptor apiKeyDescriptor, CancellationToken cancellationToken)
+        => TryAddApiKey(id => transaction.LoadAsync<ApiKey>(id, cancellationToken), e => transaction.InsertAsync(e, cancellationToken), userId, apiKeyDescriptor);
+
+    static async Task<IResult> TryAddApiKey(Func<string, Task<ApiKey?>> loadAsync, Func<ApiKey, Task> insertAsync, UserId userId,
+        ApiKeyDescriptor apiKeyDescriptor)
     {
         // The document id is derived from the key itself, so a given key maps to at most one
         // stored document and one owner.
         var apiKeyDocumentId = ApiKey.GetDocumentId(apiKeyDescriptor.ApiKey);
-        var existingApiKey = await transaction.LoadAsync<ApiKey>(apiKeyDocumentId, cancellationToken);
+        var existingApiKey = await loadAsync(apiKeyDocumentId);
         if (existingApiKey != null)
         {
             // Adding a key the user already owns is a no-op success, which keeps repeated calls
@@ -266,7 +274,7 @@ public class UserStore(
         }
 
         var entity = ApiKey.Create(userId, apiKeyDescriptor.Purpose, null, apiKeyDescriptor.ApiKey);
-        await transaction.InsertAsync(entity, cancellationToken);
+        await insertAsync(entity);
 
         return Result.Success();
     }
