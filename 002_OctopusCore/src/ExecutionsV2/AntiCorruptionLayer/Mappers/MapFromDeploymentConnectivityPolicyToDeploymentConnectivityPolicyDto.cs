@@ -1,4 +1,3 @@
-using Octopus.Core.Model.ChildDeployments;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartExecution;
 
 namespace Octopus.Core.ExecutionsV2.AntiCorruptionLayer.Mappers;

@@ -12,6 +12,7 @@ using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Persistence;
 using CalvaDor.MessageContracts;
+using Octopus.Core.ExecutionsV2.Connectivity;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Releases;
