@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Microsoft.AspNetCore.Http;
 using Octopus.Core.Model.Users;
-using CalvaDor.Web.Infrastructure.Proxies;
 
 namespace CalvaDor.Web.Infrastructure.Authentication
 {

@@ -1,5 +1,3 @@
-using CalvaDor.Extensibility.Authentication.JsonWebToken;
-using CalvaDor.Web.Security;
 using Microsoft.AspNetCore.Http;
 
 namespace CalvaDor.Web.Infrastructure.Authentication

@@ -36,6 +36,21 @@ namespace CalvaDor.Web.Infrastructure.Spaces
                 return action.Invoke(tDependency);
             }
         }
+
+        /// <summary>
+        /// The asynchronous form of the above: the child scope lives until the action's task ends.
+        /// </summary>
+        public async Task<TReturn> PerformInSpaceContext<TDependency, TReturn>(SpacePartitionsDefinition definition, Func<TDependency, CancellationToken, Task<TReturn>> action, CancellationToken cancellationToken)
+        {
+            await using var scope = lifetimeScope.BeginLifetimeScope(builder =>
+            {
+                builder.RegisterInstance(definition).As<SpacePartitionsDefinition>();
+                builder.Register<IOctopusRelationalTransaction>(c => throw new ResolvedTransactionInSpaceContextException())
+                    .As<IOctopusRelationalTransaction>();
+            });
+            var tDependency = scope.Resolve<TDependency>();
+            return await action(tDependency, cancellationToken);
+        }
     }
 
     public class ResolvedTransactionInSpaceContextException : Exception

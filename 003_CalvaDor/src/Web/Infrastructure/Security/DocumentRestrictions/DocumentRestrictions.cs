@@ -54,13 +54,13 @@ namespace CalvaDor.Web.Infrastructure.Security.DocumentRestrictions
         {
             switch (scopeType)
             {
-                case PermissionScopeType.Project:
+                case PermissionScopeType.Projects:
                     return PermissionScopeRelationship.Projects;
-                case PermissionScopeType.ProjectGroup:
+                case PermissionScopeType.ProjectGroups:
                     return PermissionScopeRelationship.ProjectGroups;
-                case PermissionScopeType.Tenant:
+                case PermissionScopeType.Tenants:
                     return PermissionScopeRelationship.Tenants;
-                case PermissionScopeType.Environment:
+                case PermissionScopeType.Environments:
                     return PermissionScopeRelationship.Environments;
                 default:
                     throw new ArgumentOutOfRangeException(nameof(scopeType), scopeType, null);
@@ -69,42 +69,42 @@ namespace CalvaDor.Web.Infrastructure.Security.DocumentRestrictions
 
         protected void AddProjectsScopeProperty(Expression<Func<TDocument, ReferenceCollection>> modelProperty)
         {
-            AddScopeProperty(modelProperty, PermissionScopeType.Project);
+            AddScopeProperty(modelProperty, PermissionScopeType.Projects);
         }
 
         protected void AddTenantsScopeProperty(Expression<Func<TDocument, ReferenceCollection>> modelProperty)
         {
-            AddScopeProperty(modelProperty, PermissionScopeType.Tenant);
+            AddScopeProperty(modelProperty, PermissionScopeType.Tenants);
         }
 
         protected void AddProjectGroupsScopeProperty(Expression<Func<TDocument, ReferenceCollection>> modelProperty)
         {
-            AddScopeProperty(modelProperty, PermissionScopeType.ProjectGroup);
+            AddScopeProperty(modelProperty, PermissionScopeType.ProjectGroups);
         }
 
         protected void AddEnvironmentsScopeProperty(Expression<Func<TDocument, ReferenceCollection>> modelProperty)
         {
-            AddScopeProperty(modelProperty, PermissionScopeType.Environment);
+            AddScopeProperty(modelProperty, PermissionScopeType.Environments);
         }
 
         protected void AddProjectScopeProperty(Expression<Func<TDocument, string>> modelProperty)
         {
-            AddScopeProperty(modelProperty, PermissionScopeType.Project);
+            AddScopeProperty(modelProperty, PermissionScopeType.Projects);
         }
 
         protected void AddTenantScopeProperty(Expression<Func<TDocument, string>> modelProperty)
         {
-            AddScopeProperty(modelProperty, PermissionScopeType.Tenant);
+            AddScopeProperty(modelProperty, PermissionScopeType.Tenants);
         }
 
         protected void AddEnvironmentScopeProperty(Expression<Func<TDocument, string>> modelProperty)
         {
-            AddScopeProperty(modelProperty, PermissionScopeType.Environment);
+            AddScopeProperty(modelProperty, PermissionScopeType.Environments);
         }
 
         protected void AddProjectGroupScopeProperty(Expression<Func<TDocument, string>> modelProperty)
         {
-            AddScopeProperty(modelProperty, PermissionScopeType.ProjectGroup);
+            AddScopeProperty(modelProperty, PermissionScopeType.ProjectGroups);
         }
 
         /// <summary>
@@ -123,7 +123,7 @@ namespace CalvaDor.Web.Infrastructure.Security.DocumentRestrictions
 
         protected void AddCustomProjectScope()
         {
-            AddCustomPermissionScope(PermissionScopeType.Project);
+            AddCustomPermissionScope(PermissionScopeType.Projects);
         }
 
         /// <summary>
@@ -133,8 +133,8 @@ namespace CalvaDor.Web.Infrastructure.Security.DocumentRestrictions
         /// </summary>
         protected void GainAccessToProjectsViaTenants()
         {
-            PropertyRestrictionScope singleValueProjectScope = SingleValueScopes.SingleOrDefault(s => s.Scope == PermissionScopeType.Project);
-            PropertyRestrictionScope multiValueProjectScope = MultiValueScopes.SingleOrDefault(s => s.Scope == PermissionScopeType.Project);
+            PropertyRestrictionScope singleValueProjectScope = SingleValueScopes.SingleOrDefault(s => s.Scope == PermissionScopeType.Projects);
+            PropertyRestrictionScope multiValueProjectScope = MultiValueScopes.SingleOrDefault(s => s.Scope == PermissionScopeType.Projects);
             var hasProjectScope = singleValueProjectScope ?? multiValueProjectScope;
 
             if (hasProjectScope == null)
