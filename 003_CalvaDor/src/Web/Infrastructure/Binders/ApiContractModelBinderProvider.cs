@@ -10,6 +10,7 @@ using Microsoft.AspNetCore.Mvc.ModelBinding.Metadata;
 using NServiceBus.MessageInterfaces;
 using CalvaDor.MessageContracts;
 using Octopus.Shared;
+using Octopus.TinyTypes;
 
 namespace CalvaDor.Web.Infrastructure.Binders
 {
