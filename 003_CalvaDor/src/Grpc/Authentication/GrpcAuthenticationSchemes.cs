@@ -1,8 +1,6 @@
 using Microsoft.AspNetCore.Authentication;
-using Octopus.Core.LPF;
 using Octopus.Core.Model.Grpc;
 using Octopus.FeatureToggles;
-using Octopus.FeatureToggles.Grpc;
 using CalvaDor.MessageContracts.Grpc;
 
 namespace CalvaDor.Grpc.Authentication;
