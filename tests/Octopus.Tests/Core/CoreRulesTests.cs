@@ -180,4 +180,23 @@ public class CoreRulesTests
     [Fact]
     public void GitHub_commit_link_without_owner_and_repository_fails()
         => Assert.IsAssignableFrom<IFailureResult>(LinkParser.GetOwnerRepoFromCommitLink("https://github.com/acme"));
+
+    [Fact]
+    public void Package_versions_given_for_a_release_resolve_step_first_then_package_then_default()
+    {
+        // The form CreateReleaseCommandV1Handler feeds the resolver: a default, then "Step:Version" and
+        // "Step:Reference=..." style entries.
+        var resolver = new Octopus.Core.Features.Packages.PackageVersionResolver();
+        resolver.Default("1.0.0");
+        resolver.Add("Deploy web:2.0.0");
+        resolver.Add("Acme.Web=3.0.0");
+        resolver.Add("Deploy web:sidecar:4.0.0");
+
+        Assert.Equal("2.0.0", resolver.ResolveVersion("deploy WEB", "Acme.Web"));
+        Assert.Equal("3.0.0", resolver.ResolveVersion("Other step", "acme.web"));
+        Assert.Equal("4.0.0", resolver.ResolveVersion("Deploy web", "Acme.Sidecar", "sidecar"));
+        Assert.Equal("2.0.0", resolver.ResolveVersion("Deploy web", "Acme.Sidecar", "unknown"));
+        Assert.Equal("1.0.0", resolver.ResolveVersion("Other step", "Other.Package"));
+        Assert.Throws<ArgumentException>(() => resolver.Add("Deploy web 2.0.0"));
+    }
 }
