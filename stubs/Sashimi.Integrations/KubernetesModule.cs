@@ -1,0 +1,8 @@
+// Plain stand-in for the Kubernetes cloud-integration plug-in module (the host loads the real one; it cannot be read from this program): registers nothing.
+using Autofac;
+
+namespace Octopus.Kubernetes;
+
+public class KubernetesModule : Module
+{
+}
