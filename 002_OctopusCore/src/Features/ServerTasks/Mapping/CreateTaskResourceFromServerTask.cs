@@ -58,7 +58,7 @@ namespace Octopus.Core.Features.ServerTasks.Mapping
             // Retrieve pending interruption types for this task
             var pendingInterruptionTypes = await unitOfWorkExecutorProvider
                 .GetExecutor()
-                .Execute(
+                .Execute<IOctopusDbContextProvider, List<InterruptionType>>(
                     async (provider, ct) => await (await provider.GetAsync(ct))
                         .Set<Interruption>()
                         .Where(i => i.Status == InterruptionStatus.Pending)
@@ -82,7 +82,7 @@ namespace Octopus.Core.Features.ServerTasks.Mapping
             // shares one provider.
             return await unitOfWorkExecutorProvider
                 .GetExecutor()
-                .Execute(async (provider, ct) =>
+                .Execute<IOctopusDbContextProvider, TaskResource[]>(async (provider, ct) =>
                 {
                     var results = new List<TaskResource>();
 

@@ -69,7 +69,7 @@ namespace Octopus.Core.Features.Users.Mapping
                 .Add("Teams", UrlTemplate.ResolvePartial(mixedScoped.UserTeams.Index, new { id = sourceId }))
                 .Add("ApiKeys", UrlTemplate.ResolvePartial(systemScoped.UserApiKeys.Template, new { userId = sourceId }))
                 .Add("RevokeSessions", UrlTemplate.ResolvePartial(systemScoped.Users.RevokeSessions, new { id = sourceId }))
-                .Add("AccessToken", UrlTemplate.Resolve(systemScoped.AccessTokens.GenerateAccessToken));
+                .Add("AccessToken", UrlTemplate.Resolve(systemScoped.AccessTokens.GenerateAccessToken, new { }));
 
             // Whitespace-only addresses get no avatar link, since the address feeds the Gravatar
             // route.
