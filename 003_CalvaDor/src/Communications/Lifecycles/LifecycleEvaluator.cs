@@ -246,7 +246,7 @@ public class LifecycleEvaluator : ILifecycleEvaluator
         // transaction.
         await unitOfWorkExecutor.Execute<IEventStore>(async (es, ct) =>
                 {
-                    var builder = Event.Build(EventCategory.EphemeralEnvironmentAutomaticDeploymentCreationFailed, project.SpaceId)
+                    var builder = Event.Build(EventCategory.EphemeralEnvironmentDeploymentCreationFailed, project.SpaceId)
                         .Append("Deployment creation failed for project ")
                         .AppendReference(project.Name, project.Id)
                         .Append(" in ephemeral environment ")

@@ -20,9 +20,9 @@ namespace CalvaDor.Web.Mapping
         /// </summary>
         object ApplyToNew(object resource, Type modelType);
         /// <summary>
-        /// Complete mode is the default.
+        /// Detailed mode is the default.
         /// </summary>
-        TResource ConvertTo<TResource>(object model, ResourceMapperMode mode = ResourceMapperMode.Complete);
-        object ConvertTo(object model, Type resourceType, ResourceMapperMode mode = ResourceMapperMode.Complete);
+        TResource ConvertTo<TResource>(object model, ResourceMapperMode mode = ResourceMapperMode.Detailed);
+        object ConvertTo(object model, Type resourceType, ResourceMapperMode mode = ResourceMapperMode.Detailed);
     }
 }

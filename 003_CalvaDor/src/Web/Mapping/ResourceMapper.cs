@@ -28,12 +28,12 @@ namespace CalvaDor.Web.Mapping
             this.resourceMappingsProvider = resourceMappingsProvider;
         }
 
-        public TResource ConvertTo<TResource>(object model, ResourceMapperMode mode = ResourceMapperMode.FullResource)
+        public TResource ConvertTo<TResource>(object model, ResourceMapperMode mode = ResourceMapperMode.Detailed)
         {
             return (TResource)ConvertTo(model, typeof(TResource), mode);
         }
 
-        public object ConvertTo(object model, Type resourceType, ResourceMapperMode mode = ResourceMapperMode.FullResource)
+        public object ConvertTo(object model, Type resourceType, ResourceMapperMode mode = ResourceMapperMode.Detailed)
         {
             // A null model is reported as a missing resource rather than a null argument, so a
             // lookup that found nothing surfaces as not-found.
@@ -44,9 +44,9 @@ namespace CalvaDor.Web.Mapping
 
             var resource = CreateResource(model, resourceType);
 
-            // Only FullResource mode copies properties flagged as detailed; any other mode skips
+            // Only Detailed mode copies properties flagged as detailed; any other mode skips
             // them.
-            Apply(resource, model, mapping => ModelToResource(model, resource, mode == ResourceMapperMode.FullResource, mapping));
+            Apply(resource, model, mapping => ModelToResource(model, resource, mode == ResourceMapperMode.Detailed, mapping));
             return resource;
         }
 

@@ -277,7 +277,7 @@ namespace CalvaDor.Communications.Packages.AutomaticReleaseCreation
 
             // Step variables feed the channel applicability test, so steps scoped to other
             // channels are left out.
-            var stepVariables = matching.DeploymentProcess.CollectStepVariables();
+            var stepVariables = VariableCollectionUtilities.CollectStepVariables(matching.DeploymentProcess);
             var actions = matching.DeploymentProcess.GetEnabledPackageActions()
                 .Where(action => action.AppliesToChannel(matching.Channel, new ReadOnlyVariableCollection(stepVariables), tagTesterFactory))
                 .ToList();

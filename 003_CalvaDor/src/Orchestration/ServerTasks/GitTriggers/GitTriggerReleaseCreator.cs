@@ -97,9 +97,9 @@ public class GitTriggerReleaseCreator
             gitTrigger.Project.SpaceId,
             gitTrigger.Project.Id.ToProjectId(),
             gitTrigger.Channel.Id.ToChannelId(),
+            version: null,
             releaseDeploymentSettings: releaseDeploymentSettings,
-            created: clock.GetLocalTime(),
-            assembledByUserId: null,
+            releaseCreated: clock.GetLocalTime(),
             releaseNotes: CreateReleaseNote(evaluatedSources, gitTrigger.Trigger, gitTrigger.Channel),
             versionControlReference: await GetReleaseVersionControlReference(gitTrigger.Project, cancellationToken));
 
