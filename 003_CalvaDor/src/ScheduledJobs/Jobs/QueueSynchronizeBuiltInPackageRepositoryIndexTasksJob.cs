@@ -5,11 +5,9 @@ using System.Threading.Tasks;
 using Octopus.Core.BuiltInFeed;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.ScheduledJobs.Scheduling;
-using Octopus.Core.Infrastructure.Indexing;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Model.Spaces;
-using Octopus.Core.MultiTenancy;
 using Octopus.Core.Orchestration;
 using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Persistence;
@@ -102,14 +100,14 @@ namespace CalvaDor.ScheduledJobs.Jobs
                         continue;
                     }
 
-                    // Any result other than Continue means this space is not ready for a new sync
+                    // Any result other than Clean means this space is not ready for a new sync
                     // task, so it is skipped.
                     var taskCleanerResult = await spaceContextSwitcher.PerformInSpaceContext(spaceId, async (IServerTaskCleaner cleaner, CancellationToken ct2) =>
                     {
                         return await cleaner.PerformCleanupAndCheckCompletion("SynchronizeBuiltInPackageRepositoryIndex", ct2);
                     }, ct);
 
-                    if (taskCleanerResult != CleanupResult.Continue)
+                    if (taskCleanerResult != CleanupResult.Clean)
                         continue;
 
                     // The task is due five minutes after now rather than immediately.

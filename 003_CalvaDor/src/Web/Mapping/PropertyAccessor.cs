@@ -4,7 +4,9 @@ using System.Collections.Generic;
 using Newtonsoft.Json.Linq;
 using CalvaDor.MessageContracts;
 using Nevermore.Mapping;
+using Octopus.Core.Infrastructure;
 using Octopus.Core.Resources;
+using Octopus.CoreUtilities.Extensions;
 using Octopus.Shared.Util;
 
 namespace CalvaDor.Web.Mapping

@@ -4,6 +4,7 @@ using Autofac;
 using Nevermore;
 using Octopus.Data.Model;
 using Nevermore.Mapping;
+using Octopus.Core.Infrastructure;
 using Octopus.Core.Model;
 using Octopus.Core.Resources;
 using Octopus.Core.Spaces;
@@ -88,7 +89,7 @@ namespace CalvaDor.Web.Mapping
 
         static object InstantiateModel(Type modelType)
         {
-            return modelType.GetMappingConstructor().Invoke(new object[0]);
+            return MappingConstructorAttribute.GetMappingConstructor(modelType).Invoke(new object[0]);
         }
 
         public TModel ApplyToNew<TModel>(object resource)

@@ -1,4 +1,5 @@
 using CalvaDor.Extensibility.HostServices.Mapping;
+using Octopus.Core.Features.DeploymentProcesses;
 
 namespace CalvaDor.Web.Mapping
 {

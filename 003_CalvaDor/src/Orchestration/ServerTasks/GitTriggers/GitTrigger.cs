@@ -1,11 +1,8 @@
 using System.Collections.Generic;
-using Octopus.Core.Model.Branches;
 using Octopus.Core.Model.GitCredentials;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Projects.ProjectTrigger;
-using Octopus.Core.Resources.Git;
 using Octopus.Git.Repositories.References;
-using Octopus.RefResolver;
 
 namespace CalvaDor.Orchestration.ServerTasks.GitTriggers;
 

@@ -7,7 +7,6 @@ using Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Amplitude;
 using Octopus.Core.Git.Repositories;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Git;
-using Octopus.Core.Model.Progression.Recommendations;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Projects.ProjectTrigger;
 using Octopus.Core.Model.Users;

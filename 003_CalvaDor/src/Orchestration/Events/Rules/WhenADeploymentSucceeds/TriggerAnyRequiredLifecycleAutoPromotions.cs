@@ -1,9 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Infrastructure.ServiceBus;
-using Octopus.Core.Orchestration.Identities;
 using Octopus.Core.Resources.Tasks;
-using Octopus.Core.Resources.Tasks.Events;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using Octopus.Core.Spaces;
 using CalvaDor.Communications.Lifecycles;
