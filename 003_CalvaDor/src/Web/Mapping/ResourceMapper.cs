@@ -4,6 +4,7 @@ using Autofac;
 using Nevermore;
 using Octopus.Data.Model;
 using Nevermore.Mapping;
+using Octopus.Core.Infrastructure;
 using Octopus.Core.Model;
 using Octopus.Core.Resources;
 using Octopus.Core.Spaces;
@@ -28,12 +29,12 @@ namespace CalvaDor.Web.Mapping
             this.resourceMappingsProvider = resourceMappingsProvider;
         }
 
-        public TResource ConvertTo<TResource>(object model, ResourceMapperMode mode = ResourceMapperMode.FullResource)
+        public TResource ConvertTo<TResource>(object model, ResourceMapperMode mode = ResourceMapperMode.Detailed)
         {
             return (TResource)ConvertTo(model, typeof(TResource), mode);
         }
 
-        public object ConvertTo(object model, Type resourceType, ResourceMapperMode mode = ResourceMapperMode.FullResource)
+        public object ConvertTo(object model, Type resourceType, ResourceMapperMode mode = ResourceMapperMode.Detailed)
         {
             // A null model is reported as a missing resource rather than a null argument, so a
             // lookup that found nothing surfaces as not-found.
@@ -44,9 +45,9 @@ namespace CalvaDor.Web.Mapping
 
             var resource = CreateResource(model, resourceType);
 
-            // Only FullResource mode copies properties flagged as detailed; any other mode skips
+            // Only Detailed mode copies properties flagged as detailed; any other mode skips
             // them.
-            Apply(resource, model, mapping => ModelToResource(model, resource, mode == ResourceMapperMode.FullResource, mapping));
+            Apply(resource, model, mapping => ModelToResource(model, resource, mode == ResourceMapperMode.Detailed, mapping));
             return resource;
         }
 
@@ -88,7 +89,7 @@ namespace CalvaDor.Web.Mapping
 
         static object InstantiateModel(Type modelType)
         {
-            return modelType.GetMappingConstructor().Invoke(new object[0]);
+            return MappingConstructorAttribute.GetMappingConstructor(modelType).Invoke(new object[0]);
         }
 
         public TModel ApplyToNew<TModel>(object resource)

@@ -7,7 +7,6 @@ using Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Amplitude;
 using Octopus.Core.Git.Repositories;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Git;
-using Octopus.Core.Model.Progression.Recommendations;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Projects.ProjectTrigger;
 using Octopus.Core.Model.Users;
@@ -97,9 +96,9 @@ public class GitTriggerReleaseCreator
             gitTrigger.Project.SpaceId,
             gitTrigger.Project.Id.ToProjectId(),
             gitTrigger.Channel.Id.ToChannelId(),
+            version: null,
             releaseDeploymentSettings: releaseDeploymentSettings,
-            created: clock.GetLocalTime(),
-            assembledByUserId: null,
+            releaseCreated: clock.GetLocalTime(),
             releaseNotes: CreateReleaseNote(evaluatedSources, gitTrigger.Trigger, gitTrigger.Channel),
             versionControlReference: await GetReleaseVersionControlReference(gitTrigger.Project, cancellationToken));
 
