@@ -1,3 +1,4 @@
+using CalvaDor.MessageContracts.Features.ServerTasks;
 using Octopus.Core.Resources;
 
 namespace Octopus.Core.Extensions

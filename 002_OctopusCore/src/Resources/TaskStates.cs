@@ -1,3 +1,4 @@
+using TaskState = Octopus.Core.Model.ServerTasks.ServerTaskState;
 using System.Collections.Generic;
 
 namespace Octopus.Core.Resources

@@ -42,6 +42,8 @@ public class ReferenceCollection : HashSet<string>
         UnionWith(newValues);
     }
 
+    public ReferenceCollection Clone() => new(this);
+
     public override string ToString()
     {
         return string.Join(", ", this);

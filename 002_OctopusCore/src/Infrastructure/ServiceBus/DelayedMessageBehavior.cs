@@ -39,9 +39,9 @@ public class DelayedMessageBehavior : Behavior<IIncomingLogicalMessageContext>
 
     static async Task DelayMessageOnThisQueue(IIncomingLogicalMessageContext context, DelayedMessageMetadata delayedMessageMetadata)
     {
-        var sendOptions = new SendOptions()
-                          .DoNotDeliverBefore((DateTimeOffset)delayedMessageMetadata.DeliverAtOrAfter)
-                          .SetHeaders(delayedMessageMetadata.Headers);
+        var sendOptions = new SendOptions();
+        sendOptions.DoNotDeliverBefore((DateTimeOffset)delayedMessageMetadata.DeliverAtOrAfter);
+        foreach (var header in delayedMessageMetadata.Headers) sendOptions.SetHeader(header.Key, header.Value);
 
         // Preserve the message ID for deduplication
         if (delayedMessageMetadata.MessageId is not null)

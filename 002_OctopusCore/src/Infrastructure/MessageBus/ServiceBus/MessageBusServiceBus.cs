@@ -39,7 +39,7 @@ public class MessageBusServiceBus : IMessageBusServiceBus
 
         var options = new PublishOptions();
         options.UseCustomSqlTransaction(sqlTransaction);
-        options.SetHeaders(headers);
+        foreach (var header in headers) options.SetHeader(header.Key, header.Value);
 
         // A caller-supplied correlation id wins; otherwise the ambient one is attached so
         // receivers can adopt it.

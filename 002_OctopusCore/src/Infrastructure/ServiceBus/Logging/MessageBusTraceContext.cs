@@ -190,7 +190,7 @@ public class MessageBusTraceContext : ILogEventEnricher
             SentAt = DateTimeOffsetHelper.ToDateTimeOffset(sentAtString);
 
         if (!DeliverAt.HasValue
-            && headers.TryGetValue(Headers.DeliverAt, out var deliverAtString))
+            && headers.TryGetValue("NServiceBus.DeliverAt", out var deliverAtString))
             DeliverAt = DateTimeOffsetHelper.ToDateTimeOffset(deliverAtString);
     }
 

@@ -113,7 +113,7 @@ namespace Octopus.Core.Infrastructure.ServiceBus.Logging
             if (!SentAt.HasValue && headers.TryGetValue(Headers.TimeSent, out var sentAt))
                 SentAt = DateTimeOffsetHelper.ToDateTimeOffset(sentAt);
 
-            if (!DeliverAt.HasValue && headers.TryGetValue(Headers.DeliverAt, out var deliverAt))
+            if (!DeliverAt.HasValue && headers.TryGetValue("NServiceBus.DeliverAt", out var deliverAt))
                 DeliverAt = DateTimeOffsetHelper.ToDateTimeOffset(deliverAt);
         }
 
