@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Octopus.Core.Model.Docker;
 using Octopus.Diagnostics;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
-using CalvaDor.Extensibility.HostServices.Features.Environments.Diagnostics;
 using CalvaDor.MessageContracts.Features.Feeds;
 using Octopus.Versioning;
 using Serilog;
