@@ -154,7 +154,7 @@ namespace Octopus.Core.Packages.Docker
             var tagsData = await client.GetAllPages(FeedPath($"{packageId}/tags/list?n=1000"), feed.GetCredentials(), cancellationToken);
 
             var versions = tagsData
-                .SelectMany(x => JObject.Parse(x).SelectToken("tags")?.TryToList() ?? new List<string>())
+                .SelectMany(x => JObject.Parse(x).SelectToken("tags")?.TryToList<string>() ?? new List<string>())
                 .Select(strVersion => ToVersion(strVersion, searchOptions))
                 .WhereNotNull()
                 .OrderByDescending(v => v)
@@ -175,7 +175,7 @@ namespace Octopus.Core.Packages.Docker
             // Left lazy on purpose: the parsed tag list is re-enumerated once per rule below,
             // re-parsing each page each time.
             var versions = tagsData
-                .SelectMany(x => JObject.Parse(x).SelectToken("tags")?.TryToList() ?? new List<string>());
+                .SelectMany(x => JObject.Parse(x).SelectToken("tags")?.TryToList<string>() ?? new List<string>());
 
             // Each rule maps to its highest satisfying version, or to null when none match;
             // duplicate rules in searchOptions would throw from ToDictionary.
