@@ -10,17 +10,17 @@ namespace Octopus.Core.Infrastructure.MessageBus.ServiceBus;
 /// Storage session that does no work; opening from an outbox transaction succeeds, opening from a
 /// transport transaction is refused.
 /// </summary>
-sealed class NoOpCompletableSynchronizedStorageSession : ICompletableSynchronizedStorageSession
+sealed class NoOpCompletableSynchronizedStorageSession : CompletableSynchronizedStorageSession
 {
-    public static readonly ICompletableSynchronizedStorageSession Instance = new NoOpCompletableSynchronizedStorageSession();
+    public static readonly CompletableSynchronizedStorageSession Instance = new NoOpCompletableSynchronizedStorageSession();
 
-    public ValueTask<bool> TryOpen(IOutboxTransaction transaction, ContextBag context, CancellationToken cancellationToken = new CancellationToken()) => new(true);
+    public ValueTask<bool> TryOpen(OutboxTransaction transaction, ContextBag context, CancellationToken cancellationToken = new CancellationToken()) => new(true);
     /// <summary>
     /// Returning false declines to share the transport transaction.
     /// </summary>
     public ValueTask<bool> TryOpen(TransportTransaction transportTransaction, ContextBag context, CancellationToken cancellationToken = new CancellationToken())
         => new(false);
     public Task Open(ContextBag context, CancellationToken cancellationToken = new CancellationToken()) => Task.CompletedTask;
-    public Task CompleteAsync(CancellationToken cancellationToken = new CancellationToken()) => Task.CompletedTask;
+    public Task CompleteAsync() => Task.CompletedTask;
     public void Dispose() { }
 }

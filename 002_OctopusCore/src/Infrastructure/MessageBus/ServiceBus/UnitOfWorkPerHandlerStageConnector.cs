@@ -110,7 +110,7 @@ public class UnitOfWorkPerHandlerStageConnector : StageConnector<IIncomingLogica
             {
                 // The failure is caught here so remaining handlers still run; the executor has
                 // already ended this handler's unit of work.
-                await unitOfWorkExecutor.Execute(ExecuteHandler, context.CancellationToken, "Invoke").ConfigureAwait(false);
+                await unitOfWorkExecutor.Execute<ILifetimeScope>(ExecuteHandler, context.CancellationToken, "Invoke").ConfigureAwait(false);
             }
             catch (Exception exception)
             {
