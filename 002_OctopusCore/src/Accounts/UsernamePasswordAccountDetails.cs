@@ -4,6 +4,7 @@ using Newtonsoft.Json;
 using Octopus.Variables;
 using Octopus.Variables.Special;
 using Octopus.Data.Model;
+using CalvaDor.MessageContracts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 

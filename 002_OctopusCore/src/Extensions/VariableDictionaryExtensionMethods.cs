@@ -18,7 +18,7 @@ namespace Octopus.Core.Extensions
         /// <param name="variableDictionary">The this instance.</param>
         /// <param name="additionalVariables">The additional variables.</param>
         /// <returns>The modified VariableDictionary</returns>
-        public static VariableDictionary Set(this VariableDictionary variableDictionary, Variables.VariableCollection additionalVariables)
+        public static VariableDictionary Set(this VariableDictionary variableDictionary, Octopus.Variables.VariableCollection additionalVariables)
         {
             foreach (var variable in additionalVariables)
             {

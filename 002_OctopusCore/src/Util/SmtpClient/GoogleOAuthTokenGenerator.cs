@@ -9,7 +9,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Http;
 using Octopus.Core.Authentication;
-using Octopus.Core.Features.SmtpConfiguration;
 using Octopus.Core.Model.Smtp;
 using Octopus.Core.Model.SmtpCredentials;
 using Octopus.Time;
