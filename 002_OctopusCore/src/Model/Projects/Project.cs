@@ -29,7 +29,7 @@ namespace Octopus.Core.Model.Projects
     [Table("Project")]
     [UniqueConstraint("ProjectNameUniquePerSpace", "A project with this name already exists. Please choose a different name.", nameof(Name), nameof(SpaceId))]
     [UniqueConstraint("ProjectSlugUniquePerSpace", "A project with this slug already exists. The slug is generated from the project name. Please choose a different name.", nameof(Slug), nameof(SpaceId))]
-    public partial class Project : Aggregate, IDocument, ICanChangeSlug, ICanChangeSpace, IMayHaveSpace, IHaveIconLogo, ICanBeFullTableCached
+    public partial class Project : Aggregate, IDocument, ICanChangeSlug, ICanChangeSpace, IMayHaveSpace, IHaveIconLogo, ICanBeFullTableCached, Octopus.Core.Model.Variables.IHaveTemplates
     {
         public const string JsonPropertyName = "Json";
 
@@ -363,6 +363,9 @@ namespace Octopus.Core.Model.Projects
             Json.Templates.Clear();
             Json.Templates.AddRange(newTemplates);
         }
+
+        IReadOnlyList<ActionTemplateParameter> Octopus.Core.Model.Variables.IHaveTemplates.Templates => Templates;
+        void Octopus.Core.Model.Variables.IHaveTemplates.ChangeTemplates(IReadOnlyList<ActionTemplateParameter> newTemplates) => ChangeTemplates(newTemplates);
 
         public void ChangeAutoDeployReleaseOverrides(IEnumerable<AutoDeployReleaseOverride> autoDeployReleaseOverrides)
         {

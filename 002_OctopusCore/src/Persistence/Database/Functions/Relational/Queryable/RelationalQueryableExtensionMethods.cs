@@ -30,6 +30,13 @@ public static class RelationalQueryableExtensionMethods
             ? source.Provider.CreateQuery<T>(Expression.Call(null, WithTableHintsMethod.MakeGenericMethod(typeof(T)), source.Expression, new TableHintsExpression(tableHints)))
             : source;
 
+    /// <summary>
+    /// Rewrites the query's SpaceId comparisons (ConstantizeSpaceFilterExpressionVisitor) so the
+    /// space values go into the SQL as literals.
+    /// </summary>
+    public static IQueryable<T> WithConstantizedSpaceFilter<T>(this IQueryable<T> source)
+        => source.Provider.CreateQuery<T>(new ConstantizeSpaceFilterExpressionVisitor().Visit(source.Expression));
+
     public static IQueryable<T> WithQueryHints<T>(this IQueryable<T> source, params QueryHint[] queryHints)
         => source.WithQueryHints((IReadOnlyList<QueryHint>)queryHints);
 
