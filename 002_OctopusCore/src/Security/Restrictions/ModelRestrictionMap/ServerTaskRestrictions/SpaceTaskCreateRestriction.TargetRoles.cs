@@ -1,5 +1,7 @@
 using System.Linq;
+using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.Users;
+using Octopus.Core.Persistence;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
@@ -18,6 +20,12 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestr
         /// machine and environment checks beside it do.
         /// </summary>
         bool VerifyTargetRoleAccess(ISpacePartitionPrincipal principal, ReferenceCollection targetRoles,
+            ReferenceCollection<DeploymentEnvironmentId> environmentIds, IOctopusQueryExecutor queryExecutor)
+            => VerifyTargetRoleAccess(deploymentTargetDocumentStore, principal, targetRoles, environmentIds, queryExecutor);
+
+        /// <summary>The check itself, shared with the generic SpaceTaskCreateRestriction&lt;TServerTask&gt;.</summary>
+        internal static bool VerifyTargetRoleAccess(IReadOnlyDocumentStore<DeploymentTarget, string> deploymentTargetDocumentStore,
+            ISpacePartitionPrincipal principal, ReferenceCollection targetRoles,
             ReferenceCollection<DeploymentEnvironmentId> environmentIds, IOctopusQueryExecutor queryExecutor)
         {
             if (!targetRoles.Any()) return false;
