@@ -267,6 +267,11 @@ namespace Nevermore
 
     public class ResourceNotFoundException : Exception
     {
+        /// <summary>A missing resource with no id to name (the lookup had nothing to go on).</summary>
+        public ResourceNotFoundException() : base("The resource was not found.")
+        {
+        }
+
         public ResourceNotFoundException(string id) : base($"The document '{id}' was not found.")
         {
             Id = id;
@@ -277,7 +282,7 @@ namespace Nevermore
             Id = id;
         }
 
-        public string Id { get; }
+        public string? Id { get; }
     }
 
     public class UniqueConstraintViolationException : Exception

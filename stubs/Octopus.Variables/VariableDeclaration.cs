@@ -32,8 +32,12 @@ namespace Octopus.Variables
             Description = helpText;
         }
 
-        public VariableDeclaration(string name, string value, bool isSensitive, ScopeSpecificationBuilder scopeSpecification, string? description = null) :
-            this(name, value, isSensitive, scopeSpecification?.Build(), description)
+        /// <summary>
+        /// A scope under construction is built here. It takes no description, so a call that passes
+        /// a description (or null for one) reaches the <see cref="ScopeSpecification"/> overload.
+        /// </summary>
+        public VariableDeclaration(string name, string value, bool isSensitive, ScopeSpecificationBuilder scopeSpecification) :
+            this(name, value, isSensitive, scopeSpecification?.Build(), null)
         {
         }
 

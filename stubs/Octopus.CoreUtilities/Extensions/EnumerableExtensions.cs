@@ -53,7 +53,12 @@ public static class EnumerableExtensions
     public static IReadOnlyList<T> AsReadOnly<T>(this IEnumerable<T> items)
         => items as IReadOnlyList<T> ?? items.ToList().AsReadOnly();
 
-    public static string StringJoin(this IEnumerable<string?> items, string separator) => string.Join(separator, items);
+    /// <summary>The items' texts joined with the separator (", " when none is given); a null item adds nothing.</summary>
+    public static string StringJoin<T>(this IEnumerable<T> items, string separator = ", ") => string.Join(separator, items);
+
+    /// <summary>The text the selector makes of each item, joined with the separator.</summary>
+    public static string StringJoin<T>(this IEnumerable<T> items, string separator, Func<T, string?> selector)
+        => string.Join(separator, items.Select(selector));
 
     /// <summary>'a', 'b', 'c'</summary>
     public static string ToSingleQuotedCommaSeperated(this IEnumerable<string?> items)

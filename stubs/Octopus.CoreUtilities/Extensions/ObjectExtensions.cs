@@ -9,4 +9,7 @@ public static class ObjectExtensions
         action(value);
         return value;
     }
+
+    /// <summary>Hands the value to the function and returns what it gives, so that a chain of calls can change course on a condition.</summary>
+    public static TResult Map<T, TResult>(this T value, Func<T, TResult> map) => map(value);
 }

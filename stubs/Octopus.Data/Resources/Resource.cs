@@ -10,8 +10,16 @@ public interface IResource
     LinkCollection Links { get; set; }
 }
 
+/// <summary>A resource that carries who last changed the document behind it, and when.</summary>
+public interface IAuditedResource
+{
+    DateTimeOffset? LastModifiedOn { get; set; }
+
+    string? LastModifiedBy { get; set; }
+}
+
 /// <summary>Base of the API resources.</summary>
-public abstract class Resource : IResource
+public abstract class Resource : IResource, IAuditedResource
 {
     protected Resource()
     {

@@ -166,6 +166,10 @@ public static class SharedEnumerableExtensionMethods
 
     public static IEnumerable<string> NotNullOrWhiteSpace(this IEnumerable<string?> source)
         => source.Where(s => !string.IsNullOrWhiteSpace(s)).Select(s => s!);
+
+    /// <summary>The items without the nulls (lookups that found nothing are dropped).</summary>
+    public static IEnumerable<T> NotNull<T>(this IEnumerable<T?> source) where T : class
+        => source.Where(item => item is not null).Select(item => item!);
 }
 
 public static class EnumExtensionMethods
