@@ -153,6 +153,13 @@ namespace Octopus.Tentacle.Client.Scripts.Models.Builders
             return this;
         }
 
+        /// <summary>Replaces every occurrence of a placeholder in the body set so far (ordinal match; a null value removes it).</summary>
+        public ExecuteScriptCommandBuilder ReplaceInScriptBody(string oldValue, string? newValue)
+        {
+            ScriptBody = ScriptBody.Replace(oldValue, newValue ?? string.Empty, StringComparison.Ordinal);
+            return this;
+        }
+
         public ExecuteScriptCommandBuilder WithAdditionalScriptType(ScriptType scriptType, string scriptBody)
         {
             AdditionalScripts[scriptType] = scriptBody;
