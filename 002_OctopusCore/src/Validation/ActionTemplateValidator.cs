@@ -7,6 +7,7 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.HostServices.Model;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Validation;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.Validation;
 using Octopus.Variables.Special;
 
 namespace Octopus.Core.Validation;

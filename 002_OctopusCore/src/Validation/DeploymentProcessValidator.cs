@@ -54,7 +54,7 @@ namespace Octopus.Core.Validation
             // rules; each rule has a single and a plural message.
             this.RuleFor(p => p.AllActions)
                 .MustHaveUniqueNamesIgnoreCase("Action name {0} is already in use by another action in this deployment process. Action names must be unique.", "Action names {0} are already in use by other actions in this deployment process. Action names must be unique.")
-                .MustHaveUniqueIds("Action id {0} is already in use by another action in this deployment process. Action ids must be unique. Leave ids empty to have them automatically assigned by the system.", "Action ids {0} are already in use by other actions in this deployment process. Action ids must be unique. Leave ids empty to have them automatically assigned by the system.")
+                .MustBeDistinct(x => x.Id, "Action id {0} is already in use by another action in this deployment process. Action ids must be unique. Leave ids empty to have them automatically assigned by the system.", "Action ids {0} are already in use by other actions in this deployment process. Action ids must be unique. Leave ids empty to have them automatically assigned by the system.")
                 .MustHaveUniqueSlugs("Action slug {0} is already used by another action in this deployment process. Action slugs must be unique.", "Action slugs {0} are already used by other actions in this deployment process. Action slugs must be unique.");
             
             // Disabled actions are left out, so a second Argo CD action may stay in the process if

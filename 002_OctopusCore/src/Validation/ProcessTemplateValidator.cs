@@ -66,7 +66,7 @@ public class ProcessTemplateValidator : AbstractValidator<ProcessTemplate>, IDoc
         RuleFor(b => b.Steps)
             .MustHaveUniqueNamesIgnoreCase("Step name {0} is already in use by another step in this process template. Step names must be unique.",
                 "Step names {0} are already in use by other steps in this process template. Step names must be unique.")
-            .MustHaveUniqueIds("Step id {0} is already in use by another step in this process template. Step ids must be unique. Leave ids empty to have them automatically assigned by the system.",
+            .MustBeDistinct(x => x.Id, "Step id {0} is already in use by another step in this process template. Step ids must be unique. Leave ids empty to have them automatically assigned by the system.",
                 "Step ids {0} are already in use by other steps in this process template. Step ids must be unique. Leave ids empty to have them automatically assigned by the system.")
             .MustHaveUniqueSlugs("Step slug {0} is already used by another step in this deployment process. Step slugs must be unique.",
                 "Step slugs {0} are already used by other steps in this deployment process. Step slugs must be unique.");
@@ -75,7 +75,7 @@ public class ProcessTemplateValidator : AbstractValidator<ProcessTemplate>, IDoc
         RuleFor(b => b.AllActions)
             .MustHaveUniqueNamesIgnoreCase("Action name {0} is already in use by another action in this process template. Action names must be unique.",
                 "Action names {0} are already in use by other actions in this process template. Action names must be unique.")
-            .MustHaveUniqueIds("Action id {0} is already in use by another action in this process template. Action ids must be unique. Leave ids empty to have them automatically assigned by the system.",
+            .MustBeDistinct(x => x.Id, "Action id {0} is already in use by another action in this process template. Action ids must be unique. Leave ids empty to have them automatically assigned by the system.",
                 "Action ids {0} are already in use by other actions in this process template. Action ids must be unique. Leave ids empty to have them automatically assigned by the system.")
             .MustHaveUniqueSlugs("Action slug {0} is already used by another action in this process template. Action slugs must be unique.",
                 "Action slugs {0} are already used by other actions in this process template. Action slugs must be unique.");
@@ -231,7 +231,7 @@ public class ProcessTemplateValidator : AbstractValidator<ProcessTemplate>, IDoc
         stepValidator.RuleFor(s => s.Actions)
             .MustHaveUniqueNamesIgnoreCase($"Action name {{0}} is already in use by another action in this {parentDocumentName}. Action names must be unique.",
                 $"Actions names {{0}} are already in use by other steps in this {parentDocumentName}. Action names must be unique.")
-            .MustHaveUniqueIds($"Action id {{0}} is already in use by another action in this {parentDocumentName}. Action ids must be unique. Leave ids empty to have them automatically assigned by the system.",
+            .MustBeDistinct(x => x.Id, $"Action id {{0}} is already in use by another action in this {parentDocumentName}. Action ids must be unique. Leave ids empty to have them automatically assigned by the system.",
                 $"Action ids {{0}} are already in use by other actions in this {parentDocumentName}. Action ids must be unique. Leave ids empty to have them automatically assigned by the system.")
             .MustHaveUniqueSlugs($"Action slug {{0}} is already in use by another action in this {parentDocumentName}. Action slugs must be unique.",
                 $"Action slugs {{0}} are already in use by other actions in this {parentDocumentName}. Action slugs must be unique.");

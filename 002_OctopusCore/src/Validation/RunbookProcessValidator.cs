@@ -37,7 +37,7 @@ public class RunbookProcessValidator : AbstractValidator<RunbookProcess>,
         RuleFor(p => p.AllActions)
             .MustHaveUniqueNamesIgnoreCase("Action name {0} is already in use by another action in this Runbook Run. Action names must be unique.",
                 "Actions names {0} are already in use by other steps in this Runbook Run. Action names must be unique.")
-            .MustHaveUniqueIds("Action id {0} is already in use by another action in this Runbook Run. Action ids must be unique. Leave ids empty to have them automatically assigned by the system.",
+            .MustBeDistinct(x => x.Id, "Action id {0} is already in use by another action in this Runbook Run. Action ids must be unique. Leave ids empty to have them automatically assigned by the system.",
                 "Action ids {0} are already in use by other steps in this Runbook Run. Action ids must be unique. Leave ids empty to have them automatically assigned by the system.")
             .MustHaveUniqueSlugs("Action slug {0} is already used by another action in this Runbook Run. Action slugs must be unique.",
                 "Action slugs {0} are already used by other actions in this Runbook Run. Action slugs must be unique.");
