@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Validation;
@@ -17,25 +18,26 @@ namespace Octopus.Migrator.DocumentImporters
         /// </summary>
         protected override ActionTemplate Convert(ImportedDocument document, ImportContext context, string id, ActionTemplate existing)
         {
+            // The model sets the community template id only when read, so the source's id is remapped before it is read.
+            document.Json["CommunityActionTemplateId"] = context.IdentityMap.RemapOptional(document.Json.Value<string>("CommunityActionTemplateId"));
             var actionTemplate = base.Convert(document, context, id, existing);
 
             ReplaceTemplateReferences(actionTemplate, context);
             EnsureTemplateParameterIdsArePopulated(actionTemplate);
 
-            actionTemplate.CommunityActionTemplateId = context.IdentityMap.RemapOptional(actionTemplate.CommunityActionTemplateId);
             if (actionTemplate.LogoAttachmentKey != null)
             {
-                actionTemplate.LogoAttachmentKey = context.IdentityMap.Remap(actionTemplate.LogoAttachmentKey);
+                actionTemplate.ChangeLogo(context.IdentityMap.Remap(actionTemplate.LogoAttachmentKey), actionTemplate.LogoAttachmentMimeType);
             }
             else
             {
                 //No logo attachment but might be a stored custom logo, check and update as needed
                 var storedLogoPath = "attachments/" + document.SourceId.ToLowerInvariant() + "/logo";
-                actionTemplate.LogoAttachmentKey = context.IdentityMap.RemapOptional(storedLogoPath);
-                if (actionTemplate.LogoAttachmentKey != null)
+                var remappedLogoAttachmentKey = context.IdentityMap.RemapOptional(storedLogoPath);
+                if (remappedLogoAttachmentKey != null)
                 {
                     // A logo found this way always gets image/jpeg.
-                    actionTemplate.LogoAttachmentMimeType = "image/jpeg";
+                    actionTemplate.ChangeLogo(new LogoAttachmentKey(remappedLogoAttachmentKey), new LogoAttachmentMimeType("image/jpeg"));
                 }
             }
 
@@ -44,11 +46,8 @@ namespace Octopus.Migrator.DocumentImporters
 
         private static void EnsureTemplateParameterIdsArePopulated(ActionTemplate actionTemplate)
         {
-            foreach (var parameter in actionTemplate.Parameters)
-            {
-                // New random ids, so a blank parameter gets a different id on each import.
-                if (String.IsNullOrEmpty(parameter.Id)) parameter.Id = Guid.NewGuid().ToString();
-            }
+            // New random ids, so a blank parameter gets a different id on each import.
+            actionTemplate.ChangeParameters(actionTemplate.Parameters.Select(parameter => String.IsNullOrEmpty(parameter.Id) ? parameter.Duplicate(Guid.NewGuid().ToString()) : parameter).ToList());
         }
 
         private static void ReplaceTemplateReferences(ActionTemplate action, ImportContext context)

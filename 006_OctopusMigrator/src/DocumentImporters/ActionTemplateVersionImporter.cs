@@ -13,23 +13,24 @@ namespace Octopus.Migrator.DocumentImporters
     {
         protected override ActionTemplateVersion Convert(ImportedDocument document, ImportContext context, string id, ActionTemplateVersion existing)
         {
-            var actionTemplate = base.Convert(document, context, id, existing);
-            actionTemplate.CommunityActionTemplateId = context.IdentityMap.RemapOptional(actionTemplate.CommunityActionTemplateId);
+            // The model sets these ids only when read, so the source's ids are remapped before it is read.
+            document.Json["CommunityActionTemplateId"] = context.IdentityMap.RemapOptional(document.Json.Value<string>("CommunityActionTemplateId"));
             // Uses Remap, not RemapOptional, so the latest template must be mapped.
-            actionTemplate.LatestActionTemplateId = context.IdentityMap.Remap(actionTemplate.LatestActionTemplateId);
+            document.Json["LatestActionTemplateId"] = context.IdentityMap.Remap(document.Json.Value<string>("LatestActionTemplateId"));
+            var actionTemplate = base.Convert(document, context, id, existing);
 
             if (actionTemplate.LogoAttachmentKey != null)
             {
-                actionTemplate.LogoAttachmentKey = context.IdentityMap.Remap(actionTemplate.LogoAttachmentKey);
+                actionTemplate.ChangeLogo(context.IdentityMap.Remap(actionTemplate.LogoAttachmentKey), actionTemplate.LogoAttachmentMimeType);
             }
             else
             {
                 //No logo attachment but might be a stored custom logo, check and update as needed
                 var storedLogoPath = "attachments/" + document.SourceId.ToLowerInvariant() + "/logo";
-                actionTemplate.LogoAttachmentKey = context.IdentityMap.RemapOptional(storedLogoPath);
-                if (actionTemplate.LogoAttachmentKey != null)
+                var remappedLogoAttachmentKey = context.IdentityMap.RemapOptional(storedLogoPath);
+                if (remappedLogoAttachmentKey != null)
                 {
-                    actionTemplate.LogoAttachmentMimeType = "image/jpeg";
+                    actionTemplate.ChangeLogo(new Octopus.Core.Model.LogoAttachmentKey(remappedLogoAttachmentKey), new Octopus.Core.Model.LogoAttachmentMimeType("image/jpeg"));
                 }
             }
             

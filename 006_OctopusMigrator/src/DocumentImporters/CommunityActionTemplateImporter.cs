@@ -20,10 +20,10 @@ namespace Octopus.Migrator.DocumentImporters
             {
                 //No logo attachment but might be a stored custom logo, check and update as needed
                 var storedLogoPath = "attachments/" + source.SourceId.ToLowerInvariant() + "/logo";
-                actionTemplate.LogoAttachmentKey = context.IdentityMap.RemapOptional(storedLogoPath);
+                actionTemplate.LogoAttachmentKey = context.IdentityMap.RemapOptional(storedLogoPath) is { } remappedLogoAttachmentKey ? new Octopus.Core.Model.LogoAttachmentKey(remappedLogoAttachmentKey) : null;
                 if (actionTemplate.LogoAttachmentKey != null)
                 {
-                    actionTemplate.LogoAttachmentMimeType = "image/jpeg";
+                    actionTemplate.LogoAttachmentMimeType = new Octopus.Core.Model.LogoAttachmentMimeType("image/jpeg");
                 }
             }
             return actionTemplate;

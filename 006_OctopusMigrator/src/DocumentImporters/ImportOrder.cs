@@ -48,7 +48,6 @@ namespace Octopus.Migrator.DocumentImporters
                 {typeof(CertificateImporter), 5},
                 {typeof(ExtensionConfigurationImporter), 5},
                 {typeof(VariableSetImporter), 5},
-                {typeof(TeamImporter), 5},
                 {typeof(UserRoleImporter), 5},
                 {typeof(UserImporter), 5},
                 {typeof(SmtpConfigurationImporter), 5},
@@ -82,7 +81,6 @@ namespace Octopus.Migrator.DocumentImporters
 
                 {typeof(TenantImporter), 80},
                 
-                {typeof(TenantVariableImporter), 100},
                 {typeof (ChannelImporter), 100},
                 {typeof(DeploymentImporter), 110},
                 {typeof(ActionTemplateVersionImporter), 120}

@@ -67,7 +67,7 @@ namespace Octopus.Migrator.ExportProcess
         /// </summary>
         public IEnumerable<CertificateConfiguration> GetCertificateConfiguration()
         {
-            return transaction.Load<CertificateConfiguration>(new[] { CertificateConfiguration.GlobalId, CertificateConfiguration.LegacyAzureManagementCertificateId });
+            return transaction.Load<CertificateConfiguration>(new[] { CertificateConfiguration.GlobalId, Octopus.Core.Model.Security.Certificate.AzureId });
         }
 
         public IEnumerable<Octopus.Core.Model.Certificate> GetCertificates()

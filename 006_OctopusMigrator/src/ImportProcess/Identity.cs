@@ -14,7 +14,7 @@ namespace Octopus.Migrator.ImportProcess
         public static readonly HashSet<string> WellKnownSpecialIds = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             Octopus.Core.Model.NuGet.BuiltInRepositoryConfiguration.SingletonId,
-            CertificateConfiguration.LegacyAzureManagementCertificateId,
+            Octopus.Core.Model.Security.Certificate.AzureId,
             CertificateConfiguration.GlobalId,
             Feed.BuiltIn.Value,
             "license",

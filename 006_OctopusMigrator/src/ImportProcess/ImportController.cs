@@ -346,7 +346,7 @@ namespace Octopus.Migrator.ImportProcess
                 count += AddOne(context, context.Transaction.Load<License>("license"));
                 count += AddOne(context, context.Transaction.Load<SmtpConfiguration>(SmtpConfiguration.SingletonId));
                 count += AddOne(context, context.Transaction.Load<CertificateConfiguration>(CertificateConfiguration.GlobalId));
-                count += AddOne(context, context.Transaction.Load<CertificateConfiguration>(CertificateConfiguration.LegacyAzureManagementCertificateId));
+                count += AddOne(context, context.Transaction.Load<CertificateConfiguration>(Octopus.Core.Model.Security.Certificate.AzureId));
                 count += AddOne(context, context.Transaction.Load<FeaturesConfiguration>(FeaturesConfiguration.SingletonId));
                 count += AddOne(context, context.Transaction.Load<ServerConfiguration>(ServerConfiguration.SingletonId));
                 count += AddOne(context, context.Transaction.Load<WebPortalConfiguration>(WebPortalConfiguration.SingletonId));
