@@ -44,6 +44,7 @@ using Octopus.Core.Features.Telemetry.BehaviouralTelemetry;
 using Octopus.Core.Security;
 using Octopus.Core.Startup;
 using Octopus.Core.Properties;
+using Octopus.Core.Repositories;
 using Octopus.TinyTypes;
 
 namespace Octopus.Migrator.Cli

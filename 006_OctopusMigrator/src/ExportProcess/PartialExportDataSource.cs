@@ -10,11 +10,13 @@ using Octopus.Core.Model;
 using Octopus.Core.Model.Configuration;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Accounts;
+using Octopus.Core.Model.Accounts.Spaces;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Feeds;
 using Octopus.Core.Model.Installation;
 using Octopus.Core.Model.Lifecycles;
 using Octopus.Core.Model.Machines;
+using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.Policies;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.ServerTasks;
@@ -279,10 +281,10 @@ namespace Octopus.Migrator.ExportProcess
 
             // A machine is kept only when it has one of those roles and sits in at least one
             // exported environment.
-            return transaction.Query<Machine>()
+            return transaction.Query<DeploymentTarget>()
                 .Stream()
                 .Where(machine => machine.AppliesToRoles(roles) &&
-                                  environments.Value.Any(env => machine.EnvironmentIds.Contains(env.Id))
+                                  environments.Value.Any(env => machine.EnvironmentIds.Any(e => e.Value == env.Id))
                 )
                 .Select(machine =>
                 {
@@ -290,10 +292,10 @@ namespace Octopus.Migrator.ExportProcess
                     // machine, so it never refers to a record missing from the export. This reads
                     // the tenants lazy as well, so tenant filtering applies here too.
                     machine.EnvironmentIds.RemoveWhere(e =>
-                        !environments.Value.Any(environment => environment.Id.Equals(e)));
+                        !environments.Value.Any(environment => environment.Id.Equals(e.Value)));
 
                     machine.TenantIds.RemoveWhere(t =>
-                        !tenants.Value.Any(tenant => tenant.Id.Equals(t)));
+                        !tenants.Value.Any(tenant => tenant.Id.Equals(t.Value)));
 
                     return machine;
                 })
@@ -316,20 +318,15 @@ namespace Octopus.Migrator.ExportProcess
             // Only tenants linked to a selected project are kept. Their project links are then cut
             // down to the selected projects.
             return transaction.Query<Tenant>().ToList()
-                .Where(t => t.ProjectIds.Intersect(projectIds).Any())
+                .Where(t => t.GetConnectedProjectIds().Select(p => p.Value).Intersect(projectIds).Any())
                 .Select(tenant =>
                 {
-                    tenant.ProjectIds.RemoveWhere(p => !projectIds.Contains(p));
+                    // The model's project ids are the keys of its project environments.
+                    var projectEnvironmentKeys = tenant.GetProjectEnvironments()
+                                .Where(kvp => projectIds.Contains(kvp.Key.Value))
+                                .ToDictionary(kvp => kvp.Key, kvp => kvp.Value);
 
-                    // The matching entries are copied with ToList before Clear. Without that copy
-                    // they would be read from the dictionary after it was emptied.
-                    var projectEnvironmentKeys = tenant.ProjectEnvironments
-                                .Where(kvp => projectIds.Contains(kvp.Key))
-                                .ToList();
-
-                    tenant.ProjectEnvironments.Clear();
-                    foreach (var kvp in projectEnvironmentKeys)
-                        tenant.ProjectEnvironments.Add(kvp.Key, kvp.Value);
+                    tenant.ChangeProjectEnvironments(projectEnvironmentKeys);
 
                     return tenant;
                 })
@@ -341,13 +338,13 @@ namespace Octopus.Migrator.ExportProcess
             // Accounts with no environment scope apply everywhere and are always kept. Scoped
             // accounts need at least one exported environment, and their scope is cut down to
             // exported environments.
-            return transaction.Query<Account>().ToList()
+            return transaction.Query<SpaceAccount>().ToList()
                 .Where(account => !account.EnvironmentIds.Any() ||
-                                  environments.Value.Any(env => account.EnvironmentIds.Contains(env.Id)))
+                                  environments.Value.Any(env => account.EnvironmentIds.Any(e => e.Value == env.Id)))
                 .Select(account =>
                 {
-                    account.EnvironmentIds.RemoveWhere(e =>
-                        !environments.Value.Any(environment => environment.Id.Equals(e)));
+                    account.ChangeEnvironmentIds(account.EnvironmentIds.Where(e =>
+                        environments.Value.Any(environment => environment.Id.Equals(e.Value))).ToList());
 
                     return account;
                 });
