@@ -317,7 +317,7 @@ namespace Octopus.Core.Model.Clustering
 
             using var transaction = await store.BeginTransactionAsync("OctopusClusterService.FailTasksForNodes", cancellationToken, IsolationLevel.ReadCommitted);
 
-            var serverTaskStates = new[] { ServerTaskState.Running, ServerTaskState.Executing, ServerTaskState.Starting };
+            var serverTaskStates = ServerTaskStates.Running;
 
             // Left unexecuted so the id filter runs as a subquery inside the next query.
             var runningServerTaskIds = transaction
@@ -337,9 +337,9 @@ namespace Octopus.Core.Model.Clustering
                 // This will fail the task, but wait for the Node to come back online before terminating the Task
                 var node = nodes.First(x => x.Id == task.ServerNodeId);
                 logger.Information("Setting task {ServerTaskId} to {OfflineDropReason} because it was running on offline node {ServerNodeId}", task.Id, OfflineDropReason.TaskTimedOut, node.Id);
-                // The task is only flagged here; ending it is left to the node when it starts
-                // again, as the event message tells the user.
-                task.SetOfflineState(node);
+                // The task is cancelled here with the reason for an executing or cancelling task
+                // whose node stopped.
+                task.CancelTaskAfterServerFailure(clock.GetUtcTime());
 
                 transaction.Update(task);
 
@@ -349,8 +349,6 @@ namespace Octopus.Core.Model.Clustering
                     Event.Build(EventCategory.Errored).WithMessage("Could not complete the task because {0} went offline unexpectedly. {0} will end that task on startup. Go to {0} > Status to force fail these tasks.", node.Name)
                         .Append("Task ")
                         .AppendReference(task.Name, task.Id)
-                        .Append(" by ")
-                        .Append(task.QueuedBy.DisplayName)
                         .ForModel(task), cancellationToken);
             }
 
@@ -363,14 +361,13 @@ namespace Octopus.Core.Model.Clustering
             using var transaction = await store.BeginTransactionAsync("OctopusClusterService.FailRunningTasksForMissingNodes", cancellationToken, IsolationLevel.ReadCommitted);
             var serverNodeIds = (await transaction.Query<CalvaDorNode>().ToListAsync(cancellationToken)).Select(x => x.Id);
 
-            // Unlike the offline pass, queued tasks are caught too, but Executing and Starting
-            // tasks are not.
+            // Unlike the offline pass, queued tasks are caught too, but Cancelling tasks are not.
             var runningTasks = await transaction
                 .Query<ServerTask>()
                 .Where(t => t.ServerNodeId != string.Empty)
                 .Where(t => t.ServerNodeId != null)
                 .Where(t => !serverNodeIds.Contains(t.ServerNodeId))
-                .Where(t => t.State == ServerTaskState.Running || t.State == ServerTaskState.Queued)
+                .Where(t => ServerTask.RunningStates.Contains(t.State))
                 .ToListAsync(cancellationToken);
 
             var sagaTaskNames = sagaServerTaskNames.GetNames();
@@ -380,15 +377,13 @@ namespace Octopus.Core.Model.Clustering
             foreach (var task in notSagaTasks)
             {
                 logger.Information("Setting task {ServerTaskId} to {OfflineDropReason} because it was running on missing node {ServerNodeId}", task.Id, OfflineDropReason.NodeNoLongerExistsInCluster, task.ServerNodeId);
-                task.SetOffline(OfflineDropReason.NodeNoLongerExistsInCluster);
+                task.Fail($"The task was running on node {task.ServerNodeId}, which no longer exists in the cluster.", clock.GetUtcTime());
                 transaction.Update(task);
 
                 await eventStore.StoreAsync(transaction,
                     Event.Build(EventCategory.Errored).WithMessage("Could not complete the task because node {0} went missing unexpectedly. It is likely that this node was deleted.", task.ServerNodeId)
                         .Append("Task ")
                         .AppendReference(task.Name, task.Id)
-                        .Append(" by ")
-                        .Append(task.QueuedBy.DisplayName)
                         .ForModel(task), cancellationToken);
             }
 
@@ -399,9 +394,9 @@ namespace Octopus.Core.Model.Clustering
         {
             using var transaction = await store.BeginTransactionAsync("OctopusClusterService.RemoveStaleWorkerLeases", cancellationToken, IsolationLevel.ReadCommitted);
 
-            var serverTaskStates = new[] { ServerTaskState.Running, ServerTaskState.Executing, ServerTaskState.Starting };
-            // Unexecuted query; a lease survives only if its task is Running, Executing or
-            // Starting on some node.
+            var serverTaskStates = ServerTaskStates.Running;
+            // Unexecuted query; a lease survives only if its task is Executing or Cancelling on
+            // some node.
             var runningServerTaskIds = transaction.Query<ServerTask>()
                 .Where(task => task.ServerNodeId != null && task.ServerNodeId != string.Empty)
                 .Where(task => serverTaskStates.Contains(task.State))

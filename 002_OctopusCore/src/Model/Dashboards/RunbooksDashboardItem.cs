@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Octopus.Core.Extensions;
 using Octopus.Core.Resources;
 using Octopus.Data.Model;
 using CalvaDor.MessageContracts.Features;

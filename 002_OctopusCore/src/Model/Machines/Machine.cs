@@ -265,8 +265,9 @@ using Endpoint = CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints.Endpo
         [MemberNotNull(nameof(Endpoint))]
         public void ChangeEndpoint(Endpoint endpoint)
         {
+            var previousEndpoint = Json.Endpoint;
             Endpoint = endpoint;
-            DomainEvents.Raise(new MachineEndpointChangedDomainEvent(this));
+            DomainEvents.Raise(new MachineEndpointChangedDomainEvent(this, previousEndpoint));
         }
 
         /// <summary>

@@ -35,6 +35,37 @@ namespace Octopus.Core.Model.Projects
         }
 
         /// <summary>
+        /// True when both collections hold the same package references, in any order: each one
+        /// matched by id, name, package, feed, acquisition location, version, inputs reference and
+        /// properties.
+        /// </summary>
+        public static bool AreEquivalent(this PackageReferenceCollection packageReferences, PackageReferenceCollection other)
+        {
+            if (packageReferences.Count != other.Count) return false;
+
+            var unmatched = other.ToList();
+            foreach (var package in packageReferences)
+            {
+                var match = unmatched.FirstOrDefault(o => AreEquivalent(package, o));
+                if (match == null) return false;
+                unmatched.Remove(match);
+            }
+
+            return true;
+        }
+
+        static bool AreEquivalent(PackageReference a, PackageReference b)
+            => a.Id == b.Id
+               && a.Name == b.Name
+               && a.PackageId == b.PackageId
+               && Equals(a.FeedIdOrName, b.FeedIdOrName)
+               && a.AcquisitionLocation == b.AcquisitionLocation
+               && a.Version == b.Version
+               && a.StepPackageInputsReferenceId == b.StepPackageInputsReferenceId
+               && a.Properties.Count == b.Properties.Count
+               && a.Properties.All(p => b.Properties.TryGetValue(p.Key, out var value) && value == p.Value);
+
+        /// <summary>
         /// A new collection holding a deep copy of each reference.
         /// </summary>
         public static PackageReferenceCollection DeepClone(this PackageReferenceCollection packageReferences)

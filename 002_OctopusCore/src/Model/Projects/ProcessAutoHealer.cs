@@ -61,7 +61,7 @@ public partial class ProcessAutoHealer
 
         // The lookup runs with all permissions, so a pool hidden from the current user is not
         // counted as missing.
-        var allReferencedPool = workerPoolDocumentStore.AsUserWithAllPermissions().Find(allReferences);
+        var allReferencedPool = workerPoolDocumentStore.AsUserWithAllPermissions().FindAsync(allReferences, CancellationToken.None).AsSync();
 
         // The array is built once, so the per-action Contains check does not re-run the Except.
         var missing = allReferences
@@ -92,7 +92,7 @@ public partial class ProcessAutoHealer
         if (!allReferences.Any())
             return;
 
-        var allReferencedEnvironments = this.environmentDocumentStore.AsUserWithAllPermissions().Find(allReferences);
+        var allReferencedEnvironments = this.environmentDocumentStore.AsUserWithAllPermissions().FindAsync(allReferences, CancellationToken.None).AsSync();
         var deletedEnvironmentReferences = allReferences.Except(allReferencedEnvironments);
 
         // Every referenced environment still exists, so the actions are left untouched.
@@ -131,5 +131,19 @@ public partial class ProcessAutoHealer
             .AllActions
             .Do(a => a.Channels.RemoveWhere(c => deletedChannelIdsOrNames.Contains(c)))
             .Done();
+    }
+
+    /// <summary>
+    /// The channels whose id or name is among the references, looked up with all permissions like
+    /// the worker pool and environment passes, so a channel hidden from the current user is not
+    /// taken as deleted.
+    /// </summary>
+    IReadOnlyCollection<Channel> GetChannelsByReferences(ReferenceCollection<ChannelIdOrName> references)
+    {
+        var idsOrNames = references.Select(reference => reference.Value).ToArray();
+        return channelDocumentStore.AsUserWithAllPermissions()
+            .Query()
+            .Where(channel => idsOrNames.Contains(channel.Id) || idsOrNames.Contains(channel.Name))
+            .ToArray();
     }
 }

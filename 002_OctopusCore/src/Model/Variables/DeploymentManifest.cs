@@ -63,7 +63,7 @@ namespace Octopus.Core.Model.Variables
 
         string GetTargetVariablePassword(DeploymentTarget deploymentTarget)
         {
-            return (deploymentTarget?.Endpoint as OfflineDropEndpoint)?.SensitiveVariablesEncryptionPassword;
+            return (deploymentTarget?.Endpoint as OfflineDropEndpoint)?.SensitiveVariablesEncryptionPassword?.Value;
         }
 
         public VariableCollection GetTargetVariables(DeploymentAction action = null, DeploymentTarget deploymentTarget = null)
@@ -88,7 +88,7 @@ namespace Octopus.Core.Model.Variables
                 .Select(v => v.DuplicateWithId(b => { b.Value = dict.Get(v.Name); }))
                 .ToArray();
             
-            manifestVariableSet.Variables.AddOrReplaceRange(indexedVariables);
+            manifestVariableSet.AddOrReplaceVariables(indexedVariables);
         }
         
         [Obsolete]
@@ -102,7 +102,7 @@ namespace Octopus.Core.Model.Variables
                 {
                     v.Value = targetVariables.GetAfterConvertingToDictionarySlow(actionVariable.Name);
                 });
-               manifestVariableSet.Variables.AddOrReplace(scopedVariable);
+               manifestVariableSet.AddOrReplaceVariable(scopedVariable);
             }
         }
 
@@ -150,7 +150,7 @@ namespace Octopus.Core.Model.Variables
                 }
             }
 
-            manifestVariableSet.Variables.AddOrReplaceRange(list);
+            manifestVariableSet.AddOrReplaceVariables(list);
         }
 
         public void UpdateWithGlobalVariables(VariableCollection variables)
@@ -158,18 +158,18 @@ namespace Octopus.Core.Model.Variables
             // Null is rejected here. ReplaceGlobalVariables has no such check and throws on null
             // when calling ToList.
             if (variables == null) throw new ArgumentNullException(nameof(variables));
-            ManifestVariableSet.Variables.AddRange(variables);
+            ManifestVariableSet.AddVariables(variables);
         }
 
         public void ReplaceGlobalVariables(IReadOnlyCollection<VariableDeclaration> variables)
         {
-            ManifestVariableSet.Variables.AddOrReplaceRange(variables.ToList());
+            ManifestVariableSet.AddOrReplaceVariables(variables.ToList());
         }
 
         public void ReplaceGlobalVariable(string name, string value, bool isSensitive, ScopeSpecification scope = null)
         {
             var variable = new VariableDeclaration(name, value, isSensitive, scope);
-            ManifestVariableSet.Variables.AddOrReplace(variable);
+            ManifestVariableSet.AddOrReplaceVariable(variable);
         }
 
         /// <summary>
@@ -180,7 +180,7 @@ namespace Octopus.Core.Model.Variables
         {
             var variable = new VariableDeclaration(name, value, isSensitive: false,
                 scopeSpecification: new ScopeSpecificationBuilder {{ScopeField.Private, new ScopeValue(true.ToString())}});
-            ManifestVariableSet.Variables.AddOrReplace(variable);
+            ManifestVariableSet.AddOrReplaceVariable(variable);
         }
 
         public void UpdateStepStatusCode(string stepName, StepStatus statusCode)

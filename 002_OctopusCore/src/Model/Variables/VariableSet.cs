@@ -338,6 +338,16 @@ namespace Octopus.Core.Model.Variables
             DomainEvents.Raise(new VariableSetDeclarationsChangedDomainEvent(this, [declaration], removed.ToList()));
         }
 
+        /// <summary>
+        /// AddOrReplaceVariable for each declaration in turn, so a later one in the list replaces
+        /// an earlier one that shares its name and scope.
+        /// </summary>
+        public void AddOrReplaceVariables(IReadOnlyList<VariableDeclaration> declarations)
+        {
+            foreach (var declaration in declarations)
+                AddOrReplaceVariable(declaration);
+        }
+
         public void RemoveVariable(VariableDeclaration declaration)
         {
             // An event is raised only when the collection actually contained the declaration.

@@ -20,8 +20,8 @@ namespace Octopus.Core.Model.Variables
             new SensitiveVariableTypeProvider(),
             new CertificateVariableTypeProvider(),
             new WorkerPoolVariableTypeProvider(),
-            new AccountVariables.UsernamePasswordVariableTypeProvider(),
-            new AccountVariables.GenericOidcVariableTypeProvider()
+            new Accounts.AccountVariables.UsernamePasswordVariableTypeProvider(),
+            new Accounts.AccountVariables.GenericOidcVariableTypeProvider()
         };
 
         private readonly Dictionary<VariableType, IVariableTypeProvider> variableTypeProviders;

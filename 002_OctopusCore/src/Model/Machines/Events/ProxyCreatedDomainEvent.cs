@@ -1,4 +1,5 @@
 using Octopus.Core.Infrastructure.DomainEvents;
+using Octopus.Core.Resources.Proxies.Events;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Proxies;
 

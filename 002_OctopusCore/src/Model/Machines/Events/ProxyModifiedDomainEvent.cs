@@ -1,6 +1,7 @@
 using System.Diagnostics.CodeAnalysis;
 using Octopus.Core.Infrastructure.DomainEvents;
 using Octopus.Core.Resources.Proxies.Events;
+using Octopus.Core.Resources.Proxies.Events;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Proxies;
 

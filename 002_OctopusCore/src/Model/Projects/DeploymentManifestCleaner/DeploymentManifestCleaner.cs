@@ -88,10 +88,10 @@ FROM (SELECT * FROM VariableSet WHERE SpaceId = @spaceId) AS vs
                         },
                     }).ToArrayAsync(ct);
 
-                // All spaces and newer versions are included, so anything visible on any dashboard
-                // is kept.
+                // No project filter and previous successful deployments included, so anything
+                // visible on any dashboard is kept.
                 var dashboardItemIds =
-                    dashboard.Get(includeNewerVersions: true, spaceId: null).UnrestrictedItems.Select(d => d.Id)
+                    dashboard.Get(includePreviousSuccessful: true).UnrestrictedItems.Select(d => d.Id)
                         .ToReferenceCollection();
 
                 // Except removes duplicate ids as well as the dashboard items.

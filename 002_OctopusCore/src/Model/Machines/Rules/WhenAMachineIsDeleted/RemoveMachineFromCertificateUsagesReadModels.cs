@@ -42,11 +42,11 @@ class RemoveMachineFromCertificateUsagesReadModels : IHandleDomainEvent<MachineD
             .Select(u => u.Item1.ToCertificateId()).ToArray();
         // Certificates without a read model are simply absent from the result and are skipped, not
         // treated as errors.
-        var readModels = await readModelProvider.GetMany(certificateIds, cancellationToken);
+        var readModels = await readModelProvider.TryGetMany(certificateIds, cancellationToken);
         foreach (var readModel in readModels)
         {
             readModel.RemoveUsage(CertificateUsageReferrerType.Machine, domainEvent.Machine.Id);
-            await documentStore.UpdateAsync(readModel, cancellationToken);
+            await documentStore.Update(readModel, cancellationToken);
         }
     }
 }

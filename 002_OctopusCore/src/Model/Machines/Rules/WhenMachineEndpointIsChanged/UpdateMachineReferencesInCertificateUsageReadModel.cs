@@ -59,7 +59,7 @@ class UpdateMachineReferencesInCertificateUsageReadModel : IHandleDomainEvent<Ma
         var toAdd = newCertificateReferences.Except(previousCertificateReferences).Distinct().ToArray();
         // One fetch covers both removals and additions; First below throws if a certificate has no
         // read model in that result.
-        var readModels = await readModelProvider.GetMany(toRemove.Concat(toAdd).Select(x => x.ToCertificateId()).ToArray(), cancellationToken);
+        var readModels = await readModelProvider.TryGetMany(toRemove.Concat(toAdd).Select(x => x.ToCertificateId()).ToArray(), cancellationToken);
 
         // Removals run before additions; since the two sets never overlap, the order does not
         // change the outcome.
@@ -68,7 +68,7 @@ class UpdateMachineReferencesInCertificateUsageReadModel : IHandleDomainEvent<Ma
             var certificateUsageReadModel = readModels.First(r => r.Id == certificateId);
             certificateUsageReadModel.RemoveUsage(CertificateUsageReferrerType.Machine, domainEvent.Machine.Id);
 
-            await documentStore.UpdateAsync(certificateUsageReadModel, cancellationToken);
+            await documentStore.Update(certificateUsageReadModel, cancellationToken);
         }
 
         foreach (var certificateId in toAdd)
@@ -76,7 +76,7 @@ class UpdateMachineReferencesInCertificateUsageReadModel : IHandleDomainEvent<Ma
             var certificateUsageReadModel = readModels.First(r => r.Id == certificateId);
             certificateUsageReadModel.AddUsage(CertificateUsageReferrerType.Machine, domainEvent.Machine.Id);
 
-            await documentStore.UpdateAsync(certificateUsageReadModel, cancellationToken);
+            await documentStore.Update(certificateUsageReadModel, cancellationToken);
         }
     }
 }

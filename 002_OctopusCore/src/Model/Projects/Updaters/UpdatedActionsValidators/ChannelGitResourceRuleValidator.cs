@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using FluentValidation.Results;
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.Projects.Channels;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.HostServices.Model;
@@ -24,7 +25,7 @@ class ChannelGitResourceRuleValidator : IResolvedUpdatedActionsValidator
     public List<ValidationFailure> Validate(ProjectReference projectReference, IReadOnlyList<DeploymentAction> originalActions, IReadOnlyList<DeploymentAction> newActions)
     {
         var errors = new List<ValidationFailure>();
-        var channels = channelDocumentStore.GetForProject(projectReference.Id);
+        var channels = channelDocumentStore.GetForProjectAsync(projectReference.Id, CancellationToken.None).AsSync();
 
         // Channels are loaded before this check. For projects with Git persistence the whole check
         // is skipped, so that load is unused.

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using FluentValidation.Results;
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.Projects.Channels;
 using Octopus.Core.Persistence;
 using CalvaDor.MessageContracts.Features.Projects;
@@ -25,7 +26,7 @@ class ChannelVersionRuleValidator : IResolvedUpdatedActionsValidator
     public List<ValidationFailure> Validate(ProjectReference projectReference, IReadOnlyList<DeploymentAction> originalActions, IReadOnlyList<DeploymentAction> newActions)
     {
         var errors = new List<ValidationFailure>();
-        var channels = channelDocumentStore.GetForProject(projectReference.Id);
+        var channels = channelDocumentStore.GetForProjectAsync(projectReference.Id, CancellationToken.None).AsSync();
 
         if (projectReference.Project.PersistenceSettings is GitPersistenceSettings)
             return errors;
