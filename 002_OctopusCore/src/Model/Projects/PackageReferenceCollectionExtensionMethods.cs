@@ -1,4 +1,5 @@
 using System.Linq;
+using Octopus.Data;
 using CalvaDor.Extensibility.HostServices.Model;
 using CalvaDor.MessageContracts.Features.Projects;
 
@@ -32,6 +33,18 @@ namespace Octopus.Core.Model.Projects
         {
             return packageReferences.FirstOrDefault(p => p.NameMatches(name))
                    ?? throw new System.Collections.Generic.KeyNotFoundException($"No package reference named '{name}'");
+        }
+
+        /// <summary>
+        /// The reference whose name matches <paramref name="name"/> (see NameMatches), as a
+        /// success; a failure when the collection holds none.
+        /// </summary>
+        public static IResult<PackageReference> TryGetByName(this PackageReferenceCollection packageReferences, string? name)
+        {
+            var package = packageReferences.FirstOrDefault(p => p.NameMatches(name));
+            return package is not null
+                ? Result<PackageReference>.Success(package)
+                : Result<PackageReference>.Failed($"No package reference named '{name}'");
         }
 
         /// <summary>
