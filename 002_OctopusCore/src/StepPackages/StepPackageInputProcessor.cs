@@ -8,6 +8,7 @@ using Newtonsoft.Json.Linq;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Serialization.Json;
 using Octopus.Core.StepPackages;
+using Octopus.Core.StepPackages.InputTokens;
 using Octopus.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;

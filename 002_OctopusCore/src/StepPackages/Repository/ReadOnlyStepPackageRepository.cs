@@ -42,10 +42,10 @@ namespace Octopus.Core.StepPackages.Repository
         {
             using(var transaction = await RawRelationalStore.BeginTransactionAsync(GetType().Name, cancellationToken, IsolationLevel.ReadCommitted))
             {
-                var documentIds = identifiers.Select(i => new StepPackageDocumentId(i.Id, i.Version)).ToArray();
+                var documentIds = identifiers.Select(StepPackageDocumentId.FromStepPackageIdentifier).ToArray();
                 // Only the id, version and archive columns are selected.
                 var rows = await transaction.Query<StepPackageDocument>()
-                    .Where(s => documentIds.Contains(new StepPackageDocumentId(s.StepId, s.Version)))
+                    .Where(s => documentIds.Contains(s.Id))
                     .Select(x => new {x.StepId, x.Version, x.ZipArchive})
                     .ToListAsync(cancellationToken);
 
@@ -87,9 +87,9 @@ namespace Octopus.Core.StepPackages.Repository
         {
             using(var transaction = await RawRelationalStore.BeginTransactionAsync(GetType().Name, cancellationToken, IsolationLevel.ReadCommitted))
             {
-                var documentIds = identifiers.Select(i => new StepPackageDocumentId(i.Id, i.Version)).ToArray();
+                var documentIds = identifiers.Select(StepPackageDocumentId.FromStepPackageIdentifier).ToArray();
                 var documents = await transaction.Query<StepPackageDocument>()
-                    .Where(s => documentIds.Contains(new StepPackageDocumentId(s.StepId, s.Version)))
+                    .Where(s => documentIds.Contains(s.Id))
                     .Select(x => new StepPackageDocumentWithoutZipArchive(x.StepId, x.Version, x.Metadata))
                     .ToListAsync(cancellationToken);
 
