@@ -22,7 +22,7 @@ namespace Octopus.Core.UpgradeScripts.LibraryVariableSets
         /// <summary>
         /// Returns a fresh collection, so adding to the result leaves the team untouched.
         /// </summary>
-        public static NamedReferenceItemCollection IntersectingSecurityGroups(UserForLvsMigration user, TeamForLvsMigration team)
+        public static NamedReferenceItemCollection IntersectingSecurityGroups(this UserForLvsMigration user, TeamForLvsMigration team)
         {
             var usersGroups = user.GetSecurityGroups();
 
