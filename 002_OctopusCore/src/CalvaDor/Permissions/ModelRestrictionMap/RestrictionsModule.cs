@@ -52,7 +52,7 @@ namespace CalvaDor.Permissions.ModelRestrictionMap
     {
         private readonly ILogger logger = Log.Logger.ForContext<RestrictionsModule>();
         private readonly IEnumerable<Type> concreteRestrictionDefinitions =
-            typeof(Core.CoreModule).Assembly.GetTypes().Where(t => !t.IsAbstract && t.IsAssignableTo<IRestrictionDefinition>());
+            typeof(IRestrictionDefinition).Assembly.GetTypes().Where(t => !t.IsAbstract && t.IsAssignableTo<IRestrictionDefinition>());
 
          // IMPORTANT: when adding a new assembly to which we should look for aggregate root types it will need to be added here too.
         private readonly IEnumerable<Assembly> assembliesThatProvideDocumentTypes = new[]
@@ -60,7 +60,7 @@ namespace CalvaDor.Permissions.ModelRestrictionMap
             // Core model types
             typeof(Project).Assembly,
             // Server extensibility model types
-            typeof(CalvaDor.Extensibility.Extensions.IOctopusExtension).Assembly
+            typeof(CalvaDor.Extensibility.Extensions.Infrastructure.Configuration.ExtensionConfigurationDocument).Assembly
         };
 
         /// <summary>

@@ -1,5 +1,5 @@
 using CalvaDor.MessageContracts.Features.FeatureToggles;
-using Octopus.Core.Model.Toggles;
+using Octopus.Core.Model.FeatureToggles;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
 {

@@ -85,7 +85,7 @@ WHERE Id IN (
     CROSS APPLY
         OPENJSON(df.[JSON], '$.{nameof(DeploymentFreeze.TenantProjectEnvironmentScope)}') AS {nameof(DeploymentFreeze.TenantProjectEnvironmentScope)}
     WHERE
-        JSON_VALUE({nameof(DeploymentFreeze.TenantProjectEnvironmentScope)}.[{nameof(DeploymentFreeze.TenantProjectEnvironmentScope.Value)}], '$.TenantId') = {tenant.Id}
+        JSON_VALUE({nameof(DeploymentFreeze.TenantProjectEnvironmentScope)}.[Value], '$.TenantId') = {tenant.Id}
 )");
         }
     }

@@ -24,15 +24,3 @@ public abstract class ArgoCDApplicationSourceRestrictionDefinitionBase<T> : Spac
 public class ArgoCDApplicationSourceRestrictionDefinition : ArgoCDApplicationSourceRestrictionDefinitionBase<ArgoCDApplicationSource>
 {
 }
-
-public class ArgoCDDirectoryApplicationSourceRestrictionDefinition : ArgoCDApplicationSourceRestrictionDefinitionBase<ArgoCDDirectoryApplicationSource>
-{
-}
-
-public class ArgoCDHelmApplicationSourceRestrictionDefinition : ArgoCDApplicationSourceRestrictionDefinitionBase<ArgoCDHelmApplicationSource>
-{
-}
-
-public class ArgoCDRefApplicationSourceRestrictionDefinition : ArgoCDApplicationSourceRestrictionDefinitionBase<ArgoCDRefApplicationSource>
-{
-}
