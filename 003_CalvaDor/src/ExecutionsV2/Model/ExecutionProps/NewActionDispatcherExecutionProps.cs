@@ -1,5 +1,5 @@
 using CalvaDor.ExecutionsV2.Model.Executions;
-using CalvaDor.ExecutionsV2.Model.Executions.BaseGuidanceInterruptionExecution;
+using static CalvaDor.ExecutionsV2.Model.Executions.BaseGuidanceInterruptionExecution;
 using CalvaDor.ExecutionsV2.Model.Executions.CommandExecution.OfflineDrop;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts.Diagnostics;

@@ -7,7 +7,7 @@ using Octopus.Versioning;
 
 namespace CalvaDor.ExecutionsV2.Model.WorkerLeasing
 {
-    public class ExecutionsPackageIdentity : ExecutionsDependencyIdentity, IDeepCloneable<ExecutionsPackageIdentity>, IEquatable<ExecutionsPackageIdentity>
+    public record ExecutionsPackageIdentity : ExecutionsDependencyIdentity, IDeepCloneable<ExecutionsPackageIdentity>, IEquatable<ExecutionsPackageIdentity>
     {
         public ExecutionsPackageIdentity(
             string Id,
@@ -54,20 +54,12 @@ namespace CalvaDor.ExecutionsV2.Model.WorkerLeasing
             return true;
         }
 
-        public static bool operator !=(ExecutionsPackageIdentity left, ExecutionsPackageIdentity right) => !(left == right);
-        public static bool operator ==(ExecutionsPackageIdentity left, ExecutionsPackageIdentity right) => ReferenceEquals(left, right) || (left is not null && left.Equals(right));
         /// <summary>
         /// The hash folds FeedId into the base hash, matching Equals, which also requires FeedId to
         /// match; two packages with the same Id and Version from different feeds stay distinct
         /// keys.
         /// </summary>
         public override int GetHashCode() => base.GetHashCode() * -1521134295 + EqualityComparer<string>.Default.GetHashCode(FeedId);
-        public override bool Equals(object? obj) => Equals(obj as ExecutionsPackageIdentity);
-        /// <summary>
-        /// Sealed so any base-typed comparison routes through Equals(object), which casts and then
-        /// applies the FeedId check; a base instance gives null there and compares unequal.
-        /// </summary>
-        public sealed override bool Equals(ExecutionsDependencyIdentity? other) => Equals((object?)other);
 
         public virtual bool Equals(ExecutionsPackageIdentity? other) => ReferenceEquals(this, other) || (
             base.Equals(other)
@@ -78,7 +70,6 @@ namespace CalvaDor.ExecutionsV2.Model.WorkerLeasing
         /// Copy path used by cloning; it goes through the protected copy constructor, which copies
         /// FeedId and leaves the rest to the base.
         /// </summary>
-        public override ExecutionsPackageIdentity __nd4d539afbf8bbae9094ab1c6() => new(this);
         protected ExecutionsPackageIdentity(ExecutionsPackageIdentity original) : base(original) => FeedId = original.FeedId;
 
         public void Deconstruct(out string Id, out IVersion Version, out string FeedId)

@@ -3,8 +3,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace CalvaDor.ExecutionsV2.Persistence.Migrations
 {
-    [DbContext(typeof(ExecutionsDbContext))]
-    [Migration("20250925011431_AddingMarkedForDeletion")]
     public partial class AddingMarkedForDeletion : Migration
     {
         /// <summary>

@@ -3,8 +3,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace CalvaDor.ExecutionsV2.Persistence.Migrations;
 
-[DbContext(typeof(ExecutionsDbContext))]
-[Migration("20260218013736_PackageAcquisitionPlanningSideEffects")]
 public partial class PackageAcquisitionPlanningSideEffects : Migration
 {
     /// <summary>

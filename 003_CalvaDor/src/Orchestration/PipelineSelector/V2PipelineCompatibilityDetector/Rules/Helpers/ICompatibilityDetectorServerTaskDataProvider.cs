@@ -5,6 +5,7 @@ using Octopus.Core.Model.Accounts.Spaces;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.ServerTasks;
+using Octopus.Core.ExecutionsV2.Connectivity;
 using Octopus.Core.Model.Variables;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
