@@ -4,6 +4,7 @@ using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.CoreUtilities.Extensions;
+using CalvaDor.Commands;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Threading;
 using Octopus.Shared.Util;

@@ -1,5 +1,5 @@
 using Octopus.Core.Diagnostics;
-using Octopus.Core.Diagnostics.TaskLog;
+using static Octopus.Core.Diagnostics.TaskLog;
 using Octopus.Core.Sagas.TaskLogging;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 

@@ -25,7 +25,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Octopus.Core.Spaces;
 using Octopus.Core.Tasks;
 using Octopus.Core.Orchestration.ServerTasks;
-using Octopus.Core.Diagnostics.TaskLog;
+using static Octopus.Core.Diagnostics.TaskLog;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using NServiceBus.Faults;
 using NServiceBus.Pipeline;

@@ -6,7 +6,7 @@ using Microsoft.Extensions.DependencyInjection;
 using NServiceBus;
 using NServiceBus.Persistence.Sql;
 using NServiceBus.Pipeline;
-using Octopus.Core.Diagnostics.TaskLog;
+using static Octopus.Core.Diagnostics.TaskLog;
 using Octopus.Core.ExecutionsV2;
 using Octopus.Core.ExecutionsV2.Infrastructure;
 using Octopus.Core.Infrastructure.ServiceBus;

@@ -10,7 +10,7 @@ using NServiceBus.Faults;
 using NServiceBus.Features;
 using NServiceBus.Persistence.Sql;
 using NServiceBus.Pipeline;
-using Octopus.Core.Diagnostics.TaskLog;
+using static Octopus.Core.Diagnostics.TaskLog;
 using Octopus.Core.ExecutionsV2;
 using Octopus.Core.ExecutionsV2.Infrastructure;
 using Octopus.Core.Infrastructure.ServiceBus;

@@ -8,7 +8,7 @@ using CalvaDor.ExecutionsV2.Integrations;
 using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.PackageAcquisition;
 using Octopus.Core.Diagnostics;
-using Octopus.Core.Diagnostics.TaskLog;
+using static Octopus.Core.Diagnostics.TaskLog;
 using CalvaDor.ExecutionsV2.Integrations.PackageAcquisition;
 using CalvaDor.Orchestration.PipelineSelector;
 

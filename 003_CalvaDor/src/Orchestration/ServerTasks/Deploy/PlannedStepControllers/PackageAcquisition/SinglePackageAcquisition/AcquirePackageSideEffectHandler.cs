@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Diagnostics;
-using Octopus.Core.Diagnostics.TaskLog;
+using static Octopus.Core.Diagnostics.TaskLog;
 using Octopus.Core.ExecutionsV2;
 using Octopus.Core.ExecutionsV2.OpenTelemetry;
 using Octopus.Core.Infrastructure.ServiceBus;

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Threading.Tasks;
 using NServiceBus;
 using Octopus.Core.Diagnostics;
-using Octopus.Core.Diagnostics.TaskLog;
+using static Octopus.Core.Diagnostics.TaskLog;
 using Octopus.Core.ExecutionsV2;
 using Octopus.Core.Infrastructure.ServiceBus;
 using Octopus.Core.Packages;
