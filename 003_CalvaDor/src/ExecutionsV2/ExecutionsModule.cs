@@ -23,16 +23,13 @@ using CalvaDor.ExecutionsV2.Model.OctoParallelForeachExecutions.ExecutionSlotPro
 using CalvaDor.ExecutionsV2.Model.UnresponsiveExecutions;
 using CalvaDor.ExecutionsV2.Persistence;
 using CalvaDor.Extensibility.ExecutionsV2.ServerTasks;
-using CalvaDor.Orchestration.Identities;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution;
 using CalvaDor.Extensibility.Scripting.ScriptAnalyzer;
 using CalvaDor.ExecutionsV2.Model.Executions.StepExecutions;
 using CalvaDor.ExecutionsV2.Model.Executions;
 using CalvaDor.ExecutionsV2.Model.GuidedFailure;
-using CalvaDor.ExecutionsV2.ServerTasks;
 using CalvaDor.ExecutionsV2.V1InV2Services;
-using CalvaDor.ExecutionsV2.Infrastructure.TaskCancellation;
 using Octopus.Core.ExecutionsV2.ServerTasks;
 using Octopus.Core.Services;
 using Octopus.Core.Orchestration.ServerTasks.Deploy.ActionDispatch;

@@ -1,4 +1,3 @@
-using CalvaDor.Schedules.Tasks;
 
 namespace CalvaDor.Schedules
 {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Octopus.Core.WebPortal;
-using CalvaDor.Configuration.WebPortal.Resources;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Configuration;
 using CalvaDor.Extensibility.HostServices.Mapping;
 

@@ -1,6 +1,5 @@
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;
 using CalvaDor.Orchestration.ServerTasks.Deploy.DeploymentPackage;
-using CalvaDor.Orchestration.ServerTasks.Deploy.ServerDeployment;
 using CalvaDor.Orchestration.Targets.Common.BundledPackages;
 
 namespace CalvaDor.ExecutionsV2.Model

@@ -13,8 +13,6 @@ using Octopus.Core.MessageContracts.ServiceBus;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Persistence;
 using CalvaDor.ExecutionsV2.Infrastructure.ExecutionProps;
-using CalvaDor.ExecutionsV2.Infrastructure.ServiceBus;
-using CalvaDor.ExecutionsV2.Integrations.WorkerLeaser;
 using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;

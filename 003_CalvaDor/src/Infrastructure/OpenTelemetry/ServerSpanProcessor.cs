@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using CalvaDor.Infrastructure.RequestTracking;
 using OpenTelemetry;
 
 namespace CalvaDor.Infrastructure.OpenTelemetry;

@@ -15,7 +15,6 @@ using Octopus.Core.Model.Projects.DeploymentManifestCleaner;
 using Octopus.Core.Model.Lifecycles;
 using Octopus.Core.Model.ServerTasks;
 using CalvaDor.Orchestration.Deletion;
-using CalvaDor.Orchestration.Retention.Lifecycles;
 using Octopus.Core.Tasks;
 
 namespace CalvaDor.Orchestration.Retention

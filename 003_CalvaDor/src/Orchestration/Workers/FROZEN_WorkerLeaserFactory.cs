@@ -24,7 +24,6 @@ using CalvaDor.ExecutionsV2.Model.WorkerLeasing;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts.Features.WorkerPools;
-using CalvaDor.Orchestration.Targets.Kubernetes;
 using CalvaDor.Orchestration.Workers.Dynamic;
 using Octopus.Shared;
 using Serilog;

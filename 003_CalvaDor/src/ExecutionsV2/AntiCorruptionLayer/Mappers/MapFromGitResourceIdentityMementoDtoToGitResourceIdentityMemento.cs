@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Octopus.Core.Packages;
-using Octopus.Core.Packages.DeploymentPackageDownloader;
+using static Octopus.Core.Packages.DeploymentPackageDownloader;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.PackageAcquisition;
 
 namespace CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Octopus.Core.Packages;
 using CalvaDor.ExecutionsV2.Model.Planning;
-using Octopus.Core.Packages.DeploymentPackageDownloader;
+using static Octopus.Core.Packages.DeploymentPackageDownloader;
 using StoredPackage = Octopus.Core.Packages.StoredPackage;
 
 namespace CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;

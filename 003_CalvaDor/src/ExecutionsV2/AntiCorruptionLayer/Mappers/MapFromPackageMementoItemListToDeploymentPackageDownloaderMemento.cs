@@ -1,6 +1,6 @@
 using System.Linq;
 using Octopus.Core.Packages;
-using Octopus.Core.Packages.DeploymentPackageDownloader;
+using static Octopus.Core.Packages.DeploymentPackageDownloader;
 using CalvaDor.ExecutionsV2.Model.Planning;
 using StoredPackage = Octopus.Core.Packages.StoredPackage;
 

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Microsoft.Data.SqlClient;
 using NServiceBus;
 using NServiceBus.Persistence.Sql;
-using CalvaDor.ExecutionsV2.Messaging;
 using Octopus.ServiceBus.Abstractions;
 
 namespace CalvaDor.ExecutionsV2.Infrastructure.ExecutionEndpoints

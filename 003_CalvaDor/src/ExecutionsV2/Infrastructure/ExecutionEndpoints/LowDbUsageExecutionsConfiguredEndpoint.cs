@@ -26,7 +26,6 @@ using Octopus.Core.Spaces;
 using Octopus.Core.Tasks;
 using Octopus.Diagnostics;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
-using CalvaDor.ExecutionsV2.Infrastructure.PersistenceModel.EntityTypeConfigurations;
 using CalvaDor.ExecutionsV2.Persistence;
 using Serilog;
 

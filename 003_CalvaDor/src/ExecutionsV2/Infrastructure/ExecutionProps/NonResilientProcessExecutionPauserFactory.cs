@@ -1,6 +1,6 @@
 using Octopus.Core.Tasks;
 using CalvaDor.ExecutionsV2.Model;
-using CalvaDor.ExecutionsV2.Model.ProcessExecution;
+using static CalvaDor.ExecutionsV2.Model.ProcessExecution;
 
 namespace CalvaDor.ExecutionsV2.Infrastructure.ExecutionProps;
 

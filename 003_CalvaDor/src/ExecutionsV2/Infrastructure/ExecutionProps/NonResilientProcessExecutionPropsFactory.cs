@@ -7,7 +7,6 @@ using Octopus.Core.Model.ServerTasks;
 using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;
-using CalvaDor.ExecutionsV2.Model.ExecutionProps.SeamProviders;
 using CalvaDor.ExecutionsV2.Model.Executions;
 using CalvaDor.ExecutionsV2.Model.Machines;
 using CalvaDor.ExecutionsV2.Model.Planning;

@@ -29,7 +29,7 @@ using CalvaDor.ExecutionsV2.Model.UnresponsiveExecutions;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch.ServiceMessageHandlers;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionInjection;
-using CalvaDor.Orchestration.ServerTasks.Deploy.ExecutionPlanner;
+using static CalvaDor.Orchestration.ServerTasks.Deploy.ExecutionPlanner;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Machines;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Manifest;
 using CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers;

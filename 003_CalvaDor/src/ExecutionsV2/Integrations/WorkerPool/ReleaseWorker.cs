@@ -4,7 +4,6 @@ using NServiceBus;
 using Octopus.Core.ExecutionsV2;
 using Octopus.Core.Infrastructure.ServiceBus;
 using CalvaDor.ExecutionsV2.Integrations.TaskLogs;
-using CalvaDor.ExecutionsV2.Integrations.WorkerLeaser;
 using CalvaDor.ExecutionsV2.Integrations.WorkerPool.WorkerLeaser;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.WorkerLeasing;
 using Serilog;

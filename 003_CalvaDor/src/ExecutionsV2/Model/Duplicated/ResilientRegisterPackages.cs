@@ -21,7 +21,6 @@ using CalvaDor.ExecutionsV2.Model.Executions;
 using CalvaDor.Orchestration.ServerTasks;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire.PackageRetention;
-using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire.Shims;
 using CalvaDor.Orchestration.Targets.Common;
 using Octopus.Tentacle.Contracts;
 using Octopus.Variables;

@@ -2,7 +2,6 @@ using System;
 using NServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
-using CalvaDor.ExecutionsV2.Model.Executions.Extensions;
 using CalvaDor.ExecutionsV2.Model.Executions.Ids;
 using CalvaDor.ExecutionsV2.Model.OctoParallelForeachExecutions;
 

@@ -1,4 +1,3 @@
-using CalvaDor.ExecutionsV2.Communications.Helpers;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;

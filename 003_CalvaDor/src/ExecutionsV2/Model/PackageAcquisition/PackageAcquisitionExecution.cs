@@ -18,7 +18,6 @@ using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.Duplicated;
 using CalvaDor.ExecutionsV2.Model.Executions;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;
-using CalvaDor.ExecutionsV2.Model.Modelling;
 using CalvaDor.ExecutionsV2.Model.OctoParallelForeachExecutions;
 using CalvaDor.ExecutionsV2.Model.PackageRetention;
 using CalvaDor.ExecutionsV2.Model.Planning;

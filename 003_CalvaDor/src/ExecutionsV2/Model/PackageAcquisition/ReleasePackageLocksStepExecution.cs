@@ -10,7 +10,6 @@ using CalvaDor.ExecutionsV2.Model.ExecutionProps;
 using CalvaDor.ExecutionsV2.Model.Executions;
 using CalvaDor.ExecutionsV2.Model.OctoParallelForeachExecutions;
 using CalvaDor.ExecutionsV2.Model.OctoParallelForeachExecutions.ExecutionSlotProcessor;
-using CalvaDor.ExecutionsV2.Model.SetProperty;
 using CalvaDor.ExecutionsV2.Model.UnresponsiveExecutions;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;

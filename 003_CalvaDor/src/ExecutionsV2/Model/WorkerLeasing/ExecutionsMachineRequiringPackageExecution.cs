@@ -9,7 +9,6 @@ using Octopus.Data.Model.Cloning;
 using Octopus.Data.Model.Equatable;
 using Octopus.Diagnostics;
 using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
-using CalvaDor.ExecutionsV2.Exceptions;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.WorkerLeasing;
 using CalvaDor.ExecutionsV2.Model.Executions;

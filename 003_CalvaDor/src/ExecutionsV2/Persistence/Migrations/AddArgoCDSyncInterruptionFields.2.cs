@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
-using CalvaDor.ExecutionsV2.Persistence.Execution;
 using CalvaDor.ExecutionsV2.Persistence.Migrations;
 
 namespace CalvaDor.ExecutionsV2.Persistence.Migrations

@@ -23,7 +23,6 @@ using CalvaDor.ExecutionsV2.Model.PackageAcquisition;
 using CalvaDor.ExecutionsV2.Persistence;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
-using CalvaDor.Orchestration.ServerTasks.Deploy.PackageAcquisition;
 using CalvaDor.Persistence.EntityTypes.Serialization;
 using Octopus.Shared.Diagnostics.ExecutionsV2;
 using Octopus.Shared.Security.Masking;

@@ -5,7 +5,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Octopus.Core.Diagnostics;
 using Octopus.Core.Orchestration.Targets.Scripting;
-using CalvaDor.ExecutionsV2.Converters;
 using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 using CalvaDor.ExecutionsV2.Model.Executions;

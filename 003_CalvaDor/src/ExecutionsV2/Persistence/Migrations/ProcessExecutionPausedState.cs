@@ -11,7 +11,6 @@ using CalvaDor.ExecutionsV2.Model.Executions.CalamariCommandExecution;
 using CalvaDor.ExecutionsV2.Model.Executions.DelayExecutions;
 using CalvaDor.ExecutionsV2.Model.Executions.ScriptOutputActionExecution;
 using CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep;
-using CalvaDor.ExecutionsV2.Model.Executions.TransientErrorDetection;
 using CalvaDor.ExecutionsV2.Model.PackageAcquisition;
 using CalvaDor.ExecutionsV2.Persistence;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;

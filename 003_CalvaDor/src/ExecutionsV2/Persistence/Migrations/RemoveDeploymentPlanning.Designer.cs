@@ -10,7 +10,6 @@ using Octopus.Core.Diagnostics;
 using Octopus.Core.Orchestration;
 using Octopus.Core.Orchestration.Targets.Scripting;
 using Octopus.Core.ServerTasks;
-using CalvaDor.ExecutionsV2.Converters;
 using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 using CalvaDor.ExecutionsV2.Model.Executions;

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
-using CalvaDor.ExecutionsV2.Persistence.DbContexts;
 
 #nullable disable
 

@@ -39,7 +39,6 @@ using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Machines;
 using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.Observability;
-using CalvaDor.Orchestration.ServerTasks.Commands;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch;
 using Octopus.Shared.Kubernetes;
 using Octopus.Shared.Resources;

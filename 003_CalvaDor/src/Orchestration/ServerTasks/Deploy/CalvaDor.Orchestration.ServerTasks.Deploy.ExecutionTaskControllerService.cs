@@ -20,7 +20,6 @@ using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.Planning;
 using CalvaDor.ExecutionsV2.Model.Process;
 using CalvaDor.ExecutionsV2.Model.WorkerLeasing;
-using CalvaDor.ExecutionsV2.Model.WorkerLeasing.Metrics;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.HostServices.WorkerPoolResolver;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
@@ -28,7 +27,6 @@ using CalvaDor.MessageContracts.Extensions;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers;
-using CalvaDor.Orchestration.ServerTasks.FailureConditionExecution;
 using CalvaDor.Orchestration.Workers;
 // ReSharper disable UnusedMember.Global
 

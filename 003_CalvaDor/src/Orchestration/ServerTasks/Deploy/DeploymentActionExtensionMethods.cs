@@ -9,7 +9,6 @@ using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 using CalvaDor.Orchestration.Targets.Tasks;
 using CalvaDor.MessageContracts.Features.WorkerPools;
 using Octopus.Core.Model.Machines.DeploymentTargets;
-using CalvaDor.ExecutionsV2.Model.Metadata;
 using Octopus.Variables.Special;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy;

@@ -39,7 +39,6 @@ using CalvaDor.Orchestration.ServerTasks.Deploy.Steps;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.ArgoCD;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.PackageAcquisition;
 using CalvaDor.Orchestration.ServerTasks.Deploy.StepPackages;
-using CalvaDor.Orchestration.ServerTasks.Deploy.Tasks;
 using CalvaDor.Orchestration.ServerTasks.Deploy.TargetDiscovery;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Validators;
 using CalvaDor.ScheduledJobs.Jobs.AutoDeployments.MachineFilters;

@@ -16,9 +16,7 @@ using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
-using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.GitAcquisition;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.PackageAcquisition;
-using CalvaDor.Orchestration.ServerTasks.Deploy.Targets;
 using Octopus.TinyTypes;
 using Octopus.Variables.Special;
 

@@ -8,7 +8,6 @@ using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.ExecutionsV2.Model.PackageRetention;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch;
-using CalvaDor.Orchestration.ServerTasks.PackageLocks;
 using Octopus.Shared.Util;
 
 using System.Threading.Tasks;

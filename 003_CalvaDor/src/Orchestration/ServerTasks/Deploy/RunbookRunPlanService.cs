@@ -14,7 +14,6 @@ using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.ExecutionEnvironments;
 using CalvaDor.ExecutionsV2.Model.Planning;
 using CalvaDor.ExecutionsV2.Model.Process;
-using CalvaDor.ExecutionsV2.Model.Service;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartExecution.ActionCustomProperties;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts;

@@ -4,7 +4,6 @@ using Octopus.Core.Tasks;
 using CalvaDor.ExecutionsV2.Infrastructure.ExecutionProps;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
-using CalvaDor.Orchestration.ServerTasks.ControllerHandlers;
 using NodaTime;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy;

@@ -8,9 +8,7 @@ using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Persistence;
 using Octopus.Core.Spaces;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.Orchestration.Logging.GitTrigger;
 using CalvaDor.Orchestration.ServerTasks.GitTriggers;
-using CalvaDor.Orchestration.ServerTasks.TaskControllers;
 using Serilog;
 
 namespace CalvaDor.Orchestration.ServerTasks.GitTriggers;

@@ -8,7 +8,6 @@ using Octopus.Core.StepPackages;
 using Octopus.Diagnostics.OpenTelemetry;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Orchestration.TaskExecution;
 using Serilog;
 
 namespace CalvaDor.Orchestration.ServerTasks.StepPackageAcquisition

@@ -23,7 +23,6 @@ using CalvaDor.Orchestration.ServerTasks;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.CommandBuilders;
 using CalvaDor.Orchestration.ServerTasks.Deploy.DeploymentPackage;
 using CalvaDor.Orchestration.Targets.Common.BundledPackages;
-using CalvaDor.Orchestration.Targets.Common.Execution;
 using CalvaDor.Orchestration.Targets.OfflineDrop.Journal;
 using Octopus.Shared;
 using Octopus.Shared.Configuration;

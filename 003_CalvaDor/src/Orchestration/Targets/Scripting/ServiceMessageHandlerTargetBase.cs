@@ -24,7 +24,7 @@ using Octopus.Core.Model.Tasks;
 using Octopus.Core.Proxies;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
-using Octopus.Core.Resources.DeploymentStepProperties;
+using static Octopus.Core.Resources.DeploymentStepProperties;
 using Octopus.Core.Resources.Validation;
 using Octopus.Core.Tasks;
 using Octopus.Core.Threading;
@@ -36,15 +36,11 @@ using CalvaDor.Orchestration.ServerTasks;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Manifest;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.HealthCheck;
-using CalvaDor.Orchestration.ServerTasks.Deploy.Validation;
 using CalvaDor.Orchestration.ServerTasks.HealthCheck;
 using CalvaDor.Orchestration.Targets.Common;
-using CalvaDor.Orchestration.Targets.Common.BundledScript;
 using CalvaDor.Orchestration.Targets.Ssh;
 using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Util;
-using CalvaDor.Orchestration.ServerTasks.Deploy.StepHandlers.Kubernetes;
-using CalvaDor.Orchestration.ServerTasks.Deploy.StepHandlers.Terraform;
 
 namespace CalvaDor.Orchestration.Targets.Scripting
 {

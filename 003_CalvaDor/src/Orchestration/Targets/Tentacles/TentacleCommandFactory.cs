@@ -14,7 +14,6 @@ using Octopus.Core.Resources;
 using Octopus.Core.Tasks;
 using Octopus.Core.Variables;
 using Octopus.Extensibility.Actions;
-using CalvaDor.Orchestration.Client.TargetContext;
 using CalvaDor.Orchestration.Targets.Common;
 using CalvaDor.Orchestration.Targets.Scripting;
 using CalvaDor.Orchestration.Targets.Scripting.Bootstrappers;

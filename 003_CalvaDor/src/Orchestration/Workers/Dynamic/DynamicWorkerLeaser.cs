@@ -17,8 +17,6 @@ using Octopus.Diagnostics;
 using Octopus.DynamicWorkers.Client;
 using Octopus.DynamicWorkers.Client.Resources;
 using Octopus.Shared.Util;
-using CalvaDor.Orchestration.Assets;
-using CalvaDor.Orchestration.Handlers.Tasks.WorkerPools;
 using Serilog;
 using Polly;
 using Octopus.Core.DynamicWorkerPool;

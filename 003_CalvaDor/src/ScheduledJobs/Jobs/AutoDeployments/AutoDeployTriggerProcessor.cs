@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.Projects.ProjectTrigger;
 using Octopus.Core.Persistence;
-using CalvaDor.ScheduledJobs.Runner;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using AutoDeployQueueItem = Octopus.Core.Model.AutoDeployQueueItem.AutoDeployQueueItem;
 

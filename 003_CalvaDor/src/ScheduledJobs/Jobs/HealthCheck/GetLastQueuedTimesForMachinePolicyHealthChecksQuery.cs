@@ -5,7 +5,6 @@ using Octopus.Core.Model.Policies;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.RelationalStorage;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.Orchestration.ServerTaskCancellation;
 using Serilog;
 
 namespace CalvaDor.ScheduledJobs.Jobs.HealthCheck

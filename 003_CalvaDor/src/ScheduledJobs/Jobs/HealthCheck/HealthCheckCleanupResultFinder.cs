@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using Octopus.Core.Features.ScheduledJobs.Scheduling;
 using Octopus.Core.Model.ServerTasks;
-using CalvaDor.Orchestration.ServerTaskCancellation;
 using Octopus.Time;
 using Serilog;
 

@@ -14,8 +14,6 @@ using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.Orchestration.ServerTasks;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
-using CalvaDor.Orchestration.ServerTasks.OfflineDrop;
-using CalvaDor.Orchestration.Targets.Discovery;
 using Octopus.Variables;
 using Octopus.Variables.Special;
 

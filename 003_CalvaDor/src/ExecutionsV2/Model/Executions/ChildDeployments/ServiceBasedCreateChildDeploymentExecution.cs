@@ -8,7 +8,6 @@ using Octopus.Core.Model.Exceptions;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.Executions;
 using CalvaDor.ExecutionsV2.Model.Executions.ChildDeployments;
-using CalvaDor.ExecutionsV2.Model.Executions.Deployments;
 
 namespace CalvaDor.ExecutionsV2.Model.Executions.ChildDeployments;
 

@@ -11,7 +11,6 @@ using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.MessageContracts.ServiceBus.ChildDeployments;
 using Octopus.Core.Model.ServerTasks;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
-using CalvaDor.ExecutionsV2.Model.Outcome;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.ServerTasks;

@@ -5,15 +5,12 @@ using CalvaDor.ExecutionsV2.MessageContracts.Features.Machines;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 using CalvaDor.ExecutionsV2.Model.Executions.ScriptExecutions;
 using CalvaDor.ExecutionsV2.Model.Executions.Ids;
-using CalvaDor.ExecutionsV2.Model.Actions.Actions.References;
-using CalvaDor.ExecutionsV2.Model.Actions.Actions.Steps;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionContainers;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution;
-using CalvaDor.ExecutionsV2.Original;
 using Octopus.Core.ExecutionsV2.Manifests;
 using Octopus.Core.ExecutionsV2.ServiceMessages;
 

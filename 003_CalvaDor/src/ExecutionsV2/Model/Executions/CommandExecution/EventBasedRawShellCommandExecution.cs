@@ -8,8 +8,6 @@ using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 using CalvaDor.ExecutionsV2.Model.Executions.ScriptExecutions;
 using CalvaDor.ExecutionsV2.Model.Executions.Ids;
-using CalvaDor.ExecutionsV2.Model.Actions.Actions.References;
-using CalvaDor.ExecutionsV2.Model.Actions.Actions.Steps;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionContainers;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;

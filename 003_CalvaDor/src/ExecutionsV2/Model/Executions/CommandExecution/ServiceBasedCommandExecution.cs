@@ -2,8 +2,6 @@ using Octopus.Core.Extensibility.Orchestration.Targets.Execution;
 using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 using CalvaDor.ExecutionsV2.Model.Executions.Ids;
-using CalvaDor.ExecutionsV2.Model.Actions.Actions.Steps;
-using CalvaDor.ExecutionsV2.Model.Actions.Actions.References;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionContainers;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;

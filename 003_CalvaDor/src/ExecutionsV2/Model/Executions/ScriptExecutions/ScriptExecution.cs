@@ -18,18 +18,15 @@ using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartScript;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 using CalvaDor.ExecutionsV2.Model.Executions.LongRunning;
-using CalvaDor.ExecutionsV2.Model.Executions.Scripts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionContainers;
 using CalvaDor.Orchestration.Targets.Scripting;
-using CalvaDor.Orchestration.Targets.SingleTargetExecutor.CalamariProgressParser;
 using Octopus.Tentacle.Contracts;
 using Octopus.Core.ExecutionsV2.ExecutionProps;
 using CalvaDor.MessageContracts.Diagnostics;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;
-using CalvaDor.ExecutionsV2.Model.Executions.CustomCancellation;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 
 namespace CalvaDor.ExecutionsV2.Model.Executions.ScriptExecutions

@@ -4,7 +4,6 @@ using Octopus.Core.ExecutionsV2.ExecutionProps;
 using Octopus.Data.Model.Cloning;
 using Octopus.Data.Model.Equatable;
 using CalvaDor.ExecutionsV2.Model.Executions.LongRunning;
-using CalvaDor.Orchestration.Targets.SingleTargetExecutor.CalamariProgressParser;
 using Octopus.Tentacle.Contracts;
 
 namespace CalvaDor.ExecutionsV2.Model.Executions.ScriptExecutions;

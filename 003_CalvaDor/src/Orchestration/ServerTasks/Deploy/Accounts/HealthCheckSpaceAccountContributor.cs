@@ -17,7 +17,6 @@ using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
-using CalvaDor.Orchestration.ServerTasks.Deploy.Accounts.AccountVariableContributor;
 using Octopus.Variables;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Accounts

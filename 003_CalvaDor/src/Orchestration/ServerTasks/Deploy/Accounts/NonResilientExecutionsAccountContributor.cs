@@ -19,7 +19,6 @@ using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
-using CalvaDor.Orchestration.ServerTasks.Deploy.Accounts.AccountVariableContributor;
 using Octopus.Variables;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Accounts

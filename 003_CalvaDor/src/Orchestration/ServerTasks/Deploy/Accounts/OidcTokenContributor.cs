@@ -7,7 +7,6 @@ using Octopus.CoreUtilities;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.ExecutionsV2.Model.Accounts;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
-using CalvaDor.Orchestration.ServerTasks.Deploy.Accounts.AccountVariableContributor;
 using Octopus.Shared;
 using Octopus.Variables;
 using Octostache;

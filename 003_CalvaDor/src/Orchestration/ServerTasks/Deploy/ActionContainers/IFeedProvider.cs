@@ -2,8 +2,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Packages;
 using CalvaDor.ExecutionsV2.Model.Planning;
-using CalvaDor.ExecutionsV2.Model.Secrets;
-using CalvaDor.Features.Feeds;
 using CalvaDor.MessageContracts.Features.Feeds;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionContainers;

@@ -22,7 +22,6 @@ using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.CommandBuilders;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.FileNamers;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Package;
-using CalvaDor.Orchestration.ServerTasks.ProcessExecuting;
 using CalvaDor.Orchestration.Targets;
 using CalvaDor.Orchestration.Workers;
 using Octopus.Shared;

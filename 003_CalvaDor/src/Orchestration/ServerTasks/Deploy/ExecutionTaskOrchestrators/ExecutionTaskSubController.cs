@@ -3,7 +3,6 @@ using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;
 using CalvaDor.ExecutionsV2.Model.Executions;
-using CalvaDor.ExecutionsV2.Model.Executions.ExecutionTaskControllers;
 using CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep;
 using CalvaDor.ExecutionsV2.Model.Licensing;
 using CalvaDor.Extensibility.HostServices.Diagnostics;

@@ -15,7 +15,6 @@ using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Orchestration.ServerTasks;
 using CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers;
-using CalvaDor.Orchestration.ServerTasks.Shared;
 using CalvaDor.Orchestration.Targets.OfflineDrop;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers;

@@ -5,7 +5,6 @@ using Octopus.Core.Features.Tags;
 using Octopus.Core.Infrastructure.AssemblyScanning;
 using Octopus.Core.Modules;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch;
-using CalvaDor.Orchestration.ServerTasks.Deploy.PackageAcquirers;
 using CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers.PackageAcquisition;
 using CalvaDor.Orchestration.ServerTasks.Deploy.TargetDiscovery;
 

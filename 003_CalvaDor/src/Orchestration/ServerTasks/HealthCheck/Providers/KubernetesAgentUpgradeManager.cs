@@ -11,7 +11,6 @@ using Octopus.Core.Orchestration.ServerTasks;
 using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch;
-using CalvaDor.Orchestration.ServerTasks.HealthChecks;
 using Octopus.Shared;
 using Octopus.Time;
 using Octopus.Variables;

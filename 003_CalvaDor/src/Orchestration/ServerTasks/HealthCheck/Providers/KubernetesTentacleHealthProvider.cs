@@ -11,7 +11,6 @@ using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch;
-using CalvaDor.Orchestration.ServerTasks.HealthChecks;
 using Octopus.Shared;
 using Octopus.Shared.Links;
 using Octopus.Versioning;

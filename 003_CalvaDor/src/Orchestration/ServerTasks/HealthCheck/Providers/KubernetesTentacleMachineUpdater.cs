@@ -17,8 +17,6 @@ using CalvaDor.MessageContracts.Features.Machines;
 using CalvaDor.MessageContracts.Features.Observability;
 using CalvaDor.MessageContracts.Grpc;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
-using CalvaDor.Orchestration.ServerTasks.HealthCheck.KubernetesAgent;
-using CalvaDor.Orchestration.ServerTasks.HealthCheck.Providers.Extensions;
 using Serilog;
 using KubernetesTentacleEndpoint = Octopus.Core.Model.Machines.Endpoints.KubernetesTentacleEndpoint;
 

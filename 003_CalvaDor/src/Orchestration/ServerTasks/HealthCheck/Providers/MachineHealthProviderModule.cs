@@ -1,5 +1,4 @@
 using Autofac;
-using CalvaDor.ExecutionsV2.Model.KubernetesAgents;
 
 namespace CalvaDor.Orchestration.ServerTasks.HealthCheck.Providers;
 

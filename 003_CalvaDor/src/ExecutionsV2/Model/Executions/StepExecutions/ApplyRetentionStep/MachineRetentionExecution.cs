@@ -2,7 +2,6 @@ using Autofac;
 using NServiceBus;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.Executions;
-using CalvaDor.ExecutionsV2.Model.Executions.Events;
 using CalvaDor.ExecutionsV2.Model.Executions.Ids;
 using CalvaDor.ExecutionsV2.Model.Machines;
 using CalvaDor.ExecutionsV2.Model.OctoParallelForeachExecutions;

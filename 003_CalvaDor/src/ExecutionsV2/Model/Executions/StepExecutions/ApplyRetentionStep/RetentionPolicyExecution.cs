@@ -12,7 +12,6 @@ using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.OfflineDrop;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
-using CalvaDor.ExecutionsV2.Model.Scripting;
 using CalvaDor.ExecutionsV2.Model.UnresponsiveExecutions;
 using CalvaDor.MessageContracts.Features.Machines;
 using CalvaDor.Orchestration.Targets.OfflineDrop;

@@ -5,7 +5,6 @@ using NodaTime;
 using Octopus.Core.ExecutionsV2.Machines;
 using CalvaDor.ExecutionsV2.Model.Configuration;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;
-using CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.TransientErrorStep;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts;

@@ -1,5 +1,4 @@
 #nullable enable
-using CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.TransientErrorStep;
 
 namespace CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep;
 

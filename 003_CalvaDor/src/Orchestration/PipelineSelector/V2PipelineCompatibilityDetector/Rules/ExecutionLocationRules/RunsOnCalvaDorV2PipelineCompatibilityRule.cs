@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using CalvaDor.ExecutionsV2.Infrastructure.ExecutionProps;
 using CalvaDor.MessageContracts.Features.WorkerPools;
 using CalvaDor.Orchestration.PipelineSelector.V2PipelineCompatibilityDetector.Rules.Helpers;
-using CalvaDor.Orchestration.PipelineSelector.V2PipelineCompatibilityDetector.Rules.PackageReferenceResolutions;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Variables;
 using Octopus.Variables.Special;

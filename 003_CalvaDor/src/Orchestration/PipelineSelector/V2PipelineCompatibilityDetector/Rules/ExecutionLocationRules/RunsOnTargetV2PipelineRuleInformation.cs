@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Model.Projects;
 using CalvaDor.Orchestration.PipelineSelector.V2PipelineCompatibilityDetector.Rules.Helpers;
-using CalvaDor.Orchestration.PipelineSelector.V2PipelineCompatibilityDetector.Rules.PackageReferenceResolutions;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Variables.Special;
 

@@ -15,7 +15,7 @@ using Octopus.Core.Persistence.Database;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Orchestration.ServerTasks.HealthChecks;
-using Octopus.Core.Resources.DeploymentStepProperties;
+using static Octopus.Core.Resources.DeploymentStepProperties;
 using Octopus.Core.Tasks;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Diagnostics;

@@ -10,7 +10,7 @@ using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Orchestration.ServerTasks.HealthChecks;
 using Octopus.Core.Persistence;
-using Octopus.Core.Resources.DeploymentStepProperties;
+using static Octopus.Core.Resources.DeploymentStepProperties;
 using Octopus.Core.Tasks;
 using Octopus.Diagnostics;
 using CalvaDor.Extensibility.HostServices.Diagnostics;

@@ -7,7 +7,6 @@ using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Execution;
-using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.MachineResourceTargeting;
 using Octopus.Shared.Orchestration.Scripts.TargetScript;
 using Octopus.Tentacle.Contracts;
 using Octopus.Variables;

@@ -16,9 +16,6 @@ using CalvaDor.Extensibility.Sashimi.Server.Contracts.Execution;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.DeploymentTools;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ScriptFileSpec;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch;
-using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.MachineResourceTargeting;
-using CalvaDor.Orchestration.ServerTasks.Deploy.StepPackages.TargetManifestPropertyCalculator;
-using CalvaDor.Orchestration.ServerTasks.Deploy.StepPackages.TargetManifestPropertyCalculator.CalculatedProperties;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.CommandBuilders
 {

@@ -1,7 +1,6 @@
 using Octopus.Core.ExecutionsV2.Machines;
 using Octopus.Core.ExecutionsV2.Planning;
 using CalvaDor.ExecutionsV2.Model;
-using CalvaDor.ExecutionsV2.Model.BaseStepGuidance;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.Executions.StepExecutions;
 using CalvaDor.ExecutionsV2.Model.WorkerLeasing;

@@ -12,7 +12,6 @@ using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;
 using CalvaDor.ExecutionsV2.Model.OctoParallelForeachExecutions;
 using CalvaDor.ExecutionsV2.Model.OctoParallelForeachExecutions.ExecutionSlotProcessor;
-using CalvaDor.ExecutionsV2.Model.Planning.Revisions;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.Orchestration.ServerTasks;
 using static CalvaDor.Orchestration.ServerTasks.OctoParallel;

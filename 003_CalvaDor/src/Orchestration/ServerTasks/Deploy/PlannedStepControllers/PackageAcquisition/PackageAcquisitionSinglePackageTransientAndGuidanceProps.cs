@@ -4,7 +4,7 @@ using NodaTime;
 using Octopus.Core.ExecutionsV2.Machines;
 using Octopus.Core.ExecutionsV2.Planning;
 using Octopus.Core.Packages;
-using Octopus.Core.Packages.DeploymentPackageDownloader;
+using static Octopus.Core.Packages.DeploymentPackageDownloader;
 using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;
 using CalvaDor.ExecutionsV2.Model.Executions;

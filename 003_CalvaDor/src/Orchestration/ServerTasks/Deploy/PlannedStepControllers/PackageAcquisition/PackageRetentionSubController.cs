@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Octopus.Data.Model;
 using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.PackageAcquisition;
-using CalvaDor.ExecutionsV2.Planners.BasePlanner;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire.PackageRetention;
 using CalvaDor.Extensibility.HostServices.Diagnostics;

@@ -6,7 +6,6 @@ using Octopus.Core.ExecutionsV2.Machines.Endpoints;
 using Octopus.Core.ExecutionsV2.Machines;
 using Octopus.Core.Packages;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
-using CalvaDor.ExecutionsV2.Model.Executions.Acquire;
 using CalvaDor.ExecutionsV2.Model.Planning;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts.Features.ServerTasks;

@@ -8,9 +8,6 @@ using Octopus.Core.Packages;
 using Octopus.Core.Persistence;
 using CalvaDor.ExecutionsV2.Model.PackageAcquisition;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
-using CalvaDor.Orchestration.Infrastructure;
-using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire.AcquireExtensions;
-using CalvaDor.Orchestration.ServerTasks.Helpers.Package;
 using CalvaDor.Orchestration.Targets.Common;
 using Octopus.Variables;
 

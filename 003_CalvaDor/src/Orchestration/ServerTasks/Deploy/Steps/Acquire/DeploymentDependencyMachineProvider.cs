@@ -17,7 +17,6 @@ using CalvaDor.ExecutionsV2.Model.Process;
 using CalvaDor.ExecutionsV2.Model.WorkerLeasing;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts.Features.WorkerPools;
-using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Prepare;
 using CalvaDor.Orchestration.Targets.Tasks;
 using CalvaDor.Orchestration.Workers.WorkerPools;
 using Octopus.Variables.Special;

@@ -1,6 +1,5 @@
 using System;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
-using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Prepare;
 using Octopus.Variables.Special;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire

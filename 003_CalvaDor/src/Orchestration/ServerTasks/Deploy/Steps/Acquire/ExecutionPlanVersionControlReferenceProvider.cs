@@ -4,7 +4,6 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using CalvaDor.MessageContracts.Features.Projects.Releases;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
-using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Prepare;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire
 {

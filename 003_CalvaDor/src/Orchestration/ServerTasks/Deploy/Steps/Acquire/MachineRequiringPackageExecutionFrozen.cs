@@ -20,7 +20,6 @@ using CalvaDor.Orchestration.Workers;
 using Octopus.Core.ExecutionsV2.Machines;
 using Octopus.Core.ExecutionsV2.Machines.Mappers;
 using CalvaDor.ExecutionsV2.Model.Planning;
-using CalvaDor.ExecutionsV2.Model.WorkerLeasing.Extensions;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
 

@@ -13,7 +13,6 @@ using CalvaDor.Extensibility.HostServices.Diagnostics;
 using Octopus.Core.Resources;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 using CalvaDor.MessageContracts.Features.Feeds;
-using CalvaDor.Orchestration.ServerTasks.Common.Logging;
 using Octopus.Shared;
 using Octopus.TinyTypes;
 using Octopus.Variables;

@@ -6,7 +6,6 @@ using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Kubernetes.ArgoCD;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
-using CalvaDor.Orchestration.IntegrationServices.Kubernetes.Gateway;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.ArgoCD;
 

@@ -15,7 +15,6 @@ using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Manifest;
-using CalvaDor.Orchestration.ServerTasks.Deploy.Variables;
 using CalvaDor.Orchestration.ServerTasks.HealthCheck;
 using CalvaDor.Orchestration.ServerTasks.HealthCheck.Providers;
 using CalvaDor.Orchestration.Targets.Tasks;

@@ -8,7 +8,6 @@ using CalvaDor.Extensibility.JiraIntegration.Deployments;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
-using CalvaDor.Orchestration.ServerTasks.Deploy.Variables;
 using Octopus.Variables;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Jira

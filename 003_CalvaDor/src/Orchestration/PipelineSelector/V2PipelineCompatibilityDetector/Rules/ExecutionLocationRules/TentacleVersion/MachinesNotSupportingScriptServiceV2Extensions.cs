@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
 using Octopus.Core.Model.Machines;
-using CalvaDor.Orchestration.PipelineSelector.V2PipelineCompatibilityDetector.Rules.PackageReferenceResolutions;
 using Octopus.Versioning;
 using Octopus.Versioning.Semver;
 

@@ -12,8 +12,6 @@ using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
 using CalvaDor.ExecutionsV2.Integrations;
 using CalvaDor.ExecutionsV2.Integrations.PackageAcquisition;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
-using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire.AcquisitionTaskExceptionProcessors;
-using CalvaDor.Orchestration.ServerTasks.ResourceUtilization;
 using CalvaDor.Orchestration.ServerTasks;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using Serilog;

@@ -8,7 +8,6 @@ using CalvaDor.ExecutionsV2.Integrations.PackageAcquisition;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.Duplicated;
 using CalvaDor.ExecutionsV2.Model.Executions;
-using CalvaDor.ExecutionsV2.Model.Executions.Extensions;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.PackageAcquisition;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;

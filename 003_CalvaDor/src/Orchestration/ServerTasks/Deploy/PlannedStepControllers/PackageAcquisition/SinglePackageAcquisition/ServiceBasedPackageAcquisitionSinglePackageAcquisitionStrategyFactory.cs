@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Packages;
 using Octopus.Core.Packages.Caching;
-using Octopus.Core.Packages.DeploymentPackageDownloader;
+using static Octopus.Core.Packages.DeploymentPackageDownloader;
 using CalvaDor.ExecutionsV2.Integrations.PackageAcquisition;
 using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.Cancellation;

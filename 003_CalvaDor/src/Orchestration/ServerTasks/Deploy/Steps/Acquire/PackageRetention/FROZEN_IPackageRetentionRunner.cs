@@ -1,4 +1,3 @@
-using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire.PackageRetention.Units;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire.PackageRetention;
 

@@ -1,6 +1,5 @@
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.ExecutionsV2.Model.PackageAcquisition;
-using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire.PackageRetention.Units;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire.PackageRetention;
 
