@@ -28,5 +28,12 @@ namespace Octopus.Core.Model
             // Input without the pattern is returned unchanged.
             return Regex.Replace(deploymentProcessId, @".*[-]p(rojects[-]\d+).*", "P$1", RegexOptions.IgnoreCase);
         }
+
+        public static string OwnerFromVariableSetId(string variableSetId)
+        {
+            // "variableset-Projects-12" and its snapshot "variableset-Projects-12-s-3-abcde" both give
+            // "Projects-12"; input without the prefix is returned unchanged.
+            return Regex.Replace(variableSetId, @"^variableset-(.+?)(-s-\d+-[^-]+)?$", "$1", RegexOptions.IgnoreCase);
+        }
     }
 }

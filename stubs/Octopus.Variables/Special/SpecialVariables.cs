@@ -120,6 +120,7 @@ namespace Octopus.Variables.Special
             {
                 [VariableName] public const string AccountId = "Octopus.Action.Azure.AccountId";
                 public const string ActionTypeNameForDeprecatedAzureStep = "Octopus.Azure";
+                public const string CloudServiceActionTypeName = "Octopus.AzureCloudService";
                 [VariableName] public const string ClientId = "Octopus.Action.Azure.ClientId";
                 [VariableName] public const string IsLegacyMode = "Octopus.Action.Azure.IsLegacyMode";
                 [VariableName] public const string Password = "Octopus.Action.Azure.Password";

@@ -337,9 +337,9 @@ namespace Octopus.Core.Model.Clustering
                 // This will fail the task, but wait for the Node to come back online before terminating the Task
                 var node = nodes.First(x => x.Id == task.ServerNodeId);
                 logger.Information("Setting task {ServerTaskId} to {OfflineDropReason} because it was running on offline node {ServerNodeId}", task.Id, OfflineDropReason.TaskTimedOut, node.Id);
-                // The task is cancelled here with the reason for an executing or cancelling task
-                // whose node stopped.
-                task.CancelTaskAfterServerFailure(clock.GetUtcTime());
+                // The task is only flagged here (the current task holds no offline state of its own, so
+                // it stays as it is); ending it is left to the node when it starts again, as the event
+                // message tells the user.
 
                 transaction.Update(task);
 

@@ -308,5 +308,8 @@ namespace Octopus.Core.Model.Events
         [FriendlyName("Release created by Git trigger")]
         [AppliesTo(typeof(Release))]
         ReleaseCreatedByGitTrigger,
+
+        [FriendlyName("Feature toggle first use")]
+        FeatureToggleFirstUse,
     }
 }

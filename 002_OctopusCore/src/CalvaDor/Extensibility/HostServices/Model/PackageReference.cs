@@ -6,7 +6,7 @@ namespace CalvaDor.Extensibility.HostServices.Model;
 /// A package that an action uses: which package, from which feed, where it is acquired, the version
 /// chosen for it (when one is) and its properties. The action's primary package has an empty name.
 /// </summary>
-public class PackageReference
+public class PackageReference : Octopus.Data.Model.IId, Octopus.Data.Model.INamed
 {
     /// <summary>
     /// The primary package, under a new id.

@@ -10,8 +10,8 @@ public static class PackageReferenceValidationExtensionMethods
     /// Fails with the message given unless one of the packages is the primary package (the one
     /// without a name).
     /// </summary>
-    public static IRuleBuilderOptions<T, ImmutableList<PackageReference>> MustHavePrimaryPackage<T>(
-        this IRuleBuilder<T, ImmutableList<PackageReference>> ruleBuilder,
+    public static IRuleBuilderOptions<T, IEnumerable<PackageReference>> MustHavePrimaryPackage<T>(
+        this IRuleBuilder<T, IEnumerable<PackageReference>> ruleBuilder,
         string errorMessage)
     {
         return ruleBuilder.Must(packages => packages.Any(p => p.IsPrimaryPackage)).WithMessage(errorMessage);
