@@ -1,5 +1,6 @@
 using System;
 using Octopus.CoreUtilities.Extensions;
+using Octopus.Core.Extensions;
 using CalvaDor.MessageContracts.Features.BuildInformation;
 
 namespace Octopus.Core.BuildInformation

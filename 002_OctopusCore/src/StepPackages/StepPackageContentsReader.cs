@@ -23,7 +23,7 @@ namespace Octopus.Core.StepPackages
             // The archive is opened over a copy-free stream of the given bytes and disposed before
             // returning.
             using var packageContentsStream = new MemoryStream(contents);
-            using var zip = ZipArchive.Open(packageContentsStream);
+            using var zip = (ZipArchive)ZipArchive.OpenArchive(packageContentsStream);
             return zip.Entries.Any(x => x.Key != null && x.Key.Equals(key, StringComparison.OrdinalIgnoreCase));
         }
 
@@ -45,7 +45,7 @@ namespace Octopus.Core.StepPackages
         public async Task<IResult<Stream>> TryGetEntryStream(Stream packageContentsStream, string key, CancellationToken cancellationToken)
         {
             // Disposing the archive here is why the entry is copied to memory before returning.
-            using var zip = ZipArchive.Open(packageContentsStream);
+            using var zip = (ZipArchive)ZipArchive.OpenArchive(packageContentsStream);
             if (!zip.Entries.Any(x => x.Key != null && x.Key.Equals(key, StringComparison.OrdinalIgnoreCase)))
                 return Result<Stream>.Failed("Could not find step package entry with key " + key);
             

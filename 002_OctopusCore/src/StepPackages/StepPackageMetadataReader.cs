@@ -28,7 +28,7 @@ public class StepPackageMetadataReader
 
     public virtual async Task<IResult<IStepPackageMetadata>> ReadPackageMetadata(Stream packageContent, CancellationToken cancellationToken = default)
     {
-        using var stepPackageArchive = ZipArchive.Open(packageContent);
+        using var stepPackageArchive = (ZipArchive)ZipArchive.OpenArchive(packageContent);
         // Matches any entry whose path ends with metadata.json, in any folder; more than one match
         // throws rather than failing the result.
         var metadataEntry = stepPackageArchive.Entries.SingleOrDefault(x => x.Key != null && x.Key.EndsWith(MetadataFilename, StringComparison.OrdinalIgnoreCase));

@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using Newtonsoft.Json.Linq;
 using NJsonSchema;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Serialization.Json;
 

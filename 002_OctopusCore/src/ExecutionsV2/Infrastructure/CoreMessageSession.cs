@@ -20,6 +20,14 @@ public class CoreMessageSession : ICoreMessageSession
         this.nsbEndpointSelector = nsbEndpointSelector;
     }
 
+    // NServiceBus 7.0.1's session members carry no token: each forwards to the overload below.
+    Task IMessageSession.Publish(object message, PublishOptions publishOptions) => Publish(message, publishOptions);
+    Task IMessageSession.Publish<T>(Action<T> messageConstructor, PublishOptions publishOptions) => Publish(messageConstructor, publishOptions);
+    Task IMessageSession.Send(object message, SendOptions sendOptions) => Send(message, sendOptions);
+    Task IMessageSession.Send<T>(Action<T> messageConstructor, SendOptions sendOptions) => Send(messageConstructor, sendOptions);
+    Task IMessageSession.Subscribe(Type eventType, SubscribeOptions subscribeOptions) => Subscribe(eventType, subscribeOptions);
+    Task IMessageSession.Unsubscribe(Type eventType, UnsubscribeOptions unsubscribeOptions) => Unsubscribe(eventType, unsubscribeOptions);
+
     public async Task Publish(
         object message,
         PublishOptions publishOptions,

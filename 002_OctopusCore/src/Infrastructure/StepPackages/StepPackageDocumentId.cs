@@ -21,6 +21,13 @@ namespace Octopus.Core.Infrastructure.StepPackages
                 throw new DomainException($"'Id' must be between 1 and {MaxLength} characters. Id with length {value.Length} is invalid: {value}");
         }
 
+        /// <summary>
+        /// The id of a step package from its step id and version, in the same "{Id}.{Version}" form.
+        /// </summary>
+        public StepPackageDocumentId(string stepId, object? version) : this($"{stepId}.{version}")
+        {
+        }
+
         public static StepPackageDocumentId FromStepPackageIdentifier(StepPackageIdentifier stepPackageIdentifier)
         {
             // Format is "{Id}.{Version}", so a 224-character id and a 224-character version yield

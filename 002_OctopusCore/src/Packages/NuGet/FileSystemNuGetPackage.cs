@@ -88,7 +88,7 @@ namespace Octopus.Core.Packages.NuGet
         public static ManifestMetadata ReadMetadata(string filePath, out DateTimeOffset? createdDate)
         {
             using (var stream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
-            using (var archive = ZipArchive.Open(stream))
+            using (var archive = (ZipArchive)ZipArchive.OpenArchive(stream))
             {
                 // The first non-directory entry with a .nuspec extension, any case, is taken as
                 // the manifest.

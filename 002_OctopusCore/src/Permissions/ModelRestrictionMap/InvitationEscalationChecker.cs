@@ -78,7 +78,7 @@ public class InvitationEscalationChecker
     {
         foreach (var team in model.AddToTeams)
         {
-            var octopusPrincipal = principalLoader.GetPrincipalForTeam(team.TeamId.Value, new AuthenticationSourceDescriptor(nameof(InvitationEscalationChecker))).AsSync();
+            var octopusPrincipal = principalLoader.GetPrincipalForTeam(team.TeamId.Value, new AuthenticationSourceDescriptor(nameof(InvitationEscalationChecker)), CancellationToken.None).AsSync();
             if (new SystemPartitionPrincipal(octopusPrincipal, octopusPrincipal.PermissionSet.LimitToSystem(), permissionScopes).HasPermission(Permission.AdministerSystem).IsAllowed)
             {
                 var administerCheck = principal.HasPermission(Permission.AdministerSystem);

@@ -1,6 +1,5 @@
 using System.Data;
 using Autofac;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Caching.Memory;
 using Octopus.Core.Extensions;
 using Octopus.Core.Infrastructure.UnitsOfWork;

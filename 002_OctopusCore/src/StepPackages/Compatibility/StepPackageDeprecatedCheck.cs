@@ -34,5 +34,10 @@ public class StepPackageDeprecatedCheck : IStepPackageDeprecatedCheck
 
 public class DeprecatedStepPackageResult : FailureResult
 {
+    public DeprecatedStepPackageResult(string error, bool suppressWarning) : base(error)
+    {
+        SuppressWarning = suppressWarning;
+    }
+
     public bool SuppressWarning { get; }
 }

@@ -52,7 +52,7 @@ namespace CalvaDor.Permissions.ModelRestrictionMap
     {
         private readonly ILogger logger = Log.Logger.ForContext<RestrictionsModule>();
         private readonly IEnumerable<Type> concreteRestrictionDefinitions =
-            typeof(Core.CoreModule).Assembly.GetTypes().Where(t => !t.IsAbstract && t.IsAssignableTo<IRestrictionDefinition>());
+            typeof(Octopus.Core.CoreModule).Assembly.GetTypes().Where(t => !t.IsAbstract && t.IsAssignableTo<IRestrictionDefinition>());
 
          // IMPORTANT: when adding a new assembly to which we should look for aggregate root types it will need to be added here too.
         private readonly IEnumerable<Assembly> assembliesThatProvideDocumentTypes = new[]

@@ -313,7 +313,7 @@ namespace Octopus.Core.Infrastructure.ServiceBus.Logging
 
             if (publishedOrSentMessages.Count > 0)
             {
-                activity?.SetTag(ActivityTags.ResilientExecutionsPublishedOrSentMessages, publishedOrSentMessages.StringJoin(", "));
+                activity?.SetTag(ActivityTags.ResilientExecutionsPublishedOrSentMessages, publishedOrSentMessages.Select(m => m.ToString()).StringJoin(", "));
             }
         }
         /// <summary>

@@ -1,4 +1,5 @@
 using System;
+using CalvaDor.MessageContracts.Features.IssueTrackers;
 
 namespace CalvaDor.MessageContracts.Features.BuildInformation;
 
@@ -29,6 +30,8 @@ public class OctopusPackageVersionBuildInformationMappedResource : Resource
     public string? VcsCommitUrl { get; set; }
 
     public string? IssueTrackerName { get; set; }
+
+    public WorkItemLink[] WorkItems { get; set; } = [];
 
     public CommitDetails[] Commits { get; set; } = [];
 
