@@ -19,6 +19,11 @@ namespace Octopus.Core.Extensions
         /// </summary>
         public static IEnumerable<TSource> TakeLast<TSource>(this IEnumerable<TSource> source, int numberOfItems) => source.Skip(Math.Max(0, source.Count() - numberOfItems));
 
+        /// <summary>
+        /// Copies the items into a new list, so later changes to the source do not show through.
+        /// </summary>
+        public static IReadOnlyList<TSource> ToReadOnlyList<TSource>(this IEnumerable<TSource> source) => source.ToList();
+
         public static IEnumerable<TSource> Yield<TSource>(this TSource item)
         {
             yield return item;

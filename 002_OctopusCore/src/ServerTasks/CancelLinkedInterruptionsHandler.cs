@@ -7,6 +7,7 @@ using Octopus.Core.Model.Forms;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Persistence;
 using CalvaDor.MessageContracts.Features.ServerTasks;
+using InterruptionType = Octopus.Core.Resources.InterruptionType;
 
 namespace Octopus.Core.ServerTasks
 {

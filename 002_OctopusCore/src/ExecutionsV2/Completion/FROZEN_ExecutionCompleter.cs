@@ -11,6 +11,8 @@ using CalvaDor.MessageContracts.Diagnostics;
 using Octopus.Variables;
 using Octopus.Variables.Special;
 using NodaTime;
+using Octostache;
+using CalvaDor.MessageContracts;
 
 namespace Octopus.Core.ExecutionsV2.Completion;
 

@@ -21,6 +21,7 @@ using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.Tenants;
 using Serilog;
+using InterruptionType = Octopus.Core.Resources.InterruptionType;
 
 namespace Octopus.Core.ExecutionsV2.ServerTasks;
 

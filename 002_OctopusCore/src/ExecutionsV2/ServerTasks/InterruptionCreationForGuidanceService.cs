@@ -15,6 +15,7 @@ using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookRuns;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using Serilog;
 using BuiltInTasks = Octopus.Core.Resources.BuiltInTasks;
+using InterruptionType = Octopus.Core.Resources.InterruptionType;
 
 namespace Octopus.Core.ExecutionsV2.ServerTasks;
 

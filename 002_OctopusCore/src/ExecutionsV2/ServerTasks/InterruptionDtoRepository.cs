@@ -10,6 +10,7 @@ using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Users;
 using static Octopus.Core.ExecutionsV2.AntiCorruptionLayer.Mappers.MapFromInterruptionToExecutionsInterruptionDto;
 using static Octopus.Core.ExecutionsV2.AntiCorruptionLayer.Mappers.MapFromUserToExecutionsUserDto;
+using InterruptionType = Octopus.Core.Resources.InterruptionType;
 
 namespace Octopus.Core.ExecutionsV2.ServerTasks
 {

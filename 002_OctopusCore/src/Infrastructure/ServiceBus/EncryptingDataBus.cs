@@ -4,7 +4,7 @@ using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
 using NodaTime;
-using NServiceBus.ClaimCheck;
+using NServiceBus.DataBus;
 using Octopus.Core.Configuration;
 using Octopus.Core.Infrastructure.ServiceBus.OpenTelemetry;
 using Octopus.Core.Security.MasterKey;
@@ -20,8 +20,13 @@ namespace Octopus.Core.Infrastructure.ServiceBus
     /// The data bus reads and writes to disk storing the files in the cluster directory in the
     /// DataBus directory with keys based on when the file will expire.
     /// </summary>
-    public class EncryptingDataBus : IClaimCheck
+    public class EncryptingDataBus : IDataBus
     {
+        // NServiceBus 7.0.1's data bus members carry no token: each forwards to the member below.
+        Task IDataBus.Start() => Start();
+        Task<Stream> IDataBus.Get(string key) => Get(key);
+        Task<string> IDataBus.Put(Stream stream, TimeSpan timeToBeReceived) => Put(stream, timeToBeReceived);
+
         /// <summary>
         /// Every key is resolved under this folder below the root, and Get and Put both depend on
         /// that.

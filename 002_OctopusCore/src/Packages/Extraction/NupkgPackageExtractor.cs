@@ -34,7 +34,7 @@ namespace Octopus.Core.Packages.Extraction
             if (!File.Exists(packageFile))
                 throw new FileNotFoundException("Could not find package file '" + packageFile + "'");
 
-            PackageIdentity identity;
+            global::NuGet.Packaging.Core.PackageIdentity identity;
             Dictionary<string, string> metadata;
             string hash;
             long size;

@@ -48,7 +48,7 @@ namespace Octopus.Core.Packages.Extraction
         {
             var files = 0;
             // The stream is read forward only, so entries are processed in archive order.
-            using var reader = TarReader.Open(packageStream);
+            await using var reader = await TarReader.OpenAsyncReader(packageStream, cancellationToken: cancellationToken);
             while (await reader.MoveToNextEntryAsync(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -83,7 +83,7 @@ namespace Octopus.Core.Packages.Extraction
             try
             {
                 using var packageStream = fileSystem.OpenFile(packageFile, FileMode.Open, FileAccess.Read, FileShare.Read);
-                using var reader = TarReader.Open(packageStream);
+                using var reader = TarReader.OpenReader(packageStream);
                 while (reader.MoveToNextEntry())
                 {
                     // Takes the first entry whose key ends with "Chart.yaml", in any folder. The

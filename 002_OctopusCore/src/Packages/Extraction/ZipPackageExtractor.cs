@@ -35,7 +35,7 @@ namespace Octopus.Core.Packages.Extraction
         public override async Task<int> Install(Stream packageStream, string directory, ILog log, bool suppressNestedScriptWarning, CancellationToken cancellationToken)
         {
             var filesExtracted = 0;
-            using var reader = ZipReader.Open(packageStream);
+            await using var reader = await ZipReader.OpenAsyncReader(packageStream, cancellationToken: cancellationToken);
             while (await reader.MoveToNextEntryAsync(cancellationToken))
             {
                 cancellationToken.ThrowIfCancellationRequested();

@@ -2,6 +2,7 @@ using Octopus.Core.Model.ServerTasks;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartExecution;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.MessageContracts.Features.ServerTasks;
+using InterruptionType = Octopus.Core.Resources.InterruptionType;
 
 namespace Octopus.Core.ExecutionsV2.AntiCorruptionLayer.Mappers;
 

@@ -1,6 +1,7 @@
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.MessageContracts.ServiceBus;
 using CalvaDor.MessageContracts.Features.ServerTasks;
+using InterruptionType = Octopus.Core.Resources.InterruptionType;
 
 namespace Octopus.Core.ExecutionsV2.AntiCorruptionLayer.Mappers;
 

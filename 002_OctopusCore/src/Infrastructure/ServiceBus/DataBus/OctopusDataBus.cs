@@ -1,6 +1,6 @@
 using System.Diagnostics;
 using NodaTime;
-using NServiceBus.ClaimCheck;
+using NServiceBus.DataBus;
 using Octopus.Core.Infrastructure.ServiceBus.OpenTelemetry;
 using Octopus.Core.Security.MasterKey;
 using Serilog;
@@ -17,8 +17,13 @@ public class OctopusDataBus(
     DataBusKeyGenerator keyGenerator,
     PreferAzureFileShareSdkForDataBusFeatureToggle preferAzureFileShareSdk,
     IFileSystemDataBusStoreFactory fileSystemStoreFactory,
-    IAzureFilesDataStoreProvider azureFilesDataStoreProvider) : IClaimCheck
+    IAzureFilesDataStoreProvider azureFilesDataStoreProvider) : IDataBus
 {
+    // NServiceBus 7.0.1's data bus members carry no token: each forwards to the member below.
+    Task IDataBus.Start() => Start();
+    Task<Stream> IDataBus.Get(string key) => Get(key);
+    Task<string> IDataBus.Put(Stream stream, TimeSpan timeToBeReceived) => Put(stream, timeToBeReceived);
+
     private static readonly Duration MaxMessageTimeToLive = Duration.FromDays(90);
 
     private IDataBusStore? AzureFileStore => azureFilesDataStoreProvider.GetAzureFilesDataBusStore();

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Extensions;
+using static Microsoft.EntityFrameworkCore.RelationalQueryableExtensions;
 using Octopus.Core.Features.Spaces.Mapping;
 using Octopus.Core.Model.Spaces;
 using Octopus.Core.Model.Users;

@@ -20,4 +20,9 @@ public static class ExternalServerTaskIdExtensionMethods
     /// </summary>
     [return: NotNullIfNotNull(nameof(value))]
     public static ExternalServerTaskId? ToExternalServerTaskId(this string? value) => value == null ? null : new ExternalServerTaskId(value);
+
+    /// <summary>
+    /// The id as stored in a uniqueidentifier column, kept as its string form.
+    /// </summary>
+    public static ExternalServerTaskId ToExternalServerTaskId(this Guid value) => new(value.ToString());
 }

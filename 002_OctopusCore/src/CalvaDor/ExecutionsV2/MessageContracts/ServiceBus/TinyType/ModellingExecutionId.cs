@@ -1,4 +1,5 @@
 using Octopus.TinyTypes;
+using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 
 namespace CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 
@@ -10,4 +11,7 @@ public class ModellingExecutionId : CaseSensitiveStringTinyType
     public ModellingExecutionId(string value) : base(value)
     {
     }
+
+    /// <summary>The same id, read as the id of a deployment.</summary>
+    public DeploymentId ToDeploymentId() => new(Value);
 }
