@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using Octopus.Core.Model.Variables;
+using VariableSetContentType = Octopus.Core.Resources.VariableSetContentType;
 
 namespace Octopus.Core.Extensions
 {

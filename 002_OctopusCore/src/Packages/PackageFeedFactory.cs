@@ -69,7 +69,7 @@ namespace Octopus.Core.Packages
                 DockerFeed dockerFeed => lifetimeScope.Resolve<DockerPackageFeedFactory>().Create(dockerFeed),
                 AwsElasticContainerRegistryFeed awsElasticContainerRegistryFeed => lifetimeScope.Resolve<AwsElasticContainerRegistryPackageFeedFactory>().Create(awsElasticContainerRegistryFeed),
                 OctopusProjectFeed => lifetimeScope.Resolve<OctopusProjectPackageFeedFactory>().Create(),
-                BuiltInFeed => lifetimeScope.Resolve<IBuiltInPackageRepository>(),
+                Model.Feeds.BuiltInFeed => lifetimeScope.Resolve<IBuiltInPackageRepository>(),
                 NuGetFeed nuGetFeed => lifetimeScope.Resolve<NuGetPackageFeedFactory>().Create(nuGetFeed),
                 MavenFeed mavenFeed => lifetimeScope.Resolve<MavenPackageFeedFactory>().Create(mavenFeed),
                 NpmFeed npmFeed => lifetimeScope.Resolve<NpmPackageFeedFactory>().Create(npmFeed),

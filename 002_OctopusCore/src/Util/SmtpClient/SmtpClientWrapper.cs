@@ -195,6 +195,11 @@ namespace Octopus.Core.Util.SmtpClient
         {
             readonly ILogger logger;
 
+            public TraceLoggingProtocolLogger(ILogger logger)
+            {
+                this.logger = logger;
+            }
+
             public void Dispose()
             {
             }

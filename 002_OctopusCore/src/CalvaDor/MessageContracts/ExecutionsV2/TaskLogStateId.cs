@@ -7,6 +7,13 @@ namespace CalvaDor.MessageContracts.ExecutionsV2;
 /// </summary>
 public class TaskLogStateId : CaseInsensitiveStringTinyType, IIdTinyType
 {
+    /// <summary>
+    /// A new, unique id, as each task-log state gets a fresh one.
+    /// </summary>
+    public TaskLogStateId() : this(Guid.NewGuid().ToString("N"))
+    {
+    }
+
     public TaskLogStateId(string value) : base(value)
     {
     }

@@ -80,7 +80,7 @@ namespace Octopus.Core.Orchestration.ServerTasks.Rules.WhenAServerTaskIsStarted
         {
             return await tagSetDocumentStore
                 .AsUserWithAllPermissions()
-                .WithFullTableCache(cache: null)
+                .WithFullTableCache()
                 .Query().ToListAsync(cancellationToken);
         }
     }
