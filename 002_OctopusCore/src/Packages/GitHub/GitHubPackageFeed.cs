@@ -55,7 +55,7 @@ namespace Octopus.Core.Packages.GitHub
 
         public async Task<(PackageDescription[] packageDescriptions, int totalResults)> SearchPackages(string term, ILogger logger, CancellationToken cancellationToken, int skip = 0, int take = 30)
         {
-            using var activity = OpenTelemetry.ActivitySources.Default.StartActivity("GitHubPackageFeed.SearchPackages");
+            using var activity = Octopus.Diagnostics.OpenTelemetry.ActivitySources.Default.StartActivity("GitHubPackageFeed.SearchPackages");
             activity?.SetTag("octopus.parameter.skip", skip);
             activity?.SetTag("octopus.parameter.take", take);
             if (string.IsNullOrWhiteSpace(term)) throw new InvalidOperationException("Please supply a search term");
@@ -85,7 +85,7 @@ namespace Octopus.Core.Packages.GitHub
         public async Task<(PackageVersion[] packageVersions, int totalResults)> ListVersions(string packageId, ILogger logger, PackageVersionSearchOptions searchOptions, CancellationToken cancellationToken,
             int skip = 0, int take = 30, bool includeReleaseNotes = false)
         {
-            using var activity = OpenTelemetry.ActivitySources.Default.StartActivity("GitHubPackageFeed.ListVersions");
+            using var activity = Octopus.Diagnostics.OpenTelemetry.ActivitySources.Default.StartActivity("GitHubPackageFeed.ListVersions");
             activity?.SetTag("octopus.parameter.skip", skip);
             activity?.SetTag("octopus.parameter.take", take);
             activity?.SetTag("octopus.parameter.includeReleaseNotes", includeReleaseNotes);
@@ -140,7 +140,7 @@ namespace Octopus.Core.Packages.GitHub
 
         public async Task<IEnumerable<(PackageVersionSearchOptions searchOption, PackageVersion package)>> GetLatestVersionPerVersionRule(string packageId, IEnumerable<PackageVersionSearchOptions> searchOptions, CancellationToken cancellationToken)
         {
-            using var activity = OpenTelemetry.ActivitySources.Default.StartActivity("GitHubPackageFeed.GetLatestVersionPerVersionRule");
+            using var activity = Octopus.Diagnostics.OpenTelemetry.ActivitySources.Default.StartActivity("GitHubPackageFeed.GetLatestVersionPerVersionRule");
             var (owner, repo) = SplitPackageId(packageId);
             if (string.IsNullOrWhiteSpace(owner) || string.IsNullOrWhiteSpace(repo))
                 throw new InvalidOperationException("Invalid PackageId for GitHub feed. Expecting format `<owner>/<repo>`");
@@ -169,7 +169,7 @@ namespace Octopus.Core.Packages.GitHub
         public async Task<PackageNotes> GetNotes(string packageId, Octopus.Versioning.IVersion version,
             ILogger logger, CancellationToken cancellationToken)
         {
-            using var activity = OpenTelemetry.ActivitySources.Default.StartActivity("GitHubPackageFeed.GetNotes");
+            using var activity = Octopus.Diagnostics.OpenTelemetry.ActivitySources.Default.StartActivity("GitHubPackageFeed.GetNotes");
             var (owner, repository) = SplitPackageId(packageId);
             if (string.IsNullOrWhiteSpace(owner) || string.IsNullOrWhiteSpace(repository))
                 throw new InvalidOperationException("Invalid PackageId for GitHub feed. Expecting format `<owner>/<repo>`");
@@ -219,7 +219,7 @@ namespace Octopus.Core.Packages.GitHub
         /// </summary>
         public static async Task CopyToAsyncWithProgress(HttpResponseMessage response, Stream destination, Action<int> progress, int bufferSize, CancellationToken token)
         {
-            using var activity = OpenTelemetry.ActivitySources.Default.StartActivity("GitHubPackageFeed.CopyToAsyncWithProgress");
+            using var activity = Octopus.Diagnostics.OpenTelemetry.ActivitySources.Default.StartActivity("GitHubPackageFeed.CopyToAsyncWithProgress");
             var length = response.Content.Headers.ContentLength;
             await using var source = await response.Content.ReadAsStreamAsync(token);
             var copyTask = source.CopyToAsync(destination, bufferSize, token);
@@ -260,7 +260,7 @@ namespace Octopus.Core.Packages.GitHub
         public async Task<StoredPackage> DownloadPackageToLocalCache(string packageId, Octopus.Versioning.IVersion version,
             ITaskLog log, CancellationToken cancellationToken)
         {
-            using var activity = OpenTelemetry.ActivitySources.Default.StartActivity("GitHubPackageFeed.DownloadPackageToLocalCache");
+            using var activity = Octopus.Diagnostics.OpenTelemetry.ActivitySources.Default.StartActivity("GitHubPackageFeed.DownloadPackageToLocalCache");
             var (owner, repository) = SplitPackageId(packageId);
             if (string.IsNullOrWhiteSpace(owner) || string.IsNullOrWhiteSpace(repository))
                 throw new InvalidOperationException("Invalid PackageId for GitHub feed. Expecting format `<owner>/<repo>`");

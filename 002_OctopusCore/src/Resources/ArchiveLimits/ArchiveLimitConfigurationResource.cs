@@ -2,6 +2,7 @@ using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using CalvaDor.MessageContracts;
 using Octopus.Data.Model;
+using LinkCollection = CalvaDor.MessageContracts.LinkCollection;
 
 namespace Octopus.Core.Resources.ArchiveLimits
 {

@@ -12,6 +12,13 @@ namespace Octopus.Core.Serialization.Ocl
         
         public IReadOnlyList<CompliancePolicy> Policies { get; private set; }
 
+        public CompliancePolicyOclFileException(IReadOnlyList<CompliancePolicyExceptionWithFileInfo> exceptions, IReadOnlyList<CompliancePolicy> policies)
+            : base(CreateCombinedMessage(exceptions))
+        {
+            Exceptions = exceptions;
+            Policies = policies;
+        }
+
         static string CreateCombinedMessage(IEnumerable<CompliancePolicyExceptionWithFileInfo> exceptions)
         {
             // Writes one line per file, for example "Error loading the following OCL

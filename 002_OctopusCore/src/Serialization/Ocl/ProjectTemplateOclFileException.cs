@@ -14,6 +14,13 @@ namespace Octopus.Core.Serialization.Ocl
         public IReadOnlyList<ProjectTemplateExceptionWithFileInfo> Exceptions { get; private set; }
         public IReadOnlyList<ProjectTemplate> ProjectTemplates { get; private set; }
 
+        public ProjectTemplateOclFileException(IReadOnlyList<ProjectTemplateExceptionWithFileInfo> exceptions, IReadOnlyList<ProjectTemplate> projectTemplates)
+            : base(CreateCombinedMessage(exceptions))
+        {
+            Exceptions = exceptions;
+            ProjectTemplates = projectTemplates;
+        }
+
         private static string CreateCombinedMessage(IEnumerable<ProjectTemplateExceptionWithFileInfo> exceptions)
         {
             // Produces one line per failing file in the form "name: message", under a single

@@ -77,7 +77,7 @@ public class CompliancePolicyOclFileHandler(
     /// Used when reading all files, where the name comes from the enumerated path rather than from
     /// a slug.
     /// </summary>
-    static OclFileInfo FileInfo(string fileName) => new(fileName, folderName: FolderName);
+    static OclFileInfo FileInfo(string fileName) => new(fileName, directoryName: FolderName);
 
     /// <summary>
     /// The slug is the file name, so changing a policy's slug writes to and deletes from a

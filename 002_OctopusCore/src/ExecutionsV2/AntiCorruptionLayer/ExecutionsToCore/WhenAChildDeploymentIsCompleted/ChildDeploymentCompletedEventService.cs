@@ -184,7 +184,7 @@ namespace Octopus.Core.ExecutionsV2.AntiCorruptionLayer.ExecutionsToCore.WhenACh
                         : $"Deployment[{index}][{machineIndex}].{outputVariableName}";
 
                     var value = variableSetDictionary.Get(name);
-                    var propertyValue = new Variables.PropertyValue(value, rawOutputVariable.IsSensitive);
+                    var propertyValue = new global::Octopus.Variables.PropertyValue(value, rawOutputVariable.IsSensitive);
                     // Keyed by the rewritten name, so two raw variables that map to the same
                     // command name collapse to one, the later one winning.
                     outputVariables[commandOutputVariableName] = new OutputVariableDto(commandOutputVariableName, propertyValue);

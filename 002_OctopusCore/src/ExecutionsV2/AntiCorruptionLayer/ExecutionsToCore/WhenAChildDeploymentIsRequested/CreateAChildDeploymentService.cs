@@ -312,7 +312,7 @@ namespace Octopus.Core.ExecutionsV2.AntiCorruptionLayer.ExecutionsToCore.WhenACh
         {
             // If project config is not set up for tenanted deployments,
             // it is untenanted, regardless of the tenancy mode
-            if (!project.CanPerformTenantedDeployments)
+            if (!project.CanPerformTenantedDeployments())
             {
                 return DetermineTenantedDeploymentModeResult.Untenanted();
             }

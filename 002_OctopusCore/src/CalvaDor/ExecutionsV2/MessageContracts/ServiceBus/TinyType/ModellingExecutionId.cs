@@ -1,5 +1,6 @@
 using Octopus.TinyTypes;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
+using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookRuns;
 
 namespace CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 
@@ -14,4 +15,7 @@ public class ModellingExecutionId : CaseSensitiveStringTinyType
 
     /// <summary>The same id, read as the id of a deployment.</summary>
     public DeploymentId ToDeploymentId() => new(Value);
+
+    /// <summary>The same id, read as the id of a runbook run.</summary>
+    public RunbookRunId ToRunbookRunId() => new(Value);
 }
