@@ -60,7 +60,7 @@ namespace CalvaDor.Permissions.ModelRestrictionMap
             // Core model types
             typeof(Project).Assembly,
             // Server extensibility model types
-            typeof(CalvaDor.Extensibility.Extensions.Infrastructure.Configuration.ExtensionConfigurationDocument).Assembly
+            typeof(CalvaDor.Extensibility.Extensions.IOctopusExtension).Assembly
         };
 
         /// <summary>
