@@ -4,7 +4,7 @@ using System.Linq;
 using JetBrains.Annotations;
 using Microsoft.AspNetCore.Http;
 using Octopus.Core.Resources;
-using CalvaDor.Util;
+using Octopus.Core.Util;
 using Octopus.Versioning.Semver;
 
 namespace CalvaDor.Web
@@ -26,7 +26,7 @@ namespace CalvaDor.Web
         const string OctopusFrontendClientProductName = "OctopusClient-js";
         const string OctopusTypeScriptClientProductName = "ts-octopusdeploy";
 
-        public static UserAgent GuessUserAgent(IHeaderDictionary headers)
+        public static UserAgent GuessUserAgent(this IHeaderDictionary headers)
         {
             return GuessUserAgent(headers, HeaderDictionaryGetterCallback);
         }
@@ -38,7 +38,7 @@ namespace CalvaDor.Web
             return GuessUserAgent(userAgentHeader);
         }
 
-        public static string GetUserAgentHeaderValue(IHeaderDictionary headers)
+        public static string GetUserAgentHeaderValue(this IHeaderDictionary headers)
         {
             return GetUserAgentHeaderValue(headers, HeaderDictionaryGetterCallback);
         }
@@ -54,7 +54,7 @@ namespace CalvaDor.Web
             return userAgent;
         }
 
-        public static SemanticVersion CallerOctopusClientVersion(IHeaderDictionary headers)
+        public static SemanticVersion CallerOctopusClientVersion(this IHeaderDictionary headers)
         {
             return CallerOctopusClientVersion(headers, HeaderDictionaryGetterCallback);
         }

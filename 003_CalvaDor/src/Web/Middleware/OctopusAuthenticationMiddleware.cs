@@ -5,6 +5,7 @@ using Octopus.Diagnostics.OpenTelemetry;
 using CalvaDor.Extensibility.Web.Api;
 using CalvaDor.Web.Infrastructure;
 using CalvaDor.Web.Infrastructure.Authentication;
+using Serilog;
 
 namespace CalvaDor.Web.Middleware
 {

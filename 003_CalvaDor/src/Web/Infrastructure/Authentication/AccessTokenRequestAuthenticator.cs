@@ -7,7 +7,6 @@ using Octopus.Core.Authentication;
 using Octopus.Core.Model.Users;
 using CalvaDor.Extensibility.Authentication.HostServices;
 using CalvaDor.Orchestration.Logging;
-using CalvaDor.Web.Infrastructure.Proxies;
 
 namespace CalvaDor.Web.Infrastructure.Authentication
 {

@@ -7,7 +7,6 @@ using Octopus.Core.Model.Users;
 using Octopus.Core.Repositories;
 using CalvaDor.Extensibility.Authentication.HostServices;
 using CalvaDor.Orchestration.Logging;
-using CalvaDor.Web.Infrastructure.Proxies;
 using Octopus.Shared.Links;
 
 namespace CalvaDor.Web.Infrastructure.Authentication

@@ -1,7 +1,6 @@
 using System.Threading.Tasks;
 using CalvaDor.Extensibility.Authentication.HostServices;
 using Microsoft.AspNetCore.Http;
-using ActivityContext = CalvaDor.Extensibility.Results.HostServices.ActivityContext;
 
 namespace CalvaDor.Web.Infrastructure.Authentication
 {

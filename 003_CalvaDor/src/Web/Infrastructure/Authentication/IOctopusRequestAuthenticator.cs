@@ -3,15 +3,10 @@ using Octopus.Data;
 using Octopus.Data.Model.User;
 using CalvaDor.Extensibility.HostServices;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
-using CalvaDor.Extensibility.Analytics;
 using CalvaDor.Extensibility.Authentication.Extensions;
 using CalvaDor.Extensibility.Authentication.HostServices;
-using CalvaDor.Extensibility.Authentication.JsonWebToken;
 using CalvaDor.Extensibility.Authentication.Resources;
 using CalvaDor.Infrastructure;
-using CalvaDor.Web.Extensibility;
-using CalvaDor.Web.Infrastructure.Repositories;
-using CalvaDor.Web.Security;
 using Microsoft.AspNetCore.Http;
 
 namespace CalvaDor.Web.Infrastructure.Authentication

@@ -3,7 +3,6 @@ using Octopus.Core.Extensions;
 using Octopus.Data.Model.User;
 using CalvaDor.Extensibility.Authentication.HostServices;
 using CalvaDor.Extensibility.Authentication.Resources;
-using CalvaDor.Web.Security;
 using Microsoft.AspNetCore.Http;
 
 namespace CalvaDor.Web.Infrastructure.Authentication

@@ -4,11 +4,8 @@ using Octopus.Core.Model.Users;
 using Octopus.Data;
 using Octopus.Data.Model.User;
 using CalvaDor.Extensibility.Authentication.HostServices;
-using CalvaDor.Web.Infrastructure.Authentication.JsonWebToken;
-using CalvaDor.Web.Infrastructure.Authentication.UsernamePassword;
 using CalvaDor.Web.Infrastructure.Diagnostics;
 using Microsoft.AspNetCore.Http;
-using IUserSessionService = CalvaDor.Extensibility.Authentication.HostServices.IUserSessionService;
 
 namespace CalvaDor.Web.Infrastructure.Authentication
 {

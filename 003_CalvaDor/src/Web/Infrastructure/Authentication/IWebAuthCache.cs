@@ -5,7 +5,6 @@ using Octopus.Core.Model.Users;
 using Octopus.Core.Security;
 using Octopus.Data.Model.User;
 using CalvaDor.Extensibility.Authentication.Resources;
-using CalvaDor.Extensibility.Results.HostServices;
 using CalvaDor.MessageContracts.Features.Users;
 
 namespace CalvaDor.Web.Infrastructure.Authentication;

@@ -7,11 +7,8 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Net.Http.Headers;
 using Newtonsoft.Json;
 using Octopus.Core.Authentication;
-using Octopus.Core.Exceptions;
 using Octopus.Core.Features.Authentication;
 using Octopus.Core.Features.UserSessions.MessageContracts;
-using Octopus.Core.Features.UserSessions.Profiling;
-using Octopus.Core.Features.Web.Requests;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.UserSessions;
 using Octopus.Core.Model.Users;
@@ -23,7 +20,7 @@ using Octopus.Data.Model.User;
 using Octopus.Diagnostics;
 using CalvaDor.Extensibility.Authentication.HostServices;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
-using CalvaDor.Extensibility.HostServices.Licensing;
+using Octopus.Core.Features.Licensing;
 using Octopus.Time;
 
 namespace CalvaDor.Web.Infrastructure.Authentication

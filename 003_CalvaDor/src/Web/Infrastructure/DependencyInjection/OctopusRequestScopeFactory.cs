@@ -4,7 +4,6 @@ using Autofac;
 using Autofac.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection;
 using Octopus.Core.Infrastructure.DependencyInjection;
-using CalvaDor.Web.Infrastructure.WebApi;
 
 namespace CalvaDor.Web.Infrastructure.DependencyInjection;
 

@@ -1,5 +1,4 @@
 using System;
-using Octopus.Web;
 
 namespace CalvaDor.Web.Infrastructure.Diagnostics
 {

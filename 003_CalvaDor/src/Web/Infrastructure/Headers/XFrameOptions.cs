@@ -57,14 +57,14 @@ namespace CalvaDor.Web.Infrastructure.Headers
             var content = string.Empty;
             switch (xFrameOptions)
             {
-                case XFrameOption.AllowFrom:
+                case XFrameOption.None:
                     // An unset allow-from evaluates to "DENY", which maps to 'none'. "*" evaluates
                     // to empty, so no directive is produced.
                     var allowFrom = EvaluateAllowFrom(allowFromDomain);
                     if (!string.IsNullOrEmpty(allowFrom))
                         content = allowFrom.StartsWith(Deny) ? "'none'" : allowFromDomain!;
                     break;
-                case XFrameOption.Self:
+                case XFrameOption.SameOrigin:
                     content = $"'{Self}'";
                     break;
                 case XFrameOption.Deny:
