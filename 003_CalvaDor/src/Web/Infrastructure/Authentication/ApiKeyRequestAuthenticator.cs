@@ -73,10 +73,10 @@ namespace CalvaDor.Web.Infrastructure.Authentication
 
             // The message names the expected prefix and shows a placeholder of ApiKeyEntropyBytes
             // 'X' characters, but never echoes the supplied key.
-            return OctopusAuthenticationResult.Rejected(candidateApiKey.StartsWith(ApiKey.Prefix, StringComparison.Ordinal)
+            return OctopusAuthenticationResult.Rejected((candidateApiKey.StartsWith(ApiKey.Prefix, StringComparison.Ordinal)
                 ? "The API key you provided was not valid. Please double-check your API key and try again."
                 : $"The API key you provided was not valid and doesn't start with \"{ApiKey.Prefix}\" as expected. Please use the entire API key which should look something like this \"{ApiKey.Prefix}{new string('X', ApiKey.ApiKeyEntropyBytes)}\".") +
-                " For instructions on finding your API key, please visit: " + OctoLink.Create("ApiKey");
+                " For instructions on finding your API key, please visit: " + OctoLink.Create("ApiKey"));
         }
     }
 }

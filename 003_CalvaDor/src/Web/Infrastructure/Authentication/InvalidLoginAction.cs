@@ -8,5 +8,11 @@ namespace CalvaDor.Web.Infrastructure.Authentication
         Continue,
         Slow,
         Ban,
+        // The same three answers under the names the trackers and authenticators use.
+        Allow = Continue,
+        NoAction = Continue,
+        GoSlow = Slow,
+        Delay = Slow,
+        Block = Ban,
     }
 }
