@@ -19,12 +19,12 @@ namespace CalvaDor.Web.Middleware
 
             // While the server is not hosting or is stopping, gRPC calls are answered with
             // Unavailable without running the rest of the pipeline.
-            if (serverStatusProvider.State == OctopusWebServerState.NotHosting ||
+            if (serverStatusProvider.State == OctopusWebServerState.Starting ||
                 serverStatusProvider.State == OctopusWebServerState.Stopping)
             {
                 response.ContentType = "application/grpc";
                 // Unavailable is gRPC status 14, sent as text in the grpc-status header.
-                response.Headers.GrpcStatus = ((int)Grpc.Core.StatusCode.Unavailable).ToString();
+                response.Headers.GrpcStatus = ((int)global::Grpc.Core.StatusCode.Unavailable).ToString();
                 response.Headers.GrpcMessage = serverStatusProvider.StatusMessage;
 
                 // Complete the response.

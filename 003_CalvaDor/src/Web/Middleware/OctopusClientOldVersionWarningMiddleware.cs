@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Http;
 using Octopus.Core.AutomationContexts;
 using Octopus.Versioning.Semver;
+using Serilog;
 
 namespace CalvaDor.Web.Middleware
 {

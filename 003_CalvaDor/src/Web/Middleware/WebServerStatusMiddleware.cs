@@ -22,7 +22,7 @@ namespace CalvaDor.Web.Middleware
         public async Task InvokeAsync(HttpContext context)
         {
             var response = context.Response;
-            if (serverStatusProvider.State is OctopusWebServerState.Uninitialized or OctopusWebServerState.Stopping)
+            if (serverStatusProvider.State is OctopusWebServerState.Starting or OctopusWebServerState.Stopping)
             {
                 response.StatusCode = StatusCodes.Status503ServiceUnavailable;
                 // Some servers expose no response feature, so the status message is set only when
