@@ -9,5 +9,5 @@ public static class RequestExtensions
     /// <summary>
     /// Case-sensitive match: "post" is not treated as mutating, and PATCH is not in the list.
     /// </summary>
-    public static bool IsMutatingRequest(string method) => MutatingVerbs.Contains(method);
+    public static bool IsMutatingRequest(this string method) => MutatingVerbs.Contains(method);
 }

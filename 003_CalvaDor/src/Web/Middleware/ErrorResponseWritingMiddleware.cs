@@ -6,6 +6,7 @@ using Newtonsoft.Json;
 using Octopus.Core.Http;
 using CalvaDor.Extensibility.Web.Api;
 using CalvaDor.Web.Infrastructure;
+using Serilog;
 
 namespace CalvaDor.Web.Middleware
 {
