@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Http;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Util;
+using CalvaDor.Web.Api.Actions;
 
 namespace CalvaDor.Web
 {

@@ -103,7 +103,7 @@ namespace CalvaDor.Web
                 thumbprint,
                 StoreName.My.ToString(),
                 storeLocation,
-                CertificateValidation.Minimal);
+                CertificateValidation.AllowInvalidDate);
         }
     }
 }
