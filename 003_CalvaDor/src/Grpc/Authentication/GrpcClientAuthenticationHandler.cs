@@ -170,7 +170,7 @@ namespace CalvaDor.Grpc.Authentication
                 return HeaderParseResult<GrpcClientId>.Fail($"Invalid {nameOfClientIdHeader} in request headers");
             }
 
-            return HeaderParseResult<GrpcClientId>.Success(clientIdAsGuid.ToGrpcClientId());
+            return HeaderParseResult<GrpcClientId>.Success(clientIdAsGuid.ToString().ToGrpcClientId());
         }
 
         static AuthenticateResult FailAuthentication(string message, IHeaderDictionary responseHeaders)
