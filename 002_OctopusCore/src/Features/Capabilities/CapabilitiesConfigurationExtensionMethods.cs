@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using Octopus.Core.Features.Projects.MessageContracts;
+using Octopus.Core.Features.Skunkworks.MessageContracts;
 
 namespace Octopus.Core.Features.Capabilities;
 

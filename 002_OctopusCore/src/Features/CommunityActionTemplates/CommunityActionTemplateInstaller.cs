@@ -135,7 +135,7 @@ namespace Octopus.Core.Features.CommunityActionTemplates
         {
             return await spaceQueryExecutor.AsUserWithAllPermissions()
                     .Query<Feed>()
-                    .Where(f => f.FeedType == Packages.FeedType.OctopusProject)
+                    .Where(f => f.FeedType == Octopus.Core.Packages.FeedType.OctopusProject)
                     .FirstOrDefaultAsync(cancellationToken) as OctopusProjectFeed
                 ?? throw new Model.Exceptions.EntityNotFoundException("Could not find first feed of type OctopusProject in space");
         }

@@ -30,6 +30,7 @@ using CalvaDor.MessageContracts.Features.Machines;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Releases;
 using Octopus.Variables;
+using MachineStatus = Octopus.Core.Model.Machines.MachineStatus;
 
 namespace Octopus.Core.Features.Deployments
 {

@@ -15,6 +15,7 @@ using Octopus.Core.Routes.Api;
 using Octopus.Core.ShouldNeverHappen;
 using Octopus.Core.Util;
 using Octopus.CoreUtilities.Extensions;
+using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Extensions;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Channels;

@@ -7,6 +7,7 @@ using Octopus.Core.Features.Git;
 using Octopus.Core.Features.Packages;
 using Octopus.Core.Features.Projects;
 using Octopus.Core.Features.Runbooks;
+using Octopus.Core.Features.Runbooks.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Feeds;

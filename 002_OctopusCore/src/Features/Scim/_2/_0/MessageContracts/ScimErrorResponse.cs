@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using System.Net;
 using Newtonsoft.Json;
@@ -8,6 +9,13 @@ namespace Octopus.Core.Features.Scim._2._0.MessageContracts
 {
     public class ScimErrorResponse : ScimResource
     {
+        public ScimErrorResponse(string detail, HttpStatusCode statusCode, ScimErrorType? scimType) : base(new List<string> { "urn:ietf:params:scim:api:messages:2.0:Error" })
+        {
+            Detail = detail;
+            StatusCode = statusCode;
+            ScimType = scimType;
+        }
+
         [Required]
         [JsonProperty(PropertyName = "detail")]
         public string Detail { get; set; }

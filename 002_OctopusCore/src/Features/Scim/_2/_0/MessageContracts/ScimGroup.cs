@@ -7,6 +7,10 @@ namespace Octopus.Core.Features.Scim._2._0.MessageContracts
 {
     public class ScimGroup : ScimResource
     {
+        public ScimGroup() : base(new List<string> { GroupResourceSchema })
+        {
+        }
+
         [Required]
         [JsonProperty(PropertyName = "displayName")]
         public string DisplayName { get; set; }

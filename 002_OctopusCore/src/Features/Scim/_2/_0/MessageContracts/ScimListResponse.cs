@@ -5,6 +5,10 @@ namespace Octopus.Core.Features.Scim._2._0.MessageContracts
 {
     public class ScimListResponse<T> : ScimResource
     {
+        public ScimListResponse() : base(new List<string> { "urn:ietf:params:scim:api:messages:2.0:ListResponse" })
+        {
+        }
+
         /// <summary>
         /// TotalResults counts every match, while ItemsPerPage is the size of this page.
         /// </summary>
