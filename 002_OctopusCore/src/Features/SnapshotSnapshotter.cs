@@ -21,6 +21,8 @@ using Octopus.Diagnostics.OpenTelemetry;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
 using Octopus.TinyTypes;
+using Octopus.Variables;
+using LibraryVariableSetSnapshot = Octopus.Core.Model.Projects.LibraryVariableSetSnapshot;
 using Serilog;
 
 namespace Octopus.Core.Features

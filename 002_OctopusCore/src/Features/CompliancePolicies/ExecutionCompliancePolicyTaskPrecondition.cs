@@ -160,9 +160,9 @@ public partial class ExecutionCompliancePolicyTaskPrecondition(
         // Out-of-scope and "no" results run just like allowed ones. Only denied blocks, with the
         // violation message or a default.
         return result.Match(
-            no: _ => TaskPreconditionCheckResult.RunNow(Name),
+            notEvaluated: _ => TaskPreconditionCheckResult.RunNow(Name),
             allowed: _ => TaskPreconditionCheckResult.RunNow(Name),
-            outOfScope: _ => TaskPreconditionCheckResult.RunNow(Name),
+            warned: _ => TaskPreconditionCheckResult.RunNow(Name),
             denied: r => TaskPreconditionCheckResult.Fail(r.ViolationMessageOrDefault(), Name));
     }
 
@@ -411,8 +411,8 @@ public partial class ExecutionCompliancePolicyTaskPrecondition(
         /// </summary>
         protected static string GetAnalyticVerdict(CompliancePolicyVerdict verdict)
             => verdict.Match(
-                compliant: () => "Compliant",
-                noncompliant: () => "Non-compliant",
+                allowed: () => "Compliant",
+                denied: () => "Non-compliant",
                 outOfScope: () => "Out of scope",
                 invalid: () => "Invalid");
 

@@ -120,10 +120,10 @@ public class SampleProjectHistoricalLogCreationService
     void WriteAcquirePackages(ITaskLog taskLog)
     {
         var acquirePackagesBlock = taskLogFactory.PlanFutureBlock(taskLog, "Acquire packages");
-        acquirePackagesBlock.Write(Diagnostics.LogCategory.Info, "Acquiring packages");
-        acquirePackagesBlock.Write(Diagnostics.LogCategory.Info, "Making a list of packages to acquire");
-        acquirePackagesBlock.Write(Diagnostics.LogCategory.Info, "All packages have been acquired");
-        acquirePackagesBlock.Write(Diagnostics.LogCategory.Finished, "Finished");
+        acquirePackagesBlock.Write(Octopus.Diagnostics.LogCategory.Info, "Acquiring packages");
+        acquirePackagesBlock.Write(Octopus.Diagnostics.LogCategory.Info, "Making a list of packages to acquire");
+        acquirePackagesBlock.Write(Octopus.Diagnostics.LogCategory.Info, "All packages have been acquired");
+        acquirePackagesBlock.Write(Octopus.Diagnostics.LogCategory.Finished, "Finished");
         acquirePackagesBlock.Flush();
         taskLogFactory.Finish(acquirePackagesBlock);
     }

@@ -4,6 +4,8 @@ using System.Threading.Tasks;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Runbooks.MessageContracts;
 using Octopus.Core.Features.Spaces.MessageContracts;
+using Octopus.Core.Model.Projects;
+using Octopus.Core.Resources;
 using Octopus.Core.Routes;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;

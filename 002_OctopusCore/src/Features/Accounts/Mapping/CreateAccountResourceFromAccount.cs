@@ -11,6 +11,7 @@ using Octopus.Core.Util;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Extensions;
+using CalvaDor.MessageContracts.Features.Accounts;
 
 namespace Octopus.Core.Features.Accounts.Mapping;
 

@@ -839,7 +839,7 @@ public static class VariableCollectionUtilities
     /// example, two "Foo" matches scoped to environments A and B give two copies.
     /// </summary>
     public static IReadOnlyList<VariableDeclaration> ExpandWithResolvedScopes(
-        VariableDeclaration variable,
+        this VariableDeclaration variable,
         Action<VariableDeclarationBuilder> scopeModifier,
         params VariableCollection[] referenceSources)
     {
