@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using Octopus.CoreUtilities.Extensions;
+using Octopus.Core.Resources;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
+using Octopus.Variables;
 using Octopus.Variables.Special;
 
 namespace Octopus.Core.Features.Onboarding;

@@ -4,7 +4,7 @@ using System.Threading.Tasks;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Runbooks.MessageContracts;
 using Octopus.Core.Features.Spaces.MessageContracts;
-using Octopus.Core.Model.Projects;
+using RunbookEnvironmentScope = Octopus.Core.Model.Projects.RunbookEnvironmentScope;
 using Octopus.Core.Resources;
 using Octopus.Core.Routes;
 using CalvaDor.Extensibility.Mediator;

@@ -39,7 +39,7 @@ public static class HelmTemplateValuesSourceParser
     /// Parses all file path filters from project repository sources in the given action properties.
     /// Splits by newlines.
     /// </summary>
-    public static IEnumerable<string> GetProjectRepositoryFilePathFilters(PropertiesDictionary actionProperties) =>
+    public static IEnumerable<string> GetProjectRepositoryFilePathFilters(this PropertiesDictionary actionProperties) =>
         ParseTemplateValuesSourcesFromProperties(actionProperties)
             .OfType<GitRepositoryTemplateValuesSource>()
             .Where(s => s.GitRepositorySource == GitRepositorySource.Project)

@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using Octopus.Core.Features.Kubernetes;
+using Octopus.Core.Features.Steps;
+using Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Events.Builders;
 using Octopus.Core.Model.Projects;
 using CalvaDor.Extensibility.HostServices.Model;
 
