@@ -14,6 +14,7 @@ using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Extensibility.Mediator;
+using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Extensions;
 using CalvaDor.MessageContracts.Features.Teams;
 using CalvaDor.MessageContracts.Features.TagSets;

@@ -145,16 +145,16 @@ namespace Octopus.Core.Features.DeploymentProcesses
             foreach (var deploymentAction in resource.Steps.OfType<DeploymentStepResource>().SelectMany(step => step.Actions))
             {
                 SyncDeprecatedProperties(deploymentAction.Properties,
-                    Variables.Special.SpecialVariables.Action.Package.PackageId,
-                    Variables.Special.SpecialVariables.Action.Package.NuGetPackageId);
+                    Octopus.Variables.Special.SpecialVariables.Action.Package.PackageId,
+                    Octopus.Variables.Special.SpecialVariables.Action.Package.NuGetPackageId);
 
                 SyncDeprecatedProperties(deploymentAction.Properties,
-                    Variables.Special.SpecialVariables.Action.Package.PackageVersion,
-                    Variables.Special.SpecialVariables.Action.Package.NuGetPackageVersion);
+                    Octopus.Variables.Special.SpecialVariables.Action.Package.PackageVersion,
+                    Octopus.Variables.Special.SpecialVariables.Action.Package.NuGetPackageVersion);
 
                 SyncDeprecatedProperties(deploymentAction.Properties,
-                    Variables.Special.SpecialVariables.Action.Package.FeedId,
-                    Variables.Special.SpecialVariables.Action.Package.NuGetFeedId);
+                    Octopus.Variables.Special.SpecialVariables.Action.Package.FeedId,
+                    Octopus.Variables.Special.SpecialVariables.Action.Package.NuGetFeedId);
 
                 // Finds the stored action with the same id. This is null for newly added actions,
                 // and SingleOrDefault throws if duplicate ids exist in the model.
@@ -207,7 +207,7 @@ namespace Octopus.Core.Features.DeploymentProcesses
                 return;
 
             var deferredPackages = deploymentAction.Packages.Where(p =>
-                p.Properties.TryGetValue(Variables.Special.SpecialVariables.Action.Package.PackageSelectionMode, out var mode)
+                p.Properties.TryGetValue(Octopus.Variables.Special.SpecialVariables.Action.Package.PackageSelectionMode, out var mode)
                 && mode == "deferred"
             ).ToArray();
 
@@ -219,7 +219,7 @@ namespace Octopus.Core.Features.DeploymentProcesses
                 // A package whose parameter name is missing, or whose named parameter is not among
                 // the action's properties, is skipped and keeps its existing id and feed.
                 if (packageRef.Properties.TryGetValue(
-                        Variables.Special.SpecialVariables.Action.Package.PackageParameterName,
+                        Octopus.Variables.Special.SpecialVariables.Action.Package.PackageParameterName,
                         out var paramName)
                     && deploymentAction.Properties.TryGetValue(paramName, out var paramValue))
                 {
@@ -243,10 +243,10 @@ namespace Octopus.Core.Features.DeploymentProcesses
                             if (packageRef.IsPrimaryPackage)
                             {
                                 SyncPrimaryPackageProperties(deploymentAction.Properties,
-                                    Variables.Special.SpecialVariables.Action.Package.PackageId,
+                                    Octopus.Variables.Special.SpecialVariables.Action.Package.PackageId,
                                     packageRef.PackageId);
                                 SyncPrimaryPackageProperties(deploymentAction.Properties,
-                                    Variables.Special.SpecialVariables.Action.Package.FeedId,
+                                    Octopus.Variables.Special.SpecialVariables.Action.Package.FeedId,
                                     packageRef.FeedIdOrName?.Value);
                             }
                         }

@@ -1,6 +1,7 @@
 using Octopus.Core.Features.Feeds.MessageContracts;
 using Octopus.Core.Features.Feeds.MessageContracts.ModifyFeed;
 using Octopus.Core.Model.Docker;
+using Octopus.Core.Packages;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Feeds;
