@@ -9,6 +9,7 @@ using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Feeds;
 using Serilog;
+using Octopus.Core.Resources.Feeds;
 
 namespace Octopus.Core.Features.Feeds;
 

@@ -11,6 +11,7 @@ using Octopus.Core.Persistence;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Users;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.Interruptions;
 

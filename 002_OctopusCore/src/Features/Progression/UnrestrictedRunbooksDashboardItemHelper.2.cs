@@ -25,6 +25,7 @@ using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.Tenants;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.Progression
 {

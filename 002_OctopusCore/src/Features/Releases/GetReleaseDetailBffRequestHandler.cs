@@ -12,6 +12,7 @@ using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using Octopus.Shared.Util;
+using Octopus.Core.Resources.Phases;
 using EF = Microsoft.EntityFrameworkCore.EF;
 using Interruption = Octopus.Core.Model.ServerTasks.Interruption;
 using ReleaseAlias = Octopus.Core.Model.Projects.Release;

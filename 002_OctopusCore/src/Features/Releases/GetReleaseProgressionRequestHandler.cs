@@ -21,6 +21,7 @@ using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Releases;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.ServerTasks;
+using Octopus.Core.Resources.Phases;
 
 namespace Octopus.Core.Features.Releases
 {

@@ -7,6 +7,7 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
+using Octopus.Core.Features.Environments.MessageContracts;
 
 namespace Octopus.Core.Features.Runbooks;
 

@@ -7,6 +7,7 @@ using Octopus.Core.RelationalStorage;
 using Octopus.Core.Routes;
 using Octopus.Core.Security.Permissions;
 using CalvaDor.Extensibility.Mediator;
+using CalvaDor.MessageContracts;
 
 namespace Octopus.Core.Features.ServerStatus;
 

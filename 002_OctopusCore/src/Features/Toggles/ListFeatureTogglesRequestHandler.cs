@@ -8,6 +8,7 @@ using Octopus.Core.Model.Toggles;
 using Octopus.Core.Persistence;
 using CalvaDor.MessageContracts.Features.Toggles;
 using CalvaDor.Extensibility.Mediator;
+using Octopus.Core.Model.FeatureToggles;
 
 namespace Octopus.Core.Features.Toggles
 {

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Octopus.Core.Features.Users.MessageContracts;
 using CalvaDor.Extensibility.Authentication.Extensions;
 using CalvaDor.Extensibility.Mediator;
+using Octopus.Data;
 
 namespace Octopus.Core.Features.Users;
 

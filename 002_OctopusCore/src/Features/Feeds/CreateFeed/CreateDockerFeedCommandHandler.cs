@@ -11,6 +11,7 @@ using Octopus.Core.Persistence.Slugs;
 using Octopus.Data.Model;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Feeds;
+using Octopus.Core.Packages;
 
 namespace Octopus.Core.Features.Feeds.CreateFeed
 {

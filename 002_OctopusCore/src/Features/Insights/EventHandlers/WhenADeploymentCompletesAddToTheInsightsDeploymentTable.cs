@@ -12,6 +12,7 @@ using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using Serilog;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.Insights.EventHandlers;
 

@@ -8,6 +8,7 @@ using Octopus.Core.Validation;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Channels;
+using Octopus.Core.Features.Insights.Reports.MessageContracts;
 
 namespace Octopus.Core.Features.Insights.Reports
 {

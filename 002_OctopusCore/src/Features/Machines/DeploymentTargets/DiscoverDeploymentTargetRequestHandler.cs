@@ -13,6 +13,7 @@ using Octopus.Core.Routes.Api;
 using Octopus.Core.Util;
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.Machines.DeploymentTargets
 {

@@ -15,6 +15,7 @@ using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Machines;
 using CalvaDor.MessageContracts.Features.Tenants;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.Machines.DeploymentTargets;
 

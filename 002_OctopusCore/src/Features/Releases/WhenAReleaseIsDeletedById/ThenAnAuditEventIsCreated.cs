@@ -5,6 +5,7 @@ using Octopus.Core.Infrastructure.DomainEvents;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
+using CalvaDor.MessageContracts.Features.Projects.Releases;
 
 namespace Octopus.Core.Features.Releases.WhenAReleaseIsDeletedById
 {

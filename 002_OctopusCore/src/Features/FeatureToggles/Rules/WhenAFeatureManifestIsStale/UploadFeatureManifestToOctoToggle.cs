@@ -22,6 +22,7 @@ using CalvaDor.MessageContracts.Features.Spaces;
 using Octopus.Core.Features.Licensing;
 using Polly;
 using Serilog;
+using FeatureTogglePublishingFeatureToggle = Octopus.Core.Model.Toggles.FeatureTogglePublishingFeatureToggle;
 
 namespace Octopus.Core.Features.FeatureToggles.Rules.WhenAFeatureManifestIsStale
 {
