@@ -41,7 +41,7 @@ public class GetActionTemplateVersionLogoRequestHandler : IHandleRequest<GetActi
     public async Task<GetActionTemplateVersionLogoResponse> Handle(GetActionTemplateVersionLogoRequest request, CancellationToken cancellationToken)
     {
         //was it built in, we do that first as there a lot of things that are build in won't have a value provided to us.
-        if (await builtInActionTemplateLogoProvider.GetLogoForMajorWithLatestFallback(request.TypeOrId.Value, request.Version, cancellationToken) is Data.ISuccessResult<Stream> builtInLogo)
+        if (await builtInActionTemplateLogoProvider.GetLogoForMajorWithLatestFallback(request.TypeOrId.Value, request.Version, cancellationToken) is Octopus.Data.ISuccessResult<Stream> builtInLogo)
             return new GetActionTemplateVersionLogoResponse(builtInLogo.Value, "image/svg+xml");
 
         // An unknown version falls back to the latest template, so a caller asking for a missing
@@ -99,7 +99,7 @@ public class GetActionTemplateVersionLogoRequestHandler : IHandleRequest<GetActi
         }
 
         //check to see if we have a built in logo
-        if (await builtInActionTemplateLogoProvider.GetLogo(actionTemplateOrVersion.ActionType, cancellationToken) is Data.ISuccessResult<Stream> finalTreatmentLogo)
+        if (await builtInActionTemplateLogoProvider.GetLogo(actionTemplateOrVersion.ActionType, cancellationToken) is Octopus.Data.ISuccessResult<Stream> finalTreatmentLogo)
             return new GetActionTemplateVersionLogoResponse(finalTreatmentLogo.Value, "image/svg+xml");
 
         throw new EntityNotFoundException($"Logo for action type '{actionTemplateOrVersion.ActionType}' was not found.");

@@ -66,7 +66,7 @@ public class GetProcessTemplateIconBffRequestHandler : IHandleRequest<GetProcess
 
         // Only a success result is used; any other result from the logo provider ends in not
         // found.
-        if (await builtInActionTemplateLogoProvider.GetLogo(SpecialVariables.Action.ProcessTemplate.ActionTypeName, cancellationToken) is Data.ISuccessResult<Stream> builtInIcon)
+        if (await builtInActionTemplateLogoProvider.GetLogo(SpecialVariables.Action.ProcessTemplate.ActionTypeName, cancellationToken) is Octopus.Data.ISuccessResult<Stream> builtInIcon)
             return new GetProcessTemplateIconBffResponse(builtInIcon.Value, "image/svg+xml");
 
         throw new EntityNotFoundException("Couldn't load process template icon.");
