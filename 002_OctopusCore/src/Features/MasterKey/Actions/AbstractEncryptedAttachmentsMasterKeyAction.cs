@@ -23,6 +23,11 @@ public abstract partial class AbstractEncryptedAttachmentsMasterKeyAction<TModel
     internal const string BackupDirectoryNameSuffix = "_MasterKeyRotationBackup";
     const string RotationStagingDirectoryName = "MasterKeyRotationStaging";
 
+    // Staged copies are saved under the rotation staging folder with their keys relative to the
+    // store root, so the model's own folder reappears inside it; that folder is what a commit moves
+    // in place of the attachments directory.
+    static string StagingDirectoryName => Path.Combine(RotationStagingDirectoryName, TModel.EncryptedAttachmentDirectoryName);
+
     protected AbstractEncryptedAttachmentsMasterKeyAction(MasterKeyEncryptedAttachmentStore masterKeyEncryptedAttachmentStore,
         IOctopusFileSystem octopusFileSystem,
         IEventStore eventStore,
@@ -43,6 +48,14 @@ public abstract partial class AbstractEncryptedAttachmentsMasterKeyAction<TModel
         // The staging directory sits under the store root, so attachment keys written as
         // RotationStagingDirectoryName plus the key land inside it.
         return Path.Combine(masterKeyEncryptedAttachmentStore.RootDirectoryPath, StagingDirectoryName);
+    }
+
+    /// <summary>
+    /// The directory under the store root that holds the attachments of this model type.
+    /// </summary>
+    string GetAttachmentsDirectoryPath()
+    {
+        return Path.Combine(masterKeyEncryptedAttachmentStore.RootDirectoryPath, TModel.EncryptedAttachmentDirectoryName);
     }
 
     public async Task<MasterKeyActionResult> Reset(CancellationToken cancellationToken)

@@ -20,6 +20,11 @@ public abstract class ScimResource
 
 public partial class ScimUser : ScimResource
 {
+    public ScimUser(string userName) : base(new List<string> { UserResourceSchema })
+    {
+        UserName = userName;
+    }
+
     /// <summary>
     /// Ignored by System.Text.Json only. This is a static field, so Newtonsoft does not serialise
     /// it either way.
@@ -55,6 +60,11 @@ public partial class ScimUser : ScimResource
 
 public partial class ScimUserWithIdOnly : ScimResource
 {
+    public ScimUserWithIdOnly(string id) : base(new List<string> { ScimUser.UserResourceSchema })
+    {
+        Id = id;
+    }
+
     [JsonProperty("id")] [Required] public string Id { get; }
 }
 
