@@ -99,16 +99,16 @@ public class GetTemplatedProjectParametersRequestHandler : IHandleRequest<GetTem
     {
         // A project with no template details, or no template slug, has no parameter definitions to
         // return, so this is treated as a failure rather than an empty result.
-        if (project.ProjectTemplateDetails?.Identifier.Slug == null)
+        if (project.ProjectTemplateDetails?.Slug == null)
         {
             throw new Exception($"Project {project.Id} is not based on a project template.");
         }
 
-        var parameterSet = await LoadProjectTemplateParameterSet(project.ProjectTemplateDetails.Identifier.Slug, cancellationToken);
+        var parameterSet = await LoadProjectTemplateParameterSet(project.ProjectTemplateDetails.Slug, cancellationToken);
 
         if (parameterSet is null)
         {
-            throw new EntityNotFoundException($"No project parameters set found for project template {project.ProjectTemplateDetails.Identifier.Slug}");
+            throw new EntityNotFoundException($"No project parameters set found for project template {project.ProjectTemplateDetails.Slug}");
         }
 
         var templatedParametersResource = new ProjectTemplateParameterSetResource(parameterSet);

@@ -92,7 +92,7 @@ public class ModifyTemplatedProjectParameterValuesCommandHandler
         Dictionary<string, PropertyValueResource> parameterValues,
         CancellationToken cancellationToken)
     {
-        if (project.ProjectTemplateDetails?.Identifier.Slug == null)
+        if (project.ProjectTemplateDetails?.Slug == null)
         {
             throw new DomainException("Cannot set project template parameter values on a project that does not use a project template.");
         }
@@ -104,11 +104,11 @@ public class ModifyTemplatedProjectParameterValuesCommandHandler
 
         // The template definitions are loaded after the conversion, so each value's control type
         // can be looked up by parameter name.
-        var parameterSet = await LoadProjectTemplateParameterSet(project.ProjectTemplateDetails.Identifier.Slug, cancellationToken);
+        var parameterSet = await LoadProjectTemplateParameterSet(project.ProjectTemplateDetails.Slug, cancellationToken);
 
         if (parameterSet is null)
         {
-            throw new EntityNotFoundException($"No project parameters set found for project template {project.ProjectTemplateDetails.Identifier.Slug}");
+            throw new EntityNotFoundException($"No project parameters set found for project template {project.ProjectTemplateDetails.Slug}");
         }
 
         var current = await templatedProjectValuesDocumentStore.GetOrNullAsync(templatedProjectValuesIdentifier, cancellationToken);

@@ -150,7 +150,7 @@ namespace Octopus.Core.Features.Tenants
                         TenantVariableSetOwnerType.Project,
                         cancellationToken);
 
-                    state.AddProjectSyncResult(projectId, environmentId, syncResults);
+                    state.AddProjectSyncResult(projectId.Value, environmentId, syncResults);
                 }
             }
         }

@@ -12,7 +12,7 @@ namespace Octopus.Core.Features.ProjectTemplates.MessageContracts;
 /// Command carrying sensitive variables for the template at TemplateSlug. Unlike the non-sensitive
 /// variant it has no Git ref, and it has an optional Version.
 /// </summary>
-[ExperimentalAttribute("ACL")]
+[ExperimentalAttribute]
 [MessageContract]
 public class ModifyProjectTemplateSensitiveVariableSetCommand : ICommand<ModifyProjectTemplateSensitiveVariableSetCommand, ModifyProjectTemplateSensitiveVariableSetResponse>, ISystemScoped
 {

@@ -13,7 +13,7 @@ namespace Octopus.Core.Features.ProjectTemplates.MessageContracts;
 /// Non-sensitive counterpart that targets a GitRef. It carries an optional ChangeDescription
 /// instead of a Version.
 /// </summary>
-[ExperimentalAttribute("ACL")]
+[ExperimentalAttribute]
 [MessageContract]
 public class ModifyProjectTemplateVariableSetCommand : ICommand<ModifyProjectTemplateVariableSetCommand, ModifyProjectTemplateVariableSetResponse>, ISystemScoped
 {

@@ -11,7 +11,9 @@ using Octopus.Core.Routes.Api;
 using Octopus.Core.Util;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Extensions;
+using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Tenants;
+using CalvaDor.MessageContracts.Git;
 using Octopus.Versioning;
 
 namespace Octopus.Core.Features.Tenants.Bff;

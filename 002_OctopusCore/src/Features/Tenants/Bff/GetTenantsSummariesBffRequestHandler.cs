@@ -3,6 +3,7 @@ using Octopus.Core.Features.Tenants.Bff.MessageContracts;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
+using CalvaDor.MessageContracts.Features.Tenants;
 
 namespace Octopus.Core.Features.Tenants.Bff
 {

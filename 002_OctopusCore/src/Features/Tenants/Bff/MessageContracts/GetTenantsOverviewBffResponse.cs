@@ -66,9 +66,9 @@ public class SummaryView<T>
     /// The items are held without copying and enumerated again on every read of Items or MoreItems,
     /// so a lazy query runs each time.
     /// </summary>
-    public SummaryView(IEnumerable<T> items, int displayExtent)
+    public SummaryView(IEnumerable<T> items, int limit)
     {
-        this.displayExtent = displayExtent;
+        this.displayExtent = limit;
 
         this.items = items;
     }

@@ -13,6 +13,7 @@ using Octopus.Core.Model.Certificates;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Persistence;
+using ActivityTags = Octopus.Core.Infrastructure.OpenTelemetry.ActivityTags;
 using CalvaDor.MessageContracts.Features.VariableSets.Events;
 using Serilog;
 
