@@ -48,7 +48,7 @@ namespace Octopus.Core.Features.ProjectTemplates
         /// </summary>
         static bool CanBeUntenanted(Project project)
         {
-            return project.TenantedDeploymentMode != CalvaDor.MessageContracts.Features.Tenants.TenantedDeploymentMode.Tenanted;
+            return project.TenantedDeploymentMode != Octopus.Core.Model.Tenants.TenantedDeploymentMode.Tenanted;
         }
 
         static void ValidateParameters(IReadOnlyList<ProjectTemplateParameter> parameters, TemplatedProjectValues? templatedProjectValues,

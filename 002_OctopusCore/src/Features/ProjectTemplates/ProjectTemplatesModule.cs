@@ -1,5 +1,6 @@
 using Autofac;
 using Octopus.Core.Mapping.Mappings.DeploymentProcessMappings;
+using Octopus.Core.Mapping.Mappings.Projects;
 
 namespace Octopus.Core.Features.ProjectTemplates
 {

@@ -8,7 +8,7 @@ using Octopus.Core.Features.Tags;
 using Octopus.Core.Features.Tenants.Bff.MessageContracts;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Tenants;
-using Octopus.CoreUtilities.Extensions;
+using static Octopus.CoreUtilities.Extensions.EnumerableExtensions;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Extensions;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;

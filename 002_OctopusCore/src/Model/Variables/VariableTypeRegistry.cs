@@ -20,8 +20,8 @@ namespace Octopus.Core.Model.Variables
             new SensitiveVariableTypeProvider(),
             new CertificateVariableTypeProvider(),
             new WorkerPoolVariableTypeProvider(),
-            new Accounts.AccountVariables.UsernamePasswordVariableTypeProvider(),
-            new Accounts.AccountVariables.GenericOidcVariableTypeProvider()
+            new Octopus.Core.Accounts.AccountVariables.UsernamePasswordVariableTypeProvider(),
+            new Octopus.Core.Accounts.AccountVariables.GenericOidcVariableTypeProvider()
         };
 
         private readonly Dictionary<VariableType, IVariableTypeProvider> variableTypeProviders;

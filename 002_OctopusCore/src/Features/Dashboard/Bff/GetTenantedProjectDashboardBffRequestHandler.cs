@@ -63,7 +63,7 @@ namespace Octopus.Core.Features.Dashboard.Bff
 
             // The untenanted row is shown only when the project allows untenanted deployments and
             // no tag or tenant filter is active, since a filtered view would not match it.
-            var shouldIncludeUntenanted = document.CanPerformUntenantedDeployments
+            var shouldIncludeUntenanted = document.CanPerformUntenantedDeployments()
                 && request.SelectedTags.None()
                 && request.SelectedTenants.None();
 

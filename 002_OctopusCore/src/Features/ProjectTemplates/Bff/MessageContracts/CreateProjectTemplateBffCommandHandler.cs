@@ -103,7 +103,7 @@ public class CreateProjectTemplateBffCommandHandler : IHandleCommand<CreateProje
     {
         // The generator is given a membership test, so a name whose slug is already taken gets a
         // different slug instead of overwriting an existing template.
-        var slug = SlugGenerator.GenerateSlug(name, existingProjectTemplateSlugs.Contains);
+        var slug = new CalvaDor.MessageContracts.Features.Projects.ProjectTemplateSlug(SlugGenerator.GenerateSlug(name, existingProjectTemplateSlugs.Contains));
 
         // The identifier pairs the Git reference with the slug, so the same slug can exist
         // independently on different references.

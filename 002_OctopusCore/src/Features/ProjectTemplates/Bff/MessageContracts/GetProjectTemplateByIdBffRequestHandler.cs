@@ -62,7 +62,7 @@ public class GetProjectTemplateByIdBffRequestHandler : IHandleRequest<GetProject
 
         // Readers of a template do not need hub view permission, so the lookup runs with all
         // permissions; this handler therefore adds no authorisation of its own.
-        var projectTemplate = await projectTemplateDocumentStore.AsUserWithAllPermissions("Project template consumers don't require PlatformHubView").GetAsync(new ProjectTemplateIdentifier(gitRef, request.Slug), cancellationToken);
+        var projectTemplate = await projectTemplateDocumentStore.AsUserWithAllPermissions("Project template consumers don't require PlatformHubView").GetAsync(new ProjectTemplateIdentifier(gitRef, new CalvaDor.MessageContracts.Features.Projects.ProjectTemplateSlug(request.Slug)), cancellationToken);
 
         return new GetProjectTemplateByIdBffResponse(projectTemplateResourceCreator.Create(projectTemplate));
     }

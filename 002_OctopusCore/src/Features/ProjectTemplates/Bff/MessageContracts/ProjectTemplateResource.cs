@@ -160,7 +160,7 @@ public class ProjectTemplateSummary
     /// The id is rebuilt from the Git reference string and slug, so both must round-trip through
     /// the canonical name.
     /// </summary>
-    public string Id => new ProjectTemplateIdentifier(GitRef.ToGitRef(), Slug).ToString();
+    public string Id => new ProjectTemplateIdentifier(GitRef.ToGitRef(), new CalvaDor.MessageContracts.Features.Projects.ProjectTemplateSlug(Slug)).ToString();
     public string Name { get; set; }
     public string GitRef { get; set; }
     public string Slug { get; set; }
@@ -179,7 +179,7 @@ public class ProjectTemplateResource
         Icon = icon;
     }
 
-    public string Id => new ProjectTemplateIdentifier(GitRef.ToGitRef(), Slug).ToString();
+    public string Id => new ProjectTemplateIdentifier(GitRef.ToGitRef(), new CalvaDor.MessageContracts.Features.Projects.ProjectTemplateSlug(Slug)).ToString();
     public string Name { get; set; }
     public string GitRef { get; set; }
     public string Slug { get; set; }

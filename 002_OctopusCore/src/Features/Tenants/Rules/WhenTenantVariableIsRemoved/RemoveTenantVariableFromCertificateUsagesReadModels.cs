@@ -73,7 +73,7 @@ namespace Octopus.Core.Features.Tenants.Rules.WhenTenantVariableIsRemoved
             // Usage is removed per tenant, not per variable, which is why the still-referenced
             // check must come first.
             readModel.RemoveUsage(CertificateUsageReferrerType.Tenant, domainEvent.TenantVariable.TenantId.Value);
-            await this.readModelStore.UpdateAsync(readModel, cancellationToken);
+            await this.readModelStore.Update(readModel, cancellationToken);
         }
 
         static bool IsVariableReference(PropertyValue propertyValue)
