@@ -340,7 +340,7 @@ namespace Octopus.Core.Features.ActionTemplates
             var usages = new List<ActionUpdateRemovedPackageUsage>();
             // Get the deployment settings via the document store and directly as synchronous. Going through the HTML resource resulted in persistence sync exceptions
             var deploymentSettings = deploymentSettingsDocumentStore.GetAsync(deploymentSettingsId, CancellationToken.None).AsSync();
-            var channels = channelDocumentStore.GetForProject(projectId);
+            var channels = channelDocumentStore.GetForProjectAsync(projectId, CancellationToken.None).AsSync();
             foreach (var removedPackage in removedPackages)
             {
                 // The donor package and release creation package are the same for every removed

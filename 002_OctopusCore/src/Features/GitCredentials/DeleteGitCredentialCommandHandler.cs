@@ -22,7 +22,7 @@ public class DeleteGitCredentialCommandHandler : IHandleCommand<MessageContracts
     {
         // The document is loaded first because RemoveAsync takes the document, not its id.
         var gitCredential = await gitCredentialDocumentStore.GetAsync(command.Id.Value, cancellationToken);
-        await gitCredentialDocumentStore.RemoveAsync(gitCredential, cancellationToken);
+        await gitCredentialDocumentStore.Remove(gitCredential, cancellationToken);
         return new MessageContracts.DeleteGitCredentialResponse();
     }
 }

@@ -22,7 +22,7 @@ public class DeletePlatformHubGitCredentialBffCommandHandler : IHandleCommand<De
     public async Task<DeletePlatformHubGitCredentialBffResponse> Handle(DeletePlatformHubGitCredentialBffCommand command, CancellationToken cancellationToken)
     {
         var gitCredential = await platformHubGitCredentialDocumentStore.GetAsync(command.Id.Value, cancellationToken);
-        await platformHubGitCredentialDocumentStore.RemoveAsync(gitCredential, cancellationToken);
+        await platformHubGitCredentialDocumentStore.Remove(gitCredential, cancellationToken);
         return new DeletePlatformHubGitCredentialBffResponse();
     }
 }

@@ -33,7 +33,7 @@ public class ModifyPlatformHubGitCredentialBffCommandHandler : IHandleCommand<Mo
         // failure leaves storage untouched.
         UpdateGitCredential(gitCredential, command);
 
-        await platformHubGitCredentialDocumentStore.UpdateAsync(gitCredential, cancellationToken);
+        await platformHubGitCredentialDocumentStore.Update(gitCredential, cancellationToken);
 
         // Maps the updated model so the response reflects the new name, description and username.
         return new ModifyPlatformHubGitCredentialBffResponse(gitCredential.ToGitCredentialResource());

@@ -13,6 +13,7 @@ using Octopus.Data.Model;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.GitCredentials;
+using LinkCollection = CalvaDor.MessageContracts.LinkCollection;
 
 namespace Octopus.Core.Features.GitCredentials.Spaces;
 

@@ -4,6 +4,7 @@ using Octopus.Core.Model.GitCredentials.PlatformHub;
 using Octopus.Core.Model.GitCredentials.Spaces;
 using Octopus.Core.Routes;
 using Octopus.Core.Util;
+using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.GitCredentials;
 
 namespace Octopus.Core.Features.GitCredentials.Spaces;

@@ -7,6 +7,7 @@ using Octopus.Core.Infrastructure.ServiceBus;
 using Octopus.Core.Model.Insights;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Persistence;
+using Octopus.Core.Resources;
 using Octopus.Core.Resources.Deployments;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
