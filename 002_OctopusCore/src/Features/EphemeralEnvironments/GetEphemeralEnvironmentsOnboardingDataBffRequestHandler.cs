@@ -3,6 +3,7 @@ using System.Linq.Expressions;
 using Octopus.Core.Extensions;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects;
+using Octopus.Core.Model.Tenants;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Git;
 using Octopus.Core.Security.Permissions;
@@ -154,12 +155,12 @@ public class GetEphemeralEnvironmentsOnboardingDataBffRequestHandler(
         );
 
         var viewEnvironmentsPartitions = parentEnvironmentAccessChecker.CanViewDocumentType()
-            .Where(sp => sp.partition is ISpecificSpacePartition s && s.SpaceId == project.SpaceId);
+            .Where(sp => sp.Partition is ISpecificSpacePartition s && s.SpaceId == project.SpaceId);
         var canCreateEnvironments = parentEnvironmentAccessChecker.CanCreate(tempEnv).IsAllowed;
         // Only the first partition for the project's space decides view rights, so a later
         // partition for the same space that allows viewing is ignored. With no partition for the
         // space, the answer is false.
-        var canViewEnvironments = viewEnvironmentsPartitions.Any() && viewEnvironmentsPartitions.First().result.IsAllowed;
+        var canViewEnvironments = viewEnvironmentsPartitions.Any() && viewEnvironmentsPartitions.First().Result.IsAllowed;
 
         // The channel carries the ephemeral environment type and the project id so the create
         // check covers the same kind of channel that onboarding would add.

@@ -20,7 +20,7 @@ public static class GitHubAppExtensionMethods
                                                                                                                                            .ToAccountTypeString(), allRepositories);
     }
 
-    public static GitHubAppConnectionResource ToGitHubAppConnectionResource(GitHubAppConnection connection, IReadOnlyDictionary<GitHubAppInstallationId, GitHubAccountCacheEntry> cacheEntries)
+    public static GitHubAppConnectionResource ToGitHubAppConnectionResource(this GitHubAppConnection connection, IReadOnlyDictionary<GitHubAppInstallationId, GitHubAccountCacheEntry> cacheEntries)
     {
         // If the installation has no cache entry, the resource is still returned, with its
         // installation details left null rather than failing.
@@ -36,7 +36,7 @@ public static class GitHubAppExtensionMethods
     /// <summary>
     /// Always at least 1. take 0 gives 1; 25 results with take 10 give 3; 0 results give 1.
     /// </summary>
-    public static int GetPageCount(int take, int totalResults)
+    public static int GetPageCount(this int take, int totalResults)
     {
         return take == 0 ? 1 : (int)Math.Max(1, Math.Ceiling((double)totalResults / take));
     }

@@ -101,7 +101,7 @@ namespace Octopus.Core.Features.ProcessTemplates
             return new GetProcessTemplateSummariesResponse(resources,
                 totalResults,
                 take,
-                totalItemCount: processTemplateSummaries.Count);
+                totalNoOfProcessTemplates: processTemplateSummaries.Count);
         }
 
         /// <summary>

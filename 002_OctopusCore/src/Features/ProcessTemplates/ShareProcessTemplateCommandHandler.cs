@@ -104,7 +104,7 @@ namespace Octopus.Core.Features.ProcessTemplates
             if (existingSharedSpaces == null)
             {
                 var shareRecordToAdd = new ProcessTemplateShare(await processTemplateShareDocumentStore.AllocateId(cancellationToken),
-                    processTemplate.Slug, shareToAllSpaces: true);
+                    processTemplate.Slug, sharedToAllSpaces: true);
                 shareRecordToAdd.ShareToAllSpaces();
 
                 await processTemplateShareDocumentStore.Add(shareRecordToAdd, cancellationToken);
@@ -135,7 +135,7 @@ namespace Octopus.Core.Features.ProcessTemplates
             if (existingShareRecord == null)
             {
                 var shareRecordToAdd = new ProcessTemplateShare(await processTemplateShareDocumentStore.AllocateId(cancellationToken),
-                    processTemplate.Slug, shareToAllSpaces: false);
+                    processTemplate.Slug, sharedToAllSpaces: false);
                 shareRecordToAdd.ShareToSpaces(spaceIds);
 
                 await processTemplateShareDocumentStore.Add(shareRecordToAdd, cancellationToken);
