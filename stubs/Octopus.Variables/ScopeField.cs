@@ -61,5 +61,6 @@ namespace Octopus.Variables
         DeploymentAction,
         ActionTargetRole,
         ActionName,
+        TemplatedProject,
     }
 }

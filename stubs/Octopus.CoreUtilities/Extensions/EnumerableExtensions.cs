@@ -15,6 +15,9 @@ public static class EnumerableExtensions
     /// </summary>
     public static bool Any<T>(IEnumerable<T>? items) => items != null && items.Any();
 
+    /// <summary>True when the sequence has an item; a null sequence counts as empty.</summary>
+    public static bool SafeAny<T>(this IEnumerable<T>? items) => items != null && items.Any();
+
     /// <summary>True for a null or an empty sequence.</summary>
     public static bool IsNullOrEmpty<T>(this IEnumerable<T>? items) => items is null || !items.Any();
 

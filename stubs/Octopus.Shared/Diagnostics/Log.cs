@@ -81,9 +81,75 @@ public interface ILogWithContext : ILog
 /// The program's two logs: <see cref="Octopus"/> (task logs, written to the context of the calling
 /// flow) and <see cref="System"/> (the program's own log). Every line, masked, goes to each
 /// appender added with <see cref="AddAppender"/>.
+/// A subclass is a log of its own: each line it takes, masked for the values of its context, becomes
+/// a <see cref="LogEvent"/> handed to its <see cref="WriteEvent"/> (a buffer, a window ...).
 /// </summary>
-public static class Log
+public abstract class Log : ILog
 {
+    readonly object contextGate = new();
+    LogContext context;
+
+    /// <summary>A log writing under the given context (its correlation id and masked values), or under a new one.</summary>
+    protected Log(LogContext? logContext)
+    {
+        context = logContext ?? new LogContext();
+    }
+
+    public virtual string CorrelationId => context.CorrelationId;
+
+    public virtual bool IsEnabled(LogCategory category) => true;
+
+    public void WithSensitiveValues(string[] sensitiveValues)
+    {
+        lock (contextGate) context = context.WithSensitiveValues(sensitiveValues);
+    }
+
+    public void WithSensitiveValue(string sensitiveValue) => WithSensitiveValues(new[] { sensitiveValue });
+
+    public void Write(LogCategory category, string messageText) => Write(category, null, messageText);
+
+    public void Write(LogCategory category, Exception error) => Write(category, error, error.Message);
+
+    public void Write(LogCategory category, Exception? error, string messageText)
+    {
+        if (!IsEnabled(category)) return;
+        WriteEvent(new LogEvent(CorrelationId, category, Mask(messageText), error));
+    }
+
+    public void Info(string messageText) => Write(LogCategory.Info, messageText);
+
+    public void Verbose(string messageText) => Write(LogCategory.Verbose, messageText);
+
+    public void Verbose(Exception error) => Write(LogCategory.Verbose, error);
+
+    public void Warn(string messageText) => Write(LogCategory.Warning, messageText);
+
+    public void Warn(Exception error, string messageText) => Write(LogCategory.Warning, error, messageText);
+
+    public void UpdateProgress(int progressPercentage, string messageText)
+        => WriteEvent(new LogEvent(CorrelationId, LogCategory.Progress, Mask(messageText), null, progressPercentage));
+
+    public void UpdateProgressFormat(int progressPercentage, string messageFormat, params object[] args)
+        => UpdateProgress(progressPercentage, args is { Length: > 0 } ? string.Format(messageFormat, args) : messageFormat);
+
+    /// <summary>Nothing is held back by default: each event goes to <see cref="WriteEvent"/> as it is written.</summary>
+    public virtual void Flush()
+    {
+    }
+
+    /// <summary>Where this log's events go.</summary>
+    protected abstract void WriteEvent(LogEvent logEvent);
+
+    string Mask(string? messageText)
+    {
+        var text = messageText ?? string.Empty;
+        var values = context.SensitiveValues;
+        if (values.Length == 0) return text;
+        var mask = new SensitiveDataMask();
+        mask.MaskInstancesOf(values);
+        return mask.ApplyTo(text) ?? string.Empty;
+    }
+
     static readonly object gate = new();
     static ILogAppender[] appenders = Array.Empty<ILogAppender>();
     static readonly ContextLog octopus = new("octopus");
