@@ -52,6 +52,16 @@ namespace Octopus.Core.Persistence
             return await documentStore.WithQueryOptions(options).GetManyAsync(ids, cancellationToken);
         }
 
+        /// <summary>
+        /// Reads the documents of the given ids, each once however often its id is given; ids
+        /// that find no document are left out instead of failing.
+        /// </summary>
+        public static async Task<IReadOnlyList<TDocument>> GetAllById<TDocument, TKey>(this IReadOnlyDocumentStore<TDocument, TKey> documentStore, IEnumerable<TKey> ids, CancellationToken cancellationToken)
+            where TDocument : class, IId<TKey>
+        {
+            return await documentStore.TryGetManyAsync(ids.Distinct().ToArray(), cancellationToken);
+        }
+
         public static IQueryable<TDocument> Query<TDocument, TKey>(this IReadOnlyDocumentStore<TDocument, TKey> documentStore,
             IQueryOptions options)
             where TDocument : class, IId<TKey>

@@ -8,7 +8,7 @@ namespace Octopus.Core.RelationalStorage;
 /// A transaction with no permission filtering, over one database context: loads and queries see
 /// every row, and writes are staged until Commit.
 /// </summary>
-public interface IRawRelationalTransaction : IRawWriteQueryExecutor, IDisposable
+public interface IRawRelationalTransaction : IRawWriteQueryExecutor, IDisposable, IAsyncDisposable
 {
     OctopusDbContext DbContext { get; }
 

@@ -54,6 +54,8 @@ public class RawRelationalTransaction : IRawRelationalTransaction
 
     public void Dispose() => DbContext.Dispose();
 
+    public ValueTask DisposeAsync() => DbContext.DisposeAsync();
+
     /// <summary>
     /// Insert, update and delete only stage changes in the change tracker; nothing reaches the
     /// database until Commit.

@@ -7,6 +7,12 @@ namespace Octopus.Core.Resources
     {
         TentaclePassive,
         TentacleActive,
-        Ssh
+        Ssh,
+
+        /// <summary>
+        /// A listening Tentacle, which discovery reaches on the Tentacle port: the same value as
+        /// TentaclePassive.
+        /// </summary>
+        Tentacle = TentaclePassive
     }
 }

@@ -9,6 +9,7 @@ namespace Octopus.Core.Resources
         Unavailable,
         Unknown,
         HasWarnings,
-        Unhealthy
+        Unhealthy,
+        HasNotBeenAssessed
     }
 }

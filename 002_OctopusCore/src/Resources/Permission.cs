@@ -435,5 +435,11 @@ public enum Permission
     /// members unchanged.
     /// </summary>
     [Description("Create, edit, delete feature toggles")]
-    FeatureToggleEdit
+    FeatureToggleEdit,
+
+    [Description("Read access for a connected gRPC client")]
+    Read,
+
+    [Description("Write access for a connected gRPC client")]
+    Write
 }

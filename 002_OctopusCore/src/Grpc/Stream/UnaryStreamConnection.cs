@@ -2,6 +2,7 @@ using System;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
+using Grpc.Core;
 using CalvaDor.MessageContracts.Grpc;
 using Serilog;
 
@@ -19,6 +20,26 @@ namespace Octopus.Core.Grpc.Stream
         private readonly ILogger logger;
         private readonly TimeSpan requestTimeout;
         private readonly IChannelsCache<TIncomingMessage> channelsCache;
+
+        /// <summary>
+        /// Replies read from the stream go to the channel waiting for their request id. Without a
+        /// request timeout a reply is awaited for 30 seconds, as for a request from another node.
+        /// </summary>
+        public UnaryStreamConnection(StreamConnectionId connectionId,
+            IAsyncStreamReader<TIncomingMessage> requestStream,
+            IServerStreamWriter<TOutgoingMessage> responseStream,
+            ILogger logger,
+            TimeProvider timeProvider,
+            IChannelsCache<TIncomingMessage> channelsCache,
+            CancellationToken cancellationToken,
+            TimeSpan? requestTimeout = default)
+            : base(connectionId, requestStream, responseStream, new IncomingMessageHandler(logger, channelsCache).Handle, logger, cancellationToken)
+        {
+            this.timeProvider = timeProvider;
+            this.logger = logger;
+            this.channelsCache = channelsCache;
+            this.requestTimeout = requestTimeout ?? TimeSpan.FromSeconds(30);
+        }
         
         public async Task<TIncomingMessage> SendMessage(TOutgoingMessage message, CancellationToken cancellationToken)
         {

@@ -16,4 +16,9 @@ public interface IAuthenticationProvider
     bool SupportsPasswordManagement { get; }
 
     AuthenticationProviderElement GetAuthenticationProviderElement();
+
+    /// <summary>
+    /// The URLs (which may start with "~") its sign-in flow posts to; maintenance mode leaves them open.
+    /// </summary>
+    IEnumerable<string> GetAuthenticationUrls();
 }

@@ -11,6 +11,31 @@ public class TagCanonicalId : CaseInsensitiveStringTinyType, IIdTinyType
     public TagCanonicalId(string value) : base(value)
     {
     }
+
+    /// <summary>
+    /// A canonical id is the tag set's id, "/" and the tag's own id ("TagSets-1/Tags-2"), so the
+    /// tag set's id is the part before the first "/" (the whole value when there is none).
+    /// </summary>
+    public TagSetId TagSetId
+    {
+        get
+        {
+            var separator = Value.IndexOf('/');
+            return new TagSetId(separator < 0 ? Value : Value[..separator]);
+        }
+    }
+
+    /// <summary>
+    /// The tag's own id: the part after the first "/" (the whole value when there is none).
+    /// </summary>
+    public TagId TagId
+    {
+        get
+        {
+            var separator = Value.IndexOf('/');
+            return new TagId(separator < 0 ? Value : Value[(separator + 1)..]);
+        }
+    }
 }
 
 public static class TagCanonicalIdExtensionMethods

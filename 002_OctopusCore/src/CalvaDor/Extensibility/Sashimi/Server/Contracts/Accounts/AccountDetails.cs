@@ -24,4 +24,13 @@ public abstract class AccountDetails
     }
 
     public abstract Credentials GetCredential();
+
+    /// <summary>
+    /// Links of the account's resource beyond the common ones, as (link name, route template under
+    /// the accounts routes). Kinds of account with no links of their own add none.
+    /// </summary>
+    public virtual IEnumerable<(string Link, string RouteTemplate)> ContributeResourceLinks()
+    {
+        yield break;
+    }
 }

@@ -6,6 +6,9 @@ namespace CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 /// </summary>
 public interface IOpenIdConnectAccountDetails
 {
+    /// <summary>The token issued for the current use, written on the details before they are used.</summary>
+    string Jwt { get; set; }
+
     string Audience { get; }
 
     IEnumerable<string> DeploymentSubjectKeys { get; }
