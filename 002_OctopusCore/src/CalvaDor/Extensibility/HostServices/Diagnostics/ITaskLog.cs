@@ -24,4 +24,15 @@ public interface ITaskLog : ILog
     /// Takes an abandoned block back into the plan.
     /// </summary>
     void Reinstate();
+
+    /// <summary>
+    /// The task's progress (a percentage and a line of text), as the task log states it.
+    /// </summary>
+    new void UpdateProgress(int progressPercentage, string messageText);
+
+    /// <summary>
+    /// The task's progress with a formatted line of text.
+    /// </summary>
+    new void UpdateProgressFormat(int progressPercentage, string messageFormat, params object[] args)
+        => UpdateProgress(progressPercentage, args is { Length: > 0 } ? string.Format(messageFormat, args) : messageFormat);
 }
