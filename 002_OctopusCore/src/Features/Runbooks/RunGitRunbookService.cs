@@ -85,8 +85,8 @@ public class RunGitRunbookService : IRunGitRunbookService
                     notes,
                     selectedPackages,
                     selectedGitResources,
-                    useLatestGitResource: null,
-                    publish: true,
+                    publish: bool.TrueString,
+                    bypassPermissionsForSnapshotCreate: false,
                     ct);
             }, cancellationToken, "RunGitRunbooks");
 

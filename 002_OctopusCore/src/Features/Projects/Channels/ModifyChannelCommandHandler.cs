@@ -191,7 +191,7 @@ namespace Octopus.Core.Features.Projects.Channels
         /// </summary>
         private void ValidateCommand(ModifyChannelCommand command, Channel channel)
         {
-            if (channel.Type == ChannelType.LifeCycle)
+            if (channel.Type == ChannelType.Lifecycle)
             {
                 if (command.EphemeralEnvironmentNameTemplate != null)
                 {
@@ -232,7 +232,7 @@ namespace Octopus.Core.Features.Projects.Channels
                 return parentEnvironmentDetails.LifecycleId.Value.ToLifecycleIdOrName();
             }
 
-            if (channel.Type == ChannelType.LifeCycle)
+            if (channel.Type == ChannelType.Lifecycle)
             {
                 if (command.ParentEnvironmentId != null)
                 {

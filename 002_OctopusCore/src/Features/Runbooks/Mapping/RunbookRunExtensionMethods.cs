@@ -1,7 +1,4 @@
 using Octopus.Core.Extensions;
-using Octopus.Core.Model.OctopusAssistant;
-using Octopus.Core.Model.OctopusAssistant.References;
-using Octopus.Core.Model.OctopusAssistant.References.Segment;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Routes;
 using Octopus.Core.Util;
@@ -40,7 +37,7 @@ namespace Octopus.Core.Features.Runbooks.Mapping
                 Priority = new PriorityModeValue(source.Priority.ToString()),
                 ProjectId = source.ProjectId,
                 UseGuidedFailure = source.UseGuidedFailure,
-                DebugMode = new DebugModeValue.DebugModeValue(source.DebugMode.ToString()),
+                DebugMode = new CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.DebugModeValue.DebugModeValue(source.DebugMode.ToString()),
                 Comments = source.Comments,
                 Name = source.Name,
                 Created = source.Created,

@@ -11,7 +11,7 @@ namespace Octopus.Core.Features.UserSessions.MessageContracts
         [return: NotNullIfNotNull(nameof(value))]
         public static UserSessionId? ToUserSessionId(this string? value)
         {
-            return value.IsNullOrWhiteSpace() ? null : new UserSessionId(value);
+            return string.IsNullOrWhiteSpace(value) ? null : new UserSessionId(value);
         }
     }
 }
