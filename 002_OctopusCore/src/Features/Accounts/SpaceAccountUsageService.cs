@@ -49,7 +49,7 @@ namespace Octopus.Core.Features.Accounts
 
         public async Task<AccountUsageResource> BuildAccountUsageResource(SpaceAccount spaceAccount, CancellationToken cancellationToken)
         {
-            var usages = await UsageFinder.FindAsync(spaceAccount, cancellationToken);
+            var usages = UsageFinder.FindReferences<SpaceAccount, string>(queryExecutor, spaceAccount);
 
             var associatedProjects = queryExecutor.LoadMany<Project, ProjectId>(usages.Where(u => u.Relationship == "Project")
                 .Select(u => u.Document)
@@ -412,7 +412,7 @@ namespace Octopus.Core.Features.Accounts
             var scopedByProject =
                 scopedFromVariableSets
                     .Where(x => scopedProjects.ContainsKey(x.ProjectId))
-                    .DistinctBy(x => x.Id)
+                    .DistinctBy(x => ((ISnapshot)x).Id)
                     .GroupBy(x => x.ProjectId);
 
             foreach (var group in scopedByProject)

@@ -112,7 +112,7 @@ public class RunGitRunbookService : IRunGitRunbookService
                 run.Comments,
                 tenantIds: run.TenantId != null ? [run.TenantId] : null,
                 queueTime: run.QueueTime,
-                expiry: run.QueueTimeExpiry,
+                queueTimeExpiry: run.QueueTimeExpiry,
                 specificMachineIds: run.SpecificMachineIds,
                 excludedMachineIds: run.ExcludedMachineIds,
                 skipActions: run.SkipActions,

@@ -339,9 +339,9 @@ namespace Octopus.Core.Features.Runbooks
 
             switch (runbook.DefaultGuidedFailureMode)
             {
-                case CalvaDor.MessageContracts.Features.Projects.GuidedFailureMode.Off:
+                case GuidedFailureMode.Off:
                     return false;
-                case CalvaDor.MessageContracts.Features.Projects.GuidedFailureMode.On:
+                case GuidedFailureMode.On:
                     return true;
                 // Any mode other than Off or On defers to the target environment's own guided
                 // failure setting.

@@ -42,7 +42,7 @@ public class DisableScheduledJobCommandHandler(
         }, cancellationToken);
 
         var response = await coordinatorPauseTask;
-        if (response == BlockingThreadCoordinatorResult.Success)
+        if (response == BlockingThreadCoordinatorResult.Pulsed)
         {
             return request.Task == null
                 ? new DisableScheduledJobResponse("The scheduler has been disabled.")

@@ -36,7 +36,7 @@ public class EnableScheduledJobCommandHandler(
         }, cancellationToken);
 
         var response = await coordinatorPauseTask;
-        if (response == BlockingThreadCoordinatorResult.Success)
+        if (response == BlockingThreadCoordinatorResult.Pulsed)
         {
             return request.Task == null
                 ? new EnableScheduledJobResponse("The scheduler has been enabled.")
