@@ -125,6 +125,17 @@ namespace Octopus.Core.Features.ScheduledJobs.Scheduling
         }
 
         /// <summary>
+        /// True while any task named taskName is still queued or executing.
+        /// </summary>
+        static bool HasOutstandingTasks(IReadOnlyDocumentStore<ServerTask, string> serverTaskDocumentStore, string taskName)
+        {
+            var runningStates = ServerTask.RunningStates;
+            return serverTaskDocumentStore.Query()
+                .Where(t => t.Name == taskName)
+                .Any(t => runningStates.Contains(t.State));
+        }
+
+        /// <summary>
         /// Tasks without a completion time fall back to their queue time, so a run is held back for
         /// one minute after either. Example: completed at 10:00:30, checked at 10:01:00 gives 30
         /// seconds, so it counts as recent.
