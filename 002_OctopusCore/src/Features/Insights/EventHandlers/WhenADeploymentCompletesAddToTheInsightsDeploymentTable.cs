@@ -7,11 +7,13 @@ using Octopus.Core.Infrastructure.ServiceBus;
 using Octopus.Core.Model.Insights;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Persistence;
+using Octopus.Core.Resources;
 using Octopus.Core.Resources.Deployments;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using Serilog;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Features.Insights.EventHandlers;
 
