@@ -29,6 +29,6 @@ internal class ResilientMachineSelectionResolver : IMachineSelectionResolver
         // once one matches.
         var hasActionWhereTargetRolesAreAll = step.Actions.Any(a => ActionRoleIsAllInTargetRoles(a));
 
-        return hasActionWhereTargetRolesAreAll ? MachineSelection.AllInTargetRoles : MachineSelection.NoMachines;
+        return hasActionWhereTargetRolesAreAll ? MachineSelection.AllInTargetRoles : MachineSelection.None;
     }
 }

@@ -55,7 +55,7 @@ public class FailOrphanedTasksJob : IOnePerClusterJob
         var cleanupResult = await cleaner.PerformCleanupAndCheckCompletion("FailOrphanedTasks", cancellationToken);
         // Nothing is queued unless the "FailOrphanedTasks" cleanup reports Finished. Any other
         // result leaves the work for a later run.
-        if (cleanupResult != CleanupResult.Finished) return;
+        if (cleanupResult != CleanupResult.Clean) return;
 
         await unitOfWorkExecutor.Execute<IDocumentStore<ServerTask, string>>(async (store, ct) =>
         {

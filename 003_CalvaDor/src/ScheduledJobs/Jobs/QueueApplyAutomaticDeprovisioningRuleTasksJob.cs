@@ -72,7 +72,7 @@ public class QueueApplyAutomaticDeprovisioningRuleTasksJob : IOnePerClusterJob, 
                     // Any result other than Completed means earlier deprovisioning work in this
                     // space is still outstanding, and queuing another task now would stack a
                     // duplicate.
-                    if (cleanupStatus != CleanupResult.Completed)
+                    if (cleanupStatus != CleanupResult.Clean)
                     {
                         continue;
                     }

@@ -91,7 +91,7 @@ public class QueueApplyRetentionPolicyTasksJob : IOnePerClusterJob, IRunnableJob
                 
                     // Retention is skipped for a space while its previous retention cleanup is
                     // still incomplete, so tasks do not stack up there.
-                    if (cleanupStatus != CleanupResult.Completed)
+                    if (cleanupStatus != CleanupResult.Clean)
                     {
                         continue;
                     }

@@ -56,7 +56,7 @@ public class QueueCommunityActionTemplatesSynchronizationTaskJob : IOnePerCluste
             {
                 // A previous sync still being cleaned up blocks a new one, so syncs never overlap.
                 if (await cleaner.PerformCleanupAndCheckCompletion("SyncCommunityActionTemplates", ct) !=
-                    CleanupResult.Completed)
+                    CleanupResult.Clean)
                 {
                     return false;
                 }

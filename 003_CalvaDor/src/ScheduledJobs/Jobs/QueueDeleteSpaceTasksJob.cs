@@ -59,7 +59,7 @@ public class QueueDeleteSpaceTasksJob : IOnePerClusterJob, IRunnableJob
         // second one.
         var cleanupStatus = await cleaner.PerformCleanupAndCheckCompletion("DeleteSpaces", cancellationToken);
 
-        if (cleanupStatus != CleanupResult.Completed)
+        if (cleanupStatus != CleanupResult.Clean)
         {
             return;
         }

@@ -67,7 +67,7 @@ namespace CalvaDor.ScheduledJobs.Jobs
                 var taskResult = await cleaner.PerformCleanupAndCheckCompletion("SynchronizeExternalSecurityGroupsForUsers", ct);
 
                 // If there is an active (or queued) task then don't queue up another one
-                if (taskResult != CleanupResult.Continue)
+                if (taskResult != CleanupResult.Clean)
                     return false;
 
                 var task = await serverTaskFactory.SynchronizeExternalSecurityGroups(ct);

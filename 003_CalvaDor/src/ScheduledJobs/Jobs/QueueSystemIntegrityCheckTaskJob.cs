@@ -52,7 +52,7 @@ namespace CalvaDor.ScheduledJobs.Jobs
                 var taskResult = await cleaner.PerformCleanupAndCheckCompletion("SystemIntegrityCheck", ct);
 
                 // If there is an active (or queued) task then don't queue up another one
-                if (taskResult != CleanupResult.Continue)
+                if (taskResult != CleanupResult.Clean)
                     return false;
 
                 var task = await serverTaskFactory.CheckSystemIntegrity(ct);

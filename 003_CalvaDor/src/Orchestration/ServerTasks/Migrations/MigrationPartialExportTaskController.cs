@@ -32,7 +32,6 @@ using Octopus.Shared.Configuration.Instances;
 using Octopus.Shared.Extensions.Files;
 using Octopus.Shared.Scripts;
 using Octopus.Shared.Security;
-using Octopus.Shared.Storage.Backup;
 using Octopus.Shared.Util;
 using Octopus.Tentacle.Contracts;
 using SharpCompress.Archives.Zip;

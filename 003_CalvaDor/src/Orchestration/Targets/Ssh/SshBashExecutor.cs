@@ -2,7 +2,6 @@ using System.Text;
 using Halibut;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using Octopus.Shared.Scripts;
-using Octopus.Shared.Utilities;
 using Octopus.Core.Orchestration.Targets.Scripting;
 using Serilog;
 using CalvaDor.Orchestration.Targets.Scripting;

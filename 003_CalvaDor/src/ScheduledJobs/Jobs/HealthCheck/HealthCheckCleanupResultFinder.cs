@@ -35,16 +35,16 @@ namespace CalvaDor.ScheduledJobs.Jobs.HealthCheck
                 // An empty task list counts as finished for a while, so checks may proceed.
                 if (mostRecentlyFinishedTask == null)
                 {
-                    return CleanupResult.FinishedForAWhile;
+                    return CleanupResult.Clean;
                 }
 
                 if (FinishedRecently(mostRecentlyFinishedTask))
                 {
                     logger.Information("The last health check in the {LogIdentifier} finished only recently; waiting a little while before running again.", logIdentifier);
-                    return CleanupResult.FinishedRecently;
+                    return CleanupResult.LastTaskFinishedOnlyRecently;
                 }
 
-                return CleanupResult.FinishedForAWhile;
+                return CleanupResult.Clean;
             }
 
             bool FinishedRecently(ServerTask lastCompleted)
@@ -69,7 +69,7 @@ namespace CalvaDor.ScheduledJobs.Jobs.HealthCheck
                 logger.Warning(
                     "Outstanding health checks {LogIdentifier} were not completed before the next task was due to be scheduled. If this error persists, check the Tasks tab for any running health check tasks, and cancel them manually.",
                     logIdentifier);
-                return CleanupResult.StillRunning;
+                return CleanupResult.OutstandingTasksAreStillRunning;
             }
 
             return Finished();

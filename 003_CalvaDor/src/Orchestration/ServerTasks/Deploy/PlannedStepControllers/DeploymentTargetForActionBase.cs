@@ -42,7 +42,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers
             var def = definitions.GetDefinition(action);
             var hasMultipleActions = step.Actions.Count > 1;
 
-            var deploymentTargetForAction = def.GetMachineSelection(step, action) != MachineSelection.NoMachines ? deploymentTarget : null;
+            var deploymentTargetForAction = def.GetMachineSelection(step, action) != MachineSelection.None ? deploymentTarget : null;
             if (deploymentTargetForAction == null && hasMultipleActions && def.OverrideMachineForChildActions)
             {
                 deploymentTargetForAction = deploymentTarget;

@@ -26,7 +26,7 @@ public class MachineSelectionResolver(IUnitOfWorkExecutor unitOfWorkExecutor) : 
                     return step.Actions.Any(b => 
                         MachineSelection.Machines == definitions.GetDefinition(b).GetMachineSelection(step, b))
                             ? MachineSelection.Machines
-                            : MachineSelection.NoMachines;
+                            : MachineSelection.None;
                 },
                 executionCancellation.OperationCancellationToken,
                 "ResolveMachineSelection");

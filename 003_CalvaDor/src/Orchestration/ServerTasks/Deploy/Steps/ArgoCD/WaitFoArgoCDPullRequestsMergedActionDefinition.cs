@@ -28,5 +28,5 @@ public class WaitFoArgoCDPullRequestsMergedActionDefinition : IDeploymentActionD
     /// NoMachines is returned whatever step or action is planned, so no target is ever chosen for
     /// this action.
     /// </summary>
-    public MachineSelection GetMachineSelection(Core.ExecutionsV2.Planning.PlannedStep step, Core.ExecutionsV2.Planning.PlannedAction action) => MachineSelection.NoMachines;
+    public MachineSelection GetMachineSelection(Core.ExecutionsV2.Planning.PlannedStep step, Core.ExecutionsV2.Planning.PlannedAction action) => MachineSelection.None;
 }
