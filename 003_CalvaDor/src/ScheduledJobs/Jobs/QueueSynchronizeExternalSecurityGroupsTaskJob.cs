@@ -6,7 +6,6 @@ using Octopus.CoreUtilities.Extensions;
 using Octopus.Core.Features.ScheduledJobs.Scheduling;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.ServerTasks;
-using Octopus.Core.MultiTenancy;
 using Octopus.Core.Orchestration;
 using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Persistence;

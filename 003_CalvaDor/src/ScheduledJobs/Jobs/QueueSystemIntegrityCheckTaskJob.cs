@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Octopus.Core.Features.ScheduledJobs.Scheduling;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.ServerTasks;
-using Octopus.Core.MultiTenancy;
 using Octopus.Core.Orchestration;
 using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Persistence;

@@ -1,5 +1,4 @@
 using System.Diagnostics.CodeAnalysis;
-using Octopus.Core.MultiTenancy;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Model.Environments;

@@ -10,7 +10,6 @@ using Octopus.Core.Infrastructure.Indexing.IndexReadModel;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Subscriptions;
-using Octopus.Core.MultiTenancy;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Spaces;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
