@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Tenants;
+using Octopus.Core.Model.Tenants;
 using Octopus.Variables;
 
 namespace CalvaDor.ExecutionsV2.Model.Accounts;

@@ -12,7 +12,7 @@ public interface IWorkerLeases
     bool HasPackageWorkers();
     ExecutionsWorkerLease[] GetAllPackageWorkerLeases();
     ExecutionsWorker[] GetAllLeasedPackageWorkers();
-    (LeasedPackageWorkerDetails, ExecutionsWorker[]) GetReusablePackageWorkerUnderLeaseCap(LeaseKey leaseKey, int leaseCap);
+    (LeasedPackageWorkerDetails? leasedPackageWorkerDetail, ExecutionsWorker[] workerLeasesUnderLeaseCap) GetReusablePackageWorkerUnderLeaseCap(LeaseKey leaseKey, int leaseCap);
     void Update(LeaseKey leaseKey, LeasedPackageWorkerDetails leaseWorkerTuple);
     /// <summary>
     /// Records the worker against both the action and the target, so the lookups by action id and
