@@ -7,6 +7,7 @@ using CalvaDor.Orchestration.Targets.OfflineDrop;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Orchestration.ServerTasks;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
+using Octopus.Core.Resources;
 namespace CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep;
 
 /// <summary>

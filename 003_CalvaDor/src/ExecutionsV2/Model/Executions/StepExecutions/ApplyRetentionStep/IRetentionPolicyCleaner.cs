@@ -7,6 +7,7 @@ using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts;
 using Octopus.Core.ExecutionsV2.Machines;
 using CalvaDor.MessageContracts.Features.Machines;
+using Octopus.Core.Resources;
 
 namespace CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep;
 

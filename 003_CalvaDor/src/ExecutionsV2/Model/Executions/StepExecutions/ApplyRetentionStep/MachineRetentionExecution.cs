@@ -11,6 +11,7 @@ using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Diagnostics;
 using CalvaDor.MessageContracts.Features.Machines;
 using Octopus.Time;
+using Octopus.Core.Resources;
 
 namespace CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep;
 

@@ -5,6 +5,7 @@ using Octopus.Core.ExecutionsV2.Machines;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts.Features.Machines;
 using CalvaDor.Orchestration.Targets.OfflineDrop.Journal;
+using Octopus.Core.Resources;
 
 namespace CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep;
 

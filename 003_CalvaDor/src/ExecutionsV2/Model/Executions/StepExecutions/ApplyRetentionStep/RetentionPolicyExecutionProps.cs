@@ -13,6 +13,7 @@ using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
 using Octopus.Variables;
+using Octopus.Core.Resources;
 
 namespace CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep;
 
