@@ -45,7 +45,7 @@ namespace CalvaDor.ScheduledJobs.Jobs
         public DateTimeOffset GetNextRunTime()
         {
             // Stagger it by a few minutes to avoid contention with other jobs
-            return nextRunTimeCalculator.GetNextBasedOnCronWithConstantRandomMinutes("*/1 * * *", NextRunTimeCalculator.Offset.Five);
+            return nextRunTimeCalculator.GetNextBasedOnCronWithConstantRandomMinutes("*/1 * * *", NextRunTimeCalculator.Offset.QueueSynchronizeExternalSecurityGroupsTaskJob);
         }
 
         public async Task Trigger(CancellationToken cancellationToken)

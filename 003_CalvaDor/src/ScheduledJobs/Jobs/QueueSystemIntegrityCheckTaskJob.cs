@@ -38,7 +38,7 @@ namespace CalvaDor.ScheduledJobs.Jobs
         public DateTimeOffset GetNextRunTime()
         {
             // Once a day, but we stagger it by a few minutes to avoid contention
-            return nextRunTimeCalculator.GetNextBasedOnCronWithConstantRandomMinutes("1 * * *", NextRunTimeCalculator.Offset.Seven);
+            return nextRunTimeCalculator.GetNextBasedOnCronWithConstantRandomMinutes("1 * * *", NextRunTimeCalculator.Offset.QueueSystemIntegrityCheckTaskJob);
         }
 
         public async Task Trigger(CancellationToken cancellationToken)

@@ -24,8 +24,8 @@ public class MachineSelectionResolver(IUnitOfWorkExecutor unitOfWorkExecutor) : 
                     // Any short-circuits, so definitions after the first one wanting machines are
                     // not asked; a step with no actions gets NoMachines.
                     return step.Actions.Any(b => 
-                        MachineSelection.Machines == definitions.GetDefinition(b).GetMachineSelection(step, b))
-                            ? MachineSelection.Machines
+                        MachineSelection.AllInTargetRoles == definitions.GetDefinition(b).GetMachineSelection(step, b))
+                            ? MachineSelection.AllInTargetRoles
                             : MachineSelection.None;
                 },
                 executionCancellation.OperationCancellationToken,
