@@ -6,7 +6,6 @@ using Octopus.CoreUtilities.Extensions;
 using Octopus.Core.Features.ScheduledJobs.Scheduling;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.ServerTasks;
-using Octopus.Core.MultiTenancy;
 using Octopus.Core.Orchestration;
 using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Persistence;
@@ -46,7 +45,7 @@ namespace CalvaDor.ScheduledJobs.Jobs
         public DateTimeOffset GetNextRunTime()
         {
             // Stagger it by a few minutes to avoid contention with other jobs
-            return nextRunTimeCalculator.GetNextBasedOnCronWithConstantRandomMinutes("*/1 * * *", NextRunTimeCalculator.Offset.Five);
+            return nextRunTimeCalculator.GetNextBasedOnCronWithConstantRandomMinutes("*/1 * * *", NextRunTimeCalculator.Offset.QueueSynchronizeExternalSecurityGroupsTaskJob);
         }
 
         public async Task Trigger(CancellationToken cancellationToken)
@@ -67,7 +66,7 @@ namespace CalvaDor.ScheduledJobs.Jobs
                 var taskResult = await cleaner.PerformCleanupAndCheckCompletion("SynchronizeExternalSecurityGroupsForUsers", ct);
 
                 // If there is an active (or queued) task then don't queue up another one
-                if (taskResult != CleanupResult.Continue)
+                if (taskResult != CleanupResult.Clean)
                     return false;
 
                 var task = await serverTaskFactory.SynchronizeExternalSecurityGroups(ct);

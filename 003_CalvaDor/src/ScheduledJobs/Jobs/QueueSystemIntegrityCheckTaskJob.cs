@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Octopus.Core.Features.ScheduledJobs.Scheduling;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.ServerTasks;
-using Octopus.Core.MultiTenancy;
 using Octopus.Core.Orchestration;
 using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Persistence;
@@ -39,7 +38,7 @@ namespace CalvaDor.ScheduledJobs.Jobs
         public DateTimeOffset GetNextRunTime()
         {
             // Once a day, but we stagger it by a few minutes to avoid contention
-            return nextRunTimeCalculator.GetNextBasedOnCronWithConstantRandomMinutes("1 * * *", NextRunTimeCalculator.Offset.Seven);
+            return nextRunTimeCalculator.GetNextBasedOnCronWithConstantRandomMinutes("1 * * *", NextRunTimeCalculator.Offset.QueueSystemIntegrityCheckTaskJob);
         }
 
         public async Task Trigger(CancellationToken cancellationToken)
@@ -52,7 +51,7 @@ namespace CalvaDor.ScheduledJobs.Jobs
                 var taskResult = await cleaner.PerformCleanupAndCheckCompletion("SystemIntegrityCheck", ct);
 
                 // If there is an active (or queued) task then don't queue up another one
-                if (taskResult != CleanupResult.Continue)
+                if (taskResult != CleanupResult.Clean)
                     return false;
 
                 var task = await serverTaskFactory.CheckSystemIntegrity(ct);
