@@ -14,12 +14,12 @@ public static class UrlTemplate
 {
     const string Reserved = ":/?#[]@!$&'()*+,;=";
 
-    public static string Resolve(this string template, object parameters) => Expand(template, ParametersToDictionary(parameters), keepUnresolved: false);
+    public static string Resolve(this string template, object? parameters = null) => Expand(template, ParametersToDictionary(parameters), keepUnresolved: false);
 
     /// <summary>
-    /// With <paramref name="keepUnresolved"/> set, expressions nothing fills are kept, as ResolvePartial does.
+    /// With <paramref name="encodeValues"/> cleared, values go into the result as they are, without percent-encoding.
     /// </summary>
-    public static string Resolve(this string template, object parameters, bool keepUnresolved) => Expand(template, ParametersToDictionary(parameters), keepUnresolved);
+    public static string Resolve(this string template, object parameters, bool encodeValues) => Expand(template, ParametersToDictionary(parameters), keepUnresolved: false, encodeValues);
 
     public static string ResolvePartial(this string template, object parameters) => Expand(template, ParametersToDictionary(parameters), keepUnresolved: true);
 
@@ -50,7 +50,7 @@ public static class UrlTemplate
         return result;
     }
 
-    static string Expand(string template, IDictionary<string, object?> values, bool keepUnresolved)
+    static string Expand(string template, IDictionary<string, object?> values, bool keepUnresolved, bool encodeValues = true)
     {
         var output = new StringBuilder(template.Length);
         var position = 0;
@@ -71,14 +71,14 @@ public static class UrlTemplate
             }
 
             output.Append(template, position, open - position);
-            output.Append(ExpandExpression(template.Substring(open + 1, close - open - 1), values, keepUnresolved));
+            output.Append(ExpandExpression(template.Substring(open + 1, close - open - 1), values, keepUnresolved, encodeValues));
             position = close + 1;
         }
 
         return output.ToString();
     }
 
-    static string ExpandExpression(string expression, IDictionary<string, object?> values, bool keepUnresolved)
+    static string ExpandExpression(string expression, IDictionary<string, object?> values, bool keepUnresolved, bool encodeValues)
     {
         var op = expression.Length > 0 && "+#./;?&".IndexOf(expression[0]) >= 0 ? expression[0] : '\0';
         var names = (op == '\0' ? expression : expression.Substring(1))
@@ -100,7 +100,7 @@ public static class UrlTemplate
         var unresolved = new List<string>();
         foreach (var name in names)
         {
-            var value = Format(values.TryGetValue(name, out var v) ? v : null, allowReserved);
+            var value = Format(values.TryGetValue(name, out var v) ? v : null, allowReserved, encodeValues);
             if (value == null)
             {
                 unresolved.Add(name);
@@ -119,19 +119,19 @@ public static class UrlTemplate
         return result + "{" + (continuation == '\0' ? "" : continuation.ToString()) + string.Join(",", unresolved) + "}";
     }
 
-    static string? Format(object? value, bool allowReserved)
+    static string? Format(object? value, bool allowReserved, bool encode)
     {
         switch (value)
         {
             case null:
                 return null;
             case string s:
-                return Encode(s, allowReserved);
+                return Encode(s, allowReserved, encode);
             case IEnumerable list:
-                var items = list.Cast<object?>().Where(i => i != null).Select(i => Encode(Text(i!), allowReserved)).ToList();
+                var items = list.Cast<object?>().Where(i => i != null).Select(i => Encode(Text(i!), allowReserved, encode)).ToList();
                 return items.Count == 0 ? null : string.Join(",", items);
             default:
-                return Encode(Text(value), allowReserved);
+                return Encode(Text(value), allowReserved, encode);
         }
     }
 
@@ -144,8 +144,10 @@ public static class UrlTemplate
         _ => value.ToString() ?? ""
     };
 
-    static string Encode(string value, bool allowReserved)
+    static string Encode(string value, bool allowReserved, bool encode)
     {
+        if (!encode)
+            return value;
         if (!allowReserved)
             return Uri.EscapeDataString(value);
 
