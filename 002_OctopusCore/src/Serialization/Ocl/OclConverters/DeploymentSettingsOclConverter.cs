@@ -35,7 +35,7 @@ namespace Octopus.Core.Serialization.Ocl.OclConverters
             // Json, identifiers, ProjectId and DataVersion are excluded, as are any properties
             // marked JsonIgnore. This keeps the file free of server-assigned or storage-only
             // values.
-            if(property.Name == nameof(DeploymentSettings.Json)
+            if(property.Name == "Json"
                || property.Name == nameof(DeploymentSettings.Id)
                || property.Name == nameof(DeploymentSettings.SpaceId)
                || property.Name == nameof(DeploymentSettings.ProjectId)

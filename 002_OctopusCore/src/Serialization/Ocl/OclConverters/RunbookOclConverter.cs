@@ -7,6 +7,7 @@ using Octopus.Core.Features.Tags;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.RunbookTags;
+using Octopus.Core.Model.Tenants;
 using Octopus.Ocl;
 using Octopus.Ocl.Converters;
 using CalvaDor.MessageContracts.Features.Projects;
