@@ -53,7 +53,7 @@ public class BuiltInPackageRepository(IOctopusFileSystem fileSystem, IOctopusPat
         if (queryExecutor != null)
             return await queryExecutor.Query<Model.Feeds.BuiltInFeed>().FirstOrDefaultAsync(cancellationToken);
 
-        return await unitOfWorkExecutor.Execute(async (aQueryExecutor, ct) => await aQueryExecutor.Query<Model.Feeds.BuiltInFeed>().FirstOrDefaultAsync(ct), cancellationToken, "GetFeed");
+        return await unitOfWorkExecutor.Execute(async (IOctopusQueryExecutor aQueryExecutor, CancellationToken ct) => await aQueryExecutor.Query<Model.Feeds.BuiltInFeed>().FirstOrDefaultAsync(ct), cancellationToken, "GetFeed");
     }
 
     public async Task<PackageNotes?> GetNotes(string packageId, IVersion version, ILogger logger, CancellationToken cancellationToken)
@@ -99,7 +99,7 @@ public class BuiltInPackageRepository(IOctopusFileSystem fileSystem, IOctopusPat
 
     public async Task<RepositoryStatistics> GetStatistics(CancellationToken cancellationToken)
     {
-        return await unitOfWorkExecutor.Execute(async (queryExecutor, _) =>
+        return await unitOfWorkExecutor.Execute(async (IOctopusQueryExecutor queryExecutor, CancellationToken _) =>
         {
             // Only keeps the lambda async; the count runs synchronously.
             await Task.CompletedTask;
@@ -123,7 +123,7 @@ public class BuiltInPackageRepository(IOctopusFileSystem fileSystem, IOctopusPat
 
         // The index swap and its three audit events run in one unit of work. The file on disk is
         // touched only after Execute returns.
-        await unitOfWorkExecutor.Execute(async (queryExecutor, eventStore, ct) =>
+        await unitOfWorkExecutor.Execute(async (IOctopusQueryExecutor queryExecutor, IEventStore eventStore, CancellationToken ct) =>
         {
             var repository = new BuiltInPackageIndex(queryExecutor);
 
@@ -184,7 +184,7 @@ public class BuiltInPackageRepository(IOctopusFileSystem fileSystem, IOctopusPat
                     var currentLastId = lastId;
                     // A per-page copy, so the query lambda reads the key for this page even after
                     // lastId moves on.
-                    var packages = await unitOfWorkExecutor.Execute(async (queryExecutor, innerCancellationToken) =>
+                    var packages = await unitOfWorkExecutor.Execute(async (IOctopusQueryExecutor queryExecutor, CancellationToken innerCancellationToken) =>
                     {
                         var query = queryExecutor.Query<IndexedPackage>();
 
@@ -270,7 +270,7 @@ public class BuiltInPackageRepository(IOctopusFileSystem fileSystem, IOctopusPat
     {
         // The caller-built event and the standard deletion event are stored in the same unit of
         // work as the index delete.
-        await unitOfWorkExecutor.Execute(async (queryExecutor, eventStore, ct) =>
+        await unitOfWorkExecutor.Execute(async (IOctopusQueryExecutor queryExecutor, IEventStore eventStore, CancellationToken ct) =>
         {
             var repository = new BuiltInPackageIndex(queryExecutor);
 
@@ -296,7 +296,7 @@ public class BuiltInPackageRepository(IOctopusFileSystem fileSystem, IOctopusPat
         AssertValidPackageId(package);
         var transactionContext = "AddPackage";
 
-        await unitOfWorkExecutor.Execute(async (queryExecutor, eventStore, ct) =>
+        await unitOfWorkExecutor.Execute(async (IOctopusQueryExecutor queryExecutor, IEventStore eventStore, CancellationToken ct) =>
         {
             var builtInPackageIndex = new BuiltInPackageIndex(queryExecutor);
 
@@ -432,7 +432,7 @@ public class BuiltInPackageRepository(IOctopusFileSystem fileSystem, IOctopusPat
         int take = 30,
         bool includeReleaseNotes = false)
     {
-        return await unitOfWorkExecutor.Execute(async (queryExecutor, ct) =>
+        return await unitOfWorkExecutor.Execute(async (IOctopusQueryExecutor queryExecutor, CancellationToken ct) =>
         {
             var index = new BuiltInPackageIndex(queryExecutor);
 
@@ -463,7 +463,7 @@ public class BuiltInPackageRepository(IOctopusFileSystem fileSystem, IOctopusPat
 
     public async Task<IReadOnlyDictionary<PackageVersionSearchOptions, PackageVersion?>> GetLatestVersionPerVersionRule(string packageId, IEnumerable<PackageVersionSearchOptions> searchOptions, CancellationToken cancellationToken)
     {
-        return await unitOfWorkExecutor.Execute(async (queryExecutor, ct) =>
+        return await unitOfWorkExecutor.Execute(async (IOctopusQueryExecutor queryExecutor, CancellationToken ct) =>
         {
             var index = new BuiltInPackageIndex(queryExecutor);
 
@@ -483,7 +483,7 @@ public class BuiltInPackageRepository(IOctopusFileSystem fileSystem, IOctopusPat
 
     public async Task<IndexedPackage?> GetIndexedPackageAsync(string packageId, IVersion version, CancellationToken cancellationToken)
     {
-        return await unitOfWorkExecutor.Execute(async (queryExecutor, _) =>
+        return await unitOfWorkExecutor.Execute(async (IOctopusQueryExecutor queryExecutor, CancellationToken _) =>
         {
             await Task.CompletedTask;
             return GetIndexedPackage(queryExecutor, packageId, version);
@@ -497,7 +497,7 @@ public class BuiltInPackageRepository(IOctopusFileSystem fileSystem, IOctopusPat
 
     public async Task<(IndexedPackage[] Packages, int TotalCount)> GetVersions(string packageId, CancellationToken cancellationToken, int skip = 0, int take = 30, bool allowPreRelease = true)
     {
-        return await unitOfWorkExecutor.Execute(async (queryExecutor, ct) =>
+        return await unitOfWorkExecutor.Execute(async (IOctopusQueryExecutor queryExecutor, CancellationToken ct) =>
         {
             await Task.CompletedTask;
             var index = new BuiltInPackageIndex(queryExecutor);
@@ -510,7 +510,7 @@ public class BuiltInPackageRepository(IOctopusFileSystem fileSystem, IOctopusPat
     {
         // Skip and Take count only versions that passed the search filter. Reading stops as soon
         // as take items are collected.
-        return await unitOfWorkExecutor.Execute(async (store, innerCancellationToken) => await GetVersions(store, packageId, searchOptions, innerCancellationToken).Skip(skip).Take(take).ToArrayAsync(innerCancellationToken), cancellationToken, "GetVersions");
+        return await unitOfWorkExecutor.Execute(async (IOctopusRelationalStore store, CancellationToken innerCancellationToken) => await GetVersions(store, packageId, searchOptions, innerCancellationToken).Skip(skip).Take(take).ToArrayAsync(innerCancellationToken), cancellationToken, "GetVersions");
     }
 
     /// <summary>
@@ -557,7 +557,7 @@ public class BuiltInPackageRepository(IOctopusFileSystem fileSystem, IOctopusPat
 
     public async Task<(IndexedPackage[] Packages, int TotalCount)> GetPackagesContaining(string searchTerm, CancellationToken cancellationToken, int skip = 0, int take = 30, bool allowPreRelease = true, bool descriptionsOptional = false)
     {
-        return await unitOfWorkExecutor.Execute(async (queryExecutor, innerCancellationToken) =>
+        return await unitOfWorkExecutor.Execute(async (IOctopusQueryExecutor queryExecutor, CancellationToken innerCancellationToken) =>
         {
             await Task.CompletedTask;
 
@@ -580,7 +580,7 @@ public class BuiltInPackageRepository(IOctopusFileSystem fileSystem, IOctopusPat
             return null;
 
         // The view check runs in its own unit of work before the file is opened.
-        await unitOfWorkExecutor.Execute(async (queryExecutor, _) =>
+        await unitOfWorkExecutor.Execute(async (IOctopusQueryExecutor queryExecutor, CancellationToken _) =>
         {
             await Task.CompletedTask;
             queryExecutor.GetAccessChecker<RawPackageFile>().AssertCanView(new RawPackageFile(package));
@@ -608,7 +608,7 @@ public class BuiltInPackageRepository(IOctopusFileSystem fileSystem, IOctopusPat
 
     public async Task<IEnumerable<StoredPackage>> GetAllLocallyCachedPackages(CancellationToken cancellationToken)
     {
-        return (await unitOfWorkExecutor.Execute(async (queryExecutor, _) =>
+        return (await unitOfWorkExecutor.Execute(async (IOctopusQueryExecutor queryExecutor, CancellationToken _) =>
         {
             await Task.CompletedTask;
             var bpir = new BuiltInPackageIndex(queryExecutor);

@@ -60,7 +60,7 @@ namespace Octopus.Core.BuiltInReleaseFeed
             int take = 30)
         {
             return await unitOfWorkExecutor.Execute(
-                async (queryExecutor, ct) =>
+                async (IOctopusQueryExecutor queryExecutor, CancellationToken ct) =>
                 {
                     var query = queryExecutor.Query<Model.Projects.Project>();
                     // A blank or whitespace term applies no filter. Any other term must equal a
