@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Actions.Templates;
 using Octopus.Variables;
+using Octopus.Core.Accounts;
 
 namespace Octopus.Core.Model.Variables;
 
