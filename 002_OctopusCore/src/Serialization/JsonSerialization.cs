@@ -20,6 +20,7 @@ using Octopus.Core.Model.Smtp;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.RelationalStorage.Converters;
+using EndpointConverter = Octopus.Core.Serialization.Resources.EndpointConverter;
 using Octopus.Core.Resources;
 using Octopus.Core.Serialization.Json;
 using Octopus.Core.Serialization.Resources;
