@@ -51,10 +51,10 @@ namespace Octopus.Core.Features.Accounts
         {
             var usages = UsageFinder.FindReferences<SpaceAccount, string>(queryExecutor, spaceAccount);
 
-            var associatedProjects = queryExecutor.LoadMany<Project, ProjectId>(usages.Where(u => u.Relationship == "Project")
+            var associatedProjects = queryExecutor.LoadMany<Project>(usages.Where(u => u.Relationship == "Project")
                 .Select(u => u.Document)
                 .OfType<Project>()
-                .Select(p => p.Id.ToProjectId()).ToArray());
+                .Select(p => p.Id).ToArray());
 
             // Only projects flagged IsSpaceManagerScoped count. Every later "scoped" filter checks
             // membership in this dictionary, and it is keyed by ProjectId so lookups can use the
@@ -189,7 +189,7 @@ namespace Octopus.Core.Features.Accounts
             // Tenants are loaded once each, even when a tenant has several variables that use the
             // account.
             var commonTenantIds = anyCommonTenantVariables.Select(ctv => ctv.TenantId).Distinct().ToArray();
-            var scopedCommonTenants = queryExecutor.LoadMany<Tenant, TenantId>(commonTenantIds).ToDictionary(p => p.Id.ToTenantId(), p => p);
+            var scopedCommonTenants = queryExecutor.LoadMany<Tenant>(commonTenantIds.Select(t => t.Value)).ToDictionary(p => p.Id.ToTenantId(), p => p);
 
             var anyProjectTenantVariables = usages.Where(u => u.Relationship == "Project")
                 .Select(u => u.Document)
@@ -197,7 +197,7 @@ namespace Octopus.Core.Features.Accounts
                 .Where(x => x.OwnerType == TenantVariableSetOwnerType.Project).ToList();
             var projectTenantIds = anyProjectTenantVariables.Select(ctv => ctv.TenantId)
                     .Distinct().ToArray();
-            var scopedProjectTenants = queryExecutor.LoadMany<Tenant, TenantId>(projectTenantIds).ToDictionary(p => p.Id.ToTenantId(), p => p);
+            var scopedProjectTenants = queryExecutor.LoadMany<Tenant>(projectTenantIds.Select(t => t.Value)).ToDictionary(p => p.Id.ToTenantId(), p => p);
 
             // Only ProjectVariableSets is initialised here. The other collections that get
             // appended to must already exist on a new AccountUsageResource.

@@ -8,5 +8,6 @@ public enum VariableSetOwnerType
     Deployment,
     RunbookRun,
     ProjectTemplate,
-    Tenant
+    Tenant,
+    None
 }
