@@ -97,6 +97,10 @@ public class SemanticVersion : VersionBase
 
     public static SemanticVersion Parse(string value) => new(value);
 
+    /// <param name="normalize">When true, the parsed version keeps its normalized text instead of the text given.</param>
+    public static SemanticVersion Parse(string value, bool normalize)
+        => TryParseCore(value, normalize) ?? throw new ArgumentException($"'{value}' is not a valid version string.", nameof(value));
+
     public static bool TryParse(string? value, out SemanticVersion? version)
     {
         version = TryParseCore(value, normalize: false);

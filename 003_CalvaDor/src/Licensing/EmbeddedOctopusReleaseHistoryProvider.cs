@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using Octopus.Core.Resources.Versioning;
+using Octopus.Versioning.Semver;
 
 namespace CalvaDor.Licensing
 {

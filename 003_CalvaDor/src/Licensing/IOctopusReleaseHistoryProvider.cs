@@ -1,4 +1,4 @@
-using Octopus.Core.Resources.Versioning;
+using Octopus.Versioning.Semver;
 
 namespace CalvaDor.Licensing
 {

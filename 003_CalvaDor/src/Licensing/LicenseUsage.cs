@@ -1,5 +1,5 @@
 using System;
-using Octopus.Core.Resources.Versioning;
+using Octopus.Versioning.Semver;
 
 namespace CalvaDor.Licensing
 {

@@ -7,7 +7,7 @@ using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Environments.Endpoints;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Users;
-using Octopus.Core.Resources.Versioning;
+using Octopus.Versioning.Semver;
 using CalvaDor.Properties;
 using Octopus.Core.Licensing;
 using Octopus.Time;

@@ -1,6 +1,6 @@
 using System;
 using System.Globalization;
-using Octopus.Core.Resources.Versioning;
+using Octopus.Versioning.Semver;
 
 namespace CalvaDor.Licensing
 {

@@ -1,4 +1,4 @@
-using Octopus.Core.Resources.Versioning;
+using Octopus.Versioning.Semver;
 using System;
 
 namespace CalvaDor.Licensing

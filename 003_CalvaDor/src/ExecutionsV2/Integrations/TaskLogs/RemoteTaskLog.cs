@@ -86,7 +86,7 @@ public class RemoteTaskLog : Log, ITentacleClientTaskLog, IChildContextTaskLog, 
     public void RestorePreviouslyFlushedLogs(List<LogEventDto> taskLogs)
     {
         using var _ = logsLock.EnterScope();
-        logs.InsertRange(0, taskLogs.Select(Octopus.Core.ExecutionsV2.AntiCorruptionLayer.Mappers.MapFromLogEventDtoToLogEvent.Map));
+        logs.InsertRange(0, taskLogs.Select(global::Octopus.Core.ExecutionsV2.AntiCorruptionLayer.Mappers.MapFromLogEventDtoToLogEvent.Map));
     }
 
     // As per DefaultTentacleStartService, ITaskLog.UpdateProgress doesn't allow publishing info logs, so we need to explicitly cast to the Log implementation here.

@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Octopus.Core.Resources.Versioning;
+using Octopus.Versioning.Semver;
 
 namespace CalvaDor.Orchestration.CommunityLibrarySynchronisation.Json
 {
