@@ -5,7 +5,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
-using Microsoft.EntityFrameworkCore;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Projects.Releases.Deployments;
 using Octopus.Core.Features.ServerTasks;
@@ -99,11 +98,11 @@ namespace Octopus.Core.Features.Deployments
             var releaseIds = releaseVersionsById.Keys.ToArray();
 
             // Deferred query; it is not run until AsEnumerable is enumerated below.
-            var deploymentTasks = queryExecutor.DbContext.Tasks
+            var deploymentTasks = queryExecutor.DbContext.Set<ServerTask>()
                 .AsNoTracking()
-                .Join(queryExecutor.DbContext.Download<Model.Projects.Deployment>(),
+                .Join(queryExecutor.DbContext.Set<Model.Projects.Deployment>(),
                 st => st.Id,
-                deployment => deployment.Task.Id,
+                deployment => deployment.TaskId,
                 (st, deployment) => new DeploymentAndServerTask
                 {
                     Deployment = deployment,
@@ -112,9 +111,8 @@ namespace Octopus.Core.Features.Deployments
                 .Where(dt => releaseIds.Contains(dt.Deployment.ReleaseId));
 
             // Look for any pending interruptions against the deployment task
-            var pendingInterruptionTypeByTaskId = (await queryExecutor.DbContext.Tasks.AsNoTracking()
-                    .Where(st => releaseIds.Contains(st.ReleaseId))
-                    .Join(queryExecutor.DbContext.ServerTaskPendingInterruptions,
+            var pendingInterruptionTypeByTaskId = (await deploymentTasks.Select(dt => dt.ServerTask)
+                    .Join(queryExecutor.DbContext.Set<Interruption>().Where(i => i.Status == InterruptionStatus.Pending),
                         st => st.Id,
                         pending => pending.TaskId,
                         (st, pending) => new { pending.TaskId, pending.Type })
@@ -128,48 +126,26 @@ namespace Octopus.Core.Features.Deployments
                 {
                     ServerTask = x.ServerTask,
                     Deployment = x.Deployment,
-                    DashboardItem = new Core.Model.Dashboards.DashboardItem(
-                        x.Deployment.Id,
-                        x.ServerTask.Id,
-                        x.ServerTask.State,
-                        x.ServerTask.CompletedTime,
-                        x.ServerTask.StartTime,
-                        x.ServerTask.QueueTime,
-                        x.ServerTask.QueueTimeExpiry,
-                        x.Deployment.Resources.Select(rr => rr.EnvironmentId).ToArray(),
-                        x.Deployment.ProjectId,
-                        x.Deployment.EnvironmentId,
-                        x.Deployment.TenantId,
-                        x.Deployment.ReleaseId,
-                        x.Deployment.ChannelId,
-                        x.ServerTask.CanRerun,
-                        x.ServerTask.HasBeenPickedUpByProcessor,
-                        x.ServerTask.IsCompleted,
-                        x.ServerTask.FinishedSuccessfully,
-                        x.ServerTask.WasCancelRequested,
-                        x.ServerTask.ErrorMessage,
-                        x.Deployment.ReleaseVersion,
-                        x.Deployment.DeployedToMachineIds,
-                        x.Deployment.State,
-                        x.Deployment.DeploymentMode,
-                        x.ServerTask.Duration,
-                        predecessor: null,
-                        successor: null,
-                        deploymentStatus: null,
-                        completedTimeString: null,
-                        queueTimeString: null,
-                        startTimeString: null,
-                        durationAsString: null,
-                        x.ServerTask.AggregatedNodeExecutionStatusFlags,
-                        pendingInterruptionTypeByTaskId.TryGetValue(x.ServerTask.Id, out var pendingInterruptionTypes) ? pendingInterruptionTypes : new(),
-                        x.Deployment.RunbookProcessId,
-                        x.Deployment.RunbookSnapshotId,
-                        x.Deployment.RunbookId,
-                        x.Deployment.RunbookProcessUsage,
-                        x.ServerTask.Arguments,
-                        x.ServerTask.ChildCount,
-                        x.ServerTask.IsCancellationInProgress
-                    ),
+                    DashboardItem = new Core.Model.Dashboards.DashboardItem
+                        {
+                            Id = x.Deployment.Id,
+                            TaskId = x.ServerTask.Id,
+                            State = x.ServerTask.State,
+                            CompletedTime = x.ServerTask.CompletedTime,
+                            StartTime = x.ServerTask.StartTime,
+                            QueueTime = x.ServerTask.QueueTime,
+                            Created = x.Deployment.Created,
+                            ProjectId = x.Deployment.ProjectId,
+                            EnvironmentId = x.Deployment.EnvironmentId,
+                            TenantId = x.Deployment.TenantId,
+                            ReleaseId = x.Deployment.ReleaseId,
+                            ChannelId = x.Deployment.ChannelId,
+                            SpaceId = x.Deployment.SpaceId,
+                            HasWarningsOrErrors = x.ServerTask.HasWarningsOrErrors,
+                            ErrorMessage = x.ServerTask.ErrorMessage,
+                            Version = releaseVersionsById[x.Deployment.ReleaseId],
+                            PendingInterruptionTypes = pendingInterruptionTypeByTaskId.TryGetValue(x.ServerTask.Id, out var pendingInterruptionTypes) ? pendingInterruptionTypes : new()
+                        },
                 })
                 .ToList();
 
@@ -179,8 +155,8 @@ namespace Octopus.Core.Features.Deployments
             
             foreach (var dashboardItem in dashboardItems)
             {
-                dashboardItem.DashboardItem.ReleaseStatus =
-                    currentAndPreviousDeploymentsById.TryGetValue(dashboardItem.DashboardItem.DeploymentId, out var releaseStatus)
+                dashboardItem.DashboardItem.CurrentOrPrevious =
+                    currentAndPreviousDeploymentsById.TryGetValue(dashboardItem.DashboardItem.Id, out var releaseStatus)
                         ? releaseStatus
                         : null;
             }

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Extensions;
+using Octopus.Core.Model.Environments;
 using Octopus.Core.Persistence.Database;
 using CalvaDor.MessageContracts.Features.TagSets;
 
@@ -16,7 +17,7 @@ namespace Octopus.Core.Features.Environments
     {
         public static async Task<HashSet<string>> GetEnvironmentIdsMatchingTags(this IOctopusDbContextProvider dbContextProvider, TagCanonicalId[] tags, CancellationToken cancellationToken = default)
         {
-            var context = await dbContextProvider.GetCurrentAsync();
+            var context = await dbContextProvider.GetAsync(cancellationToken);
             // Grouping by tag set gives OR within a set and AND across sets. With no tags, the
             // query matches nothing and the result is empty.
             var tagsByTagSet = tags.GroupBy(t => t.TagSetId).ToArray();
@@ -24,9 +25,9 @@ namespace Octopus.Core.Features.Environments
 
             // The database only narrows rows to the requested tags; the per-set check runs in
             // memory after loading, because it needs each environment's full tag list.
-            return (await context.Join<TagToEnvironmentMapping>()
+            return (await context.Set<DeploymentEnvironmentBase>().SelectMany(environment => environment.Tags)
                     .Where(mapping => allTagIds.Contains(mapping.TagId))
-                    .GroupBy(mapping => mapping.EnvironmentProjectGroupId)
+                    .GroupBy(mapping => mapping.EnvironmentId)
                     .Select(group => new
                     {
                         EnvironmentId = group.Key,

@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.Extensions;
+using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence.Database;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.TagSets;
@@ -20,11 +22,11 @@ public static class ProjectFilterExtensionMethods
         var allTagIds = tags.Select(t => t.Value).ToArray();
         var tagsByTagSet = tags.GroupBy(t => t.TagSetId).ToArray();
 
-        var dbContext = await dbContextProvider.GetDbContextAsync(cancellationToken);
+        var dbContext = await dbContextProvider.GetAsync(cancellationToken);
 
         // Only rows for requested tags are loaded, grouped per project, so projects with none of
         // them never appear.
-        var projectTags = await dbContext.Set<ProjectsTags>()
+        var projectTags = await dbContext.Set<Project>().SelectMany(p => p.Tags)
             .AsNoTracking()
             .Where(x => allTagIds.Contains(x.TagId))
             .GroupBy(p => p.ProjectId)
