@@ -25,7 +25,7 @@ public class DeleteDeploymentCommandHandler : IHandleCommand<DeleteDeploymentCom
         var deployment = await deploymentDocumentStore.GetAsync(command.Id, cancellationToken);
         // With cascadeDelta set to true, the store also processes the related changes that this
         // removal causes.
-        await deploymentDocumentStore.Remove(deployment, cancellationToken, cascadeDelta: true);
+        await deploymentDocumentStore.Remove(deployment, cancellationToken);
 
         return new DeleteDeploymentResponse();
     }
