@@ -23,8 +23,8 @@ public class DeleteDeploymentCommandHandler : IHandleCommand<DeleteDeploymentCom
     {
         // The document is fetched first because Remove takes the entity rather than the id.
         var deployment = await deploymentDocumentStore.GetAsync(command.Id, cancellationToken);
-        // With cascadeDelta set to true, the store also processes the related changes that this
-        // removal causes.
+        // The database store's DeleteRelatedDocumentsDocumentStoreDecorator also processes the
+        // related changes that this removal causes (Remove takes no cascade switch).
         await deploymentDocumentStore.Remove(deployment, cancellationToken);
 
         return new DeleteDeploymentResponse();
