@@ -74,7 +74,7 @@ namespace Octopus.Core.Features.Projects
             model.ChangeReleaseCreationStrategy(new ReleaseCreationStrategy
             {
                 ReleaseCreationPackage = DeploymentActionPackageNameMapper.MapToIds(deploymentProcess, releaseCreationPackage),
-                ChannelId = rcs.ChannelId
+                ChannelId = rcs.ChannelId?.Value
             });
         }
 
@@ -130,16 +130,16 @@ namespace Octopus.Core.Features.Projects
             }
 
             // More than one channel, the ARC strategy will require a channel to be specified.
-            if (string.IsNullOrWhiteSpace(rcs.ChannelId) && channelDocumentStore.Query().Count(c => c.ProjectId == command.ProjectId) > 1)
+            if (string.IsNullOrWhiteSpace(rcs.ChannelId?.Value) && channelDocumentStore.Query().Count(c => c.ProjectId == command.ProjectId) > 1)
             {
                 throw new DomainException(ChannelIdRequiredForARC);
             }
 
-            if (!string.IsNullOrWhiteSpace(rcs.ChannelId))
+            if (!string.IsNullOrWhiteSpace(rcs.ChannelId?.Value))
             {
                 // The channel is expected to exist; the lookup uses no cancellation token, so it
                 // runs to completion even when the request is cancelled.
-                var channel = await channelDocumentStore.GetAsync(rcs.ChannelId, CancellationToken.None);
+                var channel = await channelDocumentStore.GetAsync(rcs.ChannelId!.Value, CancellationToken.None);
                 if (channel.ProjectId != command.ProjectId)
                 {
                     throw new DomainException(ARCChannelProject);

@@ -19,6 +19,7 @@ using Octopus.Core.Util;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Icons;
 using CalvaDor.MessageContracts.Features.Projects;
+using CalvaDor.MessageContracts.Features.Projects.Channels;
 using CalvaDor.MessageContracts.Features.TagSets;
 using CalvaDor.MessageContracts.Git;
 
@@ -67,7 +68,7 @@ namespace Octopus.Core.Features.Projects.Mapping
                 TenantedDeploymentMode = source.TenantedDeploymentMode,
                 Icon = source.Icon == null ? null : new IconResource(source.Icon.Id, source.Icon.Color),
                 AllowIgnoreChannelRules = source.AllowIgnoreChannelRules,
-                ExecuteDeploymentsOnResilientPipeline = source.ExecuteDeploymentsOnResilientPipeline,
+                ExecuteDeploymentsOnResilientPipeline = source.ExecuteDeploymentsOnResilientPipeline ?? false,
                 ProvisioningRunbookId = source.ProvisioningRunbookId,
                 DeprovisioningRunbookId = source.DeprovisioningRunbookId,
                 CombineHealthAndSyncStatusInDashboardLiveStatus = source.CombineHealthAndSyncStatusInDashboardLiveStatus,
@@ -100,7 +101,7 @@ namespace Octopus.Core.Features.Projects.Mapping
             {
                 LegacyReleaseCreationPackageStepId = legacyReleaseCreationPackageStepId,
                 ReleaseCreationPackage = releaseCreationPackage,
-                ChannelId = source.ReleaseCreationStrategy?.ChannelId
+                ChannelId = source.ReleaseCreationStrategy?.ChannelId.ToChannelId()
             };
 
             subject.Templates = source.Templates.Select(t => t.ToActionTemplateParameterResource()).ToList();
