@@ -5,6 +5,8 @@ using Octopus.Core.Model.Projects;
 using Octopus.Data.Model;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects;
+using CalvaDor.MessageContracts.Features.GitCredentials;
+using Octopus.Core.Features.GitHub.MessageContracts;
 
 namespace Octopus.Core.Features.Projects.Mapping;
 
@@ -61,7 +63,7 @@ public static class GitPersistenceSettingsExtensionMethods
         return source switch
         {
             GitHubGitCredentialUsageResource resource => new GitHubAppConnectionGitRepositoryAccessCredential(resource.Id.ToGitHubAppConnectionId()),
-            ReferenceGitCredentialUsageResource reference => new ReferenceGitRepositoryAccessCredential(reference.Id),
+            ReferenceGitCredentialUsageResource reference => new ReferenceGitRepositoryAccessCredential(reference.Id.ToGitCredentialId()),
             UsernamePasswordGitCredentialUsageResource resource when existingCredentials is UsernamePasswordGitRepositoryAccessCredential existing => GetUsernamePasswordCredentials(resource, existing),
             UsernamePasswordGitCredentialUsageResource resource when !string.IsNullOrEmpty(resource.Password.NewValue) => GetUsernamePasswordCredentials(resource),
             AnonymousGitCredentialUsageResource => new AnonymousGitRepositoryAccessCredential(),
@@ -83,11 +85,11 @@ public static class GitPersistenceSettingsExtensionMethods
             },
             ReferenceGitRepositoryAccessCredential referenceCredentials => new ReferenceGitCredentialUsageResource
             {
-                Id = referenceCredentials.GitCredentialId
+                Id = referenceCredentials.GitCredentialId.Value
             },
             Model.GitCredentials.PlatformHub.PlatformHubReferenceGitRepositoryAccessCredential platformHubCredentials => new ReferencePlatformHubGitCredentialUsageResource
             {
-                Id = platformHubCredentials.GitCredentialId
+                Id = platformHubCredentials.GitCredentialId.Value
             },
             UsernamePasswordGitRepositoryAccessCredential credentials => new UsernamePasswordGitCredentialUsageResource
             {
@@ -107,11 +109,11 @@ public static class GitPersistenceSettingsExtensionMethods
         if (!string.IsNullOrEmpty(resource.Password.NewValue))
             return GetUsernamePasswordCredentials(resource);
         
-        return new(Username: resource.Username, Password: existingCredentials.Password);
+        return new(username: resource.Username, password: existingCredentials.Password);
     }
 
     static UsernamePasswordGitRepositoryAccessCredential GetUsernamePasswordCredentials(UsernamePasswordGitCredentialUsageResource resource)
     {
-        return new(Username: resource.Username, Password: resource.Password.NewValue.ToSensitiveString());
+        return new(username: resource.Username, password: resource.Password.NewValue.ToSensitiveString());
     }
 }
