@@ -284,7 +284,7 @@ namespace Octopus.Core.Features.Projects
 
             var releaseCreationStrategy = new Model.Projects.ReleaseCreationStrategy
             {
-                ChannelId = source.ReleaseCreationStrategy?.ChannelId
+                ChannelId = source.ReleaseCreationStrategy?.ChannelId?.Value
             };
 
             // A release creation package is set only when a deployment action is given. Without

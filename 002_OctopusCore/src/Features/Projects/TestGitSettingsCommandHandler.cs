@@ -12,6 +12,7 @@ using Octopus.Data.Model;
 using Octopus.Git;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects;
+using CalvaDor.MessageContracts.Features.GitCredentials;
 using CalvaDor.MessageContracts.Git;
 using Octopus.Core.Features.GitHub.MessageContracts;
 using Octopus.Shared.Util;
@@ -99,7 +100,7 @@ namespace Octopus.Core.Features.Projects
         /// </summary>
         GitRepositoryAccessCredential GetCredentials(GitCredentialUsageResource source, GitRepositoryAccessCredential? existingCredentials = null) => source switch
         {
-            ReferenceGitCredentialUsageResource reference => new ReferenceGitRepositoryAccessCredential(reference.Id),
+            ReferenceGitCredentialUsageResource reference => new ReferenceGitRepositoryAccessCredential(reference.Id.ToGitCredentialId()),
 
             GitHubGitCredentialUsageResource gitHub => new GitHubAppConnectionGitRepositoryAccessCredential(gitHub.Id.ToGitHubAppConnectionId()),
 
@@ -248,7 +249,7 @@ namespace Octopus.Core.Features.Projects
             // Keeping the same shared credential is allowed without view access, but pointing at a
             // different one is not.
             if (existingSettings.Credentials is ReferenceGitRepositoryAccessCredential refCredential
-                && referenceCredentialUsage.Id.Value != refCredential.GitCredentialId.Value)
+                && referenceCredentialUsage.Id != refCredential.GitCredentialId.Value)
             {
                 // Trying to set a new reference to a shared git credential
                 errors.Add("Access to view Git credentials is required to connect the project to a Git credential.");

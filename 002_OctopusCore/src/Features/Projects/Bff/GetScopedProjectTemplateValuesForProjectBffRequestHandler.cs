@@ -11,6 +11,9 @@ using Octopus.Core.Model.Tenants;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
+using CalvaDor.MessageContracts.Features.Projects;
+using CalvaDor.MessageContracts.Features.Tenants;
+using Octopus.Core.Features.ActionTemplates.MessageContracts;
 
 namespace Octopus.Core.Features.Projects.Bff
 {

@@ -58,7 +58,7 @@ public static class GitPersistenceSettingsExtensionMethods
     /// first so an empty password keeps the stored one; with no stored credential a non-empty new
     /// password is required, otherwise it falls through to the exception.
     /// </summary>
-    public static GitRepositoryAccessCredential ToRepositoryAccessCredential(GitCredentialUsageResource source, GitRepositoryAccessCredential? existingCredentials = null)
+    public static GitRepositoryAccessCredential ToRepositoryAccessCredential(this GitCredentialUsageResource source, GitRepositoryAccessCredential? existingCredentials = null)
     {
         return source switch
         {
