@@ -233,7 +233,7 @@ namespace Octopus.Core.Features.Projects
             if (projectIsVersionControlled)
             {
                 // Project is "version controlled" so won't have an associated DeploymentSettings document, which is dedicated to database-backed projects.
-                if (command.ReleaseNotesTemplate != null || command.DeploymentChangesTemplate != null || command.DefaultGuidedFailureMode != GuidedFailureMode.Default)
+                if (command.ReleaseNotesTemplate != null || command.DeploymentChangesTemplate != null || command.DefaultGuidedFailureMode != GuidedFailureMode.EnvironmentDefault)
                 {
                     // These three fields must be left at their defaults for version-controlled
                     // projects. This check runs after the project document has already been
