@@ -14,6 +14,17 @@ public class LinkCollection : Dictionary<string, Href>
     }
 
     /// <summary>
+    /// The same links for a resource built on the data library's resource base (its own link types).
+    /// </summary>
+    public static implicit operator Octopus.Data.Model.LinkCollection(LinkCollection links)
+    {
+        var converted = new Octopus.Data.Model.LinkCollection();
+        foreach (var (name, href) in links)
+            converted.Add(name, new Octopus.Data.Model.Href(href));
+        return converted;
+    }
+
+    /// <summary>
     /// A collection holding only the resource's own link.
     /// </summary>
     public static LinkCollection Self(Href href)
