@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Octopus.Core.Model.Logging;
 using Octopus.Core.Resources;
 using Octopus.Data.Resources;
+using CalvaDor.MessageContracts.Features.ServerTasks;
 
 namespace CalvaDor.Web.Api.Actions
 {

@@ -7,6 +7,7 @@ using Octopus.Core.Features.Skunkworks;
 using Octopus.FeatureToggles;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
+using Octopus.Core.Features.Skunkworks.MessageContracts;
 
 namespace CalvaDor.Web.Controllers.Configuration
 {

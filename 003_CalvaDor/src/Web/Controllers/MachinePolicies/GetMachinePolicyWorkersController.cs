@@ -5,6 +5,7 @@ using Octopus.Core.Features.MachinePolicies.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
 using CalvaDor.MessageContracts;
+using Octopus.Core.Resources;
 
 namespace CalvaDor.Web.Controllers.MachinePolicies
 {

@@ -6,6 +6,7 @@ using Octopus.Core.Features.Permissions.MessageContracts;
 using Octopus.Core.Resources;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
+using Octopus.Core.Security.Roles;
 
 namespace CalvaDor.Web.Controllers.Permissions;
 

@@ -6,6 +6,7 @@ using Octopus.Core.Resources;
 using CalvaDor.Extensibility.Extensions;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
+using Octopus.Core.Resources.Projects;
 
 namespace CalvaDor.Web.Controllers.ProjectGroups
 {

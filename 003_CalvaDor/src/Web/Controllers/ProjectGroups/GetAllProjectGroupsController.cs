@@ -8,6 +8,7 @@ using Octopus.Core.Resources;
 using CalvaDor.Caching.DataVersion;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Web.Controllers;
+using Octopus.Core.Resources.Projects;
 
 namespace CalvaDor.Web.Controllers.ProjectGroups;
 

@@ -8,6 +8,7 @@ using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
 using CalvaDor.Web.Controllers;
 using CalvaDor.Web.Infrastructure.Binders;
+using Octopus.Core.Resources.Projects;
 
 namespace CalvaDor.Web.Controllers.ProjectGroups;
 

@@ -6,6 +6,7 @@ using Octopus.Core.Features.ProjectGroups.MessageContracts;
 using Octopus.Core.Resources;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Web.Controllers;
+using Octopus.Core.Resources.Projects;
 
 namespace CalvaDor.Web.Controllers.ProjectGroups;
 

@@ -4,6 +4,7 @@ using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using Microsoft.AspNetCore.Mvc;
+using Octopus.Core.Features.ServerTasks.MessageContracts;
 
 namespace CalvaDor.Web.Controllers.Tasks;
 

@@ -3,7 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.MessageContracts.Features.Variables;
+using Octopus.Core.Features.Variables.MessageContracts;
 using CalvaDor.Web.Infrastructure.Binders;
 using CalvaDor.Extensibility.Web.Extensions;
 

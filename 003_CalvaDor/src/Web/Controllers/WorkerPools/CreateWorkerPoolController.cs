@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Mvc;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
 using CalvaDor.MessageContracts.Features.WorkerPools;
+using Octopus.Core.Resources;
 
 namespace CalvaDor.Web.Controllers.WorkerPools
 {

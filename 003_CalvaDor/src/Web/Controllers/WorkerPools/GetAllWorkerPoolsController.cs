@@ -8,6 +8,7 @@ using CalvaDor.Caching.DataVersion;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.WorkerPools;
 using CalvaDor.Web.Infrastructure.Binders;
+using Octopus.Core.Resources;
 
 namespace CalvaDor.Web.Controllers.WorkerPools
 {

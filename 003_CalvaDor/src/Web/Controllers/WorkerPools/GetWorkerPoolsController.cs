@@ -6,6 +6,7 @@ using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.WorkerPools;
 using CalvaDor.Web.Infrastructure.Binders;
+using Octopus.Core.Resources;
 
 namespace CalvaDor.Web.Controllers.WorkerPools
 {

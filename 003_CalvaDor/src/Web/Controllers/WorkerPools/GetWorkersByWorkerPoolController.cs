@@ -5,6 +5,7 @@ using Octopus.Core.Features.WorkerPools.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
 using CalvaDor.Web.Infrastructure.Binders;
+using Octopus.Core.Resources;
 
 namespace CalvaDor.Web.Controllers.WorkerPools
 {

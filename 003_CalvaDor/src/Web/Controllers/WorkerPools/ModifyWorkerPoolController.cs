@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.WorkerPools.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.WorkerPools;
+using Octopus.Core.Resources;
 
 namespace CalvaDor.Web.Controllers.WorkerPools
 {

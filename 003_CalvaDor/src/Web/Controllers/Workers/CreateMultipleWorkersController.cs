@@ -4,6 +4,7 @@ using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.Workers.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
+using Octopus.Core.Resources;
 
 namespace CalvaDor.Web.Controllers.Workers
 {

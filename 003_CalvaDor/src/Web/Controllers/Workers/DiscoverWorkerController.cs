@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.Workers.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
+using Octopus.Core.Resources;
 
 namespace CalvaDor.Web.Controllers.Workers
 {

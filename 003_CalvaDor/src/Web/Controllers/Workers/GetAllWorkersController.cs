@@ -6,6 +6,7 @@ using Octopus.Core.Model.Machines.Workers;
 using CalvaDor.Caching.DataVersion;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Web.Infrastructure.Binders;
+using Octopus.Core.Resources;
 
 namespace CalvaDor.Web.Controllers.Workers
 {

@@ -5,6 +5,7 @@ using Octopus.Core.Features.Workers.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
 using CalvaDor.Web.Infrastructure.Binders;
+using Octopus.Core.Resources;
 
 namespace CalvaDor.Web.Controllers.Workers
 {

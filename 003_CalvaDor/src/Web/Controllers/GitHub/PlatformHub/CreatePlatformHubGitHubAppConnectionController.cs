@@ -3,6 +3,7 @@ using Octopus.Core.Features.GitHub.PlatformHub.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Controllers;
 using CalvaDor.Extensibility.Web.Extensions;
+using Octopus.Core.Features.GitHub.MessageContracts;
 
 namespace CalvaDor.Web.Controllers.GitHub.PlatformHub
 {
