@@ -49,15 +49,15 @@ namespace CalvaDor.Web.Controllers.ActionTemplates
             // added later with no mapping here will throw.
             return result.Outcome switch
             {
-                ActionTemplateActionsUpdateOutcome.AllUpdatedSuccessfully =>
+                ActionTemplateActionsUpdateOutcome.Success =>
                     Ok(result.Results),
-                ActionTemplateActionsUpdateOutcome.AllUpdateAttemptFailed or ActionTemplateActionsUpdateOutcome.PartialUpdateSuccess =>
+                ActionTemplateActionsUpdateOutcome.UpdateFailed or ActionTemplateActionsUpdateOutcome.ManualMergeRequired =>
                     BadRequest(
                         new Error(GenericErrorMessage)
                         {
                             Details = result.Results, Errors = new[] { GenericErrorMessage }
                         }),
-                ActionTemplateActionsUpdateOutcome.Invalid =>
+                ActionTemplateActionsUpdateOutcome.ValidationFailed =>
                     BadRequest(ErrorInfo.ParseRawError(raw: null, result.ValidationFailures, ErrorKind.UserCorrectable, ErrorSafety.SafeForCallerEyesOnly).ToWebApiError()),
                 _ => throw new Exception($"Invalid outcome: {result.Outcome}")
             };

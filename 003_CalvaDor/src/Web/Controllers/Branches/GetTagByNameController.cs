@@ -29,7 +29,7 @@ namespace CalvaDor.Web.Controllers.Branches
         {
             // The tag name is URL-decoded so that escaped characters such as "%2F" match the real
             // tag name, then converted to a tag reference.
-            request.TagName = urlEncoder.UrlDecode(request.TagName.Value).ToGitTag();
+            request.TagName = new GitTag(urlEncoder.UrlDecode(request.TagName.Value));
 
             // The handler receives only the decoded name, never the raw route text.
             var response = await mediator.Request(request, cancellationToken);

@@ -27,7 +27,7 @@ namespace CalvaDor.Web.Controllers.LibraryVariableSets
             var response = await mediator.Do<CreateLibraryVariableSetsCommand, CreateLibraryVariableSetsResponse>(command, cancellationToken);
             // The Location header comes from the new resource's Self link, so the handler must
             // populate Links["Self"] or this indexer throws.
-            return new CreatedResult<LibraryVariableSetResource>(response.Resource.Links["Self"].AsString(), response.Resource);
+            return new CreatedResult<LibraryVariableSetResource>(response.Resource.Links["Self"].ToString(), response.Resource);
         }
     }
 }

@@ -30,7 +30,7 @@ namespace CalvaDor.Web.Controllers.Proxies
             var result = await mediator.Do(command, cancellationToken);
             // The location is the proxy's own Self link, so that link must be set by the handler
             // before this returns.
-            return this.Created<Core.Resources.ProxyResource>(result.Proxy.Link("Self"), result.Proxy);
+            return this.Created<Core.Resources.ProxyResource>(result.Proxy.Links["Self"].ToString(), result.Proxy);
         }
     }
 }

@@ -20,7 +20,7 @@ namespace CalvaDor.Web.Controllers.ScopedUserRoles
             var response = await mediator.Do<CreateScopedUserRoleCommand, CreateScopedUserRoleResponse>(command, cancellationToken);
             // The Location header is built from the created resource's Self link, so that link
             // must be present on the result.
-            return Created(Url.Content(response.ScopedUserRole.Link("Self")), response.ScopedUserRole);
+            return Created(Url.Content(response.ScopedUserRole.Links["Self"].ToString()), response.ScopedUserRole);
         }
     }
 }

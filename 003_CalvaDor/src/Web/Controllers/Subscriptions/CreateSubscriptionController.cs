@@ -26,7 +26,7 @@ namespace CalvaDor.Web.Controllers.Subscriptions
             var response = await mediator.Do<CreateSubscriptionCommand, CreateSubscriptionResponse>(command, cancellationToken);
             // The Location header is the subscription's "Self" link, so the returned resource must
             // carry that link.
-            return Created(response.Subscription.Link("Self"), response.Subscription);
+            return Created(response.Subscription.Links["Self"].ToString(), response.Subscription);
         }
     }
 }

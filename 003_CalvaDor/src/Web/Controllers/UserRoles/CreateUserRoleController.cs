@@ -26,6 +26,6 @@ public class CreateUserRoleController : SystemScopedApiController
         var response = await mediator.Do(command, cancellationToken);
         // Uses the lower-case "self" link key through Link, unlike the indexer lookups used by the
         // user controllers.
-        return Created(response.UserRole.Link("self"), response.UserRole);
+        return Created(response.UserRole.Links["self"].ToString(), response.UserRole);
     }
 }

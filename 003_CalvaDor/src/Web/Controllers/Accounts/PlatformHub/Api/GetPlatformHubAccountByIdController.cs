@@ -19,9 +19,9 @@ public class GetPlatformHubAccountByIdController : SystemScopedApiController
     }
 
     [HttpGet("platformhub/accounts/{id}")]
-    public async Task<GetPlatformHubAccountByIdResponse> GetPlatformHubAccountById(GetPlatformHubAccountByIdRequest request, CancellationToken cancellationToken)
+    public async Task<PlatformHubAccountResource> GetPlatformHubAccountById(GetPlatformHubAccountByIdRequest request, CancellationToken cancellationToken)
     {
         // The handler's response goes back to the caller unchanged.
-        return await mediator.Request<GetPlatformHubAccountByIdRequest, GetPlatformHubAccountByIdResponse>(request, cancellationToken);
+        return await mediator.Request<GetPlatformHubAccountByIdRequest, PlatformHubAccountResource>(request, cancellationToken);
     }
 }

@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.Accounts.PlatformHub.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
+using CalvaDor.MessageContracts;
 
 namespace CalvaDor.Web.Controllers.Accounts.PlatformHub.Api;
 
@@ -19,9 +20,9 @@ public class GetPlatformHubAccountsController : SystemScopedApiController
     }
 
     [HttpGet("platformhub/accounts")]
-    public async Task<GetPlatformHubAccountsResponse> GetPlatformHubAccounts(GetPlatformHubAccountsRequest request, CancellationToken cancellationToken)
+    public async Task<PaginatedCollection<PlatformHubAccountResource>> GetPlatformHubAccounts(GetPlatformHubAccountsRequest request, CancellationToken cancellationToken)
     {
         // The handler's response goes back to the caller unchanged.
-        return await mediator.Request<GetPlatformHubAccountsRequest, GetPlatformHubAccountsResponse>(request, cancellationToken);
+        return await mediator.Request<GetPlatformHubAccountsRequest, PaginatedCollection<PlatformHubAccountResource>>(request, cancellationToken);
     }
 }
