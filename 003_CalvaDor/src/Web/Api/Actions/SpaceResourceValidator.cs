@@ -5,7 +5,6 @@ using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
 using CalvaDor.Web.Infrastructure.Api;
 using Octopus.Shared.Util;
-using CalvaDor.MessageContracts.Features.Spaces;
 
 namespace CalvaDor.Web.Api.Actions
 {

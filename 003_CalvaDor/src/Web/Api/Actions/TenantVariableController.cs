@@ -17,7 +17,6 @@ using Octopus.Data.Model;
 using CalvaDor.Web.Infrastructure.Security;
 using CalvaDor.Web.Mapping;
 using CalvaDor.Web.Routes.Api;
-using CalvaDor.MessageContracts;
 
 namespace CalvaDor.Web.Api.Actions
 {

@@ -12,7 +12,6 @@ using Octopus.Shared.Diagnostics;
 using Renci.SshNet;
 using Renci.SshNet.Common;
 using Renci.SshNet.Messages.Transport;
-using CalvaDor.MessageContracts.Features.Machines;
 
 namespace CalvaDor.Web.Api.Actions.MachineDiscovery
 {

@@ -1,7 +1,6 @@
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Resources;
 using CalvaDor.Web.Infrastructure.Security.DocumentRestrictions;
-using CalvaDor.MessageContracts.Features.ServerTasks;
 
 namespace CalvaDor.Web.Api.ModelRestrictionMap.ServerTaskRestrictions
 {
