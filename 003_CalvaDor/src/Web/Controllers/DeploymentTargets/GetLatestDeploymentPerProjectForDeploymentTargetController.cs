@@ -1,4 +1,3 @@
-using Octopus.Core.Features.Deployments.Latest.MessageContracts;
 using Octopus.Core.Features.Machines.DeploymentTargets.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;

@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.Configuration.OpenTelemetry.MessageContracts;
 using Octopus.Core.Features.Telemetry.TraceFileExport;
-using Octopus.Core.Resources.OpenTelemetry;
 using Octopus.FeatureToggles;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
