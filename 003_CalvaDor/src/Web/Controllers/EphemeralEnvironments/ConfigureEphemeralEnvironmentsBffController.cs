@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.EphemeralEnvironments.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
-using Octopus.Core.Authorization;
 using CalvaDor.Web.Api.Features;
 
 namespace CalvaDor.Web.Controllers.EphemeralEnvironments

@@ -4,7 +4,6 @@ using CalvaDor.Caching.DataVersion;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.Web.Infrastructure.Binders;
-using CalvaDor.Web.Infrastructure.Swagger;
 using Octopus.Core.Model.Projects;
 
 

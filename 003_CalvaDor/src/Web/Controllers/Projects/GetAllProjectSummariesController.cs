@@ -5,7 +5,6 @@ using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.Web.Infrastructure.Binders;
-using CalvaDor.Web.Infrastructure.Versioning;
 
 namespace CalvaDor.Web.Controllers.Projects
 {

@@ -3,7 +3,6 @@ using Octopus.Core.Features.Projects.MessageContracts;
 using Octopus.Core.Features.Spaces;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects;
-using CalvaDor.Web.Infrastructure.Versioning;
 
 namespace CalvaDor.Web.Controllers.Projects;
 

@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.Projects.MessageContracts;
 using Octopus.Core.Features.Spaces;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Web.Infrastructure.Versioning;
 
 namespace CalvaDor.Web.Controllers.Projects;
 
