@@ -82,7 +82,7 @@ namespace CalvaDor.Orchestration.ServerTasks
                     taskId,
                     ServerTaskNames.DeleteSpaces,
                     "Clean up deleted spaces",
-                    clock.GetUtcTime())
+                    clock.GetUtcTime(), TaskWeights.Normal)
             {
                 ConcurrencyTag = ServerTaskNames.DeleteSpaces,
             };
@@ -103,8 +103,8 @@ namespace CalvaDor.Orchestration.ServerTasks
                     await AllocateServerTaskId(cancellationToken),
                     ServerTaskNames.Upgrade,
                     "Automatically Upgrade Tentacles",
-                    clock.GetUtcTime())
-                .ChangeArguments(arguments, serializer);
+                    clock.GetUtcTime(), TaskWeights.Normal)
+                .WithArguments(arguments, serializer);
         }
 
         public async ValueTask<Core.Model.ServerTasks.ServerTask> ApplyRetentionPolicies(SpaceId spaceId, CancellationToken cancellationToken)
@@ -116,7 +116,7 @@ namespace CalvaDor.Orchestration.ServerTasks
                     await AllocateServerTaskId(cancellationToken),
                     ServerTaskNames.Retention,
                     "Apply retention policies",
-                    clock.GetUtcTime())
+                    clock.GetUtcTime(), TaskWeights.Normal)
             {
                 ConcurrencyTag = ServerTaskNames.Retention
             };
@@ -131,7 +131,7 @@ namespace CalvaDor.Orchestration.ServerTasks
                     await AllocateServerTaskId(cancellationToken),
                     ServerTaskNames.AutomaticDeprovisioningRules,
                     "Apply automatic deprovisioning rules",
-                    clock.GetUtcTime())
+                    clock.GetUtcTime(), TaskWeights.Normal)
             {
                 ConcurrencyTag = ServerTaskNames.AutomaticDeprovisioningRules
             };
@@ -145,7 +145,7 @@ namespace CalvaDor.Orchestration.ServerTasks
                     await AllocateServerTaskId(cancellationToken),
                     ServerTaskNames.FailOrphanedTasks,
                     "Clean orphaned tasks",
-                    clock.GetUtcTime());
+                    clock.GetUtcTime(), TaskWeights.Normal);
         }
 
         public async ValueTask<Core.Model.ServerTasks.ServerTask> RenewLetsEncryptCertificate(LetsEncryptConfiguration configuration, CancellationToken cancellationToken)
@@ -158,8 +158,8 @@ namespace CalvaDor.Orchestration.ServerTasks
                     await AllocateServerTaskId(cancellationToken),
                     ServerTaskNames.ConfigureLetsEncrypt,
                     "Renew Let's Encrypt SSL Certificate",
-                    clock.GetUtcTime())
-                .ChangeArguments(taskArguments, serializer);
+                    clock.GetUtcTime(), TaskWeights.Normal)
+                .WithArguments(taskArguments, serializer);
         }
 
         public async ValueTask<ServerTask> ProcessRecurringScheduledDeployments(SpaceId spaceId, DateTime processingDate, CancellationToken cancellationToken)
@@ -171,8 +171,8 @@ namespace CalvaDor.Orchestration.ServerTasks
                     await AllocateServerTaskId(cancellationToken),
                     ServerTaskNames.RecurringScheduledDeployments,
                     "Process recurring scheduled triggers",
-                    clock.GetUtcTime())
-                .ChangeArguments(new ProcessRecurringScheduledDeploymentsTaskArguments
+                    clock.GetUtcTime(), TaskWeights.Normal)
+                .WithArguments(new ProcessRecurringScheduledDeploymentsTaskArguments
                 {
                     ProcessingDate = processingDate,
                 },
@@ -187,7 +187,7 @@ namespace CalvaDor.Orchestration.ServerTasks
                     await AllocateServerTaskId(cancellationToken),
                     "SyncCommunityActionTemplates",
                     "Synchronize Community Step Templates",
-                    clock.GetUtcTime())
+                    clock.GetUtcTime(), TaskWeights.Normal)
             {
                 ConcurrencyTag = "SyncCommunityActionTemplates",
             };
@@ -200,7 +200,7 @@ namespace CalvaDor.Orchestration.ServerTasks
                     await AllocateServerTaskId(cancellationToken),
                     ServerTaskNames.SystemIntegrityCheck,
                     "Check System Integrity",
-                    clock.GetUtcTime());
+                    clock.GetUtcTime(), TaskWeights.Normal);
         }
 
         public async ValueTask<ServerTask> ProcessSubscriptions(SpaceId spaceId, DateTimeOffset processingDate, long upToEventAutoId, CancellationToken cancellationToken)
@@ -212,8 +212,8 @@ namespace CalvaDor.Orchestration.ServerTasks
                     await AllocateServerTaskId(cancellationToken),
                     ServerTaskNames.Subscription,
                     "Process subscriptions",
-                    clock.GetUtcTime())
-                .ChangeArguments(new ProcessSubscriptionsTaskArguments
+                    clock.GetUtcTime(), TaskWeights.Normal)
+                .WithArguments(new ProcessSubscriptionsTaskArguments
                 {
                     ProcessingDate = processingDate,
                     UpToEventAutoId = upToEventAutoId,
@@ -235,7 +235,7 @@ namespace CalvaDor.Orchestration.ServerTasks
                 await AllocateServerTaskId(cancellationToken),
                 ServerTaskNames.SynchronizeBuiltInPackageRepositoryIndex,
                 "Re-index built-in package repository",
-                queueTime ?? clock.GetUtcTime());
+                queueTime ?? clock.GetUtcTime(), TaskWeights.Normal);
         }
 
         public async ValueTask<Core.Model.ServerTasks.ServerTask> SynchronizeExternalSecurityGroups(CancellationToken cancellationToken)
@@ -245,7 +245,7 @@ namespace CalvaDor.Orchestration.ServerTasks
                     await AllocateServerTaskId(cancellationToken),
                     "SynchronizeExternalSecurityGroupsForUsers",
                     "Synchronize external security groups",
-                    clock.GetUtcTime());
+                    clock.GetUtcTime(), TaskWeights.Normal);
         }
 
         public async ValueTask<Core.Model.ServerTasks.ServerTask> MigrationImport(MigrationImportProperties properties, CancellationToken cancellationToken)
@@ -255,8 +255,8 @@ namespace CalvaDor.Orchestration.ServerTasks
                     await AllocateServerTaskId(cancellationToken),
                     ServerTaskNames.MigrationImport,
                     $"Migration (space-import) for package: {properties.PackageId}.{properties.PackageVersion}",
-                    clock.GetUtcTime())
-                .ChangeArguments(new MigrationImportTaskArguments() { MigrationImportProperties = properties }, serializer)
+                    clock.GetUtcTime(), TaskWeights.Normal)
+                .WithArguments(new MigrationImportTaskArguments() { MigrationImportProperties = properties }, serializer)
                 .Apply(_ => _.ConcurrencyTag = ServerTaskNames.MigrationImport);
         }
 
@@ -267,8 +267,8 @@ namespace CalvaDor.Orchestration.ServerTasks
                     await AllocateServerTaskId(cancellationToken),
                     ServerTaskNames.MigrationPartialExport,
                     $"Migration (space-partial-export) for projects: {string.Join(", ", properties.Projects)}",
-                    clock.GetUtcTime())
-                .ChangeArguments(new MigrationPartialExportTaskArguments() { MigrationPartialExportProperties = properties }, serializer)
+                    clock.GetUtcTime(), TaskWeights.Normal)
+                .WithArguments(new MigrationPartialExportTaskArguments() { MigrationPartialExportProperties = properties }, serializer)
                 .Apply(_ => _.ConcurrencyTag = ServerTaskNames.MigrationPartialExport);
         }
 
@@ -283,8 +283,8 @@ namespace CalvaDor.Orchestration.ServerTasks
                     await AllocateServerTaskId(cancellationToken),
                     ServerTaskNames.ExportProjects,
                     taskDescription,
-                    clock.GetUtcTime())
-                .ChangeArguments(new ProjectExportTaskArguments { ProjectIds = projects.Select(x => x.Id.ToProjectId()).ToArray(), Password = password }, serializer)
+                    clock.GetUtcTime(), TaskWeights.Normal)
+                .WithArguments(new ProjectExportTaskArguments { ProjectIds = projects.Select(x => x.Id.ToProjectId()).ToArray(), Password = password }, serializer)
                 .Apply(_ => _.ConcurrencyTag = $"{spaceId}-{ServerTaskNames.ExportProjects}");
         }
 
@@ -299,8 +299,8 @@ namespace CalvaDor.Orchestration.ServerTasks
                     await AllocateServerTaskId(cancellationToken),
                     ServerTaskNames.ImportProjects,
                     description.ToString(),
-                    clock.GetUtcTime())
-                .ChangeArguments(new ImportTaskArguments
+                    clock.GetUtcTime(), TaskWeights.Normal)
+                .WithArguments(new ImportTaskArguments
                 {
                     SpaceId = spaceId,
                     ImportSource = importSource,
@@ -351,9 +351,9 @@ namespace CalvaDor.Orchestration.ServerTasks
                     batchId)
                 {
                     QueueTimeExpiry = queueTimeExpiry,
-                }.ChangeArguments(new DeploymentTaskArguments(deployment.Id), serializer)
+                }.WithArguments(new DeploymentTaskArguments(deployment.Id), serializer)
                 .Apply(_ => _.ConcurrencyTag = $"{tenant?.Id ?? string.Empty}/{project.Id}/{environment.Id}")
-                .ChangeScopeProperties(project.Id.ToProjectId(), environment.Id.ToDeploymentEnvironmentId(), tenantId);
+                .WithScopeProperties(project.Id.ToProjectId(), environment.Id.ToDeploymentEnvironmentId(), tenantId);
         }
 
         public async ValueTask<Core.Model.ServerTasks.ServerTask> SampleProjectDeployment(Core.Model.Projects.Deployment deployment, Project project, Core.Model.Projects.Release release, DeploymentEnvironmentBase environment, CancellationToken cancellationToken)
@@ -362,9 +362,9 @@ namespace CalvaDor.Orchestration.ServerTasks
             var taskDescription = $"Sample Deploy {project.Name} release {release.Version} to {environment.Name}";
 
             return Core.Model.ServerTasks.ServerTask.CreateHistorical(ServerTaskState.Success, project.SpaceId, await AllocateServerTaskId(cancellationToken), ServerTaskNames.Deploy, taskDescription, queueTime, false)
-                .ChangeArguments(new DeploymentTaskArguments(deployment.Id), serializer)
+                .WithArguments(new DeploymentTaskArguments(deployment.Id), serializer)
                 .Apply(_ => _.ConcurrencyTag = $"{project.Id}/{environment.Id}")
-                .ChangeScopeProperties(project.Id.ToProjectId(), environment.Id.ToDeploymentEnvironmentId());
+                .WithScopeProperties(project.Id.ToProjectId(), environment.Id.ToDeploymentEnvironmentId());
         }
 
         public async ValueTask<Core.Model.ServerTasks.ServerTask> RunbookRun(Runbook runbook,
@@ -394,9 +394,9 @@ namespace CalvaDor.Orchestration.ServerTasks
                     parentServerTaskId)
                 {
                     QueueTimeExpiry = queueTimeExpiry
-                }.ChangeArguments(new RunbookRunTaskArguments(runbookRun.Id), serializer)
+                }.WithArguments(new RunbookRunTaskArguments(runbookRun.Id), serializer)
                 .Apply(_ => _.ConcurrencyTag = $"{tenant?.Id ?? string.Empty}/{project.Id}/{concurrencyRunbookId}/{environment.Id}")
-                .ChangeScopeProperties(project.Id.ToProjectId(), environment.Id.ToDeploymentEnvironmentId(), tenantId, runbook.Id.ToLegacyStringId());
+                .WithScopeProperties(project.Id.ToProjectId(), environment.Id.ToDeploymentEnvironmentId(), tenantId, runbook.Id.ToLegacyStringId());
         }
 
         /// <summary>
@@ -423,7 +423,7 @@ namespace CalvaDor.Orchestration.ServerTasks
                     await AllocateServerTaskId(cancellationToken),
                     ServerTaskNames.ProcessExternalFeedTriggers,
                     "Process external feed triggers",
-                    clock.GetUtcTime())
+                    clock.GetUtcTime(), TaskWeights.Normal)
             {
                 ConcurrencyTag = "BuiltInTasks.ProcessExternalFeedTriggers.Name",
             };
@@ -436,7 +436,7 @@ namespace CalvaDor.Orchestration.ServerTasks
                     await AllocateServerTaskId(cancellationToken),
                     ServerTaskNames.ProcessGitTriggers,
                     "Process Git Triggers",
-                    clock.GetUtcTime())
+                    clock.GetUtcTime(), TaskWeights.Normal)
             {
                 ConcurrencyTag = "BuiltInTasks.ProcessGitTriggers.Name",
             };
@@ -452,8 +452,8 @@ namespace CalvaDor.Orchestration.ServerTasks
                     await AllocateServerTaskId(cancellationToken),
                     ServerTaskNames.MigrateGitRunbooks,
                     "Migrate Git Runbook History",
-                    clock.GetUtcTime())
-                .ChangeArguments(new MigrateGitRunbooksTaskArguments(spaceId, projectId, runbookMigrations), serializer)
+                    clock.GetUtcTime(), TaskWeights.Normal)
+                .WithArguments(new MigrateGitRunbooksTaskArguments(spaceId, projectId, runbookMigrations), serializer)
                 .Apply(_ => _.ConcurrencyTag = "BuiltInTasks.MigrateGitRunbooks.Name");
         }
 
@@ -464,7 +464,7 @@ namespace CalvaDor.Orchestration.ServerTasks
                     await AllocateServerTaskId(cancellationToken),
                     ServerTaskNames.SendTelemetry,
                     "Send Telemetry",
-                    clock.GetUtcTime());
+                    clock.GetUtcTime(), TaskWeights.Normal);
         }
 
         public async ValueTask<Core.Model.ServerTasks.ServerTask> AcquireStepPackagesTask(CancellationToken cancellationToken)
@@ -474,7 +474,7 @@ namespace CalvaDor.Orchestration.ServerTasks
                     await AllocateServerTaskId(cancellationToken),
                     ServerTaskNames.AcquireStepPackages,
                     "Acquire Step Packages",
-                    clock.GetUtcTime());
+                    clock.GetUtcTime(), TaskWeights.Normal);
         }
 
         public async ValueTask<Core.Model.ServerTasks.ServerTask> SendSupportRequest(SupportRequestId supportRequestId, CancellationToken cancellationToken)
@@ -484,8 +484,8 @@ namespace CalvaDor.Orchestration.ServerTasks
                     await AllocateServerTaskId(cancellationToken),
                     ServerTaskNames.SendSupportRequest,
                     "Send Support Request",
-                    clock.GetUtcTime())
-                .ChangeArguments(new SendSupportRequestTaskArguments(supportRequestId), serializer);
+                    clock.GetUtcTime(), TaskWeights.Normal)
+                .WithArguments(new SendSupportRequestTaskArguments(supportRequestId), serializer);
         }
 
         public async ValueTask<ServerTask> CheckAllArgoCDGatewaysHealth(SpaceId spaceId, CancellationToken cancellationToken)
@@ -496,8 +496,8 @@ namespace CalvaDor.Orchestration.ServerTasks
                     await AllocateServerTaskId(cancellationToken),
                     "ArgoCDGatewayHealthCheck",
                     "Check health for all Argo CD Gateways",
-                    clock.GetUtcTime())
-                .ChangeArguments(ArgoCDGatewayHealthCheckTaskArguments.ForAll(), serializer);
+                    clock.GetUtcTime(), TaskWeights.Normal)
+                .WithArguments(ArgoCDGatewayHealthCheckTaskArguments.ForAll(), serializer);
         }
 
         public async ValueTask<ServerTask> CheckSingleArgoCDGatewaysHealth(ArgoCDGateway argoCDGateway, bool isInitialCheck, CancellationToken cancellationToken)
@@ -507,8 +507,8 @@ namespace CalvaDor.Orchestration.ServerTasks
                     await AllocateServerTaskId(cancellationToken),
                     "ArgoCDGatewayHealthCheck",
                     isInitialCheck ? $"Initial Health check for {argoCDGateway.Name}" : $"Check health for {argoCDGateway.Name}",
-                    clock.GetUtcTime())
-                .ChangeArguments(ArgoCDGatewayHealthCheckTaskArguments.ForSingleGateway(argoCDGateway), serializer);
+                    clock.GetUtcTime(), TaskWeights.Normal)
+                .WithArguments(ArgoCDGatewayHealthCheckTaskArguments.ForSingleGateway(argoCDGateway), serializer);
         }
 
         public async ValueTask<ServerTask> CheckPendingPullRequestCompletionInterruptions(SpaceId spaceId, IEnumerable<InterruptionId> interruptionsIds, CancellationToken cancellationToken)
@@ -518,8 +518,8 @@ namespace CalvaDor.Orchestration.ServerTasks
                     await AllocateServerTaskId(cancellationToken),
                     "CheckPendingPullRequestCompletionInterruptions",
                     "Check pull requests linked to pending interruptions",
-                    clock.GetUtcTime())
-                .ChangeArguments(
+                    clock.GetUtcTime(), TaskWeights.Normal)
+                .WithArguments(
                     new CheckPendingPullRequestCompletionInterruptionsTaskArguments(interruptionsIds.Select(i => i.Value).ToArray()),
                     serializer);
         }
