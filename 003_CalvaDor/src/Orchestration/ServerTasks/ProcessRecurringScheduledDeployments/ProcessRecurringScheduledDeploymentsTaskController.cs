@@ -142,7 +142,7 @@ namespace CalvaDor.Orchestration.ServerTasks.ProcessRecurringScheduledDeployment
             return await unitOfWorkExecutor.Execute<IOctopusQueryExecutor, IReadOnlyCollection<ProjectTrigger>>(
                 async (queryExecutor, ct) => (await queryExecutor.Query<ProjectTrigger>().Where(t =>
                         t.IsDisabled == false &&
-                        t.TriggerType == TriggerType.Schedule)
+                        t.TriggerType == TriggerTypes.Scheduled)
                     .ToListAsync(ct)), cancellationToken);
         }
     }
