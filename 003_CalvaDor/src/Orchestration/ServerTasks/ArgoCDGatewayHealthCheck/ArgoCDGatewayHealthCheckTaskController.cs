@@ -31,6 +31,7 @@ using NodaTime;
 
 namespace CalvaDor.Orchestration.ServerTasks.ArgoCDGatewayHealthCheck
 {
+    using ProgressTracker = Plumbing.ProgressTracker;
     [TaskController("ArgoCDGatewayHealthCheck", typeof(ArgoCDGatewayHealthCheckTaskArguments))]
     public class ArgoCDGatewayHealthCheckTaskController : ITaskController
     {
@@ -116,7 +117,7 @@ namespace CalvaDor.Orchestration.ServerTasks.ArgoCDGatewayHealthCheck
             // Results are grouped into healthy, Argo CD connection issues and offline; each
             // heading appears only when its group is non-empty.
             LogGatewayHealthResults(gatewayHealthResults.Where(kvp => kvp.Value is AvailableArgoCDGatewayHealthResult && kvp.Value.HealthStatus == ArgoCDGatewayHealthStatus.Healthy).ToList(), "Healthy");
-            LogGatewayHealthResults(gatewayHealthResults.Where(kvp => kvp.Value is AvailableArgoCDGatewayHealthResult && kvp.Value.HealthStatus == ArgoCDGatewayHealthStatus.Unhealthy).ToList(), "Argo CD connection issues",
+            LogGatewayHealthResults(gatewayHealthResults.Where(kvp => kvp.Value is AvailableArgoCDGatewayHealthResult && kvp.Value.HealthStatus == ArgoCDGatewayHealthStatus.ArgoCDConnectionIssues).ToList(), "Argo CD connection issues",
                 result => $", error: {((AvailableArgoCDGatewayHealthResult)result).ArgoCDConnectionError}");
             LogGatewayHealthResults(gatewayHealthResults.Where(kvp => kvp.Value is UnavailableArgoCDGatewayHealthResult).ToList(), "Offline");
 

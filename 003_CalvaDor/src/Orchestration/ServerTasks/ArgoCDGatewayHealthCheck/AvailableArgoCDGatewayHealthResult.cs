@@ -9,4 +9,4 @@ public record AvailableArgoCDGatewayHealthResult(string GatewayVersion,
     string HelmReleaseName,
     string KubernetesNamespace,
     string? ArgoCDVersion, 
-    string? ArgoCDConnectionError) : ArgoCDGatewayHealthResult(Core.Model.Kubernetes.ArgoCD.ArgoCDGatewayHealthStatus.Available);
+    string? ArgoCDConnectionError) : ArgoCDGatewayHealthResult(ArgoCDConnectionError is null ? Core.Model.Kubernetes.ArgoCD.ArgoCDGatewayHealthStatus.Healthy : Core.Model.Kubernetes.ArgoCD.ArgoCDGatewayHealthStatus.ArgoCDConnectionIssues);

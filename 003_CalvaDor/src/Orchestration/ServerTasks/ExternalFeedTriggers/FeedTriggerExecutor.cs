@@ -5,9 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.ProjectTriggers;
-using Octopus.Core.Messages.Projects.ProjectTrigger;
 using Octopus.Core.Model.Feeds;
-using Octopus.Core.Model.CalvaDorNodes;
 using Octopus.Core.Model.Projects.ProjectTrigger;
 using Octopus.Core.Persistence;
 using Octopus.Core.RelationalStorage;
@@ -19,6 +17,7 @@ using Octopus.Logging;
 using CalvaDor.Extensibility.Results;
 using CalvaDor.MessageContracts.Features.Feeds;
 using CalvaDor.MessageContracts.Features.Projects;
+using CalvaDor.MessageContracts.Features.Projects.Channels;
 using CalvaDor.MessageContracts.Features.ProjectTriggers;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.Orchestration.Logging.ProjectTrigger;
@@ -144,7 +143,7 @@ namespace CalvaDor.Orchestration.ServerTasks.ExternalFeedTriggers
         {
             var polyfilled = await feedFilterPolyfill.TryToPolyfill(projectTriggers, cancellationToken);
 
-            var polyfilledTriggers = polyfilled.Where(r => r.anyPackagesUpdated).Select(r => r.trigger);
+            var polyfilledTriggers = polyfilled.Where(r => r.wasUpdated).Select(r => r.trigger);
 
             foreach (var trigger in polyfilledTriggers)
             {
@@ -169,7 +168,7 @@ namespace CalvaDor.Orchestration.ServerTasks.ExternalFeedTriggers
         async Task<(IReadOnlyList<Core.Model.Projects.ProjectTrigger.ProjectTrigger> projectTriggers, int totalFeedTriggers)> GetEnabledProjectFeedTriggers(CancellationToken cancellationToken)
         {
             var allFeedFilterProjectTriggers = await projectTriggerStore.Query()
-                .FilterModelsByTriggerFilterType(TriggerFilterType.Feed)
+                .FilterModelsByTriggerFilterType(TriggerFilterType.FeedFilter)
                 .ToListAsync(cancellationToken);
 
             // Filters are repaired on every feed trigger, disabled ones included, before the

@@ -1,11 +1,9 @@
 using System.Linq;
-using Octopus.Core.Features.Analytics.Segment;
 using Octopus.Core.Features.Packages.ReleaseCreation;
 using Octopus.Core.Features.ServerTasks;
 using Octopus.Core.Features.Telemetry.BehaviouralTelemetry;
 using Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Amplitude;
 using Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Events;
-using Octopus.Core.Features.Versioning;
 using Octopus.Core.Git.Repositories;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Events;
@@ -29,7 +27,6 @@ using CalvaDor.MessageContracts.Features.Projects.Runbooks;
 using CalvaDor.MessageContracts.Features.Users;
 using CalvaDor.MessageContracts.Git;
 using CalvaDor.Orchestration.Logging.ProjectTrigger;
-using Octopus.ServiceMessages;
 using Octopus.Time;
 
 namespace CalvaDor.Orchestration.ServerTasks.ExternalFeedTriggers;

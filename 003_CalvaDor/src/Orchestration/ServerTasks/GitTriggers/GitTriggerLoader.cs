@@ -262,7 +262,7 @@ namespace CalvaDor.Orchestration.ServerTasks.GitTriggers
         /// once.
         /// </summary>
         public async Task<HashSet<ProjectTrigger>> GetEnabledProjectGitTriggers(CancellationToken cancellationToken) =>
-            (await projectTriggerDocumentStore.Query().FilterModelsByTriggerFilterType(TriggerFilterType.GitCommitMessage)
+            (await projectTriggerDocumentStore.Query().FilterModelsByTriggerFilterType(TriggerFilterType.GitFilter)
                                               .ToListAsync(cancellationToken))
             .Where(t => !t.IsDisabled)
             .ToHashSet();
