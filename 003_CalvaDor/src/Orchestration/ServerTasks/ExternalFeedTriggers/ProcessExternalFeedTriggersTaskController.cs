@@ -42,7 +42,7 @@ namespace CalvaDor.Orchestration.ServerTasks.ExternalFeedTriggers
         {
             // All spaces are processed inside a single system-scoped unit of work, so the space
             // list and the shared stats belong to one run.
-            await systemScopedUnitOfWorkExecutorProvider.GetExecutor().Execute(async (store, taskLogStackFactory, unitOfWorkCancellationToken) =>
+            await systemScopedUnitOfWorkExecutorProvider.GetExecutor().Execute<Octopus.Core.Persistence.IReadOnlyDocumentStore<Space, string>, ITaskLogStackFactory>(async (store, taskLogStackFactory, unitOfWorkCancellationToken) =>
             {
                 using var op = logger.BeginTimedOperation("Process external feed triggers");
 

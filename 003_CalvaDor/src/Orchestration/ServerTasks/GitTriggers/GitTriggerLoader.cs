@@ -107,7 +107,7 @@ namespace CalvaDor.Orchestration.ServerTasks.GitTriggers
                     // branch. Otherwise the process comes from the database id derived from the
                     // project id.
                     var deploymentProcessIdentifier = project.PersistenceSettings is GitPersistenceSettings dcsSettings
-                                                          ? new DeploymentProcessGitId(project.Id.ToProjectId(),
+                                                          ? (DeploymentProcessIdentifier)new DeploymentProcessGitId(project.Id.ToProjectId(),
                                                                                        dcsSettings.DefaultBranch)
                                                           : DeploymentProcessDatabaseId.DeriveDatabaseIdFromProjectId(
                                                               project.Id.ToProjectId());
@@ -239,7 +239,7 @@ namespace CalvaDor.Orchestration.ServerTasks.GitTriggers
                                                  .SetUser());
             // Variables are flattened for this scope once and then used for both the address and
             // the branch.
-            var variables = loadedVariables.ToDictionary(correctScope, tagTestFactoryMethod: tagTesterFactory);
+            var variables = loadedVariables.ToDictionary(correctScope, tagTesterFactory);
             var evaluatedUri = variables.Evaluate(uri, out var uriEvaluateErrorMessage);
             // A null result or any error message counts as failure, so a partially evaluated
             // address is never returned.
