@@ -72,14 +72,14 @@ namespace CalvaDor.Orchestration.ServerTasks.ExternalFeedTriggers
                 .Distinct()
                 .ToArray();
 
-            var allChannels = await channelRepo.Find(channelIds, ct);
+            var allChannels = await channelRepo.TryGetManyAsync(channelIds, ct);
 
             // ToDictionary throws on duplicate channel ids. Each channel must also be found,
             // because the lookup further down indexes this dictionary directly and throws
             // KeyNotFoundException for a missing one.
             var channels = allChannels.ToDictionary((Channel c) => c.Id.ToChannelId());
 
-            var projects = await projectStore.Find(feedTriggers.Select(ft => ft.ProjectTrigger.ProjectId.Value)
+            var projects = await projectStore.TryGetManyAsync(feedTriggers.Select(ft => ft.ProjectTrigger.ProjectId.Value)
                 .Distinct()
                 .ToArray(), ct);
 

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.ProjectTriggers;
 using Octopus.Core.Model.Feeds;
+using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Projects.ProjectTrigger;
 using Octopus.Core.Persistence;
 using Octopus.Core.RelationalStorage;

@@ -152,7 +152,7 @@ internal class FeedTriggerReleaseCreator(
         // Built-in feed references are excluded. A feed id or name missing from feedLookup is
         // reported as "unknown" instead of throwing, and one feed type is reported per package
         // reference, so duplicates can occur.
-        var feedTypes = executingActions.SelectMany(action => action.Packages).Where(pkg => pkg.FeedIdOrName != FeedIdOrName.BuiltIn).Select(pkg => pkg.FeedIdOrName)
+        var feedTypes = executingActions.SelectMany(action => action.Packages).Where(pkg => pkg.FeedIdOrName != Feed.BuiltIn.ToFeedIdOrName()).Select(pkg => pkg.FeedIdOrName)
             .Select(feedIdOrName => feedLookup.TryGetValue(feedIdOrName, out var feed)
                 ? feed.FeedType.ToString()
                 : "unknown").ToArray();

@@ -50,7 +50,7 @@ internal class PackageReferenceEvaluator : IPackageReferenceEvaluator
         };
 
         variables.AddRange(values.Select(v =>
-            new VariableDeclaration(v.Key, v.Value, isPrompted: false,
+            new VariableDeclaration(v.Key, v.Value, isSensitive: false,
                 scope: new ScopeSpecification(ScopeField.User, new ScopeValue(bool.TrueString))))
         );
     }
