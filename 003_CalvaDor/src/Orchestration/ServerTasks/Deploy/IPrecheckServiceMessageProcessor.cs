@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
+using CalvaDor.Orchestration.Targets.Scripting;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy
 {

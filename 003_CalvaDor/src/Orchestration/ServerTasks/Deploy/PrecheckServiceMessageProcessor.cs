@@ -4,6 +4,7 @@ using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.Immediate;
 using NCrontab.Advanced.Extensions;
+using CalvaDor.Orchestration.Targets.Scripting;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy
 {

@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using CalvaDor.Extensibility.Sashimi.Manifest;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.ExecutionsV2.Model.Accounts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
