@@ -13,7 +13,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.Immediate.To
         /// This wraps the resolved value in a distinct type so it can be passed around without
         /// being mistaken for another bool.
         /// </summary>
-        public sealed class Resolved(bool value) : TinyTypes.TinyType<bool>(value);
+        public sealed class Resolved(bool value) : Octopus.TinyTypes.TinyType<bool>(value);
 
         public override string Slug => "use-staging-directories-for-bash-tool-installation";
         public override string Owner => "Executions Foundations Team";

@@ -1,0 +1,18 @@
+// The Calamari package chosen for one platform (its flavour, package id and executable file name): written from its callers (DeploymentPackageResolver, CalamariPackageVersion, the bootstrapper script generators).
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
+
+namespace CalvaDor.Orchestration.ServerTasks.Deploy.DeploymentPackage;
+
+public class CalamariPackage
+{
+    public CalamariPackage(CalamariFlavour flavour, string id, string executable)
+    {
+        Flavour = flavour;
+        Id = id;
+        Executable = executable;
+    }
+
+    public CalamariFlavour Flavour { get; }
+    public string Id { get; }
+    public string Executable { get; }
+}
