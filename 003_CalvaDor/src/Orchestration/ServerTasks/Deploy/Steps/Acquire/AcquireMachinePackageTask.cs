@@ -5,7 +5,6 @@ using Octopus.Core.ExecutionsV2.Machines;
 using Octopus.Core.ExecutionsV2.Machines.Endpoints;
 using Octopus.Core.ExecutionsV2.OpenTelemetry;
 using Octopus.Core.Packages;
-using Octopus.Core.Packages.Cache;
 using Octopus.Core.Properties;
 using Octopus.Core.Tasks;
 using Octopus.Core.Threading;

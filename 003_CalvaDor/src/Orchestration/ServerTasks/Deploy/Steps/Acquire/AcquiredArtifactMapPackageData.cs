@@ -21,8 +21,8 @@ public class AcquiredArtifactMapPackageData(IVersionedPackage versionedPackage, 
 /// </summary>
 public class AcquiredArtifactMapPackageVariableData(
     ActionPackageReferenceName actionPackageReferenceName,
-    Dictionary<string, Variables.PropertyValue> additionalVariables)
+    Dictionary<string, Octopus.Variables.PropertyValue> additionalVariables)
 {
     public ActionPackageReferenceName ActionPackageReferenceName { get; } = actionPackageReferenceName;
-    public Dictionary<string, Variables.PropertyValue> AdditionalVariables { get; } = additionalVariables;
+    public Dictionary<string, Octopus.Variables.PropertyValue> AdditionalVariables { get; } = additionalVariables;
 }
