@@ -35,7 +35,7 @@ public class DocumentStoreBasedConfigurationReadModel : IConfigurationReadModel
                     await featuresConfigurationDocumentStore.GetOrNullAsync(FeaturesConfiguration.SingletonId, ct),
                 cancellationToken,
                 nameof(GetFeatureConfiguration));
-        return featureConfiguration.Map();
+        return MapFromFeaturesConfigurationToExecutionsFeatureConfiguration.Map(featureConfiguration);
     }
 
     /// <summary>
@@ -43,7 +43,7 @@ public class DocumentStoreBasedConfigurationReadModel : IConfigurationReadModel
     /// </summary>
     public ExecutionsHomeConfiguration GetHomeConfiguration()
     {
-        var home = homeConfiguration.Map();
+        var home = MapFromHomeConfigurationToExecutionsHomeConfiguration.Map(homeConfiguration);
         return home;
     }
 }
