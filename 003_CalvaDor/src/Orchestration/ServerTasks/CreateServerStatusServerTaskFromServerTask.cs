@@ -4,7 +4,6 @@ using System.Data;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Octopus.Core.Model.RelationalStore.Entities;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Orchestration;
 using Octopus.Core.RelationalStorage;
@@ -25,8 +24,8 @@ public class CreateServerStatusServerTaskFromServerTask(IRawSqlQueryExecutor raw
         // the result is ignored.
         await rawSqlQueryExecutor.ExecuteReaderAsync(
             $"SELECT 1 FROM [Interruption] WHERE " +
-            $"[{nameof(InterruptionEntity.TaskId)}] = @taskId AND " +
-            $"[{nameof(InterruptionEntity.Status)}] = '{InterruptionStatus.Pending}'",
+            $"[{nameof(Interruption.TaskId)}] = @taskId AND " +
+            $"[{nameof(Interruption.Status)}] = '{InterruptionStatus.Pending}'",
             cancellationToken,
             reader =>
             {
@@ -51,8 +50,8 @@ public class CreateServerStatusServerTaskFromServerTask(IRawSqlQueryExecutor raw
         // Loads every pending interruption's task id, not only those for these tasks, so the cost
         // grows with pending interruptions server-wide.
         await rawSqlQueryExecutor.ExecuteReaderAsync(
-            $"SELECT [{nameof(InterruptionEntity.TaskId)}] FROM [Interruption] WHERE " +
-            $"[{nameof(InterruptionEntity.Status)}] = '{InterruptionStatus.Pending}'",
+            $"SELECT [{nameof(Interruption.TaskId)}] FROM [Interruption] WHERE " +
+            $"[{nameof(Interruption.Status)}] = '{InterruptionStatus.Pending}'",
             cancellationToken,
             reader =>
             {

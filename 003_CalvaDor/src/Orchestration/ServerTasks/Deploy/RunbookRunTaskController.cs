@@ -8,7 +8,7 @@ using NodaTime;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy;
 
-[TaskController(TaskType.RunbookRun, typeof(RunbookRunTaskArguments))]
+[TaskController(ServerTaskNames.RunbookRun, typeof(RunbookRunTaskArguments))]
 public class RunbookRunTaskController(RunbookRunTaskArguments arguments,
         ITaskContext task,
         ITaskLogFactory taskLogFactory,
