@@ -33,7 +33,7 @@ using Serilog;
 
 namespace CalvaDor.Orchestration.ServerTasks
 {
-    public class RelationalTaskRunner : ITaskRunner, IAsyncDisposable
+    public class RelationalTaskRunner : TaskQueue.ITaskRunner, IAsyncDisposable
     {
         private static readonly TimeSpan DefaultIntervalBetweenCancellationChecks = TimeSpan.FromSeconds(4);
 

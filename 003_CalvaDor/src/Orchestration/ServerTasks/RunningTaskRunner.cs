@@ -20,7 +20,6 @@ using Octopus.Diagnostics;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts.Diagnostics;
 using CalvaDor.MessageContracts.Features.ServerTasks;
-using CalvaDor.MessageContracts.Logging;
 using Octopus.Shared.Util;
 using Octopus.Time;
 using Serilog;
