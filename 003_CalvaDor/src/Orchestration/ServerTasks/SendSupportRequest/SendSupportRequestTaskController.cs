@@ -14,8 +14,8 @@ using Octopus.Core.Model.SupportRequests;
 using Octopus.Core.Model.SupportRequests.Rules.WhenASupportRequestIsCreated;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
-using CalvaDor.Extensibility.HostServices.Licensing;
 using SupportRequestId = CalvaDor.MessageContracts.Features.SupportRequests.SupportRequestId;
+using SupportLinkPublishingSigningKey = Octopus.Core.Model.SupportRequests.SupportLinkPublishingSigningKey;
 
 namespace CalvaDor.Orchestration.ServerTasks.SendSupportRequest
 {

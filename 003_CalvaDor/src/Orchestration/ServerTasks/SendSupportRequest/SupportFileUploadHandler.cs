@@ -14,7 +14,8 @@ using Octopus.Core.Model.SupportRequests;
 using Octopus.Core.Model.SupportRequests.Rules.WhenASupportRequestIsCreated;
 using Octopus.Core.Model.Signing;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
-using CalvaDor.Extensibility.HostServices.Licensing;
+using Octopus.Core.Features.Licensing;
+using SupportLinkPublishingSigningKey = Octopus.Core.Model.SupportRequests.SupportLinkPublishingSigningKey;
 
 namespace CalvaDor.Orchestration.ServerTasks.SendSupportRequest
 {
