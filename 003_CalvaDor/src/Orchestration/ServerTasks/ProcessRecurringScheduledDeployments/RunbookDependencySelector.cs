@@ -21,7 +21,6 @@ using CalvaDor.MessageContracts.Git;
 using Serilog;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Core.Features.Tags;
-using Octopus.Core.Model.Projects.Extensions;
 using Octopus.Core.Model.Variables;
 using Octopus.FeatureToggles;
 using Octopus.Variables.Special;

@@ -12,7 +12,6 @@ using Octopus.Core.Features.Tags;
 using Octopus.Core.Features.Tenants;
 using Octopus.Core.Git.Repositories;
 using Octopus.Core.Model;
-using Octopus.Core.Model.Communication.Subscriptions;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Lifecycles;

@@ -19,7 +19,6 @@ using Octopus.Core.Persistence.Git;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Extensions;
-using CalvaDor.Extensibility.Mediator.Scheduled;
 using Octopus.Core.Extensions;
 using Octopus.Core.Routes;
 using Octopus.Core.Util;
