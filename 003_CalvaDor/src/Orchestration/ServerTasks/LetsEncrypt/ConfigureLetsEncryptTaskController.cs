@@ -9,7 +9,6 @@ using Newtonsoft.Json.Linq;
 using Octopus.Core;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.ServerTasks.TaskArguments;
-using Octopus.Core.Infrastructure.Config;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Licensing;
 using Octopus.Core.Model.Clustering;
