@@ -1,11 +1,9 @@
 using System.Linq;
-using Octopus.Core.Features.Analytics.Segment;
 using Octopus.Core.Features.Packages.ReleaseCreation;
 using Octopus.Core.Features.ServerTasks;
 using Octopus.Core.Features.Telemetry.BehaviouralTelemetry;
 using Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Amplitude;
 using Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Events;
-using Octopus.Core.Features.Versioning;
 using Octopus.Core.Git.Repositories;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Events;
@@ -29,7 +27,6 @@ using CalvaDor.MessageContracts.Features.Projects.Runbooks;
 using CalvaDor.MessageContracts.Features.Users;
 using CalvaDor.MessageContracts.Git;
 using CalvaDor.Orchestration.Logging.ProjectTrigger;
-using Octopus.ServiceMessages;
 using Octopus.Time;
 
 namespace CalvaDor.Orchestration.ServerTasks.ExternalFeedTriggers;
@@ -155,7 +152,7 @@ internal class FeedTriggerReleaseCreator(
         // Built-in feed references are excluded. A feed id or name missing from feedLookup is
         // reported as "unknown" instead of throwing, and one feed type is reported per package
         // reference, so duplicates can occur.
-        var feedTypes = executingActions.SelectMany(action => action.Packages).Where(pkg => pkg.FeedIdOrName != FeedIdOrName.BuiltIn).Select(pkg => pkg.FeedIdOrName)
+        var feedTypes = executingActions.SelectMany(action => action.Packages).Where(pkg => pkg.FeedIdOrName != Feed.BuiltIn.ToFeedIdOrName()).Select(pkg => pkg.FeedIdOrName)
             .Select(feedIdOrName => feedLookup.TryGetValue(feedIdOrName, out var feed)
                 ? feed.FeedType.ToString()
                 : "unknown").ToArray();
