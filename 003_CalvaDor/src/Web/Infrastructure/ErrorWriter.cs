@@ -43,7 +43,7 @@ namespace CalvaDor.Web.Infrastructure
             // settings must be a fresh copy for each call.
             var result = jsonSerializer.GetApiSerializerSettings();
 
-            var hrefConverter = result.Converters.OfType<Core.Serialization.Resources.HrefConverter>().FirstOrDefault();
+            var hrefConverter = result.Converters.OfType<HrefConverter>().FirstOrDefault();
             // Missing converter is treated as a configuration error rather than serializing
             // without it.
             if (hrefConverter == null)
@@ -53,7 +53,7 @@ namespace CalvaDor.Web.Infrastructure
             // The ApiErrorMiddleware is not called within the 'app.Map' path and therefore there's no way to provide
             // the correct base path. The only known API that this impacts is the serialization for href values within
             // API error messages. So, we need to retrieve the base path from the request.
-            result.Converters.Add(new Core.Serialization.Resources.HrefConverter(() => context.Request.PathBase));
+            result.Converters.Add(new HrefConverter(() => context.Request.PathBase));
             return result;
         }
     }

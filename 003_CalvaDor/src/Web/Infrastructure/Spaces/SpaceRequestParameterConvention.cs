@@ -1,4 +1,6 @@
+using JetBrains.Annotations;
 using Octopus.Core.Spaces;
+using CalvaDor.MessageContracts.Features.Spaces;
 
 namespace CalvaDor.Web.Infrastructure.Spaces
 {
@@ -13,7 +15,7 @@ namespace CalvaDor.Web.Infrastructure.Spaces
             if (spaceIdFromRoute == null)
                 return SpacePartitionsDefinition.DefaultSpace();
 
-            return SpacePartitionsDefinition.SpecificSpace(spaceIdFromRoute);
+            return SpacePartitionsDefinition.SpecificSpace(spaceIdFromRoute.ToSpaceId());
         }
     }
 }

@@ -1,0 +1,19 @@
+using Autofac;
+
+namespace CalvaDor.Web.Infrastructure
+{
+    /// <summary>
+    /// Registers the web infrastructure services that are resolved from the request's services
+    /// rather than constructed by their users.
+    /// </summary>
+    public class WebInfrastructureModule : Autofac.Module
+    {
+        protected override void Load(ContainerBuilder builder)
+        {
+            base.Load(builder);
+
+            // ErrorFeature resolves the writer from the request's services when it writes an error.
+            builder.RegisterType<ErrorWriter>().As<IErrorWriter>().InstancePerDependency();
+        }
+    }
+}
