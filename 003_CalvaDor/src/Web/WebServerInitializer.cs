@@ -259,7 +259,7 @@ namespace CalvaDor.Web
             builder.Register<IOctopusPrincipalInternal>(c => {
                 var contextPrincipal = c.Resolve<IHttpContextAccessor>().HttpContext.User as IOctopusPrincipalInternal;
                 if (contextPrincipal is IIdentity { IsAuthenticated: true }) return contextPrincipal;
-                return c.Resolve<IUnScopedPrincipalFactory>().AuthProcessor();
+                return c.Resolve<Octopus.Core.Security.IUnScopedPrincipalFactory>().AuthProcessor();
             }).As<IOctopusPrincipalInternal>().InstancePerLifetimeScope();
             
             builder.RegisterModule<ServerStorageModule>();

@@ -91,7 +91,7 @@ namespace CalvaDor.Web.Infrastructure
         /// </summary>
         JsonSerializerSettings ConfigureSerializationSettings(HttpContext context)
         {
-            var result = jsonSerialization.GetApiModelSerializerSettings();
+            var result = jsonSerialization.GetApiSerializerSettings();
 
             var hrefConverter = result.Converters.OfType<HrefConverter>().FirstOrDefault();
             if (hrefConverter == null)
