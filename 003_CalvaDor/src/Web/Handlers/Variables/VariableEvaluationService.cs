@@ -35,7 +35,7 @@ public class VariableEvaluationService(
     IOctopusQueryExecutor queryExecutor,
     IDeploymentManifestFactory deploymentManifestFactory,
     IRunbookRunManifestFactory runbookRunManifestFactory,
-    ICanonicalTagNameMapper canonicalTagNameMapper,
+    Octopus.Core.Features.Tags.ICanonicalTagNameMapper canonicalTagNameMapper,
     IControlTypeRegistry controlTypeRegistry,
     TagTesterFactory tagTesterFactory,
     IVariableService variableService,
