@@ -230,7 +230,7 @@ namespace CalvaDor.Web
                 options.DefaultPolicy = new AuthorizationPolicyBuilder()
                                         .RequireAuthenticatedUser()
                                         .AddRequirements(new AntiforgeryTokenHasBeenProvidedRequirement())
-                                        .AddRequirements(new GuestAccountAllowedMethodsRequirement(HttpMethods.Get, HttpMethods.Head))
+                                        .AddRequirements(new GuestAccountAllowedMethodsRequirement(new[] { HttpMethods.Get, HttpMethods.Head }))
                                         .Build();
 
                 // These named policies only demand an authenticated user, so unlike the default

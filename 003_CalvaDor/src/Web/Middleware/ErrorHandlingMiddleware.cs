@@ -1,4 +1,5 @@
 using System.ComponentModel.DataAnnotations;
+using ValidationException = System.ComponentModel.DataAnnotations.ValidationException;
 using System.Text.RegularExpressions;
 using Autofac.Core;
 using Microsoft.AspNetCore.Http;
