@@ -138,7 +138,7 @@ namespace CalvaDor.Web.Swagger
         /// Returns null when the derived description equals the summary, so the same text is not
         /// shown twice.
         /// </summary>
-        public static string? DeriveOperationDescription(OpenApiOperation operation, OperationFilterContext context, Type payloadType)
+        public static string? DeriveOperationDescription(this OpenApiOperation operation, OperationFilterContext context, Type payloadType)
         {
             var description = operation.Description.NullIfNullOrWhitespace() ??
                               payloadType.GetXmlDocsTag("remarks").NullIfNullOrWhitespace() ??

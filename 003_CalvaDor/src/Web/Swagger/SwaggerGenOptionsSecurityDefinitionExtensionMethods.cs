@@ -1,4 +1,5 @@
 using Microsoft.OpenApi;
+using Microsoft.Extensions.DependencyInjection;
 using System.Collections.Generic;
 using Swashbuckle.AspNetCore.SwaggerGen;
 
