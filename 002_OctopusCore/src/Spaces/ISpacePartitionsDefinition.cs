@@ -19,6 +19,7 @@ namespace Octopus.Core.Spaces
     {
         DefaultSpace,
         AllSpaces,
-        SpecificSpaces
+        SpecificSpaces,
+        OnlyEnabled
     }
 }
