@@ -1,12 +1,16 @@
 using System;
+using System.Reflection;
 using NuGet;
 using Octopus.Core.Model.Clustering;
 using Octopus.Core.Model.Environments;
+using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Users;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Licensing;
 using Octopus.Shared.Time;
+using Octopus.Time;
+using Octopus.Core.Features.Licensing;
 using Octopus.Shared.Util;
 
 namespace CalvaDor.Licensing
@@ -46,9 +50,9 @@ namespace CalvaDor.Licensing
         /// </summary>
         public LicenseEvaluationContext ForCompliance()
         {
-            var numberOfProjects = transaction.Query<Project>().Where("IsDisabled = 0").Count();
-            var numberOfMachines = transaction.Query<Machine>().Where("IsDisabled = 0").Count();
-            var numberOfUsers = transaction.Query<User>().Where("IsActive = 1").Count();
+            var numberOfProjects = transaction.Query<Project>().Count(p => !p.IsDisabled);
+            var numberOfMachines = transaction.Query<Machine>().Count(m => !m.IsDisabled);
+            var numberOfUsers = transaction.Query<User>().Count(u => u.IsActive);
             var numberOfNodes = transaction.Query<CalvaDorNode>().Count();
 
             var context = LicenseEvaluationContext.ForCompliance(
@@ -59,7 +63,7 @@ namespace CalvaDor.Licensing
                 numberOfNodes,
                 GetRunningVersion(),
                 GetRunningVersionBuildDateTimeUtc(),
-                octopusReleaseHistoryProvider.GetReleaseHistory());
+                octopusReleaseHistoryProvider.GetReleaseHistory(new global::Octopus.Versioning.Semver.SemanticVersion(GetRunningVersion())));
 
             return context;
         }
@@ -72,9 +76,9 @@ namespace CalvaDor.Licensing
         {
             var context = LicenseEvaluationContext.ForCompatibility(
                 clock.GetUtcTime(),
-                candidate != null ? candidate.Version : GetRunningVersion(),
+                candidate != null ? candidate.Version.Version : GetRunningVersion(),
                 candidate != null ? candidate.Released : GetRunningVersionBuildDateTimeUtc(),
-                octopusReleaseHistoryProvider.GetReleaseHistory());
+                octopusReleaseHistoryProvider.GetReleaseHistory(new global::Octopus.Versioning.Semver.SemanticVersion(GetRunningVersion())));
 
             return context;
         }

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Autofac;
 using Nevermore;
 using Octopus.Core.Model.Spaces;
 using Octopus.Core.RelationalStorage;
@@ -36,7 +37,7 @@ namespace CalvaDor.Spaces
 
         private (Dictionary<string, Space> spaces, Space defaultSpace) Initialise()
         {
-            using (var tx = store.BeginTransaction(RetriableOperation.Delete | RetriableOperation.Select, "SpacesCache"))
+            using (var tx = store.BeginTransaction("SpacesCache"))
             {
                 var all = tx.Query<Space>().ToList();
                 // Null when no space is marked default; if several are, the first returned by the

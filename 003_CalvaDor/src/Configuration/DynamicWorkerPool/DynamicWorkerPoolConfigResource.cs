@@ -1,3 +1,4 @@
+using IId = Octopus.Data.Model.IId;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;
 using Octopus.Core.Util.OctopusClientResourceValidation;

@@ -4,6 +4,7 @@ using Octopus.Configuration;
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.Machines.Endpoints;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
 using Octopus.Core.Tasks;
 using Octopus.Extensibility.Actions.Extensions.Orchestration;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution;

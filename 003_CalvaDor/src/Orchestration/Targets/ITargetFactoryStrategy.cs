@@ -1,5 +1,6 @@
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Machines.Endpoints;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
 
 namespace CalvaDor.Orchestration.Targets
 {

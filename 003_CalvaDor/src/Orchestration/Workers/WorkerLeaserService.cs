@@ -1,5 +1,6 @@
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.WorkerPools;
+using Octopus.Core.Persistence;
 using CalvaDor.MessageContracts.Features.WorkerPools;
 using CalvaDor.Orchestration.Workers.Dynamic;
 using CalvaDor.Orchestration.Workers.WorkerPools;

@@ -1,6 +1,7 @@
 using System;
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Machines.Endpoints;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
 using Octopus.Core.Model.Policies;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Spaces;

@@ -91,6 +91,29 @@ namespace CalvaDor.Orchestration.Workers.Dynamic
             return (lease, worker);
         }
 
+        /// <summary>
+        /// Records an exclusive lease on a worker the task already holds, as the static pools do.
+        /// </summary>
+        public async Task<WorkerTaskLease> TakeExclusiveLease(Worker worker, string taskId, ILog taskLog, CancellationToken cancellationToken)
+        {
+            return await unitOfWorkExecutor.Execute<IDocumentStore<WorkerTaskLease, string>, WorkerTaskLease>(async (workerTaskLeaseDocumentStore, cts) =>
+                {
+                    var id = await workerTaskLeaseDocumentStore.AllocateId(cts);
+                    var lease = new WorkerTaskLease(id, Pool.SpaceId)
+                    {
+                        Exclusive = true,
+                        TaskId = taskId,
+                        WorkerId = worker.Id,
+                        PoolId = Pool.Id
+                    };
+                    await workerTaskLeaseDocumentStore.WithoutAuditing(null).Add(lease, cts);
+                    taskLog.Verbose($"Took an exclusive lease (lease {lease.Id}) on dynamic worker {worker.Name}.");
+                    return lease;
+                },
+                cancellationToken,
+                nameof(TakeExclusiveLease));
+        }
+
         public async Task Discharge(string workerTaskLeaseId, string workerId, ILog taskLog, CancellationToken cancellationToken)
         {
             try
