@@ -1,6 +1,7 @@
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.WorkerPools;
 using Octopus.Core.Persistence;
+using Octopus.Core.Extensions;
 using CalvaDor.MessageContracts.Features.WorkerPools;
 using CalvaDor.Orchestration.Workers.Dynamic;
 using CalvaDor.Orchestration.Workers.WorkerPools;

@@ -1,4 +1,6 @@
 using Autofac;
+using CalvaDor.ExecutionsV2.Infrastructure.ExecutionProps;
+using CalvaDor.Orchestration.Workers.WorkerPools;
 using Octopus.Core.DynamicWorkerPool;
 using Octopus.Core.Infrastructure.AssemblyScanning;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch;

@@ -14,7 +14,7 @@ namespace CalvaDor.Orchestration.PipelineSelector.V2PipelineCompatibilityDetecto
 /// </summary>
 public class RuleInformation
 {
-    public RuleInformation(EEPSFeature[] features, string messageTemplate, object[] arguments)
+    public RuleInformation(EEPSFeature[] features, string messageTemplate, params object[] arguments)
     {
         MessageTemplate = messageTemplate;
         // Sorted for the same reason as in IncompatibilityReason: a stable Features order in logs.
