@@ -28,7 +28,7 @@ namespace CalvaDor.Orchestration.Targets
             }
 
             // Reached when no strategy matches, including when the strategy list is empty.
-            throw new NotImplementedException($"The endpoint type {machine.Endpoint.CommunicationStyle} is not currently supported.");
+            throw new NotImplementedException($"The endpoint type {machine.Endpoint.DeploymentTargetType} is not currently supported.");
         }
     }
 }

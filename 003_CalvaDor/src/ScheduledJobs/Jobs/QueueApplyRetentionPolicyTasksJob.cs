@@ -1,4 +1,5 @@
 using Octopus.Core.Configuration;
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.ScheduledJobs.Scheduling;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.Schedules;
@@ -86,7 +87,7 @@ public class QueueApplyRetentionPolicyTasksJob : IOnePerClusterJob, IRunnableJob
                     var spaceId = space.Id.ToSpaceId();
                     var cleanupStatus = await spaceContextSwitcher.PerformInSpaceContext(
                         spaceId,
-                        async (cleaner, token) => await cleaner.PerformCleanupAndCheckCompletion("Retention", token),
+                        async (IServerTaskCleaner cleaner, CancellationToken token) => await cleaner.PerformCleanupAndCheckCompletion("Retention", token),
                         ct);
                 
                     // Retention is skipped for a space while its previous retention cleanup is

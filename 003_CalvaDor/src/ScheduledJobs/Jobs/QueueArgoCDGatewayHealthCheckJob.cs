@@ -1,4 +1,5 @@
 using Octopus.Core.Configuration;
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.ScheduledJobs.Scheduling;
 using Octopus.Core.Model.Kubernetes.ArgoCD;
 using Octopus.Core.Model.ServerTasks;

@@ -1,5 +1,6 @@
 using NServiceBus;
 using Octopus.Core.ExecutionsV2.Infrastructure;
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.ScheduledJobs.Scheduling;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Model.Spaces;

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Octopus.CoreUtilities.Extensions;
 using Octopus.Diagnostics;
 using CalvaDor.Orchestration.Targets.Scripting;
 using Octopus.Shared.Diagnostics;

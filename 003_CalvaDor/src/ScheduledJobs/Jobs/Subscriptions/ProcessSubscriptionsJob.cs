@@ -5,8 +5,6 @@ using System.Threading.Tasks;
 using Octopus.Core.BuiltInFeed;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.ScheduledJobs.Scheduling;
-using Octopus.Core.Infrastructure.Indexing.Collections;
-using Octopus.Core.Infrastructure.Indexing.IndexReadModel;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Subscriptions;

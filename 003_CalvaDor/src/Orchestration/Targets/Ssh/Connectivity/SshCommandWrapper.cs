@@ -21,7 +21,7 @@ namespace CalvaDor.Orchestration.Targets.Ssh.Connectivity
 
         public Stream ExtendedOutputStream => command.ExtendedOutputStream;
         
-        public int ExitStatus => command.ExitStatus;
+        public int ExitStatus => command.ExitStatus ?? -1;
         
         /// <summary>
         /// Only asks the library to cancel the channel. Whether the remote process stops is decided
