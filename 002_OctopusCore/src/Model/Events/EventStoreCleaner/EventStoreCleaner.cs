@@ -1,4 +1,6 @@
+using Octopus.Core.Persistence.Database;
 using Octopus.Core.RelationalStorage;
+using CalvaDor.Extensibility.HostServices.Diagnostics;
 using Octopus.Time;
 
 namespace Octopus.Core.Model.Events.EventStoreCleaner;
@@ -15,5 +17,24 @@ public class EventStoreCleaner : IEventStoreCleaner
     {
         this.store = store;
         this.clock = clock;
+    }
+
+    /// <summary>
+    /// Events themselves are removed by the event retention run; this removes the related-document
+    /// rows left behind by events that no longer exist.
+    /// </summary>
+    public void Execute(ITaskLog taskLog)
+    {
+        var started = clock.GetUtcTime();
+        taskLog.Info("Removing related document entries of events that no longer exist.");
+
+        const string sql = "DELETE FROM [EventRelatedDocument] WHERE NOT EXISTS (SELECT 1 FROM [Event] WHERE [Event].[Id] = [EventRelatedDocument].[EventId])";
+        using var transaction = store.BeginTransaction($"{GetType()}.{nameof(Execute)}");
+#pragma warning disable CS0618 // the cleaner's interface is synchronous
+        var count = transaction.DbContext.Database.ExecuteNonQuery(sql);
+#pragma warning restore CS0618
+        transaction.Commit();
+
+        taskLog.Info($"Removed {count} related document entries in {clock.GetUtcTime() - started:g}.");
     }
 }
