@@ -5,7 +5,7 @@ namespace Octopus.Core.Orca;
 /// <summary>
 /// Creates HTTP clients whose traffic goes through the server's outbound proxy.
 /// </summary>
-public interface IOctopusProxyHttpClientFactory
+public interface IOctopusProxyHttpClientFactory : Octopus.Core.Http.IOctopusHttpClientFactory
 {
-    HttpClient CreateClient();
+    new HttpClient CreateClient();
 }
