@@ -13,6 +13,7 @@ using Octopus.Data.Model;
 using CalvaDor.Extensibility.Extensions.Infrastructure;
 using Serilog;
 using IRelationalStorageJsonSerializerSettings = Octopus.Core.RelationalStorage.IRelationalStorageJsonSerializerSettings;
+using static Microsoft.EntityFrameworkCore.RelationalDatabaseFacadeExtensions;
 
 namespace Octopus.Core.WebPortal
 {

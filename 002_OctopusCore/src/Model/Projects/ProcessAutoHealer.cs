@@ -101,8 +101,8 @@ public partial class ProcessAutoHealer
 
         process
             .AllActions
-            .Do(action => action.Environments.Remove(deletedEnvironmentReferences))
-            .Do(action => action.ExcludedEnvironments.Remove(deletedEnvironmentReferences))
+            .Do(action => action.Environments.ExceptWith(deletedEnvironmentReferences))
+            .Do(action => action.ExcludedEnvironments.ExceptWith(deletedEnvironmentReferences))
             .Do(action => action.RemoveStaleEnvironmentReferencesFromActionProperties(deletedEnvironmentReferences))
             .Done();
     }

@@ -25,7 +25,7 @@ namespace Octopus.Core.Packages.Docker
                                           DockerHubRegistryV2ApiClient oauthTokenClient)
         {
             this.feedDetails = feedDetails;
-            dockerHubV1Feed = new DockerRegistryV1ImageFeed(jwtTokenClient, feedDetails, dockerHubIsRegistry: true);
+            dockerHubV1Feed = new DockerRegistryV1ImageFeed(jwtTokenClient, feedDetails, enableFullyQualifiedImageSearch: true);
             dockerHubV2Feed = new DockerRegistryV2ImageFeed(oauthTokenClient, feedDetails);
         }
 

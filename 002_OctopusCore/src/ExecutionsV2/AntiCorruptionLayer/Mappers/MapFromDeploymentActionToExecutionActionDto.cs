@@ -2,6 +2,7 @@ using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.ExecutionsV2.AntiCorruptionLayer.Mappers;
 using Octopus.Core.Features.Kubernetes;
+using Octopus.Core.Features.Steps;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartExecution;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartExecution.ActionCustomProperties;
 using Octopus.Core.Model.Tenants;

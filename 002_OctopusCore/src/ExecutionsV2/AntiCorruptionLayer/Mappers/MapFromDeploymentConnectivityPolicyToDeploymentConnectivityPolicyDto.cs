@@ -11,8 +11,7 @@ public static class MapFromDeploymentConnectivityPolicyToDeploymentConnectivityP
     public static DeploymentConnectivityPolicyDto Map(Octopus.Core.ExecutionsV2.Connectivity.DeploymentConnectivityPolicy deploymentConnectivityPolicy)
     {
         return new DeploymentConnectivityPolicyDto(
-            MapFromSkipMachineBehaviorToExecutionsSkipMachineBehavior.Map(deploymentConnectivityPolicy
-                .SkipMachineBehavior),
+            deploymentConnectivityPolicy.SkipMachineBehavior,
             deploymentConnectivityPolicy.ExcludeUnhealthyTargets,
             deploymentConnectivityPolicy.TargetRoles);
     }

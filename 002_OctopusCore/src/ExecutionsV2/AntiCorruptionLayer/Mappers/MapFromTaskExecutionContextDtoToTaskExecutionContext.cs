@@ -17,7 +17,7 @@ public static class MapFromTaskExecutionContextDtoToTaskExecutionContext
         {
             //Core domain is unaware of ExecutionsV2 as a namespace, therefore we send the explicit deployment context.
             ExecutionType.Deployment => new DeploymentTaskExecutionContext(dto.ExecutionId.ToDeploymentId(), dto.ServerTaskId, dto.ProjectId, dto.EnvironmentId, dto.ActionId, dto.TenantId, dto.TargetId, dto.SpaceId, dto.SensitiveValues),
-            ExecutionType.Runbook => new RunbookRunTaskExecutionContext(dto.ExecutionId.ToRunbookRunId().ToRunbookRunId(), dto.ServerTaskId, dto.ProjectId, dto.EnvironmentId, dto.ActionId, dto.TenantId, dto.TargetId, dto.SpaceId, dto.SensitiveValues),
+            ExecutionType.Runbook => new RunbookRunTaskExecutionContext(dto.ExecutionId.ToRunbookRunId(), dto.ServerTaskId, dto.ProjectId, dto.EnvironmentId, dto.ActionId, dto.TenantId, dto.TargetId, dto.SpaceId, dto.SensitiveValues),
             _=> throw new InvalidOperationException("Task execution context must be for either a deployment or runbook run.")
         };
     }

@@ -18,6 +18,7 @@ using Octopus.Core.Model.Feeds;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.StepPackages;
 using CalvaDor.Extensibility.HostServices.Model;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Mapping.Mappings.DeploymentProcessMappings
 {
@@ -114,7 +115,7 @@ namespace Octopus.Core.Mapping.Mappings.DeploymentProcessMappings
                     //Potentially not all spaces have all tag sets.
                     return t.Value;
                 }
-            }).ToReferenceCollection());
+            }).Select(tag => new TagCanonicalIdOrName(tag)));
             // Properties are appended to whatever the new resource already holds, not replaced.
             deploymentActionResource.Properties.AddRange(source.Properties.MapToResources());
             deploymentActionResource.Packages = source.Packages.ToPackageReferenceCollectionResource();

@@ -5,6 +5,7 @@ using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.Web.Mapping;
 using Octopus.Core.Extensions;
 using Octopus.Core.Model.Projects;
+using Octopus.Core.Resources;
 
 namespace Octopus.Core.Mapping.Mappings.DeploymentProcessMappings
 {

@@ -65,7 +65,7 @@ public class CreateMachineResourceFromDeploymentTarget : ICreateMachineResourceF
 
         // Tentacle-specific fields are filled after the base object exists, because this call
         // writes into the resource.
-        source.MapTentacleEndpointSpecificProperties(resource);
+        MachineBasedResourceMapping.MapTentacleEndpointSpecificProperties(source, resource);
 
         // Tag ids with no canonical name are dropped rather than returned as nulls.
         var tenantTags = source.TenantTags.Select(t => canonicalTagNameMapper.GetCanonicalTagNameFromTagId(t)).WhereNotNull();

@@ -230,9 +230,9 @@ namespace Octopus.Core.Orchestration.ServerTasks.Deploy
                         user,
                         runQueueTime,
                         resource.QueueTimeExpiry,
-                        promptedVariableValuePredicate: null,
+                        additionalVariables: null,
                         promptedVariableValueProvider: promptedVariableValueProvider,
-                        isScheduledRunbookRun: isScheduledRunbookRun,
+                        isScheduledRunbookRun,
                         cancellationToken);
                 }
                 else
@@ -243,7 +243,7 @@ namespace Octopus.Core.Orchestration.ServerTasks.Deploy
                         user,
                         runQueueTime,
                         resource.QueueTimeExpiry,
-                        promptedVariableValuePredicate: null,
+                        additionalVariables: null,
                         promptedVariableValueProvider: promptedVariableValueProvider,
                         isScheduledRunbookRun: isScheduledRunbookRun,
                         cancellationToken);
