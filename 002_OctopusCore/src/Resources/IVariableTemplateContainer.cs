@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using CalvaDor.MessageContracts;
 
 namespace Octopus.Core.Resources
 {

@@ -76,7 +76,7 @@ public class InterruptionCreationForManualInterventionService
 
         var taskLog = taskLogFactory.Create(correlationId);
         
-        var interruption = new Interruption(spaceId, id, actionName, InterruptionType.Manual, correlationId.Value, taskId, interruptionVariablesDto.BlockConcurrentDeployments);
+        var interruption = new Interruption(spaceId, id, actionName, InterruptionType.ManualIntervention, correlationId.Value, taskId, interruptionVariablesDto.BlockConcurrentDeployments);
 
         IExecution execution;
         try
@@ -104,7 +104,7 @@ public class InterruptionCreationForManualInterventionService
         
         // Team ids from the variables are replaced by the ones that still exist, or by the
         // administrators team when none of them do.
-        interruption.ResponsibleTeamIds.AddRange(await EnsureTeamsExist(interruptionVariablesDto.ResponsibleTeamIds, taskLog, cancellationToken));
+        interruption.ResponsibleTeamIds.AddRange(await EnsureTeamsExist(interruptionVariablesDto.ResponsibleTeamIds.ToList(), taskLog, cancellationToken));
 
         interruption.SetupManualInterventionInterruptionForm(interruptionVariablesDto.Instructions);
 

@@ -48,8 +48,8 @@ public class ExecutionStartOrResumeEventRaiser
         CancellationToken cancellationToken)
     {
         var runbookRunEventType = wasResumed
-            ? RunbookRunEventType.Resumed
-            : RunbookRunEventType.Started;
+            ? RunbookRunEventType.RunbookRunResumed
+            : RunbookRunEventType.RunbookRunStarted;
 
         var deploymentIdEvent = new RunbookRunEventV2(
             spaceId,

@@ -38,7 +38,7 @@ public static class MapFromInterruptionToExecutionsInterruptionDto
     static ExecutionsInterruptionDto CreateGuidanceInterruptionDto(Interruption interruption)
     {
         // Only the outcome is taken from the guidance tuple; the other five parts are not sent.
-        var (outcome, _, _, _, _, _) = interruption.GetGuidance();
+        var (outcome, _) = interruption.GetGuidance();
 
         // The fourth argument is always null here.
         return new ExecutionsGuidanceInterruptionDto(

@@ -23,7 +23,7 @@ public static class MapFromInterruptionToInterruptionDto
 
     static GuidanceInterruptionDto CreateGuidanceInterruptionDto(Interruption interruption)
     {
-        var (outcome, _, _, _, _, _) = interruption.GetGuidance();
+        var (outcome, _) = interruption.GetGuidance();
 
         // The outcome is passed through unconverted because this DTO uses the server
         // GuidanceOutcome type.

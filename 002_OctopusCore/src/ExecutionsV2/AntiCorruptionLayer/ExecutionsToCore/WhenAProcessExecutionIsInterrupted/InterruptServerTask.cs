@@ -8,7 +8,7 @@ using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Resources.Identities;
+using CalvaDor.Extensibility.Authentication.Resources.Identities;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Spaces;
 using Serilog;
