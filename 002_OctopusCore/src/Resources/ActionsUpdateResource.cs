@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using Octopus.Data.Model;
 using Octopus.Data.Resources;
+using PropertyValueResource = CalvaDor.MessageContracts.PropertyValueResource;
 
 namespace Octopus.Core.Resources
 {
