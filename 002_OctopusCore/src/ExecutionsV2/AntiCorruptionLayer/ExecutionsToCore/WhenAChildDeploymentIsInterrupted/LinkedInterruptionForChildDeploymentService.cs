@@ -40,7 +40,7 @@ public class LinkedInterruptionForChildDeploymentService : ILinkedInterruptionFo
 
         var spaceId = message.SpaceId;
 
-        var parentTaskInterruption = new Model.ServerTasks.Interruption(spaceId, id, message.Title, InterruptionType.Manual, message.TaskLogCorrelationId.Value,
+        var parentTaskInterruption = new Model.ServerTasks.Interruption(spaceId, id, message.Title, InterruptionType.ManualIntervention, message.TaskLogCorrelationId.Value,
             message.ParentServerTaskId.Value, false, null);
         // Related document ids let the interruption be found by parent deployment, task, project,
         // environment and, when present, tenant.
@@ -85,14 +85,14 @@ public class LinkedInterruptionForChildDeploymentService : ILinkedInterruptionFo
             }
 
             return childInterruptions.Select(i => i.Id.ToInterruptionId()).ToArray();
-        }, cancellationToken, classOfCaller: "CreateInterruption");
+        }, cancellationToken, name: "CreateInterruption");
 
         // Publish an in-process event for the parent deployment
         await unitOfWorkExecutor.Execute(async (IMediator mediator, CancellationToken ct) =>
         {
             await mediator.Publish(new DeploymentEvent(DeploymentEventType.InterruptionAssignedToChild, message.ParentDeploymentId,
                 message.TaskLogCorrelationId), ct);
-        }, cancellationToken, classOfCaller: "CreateInterruption");
+        }, cancellationToken, name: "CreateInterruption");
 
         // Carries the ids of the child interruptions that were linked, which may be empty.
         return new LinkedInterruptionForChildDeploymentCreatedServiceBusEvent(message.ParentServerTaskId, message.ChildServerTaskId, spaceId,
