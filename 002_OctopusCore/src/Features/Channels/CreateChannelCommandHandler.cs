@@ -79,7 +79,7 @@ namespace Octopus.Core.Features.Channels
             // A missing or empty type means a Lifecycle channel; any other unknown value is
             // rejected below.
             ChannelType channelType = ChannelType.Lifecycle; 
-            if(command.Type is not null && !string.IsNullOrEmpty(command.Type.Value))
+            if(command.Type is not null && !string.IsNullOrEmpty(command.Type))
             {
                 if(command.Type == ChannelTypes.EphemeralEnvironment)
                 {

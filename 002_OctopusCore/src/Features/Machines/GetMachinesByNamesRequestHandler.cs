@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.Extensions;
 using Octopus.Core.Mapping.Mappings.DeploymentTargetMappings;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Persistence;
@@ -27,7 +28,7 @@ namespace Octopus.Core.Features.Machines
 
         public async Task<GetMachinesByNamesResponse> Handle(GetMachinesByNamesRequest request, CancellationToken cancellationToken)
         {
-            var targets = await deploymentTargets.FindAsync(cancellationToken, request.ListByNameBlockSize);
+            var targets = await deploymentTargets.Query().Where(t => request.Names.Contains(t.Name)).ToArrayAsync(cancellationToken);
             // Names are matched ignoring case, so "Web01" counts as found when a target is named
             // "web01"; a name given twice shows up twice if missing.
             var notFoundNames = request.Names.Where(x => !targets.Any(t => string.Equals(t.Name, x, StringComparison.OrdinalIgnoreCase)))
@@ -35,11 +36,7 @@ namespace Octopus.Core.Features.Machines
             var notFoundResourceNames = notFoundNames.Select(x => new NotFoundName(x))
                                             .ToArray();
 
-            // Connection details are applied before mapping, so the resources built below carry
-            // them.
-            await resourceCreator.ApplyMachineConnectionDetailsAsync(cancellationToken);
-
-            var resources = targets.ToResources(resourceCreator);
+            var resources = await resourceCreator.CreateMany(targets, cancellationToken);
             return new GetMachinesByNamesResponse(resources, notFoundResourceNames);
         }
     }

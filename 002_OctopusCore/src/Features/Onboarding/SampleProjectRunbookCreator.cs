@@ -108,7 +108,7 @@ namespace Octopus.Core.Features.Onboarding
             // from the project's lifecycles, so the sample runbooks need no explicit environment
             // list.
             var createRunbookCommand =
-                new CreateOrCloneRunbookInDatabaseCommand(spaceId, runbookName, projectId, RunbookRetentionPolicy.Count(3))
+                new CreateOrCloneRunbookInDatabaseCommand(spaceId, runbookName, projectId, RunbookRetentionPolicy.Count(3, RunbookRetentionUnit.Items))
                 {
                     Description = description.TrimAndVerifyLengthLessThan(10240),
                     EnvironmentScope = RunbookEnvironmentScope.FromProjectLifecycles

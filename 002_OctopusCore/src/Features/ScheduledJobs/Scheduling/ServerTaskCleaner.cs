@@ -50,8 +50,8 @@ namespace Octopus.Core.Features.ScheduledJobs.Scheduling
                 {
                     var retentionConfiguration = await retentionConfigurationProvider.GetConfiguration(ct);
 
-                    var deleteAfter = retentionConfiguration.GetDeleteAfter(clock, taskName);
-                    var toKeep = retentionConfiguration.GetKeep(taskName);
+                    var deleteAfter = clock.GetUtcTime().AddDays(-retentionConfiguration.NumberOfDaysToKeep);
+                    var toKeep = retentionConfiguration.NumberToKeep;
                     logger.Verbose("Cleaning up {TaskName} tasks. Deleting those older than {DeleteAfter}, and keeping the latest {Keep}", taskName, deleteAfter, toKeep);
 
                     // Skip applies after the descending sort, so the newest toKeep tasks older
