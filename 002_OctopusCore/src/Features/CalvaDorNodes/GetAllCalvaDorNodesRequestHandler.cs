@@ -1,3 +1,4 @@
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.CalvaDorNodes.MessageContracts;
 using Octopus.Core.Features.CalvaDorNodes.Mapping;
 using Octopus.Core.Model.Clustering;

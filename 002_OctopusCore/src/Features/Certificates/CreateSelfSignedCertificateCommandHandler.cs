@@ -9,6 +9,7 @@ using Octopus.Core.Model;
 using Octopus.Core.Model.Certificates;
 using Octopus.Core.Model.Certificates.Events;
 using Octopus.Core.Model.Exceptions;
+using Octopus.Core.Model.Tenants;
 using Octopus.Core.Persistence;
 using Octopus.Core.Spaces;
 using System;

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Octopus.Core.Model.Projects;
+using CalvaDor.MessageContracts.Features.Projects;
 
 namespace Octopus.Core.Features.Channels
 {
@@ -9,7 +10,7 @@ namespace Octopus.Core.Features.Channels
         public static IEnumerable<Channel> FilterByProject(this IEnumerable<Channel> items, Project project)
         {
             // Matches on project id only. A null project throws.
-            return items.Where(c => c.ProjectId == project.Id);
+            return items.Where(c => c.ProjectId == project.Id.ToProjectId());
         }
     }
 }

@@ -14,6 +14,7 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Slugs;
 using Octopus.Core.Validation;
+using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Channels;
@@ -166,7 +167,7 @@ namespace Octopus.Core.Features.Channels
 
                 // Rules sent without an id get a new GUID so each stored rule has one; supplied
                 // ids are kept.
-                channel.Rules.Where(rule => string.IsNullOrWhiteSpace(rule.Id)).ForEach(rule => rule.WithId(Guid.NewGuid().ToString()));
+                channel.Rules.Where(rule => string.IsNullOrWhiteSpace(rule.Id)).ForEach(rule => IdExtensionMethods.WithId(rule, Guid.NewGuid().ToString()));
             }
 
             // This compares the raw command type, so it only applies when the type was explicitly

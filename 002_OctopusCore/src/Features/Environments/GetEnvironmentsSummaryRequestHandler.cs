@@ -98,9 +98,8 @@ namespace Octopus.Core.Features.Environments
             // Targets are loaded in full and then filtered in memory. Each filter is applied in
             // turn, so a target must pass all of them; an empty filter array is passed through to
             // the extension unchanged.
-            var filteredTargets = targets
-                .Where(t => t.EnvironmentIds.Overlaps(environmentIds))
-                .FilterByPartialName(request.MachinePartialName)
+            var filteredTargets = DocumentExtensionMethods.FilterByPartialName(targets
+                .Where(t => t.EnvironmentIds.Overlaps(environmentIds)), request.MachinePartialName)
                 .FilterByRoles(request.Roles.ToArray())
                 .FilterByShellNames(request.ShellNames.ToArray())
                 .FilterByHealthStatus(request.HealthStatuses.ToArray())

@@ -21,6 +21,7 @@ using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 
 namespace Octopus.Core.Features.Environments
 {
+    using static Octopus.Core.Extensions.DocumentExtensionMethods; // FilterByPartialName stands twice in Octopus.Core.Extensions: this names the fuller one
    /// <summary>
    /// Builds one summary across the selected environments: per-environment counts plus totals over
    /// every matching target, and the target IDs that need agent upgrades.

@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.Feeds.MessageContracts;
 using Octopus.Core.Features.Feeds.Mapping;
 using Octopus.Core.Model.Feeds;

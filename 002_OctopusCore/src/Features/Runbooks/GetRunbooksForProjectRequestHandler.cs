@@ -17,6 +17,7 @@ using CalvaDor.MessageContracts.Features.TagSets;
 
 namespace Octopus.Core.Features.Runbooks
 {
+    using static Octopus.Core.Extensions.DocumentExtensionMethods; // FilterByPartialName stands twice in Octopus.Core.Extensions: this names the fuller one
     /// <summary>
     /// Serves both storage modes of a project's runbooks; each request type checks that the
     /// project's runbooks actually live in the store it reads from.

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
-using Octopus.Core.Extensions;
 using Octopus.Core.Features.Spaces.Events;
 using Octopus.Core.Infrastructure.DomainEvents;
 using Octopus.Core.Mapping.Mappings.SpaceMappings;
@@ -23,6 +22,8 @@ using CalvaDor.MessageContracts.Features.Users;
 using Octopus.Shared.Util;
 
 namespace Octopus.Core.Features.Spaces;
+
+using Octopus.Core.Extensions; // inside the namespace, so its query wrappers win over the EF ones of the same names
 
 public class ModifySpaceCommandV1Handler : IHandleCommand<ModifySpaceCommandV1, ModifySpaceResponseV1>
 {

@@ -169,7 +169,7 @@ namespace Octopus.Core.Features.TagSets
         static void RemoveTag(string tagId, IOctopusQueryExecutor queryExecutor)
         {
             RemoveTagFromDocument(
-                queryExecutor.Query<DashboardConfiguration>().Where(c => c.IncludedTenantTags.Contains(tagId))
+                queryExecutor.Query<Model.Dashboards.DashboardConfiguration>().Where(c => c.IncludedTenantTags.Contains(tagId))
                     .ToList(), config => config.IncludedTenantTags, tagId, queryExecutor);
         }
 

@@ -24,7 +24,7 @@ namespace Octopus.Core.Features.TagSets
             {
                 if (string.IsNullOrWhiteSpace(tagSet.Id))
                 {
-                    tagSet.WithId(queryExecutor.AllocateId<TagSet, string>());
+                    IdExtensionMethods.WithId(tagSet, queryExecutor.AllocateId<TagSet, string>());
                 }
 
                 tagSet.ChangeTags([]);

@@ -192,7 +192,7 @@ namespace Octopus.Core.Features.Workers
             // MachineBackOnline.
             if (isDisabledBeforeMap != worker.IsDisabled)
             {
-                var activityLogType = worker.IsDisabled ? MachineEventType.MachineDisabled : MachineEventType.MachineBackOnline;
+                var activityLogType = worker.IsDisabled ? MachineEventType.MachineDisabled : MachineEventType.MachineEnabled;
                 var somethingHappenedEvent2 = new SomethingHappenedToAMachineDomainEvent(worker, activityLogType, null);
                 await domainEventBroker.Publish(somethingHappenedEvent2, CancellationToken.None); // This should continue even if the request is cancelled
             }

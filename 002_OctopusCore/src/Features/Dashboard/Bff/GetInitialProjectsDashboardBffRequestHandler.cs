@@ -26,6 +26,8 @@ using Octopus.TinyTypes;
 
 namespace Octopus.Core.Features.Dashboard.Bff;
 
+using static Octopus.Core.Extensions.DocumentExtensionMethods; // FilterByPartialName stands twice in Octopus.Core.Extensions: this names the fuller one
+
 internal record ProjectsFilters(string NameQuery, List<string> ProjectGroupIds)
 {
     public string NameQuery { get; init; } = NameQuery;

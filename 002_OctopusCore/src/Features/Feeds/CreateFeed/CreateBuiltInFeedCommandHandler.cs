@@ -61,7 +61,7 @@ public class CreateBuiltInFeedCommandHandler : IHandleCommand<CreateBuiltInFeedC
         var generatedSlug = string.IsNullOrEmpty(command.Slug)
             ? await slugProvider.DeriveSlugFromName(command.Name, SlugScoping.ForSpace<Feed>(command.SpaceId), cancellationToken)
             : command.Slug;
-        var feed = new BuiltInFeed(command.SpaceId, feedId, command.Name, generatedSlug);
+        var feed = new Model.Feeds.BuiltInFeed(command.SpaceId, feedId, command.Name, generatedSlug);
         // The retention value is stored here only after it passed the license check in Handle.
         feed.ChangeDeleteUnreleasedPackagesAfterDays(command.DeleteUnreleasedPackagesAfterDays);
         feed.ChangeIsBuiltInRepoSyncEnabled(command.IsBuiltInRepoSyncEnabled);

@@ -86,7 +86,7 @@ public class ModifyPlatformHubGitCredentialCommandHandler : IHandleCommand<Modif
                 credentialDetails.ChangePassword(command.Details.Password.NewValue!);
                 break;
             default:
-                throw new DomainValidationException(new FluentValidation.Results.ValidationResult([new("Password", "The Password field is required.")]));
+                throw new DomainValidationException(new FluentValidation.Results.ValidationResult([new FluentValidation.Results.ValidationFailure("Password", "The Password field is required.")]));
         }
     }
 

@@ -1,3 +1,4 @@
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.Onboarding.Bff.MessageContracts;
 using Octopus.Core.Model.Features;
 using Octopus.Core.Model.Projects;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.Projects.Bff.MessageContracts;
 using Octopus.Core.Features.Tenants;
 using Octopus.Core.Model.Certificates;

@@ -279,7 +279,7 @@ public class GetReleaseDetailBffResponse
         public DeploymentId DeploymentId { get; set; } = null!;
 
         [Required]
-        public TaskState State { get; set; } = null!;
+        public TaskState State { get; set; }
 
         [Optional]
         public DateTimeOffset? StartTime { get; set; }

@@ -42,7 +42,7 @@ public class LatestReleaseResource : Resource
     public TenantId TenantId { get; set; } = null!;
 
     [Required]
-    public TaskState State { get; set; } = null!;
+    public TaskState State { get; set; }
 
     [Required]
     public string ReleaseVersion { get; set; } = null!;

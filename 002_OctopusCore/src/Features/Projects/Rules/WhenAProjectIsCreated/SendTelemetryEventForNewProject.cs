@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using NServiceBus;
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.Projects.MessageContracts;
 using Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Amplitude;
 using Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Events;

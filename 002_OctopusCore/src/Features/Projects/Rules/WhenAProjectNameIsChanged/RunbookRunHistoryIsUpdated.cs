@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Octopus.Core.Features.Projects.MessageContracts;
 using Octopus.Core.Infrastructure.ServiceBus;
 using Octopus.Core.Persistence;
+using Octopus.Core.Persistence.Database;
 using CalvaDor.Extensibility.Mediator;
 using Polly;
 using Serilog;

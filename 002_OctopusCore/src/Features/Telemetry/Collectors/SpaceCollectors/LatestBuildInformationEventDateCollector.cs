@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.Extensions;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Persistence;
 using CalvaDor.MessageContracts.Features.Spaces;

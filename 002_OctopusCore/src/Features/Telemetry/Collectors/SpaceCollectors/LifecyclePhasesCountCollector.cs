@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Model.Lifecycles;
 using Octopus.Core.Persistence;
+using Octopus.Core.Persistence.Database;
 using CalvaDor.MessageContracts.Features.Spaces;
 
 namespace Octopus.Core.Features.Telemetry.Collectors.SpaceCollectors;

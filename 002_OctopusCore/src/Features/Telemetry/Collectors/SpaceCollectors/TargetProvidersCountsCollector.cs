@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.Machines.Endpoints;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Persistence;
