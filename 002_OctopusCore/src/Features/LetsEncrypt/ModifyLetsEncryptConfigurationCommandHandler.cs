@@ -2,6 +2,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Features.LetsEncrypt.MessageContracts;
 using Octopus.Core.Mapping.Mappings;
+using Octopus.Core.Mapping.Mappings.LetsEncryptConfigurationMappings;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.LetsEncrypt;
 using Octopus.Core.Persistence;

@@ -1,5 +1,6 @@
 using Octopus.Core.Features.Maintenance.MessageContracts;
 using Octopus.Core.Mapping.Mappings;
+using Octopus.Core.Mapping.Mappings.MaintenanceConfigurationMappings;
 using Octopus.Core.Model.Maintenance;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;

@@ -66,7 +66,7 @@ namespace Octopus.Core.Features.Progression
             // The run, snapshot and tenant links resolve within the item's space, while the task
             // link uses the mixed route. A run with no tenant still gets a Tenant link built from
             // a null id.
-            resource.Links = LinkCollection.Self(UrlTemplate.Resolve(routes.RunbookRuns.Get, new { id = item.Id }, false))
+            resource.Links = CalvaDor.MessageContracts.LinkCollection.Self(UrlTemplate.Resolve(routes.RunbookRuns.Get, new { id = item.Id }, false))
                 .Add("RunbookSnapshot", UrlTemplate.Resolve(routes.RunbookSnapshots.Get, new { id = item.RunbookSnapshotId }, false))
                 .Add("Tenant", UrlTemplate.Resolve(routes.Tenants.Get, new { id = item.TenantId }, false))
                 .Add("Task", UrlTemplate.Resolve(Route.Api.ForMixed().Tasks.Get, new { id = item.TaskId }, false));

@@ -43,7 +43,7 @@ namespace Octopus.Core.Features.Retention
                         throw new DomainException($"Unit must be provided when using strategy Count");
 
                     policy.KeepCount(command.QuantityToKeep.Value,
-                        command.Unit.Value.ToEnum<RetentionUnit>().ToRetentionPolicyUnit());
+                        command.Unit.Value.ToEnum<Octopus.Core.Resources.RetentionUnit>().ToRetentionPolicyUnit());
                     break;
 
                 // Default means "defer to the space default", so setting it on the space default

@@ -49,7 +49,7 @@ namespace Octopus.Core.Features.Retention
                         throw new DomainException($"Unit must be provided when using strategy Count");
 
                     policy.KeepCount(command.QuantityToKeep.Value,
-                        command.Unit.Value.ToEnum<RetentionUnit>().ToRetentionPolicyUnit());
+                        command.Unit.Value.ToEnum<Octopus.Core.Resources.RetentionUnit>().ToRetentionPolicyUnit());
                     break;
 
                 case TentacleRetentionPolicyType.Default:
