@@ -26,27 +26,27 @@ public class CreateFeedCommandHandler : IHandleCommand<CreateFeedCommand, Create
         // Without one it falls through to the discard arm and is rejected as unsupported.
         return command switch
         {
-            CreateDockerFeedCommand createDockerFeedCommand => await mediator.Do(createDockerFeedCommand,
+            CreateDockerFeedCommand createDockerFeedCommand => await mediator.Do<CreateDockerFeedCommand, CreateFeedResponse>(createDockerFeedCommand,
                 cancellationToken),
-            CreateNugetFeedCommand createNugetFeed => await mediator.Do(createNugetFeed, cancellationToken),
-            CreateBuiltInFeedCommand createBuiltInFeedCommand => await mediator.Do(createBuiltInFeedCommand,
+            CreateNugetFeedCommand createNugetFeed => await mediator.Do<CreateNugetFeedCommand, CreateFeedResponse>(createNugetFeed, cancellationToken),
+            CreateBuiltInFeedCommand createBuiltInFeedCommand => await mediator.Do<CreateBuiltInFeedCommand, CreateFeedResponse>(createBuiltInFeedCommand,
                 cancellationToken),
-            CreateMavenFeedCommand createMavenFeedCommand => await mediator.Do(createMavenFeedCommand,
+            CreateMavenFeedCommand createMavenFeedCommand => await mediator.Do<CreateMavenFeedCommand, CreateFeedResponse>(createMavenFeedCommand,
                 cancellationToken),
-            CreateNpmFeedCommand createNpmFeedCommand => await mediator.Do(createNpmFeedCommand, cancellationToken),
-            CreateGitHubFeedCommand createGitHubFeedCommand => await mediator.Do(createGitHubFeedCommand,
+            CreateNpmFeedCommand createNpmFeedCommand => await mediator.Do<CreateNpmFeedCommand, CreateFeedResponse>(createNpmFeedCommand, cancellationToken),
+            CreateGitHubFeedCommand createGitHubFeedCommand => await mediator.Do<CreateGitHubFeedCommand, CreateFeedResponse>(createGitHubFeedCommand,
                 cancellationToken),
-            CreateHelmFeedCommand createHelmFeedCommand => await mediator.Do(createHelmFeedCommand, cancellationToken),
-            CreateOciRegistryFeedCommand createOciRepositoryFeedCommand => await mediator.Do(
+            CreateHelmFeedCommand createHelmFeedCommand => await mediator.Do<CreateHelmFeedCommand, CreateFeedResponse>(createHelmFeedCommand, cancellationToken),
+            CreateOciRegistryFeedCommand createOciRepositoryFeedCommand => await mediator.Do<CreateOciRegistryFeedCommand, CreateFeedResponse>(
                 createOciRepositoryFeedCommand, cancellationToken),
-            CreateS3FeedCommand createS3FeedCommand => await mediator.Do(createS3FeedCommand, cancellationToken),
-            CreateGcsStorageFeedCommand createGcsStorageFeedCommand => await mediator.Do(createGcsStorageFeedCommand,
+            CreateS3FeedCommand createS3FeedCommand => await mediator.Do<CreateS3FeedCommand, CreateFeedResponse>(createS3FeedCommand, cancellationToken),
+            CreateGcsStorageFeedCommand createGcsStorageFeedCommand => await mediator.Do<CreateGcsStorageFeedCommand, CreateFeedResponse>(createGcsStorageFeedCommand,
                 cancellationToken),
             CreateAwsElasticContainerRegistryFeedCommand createAwsElasticContainerRegistryFeedCommand => await mediator.
-                Do(createAwsElasticContainerRegistryFeedCommand, cancellationToken),
-            CreateOctopusProjectFeedCommand createOctopusProjectFeedCommand => await mediator.Do(
+                Do<CreateAwsElasticContainerRegistryFeedCommand, CreateFeedResponse>(createAwsElasticContainerRegistryFeedCommand, cancellationToken),
+            CreateOctopusProjectFeedCommand createOctopusProjectFeedCommand => await mediator.Do<CreateOctopusProjectFeedCommand, CreateFeedResponse>(
                 createOctopusProjectFeedCommand, cancellationToken),
-            CreateArtifactoryGenericFeedCommand createArtifactoryGenericFeedCommand => await mediator.Do(
+            CreateArtifactoryGenericFeedCommand createArtifactoryGenericFeedCommand => await mediator.Do<CreateArtifactoryGenericFeedCommand, CreateFeedResponse>(
                 createArtifactoryGenericFeedCommand, cancellationToken),
             _ => throw new DomainException("The provided feed type is unsupported")
         };

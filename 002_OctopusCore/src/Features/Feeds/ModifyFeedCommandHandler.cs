@@ -25,31 +25,31 @@ public class ModifyFeedCommandHandler : IHandleCommand<ModifyFeedCommand, Modify
         switch (command)
         {
             case ModifyDockerFeedCommand c:
-                return await mediator.Do(c, cancellationToken);
+                return await mediator.Do<ModifyDockerFeedCommand, ModifyFeedResponse>(c, cancellationToken);
             case ModifyNugetFeedCommand c:
-                return await mediator.Do(c, cancellationToken);
+                return await mediator.Do<ModifyNugetFeedCommand, ModifyFeedResponse>(c, cancellationToken);
             case ModifyBuiltInFeedCommand c:
-                return await mediator.Do(c, cancellationToken);
+                return await mediator.Do<ModifyBuiltInFeedCommand, ModifyFeedResponse>(c, cancellationToken);
             case ModifyMavenFeedCommand c:
-                return await mediator.Do(c, cancellationToken);
+                return await mediator.Do<ModifyMavenFeedCommand, ModifyFeedResponse>(c, cancellationToken);
             case ModifyNpmFeedCommand c:
-                return await mediator.Do(c, cancellationToken);
+                return await mediator.Do<ModifyNpmFeedCommand, ModifyFeedResponse>(c, cancellationToken);
             case ModifyGitHubFeedCommand c:
-                return await mediator.Do(c, cancellationToken);
+                return await mediator.Do<ModifyGitHubFeedCommand, ModifyFeedResponse>(c, cancellationToken);
             case ModifyHelmFeedCommand c:
-                return await mediator.Do(c, cancellationToken);
+                return await mediator.Do<ModifyHelmFeedCommand, ModifyFeedResponse>(c, cancellationToken);
             case ModifyOciRegistryFeedCommand c:
-                return await mediator.Do(c, cancellationToken);
+                return await mediator.Do<ModifyOciRegistryFeedCommand, ModifyFeedResponse>(c, cancellationToken);
             case ModifyS3FeedCommand c:
-                return await mediator.Do(c, cancellationToken);
+                return await mediator.Do<ModifyS3FeedCommand, ModifyFeedResponse>(c, cancellationToken);
             case ModifyGcsStorageFeedCommand c:
-                return await mediator.Do(c, cancellationToken);
+                return await mediator.Do<ModifyGcsStorageFeedCommand, ModifyFeedResponse>(c, cancellationToken);
             case ModifyAwsElasticContainerRegistryFeedCommand c:
-                return await mediator.Do(c, cancellationToken);
+                return await mediator.Do<ModifyAwsElasticContainerRegistryFeedCommand, ModifyFeedResponse>(c, cancellationToken);
             case ModifyOctopusProjectFeedCommand c:
-                return await mediator.Do(c, cancellationToken);
+                return await mediator.Do<ModifyOctopusProjectFeedCommand, ModifyFeedResponse>(c, cancellationToken);
             case ModifyArtifactoryGenericFeedCommand c:
-                return await mediator.Do(c, cancellationToken);
+                return await mediator.Do<ModifyArtifactoryGenericFeedCommand, ModifyFeedResponse>(c, cancellationToken);
             // Any command type not listed, including the base command itself, is rejected as
             // unsupported.
             default:

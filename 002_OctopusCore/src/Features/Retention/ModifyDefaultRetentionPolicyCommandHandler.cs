@@ -17,13 +17,13 @@ namespace Octopus.Core.Features.Retention
             switch(command)
             {
                 case ModifyDefaultMachinePackageCacheCommand machinePackageCache:
-                    return await mediator.Do(machinePackageCache, cancellationToken);
+                    return await mediator.Do<ModifyDefaultMachinePackageCacheCommand, ModifyDefaultRetentionPolicyResponse>(machinePackageCache, cancellationToken);
                 case ModifyDefaultLifecycleTentacleRetentionPolicyCommand lifecycleTentacleRetentionPolicy:
-                    return await mediator.Do(lifecycleTentacleRetentionPolicy, cancellationToken);
+                    return await mediator.Do<ModifyDefaultLifecycleTentacleRetentionPolicyCommand, ModifyDefaultRetentionPolicyResponse>(lifecycleTentacleRetentionPolicy, cancellationToken);
                 case ModifyDefaultLifecycleReleaseRetentionPolicyCommand lifecycleReleaseRetentionPolicy:
-                    return await mediator.Do(lifecycleReleaseRetentionPolicy, cancellationToken);
+                    return await mediator.Do<ModifyDefaultLifecycleReleaseRetentionPolicyCommand, ModifyDefaultRetentionPolicyResponse>(lifecycleReleaseRetentionPolicy, cancellationToken);
                 case ModifyDefaultRunbookRetentionPolicyCommand runbookRetentionPolicy:
-                    return await mediator.Do(runbookRetentionPolicy, cancellationToken);
+                    return await mediator.Do<ModifyDefaultRunbookRetentionPolicyCommand, ModifyDefaultRetentionPolicyResponse>(runbookRetentionPolicy, cancellationToken);
                 default:
                     // An unknown command subtype throws DomainException instead of falling back to
                     // a generic update.

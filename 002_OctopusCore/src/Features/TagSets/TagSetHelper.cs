@@ -50,12 +50,12 @@ namespace Octopus.Core.Features.TagSets
             catch (FormatException ex)
             {
                 logger.Information(ex, "{Message}", ex.Message);
-                throw new AggregateDomainException(ex.Message);
+                throw new AggregateDomainException([ex.Message]);
             }
             catch (ArgumentException ex)
             {
                 logger.Information(ex, "{Message}", ex.Message);
-                throw new AggregateDomainException(ex.Message);
+                throw new AggregateDomainException([ex.Message]);
             }
 
             // When no incoming tag sets an order, input order is used, e.g. three tags get 0, 1
