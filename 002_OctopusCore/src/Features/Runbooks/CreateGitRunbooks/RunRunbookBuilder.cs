@@ -62,8 +62,8 @@ namespace Octopus.Core.Features.Runbooks.CreateGitRunbooks
                 new GenerateRunbookSnapshotTemplateInGitRequest(
                     spaceId,
                     project.Id.ToProjectId(),
-                    runbook.Id.ToRunbookId(),
-                    gitReference),
+                    gitReference,
+                    runbook.Id.ToRunbookId()),
                 cancellationToken);
             var template = generateTemplateResponse.SnapshotTemplate;
             

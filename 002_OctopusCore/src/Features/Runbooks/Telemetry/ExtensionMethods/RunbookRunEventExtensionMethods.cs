@@ -12,8 +12,8 @@ namespace Octopus.Core.Features.Runbooks.Telemetry.ExtensionMethods
         {
             return e.EventType switch
             {
-                RunbookRunEventType.RunbookRunHasCompletedSuccessfully => true,
-                RunbookRunEventType.RunbookRunHasFailed => true,
+                RunbookRunEventType.RunbookRunSucceeded => true,
+                RunbookRunEventType.RunbookRunFailed => true,
                 _ => false
             };
         }
