@@ -24,7 +24,7 @@ namespace Octopus.Core.Features.TagSets
             {
                 if (string.IsNullOrWhiteSpace(tagSet.Id))
                 {
-                    tagSet.WithId(queryExecutor.AllocateId<TagSet, string>());
+                    IdExtensionMethods.WithId(tagSet, queryExecutor.AllocateId<TagSet, string>());
                 }
 
                 tagSet.ChangeTags([]);
@@ -50,12 +50,12 @@ namespace Octopus.Core.Features.TagSets
             catch (FormatException ex)
             {
                 logger.Information(ex, "{Message}", ex.Message);
-                throw new AggregateDomainException(ex.Message);
+                throw new AggregateDomainException([ex.Message]);
             }
             catch (ArgumentException ex)
             {
                 logger.Information(ex, "{Message}", ex.Message);
-                throw new AggregateDomainException(ex.Message);
+                throw new AggregateDomainException([ex.Message]);
             }
 
             // When no incoming tag sets an order, input order is used, e.g. three tags get 0, 1
