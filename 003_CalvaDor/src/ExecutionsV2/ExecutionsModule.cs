@@ -1,7 +1,6 @@
 using Autofac;
 using Octopus.Core.ExecutionsV2.OfflineDrop;
 using Octopus.Core.Orchestration.ServerTasks.Rules.WhenAServerTaskIsStarted;
-using CalvaDor.Extensibility.Kernel.Process;
 using CalvaDor.ExecutionsV2.Infrastructure.ExecutionProps;
 using CalvaDor.ExecutionsV2.Integrations.Deletion;
 using CalvaDor.ExecutionsV2.Integrations.Jira;
@@ -22,16 +21,13 @@ using CalvaDor.ExecutionsV2.Model.ExecutionProps;
 using CalvaDor.ExecutionsV2.Model.OctoParallelForeachExecutions.ExecutionSlotProcessor;
 using CalvaDor.ExecutionsV2.Model.UnresponsiveExecutions;
 using CalvaDor.ExecutionsV2.Persistence;
-using CalvaDor.Extensibility.ExecutionsV2.ServerTasks;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution;
-using CalvaDor.Extensibility.Scripting.ScriptAnalyzer;
 using CalvaDor.ExecutionsV2.Model.Executions.StepExecutions;
 using CalvaDor.ExecutionsV2.Model.Executions;
 using CalvaDor.ExecutionsV2.Model.GuidedFailure;
 using CalvaDor.ExecutionsV2.V1InV2Services;
 using Octopus.Core.ExecutionsV2.ServerTasks;
-using Octopus.Core.Services;
 using Octopus.Core.Orchestration.ServerTasks.Deploy.ActionDispatch;
 
 namespace CalvaDor.ExecutionsV2

@@ -34,7 +34,6 @@ using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Extensions;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.Tasks;
 
 namespace CalvaDor.ExecutionsV2.Model
 {

@@ -1,7 +1,6 @@
 using Octopus.Core.ExecutionsV2.AntiCorruptionLayer.Mappers;
 using Octopus.Core.ExecutionsV2.Planning;
 using Octopus.CoreUtilities.Extensions;
-using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.ProcessSnapshot;
 using CoreModelProjects = Octopus.Core.Model.Projects;
 
 namespace CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;

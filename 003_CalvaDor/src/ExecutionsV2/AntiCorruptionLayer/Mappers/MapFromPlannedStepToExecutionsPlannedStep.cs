@@ -2,7 +2,6 @@ using System.Linq;
 using Octopus.Core.ExecutionsV2.AntiCorruptionLayer.Mappers;
 using Octopus.Core.ExecutionsV2.Planning;
 using CalvaDor.ExecutionsV2.Model.Executions;
-using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.ProcessSnapshot;
 using CoreModelProjects = Octopus.Core.Model.Projects;
 
 namespace CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;

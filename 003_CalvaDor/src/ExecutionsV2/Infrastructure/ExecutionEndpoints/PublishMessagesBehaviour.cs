@@ -2,7 +2,6 @@ using Microsoft.Extensions.DependencyInjection;
 using NServiceBus;
 using NServiceBus.Pipeline;
 using Octopus.Core.Infrastructure.ServiceBus.OpenTelemetry;
-using Octopus.Core.Infrastructure.ServiceBus.OpenTelemetry.Patterns.MessageContractExtensibility;
 using CalvaDor.ExecutionsV2.DomainInfrastructure;
 using Octopus.ServiceBus.Abstractions;
 

@@ -7,7 +7,6 @@ using Octopus.Core.ExecutionsV2;
 using CalvaDor.ExecutionsV2.Integrations.TaskLogs;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.OfflineDrop;
 using Octopus.Core.Infrastructure.ServiceBus;
-using Octopus.Core.Infrastructure.Threading;
 using CalvaDor.Extensibility.HostServices.Model;
 using NServiceBus;
 using Exception = System.Exception;

@@ -5,6 +5,7 @@ using Octopus.Core.Orchestration.Targets.Scripting;
 using CalvaDor.ExecutionsV2.Integrations.TaskLogs;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
+using CalvaDor.Orchestration.Targets.Scripting;
 using Octopus.Tentacle.Contracts;
 
 namespace CalvaDor.ExecutionsV2.Integrations.Ssh;

@@ -5,7 +5,6 @@ using CalvaDor.ExecutionsV2.Integrations.TaskLogs;
 using CalvaDor.ExecutionsV2.Integrations.WorkerPool.WorkerLeaser;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.WorkerLeasing;
-using CalvaDor.FeatureReferences;
 using Serilog;
 
 namespace CalvaDor.ExecutionsV2.Integrations.WorkerPool;

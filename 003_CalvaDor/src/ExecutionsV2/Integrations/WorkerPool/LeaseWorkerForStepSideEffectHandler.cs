@@ -12,7 +12,6 @@ using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartExecution;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.WorkerLeasing;
 using CalvaDor.ExecutionsV2.Model;
-using CalvaDor.FeatureReferences;
 using Octopus.Shared;
 using Octopus.Shared.Util;
 using Serilog;

@@ -25,7 +25,6 @@ using CalvaDor.Orchestration.Targets.Common;
 using Octopus.Tentacle.Contracts;
 using Octopus.Variables;
 using Octopus.Versioning;
-using Octopus.Core.ExecutionsV2.Machines.WorkerPools;
 using Octopus.Core.Packages;
 
 namespace CalvaDor.ExecutionsV2.Model.Duplicated

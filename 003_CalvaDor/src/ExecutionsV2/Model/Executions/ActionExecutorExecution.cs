@@ -18,7 +18,6 @@ using CalvaDor.ExecutionsV2.Model.Executions.ScriptOutputActionExecution;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 using CalvaDor.MessageContracts.Features.Machines;
 using CalvaDor.Orchestration.ServerTasks.Deploy;

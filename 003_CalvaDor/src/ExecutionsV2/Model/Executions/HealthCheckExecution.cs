@@ -1,5 +1,4 @@
 using System;
-using Octopus.Core.ExecutionsV2.MessageContracts;
 using Octopus.Core.Model;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.Model.Cancellation;

@@ -8,7 +8,6 @@ using Octopus.Core.ExecutionsV2.Machines;
 using Octopus.Core.ExecutionsV2.Machines.Endpoints;
 using Octopus.Core.ExecutionsV2.Planning;
 using Octopus.Core.Model.Variables;
-using CalvaDor.Communications.WorkerPools;
 using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;

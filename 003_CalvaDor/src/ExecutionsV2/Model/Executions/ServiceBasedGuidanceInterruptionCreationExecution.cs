@@ -1,5 +1,4 @@
 using Octopus.Core.ExecutionsV2.ServerTasks;
-using Octopus.Core.Infrastructure.NonTransactional;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.ExecutionsV2.Model.Cancellation;

@@ -1,6 +1,5 @@
 using System;
 using System.Threading.Tasks;
-using Octopus.Core.ExecutionsV2.AntiCorruptionLayer.ExecutionsToCore.WhenStepsAreDispatched;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using Octopus.Core.Infrastructure.UnitsOfWork;
-using Octopus.Core.MessageContracts.Persistence.ReleaseData;
 using Octopus.Core.Persistence;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;

@@ -2,7 +2,6 @@ using Octopus.Core.ExecutionsV2.Machines;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using CalvaDor.Extensibility.HostServices.Model;
-using CalvaDor.Extensibility.HostServices.Rpc;
 using CalvaDor.MessageContracts.Features.Machines;
 using Octopus.Core.Extensions;
 using Octopus.TinyTypes;

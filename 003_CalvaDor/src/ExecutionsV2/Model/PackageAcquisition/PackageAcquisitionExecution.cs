@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 using Octopus.Core.ExecutionsV2.Planning;
 using Octopus.Core.Packages;
 using Octopus.Core.Packages.Caching;
-using Octopus.Core.Packages.StepPackages;
 using Octopus.Diagnostics;
 using Octopus.Diagnostics.OpenTelemetry;
 using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
@@ -53,7 +52,7 @@ public class PackageAcquisitionExecution : StepExecutionBase
         CorrelationId logCorrelationId,
         PlannedStep plannedStep,
         TraceParent traceParent,
-        ActivitySpanId spanId,
+        System.Diagnostics.ActivitySpanId spanId,
         ILazyLoader? lazyLoader = null)
         : base(id, plannedStep, logCorrelationId, traceParent, spanId)
     {
@@ -64,7 +63,7 @@ public class PackageAcquisitionExecution : StepExecutionBase
         StepExecutionId id,
         PlannedStep plannedStep,
         TraceParent traceParent,
-        ActivitySpanId spanId,
+        System.Diagnostics.ActivitySpanId spanId,
         ILazyLoader? lazyLoader = null)
         : base(id, plannedStep, plannedStep.LogContext.CorrelationId, traceParent, spanId)
     {

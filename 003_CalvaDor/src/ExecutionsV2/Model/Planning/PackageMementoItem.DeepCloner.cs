@@ -2,7 +2,6 @@ using System.Collections.Immutable;
 using System.Linq;
 using Octopus.Core.ExecutionsV2.Infrastructure.Cloners;
 using Octopus.Core.Packages;
-using Octopus.Core.ExecutionsV2.Infrastructure.EqualityComparers;
 using Octopus.Core.Model.Cloning.DeepCloners;
 using Octopus.Data.Model.Cloning;
 using Octopus.Data.Model.Equatable;

@@ -4,7 +4,6 @@ using System.Linq;
 using Octopus.Core.ExecutionsV2.Infrastructure.Cloners;
 using Octopus.Core.Model.Cloning.DeepCloners;
 using Octopus.Core.Packages;
-using Octopus.Core.Platform.Util;
 using Octopus.Data.Model.Cloning;
 using Octopus.Data.Model.Equatable;
 using CalvaDor.Extensibility.EqualityComparers;

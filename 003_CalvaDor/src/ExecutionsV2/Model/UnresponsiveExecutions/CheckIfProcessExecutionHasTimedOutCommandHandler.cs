@@ -7,7 +7,6 @@ using Octopus.Core.Infrastructure.OpenTelemetry;
 using Octopus.Core.Infrastructure.Logging;
 using Octopus.Core.Infrastructure.ServiceBus;
 using Octopus.Diagnostics;
-using Octopus.OpenFeature.Provider;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using Serilog;
 using static CalvaDor.ExecutionsV2.Model.UnresponsiveExecutions.UnresponsiveExecutionDetectionOutcomes;

@@ -1,5 +1,4 @@
 using System.Text;
-using Octopus.Core.ExecutionsV2.Planning.Actions.VersionControlledContent;
 
 namespace CalvaDor.ExecutionsV2.Model.WorkerLeasing;
 

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore.Migrations;
-using CalvaDor.Execution.Private.Persistence;
 
 #nullable disable
 

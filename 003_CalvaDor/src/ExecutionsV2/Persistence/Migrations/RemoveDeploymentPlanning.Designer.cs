@@ -4,7 +4,6 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Octopus.Core;
-using Octopus.Core.Attributes;
 using Octopus.Core.Data;
 using Octopus.Core.Diagnostics;
 using Octopus.Core.Orchestration;

@@ -1,5 +1,4 @@
 using Octopus.Core.ExecutionsV2;
-using Octopus.Core.Packages.PackageConversion.Streams;
 using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
 using CalvaDor.ExecutionsV2.Integrations.TaskLogs;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;

@@ -7,6 +7,7 @@ using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts.Features.Kubernetes.ArgoCD;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
+using NServiceBus;
 using Serilog;
 
 namespace CalvaDor.ExecutionsV2.Model.Executions.ArgoCD;

@@ -3,6 +3,7 @@ using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
+using NServiceBus;
 using Serilog;
 
 namespace CalvaDor.ExecutionsV2.Model.Executions.ArgoCD;

@@ -5,6 +5,7 @@ using Octopus.Core.MessageContracts.ServiceBus.ArgoCD;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
+using NServiceBus;
 using Serilog;
 
 namespace CalvaDor.ExecutionsV2.Model.Executions.ArgoCD;

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Octopus.Core.ExecutionsV2.AntiCorruptionLayer.ExecutionsToCore.ServiceBasedCrosstalk;
 using Octopus.Core.ExecutionsV2.AntiCorruptionLayer.ExecutionsToCore.WhenAChildDeploymentIsRequested;
 using Octopus.Core.MessageContracts.ServiceBus.ChildDeployments;
 using Octopus.Core.Model.Exceptions;

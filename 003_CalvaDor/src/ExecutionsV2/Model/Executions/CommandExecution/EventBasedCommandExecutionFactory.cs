@@ -11,7 +11,6 @@ using CalvaDor.ExecutionsV2.Model.ExecutionProps;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution;
-using Octopus.Core.ExecutionsV2.Manifests;
 using Octopus.Core.ExecutionsV2.ServiceMessages;
 
 namespace CalvaDor.ExecutionsV2.Model.Executions.CommandExecution;

@@ -1,4 +1,3 @@
-using Octopus.Core.Extensibility.Orchestration.Targets.Execution;
 using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 using CalvaDor.ExecutionsV2.Model.Executions.Ids;

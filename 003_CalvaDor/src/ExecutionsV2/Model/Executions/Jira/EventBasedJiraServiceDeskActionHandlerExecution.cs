@@ -8,7 +8,6 @@ using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.Jira;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.UnresponsiveExecutions;
 using CalvaDor.Extensibility.JiraIntegration.API;
-using CalvaDor.Extensibility.JiraIntegration.Deployments;
 
 namespace CalvaDor.ExecutionsV2.Model.Executions.Jira;
 

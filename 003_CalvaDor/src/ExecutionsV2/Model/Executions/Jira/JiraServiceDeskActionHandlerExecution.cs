@@ -2,7 +2,6 @@ using System;
 using Octopus.Data.Model;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.Jira;
 using CalvaDor.Extensibility.JiraIntegration.API;
-using CalvaDor.Extensibility.JiraIntegration.Deployments;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using Octopus.Variables;
 

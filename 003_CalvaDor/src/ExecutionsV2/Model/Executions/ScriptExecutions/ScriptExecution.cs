@@ -6,11 +6,9 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using NodaTime;
 using NServiceBus;
-using Octopus.Core.Comms.RetryingComms;
 using Octopus.Core.ExecutionsV2.Machines;
 using Octopus.Core.ExecutionsV2.Machines.Endpoints;
 using Octopus.Core.Orchestration.Targets.Scripting;
-using CalvaDor.Diagnostics.Logging;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartPackageInstallation;
 using CalvaDor.Orchestration.Targets.Common;
@@ -23,8 +21,8 @@ using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionContainers;
 using CalvaDor.Orchestration.Targets.Scripting;
+using ScriptFileSpec = CalvaDor.Extensibility.Sashimi.Server.Contracts.ScriptFileSpec;
 using Octopus.Tentacle.Contracts;
-using Octopus.Core.ExecutionsV2.ExecutionProps;
 using CalvaDor.MessageContracts.Diagnostics;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
@@ -43,7 +41,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions.ScriptExecutions
         /// </summary>
         public const int ExitCodeIndicatingSuccess = 0;
 
-        List<CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ServiceMessage> _serviceMessages = new List<CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ServiceMessage>();
+        List<CalvaDor.Orchestration.Targets.Scripting.ServiceMessage> _serviceMessages = new List<CalvaDor.Orchestration.Targets.Scripting.ServiceMessage>();
 
         protected ScriptExecution(
             ScriptExecutionId id,
@@ -74,7 +72,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions.ScriptExecutions
             LazyLoader = lazyLoader;
             // Starts every new instance with an empty list, so a freshly built execution has
             // service messages even when no lazy loader is supplied.
-            ServiceMessages = new List<CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ServiceMessage>();
+            ServiceMessages = new List<CalvaDor.Orchestration.Targets.Scripting.ServiceMessage>();
         }
 
         public ExecutionOutcome Start(ScriptExecutionProps scriptExecutionProps,
@@ -311,11 +309,11 @@ namespace CalvaDor.ExecutionsV2.Model.Executions.ScriptExecutions
         public CalamariExecutionPhase? CalamariExecutionPhase { get; private set; }
         public string? ResultMessage { get; private set; }
 
-        public List<CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ServiceMessage> ServiceMessages
+        public List<CalvaDor.Orchestration.Targets.Scripting.ServiceMessage> ServiceMessages
         {
             // Falls back to a new list when loading gives null; entries added to that fallback are
             // not kept on the instance.
-            get => LazyLoader.Load(this, ref _serviceMessages, nameof(ServiceMessages)) ?? new List<CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ServiceMessage>();
+            get => LazyLoader.Load(this, ref _serviceMessages, nameof(ServiceMessages)) ?? new List<CalvaDor.Orchestration.Targets.Scripting.ServiceMessage>();
             private init => _serviceMessages = value;
         }
 

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Octopus.Core.ExecutionsV2.ExecutionProps;
 using Octopus.Data.Model.Cloning;
 using Octopus.Data.Model.Equatable;
 using CalvaDor.ExecutionsV2.Model.Executions.LongRunning;
