@@ -1,3 +1,4 @@
+using CalvaDor.Orchestration.Targets.Scripting;
 using System;
 using System.Collections.Generic;
 using System.Linq;

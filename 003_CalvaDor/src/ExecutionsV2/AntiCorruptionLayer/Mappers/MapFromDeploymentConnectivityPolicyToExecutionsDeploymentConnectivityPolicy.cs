@@ -1,3 +1,4 @@
+using Octopus.Core.ExecutionsV2.Connectivity;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartExecution;
 using CalvaDor.MessageContracts.Features.Projects;
 using MapFromDeploymentConnectivityPolicyToDeploymentConnectivityPolicyDto = Octopus.Core.ExecutionsV2.AntiCorruptionLayer.Mappers.MapFromDeploymentConnectivityPolicyToDeploymentConnectivityPolicyDto;

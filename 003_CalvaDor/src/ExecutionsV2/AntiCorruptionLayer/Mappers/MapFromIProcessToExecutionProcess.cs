@@ -1,3 +1,4 @@
+using Octopus.Core.Model.Tenants;
 using System.Collections.Generic;
 using Octopus.Core.ExecutionsV2.AntiCorruptionLayer.Mappers;
 using Octopus.Core.Model.Environments;

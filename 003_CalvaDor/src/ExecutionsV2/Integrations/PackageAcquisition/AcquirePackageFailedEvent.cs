@@ -4,6 +4,7 @@ using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.PackageAcquisition;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.MessageContracts;
 using NServiceBus;
+using IEvent = NServiceBus.IEvent;
 
 namespace CalvaDor.ExecutionsV2.Integrations.PackageAcquisition;
 

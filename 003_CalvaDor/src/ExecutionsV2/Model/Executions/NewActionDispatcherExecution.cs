@@ -19,6 +19,7 @@ using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 using CalvaDor.MessageContracts.Features.Machines;
 using CalvaDor.Orchestration.ServerTasks;
+using TargetManifest = CalvaDor.Orchestration.ServerTasks.TargetManifest;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionContainers;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Accounts;

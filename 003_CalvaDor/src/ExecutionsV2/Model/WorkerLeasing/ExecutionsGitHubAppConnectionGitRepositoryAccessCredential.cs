@@ -1,3 +1,4 @@
+using Octopus.Core.Features.GitHub.MessageContracts;
 
 namespace CalvaDor.ExecutionsV2.Model.WorkerLeasing;
 

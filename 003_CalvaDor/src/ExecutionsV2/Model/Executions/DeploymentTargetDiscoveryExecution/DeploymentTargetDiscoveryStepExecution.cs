@@ -18,8 +18,6 @@ using CalvaDor.Orchestration.ServerTasks.Deploy.TargetDiscovery;
 using Octopus.Variables;
 using Octopus.Variables.Special;
 using Octostache;
-using Action = Octopus.Core.Model.Actions.Action;
-using Machine = Octopus.Core.Resources.Deployments.Machine;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 
 namespace CalvaDor.ExecutionsV2.Model.Executions.DeploymentTargetDiscoveryExecution;

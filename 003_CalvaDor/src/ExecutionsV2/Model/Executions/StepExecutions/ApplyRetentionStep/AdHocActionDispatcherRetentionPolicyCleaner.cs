@@ -1,3 +1,4 @@
+using Octopus.Core.Resources;
 using System.Collections.Immutable;
 using System.Threading.Tasks;
 using Octopus.Core.ExecutionsV2.Machines;

@@ -1,3 +1,4 @@
+using Octopus.Core.ExecutionsV2.Machines;
 using System.Diagnostics;
 using NServiceBus;
 using Octopus.Core.ExecutionsV2.Planning;

@@ -1,3 +1,4 @@
+using Octopus.Core.Resources;
 using NServiceBus;
 using Octopus.Core.ExecutionsV2.Machines;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;

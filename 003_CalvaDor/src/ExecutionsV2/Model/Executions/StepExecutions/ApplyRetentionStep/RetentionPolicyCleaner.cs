@@ -1,3 +1,4 @@
+using Octopus.Core.Resources;
 using Octopus.Core.ExecutionsV2.Machines;
 using Octopus.Core.Threading;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
