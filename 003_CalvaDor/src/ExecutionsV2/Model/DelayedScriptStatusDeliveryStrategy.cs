@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 using System;
 using NodaTime;
 using Octopus.Tentacle.Client.Scripts;

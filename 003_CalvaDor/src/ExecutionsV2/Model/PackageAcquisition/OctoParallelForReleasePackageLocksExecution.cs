@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.Model.Executions;
 using System.Linq;
 using System.Threading.Tasks;
 using NServiceBus;

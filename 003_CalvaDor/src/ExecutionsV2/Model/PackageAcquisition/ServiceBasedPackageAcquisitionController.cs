@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.Model.OctoParallelForeachExecutions;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using Octopus.Core.Infrastructure.UnitsOfWork;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using FrozenExecutionProcessor.StepExecutions;
 using NServiceBus;
 using Octopus.Common.MessageContracts.ServiceBus;
 using Octopus.Core.ExecutionsV2.Machines.Endpoints;
