@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.Model.ExecutionProps;
 using System.Threading;
 using Octopus.Core.Model.ServerTasks;
 using CalvaDor.ExecutionsV2.Model.Executions;

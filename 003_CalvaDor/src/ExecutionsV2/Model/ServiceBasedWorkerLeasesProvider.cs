@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.Model.ExecutionProps;
 using System.Threading;
 using System.Threading.Tasks;
 using CalvaDor.ExecutionsV2.Model.WorkerLeasing;

@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 

@@ -1,3 +1,4 @@
+using StartExecution = CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartExecution;
 using System;
 using System.Diagnostics;
 using System.Threading.Tasks;

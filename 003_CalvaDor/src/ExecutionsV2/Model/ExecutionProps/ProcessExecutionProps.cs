@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.Services;
 using System;
 using Octopus.Core.Model.Deprecations;
 using Octopus.Core.Tasks;

@@ -2,6 +2,7 @@ using Octopus.Core.ExecutionsV2.Planning;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;
 using CalvaDor.ExecutionsV2.Model.OctoParallelForeachExecutions;
+using ExecutionSlotProcessor = CalvaDor.ExecutionsV2.Model.OctoParallelForeachExecutions.ExecutionSlotProcessor;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
 

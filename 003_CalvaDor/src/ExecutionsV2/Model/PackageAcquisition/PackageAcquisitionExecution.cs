@@ -18,6 +18,7 @@ using CalvaDor.ExecutionsV2.Model.Duplicated;
 using CalvaDor.ExecutionsV2.Model.Executions;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;
 using CalvaDor.ExecutionsV2.Model.OctoParallelForeachExecutions;
+using ExecutionSlotProcessor = CalvaDor.ExecutionsV2.Model.OctoParallelForeachExecutions.ExecutionSlotProcessor;
 using CalvaDor.ExecutionsV2.Model.PackageRetention;
 using CalvaDor.ExecutionsV2.Model.Planning;
 using CalvaDor.ExecutionsV2.Model.UnresponsiveExecutions;

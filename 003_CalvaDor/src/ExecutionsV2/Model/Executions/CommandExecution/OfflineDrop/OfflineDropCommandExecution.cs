@@ -166,7 +166,7 @@ public class OfflineDropCommandExecution : BaseCommandExecution
         return ExecutionOutcome.Executing();
     }
 
-    void HandleError(NewActionDispatcherExecutionProps newActionDispatcherExecutionProps, Common.MessageContracts.ServiceBus.KnownExecutionErrorDto errorDto)
+    void HandleError(NewActionDispatcherExecutionProps newActionDispatcherExecutionProps, Octopus.Common.MessageContracts.ServiceBus.KnownExecutionErrorDto errorDto)
     {
         var error = MapFromKnownExecutionErrorDtoToKnownExecutionError.Map(errorDto);
 
