@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore.Infrastructure;
 using Octopus.Core.ExecutionsV2.Planning;
 using Octopus.Core.Packages;
 using Octopus.Core.Packages.Caching;
-using Octopus.Core.Packages.StepPackages;
 using Octopus.Diagnostics;
 using Octopus.Diagnostics.OpenTelemetry;
 using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
@@ -19,6 +18,7 @@ using CalvaDor.ExecutionsV2.Model.Duplicated;
 using CalvaDor.ExecutionsV2.Model.Executions;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;
 using CalvaDor.ExecutionsV2.Model.OctoParallelForeachExecutions;
+using ExecutionSlotProcessor = CalvaDor.ExecutionsV2.Model.OctoParallelForeachExecutions.ExecutionSlotProcessor;
 using CalvaDor.ExecutionsV2.Model.PackageRetention;
 using CalvaDor.ExecutionsV2.Model.Planning;
 using CalvaDor.ExecutionsV2.Model.UnresponsiveExecutions;
@@ -53,7 +53,7 @@ public class PackageAcquisitionExecution : StepExecutionBase
         CorrelationId logCorrelationId,
         PlannedStep plannedStep,
         TraceParent traceParent,
-        ActivitySpanId spanId,
+        System.Diagnostics.ActivitySpanId spanId,
         ILazyLoader? lazyLoader = null)
         : base(id, plannedStep, logCorrelationId, traceParent, spanId)
     {
@@ -64,7 +64,7 @@ public class PackageAcquisitionExecution : StepExecutionBase
         StepExecutionId id,
         PlannedStep plannedStep,
         TraceParent traceParent,
-        ActivitySpanId spanId,
+        System.Diagnostics.ActivitySpanId spanId,
         ILazyLoader? lazyLoader = null)
         : base(id, plannedStep, plannedStep.LogContext.CorrelationId, traceParent, spanId)
     {
