@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Octopus.Core.Model.Environments.Accounts;
+using Octopus.Core.Model.Accounts;
 using Octopus.Core.Persistence;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Accounts;

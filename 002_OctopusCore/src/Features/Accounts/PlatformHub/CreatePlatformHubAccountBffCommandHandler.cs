@@ -7,7 +7,7 @@ using Octopus.Core.Features.Accounts.MessageContracts;
 using Octopus.Core.Features.Accounts.PlatformHub.MessageContracts;
 using Octopus.Core.Features.ProcessTemplates;
 using Octopus.Core.Model.Environments.Accounts;
-using Octopus.Core.Model.Environments.Accounts.PlatformHub;
+using Octopus.Core.Model.Accounts.PlatformHub;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Slugs;
 using CalvaDor.Extensibility.Mediator;

@@ -1,7 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Features.Accounts.PlatformHub.MessageContracts;
-using Octopus.Core.Model.Environments.Accounts.PlatformHub;
+using Octopus.Core.Model.Accounts.PlatformHub;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
 

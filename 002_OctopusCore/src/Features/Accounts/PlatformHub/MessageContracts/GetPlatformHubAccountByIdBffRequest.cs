@@ -5,7 +5,7 @@ using Octopus.Core.Accounts;
 using Octopus.Core.Features.Accounts.MessageContracts;
 using Octopus.Core.Features.Accounts.PlatformHub.MessageContracts;
 using Octopus.Core.Features.ProcessTemplates;
-using Octopus.Core.Model.Environments.Accounts.PlatformHub;
+using Octopus.Core.Model.Accounts.PlatformHub;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
