@@ -61,7 +61,7 @@ namespace Octopus.Core.Features.Accounts
 
             // References are grouped by relationship name. Only the five relationships tested
             // below are used; any other group is ignored.
-            var groupedByRelationship = UsageFinder.FindReferences(nonAssertingQueryExecutor, account).GroupBy(x => x.Relationship).ToList();
+            var groupedByRelationship = UsageFinder.FindReferences<Account, string>(nonAssertingQueryExecutor, account).GroupBy(x => x.Relationship).ToList();
 
             // With no references at all, an empty resource is returned and no further queries run.
             if (groupedByRelationship.IsNullOrEmpty())
@@ -162,11 +162,11 @@ namespace Octopus.Core.Features.Accounts
                 // Variable sets owned by a deployment or a runbook run, or unowned but frozen, are
                 // treated as snapshots. Because && binds tighter than ||, IsFrozen only qualifies
                 // the Unknown owner type.
-                var anyVariableSetsAttachedToDeployments = anyVariableSets.Where(x => x.OwnerType == VariableSetOwnerType.Deployment || x.OwnerType == VariableSetOwnerType.RunbookRun || x.OwnerType == VariableSetOwnerType.Unknown && x.IsFrozen).ToList();
+                var anyVariableSetsAttachedToDeployments = anyVariableSets.Where(x => x.OwnerType == VariableSetOwnerType.Deployment || x.OwnerType == VariableSetOwnerType.RunbookRun || x.OwnerType == VariableSetOwnerType.None && x.IsFrozen).ToList();
 
                 // Unowned, unfrozen variable sets are read as live project variable sets; their
                 // OwnerId is later turned into a project id.
-                anyVariableSetsFromProjects = anyVariableSets.Where(x => x.OwnerType == VariableSetOwnerType.Unknown && !x.IsFrozen).ToList();
+                anyVariableSetsFromProjects = anyVariableSets.Where(x => x.OwnerType == VariableSetOwnerType.None && !x.IsFrozen).ToList();
 
                 // Release and runbook snapshot records hold legacy string ids for their frozen
                 // variable sets, so the ids are converted before matching.
@@ -206,7 +206,7 @@ namespace Octopus.Core.Features.Accounts
                 // the guard tests scopedLibraryVariableSets, which holds only live library sets.
                 // When no live library set matches, no snapshot releases are loaded, even if
                 // snapshots exist.
-                scopedReleasesFromVariableSetSnapshots.AddRange(EnumerableExtensions.None(scopedLibraryVariableSets)
+                scopedReleasesFromVariableSetSnapshots.AddRange(Octopus.CoreUtilities.Extensions.EnumerableExtensions.None(scopedLibraryVariableSets)
                     ? new List<Release>()
                     : await relatedDocumentLoader.Load<Release, ReleaseId, VariableSet, VariableSetIdentifier>(releaseStore, scopedVariableSetAppliedToLibrarySet.Select(v => v.Id).ToList(), cancellationToken));
 
@@ -451,7 +451,7 @@ namespace Octopus.Core.Features.Accounts
             // matched by more than one route.
             foreach (var group in scopedFromVariableSets
                 .Where(x => scopedProjects.ContainsKey(x.ProjectId))
-                .DistinctBy(x => x.Id)
+                .DistinctBy(x => ((IId<TKey>)x).Id)
                 .GroupBy(x => x.ProjectId))
             {
                 var usage = accountUsage.ProjectVariableSets.FirstOrDefault(x => x.ProjectId == group.Key);

@@ -25,7 +25,7 @@ namespace Octopus.Core.Features.Accounts.PlatformHub
             // The account is loaded first because RemoveAsync takes the document itself rather
             // than its id.
             var existingAccount = await accountDocumentStore.GetAsync(command.Id.Value, cancellationToken);
-            await accountDocumentStore.RemoveAsync(existingAccount, cancellationToken, true);
+            await accountDocumentStore.Remove(existingAccount, cancellationToken, true);
             return new DeletePlatformHubAccountBffResponse();
         }
     }
