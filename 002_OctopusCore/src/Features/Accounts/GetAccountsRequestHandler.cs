@@ -54,7 +54,7 @@ namespace Octopus.Core.Features.Accounts
                     skip,
                     take,
                     totalResults,
-                    queryParameters: request));
+                    request));
         }
     }
 }

@@ -29,7 +29,7 @@ public class DeletePlatformHubAccountCommandHandler : IHandleCommand<DeletePlatf
         
         var account = await accountDocumentStore.GetAsync(command.Id.Value, cancellationToken);
         // forceInbox is passed as true on every delete, whatever the account type.
-        await accountDocumentStore.Remove(account, cancellationToken, forceInbox: true);
+        await accountDocumentStore.Remove(account, cancellationToken, true);
         
         return new DeletePlatformHubAccountResponse();
     }
