@@ -11,11 +11,11 @@ namespace Octopus.Core.Features.Accounts
         IHandleRequest<GetAccountUsageRequest, GetAccountUsageResponse>
     {
         readonly IReadOnlyDocumentStore<SpaceAccount, string> accountDocumentStore;
-        readonly SpaceAccountUsageService spaceAccountUsageService;
+        readonly AccountUsageService spaceAccountUsageService;
 
         public GetAccountUsageRequestHandler(
             IReadOnlyDocumentStore<SpaceAccount, string> accountDocumentStore,
-            SpaceAccountUsageService spaceAccountUsageService)
+            AccountUsageService spaceAccountUsageService)
         {
             this.accountDocumentStore = accountDocumentStore;
             this.spaceAccountUsageService = spaceAccountUsageService;
