@@ -1,7 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Features.Accounts.PlatformHub.MessageContracts;
-using Octopus.Core.Model.Environments.Accounts.PlatformHub;
+using Octopus.Core.Model.Accounts.PlatformHub;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
 
@@ -25,7 +25,7 @@ namespace Octopus.Core.Features.Accounts.PlatformHub
             // The account is loaded first because RemoveAsync takes the document itself rather
             // than its id.
             var existingAccount = await accountDocumentStore.GetAsync(command.Id.Value, cancellationToken);
-            await accountDocumentStore.RemoveAsync(existingAccount, cancellationToken, true);
+            await accountDocumentStore.Remove(existingAccount, cancellationToken, true);
             return new DeletePlatformHubAccountBffResponse();
         }
     }
