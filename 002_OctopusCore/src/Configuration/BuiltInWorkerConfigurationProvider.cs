@@ -17,7 +17,7 @@ namespace Octopus.Core.Configuration
     /// Writable version of the built-in worker settings. It is hidden from listings, and reading or
     /// modifying it through the API always throws.
     /// </summary>
-    internal class BuiltInWorkerConfigurationProvider : BuiltInWorkerConfiguration, IWritableBuiltInWorkerConfiguration, IHiddenConfigurationSettings
+    internal class BuiltInWorkerConfigurationProvider : BuiltInWorkerConfiguration, IWritableBuiltInWorkerConfiguration, IHiddenConfigurationSettings, IConfigurationSettingsProvider
     {
         /// <summary>
         /// This field keeps the writable interface, because the base class holds the same store

@@ -67,7 +67,7 @@ namespace Octopus.Core.Startup
                 .As<ICreateAccountResourceFromAccount>();
             // Unlike the root-scoped registrations, this is shared only within one lifetime scope,
             // so each child scope gets its own instance.
-            builder.RegisterType<SpaceAccountUsageService>().AsSelf().InstancePerLifetimeScope();
+            builder.RegisterType<AccountUsageService>().AsSelf().InstancePerLifetimeScope();
             // No lifetime is given, so Autofac creates a new instance per resolve.
             builder.RegisterType<EndpointService>().As<IEndpointService>();
             builder.RegisterType<SashimiRelationalStorageSerializationConvertersProvider>()
