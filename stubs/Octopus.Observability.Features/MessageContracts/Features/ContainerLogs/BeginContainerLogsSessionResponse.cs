@@ -1,0 +1,9 @@
+// Stand-in for the Kubernetes monitor's message contracts (outside code that no registry here serves): written from this program's calls.
+namespace Octopus.Observability.MessageContracts.Features.ContainerLogs;
+
+/// <summary>
+/// Answers a begun logs session; filled by the library's handler (not rebuilt).
+/// </summary>
+public class BeginContainerLogsSessionResponse
+{
+}

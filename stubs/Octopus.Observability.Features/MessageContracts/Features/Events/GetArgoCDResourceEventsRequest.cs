@@ -1,0 +1,32 @@
+// Stand-in for the Kubernetes monitor's message contracts (outside code that no registry here serves): written from this program's calls.
+using System.ComponentModel.DataAnnotations;
+using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
+using CalvaDor.MessageContracts.Features.Projects;
+using CalvaDor.MessageContracts.Features.Spaces;
+using CalvaDor.MessageContracts.Features.Tenants;
+using CalvaDor.MessageContracts;
+
+namespace Octopus.Observability.MessageContracts.Features.Events;
+
+/// <summary>
+/// The events of one resource of an Argo CD application or instance.
+/// </summary>
+public class GetArgoCDResourceEventsRequest : IRequest<GetArgoCDResourceEventsRequest, GetResourceEventsResponse>, ISpaceScoped
+{
+    [Required]
+    public SpaceId SpaceId { get; set; } = null!;
+
+    [Required]
+    public ProjectId ProjectId { get; set; } = null!;
+
+    [Required]
+    public DeploymentEnvironmentId EnvironmentId { get; set; } = null!;
+
+    public TenantId? TenantId { get; set; }
+
+    [Required]
+    public string SourceId { get; set; } = null!;
+
+    [Required]
+    public string DesiredOrKubernetesMonitoredResourceId { get; set; } = null!;
+}
