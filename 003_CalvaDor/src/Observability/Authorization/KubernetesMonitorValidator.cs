@@ -31,7 +31,7 @@ namespace CalvaDor.Observability.Authorization
             // The cluster id is treated as a machine id, so the link check is against the
             // monitor's machine association.
             var monitorCanActOnMachine = await kubernetesMonitorCache.MonitorCanActOnMachine(
-                principal.ClientId.ToKubernetesMonitorInstallationId(),
+                principal.ClientId.Value.ToKubernetesMonitorInstallationId(),
                 hasClusterId.ClusterId.Value.ToMachineId(),
                 cancellationToken);
 

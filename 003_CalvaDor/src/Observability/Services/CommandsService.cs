@@ -65,7 +65,7 @@ namespace CalvaDor.Observability.Services
 
             // Rehydration runs after the connection is registered, so the resulting commands have
             // a live stream to travel on.
-            await RehydrateDesiredResources(principal.ClientId.ToKubernetesMonitorInstallationId(), cts.Token);
+            await RehydrateDesiredResources(principal.ClientId.Value.ToKubernetesMonitorInstallationId(), cts.Token);
 
             // Keeps the call open until the connection finishes; returning earlier would end the
             // gRPC stream.

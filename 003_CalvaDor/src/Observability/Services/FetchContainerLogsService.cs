@@ -59,7 +59,7 @@ namespace CalvaDor.Observability.Services
                         {
                             // The installation id comes from the authenticated principal rather
                             // than from the message, tying the session change to the caller.
-                            var command = ContainerLogsMapper.MapModifyContainerLogSessionCommand(message, principal.ClientId.ToKubernetesMonitorInstallationId());
+                            var command = ContainerLogsMapper.MapModifyContainerLogSessionCommand(message, principal.ClientId.Value.ToKubernetesMonitorInstallationId());
                             await mediator.Do(command, ct);
                         },
                         cancellationToken,

@@ -61,7 +61,7 @@ namespace CalvaDor.Observability.Services
                         {
                             // The installation id is taken from the principal, so an agent can
                             // only change sessions under its own identity.
-                            var command = EventsMapper.MapModifyResourceEventsSessionCommand(message, principal.ClientId.ToKubernetesMonitorInstallationId());
+                            var command = EventsMapper.MapModifyResourceEventsSessionCommand(message, principal.ClientId.Value.ToKubernetesMonitorInstallationId());
                             await mediator.Do(command, ct);
                         },
                         cancellationToken,

@@ -1,7 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
-using Octopus.Core.Features.Administration.Retention;
 using Octopus.Observability.MessageContracts.Features.Kubernetes;
 using CalvaDor.Extensibility.Mediator;
 

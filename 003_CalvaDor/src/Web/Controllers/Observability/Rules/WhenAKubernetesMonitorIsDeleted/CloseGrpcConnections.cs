@@ -5,6 +5,7 @@ using Octopus.Core.Grpc.Stream;
 using Octopus.Core.Resources.KubernetesMonitors.Events;
 using Octopus.Observability.Features.Caching;
 using CalvaDor.Extensibility.Mediator;
+using CalvaDor.MessageContracts.Features.Observability;
 using CalvaDor.MessageContracts.Grpc;
 
 namespace CalvaDor.Web.Controllers.Observability.Rules.WhenAKubernetesMonitorIsDeleted
