@@ -6,7 +6,6 @@ using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
 using Microsoft.AspNetCore.Mvc;
 using Octopus.FeatureToggles;
-using CalvaDor.Web.Controllers.Validation;
 
 namespace CalvaDor.Web.Controllers.Observability.Bff;
 

@@ -1,0 +1,34 @@
+// Stand-in for the Kubernetes monitor's message contracts (outside code that no registry here serves): written from this program's calls.
+using System.ComponentModel.DataAnnotations;
+using CalvaDor.MessageContracts;
+using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
+using CalvaDor.MessageContracts.Features.Machines;
+using CalvaDor.MessageContracts.Features.Projects;
+using CalvaDor.MessageContracts.Features.Spaces;
+using CalvaDor.MessageContracts.Features.Tenants;
+
+namespace Octopus.Observability.MessageContracts.Features.Kubernetes;
+
+/// <summary>
+/// The live manifest of one resource a Kubernetes monitor reports for a deployment target (machine), by
+/// its desired or monitored resource id; TenantId is bound on the tenant route only.
+/// </summary>
+public class GetLiveResourceManifestBffRequest : IRequest<GetLiveResourceManifestBffRequest, GetLiveResourceManifestBffResponse>, ISpaceScoped
+{
+    [Required]
+    public SpaceId SpaceId { get; set; } = null!;
+
+    [Required]
+    public ProjectId ProjectId { get; set; } = null!;
+
+    [Required]
+    public DeploymentEnvironmentId EnvironmentId { get; set; } = null!;
+
+    public TenantId? TenantId { get; set; }
+
+    [Required]
+    public MachineId MachineId { get; set; } = null!;
+
+    [Required]
+    public string DesiredOrKubernetesMonitoredResourceId { get; set; } = null!;
+}

@@ -1,0 +1,9 @@
+// Stand-in for the Kubernetes monitor's message contracts (outside code that no registry here serves): written from this program's calls.
+namespace Octopus.Observability.MessageContracts.Features.Kubernetes;
+
+/// <summary>
+/// Answers a live status roll-up request; filled by the library's handler (not rebuilt).
+/// </summary>
+public class GetLiveStatusRollupBffResponse
+{
+}
