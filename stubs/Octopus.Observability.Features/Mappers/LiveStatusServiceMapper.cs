@@ -31,8 +31,5 @@ public static class LiveStatusServiceMapper
 
     public static DeleteChildMonitoredResourcesResponse MapResponse(DeleteChildMonitoredResourcesResult result) => new();
 
-    static MachineId ToMachineId(ClusterId? clusterId)
-        => clusterId is null || string.IsNullOrEmpty(clusterId.Value)
-            ? throw new ArgumentException("The request names no cluster.", nameof(clusterId))
-            : new MachineId(clusterId.Value);
+    static MachineId ToMachineId(ClusterId clusterId) => new(clusterId.Value);
 }
