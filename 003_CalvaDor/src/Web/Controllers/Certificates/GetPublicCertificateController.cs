@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.Certificates.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
-using CalvaDor.Middleware;
 using CalvaDor.Web.Swagger;
 
 namespace CalvaDor.Web.Controllers.Certificates

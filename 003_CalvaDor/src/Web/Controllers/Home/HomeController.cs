@@ -1,5 +1,6 @@
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
+using Octopus.Core.Features.Licensing;
 using Octopus.Core.Model.Spaces;
 using Octopus.Core.Persistence;
 using Octopus.Core.Properties;
@@ -8,14 +9,11 @@ using Octopus.Core.Routes;
 using Octopus.Core.Spaces;
 using Octopus.Core.Util;
 using Octopus.Core.Versioning;
-using CalvaDor.Extensibility.HostServices.Licensing;
 using CalvaDor.Extensibility.HostServices.Web;
 using CalvaDor.Extensibility.Web.Extensions;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Spaces;
-using CalvaDor.Web.Api.Infrastructure.Controllers;
 using CalvaDor.Web.Controllers.Home.LinkProviders;
-using CalvaDor.Web.Infrastructure.Controllers;
 using Swashbuckle.AspNetCore.Annotations;
 
 namespace CalvaDor.Web.Controllers.Home;

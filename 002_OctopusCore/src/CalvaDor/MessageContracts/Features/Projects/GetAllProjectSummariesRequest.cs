@@ -20,4 +20,10 @@ public class GetAllProjectSummariesRequest : IRequest<GetAllProjectSummariesRequ
 
     [Required]
     public SpaceId SpaceId { get; set; } = null!;
+
+    /// <summary>
+    /// The projects asked for; the API accepts them comma-separated.
+    /// </summary>
+    [Optional]
+    public ProjectId[] Ids { get; set; } = [];
 }

@@ -15,9 +15,9 @@ public class GetAllProjectSummariesResponse
 
     public GetAllProjectSummariesResponse(List<ProjectSummaryResponse> projects)
     {
-        Projects = projects;
+        ProjectSummaries = projects;
     }
 
     [Required]
-    public List<ProjectSummaryResponse> Projects { get; set; } = null!;
+    public List<ProjectSummaryResponse> ProjectSummaries { get; set; } = null!;
 }

@@ -14,9 +14,13 @@ public class GetProjectsResponse
 
     public GetProjectsResponse(ProjectResource[] resources)
     {
-        Resources = resources;
+        Projects = new ResourceCollection<ProjectResource>(resources, new LinkCollection())
+        {
+            ItemsPerPage = resources.Length,
+            TotalResults = resources.Length
+        };
     }
 
     [Required]
-    public ProjectResource[] Resources { get; set; } = [];
+    public ResourceCollection<ProjectResource> Projects { get; set; } = null!;
 }

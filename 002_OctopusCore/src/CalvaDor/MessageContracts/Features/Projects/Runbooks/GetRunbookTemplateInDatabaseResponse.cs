@@ -14,9 +14,9 @@ public class GetRunbookTemplateInDatabaseResponse
 
     public GetRunbookTemplateInDatabaseResponse(RunbookRunTemplateResource resource)
     {
-        Resource = resource;
+        RunbookRunTemplate = resource;
     }
 
     [Required]
-    public RunbookRunTemplateResource Resource { get; set; } = null!;
+    public RunbookRunTemplateResource RunbookRunTemplate { get; set; } = null!;
 }

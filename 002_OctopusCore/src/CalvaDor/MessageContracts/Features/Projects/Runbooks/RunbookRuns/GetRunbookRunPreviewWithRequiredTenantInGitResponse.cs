@@ -14,9 +14,9 @@ public class GetRunbookRunPreviewWithRequiredTenantInGitResponse
 
     public GetRunbookRunPreviewWithRequiredTenantInGitResponse(RunbookRunPreviewResource resource)
     {
-        Resource = resource;
+        RunbookRunPreview = resource;
     }
 
     [Required]
-    public RunbookRunPreviewResource Resource { get; set; } = null!;
+    public RunbookRunPreviewResource RunbookRunPreview { get; set; } = null!;
 }
