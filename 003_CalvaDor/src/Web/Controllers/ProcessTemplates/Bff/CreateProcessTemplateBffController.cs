@@ -8,6 +8,7 @@ using Octopus.Core.Features.ProcessTemplates.MessageContracts;
 using Octopus.Core.Features.ProcessTemplates.Shared.Resources;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
+using ProcessTemplateResource = Octopus.Core.Features.ProcessTemplates.Bff.MessageContracts.ProcessTemplateResource;
 
 namespace CalvaDor.Web.Controllers.ProcessTemplates.Bff;
 
