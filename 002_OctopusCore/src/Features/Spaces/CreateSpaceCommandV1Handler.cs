@@ -38,7 +38,6 @@ using Octopus.Core.RelationalStorage;
 using Octopus.Core.Security;
 using Octopus.Core.Spaces;
 using Octopus.Diagnostics.OpenTelemetry;
-using CalvaDor.Extensibility.HostServices.Extensibility.Mediator;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Feeds;

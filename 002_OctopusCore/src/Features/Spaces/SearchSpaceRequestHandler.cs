@@ -23,7 +23,6 @@ using Octopus.Core.Model.Tenants;
 using Octopus.Core.Model.WorkerPools;
 using Octopus.Core.Packages;
 using Octopus.Core.Persistence;
-using Octopus.Core.Persistence.Queries;
 using Octopus.Core.Spaces;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects;

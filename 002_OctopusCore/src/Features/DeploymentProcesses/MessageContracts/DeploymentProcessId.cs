@@ -13,3 +13,11 @@ public class DeploymentProcessId : PrefixedNumericStringTinyType, IIdTinyType
     /// </summary>
     internal DeploymentProcessId(string value) : base(value, "deploymentprocess-Projects-") { }
 }
+
+public static class DeploymentProcessIdExtensionMethods
+{
+    /// <summary>
+    /// A null string gives null, so optional values convert without a guard at the call site.
+    /// </summary>
+    public static DeploymentProcessId? ToDeploymentProcessId(this string? value) => value == null ? null : new DeploymentProcessId(value);
+}

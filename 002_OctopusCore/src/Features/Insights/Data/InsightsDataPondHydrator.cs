@@ -167,7 +167,7 @@ namespace Octopus.Core.Features.Insights.Data
             // Runs one deployment query per tenant filter, at most two (untenanted and tenanted).
             // The results are concatenated, so across filters they are not in CompletedTime order.
             var deploymentsPerTenantFilter = await GetTenantFilters(report, cancellationToken)
-                .SelectAwaitWithCancellation(LoadDeployments)
+                .Select(LoadDeployments)
                 .ToArrayAsync(cancellationToken);
             var deployments = deploymentsPerTenantFilter.SelectMany(d => d).ToArray();
 
