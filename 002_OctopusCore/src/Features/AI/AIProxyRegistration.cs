@@ -49,7 +49,7 @@ namespace Octopus.Core.Features.AI
         public async Task<bool> EnsureRegistered(CancellationToken cancellationToken)
         {
             logger.Verbose("Checking AIProxy registration status...");
-            return await systemScopedUnitOfWorkExecutorProvider.GetExecutor().Execute(async (signingKeyStore, ct) =>
+            return await systemScopedUnitOfWorkExecutorProvider.GetExecutor().Execute<IDocumentStore<AIProxySigningKey, RegisteredSigningKeyId>, bool>(async (signingKeyStore, ct) =>
             {
                 // Get the most recent unexpired key
                 var signingKey = await signingKeyStore.Query()

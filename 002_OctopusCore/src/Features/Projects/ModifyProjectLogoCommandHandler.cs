@@ -49,7 +49,7 @@ public class ModifyProjectLogoCommandHandler : IHandleCommand<ModifyProjectLogoC
 
             // A fresh key each time, so the new image never overwrites the attachment that is
             // deleted below.
-            var logoAttachmentKey = new LogoAttachmentKey(AttachmentKeyGenerator.For(project));
+            var logoAttachmentKey = new LogoAttachmentKey(AttachmentKeyGenerator.For(project, true));
 
             // The detected format becomes the MIME subtype, e.g. "PNG" gives "image/png".
             project.ChangeLogo(logoAttachmentKey, new LogoAttachmentMimeType($"image/{imageFormat.ToLowerInvariant()}"));

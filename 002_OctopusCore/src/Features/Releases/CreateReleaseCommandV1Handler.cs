@@ -7,7 +7,6 @@ using Octopus.Core.Features.Git;
 using Octopus.Core.Features.Packages;
 using Octopus.Core.Features.Releases.CreateReleases;
 using Octopus.Core.Features.Releases.MessageContracts;
-using Octopus.Core.Infrastructure.Serilog.Logging;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentSettings;
@@ -231,9 +230,9 @@ namespace Octopus.Core.Features.Releases
             return version;
         }
 
-        async Task<ChannelResource?> GetMatchingChannel(ProjectName projectName, ChannelName channelName, CancellationToken cancellationToken)
+        async Task<ChannelResource?> GetMatchingChannel(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId, ProjectName projectName, ChannelName channelName, CancellationToken cancellationToken)
         {
-            var response = await mediator.Request(new GetProjectChannelByNameRequest(projectName, channelName), cancellationToken).ConfigureAwait(false);
+            var response = await mediator.Request(new GetProjectChannelByNameRequest(spaceId, projectName, channelName), cancellationToken).ConfigureAwait(false);
             return response.Resource;
         }
 
@@ -243,7 +242,7 @@ namespace Octopus.Core.Features.Releases
             if (!string.IsNullOrWhiteSpace(command.ChannelName?.Value))
             {
                 log.Information("Building release plan for channel '{Channel:l}'...", command.ChannelName);
-                var channel = await GetMatchingChannel(command.ProjectName, command.ChannelName!, cancellationToken).ConfigureAwait(false);
+                var channel = await GetMatchingChannel(command.SpaceId, command.ProjectName, command.ChannelName!, cancellationToken).ConfigureAwait(false);
 
                 if (channel == null)
                 {
@@ -259,10 +258,10 @@ namespace Octopus.Core.Features.Releases
             return await AutoSelectBestReleasePlanOrThrow(command, project, cancellationToken).ConfigureAwait(false);
         }
 
-        async Task<IEnumerable<ChannelResource>> GetChannels(ProjectName projectName, CancellationToken cancellationToken)
+        async Task<IEnumerable<ChannelResource>> GetChannels(CalvaDor.MessageContracts.Features.Spaces.SpaceId spaceId, ProjectResource project, CancellationToken cancellationToken)
         {
-            var response = await mediator.Request(new GetAllProjectChannelsRequestV1(projectName), cancellationToken).ConfigureAwait(false);
-            return response.Resources;
+            var response = await mediator.Request(new Channels.MessageContracts.GetChannelsRequestV2(spaceId, project.Id.ToProjectId()), cancellationToken).ConfigureAwait(false);
+            return response.Channels.Items;
         }
 
         /// <summary>
@@ -272,7 +271,7 @@ namespace Octopus.Core.Features.Releases
         /// </summary>
         async Task<ReleasePlan> AutoSelectBestReleasePlanOrThrow(CreateReleaseCommandV1 command, ProjectResource project, CancellationToken cancellationToken)
         {
-            var channels = await GetChannels(command.ProjectName!, cancellationToken).ConfigureAwait(false);
+            var channels = await GetChannels(command.SpaceId, project, cancellationToken).ConfigureAwait(false);
             var releasePlans = new List<ReleasePlan>();
             foreach (var channel in channels)
             {

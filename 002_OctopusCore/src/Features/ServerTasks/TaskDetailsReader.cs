@@ -61,7 +61,7 @@ namespace Octopus.Core.Features.ServerTasks
             };
             // A time remaining is only estimated for tasks that are not completed; it stays null
             // when no estimate can be made.
-            if (!resource.Task.IsCompleted)
+            if (!Octopus.Core.Extensions.TaskStateExtensions.IsCompleted(resource.Task.State))
             {
                 var estimatedTimeRemaining = TaskRemainingTimeEstimator.EstimateTimeRemaining(task, clock.GetUtcTime());
                 var estimatedTimeRemainingString = estimatedTimeRemaining.HasValue

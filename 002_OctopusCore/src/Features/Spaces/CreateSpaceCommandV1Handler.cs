@@ -273,7 +273,7 @@ public class CreateSpaceCommandV1Handler(
                 runbookRetentionPolicyId,
                 "Default",
                 100,
-                RetentionUnit.Items);
+                Octopus.Core.Model.Retention.RetentionUnit.Items);
             await spaceScopedQueryExecutor.AsSystemRunner("Space default retention policies can only be created by system").InsertAsync(policy, cancellationToken);
         }
 

@@ -53,7 +53,7 @@ public class CreateInsightsReportCommandHandler : IHandleCommand<CreateInsightsR
         var report = await CreateInsightsReport(command, cancellationToken);
         // Validation runs on the fully built report, tags already mapped, and throws before Add,
         // so an invalid report is never stored; its allocated id is left unused.
-        await insightsReportValidator.ValidateAndThrowAsync(report, null, cancellationToken);
+        await insightsReportValidator.ValidateAndThrowAsync(report, cancellationToken);
         await insightsReportStore.Add(report, cancellationToken);
 
         return new(resourceCreator.Create(report));

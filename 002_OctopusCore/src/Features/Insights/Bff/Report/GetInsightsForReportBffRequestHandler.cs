@@ -48,7 +48,7 @@ class GetInsightsForReportBffRequestHandler(
 
         var pond = await deploymentWithMetricLoader.LoadForReport(since, report, cancellationToken);
 
-        var series = await insightsDataSeriesFactory.CreateForReport(pond, intervals, report, request.Split,
+        var series = await insightsDataSeriesFactory.CreateForReport(pond, intervals, report, request.Split ?? MetricsSeries.MessageContracts.InsightsMetricsSplit.None,
             request.TenantTagSetId,
             cancellationToken);
 
