@@ -301,7 +301,7 @@ public class DeprovisionEphemeralEnvironmentForProjectService
                 useGuidedFailure: null,
                 queueTime: null,
                 tenantIds: null,
-                snapshotId: runbook.PublishedRunbookSnapshotId))
+                runbookSnapshotNameOrId: runbook.PublishedRunbookSnapshotId))
             .Single();
     }
 

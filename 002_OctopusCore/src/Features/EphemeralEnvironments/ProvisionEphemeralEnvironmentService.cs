@@ -248,7 +248,7 @@ namespace Octopus.Core.Features.EphemeralEnvironments
 
             // Exactly one run request is sent, for this environment only, with no packages or Git
             // resources selected, so the first result is the run for this environment.
-            return (await runGitRunbookService.RunGitRunbooks(runbookGitId, project, new[] { runbookRunRequest }, null, Array.Empty<SelectedPackage>(), Array.Empty<SelectedGitResource>(), cancellationToken)).First();
+            return (await runGitRunbookService.RunGitRunbooks(runbookGitId, project, new[] { runbookRunRequest }, null, Array.Empty<Octopus.Core.Resources.SelectedPackage>(), Array.Empty<SelectedGitResource>(), cancellationToken)).First();
         }
 
         private async Task<RunbookRun> RunProvisioningDatabaseRunbook(EphemeralDeploymentEnvironment environment,
@@ -262,7 +262,7 @@ namespace Octopus.Core.Features.EphemeralEnvironments
             return (await runbookRunCreator.Create(runbook.Id,
                                                    new[] { environment.Id.ToDeploymentEnvironmentId() },
                                                    cancellationToken,
-                                                   publishedRunbookSnapshotId: runbook.PublishedRunbookSnapshotId)).Single();
+                                                   runbookSnapshotNameOrId: runbook.PublishedRunbookSnapshotId)).Single();
         }
 
         /// <summary>

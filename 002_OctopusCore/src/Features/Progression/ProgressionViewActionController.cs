@@ -29,9 +29,10 @@ using CalvaDor.MessageContracts.Features.Projects.Channels;
 using CalvaDor.MessageContracts.Features.Projects.Releases;
 using Octopus.TinyTypes;
 using Octopus.Variables;
-using OpenTelemetry = Octopus.Diagnostics.OpenTelemetry;
 
 namespace Octopus.Core.Features.Progression;
+
+using OpenTelemetry = Octopus.Diagnostics.OpenTelemetry; // inside the namespace, so the alias does not clash with the global OpenTelemetry namespace
 
 public class ProgressionViewActionController(
     ILifecycleProgressionEvaluator progressionEvaluator,

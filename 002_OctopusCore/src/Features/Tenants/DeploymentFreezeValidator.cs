@@ -69,7 +69,7 @@ public class DeploymentFreezeValidator(IReadOnlyDocumentStore<Tenant, string> te
         // Each project's environment list is wrapped as a read-only reference collection, keyed by
         // project, for the existence query.
         var dict = freeze.ProjectEnvironmentScope.ToDictionary(kv => kv.Key,
-            kv => new ReadOnlyReferenceCollection<DeploymentEnvironmentId>(kv.Value, true));
+            kv => new ReadOnlyReferenceCollection<DeploymentEnvironmentId>(kv.Value));
 
         var query = new ProjectEnvironmentsExistQuery(existenceChecker);
         var result = query.Execute(new ProjectEnvironmentsExistQuery.Parameters

@@ -3,7 +3,6 @@ using Octopus.Core.Mapping.Mappings.DeploymentTargetMappings;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.DeploymentTargets;
-using Octopus.Core.Filters;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using System.Threading;
 using System.Threading.Tasks;

@@ -8,7 +8,6 @@ using Octopus.Core.Persistence;
 using Octopus.Core.Resources;
 using Octopus.Core.Resources.Endpoints;
 using CalvaDor.Extensibility.HostServices.Mapping;
-using CalvaDor.Extensibility.HostServices.Model.EnvironmentAggregate;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
 using CalvaDor.MessageContracts.Features.Machines;
 

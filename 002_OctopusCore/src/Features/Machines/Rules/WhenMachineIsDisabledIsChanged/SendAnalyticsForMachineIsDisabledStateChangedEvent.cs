@@ -7,9 +7,7 @@ using Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Events;
 using Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Events.Builders;
 using Octopus.Core.Infrastructure.ServiceBus;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Sashimi.Server.Refactors;
 using ILog = Octopus.Diagnostics.ILog;
-using Log = Octopus.Diagnostics.Log;
 
 namespace Octopus.Core.Features.Machines.Rules.WhenMachineIsDisabledIsChanged;
 
