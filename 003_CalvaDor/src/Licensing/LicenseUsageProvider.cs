@@ -4,11 +4,13 @@ using System.Reflection;
 using Nevermore;
 using Octopus.Core.Model.Clustering;
 using Octopus.Core.Model.Environments;
-using Octopus.Core.Model.Environments.Endpoints;
+using Octopus.Core.Model.Machines;
+using Octopus.Core.Model.Machines.Endpoints;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Users;
 using Octopus.Versioning.Semver;
-using CalvaDor.Properties;
+using Octopus.Core.Features.Licensing;
+using Octopus.Core.Properties;
 using Octopus.Core.Licensing;
 using Octopus.Time;
 
@@ -38,7 +40,7 @@ namespace CalvaDor.Licensing
 
         static SemanticVersion GetRunningVersion()
         {
-            return CalvaDor.Version;
+            return OctopusApplication.SemanticVersionInfo.SemanticVersion;
         }
 
         static DateTime GetRunningVersionBuildDateTimeUtc()
@@ -62,7 +64,7 @@ namespace CalvaDor.Licensing
 
             var numberOfNodes = transaction.Query<CalvaDorNode>().Count();
 
-            return LicenseUsage.ForCompliance(clock.GetUtcTime(), numberOfProjects, numberOfMachines, numberOfUsers, numberOfNodes, GetRunningVersion(), GetRunningVersionBuildDateTimeUtc(), octopusReleaseHistoryProvider.GetReleaseHistory(CalvaDor.Version));
+            return LicenseUsage.ForCompliance(clock.GetUtcTime(), numberOfProjects, numberOfMachines, numberOfUsers, numberOfNodes, GetRunningVersion(), GetRunningVersionBuildDateTimeUtc(), octopusReleaseHistoryProvider.GetReleaseHistory(OctopusApplication.SemanticVersionInfo.SemanticVersion));
         }
 
         /// <summary>
@@ -74,7 +76,7 @@ namespace CalvaDor.Licensing
             return LicenseUsage.ForCompatibility(clock.GetUtcTime(),
                                                  candidate != null ? candidate.Version : GetRunningVersion(),
                                                  candidate != null ? candidate.Released : GetRunningVersionBuildDateTimeUtc(),
-                                                 octopusReleaseHistoryProvider.GetReleaseHistory(CalvaDor.Version));
+                                                 octopusReleaseHistoryProvider.GetReleaseHistory(OctopusApplication.SemanticVersionInfo.SemanticVersion));
         }
     }
 }

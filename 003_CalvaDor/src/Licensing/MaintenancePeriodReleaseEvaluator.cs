@@ -39,7 +39,7 @@ namespace CalvaDor.Licensing
             // If that feature release shipped within the window, later patch builds of it remain
             // allowed.
             var nextRelease = context.ReleaseHistory
-                .Where(r => r.Version.ToString(2) == context.RunningVersion.ToString(2))
+                .Where(r => r.Version.Version.ToString(2) == context.RunningVersion.ToString(2))
                 .OrderBy(r => r.Released)
                 .FirstOrDefault();
 

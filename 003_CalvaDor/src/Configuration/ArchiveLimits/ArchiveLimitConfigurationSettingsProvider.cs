@@ -22,7 +22,7 @@ namespace CalvaDor.Configuration.ArchiveLimits
 
         public override string ConfigurationSetName => "Archive Limits";
         public override string Description => "Archive limit settings";
-        public Permission RequiredSystemPermission => Permission.None;
+        public Permission RequiredSystemPermission => Permission.ConfigureServer;
 
 
         public override ValueTask<List<IConfigurationValue>> GetConfigurationValues(CancellationToken ct)

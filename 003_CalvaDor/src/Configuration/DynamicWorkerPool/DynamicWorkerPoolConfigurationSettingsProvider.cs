@@ -34,7 +34,7 @@ namespace CalvaDor.Configuration.DynamicWorkerPool
 
         public override string ConfigurationSetName => "Dynamic Worker Pool";
         public override string Description => "Dynamic worker pool configuration";
-        public Permission RequiredSystemPermission => Permission.None;
+        public Permission RequiredSystemPermission => Permission.ConfigureServer;
         /// <summary>
         /// Hidden from the settings list unless the current license is a cloud license.
         /// </summary>

@@ -21,7 +21,7 @@ namespace CalvaDor.Configuration.RetentionPolicies
         public override string ConfigurationSetName => RetentionPoliciesConfigurationStore.ConfigurationSetName;
         public override string Description => RetentionPoliciesConfigurationStore.ConfigurationSetDescription;
 
-        public Permission RequiredSystemPermission => Permission.RetentionConfigurationRead;
+        public Permission RequiredSystemPermission => Permission.RetentionAdminister;
 
         /// <summary>
         /// The cron expression is evaluated in UTC, as the value description tells the user.

@@ -81,7 +81,7 @@ namespace CalvaDor.Orchestration.TaskQueue
         public async Task<(FairnessAnswer, IReadOnlyList<string>)> GetTasksThisNodeCanFairlyExecute(CancellationToken cancellationToken)
         {
             using var activity =
-                Diagnostics.OpenTelemetry.ActivitySources.TaskQueue.StartActivity(nameof(GetTasksThisNodeCanFairlyExecute));
+                ActivitySources.TaskQueue.StartActivity(nameof(GetTasksThisNodeCanFairlyExecute));
             // A local copy is enriched step by step with context, so the shared field logger never
             // accumulates per-call properties.
             var logger = this.logger;
@@ -283,14 +283,14 @@ namespace CalvaDor.Orchestration.TaskQueue
             return ErrorTimeSpan;
         }
 
-        internal async Task<int> GetNumberOfTasksRunningOnCluster(IReadQueryExecutor transaction,
+        internal async Task<int> GetNumberOfTasksRunningOnCluster(IRawRelationalTransaction transaction,
             CancellationToken cancellationToken)
         {
             return await transaction.ScalarAsync<int>(new NumberOfTasksRunningOnClusterSqlStatement(logger).GetSqlStatement(), cancellationToken);
         }
 
         internal async Task<int> GetNumberOfTasksRunningOnNode(CalvaDorNode node,
-            IReadQueryExecutor transaction, CancellationToken cancellationToken)
+            IRawRelationalTransaction transaction, CancellationToken cancellationToken)
         {
             return await transaction.ScalarAsync<int>(new NumberOfTasksRunningOnNodeSqlStatement(logger, node.Id).GetSqlStatement(),
                 cancellationToken);

@@ -6,6 +6,7 @@ namespace CalvaDor.Orchestration.Targets.Common
     public enum CompressionType
     {
         Zip,
-        Tar
+        TarGz,
+        Tar = TarGz
     }
 }

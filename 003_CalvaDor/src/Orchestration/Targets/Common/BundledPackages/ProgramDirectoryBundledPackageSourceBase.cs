@@ -32,7 +32,7 @@ namespace CalvaDor.Orchestration.Targets.Common.BundledPackages
         {
             return memoryCache.GetOrCreate(GetPackageVersionsCacheKey, entry =>
             {
-                using var _ = ActivitySources.Default.StartActivity(GetPackageVersionsCacheKey);
+                using var activity = ActivitySources.Default.StartActivity(GetPackageVersionsCacheKey);
                 entry.AbsoluteExpirationRelativeToNow = TimeSpan.FromMinutes(2);
 
                 // Every .nupkg is expected to have readable metadata. If one fails, the whole call

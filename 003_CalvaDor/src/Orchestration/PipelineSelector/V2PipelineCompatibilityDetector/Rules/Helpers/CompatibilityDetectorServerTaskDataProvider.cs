@@ -290,7 +290,7 @@ namespace CalvaDor.Orchestration.PipelineSelector.V2PipelineCompatibilityDetecto
             // wins.
             var deploymentId = await deploymentHistoryDocumentStore.Query()
                 .Where(x => x.SpaceId == serverTask.SpaceId && x.ProjectId == serverTask.ProjectId)
-                .Where(x => x.TaskState == TaskState.Success)
+                .Where(x => x.TaskState == ServerTaskState.Success)
                 .OrderByDescending(x => x.CompletedTime)
                 .Select(x => x.Id)
                 .FirstOrDefaultAsync(cancellationToken);
@@ -326,7 +326,7 @@ namespace CalvaDor.Orchestration.PipelineSelector.V2PipelineCompatibilityDetecto
             var runbookRunId = await runbookRunHistoryDocumentStore.Query()
                 .Where(x => x.SpaceId == serverTask.SpaceId && x.ProjectId == serverTask.ProjectId)
                 .Where(x => x.RunbookId == serverTask.RunbookId)
-                .Where(x => x.TaskState == TaskState.Success)
+                .Where(x => x.TaskState == ServerTaskState.Success)
                 .OrderByDescending(x => x.CompletedTime)
                 .Select(x => x.Id)
                 .FirstOrDefaultAsync(cancellationToken);

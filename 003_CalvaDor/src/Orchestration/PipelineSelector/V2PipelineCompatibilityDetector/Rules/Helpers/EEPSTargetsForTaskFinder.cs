@@ -180,7 +180,7 @@ public class EEPSTargetsForTaskFinder
             }
         }
 
-        return roles.ToReferenceCollection();
+        return roles.ToReferenceCollection<string>();
     }
 
     public ReferenceCollection<string> RolesOfMachinesThatExecuteOnAWorkerOnBehalfOfATarget(IProcess process)
@@ -199,7 +199,7 @@ public class EEPSTargetsForTaskFinder
             }
         }
 
-        return roles.ToReferenceCollection();
+        return roles.ToReferenceCollection<string>();
     }
 
     /// <summary>
@@ -217,7 +217,7 @@ public class EEPSTargetsForTaskFinder
             }
         }
 
-        return roles.ToReferenceCollection();
+        return roles.ToReferenceCollection<string>();
     }
 
     /// <summary>

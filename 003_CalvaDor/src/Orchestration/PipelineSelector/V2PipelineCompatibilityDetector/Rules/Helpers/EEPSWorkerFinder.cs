@@ -8,6 +8,7 @@ using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
 using CalvaDor.MessageContracts.Features.WorkerPools;
 using Octopus.Core.Extensions;
 using Octopus.Core.Model.Environments;
+using Octopus.Core.Model.Machines.Endpoints;
 using Octopus.Core.Model.Machines.Workers;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Variables;
