@@ -47,7 +47,7 @@ namespace CalvaDor.Licensing
                 return ComplianceCheckResult.Compliant();
 
             var releaseThatAppliesVersion = nextRelease != null
-                ? nextRelease.Version
+                ? nextRelease.Version.Version
                 : context.RunningVersion;
 
             var releaseThatAppliesDateTime = nextRelease != null

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Authentication;
+using Octopus.Core.Resources.AuthenticationConfig;
 using CalvaDor.Extensibility.Authentication.HostServices;
 using CalvaDor.Extensibility.Extensions.Infrastructure.Configuration;
 
@@ -60,7 +61,7 @@ class AuthenticationConfigurationSettingsProvider : ConfigurationSettingsProvide
             MaximumSessionDurationInSeconds = model.MaximumSessionDurationInSeconds,
             RememberMeEnabled = model.RememberMeEnabled,
             UserApiKeysEnabled = model.UserApiKeysEnabled,
-            OidcConfigurationSettings = new OidcConfigResource(model.OidcIssuerUrl)
+            OidcConfigurationSettings = new Octopus.Core.Resources.AuthenticationConfig.OidcConfigResource(model.OidcIssuerUrl)
         };
     }
 

@@ -19,7 +19,7 @@ namespace CalvaDor.ScheduledJobs.Jobs.ExpiryWarning
             // Null when the key has no expiry, which leaves the date blank in the message text.
             var expires = apiKey.Expires?.ToLocalTime().ToString("dddd, dd MMMM yyyy HH:mm zzz");
             // Only HasExpired reads as past tense; both warning levels say "will expire".
-            var verbiage = category == EventCategory.ApiKeyHasExpired ? $" expired on {expires}" : $" will expire on {expires}";
+            var verbiage = category == EventCategory.ApiKeyExpired ? $" expired on {expires}" : $" will expire on {expires}";
 
             // Events have no space, as API keys belong to users rather than a space.
             return Event.Build(category, null)
@@ -35,9 +35,9 @@ namespace CalvaDor.ScheduledJobs.Jobs.ExpiryWarning
         {
             return expirationWarning switch
             {
-                ExpirationWarning.FirstWarning => EventCategory.ApiKeyWillExpire,
-                ExpirationWarning.SecondWarning => EventCategory.ApiKeyWillExpireSoon,
-                ExpirationWarning.HasExpired => EventCategory.ApiKeyHasExpired,
+                ExpirationWarning.FirstWarning => EventCategory.ApiKeyExpiryFirstWarning,
+                ExpirationWarning.SecondWarning => EventCategory.ApiKeyExpirySecondWarning,
+                ExpirationWarning.Expired => EventCategory.ApiKeyExpired,
                 _ => throw new InvalidOperationException($"Cannot create event for {expirationWarning}")
             };
         }

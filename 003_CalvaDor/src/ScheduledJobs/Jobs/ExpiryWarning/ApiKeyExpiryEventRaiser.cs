@@ -73,7 +73,7 @@ namespace CalvaDor.ScheduledJobs.Jobs.ExpiryWarning
             var thresholdForFirstWarning = utcNow.AddDays(ApiKey.FirstWarningDays);
 
             return await apiKeyDocumentStore.Query()
-                .Where(c => c.ExpirationWarning != Octopus.Core.Model.ExpirationWarning.HasExpired)
+                .Where(c => c.ExpirationWarning != Octopus.Core.Model.ExpirationWarning.Expired)
                 .Where(k => k.Expires <= thresholdForFirstWarning)
                 .ToListAsync(cancellationToken);
         }

@@ -16,7 +16,7 @@ public static class CertificateExpiryEventFactory
         // NotAfter is converted to the server's local time zone, so the text depends on the host's
         // zone setting.
         var verbiage = certificate.NotAfter.ToLocalTime().ToString("dddd, dd MMMM yyyy HH:mm zzz");
-        var stateDescription = category == EventCategory.CertificateHasExpired ? $" expired on {verbiage}" : $" will expire on {verbiage}";
+        var stateDescription = category == EventCategory.CertificateExpired ? $" expired on {verbiage}" : $" will expire on {verbiage}";
 
         // Certificates carry a space, so the event is scoped to that space.
         return Event.Build(category, certificate.SpaceId)
@@ -31,9 +31,9 @@ public static class CertificateExpiryEventFactory
     {
         return expirationWarning switch
         {
-            ExpirationWarning.FirstWarning => EventCategory.CertificateWillExpire,
-            ExpirationWarning.SecondWarning => EventCategory.CertificateWillExpireSoon,
-            ExpirationWarning.HasExpired => EventCategory.CertificateHasExpired,
+            ExpirationWarning.FirstWarning => EventCategory.CertificateExpiryFirstWarning,
+            ExpirationWarning.SecondWarning => EventCategory.CertificateExpirySecondWarning,
+            ExpirationWarning.Expired => EventCategory.CertificateExpired,
             _ => throw new InvalidOperationException($"Cannot create event for {expirationWarning}")
         };
     }

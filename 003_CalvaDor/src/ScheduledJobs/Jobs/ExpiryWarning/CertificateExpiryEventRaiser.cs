@@ -75,7 +75,7 @@ public class CertificateExpiryEventRaiser
     {
         return await certificateDocumentStore.Query()
             .Where(c => c.Archived == null)
-            .Where(c => c.ExpirationWarning != Octopus.Core.Model.ExpirationWarning.HasExpired)
+            .Where(c => c.ExpirationWarning != Octopus.Core.Model.ExpirationWarning.Expired)
             .ToListAsync(cancellationToken);
     }
 }

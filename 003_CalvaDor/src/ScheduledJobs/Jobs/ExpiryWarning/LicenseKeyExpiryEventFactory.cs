@@ -19,7 +19,7 @@ public class LicenseKeyExpiryEventFactory
         // server's offset, not the licence's.
         var expires = licenseExpiry?.ToDateTimeUnspecified().ToString("dddd, dd MMMM yyyy HH:mm zzz");
         // Only HasExpired reads as past tense.
-        var verbiage = category == EventCategory.LicenseKeyHasExpired ? $" expired on {expires}" : $" will expire on {expires}";
+        var verbiage = category == EventCategory.LicenseKeyExpired ? $" expired on {expires}" : $" will expire on {expires}";
 
         // The license argument is not used in the message.
         return Event.Build(category, null).Append("License Key").Append(verbiage);
@@ -32,9 +32,9 @@ public class LicenseKeyExpiryEventFactory
     {
         return expirationWarning switch
         {
-            ExpirationWarning.FirstWarning => EventCategory.LicenseKeyWillExpire,
-            ExpirationWarning.SecondWarning => EventCategory.LicenseKeyWillExpireSoon,
-            ExpirationWarning.HasExpired => EventCategory.LicenseKeyHasExpired,
+            ExpirationWarning.FirstWarning => EventCategory.LicenseKeyExpiryFirstWarning,
+            ExpirationWarning.SecondWarning => EventCategory.LicenseKeyExpirySecondWarning,
+            ExpirationWarning.Expired => EventCategory.LicenseKeyExpired,
             _ => throw new InvalidOperationException($"Cannot create event for {expirationWarning}")
         };
     }

@@ -43,7 +43,7 @@ namespace CalvaDor.ScheduledJobs.Jobs.ExpiryWarning
                 return;
             }
 
-            if (!LicenseKey.TryParse(license, out var licenseKey, out var error))
+            if (!LicenseKey.TryParse(license, out var licenseKey, out var error, []))
             {
                 Octopus.Core.ShouldNeverHappen.ThisShouldNeverHappen.Since("2022-10-14").But(
                     $"The license key with id '{License.CurrentId}' was not able to be parsed: {error}");

@@ -42,7 +42,7 @@ namespace CalvaDor.ScheduledJobs.Jobs.ExpiryWarning
             // runs, within the six-hour offset range.
             return nextRunTimeCalculator.GetNextBasedOnCronWithConstantRandomMinutes(
                 "*/4 * * *",
-                NextRunTimeCalculator.Offset.SixHours);
+                NextRunTimeCalculator.Offset.RaiseExpiryEventsJob);
         }
 
         /// <summary>

@@ -11,6 +11,7 @@ using Octopus.Diagnostics;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.Immediate;
 using Octopus.Core.Extensions;
 using Octopus.Core.Orchestration.Targets.Scripting;
+using CalvaDor.Orchestration.Targets.Scripting;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using Polly;
