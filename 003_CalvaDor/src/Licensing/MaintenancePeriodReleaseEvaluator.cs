@@ -39,7 +39,7 @@ namespace CalvaDor.Licensing
             // If that feature release shipped within the window, later patch builds of it remain
             // allowed.
             var nextRelease = context.ReleaseHistory
-                .Where(r => r.Version.ToString(2) == context.RunningVersion.ToString(2))
+                .Where(r => r.Version.Version.ToString(2) == context.RunningVersion.ToString(2))
                 .OrderBy(r => r.Released)
                 .FirstOrDefault();
 
@@ -47,7 +47,7 @@ namespace CalvaDor.Licensing
                 return ComplianceCheckResult.Compliant();
 
             var releaseThatAppliesVersion = nextRelease != null
-                ? nextRelease.Version
+                ? nextRelease.Version.Version
                 : context.RunningVersion;
 
             var releaseThatAppliesDateTime = nextRelease != null

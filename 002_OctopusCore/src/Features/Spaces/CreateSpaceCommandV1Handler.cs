@@ -38,7 +38,6 @@ using Octopus.Core.RelationalStorage;
 using Octopus.Core.Security;
 using Octopus.Core.Spaces;
 using Octopus.Diagnostics.OpenTelemetry;
-using CalvaDor.Extensibility.HostServices.Extensibility.Mediator;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Feeds;
@@ -274,7 +273,7 @@ public class CreateSpaceCommandV1Handler(
                 runbookRetentionPolicyId,
                 "Default",
                 100,
-                RetentionUnit.Items);
+                Octopus.Core.Model.Retention.RetentionUnit.Items);
             await spaceScopedQueryExecutor.AsSystemRunner("Space default retention policies can only be created by system").InsertAsync(policy, cancellationToken);
         }
 
