@@ -385,6 +385,18 @@ public class RawEventStore : IRawEventStore
         return (long)pkString;
     }
 
+    public async Task<EventProcessingPointerCheckPoint> GetPointerCheckPoint(EventProcessingPointerCheckPoints pointer, IWriteQueryExecutor session)
+    {
+        // The last processed event is the newest one stored when the pointer is read.
+        var upToEventAutoId = pointer switch
+        {
+            EventProcessingPointerCheckPoints.LastProcessedEvent => (long)await session.DbContext.Database.ExecuteScalarAsync<decimal>("SELECT IDENT_CURRENT ('Event')", CancellationToken.None),
+            _ => throw new ArgumentOutOfRangeException(nameof(pointer), pointer, null)
+        };
+
+        return new EventProcessingPointerCheckPoint(pointer, upToEventAutoId);
+    }
+
     /// <summary>
     /// Each collection becomes a list of string ids with invalid document ids filtered out; an
     /// unsupported element type throws rather than being skipped.

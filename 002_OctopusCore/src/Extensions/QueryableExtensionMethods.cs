@@ -43,6 +43,20 @@ public static class QueryableExtensionMethods
         return query.IsEntityFrameworkQueryable() ? await EntityFrameworkQueryableExtensions.AnyAsync(query, cancellationToken) : query.Any();
     }
 
+    public static async Task<bool> AnyAsync<T>(this IQueryable<T> query, Expression<Func<T, bool>> predicate, CancellationToken cancellationToken)
+    {
+        return query.IsEntityFrameworkQueryable() ? await EntityFrameworkQueryableExtensions.AnyAsync(query, predicate, cancellationToken) : query.Any(predicate);
+    }
+
+    /// <summary>
+    /// Applies <paramref name="apply"/> to the query only when <paramref name="condition"/> holds,
+    /// so an optional filter can stay in one chain.
+    /// </summary>
+    public static IQueryable<T> If<T>(this IQueryable<T> query, bool condition, Func<IQueryable<T>, IQueryable<T>> apply)
+    {
+        return condition ? apply(query) : query;
+    }
+
     public static async Task<int> CountAsync<T>(this IQueryable<T> query, CancellationToken cancellationToken)
     {
         return query.IsEntityFrameworkQueryable() ? await EntityFrameworkQueryableExtensions.CountAsync(query, cancellationToken) : query.Count();

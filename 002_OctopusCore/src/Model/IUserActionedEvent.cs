@@ -2,7 +2,7 @@ using CalvaDor.MessageContracts.Features.Users;
 
 namespace Octopus.Core.Model
 {
-    public interface IUserActionedEvent
+    public interface IUserActionedEvent : CalvaDor.MessageContracts.IEvent
     {
         /// <summary>
         /// User who performed the action.

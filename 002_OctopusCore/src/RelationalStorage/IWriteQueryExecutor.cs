@@ -28,6 +28,8 @@ namespace Octopus.Core.RelationalStorage
             where TDocument : class, ICanBePersisted;
 
         void Update<TDocument>(TDocument document) where TDocument : class, ICanBePersisted;
+        Task UpdateAsync<TDocument>(TDocument document, CancellationToken cancellationToken)
+            where TDocument : class, ICanBePersisted;
 
         void Delete<TDocument>(TDocument document) where TDocument : class, ICanBePersisted;
 

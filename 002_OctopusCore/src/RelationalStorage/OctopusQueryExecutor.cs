@@ -262,6 +262,13 @@ namespace Octopus.Core.RelationalStorage
             dbContext.Set<TDocument>().Update(instance);
         }
 
+        public Task UpdateAsync<TDocument>(TDocument instance, CancellationToken cancellationToken) where TDocument : class, ICanBePersisted
+        {
+            // EF Core only marks the entity modified here; nothing is written until the context saves.
+            Update(instance);
+            return Task.CompletedTask;
+        }
+
         public void Delete<TDocument>(TDocument document) where TDocument : class, ICanBePersisted
         {
             AssertCanDelete((dynamic)document);

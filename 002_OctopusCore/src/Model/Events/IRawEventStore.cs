@@ -28,5 +28,10 @@ namespace Octopus.Core.Model.Events
         /// Reads the current auto-increment id from the database context.
         /// </summary>
         long GetCurrentAutoId(OctopusDbContext dbContext);
+
+        /// <summary>
+        /// Reads where the named pointer stands in the event stream, through the caller's session.
+        /// </summary>
+        Task<EventProcessingPointerCheckPoint> GetPointerCheckPoint(EventProcessingPointerCheckPoints pointer, IWriteQueryExecutor session);
     }
 }
