@@ -234,6 +234,15 @@ namespace Octopus.Core.Extensions
             return new string(s.Where(c => !char.IsWhiteSpace(c)).ToArray());
         }
 
+        /// <summary>
+        /// Drops every '\0' character, so a value padded with null bytes reads as the plain value.
+        /// </summary>
+        public static string RemoveNullBytes(this string s)
+        {
+            if (string.IsNullOrEmpty(s)) return s;
+            return s.Replace("\0", string.Empty);
+        }
+
         public static string ToBase64(this string input)
         {
             return Convert.ToBase64String(Encoding.UTF8.GetBytes(input));

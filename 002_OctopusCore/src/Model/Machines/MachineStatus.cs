@@ -14,6 +14,10 @@ namespace Octopus.Core.Model.Machines
         CalamariNotFound,
         NeedsUpgrade,
         ConnectionFailed,
-        Offline
+        Offline,
+        Unknown,
+        Disabled,
+        ExecutionFailed,
+        NeedsForceUpgrade
     }
 }

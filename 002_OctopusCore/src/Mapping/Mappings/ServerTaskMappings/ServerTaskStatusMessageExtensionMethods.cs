@@ -22,10 +22,10 @@ namespace Octopus.Core.Mapping.Mappings.ServerTaskMappings
             // throws rather than producing an unknown category string.
             switch (category)
             {
-                case ServerTaskMessageCategory.Info:
+                case ServerTaskMessageCategory.Information:
                 case ServerTaskMessageCategory.Warning:
                 case ServerTaskMessageCategory.Error:
-                case ServerTaskMessageCategory.Wait:
+                case ServerTaskMessageCategory.Success:
                     return category.ToString();
                 default:
                     throw new ArgumentOutOfRangeException(nameof(category), category, null);

@@ -4,6 +4,7 @@ using System.Linq;
 using Halibut;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Core.Model.Environments;
+using Octopus.Core.Model.Machines;
 using Octopus.Core.Orchestration.Targets.Ssh;
 using Octopus.Diagnostics;
 using CalvaDor.MessageContracts.Features.Machines;
@@ -23,13 +24,13 @@ namespace Octopus.Core.Orchestration.ServerTasks.HealthChecks
         {
             if (exception is not null)
             {
-                return exception is HalibutClientException or SshEndpointConnectionException ? MachineStatus.CannotConnect : MachineStatus.Unknown;
+                return exception is HalibutClientException or SshEndpointConnectionException ? MachineStatus.ConnectionFailed : MachineStatus.Unknown;
             }
 
             // When the value is missing or not a valid boolean, the status falls back to Ok.
             var healthCheckFailed = variables.GetBooleanVariableOrDefault(SpecialVariables.HasWarnings, false);
 
-            return healthCheckFailed ? MachineStatus.Warning : MachineStatus.Ok;
+            return healthCheckFailed ? MachineStatus.HasWarnings : MachineStatus.Online;
         }
 
         public static TentacleInformation GetTentacleInformation(this IReadOnlyDictionary<string, OutputVariable> variables)
