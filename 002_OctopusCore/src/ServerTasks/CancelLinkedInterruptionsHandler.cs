@@ -47,7 +47,7 @@ namespace Octopus.Core.ServerTasks
             {
                 // Manual prompts are answered "Fail" with an explanation before submitting. Other
                 // types are submitted with their form left as it is.
-                if (interruption.Type == InterruptionType.Manual)
+                if (interruption.Type == InterruptionType.ManualIntervention)
                 {
                     interruption.Form.SetValue("Guidance", "Fail");
                     interruption.Form.SetValue("Instructions", "The task has been canceled.");
