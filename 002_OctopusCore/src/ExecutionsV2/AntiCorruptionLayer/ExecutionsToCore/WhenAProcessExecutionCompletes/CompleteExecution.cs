@@ -9,7 +9,6 @@ using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.ExecutionsV2.Completion;
 using Octopus.Core.Model.ServerTaskProcessExecutions;
 using Octopus.Core.Persistence;
-using Octopus.Core.Persistence.Documents;
 using Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestrictions;
 using MapFromExecutionPlanLogContextDtoToExecutionPlanLogContext = Octopus.Core.ExecutionsV2.AntiCorruptionLayer.Mappers.MapFromExecutionPlanLogContextDtoToExecutionPlanLogContext;
 using Octopus.Core.Infrastructure.ServiceBus;
@@ -85,7 +84,7 @@ namespace Octopus.Core.ExecutionsV2.AntiCorruptionLayer.ExecutionsToCore.WhenAPr
             {
                 // GetAsync is used here rather than GetOrNullAsync, so an id that matches neither
                 // a deployment nor a runbook run is not skipped quietly.
-                var thisRunbookRun = await runbookRunDocumentStore.GetAsync(fact.ExecutionPlanPersistenceDetailsDto.ExecutionId.ToRunbookRunId(), context.CancellationToken);
+                var thisRunbookRun = await runbookRunDocumentStore.GetAsync(fact.ExecutionPlanPersistenceDetailsDto.ExecutionId.ToRunbookRunId().Value, context.CancellationToken);
                 await CompleteTheRunbookRun(fact, thisRunbookRun, fact.ServerTaskCorrelationId, context.CancellationToken);
             }
 

@@ -5,7 +5,6 @@ using Octopus.Core.Features.ServerTaskProcessExecutions.MessageContracts;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Model.ServerTaskProcessExecutions;
 using Octopus.Core.Persistence;
-using Octopus.Core.Persistence.Documents;
 using Octopus.Core.Infrastructure.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using Serilog;
