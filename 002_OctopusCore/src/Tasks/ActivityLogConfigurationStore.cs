@@ -31,7 +31,7 @@ namespace Octopus.Core.Tasks
 
         public string SetLogDirectory(string path)
         {
-            using (var transaction = store.BeginTransaction(Nevermore.RetriableOperation.Delete | Nevermore.RetriableOperation.Select, "ActivityLogConfigurationStore"))
+            using (var transaction = store.BeginTransaction("ActivityLogConfigurationStore"))
             {
                 var config = transaction.Load<ActivityLogStorageConfiguration>(ActivityLogStorageConfiguration.SingletonId);
                 // Stored relative to the home directory and returned as an absolute path, so the
@@ -52,7 +52,7 @@ namespace Octopus.Core.Tasks
 
         private ActivityLogStorageConfiguration LoadConfig()
         {
-            using (var transaction = store.BeginTransaction(Nevermore.RetriableOperation.Delete | Nevermore.RetriableOperation.Select, "ActivityLogConfigurationStore"))
+            using (var transaction = store.BeginTransaction("ActivityLogConfigurationStore"))
             {
                 return transaction.Load<ActivityLogStorageConfiguration>(ActivityLogStorageConfiguration.SingletonId);
             }
