@@ -1,14 +1,11 @@
 using System.Collections.Generic;
 using Newtonsoft.Json;
-using Octopus.Core.Resources;
-using CalvaDor.MessageContracts.Features.Machines;
-using Octopus.Core.Variables;
-using Octopus.Extensibility.Actions;
-using SpecialVariables = Octopus.Core.Variables.SpecialVariables;
-using Octopus.Core.Model.Environments.Accounts;
-using Octopus.Core.Model.Machines.Endpoints;
-using Octopus.Core.Model.Variables;
-using Octopus.Core.Model.WorkerPools;
+using Octopus.Data.Model.Cloning;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
+using Octopus.Variables;
+using Octopus.Variables.Special;
 
 namespace Octopus.Core.Model.Machines.Endpoints
 {
@@ -16,9 +13,10 @@ namespace Octopus.Core.Model.Machines.Endpoints
     /// A Kubernetes cluster target. The Authentication object decides which account, cluster name
     /// or client certificate variables get values.
     /// </summary>
-    public class KubernetesEndpoint : Endpoint, IEndpointWithAccount, IEndpointWithProxy, IRunsOnAWorker, IEndpointWithExpandableCertificate
+    [GenerateIDeepCloneable]
+    public partial class KubernetesEndpoint : Endpoint, IEndpointWithAccount, IEndpointWithProxy, IRunsOnAWorker, IEndpointWithExpandableCertificate, IDeepCloneable<KubernetesEndpoint>
     {
-        public override CommunicationStyle CommunicationStyle => CommunicationStyle.Kubernetes;
+        public override string Description => string.IsNullOrEmpty(ClusterUrl) ? "(Kubernetes cluster)" : ClusterUrl;
         public string ClusterCertificate { get; set; }
         public string ClusterUrl { get; set; }
         public string Namespace { get; set; }
@@ -26,35 +24,30 @@ namespace Octopus.Core.Model.Machines.Endpoints
         public string ProxyId { get; set; }
         public IEndpointWithMultipleAuthentication Authentication { get; set; }
 
-        public override void ContributeVariables(VariableCollection variables)
+        public override IEnumerable<Variable> ContributeVariables()
         {
-            base.ContributeVariables(variables);
-
-            variables.Add(SpecialVariables.Action.Kubernetes.ClusterUrl, ClusterUrl);
-            variables.Add(SpecialVariables.Action.Kubernetes.ClusterCertificate, ClusterCertificate);
-            variables.Add(SpecialVariables.Action.Kubernetes.Namespace, Namespace);
-            variables.Add(SpecialVariables.Action.Kubernetes.SkipTlsVerification, SkipTlsVerification);
-            variables.Add(SpecialVariables.Action.Kubernetes.ProxyId, ProxyId);
+            yield return new Variable(SpecialVariables.Action.Kubernetes.ClusterUrl, ClusterUrl);
+            yield return new Variable(SpecialVariables.Action.Kubernetes.ClusterCertificate, ClusterCertificate);
+            yield return new Variable(SpecialVariables.Action.Kubernetes.Namespace, Namespace);
+            yield return new Variable(SpecialVariables.Action.Kubernetes.SkipTlsVerification, SkipTlsVerification);
+            yield return new Variable(SpecialVariables.Action.Kubernetes.ProxyId, ProxyId);
             // These three are added whatever the authentication kind, with a null value when it is
             // another kind.
-            variables.Add(SpecialVariables.Action.Kubernetes.EksClusterName, (Authentication as KubernetesAwsAuthentication)?.ClusterName);
-            variables.Add(SpecialVariables.Action.Kubernetes.AksClusterName, (Authentication as KubernetesAzureAuthentication)?.ClusterName);
-            variables.Add(SpecialVariables.Action.Kubernetes.AksClusterResourceGroup, (Authentication as KubernetesAzureAuthentication)?.ClusterResourceGroup);
+            yield return new Variable(SpecialVariables.Action.Kubernetes.EksClusterName, (Authentication as KubernetesAwsAuthentication)?.ClusterName);
+            yield return new Variable(SpecialVariables.Action.Kubernetes.AksClusterName, (Authentication as KubernetesAzureAuthentication)?.ClusterName);
+            yield return new Variable(SpecialVariables.Action.Kubernetes.AksClusterResourceGroup, (Authentication as KubernetesAzureAuthentication)?.ClusterResourceGroup);
 
             // The client certificate is added as a plain variable. When it is non-empty it is also
             // declared with the certificate type, using its own value as the declaration name.
             if (Authentication is KubernetesCertificateAuthentication certificateAccountWithAccess)
             {
-                variables.Add(SpecialVariables.Action.Kubernetes.ClientCertificate,
+                yield return new Variable(SpecialVariables.Action.Kubernetes.ClientCertificate,
                     certificateAccountWithAccess?.ClientCertificate);
 
                 if (!string.IsNullOrEmpty(certificateAccountWithAccess?.ClientCertificate))
                 {
-                    var clientCertBuilder = new VariableDeclarationBuilder(
-                        new VariableDeclaration(certificateAccountWithAccess?.ClientCertificate,
-                            certificateAccountWithAccess?.ClientCertificate));
-                    clientCertBuilder.SetType(VariableType.Certificate);
-                    variables.Add(clientCertBuilder);
+                    yield return new Variable(certificateAccountWithAccess?.ClientCertificate,
+                            certificateAccountWithAccess?.ClientCertificate, VariableType.Certificate);
                 }
             }
 
@@ -62,10 +55,7 @@ namespace Octopus.Core.Model.Machines.Endpoints
             // applies to it.
             if (!string.IsNullOrEmpty(ClusterCertificate))
             {
-                var certVariableDeclarationBuilder =
-                                new VariableDeclarationBuilder(new VariableDeclaration(ClusterCertificate, ClusterCertificate));
-                certVariableDeclarationBuilder.SetType(VariableType.Certificate);
-                variables.Add(certVariableDeclarationBuilder);
+                yield return new Variable(ClusterCertificate, ClusterCertificate, VariableType.Certificate);
             }
         }
 
@@ -74,42 +64,35 @@ namespace Octopus.Core.Model.Machines.Endpoints
         /// referenced id with the document type that id must resolve to. Empty or null ids are
         /// skipped.
         /// </summary>
-        [JsonIgnore]
-        public override IEnumerable<(string, System.Type)> RelatedDocuments
+        public override IEnumerable<(string RelatedDocumentId, DocumentType documentType)> GetRelatedDocuments()
         {
-            get
             {
-                foreach (var item in base.RelatedDocuments)
-                {
-                    yield return item;
-                }
-
                 if (!string.IsNullOrEmpty(ProxyId))
                 {
-                    yield return (ProxyId, typeof(Proxy));
+                    yield return (ProxyId, DocumentType.Proxy);
                 }
 
                 if (!string.IsNullOrEmpty(ClusterCertificate))
                 {
-                    yield return (ClusterCertificate, typeof(Core.Model.Certificates.Certificate));
+                    yield return (ClusterCertificate, DocumentType.Certificate);
                 }
 
                 if (Authentication is KubernetesCertificateAuthentication certificateAccountWithAccess)
                 {
                     if (!string.IsNullOrEmpty(certificateAccountWithAccess?.ClientCertificate))
                     {
-                        yield return (certificateAccountWithAccess?.ClientCertificate, typeof(Core.Model.Certificates.Certificate));
+                        yield return (certificateAccountWithAccess?.ClientCertificate, DocumentType.Certificate);
                     }
                 }
 
                 if (!string.IsNullOrEmpty(AccountId))
                 {
-                    yield return (AccountId, typeof(Account));
+                    yield return (AccountId, DocumentType.Account);
                 }
 
                 if (!string.IsNullOrEmpty(DefaultWorkerPoolId))
                 {
-                    yield return (DefaultWorkerPoolId, typeof(WorkerPool));
+                    yield return (DefaultWorkerPoolId, DocumentType.WorkerPool);
                 }
             }
         }
