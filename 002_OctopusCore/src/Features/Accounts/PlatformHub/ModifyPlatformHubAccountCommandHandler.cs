@@ -9,7 +9,6 @@ using Octopus.Core.Persistence.Slugs;
 using Octopus.Core.Validation;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Sashimi.AzureCloudService;
-using CalvaDor.Extensibility.Sashimi.Extensions;
 
 namespace Octopus.Core.Features.Accounts.PlatformHub;
 

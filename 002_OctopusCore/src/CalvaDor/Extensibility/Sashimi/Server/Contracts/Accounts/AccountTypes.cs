@@ -11,6 +11,7 @@ public static class AccountTypes
     public static readonly AccountType SshKeyPairAccountType = new("SshKeyPair");
     public static readonly AccountType TokenAccountType = new("Token");
     public static readonly AccountType AmazonWebServicesAccountType = new("AmazonWebServicesAccount");
+    public static readonly AccountType AzureSubscriptionAccountType = new("AzureSubscription");
     public static readonly AccountType AzureServicePrincipalAccountType = new("AzureServicePrincipal");
     public static readonly AccountType AzureOidcAccountType = new("AzureOidc");
     public static readonly AccountType GenericOidcAccountType = new("GenericOidcAccount");
