@@ -98,7 +98,7 @@ namespace Octopus.Core.Features.Accounts
 
             // An explicit slug from the command wins. Otherwise the provider supplies one scoped
             // to the account's space.
-            var slug = !string.IsNullOrEmpty(command.Slug) ? command.Slug : await slugProvider.GetExistingOrNewSlug(account, SlugScoping.ForSpace(account.SpaceId), cancellationToken);
+            var slug = !string.IsNullOrEmpty(command.Slug) ? command.Slug : await slugProvider.GetExistingOrNewSlug(account, SlugScoping.ForSpace<SpaceAccount>(account.SpaceId), cancellationToken);
             account.ChangeSlug(slug);
 
             await ChangeEnvironments(command, account, cancellationToken);
