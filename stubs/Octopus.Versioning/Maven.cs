@@ -101,3 +101,23 @@ public class MavenPackageID
 
     public override string ToString() => DisplayName + (Version == null ? "" : Separator + Version);
 }
+
+/// <summary>
+/// A Maven version string made sortable in Maven's order (numbers compared as numbers, so 1.10
+/// sorts above 1.9; a pre-release qualifier below its release), read with <see cref="MavenVersionParser"/>.
+/// </summary>
+public class ComparableVersion : IComparable<ComparableVersion>, IComparable
+{
+    readonly MavenVersion version;
+
+    public ComparableVersion(string? version)
+    {
+        this.version = new MavenVersionParser().Parse(version);
+    }
+
+    public int CompareTo(ComparableVersion? other) => other is null ? 1 : version.CompareTo(other.version);
+
+    public int CompareTo(object? obj) => CompareTo(obj as ComparableVersion);
+
+    public override string ToString() => version.ToString();
+}

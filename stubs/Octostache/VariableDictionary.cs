@@ -76,6 +76,26 @@ public class VariableDictionary : IEnumerable<KeyValuePair<string, string?>>
     }
 
     /// <summary>
+    /// As <see cref="Evaluate(string?, out string?)"/>; when <paramref name="haltOnError"/> is false a
+    /// variable defined in terms of itself is reported through <paramref name="error"/> (the
+    /// expression is given back unevaluated) instead of thrown.
+    /// </summary>
+    public string? Evaluate(string? expression, out string? error, bool haltOnError)
+    {
+        if (haltOnError)
+            return Evaluate(expression, out error);
+        try
+        {
+            return Evaluate(expression, out error);
+        }
+        catch (Templates.RecursiveDefinitionException ex)
+        {
+            error = ex.Message;
+            return expression;
+        }
+    }
+
+    /// <summary>
     /// Evaluates the expression and tells whether the result counts as true: anything but an empty
     /// result, "0", "false" or "no" (any case).
     /// </summary>

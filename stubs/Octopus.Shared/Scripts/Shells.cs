@@ -29,7 +29,10 @@ public class Bash : IShell
 /// <summary>Windows PowerShell, from the system folder.</summary>
 public class PowerShell : IShell
 {
-    public virtual string GetFullPath()
+    public virtual string GetFullPath() => GetFullPowerShellPath();
+
+    /// <summary>powershell.exe under the system folder, for callers that start it without a shell instance.</summary>
+    public static string GetFullPowerShellPath()
         => Path.Combine(Environment.SystemDirectory, "WindowsPowerShell", "v1.0", "powershell.exe");
 
     public string ScriptFileExtension => ".ps1";
