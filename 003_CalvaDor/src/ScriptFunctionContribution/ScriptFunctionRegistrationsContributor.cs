@@ -36,7 +36,7 @@ namespace CalvaDor.ScriptFunctionContribution
             // Serialised once and cached; later calls reuse the same string.
             result = new Lazy<string>(() =>
             {
-                var settings = JsonSerialization.GetDefaultSerializerSettings();
+                var settings = Octopus.Core.Serialization.JsonSerialization.GetBasicWebResponseSerializerSettings();
                 settings.ContractResolver = new ScriptFunctionsRegistrationContractResolver();
                 //Don't need indenting on a package
                 settings.Formatting = Formatting.None;

@@ -20,7 +20,6 @@ using Octopus.Core.Model.Users;
 using Octopus.Core.Properties;
 using Octopus.Core.Security;
 using Octopus.Diagnostics.OpenTelemetry;
-using CalvaDor.Extensibility.Configuration;
 using CalvaDor.Grpc.ArgoCDGateway.Services;
 using CalvaDor.Grpc.Authentication;
 using CalvaDor.Infrastructure.OpenTelemetry;
@@ -184,7 +183,7 @@ namespace CalvaDor.Web
             builder.Register(componentContext =>
                    {
                        var httpContext = componentContext.Resolve<IHttpContextAccessor>().HttpContext;
-                       if (httpContext == null) return new CorrelationId();
+                       if (httpContext == null) return new CorrelationId(Guid.NewGuid().ToString("N"));
                        return new CorrelationId($"{httpContext.Request.GetDisplayUrl()} {httpContext.TraceIdentifier}");
                    })
                    .InstancePerLifetimeScope();

@@ -14,6 +14,8 @@ namespace CalvaDor.Web.Infrastructure
 
             // ErrorFeature resolves the writer from the request's services when it writes an error.
             builder.RegisterType<ErrorWriter>().As<IErrorWriter>().InstancePerDependency();
+            // The server-sent events controllers take the factory in their constructors.
+            builder.RegisterType<Streaming.SseResultFactory>().AsSelf().InstancePerLifetimeScope();
         }
     }
 }

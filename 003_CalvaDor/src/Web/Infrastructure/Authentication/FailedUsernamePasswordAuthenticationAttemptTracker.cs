@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Octopus.Core.Model.Events;
 using Octopus.Core.RelationalStorage;
 using CalvaDor.Extensibility.Authentication.HostServices;
+using HostServices = CalvaDor.Extensibility.Authentication.HostServices;
 using Octopus.Time;
 using Serilog;
 
@@ -21,7 +22,7 @@ namespace CalvaDor.Web.Infrastructure.Authentication
         IRawEventStore eventStore,
         IRawRelationalStore relationalStore)
         : FailedAuthenticationAttemptTrackerBase(logger, clock, eventStore, relationalStore),
-            IInvalidLoginTracker
+            HostServices.IInvalidLoginTracker
     {
         const int AttemptsBeforeBan = 9;
         const int AttemptsBeforeSlowdown = 2;
@@ -30,10 +31,10 @@ namespace CalvaDor.Web.Infrastructure.Authentication
         /// The parameter order here is (user name, address), but the base call passes (address,
         /// user name).
         /// </summary>
-        public async Task<InvalidLoginAction> BeforeAttempt(string attemptedUsername, string ipAddress, CancellationToken cancellationToken)
+        public async Task<HostServices.InvalidLoginAction> BeforeAttempt(string attemptedUsername, string ipAddress, CancellationToken cancellationToken)
         {
             // A null address maps to UnknownIpAddress both for tracking and in the ban event.
-            return await BeforeAttempt(ipAddress ?? UnknownIpAddress, attemptedUsername, (key, banUntil) => BuildEvent(ipAddress ?? UnknownIpAddress, key, banUntil), cancellationToken);
+            return (HostServices.InvalidLoginAction)await BeforeAttempt(ipAddress ?? UnknownIpAddress, attemptedUsername, (key, banUntil) => BuildEvent(ipAddress ?? UnknownIpAddress, key, banUntil), cancellationToken);
         }
 
         EventBuilder BuildEvent(string ipAddress, string key, DateTimeOffset banUntil)
