@@ -43,7 +43,7 @@ namespace CalvaDor.Web.Infrastructure.Authentication
                 "Too many failed login attempts detected for username/IP address combo {Key}. This combination will be banned until {BanUntil}.",
                 key, banUntil);
 
-            return Event.Build(EventCategory.Misc)
+            return Event.Build(EventCategory.IpAddressBanned)
                 .FromIpAddress(ipAddress)
                 .Append($"Too many failed login attempts detected for username/IP address combo '{key}'. This combination will be banned until {banUntil:r}.");
         }
