@@ -28,7 +28,7 @@ public class ResilientMachineTasksForAllInTargetRoles : IMachineTasksForAllInTar
     }
 
     public async Task<(IReadOnlyCollection<Planned<ExecutionsDeploymentTarget>>
-        planned, PlannedAction machineBasedAction)> GetMachineTasksForAllInTargetRoles(ExecutionPlan plan,
+        machines, PlannedAction action)> GetMachineTasksForAllInTargetRoles(ExecutionPlan plan,
         BaseExecutionPlanner planner,
         PlannedStep step,
         ITaskLog stepTaskLog,

@@ -33,7 +33,7 @@ namespace CalvaDor.Orchestration.ServerTasks
             serializer = JsonSerializer.Create(defaultSettings);
         }
 
-        public (Type controllerType, object arguments) GetControllerAndArgumentsForTask(ServerTask task)
+        public (Type, object) GetControllerAndArgumentsForTask(ServerTask task)
         {
             // Names match case-insensitively; an unregistered name throws rather than returning a
             // null controller.

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using CalvaDor.ExecutionsV2.Model;
+using CalvaDor.Orchestration.ServerTasks.Deploy;
 using Octopus.Variables;
 
 namespace CalvaDor.ExecutionsV2.Infrastructure.ExecutionProps

@@ -36,7 +36,7 @@ public class ServiceBasedActionHandlerContextAndServiceMessagesPublisher : IActi
         this.scriptFileResolver = scriptFileResolver;
     }
 
-    public (IActionHandlerContext actionHandlerContext, IDeploymentServiceMessagesPublisher messagesPublisher) Get(
+    public (IActionHandlerContext actionHandlerContext, IDeploymentServiceMessagesPublisher serviceMessagesPublisher) Get(
         ActionCommand actionCommand, ExecutionsDeploymentTarget executionsDeploymentTarget, TargetManifest targetManifest,
         ITaskLog targetLogContext, IActionHandler handler, IExecutor actionExecutor, string stagedPackagePath,
         IEnumerable<PackageAcquisitionInformation> packageAcquisitionInformation,

@@ -20,6 +20,7 @@ using Octopus.Core.Persistence.Database;
 using Octopus.Core.RelationalStorage;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.ExecutionsV2.Model;
+using DeploymentManifest = CalvaDor.ExecutionsV2.Model.DeploymentManifest;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.Planning;
 using CalvaDor.Extensibility.HostServices.Diagnostics;

@@ -11,7 +11,6 @@ using Octopus.Core.Model.Projects.BulkDeployment;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence;
-using Octopus.Core.Persistence.BulkDeployment;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources.Deployments;
 using Octopus.Core.Routes;

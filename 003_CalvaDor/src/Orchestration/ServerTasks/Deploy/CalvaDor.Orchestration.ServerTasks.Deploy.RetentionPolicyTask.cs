@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using Octopus.Core.ExecutionsV2.Machines.Endpoints;
 using Octopus.Core.ExecutionsV2.Machines.Mappers;
 using Octopus.Core.ExecutionsV2.Planning;
-using Octopus.Core.Features.Packages.Offline;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Machines.DeploymentTargets;

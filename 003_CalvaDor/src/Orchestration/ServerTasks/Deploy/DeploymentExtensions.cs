@@ -4,7 +4,6 @@ using Nevermore.AST;
 using CalvaDor.MessageContracts;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Model.Projects;
-using Octopus.Core.Resources.Extensions;
 using Octopus.Core.Variables;
 using Octopus.Shared.Util;
 

@@ -17,7 +17,6 @@ using Octopus.Core.Variables;
 using Octopus.Diagnostics;
 using CalvaDor.Orchestration.Targets.Tasks;
 using Octopus.Shared.Diagnostics;
-using Octopus.Shared.Domain;
 using Octopus.Shared.Util;
 using Octostache;
 

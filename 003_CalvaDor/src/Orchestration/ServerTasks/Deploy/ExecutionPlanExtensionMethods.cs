@@ -8,7 +8,6 @@ using CalvaDor.ExecutionsV2.Model.PackageAcquisition;
 using CalvaDor.ExecutionsV2.Model.Planning;
 using CalvaDor.ExecutionsV2.Model.Process;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.BuiltInStepExecution;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 using CalvaDor.MessageContracts.Diagnostics;
 using CalvaDor.MessageContracts.Features.Projects;

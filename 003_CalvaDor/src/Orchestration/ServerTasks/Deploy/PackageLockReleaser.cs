@@ -1,8 +1,6 @@
 using System;
 using System.Threading;
 using Octopus.Core.ExecutionsV2.Machines;
-using Octopus.Core.Model.Packages.PackageLocks;
-using Octopus.Core.Services.Processing;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;

@@ -3,8 +3,6 @@ using Autofac.Features.Indexed;
 using Octopus.Core.ExecutionsV2.Planning;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.ServerTasks.ExecutionsV2Compatibility;
-using Octopus.Core.Processing.Plan;
-using Octopus.Core.Services.Processing;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers;
 

@@ -7,7 +7,6 @@ using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts.Features.Machines;
 using CalvaDor.Orchestration.ServerTasks.HealthCheck.Providers;
 using CalvaDor.Orchestration.ServerTasks.Plumbing;
-using CalvaDor.UserDashboard;
 using Octopus.Shared.Util;
 
 namespace CalvaDor.Orchestration.ServerTasks.HealthCheck

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using NodaTime;
 using Octopus.Core.Extensions;
 using Octopus.Core.Infrastructure.UnitsOfWork;
-using Octopus.Core.Logging;
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Orchestration.ServerTasks.HealthChecks;
@@ -17,16 +16,10 @@ using CalvaDor.MessageContracts.Features.Machines;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.Orchestration.ServerTasks.HealthCheck.Providers;
 using CalvaDor.Orchestration.ServerTasks.Plumbing;
-using CalvaDor.UserDashboard;
-using CalvaDor.Extensibility.Environments;
-using CalvaDor.Extensibility.HostServices.Features;
 using CalvaDor.Extensibility.HostServices.Model.Environments;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Orchestration.Targets;
 using CalvaDor.Orchestration.Targets.Tasks;
-using Octopus.Services.Machines;
-using Octopus.Services.Machines.Policies;
-using Octopus.Services.Permissions.Session;
 
 namespace CalvaDor.Orchestration.ServerTasks.HealthCheck
 {

@@ -9,7 +9,6 @@ using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.Machines.Workers;
 using Octopus.Core.Model.Permissions;
 using Octopus.Core.Persistence;
-using Octopus.Services.Permissions.Administration;
 
 namespace CalvaDor.Orchestration.ServerTasks.HealthCheck
 {

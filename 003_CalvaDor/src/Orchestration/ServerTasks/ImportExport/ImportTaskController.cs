@@ -1,7 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Features.ServerTasks.TaskArguments;
-using Octopus.ImportExport.Import;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Orchestration.ServerTasks;
 

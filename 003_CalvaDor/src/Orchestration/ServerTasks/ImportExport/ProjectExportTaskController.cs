@@ -7,8 +7,6 @@ using Octopus.Core.Model;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Spaces;
 using Octopus.Diagnostics;
-using Octopus.ImportExport.Export;
-using Octopus.ImportExport.Export.Projects;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.Orchestration.ServerTasks;

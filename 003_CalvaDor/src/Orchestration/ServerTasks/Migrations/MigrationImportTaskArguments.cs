@@ -1,4 +1,3 @@
-using Octopus.Core.Resources.Migrations;
 
 namespace CalvaDor.Orchestration.ServerTasks.Migrations
 {

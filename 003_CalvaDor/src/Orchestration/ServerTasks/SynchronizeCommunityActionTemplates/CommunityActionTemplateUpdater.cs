@@ -8,7 +8,6 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Artifacts;
-using Octopus.Core.Model.Deployments;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Database;

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using Octopus.Core.Extensions;
 using Octopus.Core.Infrastructure.UnitsOfWork;
-using Octopus.Core.Model.Deployments;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Spaces;
 using Octopus.Core.Persistence;
@@ -23,7 +22,7 @@ namespace CalvaDor.Orchestration.ServerTasks.SynchronizeCommunityActionTemplates
         /// Returns all spaces and all downloaded community templates, read within a single unit of
         /// work.
         /// </summary>
-        public async Task<(IReadOnlyList<Space> spaces, IReadOnlyList<CommunityActionTemplate> communityActionTemplates)> Execute(CancellationToken cancellationToken)
+        public async Task<(IReadOnlyList<Space> allSpaces, IReadOnlyList<CommunityActionTemplate> templates)> Execute(CancellationToken cancellationToken)
         {
             return await unitOfWorkExecutor.Execute<IReadOnlyDocumentStore<Space, string>, IReadOnlyDocumentStore<CommunityActionTemplate, string>, (IReadOnlyList<Space>, IReadOnlyList<CommunityActionTemplate>)>(async (spaceDocumentStore, communityActionTemplateDocumentStore, ct) =>
             {

@@ -9,7 +9,6 @@ using Octopus.Core.Model.Features;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using Octopus.Core.RelationalStorage;
-using Octopus.Core.RelationalStorage.Linq;
 using Octopus.Core.Spaces;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Diagnostics;

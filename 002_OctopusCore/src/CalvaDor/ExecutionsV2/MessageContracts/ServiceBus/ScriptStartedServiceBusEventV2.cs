@@ -37,4 +37,10 @@ public record ScriptStartedServiceBusEventV2(
     /// The script's output lines the machine returned, and the task log entries written meanwhile.
     /// </summary>
     public record OutputResponse(List<ProcessOutput> ScriptOutput, List<LogEventDto> TaskLogs);
+
+    /// <summary>
+    /// The same event from its first version, whose output lines and task log entries stand beside the other fields.
+    /// </summary>
+    public static ScriptStartedServiceBusEventV2 FromV1(ScriptStartedServiceBusEvent v1) =>
+        new(v1.ScriptExecutionId, v1.ProcessExecutionId, v1.StepExecutionId, v1.MachineExecutionId, v1.ActionExecutionId, v1.CalamariExecutionId, v1.CalamariExecutionPhase, v1.CreatedAt, v1.MachineId, v1.ActionId, v1.DeploymentTargetOnBehalfOf, v1.ContextForNextCommand, v1.ProcessState, v1.ExitCode, new OutputResponse(v1.ScriptOutput, v1.TaskLogs));
 }

@@ -16,7 +16,7 @@ public interface ITentacleClientFactory
 	/// <summary>
 	/// Returns the client together with a proxy diagnostics string for logs.
 	/// </summary>
-	Task<(TentacleClient client, string proxyDiagnostics)> CreateTentacleClient(
+	Task<(TentacleClient TentacleClient, string? ErrorMessage)> CreateTentacleClient(
 		MachineId machineId,
 		WorkerDto possibleWorker,
 		CancellationToken cancellationToken);
@@ -24,6 +24,6 @@ public interface ITentacleClientFactory
 	/// <summary>
 	/// Builds a client for a worker that is already known, with no machine id lookup.
 	/// </summary>
-	Task<(TentacleClient client, string proxyDiagnostics)> CreateClientForWorker(ExecutionsWorker worker,
+	Task<(TentacleClient TentacleClient, string? ErrorMessage)> CreateClientForWorker(ExecutionsWorker worker,
 		CancellationToken cancellationToken);
 }

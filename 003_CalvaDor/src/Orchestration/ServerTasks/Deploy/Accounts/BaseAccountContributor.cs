@@ -1,3 +1,4 @@
+using Octopus.Core.Model.Accounts;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;

@@ -9,10 +9,8 @@ using Octopus.Core.Model.Accounts.Spaces;
 using Octopus.Core.Persistence;
 using Octopus.Core.StepPackages;
 using Octopus.Diagnostics;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.AccountContribution;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables.Data;
 using Octopus.Shared;
 using Octopus.Variables;
 

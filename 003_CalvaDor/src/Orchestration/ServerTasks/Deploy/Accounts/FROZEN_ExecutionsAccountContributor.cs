@@ -1,3 +1,4 @@
+using Octopus.Core.Model.Accounts;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -20,7 +21,6 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Spaces;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Persistence;
-using Octopus.Core.Server.ExecutionsV2;
 using Octopus.Core.StepPackages;
 using Octopus.Core.VersionControlSystemStorage;
 using Octopus.Git;

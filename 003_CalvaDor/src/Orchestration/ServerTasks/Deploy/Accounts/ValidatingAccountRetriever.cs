@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.ExecutionsV2;
 using Octopus.Core.Extensions;
-using Octopus.Core.Features.Deployments.Predeployment.Accounts;
 using Octopus.Core.Features.Tenants;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.Accounts.PlatformHub;

@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Octopus.Core.Domain.Spaces;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Tenants;
 using Octopus.Core.Infrastructure.UnitsOfWork;

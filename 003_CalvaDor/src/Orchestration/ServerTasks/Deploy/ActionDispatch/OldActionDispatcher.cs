@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.ExecutionsV2.Machines;
 using Octopus.Core.Model.Variables;
-using Octopus.Core.Variables.DocumentStores;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;

@@ -1,9 +1,9 @@
 using System;
 using System.Text.RegularExpressions;
-using Octopus.Core.ExecutionsV2.ExecutionPlanning;
 using Octopus.Core.ExecutionsV2.Machines;
 using Octopus.Core.ExecutionsV2.Planning;
 using Octopus.Core.Model.Projects;
+using PlannedAction = Octopus.Core.ExecutionsV2.Planning.PlannedAction;
 using Octopus.CoreUtilities;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;

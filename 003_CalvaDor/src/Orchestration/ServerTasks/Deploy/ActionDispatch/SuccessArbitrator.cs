@@ -1,5 +1,6 @@
 using System;
 using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
+using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Orchestration.Targets.Scripting;

@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Octopus.Core.Packages.PackageConversion.Streams;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ScriptFileSpec;
 using Octopus.Tentacle.Contracts;
 

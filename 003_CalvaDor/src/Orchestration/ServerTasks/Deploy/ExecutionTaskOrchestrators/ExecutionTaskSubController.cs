@@ -15,7 +15,6 @@ using Octopus.Core.ExecutionsV2.Machines;
 using Octopus.Core.ExecutionsV2.Planning;
 using Octopus.Core.Tasks;
 using Octopus.CoreUtilities.Extensions;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.Execution;
 using Octopus.Variables.Special;
 using Cancellation = CalvaDor.ExecutionsV2.Model.Cancellation;
 

@@ -1,4 +1,3 @@
-using Octopus.Core.ExecutionsV2.ExceptionReporters;
 using Octopus.Core.ExecutionsV2.Planning;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 

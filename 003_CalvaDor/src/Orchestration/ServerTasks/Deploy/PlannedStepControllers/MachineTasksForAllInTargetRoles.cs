@@ -21,7 +21,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers
     internal class MachineTasksForAllInTargetRoles(IUnitOfWorkExecutor unitOfWorkExecutor, BaseTagTesterFactory tagTesterFactory, IEndpointService endpointService)
         : IMachineTasksForAllInTargetRoles
     {
-        public async Task<(IReadOnlyCollection<Planned<ExecutionsDeploymentTarget>> machineBoundActions, PlannedAction machineBasedAction)>
+        public async Task<(IReadOnlyCollection<Planned<ExecutionsDeploymentTarget>> machines, PlannedAction action)>
             GetMachineTasksForAllInTargetRoles(ExecutionPlan plan,
                                                BaseExecutionPlanner planner,
                                                PlannedStep step,

@@ -1,4 +1,3 @@
-using CalvaDor.Extensibility.Extensions.Domain;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 using Octopus.Variables;
 

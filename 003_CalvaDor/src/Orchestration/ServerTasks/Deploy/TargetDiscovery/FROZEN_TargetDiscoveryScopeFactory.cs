@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.ExecutionsV2.Planning;
 using Octopus.Core.Model.Projects;
+using PlannedAction = Octopus.Core.ExecutionsV2.Planning.PlannedAction;
 using Octopus.Core.Model.Spaces;
 using Octopus.Core.Persistence;
 using Octopus.Variables;

@@ -1,7 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
 using CalvaDor.Orchestration.ServerTasks.Deploy.V2;
-using CalvaDor.Scheduling.Steps;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.V2;
 

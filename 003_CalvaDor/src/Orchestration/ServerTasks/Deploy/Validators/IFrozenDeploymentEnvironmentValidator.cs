@@ -4,7 +4,6 @@ using Octopus.Core.Model.DeploymentFreezes;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Projects;
 using Octopus.Data;
-using CalvaDor.Extensibility.Authorization.Resources;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Validators
 {

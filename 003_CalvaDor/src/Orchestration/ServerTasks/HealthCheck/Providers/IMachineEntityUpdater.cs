@@ -3,6 +3,7 @@ using System.Threading.Tasks;
 using NodaTime;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Machines;
+using MachineStatus = Octopus.Core.Model.Machines.MachineStatus;
 using CalvaDor.MessageContracts.Features.Machines;
 
 namespace CalvaDor.Orchestration.ServerTasks.HealthCheck.Providers;

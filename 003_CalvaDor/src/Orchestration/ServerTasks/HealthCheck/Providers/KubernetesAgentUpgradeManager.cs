@@ -6,7 +6,6 @@ using Microsoft.Extensions.Caching.Memory;
 using Octopus.Core.Extensions;
 using Octopus.Core.ExecutionsV2.Machines;
 using Octopus.Core.Model.Machines;
-using Octopus.Core.Orchestration.Actions;
 using Octopus.Core.Orchestration.ServerTasks;
 using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;

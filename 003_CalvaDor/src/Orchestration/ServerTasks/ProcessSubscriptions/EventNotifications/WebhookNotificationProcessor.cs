@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Subscriptions.Mapping;
 using Octopus.Core.Http;
-using Octopus.Core.Infrastructure.Culture;
 using Octopus.Core.Mapping.Mappings.EventMappings;
 using Octopus.Core.Model.Configuration.Server;
 using Octopus.Core.Model.Events;

@@ -8,7 +8,6 @@ using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using Octopus.Core.Accounts;
-using Octopus.Core.Design;
 using Octopus.Core.ExecutionsV2.Connectivity;
 using Octopus.Core.Extensions;
 using Octopus.Core.Infrastructure.UnitsOfWork;

@@ -1,3 +1,4 @@
+using Octopus.Core.Model.Accounts;
 using System.Collections.Generic;
 using System.Linq;
 using Octopus.CoreUtilities;

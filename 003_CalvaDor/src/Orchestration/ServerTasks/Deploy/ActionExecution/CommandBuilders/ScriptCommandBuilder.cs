@@ -6,8 +6,6 @@ using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.Execution;
-using Octopus.Shared.Orchestration.Scripts.TargetScript;
 using Octopus.Tentacle.Contracts;
 using Octopus.Variables;
 

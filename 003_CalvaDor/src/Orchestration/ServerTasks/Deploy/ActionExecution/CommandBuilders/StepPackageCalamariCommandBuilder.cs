@@ -12,7 +12,6 @@ using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.Execution;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.DeploymentTools;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ScriptFileSpec;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch;

@@ -3,6 +3,7 @@ using Octopus.Core.Features.Tags;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.Policies;
 using Octopus.Core.Model.Projects;
+using PlannedStep = Octopus.Core.ExecutionsV2.Planning.PlannedStep;
 using Octopus.Core.Model.Retention;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.HostServices.Diagnostics;

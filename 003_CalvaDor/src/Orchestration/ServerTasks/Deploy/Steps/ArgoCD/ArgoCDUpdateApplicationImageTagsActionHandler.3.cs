@@ -8,7 +8,6 @@ using Microsoft.Rest;
 using Newtonsoft.Json;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Kubernetes.ArgoCD;
-using Octopus.Core.Features.Kubernetes.ArgoCD.Calamari;
 using Octopus.Core.Features.Kubernetes.ArgoCD.Execution;
 using Octopus.Core.Features.Kubernetes.ArgoCD.Git;
 using Octopus.Core.Infrastructure.UnitsOfWork;

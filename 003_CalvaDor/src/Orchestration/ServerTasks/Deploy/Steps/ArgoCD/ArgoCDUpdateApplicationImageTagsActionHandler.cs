@@ -3,7 +3,6 @@ using Octopus.Core.Features.Kubernetes.ArgoCD;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using Octopus.Kubernetes;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
-using CalvaDor.Extensibility.Kubernetes.ArgoCD;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
 

@@ -9,7 +9,6 @@ using Octopus.Extensibility.Actions;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Kubernetes.ArgoCD;
-using Octopus.Core.Features.Kubernetes.ArgoCD.Calamari;
 using Octopus.Core.Features.Kubernetes.ArgoCD.Execution;
 using Octopus.Core.Features.Kubernetes.ArgoCD.Git;
 using Octopus.Core.Infrastructure.UnitsOfWork;

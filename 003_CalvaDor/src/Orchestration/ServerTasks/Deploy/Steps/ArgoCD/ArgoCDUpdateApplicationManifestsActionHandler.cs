@@ -7,7 +7,6 @@ using Octopus.Kubernetes;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
-using CalvaDor.Extensibility.Sashimi.Variables;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.CommandBuilders;
 using Octopus.Variables;

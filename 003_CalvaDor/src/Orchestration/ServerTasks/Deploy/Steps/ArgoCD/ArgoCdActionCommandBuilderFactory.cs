@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Newtonsoft.Json;
-using Octopus.Core.Features.Kubernetes.ArgoCD.Calamari;
 using Octopus.Core.Features.Kubernetes.ArgoCD.Execution;
 using Octopus.Core.Features.Kubernetes.ArgoCD.Executions;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;

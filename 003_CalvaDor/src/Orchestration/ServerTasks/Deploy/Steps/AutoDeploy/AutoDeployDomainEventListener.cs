@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.DomainEvents.MessageContracts.Events;
-using Octopus.Core.Model.DomainEvents;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.Projects;

@@ -1,7 +1,6 @@
 using System;
 using System.Threading;
 using System.Threading.Tasks;
-using Octopus.Core.Model.DomainEvents;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Persistence;
 using Octopus.Core.RelationalStorage;

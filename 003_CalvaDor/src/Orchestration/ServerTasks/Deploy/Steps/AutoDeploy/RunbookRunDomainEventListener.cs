@@ -2,7 +2,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Features.Runbooks.MessageContracts;
 using Octopus.Core.Features.RunbookSnapshots;
-using Octopus.Core.Model.DomainEvents;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;

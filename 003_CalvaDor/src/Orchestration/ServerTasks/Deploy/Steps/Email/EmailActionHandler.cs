@@ -8,7 +8,6 @@ using Octopus.Core.ExecutionsV2.Machines;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Infrastructure.UnitsOfWork;
-using Octopus.Core.Model.Features.Teams;
 using Octopus.Core.Model.Smtp;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Tasks;

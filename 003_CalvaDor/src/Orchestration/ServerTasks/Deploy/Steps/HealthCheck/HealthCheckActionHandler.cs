@@ -8,7 +8,6 @@ using Octopus.Core.RelationalStorage;
 using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Persistence.Database;
 using Octopus.Core.Resources;
-using Octopus.Core.Resources.Workers;
 using Octopus.Core.Tasks;
 using Octopus.Diagnostics;
 using CalvaDor.Extensibility.HostServices.Diagnostics;

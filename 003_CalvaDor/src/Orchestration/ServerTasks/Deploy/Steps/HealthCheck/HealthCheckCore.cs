@@ -1,7 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Extensions;
-using Octopus.Core.Features.DeploymentExecution;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.Machines;
@@ -10,7 +9,6 @@ using Octopus.Core.Model.Machines.Endpoints;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Orchestration;
 using static Octopus.Core.Resources.DeploymentStepProperties;
-using Octopus.Core.Variables.References;
 using Octopus.CoreUtilities.Extensions;
 using Octopus.Diagnostics;
 using CalvaDor.Extensibility.HostServices.Diagnostics;

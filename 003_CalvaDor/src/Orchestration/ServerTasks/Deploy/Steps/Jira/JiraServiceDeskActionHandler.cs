@@ -4,7 +4,6 @@ using Octopus.Core.Resources;
 using Octopus.Core.Orchestration;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.JiraIntegration.API;
-using CalvaDor.Extensibility.JiraIntegration.Deployments;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.Orchestration.ServerTasks.Deploy;

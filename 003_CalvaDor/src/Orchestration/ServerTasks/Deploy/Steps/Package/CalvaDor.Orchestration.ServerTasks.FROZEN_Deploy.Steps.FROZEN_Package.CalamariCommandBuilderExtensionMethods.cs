@@ -1,6 +1,5 @@
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.PackageAcquisition;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Package
 {

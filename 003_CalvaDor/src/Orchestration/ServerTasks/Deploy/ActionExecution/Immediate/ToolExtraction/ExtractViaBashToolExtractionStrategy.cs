@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Halibut;
 using Octopus.Core.Extensions;
 using Octopus.Core.Orchestration.Targets.Scripting;
-using Octopus.Core.Packages.PackageConversion.Streams;
 using Octopus.Diagnostics.OpenTelemetry;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartPackageInstallation;

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Octopus.Core.ExecutionsV2.Machines;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Infrastructure.UnitsOfWork;
-using Octopus.Core.Model.Connectivity;
 using Octopus.Core.Model.Machines;
 using Octopus.Extensibility.Actions;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
