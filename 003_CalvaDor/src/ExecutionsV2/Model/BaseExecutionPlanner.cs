@@ -537,7 +537,7 @@ namespace CalvaDor.ExecutionsV2.Model
 
         public DeploymentTargetCriteria CreateDeploymentTargetCriteria(PlannedAction action)
         {
-            var variables = Plan.Manifest.GetVariableDefinitions(baseTagTesterFactory, Plan.FindAction(action.ActionId), manual: null, process: null);
+            var variables = Plan.Manifest.GetVariableDefinitions(baseTagTesterFactory, Plan.FindAction(action.ActionId), deploymentTarget: null, process: null);
             var targetRoles = variables.GetStrings(SpecialVariables.Action.TargetRoles).ToList();
 
             return Plan.CreateDeploymentTargetCriteria(targetRoles);
@@ -665,7 +665,7 @@ namespace CalvaDor.ExecutionsV2.Model
                     taskLog.VerboseFormat("Step {0}: {1} does not apply to the current environment, and will not be executed", actionNumber, action.Name);
                     plan.SetActionSkipStatus(action.Name);
                 }
-                else if (plan.Execution.ExecutionType == TinyType.ExecutionType.Deployment && !action.AppliesToChannel)
+                else if (plan.Execution.ExecutionType == MessageContracts.ServiceBus.TinyType.ExecutionType.Deployment && !action.AppliesToChannel)
                 {
                     taskLog.VerboseFormat("Step {0}: {1} does not apply to the current channel and will not be executed", actionNumber, action.Name);
                     plan.SetActionSkipStatus(action.Name);
@@ -695,7 +695,7 @@ namespace CalvaDor.ExecutionsV2.Model
                     var actionVariables = new ImmutableVariableDictionary(plan.Manifest.GetVariableDefinitions(
                         baseTagTesterFactory,
                         action,
-                        manual: null, plan.Process));
+                        deploymentTarget: null, plan.Process));
                     plannedAction.WorkerPoolId = null;
 
                     var workerPoolIdFromActionResult = await GetWorkerPoolIdFromAction(action, actionVariables, executionCancellation);
@@ -988,7 +988,7 @@ namespace CalvaDor.ExecutionsV2.Model
         {
             // The lookup includes the process, unlike CreateDeploymentTargetCriteria, which passes
             // process as null.
-            var variables = Plan.Manifest.GetVariableDefinitions(baseTagTesterFactory, Plan.FindAction(action.ActionId), manual: null, process: Plan.Process);
+            var variables = Plan.Manifest.GetVariableDefinitions(baseTagTesterFactory, Plan.FindAction(action.ActionId), deploymentTarget: null, process: Plan.Process);
             return variables.GetInt32(SpecialVariables.Action.MaxParallelism);
         }
     }

@@ -247,7 +247,7 @@ public partial class ExecutionPlan
     public void RemoveMachineFromDeployment(MachineId machineId)
     {
         var automaticallyExcludedMachines =
-            new VariableDeclaration(SpecialVariables.Deployment.AutomaticallyExcludedMachines, machineId.Value, attributes: null, scopeOverride: null);
+            new VariableDeclaration(SpecialVariables.Deployment.AutomaticallyExcludedMachines, machineId.Value, isSensitive: false, scope: null);
 
         Manifest.Variables.AddOrUpdate(
             automaticallyExcludedMachines,
@@ -284,7 +284,7 @@ public partial class ExecutionPlan
         {
             { SpecialVariables.FailureEncountered, true.ToString(), false },
             { SpecialVariables.Deployment.Error, knownExecutionError.Message, false },
-            { SpecialVariables.Deployment.ErrorDetail, knownExecutionError.PrettyPrint(), false }
+            { SpecialVariables.Deployment.ErrorDetail, knownExecutionError.PrettyPrint(printStackTrace: true), false }
         });
     }
 
@@ -367,10 +367,10 @@ public partial class ExecutionPlan
     {
         Manifest.ReplaceGlobalVariable(
             SpecialVariables.IndexStepVariableByKey(SpecialVariables.Step.Name, step.Name),
-            step.Name);
+            step.Name, isSensitive: false);
         Manifest.ReplaceGlobalVariable(
             SpecialVariables.IndexStepVariableByKey(SpecialVariables.Step.Number, step.Name),
-            $"{stepNumber:n0}");
+            $"{stepNumber:n0}", isSensitive: false);
     }
 
     [GenerateIDeepCloneable]

@@ -5,6 +5,7 @@ using Octopus.Core.FeatureToggles;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.WorkerPools;
+using Octopus.Core.Persistence;
 using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Resources;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
@@ -95,7 +96,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
 
             // The pool is loaded in its own unit of work, passing the execution's cancellation
             // token through.
-            var workerPoolResult = await Result<WorkerPool>.CreateAsync(async (c) => await unitOfWorkExecutor.Execute(async (workerPoolDocumentStore, ct) =>
+            var workerPoolResult = await Result<WorkerPool>.CreateAsync(async (c) => await unitOfWorkExecutor.Execute<IDocumentStore<WorkerPool, string>, WorkerPool>(async (workerPoolDocumentStore, ct) =>
                     await workerPoolDocumentStore.GetAsync(workerPoolIdOrName.Value, ct),
                 c.OperationCancellationToken,
                 nameof(GetWorkerPoolIdFromAction)),

@@ -10,7 +10,7 @@ using Octopus.Core.RelationalStorage;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy
 {
-    interface IDeploymentTargetFinder
+    public interface IDeploymentTargetFinder
     {
         Task<List<DeploymentTarget>> FindAll(DeploymentTargetCriteria criteria, CancellationToken cancellationToken);
     }
