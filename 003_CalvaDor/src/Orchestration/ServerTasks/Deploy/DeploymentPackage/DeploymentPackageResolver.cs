@@ -1,3 +1,4 @@
+using ResolvedDeploymentPackages = CalvaDor.ExecutionsV2.Model.ResolvedDeploymentPackages;
 using System;
 using System.Collections.Generic;
 using System.Linq;

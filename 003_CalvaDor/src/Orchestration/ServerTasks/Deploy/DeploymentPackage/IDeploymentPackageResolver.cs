@@ -1,3 +1,4 @@
+using ResolvedDeploymentPackages = CalvaDor.ExecutionsV2.Model.ResolvedDeploymentPackages;
 using System.Collections.Generic;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;

@@ -140,7 +140,7 @@ public class ReleasePackageLocksStepController : IReleasePackageLocksStepControl
     public delegate ReleasePackageLocksStepController Factory(ITaskLogFactory taskLogFactory);
 }
 
-internal class ReleasePackageLocksPlan{
+public class ReleasePackageLocksPlan{
     public ReleasePackageLocksPlan(Machine destinationMachine)
     {
         DestinationMachine = destinationMachine;

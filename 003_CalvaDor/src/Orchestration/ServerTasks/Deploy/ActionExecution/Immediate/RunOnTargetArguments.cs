@@ -1,3 +1,4 @@
+using ResolvedDeploymentPackages = CalvaDor.ExecutionsV2.Model.ResolvedDeploymentPackages;
 using Octopus.Core.Features.Deprecations;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
