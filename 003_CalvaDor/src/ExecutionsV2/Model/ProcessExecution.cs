@@ -841,7 +841,7 @@ public class ProcessExecution : IAggregate<ProcessExecutionId>
         }
         
         if (IsPaused)
-            return Result<List<StepExecutionBase>>.CreateSuccess(data: null);
+            return Result<List<StepExecutionBase>>.CreateSuccess(result: null);
 
         BaseExecutionPlanner planner = await CreateDeploymentPlanner(processExecutionProps, executionCancellation.OperationCancellationToken);
         var moveNextResult = await planner.MoveNext(serverTaskLog, executionCancellation);
@@ -853,7 +853,7 @@ public class ProcessExecution : IAggregate<ProcessExecutionId>
         // False from MoveNext means the plan is exhausted; it is reported the same way as a pause,
         // as a null list.
         if (!executionHasMoreSteps)
-            return Result<List<StepExecutionBase>>.CreateSuccess(data: null);
+            return Result<List<StepExecutionBase>>.CreateSuccess(result: null);
 
         // Steps whose critical action finds no targets are removed before step executions are
         // created, so they never start.

@@ -12,6 +12,7 @@ using Octopus.Core.Model.WorkerPools;
 using Octopus.Core.Persistence;
 using Octopus.Core.StepPackages;
 using Octopus.Core.Tasks;
+using CalvaDor.ExecutionsV2.Services;
 using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.Accounts;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
