@@ -1,21 +1,13 @@
 using NodaTime;
-using Octopus.Core.ExecutionsV2.Executions.PackageAcquisition;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.FeatureToggles;
 using Octopus.Core.Infrastructure.UnitsOfWork;
-using Octopus.Core.Model.Forms.TargetDiscovery;
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.WorkerPools;
+using Octopus.Core.Persistence;
 using Octopus.Core.Orchestration.ServerTasks;
-using Octopus.Core.Orchestration.ServerTasks.FailureEncounteredHandlers;
-using Octopus.Core.Orchestration.ServerTasks.Providers.Packages.Rollbacks;
-using Octopus.Core.Orchestration.ServerTasks.WorkerTools;
-using Octopus.Core.Orchestration.Tenants;
 using Octopus.Core.Resources;
-using Octopus.Core.Resources.Flags;
-using Octopus.Core.Utilities;
-using Octopus.OpenFeature.Provider;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
@@ -23,14 +15,7 @@ using CalvaDor.ExecutionsV2.Model.Executions;
 using CalvaDor.ExecutionsV2.Model.Machines;
 using CalvaDor.ExecutionsV2.Model.Planning;
 using CalvaDor.ExecutionsV2.Model.Process;
-using CalvaDor.Extensibility.Configuration;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
-using CalvaDor.Extensibility.HostServices.Model.Actions;
-using CalvaDor.Extensibility.HostServices.Model.Features.FailureEncounteredHandlers;
-using CalvaDor.Extensibility.HostServices.Model.PackageAcquisition;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.BuiltInStepExecution;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.Features.Kubernetes;
-using CalvaDor.Extensibility.Sashimi.Server.Contracts.TelemetryProviders;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 using CalvaDor.MessageContracts.Diagnostics;
 using CalvaDor.MessageContracts.Features.WorkerPools;
@@ -111,7 +96,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
 
             // The pool is loaded in its own unit of work, passing the execution's cancellation
             // token through.
-            var workerPoolResult = await Result<WorkerPool>.CreateAsync(async (c) => await unitOfWorkExecutor.Execute(async (workerPoolDocumentStore, ct) =>
+            var workerPoolResult = await Result<WorkerPool>.CreateAsync(async (c) => await unitOfWorkExecutor.Execute<IDocumentStore<WorkerPool, string>, WorkerPool>(async (workerPoolDocumentStore, ct) =>
                     await workerPoolDocumentStore.GetAsync(workerPoolIdOrName.Value, ct),
                 c.OperationCancellationToken,
                 nameof(GetWorkerPoolIdFromAction)),
