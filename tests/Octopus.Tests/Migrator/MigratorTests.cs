@@ -15,6 +15,31 @@ namespace Octopus.Tests.Migrator;
 public class MigratorTests
 {
     [Fact]
+    public async Task Migrator_start_answers_help_with_every_command_it_registers()
+    {
+        var output = new StringWriter();
+        var original = Console.Out;
+        Console.SetOut(output);
+        (int exitCode, Exception exception) result;
+        try
+        {
+            // The logging configuration the migrator ships beside itself, which NLog finds there when it runs alone.
+            NLog.LogManager.Configuration = new NLog.Config.XmlLoggingConfiguration(Path.Combine(AppContext.BaseDirectory, "Octopus.Migrator.dll.nlog"));
+            Octopus.Migrator.Cli.Program.RegisterTinyTypeConverters();
+            result = await new Octopus.Migrator.Cli.Program(new[] { "help" }).Run();
+        }
+        finally
+        {
+            Console.SetOut(original);
+        }
+
+        Assert.Null(result.exception);
+        Assert.Equal(0, result.exitCode);
+        foreach (var command in new[] { "export", "import", "migrate", "partial-export", "space-export", "space-import", "space-partial-export", "version" })
+            Assert.Contains("  " + command.PadRight(26) + " ", output.ToString());
+    }
+
+    [Fact]
     public async Task Migrate_job_parses_its_options_then_refuses_the_old_backup_migration()
     {
         Octopus.Shared.Startup.ICommand command = new MigrateCommand(Substitute.For<IApplicationInstanceSelector>(), Substitute.For<Serilog.ILogger>(), Substitute.For<ILogFileOnlyLogger>());
