@@ -1,8 +1,6 @@
 using System.Reflection;
 using Autofac;
-using CalvaDor.Web.Api.Actions;
 using CalvaDor.Web.Infrastructure.Api;
-using CalvaDor.Web.Infrastructure.Web;
 using CalvaDor.Web.Routes.Api;
 using CalvaDor.Web.Routes.External;
 using CalvaDor.Web.Routes.Web;
@@ -20,10 +18,6 @@ namespace CalvaDor.Web.Routes
             // Instance per lifetime scope means route objects that read the current workspace see
             // the same one for the whole scope.
             builder.RegisterType<RouteProvider>().AsSelf().InstancePerLifetimeScope();
-
-            builder.RegisterType<SystemHomeLinksProvider>().AsSelf().InstancePerLifetimeScope();
-            builder.RegisterType<MixedScopeHomeLinksProvider>().AsSelf().InstancePerLifetimeScope();
-            builder.RegisterType<SpaceScopedHomeLinksProvider>().AsSelf().InstancePerLifetimeScope();
 
             // Assembly scans pick up every subclass of each base, so a new route class needs no
             // line of its own as long as it derives from one of these bases.

@@ -3,7 +3,6 @@ using Octopus.Core.Features.Insights.Reports.MessageContracts;
 using Octopus.Core.Resources;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
-using CalvaDor.Web.OpenApi;
 using CalvaDor.Web.Swagger;
 
 namespace CalvaDor.Web.Controllers.Insights;
