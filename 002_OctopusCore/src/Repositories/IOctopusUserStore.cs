@@ -62,5 +62,6 @@ namespace Octopus.Core.Repositories
         /// </summary>
         IEnumerable<IUser> GetAll();
         IEnumerable<IUser> GetAllActive();
+        IUser GetById(UserId userId);
     }
 }

@@ -22,7 +22,10 @@ namespace Octopus.Core.Model.Machines
     public enum MachineSelection
     {
         None,
-        AllInTargetRoles
+        AllInTargetRoles,
+        // Names some callers use for the same selection: every target in the step's roles.
+        All = AllInTargetRoles,
+        UsesCriticalTargets = AllInTargetRoles
     }
 
     public enum UpgradeStatus

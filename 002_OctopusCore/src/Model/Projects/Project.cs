@@ -29,7 +29,7 @@ namespace Octopus.Core.Model.Projects
     [Table("Project")]
     [UniqueConstraint("ProjectNameUniquePerSpace", "A project with this name already exists. Please choose a different name.", nameof(Name), nameof(SpaceId))]
     [UniqueConstraint("ProjectSlugUniquePerSpace", "A project with this slug already exists. The slug is generated from the project name. Please choose a different name.", nameof(Slug), nameof(SpaceId))]
-    public partial class Project : Aggregate, IDocument, ICanChangeSlug, ICanChangeSpace, IMayHaveSpace, IHaveIconLogo, ICanBeFullTableCached, Octopus.Core.Model.Variables.IHaveTemplates
+    public partial class Project : Aggregate, IDocument, ICanChangeSlug, ICanChangeSpace, IMayHaveSpace, IHaveIconLogo, ICanBeFullTableCached, Octopus.Core.Model.Variables.IHaveTemplates, TagSets.ITagSetProvider
     {
         public const string JsonPropertyName = "Json";
 
@@ -232,6 +232,9 @@ namespace Octopus.Core.Model.Projects
         public bool CanPerformUntenantedDeployments() => TenantedDeploymentMode != TenantedDeploymentMode.Tenanted;
 
         public IEnumerable<string> GetTagIds() => Tags.Select(t => t.TagId);
+
+        [JsonIgnore]
+        public string OwnerEntityName => nameof(Project);
 
         [MemberNotNull(nameof(SpaceId))]
         public void ChangeSpaceId(SpaceId spaceId)
