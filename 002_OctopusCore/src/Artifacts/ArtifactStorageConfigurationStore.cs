@@ -45,8 +45,7 @@ namespace Octopus.Core.Artifacts
 
         public string SetArtifactsDirectory(string path)
         {
-            using (var transaction = store.BeginTransaction(RetriableOperation.Insert | RetriableOperation.Select,
-                "ArtifactStorageConfigurationStore"))
+            using (var transaction = store.BeginTransaction("ArtifactStorageConfigurationStore"))
             {
                 var config = transaction.Load<ArtifactStorageConfiguration>(ArtifactStorageConfiguration.SingletonId);
                 // Stored relative to home, so the setting follows the home directory if it moves.
@@ -66,8 +65,7 @@ namespace Octopus.Core.Artifacts
 
         ArtifactStorageConfiguration LoadConfig()
         {
-            using (var transaction = store.BeginTransaction(RetriableOperation.Insert | RetriableOperation.Select,
-                "ArtifactStorageConfigurationStore"))
+            using (var transaction = store.BeginTransaction("ArtifactStorageConfigurationStore"))
             {
                 // Read only; the transaction is disposed without a commit.
                 return transaction.Load<ArtifactStorageConfiguration>(ArtifactStorageConfiguration.SingletonId);

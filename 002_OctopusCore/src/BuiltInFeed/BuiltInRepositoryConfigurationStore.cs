@@ -36,8 +36,7 @@ namespace Octopus.Core.BuiltInFeed
 
         public string SetPackagesDirectory(string path)
         {
-            using (var transaction = store.BeginTransaction(RetriableOperation.Insert | RetriableOperation.Select,
-                "BuiltInRepositoryConfigurationStore"))
+            using (var transaction = store.BeginTransaction("BuiltInRepositoryConfigurationStore"))
             {
                 var config = transaction.Load<BuiltInRepositoryConfiguration>(BuiltInRepositoryConfiguration.SingletonId);
                 // Stored relative to home, so the setting follows the home directory if it moves.
@@ -57,8 +56,7 @@ namespace Octopus.Core.BuiltInFeed
 
         BuiltInRepositoryConfiguration LoadConfig()
         {
-            using (var transaction = store.BeginTransaction(RetriableOperation.Insert | RetriableOperation.Select,
-                "BuiltInRepositoryConfigurationStore"))
+            using (var transaction = store.BeginTransaction("BuiltInRepositoryConfigurationStore"))
             {
                 // Read only; the transaction is disposed without a commit.
                 return transaction.Load<BuiltInRepositoryConfiguration>(BuiltInRepositoryConfiguration.SingletonId);
