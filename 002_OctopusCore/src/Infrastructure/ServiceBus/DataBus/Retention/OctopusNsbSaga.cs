@@ -1,3 +1,4 @@
+using NServiceBus;
 using System.Runtime.CompilerServices;
 using Octopus.ServiceBus.Abstractions;
 

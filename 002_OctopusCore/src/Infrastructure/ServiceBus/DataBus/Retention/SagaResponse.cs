@@ -1,3 +1,4 @@
+using NServiceBus;
 namespace Octopus.Core.Infrastructure.ServiceBus.DataBus.Retention;
 
 /// <summary>
@@ -5,6 +6,9 @@ namespace Octopus.Core.Infrastructure.ServiceBus.DataBus.Retention;
 /// </summary>
 public record SagaResponse(bool IsComplete, object[] Messages)
 {
+    // The sagas build their responses with these argument names.
+    public SagaResponse(bool complete, IEnumerable<object> toSend) : this(complete, toSend.ToArray()) { }
+
     /// <summary>
     /// Each call re-filters Messages, so these sequences are evaluated lazily on every enumeration.
     /// </summary>

@@ -1,3 +1,4 @@
+using NServiceBus;
 using Octopus.Core.Infrastructure.Logging;
 using Octopus.Core.MessageContracts.ServiceBus.DataBusRetention;
 using Serilog;
@@ -8,7 +9,7 @@ namespace Octopus.Core.Infrastructure.ServiceBus.DataBus.Retention.SideEffectHan
 /// Deletes one time-boxed batch of old Azure Files data and publishes either a final or a
 /// batch-completed event.
 /// </summary>
-[Endpoint(ServiceBusEndpoint.MessageBusEndpoint)]
+[Endpoint(EndpointNames.MessageBusEndpoint)]
 public class DeleteNextBatchFromAzureFilesCommandHandler : IHandleMessages<DeleteNextBatchFromAzureFilesCommand>
 {
     readonly IAzureFilesDataStoreProvider azureFilesProvider;

@@ -1,3 +1,4 @@
+using NServiceBus;
 using Octopus.Core.Infrastructure.Logging;
 using Octopus.Core.MessageContracts.ServiceBus.DataBusRetention;
 using Serilog;
@@ -8,7 +9,7 @@ namespace Octopus.Core.Infrastructure.ServiceBus.DataBus.Retention.SideEffectHan
 /// File-system counterpart of the Azure Files batch handler, covering every file-system store in
 /// one time box.
 /// </summary>
-[Endpoint(ServiceBusEndpoint.MessageBusEndpoint)]
+[Endpoint(EndpointNames.MessageBusEndpoint)]
 public class DeleteNextBatchFromFileSystemCommandHandler : IHandleMessages<DeleteNextBatchFromFileSystemCommand>
 {
     readonly IFileSystemDataBusStoreFactory fileSystemStoreFactory;
