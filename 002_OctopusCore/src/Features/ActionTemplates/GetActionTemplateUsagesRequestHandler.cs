@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
-using Octopus.Core.Extensions;
 using Octopus.Core.Features.ActionTemplates.MessageContracts;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Spaces;
@@ -21,6 +20,8 @@ using Octopus.Variables.Special;
 
 namespace Octopus.Core.Features.ActionTemplates
 {
+    using Octopus.Core.Extensions;
+
     public class GetActionTemplateUsagesRequestHandler :
         IHandleRequest<GetActionTemplateUsagesRequest, GetActionTemplateUsagesResponse>
     {

@@ -212,7 +212,7 @@ public class DeploymentPermissionsService(
         var channels = spaceData.ChannelsByProject[project.Id.ToProjectId()];
         // Only default channels decide deployability; other channel types never make a project
         // reportable here.
-        foreach (var defaultChannel in channels.Where(c => c.Type == ChannelType.Default))
+        foreach (var defaultChannel in channels.Where(c => c.Type == ChannelType.Lifecycle))
         {
             // A default channel without its own lifecycle falls back to the project's lifecycle.
             var lifecycleId = defaultChannel.LifecycleId?.Value ?? project.LifecycleId;

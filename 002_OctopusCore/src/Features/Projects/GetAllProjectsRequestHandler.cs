@@ -7,7 +7,6 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects;
-using CalvaDor.MessageContracts.Permissions;
 using Octopus.Core.Extensions;
 using Octopus.Core.Mapping.Mappings.DeploymentSettingsMappings;
 

@@ -3,7 +3,6 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using Octopus.Core.VersionControlSystemStorage;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.MessageContracts.Features.Git;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks;
 using CalvaDor.MessageContracts.Git;

@@ -2,6 +2,7 @@ using FluentValidation.Results;
 using Octopus.Core.Features.ServiceAccountOidcIdentities.MessageContracts;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.ServiceAccountOidcIdentities;
+using Octopus.Core.Repositories;
 using Octopus.Data.Storage.User;
 using CalvaDor.Extensibility.Mediator;
 
@@ -10,9 +11,9 @@ namespace Octopus.Core.Features.ServiceAccountOidcIdentities;
 public class CreateServiceAccountOidcIdentityCommandV1Handler : IHandleCommand<CreateServiceAccountOidcIdentityCommandV1, CreateServiceAccountOidcIdentityResponseV1>
 {
     readonly IServiceAccountOidcIdentitiesRepository oidcIdentitiesRepository;
-    readonly IUserStore userStore;
+    readonly IOctopusUserStore userStore;
 
-    public CreateServiceAccountOidcIdentityCommandV1Handler(IServiceAccountOidcIdentitiesRepository oidcIdentitiesRepository, IUserStore userStore)
+    public CreateServiceAccountOidcIdentityCommandV1Handler(IServiceAccountOidcIdentitiesRepository oidcIdentitiesRepository, IOctopusUserStore userStore)
     {
         this.oidcIdentitiesRepository = oidcIdentitiesRepository;
         this.userStore = userStore;

@@ -2,6 +2,7 @@ using FluentValidation.Results;
 using Octopus.Core.Features.ServiceAccountOidcIdentities.MessageContracts;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.ServiceAccountOidcIdentities;
+using Octopus.Core.Repositories;
 using Octopus.Data.Storage.User;
 using CalvaDor.Extensibility.Mediator;
 
@@ -9,10 +10,10 @@ namespace Octopus.Core.Features.ServiceAccountOidcIdentities;
 
 public class DeleteServiceAccountOidcIdentityCommandV1Handler : IHandleCommand<DeleteServiceAccountOidcIdentityCommandV1, DeleteServiceAccountOidcIdentityResponseV1>
 {
-    readonly IUserStore userStore;
+    readonly IOctopusUserStore userStore;
     readonly IServiceAccountOidcIdentitiesRepository repository;
 
-    public DeleteServiceAccountOidcIdentityCommandV1Handler(IUserStore userStore, IServiceAccountOidcIdentitiesRepository repository)
+    public DeleteServiceAccountOidcIdentityCommandV1Handler(IOctopusUserStore userStore, IServiceAccountOidcIdentitiesRepository repository)
     {
         this.userStore = userStore;
         this.repository = repository;

@@ -4,6 +4,7 @@ using Octopus.Core.Features.ServiceAccountOidcIdentities.MessageContracts;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.ServiceAccountOidcIdentities;
 using Octopus.Core.Security.Permissions;
+using Octopus.Core.Repositories;
 using Octopus.Data.Storage.User;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Users;
@@ -13,13 +14,13 @@ namespace Octopus.Core.Features.ServiceAccountOidcIdentities;
 public class GetServiceAccountOidcIdentitiesRequestV1Handler :
     IHandleRequest<GetServiceAccountOidcIdentitiesRequestV1, GetServiceAccountOidcIdentitiesResponseV1>
 {
-    readonly IUserStore userStore;
+    readonly IOctopusUserStore userStore;
     readonly IServiceAccountOidcIdentitiesRepository repository;
     private readonly IAccessChecker<ServiceAccountOidcIdentity> accessChecker;
     private readonly IAccessTokenConfiguration accessTokenConfiguration;
 
     public GetServiceAccountOidcIdentitiesRequestV1Handler(
-        IUserStore userStore,
+        IOctopusUserStore userStore,
         IServiceAccountOidcIdentitiesRepository repository,
         IAccessChecker<ServiceAccountOidcIdentity> accessChecker,
         IAccessTokenConfiguration accessTokenConfiguration

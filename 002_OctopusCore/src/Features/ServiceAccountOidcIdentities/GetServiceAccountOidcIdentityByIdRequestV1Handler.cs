@@ -2,18 +2,21 @@ using FluentValidation.Results;
 using Octopus.Core.Features.ServiceAccountOidcIdentities.MessageContracts;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.ServiceAccountOidcIdentities;
+using Octopus.Core.Repositories;
+using Octopus.Data.Model;
 using Octopus.Data.Storage.User;
 using CalvaDor.Extensibility.Mediator;
+using CalvaDor.MessageContracts.Features.Users;
 
 namespace Octopus.Core.Features.ServiceAccountOidcIdentities;
 
 public class GetServiceAccountOidcIdentityByIdRequestV1Handler :
     IHandleRequest<GetServiceAccountOidcIdentityByIdRequestV1, GetServiceAccountOidcIdentityByIdResponseV1>
 {
-    readonly IUserStore userStore;
+    readonly IOctopusUserStore userStore;
     readonly IServiceAccountOidcIdentitiesRepository repository;
 
-    public GetServiceAccountOidcIdentityByIdRequestV1Handler(IUserStore userStore, IServiceAccountOidcIdentitiesRepository repository)
+    public GetServiceAccountOidcIdentityByIdRequestV1Handler(IOctopusUserStore userStore, IServiceAccountOidcIdentitiesRepository repository)
     {
         this.userStore = userStore;
         this.repository = repository;
@@ -35,7 +38,7 @@ public class GetServiceAccountOidcIdentityByIdRequestV1Handler :
 
         // Comparison uses the loaded account's Id, so ownership matches the stored account rather
         // than the raw request value.
-        if (oidcIdentity.ServiceAccountId != serviceAccount.Id)
+        if (oidcIdentity.ServiceAccountId != ((IId<UserId>)serviceAccount).Id)
         {
             // Since the Id's are globally unique, we should not return a different status code if the id does not match the service account.
             throw new EntityNotFoundException();

@@ -2,18 +2,21 @@ using FluentValidation.Results;
 using Octopus.Core.Features.ServiceAccountOidcIdentities.MessageContracts;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.ServiceAccountOidcIdentities;
+using Octopus.Core.Repositories;
+using Octopus.Data.Model;
 using Octopus.Data.Storage.User;
 using CalvaDor.Extensibility.Mediator;
+using CalvaDor.MessageContracts.Features.Users;
 
 namespace Octopus.Core.Features.ServiceAccountOidcIdentities;
 
 public class ModifyServiceAccountOidcIdentityCommandV1Handler :
     IHandleCommand<ModifyServiceAccountOidcIdentityCommandV1, ModifyServiceAccountOidcIdentityResponseV1>
 {
-    readonly IUserStore userStore;
+    readonly IOctopusUserStore userStore;
     readonly IServiceAccountOidcIdentitiesRepository repository;
 
-    public ModifyServiceAccountOidcIdentityCommandV1Handler(IUserStore userStore, IServiceAccountOidcIdentitiesRepository repository)
+    public ModifyServiceAccountOidcIdentityCommandV1Handler(IOctopusUserStore userStore, IServiceAccountOidcIdentitiesRepository repository)
     {
         this.userStore = userStore;
         this.repository = repository;
@@ -26,7 +29,7 @@ public class ModifyServiceAccountOidcIdentityCommandV1Handler :
         var oidcIdentity = await repository.Get(command.Id, cancellationToken) ?? throw new EntityNotFoundException();
         var serviceAccount = userStore.GetById(command.ServiceAccountId) ?? throw new EntityNotFoundException();
 
-        if (oidcIdentity.ServiceAccountId != serviceAccount.Id)
+        if (oidcIdentity.ServiceAccountId != ((IId<UserId>)serviceAccount).Id)
         {
             // Since the Id's are globally unique, we should not return a different status code if the id does not match the service account.
             throw new EntityNotFoundException();

@@ -1,5 +1,4 @@
 using System.Linq.Expressions;
-using Octopus.Core.Extensions;
 using Microsoft.EntityFrameworkCore;
 using NodaTime.Extensions;
 using Octopus.Core.Features.Dashboard.Bff.MessageContracts;
@@ -36,6 +35,8 @@ using IClock = Octopus.Time.IClock;
 
 namespace Octopus.Core.Features.Dashboard.Bff
 {
+    using Octopus.Core.Extensions;
+
     public class GetProjectsPageBffRequestHandler(
         IReadOnlyDocumentStore<Project, string> projectDocumentStore,
         IReadOnlyDocumentStore<ProjectGroup, string> projectGroupDocumentStore,

@@ -16,7 +16,6 @@ using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using Octopus.Time;
 using Serilog;
-using CalvaDor.MessageContracts.Features.Projects.Deployments;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks;
 using Octopus.Variables;
 using Octopus.Variables.Special;
