@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Linq.Expressions;
 using Octopus.Core.Extensions;
+using Octopus.Core.Features.Machines.MessageContracts;
 using Octopus.Core.Features.MachinePolicies;
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.MachinePolicies;
@@ -77,6 +78,28 @@ namespace Octopus.Core.Features.Machines
 
             // The "$.Health" path must stay in step with the property name Health on Machine.
             return query.WhereJsonFieldNotNull("$.Health");
+        }
+
+        /// <summary>
+        /// Keeps the machines whose last health check reported an upgrade at least as strong as
+        /// <paramref name="upgradeLevel"/> (levels rise from UpgradeAvailable to UpgradeRequired).
+        /// Machines never checked have no upgrade status and never match.
+        /// </summary>
+        public static IQueryable<TMachine> WhereHaveUpgradeStatus<TMachine>(this IQueryable<TMachine> query, UpgradeLevel upgradeLevel)
+            where TMachine : Machine
+        {
+            var statuses = new[] { UpgradeStatus.UpgradeAvailable, UpgradeStatus.UpgradeSuggested, UpgradeStatus.UpgradeRequired }
+                .Skip((int)upgradeLevel)
+                .ToArray();
+
+            if (!query.IsEntityFrameworkQueryable())
+                return query.Where(m => m.Health != null && statuses.Contains(m.Health.UpgradeStatus));
+
+            // Enums are stored by name, and the "$.Health.UpgradeStatus" path must stay in step
+            // with the property names on Machine and MachineHealth.
+            return statuses
+                .Select(status => query.WhereJsonFieldEquals("$.Health.UpgradeStatus", status.ToString()))
+                .Aggregate((all, next) => all.Concat(next));
         }
     }
 }
