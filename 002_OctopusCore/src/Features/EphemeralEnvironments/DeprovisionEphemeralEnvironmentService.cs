@@ -10,6 +10,7 @@ using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Orchestration.ServerTasks.Deploy;
 using Octopus.Core.Persistence;
+using Octopus.Core.Resources;
 using Octopus.Git;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
@@ -176,12 +177,8 @@ namespace Octopus.Core.Features.EphemeralEnvironments
                     runbook.Id,
                     [environment.Id.ToDeploymentEnvironmentId()],
                     cancellationToken,
-                    manuallyResolveInterruptions: false,
                     useGuidedFailure: false,
-                    forcePackageDownload: null,
-                    tenantId: null,
-                    worker: null,
-                    runbookSnapshotId: runbook.PublishedRunbookSnapshotId))
+                    runbookSnapshotNameOrId: runbook.PublishedRunbookSnapshotId))
                 .Single();
         }
     }
