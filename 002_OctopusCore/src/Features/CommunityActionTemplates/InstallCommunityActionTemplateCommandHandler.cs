@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading;
+using Autofac;
 using System.Threading.Tasks;
 using FluentValidation;
 using Octopus.Core.Extensions;
@@ -49,7 +50,7 @@ namespace Octopus.Core.Features.CommunityActionTemplates
                 // The installer is resolved inside the chosen space's scope, so its space
                 // partition matches that space.
                 var resource = await spaceContextSwitcher.PerformInSpaceContext(spaceDefinition,
-                    async (scope, ct) => (await scope.Resolve<CommunityActionTemplateInstaller>().Install(command.Id.Value, ValidateActionTemplate, ct)).ToActionTemplateResource(), cancellationToken);
+                    async (ILifetimeScope scope, CancellationToken ct) => (await scope.Resolve<CommunityActionTemplateInstaller>().Install(command.Id.Value, ValidateActionTemplate, ct)).ToActionTemplateResource(), cancellationToken);
 
                 return new InstallCommunityActionTemplateResponse(resource);
             }

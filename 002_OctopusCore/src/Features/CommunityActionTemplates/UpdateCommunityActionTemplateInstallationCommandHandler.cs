@@ -46,7 +46,7 @@ namespace Octopus.Core.Features.CommunityActionTemplates
                 // comes from that scope and sees only that space's data.
                 var actionTemplateResource = await spaceContextSwitcher.PerformInSpaceContext(
                     partitionsToSearch,
-                    async (scope, ct) =>
+                    async (ILifetimeScope scope, CancellationToken ct) =>
                     {
                         var communityActionTemplateInstaller = scope.Resolve<CommunityActionTemplateInstaller>();
                         // The validator runs inside the update, so an invalid template surfaces as

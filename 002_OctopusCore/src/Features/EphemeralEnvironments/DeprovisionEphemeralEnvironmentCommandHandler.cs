@@ -74,8 +74,7 @@ public class DeprovisionEphemeralEnvironmentCommandHandler : IHandleCommand<Depr
         CancellationToken cancellationToken)
     {
         return serverTaskStore.AsUserWithAllPermissions()
-            .AsReadOnly()
-            .QueryAll()
+            .Query()
             .Where(x => x.Arguments.Environment == ephemeralEnvironment.Id.ToString())
             .AnyAsync(x => !x.IsCompleted, cancellationToken);
     }

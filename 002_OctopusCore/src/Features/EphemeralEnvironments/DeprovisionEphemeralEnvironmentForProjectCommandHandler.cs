@@ -71,8 +71,7 @@ public class DeprovisionEphemeralEnvironmentForProjectCommandHandler : IHandleCo
         CancellationToken cancellationToken)
     {
         return serverTaskStore.AsUserWithAllPermissions()
-            .AsReadOnly()
-            .QueryAll()
+            .Query()
             .Where(x => x.Arguments.Environment == ephemeralEnvironment.Id.ToString() && x.ProjectId == project.Id.ToString())
             .AnyAsync(x => !x.IsCompleted, cancellationToken);
     }

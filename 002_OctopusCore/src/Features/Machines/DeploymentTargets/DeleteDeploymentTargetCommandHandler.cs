@@ -30,7 +30,7 @@ namespace Octopus.Core.Features.Machines.DeploymentTargets
         public async Task<DeleteDeploymentTargetResponse> Handle(DeleteDeploymentTargetCommand command, CancellationToken cancellationToken)
         {
             // The spaceContextSwitcher is required here so that the publish occurs within the space context (which then allows any observer to use that space context without it having to be set)
-            return await spaceContextSwitcher.PerformInSpaceContext(command.SpaceId, async (scope, ct) =>
+            return await spaceContextSwitcher.PerformInSpaceContext(command.SpaceId, async (ILifetimeScope scope, CancellationToken ct) =>
             {
                 // Services are resolved from the space scope rather than injected, so they act
                 // within the command's space.
