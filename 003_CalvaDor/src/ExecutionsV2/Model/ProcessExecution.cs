@@ -982,7 +982,7 @@ public class ProcessExecution : IAggregate<ProcessExecutionId>
                    "Octopus.DiscoverTargets" => new DeploymentTargetDiscoveryStepExecution(new StepExecutionId(), plannedStep, traceParent, ActivitySpanId.CreateRandom()),
                    "Octopus.AcquirePackages" => new PackageAcquisitionExecution(new StepExecutionId(), plannedStep, traceParent, ActivitySpanId.CreateRandom()),
                    "Octopus.OfflineDropArtifacts" => new CollectOfflineDropsAsArtifactStepExecution(new StepExecutionId(), plannedStep, traceParent, ActivitySpanId.CreateRandom()),
-                   "Octopus.ReleasePackageLocks" => ReleasePackageLocksStepExecution.Create(plannedStep, plannedStep.LogContext.CorrelationId, traceParent, ActivitySpanId.CreateRandom(), activityName: null),
+                   "Octopus.ReleasePackageLocks" => ReleasePackageLocksStepExecution.Create(plannedStep, plannedStep.LogContext.CorrelationId, traceParent, ActivitySpanId.CreateRandom()),
                    _ => new ProcessStepExecution(new StepExecutionId(), plannedStep, traceParent, ActivitySpanId.CreateRandom()),
                };
     }

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Octopus.Core.ExecutionsV2.ActionTypes.Planning;
 using Octopus.Core.ExecutionsV2.Machines;
 using Octopus.Core.ExecutionsV2.Planning;
 using Octopus.Core.Packages;
@@ -89,7 +88,7 @@ public class ResilientWorkerLeaserExecutor : IResilientWorkerLeaserExecutor
     /// reused, and (null, arguments) when the caller must lease a new worker and then call
     /// ContinueToGetOrLeasePackageWorker.
     /// </summary>
-    public async Task<(ExecutionsWorker? worker, LeaseWorkerArguments? leaseWorkerArguments)> GetPackageWorker(
+    public async Task<(ExecutionsWorker? ActionWorker, LeaseWorkerArguments? LeaseWorkerArguments)> GetPackageWorker(
         string actionId,
         WorkerPoolId workerPoolIdOrNull,
         List<PackageIdentity> packagesIdsToConsiderForAcquisition,

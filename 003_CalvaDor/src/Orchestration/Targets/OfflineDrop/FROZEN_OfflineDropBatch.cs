@@ -9,6 +9,7 @@ using Octopus.Core.Extensions;
 using Octopus.Core.ExecutionsV2.Machines.Endpoints;
 using Octopus.Core.Packages;
 using Octopus.Core.Packages.Extraction;
+using Octopus.Core.Resources;
 using Octopus.Core.Tasks;
 using Octopus.Core.Threading;
 using Octopus.Data.Model;
@@ -18,6 +19,7 @@ using CalvaDor.ExecutionsV2.Model.Planning;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
+using StagedPackage = Octopus.Core.Packages.StagedPackage;
 using CalvaDor.MessageContracts;
 using CalvaDor.Orchestration.ServerTasks;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.CommandBuilders;
@@ -128,7 +130,7 @@ public class FROZEN_OfflineDropBatch
 
         // Strip away the context info just in case this package ends up being
         // on the executions endpoint
-        return new StagedPackage(dependencyIdentity.Id, dependencyIdentity.Version, packageRelativePath, feedId: null, feedUri: null);
+        return new StagedPackage(dependencyIdentity.Id, dependencyIdentity.Version, packageRelativePath);
     }
 
     public async Task CheckHealth(ITaskLog taskLog, CancellationToken cancellationToken)

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.MessageContracts;
+using Octopus.Core.Resources;
 using CalvaDor.Orchestration.Targets.OfflineDrop.Journal;
 using Octopus.Shared.Util;
 using Octopus.Time;

@@ -1,6 +1,7 @@
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts;
+using Octopus.Core.Resources;
 using CalvaDor.Orchestration.ServerTasks;
 using CalvaDor.Orchestration.Targets.OfflineDrop.Journal;
 using Octopus.Shared.Util;

@@ -35,6 +35,13 @@ public class CollectOfflineDropsAsArtifactStepExecution : StepExecutionBase
     }
 
 
+    public CollectOfflineDropsAsArtifactStepExecution(StepExecutionId id, PlannedStep plannedStep, Octopus.Diagnostics.OpenTelemetry.TraceParent? traceParent, System.Diagnostics.ActivitySpanId spanId, ILazyLoader? lazyLoader = null)
+        : base(id, plannedStep, plannedStep.LogContext.CorrelationId, traceParent!, spanId)
+    {
+        LazyLoader = lazyLoader!;
+        OctoParallel = new ExecutionsOctoParallel();
+    }
+
     public ExecutionsOctoParallel OctoParallel { get; private set; }
     public byte[]? DataVersion { get; private set; }
     public ILazyLoader LazyLoader { get; }
