@@ -1,6 +1,7 @@
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore.Infrastructure;
 using Octopus.Core.ExecutionsV2.Planning;
+using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.Executions.StepExecutions;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;
@@ -34,6 +35,13 @@ public class CollectOfflineDropsAsArtifactStepExecution : StepExecutionBase
         private set => collectOfflineDropAsArtifactExecutions = value;
     }
 
+
+    public CollectOfflineDropsAsArtifactStepExecution(StepExecutionId id, PlannedStep plannedStep, Octopus.Diagnostics.OpenTelemetry.TraceParent? traceParent, System.Diagnostics.ActivitySpanId spanId, ILazyLoader? lazyLoader = null)
+        : base(id, plannedStep, plannedStep.LogContext.CorrelationId, traceParent!, spanId)
+    {
+        LazyLoader = lazyLoader!;
+        OctoParallel = new ExecutionsOctoParallel();
+    }
 
     public ExecutionsOctoParallel OctoParallel { get; private set; }
     public byte[]? DataVersion { get; private set; }
