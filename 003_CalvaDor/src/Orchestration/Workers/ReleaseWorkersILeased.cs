@@ -11,19 +11,6 @@ using Octopus.Core.ExecutionsV2.Planning;
 
 namespace CalvaDor.Orchestration.Workers
 {
-    public interface IWorkerLeaser
-    {
-        Task<(WorkerTaskLease? Lease, Worker? Worker)> TryLeaseWorker(string taskId, ILog taskLog, CancellationToken cancellationToken);
-
-        Task<WorkerTaskLease> TakeExclusiveLease(Worker worker, string taskId, ILog taskLog, CancellationToken cancellationToken);
-
-        /// <summary>
-        /// When a worker was given to ReleaseWorkersILeased it will call this method to release the worker when OctopusTask ends.
-        /// </summary>
-        Task Discharge(string workerTaskLeaseId, string workerId, ILog taskLog, CancellationToken cancellationToken);
-    }
-
-
     /// <summary>
     /// Picks the worker for a step on a deployment target and releases it at the end only when it
     /// came from a pool lease.
