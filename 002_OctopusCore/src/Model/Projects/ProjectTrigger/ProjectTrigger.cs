@@ -75,21 +75,27 @@ namespace Octopus.Core.Model.Projects.ProjectTrigger
         {
             get
             {
-                return Filter.FilterType switch
-                {
-                    TriggerFilterType.MachineFilter => TriggerTypes.AutoDeploy,
-                    TriggerFilterType.DailySchedule 
-                        or TriggerFilterType.DaysPerWeekSchedule 
-                        or TriggerFilterType.DaysPerMonthSchedule
-                        or TriggerFilterType.CronExpressionSchedule 
-                        or TriggerFilterType.OnceDailySchedule
-                        or TriggerFilterType.ContinuousDailySchedule => TriggerTypes.Scheduled,
-                    TriggerFilterType.FeedFilter => TriggerTypes.Feed,
-                    TriggerFilterType.GitFilter => TriggerTypes.Git,
-                    _ => throw new DomainException($"'Trigger Type' {Filter.FilterType} not supported"),
-                };          
+                return TriggerTypeFor(Filter.FilterType);
             }
             private set { }
+        }
+
+        /// <summary>The stored trigger type of a filter type; an unknown filter type throws.</summary>
+        public static string TriggerTypeFor(TriggerFilterType filterType)
+        {
+            return filterType switch
+            {
+                TriggerFilterType.MachineFilter => TriggerTypes.AutoDeploy,
+                TriggerFilterType.DailySchedule 
+                    or TriggerFilterType.DaysPerWeekSchedule 
+                    or TriggerFilterType.DaysPerMonthSchedule
+                    or TriggerFilterType.CronExpressionSchedule 
+                    or TriggerFilterType.OnceDailySchedule
+                    or TriggerFilterType.ContinuousDailySchedule => TriggerTypes.Scheduled,
+                TriggerFilterType.FeedFilter => TriggerTypes.Feed,
+                TriggerFilterType.GitFilter => TriggerTypes.Git,
+                _ => throw new DomainException($"'Trigger Type' {filterType} not supported"),
+            };          
         }
 
         // Description, Filter and Action live in the single JSON column rather than in separate
