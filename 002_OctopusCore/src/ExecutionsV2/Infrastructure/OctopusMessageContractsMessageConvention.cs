@@ -1,6 +1,7 @@
 using System;
 using NServiceBus;
 using CalvaDor.MessageContracts;
+using IEvent = CalvaDor.MessageContracts.IEvent;
 
 namespace Octopus.Core.ExecutionsV2.Infrastructure;
 
