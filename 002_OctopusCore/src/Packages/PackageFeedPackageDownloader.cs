@@ -6,6 +6,7 @@ using Octopus.Core.Extensions;
 using Octopus.Diagnostics;
 using Octopus.Shared;
 using Octopus.Shared.Util;
+using Links = Octopus.Shared.Links;
 using Serilog;
 
 namespace Octopus.Core.Packages
@@ -29,7 +30,7 @@ namespace Octopus.Core.Packages
             if (packageCachePolicy == PackageCachePolicy.UseCache)
             {
                 log.Verbose($"Checking package cache for package {identifier}");
-                var package = await cachedPackagedFeed.GetLocallyCachedPackageOrDefault(identifier.Id, identifier.Version, cancellationToken: cancellationToken);
+                var package = await cachedPackagedFeed.GetLocallyCachedPackageOrDefault(identifier.Id, identifier.Version, expectedPackageHash: null, cancellationToken: cancellationToken);
                 if (package != null)
                 {
                     log.Info($"Package {identifier} was found in cache. No need to download from feed.");

@@ -70,7 +70,7 @@ public class FROZEN_DeploymentCompleter : FROZEN_ExecutionCompleter<Deployment, 
         if (autoDeployReleaseOverride != null)
         {
             project.AutoDeployReleaseOverrides.Remove(autoDeployReleaseOverride);
-            await projectDocumentStore.UpdateAsync(project, cancellationToken);
+            await projectDocumentStore.Update(project, cancellationToken);
         }
     }
 

@@ -16,6 +16,7 @@ using Octopus.Core.Infrastructure.ServiceBus.DataBus;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.RelationalStorage.Converters;
 using Octopus.Core.Security.MasterKey;
+using Octopus.Core.Serialization;
 using Octopus.Core.Serialization.Json;
 using Octopus.TinyTypes.Json;
 using Serilog;

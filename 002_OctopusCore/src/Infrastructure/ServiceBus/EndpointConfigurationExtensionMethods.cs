@@ -122,7 +122,7 @@ public static class EndpointConfigurationExtensionMethods
 
     public static void ConfigureSerialization(this EndpointConfiguration endpointConfiguration, JsonSerializerSettings jsonSerializerSettings)
     {
-        endpointConfiguration.UseSerialization<NewtonsoftJsonSerializer>().Settings(jsonSerializerSettings);
+        endpointConfiguration.UseSerialization<NewtonsoftSerializer>().Settings(jsonSerializerSettings);
     }
 
     public static void ConfigureAssemblyScanner(this EndpointConfiguration endpointConfiguration, IEnumerable<string> additionalAssembliesToExcludeForEndpoint, bool excludeIntegrationTestAssemblies)
@@ -184,7 +184,7 @@ public static class EndpointConfigurationExtensionMethods
         // OctopusDataBus must be registered in that container.
         endpointConfiguration.UseClaimCheck(
             sp => sp.GetRequiredService<OctopusDataBus>(),
-            new NewtonSoftDataBusJsonSerializer(jsonSerializerSettings)
+            new DataBus.NewtonSoftDataBusJsonSerializer(jsonSerializerSettings)
         );
 
         // Conventions - need to define which props on which NSB Messages should be stored in the data bus
@@ -352,7 +352,7 @@ public static class EndpointConfigurationExtensionMethods
     /// behavior instance.
     /// </summary>
     private class DefaultRegisterStep(Type behavior, string stepId, string description, Func<IServiceProvider, IBehavior> factoryMethod)
-        : RegisterStep(stepId, behavior, description, factoryMethod);
+        : RegisterStep(stepId, behavior, description, builder => factoryMethod(builder.ToServiceProvider()));
 
     public static void Register<TContext>(this PipelineSettings settings, IBehavior<TContext, TContext> behavior, string description, EndpointBehaviorHooks? hooks)
         where TContext : IBehaviorContext

@@ -56,10 +56,9 @@ public class MessageBusConfiguredEndpoint : ConfiguredEndpoint
         EndpointBehaviorHooks? hooks,
         bool excludeIntegrationTestAssemblies)
     {
-        endpointConfiguration
-            .ConfigureMetrics(serviceBusMetricProducer)
-            .EnableOpenTelemetry()
-            .LogCriticalErrors(logger);
+        endpointConfiguration.ConfigureMetrics(serviceBusMetricProducer);
+        endpointConfiguration.EnableOpenTelemetry();
+        endpointConfiguration.LogCriticalErrors(logger);
 
         var connectionString = connectionStringProvider.GetConnectionString(null);
         // TransportTransactionMode.None means a failed receive is not rolled back onto the queue;
@@ -86,7 +85,7 @@ public class MessageBusConfiguredEndpoint : ConfiguredEndpoint
         endpointConfiguration.Pipeline.Register<CorrelationIdIncomingPipelineBehavior>(
             new CorrelationIdIncomingPipelineBehavior(),
             "Adopts the CorrelationId from the incoming message headers");
-        endpointConfiguration.Pipeline.Register<HandlerConcurrencyBehaviour>(new(), "Ensures handlers of the same type are not invoked concurrently");
+        endpointConfiguration.Pipeline.Register<HandlerConcurrencyBehaviour>(new HandlerConcurrencyBehaviour(), "Ensures handlers of the same type are not invoked concurrently");
         endpointConfiguration.Pipeline.Register(new PhysicalLogBehaviour.Registration("MessageBusEndpoint"));
         endpointConfiguration.Pipeline.Register(new LogicalLogBehaviour.Registration(hooks));
         endpointConfiguration.Pipeline.Register(new InvokeLogBehaviour.Registration());

@@ -17,7 +17,7 @@ public class OctopusDataBus(
     DataBusKeyGenerator keyGenerator,
     PreferAzureFileShareSdkForDataBusFeatureToggle preferAzureFileShareSdk,
     IFileSystemDataBusStoreFactory fileSystemStoreFactory,
-    IAzureFilesDataStoreProvider azureFilesDataStoreProvider) : IDataBus
+    IAzureFilesDataStoreProvider azureFilesDataStoreProvider) : IDataBus, NServiceBus.ClaimCheck.IClaimCheck
 {
     // NServiceBus 7.0.1's data bus members carry no token: each forwards to the member below.
     Task IDataBus.Start() => Start();

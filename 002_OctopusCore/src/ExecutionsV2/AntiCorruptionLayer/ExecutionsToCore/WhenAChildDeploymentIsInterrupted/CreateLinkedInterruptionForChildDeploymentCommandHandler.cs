@@ -22,7 +22,7 @@ public class CreateLinkedInterruptionForChildDeploymentCommandHandler : IHandleM
     {
         // The activity is linked to the sender's trace through the message headers and ends when
         // the handler returns.
-        using var deploymentActivity = context.MessageHeaders.StartNewActivityAndLinkToActivityCurrent("Handle CreateLinkedInterruptionForChildDeploymentCommand");
+        using var deploymentActivity = ProcessExecutionActivitySource.StartNewActivityAndLinkToActivityCurrent(context.MessageHeaders, "Handle CreateLinkedInterruptionForChildDeploymentCommand");
 
         var result = await interruptionForChildDeploymentService.CreateInterruption(message, context.CancellationToken);
         // Publishing after the service returns means a failure in creation leaves no event sent.

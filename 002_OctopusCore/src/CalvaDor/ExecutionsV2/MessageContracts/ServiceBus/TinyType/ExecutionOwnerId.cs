@@ -1,4 +1,5 @@
 using Octopus.TinyTypes;
+using CalvaDor.MessageContracts.Features.Projects.Runbooks;
 
 namespace CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 
@@ -10,4 +11,7 @@ public class ExecutionOwnerId : CaseSensitiveStringTinyType
     public ExecutionOwnerId(string value) : base(value)
     {
     }
+
+    // A runbook run's execution is owned by its runbook.
+    public RunbookId ToRunbookRunOwnerId() => new(Value);
 }
