@@ -8,4 +8,12 @@ using NServiceBus.ObjectBuilder;
 public static class NServiceBusContextBuilderServices
 {
     public static T GetRequiredService<T>(this IBuilder builder) => builder.Build<T>();
+
+    /// <summary>Hands an IServiceProvider over a 7.0.1 IBuilder to code written for the later form.</summary>
+    public static IServiceProvider ToServiceProvider(this IBuilder builder) => new BuilderServiceProvider(builder);
+
+    sealed class BuilderServiceProvider(IBuilder builder) : IServiceProvider
+    {
+        public object? GetService(Type serviceType) => serviceType == typeof(IServiceProvider) ? this : builder.Build(serviceType);
+    }
 }

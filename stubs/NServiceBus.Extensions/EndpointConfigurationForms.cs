@@ -3,7 +3,6 @@ using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using NServiceBus.Configuration.AdvancedExtensibility;
 using NServiceBus.Faults;
-using NServiceBus.ObjectBuilder;
 using NServiceBus.Pipeline;
 
 namespace NServiceBus
@@ -45,14 +44,6 @@ namespace NServiceBus
                 "NServiceBusOpenTelemetry",
                 new IncomingMessageActivityBehavior(),
                 "Starts an OpenTelemetry activity for each incoming message and holds its metric tags");
-        }
-
-        /// <summary>Hands an IServiceProvider over a 7.0.1 IBuilder to code written for the later form.</summary>
-        public static IServiceProvider ToServiceProvider(this IBuilder builder) => new BuilderServiceProvider(builder);
-
-        sealed class BuilderServiceProvider(IBuilder builder) : IServiceProvider
-        {
-            public object? GetService(Type serviceType) => serviceType == typeof(IServiceProvider) ? this : builder.Build(serviceType);
         }
 
         sealed class IncomingMessageActivityBehavior : Behavior<IIncomingPhysicalMessageContext>

@@ -113,14 +113,15 @@ public class InterruptionCreationForPullRequestCompletionService
             actionName,
             InterruptionType.PullRequestCompletion,
             taskLog.CorrelationId,
-            serverTaskId.Value);
+            serverTaskId.Value,
+            false);
 
         // The execution type decides which store is used, and a load failure is not retried
         // against the other store; any other type throws before anything is written.
         IExecution execution = executionExecutionType switch
         {
             ExecutionType.Deployment => await deploymentStore.Load(executionId.ToDeploymentId(), cancellationToken),
-            ExecutionType.Runbook => await runbookRunStore.Load(executionId.ToRunbookRunId(), cancellationToken),
+            ExecutionType.Runbook => await runbookRunStore.Load(executionId.ToRunbookRunId().Value, cancellationToken),
             _ => throw new ArgumentOutOfRangeException(nameof(executionExecutionType), executionExecutionType, null)
         };
         

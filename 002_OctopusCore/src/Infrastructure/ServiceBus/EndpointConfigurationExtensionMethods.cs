@@ -20,6 +20,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using NServiceBus.Routing;
 using NServiceBus.Transport.SqlServer;
+using NServiceBus.Persistence.Sql;
 using Octopus.Core.Infrastructure.ServiceBus.OpenTelemetry.MetricProducers;
 using Octopus.Core.Persistence;
 using Octopus.CoreUtilities.Extensions;

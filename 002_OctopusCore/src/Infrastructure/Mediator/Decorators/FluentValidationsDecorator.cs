@@ -34,7 +34,7 @@ namespace Octopus.Core.Infrastructure.Mediator.Decorators
             var commandValidator = scope.ResolveOptional<IValidator<TCommand>>();
             if (commandValidator is not null)
             {
-                var commandValidationResult = await commandValidator.ValidateAsync(command, cancellationToken);
+                var commandValidationResult = await commandValidator.ValidateAsync((TCommand)command, cancellationToken);
                 // The message is built from the result's ToString, which joins the failure
                 // messages.
                 if (!commandValidationResult.IsValid)
@@ -66,7 +66,7 @@ namespace Octopus.Core.Infrastructure.Mediator.Decorators
             var requestValidator = scope.ResolveOptional<IValidator<TRequest>>();
             if (requestValidator is not null)
             {
-                var result = await requestValidator.ValidateAsync(request, cancellationToken);
+                var result = await requestValidator.ValidateAsync((TRequest)request, cancellationToken);
                 if (!result.IsValid) throw new DomainException(result.ToString());
             }
 
@@ -97,7 +97,7 @@ namespace Octopus.Core.Infrastructure.Mediator.Decorators
             var requestValidator = scope.ResolveOptional<IValidator<TRequest>>();
             if (requestValidator is not null)
             {
-                var result = await requestValidator.ValidateAsync(request, cancellationToken);
+                var result = await requestValidator.ValidateAsync((TRequest)request, cancellationToken);
                 if (!result.IsValid) throw new DomainException(result.ToString());
             }
 

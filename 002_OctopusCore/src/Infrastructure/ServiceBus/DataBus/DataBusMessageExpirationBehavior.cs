@@ -35,7 +35,7 @@ public class DataBusMessageExpirationBehavior(Octopus.Time.IClock clock, ILogger
                 {
                     // Built through the container so the clock and logger are injected, then
                     // wrapped by hooks when they are given.
-                    var behavior = ActivatorUtilities.CreateInstance<DataBusMessageExpirationBehavior>(b);
+                    var behavior = ActivatorUtilities.CreateInstance<DataBusMessageExpirationBehavior>(b.ToServiceProvider());
                     return hooks == null ? behavior : hooks.Decorate<IOutgoingLogicalMessageContext>(behavior);
                 })
         {
