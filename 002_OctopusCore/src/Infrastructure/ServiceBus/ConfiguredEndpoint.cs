@@ -69,7 +69,7 @@ namespace Octopus.Core.Infrastructure.ServiceBus
                     new PropertyValueConverter(masterKeyEncryption),
                     new SensitiveStringConverter(masterKeyEncryption),
                     new SensitiveStringArrayConverter(masterKeyEncryption),
-                    new OctopusVersionConverter(serializeToString: true),
+                    new OctopusVersionConverter(allowNonSemVer: true),
                     new ScriptFileWithContentConverter(),
                     new StringEnumConverter()
                 ];

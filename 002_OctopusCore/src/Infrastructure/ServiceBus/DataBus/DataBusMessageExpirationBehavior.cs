@@ -57,8 +57,8 @@ public class DataBusMessageExpirationBehavior(Octopus.Time.IClock clock, ILogger
             logger.Debug("Setting time to be received on {Message} to {TimeToBeReceived}", message.GetType().Name, calculatedExpiration);
 
             // The TTBR value is in the DispatchProperties but there are some transports/case it isn't persisted
-            context.Extensions.GetOrCreate<DispatchProperties>().DiscardIfNotReceivedBefore =
-                new DiscardIfNotReceivedBefore(calculatedExpiration);
+            NServiceBus.DeliveryConstraints.DeliveryConstraintContextExtensions.AddDeliveryConstraint(context.Extensions,
+                new DiscardIfNotReceivedBefore(calculatedExpiration));
             // The header repeats the dispatch property so the deadline survives on transports that
             // do not keep it.
             context.Headers["NServiceBus.TimeToBeReceived"] = calculatedExpiration.ToString(null, CultureInfo.InvariantCulture);

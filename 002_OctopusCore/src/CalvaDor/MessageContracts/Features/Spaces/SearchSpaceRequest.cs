@@ -54,4 +54,25 @@ public class SpaceSearchResult
     public string Id { get; set; }
     public string Name { get; set; }
     public string Type { get; set; }
+
+    /// <summary>The document this result belongs to (for example its project), when known.</summary>
+    public SpaceSearchResultOwner? Owner { get; set; }
+
+    public void AssignOwner(SpaceSearchResultOwner owner)
+    {
+        Owner = owner;
+    }
+}
+
+/// <summary>The kind and name of the document that owns a search result.</summary>
+public class SpaceSearchResultOwner
+{
+    public SpaceSearchResultOwner(string type, string name)
+    {
+        Type = type;
+        Name = name;
+    }
+
+    public string Type { get; set; }
+    public string Name { get; set; }
 }
