@@ -388,17 +388,17 @@ namespace Octopus.Core.Features.ActionTemplates
 
             var actionTemplateVersionsInUse = actionTemplateVersionDocumentStore
                 .Query()
-                .Where(x => x.ActionTemplateId == input.ActionTemplateId && versionsInUse.Contains(x.Version))
+                .Where(x => x.LatestActionTemplateId == input.Id.Value && versionsInUse.Contains(x.Version))
                 .ToArray();
 
             var gitRefMap = input.ActionsToUpdate
                 .Where(a => !string.IsNullOrWhiteSpace(a.GitRef))
                 .ToDictionary(a => a.ProcessId, a => a.GitRef);
 
-            var actionUpdater = new DeploymentActionUpdater(input.Variables, actionTemplateVersionsInUse);
+            var actionUpdater = new DeploymentActionUpdater(deploymentSettingsDocumentStore, channelDocumentStore, feedDocumentStore);
 
-            var targetVersion = await actionTemplateVersionFinder.FindActionTemplateVersion(input.ActionTemplateId,
-                input.Version, versionsInUse, log, cancellationToken);
+            var targetVersion = (await actionTemplateVersionFinder.Find(input.Id,
+                input.Version, cancellationToken))!;
 
             return actionsToUpdate
                 .Select(a =>

@@ -13,6 +13,7 @@ using Octopus.Core.Routes;
 using Octopus.Core.Util;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
+using CalvaDor.MessageContracts.Features.Users;
 using Octopus.Time;
 
 namespace Octopus.Core.Features.ApiKeys

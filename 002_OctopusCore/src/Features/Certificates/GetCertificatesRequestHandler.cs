@@ -12,6 +12,8 @@ using Octopus.Core.Model;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
+using CalvaDor.MessageContracts.Extensions;
+using CalvaDor.MessageContracts.Features.TagSets;
 
 namespace Octopus.Core.Features.Certificates;
 
@@ -119,8 +121,8 @@ class GetCertificatesRequestHandler : IHandleRequest<GetCertificatesRequest, Get
                 certificateRoutes.Index,
                 skip,
                 take,
-                pageSizeOverride: -1,
-                loadedFromRequest: null));
+                totalItems: -1,
+                objectToInspectForAdditionalParameters: null));
     }
 
     async Task<IAsyncEnumerable<Certificate>> FilterForTenant(IAsyncEnumerable<Certificate> certificates, string? tenantId, CancellationToken cancellationToken)

@@ -3,12 +3,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.EphemeralEnvironments.MessageContracts;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
+using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookRuns;
 using CalvaDor.MessageContracts.Features.ServerTasks;
@@ -75,7 +77,7 @@ public class DeprovisionEphemeralEnvironmentCommandHandler : IHandleCommand<Depr
     {
         return serverTaskStore.AsUserWithAllPermissions()
             .Query()
-            .Where(x => x.Arguments.Environment == ephemeralEnvironment.Id.ToString())
+            .Where(x => x.EnvironmentId == ephemeralEnvironment.Id.ToDeploymentEnvironmentId())
             .AnyAsync(x => !x.IsCompleted, cancellationToken);
     }
 }

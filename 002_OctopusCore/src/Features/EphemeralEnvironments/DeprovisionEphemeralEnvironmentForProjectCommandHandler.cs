@@ -1,12 +1,15 @@
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.EphemeralEnvironments.MessageContracts;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
+using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
+using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookRuns;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 
@@ -72,7 +75,7 @@ public class DeprovisionEphemeralEnvironmentForProjectCommandHandler : IHandleCo
     {
         return serverTaskStore.AsUserWithAllPermissions()
             .Query()
-            .Where(x => x.Arguments.Environment == ephemeralEnvironment.Id.ToString() && x.ProjectId == project.Id.ToString())
+            .Where(x => x.EnvironmentId == ephemeralEnvironment.Id.ToDeploymentEnvironmentId() && x.ProjectId == project.Id.ToProjectId())
             .AnyAsync(x => !x.IsCompleted, cancellationToken);
     }
 }

@@ -41,7 +41,7 @@ namespace Octopus.Core.Features.Machines
         {
             var commStyles = commStyleCsv.SplitCsv();
             if (commStyles.Any())
-                machines = machines.Where(m => commStyles.Contains(m.Endpoint?.CommunicationStyle.ToString()));
+                machines = machines.Where(m => commStyles.Contains(m.Endpoint?.DeploymentTargetType.ToCommunicationStyle().ToString()));
             return machines;
         }
     }

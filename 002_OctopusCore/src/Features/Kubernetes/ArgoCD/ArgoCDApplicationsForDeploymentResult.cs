@@ -8,6 +8,6 @@ namespace Octopus.Core.Features.Kubernetes.ArgoCD;
 /// cannot, each paired with its gateway.
 /// </summary>
 public record ArgoCDApplicationsForDeploymentResult(
-    IReadOnlyCollection<(ArgoCDApplication Application, ArgoCDGateway Gateway)> DeployableApplications,
-    IReadOnlyCollection<(ArgoCDApplication Application, ArgoCDGateway Gateway)> UndeployableApplications
+    IReadOnlyCollection<(ArgoCDApplication Application, ArgoCDGateway ArgoCDGateway)> DeployableApplications,
+    IReadOnlyCollection<(ArgoCDApplication Application, ArgoCDGateway ArgoCDGateway)> UndeployableApplications
 );

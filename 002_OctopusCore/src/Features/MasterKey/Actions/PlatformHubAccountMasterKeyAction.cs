@@ -1,5 +1,5 @@
 using System.Linq.Expressions;
-using Octopus.Core.Model.Environments.Accounts.PlatformHub;
+using Octopus.Core.Model.Accounts.PlatformHub;
 using Octopus.Core.Model.Events;
 using Serilog;
 

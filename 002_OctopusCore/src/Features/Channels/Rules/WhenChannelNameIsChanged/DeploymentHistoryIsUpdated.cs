@@ -8,6 +8,7 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Database;
 using Octopus.Core.RelationalStorage;
+using Polly;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using Serilog;
