@@ -145,8 +145,8 @@ namespace Octopus.Core.Features.ActionTemplates
 
             // Stable and prerelease latest versions are fetched separately and concatenated. A
             // slug can therefore contribute two entries, one from each query, when both exist.
-            var latestStableVersions = await processTemplateVersionDocumentStore.GetLatestSharedVersions(sharedTemplateSlugs, cancellationToken, includePrerelease: false);
-            var latestPrereleaseVersions = await processTemplateVersionDocumentStore.GetLatestSharedVersions(sharedTemplateSlugs, cancellationToken, includePrerelease: true);
+            var latestStableVersions = await processTemplateVersionDocumentStore.GetLatestSharedVersions(sharedTemplateSlugs, cancellationToken, preRelease: false);
+            var latestPrereleaseVersions = await processTemplateVersionDocumentStore.GetLatestSharedVersions(sharedTemplateSlugs, cancellationToken, preRelease: null);
 
             var processTemplates = latestStableVersions.Concat(latestPrereleaseVersions).ToArray();
 

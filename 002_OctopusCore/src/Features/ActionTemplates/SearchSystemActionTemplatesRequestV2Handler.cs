@@ -61,9 +61,9 @@ public class SearchSystemActionTemplatesRequestV2Handler(
         // concatenated; a version returned by both appears twice in the list.
         var latestStableVersions =
             await processTemplateVersionDocumentStore.GetAllPublishedProcessTemplatesForPlatformHub(
-                cancellationToken, includePrereleases: false);
+                cancellationToken, preRelease: false);
         var prereleaseVersions = await processTemplateVersionDocumentStore.GetAllPublishedProcessTemplatesForPlatformHub(
-            cancellationToken, includePrereleases: true);
+            cancellationToken, preRelease: null);
         var allVersions =  latestStableVersions.Concat(prereleaseVersions).ToArray();
 
         activity?.SetTag("octopus.result.count", allVersions.Length);

@@ -192,7 +192,7 @@ public class ModifyDeploymentSettingsCommandHandler :
         // failing.
         if (deploymentAction.Packages.Any() && deploymentActionPackageResource.PackageReference != null)
         {
-            if (deploymentAction.Packages.TryGetByIdOrName(deploymentActionPackageResource.PackageReference) is Octopus.Data.ISuccessResult<PackageReference> value)
+            if (deploymentAction.Packages.TryGetByIdOrName(deploymentActionPackageResource.PackageReference.Value) is Octopus.Data.ISuccessResult<PackageReference> value)
                 packageReference = value.Value;
             else
                 packageReference = deploymentAction.Packages.FirstOrDefault();

@@ -98,7 +98,7 @@ namespace Octopus.Core.Features.Machines.DeploymentTargets
             // A machine matches when any of its tenant ids is in the list; allTenants is not used
             // here.
             if (!tenantIds.IsNullOrEmpty())
-                return machines.Where(m => m.TenantIds.HasMatch(tenantIds.ToReferenceCollection<TenantId>()));
+                return machines.Where(m => m.TenantIds.Overlaps(tenantIds.ToReferenceCollection<TenantId>()));
             return machines;
         }
 

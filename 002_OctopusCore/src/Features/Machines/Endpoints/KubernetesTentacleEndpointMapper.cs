@@ -38,9 +38,8 @@ namespace Octopus.Core.Features.Machines.Endpoints
             var details = kubernetesTentacleModel.KubernetesAgentDetails != null ? new KubernetesAgentDetailsResource(
                     kubernetesTentacleModel.KubernetesAgentDetails.AgentVersion.ToString() ?? string.Empty,
                     kubernetesTentacleModel.KubernetesAgentDetails.TentacleVersion.ToString() ?? string.Empty,
-                    kubernetesTentacleModel.KubernetesAgentDetails.UpgradeStatus.ToUpgradeStatusResource(),
-                    kubernetesTentacleModel.KubernetesAgentDetails.PermissionsControllerUpgradeStatus
-                        .ToUpgradeStatusResource(),
+                    kubernetesTentacleModel.KubernetesAgentDetails.UpgradeStatus,
+                    kubernetesTentacleModel.KubernetesAgentDetails.PermissionsControllerUpgradeStatus,
                     kubernetesTentacleModel.KubernetesAgentDetails.HelmReleaseName,
                     kubernetesTentacleModel.KubernetesAgentDetails.KubernetesNamespace,
                     kubernetesTentacleModel.KubernetesAgentDetails.KubernetesMonitorEnabled,

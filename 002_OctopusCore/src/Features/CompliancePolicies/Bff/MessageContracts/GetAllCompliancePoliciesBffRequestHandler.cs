@@ -77,7 +77,7 @@ public class GetAllCompliancePoliciesBffRequestHandler : IHandleRequest<GetAllCo
         var warnings = new Dictionary<CompliancePolicyIdentifier, CompliancePolicySummaryWarning>();
         foreach (var policy in policies)
         {
-            var result = await compliancePolicyEngine.Lint(policy, cancellationToken);
+            var result = await compliancePolicyEngine.Lint(policy.ForLinting(), cancellationToken);
             if (!result.Passed)
             {
                 var warning = result.Violations?.Length == 1
