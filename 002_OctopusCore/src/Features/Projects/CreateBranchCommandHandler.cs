@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Octopus.Core.Features.Deprecations.CreateBranchDeprecation;
 using Octopus.Git;
-using CalvaDor.Extensibility.Authentication.HttpContext;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Git;

@@ -7,7 +7,6 @@ using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
-using CalvaDor.Extensibility.Sashimi.Mapping;
 using CalvaDor.MessageContracts.Features.Projects;
 
 namespace Octopus.Core.Features.Projects;

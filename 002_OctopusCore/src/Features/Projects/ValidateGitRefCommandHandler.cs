@@ -8,8 +8,6 @@ using Octopus.Core.Persistence.Git;
 using Octopus.Core.Routes.Api;
 using Octopus.Core.VersionControlSystemStorage.Git.Internals;
 using Octopus.Data;
-using CalvaDor.Extensibility.Authentication.Permissions;
-using CalvaDor.Extensibility.Authentication.Security;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Git;

@@ -7,7 +7,6 @@ using Octopus.Core.Features.DeploymentProcesses;
 using Octopus.Core.Features.Projects.Channels;
 using Octopus.Core.Features.Projects.Releases;
 using Octopus.Core.Features.Releases;
-using Octopus.Core.Features.Security.Permissions;
 using Octopus.Core.Features.Variables;
 using Octopus.Core.Git;
 using Octopus.Core.Model;

@@ -8,7 +8,6 @@ using Octopus.Core.Features.Runbooks.MessageContracts;
 using Octopus.Core.Features.Packages;
 using Octopus.Core.Features.Git;
 using Octopus.Core.Features.Projects;
-using CalvaDor.Extensibility.CurrentRequest;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;

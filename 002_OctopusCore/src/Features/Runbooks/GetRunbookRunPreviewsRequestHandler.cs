@@ -11,7 +11,6 @@ using Octopus.Core.Features.Tags;
 using Octopus.Core.Git;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Exceptions;
-using Octopus.Core.Model.MessageContractConvertors.RunbookRuns;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Model.Variables;

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Extensions;
-using Octopus.Core.Features.Tasks;
 using Octopus.Core.Features.Tenants;
 using Octopus.Core.Git;
 using Octopus.Core.Model.Environments;

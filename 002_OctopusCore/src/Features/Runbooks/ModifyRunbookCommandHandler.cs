@@ -40,7 +40,7 @@ namespace Octopus.Core.Features.Runbooks
         readonly IDocumentStore<Model.Environments.StaticDeploymentEnvironment, string> environmentStore;
         readonly IRunbookService runbookService;
         readonly Model.Events.IEventStore eventStore;
-        private readonly Git.IGitRefResolver gitRefResolver;
+        private readonly Octopus.Core.Git.IGitRefResolver gitRefResolver;
         private readonly IGitTransactionMetadata gitTransactionMetadata;
         private readonly ITagAssignmentValidator tagAssignmentValidator;
         private readonly ICanonicalTagNameMapper canonicalTagNameMapper;
@@ -52,7 +52,7 @@ namespace Octopus.Core.Features.Runbooks
             IDocumentStore<Model.Environments.StaticDeploymentEnvironment, string> environmentStore,
             IRunbookService runbookService,
             Model.Events.IEventStore eventStore,
-            Git.IGitRefResolver gitRefResolver,
+            Octopus.Core.Git.IGitRefResolver gitRefResolver,
             IGitTransactionMetadata gitTransactionMetadata,
             ITagAssignmentValidator tagAssignmentValidator,
             ICanonicalTagNameMapper canonicalTagNameMapper)

@@ -8,7 +8,6 @@ using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.WorkerPools;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Slugs;
-using Octopus.Core.Resources.WorkerPools;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.WorkerPools;

@@ -11,7 +11,6 @@ using Octopus.Core.Features.Tenants;
 using Octopus.Core.Features.Tenants.MessageContracts;
 using Octopus.Core.Routes;
 using Octopus.Core.Util;
-using CalvaDor.Extensibility.Execution.Mediator;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.MessageContracts.Features.Projects;

@@ -3,7 +3,6 @@ using Octopus.Core.Features.Releases.Bff.MessageContracts;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Routes;
 using Octopus.Core.Security.Permissions;
-using Octopus.Core.Services.Queries.ModelQueryBuilder.QueryBuilders.ReleaseQueryBuilder;
 using Octopus.Core.Util;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;

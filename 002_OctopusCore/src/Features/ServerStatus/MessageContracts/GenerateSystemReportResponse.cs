@@ -10,7 +10,7 @@ namespace Octopus.Core.Features.ServerStatus.MessageContracts;
 [MessageContract(Description = $"A response containing the result of an" +
                                $" {nameof(GenerateSystemReportCommand)}." +
                                $"This response contains the {nameof(ResultBlobId)} which can be" +
-                               $" used to retrieve a system report file using the {nameof(GetBlobCommand)}.")]
+                               $" used to retrieve a system report file using the GetBlobCommand.")]
 public class GenerateSystemReportResponse
 {
     public GenerateSystemReportResponse(BlobId resultBlobId)

@@ -5,7 +5,6 @@ using Octopus.Core.Features.Users.MessageContracts;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Data.Model.User;
 using CalvaDor.Extensibility.Authentication.OpenIDConnect.Common.Identities;
-using CalvaDor.Extensibility.Authentication.OpenIDConnect.Common.Infrastructure;
 using CalvaDor.Extensibility.Mediator;
 using MetricsScimApiMetricCollector = Octopus.Core.Features.Scim.Metrics.IScimApiMetricCollector;
 

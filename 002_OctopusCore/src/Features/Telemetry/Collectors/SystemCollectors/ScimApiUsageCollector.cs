@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Configuration;
-using Octopus.Core.Configuration.Transactions;
 using Octopus.Core.Features.Telemetry.Collectors.SystemCollectors;
 using CalvaDor.Extensibility.Authentication.Extensions;
 
