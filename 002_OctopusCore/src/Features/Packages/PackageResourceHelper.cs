@@ -34,7 +34,7 @@ public static class PackageResourceHelper
     ///     Extracts the packageId and version from the id of the resource.
     ///     If the input id is that of a folder resource then this function returns null
     /// </summary>
-    public static (string packageId, IVersion packageVersion)? ParseResourceVersion(string id)
+    public static (string PackageId, IVersion Version)? ParseResourceVersion(string id)
     {
         // Folders don't have a version
         if (id.Contains("-feeds-"))

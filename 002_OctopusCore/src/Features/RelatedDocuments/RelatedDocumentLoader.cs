@@ -84,8 +84,8 @@ public class RelatedDocumentLoader(IReadOnlyDocumentStore<RelatedDocument, strin
         // the given ids; the second id names the linked document. This query is composed into the
         // next one rather than run separately.
         var results = relatedDocumentStore.Query()
-            .Where(r => r.RelatedDocumentType == typeof(TModel).Name && ids.Contains(r.RelatedDocumentIds[0]))
-            .Select(r => r.RelatedDocumentIds[1]);
+            .Where(r => r.Table == TableName.For(typeof(TModel)) && ids.Contains(r.RelatedDocumentId))
+            .Select(r => r.Id);
 
         // Documents whose id ends in "-DEFAULT" are always excluded, even when a related record
         // points at them.
@@ -110,8 +110,8 @@ public class RelatedDocumentLoader(IReadOnlyDocumentStore<RelatedDocument, strin
         where TRelatedModelId : class
     {
         var results = relatedDocumentStore.Query()
-            .Where(r => r.RelatedDocumentType == typeof(TModel).Name && ids.Contains(r.RelatedDocumentIds[0]))
-            .Select(r => r.RelatedDocumentIds[1]);
+            .Where(r => r.Table == TableName.For(typeof(TModel)) && ids.Contains(r.RelatedDocumentId))
+            .Select(r => r.Id);
 
         return await documentStore.Query()
             .Where(d => results.Contains(d.Id!.ToString()!))

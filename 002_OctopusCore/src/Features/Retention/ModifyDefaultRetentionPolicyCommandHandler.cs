@@ -19,9 +19,9 @@ namespace Octopus.Core.Features.Retention
                 case ModifyDefaultMachinePackageCacheCommand machinePackageCache:
                     return await mediator.Do<ModifyDefaultMachinePackageCacheCommand, ModifyDefaultRetentionPolicyResponse>(machinePackageCache, cancellationToken);
                 case ModifyDefaultLifecycleTentacleRetentionPolicyCommand lifecycleTentacleRetentionPolicy:
-                    return await mediator.Do<ModifyDefaultLifecycleTentacleRetentionPolicyCommand, ModifyDefaultRetentionPolicyResponse>(lifecycleTentacleRetentionPolicy, cancellationToken);
+                    return await mediator.Do<ModifyDefaultLifecycleTentacleRetentionPolicyCommand, ModifyDefaultLifecycleTentacleRetentionPolicyResponse>(lifecycleTentacleRetentionPolicy, cancellationToken);
                 case ModifyDefaultLifecycleReleaseRetentionPolicyCommand lifecycleReleaseRetentionPolicy:
-                    return await mediator.Do<ModifyDefaultLifecycleReleaseRetentionPolicyCommand, ModifyDefaultRetentionPolicyResponse>(lifecycleReleaseRetentionPolicy, cancellationToken);
+                    return await mediator.Do<ModifyDefaultLifecycleReleaseRetentionPolicyCommand, ModifyDefaultLifecycleReleaseRetentionPolicyResponse>(lifecycleReleaseRetentionPolicy, cancellationToken);
                 case ModifyDefaultRunbookRetentionPolicyCommand runbookRetentionPolicy:
                     return await mediator.Do<ModifyDefaultRunbookRetentionPolicyCommand, ModifyDefaultRetentionPolicyResponse>(runbookRetentionPolicy, cancellationToken);
                 default:

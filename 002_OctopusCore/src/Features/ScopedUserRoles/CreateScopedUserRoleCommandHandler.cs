@@ -64,7 +64,7 @@ public class CreateScopedUserRoleCommandHandler : IHandleCommand<CreateScopedUse
 
     private async Task AssertReferencedDocumentsExist(CreateScopedUserRoleCommand createScopedUserRoleCommand, CancellationToken ct)
     {
-        var referencedIds = createScopedUserRoleCommand.GetAllReferencedIds();
+        var referencedIds = ReferencedDocumentsConvention.GetAllReferencedIds(createScopedUserRoleCommand);
 
         var missingIdErrors = await existenceChecker.GetMissingIdErrorsAsync(currentSpaceId, referencedIds, ct);
 

@@ -6,6 +6,7 @@ using Octopus.Core.Infrastructure.DomainEvents;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Model.Users.Events;
+using Octopus.Core.Model.Permissions;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
 

@@ -81,7 +81,7 @@ namespace Octopus.Core.Features.ScopedUserRoles
         {
             // The role's own id is left out because it names the record being edited, not a
             // reference that has to exist elsewhere.
-            var ids = command.GetAllReferencedIds().Where(id => !id.PropertyName.Equals(nameof(command.Id))).ToArray();
+            var ids = ReferencedDocumentsConvention.GetAllReferencedIds(command).Where(id => !id.PropertyName.Equals(nameof(command.Id))).ToArray();
             var errors = await existenceChecker.GetMissingIdErrorsAsync(currentSpaceId, ids, cancellationToken);
             // All missing ids are reported together, joined by ';', instead of stopping at the
             // first one.

@@ -7,6 +7,7 @@ using Octopus.Core.Model.Installation;
 using Octopus.Core.Persistence;
 using Octopus.Core.Properties;
 using Octopus.Core.Resources;
+using CalvaDor.MessageContracts;
 using Octopus.Core.Routes;
 using Octopus.Core.Routes.Api;
 using Octopus.Core.Features.Licensing.LicenseKeys;

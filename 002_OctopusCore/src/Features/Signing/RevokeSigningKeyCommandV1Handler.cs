@@ -1,5 +1,6 @@
 using Octopus.Core.Features.Signing.MessageContracts;
 using Octopus.Core.Model.Exceptions;
+using Octopus.Core.Infrastructure.Signing;
 using Octopus.Core.Model.Signing;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;

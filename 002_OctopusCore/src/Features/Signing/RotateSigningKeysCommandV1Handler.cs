@@ -10,7 +10,7 @@ public class RotateSigningKeysCommandV1Handler(ISigningKeyRotator signingKeyRota
 {
     public async Task<RotateSigningKeysResponseV1> Handle(RotateSigningKeysCommandV1 command, CancellationToken cancellationToken)
     {
-        if (!accessChecker.CanDeleteDocumentType())
+        if (!accessChecker.CanDeleteDocumentType().Any(r => r.Result.IsAllowed))
         {
             throw new UnauthorizedAccessException("You do not have permission to rotate signing keys.");
         }

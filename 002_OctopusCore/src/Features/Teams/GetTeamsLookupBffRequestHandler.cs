@@ -23,11 +23,10 @@ internal class GetTeamsLookupBffRequestHandler(
         // Ids with no matching team are left out, so the result can be shorter than the request.
         var teams = await teamDocumentStore.Query()
             .FilterByIds(request.Ids.Select(id => id.Value).ToArray())
-            .Select(t => new GetTeamsLookupBffResponse.Team
-            {
-                Id = t.GetId().ToTeamId(),
-                Name = t.Name
-            })
+            .Select(t => new GetTeamsLookupBffResponse.Team(
+                t.Id.ToTeamId()!,
+                new TeamName(t.Name),
+                t.SpaceId!))
             .ToListAsync(cancellationToken);
 
         return new GetTeamsLookupBffResponse(teams);

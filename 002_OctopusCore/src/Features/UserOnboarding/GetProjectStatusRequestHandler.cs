@@ -129,7 +129,7 @@ namespace Octopus.Core.Features.UserOnboarding
                 // Roles written as Octostache expressions are dropped because they only resolve at
                 // deploy time and cannot be matched against target roles here.
                 var deploymentProcessTargetRoles = GetTargetRolesFromSteps(deploymentProcess)
-                                               .Where(t => !StringExtensionMethods.IsAnOctostacheExpression(t))
+                                               .Where(t => !Octopus.Core.Extensions.StringExtensionMethods.IsAnOctostacheExpression(t))
                                                .ToList();
 
                 // True whenever any literal target role remains; it does not look at Kubernetes

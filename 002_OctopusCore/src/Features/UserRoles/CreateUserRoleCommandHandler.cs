@@ -42,7 +42,7 @@ namespace Octopus.Core.Features.UserRoles
 
             // The description is trimmed and limited to 10 * 1024 = 10240 characters; null
             // permission sets are passed on as null.
-            var userRole = new UserRole((await userRoleDocumentStore.AllocateId(cancellationToken)).ToUserRoleId(), command.Name, command.Description.TrimAndVerifyLengthLessThan(10 * 1024), grantedSpacePermissions: command.GrantedSpacePermissions, grantedSystemPermissions: command.GrantedSystemPermissions);
+            var userRole = new UserRole((await userRoleDocumentStore.AllocateId(cancellationToken)).ToUserRoleId(), command.Name, command.Description.TrimAndVerifyLengthLessThan(10 * 1024), spacePermissions: command.GrantedSpacePermissions, systemPermissions: command.GrantedSystemPermissions);
             await userRoleDocumentStore.Add(userRole, cancellationToken);
 
             // Published after the store add, so subscribers can load the new role by its id.

@@ -5,6 +5,7 @@ using Octopus.Core.Infrastructure;
 using Octopus.Core.Persistence;
 using Octopus.Core.Routes;
 using CalvaDor.Extensibility.Mediator;
+using CalvaDor.MessageContracts;
 
 namespace Octopus.Core.Features.UserRoles;
 

@@ -33,7 +33,7 @@ namespace Octopus.Core.Features.Variables
         {
             // Every requested id is treated as a database id, so Git-stored sets are never looked
             // up here.
-            var ids = request.VariableSetIds.Select(id => new VariableSetDatabaseId(id)).ToArray();
+            var ids = request.Ids.Select(id => new VariableSetDatabaseId(id)).ToArray();
             // All sets are fetched in a single store call. The returned order is whatever the
             // store returns.
             var models = await variableSetDocumentStore.GetAsync(ids, cancellationToken);

@@ -98,7 +98,7 @@ public partial class GetVariableNamesRequestHandler
     {
         // Find project
         var projects = await projectDocumentStore
-            .WithFullTableCache(cacheKeyArgs: null)
+            .WithFullTableCache()
             .Query()
             .ToListAsync(cancellationToken);
 
@@ -347,5 +347,20 @@ public partial class GetVariableNamesRequestHandler
                 .Where(variable =>
                     variableAccessChecker.CanView(new RestrictableVariable(variable, vs.OwnerId, spacePartition)).IsAllowed)
                 .Select(v => v.Name));
+    }
+
+    /// <summary>
+    /// An empty filter keeps every variable. Otherwise a variable scoped to environments is kept
+    /// only when one of them is in the filter; a variable with no environment scope is kept.
+    /// </summary>
+    static bool MatchesProjectEnvironmentsFilter(VariableDeclaration variable, string[] projectEnvironmentsFilter)
+    {
+        if (projectEnvironmentsFilter.Length == 0)
+            return true;
+
+        if (!variable.Scope.TryGetValue(ScopeField.Environment, out var environmentScopeValues) || environmentScopeValues.Count == 0)
+            return true;
+
+        return environmentScopeValues.Any(environmentId => projectEnvironmentsFilter.Contains(environmentId, StringComparer.OrdinalIgnoreCase));
     }
 }

@@ -66,7 +66,7 @@ namespace Octopus.Core.Features.WorkerPools
 
                 var allMachines = workersForPool.Select(x => x.Id);
                 var totalDisabledMachines = workersForPool.Where(m => m.IsDisabled).Select(x => x.Id);
-                var machineHealthStatusSummaries = SummaryHelpers.GetMachineHealthStatusSummaries(workersForPool, machineHealthStatusLookup);
+                var poolMachineHealthStatusSummaries = SummaryHelpers.GetMachineHealthStatusSummaries(workersForPool, machineHealthStatusLookup);
                 var machineEndpointTypeSummaries = SummaryHelpers.GetMachineEndpointSummaries(workersForPool);
 
                 var workerPoolSummaryResource = new WorkerPoolSummaryResource
@@ -74,7 +74,7 @@ namespace Octopus.Core.Features.WorkerPools
                     WorkerPool = workerPoolResource,
                     TotalMachines = allMachines.Count(),
                     TotalDisabledMachines = totalDisabledMachines.Count(),
-                    MachineHealthStatusSummaries = machineHealthStatusSummaries,
+                    MachineHealthStatusSummaries = poolMachineHealthStatusSummaries,
                     MachineEndpointSummaries = machineEndpointTypeSummaries,
                     TentacleUpgradesRequired = tentacleUpgradesRequired,
                     MachineIdsForCalamariUpgrade = machineIdsForCalamariUpgrade.ToArray(),
@@ -135,7 +135,7 @@ namespace Octopus.Core.Features.WorkerPools
 
             // A worker is dropped unless it belongs to at least one pool from GetPools, so the
             // worker filters follow the pool name filter too.
-            var allPoolIds = workerPools.ToReferenceCollection();
+            var allPoolIds = workerPools.ToReferenceCollection<WorkerPoolId>();
 
             var query = (await workerDocumentStore.ApplyChecksToResultsOnly()
                 .WithFullTableCache()

@@ -94,7 +94,7 @@ namespace Octopus.Core.Features.Workers
                 Health = machine.Health,
                 IsDisabled = machine.IsDisabled,
                 IsInProcess = machine.IsInProcess
-            }).ToListAsync(cancellationToken)).Select(m => m.IsDisabled ? "Disabled" : Enum.Format(typeof(CalvaDor.MessageContracts.Features.Machines.MachineModelHealthStatus), MachineMapping.GetMachineHealthStatusSummary(m.IsDisabled, m.IsInProcess, m.Health?.Status), "G")).GroupBy(s => s).ToDictionary(g => g.Key, g => g.Count());
+            }).ToListAsync(cancellationToken)).Select(m => m.IsDisabled ? "Disabled" : Enum.Format(typeof(Octopus.Core.Resources.MachineModelHealthStatus), MachineMapping.GetMachineHealthStatusSummary(m.IsDisabled, m.IsInProcess, m.Health?.Status), "G")).GroupBy(s => s).ToDictionary(g => g.Key, g => g.Count());
 
             var resources = await resourceCreator.CreateMany(workers, cancellationToken);
             var paginatedResults = resources.ToPaginatedCollection(take, totalResults);

@@ -67,7 +67,7 @@ namespace Octopus.Core.Features.ProjectTriggers.Validation
 
                 // A reference may match either the package's id or its name; anything other than a
                 // success result is rejected.
-                if (referencedAction.Packages.TryGetByIdOrName(referencedPackage.PackageReference) is not ISuccessResult)
+                if (referencedAction.Packages.TryGetByIdOrName(referencedPackage.PackageReference?.Value) is not ISuccessResult)
                 {
                     throw new DomainException($"The specified package reference '{referencedPackage.PackageReference?.Value}' for trigger '{command.Name}' does not exist on the action '{referencedAction.Name}'.");
                 }

@@ -1,4 +1,5 @@
 using Octopus.Core.Features.Scim._2._0.MessageContracts;
+using Octopus.Core.Extensions;
 using Octopus.Core.Model.Users;
 using CalvaDor.Extensibility.Mediator;
 using Octopus.Core.Features.Scim._2._0.Filtering;

@@ -31,7 +31,7 @@ public class BuiltInPackageRepositoryRetentionSettingsCollector : ISpaceTelemetr
     {
         // SingleAsync expects exactly one built-in feed per space and fails if there are none or
         // several; the cast assumes that feed is a BuiltInFeed.
-        var builtInFeed = (BuiltInFeed)await documentStore.ForSpace(spaceId).Query().SingleAsync(feed => feed.FeedType == FeedType.BuiltIn, cancellationToken);
+        var builtInFeed = (Octopus.Core.Model.Feeds.BuiltInFeed)await documentStore.ForSpace(spaceId).Query().SingleAsync(feed => feed.FeedType == FeedType.BuiltIn, cancellationToken);
 
         // A null day count means unreleased packages are never deleted, so keep-forever is
         // reported as 1 and any set number of days as 0.
@@ -54,7 +54,7 @@ public class BuiltInPackageRepositoryRetentionSettingsCollector : ISpaceTelemetr
         // Every built-in feed across all space partitions is loaded into memory before counting,
         // one feed per space.
         var builtInFeeds = await documentStore.ForAllSpacePartitions().Query()
-                                       .Where(feed => feed.FeedType == FeedType.BuiltIn).Cast<BuiltInFeed>().ToListAsync(cancellationToken);
+                                       .Where(feed => feed.FeedType == FeedType.BuiltIn).Cast<Octopus.Core.Model.Feeds.BuiltInFeed>().ToListAsync(cancellationToken);
 
         int nSpacesWithKeepForeverSelected = builtInFeeds.Count(builtInFeed => builtInFeed.DeleteUnreleasedPackagesAfterDays == null);
         // An unset flag is treated as false, matching the per-space figure.

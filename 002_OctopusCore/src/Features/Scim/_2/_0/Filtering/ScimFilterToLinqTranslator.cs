@@ -83,7 +83,7 @@ public static class ScimFilterToLinqTranslator
         return ApplyFilter(unfiltered, requestFilter, identityProvider, new GroupScimAttributeMapper());
     }
 
-    public static IQueryable<User> ApplyFilter(IQueryable<User> unfiltered, string requestFilter, IdentityProviderName identityProvider)
+    public static IQueryable<User> ApplyFilter(this IQueryable<User> unfiltered, string requestFilter, IdentityProviderName identityProvider)
     {
         return ApplyFilter(unfiltered, requestFilter, identityProvider, new UserScimAttributeMapper());
     }
