@@ -38,7 +38,7 @@ namespace Octopus.Core.Features.ProjectGroups
             return new GetProjectGroupsResponse(
                 projectGroups
                     .Select(p => p.ToProjectGroupResource())
-                    .ToPaginatedCollection(Route.Api.ForSpace(request.SpaceId).ProjectGroups.Index, skip, take, totalCount, queryStringParameters: request));
+                    .ToPaginatedCollection(Route.Api.ForSpace(request.SpaceId).ProjectGroups.Index, skip, take, totalCount, objectToInspectForAdditionalParameters: request));
         }
     }
 }

@@ -43,7 +43,7 @@ namespace Octopus.Core.Features.Runbooks
             {
                 UseDefaultSnapshot = false,
                 RunbookSnapshotNameOrId = command.RunbookSnapshotId.Value,
-                EnvironmentId = command.EnvironmentId,
+                EnvironmentIds = [command.EnvironmentId],
                 TenantId = command.TenantId,
                 ForcePackageDownload = command.ForcePackageDownload,
                 SkipActions = command.SkipActions.ToArray(),

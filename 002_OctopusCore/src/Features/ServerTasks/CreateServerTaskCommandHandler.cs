@@ -98,7 +98,7 @@ namespace Octopus.Core.Features.ServerTasks
             try
             {
                 var controllerAndArguments = registrations.GetControllerAndArgumentsForTask(task);
-                AssertReferencedIdsAreValid(task, controllerAndArguments.arguments, cancellationToken);
+                AssertReferencedIdsAreValid(task, controllerAndArguments.Item2, cancellationToken);
             }
             catch (DomainException)
             {

@@ -90,7 +90,7 @@ namespace Octopus.Core.Features.Users
                     emailAddress.NullIfNullOrWhitespace()?.Trim() ?? "",
                     identities: identities.Length == 0 ? null : identities,
                     cancellationToken: cancellationToken, isService: isService, isActive: isActive, password: password,
-                    octopusPrincipal: octopusPrincipalInternal);
+                    asPrincipal: octopusPrincipalInternal);
             // A failed store result turns into a DomainException carrying its error text.
             return userResult switch
             {

@@ -459,7 +459,7 @@ namespace Octopus.Core.Features.Packages.ReleaseCreation
 
             // Must run before Get, because the template can reference the version variables added
             // here from the latest channel releases.
-            variableDictionary.ContributeVersionTemplateVariables(latestChannelReleases, allChannels, channelId);
+            VersioningStrategyExtensions.ContributeVersionTemplateVariables(variableDictionary, latestChannelReleases, allChannels, channelId);
 
             var version = variableDictionary.Get("OctopusReleaseTemplateVersion");
             // The template is parsed only after variable substitution, so a version like
@@ -470,7 +470,7 @@ namespace Octopus.Core.Features.Packages.ReleaseCreation
                 return version;
 
             var versions = latestChannelReleases.Select(v => v.Version).Select(v => octopusVersionParser.Parse(v)).Cast<IVersion>().ToList();
-            var latestMaskedVersion = mask.GetLatestMaskedVersion(versions);
+            var latestMaskedVersion = mask.GetLatestMaskedVersions(versions).FirstOrDefault();
             // If the newest version matching the mask still parses as a mask, there is nothing
             // concrete to fill in. The resolved template is then returned unchanged, masks
             // included.

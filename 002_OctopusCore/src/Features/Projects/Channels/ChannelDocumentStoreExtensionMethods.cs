@@ -26,4 +26,12 @@ public static class ChannelDocumentStoreExtensionMethods
     {
         return await documentStore.WithQueryOptions(queryOptions).GetForProjectAsync(projectId, cancellationToken);
     }
+
+    /// <summary>
+    /// The same read as GetForProjectAsync, for synchronous callers.
+    /// </summary>
+    public static IReadOnlyList<Channel> GetForProject(this IReadOnlyDocumentStore<Channel, string> documentStore, ProjectId projectId)
+    {
+        return documentStore.GetForProjectAsync(projectId, CancellationToken.None).AsSync();
+    }
 }

@@ -44,7 +44,7 @@ namespace Octopus.Core.Features.Projects.Releases
                     .ToListWithCountAsync(skip, take, cancellationToken);
 
                 var resourcePage = releasePage.Select(r => r.ToReleaseResource())
-                                              .ToPaginatedCollection(Route.Api.ForSpace(request.SpaceId).Releases.Index, skip, take, totalCount);
+                                              .ToPaginatedCollection(Route.Api.ForSpace(request.SpaceId).Releases.Index, skip, take, totalCount, null);
                 op.Complete();
                 return new GetReleasesResponse(resourcePage);
             }

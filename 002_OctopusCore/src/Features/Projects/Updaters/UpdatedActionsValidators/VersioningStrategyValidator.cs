@@ -33,7 +33,7 @@ class VersioningStrategyValidator : IResolvedUpdatedActionsValidator
 
     public List<ValidationFailure> Validate(ProjectReference projectReference, IReadOnlyList<DeploymentAction> originalActions, IReadOnlyList<DeploymentAction> newActions)
     {
-        var deploymentSettings = deploymentSettingsDocumentStore.GetAsync(projectReference.DeploymentSettingsId).AsSync();
+        var deploymentSettings = deploymentSettingsDocumentStore.GetAsync(projectReference.DeploymentSettingsId, CancellationToken.None).AsSync();
         var errors = new List<ValidationFailure>();
 
         // With no settings or no donor package there is nothing to protect, so the update passes.

@@ -26,13 +26,13 @@ namespace Octopus.Core.Features.Telemetry.Collectors.SpaceCollectors
         public string TelemetryKey => "customsteptemplates";
         public async Task<KeyValuePair<string, object>> CollectForSpace(SpaceId spaceId, CancellationToken cancellationToken)
         {
-            var customStepTemplates = await GetCustomStepTemplateCount(actionTemplateDocumentStore.ForSpace(spaceId, reason:"Count specific to space"), cancellationToken);
+            var customStepTemplates = await GetCustomStepTemplateCount(actionTemplateDocumentStore.ForSpace(spaceId, explanation:"Count specific to space"), cancellationToken);
             return new KeyValuePair<string, object>(TelemetryKey, customStepTemplates);
         }
 
         public async Task<KeyValuePair<string, object>> CollectForAllSpaces(CancellationToken cancellationToken)
         {
-            var customStepTemplates = await GetCustomStepTemplateCount(actionTemplateDocumentStore.ForAllSpacePartitions(reason: "Count for all spaces"), cancellationToken);
+            var customStepTemplates = await GetCustomStepTemplateCount(actionTemplateDocumentStore.ForAllSpacePartitions(explanation: "Count for all spaces"), cancellationToken);
             return new KeyValuePair<string, object>(TelemetryKey, customStepTemplates);
         }
         

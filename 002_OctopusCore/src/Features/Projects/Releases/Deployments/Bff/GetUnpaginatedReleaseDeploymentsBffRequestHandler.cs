@@ -63,8 +63,8 @@ namespace Octopus.Core.Features.Projects.Releases.Deployments.Bff
                     Route.Api.ForSpace(bffRequest.SpaceId).Releases.GetDeployments,
                     skip: 0,
                     take: take,
-                    totalResults: deploymentForRelease.Count,
-                    parameters: new {releaseId = release.Id}
+                    totalItems: deploymentForRelease.Count,
+                    objectToInspectForAdditionalParameters: new {releaseId = release.Id}
                 );
 
             return new GetUnpaginatedReleaseDeploymentsBffResponse(deploymentResource);

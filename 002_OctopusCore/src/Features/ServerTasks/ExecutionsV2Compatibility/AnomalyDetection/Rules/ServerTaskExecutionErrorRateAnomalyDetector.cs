@@ -78,7 +78,7 @@ public class ServerTaskExecutionErrorRateAnomalyDetector : IDetectServerTaskExec
 
     async Task<ServerTask[]> GetRecentCompletedServerTasks(string? serverTaskName, ProjectId? projectId, string? runbookId, ExecutionPipeline executionPipeline, CancellationToken cancellationToken)
     {
-        var queryable = serverTaskDocumentStore.AsQueryable();
+        var queryable = serverTaskDocumentStore.Query();
 
         // Name, project, runbook and pipeline must all match; null runbook ids match only other
         // null runbook ids.

@@ -32,6 +32,13 @@ namespace Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Events.Builders
         private readonly ArgoCDActionInvokedAnalyticsEventDataSource dataSource;
         private readonly IServerLogLookup serverLogLookup;
 
+        public ArgoCDActionInvokedAnalyticsEventBuilder(ArgoCDActionInvokedAnalyticsEventDataSource dataSource, IServerLogLookup serverLogLookup, Octopus.Time.IClock clock)
+            : base(dataSource.DeploymentProcessStore, dataSource.DeploymentStore, dataSource.RunbookProcessStore, dataSource.RunbookStore, dataSource.ProjectStore, dataSource.LifecycleStore, clock)
+        {
+            this.dataSource = dataSource;
+            this.serverLogLookup = serverLogLookup;
+        }
+
         protected override async Task<IReadOnlyList<ArgoCDActionInvokedAnalyticsEvent>> Build(IExecution deployment, string id, ActionEvent sourceEvent, DeploymentAction action, CancellationToken cancellationToken)
         {
             // Values come from the deployment's manifest variable set, so they reflect the

@@ -102,7 +102,7 @@ public static class ProjectTriggerPropertiesBuilder
         };
         // Actions are matched to filter packages by slug against action name; an action listed by
         // several filter packages still appears once.
-        var actions = deploymentProcess.GetAllResolvedActions().Where(action => actionPackages.Any(package => package.ActionSlug == action.Name)).ToArray();
+        var actions = deploymentProcess.GetAllResolvedActions().Where(action => actionPackages.Any(package => package.DeploymentActionSlug?.Value == action.Name)).ToArray();
         var packages = actions.SelectMany(action => action.Packages).ToArray();
         // Empty feed references are dropped and duplicates removed so each feed is looked up only
         // once.
