@@ -28,5 +28,8 @@ namespace CalvaDor.ExecutionsV2.Model
         public bool CanRunOnDeploymentTarget => true;
         public ActionHandlerCategory[] Categories => Array.Empty<ActionHandlerCategory>();
         public IEnumerable<string>? Features => null;
+
+        // The resilient executions run the script themselves, so this handler hands out no command.
+        public IActionHandlerCommand? GetCommand(IActionHandlerContext context, ITaskLog taskLog) => null;
     }
 }

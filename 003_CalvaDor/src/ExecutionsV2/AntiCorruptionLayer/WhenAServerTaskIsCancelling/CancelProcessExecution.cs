@@ -36,6 +36,6 @@ namespace CalvaDor.ExecutionsV2.AntiCorruptionLayer.WhenAServerTaskIsCancelling
             }
         }
 
-        static bool ServerTaskWasRunInV2Pipeline(ServerTaskCancellingDomainEvent domainEvent) => domainEvent.ServerTask.ExecutionPipeline == ExecutionPipeline.Execution;
+        static bool ServerTaskWasRunInV2Pipeline(ServerTaskCancellingDomainEvent domainEvent) => domainEvent.ServerTask.ExecutionPipeline == ExecutionPipeline.V2Resilient;
     }
 }

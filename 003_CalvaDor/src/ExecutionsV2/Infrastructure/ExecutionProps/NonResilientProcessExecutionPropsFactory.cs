@@ -87,7 +87,7 @@ public class NonResilientProcessExecutionPropsFactory : INonResilientProcessExec
     ProcessExecutionProps Create(IExecutionUpdatingStrategy executionUpdatingStrategy)
     {
         var seams = new Seams(
-            ExecutionPipeline.NonResilient,
+            ExecutionPipeline.V1,
             createExecutionCancellation: CreateExecutionCancellation,
             executionUpdatingStrategy: executionUpdatingStrategy,
             executionPlannerFactory: executionPlannerFactory,

@@ -207,7 +207,7 @@ namespace CalvaDor.ExecutionsV2.Infrastructure.ExecutionProps
             // of a strategy. Swapping one for a non-resilient variant would mix execution modes
             // within a single process execution.
             var sharedSeams = new Seams(
-                ExecutionPipeline.Resilient,
+                ExecutionPipeline.V2Resilient,
                 (isCancelling, operationCancellationToken) => CreateExecutionCancellation(isCancelling, operationCancellationToken),
                 new ResilientExecutionUpdatingStrategy(),
                 executionPlannerFactory,

@@ -125,7 +125,7 @@ public class PackageAcquisitionExecution : StepExecutionBase
                    .WithMessagesFrom(acquisitionStarted);
         }
 
-        if (acquisitionStarted.Status == ExecutionStatusV2.Executing)
+        if (acquisitionStarted.Status == ExecutionStatus.Executing)
         {
             return acquisitionStarted;
         }
@@ -239,7 +239,7 @@ public class PackageAcquisitionExecution : StepExecutionBase
             return FailWithKnownExecutionError(outcome.ExecutionError!).WithMessagesFrom(outcome);
         }
 
-        if (outcome.Status == ExecutionStatusV2.Executing)
+        if (outcome.Status == ExecutionStatus.Executing)
         {
             return outcome;
         }
@@ -256,7 +256,7 @@ public class PackageAcquisitionExecution : StepExecutionBase
 
         var outcome = await PackageRetentionExecution.Handle(stepExecutionProps, retentionMessage, ct);
 
-        if (outcome.Status == ExecutionStatusV2.Executing)
+        if (outcome.Status == ExecutionStatus.Executing)
         {
             return outcome;
         }
@@ -285,7 +285,7 @@ public class PackageAcquisitionExecution : StepExecutionBase
 
         var workerLeasingOutcome = ExecutionOutcome.Aggregate(workerLeaseResults.Select(x => x.ExecutionOutcome).ToArray());
 
-        if (workerLeasingOutcome.Status == ExecutionStatusV2.Executing)
+        if (workerLeasingOutcome.Status == ExecutionStatus.Executing)
         {
             return workerLeasingOutcome;
         }
@@ -335,7 +335,7 @@ public class PackageAcquisitionExecution : StepExecutionBase
         // available. The same rule is repeated wherever a cache policy is built.
         var packageCachePolicy = stepExecutionProps.DeploymentPlan.Execution.ForcePackageDownload
             ? PackageCachePolicy.BypassCache
-            : PackageCachePolicy.UseCacheIfPossible;
+            : PackageCachePolicy.UseCache;
 
         return new PackageAcquisitionSinglePackageProps(
             stepExecutionProps.DeploymentPlan,
@@ -435,7 +435,7 @@ public class PackageAcquisitionExecution : StepExecutionBase
 
             var workerLeasingOutcome = ExecutionOutcome.Aggregate(workerLeaseResults.Select(x => x.ExecutionOutcome).ToArray());
 
-            if (workerLeasingOutcome.Status == ExecutionStatusV2.Executing)
+            if (workerLeasingOutcome.Status == ExecutionStatus.Executing)
             {
                 return workerLeasingOutcome;
             }
@@ -484,7 +484,7 @@ public class PackageAcquisitionExecution : StepExecutionBase
 
         var retentionOutcome = await PackageRetentionExecution.Start(stepExecutionProps, executionCancellation);
 
-        if (retentionOutcome.Status == ExecutionStatusV2.Executing)
+        if (retentionOutcome.Status == ExecutionStatus.Executing)
         {
             return retentionOutcome;
         }
@@ -529,7 +529,7 @@ public class PackageAcquisitionExecution : StepExecutionBase
 
         var packageCachePolicy = stepExecutionProps.DeploymentPlan.Execution.ForcePackageDownload
             ? PackageCachePolicy.BypassCache
-            : PackageCachePolicy.UseCacheIfPossible;
+            : PackageCachePolicy.UseCache;
 
         var outcome = await singlePackageAcquisitionStrategy.DownloadDependenciesToOctopusCache(packageCachePolicy, stepExecutionProps.TaskLogFactory, stepExecutionProps.Logger, stepExecutionProps.ProcessExecutionId, Id, PlannedStep.LogContext.CorrelationId, stepExecutionProps.DeploymentPlan.ModellingExecutionId, packageMemento,
             gitResourceMemento, distinctDependenciesToDownloadToCache, executionCancellation);
@@ -541,7 +541,7 @@ public class PackageAcquisitionExecution : StepExecutionBase
 
         // Executing means the download continues in the background and resumes through the cache
         // succeeded or failed events.
-        if (outcome.Status == ExecutionStatusV2.Executing)
+        if (outcome.Status == ExecutionStatus.Executing)
         {
             return outcome;
         }
@@ -573,7 +573,7 @@ public class PackageAcquisitionExecution : StepExecutionBase
             return FailWithKnownExecutionError(outcome.ExecutionError!).WithMessagesFrom(outcome);
         }
 
-        if (outcome.Status == ExecutionStatusV2.Executing)
+        if (outcome.Status == ExecutionStatus.Executing)
         {
             return outcome;
         }
@@ -591,11 +591,11 @@ public class PackageAcquisitionExecution : StepExecutionBase
     {
         var packageCachePolicy = forcePackageDownload
             ? PackageCachePolicy.BypassCache
-            : PackageCachePolicy.UseCacheIfPossible;
+            : PackageCachePolicy.UseCache;
 
         // The lambda does no asynchronous work; awaiting a completed task only satisfies the
         // asynchronous delegate signature.
-        return await stepExecutionProps.UnitOfWorkExecutor.Execute(async (acquisitionTaskFactory, gitResourcePackageCreator, downloadNowPackageDownloader, downloadNowGitResourcePackageCacher,
+        return await stepExecutionProps.UnitOfWorkExecutor.Execute<IAcquisitionTaskFactory, IGitResourcePackageCreator, DownloadNowPackageDownloader, DownloadNowGitResourcePackageCacher, IDeploymentPackageDownloaderFactory, DependencyIdentity?>(async (acquisitionTaskFactory, gitResourcePackageCreator, downloadNowPackageDownloader, downloadNowGitResourcePackageCacher,
                                                                        deploymentPackageDownloaderFactory, _) =>
         {
             await Task.CompletedTask;
