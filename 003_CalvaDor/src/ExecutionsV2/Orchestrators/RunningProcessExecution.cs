@@ -38,7 +38,7 @@ public class RunningProcessExecution
     void HandleOutcome(ProcessExecutionProps processExecutionProps, ExecutionOutcome outcome)
     {
         // Logging and finishing happen only once the execution has reached a terminal status.
-        if (outcome.Status != ExecutionStatus.NotFinished)
+        if (outcome.Status != ExecutionStatus.Executing)
         {
             if (outcome.HasError)
                 TaskFinalizationSubController.LogTaskException(outcome.ExecutionError, processExecution.ServerTaskLog);

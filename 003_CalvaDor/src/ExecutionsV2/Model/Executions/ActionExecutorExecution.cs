@@ -333,7 +333,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions
             // Accepted means the command is still waiting for more messages. An error means there
             // is no result to read. Either way, nothing may be stored and the script output
             // actions must not start.
-            if (commandExecutionOutcome.Status is ExecutionStatus.Accepted
+            if (commandExecutionOutcome.Status is ExecutionStatus.Executing
                 || commandExecutionOutcome.HasError)
             {
                 return GetFinalResultAndSetState(commandExecutionOutcome, executionCancellation);
@@ -391,7 +391,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions
         {
             // Script output actions are still waiting for messages, so the action result is not
             // judged yet.
-            if (scriptOutputActionExecutionOutcome.Status is ExecutionStatus.Accepted)
+            if (scriptOutputActionExecutionOutcome.Status is ExecutionStatus.Executing)
             {
                 return GetFinalResultAndSetState(scriptOutputActionExecutionOutcome, executionCancellation);
             }

@@ -192,7 +192,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions
             var outcome = await DelayExecution.Start(CreateDelayExecutionProps(RetryInterval, newActionDispatcherExecutionProps), executionCancellation);
             // An in-progress delay is resumed by later messages through HandleInternal; any other
             // status moves straight on to the next attempt.
-            if (outcome.Status == ExecutionStatus.InProgress)
+            if (outcome.Status == ExecutionStatus.Executing)
             {
                 return outcome;
             }

@@ -208,7 +208,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions
                 completed.Add(outcome);
                 // Stopping here keeps later actions from running after a pause or an error. They
                 // stay incomplete and are picked up again by Handle.
-                if (outcome.Status == ExecutionStatus.Paused || outcome.HasError)
+                if (outcome.Status == ExecutionStatus.Executing || outcome.HasError)
                     break;
             }
 

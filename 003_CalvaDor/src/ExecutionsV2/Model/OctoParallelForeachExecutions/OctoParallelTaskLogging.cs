@@ -35,7 +35,7 @@ public class OctoParallelTaskLogging<TProps, TExecution>
         }
 
         // An errored outcome that has not finished is logged but its log is left open.
-        if (outcome.Status != ExecutionStatus.NotFinished)
+        if (outcome.Status != ExecutionStatus.Executing)
         {
             taskLogFactory.Finish(taskLog);
         }

@@ -107,7 +107,7 @@ public class PackageWorkerLeasingExecution
         foreach (var dependencyActionExecution in DependencyActionExecutions.Where(dae => !dae.IsComplete))
         {
             var status = await dependencyActionExecution.Execute(args.TaskLog, args.ProcessExecutionId, args.StepExecutionId,workerLeaserExecutor, packageWorkerLeasingExecutor, executionCancellation.OperationCancellationToken);
-            if (status.HasError || status.Status == ExecutionStatus.Failed)
+            if (status.HasError || status.HasFailed)
                 return
                 [
                     new ExecutionsDependencyRequiredByActionResult(status)
@@ -132,7 +132,7 @@ public class PackageWorkerLeasingExecution
 
         var workerLeaserExecutor = stepExecutionProps.WorkerLeaserExecutorFactory.Create();
         var result = await executionsDependencyRequiredByActionExecution.Handle(packageWorkerLeasedEvent, args.TaskLog, workerLeaserExecutor, stepExecutionProps.PackageWorkerLeasingExecutor, executionCancellation.OperationCancellationToken);
-        if (result.HasError || result.Status == ExecutionStatus.Failed)
+        if (result.HasError || result.HasFailed)
             return
             [
                 new ExecutionsDependencyRequiredByActionResult(result)

@@ -64,7 +64,7 @@ public class PackageRetentionExecution
         StepExecutionId stepExecutionId,
         PlannedStep plannedStep,
         List<OctoParallelForPackageRetentionExecution> octoParallelForPackageRetentionExecutions)
-        : this(id, processExecutionId, stepExecutionId, plannedStep, null)
+        : this(id, processExecutionId, stepExecutionId, plannedStep, (ILazyLoader?)null)
     {
         OctoParallelForPackageRetentionExecutions = octoParallelForPackageRetentionExecutions;
     }
@@ -233,7 +233,9 @@ public class PackageRetentionExecution
             [],
             variables,
             PackageRetentionIsolationName,
-            null
+            null,
+            // As in the first engine's retention run: no isolation, the isolation name alone serialises it.
+            ScriptIsolationLevel.NoIsolation
         );
     }
 }

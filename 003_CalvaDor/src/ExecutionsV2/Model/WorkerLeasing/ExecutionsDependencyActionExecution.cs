@@ -72,7 +72,7 @@ namespace CalvaDor.ExecutionsV2.Model.WorkerLeasing
                 // An error or a partial completion stops the loop and leaves IsComplete false; a
                 // partial result means a lease is still pending and a later event will resume
                 // here.
-                if (beginLeasingExecutionResult.ExecutionOutcome.HasError || beginLeasingExecutionResult.ExecutionOutcome.Status == ExecutionStatus.PartiallyCompleted)
+                if (beginLeasingExecutionResult.ExecutionOutcome.HasError || beginLeasingExecutionResult.ExecutionOutcome.Status == ExecutionStatus.Executing)
                 {
                     return beginLeasingExecutionResult.ExecutionOutcome;
                 }
@@ -117,7 +117,7 @@ namespace CalvaDor.ExecutionsV2.Model.WorkerLeasing
             // from this event is kept even when more leases are outstanding.
             UpdateWorkerListWithLeasingResult(beginLeasingExecutionResult);
             IsRequiredOnServer |= beginLeasingExecutionResult.IsRequiredOnServer;
-            if (beginLeasingExecutionResult.ExecutionOutcome.Status == ExecutionStatus.PartiallyCompleted)
+            if (beginLeasingExecutionResult.ExecutionOutcome.Status == ExecutionStatus.Executing)
             {
                 return beginLeasingExecutionResult.ExecutionOutcome;
             }

@@ -69,7 +69,7 @@ public abstract class ExecutionsDependencyRequiredByActionBeforeLeasing : IDeepC
         }
         // Machines are compared through the shared helper rather than by list reference, so clones
         // compare equal to their source.
-        if (!Data.Model.Equatable.EquatableHelpers.EnumerablesEqual(RequiredOnMachines, other.RequiredOnMachines))
+        if (!Octopus.Data.Model.Equatable.EquatableHelpers.EnumerablesEqual(RequiredOnMachines, other.RequiredOnMachines))
         {
             return false;
         }

@@ -9,6 +9,16 @@ namespace CalvaDor.ExecutionsV2.Model.WorkerLeasing;
 
 public partial record ExecutionsGitResourceIdentity : ExecutionsDependencyIdentity, IDeepCloneable<ExecutionsGitResourceIdentity>
 {
+    // The repository address is the identity's id; the version comes from the commit and the glob paths.
+    public ExecutionsGitResourceIdentity(string repositoryUri, GitCommit commit, string[] globPaths, ExecutionsGitRepositoryAccessCredential? credentials)
+        : base(repositoryUri, GenerateVersion(commit, globPaths))
+    {
+        RepositoryUri = repositoryUri;
+        Commit = commit;
+        GlobPaths = globPaths;
+        Credentials = credentials;
+    }
+
     public string RepositoryUri { get; init; }
 
     public GitCommit Commit { get; init; }

@@ -92,7 +92,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.CollectOfflineDr
 
             // On failure the staging directory is kept and the outcome is returned unchanged;
             // otherwise deletion follows straight away.
-            if (result.HasError || result.Status == ExecutionStatus.Failed) return result;
+            if (result.HasError || result.HasFailed) return result;
 
             // Collection may also finish later through a succeeded event in Handle, which
             // continues along this same path.
