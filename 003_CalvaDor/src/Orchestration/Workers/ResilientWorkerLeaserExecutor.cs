@@ -63,7 +63,7 @@ public class ResilientWorkerLeaserExecutor : IResilientWorkerLeaserExecutor
         this.wouldLeaseBuiltInWorker = wouldLeaseBuiltInWorker;
     }
 
-    public IReadOnlySet<ExecutionsWorker> GetAllLeasedWorkers() => workerLeases.GetAllWorkers().ToHashSet();
+    public IReadOnlySet<ExecutionsWorker> GetAllLeasedWorkers() => workerLeases.GetAllLeasedPackageWorkers().ToHashSet();
 
     /// <summary>
     /// Clears the artifact map entries for every package worker that workerLeases tracks against an
@@ -116,7 +116,7 @@ public class ResilientWorkerLeaserExecutor : IResilientWorkerLeaserExecutor
         // to the same key.
         var leaseKey = await BuildLeaseKey(workerPoolIdOrNull, packagesIdsToConsiderForAcquisition, target, cancellationToken);
 
-        var (leasedWorkerDetails, workersAtLeaseCap) = workerLeases.GetReusableWorkerUnderLeaseCap(leaseKey, workerLeaseCap, multiPackageStaticWorkerPoolLeaseKeyFeatureToggle.IsEnabled);
+        var (leasedWorkerDetails, workersAtLeaseCap) = workerLeases.GetReusablePackageWorkerUnderLeaseCap(leaseKey, workerLeaseCap);
         if (leasedWorkerDetails != null)
         {
             var worker = leasedWorkerDetails.ExecutionsWorker;
@@ -124,7 +124,7 @@ public class ResilientWorkerLeaserExecutor : IResilientWorkerLeaserExecutor
             // The reused lease is updated under the key before it is tracked for the action, so
             // later lookups by key and by action agree.
             workerLeases.Update(leaseKey, leasedWorkerDetails);
-            workerLeases.TrackWorkerForActionAndTarget(worker, actionId, target);
+            workerLeases.TrackPackageWorkerForActionAndTarget(worker, actionId, target);
 
             return (worker, null);
         }
@@ -160,7 +160,7 @@ public class ResilientWorkerLeaserExecutor : IResilientWorkerLeaserExecutor
         }
 
         workerLeases.Update(leaseKey, new LeasedPackageWorkerDetails(lease, worker));
-        workerLeases.TrackWorkerForActionAndTarget(worker, actionId, target);
+        workerLeases.TrackPackageWorkerForActionAndTarget(worker, actionId, target);
 
         return worker;
     }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using Octopus.CoreUtilities.Extensions;
+using Octopus.Core.Extensions;
 using Octopus.Core.ExecutionsV2.Machines;
 using Octopus.Core.ExecutionsV2.Machines.Mappers;
 using Octopus.Core.Model.Machines.DeploymentTargets;

@@ -15,7 +15,7 @@ namespace CalvaDor.Orchestration.Targets.Artifacts
     public class ArtifactStore(
         IAttachmentStore attachmentStore,
         IOctopusFileSystem fileSystem,
-        IUnitOfWorkExecutor unitOfWorkExecutor) : IArtifactStore
+        IUnitOfWorkExecutor unitOfWorkExecutor) : Octopus.Core.Orchestration.Artifacts.IArtifactStore
     {
         public async Task Save(Artifact artifact, DataStream dataStream, CancellationToken cancellationToken)
         {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Files;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using Octopus.Core.Orchestration.Targets.Scripting;
 using Octopus.Core.Packages;

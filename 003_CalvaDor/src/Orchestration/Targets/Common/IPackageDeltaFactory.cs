@@ -1,5 +1,4 @@
 using System.IO;
-using CalvaDor.Extensibility.Extensions.Infrastructure.Files;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 
 namespace CalvaDor.Orchestration.Targets.Common;

@@ -11,7 +11,7 @@ namespace CalvaDor.Orchestration.Targets.Common
         /// Caching is off by default, because packageCachePolicy defaults to
         /// PackageCachePolicy.DoNotUseCache.
         /// </summary>
-        StartScriptCommand DownloadPackage(string packageId, IVersion version, IFeed feed, IEnumerable<ITargetPreconditionCheck> preconditionChecks, PackageCachePolicy packageCachePolicy = PackageCachePolicy.DoNotUseCache);
+        StartScriptCommand DownloadPackage(string packageId, IVersion version, IFeed feed, IEnumerable<ITargetPreconditionCheck> preconditionChecks, PackageCachePolicy packageCachePolicy = PackageCachePolicy.BypassCache);
 
         /// <summary>
         /// Takes the nearest local package, the delta stream, and the path and file names to use on

@@ -92,7 +92,7 @@ namespace CalvaDor.Orchestration.Targets.Ssh
         /// Downloads a package on the target; container image feeds pull through docker and every
         /// other feed goes through Calamari.
         /// </summary>
-        public StartScriptCommand DownloadPackage(string packageId, IVersion version, IFeed feed, IEnumerable<ITargetPreconditionCheck> preconditionChecks, PackageCachePolicy packageCachePolicy = PackageCachePolicy.Default)
+        public StartScriptCommand DownloadPackage(string packageId, IVersion version, IFeed feed, IEnumerable<ITargetPreconditionCheck> preconditionChecks, PackageCachePolicy packageCachePolicy = PackageCachePolicy.UseCache)
         {
             var awsElasticContainerRegistryFeed = feed as AwsElasticContainerRegistryFeed;
 
@@ -160,7 +160,7 @@ namespace CalvaDor.Orchestration.Targets.Ssh
                 .WithReplacementInScriptBody("{{DownloadRetryBackoffSeconds}}", backoffSeconds.ToString())
                 .WithReplacementInScriptBody("{{FeedUsername}}", !string.IsNullOrWhiteSpace(feed.Username) ? "-feedUsername \"" + EscapeForBashDoubleQuotes(feed.Username) + "\"" : string.Empty)
                 .WithReplacementInScriptBody("{{FeedPassword}}", !string.IsNullOrWhiteSpace(feed.Password) ? "-feedPassword \"" + EscapeForBashDoubleQuotes(feed.Password) + "\"" : string.Empty)
-                .WithReplacementInScriptBody("{{ForcePackageDownload}}", packageCachePolicy == PackageCachePolicy.DoNotUseCache ? "-forcePackageDownload" : string.Empty)
+                .WithReplacementInScriptBody("{{ForcePackageDownload}}", packageCachePolicy == PackageCachePolicy.BypassCache ? "-forcePackageDownload" : string.Empty)
                 .WithIsolation(ScriptIsolationLevel.NoIsolation)
                 .InvokeWithBash(sshPaths, taskContext.TaskId);
         }

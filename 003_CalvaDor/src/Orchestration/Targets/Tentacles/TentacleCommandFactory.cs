@@ -172,7 +172,7 @@ namespace CalvaDor.Orchestration.Targets.Tentacles
                                                   IVersion packageVersion,
                                                   IFeed feed,
                                                   IEnumerable<ITargetPreconditionCheck> preconditionChecks, 
-                                                  PackageCachePolicy packageCachePolicy = PackageCachePolicy.UseCachePackageIfAvailable)
+                                                  PackageCachePolicy packageCachePolicy = PackageCachePolicy.UseCache)
         {
             // ECR feeds are turned into a plain v2 Docker feed with short-lived credentials
             // fetched now. The pull script therefore carries a token that expires, not the stored
@@ -236,7 +236,7 @@ namespace CalvaDor.Orchestration.Targets.Tentacles
                 .WithReplacementInScriptBody("{{DownloadRetryBackoffSeconds}}", backoffSeconds.ToString())
                 .WithReplacementInScriptBody("{{FeedUsername}}", !string.IsNullOrWhiteSpace(feed.Username) ? $"-feedUsername '{feed.Username.Replace("'", "''")}'" : string.Empty)
                 .WithReplacementInScriptBody("{{FeedPassword}}", !string.IsNullOrWhiteSpace(feed.Password) ? $"-feedPassword '{feed.Password.Replace("'", "''")}'" : string.Empty)
-                .WithReplacementInScriptBody("{{ForcePackageDownload}}", packageCachePolicy == PackageCachePolicy.DoNotUseCachePackage ? "-forcePackageDownload" : string.Empty)
+                .WithReplacementInScriptBody("{{ForcePackageDownload}}", packageCachePolicy == PackageCachePolicy.BypassCache ? "-forcePackageDownload" : string.Empty)
                 .WithIsolation(ScriptIsolationLevel.NoIsolation)
                 .WithTaskId(taskContext.TaskId)
                 .Build();

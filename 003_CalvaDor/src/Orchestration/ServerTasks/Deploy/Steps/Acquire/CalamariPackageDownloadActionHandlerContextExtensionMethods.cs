@@ -67,7 +67,7 @@ public static class CalamariPackageDownloadActionHandlerContextExtensionMethods
 
         // Only SkipCache adds the force flag; the default UseCache leaves it to the downloader to
         // reuse a cached copy.
-        if (packageCachePolicy == PackageCachePolicy.SkipCache)
+        if (packageCachePolicy == PackageCachePolicy.BypassCache)
         {
             downloadPackageCommandBuilder = downloadPackageCommandBuilder.WithArgument("forcePackageDownload");
         }
