@@ -9,6 +9,7 @@ using CalvaDor.ExecutionsV2.Model.ExecutionProps;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartPackageInstallation;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
+using CalvaDor.Orchestration.ServerTasks.Deploy.DeploymentPackage;
 using Octopus.Time;
 using SharpCompress.Common.Tar.Headers;
 using SharpCompress.Compressors.Deflate;

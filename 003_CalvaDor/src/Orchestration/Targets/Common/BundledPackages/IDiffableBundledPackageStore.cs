@@ -10,7 +10,7 @@ namespace CalvaDor.Orchestration.Targets.Common.BundledPackages;
 public interface IDiffableBundledPackageStore
 {
     /// <returns>A stream of the bundled package and a boolean indicating if the file was served from a remote location.</returns>
-    Task<(Stream Stream, bool ServedFromRemoteLocation)> GetStream(
+    Task<(Stream stream, bool includesDiff)> GetStream(
         IDeploymentPackageVersion packageVersion,
         IBootstrapperScriptGenerator bootstrapperScriptGenerator,
         PreviouslyAcquiredPackageVersion? previouslyAcquiredPackage,
