@@ -103,7 +103,7 @@ public class FROZEN_OfflineDropBatch
 
         // Waiting for the lock follows the server task's token, while the download and copy follow
         // the caller's token.
-        await using (await throttledClusterWideMutex.AcquireAsync(MutexName(destinationFile),
+        using (await throttledClusterWideMutex.AcquireAsync(MutexName(destinationFile),
                          "Another task is currently uploading the same package to the same location: '" + destinationFile + "'", serverTaskCancellationToken,
                          taskLog))
         {
@@ -144,7 +144,7 @@ public class FROZEN_OfflineDropBatch
 
         taskLog.VerboseFormat("Asserting can write to '{0}'", dropDirectory);
 
-        await using (await throttledClusterWideMutex.AcquireAsync(MutexName(dropDirectory),
+        using (await throttledClusterWideMutex.AcquireAsync(MutexName(dropDirectory),
                          "Another process is currently checking connectivity to '" + dropDirectory + "'", serverTaskCancellationToken,
                          taskLog))
         {
@@ -235,7 +235,7 @@ public class FROZEN_OfflineDropBatch
     {
         var packagePath = Path.Combine(executionDirectory, packageName);
 
-        await using (await throttledClusterWideMutex.AcquireAsync(MutexName(packagePath),
+        using (await throttledClusterWideMutex.AcquireAsync(MutexName(packagePath),
                          $"{packageName} is already being copied into the same drop location by another process: " + packagePath,
                          cancellationToken,
                          taskLog))
@@ -254,7 +254,7 @@ public class FROZEN_OfflineDropBatch
             await fileSystem.PurgeDirectory(packagePath, cancellationToken, DeletionOptions.TryThreeTimes);
 
             await using var bundleStream = openStream();
-            await genericPackageExtractor.GetExtractor(".nupkg").Install(bundleStream, packagePath, taskLog, shouldNestPackage: true, cancellationToken);
+            await genericPackageExtractor.GetExtractor(".nupkg").Install(bundleStream, packagePath, taskLog, true, cancellationToken);
 
             // The marker is written last. If extraction throws there is no marker, and the next
             // call repeats the copy.
@@ -315,7 +315,7 @@ public class FROZEN_OfflineDropBatch
     {
         //We don't escape the environment, project, tenant or snapshot here, as it will be done later when selecting/enumerating the directory
         return Path.Combine(ProjectExecutionsDirectory(tenantName, environmentName, projectName),
-            snapshotIdentifier.Escape().Limit(255)!);
+            FileNameEscaper.Escape(snapshotIdentifier).Limit(255)!);
     }
 
     private string? ProjectExecutionsDirectory(IImmutableVariableDictionary variables)
@@ -350,7 +350,7 @@ public class FROZEN_OfflineDropBatch
         {
             // Null or whitespace names add no level, so untenanted runs have no tenant folder.
             if (string.IsNullOrWhiteSpace(name)) return root;
-            return Path.Combine(root, name.Escape().Limit(255)!);
+            return Path.Combine(root, FileNameEscaper.Escape(name).Limit(255)!);
         }
     }
 
@@ -398,7 +398,7 @@ If ($Result -eq 0) {{
         // This uses the same mutex name as script creation, so an append can't interleave with the
         // header being written or with another append. Blocks appear in the order the locks are
         // granted.
-        await using (await throttledClusterWideMutex.AcquireAsync(MutexName(executionScript),
+        using (await throttledClusterWideMutex.AcquireAsync(MutexName(executionScript),
                          "Another process is already building the execution script for the offline drop: " + executionScript, serverTaskCancellationToken,
                          taskLog))
         {
@@ -423,7 +423,7 @@ If ($Result -eq 0) {{
         var executionPowershellFile = executionFilenameBase + ".ps1";
         var executionBatchFile = executionFilenameBase + ".cmd";
 
-        await using (await throttledClusterWideMutex.AcquireAsync(MutexName(executionPowershellFile),
+        using (await throttledClusterWideMutex.AcquireAsync(MutexName(executionPowershellFile),
                          "Another process is already building the offline drop launch scripts: " + executionPowershellFile, serverTaskCancellationToken,
                          taskLog))
         {

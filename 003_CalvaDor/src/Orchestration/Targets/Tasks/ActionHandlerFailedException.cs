@@ -1,3 +1,4 @@
+using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 
 namespace CalvaDor.Orchestration.Targets.Tasks

@@ -1,6 +1,7 @@
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartScript;
 using Octopus.Tentacle.Client.Scripts.Models;
 using Octopus.Tentacle.Client.Scripts.Models.Builders;
+using Octopus.Tentacle.Contracts;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.Immediate.Builders
 {
