@@ -21,6 +21,7 @@ using Octopus.Variables;
 using Octopus.Variables.Special;
 using Octostache;
 using DeploymentStepProperties = Octopus.Core.Resources.DeploymentStepProperties;
+using HealthCheckType = Octopus.Core.Model.Policies.HealthCheckType;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.HealthCheck
 {
