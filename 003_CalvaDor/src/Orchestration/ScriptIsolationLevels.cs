@@ -1,5 +1,6 @@
 using Octopus.Core.Variables;
 using Octopus.Tentacle.Contracts;
+using Octopus.Variables.Special;
 using Octostache;
 
 namespace CalvaDor.Orchestration

@@ -63,7 +63,7 @@ namespace CalvaDor.Orchestration.EventRetention
             if (!await HaveAllMigrationsFinished(cancellationToken))
             {
                 logger.Information("Some migration jobs are still running. Waiting for completion");
-                await Complete(eventRetentionRun, EventRetentionRunResult.Postponed, cancellationToken);
+                await Complete(eventRetentionRun, EventRetentionRunResult.Skipped, cancellationToken);
                 return;
             }
 
@@ -77,7 +77,7 @@ namespace CalvaDor.Orchestration.EventRetention
                 // this task at a high frequency on all servers and make this design High Availability
                 // without putting much load on the database via background tasks.
                 logger.Verbose("Another process is already running {BackgroundTask}. Nothing to do here.", GetType().FullName);
-                await Complete(eventRetentionRun, EventRetentionRunResult.Postponed, cancellationToken);
+                await Complete(eventRetentionRun, EventRetentionRunResult.Skipped, cancellationToken);
                 return;
             }
 
@@ -92,7 +92,7 @@ namespace CalvaDor.Orchestration.EventRetention
                 // The result then lets the run use the shorter between-batch delay instead of the
                 // idle delay.
                 var moreBatches = await eventRetention.ExportBatch(cancellationToken);
-                result = moreBatches ? EventRetentionRunResult.SucceededMoreBatches : EventRetentionRunResult.Succeeded;
+                result = moreBatches ? EventRetentionRunResult.CompletedWithMoreBatches : EventRetentionRunResult.Completed;
                 logger.Information("Completed Event Retention in {Elapsed:c} with more batches {MoreBatches}.", timer.Elapsed, moreBatches);
             }
             catch (Exception ex)
@@ -126,7 +126,7 @@ namespace CalvaDor.Orchestration.EventRetention
             // migration table counts as all finished.
             return !await dataMigrationStateDocumentStore
                 .Query()
-                .Where(z => z.Status != DataMigrationStatus.Completed)
+                .Where(z => z.Status != DataMigrationStatus.Finished)
                 .AnyAsync(cancellationToken);
         }
     }

@@ -21,7 +21,7 @@ namespace CalvaDor.Orchestration.ServerTasks
 
             // NB - we do NOT want to log this as a fatal error
             if (unpackedFromContainers.ErrorType.IsOperationCanceledException()
-                || unpackedFromContainers.ErrorType == Common.MessageContracts.ServiceBus.KnownExecutionErrorType.TaskCancelled)
+                || unpackedFromContainers.ErrorType == Octopus.Common.MessageContracts.ServiceBus.KnownExecutionErrorType.TaskCancelled)
             {
                 return false;
             }
@@ -30,8 +30,8 @@ namespace CalvaDor.Orchestration.ServerTasks
             // User cancellation and a disabled health check are still logged at Fatal level, but
             // printed as non-fatal.
             var isFatal =
-                !(exception.ErrorType == Common.MessageContracts.ServiceBus.KnownExecutionErrorType.UserCancelled
-                    || exception.ErrorType == Common.MessageContracts.ServiceBus.KnownExecutionErrorType.HealthCheckDisabled);
+                !(exception.ErrorType == Octopus.Common.MessageContracts.ServiceBus.KnownExecutionErrorType.UserCancelled
+                    || exception.ErrorType == Octopus.Common.MessageContracts.ServiceBus.KnownExecutionErrorType.HealthCheckDisabled);
 
             taskLog.Fatal(unpackedFromContainers.PrettyPrint(isFatal));
 

@@ -16,21 +16,21 @@ namespace CalvaDor.Orchestration.TaskQueue
         {
             // With no results at all, All is true, so the task runs immediately.
             if (AllPassed(results))
-                return RolledUpTaskPreconditionResult.RunNow();
+                return RolledUpTaskPreconditionResult.RunNow(results.ToList());
 
             // Results are enumerated more than once, so a lazy sequence gets re-evaluated on each
             // pass.
             var failures = results.Where(r => r.IsFailed).ToList();
 
             if (failures.Any())
-                return RolledUpTaskPreconditionResult.Fail(ConcatenateMessages(failures));
+                return RolledUpTaskPreconditionResult.Fail(ConcatenateMessages(failures), results.ToList());
 
             // The wait message includes every result, passed ones too, joined by CRLF.
-            return RolledUpTaskPreconditionResult.Wait(ConcatenateMessages(results));
+            return RolledUpTaskPreconditionResult.Wait(ConcatenateMessages(results), results.ToList());
         }
 
         bool AllPassed(IEnumerable<TaskPreconditionCheckResult> results)
-            => results.All(p => p.ExecutionOutcome == TaskPreconditionExecutionOutcome.Pass);
+            => results.All(p => p.ExecutionOutcome == TaskPreconditionExecutionOutcome.RunNow);
 
         string ConcatenateMessages(IEnumerable<TaskPreconditionCheckResult> input) =>
             string.Join("\r\n", input.Select(p => p.Message).ToList());

@@ -92,7 +92,7 @@ namespace CalvaDor.Orchestration.TaskQueue
 
         static bool AllPassed(IEnumerable<TaskPreconditionCheckResult> results)
         {
-            return results.All(p => p.ExecutionOutcome == TaskPreconditionExecutionOutcome.Pass);
+            return results.All(p => p.ExecutionOutcome == TaskPreconditionExecutionOutcome.RunNow);
         }
 
         static string ConcatenateMessages(IEnumerable<TaskPreconditionCheckResult> input)

@@ -99,7 +99,7 @@ namespace CalvaDor.Orchestration.TestPlatformHubAccount
 
                 builder.AppendLine();
 
-                if (Shared.Diagnostics.ExceptionKnowledgeBase.Instance.TryMap(ex, out var errorInfo))
+                if (Octopus.Shared.Diagnostics.ExceptionKnowledgeBase.Instance.TryMap(ex, out var errorInfo))
                 {
                     builder.Append(errorInfo.ToDisplayString());
                     builder.AppendLine();

@@ -143,7 +143,7 @@ namespace CalvaDor.Orchestration.ServerTasks.HealthCheck
                 
             // Any status other than Unavailable, including other unhealthy states, keeps the
             // machine.
-            if (health.Status != CalvaDor.MessageContracts.Features.Machines.MachineStatus.Unavailable)
+            if (health.Status != Octopus.Core.Model.Machines.MachineStatus.Unavailable)
                 return false;
 
                 // can only delete if an availability period has been set.

@@ -118,7 +118,7 @@ namespace CalvaDor.Orchestration.ServerTasks.HealthCheck
         {
             await base.LogSummary(machines, healthResultCollator, cancellationToken);
 
-            var successfulChecks = healthResultCollator.Results.Count(x => x.State == MachineStatus.Online || x.State == MachineStatus.HasWarning);
+            var successfulChecks = healthResultCollator.Results.Count(x => x.State == MachineStatus.Online || x.State == MachineStatus.HasWarnings);
             var failedChecks = healthResultCollator.Results.Count(x => x.State == MachineStatus.Unhealthy || x.State == MachineStatus.Unavailable);
 
             // A counter is recorded only when it is non-zero, so a run with no failures adds

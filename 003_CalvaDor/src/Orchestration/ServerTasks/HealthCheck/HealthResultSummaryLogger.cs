@@ -39,7 +39,7 @@ namespace CalvaDor.Orchestration.ServerTasks.HealthCheck
             var online = results.Where(r => r.State == MachineStatus.Online).ToList();
             Write(online, "Online:", x => " - " + GetDescription(x));
 
-            var onlineWithWarnings = results.Where(r => r.State == MachineStatus.HasWarning).ToList();
+            var onlineWithWarnings = results.Where(r => r.State == MachineStatus.HasWarnings).ToList();
             Write(onlineWithWarnings, "Online, has warnings:", x => " - " + GetDescription(x));
 
             var unhealthy = results.Where(r => r.State == MachineStatus.Unhealthy).ToList();

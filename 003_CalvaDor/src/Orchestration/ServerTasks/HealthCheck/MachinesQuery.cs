@@ -32,12 +32,12 @@ namespace CalvaDor.Orchestration.ServerTasks.HealthCheck
         public async Task<IReadOnlyList<Machine>> FindWhere(Func<Machine, bool> filter, CancellationToken cancellationToken)
         {
             var targets = await deploymentTargetDocumentStore
-                .WithFullTableCache(includeNamespacedId: null, filter: filter)
+                .WithFullTableCache(predicate: filter)
                 .Query()
                 .ToListAsync(cancellationToken);
 
             var workers = await workerDocumentStore
-                .WithFullTableCache(includeNamespacedId: null, filter: filter)
+                .WithFullTableCache(predicate: filter)
                 .Query()
                 .ToListAsync(cancellationToken);
 

@@ -47,11 +47,6 @@ using Serilog;
 
 namespace CalvaDor.Orchestration.ServerTasks.ProcessRecurringScheduledDeployments
 {
-    public interface IScheduledProjectTriggerProcessor
-    {
-        Task ProcessProjectTrigger(ProjectTrigger trigger, ITaskLog taskLog, CancellationToken cancellationToken);
-    }
-
     /// <summary>
     /// Processes one scheduled project trigger by dispatching on its action type. Tenanted work
     /// fans out to one deployment per tenant. Untenanted work queues at most one deployment per

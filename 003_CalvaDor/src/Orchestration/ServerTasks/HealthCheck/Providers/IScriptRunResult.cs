@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Octopus.Core.Model.Environments;
+using Octopus.Core.Model.Machines;
 using Octopus.Core.Orchestration.ServerTasks.HealthChecks;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.MessageContracts.Features.Machines;

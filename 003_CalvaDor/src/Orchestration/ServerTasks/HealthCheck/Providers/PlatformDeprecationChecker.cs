@@ -1,3 +1,4 @@
+using Octopus.Core.Model.Machines;
 using Octopus.Core.Orchestration.ServerTasks;
 using CalvaDor.MessageContracts.Features.Machines;
 

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using Octopus.Core.Model.Environments;
+using Octopus.Core.Model.Machines;
 using Octopus.Core.Orchestration.ServerTasks.HealthChecks;
 using CalvaDor.Orchestration.Targets.Tasks;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;

@@ -67,7 +67,7 @@ public class BypassMutexV2CompatibilityRule : IV2PipelineCompatibilityRule
         
         // A declaration counts as on if its flag evaluates true, and evaluation defaults to true.
         // A single enabled declaration among several therefore blocks.
-        var isEnabled = bypassDeploymentMutexes.Any(v => v.EvaluateFlag(variables, tagTesterFactory, defaultValue:true));
+        var isEnabled = bypassDeploymentMutexes.Any(v => v.EvaluateFlag(variables, tagTesterFactory, defaultIfUnsetOrCannotParse:true));
         
         return isEnabled ? BypassMutexUsage.UsedAndEnabled : BypassMutexUsage.UsedAndDisabled;
     }
