@@ -108,7 +108,7 @@ namespace CalvaDor.Orchestration.ServerTasks
                 cancelCheckTask = RunCancellationCheck();
             }
 
-            if (task.ExecutionPipeline == ExecutionPipeline.ExecutionsV2)
+            if (task.ExecutionPipeline == ExecutionPipeline.V2Resilient)
             {
                 Log.Information("Task {Task} is being run on ExecutionsV2 pipeline, and is not processed by the relational task runner.", task.Id);
                 return;

@@ -675,7 +675,7 @@ namespace CalvaDor.Orchestration.TaskQueue
                                                             linkedCts.Token,
                                                             "TryGetExecutionPipelineToUse");
                 op.Complete();
-                return pipelineShouldBeV2 ? ExecutionPipeline.V2 : ExecutionPipeline.V1;
+                return pipelineShouldBeV2 ? ExecutionPipeline.V2Resilient : ExecutionPipeline.V1;
             }
             catch (OperationCanceledException oexc) when (timeoutCts.IsCancellationRequested)
             {
@@ -796,7 +796,7 @@ namespace CalvaDor.Orchestration.TaskQueue
                                                   // waited for. The filter must match the one in
                                                   // GetRunningTaskIds.
                                                   if (resilientExecutionsFeatureToggle.IsEnabled)
-                                                    candidates = candidates.Where(s => s.ExecutionPipeline != ExecutionPipeline.V2);
+                                                    candidates = candidates.Where(s => s.ExecutionPipeline != ExecutionPipeline.V2Resilient);
 
                                                   var currentlyExecutingTasks = await candidates.ToListAsync(ct2);
 
@@ -878,7 +878,7 @@ namespace CalvaDor.Orchestration.TaskQueue
                                      var tasks = queryExecutor.Query<ServerTask>()
                                                               .Where(t => t.ServerNodeId == node.Id && t.State == ServerTaskState.Executing);
                                      if (resilientExecutionsFeatureToggle.IsEnabled)
-                                         tasks = tasks.Where(t => t.ExecutionPipeline != ExecutionPipeline.V2);
+                                         tasks = tasks.Where(t => t.ExecutionPipeline != ExecutionPipeline.V2Resilient);
 
                                      var ids = await tasks.Select(t => t.Id).ToListAsync(innerCt);
 

@@ -26,6 +26,7 @@ namespace CalvaDor.Orchestration.PipelineSelector.V2PipelineCompatibilityDetecto
         public static readonly EEPSFeature Tenants = new EEPSFeature("feature.tenants");
         public static readonly EEPSFeature CustomScriptsVar = new EEPSFeature("feature.custom-scripts.var");
         public static readonly EEPSFeature RawScripting = new EEPSFeature("feature.raw-scripting");
+        public static readonly EEPSFeature StepRunAScriptUseDotNetScript = new EEPSFeature("step.run-a-script.use-dotnet-script");
         /// <summary>
         /// Unlike most keys here, these two use "action." and "package." prefixes rather than
         /// "feature.".

@@ -25,4 +25,7 @@ public static class EEPSSafetyNets
 
     // This safety net is to count if the execution has a high number of variables in the process.
     public static readonly EEPSFeature SafetyNetsHighVariableCount = new("safety-nets.high-variable-count");
+
+    // This safety net is to count if the instance has access to the Insights feature (named from its rule, EnterpriseLicenseV2PipelineCompatibilityRule).
+    public static readonly EEPSFeature SafetyNetsEnterpriseInsightsFeature = new("safety-nets.enterprise-insights-feature");
 }

@@ -17,6 +17,7 @@ using Octopus.Core.Model.Variables;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Machines.DeploymentTargets;
+using Octopus.Core.Model.Machines.Endpoints;
 
 namespace CalvaDor.Orchestration.PipelineSelector.V2PipelineCompatibilityDetector.Rules.ExecutionLocationRules
 {

@@ -28,7 +28,7 @@ public class DoNotAllowV1ExecutionsToSwitchPipelinesV2CompatibilityRule(ICompati
     {
         // Any pipeline value other than ExecutionsV2, including an unset one, is treated as
         // possibly the older pipeline.
-        var executionPipelineMightBeV1 = serverTask.ExecutionPipeline != ExecutionPipeline.ExecutionsV2;
+        var executionPipelineMightBeV1 = serverTask.ExecutionPipeline != ExecutionPipeline.V2Resilient;
         // A recorded start time is taken as evidence the task ran; a task with no start time may
         // still switch.
         var executionMayHaveStarted = serverTask.StartTime.HasValue;
