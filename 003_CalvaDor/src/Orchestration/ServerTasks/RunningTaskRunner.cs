@@ -72,8 +72,8 @@ namespace CalvaDor.Orchestration.ServerTasks
             {
                 try
                 {
-                    await workScope.Resolve<ITaskController>(task.RootTaskControllerType,
-                        new TypedParameter(typeof(ITaskLog), task.TaskLog)).Execute(cancellationToken);
+                    await ((ITaskController)workScope.Resolve(task.RootTaskControllerType,
+                        new TypedParameter(typeof(ITaskLog), task.TaskLog))).Execute(cancellationToken);
                 }
                 catch (OperationCanceledException ex) when (!task.CancellationToken.IsCancellationRequested)
                     //Note: We use an explicitly named cancellationToken not the one off of the task for a reason

@@ -127,7 +127,7 @@ ORDER BY
         errorMessage.Add("-- UPDATE STATISTICS Script");
         errorMessage.AddRange(script);
 
-        return Result.SuccessWithWarning(errorMessage);
+        return Result.SuccessWithWarning(errorMessage.ToArray());
     }
 
     private static List<string> GenerateUpdateStatisticsScript(List<StatisticsInfo> issues)
