@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using NodaTime;
-using Octopus.Core.Model.Tasks;
 
 namespace CalvaDor.Orchestration.TaskQueue;
 
