@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Octopus.Core.Features.TaskLogs;
 using Octopus.Core.Model.AutoDeploy;
 using Octopus.Core.Model.Projects.ProjectTrigger;
 using CalvaDor.Extensibility.HostServices.Diagnostics;

@@ -18,7 +18,6 @@ using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Extensions;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
-using CalvaDor.MessageContracts.Features.Lifecycles;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Tenants;
 

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Features.Kubernetes;
 using Octopus.Core.Features.ScheduledJobs.Scheduling;
+using Octopus.Core.Grpc.Stream;
 using Octopus.Core.Model.Grpc;
 using Octopus.Core.Persistence.Database;
 using Octopus.Time;

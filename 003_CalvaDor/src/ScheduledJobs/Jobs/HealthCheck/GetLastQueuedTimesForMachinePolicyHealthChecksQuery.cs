@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Octopus.Core.Model.Policies;
 using Octopus.Core.Model.ServerTasks;
+using Octopus.Core.Model.ServerTasks.HealthChecks;
 using Octopus.Core.RelationalStorage;
 using CalvaDor.MessageContracts.Features.Spaces;
 using Serilog;
@@ -22,6 +23,24 @@ namespace CalvaDor.ScheduledJobs.Jobs.HealthCheck
         public GetLastQueuedTimesForMachinePolicyHealthChecksQuery(IOctopusQueryExecutor queryExecutor)
         {
             this.queryExecutor = queryExecutor;
+        }
+
+        /// <summary>
+        /// The queue time of the newest health check of each machine policy, across all spaces.
+        /// </summary>
+        public LastQueuedTimes GetLastQueuedTimes()
+        {
+            var serializer = new ServerTaskArgumentsJsonSerializer();
+            var times = queryExecutor.WithoutScoping(nameof(GetLastQueuedTimes))
+                .Query<ServerTask>()
+                .Where(t => t.Name == "Health")
+                .ToList()
+                .Select(t => (Arguments: t.GetArguments<HealthCheckTaskArguments>(serializer), t.QueueTime))
+                .Where(t => t.Arguments?.HealthCheckApplicability == HealthCheckApplicability.MachinePolicy && t.Arguments.MachinePolicyId != null)
+                .GroupBy(t => t.Arguments!.MachinePolicyId)
+                .Select(g => new PolicyAndQueuedTime { MachinePolicyId = g.Key, LastQueued = g.Max(t => t.QueueTime) })
+                .ToList();
+            return new LastQueuedTimes(times);
         }
 
         public class LastQueuedTimes
