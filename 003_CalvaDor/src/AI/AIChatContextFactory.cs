@@ -1,5 +1,6 @@
 using Octopus.AI;
 using Octopus.Core.Extensions;
+using Octopus.Core.Features.DeploymentProcesses.MessageContracts;
 using Octopus.Core.Features.Projects.MessageContracts;
 using Octopus.Core.Features.RunbookProcesses.MessageContracts;
 using Octopus.Core.Model.Projects;

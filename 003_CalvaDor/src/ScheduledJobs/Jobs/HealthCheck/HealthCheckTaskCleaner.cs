@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.ScheduledJobs.Scheduling;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.Policies;
@@ -51,15 +52,15 @@ public class HealthCheckTaskCleaner : IHealthCheckTaskCleaner
             {
                 var completed = await taskStore.Query()
                     .Where(t => t.Arguments.ContainsKey("MachinePolicyId") && (string)t.Arguments["MachinePolicyId"] == machinePolicy.Id)
-                    .ToList();
+                    .ToListAsync(ct);
 
                 // The full query result is kept after deleting, so the finder below also sees the
                 // tasks removed here; only completed tasks are candidates for deletion.
-                await DeleteFinishedTasks(taskStore, numberToKeep, completed.Where(t => t.IsCompleted()), logger, ct);
+                await DeleteFinishedTasks(taskStore, numberToKeep, completed.Where(t => t.State.IsCompleted()), logger, ct);
 
                 // Running or cancelling tasks are found from the same list, so a check still in
                 // progress is reported and never removed.
-                var recentRunningOrCancellingTask = healthCheckCleanupResultFinder.GetRecentRunningTaskIds(completed, clock.GetUtcTime());
+                var recentRunningOrCancellingTask = healthCheckCleanupResultFinder.FindWhetherItIsRunningOrRecentlyRan(completed, logger, $"machine policy {machinePolicy.Id}");
                 return recentRunningOrCancellingTask;
             }, ctRetry, nameof(DeleteOldHealthChecksForPolicyAndFindWhetherItIsRunningOrRecentlyRan));
         }
@@ -77,11 +78,11 @@ public class HealthCheckTaskCleaner : IHealthCheckTaskCleaner
                 // spaceId is not used in the filter.
                 var completed = await taskStore.Query()
                     .Where(t => t.Arguments.ContainsKey("TargetId"))
-                    .ToList();
+                    .ToListAsync(ct);
 
-                await DeleteFinishedTasks(taskStore, numberToKeep, completed.Where(t => t.IsCompleted()), logger, ct);
+                await DeleteFinishedTasks(taskStore, numberToKeep, completed.Where(t => t.State.IsCompleted()), logger, ct);
 
-                var recentRunningOrCancellingTask = healthCheckCleanupResultFinder.GetRecentRunningTaskIds(completed, clock.GetUtcTime());
+                var recentRunningOrCancellingTask = healthCheckCleanupResultFinder.FindWhetherItIsRunningOrRecentlyRan(completed, logger, $"space {spaceId}");
                 return recentRunningOrCancellingTask;
             }, ctRetry, nameof(DeleteOldHealthChecksForCloudTargetsAndFindWhetherItIsRunningOrRecentlyRan));
         }
@@ -97,17 +98,17 @@ public class HealthCheckTaskCleaner : IHealthCheckTaskCleaner
                 async (taskStore, machinePolicyStore, ct) =>
                 {
                     // Loads every task with a MachinePolicyId argument, across all policies.
-                    var tasks = await taskStore.Query().Where(t => t.Arguments.ContainsKey("MachinePolicyId")).ToList();
+                    var tasks = await taskStore.Query().Where(t => t.Arguments.ContainsKey("MachinePolicyId")).ToListAsync(ct);
                     foreach (var task in tasks)
                     {
                         // The first task whose policy still exists triggers one cleanup of the
                         // whole list, and the loop then stops. If no referenced policy exists,
                         // nothing is deleted.
-                        if (await machinePolicyStore.Get(task.Arguments["MachinePolicyId"] as string, ct) != null)
+                        if (await machinePolicyStore.GetAsync((string?)task.Arguments["MachinePolicyId"], ct) != null)
                         {
                             // Keeps the newest 10 finished tasks over all policies together, not
                             // 10 per policy; there is no age check.
-                            await DeleteFinishedTasks(taskStore, 10, tasks.Where(t => t.IsCompleted()), logger, ct);
+                            await DeleteFinishedTasks(taskStore, 10, tasks.Where(t => t.State.IsCompleted()), logger, ct);
                             break;
                         }
                     }

@@ -88,7 +88,7 @@ namespace CalvaDor.ScheduledJobs.Jobs.Subscriptions
                 var subscriptions = await queryExecutor.Query<Subscription>().Where(s => !s.IsDisabled).ToListAsync(ct);
                 if (!subscriptions.Any())
                 {
-                    taskLog.Debug("There are no enabled Subscriptions");
+                    taskLog.Verbose("There are no enabled Subscriptions");
                     return;
                 }
                 // ToList keeps each group's members from being enumerated again inside the space
