@@ -61,7 +61,7 @@ namespace CalvaDor.ScheduledJobs.Jobs
 
         private async Task<bool> CheckForDynamicExtensions(CancellationToken cancellationToken)
         {
-            var daldefenDynamicExtensionsSettings = await dynamicExtensionsService.GetDynamicExtensionsSettingsFromDaldefen(cancellationToken);
+            var daldefenDynamicExtensionsSettings = await dynamicExtensionsService.GetDynamicExtensionsSettingsFromOctofront(cancellationToken);
 
             if (daldefenDynamicExtensionsSettings is null)
             {

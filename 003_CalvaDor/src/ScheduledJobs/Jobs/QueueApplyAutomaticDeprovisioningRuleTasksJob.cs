@@ -1,3 +1,4 @@
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.ScheduledJobs.Scheduling;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.ServerTasks;
@@ -64,7 +65,7 @@ public class QueueApplyAutomaticDeprovisioningRuleTasksJob : IOnePerClusterJob, 
                     var spaceId = space.Id.ToSpaceId();
                     // The cleanup runs inside the space's context, so completion is checked per
                     // space rather than across the whole server.
-                    var cleanupStatus = await spaceContextSwitcher.PerformInSpaceContext(
+                    var cleanupStatus = await spaceContextSwitcher.PerformInSpaceContext<IServerTaskCleaner, CleanupResult>(
                         spaceId,
                         async (cleaner, token) => await cleaner.PerformCleanupAndCheckCompletion("AutomaticDeprovisioningRules", token),
                         ct);
@@ -100,7 +101,7 @@ public class QueueApplyAutomaticDeprovisioningRuleTasksJob : IOnePerClusterJob, 
     /// </summary>
     static DateTimeOffset CalculateNextRunTimeForJob(string cronExpression, INextRunTimeCalculator nextRunTimeCalculator)
     {
-        var result = nextRunTimeCalculator.GetNextBasedOnUtcCronWithScheduleOffset(cronExpression, NextRunTimeCalculator.Offset.UpTo1Hour);
+        var result = nextRunTimeCalculator.GetNextBasedOnUtcCronWithScheduleOffset(cronExpression, NextRunTimeCalculator.Offset.QueueAutomaticDeprovisioningRuleTasksJob);
 
         return result.ToDateTimeOffset();
     }

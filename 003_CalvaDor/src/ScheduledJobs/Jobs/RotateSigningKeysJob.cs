@@ -24,7 +24,7 @@ namespace CalvaDor.ScheduledJobs.Jobs
         {
             // We stagger it by a few minutes to avoid contention
             // ReSharper disable once StringLiteralTypo
-            return nextRunTimeCalculator.GetNextBasedOnCronWithConstantRandomMinutes("* * * *", NextRunTimeCalculator.Offset.Eight);
+            return nextRunTimeCalculator.GetNextBasedOnCronWithConstantRandomMinutes("* * * *", NextRunTimeCalculator.Offset.RotateSigningKeysJob);
         }
 
         public async Task Trigger(CancellationToken cancellationToken)

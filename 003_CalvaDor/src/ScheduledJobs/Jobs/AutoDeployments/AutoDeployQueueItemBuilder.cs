@@ -176,7 +176,7 @@ namespace CalvaDor.ScheduledJobs.Jobs.AutoDeployments
         {
             var autoDeployKeysForTenanted = projectsThatHaveTriggers.SelectMany(project =>
             {
-                if (!project.CanPerformTenantedDeployments)
+                if (!project.CanPerformTenantedDeployments())
                     return Enumerable.Empty<AutoDeployKey>();
 
                 // Tenanted keys are built only for tenants connected to this project, and only for
@@ -200,7 +200,7 @@ namespace CalvaDor.ScheduledJobs.Jobs.AutoDeployments
             // gets both tenanted and untenanted keys for the same environment.
             var autoDeployKeysForUntenanted = projectsThatHaveTriggers.SelectMany(project =>
             {
-                if (!project.CanPerformUntenantedDeployments)
+                if (!project.CanPerformUntenantedDeployments())
                     return Enumerable.Empty<AutoDeployKey>();
 
                 var channelsInProject = channels.Where(c => c.ProjectId == project.Id.ToProjectId());

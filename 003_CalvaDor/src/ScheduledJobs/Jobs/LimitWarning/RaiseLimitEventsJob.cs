@@ -30,7 +30,7 @@ namespace CalvaDor.ScheduledJobs.Jobs.LimitWarning
 
         public DateTimeOffset GetNextRunTime()
         {
-            return nextRunTimeCalculator.GetNextBasedOnCronWithConstantRandomMinutes("*/4 * * *", NextRunTimeCalculator.Offset.RaiseLimitEvents);
+            return nextRunTimeCalculator.GetNextBasedOnCronWithConstantRandomMinutes("*/4 * * *", NextRunTimeCalculator.Offset.RaiseLimitEventsJob);
         }
 
         public async Task Trigger(CancellationToken cancellationToken)

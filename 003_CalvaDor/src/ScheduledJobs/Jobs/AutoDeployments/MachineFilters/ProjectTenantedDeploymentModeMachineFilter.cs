@@ -31,10 +31,10 @@ public class ProjectTenantedDeploymentModeMachineFilter : AutoDeployMachineFilte
         // A key with a tenant id is a tenanted deployment; without one it is untenanted.
         var isTenanted = tenantId is not null;
 
-        if (isTenanted && project.CanPerformTenantedDeployments)
+        if (isTenanted && project.CanPerformTenantedDeployments())
             return true;
 
-        if (!isTenanted && project.CanPerformUntenantedDeployments)
+        if (!isTenanted && project.CanPerformUntenantedDeployments())
             return true;
 
         LogFailedMatch(autoDeployMachine, key, $"deployments can not be performed to the tenant because the project tenanted deployment mode is {project.TenantedDeploymentMode}", taskLog);
