@@ -95,7 +95,7 @@ public class DataMigrationCoordinationJob : IOnePerClusterJob
         var result = await migrationExecutor.Execute(migrationState, cancellationToken);
         // Any batch that is not the last leaves the migration InProgress, which is what gives it
         // priority on the next run.
-        migrationState.Status = result.WasLastBatch ? DataMigrationStatus.Complete : DataMigrationStatus.InProgress;
+        migrationState.Status = result.WasLastBatch ? DataMigrationStatus.Finished : DataMigrationStatus.InProgress;
         logger.Verbose("Batch for long running migration {DataMigrationState} with overall status: {DataMigrationStatus}", migrationState.Type, migrationState.Status);
         return result;
     }
@@ -107,7 +107,7 @@ public class DataMigrationCoordinationJob : IOnePerClusterJob
         // Ordinal runs first. SingleOrDefault throws if more than one migration is InProgress.
         var ordered = states.OrderBy(s => s.Ordinal);
         var migrationState = ordered.SingleOrDefault(st => st.Status == DataMigrationStatus.InProgress) ??
-                             ordered.FirstOrDefault(st => st.Status == DataMigrationStatus.Queued);
+                             ordered.FirstOrDefault(st => st.Status == DataMigrationStatus.NotStarted);
         return migrationState;
     }
 }

@@ -182,7 +182,7 @@ public class ProcessPendingArgoCDApplicationSyncInterruptionsJob : IOnePerCluste
                 if (currentStatus is null)
                     return true;
 
-                return currentStatus.GitSyncStatusCode != ArgoCDGitSyncStatusCode.Synced ||
+                return currentStatus.GitSyncStatusCode != ArgoCDGitSyncStatusCode.InSync ||
                        currentStatus.SyncStatusCode != ArgoCDApplicationSyncStatus.Synced ||
                        currentStatus.HealthStatusCode != ArgoCDApplicationHealthStatus.Healthy ||
                        ApplicationStatusIsDebounced(s.Value, now);
@@ -192,7 +192,7 @@ public class ProcessPendingArgoCDApplicationSyncInterruptionsJob : IOnePerCluste
         // Each list names only the pending sources that fail that particular check, so one source
         // can appear in several lists.
         var pendingApplicationsForLogging = new PendingApplicationsForLogging(
-            FormatAsString(pendingApplications, s => s.Value.GitSyncStatusCode != ArgoCDGitSyncStatusCode.Synced),
+            FormatAsString(pendingApplications, s => s.Value.GitSyncStatusCode != ArgoCDGitSyncStatusCode.InSync),
             FormatAsString(pendingApplications, s => s.Value.SyncStatusCode != ArgoCDApplicationSyncStatus.Synced),
             FormatAsString(pendingApplications, s => s.Value.HealthStatusCode != ArgoCDApplicationHealthStatus.Healthy),
             FormatAsString(pendingApplications, s => ApplicationStatusIsDebounced(s.Value, now)));

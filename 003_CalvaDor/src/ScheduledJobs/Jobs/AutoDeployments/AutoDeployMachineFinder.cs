@@ -33,7 +33,7 @@ namespace CalvaDor.ScheduledJobs.Jobs.AutoDeployments
         {
             // Only events in the machine lifecycle categories are fetched; all other events
             // between the two ids are ignored.
-            var events = await eventsBetweenAutoIdsQuery.Execute(fromAutoId, toAutoId, cancellationToken, EventGroup.MachineLifecycle.GetCategories().ToArray());
+            var events = await eventsBetweenAutoIdsQuery.Execute(fromAutoId, toAutoId, cancellationToken, EventGroup.Machine.GetCategories().ToArray());
 
             return await GetDeploymentTargetsThatHaveTriggered(events, cancellationToken);
         }

@@ -25,14 +25,14 @@ namespace CalvaDor.ScheduledJobs.Jobs.LimitWarning
         {
             switch (limitWarningStatus)
             {
-                case LimitWarningStatus.Eighty:
-                    return EventCategory.LicenseLimitApproaching80;
-                case LimitWarningStatus.Ninety:
-                    return EventCategory.LicenseLimitApproaching90;
-                case LimitWarningStatus.NinetyFive:
-                    return EventCategory.LicenseLimitApproaching95;
-                case LimitWarningStatus.Reached:
-                    return EventCategory.LicenseLimitReached;
+                case LimitWarningStatus.FirstWarning:
+                    return EventCategory.LicenseUsageFirstWarning;
+                case LimitWarningStatus.SecondWarning:
+                    return EventCategory.LicenseUsageSecondWarning;
+                case LimitWarningStatus.ThirdWarning:
+                    return EventCategory.LicenseUsageThirdWarning;
+                case LimitWarningStatus.AtLimit:
+                    return EventCategory.LicenseUsageAtLimit;
             }
             
             throw new System.InvalidOperationException($"Cannot create event for {limitWarningStatus}");
@@ -46,13 +46,13 @@ namespace CalvaDor.ScheduledJobs.Jobs.LimitWarning
         {
             switch (limitWarningStatus)
             {
-                case LimitWarningStatus.Eighty:
+                case LimitWarningStatus.FirstWarning:
                     return $"Limit for {type} at 80%";
-                case LimitWarningStatus.Ninety:
+                case LimitWarningStatus.SecondWarning:
                     return $"Limit for {type} 90%";
-                case LimitWarningStatus.NinetyFive:
+                case LimitWarningStatus.ThirdWarning:
                     return $"Limit for {type} 95%";
-                case LimitWarningStatus.Reached:
+                case LimitWarningStatus.AtLimit:
                     return $"Limit for {type} reached";
             }
             

@@ -20,10 +20,12 @@ namespace CalvaDor.ScheduledJobs.Jobs.LimitWarning
         readonly IEnumerable<ILicenseUsageWarningCalculator> usageWarningCalculators;
         readonly IUnitOfWorkExecutor unitOfWorkExecutor;
         readonly ILogger logger;
+        readonly ILicenseFeatureParser[] licenseFeatureParsers;
 
         public LicenseUsageLimitEventRaiser(IEnumerable<ILicenseUsageWarningCalculator> usageWarningCalculators,
-            IUnitOfWorkExecutor unitOfWorkExecutor, ILogger logger)
+            IUnitOfWorkExecutor unitOfWorkExecutor, ILogger logger, ILicenseFeatureParser[] licenseFeatureParsers)
         {
+            this.licenseFeatureParsers = licenseFeatureParsers;
             this.usageWarningCalculators = usageWarningCalculators;
             this.unitOfWorkExecutor = unitOfWorkExecutor;
             this.logger = logger;
@@ -41,7 +43,7 @@ namespace CalvaDor.ScheduledJobs.Jobs.LimitWarning
 
             // The parse result is not checked after this call. The code relies on
             // ThisShouldNeverHappen throwing, so that licenseKey is never used unparsed.
-            if (!LicenseKey.TryParse(license, out var licenseKey, out var parserError))
+            if (!LicenseKey.TryParse(license, out var licenseKey, out var parserError, licenseFeatureParsers))
                 // This should never happen
                 ThisShouldNeverHappen.Since("2022-10-14")
                     .But($"The license key with id '{License.CurrentId}' was not able to be parsed: {parserError}");
@@ -52,7 +54,7 @@ namespace CalvaDor.ScheduledJobs.Jobs.LimitWarning
             foreach (var calculator in usageWarningCalculators)
             {
                 var limitWarning = calculator.GetLimitWarning(licenseKey);
-                if (limitWarning == LimitWarningStatus.NoWarning)
+                if (limitWarning == LimitWarningStatus.UnderLimit)
                     continue;
 
                 await unitOfWorkExecutor.Execute<IEventStore>(async (eventStore, ct) =>
