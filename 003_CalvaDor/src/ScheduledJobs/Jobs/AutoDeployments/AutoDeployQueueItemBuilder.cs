@@ -18,7 +18,6 @@ using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Extensions;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
-using CalvaDor.MessageContracts.Features.Lifecycles;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Tenants;
 
@@ -177,7 +176,7 @@ namespace CalvaDor.ScheduledJobs.Jobs.AutoDeployments
         {
             var autoDeployKeysForTenanted = projectsThatHaveTriggers.SelectMany(project =>
             {
-                if (!project.CanPerformTenantedDeployments)
+                if (!project.CanPerformTenantedDeployments())
                     return Enumerable.Empty<AutoDeployKey>();
 
                 // Tenanted keys are built only for tenants connected to this project, and only for
@@ -201,7 +200,7 @@ namespace CalvaDor.ScheduledJobs.Jobs.AutoDeployments
             // gets both tenanted and untenanted keys for the same environment.
             var autoDeployKeysForUntenanted = projectsThatHaveTriggers.SelectMany(project =>
             {
-                if (!project.CanPerformUntenantedDeployments)
+                if (!project.CanPerformUntenantedDeployments())
                     return Enumerable.Empty<AutoDeployKey>();
 
                 var channelsInProject = channels.Where(c => c.ProjectId == project.Id.ToProjectId());
