@@ -120,8 +120,10 @@ namespace CalvaDor.Web
             builder.RegisterModule<LegacyApiExtensibilityModule>();
             builder.RegisterModule<AuthenticationModule>();
             builder.RegisterModule<UpgradeCheckModule>();
-            builder.RegisterModule<ImportExportModule>();
-            builder.RegisterModule<ArchiveModule>();
+            // ImportExportModule registers only the Raven-era Exporter/Importer, which stay out of the build;
+            // ArchiveModule is in no part, and what it would register (IOctopusArchiveExtractor) has no implementation and no caller.
+            // builder.RegisterModule<ImportExportModule>();
+            // builder.RegisterModule<ArchiveModule>();
             builder.RegisterModule<UpgradersModule>();
             builder.RegisterModule<SigningModule>();
 

@@ -21,7 +21,7 @@ namespace CalvaDor.Configuration.EventRetention
         public override string ConfigurationSetName => EventRetentionConfigurationStore.ConfigurationSetName;
         public override string Description => EventRetentionConfigurationStore.ConfigurationSetDescription;
 
-        public Permission RequiredSystemPermission => Permission.EventRetentionConfigurationRead;
+        public Permission RequiredSystemPermission => Permission.AdministerSystem;
 
         /// <summary>
         /// The positional true is requiresRestart, so a change takes effect only after the server

@@ -78,6 +78,6 @@ namespace CalvaDor.Configuration.Machines
         /// <summary>
         /// Reading this set requires MachinesConfigRead.
         /// </summary>
-        public Permission RequiredSystemPermission => Permission.MachinesConfigRead;
+        public Permission RequiredSystemPermission => Permission.AdministerSystem;
     }
 }

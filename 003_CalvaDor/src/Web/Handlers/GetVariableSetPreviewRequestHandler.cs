@@ -74,7 +74,7 @@ namespace CalvaDor.Web.Handlers
             {
                 // Masking happens before evaluation, so any variable whose value refers to a
                 // sensitive one resolves against the mask and cannot expose the secret.
-                filteredVariables.AddOrReplace(variable.Duplicate(v => v.SetValue(v.IsSensitive ? SensitiveDataMask<object>.Mask : v.Value)));
+                filteredVariables.AddOrReplace(variable.Duplicate(v => v.SetValue(v.Type == VariableType.Sensitive ? SensitiveDataMask<object>.Mask : v.Value)));
             }
             // Evaluates the filtered, masked set for this scope; the result is keyed by variable
             // name, so variables sharing a name all show the same evaluated value.

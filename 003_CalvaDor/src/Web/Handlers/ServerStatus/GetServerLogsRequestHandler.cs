@@ -2,7 +2,6 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Features.ServerStatus.MessageContracts;
-using Octopus.Core.Infrastructure.Collections;
 using Octopus.Core.Model.Server;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
