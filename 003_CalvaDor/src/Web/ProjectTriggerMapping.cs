@@ -45,7 +45,7 @@ namespace CalvaDor.Web
         /// Picks the resource type from FilterType, not from the runtime class, so FilterType and
         /// the concrete filter class must agree.
         /// </summary>
-        public static TriggerFilterResource MapTriggerFilter(ProjectTrigger.TriggerFilter filter)
+        public static TriggerFilterResource MapTriggerFilter(TriggerFilter filter)
         {
             switch (filter.FilterType)
             {
@@ -72,7 +72,7 @@ namespace CalvaDor.Web
         /// Tag ids are turned into canonical tag names, and tags the mapper cannot resolve are
         /// dropped rather than failing.
         /// </summary>
-        public static TriggerActionResource MapTriggerAction(ProjectTrigger.TriggerAction action, ICanonicalTagNameMapper canonicalTagNameMapper)
+        public static TriggerActionResource MapTriggerAction(TriggerAction action, ICanonicalTagNameMapper canonicalTagNameMapper)
         {
             switch (action.ActionType)
             {

@@ -3,6 +3,7 @@ using System.Linq;
 using Octopus.Core.Model;
 using Octopus.Variables;
 using Octopus.Core.Resources;
+using CalvaDor.MessageContracts;
 
 namespace CalvaDor.Web
 {

@@ -4,6 +4,7 @@ using System.Linq;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
+using CalvaDor.MessageContracts.Features.Projects;
 
 namespace CalvaDor.Web.Mapping
 {
