@@ -10,5 +10,7 @@ public enum InterruptionType
     Guidance,
     ArgoCDApplicationSync,
     PullRequestCompletion,
-    ManualValidationGatedPullRequest
+    ManualValidationGatedPullRequest,
+    // Kept off the task's interruption list by InterruptionDtoRepository.
+    UserPreferences
 }

@@ -6,7 +6,7 @@ namespace Octopus.Core.ExecutionsV2.AntiCorruptionLayer.Mappers;
 
 public static class MapFromCoreDeploymentConnectivityPolicyDtoToDeploymentConnectivityPolicyDto
 {
-    public static DeploymentConnectivityPolicy Map(CoreDeploymentConnectivityPolicyDto dto)
+    public static DeploymentConnectivityPolicy Map(this CoreDeploymentConnectivityPolicyDto dto)
     {
         return new DeploymentConnectivityPolicy(
             ToSkipMachineBehavior(dto.SkipMachineBehavior),

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.DeploymentTargetTag;
+using CalvaDor.MessageContracts.Features.Itsm;
 using CalvaDor.MessageContracts.Features.Projects.Channels;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Spaces;
@@ -50,6 +51,8 @@ public class DeploymentResource : Resource<DeploymentId>
     public bool FailTargetDiscovery { get; set; }
 
     public bool UseGuidedFailure { get; set; }
+
+    public ChangeRequestSettings[] ChangeRequestSettings { get; set; } = [];
 
     public PriorityModeValue? Priority { get; set; }
 
