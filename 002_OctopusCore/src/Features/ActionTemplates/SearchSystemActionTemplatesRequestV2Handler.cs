@@ -74,6 +74,6 @@ public class SearchSystemActionTemplatesRequestV2Handler(
 
         // Process templates maintain their current version by replacing the steps.
         // Each published version needs to be mapped to a ActionTemplateSearchResource which appears as an ActionTemplate. 
-        return allVersions.MapToActionTemplateSearchResources();
+        return allVersions.MapToActionTemplateSearchResources(null);
     }
 }

@@ -38,7 +38,7 @@ public static class DeploymentEnvironmentDocumentStoreExtensionMethods
 
         // An input that matches nothing is dropped without notice, so the result can be shorter
         // than the input.
-        return await documentStore.WithFullTableCache().QueryBy(d => ids.Contains(d.Id) || names.Contains(d.Name)).ToArrayAsync(cancellationToken);
+        return await documentStore.WithFullTableCache().Query().Where(d => ids.Contains(d.Id) || names.Contains(d.Name)).ToArrayAsync(cancellationToken);
     }
 
     /// <summary>
@@ -59,6 +59,6 @@ public static class DeploymentEnvironmentDocumentStoreExtensionMethods
         var ids = splitManagedAccountsIdsAndNames.Ids;
         var names = splitManagedAccountsIdsAndNames.Names;
 
-        return await documentStore.WithFullTableCache().QueryBy(d => ids.Contains(d.Id) || names.Contains(d.Name)).ToArrayAsync(cancellationToken);
+        return await documentStore.WithFullTableCache().Query().Where(d => ids.Contains(d.Id) || names.Contains(d.Name)).ToArrayAsync(cancellationToken);
     }
 }

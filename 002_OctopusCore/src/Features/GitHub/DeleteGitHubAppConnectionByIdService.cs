@@ -34,7 +34,7 @@ namespace Octopus.Core.Features.GitHub
             if (!await gitHubAppSettings.CanUseGitHubApp(cancellationToken)) throw new EntityNotFoundException();
             var connection = await connectionStore.GetAsync(id, cancellationToken);
             // Associated records are removed together with the connection.
-            await connectionStore.Remove(connection, cancellationToken, removeAssociations: true);
+            await connectionStore.Remove(connection, cancellationToken);
             // The remaining-connections check must run after the removal; otherwise the deleted
             // connection would count and the cache would never be cleared.
             if (connectionStore.Query().Any(x => x.InstallationId == connection.InstallationId)) return;

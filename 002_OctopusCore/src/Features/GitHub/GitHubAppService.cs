@@ -227,7 +227,7 @@ namespace Octopus.Core.Features.GitHub
             // details but the new tokens are still saved.
             var userDetails = await GetUserDetails(newToken, cancellationToken);
 
-            await unitOfWorkExecutor.Execute(async (store, ct) =>
+            await unitOfWorkExecutor.Execute<IDocumentStore<GitHubAppToken, GitHubAppTokenId>>(async (store, ct) =>
             {
                 // The token is reloaded inside the unit of work, and the update is applied to that
                 // copy rather than to the instance passed in.
@@ -309,7 +309,7 @@ namespace Octopus.Core.Features.GitHub
         {
             try
             {
-                await unitOfWorkExecutor.Execute(async (store, ct) =>
+                await unitOfWorkExecutor.Execute<IDocumentStore<GitHubAppToken, GitHubAppTokenId>>(async (store, ct) =>
                 {
                     await store.Remove(token, ct, true);
                 }, cancellationToken, nameof(ClearToken));

@@ -151,7 +151,7 @@ public class GitHubAppUserTokenService : IGitHubAppUserTokenService
         // GetUserDetails swallows its errors.
         var userDetails = await GetUserDetails(newToken, cancellationToken);
 
-        await unitOfWorkExecutor.Execute(tokenStore, async (store, ct) =>
+        await unitOfWorkExecutor.Execute<IDocumentStore<GitHubAppToken, GitHubAppTokenId>>(async (store, ct) =>
         {
             // The token is reloaded inside the unit of work so the update applies to the stored
             // copy rather than the instance read earlier.
@@ -236,7 +236,7 @@ public class GitHubAppUserTokenService : IGitHubAppUserTokenService
     {
         try
         {
-            await unitOfWorkExecutor.Execute(tokenStore, async (store, ct) =>
+            await unitOfWorkExecutor.Execute<IDocumentStore<GitHubAppToken, GitHubAppTokenId>>(async (store, ct) =>
             {
                 await store.Remove(token, ct, true);
             }, cancellationToken, nameof(ClearToken));

@@ -159,7 +159,7 @@ namespace Octopus.Core.Features.Kubernetes.ArgoCD
             {
                 // Protection is bypassed so the old gateway is removed even where a normal delete
                 // would be refused; this keeps registration from failing on a stale gateway.
-                await gatewayDocumentStore.Remove(existingGateway, cancellationToken, bypassProtection: true);
+                await gatewayDocumentStore.Remove(existingGateway, cancellationToken, enforceVetoRules: false);
             }
         }
     }

@@ -44,7 +44,7 @@ namespace Octopus.Core.Features.Machines.DeploymentTargets
 
                 // Domain events for the removal are raised as part of the remove; this call is
                 // given the outer token instead of the scope token used elsewhere.
-                await deploymentTargetDocumentStore.Remove(deploymentTarget, cancellationToken, raiseRemoveDomainEvents: true);
+                await deploymentTargetDocumentStore.Remove(deploymentTarget, cancellationToken);
                 
                 // Publish a removal event for other services to observe.
                 var resource = await resourceCreator.Create(deploymentTarget, ct);
