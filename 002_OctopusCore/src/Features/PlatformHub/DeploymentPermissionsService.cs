@@ -106,7 +106,7 @@ public class DeploymentPermissionsService(
                     // grows as users × projects × environments.
                     var canDeploy = await principalScopedUnitOfWorkExecutorProvider
                         .GetExecutor(principal)
-                        .Execute((queryExecutor, _) =>
+                        .Execute<IOctopusQueryExecutor, RestrictionResult>((queryExecutor, _) =>
                         {
                             // The check is scoped to the environment's space. A user whose rights
                             // exist only in another space gets a denied result with its reason,

@@ -8,7 +8,7 @@ namespace Octopus.Core.Features.Projects
 {
     public static class GitRefSearch
     {
-        public static IEnumerable<T> GetMatches<T>(IEnumerable<T> gitRefs, string searchByName) where T : GitRef
+        public static IEnumerable<T> GetMatches<T>(this IEnumerable<T> gitRefs, string searchByName) where T : GitRef
         {
             // A null or empty search returns every ref unfiltered, in its original order.
             if (string.IsNullOrEmpty(searchByName)) return gitRefs;

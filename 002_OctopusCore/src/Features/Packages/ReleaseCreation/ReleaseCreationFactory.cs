@@ -20,6 +20,7 @@ using Octopus.Core.Model.ProjectTemplates.Snapshot;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Persistence;
+using Octopus.Core.Resources.Releases.Events;
 using Octopus.Core.RelationalStorage;
 using Octopus.Data;
 using CalvaDor.Extensibility.HostServices.Model;

@@ -38,7 +38,7 @@ namespace Octopus.Core.Features.Projects.Updaters
         {
             // The modified entry carries both the original and current process, so the old action
             // name can still be found after the rename has been applied.
-            var processEntry = changesProvider.GetModifiedEntry(e.ProcessId);
+            var processEntry = changesProvider.GetModifiedEntry<DeploymentProcess, DeploymentProcessIdentifier>(e.ProcessId);
             var oldProcess = processEntry.GetOriginalValue();
             // Both versions are expanded so actions inside process template steps can be found;
             // otherwise First would throw for an action that lives in a child step.
