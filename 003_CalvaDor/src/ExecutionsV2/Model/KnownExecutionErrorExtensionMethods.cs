@@ -9,7 +9,7 @@ namespace CalvaDor.ExecutionsV2.Model;
 
 public static class KnownExecutionErrorExtensionMethods
 {
-    public static string PrettyPrint(this KnownExecutionError knownExecutionError, bool printStackTrace)
+    public static string PrettyPrint(this KnownExecutionError knownExecutionError, bool printStackTrace = true)
     {
         return PrettyPrinter.Print(knownExecutionError.CreateExceptionData(), printStackTrace);
     }

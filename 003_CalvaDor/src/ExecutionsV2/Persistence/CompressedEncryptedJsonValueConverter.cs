@@ -5,6 +5,7 @@ using Microsoft.EntityFrameworkCore.Storage.ValueConversion;
 using Newtonsoft.Json;
 using Octopus.Core.RelationalStorage.Converters;
 using Octopus.Core.Security.MasterKey;
+using Octopus.Core.Serialization;
 using Octopus.Data.Model;
 using CalvaDor.MessageContracts;
 using ZstdSharp;
@@ -33,7 +34,7 @@ public class CompressedEncryptedJsonValueConverter<T> : ValueConverter<T, byte[]
         using var ms = new MemoryStream();
         // Disposal runs innermost first, so the JSON writer, compressor and cipher flush in order
         // before ms is read; reading ms inside this block would return truncated data.
-        using (var encryptedStream = encryption.WriteCiphertextTo(ms, gzipCompress: false))
+        using (var encryptedStream = encryption.WriteCiphertextTo(ms))
         using (var compressionStream = new CompressionStream(encryptedStream))
         using (var sw = new StreamWriter(compressionStream, EncodingForCompressedText))
         using (var tw = new JsonTextWriter(sw))
@@ -50,7 +51,7 @@ public class CompressedEncryptedJsonValueConverter<T> : ValueConverter<T, byte[]
     static T? DeserializeObject(IMasterKeyEncryption encryption, JsonSerializerSettings jsonSerializerSettings, byte[] v)
     {
         using var ms = new MemoryStream(v);
-        using var encryptedStream = encryption.ReadAsPlaintext(ms, gzippedResult: false);
+        using var encryptedStream = encryption.ReadAsPlaintext(ms);
         using var decompressionStream = new DecompressionStream(encryptedStream);
         using var sr = new StreamReader(decompressionStream, EncodingForCompressedText);
         using var tr = new JsonTextReader(sr);

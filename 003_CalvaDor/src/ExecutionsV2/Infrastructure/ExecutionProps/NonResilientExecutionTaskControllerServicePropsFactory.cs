@@ -40,6 +40,8 @@ public class NonResilientExecutionTaskControllerServicePropsFactory : IExecution
             deploymentTargetsReadModel,
             taskLogFactory,
             tagTesterFactory,
-            licenseChecker);
+            licenseChecker,
+            // Only the resilient pipeline has resilient controller props.
+            null);
     }
 }

@@ -88,7 +88,7 @@ public class NonResilientProcessExecutionPropsFactory : INonResilientProcessExec
     {
         var seams = new Seams(
             ExecutionPipeline.V1,
-            createExecutionCancellation: CreateExecutionCancellation,
+            executionCancellationFactory: CreateExecutionCancellation,
             executionUpdatingStrategy: executionUpdatingStrategy,
             executionPlannerFactory: executionPlannerFactory,
             executionTaskControllerServicePropsFactory: executionTaskControllerServicePropsFactory,

@@ -502,7 +502,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions
             // original message and known exception, while marking the failure as controlled. Any
             // other error is returned unchanged.
             if (executionOutcome.HasError &&
-                executionOutcome.ExecutionError!.ErrorType == Common.MessageContracts.ServiceBus.KnownExecutionErrorType.KnownError)
+                executionOutcome.ExecutionError!.ErrorType == Octopus.Common.MessageContracts.ServiceBus.KnownExecutionErrorType.KnownError)
             {
                 var knownExecutionError = KnownExecutionError.Create(
                     new ControlledFailureException(

@@ -186,7 +186,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions
 
             switch (targetMachineSelection)
             {
-                case MachineSelection.AllRoles:
+                case MachineSelection.AllInTargetRoles:
                     (deploymentTargetTasks, machineBasedAction) = await machineTasksForAllInTargetRoles.GetMachineTasksForAllInTargetRoles(deploymentPlan,
                                                                                                                                           deploymentPlanner,
                                                                                                                                           step,
@@ -195,7 +195,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions
                                                                                                                                           workerForStep,
                                                                                                                                           executionCancellation);
                     break;
-                case MachineSelection.Worker:
+                case MachineSelection.None:
                     // A worker step is one future-block task with no target, run on the resolved
                     // worker.
                     deploymentTargetTasks = new[] { Planned.CreateFutureBlock<ExecutionsDeploymentTarget>(null, workerForStep, stepTaskLog, taskLogFactory) };

@@ -107,7 +107,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions
             executionError = null;
             // Only a finished outcome with an error qualifies; in-progress outcomes may still
             // recover.
-            if (executionOutcome.Status == ExecutionOutcomeStatus.InProgress || !executionOutcome.HasError)
+            if (executionOutcome.Status == ExecutionStatus.Executing || !executionOutcome.HasError)
             {
                 return false;
             }

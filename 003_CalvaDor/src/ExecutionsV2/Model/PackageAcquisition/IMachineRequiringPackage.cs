@@ -1,3 +1,5 @@
+using Octopus.Data.Model.Cloning;
+
 namespace CalvaDor.ExecutionsV2.Model.PackageAcquisition;
 
 /// <summary>
@@ -5,6 +7,6 @@ namespace CalvaDor.ExecutionsV2.Model.PackageAcquisition;
 /// to be leased for a target (ExecutionsWorkerLeaseRequestForMachineRequiringPackage). Callers tell
 /// the two apart by their type.
 /// </summary>
-public interface IMachineRequiringPackage
+public interface IMachineRequiringPackage : IDeepCloneable<IMachineRequiringPackage>
 {
 }

@@ -66,7 +66,7 @@ public class ReleasePackageLocksStepExecution : StepExecutionBase
         plannedStep,
         logCorrelationId,
         traceParent,
-        spanId)
+        spanId.GetValueOrDefault())
     {
         LazyLoader = lazyLoader;
     }

@@ -117,7 +117,7 @@ namespace CalvaDor.ExecutionsV2.Model.WorkerLeasing
 
                 // A lease that is still pending is returned as it is, not treated as a failure, so
                 // the caller can wait for the leased event handled in Handle.
-                if (leaseResult.ExecutionOutcome.HasError || !leaseResult.ExecutionOutcome.Status.IsCompleteOrHasError())
+                if (leaseResult.ExecutionOutcome.HasError || !leaseResult.ExecutionOutcome.IsComplete)
                 {
                     return new ExecutionsMachineRequiringPackageExecutionResult(leaseResult.ExecutionOutcome, IsRequiredOnServer);
                 }
@@ -214,7 +214,7 @@ namespace CalvaDor.ExecutionsV2.Model.WorkerLeasing
 
                 // Fire-and-forget: the keep-alive runs beyond this call and is not awaited, so its
                 // failures do not reach this result.
-                _ = workerLeaserExecutor.ContinueToGetOrLeasePackageWorker(
+                workerLeaserExecutor.ContinueToGetOrLeasePackageWorker(
                     worker,
                     workerLease,
                     isWorkerAtLeaseCap!.Value,

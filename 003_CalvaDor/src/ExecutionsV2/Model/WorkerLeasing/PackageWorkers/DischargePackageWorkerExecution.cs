@@ -30,7 +30,7 @@ namespace CalvaDor.ExecutionsV2.Model.WorkerLeasing.PackageWorkers
         /// </summary>
         public byte[] DataVersion { get; private set; } = null!;
 
-        public string OctoParallelExecutionId => Id.Value;
+        public string OctoParallelExecutionId => Id.Value.ToString();
 
         public CorrelationId OctoParallelCorrelationId { get; private set; } = octoParallelCorrelationId;
 

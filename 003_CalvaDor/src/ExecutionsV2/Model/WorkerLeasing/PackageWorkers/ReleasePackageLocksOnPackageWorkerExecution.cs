@@ -38,7 +38,7 @@ public class ReleasePackageLocksOnPackageWorkerExecution
     /// </summary>
     public byte[]? DataVersion { get; private set; }
 
-    public string OctoParallelExecutionId => Id.Value;
+    public string OctoParallelExecutionId => Id.Value.ToString();
     public CorrelationId OctoParallelCorrelationId { get; private set; }
     public string WorkerId { get; private set; }
 

@@ -115,13 +115,13 @@ namespace CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.CollectOfflineDr
                     return await ContinueAfterCollectingArtifact(props, executionCancellation);
 
                 case OfflineDropCollectArtifactFailedServiceBusEvent eventOfflineDropCollectArtifactFailed:
-                    return ExecutionOutcome.Failed(eventOfflineDropCollectArtifactFailed.Error.Map());
+                    return ExecutionOutcome.Failed(MapFromKnownExecutionErrorDtoToKnownExecutionError.Map(eventOfflineDropCollectArtifactFailed.Error));
 
                 case OfflineDropDeleteStagingDirectorySucceededServiceBusEvent:
                     return ExecutionOutcome.Complete();
 
                 case OfflineDropDeleteStagingDirectoryFailedServiceBusEvent eventOfflineDropDeleteStagingDirectoryFailed:
-                    return ExecutionOutcome.Failed(eventOfflineDropDeleteStagingDirectoryFailed.Error.Map());
+                    return ExecutionOutcome.Failed(MapFromKnownExecutionErrorDtoToKnownExecutionError.Map(eventOfflineDropDeleteStagingDirectoryFailed.Error));
             }
 
             // Unrecognised messages keep the execution running rather than failing it.
