@@ -126,7 +126,7 @@ public class TentacleScriptExecution : ScriptExecution
                 CalamariExecutionId,
                 MachineId,
                 CalamariExecutionPhase,
-                Worker.Map(),
+                MapFromExecutionsWorkerToWorkerDto.Map(Worker),
                 scriptCollection,
                 scriptIsolationLevel,
                 IsolationMutexName,
@@ -137,7 +137,7 @@ public class TentacleScriptExecution : ScriptExecution
                 deploymentTarget?.Id.ToMachineId(),
                 taskLogCorrelationId,
                 isRaw,
-                imageConfig.Map(),
+                MapFromKubernetesImageConfigurationToKubernetesImageConfigurationDto.Map(imageConfig),
                 serviceAccountName,
                 authContext,
                 targetPlatform
@@ -160,7 +160,7 @@ public class TentacleScriptExecution : ScriptExecution
                     CalamariExecutionId,
                     MachineId,
                     CalamariExecutionPhase,
-                    Worker.Map(),
+                    MapFromExecutionsWorkerToWorkerDto.Map(Worker),
                     scriptCollection,
                     scriptIsolationLevel,
                     IsolationMutexName,
@@ -184,7 +184,7 @@ public class TentacleScriptExecution : ScriptExecution
             CalamariExecutionId,
             MachineId,
             CalamariExecutionPhase,
-            Worker.Map(),
+            MapFromExecutionsWorkerToWorkerDto.Map(Worker),
             scriptCollection,
             scriptIsolationLevel,
             IsolationMutexName,
@@ -242,7 +242,7 @@ public class TentacleScriptExecution : ScriptExecution
                     CalamariExecutionId,
                     MachineId,
                     CalamariExecutionPhase,
-                    Worker.Map(),
+                    MapFromExecutionsWorkerToWorkerDto.Map(Worker),
                     scriptCollection,
                     deploymentPackageVersion.PackageId,
                     deploymentPackageVersion,
@@ -267,7 +267,7 @@ public class TentacleScriptExecution : ScriptExecution
                 CalamariExecutionId,
                 MachineId,
                 CalamariExecutionPhase,
-                Worker.Map(),
+                MapFromExecutionsWorkerToWorkerDto.Map(Worker),
                 scriptCollection,
                 deploymentPackageVersion.PackageId,
                 deploymentPackageVersion,
@@ -383,7 +383,7 @@ public class TentacleScriptExecution : ScriptExecution
                 CalamariExecutionId,
                 MachineId,
                 CalamariExecutionPhase,
-                Worker.Map(),
+                MapFromExecutionsWorkerToWorkerDto.Map(Worker),
                 ServerTaskCorrelationId,
                 scriptStartedEvent.ActionId,
                 scriptStartedEvent.DeploymentTargetOnBehalfOf,
@@ -402,7 +402,7 @@ public class TentacleScriptExecution : ScriptExecution
         StartScriptAttemptCompleted = true;
 
         return FailScriptExecution(
-            scriptStartingFailedEvent.Error.Map()
+            MapFromKnownExecutionErrorDtoToKnownExecutionError.Map(scriptStartingFailedEvent.Error)
         );
     }
 
@@ -423,31 +423,31 @@ public class TentacleScriptExecution : ScriptExecution
 
         var error = KnownExecutionErrorDtoMapper.FromGeneralError(message);
 
-        return FailScriptExecution(error.Map());
+        return FailScriptExecution(MapFromKnownExecutionErrorDtoToKnownExecutionError.Map(error));
     }
 
     ExecutionOutcome Handle(ScriptStatusCheckFailedServiceBusEvent scriptStatusCheckFailedEvent)
     {
         // Besides failing, this announces that the script on the agent is being abandoned, because
         // its status can no longer be followed.
-        return FailScriptExecution(scriptStatusCheckFailedEvent.Error.Map())
+        return FailScriptExecution(MapFromKnownExecutionErrorDtoToKnownExecutionError.Map(scriptStatusCheckFailedEvent.Error))
             .WithMessages(new TentacleScriptAbandonedEvent(
                 Id,
                 ProcessExecutionId,
                 MachineId,
-                Worker.Map(),
+                MapFromExecutionsWorkerToWorkerDto.Map(Worker),
                 scriptStatusCheckFailedEvent.CommandContextUsedInFailedCommand)
             );
     }
 
     ExecutionOutcome Handle(ScriptCompletionFailedServiceBusEvent scriptCompletionFailedEvent)
     {
-        return FailScriptExecution(scriptCompletionFailedEvent.Error.Map());
+        return FailScriptExecution(MapFromKnownExecutionErrorDtoToKnownExecutionError.Map(scriptCompletionFailedEvent.Error));
     }
 
     ExecutionOutcome Handle(ScriptCancellationFailedServiceBusEvent scriptCancellationFailedEvent)
     {
-        return FailScriptExecution(scriptCancellationFailedEvent.Error.Map());
+        return FailScriptExecution(MapFromKnownExecutionErrorDtoToKnownExecutionError.Map(scriptCancellationFailedEvent.Error));
     }
 
     async Task<ExecutionOutcome> HandleAsync(
@@ -511,7 +511,7 @@ public class TentacleScriptExecution : ScriptExecution
                 CalamariExecutionId,
                 MachineId,
                 CalamariExecutionPhase,
-                Worker.Map(),
+                MapFromExecutionsWorkerToWorkerDto.Map(Worker),
                 ServerTaskCorrelationId,
                 scriptStatusCheckResponse.ActionId,
                 scriptStatusCheckResponse.DeploymentTargetOnBehalfOf,
@@ -671,7 +671,7 @@ public class TentacleScriptExecution : ScriptExecution
             CalamariExecutionId,
             MachineId,
             CalamariExecutionPhase,
-            Worker.Map(),
+            MapFromExecutionsWorkerToWorkerDto.Map(Worker),
             actionId,
             deploymentTarget,
             taskLogCorrelationId,
@@ -705,12 +705,12 @@ public class TentacleScriptExecution : ScriptExecution
             CalamariExecutionId,
             MachineId,
             CalamariExecutionPhase,
-            Worker.Map(),
+            MapFromExecutionsWorkerToWorkerDto.Map(Worker),
             actionId,
             deploymentTarget,
             taskLogCorrelationId,
             contextForNextCommand,
-            CollectedArtifacts.Select(a => a.Map()).ToList()
+            CollectedArtifacts.Select(a => MapFromCollectedArtifactToCollectedArtifactDto.Map(a)).ToList()
         );
 
         return ExecutionOutcome.Executing().WithMessages(collectArtifactsMessage);
@@ -736,7 +736,7 @@ public class TentacleScriptExecution : ScriptExecution
             CalamariExecutionId,
             MachineId,
             CalamariExecutionPhase,
-            Worker.Map(),
+            MapFromExecutionsWorkerToWorkerDto.Map(Worker),
             actionId,
             deploymentTarget,
             taskLogCorrelationId,
