@@ -67,6 +67,7 @@ using CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers.PackageAc
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
 using PackageWorkerLeasingExecution = CalvaDor.ExecutionsV2.Model.PackageAcquisition.PackageWorkerLeasingExecution;
 using CalvaDor.Orchestration.Targets.OfflineDrop;
+using CalvaDor.Orchestration.Targets.Scripting;
 using Octopus.TinyTypes;
 using Octopus.Variables;
 using IInterceptor = Microsoft.EntityFrameworkCore.Diagnostics.IInterceptor;
