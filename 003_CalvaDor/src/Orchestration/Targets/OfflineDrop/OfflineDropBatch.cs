@@ -101,7 +101,7 @@ namespace CalvaDor.Orchestration.Targets.OfflineDrop
                 // File-system destinations write straight into the drop folder path. A missing
                 // path is returned as an error result.
                 var baseDirectory = OfflineDropDestinationType != ExecutionsOfflineDropDestinationType.FileSystem
-                    ? Path.Combine(HomeDirectory ?? throw new InvalidExecutionStateException("Home directory expected"), "Work", TargetId + "-" + TaskId).GetFullPath()
+                    ? Path.GetFullPath(Path.Combine(HomeDirectory ?? throw new InvalidExecutionStateException("Home directory expected"), "Work", TargetId + "-" + TaskId))
                     : Destination.DropFolderPath ?? throw new InvalidExecutionStateException("Drop folder path should exist if destination is file system.");
 
                 // Empty or whitespace names are skipped. A deployment with no tenant therefore

@@ -31,7 +31,7 @@ namespace CalvaDor.Orchestration.Targets.OfflineDrop
 
         public void ApplyRetentionPolicy(string retentionPolicySet, RetentionUnit unit, int quantity, ITaskLog taskLog)
         {
-            var deployments = deploymentJournal.GetAllJournalEntries(taskLog).Where(x => x.RetentionPolicySet == retentionPolicySet).ToList();
+            var deployments = deploymentJournal.GetAllJournalEntries(taskLog, CancellationToken.None).Where(x => x.RetentionPolicySet == retentionPolicySet).ToList();
             var deploymentsToBeDeleted = GetDeploymentsToDelete(unit, quantity, deployments);
 
             // if we have found deployments to remove, and there are other deployments that
@@ -41,7 +41,7 @@ namespace CalvaDor.Orchestration.Targets.OfflineDrop
 
             // Every selected entry is removed from the journal, including entries whose folder was
             // kept because another deployment shares it.
-            deploymentJournal.RemoveJournalEntries(deploymentsToBeDeleted.Select(x => x.Id), taskLog);
+            deploymentJournal.RemoveJournalEntries(deploymentsToBeDeleted.Select(x => x.Id), taskLog, CancellationToken.None);
         }
 
         IReadOnlyCollection<JournalEntry> GetDeploymentsToDelete(RetentionUnit unit, int quantity, IEnumerable<JournalEntry> deployments)
