@@ -291,7 +291,7 @@ public class RunOnTargetArgumentsBuilder(
         else if (!string.IsNullOrWhiteSpace(dockerfileContent))
         {
             dockerBuildCommand = $"{buildCommandTemplate} -t {imageName?.Image} .";
-            scriptFileWithContents.Add(ScriptFileWithContent.Create("Dockerfile", dockerfileContent));
+            scriptFileWithContents.Add(ScriptFileWithContent.Create("Dockerfile", System.Text.Encoding.UTF8.GetBytes(dockerfileContent)));
         }
 
         return dockerBuildCommand;

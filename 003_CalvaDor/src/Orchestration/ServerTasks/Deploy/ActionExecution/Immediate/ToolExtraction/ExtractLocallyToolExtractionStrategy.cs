@@ -95,7 +95,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.Immediate.To
                     RemoveToolsThatAreNoLongerUsed();
                 }
 
-                return ScriptResult.FromCompletedProcess();
+                return ScriptResult.FromCompletedProcess(0);
             }
             catch (Exception ex)
             {
