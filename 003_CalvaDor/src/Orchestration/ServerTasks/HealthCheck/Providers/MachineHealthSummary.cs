@@ -7,4 +7,4 @@ namespace CalvaDor.Orchestration.ServerTasks.HealthCheck.Providers;
 /// <summary>
 /// Details may be null; the other fields are always set by CreateResult.
 /// </summary>
-public record MachineHealthSummary(MachineId MachineId, MachineStatus State, bool CausesHealthCheckToFail, string Description, string? Details) : IMachineHealthSummary;
+public record MachineHealthSummary(MachineId MachineId, MachineStatus State, bool CausesHealthCheckToFail, string Description, string? Details = null) : IMachineHealthSummary;
