@@ -85,7 +85,7 @@ namespace CalvaDor.Orchestration.PipelineSelector.V2PipelineCompatibilityDetecto
             // One declaration that evaluates to true is enough. Flags are evaluated against the
             // full collection and tag tester, so a false value in one scope cannot cancel a true
             // one in another.
-            var isScriptingDeclaredAsEnabled = rawScriptingVariables.Any(v => v.EvaluateFlag(variables, tagTesterFactory));
+            var isScriptingDeclaredAsEnabled = rawScriptingVariables.Any(v => v.EvaluateFlag(variables, tagTesterFactory, defaultIfUnsetOrCannotParse: false));
             if (!isScriptingDeclaredAsEnabled) return RawScriptingUsage.UsedAndDisabled;
             return RawScriptingUsage.UsedAndEnabled;
         }
