@@ -44,7 +44,7 @@ namespace CalvaDor.Extensibility.ApiImplementations
         /// Unlike the other lookups, the whole response leaves the unit of work, and Environment is
         /// read only after the unit has completed.
         /// </summary>
-        public async Task<MessageContracts.Features.DeploymentEnvironments.BaseEnvironmentV2Resource> GetDeploymentEnvironment(SpaceId spaceId, DeploymentEnvironmentId deploymentEnvironmentId, CancellationToken cancellationToken)
+        public async Task<BaseEnvironmentV2Resource> GetDeploymentEnvironment(SpaceId spaceId, DeploymentEnvironmentId deploymentEnvironmentId, CancellationToken cancellationToken)
         {
             return (await unitOfWorkExecutor.Execute(async (IMediator mediator, CancellationToken token) =>
                 (await mediator.Request(new GetDeploymentEnvironmentRequestV2(spaceId, deploymentEnvironmentId), token)), cancellationToken,nameof(GetDeploymentEnvironment)))
