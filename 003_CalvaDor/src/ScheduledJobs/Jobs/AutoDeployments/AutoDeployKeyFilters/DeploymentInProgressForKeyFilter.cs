@@ -1,6 +1,9 @@
 using Octopus.Core.Model.AutoDeploy;
 using Octopus.Core.Model.ServerTasks;
+using Octopus.Core.RelationalStorage;
+using Octopus.Core.Resources;
 using Octopus.Diagnostics;
+using Octopus.Time;
 
 namespace CalvaDor.ScheduledJobs.Jobs.AutoDeployments.AutoDeployKeyFilters;
 
@@ -16,6 +19,20 @@ public class DeploymentInProgressForKeyFilter : AutoDeployKeyFilter
         IReadOnlyList<ServerTask> inProgressDeployments) : base(log)
     {
         this.inProgressDeployments = inProgressDeployments;
+    }
+
+    /// <summary>
+    /// Reads the deployment tasks that are unfinished now. Tasks queued for a later time are left
+    /// out, so a scheduled deployment does not hold back auto-deploy.
+    /// </summary>
+    public static DeploymentInProgressForKeyFilter Create(IOctopusQueryExecutor queryExecutor, IClock clock, ILog log)
+    {
+        var now = clock.GetUtcTime();
+        var inProgressDeployments = queryExecutor.WithoutScoping(nameof(DeploymentInProgressForKeyFilter))
+            .Query<ServerTask>()
+            .Where(t => t.Name == BuiltInTasks.Deploy.Name && ServerTaskStates.Incomplete.Contains(t.State) && t.QueueTime <= now)
+            .ToList();
+        return new DeploymentInProgressForKeyFilter(log, inProgressDeployments);
     }
 
 
