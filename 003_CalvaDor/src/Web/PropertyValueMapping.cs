@@ -84,7 +84,7 @@ namespace CalvaDor.Web
                 return null;
 
             if (model.IsSensitive)
-                return new PropertyValueResource(new Octopus.Data.Resources.SensitiveValue { HasValue = model.Value != null });
+                return new PropertyValueResource(new CalvaDor.MessageContracts.SensitiveValue { HasValue = model.Value != null });
 
             return new PropertyValueResource(model.Value);
         }

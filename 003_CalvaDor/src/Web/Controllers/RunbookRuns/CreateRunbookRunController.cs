@@ -25,7 +25,7 @@ namespace CalvaDor.Web.Controllers.RunbookRuns
             // The Location header comes from the resource's Self link, so the handler must return
             // a resource that carries one, and the null-forgiving operator assumes Resource is
             // never null.
-            return this.Created(Url.Content(response.Resource!.Link("Self")), response.Resource);
+            return this.Created(Url.Content(response.Resource!.Links["Self"].ToString()), response.Resource);
         }
         /// <summary>
         /// Create a runbook run
