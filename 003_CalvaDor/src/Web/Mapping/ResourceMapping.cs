@@ -4,6 +4,7 @@ using System.Linq;
 using Autofac;
 using Octopus.Core.Resources;
 using Octopus.Core.Spaces;
+using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.Extensibility.HostServices.Infrastructure;
 using CalvaDor.Extensibility.HostServices.Mapping;
 
@@ -73,9 +74,9 @@ namespace CalvaDor.Web.Mapping
             // The current scope is reused only when exactly one partition exists and it matches
             // the resource's space; any other case switches into the resource's space so enrichers
             // resolve space-specific services.
-            if (allPartitions.Length != 1 || allPartitions.Single().Visit(sp => sp.Space.Id != resourceSpaceId, _ => resourceSpaceId != null))
+            if (allPartitions.Length != 1 || allPartitions.Single().Visit(sp => sp.Space.Id.ToSpaceId() != resourceSpaceId, _ => resourceSpaceId != null))
             {
-                scope.Resolve<ISpaceContextSwitcher>().PerformInSpaceContext(resourceSpaceId, scopeAction);
+                scope.Resolve<ISpaceContextSwitcher>().PerformInSpaceContext<ILifetimeScope>(resourceSpaceId!, (s, _) => { scopeAction(s); return Task.CompletedTask; }, CancellationToken.None).GetAwaiter().GetResult();
                 return;
             }
 

@@ -44,10 +44,10 @@ namespace CalvaDor.Web.Infrastructure.Spaces
 
             // With several partitions the resource's SpaceId must be one of them; for example
             // partitions Spaces-1 and Spaces-2 with a resource naming Spaces-3 throws.
-            if (!spaceIds.Contains(spaceResource.SpaceId))
+            if (!spaceIds.Contains(spaceResource.SpaceId?.Value))
                 throw new MismatchSpaceIdMappingException();
 
-            modelSpace.SpaceId = spaceResource.SpaceId;
+            modelSpace.SpaceId = spaceResource.SpaceId?.Value;
         }
     }
 }
