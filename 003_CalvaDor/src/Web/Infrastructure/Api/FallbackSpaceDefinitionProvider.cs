@@ -2,7 +2,6 @@ using System.Linq;
 using Octopus.Core.Resources;
 using Octopus.Core.Spaces;
 using CalvaDor.Web.Api.Actions;
-using CalvaDor.Web.Api.Routing;
 
 namespace CalvaDor.Web.Infrastructure.Api
 {

@@ -4,7 +4,6 @@ using Octopus.Core.Model.Users;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Security.Permissions;
 using Octopus.CoreUtilities;
-using CalvaDor.Web.Infrastructure.Work;
 
 namespace CalvaDor.Web.Infrastructure.Security
 {
