@@ -1,6 +1,8 @@
 using System.Linq;
 using Octopus.Core.Resources;
 using Octopus.Core.Spaces;
+using Octopus.CoreUtilities;
+using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.Web.Api.Actions;
 
 namespace CalvaDor.Web.Infrastructure.Api
