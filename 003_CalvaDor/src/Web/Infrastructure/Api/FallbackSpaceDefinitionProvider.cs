@@ -1,8 +1,9 @@
 using System.Linq;
 using Octopus.Core.Resources;
 using Octopus.Core.Spaces;
+using Octopus.CoreUtilities;
+using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.Web.Api.Actions;
-using CalvaDor.Web.Api.Routing;
 
 namespace CalvaDor.Web.Infrastructure.Api
 {
