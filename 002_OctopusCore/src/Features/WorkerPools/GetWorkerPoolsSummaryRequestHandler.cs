@@ -137,13 +137,12 @@ namespace Octopus.Core.Features.WorkerPools
             // worker filters follow the pool name filter too.
             var allPoolIds = workerPools.ToReferenceCollection<WorkerPoolId>();
 
-            var query = (await workerDocumentStore.ApplyChecksToResultsOnly()
+            var query = DocumentExtensionMethods.FilterByPartialName((await workerDocumentStore.ApplyChecksToResultsOnly()
                 .WithFullTableCache()
                 .Query()
                 .ToListAsync(cancellationToken))
                 .Where(w => w.WorkerPoolIds.Any(allPoolIds.Contains))
-                .FilterByPoolsUnlessEmpty(workerPoolIds)
-                .FilterByPartialName(request.MachinePartialName)
+                .FilterByPoolsUnlessEmpty(workerPoolIds), request.MachinePartialName)
                 .FilterByShellNames(shellNames)
                 .FilterByCommStyles(commStyles)
                 .FilterByHealthStatus(healthStatuses);

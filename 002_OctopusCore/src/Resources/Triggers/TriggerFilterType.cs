@@ -14,5 +14,6 @@ public enum TriggerFilterType
     ContinuousDailySchedule,
     FeedFilter,
     ArcFeedFilter,
-    GitFilter
+    GitFilter,
+    OnceDailyScheduleUtc
 }
