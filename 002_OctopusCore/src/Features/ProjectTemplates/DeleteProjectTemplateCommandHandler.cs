@@ -63,7 +63,7 @@ public class DeleteProjectTemplateCommandHandler : IHandleCommand<DeleteProjectT
 
         // The removal runs synchronously, so the deletion is applied before the response is
         // returned.
-        await projectTemplateDocumentStore.Remove(projectTemplate, cancellationToken, synchronous: true);
+        await projectTemplateDocumentStore.Remove(projectTemplate, cancellationToken);
 
         return new DeleteProjectTemplateResponse();
     }

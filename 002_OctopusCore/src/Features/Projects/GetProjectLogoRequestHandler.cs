@@ -36,7 +36,7 @@ public class GetProjectLogoRequestHandler : IHandleRequest<GetProjectLogoRequest
 
     public async Task<GetProjectLogoResponse> Handle(GetProjectLogoRequest request, CancellationToken cancellationToken)
     {
-        var model = await projectStore.GetAsync(request.Id.Value, cancellationToken);
+        IHaveIconLogo model = await projectStore.GetAsync(request.Id.Value, cancellationToken);
 
         // Projects with neither an icon nor an attachment logo get the static SVG, so the final
         // throw is reached only when these checks disagree.

@@ -26,7 +26,7 @@ namespace Octopus.Core.Features.Releases
             var release = await releaseStore.GetAsync(command.Id, cancellationToken).ConfigureAwait(false);
             // Authorization is left to the store's delete check instead of an access checker in
             // this handler; a missing release fails in the lookup before any delete.
-            await releaseStore.Remove(release, cancellationToken, shouldAuthorizeDelete: true).ConfigureAwait(false);
+            await releaseStore.Remove(release, cancellationToken).ConfigureAwait(false);
             return new DeleteReleaseByIdResponse();
         }
     }

@@ -62,6 +62,7 @@ namespace Octopus.Core.Features.RunbookSnapshots
                 command.SelectedPackages,
                 command.SelectedGitResources,
                 command.Publish,
+                bypassPermissionsForSnapshotCreate: false,
                 cancellationToken: cancellationToken);
 
             // The response carries the API resource mapped from the stored snapshot.

@@ -128,7 +128,7 @@ namespace Octopus.Core.Features.Runbooks
         {
             // A runbook scoped to all environments cannot strand any trigger, so the query is
             // skipped.
-            if (runbook.EnvironmentScope == Model.Projects.RunbookEnvironmentScope.AllEnvironments) return;
+            if (runbook.EnvironmentScope == Model.Projects.RunbookEnvironmentScope.All) return;
 
             // Queries as a user with all permissions so triggers the caller cannot see still block
             // the change; ToList materialises before Action is read.
@@ -172,7 +172,7 @@ namespace Octopus.Core.Features.Runbooks
             target.ChangeDefaultGuidedFailureMode(source.DefaultGuidedFailureMode ?? GuidedFailureMode.Off);
             // The API scope is converted to the model enum by name, so both enums must keep
             // matching member names; null means all environments.
-            target.ChangeEnvironmentScope(source.EnvironmentScope != null ? source.EnvironmentScope.Value.ToString().ToEnum<Model.Projects.RunbookEnvironmentScope>() : Model.Projects.RunbookEnvironmentScope.AllEnvironments);
+            target.ChangeEnvironmentScope(source.EnvironmentScope != null ? source.EnvironmentScope.Value.ToString().ToEnum<Model.Projects.RunbookEnvironmentScope>() : Model.Projects.RunbookEnvironmentScope.All);
             // Process and snapshot ids are changed only when supplied, so omitting them keeps the
             // stored values, unlike the other fields.
             if (source.RunbookProcessId != null) target.ChangeRunbookProcessId(source.RunbookProcessId);

@@ -36,7 +36,7 @@ namespace Octopus.Core.Features.Variables
             var ids = request.Ids.Select(id => new VariableSetDatabaseId(id)).ToArray();
             // All sets are fetched in a single store call. The returned order is whatever the
             // store returns.
-            var models = await variableSetDocumentStore.GetAsync(ids, cancellationToken);
+            var models = await variableSetDocumentStore.GetManyAsync(ids, cancellationToken);
             var resources = models.Select(v =>
             {
                 var resource = resourceCreator.Create(v);
@@ -45,7 +45,7 @@ namespace Octopus.Core.Features.Variables
 
             // Rectify may change each resource, and the calls run concurrently. The response is
             // built only after every call finishes.
-            await Task.WhenAll(resources.Select(r => variableRectifier.Rectify(r.resource, r.v, cancellationToken).AsTask()));
+            await Task.WhenAll(resources.Select(r => variableRectifier.Rectify(r.resource, r.v, cancellationToken)));
             return new GetAllVariablesResponse(resources.Select(v => v.resource).ToArray());
         }
     }

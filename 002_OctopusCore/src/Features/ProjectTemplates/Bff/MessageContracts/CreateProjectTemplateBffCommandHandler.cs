@@ -57,7 +57,8 @@ public class CreateProjectTemplateBffCommandHandler : IHandleCommand<CreateProje
         // check and the add are not one step.
         var checkedOutProjectTemplate = await SaveProjectTemplate(command, gitReference, existingProjectTemplateSlugs, cancellationToken);
 
-        return new CreateProjectTemplateBffResponse(projectTemplateResourceCreator.Create(checkedOutProjectTemplate));
+        var created = projectTemplateResourceCreator.Create(checkedOutProjectTemplate);
+        return new CreateProjectTemplateBffResponse(new ProjectTemplateResource(created.Name, created.GitRef, created.Slug.Value, created.Description, created.Icon));
     }
 
     /// <summary>
@@ -88,7 +89,7 @@ public class CreateProjectTemplateBffCommandHandler : IHandleCommand<CreateProje
     {
         var projectTemplate = BuildNewProjectTemplate(gitReference, command.Name, command.Description, existingProjectTemplateSlugs);
 
-        await projectTemplateDocumentStore.AddAsync(projectTemplate, cancellationToken);
+        await projectTemplateDocumentStore.Add(projectTemplate, cancellationToken);
 
         // Reading back after the add returns the stored form rather than the in-memory object
         // built here.

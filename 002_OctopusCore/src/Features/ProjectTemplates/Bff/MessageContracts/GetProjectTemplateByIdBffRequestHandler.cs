@@ -64,7 +64,8 @@ public class GetProjectTemplateByIdBffRequestHandler : IHandleRequest<GetProject
         // permissions; this handler therefore adds no authorisation of its own.
         var projectTemplate = await projectTemplateDocumentStore.AsUserWithAllPermissions("Project template consumers don't require PlatformHubView").GetAsync(new ProjectTemplateIdentifier(gitRef, new CalvaDor.MessageContracts.Features.Projects.ProjectTemplateSlug(request.Slug)), cancellationToken);
 
-        return new GetProjectTemplateByIdBffResponse(projectTemplateResourceCreator.Create(projectTemplate));
+        var resource = projectTemplateResourceCreator.Create(projectTemplate);
+        return new GetProjectTemplateByIdBffResponse(new ProjectTemplateResource(resource.Name, resource.GitRef, resource.Slug.Value, resource.Description, resource.Icon));
     }
 }
 
