@@ -218,13 +218,13 @@ namespace Octopus.Core.Features.Projects
                     .GetQueryExecutor()
                     .GetAccessChecker<SpaceGitCredential>()
                     .CanViewDocumentType()
-                    .Where(sp => sp.PartitionId is ISpecificSpacePartition specificSpace
+                    .Where(sp => sp.Partition is ISpecificSpacePartition specificSpace
                                  && specificSpace.SpaceId == currentSpacePartition.Value.SpaceId)
                     .ToArray();
 
                 // Only the first matching partition result is consulted; an empty result counts as
                 // no access.
-                return results.Any() && results.First().Restriction.IsAllowed;
+                return results.Any() && results.First().Result.IsAllowed;
             }
 
             // Only references to shared Git credentials need this access check; inline and
@@ -274,7 +274,7 @@ namespace Octopus.Core.Features.Projects
                 .AsUserWithAllPermissions()
                 .Query()
                 .Where(otherProject => otherProject.Id != project.Id
-                                       && otherProject.PersistenceSettings.Type == PersistenceSettingsType.Git
+                                       && otherProject.PersistenceSettings.Type == PersistenceSettingsType.VersionControlled
                                        && ((GitPersistenceSettings)otherProject.PersistenceSettings).Url.Equals(command.Url, StringComparison.InvariantCultureIgnoreCase)
                                        && ((GitPersistenceSettings)otherProject.PersistenceSettings).BasePath.Value.Equals(command.BasePath.Value, StringComparison.InvariantCultureIgnoreCase)
                 )

@@ -63,7 +63,7 @@ namespace Octopus.Core.Features.Projects.Bff
                 groupedVariables,
                 totalValuesCount,
                 filteredValuesCount,
-                hasMissingTemplates: missingTemplateIds.Count != 0,
+                anyMissingValues: missingTemplateIds.Count != 0,
                 missingTemplateIds.ToArray(),
                 accountResources,
                 certificateResources,
@@ -76,7 +76,7 @@ namespace Octopus.Core.Features.Projects.Bff
             // moments earlier.
             var tenants = await tenantStore.GetAllForProjectFromFullTableCacheAsync(projectId, cancellationToken);
             var project = await projectDocumentStore.GetAsync(projectId.Value, cancellationToken);
-            var tenantVariables = await scopedTemplateVariableService.GetTenantVariablesByOwner(tenants, TenantVariableSetOwnerType.Project, projectId.Value, cancellationToken);
+            var tenantVariables = await scopedTemplateVariableService.GetTenantVariablesByOwner(tenants, TenantVariableSetOwnerType.Project, [projectId.Value], cancellationToken);
             return (tenants, tenantVariables, project);
         }
 
