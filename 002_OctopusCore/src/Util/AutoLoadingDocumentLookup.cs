@@ -22,10 +22,10 @@ namespace Octopus.Core.Util
             // documents share an Id.
             items = new Lazy<ConcurrentDictionary<string, Entry>>(() =>
             {
-                using (var transaction = store.BeginTransaction(Nevermore.RetriableOperation.Read, $"AutoLoadingDocumentLookup.ctor"))
+                using (var transaction = store.BeginTransaction($"AutoLoadingDocumentLookup.ctor"))
                 {
                     return new ConcurrentDictionary<string, Entry>(
-                        store.FullTableCache.Get<T>(transaction)
+                        transaction.Query<T>()
                                 .ToDictionary(
                                     m => m.Id,
                                     m => new Entry(m)));
@@ -42,9 +42,9 @@ namespace Octopus.Core.Util
 
         Entry Load(string id)
         {
-            using (var transaction = store.BeginTransaction(Nevermore.RetriableOperation.Read, $"AutoLoadingDocumentLookup.Load"))
+            using (var transaction = store.BeginTransaction($"AutoLoadingDocumentLookup.Load"))
             {
-                return new Entry(transaction.Load<T>(id));
+                return new Entry(transaction.Load<T, string>(id));
             }
         }
 

@@ -76,7 +76,7 @@ namespace Octopus.Core.Packages.NuGet
             var feedType = await sourceRepository.GetFeedType(cancellationToken);
             // V2 feeds are asked directly first; if that finds nothing the code falls through to
             // the metadata resource, which works for V2 and V3.
-            if (feedType == FeedType.HttpV2)
+            if (feedType == global::NuGet.Protocol.FeedType.HttpV2)
             {
                 //try the v2 way first
                 var httpSource = HttpSource.Create(sourceRepository);

@@ -123,6 +123,16 @@ namespace Octopus.Core.Packages.NuGet
             return null;
         }
 
+        /// <summary>
+        /// Only the package itself is fetched; a package that lists dependencies is told about in the
+        /// log (the message the earlier package fetcher threw with).
+        /// </summary>
+        public void LogDependenciesNotSupportedMessage(Octopus.Diagnostics.ILog log)
+        {
+            if (dependencies.Count == 0) return;
+            log.Warn($"NuGet packages with dependencies are not currently supported. The package '{PackageId} {Version}' appears to have dependencies.");
+        }
+
         public StoredPackage MapToStoredPackage()
         {
             return StoredPackage.Create(PackageId, Version, FilePath, FileExtension);

@@ -21,9 +21,9 @@ namespace Octopus.Core.Packages.NuGet
         /// automatic dispose to throw and will hide the original underlying exception.
         /// See: https://github.com/NuGet/NuGet.Client/blob/5c015306727966ff8c968fd9fa81cf3181bdc5de/src/NuGet.Core/NuGet.Protocol/Resources/HttpFileSystemBasedFindPackageByIdResource.cs#L534-L539
         /// </param>
-        public abstract Task<Octopus.Core.Packages.NuGet.NuGetDownloadResourceResult> DownloadPackage(PackageIdentity package, Func<Stream, Task> process, ILog log, System.Threading.CancellationToken cancellationToken);
+        public abstract Task<Octopus.Core.Packages.NuGet.NuGetDownloadResourceResult> DownloadPackage(global::NuGet.Packaging.Core.PackageIdentity package, Func<Stream, Task> process, ILog log, System.Threading.CancellationToken cancellationToken);
 
-        protected static async Task<Octopus.Core.Packages.NuGet.NuGetDownloadResourceResult> Download(HttpSource client, PackageIdentity identity, Uri uri, Func<Stream, Task> process, System.Threading.CancellationToken token, ILog log)
+        protected static async Task<Octopus.Core.Packages.NuGet.NuGetDownloadResourceResult> Download(HttpSource client, global::NuGet.Packaging.Core.PackageIdentity identity, Uri uri, Func<Stream, Task> process, System.Threading.CancellationToken token, ILog log)
         {
             // This is essentially just what the following methods do but having extended some things and reshuffled other things around a bit
             // NuGet.Protocol.DataServicesHttpFileSystemBasedFindPackageByIdResource.CopyNupkgToStreamAsync

@@ -21,7 +21,7 @@ namespace Octopus.Core.Packages.NuGet
             this.client = client;
         }
 
-        public override async Task<NuGetDownloadResourceResult> DownloadPackage(PackageIdentity package, Func<Stream, Task> process, Octopus.Diagnostics.ILog log, CancellationToken cancellationToken)
+        public override async Task<NuGetDownloadResourceResult> DownloadPackage(global::NuGet.Packaging.Core.PackageIdentity package, Func<Stream, Task> process, Octopus.Diagnostics.ILog log, CancellationToken cancellationToken)
         {
             // Each lookup gets a fresh cache context with default settings.
             var packageInfo = await feedParser.GetPackage(package, new SourceCacheContext(), NullLogger.Instance, cancellationToken);
