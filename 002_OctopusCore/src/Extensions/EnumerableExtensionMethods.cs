@@ -29,6 +29,22 @@ namespace Octopus.Core.Extensions
             yield return item;
         }
 
+        /// <summary>A list holding the one item.</summary>
+        public static List<TSource> AsList<TSource>(this TSource item) => new() { item };
+
+        /// <summary>
+        /// Runs the action on each item in source order, each finishing before its item is yielded.
+        /// </summary>
+        public static async IAsyncEnumerable<T> ApplyAsync<T>(this IEnumerable<T> items, Func<T, CancellationToken, Task> action, [EnumeratorCancellation] CancellationToken cancellationToken)
+        {
+            foreach (var item in items)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+                await action(item, cancellationToken);
+                yield return item;
+            }
+        }
+
         public static string OrList(this IEnumerable<string> items)
         {
             // An empty sequence fails here and in Last below, because no branch handles zero

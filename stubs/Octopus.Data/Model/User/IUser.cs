@@ -18,6 +18,9 @@ public interface IUser
     /// <summary>When the account was made.</summary>
     DateTimeOffset Created { get; }
 
+    /// <summary>When the account was last changed.</summary>
+    DateTimeOffset LastModified { get; }
+
     /// <summary>False when the user has revoked tokens issued at that moment (for example all tokens issued before some time).</summary>
     bool ValidateAccessToken(DateTimeOffset tokenIssuedAt);
 
