@@ -85,20 +85,19 @@ namespace Octopus.Core.Features.Tenants
             await UpdateVariables(command, tenant, ct);
 
             var libraryVariableSets = await libraryVariableSetDocumentStore.TryGetManyAsync(
-                command.Variables.Select(v => v.LibraryVariableSetId.Value).Distinct().ToList(), ct);
+                command.Variables.Select(v => v.OwnerId).Distinct().ToList(), ct);
 
             // An inner join, so any submitted value whose variable set is not returned by
             // TryGetManyAsync is left out of the response.
             var variables = command.Variables
                 .Join(libraryVariableSets,
-                    v => v.LibraryVariableSetId.Value,
+                    v => v.OwnerId,
                     lvs => lvs.Id,
-                    (v, lvs) =>
+                    (v, lvs) => new TenantCommonVariableV2(v.Id, v.OwnerId.ToLibraryVariableSetId(), v.TemplateId, v.Value, (CommonVariableScope)v.Scope)
                     {
                         // Template stays null when the set no longer has a template with this id.
-                        v.Template = lvs.Templates.FirstOrDefault(t => t.Id == v.TemplateId)?.ToActionTemplateParameterResource();
-                        v.LibraryVariableSetName = lvs.Name;
-                        return v;
+                        Template = lvs.Templates.FirstOrDefault(t => t.Id == v.TemplateId)?.ToActionTemplateParameterResource(),
+                        LibraryVariableSetName = lvs.Name
                     })
                 .ToArray();
 
@@ -168,7 +167,7 @@ namespace Octopus.Core.Features.Tenants
             // A project with no included sets adds nothing; a project missing from the tenant's
             // environment map still adds its sets, with an empty environment list.
             var mapped = connectedProjects
-                .SelectMany(p => (p.IncludedLibraryVariableSetIds ?? Array.Empty<string>())
+                .SelectMany(p => (p.IncludedLibraryVariableSetIds ?? new ReferenceCollection())
                     .Select(libraryVariableSetId => new
                     {
                         LibraryVariableSetId = libraryVariableSetId,

@@ -53,14 +53,14 @@ namespace Octopus.Core.Features.Tenants
 
         public async Task<ModifyProjectVariablesByTenantIdResponse> Handle(ModifyProjectVariablesByTenantIdCommand command, CancellationToken cancellationToken)
         {
-            var tenant = await tenantDocumentStore.GetByIdAsync(command.TenantId, cancellationToken);
+            var tenant = await tenantDocumentStore.GetAsync(command.TenantId.Value, cancellationToken);
             // Only project-owned values are loaded, so common variables of the tenant never feed
             // validation or the concurrency key.
             var existingValues = await tenantVariableDocumentStore.Query()
                 .Where(t => t.TenantId == command.TenantId)
                 .Where(v => v.OwnerType == TenantVariableSetOwnerType.Project)
                 .ToListAsync(cancellationToken);
-            var connectedProjects = await projectDocumentStore.GetByIdsAsync(tenant.GetConnectedProjectIds().Select(x => x.Value), cancellationToken);
+            var connectedProjects = await projectDocumentStore.TryGetManyAsync(tenant.GetConnectedProjectIds().Select(x => x.Value).ToList(), cancellationToken);
 
             // Validation runs before the concurrency check, so invalid input is reported even when
             // the token is stale. Both run before any write.
@@ -71,12 +71,12 @@ namespace Octopus.Core.Features.Tenants
 
             // This is an inner join, so a submitted value whose project is not connected is left
             // out of the response. Template is null when the project has no template with that id.
-            return new ModifyProjectVariablesByTenantIdResponse(command.Variables.Join(connectedProjects, v => v.ProjectId.Value, p => p.Id, (v, p) =>
-            {
-                v.Template = p.Templates.FirstOrDefault(t => t.Id == v.TemplateId)?.ToActionTemplateParameterResource();
-                v.ProjectName = p.Name;
-                return v;
-            }).ToArray());
+            return new ModifyProjectVariablesByTenantIdResponse(command.TenantId, command.Variables.Join(connectedProjects, v => v.OwnerId, p => p.Id, (v, p) =>
+                new TenantProjectVariableV2(v.Id, v.OwnerId.ToProjectId()!, v.TemplateId, v.Value, (ProjectVariableScope)v.Scope)
+                {
+                    Template = p.Templates.FirstOrDefault(t => t.Id == v.TemplateId)?.ToActionTemplateParameterResource(),
+                    ProjectName = p.Name
+                }).ToArray());
         }
 
         private async Task Validate(ModifyProjectVariablesByTenantIdCommand command,
@@ -90,7 +90,7 @@ namespace Octopus.Core.Features.Tenants
             // which is the lookup the validator and error mapper use.
             var projectTemplates = connectedProjects
                     .Where(p => connectedProjectIds.Contains(p.Id.ToProjectId()))
-                    .ToDictionary(p => p.Id, p => p.Templates);
+                    .ToDictionary(p => p.Id, p => (IReadOnlyList<Model.Projects.ActionTemplateParameter>)p.Templates);
 
             // Environment map keys are turned to strings to match the string-keyed form the
             // validator takes.

@@ -54,10 +54,10 @@ public class GetProcessTemplateByVersionMaskBffRequestHandler : IHandleRequest<G
             throw new EntityNotFoundException("No process template version in the requested version range was found. Please select another update behaviour");
         }
 
-        var processTemplate = processTemplateVersion.ToProcessTemplate();
         // Parameters are cut down to this space before mapping so values from other spaces are not
         // returned.
-        processTemplate.FilterParametersToSpace(request.SpaceId.Value);
+        processTemplateVersion.FilterParametersToSpace(request.SpaceId.Value);
+        var processTemplate = processTemplateVersion.ToProcessTemplate();
 
         return new GetProcessTemplateByVersionMaskBffResponse(processTemplateResourceCreator.Create(processTemplate), processTemplateVersion.Version);
     }

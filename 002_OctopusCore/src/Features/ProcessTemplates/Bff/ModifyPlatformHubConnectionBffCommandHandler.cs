@@ -68,7 +68,7 @@ namespace Octopus.Core.Features.ProcessTemplates.Bff
             if (string.IsNullOrWhiteSpace(settings.Url))
                 throw new DomainException("A URL must be provided.");
 
-            if (settings.Credentials is UsernamePasswordProjectGitCredentialResource usernamePasswordProjectGitCredentialResource)
+            if (settings.Credentials is UsernamePasswordGitCredentialUsageResource usernamePasswordProjectGitCredentialResource)
             {
                 // The password must be present, marked as having a value, and not an empty new
                 // value; any failure gives one generic message.

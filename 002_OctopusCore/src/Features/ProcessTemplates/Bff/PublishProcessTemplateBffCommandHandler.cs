@@ -74,17 +74,17 @@ namespace Octopus.Core.Features.ProcessTemplates.Bff
             var publishedTimestamp = clock.GetUtcTime();
 
             var processTemplateVersion = ProcessTemplateVersion.Create(
-                versionId: versionId,
-                name: processTemplate.Name,
-                slug: processTemplate.Slug,
-                description: processTemplate.Description,
+                id: versionId,
+                processTemplateName: processTemplate.Name,
+                processTemplateSlug: processTemplate.Slug,
+                processTemplateDescription: processTemplate.Description,
                 gitRef: resolvedGitRef.Value.ToGitNamedRef(),
                 gitCommit: gitCommit,
                 version: command.Version,
                 steps: processTemplate.Steps,
                 parameters: processTemplate.Parameters,
                 icon: processTemplate.Icon,
-                publishedTimestamp: publishedTimestamp,
+                publishedDate: publishedTimestamp,
                 isPreRelease: command.IsPreRelease
             );
 

@@ -22,7 +22,7 @@ public class ModifyProcessTemplateBffCommand :
     /// Null steps or parameters become empty lists, so the required collections are never null
     /// after construction.
     /// </summary>
-    public ModifyProcessTemplateBffCommand(ProcessTemplateIdentifier id, string name, string? description, IconResource? icon, IList<DeploymentStepResource>? steps, string? changeDescription, IList<ProcessTemplateParameterResource>? parameters)
+    public ModifyProcessTemplateBffCommand(ProcessTemplateIdentifier id, string name, string? description, IconResource? icon, IList<DeploymentStepResource>? steps, string? changeDescription, IList<Core.Features.ProcessTemplates.MessageContracts.ProcessTemplateParameterResource>? parameters)
     {
         Id = id;
         Name = name;
@@ -31,7 +31,7 @@ public class ModifyProcessTemplateBffCommand :
         // Optional note describing the change; may be null.
         ChangeDescription = changeDescription;
         Steps = steps ?? new List<DeploymentStepResource>();
-        Parameters = parameters ?? new List<ProcessTemplateParameterResource>();
+        Parameters = parameters ?? new List<Core.Features.ProcessTemplates.MessageContracts.ProcessTemplateParameterResource>();
     }
 
     /// <summary>
@@ -54,7 +54,7 @@ public class ModifyProcessTemplateBffCommand :
     public IList<DeploymentStepResource> Steps { get; set; }
 
     [Required]
-    public IList<ProcessTemplateParameterResource> Parameters { get; set; }
+    public IList<Core.Features.ProcessTemplates.MessageContracts.ProcessTemplateParameterResource> Parameters { get; set; }
 
     [Optional]
     public string? ChangeDescription { get; set; }

@@ -55,5 +55,5 @@ public class ProcessTemplateResource
     /// </summary>
     public IList<DeploymentStepResource> Steps { get; } = new List<DeploymentStepResource>();
 
-    public IList<ProcessTemplateParameterResource> Parameters { get; } = new List<ProcessTemplateParameterResource>();
+    public IList<Core.Features.ProcessTemplates.MessageContracts.ProcessTemplateParameterResource> Parameters { get; } = new List<Core.Features.ProcessTemplates.MessageContracts.ProcessTemplateParameterResource>();
 }

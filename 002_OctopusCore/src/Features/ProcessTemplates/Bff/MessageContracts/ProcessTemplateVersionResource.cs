@@ -37,7 +37,7 @@ public class ProcessTemplateVersionResource
     public ProcessTemplateVersionResource()
     {
         Steps = new List<DeploymentStepResource>();
-        Parameters = new List<ProcessTemplateParameterResource>();
+        Parameters = new List<Core.Features.ProcessTemplates.MessageContracts.ProcessTemplateParameterResource>();
     }
 
     public ProcessTemplateVersionId Id { get; set; }
@@ -48,7 +48,7 @@ public class ProcessTemplateVersionResource
     public GitCommit GitCommit { get; set; }
     public string Version { get; set; }
     public IList<DeploymentStepResource> Steps { get; set; }
-    public IList<ProcessTemplateParameterResource> Parameters { get; set; }
+    public IList<Core.Features.ProcessTemplates.MessageContracts.ProcessTemplateParameterResource> Parameters { get; set; }
     public IconResource? Icon { get; set; }
     public DateTimeOffset PublishedDate { get; set; }
     /// <summary>
