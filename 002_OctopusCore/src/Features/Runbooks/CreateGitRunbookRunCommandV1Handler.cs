@@ -57,7 +57,7 @@ public class CreateGitRunbookRunCommandV1Handler
     {
         var result =
             await mediator.Request<GetRunbookByNameInGitRequestV1, GetRunbookByNameInGitResponseV1>(
-                new GetRunbookByNameInGitRequestV1(command.ProjectName, command.RunbookName, command.GitRef),
+                new GetRunbookByNameInGitRequestV1(command.ProjectName, command.GitRef, command.RunbookName),
                 cancellationToken);
         // The result is dereferenced with the null-forgiving operator, so a missing runbook is
         // assumed to be reported by the request itself rather than as a null here.

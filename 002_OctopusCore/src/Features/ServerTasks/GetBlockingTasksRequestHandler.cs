@@ -92,7 +92,7 @@ namespace Octopus.Core.Features.ServerTasks
             // With no current node there is no node limit to report.
             if (node is null) return [];
 
-            var taskLimit = await clusterService.GetCurrentNodeMaxTaskLimit(cancellationToken: cancellationToken);
+            var taskLimit = await clusterService.GetCurrentNodeMaxTaskLimit(null, cancellationToken: cancellationToken);
             var tasksRunningOnNode = await blockingTaskService.GetAllRunningTasksOnNode(node.Id, cancellationToken);
             // Running tasks are returned only when the node is at or over its limit. With a limit
             // of 5 and 5 running tasks, all 5 are returned.
@@ -103,7 +103,7 @@ namespace Octopus.Core.Features.ServerTasks
 
         async Task<ServerTask[]> GetTasksRunningOnFullCluster(CancellationToken cancellationToken)
         {
-            var taskLimit = await clusterService.GetClusterMaxTaskLimit(cancellationToken: cancellationToken);
+            var taskLimit = await clusterService.GetClusterMaxTaskLimit(null, cancellationToken: cancellationToken);
             var tasksRunning = await blockingTaskService.GetAllRunningTasks(cancellationToken);
             // Like the node check but cluster-wide. Below the limit, nothing counts as limiting.
             return tasksRunning.Length < taskLimit
