@@ -23,6 +23,7 @@ using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Projects.Releases;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookSnapshots;
+using CalvaDor.MessageContracts.Git;
 using Octopus.Variables;
 using Octopus.Git;
 

@@ -49,7 +49,7 @@ public class GetRunbookSnapshotVariablesRequestHandler : IHandleRequest<GetRunbo
         var variableResources = await variableSets.Select(resourceCreator.Create)
             .Zip(variableSets)
             .ApplyAsync(variableRectifier.RectifyFromTuples, cancellationToken)
-            .Select(v => v.Resource)
+            .Select(v => v.First)
             .ToListAsync(cancellationToken);
 
         return new GetRunbookSnapshotVariablesResponse(variableResources.ToArray());
