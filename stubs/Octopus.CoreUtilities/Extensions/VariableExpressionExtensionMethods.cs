@@ -8,4 +8,13 @@ public static class VariableExpressionExtensionMethods
     /// "Name" gives "#{Name}".
     /// </summary>
     public static string EncloseInOctostacheBraces(this string name) => "#{" + name + "}";
+
+    static readonly System.Text.RegularExpressions.Regex OctostacheExpression = new(@"(?<!#)#\{[^}]*\}");
+
+    /// <summary>
+    /// Whether the text still holds a "#{...}" variable expression; "##{" is the escaped literal
+    /// form and is not one.
+    /// </summary>
+    public static bool ContainsAnOctostacheExpression(this string? text)
+        => !string.IsNullOrEmpty(text) && OctostacheExpression.IsMatch(text);
 }
