@@ -8,5 +8,7 @@ namespace Octopus.Core.Http
     public interface IOctopusHttpClientFactory
     {
         HttpClient CreateClient();
+
+        HttpClientHandler HttpClientHandler { get; }
     }
 }

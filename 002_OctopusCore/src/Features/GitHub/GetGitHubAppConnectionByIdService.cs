@@ -124,7 +124,7 @@ public class GetGitHubAppConnectionByIdService<TGitHubAppConnection> : IGetGitHu
             unknownRepositories
                 .Select(x => new GitHubUnknownRepositoryResponse(x.RepositoryId, x.RepositoryName))
                 .ToArray(),
-            GitHubConnectionStatus.Connected);
+            GitHubConnectionStatus.Connected, externalConnectionDetails.UserMessage);
     }
 
     async Task<GitHubAppInstallation?> GetInstallationResponseFromCache(GitHubAppInstallationId installationId, CancellationToken cancellationToken)

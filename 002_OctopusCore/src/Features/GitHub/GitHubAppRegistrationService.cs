@@ -42,7 +42,7 @@ public class GitHubAppRegistrationService : IGitHubAppRegistrationService
 
         var registrationToken = await tokenGenerator.GenerateRegistrationToken(cancellationToken);
         var request = new DeregisterInstanceRequest(registrationToken);
-        await http.Post(GitHubAppRoutes.DeregisterInstance(), body: request,
+        await http.Post(GitHubAppRoutes.DeregisterInstance(), token: null, payload: request,
             cancellationToken: cancellationToken);
 
         // The local id is cleared only after the deregister post returns; if that post throws, the
@@ -61,7 +61,7 @@ public class GitHubAppRegistrationService : IGitHubAppRegistrationService
     {
         var registrationToken = await tokenGenerator.GenerateRegistrationToken(cancellationToken);
         var request = new RegisterInstanceRequest(registrationToken);
-        var response = await http.Post<RegisterInstanceResponse>(GitHubAppRoutes.RegisterInstance(), body: request,
+        var response = await http.Post<RegisterInstanceResponse>(GitHubAppRoutes.RegisterInstance(), token: null, payload: request,
             cancellationToken: cancellationToken);
         var registrationId = response.ClientId.ToGitHubAppRegistrationId();
 
