@@ -150,6 +150,8 @@ namespace Octopus.Core.Model.ServerTasks
         public string? ConcurrencyTag { get; set; }
 
         public ServerTaskState State { get; private set; }
+
+        public bool IsCompleted => State.IsCompleted();
         public BusinessProcessState BusinessProcessState { get; private set; }
         public bool IsPaused { get; private set; }
         public bool HasWarningsOrErrors { get; set; }
