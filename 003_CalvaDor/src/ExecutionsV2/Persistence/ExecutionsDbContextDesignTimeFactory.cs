@@ -3,6 +3,7 @@ using Microsoft.EntityFrameworkCore.Design;
 using Microsoft.EntityFrameworkCore.Diagnostics;
 using Microsoft.Extensions.Logging;
 using Octopus.Core.Persistence.Database;
+using Octopus.Core.Persistence.Database.EntityFramework;
 using Octopus.Core.Security.MasterKey;
 
 namespace CalvaDor.ExecutionsV2.Persistence

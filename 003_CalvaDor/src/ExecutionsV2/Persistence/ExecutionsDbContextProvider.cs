@@ -2,6 +2,7 @@ using System.Data.Common;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Storage;
 using Octopus.Core.Persistence.Database;
+using Octopus.Core.Persistence.Database.EntityFramework;
 using Octopus.Core.Security.MasterKey;
 
 namespace CalvaDor.ExecutionsV2.Persistence

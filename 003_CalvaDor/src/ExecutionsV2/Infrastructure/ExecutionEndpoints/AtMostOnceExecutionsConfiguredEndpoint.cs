@@ -12,6 +12,7 @@ using Octopus.Core.Infrastructure.ServiceBus.Logging;
 using Octopus.Core.Infrastructure.ServiceBus.OpenTelemetry.MetricProducers;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Persistence.Database;
+using Octopus.Core.Persistence.Database.EntityFramework;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Security;
 using Octopus.Core.Security.MasterKey;

@@ -15,6 +15,7 @@ using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartScript;
 using Octopus.Core.Infrastructure.ServiceBus.OpenTelemetry.MetricProducers;
 using Octopus.Core.Infrastructure.ServiceBus.Logging;
 using Octopus.Core.Persistence.Database;
+using Octopus.Core.Persistence.Database.EntityFramework;
 using Octopus.Core.Security;
 using Octopus.Core.Tasks;
 using CalvaDor.ExecutionsV2.Persistence;

@@ -15,6 +15,7 @@ using Octopus.Core.Infrastructure.ServiceBus.OpenTelemetry.MetricProducers;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Persistence.Database;
+using Octopus.Core.Persistence.Database.EntityFramework;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Security;
 using Octopus.Core.Security.MasterKey;
