@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Formats.Tar;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -6,7 +8,7 @@ using System.Linq;
 namespace Octopus.Core.Packages.PackageConversion.Archives
 {
     /// <summary>
-    /// Rewrites zip archives in place.
+    /// Rewrites zip archives in place, or into tar archives for targets that unpack with tar.
     /// </summary>
     public static class ZipTools
     {
@@ -49,6 +51,43 @@ namespace Octopus.Core.Packages.PackageConversion.Archives
             }
 
             File.Move(tempFilePath, zipFilePath, overwrite: true);
+        }
+
+        /// <summary>
+        /// Writes every entry of the zip read from <paramref name="zipStream"/> into a gzipped tar
+        /// on <paramref name="destination"/>, under the same names and modification times. The zip
+        /// stream is closed after; the destination is left open for the caller.
+        /// </summary>
+        public static void ConvertZipToTarGz(Stream zipStream, Stream destination)
+        {
+            using var zip = new ZipArchive(zipStream, ZipArchiveMode.Read);
+            using var gzip = new GZipStream(destination, CompressionLevel.Fastest, leaveOpen: true);
+            CreateTarArchiveFromEntries(zip.Entries, gzip);
+        }
+
+        /// <summary>
+        /// Writes the given zip entries into an uncompressed tar on <paramref name="destination"/>,
+        /// under their full names; folder entries (names ending in '/') become tar folders. The
+        /// destination is left open for the caller.
+        /// </summary>
+        public static void CreateTarArchiveFromEntries(IEnumerable<ZipArchiveEntry> entries, Stream destination)
+        {
+            using var writer = new TarWriter(destination, TarEntryFormat.Gnu, leaveOpen: true);
+            foreach (var entry in entries)
+            {
+                if (entry.FullName.EndsWith("/", StringComparison.Ordinal))
+                {
+                    writer.WriteEntry(new GnuTarEntry(TarEntryType.Directory, entry.FullName) { ModificationTime = entry.LastWriteTime });
+                    continue;
+                }
+
+                using var content = entry.Open();
+                writer.WriteEntry(new GnuTarEntry(TarEntryType.RegularFile, entry.FullName)
+                {
+                    ModificationTime = entry.LastWriteTime,
+                    DataStream = content
+                });
+            }
         }
     }
 }

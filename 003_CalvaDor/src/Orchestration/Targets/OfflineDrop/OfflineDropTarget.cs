@@ -14,6 +14,7 @@ using SharpCompress.Archives;
 using SharpCompress.Archives.Zip;
 using SharpCompress.Common;
 using SharpCompress.Writers;
+using SharpCompress.Writers.Zip;
 
 namespace CalvaDor.Orchestration.Targets.OfflineDrop
 {
@@ -44,7 +45,7 @@ namespace CalvaDor.Orchestration.Targets.OfflineDrop
         {
             var variables = targetManifest.GetReadOnlyVariables();
             var stagingDirectory = offlineDropBatch.ExecutionDirectory(variables);
-            using (var archive = ZipArchive.Create())
+            using (var archive = (ZipArchive)ZipArchive.CreateArchive())
             using (var memoryStream = new MemoryStream())
             {
                 taskLog.Verbose("Creating artifact");
@@ -60,7 +61,7 @@ namespace CalvaDor.Orchestration.Targets.OfflineDrop
                 archive.AddAllFromDirectory(stagingDirectory);
                 // By default, async streams are used which can't be read after the stream has been saved/disposed, also by default, archive creation
                 // param ordering is incorrect (should also include filter).
-                archive.SaveTo(memoryStream, new WriterOptions(CompressionType.Deflate) { LeaveStreamOpen = true });
+                archive.SaveTo(memoryStream, new ZipWriterOptions(CompressionType.Deflate) { LeaveStreamOpen = true });
                 // The stream must be rewound after writing, or the store would read from the end
                 // and save an empty artifact.
                 memoryStream.Position = 0;

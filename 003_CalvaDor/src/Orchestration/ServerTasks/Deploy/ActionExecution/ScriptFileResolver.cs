@@ -1,4 +1,5 @@
 using System;
+using Octopus.Core.Packages.PackageConversion.Streams;
 using System.Linq;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ScriptFileSpec;
 using Octopus.Tentacle.Contracts;

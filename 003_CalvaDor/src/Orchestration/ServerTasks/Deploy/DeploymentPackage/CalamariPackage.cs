@@ -15,4 +15,11 @@ public class CalamariPackage
     public CalamariFlavour Flavour { get; }
     public string Id { get; }
     public string Executable { get; }
+
+    /// <summary>
+    /// The program that starts the executable, put before its path in the bootstrapper scripts: a
+    /// framework-dependent build (a .dll entry file) runs under dotnet, as the SSH command factory
+    /// launches its generic packages; a platform build (Calamari, Calamari.exe) runs by itself.
+    /// </summary>
+    public string Launcher => Executable.EndsWith(".dll", StringComparison.OrdinalIgnoreCase) ? "dotnet" : "";
 }

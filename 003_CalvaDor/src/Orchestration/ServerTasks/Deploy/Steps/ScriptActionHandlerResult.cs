@@ -1,4 +1,5 @@
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
+using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 using CalvaDor.Orchestration.Targets.Scripting;
 

@@ -67,11 +67,9 @@ namespace CalvaDor.Orchestration.Targets.Common.BundledPackages
             switch (compressionType)
             {
                 case CompressionType.Zip:
+                case CompressionType.None:
                     // The fastest deflate level keeps the build time short on a cache miss.
-                    using (var dest = new ZipWriter(stream, new ZipWriterOptions(SharpCompress.Common.CompressionType.Deflate)
-                           {
-                               DeflateCompressionLevel = CompressionLevel.BestSpeed,
-                           }))
+                    using (var dest = new ZipWriter(stream, new ZipWriterOptions(compressionType == CompressionType.None ? SharpCompress.Common.CompressionType.None : SharpCompress.Common.CompressionType.Deflate, CompressionLevel.BestSpeed)))
                     {
                         PopulateArchive(calamariPackage, (name, size, source) => dest.Write(name, source));
                         var entry = GetEntryFromIndex(calamariPackage.Flavour);

@@ -136,14 +136,11 @@ namespace CalvaDor.Orchestration.Targets.Common.BundledPackages
                     // the archive as an entry.
                     writer.Write(nuspec);
                     writer.Flush();
-                    using (var archive = ZipArchive.Open(inputStream))
+                    using (var archive = (ZipArchive)ZipArchive.OpenArchive(inputStream))
                     {
                         archive.AddEntry(package.PackageId + ".nuspec", stream);
 
-                        var zipWriterOptions = new ZipWriterOptions(SharpCompress.Common.CompressionType.Deflate)
-                        {
-                            DeflateCompressionLevel = CompressionLevel.BestSpeed
-                        };
+                        var zipWriterOptions = new ZipWriterOptions(SharpCompress.Common.CompressionType.Deflate, CompressionLevel.BestSpeed);
 
                         archive.SaveTo(destStream, zipWriterOptions);
                     }

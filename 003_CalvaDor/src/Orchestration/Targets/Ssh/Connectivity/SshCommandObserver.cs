@@ -182,8 +182,8 @@ namespace CalvaDor.Orchestration.Targets.Ssh.Connectivity
             var cancellationEnforcer = new CancellationEnforcer("File download");
 
             var downloadResult = client.BeginDownloadFile(
-                downloadPath: remotePath,
-                destination: downloadStream,
+                path: remotePath,
+                output: downloadStream,
                 asyncCallback: _ => wait.Set());
 
             while (!downloadResult.IsCompleted)
@@ -225,9 +225,11 @@ namespace CalvaDor.Orchestration.Targets.Ssh.Connectivity
                 var cancellationEnforcer = new CancellationEnforcer("File upload");
 
                 var uploadResult = client.BeginUploadFile(
-                    source: fileStream,
+                    input: fileStream,
                     path: remotePath.Replace("$HOME/", ""),
-                    canOverride: true);
+                    canOverride: true,
+                    asyncCallback: null,
+                    state: null);
  
                 while (!uploadResult.IsCompleted)
                 {

@@ -6,6 +6,7 @@ using Halibut;
 using Octopus.Core.Extensions;
 using Octopus.Core.Orchestration.Targets.Scripting;
 using Octopus.Diagnostics.OpenTelemetry;
+using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.Extensibility.HostServices.Diagnostics;

@@ -1,4 +1,5 @@
 using System;
+using Octopus.Core.Packages.PackageConversion.Streams;
 using System.IO;
 using System.Threading;
 using System.Threading.Tasks;
