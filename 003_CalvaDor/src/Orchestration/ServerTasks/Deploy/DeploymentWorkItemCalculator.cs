@@ -1,3 +1,4 @@
+using Octopus.Core.FeatureToggles;
 using Newtonsoft.Json;
 using Octopus.Core.BuildInformation;
 using Octopus.Core.Features.BuildInformation;

@@ -1,3 +1,5 @@
+using CalvaDor.MessageContracts.Features.Machines;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
 using System;
 using System.Collections.Generic;
 using System.Linq;

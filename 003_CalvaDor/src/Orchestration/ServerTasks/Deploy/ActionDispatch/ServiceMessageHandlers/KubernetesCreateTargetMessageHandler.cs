@@ -1,3 +1,6 @@
+using CalvaDor.MessageContracts.Features.Machines;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -1,3 +1,4 @@
+using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch.ServiceMessageHandlers;
 using System.Threading;
 using Octopus.Core.ExecutionsV2.ServiceMessages;
 using Octopus.Core.Orchestration;

@@ -1,3 +1,4 @@
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 using Octopus.Core.Model.Accounts;
 using System;
 using System.Collections.Generic;
