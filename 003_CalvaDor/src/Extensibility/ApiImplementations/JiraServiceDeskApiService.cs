@@ -1,7 +1,11 @@
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Features.Environments.MessageContracts;
+using Octopus.Core.Extensions;
 using Octopus.Core.Infrastructure.UnitsOfWork;
+using Octopus.Core.Model.Projects;
+using Octopus.Core.RelationalStorage;
 using CalvaDor.Extensibility.JiraIntegration.API;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
@@ -63,8 +67,12 @@ namespace CalvaDor.Extensibility.ApiImplementations
         public async Task<ProjectResource> GetProject(ProjectId projectId,
             CancellationToken cancellationToken)
         {
-            return await unitOfWorkExecutor.Execute(async (IMediator mediator, CancellationToken token) =>
-                (await mediator.Request(new GetProjectRequest(projectId), token)).Project, cancellationToken, nameof(GetProject));
+            return await unitOfWorkExecutor.Execute(async (IMediator mediator, IOctopusQueryExecutor queryExecutor, CancellationToken token) =>
+            {
+                // The request is space scoped, so the project's own space is read first.
+                var spaceId = await queryExecutor.ForAllSpacePartitions().Query<Project>().Where(p => p.Id == projectId.Value).Select(p => p.SpaceId).FirstAsync(token);
+                return (await mediator.Request(new GetProjectRequest(spaceId, projectId), token)).Resource;
+            }, cancellationToken, nameof(GetProject));
         }
 
         public async Task<ReleaseResource> GetRelease(SpaceId spaceId, ReleaseId releaseId,

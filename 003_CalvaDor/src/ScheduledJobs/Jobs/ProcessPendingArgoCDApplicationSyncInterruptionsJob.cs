@@ -11,6 +11,7 @@ using Octopus.Core.Model;
 using Octopus.Core.Model.Kubernetes.ArgoCD;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Persistence;
+using Octopus.Core.Resources;
 using CalvaDor.MessageContracts.Features.Kubernetes.ArgoCD;
 using Octopus.Time;
 using Serilog;
@@ -73,7 +74,7 @@ public class ProcessPendingArgoCDApplicationSyncInterruptionsJob : IOnePerCluste
             return;
 
         var interruptions = await interruptionDocumentStore.Query()
-            .Where(i => i.Status == InterruptionStatus.Pending && i.Type == InterruptionType.ArgoCDApplicationHealthySync)
+            .Where(i => i.Status == InterruptionStatus.Pending && i.Type == InterruptionType.ArgoCDApplicationSync)
             .ToListAsync(cancellationToken);
 
         // Interruptions are processed one after another. An exception here stops the rest of this

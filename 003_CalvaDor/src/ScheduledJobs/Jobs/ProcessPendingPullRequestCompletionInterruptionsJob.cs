@@ -10,6 +10,7 @@ using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Orchestration;
 using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Persistence;
+using Octopus.Core.Resources;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.ServerTasks;
@@ -72,8 +73,8 @@ namespace CalvaDor.ScheduledJobs.Jobs
 
             // Query all Waiting interruptions with ObjectStatusType.PullRequestCompletion
             var rows = await interruptionsDocumentStore.Query()
-                .Where(i => i.Status == InterruptionStatus.Waiting &&
-                            i.Type == ObjectStatusType.PullRequestCompletion)
+                .Where(i => i.Status == InterruptionStatus.Pending &&
+                            i.Type == InterruptionType.PullRequestCompletion)
                 .Select(i => new Row(i.Id, i.SpaceId))
                 .ToListAsync(cancellationToken);
 
@@ -92,7 +93,7 @@ namespace CalvaDor.ScheduledJobs.Jobs
             // Only spaces that own a waiting interruption are loaded. Rows whose space no longer
             // exists get no task, because the loop runs over spaces, not rows.
             var spaces = await spaceStore
-                .WithFullTableCache(s => interruptionSpaceIds.Contains(s.Id.ToSpaceId()))
+                .WithFullTableCache(predicate: s => interruptionSpaceIds.Contains(s.Id.ToSpaceId()))
                 .Query()
                 .ToListAsync(cancellationToken);
 
@@ -151,8 +152,8 @@ namespace CalvaDor.ScheduledJobs.Jobs
             // one.
             var any = await serverTaskStore.Query()
                 .Where(t =>
-                    (int)t.State < ProjectionHandlerConstants.MaxCompletedStateValue &&
-                    t.Name == ScheduledTaskNames.CheckPendingPullRequestCompletionInterruptions &&
+                    (int)t.State < (int)ServerTaskState.Failed &&
+                    t.Name == BuiltInTasks.CheckPendingPullRequestCompletionInterruptions.Name &&
                     t.SpaceId == spaceId)
                 .AnyAsync(cancellationToken);
             return any;

@@ -111,6 +111,7 @@ namespace Octopus.Core.Features.ScheduledJobs.Scheduling
             ImportExportTaskCleanerJob = 9,
 
             RaiseLimitEventsJob = 10,
+            Eleven = 11,
         }
     }
 }

@@ -14,6 +14,7 @@ using Octopus.Core.Model.Projects.ProjectTrigger;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Persistence;
 using Octopus.Core.RelationalStorage;
+using Octopus.Core.Resources.Triggers;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Extensions;
@@ -100,7 +101,7 @@ namespace CalvaDor.ScheduledJobs.Jobs.AutoDeployments
             );
 
         async Task<IReadOnlyList<ProjectTrigger>> GetTriggersForProjects(CancellationToken cancellationToken)
-            => await unitOfWorkExecutor.Execute(async (IOctopusQueryExecutor queryExecutor, CancellationToken ct) => await queryExecutor.ExecuteScalar<ProjectTrigger, AutoDeployTriggerProjection>(ct),
+            => await unitOfWorkExecutor.Execute(async (IOctopusQueryExecutor queryExecutor, CancellationToken ct) => await queryExecutor.Query<ProjectTrigger>().FilterModelsByTriggerFilterType(TriggerFilterType.MachineFilter).ToListAsync(ct),
                 cancellationToken,
                 nameof(GetTriggersForProjects)
             );

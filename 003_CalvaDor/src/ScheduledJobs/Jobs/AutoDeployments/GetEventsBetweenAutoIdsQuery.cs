@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.Extensions;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.Events;
 using Octopus.Core.RelationalStorage;
@@ -26,18 +27,13 @@ namespace CalvaDor.ScheduledJobs.Jobs.AutoDeployments
         {
             return (await unitOfWorkExecutor.Execute<IOctopusQueryExecutor, IEnumerable<Event>>(async (queryExecutor,ct) =>
             {
-                // The inner token comes from the query executor, so the query follows the
-                // cancellation of the unit of work.
-                return (await queryExecutor.ToResults<Event>(
-                        innerCancellationToken => queryExecutor.ExecuteQuery("GetEventsBetweenAutoIdsPreFilter",
-                            cancellationToken: innerCancellationToken,
-                            param: new
-                            {
-                                from = fromAutoId,
-                                to = toAutoId,
-                                eventCategories = eventCategories.Select(x => x.ToString()).ToArray()
-                            })))
-                    .ToList();
+                // Events after the from id, up to and including the to id; a missing bound leaves
+                // that side open.
+                var categories = eventCategories.ToArray();
+                return await queryExecutor.QueryFromSql<Event>(
+                        $"SELECT * FROM [dbo].[Event] WHERE ({fromAutoId} IS NULL OR [AutoId] > {fromAutoId}) AND ({toAutoId} IS NULL OR [AutoId] <= {toAutoId})")
+                    .Where(e => categories.Contains(e.Category))
+                    .ToListAsync(ct);
             }, cancellationToken, nameof(Execute))).ToList();
         }
     }

@@ -7,6 +7,7 @@ using Octopus.Core.Model.AutoDeploy;
 using Octopus.Core.Model.AutoDeployQueueItem;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Projects.ProjectTrigger;
+using Octopus.Core.Extensions;
 using Octopus.Core.Persistence;
 using Octopus.Core.Spaces;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
@@ -82,10 +83,12 @@ namespace CalvaDor.ScheduledJobs.Jobs.AutoDeployments
         /// </summary>
         async Task<List<Project>> GetProjectsThatHaveTriggers(CancellationToken cancellationToken)
         {
-            return await projectDocumentStore.Query()
+            var projectIdsWithTriggers = (await projectTriggerDocumentStore.Query().ToListAsync(cancellationToken))
+                .Select(t => t.ProjectId.Value).ToHashSet();
+            var projects = await projectDocumentStore.Query()
                 .Where(p => !p.IsDisabled)
-                .Where(p => p.HasTriggers == true)
                 .ToListAsync(cancellationToken);
+            return projects.Where(p => projectIdsWithTriggers.Contains(p.Id)).ToList();
         }
 
         /// <summary>

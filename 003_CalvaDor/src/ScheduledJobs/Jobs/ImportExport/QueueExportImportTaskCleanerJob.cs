@@ -25,7 +25,7 @@ namespace CalvaDor.ScheduledJobs.Jobs.ImportExport
             // The cron text and the offset are passed to the calculator unchanged. How they are
             // read is up to the calculator.
             return nextRunTimeCalculator.GetNextBasedOnCronWithConstantRandomMinutes("3 * * *",
-                NextRunTimeCalculator.Offset.ImportExportTaskCleanerJob);
+                NextRunTimeCalculator.Offset.Eleven);
         }
 
         public async Task Trigger(CancellationToken cancellationToken)
