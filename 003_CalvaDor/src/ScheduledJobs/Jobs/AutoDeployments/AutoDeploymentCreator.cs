@@ -161,7 +161,7 @@ namespace CalvaDor.ScheduledJobs.Jobs.AutoDeployments
                                                                       }
                                                                   }
 
-                                                                  var release = await queryExecutor.LoadRequiredAsync(releaseId, cancellationToken);
+                                                                  var release = await queryExecutor.LoadRequiredAsync<Release, ReleaseId>(releaseId, cancellationToken);
                                                                   var project = await queryExecutor.LoadRequiredAsync<Project>(release.ProjectId.Value, cancellationToken);
                                                                   var environment = await queryExecutor.LoadRequiredAsync<DeploymentEnvironmentBase>(deployGroup.Key.EnvironmentId.Value, cancellationToken);
                                                                   Tenant tenant = null;
@@ -199,6 +199,7 @@ namespace CalvaDor.ScheduledJobs.Jobs.AutoDeployments
                                                                       GetTriggerVariables(trigger),
                                                                       new DefaultPromptedVariableValueProvider(),
                                                                       schedule.IsScheduled,
+                                                                      null,
                                                                       cancellationToken: cancellationToken);
 
                                                                   // Every queue item in the group is deleted,
@@ -246,7 +247,7 @@ namespace CalvaDor.ScheduledJobs.Jobs.AutoDeployments
                 IDocumentStore<DeploymentFreeze, DeploymentFreezeId>,
                 IDocumentStore<DeploymentFreezeOverride, DeploymentFreezeOverrideId>>(async (queryExecutor, mediator, deploymentTargetDocumentStore, variableSetDocumentStore, deploymentFreezeDocumentStore, deploymentFreezeOverrideDocumentStore, ct) =>
                                              {
-                                                 var deploymentToRequeue = await queryExecutor.LoadRequiredAsync(deploymentId, ct);
+                                                 var deploymentToRequeue = await queryExecutor.LoadRequiredAsync<Deployment, DeploymentId>(deploymentId, ct);
 
                                                  // Checked before any trigger or machine is loaded.
                                                  if (deployGroup.Select(g => g.TargetId).None())
@@ -307,11 +308,11 @@ namespace CalvaDor.ScheduledJobs.Jobs.AutoDeployments
                                                  {
                                                      await AddDeploymentFreezeOverride(deploymentFreezeDocumentStore, deploymentFreezeOverrideDocumentStore, deploymentToRequeue, ct);
                                                      await RequeueDeploymentTaskAndCommit(queryExecutor, deploymentToRequeue, machines, taskLog, ct);
-                                                     await mediator.RaiseAutoDeployEvent(AutoDeployEventType.Success, deploymentToRequeue.ReleaseId, deploymentToRequeue.SpaceId, machines, ct);
+                                                     await mediator.RaiseAutoDeployEvent(AutoDeployEventType.AutoDeployTriggerSucceeded, deploymentToRequeue.ReleaseId, deploymentToRequeue.SpaceId, machines, ct);
                                                  }
                                                  catch (Exception e)
                                                  {
-                                                     await mediator.RaiseAutoDeployEvent(AutoDeployEventType.Failure, deploymentToRequeue.ReleaseId, deploymentToRequeue.SpaceId, machines, ct, e.Message);
+                                                     await mediator.RaiseAutoDeployEvent(AutoDeployEventType.AutoDeployTriggerBlocked, deploymentToRequeue.ReleaseId, deploymentToRequeue.SpaceId, machines, ct, e.Message);
                                                      throw;
                                                  }
                                              }, cancellationToken);
@@ -416,7 +417,7 @@ namespace CalvaDor.ScheduledJobs.Jobs.AutoDeployments
             await UpdateDeploymentTaskDescription();
 
             var project = await queryExecutor.LoadRequiredAsync<Project>(deployment.ProjectId.Value, cancellationToken);
-            var release = await queryExecutor.LoadRequiredAsync(deployment.ReleaseId, cancellationToken);
+            var release = await queryExecutor.LoadRequiredAsync<Release, ReleaseId>(deployment.ReleaseId, cancellationToken);
             taskLog.Info($"Auto-deploy has re-queued deployment '{deployment.Name}' of {project.Name} {release.Version} to the following machines: {machineNames}");
 
             await CreateDeploymentQueuedEventForRequeuedTask(deployment, project, release, scheduleValidationResult.QueueTime, queryExecutor, cancellationToken);
