@@ -6,7 +6,7 @@ namespace CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 /// <summary>
 /// Holds the id of a deployment environment as a string, compared without regard to case.
 /// </summary>
-public class DeploymentEnvironmentId : CaseInsensitiveStringTinyType, IIdTinyType
+public class DeploymentEnvironmentId : CaseInsensitiveStringTinyType, IIdTinyType, IEnvironmentSpecification
 {
     public DeploymentEnvironmentId(string value) : base(value)
     {
