@@ -222,13 +222,13 @@ namespace CalvaDor.Orchestration
             // Each query is keyed by a HealthCheckApplicability value. Consumers pick an
             // implementation by key through IIndex or ResolveKeyed, and an applicability value
             // with no registration here fails to resolve.
-            builder.RegisterType<HealthCheckApplicableMachinesQuery>().Keyed<IHealthCheckApplicableMachinesQuery>(HealthCheckApplicability.Default)
+            builder.RegisterType<HealthCheckApplicableMachinesQuery>().Keyed<IHealthCheckApplicableMachinesQuery>(HealthCheckApplicability.Everything)
                 .InstancePerLifetimeScopeOnly();
             builder.RegisterType<HealthCheckMachinePolicyQuery>().Keyed<IHealthCheckApplicableMachinesQuery>(HealthCheckApplicability.MachinePolicy)
                 .InstancePerLifetimeScopeOnly();
-            builder.RegisterType<HealthCheckApplicableCloudTargetsQuery>().Keyed<IHealthCheckApplicableMachinesQuery>(HealthCheckApplicability.CloudTargets)
+            builder.RegisterType<HealthCheckApplicableCloudTargetsQuery>().Keyed<IHealthCheckApplicableMachinesQuery>(HealthCheckApplicability.CloudTargetsInSpace)
                 .InstancePerLifetimeScopeOnly();
-            builder.RegisterType<HealthCheckSingleMachineQuery>().Keyed<IHealthCheckApplicableMachinesQuery>(HealthCheckApplicability.Machine)
+            builder.RegisterType<HealthCheckSingleMachineQuery>().Keyed<IHealthCheckApplicableMachinesQuery>(HealthCheckApplicability.SingleMachine)
                 .InstancePerLifetimeScopeOnly();
 
             // Both filters go under IHealthCheckMachineFilter so that they are resolved together
@@ -281,7 +281,7 @@ namespace CalvaDor.Orchestration
             // One registration serves two interfaces. Because it is per-dependency, each request
             // for either interface still gets its own new instance.
             builder.RegisterType<MachineService>()
-                .As<IMachineService>().As<IMachineOfflineService>()
+                .As<ServerTasks.IMachineService>().As<IMachineOfflineService>()
                 .InstancePerDependency();
             builder.RegisterType<DeploymentServiceMessagesPublisher>().AsSelf().As<IDeploymentServiceMessagesPublisher>().InstancePerDependency();
             // Root scope: one executor is shared across the whole container, so anything it holds

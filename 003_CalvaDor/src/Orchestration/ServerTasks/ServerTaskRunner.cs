@@ -6,9 +6,12 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core;
+using Octopus.Core.Configuration;
+using Octopus.Core.Extensions;
 using Octopus.Core.Infrastructure;
 using Octopus.Core.Infrastructure.Correlation;
 using Octopus.Core.Infrastructure.OpenTelemetry.MetricProducers;
+using Octopus.Core.Model.Clustering;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Orchestration;
 using Octopus.Core.Orchestration.ServerTasks;
@@ -53,6 +56,7 @@ namespace CalvaDor.Orchestration.ServerTasks
         readonly IRunningTaskRunner runningTaskRunner;
         readonly ServerTaskSystemErrorLoggingFeatureToggle serverTaskSystemErrorLoggingFeatureToggle;
         readonly RunningServerTaskMetricsProducer runningServerTaskMetricsProducer;
+        readonly IServerNodeName serverNodeName;
 
         Task? cancelCheckTask;
 
@@ -65,9 +69,10 @@ namespace CalvaDor.Orchestration.ServerTasks
                                 IRunningTaskLookup runningTaskLookup,
                                 IRunningTaskRunner runningTaskRunner,
                                 ServerTaskSystemErrorLoggingFeatureToggle serverTaskSystemErrorLoggingFeatureToggle,
-                                RunningServerTaskMetricsProducer runningServerTaskMetricsProducer)
+                                RunningServerTaskMetricsProducer runningServerTaskMetricsProducer,
+                                IServerNodeName serverNodeName)
             : this(store, blockingThreadCoordinator, serverTaskRegistrations, DefaultIntervalBetweenCancellationChecks, logger, taskLogFactory, clock,
-                   runningTaskLookup, runningTaskRunner, serverTaskSystemErrorLoggingFeatureToggle, runningServerTaskMetricsProducer)
+                   runningTaskLookup, runningTaskRunner, serverTaskSystemErrorLoggingFeatureToggle, runningServerTaskMetricsProducer, serverNodeName)
         {
         }
 
@@ -81,7 +86,8 @@ namespace CalvaDor.Orchestration.ServerTasks
                                 IRunningTaskLookup runningTaskLookup,
                                 IRunningTaskRunner runningTaskRunner,
                                 ServerTaskSystemErrorLoggingFeatureToggle serverTaskSystemErrorLoggingFeatureToggle,
-                                RunningServerTaskMetricsProducer runningServerTaskMetricsProducer)
+                                RunningServerTaskMetricsProducer runningServerTaskMetricsProducer,
+                                IServerNodeName serverNodeName)
         {
             this.store = store;
             this.blockingThreadCoordinator = blockingThreadCoordinator;
@@ -95,6 +101,7 @@ namespace CalvaDor.Orchestration.ServerTasks
             this.runningTaskRunner = runningTaskRunner;
             this.serverTaskSystemErrorLoggingFeatureToggle = serverTaskSystemErrorLoggingFeatureToggle;
             this.runningServerTaskMetricsProducer = runningServerTaskMetricsProducer;
+            this.serverNodeName = serverNodeName;
         }
 
         public async Task Execute(ServerTask task, bool waitForCompletion, CancellationToken cancellationToken)
@@ -166,7 +173,7 @@ namespace CalvaDor.Orchestration.ServerTasks
                 try
                 {
                     await CheckForCancellationOrPause(shutdownSource.Token);
-                    await blockingThreadCoordinator.Pause(nameof(ServerTaskCancellation), intervalBetweenCancellationChecks, shutdownSource.Token);
+                    await blockingThreadCoordinator.Pause(nameof(BlockingThreadTypes.ServerTaskCancellation), intervalBetweenCancellationChecks, shutdownSource.Token);
                 }
                 catch (OperationCanceledException) when (shutdownSource.IsCancellationRequested)
                 {
@@ -244,16 +251,13 @@ namespace CalvaDor.Orchestration.ServerTasks
 
         async Task<IReadOnlyList<ServerTask>> GetOwnedExecutingAndCancellingTasks(CancellationToken cancellationToken)
         {
-            using var transaction = await store.BeginTransaction(cancellationToken: cancellationToken);
+            using var transaction = await store.BeginTransactionAsync($"{nameof(ServerTaskRunner)}.{nameof(GetOwnedExecutingAndCancellingTasks)}", cancellationToken);
 
-            // Only tasks owned by this server identity are selected. States are compared as
-            // lower-case names.
-            var tasks = await transaction.List<ServerTask>("Select S.Id, S.State, S.StartTime, S.ExecutionTimeExpiry from ServerTasks S WHERE S.OwnerId = @myOwnerId AND S.State IN @states",
-                new
-                {
-                    myOwnerId = ServerTaskRunnerServerIdentity.Identity.Value,
-                    states = new Collection<string>(new[] { ServerTaskState.Executing.ToString().ToLower(), ServerTaskState.Cancelling.ToString().ToLower() })
-                }, cancellationToken: cancellationToken);
+            // Only tasks owned by this server node are selected (a task's owner is its ServerNodeId).
+            var myNodeId = CalvaDorNode.BuildId(serverNodeName.ServerNodeName);
+            var tasks = await transaction.Query<ServerTask>()
+                .Where(s => s.ServerNodeId == myNodeId && (s.State == ServerTaskState.Executing || s.State == ServerTaskState.Cancelling))
+                .ToListAsync(cancellationToken);
 
             return tasks.ToList();
         }

@@ -16,7 +16,7 @@ using CalvaDor.MessageContracts.Features.ServerTasks;
 namespace CalvaDor.Orchestration.ServerTasks.HealthCheck
 {
     /// <summary>
-    /// Selects enabled cloud targets for health checks. It accepts only the IncludeAzureTargetsOnly
+    /// Selects enabled cloud targets for health checks. It accepts only the CloudTargetsInSpace
     /// applicability and throws for any other value.
     /// </summary>
     public class HealthCheckApplicableCloudTargetsQuery : IHealthCheckApplicableMachinesQuery
@@ -31,7 +31,7 @@ namespace CalvaDor.Orchestration.ServerTasks.HealthCheck
         public async Task<List<Machine>> Get(ServerTaskId taskId, HealthCheckTaskArguments arguments, ITaskLog taskLog,
             CancellationToken cancellationToken)
         {
-            if (arguments.HealthCheckApplicability != HealthCheckApplicability.IncludeAzureTargetsOnly)
+            if (arguments.HealthCheckApplicability != HealthCheckApplicability.CloudTargetsInSpace)
             {
                 throw new InvalidOperationException("HealthCheckApplicableCloudTargetsQuery can only be used to retrieve cloud targets");
             }
