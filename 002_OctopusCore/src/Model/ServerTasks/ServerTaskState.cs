@@ -15,5 +15,9 @@ public enum ServerTaskState
     /// <summary>
     /// Set explicitly so that it stays 8.
     /// </summary>
-    Cancelling = 8
+    Cancelling = 8,
+    /// <summary>
+    /// Owned by a node that restarted; the task queue resumes it on that node.
+    /// </summary>
+    Resuming
 }

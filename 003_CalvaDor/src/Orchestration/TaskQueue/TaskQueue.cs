@@ -434,7 +434,7 @@ namespace CalvaDor.Orchestration.TaskQueue
 
             // The task runs only when it has no precondition checks at all. With any other outcome
             // it has been started but is not run here.
-            if (taskWithPreconditionExecutionOutcome?.ExecutionOutcome == TaskPreconditionExecutionOutcome.NoPreconditionChecks)
+            if (taskWithPreconditionExecutionOutcome?.ExecutionOutcome == TaskPreconditionExecutionOutcome.RunNow)
                 await RunTask(taskWithPreconditionExecutionOutcome.Task, cancellationToken);
         }
 

@@ -99,7 +99,7 @@ public class HealthCheckApplicableMachinesQuery : IHealthCheckApplicableMachines
                     {
                         var environment = await deploymentEnvironmentDocumentStore.GetAsync(arguments.EnvironmentId.Value, ct);
                         machines = await deploymentTargetDocumentStore.Query()
-                            .Where(environment.IsInEnvironment())
+                            .Where(DeploymentTargetFilterExtensionMethods.IsInEnvironment(environment))
                             .ToListAsync(cancellationToken);
                         taskLog.Info($"Starting health check for deployment targets in {environment.Name}");
                     }

@@ -105,6 +105,6 @@ internal class TentacleUpdater
         // this method returns.
         await serverTaskDocumentStore.Add(upgradeTentacleTask, cancellationToken);
 
-        taskLog.Info("A new task was queued to update Tentacle on the following machines: " + machinesToUpgrade.ToCommaDelimitedNames());
+        taskLog.Info("A new task was queued to update Tentacle on the following machines: " + NamedExtensionMethods.ToCommaDelimitedNames(machinesToUpgrade));
     }
 }

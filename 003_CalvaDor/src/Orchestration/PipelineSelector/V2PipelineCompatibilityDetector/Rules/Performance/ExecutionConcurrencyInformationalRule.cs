@@ -306,7 +306,7 @@ public class ExecutionConcurrencyInformationalRule : IV2PipelineCompatibilityRul
         var ruleInformation = new List<RuleInformation>();
 
         // The default of 0 here differs from the HighConcurrency rule, which passes int.MaxValue.
-        var acquireParallelism = allVariables.HighestIntValue(SpecialVariables.Acquire.MaxParallelism, variables.Variables, tagTesterFactory, 0, allowNegative: true);
+        var acquireParallelism = allVariables.HighestIntValue(SpecialVariables.Acquire.MaxParallelism, variables.Variables, tagTesterFactory, 0);
         if (acquireParallelism is not null)
         {
             ruleInformation.Add(RuleInformation.Create(
@@ -315,7 +315,7 @@ public class ExecutionConcurrencyInformationalRule : IV2PipelineCompatibilityRul
                 SpecialVariables.Acquire.MaxParallelism, acquireParallelism.Value));
         }
 
-        var actionParallelism = allVariables.HighestIntValue(SpecialVariables.Action.MaxParallelism, variables.Variables, tagTesterFactory, 0, allowNegative: true);
+        var actionParallelism = allVariables.HighestIntValue(SpecialVariables.Action.MaxParallelism, variables.Variables, tagTesterFactory, 0);
         if (actionParallelism is not null)
         {
             ruleInformation.Add(RuleInformation.Create(

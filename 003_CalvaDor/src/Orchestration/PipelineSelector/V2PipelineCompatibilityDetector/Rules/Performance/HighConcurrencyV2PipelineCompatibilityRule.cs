@@ -132,7 +132,7 @@ public class HighConcurrencyV2PipelineCompatibilityRule : IV2PipelineCompatibili
         // The highest value across all scopes is compared against the threshold. The int.MaxValue
         // argument is passed as the fallback for HighestIntValue. Null means the variable is not
         // set anywhere.
-        var highActionMaxParallelismValue = variableLookup.HighestIntValue(variableName, variables, tagTesterFactory, int.MaxValue, allowNegative: true);
+        var highActionMaxParallelismValue = variableLookup.HighestIntValue(variableName, variables, tagTesterFactory, int.MaxValue);
 
         if (highActionMaxParallelismValue is null)
         {

@@ -57,7 +57,7 @@ public class MaxParallelismRule : IV2PipelineCompatibilityRule
         var packageAcquireMaxParallelism = deploymentVariables.HighestIntValue(
             SpecialVariables.Acquire.MaxParallelism,
             variables.Variables,
-            tagTesterFactory);
+            tagTesterFactory, 0);
 
         // Null means the variable is not set to any integer value; only a found value is recorded.
         if (packageAcquireMaxParallelism is not null)
@@ -72,7 +72,7 @@ public class MaxParallelismRule : IV2PipelineCompatibilityRule
         var actionMaxParallelism = deploymentVariables.HighestIntValue(
             SpecialVariables.Action.MaxParallelism,
             variables.Variables,
-            tagTesterFactory);
+            tagTesterFactory, 0);
 
         if (actionMaxParallelism is not null)
         {
