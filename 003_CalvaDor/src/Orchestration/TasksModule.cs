@@ -161,7 +161,7 @@ namespace CalvaDor.Orchestration
             // applicator's constructor.
             builder.RegisterType<RunbookRetentionPolicyApplicator.RetentionConfig>().AsSelf().InstancePerDependency();
             builder.RegisterType<ArtifactFactory>().As<IArtifactFactory>().InstancePerLifetimeScope();
-            builder.RegisterType<ArtifactStore>().As<IArtifactStore>().InstancePerLifetimeScope();
+            builder.RegisterType<Targets.Artifacts.ArtifactStore>().As<Octopus.Core.Orchestration.Artifacts.IArtifactStore>().InstancePerLifetimeScope();
             builder.RegisterType<FROZEN_ArtifactStore>().AsSelf().InstancePerLifetimeScope();
             builder.RegisterType<MigratorCommandFactory>().As<IMigratorCommandFactory>().InstancePerLifetimeScope();
 

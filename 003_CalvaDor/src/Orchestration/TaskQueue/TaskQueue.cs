@@ -815,7 +815,7 @@ namespace CalvaDor.Orchestration.TaskQueue
 
                                                       await eventStore.StoreAsync(
                                                                                   queryExecutor,
-                                                                                  Event.Build(EventCategory.Forced, spaceId: task.SpaceId)
+                                                                                  Event.Build(EventCategory.TaskCanceled, spaceId: task.SpaceId)
                                                                                        .Append("Task ")
                                                                                        .AppendReference(task.DescriptionUnique, task.Id)
                                                                                        .Append(" was aborted due to server shutdown")

@@ -242,7 +242,7 @@ namespace CalvaDor.Orchestration.ServerTasks.ApplyRetentionPolicies
                     // The collector's decision is final at this point. Anything it marks for
                     // deletion is collected and removed later in one batch, after every release in
                     // the scope has been evaluated.
-                    if (releaseGarbageCollector.Next(release, environmentsDeployedTo, retentionPolicy, out var reason) == ReleaseCleanupDecision.DeleteRelease)
+                    if (releaseGarbageCollector.Next(release, environmentsDeployedTo, retentionPolicy, out var reason) == ReleaseRetentionVerdict.Delete)
                     {
                         string eventText;
 
@@ -253,7 +253,7 @@ namespace CalvaDor.Orchestration.ServerTasks.ApplyRetentionPolicies
                             taskLog.Info(logGrouping + eventText);
                             // The event is built now but stored only after the release has been
                             // removed, inside DeleteReleases.
-                            var ev = Event.Build(EventCategory.ReleaseDeleted, spacePartition.Value.GetSpaceId())
+                            var ev = Event.Build(EventCategory.ReleaseDeletedByRetention, spacePartition.Value.GetSpaceId())
                                 .Append("Release ")
                                 .Append(release.Version)
                                 .Append(" in project ")
@@ -268,7 +268,7 @@ namespace CalvaDor.Orchestration.ServerTasks.ApplyRetentionPolicies
                                 $"Release {release.Version} has progressed through phase {progress.ReleaseRetentionPhase}, with a policy of {progress.ReleaseRetentionPeriod}, but has not yet been deployed to phase {progress.CurrentPhase}; it will be deleted. Reason: {reason}";
                             taskLog.Info(logGrouping + eventText);
 
-                            var ev = Event.Build(EventCategory.ReleaseDeleted, spacePartition.Value.GetSpaceId())
+                            var ev = Event.Build(EventCategory.ReleaseDeletedByRetention, spacePartition.Value.GetSpaceId())
                                 .Append("Release ")
                                 .Append(release.Version)
                                 .Append(" in project ")
@@ -306,12 +306,12 @@ namespace CalvaDor.Orchestration.ServerTasks.ApplyRetentionPolicies
 
                         var retentionPolicy = await this.ResolveReleaseRetentionPolicy(ephemeralEnvLifeCycle.
                             ReleaseRetentionPolicy, lifecycleScope.Project.SpaceId.Value, cancellationToken);
-                        if (releaseGarbageCollector.Next(release, environmentsDeployedTo, retentionPolicy, out var reason) == ReleaseCleanupDecision.DeleteRelease)
+                        if (releaseGarbageCollector.Next(release, environmentsDeployedTo, retentionPolicy, out var reason) == ReleaseRetentionVerdict.Delete)
                         {
                             string eventText = $"Release {release.Version} will be deleted. Reason: {reason}";
                             taskLog.Info(logGrouping + eventText);
 
-                            var ev = Event.Build(EventCategory.ReleaseDeleted, spacePartition.Value.GetSpaceId())
+                            var ev = Event.Build(EventCategory.ReleaseDeletedByRetention, spacePartition.Value.GetSpaceId())
                                 .Append("Release ")
                                 .Append(release.Version)
                                 .Append(" in project ")
@@ -380,7 +380,7 @@ namespace CalvaDor.Orchestration.ServerTasks.ApplyRetentionPolicies
             return spaceDefaultReleaseRetentionPolicy.Strategy switch
             {
                 ReleaseRetentionPolicyType.Forever => foreverReleaseRetentionPolicy,
-                ReleaseRetentionPolicyType.CountBased when spaceDefaultReleaseRetentionPolicy is
+                ReleaseRetentionPolicyType.Count when spaceDefaultReleaseRetentionPolicy is
                 { QuantityToKeep: not null, RetentionUnit: not null } => new CountBasedReleaseRetentionPolicy(
                     spaceDefaultReleaseRetentionPolicy.QuantityToKeep.Value, spaceDefaultReleaseRetentionPolicy.RetentionUnit.Value),
                 _ => foreverReleaseRetentionPolicy

@@ -88,7 +88,7 @@ namespace CalvaDor.Orchestration.ServerTasks.ApplyRetentionPolicies
                             // RetentionConfig, whatever run policy the runbook has.
                             var reason = $"Runbook snapshot {runbookSnapshot.Name} will be deleted. Reason: only the last {runbookRetentionConfig.SnapshotDaysRetained} days of snapshots are kept.";
                             taskLog.Info(logGrouping + reason);
-                            var deleteEvent = Event.Build(EventCategory.RunbookSnapshotDeleted, spacePartition.Value.GetSpaceId())
+                            var deleteEvent = Event.Build(EventCategory.RunbookSnapshotDeletedByRetention, spacePartition.Value.GetSpaceId())
                                 .Append("Runbook snapshot ")
                                 .Append(runbookSnapshot.Name)
                                 .Append(" from runbook ")
@@ -177,13 +177,13 @@ namespace CalvaDor.Orchestration.ServerTasks.ApplyRetentionPolicies
                         {
                             // Count units keep that many runs per environment; other units are
                             // days, so a QuantityToKeep of 30 means the last 30 days.
-                            var retentionDescription = countPolicy.Unit == RunbookRetentionUnit.Count
+                            var retentionDescription = countPolicy.Unit == RunbookRetentionUnit.Items
                                 ? $"Runbook run {runbookRun.Name} will be deleted. Reason: only the last {countPolicy.QuantityToKeep} runbook runs per environment are kept."
                                 : $"Runbook run {runbookRun.Name} will be deleted. Reason: only the last {countPolicy.QuantityToKeep} days of runbook runs are kept.";
 
                             taskLog.Info(logGrouping + retentionDescription);
 
-                            var deleteEvent = Event.Build(EventCategory.RunbookRunDeleted, spacePartition.Value.GetSpaceId())
+                            var deleteEvent = Event.Build(EventCategory.RunbookRunDeletedByRetention, spacePartition.Value.GetSpaceId())
                                 .Append("Runbook run ")
                                 .Append(runbookRun.Name)
                                 .Append(" from runbook ")
@@ -227,7 +227,7 @@ namespace CalvaDor.Orchestration.ServerTasks.ApplyRetentionPolicies
 
         // The fallback counts runs, not days, so its log reason reads "only the last 100 runbook
         // runs per environment are kept".
-        return spaceDefault?.ToRetentionPolicy() ?? new CountBasedRunbookRetentionPolicy(100, RunbookRetentionUnit.Count);
+        return spaceDefault?.ToRetentionPolicy() ?? new CountBasedRunbookRetentionPolicy(100, RunbookRetentionUnit.Items);
     }
 
         /// <summary>

@@ -57,7 +57,7 @@ namespace CalvaDor.Orchestration.ServerTasks.HealthCheck
 
                     // The event is recorded against the space of the current partition. The
                     // threshold is shown in minutes, so 90 seconds appears as 1.5.
-                    var eventBuilder = new EventBuilder(EventCategory.HealthCheck, spacePartition.Value.GetSpaceId())
+                    var eventBuilder = new EventBuilder(EventCategory.MachineDeleted, spacePartition.Value.GetSpaceId())
                         .Append(machine.GetType().DisplayName())
                         .Append(" ")
                         .AppendReference(machine.Name, machine.Id)

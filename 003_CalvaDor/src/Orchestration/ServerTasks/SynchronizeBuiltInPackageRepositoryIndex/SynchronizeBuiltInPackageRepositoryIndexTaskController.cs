@@ -123,7 +123,7 @@ namespace CalvaDor.Orchestration.ServerTasks.SynchronizeBuiltInPackageRepository
 
                             removeLogCorrelator.Info($"Could not find the package {package.PackageId} on the file system at {filePath}, it will be removed from the package repository.");
                             return true;
-                        }, package => Event.Build(EventCategory.RepositoryBuiltInPruned, spacePartition.Value.GetSpaceId<Event>())
+                        }, package => Event.Build(EventCategory.PackageDeletedByRepositoryReIndexing, spacePartition.Value.GetSpaceId<Event>())
                                 .Append("Package ").Append(package.PackageId)
                                 .Append(" version ").Append(package.Version.ToString())
                                 .Append(" was deleted from the built-in repository by the package repository re-indexing"));
