@@ -112,7 +112,7 @@ namespace CalvaDor.Orchestration.ServerTasks.HealthCheck
                     {
                         taskLog.Error(ex, $"Machine {machine.Name} failed to automatically cleanup.");
                         await domainEventBroker.Publish(
-                            new SomethingHappenedToAMachineDomainEvent(machine, Octopus.Core.Resources.Machines.Events.MachineEventType.Errored, null), ct);
+                            new SomethingHappenedToAMachineDomainEvent(machine, Octopus.Core.Resources.Machines.Events.MachineEventType.MachineCleanupFailed, null), ct);
                     }
                 }, cancellationToken, nameof(ApplyMachinePolicyForRemoval));
         }
@@ -128,7 +128,7 @@ namespace CalvaDor.Orchestration.ServerTasks.HealthCheck
                 return false;
 
             // when cleanup policy is not set then this should be 'never delete anything'.
-            if (machinePolicy.MachineCleanupPolicy?.DeleteMachinesBehavior != Octopus.Core.Model.Policies.DeleteMachinesBehavior.UnavailableForSetPeriod)
+            if (machinePolicy.MachineCleanupPolicy?.DeleteMachinesBehavior != Octopus.Core.Model.Policies.DeleteMachinesBehavior.DeleteUnavailableMachines)
                 return false;
 
             // no health no party.

@@ -49,7 +49,7 @@ namespace CalvaDor.Orchestration.ServerTasks.HealthCheck.Providers
             var taskLog = taskLogStackFactory.PeekTaskLog();
             var machineForAdHocActions = MapFromMachineToExecutionsMachine.Map(machine, endpointService);
             var executeResult = await adHocActionDispatcher.Dispatch(machineForAdHocActions, (_) => _.CalamariCommand(CalamariFlavours.CalamariStandard, "version"), taskLog, cancellationToken);
-            return executeResult.Outcome == Server.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ExecutionOutcome.Succeed;
+            return executeResult.Outcome == CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ExecutionOutcome.Successful;
         }
     }
 }

@@ -125,7 +125,7 @@ namespace CalvaDor.Orchestration.ServerTasks.HealthCheck.Providers
 
                 if (kubernetesMonitorForMachine is null)
                 {
-                    return KubernetesMonitorStatus.Unknown;
+                    return KubernetesMonitorStatus.NotRegistered;
                 }
 
                 var streamConnectionId = StreamConnectionId.FromKubernetesMonitorInstallationId(kubernetesMonitorForMachine.InstallationId);
@@ -133,8 +133,8 @@ namespace CalvaDor.Orchestration.ServerTasks.HealthCheck.Providers
                 // Checks for a live stream on any server node, not just this one, so a monitor
                 // connected elsewhere still counts as Connected.
                 return await streamConnectionManager.ConnectionExistsAnywhere(streamConnectionId, ct)
-                    ? KubernetesMonitorStatus.Connected
-                    : KubernetesMonitorStatus.Disconnected;
+                    ? KubernetesMonitorStatus.Online
+                    : KubernetesMonitorStatus.Offline;
             },
             cancellationToken,
             "IsKubernetesMonitorConnected");

@@ -20,7 +20,7 @@ public static class MachineDescriptionProvider
     {
         var machineLink = GetLinkToMachine(machine);
 
-        if (machine.Endpoint is OfflineDropEndpoint { Destination.DestinationType: OfflineDropDestinationType.ApplicationDirectory })
+        if (machine.Endpoint is OfflineDropEndpoint { Destination.DestinationType: OfflineDropDestinationType.FileSystem })
         {
             // This is a special case, rather than give a URL to where on the filesystem a target was deployed
             // to just render the target name.

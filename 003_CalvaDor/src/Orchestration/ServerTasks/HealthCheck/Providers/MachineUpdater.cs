@@ -60,7 +60,7 @@ public class MachineUpdater(IUnitOfWorkExecutor unitOfWorkExecutor, ITaskLogStac
             // This runs in its own unit of work after the update has been saved, so listeners see
             // the saved status. It only runs when the status actually changed, so repeated checks
             // with the same result publish nothing.
-            await unitOfWorkExecutor.Execute<IDomainEventBroker>(async (b, ct) => { await b.Publish(new SomethingHappenedToAMachineDomainEvent(freshMachine, MachineEventType.HealthStatusChanged, details), ct); }, cancellationToken);
+            await unitOfWorkExecutor.Execute<IDomainEventBroker>(async (b, ct) => { await b.Publish(new SomethingHappenedToAMachineDomainEvent(freshMachine, MachineEventType.MachineHealthChanged, details), ct); }, cancellationToken);
         }
 
         return freshMachine;
