@@ -1,6 +1,5 @@
 using System;
 using Octopus.Core.Resources;
-using CalvaDor.Extensibility.Extensions.Mappings.Resources;
 using CalvaDor.Web.Infrastructure.Api;
 
 namespace CalvaDor.Web.Infrastructure

@@ -18,7 +18,7 @@ namespace CalvaDor.Web.Controllers.ServerStatus
         /// The resource type is written with its namespace to pick the one in Core.Resources.
         /// </summary>
         [HttpGet("serverstatus")]
-        public async Task<Core.Resources.ServerStatusResource?> GetServerStatus(GetServerStatusRequest request, CancellationToken cancellationToken)
+        public async Task<ServerStatusResource?> GetServerStatus(GetServerStatusRequest request, CancellationToken cancellationToken)
         {
             var response = await mediator.Request<GetServerStatusRequest, GetServerStatusResponse>(request, cancellationToken);
             return response.ServerStatus;

@@ -3,9 +3,10 @@ using System.Collections.Generic;
 using System.Data;
 using System.Linq;
 using Nevermore;
-using CommandParameterValues = Nevermore.CommandParameterValues;
+using CommandParameterValues = Octopus.Core.RelationalStorage.CommandParameterValues;
 using CalvaDor.MessageContracts;
 using Octopus.Core.Model;
+using Octopus.Core.Persistence.Database;
 using Octopus.Core.RelationalStorage;
 using Octopus.Shared.Util;
 
@@ -66,7 +67,7 @@ namespace CalvaDor.Web.Infrastructure.Api
                     parameters.Add(SpaceIdParameterName, sourceSpaceId);
                 }
 
-                transaction.ExecuteReader(
+                transaction.DbContext.Database.ExecuteReader(
                     $@"SELECT [Id] from [IdsInUse] WITH (NOLOCK) WHERE ([Id] IN @ids) AND ({ObeysInterModelReferenceLawsExpression(sourceSpaceId)})",
                     parameters,
                     (IDataReader reader) =>

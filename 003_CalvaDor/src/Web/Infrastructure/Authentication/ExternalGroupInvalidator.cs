@@ -28,9 +28,7 @@ namespace CalvaDor.Web.Infrastructure.Authentication
                 var user = transaction.Load<User>(username);
                 if (user != null)
                 {
-                    user.SecurityGroupIds = new ReferenceCollection();
-                    // A null timestamp marks the groups as never refreshed.
-                    user.SecurityGroupsLastUpdated = null;
+                    user.ClearSecurityGroupIds();
                     log.Info("External groups invalidated for user: " + user.Username);
                     transaction.Update(user);
                     transaction.Commit();
