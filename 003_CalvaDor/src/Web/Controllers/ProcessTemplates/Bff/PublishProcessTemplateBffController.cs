@@ -1,11 +1,9 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
-using Octopus.Core.Features.ProcessTemplates.Bff.Mapping;
 using Octopus.Core.Features.ProcessTemplates.Bff.MessageContracts;
 using Octopus.Core.Features.ProcessTemplates.Mapping;
 using Octopus.Core.Features.ProcessTemplates.MessageContracts;
-using Octopus.Core.Features.ProcessTemplates.Shared.Resources;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
 using ProcessTemplateVersionResource = Octopus.Core.Features.ProcessTemplates.Bff.MessageContracts.ProcessTemplateVersionResource;
