@@ -38,6 +38,19 @@ namespace Octopus.Core.Extensions
             return query;
         }
 
+        public static IQueryable<Octopus.Core.Model.Projects.Runbook> FilterByRunbookIds(this IQueryable<Octopus.Core.Model.Projects.Runbook> query, RunbookId[] runbookIds)
+        {
+            // Runbooks are keyed by RunbookIdentifier; the requested ids are database ids. A null or
+            // empty id list means no filter, as above.
+            if (runbookIds != null && runbookIds.Any())
+            {
+                var ids = runbookIds.Select(id => (RunbookIdentifier)new RunbookDatabaseId(id.Value)).ToList();
+                return query.Where(r => ids.Contains(r.Id));
+            }
+
+            return query;
+        }
+
         public static IEnumerable<Octopus.Core.Model.Projects.ProjectTrigger.ProjectTrigger> FilterByRunbookTags(
             this IEnumerable<Octopus.Core.Model.Projects.ProjectTrigger.ProjectTrigger> triggers, TagCanonicalId[] runbookTags)
         {

@@ -44,6 +44,22 @@ public static class DeploymentEnvironmentDocumentStoreExtensionMethods
     }
 
     /// <summary>
+    /// Finds the environments whose id or name is among the given references; references that match
+    /// nothing are left out of the result.
+    /// </summary>
+    public static async Task<IReadOnlyCollection<DeploymentEnvironmentBase>> FindAsync(
+        this IReadOnlyDocumentStore<DeploymentEnvironmentBase, string> documentStore,
+        IReadOnlyCollection<DeploymentEnvironmentIdOrName> idsOrNames,
+        CancellationToken cancellationToken)
+    {
+        var values = idsOrNames.Select(i => i.Value).ToList();
+
+        return await documentStore.Query()
+            .Where(x => values.Contains(x.Id) || values.Contains(x.Name))
+            .ToListAsync(cancellationToken);
+    }
+
+    /// <summary>
     /// Gets an environment by ID or Slug
     /// </summary>
     public static async Task<DeploymentEnvironmentBase> Get(this IReadOnlyDocumentStore<DeploymentEnvironmentBase, string> documentStore,
