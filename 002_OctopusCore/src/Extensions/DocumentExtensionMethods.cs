@@ -51,6 +51,15 @@ namespace Octopus.Core.Extensions
             return query;
         }
 
+        public static IQueryable<Octopus.Core.Model.Projects.Runbook> FilterByProjectIds(this IQueryable<Octopus.Core.Model.Projects.Runbook> query, CalvaDor.MessageContracts.Features.Projects.ProjectId[] projectIds)
+        {
+            // A null or empty id list means no filter, as for the runbook ids.
+            if (projectIds != null && projectIds.Any())
+                return query.Where(r => projectIds.Contains(r.ProjectId));
+
+            return query;
+        }
+
         public static IEnumerable<Octopus.Core.Model.Projects.ProjectTrigger.ProjectTrigger> FilterByRunbookTags(
             this IEnumerable<Octopus.Core.Model.Projects.ProjectTrigger.ProjectTrigger> triggers, TagCanonicalId[] runbookTags)
         {
