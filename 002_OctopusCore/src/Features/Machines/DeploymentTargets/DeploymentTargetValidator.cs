@@ -130,7 +130,7 @@ namespace Octopus.Core.Features.Machines.DeploymentTargets
 
             var results = endpointValidators
                 .Where(v => v.CanValidateInstancesOfType(instance.Endpoint.GetType()))
-                .SelectMany(x => x.Validate(instance.Endpoint).Errors)
+                .SelectMany(x => x.Validate(new ValidationContext<object>(instance.Endpoint)).Errors)
                 .ToList();
 
             // All failures from every matching validator are gathered into one result, so the
@@ -157,7 +157,7 @@ namespace Octopus.Core.Features.Machines.DeploymentTargets
             {
                 // Only tenants that exist in the store are compared. Tenant ids on the target that
                 // match no tenant are dropped by the query, so they are never reported.
-                var offendingTenants = tenants.Where(t => !certificate.AppliesToTenant(t, tagTesterFactory)).ToList();
+                var offendingTenants = tenants.Where(t => !TenantedDeployment.AppliesToTenant(certificate, t, tagTesterFactory)).ToList();
                 if (offendingTenants.Any())
                 {
                     var tenantString = offendingTenants.Select(a => a.Name).ToSingleQuotedCommaSeperated();
@@ -202,6 +202,18 @@ namespace Octopus.Core.Features.Machines.DeploymentTargets
             }
         }
 
+        static void AccountMustBeAccessible(DeploymentTarget deploymentTarget, SpaceAccount spaceAccount)
+        {
+            // An account with no environment ids is open to every environment.
+            if (spaceAccount.EnvironmentIds.Count == 0)
+                return;
+
+            if (deploymentTarget.EnvironmentIds.All(spaceAccount.EnvironmentIds.Contains))
+                return;
+
+            throw new DomainException("The account applied to this endpoint is not available in all of the environments targeted by the machine.");
+        }
+
         async Task AccountMustBeAccessibleByTenant(DeploymentTarget command, SpaceAccount spaceAccount, CancellationToken cancellationToken)
         {
             // An account with no tenant ids is open to every tenant, so there is nothing to check.
@@ -210,7 +222,7 @@ namespace Octopus.Core.Features.Machines.DeploymentTargets
 
             var tenantIds = command.TenantIds.Select(x => x.Value).ToList();
             var tenants = await tenantDocumentStore.Query().AsNoTracking().Where(t => tenantIds.Contains(t.Id)).ToListAsync(cancellationToken);
-            var offendingTenants = tenants.Where(t => !spaceAccount.AppliesToTenant(t, tagTesterFactory)).ToList();
+            var offendingTenants = tenants.Where(t => !TenantedDeployment.AppliesToTenant(spaceAccount, t, tagTesterFactory)).ToList();
 
             if (offendingTenants.Any())
             {
