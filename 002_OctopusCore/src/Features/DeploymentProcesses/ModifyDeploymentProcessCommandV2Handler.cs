@@ -136,7 +136,7 @@ namespace Octopus.Core.Features.DeploymentProcesses
         }
     }
 
-    public static class ProcessPackageBackwardsCompatibility
+    public static partial class ProcessPackageBackwardsCompatibility
     {
         public static void PolyfillActionPackageProperties(IProcessV2Resource resource, IProcess model, IDocumentStore<Feed, string> feedDocumentStore)
         {

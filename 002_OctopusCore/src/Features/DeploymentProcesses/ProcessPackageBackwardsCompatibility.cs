@@ -1,25 +1,38 @@
+using Octopus.Core.Model.Feeds;
+using Octopus.Core.Model.Projects;
+using Octopus.Core.Persistence;
+using Octopus.Core.Resources;
 using CalvaDor.MessageContracts;
 
 namespace Octopus.Core.Features.DeploymentProcesses;
 
 /// <summary>
-/// Keeps a step's current package properties and their older NuGet-named twins in step, so clients
-/// that read or send either name see the same value.
+/// The first-version process resources (runbook processes) carry only deployment steps; their
+/// actions get the same package polyfill as the second-version resources.
 /// </summary>
-public static class ProcessPackageBackwardsCompatibility
+public static partial class ProcessPackageBackwardsCompatibility
 {
-    /// <summary>
-    /// A value under the current name is copied to the deprecated name; when only the deprecated
-    /// name holds a value, it is copied to the current name. Neither set leaves both unset.
-    /// </summary>
-    public static void SyncDeprecatedProperties(IDictionary<string, PropertyValueResource> properties, string propertyName, string deprecatedPropertyName)
+    public static void PolyfillActionPackageProperties(IProcessResource resource, IProcess model, IDocumentStore<Feed, string> feedDocumentStore)
     {
-        if (properties.TryGetValue(propertyName, out var current) && HasValue(current))
-            properties[deprecatedPropertyName] = current;
-        else if (properties.TryGetValue(deprecatedPropertyName, out var deprecated) && HasValue(deprecated))
-            properties[propertyName] = deprecated;
-    }
+        foreach (var deploymentAction in resource.Steps.SelectMany(step => step.Actions))
+        {
+            SyncDeprecatedProperties(deploymentAction.Properties,
+                Octopus.Variables.Special.SpecialVariables.Action.Package.PackageId,
+                Octopus.Variables.Special.SpecialVariables.Action.Package.NuGetPackageId);
 
-    static bool HasValue(PropertyValueResource? value)
-        => value != null && (value.IsSensitive ? value.SensitiveValue != null : !string.IsNullOrEmpty(value.Value));
+            SyncDeprecatedProperties(deploymentAction.Properties,
+                Octopus.Variables.Special.SpecialVariables.Action.Package.PackageVersion,
+                Octopus.Variables.Special.SpecialVariables.Action.Package.NuGetPackageVersion);
+
+            SyncDeprecatedProperties(deploymentAction.Properties,
+                Octopus.Variables.Special.SpecialVariables.Action.Package.FeedId,
+                Octopus.Variables.Special.SpecialVariables.Action.Package.NuGetFeedId);
+
+            var deploymentActionModel = model.AllActions.SingleOrDefault(x => x.Id == deploymentAction.Id);
+
+            SynchronizePackagesWithPackageParameters(deploymentAction);
+
+            DeploymentActionPackageBackwardsCompatibility.PolyfillPackagesFromResource(feedDocumentStore, deploymentAction, deploymentActionModel);
+        }
+    }
 }
