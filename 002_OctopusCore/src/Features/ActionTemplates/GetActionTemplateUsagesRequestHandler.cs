@@ -60,11 +60,11 @@ namespace Octopus.Core.Features.ActionTemplates
         public async Task<GetActionTemplateUsagesResponse> Handle(GetActionTemplateUsagesRequest request, CancellationToken cancellationToken)
         {
             // An unknown template id fails the whole request instead of returning an empty list.
-            var template = await actionTemplateDocumentStore.Get(request.ActionTemplateId);
+            var template = await actionTemplateDocumentStore.GetOrNullAsync(request.Id, cancellationToken);
 
             if (template == null)
             {
-                throw new Exception($"Action template {request.ActionTemplateId} not found");
+                throw new Exception($"Action template {request.Id} not found");
             }
 
             var projects = (await projectDocumentStore.ApplyChecksToResultsOnly().Query()

@@ -53,7 +53,7 @@ public class ExportCertificateRequestHandler : IHandleRequest<ExportCertificateR
         // An unparseable certificate with no requested format takes the raw-file path before
         // GetValidMetadata is reached below; once a format is named, that path is skipped and the
         // export goes through GetValidMetadata like any other.
-        if (certificate.CertificateMetadata.Type == CertificateType.Invalid && exportFormat is null)
+        if (certificate.CertificateMetadata.Type == CertificateMetadataType.Invalid && exportFormat is null)
             // No format was provided so we want to perform a raw export of the .pfx file contained within the Certificate
             return await ExportInvalidCertificateFile(queryExecutor, certificate, cancellationToken);
 

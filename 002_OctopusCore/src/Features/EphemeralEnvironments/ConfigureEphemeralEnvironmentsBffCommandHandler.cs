@@ -89,7 +89,7 @@ namespace Octopus.Core.Features.EphemeralEnvironments
             // Any ephemeral-environment channel on the project counts, whatever its name, since
             // the channel name itself is uniquified.
             var configuredLifecyclesAndChannels = await channelStore.Query()
-                .Where(c => c.ProjectId == project.Id.ToProjectId() && c.Type == ChannelTypes.EphemeralEnvironment)
+                .Where(c => c.ProjectId == project.Id.ToProjectId() && c.Type == ChannelType.EphemeralEnvironment)
                 .AnyAsync(cancellationToken);
 
             // block this entire operation. As in, we may pick different names on the second invocation and make it worse.

@@ -95,7 +95,7 @@ public class ModifyDeploymentProcessV2BffCommandHandler : IHandleCommand<ModifyD
 
         // The incoming steps are wrapped in a full resource so they go through the same updater
         // and validator as a complete process.
-        var resource = new CalvaDor.MessageContracts.Features.Projects.DeploymentProcessResource
+        var resource = new CalvaDor.MessageContracts.Features.Projects.DeploymentProcessV2Resource
         {
             SpaceId = command.SpaceId,
             ProjectId = command.ProjectId,

@@ -117,7 +117,7 @@ public class ModifyDeploymentProcessCommandHandler : IHandleCommand<ModifyDeploy
                 "in this deployment process, you must make modifications via the UI.");
         }
 
-        var updatedDeploymentProcess = new DeploymentProcessResource
+        var updatedDeploymentProcess = new DeploymentProcessV2Resource
         {
             SpaceId = command.SpaceId,
             ProjectId = command.ProjectId,
