@@ -34,3 +34,10 @@ public class DelayedCommand : IDelayedCommand
 
     public override string ToString() => $"{Command.GetType().Name} after {Delay}";
 }
+
+public class DelayedSideEffect : DelayedCommand
+{
+    public DelayedSideEffect(ISideEffect sideEffect, TimeSpan delay) : base(sideEffect, delay)
+    {
+    }
+}

@@ -213,9 +213,11 @@ namespace Octopus.Variables
         /// Finds names defined by a non-user variable scoped to a step that a user-scoped variable,
         /// also visible in this scenario, overrides. Each name is returned once, ignoring case.
         /// </summary>
-        public IReadOnlyList<string> GetUserVariableNamesThatOverrideNonUserActionVariables(ScopeScenario scopeScenario)
+        public IReadOnlyList<string> GetUserVariableNamesThatOverrideNonUserActionVariables(ScopeScenario scopeScenario) => GetUserVariableNamesThatOverrideNonUserActionVariables(scopeScenario, null);
+
+        public IReadOnlyList<string> GetUserVariableNamesThatOverrideNonUserActionVariables(ScopeScenario scopeScenario, BaseTagTesterFactory? tagTesterFactory)
         {
-            var visibleVariables = items.Where(v => scopeScenario.AppliesTo(v.Scope)).ToArray();
+            var visibleVariables = items.Where(v => scopeScenario.AppliesTo(v.Scope, tagTesterFactory)).ToArray();
             var stepDefinedNames = visibleVariables.Where(v => v.Scope.IsScopedTo(ScopeField.Action) && !v.Scope.IsUser()).Select(s => s.Name).ToHashSet(StringComparer.OrdinalIgnoreCase);
             return visibleVariables.Where(v => stepDefinedNames.Contains(v.Name)).Where(v => v.Scope.IsUser()).Select(v => v.Name).Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         }

@@ -4,6 +4,6 @@ namespace CalvaDor.MessageContracts;
 /// A message that tells that something has happened. It has no answer and any number of
 /// handlers.
 /// </summary>
-public interface IEvent
+public interface IEvent : NServiceBus.IMessage
 {
 }

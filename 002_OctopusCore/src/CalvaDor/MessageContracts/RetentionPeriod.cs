@@ -26,6 +26,8 @@ public class RetentionPeriod
 
     public RetentionUnit Unit { get; set; }
 
+    public bool ShouldKeepForever => Strategy == RetentionPeriodStrategy.Forever || (Strategy == RetentionPeriodStrategy.Count && QuantityToKeep == 0);
+
     public static RetentionPeriod Default() => new(RetentionPeriodStrategy.Default, 0, RetentionUnit.Items);
 
     public static RetentionPeriod Forever() => new(RetentionPeriodStrategy.Forever, 0, RetentionUnit.Items);

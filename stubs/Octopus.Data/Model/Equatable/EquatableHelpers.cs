@@ -43,7 +43,7 @@ public static class EquatableHelpers
     }
 
     /// <summary>The same keys, each with an equal value.</summary>
-    public static bool ReadOnlyDictionariesEqual<TKey, TValue>(IReadOnlyDictionary<TKey, TValue>? x, IReadOnlyDictionary<TKey, TValue>? y)
+    public static bool ReadOnlyDictionariesEqual<TKey, TValue>(this IReadOnlyDictionary<TKey, TValue>? x, IReadOnlyDictionary<TKey, TValue>? y)
     {
         if (ReferenceEquals(x, y)) return true;
         if (x is null || y is null) return false;
