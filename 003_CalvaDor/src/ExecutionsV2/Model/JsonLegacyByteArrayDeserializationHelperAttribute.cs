@@ -90,3 +90,17 @@ public sealed class JsonLegacyByteArrayDeserializationHelper : JsonConverter
         return Convert.FromBase64String(text);
     }
 }
+
+/// <summary>
+/// The executions store's contract resolver: non-public setters as <see cref="Octopus.Core.RelationalStorage.PrivateMemberContractResolver"/>,
+/// and members marked with <see cref="JsonLegacyByteArrayDeserializationHelperAttribute"/> read through the legacy-aware converter.
+/// </summary>
+public class LegacyByteArrayAwarePrivateMemberContractResolver : Octopus.Core.RelationalStorage.PrivateMemberContractResolver
+{
+    protected override JsonProperty CreateProperty(MemberInfo member, MemberSerialization memberSerialization)
+    {
+        var property = base.CreateProperty(member, memberSerialization);
+        JsonLegacyByteArrayDeserializationHelperAttribute.ApplyTo(property, member);
+        return property;
+    }
+}

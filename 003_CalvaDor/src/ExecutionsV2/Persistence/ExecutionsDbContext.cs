@@ -125,7 +125,7 @@ namespace CalvaDor.ExecutionsV2.Persistence
                     new ScriptFileWithContentConverter(),
                     new Newtonsoft.Json.Converters.StringEnumConverter()
                 },
-                ContractResolver = new PrivateMemberContractResolver()
+                ContractResolver = new CalvaDor.ExecutionsV2.Model.LegacyByteArrayAwarePrivateMemberContractResolver()
             });
         }
 

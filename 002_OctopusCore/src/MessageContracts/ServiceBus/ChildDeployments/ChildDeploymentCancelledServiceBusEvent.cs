@@ -7,7 +7,7 @@ namespace Octopus.Core.MessageContracts.ServiceBus.ChildDeployments;
 /// <summary>
 /// The child deployment was cancelled.
 /// </summary>
-public class ChildDeploymentCancelledServiceBusEvent : IChildDeploymentCompletedServiceBusEvent
+public class ChildDeploymentCancelledServiceBusEvent : IChildDeploymentCompletedServiceBusEvent, IHaveServerTaskId
 {
     public ChildDeploymentCancelledServiceBusEvent(ExternalServerTaskId externalId, SpaceId spaceId, ServerTaskId parentServerTaskId, ServerTaskId childServerTaskId, DeploymentId deploymentId, OutputVariableDto[] outputVariables)
     {
@@ -22,6 +22,7 @@ public class ChildDeploymentCancelledServiceBusEvent : IChildDeploymentCompleted
     public ExternalServerTaskId ExternalId { get; }
     public SpaceId SpaceId { get; }
     public ServerTaskId ParentServerTaskId { get; }
+    ServerTaskId IHaveServerTaskId.ServerTaskId => ParentServerTaskId;
     public ServerTaskId ChildServerTaskId { get; }
     public DeploymentId DeploymentId { get; }
     public IReadOnlyCollection<OutputVariableDto> OutputVariables { get; }

@@ -9,7 +9,7 @@ namespace Octopus.Core.MessageContracts.ServiceBus.ChildDeployments;
 /// release. Carries its task and deployment ids, the release description, the link to the
 /// deployment and any note about the tenanted deployment mode.
 /// </summary>
-public class ChildDeploymentCreatedServiceBusEvent : IChildDeploymentCreationOutcomeServiceBusEvent
+public class ChildDeploymentCreatedServiceBusEvent : IChildDeploymentCreationOutcomeServiceBusEvent, IHaveServerTaskId
 {
     public ChildDeploymentCreatedServiceBusEvent(ExternalServerTaskId externalId,
         SpaceId spaceId,
@@ -33,6 +33,7 @@ public class ChildDeploymentCreatedServiceBusEvent : IChildDeploymentCreationOut
     public ExternalServerTaskId ExternalId { get; }
     public SpaceId SpaceId { get; }
     public ServerTaskId ParentServerTaskId { get; }
+    ServerTaskId IHaveServerTaskId.ServerTaskId => ParentServerTaskId;
     public ServerTaskId ChildServerTaskId { get; }
     public DeploymentId ChildDeploymentId { get; }
     public string ReleaseDescription { get; }

@@ -6,7 +6,7 @@ namespace Octopus.Core.MessageContracts.ServiceBus.ChildDeployments;
 /// <summary>
 /// The child deployment could not be created; Reason says why.
 /// </summary>
-public class ChildDeploymentCreationFailedServiceBusEvent : IChildDeploymentCreationOutcomeServiceBusEvent
+public class ChildDeploymentCreationFailedServiceBusEvent : IChildDeploymentCreationOutcomeServiceBusEvent, IHaveServerTaskId
 {
     public ChildDeploymentCreationFailedServiceBusEvent(ExternalServerTaskId externalId, SpaceId spaceId, ServerTaskId parentServerTaskId, string reason)
     {
@@ -19,5 +19,6 @@ public class ChildDeploymentCreationFailedServiceBusEvent : IChildDeploymentCrea
     public ExternalServerTaskId ExternalId { get; }
     public SpaceId SpaceId { get; }
     public ServerTaskId ParentServerTaskId { get; }
+    ServerTaskId IHaveServerTaskId.ServerTaskId => ParentServerTaskId;
     public string Reason { get; }
 }

@@ -9,7 +9,7 @@ namespace Octopus.Core.MessageContracts.ServiceBus.ChildDeployments;
 /// The child deployment is waiting on interruptions; the parent raises a linked interruption of
 /// its own so that they can be answered from the parent.
 /// </summary>
-public class ChildDeploymentInterruptedServiceBusEvent : IEvent, IHaveExternalServerTaskId
+public class ChildDeploymentInterruptedServiceBusEvent : IEvent, IHaveExternalServerTaskId, IHaveServerTaskId
 {
     public ChildDeploymentInterruptedServiceBusEvent(ExternalServerTaskId externalId, ServerTaskId parentServerTaskId, ServerTaskId childServerTaskId, SpaceId spaceId, DeploymentId deploymentId, InterruptionId[] interruptionIds)
     {
@@ -23,6 +23,7 @@ public class ChildDeploymentInterruptedServiceBusEvent : IEvent, IHaveExternalSe
 
     public ExternalServerTaskId ExternalId { get; }
     public ServerTaskId ParentServerTaskId { get; }
+    ServerTaskId IHaveServerTaskId.ServerTaskId => ParentServerTaskId;
     public ServerTaskId ChildServerTaskId { get; }
     public SpaceId SpaceId { get; }
     public DeploymentId DeploymentId { get; }

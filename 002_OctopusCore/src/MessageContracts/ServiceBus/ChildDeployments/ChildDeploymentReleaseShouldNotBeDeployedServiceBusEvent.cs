@@ -7,7 +7,7 @@ namespace Octopus.Core.MessageContracts.ServiceBus.ChildDeployments;
 /// No child deployment was created because the step's deployment condition says the release
 /// should not be deployed; Reason says why.
 /// </summary>
-public class ChildDeploymentReleaseShouldNotBeDeployedServiceBusEvent : IChildDeploymentCreationOutcomeServiceBusEvent
+public class ChildDeploymentReleaseShouldNotBeDeployedServiceBusEvent : IChildDeploymentCreationOutcomeServiceBusEvent, IHaveServerTaskId
 {
     public ChildDeploymentReleaseShouldNotBeDeployedServiceBusEvent(ExternalServerTaskId externalId, SpaceId spaceId, ServerTaskId parentServerTaskId, string reason)
     {
@@ -20,5 +20,6 @@ public class ChildDeploymentReleaseShouldNotBeDeployedServiceBusEvent : IChildDe
     public ExternalServerTaskId ExternalId { get; }
     public SpaceId SpaceId { get; }
     public ServerTaskId ParentServerTaskId { get; }
+    ServerTaskId IHaveServerTaskId.ServerTaskId => ParentServerTaskId;
     public string Reason { get; }
 }

@@ -7,7 +7,7 @@ namespace Octopus.Core.MessageContracts.ServiceBus.ChildDeployments;
 /// No child deployment was created because the tenanted deployment mode skips it; Reason
 /// may say why.
 /// </summary>
-public class ChildDeploymentSkippedServiceBusEvent : IChildDeploymentCreationOutcomeServiceBusEvent
+public class ChildDeploymentSkippedServiceBusEvent : IChildDeploymentCreationOutcomeServiceBusEvent, IHaveServerTaskId
 {
     public ChildDeploymentSkippedServiceBusEvent(ExternalServerTaskId externalId, SpaceId spaceId, ServerTaskId parentServerTaskId, string reason)
     {
@@ -20,5 +20,6 @@ public class ChildDeploymentSkippedServiceBusEvent : IChildDeploymentCreationOut
     public ExternalServerTaskId ExternalId { get; }
     public SpaceId SpaceId { get; }
     public ServerTaskId ParentServerTaskId { get; }
+    ServerTaskId IHaveServerTaskId.ServerTaskId => ParentServerTaskId;
     public string Reason { get; }
 }

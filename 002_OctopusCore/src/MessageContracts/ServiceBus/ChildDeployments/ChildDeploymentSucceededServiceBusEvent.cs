@@ -8,7 +8,7 @@ namespace Octopus.Core.MessageContracts.ServiceBus.ChildDeployments;
 /// The child deployment succeeded; HasWarningsOrErrors tells whether its log holds warnings or
 /// errors.
 /// </summary>
-public class ChildDeploymentSucceededServiceBusEvent : IChildDeploymentCompletedServiceBusEvent
+public class ChildDeploymentSucceededServiceBusEvent : IChildDeploymentCompletedServiceBusEvent, IHaveServerTaskId
 {
     public ChildDeploymentSucceededServiceBusEvent(ExternalServerTaskId externalId, SpaceId spaceId, ServerTaskId parentServerTaskId, ServerTaskId childServerTaskId, DeploymentId deploymentId, OutputVariableDto[] outputVariables, bool hasWarningsOrErrors)
     {
@@ -24,6 +24,7 @@ public class ChildDeploymentSucceededServiceBusEvent : IChildDeploymentCompleted
     public ExternalServerTaskId ExternalId { get; }
     public SpaceId SpaceId { get; }
     public ServerTaskId ParentServerTaskId { get; }
+    ServerTaskId IHaveServerTaskId.ServerTaskId => ParentServerTaskId;
     public ServerTaskId ChildServerTaskId { get; }
     public DeploymentId DeploymentId { get; }
     public IReadOnlyCollection<OutputVariableDto> OutputVariables { get; }

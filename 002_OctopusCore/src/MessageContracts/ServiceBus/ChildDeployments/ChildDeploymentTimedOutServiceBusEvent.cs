@@ -7,7 +7,7 @@ namespace Octopus.Core.MessageContracts.ServiceBus.ChildDeployments;
 /// <summary>
 /// The child deployment timed out.
 /// </summary>
-public class ChildDeploymentTimedOutServiceBusEvent : IChildDeploymentCompletedServiceBusEvent
+public class ChildDeploymentTimedOutServiceBusEvent : IChildDeploymentCompletedServiceBusEvent, IHaveServerTaskId
 {
     public ChildDeploymentTimedOutServiceBusEvent(ExternalServerTaskId externalId, SpaceId spaceId, ServerTaskId parentServerTaskId, ServerTaskId childServerTaskId, DeploymentId deploymentId, OutputVariableDto[] outputVariables)
     {
@@ -22,6 +22,7 @@ public class ChildDeploymentTimedOutServiceBusEvent : IChildDeploymentCompletedS
     public ExternalServerTaskId ExternalId { get; }
     public SpaceId SpaceId { get; }
     public ServerTaskId ParentServerTaskId { get; }
+    ServerTaskId IHaveServerTaskId.ServerTaskId => ParentServerTaskId;
     public ServerTaskId ChildServerTaskId { get; }
     public DeploymentId DeploymentId { get; }
     public IReadOnlyCollection<OutputVariableDto> OutputVariables { get; }

@@ -8,7 +8,7 @@ namespace Octopus.Core.MessageContracts.ServiceBus.ChildDeployments;
 /// The parent's linked interruption was raised; carries its id and the ids of the child
 /// interruptions linked to it, which may be none.
 /// </summary>
-public class LinkedInterruptionForChildDeploymentCreatedServiceBusEvent : IEvent
+public class LinkedInterruptionForChildDeploymentCreatedServiceBusEvent : IEvent, IHaveServerTaskId
 {
     public LinkedInterruptionForChildDeploymentCreatedServiceBusEvent(ServerTaskId parentServerTaskId, ServerTaskId childServerTaskId, SpaceId spaceId, InterruptionId parentInterruptionId, InterruptionId[] childInterruptionIds)
     {
@@ -20,6 +20,7 @@ public class LinkedInterruptionForChildDeploymentCreatedServiceBusEvent : IEvent
     }
 
     public ServerTaskId ParentServerTaskId { get; }
+    ServerTaskId IHaveServerTaskId.ServerTaskId => ParentServerTaskId;
     public ServerTaskId ChildServerTaskId { get; }
     public SpaceId SpaceId { get; }
     public InterruptionId ParentInterruptionId { get; }

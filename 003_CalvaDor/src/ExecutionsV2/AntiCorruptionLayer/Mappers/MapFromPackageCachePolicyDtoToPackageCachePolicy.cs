@@ -12,8 +12,8 @@ public static class MapFromPackageCachePolicyDtoToPackageCachePolicy
     {
         return policy switch
         {
-            MessageContracts.ServiceBus.PackageAcquisition.PackageCachePolicyDto.NeverCache => PackageCachePolicy.NeverCache,
-            MessageContracts.ServiceBus.PackageAcquisition.PackageCachePolicyDto.PermitCache => PackageCachePolicy.PermitCache,
+            MessageContracts.ServiceBus.PackageAcquisition.PackageCachePolicyDto.NeverCache => PackageCachePolicy.BypassCache,
+            MessageContracts.ServiceBus.PackageAcquisition.PackageCachePolicyDto.PermitCache => PackageCachePolicy.UseCache,
             _ => throw new NotSupportedException($"Unsupported {nameof(MessageContracts.ServiceBus.PackageAcquisition.PackageCachePolicyDto)} value: {policy}")
         };
     }

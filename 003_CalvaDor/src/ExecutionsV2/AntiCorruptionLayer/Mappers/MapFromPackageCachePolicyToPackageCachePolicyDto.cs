@@ -12,8 +12,8 @@ public static class MapFromPackageCachePolicyToPackageCachePolicyDto
     {
         return policy switch
         {
-            PackageCachePolicy.NeverCache => MessageContracts.ServiceBus.PackageAcquisition.PackageCachePolicyDto.NeverCache,
-            PackageCachePolicy.PermitCache => MessageContracts.ServiceBus.PackageAcquisition.PackageCachePolicyDto.PermitCache,
+            PackageCachePolicy.BypassCache => MessageContracts.ServiceBus.PackageAcquisition.PackageCachePolicyDto.NeverCache,
+            PackageCachePolicy.UseCache => MessageContracts.ServiceBus.PackageAcquisition.PackageCachePolicyDto.PermitCache,
             _ => throw new NotSupportedException($"Unsupported {nameof(PackageCachePolicy)} value: {policy}")
         };
     }

@@ -18,12 +18,12 @@ namespace CalvaDor.ExecutionsV2.Infrastructure.ExecutionEndpoints
         {
             return serviceMode switch
             {
-                ServiceMode.Node => true,
-                ServiceMode.ExecutionsServer => configuredEndpoint is ExecutionsConfiguredEndpoint
+                ServiceMode.Full => true,
+                ServiceMode.Executions => configuredEndpoint is ExecutionsConfiguredEndpoint
                                                 or LowDbUsageExecutionsConfiguredEndpoint
                                                 or AtMostOnceExecutionsConfiguredEndpoint
                                                 or LongRunningNetworkBoundAtMostOnceConfiguredEndpoint,
-                ServiceMode.MessageBusServer => configuredEndpoint is MessageBusConfiguredEndpoint
+                ServiceMode.Modelling => configuredEndpoint is MessageBusConfiguredEndpoint
                     or CoreConfiguredEndpoint,
                 _ => false
             };

@@ -5,6 +5,7 @@ using CalvaDor.ExecutionsV2.Integrations.TaskLogs;
 using CalvaDor.ExecutionsV2.Integrations.WorkerPool.WorkerLeaser;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.WorkerLeasing;
+using NServiceBus;
 using Serilog;
 
 namespace CalvaDor.ExecutionsV2.Integrations.WorkerPool;

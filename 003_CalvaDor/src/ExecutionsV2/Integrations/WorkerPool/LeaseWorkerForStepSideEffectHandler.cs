@@ -14,6 +14,7 @@ using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.WorkerLeasing;
 using CalvaDor.ExecutionsV2.Model;
 using Octopus.Shared;
 using Octopus.Shared.Util;
+using NServiceBus;
 using Serilog;
 
 namespace CalvaDor.ExecutionsV2.Integrations.WorkerPool;

@@ -26,7 +26,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions
         /// </summary>
         public EventBasedInterruptionCreationExecution(Guid id) : base(id)
         {
-            ExternalInterruptionId = new ExternalInterruptionId();
+            ExternalInterruptionId = new ExternalInterruptionId(Guid.NewGuid().ToString());
         }
 
         protected override async Task<ExecutionOutcome> StartInternal(DispatcherExecutionProps props, IExecutionCancellation executionCancellation)

@@ -53,7 +53,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions
             KnownExecutionError knownExecutionError)
         {
             return new GuidanceInterruptionExecution(new InterruptionExecutionId(),
-                new ExternalInterruptionId(),
+                new ExternalInterruptionId(Guid.NewGuid().ToString()),
                 interruptionCreationExecution,
                 waitForInterruptionExecution,
                 knownExecutionError);

@@ -4,12 +4,21 @@ using CalvaDor.ExecutionsV2.Model.ExecutionProps;
 using CalvaDor.ExecutionsV2.Model.GuidedFailure;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
 using NServiceBus;
+using Octopus.Core.ExecutionsV2.ServerTasks;
+using CalvaDor.ExecutionsV2.Model.Executions.Ids;
+using CalvaDor.MessageContracts.Features.ServerTasks;
 
 namespace CalvaDor.ExecutionsV2.Model.Executions;
 
 public class ServiceBasedGuidanceInterruptionExecution : BaseGuidanceInterruptionExecution
 {
     readonly IUnitOfWorkExecutor unitOfWorkExecutor;
+
+    public ServiceBasedGuidanceInterruptionExecution(InterruptionExecutionId id, KnownExecutionError executionError, IUnitOfWorkExecutor unitOfWorkExecutor, WaitForGuidanceInterruptionService waitForGuidanceInterruptionService)
+        : base(id, new ExternalInterruptionId(Guid.NewGuid().ToString()), ServiceBasedGuidanceInterruptionCreationExecution.Create(unitOfWorkExecutor), ServiceBasedWaitForGuidanceInterruptionExecution.Create(waitForGuidanceInterruptionService), executionError)
+    {
+        this.unitOfWorkExecutor = unitOfWorkExecutor;
+    }
 
     /// <summary>
     /// Blocks until guidance is given for the interruption and maps the decision to Retry or Fail.
@@ -31,7 +40,7 @@ public class ServiceBasedGuidanceInterruptionExecution : BaseGuidanceInterruptio
                     interruptionExecutionProps.TaskLog,
                     interruptionExecutionProps.WasLastAttempt,
                     ct);
-                Result = shouldRetry ? GuidanceInterruptionExecutionResult.Retry : GuidanceInterruptionExecutionResult.Fail;
+                Result = shouldRetry ? GuidanceInterruptionExecutionResult.RetryExecution : GuidanceInterruptionExecutionResult.Complete;
             },
             executionCancellation.OperationCancellationToken);
     }
