@@ -192,7 +192,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions
             
             // In-progress and successful outcomes pass straight through; only a finished error
             // gets the action-failed handling below.
-            if (executionOutcome.Status == ExecutionOutcomeStatus.InProgress || executionOutcome.HasError is false)
+            if (executionOutcome.Status == ExecutionStatus.Executing || executionOutcome.HasError is false)
                 return await GetFinalResultAndSetState(actionExecutionProps, executionOutcome, executionCancellation);
             
             var taskLogForActionAndTarget = GetTaskLogForActionAndTargetOrThrow(actionExecutionProps);

@@ -38,7 +38,7 @@ public class FeedDto
     /// <summary>
     /// Packages from any feed may be acquired either on the execution server or on the target.
     /// </summary>
-    public PackageAcquisitionLocation[] PackageAcquisitionLocationOptions => [PackageAcquisitionLocation.ExecutionServer, PackageAcquisitionLocation.ExecutionTarget];
+    public PackageAcquisitionLocation[] PackageAcquisitionLocationOptions => [PackageAcquisitionLocation.Server, PackageAcquisitionLocation.ExecutionTarget];
 
     /// <summary>
     /// Matches by id first, then by name, both case-insensitive. Throws ArgumentNullException on
