@@ -1,3 +1,4 @@
+using Octopus.Core.Features.GitHub.MessageContracts;
 using Octopus.Core.Model.GitCredentials;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.PackageAcquisition;
 

@@ -1,4 +1,5 @@
 using System;
+using Octopus.Core.Resources;
 using Octopus.Core.Model.ServerTasks;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.MessageContracts.Features.ServerTasks;
