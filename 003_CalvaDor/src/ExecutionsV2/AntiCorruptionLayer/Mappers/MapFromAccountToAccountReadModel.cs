@@ -2,6 +2,7 @@ using System.Linq;
 using Octopus.Core.Model.Accounts;
 using Octopus.Core.Model.Accounts.PlatformHub;
 using Octopus.Core.Model.Accounts.Spaces;
+using Octopus.Core.Model.Tenants;
 using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.Accounts;
 using CalvaDor.ExecutionsV2.Model.ExecutionEnvironments;
