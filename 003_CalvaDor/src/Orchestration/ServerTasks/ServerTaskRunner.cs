@@ -6,12 +6,9 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core;
-using Octopus.Core.Configuration;
-using Octopus.Core.Extensions;
 using Octopus.Core.Infrastructure;
 using Octopus.Core.Infrastructure.Correlation;
 using Octopus.Core.Infrastructure.OpenTelemetry.MetricProducers;
-using Octopus.Core.Model.Clustering;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Orchestration;
 using Octopus.Core.Orchestration.ServerTasks;
@@ -56,7 +53,6 @@ namespace CalvaDor.Orchestration.ServerTasks
         readonly IRunningTaskRunner runningTaskRunner;
         readonly ServerTaskSystemErrorLoggingFeatureToggle serverTaskSystemErrorLoggingFeatureToggle;
         readonly RunningServerTaskMetricsProducer runningServerTaskMetricsProducer;
-        readonly IServerNodeName serverNodeName;
 
         Task? cancelCheckTask;
 
@@ -69,10 +65,9 @@ namespace CalvaDor.Orchestration.ServerTasks
                                 IRunningTaskLookup runningTaskLookup,
                                 IRunningTaskRunner runningTaskRunner,
                                 ServerTaskSystemErrorLoggingFeatureToggle serverTaskSystemErrorLoggingFeatureToggle,
-                                RunningServerTaskMetricsProducer runningServerTaskMetricsProducer,
-                                IServerNodeName serverNodeName)
+                                RunningServerTaskMetricsProducer runningServerTaskMetricsProducer)
             : this(store, blockingThreadCoordinator, serverTaskRegistrations, DefaultIntervalBetweenCancellationChecks, logger, taskLogFactory, clock,
-                   runningTaskLookup, runningTaskRunner, serverTaskSystemErrorLoggingFeatureToggle, runningServerTaskMetricsProducer, serverNodeName)
+                   runningTaskLookup, runningTaskRunner, serverTaskSystemErrorLoggingFeatureToggle, runningServerTaskMetricsProducer)
         {
         }
 
@@ -86,8 +81,7 @@ namespace CalvaDor.Orchestration.ServerTasks
                                 IRunningTaskLookup runningTaskLookup,
                                 IRunningTaskRunner runningTaskRunner,
                                 ServerTaskSystemErrorLoggingFeatureToggle serverTaskSystemErrorLoggingFeatureToggle,
-                                RunningServerTaskMetricsProducer runningServerTaskMetricsProducer,
-                                IServerNodeName serverNodeName)
+                                RunningServerTaskMetricsProducer runningServerTaskMetricsProducer)
         {
             this.store = store;
             this.blockingThreadCoordinator = blockingThreadCoordinator;
@@ -101,7 +95,6 @@ namespace CalvaDor.Orchestration.ServerTasks
             this.runningTaskRunner = runningTaskRunner;
             this.serverTaskSystemErrorLoggingFeatureToggle = serverTaskSystemErrorLoggingFeatureToggle;
             this.runningServerTaskMetricsProducer = runningServerTaskMetricsProducer;
-            this.serverNodeName = serverNodeName;
         }
 
         public async Task Execute(ServerTask task, bool waitForCompletion, CancellationToken cancellationToken)
@@ -253,11 +246,14 @@ namespace CalvaDor.Orchestration.ServerTasks
         {
             using var transaction = await store.BeginTransactionAsync($"{nameof(ServerTaskRunner)}.{nameof(GetOwnedExecutingAndCancellingTasks)}", cancellationToken);
 
-            // Only tasks owned by this server node are selected (a task's owner is its ServerNodeId).
-            var myNodeId = CalvaDorNode.BuildId(serverNodeName.ServerNodeName);
-            var tasks = await transaction.Query<ServerTask>()
-                .Where(s => s.ServerNodeId == myNodeId && (s.State == ServerTaskState.Executing || s.State == ServerTaskState.Cancelling))
-                .ToListAsync(cancellationToken);
+            // Only tasks owned by this server identity are selected. States are compared as
+            // lower-case names.
+            var tasks = await transaction.List<ServerTask>("Select S.Id, S.State, S.StartTime, S.ExecutionTimeExpiry from ServerTasks S WHERE S.OwnerId = @myOwnerId AND S.State IN @states",
+                new
+                {
+                    myOwnerId = ServerTaskRunnerServerIdentity.Identity.Value,
+                    states = new Collection<string>(new[] { ServerTaskState.Executing.ToString().ToLower(), ServerTaskState.Cancelling.ToString().ToLower() })
+                }, cancellationToken: cancellationToken);
 
             return tasks.ToList();
         }
