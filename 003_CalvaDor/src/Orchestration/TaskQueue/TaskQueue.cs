@@ -687,7 +687,7 @@ namespace CalvaDor.Orchestration.TaskQueue
                       .Warning(oexc, "Timed out trying to run CompatibilityDetector for {ServerTask} after {DurationS} seconds.",
                                task.Id, op.Elapsed.TotalSeconds);
 
-                op.Fail();
+                op.Fail(Serilog.Events.LogEventLevel.Warning);
             }
             catch (Exception e)
             {
@@ -697,7 +697,7 @@ namespace CalvaDor.Orchestration.TaskQueue
                       .ForContext("DurationMS", (long)op.Elapsed.TotalMilliseconds)
                       .Warning(e, "Error while determining execution pipeline for ServerTask {ServerTask}", task.Id);
 
-                op.Fail();
+                op.Fail(Serilog.Events.LogEventLevel.Warning);
             }
             finally
             {
@@ -872,7 +872,7 @@ namespace CalvaDor.Orchestration.TaskQueue
 
             async Task<List<string>> GetRunningTaskIds()
             {
-                return await unitOfWorkExecutorProvider.GetExecutor().Execute<IOctopusReadQueryExecutor, List<string>>(
+                return await unitOfWorkExecutorProvider.GetExecutor().Execute<IReadQueryExecutor, List<string>>(
                                  async (queryExecutor, innerCt) =>
                                  {
                                      var tasks = queryExecutor.Query<ServerTask>()

@@ -103,8 +103,8 @@ namespace CalvaDor.Orchestration.ServerTasks.ProcessRecurringScheduledDeployment
                         continue;
                     }
 
-                    var packageId = packageReferenceResolver.ResolvePackageId(deploymentAction, packageReference);
-                    var feedIdOrName = packageReferenceResolver.ResolveFeedId(deploymentAction, packageReference);
+                    var packageId = await packageReferenceResolver.ResolvePackageId(deploymentAction, packageReference, cancellationToken);
+                    var feedIdOrName = await packageReferenceResolver.ResolveFeedId(deploymentAction, packageReference, cancellationToken);
                     // The resolved value may be either a feed ID or a feed name. Matching is left
                     // to Feed.IsMatch.
                     var feed = GetFeedByNameOrId(feeds, feedIdOrName, deploymentAction.Name);

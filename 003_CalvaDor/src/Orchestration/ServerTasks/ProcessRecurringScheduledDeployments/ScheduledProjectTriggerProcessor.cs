@@ -143,7 +143,7 @@ namespace CalvaDor.Orchestration.ServerTasks.ProcessRecurringScheduledDeployment
                 case TriggerActionType.DeployLatestReleaseToEnvironment:
                     await SafelyDeployLatestReleaseToEnvironment(projectTrigger, taskLog, cancellationToken);
                     break;
-                case TriggerActionType.Runbook:
+                case TriggerActionType.RunRunbook:
                     await scheduledRunbookRunAction.Execute(projectTrigger, taskLog, cancellationToken);
                     break;
                 default:
