@@ -211,7 +211,7 @@ public class GenerateSystemReportCommandHandler : IHandleCommand<GenerateSystemR
     async Task<IReadOnlyCollection<ServerTask>> GetInterestingServerTasks(CancellationToken cancellationToken)
     {
         using var transaction = await BeginUnsafeTransaction(cancellationToken);
-        var queryExecutor = transaction.AuthenticatedAs(AuthenticationContext.CreateNonPrincipalContext());
+        var queryExecutor = transaction.AsSystemRunner();
 
         // The filter mixes live work with a short completed window: queued, executing and
         // timed-out tasks always, integrity checks completed in the last day, and failed or
@@ -224,7 +224,7 @@ public class GenerateSystemReportCommandHandler : IHandleCommand<GenerateSystemR
                                                    // Completed just isn't that interesting, but we do want to include a little
                                                    // bit of it
                                                    || (t.Name == "SystemIntegrityCheck" && t.CompletedTime >= clock.GetUtcTime().AddDays(-1))
-                                                   || ((t.State == ServerTaskState.Failed || t.State == ServerTaskState.Cancelled || t.State == ServerTaskState.TimedOut)
+                                                   || ((t.State == ServerTaskState.Failed || t.State == ServerTaskState.Canceled || t.State == ServerTaskState.TimedOut)
                                                        && t.CompletedTime >= clock.GetUtcTime().AddHours(-1)))
                                        .ToListAsync(cancellationToken);
 
@@ -280,7 +280,7 @@ public class GenerateSystemReportCommandHandler : IHandleCommand<GenerateSystemR
                 // it forms a single valid entry name; the task id prefix keeps names unique when
                 // descriptions repeat.
                 await using var writer = CreateTextPart(archive, $"{ServerTaskLogsDirectory}/{task.Id}-{Uri.EscapeDataString(task.Description.Replace(" ", "_"))}.txt");
-                var render = new TaskRawRenderer(clock).Render(task: task, taskLog: taskDetailResource.ActivityLogs);
+                var render = new TaskRawRenderer(clock).Render(task: task, activityLogs: taskDetailResource.ActivityLogs);
                 await writer.WriteAsync(render.AsMemory(), cancellationToken);
             }
             catch (Exception e)

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Octopus.Core.Features.ServerTasks.TaskArguments;
+using Octopus.Core.Extensions;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Persistence;

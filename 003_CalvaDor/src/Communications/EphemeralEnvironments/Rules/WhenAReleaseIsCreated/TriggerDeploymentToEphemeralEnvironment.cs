@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Extensions;
+using Octopus.Git;
 using Octopus.Core.Features.EphemeralEnvironments;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.Environments;
@@ -155,7 +156,7 @@ public class TriggerDeploymentToEphemeralEnvironment : IEventuallyHandleEvent<Re
         Core.Model.Projects.Release release, string ephemeralEnvironmentName, CancellationToken cancellationToken)
     {
         return await unitOfWorkExecutor.Execute<IOctopusQueryExecutor, IDeploymentFactory, IDocumentStore<DeploymentEnvironmentBase, string>,
-                IDocumentStore<StaticDeploymentEnvironment, string>, EphemeralDeploymentEnvironment>(
+                IDocumentStore<ParentDeploymentEnvironment, string>, EphemeralDeploymentEnvironment>(
             async (deployTransaction, deploymentFactory, ephemeralEnvironmentDocumentStore, environmentDocumentStore, ct) =>
             {
                 // search from the ephemeral environment store rather than the SpaceEnvironments already loaded onto the release (as the new EE may have a higher param set version 
@@ -204,15 +205,16 @@ public class TriggerDeploymentToEphemeralEnvironment : IEventuallyHandleEvent<Re
                 var ephemeralEnvironment = new EphemeralDeploymentEnvironment(
                     release.SpaceId,
                     ephemeralEnvironmentId.ToDeploymentEnvironmentId(),
-                    parentEnvironmentId.ToDeploymentEnvironmentId(),
+                    parentEnvironment!,
                     ephemeralEnvironmentName,
-                    slug);
+                    slug,
+                    clock.GetUtcTime());
 
                 // Giving it the largest possible sort order places the new environment after all
                 // existing environments.
                 ephemeralEnvironment.ChangeSortOrder(int.MaxValue);
 
-                await ephemeralEnvironmentDocumentStore.AddAsync(ephemeralEnvironment, cancellationToken);
+                await ephemeralEnvironmentDocumentStore.Add(ephemeralEnvironment, cancellationToken);
 
                 return ephemeralEnvironment;
             }, cancellationToken, "CreateEphemeralEnvironment");
