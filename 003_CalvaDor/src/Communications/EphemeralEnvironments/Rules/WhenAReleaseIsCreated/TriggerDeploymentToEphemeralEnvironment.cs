@@ -2,26 +2,20 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Octopus.Core.Communications.EphemeralEnvironments.Commands;
 using Octopus.Core.Extensions;
+using Octopus.Git;
 using Octopus.Core.Features.EphemeralEnvironments;
-using Octopus.Core.Features.MachineCoalescingV3.Queuers;
-using Octopus.Core.Features.MachineCoalescingV3.Queuers.Options;
-using Octopus.Core.Features.MachineCoalescingV3.Queuers.QueueServices;
-using Octopus.Core.Features.MachineCoalescingV3.Queuers.QueueServices.Kubernetes;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Lifecycles;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Orchestration.ServerTasks.Deploy;
-using Octopus.Core.Orchestration.Services.Infrastructure.TaskQueue;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Slugs;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources.Releases.Events;
 using Octopus.Core.Spaces;
-using CalvaDor.Communications.EphemeralEnvironments.Extensions;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects.Releases;
@@ -162,7 +156,7 @@ public class TriggerDeploymentToEphemeralEnvironment : IEventuallyHandleEvent<Re
         Core.Model.Projects.Release release, string ephemeralEnvironmentName, CancellationToken cancellationToken)
     {
         return await unitOfWorkExecutor.Execute<IOctopusQueryExecutor, IDeploymentFactory, IDocumentStore<DeploymentEnvironmentBase, string>,
-                IDocumentStore<StaticDeploymentEnvironment, string>, EphemeralDeploymentEnvironment>(
+                IDocumentStore<ParentDeploymentEnvironment, string>, EphemeralDeploymentEnvironment>(
             async (deployTransaction, deploymentFactory, ephemeralEnvironmentDocumentStore, environmentDocumentStore, ct) =>
             {
                 // search from the ephemeral environment store rather than the SpaceEnvironments already loaded onto the release (as the new EE may have a higher param set version 
@@ -211,15 +205,16 @@ public class TriggerDeploymentToEphemeralEnvironment : IEventuallyHandleEvent<Re
                 var ephemeralEnvironment = new EphemeralDeploymentEnvironment(
                     release.SpaceId,
                     ephemeralEnvironmentId.ToDeploymentEnvironmentId(),
-                    parentEnvironmentId.ToDeploymentEnvironmentId(),
+                    parentEnvironment!,
                     ephemeralEnvironmentName,
-                    slug);
+                    slug,
+                    clock.GetUtcTime());
 
                 // Giving it the largest possible sort order places the new environment after all
                 // existing environments.
                 ephemeralEnvironment.ChangeSortOrder(int.MaxValue);
 
-                await ephemeralEnvironmentDocumentStore.AddAsync(ephemeralEnvironment, cancellationToken);
+                await ephemeralEnvironmentDocumentStore.Add(ephemeralEnvironment, cancellationToken);
 
                 return ephemeralEnvironment;
             }, cancellationToken, "CreateEphemeralEnvironment");
