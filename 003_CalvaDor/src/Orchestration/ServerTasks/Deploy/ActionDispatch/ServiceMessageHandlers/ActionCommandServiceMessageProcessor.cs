@@ -13,6 +13,7 @@ using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.MessageContracts.Features.Users;
 using CalvaDor.Orchestration.ServerTasks.HealthCheck;
+using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch.ServiceMessages;
 using Octopus.Variables;
 using Octopus.Variables.Special;
 

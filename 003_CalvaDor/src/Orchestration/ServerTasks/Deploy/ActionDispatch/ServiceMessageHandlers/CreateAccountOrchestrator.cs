@@ -22,6 +22,7 @@ using CalvaDor.MessageContracts.Features.Accounts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.Tenants;
+using Octopus.Core.Model.Tenants;
 using CalvaDor.MessageContracts.Features.Users;
 using Octopus.Core.Model.Accounts.Spaces;
 using Octopus.Core.RelationalStorage;

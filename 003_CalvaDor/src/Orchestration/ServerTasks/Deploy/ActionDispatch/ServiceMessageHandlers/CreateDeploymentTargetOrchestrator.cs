@@ -42,6 +42,7 @@ using CalvaDor.MessageContracts.Features.Machines;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.Tenants;
+using Octopus.Core.Model.Tenants;
 using CalvaDor.MessageContracts.Features.Users;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Manifest;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.HealthCheck;

@@ -23,6 +23,7 @@ using Octopus.FeatureToggles;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.HealthCheck;
 using CalvaDor.Orchestration.ServerTasks.HealthCheck;
+using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch.ServiceMessages;
 using CalvaDor.Orchestration.ServerTasks.HealthCheck.Providers;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Manifest;
 using CalvaDor.MessageContracts;
