@@ -205,7 +205,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch.ServiceMessag
                 await deploymentTargetDocumentStore.Remove(target, ct, true);
                 var deploymentTargetResource = await resourceCreator.Create(target, ct);
                 var machineDeletedEvent = new DeploymentTargetDeletedEvent(deploymentTargetResource,
-                    DeploymentTargetDeletionReason.Deleted);
+                    DeploymentTargetDeletionReason.Script);
                 await mediator.Publish(machineDeletedEvent, ct);
             }, cancellationToken);
 

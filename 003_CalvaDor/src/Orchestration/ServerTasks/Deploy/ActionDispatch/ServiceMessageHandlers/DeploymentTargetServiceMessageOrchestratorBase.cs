@@ -153,7 +153,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch.ServiceMessag
             // still gets one check per environment. Distinct drops repeats when the same
             // environment or tenant is named twice by id and by name.
             var tenantEnvironments = environmentIds
-                .SelectMany(e => tenantIds.Any() ? tenantIdOrNames : new[] { null! }, (e, t) => new[] { e.Value, t })
+                .SelectMany(e => tenantIds.Any() ? tenantIdOrNames : new string[] { null! }, (e, t) => new[] { e.Value, t })
                 .Select(p => new { Environment = p[0].ToDeploymentEnvironmentId(), Tenant = p[1].ToTenantId() })
                 .Distinct();
 
