@@ -2,7 +2,7 @@ using Octopus.Core.ExecutionsV2.Machines;
 using CalvaDor.ExecutionsV2.Model;
 using Octopus.Core.Model.Machines;
 using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
-using IDeploymentTargetFinder = Octopus.Core.Model.Machines.DeploymentTargets.IDeploymentTargetFinder;
+using IDeploymentTargetFinder = CalvaDor.Orchestration.ServerTasks.Deploy.IDeploymentTargetFinder;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy;
 #nullable disable

@@ -6,6 +6,7 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Orchestration.Artifacts;
 using Octopus.Core.Orchestration.Targets.Scripting;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
+using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.Orchestration.ServerTasks;
 using CalvaDor.Orchestration.Targets.Scripting;
 using Octopus.Shared.Util;
@@ -26,15 +27,18 @@ namespace CalvaDor.Orchestration.Targets.OfflineDrop
     {
         readonly OfflineDropBatch offlineDropBatch;
         readonly IArtifactStore artifactStore;
+        readonly IArtifactFactory artifactFactory;
         readonly IOctopusFileSystem fileSystem;
 
         public OfflineDropTarget(
             OfflineDropBatch offlineDropBatch,
             IArtifactStore artifactStore,
+            IArtifactFactory artifactFactory,
             IOctopusFileSystem fileSystem)
         {
             this.offlineDropBatch = offlineDropBatch;
             this.artifactStore = artifactStore;
+            this.artifactFactory = artifactFactory;
             this.fileSystem = fileSystem;
         }
 
@@ -65,7 +69,8 @@ namespace CalvaDor.Orchestration.Targets.OfflineDrop
                 // The stream must be rewound after writing, or the store would read from the end
                 // and save an empty artifact.
                 memoryStream.Position = 0;
-                await artifactStore.Save(artifactName, DataStream.FromStream(memoryStream), taskLog, cancellationToken);
+                var artifact = await artifactFactory.Create(offlineDropBatch.TaskId.ToServerTaskId(), artifactName, taskLog.CorrelationId, cancellationToken);
+                await artifactStore.Save(artifact, DataStream.FromStream(memoryStream), cancellationToken);
                 taskLog.Info("Created artifact " + artifactName);
             }
 
