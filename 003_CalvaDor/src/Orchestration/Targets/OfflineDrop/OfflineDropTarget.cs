@@ -48,7 +48,7 @@ namespace CalvaDor.Orchestration.Targets.OfflineDrop
             CancellationToken cancellationToken)
         {
             var variables = targetManifest.GetReadOnlyVariables();
-            var stagingDirectory = offlineDropBatch.ExecutionDirectory(variables);
+            var stagingDirectory = offlineDropBatch.ExecutionDirectory(variables).Value;
             using (var archive = (ZipArchive)ZipArchive.CreateArchive())
             using (var memoryStream = new MemoryStream())
             {

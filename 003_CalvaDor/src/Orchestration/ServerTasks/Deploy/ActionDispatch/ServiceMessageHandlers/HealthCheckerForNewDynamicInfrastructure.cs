@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Octopus.Core.ExecutionsV2.Connectivity;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.MessageContracts.ServiceBus;
+using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Orchestration.ServerTasks.HealthChecks;
