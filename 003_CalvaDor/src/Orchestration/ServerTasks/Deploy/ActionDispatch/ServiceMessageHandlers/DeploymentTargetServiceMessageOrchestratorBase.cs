@@ -23,6 +23,7 @@ using Octopus.FeatureToggles;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.HealthCheck;
 using CalvaDor.Orchestration.ServerTasks.HealthCheck;
+using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch.ServiceMessages;
 using CalvaDor.Orchestration.ServerTasks.HealthCheck.Providers;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Manifest;
 using CalvaDor.MessageContracts;
@@ -152,7 +153,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch.ServiceMessag
             // still gets one check per environment. Distinct drops repeats when the same
             // environment or tenant is named twice by id and by name.
             var tenantEnvironments = environmentIds
-                .SelectMany(e => tenantIds.Any() ? tenantIdOrNames : new[] { null! }, (e, t) => new[] { e.Value, t })
+                .SelectMany(e => tenantIds.Any() ? tenantIdOrNames : new string[] { null! }, (e, t) => new[] { e.Value, t })
                 .Select(p => new { Environment = p[0].ToDeploymentEnvironmentId(), Tenant = p[1].ToTenantId() })
                 .Distinct();
 
