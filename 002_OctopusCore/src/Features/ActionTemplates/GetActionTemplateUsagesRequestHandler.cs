@@ -103,7 +103,7 @@ namespace Octopus.Core.Features.ActionTemplates
             var (versionControlledRunbookSnapshots, versionControlledRunbookProcesses, runbookNames) =
                 await GetGitRunbooks(request, cancellationToken, versionControlledRunbooksProjectIds);
 
-            var runbooks = await runbookStore.GetMany(runbookProcesses.Select(x => new RunbookDatabaseId(x.RunbookId)));
+            var runbooks = await runbookStore.GetManyAsync(runbookProcesses.Select(x => (RunbookIdentifier)new RunbookDatabaseId(x.RunbookId)).ToList(), cancellationToken);
 
             var runbooksDictionary = runbooks.ToDictionary(r => r.Id);
 

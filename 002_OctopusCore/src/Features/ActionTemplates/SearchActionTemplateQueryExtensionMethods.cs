@@ -1,4 +1,11 @@
 using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Octopus.Core.Extensions;
+using Octopus.Core.Model.Projects;
+using Octopus.Core.Persistence;
+using Octopus.Core.Resources;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Icons;
 using Octopus.Core.Routes;
@@ -10,6 +17,71 @@ namespace Octopus.Core.Features.ActionTemplates
 {
     public static class SearchActionTemplateQueryExtensionMethods
     {
+        /// <summary>
+        /// Installed templates as search entries, each checked against the community library for a
+        /// newer version and for its community category.
+        /// </summary>
+        public static async Task<List<ActionTemplateSearchResource>> QueryReadModels(this IQueryable<ActionTemplate> query,
+            IReadOnlyDocumentStore<CommunityActionTemplate, string> communityActionTemplateStore,
+            CancellationToken cancellationToken)
+        {
+            var installedTemplates = await query.ToListAsync(cancellationToken);
+            if (installedTemplates.Count == 0)
+                return [];
+
+            var communityStepsLookup = (await communityActionTemplateStore.Query().ToListAsync(cancellationToken))
+                .ToDictionary(t => t.Id, t => new CommunityActionVersionCategoryWebsite(t.Version, t.Category, t.Website));
+
+            return installedTemplates.Select(t => new ActionTemplateSearchResource
+                {
+                    Id = t.Id,
+                    SpaceId = t.SpaceId,
+                    Type = t.ActionType,
+                    Name = t.Name,
+                    Description = t.Description,
+                    Version = t.Version.ToString(),
+                    IsInstalled = true,
+                    IsBuiltIn = false,
+                    Categories = CommunityStepCategories(t.CommunityActionTemplateId, communityStepsLookup),
+                    HasUpdate = HasUpdate(t.Version, t.CommunityActionTemplateId, communityStepsLookup),
+                    CommunityActionTemplateId = t.CommunityActionTemplateId,
+                    Links = LogoLinkForInstalledTemplate(t.SpaceId, t.Id, t.LogoAttachmentKey?.Value!)
+                })
+                .ToList();
+        }
+
+        /// <summary>
+        /// Community templates as search entries, leaving out those already installed from the
+        /// community library.
+        /// </summary>
+        public static async Task<List<ActionTemplateSearchResource>> QueryCommunityReadModels(this IQueryable<CommunityActionTemplate> query,
+            IEnumerable<ActionTemplateSearchResource> installedActionTemplates,
+            CancellationToken cancellationToken)
+        {
+            var installedCommunityTemplateIds = installedActionTemplates
+                .Where(t => !string.IsNullOrEmpty(t.CommunityActionTemplateId))
+                .Select(t => t.CommunityActionTemplateId!)
+                .ToHashSet();
+
+            return (await query.ToListAsync(cancellationToken))
+                .Where(t => !installedCommunityTemplateIds.Contains(t.Id))
+                .Select(t => new ActionTemplateSearchResource
+                {
+                    Id = t.Id,
+                    Type = t.ActionType,
+                    Name = t.Name,
+                    Description = t.Description,
+                    Version = t.Version.ToString(),
+                    IsInstalled = false,
+                    IsBuiltIn = false,
+                    Categories = CommunityStepCategories(t.Category),
+                    CommunityActionTemplateId = t.Id,
+                    Links = LogoLinkForSearchTemplate(t.Id, t.LogoAttachmentKey?.Value!)
+                })
+                .OrderBy(t => t.Name)
+                .ToList();
+        }
+
         /// <summary>
         /// The community category id is always present and always last, so a search template can be
         /// filtered as community. A null or empty category adds no entry, leaving a one-item list.

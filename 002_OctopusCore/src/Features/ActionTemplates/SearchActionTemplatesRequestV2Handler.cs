@@ -174,6 +174,28 @@ namespace Octopus.Core.Features.ActionTemplates
             return results;
         }
 
+        async Task<List<ActionTemplateSearchResource>> GetCommunityActionTemplates(FeaturesConfiguration featuresConfiguration,
+            List<ActionTemplateSearchResource> installedActionTemplates,
+            SpaceId spaceId,
+            CancellationToken cancellationToken)
+        {
+            using var activity = ActivitySources.Default.StartActivity();
+            activity?.SetTag(SemanticTags.Parameter("space_id"), spaceId?.ToString());
+
+            // The community library is left out when it is switched off.
+            if (!featuresConfiguration.IsCommunityActionTemplatesEnabled)
+            {
+                activity?.SetTag(SemanticTags.Result(), "Community action templates are disabled");
+                return new List<ActionTemplateSearchResource>();
+            }
+
+            var results = await communityActionTemplateStore.Query()
+                .QueryCommunityReadModels(installedActionTemplates, cancellationToken);
+
+            activity?.SetTag(SemanticTags.Result("count"), results.Count);
+            return results;
+        }
+
         IReadOnlyList<ActionTemplateSearchResource> GetStepPackageActionHandlers()
         {
             using var activity = ActivitySources.Default.StartActivity();

@@ -10,6 +10,7 @@ using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Slugs;
 using Octopus.Core.RelationalStorage;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
+using Octopus.Core.Features.EphemeralEnvironments.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
 
@@ -63,6 +64,30 @@ public class ParentEnvironmentCreator
         // stored.
         await parentEnvironmentStore.Add(environment, cancellationToken);
         await lifecycleStore.AsUserWithAllPermissions().Add(lifecycle, cancellationToken);
+
+        return (environment, lifecycle);
+    }
+
+    /// <summary>
+    /// A selection by name creates a new parent environment with its lifecycle; a selection by id
+    /// takes the existing parent environment and its lifecycle, giving it one when it has none.
+    /// </summary>
+    public async Task<(ParentDeploymentEnvironment environment, EphemeralEnvironmentLifecycle lifecycle)> CreateOrClone(SpaceId spaceId,
+                                                                                                                        ParentEnvironmentSelection selection,
+                                                                                                                        CancellationToken cancellationToken)
+    {
+        if (selection.ExistingId is null)
+            return await Create(spaceId, selection.NewName!, cancellationToken);
+
+        var environment = await parentEnvironmentStore.GetAsync(selection.ExistingId.Value, cancellationToken);
+        if (environment.LifecycleId is not null)
+            return (environment, await lifecycleStore.AsUserWithAllPermissions().GetAsync(environment.LifecycleId.Value, cancellationToken));
+
+        var lifecycle = await CreateLifecycle(environment, cancellationToken);
+        environment.ChangeLifecycle(lifecycle);
+
+        await lifecycleStore.AsUserWithAllPermissions().Add(lifecycle, cancellationToken);
+        await parentEnvironmentStore.Update(environment, cancellationToken);
 
         return (environment, lifecycle);
     }

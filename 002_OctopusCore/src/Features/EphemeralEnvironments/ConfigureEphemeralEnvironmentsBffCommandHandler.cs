@@ -101,7 +101,7 @@ namespace Octopus.Core.Features.EphemeralEnvironments
         
         async Task<EphemeralEnvironmentLifecycle> GetOrCreateParentEnvironmentAndReturnLifecycle(Project project, ParentEnvironmentSelection parentEnvironmentSelection, CancellationToken cancellationToken)
         {
-            var (parentEnvironment, lifecycle) = await parentEnvironmentCreator.CreateOrClone(parentEnvironmentSelection, cancellationToken);
+            var (parentEnvironment, lifecycle) = await parentEnvironmentCreator.CreateOrClone(project.SpaceId, parentEnvironmentSelection, cancellationToken);
             // The lifecycle must be included in the project before the channel that uses it is
             // created. The project is saved here, and ConfigureRunbooks may save it again later.
             project.IncludedLifecycles.Add(lifecycle.Id);
@@ -252,9 +252,9 @@ namespace Octopus.Core.Features.EphemeralEnvironments
                     createRunbookResponse.Slug,
                     project.SpaceId,
                     projectId: project.Id.ToProjectId(),
-                    targetVersion: 0,
+                    version: 0,
                     steps: new List<DeploymentStepResource>(1) { HelloWorldStep() },
-                    runbookBranch: branch.Value.ToGitUnknownRef());
+                    gitRef: branch.Value.ToGitUnknownRef());
                 await mediator.Do<ModifyRunbookProcessInGitCommand, ModifyRunbookProcessInGitResponse>(modifyProcessInGitCommand, cancellationToken);
 
                 // The runbook is read back from the branch it was written to, not from the default
