@@ -111,7 +111,7 @@ namespace Octopus.Core.Features.Runbooks
 
             // Runs before the version and validation checks so the validator sees the command with
             // its package properties filled in from the stored process and feeds.
-            command.PolyfillActionPackageProperties(runbookProcess, feedDocumentStore);
+            ProcessPackageBackwardsCompatibility.PolyfillActionPackageProperties(command, runbookProcess, feedDocumentStore);
 
             // A frozen process is never changed in place; the caller has to create a new one.
             if (runbookProcess.IsFrozen)

@@ -57,7 +57,7 @@ namespace Octopus.Core.Features.ServerTasks
             // if they could see the task
             var (runningTasks, runningTasksCount) = await serverTaskStore.Query()
                 .Where(t => t.ConcurrencyTag == theTask.ConcurrencyTag)
-                .Where(t => t.State == ServerTaskState.Running)
+                .Where(t => t.State == ServerTaskState.Executing)
                 .Where(t => t.Id != theTask.Id)
                 .OrderByDescending(t => t.StartTime)
                 .ThenByDescending(t => t.Id)

@@ -3,11 +3,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.TagSets.MessageContracts;
+using Octopus.Core.Infrastructure;
 using Octopus.Core.Features.TagSets.Mapping;
 using Octopus.Core.Model.TagSets;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
+using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.TagSets;
 
 namespace Octopus.Core.Features.TagSets
@@ -56,15 +59,15 @@ namespace Octopus.Core.Features.TagSets
 
             // The predicate matches everything; all filtering comes from the queryModifier, which
             // swaps in the query built above.
-            var page = await tagSetStore.FindMany(f => true, request, cancellationToken, trackEntities: true, queryModifier: source => query);
+            var (skip, take) = ((IOptionalPaginationRequest)request).GetPaginationValues();
+            (List<TagSet> resources, int total) page = await query.ToListWithCountAsync(skip, take, cancellationToken);
 
             // A null resource list becomes an empty page, while total is still passed through.
             var items = page.resources ?? new List<TagSet>();
             var totalItems = page.total;
 
             return new GetTagSetsResponse(
-                items.Select(t => t.ToTagSetResource()).ToArray(),
-                totalItems);
+                items.Select(t => t.ToTagSetResource()).ToPaginatedCollectionWithEmptyLinks(take, totalItems));
         }
     }
 }

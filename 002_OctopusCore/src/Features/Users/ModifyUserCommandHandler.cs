@@ -7,6 +7,7 @@ using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Users.Events;
 using Octopus.Core.Persistence;
 using Octopus.Core.Repositories;
+using Octopus.Core.Model.Users;
 using Octopus.Data.Model.User;
 using CalvaDor.Extensibility.Authentication.Resources.Identities;
 using CalvaDor.Extensibility.Mediator;

@@ -1,6 +1,7 @@
 using System.ComponentModel.DataAnnotations;
 using System.Linq;
 using Octopus.Core.Extensions;
+using Octopus.Core.Model.Users;
 using Octopus.Data.Model.User;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Attributes;

@@ -2,6 +2,8 @@ using System.Net;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Scim._2._0.MessageContracts;
 using Octopus.Core.Features.Users.MessageContracts;
+using Octopus.Core.Model.Users;
+using Octopus.Core.Resources;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Data.Model.User;
 using CalvaDor.Extensibility.Authentication.OpenIDConnect.Common.Identities;

@@ -4,6 +4,7 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Features.Scim.Metrics;
 using Octopus.Core.Features.Scim._2._0.MessageContracts;
 using Octopus.Core.Features.Users.MessageContracts;
+using Octopus.Core.Model.Users;
 using CalvaDor.Extensibility.Mediator;
 
 namespace Octopus.Core.Features.Scim._2._0;

@@ -8,6 +8,7 @@ using Octopus.Core.Features.Scim._2._0.MessageContracts;
 using Octopus.Core.Features.Scim.Metrics;
 using Octopus.Core.Features.Users;
 using Octopus.Core.Features.Users.MessageContracts;
+using Octopus.Core.Model.Users;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Persistence;
 using Octopus.Data.Model.User;
@@ -242,10 +243,9 @@ namespace Octopus.Core.Features.Scim._2._0
             // As per the RFC7644, an add operation "The target location specified by a multi-valued attribute selection path is not equal to a value selector or specifies an attribute that does not exist, the server SHALL add a new attribute value to the attribute."
             // this means that we need to handle client add E-mail attribute both when it exists and when it doesn't
             providerIdentity.MergeClaim(
-                identityClaimType: "email",
-                claimValueToMerge: newEmailAddress,
-                updateExisting: true,
-                addToExisting: false
+                key: "email",
+                value: newEmailAddress,
+                isIdentifyingClaim: true
             );
         }
 

@@ -9,6 +9,7 @@ using Octopus.Core.Features.Scim._2._0.MessageContracts;
 using Octopus.Core.Features.Scim.Metrics;
 using Octopus.Core.Features.Users;
 using Octopus.Core.Features.Users.MessageContracts;
+using Octopus.Core.Model.Users;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Persistence;
 using Octopus.Data.Model.User;
@@ -106,10 +107,9 @@ namespace Octopus.Core.Features.Scim._2._0
             // Unlike the PATCH handler, updateExisting: false is passed here, so a dn claim that
             // is already there is handled differently from the email claim below.
             providerIdentity.MergeClaim(
-                identityClaimType: "dn",
-                claimValueToMerge: newDisplayName,
-                updateExisting: false,
-                addToExisting: false
+                key: "dn",
+                value: newDisplayName,
+                isIdentifyingClaim: false
             );
         }
 
@@ -117,10 +117,9 @@ namespace Octopus.Core.Features.Scim._2._0
         {
             //Unlike other updates, if the email address is not present, we want to remove it from the identity (not just ignore it)
             providerIdentity.MergeClaim(
-                identityClaimType: "email",
-                claimValueToMerge: newEmailAddress,
-                updateExisting: true,
-                addToExisting: false
+                key: "email",
+                value: newEmailAddress,
+                isIdentifyingClaim: true
             );
         }
     }

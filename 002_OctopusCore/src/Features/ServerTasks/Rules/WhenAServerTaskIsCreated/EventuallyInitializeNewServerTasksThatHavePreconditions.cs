@@ -63,7 +63,7 @@ namespace Octopus.Core.Features.ServerTasks.Rules.WhenAServerTaskIsCreated
             // The task is read with a lock; tasks already past Received are left alone, so a
             // repeated message does nothing.
             var task = await serverTaskStore.GetOrNullWithLockAsync(e.TaskId.Value, cancellationToken);
-            if (task == null || task.State != ServerTaskState.Received) return;
+            if (task == null || task.State != ServerTaskState.New) return;
 
             try
             {
@@ -96,7 +96,7 @@ namespace Octopus.Core.Features.ServerTasks.Rules.WhenAServerTaskIsCreated
                             var task = await innerServerTaskStore.GetOrNullAsync(e.TaskId.Value, ct2);
                             // A missing task or one already moved past Received ends the attempt,
                             // so a retry after partial success does not queue it twice.
-                            if (task == null || task.State != ServerTaskState.Received)
+                            if (task == null || task.State != ServerTaskState.New)
                             {
                                 return;
                             }

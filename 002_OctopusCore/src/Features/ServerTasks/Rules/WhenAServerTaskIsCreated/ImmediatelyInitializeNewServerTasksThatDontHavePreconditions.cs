@@ -25,7 +25,7 @@ namespace Octopus.Core.Features.ServerTasks.Rules.WhenAServerTaskIsCreated
         {
             var task = domainEvent.ServerTask;
             // Only tasks still in Received are queued; any other state is left as is.
-            if (task.State != ServerTaskState.Received)
+            if (task.State != ServerTaskState.New)
                 return;
 
             // This rule is currently called when the ServerTaskCreatedDomainEvent is raised, which occurs when the HTTP request to create the ServerTask is received.
