@@ -161,5 +161,14 @@ namespace Octopus.Variables
             modifications(builder);
             return builder.Build();
         }
+
+        /// <summary>An unchanged copy that keeps the source Id.</summary>
+        public VariableDeclaration DuplicateWithId() => DuplicateWithId(_ => { });
+
+        /// <summary>
+        /// A copy with the same Id whose scope and prompt are copies too (the builder copies them),
+        /// so changes to either leave the other untouched.
+        /// </summary>
+        public VariableDeclaration DeepClone() => new VariableDeclarationBuilder(this).Build();
     }
 }

@@ -6,6 +6,7 @@ namespace Octopus.Core.Resources
     public enum DeploymentActionCondition
     {
         Success,
-        Variable
+        Variable,
+        Failure
     }
 }

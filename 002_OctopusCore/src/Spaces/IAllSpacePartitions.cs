@@ -1,3 +1,5 @@
+using CalvaDor.MessageContracts.Features.Spaces;
+
 namespace Octopus.Core.Spaces
 {
     /// <summary>
@@ -9,5 +11,8 @@ namespace Octopus.Core.Spaces
         IEnumerable<ISpacePartition> All();
         bool ContainsSystemPartition();
         ISpecificSpacePartition SingleSpecificSpacePartition();
+
+        /// <summary>The ids of the spaces among the partitions (the system partition names no space).</summary>
+        IEnumerable<SpaceId> AllSpaces() => All().OfType<ISpecificSpacePartition>().Select(p => p.SpaceId);
     }
 }

@@ -135,6 +135,12 @@ public sealed class DurationThresholdActivity : IDisposable
         return this;
     }
 
+    public DurationThresholdActivity AddTag(string key, object? value)
+    {
+        Activity?.AddTag(key, value);
+        return this;
+    }
+
     public void Dispose()
     {
         if (Activity is null)

@@ -4,7 +4,7 @@ using System.Reflection;
 
 namespace Octopus.Shared.Util;
 
-/// <summary>How a model type is named in event and audit messages.</summary>
+/// <summary>How a model type is named in event and audit messages, and what its attributes say.</summary>
 public static class TypeExtensions
 {
     /// <summary>
@@ -21,4 +21,8 @@ public static class TypeExtensions
         var tick = name.IndexOf('`');
         return tick < 0 ? name : name[..tick];
     }
+
+    /// <summary>True when the type (or a base type) carries the attribute.</summary>
+    public static bool IsDecoratedWith<TAttribute>(this Type type) where TAttribute : Attribute
+        => type.IsDefined(typeof(TAttribute), inherit: true);
 }

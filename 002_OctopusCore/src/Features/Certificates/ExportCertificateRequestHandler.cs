@@ -80,7 +80,7 @@ public class ExportCertificateRequestHandler : IHandleRequest<ExportCertificateR
             : Convert.FromBase64String(certificate.CertificateData.Value);
 
         var actualFormat = exportFormat ?? certificate.GetValidMetadata().CertificateDataFormat;
-        return new ExportCertificateResponse(certificate.Name + actualFormat.FileExtension(), certificateData);
+        return new ExportCertificateResponse(certificate.Name + CertificateFormatExtensionMethods.FileExtension(actualFormat), certificateData);
     }
 
     /// <summary>

@@ -311,5 +311,8 @@ namespace Octopus.Core.Model.Events
 
         [FriendlyName("Feature toggle first use")]
         FeatureToggleFirstUse,
+
+        [FriendlyName("Ephemeral environment creation connection test failed")]
+        EphemeralEnvironmentCreationConnectionTestFailure,
     }
 }

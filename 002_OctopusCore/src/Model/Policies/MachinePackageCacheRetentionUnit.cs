@@ -1,10 +1,11 @@
 namespace Octopus.Core.Model.Policies
 {
     /// <summary>
-    /// Items is the only unit, so retention is counted in items.
+    /// Retention is counted in items or in days.
     /// </summary>
     public enum MachinePackageCacheRetentionUnit
     {
-        Items
+        Items,
+        Day
     }
 }

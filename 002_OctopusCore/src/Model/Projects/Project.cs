@@ -126,6 +126,10 @@ namespace Octopus.Core.Model.Projects
         [NotMapped]
         public ReferenceCollection UsedPackages => Json.UsedPackages;
 
+        /// <summary>Ids of lifecycles the project takes in beyond its own, such as an ephemeral environment channel's.</summary>
+        [NotMapped]
+        public ReferenceCollection IncludedLifecycles => Json.IncludedLifecycles;
+
         [NotMapped]
         public TenantedDeploymentMode TenantedDeploymentMode
         {
@@ -424,6 +428,7 @@ namespace Octopus.Core.Model.Projects
             public string? DeploymentSettingsId { get; set; }
             public PersistenceSettings PersistenceSettings { get; set; } = new DatabasePersistenceSettings();
             public ReferenceCollection UsedPackages { get; set; } = new();
+            public ReferenceCollection IncludedLifecycles { get; set; } = new();
             public TenantedDeploymentMode TenantedDeploymentMode { get; set; }
             public List<ActionTemplateParameter> Templates { get; set; } = new();
             public ReleaseCreationStrategy? ReleaseCreationStrategy { get; set; }
