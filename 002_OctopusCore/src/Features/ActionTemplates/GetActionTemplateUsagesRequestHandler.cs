@@ -9,6 +9,7 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Spaces;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Database.Functions.Relational;
+using Octopus.Core.Persistence.Database.Functions.Relational.Queryable;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
 using Octopus.Core.Spaces;
@@ -103,7 +104,7 @@ namespace Octopus.Core.Features.ActionTemplates
             var (versionControlledRunbookSnapshots, versionControlledRunbookProcesses, runbookNames) =
                 await GetGitRunbooks(request, cancellationToken, versionControlledRunbooksProjectIds);
 
-            var runbooks = await runbookStore.GetMany(runbookProcesses.Select(x => new RunbookDatabaseId(x.RunbookId)));
+            var runbooks = await runbookStore.GetManyAsync(runbookProcesses.Select(x => new RunbookDatabaseId(x.RunbookId)).ToArray(), cancellationToken);
 
             var runbooksDictionary = runbooks.ToDictionary(r => r.Id);
 
@@ -116,8 +117,7 @@ namespace Octopus.Core.Features.ActionTemplates
             // Runs one query per space partition. SingleAsync throws if a space row is missing, so
             // a usage's Space lookup never misses for a listed space.
             var spacesDictionary = (await Task.WhenAll(allSpacePartitions.AllSpaces().Select(spaceId => octopusQueryExecutor.Query<Space>()
-                .Where(new { space_id = spaceId }, @"SELECT * FROM ""Spaces"" WHERE ""SpaceId"" = :space_id",
-                    mapper: s => s).ApplyChecks().SingleAsync(cancellationToken)))).ToDictionary(_ => _.Id, _ => _);
+                .Where(s => s.Id == spaceId.Value).SingleAsync(cancellationToken)))).ToDictionary(_ => _.Id, _ => _);
 
             // Union removes duplicate process instances, so a process that appears in more than
             // one source is scanned only once.
@@ -157,7 +157,7 @@ namespace Octopus.Core.Features.ActionTemplates
                     ProjectSlug = project.Slug,
                     Branch = processInfo.Item2,
                     Release = processInfo.Item3,
-                    Space = spacesDictionary[project.SpaceId],
+                    Space = spacesDictionary[project.SpaceId.Value],
                 };
 
             // The usage query runs only at this point. Everything it reads is already in memory.
