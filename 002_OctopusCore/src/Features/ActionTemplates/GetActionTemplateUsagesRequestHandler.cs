@@ -9,6 +9,7 @@ using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Spaces;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Database.Functions.Relational;
+using Octopus.Core.Persistence.Database.Functions.Relational.Queryable;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
 using Octopus.Core.Spaces;
@@ -103,7 +104,7 @@ namespace Octopus.Core.Features.ActionTemplates
             var (versionControlledRunbookSnapshots, versionControlledRunbookProcesses, runbookNames) =
                 await GetGitRunbooks(request, cancellationToken, versionControlledRunbooksProjectIds);
 
-            var runbooks = await runbookStore.GetManyAsync(runbookProcesses.Select(x => (RunbookIdentifier)new RunbookDatabaseId(x.RunbookId)).ToList(), cancellationToken);
+            var runbooks = await runbookStore.GetManyAsync(runbookProcesses.Select(x => new RunbookDatabaseId(x.RunbookId)).ToArray(), cancellationToken);
 
             var runbooksDictionary = runbooks.ToDictionary(r => r.Id);
 
@@ -157,7 +158,7 @@ namespace Octopus.Core.Features.ActionTemplates
                     ProjectSlug = project.Slug,
                     Branch = processInfo.Item2,
                     Release = processInfo.Item3,
-                    Space = spacesDictionary[project.SpaceId],
+                    Space = spacesDictionary[project.SpaceId.Value],
                 };
 
             // The usage query runs only at this point. Everything it reads is already in memory.
