@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using Octopus.Core.Orchestration.Targets.Scripting;
 using CalvaDor.ExecutionsV2.Integrations.TaskLogs;
+using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Orchestration.Targets.Scripting;

@@ -44,9 +44,9 @@ namespace CalvaDor.ExecutionsV2.Model.Executions
 
             // Only the exact AssumeUnhealthy name selects that mode; any other error-handling
             // value rethrows exceptions from a target's check.
-            var exceptionHandling = message.ErrorHandling.Equals(Core.Resources.DeploymentStepProperties.HealthCheckErrorHandling.AssumeUnhealthy.ToString())
-                ? ExceptionHandling.AssumeUnhealthy
-                : ExceptionHandling.RethrowException;
+            var exceptionHandling = message.ErrorHandling.Equals(Core.Resources.DeploymentStepProperties.HealthCheckErrorHandling.TreatExceptionsAsWarnings.ToString())
+                ? ExceptionHandling.TreatExceptionsAsWarnings
+                : ExceptionHandling.TreatExceptionsAsErrors;
 
             var taskLog = taskLogFactory.Create(message.TaskLogCorrelationId);
             taskLog.Info($"Performing a {checkTypeMessage} check");
@@ -110,12 +110,12 @@ namespace CalvaDor.ExecutionsV2.Model.Executions
             // Comparison is ordinal and case-sensitive against the enum names.
             if (healthCheckTypeString.Equals(Core.Resources.DeploymentStepProperties.HealthCheckType.FullHealthCheck.ToString()))
             {
-                return new HealthCheckProperties(HealthCheckType.FullHealthCheck, "full health");
+                return new HealthCheckProperties(HealthCheckType.RunScript, "full health");
             }
 
-            if (healthCheckTypeString.Equals(Core.Resources.DeploymentStepProperties.HealthCheckType.ConnectionCheck.ToString()))
+            if (healthCheckTypeString.Equals(Core.Resources.DeploymentStepProperties.HealthCheckType.ConnectionTest.ToString()))
             {
-                return new HealthCheckProperties(HealthCheckType.ConnectionCheck, "connection");
+                return new HealthCheckProperties(HealthCheckType.OnlyConnectivity, "connection");
             }
 
             throw new InvalidOperationException($"Could not determine the type of health check to run ({healthCheckTypeString}).");

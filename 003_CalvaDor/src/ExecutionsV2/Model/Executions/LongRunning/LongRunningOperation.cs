@@ -34,8 +34,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions.LongRunning
         {
             UpdatesReceivedCount = 0;
             ExpectedProgressUpdateIteration = 1;
-            return ExecutionOutcome.Executing().WithMessages(
-                startSideEffect,
+            return ExecutionOutcome.Executing().WithMessages(startSideEffect).WithMessages(
                 CreateDelayedVerifyLongRunningProcessCommand(createVerifyLongRunningOperationCommand, verifyCommandDelay));
         }
 
