@@ -33,7 +33,7 @@ public class ResilientDelayExecution : BaseDelayExecution
         // The message carries the process, step and machine ids so it can be routed back to this
         // execution after the delay. It also carries this execution's Id.
         return ExecutionOutcome.Executing()
-            .WithMessages(new ServiceBus.Abstractions.DelayedSideEffect(new DelayCompletedSideEffect(
+            .WithMessages(new Octopus.ServiceBus.Abstractions.DelayedSideEffect(new DelayCompletedSideEffect(
                     Id,
                     GetProcessExecutionIdOrThrow(props),
                     props.StepExecutionId,

@@ -9,6 +9,7 @@ using Octopus.Core.Threading;
 using Octopus.Diagnostics;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartPackageInstallation;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
+using CalvaDor.Orchestration.Targets.Common;
 using CalvaDor.Orchestration.Targets.Common.BundledPackages;
 using CalvaDor.Orchestration.Targets.OfflineDrop;
 using CalvaDor.Orchestration.Targets.OfflineDrop.Journal;
