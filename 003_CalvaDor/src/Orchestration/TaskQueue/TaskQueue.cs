@@ -423,7 +423,8 @@ namespace CalvaDor.Orchestration.TaskQueue
                                                         if (task == null)
                                                             return null;
 
-                                                        task.Start(Octopus.Core.Properties.OctopusApplication.InformationalVersion, timeProvider.GetUtcNow());
+                                                        task.Requeue(task.QueueTime);
+                                                        task.StartExecuting(Octopus.Core.Properties.OctopusApplication.InformationalVersion, timeProvider.GetUtcNow(), task.ExecutionPipeline ?? ExecutionPipeline.V1);
 
                                                         var preconditionCheckResult = await preconditionExecutor.Execute(task, ct);
 

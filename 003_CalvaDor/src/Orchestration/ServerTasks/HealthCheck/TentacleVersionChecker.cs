@@ -20,21 +20,21 @@ namespace CalvaDor.Orchestration.ServerTasks.HealthCheck
                 // Special case allowing a local build Tentacle to be potentially included in health checks.
                 || currentVersion.Equals(DeveloperTentacleVersion))
             {
-                return UpgradeStatus.UpToDate;
+                return UpgradeStatus.NoUpgrades;
             }
 
             // A Major lag wins over Minor and Patch: 2.9.9 against 3.0.0 is Incompatible, while
             // 3.1.0 against 3.2.5 is a Warning.
             if (currentVersion.Major.CompareTo(latestVersion.Major) < 0 || currentVersion.CompareTo(MinimumCompatibleVersion) < 0)
-                return UpgradeStatus.Incompatible;
+                return UpgradeStatus.UpgradeRequired;
             if (currentVersion.Minor.CompareTo(latestVersion.Minor) < 0)
-                return UpgradeStatus.Warning;
+                return UpgradeStatus.UpgradeAvailable;
             if (currentVersion.Patch.CompareTo(latestVersion.Patch) < 0)
-                return UpgradeStatus.Information;
+                return UpgradeStatus.UpgradeSuggested;
 
             // Reached only when the parts compare equal but the full version is lower, for example
             // a prerelease such as 3.2.5-beta against 3.2.5.
-            return UpgradeStatus.UpToDate;
+            return UpgradeStatus.NoUpgrades;
         }
     }
 }

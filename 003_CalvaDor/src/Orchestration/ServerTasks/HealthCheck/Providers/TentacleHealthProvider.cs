@@ -84,7 +84,7 @@ namespace CalvaDor.Orchestration.ServerTasks.HealthCheck.Providers
             // An empty store version or a target that reported no version gives Unknown instead of
             // guessing an upgrade.
             if (String.IsNullOrEmpty(tentacleVersion) || version == null)
-                return UpgradeStatus.Unknown;
+                return UpgradeStatus.NoUpgrades;
             var currentVersion = VersionFactory.CreateSemanticVersion(tentacleVersion, false);
             return tentacleVersionChecker.GetUpgradeStatus(version, currentVersion);
         }

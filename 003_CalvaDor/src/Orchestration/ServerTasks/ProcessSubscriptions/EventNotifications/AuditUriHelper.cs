@@ -41,7 +41,7 @@ public static class AuditUriHelper
             nameValueCollection.Add("eventCategories", eventGroup);
 
         foreach (var tenant in subscription.EventNotificationSubscription.Filter.Tenants)
-            nameValueCollection.Add("tenants", tenant?.Value);
+            nameValueCollection.Add("tenants", tenant);
 
         foreach (var tag in subscription.EventNotificationSubscription.Filter.Tags)
             nameValueCollection.Add("tags", tag);

@@ -26,7 +26,7 @@ namespace CalvaDor.Orchestration.PipelineSelector.V2PipelineCompatibilityDetecto
 
             // A missing policy, or any skip behaviour other than SkipAcquire, adds no information.
             if (connectivityPolicy == null || connectivityPolicy.SkipMachineBehavior !=
-                SkipMachineBehavior.SkipAcquire)
+                CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.SkipMachineBehavior.SkipUnavailableMachines)
             {
                 return V2PipelineCompatibilityRuleResult.NoIncompatibilitiesFound();
             }
