@@ -29,6 +29,7 @@ using Octopus.Core.Model.Spaces;
 using Octopus.Core.Orchestration;
 using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Persistence.Database;
+using Octopus.Core.Persistence.Database.EntityFramework;
 using Octopus.Core.Persistence.Database.Functions.Relational.Queryable;
 using Octopus.Core.Properties;
 using Octopus.Core.RelationalStorage;

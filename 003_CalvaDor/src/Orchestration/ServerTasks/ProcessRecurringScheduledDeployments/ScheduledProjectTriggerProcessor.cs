@@ -625,7 +625,7 @@ namespace CalvaDor.Orchestration.ServerTasks.ProcessRecurringScheduledDeployment
                 spacePartition.Value.GetSpaceId<Release>(),
                 project.Id.ToProjectId(),
                 channel.Id.ToChannelId(),
-                assemblyVersion: null,
+                version: null,
                 releaseDeploymentSettings,
                 clock.GetLocalTime(),
                 settings.ReleaseNotesTemplate,
