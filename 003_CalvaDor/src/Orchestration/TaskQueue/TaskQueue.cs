@@ -29,6 +29,7 @@ using Octopus.Core.Model.Spaces;
 using Octopus.Core.Orchestration;
 using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Persistence.Database;
+using Octopus.Core.Persistence.Database.EntityFramework;
 using Octopus.Core.Persistence.Database.Functions.Relational.Queryable;
 using Octopus.Core.Properties;
 using Octopus.Core.RelationalStorage;
@@ -423,7 +424,8 @@ namespace CalvaDor.Orchestration.TaskQueue
                                                         if (task == null)
                                                             return null;
 
-                                                        task.Start(Octopus.Core.Properties.OctopusApplication.InformationalVersion, timeProvider.GetUtcNow());
+                                                        task.Requeue(task.QueueTime);
+                                                        task.StartExecuting(Octopus.Core.Properties.OctopusApplication.InformationalVersion, timeProvider.GetUtcNow(), task.ExecutionPipeline ?? ExecutionPipeline.V1);
 
                                                         var preconditionCheckResult = await preconditionExecutor.Execute(task, ct);
 
