@@ -11,7 +11,7 @@ namespace CalvaDor.ExecutionsV2.Model
             // PowerShell becomes the main script body while C# source is added as an extra Csx
             // script; any other syntax in the collection is left out of the command.
             if (scripts.TryGetValue(ScriptSyntax.PowerShell, out var script)) commandBuilder.WithScriptBody(script);
-            if (scripts.TryGetValue(ScriptSyntax.CSharp, out var sourceCode)) commandBuilder.WithAdditionalScriptType(Tentacle.Contracts.ScriptType.Csx, sourceCode);
+            if (scripts.TryGetValue(ScriptSyntax.CSharp, out var sourceCode)) commandBuilder.WithAdditionalScriptType(Octopus.Tentacle.Contracts.ScriptType.Csx, sourceCode);
         }
     }
 }

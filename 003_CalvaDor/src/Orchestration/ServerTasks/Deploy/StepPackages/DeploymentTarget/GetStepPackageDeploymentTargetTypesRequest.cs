@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Features.Machines.Endpoints;
 using Octopus.Core.Model.Machines.DeploymentTargets;
+using Octopus.Core.Resources.StepPackages;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
 using Octopus.Versioning.Semver;
