@@ -1,5 +1,6 @@
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Resources;
+using Octopus.Variables;
 using Octopus.Extensibility.Actions;
 using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Util;

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using Halibut;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Resources;
+using Octopus.Variables;
 using Octopus.Extensibility.Actions;
 using CalvaDor.Orchestration.Targets.Ssh;
 using Octopus.Tentacle.Contracts;
