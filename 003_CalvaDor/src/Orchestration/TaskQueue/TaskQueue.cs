@@ -893,7 +893,7 @@ namespace CalvaDor.Orchestration.TaskQueue
                 if (timeProvider.GetElapsedTime(startTime) > maximumWaitTime)
                     return WaitForTasksToFinishResult.TimedOut;
 
-                var status = await clusterService.GetCurrentNodesStatus(transaction, ct);
+                var status = await unitOfWorkExecutorProvider.GetExecutor().Execute<IReadQueryExecutor, CalvaDorNodeStatus>((queryExecutor, innerCt) => clusterService.GetCurrentNodesStatus(queryExecutor, innerCt), ct, "WaitForTasksToFinish");
                 // If the node is no longer alive, or has no status, waiting stops, since it cannot
                 // finish tasks.
                 if (status == null || !status.IsAlive(timeProvider.GetUtcNow()))
