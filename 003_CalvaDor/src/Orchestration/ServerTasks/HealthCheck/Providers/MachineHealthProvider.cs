@@ -328,7 +328,7 @@ public abstract class MachineHealthProvider : IMachineHealthProvider, ICanUpdate
     /// </summary>
     Task<IMachineHealthSummary> PerformAppropriateHealthCheck(Machine machine, MachinePolicy machinePolicy, HealthCheckType healthCheckType, CancellationToken cancellationToken, ExceptionHandling exceptionHandling)
     {
-        if (healthCheckType == HealthCheckType.NormalConnectivityCheck)
+        if (healthCheckType == HealthCheckType.OnlyConnectivity)
         {
             return PerformConnectivityCheckAndSaveResult(machine, cancellationToken, exceptionHandling);
         }
