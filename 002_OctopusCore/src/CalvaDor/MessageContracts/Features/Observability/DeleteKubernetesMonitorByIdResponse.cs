@@ -1,0 +1,9 @@
+namespace CalvaDor.MessageContracts.Features.Observability;
+
+/// <summary>
+/// Empty: the monitor was deleted.
+/// </summary>
+[MessageContract]
+public class DeleteKubernetesMonitorByIdResponse
+{
+}

@@ -1,0 +1,9 @@
+namespace CalvaDor.MessageContracts.Features.Projects.DeploymentProcesses;
+
+/// <summary>
+/// Empty: the deployment process passed validation.
+/// </summary>
+[MessageContract]
+public class ValidateDeploymentProcessInGitResponse
+{
+}
