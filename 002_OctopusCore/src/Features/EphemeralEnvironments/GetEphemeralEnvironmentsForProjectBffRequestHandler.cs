@@ -122,7 +122,7 @@ public class GetEphemeralEnvironmentsForProjectBffRequestHandler : IHandleReques
         // there is none, the occurred time is null.
         var lastProvisioningFailedEventOccured = (await eventStore.Query()
                 .Where(p => ephemeralEnvironmentCreationFailures.Contains(p.Category) && p.Occurred >= failedEphemeralEnvironmentsCreatedSince)
-                .Where(p => p.ProjectIds.Contains(project.Id))
+                .Where(p => p.ProjectId == project.Id.ToProjectId())
                 .OrderByDescending(p => p.Occurred)
                 .FirstOrDefaultAsync(cancellationToken))
             ?.Occurred;

@@ -517,6 +517,12 @@ namespace Octopus.Core.Model.Environments
             ProjectStatus[project.Id.ToProjectId()] = updated;
         }
         
+        // The status name, for queries that group on it; read back with ToEnum.
+        public string GetProvisioningStatusForProject(string projectId)
+        {
+            return (ProjectStatus.TryGetValue(projectId.ToProjectId()!, out var detail) ? detail.Status : EphemeralEnvironmentProjectStatus.NotProvisioned).ToString();
+        }
+
         EphemeralEnvironmentProjectDetail GetOrCreateProjectDetail(Project project)
         {
             if (ProjectStatus.TryGetValue(project.Id.ToProjectId(), out var status))
