@@ -314,5 +314,11 @@ namespace Octopus.Core.Model.Events
 
         [FriendlyName("Ephemeral environment creation connection test failed")]
         EphemeralEnvironmentCreationConnectionTestFailure,
+
+        [FriendlyName("Account created")]
+        AccountCreated,
+
+        [FriendlyName("Account modified")]
+        AccountUpdated,
     }
 }
