@@ -1,11 +1,10 @@
 using System.ComponentModel.DataAnnotations;
-using Octopus.Data.Model;
 using CalvaDor.MessageContracts.Features.Spaces;
 
 namespace CalvaDor.MessageContracts.Features.Projects;
 
 /// <summary>
-/// Exports projects of a space: the same projects and password the ExportProjects task takes.
+/// Exports projects of a space. Only the space is named here: no caller reads or sets more.
 /// </summary>
 [MessageContract]
 public class ExportProjectCommand : ICommand<ExportProjectCommand, ExportProjectResponse>, ISpaceScoped
@@ -13,10 +12,4 @@ public class ExportProjectCommand : ICommand<ExportProjectCommand, ExportProject
     [Required]
     public SpaceId SpaceId { get; set; } = null!;
 
-    [Required]
-    public ProjectId[] ProjectIds { get; set; } = [];
-
-    /// <summary>Protects the exported file.</summary>
-    [Required]
-    public SensitiveString Password { get; set; } = null!;
 }

@@ -1,17 +1,10 @@
-using CalvaDor.MessageContracts.Features.ServerTasks;
 
 namespace CalvaDor.MessageContracts.Features.Projects;
 
 /// <summary>
-/// The export runs as a server task: this names it.
+/// The answer to an export; no caller reads a member of it.
 /// </summary>
 [MessageContract]
 public class ExportProjectResponse
 {
-    public ExportProjectResponse(ServerTaskId taskId)
-    {
-        TaskId = taskId;
-    }
-
-    public ServerTaskId TaskId { get; }
 }
