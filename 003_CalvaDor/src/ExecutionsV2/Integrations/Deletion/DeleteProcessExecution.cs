@@ -50,7 +50,7 @@ public class DeleteProcessExecution : IHandleSideEffect<DeleteProcessExecutionSi
             await rawSqlQueryExecutor.ExecuteNonQueryAsync(
                 script, 
                 context.CancellationToken,
-                parameters: parameters);
+                commandParameters: parameters);
 
             log.Information("Deleted process execution {ProcessExecutionId}", processExecutionId);
         }

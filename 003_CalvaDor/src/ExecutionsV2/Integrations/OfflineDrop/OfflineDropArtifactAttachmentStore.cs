@@ -6,7 +6,7 @@ using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using SharpCompress.Archives;
 using SharpCompress.Archives.Zip;
 using SharpCompress.Common;
-using SharpCompressWriterOptions = SharpCompress.Writers.WriterOptions;
+using SharpCompressWriterOptions = SharpCompress.Writers.Zip.ZipWriterOptions;
 
 namespace CalvaDor.ExecutionsV2.Integrations.OfflineDrop
 {
@@ -30,7 +30,7 @@ namespace CalvaDor.ExecutionsV2.Integrations.OfflineDrop
                 {
                     // The archive entries are read from disk while saving, so the staging folder
                     // must still exist and hold its files until SaveToAsync completes.
-                    using var sharpCompressZipArchive = ZipArchive.Create();
+                    using var sharpCompressZipArchive = (ZipArchive)ZipArchive.CreateArchive();
                     // FileMode.Create truncates any existing attachment content, and
                     // FileShare.None keeps other readers out while the zip is written.
                     await using var fileStream = new FileStream(filePath, FileMode.Create, FileAccess.Write, FileShare.None);

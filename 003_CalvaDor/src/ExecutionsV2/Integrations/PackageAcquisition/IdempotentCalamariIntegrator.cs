@@ -129,7 +129,7 @@ namespace CalvaDor.ExecutionsV2.Integrations.PackageAcquisition
                                 // guidance and transient error detection.
                                 throw;
                             }
-                        }, command.Name, false, taskLog, ct: ct2);
+                        }, command.Name, false, taskLog, cancellationToken: ct2);
                     }, executionPlan, taskLog, ct1, (Core.Model.Machines.DeploymentTargets.DeploymentTarget)null);
             }, cancellationToken, "IdempotentCalamariCommand");
         }

@@ -135,7 +135,9 @@ public class ExecuteSshLongRunningTask
         {
             // Immediate dispatch sends progress now instead of holding it until the handler
             // finishes, which would defeat progress reporting.
-            await context.Publish(progressed, new PublishOptions().RequireImmediateDispatch());
+            var publishOptions = new PublishOptions();
+            publishOptions.RequireImmediateDispatch();
+            await context.Publish(progressed, publishOptions);
         }
         catch (Exception e)
         {

@@ -148,7 +148,9 @@ public class ExecuteSshPackageInstallationLongRunningTask
         try
         {
             // Immediate dispatch delivers progress at once rather than when the handler completes.
-            await context.Publish(progressed, new PublishOptions().RequireImmediateDispatch());
+            var publishOptions = new PublishOptions();
+            publishOptions.RequireImmediateDispatch();
+            await context.Publish(progressed, publishOptions);
         }
         catch (Exception e)
         {

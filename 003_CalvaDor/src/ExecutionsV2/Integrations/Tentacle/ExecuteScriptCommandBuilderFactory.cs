@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using Halibut;
+using Octopus.Core.Packages.PackageConversion.Streams;
 using CalvaDor.ExecutionsV2.Integrations.Tentacle.StartScript;
 using CalvaDor.ExecutionsV2.Integrations.TaskLogs;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;

@@ -3,12 +3,14 @@ using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
 using CalvaDor.ExecutionsV2.Integrations.TaskLogs;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartScript;
+using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.Immediate.Builders;
 using Octopus.Tentacle.Client.Scripts.Models;
 using Octopus.Tentacle.Client.Scripts.Models.Builders;
 using Octopus.Tentacle.Contracts;
 using System.IO;
+using Octopus.Core.Packages.PackageConversion.Streams;
 using System.Linq;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartPackageInstallation;
 
@@ -23,7 +25,7 @@ namespace CalvaDor.ExecutionsV2.Integrations.Tentacle.StartScript
         public static ExecuteScriptCommand Create<TSideEffect>(TSideEffect sideEffect)
             where TSideEffect : IStartScriptOnTentacleSideEffect, IHaveStartExecuteScriptCommandData
         {
-            var (taskId, scriptTicket) = sideEffect.ScriptExecutionId.GetTaskIdAndScriptTicketFromScriptExecutionId();
+            var (taskId, scriptTicket) = ((IHaveStartExecuteScriptCommandData)sideEffect).ScriptExecutionId.GetTaskIdAndScriptTicketFromScriptExecutionId();
             var builder = ExecuteScriptCommandBuilderFactory.CreateExecuteScriptCommandBuilder(sideEffect, scriptTicket, taskId);
             builder.SetScript(sideEffect.Scripts);
 

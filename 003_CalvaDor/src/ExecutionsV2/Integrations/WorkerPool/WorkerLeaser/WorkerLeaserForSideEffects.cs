@@ -87,4 +87,67 @@ public class WorkerLeaserForSideEffects(IEndpointService endpointService, IClock
                 message.DeploymentTargetOnBehalfOf);
         }
     }
+
+    /// <summary>
+    /// Leases a worker for a step's request, as LeasePackageWorker does, and answers with the
+    /// step's leased or failed event; the caller adds the task log lines and publishes it.
+    /// </summary>
+    public async Task<IEvent> LeaseWorker(LeaseWorkerSideEffect message, Octopus.Diagnostics.ILog taskLog, CancellationToken cancellationToken)
+    {
+        var (workerLeaser, leaserError) = await workerLeaserFactoryForSideEffects.CreateWorkerLeaser(
+            message.WorkerPoolId,
+            message.ProcessExecutionId,
+            cancellationToken);
+
+        if (workerLeaser is null)
+        {
+            return new WorkerLeasingFailedServiceBusEvent(
+                message.ProcessExecutionId,
+                message.StepExecutionId,
+                clock.GetCurrentInstant(),
+                leaserError ?? "Could not create WorkerLeaser",
+                message.ActionId,
+                message.DeploymentTargetOnBehalfOf);
+        }
+
+        try
+        {
+            var (workerTaskLease, gotWorker) = await workerLeaser.TryLeaseWorker(
+                message.ServerTaskId.Value,
+                taskLog,
+                cancellationToken
+            );
+
+            return new WorkerLeasedSuccessfullyServiceBusEvent(
+                message.ProcessExecutionId,
+                workerTaskLease.Id,
+                gotWorker.Id,
+                message.StepExecutionId,
+                clock.GetCurrentInstant(),
+                MapFromWorkerToWorkerDto.Map(gotWorker, endpointService),
+                message.WorkerPoolId,
+                message.WorkerIdsAtLeaseCap,
+                message.LeaseKey,
+                message.ActionId,
+                message.DeploymentTargetOnBehalfOf,
+                []);
+        }
+        catch (Exception e)
+        {
+            if (e is not ControlledFailureException)
+            {
+                logger.Error(e,
+                    "Worker leasing failed. Process Execution Id: {ProcessExecutionId}",
+                    message.ProcessExecutionId);
+            }
+
+            return new WorkerLeasingFailedServiceBusEvent(
+                message.ProcessExecutionId,
+                message.StepExecutionId,
+                clock.GetCurrentInstant(),
+                e.Message,
+                message.ActionId,
+                message.DeploymentTargetOnBehalfOf);
+        }
+    }
 }
