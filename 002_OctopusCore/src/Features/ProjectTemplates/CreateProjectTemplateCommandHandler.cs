@@ -147,7 +147,7 @@ public class CreateProjectTemplateCommandHandler : IHandleCommand<CreateProjectT
 
         // The transaction must exist before the first Add so that every file below goes into one
         // commit. Overwriting the cached repository makes it start from the branch as it is now.
-        await gitTransactionFactory.BeginOrAdoptExisting(pathToRepository).Initialize(overwriteExistingCachedRepo: true, cancellationToken);
+        await gitTransactionFactory.BeginOrAdoptExisting(pathToRepository).Initialize(newProject: true, cancellationToken);
 
         var id = new ProjectTemplateIdentifier(branch, slug);
 

@@ -21,6 +21,7 @@ using Octopus.Core.Model.ProjectTags;
 using Octopus.Core.Model.ProjectTemplates.Snapshot;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Projects.ProjectTrigger;
+using Octopus.Core.Model.Tenants;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Slugs;
@@ -511,7 +512,7 @@ public class CreateProjectCommandHandler : IHandleCommand<CreateProjectCommand, 
 
         // The logo bytes are stored under a new key made unique by forceUniqueness. Removing or
         // replacing the logo of one project then leaves the other project's logo untouched.
-        var cloneLogoKey = new LogoAttachmentKey(For(targetProject, forceUniqueness: true));
+        var cloneLogoKey = new LogoAttachmentKey(For(targetProject, includeTimestamp: true));
         attachmentStore.Put(cloneLogoKey.Value, logoStream);
         targetProject.ChangeLogo(cloneLogoKey, targetProject.LogoAttachmentMimeType);
     }
@@ -577,7 +578,7 @@ public class CreateProjectCommandHandler : IHandleCommand<CreateProjectCommand, 
         var targetProcess = await deploymentProcessDocumentStore.AsUserWithAllPermissions().GetAsync(targetDeploymentProcessId, cancellationToken);
         // Only the V1 steps of the source are duplicated and appended to the target process. The
         // target process was created empty earlier in this request.
-        targetProcess.AddSteps(sourceProcess.GetV1Steps().Select(s => s.Duplicate()));
+        targetProcess.AddSteps(sourceProcess.GetV1Steps().Select(s => s.Duplicate(true)));
 
         foreach (var action in targetProcess.AllActions)
         {

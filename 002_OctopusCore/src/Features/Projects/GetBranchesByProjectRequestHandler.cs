@@ -11,6 +11,7 @@ using Octopus.Core.Routes;
 using Octopus.Core.Routes.Api;
 using Octopus.Core.Util;
 using CalvaDor.Extensibility.Mediator;
+using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects;
 using Octopus.Core.Model.Projects;
 using Octopus.Git;
@@ -49,7 +50,7 @@ public class GetBranchesByProjectRequestHandler : IHandleRequest<GetBranchesByPr
         var project = await projectDocumentStore.GetAsync(request.ProjectId.Value, cancellationToken);
         // The route is built for the requested space with the project's own id, and is used for
         // the page links.
-        var projectRoute = Route.Api.ForSpace(request.SpaceId).ForProject(new ProjectPathWithGitRef(project.Id.ToProjectId()));
+        var projectRoute = (ProjectRoutesForGitProject)Route.Api.ForSpace(request.SpaceId).ForProject(new ProjectPathWithGitRef(project.Id.ToProjectId(), null));
 
         return new GetBranchesByProjectResponse(matchingBranches.Skip(skip).Take(take).Select(b => new GitBranchResource(b.ToShortName(), b.ToCanonicalName(), b.IsProtectedForProject(project))
             {

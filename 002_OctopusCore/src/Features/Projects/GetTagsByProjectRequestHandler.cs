@@ -45,7 +45,7 @@ namespace Octopus.Core.Features.Projects
 
             var project = await projectDocumentStore.GetAsync(request.ProjectId.Value, cancellationToken);
 
-            var projectPath = new ProjectPathWithGitRef(project.Id.ToProjectId());
+            var projectPath = new ProjectPathWithGitRef(project.Id.ToProjectId(), null);
             var routesForProject = (ProjectRoutesForGitProject)Route.Api.ForSpace(request.SpaceId).ForProject(projectPath);
 
             // Skip and Take apply after filtering and ordering, so with the defaults, exact-name

@@ -30,7 +30,7 @@ public class GetLatestReleasesForProjectRequestHandler(
         var dashboardItems = dashboard.Get(true, project);
 
         return new GetLatestReleasesForProjectResponse(await unitOfWorkExecutor.Execute(
-            async (queryExecutor, _) =>
+            async (IOctopusQueryExecutor queryExecutor, CancellationToken _) =>
             {
                 await Task.CompletedTask;
                 // The access checker is fetched from this unit's query executor, so the filtering

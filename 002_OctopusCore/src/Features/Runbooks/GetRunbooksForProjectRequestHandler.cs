@@ -60,8 +60,9 @@ namespace Octopus.Core.Features.Runbooks
                 .FilterByPartialName(request.PartialName)
                 .FilterByRunbookTags(request.RunbookTags.Select(t => t.ToTagCanonicalId()).ToArray())
                 .FilterByExcludedRunbookTags(request.ExcludedRunbookTags.Select(t => t.ToTagCanonicalId()).ToArray())
+                .AsQueryable()
                 .OrderBy(x => x.Name)
-                .ToListWithCountAsync(skip: skip, limit: take, cancellationToken: cancellationToken);
+                .ToListWithCountAsync(skip: skip, take: take, cancellationToken: cancellationToken);
 
             var resources = documents.Select(r => r.ToRunbookResource(canonicalTagNameMapper));
 

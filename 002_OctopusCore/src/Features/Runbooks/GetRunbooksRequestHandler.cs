@@ -33,10 +33,10 @@ namespace Octopus.Core.Features.Runbooks
             var (skip, take) = request.GetPaginationValues();
 
             var (documents, totalResults) = await runbookDocumentStore.Query()
-                .FilterByRunbookIds(request.Ids.Select(id => id.Value).ToArray())
+                .FilterByRunbookIds(request.Ids)
                 .FilterByPartialName(request.PartialName)
                 .OrderBy(x => x.Name)
-                .ToListWithCountAsync(skip: skip, limit: take, cancellationToken: cancellationToken);
+                .ToListWithCountAsync(skip: skip, take: take, cancellationToken: cancellationToken);
 
             var resources = documents.Select(r => r.ToRunbookResource(canonicalTagNameMapper));
 

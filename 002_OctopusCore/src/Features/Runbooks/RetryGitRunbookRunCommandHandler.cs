@@ -89,15 +89,13 @@ namespace Octopus.Core.Features.Runbooks
                 snapshot.Id,
                 runbookRun.Comments,
                 runbookRun.TenantId != null ? new[] {runbookRun.TenantId} : null,
-                scheduledStartTime: null, // We want the run to be triggered as soon as possible
-                queueExpiryTime: null,
-                runAt: null,
+                queueTime: null, // We want the run to be triggered as soon as possible
+                queueTimeExpiry: null,
                 specificMachineIds: runbookRun.SpecificMachineIds.ToArray(),
                 excludedMachineIds: runbookRun.ExcludedMachineIds.ToArray(),
                 skipActions: runbookRun.SkipActions.ToArray(),
-                manualInterventionActionValues: formVariables,
-                workInProgressChangeOfRetriedRun: null,
-                runbookRun.ChangeRequestSettings);
+                formValues: formVariables,
+                changeRequestSettings: runbookRun.ChangeRequestSettings);
             // Single() assumes exactly one run came back, which fits the single environment and at
             // most one tenant passed in; any other count throws.
             await UpdateEphemeralEnvironmentProjectRunbookRun(runbookRun, runs.Single(), cancellationToken, project);

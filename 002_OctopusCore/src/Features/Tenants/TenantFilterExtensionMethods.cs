@@ -14,6 +14,7 @@ using CalvaDor.MessageContracts.Extensions;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.TagSets;
+using CalvaDor.MessageContracts.Features.Tenants;
 
 namespace Octopus.Core.Features.Tenants;
 
@@ -41,6 +42,15 @@ public static class TenantFilterExtensionMethods
         }
 
         return tenants.Where(row => row.ProjectEnvironments.Any(pe => pe.ProjectId == projectId));
+    }
+
+    /// <summary>
+    /// Keeps only the tenants with the given ids; an empty id list keeps none.
+    /// </summary>
+    public static IQueryable<Tenant> FilterByTenantIds(this IQueryable<Tenant> tenants, IEnumerable<TenantId> tenantIds)
+    {
+        var ids = tenantIds.Select(id => id.Value).ToList();
+        return tenants.Where(row => ids.Contains(row.Id));
     }
 
     public static IQueryable<Tenant> FilterByExcludedProjectId(this IQueryable<Tenant> tenants, ProjectId? projectId)

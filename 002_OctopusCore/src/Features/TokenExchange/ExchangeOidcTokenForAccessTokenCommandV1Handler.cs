@@ -12,6 +12,7 @@ using Octopus.Core.Infrastructure.Signing;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.ServiceAccountOidcIdentities;
+using Octopus.Core.Model.Users;
 using Octopus.Core.Repositories;
 using Octopus.Data.Model.User;
 using CalvaDor.Extensibility.Mediator;

@@ -36,7 +36,7 @@ public class GetAllDeploymentProcessesRequestHandler : IHandleRequest<GetAllDepl
         // Ordering by Id before skip/take keeps pages stable, so successive pages neither repeat
         // nor drop processes.
         var (results, total) = await deploymentProcessDocumentStore.Query()
-            .FilterByIds(ids)
+            .If(ids is { Length: > 0 }, q => q.Where(d => ids!.Contains(d.Id)))
             .OrderBy(d => d.Id)
             .ToListWithCountAsync(skip, take, cancellationToken);
         return new GetAllDeploymentProcessesResponse(results

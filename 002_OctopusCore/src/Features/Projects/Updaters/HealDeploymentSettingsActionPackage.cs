@@ -40,7 +40,7 @@ namespace Octopus.Core.Features.Projects.Updaters
         {
             // Only the current process is needed here, because the old action is identified by its
             // ID rather than its name.
-            var newProcess = changesProvider.GetModifiedEntry(e.ProcessId).CurrentValue;
+            var newProcess = changesProvider.GetModifiedEntry<DeploymentProcess, DeploymentProcessIdentifier>(e.ProcessId).CurrentValue;
             var expandedProcess = await processTemplateStepExpander.TryExpand(newProcess, cancellationToken);
             var newAction = expandedProcess.GetAllResolvedActions().First(a => a.Id == e.NewActionId);
             
@@ -55,7 +55,7 @@ namespace Octopus.Core.Features.Projects.Updaters
 
         public async Task Handle(DeploymentProcessStepActionPackagesChangedEventV3 e, CancellationToken cancellationToken)
         {
-            var processEntry = changesProvider.GetModifiedEntry(e.ProcessId);
+            var processEntry = changesProvider.GetModifiedEntry<DeploymentProcess, DeploymentProcessIdentifier>(e.ProcessId);
             var toDocument = processEntry.CurrentValue;
             var expandedProcess = await processTemplateStepExpander.TryExpand(toDocument, cancellationToken);
 

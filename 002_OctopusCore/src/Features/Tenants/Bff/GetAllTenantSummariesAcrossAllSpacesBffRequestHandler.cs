@@ -30,7 +30,7 @@ public class GetAllTenantSummariesAcrossAllSpacesBffRequestHandler : IHandleRequ
         IEnumerable<GetAllTenantSummariesAcrossAllSpacesBffResponse.TenantSummary> tenantSummaryResponses = tenants.Select(tenant => Map(tenant));
         // Ordering is by name only, so tenants with the same name in different spaces come back in
         // no set order relative to each other.
-        return new GetAllTenantSummariesAcrossAllSpacesBffResponse(tenantSummaryResponses.OrderBy(t => t.Name));
+        return new GetAllTenantSummariesAcrossAllSpacesBffResponse(tenantSummaryResponses.OrderBy(t => t.Name).ToArray());
     }
 
     GetAllTenantSummariesAcrossAllSpacesBffResponse.TenantSummary Map(Tenant tenant)

@@ -30,11 +30,11 @@ namespace Octopus.Core.Features.Projects.Releases.Deployments
             // outside the five known ones throws before anything is written.
             LogCategory category = command.Category switch
             {
-                MessageContracts.Features.Projects.Releases.Deployments.LogCategory.Error => LogCategory.Error,
-                MessageContracts.Features.Projects.Releases.Deployments.LogCategory.Fatal => LogCategory.Fatal,
-                MessageContracts.Features.Projects.Releases.Deployments.LogCategory.Info => LogCategory.Info,
-                MessageContracts.Features.Projects.Releases.Deployments.LogCategory.Verbose => LogCategory.Verbose,
-                MessageContracts.Features.Projects.Releases.Deployments.LogCategory.Warning => LogCategory.Warning,
+                CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.LogCategory.Error => LogCategory.Error,
+                CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.LogCategory.Fatal => LogCategory.Fatal,
+                CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.LogCategory.Info => LogCategory.Info,
+                CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.LogCategory.Verbose => LogCategory.Verbose,
+                CalvaDor.MessageContracts.Features.Projects.Releases.Deployments.LogCategory.Warning => LogCategory.Warning,
                 _ => throw new ArgumentException($"LogCategory {command.Category} cannot be mapped"),
             };
 
