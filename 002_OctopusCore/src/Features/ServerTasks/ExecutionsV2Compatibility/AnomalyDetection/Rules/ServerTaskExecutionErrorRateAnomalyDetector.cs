@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.Extensions;
 using Octopus.Core.Infrastructure.Logging;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Persistence;
@@ -83,8 +84,8 @@ public class ServerTaskExecutionErrorRateAnomalyDetector : IDetectServerTaskExec
         // Name, project, runbook and pipeline must all match; null runbook ids match only other
         // null runbook ids.
         var completedDeploymentProcessRunsOrRunbookSnapshotRunsWithSameProjectAndRunbookAndTenantAndEnvironments = queryable.Where(s => s.Name == serverTaskName
-                                                                                                                                        && s.Arguments!.ProjectId == projectId
-                                                                                                                                        && s.Arguments.RunbookId == runbookId
+                                                                                                                                        && s.ProjectId == projectId
+                                                                                                                                        && s.RunbookId == runbookId
                                                                                                                                         && s.CompletedTime != null
                                                                                                                                         && s.ExecutionPipeline == executionPipeline);
 
