@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.ServerTasks.Mapping;
+using Octopus.Core.Features.Tenants;
 using Octopus.Core.Features.Progression.MessageContracts;
 using Octopus.Core.Features.Runbooks.MessageContracts;
 using Octopus.Core.Infrastructure;

@@ -123,6 +123,25 @@ public static class TenantFilterExtensionMethods
         ).AsQueryable();
     }
 
+    /// <summary>
+    /// The in-memory form of FilterByTags for tags given as canonical id strings such as
+    /// "TagSets-1/Tags-2": a tenant must hold at least one of the given tags of every tag set named.
+    /// No tags keeps every tenant.
+    /// </summary>
+    public static IEnumerable<Tenant> FilterByTenantTags(this IEnumerable<Tenant> tenants, string[]? tags)
+    {
+        if (tags.IsNullOrEmpty())
+        {
+            return tenants;
+        }
+
+        var tenantTagIds = tags!.Select(t => new TagCanonicalId(t)).GroupBy(t => t.TagSetId).Select(t => t.Select(v => v.Value).ToArray())
+            .ToArray();
+
+        return tenants.Where(tenant =>
+            tenantTagIds.All(t => t.Any(v => tenant.TenantTags.Any(tag => v == tag.TagId))));
+    }
+
     public static IQueryable<Tenant> FilterByExcludedTags(
         this IQueryable<Tenant> tenants,
         TagCanonicalId[]? tags)
