@@ -747,6 +747,24 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
                 .FirstOrDefault();
         }
 
+        /// <summary>
+        /// The release of the latest deployment of the project to this environment with another
+        /// release, or null if there is none.
+        /// </summary>
+        protected override Release GetPreviousReleaseForEnvironment(IOctopusQueryExecutor queryExecutorAsUserWithAllPermissions, Project project, DeploymentEnvironmentBase environment, Release release)
+        {
+            if (environment == null)
+                return null;
+
+            var environmentId = environment.Id.ToDeploymentEnvironmentId();
+            var previous = queryExecutorAsUserWithAllPermissions.Query<Deployment>()
+                .Where(d => d.ProjectId == project.Id.ToProjectId() && d.EnvironmentId == environmentId && d.ReleaseId != release.Id)
+                .OrderByDescending(d => d.Created)
+                .FirstOrDefault();
+
+            return previous != null ? queryExecutorAsUserWithAllPermissions.Load<Release, ReleaseId>(previous.ReleaseId) : null;
+        }
+
         protected override void ValidateDeploymentProcessActions(Project project, DeploymentEnvironmentBase environment, Tenant tenant, ITenantTagTester tenantTagTester, BaseTagTesterFactory tagTesterFactory,
             CreateDeploymentInfo createExecutionInfo, ReadOnlyVariableCollection variables, ReferenceCollection skipActions, CreateDeploymentInfo info)
         {
@@ -816,7 +834,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
         /// A null task, a missing argument or a missing deployment each give a pair of nulls, never
         /// an exception.
         /// </summary>
-        protected override (Release previous, Deployment deployment) GetPreviousSuccessfulExecutionForEnvironment(IOctopusQueryExecutor queryExecutor, ServerTask latestSuccessfulExecutionTask)
+        protected override (Release, Deployment) GetPreviousSuccessfulExecutionForEnvironment(IOctopusQueryExecutor queryExecutor, ServerTask latestSuccessfulExecutionTask)
         {
             // Assume deployment task if this method is called
             var deploymentId = latestSuccessfulExecutionTask?.Arguments.GetValue(Octopus.Core.Resources.BuiltInTasks.Deploy.Arguments.DeploymentId)?.ToString().ToDeploymentId();
@@ -847,7 +865,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
         protected override async Task<VariableCollection> CreateManifestVariables(IOctopusQueryExecutor queryExecutor, Deployment execution, User user, CreateDeploymentInfo createInfo, Release snapshot, Project project,
             IProcess deploymentProcess, DeploymentEnvironmentBase environment, ServerTask task, ProjectGroup projectGroup,
             VariableCollection projectVariables, VariableCollection libraryVariables, VariableCollection processTemplateVariables, VariableCollection projectTemplateVariables, VariableCollection projectTemplateParameterValues, Release previousRelease, Release previousReleaseForEnvironment,
-            (Release previous, Deployment deployment) previousSuccessfulExecutionForEnvironment, Tenant tenant, Space space,
+            (Release snapshot, Deployment execution) previousSuccessfulExecutionForEnvironment, Tenant tenant, Space space,
             VariableCollection tenantVariables, IOctopusQueryExecutor queryExecutorAsUserWithAllPermissions,
             ICollection<Certificate> certificates, ICollection<SpaceAccount> accounts,
             ICollection<PlatformHubAccount> platformHubAccounts, CancellationToken cancellationToken)

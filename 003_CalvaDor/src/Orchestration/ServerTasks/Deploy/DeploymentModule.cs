@@ -155,10 +155,10 @@ public class DeploymentModule : Autofac.Module
         // Deployments and runbook runs share one generic store, closed over each model and its id
         // type. Deployments use DeploymentId, while runbook runs use a plain string id.
         builder.RegisterType<ExecutionStore<Core.Model.Projects.Deployment, DeploymentId>>()
-            .As<IExecutionStore<Core.Model.Projects.Deployment, DeploymentId>>();
+            .As<Core.Model.Projects.IExecutionStore<Core.Model.Projects.Deployment, DeploymentId>>();
 
         builder.RegisterType<ExecutionStore<Core.Model.Projects.RunbookRun, string>>()
-            .As<IExecutionStore<Core.Model.Projects.RunbookRun, string>>();
+            .As<Core.Model.Projects.IExecutionStore<Core.Model.Projects.RunbookRun, string>>();
 
         builder.RegisterType<NonResilientExecutionPlannerFactory>().InstancePerLifetimeScope();
         builder.RegisterType<ExecutionPlanner>().InstancePerLifetimeScope();
@@ -225,7 +225,7 @@ public class DeploymentModule : Autofac.Module
 
         builder.RegisterType<RunbookCanExecuteInEnvironmentValidator>().As<IValidateRunbookCanExecuteInEnvironment>();
         builder.RegisterType<FrozenDeploymentEnvironmentValidator>().As<IFrozenDeploymentEnvironmentValidator>();
-        builder.RegisterType<ShouldIgnoreDeploymentFreezes>().As<IShouldIgnoreDeploymentFreezes>().InstancePerLifetimeScope();
+        builder.RegisterType<Core.Features.Projects.Releases.ShouldIgnoreDeploymentFreezes>().As<IShouldIgnoreDeploymentFreezes>().InstancePerLifetimeScope();
         builder.RegisterType<CertificatesApplyToTenantValidator>().As<ICertificatesApplyToTenantValidator>();
         builder.RegisterType<TenantScopingValidator>().As<ITenantScopingValidator>();
 

@@ -53,7 +53,7 @@ using Octopus.Shared;
 using Octopus.Shared.Links;
 using Octopus.Variables;
 using Octopus.Variables.Special;
-using LifecycleId = Octopus.Core.Model.Projects.LifecycleId;
+using LifecycleId = CalvaDor.MessageContracts.Features.Projects.LifecycleId;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy
 {

@@ -204,6 +204,22 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
                                                         .FirstOrDefault();
         }
 
+        protected override RunbookSnapshot GetPreviousReleaseForEnvironment(IOctopusQueryExecutor queryExecutorAsUserWithAllPermissions, Project project, DeploymentEnvironmentBase environment, RunbookSnapshot release)
+        {
+            // The snapshot of the latest run of this runbook in this environment with another
+            // snapshot, or null if there is none.
+            if (environment == null)
+                return null;
+
+            var environmentId = environment.Id.ToDeploymentEnvironmentId();
+            var previous = queryExecutorAsUserWithAllPermissions.Query<RunbookRun>()
+                                                                .Where(r => r.ProjectId == project.Id.ToProjectId() && r.RunbookId == release.RunbookId && r.EnvironmentId == environmentId && r.RunbookSnapshotId != release.Id)
+                                                                .OrderByDescending(r => r.Created)
+                                                                .FirstOrDefault();
+
+            return previous != null ? queryExecutorAsUserWithAllPermissions.Load<RunbookSnapshot>(previous.RunbookSnapshotId) : null;
+        }
+
         protected override void ValidateDeploymentProcessActions(Project project, DeploymentEnvironmentBase environment, Tenant tenant, ITenantTagTester tenantTagTester, BaseTagTesterFactory tagTesterFactory, CreateRunbookRunInfo createExecutionInfo, ReadOnlyVariableCollection variables, ReferenceCollection skipActions, CreateRunbookRunInfo info)
         {
             // Step validation uses the runbook's frozen process from the info object rather than
@@ -273,7 +289,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
             return name.UniquifyStringFriendly(s => priorRunbookRuns.Contains(s));
         }
 
-        protected override (RunbookSnapshot releaseForEnvironment, RunbookRun latestSuccessfulExecution) GetPreviousSuccessfulExecutionForEnvironment(IOctopusQueryExecutor queryExecutor, ServerTask? latestSuccessfulExecutionTask)
+        protected override (RunbookSnapshot, RunbookRun) GetPreviousSuccessfulExecutionForEnvironment(IOctopusQueryExecutor queryExecutor, ServerTask? latestSuccessfulExecutionTask)
         {
             // A missing task, a missing argument or an empty id all fall through to a (null, null)
             // result rather than throwing.
@@ -342,14 +358,14 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
         protected override async Task<VariableCollection> CreateManifestVariables(IOctopusQueryExecutor queryExecutor, RunbookRun execution, User user, CreateRunbookRunInfo createInfo, RunbookSnapshot snapshot, Project project,
             IProcess deploymentProcess, DeploymentEnvironmentBase environment, ServerTask task, ProjectGroup projectGroup,
             VariableCollection projectVariables, VariableCollection libraryVariables, VariableCollection processTemplateVariables, VariableCollection projectTemplateVariables, VariableCollection projectTemplateParameterValues, RunbookSnapshot previousRelease,
-            RunbookSnapshot previousReleaseForEnvironment, (RunbookSnapshot snapshot, RunbookRun run) previousSuccessfulExecutionForEnvironment, Tenant tenant, Space space, VariableCollection tenantVariables,
+            RunbookSnapshot previousReleaseForEnvironment, (RunbookSnapshot snapshot, RunbookRun execution) previousSuccessfulExecutionForEnvironment, Tenant tenant, Space space, VariableCollection tenantVariables,
             IOctopusQueryExecutor queryExecutorAsUserWithAllPermissions, ICollection<Certificate> certificates, ICollection<SpaceAccount> accounts, ICollection<PlatformHubAccount> platformHubAccounts, CancellationToken cancellationToken)
         {
             // The singleton features configuration supplies the default PowerShell edition for the
             // manifest.
             var featuresConfiguration = await featuresConfigurationDocumentStore.GetAsync(FeaturesConfiguration.SingletonId, cancellationToken);
             return await manifestFactory.CollectForRunbookRunCreation(nodeWebPortalConfigurationStore.GetListenPrefixes(), execution, project, createInfo.Runbook, deploymentProcess, environment, snapshot, task, execution.TentacleRetentionPeriod, projectGroup, user, projectVariables, libraryVariables, processTemplateVariables, projectTemplateVariables, projectTemplateParameterValues, previousRelease,
-                                                                      previousReleaseForEnvironment, previousSuccessfulExecutionForEnvironment.run, previousSuccessfulExecutionForEnvironment.snapshot, tenant, space, canonicalTagNameMapper, tenantVariables, new ActionTemplateVersionFinder(queryExecutorAsUserWithAllPermissions), certificates, accounts, platformHubAccounts, featuresConfiguration.DefaultPowerShellEdition,
+                                                                      previousReleaseForEnvironment, previousSuccessfulExecutionForEnvironment.execution, previousSuccessfulExecutionForEnvironment.snapshot, tenant, space, canonicalTagNameMapper, tenantVariables, new ActionTemplateVersionFinder(queryExecutorAsUserWithAllPermissions), certificates, accounts, platformHubAccounts, featuresConfiguration.DefaultPowerShellEdition,
                                                                       cancellationToken);
         }
 

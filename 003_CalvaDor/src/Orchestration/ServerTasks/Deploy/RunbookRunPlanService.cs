@@ -1,4 +1,5 @@
 using Octopus.Core.Extensions;
+using Octopus.Core.ExecutionsV2.Connectivity;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Exceptions;

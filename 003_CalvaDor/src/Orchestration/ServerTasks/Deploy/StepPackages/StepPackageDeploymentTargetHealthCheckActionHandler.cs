@@ -12,6 +12,8 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.StepPackages
 {
     public partial class StepPackageDeploymentTargetHealthCheckActionHandler : IVersionedActionHandler
     {
+        public delegate StepPackageDeploymentTargetHealthCheckActionHandler Factory(DeploymentTargetMetadata stepPackageMetadata);
+
         public StepPackageDeploymentTargetHealthCheckActionHandler(DeploymentTargetMetadata stepPackageMetadata,
             IStepPackageInputProcessor stepPackageInputProcessor)
         {

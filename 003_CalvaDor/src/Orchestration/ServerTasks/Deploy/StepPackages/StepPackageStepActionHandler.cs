@@ -35,6 +35,8 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.StepPackages
             };
         }
 
+        public delegate StepPackageStepActionHandler Factory(DeploymentStepStepPackage stepPackage);
+
         public StepPackageStepActionHandler(
             IPackageManipulationInstructionCoordinator instructionCoordinator,
             IStepPackageInputProcessor stepPackageInputProcessor,

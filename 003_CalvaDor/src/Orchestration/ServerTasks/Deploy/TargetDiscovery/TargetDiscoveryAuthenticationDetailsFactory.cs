@@ -17,8 +17,8 @@ using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Accounts;
 using Octopus.Shared;
-using AwsAccountTypes = CalvaDor.Extensibility.Sashimi.Aws.Accounts.AccountTypes;
-using AzureAccountTypes = CalvaDor.Extensibility.Sashimi.Azure.Accounts.AccountTypes;
+using AwsAccountTypes = CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts.AccountTypes;
+using AzureAccountTypes = CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts.AccountTypes;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.TargetDiscovery
 {

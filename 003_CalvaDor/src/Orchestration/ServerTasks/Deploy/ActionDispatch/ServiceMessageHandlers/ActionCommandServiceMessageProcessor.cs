@@ -167,7 +167,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch.ServiceMessag
                 var actionResult = new ScriptOutputActionProcessResult();
                 // Any removed target, even one, sets the variable to include any machine, so later
                 // health checks are not limited to the machines already in the deployment.
-                actionResult.TargetManifestVariablesToAddOrReplace.Add(new(SpecialVariables.Action.HealthCheck.IncludeMachinesInDeployment, HealthCheckIncludeMachinesInDeployment.IncludeAny.ToString()));
+                actionResult.TargetManifestVariablesToAddOrReplace.Add(new(SpecialVariables.Action.HealthCheck.IncludeMachinesInDeployment, HealthCheckIncludeMachinesInDeployment.IncludeCheckedMachines.ToString()));
 
                 return actionResult;
             }

@@ -409,7 +409,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch.ServiceMessag
                         dbContext.Entry(target).State = Microsoft.EntityFrameworkCore.EntityState.Modified;
                         queryExecutor.Update(target);
                         await eventStore.StoreAsync(queryExecutor,
-                            Event.Build(EventCategory.Updated, target.SpaceId)
+                            Event.Build(EventCategory.Modified, target.SpaceId)
                                 .Append(auditEntryDescription + " ")
                                 .AppendReference(target.Name, target.Id)
                                 .Append(" was updated")
@@ -479,7 +479,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch.ServiceMessag
             // The slug is derived within the space, so names are made unique per space, not
             // globally.
             var slug = await slugProvider.DeriveSlugFromName(name, SlugScoping.ForSpace<DeploymentTarget>(spaceId), cancellationToken);
-            var target = new DeploymentTarget(spaceId, machineId, name, slug, endpoint, hadBeenProvisioned: false, isDiscoveredBeforeRegistration: false);
+            var target = new DeploymentTarget(spaceId, machineId, name, slug, endpoint);
             target.ChangeMachinePolicy(machinePolicyId);
             target.ChangeIsDynamic(isDynamic);
             return target;

@@ -135,7 +135,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch.ServiceMessag
             // returned result and in the local variables used to build the dictionary below.
             var includeMachinesInDeploymentDeclaration = new VariableDeclaration(
                 SpecialVariables.Action.HealthCheck.IncludeMachinesInDeployment,
-                HealthCheckIncludeMachinesInDeployment.IncludeHealthyMachines.ToString());
+                HealthCheckIncludeMachinesInDeployment.IncludeCheckedMachines.ToString());
             scriptActionProcessResult.TargetManifestVariablesToAddOrReplace.Add(includeMachinesInDeploymentDeclaration);
             targetManifestVariables.AddOrReplace(includeMachinesInDeploymentDeclaration);
 
@@ -209,7 +209,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch.ServiceMessag
                         }
                     }, taskLogFactory, cancellationToken, OctoParallel.OnTaskFailure.ContinueStartingNewTasks, executeInChildScope: true);
 
-                    var healthyResults = healthCheckResults.Where(x => x.State == MachineStatus.HealthStatusHealthy || x.State == MachineStatus.HealthStatusHealthyWithWarning).ToArray();
+                    var healthyResults = healthCheckResults.Where(x => x.State == MachineStatus.Healthy || x.State == MachineStatus.HasWarnings).ToArray();
                     // Every result that is neither healthy nor healthy-with-warning counts as
                     // unhealthy, including unknown or unavailable states.
                     var unhealthyResults = healthCheckResults.Except(healthyResults);

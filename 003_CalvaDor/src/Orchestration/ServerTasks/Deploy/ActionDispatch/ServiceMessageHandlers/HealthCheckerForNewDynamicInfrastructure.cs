@@ -77,7 +77,7 @@ public class HealthCheckerForNewDynamicInfrastructure
         //this means any succeeding steps won't attempt to healthcheck this machine again in the case any conditions have changed.
         var includedMachinesVariable = new VariableDeclaration(
             SpecialVariables.Action.HealthCheck.IncludeMachinesInDeployment,
-            HealthCheckIncludeMachinesInDeployment.Include.ToString());
+            HealthCheckIncludeMachinesInDeployment.IncludeCheckedMachines.ToString());
 
         // The flag is recorded in the result and also written into the caller's collection, so
         // later reads of targetManifestVariables here already see it.

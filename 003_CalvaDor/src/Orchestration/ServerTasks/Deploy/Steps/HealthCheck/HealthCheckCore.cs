@@ -82,9 +82,9 @@ public class HealthCheckCore : IHealthCheckCore
     public bool ShouldIncludeNewMachinesInDeployment(Octostache.VariableDictionary variables)
     {
         var includeMachinesInDeployment = variables.Get(SpecialVariables.Action.HealthCheck.IncludeMachinesInDeployment, null);
-        // Only the IncludeAllNewMachines setting turns inclusion on. If the variable is unset, Get
+        // Only the IncludeCheckedMachines setting turns inclusion on. If the variable is unset, Get
         // returns null, and the Equals call on it throws rather than returning false.
-        return includeMachinesInDeployment.Equals(HealthCheckIncludeMachinesInDeployment.IncludeAllNewMachines.ToString());
+        return includeMachinesInDeployment.Equals(HealthCheckIncludeMachinesInDeployment.IncludeCheckedMachines.ToString());
     }
 
     public IEnumerable<Planned<DeploymentTarget>> GetMachinePlans(IEnumerable<DeploymentTarget> availableMachines, ITaskLog taskLog)
