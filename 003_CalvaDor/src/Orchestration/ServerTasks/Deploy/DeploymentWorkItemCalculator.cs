@@ -114,7 +114,7 @@ public class DeploymentWorkItemCalculator : IDeploymentWorkItemCalculator
 
         var successfulServerTaskIds = queryExecutor.AsUserWithAllPermissions()
             .Query<ServerTask>()
-            .Where(t => t.State == TaskState.Success)
+            .Where(t => t.State == ServerTaskState.Success)
             .Select(t => t.Id);
         var deploymentsForSuccessfulServerTaskQuery = deploymentsForThisChannelAndProjectAndEnvironmentQuery
             .Where(d => successfulServerTaskIds.Contains(d.TaskId))

@@ -449,7 +449,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
                         .OrderByDescending(task => task.CompletedTime)
                         .Where(task => task.ProjectId == project.Id.ToProjectId())
                         .Where(task => task.EnvironmentId == environment!.Id.ToDeploymentEnvironmentId())
-                        .Where(task => task.State == TaskState.Success);
+                        .Where(task => task.State == ServerTaskState.Success);
 
             // all tenants must match, or none match for non-tenanted deployments
             return tenant == null
@@ -876,7 +876,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
                                            );
 
             var accountsNotForTenant = uniqueAccounts.OfType<SpaceAccount>()
-                                                     .Where(acc => !acc.AppliesToTenant(tenant, tagTesterFactory))
+                                                     .Where(acc => !TenantedDeployment.AppliesToTenant(acc, tenant, tagTesterFactory))
                                                      .Select(a => a.Name)
                                                      .OrderBy(name => name)
                                                      .ToArray();

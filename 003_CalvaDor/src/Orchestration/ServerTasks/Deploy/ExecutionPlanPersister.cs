@@ -100,7 +100,7 @@ public class ExecutionPlanPersister : IExecutionPlanPersister
         return executionType switch
         {
             ExecutionType.Deployment => await deploymentStore.Load(executionId.ToDeploymentId(), cancellationToken),
-            ExecutionType.Runbook => await runbookRunStore.Load(executionId.ToRunbookRunId(), cancellationToken),
+            ExecutionType.Runbook => await runbookRunStore.Load(executionId.ToRunbookRunId().Value, cancellationToken),
             _ => throw new ArgumentOutOfRangeException(nameof(executionType), executionType, null)
         };
     }

@@ -83,7 +83,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
             // This takes our tenant model from a deployment and converts it into a simpler model for
             // filtering machines on. This doesn't have all the information needed to determine if variables and steps
             // should run, so don't use this for that.
-            criteria.LimitByTenants(tenant);
+            criteria.LimitByTenants([tenant]);
             // The role filter is added to the environment, tenant and machine-list limits, and a
             // target must meet all of them.
             criteria.LimitByRoles(rolesToInclude);

@@ -125,7 +125,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
 
             // The tenant limit is added last so a failure here can be reported as a tenancy
             // problem rather than a machine selection problem.
-            targetCriteria.LimitByTenants(TenantMapper.Map(tenant));
+            targetCriteria.LimitByTenants([TenantMapper.Map(tenant)]);
 
             var machinesMatchingFinalRequirements = deploymentTargetMachines
                 .Where(m => targetCriteria.IsMatch(m, tagTesterFactory))

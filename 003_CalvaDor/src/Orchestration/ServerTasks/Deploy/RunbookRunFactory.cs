@@ -170,7 +170,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
         {
             // The weight calculation is told whether this is a child task, derived from the
             // presence of a parent task id.
-            var weight = await executionWeightCalculator.Calculate(execution, isChildTask: createInfo.ParentServerTaskId is not null, cancellationToken);
+            var weight = await executionWeightCalculator.Calculate(execution, isChildDeployment: createInfo.ParentServerTaskId is not null, cancellationToken);
 
             return await serverTaskFactory.RunbookRun(createInfo.Runbook, execution, project, runbookSnapshot, environment, tenant, queueTime,
                                                       GetQueueTimeExpiry(queueTime, queueTimeExpiry, clock), weight, createInfo.ParentServerTaskId, cancellationToken);

@@ -1,5 +1,6 @@
 using Octopus.Core.Extensions;
 using Octopus.Core.ExecutionsV2.Connectivity;
+using DeploymentManifest = CalvaDor.ExecutionsV2.Model.DeploymentManifest;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Exceptions;

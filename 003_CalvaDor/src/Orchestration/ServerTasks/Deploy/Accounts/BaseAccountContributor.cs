@@ -54,6 +54,6 @@ public abstract class BaseAccountContributor(
     {
         // Marked sensitive so the token is treated as a secret value; AddOrReplace overwrites any
         // token added earlier.
-        variables.AddOrReplace(new VariableDeclaration("Octopus.OpenIdConnect.Jwt", new PropertyValue(oidcTokenJwt, sensitive: true)));
+        variables.AddOrReplace(new VariableDeclaration("Octopus.OpenIdConnect.Jwt", new PropertyValue(oidcTokenJwt, isSensitive: true)));
     }
 }

@@ -93,7 +93,7 @@ public class ValidatingSpaceAccountRetriever : IValidatingSpaceAccountRetriever
 
         // Tenant scoping is checked only after the environment check passes, so an environment
         // mismatch is reported first.
-        var (isValid, errors) = await new TenantScopingValidator(tenantDocumentStore)
+        var (isValid, errors) = await ((ITenantScopingValidator)new TenantScopingValidator(tenantDocumentStore))
             .IsAvailableToTenant(account, variableDictionary, account.Name, account.Id, cancellationToken);
         if (!isValid)
             throw new ControlledFailureException(errors.FirstOrDefault() ?? "Account is not valid in this context");

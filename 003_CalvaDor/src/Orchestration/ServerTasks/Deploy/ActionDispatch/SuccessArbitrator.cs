@@ -30,7 +30,7 @@ public static class SuccessArbitrator
         {
             case ExecutionOutcome.Successful:
                 return null;
-            case ExecutionOutcome.Cancelled:
+            case ExecutionOutcome.Canceled:
                 return new OperationCanceledException(ScriptFailureFromCancellationMessage);
             case ExecutionOutcome.TimedOut:
                 return new TimeoutException(ScriptFailureFromTimeoutMessage);

@@ -71,7 +71,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ExecutionTaskOrchestrators
                         ct);
                 },
                 executionCancellation.OperationCancellationToken,
-                methodName: nameof(CompleteExecution));
+                name: nameof(CompleteExecution));
 
             // Cleanup runs in a separate unit of work after the events have been raised. If
             // raising the events throws, cleanup does not run.
@@ -83,7 +83,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ExecutionTaskOrchestrators
                     );
                 },
                 executionCancellation.OperationCancellationToken,
-                methodName: nameof(CompleteExecution));
+                name: nameof(CompleteExecution));
 
             return ExecutionOutcome.Complete();
         }
@@ -106,7 +106,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ExecutionTaskOrchestrators
                                 serverTaskCorrelationId,
                                 uowCt);
                         },
-                        ct, methodName: nameof(RaiseStartedOrResumedEvent));
+                        ct, name: nameof(RaiseStartedOrResumedEvent));
                 },
                 executionCancellation.OperationCancellationToken
             );
@@ -152,7 +152,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ExecutionTaskOrchestrators
                         planPersistenceDetails.VariableCollection,
                         ct);
                 },
-                executionCancellation.OperationCancellationToken, methodName: nameof(PersistPlan));
+                executionCancellation.OperationCancellationToken, name: nameof(PersistPlan));
         }
     }
 }

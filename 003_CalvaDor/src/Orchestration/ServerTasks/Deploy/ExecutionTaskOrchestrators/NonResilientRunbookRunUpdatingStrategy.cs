@@ -64,7 +64,7 @@ public class NonResilientRunbookRunUpdatingStrategy : IExecutionUpdatingStrategy
             {
                 // The run is reloaded inside this unit of work rather than taken from the plan, so
                 // the events carry the stored document.
-                var runbookRun = await runbookRunDocumentStore.GetAsync(plan.ModellingExecutionId.ToRunbookRunId(), ct);
+                var runbookRun = await runbookRunDocumentStore.GetAsync(plan.ModellingExecutionId.ToRunbookRunId().Value, ct);
                 // Events are raised in a separate unit of work from cleanup, so a failure in
                 // cleanup does not undo the events already committed.
                 await executionCompleter.RaiseEvents(
@@ -83,7 +83,7 @@ public class NonResilientRunbookRunUpdatingStrategy : IExecutionUpdatingStrategy
         await unitOfWorkExecutor.Execute<RunbookCompleter>(
             async (executionCompleter, ct) =>
             {
-                await executionCompleter.Cleanup(plan.ModellingExecutionId.ToRunbookRunId(), ct);
+                await executionCompleter.Cleanup(plan.ModellingExecutionId.ToRunbookRunId().Value, ct);
             },
             executionCancellation.OperationCancellationToken,
             nameof(CompleteExecution));

@@ -237,7 +237,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Manifest
             // Unlike the creation path, no execution, task, retention or history variables are
             // added here, because a preview has no deployment behind it.
             CollectAgentVariables(result);
-            result.CollectEntityContributionVariables(project, projectGroup, environment, release, channel, space);
+            VariableCollectionUtilities.CollectEntityContributionVariables(result, project, projectGroup, environment, release, channel, space);
             VariableCollectionUtilities.CollectTagSetVariables(tagNameMapper, result, tenant, environment, project);
             CollectTenantVariables(tenant, tagNameMapper, tenantVariables, result);
             VariableCollectionUtilities.CollectStepVariables(project, release, process, result, projectVariables, libraryVariables, tenantVariables);
@@ -246,7 +246,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Manifest
             VariableCollectionUtilities.CollectUserVariables(project, environment, projectVariables, libraryVariables, processTemplateVariables, projectTemplateVariables, projectTemplateParameterValues, result, process, tagTesterFactory);
             // Runs after every collector so that deprecated names coming from user, step or tenant
             // variables are also corrected.
-            result.CorrectDeprecatedVariables(specialVariableCollector);
+            VariableCollectionUtilities.CorrectDeprecatedVariables(result, specialVariableCollector);
 
             EnforceArchiveLimitVariables(result);
             // The same expandables are used by both expansion passes below so certificate and

@@ -16,6 +16,8 @@ public partial class StepPackageActionHandlerRegistry : IStepPackageActionHandle
     readonly object gate = new();
     readonly List<IVersionedActionHandler> actionHandlers = [];
     readonly List<IDeploymentActionDefinition> deploymentActionDefinitions = [];
+    readonly StepPackageStepActionHandler.Factory stepPackageActionHandlerFactory;
+    readonly StepPackageDeploymentTargetHealthCheckActionHandler.Factory stepPackageDeploymentTargetFactory;
 
     public StepPackageActionHandlerRegistry(
         StepPackageStepActionHandler.Factory stepPackageActionHandlerFactory,

@@ -10,6 +10,8 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.StepPackages
 {
     public partial class StepPackageDeploymentTargetDiscoveryActionHandler : IVersionedActionHandler
     {
+        readonly DeploymentTargetMetadata deploymentTargetMetadata;
+
         public StepPackageDeploymentTargetDiscoveryActionHandler(DeploymentTargetMetadata deploymentTargetMetadata)
         {
             this.deploymentTargetMetadata = deploymentTargetMetadata;

@@ -12,6 +12,9 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.StepPackages
 {
     public partial class StepPackageDeploymentTargetHealthCheckActionHandler : IVersionedActionHandler
     {
+        readonly DeploymentTargetMetadata stepPackageMetadata;
+        readonly IStepPackageInputProcessor stepPackageInputProcessor;
+
         public delegate StepPackageDeploymentTargetHealthCheckActionHandler Factory(DeploymentTargetMetadata stepPackageMetadata);
 
         public StepPackageDeploymentTargetHealthCheckActionHandler(DeploymentTargetMetadata stepPackageMetadata,

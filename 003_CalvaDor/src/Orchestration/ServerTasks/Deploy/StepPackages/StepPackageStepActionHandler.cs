@@ -18,6 +18,11 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.StepPackages
 {
     public partial class StepPackageStepActionHandler : IVersionedActionHandler
     {
+        static readonly ActionHandlerCategory[] BuildInHandlerCategories;
+        readonly IPackageManipulationInstructionCoordinator instructionCoordinator;
+        readonly IStepPackageInputProcessor stepPackageInputProcessor;
+        readonly DeploymentStepStepPackage stepPackage;
+
         /// <summary>
         /// Categories whose ids match these are reused as the built-in instances; any other id gets
         /// a new category.

@@ -73,8 +73,8 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Docker
         public ICalamariCommandBuilder GetCalamariCommand(IActionHandlerContext context)
         {
             return context.CalamariCommand(CalamariFlavours.CalamariStandard, KnownCalamariCommands.RunScript)
-                .WithVariable(KnownVariables.Action.Script.ScriptBodyBySyntax(ScriptSyntax.PowerShell), Action(LoadScript(powerShellFileName), context.Variables), sensitive: false)
-                .WithVariable(KnownVariables.Action.Script.ScriptBodyBySyntax(ScriptSyntax.Bash), Action(LoadScript(bashFileName), context.Variables), sensitive: false);
+                .WithVariable(KnownVariables.Action.Script.ScriptBodyBySyntax(ScriptSyntax.PowerShell), Action(LoadScript(powerShellFileName), context.Variables), isSensitive: false)
+                .WithVariable(KnownVariables.Action.Script.ScriptBodyBySyntax(ScriptSyntax.Bash), Action(LoadScript(bashFileName), context.Variables), isSensitive: false);
         }
     }
 }
