@@ -32,7 +32,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch
                 // A non-blank script body makes the step count as a script step whatever its
                 // action type is, so inline scripts on other step types are treated the same way
                 // as script steps.
-                var isActionTypeAScriptActionType = !string.IsNullOrWhiteSpace(actionVariables.Get(SpecialVariables.Action.Script.ScriptBody)) || plannedAction.ActionType.IsActionTypeAScriptActionType();
+                var isActionTypeAScriptActionType = !string.IsNullOrWhiteSpace(actionVariables.Get(SpecialVariables.Action.Script.ScriptBody)) || Core.Model.Projects.DeploymentActionExtensionMethods.IsActionTypeAScriptActionType(plannedAction.ActionType);
                 var willExecuteOnAWorker = ExecutionLocationHelpers.WillExecuteOnAWorker(actionHandler, deploymentTarget, actionVariables, plannedAction.WorkerPoolId != null, isActionTypeAScriptActionType);
                 return (willExecuteOnAWorker, null);
             }

@@ -58,7 +58,6 @@ public class DeploymentTargetDiscoveryController : IPlannedStepController
             BaseExecutionPlanner planner,
             ITaskLog rootTaskLog,
             PlannedStep step,
-            ProcessExecutionId processExecutionId,
             CancellationToken cancellationToken)
     {
         var taskLog = taskLogFactory.GetTaskLog(step);

@@ -9,6 +9,7 @@ using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.Machines.Endpoints;
+using Octopus.Core.Packages;
 using Octopus.Core.Persistence;
 using Octopus.Core.Tasks;
 using Octopus.CoreUtilities.Extensions;
@@ -92,7 +93,7 @@ public class ReleasePackageLocksStepController : IReleasePackageLocksStepControl
     {
         return deploymentTargets
             .Select(machine => Planned.Create(
-                new ReleasePackageLocksPlan(machine),
+                new ReleasePackageLocksPlan(MapFromMachineToExecutionsMachine.Map(machine, endpointService)),
                 machine.Name,
                 taskLogFactory.PlanGroupedBlock(taskLog, machine.Name)))
             .ToList();
@@ -114,7 +115,7 @@ public class ReleasePackageLocksStepController : IReleasePackageLocksStepControl
                         async (releasePackageLockTask, ct2) =>
                         {
                             var machinePlan = plannedMachinePlan.WorkItem;
-                            var executionsMachine = MapFromMachineToExecutionsMachine.Map(machinePlan.DestinationMachine, endpointService);
+                            var executionsMachine = machinePlan.DestinationMachine;
                             var success =
                                 await releasePackageLockTask.TryReleasePackageLock(executionsMachine, taskContext.TaskId, plannedMachinePlan.TaskLog, ct2);
                             // A release that comes back unsuccessful is downgraded to a warning
@@ -138,13 +139,4 @@ public class ReleasePackageLocksStepController : IReleasePackageLocksStepControl
     }
 
     public delegate ReleasePackageLocksStepController Factory(ITaskLogFactory taskLogFactory);
-}
-
-public class ReleasePackageLocksPlan{
-    public ReleasePackageLocksPlan(Machine destinationMachine)
-    {
-        DestinationMachine = destinationMachine;
-    }
-
-    public Machine DestinationMachine { get; }
 }
