@@ -13,7 +13,7 @@ public class UseUniquePowerShellCachePathFeatureToggle : OctopusFeatureToggle
     }
 
     public override string Owner => "Fire and Motion Team";
-    public override Instant ToBeRemovedBy => 2026.EndOfQ1();
+    public override Instant ToBeRemovedBy => FeatureToggleSignificantDates.EndOfQ1(2026);
     public override string Slug => "use-unique-powershell-cache-path";
     public override bool DefaultValue => false;
 }

@@ -38,7 +38,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers
                 async (definitions, machineFinder, actionHandlerResolverFactory, ct) =>
                 {
                     // Must have a machine-based action to run agsinst the machine targets for the given step.
-                    machineBasedAction = step.Actions.First(a => MachineSelection.AllInRoles == definitions.GetDefinition(a).GetMachineSelection(step, a));
+                    machineBasedAction = step.Actions.First(a => MachineSelection.AllInTargetRoles == definitions.GetDefinition(a).GetMachineSelection(step, a));
                     var machineCriteria = planner.CreateDeploymentTargetCriteria(machineBasedAction);
 
                     // Resolved once per step, not per target, because only the action decides it.

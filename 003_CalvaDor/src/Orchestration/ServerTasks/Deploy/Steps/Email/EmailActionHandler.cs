@@ -19,6 +19,7 @@ using Octopus.Extensibility.Actions.HostServices.Users;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Extensions;
+using CalvaDor.MessageContracts.Features.Teams;
 using Octopus.Shared;
 using Octopus.Variables.Special;
 using Octostache;
