@@ -40,7 +40,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution
             // Logging comes before the check so the exit code is recorded even when the check
             // throws.
             log.Info($"Exit code: {result.ExitCode}");
-            SuccessArbitrator.ThrowIfNotSuccessfull(result);
+            SuccessArbitrator.ThrowIfNotSuccessful(result);
             return result;
         }
 
@@ -53,7 +53,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution
             var executor = executorFactory.Create(log, worker, context);
             var result = InvokeActionHandler(worker, actionHandler, action, executor, targetManifest);
             log.Info($"Exit code: {result.ExitCode}");
-            SuccessArbitrator.ThrowIfNotSuccessfull(result);
+            SuccessArbitrator.ThrowIfNotSuccessful(result);
             return result;
         }
 
