@@ -18,6 +18,7 @@ using Octopus.Core.ExecutionsV2;
 using Octopus.Core.Features.Telemetry.TraceFileExport;
 using CalvaDor.Commands;
 using CalvaDor.Commands.MasterKeyCommands;
+using CalvaDor.Configuration;
 using Octopus.Core.Http;
 using Octopus.Core.Infrastructure;
 using Octopus.Core.Infrastructure.MessageBus.ServiceBus;

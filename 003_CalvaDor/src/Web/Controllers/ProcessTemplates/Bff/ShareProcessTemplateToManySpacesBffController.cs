@@ -1,10 +1,7 @@
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
-using Octopus.Core.Features.ProcessTemplates.Bff.Mapping;
 using Octopus.Core.Features.ProcessTemplates.Bff.MessageContracts;
-using Octopus.Core.Features.SpaceTemplates.Mapping;
-using Octopus.Core.Features.SpaceTemplates.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 
 namespace CalvaDor.Web.Controllers.ProcessTemplates.Bff;
