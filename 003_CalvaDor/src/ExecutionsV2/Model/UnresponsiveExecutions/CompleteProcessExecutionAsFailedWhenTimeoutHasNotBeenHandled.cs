@@ -81,12 +81,12 @@ public class CompleteProcessExecutionAsFailedWhenTimeoutHasNotBeenHandled(
             logger.Information(
                 "Process execution {ProcessExecutionId} not found, treating as handled",
                 message.ProcessExecutionId);
-            using var failExecutionRootActivity = UnresponsiveExecutionsActivitySource.StartNewRootActivity(context.MessageHeaders, message.CreatedAt, message.ProcessExecutionId);
+            using var handledExecutionRootActivity = UnresponsiveExecutionsActivitySource.StartNewRootActivity(context.MessageHeaders, message.CreatedAt, message.ProcessExecutionId);
                 rootActivity?.SetTag(ActivityTags.ResilientExecutionsUnresponsiveExecutionDetectionOutcome,
                 UnresponsiveExecutionDetectionOutcomes.NotFound);
-            failExecutionRootActivity?.SetTag(ActivityTags.ResilientExecutionsUnresponsiveExecutionDetectionOutcome, UnresponsiveExecutionDetectionOutcomes.NotFound);
+            handledExecutionRootActivity?.SetTag(ActivityTags.ResilientExecutionsUnresponsiveExecutionDetectionOutcome, UnresponsiveExecutionDetectionOutcomes.NotFound);
             rootActivity?.SetStatus(ActivityStatusCode.Error);
-            failExecutionRootActivity?.SetStatus(ActivityStatusCode.Error);
+            handledExecutionRootActivity?.SetStatus(ActivityStatusCode.Error);
             return;
 
         }
@@ -97,10 +97,10 @@ public class CompleteProcessExecutionAsFailedWhenTimeoutHasNotBeenHandled(
             logger.Information(
                 "Process execution {ProcessExecutionId} is completed, treating as handled",
                 message.ProcessExecutionId);
-            using var failExecutionRootActivity = UnresponsiveExecutionsActivitySource.StartNewRootActivity(context.MessageHeaders, message.CreatedAt, message.ProcessExecutionId);
+            using var handledExecutionRootActivity = UnresponsiveExecutionsActivitySource.StartNewRootActivity(context.MessageHeaders, message.CreatedAt, message.ProcessExecutionId);
             rootActivity?.SetTag(ActivityTags.ResilientExecutionsUnresponsiveExecutionDetectionOutcome,
                 UnresponsiveExecutionDetectionOutcomes.Completed);
-            failExecutionRootActivity?.SetTag(ActivityTags.ResilientExecutionsUnresponsiveExecutionDetectionOutcome, UnresponsiveExecutionDetectionOutcomes.Completed);
+            handledExecutionRootActivity?.SetTag(ActivityTags.ResilientExecutionsUnresponsiveExecutionDetectionOutcome, UnresponsiveExecutionDetectionOutcomes.Completed);
             return;
         }
 

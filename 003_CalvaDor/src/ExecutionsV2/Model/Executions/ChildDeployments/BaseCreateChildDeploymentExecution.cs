@@ -88,7 +88,7 @@ public abstract class BaseCreateChildDeploymentExecution : CompletableGenericExe
     {
         if (!string.IsNullOrWhiteSpace(message.Reason))
         {
-            props.TaskLogForActionAndTarget.Write(LogCategory.Info, message.Reason);
+            props.TaskLogForActionAndTarget.Write(Octopus.Diagnostics.LogCategory.Info, message.Reason);
         }
 
         ShouldWait = false;

@@ -287,7 +287,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionSt
 
             switch (type)
             {
-                case CalvaDor.MessageContracts.RetentionUnit.Days:
+                case Octopus.Core.Resources.RetentionUnit.Days:
                     deployments = deployments
                         .Where(InstalledBeforePolicyDayCutoff(props, quantity))
                         .ToList();
