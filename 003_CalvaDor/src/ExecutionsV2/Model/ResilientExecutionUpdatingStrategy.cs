@@ -33,7 +33,7 @@ public class ResilientExecutionUpdatingStrategy : IExecutionUpdatingStrategy
     {
         // Keeps the async signature of the interface while doing only synchronous work.
         await Task.CompletedTask;
-        var persistenceDetails = plan.GetPersistenceDetails().Map();
+        var persistenceDetails = MapFromExecutionPlanPersistenceDetailsToExecutionPlanPersistenceDetailsDto.Map(plan.GetPersistenceDetails());
         var @event = new ProcessExecutionPausedServiceBusEvent(processExecutionId, persistenceDetails);
         return ExecutionOutcome.Complete().WithMessages(@event);
     }
@@ -49,7 +49,7 @@ public class ResilientExecutionUpdatingStrategy : IExecutionUpdatingStrategy
     {
         await Task.CompletedTask;
         var details = plan.GetPersistenceDetails();
-        var map = details.Map();
+        var map = MapFromExecutionPlanPersistenceDetailsToExecutionPlanPersistenceDetailsDto.Map(details);
         // The deployment error is read from the variables only when the plan recorded a failure,
         // so a successful run always reports a null failure.
         var failure = plan.FailureEncountered ? details.VariableCollection.GetDeploymentError() : null;

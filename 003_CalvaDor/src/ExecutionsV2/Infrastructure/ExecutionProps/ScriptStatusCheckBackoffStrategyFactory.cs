@@ -1,4 +1,5 @@
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
+using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.Machines;
 using Serilog;
 

@@ -207,7 +207,7 @@ public class CalamariExecution
 
         // The script is still running, so the state does not change until a later message reports
         // that it has completed.
-        if (handleOutcome.Status == ContinuationStatus.Executing)
+        if (handleOutcome.Status == ExecutionStatus.Executing)
         {
             return handleOutcome;
         }
@@ -729,7 +729,8 @@ public class CalamariExecution
                     taskLog,
                     GetExecutionTargetDetailsOrThrow(),
                     childTaskLog,
-                    CalamariExecutionParameters.ActionContainerDetails)
+                    CalamariExecutionParameters.ActionContainerDetails,
+                    CancellationToken.None)
                 .AsSync();
         }
         catch (Exception e)

@@ -1,9 +1,11 @@
 using System;
+using System.Diagnostics;
 using System.Threading.Tasks;
 using Octopus.Core.ExecutionsV2.Planning;
 using Octopus.Core.Extensions;
 using Octopus.Diagnostics.OpenTelemetry;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
+using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
@@ -19,6 +21,13 @@ namespace CalvaDor.ExecutionsV2.Model.Executions
     {
         private ITaskLog taskLog;
         private readonly IPlannedStepControllerFactory plannedStepControllers;
+
+        public NonResilientStepControllerExecution(StepExecutionId id, PlannedStep plannedStep, ITaskLog taskLog, IPlannedStepControllerFactory plannedStepControllers, TraceParent traceParent, ActivitySpanId spanId)
+            : base(id, plannedStep, plannedStep.LogContext.CorrelationId, traceParent, spanId)
+        {
+            this.taskLog = taskLog;
+            this.plannedStepControllers = plannedStepControllers;
+        }
 
         public override string StepType => "Non-resilient";
 

@@ -9,6 +9,8 @@ using Octopus.Core.Features.Interruptions;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.MessageContracts.ServiceBus.ChildDeployments;
 using Octopus.Core.Model.ServerTasks;
+using Octopus.Core.Persistence;
+using Octopus.Core.RelationalStorage;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
@@ -110,7 +112,7 @@ public class ServiceBasedWaitForChildDeploymentExecution : BaseWaitForChildDeplo
             while (true)
             {
                 // Note: We want to query the server task state that's in the database at the time of checking so wrapping in a uow
-                var (serverTask, hasPendingInterruptions) = await unitOfWorkExecutor.Execute(async (queryExecutor, ct) =>
+                var (serverTask, hasPendingInterruptions) = await unitOfWorkExecutor.Execute(async (IOctopusQueryExecutor queryExecutor, CancellationToken ct) =>
                 {
                     var taskId = childServerTaskId.Value;
                     var serverTask = await queryExecutor.LoadRequiredAsync<ServerTask>(taskId, ct);
@@ -186,9 +188,9 @@ public class ServiceBasedWaitForChildDeploymentExecution : BaseWaitForChildDeplo
             await sleep.ForAsync(PollingInterval, cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
 
-            var isComplete = await unitOfWorkExecutor.Execute(async (interruptionDocumentStore,
-                    serverTaskDocumentStore,
-                    ct) =>
+            var isComplete = await unitOfWorkExecutor.Execute(async (IReadOnlyDocumentStore<Interruption, string> interruptionDocumentStore,
+                    IReadOnlyDocumentStore<ServerTask, string> serverTaskDocumentStore,
+                    CancellationToken ct) =>
                 {
                     // pollCount is captured by this lambda and reset here, so the verbose reminder
                     // is logged roughly once per 30 polls; at the 2-second interval that is about

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using Octopus.Core.ExecutionsV2.Planning;
+using Octopus.Core.Features.ServerTasks.ExecutionsV2Compatibility;
 using Octopus.Diagnostics.OpenTelemetry;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;
@@ -15,10 +16,12 @@ namespace CalvaDor.ExecutionsV2.Model.Executions.StepExecutions
     public class NonResilientStepExecutionFactory : IStepExecutionFactory
     {
         private readonly IPlannedStepControllerFactory plannedStepControllers;
+        private readonly UseCommonOfflineDropFeatureToggle useCommonOfflineDropFeatureToggle;
 
-        public NonResilientStepExecutionFactory(IPlannedStepControllerFactory plannedStepControllers)
+        public NonResilientStepExecutionFactory(IPlannedStepControllerFactory plannedStepControllers, UseCommonOfflineDropFeatureToggle useCommonOfflineDropFeatureToggle)
         {
             this.plannedStepControllers = plannedStepControllers;
+            this.useCommonOfflineDropFeatureToggle = useCommonOfflineDropFeatureToggle;
         }
 
         public StepExecutionBase CreatePipelineSpecificStepExecution(
@@ -29,7 +32,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions.StepExecutions
             IExecutionCancellation executionCancellation)
         {
             // Check if this step is supported by the non-resilient pipeline.
-            if (PlannedStepControllerFactory.ControllerName(plannedStep.StepId) == null)
+            if (PlannedStepControllerFactory.ControllerName(plannedStep.StepId, useCommonOfflineDropFeatureToggle) == null)
             {
                 // Returning null signals that this pipeline does not support the step.
                 return null;
