@@ -18,5 +18,13 @@ namespace CalvaDor.ExecutionsV2.Model.ExecutionProps
         ITaskLogFactory TaskLogFactory,
         BaseTagTesterFactory TagTesterFactory,
         LicenseCheckerFacade LicenseCheckerFacade,
-        ResilientExecutionTaskControllerServiceProps ResilientExecutionTaskControllerServiceProps);
+        ResilientExecutionTaskControllerServiceProps ResilientExecutionTaskControllerServiceProps)
+    {
+        /// <summary>
+        /// What a resilient step controller needs from the process: the plan, the log and tag
+        /// tester factories, and the resilient props.
+        /// </summary>
+        public StepControllerProps CreateStepControllerProps()
+            => new(DeploymentPlan, TaskLogFactory, TagTesterFactory, ResilientExecutionTaskControllerServiceProps.CreateResilientStepControllerProps());
+    }
 }

@@ -32,7 +32,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions
             
             // Records that this action executes on the server, before the handler execution is
             // chosen.
-            dispatcherExecutionProps.ActionCommand.ContributeExecutionContextOutputVariablesForAction(Variables.Special.SpecialVariables.Action.ExecutionContext.ExecutionLocation.Server, dispatcherExecutionProps.DeploymentTarget, null, dispatcherExecutionProps.TaskLogForActionAndTarget, dispatcherExecutionProps.StepExecutionProps.TagTesterFactory);
+            dispatcherExecutionProps.ActionCommand.ContributeExecutionContextOutputVariablesForAction(Octopus.Variables.Special.SpecialVariables.Action.ExecutionContext.ExecutionLocation.Server, dispatcherExecutionProps.DeploymentTarget, null, dispatcherExecutionProps.TaskLogForActionAndTarget, dispatcherExecutionProps.StepExecutionProps.TagTesterFactory);
 
             var result = CreateServerActionHandlerExecution(dispatcherExecutionProps);
             // An unsupported action type fails the dispatcher here, and GuidanceExecution stays

@@ -177,6 +177,6 @@ public abstract class BaseWaitForChildDeploymentExecution : CompletableGenericEx
         // Passing null target roles stores the variables without scoping them to any target role.
         var outputVariables = outputVariableCollection.Select(MapFromOutputVariableDtoToOutputVariable.Map).ToArray();
 
-        actionCommand.StoreOutputVariables(outputVariables, tagTesterFactory, taskLogForActionAndTarget, executionProcessTargetRoles: null);
+        actionCommand.StoreOutputVariables(outputVariables, tagTesterFactory, taskLogForActionAndTarget, null);
     }
 }

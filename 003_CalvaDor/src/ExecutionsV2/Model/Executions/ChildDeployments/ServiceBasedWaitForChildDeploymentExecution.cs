@@ -150,7 +150,7 @@ public class ServiceBasedWaitForChildDeploymentExecution : BaseWaitForChildDeplo
                     case ServerTaskState.Failed:
                         return await childDeploymentCompletedEventService.CreateChildDeploymentFailedEvent(
                             new ServerTaskFailedDomainEvent(serverTask), cancellationToken);
-                    case ServerTaskState.Cancelled:
+                    case ServerTaskState.Canceled:
                         return await childDeploymentCompletedEventService.
                             CreateChildDeploymentCancelledEvent(new ServerTaskCancelledDomainEvent(serverTask),
                                 cancellationToken);
@@ -212,7 +212,7 @@ public class ServiceBasedWaitForChildDeploymentExecution : BaseWaitForChildDeplo
                     // A cancelled or cancelling child ends the wait even if the linked
                     // interruption still exists, so a child that will never resolve it cannot hold
                     // the parent here indefinitely.
-                    if (childTaskState is ServerTaskState.Cancelled or ServerTaskState.Cancelling)
+                    if (childTaskState is ServerTaskState.Canceled or ServerTaskState.Cancelling)
                     {
                         taskLog.Warn("Child task was cancelled");
                         return true;

@@ -5,6 +5,7 @@ using Octopus.Core.ExecutionsV2.Planning;
 using Octopus.Core.Model.Variables;
 using Octopus.Diagnostics.OpenTelemetry;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;
 using CalvaDor.ExecutionsV2.Model.Executions.Ids;
@@ -74,7 +75,7 @@ public class DeploymentTargetDiscoveryStepExecution : StepExecutionBase
                 .CreateOutcomeForNonResilientExecutionAsync(async token =>
                 {     
                     await
-                        PlannedStepControllers.FROZEN_DeploymentTargetDiscoveryController.Execute(
+                        Orchestration.ServerTasks.Deploy.PlannedStepControllers.FROZEN_DeploymentTargetDiscoveryController.Execute(
                             props.DeploymentPlan,
                             props.DeploymentPlanner,
                             PlannedStep,
@@ -147,7 +148,7 @@ public class DeploymentTargetDiscoveryStepExecution : StepExecutionBase
         var recordStepStatusInManifestAndProceedResult = props.DeploymentPlanner.RecordStepStatusInManifestAndProceed(
             PlannedStep,
             variableDefinitions,
-            throwIfInternalStepIsMissing: true,
+            true,
             taskLog);
 
         if (recordStepStatusInManifestAndProceedResult.HasError)

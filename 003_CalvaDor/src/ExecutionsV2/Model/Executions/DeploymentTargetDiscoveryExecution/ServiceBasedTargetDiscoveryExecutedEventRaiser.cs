@@ -3,6 +3,7 @@ using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Resources.Machines.Events;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;
+using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookRuns;
 using CalvaDor.MessageContracts.Features.Users;
@@ -30,7 +31,7 @@ public class ServiceBasedTargetDiscoveryExecutedEventRaiser : ITargetDiscoveryEx
         // work.
         return await Result<IEvent>.CreateAsync(async cancellation =>
         {           
-            await unitOfWorkExecutor.Execute(async (mediator, token) =>
+            await unitOfWorkExecutor.Execute(async (IMediator mediator, CancellationToken token) =>
             {
                 await mediator.Publish(
                     new TargetDiscoveryExecutedEvent(deploymentId, runbookRunId, actionHandlerDeploymentTargetTypeId,

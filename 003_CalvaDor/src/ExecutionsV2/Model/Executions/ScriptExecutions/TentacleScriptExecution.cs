@@ -211,7 +211,7 @@ public class TentacleScriptExecution : ScriptExecution
                                                                    ActionExecutionId),
             scriptStartingTimeout);
 
-        return ExecutionOutcome.Executing().WithMessages(startScriptMessage, delayedVerificationMessage);
+        return ExecutionOutcome.Executing().WithMessages([startScriptMessage, delayedVerificationMessage]);
     }
 
     /// <summary>
