@@ -48,8 +48,8 @@ namespace CalvaDor.ExecutionsV2.Model.Executions
                     actionCommand.Deployment.EnvironmentId,
                     actionCommand.Deployment.TenantId,
                     noOpCommandSupportIsEnabled,
-                    rawShellCommandFunction: () => new RawShellCommandBuilder(),
-                    calamariCommandFunction: (flavour, calamariCommand) =>
+                    rawShellCommandBuilderFactory: () => new RawShellCommandBuilder(),
+                    calamariCommandBuilderFactory: (flavour, calamariCommand) =>
                     {
                         // Step package handlers get a step package command builder whose executor
                         // throws, so nothing can be executed through it here; every other handler
@@ -59,8 +59,8 @@ namespace CalvaDor.ExecutionsV2.Model.Executions
                             ? new StepPackageCalamariCommandBuilder(flavour, new ExceptionThrowingExecutor(), targetManifest, packageAcquisitionInformation, actionContainerDetails, scriptOutputActionHandlerFinder: null)
                             : new CalamariCommandBuilder(flavour, calamariCommand, fileNamer, targetManifest, new ScriptFileResolver(), stagedPackagePath, actionContainerDetails);
                     },
-                    scriptCommandFunction: () => new ExceptionThrowingScriptCommandBuilder(),
-                    customActionCommandFunction: (customActionCommandFunction) => new CustomActionCommand(customActionCommandFunction)),
+                    scriptCommandBuilderFactory: () => new ExceptionThrowingScriptCommandBuilder(),
+                    customActionCommandFactory: (customActionCommandFunction) => new CustomActionCommand(customActionCommandFunction)),
                 new NoOpServiceMessagesPublisher());
         }
     }

@@ -19,7 +19,7 @@ public static class BootstrapScriptFactory
         return
         [
             new PowerShellBootstrapperScriptGenerator(octoDiffToolingFeatureToggle),
-            new BashBootstrapperScriptGenerator(bootstrapScriptRunningInsideBash,
+            new BashBootstrapperScriptGenerator(bootstrapScriptRunningInsideBash, toolsPlatform: null,
                 toolExtractionStrategy: new ExtractViaBashToolExtractionStrategy(bootstrapScriptRunningInsideBash, useStagingDirectoriesForBashToolInstallationFeatureToggle))
         ];
     }
@@ -30,7 +30,7 @@ public static class BootstrapScriptFactory
         var bootstrapScriptRunningInsideBash = new TentacleBashPaths();
         return
         [
-            new KubernetesTentacleBashBootstrapperScriptGenerator(bootstrapScriptRunningInsideBash,
+            new KubernetesTentacleBashBootstrapperScriptGenerator(bootstrapScriptRunningInsideBash, toolsPlatform: null,
                 toolExtractionStrategy:
                 new ExtractViaBashToolExtractionStrategy(bootstrapScriptRunningInsideBash, useStagingDirectoriesForBashToolInstallationFeatureToggle))
         ];
