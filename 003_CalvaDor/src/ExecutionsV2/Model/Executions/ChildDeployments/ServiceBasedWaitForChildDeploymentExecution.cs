@@ -9,6 +9,8 @@ using Octopus.Core.Features.Interruptions;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.MessageContracts.ServiceBus.ChildDeployments;
 using Octopus.Core.Model.ServerTasks;
+using Octopus.Core.Persistence;
+using Octopus.Core.RelationalStorage;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
@@ -110,7 +112,7 @@ public class ServiceBasedWaitForChildDeploymentExecution : BaseWaitForChildDeplo
             while (true)
             {
                 // Note: We want to query the server task state that's in the database at the time of checking so wrapping in a uow
-                var (serverTask, hasPendingInterruptions) = await unitOfWorkExecutor.Execute(async (queryExecutor, ct) =>
+                var (serverTask, hasPendingInterruptions) = await unitOfWorkExecutor.Execute(async (IOctopusQueryExecutor queryExecutor, CancellationToken ct) =>
                 {
                     var taskId = childServerTaskId.Value;
                     var serverTask = await queryExecutor.LoadRequiredAsync<ServerTask>(taskId, ct);
@@ -148,7 +150,7 @@ public class ServiceBasedWaitForChildDeploymentExecution : BaseWaitForChildDeplo
                     case ServerTaskState.Failed:
                         return await childDeploymentCompletedEventService.CreateChildDeploymentFailedEvent(
                             new ServerTaskFailedDomainEvent(serverTask), cancellationToken);
-                    case ServerTaskState.Cancelled:
+                    case ServerTaskState.Canceled:
                         return await childDeploymentCompletedEventService.
                             CreateChildDeploymentCancelledEvent(new ServerTaskCancelledDomainEvent(serverTask),
                                 cancellationToken);
@@ -186,9 +188,9 @@ public class ServiceBasedWaitForChildDeploymentExecution : BaseWaitForChildDeplo
             await sleep.ForAsync(PollingInterval, cancellationToken);
             cancellationToken.ThrowIfCancellationRequested();
 
-            var isComplete = await unitOfWorkExecutor.Execute(async (interruptionDocumentStore,
-                    serverTaskDocumentStore,
-                    ct) =>
+            var isComplete = await unitOfWorkExecutor.Execute(async (IReadOnlyDocumentStore<Interruption, string> interruptionDocumentStore,
+                    IReadOnlyDocumentStore<ServerTask, string> serverTaskDocumentStore,
+                    CancellationToken ct) =>
                 {
                     // pollCount is captured by this lambda and reset here, so the verbose reminder
                     // is logged roughly once per 30 polls; at the 2-second interval that is about
@@ -210,7 +212,7 @@ public class ServiceBasedWaitForChildDeploymentExecution : BaseWaitForChildDeplo
                     // A cancelled or cancelling child ends the wait even if the linked
                     // interruption still exists, so a child that will never resolve it cannot hold
                     // the parent here indefinitely.
-                    if (childTaskState is ServerTaskState.Cancelled or ServerTaskState.Cancelling)
+                    if (childTaskState is ServerTaskState.Canceled or ServerTaskState.Cancelling)
                     {
                         taskLog.Warn("Child task was cancelled");
                         return true;
