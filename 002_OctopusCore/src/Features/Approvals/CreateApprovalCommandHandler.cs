@@ -113,7 +113,7 @@ namespace Octopus.Core.Features.Approvals
             }
 
             // Can only create approvals whilst the change is in progress and active.
-            if (serverTaskApproval.BusinessProcessState == BusinessProcessState.Completed || !serverTaskApproval.Change.Active || serverTaskApproval.Change.State != Change.ChangeState.InProgress)
+            if (serverTaskApproval.BusinessProcessState == BusinessProcessState.Completed || !serverTaskApproval.Change.Active || serverTaskApproval.Change.State != ChangeRequestApprovalState.PreApproval)
             {
                 throw new NotSupportedException("Approvals cannot be created for completed server task approvals");
             }

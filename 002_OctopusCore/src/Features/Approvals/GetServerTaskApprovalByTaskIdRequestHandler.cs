@@ -76,10 +76,10 @@ public class GetServerTaskApprovalByTaskIdRequestHandler : IHandleRequest<GetSer
         // dropped by TryGetManyAsync, so a policy naming three teams of which one was deleted
         // lists two.
         var teams = await teamStore.ForSpecificSpaceAndSystem(request.SpaceId).TryGetManyAsync(approvalPolicy.ApprovingTeamIds.Select(t => t.Value).ToList(), cancellationToken);
-        var approvingTeamResources = teams.Select(t => new NamedReferenceItem(t.Id, t.Name));
+        var approvingTeamResources = teams.Select(t => new NamedReferenceItem(t.Id, t.Name, false));
         // Users are not scoped by space, and unknown ids are dropped the same way.
         var users = await userStore.TryGetManyAsync(approvalPolicy.ApprovingUserIds.ToList(), cancellationToken);
-        var approvingUserResources = users.Select(u => new NamedReferenceItem(u.Id.Value, u.DisplayName));
+        var approvingUserResources = users.Select(u => new NamedReferenceItem(u.Id.Value, u.DisplayName, false));
 
 #pragma warning disable IDE0055
         // Only the first approval record for the task is used, even if several match.

@@ -54,7 +54,7 @@ public class ModifyApprovalCommandHandler :
 		var serverTaskApproval = await serverTaskApprovalDocumentStore.GetAsync(command.ServerTaskApprovalId, cancellationToken);
 		// Both conditions must hold: a change that is Open but inactive, or active but not Open,
 		// is treated as completed.
-		if (serverTaskApproval.Change.State != ChangeState.Open || !serverTaskApproval.Change.Active )
+		if (serverTaskApproval.Change.State != ChangeRequestApprovalState.PreApproval || !serverTaskApproval.Change.Active )
 		{
 			throw new DomainException( "Cannot modify an approval when a change has completed");
 		}

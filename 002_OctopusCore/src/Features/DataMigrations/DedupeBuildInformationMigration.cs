@@ -282,7 +282,7 @@ public class DedupeBuildInformationMigration(
         // Copying every deployment can be slow, so this statement gets its own timeout, 10 minutes
         // by default.
         await executor.DbContext.Database.ExecuteNonQueryAsync(query, cancellationToken, 
-            timeout: TimeSpan.FromMilliseconds(DeploymentsQueryTimeoutMs));
+            commandTimeout: TimeSpan.FromMilliseconds(DeploymentsQueryTimeoutMs));
 
 
 

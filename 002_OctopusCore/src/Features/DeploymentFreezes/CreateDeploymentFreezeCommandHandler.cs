@@ -55,7 +55,7 @@ public class CreateDeploymentFreezeCommandHandler
             command.End,
             command.ProjectEnvironmentScope,
             command.TenantProjectEnvironmentScope,
-            command.RecurringSchedule?.ToRecurringSchedule(nextOccurrenceValidation: true),
+            command.RecurringSchedule?.ToRecurringSchedule(periodHasChanged: true),
             command.OwnerId);
 
         if (command.Description is not null)

@@ -31,7 +31,7 @@ public class RefreshGitHubAppUserCommandHandler : IHandleCommand<RefreshGitHubAp
 
         var token = await gitHubAppUserTokenService.GetCurrentUserToken(cancellationToken);
 
-        await gitHubAppUserTokenService.RefreshUserToken(token, cancellationToken, forceRefresh: false);
+        await gitHubAppUserTokenService.RefreshUserToken(token, cancellationToken, clearOnFailure: false);
 
         return new RefreshGitHubAppUserResponse();
     }

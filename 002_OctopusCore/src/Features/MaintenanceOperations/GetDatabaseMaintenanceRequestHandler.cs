@@ -25,7 +25,7 @@ public class GetDatabaseMaintenanceRequestHandler : IHandleRequest<GetDatabaseMa
         if (!indexMaintenanceConfiguration.IsEnabled()) throw new DomainException("Database maintenance is not supported.");
         var dbMaintenance = await ConstructQuery(request).ToListAsync(cancellationToken);
         return new GetDatabaseMaintenanceResponse(
-            dbMaintenance.Select(d => new DatabaseMaintenanceResource(id: d.Id, state: d.State)).ToList()
+            dbMaintenance.Select(d => new DatabaseMaintenanceResource(databaseMaintenanceId: d.Id, state: d.State)).ToList()
         );
     }
 

@@ -104,7 +104,7 @@ public class GetUnpaginatedEventsBffRequestHandler :
             Route.Api.ForMixed().Events.Index,
             skip: 0,
             take: pageSize,
-            totalCount: paginatedResultEvents.Count)
+            totalItems: paginatedResultEvents.Count, objectToInspectForAdditionalParameters: null)
         );
     }
 }

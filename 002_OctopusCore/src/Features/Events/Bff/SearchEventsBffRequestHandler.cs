@@ -36,7 +36,7 @@ public class SearchEventsBffRequestHandler : IHandleRequest<SearchEventsBffReque
     {
         // Skip defaults to 0, and take is based on a requested size of 30 when the request gives
         // none.
-        var (skip, take) = request.GetPaginationValues(skip: 0, attemptedTake: 30);
+        var (skip, take) = request.GetPaginationValues(defaultSkip: 0, defaultTake: 30);
 
         // Internal events are always included, and Regarding is always empty. AutoId bounds are
         // not applied, so only RegardingAny narrows by related document.

@@ -70,7 +70,7 @@ class DiscoverWorkerRequestHandler : IHandleRequest<DiscoverWorkerRequest, Disco
             Endpoint = endpointResource,
             IsDisabled = false,
             Name = request.Host.ToUpperInvariant(),
-            HealthStatus = CalvaDor.MessageContracts.Features.Machines.MachineModelHealthStatus.Healthy,
+            HealthStatus = MachineModelHealthStatus.Healthy,
             StatusSummary = "The machine is ready to connect to the Octopus Deploy installation.",
             Links = CalvaDor.MessageContracts.LinkCollection.Self(UrlTemplate.Resolve(routes.Discover, new
                 {

@@ -52,7 +52,7 @@ public class OctoToggleFeatureToggleEnvironmentV3(
     string featureToggleId,
     string deploymentEnvironmentId,
     bool isEnabled,
-    int rolloutPercentage,
+    int? rolloutPercentage,
     string minimumVersion)
 {
     public string FeatureToggleId { get; } = featureToggleId;
@@ -61,7 +61,7 @@ public class OctoToggleFeatureToggleEnvironmentV3(
     /// <summary>
     /// Share of evaluations to enable, given as an int.
     /// </summary>
-    public int RolloutPercentage { get; } = rolloutPercentage;
+    public int? RolloutPercentage { get; } = rolloutPercentage;
     /// <summary>
     /// Every targeting list defaults to empty, never null, so a caller that leaves one unset still
     /// serializes an empty array.
