@@ -21,6 +21,7 @@ using Octopus.Core.Model.Projects.BulkDeployment;
 using Octopus.Core.Model.Projects.DebugMode;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using Octopus.Time;
+using Arguments = Octopus.Core.Resources.BuiltInTasks.BulkDeployment.Arguments;
 
 namespace Octopus.Core.Features.Deployments;
 
@@ -75,7 +76,7 @@ public class CreateBulkDeploymentBffCommandHandler : IHandleCommand<CreateBulkDe
             id: bulkDeploymentId,
             requestedDeployments: requestedDeployments,
             taskId: serverTaskId,
-            createdByUserId: octopusPrincipal.Id.ToUserId(),
+            userId: octopusPrincipal.Id.ToUserId(),
             releaseId: command.ReleaseId,
             projectId: command.ProjectId,
             spaceId: command.SpaceId,
@@ -115,7 +116,7 @@ public class CreateBulkDeploymentBffCommandHandler : IHandleCommand<CreateBulkDe
 
         // This reapplies the id that was allocated earlier, so the stored task matches the id in
         // the bulk deployment and the response.
-        serverTask.WithId(serverTaskId.Value);
+        IdExtensionMethods.WithId(serverTask, serverTaskId.Value);
 
         serverTask.ChangeScopeProperties(command.ProjectId);
 
@@ -127,7 +128,7 @@ public class CreateBulkDeploymentBffCommandHandler : IHandleCommand<CreateBulkDe
 
         var response = new CreateBulkDeploymentBffResponse(
             taskId: serverTaskId,
-            taskLink: taskResource.Links["Self"].ToString());
+            location: taskResource.Links["Self"].ToString());
 
         return response;
     }

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
@@ -36,6 +37,31 @@ namespace Octopus.Core.Features.Environments
                 .Where(e => tagsByTagSet.All(tagSet => tagSet.Any(tag => e.TagIds.Contains(tag.Value))))
                 .Select(e => e.EnvironmentId)
                 .ToHashSet();
+        }
+
+        /// <summary>
+        /// Applies the filter only when there is something to filter by: an empty or missing list
+        /// leaves the items as they are.
+        /// </summary>
+        public static IEnumerable<T> Filter<T, TValue>(this IEnumerable<T> items, IReadOnlyCollection<TValue>? values, Func<IEnumerable<T>, IReadOnlyCollection<TValue>, IEnumerable<T>> filter)
+        {
+            return values == null || values.Count == 0 ? items : filter(items, values);
+        }
+
+        public static IEnumerable<DeploymentEnvironmentBase> FilterByIds(IEnumerable<DeploymentEnvironmentBase> environments, IReadOnlyCollection<string> ids)
+        {
+            return environments.Where(e => ids.Contains(e.Id));
+        }
+
+        /// <summary>
+        /// Keeps the environments of the given types; no types means every type.
+        /// </summary>
+        public static IEnumerable<DeploymentEnvironmentBase> FilterByTagTypes(this IEnumerable<DeploymentEnvironmentBase> environments, EnvironmentType[]? types)
+        {
+            if (types == null || types.Length == 0)
+                return environments;
+
+            return environments.Where(e => types.Any(t => string.Equals(t.Value, e.Type.ToString(), StringComparison.OrdinalIgnoreCase)));
         }
     }
 }

@@ -43,7 +43,7 @@ namespace Octopus.Core.Features.LibraryVariableSets
 
             // References are found with all permissions so that totals include hidden items;
             // visibility is filtered later, per document type.
-            var usageReferences = usageFinder.FindReferences(queryExecutor.AsUserWithAllPermissions(), libraryVariableSet);
+            var usageReferences = usageFinder.FindReferences<LibraryVariableSet, string>(queryExecutor.AsUserWithAllPermissions(), libraryVariableSet);
 
             var referencesGroupedByRelationships = usageReferences
                 .GroupBy(x => x.Relationship)

@@ -27,7 +27,7 @@ public class GetGitCredentialUsageByIdRequestHandler(
         await gitCredentialDocumentStore.GetAsync(request.Id.Value, cancellationToken);
 
         var allProjectsUsingThisCredential =
-            await gitProjectData.ProjectsUsingSharedCredential(request.Id, includeDisabledProjects: true,
+            await gitProjectData.ProjectsUsingSharedCredential(request.Id, withAllPermissions: true,
                 cancellationToken);
 
         // The second query runs only when some project uses the credential; with none, both lists
@@ -35,7 +35,7 @@ public class GetGitCredentialUsageByIdRequestHandler(
         if (allProjectsUsingThisCredential.Any())
         {
             var activeProjectsUsingThisCredential =
-                await gitProjectData.ProjectsUsingSharedCredential(request.Id, includeDisabledProjects: false,
+                await gitProjectData.ProjectsUsingSharedCredential(request.Id, withAllPermissions: false,
                     cancellationToken);
 
             return new GetGitCredentialUsageByIdResponse(

@@ -69,5 +69,5 @@ public class ArgoCDUpdateApplicationManifestsValidator : IDeploymentActionValida
     }
 
     bool UsingPackageSource(DeploymentActionValidationContext ctx) =>
-        ctx.Properties.TryGetValue(Octopus.Variables.KnownVariables.Action.Script.ScriptSource, out var value) && value == KnownVariableValues.Action.Script.ScriptSource.Package;
+        ctx.Properties.TryGetValue(Octopus.Variables.KnownVariables.Action.Script.ScriptSource, out var value) && value == Octopus.Variables.KnownVariableValues.Action.Script.ScriptSource.Package;
 }
