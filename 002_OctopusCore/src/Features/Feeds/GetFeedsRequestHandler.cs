@@ -1,3 +1,5 @@
+using CalvaDor.MessageContracts;
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.Feeds.Mapping;
 using Octopus.Core.Features.Feeds.MessageContracts;
 using Octopus.Core.Infrastructure;

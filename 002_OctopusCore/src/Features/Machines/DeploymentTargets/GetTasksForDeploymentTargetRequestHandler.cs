@@ -15,6 +15,7 @@ using Octopus.Core.Persistence.Database;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Routes;
 using CalvaDor.Extensibility.Mediator;
+using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentTargets;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 
