@@ -48,7 +48,7 @@ public class CreateAwsElasticContainerRegistryFeedCommandHandler : IHandleComman
         // With machine credentials, the access key and secret key are cleared even if the command
         // supplied them.
         feed.ChangeAccessKey(command.UseMachineCredentials ? null : command.AccessKey);
-        feed.ChangeSecretKey(command.UseMachineCredentials ? null : command.SecretKey?.ToSensitiveString());
+        feed.ChangeSecretKey(command.UseMachineCredentials ? null : command.SecretKey?.NewValue.ToSensitiveString());
         // OIDC details are kept only when there are no machine credentials and no access key.
         // Missing OIDC input gives an empty role ARN and an empty subject key list, not null.
         feed.ChangeOidcDetails(command.UseMachineCredentials || !string.IsNullOrEmpty(command.AccessKey)
@@ -58,7 +58,7 @@ public class CreateAwsElasticContainerRegistryFeedCommandHandler : IHandleComman
                                        SessionDuration = command.OidcAuthentication?.SessionDuration,
                                        Audience = command.OidcAuthentication?.Audience,
                                        RoleArn = command.OidcAuthentication?.RoleArn ?? "",
-                                       SubjectKeys = command.OidcAuthentication?.SubjectKeys ?? new()
+                                       SubjectKeys = command.OidcAuthentication?.SubjectKeys ?? []
                                    });
         // The machine credentials flag is set last, after the credential fields it decides have
         // already been chosen.
