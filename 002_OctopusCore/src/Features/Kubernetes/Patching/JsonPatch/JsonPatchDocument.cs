@@ -63,14 +63,14 @@ public class JsonPatchOperation
                 return Add(document, Path, Get(document, RequireFrom())?.DeepClone());
             case OperationType.Test:
                 if (!JsonNode.DeepEquals(Get(document, Path), Value))
-                    throw new InvalidOperationException($"JSON Patch test failed at '{Path}'.");
+                    throw new JsonPatchApplicationException($"JSON Patch test failed at '{Path}'.");
                 return document;
             default:
-                throw new InvalidOperationException($"Unknown JSON Patch operation '{Op}'.");
+                throw new JsonPatchApplicationException($"Unknown JSON Patch operation '{Op}'.");
         }
     }
 
-    JsonPointer RequireFrom() => From ?? throw new InvalidOperationException($"JSON Patch {Op} at '{Path}' has no 'from'.");
+    JsonPointer RequireFrom() => From ?? throw new JsonPatchApplicationException($"JSON Patch {Op} at '{Path}' has no 'from'.");
 
     static JsonNode? Get(JsonNode? document, JsonPointer pointer)
     {
@@ -81,7 +81,7 @@ public class JsonPatchOperation
             {
                 JsonObject obj when obj.TryGetPropertyValue(token, out var child) => child,
                 JsonArray array when int.TryParse(token, out var index) && index >= 0 && index < array.Count => array[index],
-                _ => throw new InvalidOperationException($"JSON Patch path '{pointer}' does not exist.")
+                _ => throw new JsonPatchApplicationException($"JSON Patch path '{pointer}' does not exist.")
             };
         }
 
@@ -107,7 +107,7 @@ public class JsonPatchOperation
                 array.Insert(index, value);
                 break;
             default:
-                throw new InvalidOperationException($"JSON Patch path '{pointer}' cannot be added to.");
+                throw new JsonPatchApplicationException($"JSON Patch path '{pointer}' cannot be added to.");
         }
 
         return document;
@@ -116,7 +116,7 @@ public class JsonPatchOperation
     static void Remove(JsonNode? document, JsonPointer pointer)
     {
         if (pointer.IsEmpty)
-            throw new InvalidOperationException("JSON Patch cannot remove the whole document.");
+            throw new JsonPatchApplicationException("JSON Patch cannot remove the whole document.");
 
         var parent = Get(document, new JsonPointer(pointer.Tokens[..^1]));
         var last = pointer.Tokens[^1];
@@ -129,7 +129,7 @@ public class JsonPatchOperation
                 array.RemoveAt(index);
                 break;
             default:
-                throw new InvalidOperationException($"JSON Patch path '{pointer}' does not exist.");
+                throw new JsonPatchApplicationException($"JSON Patch path '{pointer}' does not exist.");
         }
     }
 }
