@@ -299,7 +299,7 @@ namespace Octopus.Core.Resources.Deployments
             var result = cachedLicenseChecker.CheckCurrentLicense();
             if (!result.IsCompliant)
             {
-                throw new DomainException(result.GetComplianceSummaryMessage(expectsSafeErrorMessage: true));
+                throw new DomainException(result.GetComplianceSummaryMessage(includeNonComplianceReason: false));
             }
 
             // Runs only after general compliance has passed.
