@@ -30,6 +30,10 @@ public static class EnumerableExtensions
     public static IEnumerable<string> WhereNotNullOrWhiteSpace(this IEnumerable<string?> items)
         => items.Where(i => !string.IsNullOrWhiteSpace(i))!;
 
+    /// <summary>Drops the null and empty texts (blank ones stay).</summary>
+    public static IEnumerable<string> WhereNotNullOrEmpty(this IEnumerable<string?> items)
+        => items.Where(i => !string.IsNullOrEmpty(i))!;
+
     /// <summary>The one item of a sequence that has exactly one; otherwise (none or several) the default.</summary>
     public static T? OnlyOrDefault<T>(this IEnumerable<T> items)
     {

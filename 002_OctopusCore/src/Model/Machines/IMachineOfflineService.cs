@@ -33,6 +33,15 @@ namespace Octopus.Core.Model.Machines
         NoUpgrades,
         UpgradeAvailable,
         UpgradeSuggested,
-        UpgradeRequired
+        UpgradeRequired,
+        // Targets with no Tentacle to compare (SSH, offline drops, cloud targets) report Unknown; a
+        // Kubernetes agent reports NotAvailable when it sent no version, else None or the part of
+        // its version (Major, Minor, Patch) that lags the latest supported one.
+        Unknown,
+        NotAvailable,
+        Major,
+        Minor,
+        Patch,
+        None = NoUpgrades
     }
 }

@@ -7,6 +7,10 @@ namespace Octopus.Core.Model.Policies
     {
         Default,
         FreeSpace,
-        Quantities
+        Quantities,
+        // The strategies a step's package acquisition asks for (mapped from the executions' own
+        // enum): keep nothing in the cache, or keep the package only for the time being.
+        Never,
+        TemporarilyKeep
     }
 }

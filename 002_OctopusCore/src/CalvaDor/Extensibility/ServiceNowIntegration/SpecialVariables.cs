@@ -9,6 +9,11 @@ public static class SpecialVariables
 {
     const string Prefix = "Octopus.ServiceNowIntegration.";
 
+    /// <summary>
+    /// The prefix every ServiceNow integration variable starts with.
+    /// </summary>
+    public const string ServiceNowVariablePrefix = Prefix;
+
     public const string ChangeRequestNumber = Prefix + "ChangeRequestNumber";
     public const string ChangeRequestId = Prefix + "ChangeRequestId";
 
