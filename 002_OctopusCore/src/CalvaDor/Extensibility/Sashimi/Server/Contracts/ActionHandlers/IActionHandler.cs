@@ -26,6 +26,19 @@ public interface IActionHandler
 
     bool CanRunOnDeploymentTarget { get; }
 
+    /// <summary>
+    /// The kind of deployment target the step works on (target discovery looks for targets of this
+    /// kind); None for a step that needs no particular kind, which is what a handler that names
+    /// none gets.
+    /// </summary>
+    DeploymentTargetType DeploymentTargetType => DeploymentTargetType.None;
+
+    /// <summary>
+    /// Whether the target alone decides where the step runs (on a worker or on the target), over
+    /// the step's own worker hints; off unless a handler says so.
+    /// </summary>
+    bool DeploymentTargetsDeterminesExecutionLocation => false;
+
     ActionHandlerCategory[] Categories { get; }
 
     IEnumerable<string>? Features { get; }
