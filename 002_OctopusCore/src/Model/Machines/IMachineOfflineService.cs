@@ -35,13 +35,13 @@ namespace Octopus.Core.Model.Machines
         UpgradeSuggested,
         UpgradeRequired,
         // Targets with no Tentacle to compare (SSH, offline drops, cloud targets) report Unknown; a
-        // Kubernetes agent reports NotAvailable when it sent no version, else None or the part of
-        // its version (Major, Minor, Patch) that lags the latest supported one.
+        // Kubernetes agent reports NotAvailable when it sent no version, else None (up to date) or
+        // the part of its version (Major, Minor, Patch) that lags the latest supported one.
         Unknown,
         NotAvailable,
+        None,
         Major,
         Minor,
-        Patch,
-        None = NoUpgrades
+        Patch
     }
 }

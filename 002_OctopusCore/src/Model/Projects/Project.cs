@@ -418,6 +418,37 @@ namespace Octopus.Core.Model.Projects
         }
 
         /// <summary>
+        /// Starts a signing key rotation: the primary key expires now and is kept as the expiring key
+        /// (clients holding identifiers it signed still validate until the rotation completes), and a
+        /// new primary key signs from now on. One rotation at a time.
+        /// </summary>
+        public void StartFeatureToggleClientIdentifierSigningKeyRotation(DateTimeOffset now)
+        {
+            if (ExpiringFeatureToggleClientIdentifierSigningKey != null)
+                throw new InvalidOperationException("A feature toggle client identifier signing key rotation is already in progress for this project.");
+
+            var current = PrimaryFeatureToggleClientIdentifierSigningKey;
+            current?.Expire(now);
+            ExpiringFeatureToggleClientIdentifierSigningKey = current;
+            PrimaryFeatureToggleClientIdentifierSigningKey = FeatureToggleClientIdentifierSigningKey.Create();
+        }
+
+        /// <summary>
+        /// Completes a rotation: the expiring key is dropped, so only the primary key validates.
+        /// </summary>
+        public void CompleteFeatureToggleClientIdentifierSigningKeyRotation()
+        {
+            ExpiringFeatureToggleClientIdentifierSigningKey = null;
+        }
+
+        /// <summary>
+        /// "InProgress" while an expiring key is kept (a rotation was started and not completed),
+        /// otherwise "NotInProgress".
+        /// </summary>
+        public string GetFeatureToggleClientIdentifierRotationState()
+            => ExpiringFeatureToggleClientIdentifierSigningKey != null ? "InProgress" : "NotInProgress";
+
+        /// <summary>
         /// Everything in this class is stored in the single Json column.
         /// </summary>
         [GenerateIDeepCloneable]

@@ -1,4 +1,6 @@
 using Octopus.TinyTypes;
+using CalvaDor.MessageContracts.Features.Projects.Releases;
+using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookSnapshots;
 
 namespace CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 
@@ -10,4 +12,10 @@ public class ExecutionSnapshotId : CaseSensitiveStringTinyType
     public ExecutionSnapshotId(string value) : base(value)
     {
     }
+
+    // A deployment's execution runs its release.
+    public ReleaseId ToDeploymentSnapshotId() => new(Value);
+
+    // A runbook run's execution runs its runbook snapshot.
+    public RunbookSnapshotId ToRunbookRunSnapshotId() => new(Value);
 }

@@ -8,5 +8,7 @@ public enum ExecutionOutcome
     Successful,
     Failed,
     Canceled,
-    TimedOut
+    TimedOut,
+    // The same outcome, under the spelling some callers use.
+    Cancelled = Canceled
 }
