@@ -211,4 +211,28 @@ public static class AssemblyExtensionMethods
         var attribute = (System.Reflection.AssemblyFileVersionAttribute?)Attribute.GetCustomAttribute(assembly, typeof(System.Reflection.AssemblyFileVersionAttribute));
         return attribute?.Version ?? (string.IsNullOrEmpty(assembly.Location) ? null : System.Diagnostics.FileVersionInfo.GetVersionInfo(assembly.Location).FileVersion);
     }
+
+    /// <summary>
+    /// A PascalCase name as words: a space before each capital that starts a new word
+    /// ("DeploymentProcess" → "Deployment Process", "ServerTask" → "Server Task"); runs of capitals
+    /// stay together ("APIKey" → "API Key").
+    /// </summary>
+    public static string SplitPascalCase(this string value)
+    {
+        if (string.IsNullOrEmpty(value)) return value;
+        var result = new System.Text.StringBuilder(value.Length + 8);
+        for (var i = 0; i < value.Length; i++)
+        {
+            var c = value[i];
+            if (i > 0 && char.IsUpper(c))
+            {
+                var previous = value[i - 1];
+                var nextIsLower = i + 1 < value.Length && char.IsLower(value[i + 1]);
+                if (char.IsLower(previous) || char.IsDigit(previous) || (char.IsUpper(previous) && nextIsLower))
+                    result.Append(' ');
+            }
+            result.Append(c);
+        }
+        return result.ToString();
+    }
 }
