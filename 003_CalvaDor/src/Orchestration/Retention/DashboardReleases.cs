@@ -1,3 +1,4 @@
+using CalvaDor.MessageContracts;
 using Nevermore;
 
 namespace CalvaDor.Orchestration.Retention

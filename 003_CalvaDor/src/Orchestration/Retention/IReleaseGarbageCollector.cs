@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Resources;
+using CalvaDor.MessageContracts;
 
 namespace CalvaDor.Orchestration.Retention
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using CalvaDor.Orchestration.Targets.Scripting;
+using Octopus.Core.Orchestration.Targets.Scripting;
 using Octopus.Tentacle.Contracts;
 
 namespace CalvaDor.Orchestration.Targets.Tentacles

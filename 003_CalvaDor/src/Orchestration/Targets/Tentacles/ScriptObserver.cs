@@ -1,5 +1,6 @@
 using Octopus.Core.Tasks;
 using CalvaDor.Orchestration.Targets.Scripting;
+using Octopus.Core.Orchestration.Targets.Scripting;
 using Octopus.Tentacle.Contracts;
 using System;
 using System.Collections.Generic;

@@ -20,6 +20,7 @@ using Octopus.Variables;
 using Octopus.Variables.Special;
 using Serilog;
 using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
+using IMachineService = CalvaDor.Orchestration.ServerTasks.IMachineService;
 
 namespace CalvaDor.Orchestration.Targets.Tentacles;
 
