@@ -269,7 +269,7 @@ namespace CalvaDor.Orchestration.ServerTasks.AdHocScript
         public async Task<IEnumerable<Worker>> LoadWorkers(List<Worker> workers, ITaskLog taskLog, CancellationToken cancellationToken)
         {
             var pools = await workerPoolDocumentStore.Query()
-                .FilterByIds(arguments.WorkerPoolIds)
+                .FilterByIds(arguments.WorkerPoolIds.ToArray())
                 .ToListAsync(cancellationToken);
 
             var dynamicPools = pools.OfType<ISupportDynamicWorkers>().ToArray();

@@ -47,8 +47,8 @@ public class DeploymentFreezeV2PipelineCompatibilityRule : IV2PipelineCompatibil
         // Untenanted tasks use the overload without a tenant, and tenanted tasks pass their tenant
         // as well. Both query at the current UTC time and pass the recurring-freeze toggle.
         var activeDeploymentFreezes = serverTask.TenantId == null
-            ? deploymentFreezeDocumentStore.Query().GetActive(clock.GetUtcTime(), serverTask.ProjectId, serverTask.EnvironmentId, recurringDeploymentFreezesFeatureToggle)
-            : deploymentFreezeDocumentStore.Query().GetActive(clock.GetUtcTime(), serverTask.TenantId, serverTask.ProjectId, serverTask.EnvironmentId, recurringDeploymentFreezesFeatureToggle);
+            ? deploymentFreezeDocumentStore.Query().GetActive(clock.GetUtcTime(), serverTask.ProjectId, serverTask.EnvironmentId)
+            : deploymentFreezeDocumentStore.Query().GetActive(clock.GetUtcTime(), serverTask.TenantId, serverTask.ProjectId, serverTask.EnvironmentId);
         
         if (activeDeploymentFreezes.Count == 0)
         {

@@ -19,6 +19,7 @@ using CalvaDor.Orchestration.PipelineSelector.V2PipelineCompatibilityDetector.Ru
 using CalvaDor.Orchestration.ServerTasks.Deploy;
 using Octopus.Variables.Special;
 using Octostache;
+using ExistingItemsOptions = CalvaDor.Orchestration.ServerTasks.Deploy.ExistingItemsOptions;
 
 namespace CalvaDor.Orchestration.PipelineSelector.V2PipelineCompatibilityDetector.Rules.Performance;
 
