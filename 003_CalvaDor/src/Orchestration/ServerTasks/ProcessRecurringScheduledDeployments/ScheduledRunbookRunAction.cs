@@ -126,10 +126,11 @@ namespace CalvaDor.Orchestration.ServerTasks.ProcessRecurringScheduledDeployment
             ReferenceCollection<TagCanonicalId> tags,
             CancellationToken cancellationToken)
         {
-            return await runbookStore.Query()
+            return (await runbookStore.Query()
                 .Where(r => r.ProjectId == projectId)
+                .ToListAsync(cancellationToken))
                 .FilterByRunbookTags(tags)
-                .ToListAsync(cancellationToken);
+                .ToList();
         }
 
         async Task<List<Runbook>> GetGitRunbooksMatchingTags(
@@ -480,9 +481,10 @@ namespace CalvaDor.Orchestration.ServerTasks.ProcessRecurringScheduledDeployment
                     runbookId,
                     user,
                     queueTime,
+                    queueTimeExpiry: null,
                     additionalVariables: additionalVariables,
                     promptedVariableValueProvider: promptedVariableValueProvider,
-                    runbookRunIsTriggeredByScheduler: isScheduledRunbookRun,
+                    isScheduledRunbookRun: isScheduledRunbookRun,
                     cancellationToken: ct);
             }, cancellationToken, nameof(ProcessRunbookRun));
 

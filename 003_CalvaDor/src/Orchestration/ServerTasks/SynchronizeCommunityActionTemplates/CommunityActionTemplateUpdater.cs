@@ -223,7 +223,7 @@ namespace CalvaDor.Orchestration.ServerTasks.SynchronizeCommunityActionTemplates
             if (!LogoNeedsToBeUpdated(communityActionTemplate, newLogoBytes))
                 return;
 
-            var logoAttachmentKey = new LogoAttachmentKey(AttachmentKeyGenerator.For(communityActionTemplate));
+            var logoAttachmentKey = new LogoAttachmentKey(AttachmentKeyGenerator.For(communityActionTemplate, true));
             // The logo key is derived from the template itself. The model is pointed at it before
             // the bytes are written.
             communityActionTemplate.ChangeLogo(logoAttachmentKey, new LogoAttachmentMimeType("image/png"));

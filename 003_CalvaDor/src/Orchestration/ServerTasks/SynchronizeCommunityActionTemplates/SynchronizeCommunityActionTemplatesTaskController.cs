@@ -95,7 +95,7 @@ namespace CalvaDor.Orchestration.ServerTasks.SynchronizeCommunityActionTemplates
                 }
 
                 return true;
-            }, cancellationToken: cancellationToken, label: nameof(IsSynchronisationEnabled));
+            }, cancellationToken: cancellationToken, name: nameof(IsSynchronisationEnabled));
         }
 
         async Task TryLinkExistingActionTemplates(CancellationToken cancellationToken)
@@ -145,7 +145,7 @@ namespace CalvaDor.Orchestration.ServerTasks.SynchronizeCommunityActionTemplates
                         // The space may have been deleted while the sync task was running.
                         taskLog.Warn("Space " + space.Id + " not found, skipping.");
                     }
-                }, cancellationToken: cancellationToken, label: nameof(TryLinkExistingActionTemplates));
+                }, cancellationToken: cancellationToken, name: nameof(TryLinkExistingActionTemplates));
             }
 
             taskLog.Info($"Completed linkage of existing action templates to community step templates.");

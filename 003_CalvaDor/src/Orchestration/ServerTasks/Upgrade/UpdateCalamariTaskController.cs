@@ -95,7 +95,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Upgrade
                         .ToListAsync(ct))
                         .Where(IsWorkingSet);
 
-                    return targets.Concat(workers).ToList();
+                    return targets.Concat<Core.Model.Machines.Machine>(workers).ToList();
                 },
                 cancellationToken,
                 nameof(UpdateCalamariTaskController.GetApplicableMachines));

@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Packages;
 using CalvaDor.ExecutionsV2.Model.Planning;
+using StagedPackage = CalvaDor.ExecutionsV2.Model.Planning.StagedPackage;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
 using Octopus.Shared.Util;

@@ -6,6 +6,7 @@ using Octopus.Core.Packages;
 using Octopus.Core.Packages.PackageConversion.Streams;
 using Octopus.Diagnostics;
 using CalvaDor.ExecutionsV2.Model.Planning;
+using StagedPackage = CalvaDor.ExecutionsV2.Model.Planning.StagedPackage;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using Octopus.Shared.Util;

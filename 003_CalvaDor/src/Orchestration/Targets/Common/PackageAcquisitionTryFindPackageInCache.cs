@@ -1,5 +1,6 @@
 using Octopus.Core.Packages;
 using CalvaDor.ExecutionsV2.Model.Planning;
+using StagedPackage = CalvaDor.ExecutionsV2.Model.Planning.StagedPackage;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using Octopus.Shared.Util;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;

@@ -116,7 +116,7 @@ public class TentacleUpgradeExecutionHandlers
                                 .Replace("{{InstallId}}", upgradeParams.InstallId)
                                 .Replace("{{TentacleFile}}", tentacleFileName)
                                 .Replace("{{UpgraderFile}}", windowsTentacleUpgraderFileName)
-                                .Replace("{{RequiresNetFramework}}", upgradeParams.TargetDotNetVersion == TargetDotNetVersion.DotNetFramework ? "$true" : "$false"))
+                                .Replace("{{RequiresNetFramework}}", upgradeParams.TargetDotNetVersion == SupportedTentacleDotNetVersion.NetFramework ? "$true" : "$false"))
                         .WithVariable(KnownVariables.Action.Script.ScriptBodyBySyntax(ScriptSyntax.Bash), LoadScript("TentacleUpgradeBeginV2.sh")
                             .Replace("{{TentacleFile}}", tentacleFileName))
                         .WithVariable("TentacleVersion", upgradeParams.ExpectedVersion);
