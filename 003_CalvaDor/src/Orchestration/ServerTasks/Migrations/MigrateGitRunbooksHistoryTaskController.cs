@@ -5,6 +5,7 @@ using Octopus.Core.Infrastructure.Logging;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
 using Serilog;
+using static Octopus.Core.Resources.BuiltInTasks;
 
 namespace CalvaDor.Orchestration.ServerTasks.Migrations;
 

@@ -31,7 +31,8 @@ using Octopus.Versioning;
 using SharpCompress.Common;
 using SharpCompress.Readers;
 using SharpCompress.Readers.Zip;
-using IMigratorCommandFactory = Octopus.Core.Orchestration.Targets.IMigratorCommandFactory;
+using IMigratorCommandFactory = CalvaDor.Orchestration.ServerTasks.Migrations.IMigratorCommandFactory;
+using static Octopus.Core.Resources.BuiltInTasks;
 
 #pragma warning disable CS0618 // Default process timeout is obsoleted for external use
 

@@ -81,7 +81,7 @@ internal class NodeMaintenanceModeHelper(
                 var canRun = activeTaskCount == 0;
                 if (canRun)
                 {
-                    logMessage = $"All other Octopus Deploy nodes have finished draining. Setting node {currentNode.Id.Value} to maintenance mode Drain.";
+                    logMessage = $"All other Octopus Deploy nodes have finished draining. Setting node {currentNode.Id} to maintenance mode Drain.";
                     logVerbose(logMessage);
                 }
 
