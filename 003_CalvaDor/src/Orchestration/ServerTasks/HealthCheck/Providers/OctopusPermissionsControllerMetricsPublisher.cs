@@ -171,36 +171,36 @@ namespace CalvaDor.Orchestration.ServerTasks.HealthCheck.Providers
                 // count of 4 and a sum of 2.0 give 0.5 seconds. If either is missing or zero, the
                 // average is null, not 0, which also avoids a division by zero.
                 var opcMetrics = new OpcMetrics(
-                    systemNamespaceUID: ParseStringMetric(lines, "octopus_permissions_controller", "namespace_uid"),
-                    wsaTotal: ParseSummedIntMetric(lines, "octopus_wsa_total"),
-                    cwsaTotal: ParseSimpleMetric(lines, "octopus_cwsa_total"),
-                    serviceAccountsTotal: ParseSummedIntMetric(lines, "octopus_service_accounts_total"),
-                    rolesTotal: ParseSummedIntMetric(lines, "octopus_roles_total"),
-                    clusterRolesTotal: ParseSimpleMetric(lines, "octopus_cluster_roles_total"),
-                    roleBindingsTotal: ParseSummedIntMetric(lines, "octopus_role_bindings_total"),
-                    clusterRoleBindingsTotal: ParseSimpleMetric(lines, "octopus_cluster_role_bindings_total"),
-                    distinctScopesTotal: ParseSimpleMetric(lines, "octopus_distinct_scopes_total"),
-                    scopesWithProjectsTotal: ParseSimpleMetric(lines, "octopus_scopes_with_projects_total"),
-                    scopesWithEnvironmentsTotal: ParseSimpleMetric(lines, "octopus_scopes_with_environments_total"),
-                    scopesWithTenantsTotal: ParseSimpleMetric(lines, "octopus_scopes_with_tenants_total"),
-                    scopesWithStepsTotal: ParseSimpleMetric(lines, "octopus_scopes_with_steps_total"),
-                    scopesWithSpacesTotal: ParseSimpleMetric(lines, "octopus_scopes_with_spaces_total"),
-                    targetNamespacesTotal: ParseSimpleMetric(lines, "octopus_target_namespaces_total"),
-                    totalRequestsProcessed: ParseSummedIntMetric(lines, "octopus_requests_total"),
-                    scopeMatchedRequests: ParseFilteredIntMetric(lines, "octopus_requests_total", "scope_matched=\"true\""),
-                    scopeNotMatchedRequests: ParseFilteredIntMetric(lines, "octopus_requests_total", "scope_matched=\"false\""),
-                    wsaAvgReconciliationDurationSeconds: ParseFilteredIntMetric(lines, "octopus_reconciliation_duration_seconds_count", "controller_type=\"workloadserviceaccount\"", "result=\"success\"") is > 0 and var count
+                    SystemNamespaceUid: ParseStringMetric(lines, "octopus_permissions_controller", "namespace_uid"),
+                    WSATotalCount: ParseSummedIntMetric(lines, "octopus_wsa_total"),
+                    CWSATotalCount: ParseSimpleMetric(lines, "octopus_cwsa_total"),
+                    ServiceAccountsTotal: ParseSummedIntMetric(lines, "octopus_service_accounts_total"),
+                    RolesTotal: ParseSummedIntMetric(lines, "octopus_roles_total"),
+                    ClusterRolesTotal: ParseSimpleMetric(lines, "octopus_cluster_roles_total"),
+                    RoleBindingsTotal: ParseSummedIntMetric(lines, "octopus_role_bindings_total"),
+                    ClusterRoleBindingsTotal: ParseSimpleMetric(lines, "octopus_cluster_role_bindings_total"),
+                    DistinctScopesTotal: ParseSimpleMetric(lines, "octopus_distinct_scopes_total"),
+                    ScopesWithProjectsTotal: ParseSimpleMetric(lines, "octopus_scopes_with_projects_total"),
+                    ScopesWithEnvironmentsTotal: ParseSimpleMetric(lines, "octopus_scopes_with_environments_total"),
+                    ScopesWithTenantsTotal: ParseSimpleMetric(lines, "octopus_scopes_with_tenants_total"),
+                    ScopesWithStepsTotal: ParseSimpleMetric(lines, "octopus_scopes_with_steps_total"),
+                    ScopesWithSpacesTotal: ParseSimpleMetric(lines, "octopus_scopes_with_spaces_total"),
+                    TargetNamespacesTotal: ParseSimpleMetric(lines, "octopus_target_namespaces_total"),
+                    TotalRequestsProcessed: ParseSummedIntMetric(lines, "octopus_requests_total"),
+                    ScopeMatchedRequests: ParseFilteredIntMetric(lines, "octopus_requests_total", "scope_matched=\"true\""),
+                    ScopeNotMatchedRequests: ParseFilteredIntMetric(lines, "octopus_requests_total", "scope_matched=\"false\""),
+                    WSAAvgReconciliationDurationSeconds: ParseFilteredIntMetric(lines, "octopus_reconciliation_duration_seconds_count", "controller_type=\"workloadserviceaccount\"", "result=\"success\"") is > 0 and var count
                                                          && ParseFilteredDoubleMetric(lines, "octopus_reconciliation_duration_seconds_sum", "controller_type=\"workloadserviceaccount\"", "result=\"success\"") is > 0 and var sum
                             ? sum / count
                             : (double?)null,
-                    wsaSuccessfulReconciliations: ParseFilteredIntMetric(lines, "octopus_reconciliation_duration_seconds_count", "controller_type=\"workloadserviceaccount\"", "result=\"success\""),
-                    wsaFailedReconciliations: ParseFilteredIntMetric(lines, "octopus_reconciliation_duration_seconds_count", "controller_type=\"workloadserviceaccount\"", "result=\"failure\""),
-                    cwsaAvgReconciliationDurationSeconds: ParseFilteredIntMetric(lines, "octopus_reconciliation_duration_seconds_count", "controller_type=\"clusterworkloadserviceaccount\"", "result=\"success\"") is > 0 and var cwsaCount
+                    WSASuccessfulReconciliations: ParseFilteredIntMetric(lines, "octopus_reconciliation_duration_seconds_count", "controller_type=\"workloadserviceaccount\"", "result=\"success\""),
+                    WSAFailedReconciliations: ParseFilteredIntMetric(lines, "octopus_reconciliation_duration_seconds_count", "controller_type=\"workloadserviceaccount\"", "result=\"failure\""),
+                    CWSAAvgReconciliationDurationSeconds: ParseFilteredIntMetric(lines, "octopus_reconciliation_duration_seconds_count", "controller_type=\"clusterworkloadserviceaccount\"", "result=\"success\"") is > 0 and var cwsaCount
                                                           && ParseFilteredDoubleMetric(lines, "octopus_reconciliation_duration_seconds_sum", "controller_type=\"clusterworkloadserviceaccount\"", "result=\"success\"") is > 0 and var cwsaSum
                             ? cwsaSum / cwsaCount
                             : (double?)null,
-                    cwsaSuccessfulReconciliations: ParseFilteredIntMetric(lines, "octopus_reconciliation_duration_seconds_count", "controller_type=\"clusterworkloadserviceaccount\"", "result=\"success\""),
-                    cwsaFailedReconciliations: ParseFilteredIntMetric(lines, "octopus_reconciliation_duration_seconds_count", "controller_type=\"clusterworkloadserviceaccount\"", "result=\"failure\"")
+                    CWSASuccessfulReconciliations: ParseFilteredIntMetric(lines, "octopus_reconciliation_duration_seconds_count", "controller_type=\"clusterworkloadserviceaccount\"", "result=\"success\""),
+                    CWSAFailedReconciliations: ParseFilteredIntMetric(lines, "octopus_reconciliation_duration_seconds_count", "controller_type=\"clusterworkloadserviceaccount\"", "result=\"failure\"")
                 );
 
                 return opcMetrics;
