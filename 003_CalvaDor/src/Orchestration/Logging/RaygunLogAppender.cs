@@ -5,6 +5,7 @@ using Octopus.Diagnostics;
 using Octopus.Shared.Configuration;
 using Octopus.Tentacle.Contracts;
 using Octopus.Shared.Diagnostics;
+using Octopus.Core.Configuration.UpgradeCheck;
 
 namespace CalvaDor.Orchestration.Logging
 {

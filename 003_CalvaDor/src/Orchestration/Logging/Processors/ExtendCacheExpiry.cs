@@ -38,6 +38,11 @@ namespace CalvaDor.Orchestration.Logging.Processors
             _next?.Process(correlationId, entry);
         }
 
+        public void Flush()
+        {
+            _next?.Flush();
+        }
+
         public void Dispose()
         {
             _next?.Dispose();

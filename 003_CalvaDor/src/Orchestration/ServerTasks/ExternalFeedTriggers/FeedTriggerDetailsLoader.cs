@@ -87,9 +87,14 @@ namespace CalvaDor.Orchestration.ServerTasks.ExternalFeedTriggers
             // the store.
             var projectsById = projects.ToDictionary(p => p.Id.ToProjectId());
 
-            var deploymentProcesses = await deploymentProcessStore.FindMany(
-                processTemplateStepExpander.GetProcessReferencesWithExpandedStepTemplates(projectsById.Values),
-                cancellationToken: ct);
+            // Each project's process is loaded by the id derived from the project, then its
+            // process template steps are expanded.
+            var storedDeploymentProcesses = await deploymentProcessStore.TryGetManyAsync(
+                projectsById.Keys.Select(DeploymentProcessDatabaseId.DeriveFromProjectId).ToArray(),
+                ct);
+            var deploymentProcesses = new List<DeploymentProcess>();
+            foreach (var storedDeploymentProcess in storedDeploymentProcesses)
+                deploymentProcesses.Add(await processTemplateStepExpander.Expand(storedDeploymentProcess, ct));
 
             // Keyed by project. If the store returns more than one process for a project, the
             // later one overwrites the earlier one.
@@ -164,7 +169,7 @@ namespace CalvaDor.Orchestration.ServerTasks.ExternalFeedTriggers
                     // If several enabled actions match the same slug package, the first in process
                     // order is used.
                     var action = enabledActions.First(a => a.IsMatch(deploymentActionSlugPackage));
-                    var result = action.Packages.TryGetByIdOrName(deploymentActionSlugPackage.PackageReference);
+                    var result = action.Packages.TryGetByIdOrName(deploymentActionSlugPackage.PackageReference.Value);
 
                     // A reference still listed in the trigger but gone from the action is warned
                     // about. It then falls out at the null filter below rather than throwing.

@@ -21,6 +21,7 @@ using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch;
 using CalvaDor.Orchestration.ServerTasks.Migrations.Util;
+using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.Orchestration.Targets;
 using CalvaDor.Orchestration.Targets.Scripting;
 using Octopus.Shared.Scripts;
@@ -113,7 +114,7 @@ public class MigrationImportTaskController(
                                                        : SpacePartitionsDefinition.SpecificSpace(migration.PackageFeedSpaceId.ToSpaceId());
         // Guards against a partition definition that names no space, since the package repository
         // must be resolved inside one.
-        if (!packageFeedSpacePartitionsDefinition.SpecificSpaceIds.AnyX())
+        if (!packageFeedSpacePartitionsDefinition.SpecificSpaceIds.Any())
         {
             throw new ArgumentException("Missing expected 'PackageFeedSpaceId' argument.");
         }
