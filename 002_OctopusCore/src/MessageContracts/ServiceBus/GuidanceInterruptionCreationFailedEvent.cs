@@ -8,7 +8,7 @@ namespace Octopus.Core.MessageContracts.ServiceBus;
 /// The interruption asked for with the external interruption id could not be created; carries the
 /// error message.
 /// </summary>
-public class GuidanceInterruptionCreationFailedEvent : IEvent
+public class GuidanceInterruptionCreationFailedEvent : IEvent, IHaveServerTaskId
 {
     public GuidanceInterruptionCreationFailedEvent(ServerTaskId serverTaskId, SpaceId spaceId, ExternalInterruptionId externalInterruptionId, string errorMessage)
     {

@@ -8,7 +8,7 @@ namespace Octopus.Core.MessageContracts.ServiceBus;
 /// The interruption asked for with the external interruption id was created; InterruptionId is
 /// the id it was stored under.
 /// </summary>
-public class GuidanceInterruptionCreationSucceededEvent : IEvent
+public class GuidanceInterruptionCreationSucceededEvent : IEvent, IHaveServerTaskId
 {
     public GuidanceInterruptionCreationSucceededEvent(ServerTaskId serverTaskId, SpaceId spaceId, ExternalInterruptionId externalInterruptionId, InterruptionId interruptionId)
     {

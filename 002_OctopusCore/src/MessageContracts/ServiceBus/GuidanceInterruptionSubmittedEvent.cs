@@ -9,7 +9,7 @@ namespace Octopus.Core.MessageContracts.ServiceBus;
 /// task and space it belongs to.
 /// </summary>
 [MessageContract]
-public class GuidanceInterruptionSubmittedEvent : IEvent
+public class GuidanceInterruptionSubmittedEvent : IEvent, IHaveServerTaskId
 {
     public GuidanceInterruptionSubmittedEvent(ServerTaskId serverTaskId, SpaceId spaceId, InterruptionDto interruptionDto)
     {

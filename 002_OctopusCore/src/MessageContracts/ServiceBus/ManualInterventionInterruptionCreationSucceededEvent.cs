@@ -8,7 +8,7 @@ namespace Octopus.Core.MessageContracts.ServiceBus;
 /// The interruption asked for with the external interruption id was created; InterruptionId is
 /// the id it was stored under.
 /// </summary>
-public class ManualInterventionInterruptionCreationSucceededEvent : IEvent
+public class ManualInterventionInterruptionCreationSucceededEvent : IEvent, IHaveServerTaskId
 {
     public ManualInterventionInterruptionCreationSucceededEvent(ServerTaskId serverTaskId, SpaceId spaceId, ExternalInterruptionId externalInterruptionId, InterruptionId interruptionId)
     {

@@ -8,7 +8,7 @@ namespace Octopus.Core.MessageContracts.ServiceBus;
 /// A server task run by the resilient (V2) pipeline was cancelled; its process execution stops too.
 /// </summary>
 [MessageContract]
-public class ServerTaskCancelledServiceBusEvent : IEvent
+public class ServerTaskCancelledServiceBusEvent : IEvent, IHaveServerTaskId
 {
     public ServerTaskCancelledServiceBusEvent(ServerTaskId serverTaskId, SpaceId spaceId)
     {

@@ -7,7 +7,7 @@ namespace Octopus.Core.MessageContracts.ServiceBus;
 /// <summary>
 /// The variables of the request with the given id could not be stored; carries the error message.
 /// </summary>
-public class VariableSetPersistenceFailedEvent : IEvent
+public class VariableSetPersistenceFailedEvent : IEvent, IHaveServerTaskId
 {
     public VariableSetPersistenceFailedEvent(ServerTaskId serverTaskId, SpaceId spaceId, PersistUpdatedExecutionMachineVariablesCommandId persistUpdatedExecutionMachineVariablesCommandId, string errorMessage)
     {

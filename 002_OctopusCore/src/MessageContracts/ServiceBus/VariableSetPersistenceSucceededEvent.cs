@@ -7,7 +7,7 @@ namespace Octopus.Core.MessageContracts.ServiceBus;
 /// <summary>
 /// The variables of the request with the given id were stored.
 /// </summary>
-public class VariableSetPersistenceSucceededEvent : IEvent
+public class VariableSetPersistenceSucceededEvent : IEvent, IHaveServerTaskId
 {
     public VariableSetPersistenceSucceededEvent(ServerTaskId serverTaskId, SpaceId spaceId, PersistUpdatedExecutionMachineVariablesCommandId persistUpdatedExecutionMachineVariablesCommandId)
     {

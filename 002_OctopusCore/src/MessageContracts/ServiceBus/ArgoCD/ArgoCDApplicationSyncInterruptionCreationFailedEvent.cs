@@ -8,7 +8,7 @@ namespace Octopus.Core.MessageContracts.ServiceBus.ArgoCD;
 /// No Argo CD application sync interruption was created for the external id, because it failed
 /// or because no application source was updated; carries the reason.
 /// </summary>
-public class ArgoCDApplicationSyncInterruptionCreationFailedEvent : IEvent
+public class ArgoCDApplicationSyncInterruptionCreationFailedEvent : IEvent, IHaveServerTaskId
 {
     public ArgoCDApplicationSyncInterruptionCreationFailedEvent(ServerTaskId serverTaskId, SpaceId spaceId, ExternalVerifyArgoCDApplicationHealthyId externalId, string errorMessage)
     {

@@ -8,7 +8,7 @@ namespace Octopus.Core.MessageContracts.ServiceBus.ArgoCD;
 /// The Argo CD application sync interruption asked for under the external id was created;
 /// InterruptionId is the id it was stored under.
 /// </summary>
-public class ArgoCDApplicationSyncInterruptionCreationSucceededEvent : IEvent
+public class ArgoCDApplicationSyncInterruptionCreationSucceededEvent : IEvent, IHaveServerTaskId
 {
     public ArgoCDApplicationSyncInterruptionCreationSucceededEvent(ServerTaskId serverTaskId, SpaceId spaceId, ExternalVerifyArgoCDApplicationHealthyId externalId, InterruptionId interruptionId)
     {

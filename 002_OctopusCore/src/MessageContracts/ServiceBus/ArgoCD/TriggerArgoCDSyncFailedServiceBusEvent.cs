@@ -7,7 +7,7 @@ namespace Octopus.Core.MessageContracts.ServiceBus.ArgoCD;
 /// <summary>
 /// The Argo CD sync asked for under the external sync id failed; carries the error message.
 /// </summary>
-public class TriggerArgoCDSyncFailedServiceBusEvent : IEvent
+public class TriggerArgoCDSyncFailedServiceBusEvent : IEvent, IHaveServerTaskId
 {
     public TriggerArgoCDSyncFailedServiceBusEvent(ExternalArgoCDSyncId externalArgoCDSyncId, ServerTaskId serverTaskId, SpaceId spaceId, string errorMessage)
     {

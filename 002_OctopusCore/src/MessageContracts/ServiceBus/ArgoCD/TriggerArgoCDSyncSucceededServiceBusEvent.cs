@@ -7,7 +7,7 @@ namespace Octopus.Core.MessageContracts.ServiceBus.ArgoCD;
 /// <summary>
 /// The Argo CD sync asked for under the external sync id was triggered.
 /// </summary>
-public class TriggerArgoCDSyncSucceededServiceBusEvent : IEvent
+public class TriggerArgoCDSyncSucceededServiceBusEvent : IEvent, IHaveServerTaskId
 {
     public TriggerArgoCDSyncSucceededServiceBusEvent(ExternalArgoCDSyncId externalArgoCDSyncId, ServerTaskId serverTaskId, SpaceId spaceId)
     {

@@ -19,8 +19,8 @@ public static class MapFromMachinePackageCacheRetentionStrategyDtoToMachinePacka
         return machinePackageCacheRetentionStrategy switch
         {
             MachinePackageCacheRetentionStrategy.Default => MachinePackageCacheRetentionStrategyDomainModel.Default,
-            MachinePackageCacheRetentionStrategy.Never => MachinePackageCacheRetentionStrategyDomainModel.Never,
-            MachinePackageCacheRetentionStrategy.TemporarilyKeep => MachinePackageCacheRetentionStrategyDomainModel.TemporarilyKeep,
+            MachinePackageCacheRetentionStrategy.FreeSpace => MachinePackageCacheRetentionStrategyDomainModel.FreeSpace,
+            MachinePackageCacheRetentionStrategy.Quantities => MachinePackageCacheRetentionStrategyDomainModel.Quantities,
             _ => throw new NotSupportedException($"Unsupported MachinePackageCacheRetentionStrategy value: {machinePackageCacheRetentionStrategy}")
         };
     }

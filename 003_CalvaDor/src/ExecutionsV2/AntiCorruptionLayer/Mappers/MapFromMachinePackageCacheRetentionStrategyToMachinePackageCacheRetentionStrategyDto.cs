@@ -16,8 +16,8 @@ public static class MapFromMachinePackageCacheRetentionStrategyToMachinePackageC
         return machinePackageCacheRetentionStrategy switch
         {
             MachinePackageCacheRetentionStrategyDomainModel.Default => MachinePackageCacheRetentionStrategy.Default,
-            MachinePackageCacheRetentionStrategyDomainModel.Never => MachinePackageCacheRetentionStrategy.Never,
-            MachinePackageCacheRetentionStrategyDomainModel.TemporarilyKeep => MachinePackageCacheRetentionStrategy.TemporarilyKeep,
+            MachinePackageCacheRetentionStrategyDomainModel.FreeSpace => MachinePackageCacheRetentionStrategy.FreeSpace,
+            MachinePackageCacheRetentionStrategyDomainModel.Quantities => MachinePackageCacheRetentionStrategy.Quantities,
             _ => throw new NotSupportedException($"Unsupported MachinePackageCacheRetentionStrategy value: {machinePackageCacheRetentionStrategy}")
         };
     }

@@ -1,7 +1,7 @@
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.MessageContracts.Features.Machines;
 using Octopus.ServiceBus.Abstractions;
-using Octopus.Tentacle.Contracts;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ScriptFileSpec;
 
 namespace CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.OfflineDrop;
 
@@ -15,5 +15,5 @@ public record OfflineDropWriteScriptFileSideEffect(
     MachineExecutionId MachineExecutionId,
     string PlannedActionId,
     MachineId DeploymentTargetId,
-    ScriptFile ScriptFile,
+    ScriptFileWithContent ScriptFile,
     string FileName) : ISideEffect, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId;

@@ -1,10 +1,15 @@
+using Octopus.Data.Model.Cloning;
+using Octopus.Data.Model.Equatable;
+
 namespace CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 
 /// <summary>
 /// A variable that a step wrote for the steps after it: its name, its value and whether the value
 /// is sensitive.
 /// </summary>
-public class OutputVariable
+[GenerateIDeepCloneable]
+[GenerateIEquatable]
+public partial class OutputVariable
 {
     public OutputVariable(string name, string? value, bool isSensitive = false)
     {

@@ -1,9 +1,14 @@
+using Octopus.Data.Model.Cloning;
+using Octopus.Data.Model.Equatable;
+
 namespace CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 
 /// <summary>
 /// A service message that a script wrote and that the server acts on: its name and its properties.
 /// </summary>
-public class ScriptOutputAction
+[GenerateIDeepCloneable]
+[GenerateIEquatable]
+public partial class ScriptOutputAction
 {
     public ScriptOutputAction(string name, IDictionary<string, string> properties)
     {
