@@ -39,7 +39,7 @@ public static class MapFromPlatformHubAccountToAccountReadModel
         // Accounts mapped from the platform hub are always marked as task execution accounts.
         var isTaskExecutionAccount = true;
         // Non-OIDC accounts get an empty claims dictionary instead of null.
-        var oidcCustomClaims = oidcAccountDetails?.CustomClaims ?? new Dictionary<string, string>();
+        var oidcCustomClaims = oidcAccountDetails?.CustomClaims.ToDictionary(kvp => kvp.Key, kvp => kvp.Value) ?? new Dictionary<string, string>();
 
         return new AccountReadModel(id, name, slug, environmentIds, tenantIds, tenantTags, tenantedDeploymentMode, contributedVariables, isOidc, isTaskExecutionAccount, oidcCustomClaims);
     }
