@@ -17,7 +17,7 @@ namespace CalvaDor.ExecutionsV2.Model
         {
             // Bundled packages come from a store that is never meant to serve a valid package, and
             // an invalid package request throws rather than being skipped.
-            return new DeploymentPackageResolver(new InvalidBundledPackageStore(), context, throwOnInvalidPackageRequest: true);
+            return new DeploymentPackageResolver(new InvalidBundledPackageStore(), context, useAvailablePackages: true);
         }
     }
 }

@@ -15,7 +15,7 @@ public class LinkedInterruptionForChildDeploymentCreatedServiceBusEvent : IEvent
         ParentServerTaskId = parentServerTaskId;
         ChildServerTaskId = childServerTaskId;
         SpaceId = spaceId;
-        ParentInterruptionId = parentInterruptionId;
+        InterruptionId = parentInterruptionId;
         ChildInterruptionIds = childInterruptionIds;
     }
 
@@ -23,6 +23,6 @@ public class LinkedInterruptionForChildDeploymentCreatedServiceBusEvent : IEvent
     ServerTaskId IHaveServerTaskId.ServerTaskId => ParentServerTaskId;
     public ServerTaskId ChildServerTaskId { get; }
     public SpaceId SpaceId { get; }
-    public InterruptionId ParentInterruptionId { get; }
+    public InterruptionId InterruptionId { get; }
     public InterruptionId[] ChildInterruptionIds { get; }
 }

@@ -61,7 +61,7 @@ public class PretendDeploymentActionRegistry : IDeploymentActionRegistry
         {
             // Steps without target roles select all environments; steps with target roles also
             // allow a container.
-            return !step.HasTargetRoles ? MachineSelection.AllEnvironments : MachineSelection.AllEnvironmentsOrContainer;
+            return !step.HasTargetRoles ? MachineSelection.None : MachineSelection.AllInTargetRoles;
         }
         
         /// <summary>

@@ -56,7 +56,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions
                         // gets the ordinary Calamari builder using the staged package path and
                         // file namer.
                         return handler is StepPackageStepActionHandler
-                            ? new StepPackageCalamariCommandBuilder(flavour, new ExceptionThrowingExecutor(), targetManifest, packageAcquisitionInformation, actionContainerDetails, scriptOutputActionHandlerFinder: null)
+                            ? new StepPackageCalamariCommandBuilder(flavour, new ExceptionThrowingExecutor(), targetManifest, packageAcquisitionInformation, actionContainerDetails, scriptOutputActionHandler: null)
                             : new CalamariCommandBuilder(flavour, calamariCommand, fileNamer, targetManifest, new ScriptFileResolver(), stagedPackagePath, actionContainerDetails);
                     },
                     scriptCommandBuilderFactory: () => new ExceptionThrowingScriptCommandBuilder(),

@@ -6,6 +6,7 @@ using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;
 using CalvaDor.ExecutionsV2.Model.Executions.Ids;
 using CalvaDor.MessageContracts;
+using CalvaDor.MessageContracts.Extensions;
 using CalvaDor.MessageContracts.Diagnostics;
 
 namespace CalvaDor.ExecutionsV2.Model.Executions
@@ -36,7 +37,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions
                 props.ExternalInterruptionId,
                 props.GuidanceInterruptionExecutionProps.TaskLog.CorrelationId.ToCorrelationId(),
                 props.GuidanceInterruptionExecutionProps.ActionName,
-                props.GuidanceInterruptionExecutionProps.RelatedDocumentIds.ToArray().CreateGenericCollection(),
+                props.GuidanceInterruptionExecutionProps.RelatedDocumentIds.ToArray().ToReadOnlyReferenceCollection<string>(),
                 props.GuidanceInterruptionExecutionProps.WasLastAttempt,
                 props.GuidanceInterruptionExecutionProps.CallbackOnExcludeGuidance != null,
                 props.GuidanceInterruptionExecutionProps.ActionIsRequiredToRun);

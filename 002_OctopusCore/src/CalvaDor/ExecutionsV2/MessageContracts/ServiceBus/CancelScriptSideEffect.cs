@@ -18,7 +18,7 @@ public record CancelScriptSideEffect(
     ActionExecutionId ActionExecutionId,
     CalamariExecutionId CalamariExecutionId,
     MachineId MachineId,
-    CalamariExecutionPhase CalamariExecutionPhase,
+    CalamariExecutionPhase? CalamariExecutionPhase,
     WorkerDto? WorkerArguments,
     string? ActionId,
     MachineId? DeploymentTargetOnBehalfOf,

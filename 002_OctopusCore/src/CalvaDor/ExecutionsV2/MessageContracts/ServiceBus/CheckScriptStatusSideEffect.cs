@@ -18,7 +18,7 @@ public record CheckScriptStatusSideEffect(
     ActionExecutionId ActionExecutionId,
     CalamariExecutionId CalamariExecutionId,
     MachineId MachineId,
-    CalamariExecutionPhase CalamariExecutionPhase,
+    CalamariExecutionPhase? CalamariExecutionPhase,
     WorkerDto? WorkerArguments,
     CorrelationId ServerTaskCorrelationId,
     string? ActionId,

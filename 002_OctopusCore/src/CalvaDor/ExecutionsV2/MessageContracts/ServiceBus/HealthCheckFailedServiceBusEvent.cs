@@ -11,4 +11,4 @@ public record HealthCheckFailedServiceBusEvent(
     ProcessExecutionId ProcessExecutionId,
     StepExecutionId StepExecutionId,
     MachineExecutionId MachineExecutionId,
-    string ErrorMessage) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId;
+    string Message) : IEvent, IHaveProcessExecutionId, IHaveStepExecutionId, ICanHaveMachineExecutionId;

@@ -17,7 +17,7 @@ public record ScriptCancellationFailedServiceBusEvent(
     StepExecutionId StepExecutionId,
     MachineExecutionId MachineExecutionId,
     ActionExecutionId ActionExecutionId,
-    CalamariExecutionPhase CalamariExecutionPhase,
+    CalamariExecutionPhase? CalamariExecutionPhase,
     KnownExecutionErrorDto Error,
     Instant CreatedAt,
     string? ActionId,

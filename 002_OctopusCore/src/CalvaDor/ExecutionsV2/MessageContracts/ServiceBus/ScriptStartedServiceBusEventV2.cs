@@ -18,7 +18,7 @@ public record ScriptStartedServiceBusEventV2(
     MachineExecutionId MachineExecutionId,
     ActionExecutionId ActionExecutionId,
     CalamariExecutionId CalamariExecutionId,
-    CalamariExecutionPhase CalamariExecutionPhase,
+    CalamariExecutionPhase? CalamariExecutionPhase,
     Instant CreatedAt,
     MachineId MachineId,
     string? ActionId,

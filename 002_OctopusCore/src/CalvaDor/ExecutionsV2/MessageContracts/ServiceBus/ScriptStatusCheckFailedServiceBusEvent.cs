@@ -18,7 +18,7 @@ public record ScriptStatusCheckFailedServiceBusEvent(
     StepExecutionId StepExecutionId,
     MachineExecutionId MachineExecutionId,
     ActionExecutionId ActionExecutionId,
-    CalamariExecutionPhase CalamariExecutionPhase,
+    CalamariExecutionPhase? CalamariExecutionPhase,
     KnownExecutionErrorDto Error,
     Instant CreatedAt,
     string? ActionId,

@@ -19,7 +19,7 @@ public record ScriptStatusCheckedServiceBusEventV2(
     MachineExecutionId MachineExecutionId,
     ActionExecutionId ActionExecutionId,
     CalamariExecutionId CalamariExecutionId,
-    CalamariExecutionPhase CalamariExecutionPhase,
+    CalamariExecutionPhase? CalamariExecutionPhase,
     ProcessState ProcessState,
     int? ExitCode,
     CorrelationId ServerTaskCorrelationId,

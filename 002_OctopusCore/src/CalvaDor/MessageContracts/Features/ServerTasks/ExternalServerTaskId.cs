@@ -8,6 +8,13 @@ namespace CalvaDor.MessageContracts.Features.ServerTasks;
 /// </summary>
 public class ExternalServerTaskId : CaseInsensitiveStringTinyType, IIdTinyType
 {
+    /// <summary>
+    /// A new id, in the string form of a uniqueidentifier (as ToExternalServerTaskId(Guid) gives).
+    /// </summary>
+    public ExternalServerTaskId() : this(Guid.NewGuid().ToString())
+    {
+    }
+
     public ExternalServerTaskId(string value) : base(value)
     {
     }

@@ -25,7 +25,7 @@ public record StartSshPackageInstallationScriptSideEffect(
     ActionExecutionId ActionExecutionId,
     CalamariExecutionId CalamariExecutionId,
     ExecutionsMachineDto? Machine,
-    CalamariExecutionPhase CalamariExecutionPhase,
+    CalamariExecutionPhase? CalamariExecutionPhase,
     ScriptCollection Scripts,
     string PackageId,
     IDeploymentPackageVersion DeploymentPackageVersion,

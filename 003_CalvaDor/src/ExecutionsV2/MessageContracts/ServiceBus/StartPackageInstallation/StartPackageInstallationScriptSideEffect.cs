@@ -22,7 +22,7 @@ public record StartPackageInstallationScriptSideEffect(
     ActionExecutionId ActionExecutionId,
     CalamariExecutionId CalamariExecutionId,
     MachineId MachineId,
-    CalamariExecutionPhase CalamariExecutionPhase,
+    CalamariExecutionPhase? CalamariExecutionPhase,
     WorkerDto? WorkerDto,
     ScriptCollection Scripts,
     string PackageId,

@@ -65,7 +65,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions.ArgoCD
             var outputVariables = new OutputVariableCollection();
             outputVariables.Add(new OutputVariable(
                 SpecialVariables.Action.ArgoCD.Output.VerifyArgoApplicationSyncResult,
-                ExecutionVerifyArgoCDApplicationHealthyOutcomeMapper.Map(interruption.Outcome)));
+                ExecutionVerifyArgoCDApplicationHealthyOutcomeMapper.Map(interruption.Outcome.GetValueOrDefault())));
 
             switch (interruption.Outcome)
             {

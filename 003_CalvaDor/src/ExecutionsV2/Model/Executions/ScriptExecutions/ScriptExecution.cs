@@ -206,7 +206,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions.ScriptExecutions
         protected List<IMessage> ProcessScriptStatus(ScriptExecutionProps scriptExecutionProps,
             ProcessState processState,
             IEnumerable<ProcessOutput> scriptOutput,
-            int exitCode)
+            int? exitCode)
         {
             var events = new List<IMessage>();
 

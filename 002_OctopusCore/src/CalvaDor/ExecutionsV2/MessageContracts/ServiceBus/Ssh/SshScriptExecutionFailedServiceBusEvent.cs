@@ -17,7 +17,7 @@ public record SshScriptExecutionFailedServiceBusEvent(
     StepExecutionId StepExecutionId,
     MachineExecutionId MachineExecutionId,
     ActionExecutionId ActionExecutionId,
-    CalamariExecutionPhase CalamariExecutionPhase,
+    CalamariExecutionPhase? CalamariExecutionPhase,
     KnownExecutionErrorDto Error,
     string? ActionId,
     MachineId? DeploymentTargetOnBehalfOf,

@@ -19,7 +19,7 @@ public record SshScriptExecutionProgressedServiceBusEvent(
     MachineExecutionId MachineExecutionId,
     ActionExecutionId ActionExecutionId,
     CalamariExecutionId CalamariExecutionId,
-    CalamariExecutionPhase CalamariExecutionPhase,
+    CalamariExecutionPhase? CalamariExecutionPhase,
     ProcessState ProcessState,
     int ExitCode,
     CorrelationId TaskLogCorrelationId,

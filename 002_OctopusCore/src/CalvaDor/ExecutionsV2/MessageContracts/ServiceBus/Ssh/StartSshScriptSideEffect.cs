@@ -21,7 +21,7 @@ public record StartSshScriptSideEffect(
     ActionExecutionId ActionExecutionId,
     CalamariExecutionId CalamariExecutionId,
     ExecutionsMachineDto? Machine,
-    CalamariExecutionPhase CalamariExecutionPhase,
+    CalamariExecutionPhase? CalamariExecutionPhase,
     ScriptCollection Scripts,
     ScriptIsolationLevel ScriptIsolationLevel,
     string? IsolationMutexName,

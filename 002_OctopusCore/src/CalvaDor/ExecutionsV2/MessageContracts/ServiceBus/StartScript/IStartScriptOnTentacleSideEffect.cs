@@ -18,7 +18,7 @@ public interface IStartScriptOnTentacleSideEffect
     ActionExecutionId ActionExecutionId { get; }
     CalamariExecutionId CalamariExecutionId { get; }
     MachineId MachineId { get; }
-    CalamariExecutionPhase CalamariExecutionPhase { get; }
+    CalamariExecutionPhase? CalamariExecutionPhase { get; }
     WorkerDto? WorkerDto { get; }
     string? ActionId { get; }
     MachineId? DeploymentTargetOnBehalfOf { get; }

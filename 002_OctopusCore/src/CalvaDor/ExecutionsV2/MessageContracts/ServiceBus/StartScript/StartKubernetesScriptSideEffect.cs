@@ -20,7 +20,7 @@ public record StartKubernetesScriptSideEffect(
     ActionExecutionId ActionExecutionId,
     CalamariExecutionId CalamariExecutionId,
     MachineId MachineId,
-    CalamariExecutionPhase CalamariExecutionPhase,
+    CalamariExecutionPhase? CalamariExecutionPhase,
     WorkerDto? WorkerDto,
     ScriptCollection Scripts,
     ScriptIsolationLevel ScriptIsolationLevel,

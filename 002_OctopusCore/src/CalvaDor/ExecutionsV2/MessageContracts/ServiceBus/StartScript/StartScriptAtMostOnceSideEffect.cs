@@ -20,7 +20,7 @@ public record StartScriptAtMostOnceSideEffect(
     ActionExecutionId ActionExecutionId,
     CalamariExecutionId CalamariExecutionId,
     MachineId MachineId,
-    CalamariExecutionPhase CalamariExecutionPhase,
+    CalamariExecutionPhase? CalamariExecutionPhase,
     WorkerDto? WorkerDto,
     ScriptCollection Scripts,
     ScriptIsolationLevel ScriptIsolationLevel,

@@ -18,7 +18,7 @@ public record ArtifactsCollectedServiceBusEvent(
     MachineExecutionId MachineExecutionId,
     ActionExecutionId ActionExecutionId,
     CalamariExecutionId CalamariExecutionId,
-    CalamariExecutionPhase CalamariExecutionPhase,
+    CalamariExecutionPhase? CalamariExecutionPhase,
     Instant CreatedAt,
     string? ActionId,
     MachineId? DeploymentTargetOnBehalfOf,

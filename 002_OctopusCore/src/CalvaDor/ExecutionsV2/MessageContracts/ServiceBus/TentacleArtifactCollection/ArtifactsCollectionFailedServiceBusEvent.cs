@@ -19,7 +19,7 @@ public record ArtifactsCollectionFailedServiceBusEvent(
     StepExecutionId StepExecutionId,
     MachineExecutionId MachineExecutionId,
     ActionExecutionId ActionExecutionId,
-    CalamariExecutionPhase CalamariExecutionPhase,
+    CalamariExecutionPhase? CalamariExecutionPhase,
     KnownExecutionErrorDto Error,
     Instant CreatedAt,
     string? ActionId,

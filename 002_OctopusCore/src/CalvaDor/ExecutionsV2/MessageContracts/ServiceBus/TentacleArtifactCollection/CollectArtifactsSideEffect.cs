@@ -20,7 +20,7 @@ public record CollectArtifactsSideEffect(
     ActionExecutionId ActionExecutionId,
     CalamariExecutionId CalamariExecutionId,
     MachineId MachineId,
-    CalamariExecutionPhase CalamariExecutionPhase,
+    CalamariExecutionPhase? CalamariExecutionPhase,
     WorkerDto? WorkerArguments,
     string? ActionId,
     MachineId? DeploymentTargetOnBehalfOf,
