@@ -218,8 +218,7 @@ public static class AccountsReadModelExtensionMethods
         ITaskLog taskLog,
         CancellationToken cancellationToken)
     {
-        var accounts = await accountsReadModel.GetAccounts(cancellationToken);
-        var account = accounts.TryGetAccountByIdOrName(accountIdOrName);
+        var account = await accountsReadModel.GetSpaceAccountOrNullByIdOrName(accountIdOrName, cancellationToken);
         if (account == null)
         {
             throw new ControlledFailureException($"An account identified by {accountIdOrName} could not be located.");
@@ -236,16 +235,13 @@ public static class AccountsReadModelExtensionMethods
     /// </summary>
     private static async Task<AccountReadModel?> GetAccountByIdOrName(this IAccountsReadModel accountsReadModel, string accountIdOrName, CancellationToken cancellationToken)
     {
-        var accounts = await accountsReadModel.GetAccounts(cancellationToken);
-        var account = accounts.TryGetAccountByIdOrName(accountIdOrName);
+        var account = await accountsReadModel.GetSpaceAccountOrNullByIdOrName(accountIdOrName, cancellationToken);
         if(account != null)
         {
             return account;
         }
 
-        var platformAccounts = await accountsReadModel.GetPlatformAccounts(cancellationToken);
-
-        return platformAccounts.TryGetAccountByIdOrName(accountIdOrName);
+        return await accountsReadModel.GetPlatformAccountOrNullById(accountIdOrName, cancellationToken);
     }
 
     /// <summary>

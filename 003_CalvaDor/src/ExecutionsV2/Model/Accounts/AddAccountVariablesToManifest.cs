@@ -197,7 +197,7 @@ public static class AddAccountVariablesToManifest
         {
             // Only the first validation error is shown, with a generic message used if there are
             // none.
-            throw new ControlledFailureException(result.ValidationErrors.FirstOrDefault() ?? "Account " + account.Id + " failed tenant scoping validation.");
+            throw new ControlledFailureException(result.ReasonsForIneligibility.FirstOrDefault() ?? "Account " + account.Id + " failed tenant scoping validation.");
         }
     }
 }

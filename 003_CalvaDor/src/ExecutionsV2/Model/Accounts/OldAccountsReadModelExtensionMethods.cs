@@ -72,7 +72,7 @@ public static class OldAccountsReadModelExtensionMethods
         }
 
         // Unchanged is always false on this path, even when no account was found.
-        return new AddAccountVariablesResult(accounts, Unchanged: false)
+        return new AddAccountVariablesResult(accounts)
         {
             OidcTokenStillRequired = oidcTokenRequired
         };

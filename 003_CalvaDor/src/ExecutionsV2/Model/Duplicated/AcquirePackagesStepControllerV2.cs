@@ -4,6 +4,7 @@ using Octopus.Core.ExecutionsV2.Planning;
 using Octopus.Diagnostics.OpenTelemetry;
 using CalvaDor.ExecutionsV2.Model.ExecutionProps;
 using CalvaDor.ExecutionsV2.Model.PackageAcquisition;
+using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts.Diagnostics;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
@@ -21,9 +22,9 @@ public class AcquirePackagesStepControllerV2 : IPlannedStepControllerV2
         // Logging and correlation use the task log of the planned step itself, not the root log.
         var taskLog = props.TaskLogFactory.GetTaskLog(plannedStep);
 
-        return PackageAcquisitionExecution.Create(
+        return new PackageAcquisitionExecution(
+            new StepExecutionId(),
             taskLog.CorrelationId.ToCorrelationId(),
-            [],
             plannedStep,
             traceParent,
             ActivitySpanId.CreateRandom());

@@ -5,7 +5,6 @@ using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
 using CalvaDor.ExecutionsV2.MessageContracts.Features.Machines;
 using CalvaDor.MessageContracts.Features.Machines;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
-using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 using CalvaDor.ExecutionsV2.Model.Executions.ScriptExecutions;
 using CalvaDor.ExecutionsV2.Model.Executions.Ids;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionContainers;
@@ -65,11 +64,12 @@ public class EventBasedRawShellCommandExecution : BaseCommandExecution
             dispatcherExecutionProps.ActionExecutionId,
             null,
             machineId: machine.Id.ToMachineId(),
-            target: dispatcherExecutionProps.DeploymentTarget,
-            machineToExecuteOn: machine as ExecutionsWorker,
+            deploymentTarget: dispatcherExecutionProps.DeploymentTarget,
+            worker: machine as ExecutionsWorker,
             command.IsolationMutexTimeout,
             "RunningScript",
-            dispatcherExecutionProps.RootCorrelationId
+            dispatcherExecutionProps.RootCorrelationId,
+            null
         );
 
         return new EventBasedRawShellCommandExecution(new CommandExecutionId(), scriptExecution, command);
@@ -87,16 +87,13 @@ public class EventBasedRawShellCommandExecution : BaseCommandExecution
             GetScriptExecutionProps(newActionDispatcherExecutionProps),
             scriptCollection: scriptCollection,
             files: Array.Empty<ScriptFileWithContent>(),
-            dependencies: Array.Empty<string>(),
-            isolation: ScriptIsolationLevel.NoIsolation,
-            plannedActionId: dispatcherExecutionProps.PlannedActionId,
-            target: dispatcherExecutionProps.DeploymentTarget,
-            taskLogForActionAndTargetCorrelationId: dispatcherExecutionProps.TaskLogForActionAndTargetCorrelationId,
-            skipProgressMessages: true,
-            jsonEncodedKubernetesYaml: null,
-            kubernetesScriptPodServiceAccountName: Command.KubernetesScriptPodServiceAccountName,
-            jsonEncodedVariables: null,
-            variableKeysFilteredForActionExecution: null);
+            bootstrapperArguments: Array.Empty<string>(),
+            scriptIsolationLevel: ScriptIsolationLevel.NoIsolation,
+            actionId: dispatcherExecutionProps.PlannedActionId,
+            deploymentTarget: dispatcherExecutionProps.DeploymentTarget,
+            taskLogCorrelationId: dispatcherExecutionProps.TaskLogForActionAndTargetCorrelationId,
+            isRaw: true,
+            serviceAccountName: Command.KubernetesScriptPodServiceAccountName);
     }
 
     /// <summary>
