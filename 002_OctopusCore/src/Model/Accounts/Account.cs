@@ -20,7 +20,7 @@ namespace Octopus.Core.Model.Accounts;
 /// Base for accounts: name, slug and details are validated on every change, and the account type is
 /// fixed once first set.
 /// </summary>
-public abstract class Account : Aggregate, IAmAnAccount, IDocument
+public abstract class Account : Aggregate, IAmAnAccount, IDocument, IExpandVariables
 {
     protected Account(AccountId id, string name, string slug, AccountDetails details)
     {
@@ -105,10 +105,10 @@ public abstract class Account : Aggregate, IAmAnAccount, IDocument
         => Details is IExpandVariableForAccountDetails expandVariable &&
            expandVariable.CanExpand(Id, referencedEntityId);
 
-    public IReadOnlyList<(string Name, bool IsSensitive)> GetVariableReferencePropertiesToExpand(VariableType variableType)
+    public IReadOnlyList<(string name, bool isSensitive)> GetVariableReferencePropertiesToExpand(VariableType variableType)
         => Details is IExpandVariableForAccountDetails expandVariable
             ? expandVariable.GetVariableReferencePropertiesToExpand(variableType).ToArray()
-            : Array.Empty<(string Name, bool IsSensitive)>();
+            : Array.Empty<(string name, bool isSensitive)>();
 
     /// <summary>
     /// Expanded variables keep the scope and description of the referencing variable; details that

@@ -17,9 +17,9 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
         {
             var handler = deploymentActionRegistry.GetHandler(action.ActionType, action.StepPackageVersion);
             return !(handler?.CanRunOnDeploymentTarget ?? true) ||
-                   !actionVariables.GetStrings(Core.Variables.SpecialVariables.Action.TargetRoles).Any() ||
+                   !actionVariables.GetStrings(Octopus.Variables.Special.SpecialVariables.Action.TargetRoles).Any() ||
                    action.HasWorkerPoolSet ||
-                   (action.IsScriptAction() && actionVariables.GetFlag(Core.Variables.SpecialVariables.Action.RunOnServer));
+                   (action.IsScriptAction() && actionVariables.GetFlag(Octopus.Variables.Special.SpecialVariables.Action.RunOnServer));
         }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Projects;
@@ -33,7 +34,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
             var channel = await queryExecutor.LoadAsync<Channel>(release.ChannelId.Value, cancellationToken);
             var environment = await queryExecutor.LoadRequiredAsync<StaticDeploymentEnvironment>(deployment.EnvironmentId.Value, cancellationToken);
             var deploymentProcess = await queryExecutor.LoadRequiredAsync<DeploymentProcess, DeploymentProcessIdentifier>(release.ProjectDeploymentProcessSnapshotId, cancellationToken);
-            var manifestVariableSet = await queryExecutor.LoadAsync(new VariableSetDatabaseId(deployment.ManifestVariableSetId), cancellationToken);
+            var manifestVariableSet = await queryExecutor.LoadAsync(new Octopus.Core.Model.Variables.VariableSetDatabaseId(deployment.ManifestVariableSetId), cancellationToken);
             // A missing manifest variable set falls back to an empty collection, so role and scope
             // evaluation still runs without variables.
             var variables = manifestVariableSet?.Variables ?? ReadOnlyVariableCollection.Empty;

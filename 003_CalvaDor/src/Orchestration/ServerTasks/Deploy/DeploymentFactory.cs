@@ -401,7 +401,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
                     preview => preview.EnvironmentId,
                     preview => preview.TenantId)
                 .ToAsyncEnumerable()
-                .SelectManyAwait(async (group) => await CreatePreviewForEnvironment(
+                .Select(async (IGrouping<DeploymentEnvironmentId, TenantId> group, CancellationToken _) => await CreatePreviewForEnvironment(
                     this,
                     queryExecutor,
                     includeDisabledSteps,
@@ -424,7 +424,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
                     parentEnvironments,
                     tenants,
                     deploymentTargets,
-                    group))
+                    group)).SelectMany(previews => previews)
                 .ToArrayAsync(cancellationToken);
         }
 
@@ -794,7 +794,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
                 if (!createInfo.Channel.AppliesToTenant(tagTesterFactory.TenantTagTesterFor(TenantMapper.Map(tenant))))
                     throw new DeploymentCreationFailedException($"Releases in the '{createInfo.Channel.Name}' channel can only be deployed to matching tenants. '{tenant.Name}' is missing one or more of those tags. {OctoLink.Create("MultiTenantChannels")}");
             }
-            else if (!project.CanPerformUntenantedDeployments && !(environment is EphemeralDeploymentEnvironment))
+            else if (!project.CanPerformUntenantedDeployments() && !(environment is EphemeralDeploymentEnvironment))
             {
                 throw CreateFailedException($"{project.Name} can only be deployed to tenants. Either deploy this release to a tenant, or configure this project to allow untenanted deployments. {OctoLink.Create("MultiTenantProjectTenantRequired")}");
             }

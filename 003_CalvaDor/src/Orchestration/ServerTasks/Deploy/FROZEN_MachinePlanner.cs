@@ -83,7 +83,7 @@ public class FROZEN_MachinePlanner : IMachinePlanner
         // This takes our tenant model from a deployment and converts it into a simpler model for
         // filtering machines on. This doesn't have all the information needed to determine if variables and steps
         // should run, so don't use this for that.
-        criteria.LimitByTenants(tenant);
+        criteria.LimitByTenants(new[] { tenant });
         // Roles narrow the criteria that already limit by environment, tenant and the include and
         // exclude lists, so a target has to pass every filter.
         criteria.LimitByRoles(rolesToInclude);

@@ -36,6 +36,6 @@ public class DeploymentPackageResolverFactory : IDeploymentPackageResolverFactor
         if (centralizedAvailablePackagesFeatureToggle.IsEnabled)
             return availablePackageRepository.GetAvailablePackages();
 
-        return new AvailablePackages(new(), new());
+        return new AvailablePackages([], []);
     }
 }

@@ -39,7 +39,7 @@ public class FROZEN_NonResilientRunbookRunUpdatingStrategy(ExecutionPlan plan, I
         await unitOfWorkExecutor.Execute<FROZEN_RunbookCompleter, IReadOnlyDocumentStore<Core.Model.Projects.RunbookRun, string>>(
             async (executionCompleter, runbookRunDocumentStore, ct) =>
             {
-                var runbookRun = await runbookRunDocumentStore.GetAsync(plan.ModellingExecutionId.ToRunbookRunId(), ct);
+                var runbookRun = await runbookRunDocumentStore.GetAsync(plan.ModellingExecutionId.ToRunbookRunId().Value, ct);
                 
                 await executionCompleter.RaiseEvents(
                     timestamp,
@@ -56,7 +56,7 @@ public class FROZEN_NonResilientRunbookRunUpdatingStrategy(ExecutionPlan plan, I
         // Reached only if raising the events did not throw.
         await unitOfWorkExecutor.Execute<RunbookCompleter>(async (executionCompleter, ct) =>
             {
-                await executionCompleter.Cleanup(plan.ModellingExecutionId.ToRunbookRunId(), ct);
+                await executionCompleter.Cleanup(plan.ModellingExecutionId.ToRunbookRunId().Value, ct);
             },
             cancellationToken,
             "CompleteExecution");
@@ -73,7 +73,7 @@ public class FROZEN_NonResilientRunbookRunUpdatingStrategy(ExecutionPlan plan, I
                     plan.Execution.Id.ToRunbookRunId().ToRunbookRunId(),
                     plan.Execution.EnvironmentId,
                     taskLog.CorrelationId.ToCorrelationId(),
-                    plan.WasResumed ? RunbookRunEventType.Resumed : RunbookRunEventType.Started )
+                    plan.WasResumed ? RunbookRunEventType.RunbookRunResumed : RunbookRunEventType.RunbookRunStarted )
                 {
                     TenantId = plan.Execution.TenantId
                 };

@@ -276,10 +276,11 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Manifest
                 var tenantTags = tenant.GetTenantTags()
                     .Select(t => tagNameMapper.GetCanonicalTagNameFromTagId(t))
                     .WhereNotNull();
-                result.Add(SpecialVariables.Deployment.Tenant.Id, tenant.Id, scope: tenant.Id);
-                result.Add(SpecialVariables.Deployment.Tenant.Name, tenant.Name, scope: tenant.Id);
-                result.Add(SpecialVariables.Deployment.Tenant.Slug, tenant.Slug, scope: tenant.Id);
-                result.Add(SpecialVariables.Deployment.Tenant.Tags, string.Join(",", tenantTags), scope: tenant.Id);
+                var tenantScope = new ScopeSpecification(ScopeField.Tenant, tenant.Id);
+                result.Add(SpecialVariables.Deployment.Tenant.Id, tenant.Id, scope: tenantScope);
+                result.Add(SpecialVariables.Deployment.Tenant.Name, tenant.Name, scope: tenantScope);
+                result.Add(SpecialVariables.Deployment.Tenant.Slug, tenant.Slug, scope: tenantScope);
+                result.Add(SpecialVariables.Deployment.Tenant.Tags, string.Join(",", tenantTags), scope: tenantScope);
             }
 
             foreach (var tenantVariable in tenantVariables)
@@ -330,7 +331,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Manifest
             result.Add(SpecialVariables.Web.ServerUri, serverConfigurationStore.GetServerUri());
             result.Add(GenerateExecutionLink(execution));
             result.Add(GenerateSnapshotLink(snapshot));
-            result.Add(SpecialVariables.Web.ProjectLink, RemoveTilde(Route.Web.ForSpace(execution.SpaceId).Projects.Show(project.Id).Resolve()));
+            result.Add(SpecialVariables.Web.ProjectLink, RemoveTilde(UrlTemplate.Resolve(Route.Web.ForSpace(execution.SpaceId).Projects.Show, new { id = project.Id })));
         }
 
         protected static string RemoveTilde(string relativePath)
@@ -413,7 +414,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Manifest
                     var resourceIdVariable = isCommunityTemplate ? variableValue + ".Id" : variableValue;
                     // The id variable is added whether or not an expander can handle the resolved
                     // value.
-                    variables.Add(new VariableDeclaration($"{parameterVariableName}.Id", resourceIdVariable.EncloseInOctostacheBraces(), scope: action.Id)); 
+                    variables.Add(new VariableDeclaration($"{parameterVariableName}.Id", resourceIdVariable.EncloseInOctostacheBraces(), scope: new ScopeSpecification(ScopeField.Action, action.Id))); 
 
                     // Properties are only added when an expander handles this parameter type and
                     // recognises the resolved resource id; sensitive properties keep their
@@ -422,7 +423,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Manifest
                     {
                         variables.AddRange(expander
                             .GetVariableReferencePropertiesToExpand(parameter.GetVariableType(controlTypeRegistry))
-                            .Select(v => new VariableDeclaration(parameterVariableName + "." + v.name, (variableValue + "." + v.name).EncloseInOctostacheBraces(), v.isSensitive, scope: action.Id)));
+                            .Select(v => new VariableDeclaration(parameterVariableName + "." + v.name, (variableValue + "." + v.name).EncloseInOctostacheBraces(), v.isSensitive, scope: new ScopeSpecification(ScopeField.Action, action.Id))));
                     }
                 }
             }
@@ -501,7 +502,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Manifest
                 // A version is only passed when the snapshot is a release whose version parses;
                 // runbook snapshots and unparsable versions pass null.
                 if (snapshot is Release release &&
-                    new Versioning.Octopus.OctopusVersionParser().TryParse(release.Version, out var releaseVersion))
+                    new OctopusVersionParser().TryParse(release.Version, out var releaseVersion))
                 {
                     version = releaseVersion;
                 }

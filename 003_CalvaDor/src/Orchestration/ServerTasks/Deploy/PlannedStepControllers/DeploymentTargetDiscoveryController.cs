@@ -229,13 +229,13 @@ public class DeploymentTargetDiscoveryController : IPlannedStepController
         if (step.Actions.Count == 1)
         {
             // This is the action that must determine whether the step runs.
-            return planner.RecordStepStatusInManifestAndProceed(step, variables, true, taskLog);
+            return Proceeds(planner.RecordStepStatusInManifestAndProceed(step, variables, true, taskLog));
         }
         // If there are multiple actions, then this action must make its own determination
         var firstAction = step.Actions.First();
         // This is the action that must determine whether the step runs
         var isFirstAction = firstAction.ActionId == action.ActionId;
-        var stepCanProceed = planner.RecordStepStatusInManifestAndProceed(step, variables, isFirstAction, taskLog);
+        var stepCanProceed = Proceeds(planner.RecordStepStatusInManifestAndProceed(step, variables, isFirstAction, taskLog));
         
         // A later action whose step was refused does not return here. It still records its own
         // status with stepCanProceed set to false.
@@ -246,6 +246,9 @@ public class DeploymentTargetDiscoveryController : IPlannedStepController
         }
         
         // Now make a determination for the action
-        return planner.RecordActionStatusInManifestAndProceed(action, variables, taskLog, stepCanProceed);
+        return Proceeds(planner.RecordActionStatusInManifestAndProceed(action, variables, taskLog, stepCanProceed));
     }
+
+    // A run condition that could not be evaluated stops the step with its error.
+    static bool Proceeds(CalvaDor.ExecutionsV2.Model.Executions.Result<bool> result) => result.HasError ? throw result.Error.GetKnownExecutionException() : result.Value;
 }

@@ -44,7 +44,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers
                     // Resolved once per step, not per target, because only the action decides it.
                     var actionHandler = await actionHandlerResolverFactory["ProcessStepExecution"].Resolve(machineBasedAction, ct);
                     var targets = (await machineFinder.FindAll(machineCriteria, ct))
-                        .Select(m => m.Map(endpointService))
+                        .Select(m => CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers.MapFromDeploymentTargetToExecutionsDeploymentTarget.Map(m, endpointService))
                         .ToArray();
                     var plannedTargets = targets
                         .Select(m =>

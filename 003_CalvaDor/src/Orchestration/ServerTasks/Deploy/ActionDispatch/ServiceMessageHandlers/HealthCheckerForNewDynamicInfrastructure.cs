@@ -96,7 +96,7 @@ public class HealthCheckerForNewDynamicInfrastructure
             return scriptActionProcessResult;
         }
 
-        var machinePlans = healthCheckCore.GetMachinePlans(new gx<DeploymentTarget>(machine), taskLog).ToList();
+        var machinePlans = healthCheckCore.GetMachinePlans(new List<DeploymentTarget> { machine }, taskLog).ToList();
 
         // Only the first plan's work item decides skippability; with no plans, First() throws.
         var canMachineBeSkippedDuringDeployment = await machineService.CanMachineBeSkippedDuringDeployment(machinePlans.First().WorkItem, executionConnectivityPolicy, cancellationToken);
@@ -157,12 +157,12 @@ public class HealthCheckerForNewDynamicInfrastructure
                 taskLog);
 
             // Add in any variables from Machine Variables (static variables)
-            var staticVariables = machineVariableCollector.CollectMachineByRoleVariables(new gx<DeploymentTarget>(machine));
+            var staticVariables = machineVariableCollector.CollectMachineByRoleVariables(new List<DeploymentTarget> { machine });
             scriptActionProcessResult.GlobalVariablesToAddOrReplace.AddRange(staticVariables);
 
             // Add in any variables that require async initialization e.g EKS/AKS variables
             var environmentId = variables[SpecialVariables.Environment.Id].ToDeploymentEnvironmentId();
-            var additionalVariables = await machineVariableCollector.CollectMachineScopedVariables(new gx<DeploymentTarget>(machine), environmentId, cancellationToken);
+            var additionalVariables = await machineVariableCollector.CollectMachineScopedVariables(new List<DeploymentTarget> { machine }, environmentId, cancellationToken);
             scriptActionProcessResult.GlobalVariablesToAddOrReplace.AddRange(additionalVariables);
         }
         else

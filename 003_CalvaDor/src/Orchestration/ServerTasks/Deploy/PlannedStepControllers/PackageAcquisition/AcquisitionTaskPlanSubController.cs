@@ -45,7 +45,7 @@ public class AcquisitionTaskPlanSubController : IAcquisitionTaskPlanSubControlle
     {
         // Step variables go into the manifest before dependencies are built, since building them
         // reads the plan.
-        plan.AddStepVariablesToManifest(step);
+        plan.AddStepVariablesToManifest(step, 0);
         var stepTaskLog = taskLogFactory.GetTaskLog(step);
         // Written before any work starts, so the message appears even if the unit of work then
         // fails.
@@ -133,7 +133,7 @@ public class AcquisitionTaskPlanSubController : IAcquisitionTaskPlanSubControlle
     {
         // Same manifest step and log line as the frozen path, so this split flow logs one
         // "Acquiring packages" too.
-        plan.AddStepVariablesToManifest(step);
+        plan.AddStepVariablesToManifest(step, 0);
         var stepTaskLog = taskLogFactory.GetTaskLog(step);
         stepTaskLog.Info("Acquiring packages");
 

@@ -102,8 +102,8 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.StepPackages.DeploymentTarge
             var provider = deploymentTargetTypeRegistry.GetLatestTypeProviderById(targetId);
             if (provider is null)
             {
-                ServiceMessageHandlerExtensionMethods.ActionNotValid(action.Name, $"{action.Name} does not support " +
-                    $"creating deployment targets with a target identifier of {targetId}. See {OctoLink.Create("StepPackageDynamicTargets")} for the list of currently supported targets.");
+                ServiceMessageHandlerExtensionMethods.ActionNotValid(action.Name, new[] { $"{action.Name} does not support " +
+                    $"creating deployment targets with a target identifier of {targetId}. See {OctoLink.Create("StepPackageDynamicTargets")} for the list of currently supported targets." });
             }
             return provider;
         }

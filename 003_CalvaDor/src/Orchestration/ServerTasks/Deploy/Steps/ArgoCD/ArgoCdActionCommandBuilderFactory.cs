@@ -64,7 +64,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.ArgoCD
             var (applicationBytes, password) = EncryptApplicationJson(SerialiseArgoApps(customProperties, taskLog));
 
             // The password is masked in the task log before it is added as a command argument.
-            taskLog.WithSensitiveValues(password);
+            taskLog.WithSensitiveValue(password);
             
             commandBuilder
                 .WithDataFile(applicationBytes, CustomPropertiesFilename)

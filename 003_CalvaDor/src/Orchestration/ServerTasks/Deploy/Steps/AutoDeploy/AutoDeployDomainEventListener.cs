@@ -90,12 +90,12 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.AutoDeploy
             // category and message are added.
             switch (type)
             {
-                case AutoDeployEventType.Succeeded:
+                case AutoDeployEventType.AutoDeployTriggerSucceeded:
                     categoryMessage = "Auto-deploy trigger succeeded";
-                    return Octopus.Core.Model.Events.EventCategory.AutoDeploySucceeded;
-                case AutoDeployEventType.Blocked:
+                    return Octopus.Core.Model.Events.EventCategory.AutoDeployTriggerSucceeded;
+                case AutoDeployEventType.AutoDeployTriggerBlocked:
                     categoryMessage = "Auto-deploy trigger is blocked from deploying";
-                    return Octopus.Core.Model.Events.EventCategory.AutoDeployBlocked;
+                    return Octopus.Core.Model.Events.EventCategory.AutoDeployTriggerBlocked;
                 default:
                     throw new Exception($"Unsupported auto-deploy event type: {type}");
             }

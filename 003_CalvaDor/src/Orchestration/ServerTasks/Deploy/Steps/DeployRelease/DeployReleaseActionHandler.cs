@@ -278,7 +278,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.DeployRelease
         /// </summary>
         internal static ProjectDeploymentMode DetermineTenantedDeploymentMode(Project project, Tenant tenant, DeploymentEnvironmentBase environment, ITaskLog taskLog)
         {
-            if (!project.CanPerformTenantedDeployments)
+            if (!project.CanPerformTenantedDeployments())
             {
                 return ProjectDeploymentMode.Untenanted;
             }
@@ -292,8 +292,8 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.DeployRelease
                     taskLog.Info($"Project will be deployed untenanted, as tenant '{tenant.Name}' is not connected to environment '{environment.Name}' for project '{project.Name}'");
                     return ProjectDeploymentMode.Untenanted;
 
-                case TenantedDeploymentMode.TenantedOnly:
-                    taskLog.Write(LogCategory.ServerTaskChildProgressSkipped, $"Skipped, as tenant '{tenant.Name}' is not connected to environment '{environment.Name}' for project '{project.Name}'");
+                case TenantedDeploymentMode.Tenanted:
+                    taskLog.Write(Octopus.Diagnostics.LogCategory.ServerTaskChildProgressSkipped, $"Skipped, as tenant '{tenant.Name}' is not connected to environment '{environment.Name}' for project '{project.Name}'");
                     return ProjectDeploymentMode.Skip;
             }
             // Any mode value not handled above ends up here.
@@ -405,7 +405,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.DeployRelease
             var interruptionId = await idAllocator.AllocateIdAsync<Interruption, string>(cancellationToken);
             var spaceId = spacePartition.Value.GetSpaceId<Interruption>();
             // Create a parent interruption so others know this deployment is paused for manual intervention (in a child deployment)
-            var parentTaskInterruption = new Interruption(spaceId, interruptionId, command.Action.Name, InterruptionType.ManualIntervention, taskLog.CorrelationId, task.TaskId, false);
+            var parentTaskInterruption = new Interruption(spaceId, interruptionId, command.Action.Name, Octopus.Core.Resources.InterruptionType.ManualIntervention, taskLog.CorrelationId, task.TaskId, false);
             parentTaskInterruption.RelatedDocumentIds.Add(command.Deployment.Id.ToString());
             parentTaskInterruption.RelatedDocumentIds.Add(command.Deployment.TaskId);
             parentTaskInterruption.RelatedDocumentIds.Add(command.Deployment.ProjectId.Value);
@@ -610,7 +610,7 @@ ORDER BY
                     // throws.
                     var matchingInterruption = childInterruptions.FirstOrDefault(x => x.LinkedInterruptionIds.FirstOrDefault() == interruptionId);
 
-                    foreach (var guidance in matchingInterruption.GetGuidance().guidance)
+                    foreach (var guidance in matchingInterruption.GetGuidance().feedback)
                     {
                         taskLog.Info(guidance);
                     }

@@ -55,7 +55,7 @@ public class HealthCheckCore : IHealthCheckCore
         CancellationToken cancellationToken)
     {
         // A null tenant ID loads no tenant, so the tenant limit below gets nothing to map.
-        var tenant = await unitOfWorkExecutor.Execute(async (queryExecutor, ct) => tenantId != null ? await queryExecutor.LoadAsync<Tenant>(tenantId.Value, ct) : null, cancellationToken, "GetPossibleMachines");
+        var tenant = await unitOfWorkExecutor.Execute(async (Octopus.Core.RelationalStorage.IOctopusQueryExecutor queryExecutor, CancellationToken ct) => tenantId != null ? await queryExecutor.LoadAsync<Tenant>(tenantId.Value, ct) : null, cancellationToken, "GetPossibleMachines");
 
         var criteria = new DeploymentTargetCriteria()
             .LimitByEnvironments(environmentId)
@@ -91,7 +91,7 @@ public class HealthCheckCore : IHealthCheckCore
     {
         // Each target gets its own future log block with a title built from its name, so the
         // checks are logged separately.
-        return availableMachines.Select(m => new { m, name = $"Check deployment target: {m.Name}" }).Select(a => a.m.CreateFutureBlock(a.name, taskLog, taskLogFactory));
+        return availableMachines.Select(m => new { m, name = $"Check deployment target: {m.Name}" }).Select(a => Planned.CreateFutureBlock(a.m, a.name, taskLog, taskLogFactory));
     }
 
     public void UpdateIncludedMachines(Octostache.VariableDictionary variables, ICollection<DeploymentTarget> machines, Action<IEnumerable<string>> machineIdAction, ITaskLog taskLog)

@@ -81,7 +81,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Script
             else
             {
                 var syntaxKeyValue = context.Variables.GetScriptSyntaxKeyValue();
-                builder.WithVariable(syntaxKeyValue.Key, syntaxKeyValue.Value);
+                builder.WithVariable(syntaxKeyValue.Item1, syntaxKeyValue.Item2);
             }
             PolyFillCSharpScriptExecutor(builder, context);
 
@@ -109,7 +109,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Script
 
         static IRawShellCommandBuilder CreateRawShellCommandBuilder(IActionHandlerContext context, ITaskLog taskLog)
         {
-            var syntax = context.Variables.GetEnum<ScriptSyntax>(KnownVariables.Action.Script.Syntax);
+            var syntax = context.Variables.GetEnum<ScriptSyntax>(KnownVariables.Action.Script.Syntax, ScriptSyntax.PowerShell);
             var (body, parseErrorMessage) = context.Variables.TryGet(KnownVariables.Action.Script.ScriptBody);
             // A parse error is only logged at verbose level and does not stop the step; the body
             // returned alongside it is still used.

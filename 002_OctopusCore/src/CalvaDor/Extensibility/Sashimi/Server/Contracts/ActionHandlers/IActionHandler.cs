@@ -31,8 +31,29 @@ public interface IActionHandler
     IEnumerable<string>? Features { get; }
 
     /// <summary>
+    /// The kind of deployment target the step works on (for example the target its discovery step
+    /// finds); None for a step that is tied to no kind of target.
+    /// </summary>
+    DeploymentTargetType DeploymentTargetType => DeploymentTargetType.None;
+
+    /// <summary>
+    /// Whether the target alone decides where the step runs (on the target or on a worker),
+    /// whatever the step's own worker settings ask for.
+    /// </summary>
+    bool DeploymentTargetsDeterminesExecutionLocation => false;
+
+    /// <summary>
     /// The command for one action, made with the builders the context hands out; a step that
     /// passes the work to another handler may have none.
     /// </summary>
     IActionHandlerCommand? GetCommand(IActionHandlerContext context, ITaskLog taskLog);
+}
+
+/// <summary>
+/// A step whose account is picked on the step itself: the account id is read from the step's
+/// variable of this name and takes precedence over the accounts the target lists.
+/// </summary>
+public interface IActionHandlerWithAccount : IActionHandler
+{
+    string StepBasedVariableNameForAccountIds { get; }
 }

@@ -37,6 +37,11 @@ public interface IDeploymentTargetTypeProvider
     /// </summary>
     IActionHandler? DiscoveryActionHandlerForTargetType => null;
 
+    /// <summary>
+    /// Whether targets of this type can be discovered; by default, when the type has a discovery step.
+    /// </summary>
+    bool SupportsDiscovery => DiscoveryActionHandlerForTargetType != null;
+
     IEnumerable<(string, object)> GetFeatureUsage(IEndpointMetricContext context);
 
     IMapEndpoint GetMapper(ILifetimeScope lifetimeScope);
