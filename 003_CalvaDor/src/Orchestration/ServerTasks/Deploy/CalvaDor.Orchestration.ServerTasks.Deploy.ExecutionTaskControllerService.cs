@@ -167,7 +167,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
                 {
                     // Guidance is offered only while the task is not paused, and cancellation is
                     // passed as non-resilient so a cancelled token is not retried past.
-                    var executionError = planner.StepFailed(
+                    var executionError = await planner.StepFailed(
                         step,
                         ex,
                         !taskContext.IsPaused(),

@@ -34,7 +34,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
             var channel = await queryExecutor.LoadAsync<Channel>(release.ChannelId.Value, cancellationToken);
             var environment = await queryExecutor.LoadRequiredAsync<StaticDeploymentEnvironment>(deployment.EnvironmentId.Value, cancellationToken);
             var deploymentProcess = await queryExecutor.LoadRequiredAsync<DeploymentProcess, DeploymentProcessIdentifier>(release.ProjectDeploymentProcessSnapshotId, cancellationToken);
-            var manifestVariableSet = await queryExecutor.LoadAsync(new Octopus.Core.Model.Variables.VariableSetDatabaseId(deployment.ManifestVariableSetId), cancellationToken);
+            var manifestVariableSet = await queryExecutor.LoadAsync<Octopus.Core.Model.Variables.DeploymentVariables, Octopus.Core.Model.Variables.VariableSetIdentifier>(new Octopus.Core.Model.Variables.VariableSetDatabaseId(deployment.ManifestVariableSetId), cancellationToken);
             // A missing manifest variable set falls back to an empty collection, so role and scope
             // evaluation still runs without variables.
             var variables = manifestVariableSet?.Variables ?? ReadOnlyVariableCollection.Empty;

@@ -55,7 +55,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers
                             var bindsToStep = step.Actions.Count == 1 && WillExecuteOnAWorker(plan, machineBasedAction, actionHandler, m, tagTesterFactory);
                             // For example, worker "W1" acting for machine "web-01" gives a block
                             // named "W1 on behalf of web-01".
-                            return m.CreateFutureBlock(bindsToStep ? (workerName + " on behalf of " + m.Name) : m.Name, stepTaskLog, taskLogFactory);
+                            return Planned.CreateFutureBlock(m, bindsToStep ? (workerName + " on behalf of " + m.Name) : m.Name, stepTaskLog, taskLogFactory);
                         }).ToArray();
                     // Records the targets on the step inside the same unit of work, so the step
                     // and the returned blocks list the same machines.

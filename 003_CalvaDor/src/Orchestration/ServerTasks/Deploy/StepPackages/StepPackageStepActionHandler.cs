@@ -63,7 +63,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.StepPackages
         public bool Prerelease => stepPackage.Metadata.Prerelease;
         public bool ShowInStepTemplatePickerUI => stepPackage.Metadata.IsAStep;
         public bool WhenInAChildStepRunInTheContextOfTheTargetMachine => false;
-        public bool CanRunOnDeploymentTarget => stepPackage.ExecutionLocation == ExecutionLocation.CalamariRunningOnDeploymentTarget;
+        public bool CanRunOnDeploymentTarget => stepPackage.ExecutionLocation == ExecutionLocation.ServerOrWorkerOrTarget;
         public string? ReleaseNotesUrl => stepPackage.Metadata.ReleaseNotesUrl;
 
         /// <summary>
@@ -107,7 +107,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.StepPackages
 
             // Only instructions with the calamari launcher are turned into commands; instructions
             // for any other launcher are skipped without error.
-            void ProcessInstructions(string context, IEnumerable<Instruction> stepInstructions)
+            void ProcessInstructions(string context, IEnumerable<Octopus.Core.StepPackages.Instruction> stepInstructions)
             {
                 foreach (var instruction in stepInstructions)
                 {

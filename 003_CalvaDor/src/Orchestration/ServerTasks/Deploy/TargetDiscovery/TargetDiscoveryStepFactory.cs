@@ -50,7 +50,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.TargetDiscovery
             var actionVariables = planDiscoveryContext.GetVariablesForPlannedAction(actionForDiscovery);
             // Any failure returns false with discoveryStep left null. Reasons appear only at
             // verbose level.
-            if (targetDiscoveryAuthenticationDetailsFactory.TryCreate(planDiscoveryContext.EnvironmentId, planDiscoveryContext.ParentEnvironmentId, deploymentTargetType, new ActionAndTargetScopedVariables(actionVariables), taskLog) is IFailureResult failureResult)
+            if (targetDiscoveryAuthenticationDetailsFactory.TryCreate(planDiscoveryContext.EnvironmentId, planDiscoveryContext.ParentEnvironmentId, deploymentTargetType, new ActionAndTargetScopedVariables(actionVariables), taskLog) is Octopus.Data.IFailureResult failureResult)
             {
                 // An empty error list, as when the target type supports no account types, logs
                 // nothing.

@@ -38,7 +38,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire
             {
                 // Runbook runs keep their own reference, keyed by the execution id rather than a
                 // snapshot id.
-                var run = await runbookRunDocumentStore.GetAsync(plan.Execution.Id.ToRunbookRunId(), cancellationToken);
+                var run = await runbookRunDocumentStore.GetAsync(plan.Execution.Id.ToRunbookRunId().Value, cancellationToken);
                 return run.VersionControlReference;
             }
 

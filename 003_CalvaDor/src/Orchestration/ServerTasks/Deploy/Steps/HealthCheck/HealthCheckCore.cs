@@ -62,7 +62,7 @@ public class HealthCheckCore : IHealthCheckCore
             .LimitByRoles(roles.ToReferenceCollection())
             .LimitByIncludedDeploymentTargetsUnlessEmpty(specificMachineIds, ExistingItemsOptions.Union)
             .LimitByExcludedDeploymentTargetsUnlessEmpty(excludedMachineIds)
-            .LimitByTenants(tenant.Map());
+            .LimitByTenants(new[] { tenant.Map() });
 
         var machinesInScope = await machineFinder.FindAll(criteria, cancellationToken);
         // Cloud region targets are dropped from the candidates, so they never get a health check
