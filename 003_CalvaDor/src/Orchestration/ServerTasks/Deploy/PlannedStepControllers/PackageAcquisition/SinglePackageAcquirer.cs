@@ -41,7 +41,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers.Packa
             IGitResourcePackageCreator gitResourcePackageCreator,
             CancellationToken octoParallelCancellationToken)
         {
-            var stepTaskLog = step.GetTaskLog(taskLogFactory);
+            var stepTaskLog = taskLogFactory.GetTaskLog(step);
             // Up to four attempts in all: the first plus MaxRetries retries, with no delay between
             // them. Only TransientDeploymentTargetException and SqlException are retried; any
             // other exception propagates at once. After the last retry fails, the exception
@@ -87,7 +87,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers.Packa
             IGitResourcePackageCreator gitResourcePackageCreator,
             CancellationToken octoParallelCancellationToken)
         {
-            var stepTaskLog = step.GetTaskLog(taskLogFactory);
+            var stepTaskLog = taskLogFactory.GetTaskLog(step);
             // Same retry rules as AcquireFrozen: four attempts at most, and only transient target
             // or SQL exceptions are retried.
             await Policy.Handle<TransientDeploymentTargetException>().Or<SqlException>().RetryAsync(MaxRetries, (exception, retryCount) =>

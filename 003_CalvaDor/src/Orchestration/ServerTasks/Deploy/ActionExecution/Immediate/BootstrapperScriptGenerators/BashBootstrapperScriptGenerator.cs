@@ -14,6 +14,7 @@ using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.CommandBuilders;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.Immediate.ToolExtraction;
 using CalvaDor.Orchestration.ServerTasks.Deploy.DeploymentPackage;
 using CalvaDor.Orchestration.ServerTasks.Deploy.StepPackages;
+using CalvaDor.Orchestration.Targets.Scripting;
 using CalvaDor.Orchestration.Targets.Ssh;
 using CalvaDor.Orchestration.Targets.Tasks;
 using Octopus.Tentacle.Contracts;

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using NServiceBus;
 using Octopus.Core.Diagnostics;
 using static Octopus.Core.Diagnostics.TaskLog;
 using Octopus.Core.ExecutionsV2;
