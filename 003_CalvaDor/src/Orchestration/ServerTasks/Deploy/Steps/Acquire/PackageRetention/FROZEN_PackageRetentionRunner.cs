@@ -72,7 +72,7 @@ public class FROZEN_PackageRetentionRunner : FROZEN_IPackageRetentionRunner
                         "Run package cache retention",
                         false,
                         planned.TaskLog,
-                        ct: ct2),
+                        cancellationToken: ct2),
                     plan,
                     planned.TaskLog,
                     ct1);

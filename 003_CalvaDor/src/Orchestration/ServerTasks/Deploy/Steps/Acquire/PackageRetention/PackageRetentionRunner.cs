@@ -108,6 +108,8 @@ public class PackageRetentionRunner : IPackageRetentionRunner
             Array.Empty<ArgumentV2>(),
             Array.Empty<ScriptFileWithContent>(),
             variables,
-            PackageRetentionIsolationName);
+            PackageRetentionIsolationName,
+            null,
+            ScriptIsolationLevel.NoIsolation);
     }
 }
