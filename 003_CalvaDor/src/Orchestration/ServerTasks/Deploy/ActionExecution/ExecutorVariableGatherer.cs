@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Octopus.Core.Model.Variables;
 using Octopus.Variables;
+using Octopus.Variables.Special;
 using Octopus.CoreUtilities;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.Immediate.BootstrapperScriptGenerators;
 using CalvaDor.Orchestration.ServerTasks.Deploy.DeploymentPackage;
@@ -16,7 +17,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution
         // 1. ModuleSearchPaths written by bootstrapper: Does not affect tools installed by /tools.
         // 2. Tools locations: With tools at /tools/{packageId}/{pathToTool}, setting /tools/{packageId} allows us to search for it.
         // 3. Extra variables provided here: Most likely from Action, which has final user access to fiddle with these.
-        public static Octopus.Extensibility.Actions.Variables.IImmutableVariableDictionary Gather(
+        public static CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables.IImmutableVariableDictionary Gather(
             IBootstrapperScriptGenerator bootstrapperScriptGenerator, TargetManifest targetManifest,
             VariableCollection extraVariables,
             IReadOnlyList<DeploymentToolPackageVersion> tools)
@@ -30,9 +31,9 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution
                 variables[SpecialVariables.Calamari.Bootstrapper.ModulePaths] = modulePaths;
             }
 
-            foreach (var tool in tools.Where(t => t.Package.Tool.ToolPathVariableToSet.Some()))
+            foreach (var tool in tools.Where(t => t.Package.Tool.ToolPathVariableToSet != null))
             {
-                variables[tool.Package.Tool.ToolPathVariableToSet.Value] = bootstrapperScriptGenerator.GetPackageFolder(tool, PackageFolderUsage.AddingToVariables);
+                variables[tool.Package.Tool.ToolPathVariableToSet!] = bootstrapperScriptGenerator.GetPackageFolder(tool, PackageFolderUsage.AddingToVariables);
             }
 
             // Extra variables are written last, so they override the module path and tool path

@@ -96,7 +96,7 @@ public class AcquireMachinePackageRegistrationTask(ExecutionsMachine machine, Se
     /// One map entry is set per action package reference, all pointing at this same package and
     /// machine. An empty reference collection sets nothing.
     /// </summary>
-    public void UpdateAcquiredArtifactAfterRegistrationFrozen(IVersionedPackage versionedPackage, AcquiredArtifactMap acquiredArtifactMap, Dictionary<string, Variables.PropertyValue> additionalVariables, ICollection<ActionPackageReferenceName> actionPackageReferences, IEnumerable<ExecutionDeploymentTargetId> executionDeploymentTargetIds, ILogger? logger = null, ModellingExecutionId? executionId = null)
+    public void UpdateAcquiredArtifactAfterRegistrationFrozen(IVersionedPackage versionedPackage, AcquiredArtifactMap acquiredArtifactMap, Dictionary<string, Octopus.Variables.PropertyValue> additionalVariables, ICollection<ActionPackageReferenceName> actionPackageReferences, IEnumerable<ExecutionDeploymentTargetId> executionDeploymentTargetIds, ILogger? logger = null, ModellingExecutionId? executionId = null)
     {
         var stagedPackage = versionedPackage as StagedPackage;
         if (stagedPackage is null)
@@ -114,7 +114,7 @@ public class AcquireMachinePackageRegistrationTask(ExecutionsMachine machine, Se
     /// Appends a single record that carries all the action references, unlike the Frozen variant,
     /// which sets one entry per reference.
     /// </summary>
-    public void UpdateAcquiredArtifactAfterRegistration(IVersionedPackage versionedPackage, List<PackageArtifactSetData> packageArtifactSetData, Dictionary<string, Variables.PropertyValue> additionalVariables, ICollection<ActionPackageReferenceName> actionPackageReferences, IEnumerable<ExecutionDeploymentTargetId> executionDeploymentTargetIds, ILogger? logger = null, ModellingExecutionId? executionId = null)
+    public void UpdateAcquiredArtifactAfterRegistration(IVersionedPackage versionedPackage, List<PackageArtifactSetData> packageArtifactSetData, Dictionary<string, Octopus.Variables.PropertyValue> additionalVariables, ICollection<ActionPackageReferenceName> actionPackageReferences, IEnumerable<ExecutionDeploymentTargetId> executionDeploymentTargetIds, ILogger? logger = null, ModellingExecutionId? executionId = null)
     {
         var stagedPackage = versionedPackage as StagedPackage;
         if (stagedPackage is null)
