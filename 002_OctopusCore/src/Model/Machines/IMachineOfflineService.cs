@@ -33,6 +33,14 @@ namespace Octopus.Core.Model.Machines
         NoUpgrades,
         UpgradeAvailable,
         UpgradeSuggested,
-        UpgradeRequired
+        UpgradeRequired,
+        // The levels a Kubernetes agent's upgrade check reports, and the states of a target
+        // whose version is not known or cannot be read.
+        None,
+        Major,
+        Minor,
+        Patch,
+        Unknown,
+        NotAvailable
     }
 }

@@ -9,6 +9,8 @@ public static class SpecialVariables
 {
     const string Prefix = "Octopus.ServiceNowIntegration.";
 
+    public const string ServiceNowVariablePrefix = Prefix;
+
     public const string ChangeRequestNumber = Prefix + "ChangeRequestNumber";
     public const string ChangeRequestId = Prefix + "ChangeRequestId";
 

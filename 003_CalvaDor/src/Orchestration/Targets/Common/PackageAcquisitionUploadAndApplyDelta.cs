@@ -95,13 +95,13 @@ namespace CalvaDor.Orchestration.Targets.Common
         internal static string GetPackageDeltaName(StoredPackage targetPackage, StoredPackage availablePackage)
         {
             //deltas are generated and applied within a single acquire package step, so it doesn't matter what the name is
-            return $"{targetPackage.PackageId.Escape()}.{PackageString(availablePackage)}_to_{PackageString(targetPackage)}.octodelta";
+            return $"{FileNameEscaper.Escape(targetPackage.PackageId)}.{PackageString(availablePackage)}_to_{PackageString(targetPackage)}.octodelta";
         }
 
         internal static string PackageString(StoredPackage pkg)
         {
             // Hash must have at least 8 characters, or the range slice throws.
-            return pkg.Version.ToString().Escape() + "_" + pkg.Hash[..8].ToUpperInvariant();
+            return FileNameEscaper.Escape(pkg.Version.ToString()) + "_" + pkg.Hash[..8].ToUpperInvariant();
         }
 
         internal static double GetPackageSizeReductionPercentage(long originalSize, long deltaSize)

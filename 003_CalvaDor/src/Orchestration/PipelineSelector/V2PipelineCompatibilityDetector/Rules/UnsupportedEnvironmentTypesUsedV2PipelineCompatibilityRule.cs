@@ -39,7 +39,7 @@ public class UnsupportedEnvironmentTypesUsedV2PipelineCompatibilityRule : IV2Pip
         var environment = await provider.GetEnvironment(serverTask, cancellationToken);
         // A task with no environment, or one whose type is Any, has nothing here that can block
         // the v2 pipeline.
-        if (environment is null || environment.Type == DeploymentEnvironmentType.Any)
+        if (environment is null || environment.Type == DeploymentEnvironmentType.Static)
             return V2PipelineCompatibilityRuleResult.NoIncompatibilitiesFound();
 
         // Any type other than Any or Ephemeral is rejected outright, so the toggle below is never

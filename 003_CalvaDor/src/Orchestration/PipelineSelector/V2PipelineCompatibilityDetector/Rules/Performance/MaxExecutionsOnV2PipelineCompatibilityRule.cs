@@ -62,8 +62,7 @@ public class MaxExecutionsOnV2PipelineCompatibilityRule : IV2PipelineCompatibili
         // because they are not treated as real V2 executions.
         var otherV2ServerTasksRunning = await serverTaskDocumentStore.Query(cancellationToken, x =>
             x.State == TaskState.Executing &&
-            x.IsCurrentlyUsingV2Pipeline &&
-            x.PipelineSelectionProcessType != nameof(SelectPipelineAction.RunInV1CompatibilityMode)
+            x.ExecutionPipeline == ExecutionPipeline.V2Resilient
         );
         var otherV2TaskIds = otherV2ServerTasksRunning.Select(x => x.Id).ToList();
         return otherV2TaskIds;
