@@ -163,7 +163,7 @@ public class MigrationImportTaskController(
                 cancellationToken.ThrowIfCancellationRequested();
 
                 taskLog.Verbose("Unzipping the package.");
-                using (var reader = ZipReader.Open(packageStream))
+                await using (var reader = await ZipReader.OpenAsyncReader(packageStream, cancellationToken: cancellationToken))
                 {
                     while (await reader.MoveToNextEntryAsync(cancellationToken))
                     {

@@ -14,6 +14,8 @@ public class SshBashPaths : IBashPaths
     readonly string? slug;
     readonly ScriptTicket scriptTicket;
 
+    public delegate SshBashPaths Factory(ScriptTicket scriptTicket, IHaveSlug slugInstance);
+
     public SshBashPaths(ScriptTicket scriptTicket, string slug)
     {
         this.scriptTicket = scriptTicket;

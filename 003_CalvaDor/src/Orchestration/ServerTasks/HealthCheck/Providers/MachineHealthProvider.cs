@@ -16,6 +16,7 @@ using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Orchestration.ServerTasks.HealthChecks;
 using Octopus.Core.Persistence;
 using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
+using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts;

@@ -147,7 +147,7 @@ public class OfflineDropHealthProvider : IMachineHealthProvider, IMachineEntityU
         // Only an Online status records the server's own version; any other status clears it.
         var version = machineStatus == MachineStatus.Online ? OctopusApplication.Version : null;
         // The final argument is passed as true on every update from this provider.
-        machine.Online(machineStatus, version, UpgradeStatus.Unknown, true);
+        machine.Online(machineStatus, version, UpgradeStatus.Unknown, true, null, null, null);
     }
 
     async Task<MachineHealthSummary> CreateResult(Machine machine, MachineStatus machineStatus, string? details, ExceptionHandling exceptionHandling, Exception? exception, CancellationToken cancellationToken)

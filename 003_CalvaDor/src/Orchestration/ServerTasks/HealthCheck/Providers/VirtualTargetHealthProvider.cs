@@ -18,6 +18,7 @@ using Octopus.Core.Orchestration.ServerTasks.HealthChecks;
 using Octopus.Core.Packages;
 using Octopus.FeatureToggles;
 using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Machines;
@@ -154,7 +155,7 @@ namespace CalvaDor.Orchestration.ServerTasks.HealthCheck.Providers
                 }
                 else
                 {
-                    var typeProvider = deploymentTargetTypeRegistry.GetTypeProviderById(machine.Endpoint.DeploymentTargetType.Id);
+                    var typeProvider = deploymentTargetTypeRegistry.GetTypeProviderById(machine.Endpoint.DeploymentTargetType.Id, null);
                     
                     if (typeProvider == null)
                         throw new InvalidOperationException(

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.Extensions;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Persistence;
 
@@ -60,10 +61,10 @@ public class MaxExecutionsOnV2PipelineCompatibilityRule : IV2PipelineCompatibili
     {
         // Only executing tasks on V2 count; tasks running in V1 compatibility mode are excluded
         // because they are not treated as real V2 executions.
-        var otherV2ServerTasksRunning = await serverTaskDocumentStore.Query(cancellationToken, x =>
-            x.State == TaskState.Executing &&
+        var otherV2ServerTasksRunning = await serverTaskDocumentStore.Query().Where(x =>
+            x.State == ServerTaskState.Executing &&
             x.ExecutionPipeline == ExecutionPipeline.V2Resilient
-        );
+        ).ToListAsync(cancellationToken);
         var otherV2TaskIds = otherV2ServerTasksRunning.Select(x => x.Id).ToList();
         return otherV2TaskIds;
     }

@@ -27,6 +27,8 @@ public class WhenCompatibilityDetectionRuns : IEventuallyHandleEvent<ProcessExec
         log = logger;
     }
 
+    Task IHandleMessages<ProcessExecutionCompatibilityDetectionRanEvent>.Handle(ProcessExecutionCompatibilityDetectionRanEvent message, IMessageHandlerContext context) => Handle(message, context.CancellationToken);
+
     public async Task Handle(ProcessExecutionCompatibilityDetectionRanEvent e, CancellationToken cancellationToken)
     {
         log.Information("Processing EEPS evaluation event for project {ProjectId}", e.ProjectId);

@@ -27,6 +27,8 @@ public class WhenStepCompletionStatisticsAreComputed : IEventuallyHandleEvent<Pe
         log = logger;
     }
 
+    Task IHandleMessages<PerStepStatisticsComputedEvent>.Handle(PerStepStatisticsComputedEvent message, IMessageHandlerContext context) => Handle(message, context.CancellationToken);
+
     public async Task Handle(PerStepStatisticsComputedEvent e, CancellationToken cancellationToken)
     {
         // The ServerTaskId placeholder is filled with the task name, not an id.
