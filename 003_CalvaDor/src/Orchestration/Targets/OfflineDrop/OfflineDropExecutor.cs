@@ -162,7 +162,7 @@ namespace CalvaDor.Orchestration.Targets.OfflineDrop
                                              .Select(kvp => new VariableDeclaration(kvp.Key, new PropertyValue(kvp.Value, false)))
                                              .ToList());
             var variablesJson = targetManifest.GetExecutionAndTargetVariables(extraVariables)
-                                              .executionVariables.ToJsonString();
+                                              .Item1.ToJsonString();
 
             arguments.Add(new Argument("variables", variablesFilePath));
 

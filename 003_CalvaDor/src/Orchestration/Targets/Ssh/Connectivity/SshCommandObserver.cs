@@ -10,6 +10,7 @@ using JetBrains.Annotations;
 using Octopus.Diagnostics;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.Immediate;
 using Octopus.Core.Extensions;
+using Octopus.Core.Util;
 using Octopus.Core.Orchestration.Targets.Scripting;
 using CalvaDor.Orchestration.Targets.Scripting;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
@@ -182,7 +183,7 @@ namespace CalvaDor.Orchestration.Targets.Ssh.Connectivity
             var cancellationEnforcer = new CancellationEnforcer("File download");
 
             var downloadResult = client.BeginDownloadFile(
-                path: remotePath,
+                remoteFilePath: remotePath,
                 output: downloadStream,
                 asyncCallback: _ => wait.Set());
 
@@ -226,10 +227,8 @@ namespace CalvaDor.Orchestration.Targets.Ssh.Connectivity
 
                 var uploadResult = client.BeginUploadFile(
                     input: fileStream,
-                    path: remotePath.Replace("$HOME/", ""),
-                    canOverride: true,
-                    asyncCallback: null,
-                    state: null);
+                    remoteFilePath: remotePath.Replace("$HOME/", ""),
+                    canOverride: true);
  
                 while (!uploadResult.IsCompleted)
                 {
