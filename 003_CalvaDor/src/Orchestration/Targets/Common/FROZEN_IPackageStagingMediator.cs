@@ -4,6 +4,7 @@ using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.ExecutionsV2.Model.Planning;
 using Octopus.Core.Packages;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
+using StagedPackage = CalvaDor.ExecutionsV2.Model.Planning.StagedPackage;
 
 namespace CalvaDor.Orchestration.Targets.Common;
 

@@ -15,6 +15,7 @@ using Octopus.Shared.Util;
 using Octopus.Tentacle.Contracts;
 using Octopus.Variables;
 using StoredPackage = Octopus.Core.Packages.StoredPackage;
+using StagedPackage = CalvaDor.ExecutionsV2.Model.Planning.StagedPackage;
 
 namespace CalvaDor.Orchestration.Targets.Common;
 
