@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Octopus.Core.Features.Packages;
+using Octopus.Core.Features.ProjectTemplates;
 using Octopus.Core.Features.Projects.Releases;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Feeds;
@@ -40,6 +41,7 @@ namespace CalvaDor.Orchestration.ServerTasks.ProcessRecurringScheduledDeployment
         readonly TagTesterFactory tagTesterFactory;
         readonly IDocumentStore<ProjectVariables, VariableSetIdentifier> projectVariablesStore;
         readonly IReadOnlyDocumentStore<ProjectGroup, string> projectGroupDocumentStore;
+        readonly IProjectTemplateSnapshotLoader projectTemplateSnapshotLoader;
 
         public RunbookDependencySelector(IReadOnlyDocumentStore<Project, string> projectDocumentStore,
             IReadOnlyDocumentStore<Feed, string> feedDocumentStore,
@@ -51,7 +53,8 @@ namespace CalvaDor.Orchestration.ServerTasks.ProcessRecurringScheduledDeployment
             SpecialVariableCollector specialVariableCollector,
             TagTesterFactory tagTesterFactory,
             IDocumentStore<ProjectVariables, VariableSetIdentifier> projectVariablesStore,
-            IReadOnlyDocumentStore<ProjectGroup, string> projectGroupDocumentStore
+            IReadOnlyDocumentStore<ProjectGroup, string> projectGroupDocumentStore,
+            IProjectTemplateSnapshotLoader projectTemplateSnapshotLoader
         )
         {
             this.projectDocumentStore = projectDocumentStore;
@@ -65,6 +68,7 @@ namespace CalvaDor.Orchestration.ServerTasks.ProcessRecurringScheduledDeployment
             this.tagTesterFactory = tagTesterFactory;
             this.projectVariablesStore = projectVariablesStore;
             this.projectGroupDocumentStore = projectGroupDocumentStore;
+            this.projectTemplateSnapshotLoader = projectTemplateSnapshotLoader;
         }
 
         public async Task<IEnumerable<SelectedPackage>> GetDefaultPackages(ProjectReference projectReference, Runbook runbook, RunbookProcess process, CancellationToken cancellationToken)
@@ -199,7 +203,7 @@ namespace CalvaDor.Orchestration.ServerTasks.ProcessRecurringScheduledDeployment
             RunbookProcess process,
             CancellationToken cancellationToken)
         {
-            var variableLoader = new ReleaseAndRunbookSnapshotCreationVariableLoader(specialVariableCollector, tagTesterFactory, projectVariablesStore, projectGroupDocumentStore);
+            var variableLoader = new ReleaseAndRunbookSnapshotCreationVariableLoader(specialVariableCollector, tagTesterFactory, projectVariablesStore, projectGroupDocumentStore, projectTemplateSnapshotLoader);
             // Runs as the system user, since a scheduled trigger has no interactive user whose
             // permissions could be used to resolve variables.
             var userPrinciple = await octopusPrincipalLoader.GetPrincipalForUser(User.SystemUser, AuthenticationSourceDescriptor.None("Processing scheduled Runbook triggers"), cancellationToken);
