@@ -13,10 +13,4 @@ public static class FileNameExtensionMethods
         var invalid = Path.GetInvalidFileNameChars().Concat(Path.GetInvalidPathChars()).ToHashSet();
         return new string(path.Where(c => !invalid.Contains(c)).ToArray());
     }
-
-    /// <summary>
-    /// The text with every character that is not unreserved in a URI (letters, digits, '-', '.', '_', '~')
-    /// written as %XX, so it can stand in a file name and two different texts never give the same name.
-    /// </summary>
-    public static string Escape(this string value) => Uri.EscapeDataString(value);
 }
