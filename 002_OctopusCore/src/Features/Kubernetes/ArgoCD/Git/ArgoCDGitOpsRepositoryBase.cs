@@ -94,7 +94,7 @@ namespace Octopus.Core.Features.Kubernetes.ArgoCD.Git
             foreach (var changedFile in changedFiles)
                 await fileSystem.WriteFile(changedFile.Key, changedFile.Value, ct);
 
-            return fileSystem.ToGitChangeSet(commitMessage, useXmlEncoding: true);
+            return fileSystem.ToGitChangeSet(commitMessage);
 
         }
     }
