@@ -28,4 +28,9 @@ public class PaginatedCollection<TItem> : IResponse
     public int ItemsPerPage { get; set; }
 
     public int TotalResults { get; set; }
+
+    /// <summary>
+    /// At least one page; a page size of 0 means everything on one page.
+    /// </summary>
+    public int NumberOfPages => ItemsPerPage == 0 ? 1 : (int)Math.Max(1, Math.Ceiling((double)TotalResults / ItemsPerPage));
 }

@@ -9,7 +9,7 @@ namespace Octopus.Core.Model.Clustering
     /// new node.
     /// </summary>
     [Table("CalvaDorNode")]
-    public class CalvaDorNode : Aggregate, IId<string>, INamed
+    public class CalvaDorNode : Aggregate, IId, INamed
     {
         public const int DefaultMaxConcurrentTasks = 5;
         public static readonly string IdPrefix = "CalvaDorNodes";

@@ -39,7 +39,7 @@ public class CustomFieldValue : IDeepCloneable<CustomFieldValue>, IDocument<Cust
     /// </summary>
     public string Name => Value;
     
-    public string CanonicalName { get; init; }
+    public string CanonicalName { get; set; }
     
     public string? Description { get; private set; }
     public string? Color { get; private set; }

@@ -418,6 +418,35 @@ namespace Octopus.Core.Model.Projects
         }
 
         /// <summary>
+        /// Retires the primary key (it stays as the expiring key, marked with the time, so clients
+        /// holding identifiers it signed keep working) and makes a new primary key. While a rotation
+        /// is under way, starting again changes nothing, so the retiring key is never lost.
+        /// </summary>
+        public void StartFeatureToggleClientIdentifierSigningKeyRotation(DateTimeOffset now)
+        {
+            if (ExpiringFeatureToggleClientIdentifierSigningKey is not null)
+                return;
+
+            ExpiringFeatureToggleClientIdentifierSigningKey = PrimaryFeatureToggleClientIdentifierSigningKey;
+            ExpiringFeatureToggleClientIdentifierSigningKey?.Expire(now);
+            PrimaryFeatureToggleClientIdentifierSigningKey = FeatureToggleClientIdentifierSigningKey.Create();
+        }
+
+        /// <summary>
+        /// Drops the expiring key: identifiers it signed are no longer accepted.
+        /// </summary>
+        public void CompleteFeatureToggleClientIdentifierSigningKeyRotation()
+        {
+            ExpiringFeatureToggleClientIdentifierSigningKey = null;
+        }
+
+        /// <summary>
+        /// "Rotating" while an expiring key is held, otherwise "NotRotating".
+        /// </summary>
+        public string GetFeatureToggleClientIdentifierRotationState() =>
+            ExpiringFeatureToggleClientIdentifierSigningKey is null ? "NotRotating" : "Rotating";
+
+        /// <summary>
         /// Everything in this class is stored in the single Json column.
         /// </summary>
         [GenerateIDeepCloneable]

@@ -76,7 +76,7 @@ namespace Octopus.Core.Features.Accounts.PlatformHub
             if (!validationResult.IsValid)
                 throw new ValidationException(validationResult);
 
-            await accountDocumentStore.AddAsync(model, cancellationToken);
+            await accountDocumentStore.Add(model, cancellationToken);
 
             return new CreatePlatformHubAccountBffResponse(MapToResource(model));
         }
@@ -85,17 +85,17 @@ namespace Octopus.Core.Features.Accounts.PlatformHub
         {
             // The id is allocated from the general account type's sequence, so platform accounts
             // share id numbering with ordinary accounts.
-            var id = (AccountId) await idAllocator.AllocateIdAsync(typeof(Core.Model.Environments.Accounts.Account), typeof(AccountId), cancellationToken);
+            var id = (AccountId) await idAllocator.AllocateIdAsync(typeof(Core.Model.Accounts.Account), typeof(AccountId), cancellationToken);
             // An explicit slug is used exactly as given; only a null slug is derived from the
             // name, within system-wide slug scope.
             var slug = command.Slug ?? await slugProvider.DeriveSlugFromName(command.Name, SlugScoping.ForSystem<PlatformHubAccount>(), cancellationToken);
             // The name is trimmed but the slug is not. The description is trimmed and must be
             // shorter than 10 * 1024 = 10240 characters.
-            var account = new PlatformHubAccount(id, command.Name.Trim(), slug!, command.Description.TrimAndVerifyLengthLessThan(10 * 1024));
             // The mapper is chosen by the details' account type; the type must be registered with
             // the registry.
             var mapper = accountTypeRegistry.GetTypeProviderByType(command.Details.AccountType).Mapper;
-            account.Details = mapper.CreateModel(command.Details);
+            var account = new PlatformHubAccount(id, command.Name.Trim(), slug!, mapper.CreateModel(command.Details, null));
+            account.ChangeDescription(command.Description.TrimAndVerifyLengthLessThan(10 * 1024));
 
             return account;
         }

@@ -69,7 +69,7 @@ namespace Octopus.Core.Features.Accounts.PlatformHub
             if (!validationResult.IsValid)
                 throw new ValidationException(validationResult);
 
-            await accountDocumentStore.UpdateAsync(model, cancellationToken);
+            await accountDocumentStore.Update(model, cancellationToken);
 
             return new ModifyPlatformHubAccountBffResponse(MapToResource(model));
         }
@@ -82,10 +82,10 @@ namespace Octopus.Core.Features.Accounts.PlatformHub
         {
             var account = await accountDocumentStore.GetAsync(command.AccountId.Value, cancellationToken);
 
-            account.Name = command.Name;
+            account.ChangeName(command.Name);
             // Description must be shorter than 10240 characters; a null value replaces any stored
             // description.
-            account.Description = command.Description.TrimAndVerifyLengthLessThan(10 * 1024);
+            account.ChangeDescription(command.Description.TrimAndVerifyLengthLessThan(10 * 1024));
             // A supplied slug wins; otherwise the current slug is kept or a new one is made,
             // within system-wide slug scope.
             var slug = command.Slug ?? await slugProvider.GetExistingOrNewSlug(account, SlugScoping.ForSystem<PlatformHubAccount>(), cancellationToken);
@@ -94,7 +94,7 @@ namespace Octopus.Core.Features.Accounts.PlatformHub
             // The mapper is picked from the command's account type, and its changes are applied to
             // the stored details in place.
             var mapper = accountTypeRegistry.GetTypeProviderByType(command.Details.AccountType).Mapper;
-            mapper.ModifyModel(command.Details, account.Details);
+            account.ChangeAccountDetails(mapper.CreateModel(command.Details, account.Details));
 
             return account;
         }

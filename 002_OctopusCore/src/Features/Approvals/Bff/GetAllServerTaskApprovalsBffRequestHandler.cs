@@ -192,13 +192,13 @@ public class GetAllServerTaskApprovalsBffRequestHandler : IHandleRequest<GetAllS
                 new NamedReferenceItem(serverTask.Id, serverTask.Description, false),
                 approvals,
                 serverTask.State.ToString(),
-                serverTaskApproval.ChangeRequest.ChangeRequestApprovalState.ToString().ToLowerInvariant(),
+                serverTaskApproval.Change.State.ToLowerInvariant(),
                 approvingTeams,
                 approvingUsers
             )
             {
                 MinimumApproversRequired = relevantApprovalPolicy?.MinimumApproversRequired,
-                Number = serverTaskApproval.ChangeRequest.Number?.ToString() ?? "unknown"
+                Number = serverTaskApproval.Change.Number?.ToString() ?? "unknown"
             };
 
             // Every provider other than "octopus" counts as external; the link is null when the
@@ -206,7 +206,7 @@ public class GetAllServerTaskApprovalsBffRequestHandler : IHandleRequest<GetAllS
             if (IsExternalProvider(serverTaskApproval.ApprovalProviderId))
             {
                 responseItem.IsExternal = true;
-                responseItem.ExternalLink = serverTaskApproval.ChangeRequest.Self?.ToString();
+                responseItem.ExternalLink = serverTaskApproval.Change.Self?.ToString();
             }
 
             response.Add(responseItem);

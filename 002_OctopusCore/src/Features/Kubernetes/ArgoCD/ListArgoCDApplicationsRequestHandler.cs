@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using System.Linq.Expressions;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Kubernetes.ArgoCD.Git;
@@ -7,6 +8,7 @@ using Octopus.Core.Model.Kubernetes.ArgoCD;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Database;
 using CalvaDor.Extensibility.Mediator;
+using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Kubernetes.ArgoCD;
 
 namespace Octopus.Core.Features.Kubernetes.ArgoCD;
@@ -36,25 +38,35 @@ public class ListArgoCDApplicationsRequestHandler : IHandleRequest<ListArgoCDApp
 
     public async Task<ListArgoCDApplicationsResponse> Handle(ListArgoCDApplicationsRequest request, CancellationToken cancellationToken)
     {
-        // Paging needs its own executor, which is obtained before the query runs.
-        var executor = await queryExecutorProvider.GetExecutor(cancellationToken);
-        var apps = await applicationDocumentStore.Query()
-            .FilterByName(request.Name)
+        // Without explicit paging values the first 30 results are returned.
+        var (skip, take) = request.GetPaginationValues(0, 30);
+
+        // Every application on the gateway, ignoring the other filters: the unfiltered total.
+        var gatewayTotal = await applicationDocumentStore.Query()
+            .Where(app => app.ArgoCDGatewayId == request.ArgoCDGatewayId)
+            .CountAsync(cancellationToken);
+
+        // Values are bound as parameters: {0} and {1} are placeholders, not text concatenation.
+        // Hiding unannotated applications keeps those with an annotation key under "argo.octopus.com/".
+        var executor = await queryExecutorProvider.GetAsync(cancellationToken);
+        var sql = "SELECT app.* FROM [dbo].[ArgoCDApplication] app WHERE app.[ArgoCDGatewayId] = {0}"
+                  + (request.HideUnannotated ? " AND EXISTS(SELECT TOP 1 [key] FROM OPENJSON(app.[Annotations]) WHERE [key] LIKE {1})" : "");
+        var apps = await executor.QueryFromSql<ArgoCDApplication>(FormattableStringFactory.Create(sql, request.ArgoCDGatewayId, "argo.octopus.com/%"))
+            .Where(a => a.ApplicationSources.Any(s => (request.ProjectIds.Length == 0 || request.ProjectIds.Contains(s.ProjectId))
+                && (request.EnvironmentIds.Length == 0 || request.EnvironmentIds.Contains(s.EnvironmentId))
+                && (request.TenantIds.Length == 0 || request.TenantIds.Contains(s.TenantId))))
             .FilterByPartialName(request.PartialName)
-            .FilterByArgoCDInstances(request.ArgoCDInstances ?? Array.Empty<ArgoCDGatewayId>())
-            .Paged(
-                executor,
-                request.Skip,
-                request.Take,
-                cancellationToken
-            );
+            .OrderBy(app => app.Name)
+            .ToListWithCountAsync(skip, take, cancellationToken);
         // Every git credential is loaded without filtering, so that one selector can match
         // credentials for all applications on the page.
         var gitCredentials = await gitCredentialStore.Query().ToListAsync(cancellationToken);
         var gitCredentialSelector = gitCredentialSelectorFactory(gitCredentials);
+        // The filtered total is given only when the filters removed something.
         return new ListArgoCDApplicationsResponse(
-            apps.Results.Select(app => app.ToArgoCDApplicationResource(gitCredentialSelector)).ToList(),
-            apps.Total
+            apps.data.Select(app => app.ToArgoCDApplicationResource(gitCredentialSelector)).ToArray(),
+            gatewayTotal,
+            apps.filteredCount >= gatewayTotal ? (int?)null : apps.filteredCount
         );
     }
 }
