@@ -29,11 +29,10 @@ public class GetAllServerTaskApprovalsRequestHandler(IReadOnlyDocumentStore<Serv
         // stable, creation-ordered set, and the count covers every match, not only the page.
         var (serverTaskApprovals, totalResults) = await serverTaskApprovalStore
         .Query()
-        .Where(ChangeStatePath, request.ApprovalStatus)
-        .OrderBy(sta => sta.Created)
-        .Take(request.Skip, request.Take)
-        .ToCountedList(cancellationToken);
+        .If(request.ApprovalStatus is not null, q => q.WhereJsonFieldEquals(ChangeStatePath, request.ApprovalStatus!))
+        .OrderBy(sta => sta.Id)
+        .ToListWithCountAsync(request.Skip, request.Take, cancellationToken);
 
-        return new PaginatedCollection<ServerTaskApprovalResource>(serverTaskApprovals.ToServerTaskApprovals().ToList(), totalResults);
+        return new PaginatedCollection<ServerTaskApprovalResource>(serverTaskApprovals.Select(a => a.ToServerTaskApproval()).ToList(), totalResults);
     }
 }

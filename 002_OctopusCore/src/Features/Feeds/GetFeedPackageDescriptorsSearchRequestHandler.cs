@@ -1,8 +1,10 @@
+using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Features.Feeds.MessageContracts;
 using Octopus.Core.Features.Feeds.Mapping;
+using Octopus.Core.Infrastructure;
 using Octopus.Core.Model.Feeds;
 using Octopus.Core.Packages;
 using Octopus.Core.Persistence;
@@ -37,31 +39,30 @@ internal class GetFeedPackageDescriptorsSearchRequestHandler : IHandleRequest<Ge
     public async Task<GetFeedPackageDescriptorsSearchResponse> Handle(GetFeedPackageDescriptorsSearchRequest request, CancellationToken cancellationToken)
     {
         var feed = await documentStore.GetAsync(request.Id.Value, cancellationToken);
-        var canCreateRepository = packageRepositoryFactory.CanCreatePackageFeed(feed);
-
-        if (!canCreateRepository.CanCreate)
+        IPackageFeed repository;
+        try
         {
-            // The default Paginated instance stands for an empty result, so callers see no items
-            // instead of a failure.
-            return new GetFeedPackageDescriptorsSearchResponse(new Paginated<PackageDescriptionResource>());
+            repository = packageRepositoryFactory.CreatePackageFeed(feed);
+        }
+        catch (NotSupportedException)
+        {
+            // A feed the factory cannot build a package feed for gives an empty page, so callers
+            // see no items instead of a failure.
+            return new GetFeedPackageDescriptorsSearchResponse(Array.Empty<PackageDescriptionResource>().ToPaginatedCollectionWithEmptyLinks(0, 0));
         }
 
-        // The repository is created for the requesting space, so the package search runs in that
-        // space's context.
-        var repository = packageRepositoryFactory.CreatePackageFeed(feed, request.SpaceId);
-
-        // Skip, Take and the search text are passed through unchanged. The PaginationDefaultTake
-        // constant is not applied here.
-        var result = await repository.SearchPackageDescriptions(request.Search, request.Skip, request.Take, cancellationToken);
+        // Skip, Take and the search text are passed through; without them the feed's own paging
+        // defaults apply (skip 0, take 30). The PaginationDefaultTake constant is not applied here.
+        var result = await repository.SearchPackages(request.Term, logger, cancellationToken, request.Skip ?? 0, request.Take ?? 30);
         // Select is deferred, so the mapping runs once for Count in the log line and again when
         // the page is enumerated.
-        var packageDescriptions = result.items.Select(pkg => pkg.ToPackageDescriptionResource(request.SpaceId, request.Id.ToString()));
+        var packageDescriptions = result.packageDescriptions.Select(pkg => pkg.ToPackageDescriptionResource(request.SpaceId ?? feed.SpaceId, request.Id.ToString()));
 
-        logger.Information($"Returning {packageDescriptions.Count()} package descriptions for feed: {request.Id.Value}. Search terms: {request.Search}. Take: {request.Take}, Skip: {request.Skip}");
+        logger.Information($"Returning {packageDescriptions.Count()} package descriptions for feed: {request.Id.Value}. Search terms: {request.Term}. Take: {request.Take}, Skip: {request.Skip}");
 
-        // totalCount comes from the repository and counts every match, not just this page. For
+        // totalResults comes from the feed and counts every match, not just this page. For
         // example, Skip 20 and Take 20 over 45 matches returns 20 items with a total of 45.
         return new GetFeedPackageDescriptorsSearchResponse(
-            new Paginated<PackageDescriptionResource>(packageDescriptions, result.totalCount));
+            packageDescriptions.ToPaginatedCollectionWithEmptyLinks(request.Take ?? 30, result.totalResults));
     }
 }

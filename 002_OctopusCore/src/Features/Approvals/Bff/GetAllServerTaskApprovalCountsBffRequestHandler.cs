@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.Approvals.Bff.MessageContracts;
 using Octopus.Core.Persistence; 
 using Octopus.Core.Model.ServerTaskApproval;

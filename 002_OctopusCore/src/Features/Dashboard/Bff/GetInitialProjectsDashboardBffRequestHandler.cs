@@ -123,13 +123,13 @@ public partial class GetInitialProjectsDashboardBffRequestHandler : IHandleReque
         
         var paginator = new ProjectGroupPaginator<Project, ProjectGroup>(
             new ProjectGroupGetters<ProjectGroup>(
-                idGetter: group => TinyType<string>.Create<ProjectGroupId>(group.Id),
-                nameGetter: group => group.Name
+                group => TinyType<string>.Create<ProjectGroupId>(group.Id),
+                group => group.Name
             ),
             new ProjectGetters<Project>(
-                idGetter: project => TinyType<string>.Create<ProjectId>(project.Id),
-                nameGetter: project => project.Name,
-                groupIdGetter: project => TinyType<string>.Create<ProjectGroupId>(project.ProjectGroupId)
+                project => TinyType<string>.Create<ProjectId>(project.Id),
+                project => project.Name,
+                project => TinyType<string>.Create<ProjectGroupId>(project.ProjectGroupId)
             )
         );
 

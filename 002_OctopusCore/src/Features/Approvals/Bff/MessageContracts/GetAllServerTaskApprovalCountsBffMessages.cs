@@ -30,6 +30,21 @@ public class GetAllServerTaskApprovalCountsBffRequest : IRequest<GetAllServerTas
 [MessageContract]
 public class GetAllServerTaskApprovalCountsBffResponse
 {
+    protected GetAllServerTaskApprovalCountsBffResponse()
+    {
+    }
+
+    /// <summary>
+    /// Takes the number of approvals per change state, keyed by the state's name; a state with no
+    /// key counts as zero.
+    /// </summary>
+    public GetAllServerTaskApprovalCountsBffResponse(IReadOnlyDictionary<string, int> countsByState)
+    {
+        PreApproval = countsByState.GetValueOrDefault(nameof(ChangeRequestApprovalState.PreApproval));
+        Approved = countsByState.GetValueOrDefault(nameof(ChangeRequestApprovalState.Approved));
+        PostApproval = countsByState.GetValueOrDefault(nameof(ChangeRequestApprovalState.PostApproval));
+    }
+
     /// <summary>
     /// The three counts split approvals by stage: before approval, approved, and after approval.
     /// </summary>
