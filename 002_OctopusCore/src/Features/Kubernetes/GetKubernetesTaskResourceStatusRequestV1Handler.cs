@@ -6,6 +6,7 @@ using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Kubernetes;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
+using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookRuns;
 
 namespace Octopus.Core.Features.Kubernetes;
 
@@ -50,7 +51,27 @@ public class GetKubernetesTaskResourceStatusRequestV1Handler : IHandleRequest<Ge
     /// Pairs each status row with the manifest id derived from space, action and task, so each
     /// object in the response can point at its manifest.
     /// </summary>
-    record Result(KubernetesTaskResourceStatus Status, KubernetesResourceManifestId ManifestId);
+    record Result(KubernetesTaskResourceStatus Status, KubernetesResourceManifestId? ManifestId);
+
+    /// <summary>
+    /// The manifests recorded for the deployment or runbook run the task executes; none when the
+    /// task runs neither.
+    /// </summary>
+    async Task<IReadOnlyList<KubernetesResourceManifest>> LoadManifestsForTask(string taskId, CancellationToken cancellationToken)
+    {
+        var deployment = await deploymentDocumentStore.Query().Where(d => d.TaskId == taskId).FirstOrDefaultAsync(cancellationToken);
+        if (deployment != null)
+            return await manifestDocumentStore.Query().OfType<DeploymentKubernetesResourceManifest>().Where(m => m.DeploymentId == deployment.Id).ToListAsync(cancellationToken);
+
+        var runbookRun = await runbookRunDocumentStore.Query().Where(r => r.TaskId == taskId).FirstOrDefaultAsync(cancellationToken);
+        if (runbookRun != null)
+        {
+            var runbookRunId = runbookRun.Id.ToRunbookRunId();
+            return await manifestDocumentStore.Query().OfType<RunbookRunKubernetesResourceManifest>().Where(m => m.RunbookRunId == runbookRunId).ToListAsync(cancellationToken);
+        }
+
+        return Array.Empty<KubernetesResourceManifest>();
+    }
 
     /// <summary>
     /// Returns one KubernetesStepStatus per distinct step name. If the task has no recorded
@@ -58,18 +79,18 @@ public class GetKubernetesTaskResourceStatusRequestV1Handler : IHandleRequest<Ge
     /// </summary>
     async Task<IEnumerable<KubernetesStepStatus>> GetKubernetesStepStatusesWithManifests(GetKubernetesTaskResourceStatusRequestV1 request, CancellationToken cancellationToken)
     {
-        // Every row for the task shares the task's id and space and differs only by ActionId. So
-        // two rows from the same action get equal manifest ids.
-        var results = (await documentStore.GetAll(request.TaskId.Value))
-           .Select(t => new Result(t, new KubernetesResourceManifestId(request.SpaceId, t.ActionId, request.TaskId.Value)))
+        // Each row is paired with the manifest its step recorded for the same resource on the same
+        // target (action, machine, name, kind and namespace) in the task's deployment or runbook
+        // run; a row with no such manifest has no manifest id.
+        var statuses = await documentStore.Query().Where(s => s.TaskId == request.TaskId).ToListAsync(cancellationToken);
+        var manifests = await LoadManifestsForTask(request.TaskId.Value, cancellationToken);
+        var results = statuses
+           .Select(t => new Result(t, manifests.FirstOrDefault(m => m.DeploymentActionId?.Value == t.ActionId
+                                                                   && m.MachineId == t.TargetId
+                                                                   && m.Name == t.Name
+                                                                   && m.GroupVersionKind?.Kind == t.Kind
+                                                                   && string.Equals(m.KubernetesNamespace?.Value, t.Namespace, StringComparison.OrdinalIgnoreCase))?.Id))
            .ToList();
-        // Manifest lookups run once per distinct action rather than once per row, and the
-        // per-action dictionaries are merged into one keyed by manifest id.
-        var manifests = await results
-           .GroupBy(t => t.Status.ActionId)
-           .AsyncParallelForEachProcessor(g => manifestDocumentStore.GetAll(g.Key), cancellationToken)
-           .Select(so => so.ToDictionary(m => m.Id))
-           .Reduce(d => d.MergeLeft());
 
         return results
            .GroupBy(x => x.Status.StepName)
@@ -94,7 +115,7 @@ public class GetKubernetesTaskResourceStatusRequestV1Handler : IHandleRequest<Ge
     /// Data is stored as a JSON string and parsed here. A value that is not a JSON object makes
     /// JObject.Parse throw, which fails the whole request.
     /// </summary>
-    static KubernetesObjectStatus ToKubernetesObjectStatus(KubernetesTaskResourceStatus resourceStatus, KubernetesResourceManifestId manifestId) =>
+    static KubernetesObjectStatus ToKubernetesObjectStatus(KubernetesTaskResourceStatus resourceStatus, KubernetesResourceManifestId? manifestId) =>
         new()
         {
             Status = resourceStatus.Status,
@@ -104,6 +125,6 @@ public class GetKubernetesTaskResourceStatusRequestV1Handler : IHandleRequest<Ge
             Namespace = resourceStatus.Namespace,
             Data = JObject.Parse(resourceStatus.Data),
             LastModified = resourceStatus.LastModified,
-            ManifestId = manifestId
+            ManifestId = manifestId!
         };
 }
