@@ -14,6 +14,7 @@ using CalvaDor.MessageContracts.Extensions;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.TagSets;
+using CalvaDor.MessageContracts.Features.Tenants;
 
 namespace Octopus.Core.Features.Tenants;
 
@@ -41,6 +42,15 @@ public static class TenantFilterExtensionMethods
         }
 
         return tenants.Where(row => row.ProjectEnvironments.Any(pe => pe.ProjectId == projectId));
+    }
+
+    /// <summary>
+    /// Keeps only the tenants with the given ids; an empty id list keeps none.
+    /// </summary>
+    public static IQueryable<Tenant> FilterByTenantIds(this IQueryable<Tenant> tenants, IEnumerable<TenantId> tenantIds)
+    {
+        var ids = tenantIds.Select(id => id.Value).ToList();
+        return tenants.Where(row => ids.Contains(row.Id));
     }
 
     public static IQueryable<Tenant> FilterByExcludedProjectId(this IQueryable<Tenant> tenants, ProjectId? projectId)
@@ -111,6 +121,25 @@ public static class TenantFilterExtensionMethods
         return tenants.AsEnumerable().Where(tenant =>
             tenantTagIds.All(t => t.Any(v => tenant.TenantTags.Any(tag => v == tag.TagId)))
         ).AsQueryable();
+    }
+
+    /// <summary>
+    /// The in-memory form of FilterByTags for tags given as canonical id strings such as
+    /// "TagSets-1/Tags-2": a tenant must hold at least one of the given tags of every tag set named.
+    /// No tags keeps every tenant.
+    /// </summary>
+    public static IEnumerable<Tenant> FilterByTenantTags(this IEnumerable<Tenant> tenants, string[]? tags)
+    {
+        if (tags.IsNullOrEmpty())
+        {
+            return tenants;
+        }
+
+        var tenantTagIds = tags!.Select(t => new TagCanonicalId(t)).GroupBy(t => t.TagSetId).Select(t => t.Select(v => v.Value).ToArray())
+            .ToArray();
+
+        return tenants.Where(tenant =>
+            tenantTagIds.All(t => t.Any(v => tenant.TenantTags.Any(tag => v == tag.TagId))));
     }
 
     public static IQueryable<Tenant> FilterByExcludedTags(
