@@ -70,11 +70,12 @@ namespace Octopus.Core.BuiltInFeed
             CancellationToken cancellationToken,
             int skip = 0,
             int take = 30,
-            bool allowPreRelease = true)
+            bool allowPreRelease = true,
+            bool listAllVersions = false)
         {
             // Treats the search term as a substring of the package id and returns one latest row
             // per id.
-            var (packages, count) = await LoadPackages(cancellationToken, searchTerm, allowPreRelease, true, true, skip, take);
+            var (packages, count) = await LoadPackages(cancellationToken, searchTerm, allowPreRelease, true, !listAllVersions, skip, take);
 
             return (packages, count);
         }

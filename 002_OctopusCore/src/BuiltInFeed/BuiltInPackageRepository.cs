@@ -555,14 +555,14 @@ public class BuiltInPackageRepository(IOctopusFileSystem fileSystem, IOctopusPat
         }
     }
 
-    public async Task<(IndexedPackage[] Packages, int TotalCount)> GetPackagesContaining(string searchTerm, CancellationToken cancellationToken, int skip = 0, int take = 30, bool allowPreRelease = true, bool descriptionsOptional = false)
+    public async Task<(IndexedPackage[] Packages, int TotalCount)> GetPackagesContaining(string searchTerm, CancellationToken cancellationToken, int skip = 0, int take = 30, bool allowPreRelease = true, bool descriptionsOptional = false, bool listAllVersions = false)
     {
         return await unitOfWorkExecutor.Execute(async (IOctopusQueryExecutor queryExecutor, CancellationToken innerCancellationToken) =>
         {
             await Task.CompletedTask;
 
             var index = new BuiltInPackageIndex(queryExecutor);
-            var (results, totalResults) = await index.GetPackagesContaining(searchTerm, innerCancellationToken, skip, take, allowPreRelease);
+            var (results, totalResults) = await index.GetPackagesContaining(searchTerm, innerCancellationToken, skip, take, allowPreRelease, listAllVersions);
 
             return (results.ToArray(), totalResults);
         }, cancellationToken, "GetPackagesContaining");

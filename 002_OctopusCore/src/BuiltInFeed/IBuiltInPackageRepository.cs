@@ -97,7 +97,8 @@ namespace Octopus.Core.BuiltInFeed
             int skip = 0,
             int take = 30,
             bool allowPreRelease = true,
-            bool descriptionsOptional = false);
+            bool descriptionsOptional = false,
+            bool listAllVersions = false);
 
         Task<(IndexedPackage[] Packages, int TotalCount)> GetVersions(
             string packageId,

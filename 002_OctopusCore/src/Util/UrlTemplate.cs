@@ -14,14 +14,57 @@ public static class UrlTemplate
 {
     const string Reserved = ":/?#[]@!$&'()*+,;=";
 
-    public static string Resolve(this string template, object? parameters = null) => Expand(template, ParametersToDictionary(parameters), keepUnresolved: false);
+    public static string Resolve(this string template, object? parameters = null) => Expand(template, ValuesFor(template, parameters), keepUnresolved: false);
+
+    /// <summary>
+    /// Positional form: the values fill the template's variables in the order they first appear.
+    /// </summary>
+    public static string Resolve(this string template, params object?[] values) => Expand(template, PositionalValues(template, values), keepUnresolved: false);
 
     /// <summary>
     /// With <paramref name="encodeValues"/> cleared, values go into the result as they are, without percent-encoding.
     /// </summary>
     public static string Resolve(this string template, object parameters, bool encodeValues) => Expand(template, ParametersToDictionary(parameters), keepUnresolved: false, encodeValues);
 
-    public static string ResolvePartial(this string template, object parameters) => Expand(template, ParametersToDictionary(parameters), keepUnresolved: true);
+    public static string ResolvePartial(this string template, object parameters) => Expand(template, ValuesFor(template, parameters), keepUnresolved: true);
+
+    public static string ResolvePartial(this string template, params object?[] values) => Expand(template, PositionalValues(template, values), keepUnresolved: true);
+
+    /// <summary>
+    /// A single scalar value (a string, number or tiny type id) is a positional value for the
+    /// template's first variable; anything else is an object or dictionary of named values.
+    /// </summary>
+    static IDictionary<string, object?> ValuesFor(string template, object? parameters) =>
+        parameters is string or IComparable ? PositionalValues(template, new[] { parameters }) : ParametersToDictionary(parameters);
+
+    static IDictionary<string, object?> PositionalValues(string template, object?[] values)
+    {
+        var names = new List<string>();
+        var position = 0;
+        while (position < template.Length)
+        {
+            var open = template.IndexOf('{', position);
+            var close = open < 0 ? -1 : template.IndexOf('}', open + 1);
+            if (close < 0)
+                break;
+
+            var expression = template.Substring(open + 1, close - open - 1);
+            if (expression.Length > 0 && "+#./;?&".IndexOf(expression[0]) >= 0)
+                expression = expression.Substring(1);
+            foreach (var name in expression.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+            {
+                if (!names.Contains(name, StringComparer.OrdinalIgnoreCase))
+                    names.Add(name);
+            }
+
+            position = close + 1;
+        }
+
+        var result = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
+        for (var i = 0; i < values.Length && i < names.Count; i++)
+            result[names[i]] = values[i];
+        return result;
+    }
 
     public static IDictionary<string, object?> ParametersToDictionary(this object? parameters)
     {

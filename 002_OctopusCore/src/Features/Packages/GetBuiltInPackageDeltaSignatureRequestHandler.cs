@@ -29,7 +29,7 @@ namespace Octopus.Core.Features.Packages
 #pragma warning disable CS0618
             // take: 1 with pre-releases allowed picks the first version the repository returns.
             // The signature's base version depends on that ordering.
-            var versions = await builtInPackageRepository.GetVersions(request.PackageId.ToString(), cancellationToken, new PackageVersionSearchOptions {AllowPreReleases = true}, skip: 0, take: 1, includeNotesInQueryResults: false);
+            var versions = await builtInPackageRepository.GetVersions(request.PackageId.ToString(), cancellationToken, new PackageVersionSearchOptions {AllowPreReleases = true}, skip: 0, take: 1);
 #pragma warning restore CS0618
             var package = versions.FirstOrDefault() ?? throw new EntityNotFoundException(NoExistingPackageWithIdErrorMessage);
 

@@ -89,7 +89,7 @@ class GetBuiltInPackagesRequestHandler(
             throw new ArgumentNullException(nameof(packageId));
 
         // Notes are always included in the query here, whatever IncludeNotes is set to.
-        var result = await builtInPackageRepository.GetVersions(packageId, cancellationToken, skip: skip, take: take, includeNotesInQueryResults: true);
+        var result = await builtInPackageRepository.GetVersions(packageId, cancellationToken, skip: skip, take: take);
         return new ValueTuple<IEnumerable<IPackage>, int>(result.Item1, result.Item2);
     }
 }

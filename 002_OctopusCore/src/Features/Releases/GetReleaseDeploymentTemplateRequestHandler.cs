@@ -207,7 +207,7 @@ class GetReleaseDeploymentTemplateRequestHandler : IHandleRequest<MessageContrac
     {
         // The cast assumes the caller has already routed only ephemeral environment channels here;
         // another channel type would throw an invalid cast.
-        var parentEnvironmentId = ((EphemeralEnvironmentChannel)channel).ParentEnvironmentId;
+        var parentEnvironmentId = ((EphemeralEnvironmentLifecycle)await lifecycleService.GetLifecycleBase(channel, cancellationToken)).ParentEnvironmentId.Value;
         // Only ephemeral environments under the channel's parent environment are candidates.
         var ephemeralEnvironments = await ephemeralDeploymentEnvironmentDocumentStore.AsUserWithAllPermissions()
             .Query()

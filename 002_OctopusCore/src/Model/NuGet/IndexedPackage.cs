@@ -3,6 +3,7 @@ using System.ComponentModel.DataAnnotations.Schema;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Newtonsoft.Json;
+using Octopus.Core.Packages;
 using Octopus.Core.Persistence.Database.ValueConverters;
 using Octopus.Data.Model;
 using Octopus.Data.Model.Cloning;
@@ -17,7 +18,7 @@ namespace Octopus.Core.Model.NuGet
     /// live in the Json column.
     /// </summary>
     [Table("NuGetPackage")]
-    public class IndexedPackage : IDocument, ICanChangeSpace
+    public class IndexedPackage : IDocument, ICanChangeSpace, IPackage
     {
         /// <summary>
         /// Must equal the name of the private Json property, which the entity configuration can
@@ -77,6 +78,10 @@ namespace Octopus.Core.Model.NuGet
         [NotMapped] public string FileExtension { get => Json.FileExtension; set => Json.FileExtension = value; }
 
         JsonColumn Json { get; set; } = new();
+
+        public bool IsReleaseVersion() => !Version.IsPrerelease;
+        public long GetSize() => Size;
+        public string CalculateHash() => Hash;
 
         public void ChangeSpaceId(SpaceId spaceId)
         {

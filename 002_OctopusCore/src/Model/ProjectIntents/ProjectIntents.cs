@@ -30,6 +30,14 @@ namespace Octopus.Core.Model.ProjectIntents
             Json = json;
         }
 
+        /// <summary>
+        /// A new record for a project takes the project's space, id and group.
+        /// </summary>
+        public ProjectIntents(ProjectIntentsId id, Project project)
+            : this(id, project.SpaceId, project.Id.ToProjectId()!, new JsonColumn(project.ProjectGroupId.ToProjectGroupId()!))
+        {
+        }
+
         public ProjectIntentsId Id { get; private set; }
         public SpaceId SpaceId { get; private set; }
         public ProjectId ProjectId { get; private set; }

@@ -5,13 +5,14 @@ using Octopus.Core.Model.Releases;
 using Octopus.Core.Serialization.AuditModel;
 using CalvaDor.MessageContracts.Features.Projects.Releases.Deployments;
 using CalvaDor.MessageContracts.Features.Spaces;
+using Octopus.Data.Model;
 using Octopus.Variables;
 
 namespace Octopus.Core.Model.Variables
 {
     [Table("VariableSet")]
     [SuppressMessage("Architecture", "OctoPrivateRules:AuditableClassesRequireFamilyConstructor")]
-    public class DeploymentVariables : VariableSet, IAuditable<DeploymentVariables>
+    public class DeploymentVariables : VariableSet, IAuditable<DeploymentVariables>, IDocument<VariableSetIdentifier>
     {
         protected DeploymentVariables()
         {

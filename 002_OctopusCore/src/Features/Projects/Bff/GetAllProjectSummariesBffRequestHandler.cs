@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.Projects.MessageContracts;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
@@ -28,7 +29,7 @@ public class GetAllProjectSummariesBffRequestHandler : IHandleRequest<GetAllProj
     {
         // Reads across all space partitions, so results are not limited to the caller's current
         // space.
-        var projects = await projectDocumentStore.ForAllSpacePartitions().GetAllAsync(cancellationToken);
+        var projects = await projectDocumentStore.ForAllSpacePartitions().Query().ToListAsync(cancellationToken);
 
         // Sorting happens after mapping; an empty store yields an empty array, not null.
         return new GetAllProjectSummariesBffResponse(projects.Select(ToProjectSummary).OrderBy(p => p.Name).ToArray());
@@ -54,7 +55,7 @@ public class GetAllProjectSummariesBffRequestHandler : IHandleRequest<GetAllProj
                 project.TenantedDeploymentMode)
             {
                 Description = project.Description,
-                Logo = UrlTemplate.Resolve(Route.Api.ForSpace(project.SpaceId).ForProject(projectPath).Logo, new { cacheKey = CacheBuster.MakeKey(project) }, enumerate: false)
+                Logo = UrlTemplate.Resolve(Route.Api.ForSpace(project.SpaceId).ForProject(projectPath).Logo, new { cacheKey = CacheBuster.MakeKey(project) })
             };
     }
 }

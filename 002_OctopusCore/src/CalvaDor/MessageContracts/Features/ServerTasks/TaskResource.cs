@@ -52,6 +52,8 @@ public class TaskResource : Resource
 
     public List<InterruptionType> PendingInterruptionTypes { get; set; } = new();
 
+    public bool HasPendingInterruptions => PendingInterruptionTypes.Count > 0;
+
     public string? LastModifiedBy { get; set; }
 
     public DateTimeOffset? LastModifiedOn { get; set; }

@@ -109,7 +109,7 @@ namespace Octopus.Core.Features.Projects.Releases.Deployments
 
             // The variable set id is derived from the deployment, so each deployment owns exactly
             // one such set.
-            variableSet.WithId(new VariableSetDatabaseId(VariableSet.GetIdStringForOwner<Deployment, DeploymentId>(deployment)));
+            variableSet.WithId<DeploymentVariables, VariableSetIdentifier>(new VariableSetDatabaseId(VariableSet.GetIdStringForOwner<Deployment, DeploymentId>(deployment)));
 
             // The insert runs as the system because the caller may lack the permission to write
             // variable sets directly.
