@@ -27,10 +27,12 @@ public class GetProjectsRequestHandler(
         var ids = request.Ids.Select(i => i.Value).ToArray();
         // Only projects whose ids were requested are returned; ids with no matching project are
         // dropped without error, and duplicate ids yield one resource each project.
-        var resources = await projectsDocumentStore.WithFullTableCache().Query()
+        var projects = await projectsDocumentStore.WithFullTableCache().Query()
             .Where(p => ids.Contains(p.Id))
-            .TransformAs((query, ct) => resourceCreator.Create(query, ct))
             .ToArrayAsync(cancellationToken);
+        var resources = new ProjectResource[projects.Length];
+        for (var i = 0; i < projects.Length; i++)
+            resources[i] = await resourceCreator.Create(projects[i], cancellationToken);
 
         // Runs after mapping so the resources being filled are the ones returned; it mutates them
         // in place.

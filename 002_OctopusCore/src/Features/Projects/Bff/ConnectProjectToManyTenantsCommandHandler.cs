@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.Projects.Bff.MessageContracts;
 using Octopus.Core.Features.Tenants;
 using Octopus.Core.Infrastructure.DomainEvents;
@@ -45,17 +46,18 @@ namespace Octopus.Core.Features.Projects.Bff
 
         public async Task<ConnectProjectToManyTenantsResponse> Handle(ConnectProjectToManyTenantsCommand command, CancellationToken cancellationToken)
         {
-            var connectedTenantIds = command.ConnectTenants.Select(c => c.TenantId).ToList();
-            var disconnectedTenantIds = command.DisconnectTenantIds?.ToList() ?? new List<TenantId>();
+            var connectedTenantIds = command.Connections.Select(c => c.TenantId).ToList();
+            var disconnectedTenantIds = new List<TenantId>();
 
             // Every id must resolve to a tenant. An unknown id throws KeyNotFoundException in the
             // dictionary lookup. An id listed twice, or listed as both connect and disconnect,
             // makes ToDictionary throw.
-            var relatedTenants = await tenantStore.FindMany(connectedTenantIds.Concat(disconnectedTenantIds));
+            var relatedTenantIds = connectedTenantIds.Concat(disconnectedTenantIds).Select(id => id.Value).ToArray();
+            var relatedTenants = await tenantStore.Query().Where(t => relatedTenantIds.Contains(t.Id)).ToListAsync(cancellationToken);
 
             var tenantsById = relatedTenants.ToDictionary(t => t.Id.ToTenantId());
 
-            foreach (var newTenant in command.ConnectTenants)
+            foreach (var newTenant in command.Connections)
             {
                 var tenant = tenantsById[newTenant.TenantId];
                 // The project list is captured before the change, so the event can report which
@@ -66,7 +68,7 @@ namespace Octopus.Core.Features.Projects.Bff
 
                 // On the connect path, the environment list for the project is replaced. Tenant
                 // variables are not removed here.
-                await ReplaceTenantEnvironments(tenant, command.ProjectId, newTenant.EnvironmentIds, cancellationToken);
+                await ReplaceTenantEnvironments(tenant, command.ProjectId, newTenant.Environments, cancellationToken);
 
                 await PublishModifiedEvent(tenant, originallyConnectedProjects, cancellationToken);
             }
@@ -91,7 +93,7 @@ namespace Octopus.Core.Features.Projects.Bff
                 await PublishModifiedEvent(tenant, originallyConnectedProjects, cancellationToken);
             }
 
-            return new ConnectProjectToManyTenantsResponse();
+            return new ConnectProjectToManyTenantsResponse(connectedTenantIds, new List<TenantId>());
         }
 
         /// <summary>

@@ -77,7 +77,8 @@ namespace Octopus.Core.Features.Projects.Bff
         {
             // ToHashSet drops duplicate runbook identifiers, so each runbook is fetched and
             // updated at most once.
-            var runbooks = await runbookStore.DangerousGetMany(project.RunbookIdentifiers.ToHashSet(), cancellationToken);
+            var projectId = new CalvaDor.MessageContracts.Features.Projects.ProjectId(project.Id);
+            var runbooks = await runbookStore.Query().Where(r => r.ProjectId == projectId).ToListAsync(cancellationToken);
             foreach (var runbook in runbooks)
             {
                 // This uses the same rule as the project: only Untenanted runbooks change. Each
