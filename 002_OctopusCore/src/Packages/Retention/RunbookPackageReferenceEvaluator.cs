@@ -1,8 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Octopus.Core.Features.Projects;
 using Octopus.Core.Model.Feeds;
 using Octopus.Core.Model.Projects;
+using Octopus.Core.Persistence;
+using Octopus.Core.RelationalStorage;
+using Octopus.Data;
 using Octopus.Core.Repositories;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.HostServices.Model;
@@ -17,6 +21,65 @@ namespace Octopus.Core.Packages.Retention
 {
     public static class RunbookPackageReferenceEvaluator
     {
+        /// <summary>
+        /// Lists the package versions that the space's runbook snapshots selected, one reference per
+        /// selected package of each action in the snapshot's frozen runbook process. A package id
+        /// with #{...} references is evaluated against the action's properties and the reference is
+        /// marked dynamic; a failed evaluation is logged as a warning.
+        /// </summary>
+        public static IReadOnlyCollection<RunbookSnapshotPackageReference> GetPackageVersionsUsedInRunbookSnapshots(
+            IOctopusQueryExecutor queryExecutor,
+            SpaceId spaceId,
+            ITaskLog taskLog,
+            IReadOnlyDocumentStore<Project, string> projectDocumentStore)
+        {
+            var snapshots = queryExecutor.Query<RunbookSnapshot>().Where(s => s.SpaceId == spaceId).ToList();
+            var projectNames = projectDocumentStore.Query().Where(p => p.SpaceId == spaceId).ToList().ToDictionary(p => p.Id, p => p.Name);
+            var runbookNames = queryExecutor.Query<Runbook>().Where(r => r.SpaceId == spaceId).ToList().ToDictionary(r => r.Id.ToLegacyStringId(), r => r.Name);
+            var processesById = new Dictionary<RunbookProcessIdentifier, RunbookProcess?>();
+
+            var packageReferences = new List<RunbookSnapshotPackageReference>();
+            foreach (var snapshot in snapshots)
+            {
+                if (snapshot.SelectedPackages.Count == 0)
+                    continue;
+
+                var processId = snapshot.FrozenRunbookProcessId;
+                if (!processesById.TryGetValue(processId, out var process))
+                {
+                    process = queryExecutor.Query<RunbookProcess>().FirstOrDefault(p => p.Id == processId);
+                    processesById[processId] = process;
+                }
+
+                if (process == null)
+                    continue;
+
+                var projectName = projectNames.TryGetValue(snapshot.ProjectId.Value, out var name) ? name : snapshot.ProjectId.Value;
+                var runbookName = runbookNames.TryGetValue(snapshot.RunbookId, out var runbook) ? runbook : snapshot.RunbookId;
+                foreach (var action in process.GetAllResolvedActions())
+                {
+                    foreach (var selectedPackage in snapshot.GetSelectedPackageVersions(action))
+                    {
+                        if (action.Packages.TryGetByName(selectedPackage.PackageReferenceName) is not ISuccessResult<PackageReference> packageReference)
+                            continue;
+
+                        var version = VersionFactory.TryCreateVersion(selectedPackage.Version);
+                        if (version == null)
+                            continue;
+
+                        var dynamicReference = packageReference.Value.PackageId.Contains("#{");
+                        var packageId = dynamicReference
+                            ? SafeEvaluatePackageId(action, packageReference.Value, snapshot.Name, runbookName, projectName, taskLog)
+                            : packageReference.Value.PackageId;
+
+                        packageReferences.Add(new RunbookSnapshotPackageReference(packageId, version, snapshot.Id, snapshot.Name, snapshot.ProjectId, snapshot.RunbookId, dynamicReference, projectName, runbookName, packageReference.Value.FeedIdOrName));
+                    }
+                }
+            }
+
+            return packageReferences;
+        }
+
         private static string SafeEvaluatePackageId(DeploymentAction action, PackageReference packageReference, string runbookSnapshotName, string runbookName, string projectName, ITaskLog taskLog)
         {
             // Any exception ends in a warning, and the caller gets the unevaluated PackageId text

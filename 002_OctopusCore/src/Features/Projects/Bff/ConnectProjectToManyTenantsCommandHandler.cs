@@ -85,7 +85,7 @@ namespace Octopus.Core.Features.Projects.Bff
                 // the tenant as stale.
                 await RemoveTenantVariables(tenant, command.ProjectId, new HashSet<DeploymentEnvironmentId>(), cancellationToken);
 
-                tenant.DisconnectProjectFromAllEnvironments(command.ProjectId);
+                tenant.DisconnectProject(command.ProjectId);
                 // Each tenant is saved and its event published one at a time. A failure partway
                 // leaves the earlier tenants already changed.
                 await tenantStore.Update(tenant, cancellationToken);

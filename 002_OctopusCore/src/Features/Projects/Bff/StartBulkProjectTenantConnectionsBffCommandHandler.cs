@@ -83,10 +83,10 @@ namespace Octopus.Core.Features.Projects.Bff
             {
                 // This uses the same rule as the project: only Untenanted runbooks change. Each
                 // changed runbook is saved on its own, with no domain event.
-                if (runbook.TenantedDeploymentMode != TenantedDeploymentMode.Untenanted)
+                if (runbook.MultiTenancyMode != TenantedDeploymentMode.Untenanted)
                     continue;
 
-                runbook.ChangeTenantedDeploymentMode(TenantedDeploymentMode.TenantedOrUntenanted);
+                runbook.ChangeMultiTenancyMode(TenantedDeploymentMode.TenantedOrUntenanted);
                 await runbookStore.Update(runbook, cancellationToken);
             }
         }
