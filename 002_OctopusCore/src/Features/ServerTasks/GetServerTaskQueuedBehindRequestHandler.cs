@@ -61,18 +61,18 @@ namespace Octopus.Core.Features.ServerTasks
                 .Where(t => t.Id != theTask.Id)
                 .OrderByDescending(t => t.StartTime)
                 .ThenByDescending(t => t.Id)
-                .ToListWithCountAsync(cancellationToken);
+                .ToListWithCountAsync(0, int.MaxValue, cancellationToken);
             
             // Every running task with the same tag is returned, with no take limit.
             var resourcedRunningTasks = await taskResourceFromServerTaskCreator.CreateMany(runningTasks, cancellationToken);
 
             // Queries without scoping, so queued tasks are found whatever the caller's scope; the
             // filter takes the tag, queue time and id so only tasks ahead of this one match.
-            var (queuedTasks, queuedTasksCount) = await queryExecutor.WithoutScoping(cancellationToken)
-                .Query<QueuedServerTask>()
+            var (queuedTasks, queuedTasksCount) = await queryExecutor.WithoutScoping()
+                .Query<ServerTask>()
                 .FilterQueuedTasksBy(theTask.ConcurrencyTag!, theTask.QueueTime, theTask.Id)
-                .OrderByDescending(s => s.Priority)
-                .ToListWithCountAsync(take: 10, cancellationToken: cancellationToken);
+                .OrderByDescending(s => s.Weight)
+                .ToListWithCountAsync(skip: 0, take: 10, cancellationToken: cancellationToken);
                 
             // At most 10 queued tasks, highest priority first; the count from the query is not
             // passed on.

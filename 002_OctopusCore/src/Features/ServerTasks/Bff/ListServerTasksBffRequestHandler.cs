@@ -108,8 +108,8 @@ public partial class ListServerTasksBffRequestHandler : IHandleRequest<ListServe
     /// </summary>
     async Task<Dictionary<string, long>> GetAllPastQueuedTaskIdsWithPlacements(CancellationToken cancellationToken)
     {
-        return await store.AsUserWithAllPermissions().ForAllSpacePartitions().Query()
-            .Where(t => t.State == TaskState.Queued)
+        return await QueryableExtensionMethods.ToDictionaryAsync(store.AsUserWithAllPermissions().ForAllSpacePartitions().Query()
+            .Where(t => t.State == ServerTaskState.Queued)
             .Where(t => t.QueueTime <= clock.GetUtcTime())
             .OrderByDescending(t => t.Weight)
             .ThenBy(t => t.QueueTime)
@@ -120,8 +120,7 @@ public partial class ListServerTasksBffRequestHandler : IHandleRequest<ListServe
                     EF.Functions.OrderByDescending(t.Weight)
                         .ThenBy(t.QueueTime)
                 )
-            })
-            .ToDictionaryAsync(t => t.Id, t => t.RowNumber, cancellationToken);
+            }), t => t.Id, t => t.RowNumber, cancellationToken);
     }
 
 

@@ -1,4 +1,6 @@
+using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
+using System.Linq;
 using Newtonsoft.Json;
 using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.ServerTasks;
@@ -22,6 +24,14 @@ namespace Octopus.Core.Features.ServerTasks.MessageContracts
         public GetServerTaskQueuedBehindResponse(ResourceCollection<TaskResource> resources)
         {
             Resources = resources;
+        }
+
+        /// <summary>
+        /// The running tasks come first, then the queued ones in the order given.
+        /// </summary>
+        public GetServerTaskQueuedBehindResponse(IEnumerable<TaskResource> runningTasks, IEnumerable<TaskResource> queuedTasks)
+            : this(new ResourceCollection<TaskResource>(runningTasks.Concat(queuedTasks), new LinkCollection()))
+        {
         }
 
         [Required]
