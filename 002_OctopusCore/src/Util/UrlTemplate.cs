@@ -37,7 +37,7 @@ public static class UrlTemplate
     static IDictionary<string, object?> ValuesFor(string template, object? parameters) =>
         parameters is string or IComparable ? PositionalValues(template, new[] { parameters }) : ParametersToDictionary(parameters);
 
-    static IDictionary<string, object?> PositionalValues(string template, object?[] values)
+    static IDictionary<string, object?> PositionalValues(string template, object?[]? values)
     {
         var names = new List<string>();
         var position = 0;
@@ -61,7 +61,7 @@ public static class UrlTemplate
         }
 
         var result = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
-        for (var i = 0; i < values.Length && i < names.Count; i++)
+        for (var i = 0; values != null && i < values.Length && i < names.Count; i++)
             result[names[i]] = values[i];
         return result;
     }

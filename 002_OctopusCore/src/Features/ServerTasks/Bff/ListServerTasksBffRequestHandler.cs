@@ -73,6 +73,54 @@ public partial class ListServerTasksBffRequestHandler : IHandleRequest<ListServe
     }
 
     /// <summary>
+    /// Loads one page of the filtered tasks, newest queued first, with each task's place in the
+    /// whole queue and a summary of its pending interruptions.
+    /// </summary>
+    async Task<LoadedTasks> LoadTasks(ListServerTasksBffRequest request, CancellationToken cancellationToken)
+    {
+        // The filters may refer to interruptions and tenants, so those sources are unscoped.
+        var interruptions = queryExecutor.WithoutScoping(null).Query<Interruption>();
+        var tenants = queryExecutor.WithoutScoping(null).Query<Model.Tenants.Tenant>();
+
+        var (skip, take) = global::CalvaDor.MessageContracts.PaginationRequestExtensionMethods.GetPaginationValues(request, defaultSkip: 0, defaultTake: 30);
+
+        var (serverTasks, total) = await store.Query()
+            .FilterBy(request, canonicalTagNameMapper, interruptions, tenants)
+            .OrderByDescending(t => t.QueueTime)
+            .ThenByDescending(t => t.Id)
+            .ToListWithCountAsync(skip, take, cancellationToken);
+
+        var resources = await serverTaskToTaskResourceCreator.CreateMany(serverTasks, cancellationToken);
+        var queuePlacements = await GetAllPastQueuedTaskIdsWithPlacements(cancellationToken);
+
+        var taskIds = serverTasks.Select(t => t.Id).ToArray();
+        var pendingInterruptions = interruptionStore.Query()
+            .Where(i => taskIds.Contains(i.TaskId))
+            .ToArray()
+            .Where(i => i.IsPending)
+            .ToArray();
+        var responsibleUsers = GetResponsibleUsers(pendingInterruptions.Where(i => i.ResponsibleUserId != null).ToArray());
+        var interruptionsByTask = pendingInterruptions.ToLookup(i => i.TaskId);
+
+        var orderedTasks = resources
+            .OrderByDescending(t => t.QueueTime)
+            .ThenByDescending(t => t.Id)
+            .Select(t => new TaskResourceWithQueuePlacementAndInterruptionSummary(
+                t,
+                queuePlacements.TryGetValue(t.Id, out var placement) ? placement : 0,
+                interruptionsByTask[t.Id].Select(i => new InterruptionResponsibilitySummary(
+                    i.Id,
+                    i.TaskId,
+                    i.ResponsibleUserId == principal.Id,
+                    CanTakeResponsibility(i),
+                    i.ResponsibleUserId,
+                    i.ResponsibleUserId != null && responsibleUsers.TryGetValue(i.ResponsibleUserId.ToUserId(), out var user) ? user.DisplayName ?? user.Username : null)).ToList()))
+            .ToList();
+
+        return new LoadedTasks(orderedTasks, take, total);
+    }
+
+    /// <summary>
     /// Loads each responsible user once, however many interruptions they hold, and keys them by id
     /// for lookup.
     /// </summary>
