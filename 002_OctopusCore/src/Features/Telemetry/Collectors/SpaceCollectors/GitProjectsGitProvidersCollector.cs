@@ -3,6 +3,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Extensions;
+using Octopus.Core.Model.GitCredentials;
 using Octopus.Core.Model.GitCredentials.Spaces;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
@@ -85,9 +86,9 @@ public class GitProjectsGitProvidersCollector : ISpaceTelemetryCollector
         return (await scopedDocumentStore.Query()
                 .Where(p => p.PersistenceSettings is GitPersistenceSettings)
                 .Where(p => !p.IsDisabled)
-                .Select(p => ((GitPersistenceSettings)p.PersistenceSettings!).Credentials)
-                .Where(c => c is SpecificGitCredential)
-                .Select(c => ((SpecificGitCredential)c).Url)
+                .Select(p => (GitPersistenceSettings)p.PersistenceSettings!)
+                .Where(s => s.Credentials is UsernamePasswordGitRepositoryAccessCredential)
+                .Select(s => s.Url)
                 .ToListAsync(cancellationToken))
             .Select(u => u.ToString())
             .ToArray();

@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using Octopus.Core.Resources;
+using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
 
 namespace Octopus.Core.Features.Telemetry.Collectors.SpaceCollectors;
@@ -47,13 +48,13 @@ public class GitProjectsUsingGitHubAppConnectionCredentialsCountCollector(IDocum
         {
             // The query already filters on IsVersionControlled, but the metadata type is checked
             // again so only projects whose settings really are version-controlled are counted.
-            if (project.PersistenceSettingsMetadata.Type == PersistenceSettingsType.VersionControlled)
+            if (project.PersistenceSettings.Type == PersistenceSettingsType.VersionControlled)
             {
-                switch (project.PersistenceSettingsMetadata.CredentialsType)
+                switch ((project.PersistenceSettings as GitPersistenceSettings)?.Credentials.Type)
                 {
                     // Any other credential type falls through the switch and is not counted.
-                    case CredentialsType.GitHubApp:
-                    case CredentialsType.GitHubAppConnectionSharedCredential:
+                    case GitRepositoryAccessCredentialType.GitHubApp:
+                    case GitRepositoryAccessCredentialType.GitHubAppConnection:
                         gitProjectsUsingSharedCredentialsCount++;
                         break;
                 }

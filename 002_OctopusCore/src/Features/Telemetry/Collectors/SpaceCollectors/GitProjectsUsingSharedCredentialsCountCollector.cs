@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using Octopus.Core.Resources;
+using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
 
 namespace Octopus.Core.Features.Telemetry.Collectors.SpaceCollectors;
@@ -46,14 +47,14 @@ public class GitProjectsUsingSharedCredentialsCountCollector(IDocumentStore<Proj
         {
             // The metadata type is checked again after the query filter, so a project flagged as
             // version-controlled with other settings is skipped.
-            if (project.PersistenceSettingsMetadata.Type == PersistenceSettingsType.VersionControlled)
+            if (project.PersistenceSettings.Type == PersistenceSettingsType.VersionControlled)
             {
-                switch (project.PersistenceSettingsMetadata.CredentialsType)
+                switch ((project.PersistenceSettings as GitPersistenceSettings)?.Credentials.Type)
                 {
                     // The shared GitHub App connection credential is also counted by the GitHub
                     // App collector, so a project can add to both totals.
-                    case CredentialsType.UsernamePassword:
-                    case CredentialsType.GitHubAppConnectionSharedCredential:
+                    case GitRepositoryAccessCredentialType.UsernamePassword:
+                    case GitRepositoryAccessCredentialType.GitHubAppConnection:
                         gitProjectsUsingSharedCredentialsCount++;
                         break;
                 }
