@@ -21,5 +21,9 @@ namespace Octopus.Core.Features.RelatedDocuments
         /// Loads the documents linked to one tag.
         /// </summary>
         Task<IReadOnlyList<TModel>> LoadDocumentsRelatedToTag<TModel, TModelId>(IReadOnlyDocumentStore<TModel, TModelId> documentStore, string tagId, CancellationToken cancellationToken) where TModel : class, IId<TModelId> where TModelId : class;
+        /// <summary>
+        /// Loads the documents linked to one custom field value, projected by the selector.
+        /// </summary>
+        Task<IReadOnlyList<TResult>> LoadDocumentsRelatedToCustomField<TModel, TModelId, TResult>(IReadOnlyDocumentStore<TModel, TModelId> documentStore, string customFieldValueId, System.Linq.Expressions.Expression<Func<TModel, TResult>> selector, CancellationToken cancellationToken) where TModel : class, IId<TModelId> where TModelId : class;
     }
 }

@@ -56,6 +56,13 @@ public class RelatedDocumentLoader(IReadOnlyDocumentStore<RelatedDocument, strin
             .ToList();
     }
 
+    public async Task<IReadOnlyList<TResult>> LoadDocumentsRelatedToCustomField<TModel, TModelId, TResult>(IReadOnlyDocumentStore<TModel, TModelId> documentStore, string customFieldValueId, System.Linq.Expressions.Expression<Func<TModel, TResult>> selector, CancellationToken cancellationToken)
+        where TModel : class, IId<TModelId>
+        where TModelId : class
+    {
+        return await ExecuteQueryWithProjection<TModel, TModelId, Octopus.Core.Model.CustomFields.CustomField, CalvaDor.MessageContracts.Features.CustomFields.CustomFieldId, TResult>(documentStore, new[] { customFieldValueId }, selector, cancellationToken);
+    }
+
     /// <summary>
     /// Maps supported key types to the string form stored in related records: plain strings, string
     /// tiny types, and the legacy string ids of variable set and deployment settings identifiers.

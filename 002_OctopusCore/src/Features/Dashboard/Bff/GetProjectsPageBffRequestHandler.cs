@@ -14,6 +14,7 @@ using Octopus.Core.Model.Tenants;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Database;
 using Octopus.Core.RelationalStorage;
+using Octopus.Core.Resources;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
@@ -182,9 +183,9 @@ namespace Octopus.Core.Features.Dashboard.Bff
                                                 mappingOperation.Complete();
 
                                                 return new GetProjectsPageBffResponse(mappedProjectGroups,
-                                                    TotalResults: totalResults,
-                                                    MaxResults: request.Take,
-                                                    PageCount: pageCount);
+                                                    totalResults: totalResults,
+                                                    itemsPerPage: request.Take,
+                                                    numberOfPages: pageCount);
                                             }
                                         }
                                     }

@@ -11,6 +11,11 @@ public class CustomFieldValueCanonicalId : CaseInsensitiveStringTinyType, IIdTin
     public CustomFieldValueCanonicalId(string value) : base(value)
     {
     }
+
+    /// <summary>
+    /// The bare value id: the part after the field id in "{CustomFieldId}/{ValueId}".
+    /// </summary>
+    public CustomFieldValueId Id => new(Value.Substring(Value.LastIndexOf('/') + 1));
 }
 
 public static class CustomFieldValueCanonicalIdExtensionMethods
