@@ -44,18 +44,6 @@ public interface IActionHandler
     IEnumerable<string>? Features { get; }
 
     /// <summary>
-    /// The kind of deployment target the step works on (for example the target its discovery step
-    /// finds); None for a step that is tied to no kind of target.
-    /// </summary>
-    DeploymentTargetType DeploymentTargetType => DeploymentTargetType.None;
-
-    /// <summary>
-    /// Whether the target alone decides where the step runs (on the target or on a worker),
-    /// whatever the step's own worker settings ask for.
-    /// </summary>
-    bool DeploymentTargetsDeterminesExecutionLocation => false;
-
-    /// <summary>
     /// The command for one action, made with the builders the context hands out; a step that
     /// passes the work to another handler may have none.
     /// </summary>
