@@ -161,7 +161,10 @@ public class VersionComparer : IVersionComparer
     public static VersionComparer VersionRelease { get; } = new(VersionComparison.VersionRelease);
     public static VersionComparer VersionReleaseMetadata { get; } = new(VersionComparison.VersionReleaseMetadata);
 
-    public int Compare(SemanticVersion? x, SemanticVersion? y)
+    public int Compare(SemanticVersion? x, SemanticVersion? y) => Compare((IVersion?)x, y);
+
+    /// <summary>Orders versions of any format the same way as semantic versions.</summary>
+    public int Compare(IVersion? x, IVersion? y)
     {
         var result = VersionText.Compare(x, y, includeRelease: mode != VersionComparison.Version);
         if (result != 0 || mode != VersionComparison.VersionReleaseMetadata || x is null || y is null) return result;

@@ -299,13 +299,13 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Manifest
         /// </summary>
         protected static void CollectDebugVariables(VariableCollection result, DebugMode debugMode)
         {
-            if (debugMode == DebugMode.EnabledVerbose || debugMode == DebugMode.EnabledVerboseCalamari)
+            if (debugMode == DebugMode.Log || debugMode == DebugMode.Debug)
             {
                 result.AddOrReplace(new VariableDeclaration(SpecialVariables.PrintVariables, new PropertyValue(bool.TrueString)));
                 result.AddOrReplace(new VariableDeclaration(SpecialVariables.PrintEvaluatedVariables, new PropertyValue(bool.TrueString)));
             }
 
-            if (debugMode == DebugMode.EnabledVerboseCalamari)
+            if (debugMode == DebugMode.Debug)
             {
                 result.AddOrReplace(new VariableDeclaration("Octopus.Action.PowerShell.PSDebug.Trace", new PropertyValue(bool.TrueString)));
                 result.AddOrReplace(new VariableDeclaration("Octopus.Action.PowerShell.DebugMode", new PropertyValue(bool.TrueString)));

@@ -30,7 +30,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.ArgoCD
 
             // The pull-request choice is passed to the command as an invariant-culture boolean
             // string, so it reads the same under any server locale.
-            var createPullRequest = context.ShouldCreatePullRequestForCurrentEnvironment();
+            var createPullRequest = ArgoCDActionHandlerHelper.ShouldCreatePullRequestForCurrentEnvironment(context);
             taskLog.Verbose(createPullRequest
                 ? "Creating pull requests for changes in this environment"
                 : "Committing directly to branch for changes in this environment");

@@ -138,7 +138,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Manual
                     async (d, ct2) =>
                         await mediator.RaiseDeploymentEvent(DeploymentEventType.Updated, d.Id.ToDeploymentId(), taskLog.CorrelationId.ToCorrelationId(), ct2),
                     async (r, ct2) =>
-                        await RaiseRunbookRunEvent(mediator, RunbookRunEventType.Completed, r, taskLog, ct2),
+                        await RaiseRunbookRunEvent(mediator, RunbookRunEventType.RunbookRunManualInterventionInterruptionRaised, r, taskLog, ct2),
                     cancellationToken);
             }, cancellationToken, "CreateInterruption");
 
