@@ -4,7 +4,7 @@ using Octopus.Core.ExecutionsV2.Machines;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
-using CalvaDor.ExecutionsV2.Model.PackageRetention;
+using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire.PackageRetention;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch;
 using Octopus.Shared.Util;
 
@@ -37,7 +37,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
                 return context.CalamariCommand(CalamariFlavours.CalamariStandard, "release-package-lock")
                               .WithArgument("taskId", taskId)
                               .WithIsolation(Server.Extensibility.Sashimi.Server.Contracts.CommandBuilders.ExecutionIsolation.Exclusive)
-                              .WithIsolationName(PackageRetentionExecution.PackageRetentionIsolationName);
+                              .WithIsolationName(PackageRetentionRunner.PackageRetentionIsolationName);
             }));
 
             await adHocActionDispatcher.Dispatch(machine, archiveHandler, taskLog, cancellationToken);

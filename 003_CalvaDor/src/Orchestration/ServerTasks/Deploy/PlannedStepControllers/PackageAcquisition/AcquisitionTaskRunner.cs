@@ -16,6 +16,7 @@ using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
 using CalvaDor.Orchestration.ServerTasks.Plumbing;
 using Serilog;
 using StoredPackage = Octopus.Core.Packages.StoredPackage;
+using StagedPackage = CalvaDor.ExecutionsV2.Model.Planning.StagedPackage;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers.PackageAcquisition
 {

@@ -10,6 +10,7 @@ using CalvaDor.ExecutionsV2.Model.Planning;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using Serilog;
+using StagedPackage = CalvaDor.ExecutionsV2.Model.Planning.StagedPackage;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
 

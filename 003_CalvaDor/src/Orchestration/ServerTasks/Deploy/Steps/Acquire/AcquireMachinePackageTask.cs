@@ -156,8 +156,8 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire
                 // doing the work.
                 var package = await workCoordinator.DoWork(
                     key,
-                    work: async ct => await StagePackage(stepTaskLog, deploymentTargetTaskLog, ct),
-                    onWaitForWork: () =>
+                    workerTask: async ct => await StagePackage(stepTaskLog, deploymentTargetTaskLog, ct),
+                    logAction: () =>
                     {
                         // A one-shot timer: it fires once after the threshold and never repeats,
                         // so a long wait produces a single log entry.

@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using Octopus.Core.Packages;
 using CalvaDor.ExecutionsV2.Model.Planning;
-using StoredPackage = Octopus.Core.Packages.StoredPackage;
+using StoredPackage = CalvaDor.ExecutionsV2.Model.Planning.StoredPackage;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
 

@@ -64,7 +64,7 @@ public class PackageAcquisitionExecutionHandlers : IPackageAcquisitionService
                 .WithArgument("packagePath", packagePath)
                 .WithArgument("taskId", taskId)
                 .WithIsolation(CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders.ExecutionIsolation.None)
-                .WithIsolationName(CalvaDor.ExecutionsV2.Model.PackageRetention.PackageRetentionExecution.PackageRetentionIsolationName)),
+                .WithIsolationName(PackageRetention.PackageRetentionRunner.PackageRetentionIsolationName)),
             taskLog,
             cancellationToken);
     }

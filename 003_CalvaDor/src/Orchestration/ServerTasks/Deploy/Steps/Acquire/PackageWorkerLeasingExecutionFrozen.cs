@@ -123,8 +123,8 @@ public class PackageWorkerLeasingExecutionFrozen
         var packageWorkerLeasingExecution = new PackageWorkerLeasingExecutionFrozen();
         // Every side effect returned from LeaseWorkers or Handle is sent through the unit of work,
         // and each event it yields is handled, until a handler returns null.
-        await (await packageWorkerLeasingExecution.LeaseWorkers(workerLeaserExecutor, dependenciesRequiredByActionsBeforeLeasing, stepTaskLog, dummyProcessExecutionId, dummyStepExecutionId, cancellationToken))
-              .RouteMessages(leaseWorkerSideEffect =>
+        await V2ToV1MessageRoutingAdaptor.RouteMessages(await packageWorkerLeasingExecution.LeaseWorkers(workerLeaserExecutor, dependenciesRequiredByActionsBeforeLeasing, stepTaskLog, dummyProcessExecutionId, dummyStepExecutionId, cancellationToken),
+              leaseWorkerSideEffect =>
                              {
                                  // Each lease request runs in its own unit of work, named after
                                  // this method.
