@@ -74,11 +74,11 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.HealthCheck
         /// </summary>
         static HealthCheckProperties ParseToHealthCheckProperties(string healthCheckTypeString)
         {
-            if (healthCheckTypeString.Equals(DeploymentStepProperties.HealthCheckType.Full.ToString()))
-                return new HealthCheckProperties(HealthCheckType.Full, "full health");
+            if (healthCheckTypeString.Equals(DeploymentStepProperties.HealthCheckType.FullHealthCheck.ToString()))
+                return new HealthCheckProperties(HealthCheckType.RunScript, "full health");
             
-            if (healthCheckTypeString.Equals(DeploymentStepProperties.HealthCheckType.Connection.ToString()))
-                return new HealthCheckProperties(HealthCheckType.Connection, "connection");
+            if (healthCheckTypeString.Equals(DeploymentStepProperties.HealthCheckType.ConnectionTest.ToString()))
+                return new HealthCheckProperties(HealthCheckType.OnlyConnectivity, "connection");
             
             throw new InvalidOperationException($"Could not determine the type of health check to run ({healthCheckTypeString}).");
         }
@@ -89,9 +89,9 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.HealthCheck
             var errorHandling = variables.Get(SpecialVariables.Action.HealthCheck.ErrorHandling);
             var roles = variables.GetStrings(SpecialVariables.Action.TargetRoles);
 
-            // Only the exact "Ignore" value makes failures quiet; every other value fails on
+            // Only the exact "TreatExceptionsAsWarnings" value makes failures warnings; every other value fails on
             // exception.
-            var exceptionHandling = errorHandling.Equals(DeploymentStepProperties.HealthCheckErrorHandling.Ignore.ToString()) ? ExceptionHandling.FailQuietlyOnException : ExceptionHandling.FailOnException;
+            var exceptionHandling = errorHandling.Equals(DeploymentStepProperties.HealthCheckErrorHandling.TreatExceptionsAsWarnings.ToString()) ? ExceptionHandling.TreatExceptionsAsWarnings : ExceptionHandling.TreatExceptionsAsErrors;
 
             taskLog.Info($"Performing a {healthCheckType.checkTypeMessage} check");
 
