@@ -183,7 +183,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch.ServiceMessag
                     var canMachineBeSkippedDuringDeployment = await machineService.CanMachineBeSkippedDuringDeployment(machinePlans.First().WorkItem, executionConnectivityPolicy, cancellationToken);
                     // Skippable targets log a warning and are reported as healthy on exceptions,
                     // while non-skippable targets let the health check exception propagate.
-                    var exceptionHandling = canMachineBeSkippedDuringDeployment ? ExceptionHandling.LogWarningAndReturnHealthy : ExceptionHandling.Throw;
+                    var exceptionHandling = canMachineBeSkippedDuringDeployment ? ExceptionHandling.TreatExceptionsAsWarnings : ExceptionHandling.TreatExceptionsAsErrors;
 
                     var healthCheckResults = new List<IMachineHealthSummary>();
 

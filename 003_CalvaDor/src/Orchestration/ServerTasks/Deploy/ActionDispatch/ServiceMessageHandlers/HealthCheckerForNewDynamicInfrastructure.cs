@@ -102,7 +102,7 @@ public class HealthCheckerForNewDynamicInfrastructure
         var canMachineBeSkippedDuringDeployment = await machineService.CanMachineBeSkippedDuringDeployment(machinePlans.First().WorkItem, executionConnectivityPolicy, cancellationToken);
         // Record lets an unreachable skippable machine come back as a result instead of an
         // exception, so the warning branch below can run.
-        var exceptionHandling = canMachineBeSkippedDuringDeployment ? ExceptionHandling.Record : ExceptionHandling.Throw;
+        var exceptionHandling = canMachineBeSkippedDuringDeployment ? ExceptionHandling.TreatExceptionsAsWarnings : ExceptionHandling.TreatExceptionsAsErrors;
 
         var healthCheckResults = new List<IMachineHealthSummary>();
         await OctoParallel.ForEach(
