@@ -10,6 +10,7 @@ using CalvaDor.ExecutionsV2.Model.Planning;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using Serilog;
+using StagedPackage = CalvaDor.ExecutionsV2.Model.Planning.StagedPackage;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
 
@@ -96,7 +97,7 @@ public class AcquireMachinePackageRegistrationTask(ExecutionsMachine machine, Se
     /// One map entry is set per action package reference, all pointing at this same package and
     /// machine. An empty reference collection sets nothing.
     /// </summary>
-    public void UpdateAcquiredArtifactAfterRegistrationFrozen(IVersionedPackage versionedPackage, AcquiredArtifactMap acquiredArtifactMap, Dictionary<string, Variables.PropertyValue> additionalVariables, ICollection<ActionPackageReferenceName> actionPackageReferences, IEnumerable<ExecutionDeploymentTargetId> executionDeploymentTargetIds, ILogger? logger = null, ModellingExecutionId? executionId = null)
+    public void UpdateAcquiredArtifactAfterRegistrationFrozen(IVersionedPackage versionedPackage, AcquiredArtifactMap acquiredArtifactMap, Dictionary<string, Octopus.Variables.PropertyValue> additionalVariables, ICollection<ActionPackageReferenceName> actionPackageReferences, IEnumerable<ExecutionDeploymentTargetId> executionDeploymentTargetIds, ILogger? logger = null, ModellingExecutionId? executionId = null)
     {
         var stagedPackage = versionedPackage as StagedPackage;
         if (stagedPackage is null)
@@ -114,7 +115,7 @@ public class AcquireMachinePackageRegistrationTask(ExecutionsMachine machine, Se
     /// Appends a single record that carries all the action references, unlike the Frozen variant,
     /// which sets one entry per reference.
     /// </summary>
-    public void UpdateAcquiredArtifactAfterRegistration(IVersionedPackage versionedPackage, List<PackageArtifactSetData> packageArtifactSetData, Dictionary<string, Variables.PropertyValue> additionalVariables, ICollection<ActionPackageReferenceName> actionPackageReferences, IEnumerable<ExecutionDeploymentTargetId> executionDeploymentTargetIds, ILogger? logger = null, ModellingExecutionId? executionId = null)
+    public void UpdateAcquiredArtifactAfterRegistration(IVersionedPackage versionedPackage, List<PackageArtifactSetData> packageArtifactSetData, Dictionary<string, Octopus.Variables.PropertyValue> additionalVariables, ICollection<ActionPackageReferenceName> actionPackageReferences, IEnumerable<ExecutionDeploymentTargetId> executionDeploymentTargetIds, ILogger? logger = null, ModellingExecutionId? executionId = null)
     {
         var stagedPackage = versionedPackage as StagedPackage;
         if (stagedPackage is null)

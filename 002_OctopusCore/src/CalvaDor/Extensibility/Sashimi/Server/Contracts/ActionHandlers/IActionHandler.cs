@@ -49,3 +49,12 @@ public interface IActionHandler
     /// </summary>
     IActionHandlerCommand? GetCommand(IActionHandlerContext context, ITaskLog taskLog);
 }
+
+/// <summary>
+/// A step whose account is picked on the step itself: the account id is read from the step's
+/// variable of this name and takes precedence over the accounts the target lists.
+/// </summary>
+public interface IActionHandlerWithAccount : IActionHandler
+{
+    string StepBasedVariableNameForAccountIds { get; }
+}
