@@ -129,7 +129,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Manual
                 variables.Get(SpecialVariables.Action.Manual.Instructions) ?? string.Empty);
 
             // The interruption is stored and the deployment or runbook event is raised inside one
-            // unit of work. A deployment raises Updated, while a runbook run raises Completed.
+            // unit of work. A deployment raises Updated, while a runbook run raises ManualInterventionInterruptionRaised.
             await unitOfWorkExecutor.Execute<ILogger, IDocumentStore<Interruption, string>, IMediator>(async (logger, interruptionDocumentStore, mediator, ct) =>
             {
                 logger.Verbose("Creating interruption for Server Task {TaskId}", interruption.TaskId);
