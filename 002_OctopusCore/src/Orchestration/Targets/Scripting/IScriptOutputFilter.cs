@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
-using CalvaDor.Orchestration.Targets.Scripting;
 using Octopus.Tentacle.Contracts;
 
 namespace Octopus.Core.Orchestration.Targets.Scripting;

@@ -4,7 +4,6 @@ using Octopus.Diagnostics;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.HostServices.Infrastructure;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
-using CalvaDor.Orchestration.Targets.Scripting;
 using Octopus.Tentacle.Contracts;
 
 namespace Octopus.Core.Orchestration.Targets.Scripting

@@ -1,6 +1,6 @@
 using System.Text;
 using System.Text.RegularExpressions;
-using CalvaDor.Orchestration.Targets.Scripting;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 
 namespace Octopus.Core.Orchestration.Targets.Scripting;
 

@@ -41,7 +41,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions.ScriptExecutions
         /// </summary>
         public const int ExitCodeIndicatingSuccess = 0;
 
-        List<CalvaDor.Orchestration.Targets.Scripting.ServiceMessage> _serviceMessages = new List<CalvaDor.Orchestration.Targets.Scripting.ServiceMessage>();
+        List<CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ServiceMessage> _serviceMessages = new List<CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ServiceMessage>();
 
         protected ScriptExecution(
             ScriptExecutionId id,
@@ -72,7 +72,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions.ScriptExecutions
             LazyLoader = lazyLoader;
             // Starts every new instance with an empty list, so a freshly built execution has
             // service messages even when no lazy loader is supplied.
-            ServiceMessages = new List<CalvaDor.Orchestration.Targets.Scripting.ServiceMessage>();
+            ServiceMessages = new List<CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ServiceMessage>();
         }
 
         public ExecutionOutcome Start(ScriptExecutionProps scriptExecutionProps,
@@ -309,11 +309,11 @@ namespace CalvaDor.ExecutionsV2.Model.Executions.ScriptExecutions
         public CalamariExecutionPhase? CalamariExecutionPhase { get; private set; }
         public string? ResultMessage { get; private set; }
 
-        public List<CalvaDor.Orchestration.Targets.Scripting.ServiceMessage> ServiceMessages
+        public List<CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ServiceMessage> ServiceMessages
         {
             // Falls back to a new list when loading gives null; entries added to that fallback are
             // not kept on the instance.
-            get => LazyLoader.Load(this, ref _serviceMessages, nameof(ServiceMessages)) ?? new List<CalvaDor.Orchestration.Targets.Scripting.ServiceMessage>();
+            get => LazyLoader.Load(this, ref _serviceMessages, nameof(ServiceMessages)) ?? new List<CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ServiceMessage>();
             private init => _serviceMessages = value;
         }
 

@@ -3,7 +3,6 @@ using System.Linq;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using Octopus.Core.Orchestration.Targets.Scripting;
-using ServiceMessage = CalvaDor.Orchestration.Targets.Scripting.ServiceMessage;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire
 {

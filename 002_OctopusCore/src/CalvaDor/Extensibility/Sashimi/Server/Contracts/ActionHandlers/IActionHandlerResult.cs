@@ -1,5 +1,3 @@
-using CalvaDor.Orchestration.Targets.Scripting;
-
 namespace CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 
 /// <summary>
