@@ -10,7 +10,7 @@ namespace Octopus.Core.Features.Interruptions.MessageContracts;
 /// and space it belongs to.
 /// </summary>
 [MessageContract]
-public class ManualInterventionInterruptionSubmittedEvent : IEvent
+public class ManualInterventionInterruptionSubmittedEvent : IEvent, IHaveServerTaskId
 {
     /// <summary>
     /// The properties are read-only, so the event is fixed once it is built.

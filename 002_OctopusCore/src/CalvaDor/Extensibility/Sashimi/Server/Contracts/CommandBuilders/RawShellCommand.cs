@@ -1,4 +1,6 @@
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
+using Octopus.Data.Model.Cloning;
+using Octopus.Data.Model.Equatable;
 using Octopus.Variables;
 
 namespace CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
@@ -8,7 +10,9 @@ namespace CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
 /// reports, the mutex timeout and the Kubernetes script pod service account, if any. The scripts and
 /// variables are copied when it is made; it is stored as JSON with the execution that runs it.
 /// </summary>
-public class RawShellCommand
+[GenerateIDeepCloneable]
+[GenerateIEquatable]
+public partial class RawShellCommand
 {
     public RawShellCommand(
         IReadOnlyDictionary<ScriptSyntax, string> scripts,
