@@ -1,5 +1,8 @@
 using System.Collections.Generic;
 using Octopus.Core.Model.Accounts.PlatformHub;
+using Octopus.Core.Model.Accounts.Spaces;
+using CalvaDor.MessageContracts.Features.Accounts;
+using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.Accounts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
@@ -16,15 +19,16 @@ public static class MapFromPlatformHubAccountToAccountReadModel
 {
     public static AccountReadModel Map(PlatformHubAccount platformHubAccount)
     {
-        var account = platformHubAccount.ToAccount();
+        // A platform hub account belongs to no space: it is read as a space account in the "system" space.
+        var account = new SpaceAccount("system".ToSpaceId(), platformHubAccount.Id.ToAccountId(), platformHubAccount.Name, platformHubAccount.Slug, platformHubAccount.Details);
         var oidcAccountDetails = account.Details as IOpenIdConnectAccountDetails;
 
         var id = account.Id;
         var name = account.Name;
         var slug = account.Slug;
-        var environmentIds = account.EnvironmentIds.ToReferenceCollection();
-        var tenantIds = account.TenantIds.ToReferenceCollection();
-        var tenantTags = account.TenantTags.ToReferenceCollection();
+        var environmentIds = account.EnvironmentIds;
+        var tenantIds = account.TenantIds;
+        var tenantTags = account.TenantTags;
         var tenantedDeploymentMode = account.TenantedDeploymentParticipation;
 
         // Variable contribution is wrapped so a failure is kept in the result rather than thrown
