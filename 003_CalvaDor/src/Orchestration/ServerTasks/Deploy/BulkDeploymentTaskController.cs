@@ -116,11 +116,11 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
                         if (overriddenDeploymentFreezes.Any() && requestedDeployment.OverrideReason != null)
                         {
                             taskLogBlock.Info($"Overriding deployment {"freeze".Plural(overriddenDeploymentFreezes.Count)} {overriddenDeploymentFreezes.Select(f => f.Name).ReadableJoin()}: {requestedDeployment.OverrideReason}.");
-                            deployment = await deploymentCreator.CreateDeploymentOverridingFreezes(deploymentResource, overriddenDeploymentFreezes.Select(f => f.Id).ToList(), requestedDeployment.OverrideReason!, queryExecutor.As(principal), ct, bulkOperationId: bulkDeployment.Id.Value);
+                            deployment = await deploymentCreator.CreateDeploymentOverridingFreezes(deploymentResource, overriddenDeploymentFreezes.Select(f => f.Id).ToList(), requestedDeployment.OverrideReason!, queryExecutor.As(principal), ct, batchId: bulkDeployment.Id.Value);
                         }
                         else
                         {
-                            deployment = await deploymentCreator.CreateDeployment(deploymentResource, queryExecutor.As(principal), ct, bulkOperationId: bulkDeployment.Id.Value);
+                            deployment = await deploymentCreator.CreateDeployment(deploymentResource, queryExecutor.As(principal), ct, batchId: bulkDeployment.Id.Value);
                         }
                         // Re-read inside this unit of work rather than reusing the copy loaded at
                         // the start, so the progress mark is applied to the stored document as it

@@ -7,6 +7,7 @@ using SharpCompress.Archives;
 using SharpCompress.Archives.Zip;
 using SharpCompress.Common;
 using SharpCompress.Writers;
+using SharpCompress.Writers.Zip;
 using Octopus.Core.Extensions;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 using CalvaDor.Orchestration.ServerTasks;
@@ -36,7 +37,7 @@ namespace CalvaDor.Orchestration.Targets.OfflineDrop
             var stagingLocation = offlineDropBatch.ExecutionDirectory(variables);
             // The zip is built fully in memory before it is saved, so the whole staged folder has
             // to fit in memory.
-            using (var archive = ZipArchive.Create())
+            using (var archive = (ZipArchive)ZipArchive.CreateArchive())
             {
                 using (var stream = new MemoryStream())
                 {
@@ -56,7 +57,7 @@ namespace CalvaDor.Orchestration.Targets.OfflineDrop
                     archive.AddAllFromDirectory(stagingLocation);
                     // LeaveStreamOpen keeps the memory stream usable after saving. The position is
                     // then reset to 0 so the store reads the archive from its start.
-                    await archive.SaveToAsync(stream, new WriterOptions(CompressionType.Deflate) { LeaveStreamOpen = true }, cancellationToken);
+                    await archive.SaveToAsync(stream, new ZipWriterOptions(CompressionType.Deflate) { LeaveStreamOpen = true }, cancellationToken);
                     stream.Position = 0;
                     await artifactStore.Save(evaluatedArtifactName, DataStream.FromStream(stream), taskLog, cancellationToken);
                     taskLog.Info($"Created artifact {evaluatedArtifactName}");

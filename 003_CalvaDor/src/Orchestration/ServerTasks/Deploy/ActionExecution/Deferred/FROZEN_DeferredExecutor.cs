@@ -94,7 +94,7 @@ public class FROZEN_DeferredExecutor : IExecutor
         // Packages are resolved without a signing context; the tools found here feed both the
         // PowerShell bootstrapper variables and the appended command.
         var packages = deploymentPackageResolverFactory.Create().ResolveAll(
-            flavour, deploymentTools, isr: null,
+            flavour, deploymentTools, toolPlatform: null,
             null,
             calamariPlatformConstraint,
             taskLog);

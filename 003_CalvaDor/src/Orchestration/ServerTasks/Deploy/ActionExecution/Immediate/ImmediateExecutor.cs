@@ -13,6 +13,7 @@ using Octopus.Diagnostics;
 using Octopus.Diagnostics.OpenTelemetry;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.StartPackageInstallation;
+using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
