@@ -36,6 +36,7 @@ using CalvaDor.Orchestration.ServerTasks.ApplyRetentionPolicies;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch.ServiceMessageHandlers;
+using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch.ServiceMessages;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.Deferred;
 using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.Immediate;
 using CalvaDor.Orchestration.ServerTasks.Deploy.DeploymentPackage;

@@ -122,8 +122,9 @@ class BuiltInWorkerExecutorFactory : IBuiltInWorkerExecutorFactory
 
         var bashScriptGenerator = new BashBootstrapperScriptGenerator(
             bashPaths,
-            toolsPinnedByOctopus: toolPinnedToolOnTheServerDir,
-            toolExtractionStrategy: toolExtractionStrategy);
+            toolsPlatform: null,
+            toolExtractionStrategy: toolExtractionStrategy,
+            additionalContainerPathsToMap: toolPinnedToolOnTheServerDir);
 
         // PowerShell and Bash generators are both registered, so the executor can bootstrap either
         // script kind on the server.
