@@ -22,6 +22,8 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.ArgoCD
             toolCommand = KnownCalamariCommands.UpdateArgoCDAppManifests;
             this.commandBuilderFactory = commandBuilderFactory;
         }
+        readonly string toolCommand;
+        readonly ArgoCDActionCommandBuilderFactory commandBuilderFactory;
 
         public string Id => ArgoCDActionNames.UpdateArgoCDApplicationManifests;
         public string Name => "Update Argo CD Application Manifests";
