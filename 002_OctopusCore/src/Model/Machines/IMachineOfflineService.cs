@@ -25,7 +25,11 @@ namespace Octopus.Core.Model.Machines
         AllInTargetRoles,
         // Names some callers use for the same selection: every target in the step's roles.
         All = AllInTargetRoles,
-        UsesCriticalTargets = AllInTargetRoles
+        UsesCriticalTargets = AllInTargetRoles,
+        AllDeploymentTargets = AllInTargetRoles,
+        // A step that runs once whatever the targets (manual intervention, service desk change)
+        // selects no machines.
+        AtMostOne = None
     }
 
     public enum UpgradeStatus

@@ -33,6 +33,6 @@ public class TriggerArgoCDSyncActionDefinition : IDeploymentActionDefinition
     /// </summary>
     public MachineSelection GetMachineSelection(PlannedStep step, PlannedAction action)
     {
-        return MachineSelection.AllRunningMachines;
+        return MachineSelection.AllInTargetRoles;
     }
 }
