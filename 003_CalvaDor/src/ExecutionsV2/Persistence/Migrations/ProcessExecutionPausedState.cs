@@ -7,7 +7,7 @@ using Octopus.Core.Orchestration.Targets.Scripting;
 using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.CalamariExecutions;
 using CalvaDor.ExecutionsV2.Model.Executions;
-using CalvaDor.ExecutionsV2.Model.Executions.CalamariCommandExecution;
+using CalvaDor.ExecutionsV2.Model.Executions.CommandExecution;
 using CalvaDor.ExecutionsV2.Model.Executions.DelayExecutions;
 using CalvaDor.ExecutionsV2.Model.Executions.ScriptOutputActionExecution;
 using CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionStep;
