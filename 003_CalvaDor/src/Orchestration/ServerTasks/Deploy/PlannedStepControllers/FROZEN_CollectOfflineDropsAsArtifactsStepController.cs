@@ -56,13 +56,13 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers
                             // The created target is checked rather than cast, so an endpoint that
                             // maps to another target type fails this work item with a message
                             // naming the type it got.
-                            var target = offlineDropTargetFactory.CreateTarget(plannedTarget.WorkItem.Map(endpointService));
+                            var target = offlineDropTargetFactory.CreateTarget(MapFromDeploymentTargetToExecutionsDeploymentTarget.Map(plannedTarget.WorkItem, endpointService));
                             if (target is not FROZEN_OfflineDropTarget offlineDropTarget)
                             {
                                 throw new Exception($"Excepted type FROZEN_OfflineDropTarget, but received {target?.GetType().Name ?? "null"}");
                             }
                             await offlineDropTarget.CollectArtifact(
-                                plan.Manifest.GetTargetManifest(null, plannedTarget.WorkItem.Map(endpointService), plan.Process, tagTesterFactory),
+                                plan.Manifest.GetTargetManifest(null, MapFromDeploymentTargetToExecutionsDeploymentTarget.Map(plannedTarget.WorkItem, endpointService), plan.Process, tagTesterFactory),
                                 taskLogFactory.GetTaskLog(step),
                                 cancellationToken);
                         },

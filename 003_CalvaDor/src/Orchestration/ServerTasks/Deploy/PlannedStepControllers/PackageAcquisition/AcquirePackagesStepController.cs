@@ -60,7 +60,7 @@ public class AcquirePackagesStepController : IAcquirePackagesStepController, IPl
     public async Task<List<Planned<AcquisitionTaskPlan>>> GetAcquisitionTaskPlans(ExecutionPlan plan, PlannedStep step, IWorkerLeases workerLeasesOverride,
         CancellationToken cancellationToken)
     {
-        return await acquisitionTaskPlanSubController.GetAcquisitionTaskPlans(plan, step, workerLeasesOverride, cancellationToken);
+        return await acquisitionTaskPlanSubController.GetAcquisitionTaskPlansFrozen(plan, step, workerLeasesOverride, cancellationToken);
     }
 
     private async Task RunRetention(List<Planned<AcquisitionTaskPlan>> acquisitionTaskPlans, ExecutionPlan plan, BaseExecutionPlanner planner, PlannedStep step,

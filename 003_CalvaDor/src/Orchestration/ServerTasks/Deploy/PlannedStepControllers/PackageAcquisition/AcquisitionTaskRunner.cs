@@ -54,6 +54,27 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers.Packa
         }
 
         /// <summary>
+        /// For callers that already hold a downloader: Run(CorrelationId, Planned, ...) acquires
+        /// through it instead of building one from mementos.
+        /// </summary>
+        public AcquisitionTaskRunner(ITaskLogFactory taskLogFactory,
+                                     IAcquisitionTaskFactory acquisitionTaskFactory,
+                                     IMachineService machineService,
+                                     IDeploymentPackageDownloader packageDownloader,
+                                     IGitResourcePackageCreator gitResourcePackageCreator,
+                                     ILogger logger)
+        {
+            this.taskLogFactory = taskLogFactory;
+            this.logger = logger;
+            this.acquisitionTaskFactory = acquisitionTaskFactory;
+            this.machineService = machineService;
+            this.gitResourcePackageCreator = gitResourcePackageCreator;
+            this.packageDownloader = packageDownloader;
+        }
+
+        readonly IDeploymentPackageDownloader? packageDownloader;
+
+        /// <summary>
         /// Exposed so the Git resource cacher used by both download paths comes from the same
         /// injected instance.
         /// </summary>
@@ -111,6 +132,33 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers.Packa
                 var packageCacher = new PackageCacherWithMemento(downloadNowPackageDownloader, packageMemento);
                 var gitResourceCacher = new GitResourcePackageCacherWithMemento(Downloader, gitResourceMemento);
                 var packageDownloader = deploymentPackageDownloaderFactory.CreatePackageDownloader(packageCachePolicy, packageCacher, gitResourceCacher);
+                return await Run(stepTaskLogCorrelationId, acquisitionTaskPlan, plannedAcquisitionTaskPlanCorrelationId, modellingExecutionId, packageDownloader, data, guidanceCancellationToken);
+            }
+            catch (Exception e)
+            {
+                return (data, e);
+            }
+        }
+
+        /// <summary>
+        /// Acquires through the downloader given to the constructor.
+        /// </summary>
+        public Task<(AcquisitionTaskData Data, Exception exception)> Run(CorrelationId stepTaskLogCorrelationId,
+                                                                         Planned<AcquisitionTaskPlan> plannedAcquisitionTaskPlan,
+                                                                         ExecutionsV2.MessageContracts.ServiceBus.TinyType.ModellingExecutionId modellingExecutionId,
+                                                                         CancellationToken guidanceCancellationToken)
+            => Run(stepTaskLogCorrelationId, plannedAcquisitionTaskPlan.WorkItem, plannedAcquisitionTaskPlan.CorrelationId, modellingExecutionId, packageDownloader!, new AcquisitionTaskData(), guidanceCancellationToken);
+
+        async Task<(AcquisitionTaskData Data, Exception exception)> Run(CorrelationId stepTaskLogCorrelationId,
+                                                                        AcquisitionTaskPlan acquisitionTaskPlan,
+                                                                        CorrelationId plannedAcquisitionTaskPlanCorrelationId,
+                                                                        ExecutionsV2.MessageContracts.ServiceBus.TinyType.ModellingExecutionId modellingExecutionId,
+                                                                        IDeploymentPackageDownloader packageDownloader,
+                                                                        AcquisitionTaskData data,
+                                                                        CancellationToken guidanceCancellationToken)
+        {
+            try
+            {
                 var acquisitionTask = acquisitionTaskFactory.CreateFromPlan(acquisitionTaskPlan, packageDownloader, gitResourcePackageCreator);
 
                 // Null unless the task stages onto a machine, so the log fields and the

@@ -46,8 +46,10 @@ class AcquisitionTaskRunnerFrozen
 
         try
         {
-            var versionedPackage = await acquisitionTask.AcquireFrozen(acquiredArtifactMap, taskLog,
+            var acquisitionTaskData = new AcquisitionTaskData();
+            var versionedPackage = await acquisitionTask.Acquire(acquisitionTaskData.AcquiredArtifactMapPackageData, taskLog,
                 plannedAcquisitionTaskPlan.TaskLog, guidanceCancellationToken);
+            acquiredArtifactMap.ApplyAcquisitionTaskData(acquisitionTaskData, logger);
 
             logger.Verbose("Staged package: {DeploymentId}, {ActionIds}, {PackageId}, {Version}, {PackagePath}, {MachineId} {MachineName} ({InContextOf})", plan.ModellingExecutionId,
                 plannedAcquisitionTaskPlan.WorkItem?.ActionPackagesReferences.Select(p => p.ActionId), versionedPackage.PackageId, versionedPackage.Version, (versionedPackage as StagedPackage)?.FullPathOnRemoteMachine, machine?.Id,

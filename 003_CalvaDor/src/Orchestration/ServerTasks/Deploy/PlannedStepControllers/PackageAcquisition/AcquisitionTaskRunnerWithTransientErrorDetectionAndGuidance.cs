@@ -58,7 +58,7 @@ public class AcquisitionTaskRunnerWithTransientErrorDetectionAndGuidance : IAcqu
                 plannedAcquisitionTaskPlan.TaskLog,
                 planner.GetGuidanceExcludeCallback(machine?.Name, machine?.Id, plannedAcquisitionTaskPlan.TaskLog),
                 transientErrorCancellationToken);
-        }, plan, plannedAcquisitionTaskPlan.TaskLog, uowCancellationToken, null);
+        }, plan, plannedAcquisitionTaskPlan.TaskLog, uowCancellationToken);
     }
 
     public async Task Run(PlannedStep step, 
@@ -86,7 +86,7 @@ public class AcquisitionTaskRunnerWithTransientErrorDetectionAndGuidance : IAcqu
                         guidanceCancellation);
                     // Package identities go to the acquired packages map and all other
                     // dependencies to the git resources map.
-                    var acquiredArtifactMap = plannedAcquisitionTaskPlan.WorkItem.DependencyIdentity is PackageIdentity ? plan.State.AcquiredPackages : plan.State.AcquiredGitResources;
+                    var acquiredArtifactMap = plannedAcquisitionTaskPlan.WorkItem.DependencyIdentity is PackageIdentity ? (AcquiredArtifactMap)plan.State.AcquiredPackages : plan.State.AcquiredGitResources;
                     // Acquired data is applied before any exception is rethrown, so partial
                     // results from a failed attempt are still kept.
                     acquiredArtifactMap.ApplyAcquisitionTaskData(acquisitionTaskData, logger);

@@ -46,5 +46,5 @@ public class PackageRetentionSubController : IPackageRetentionSubController
     /// can be logged against the affected tasks.
     /// </summary>
     public void RemovePackageAcquisitionPlansThatHaveNoTargets(ExecutionPlan plan, List<Planned<AcquisitionTaskPlan>> acquisitionTaskPlans) => 
-        plan.RemovePackageAcquisitionPlansThatHaveNoTargets(acquisitionTaskPlans, taskLogFactory);
+        plan.RemovePackageAcquisitionPlansThatHaveNoTargetsFrozen(acquisitionTaskPlans, taskLogFactory);
 }

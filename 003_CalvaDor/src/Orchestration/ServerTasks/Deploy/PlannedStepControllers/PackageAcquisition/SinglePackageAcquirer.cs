@@ -60,7 +60,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers.Packa
                         var task = acquisitionTaskFactory.CreateFromPlan(plannedAcquisitionTaskPlan.WorkItem, packageDownloader, gitResourcePackageCreator);
                         // A PackageIdentity dependency records into AcquiredPackages. Every other
                         // identity type records into AcquiredGitResources.
-                        var artifacts = plannedAcquisitionTaskPlan.WorkItem.DependencyIdentity is PackageIdentity ? plan.State.AcquiredPackages : plan.State.AcquiredGitResources;
+                        var artifacts = plannedAcquisitionTaskPlan.WorkItem.DependencyIdentity is PackageIdentity ? (AcquiredArtifactMap)plan.State.AcquiredPackages : plan.State.AcquiredGitResources;
 
                         await acquisitionTaskRunner.RunFrozen(task,
                             artifacts,

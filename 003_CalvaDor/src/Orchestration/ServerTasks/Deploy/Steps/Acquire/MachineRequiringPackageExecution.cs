@@ -66,7 +66,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire
                 // A lease result without a worker means the lease is still pending and will arrive
                 // later as an event. A worker already in the response is handled here
                 // synchronously.
-                var workerWasLeased = workerLeaseResponse.Worker is null && workerLeaseResponse.WorkerLeaseResult is not null;
+                var workerWasLeased = workerLeaseResponse.ActionWorker is null && workerLeaseResponse.LeaseWorkerArguments is not null;
                 LeaseWorkerSideEffect? workerSideEffect = null;
 
                 if (workerWasLeased)
@@ -77,11 +77,11 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire
                     // called with the resulting lease event.
                     workerSideEffect = new LeaseWorkerSideEffect(
                         processExecutionId,
-                        workerLeaseResponse.WorkerLeaseResult!.WorkerPoolId,
-                        workerLeaseResponse.WorkerLeaseResult.WorkerIdsAtLeaseCap,
-                        workerLeaseResponse.WorkerLeaseResult.ServerTaskId,
+                        workerLeaseResponse.LeaseWorkerArguments!.WorkerPoolId,
+                        workerLeaseResponse.LeaseWorkerArguments.WorkerIdsAtLeaseCap,
+                        workerLeaseResponse.LeaseWorkerArguments.ServerTaskId,
                         stepExecutionId,
-                        workerLeaseResponse.WorkerLeaseResult.LeaseKey,
+                        workerLeaseResponse.LeaseWorkerArguments.LeaseKey,
                         drbabl.ActionId,
                         workerLeaseRequestForMachineRequiringPackage.Target?.Id.ToMachineId(),
                         correlationId
@@ -94,10 +94,10 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire
                 // null worker here means the dependency is needed on the server.
                 AfterAnyWorkerLeasing(
                     workerWasLeased,
-                    workerLeaseResponse.Worker,
+                    workerLeaseResponse.ActionWorker,
                     null,
-                    workerLeaseResponse.WorkerLeaseResult?.WorkerIdsAtLeaseCap.Contains(workerLeaseResponse.Worker?.Id!),
-                    workerLeaseResponse.WorkerLeaseResult?.LeaseKey,
+                    workerLeaseResponse.LeaseWorkerArguments?.WorkerIdsAtLeaseCap.Contains(workerLeaseResponse.ActionWorker?.Id!),
+                    workerLeaseResponse.LeaseWorkerArguments?.LeaseKey,
                     resilientWorkerLeaserExecutor,
                     workersRequiringPackageByWorkerId,
                     workerLeaseRequestForMachineRequiringPackage.Identity,
@@ -142,7 +142,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire
             var target = workerLeaseRequestForMachineRequiringPackage.Target!;
             var useTargetAsContext = workerLeaseRequestForMachineRequiringPackage.UseTargetAsContext;
             var identity = workerLeaseRequestForMachineRequiringPackage.Identity;
-            var worker = workerLeasedEvent.WorkerDto.Map();
+            var worker = MapFromWorkerDtoToExecutionsWorker.Map(workerLeasedEvent.WorkerDto);
 
             var workerLease = new ExecutionsWorkerLease(workerLeasedEvent.WorkerTaskLeaseId, workerLeasedEvent.WorkerPoolId, workerLeasedEvent.WorkerId);
 

@@ -96,7 +96,7 @@ public class PackageAcquisitionSinglePackageExecution : CompletableGenericExecut
         // Package identities go to AcquiredPackages; every other dependency identity is treated as
         // a Git resource.
         var acquiredArtifactMap = plannedAcquisitionTaskPlan.AcquisitionTaskPlan.WorkItem.DependencyIdentity is Core.Packages.PackageIdentity
-            ? props.ExecutionPlan.State.AcquiredPackages
+            ? (ExecutionsV2.Model.Planning.AcquiredArtifactMap)props.ExecutionPlan.State.AcquiredPackages
             : props.ExecutionPlan.State.AcquiredGitResources;
         acquiredArtifactMap.ApplyAcquisitionTaskData(acquisitionTaskData, props.Logger);
     }

@@ -113,7 +113,7 @@ public class ServiceBasedSinglePackageAcquisitionStrategy : ISinglePackageAcquis
             {
                 // ForcePackageDownload replaces cached copies; otherwise an existing cached
                 // package is reused.
-                var cachePolicy = props.ExecutionPlan.Execution.ForcePackageDownload ? PackageCachePolicy.Overwrite : PackageCachePolicy.UseCacheIfPackageExists;
+                var cachePolicy = props.ExecutionPlan.Execution.ForcePackageDownload ? PackageCachePolicy.BypassCache : PackageCachePolicy.UseCache;
                 var runner =
                     new AcquisitionTaskRunner(
                         props.TaskLogFactory,
@@ -142,7 +142,7 @@ public class ServiceBasedSinglePackageAcquisitionStrategy : ISinglePackageAcquis
                 // Mirrors the package-versus-Git routing used when events are applied, so both
                 // paths write to the same state map.
                 var acquiredArtifactMap = plannedAcquisitionTaskPlan.WorkItem.DependencyIdentity is PackageIdentity
-                    ? props.ExecutionPlan.State.AcquiredPackages
+                    ? (AcquiredArtifactMap)props.ExecutionPlan.State.AcquiredPackages
                     : props.ExecutionPlan.State.AcquiredGitResources;
 
                 acquiredArtifactMap.ApplyAcquisitionTaskData(acquisitionTaskData, props.Logger);
