@@ -61,7 +61,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers.Packa
                                                                                                    new ParallelSlotProcessor()),
                                                    maxParallelism: maxParallelism,
                                                    OnTaskFailure.ContinueStartingNewTasks,
-                                                   cancellation: executionCancellation);
+                                                   executionCancellation: executionCancellation);
             // The combined outcome is returned without change; this controller adds no failure
             // handling of its own.
             return executionOutcome;

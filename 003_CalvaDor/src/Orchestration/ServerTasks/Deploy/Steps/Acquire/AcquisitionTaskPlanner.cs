@@ -55,10 +55,7 @@ public partial class AcquisitionTaskPlanner : IAcquisitionTaskPlanner
             .ToArray();
 
         foreach (var packageToAcquire in packagesToAcquire)
-            yield return new Planned<AcquisitionTaskPlan>
-            {
-                Value = new AcquisitionTaskPlan(CalculateServerPackageAcquisitionPhase(), packageToAcquire, serverTaskLog.Value.GetLogContextSafe())
-            };
+            yield return Planned.Create<AcquisitionTaskPlan>(packageToAcquire, packageToAcquire.ToString(), serverTaskLog.Value);
 
         var actionPackagesRequiredOnMachine = dependenciesRequiredByActions
             .Where(p => p.RequiredOnMachines.Any())
@@ -73,10 +70,10 @@ public partial class AcquisitionTaskPlanner : IAcquisitionTaskPlanner
             .OfType<string>()
             .Distinct()
             .ToList();
-        var machinePolicyOptions = await machinePolicyDocumentStore.GetAsync([.. machinePolicyIds]);
+        var machinePolicyOptions = await machinePolicyDocumentStore.TryGetManyAsync([.. machinePolicyIds], cancellationToken);
         var machinePackageCacheRetentionPolicies = machinePolicyOptions.ToDictionary(p => p.Id);
 
-        var hasPolicyRetentionv21 = centralizedRetentionV2FeatureToggle.IsEnabled(plan.Space.Id);
+        var hasPolicyRetentionv21 = await centralizedRetentionV2FeatureToggle.IsEnabled(cancellationToken);
 
         foreach (var actionPackageGroup in actionPackagesRequiredOnMachine)
         {
@@ -106,8 +103,8 @@ public partial class AcquisitionTaskPlanner : IAcquisitionTaskPlanner
 
             if (machinesToAcquireFrom.Length == 0)
             {
-                var logTaskLog = taskLogFactory.PlanGroupedBlock(taskLog, packageIdentifier.DisplayName());
-                logTaskLog.Verbose($"Package {packageIdentifier.DisplayName()} has already been downloaded to all target machines, there's no reason to re-acquire it.");
+                var logTaskLog = taskLogFactory.PlanGroupedBlock(taskLog, packageIdentifier.ToString());
+                logTaskLog.Verbose($"Package {packageIdentifier.ToString()} has already been downloaded to all target machines, there's no reason to re-acquire it.");
                 continue;
             }
 
