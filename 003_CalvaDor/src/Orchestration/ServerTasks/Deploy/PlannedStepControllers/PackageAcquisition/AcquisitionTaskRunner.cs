@@ -34,6 +34,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers.Packa
         readonly IGitResourcePackageCreator gitResourcePackageCreator;
         readonly DownloadNowPackageDownloader downloadNowPackageDownloader;
         readonly IDeploymentPackageDownloaderFactory deploymentPackageDownloaderFactory;
+        readonly IDeploymentPackageDownloader? packageDownloader;
         public AcquisitionTaskRunner(ITaskLogFactory taskLogFactory,
                                      IAcquisitionTaskFactory acquisitionTaskFactory,
                                      IMachineService machineService,
@@ -71,8 +72,6 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers.Packa
             this.gitResourcePackageCreator = gitResourcePackageCreator;
             this.packageDownloader = packageDownloader;
         }
-
-        readonly IDeploymentPackageDownloader? packageDownloader;
 
         /// <summary>
         /// Exposed so the Git resource cacher used by both download paths comes from the same
