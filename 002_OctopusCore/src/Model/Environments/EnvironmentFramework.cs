@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
 using Octopus.Core.Model;
+using Octopus.Core.Model.CustomFields;
 using Octopus.Core.Model.EnvironmentTags;
 using Octopus.Core.Persistence.Database.ValueConverters;
 
@@ -59,7 +60,16 @@ internal class StaticDeploymentEnvironmentEntityTypeConfiguration(JsonValueConve
         builder.Property("Json")
             .HasColumnName("Json")
             .HasConversion(converter, comparer);
+
+        // Custom field values are owned rows keyed by their Id, like CustomField.Values.
+        builder.OwnsMany(x => x.CustomFields, b =>
+        {
+            b.WithOwner().HasForeignKey(EnvironmentId);
+            b.HasKey(nameof(EnvironmentCustomFieldValue.Id));
+        });
     }
+
+    private const string EnvironmentId = nameof(EnvironmentId);
 }
 
 internal class ParentDeploymentEnvironmentEntityTypeConfiguration(JsonValueConverter<ParentDeploymentEnvironment.JsonColumn> converter, JsonValueComparer<ParentDeploymentEnvironment.JsonColumn> comparer) : IEntityTypeConfiguration<ParentDeploymentEnvironment>

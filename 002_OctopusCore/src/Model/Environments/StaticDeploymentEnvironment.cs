@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.ComponentModel.DataAnnotations.Schema;
 using System.Linq;
 using Newtonsoft.Json;
+using Octopus.Core.Model.CustomFields;
 using Octopus.Core.Serialization.AuditModel;
 using Octopus.Core.Serialization.ExportModel;
 using Octopus.Data.Model.Cloning;
@@ -22,6 +23,10 @@ namespace Octopus.Core.Model.Environments
     public partial class StaticDeploymentEnvironment : DeploymentEnvironmentBase, IAuditable<StaticDeploymentEnvironmentAudit>, IExportable<StaticDeploymentEnvironment, StaticDeploymentEnvironmentExport>
     {
         StaticDeploymentEnvironment.JsonColumn Json { get; set; } = new();
+        readonly List<EnvironmentCustomFieldValue> customFields = new();
+
+        // The environment's custom field values, stored as owned rows (see StaticDeploymentEnvironmentEntityTypeConfiguration).
+        public IReadOnlyList<EnvironmentCustomFieldValue> CustomFields => customFields;
 
         [JsonConstructor]
         private StaticDeploymentEnvironment()

@@ -15,6 +15,7 @@ using CalvaDor.MessageContracts.Extensions;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.Spaces;
 using Octopus.Core.Model.Attachments;
+using Octopus.Core.Model.CustomFields;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Icons;
 using Octopus.Core.Model.Projects;
@@ -47,6 +48,7 @@ namespace Octopus.Core.Model.Tenants
     {
         readonly List<TenantProjectEnvironments> projectEnvironments = new List<TenantProjectEnvironments>();
         readonly HashSet<TenantTag> tenantTags = new HashSet<TenantTag>();
+        readonly List<TenantCustomFieldValue> customFields = new List<TenantCustomFieldValue>();
 
         /// <summary>
         /// Public creation path: validates the slug and name. Description must be non-null, so
@@ -106,6 +108,8 @@ namespace Octopus.Core.Model.Tenants
         public string Name { get; private set; }
         public IReadOnlyList<TenantProjectEnvironments> ProjectEnvironments => projectEnvironments;
         public IReadOnlySet<TenantTag> TenantTags => tenantTags;
+        // The tenant's custom field values, stored as owned rows (see TenantEntityTypeConfiguration).
+        public IReadOnlyList<TenantCustomFieldValue> CustomFields => customFields;
         public SpaceId SpaceId { get; private set; }
         public string Slug { get; private set; }
         public bool IsDisabled { get; private set; }

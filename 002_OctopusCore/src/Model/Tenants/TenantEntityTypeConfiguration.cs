@@ -1,5 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata.Builders;
+using Octopus.Core.Model.CustomFields;
 using Octopus.Core.Model.Icons;
 using Octopus.Core.Persistence.Database.ValueConverters;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
@@ -34,6 +35,13 @@ public class TenantEntityTypeConfiguration : IEntityTypeConfiguration<Tenant>
         {
             b.HasKey("TenantId", "TagId");
             b.WithOwner().HasForeignKey("TenantId");
+        });
+
+        // Custom field values are owned rows keyed by their Id, like CustomField.Values.
+        builder.OwnsMany(x => x.CustomFields, b =>
+        {
+            b.WithOwner().HasForeignKey("TenantId");
+            b.HasKey(nameof(TenantCustomFieldValue.Id));
         });
     }
 }

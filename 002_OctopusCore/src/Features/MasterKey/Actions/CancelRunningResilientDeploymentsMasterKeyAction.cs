@@ -1,12 +1,10 @@
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Dapper;
 using Halibut;
 using Octopus.Core.Extensions;
-using Octopus.Core.Features.ExecutionsV2.ResilienceTimeouts;
-using Octopus.Core.Infrastructure.ExecutionsV2.Handlers;
-using Octopus.Core.Infrastructure.ExecutionsV2.Protocol;
 using Octopus.Core.Model;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.RelationalStorage;
@@ -52,7 +50,7 @@ public class CancelRunningResilientDeploymentsMasterKeyAction : IMasterKeyAction
     {
         const string deploymentTask = "Deploy";
         const string profilePersistTask = "ProfilePersist";
-        const int queuedState = (int)TaskState.Queued;
+        const int queuedState = (int)ServerTaskState.Queued;
         // Compared as text because the ->> operator returns the JSON value as a string.
         var isNeverCloseToExecutionState = ((int)PickupWindowHealthState.IsNeverCloseToExecution).ToString();
         const string restartableResilience = "RestartableResilience";
@@ -67,7 +65,7 @@ public class CancelRunningResilientDeploymentsMasterKeyAction : IMasterKeyAction
 
         // The query only selects rows; the status change happens in memory and is written by
         // Update in the caller's transaction.
-        return await transaction.QueryAsync<ServerTask>(new CommandDefinition(sql, cancellationToken: cancellationToken));
+        return await transaction.QueryFromSql<ServerTask>(FormattableStringFactory.Create(sql)).ToListAsync(cancellationToken);
     }
 
     /// <summary>
