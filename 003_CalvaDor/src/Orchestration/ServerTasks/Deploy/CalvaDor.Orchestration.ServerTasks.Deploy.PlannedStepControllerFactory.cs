@@ -4,6 +4,7 @@ using Octopus.Core.ExecutionsV2.Planning;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers;
+using CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers.PackageAcquisition;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy
 {

@@ -27,13 +27,13 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
     public class FROZEN_RetentionPolicyTask : IFROZEN_RetentionPolicyTask
     {
         readonly IAdHocActionDispatcher adHocActionDispatcher;
-        readonly OfflineDropTargetFactory offlineDropTargetFactory;
+        readonly FROZEN_OfflineDropTargetFactory offlineDropTargetFactory;
         readonly TagTesterFactory tagTesterFactory;
         readonly IEndpointService endpointService;
 
         public FROZEN_RetentionPolicyTask(
             IAdHocActionDispatcher adHocActionDispatcher,
-            OfflineDropTargetFactory offlineDropTargetFactory,
+            FROZEN_OfflineDropTargetFactory offlineDropTargetFactory,
             TagTesterFactory tagTesterFactory,
             IEndpointService endpointService
         )
@@ -88,7 +88,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
                                 "clean")
                             .WithArgument("retentionPolicySet", retentionPolicySet)
                             .WithArgument(
-                                retentionPeriod.Unit == RetentionUnit.Days ? "days" : "releases",
+                                retentionPeriod.Unit == Octopus.Core.Resources.RetentionUnit.Days ? "days" : "releases",
                                 retentionPeriod.QuantityToKeep.ToString())
                             .WithIsolation(ExecutionIsolation.Exclusive)),
                     taskLog,

@@ -99,7 +99,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
                                                                                                                    processExecution.Created,
                                                                                                                    processExecution.Id,
                                                                                                                    processExecution.ServerTaskId,
-                                                                                                                   Core.Model.ServerTasks.ExecutionPipeline.Server))
+                                                                                                                   Core.Model.ServerTasks.ExecutionPipeline.V1))
             {
                 var executionOutcome = await processExecution.Start(processExecutionProps, cancellationToken);
                 if (executionOutcome.HasError)

@@ -378,7 +378,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Accounts
                             }
                         }
 
-                        var context = new ExecutionOpenIdConnectContext(space, account, project,
+                        var context = new ExecutionOpenIdConnectContext(space, account, project, null,
                             parentEnvironment ?? environment, tenant,
                             command.Deployment.ExecutionType,
                             runbook);

@@ -368,7 +368,13 @@ public class FROZEN_ExecutionsSpaceAccountContributor : BaseSpaceAccountContribu
         
         // All lookups for the token context share one unit of work and are honoured by the
         // cancellation token.
-        return await Executor.Execute(async (spaceStore, projectStore, projectGroupStore, environmentStore, tenantStore, runbookStore, runbookSnapshotStore, ctx) =>
+        return await Executor.Execute<IReadOnlyDocumentStore<Octopus.Core.Model.Spaces.Space, string>,
+            IReadOnlyDocumentStore<Octopus.Core.Model.Projects.Project, string>,
+            IReadOnlyDocumentStore<Octopus.Core.Model.Projects.ProjectGroup, string>,
+            IReadOnlyDocumentStore<Octopus.Core.Model.Environments.DeploymentEnvironmentBase, string>,
+            IReadOnlyDocumentStore<Octopus.Core.Model.Tenants.Tenant, string>,
+            IReadOnlyDocumentStore<Octopus.Core.Model.Projects.Runbook, Octopus.Core.Model.Projects.RunbookIdentifier>,
+            IReadOnlyDocumentStore<Octopus.Core.Model.Projects.RunbookSnapshot, string>, string>(async (spaceStore, projectStore, projectGroupStore, environmentStore, tenantStore, runbookStore, runbookSnapshotStore, ctx) =>
         {
             var space = await spaceStore.GetAsync(command.Deployment.SpaceId.Value, ctx);
             var project = await projectStore.GetAsync(command.Deployment.ProjectId.Value, ctx);

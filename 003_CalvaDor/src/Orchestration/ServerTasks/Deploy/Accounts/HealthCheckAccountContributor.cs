@@ -98,7 +98,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Accounts
 
             await Executor.Execute<IReadOnlyDocumentStore<Core.Model.Spaces.Space, string>>(async (spaceStore, ctx) =>
             {
-                var context = new HealthCheckOpenIdConnectContext(await spaceStore.GetAsync(account.SpaceId.Value, ctx), account, deploymentTarget);
+                var context = new HealthCheckOpenIdConnectContext(await spaceStore.GetAsync(deploymentTarget.SpaceId.Value, ctx), account, deploymentTarget);
                 var idTokenGenerationResult = OidcTokenGenerator.GenerateOidcToken(context);
                 if (idTokenGenerationResult.IsSuccess)
                 {

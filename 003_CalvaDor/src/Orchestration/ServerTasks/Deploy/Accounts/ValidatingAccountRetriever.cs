@@ -116,8 +116,8 @@ public class ValidatingAccountRetriever : IValidatingAccountRetriever
 
                     // Tenant scoping is checked after the environment check, so an environment
                     // mismatch is reported first.
-                    var (isValid, messages) = CreateTenantScopingValidator(tenantDocumentStore)
-                        .IsAvailableToTenant(account, variableDictionary, account.Name, account!.Id);
+                    var (isValid, messages) = await CreateTenantScopingValidator(tenantDocumentStore)
+                        .IsAvailableToTenant(account, variableDictionary, account.Name, account!.Id, cancellationToken);
 
                     if (!isValid)
                     {

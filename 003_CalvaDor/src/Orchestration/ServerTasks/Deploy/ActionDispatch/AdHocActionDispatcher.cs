@@ -305,9 +305,11 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch
             // details.
             var actionHandlerContext = new ActionHandlerContext(
                 taskLog, actionAndTargetScopedVariables,
-                actionCustomProperties: actionCustomProperties,
+                customProperties: actionCustomProperties,
                 deploymentTarget: target as ExecutionsDeploymentTarget,
-                useNoOpCommandWhenSkippingInDeployPackageStep: useNoOp,
+                environmentId: null,
+                tenantId: null,
+                noOpCommandSupportIsEnabled: useNoOp,
                 rawShellCommandBuilderFactory: () => new RawShellCommandBuilder(),
                 calamariCommandBuilderFactory: (flavour, calamariCommand) =>
                 {
@@ -315,7 +317,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch
                     // not use the file namer or the Calamari command argument.
                     if (target?.Endpoint is ExecutionsStepPackageEndpoint)
                     {
-                        return new StepPackageCalamariCommandBuilder(flavour, executor, targetManifest, details);
+                        return new StepPackageCalamariCommandBuilder(flavour, executor, targetManifest, details, null);
                     }
 
                     return new CalamariCommandBuilder(flavour, calamariCommand, fileNamer, targetManifest, scriptFileResolver, null, details);

@@ -81,12 +81,12 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Manifest
                     // Single throws when no environment matches the id, or when more than one
                     // does, so a missing environment stops collection instead of yielding unscoped
                     // values.
-                    var environment = environmentDocumentStore.All().Single(x => x.Id.ToString() == environmentId.Value);
+                    var environment = environmentDocumentStore.Query().AsEnumerable().Single(x => x.Id.ToString() == environmentId.Value);
                     // Only accounts matched to this environment are loaded, and the per-target
                     // lookup below searches only this list, so an account a target links to but
                     // that is not matched here fails that lookup.
                     var environmentAccounts = accountDocumentStore
-                        .FindMany(a => string.Compare(a.EnvironmentIds.ToString(), environmentId.Value, StringComparison.InvariantCultureIgnoreCase) == 0)
+                        .Query().AsEnumerable().Where(a => string.Compare(a.EnvironmentIds.ToString(), environmentId.Value, StringComparison.InvariantCultureIgnoreCase) == 0)
                         .ToList();
                     return (IReadOnlyCollection<VariableDeclaration>)await CollectMachineScopedVariables(environment, environmentMachines, environmentAccounts, tagSetDocumentStore, ct);
                 },
@@ -152,8 +152,16 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Manifest
                                 "certificates",
                                 new List<VariableType> { VariableType.Certificate },
                                 queryExecutor,
-                                machine: machineVariables,
-                                environment: environment);
+                                projectVariables: null,
+                                libraryVariables: null,
+                                tenantVariables: null,
+                                machineVariables: machineVariables,
+                                project: null,
+                                process: null,
+                                environment: environment,
+                                channel: null,
+                                tenant: null,
+                                tenantTagTester: null);
 
                             machineVariables.ExpandTypedVariables(certificates);
                         },
