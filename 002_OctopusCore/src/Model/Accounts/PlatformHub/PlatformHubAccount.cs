@@ -31,4 +31,15 @@ public class PlatformHubAccount : Account, IAmExcludedFromAuditFilterDocumentTyp
     protected PlatformHubAccount(string id, string name, string slug, AccountDetails details) : this(id.ToAccountId(), name, slug, details)
     {
     }
+
+    /// <summary>
+    /// These accounts belong to no space, so the copy is placed in the "system" space; it has no
+    /// environment or tenant scoping, so the scope checks made on space accounts let it through.
+    /// </summary>
+    public Spaces.SpaceAccount ToAccount()
+    {
+        var account = new Spaces.SpaceAccount(new CalvaDor.MessageContracts.Features.Spaces.SpaceId("system"), Id.ToAccountId(), Name, Slug, Details);
+        account.ChangeDescription(Description);
+        return account;
+    }
 }
