@@ -137,7 +137,7 @@ public class FROZEN_PackageStagingMediator : FROZEN_IPackageStagingMediator
 
         // Delta compression needs a PackageIdentity. Other dependency identities always get the
         // full upload.
-        if (deltaCompressionOptions == DeltaCompressionOptions.DeltaCompressionEnabled &&
+        if (deltaCompressionOptions == DeltaCompressionOptions.Enabled &&
             identity is PackageIdentity packageIdentity)
         {
             var staged = await PushPackageWithDeltaCompression(
