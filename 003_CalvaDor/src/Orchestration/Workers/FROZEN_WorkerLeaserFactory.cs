@@ -102,7 +102,7 @@ namespace CalvaDor.Orchestration.Workers
                                                  "A step in this process is configured to execute in a " +
                                                  "pool that does not exist. " +
                                                  "Configure your steps to target other worker pools, or configure one of your worker pools as the default and remove the specific pool. " +
-                                                 $"Learn about [workers]({Shared.Links.OctoLink.Create("OnboardingWorkersLearnMore")}).");
+                                                 $"Learn about [workers]({Octopus.Shared.Links.OctoLink.Create("OnboardingWorkersLearnMore")}).");
         }
 
         /// <summary>
@@ -163,7 +163,7 @@ namespace CalvaDor.Orchestration.Workers
 
             // Every lease goes back to the leaser of its own pool, which is why each lease records
             // the pool it came from.
-            foreach (ExecutionsWorkerLease lease in workerLeases.GetAllLeases())
+            foreach (ExecutionsWorkerLease lease in workerLeases.GetAllPackageWorkerLeases())
             {
                 var leaser = await GetLeaserForPool(lease.PoolId, cancellationToken);
                 await leaser.Discharge(lease.Id, lease.WorkerId, taskLog, cancellationToken);
@@ -171,7 +171,7 @@ namespace CalvaDor.Orchestration.Workers
 
             // Tracking is cleared only after all discharges finish; if one throws, the package
             // workers stay recorded.
-            workerLeases.ClearPackageWorkers();
+            workerLeases.Clear();
         }
 
         public async Task<(WorkerTaskLease, ExecutionsWorker)> LeaseWorkerFromPool(WorkerPoolId? workerPoolIdOrNull,
@@ -212,7 +212,7 @@ namespace CalvaDor.Orchestration.Workers
 
         public IReadOnlySet<ExecutionsWorker> GetAllLeasedWorkers()
         {
-            return workerLeases.GetAllWorkers().ToHashSet();
+            return workerLeases.GetAllLeasedPackageWorkers().ToHashSet();
         }
 
         public void ForgetPackageWorkers(AcquiredArtifactMap artifactMap)
@@ -257,7 +257,7 @@ namespace CalvaDor.Orchestration.Workers
             // resolves it again against the target.
             var leaseKey = await BuildLeaseKey(workerPoolId, packagesIdsToConsiderForAcquisition, target, cancellationToken);
 
-            (LeasedPackageWorkerDetails? leasedPackageWorkerDetails, ExecutionsWorker[] workersAtLeaseCap) = workerLeases.GetReusableWorkerUnderLeaseCap(leaseKey, workerLeaseCap, multiPackageStaticWorkerPoolLeaseKeyFeatureToggle.IsEnabled);
+            (LeasedPackageWorkerDetails? leasedPackageWorkerDetails, ExecutionsWorker[] workersAtLeaseCap) = workerLeases.GetReusablePackageWorkerUnderLeaseCap(leaseKey, workerLeaseCap);
 
             // A reusable worker under the cap only has its lease record refreshed and gets tracked
             // for the action; no new lease is taken.
@@ -266,7 +266,7 @@ namespace CalvaDor.Orchestration.Workers
                 var foundWorker = leasedPackageWorkerDetails.ExecutionsWorker;
                 logger.Verbose("Reusing leased worker {Worker} for lease key {LeaseKey}", foundWorker, leaseKey);
                 workerLeases.Update(leaseKey, leasedPackageWorkerDetails);
-                workerLeases.TrackWorkerForActionAndTarget(foundWorker, actionId, target);
+                workerLeases.TrackPackageWorkerForActionAndTarget(foundWorker, actionId, target);
                 return foundWorker;
             }
 
@@ -299,7 +299,7 @@ namespace CalvaDor.Orchestration.Workers
             // Both new and reused-at-cap workers are recorded under the key, so later calls can
             // count them toward the cap.
             workerLeases.Update(leaseKey, new LeasedPackageWorkerDetails(leasedWorker, executionsWorker));
-            workerLeases.TrackWorkerForActionAndTarget(executionsWorker, actionId, target);
+            workerLeases.TrackPackageWorkerForActionAndTarget(executionsWorker, actionId, target);
             return executionsWorker;
         }
 

@@ -1,7 +1,11 @@
+using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.ExecutionsV2.Machines;
 using Octopus.Core.ExecutionsV2.Planning;
+using CalvaDor.ExecutionsV2.Model.Planning;
+using CalvaDor.ExecutionsV2.Model.WorkerLeasing;
+using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts.Features.WorkerPools;
 
 namespace CalvaDor.Orchestration.Workers
@@ -28,5 +32,9 @@ namespace CalvaDor.Orchestration.Workers
         /// Returns null when no package worker is recorded for this action and target.
         /// </summary>
         ExecutionsWorker? PackageWorkerForTarget(PlannedAction action, ExecutionsDeploymentTarget target);
+        IReadOnlySet<ExecutionsWorker> GetAllLeasedWorkers();
+        Task ReleaseAllWorkers(ITaskLog taskLog, CancellationToken cancellationToken);
+        void ForgetPackageWorkers(AcquiredArtifactMap artifactMap);
+        IWorkerLeaserFactory WithWorkerLeasesOverride(IWorkerLeases workerLeasesOverride);
     }
 }

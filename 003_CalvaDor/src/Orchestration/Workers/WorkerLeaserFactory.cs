@@ -2,6 +2,8 @@ using Octopus.Core.ExecutionsV2.Machines;
 using Octopus.Core.ExecutionsV2.Planning;
 using Octopus.Core.Tasks;
 using CalvaDor.ExecutionsV2.Infrastructure.ExecutionProps;
+using CalvaDor.ExecutionsV2.Model.Planning;
+using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.ExecutionsV2.Model.WorkerLeasing;
 using CalvaDor.MessageContracts.Features.WorkerPools;
 using CalvaDor.Orchestration.Workers.WorkerPools;
@@ -19,6 +21,8 @@ public class WorkerLeaserFactory : IWorkerLeaserFactory
     readonly IWorkerPoolsProvider workerPoolsProvider;
     readonly IWouldLeaseBuiltInWorker wouldLeaseBuiltInWorker;
     readonly IWorkerLeaserExecutor workerLeaserExecutor;
+    readonly ITaskContext task;
+    readonly IWorkerLeases workerLeases;
 
     public WorkerLeaserFactory(ITaskContext task,
         IWorkerLeases workerLeases,
@@ -29,7 +33,9 @@ public class WorkerLeaserFactory : IWorkerLeaserFactory
         : this(workerLeaserService,
             workerPoolsProvider,
             wouldLeaseBuiltInWorker,
-            new WorkerLeaserExecutor(task, workerLeases, workerPoolsProvider, wouldLeaseBuiltInWorker, logger))
+            new WorkerLeaserExecutor(task, workerLeases, workerPoolsProvider, wouldLeaseBuiltInWorker, logger),
+            task,
+            workerLeases)
     {
     }
 
@@ -37,12 +43,16 @@ public class WorkerLeaserFactory : IWorkerLeaserFactory
         IWorkerLeaserService workerLeaserService,
         IWorkerPoolsProvider workerPoolsProvider,
         IWouldLeaseBuiltInWorker wouldLeaseBuiltInWorker,
-        IWorkerLeaserExecutor workerLeaserExecutor)
+        IWorkerLeaserExecutor workerLeaserExecutor,
+        ITaskContext task,
+        IWorkerLeases workerLeases)
     {
         this.workerLeaserService = workerLeaserService;
         this.workerPoolsProvider = workerPoolsProvider;
         this.wouldLeaseBuiltInWorker = wouldLeaseBuiltInWorker;
         this.workerLeaserExecutor = workerLeaserExecutor;
+        this.task = task;
+        this.workerLeases = workerLeases;
     }
 
     /// <summary>
@@ -98,5 +108,59 @@ public class WorkerLeaserFactory : IWorkerLeaserFactory
     public ExecutionsWorker? PackageWorkerForTarget(PlannedAction action, ExecutionsDeploymentTarget target)
     {
         return workerLeaserExecutor.PackageWorkerForTarget(action, target);
+    }
+
+    public IReadOnlySet<ExecutionsWorker> GetAllLeasedWorkers()
+    {
+        return workerLeases.GetAllLeasedPackageWorkers().ToHashSet();
+    }
+
+    /// <summary>
+    /// Gives every package-worker lease back to the leaser of its own pool, then forgets them all;
+    /// does nothing when no package workers were leased.
+    /// </summary>
+    public async Task ReleaseAllWorkers(ITaskLog taskLog, CancellationToken cancellationToken)
+    {
+        if (!workerLeases.HasPackageWorkers()) return;
+
+        taskLog.Verbose(task.IsPaused()
+            ? "Releasing workers that required packages until after manual intervention."
+            : "Releasing workers that required packages.");
+
+        foreach (var lease in workerLeases.GetAllPackageWorkerLeases())
+        {
+            var leaser = await GetLeaserForPool(lease.PoolId, cancellationToken);
+            await leaser.Discharge(lease.Id, lease.WorkerId, taskLog, cancellationToken);
+        }
+
+        workerLeases.Clear();
+    }
+
+    public void ForgetPackageWorkers(AcquiredArtifactMap artifactMap)
+    {
+        foreach (var (action, workers) in workerLeases.ActionToPackageWorkers())
+        {
+            foreach (var worker in workers.Values)
+            {
+                artifactMap.ForgetPackagesForMachine(action, worker.Id);
+            }
+        }
+    }
+
+    /// <summary>
+    /// A null override keeps this instance; otherwise the new factory and its executor both work
+    /// against the override.
+    /// </summary>
+    public IWorkerLeaserFactory WithWorkerLeasesOverride(IWorkerLeases workerLeasesOverride)
+    {
+        if (workerLeasesOverride == null)
+            return this;
+
+        return new WorkerLeaserFactory(workerLeaserService,
+            workerPoolsProvider,
+            wouldLeaseBuiltInWorker,
+            workerLeaserExecutor.WithWorkerLeasesOverride(workerLeasesOverride),
+            task,
+            workerLeasesOverride);
     }
 }

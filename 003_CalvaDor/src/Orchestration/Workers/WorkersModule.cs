@@ -20,6 +20,10 @@ namespace CalvaDor.Orchestration.Workers
             builder.RegisterType<WorkerLeaserExecutor>()
                 .As<IWorkerLeaserExecutor>();
 
+            builder.RegisterType<WorkerReleaser>()
+                .As<IWorkerReleaser>()
+                .InstancePerLifetimeScope();
+
             builder.RegisterType<WorkerLeaserExecutorFactory>()
                 .As<IWorkerLeaserExecutorFactory>()
                 .InstancePerLifetimeScope();

@@ -184,7 +184,7 @@ public class MigrationPartialExportTaskController : ITaskController
 
         await using var reader = File.OpenRead(zippedPackage.PackagePathUsing(workspace));
         await using var rawOutputStream = new FileStream(securePackageFile, FileMode.Create, FileAccess.Write);
-        await using var encryptedOutputStream = MasterKeyEncryption.WriteCiphertextTo(key!, rawOutputStream, asFips: false);
+        await using var encryptedOutputStream = MasterKeyEncryption.WriteCiphertextTo(key!, rawOutputStream);
         await reader.CopyToAsync(encryptedOutputStream, cancellationToken);
 
         return securePackageFile;
@@ -198,7 +198,7 @@ public class MigrationPartialExportTaskController : ITaskController
         var zippedPackage = new ZippedMigrationPackageInfo(packageName, packageVersion);
 
         using var outputStream = File.OpenWrite(zippedPackage.PackagePathUsing(workspace));
-        using var archive = ZipArchive.Create();
+        using var archive = (ZipArchive)ZipArchive.CreateArchive();
         archive.AddAllFromDirectory(MigrationDirectory(workspace));
         archive.SaveTo(outputStream);
 
@@ -232,7 +232,7 @@ public class MigrationPartialExportTaskController : ITaskController
         var packageData = packageExtractor.GetIndexPackageData(packageFile, taskLog);
         packageData.Description = $"A{(migration.EncryptPackage ? "n encrypted " : " ")}package (created using space-partial-export) for projects: {string.Join(", ", migration.Projects)}.";
 
-        var spaceId = await spaceContextSwitcher.PerformInSpaceContext(
+        var spaceId = await spaceContextSwitcher.PerformInSpaceContext<Lazy<ISpecificSpacePartition>, SpaceId>(
             string.IsNullOrEmpty(migration.SpaceId?.Value) ? SpacePartitionsDefinition.DefaultSpace(null) : SpacePartitionsDefinition.SpecificSpace(migration.SpaceId),
             (spacePartition, _) => Task.FromResult(spacePartition.Value.GetSpaceId<Core.Model.NuGet.IndexedPackage>()), cancellationToken);
 

@@ -355,7 +355,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Upgrade
                              .FirstOrDefaultAsync(mp => mp.Id == machine.MachinePolicyId, ct);
             }, cancellationToken);
 
-            if (machinePolicy is { MachineUpdatePolicy.KubernetesAgentUpdateBehavior: KubernetesAgentUpdateBehavior.DoNothing })
+            if (machinePolicy is { MachineUpdatePolicy.KubernetesAgentUpdateBehavior: KubernetesAgentUpdateBehavior.NeverUpdate })
             {
                 taskLog.Verbose("Skipping Upgrade of Kubernetes Tentacle due to Machine Policy");
                 return;
