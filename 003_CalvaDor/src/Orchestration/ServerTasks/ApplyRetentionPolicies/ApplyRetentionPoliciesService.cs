@@ -20,6 +20,19 @@ using EnumerableExtensionMethods = CalvaDor.Extensibility.HostServices.Infrastru
 
 namespace CalvaDor.Orchestration.ServerTasks.ApplyRetentionPolicies
 {
+    /// <summary>
+    /// Finds package versions still used by releases and runbook snapshots, and gathers runbooks
+    /// into cleanup scopes for snapshot retention.
+    /// </summary>
+    public interface IApplyRetentionPoliciesService
+    {
+        public IReadOnlyCollection<ReleasePackageReference> DeterminePackagesUsedByReleases(ITaskLog taskLog);
+
+        public IReadOnlyCollection<RunbookSnapshotPackageReference> DeterminePackagesUsedByRunbooks(ITaskLog taskLog);
+
+        public Task<IEnumerable<RunbookRetentionPolicyApplicator.CleanupScope>> LoadRunbooks(CancellationToken cancellationToken);
+    }
+
     public partial class ApplyRetentionPoliciesService : IApplyRetentionPoliciesService
     {
         readonly Lazy<ISpecificSpacePartition> spacePartition;
