@@ -326,7 +326,7 @@ namespace CalvaDor.Orchestration.Workers
 
                     // Dynamic pools are matched first, so a dynamic pool gets a dynamic leaser
                     // even when it is marked as the default.
-                    foreach (var leaser in allWorkerPools.Select(p => p switch
+                    foreach (var leaser in allWorkerPools.Select<WorkerPool, IWorkerLeaser>(p => p switch
                              {
                                  ISupportDynamicWorkers supportDynamicWorkerPool => dynamicWorkerLeaserFactory(supportDynamicWorkerPool),
                                  _ => p.IsDefault ? defaultWorkerLeaserFactory(p) : workerLeaserFactory(p)
