@@ -238,7 +238,7 @@ public class MigrationPartialExportTaskController : ITaskController
             string.IsNullOrEmpty(migration.SpaceId?.Value) ? SpacePartitionsDefinition.DefaultSpace(null) : SpacePartitionsDefinition.SpecificSpace(migration.SpaceId),
             (spacePartition, _) => Task.FromResult(spacePartition.Value.GetSpaceId<Core.Model.NuGet.IndexedPackage>()), cancellationToken);
 
-        await spaceContextSwitcher.PerformInSpaceContext(SpacePartitionsDefinition.SpecificSpace(spaceId), async (lifetimeScope, ct) =>
+        await spaceContextSwitcher.PerformInSpaceContext<ILifetimeScope>(SpacePartitionsDefinition.SpecificSpace(spaceId), async (lifetimeScope, ct) =>
         {
             var builtInPackageRepository = lifetimeScope.Resolve<IBuiltInPackageRepository>();
             var idAllocator = lifetimeScope.Resolve<IIdAllocator>();
