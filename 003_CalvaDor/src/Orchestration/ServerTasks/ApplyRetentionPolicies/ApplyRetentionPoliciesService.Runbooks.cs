@@ -30,8 +30,11 @@ public partial class ApplyRetentionPoliciesService
         var snapshots = await runbookSnapshotDocumentStore.Query()
             .Where(s => versionControlledProjectIds.Contains(s.ProjectId))
             .ToListAsync(cancellationToken);
+        // Snapshots of database runbooks are covered by the scopes above, whatever Git reference
+        // they record.
+        var databaseRunbookIds = databaseRunbooks.Select(r => r.Id.ToLegacyStringId()).ToHashSet();
         var runbookDetailsByProject = snapshots
-            .Where(s => !string.IsNullOrEmpty(s.GitReference?.GitRef))
+            .Where(s => !string.IsNullOrEmpty(s.GitReference?.GitRef) && !databaseRunbookIds.Contains(s.RunbookId))
             .Select(s => new RunbookDetails(s.ProjectId.Value, s.RunbookId, s.GitReference.GitRef))
             .Distinct()
             .GroupBy(d => d.ProjectId);
