@@ -15,7 +15,7 @@ using Octopus.Core.Model.SupportRequests.Rules.WhenASupportRequestIsCreated;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using SupportRequestId = CalvaDor.MessageContracts.Features.SupportRequests.SupportRequestId;
-using SupportLinkPublishingSigningKey = Octopus.Core.Model.SupportRequests.SupportLinkPublishingSigningKey;
+using SupportLinkPublishingSigningKey = Octopus.Core.Model.Signing.SupportLinkPublishingSigningKey;
 
 namespace CalvaDor.Orchestration.ServerTasks.SendSupportRequest
 {

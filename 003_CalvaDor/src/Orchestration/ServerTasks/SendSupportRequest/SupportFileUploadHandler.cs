@@ -15,7 +15,7 @@ using Octopus.Core.Model.SupportRequests.Rules.WhenASupportRequestIsCreated;
 using Octopus.Core.Model.Signing;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using Octopus.Core.Features.Licensing;
-using SupportLinkPublishingSigningKey = Octopus.Core.Model.SupportRequests.SupportLinkPublishingSigningKey;
+using SupportLinkPublishingSigningKey = Octopus.Core.Model.Signing.SupportLinkPublishingSigningKey;
 
 namespace CalvaDor.Orchestration.ServerTasks.SendSupportRequest
 {
