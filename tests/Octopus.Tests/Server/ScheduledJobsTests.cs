@@ -3,7 +3,13 @@ using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.Orchestration.TaskQueue;
 using CalvaDor.Sagas;
 using CalvaDor.ScheduledJobs.Jobs;
+using CalvaDor.MessageContracts.Features.Projects;
+using CalvaDor.MessageContracts.Features.Projects.Releases;
+using CalvaDor.MessageContracts.Features.Users;
 using Octopus.Core.Configuration;
+using Octopus.Core.Features.ServerTasks.TaskArguments;
+using Octopus.Core.Model.Projects.BulkDeployment;
+using Octopus.Core.Model.Projects.DebugMode;
 using Octopus.Core.ExecutionsV2.Infrastructure;
 using Octopus.Core.Features.ScheduledJobs.Scheduling;
 using Octopus.Core.Features.Spaces;
@@ -241,5 +247,38 @@ public class ScheduledJobsTests
 
         logger.DidNotReceiveWithAnyArgs().Warning(default(string)!, default(object?[])!);
         logger.Received(1).Information(Arg.Any<string>(), Arg.Is<object?[]>(values => (int)values[2]! == 2));
+    }
+
+    static BulkDeployment Bulk(string id, string taskId)
+        => new(new BulkDeploymentId(id), new List<BulkRequestedDeployment>(), new ServerTaskId(taskId), new UserId("Users-1"), new ReleaseId("Releases-1"),
+            new ProjectId("Projects-1"), new SpaceId("Spaces-1"), new Dictionary<string, string>(), Array.Empty<string>(), false, false, false, DebugMode.None, null, null);
+
+    [Fact]
+    public async Task Bulk_deployment_cleanup_removes_finished_bulk_tasks_older_than_ninety_days_and_only_the_documents_pointing_back()
+    {
+        ServerTask Historical(string id, string name, ServerTaskState state, int daysAgo)
+            => ServerTask.CreateHistorical(state, new SpaceId("Spaces-1"), new ServerTaskId(id), name, name, Now.AddDays(-daysAgo), false);
+        var old = Historical("ServerTasks-1", "BulkDeployment", ServerTaskState.Success, 91);
+        var retried = Historical("ServerTasks-2", "BulkDeployment", ServerTaskState.Failed, 120);
+        var recent = Historical("ServerTasks-3", "BulkDeployment", ServerTaskState.Success, 89);
+        var running = Historical("ServerTasks-4", "BulkDeployment", ServerTaskState.Executing, 200);
+        var other = Historical("ServerTasks-5", "Deploy", ServerTaskState.Success, 200);
+        tasks.Query().Returns(_ => new[] { old, retried, recent, running, other }.AsQueryable());
+        var registrations = Substitute.For<IServerTaskRegistrations>();
+        registrations.GetControllerAndArgumentsForTask(old).Returns((typeof(object), (object)new BulkDeploymentTaskArguments("BulkDeployments-1")));
+        registrations.GetControllerAndArgumentsForTask(retried).Returns((typeof(object), (object)new BulkDeploymentTaskArguments("BulkDeployments-2")));
+        var bulkDeployments = Substitute.For<IDocumentStore<BulkDeployment, BulkDeploymentId>>();
+        var oldBulk = Bulk("BulkDeployments-1", "ServerTasks-1");
+        var retriedBulk = Bulk("BulkDeployments-2", "ServerTasks-9");
+        bulkDeployments.GetAsync(Arg.Is<BulkDeploymentId>(id => id.Value == "BulkDeployments-1"), Arg.Any<CancellationToken>()).Returns(oldBulk);
+        bulkDeployments.GetAsync(Arg.Is<BulkDeploymentId>(id => id.Value == "BulkDeployments-2"), Arg.Any<CancellationToken>()).Returns(retriedBulk);
+
+        await new CleanupBulkDeploymentTasks(clock, registrations, bulkDeployments, tasks).Trigger(CancellationToken.None);
+
+        await bulkDeployments.Received(1).Remove(oldBulk, Arg.Any<CancellationToken>(), true);
+        await bulkDeployments.DidNotReceive().Remove(retriedBulk, Arg.Any<CancellationToken>(), Arg.Any<bool>());
+        await tasks.Received(1).Remove(old, Arg.Any<CancellationToken>(), true);
+        await tasks.Received(1).Remove(retried, Arg.Any<CancellationToken>(), true);
+        await tasks.ReceivedWithAnyArgs(2).Remove(default!, default, default);
     }
 }
