@@ -261,9 +261,10 @@ public class ScheduledJobsTests
         var old = Historical("ServerTasks-1", "BulkDeployment", ServerTaskState.Success, 91);
         var retried = Historical("ServerTasks-2", "BulkDeployment", ServerTaskState.Failed, 120);
         var recent = Historical("ServerTasks-3", "BulkDeployment", ServerTaskState.Success, 89);
-        var running = Historical("ServerTasks-4", "BulkDeployment", ServerTaskState.Executing, 200);
+        var queued = new ServerTask(new SpaceId("Spaces-1"), new ServerTaskId("ServerTasks-4"), "BulkDeployment", "Bulk", Now.AddDays(-200), new ServerTaskWeight(1));
+        queued.Queue();
         var other = Historical("ServerTasks-5", "Deploy", ServerTaskState.Success, 200);
-        tasks.Query().Returns(_ => new[] { old, retried, recent, running, other }.AsQueryable());
+        tasks.Query().Returns(_ => new[] { old, retried, recent, queued, other }.AsQueryable());
         var registrations = Substitute.For<IServerTaskRegistrations>();
         registrations.GetControllerAndArgumentsForTask(old).Returns((typeof(object), (object)new BulkDeploymentTaskArguments("BulkDeployments-1")));
         registrations.GetControllerAndArgumentsForTask(retried).Returns((typeof(object), (object)new BulkDeploymentTaskArguments("BulkDeployments-2")));
