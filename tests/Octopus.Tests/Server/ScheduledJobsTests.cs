@@ -24,6 +24,7 @@ using Octopus.Core.Orchestration;
 using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Persistence;
 using Octopus.Core.RelationalStorage;
+using Octopus.Core.Spaces;
 using Octopus.FeatureToggles;
 using Octopus.Time;
 
@@ -281,5 +282,33 @@ public class ScheduledJobsTests
         await tasks.Received(1).Remove(old, Arg.Any<CancellationToken>(), true);
         await tasks.Received(1).Remove(retried, Arg.Any<CancellationToken>(), true);
         await tasks.ReceivedWithAnyArgs(2).Remove(default!, default, default);
+    }
+
+    [Fact]
+    public async Task Retention_job_queues_a_task_for_each_running_space_whose_last_retention_is_finished()
+    {
+        Space NewSpace(int i) => new(new SpaceId("Spaces-" + i), "Space " + i, new SpaceSlug("space-" + i), i == 1);
+        var (clean, stopped, busy) = (NewSpace(1), NewSpace(2), NewSpace(3));
+        stopped.StopTaskQueue();
+        var spaces = Substitute.For<IReadOnlyDocumentStore<Space, string>>();
+        spaces.WithFullTableCache(Arg.Any<string?>(), Arg.Any<Func<Space, bool>?>()).Returns(spaces);
+        spaces.Query().Returns(_ => new[] { clean, stopped, busy }.AsQueryable());
+        var unitOfWork = Substitute.For<IUnitOfWorkExecutor>();
+        unitOfWork.Execute(Arg.Any<Func<IDocumentStore<ServerTask, string>, IReadOnlyDocumentStore<Space, string>, CancellationToken, Task<bool>>>(), Arg.Any<CancellationToken>(), Arg.Any<string>())
+            .Returns(call => call.Arg<Func<IDocumentStore<ServerTask, string>, IReadOnlyDocumentStore<Space, string>, CancellationToken, Task<bool>>>()(tasks, spaces, CancellationToken.None));
+        cleaner.PerformCleanupAndCheckCompletion("Retention", Arg.Any<CancellationToken>()).Returns(CleanupResult.Clean, CleanupResult.OutstandingTasksAreStillRunning);
+        var switcher = Substitute.For<ISpaceContextSwitcher>();
+        switcher.PerformInSpaceContext(Arg.Any<SpacePartitionsDefinition>(), Arg.Any<Func<IServerTaskCleaner, CancellationToken, Task<CleanupResult>>>(), Arg.Any<CancellationToken>())
+            .Returns(call => call.Arg<Func<IServerTaskCleaner, CancellationToken, Task<CleanupResult>>>()(cleaner, CancellationToken.None));
+        var task = Task("ServerTasks-7", Now, 0);
+        factory.ApplyRetentionPolicies(Arg.Any<SpaceId>(), Arg.Any<CancellationToken>()).Returns(new ValueTask<ServerTask>(task));
+
+        await new QueueApplyRetentionPolicyTasksJob(coordinator, switcher, Substitute.For<Serilog.ILogger>(), Substitute.For<INextRunTimeCalculator>(), factory, unitOfWork,
+            Substitute.For<IRetentionPoliciesConfigurationStore>()).Trigger(CancellationToken.None);
+
+        await factory.Received(1).ApplyRetentionPolicies(Arg.Is<SpaceId>(id => id.Value == "Spaces-1"), Arg.Any<CancellationToken>());
+        await tasks.Received(1).Add(task, Arg.Any<CancellationToken>());
+        await cleaner.Received(2).PerformCleanupAndCheckCompletion("Retention", Arg.Any<CancellationToken>());
+        coordinator.Received(1).Pulse("ServerTaskQueue");
     }
 }
