@@ -17,28 +17,28 @@ namespace Octopus.Core.Features.Tenants
             this.tenantDocumentStore = tenantDocumentStore;
         }
 
-        Tenant? GetTenantById(TenantId? tenantId)
+        async Task<Tenant?> GetTenantById(TenantId? tenantId, CancellationToken cancellationToken)
         {
             if (tenantId == null)
             {
                 return null;
             }
 
-            return tenantDocumentStore.GetOrNull(tenantId.Value);
+            return await tenantDocumentStore.GetOrNullAsync(tenantId.Value, cancellationToken);
         }
 
-        public (bool, IReadOnlyList<string>) IsAvailableToTenant(
+        public async Task<(bool IsValid, IReadOnlyList<string> ReasonsForIneligibility)> IsAvailableToTenant(
             IReadOnlySet<string> tenantTagsFromResource, 
             IReadOnlySet<TenantId> tenantIdsFromResource, 
             TenantedDeploymentMode tenantedDeploymentMode,
-            IImmutableVariableDictionary variableDictionary, string resourceName, string resourceID)
+            IImmutableVariableDictionary variableDictionary, string resourceName, string resourceID, CancellationToken cancellationToken)
         {
             // The tenant comes from the deployment's variables, not from the caller. A missing
             // variable gives a null tenant id.
             var tenantIdFromVariables = variableDictionary.Get(SpecialVariables.Deployment.Tenant.Id).ToTenantId();
             // An id with no stored tenant comes back null and counts as no tag match. It can still
             // match by id in the check below.
-            var tenantInScope = GetTenantById(tenantIdFromVariables);
+            var tenantInScope = await GetTenantById(tenantIdFromVariables, cancellationToken);
             
             var isMatchedToTenant = false;
             if (tenantInScope != null)

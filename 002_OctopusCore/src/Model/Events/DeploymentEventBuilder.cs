@@ -24,7 +24,7 @@ namespace Octopus.Core.Model.Events
         /// Loads project, environment and release through the given transaction, so each must
         /// exist; a missing record makes LoadRequired fail before any message is built.
         /// </summary>
-        public static EventBuilder BuildEvent(DeploymentEventType eventType, Deployment deployment, IReadQueryExecutor transaction, SpaceId spaceId)
+        public static EventBuilder BuildEvent(DeploymentEventType eventType, Deployment deployment, IRawReadQueryExecutor transaction, SpaceId spaceId)
         {
             // Resolved first so an unsupported event type throws before any loads run.
             var category = EventCategoryFromEventType(eventType, out var categoryMessage);

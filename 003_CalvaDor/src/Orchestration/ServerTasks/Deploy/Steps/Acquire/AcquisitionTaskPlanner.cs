@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using Octopus.Core.ExecutionsV2.Machines;
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.Retention;
 using Octopus.Core.Model.Policies;
 using Octopus.Core.Model.Retention;
@@ -10,6 +11,7 @@ using CalvaDor.ExecutionsV2.Model.PackageAcquisition;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Orchestration.Targets.Common;
 using Octopus.Variables;
+using Octopus.Variables.Special;
 
 namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire;
 
@@ -74,6 +76,7 @@ public partial class AcquisitionTaskPlanner : IAcquisitionTaskPlanner
         var machinePackageCacheRetentionPolicies = machinePolicyOptions.ToDictionary(p => p.Id);
 
         var hasPolicyRetentionv21 = await centralizedRetentionV2FeatureToggle.IsEnabled(cancellationToken);
+        var spaceDefaultRetentionPolicy = hasPolicyRetentionv21 ? await spaceDefaultRetentionPolicyDocumentStore.Query().FirstOrDefaultAsync(cancellationToken) : null;
 
         foreach (var actionPackageGroup in actionPackagesRequiredOnMachine)
         {
@@ -117,16 +120,14 @@ public partial class AcquisitionTaskPlanner : IAcquisitionTaskPlanner
                 machinePackageCacheRetentionPolicies.TryGetValue(machine.MachinePolicyId?.Value ?? string.Empty, out var machinePackageCacheOptions);
 
                 // With the space-level retention toggle on, the first space default policy wins,
-                // then the machine policy, then disabled with a zero limit. With it off, only the
-                // machine policy counts. A machine with no policy, or one missing from the store,
-                // gets disabled with a zero limit.
-                var packageCacheOptions = new PackageCacheOptions
-                {
-                    Enabled = hasPolicyRetentionv21 ? spaceDefaultRetentionPolicyDocumentStore.GetAll().FirstOrDefault()?.IsCacheEnabled ?? machinePackageCacheOptions?.IsCacheEnabled ?? false
-                        : machinePackageCacheOptions?.IsCacheEnabled ?? false,
-                    MaxSizeBytes = hasPolicyRetentionv21 ? spaceDefaultRetentionPolicyDocumentStore.GetAll().FirstOrDefault()?.CacheLimitBytes ?? machinePackageCacheOptions?.CacheLimitBytes ?? 0
-                        : machinePackageCacheOptions?.CacheLimitBytes ?? 0
-                };
+                // then the machine policy, then the default policy. With it off, only the machine
+                // policy counts. A machine with no policy, or one missing from the store, gets the
+                // default policy.
+                var machinePackageCacheRetentionPolicy = ToMachinePackageCacheRetentionPolicy(spaceDefaultRetentionPolicy)
+                    ?? machinePackageCacheOptions?.MachinePackageCacheRetentionPolicy
+                    ?? MachinePackageCacheRetentionPolicy.CreateDefaultPolicy();
+                // A forced download never takes the package from the machine's cache.
+                var packageCacheOptions = plan.Execution.ForcePackageDownload ? PackageCacheOptions.SkipPackageCache : PackageCacheOptions.AttemptToRetrievePackageFromCache;
 
                 var machineTaskLog = GetDeploymentTargetLogContext(machine, taskLog);
 
@@ -137,23 +138,74 @@ public partial class AcquisitionTaskPlanner : IAcquisitionTaskPlanner
                     .Where(p => p.RequiredOnMachines.Any(t => t.DestinationMachine.Equals(requiredOnMachine.DestinationMachine)))
                     .ToArray();
 
-                var taskPlan = TryGetFeedPackageAcquisitionTaskPlan(plan, machineTaskLog, machine.Name, machine.Id, packageIdentifier, actionDependencies, taskLog, builtInFeedDto, tagTesterFactory);
+                var taskPlan = TryGetFeedPackageAcquisitionTaskPlan(plan, requiredOnMachine, packageIdentifier, actionDependencies, taskLog, builtInFeedDto, tagTesterFactory, packageCacheOptions, machinePackageCacheRetentionPolicy);
                 // A null plan means no acquisition is planned for this machine, and nothing is
                 // yielded for it.
                 if (taskPlan != null)
-                    yield return new Planned<AcquisitionTaskPlan>
-                    {
-                        Machine = machine.Name,
-                        Value = taskPlan with
-                        {
-                            ForcePackageDownload = plan.Execution.ForcePackageDownload,
-                            PackageDownloadOnTarget = CalculateDownloadOnMachine(taskPlan.PackageIdentity, actionDependencies, machine, builtInFeedDto.Id, taskLog),
-                            PackageCacheOptions = packageCacheOptions
-                        }
-                    };
+                    yield return Planned.Create<AcquisitionTaskPlan>(taskPlan, taskPlan.ToString(), machineTaskLog);
             }
         }
     }
+
+    /// <summary>
+    /// The plan for one package on one machine. The machine's settings come from the deployment's
+    /// variables scoped to that machine: delta compression is on unless
+    /// Octopus.Acquire.DeltaCompressionEnabled turns it off, and the free disk space package
+    /// retention needs is read from Octopus.Calamari.PackageRetentionPercentFreeDiskSpaceRequired.
+    /// Calamari is needed on the machine unless every action using the package there is a raw
+    /// script.
+    /// </summary>
+    static MachinePackageAcquisitionTaskPlan? TryGetFeedPackageAcquisitionTaskPlan(ExecutionPlan plan,
+        MachineRequiringPackage requiredOnMachine,
+        DependencyIdentity packageIdentifier,
+        DependencyRequiredByAction[] actionDependencies,
+        ITaskLog taskLog,
+        FeedDto builtInFeedDto,
+        BaseTagTesterFactory tagTesterFactory,
+        PackageCacheOptions packageCacheOptions,
+        MachinePackageCacheRetentionPolicy machinePackageCacheRetentionPolicy)
+    {
+        var machine = requiredOnMachine.DestinationMachine;
+        var scope = new ScopeSpecificationBuilder()
+            .SetIfNotNull(ScopeField.Machine, machine.Id)
+            .SetIfNotNull(ScopeField.Project, plan.ProjectId?.Value)
+            .SetIfNotNull(ScopeField.Environment, plan.Environment?.Id?.Value)
+            .SetIfNotNull(ScopeField.Tenant, plan.Manifest.TenantId?.Value);
+        var variables = plan.Manifest.Variables.ToDictionary(new ScopeScenario(scope), tagTesterFactory);
+
+        var deltaCompressionOptions = variables.GetFlag(SpecialVariables.Acquire.DeltaCompressionEnabled, true) ? DeltaCompressionOptions.Enabled : DeltaCompressionOptions.Disabled;
+        var context = new PackageAcquisitionContext(plan.ProjectId,
+            variables.Get(SpecialVariables.Project.Name) ?? string.Empty,
+            variables.Get(SpecialVariables.Release.Number) ?? string.Empty,
+            plan.Environment.Id,
+            plan.Environment.Name,
+            plan.Manifest.TenantId,
+            plan.TenantName);
+
+        return new MachinePackageAcquisitionTaskPlan(packageIdentifier,
+            actionDependencies.Select(p => p.ActionPackageReference).ToArray(),
+            plan.Execution.ForcePackageDownload,
+            requiredOnMachine,
+            plan.ConnectivityPolicy,
+            CalculateDownloadOnMachine(packageIdentifier, actionDependencies, machine, builtInFeedDto.Id, taskLog),
+            actionDependencies.Any(p => !p.IsRawScripting),
+            deltaCompressionOptions,
+            packageCacheOptions,
+            context,
+            variables.GetInt32(SpecialVariables.Calamari.PackageRetentionPercentFreeDiskSpaceRequired),
+            machinePackageCacheRetentionPolicy);
+    }
+
+    /// <summary>
+    /// A space default policy keeps quantities or free space; with no space default, null.
+    /// </summary>
+    static MachinePackageCacheRetentionPolicy? ToMachinePackageCacheRetentionPolicy(SpaceDefaultMachinePackageCacheRetentionPolicy? spaceDefaultRetentionPolicy) =>
+        spaceDefaultRetentionPolicy?.Strategy switch
+        {
+            null => null,
+            MachinePackageCacheRetentionStrategy.Quantities => MachinePackageCacheRetentionPolicy.CreateQuantitiesPolicy(spaceDefaultRetentionPolicy),
+            _ => MachinePackageCacheRetentionPolicy.CreateFreeSpacePolicyWithOverrides()
+        };
 
     ITaskLog GetDeploymentTargetLogContext(ExecutionsMachine machine, ITaskLog taskLog)
     {
