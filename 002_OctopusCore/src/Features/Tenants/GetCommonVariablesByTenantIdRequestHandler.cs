@@ -2,6 +2,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Extensions;
+using Octopus.Core.Model;
 using Octopus.Core.Model.Tenants;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Persistence;
@@ -49,13 +50,14 @@ public class GetCommonVariablesByTenantIdRequestHandler : IHandleRequest<GetComm
         // Only values owned by a library variable set are read; rows with no owner id are skipped,
         // so the later non-null LibraryVariableSetId access is not reached for them.
         var tenantCommonVariableV2s = (await tenantVariableDocumentStore.Query()
-                .Where(v => v.TenantId == request.TenantId && v.OwnerType == LibraryVariableSetHelpers.SetTypePrefix &&
+                .Where(v => v.TenantId == request.TenantId && v.OwnerType == TenantVariableSetOwnerType.LibraryVariableSet &&
                             v.OwnerId != null)
-                .Select(t => new TenantCommonVariableV2(t, v => v.LibraryVariableSetId!.Value,
-                    v => v.LibraryVariableSetId!.Value), cancellationToken)).ToArray();
+                .ToListAsync(cancellationToken))
+            .Select(t => new TenantCommonVariableV2(t.Id, t.OwnerId.ToLibraryVariableSetId(), t.VariableTemplateId, PropertyValueMapping.ToResource(t.Value),
+                new CommonVariableScope(t.VariableScopes.Select(s => s.EnvironmentId).ToReferenceCollection()))).ToArray();
 
-        var tenant = await tenantDocumentStore.Query().WaitForSatisfactionOfStalenessCutoffThen()
-            .FirstOrDefaultAsync(t => t.Id == request.TenantId!, cancellationToken);
+        var tenant = await tenantDocumentStore.Query()
+            .FirstOrDefaultAsync(t => t.Id == request.TenantId!.Value, cancellationToken);
 
         // Environment ids are de-duplicated across every project connection, so an environment
         // shared by two projects is passed once.
@@ -63,7 +65,7 @@ public class GetCommonVariablesByTenantIdRequestHandler : IHandleRequest<GetComm
         var projectIds = tenant.ProjectEnvironments.Select(pe => pe.ProjectId).ToReferenceCollection();
         var projectIdValues = projectIds.Select(id => id.Value).ToArray();
 
-        var projects = await projectDocumentStore.Query().WaitForSatisfactionOfStalenessCutoffThen()
+        var projects = await projectDocumentStore.Query()
             .Where(p => projectIdValues.Contains(p.Id))
             .ToListAsync(cancellationToken: cancellationToken);
 
@@ -79,7 +81,7 @@ public class GetCommonVariablesByTenantIdRequestHandler : IHandleRequest<GetComm
         var tcoevs =
             from v in tenantCommonVariableV2s
             join lvs in allIncludedLibraryVariableSets on v.LibraryVariableSetId.Value equals lvs.Id
-            select v with
+            select new TenantCommonVariableV2(v.Id, v.LibraryVariableSetId, v.TemplateId, v.Value, v.Scope)
             {
                 Template = lvs.Templates.FirstOrDefault(t => t.Id == v.TemplateId)
                     ?.ToActionTemplateParameterResource(),

@@ -5,6 +5,7 @@ using Octopus.Core.Extensions;
 using Octopus.Core.Features.ActionTemplates.Mappings;
 using Octopus.Core.Features.Projects.Mapping;
 using Octopus.Core.Features.Tenants.MessageContracts;
+using Octopus.Core.Model;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.Tenants;
@@ -40,22 +41,24 @@ public class GetProjectVariablesByTenantIdRequestHandler : IHandleRequest<GetPro
         // Only project-owned values with an owner id are read, so OwnerId can be converted to a
         // project id below.
         var tenantProjectVariableV2s = (await tenantVariableDocumentStore.Query()
-                .Where(v => v.TenantId == request.TenantId && v.OwnerType == ProjectVariableHelpers.SetTypePrefix && v.OwnerId != null)
-                .Select(t => new TenantProjectVariableV2(t, v => v.OwnerId!.ToProjectId()), cancellationToken))
+                .Where(v => v.TenantId == request.TenantId && v.OwnerType == TenantVariableSetOwnerType.Project && v.OwnerId != null)
+                .ToListAsync(cancellationToken))
+            .Select(t => new TenantProjectVariableV2(t.Id, t.OwnerId!.ToProjectId(), t.VariableTemplateId, PropertyValueMapping.ToResource(t.Value),
+                new ProjectVariableScope(t.VariableScopes.Select(s => s.EnvironmentId).ToReferenceCollection())))
             .ToArray();
 
-        var tenant = await tenantDocumentStore.Query().WaitForSatisfactionOfStalenessCutoffThen().FirstOrDefaultAsync(t => t.Id == request.TenantId!, cancellationToken);
+        var tenant = await tenantDocumentStore.Query().FirstOrDefaultAsync(t => t.Id == request.TenantId!.Value, cancellationToken);
         // Kept undistinct for the missing-variable finder; the distinct string list below is only
         // for the project query.
         var tenantProjectIds = tenant!.ProjectEnvironments.Select(pe => pe.ProjectId).ToList();
         var projectIds = tenantProjectIds.Select(p => p.Value).Distinct().ToList();
         
-        var allProjectsForTenant = await projectDocumentStore.Query().WaitForSatisfactionOfStalenessCutoffThen()
+        var allProjectsForTenant = await projectDocumentStore.Query()
             .Where(p => projectIds.Contains(p.Id))
             .ToListAsync(cancellationToken);
         
         // Inner join: values for projects the tenant is no longer connected to are left out.
-        var tpvevs = tenantProjectVariableV2s.Join(allProjectsForTenant, v => v.ProjectId.Value, p => p.Id, (v, p) => v with
+        var tpvevs = tenantProjectVariableV2s.Join(allProjectsForTenant, v => v.ProjectId.Value, p => p.Id, (v, p) => new TenantProjectVariableV2(v.Id, v.ProjectId, v.TemplateId, v.Value, v.Scope)
         {
             Template = p.Templates.FirstOrDefault(t => t.Id == v.TemplateId)?.ToActionTemplateParameterResource(),
             ProjectName = p.Name

@@ -16,6 +16,7 @@ using Octopus.Core.Persistence.Git;
 using Octopus.Core.VersionControlSystemStorage;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts;
+using CalvaDor.MessageContracts.Features.Projects.Runbooks.RunbookProcesses;
 
 namespace Octopus.Core.Features.RunbookProcesses.Bff;
 
@@ -96,7 +97,19 @@ public class ModifyRunbookProcessV2BffCommandHandler(
 
         var runbook = await runbookDocumentStore.GetAsync(runbookId, cancellationToken);
         // This mutates runbookProcess in place. The document is saved only when validation passes.
-        var validationResult = await runbookProcessUpdaterAndValidator.UpdateAndValidate(runbookProcess, command, projectReference, runbook, cancellationToken);
+        // The V1 resource is copied into a V2 resource, the form the updater and validator take.
+        var updatedRunbookProcess = new RunbookProcessV2Resource(command.Version)
+        {
+            Id = command.Id,
+            SpaceId = command.SpaceId,
+            ProjectId = command.ProjectId,
+            RunbookId = command.RunbookId,
+            LastSnapshotId = command.LastSnapshotId,
+            Links = command.Links
+        };
+        foreach (var step in command.Steps)
+            updatedRunbookProcess.Steps.Add(step);
+        var validationResult = await runbookProcessUpdaterAndValidator.UpdateAndValidate(runbookProcess, updatedRunbookProcess, projectReference, runbook, cancellationToken);
 
         if (!validationResult.IsValid)
             throw new ValidationException(validationResult);
