@@ -1,3 +1,4 @@
+using Octopus.Core.Extensions;
 using Octopus.Core.Git;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
@@ -39,39 +40,34 @@ namespace Octopus.Core.Features.Runbooks
             // Runbooks kept in version control must not be deleted through the database route.
             project.ThrowNonVersionControlledRouteErrorIfRunbooksInGit();
 
-            // Marked part of a larger transaction, so the removal is committed together with the
-            // enclosing unit of work.
-            await runbookDocumentStore.Remove(runbook, cancellationToken, isPartOfLargerTransaction: true);
+            // The removal is committed together with the enclosing unit of work.
+            await runbookDocumentStore.Remove(runbook, cancellationToken);
 
             return new DeleteRunbookInDatabaseResponse();
         }
 
         public async Task<DeleteRunbookInGitResponse> Handle(DeleteRunbookInGitCommand command, CancellationToken cancellationToken)
         {
-            // The commit id arrives in canonical ref form and keys both the runbook and the
-            // project lookups on the same ref.
-            var gitRef = GitRef.FromCanonicalGitRef(command.CommitId);
-            var runbook = await runbookDocumentStore.GetAsync(new RunbookGitId(command.BasePath, gitRef, command.Id.Value), cancellationToken);
+            var project = await projectDocumentStore.GetAsync(command.ProjectId.Value, cancellationToken);
+            // Runbooks kept in the database must not be deleted through the version-controlled route.
+            project.ThrowVersionControlledRouteErrorIfRunbooksInDatabase();
 
-            var gitId = new ProjectGitId(command.BasePath, gitRef, command.ProjectId.Value);
-            // The ref is resolved before the project is read so the read and the later commit use
-            // the same participating commit.
-            await gitRefResolver.ResolveParticipatingCommitId(gitTransactionMetadata.RequiredSpaceId, gitId, gitRef, cancellationToken);
-            var project = await projectDocumentStore.GetAsync(gitId, cancellationToken);
-            project.ThrowNonVersionControlledRouteErrorIfRunbooksInGit();
+            // The ref is resolved once, so the runbook read and the commit use the same ref.
+            var gitRef = await gitRefResolver.Resolve(command.ProjectId, command.GitRef, cancellationToken);
+            gitTransactionMetadata.SetCommitMessage(command.ChangeDescription ?? "Delete runbook");
+            var runbook = await runbookDocumentStore.GetAsync(new RunbookGitId(command.ProjectId, gitRef, command.Id.Value), cancellationToken);
 
             // Snapshots are loaded before deletion because they are removed along with the runbook
-            // and must be part of the same commit.
-            var runbookSnapshots = (await runbookSnapshotDocumentStore.GetManyAsync([.. runbook.RunbookSnapshotIds], cancellationToken)).ToList();
-            // Project, runbook and snapshots are all registered for the commit before any removal
-            // happens.
-            await gitTransactionMetadata.ResolveCommitsForConfigurationObjects([project, runbook, .. runbookSnapshots], cancellationToken)!;
+            // in the same unit of work.
+            var runbookSnapshots = await runbookSnapshotDocumentStore.Query()
+                .Where(x => x.RunbookId == runbook.Id.ToLegacyStringId())
+                .ToListAsync(cancellationToken);
             foreach (var runbookSnapshot in runbookSnapshots)
-                await runbookSnapshotDocumentStore.Remove(runbookSnapshot, cancellationToken, isPartOfLargerTransaction: true);
+                await runbookSnapshotDocumentStore.Remove(runbookSnapshot, cancellationToken);
 
             // The runbook is removed after its snapshots so nothing points at a missing runbook
             // mid-transaction.
-            await runbookDocumentStore.Remove(runbook, cancellationToken, isPartOfLargerTransaction: true);
+            await runbookDocumentStore.Remove(runbook, cancellationToken);
 
             return new DeleteRunbookInGitResponse();
         }

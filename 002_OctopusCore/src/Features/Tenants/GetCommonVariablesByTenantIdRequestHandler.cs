@@ -8,6 +8,7 @@ using Octopus.Core.Model.Variables;
 using Octopus.Core.Persistence;
 using Octopus.Core.Features.Tenants.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
+using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Extensions;
 using Octopus.Core.Features.ActionTemplates.Mappings;
 using Octopus.Core.Features.LibraryVariableSets.Mapping;
@@ -91,8 +92,9 @@ public class GetCommonVariablesByTenantIdRequestHandler : IHandleRequest<GetComm
         // missing value.
         var templates = allIncludedLibraryVariableSets.SelectMany(l => l.Templates).ToArray();
 
-        var missingTenantCommonVariables = await tenantMissingVariableFinder.FindMissingCommonVariables(
-                request.TenantId!,
+        // Missing values are looked up only when the request asks for them.
+        var missingTenantCommonVariables = !request.IncludeMissingVariables ? null : await tenantMissingVariableFinder.FindMissingCommonVariables(
+                new ReferenceCollection<TenantId>([request.TenantId!]),
                 projectIds,
                 environmentIds,
                 cancellationToken)
@@ -116,6 +118,6 @@ public class GetCommonVariablesByTenantIdRequestHandler : IHandleRequest<GetComm
             })
             .ToArrayAsync(cancellationToken);
 
-        return new GetCommonVariablesByTenantIdResponse(tcoevs.ToArray(), missingTenantCommonVariables);
+        return new GetCommonVariablesByTenantIdResponse(request.TenantId!, tcoevs.ToArray()) { MissingVariables = missingTenantCommonVariables };
     }
 }

@@ -12,7 +12,9 @@ using Octopus.Core.Model.Tenants;
 using Octopus.Core.Model.Variables;
 using Octopus.Core.Persistence;
 using CalvaDor.Extensibility.Mediator;
+using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Extensions;
+using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.MessageContracts.Features.Projects;
 
 namespace Octopus.Core.Features.Tenants;
@@ -69,9 +71,10 @@ public class GetProjectVariablesByTenantIdRequestHandler : IHandleRequest<GetPro
         // Deferred enumeration: flattened again for every missing value looked up below.
         var templates = allProjectsForTenant.SelectMany(p => p.Templates);
 
-        var missingVars = await tenantMissingVariableFinder.FindMissingProjectVariables(
-                request.TenantId!,
-                tenantProjectIds,
+        // Missing values are looked up only when the request asks for them.
+        var missingVars = !request.IncludeMissingVariables ? null : await tenantMissingVariableFinder.FindMissingProjectVariables(
+                new ReferenceCollection<TenantId>([request.TenantId!]),
+                tenantProjectIds.ToReferenceCollection(),
                 environmentIds,
                 cancellationToken)
             .Select(t =>
@@ -91,6 +94,6 @@ public class GetProjectVariablesByTenantIdRequestHandler : IHandleRequest<GetPro
             })
             .ToArrayAsync(cancellationToken);
 
-        return new GetProjectVariablesByTenantIdResponse(tpvevs.ToArray(), missingVars);
+        return new GetProjectVariablesByTenantIdResponse(request.TenantId!, tpvevs.ToArray()) { MissingVariables = missingVars };
     }
 }

@@ -1,4 +1,4 @@
-using System.Linq.Expressions;
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.Releases.Bff.MessageContracts;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Routes;
@@ -24,36 +24,28 @@ internal partial class GetOverviewReleasesBffRequestHandler(IOctopusQueryExecuto
         // Paging and newest-first sorting happen in the query, before the permission check below.
         // The response therefore holds at most three releases, and fewer when some of those three
         // are not viewable.
-        var query = ReleaseQueryBuilder.Release()
-            .HasSpace(request.SpaceId)
-            .HasProjectId(request.ProjectId)
-            .PageSize(3)
-            .SortDescending(record => record.AssembledDate);
-        
-        // Accepts every record, so all narrowing comes from the query's space, project and page
-        // size.
-        Expression<Func<GetOverviewReleasesBffRequestHandler.OverviewReleaseBffRecord, bool>> releaseFilter = record => true;
+        var releases = await queryExecutor.Query<Core.Model.Projects.Release>()
+            .Where(record => record.SpaceId == request.SpaceId && record.ProjectId == request.ProjectId)
+            .OrderByDescending(record => record.Assembled)
+            .Take(3)
+            .ToListAsync(cancellationToken);
+
+        // Checks ReleaseView on each release through the release access checker. Where keeps the
+        // newest-first order.
+        var accessChecker = queryExecutor.GetAccessChecker<Core.Model.Projects.Release>();
 
         // Projects only the columns the response needs.
-        var results = await queryExecutor.SelectAsync(query, record => new OverviewReleaseBffRecord
+        var allowedResults = releases.Where(record => accessChecker.CanView(record).IsAllowed).Select(record => new OverviewReleaseBffRecord
         {
             SpaceId = record.SpaceId,
             ProjectId = record.ProjectId,
             ChannelId = record.ChannelId,
             Version = record.Version,
             Id = record.Id,
-            GitRef = record.GitRef,
-            GitCommit = record.GitCommit,
-        }, releaseFilter.Compile());
-
-        // Checks ViewReleases scoped to the requested space.
-        var accessChecker = permissionService.GetAccessCheckerForContext(new PermissionsByScoping(ReleasePermissions.ViewReleases,
-            request.SpaceId));
-
-        // A Release is built only to hand to the checker, with empty deployment settings and
-        // nulls, so the check sees just id, space, project, channel and version. Where keeps the
-        // newest-first order.
-        var allowedResults = results.Where(r => accessChecker.CanView(new Core.Model.Projects.Release(r.Id, r.SpaceId, r.ProjectId, r.ChannelId, r.Version, new Core.Model.Projects.ReleaseDeploymentSettings(), null, null, null)).IsAllowed).ToList();
+            GitRef = record.VersionControlReference?.GitRef,
+            GitCommit = record.VersionControlReference?.GitCommit,
+        }).ToList();
+        var spaceRoutes = Route.Api.ForSpace(request.SpaceId);
         var response = new GetOverviewReleasesBffResponse(allowedResults.Select(model => new OverviewReleaseBff
         {
             Id = model.Id, 

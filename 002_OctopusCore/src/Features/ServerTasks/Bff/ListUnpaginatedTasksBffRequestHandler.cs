@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.ServerTasks.Bff.MessageContracts;
+using Octopus.Core.Features.Tags;
 using Octopus.Core.Features.ServerTasks.Mapping;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.ServerTasks;
@@ -34,13 +35,16 @@ namespace Octopus.Core.Features.ServerTasks.Bff
         readonly IOctopusQueryExecutor queryExecutor;
         readonly ICreateTaskResourceFromServerTask taskResourceFromServerTaskCreator;
         readonly IAccessChecker<ServerTask> accessChecker;
+        readonly ICanonicalTagNameMapper canonicalTagNameMapper;
 
         public ListUnpaginatedTasksBffRequestHandler(
             IOctopusQueryExecutor queryExecutor,
             ICreateTaskResourceFromServerTask taskResourceFromServerTaskCreator,
-            IAccessChecker<ServerTask> accessChecker
+            IAccessChecker<ServerTask> accessChecker,
+            ICanonicalTagNameMapper canonicalTagNameMapper
         )
         {
+            this.canonicalTagNameMapper = canonicalTagNameMapper;
             this.queryExecutor = queryExecutor;
             this.taskResourceFromServerTaskCreator = taskResourceFromServerTaskCreator;
             this.accessChecker = accessChecker;
@@ -48,44 +52,42 @@ namespace Octopus.Core.Features.ServerTasks.Bff
 
         public async Task<ListUnpaginatedTasksBffResponse> Handle(ListUnpaginatedTasksBffRequest bffRequest, CancellationToken cancellationToken)
         {
-            // Each date bound becomes a one-element array when present and an empty array when
-            // absent, because the query takes bounds as collections and treats an empty one as no
-            // bound.
-            var fromStartDate = bffRequest.FromStartDate.HasValue ? new[] { bffRequest.FromStartDate.Value.ToInstantUtc() } : [];
-            var toStartDate = bffRequest.ToStartDate.HasValue ? new[] { bffRequest.ToStartDate.Value.ToInstantUtc() } : [];
-            var fromCompletedDate = bffRequest.FromCompletedDate.HasValue ? new[] { bffRequest.FromCompletedDate.Value.ToInstantUtc() } : [];
-            var toCompletedDate = bffRequest.ToCompletedDate.HasValue ? new[] { bffRequest.ToCompletedDate.Value.ToInstantUtc() } : [];
-            var fromQueueDate = bffRequest.FromQueueDate.HasValue ? new[] { bffRequest.FromQueueDate.Value.ToInstantUtc() } : [];
-            var toQueueDate = bffRequest.ToQueueDate.HasValue ? new[] { bffRequest.ToQueueDate.Value.ToInstantUtc() } : [];
+            // The request's filters are carried over into the shared task filters, single values
+            // becoming one-element collections; Name, HasPendingInterruptions and
+            // HasWarningsOrErrors are not passed on.
+            var filters = new BffServerTasksFilters
+            {
+                SpaceId = bffRequest.SpaceId!,
+                Ids = bffRequest.Ids,
+                States = bffRequest.States,
+                PartialName = bffRequest.PartialName!,
+                Description = bffRequest.Description!,
+                Node = bffRequest.Node!,
+                Active = bffRequest.Active,
+                Running = bffRequest.Running,
+                FromStartDate = bffRequest.FromStartDate,
+                ToStartDate = bffRequest.ToStartDate,
+                FromCompletedDate = bffRequest.FromCompletedDate,
+                ToCompletedDate = bffRequest.ToCompletedDate,
+                FromQueueDate = bffRequest.FromQueueDate,
+                ToQueueDate = bffRequest.ToQueueDate,
+                Environments = bffRequest.Environment is null ? [] : [new DeploymentEnvironmentId(bffRequest.Environment)],
+                Projects = bffRequest.Project is null ? [] : [new ProjectId(bffRequest.Project)],
+                Tenants = bffRequest.Tenant is null ? [] : [new TenantId(bffRequest.Tenant)],
+                Runbooks = bffRequest.Runbook is null ? [] : [bffRequest.Runbook]
+            };
+
+            // The filters may refer to interruptions and tenants, so those sources are unscoped.
+            var interruptions = queryExecutor.WithoutScoping(null).Query<Interruption>();
+            var tenants = queryExecutor.WithoutScoping(null).Query<Model.Tenants.Tenant>();
 
             // Skip is fixed at 0 and the page size is Take or 100, so only the first page is read.
-            // Active and Running default to false when not given.
-            var serverTasks = await queryExecutor.ExecuteServerTasksBySpaceDetailedQuery(bffRequest.Ids.ToArray(),
-                                                                                          bffRequest.SpaceId.ToString(),
-                                                                                          bffRequest.Active ?? false,
-                                                                                          null,
-                                                                                          null,
-                                                                                          bffRequest.Description,
-                                                                                          bffRequest.Node,
-                                                                                          bffRequest.Runbook,
-                                                                                          bffRequest.PartialName,
-                                                                                          bffRequest.States.Select(v => v.ToEnum<ServerTaskState>())
-                                                                                                   .ToArray(),
-                                                                                          bffRequest.Running ?? false,
-                                                                                          fromStartDate,
-                                                                                          toStartDate,
-                                                                                          fromCompletedDate,
-                                                                                          toCompletedDate,
-                                                                                          fromQueueDate,
-                                                                                          toQueueDate,
-                                                                                          Array.Empty<TenantId>(),
-                                                                                          [],
-                                                                                          bffRequest.Environment is null ? [] : [new DeploymentEnvironmentId(bffRequest.Environment)],
-                                                                                          bffRequest.Project is null ? [] : [new ProjectId(bffRequest.Project)],
-                                                                                          bffRequest.Tenant,
-                                                                                          bffRequest.Take ?? DefaultPageSize,
-                                                                                          0,
-                                                                                          "Handle");
+            var serverTasks = await queryExecutor.Query<ServerTask>()
+                .FilterBy(filters, canonicalTagNameMapper, interruptions, tenants)
+                .OrderByDescending(t => t.QueueTime)
+                .ThenByDescending(t => t.Id)
+                .Take(bffRequest.Take ?? DefaultPageSize)
+                .ToListAsync(cancellationToken);
 
             // Access is checked after the query, so the result can hold fewer than Take tasks even
             // when more visible tasks exist.
@@ -93,7 +95,7 @@ namespace Octopus.Core.Features.ServerTasks.Bff
 
             // Resources are built concurrently, and Task.WhenAll keeps them in the same order as
             // allowedTasks.
-            var taskResources = await Task.WhenAll(allowedTasks.Select(task => taskResourceFromServerTaskCreator.Create(task, true)));
+            var taskResources = await Task.WhenAll(allowedTasks.Select(task => taskResourceFromServerTaskCreator.Create(task, cancellationToken)));
 
             // The total is the count of returned, viewable tasks, not the number of matches in
             // storage, so it never exceeds the page size.
