@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.ServerTasks.Bff.MessageContracts;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Model.ServerTasks;
@@ -12,7 +13,6 @@ using Octopus.Core.Spaces;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using Octopus.Time;
-using static Octopus.Core.Features.ServerTasks.Bff.MessageContracts.GetServerTaskStatisticsBffResponse;
 
 namespace Octopus.Core.Features.ServerTasks.Bff;
 
@@ -40,57 +40,24 @@ public class GetServerTaskStatisticsBffRequestHandler : IHandleRequest<GetServer
     {
         var remainingQueueTime = await GetRemainingQueueTime(cancellationToken);
 
-        var unscopedInterruptionQuery = store.AsQueryable<Interruption>();
+        // The filters may refer to interruptions and tenants, so those sources are unscoped.
+        var interruptions = queryExecutor.WithoutScoping(null).Query<Interruption>();
+        var tenants = queryExecutor.WithoutScoping(null).Query<Model.Tenants.Tenant>();
 
-        if (!string.IsNullOrEmpty(request.OwnerId))
-        {
-            unscopedInterruptionQuery = unscopedInterruptionQuery.Where(m => m.Owner == request.OwnerId);
-        }
+        // Every count is taken over the same filtered tasks as the task list.
+        var filteredTasks = store.Query().FilterBy(request, canonicalTagNameMapper, interruptions, tenants);
 
-        // When true, the filter keeps only the caller's interruptions; when false, it uses the
-        // owner id, and if that equals the user id it still keeps the caller's own, otherwise it
-        // keeps everyone else's.
-        if (request.IsViewingOwnInterruption.HasValue)
-        {
-            var resolvedOwnerId = request.IsViewingOwnInterruption.Value ? (request.UserId ?? string.Empty) : request.OwnerId;
+        var running = await filteredTasks.Where(t => t.State == ServerTaskState.Executing).CountAsync(cancellationToken);
+        var waiting = await filteredTasks.Where(t => t.State == ServerTaskState.Queued).CountAsync(cancellationToken);
 
-            unscopedInterruptionQuery = resolvedOwnerId == request.UserId ? unscopedInterruptionQuery.Where(z => z.Owner == request.UserId) : unscopedInterruptionQuery.Where(z => z.Owner != request.UserId);
-        }
+        // Tasks held by a pending interruption (a manual intervention or guided failure) are the
+        // ones that need approval.
+        var pendingInterruptionTaskIds = interruptions
+            .Where(i => i.Status == InterruptionStatus.Pending)
+            .Select(i => i.TaskId);
+        var needsApproval = await filteredTasks.Where(t => pendingInterruptionTaskIds.Contains(t.Id)).CountAsync(cancellationToken);
 
-        // Counts every incomplete interruption from the unfiltered store, so the owner filters
-        // above do not affect this count.
-        var interruptionCounts = await store.AsQueryable<Interruption>().Where(m => m.CompletedTime == null)
-                                            .Select(m => new { m.Id, m.TaskId })
-                                            .CountDocumentsAsync(cancellationToken);
-
-        // Incomplete interruptions joined to their tasks and split on whether the interruption has
-        // a form; a task with several interruptions can appear in both groups.
-        var unscopedTaskQueueQuery = from i in store.AsQueryable<Interruption>()
-                                     join t in store.AsQueryable<ServerTask>() on i.TaskId equals t.Id
-                                     where i.CompletedTime == null
-                                     group t by i.Form != null
-                                     into iGroup
-                                     select new
-                                     {
-                                         HasInterruptionsWithForm = iGroup.Key,
-                                         Tasks = iGroup.Select(z => new { z.Id, z.Description, z.QueueTime, z.State, z.StartTime, z.Arguments.SpaceId })
-                                     };
-
-        var taskQueue = await unscopedTaskQueueQuery.ToListAsync(cancellationToken);
-
-        var response = new GetServerTaskStatisticsBffResponse
-        {
-            ActiveTasks = TaskStatistics.FromMap(GetTotalCountsInOtherSpaces()),
-            ServerStatusSummary = new GetServerTaskStatisticsBffResponse.ServerStatusSummaryResource
-            {
-                AllowTaskQueue = false,
-                HasActiveTasks = taskQueue.Any(z => !z.HasInterruptionsWithForm),
-                HasActiveInterruptionsWithTeamResponsibility = interruptionCounts > 0,
-                HasActiveInterruptionsWithForms = taskQueue.Any(z => z.HasInterruptionsWithForm),
-                ForcedOfflineDrain = false,
-                RemainingQueueTime = remainingQueueTime
-            }
-        };
+        var response = new GetServerTaskStatisticsBffResponse(running, waiting, needsApproval, remainingQueueTime, GetTotalCountsInOtherSpaces());
 
         return response;
     }
