@@ -124,6 +124,21 @@ public static class TenantFilterExtensionMethods
     }
 
     /// <summary>
+    /// Keeps tenants named in tenantIds or matching the tags by the rule of FilterByTags; no tags
+    /// adds no tenant. Runs in memory.
+    /// </summary>
+    public static IQueryable<Tenant> FilterByTenantIdsOrTags(this IQueryable<Tenant> tenants, string[] tenantIds, TagCanonicalId[] tags)
+    {
+        var tenantTagIds = tags.GroupBy(t => t.TagSetId).Select(t => t.Select(v => v.Value).ToArray())
+            .ToArray();
+
+        return tenants.AsEnumerable().Where(tenant =>
+            tenantIds.Contains(tenant.Id) ||
+            (tenantTagIds.Length > 0 && tenantTagIds.All(t => t.Any(v => tenant.TenantTags.Any(tag => v == tag.TagId))))
+        ).AsQueryable();
+    }
+
+    /// <summary>
     /// The in-memory form of FilterByTags for tags given as canonical id strings such as
     /// "TagSets-1/Tags-2": a tenant must hold at least one of the given tags of every tag set named.
     /// No tags keeps every tenant.

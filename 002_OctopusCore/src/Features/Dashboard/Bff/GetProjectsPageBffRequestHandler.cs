@@ -421,11 +421,7 @@ namespace Octopus.Core.Features.Dashboard.Bff
             bool isDashboardFilteredByTenant,
             CancellationToken cancellationToken)
         {
-            var queryableDeployments = (await dbContextProvider.GetAsync(cancellationToken)).Deployments;
-            var queryableServerTasks = (await dbContextProvider.GetAsync(cancellationToken)).ServerTasks;
-            var queryableReleases = (await dbContextProvider.GetAsync(cancellationToken)).Releases;
-
-            var query = queryableDeployments
+            var query = queryExecutor.Query<Deployment>()
                 .Where(d => projectIds.Contains(d.ProjectId))
                 .Where(d => environmentIds.Contains(d.EnvironmentId));
             
@@ -436,65 +432,57 @@ namespace Octopus.Core.Features.Dashboard.Bff
             {
                 query = query.Where(d => tenantIds.Contains(d.TenantId));
             }
+
+            var matchingDeployments = await query.ToListAsync(cancellationToken);
+            var taskIds = matchingDeployments.Select(d => d.TaskId).Distinct().ToArray();
+            var releaseIds = matchingDeployments.Select(d => d.ReleaseId).Distinct().ToArray();
+
+            var serverTasksById = (await queryExecutor.Query<Model.ServerTasks.ServerTask>()
+                    .Where(t => taskIds.Contains(t.Id))
+                    .ToListAsync(cancellationToken))
+                .ToDictionary(t => t.Id);
+            var releasesById = (await queryExecutor.Query<Model.Projects.Release>()
+                    .Where(r => releaseIds.Contains(r.Id))
+                    .ToListAsync(cancellationToken))
+                .ToDictionary(r => r.Id);
             
-            // Collects interruption types only for deployments whose task is in the Success state
-            // but not yet completed. Left joins keep such a task even when it has no
-            // interruptions, giving a row with a null interruption.
-            var pendingInterruptions = await query
-                .SelectMany(d => queryableServerTasks.Where(t => t.TaskState == TaskState.Success.ToString() && t.Id == d.TaskId && t.IsCompleted == false).DefaultIfEmpty()
-                    .SelectMany(t => t.Interruptions.DefaultIfEmpty(), (t, i) => new
-                    {
-                        TaskId = t.Id,
-                        Type = i.Type
-                    }))
-                .Where(x => x.TaskId != null)
-                .Select(x => new { TaskId = x.TaskId!, Type = x.Type })
+            // Collects the types of the pending interruptions of tasks that are not yet
+            // completed; a task without any gets an empty list.
+            var incompleteTaskIds = serverTasksById.Values.Where(t => !t.IsCompleted).Select(t => t.Id).ToArray();
+            var pendingInterruptions = await queryExecutor.Query<Model.ServerTasks.Interruption>()
+                .Where(i => incompleteTaskIds.Contains(i.TaskId) && i.Status == Model.ServerTasks.InterruptionStatus.Pending)
                 .ToListAsync(cancellationToken);
             
             Dictionary<string, List<InterruptionType>> pendingInterruptionTypeByTaskId = pendingInterruptions
                 .GroupBy(x => x.TaskId)
                 .ToDictionary(grp => grp.Key, grp => grp.Select(x => x.Type).ToList());
-            
-            var result = await query
-                .Join(queryableReleases,
-                    d => new { d.ProjectId, d.ReleaseId },
-                    r => new { r.ProjectId, ReleaseId = r.Id },
-                    (d, r) => new { Deployment = d, Release = r }
-                )
-                .Join(queryableServerTasks,
-                    dr => dr.Deployment.TaskId,
-                    st => st.Id,
-                    (dr, st) => new { dr.Deployment, dr.Release, ServerTask = st }
-                )
-                .Select(d => new
-                {
-                    d.Deployment.ProjectId,
-                    d.Deployment.EnvironmentId,
-                    d.Deployment.TenantId,
-                    d.Deployment.ReleaseId,
-                    d.Deployment.Id,
-                    d.ServerTask.QueueTime,
-                    d.ServerTask.TaskState,
-                    d.ServerTask.HasWarningsOrErrors,
-                    d.Deployment.TaskId,
-                    ReleaseVersion = d.Release.Version,
-                    d.ServerTask.IsCompleted
-                })
-                .ToListAsync(cancellationToken);
 
-            List<ProjectsPageDeployment> deployments = result.Select(deployment => new ProjectsPageDeployment(
-                deployment.ProjectId.ToProjectId(),
-                deployment.EnvironmentId.ToDeploymentEnvironmentId(),
-                deployment.TenantId.IsEmpty ? null : deployment.TenantId.ToTenantId(),
-                deployment.QueueTime,
-                deployment.TaskState,
-                deployment.HasWarningsOrErrors,
-                pendingInterruptionTypeByTaskId.TryGetValue(deployment.TaskId.ToString(), out var interruptionTypes)
-                    ? interruptionTypes
-                    : new List<InterruptionType>(),
-                deployment.ReleaseVersion,
-                deployment.Id.ToReleaseId(),
-                deployment.IsCompleted)).ToList();
+            // Inner joins: a deployment whose release (in the same project) or task is missing is
+            // left out.
+            List<ProjectsPageDeployment> deployments = matchingDeployments
+                .Where(d => releasesById.TryGetValue(d.ReleaseId, out var release) && release.ProjectId == d.ProjectId && serverTasksById.ContainsKey(d.TaskId))
+                .Select(deployment =>
+                {
+                    var serverTask = serverTasksById[deployment.TaskId];
+                    return new ProjectsPageDeployment
+                    {
+                        ProjectId = deployment.ProjectId,
+                        EnvironmentId = deployment.EnvironmentId,
+                        DeploymentId = deployment.Id,
+                        TenantId = deployment.TenantId,
+                        ReleaseVersion = releasesById[deployment.ReleaseId].Version,
+                        Created = deployment.Created,
+                        QueueTime = serverTask.QueueTime,
+                        StartTime = serverTask.StartTime,
+                        CompletedTime = serverTask.CompletedTime,
+                        State = serverTask.State,
+                        HasWarningsOrErrors = serverTask.HasWarningsOrErrors,
+                        ErrorMessage = serverTask.ErrorMessage,
+                        PendingInterruptionTypes = pendingInterruptionTypeByTaskId.TryGetValue(deployment.TaskId, out var interruptionTypes)
+                            ? interruptionTypes
+                            : new List<InterruptionType>()
+                    };
+                }).ToList();
             
             return deployments;
         }
