@@ -3,6 +3,7 @@ using FluentValidation;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Insights;
 using Octopus.Core.Model.Projects;
+using Octopus.Core.RelationalStorage;
 using Octopus.Core.Spaces;
 using Octopus.Core.Validation;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
@@ -20,14 +21,16 @@ namespace Octopus.Core.Features.Insights.Reports
     {
         public InsightsReportValidator(Lazy<ISpacePartition> spacePartition,
             IdExistenceChecker existenceChecker,
-            IValidator<InsightsEnvironmentGroup> insightsEnvironmentGroupValidator)
+            IValidator<InsightsEnvironmentGroup> insightsEnvironmentGroupValidator,
+            IOctopusQueryExecutor queryExecutor)
         {
             RuleFor(r => r.Name).MustBeAValidName(200);
 
-            // Each project and channel ID is checked for form, with a limit of 50; whether the
-            // referenced records exist is checked separately below.
-            RuleForEach(r => r.ProjectIds).MustBeAValidId(PermissionCheckUsingExistingProjectId.NoTenantContext, 50);
-            RuleForEach(r => r.ChannelIds).MustBeAValidId(PermissionCheckUsingExistingChannelId.Instance, 50);
+            // Each project and channel ID is checked for form, with a limit of 50, and the caller
+            // must be allowed to view the project or channel it refers to; whether the referenced
+            // records exist is checked separately below.
+            RuleForEach(r => r.ProjectIds).MustBeAValidId(PermissionCheckUsingExistingProjectId.NoTenantContext, queryExecutor, 50);
+            RuleForEach(r => r.ChannelIds).MustBeAValidId(PermissionCheckUsingExistingChannelId.Instance, queryExecutor, 50);
             RuleForEach(r => r.EnvironmentGroups).SetValidator(insightsEnvironmentGroupValidator);
 
             // Group names are compared ignoring case, so "Production" and "production" count as a
