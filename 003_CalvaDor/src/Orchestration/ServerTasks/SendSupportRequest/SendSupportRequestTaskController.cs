@@ -10,6 +10,7 @@ using Octopus.Core.Features.SupportRequests;
 using Octopus.Core.Infrastructure.Mediator.Blobs;
 using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.Model.Signing;
+using Octopus.Core.Model.Signing.MessageContracts;
 using Octopus.Core.Model.SupportRequests;
 using Octopus.Core.Model.SupportRequests.Rules.WhenASupportRequestIsCreated;
 using Octopus.Core.Persistence;

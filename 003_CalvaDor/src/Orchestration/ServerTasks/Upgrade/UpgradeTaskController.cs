@@ -284,15 +284,16 @@ namespace CalvaDor.Orchestration.ServerTasks.Upgrade
         {
             return await UnitOfWorkExecutor.Execute(async (IDocumentStore<Deployment, DeploymentId> deploymentDocumentStore, IDocumentStore<ServerTask, string> serverTaskDocumentStore, CancellationToken ct) =>
             {
-                var deploymentTaskIds = deploymentDocumentStore.As<Deployment>()
-                                                               .Where(deployment => deployment.Tags.Contains(JarvisInterruptableBoundarySignalrInvoker.InterruptableDeploymentTag) &&
-                                                                                    deployment.DeployedToMachineIds.Contains(machineId))
-                                                               .Select(deployment => deployment.TaskId);
+                // Deployments carry no tags in this version, so every deployment to the machine counts.
+                var deploymentTaskIds = await deploymentDocumentStore.Query()
+                                                                     .Where(deployment => deployment.DeployedToMachineIds.Contains(machineId))
+                                                                     .Select(deployment => deployment.TaskId)
+                                                                     .ToListAsync(ct);
 
-                return (await serverTaskDocumentStore.As<ServerTask>()
-                                                     .Where(st =>  st.Arguments.Contains($"{machineId}") && deploymentTaskIds.Contains(st.Id) &&
-                                                                     new RawSql("(json_extract(serverTask.Body, '$.Status') = \"Queued\" OR json_extract(serverTask.Body, '$.Status') = \"Executing\")"))
-                                                     .ToListAsync(ct)).Count;
+                return await serverTaskDocumentStore.Query()
+                                                    .Where(st => deploymentTaskIds.Contains(st.Id) &&
+                                                                 (st.State == ServerTaskState.Queued || st.State == ServerTaskState.Executing))
+                                                    .CountAsync(ct);
             }, cancellationToken);
         }
 

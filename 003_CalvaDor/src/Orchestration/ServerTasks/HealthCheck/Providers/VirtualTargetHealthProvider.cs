@@ -5,9 +5,11 @@ using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Configuration;
 using Octopus.Core.ExecutionsV2.Machines;
+using Octopus.Core.Features.Feeds;
 using Octopus.Core.Features.ServerTasks;
 using Octopus.Core.Features.Machines.Endpoints;
 using Octopus.Core.Infrastructure.UnitsOfWork;
+using Octopus.Core.Model.Feeds;
 using Octopus.Core.Model.Git;
 using Octopus.Core.Model.Machines;
 using Octopus.Core.Model.Machines.DeploymentTargets;
@@ -16,10 +18,12 @@ using Octopus.Core.Model.Policies;
 using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Orchestration.ServerTasks.HealthChecks;
 using Octopus.Core.Packages;
+using Octopus.Core.RelationalStorage;
 using Octopus.FeatureToggles;
 using CalvaDor.ExecutionsV2.AntiCorruptionLayer.Mappers;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Machines;
 using CalvaDor.MessageContracts.ExecutionsV2;
@@ -29,6 +33,7 @@ using CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch;
 using CalvaDor.Orchestration.ServerTasks.Deploy.Manifest;
 using Octopus.Variables;
 using Octopus.Variables.Special;
+using Octopus.Versioning;
 using ILog = Octopus.Diagnostics.ILog;
 
 namespace CalvaDor.Orchestration.ServerTasks.HealthCheck.Providers
@@ -123,7 +128,7 @@ namespace CalvaDor.Orchestration.ServerTasks.HealthCheck.Providers
 
                 // Target packages are contributed inside a unit of work because the contributor
                 // needs a query executor and package feed factory.
-                await unitOfWorkExecutor.Execute(
+                await unitOfWorkExecutor.Execute<IOctopusQueryExecutor, IPackageFeedFactory>(
                     async (queryExecutor, packageFeedFactory, ct) =>
                     {
                         await ContributeTargetPackages(deploymentTarget.Endpoint, variables, queryExecutor,
@@ -205,6 +210,36 @@ namespace CalvaDor.Orchestration.ServerTasks.HealthCheck.Providers
             // Virtual targets report no version, certificate algorithm, framework or precheck, so
             // those are null, upgrade status is Unknown and Calamari is treated as current.
             machine.Online(machineStatus, null, UpgradeStatus.Unknown, true, null, null, null);
+        }
+
+        /// <summary>
+        /// The package a virtual target's health check needs is its health check container image.
+        /// Its container variables are added, and, when its feed contributes variables (registry,
+        /// credentials), those are added under the image name as the package reference, as a
+        /// deployment does for an action's container. Endpoints without a container add nothing.
+        /// </summary>
+        async Task ContributeTargetPackages(Endpoint endpoint, VariableCollection variables, IOctopusQueryExecutor queryExecutor,
+            IPackageFeedFactory packageFeedFactory, CancellationToken cancellationToken)
+        {
+            if (!endpointService.TryGetHealthCheckContainer(endpoint, out var container) || container is null)
+                return;
+
+            foreach (var variable in container.ContributeVariables())
+                variables.Add(variable.Name, variable.Value, variable.IsSensitive);
+
+            if (string.IsNullOrWhiteSpace(container.Image) || container.FeedIdOrName is null)
+                return;
+
+            var feed = FeedIdOrNameFinder.Find(queryExecutor.Query<Feed>().ToList(), new[] { container.FeedIdOrName }).Feeds.FirstOrDefault();
+            if (feed is null || packageFeedFactory.CreatePackageFeed(feed) is not IPackageFeedWithContributedVariables feedWithVariables)
+                return;
+
+            var (imageName, imageTag) = DeploymentActionContainerUtil.SplitImageNameParts(container.Image);
+            var additionalVariables = await feedWithVariables.AdditionalVariables(imageName, VersionFactory.CreateDockerTag(imageTag),
+                taskLogStackFactory.PeekTaskLog(), cancellationToken);
+
+            foreach (var (name, value) in additionalVariables)
+                variables.Add($"{SpecialVariables.Action.Packages.PackageCollection}[{imageName}].{name}", value);
         }
 
         void CollectFeatureToggleVariables(VariableCollection result)
