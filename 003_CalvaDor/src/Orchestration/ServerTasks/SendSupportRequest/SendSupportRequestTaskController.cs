@@ -5,6 +5,7 @@ using System.Net.Http;
 using System.Net.Http.Json;
 using System.Threading;
 using System.Threading.Tasks;
+using Octopus.Core.Extensions;
 using Octopus.Core.Features.Licensing;
 using Octopus.Core.Features.SupportRequests;
 using Octopus.Core.Infrastructure.Mediator.Blobs;
