@@ -166,7 +166,7 @@ public static class AutofacExtensionMethods
         this ContainerBuilder builder,
         IEnumerable<Type> types)
     {
-        return builder.RegisterTypes(types.ToArray());
+        return Autofac.RegistrationExtensions.RegisterTypes(builder, types.ToArray());
     }
 
     /// <summary>
