@@ -134,7 +134,7 @@ namespace Octopus.Core.Infrastructure.AssemblyScanning
         static bool IsOctopusAssembly(string assemblyName)
         {
             // We make all assemblies name start with "Octopus" as a style thing to make them easy to find.
-            return assemblyName != null && assemblyName.StartsWith("Octopus", StringComparison.OrdinalIgnoreCase);
+            return assemblyName != null && (assemblyName.StartsWith("Octopus", StringComparison.OrdinalIgnoreCase) || assemblyName.StartsWith("CalvaDor", StringComparison.OrdinalIgnoreCase));
         }
 
         /// <summary>
