@@ -328,13 +328,13 @@ namespace CalvaDor
             builder.RegisterModule(new StartupModule(applicationName, startupRequest));
             builder.RegisterModule<LoggingModule>();
             builder.RegisterModule<OpenTelemetryModule>();
-            // TEMP-start builder.RegisterModule<TasksModule>();
+            builder.RegisterModule<TasksModule>();
             builder.RegisterModule<PipelineSelectorModule>();
             builder.RegisterModule<ExecutorModule>();
             builder.RegisterModule<SpaceRoutingModule>();
-            // TEMP-start builder.RegisterModule<CalvaDor.Orchestration.ServerTasks.Deploy.DeploymentModule>();
+            builder.RegisterModule<CalvaDor.Orchestration.ServerTasks.Deploy.DeploymentModule>();
             builder.RegisterModule<CalvaDor.Orchestration.ServerTasks.AdHocScript.AdHocScriptModule>();
-            // TEMP-start builder.RegisterModule<CalvaDor.Orchestration.ServerTasks.HealthCheck.HealthCheckModule>();
+            builder.RegisterModule<CalvaDor.Orchestration.ServerTasks.HealthCheck.HealthCheckModule>();
             builder.RegisterModule<CalvaDor.Orchestration.ServerTasks.ArgoCDGatewayHealthCheck.ArgoCDGatewayHealthCheckModule>();
             builder.RegisterModule<Orchestration.ServerTasks.Deploy.Steps.ArgoCD.ArgoCDSyncModule>();
             builder.RegisterModule<TargetsModule>();
