@@ -1,0 +1,91 @@
+using System.Reflection;
+using CalvaDor.ExecutionsV2.Model;
+using CalvaDor.ExecutionsV2.Model.Cancellation;
+using CalvaDor.ExecutionsV2.Model.Executions;
+using Octopus.Common.MessageContracts.ServiceBus;
+using ScriptOutcome = CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ExecutionOutcome;
+
+namespace Octopus.Tests.Server;
+
+public class ExecutionsV2StateRulesTests
+{
+    record Note(string Text) : NServiceBus.IMessage;
+
+    [Fact]
+    public void A_script_exit_code_gives_success_only_for_zero_and_names_cancel_and_timeout_codes()
+    {
+        Assert.Equal(ScriptOutcome.Successful, 0.CalculateExecutionOutcome());
+        Assert.Equal(ScriptOutcome.Canceled, (-43).CalculateExecutionOutcome());
+        Assert.Equal(ScriptOutcome.TimedOut, (-44).CalculateExecutionOutcome());
+        Assert.Equal(ScriptOutcome.Failed, 1.CalculateExecutionOutcome());
+    }
+
+    [Fact]
+    public void A_known_error_from_an_exception_keeps_the_inner_chain_and_tells_task_cancellation_from_operation_cancellation()
+    {
+        var error = KnownExecutionError.Create(new InvalidOperationException("outer", new TaskCanceledException("inner")));
+
+        Assert.Equal("outer", error.Message);
+        Assert.Equal(typeof(InvalidOperationException).FullName, error.ExceptionTypeFullName);
+        Assert.Equal(KnownExecutionErrorType.TaskCanceledException, error.InnerError!.ErrorType);
+        Assert.Equal(KnownExecutionErrorType.OperationCanceledException, KnownExecutionError.CreateCancelledError().ErrorType);
+    }
+
+    [Fact]
+    public void An_aggregate_exception_becomes_a_list_of_errors_and_a_single_wrapped_error_unpacks_to_the_real_one()
+    {
+        var many = Assert.IsType<AggregateKnownExecutionError>(KnownExecutionError.Create(new AggregateException(new Exception("a"), new Exception("b"))));
+        var one = KnownExecutionError.Create(new AggregateException(new Exception("only")));
+        var invoked = KnownExecutionError.Create(new TargetInvocationException(new ArgumentException("bad argument")));
+
+        Assert.Equal(["a", "b"], many.Errors.Select(e => e.Message));
+        Assert.Equal(KnownExecutionErrorType.MultipleErrors, many.ErrorType);
+        Assert.Equal("only", one.UnpackFromContainers().Message);
+        Assert.Equal("bad argument", invoked.UnpackFromContainers().Message);
+        Assert.Same(many, many.UnpackFromContainers());
+    }
+
+    [Fact]
+    public void Aggregated_outcomes_keep_executing_while_any_part_does_carry_the_first_error_and_every_message()
+    {
+        var first = KnownExecutionError.CreateGeneralError("first");
+        var aggregate = ExecutionOutcome.Aggregate(
+            ExecutionOutcome.Complete().WithMessages(new Note("a")),
+            ExecutionOutcome.Failed(first).WithMessages(new Note("b")),
+            ExecutionOutcome.Executing(KnownExecutionError.CreateGeneralError("second")));
+
+        Assert.False(aggregate.IsComplete);
+        Assert.Same(first, aggregate.ExecutionError);
+        Assert.Equal([new Note("a"), new Note("b")], aggregate.Messages.Cast<Note>());
+        var done = ExecutionOutcome.Aggregate(ExecutionOutcome.Complete(), ExecutionOutcome.Failed(first));
+        Assert.True(done.HasFailed);
+        Assert.False(done.HasSucceeded);
+        Assert.True(done.ClearError().HasSucceeded);
+    }
+
+    [Fact]
+    public void A_cancelling_execution_fails_with_a_cancelled_error_that_keeps_the_previous_messages()
+    {
+        var previous = ExecutionOutcome.Executing().WithMessages(new Note("started"));
+
+        Assert.True(new ResilientExecutionCancellation(true, CancellationToken.None).IsExecutionCancelling(previous, out var outcome));
+        Assert.True(outcome.HasFailed);
+        Assert.Equal(KnownExecutionErrorType.OperationCanceledException, outcome.ExecutionError!.ErrorType);
+        Assert.Equal([new Note("started")], outcome.Messages.Cast<Note>());
+
+        Assert.False(new ResilientExecutionCancellation(false, CancellationToken.None).IsExecutionCancelling(previous, out var none));
+        Assert.Null(none);
+        Assert.True(new ResilientExecutionCancellation(false, new CancellationToken(true)).IsCancellingForAnyReason());
+    }
+
+    [Fact]
+    public async Task A_non_resilient_execution_that_throws_becomes_a_failed_outcome_rather_than_an_exception()
+    {
+        var failed = await ExecutionOutcome.CreateOutcomeForNonResilientExecutionAsync(_ => throw new InvalidOperationException("boom"), CancellationToken.None);
+        var fine = await ExecutionOutcome.CreateOutcomeForNonResilientExecutionAsync(_ => Task.CompletedTask, CancellationToken.None);
+
+        Assert.True(failed.HasFailed);
+        Assert.Equal("boom", failed.ExecutionError!.Message);
+        Assert.True(fine.HasSucceeded);
+    }
+}
