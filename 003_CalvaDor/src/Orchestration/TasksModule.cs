@@ -165,6 +165,10 @@ namespace CalvaDor.Orchestration
             builder.RegisterType<Targets.Artifacts.ArtifactStore>().As<Octopus.Core.Orchestration.Artifacts.IArtifactStore>().InstancePerLifetimeScope();
             builder.RegisterType<FROZEN_ArtifactStore>().AsSelf().InstancePerLifetimeScope();
             builder.RegisterType<MigratorCommandFactory>().As<IMigratorCommandFactory>().InstancePerLifetimeScope();
+            // Project import/export: plain stand-ins for the import/export engine (see their files).
+            builder.RegisterType<ServerTasks.ImportExport.ProjectExporter>().As<ServerTasks.ImportExport.IExporter>().InstancePerDependency();
+            builder.RegisterType<ServerTasks.ImportExport.ProjectImporter>().As<ServerTasks.ImportExport.IImporter>().InstancePerDependency();
+            builder.RegisterType<global::Octopus.ImportExport.Import.UploadedFilePathProvider>().AsSelf().InstancePerDependency();
 
             // Exposed both as the concrete class and as the interface. Within one lifetime scope,
             // both lookups return the same instance.
