@@ -11,6 +11,7 @@ using Octopus.Core.Security.MasterKey;
 using Octopus.Core.Tasks;
 using Octopus.Shared;
 using Octopus.Shared.Security;
+using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Spaces;
 
@@ -29,7 +30,8 @@ public class ProjectExporter : IExporter
     readonly IArtifactFactory artifactFactory;
     readonly IArtifactStore artifactStore;
     readonly ITaskContext taskContext;
-    readonly ITaskLogStackFactory taskLogStackFactory;
+    readonly ITaskLogStack taskLogStack;
+    readonly ITaskLogFactory taskLogFactory;
     readonly JsonSerializerSettings serializerSettings;
 
     public ProjectExporter(
@@ -37,7 +39,8 @@ public class ProjectExporter : IExporter
         IArtifactFactory artifactFactory,
         IArtifactStore artifactStore,
         ITaskContext taskContext,
-        ITaskLogStackFactory taskLogStackFactory,
+        ITaskLogStack taskLogStack,
+        ITaskLogFactory taskLogFactory,
         IMasterKeyEncryption masterKeyEncryption,
         IRelationalStorageSerializerSettingsInitializer serializerInitializer)
     {
@@ -45,7 +48,8 @@ public class ProjectExporter : IExporter
         this.artifactFactory = artifactFactory;
         this.artifactStore = artifactStore;
         this.taskContext = taskContext;
-        this.taskLogStackFactory = taskLogStackFactory;
+        this.taskLogStack = taskLogStack;
+        this.taskLogFactory = taskLogFactory;
         serializerSettings = CreateSerializerSettings(masterKeyEncryption, serializerInitializer);
     }
 
@@ -54,7 +58,7 @@ public class ProjectExporter : IExporter
         if (typeof(TDocument) != typeof(Project) || arguments is not ProjectExportTaskArguments projectExportArguments)
             throw new NotSupportedException($"The export stand-in exports projects only, not {typeof(TDocument).Name} documents.");
 
-        var taskLog = taskLogStackFactory.PeekTaskLog();
+        var taskLog = taskLogFactory.Create(taskLogStack.Peek().CorrelationId);
         var projectIds = projectExportArguments.ProjectIds.Select(p => p.Value).Distinct().ToArray();
         taskLog.Info($"Exporting {projectIds.Length} project(s) from space {spaceId.Value}");
 
