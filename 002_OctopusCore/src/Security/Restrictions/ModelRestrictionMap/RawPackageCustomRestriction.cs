@@ -1,16 +1,13 @@
 using System;
 using System.Linq;
 using System.Linq.Expressions;
-using Octopus.Core.Documents.NuGet;
 using Octopus.Core.Features.Packages;
 using Octopus.Core.Model.NuGet;
 using Octopus.Core.Model.Users;
 using Octopus.Core.RelationalStorage;
-using Octopus.Core.RelationalStorage.SqlExtensions.Packages;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
 using Octopus.CoreUtilities.Extensions;
-using CalvaDor.Extensibility.Extensions.Mappings.Restrictions;
 using CalvaDor.MessageContracts.Features.Projects;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap

@@ -1,13 +1,10 @@
 using System.Linq.Expressions;
-using Octopus.Core.Documents.NuGet;
 using Octopus.Core.Features.Packages;
 using Octopus.Core.Model.NuGet;
 using Octopus.Core.Model.Users;
 using Octopus.Core.RelationalStorage;
-using Octopus.Core.RelationalStorage.SqlExtensions.Packages;
 using Octopus.Core.Resources;
 using Octopus.Core.Security.Permissions;
-using CalvaDor.Extensibility.Extensions.Mappings.Restrictions;
 using CalvaDor.MessageContracts.Features.Projects;
 
 namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
