@@ -12,6 +12,7 @@ using Octopus.Shared.Startup;
 
 namespace Octopus.Tests.Migrator;
 
+[Collection("Console")]
 public class MigratorTests
 {
     [Fact]
