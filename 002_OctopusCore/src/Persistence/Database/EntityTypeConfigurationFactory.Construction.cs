@@ -4,6 +4,7 @@ using Autofac;
 using Octopus.Core.Persistence.Database.ValueConverters;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.RelationalStorage.Caching;
+using Octopus.Core.RelationalStorage.Converters;
 
 namespace Octopus.Core.Persistence.Database
 {
@@ -23,6 +24,11 @@ namespace Octopus.Core.Persistence.Database
             builder.RegisterInstance(cloner).As<ICloner>();
             builder.RegisterGeneric(typeof(JsonValueConverter<>)).AsSelf().SingleInstance();
             builder.RegisterGeneric(typeof(JsonValueComparer<>)).AsSelf().SingleInstance();
+            builder.RegisterGeneric(typeof(VariableSetJsonValueConverter<>)).AsSelf().SingleInstance();
+            builder.RegisterGeneric(typeof(CompressedJsonValueConverter<>)).AsSelf().SingleInstance();
+            builder.RegisterType<CompressedJsonJRawValueConverter>().AsSelf().SingleInstance();
+            builder.RegisterType<JRawValueComparer>().AsSelf().SingleInstance();
+            builder.RegisterType<JsonGzipCompressor>().AsSelf().SingleInstance();
             foreach (var type in entityTypeConfigurationTypes)
             {
                 builder.RegisterType(type).AsSelf().SingleInstance();
