@@ -18,13 +18,12 @@ static class LogBootstrapper
     }
 
     /// <summary>
-    /// Serilog is closed first because its sink writes into NLog; shutting NLog down earlier would
-    /// lose the last events.
+    /// Serilog is closed first because its sink writes into NLog. NLog is flushed, not shut down:
+    /// Teardown also runs when a command's host stops, before the program logs the command's error.
     /// </summary>
     public static void Teardown()
     {
         Log.CloseAndFlush();
         NLog.LogManager.Flush();
-        NLog.LogManager.Shutdown();
     }
 }
