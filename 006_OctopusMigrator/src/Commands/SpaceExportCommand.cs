@@ -29,7 +29,7 @@ namespace Octopus.Migrator.Commands
     public class SpaceExportCommand : AbstractStandardCommand
     {
         protected readonly Lazy<IStoreInitializer> storeInitializer;
-        protected readonly Lazy<IRelationalStoreFactory> storageEngine;
+        protected readonly Lazy<IRawRelationalStore> storageEngine;
         protected readonly Lazy<IAttachmentStore> attachmentStore;
         protected readonly Lazy<IOctopusFileSystem> octopusFileSystem;
         protected readonly IClock clock;
@@ -39,7 +39,7 @@ namespace Octopus.Migrator.Commands
         protected bool cleanDirectory;
 
         public SpaceExportCommand(Lazy<IStoreInitializer> storeInitializer,
-            Lazy<IRelationalStoreFactory> storageEngine,
+            Lazy<IRawRelationalStore> storageEngine,
             Lazy<IAttachmentStore> attachmentStore,
             Lazy<IOctopusFileSystem> octopusFileSystem,
             IApplicationInstanceSelector instanceSelector,
@@ -71,7 +71,7 @@ namespace Octopus.Migrator.Commands
             AssertFileDoesNotExist(directory, $"Cannot create directory, file exists '{directory}'");
             AssertNotNullOrWhitespace(password, "password");
 
-            var database = storageEngine.Value.RelationalStore;
+            var database = storageEngine.Value;
             var fileSystem = octopusFileSystem.Value;
             var encryption = StoredMasterKeyEncryption.FromPassword(password);
             var jsonSettings = JsonSettings.ForExportedFiles(encryption);

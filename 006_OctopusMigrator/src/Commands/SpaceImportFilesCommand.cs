@@ -30,7 +30,7 @@ namespace Octopus.Migrator.Commands
     {
         readonly Lazy<ILoggingConfiguration> loggingConfiguration;
         readonly Lazy<IStoreInitializer> storeInitializer;
-        readonly Lazy<IRelationalStoreFactory> storageEngine;
+        readonly Lazy<IRawRelationalStore> storageEngine;
         readonly Lazy<IAttachmentStore> attachmentStore;
         readonly Lazy<IOctopusFileSystem> octopusFileSystem;
         readonly IEnumerable<IImporter> importers;
@@ -47,7 +47,7 @@ namespace Octopus.Migrator.Commands
 
         public SpaceImportFilesCommand(Lazy<ILoggingConfiguration> loggingConfiguration,
             Lazy<IStoreInitializer> storeInitializer,
-            Lazy<IRelationalStoreFactory> storageEngine,
+            Lazy<IRawRelationalStore> storageEngine,
             Lazy<IAttachmentStore> attachmentStore,
             Lazy<IOctopusFileSystem> octopusFileSystem,
             IEnumerable<IImporter> importers,
@@ -92,7 +92,7 @@ namespace Octopus.Migrator.Commands
             if (serverMetadata.Hello != "Hello")
                 throw new ControlledFailureException("The password provided was incorrect, and did not match the password used when the data was exported.");
 
-            var database = storageEngine.Value.RelationalStore;
+            var database = storageEngine.Value;
             var fileSystem = octopusFileSystem.Value;
             var settings = JsonSettings.ForExportedFiles(encryption);
             var source = new ExportedFilesSourceProvider(directory, encryption, fileSystem, settings);

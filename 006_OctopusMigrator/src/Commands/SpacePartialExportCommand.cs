@@ -35,7 +35,7 @@ namespace Octopus.Migrator.Commands
         bool ignoreTenants;
         
         public SpacePartialExportCommand(Lazy<IStoreInitializer> storeInitializer,
-            Lazy<IRelationalStoreFactory> storageEngine,
+            Lazy<IRawRelationalStore> storageEngine,
             Lazy<IAttachmentStore> attachmentStore,
             Lazy<IOctopusFileSystem> octopusFileSystem,
             IApplicationInstanceSelector instanceSelector,
