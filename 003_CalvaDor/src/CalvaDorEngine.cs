@@ -69,7 +69,9 @@ namespace CalvaDor
                 await hostedService.StartAsync(cancellationToken);
             }
 
-            await endpointInitializer.Start([], effectiveServiceMode, cancellationToken);
+            // Each bus endpoint's scope takes the executions' alternative components (resilient
+            // guidance, worker leases, release package locks) over the defaults.
+            await endpointInitializer.Start([new ExecutionsV2.AlternativeComponentsModule()], effectiveServiceMode, cancellationToken);
 
             await webServerInitializer.Start(cancellationToken);
             await grpcServerInitializer.Start(cancellationToken);

@@ -58,6 +58,8 @@ namespace CalvaDor.ScheduledJobs
 
             builder.RegisterType<GetLastQueuedTimesForCloudTargetHealthChecksQuery>().As<IGetLastQueuedTimesForCloudTargetHealthChecksQuery>();
 
+            builder.RegisterType<RunningCalvaDorSoftwareDetailsForUpgradeChecking>().As<IRunningCalvaDorSoftwareDetailsForUpgradeChecking>();
+
             builder.RegisterType<SqlServerCapabilitiesQuery>().As<ISqlServerCapabilitiesQuery>();
             builder.RegisterType<SqlMaintenanceQueries>().As<ISqlMaintenanceQueries>();
 

@@ -184,11 +184,13 @@ namespace CalvaDor.Web
             builder.RegisterGeneric(typeof(SecuredAsyncActionInvoker<>)).AsSelf().InstancePerDependency();
             builder.RegisterGeneric(typeof(AnonymousAsyncActionInvoker<>)).AsSelf().InstancePerDependency();
             builder.RegisterGeneric(typeof(SecuredWithConfigureServerPermissionAsyncActionInvoker<>)).AsSelf().InstancePerDependency();
+            builder.RegisterType<UrlEncoder>().As<IUrlEncoder>().InstancePerDependency();
 
             // Only providers from the interface's own assembly are picked up. Each is resolvable
-            // as itself and as IDataVersionTagProvider, one per dependency by default.
+            // as itself and as IDataVersionTagProvider, one per dependency by default. The composite,
+            // which takes all of them, is left out here (CachingModule registers it as itself).
             builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes
-                     .Where(t => t.Assembly == typeof(IDataVersionTagProvider).Assembly && t.IsAssignableTo<IDataVersionTagProvider>()).ToArray())
+                     .Where(t => t.Assembly == typeof(IDataVersionTagProvider).Assembly && t.IsAssignableTo<IDataVersionTagProvider>() && t != typeof(CompositeDataVersionTagProvider)).ToArray())
                    .AsSelf()
                    .As<IDataVersionTagProvider>();
 

@@ -40,6 +40,7 @@ public class PipelineSelectorModule : Module
         // changes still apply within a scope.
         builder.RegisterType<MaxConcurrentActionsThresholdProvider>().As<IMaxConcurrentActionsThresholdProvider>().InstancePerLifetimeScope();
         builder.RegisterType<MaxConcurrentTasksThresholdProvider>().As<IMaxConcurrentTasksThresholdProvider>().InstancePerLifetimeScope();
+        builder.RegisterType<HighConcurrencyThresholdsProvider>().As<IHighConcurrencyThresholdsProvider>().InstancePerLifetimeScope();
         builder.RegisterType<AnomalyDetectorDataAvailableVerifier>().As<IAnomalyDetectorDataAvailableVerifier>().InstancePerLifetimeScope();
     }
 }

@@ -91,10 +91,11 @@ namespace CalvaDor.Orchestration.Targets
             // This picks up every concrete IDeploymentTool found by scanning.
             // StepPackageDeploymentTool is left out here, so any registration it gets must be made
             // elsewhere; if it were also scanned in, consumers of IEnumerable<IDeploymentTool>
-            // would see it as well.
+            // would see it as well. InPathDeploymentTool is left out too: it is the base of tools
+            // such as JavaIntegrationLibraryDeploymentTool and is only built with its arguments.
             var deploymentToolsToRegister = AppDomainScanner.NonAbstractOctopusTypes
                 .Where(t => t.IsAssignableTo<IDeploymentTool>())
-                .Where(t => t != typeof(StepPackageDeploymentTool));
+                .Where(t => t != typeof(StepPackageDeploymentTool) && t != typeof(InPathDeploymentTool));
 
             // All scanned tools share one service type, so resolving a single IDeploymentTool
             // returns the last one registered. Callers wanting every tool should resolve

@@ -16,6 +16,9 @@ namespace CalvaDor.Web.Infrastructure
             builder.RegisterType<ErrorWriter>().As<IErrorWriter>().InstancePerDependency();
             // The server-sent events controllers take the factory in their constructors.
             builder.RegisterType<Streaming.SseResultFactory>().AsSelf().InstancePerLifetimeScope();
+            // One accessor per request: ModelAccessorActionFilter sets the bound model on it, and the
+            // legacy extensibility controllers and space partition factories read it.
+            builder.RegisterType<Middleware.ActionFilters.ModelAccessor>().AsSelf().As<Middleware.ActionFilters.IModelAccessor>().InstancePerLifetimeScope();
         }
     }
 }

@@ -17,6 +17,7 @@ namespace CalvaDor.Web.Infrastructure.Authentication
 
             builder.RegisterType<UserAuthenticator>().As<IUserAuthenticator>().InstancePerLifetimeScope();
 
+            builder.RegisterType<ApiKeyLocator>().As<IApiKeyLocator>().InstancePerLifetimeScope();
             builder.RegisterType<ApiKeyRequestAuthenticator>().As<IApiKeyRequestAuthenticator>().InstancePerLifetimeScope();
             builder.RegisterType<AccessTokenRequestAuthenticator>().As<IAccessTokenRequestAuthenticator>().InstancePerLifetimeScope();
             builder.RegisterType<ExternalPrincipalRequestAuthenticator>().As<IExternalPrincipalRequestAuthenticator>().InstancePerLifetimeScope();
