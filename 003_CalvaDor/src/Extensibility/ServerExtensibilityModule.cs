@@ -80,9 +80,11 @@ namespace CalvaDor.Extensibility
 
             // A set, so several extensions in one assembly cause that assembly to be scanned only
             // once. The scans below see only these assemblies; handlers and registrars elsewhere
-            // are not picked up here.
+            // are not picked up here. The server's own assembly, which holds the extensions'
+            // stand-ins, is left out: DeploymentModule and LegacyApiExtensibilityModule register
+            // its handlers and registrars.
             var extensionAssemblies =
-                Extensions.Select(e => e.GetType().Assembly).ToHashSet();
+                Extensions.Select(e => e.GetType().Assembly).Where(a => a != ThisAssembly).ToHashSet();
 
             RegisterActionHandlers(builder, extensionAssemblies);
             RegisterExtensionEndpointFromAssemblies(builder, extensionAssemblies);
