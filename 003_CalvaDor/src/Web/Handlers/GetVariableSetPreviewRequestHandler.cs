@@ -28,13 +28,13 @@ namespace CalvaDor.Web.Handlers
         readonly VariableEvaluationService variableEvaluationService;
         readonly IVariableScopesProvider variableScopesProvider;
         readonly TagTesterFactory tagTesterFactory;
-        readonly ICanonicalTagNameMapper canonicalTagNameMapper;
+        readonly Octopus.Core.Features.Tags.ICanonicalTagNameMapper canonicalTagNameMapper;
         readonly IOctopusQueryExecutor queryExecutor;
 
         public GetVariableSetPreviewRequestHandler(VariableEvaluationService variableEvaluationService,
             IVariableScopesProvider variableScopesProvider,
             TagTesterFactory tagTesterFactory,
-            ICanonicalTagNameMapper canonicalTagNameMapper,
+            Octopus.Core.Features.Tags.ICanonicalTagNameMapper canonicalTagNameMapper,
             IOctopusQueryExecutor queryExecutor)
         {
             this.variableEvaluationService = variableEvaluationService;

@@ -33,6 +33,7 @@ namespace CalvaDor.Web.Infrastructure.Authentication
             // same instance is used.
             builder.RegisterType<FailedApiKeyAuthenticationAttemptTracker>().As<IFailedApiKeyAuthenticationAttemptTracker>().InstancePerRootLifetimeScope();
             builder.RegisterType<FailedAccessTokenAuthenticationAttemptTracker>().As<IFailedAccessTokenAuthenticationAttemptTracker>().InstancePerRootLifetimeScope();
+            builder.RegisterType<FailedUsernamePasswordAuthenticationAttemptTracker>().As<Extensibility.Authentication.HostServices.IInvalidLoginTracker>().InstancePerRootLifetimeScope();
         }
     }
 }
