@@ -17,6 +17,7 @@ namespace CalvaDor.Web.Infrastructure.Authentication
 
             builder.RegisterType<UserAuthenticator>().As<IUserAuthenticator>().InstancePerLifetimeScope();
 
+            builder.RegisterType<ApiKeyLocator>().As<IApiKeyLocator>().InstancePerLifetimeScope();
             builder.RegisterType<ApiKeyRequestAuthenticator>().As<IApiKeyRequestAuthenticator>().InstancePerLifetimeScope();
             builder.RegisterType<AccessTokenRequestAuthenticator>().As<IAccessTokenRequestAuthenticator>().InstancePerLifetimeScope();
             builder.RegisterType<ExternalPrincipalRequestAuthenticator>().As<IExternalPrincipalRequestAuthenticator>().InstancePerLifetimeScope();
@@ -32,6 +33,7 @@ namespace CalvaDor.Web.Infrastructure.Authentication
             // same instance is used.
             builder.RegisterType<FailedApiKeyAuthenticationAttemptTracker>().As<IFailedApiKeyAuthenticationAttemptTracker>().InstancePerRootLifetimeScope();
             builder.RegisterType<FailedAccessTokenAuthenticationAttemptTracker>().As<IFailedAccessTokenAuthenticationAttemptTracker>().InstancePerRootLifetimeScope();
+            builder.RegisterType<FailedUsernamePasswordAuthenticationAttemptTracker>().As<Extensibility.Authentication.HostServices.IInvalidLoginTracker>().InstancePerRootLifetimeScope();
         }
     }
 }
