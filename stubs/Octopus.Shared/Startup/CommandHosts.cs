@@ -35,14 +35,10 @@ public class ConsoleHost : ICommandHost
     public async Task Run(Func<Task> start, Func<Task> shutdown)
     {
         logger.Information("{DisplayName}", displayName);
-        try
-        {
-            await start();
-        }
-        finally
-        {
-            await Stop(shutdown);
-        }
+        // Shut down only once the command has run: a failure goes to the caller's error handling,
+        // which logs it while the logs are still open (the program's exit shuts them down after).
+        await start();
+        await Stop(shutdown);
     }
 
     public void WaitForUserToExit()
@@ -78,14 +74,10 @@ public class NoninteractiveHost : ICommandHost
 
     public async Task Run(Func<Task> start, Func<Task> shutdown)
     {
-        try
-        {
-            await start();
-        }
-        finally
-        {
-            await Stop(shutdown);
-        }
+        // Shut down only once the command has run: a failure goes to the caller's error handling,
+        // which logs it while the logs are still open (the program's exit shuts them down after).
+        await start();
+        await Stop(shutdown);
     }
 
     /// <summary>Keeps the process up until it is told to stop (there is no user to press a key).</summary>
@@ -128,10 +120,10 @@ public class MutexHost : ICommandHost
         try
         {
             await start();
+            await Stop(shutdown);
         }
         finally
         {
-            await Stop(shutdown);
             stopMonitoring.Cancel();
             await monitor;
         }
@@ -215,14 +207,10 @@ public class WindowsServiceHost : ICommandHost
     public async Task Run(Func<Task> start, Func<Task> shutdown)
     {
         logger.Warning("The Windows service host is not available in this build; the service runs without the service control manager");
-        try
-        {
-            await start();
-        }
-        finally
-        {
-            await Stop(shutdown);
-        }
+        // Shut down only once the command has run: a failure goes to the caller's error handling,
+        // which logs it while the logs are still open (the program's exit shuts them down after).
+        await start();
+        await Stop(shutdown);
     }
 
     public void WaitForUserToExit() => stopped.Wait();
