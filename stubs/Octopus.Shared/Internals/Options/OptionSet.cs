@@ -23,7 +23,8 @@ public class OptionException : Exception
 
 /// <summary>
 /// One command-line option. The prototype names it, with aliases split by '|'
-/// ("b|backup="); a trailing '=' means it takes a value, a trailing ':' that the value may be left out.
+/// ("b|backup="; an alias may repeat the marker: "username=|user="); a trailing '=' means it takes a value,
+/// a trailing ':' that the value may be left out.
 /// </summary>
 public class Option
 {
@@ -46,7 +47,7 @@ public class Option
         var last = prototype[^1];
         TakesValue = last == '=' || last == ':';
         ValueIsOptional = last == ':';
-        Names = (TakesValue ? prototype[..^1] : prototype).Split('|', StringSplitOptions.RemoveEmptyEntries);
+        Names = prototype.Split('|', StringSplitOptions.RemoveEmptyEntries).Select(n => n.TrimEnd('=', ':')).ToArray();
     }
 
     public string Prototype { get; }
