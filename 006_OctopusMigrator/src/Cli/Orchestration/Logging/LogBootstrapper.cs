@@ -18,12 +18,13 @@ static class LogBootstrapper
     }
 
     /// <summary>
-    /// Serilog is closed first because its sink writes into NLog. NLog is flushed, not shut down:
-    /// Teardown also runs when a command's host stops, before the program logs the command's error.
+    /// Serilog is closed first because its sink writes into NLog; shutting NLog down earlier would
+    /// lose the last events.
     /// </summary>
     public static void Teardown()
     {
         Log.CloseAndFlush();
         NLog.LogManager.Flush();
+        NLog.LogManager.Shutdown();
     }
 }
