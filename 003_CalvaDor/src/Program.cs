@@ -329,6 +329,7 @@ namespace CalvaDor
             builder.RegisterModule<LoggingModule>();
             builder.RegisterModule<OpenTelemetryModule>();
             builder.RegisterModule<TasksModule>();
+            builder.RegisterModule<CalvaDor.Communications.Packages.RunbookSnapshotCreation.RunbookSnapshotCreationModule>();
             builder.RegisterModule<PipelineSelectorModule>();
             builder.RegisterModule<ExecutorModule>();
             builder.RegisterModule<SpaceRoutingModule>();

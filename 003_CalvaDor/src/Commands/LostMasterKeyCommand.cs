@@ -168,7 +168,7 @@ namespace CalvaDor.Commands
                 throw new Exception("Expected to resolve LostMasterKeyEncryption but got " + masterKeyEncryption.GetType().Name);
             }
 
-            var store = container.Resolve<IRelationalStoreFactory>().RelationalStore;
+            var store = container.Resolve<IRawRelationalStore>();
             var eventStore = container.Resolve<IEventStore>();
 
             // The replacement event is committed on its own, before the certificate and model

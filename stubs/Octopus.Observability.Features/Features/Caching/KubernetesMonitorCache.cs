@@ -18,10 +18,10 @@ namespace Octopus.Observability.Features.Caching;
 /// </summary>
 public class KubernetesMonitorCache
 {
-    readonly IUnitOfWorkExecutor unitOfWorkExecutor;
+    readonly ISystemScopedUnitOfWorkExecutor unitOfWorkExecutor;
     readonly ConcurrentDictionary<KubernetesMonitorInstallationId, ImmutableHashSet<MachineId>> machinesByInstallation = new();
 
-    public KubernetesMonitorCache(IUnitOfWorkExecutor unitOfWorkExecutor)
+    public KubernetesMonitorCache(ISystemScopedUnitOfWorkExecutor unitOfWorkExecutor)
     {
         this.unitOfWorkExecutor = unitOfWorkExecutor;
     }

@@ -45,7 +45,7 @@ namespace CalvaDor.Orchestration.ServerTasks.ProcessRecurringScheduledDeployment
         readonly IReadOnlyDocumentStore<Project, string> projectStore;
         readonly IReadOnlyDocumentStore<StaticDeploymentEnvironment, string> environmentStore;
         readonly IReadOnlyDocumentStore<Tenant, string> tenantStore;
-        readonly Octopus.Core.Features.Runbooks.IRunbookDependencySelector runbookDependencySelector;
+        readonly IRunbookDependencySelector runbookDependencySelector;
         readonly IRunbookTelemetryService runbooksTelemetryService;
         readonly IIdAllocator idAllocator;
         readonly IClock clock;
@@ -61,7 +61,7 @@ namespace CalvaDor.Orchestration.ServerTasks.ProcessRecurringScheduledDeployment
             IReadOnlyDocumentStore<Project, string> projectStore,
             IReadOnlyDocumentStore<StaticDeploymentEnvironment, string> environmentStore,
             IReadOnlyDocumentStore<Tenant, string> tenantStore,
-            Octopus.Core.Features.Runbooks.IRunbookDependencySelector runbookDependencySelector,
+            IRunbookDependencySelector runbookDependencySelector,
             IRunbookTelemetryService runbooksTelemetryService,
             IIdAllocator idAllocator,
             IClock clock,
