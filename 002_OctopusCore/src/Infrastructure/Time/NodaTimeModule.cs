@@ -9,9 +9,10 @@ namespace Octopus.Core.Infrastructure.Time
         {
             base.Load(builder);
 
-            // The system clock is a process-wide singleton, so ExternallyOwned keeps the container
+            // The system clock (and the .NET time provider) is a process-wide singleton, so ExternallyOwned keeps the container
             // from disposing it.
             builder.Register(_ => SystemClock.Instance).ExternallyOwned().InstancePerRootLifetimeScope();
+            builder.Register(_ => TimeProvider.System).ExternallyOwned().InstancePerRootLifetimeScope();
 
             // The zoned clock uses the host's default time zone from the TZDB provider and the ISO
             // calendar, and is also exposed as IClock.
