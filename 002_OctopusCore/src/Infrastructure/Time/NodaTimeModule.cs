@@ -13,6 +13,8 @@ namespace Octopus.Core.Infrastructure.Time
             // from disposing it.
             builder.Register(_ => SystemClock.Instance).ExternallyOwned().InstancePerRootLifetimeScope();
             builder.Register(_ => TimeProvider.System).ExternallyOwned().InstancePerRootLifetimeScope();
+            // Each user measures its own elapsed time, so every dependency gets a new stopwatch.
+            builder.RegisterType<Octopus.Shared.Time.StopWatch>().As<Octopus.Shared.Time.IStopWatch>().InstancePerDependency();
 
             // The zoned clock uses the host's default time zone from the TZDB provider and the ISO
             // calendar, and is also exposed as IClock.

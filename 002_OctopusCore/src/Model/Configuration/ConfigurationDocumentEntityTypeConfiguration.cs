@@ -58,7 +58,7 @@ namespace Octopus.Core.Model.Configuration
             .HasValue<GitHubAppConfiguration>("github-app-instance-registration")
             .HasValue<LetsEncryptConfiguration>(LetsEncryptConfiguration.SingletonId)
             .HasValue<PlatformHubConnectionConfiguration>("platformhubconnection")
-            .HasValue<License>(License.CurrentId)
+            .HasValue<Installation.License>(Installation.License.CurrentId)
             .HasValue<MachinesConfiguration>("machines")
             .HasValue<MaintenanceConfiguration>(MaintenanceConfiguration.SingletonId)
             .HasValue<PathConfiguration>(PathConfigurationStore.SingletonId)
