@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Globalization;
 using Newtonsoft.Json;
+using Octopus.TinyTypes;
 
 namespace CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 
@@ -11,19 +12,16 @@ namespace CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
 /// </summary>
 [JsonConverter(typeof(AccountTypeJsonConverter))]
 [TypeConverter(typeof(AccountTypeTypeConverter))]
-public sealed class AccountType : IEquatable<AccountType>
+public sealed class AccountType : CaseInsensitiveStringTinyType, IEquatable<AccountType>
 {
     /// <summary>
     /// No account at all.
     /// </summary>
     public static readonly AccountType None = new("None");
 
-    public AccountType(string value)
+    public AccountType(string value) : base(value)
     {
-        Value = value ?? throw new ArgumentNullException(nameof(value));
     }
-
-    public string Value { get; }
 
     public bool Equals(AccountType? other) => other is not null && string.Equals(Value, other.Value, StringComparison.OrdinalIgnoreCase);
 
