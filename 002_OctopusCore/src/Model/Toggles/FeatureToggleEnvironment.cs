@@ -14,6 +14,14 @@ namespace Octopus.Core.Model.Toggles;
 public class FeatureToggleEnvironment
 {
     /// <summary>
+    /// Used by EF when it loads an entry; the two public constructors take as many parameters
+    /// each, so EF could not choose between them.
+    /// </summary>
+    private FeatureToggleEnvironment()
+    {
+    }
+
+    /// <summary>
     /// A new environment entry starts enabled and targeting all tenants, with empty tenant,
     /// exclusion and segment sets, so a toggle is on everywhere until narrowed.
     /// </summary>
