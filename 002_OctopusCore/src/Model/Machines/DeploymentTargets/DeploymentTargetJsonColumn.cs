@@ -63,7 +63,7 @@ namespace Octopus.Core.Model.Machines.DeploymentTargets
         {
             // The comparer lets change tracking notice edits made inside the JSON object, not only
             // replacement of the whole object.
-            builder.Property("Json").HasConversion(converter, comparer);
+            builder.Property("Json").HasField("qso").HasConversion(converter, comparer);
 
             // Field access is used because the Roles setter is private and ChangeRoles writes the
             // field directly.

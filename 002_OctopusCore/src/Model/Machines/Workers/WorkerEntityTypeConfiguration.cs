@@ -23,7 +23,7 @@ namespace Octopus.Core.Model.Machines.Workers
         {
             // The comparer lets EF Core detect changes inside the JSON column by its value, not by
             // reference.
-            builder.Property("Json").HasConversion(converter, comparer);
+            builder.Property("Json").HasField("workerJson").HasConversion(converter, comparer);
             // Maps the pool id collection as a property of the worker row rather than as a
             // separate relationship.
             builder.Property<ReferenceCollection<WorkerPoolId>>(e => e.WorkerPoolIds);
