@@ -49,13 +49,6 @@ namespace Octopus.Core.Infrastructure.ServiceBus
 
         public abstract bool IsEnabled { get; }
 
-        public static void ConfigureNsbLicense(EndpointConfiguration endpointConfiguration)
-        {
-            var licenseTextContent = ResourceReader.Read<CoreModule>("NServiceBusLicense.xml");
-
-            endpointConfiguration.License(licenseTextContent);
-        }
-
         public static JsonSerializerSettings CreateEndpointJsonSerializerSettings(IMasterKeyEncryption masterKeyEncryption)
         {
             var serializerSettings = new JsonSerializerSettings();
@@ -110,9 +103,9 @@ namespace Octopus.Core.Infrastructure.ServiceBus
         /// </summary>
         public void RecreateEndpointConfiguration()
         {
+            // No licence is configured: the program holds none, so NServiceBus runs under its own
+            // terms for a program without a licence.
             var endpointConfiguration = new EndpointConfiguration(endpointName);
-
-            ConfigureNsbLicense(endpointConfiguration);
 
             endpointConfiguration.Pipeline.Register(
                 new DelayedMessageBehavior.Registration(logger, hooks));
