@@ -211,6 +211,8 @@ namespace Octopus.Core
             builder.RegisterModule<PlatformHubModule>();
             builder.RegisterModule<PlatformHubConnectionConfigurationModule>();
             builder.RegisterModule<KubernetesModule>();
+            builder.RegisterModule<Features.Maintenance.MaintenanceModule>();
+            builder.RegisterModule<Features.CustomFields.CustomFieldsModule>();
             builder.RegisterModule<DeploymentCoreModule>();
             builder.RegisterModule<StepPackagesCoreModule>();
             builder.RegisterModule<ScimModule>();

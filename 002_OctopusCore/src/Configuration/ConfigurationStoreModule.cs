@@ -20,6 +20,7 @@ namespace Octopus.Core.Configuration
             // per-dependency ones are not.
             builder.RegisterType<EventRetentionConfigurationStore>().As<IEventRetentionConfigurationStore>().InstancePerLifetimeScope();
             builder.RegisterType<RetentionPoliciesConfigurationStore>().As<IRetentionPoliciesConfigurationStore>().InstancePerDependency();
+            builder.RegisterType<ArchiveLimitConfigurationStore>().As<IArchiveLimitConfigurationStore>().InstancePerDependency();
             builder.RegisterType<SigningKeyConfigurationStore>().As<ISigningKeyConfigurationStore>().InstancePerLifetimeScope();
             // One type is exposed under three interfaces. Because it is per-dependency, each
             // resolve builds a separate instance, even for the same interface.

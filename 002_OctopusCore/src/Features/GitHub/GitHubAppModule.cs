@@ -49,6 +49,8 @@ public class GitHubAppModule : Module
         // App registration
         builder.RegisterType<GitHubAppRegistrationService>().As<IGitHubAppRegistrationService>()
             .InstancePerLifetimeScopeOnly();
+        builder.RegisterType<GitHubAppService>().As<IGitHubAppService>()
+            .InstancePerLifetimeScopeOnly();
 
         // Shares the same scope as the registration service, which also reaches the repository
         // through its own unit of work when saving.

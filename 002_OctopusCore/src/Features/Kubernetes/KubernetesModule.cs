@@ -22,6 +22,7 @@ public class KubernetesModule : Module
         builder.RegisterType<KubernetesRolesManifestNormalizer>().As<IKubernetesManifestNormalizer>().InstancePerDependency();
         builder.RegisterType<ManifestNormalizer>().InstancePerDependency();
         builder.RegisterType<KubernetesResourceManifestContentLoader>().As<IKubernetesResourceManifestContentLoader>().InstancePerDependency();
+        builder.RegisterType<AttachmentStoreManifestRepository>().As<IAttachmentStoreManifestRepository>().InstancePerDependency();
         // The size recorder is shared across the root lifetime scope, unlike the per-dependency
         // services around it.
         builder.RegisterType<KubernetesResourceResourceManifestArtifactDirectoryDirectorySizeRecorder>()
