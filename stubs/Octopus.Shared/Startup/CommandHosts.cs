@@ -16,6 +16,7 @@ public class ConsoleHost : ICommandHost
     readonly ILogger logger;
     readonly string displayName;
     readonly ManualResetEventSlim stopped = new(false);
+    int stopRequested;
 
     public ConsoleHost(IConsoleWriter console, ILogger logger, string displayName)
     {
@@ -37,7 +38,16 @@ public class ConsoleHost : ICommandHost
         logger.Information("{DisplayName}", displayName);
         // Shut down only once the command has run: a failure goes to the caller's error handling,
         // which logs it while the logs are still open (the program's exit shuts them down after).
-        await start();
+        try
+        {
+            await start();
+        }
+        catch
+        {
+            // A command that failed to start has nothing to shut down, not even at process exit.
+            Interlocked.Exchange(ref stopRequested, 1);
+            throw;
+        }
         await Stop(shutdown);
     }
 
@@ -49,6 +59,8 @@ public class ConsoleHost : ICommandHost
 
     public async Task Stop(Func<Task> shutdown)
     {
+        // Ctrl+C, the process's exit and the end of the command may each ask; the first one shuts down.
+        if (Interlocked.Exchange(ref stopRequested, 1) == 1) return;
         await shutdown();
         stopped.Set();
     }
@@ -64,6 +76,7 @@ public class ConsoleHost : ICommandHost
 public class NoninteractiveHost : ICommandHost
 {
     readonly ManualResetEventSlim stopped = new(false);
+    int stopRequested;
 
     public NoninteractiveHost(IConsoleWriter console)
     {
@@ -76,7 +89,16 @@ public class NoninteractiveHost : ICommandHost
     {
         // Shut down only once the command has run: a failure goes to the caller's error handling,
         // which logs it while the logs are still open (the program's exit shuts them down after).
-        await start();
+        try
+        {
+            await start();
+        }
+        catch
+        {
+            // A command that failed to start has nothing to shut down, not even at process exit.
+            Interlocked.Exchange(ref stopRequested, 1);
+            throw;
+        }
         await Stop(shutdown);
     }
 
@@ -85,6 +107,8 @@ public class NoninteractiveHost : ICommandHost
 
     public async Task Stop(Func<Task> shutdown)
     {
+        // Ctrl+C, the process's exit and the end of the command may each ask; the first one shuts down.
+        if (Interlocked.Exchange(ref stopRequested, 1) == 1) return;
         await shutdown();
         stopped.Set();
     }
@@ -121,6 +145,12 @@ public class MutexHost : ICommandHost
         {
             await start();
             await Stop(shutdown);
+        }
+        catch
+        {
+            // A command that failed to start has nothing to shut down, not even at process exit.
+            lock (stopped) stopped.Set();
+            throw;
         }
         finally
         {
@@ -195,6 +225,7 @@ public class WindowsServiceHost : ICommandHost
 {
     readonly ILogger logger;
     readonly ManualResetEventSlim stopped = new(false);
+    int stopRequested;
 
     public WindowsServiceHost(IConsoleWriter console, ILogger logger)
     {
@@ -209,7 +240,16 @@ public class WindowsServiceHost : ICommandHost
         logger.Warning("The Windows service host is not available in this build; the service runs without the service control manager");
         // Shut down only once the command has run: a failure goes to the caller's error handling,
         // which logs it while the logs are still open (the program's exit shuts them down after).
-        await start();
+        try
+        {
+            await start();
+        }
+        catch
+        {
+            // A command that failed to start has nothing to shut down, not even at process exit.
+            Interlocked.Exchange(ref stopRequested, 1);
+            throw;
+        }
         await Stop(shutdown);
     }
 
@@ -217,6 +257,8 @@ public class WindowsServiceHost : ICommandHost
 
     public async Task Stop(Func<Task> shutdown)
     {
+        // Ctrl+C, the process's exit and the end of the command may each ask; the first one shuts down.
+        if (Interlocked.Exchange(ref stopRequested, 1) == 1) return;
         await shutdown();
         stopped.Set();
     }
