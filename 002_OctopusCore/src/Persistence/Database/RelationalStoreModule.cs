@@ -68,7 +68,7 @@ public class RelationalStoreModule : Module
         // parameter to resolve.
         builder
             .RegisterType<RestrictedFullTableCache>()
-            .WithParameter("fullTableCache", ResolvedParameter.ForKeyed<IFullTableCache>("FullTableCache"))
+            .WithParameter("innerCache", ResolvedParameter.ForKeyed<IFullTableCache>("FullTableCache"))
             .Keyed<IFullTableCache>(nameof(RestrictedFullTableCache))
             .As<IFullTableCache>()
             .InstancePerRootLifetimeScope();
@@ -76,6 +76,7 @@ public class RelationalStoreModule : Module
         builder.RegisterType<Schema>().As<ISchema>();
 
         builder.RegisterType<DatabaseUpgradeScriptDependencies>().AsSelf();
+        builder.RegisterType<Util.HomeDirectoryPathConverter>().As<Util.IHomeDirectoryPathConverter>().InstancePerDependency();
 
         builder.RegisterType<IdExistenceChecker>().AsSelf().As<IIdExistenceChecker>();
     }

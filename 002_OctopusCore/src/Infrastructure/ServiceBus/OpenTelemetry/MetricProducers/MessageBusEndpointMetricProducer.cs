@@ -12,7 +12,7 @@ namespace Octopus.Core.Infrastructure.ServiceBus.OpenTelemetry.MetricProducers
     /// Counts messages that could not be published to an endpoint and went to the MessageBus
     /// instead.
     /// </summary>
-    public class MessageBusEndpointMetricProducer : IMessageBusEndpointMetricProducer
+    public class MessageBusEndpointMetricProducer : IMessageBusEndpointMetricProducer, IMetricProducer
     {
         readonly Counter<int> publishFailures;
 
