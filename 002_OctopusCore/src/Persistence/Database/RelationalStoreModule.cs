@@ -68,7 +68,7 @@ public class RelationalStoreModule : Module
         // parameter to resolve.
         builder
             .RegisterType<RestrictedFullTableCache>()
-            .WithParameter("innerCache", ResolvedParameter.ForKeyed<IFullTableCache>("FullTableCache"))
+            .WithParameter(ResolvedParameter.ForKeyed<IFullTableCache>("FullTableCache"))
             .Keyed<IFullTableCache>(nameof(RestrictedFullTableCache))
             .As<IFullTableCache>()
             .InstancePerRootLifetimeScope();
