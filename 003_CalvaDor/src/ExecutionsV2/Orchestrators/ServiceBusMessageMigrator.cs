@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using NServiceBus;
+using Octopus.Core.Infrastructure.ServiceBus;
 using Octopus.Core.Infrastructure.ServiceBus.OpenTelemetry;
 using Octopus.Core.MessageContracts.ServiceBus;
 using Octopus.Core.Model;
@@ -17,6 +18,7 @@ namespace CalvaDor.ExecutionsV2.Orchestrators
     /// Turns a space-less cancellation event into its V2 form by reading the space from the message
     /// header, and republishes it so V2 handlers only ever see space-aware cancellations.
     /// </summary>
+    [Endpoint("ExecutionsEndpoint")]
     public class ServiceBusMessageMigrator : IHandleMessages<ServerTaskCancellingServiceBusEvent>
     {
         readonly ExecutionsDbContext dbContext;
