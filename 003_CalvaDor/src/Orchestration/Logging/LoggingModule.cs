@@ -34,7 +34,7 @@ public class LoggingModule : Module
 
     protected override void Load(ContainerBuilder builder)
     {
-        builder.RegisterType<ServerLogService>().As<IServerLogService>();
+        builder.RegisterType<ServerLogService>().As<IServerLogService>().As<Octopus.Core.Model.Logging.IServerLogService>();
         builder.RegisterType<ServerInstanceUniqueToken>().As<IServerInstanceUniqueToken>().InstancePerRootLifetimeScope();
 
         builder.Register(_ => new RollingServerLogOptions

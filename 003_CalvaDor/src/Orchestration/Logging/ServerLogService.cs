@@ -10,7 +10,7 @@ namespace CalvaDor.Orchestration.Logging
     /// Builds task log paths under one root directory, which is resolved to a full path once at
     /// construction.
     /// </summary>
-    public class ServerLogService : IServerLogService
+    public class ServerLogService : IServerLogService, Octopus.Core.Model.Logging.IServerLogService
     {
         private readonly IOctopusFileSystem fileSystem;
         private readonly IServerInstanceUniqueToken serverInstanceUniqueToken;
