@@ -13,6 +13,8 @@ namespace Octopus.Core.Packages
             base.Load(builder);
 
             builder.RegisterType<ClusterWidePackageCache>().As<IPackageCache>().SingleInstance();
+            // Picks the extractor by the file's extension, so it also serves callers that ask for any IPackageExtractor.
+            builder.RegisterType<Extraction.GenericPackageExtractor>().As<Extraction.IGenericPackageExtractor>().As<Extraction.IPackageExtractor>();
         }
     }
 }

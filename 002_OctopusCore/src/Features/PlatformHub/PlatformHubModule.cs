@@ -12,6 +12,7 @@ namespace Octopus.Core.Features.PlatformHub
             // No lifetime is given here, so Autofac's default of a new instance per resolve
             // applies.
             builder.RegisterType<DeployReleaseActionPackageHydrator>().As<IDeployReleaseActionPackageHydrator>();
+            builder.RegisterType<PlatformHubFeatureTogglesProvider>().AsSelf();
         }
     }
 }

@@ -41,8 +41,6 @@ namespace Octopus.Core.Features.ScheduledJobs
                 .WithMetadata("ConcreteType", type => type);
 
             builder.RegisterType<ServerTaskCleaner>().As<IServerTaskCleaner>();
-
-            builder.RegisterType<Jobs.CheckForOctopusUpgradesJob.DataService>().As<Jobs.CheckForOctopusUpgradesJob.IDataService>();
         }
     }
 }

@@ -22,7 +22,7 @@ namespace Octopus.Core.Infrastructure.ServiceBus
             builder.RegisterType<AzureFilesDataStoreProvider>().As<IAzureFilesDataStoreProvider>()
                 .InstancePerRootLifetimeScope(); //one instance per server node
             builder.RegisterType<OctopusDataBus>().InstancePerLifetimeScope(); //one instance per unit of work
-            builder.RegisterType<DataBusKeyGenerator>().InstancePerLifetimeScope();
+            builder.RegisterType<DataBus.DataBusKeyGenerator>().InstancePerLifetimeScope();
 
             builder.RegisterType<EndpointInitializer>()
                 .As<IEndpointInitializer>()

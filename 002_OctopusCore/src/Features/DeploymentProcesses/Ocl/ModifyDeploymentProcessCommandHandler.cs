@@ -11,7 +11,7 @@ using DeploymentProcessMappings = Octopus.Core.Mapping.Mappings.DeploymentProces
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Feeds;
 using Octopus.Core.Model.Projects;
-using Octopus.Core.Model.Projects.Updaters;
+using Octopus.Core.Features.Projects.Updaters;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Git;
 using Octopus.Core.VersionControlSystemStorage;

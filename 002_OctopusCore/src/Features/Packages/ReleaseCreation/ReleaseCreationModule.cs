@@ -24,6 +24,7 @@ namespace Octopus.Core.Features.Packages.ReleaseCreation
             builder.RegisterType<ReleaseCreationFactory>().As<IReleaseCreationFactory>().InstancePerLifetimeScope();
             builder.RegisterType<ReleaseBuildInformationCalculator>().As<IReleaseBuildInformationCalculator>().InstancePerLifetimeScope();
             builder.RegisterType<ReleaseNotesEvaluator>().As<IReleaseNotesEvaluator>().InstancePerLifetimeScope();
+            builder.RegisterType<ReleaseAndRunbookSnapshotCreationVariableLoader>().As<IReleaseAndRunbookSnapshotCreationVariableLoader>().InstancePerLifetimeScope();
             // Registered as its concrete type only, so it must be resolved as
             // ReleasePackageReferenceResolver rather than through an interface.
             builder.RegisterType<ReleasePackageReferenceResolver>()

@@ -10,7 +10,7 @@ using Octopus.Core.Git;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Feeds;
 using Octopus.Core.Model.Projects;
-using Octopus.Core.Model.Projects.Updaters;
+using Octopus.Core.Features.Projects.Updaters;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.Git;
 using Octopus.Core.VersionControlSystemStorage;
