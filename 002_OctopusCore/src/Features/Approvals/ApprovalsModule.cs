@@ -8,7 +8,6 @@ namespace Octopus.Core.Features.Approvals
         {
             // One resolver is shared within each lifetime scope.
             builder.RegisterType<ApprovalPolicyResolver>().As<IApprovalPolicyResolver>().InstancePerLifetimeScope();
-            builder.RegisterType<ApprovalsConfigurationPolicyRetriever>().As<IApprovalsConfigurationPolicyRetriever>().InstancePerLifetimeScope();
         }
     }
 }
