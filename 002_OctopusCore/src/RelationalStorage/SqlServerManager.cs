@@ -406,7 +406,7 @@ END",
 
         if (lastException != null)
         {
-            Logger.Information(lastException, "Connection test to {Database} timed out after trying {AttemptCount} times over {Elapsed}.", databaseName, attemptCount, circuitBreaker.Elapsed);
+            Logger.Information(lastException, "Connection test to {Database} timed out after trying {AttemptCount} times over {Elapsed}.", databaseName ?? GetDatabaseNameFromConnectionString(), attemptCount, circuitBreaker.Elapsed);
             if (throwException)
                 System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(lastException).Throw();
         }
