@@ -97,7 +97,7 @@ internal class GenericOidcAccountDetails : AccountDetails, IExpandVariableForAcc
         }
 
         yield return (nameof(Audience), false);
-        yield return ("OpenIdConnect.Jwt", false);
+        yield return ("OpenIdConnect.Jwt", true);
     }
 
     /// <summary>
