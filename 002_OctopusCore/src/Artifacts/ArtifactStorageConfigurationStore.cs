@@ -52,9 +52,8 @@ namespace Octopus.Core.Artifacts
                 config.ArtifactsDirectory = homePathConverter.MakeRelativeToHome(path);
                 transaction.Update(config);
                 transaction.Commit();
-                // Returns the absolute path but leaves the cache untouched, so
-                // GetArtifactsDirectory can still return the old path.
-                return homePathConverter.MakeAbsolute(config.ArtifactsDirectory);
+                // Returns the absolute path and refreshes this instance's cache.
+                return artifactsDirectory = homePathConverter.MakeAbsolute(config.ArtifactsDirectory);
             }
         }
 

@@ -22,7 +22,7 @@ namespace Octopus.Core.Tasks
 
         /// <summary>
         /// Cached on first read; a change written directly to the store by another node is not
-        /// picked up here, but SetLogDirectory does not update this cache either.
+        /// picked up here; SetLogDirectory updates this cache.
         /// </summary>
         public string GetLogDirectory()
         {
@@ -41,7 +41,7 @@ namespace Octopus.Core.Tasks
                 // Throws if the singleton document does not exist, because Load returns null and
                 // the property assignment fails.
                 transaction.Commit();
-                return homePathConverter.MakeAbsolute(config.LogsDirectory);
+                return logDirectory = homePathConverter.MakeAbsolute(config.LogsDirectory);
             }
         }
 
