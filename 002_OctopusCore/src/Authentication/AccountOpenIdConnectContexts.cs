@@ -80,7 +80,7 @@ public abstract class AccountOpenIdConnectContext : OpenIdConnectContext, IAccou
     protected AccountOpenIdConnectContext(OidcSubjectGenerator.SubjectKeyConfig config, Space space, IAmAnAccount account) : base(config, space)
     {
         Account = account;
-        // This overload leaves EvaluatedCustomClaims unset, since ChangeCustomClaims is not
+        // This overload leaves EvaluatedCustomClaims empty, since ChangeCustomClaims is not
         // called.
         OidcAccountDetails = account.Details as IOpenIdConnectAccountDetails;
     }

@@ -62,7 +62,7 @@ public abstract class OpenIdConnectContext : IOpenIdConnectContext
     /// <summary>
     /// After custom generators are utilised the ultimate value of the claims are stored here only.
     /// </summary>
-    public Dictionary<string, string> EvaluatedCustomClaims { get; private set; }
+    public Dictionary<string, string> EvaluatedCustomClaims { get; private set; } = new Dictionary<string, string>();
 
     /// <summary>
     /// Replaces the whole claim set; null becomes an empty dictionary so readers need not check for
