@@ -154,9 +154,11 @@ public class BuiltInPackageRepository(IOctopusFileSystem fileSystem, IOctopusPat
             await repository.AddPackage(newPackage, ct);
         }, cancellationToken, transactionContext);
 
-        // The path comes from existingPackage's id, version and extension, and the new file is
-        // written there.
-        var destinationPath = GetFilePath(existingPackage.SpaceId, existingPackage.PackageId, existingPackage.Version, existingPackage.FileExtension);
+        // The old file is removed from existingPackage's path, and the new file is written at the
+        // path built from newPackage's id, version and extension.
+        var existingPath = GetFilePath(existingPackage.SpaceId, existingPackage.PackageId, existingPackage.Version, existingPackage.FileExtension);
+        await fileSystem.DeleteFileAsync(existingPath, cancellationToken, DeletionOptions.TryThreeTimesIgnoreFailure);
+        var destinationPath = GetFilePath(newPackage.SpaceId, newPackage.PackageId, newPackage.Version, newPackage.FileExtension);
         // A failed delete is ignored here. The copy that follows opens the same path for writing.
         await fileSystem.DeleteFileAsync(destinationPath, cancellationToken, DeletionOptions.TryThreeTimesIgnoreFailure);
         CopyPackageToDestination(tempPath, destinationPath);
@@ -236,24 +238,33 @@ public class BuiltInPackageRepository(IOctopusFileSystem fileSystem, IOctopusPat
         {
             // IsCompleted turns true only after CompleteAdding and once the queue is empty, so the
             // loop ends only when the reader has finished and every queued package has been taken.
-            while (!packagesToBeDeleted.IsCompleted)
+            try
             {
-                if (ct.IsCancellationRequested)
-                    ct.ThrowIfCancellationRequested();
-
-                // Blocks the thread for up to 1000 ms per attempt. A timeout just loops back to
-                // re-check completion and cancellation.
-                if (packagesToBeDeleted.TryTake(out var package, 1000, ct))
+                while (!packagesToBeDeleted.IsCompleted)
                 {
-                    // Counted before RemovePackage runs. If that throws, the exception leaves this
-                    // loop and the summary below is not logged.
-                    packagesRemoved++;
+                    if (ct.IsCancellationRequested)
+                        ct.ThrowIfCancellationRequested();
 
-                    var packageFileName = GetPackageFileName(package.PackageId, package.Version, package.FileExtension);
-                    taskLog.Verbose($"Deleting package {packageFileName}.");
+                    // Blocks the thread for up to 1000 ms per attempt. A timeout just loops back to
+                    // re-check completion and cancellation.
+                    if (packagesToBeDeleted.TryTake(out var package, 1000, ct))
+                    {
+                        // Counted before RemovePackage runs. If that throws, the exception leaves this
+                        // loop and the summary below is not logged.
+                        packagesRemoved++;
 
-                    await RemovePackage(package, buildDeleteAuditEvent, ct);
+                        var packageFileName = GetPackageFileName(package.PackageId, package.Version, package.FileExtension);
+                        taskLog.Verbose($"Deleting package {packageFileName}.");
+
+                        await RemovePackage(package, buildDeleteAuditEvent, ct);
+                    }
                 }
+            }
+            catch
+            {
+                // Completing the collection releases a reader blocked in Add, so it stops too.
+                packagesToBeDeleted.CompleteAdding();
+                throw;
             }
         }
 
