@@ -43,9 +43,8 @@ namespace Octopus.Core.BuiltInFeed
                 config.PackagesDirectory = homePathConverter.MakeRelativeToHome(path);
                 transaction.Update(config);
                 transaction.Commit();
-                // Returns the absolute path but leaves the cache untouched, so
-                // GetPackagesDirectory can still return the old path.
-                return homePathConverter.MakeAbsolute(config.PackagesDirectory);
+                // Returns the absolute path and updates the cache to match.
+                return packagesDirectory = homePathConverter.MakeAbsolute(config.PackagesDirectory);
             }
         }
 
