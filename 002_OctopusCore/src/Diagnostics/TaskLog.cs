@@ -288,9 +288,8 @@ public class TaskLog : IChildContextTaskLog
         if (!IsEnabled(category))
             return;
 
-        // The null-forgiving operator does not guard anything here. The two-argument overload
-        // passes a null error straight into this call.
-        SensitiveValueMasker.SafeSanitize(SafeFormat(messageFormat, args), new WriteEventArgs(CorrelationId, category, error!.UnpackFromContainers()));
+        // The two-argument overload passes a null error, so unpacking only happens when there is one.
+        SensitiveValueMasker.SafeSanitize(SafeFormat(messageFormat, args), new WriteEventArgs(CorrelationId, category, error?.UnpackFromContainers()));
     }
 
     /// <summary>
