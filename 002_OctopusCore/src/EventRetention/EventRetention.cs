@@ -179,8 +179,8 @@ namespace Octopus.Core.EventRetention
                         return await eventRetentionStore.DeleteRecords(eventsToDelete, ct);
                     }, cancellationToken);
 
-                // Advances by the number of rows the store reports deleted.
-                i += count;
+                // Advances by the number of AutoIds in the chunk that was attempted.
+                i += Math.Min(currentBatchSize, eventAutoIdsToDelete.Count - i);
                 logger.Verbose("Deleted {Count} records ({Elapsed:c})", count, Stopwatch.GetElapsedTime(innerStartTimestamp));
 
                 // Pause between chunks so deletes do not run back to back.
