@@ -75,12 +75,13 @@ namespace Octopus.Core.EventRetention
             // For example, if the run is due in 30 minutes, the next poll is 30 minutes from now
             // rather than after the batch delay.
             if (latestEventRetentionRun.NextRunTime <= now)
+            {
                 await QueueNewEventRetentionRun(cancellationToken);
+                // The latest completed run is removed once a new run has been queued.
+                await eventRetentionRunDocumentStore.Remove(latestEventRetentionRun, cancellationToken, true);
+            }
             else
                 nextPollInterval = latestEventRetentionRun.NextRunTime.Subtract(now);
-
-            // The latest completed run is removed whether or not a new run was queued.
-            await eventRetentionRunDocumentStore.Remove(latestEventRetentionRun, cancellationToken, true);
         }
 
         async Task QueueNewEventRetentionRun(CancellationToken cancellationToken)
