@@ -218,45 +218,53 @@ namespace Octopus.Core.ExecutionsV2.AntiCorruptionLayer.ExecutionsToCore.WhenACh
                     cancellationToken);
             }
 
-            // Check if we should deploy
-            var deploymentCondition =
-                new DeployRelease.DeploymentCondition(message.Variables.DeploymentCondition);
-            // This check runs after the mutex is acquired, so a second waiter sees the deployment
-            // the first one queued and reports it as in progress instead of creating a duplicate.
-            var shouldDeployResult = await shouldWeDeployChecker.CheckIfWeShouldDeploy(
-                deploymentCondition,
-                version,
-                project,
-                message.PropagatedParameters.EnvironmentId,
-                tenantId,
-                message.ExternalId,
-                cancellationToken);
-
-            if (!shouldDeployResult.ShouldDeploy)
+            try
             {
-                // An in-progress match is reported as a created event pointing at the existing
-                // task and deployment, so the parent tracks that one rather than treating it as
-                // skipped.
-                if (shouldDeployResult.InProgress)
-                {
-                    result = result.WithNotDeployingMessage(new ChildDeploymentCreatedServiceBusEvent(
-                        message.ExternalId, message.SpaceId, message.ParentServerTaskId,
-                        shouldDeployResult.InProgressDeployment.ServerTaskId,
-                        shouldDeployResult.InProgressDeployment.DeploymentId,
-                        result.Description,
-                        WebUrlResolver.ResolveDeploymentWebUrl(message.SpaceId, shouldDeployResult.InProgressDeployment.DeploymentId), result.DeploymentModeLogMessage));
-                }
-                else
-                {
-                    result = result.WithNotDeployingMessage(new ChildDeploymentReleaseShouldNotBeDeployedServiceBusEvent(
-                        message.ExternalId, message.SpaceId, message.ParentServerTaskId,
-                        shouldDeployResult.Reason ?? string.Empty));
-                }
-            }
+                // Check if we should deploy
+                var deploymentCondition =
+                    new DeployRelease.DeploymentCondition(message.Variables.DeploymentCondition);
+                // This check runs after the mutex is acquired, so a second waiter sees the deployment
+                // the first one queued and reports it as in progress instead of creating a duplicate.
+                var shouldDeployResult = await shouldWeDeployChecker.CheckIfWeShouldDeploy(
+                    deploymentCondition,
+                    version,
+                    project,
+                    message.PropagatedParameters.EnvironmentId,
+                    tenantId,
+                    message.ExternalId,
+                    cancellationToken);
 
-            // The mutex disposer is handed to the result only here; the earlier skip and unknown
-            // returns never acquire it, so they pass none.
-            return result.Build(mutexDisposer);
+                if (!shouldDeployResult.ShouldDeploy)
+                {
+                    // An in-progress match is reported as a created event pointing at the existing
+                    // task and deployment, so the parent tracks that one rather than treating it as
+                    // skipped.
+                    if (shouldDeployResult.InProgress)
+                    {
+                        result = result.WithNotDeployingMessage(new ChildDeploymentCreatedServiceBusEvent(
+                            message.ExternalId, message.SpaceId, message.ParentServerTaskId,
+                            shouldDeployResult.InProgressDeployment.ServerTaskId,
+                            shouldDeployResult.InProgressDeployment.DeploymentId,
+                            result.Description,
+                            WebUrlResolver.ResolveDeploymentWebUrl(message.SpaceId, shouldDeployResult.InProgressDeployment.DeploymentId), result.DeploymentModeLogMessage));
+                    }
+                    else
+                    {
+                        result = result.WithNotDeployingMessage(new ChildDeploymentReleaseShouldNotBeDeployedServiceBusEvent(
+                            message.ExternalId, message.SpaceId, message.ParentServerTaskId,
+                            shouldDeployResult.Reason ?? string.Empty));
+                    }
+                }
+
+                // The mutex disposer is handed to the result only here; the earlier skip and unknown
+                // returns never acquire it, so they pass none.
+                return result.Build(mutexDisposer);
+            }
+            catch
+            {
+                mutexDisposer?.Dispose();
+                throw;
+            }
         }
 
         // Data access methods
