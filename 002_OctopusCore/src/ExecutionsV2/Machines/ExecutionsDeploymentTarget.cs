@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using Newtonsoft.Json;
 using Octopus.Core.ExecutionsV2.Connectivity;
@@ -208,8 +209,8 @@ namespace Octopus.Core.ExecutionsV2.Machines
         }
 
         /// <summary>
-        /// The base hash covers Id case-insensitively. Collection items are added in enumeration
-        /// order, so equal sets enumerated in a different order may hash differently.
+        /// The base hash covers Id case-insensitively. Collection items are combined without regard
+        /// to order or duplicates, so equal sets hash the same.
         /// </summary>
         public override int GetHashCode()
         {
@@ -228,56 +229,36 @@ namespace Octopus.Core.ExecutionsV2.Machines
             }
             if (Roles is not null)
             {
-                foreach (var item in Roles)
-                {
-                    if (item is not null)
-                    {
-                        hash.Add(item);
-                    }
-                }
+                hash.Add(UnorderedHash(Roles, StringComparer.OrdinalIgnoreCase));
             }
             if (EnvironmentIds is not null)
             {
-                foreach (var item in EnvironmentIds)
-                {
-                    if (item is not null)
-                    {
-                        hash.Add(item);
-                    }
-                }
+                hash.Add(UnorderedHash(EnvironmentIds, EqualityComparer<DeploymentEnvironmentId>.Default));
             }
             if (TenantTags is not null)
             {
-                foreach (var item in TenantTags)
-                {
-                    if (item is not null)
-                    {
-                        hash.Add(item);
-                    }
-                }
+                hash.Add(UnorderedHash(TenantTags, StringComparer.OrdinalIgnoreCase));
             }
             if (TagIds is not null)
             {
-                foreach (var item in TagIds)
-                {
-                    if (item is not null)
-                    {
-                        hash.Add(item);
-                    }
-                }
+                hash.Add(UnorderedHash(TagIds, EqualityComparer<DeploymentTargetTagId>.Default));
             }
             if (TenantIds is not null)
             {
-                foreach (var item in TenantIds)
-                {
-                    if (item is not null)
-                    {
-                        hash.Add(item);
-                    }
-                }
+                hash.Add(UnorderedHash(TenantIds, EqualityComparer<TenantId>.Default));
             }
             hash.Add(TenantedDeploymentMode);
             return hash.ToHashCode();
+        }
+
+        private static int UnorderedHash<T>(IEnumerable<T> items, IEqualityComparer<T> comparer)
+        {
+            var result = 0;
+            foreach (var item in items.Where(i => i is not null).Distinct(comparer))
+            {
+                result = unchecked(result + comparer.GetHashCode(item!));
+            }
+            return result;
         }
     }
 }
