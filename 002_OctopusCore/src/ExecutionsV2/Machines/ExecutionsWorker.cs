@@ -107,7 +107,7 @@ namespace Octopus.Core.ExecutionsV2.Machines
         }
 
         /// <summary>
-        /// Hash items are added in set enumeration order, which may differ between equal sets.
+        /// Pool id hashes are combined independently of set enumeration order, so equal sets hash alike.
         /// </summary>
         public override int GetHashCode()
         {
@@ -116,13 +116,15 @@ namespace Octopus.Core.ExecutionsV2.Machines
             hash.Add(IsDynamicWorker);
             if (ExecutionsWorkerPoolIds is not null)
             {
+                var setHash = 0;
                 foreach (var item in ExecutionsWorkerPoolIds)
                 {
                     if (item is not null)
                     {
-                        hash.Add(item);
+                        setHash ^= item.GetHashCode();
                     }
                 }
+                hash.Add(setHash);
             }
             return hash.ToHashCode();
         }
