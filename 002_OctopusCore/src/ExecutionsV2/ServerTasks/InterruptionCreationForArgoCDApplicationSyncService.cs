@@ -149,7 +149,7 @@ public class InterruptionCreationForArgoCDApplicationSyncService
             Deployment deployment => new DeploymentEvent(DeploymentEventType.ArgoCDApplicationSyncInterruptionRaised, deployment.Id, taskLog.CorrelationId.ToCorrelationId()),
             RunbookRun runbookRun => new RunbookRunEventV2(runbookRun.SpaceId,
                     runbookRun.ProjectId,
-                    runbookRun.Id.ToRunbookId(),
+                    runbookRun.RunbookId.ToRunbookId(),
                     runbookRun.Id.ToRunbookRunId(),
                     runbookRun.EnvironmentId,
                     taskLog.CorrelationId.ToCorrelationId(),
