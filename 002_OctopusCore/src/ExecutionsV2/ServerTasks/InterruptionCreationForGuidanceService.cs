@@ -77,25 +77,31 @@ public class InterruptionCreationForGuidanceService
 
         interruption.DenormalizeSpecialRelatedDocumentReferences();
 
+        logger.Verbose("Creating interruption for Server Task {TaskId}", interruption.TaskId);
+
         // Deployment id takes precedence; a task carrying neither argument gets its interruption
         // stored with no deployment or runbook run event.
         if (task.Arguments.TryGetValue(BuiltInTasks.Deploy.Arguments.DeploymentId, out var deploymentIdAsString) && deploymentIdAsString != null)
         {
             var deploymentId = deploymentIdAsString!.Value<string>()!;
             var deployment = await deploymentStore.GetAsync(deploymentId.ToDeploymentId(), cancellationToken);
+            await interruptionStore.Add(interruption, cancellationToken);
             await mediator.RaiseDeploymentEvent(DeploymentEventType.GuidedFailureInterruptionRaised, deployment.Id, taskLogCorrelationId, cancellationToken);
         }
         else if (task.Arguments.TryGetValue(BuiltInTasks.RunbookRun.Arguments.RunbookRunId, out var runbookRunIdAsString) && runbookRunIdAsString != null)
         {
             var runbookRunId = runbookRunIdAsString!.Value<string>()!;
             var runbookRun = await runbookRunStore.GetAsync(runbookRunId, cancellationToken);
+            await interruptionStore.Add(interruption, cancellationToken);
             await mediator.RaiseRunbookRunEvent(RunbookRunEventType.RunbookRunGuidedFailureInterruptionRaised, runbookRun, taskLogCorrelationId, cancellationToken);
         }
+        else
+        {
+            // Stored only after the deployment or runbook run is loaded and before its event is
+            // raised, so a failure while loading leaves no interruption behind.
+            await interruptionStore.Add(interruption, cancellationToken);
+        }
 
-        logger.Verbose("Creating interruption for Server Task {TaskId}", interruption.TaskId);
-        // Stored only after the event is raised, so a failure while loading the deployment or
-        // runbook run leaves no interruption behind.
-        await interruptionStore.Add(interruption, cancellationToken);
         return interruption.Id;
     }
 
