@@ -162,7 +162,7 @@ public class InterruptionCreationForManualInterventionService
         var runbookRunEvent = new RunbookRunEventV2(
             runbookRun.SpaceId,
             runbookRun.ProjectId,
-            runbookRun.Id.ToRunbookId(),
+            runbookRun.RunbookId.ToRunbookId(),
             runbookRun.Id.ToRunbookRunId(),
             runbookRun.EnvironmentId,
             taskLog.CorrelationId.ToCorrelationId(),
