@@ -184,12 +184,12 @@ public class InterruptionCreationForPullRequestCompletionService
 
     async Task RaiseRunbookRunEvent(RunbookRun runbookRun, CorrelationId taskLogCorrelationId, CancellationToken cancellationToken)
     {
-        // Runbook and runbook run ids are both taken from the same run id value, and the tenant
-        // comes from the run rather than the tenantId argument.
+        // The runbook id comes from the run's runbook and the run id from the run itself, and the
+        // tenant comes from the run rather than the tenantId argument.
         var runbookRunEvent = new RunbookRunEventV2(
             runbookRun.SpaceId,
             runbookRun.ProjectId,
-            runbookRun.Id.ToRunbookId(),
+            runbookRun.RunbookId.ToRunbookId(),
             runbookRun.Id.ToRunbookRunId(),
             runbookRun.EnvironmentId,
             taskLogCorrelationId,
