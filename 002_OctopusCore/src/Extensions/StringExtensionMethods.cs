@@ -81,10 +81,12 @@ namespace Octopus.Core.Extensions
         {
             var builder = new DbConnectionStringBuilder {ConnectionString = connectionString};
 
-            // Only a key named "password" is masked; the builder's key lookup is case-insensitive,
-            // but aliases such as "pwd" stay visible.
+            // Keys named "password" or "pwd" are masked; the builder's key lookup is
+            // case-insensitive.
             if (builder.ContainsKey("password"))
                 builder["password"] = "********";
+            if (builder.ContainsKey("pwd"))
+                builder["pwd"] = "********";
 
             return builder.ToString();
         }
@@ -135,11 +137,8 @@ namespace Octopus.Core.Extensions
 
         public static string EscapeAndQuoteForBash(this string str)
         {
-            var escapedAndQuoted = (str ?? "").Replace("\"", "\\\""); // escape any existing double quotes with backslashes
-
-            // if the string ends in a backlash then befire we put our own backslash at the end we need to escape it
-            if (escapedAndQuoted.EndsWith(@"\"))
-                escapedAndQuoted += @"\"; // escape so that our own backslash that gets added doesn't get consumed as an escape for the quote
+            // escape backslashes first, so one before a quote or at the end cannot end the quoting early, then double quotes and backticks ($ stays unescaped, so "$HOME/.octopus" still expands)
+            var escapedAndQuoted = (str ?? "").Replace(@"\", @"\\").Replace("\"", "\\\"").Replace("`", "\\`");
 
             return "\"" + escapedAndQuoted + "\"";
         }

@@ -39,10 +39,12 @@ namespace Octopus.Core.Extensions
             // Parsing with DbConnectionStringBuilder means a connection string that cannot be
             // parsed throws here.
             var connectionStringBuilder = new DbConnectionStringBuilder {ConnectionString = connectionString};
-            // Only a key named "password" is masked; the text comes back in the builder's own
+            // Only a key named "password" or "pwd" is masked; the text comes back in the builder's own
             // format.
             if (connectionStringBuilder.ContainsKey("password"))
                 connectionStringBuilder["password"] = "********";
+            if (connectionStringBuilder.ContainsKey("pwd"))
+                connectionStringBuilder["pwd"] = "********";
             return connectionStringBuilder.ToString();
         }
 
@@ -85,13 +87,11 @@ namespace Octopus.Core.Extensions
 
         public static string EscapeAndQuoteForBash(this string str)
         {
-            // Double quotes are backslash-escaped, and null is treated as an empty string.
-            var escaped = (str ?? "").Replace("\"", "\\\"");
-
-            // If the string ends with a backlash followed by a quote, it will
-            // prevent the tailing quote from being added. So double escape.
-            if (escaped.EndsWith("\\"))
-                escaped = escaped + "\\";
+            // Backslashes, double quotes and backticks are backslash-escaped, and null is treated as
+            // an empty string. Escaping every backslash also keeps a trailing backslash from
+            // swallowing the closing quote. A dollar sign stays unescaped, so paths such as
+            // "$HOME/.octopus" still expand.
+            var escaped = (str ?? "").Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("`", "\\`");
 
             return "\"" + escaped + "\"";
         }
