@@ -153,12 +153,13 @@ namespace Octopus.Core.Features.Accounts
             // above.
             var anyRunbookSnapshots = queryExecutor.LoadMany<RunbookSnapshot, string>(snapShotIds.Distinct().ToArray());
 
-            // Maps snapshot id to the runbook name recorded on the run. ToDictionary throws if two
-            // runs share a snapshot id.
+            // Maps snapshot id to the runbook name recorded on the run. Runs that share a snapshot
+            // id are grouped, and the first run's name is used.
             var anyRunbookRunNames = usages.Where(u => u.Relationship == "Project")
                 .Select(u => u.Document)
                 .OfType<RunbookRun>()
-                .ToDictionary(r => r.RunbookSnapshotId, r => r.RunbookName);
+                .GroupBy(r => r.RunbookSnapshotId)
+                .ToDictionary(g => g.Key, g => g.First().RunbookName);
 
             // Filters the snapshots to scoped projects. Only these snapshots' runbooks are loaded,
             // so runbooks of out-of-scope projects never get a name from scopedRunbooks.
