@@ -112,8 +112,11 @@ public class CreateActionTemplateCommandHandler : IHandleCommand<CreateActionTem
         var destination = new ActionTemplate(source.SpaceId, preAssignedId.ToActionTemplateId(), source.Name, source.ActionType);
         destination.ChangeDescription(source.Description);
         destination.ChangePackages(source.Packages.ToPackageReferenceCollection());
-        var gitDependencies = source.GitDependencies.Select(gr => gr.ToGitDependency());
-        destination.ChangeGitDependencies(new GitDependencyCollection(gitDependencies));
+        if (source.GitDependencies != null)
+        {
+            var gitDependencies = source.GitDependencies.Select(gr => gr.ToGitDependency());
+            destination.ChangeGitDependencies(new GitDependencyCollection(gitDependencies));
+        }
 
         var commandParameters = source.Parameters.Select(ActionTemplateParameterHelper.ResourceToModel);
         destination.ChangeParameters(commandParameters);

@@ -89,7 +89,7 @@ public class ModifyActionTemplateCommandHandler : IHandleCommand<ModifyActionTem
             Name = command.Name,
             Description = command.Description.TrimAndVerifyLengthLessThan(10240),
             Packages = command.Packages ?? new PackageReferenceCollectionResource(),
-            GitDependencies = command.GitDependencies,
+            GitDependencies = command.GitDependencies ?? new GitDependencyCollectionResource(),
             StepPackageVersion = command.StepPackageVersion,
             Inputs = command.Inputs,
             SpaceId = command.SpaceId
@@ -113,8 +113,8 @@ public class ModifyActionTemplateCommandHandler : IHandleCommand<ModifyActionTem
         target.ChangeDescription(source.Description);
         target.ChangePackages(source.Packages.ToPackageReferenceCollection());
 
-        // GitDependencies is used without a null check, so the command is expected to always
-        // supply a collection.
+        // GitDependencies needs no null check here: MapCommandToResource turns a null collection
+        // from the command into an empty one.
         var gitDependencies = source.GitDependencies.Select(gr => gr.ToGitDependency());
 
         target.ChangeGitDependencies(new GitDependencyCollection(gitDependencies));
