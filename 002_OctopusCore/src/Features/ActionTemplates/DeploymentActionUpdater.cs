@@ -124,13 +124,13 @@ namespace Octopus.Core.Features.ActionTemplates
 
                     //if default value of the parameter changed between versions
                     //and current value matches the default value from the current version then we change current value to the new default value
-                    if (!parameterFromCurrentVersion.DefaultValue.Value.Equals(parameterFromTargetVersion.DefaultValue.Value) &&
-                        parameterFromCurrentVersion.DefaultValue.Value.Equals(action.Properties[propertyName].Value))
+                    if (!object.Equals(parameterFromCurrentVersion.DefaultValue?.Value, parameterFromTargetVersion.DefaultValue?.Value) &&
+                        object.Equals(parameterFromCurrentVersion.DefaultValue?.Value, action.Properties[propertyName].Value))
                     {
                         // Sensitivity comes from the target parameter, not from the previous
                         // property value.
                         action.Properties[parameterFromTargetVersion.Name] =
-                            new(parameterFromTargetVersion.DefaultValue.Value, parameterFromTargetVersion.IsSensitive());
+                            new(parameterFromTargetVersion.DefaultValue?.Value, parameterFromTargetVersion.IsSensitive());
                     }
                 }
             }
