@@ -36,15 +36,16 @@ namespace Octopus.Core.Features.ApiKeys
                     .Where(key => key.UserId == request.UserId)
                     .OrderByDescending(key => key.Created)
                     .ToListAsync(cancellationToken))
-                .Where(apiKey => apiKeyAccessChecker.CanView(apiKey).IsAllowed);
+                .Where(apiKey => apiKeyAccessChecker.CanView(apiKey).IsAllowed)
+                .ToList();
 
             // Paging is applied after the access check, so a page never has gaps from hidden keys;
             // with skip 30 and take 30 the visible keys 31 to 60 are returned.
             var pagedResults = unpagedResults.Skip(skip).Take(take).ToList();
             var pagedResultsAsResources = pagedResults.Select(a => a.ToApiKeyResource());
 
-            // The count passed is the size of this page, not the number of visible keys.
-            return pagedResultsAsResources.ToPaginatedCollection(Route.Api.ForSystem().UserApiKeys.Template, skip, take, pagedResults.Count, request);
+            // The count passed is the number of visible keys, not the size of this page.
+            return pagedResultsAsResources.ToPaginatedCollection(Route.Api.ForSystem().UserApiKeys.Template, skip, take, unpagedResults.Count, request);
         }
     }
 }
