@@ -165,13 +165,16 @@ public class GetAllServerTaskApprovalsBffRequestHandler : IHandleRequest<GetAllS
             // even when several share a project and environment.
             var relevantApprovalPolicy = await approvalPolicyResolver.Resolve(project, environment, cancellationToken);
 
-            // Team and user names come from lookups filled from every approval policy, so any id
-            // on the resolved policy is expected to be present; an id with no stored team or user
-            // makes the indexer throw. A null policy yields empty arrays rather than null.
+            // Team and user names come from lookups filled from every approval policy; an id on
+            // the resolved policy with no stored team or user is left out, as
+            // GetServerTaskApprovalByTaskIdRequestHandler does. A null policy yields empty arrays
+            // rather than null.
             var approvingTeams = relevantApprovalPolicy?.ApprovingTeamIds
+                .Where(t => teamsLookup.ContainsKey(t.Value))
                 .Select(t => new NamedReferenceItem(t.Value, teamsLookup[t.Value], false))
                 .ToArray() ?? [];
             var approvingUsers = relevantApprovalPolicy?.ApprovingUserIds
+                .Where(u => usersLookup.ContainsKey(u))
                 .Select(u => new NamedReferenceItem(u.Value, usersLookup[u], false))
                 .ToArray() ?? [];
 
