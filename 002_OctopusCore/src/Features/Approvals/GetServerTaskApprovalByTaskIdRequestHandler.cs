@@ -87,6 +87,9 @@ public class GetServerTaskApprovalByTaskIdRequestHandler : IHandleRequest<GetSer
             .Where(sta => sta.ServerTaskId.Value == task.Id)
             .FirstOrDefaultAsync(cancellationToken);
 
+        if (serverTaskApproval == null)
+            return new(null);
+
         // Approvals are matched by the id of the record found above, so this runs only after that
         // lookup, and every approval of that record is returned.
         var approvals = await approvalStore.Query()
