@@ -36,9 +36,10 @@ namespace Octopus.Core.Features.Artifacts
             {
                 artifact.EnvironmentId = serverTask.EnvironmentId;
             }
-            // Tenant is copied unconditionally, so a task without a tenant clears any tenant
-            // already on the artifact.
-            artifact.TenantId = serverTask.TenantId;
+            if (serverTask.TenantId is not null)
+            {
+                artifact.TenantId = serverTask.TenantId;
+            }
             // Without this update the backfilled fields would only appear in the returned resource
             // and never be stored.
             await artifactDocumentStore.Update(artifact, cancellationToken);
