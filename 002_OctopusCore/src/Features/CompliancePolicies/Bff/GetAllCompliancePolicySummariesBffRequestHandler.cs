@@ -84,7 +84,8 @@ public partial class GetAllCompliancePolicySummariesBffRequestHandler : IHandleR
         // Sorting by name before Skip and Take keeps pages stable between calls; with skip 20 and
         // take 10, policies 21 to 30 by name are returned.
         var (skip, take) = request.GetPaginationValues();
-        var filteredPolicies = FilterPolicies(policies, request.PartialName)
+        var matchingPolicies = FilterPolicies(policies, request.PartialName);
+        var filteredPolicies = matchingPolicies
             .OrderBy(p => p.Name)
             .Skip(skip)
             .Take(take)
@@ -102,9 +103,9 @@ public partial class GetAllCompliancePolicySummariesBffRequestHandler : IHandleR
             .Concat(errorSummaries)
             .ToArray();
 
-        // The count is the page length, not the number of name matches, while the total is every
+        // The count is the number of name matches, not the page length, while the total is every
         // parsed policy before filtering.
-        return new GetAllCompliancePolicySummariesBffResponse(summaries, take, filteredPolicies.Length, policies.Count);
+        return new GetAllCompliancePolicySummariesBffResponse(summaries, take, matchingPolicies.Count, policies.Count);
     }
 
     async Task<IReadOnlyDictionary<CompliancePolicyIdentifier, MessageContractsCompliancePolicySummaryWarning>> LintPolicies(CompliancePolicy[] policies, CancellationToken cancellationToken)

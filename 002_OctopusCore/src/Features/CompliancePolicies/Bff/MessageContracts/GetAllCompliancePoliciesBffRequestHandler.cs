@@ -55,7 +55,8 @@ public class GetAllCompliancePoliciesBffRequestHandler : IHandleRequest<GetAllCo
 
         // Sorting by name before skipping keeps pages stable across calls; for example skip 20 and
         // take 10 returns the 21st to 30th matches in name order.
-        var filteredPolicies = FilterPolicies(policies, request.PartialName).OrderBy(p => p.Name).Skip(skip).Take(take).ToArray();
+        var matchingPolicies = FilterPolicies(policies, request.PartialName);
+        var filteredPolicies = matchingPolicies.OrderBy(p => p.Name).Skip(skip).Take(take).ToArray();
 
         // Only the current page is linted, so the lint cost grows with the page size and not with
         // the total number of policies.
@@ -64,7 +65,7 @@ public class GetAllCompliancePoliciesBffRequestHandler : IHandleRequest<GetAllCo
         return new GetAllCompliancePoliciesBffResponse(
             filteredPolicies.Select(p => BuildSummary(p, warnings.GetValueOrDefault(p.Id))).ToArray(),
             take,
-            filteredPolicies.Length,
+            matchingPolicies.Count,
             policies.Count);
     }
 
@@ -127,7 +128,7 @@ public class GetAllCompliancePoliciesBffRequestHandler : IHandleRequest<GetAllCo
 }
 
 /// <summary>
-/// The counts describe the current page and the unfiltered total, which lets the client show paging
+/// The counts describe all policies matching the filter and the unfiltered total, which lets the client show paging
 /// information.
 /// </summary>
 public class GetAllCompliancePoliciesBffResponse : IResponse
