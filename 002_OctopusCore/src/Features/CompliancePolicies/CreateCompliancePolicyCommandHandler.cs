@@ -55,10 +55,10 @@ public class CreateCompliancePolicyCommandHandler :
         // Slugs are read from the resolved reference, so the duplicate check and the save below
         // both target the same branch.
         var existingCompliancePolicySlugs = await LoadExistingCompliancePolicySlugs(gitReference, cancellationToken);
-        // Only the command slug is lower-cased here; stored slugs are compared as returned, so the
-        // check is case-insensitive only if existing slugs are already lower case. File-name slugs
+        // The command slug and stored slugs are compared ignoring case, so the check does not
+        // depend on how existing slugs are cased. File-name slugs
         // from broken files are always lower case.
-        if(existingCompliancePolicySlugs.Contains(command.Slug.ToLower()))
+        if(existingCompliancePolicySlugs.Contains(command.Slug, StringComparer.OrdinalIgnoreCase))
         {
             throw new DomainException($"A compliance policy with the slug '{command.Slug}' already exists in the specified Git reference '{gitReference}'.");
         }
