@@ -1,9 +1,15 @@
 using System.Formats.Tar;
 using System.Text;
 using CalvaDor.Infrastructure.OpenTelemetry;
+using Octopus.Core.Configuration;
 using Octopus.Core.Features.Configuration.OpenTelemetry;
+using Octopus.Core.Features.Configuration.OpenTelemetry.MessageContracts;
+using Octopus.Core.Model.Server;
+using Octopus.Core.Security.Permissions;
+using Octopus.Core.Spaces;
 using Octopus.Core.Features.Telemetry.TraceFileExport;
 using Octopus.Diagnostics.OpenTelemetry;
+using Octopus.Time;
 using ZstdSharp;
 
 namespace Octopus.Tests.Server;
@@ -29,5 +35,27 @@ public class TraceFileExportTests
         var json = new StreamReader(entry, Encoding.UTF8).ReadToEnd();
 
         Assert.Contains("\"name\":\"trace-file-export-test\"", json);
+    }
+
+    [Fact]
+    public async Task Trace_file_download_stream_can_be_disposed_before_it_is_read()
+    {
+        var telemetryDirectory = Directory.CreateTempSubdirectory().FullName;
+        var traceDirectory = Directory.CreateDirectory(OpenTelemetryTraceFileExportOutputDirectory.GetFromTelemetryDirectory(telemetryDirectory)).FullName;
+        using (var tar = new TarWriter(File.Create(Path.Combine(traceDirectory, "traces-1.tar"))))
+        {
+            tar.WriteEntry(new PaxTarEntry(TarEntryType.RegularFile, "spans-1.jsonl.zst") { DataStream = new MemoryStream(new byte[] { 1, 2, 3 }) });
+        }
+
+        var accessChecker = Substitute.For<IAccessChecker<SystemReport>>();
+        accessChecker.CanViewDocumentType().Returns(new[] { (Substitute.For<ISpacePartition>(), RestrictionResult.Allow()) });
+        var paths = Substitute.For<IOctopusPaths>();
+        paths.TelemetryDirectory.Returns(telemetryDirectory);
+        var handler = new GetOpenTelemetryTraceFileExportDownloadBffRequestHandler(accessChecker, Substitute.For<Serilog.ILogger>(), DefaultClock.Instance, paths, new OpenTelemetryTraceFileExportNoPermissionsRequiredFeatureToggle());
+
+        var response = await handler.Handle(new GetOpenTelemetryTraceFileExportDownloadBffRequest(), CancellationToken.None);
+
+        // A client that drops the download disposes the stream before reading all of it.
+        response.ContentStream!.Dispose();
     }
 }

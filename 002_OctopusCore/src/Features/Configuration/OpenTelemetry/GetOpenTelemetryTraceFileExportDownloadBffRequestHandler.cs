@@ -215,7 +215,6 @@ namespace Octopus.Core.Features.Configuration.OpenTelemetry
                         {
                             // This can happen when a writing process has not completed the file yet.
                             // Just stop processing and move on, so that we're not stuck.
-                            bufferStream.SetLength(0);
                             logger.Warning(ex, "An exception was thrown when decompressing traces, ignoring this file and continuing");
                         }
 
@@ -248,8 +247,8 @@ namespace Octopus.Core.Features.Configuration.OpenTelemetry
                 if (disposing)
                 {
                     dataEnumerator.Dispose();
-                    bufferStream.Dispose();
                     compressionStream?.Dispose();
+                    bufferStream.Dispose();
                 }
 
                 base.Dispose(disposing);
