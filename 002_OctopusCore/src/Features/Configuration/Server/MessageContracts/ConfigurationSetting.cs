@@ -15,6 +15,7 @@ namespace Octopus.Core.Features.Configuration.Server.MessageContracts
         public ConfigurationSetting(IConfigurationSettingsProvider provider)
         {
             // A null permission means the provider requires no specific system permission.
+            Id = provider.Id;
             RequiredPermission = SetRequiredPermission(provider);
             IsHidden = provider is IHiddenConfigurationSettings { IsHidden: true };
         }
