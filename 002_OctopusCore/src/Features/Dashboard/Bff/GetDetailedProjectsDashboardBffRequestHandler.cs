@@ -192,9 +192,9 @@ namespace Octopus.Core.Features.Dashboard.Bff
                     env.Id.ToTinyType<DeploymentEnvironmentId>(), env.Name))
                 .ToDictionary(e => e.DeploymentEnvironmentId);
             
-            // ToDictionary throws on duplicate group ids, so this relies on the groups being
-            // unique by id here.
-            var groupLookup = source.ProjectGroups.ToDictionary(x => x.Id.ToTinyType<ProjectGroupId>());
+            // Duplicate group ids keep their first occurrence, matching the totals above.
+            var groupLookup = source.ProjectGroups.GroupBy(x => x.Id.ToTinyType<ProjectGroupId>())
+                .ToDictionary(g => g.Key, g => g.First());
 
             var projectDeploymentsForEnvironment = GetProjectDeploymentsForEnvironment(source.Items, source.Tenants, environmentLookup);
 
