@@ -210,6 +210,8 @@ namespace Octopus.Core.Features.Dashboard.ExternalDashboard
                 // dedupes environments shared between lifecycles.
                 foreach (var lifecycleId in projectLifecyclesFromChannels[project.Id.ToProjectId()])
                 {
+                    if (lifecycleId == null)
+                        continue;
                     environmentIds.AddRange(environmentsByLifeCycle[lifecycleId].Value);
                 }
                 return environmentIds;
