@@ -148,7 +148,7 @@ namespace Octopus.Core.Features.Dashboard
                                     State = (TaskState) AmazingConverter.Convert(reader["State"], typeof(TaskState)),
                                     HasPendingInterruptions = (bool) AmazingConverter.Convert(reader["HasPendingInterruptions"], typeof(bool)),
                                     HasWarningsOrErrors = (bool) AmazingConverter.Convert(reader["HasWarningsOrErrors"], typeof(bool)),
-                                    ErrorMessage = (string) reader["ErrorMessage"],
+                                    ErrorMessage = reader["ErrorMessage"] as string,
                                     QueueTime = (DateTimeOffset) reader["QueueTime"],
                                     StartTime = (DateTimeOffset?) AmazingConverter.Convert(reader["StartTime"], typeof(DateTimeOffset?)),
                                     CompletedTime = (DateTimeOffset?) AmazingConverter.Convert(reader["CompletedTime"], typeof(DateTimeOffset?)),

@@ -145,7 +145,7 @@ internal class SpaceDashboardFactory
             ChannelId = ((string)reader["ChannelId"]).ToChannelId(),
             State = ((string)reader["State"]).ToEnum<ServerTaskState>(),
             HasWarningsOrErrors = (bool)reader["HasWarningsOrErrors"],
-            ErrorMessage = (string)reader["ErrorMessage"],
+            ErrorMessage = reader["ErrorMessage"] as string,
             QueueTime = (DateTimeOffset)reader["QueueTime"],
             StartTime = ToNullableDateTimeOffset(reader["StartTime"]),
             CompletedTime = ToNullableDateTimeOffset(reader["CompletedTime"]),
