@@ -59,7 +59,7 @@ namespace Octopus.Core.Features.DataMigrations
 
             // Files that failed every attempt still count as processed, so the migration can
             // finish with them left on disk.
-            return migrationState.TotalFilesToProcess == migrationState.FilesProcessed
+            return migrationState.FilesProcessed >= migrationState.TotalFilesToProcess
                 ? DataMigrationResult.MigrationCompleted()
                 : DataMigrationResult.RunAgainAfter(clock.GetLocalTime().AddMinutes(5));
         }
