@@ -91,6 +91,30 @@ public class CoreRulesTests
         Assert.Equal(3, releases[1].VersionBuildInformation[0].Commits.Length); // the input is left as it was
     }
 
+    [Fact]
+    public void Release_changes_without_build_information_are_kept_while_the_others_are_deduped()
+    {
+        static ReleasePackageVersionBuildInformation Build(string commit) => new()
+        {
+            PackageId = "P",
+            Version = "1.0.0",
+            Commits = new[] { new CommitDetails { Id = commit } },
+        };
+
+        var releases = new List<ReleaseChanges>
+        {
+            new("3.0.0") { VersionBuildInformation = new[] { Build("a1") } },
+            new("2.0.0") { VersionBuildInformation = null! },
+            new("1.0.0") { VersionBuildInformation = new[] { Build("a1") } },
+        };
+
+        var cleaned = ReleaseChangesCalculator.CleanupDuplicateCommits(releases, out var commitsRemoved, out _);
+
+        Assert.Equal(1, commitsRemoved);
+        Assert.Equal(new[] { "3.0.0", "2.0.0", "1.0.0" }, cleaned.Select(c => c.Version));
+        Assert.Empty(cleaned[1].VersionBuildInformation);
+    }
+
     [Theory]
     [InlineData("Projects-101", true, "Projects", "101")]
     [InlineData("Spaces-Projects-7", true, "Spaces-Projects", "7")]

@@ -152,7 +152,7 @@ public class DedupeBuildInformationMigration(
             return false;
         }
 
-        if (deployment.Changes.SelectMany(c => c.VersionBuildInformation)
+        if (deployment.Changes.Where(c => c.VersionBuildInformation != null).SelectMany(c => c.VersionBuildInformation)
             .All(c => c.Commits.IsNullOrEmpty() && c.WorkItems.IsNullOrEmpty()))
         {
             logger.Debug("No changes have commits or work items Deployment {DeploymentId}", deploymentId);

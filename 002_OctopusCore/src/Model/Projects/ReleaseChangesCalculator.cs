@@ -22,7 +22,7 @@ namespace Octopus.Core.Model.Projects
             {
                 var cleanedVersionBuildInformation = new List<ReleasePackageVersionBuildInformation>();
                 var cleanedRelaseBuildInformation = new ReleaseChanges(release.Version) { ReleaseNotes = release.ReleaseNotes };
-                foreach (var packageVersion in release.VersionBuildInformation)
+                foreach (var packageVersion in release.VersionBuildInformation ?? [])
                 {
                     if (!uniqueCommits.ContainsKey(packageVersion.PackageId))
                         uniqueCommits[packageVersion.PackageId] = new List<string>();
