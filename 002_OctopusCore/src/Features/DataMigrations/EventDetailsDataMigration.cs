@@ -123,6 +123,8 @@ public class EventDetailsDataMigration : ILongRunningDataMigration<EventDetailsD
                 // Text in span is common to both versions, ins is only in the modified one and del
                 // only in the previous one. Rebuilding both sides lets the JSON be parsed again.
                 case XmlNodeType.Text:
+                case XmlNodeType.Whitespace:
+                case XmlNodeType.SignificantWhitespace:
                     switch (currentElementName)
                     {
                         case "span":
