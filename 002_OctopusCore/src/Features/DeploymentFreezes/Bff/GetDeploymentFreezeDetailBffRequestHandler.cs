@@ -154,13 +154,12 @@ namespace Octopus.Core.Features.DeploymentFreezes.Bff
                                    {
                                        // Second level grouping by Project
                                        var projectScopeDetails = tpe.GroupBy(p => p.ProjectId)
+                                                                     .Where(projectEnvGroup => connectedProjects.ContainsKey(projectEnvGroup.Key))
                                                                      .Select(projectEnvGroup =>
                                                                      {
-                                                                         // The indexer throws KeyNotFoundException when a
-                                                                         // tenant scope entry names a project that TryGetMany
-                                                                         // did not return; tenants and environments are
-                                                                         // filtered by ContainsKey first, but projects under
-                                                                         // a tenant are not.
+                                                                         // Projects that TryGetMany did not return are
+                                                                         // filtered by ContainsKey first, like tenants and
+                                                                         // environments.
                                                                          var connectedProject = connectedProjects[projectEnvGroup.Key];
                                                                          // Environments missing from the store are left out
                                                                          // of the project's list instead of causing an error.
