@@ -36,19 +36,21 @@ namespace Octopus.Core.Features.DeploymentFreezes
 
         public async Task<GetDeploymentFreezesResponse> Handle(GetDeploymentFreezesRequest request, CancellationToken cancellationToken)
         {
-            var deploymentFreezes = FilterDeploymentFreezes(request.Ids,
+            var allDeploymentFreezes = FilterDeploymentFreezes(request.Ids,
                                                             request.PartialName,
                                                             request.ProjectIds,
                                                             request.TenantIds,
                                                             request.EnvironmentIds,
                                                             request.IncludeComplete,
-                                                            request.Skip,
-                                                            request.Take,
+                                                            0,
+                                                            int.MaxValue,
                                                             request.Status,
                                                             request.EffectiveDate,
                                                             cancellationToken);
-            // The total passed as the count is the size of the paged list, not the number of
-            // matches before Skip and Take.
+            var deploymentFreezes = allDeploymentFreezes.Skip(request.Skip)
+                                                        .Take(request.Take)
+                                                        .ToList();
+            // The total passed as the count is the number of matches before Skip and Take.
             var response = new GetDeploymentFreezesResponse(deploymentFreezes.Select(d =>
                                                                                       {
                                                                                           // A recurring freeze reports the occurrence in
@@ -64,7 +66,7 @@ namespace Octopus.Core.Features.DeploymentFreezes
                                                                                                      Description = d.Description
                                                                                                  };
                                                                                       }).ToList(),
-                                             deploymentFreezes.Count);
+                                             allDeploymentFreezes.Count);
 
             // The work is synchronous; this await only keeps the async signature.
             await Task.CompletedTask;
@@ -124,10 +126,10 @@ namespace Octopus.Core.Features.DeploymentFreezes
                 // The check uses the requested effective date when given, otherwise the current
                 // UTC time.
                 var timeToCheck = effectiveDate ?? clock.GetUtcTime();
-                // A recurring freeze counts as active only inside one of its occurrences. A
-                // one-off freeze counts when the time falls in the half-open range [StartDate,
-                // EndDate), so a freeze ending exactly at the checked time is excluded.
-                deploymentFreezes = deploymentFreezes.Where(f => (f.RecurringSchedule?.IsWithinSchedule(timeToCheck, f.StartDate, f.EndDate) ?? false) || (f.RecurringSchedule == null && f.StartDate <= timeToCheck && f.EndDate > timeToCheck));
+                // A recurring freeze is kept while inside an occurrence or while another occurrence
+                // is still to come. A one-off freeze is kept while the time is before EndDate, so a
+                // freeze ending exactly at the checked time is excluded.
+                deploymentFreezes = deploymentFreezes.Where(f => (f.RecurringSchedule != null && (f.RecurringSchedule.IsWithinSchedule(timeToCheck, f.StartDate, f.EndDate) || f.RecurringSchedule.GetUpcomingScheduleDates(timeToCheck, f.StartDate, f.EndDate) != null)) || (f.RecurringSchedule == null && f.EndDate > timeToCheck));
             }
             
             if (status != null)
