@@ -59,6 +59,7 @@ public class GetDeploymentTimelineBffRequestHandler : IHandleRequest<GetDeployme
                 ServerTaskState.Cancelling,
                 ServerTaskState.Failed,
                 ServerTaskState.Queued,
+                ServerTaskState.Executing,
                 ServerTaskState.TimedOut
             }
             : request.ExcludedServerTaskStates?.Select(v => v.ToEnum<ServerTaskState>()).ToList();
