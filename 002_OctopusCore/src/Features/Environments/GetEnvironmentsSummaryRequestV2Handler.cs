@@ -129,9 +129,9 @@ namespace Octopus.Core.Features.Environments
         public async Task<MessageContracts.GetEnvironmentsSummaryResponseV2> Handle(MessageContracts.GetEnvironmentsSummaryRequestV2 request, CancellationToken cancellationToken)
         {
             var allTagSets = await tagSetDocumentStore.ApplyChecksToResultsOnly().WithFullTableCache().Query().ToListAsync(cancellationToken);
-            // The tenant list is read with all permissions. What the user may actually see depends
-            // on how FilterByTenants and the counter use this list.
-            var tenantsThisUserCanSeeQuery = await tenantDocumentStore.AsUserWithAllPermissions().WithFullTableCache().Query().ToListAsync(cancellationToken);
+            // The tenant list is read with the user's permissions, so FilterByTenants and the
+            // counter only work with tenants the user may see.
+            var tenantsThisUserCanSeeQuery = await tenantDocumentStore.ApplyChecksToResultsOnly().WithFullTableCache().Query().ToListAsync(cancellationToken);
             var tenantsThisUserCanSee = tenantsThisUserCanSeeQuery.ToList();
 
             // Environments are resolved first, because the target query is limited to their IDs.
