@@ -98,8 +98,8 @@ namespace Octopus.Core.Features.Environments.MessageContracts
         [Required(AllowEmptyStrings = false)]
         public int Skip { get; set; }
 
-        [PaginationSkipValidator]
-        [PaginationSkipDescription]
+        [PaginationTakeValidator]
+        [PaginationTakeDescription]
         [Required(AllowEmptyStrings = false)]
         public int Take { get; set; }
     }

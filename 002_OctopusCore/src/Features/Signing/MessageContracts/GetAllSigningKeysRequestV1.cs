@@ -16,12 +16,8 @@ public class GetAllSigningKeysRequestV1 : IRequest<GetAllSigningKeysRequestV1, G
     [Optional]
     public int? Skip { get; set; }
 
-    /// <summary>
-    /// Take reuses the Skip validator and description attributes, so it is checked by the same rule
-    /// as Skip.
-    /// </summary>
-    [PaginationSkipValidator]
-    [PaginationSkipDescription]
+    [PaginationTakeValidator]
+    [PaginationTakeDescription]
     [Optional]
     public int? Take { get; set; }
 }
