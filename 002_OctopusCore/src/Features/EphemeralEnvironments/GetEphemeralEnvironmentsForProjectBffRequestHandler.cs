@@ -258,7 +258,7 @@ public class GetEphemeralEnvironmentsForProjectBffRequestHandler : IHandleReques
     internal static EphemeralEnvironmentProjectStatus[] MapStringToStatusEnums(string[] statusStrings)
     {
         var mapping = new List<EphemeralEnvironmentProjectStatus>();
-        foreach (var statusString in statusStrings)
+        foreach (var statusString in statusStrings ?? Array.Empty<string>())
         {
             if (string.IsNullOrWhiteSpace(statusString)) continue;
             if (Enum.TryParse(statusString, true, out EphemeralEnvironmentProjectStatus status))
