@@ -28,10 +28,8 @@ public static class FeedIdOrNameFinder
         // Union removes duplicates, so a feed matched by both its id and its name appears once.
         var found = foundById.Union(foundByName).ToArray();
 
-        var feedIdsAndNames = feedsList.Select(x => x.Id).Concat(feedsList.Select(x => x.Name));
-        // This check is case-sensitive, unlike the name match above. A token "myfeed" for a feed
-        // named "MyFeed" is returned as found and also listed as not found.
-        var notFoundIdsOrNames = tokens.Where(x => !feedIdsAndNames.Contains(x)).ToArray();
+        // This check matches ids case-sensitively and names case-insensitively, like the matches above.
+        var notFoundIdsOrNames = tokens.Where(x => !feedsList.Any(f => f.Id == x || string.Equals(f.Name, x, StringComparison.OrdinalIgnoreCase))).ToArray();
 
         return (found, notFoundIdsOrNames);
     }
