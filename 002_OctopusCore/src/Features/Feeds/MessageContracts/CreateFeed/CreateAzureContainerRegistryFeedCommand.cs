@@ -12,7 +12,7 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.CreateFeed
     /// 5 attempts and 0 to 3600 seconds of backoff.
     /// </summary>
     [MessageContract]
-    public class CreateAzureContainerRegistryFeedCommand : CreateDockerFeedCommand, ICommand<CreateAzureContainerRegistryFeedCommand, ModifyFeedResponse>
+    public class CreateAzureContainerRegistryFeedCommand : CreateDockerFeedCommand, ICommand<CreateAzureContainerRegistryFeedCommand, CreateFeedResponse>
     {       
         /// <summary>
         /// Serializer entry point. It chains to the Docker constructor, so the retry defaults of 5

@@ -12,7 +12,7 @@ namespace Octopus.Core.Features.Feeds.MessageContracts.CreateFeed
     /// attempts and 0 to 3600 seconds.
     /// </summary>
     [MessageContract]
-    public class CreateGoogleContainerRegistryFeedCommand : CreateDockerFeedCommand, ICommand<CreateGoogleContainerRegistryFeedCommand, ModifyFeedResponse>
+    public class CreateGoogleContainerRegistryFeedCommand : CreateDockerFeedCommand, ICommand<CreateGoogleContainerRegistryFeedCommand, CreateFeedResponse>
     {
         /// <summary>
         /// Chains to the Docker constructor, so the retry defaults still apply when a field is
