@@ -263,12 +263,12 @@ namespace Octopus.Core.Features.Feeds.ModifyFeed
             target.ChangeUsername(string.Empty);
             target.ChangeOidcDetails(null);
             
-            // Here the choice of mode depends on whether the request carries a password value, not
-            // on the username.
-            if (source.Password.HasValue)
+            // A password, as on create, or a non-empty username selects username and password
+            // authentication. Otherwise OIDC is selected, and the stored password is cleared.
+            if (source.Password is { HasValue: true } || !string.IsNullOrEmpty(source.Username))
             {
                 target.ChangePassword(source.Password.ToSensitiveStringOrExisting(target.Password));
-                target.ChangeUsername(source.Username.Trim());
+                target.ChangeUsername(source.Username?.Trim() ?? string.Empty);
             }
             else
             {
