@@ -53,7 +53,7 @@ public class GitHubRepositoryCacheService : IGitHubRepositoryCacheService
                                                             repository.GitUrl);
                 await cacheDocumentStore.Add(cacheEntry, cancellationToken);
             }
-            else if (cacheEntry.ChangeRepositoryName(repository.RepositoryName) || cacheEntry.ChangeRepositoryGitUrl(repository.GitUrl))
+            else if (cacheEntry.ChangeRepositoryName(repository.RepositoryName) | cacheEntry.ChangeRepositoryGitUrl(repository.GitUrl))
             {
                 await cacheDocumentStore.Update(cacheEntry, cancellationToken);
             }
