@@ -43,8 +43,8 @@ namespace Octopus.Core.Features.GitHub
                                       .Select(c => ToGitHubAppConnectionResource(c, cacheEntries))
                                       .ToList();
 
-            // The count reported is the number of items on this page, not the overall total.
-            return new GetGitHubAppConnectionsResponse(responseConnections, request.Take, responseConnections.Count, pageCount);
+            // The count reported is the overall total, not the number of items on this page.
+            return new GetGitHubAppConnectionsResponse(responseConnections, request.Take, total, pageCount);
         }
 
         static int GetPageCount(int take, int totalResults) => take == 0 ? 1 : (int)Math.Max(1, Math.Ceiling((double)totalResults / take));

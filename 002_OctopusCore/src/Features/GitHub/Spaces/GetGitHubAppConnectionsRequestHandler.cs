@@ -40,10 +40,10 @@ public class GetGitHubAppConnectionsRequestHandler(
         
         var pageCount = request.Take.GetPageCount(total);
         
-        // The second value is the number on this page, not the total, so it is at most Take.
+        // The count value is the total across all pages, not just the number on this page.
         var installations = connections.Select(c => c.ToGitHubAppConnectionResource(cacheEntries)).ToList();
         
-        return new GetGitHubAppConnectionsResponse(installations, request.Take, installations.Count, pageCount);
+        return new GetGitHubAppConnectionsResponse(installations, request.Take, total, pageCount);
     }
 
  
