@@ -104,9 +104,13 @@ public class TakeResponsibilityForInterruptionCommandHandler : IHandleCommand<Ta
             // An empty level ends the recursion here.
             if (!linkedInterruptions.Any()) return result;
 
+            var remainingInterruptions = allInterruptions.Except(linkedInterruptions).ToList();
+
             foreach (var childInterruption in linkedInterruptions)
             {
-                result.AddRange(GetLinkedInterruptionsRecursively(childInterruption.Id, allInterruptions));
+                var descendants = GetLinkedInterruptionsRecursively(childInterruption.Id, remainingInterruptions);
+                result.AddRange(descendants);
+                remainingInterruptions = remainingInterruptions.Except(descendants).ToList();
             }
 
             return result;
