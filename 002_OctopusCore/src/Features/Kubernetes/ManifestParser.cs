@@ -2,6 +2,7 @@ using System.IO;
 using Octopus.Core.Model.Kubernetes;
 using Octopus.CoreUtilities.Extensions;
 using CalvaDor.MessageContracts.Features.Kubernetes.KubernetesTinyTypes;
+using YamlDotNet.Core;
 using YamlDotNet.RepresentationModel;
 
 namespace Octopus.Core.Features.Kubernetes;
@@ -89,8 +90,15 @@ public static class ManifestParser
     {
         var yaml = new YamlStream();
 
-        using (var sr = new StringReader(manifest))
-            yaml.Load(sr);
+        try
+        {
+            using (var sr = new StringReader(manifest))
+                yaml.Load(sr);
+        }
+        catch (YamlException e)
+        {
+            throw new ManifestParserException("Could not parse manifest", e);
+        }
 
         // Multi-document streams are rejected because only one resource identity is returned per
         // manifest.
