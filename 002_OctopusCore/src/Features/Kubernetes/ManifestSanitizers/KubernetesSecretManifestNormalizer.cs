@@ -34,9 +34,9 @@ public class KubernetesSecretManifestNormalizer : IKubernetesManifestNormalizer
                                                     keyNode);
             }
 
-            // Add throws if data already holds the same key. For example, the value "abc" is
+            // A key already held in data is overwritten, as stringData takes precedence. For example, the value "abc" is
             // stored as "YWJj".
-            dataNode.Children.Add(keyNode, ToBase64(scalar));
+            dataNode.Children[keyNode] = ToBase64(scalar);
         }
 
         // stringData is removed only after every entry has been copied into data.
