@@ -59,7 +59,7 @@ public class ClusterTaskCapacityMachineBatcher : IMachineBatcher
         var maximumNumberOfClusterTasks = await clusterService.GetClusterMaxTaskLimit(null, cancellationToken);
         // The lower bound of 1 keeps at least one batch. A cluster limit of 0 or less would give
         // no batches, and the modulo in ToBatches would then fail.
-        return Math.Min(Math.Max(RoundUpDivision(numberOfMachines, IntraTaskParallelism), 1), maximumNumberOfClusterTasks);
+        return Math.Max(Math.Min(RoundUpDivision(numberOfMachines, IntraTaskParallelism), maximumNumberOfClusterTasks), 1);
     }
 
     /// <summary>
