@@ -117,18 +117,18 @@ namespace Octopus.Core.Features.Machines.DeploymentTargets
 
         void ValidateEndpointModels(DeploymentTarget instance)
         {
-            // The account type validators are added to the shared endpointValidators list rather
-            // than to a local one. A validator instance used for several targets therefore keeps
-            // collecting the account validators from earlier calls.
+            // The account type validators are added to a local copy of the shared endpointValidators
+            // list, so each call only runs the account validators for its own target.
+            var validators = new List<IValidator>(endpointValidators);
             if (endpointService.TryGetAccountIds(instance.Endpoint, out var accountIds))
             {
                 foreach (var accountId in accountIds)
                 {
-                    endpointValidators.Add(new AccountTypeValidator(retriever, registry, accountId));
+                    validators.Add(new AccountTypeValidator(retriever, registry, accountId));
                 }
             }
 
-            var results = endpointValidators
+            var results = validators
                 .Where(v => v.CanValidateInstancesOfType(instance.Endpoint.GetType()))
                 .SelectMany(x => x.Validate(new ValidationContext<object>(instance.Endpoint)).Errors)
                 .ToList();
