@@ -67,7 +67,10 @@ namespace Octopus.Core.Features.Machines.Endpoints
                 DefaultWorkerPoolId = sourceEndpoint.DefaultWorkerPoolId,
                 Inputs = sourceExisting?.Inputs
             };
-            model.RelatedDocumentIds.AddRange(sourceExisting?.RelatedDocumentIds);
+            if (sourceExisting != null)
+            {
+                model.RelatedDocumentIds.AddRange(sourceExisting.RelatedDocumentIds);
+            }
 
             await EnrichModel(model, sourceEndpoint, cancellationToken);
 
