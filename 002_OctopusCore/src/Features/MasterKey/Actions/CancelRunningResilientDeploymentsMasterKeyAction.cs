@@ -42,7 +42,7 @@ public class CancelRunningResilientDeploymentsMasterKeyAction : IMasterKeyAction
     /// <summary>
     /// Sql filter:
     /// - Is a Deployment task or a Profiling Persist task
-    /// - Is queued
+    /// - Is queued or executing
     /// - Is Never Close To Execution task
     /// - Is Resilient towards deployments.
     /// </summary>
@@ -59,7 +59,7 @@ public class CancelRunningResilientDeploymentsMasterKeyAction : IMasterKeyAction
             $@"select {ServerTasksSqlFields.TableName} from {ServerTasksSqlFields.TableName}
                 where ({ServerTasksSqlFields.TableName}.Json ->> 'Description' like '{deploymentTask}%'
                 or {ServerTasksSqlFields.TableName}.Json ->> 'Description' like '{profilePersistTask}%')
-                and {ServerTasksSqlFields.TableName}.State in ({queuedState}, {queuedState})
+                and {ServerTasksSqlFields.TableName}.State in ({queuedState}, {(int)ServerTaskState.Executing})
                 and {ServerTasksSqlFields.TableName}.Json -> 'ServerHealthStats' ->> 'PickupWindowHealthState' = '{isNeverCloseToExecutionState}'
                 and {ServerTasksSqlFields.TableName}.Json ->> 'ResilienceStrategy' = '{restartableResilience}'";
 
