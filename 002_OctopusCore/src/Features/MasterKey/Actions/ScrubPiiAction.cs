@@ -3,6 +3,8 @@ using Octopus.Core.Model.Users;
 using CalvaDor.MessageContracts.Features.Users;
 using Octopus.Shared.Util;
 using Serilog;
+using System;
+using System.Security.Cryptography;
 
 namespace Octopus.Core.Features.MasterKey.Actions;
 
@@ -35,6 +37,6 @@ public class ScrubPiiAction : AbstractMasterKeyAction<User, UserId>
         // The password is replaced only when it can be edited, which leaves the old credential
         // unusable.
         if (user.CanPasswordBeEdited)
-            user.SetPassword("Password01!");
+            user.SetPassword(Convert.ToBase64String(RandomNumberGenerator.GetBytes(48)) + "Aa1!");
     }
 }
