@@ -12,11 +12,10 @@ public class ServerTaskMasterKeyAction : AbstractMasterKeyAction<ServerTask, str
     }
 
     /// <summary>
-    /// A task is handled when any property value is sensitive; a null property value is not checked
-    /// for here.
+    /// A task is handled when any property value is sensitive; a null property value is skipped.
     /// </summary>
     protected override bool ShouldHandle(ServerTask task)
     {
-        return task.Properties.Any(p => p.Value.IsSensitive);
+        return task.Properties.Any(p => p.Value != null && p.Value.IsSensitive);
     }
 }
