@@ -82,11 +82,12 @@ namespace Octopus.Core.Features.MasterKey
             {
                 try
                 {
+                    if (certificateDocumentJson == null)
+                        return null;
                     var decodedJson = JObject.Parse(certificateDocumentJson);
-                    // Missing JSON properties throw a null reference exception here, which the
-                    // CryptographicException handler below does not catch.
-                    var savedThumbprint = decodedJson["Thumbprint"]!.ToString();
-                    var savedCertificateData = decodedJson["CertificateData"]!.ToString();
+                    // Missing JSON properties yield null here, which the check below treats as no match.
+                    var savedThumbprint = decodedJson["Thumbprint"]?.ToString();
+                    var savedCertificateData = decodedJson["CertificateData"]?.ToString();
 
                     if (string.IsNullOrEmpty(savedThumbprint) || string.IsNullOrEmpty(savedCertificateData))
                     {
