@@ -75,11 +75,11 @@ class GetBuiltInPackagesRequestHandler(
     }
 
     /// <summary>
-    /// Despite the name, this passes listAllVersions: true, the same as the unfiltered listing.
+    /// This passes listAllVersions: false, unlike the unfiltered listing, so only the latest version of each package is returned.
     /// </summary>
     async Task<(IEnumerable<IPackage> queryResult, int totalResults)> SearchForLatestVersions(string? filter, int skip, int take, CancellationToken cancellationToken)
     {
-        var result = await builtInPackageRepository.GetPackagesContaining(filter, cancellationToken, skip: skip, take: take, listAllVersions: true);
+        var result = await builtInPackageRepository.GetPackagesContaining(filter, cancellationToken, skip: skip, take: take, listAllVersions: false);
         return new ValueTuple<IEnumerable<IPackage>, int>(result.Item1, result.Item2);
     }
 
