@@ -89,8 +89,8 @@ public class ProcessTemplateLoader : IProcessTemplateLoader
         }
         else
         {
-            // The mask is a plain text prefix, so "1.2" also matches "1.20.0"; prereleases are
-            // excluded.
+            // The mask is a plain text prefix ending at a dot when wildcards were dropped, so "1.2."
+            // does not match "1.20.0"; prereleases are excluded.
             Expression<Func<ProcessTemplateVersion, bool>> versionMatching = v => v.IsPreRelease == false && v.Version.StartsWith(queryableVersionMask);
 
             processTemplateVersion = await processTemplateVersions
@@ -133,8 +133,10 @@ public class ProcessTemplateLoader : IProcessTemplateLoader
             throw new ArgumentException("Invalid format for version mask");
         }
 
-        // Wildcard parts are dropped: "1.x.x" becomes "1", "1.2.x" becomes "1.2", and "x.x.x"
+        // Wildcard parts are dropped: "1.x.x" becomes "1.", "1.2.x" becomes "1.2.", and "x.x.x"
         // becomes empty, which matches every release version.
-        return string.Join('.', splitVersionMask.Where(part => part.ToLower() != "x"));
+        var fixedParts = splitVersionMask.Where(part => part.ToLower() != "x").ToArray();
+        var joinedMask = string.Join('.', fixedParts);
+        return fixedParts.Length > 0 && fixedParts.Length < splitVersionMask.Length ? joinedMask + "." : joinedMask;
     }
 }

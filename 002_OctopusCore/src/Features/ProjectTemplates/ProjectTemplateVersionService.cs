@@ -73,8 +73,8 @@ namespace Octopus.Core.Features.ProjectTemplates
                     .FirstOrDefaultAsync(cancellationToken);
             }
 
-            // Stable versions match by string prefix of the version, so a mask like "1." would
-            // also match "10.x"; the prefix form depends on TransformForQuery.
+            // Stable versions match by string prefix of the version; TransformForQuery keeps the
+            // trailing dot, so a mask like "1." matches "1.4" but not "10.0".
             var queryableVersionMask = upgradeConstraint.TransformForQuery();
 
             return await queryableVersions

@@ -39,7 +39,7 @@ namespace Octopus.Core.Model.Projects
         }
 
         /// <summary>
-        /// Drops the "x" parts, so "2.1.x" gives "2.1" and "3.X" gives "3".
+        /// Drops the "x" parts and keeps the trailing dot, so "2.1.x" gives "2.1." and "3.X" gives "3.".
         /// </summary>
         public string TransformForQuery()
         {
@@ -55,7 +55,9 @@ namespace Octopus.Core.Model.Projects
             if (parts.Length > 3)
                 throw new ArgumentException($"Invalid format for version mask");
 
-            return string.Join('.', parts.Where(part => part.ToLower() != "x"));
+            var fixedParts = parts.Where(part => part.ToLower() != "x").ToArray();
+            var joinedMask = string.Join('.', fixedParts);
+            return fixedParts.Length > 0 && fixedParts.Length < parts.Length ? joinedMask + "." : joinedMask;
         }
 
         public bool IsPrerelease()
