@@ -117,7 +117,7 @@ public class GetProjectTemplatesBffRequestHandler : IHandleRequest<GetProjectTem
                 projectTemplate.Slug,
                 projectTemplate.Description,
                 projectTemplate.Icon == null ? null : new IconResource(projectTemplate.Icon.Id, projectTemplate.Icon.Color)))
-            .OrderByDescending(summary => summary.Name)
+            .OrderBy(summary => summary.Name)
             .ToList();
     }
 }
