@@ -184,9 +184,9 @@ public class CreateProjectTemplateCommandHandler : IHandleCommand<CreateProjectT
         var persistenceSettings = await platformHubConnectionConfigurationDocumentStore.GetPersistenceSettingsAsync(cancellationToken);
         var repository = await gitRepositoryFactory.GetOrCreate(persistenceSettings, cancellationToken);
         var branches = await repository.ListBranches(cancellationToken);
-        // The match is on the branch short name, so a ref value given as "main" matches a branch
-        // whose short name is "main".
-        var resolvedBranch = branches.FirstOrDefault(b => b.ToShortName() == gitRef.Value);
+        // The match is on the branch short name or the full ref, so a ref value given as "main" or
+        // "refs/heads/main" matches a branch whose short name is "main".
+        var resolvedBranch = branches.FirstOrDefault(b => b.ToShortName() == gitRef.Value || b.Value == gitRef.Value);
 
         if (resolvedBranch is not null)
         {
