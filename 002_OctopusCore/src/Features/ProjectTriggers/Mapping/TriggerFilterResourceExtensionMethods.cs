@@ -264,7 +264,8 @@ public static class TriggerFilterResourceExtensionMethods
             throw new ArgumentNullException(nameof(source));
         }
 
-        // StartTime is not updated here, so it keeps the value the filter was created with.
+        // StartTime is updated here along with the timezone and days of the week.
+        target.ChangeStartTime(source.StartTime);
         target.ChangeTimezone(source.Timezone);
         target.ChangeDaysOfWeek(source.Monday, source.Tuesday, source.Wednesday, source.Thursday, source.Friday, source.Saturday, source.Sunday);
     }
