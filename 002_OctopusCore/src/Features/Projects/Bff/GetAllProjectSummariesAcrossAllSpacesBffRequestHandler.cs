@@ -115,7 +115,7 @@ namespace Octopus.Core.Features.Projects.Bff
                     // A project is kept only if its lifecycle is in the non-reaching set. A
                     // project whose lifecycle id is absent from the loaded lifecycles is therefore
                     // excluded too.
-                    query = query.Where(project => !lifecycleIds.Contains(project.LifecycleId));
+                    query = query.Where(project => lifecycleIds.Contains(project.LifecycleId));
                 }
             }
 
