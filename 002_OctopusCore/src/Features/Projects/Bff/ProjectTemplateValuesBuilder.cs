@@ -37,12 +37,12 @@ public static class ProjectTemplateValuesBuilder
 
         var filteredTenants = tenants.SelectFilteredTenantsWithFilteredEnvironments(request, data.TenantLogoLinks).ToArray();
 
-        // Any status other than "missing" or "overridden" falls through to the unfiltered
-        // response, and that includes "default".
+        // Any status other than "missing", "overridden" or "default" falls through to the
+        // unfiltered response.
         return request.FilterByValueStatus switch
         {
             "missing" => BuildResponseForMissingValues(templates, filteredTenants, data.TenantVariables, request.Skip, request.Take, totals),
-            "overridden" => BuildResponseForOverriddenValues(templates, filteredTenants, data.TenantVariables, request.Skip, request.Take, totals),
+            "overridden" or "default" => BuildResponseForValuesWithStatus(request.FilterByValueStatus, templates, filteredTenants, data.TenantVariables, request.Skip, request.Take, totals),
             _ => BuildResponse(templates, filteredTenants, data.TenantVariables, request.Skip, request.Take, totals)
         };
     }
@@ -62,13 +62,13 @@ public static class ProjectTemplateValuesBuilder
         );
     }
 
-    static ProjectTemplateValues BuildResponseForOverriddenValues(Core.Model.Projects.ActionTemplateParameter[] templates, FilteredTenant[] tenants, TenantVariablesLookup tenantVariables, int skip, int take, Totals totals)
+    static ProjectTemplateValues BuildResponseForValuesWithStatus(string status, Core.Model.Projects.ActionTemplateParameter[] templates, FilteredTenant[] tenants, TenantVariablesLookup tenantVariables, int skip, int take, Totals totals)
     {
-        var overriddenValues = SelectCombinations(templates, tenants, tenantVariables).FilterByStatus("overridden").ToArray();
+        var valuesWithStatus = SelectCombinations(templates, tenants, tenantVariables).FilterByStatus(status).ToArray();
         return new ProjectTemplateValues(
-            overriddenValues.Skip(skip).Take(take).ToArray(),
+            valuesWithStatus.Skip(skip).Take(take).ToArray(),
             totals.TotalValues,
-            overriddenValues.Length,
+            valuesWithStatus.Length,
             totals.TemplatesWithMissingValues.Length > 0,
             totals.TemplatesWithMissingValues);
     }

@@ -113,6 +113,7 @@ internal static class ProjectTemplateValuesForProjectBffResponseBuilderExtension
         {
             "overridden" => values.Where(v => v.ValueStatus == "overridden"),
             "missing" => values.Where(v => v.ValueStatus == "missing"),
+            "default" => values.Where(v => v.ValueStatus == "default"),
             _ => values
         };
     }
