@@ -413,6 +413,7 @@ public class CreateProjectCommandHandler : IHandleCommand<CreateProjectCommand, 
 
         var runbookIdMap = await CloneProjectRunbooks(sourceProjectId, targetProjectId, cancellationToken);
         await CloneEphemeralEnvironmentRunbooks(sourceProjectReference, targetProjectReference, runbookIdMap, cancellationToken);
+        await projectDocumentStore.AsUserWithAllPermissions().Update(targetProjectReference.Project, cancellationToken);
 
         // The map starts from the runbook map and adds the source project id mapped to the target
         // project id. Variables scoped to a process owner can then point at either the new project
