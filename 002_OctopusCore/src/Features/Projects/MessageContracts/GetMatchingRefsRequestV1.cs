@@ -48,8 +48,8 @@ public class GetMatchingRefsRequestV1 : IRequest<GetMatchingRefsRequestV1, GetMa
     [Required]
     public int Skip { get; set; }
     
-    [PaginationSkipValidator]
-    [PaginationSkipDescription]
+    [PaginationTakeValidator]
+    [PaginationTakeDescription]
     [Required]
     public int Take { get; set; }
 }
