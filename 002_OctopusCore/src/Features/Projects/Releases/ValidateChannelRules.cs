@@ -44,7 +44,7 @@ namespace Octopus.Core.Features.Projects.Releases
                 // check still runs.
                 if (ignoreChannelRules && e is DomainException)
                     logger.Information("Package version rules have been ignored: {ErrorMessage}", e.Message);
-                else if (!ignoreChannelRules)
+                else
                     throw;
             }
 
@@ -56,7 +56,7 @@ namespace Octopus.Core.Features.Projects.Releases
             {
                 if (ignoreChannelRules && e is DomainException)
                     logger.Information("Git reference rules have been ignored: {ErrorMessage}", e.Message);
-                else if (!ignoreChannelRules)
+                else
                     throw;
             }
 
@@ -68,7 +68,7 @@ namespace Octopus.Core.Features.Projects.Releases
             {
                 if (ignoreChannelRules && e is DomainException)
                     logger.Information("Git resource rules have been ignored: {ErrorMessage}", e.Message);
-                else if (!ignoreChannelRules)
+                else
                     throw;
             }
         }
