@@ -17,7 +17,7 @@ namespace Octopus.Core.Features.Projects.Updaters
     /// Removes channel version rules that point at packages a process no longer has, after a step
     /// is deleted or an action's packages change.
     /// </summary>
-    class HealChannelRules : IHandleEvent<DeploymentProcessStepDeletedEventV3>
+    class HealChannelRules : IHandleEvent<DeploymentProcessStepDeletedEventV3>, IHandleEvent<DeploymentProcessStepActionPackagesChangedEventV3>
     {
         private readonly IDocumentStore<Project, string> projectDocumentStore;
         private readonly IDocumentStore<Channel, string> channelDocumentStore;
