@@ -120,7 +120,7 @@ namespace Octopus.Core.Features.Projects.Updaters
             // The donor may name its action by ID or by name. If it resolves to no action, the old
             // action ID stands in. Healing only continues when that ID equals the new action's ID,
             // so unrelated donors are never rewritten.
-            if (!(originalAction?.Id ?? oldActionId).Equals(newAction.Id))
+            if (!string.Equals(originalAction?.Id ?? oldActionId, newAction.Id))
             {
                 return;
             }
