@@ -55,9 +55,12 @@ public class RunbookProcessUpdaterAndValidator : IRunbookProcessUpdaterAndValida
         var processTemplateValidationResult = await processTemplateStepValidator.Validate(process, cancellationToken);
         validationResult.Errors.AddRange(processTemplateValidationResult.Errors);
 
-        // The match is on the settings type alone, so a Git project whose runbooks are still in
-        // the database skips auto-heal here, even though it did get a version increment above.
-        if (projectReference.Project.PersistenceSettings is not GitPersistenceSettings)
+        // Auto-heal runs whenever the process is saved against the database, matching the
+        // version increment above.
+        if (projectReference.Project.PersistenceSettings is not GitPersistenceSettings
+            {
+                ConversionState.RunbooksAreInGit: true
+            })
             processAutoHealer.AutoHealProcess(process);
 
         // Read after auto-heal, so errors the healer records on the process are included.
