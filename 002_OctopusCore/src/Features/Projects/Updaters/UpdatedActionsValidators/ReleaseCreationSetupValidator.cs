@@ -25,12 +25,12 @@ class ReleaseCreationSetupValidator : IUpdatedActionsValidator
         var project = projectReference.Project;
         var result = new List<ValidationFailure>();
 
-        // Skips only when auto-create is off and no creation package is set; either one alone
-        // means checking continues.
-        if (!project.AutoCreateRelease && project.ReleaseCreationStrategy?.ReleaseCreationPackage == null)
+        // Skips when no creation package is set, whether or not auto-create is on; there is
+        // nothing to check then.
+        if (project.ReleaseCreationStrategy?.ReleaseCreationPackage == null)
             return result;
 
-        // With auto-create on but no strategy or package, this dereference throws.
+        // The strategy and its package are both set here.
         var releaseCreationPackage = project.ReleaseCreationStrategy.ReleaseCreationPackage;
 
         var newReleaseCreationStrategyAction = newActions.GetOrNullByIdOrName(releaseCreationPackage.DeploymentActionId);
