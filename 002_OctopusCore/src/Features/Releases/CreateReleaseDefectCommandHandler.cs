@@ -80,7 +80,7 @@ namespace Octopus.Core.Features.Releases
             var resource = new DefectResource(command.Description)
             {
                 Links = new CalvaDor.MessageContracts.LinkCollection()
-                            .Add("Release", UrlTemplate.Resolve(routes.Deployments.Get, new { id = release.Id }, false))
+                            .Add("Release", UrlTemplate.Resolve(routes.Releases.Get, new { id = release.Id }, false))
                             .Add("ResolveDefect", UrlTemplate.Resolve(routes.Defects.Resolve, new { id = release.Id }, false))
             };
 
