@@ -306,10 +306,10 @@ class GetReleaseDeploymentTemplateRequestHandler : IHandleRequest<MessageContrac
             {
                 var commitId = await repository.ResolveGitRefOrNull(gitRefString, cancellationToken);
                 // A ref that no longer resolves, such as a deleted branch, is reported as
-                // unmodified rather than failing the whole request.
+                // modified or missing rather than failing the whole request.
                 if (commitId == null)
                 {
-                    return false;
+                    return true;
                 }
             }
             catch (Exception)
