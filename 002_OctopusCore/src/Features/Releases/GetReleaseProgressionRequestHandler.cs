@@ -163,6 +163,7 @@ namespace Octopus.Core.Features.Releases
 
                 var phaseResource = new PhaseProgressionResource
                 {
+                    Id = phase.Id,
                     Name = phase.Name,
                     Deployments = phaseDeployments,
                     Progress = PhaseProgress.Pending,
