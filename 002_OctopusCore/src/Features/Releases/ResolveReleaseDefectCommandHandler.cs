@@ -68,7 +68,7 @@ namespace Octopus.Core.Features.Releases
                 if (defect != null)
                 {
                     await eventStore.StoreAsync<Release, ReleaseId>(
-                        Event.Build(EventCategory.Created, project.SpaceId)
+                        Event.Build(EventCategory.Modified, project.SpaceId)
                             .Append("Unblocked issue: ")
                             .Append(defect.Description)
                             .Append(" for project ")
@@ -101,7 +101,7 @@ namespace Octopus.Core.Features.Releases
             {
                 Links = new LinkCollection()
                     .Add("Release",
-                        UrlTemplate.Resolve(Route.Api.ForSpace(command.SpaceId).Deployments.Get, new { releaseId = release.Id }))
+                        UrlTemplate.Resolve(Route.Api.ForSpace(command.SpaceId).Releases.Get, new { id = release.Id }))
             });
         }
     }
