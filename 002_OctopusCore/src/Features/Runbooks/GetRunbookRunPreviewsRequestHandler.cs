@@ -179,9 +179,8 @@ namespace Octopus.Core.Features.Runbooks
                 foreach (var tenantId in group)
                 {
                     // A tenant id that was requested but not found by the query above has no
-                    // dictionary entry, so this indexer throws KeyNotFoundException instead of
-                    // previewing without a tenant.
-                    var tenant = tenantId != null ? tenants[tenantId] : null;
+                    // dictionary entry, so it is previewed without a tenant, like an empty id.
+                    var tenant = !string.IsNullOrEmpty(tenantId?.Value) ? tenants.GetValueOrDefault(tenantId) : null;
                     var r = await PreviewResourceCreator.CreatePreviewResource<RunbookRunPreviewResource>(expandedRunbookProcess,
                         request.IncludeDisabledSteps,
                         environments[environmentId],
