@@ -134,9 +134,9 @@ public class RunGitRunbookService : IRunGitRunbookService
         if (project.PersistenceSettings is not GitPersistenceSettings { ConversionState.RunbooksAreInGit: true })
             throw new DomainException("Received a request for a Runbook on a version-controlled route for a project that does not have Runbooks in Git. To access this resource, use the route without a Git ref instead.");
         
-        // The canonical names are compared case-insensitively, so a ref differing from the default
-        // branch only in letter case counts as the default branch.
-        if (gitRef.ToCanonicalName().Equals(((GitPersistenceSettings)project.PersistenceSettings).DefaultBranch.ToCanonicalName(), StringComparison.OrdinalIgnoreCase))
+        // The canonical names are compared exactly, so a ref differing from the default
+        // branch only in letter case does not count as the default branch.
+        if (gitRef.ToCanonicalName().Equals(((GitPersistenceSettings)project.PersistenceSettings).DefaultBranch.ToCanonicalName(), StringComparison.Ordinal))
             return;
 
         var result = CheckRunbookEdit(runbook);

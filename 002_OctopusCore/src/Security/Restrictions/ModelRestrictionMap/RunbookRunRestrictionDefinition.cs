@@ -117,9 +117,9 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
                     return false;
                 }
 
-                // Compares full ref names without regard to case, so "main" is compared as
-                // "refs/heads/main".
-                return publishedRunbookRef.GitRef.Equals(gitPersistenceSettings.DefaultBranch.ToCanonicalName(), StringComparison.OrdinalIgnoreCase);
+                // Compares full ref names exactly, so "main" is compared as "refs/heads/main" and
+                // a ref differing only in letter case is not the default branch.
+                return publishedRunbookRef.GitRef.Equals(gitPersistenceSettings.DefaultBranch.ToCanonicalName(), StringComparison.Ordinal);
             }
         }
     }
