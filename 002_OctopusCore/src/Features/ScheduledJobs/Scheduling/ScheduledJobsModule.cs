@@ -31,12 +31,14 @@ namespace Octopus.Core.Features.ScheduledJobs.Scheduling
             // Jobs are created fresh on each resolve. The ConcreteType metadata lets a job be
             // identified without creating it.
             builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes)
+                .Where(t => typeof(IEveryNodeJob).IsAssignableFrom(t))
                 .As<IEveryNodeJob>()
                 .AsSelf()
                 .InstancePerDependency()
                 .WithMetadata("ConcreteType", t => t);
 
             builder.RegisterTypes(AppDomainScanner.NonAbstractOctopusTypes)
+                .Where(t => typeof(IOnePerClusterJob).IsAssignableFrom(t))
                 .As<IOnePerClusterJob>()
                 .AsSelf()
                 .InstancePerDependency()
