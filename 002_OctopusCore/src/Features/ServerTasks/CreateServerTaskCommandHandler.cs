@@ -148,10 +148,10 @@ namespace Octopus.Core.Features.ServerTasks
             {
                 task.ConcurrencyTag = task.Name;
             }
-            // The expiry is kept as a duration measured from the requested QueueTime. For example,
+            // The expiry is kept as a duration measured from the queue time used. For example,
             // QueueTime 10:00 and expiry 10:30 give 30 minutes. When QueueTime was MinValue, the
-            // subtraction uses MinValue and not the substituted queue time.
-            task.QueueTimeExpiry = source.QueueTimeExpiry.HasValue ? source.QueueTimeExpiry.Value - source.QueueTime : ServerTask.DefaultExpireTime;
+            // subtraction uses the substituted queue time.
+            task.QueueTimeExpiry = source.QueueTimeExpiry.HasValue ? source.QueueTimeExpiry.Value - queueTime : ServerTask.DefaultExpireTime;
 
             if (source.Arguments != null)
             {
