@@ -21,9 +21,14 @@ public class CreateServiceAccountOidcIdentityCommandV1Handler : IHandleCommand<C
 
     public async Task<CreateServiceAccountOidcIdentityResponseV1> Handle(CreateServiceAccountOidcIdentityCommandV1 command, CancellationToken cancellationToken)
     {
-        // A missing account throws before the issuer is parsed; unlike the other handlers, this
-        // one does not check IsService.
+        // A missing or non-service account throws before the issuer is parsed, as in the other
+        // handlers.
         var serviceAccount = userStore.GetById(command.ServiceAccountId) ?? throw new EntityNotFoundException();
+        if (!serviceAccount.IsService)
+            throw new DomainValidationException(new ValidationResult([
+                new ValidationFailure("ServiceAccountId",
+                    "OIDC Identities can only be managed for service accounts.")
+            ]));
 
         // The issuer must be an absolute URI; a relative or malformed value fails validation
         // before any repository call.
