@@ -177,9 +177,9 @@ public class CreateSpaceCommandV1Handler(
         using (ActivitySources.Default.StartActivity("CreateSpaceCommandV1Handler.CreateDefaultProjectGroup"))
         {
             var projectGroupId = await projectGroupDocumentStore.AllocateId(cancellationToken);
-            // The project group's slug is derived from the space name, not from "Default Project
-            // Group", and is made unique within the new space.
-            var slug = await projectGroupSlugProvider.DeriveSlugFromName(command.Name, SlugScoping.ForSpace<ProjectGroup>(id), cancellationToken);
+            // The project group's slug is derived from its name, "Default Project Group", and is
+            // made unique within the new space.
+            var slug = await projectGroupSlugProvider.DeriveSlugFromName("Default Project Group", SlugScoping.ForSpace<ProjectGroup>(id), cancellationToken);
             var defaultProjectGroup = new ProjectGroup(projectGroupId, id, "Default Project Group", slug);
             await projectGroupDocumentStore.Add(defaultProjectGroup, CommandOptions.ForSpaceContext(spaceScopedQueryExecutor.QueryContext.SpacePartitionsDefinition).AsUserWithAllPermissions(), cancellationToken);
 
