@@ -55,7 +55,7 @@ public class GetProjectLogoRequestHandler : IHandleRequest<GetProjectLogoRequest
             // HasLogo is taken to mean the key and MIME type are set, hence the null-forgiving
             // operators.
             var key = model.LogoAttachmentKey!.Value;
-            Stream? logoFile = attachmentStore.Get(key);
+            using Stream? logoFile = attachmentStore.Get(key);
             if (logoFile == null)
                 throw new EntityNotFoundException("No attachment with key " + key + " exists.");
 

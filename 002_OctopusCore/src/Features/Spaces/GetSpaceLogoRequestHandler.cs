@@ -56,7 +56,8 @@ namespace Octopus.Core.Features.Spaces
 
             if (space.HasLogo())
             {
-                data = attachmentStore.Get(space.LogoAttachmentKey.Value);
+                using var attachmentData = attachmentStore.Get(space.LogoAttachmentKey.Value);
+                data = attachmentData;
                 // Uploaded logos keep the MIME type recorded with the attachment.
                 mimeType = space.LogoAttachmentMimeType.Value;
 
