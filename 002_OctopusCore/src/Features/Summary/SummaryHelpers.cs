@@ -33,12 +33,13 @@ namespace Octopus.Core.Features.Summary
                 if (machineHealthStatus == MachineModelHealthStatus.Unknown || machineHealthStatus == MachineModelHealthStatus.Unavailable || machineHealthStatus == MachineModelHealthStatus.Unhealthy)
                     continue;
 
-                // Every upgradable machine is listed for a tentacle upgrade, even when
-                // UpgradeRequired is false.
+                // An upgradable machine is listed for a tentacle upgrade only when
+                // UpgradeRequired is true.
                 if (machine.CanBeUpgraded)
                 {
                     tentacleUpgradeRequired = tentacleUpgradeRequired || machine.UpgradeRequired;
-                    machineIdsForTentacleUpgrade.Add(machine.Id);
+                    if (machine.UpgradeRequired)
+                        machineIdsForTentacleUpgrade.Add(machine.Id);
                 }
 
                 // Calamari is only queued when no tentacle upgrade is pending, because that
