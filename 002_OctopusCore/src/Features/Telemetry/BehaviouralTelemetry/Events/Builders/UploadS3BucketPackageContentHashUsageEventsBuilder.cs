@@ -46,7 +46,7 @@ namespace Octopus.Core.Features.Telemetry.BehaviouralTelemetry.Events.Builders
 
             // Uses every resolved action regardless of its step, and skips disabled ones.
             return deploymentProcess.GetAllResolvedActions()
-                .Where(z => z.ActionType == "Octopus.AwsUploadS3" && z.Enabled)
+                .Where(z => z.ActionType == "Octopus.AwsUploadS3" && z.Enabled && z.Properties.GetAndEvaluate("Octopus.Action.Aws.S3.PackageOptions") != null)
                 .Select(action => new UploadS3BucketPackageOptionsUsageEvent(
                     deployment.DeployedById.ToUserId(),
                     deployment.ProjectId,
