@@ -78,8 +78,8 @@ namespace Octopus.Core.Features.Telemetry.Collectors.SpaceCollectors
 
             // Keys are lowercased invariantly so the reported type names have a consistent case.
             // For example, an action type of "Octopus.Script" becomes the key "octopus.script".
-            // Grouping happens before lowercasing, on the original action type.
-            return allSteps.GroupBy(action => action.ActionType)
+            // Grouping happens on the lowercased action type, so types differing only in case share one key.
+            return allSteps.GroupBy(action => action.ActionType.ToLowerInvariant())
                 .Select(g => new StepByTypeCount
                 {
                     ActionType = g.Key.ToLowerInvariant(),
