@@ -25,9 +25,9 @@ namespace Octopus.Core.Features.Telemetry.Performance
 
             foreach (var (key, value) in this.dimensions)
             {
-                // The combined hash depends on enumeration order, so equal sets built in different
-                // insertion orders may hash differently and then compare unequal in Equals.
-                hashCode = HashCode.Combine(hashCode, key, value);
+                // Pair hashes are combined with XOR, so the result does not depend on enumeration
+                // order and equal sets built in different insertion orders hash the same.
+                hashCode ^= HashCode.Combine(key, value);
             }
         }
 
