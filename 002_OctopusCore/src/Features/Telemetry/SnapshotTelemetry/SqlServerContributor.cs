@@ -61,7 +61,7 @@ FROM sys.dm_os_sys_info;";
                         vals.Add(new KeyValuePair<string, int>("SQLServerHyperthreadRatio", reader.GetInt32(1)));
                         // Ordinal 2 is Physical_Core_Count, not scheduler count, since the query
                         // selects four columns in that order.
-                        vals.Add(new KeyValuePair<string, int>("SQLServerSchedulerCount", reader.GetInt32(2)));
+                        vals.Add(new KeyValuePair<string, int>("SQLServerSchedulerCount", reader.GetInt32(3)));
                     }
                 );
                 vals.Add(new KeyValuePair<string, int>("SQLServerConnectionPoolSize", maxPoolSizeProvider.GetMaxPoolSize()));
