@@ -5,9 +5,12 @@ using Octopus.Core.Configuration;
 using Octopus.Core.Features.Configuration.OpenTelemetry;
 using Octopus.Core.Features.Configuration.OpenTelemetry.MessageContracts;
 using Octopus.Core.Model.Server;
-using Octopus.Core.Security.Permissions;
 using Octopus.Core.Spaces;
 using Octopus.Core.Features.Telemetry.TraceFileExport;
+using Octopus.Core.Features.Telemetry.TraceFileExport.MessageContracts;
+using Octopus.Core.Model.Configuration.OpenTelemetry;
+using Octopus.Core.Persistence;
+using Octopus.Core.Security.Permissions;
 using Octopus.Diagnostics.OpenTelemetry;
 using Octopus.Time;
 using ZstdSharp;
@@ -57,5 +60,20 @@ public class TraceFileExportTests
 
         // A client that drops the download disposes the stream before reading all of it.
         response.ContentStream!.Dispose();
+    }
+
+    [Fact]
+    public async Task Deleting_trace_files_is_refused_to_a_caller_who_may_not_update_the_export_configuration()
+    {
+        var configuration = new OpenTelemetryTraceFileExportConfiguration();
+        var store = Substitute.For<IReadOnlyDocumentStore<OpenTelemetryTraceFileExportConfiguration, string>>();
+        store.GetAsync(OpenTelemetryTraceFileExportConfiguration.SingletonId, Arg.Any<CancellationToken>()).Returns(configuration);
+        var accessChecker = Substitute.For<IAccessChecker<OpenTelemetryTraceFileExportConfiguration>>();
+        accessChecker.CanUpdate(configuration).Returns(RestrictionResult.Veto("Missing permission: ConfigureServer"));
+        var paths = Substitute.For<IOctopusPaths>();
+        paths.TelemetryDirectory.Returns(Directory.CreateTempSubdirectory().FullName);
+        var handler = new DeleteOpenTelemetryTraceFilesBffCommandHandler(Substitute.For<Serilog.ILogger>(), store, accessChecker, paths);
+
+        await Assert.ThrowsAsync<UserDoesNotHaveAccessException>(() => handler.Handle(new DeleteOpenTelemetryTraceFilesBffCommand(), CancellationToken.None));
     }
 }

@@ -49,7 +49,7 @@ public class DeleteOpenTelemetryTraceFilesBffCommandHandler :
 
         // The permission check runs after the enabled check, so a caller without rights still gets
         // the enabled error first when export is on.
-        accessChecker.CanUpdate(configuration);
+        accessChecker.AssertCanUpdate(configuration);
 
         // The output folder is derived from the telemetry directory, so only files under it are
         // removed.
