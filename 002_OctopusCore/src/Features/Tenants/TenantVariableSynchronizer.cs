@@ -182,7 +182,7 @@ namespace Octopus.Core.Features.Tenants
 
                     var newMap = new SyncMap(existing.VariableTemplateId)
                     {
-                        VariableTemplate = templateOwner.Templates.Single(t => t.Id == existing.VariableTemplateId),
+                        VariableTemplate = templateOwner.Templates.SingleOrDefault(t => t.Id == existing.VariableTemplateId)!,
                         PostedVariableValue = postedValue,
                         ExistingVariableValue = existing
                     };
