@@ -198,6 +198,11 @@ public class TenantVariableIterator
 
             foreach (var libraryVariableSet in libraryVariableSets)
             {
+                if (project.IncludedLibraryVariableSetIds?.Contains(libraryVariableSet.Id) != true)
+                {
+                    continue;
+                }
+
                 foreach (var template in libraryVariableSet.Templates)
                 {
                     if (template.HasDefault && criteria == VisitorCriteria.Missing)
@@ -209,6 +214,11 @@ public class TenantVariableIterator
                     foreach (var tenantProject in tenantsByLibraryVariableSet[libraryVariableSet.Id])
                     {
                         var tenantId = tenantProject.Tenant.Id.ToTenantId();
+
+                        if (!tenantProject.ProjectEnvironments.ContainsKey(project.Id.ToProjectId()))
+                        {
+                            continue;
+                        }
 
                         if (!tenantVariablesByTenant!.ContainsKey(tenantId))
                         {
@@ -225,8 +235,7 @@ public class TenantVariableIterator
                         }
 
                         // Reads this project's environment list for the tenant; a tenant reached
-                        // through another project that includes the same set may lack this
-                        // project's key, in which case the indexer throws KeyNotFoundException.
+                        // only through another project that includes the same set is skipped above.
                         foreach (var environmentId in tenantProject.ProjectEnvironments[project.Id.ToProjectId()])
                         {
                             var librariesForTemplate = tenantVariablesByTenant[tenantId]!
