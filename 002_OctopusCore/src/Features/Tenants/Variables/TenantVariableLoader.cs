@@ -137,7 +137,7 @@ public class TenantVariableLoader : ITenantVariableLoader
             // unchecked.
             var ownerIds = projects.Select(p => p.Id).Where(id => id != null).Concat(libraryVariableSets);
         
-            return await tenantVariableDocumentStore.Query()
+            return await tenantVariableDocumentStore.WithQueryContext(queryExecutor.QueryContext).Query()
                 .Where(tv => ownerIds.Contains(tv.OwnerId) && tenantIds.Contains(tv.TenantId))
                 .ToListAsync(cancellationToken);
         }
