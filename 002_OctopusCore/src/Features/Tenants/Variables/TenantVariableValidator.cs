@@ -126,7 +126,7 @@ namespace Octopus.Core.Features.Tenants.Variables
 
         private void EnsureScopeIsValid(IReadOnlyDictionary<string, ReadOnlyReferenceCollection<DeploymentEnvironmentId>> variableSetEnvironments, ITenantVariablePayload tvp)
         {
-            if (!variableSetEnvironments.TryGetValue(tvp.OwnerId, out var environmentIds))
+            if (!variableSetEnvironments.TryGetValue(tvp.OwnerId, out var environmentIds) || tvp.Scope.EnvironmentIds.IsNullOrEmpty())
                 return;
             
             // Every listed environment must be among the owner's connected environments. For
