@@ -31,12 +31,15 @@ namespace Octopus.Core.Features
     public class VariableScopesProvider : IVariableScopesProvider
     {
         /// <summary>
-        /// Library variable sets may only be scoped by tag set. This array is exposed for callers
-        /// that check scopes, even though GetLibraryScopeValues below still gathers roles,
-        /// machines, environments and tenant tags.
+        /// Library variable sets may be scoped by environment, machine, role and tenant tag. This
+        /// array is exposed for callers that check scopes, and matches the roles, machines,
+        /// environments and tenant tags that GetLibraryScopeValues below gathers.
         /// </summary>
         public static readonly ScopeField[] AllowedScopesForLibraryVariables = [
-            ScopeField.TagSet
+            ScopeField.Environment,
+            ScopeField.Machine,
+            ScopeField.Role,
+            ScopeField.TenantTag
         ];
 
         private readonly IReadOnlyDocumentStore<Channel, string> channelDocumentStore;
