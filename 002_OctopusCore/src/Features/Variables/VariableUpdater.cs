@@ -172,7 +172,7 @@ namespace Octopus.Core.Features.Variables
                 // An empty value on an existing sensitive variable means "keep the stored secret",
                 // because the client never receives the hidden value and so cannot send it back. A
                 // new id with an empty value takes the empty value.
-                if (string.IsNullOrEmpty(newResourceVariable.Value) && oldVariablesById.TryGetValue(newResourceVariable.Id, out var oldVariable))
+                if (string.IsNullOrEmpty(newResourceVariable.Value) && newResourceVariable.Id != null && oldVariablesById.TryGetValue(newResourceVariable.Id, out var oldVariable))
                 {
                     builder.Value = oldVariable.Value;
                     builder.Type = VariableType.Sensitive;
