@@ -40,14 +40,14 @@ public class GetWorkerToolsLatestImagesRequestHandler : IHandleRequest<GetWorker
         var latestImages = memoryCache.GetOrCreate<Task<IDictionary<string, string>>>(CacheKey, entry =>
         {
             entry.AbsoluteExpiration = clock.GetLocalTime().AddMinutes(10);
-            // The first caller's cancellation token is captured in the cached task, so cancelling
-            // that request can fault the shared result for later callers.
-            return GetLatestImagesFromDockerHub(cancellationToken);
+            // The shared fetch is not tied to any single caller's cancellation token, so cancelling
+            // one request does not fault the shared result for later callers.
+            return GetLatestImagesFromDockerHub(CancellationToken.None);
         });
 
         try
         {
-            var latestImagesResult = await latestImages;
+            var latestImagesResult = await latestImages.WaitAsync(cancellationToken);
             return new(latestImagesResult);
         }
         catch (Exception e)
