@@ -197,8 +197,6 @@ namespace Octopus.Core.Features.Workers
                 await domainEventBroker.Publish(somethingHappenedEvent2, CancellationToken.None); // This should continue even if the request is cancelled
             }
 
-            var itHasHappenedEvent = new SomethingHappenedToAMachineDomainEvent(worker, MachineEventType.MachineAdded, null);
-            await domainEventBroker.Publish(itHasHappenedEvent, cancellationToken);
         }
 
         /// <summary>
