@@ -47,7 +47,7 @@ public class GitSpaceLimit : IGitSpaceLimit
         if (IsOverTheLimit(gitCacheSizeRecorder.GetCurrentGitCacheSizeInBytes()))
         {
             // The operation's result is discarded, and the caller only sees the exception.
-            onPostFailure?.Invoke();
+            if (onPostFailure != null) await onPostFailure();
             throw new InvalidOperationException(ErrorMessage);
         }
 
@@ -80,7 +80,7 @@ public class GitSpaceLimit : IGitSpaceLimit
         }
         catch (LibGit2Sharp.UserCancelledException)
         {
-            onUserCancelledOperation?.Invoke();
+            onUserCancelledOperation?.Invoke().GetAwaiter().GetResult();
 
             throw new InvalidOperationException(ErrorMessage);
         }
