@@ -27,6 +27,7 @@ public class GitLinkProvider : IGitLinkProvider
         if (provider == null) return IGitLinkResult.None();
 
         var link = await provider.GetCreatePullRequestLink(uri, targetBranch, sourceBranch, cancellationToken);
+        if (link == null) return IGitLinkResult.None();
         return IGitLinkResult.Found(link);
     }
 }
