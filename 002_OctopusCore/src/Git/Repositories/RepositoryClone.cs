@@ -125,8 +125,8 @@ public class RepositoryClone : IRepositoryClone, IDisposable
     async Task CheckUninitializedRepository(IRepositoryGitCredential credential, CancellationToken cancellationToken)
     {
         // Only a clone made from a remote with no references (isInitialized false) needs this
-        // check; a repository still held in repositoryLazy is left alone.
-        if (repositoryLazy is not null || isInitialized)
+        // check.
+        if (isInitialized)
         {
             return;
         }
