@@ -117,7 +117,7 @@ public class Migration0001ImportDeploymentProcess : ImportSingleStep<DeploymentP
 
                 // The package reference moves from the package ID to its name; an unnamed or
                 // unmatched package leaves the reference null.
-                var packageName = originalAction.Packages.FirstOrDefault(p => p.Id == dap.PackageReferenceId.Value)?.Name;
+                var packageName = dap.PackageReferenceId == null ? null : originalAction.Packages.FirstOrDefault(p => p.Id == dap.PackageReferenceId.Value)?.Name;
                 var newPackageName = string.IsNullOrEmpty(packageName) ? null : packageName.ToPackageReferenceIdOrName();
 
                 return new DeploymentActionPackage(replacementActionId.ToDeploymentActionIdOrName(),
