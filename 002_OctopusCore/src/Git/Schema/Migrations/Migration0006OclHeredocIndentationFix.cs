@@ -33,9 +33,9 @@ public class Migration0006OclHeredocIndentationFix : OclSerializerMigrationStep
 
         foreach (var fileName in filesToModify)
         {
-            // When a file is missing, this returns and also skips any later files in the list.
+            // When a file is missing, it is skipped and any later files in the list are still processed.
             if (!await fileSystemOperation.FileExists(fileName, cancellationToken))
-                return;
+                continue;
 
             var fileText = await fileSystemOperation.GetFileText(fileName, cancellationToken);
             // Existing indentation is kept and one extra indent block is inserted after it. For
