@@ -159,7 +159,7 @@ public class Migration0007KustomizeMigrate : ModifyStep<DeploymentProcess, Deplo
                              (waitForJobAttribute.Name == "waitForJobs") &&
                              (waitForJobAttribute.Value != null))
                     {
-                        properties.Add("Octopus.Action.KubernetesContainers.DeploymentWait", waitForJobAttribute.Value);
+                        properties.Add("Octopus.Action.Kubernetes.WaitForJobs", waitForJobAttribute.Value);
                     }
                 }
             }
