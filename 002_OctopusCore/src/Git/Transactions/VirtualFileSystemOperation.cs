@@ -63,10 +63,11 @@ public class VirtualFileSystemOperation : IVirtualFileSystemOperation, IReadWrit
 
     bool FileIsOnPath(string path, string file)
     {
-        // Only direct children count: "a/b" is on path "a", but "a/b/c" is not. This assumes the
-        // file is longer than the path plus its separator; otherwise the slice throws.
-        return file.StartsWith(path, StringComparison.OrdinalIgnoreCase) &&
-               !file[(path.Length + 1)..].Contains('/');
+        // Only direct children count: "a/b" is on path "a", but "a/b/c" is not. The path is
+        // matched together with its separator, so a sibling such as "ab" is not on path "a".
+        var prefix = path.Length == 0 || path.EndsWith('/') ? path : path + "/";
+        return file.StartsWith(prefix, StringComparison.OrdinalIgnoreCase) &&
+               !file[prefix.Length..].Contains('/');
     }
 
     string GetFileNameFromPath(string file)
