@@ -12,7 +12,7 @@ namespace Octopus.Core.Http
             // A credential without a user name adds no header; an empty password still gives
             // Basic.
             if (credential?.UserName == null) return;
-            headers.Authorization = credential.CreateAuthenticationHeader();
+            headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.ASCII.GetBytes(credential.UserName + ":" + credential.Password)));
         }
 
         public static void AddAuthenticationHeader(this HttpRequestHeaders headers, string userName, string password)
