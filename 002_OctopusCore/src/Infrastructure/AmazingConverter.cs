@@ -17,7 +17,15 @@ namespace Octopus.Core.Infrastructure
             if (source == null)
                 return default(T);
 
-            var converted = Convert(source, typeof(T));
+            object converted;
+            try
+            {
+                converted = Convert(source, typeof(T));
+            }
+            catch (Exception)
+            {
+                return default(T);
+            }
 
             // Anything the conversion cannot turn into T, including an unconverted source, gives
             // default(T) instead of throwing.
@@ -31,7 +39,15 @@ namespace Octopus.Core.Infrastructure
             if (source == null)
                 return defaultValue;
 
-            var converted = Convert(source, typeof(T));
+            object converted;
+            try
+            {
+                converted = Convert(source, typeof(T));
+            }
+            catch (Exception)
+            {
+                return defaultValue;
+            }
             return converted is T
                    ? (T)converted
                    : defaultValue;
