@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using System.Linq.Expressions;
@@ -109,6 +110,20 @@ class BusinessProcessAnimator<T, TTKey> : IPeriodicBackgroundService
         {
             logger.Verbose("Animating business process {BusinessProcessType} {EntityId}", typeof(T).Name, id);
 
+            // Re-read under the mutex so the copy is current; if another node has already
+            // processed this record it is no longer the oldest, so skip this interval.
+            var current = await documentStore.Query()
+                .Where(x => x.BusinessProcessState != BusinessProcessState.Completed)
+                .Where(predicate)
+                .OrderBy(x => x.LastModified)
+                .FirstOrDefaultAsync(cancellationToken);
+            if (current == null || !EqualityComparer<TTKey>.Default.Equals(current.Id, id))
+            {
+                logger.Verbose("Business process {BusinessProcessType} {EntityId} was already processed by another node.", typeof(T).Name, id);
+                return;
+            }
+            entity = current;
+
             var now = clock.GetUtcTime();
 
             logger.Verbose("Taking row lock on entity {EntityId}", id);
@@ -137,9 +152,20 @@ class BusinessProcessAnimator<T, TTKey> : IPeriodicBackgroundService
         }
         catch (Exception ex)
         {
-            // Exceptions are logged at Verbose and swallowed, so one failing record does not stop
-            // the periodic loop, and it gets picked up again on a later poll.
-            logger.Verbose(ex, "Business Process Animator exception");
+            // Exceptions are logged and swallowed, so one failing record does not stop
+            // the periodic loop; the record is moved to the back and picked up again on a later poll.
+            logger.Error(ex, "Business Process Animator exception for {BusinessProcessType} {EntityId}", typeof(T).Name, id);
+            try
+            {
+                // A fresh copy is bumped, so a stale or half-animated copy is not saved.
+                var fresh = await documentStore.GetAsync(id, cancellationToken);
+                fresh.BumpLastModified(clock.GetUtcTime());
+                await documentStore.Update(fresh, cancellationToken);
+            }
+            catch (Exception bumpEx)
+            {
+                logger.Error(bumpEx, "Could not move {BusinessProcessType} {EntityId} to the back of the queue", typeof(T).Name, id);
+            }
         }
     }
 }
