@@ -93,9 +93,9 @@ namespace Octopus.Core.Infrastructure.GarbageCollection
         {
             try
             {
-                // Only the files of subdirectories are summed; files directly in the cache folder
-                // itself are not counted.
-                return parent.EnumerateDirectories("*", SearchOption.AllDirectories)
+                // The files directly in the cache folder and the files of all subdirectories are summed.
+                return parent.EnumerateFiles().Sum(file => file.Length)
+                       + parent.EnumerateDirectories("*", SearchOption.AllDirectories)
                              .Select(directory => directory.EnumerateFiles().Sum(file => file.Length))
                              .Sum();
             }
