@@ -30,7 +30,7 @@ public class SystemComponentModelValidationDecorator : IMediator
     {
         // Runs before the inner call, so an invalid command throws a ValidationException and its
         // handler never executes.
-        Validator.ValidateObject(command, new ValidationContext(command));
+        Validator.ValidateObject(command, new ValidationContext(command), validateAllProperties: true);
         var response = await inner.Do(command, cancellationToken);
         var responseValidationResults = new List<ValidationResult>();
         // Response failures are gathered rather than thrown, so all error messages can go into a
@@ -48,7 +48,7 @@ public class SystemComponentModelValidationDecorator : IMediator
     public async Task<TResponse> Request<TRequest, TResponse>(IRequest<TRequest, TResponse> request, CancellationToken cancellationToken)
         where TRequest : IRequest<TRequest, TResponse>
     {
-        Validator.ValidateObject(request, new ValidationContext(request));
+        Validator.ValidateObject(request, new ValidationContext(request), validateAllProperties: true);
         var response = await inner.Request(request, cancellationToken);
         var responseValidationResults = new List<ValidationResult>();
         if (!Validator.TryValidateObject(response, new ValidationContext(response), responseValidationResults))
@@ -68,7 +68,7 @@ public class SystemComponentModelValidationDecorator : IMediator
     public async IAsyncEnumerable<TResponse> BroadcastRequest<TRequest, TResponse>(IBroadcastRequest<TRequest, TResponse> request, [EnumeratorCancellation] CancellationToken cancellationToken)
         where TRequest : IBroadcastRequest<TRequest, TResponse>
     {
-        Validator.ValidateObject(request, new ValidationContext(request));
+        Validator.ValidateObject(request, new ValidationContext(request), validateAllProperties: true);
         // This list is shared by every response in the stream and is never cleared, so a failure
         // report also carries messages from earlier iterations.
         var responseValidationResults = new List<ValidationResult>();
@@ -89,7 +89,7 @@ public class SystemComponentModelValidationDecorator : IMediator
         where TEvent : IEvent
     {
         // Events have no response, so only the event itself is checked before it is passed on.
-        Validator.ValidateObject(@event, new ValidationContext(@event));
+        Validator.ValidateObject(@event, new ValidationContext(@event), validateAllProperties: true);
         await inner.Publish(@event, cancellationToken);
     }
 }
