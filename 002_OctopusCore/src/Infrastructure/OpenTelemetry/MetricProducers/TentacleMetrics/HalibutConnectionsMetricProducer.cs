@@ -5,10 +5,10 @@ namespace Octopus.Core.Infrastructure.OpenTelemetry.MetricProducers.TentacleMetr
 {
     public class HalibutConnectionsMetricProducer : IMetricProducer
     {
-        private readonly Counter<int> currentConnectionsCounter;
+        private readonly UpDownCounter<int> currentConnectionsCounter;
         public HalibutConnectionsMetricProducer(Meter meter)
         {
-            currentConnectionsCounter = meter.CreateCounter<int>(
+            currentConnectionsCounter = meter.CreateUpDownCounter<int>(
                 "octopus_tentacle_halibut_connections_current",
                 description: "A count of the number of connections from polling tentacles.");
         }
