@@ -61,8 +61,8 @@ namespace Octopus.Core.Infrastructure
             // replaced instead of kept next to "Skip".
             return new Dictionary<string, object>(parameters, StringComparer.OrdinalIgnoreCase)
             {
-                {"Skip", skip},
-                {"Take", take}
+                ["Skip"] = skip,
+                ["Take"] = take
             };
         }
 
