@@ -118,8 +118,12 @@ namespace Octopus.Core.Infrastructure.ServiceBus.DataBus
                 });
 
                 // Upload is retried separately so a failed upload does not re-create the file; the
-                // stream is not rewound between attempts.
-                await UploadRetryPolicy.ExecuteAsync(async () => await fileClient.UploadAsync(encryptedStream, options: null, cancellationToken: cancellationToken));
+                // stream is rewound before each attempt.
+                await UploadRetryPolicy.ExecuteAsync(async () =>
+                {
+                    encryptedStream.Seek(0, SeekOrigin.Begin);
+                    await fileClient.UploadAsync(encryptedStream, options: null, cancellationToken: cancellationToken);
+                });
 
                 logger.Debug("DataBus saved stream to Azure Files at '{Path}'.", fileClient.Path);
             }
