@@ -58,6 +58,7 @@ namespace Octopus.Core.Infrastructure.ServiceBus.DataBus
             // The folder is created once before the retries, so a retry never recreates it; if it
             // vanishes between attempts the write fails with DirectoryNotFoundException.
             octopusFileSystem.CreateDirectory(folder);
+            var startPosition = encryptedStream.CanSeek ? encryptedStream.Position : 0;
 
             // Up to 3 retries after the first attempt, so at most 4 writes; every IOException
             // subtype thrown by WriteToFile is retried, including missing folder, too-long path
@@ -67,7 +68,12 @@ namespace Octopus.Core.Infrastructure.ServiceBus.DataBus
                 .RetryAsync(MaxUploadRetries, (exception, retryCount)
                     => logger.Warning(exception, "Exception while writing to NSB DataBus. Retrying... (attempt {RetryCount} of {Retries})",
                         retryCount, MaxUploadRetries))
-                .ExecuteAsync(() => WriteToFile(filePath, encryptedStream, cancellationToken));
+                .ExecuteAsync(() =>
+                {
+                    if (encryptedStream.CanSeek)
+                        encryptedStream.Position = startPosition;
+                    return WriteToFile(filePath, encryptedStream, cancellationToken);
+                });
         }
 
         /// <summary>
@@ -79,8 +85,8 @@ namespace Octopus.Core.Infrastructure.ServiceBus.DataBus
             var activity = Activity.Current;
             try
             {
-                // Each retry passes the same stream again without rewinding it, so a retry after a
-                // partial write begins from wherever the stream was left.
+                // Write rewinds a seekable stream to its starting position before each attempt, so a
+                // retry after a partial write begins from the start of the payload.
                 await octopusFileSystem.ReplaceAsync(filePath, encryptedStream, cancellationToken, MaxUploadRetries).ConfigureAwait(false);
                 logger.Debug("DataBus saved stream to '{0}'.", filePath);
             }
