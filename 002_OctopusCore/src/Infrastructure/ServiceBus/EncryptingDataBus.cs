@@ -109,6 +109,7 @@ namespace Octopus.Core.Infrastructure.ServiceBus
 
             // The hour folder may not exist yet, so it must be created before the write.
             octopusFileSystem.CreateDirectory(directory);
+            var startPosition = stream.CanSeek ? stream.Position : 0;
                   
             // IOExceptions are retried up to 3 more times, so there are at most 4 attempts.
             // ReplaceAsync also has its own 3 retries, so a failure can repeat many times before
@@ -122,6 +123,8 @@ namespace Octopus.Core.Infrastructure.ServiceBus
                 {
                     // This writes the files with the key such that the file is in a relative path, named with a Guid which serves as the unique key.
                     // e.g. dfe8b2e3-6d4d-4f15-b157-0d4586b11fbe in the directory 2018-05-04T06Z (i.e. the date rounded down to the hour)
+                    if (stream.CanSeek)
+                        stream.Position = startPosition;
                     await ExecuteWithExceptionHandling(filePath, stream, cancellationToken);
                 });
             // The key is relative, so it stays valid on any node that has the same rootPath.
