@@ -153,6 +153,7 @@ public class EndpointInitializer(
                 
                 // Start the endpoint
                 var instance = await state.ConfiguredEndpoint.Start(serviceProvider, cancellationToken).ConfigureAwait(false);
+                nsbEndpointSelector.RegisterStartedEndpoint(state.ConfiguredEndpoint);
                 
                 // Update state
                 state.EndpointInstance = instance;
