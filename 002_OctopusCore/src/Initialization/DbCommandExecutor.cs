@@ -102,7 +102,7 @@ namespace Octopus.Core.Initialization
                 {
                     // Parameters are always SqlParameter, so the command factory must produce SQL
                     // Server commands.
-                    command.Parameters.Add(new SqlParameter(commandParameter.Key, commandParameter.Value));
+                    command.Parameters.Add(new SqlParameter(commandParameter.Key, commandParameter.Value ?? DBNull.Value));
                 }
             }
         }
