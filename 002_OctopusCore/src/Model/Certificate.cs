@@ -360,7 +360,7 @@ namespace Octopus.Core.Model
 
         /// <summary>
         /// Keep this list in step with the suffixes produced by ExpandVariable; the sensitive flags
-        /// here differ from it for PrivateKey and PrivateKeyPem.
+        /// here match it for PrivateKey and PrivateKeyPem.
         /// </summary>
         public IReadOnlyList<(string name, bool isSensitive)> GetVariableReferencePropertiesToExpand(VariableType variableType)
         {
@@ -382,8 +382,8 @@ namespace Octopus.Core.Model
                 ("Certificate", false),
                 ("CertificatePem", false),
                 ("ChainPem", false),
-                ("PrivateKey", false),
-                ("PrivateKeyPem", false)
+                ("PrivateKey", true),
+                ("PrivateKeyPem", true)
             };
         }
 
@@ -465,6 +465,9 @@ namespace Octopus.Core.Model
             CertificateData = replacedCertificate.CertificateData;
             Password = replacedCertificate.Password;
             CertificateMetadata = replacedCertificate.CertificateMetadata;
+            Thumbprint = replacedCertificate.Thumbprint;
+            Subject = replacedCertificate.Subject;
+            NotAfter = replacedCertificate.NotAfter;
         }
 
         public CertificatedData ParseCertificateData()
