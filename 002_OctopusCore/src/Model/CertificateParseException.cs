@@ -30,12 +30,12 @@ namespace Octopus.Core.Model
 
         private static string GetMessage(Exception certParseException)
         {
-            // The PEM branch reads the first two non-empty lines and throws
-            // IndexOutOfRangeException when the message has fewer than two.
+            // The PEM branch reads the first two non-empty lines and uses the
+            // whole message when it has fewer than two.
             var split = certParseException.Message.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
             return certParseException switch
             {
-                PemException _ => split[0] + split[1],
+                PemException _ when split.Length >= 2 => split[0] + split[1],
                 Asn1Exception ex => ex.InnerException != null ? ex.Message + " " + ex.InnerException.Message : ex.Message,
                 _ when certParseException.InnerException is CryptographicException => certParseException.Message + " " + certParseException.InnerException.Message,
                 _ => certParseException.Message
