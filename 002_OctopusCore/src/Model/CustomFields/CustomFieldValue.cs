@@ -80,10 +80,10 @@ public class CustomFieldValue : IDeepCloneable<CustomFieldValue>, IDocument<Cust
     public CustomFieldValueCanonicalName CustomFieldValueCanonicalName => CanonicalName.ToCustomFieldValueCanonicalName();
     
     /// <summary>
-    /// This compares only against Id, not against the combined "field/value" form that CanonicalId
-    /// produces.
+    /// This compares against the combined "field/value" form that CanonicalId produces, and also
+    /// against Id.
     /// </summary>
-    public bool IsMatch(CustomFieldValueCanonicalId id) => id.Value.EqualsIgnoreCase(Id.Value) ? true : false;
+    public bool IsMatch(CustomFieldValueCanonicalId id) => id.Value.EqualsIgnoreCase(CanonicalId.Value) || id.Value.EqualsIgnoreCase(Id.Value) ? true : false;
     
     /// <summary>
     /// Uses the equality of the canonical-name type, which may differ from the ignore-case
