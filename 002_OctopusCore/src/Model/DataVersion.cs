@@ -22,9 +22,9 @@ namespace Octopus.Core.Model
             if (Version == null && other?.Version == null) return 0;
             if (Version == null) return -1;
             if (other?.Version == null) return 1;
-            // The loop starts at index 1, so the first byte never affects the result; it also
-            // assumes other is at least as long as this version.
-            for (var i = 1; i < Version.Length; i++)
+            // Bytes are compared from the first; when one version is a prefix of the other,
+            // the shorter one ranks lower.
+            for (var i = 0; i < Version.Length && i < other!.Version.Length; i++)
             {
                 var result = Version[i].CompareTo(other!.Version[i]);
                 if (result != 0)
@@ -32,7 +32,7 @@ namespace Octopus.Core.Model
                     return result;
                 }
             }
-            return 0;
+            return Version.Length.CompareTo(other!.Version.Length);
         }
 
         public override string ToString()
