@@ -128,8 +128,8 @@ namespace Octopus.Core.Model.DeploymentFreezes.RecurringSchedules
                 return true;
             }
 
-            // Hard cap so the minute-by-minute search in the listing method always terminates,
-            // even when no end condition is set or reachable.
+            // Hard cap so the search in the listing method always terminates, even when no end
+            // condition is set or reachable.
             return currentTime.Year > 3000;
         }
 
@@ -157,10 +157,9 @@ namespace Octopus.Core.Model.DeploymentFreezes.RecurringSchedules
 
                 if (!schedule.HasValue)
                 {
-                    // Neither lookup found a window from this moment, so the search steps forward
-                    // one minute. It ends only through the end conditions.
-                    currentTime = currentTime.AddMinutes(1);
-                    continue;
+                    // Neither lookup found a window from this moment, so no later window exists
+                    // and the search ends.
+                    break;
                 }
 
                 schedules.Add(schedule.Value);
@@ -489,7 +488,7 @@ namespace Octopus.Core.Model.DeploymentFreezes.RecurringSchedules
                 RecurringScheduleType.Weekly => new ValueTuple<DateTimeOffset, DateTimeOffset>(start.AddDays(7 * Unit * occurrence)
                         .DateTime
                         .GetStartOfWeek(),
-                    start.AddDays(7 * Unit * occurrence)
+                    end.AddDays(7 * Unit * occurrence)
                         .DateTime
                         .GetEndOfWeek()),
                 RecurringScheduleType.Monthly => new ValueTuple<DateTimeOffset, DateTimeOffset>(start.AddMonths(Unit * occurrence)
