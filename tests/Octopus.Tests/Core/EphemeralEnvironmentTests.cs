@@ -4,6 +4,7 @@ using CalvaDor.MessageContracts.Features.Spaces;
 using Octopus.Core.Features.EphemeralEnvironments;
 using Octopus.Core.Features.EphemeralEnvironments.MessageContracts;
 using Octopus.Core.Model.Environments;
+using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 
@@ -51,5 +52,23 @@ public class EphemeralEnvironmentTests
         await Assert.ThrowsAsync<InvalidOperationException>(() => staticEnvironment.Handle(Command("Environments-3"), CancellationToken.None));
         await notFailedStore.DidNotReceiveWithAnyArgs().Update(default!, default);
         await staticStore.DidNotReceiveWithAnyArgs().Update(default!, default);
+    }
+
+    [Fact]
+    public void Retrying_a_failed_provisioning_is_refused_once_the_environment_is_deprovisioning()
+    {
+        var clock = Substitute.For<Octopus.Time.IClock>();
+        var environment = Ephemeral();
+        environment.ProjectProvisioningFailed(Project, "runbook failed", clock);
+        environment.Deprovision();
+
+        Assert.Throws<DomainException>(() => environment.RetryProjectProvisioning(null, Substitute.For<RunbookRun>(), Project));
+        Assert.Equal(EphemeralEnvironmentProjectStatus.ProvisioningFailed, environment.GetProvisioningStatusForProject(Project));
+
+        // A failed teardown is not a provisioning retry, so the caller can go on to retry the teardown.
+        var tearingDown = Ephemeral();
+        tearingDown.ProjectDeprovisioningFailed(Project, "teardown failed", clock);
+        tearingDown.Deprovision();
+        Assert.False(tearingDown.RetryProjectProvisioning(null, Substitute.For<RunbookRun>(), Project));
     }
 }

@@ -136,6 +136,9 @@ namespace Octopus.Core.Model.Environments
                 return false;
             }
             
+            if(State == EphemeralDeploymentEnvironmentState.Deprovisioning)
+                throw new DomainException("Cannot provision a project while the environment is deprovisioning");
+            
             // Repeats the status check above; it stays in so the transition table remains the
             // single rule for every status change.
             ValidateProjectStatusChange(project, new[] { EphemeralEnvironmentProjectStatus.ProvisioningFailed }, EphemeralEnvironmentProjectStatus.Provisioning);
