@@ -18,7 +18,6 @@ namespace Octopus.Core.Model.Events
             Column(m => m.TenantId).Nullable();
             Column(m => m.Category);
             Column(m => m.UserId);
-            Column(m => m.SpaceId);
             Column(m => m.Username);
             Column(m => m.Occurred);
             Column(m => m.UserAgent);
