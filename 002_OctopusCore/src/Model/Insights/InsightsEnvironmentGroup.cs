@@ -69,8 +69,8 @@ namespace Octopus.Core.Model.Insights
         }
 
         /// <summary>
-        /// The hash adds environments in enumeration order, while Equals ignores order, so two
-        /// equal groups can hash differently if their collections enumerate in different orders.
+        /// The hash combines environments without regard to order, matching Equals, so two
+        /// equal groups hash the same whatever order their collections enumerate in.
         /// </summary>
         public override int GetHashCode()
         {
@@ -80,11 +80,14 @@ namespace Octopus.Core.Model.Insights
 
             if (Environments != null)
             {
+                var environmentsHash = 0;
                 foreach (var environmentId in Environments)
                 {
                     if (environmentId != null)
-                        hash.Add(environmentId);
+                        environmentsHash ^= environmentId.GetHashCode();
                 }
+
+                hash.Add(environmentsHash);
             }
 
             return hash.ToHashCode();
