@@ -172,9 +172,9 @@ namespace Octopus.Core.Model.Kubernetes.ArgoCD
             applicationSources = newApplicationSources.ToList();
 
             var currentScopingIds = GetApplicationScopingIds();
-            // Despite the name, these are scoping ids the old sources had and the new ones lack.
-            // Adding only new ids raises no scope event.
-            var newScopingIds = existingScopingIds.Where(x => !currentScopingIds.Contains(x)).ToArray();
+            // These are scoping ids the new sources have and the old ones lacked.
+            // Removing ids only raises no scope event.
+            var newScopingIds = currentScopingIds.Where(x => !existingScopingIds.Contains(x)).ToArray();
 
             if (newScopingIds.Length != 0)
             {
@@ -231,7 +231,7 @@ namespace Octopus.Core.Model.Kubernetes.ArgoCD
         public string? TryGetClusterDefaultContainerRegistry()
         {
             // Returns null when Annotations is null or the key is absent.
-            return Annotations?.TryGetValue("argo.octopus.comdefault-container-registry", out var registry) == true ? registry : null;
+            return Annotations?.TryGetValue("argo.octopus.com/default-container-registry", out var registry) == true ? registry : null;
         }
 
         public Dictionary<string, List<string>> GetImageUpdatePathAnnotations()
