@@ -325,9 +325,10 @@ namespace Octopus.Core.Model.Lifecycles
                     throw new ArgumentNullException(project.Id);
                 var projectId = project.Id.ToProjectId();
                 var lifecycles = lifecyclesByProject[projectId].ToArray();
-                // Indexing the dictionary throws if a project's space has no static environments
-                // at all, because such a space has no group.
-                var projectEnvironments = GetEnvironmentsForAllLifecyclesInProject(environmentsBySpaceId[project.SpaceId], lifecycles, project);
+                // A space with no static environments at all has no group, so its projects get an
+                // empty list.
+                var spaceEnvironments = environmentsBySpaceId.TryGetValue(project.SpaceId, out var found) ? found : Array.Empty<StaticDeploymentEnvironment>();
+                var projectEnvironments = GetEnvironmentsForAllLifecyclesInProject(spaceEnvironments, lifecycles, project);
                 environmentsLookup.AddRange(projectEnvironments.Select(e => new ProjectIdAndEnvironment(projectId, e)));
             }
             return environmentsLookup.ToLookup(kvp => kvp.ProjectId, kvp => kvp.Environment);
