@@ -204,9 +204,10 @@ namespace Octopus.Core.Model.Logging
                     ClearLookBackBuffer();
 
                 --takeAtLeast;
-                // Flushing here writes the pending gap and buffered verbose lines, and also
-                // flushes the children.
-                Flush();
+                // Flushing here writes the pending gap and buffered verbose lines of this node
+                // only.
+                FlushCurrentGap();
+                while (buffer.Count > 0) entries.Add(buffer.Dequeue());
                 entries.Add(entry);
 
                 switch (entry.Category)
