@@ -16,7 +16,7 @@ namespace Octopus.Core.Model.Machines.DeploymentTargets;
 /// Registers cloud regions as a target type; no account types are supported and no store lookups
 /// are needed.
 /// </summary>
-class CloudRegionDeploymentTargetTypeProvider : IDeploymentTargetTypeProvider
+partial class CloudRegionDeploymentTargetTypeProvider : IDeploymentTargetTypeProvider
 {
     private readonly IMapEndpoint mapper;
 
