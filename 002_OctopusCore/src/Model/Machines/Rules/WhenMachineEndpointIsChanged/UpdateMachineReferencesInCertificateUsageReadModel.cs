@@ -57,15 +57,19 @@ class UpdateMachineReferencesInCertificateUsageReadModel : IHandleDomainEvent<Ma
         // usage untouched.
         var toRemove = previousCertificateReferences.Except(newCertificateReferences).Distinct().ToArray();
         var toAdd = newCertificateReferences.Except(previousCertificateReferences).Distinct().ToArray();
-        // One fetch covers both removals and additions; First below throws if a certificate has no
-        // read model in that result.
+        // One fetch covers both removals and additions; a removal with no read model in that result
+        // is skipped, while an addition without one throws.
         var readModels = await readModelProvider.TryGetMany(toRemove.Concat(toAdd).Select(x => x.ToCertificateId()).ToArray(), cancellationToken);
 
         // Removals run before additions; since the two sets never overlap, the order does not
         // change the outcome.
         foreach (var certificateId in toRemove)
         {
-            var certificateUsageReadModel = readModels.First(r => r.Id == certificateId);
+            var certificateUsageReadModel = readModels.FirstOrDefault(r => r.Id == certificateId);
+            if (certificateUsageReadModel is null)
+            {
+                continue;
+            }
             certificateUsageReadModel.RemoveUsage(CertificateUsageReferrerType.Machine, domainEvent.Machine.Id);
 
             await documentStore.Update(certificateUsageReadModel, cancellationToken);
