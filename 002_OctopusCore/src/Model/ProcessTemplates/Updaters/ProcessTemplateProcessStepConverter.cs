@@ -125,7 +125,8 @@ namespace Octopus.Core.Model.ProcessTemplates.Updaters
                 TenantTagsVariable = action.TenantTagsVariable,
                 ChannelsVariable = action.ChannelsVariable,
                 Condition = System.Enum.Parse<DeploymentActionCondition>(action.Condition.ToString(), true),
-                StepPackageVersion = action.StepPackageVersion
+                StepPackageVersion = action.StepPackageVersion,
+                Inputs = await MapStepPackageInputs(existing, action, cancellationToken)
             };
             actionCopy.ChangeSlug(action.Slug);
 
