@@ -463,9 +463,9 @@ public class ActionTemplateEntityTypeConfiguration : IEntityTypeConfiguration<Ac
         builder.Property(ActionTemplate.JsonColumnName).HasConversion(
             jsonValueConverter,
             jsonValueComparer);
-        // DataVersion is a database row version, but it is excluded from optimistic concurrency
+        // DataVersion is a database row version and is used for optimistic concurrency
         // checks for this entity.
-        builder.Property(x => x.DataVersion).IsRowVersion().IsConcurrencyToken(false);
+        builder.Property(x => x.DataVersion).IsRowVersion();
     }
 }
 #nullable restore
