@@ -65,8 +65,8 @@ public partial class ProcessTemplateParameter : ITemplateParameter, IDeepCloneab
     }
 
     /// <summary>
-    /// Unlike Duplicate, ToDictionary uses the default comparer, so the clone's DisplaySettings
-    /// keys are case-sensitive; values are still shared.
+    /// Like Duplicate, the clone's DisplaySettings keys stay case-insensitive; values are still
+    /// shared.
     /// </summary>
     public ProcessTemplateParameter DeepClone()
     {
@@ -76,7 +76,7 @@ public partial class ProcessTemplateParameter : ITemplateParameter, IDeepCloneab
             Label = Label,
             HelpText = HelpText,
             IsOptional = IsOptional,
-            DisplaySettings = DisplaySettings.ToDictionary(kvp => kvp.Key, kvp => kvp.Value),
+            DisplaySettings = DisplaySettings.ToDictionary(kvp => kvp.Key, kvp => kvp.Value, StringComparer.OrdinalIgnoreCase),
             Values = [..Values]
         };
     }

@@ -69,7 +69,7 @@ namespace Octopus.Core.Model.ProjectTemplates
                 Name = Name,
                 Label = Label,
                 HelpText = HelpText,
-                DisplaySettings = DisplaySettings.ToDictionary(kvp => kvp.Key, kvp => kvp.Value),
+                DisplaySettings = DisplaySettings.ToDictionary(kvp => kvp.Key, kvp => kvp.Value, StringComparer.OrdinalIgnoreCase),
                 Values = new List<TemplateParameterValue>(this.Values)
             };
         }

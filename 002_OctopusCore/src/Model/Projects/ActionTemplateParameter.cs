@@ -83,7 +83,7 @@ namespace Octopus.Core.Model.Projects
                     Label = Label,
                     HelpText = HelpText,
                     DefaultValue = DefaultValue?.DeepClone(),
-                    DisplaySettings = DisplaySettings.ToDictionary(kvp => kvp.Key, kvp => kvp.Value)
+                    DisplaySettings = DisplaySettings.ToDictionary(kvp => kvp.Key, kvp => kvp.Value, StringComparer.OrdinalIgnoreCase)
                 };
             }
 
