@@ -28,8 +28,8 @@ namespace Octopus.Core.Model.Projects.BulkDeployment
             TenantId = tenantId;
             SpecificMachineIds = specificMachineIds;
             ExcludedMachineIds = excludedMachineIds;
-            // Every row starts as not created. A deep clone therefore resets this flag to false,
-            // even when the source row was complete.
+            // Every row starts as not created. A deep clone copies this flag from the source row
+            // after construction.
             HasCreationSucceeded = false;
             ChangeFreezeOverrides(overrideDeploymentFreezeIds, overrideReason);
         }
@@ -76,7 +76,7 @@ namespace Octopus.Core.Model.Projects.BulkDeployment
         
         public BulkRequestedDeployment DeepClone()
         {
-            return new BulkRequestedDeployment(
+            var clone = new BulkRequestedDeployment(
                 EnvironmentId,
                 TenantId,
                 [.. SpecificMachineIds],
@@ -84,6 +84,8 @@ namespace Octopus.Core.Model.Projects.BulkDeployment
                 OverrideDeploymentFreezeIds != null ? [.. OverrideDeploymentFreezeIds] : null,
                 OverrideReason
             );
+            clone.HasCreationSucceeded = HasCreationSucceeded;
+            return clone;
         }
     }
 }
