@@ -339,6 +339,7 @@ namespace Octopus.Core.Model.Projects
                 },
                 ChangesMarkdown = "\\n**Release " + release.Version + "**\\n\\n\\n\\n" + changesMarkdown,
                 TentacleRetentionPeriod = RetentionPeriod.Forever(),
+                DeploymentProcessId = deploymentProcessId,
                 UseGuidedFailure = useGuidedFailure
             };
 
