@@ -230,12 +230,12 @@ namespace Octopus.Core.Model.Projects
         [MemberNotNull(nameof(Name))]
         private void ChangeNameWithoutDomainEvents(string name)
         {
-            if (string.IsNullOrEmpty(name))
+            if (string.IsNullOrWhiteSpace(name))
             {
                 throw new DomainException("Runbook names must not be null or empty");
             }
 
-            if (string.Equals(name, "all", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(name.Trim(), "all", StringComparison.OrdinalIgnoreCase))
             {
                 throw new DomainException("Runbook names must not equal 'all'");
             }
@@ -250,8 +250,7 @@ namespace Octopus.Core.Model.Projects
                 throw new DomainException($"Runbook name length must be between 1 and 200 characters inclusive");
             }
 
-            // The trimmed name is stored, and the 'all' check above ran on the untrimmed value, so
-            // " all " passes it.
+            // The trimmed name is stored; the 'all' check above also ran on the trimmed value.
             Name = name.Trim();
         }
 

@@ -154,10 +154,10 @@ namespace Octopus.Core.Model.Projects.ProjectTrigger
         [MemberNotNull(nameof(Name))]
         public void ChangeName(string name)
         {
-            if (string.IsNullOrEmpty(name))
+            if (string.IsNullOrWhiteSpace(name))
                 throw new DomainException("Project Trigger names must not be null or empty");
             // The name "all" is rejected in any letter case.
-            if (string.Equals(name, "all", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(name.Trim(), "all", StringComparison.OrdinalIgnoreCase))
                 throw new DomainException($"Project Trigger names must not equal 'all'");
             var nameLength = name.Length;
             // The length is checked before trimming, so 200 spaces plus a letter fails even though
