@@ -178,11 +178,16 @@ namespace Octopus.Core.Model.Projects
                     string.Join(",", lifecycleProgress.AllowedTenantEnvironments.Select(kv => $"{kv.Key}=>[{string.Join(",", kv.Value.Select(i => i.ToString()))}]")),
                     string.Join(",", lifecycleProgress.AllowedEnvironments.Select(i => i.ToString()))
                     );
-                // Tenants that already have a release are checked again, and a later, older
-                // release that also qualifies overwrites the one stored earlier.
+                // Tenants that already have a release keep the one stored earlier, which is the
+                // most recent release that qualifies.
                 foreach (var tenant in tenants)
                 {
                     cancellationToken.ThrowIfCancellationRequested();
+
+                    if (tenantAndCurrentRelease.ContainsKey(tenant))
+                    {
+                        continue;
+                    }
 
                     // The indexer throws if the evaluator returned no entry for this tenant.
                     var allowedEnvironments = lifecycleProgress.AllowedTenantEnvironments[tenant.Id.ToTenantId()];
@@ -190,8 +195,7 @@ namespace Octopus.Core.Model.Projects
                     {
                         tracer.Trace("Environment {0} is allowed for release {1} for tenant {2}", destinationEnvironment.Id, release.Id, tenant.Id);
                         tenantAndCurrentRelease[tenant] = release;
-                        // Removing a tenant that was already removed does nothing, so repeat
-                        // matches only change the stored release.
+                        // Removing a tenant that was already removed does nothing.
                         tenantsLeftToProcess.Remove(tenant);
                     }
                     else
