@@ -196,7 +196,6 @@ namespace Octopus.Core.Features.Workers
                 var somethingHappenedEvent2 = new SomethingHappenedToAMachineDomainEvent(worker, activityLogType, null);
                 await domainEventBroker.Publish(somethingHappenedEvent2, CancellationToken.None); // This should continue even if the request is cancelled
             }
-
         }
 
         /// <summary>
