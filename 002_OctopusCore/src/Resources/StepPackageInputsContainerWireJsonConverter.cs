@@ -87,7 +87,7 @@ namespace Octopus.Core.Resources
             var res = JToken.ReadFrom(reader).ToObject<T>(declaredTypeSerializer);
 
             // Results without inputs skip the transformer and are returned as read.
-            if (res.Inputs is null)
+            if (res is null || res.Inputs is null)
             {
                 return res;
             }

@@ -128,7 +128,7 @@ namespace Octopus.Core.Model.Projects
             var model = jToken.ToObject<T>(serializer.WithoutConverter(this))!;
 
             // Without inputs there is nothing to convert back from storage form.
-            if (model.Inputs is null)
+            if (model is null || model.Inputs is null)
             {
                 return model;
             }
