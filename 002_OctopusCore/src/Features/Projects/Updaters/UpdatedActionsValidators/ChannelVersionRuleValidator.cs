@@ -42,9 +42,13 @@ class ChannelVersionRuleValidator : IResolvedUpdatedActionsValidator
                 if (newDonorPackageAction != null && IsPackageBeingRemoved(channelRulePackage, newDonorPackageAction))
                 {
                     //package isn't on the updated action, it's no longer available
-                    var originalPackage = (newDonorPackageAction == null
+                    var originalAction = newDonorPackageAction == null
                         ? originalActions.GetByIdOrName(channelRulePackage.DeploymentActionId)
-                        : originalActions.First(a => a.IsMatch(newDonorPackageAction.Id.ToDeploymentActionIdOrName()))).Packages.GetByIdOrName(channelRulePackage.PackageReferenceId);
+                        : originalActions.FirstOrDefault(a => a.IsMatch(newDonorPackageAction.Id.ToDeploymentActionIdOrName()))
+                          ?? originalActions.GetOrNullByIdOrName(channelRulePackage.DeploymentActionId);
+                    if (originalAction == null)
+                        continue;
+                    var originalPackage = originalAction.Packages.GetByIdOrName(channelRulePackage.PackageReferenceId);
                     // Names the package as it was in the original step, since the updated step no
                     // longer has it.
                     result.Add(new ValidationFailure("packages", string.Format(ErrorTemplate, originalPackage.PackageId, "deleted", channel.Name)));

@@ -50,7 +50,10 @@ class ChannelVersionRuleValidator : IResolvedUpdatedActionsValidator
                 // continued above.
                 var donorPackageAction = newDonorPackageAction is null 
                     ? originalActions.GetByIdOrName(donorPackage.DeploymentActionId) 
-                    : originalActions.First(a => a.IsMatch(newDonorPackageAction.Id.ToDeploymentActionIdOrName()));
+                    : originalActions.FirstOrDefault(a => a.IsMatch(newDonorPackageAction.Id.ToDeploymentActionIdOrName()))
+                      ?? originalActions.GetOrNullByIdOrName(donorPackage.DeploymentActionId);
+                if (donorPackageAction is null)
+                    continue;
                 var packageReference = donorPackageAction.Packages.GetByIdOrName(donorPackage.PackageReferenceId);
                 errors.Add(new ValidationFailure("packages", string.Format(ErrorTemplate, packageReference.PackageId, "deleted", channel.Name)));
             }
