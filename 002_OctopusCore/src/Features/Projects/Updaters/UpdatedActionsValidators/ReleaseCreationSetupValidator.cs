@@ -25,9 +25,9 @@ class ReleaseCreationSetupValidator : IUpdatedActionsValidator
         var project = projectReference.Project;
         var result = new List<ValidationFailure>();
 
-        // Skips when no creation package is set, whether or not auto-create is on; there is
-        // nothing to check then.
-        if (project.ReleaseCreationStrategy?.ReleaseCreationPackage == null)
+        // Skips when auto-create is off or no creation package is set; there is nothing to check
+        // then.
+        if (!project.AutoCreateRelease || project.ReleaseCreationStrategy?.ReleaseCreationPackage == null)
             return result;
 
         // The strategy and its package are both set here.
@@ -38,7 +38,12 @@ class ReleaseCreationSetupValidator : IUpdatedActionsValidator
         // the new step's id, so a rename is still found.
         var originalReleaseCreationStrategyAction = newReleaseCreationStrategyAction == null
             ? originalActions.GetByIdOrName(releaseCreationPackage.DeploymentActionId)
-            : originalActions.First(a => a.IsMatch(newReleaseCreationStrategyAction.Id.ToDeploymentActionIdOrName()));
+            : originalActions.FirstOrDefault(a => a.IsMatch(newReleaseCreationStrategyAction.Id.ToDeploymentActionIdOrName()))
+              ?? originalActions.GetOrNullByIdOrName(releaseCreationPackage.DeploymentActionId);
+
+        // A new step under the package step's name replaces nothing that the original held.
+        if (originalReleaseCreationStrategyAction == null)
+            return result;
 
         if (newReleaseCreationStrategyAction == null)
         {

@@ -41,13 +41,14 @@ class VersioningStrategyValidator : IResolvedUpdatedActionsValidator
 
         var newDonorPackageAction = newActions.GetOrNullByIdOrName(donorPackage.DeploymentActionId);
         // When the donor step still exists it is matched in the original list by its id, so a
-        // renamed step is still found; First throws if the original has no such step.
+        // renamed step is still found; a new step under the donor's name falls back to the name.
         var originalDonorPackageAction = newDonorPackageAction == null
             ? originalActions.GetOrNullByIdOrName(donorPackage.DeploymentActionId)
-            : originalActions.First(a => a.IsMatch(newDonorPackageAction.Id.ToDeploymentActionIdOrName()));
+            : originalActions.FirstOrDefault(a => a.IsMatch(newDonorPackageAction.Id.ToDeploymentActionIdOrName()))
+              ?? originalActions.GetOrNullByIdOrName(donorPackage.DeploymentActionId);
 
-        // Neither list holds the donor step, so the update neither removes nor changes it.
-        if (originalDonorPackageAction == null && newDonorPackageAction == null) return errors;
+        // The original holds no donor step, so the update neither removes nor changes it.
+        if (originalDonorPackageAction == null) return errors;
 
         // Reaching here with no new action means the original had it and the update removes it.
         if (newDonorPackageAction == null)

@@ -24,9 +24,9 @@ internal class ReleaseCreationSetupValidator : IUpdatedActionsValidator
         var project = projectReference.Project;
         var errors = new List<ValidationFailure>();
 
-        // The check runs if either auto-create is on or a trigger package is set. With auto-create
-        // on and no strategy, the dereference below would throw.
-        if (!project.AutoCreateRelease && project.ReleaseCreationStrategy?.ReleaseCreationPackage == null)
+        // The check runs only if auto-create is on and a trigger package is set, so the
+        // dereference below always has a strategy and package.
+        if (!project.AutoCreateRelease || project.ReleaseCreationStrategy?.ReleaseCreationPackage == null)
             return errors;
 
         var releaseCreationPackage = project.ReleaseCreationStrategy.ReleaseCreationPackage;
@@ -35,7 +35,12 @@ internal class ReleaseCreationSetupValidator : IUpdatedActionsValidator
         // expected to find it. Otherwise it is matched by the new step's ID.
         var originalReleaseCreationStrategyAction = newReleaseCreationStrategyAction is null
             ? originalActions.GetByIdOrName(releaseCreationPackage.DeploymentActionId)
-            : originalActions.First(a => a.IsMatch(newReleaseCreationStrategyAction.Id.ToDeploymentActionIdOrName()));
+            : originalActions.FirstOrDefault(a => a.IsMatch(newReleaseCreationStrategyAction.Id.ToDeploymentActionIdOrName()))
+              ?? originalActions.GetOrNullByIdOrName(releaseCreationPackage.DeploymentActionId);
+
+        // A new step under the package step's name replaces nothing that the original held.
+        if (originalReleaseCreationStrategyAction is null)
+            return errors;
 
         if (newReleaseCreationStrategyAction is null)
         {

@@ -36,13 +36,14 @@ internal class VersioningStrategyValidator : IResolvedUpdatedActionsValidator
             return errors;
 
         var newDonorPackageAction = newActions.GetOrNullByIdOrName(donorPackage.DeploymentActionId);
-        // If no step matches in either list, the donor is not treated as part of this process and
-        // no error is raised.
+        // If the original holds no donor step, the update neither removes nor changes it and no
+        // error is raised.
         var donorPackageAction = newDonorPackageAction is null 
             ? originalActions.GetOrNullByIdOrName(donorPackage.DeploymentActionId) 
-            : originalActions.First(a => a.IsMatch(newDonorPackageAction.Id.ToDeploymentActionIdOrName()));
+            : originalActions.FirstOrDefault(a => a.IsMatch(newDonorPackageAction.Id.ToDeploymentActionIdOrName()))
+              ?? originalActions.GetOrNullByIdOrName(donorPackage.DeploymentActionId);
         
-        if (donorPackageAction is null && newDonorPackageAction is null)
+        if (donorPackageAction is null)
             return errors;
 
         if (newDonorPackageAction is null)
