@@ -40,7 +40,7 @@ namespace Octopus.Core.Model
             // The IEnumerable<string> check skips collections already picked up by
             // GetStringEnumerableValues, so nothing is read twice.
             return candidates.Where(p => p.PropertyType.IsClosedTypeOf(typeof(ReferenceCollection<>)) && p.Name.EndsWith("Ids") && !typeof(IEnumerable<string>).IsAssignableFrom(p.PropertyType))
-                .SelectMany(p => (IEnumerable<NamedId>)ConvertGenericsReferenceCollection(p.Name, (dynamic)p.GetValue(source, null)));
+                .SelectMany(p => p.GetValue(source, null) is object value ? (IEnumerable<NamedId>)ConvertGenericsReferenceCollection(p.Name, (dynamic)value) : new NamedId[] { });
         }
 
         static IEnumerable<NamedId> ConvertGenericsReferenceCollection<TId>(string propertyName, ReferenceCollection<TId> collection) where TId : CaseInsensitiveStringTinyType
