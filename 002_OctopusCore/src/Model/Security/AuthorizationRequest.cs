@@ -30,7 +30,7 @@ namespace Octopus.Core.Model.Security
         /// </summary>
         public bool IsRegarding(params string[] requiredDocuments)
         {
-            var wildcardDocuments = RegardingDocumentIds.Where(d => d != null).Where(d => d.EndsWith("-*", StringComparison.OrdinalIgnoreCase)).Select(d => d.Substring(0, d.Length - 2)).ToList();
+            var wildcardDocuments = RegardingDocumentIds.Where(d => d != null).Where(d => d.EndsWith("-*", StringComparison.OrdinalIgnoreCase)).Select(d => d.Substring(0, d.Length - 1)).ToList();
 
             return requiredDocuments.Except(RegardingDocumentIds).Where(document =>
             {
