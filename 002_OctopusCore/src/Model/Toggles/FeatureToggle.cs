@@ -236,15 +236,15 @@ public class FeatureToggle : Aggregate, IDocument<FeatureToggleId>, IMayHaveSpac
 
         if (environment.ToggleStrategy == ToggleStrategy.Targeted)
         {
-            // With SpecificTenants, a tenant matches if listed, or if its bucket (1–100) is below
-            // RolloutPercentage. For example, a percentage of 20 takes buckets 1–19, which is
-            // about 19%.
+            // With SpecificTenants, a tenant matches if listed, or if its bucket (1–100) is at most
+            // RolloutPercentage. For example, a percentage of 20 takes buckets 1–20, which is
+            // about 20%.
             var targetingMatches = environment.TenantTargetingStrategy switch
             {
                 TenantTargetingStrategy.AllTenants => true,
                 TenantTargetingStrategy.SpecificTenants => environment.Tenants.Any(x => x.TenantId == tenantId) ||
                                                            (tenantId is not null && environment.RolloutPercentage != null
-                                                                                 && GetNormalizedNumber(tenantId) <
+                                                                                 && GetNormalizedNumber(tenantId) <=
                                                                                  environment.RolloutPercentage),
                 _ => throw new ArgumentOutOfRangeException()
             };
