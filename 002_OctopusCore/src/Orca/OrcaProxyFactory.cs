@@ -40,10 +40,11 @@ namespace Octopus.Core.Orca
                     }
                     else
                     {
-                        Logger.Information("Using proxy {ProxyServer} for host {Host}", proxyServerUriString, host);
                         // A malformed URI throws here before the cache is updated, so it throws
                         // again on every call for that host.
                         proxyServer = new Uri(proxyServerUriString);
+                        Logger.Information("Using proxy {ProxyServer} for host {Host}",
+                            proxyServer.GetComponents(UriComponents.SchemeAndServer | UriComponents.PathAndQuery, UriFormat.UriEscaped), host);
                     }
                     ProxyCache.Add(host, proxyServer);
                 }
