@@ -247,10 +247,10 @@ namespace Octopus.Core.Orchestration.Targets.Scripting
                     outputTarget = s => taskLog.Write(LogCategory.Retry, s);
                     break;
                 default:
-                    // An unrecognised name becomes an action. It is kept only when a handler
-                    // exists and returns false. With no handler, the action is discarded.
+                    // An unrecognised name becomes an action. It is kept when no handler
+                    // exists or the handler returns false.
                     var message2 = new ScriptOutputAction(serviceMessage.Name, serviceMessage.Properties);
-                    if (scriptOutputActionHandler != null && !scriptOutputActionHandler(message2))
+                    if (scriptOutputActionHandler == null || !scriptOutputActionHandler(message2))
                     {
                         Actions.Add(message2);
                     }
