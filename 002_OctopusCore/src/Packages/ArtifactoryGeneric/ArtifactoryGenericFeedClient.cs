@@ -108,11 +108,11 @@ namespace Octopus.Core.Packages.ArtifactoryGeneric
             var artifactId = GetActualPackageId(packageId);
             var path = GetPackagePath(packageId);
 
-            // Only a null match is filtered here, not an unsuccessful one, so the first artifact
-            // the query returns is taken whatever the regex result.
+            // Null and unsuccessful matches are filtered here, so the first artifact the query
+            // returns whose name matches the regex is taken.
             var artifact = (await GetAllPackages(feedUri, repository, artifactId, path, credentials, cancellationToken).ConfigureAwait(false))
                            .Select(artifact => new { artifact, matches = packageMatcher(artifact) })
-                           .Where(a => a.matches != null)
+                           .Where(a => a.matches?.Success ?? false)
                            .Select(a => a.artifact)
                            .FirstOrDefault();
             return artifact;
@@ -259,10 +259,9 @@ namespace Octopus.Core.Packages.ArtifactoryGeneric
                 if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
                     var authenticationHeader = await GetAuthRequestHeader(response, networkCredential, cancellationToken);
-                    // The retry is always a GET with no body, whatever the original method was,
-                    // and the caller's accept header is applied again because this is a new
-                    // message.
-                    request = new HttpRequestMessage(HttpMethod.Get, url);
+                    // The retry keeps the original method and body, and the caller's accept
+                    // header is applied again because this is a new message.
+                    request = new HttpRequestMessage(request.Method, url) { Content = request.Content };
                     request.Headers.Authorization = authenticationHeader;
 
                     customAcceptHeader?.Invoke(request);
@@ -350,7 +349,7 @@ namespace Octopus.Core.Packages.ArtifactoryGeneric
 
         static string GetOAuthServiceUrl(AuthenticationHeaderValue auth)
         {
-            var authParams = auth.Parameter.Split(',')
+            var authParams = Regex.Split(auth.Parameter, ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)")
                                  .ToDictionary(x => x.Substring(0, x.IndexOf('=')), y => y.Substring(y.IndexOf('=') + 1, y.Length - y.IndexOf('=') - 1).Trim('"'));
             // A missing realm throws KeyNotFoundException.
             var builder = new UriBuilder(authParams["realm"]);

@@ -261,7 +261,7 @@ namespace Octopus.Core.Packages.Docker
                 NetworkCredential feedCredential)
         {
             var authenticationHeaderValues =
-                wwwAuthenticateHeader.Parameter.Split(',').ToDictionary(x => x.Substring(0, x.IndexOf('=')),
+                Regex.Split(wwwAuthenticateHeader.Parameter, ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)").ToDictionary(x => x.Substring(0, x.IndexOf('=')),
                         y => y.Substring(y.IndexOf('=') + 1, y.Length - y.IndexOf('=') - 1).Trim('\"'));
 
             var url = authenticationHeaderValues["realm"];

@@ -250,7 +250,7 @@ namespace Octopus.Core.Packages.Docker
 
         static string GetOAuthServiceUrl(AuthenticationHeaderValue auth)
         {
-            var errorResponse = auth.Parameter!.Split(',')
+            var errorResponse = Regex.Split(auth.Parameter!, ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)")
                 .ToDictionary(x => x.Substring(0, x.IndexOf('=')),
                               y => y.Substring(y.IndexOf('=') + 1, y.Length - y.IndexOf('=') - 1).Trim('"'));
 

@@ -408,7 +408,7 @@ namespace Octopus.Core.Packages.Oci
 
         static string GetOAuthServiceUrl(AuthenticationHeaderValue auth)
         {
-            var attributes = auth.Parameter.Split(',')
+            var attributes = Regex.Split(auth.Parameter, ",(?=(?:[^\"]*\"[^\"]*\")*[^\"]*$)")
                                  .ToDictionary(
                                       x => x.Substring(0, x.IndexOf('=')),
                                       y => y.Substring(y.IndexOf('=') + 1, y.Length - y.IndexOf('=') - 1).Trim('\"'));
