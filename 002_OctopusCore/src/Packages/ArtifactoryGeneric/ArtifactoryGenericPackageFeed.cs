@@ -99,8 +99,11 @@ namespace Octopus.Core.Packages.ArtifactoryGeneric
             // valid versions.
             var packageVersions = await GetPackageVersions(packageId, cancellationToken);
 
-            var results = packageVersions
+            var matchingVersions = packageVersions
                 .Where(searchOptions.SatisfiesVersion)
+                .ToArray();
+
+            var results = matchingVersions
                 .OrderByDescending(v => v, new TolerantVersionComparerWithReleaseNotes())
                 .Skip(skip)
                 .Take(take)
@@ -111,9 +114,9 @@ namespace Octopus.Core.Packages.ArtifactoryGeneric
                 })
                 .ToArray();
 
-            // The total returned here is the page size after skip and take, not the number of
-            // matching versions.
-            return (results, results.Length);
+            // The total returned here is the number of matching versions, not the page size
+            // after skip and take.
+            return (results, matchingVersions.Length);
         }
 
         public async Task<IReadOnlyDictionary<PackageVersionSearchOptions, PackageVersion>>
