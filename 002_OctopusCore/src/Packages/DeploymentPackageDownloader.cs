@@ -113,9 +113,8 @@ namespace Octopus.Core.Packages
             public async Task<TPackage> GetOrAdd(TId identifier, Func<Task<TPackage>> factory,
                 CancellationToken cancellationToken)
             {
-                // The wait's result is ignored, so after ten minutes without the lock the code
-                // proceeds anyway and still releases in finally.
-                await semaphore.WaitAsync(TimeSpan.FromMinutes(10), cancellationToken);
+                // Waits as long as the current factory takes; only cancellation ends the wait.
+                await semaphore.WaitAsync(cancellationToken);
                 try
                 {
                     if (cache.TryGetValue(identifier, out var answer))
@@ -136,7 +135,7 @@ namespace Octopus.Core.Packages
 
             public async Task<Dictionary<TId, TPackage>> Snapshot(CancellationToken cancellationToken)
             {
-                await semaphore.WaitAsync(TimeSpan.FromMinutes(10), cancellationToken);
+                await semaphore.WaitAsync(cancellationToken);
                 try
                 {
                     // Returns a copy so callers can enumerate it without holding the lock.
