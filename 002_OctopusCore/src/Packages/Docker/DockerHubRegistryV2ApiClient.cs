@@ -238,7 +238,7 @@ namespace Octopus.Core.Packages.Docker
             var wwwAuthenticateHeader = response.Headers.WwwAuthenticate.FirstOrDefault(a => a.Scheme == "Bearer");
             if (wwwAuthenticateHeader != null)
             {
-                if (string.IsNullOrEmpty(credential.UserName) || string.IsNullOrEmpty(credential.Password))
+                if (string.IsNullOrEmpty(credential?.UserName) || string.IsNullOrEmpty(credential?.Password))
                 {
                     throw new DockerOAuthException("DockerHub now requires authentication for certain operations, including retrieving and listing tags. Please update your Feed with a DockerHub username and password.");
                 }
