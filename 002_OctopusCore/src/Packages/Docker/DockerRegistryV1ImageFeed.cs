@@ -182,16 +182,18 @@ namespace Octopus.Core.Packages.Docker
         { 
             var versions = await FetchAllPackageVersions(packageId, cancellationToken);
 
-            var packageVersions = versions
+            var matchingVersions = versions
                 .WhereNotNull()
                 .Where(p => searchOptions.SatisfiesVersion(p.Version))
+                .ToArray();
+            var packageVersions = matchingVersions
                 .Skip(skip)
                 .Take(take)
                 .ToArray();
 
-            // The total is the size of this page, not the number of matching tags. For example,
-            // 100 matches with take 30 report 30.
-            return new ValueTuple<PackageVersion[], int>(packageVersions, packageVersions.Length);
+            // The total is the number of matching tags, not the size of this page. For example,
+            // 100 matches with take 30 report 100.
+            return new ValueTuple<PackageVersion[], int>(packageVersions, matchingVersions.Length);
         }
 
         private async Task<IEnumerable<PackageVersion>> FetchAllPackageVersions(string packageId, CancellationToken cancellationToken)
@@ -222,8 +224,8 @@ namespace Octopus.Core.Packages.Docker
         private PackageDescription JTokenToDockerDescription(JToken jtoken)
         {
             var name = ((JValue)jtoken["name"]).Value!.ToString();
-            var isOfficial = (bool?)((JValue)jtoken["is_official"]).Value ?? false;
-            var description = ((JValue)jtoken["description"]).Value!.ToString();
+            var isOfficial = (bool?)((JValue)jtoken["is_official"])?.Value ?? false;
+            var description = ((JValue)jtoken["description"])?.Value?.ToString();
             var titleOfficial = name;
             if (isOfficial)
                 titleOfficial = titleOfficial + " (official)";
@@ -239,8 +241,8 @@ namespace Octopus.Core.Packages.Docker
         private DockerImage JTokenToDockerImage(JToken jtoken)
         {
             var name = ((JValue)jtoken["name"]).Value!.ToString();
-            var isOfficial = (bool?)((JValue)jtoken["is_official"]).Value ?? false;
-            var description = ((JValue)jtoken["description"]).Value!.ToString();
+            var isOfficial = (bool?)((JValue)jtoken["is_official"])?.Value ?? false;
+            var description = ((JValue)jtoken["description"])?.Value?.ToString();
             var titleOfficial = name;
             if (isOfficial)
                 titleOfficial = titleOfficial + " (official)";

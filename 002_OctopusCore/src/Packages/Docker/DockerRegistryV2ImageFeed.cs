@@ -153,19 +153,20 @@ namespace Octopus.Core.Packages.Docker
             // any sorting, so ordering is over all tags, not only the first page.
             var tagsData = await client.GetAllPages(FeedPath($"{packageId}/tags/list?n=1000"), feed.GetCredentials(), cancellationToken);
 
-            var versions = tagsData
+            var matchingVersions = tagsData
                 .SelectMany(x => JObject.Parse(x).SelectToken("tags")?.TryToList<string>() ?? new List<string>())
                 .Select(strVersion => ToVersion(strVersion, searchOptions))
                 .WhereNotNull()
+                .ToArray();
+            var versions = matchingVersions
                 .OrderByDescending(v => v)
                 .Skip(skip)
                 .Take(take)
                 .Select(v => new PackageVersion { Version = v, PackageId = packageId })
                 .ToArray();
 
-            // As in SearchPackages, the total is this page's length; a full page of 30 says
-            // nothing about how many remain.
-            return (versions, versions.Length);
+            // The total is the number of matching tags, not the size of this page.
+            return (versions, matchingVersions.Length);
         }
 
         public async Task<IReadOnlyDictionary<PackageVersionSearchOptions, PackageVersion>> GetLatestVersionPerVersionRule(string packageId, IEnumerable<PackageVersionSearchOptions> searchOptions, CancellationToken cancellationToken)

@@ -121,7 +121,7 @@ namespace Octopus.Core.Packages.Oci
             var feedVersions = await ociRegistryClient.ListVersions(FeedUri, packageId, registry.GetCredentials(), cancellationToken);
             // Each response is a JSON document whose "tags" array holds the tag names; a response
             // without "tags" contributes no versions.
-            var versions = feedVersions
+            var matchingVersions = feedVersions
                 .SelectMany(x => JObject.Parse(x).SelectToken("tags")?.TryToList<string>() ?? new List<string>())
                 .Select(strVersion =>
                 {
@@ -133,6 +133,8 @@ namespace Octopus.Core.Packages.Oci
                     return version;
                 })
                 .WhereNotNull()
+                .ToArray();
+            var versions = matchingVersions
                 .OrderByDescending(v => v)
                 .Skip(skip)
                 .Take(take)
@@ -141,8 +143,8 @@ namespace Octopus.Core.Packages.Oci
                     Version = version,
                     PackageId = packageId
                 }).ToArray();
-            // As with search, the count is the size of this page only.
-            return (versions, versions.Length);
+            // The count is the number of matching tags, not the size of this page.
+            return (versions, matchingVersions.Length);
         }
 
         public async Task<IReadOnlyDictionary<PackageVersionSearchOptions, PackageVersion>> GetLatestVersionPerVersionRule(
