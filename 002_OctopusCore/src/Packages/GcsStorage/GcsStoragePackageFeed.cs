@@ -314,9 +314,11 @@ public class GcsStoragePackageFeed(
             foundFile = await FindSingleFileInBucket(client, bucketName, fileName, cancellationToken);
         }
         
-        // The found file is always labelled ".zip" whatever extension matched, and that label is
-        // the extension the package cache receives.
-        return foundFile != null ? new GcsFoundFile(foundFile, ZipExtension) : null;
+        // The found file is labelled with the extension that follows "<prefix>.<version>" in its
+        // name, and that label is the extension the package cache receives.
+        return foundFile != null
+            ? new GcsFoundFile(foundFile, foundFile.Substring(BuildFileName(prefix, version.ToString(), "").Length))
+            : null;
     }
     
     public async Task<StoredPackage> DownloadPackageToLocalCache(string packageId, IVersion version, ITaskLog log, CancellationToken cancellationToken)
