@@ -216,7 +216,7 @@ namespace Octopus.Core.Packages.Maven
                         var result = doc.SelectNodes("/metadata/versioning/versions/version")
                                         ?.Cast<XmlNode>()
                                         .Select(package => new MavenPackageID(gav.Group, gav.Artifact, package.InnerText))
-                                        .Where(newGav => gav.Version == null || newGav.SemanticVersion.Equals(gav.SemanticVersion))
+                                        .Where(newGav => gav.Version == null || (newGav.SemanticVersion != null && newGav.SemanticVersion.Equals(gav.SemanticVersion)))
                                         .OrderByDescending(newGav => new ComparableVersion(newGav.Version));
 
                         // SelectNodes gives null only in rare cases; a document with no version
@@ -440,7 +440,7 @@ namespace Octopus.Core.Packages.Maven
                                            packageIdentity,
                                            $".{mavenGavFirst.Packaging}",
                                            async (stream, ct) => await (await client.GetAsync(downloadUrl, ct))
-                                                                     .Content.CopyToAsync(stream, ct),
+                                                                     .EnsureSuccessStatusCode().Content.CopyToAsync(stream, ct),
                                            retryCancellationToken), cancellationToken);
         }
 
