@@ -67,6 +67,7 @@ namespace Octopus.Core.Packages.NuGet
         {
             await Task.CompletedTask;
             var package = GetPackage(packageId, version, cancellationToken);
+            if (package == null) return null;
             return new PackageNotes
             {
                 Description = package.Description,
