@@ -31,8 +31,8 @@ namespace Octopus.Core.Packages.NuGet
                 return await Download(client, package, new Uri(packageInfo.DownloadUrl), process, cancellationToken, log);
             }
 
-            // A package the feed does not list is reported as Cancelled, not as an error.
-            return new NuGetDownloadResourceResult(DownloadResourceResultStatus.Cancelled);
+            // A package the feed does not list is reported as NotFound, not as an error.
+            return new NuGetDownloadResourceResult(DownloadResourceResultStatus.NotFound);
         }
     }
 }

@@ -36,8 +36,8 @@ namespace Octopus.Core.Packages.NuGet
             var uri = await GetDownloadUri(package, cancellationToken);
             if (uri == null)
             {
-                // As for V2, a package the feed does not list is reported as Cancelled.
-                return new NuGetDownloadResourceResult(DownloadResourceResultStatus.Cancelled);
+                // As for V2, a package the feed does not list is reported as NotFound.
+                return new NuGetDownloadResourceResult(DownloadResourceResultStatus.NotFound);
             }
 
             return await Download(client, package, uri, process, cancellationToken, log);
