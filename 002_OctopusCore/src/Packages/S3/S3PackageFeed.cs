@@ -130,9 +130,12 @@ namespace Octopus.Core.Packages.S3
                     return packages;
                 }
 
-                // A single ListObjects call, so only the first page of results the service returns
-                // is seen.
-                var packageSettings = await s3Client.ListObjectsAsync(bucketName, prefix, cancellationToken);
+                // Pages through ListObjects until the service reports no further results.
+                var listRequest = new ListObjectsRequest { BucketName = bucketName, Prefix = prefix };
+                ListObjectsResponse packageSettings;
+                do
+                {
+                packageSettings = await s3Client.ListObjectsAsync(listRequest, cancellationToken);
                 
                 foreach (var s3Object in packageSettings.S3Objects)
                 {
@@ -159,6 +162,8 @@ namespace Octopus.Core.Packages.S3
                         packages.Add(packageVersion);
                     }
                 }
+                listRequest.Marker = packageSettings.NextMarker ?? packageSettings.S3Objects.LastOrDefault()?.Key;
+                } while (packageSettings.IsTruncated == true);
 
                 return packages;
             }
@@ -338,7 +343,7 @@ namespace Octopus.Core.Packages.S3
                         bucketName,
                         filePrefix,
                         cancellationToken))
-                    .Where(file => PackageName.TryParseUnsafeFileName(Path.GetFileName(file)).GetValueOrDefault().Version.Equals(version)).ToList();
+                    .Where(file => PackageName.TryParseUnsafeFileName(Path.GetFileName(file))?.Version.Equals(version) == true).ToList();
 
                 var selected = files.FirstOrDefault(file => file.EndsWith(ZipExtension)) ?? files.FirstOrDefault();
 
