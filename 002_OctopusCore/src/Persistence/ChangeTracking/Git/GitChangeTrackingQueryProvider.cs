@@ -29,8 +29,10 @@ public class GitChangeTrackingQueryProvider<TDocument, TKey>: IAsyncQueryProvide
 
     public IQueryable<TElement> CreateQuery<TElement>(Expression expression)
     {
-        // The query is always built as TDocument and cast, so a projection to another element type
-        // fails at this cast.
+        // Queries over TDocument are wrapped so their results are tracked; a projection to another
+        // element type is built by the inner provider and returned unwrapped.
+        if (typeof(TElement) != typeof(TDocument))
+            return innerQueryProvider.CreateQuery<TElement>(expression);
         return (IQueryable<TElement>) new GitChangeTrackingQueryable<TDocument, TKey>(innerQueryProvider.CreateQuery<TDocument>(expression), gitChangeTracker);
     }
 
