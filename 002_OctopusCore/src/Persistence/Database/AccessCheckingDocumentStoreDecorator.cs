@@ -71,7 +71,7 @@ public class AccessCheckingDocumentStoreDecorator<TDocument, TKey> : IDocumentSt
     public IDocumentStore<TDocument, TKey> WithoutScoping(string? explanation = null) => new AccessCheckingDocumentStoreDecorator<TDocument, TKey>(inner.WithoutScoping(explanation));
     public IDocumentStore<TDocument, TKey> WithoutAuditing(string? explanation = null) => new AccessCheckingDocumentStoreDecorator<TDocument, TKey>(inner.WithoutAuditing(explanation));
     /// <summary>
-    /// Not wrapped, so the read-only view returned here has no view check.
+    /// Wrapped again, so the read-only view returned here keeps the view check.
     /// </summary>
-    public IDocumentStore<TDocument, TKey> AsReadOnly() => inner.AsReadOnly();
+    public IDocumentStore<TDocument, TKey> AsReadOnly() => new AccessCheckingDocumentStoreDecorator<TDocument, TKey>(inner.AsReadOnly());
 }
