@@ -64,9 +64,9 @@ public static class DatabaseFacadeExtensionMethods
     {
         using var command = database.CreateDbCommand(query, args, commandTimeout);
         var result = command.ExecuteScalar();
-        // A DBNull result maps to default(TResult). Any other value is cast directly, so its
+        // A null or DBNull result maps to default(TResult). Any other value is cast directly, so its
         // runtime type must match TResult exactly, with no numeric conversion.
-        return result != DBNull.Value ? (TResult)result : default;
+        return result != null && result != DBNull.Value ? (TResult)result : default;
     }
 
     public static async Task<TResult> ExecuteScalarAsync<TResult>(this DatabaseFacade database,
@@ -77,7 +77,7 @@ public static class DatabaseFacadeExtensionMethods
     {
         await using var command = database.CreateDbCommand(query, args, commandTimeout);
         var result = await command.ExecuteScalarAsync(cancellationToken);
-        return result != DBNull.Value ? (TResult)result : default;
+        return result != null && result != DBNull.Value ? (TResult)result : default;
     }
 
     public static DbDataReader ExecuteReader(this DatabaseFacade database,
