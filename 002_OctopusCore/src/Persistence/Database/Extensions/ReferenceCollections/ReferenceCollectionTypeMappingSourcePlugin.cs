@@ -41,7 +41,7 @@ namespace Octopus.Core.Persistence.Database.Extensions.ReferenceCollections
             var genericArgument = type == typeof(ReferenceCollection) ||
                                   type == typeof(ReadOnlyReferenceCollection)
                 ? typeof(string)
-                : type.GetGenericArguments()[0];
+                : GetCollectionElementType(type);
             if (genericArgument != typeof(string))
             {
                 if (!genericArgument.IsTinyType())
@@ -83,6 +83,21 @@ namespace Octopus.Core.Persistence.Database.Extensions.ReferenceCollections
 
             // Set the relational type mapping information
             return coreMapping?.WithTypeMappingInfo(in mappingInfo);
+        }
+
+        private static Type GetCollectionElementType(Type type)
+        {
+            for (var current = type; current != null; current = current.BaseType)
+            {
+                if (!current.IsGenericType)
+                    continue;
+
+                var definition = current.GetGenericTypeDefinition();
+                if (definition == typeof(ReferenceCollection<>) || definition == typeof(ReadOnlyReferenceCollection<>))
+                    return current.GetGenericArguments()[0];
+            }
+
+            return type.GetGenericArguments()[0];
         }
     }
 }
