@@ -109,9 +109,9 @@ public sealed class RelationalQueryableMethodTranslatingExpressionVisitor : SqlS
         }
 
         var selectExpression = (SelectExpression)source.QueryExpression;
-        // Query hints annotate the whole select rather than a table, so the visitor's target is
-        // the select itself.
-        var newSelectExpression = (SelectExpression)new AnnotationApplyingExpressionVisitor(selectExpression, new Annotation("Octo:Relational.QueryHints", queryHints)).Visit(selectExpression);
+        // Query hints are read from table expressions by the generator and apply to the whole
+        // statement, so they attach to every table, joined ones included.
+        var newSelectExpression = (SelectExpression)new AllTablesAnnotationApplyingExpressionVisitor(new Annotation("Octo:Relational.QueryHints", queryHints)).Visit(selectExpression);
         return source.Update(newSelectExpression, source.ShaperExpression);
     }
 
