@@ -42,17 +42,24 @@ public sealed class QueryHintsExpression : Expression, IEquatable<IReadOnlyList<
             return true;
         }
 
-        // Counts must match first, because the loop below only checks that each of this list's
-        // hints appears in the other list.
         if (Value.Count != other.Count)
         {
             return false;
         }
 
+        // Each list's hints must appear in the other list.
         var oneValue = Value;
         foreach (var queryHint in oneValue)
         {
             if (!other.Contains(queryHint))
+            {
+                return false;
+            }
+        }
+
+        foreach (var queryHint in other)
+        {
+            if (!oneValue.Contains(queryHint))
             {
                 return false;
             }

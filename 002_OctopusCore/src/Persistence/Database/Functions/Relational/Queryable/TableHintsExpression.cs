@@ -45,11 +45,18 @@ public sealed class TableHintsExpression : Expression, IEquatable<IReadOnlyList<
             return false;
         }
 
-        // Counts already match, so each of this list's hints only needs to appear in the other
-        // list.
+        // Each list's hints must appear in the other list.
         foreach (var tableHint in Value)
         {
             if (!otherTableHints.Contains(tableHint))
+            {
+                return false;
+            }
+        }
+
+        foreach (var tableHint in otherTableHints)
+        {
+            if (!Value.Contains(tableHint))
             {
                 return false;
             }
