@@ -1,6 +1,16 @@
+using Autofac;
+using Octopus.Core.Model;
+using Octopus.Core.Model.Artifacts;
+using Octopus.Core.Model.Attachments;
+using Octopus.Core.Model.Events;
+using Octopus.Core.Model.Exceptions;
+using Octopus.Core.Model.Logging;
 using Octopus.Core.Persistence;
+using Octopus.Core.Persistence.ChangeTracking;
 using Octopus.Core.Persistence.ChangeTracking.Git;
 using Octopus.Core.Persistence.Database;
+using Octopus.Core.Persistence.Database.Deletion;
+using Octopus.Core.Persistence.Database.Indexes;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Security.Permissions;
 using Octopus.Data.Model;
@@ -9,10 +19,11 @@ namespace Octopus.Tests.Core;
 
 public class DocumentStoreTests
 {
-    public sealed class Doc(string id, string name) : IId<string>
+    public sealed class Doc(string id, string name) : IId<string>, IHaveAttachments
     {
         public string Id { get; } = id;
         public string Name { get; } = name;
+        public IEnumerable<AttachmentReference> AttachmentReferences { get; init; } = [];
     }
 
     [Fact]
@@ -40,5 +51,36 @@ public class DocumentStoreTests
         var store = new AccessCheckingDocumentStoreDecorator<Doc, string>(inner).AsReadOnly();
 
         Assert.Throws<UserDoesNotHaveAccessException>(() => store.Get("Docs-1"));
+    }
+
+    [Fact]
+    public async Task A_vetoed_delete_keeps_the_document_attachments()
+    {
+        var document = new Doc("Docs-1", "first") { AttachmentReferences = [new AttachmentReference { Key = "attachments/1" }] };
+        var checker = Substitute.For<IAccessChecker<Doc>>();
+        checker.CanDelete(document).Returns(RestrictionResult.Allow());
+        var queryExecutor = Substitute.For<IOctopusQueryExecutor>();
+        queryExecutor.GetAccessChecker<Doc>().Returns(checker);
+        var reference = Substitute.For<IReferencingDocument>();
+        reference.Relationship.Returns(nameof(RelationshipIdentifier.DashboardConfigurationToProject));
+        reference.Document.Returns(new object());
+        var usageFinder = Substitute.For<IDocumentUsageFinder>();
+        usageFinder.FindReferences<Doc, string>(Arg.Any<IOctopusQueryExecutor>(), document).Returns([reference]);
+        var veto = Substitute.For<IDeletionRule>();
+        veto.CheckVetoCondition(Arg.Any<object>(), Arg.Any<IReferencingDocument>()).Returns(true);
+        veto.Formatter.Returns(_ => "in use");
+        var rules = Substitute.For<IDeletionRules>();
+        rules.TryGetVetoRule(Arg.Any<RelationshipIdentifier>(), out Arg.Any<IDeletionRule?>()).Returns(x =>
+        {
+            x[1] = veto;
+            return true;
+        });
+        var attachments = Substitute.For<IAttachmentStore>();
+        var command = new DeleteRelatedDocumentsCommand(usageFinder, new Lazy<IAttachmentStore>(() => attachments), new Lazy<IServerLogDeleter>(Substitute.For<IServerLogDeleter>()),
+            rules, Substitute.For<IEventStore>(), Substitute.For<Serilog.ILogger>(), Substitute.For<ILifetimeScope>(), Substitute.For<IChangesProvider>());
+
+        await Assert.ThrowsAsync<DomainException>(() => command.Delete<Doc, string>(document, queryExecutor, CancellationToken.None));
+
+        await attachments.DidNotReceiveWithAnyArgs().DeleteAsync(default!, default);
     }
 }

@@ -69,12 +69,6 @@ public class DeleteRelatedDocumentsCommand : IDeleteRelatedDocumentsCommand
         restrictedQueryExecutor.GetAccessChecker<TDocument>()
             .AssertCanDelete(document);
 
-        if (document is IHaveAttachments withAttachments)
-            await DeleteAttachments(withAttachments, cancellationToken);
-
-        if (document is IHaveActivityLogs withActivityLogs)
-            DeleteActivityLogs(withActivityLogs);
-
         // Reference lookup and special cases run as system so references the caller cannot see are
         // still handled; veto messages still use the restricted executor.
         var unrestrictedQueryExecutor = restrictedQueryExecutor.AsSystemRunner();
@@ -84,6 +78,7 @@ public class DeleteRelatedDocumentsCommand : IDeleteRelatedDocumentsCommand
         if (references.None())
         {
             logger.Verbose("Did not find any documents that reference this document");
+            await DeleteAttachmentsAndLogs(document, cancellationToken);
             return;
         }
         using var deletionActivity = ActivitySources.Default.StartActivity("Executing deletion rules");
@@ -105,6 +100,17 @@ public class DeleteRelatedDocumentsCommand : IDeleteRelatedDocumentsCommand
             ExecuteSpecialRule(relationship, document, reference, unrestrictedQueryExecutor);
             await ExecuteDeleteRule(relationship, document, reference, cancellationToken);
         }
+
+        await DeleteAttachmentsAndLogs(document, cancellationToken);
+    }
+
+    async Task DeleteAttachmentsAndLogs(object document, CancellationToken cancellationToken)
+    {
+        if (document is IHaveAttachments withAttachments)
+            await DeleteAttachments(withAttachments, cancellationToken);
+
+        if (document is IHaveActivityLogs withActivityLogs)
+            DeleteActivityLogs(withActivityLogs);
     }
 
     void ExecuteVetoRule<TKey>(RelationshipIdentifier relationship, IId<TKey> document, IReferencingDocument reference, IEnumerable<IReferencingDocument> allReferences, IOctopusQueryExecutor queryExecutor)
