@@ -1,16 +1,20 @@
 using Autofac;
+using NSubstitute.Extensions;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Artifacts;
 using Octopus.Core.Model.Attachments;
+using Octopus.Core.Model.Dashboards;
 using Octopus.Core.Model.Events;
 using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Logging;
+using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
 using Octopus.Core.Persistence.ChangeTracking;
 using Octopus.Core.Persistence.ChangeTracking.Git;
 using Octopus.Core.Persistence.Database;
 using Octopus.Core.Persistence.Database.Deletion;
 using Octopus.Core.Persistence.Database.Indexes;
+using Octopus.Core.Persistence.Database.Indexes.Relationships;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Security.Permissions;
 using Octopus.Data.Model;
@@ -82,5 +86,17 @@ public class DocumentStoreTests
         await Assert.ThrowsAsync<DomainException>(() => command.Delete<Doc, string>(document, queryExecutor, CancellationToken.None));
 
         await attachments.DidNotReceiveWithAnyArgs().DeleteAsync(default!, default);
+    }
+
+    [Fact]
+    public void Dashboards_that_include_a_project_are_found_from_the_project()
+    {
+        var relationships = Substitute.For<IHaveRelationships>();
+        relationships.ReturnsForAll(relationships);
+
+        new ProjectRelationships().ContributeRelationships(relationships);
+
+        var call = Assert.Single(relationships.ReceivedCalls(), c => c.GetArguments().FirstOrDefault() is RelationshipIdentifier.DashboardConfigurationToProject);
+        Assert.Equal(new[] { typeof(Project), typeof(DashboardConfiguration) }, call.GetMethodInfo().GetGenericArguments().Take(2));
     }
 }

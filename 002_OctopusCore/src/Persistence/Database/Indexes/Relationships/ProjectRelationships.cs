@@ -30,7 +30,7 @@ namespace Octopus.Core.Persistence.Database.Indexes.Relationships
     {
         /// <summary>
         /// Calls are chained, so each AddRelationship returns the same registry. The dashboard link
-        /// is declared with Tenant as its source type, yet its filter compares against a project
+        /// is declared with Project as its source type, and its filter compares against a project
         /// id.
         /// </summary>
         public void ContributeRelationships(IHaveRelationships relationships)
@@ -49,7 +49,7 @@ namespace Octopus.Core.Persistence.Database.Indexes.Relationships
             // placeholders. Freezes owned by the project are registered separately, under their
             // own identifier.
             relationships.AddRelationship<Project, Project>(RelationshipIdentifier.ClonedProjectToProject, new RefineBeforeEnumeration<Project, Project>((proj, query) => query.Where(p => p.ClonedFromProjectId == proj.Id)))
-                .AddRelationship<Tenant, DashboardConfiguration>(RelationshipIdentifier.DashboardConfigurationToProject, new RefineBeforeEnumeration<Tenant, DashboardConfiguration>((project, query) => query.Where(d => d.IncludedProjectIds.Contains(project.Id.ToProjectId()))))
+                .AddRelationship<Project, DashboardConfiguration>(RelationshipIdentifier.DashboardConfigurationToProject, new RefineBeforeEnumeration<Project, DashboardConfiguration>((project, query) => query.Where(d => d.IncludedProjectIds.Contains(project.Id.ToProjectId()))))
                 .AddRelationship<Project, Deployment, DeploymentId>(RelationshipIdentifier.DeploymentToProject, new RefineBeforeEnumeration<Project, Deployment>((proj, query) => query.Where(d => d.ProjectId == proj.Id.ToProjectId())))
                 .AddRelationship<Project, ProjectTrigger.ProjectTrigger>(RelationshipIdentifier.ProjectTriggerToProject, new RefineBeforeEnumeration<Project, ProjectTrigger.ProjectTrigger>((proj, query) => query.Where(d => d.ProjectId == proj.Id.ToProjectId())))
                 .AddRelationship<Project, DeploymentProcess, DeploymentProcessIdentifier>(RelationshipIdentifier.DeploymentProcessToProject, new RefineBeforeEnumeration<Project, DeploymentProcess>((proj, query) => query.Where(d => d.OwnerId == proj.Id)))
