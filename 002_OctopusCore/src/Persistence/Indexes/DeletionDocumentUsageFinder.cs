@@ -36,7 +36,7 @@ namespace Octopus.Core.Persistence.Indexes
             // stops registration.
             var contributors = assembly.GetTypes()
                                        .Where(type => contributorType.IsAssignableFrom(type))
-                                       .Where(type => type.IsClass)
+                                       .Where(type => type.IsClass && !type.IsAbstract)
                                        .Select(type => Activator.CreateInstance(type) as IContributeRelationships);
             foreach (var relationship in contributors)
                 relationship.ContributeRelationships(this);

@@ -123,7 +123,7 @@ namespace Octopus.Core.Persistence.Database.Indexes
         {
             foreach (var type in assembly.GetTypes()
                                          .Where(type => typeof(IContributeRelationships).IsAssignableFrom(type))
-                                         .Where(type => type.IsClass))
+                                         .Where(type => type.IsClass && !type.IsAbstract))
             {
                 ((IContributeRelationships)Activator.CreateInstance(type)!).ContributeRelationships(this);
             }
