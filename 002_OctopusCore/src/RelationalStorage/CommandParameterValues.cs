@@ -48,7 +48,7 @@ public class CommandParameterValues : IEnumerable<KeyValuePair<string, object>>
                 var pattern = Regex.Escape("@" + key.TrimStart('@')) + @"(?=[^\w\$@#_]|$)";
 
                 // An empty collection yields "()", which is not valid SQL in an IN clause.
-                var replacementParameters = $"({string.Join(", ", parameters.Select(x => "@" + x))})";
+                var replacementParameters = $"({string.Join(", ", parameters.Select(x => "@" + x.TrimStart('@')))})";
                 
                 sql = Regex.Replace(
                     sql,

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Octopus.Core.Persistence.Database.Functions.Relational;
 using Octopus.Core.Persistence.Database.Functions.Relational.Queryable;
+using Octopus.Core.RelationalStorage;
 
 namespace Octopus.Tests.Core;
 
@@ -36,5 +37,14 @@ public class RelationalStorageTests
             .ToQueryString();
 
         Assert.EndsWith("OPTION (RECOMPILE)", sql.TrimEnd());
+    }
+
+    [Fact]
+    public void A_collection_parameter_whose_key_has_an_at_sign_expands_to_the_sent_parameter_names()
+    {
+        var values = new CommandParameterValues { { "@ids", new[] { "a", "b" } } };
+
+        Assert.Equal("SELECT * FROM T WHERE Id IN (@ids_1, @ids_2)", values.PreprocessSql("SELECT * FROM T WHERE Id IN @ids"));
+        Assert.Equal(new[] { "@ids_1", "@ids_2" }, values.ToSqlParameterCollection().Select(p => p.ParameterName));
     }
 }
