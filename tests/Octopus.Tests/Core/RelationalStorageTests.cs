@@ -1,7 +1,10 @@
 using Microsoft.EntityFrameworkCore;
+using Newtonsoft.Json;
+using NuGet.Versioning;
 using Octopus.Core.Persistence.Database.Functions.Relational;
 using Octopus.Core.Persistence.Database.Functions.Relational.Queryable;
 using Octopus.Core.RelationalStorage;
+using Octopus.Core.RelationalStorage.Converters;
 
 namespace Octopus.Tests.Core;
 
@@ -46,5 +49,20 @@ public class RelationalStorageTests
 
         Assert.Equal("SELECT * FROM T WHERE Id IN (@ids_1, @ids_2)", values.PreprocessSql("SELECT * FROM T WHERE Id IN @ids"));
         Assert.Equal(new[] { "@ids_1", "@ids_2" }, values.ToSqlParameterCollection().Select(p => p.ParameterName));
+    }
+
+    public class WithVersions
+    {
+        public NuGetVersion? NuGetVersion { get; set; }
+        public string? Name { get; set; }
+    }
+
+    [Fact]
+    public void A_nuget_version_property_reads_back_its_own_value()
+    {
+        var read = JsonConvert.DeserializeObject<WithVersions>("{\"NuGetVersion\":\"1.2.3\",\"Name\":\"n\"}", new CustomNuGetVersionJsonConverter())!;
+
+        Assert.Equal(new NuGetVersion("1.2.3"), read.NuGetVersion);
+        Assert.Equal("n", read.Name);
     }
 }

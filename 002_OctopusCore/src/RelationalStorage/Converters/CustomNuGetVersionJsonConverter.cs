@@ -28,7 +28,7 @@ namespace Octopus.Core.RelationalStorage.Converters
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            var versionAsString = reader.ReadAsString();
+            var versionAsString = reader.Value as string;
 
             // A JSON null yields null instead of a version.
             if (versionAsString == null)
