@@ -5,6 +5,7 @@ using Octopus.Core.Persistence.Database.Functions.Relational;
 using Octopus.Core.Persistence.Database.Functions.Relational.Queryable;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.RelationalStorage.Converters;
+using Octopus.Versioning;
 
 namespace Octopus.Tests.Core;
 
@@ -53,6 +54,7 @@ public class RelationalStorageTests
 
     public class WithVersions
     {
+        public IVersion? Version { get; set; }
         public NuGetVersion? NuGetVersion { get; set; }
         public string? Name { get; set; }
     }
@@ -63,6 +65,15 @@ public class RelationalStorageTests
         var read = JsonConvert.DeserializeObject<WithVersions>("{\"NuGetVersion\":\"1.2.3\",\"Name\":\"n\"}", new CustomNuGetVersionJsonConverter())!;
 
         Assert.Equal(new NuGetVersion("1.2.3"), read.NuGetVersion);
+        Assert.Equal("n", read.Name);
+    }
+
+    [Fact]
+    public void A_version_property_reads_back_its_own_value()
+    {
+        var read = JsonConvert.DeserializeObject<WithVersions>("{\"Version\":\"1.2.3\",\"Name\":\"n\"}", new CustomVersionJsonConverter())!;
+
+        Assert.Equal("1.2.3", read.Version?.ToString());
         Assert.Equal("n", read.Name);
     }
 }

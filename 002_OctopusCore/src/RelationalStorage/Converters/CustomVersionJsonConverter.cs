@@ -31,7 +31,7 @@ namespace Octopus.Core.RelationalStorage.Converters
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
         {
-            var versionAsString = reader.ReadAsString();
+            var versionAsString = reader.Value?.ToString();
 
             if (versionAsString == null)
             {
