@@ -1,3 +1,4 @@
+using CalvaDor.MessageContracts;
 using Microsoft.EntityFrameworkCore;
 using Newtonsoft.Json;
 using NuGet.Versioning;
@@ -75,5 +76,13 @@ public class RelationalStorageTests
 
         Assert.Equal("1.2.3", read.Version?.ToString());
         Assert.Equal("n", read.Name);
+    }
+
+    [Fact]
+    public async Task A_reference_collection_cut_off_before_its_array_closes_fails_to_read()
+    {
+        var reading = Task.Run(() => JsonConvert.DeserializeObject<ReferenceCollection>("[\"a\"", new UntypedReferenceCollectionJsonConverter()));
+
+        await Assert.ThrowsAnyAsync<JsonException>(() => reading.WaitAsync(TimeSpan.FromSeconds(10)));
     }
 }

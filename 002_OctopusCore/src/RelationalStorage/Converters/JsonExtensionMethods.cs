@@ -36,7 +36,7 @@ namespace Octopus.Core.RelationalStorage.Converters
                 switch (reader.TokenType)
                 {
                     case JsonToken.None:
-                        continue;
+                        throw new JsonSerializationException("Unexpected end of input while reading an array");
                     // Reading stops after the array's EndArray token.
                     case JsonToken.EndArray:
                         yield break;
