@@ -41,7 +41,7 @@ AND IC.is_included_column = 0
 INNER JOIN sys.objects O ON I.object_id = O.object_id
 INNER JOIN sys.schemas S ON O.schema_id = S.schema_id
 WHERE S.name = @schema and I.name = @name
-ORDER BY C.name, IC.is_descending_key";
+ORDER BY IC.key_ordinal";
         private readonly IRawSqlQueryExecutor queryExecutor;
 
         public IndexLoader(IRawSqlQueryExecutor queryExecutor)
@@ -78,8 +78,8 @@ ORDER BY C.name, IC.is_descending_key";
                     while (dr.Read())
                     {
                         var column = GetKeyColumnFromDataRecord(dr);
-                        // Assumes the first query produced an index. The columns are added in name
-                        // order, not in key order.
+                        // Assumes the first query produced an index. The columns are added in key
+                        // order.
                         index.KeyColumns.Add(column);
                     }
                 },
