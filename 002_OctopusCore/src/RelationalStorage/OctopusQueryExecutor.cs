@@ -277,16 +277,17 @@ namespace Octopus.Core.RelationalStorage
 
         public void Delete<TDocument, TKey>(TKey id) where TDocument : class, IId<TKey>
         {
-            // Loading first enforces view access and throws when the record does not exist, so
-            // Delete by id never reaches the delete check itself; deletion rights for that path
-            // rest on the view check alone.
+            // Loading first enforces view access and throws when the record does not exist; the
+            // delete check then runs against the loaded document.
             var document = LoadRequired<TDocument, TKey>(id);
+            AssertCanDelete((dynamic)document);
             dbContext.Set<TDocument>().Remove(document);
         }
 
         public async Task DeleteAsync<TDocument, TKey>(TKey id, CancellationToken cancellationToken) where TDocument : class, IId<TKey>
         {
             var document = await LoadRequiredAsync<TDocument, TKey>(id, cancellationToken);
+            AssertCanDelete((dynamic)document);
             dbContext.Set<TDocument>().Remove(document);
         }
 
