@@ -25,12 +25,13 @@ namespace Octopus.Core.RelationalStorage
             if (settings != null)
                 return settings;
 
-            settings = new JsonSerializerSettings();
-            initializer.Initialize(settings, encryption);
+            var created = new JsonSerializerSettings();
+            initializer.Initialize(created, encryption);
             // Set after the initializer runs, so it replaces any ContractResolver the initializer
             // assigned.
-            settings.ContractResolver = new PrivateMemberContractResolver();
-            return settings;
+            created.ContractResolver = new PrivateMemberContractResolver();
+            settings = created;
+            return created;
         }
     }
 }
