@@ -28,9 +28,11 @@ namespace Octopus.Core.RelationalStorage
         {
             if (message.StartsWith("Writing type name", StringComparison.Ordinal))
             {
-                // Skips the 18 characters of "Writing type name " (17 letters plus the space) and
-                // keeps the rest as the name.
-                var typeName = message[18..];
+                // The message reads "Writing type name '{name}' for {type}." followed by the path, so
+                // the name is the text between the first quote and the "' for " that follows it.
+                var start = message.IndexOf('\'') + 1;
+                var end = message.IndexOf("' for ", start, StringComparison.Ordinal);
+                var typeName = start > 0 && end > start ? message[start..end] : message[18..];
                 logger.Verbose("Type {TypeName} was written to the database", typeName);
                 recorder.Record(typeName);
             }
