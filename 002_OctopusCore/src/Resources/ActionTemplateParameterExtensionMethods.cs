@@ -29,9 +29,9 @@ namespace Octopus.Core.Resources
 
         public static string GetControlType(this ActionTemplateParameterResource resource)
         {
-            // A null DefaultValue reports no control type even when the key is present.
+            // Null DisplaySettings report no control type.
             // ContainsKey keeps the indexer below from throwing on a missing key.
-            if (resource.DefaultValue == null || !resource.DisplaySettings.ContainsKey(ControlTypeDisplayExtensionMethods.DisplaySettingsKey))
+            if (resource.DisplaySettings == null || !resource.DisplaySettings.ContainsKey(ControlTypeDisplayExtensionMethods.DisplaySettingsKey))
             {
                 return null;
             }
