@@ -291,9 +291,9 @@ namespace Octopus.Core.Resources
                     PackageIdPolyfillFromModel.Polyfill(modified, original, fromLegacyClient);
                     FeedIdPolyfillFromModel.Polyfill(modified, original, fromLegacyClient);
 
-                    // The model path gives this preference to Azure App Service steps only, so
-                    // script steps here let the legacy property win when both sides changed.
-                    var preferNewAcquisitionLocation = actionType == "Octopus.AzureAppService";
+                    // The model path gives this preference to the same step types as the resource
+                    // path, so the package reference wins when both sides changed.
+                    var preferNewAcquisitionLocation = ShouldPreferNewAcquisitionLocation(actionType);
                     AcquisitionLocationPolyfillFromModel.Polyfill(modified, original, fromLegacyClient, preferNewAcquisitionLocation);
 
                     return;
