@@ -122,7 +122,10 @@ namespace Octopus.Core.Resources
 
         public override int GetHashCode()
         {
-            return ToString().GetHashCode();
+            var hash = 0;
+            foreach (var key in items.Keys)
+                hash ^= key.GetHashCode();
+            return hash;
         }
 
         IEnumerator IEnumerable.GetEnumerator()
