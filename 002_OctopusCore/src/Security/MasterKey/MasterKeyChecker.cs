@@ -36,6 +36,14 @@ namespace Octopus.Core.Security.MasterKey
             {
                 return false;
             }
+            catch (ArgumentNullException)
+            {
+                return false;
+            }
+            catch (FormatException)
+            {
+                return false;
+            }
 
             try
             {
