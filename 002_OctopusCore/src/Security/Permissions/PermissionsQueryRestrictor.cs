@@ -134,7 +134,7 @@ namespace Octopus.Core.Security.Permissions
                     return (restrictionResult, p);
                 }).ToArray();
 
-            if (strictAssertionsForQueries)
+            if (strictAssertionsForQueries && !results.IsNullOrEmpty())
             {
                 if (results.All(r => r.restrictionResult.IsVetoed))
                     throw CreateSecurityException(results.Select(r => r.restrictionResult).First());
