@@ -79,10 +79,10 @@ public class ArgoCDApplicationRestrictionFilter : ISpacePartitionRestrictionFilt
     public RestrictionResult ShouldInclude(ArgoCDApplication model, ISpacePartitionPrincipal principal, IOctopusQueryExecutor queryExecutor)
     {
         // One source with neither environment nor tenant makes the whole application visible
-        // without any permission check.
+        // to anyone holding the view permission, whatever its scope.
         if (model.ApplicationSources.Any(src => src.EnvironmentId == null && src.TenantId == null))
         {
-            return RestrictionResult.Allow();
+            return principal.When.Using(ViewPermission).ForAnyScope().GetAuthorizationResult().ToRestrictionResult(ViewPermission);
         }
 
         var permissionBuilder = principal.When.Using(ViewPermission);

@@ -1,0 +1,85 @@
+using System.Collections.ObjectModel;
+using CalvaDor.MessageContracts;
+using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
+using CalvaDor.MessageContracts.Features.Kubernetes.ArgoCD;
+using CalvaDor.MessageContracts.Features.Kubernetes.KubernetesTinyTypes;
+using CalvaDor.MessageContracts.Features.Projects;
+using CalvaDor.MessageContracts.Features.ServerTasks;
+using CalvaDor.MessageContracts.Features.Spaces;
+using CalvaDor.MessageContracts.Features.Tenants;
+using CalvaDor.MessageContracts.Features.WorkerPools;
+using CalvaDor.MessageContracts.Grpc;
+using CalvaDor.Orchestration.ServerTasks.AdHocScript;
+using Newtonsoft.Json.Linq;
+using NodaTime;
+using Octopus.Core.Model.Environments;
+using Octopus.Core.Model.Kubernetes.ArgoCD;
+using Octopus.Core.Model.Machines.DeploymentTargets;
+using Octopus.Core.Model.Projects;
+using Octopus.Core.Model.ServerTasks;
+using Octopus.Core.Model.ServerTasks.HealthChecks;
+using Octopus.Core.Model.Tenants;
+using Octopus.Core.Model.Users;
+using Octopus.Core.Persistence;
+using Octopus.Core.RelationalStorage;
+using Octopus.Core.Resources;
+using Octopus.Core.Security;
+using Octopus.Core.Security.Permissions;
+using Octopus.Core.Security.Restrictions.ModelRestrictionMap.ArgoCDRestrictions;
+using Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestrictions;
+using Octopus.Variables;
+
+namespace Octopus.Tests.Core.Security;
+
+public class RestrictionTests
+{
+    static readonly SpaceId Space = new("Spaces-1");
+
+    // Environment view is scoped by environment, machine permissions by environment and tenant, and
+    // task and deployment permissions by project, environment and tenant; other permissions are unscoped.
+    static PermissionScopeRelationship[] ScopesOf(Permission permission) => permission switch
+    {
+        Permission.EnvironmentView => [PermissionScopeRelationship.Environments],
+        Permission.MachineView or Permission.MachineEdit => [PermissionScopeRelationship.Environments, PermissionScopeRelationship.Tenants],
+        Permission.TaskCreate or Permission.DeploymentCreate => [PermissionScopeRelationship.Projects, PermissionScopeRelationship.Environments, PermissionScopeRelationship.Tenants],
+        _ => [],
+    };
+
+    static ISpacePartitionPrincipal Principal(Dictionary<Permission, RestrictedGrant[]> grants)
+    {
+        var permissionSet = Substitute.For<ISpacePartitionPermissionSet>();
+        permissionSet.GetRestrictionsFor(Arg.Any<Permission>()).Returns(c => grants.GetValueOrDefault(c.Arg<Permission>(), []));
+        var permissionScopes = Substitute.For<IPermissionScopes>();
+        permissionScopes.GetScopeRelationshipsFor(Arg.Any<Permission>()).Returns(c => ScopesOf(c.Arg<Permission>()));
+        return new SpacePartitionPrincipal(Substitute.For<IOctopusPrincipalInternal>(), permissionSet, permissionScopes);
+    }
+
+    static ISpacePartitionPrincipal PrincipalWithoutPermissions() => Principal(new());
+
+    static IGrantForSpecificScope<T> All<T>() => new UnrestrictedGrantForSpecificScope<T>();
+    static IGrantForSpecificScope<T> Only<T>(string id) => new RestrictedGrantForSpecificScope<T>(new ReferenceCollection(id));
+
+    static SpaceTaskCreateRestriction TaskCreateRestriction(object arguments)
+    {
+        var registrations = Substitute.For<IServerTaskRegistrations>();
+        registrations.GetControllerAndArgumentsForTask(Arg.Any<ServerTask>()).Returns((typeof(object), arguments));
+        return new SpaceTaskCreateRestriction(registrations,
+            Substitute.For<IReadOnlyDocumentStore<DeploymentTarget, string>>(), Substitute.For<IReadOnlyDocumentStore<StaticDeploymentEnvironment, string>>());
+    }
+
+    static ServerTask Task(string name) => new(Space, new ServerTaskId("ServerTasks-1"), name, name, DateTimeOffset.UnixEpoch, TaskWeights.Normal);
+
+    [Fact]
+    public void An_application_with_a_source_without_environment_and_tenant_is_not_shown_to_a_user_without_machine_view()
+    {
+        var gateway = new ArgoCDGateway(new ArgoCDGatewayId("ArgoCDGateways-1"), Space, "gateway", new GrpcClientId("client"));
+        var application = new ArgoCDApplication(new ArgoCDApplicationId("ArgoCDApplications-1"), Guid.NewGuid(), Space, "app",
+            new KubernetesNamespace("argocd"), new ReadOnlyDictionary<string, string>(new Dictionary<string, string>()), gateway,
+            new ArgoCDProjectName("default"), ArgoCDApplicationSyncStatus.Synced, ArgoCDApplicationHealthStatus.Healthy, Instant.FromUnixTimeSeconds(0), "", 0);
+        application.ChangeApplicationSources(new ArgoCDApplicationSource(Space, null, null, null, null, null, null, null, 0, null, null, null, null));
+
+        var result = new ArgoCDApplicationRestrictionFilter().ShouldInclude(application, PrincipalWithoutPermissions(), Substitute.For<IOctopusQueryExecutor>());
+
+        Assert.True(result.IsVetoed);
+    }
+}
