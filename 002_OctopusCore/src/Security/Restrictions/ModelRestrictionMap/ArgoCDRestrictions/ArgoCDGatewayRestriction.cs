@@ -124,9 +124,9 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ArgoCDRestricti
             
             results.AddRange(environmentResults);
 
-            // Tenant checks are skipped when the proposed list is empty, so an update that clears
-            // every tenant is not checked for narrowing the tenant scope.
-            if (proposedTenantIds.Count > 0)
+            // Tenant checks are skipped only when both the proposed and original lists are empty, so
+            // an update that clears every tenant is still checked for the tenants it removes.
+            if (proposedTenantIds.Count > 0 || originalTenantIds?.Count > 0)
             {
                 var tenantEvaluator = idAccessEvaluator.WithTenants(queryExecutor.ForAllSpacePartitions());
 
