@@ -82,4 +82,14 @@ public class RestrictionTests
 
         Assert.True(result.IsVetoed);
     }
+
+    [Fact]
+    public void A_gateway_with_no_environments_or_tenants_is_not_shown_to_a_user_without_machine_view()
+    {
+        var gateway = new ArgoCDGateway(new ArgoCDGatewayId("ArgoCDGateways-1"), Space, "gateway", new GrpcClientId("client"));
+
+        var result = new ArgoCDGatewayRestrictionFilter().ShouldInclude(gateway, PrincipalWithoutPermissions(), Substitute.For<IOctopusQueryExecutor>());
+
+        Assert.True(result.IsVetoed);
+    }
 }

@@ -65,6 +65,10 @@ public class ArgoCDGatewayRestrictionFilter : ISpacePartitionRestrictionFilter<A
     {
         // This mirrors the query filter for a single model. An empty list passes, and any one
         // permitted environment is enough to allow.
+        var hasPermission = principal.HasPermission(Permission.MachineView);
+        if (hasPermission.IsVetoed)
+            return hasPermission;
+
         if (model.Environments.Any())
         {
             var environmentResults = model.Environments.Select(env => principal.When.Using(Permission.MachineView).ForEnvironment(env.DeploymentEnvironmentId).ForAnyTenant().GetAuthorizationResult().ToRestrictionResult(Permission.MachineView)).ToList();
