@@ -47,7 +47,7 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
             // Each check returns null when it has nothing to object to; any non-null entry means a
             // refusal.
             if (!errors.Any(x => x != null))
-                return base.CanUpdate(model, principal, queryExecutor);
+                return base.CanCreate(model, principal, queryExecutor);
             // All error messages are joined so the user sees every reason at once.
             return RestrictionResult.Veto(errors.ReadableJoin());
         }
