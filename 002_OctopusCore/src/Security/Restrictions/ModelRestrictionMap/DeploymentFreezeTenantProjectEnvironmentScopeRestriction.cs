@@ -35,10 +35,9 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
 
         public override RestrictionResult CanCreate(DeploymentFreeze model, ISystemPartitionPrincipal principal, IOctopusQueryExecutor queryExecutor)
         {
-            // Only the project-keyed scope is read here, so ids that appear only in tenant scope
-            // entries add a tenant id but no project or environment id.
-            var environmentIds = model.ProjectEnvironmentScope.Values.SelectMany(x => x).ToList();
-            var projectIds = model.ProjectEnvironmentScope.Keys.ToList();
+            // Environments and projects named only in tenant scope entries join the lists here.
+            var environmentIds = model.ProjectEnvironmentScope.Values.SelectMany(x => x).Concat(model.TenantProjectEnvironmentScope.Select(x => x.EnvironmentId)).Distinct().ToList();
+            var projectIds = model.ProjectEnvironmentScope.Keys.Concat(model.TenantProjectEnvironmentScope.Select(x => x.ProjectId)).Distinct().ToList();
             var tenantIds = model.TenantProjectEnvironmentScope.Select(x => x.TenantId).ToList();
 
             var disallowedChanges = GetDisallowedChanges(projectIds, environmentIds, tenantIds, principal, queryExecutor);
@@ -96,8 +95,8 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
         /// </summary>
         public override RestrictionResult CanDelete(DeploymentFreeze model, ISystemPartitionPrincipal principal, IOctopusQueryExecutor queryExecutor)
         {
-            var environmentIds = model.ProjectEnvironmentScope.Values.SelectMany(x => x).ToList();
-            var projectIds = model.ProjectEnvironmentScope.Keys.ToList();
+            var environmentIds = model.ProjectEnvironmentScope.Values.SelectMany(x => x).Concat(model.TenantProjectEnvironmentScope.Select(x => x.EnvironmentId)).Distinct().ToList();
+            var projectIds = model.ProjectEnvironmentScope.Keys.Concat(model.TenantProjectEnvironmentScope.Select(x => x.ProjectId)).Distinct().ToList();
             var tenantIds = model.TenantProjectEnvironmentScope.Select(x => x.TenantId).ToList();
 
             var disallowedChanges = GetDisallowedChanges(projectIds, environmentIds, tenantIds, principal, queryExecutor);
