@@ -45,15 +45,10 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
                 var permission = deploymentFreezeDocumentStore.TryGetMany(model.FreezeIds).Any(f => string.IsNullOrWhiteSpace(f.OwnerId))
                     ? Permission.ProjectEdit
                     : Permission.ReleaseView;
-                if (permission == Permission.ProjectEdit)
-                {
-                    // Project edit is a space permission, so the check moves to the space of the
-                    // overridden deployment; this loads that deployment.
-                    var deployment = deploymentDocumentStore.Get(model.DeploymentId);
-                    return principal.SwitchToSpacePrincipal(deployment.SpaceId).HasPermission(permission);
-                }
-                // Release view is checked on the system principal as it stands.
-                return principal.HasPermission(permission);
+                // Project edit and release view are space permissions, so the check moves to the
+                // space of the overridden deployment; this loads that deployment.
+                var deployment = deploymentDocumentStore.Get(model.DeploymentId);
+                return principal.SwitchToSpacePrincipal(deployment.SpaceId).HasPermission(permission);
             }
 
             public override RestrictionResult CanCreate(ManualDeploymentFreezeOverride model, ISystemPartitionPrincipal principal, IOctopusQueryExecutor queryExecutor)
