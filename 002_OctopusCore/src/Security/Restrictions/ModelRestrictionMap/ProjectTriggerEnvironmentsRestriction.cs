@@ -156,10 +156,10 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
         bool CheckPermissionsOnDeployLatestRelease(ISpacePartitionPrincipal principal, ModelLoadTimeIds? asTheyWere, ProjectTrigger currentModel)
         {
             var actionAsItWillBe = (DeployLatestReleaseAction)currentModel.Action;
-            // Only tenants being removed are kept for the old-state check. For example, with old
-            // tenants {A, B} and new tenants {B, C}, the old check covers {A} and the new check
+            // Every tenant the trigger had is kept for the old-state check. For example, with old
+            // tenants {A, B} and new tenants {B, C}, the old check covers {A, B} and the new check
             // covers {B, C}.
-            var tenantsAsTheyWere = asTheyWere?.TenantIds.Except(actionAsItWillBe.TenantIds).ToList();
+            var tenantsAsTheyWere = asTheyWere?.TenantIds.ToList();
             var tenantsAsTheyWillBe = actionAsItWillBe.TenantIds.ToList();
 
             bool AsItWasCheck() =>
@@ -180,7 +180,7 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
         bool CheckPermissionsOnDeployNewRelease(ISpacePartitionPrincipal principal, ModelLoadTimeIds? asTheyWere,  ProjectTrigger currentModel)
         {
             var typedResourceAction = (DeployNewReleaseAction)currentModel.Action;
-            var tenantsAsTheyWere = asTheyWere?.TenantIds.Except(typedResourceAction.TenantIds).ToList();
+            var tenantsAsTheyWere = asTheyWere?.TenantIds.ToList();
             var tenantsAsTheyWillBe = typedResourceAction.TenantIds.ToList();
 
             bool AsItWasCheck() =>
@@ -200,7 +200,7 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
         bool CheckPermissionsOnRunRunbook(ISpacePartitionPrincipal principal, ModelLoadTimeIds? asTheyWere,  ProjectTrigger currentModel)
         {
             var typedResourceAction = (RunRunbookAction)currentModel.Action;
-            var tenantsAsTheyWere = asTheyWere?.TenantIds.Except(typedResourceAction.TenantIds).ToList();
+            var tenantsAsTheyWere = asTheyWere?.TenantIds.ToList();
             var tenantsAsTheyWillBe = typedResourceAction.TenantIds.ToList();
 
             bool AsItWasCheck() =>

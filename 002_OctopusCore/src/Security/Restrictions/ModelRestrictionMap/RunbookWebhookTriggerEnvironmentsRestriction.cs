@@ -70,14 +70,13 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
             string vetoMsg,
             RunbookWebhookTrigger? unmodified = null)
         {
-            // On update or delete, only tenants being removed are checked against the old
+            // On update or delete, every tenant the trigger had is checked against the old
             // environments; for a create there is no old record and this stays null.
-            var tenantsAsTheyWere = unmodified?.TenantIds.Except(model.TenantIds).ToList();
+            var tenantsAsTheyWere = unmodified?.TenantIds.ToList();
             var tenantsAsTheyWillBe = model.TenantIds.ToList();
 
-            // Checks the stored environments with the removed tenants, so a user cannot strip
-            // access they never held. If no tenant was removed the list is empty and the check
-            // falls back to any tenant.
+            // Checks the stored environments with the stored tenants, so a user cannot strip
+            // access they never held.
             bool AsItWasCheck() =>
                 CheckIfAuthorizedForCommonExecutionPermissions(
                     principal,

@@ -152,9 +152,8 @@ namespace CalvaDor.Web.Api.ModelRestrictionMap
         bool CheckPermissionsOnDeployLatestRelease(ISinglePartitionPrincipal principal, ModelLoadTimeIds asTheyWere, ProjectTrigger currentModel)
         {
             var actionAsItWillBe = (DeployLatestReleaseAction)currentModel.Action;
-            // Only tenants being removed are checked in the old state; tenants that stay are
-            // covered by the new-state check.
-            var tenantsAsTheyWere = asTheyWere?.TenantIds.Except(actionAsItWillBe.TenantIds).ToList();
+            // Every tenant the trigger had is checked in the old state.
+            var tenantsAsTheyWere = asTheyWere?.TenantIds.ToList();
             var tenantsAsTheyWillBe = actionAsItWillBe.TenantIds.ToList();
 
             bool AsItWasCheck() => CheckIfAuthorizedForDeploymentCreate(principal, currentModel.ProjectId, asTheyWere.EnvironmentIds, tenantsAsTheyWere);
@@ -171,7 +170,7 @@ namespace CalvaDor.Web.Api.ModelRestrictionMap
         bool CheckPermissionsOnDeployNewRelease(ISinglePartitionPrincipal principal, ModelLoadTimeIds asTheyWere, ProjectTrigger currentModel)
         {
             var typedResourceAction = (DeployNewReleaseAction)currentModel.Action;
-            var tenantsAsTheyWere = asTheyWere?.TenantIds.Except(typedResourceAction.TenantIds).ToList();
+            var tenantsAsTheyWere = asTheyWere?.TenantIds.ToList();
             var tenantsAsTheyWillBe = typedResourceAction.TenantIds.ToList();
 
             bool AsItWasCheck() => CheckIfAuthorizedForDeploymentCreate(principal, currentModel.ProjectId, asTheyWere.EnvironmentIds, tenantsAsTheyWere);
