@@ -56,11 +56,12 @@ public static class SpacePartitionPrincipalExtensionMethods
             .CheckIfIsAuthorized();
 
     /// <summary>
-    /// This checks WorkerEdit, the same permission as HasWorkerEdit.
+    /// This checks ProcessView in any scope, since ProcessView is scoped by project.
     /// </summary>
     public static bool HasProcessView(this ISpacePartitionPrincipal principal)
         => principal
             .When
-            .UsingUnscopablePermission(Permission.WorkerEdit)
+            .Using(Permission.ProcessView)
+            .ForAnyScope()
             .CheckIfIsAuthorized();
 }
