@@ -417,7 +417,7 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestr
             // Wrapped in a new collection before being passed to AppliesToRoles for each machine.
             var targetRoles = new ReferenceCollection(targetRoleIds);
 
-            var machines = deploymentTargetDocumentStore.WithQueryContext(queryExecutor.QueryContext).WithFullTableCache().Query().ToList()
+            var machines = deploymentTargetDocumentStore.WithQueryContext(queryExecutor.QueryContext).AsUserWithAllPermissions().WithFullTableCache().Query().ToList()
                 .Where(m => m.AppliesToRoles(targetRoles)).ToArray();
 
             // Environments are materialised here. Tenant ids are left lazy and may contain
