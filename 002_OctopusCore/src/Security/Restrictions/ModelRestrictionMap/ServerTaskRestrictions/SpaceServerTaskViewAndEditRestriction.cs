@@ -396,6 +396,7 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestr
 
             var machines = deploymentTargetDocumentStore
                 .WithQueryContext(queryExecutor.QueryContext)
+                .AsUserWithAllPermissions()
                 .WithFullTableCache()
                 .Query()
                 .ToList()

@@ -263,7 +263,7 @@ namespace CalvaDor.Web.Api.ModelRestrictionMap.ServerTaskRestrictions
             var targetRoles = new ReferenceCollection(targetRoleIds);
             // This query is lazy and is enumerated twice, once for environments and once for
             // tenants.
-            var machinesWithARole = cache.ForReadingOnly.Get<DeploymentTarget>(queryExecutor).Where(m => m.AppliesToRoles(targetRoles));
+            var machinesWithARole = cache.ForReadingOnly.Get<DeploymentTarget>(queryExecutor.AsUserWithAllPermissions()).Where(m => m.AppliesToRoles(targetRoles));
 
             environmentIds.AddRange(machinesWithARole.SelectMany(m => m.EnvironmentIds));
             tenantIds.AddRange(machinesWithARole.SelectMany(m => m.TenantIds));
