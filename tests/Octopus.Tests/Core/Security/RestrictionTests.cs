@@ -92,4 +92,50 @@ public class RestrictionTests
 
         Assert.True(result.IsVetoed);
     }
+
+    [Fact]
+    public void A_script_for_a_tenant_in_two_environments_needs_task_create_for_that_tenant_in_both()
+    {
+        var arguments = new ScriptTaskArguments("echo", ScriptSyntax.Bash);
+        arguments.EnvironmentIds.Add(new DeploymentEnvironmentId("Environments-1"));
+        arguments.EnvironmentIds.Add(new DeploymentEnvironmentId("Environments-2"));
+        arguments.TenantIds.Add(new TenantId("Tenants-1"));
+        var task = Task("AdHocScript");
+        task.Arguments = new JObject();
+        // Machine edit in both environments, but task create for the tenant only in the first.
+        var principal = Principal(new()
+        {
+            [Permission.EnvironmentView] = [new RestrictedGrant(null!, null!, All<StaticDeploymentEnvironment>(), null!)],
+            [Permission.MachineEdit] =
+            [
+                new RestrictedGrant(null!, null!, Only<StaticDeploymentEnvironment>("Environments-1"), Only<Tenant>("Tenants-1")),
+                new RestrictedGrant(null!, null!, Only<StaticDeploymentEnvironment>("Environments-2"), Only<Tenant>("Tenants-2")),
+            ],
+            [Permission.TaskCreate] = [new RestrictedGrant(All<Project>(), null!, Only<StaticDeploymentEnvironment>("Environments-1"), Only<Tenant>("Tenants-1"))],
+        });
+
+        var result = TaskCreateRestriction(arguments).CanCreate(task, principal, Substitute.For<IOctopusQueryExecutor>());
+
+        Assert.True(result.IsVetoed);
+    }
+
+    [Fact]
+    public void A_health_check_naming_an_environment_and_a_worker_pool_needs_worker_edit()
+    {
+        var arguments = new HealthCheckTaskArguments
+        {
+            EnvironmentId = new DeploymentEnvironmentId("Environments-1"),
+            WorkerPoolId = new WorkerPoolId("WorkerPools-1"),
+        };
+        var task = Task("Health");
+        task.Arguments = new JObject();
+        var principal = Principal(new()
+        {
+            [Permission.EnvironmentView] = [new RestrictedGrant(null!, null!, All<StaticDeploymentEnvironment>(), null!)],
+            [Permission.MachineEdit] = [new RestrictedGrant(null!, null!, All<StaticDeploymentEnvironment>(), All<Tenant>())],
+            [Permission.TaskCreate] = [new RestrictedGrant(All<Project>(), null!, All<StaticDeploymentEnvironment>(), All<Tenant>())],
+        });
+
+        Assert.Throws<UserDoesNotHaveAccessException>(() => TaskCreateRestriction(arguments).CanCreate(task, principal, Substitute.For<IOctopusQueryExecutor>()));
+    }
 }

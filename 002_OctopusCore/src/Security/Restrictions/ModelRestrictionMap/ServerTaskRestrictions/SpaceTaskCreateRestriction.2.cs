@@ -178,7 +178,7 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestr
                         var machineResult = applyScope(principal.When.Using(Permission.MachineEdit)).GetAuthorizationResult().ToRestrictionResult(Permission.MachineEdit);
                         return projectResult.And(machineResult);
                     }
-                ).AnyAreAllowed();
+                ).Aggregate((left, right) => left.And(right));
         }
 
         private RestrictionResult CanCreateDeployTask(ServerTask model, ISpacePartitionPrincipal principal)
@@ -539,11 +539,10 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestr
             var restrictedToDeploymentTargets = IsRestricted(model, "DeploymentTargets", environmentIds);
             var restrictedToWorkers = IsRestricted(model, "Workers", workerPoolIds.Select(id => id.Value).ToReferenceCollection<WorkerPoolId>());
 
-            // The operators parse as restrictedToDeploymentTargets || ((!restrictedToWorkers) &
-            // checksAlreadyDone). So the worker edit check is skipped when deployment targets are
-            // restricted, or when workers are not restricted and the caller has already verified
-            // environment or machine access. Otherwise WorkerEdit is required.
-            if (restrictedToDeploymentTargets || !restrictedToWorkers & checksAlreadyDone)
+            // The worker edit check is skipped only when workers are not restricted and either
+            // deployment targets are restricted or the caller has already verified environment or
+            // machine access. Otherwise WorkerEdit is required.
+            if (!restrictedToWorkers && (restrictedToDeploymentTargets || checksAlreadyDone))
             {
                 return;
             }

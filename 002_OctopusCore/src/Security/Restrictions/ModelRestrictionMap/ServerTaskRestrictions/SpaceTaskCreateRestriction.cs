@@ -160,8 +160,8 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestr
                 return HasTaskCreateInAnyEnvironment(principal, environmentIds);
             }
 
-            // Every environment is paired with every tenant, and one pair granting both TaskCreate
-            // and MachineEdit is enough. For example, 2 environments and 3 tenants give 6 pairs.
+            // Every environment is paired with every tenant, and every pair must grant both
+            // TaskCreate and MachineEdit. For example, 2 environments and 3 tenants give 6 pairs.
             // With no environments, each tenant is paired with any environment.
             return ForEachScopePermutation(environmentIds, arguments.TenantIds)
                 .Select(applyScope =>
@@ -179,7 +179,7 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestr
 
                     return hasTaskCreate.And(hasMachineEdit);
                 })
-                .AnyAreAllowed();
+                .Aggregate((left, right) => left.And(right));
         }
 
         RestrictionResult CanCreateDeployTask(ServerTask model, ISpacePartitionPrincipal principal)
@@ -572,10 +572,10 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestr
             var wasRestrictedToWorkerPool = IsRestricted(model, "Workers",
                 workerPoolIds.Select(id => id.Value).ToReferenceCollection<WorkerPoolId>());
 
-            // WorkerEdit is not required when the task is restricted to deployment targets or
-            // environments. It is also skipped when the task is not aimed at workers and the
-            // caller's environment or machine checks already succeeded.
-            if (wasRestricted || (!wasRestrictedToWorkerPool && checksAlreadyDone))
+            // WorkerEdit is not required when the task is not aimed at workers and is either
+            // restricted to deployment targets or environments, or the caller's environment or
+            // machine checks already succeeded.
+            if (!wasRestrictedToWorkerPool && (wasRestricted || checksAlreadyDone))
             {
                 return;
             }

@@ -260,13 +260,10 @@ namespace CalvaDor.Web.Api.ModelRestrictionMap.ServerTaskRestrictions
 
         void VerifyWorkerPoolAccess(ServerTask model, ReferenceCollection environmentIds, ReferenceCollection workerPoolIds, ISinglePartitionPrincipal principal, bool checksAlreadyDone)
         {
-            // Worker-edit rights are never needed when the task targets deployment targets or
-            // names an environment.
-            if (IsRestricted(model, "DeploymentTargets", environmentIds)) return;
-
-            // Skipped only when the task is not worker-scoped and earlier environment or machine
-            // checks already ran; otherwise worker-edit rights are required.
-            if (!IsRestricted(model, "Workers", workerPoolIds) && checksAlreadyDone) return;
+            // Skipped only when the task is not worker-scoped and either targets deployment
+            // targets, names an environment, or earlier environment or machine checks already
+            // ran; otherwise worker-edit rights are required.
+            if (!IsRestricted(model, "Workers", workerPoolIds) && (IsRestricted(model, "DeploymentTargets", environmentIds) || checksAlreadyDone)) return;
 
             if (!HasWorkerEdit(principal))
             {
