@@ -138,4 +138,19 @@ public class RestrictionTests
 
         Assert.Throws<UserDoesNotHaveAccessException>(() => TaskCreateRestriction(arguments).CanCreate(task, principal, Substitute.For<IOctopusQueryExecutor>()));
     }
+
+    [Fact]
+    public void A_deploy_task_without_arguments_needs_the_deployment_permissions()
+    {
+        var task = Task("Deploy");
+        task.ProjectId = new ProjectId("Projects-1");
+        task.EnvironmentId = new DeploymentEnvironmentId("Environments-1");
+        task.Arguments = null!;
+        var restriction = TaskCreateRestriction(new object());
+        var principal = PrincipalWithoutPermissions();
+
+        var result = restriction.CanCreate(task, principal, Substitute.For<IOctopusQueryExecutor>());
+
+        Assert.True(result.IsVetoed);
+    }
 }

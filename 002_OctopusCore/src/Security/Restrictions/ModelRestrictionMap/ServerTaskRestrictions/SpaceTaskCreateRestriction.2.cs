@@ -49,12 +49,18 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestr
 
         public override RestrictionResult CanCreate(TServerTask model, ISpacePartitionPrincipal principal, IOctopusQueryExecutor queryExecutor)
         {
-            // A task without arguments carries no scope. The caller must view and edit machines in
-            // every environment, or an exception is thrown, and the task is then allowed.
-            if (model.Arguments == null)
+            // A health, upgrade, Calamari update or ad hoc script task without arguments carries no
+            // scope. The caller must view and edit machines in every environment, or an exception
+            // is thrown, and then needs TaskCreate in any scope.
+            if (model.Arguments == null &&
+                new[] { "Health", "Upgrade", "UpdateCalamari", "AdHocScript" }.Contains(model.Name))
             {
                 VerifyAllEnvironments(principal, queryExecutor);
-                return RestrictionResult.Allow();
+                return principal.When
+                    .Using(Permission.TaskCreate)
+                    .ForAnyScope()
+                    .GetAuthorizationResult()
+                    .ToRestrictionResult(Permission.TaskCreate);
             }
 
             // Every case except Deploy, RunbookRun, ExportProjects and BulkDeployment casts the

@@ -45,19 +45,23 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestr
         }
 
         /// <summary>
-        /// Decides whether a task may be created, by task name. A task with no arguments gets no
-        /// task-specific checks. It must pass the all-environments sweep, which throws on failure,
-        /// and is then allowed without a TaskCreate check.
+        /// Decides whether a task may be created, by task name. A health, upgrade, Calamari update
+        /// or ad hoc script task with no arguments gets no task-specific checks. It must pass the
+        /// all-environments sweep, which throws on failure, and then needs TaskCreate in any scope.
         /// </summary>
         public override RestrictionResult CanCreate(ServerTask model,
             ISpacePartitionPrincipal principal, IOctopusQueryExecutor queryExecutor)
         {
             // A null Arguments also has to be handled before the switch, because IsRestricted
             // later reads values from model.Arguments.
-            if (model.Arguments == null)
+            if (model.Arguments == null &&
+                new[] { "Health", "Upgrade", "UpdateCalamari", "AdHocScript" }.Contains(model.Name))
             {
                 VerifyAllEnvironments(principal, queryExecutor);
-                return RestrictionResult.Allow();
+                return principal.When
+                    .Using(Permission.TaskCreate)
+                    .ForAnyScope()
+                    .GetAuthorizationResult().ToRestrictionResult(Permission.TaskCreate);
             }
 
             // ReSharper disable once StringLiteralTypo
