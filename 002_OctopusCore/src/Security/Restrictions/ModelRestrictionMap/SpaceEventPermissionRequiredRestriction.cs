@@ -169,10 +169,13 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap
             return grant?.Apply(() => null,
                                 restrictedIds =>
                                 {
-                                    // An empty restricted set adds no clause rather than a clause
-                                    // that can never be true.
+                                    // An empty restricted set only lets through events that
+                                    // reference no document of this scope.
                                     if (restrictedIds.Count == 0)
-                                        return null;
+                                    {
+                                        var emptyLikeParam = "%|" + scopedDocumentIdPrefix + "-%";
+                                        return e => !EF.Functions.Like((string)(object)e.RelatedDocumentIds, emptyLikeParam);
+                                    }
 
                                     Expression<Func<Event, bool>> expression = null;
                                     foreach (var id in restrictedIds)
