@@ -134,9 +134,12 @@ namespace Octopus.Core.Security.Restrictions
             {
                 // For other collections, Count is read through the IReadOnlyCollection<> property
                 // and compared with zero.
+                var readOnlyCollectionType = propertyType.IsGenericType && propertyType.GetGenericTypeDefinition() == typeof(IReadOnlyCollection<>)
+                    ? propertyType
+                    : propertyType.GetInterfaces().First(i => i.IsGenericType && i.GetGenericTypeDefinition() == typeof(IReadOnlyCollection<>));
                 var isEmptyExpression = Expression.Lambda<Func<TModel, bool>>(
                     Expression.Equal(
-                        Expression.Property(Expression.Property(parameter, propertyInfo), typeof(IReadOnlyCollection<>).GetProperty(nameof(IReadOnlyCollection<string>.Count))!),
+                        Expression.Property(Expression.Property(parameter, propertyInfo), readOnlyCollectionType.GetProperty(nameof(IReadOnlyCollection<string>.Count))!),
                         Expression.Constant(0)),
                     parameter);
 
