@@ -24,10 +24,10 @@ public class SpaceAccessRestrictionDecorator<TModel> : ISpaceDocumentRestriction
     public RestrictionResult CanViewDocumentType(ISpacePartitionPrincipal principal) => inner.CanViewDocumentType(principal).And(() => CanAccessSpace(principal));
 
     /// <summary>
-    /// Deletes, views, updates of single documents and delete-type checks pass straight through
-    /// with no extra space check.
+    /// Deletes, views, updates of single documents pass straight through with no extra space
+    /// check; the delete-type check also requires access to the space.
     /// </summary>
-    public RestrictionResult CanDeleteDocumentType(ISpacePartitionPrincipal principal) => inner.CanDeleteDocumentType(principal);
+    public RestrictionResult CanDeleteDocumentType(ISpacePartitionPrincipal principal) => inner.CanDeleteDocumentType(principal).And(() => CanAccessSpace(principal));
 
     public RestrictionResult CanView(TModel model, ISpacePartitionPrincipal principal, IOctopusQueryExecutor queryExecutor) => inner.CanView(model, principal, queryExecutor);
 

@@ -1,12 +1,34 @@
+using CalvaDor.MessageContracts.Features.Spaces;
+using Octopus.Core.Model;
+using Octopus.Core.Model.Users;
+using Octopus.Core.Security.Permissions;
 using Octopus.Core.Security.Restrictions;
 
 namespace Octopus.Tests.Core.Security;
 
 public class SpaceRestrictionTests
 {
+    public class SpaceDocument : IMayHaveSpace
+    {
+        public SpaceId SpaceId { get; init; } = null!;
+    }
+
     public class TaggedDocument
     {
         public List<string> Tags { get; init; } = new();
+    }
+
+    [Fact]
+    public void Deleting_a_document_type_needs_access_to_the_space()
+    {
+        var principal = Substitute.For<ISpacePartitionPrincipal>();
+        principal.HasAnyPermissions().Returns(false);
+        var inner = Substitute.For<IRestriction<SpaceDocument, ISpacePartitionPrincipal>>();
+        inner.CanDeleteDocumentType(principal).Returns(RestrictionResult.Allow());
+
+        var result = new SpaceAccessRestrictionDecorator<SpaceDocument>(inner).CanDeleteDocumentType(principal);
+
+        Assert.True(result.IsVetoed);
     }
 
     [Fact]
