@@ -46,7 +46,7 @@ namespace Octopus.Core.Serialization
 
         /// <summary>
         /// Inverse of WriteJson: unknown root properties are gathered into a new Details object. If
-        /// the input already had a "Details" key, JObject.Add throws on the duplicate.
+        /// the input already had a "Details" object, its properties are merged into the new one.
         /// </summary>
         public override T ReadJson(JsonReader reader, Type objectType, T? existingValue, bool hasExistingValue, JsonSerializer serializer)
         {
@@ -56,12 +56,14 @@ namespace Octopus.Core.Serialization
             var details = new JObject();
             foreach (var property in jObject.Properties())
             {
-                if (!AccountResourcePropertyNames.ContainsKey(property.Name))
-                    details.Add(property.Name, property.Value);
+                if (property.Name == DetailsPropertyName && property.Value is JObject existingDetails)
+                    details.Merge(existingDetails);
+                else if (!AccountResourcePropertyNames.ContainsKey(property.Name))
+                    details[property.Name] = property.Value;
             }
 
             //Then add the Details to the JObject information
-            jObject.Add(DetailsPropertyName, details);
+            jObject[DetailsPropertyName] = details;
 
             //Finally allow that extended object to be read into the T type
             return jObject.ToObject<T>(serializer.WithoutConverter(this))!;

@@ -104,13 +104,14 @@ public class AccountResourceConverter : JsonConverter<AccountResource>
         var jObject = JObject.Load(reader);
         var details = new JObject();
         // Any key that is not an AccountResource property name, such as a type-specific field, is
-        // copied into Details.
+        // copied into Details; an incoming Details object is merged in.
         foreach (var property in jObject.Properties())
-            if (!AccountResourcePropertyNames.ContainsKey(property.Name))
-                details.Add(property.Name, property.Value);
+            if (property.Name == "Details" && property.Value is JObject existingDetails)
+                details.Merge(existingDetails);
+            else if (!AccountResourcePropertyNames.ContainsKey(property.Name))
+                details[property.Name] = property.Value;
 
-        // This throws if the incoming JSON already carries a Details key.
-        jObject.Add("Details", details);
+        jObject["Details"] = details;
         return jObject.ToObject<AccountResource>(serializer.WithoutConverter(this))!;
     }
 }
