@@ -13,7 +13,7 @@ namespace Octopus.Core.Serialization;
 public class CreateAccountCommandConverter : JsonConverter<CreateAccountCommand>
 {
     static readonly Dictionary<string, PropertyInfo> CreateAccountCommandPropertyNames =
-        typeof(CreateAccountCommandConverter)
+        typeof(CreateAccountCommand)
             .GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.SetProperty)
             .Where(info => !info.IsDefined(typeof(JsonIgnoreAttribute)))
             .ToDictionary(info => info.Name, info => info);
