@@ -13,7 +13,7 @@ namespace Octopus.Core.Serialization.Json;
 public class CreatePlatformHubAccountCommandConverter : JsonConverter<CreatePlatformHubAccountBffCommand>
 {
     static readonly Dictionary<string, PropertyInfo> CreatePlatformHubAccountCommandPropertyNames =
-        typeof(CreatePlatformHubAccountCommandConverter)
+        typeof(CreatePlatformHubAccountBffCommand)
             .GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.SetProperty)
             .Where(info => !info.IsDefined(typeof(JsonIgnoreAttribute)))
             .ToDictionary(info => info.Name, info => info);
@@ -63,7 +63,7 @@ public class CreatePlatformHubAccountCommandConverter : JsonConverter<CreatePlat
 public class ModifyAccountCommandConverter : JsonConverter<ModifyAccountCommand>
 {
     static readonly Dictionary<string, PropertyInfo> CreateAccountCommandPropertyNames =
-        typeof(ModifyAccountCommandConverter)
+        typeof(ModifyAccountCommand)
             .GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.SetProperty)
             .Where(info => !info.IsDefined(typeof(JsonIgnoreAttribute)))
             .ToDictionary(info => info.Name, info => info);
@@ -111,7 +111,7 @@ public class ModifyAccountCommandConverter : JsonConverter<ModifyAccountCommand>
 public class ModifyPlatformHubAccountCommandConverter : JsonConverter<ModifyPlatformHubAccountBffCommand>
 {
     static readonly Dictionary<string, PropertyInfo> CreateAccountCommandPropertyNames =
-        typeof(ModifyPlatformHubAccountCommandConverter)
+        typeof(ModifyPlatformHubAccountBffCommand)
             .GetProperties(BindingFlags.Instance | BindingFlags.Public | BindingFlags.SetProperty)
             .Where(info => !info.IsDefined(typeof(JsonIgnoreAttribute)))
             .ToDictionary(info => info.Name, info => info);
