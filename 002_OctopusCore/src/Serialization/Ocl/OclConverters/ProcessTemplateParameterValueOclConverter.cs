@@ -40,11 +40,12 @@ namespace Octopus.Core.Serialization.Ocl.OclConverters
 
         protected override void SetLabels(Type type, OclBlock block, object target)
         {
-            // Exactly one label is required; zero or several labels are rejected rather than
-            // guessed at.
-            if (block.Labels.Count != 1)
+            // At most one label is allowed; with none the value is read from the body, and several
+            // labels are rejected rather than guessed at.
+            if (block.Labels.Count > 1)
                 throw new OclException("The block for a process template parameter value must contain only one label, the value of the parameter");
-            ((ProcessTemplateParameterValue)target).Value = block.Labels[0];
+            if (block.Labels.Count == 1)
+                ((ProcessTemplateParameterValue)target).Value = block.Labels[0];
         }
 
         protected override void SetProperties(OclConversionContext context, Type type, IEnumerable<IOclElement> elements, object target)
