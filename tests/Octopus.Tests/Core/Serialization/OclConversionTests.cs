@@ -18,7 +18,12 @@ public class OclConversionTests
         var processElement = processConverter.ToElements(context, null!, new ProcessTemplateParameterValue(MultiLineValue, VariableType.String, new ScopeSpecification())).Single();
         var processValue = (ProcessTemplateParameterValue)processConverter.FromElement(context, typeof(ProcessTemplateParameterValue), processElement, null)!;
 
+        var templateConverter = new TemplateParameterValueOclConverter();
+        var templateElement = templateConverter.ToElements(context, null!, new TemplateParameterValue(new PropertyValue(MultiLineValue), VariableType.String, new ScopeSpecification())).Single();
+        var templateValue = (TemplateParameterValue)templateConverter.FromElement(context, typeof(TemplateParameterValue), templateElement, null)!;
+
         Assert.Equal(MultiLineValue, processValue.Value);
+        Assert.Equal(MultiLineValue, templateValue.Value.Value);
     }
 
 }

@@ -58,6 +58,9 @@ namespace Octopus.Core.Serialization.Ocl.OclConverters
 
         protected override void SetLabels(Type type, OclBlock block, object target)
         {
+            // No label means the value was written as an attribute and is read in SetProperties.
+            if (block.Labels.Count == 0)
+                return;
             if (block.Labels.Count != 1)
                 throw new OclException("The block for a process template parameter value must contain only one label, the value of the parameter");
             ((TemplateParameterValue)target).Value = new PropertyValue(block.Labels[0]);
