@@ -1,5 +1,9 @@
+using CalvaDor.Extensibility.HostServices.Model;
+using CalvaDor.MessageContracts.Features.Feeds;
 using Octopus.Core.Model.ProcessTemplates;
+using Octopus.Core.Model.Projects;
 using Octopus.Core.Serialization.Ocl.OclConverters;
+using Octopus.Core.Serialization.Ocl.TinyTypeConversion;
 using Octopus.Ocl;
 using Octopus.Variables;
 
@@ -24,6 +28,22 @@ public class OclConversionTests
 
         Assert.Equal(MultiLineValue, processValue.Value);
         Assert.Equal(MultiLineValue, templateValue.Value.Value);
+    }
+
+    [Fact]
+    public void An_empty_package_parameter_value_is_skipped()
+    {
+        var action = new DeploymentAction();
+        var package = new PackageReference("package", new FeedIdOrName("Feeds-1"), "Server");
+        package.Properties["PackageParameterName"] = "Package";
+        action.Packages.Add(package);
+        action.Properties["Package"] = new PropertyValue("");
+
+        var failures = new DeploymentActionPackageFeedReference(action, "Steps[0].Actions[0]")
+            .Convert((_, current) => new SuccessfulTinyTypeConversionResult(current));
+
+        Assert.Empty(failures);
+        Assert.Equal("", action.Properties["Package"].Value);
     }
 
 }

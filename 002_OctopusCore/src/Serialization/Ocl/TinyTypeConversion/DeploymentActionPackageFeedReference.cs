@@ -107,8 +107,8 @@ namespace Octopus.Core.Serialization.Ocl.TinyTypeConversion
         }
 
         /// <summary>
-        /// Returns false only on a JsonException; the NotNullWhen contract assumes deserialization
-        /// never yields null for the property values seen here.
+        /// Returns false on a JsonException or when deserialization yields null, so the
+        /// NotNullWhen contract holds.
         /// </summary>
         private static bool CanDeserializeAsPackageReference(
             string? packageReferenceString,
@@ -117,7 +117,7 @@ namespace Octopus.Core.Serialization.Ocl.TinyTypeConversion
             try
             {
                 reference = JsonConvert.DeserializeObject<PropertyPackageReference>(packageReferenceString, JsonSerializerSettings);
-                return true;
+                return reference != null;
             }
             catch (JsonException)
             {
