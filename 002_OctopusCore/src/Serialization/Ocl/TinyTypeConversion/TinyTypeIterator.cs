@@ -64,7 +64,7 @@ namespace Octopus.Core.Serialization.Ocl.TinyTypeConversion
             if (obj is VariableDeclaration declaration)
             {
                 // These special cases add a reference but do not return, so the object's
-                // properties are still walked below.
+                // properties (such as a variable's Scope) are still walked below.
                 yield return new VariableDeclarationReference(parentPath, declaration, IsFromPlatformHub(entityId));
             }
 
@@ -108,11 +108,12 @@ namespace Octopus.Core.Serialization.Ocl.TinyTypeConversion
                 if (!CanConvert(valueType, value))
                     continue;
 
-                // Also falls through to the checks below, so the specification can be yielded here
-                // and walked or matched again.
+                // The specification is handled entirely by its reference and is not walked
+                // or matched again.
                 if (value is ScopeSpecification specification)
                 {
                     yield return new ScopeSpecificationReference(entityId, path, property, specification, obj);
+                    continue;
                 }
 
                 if (IsWritableTinyType(property))
