@@ -4,6 +4,7 @@ using Octopus.Core.Model.ProcessTemplates;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Serialization.Ocl.OclConverters;
 using Octopus.Core.Serialization.Ocl.TinyTypeConversion;
+using Octopus.Core.Serialization.Ocl.Transformation.Transforms;
 using Octopus.Ocl;
 using Octopus.Variables;
 
@@ -46,4 +47,17 @@ public class OclConversionTests
         Assert.Equal("", action.Properties["Package"].Value);
     }
 
+    [Fact]
+    public void Ids_of_several_actions_in_one_property_are_all_replaced_by_slugs()
+    {
+        var first = new DeploymentAction { Id = "Actions-1" };
+        first.ChangeSlug("first");
+        var second = new DeploymentAction { Id = "Actions-2" };
+        second.ChangeSlug("second");
+        second.Properties["Octopus.Action.Refs"] = new PropertyValue("Actions-1,Actions-2");
+
+        ActionIdPolyfillHelper.PolyfillActionIdsWithSlugs([first, second]);
+
+        Assert.Equal("first,second", second.Properties["Octopus.Action.Refs"].Value);
+    }
 }

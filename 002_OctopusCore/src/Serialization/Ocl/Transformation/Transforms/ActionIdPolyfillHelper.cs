@@ -31,13 +31,14 @@ namespace Octopus.Core.Serialization.Ocl.Transformation.Transforms
                 {
                     foreach (var actionIdToSlugMap in actionIdToSlugMapping)
                     {
-                        if (property.Value.Value.Contains(actionIdToSlugMap.Key))
+                        var currentValue = ((Dictionary<string, PropertyValue>)action.Properties)[property.Key];
+                        if (currentValue.Value.Contains(actionIdToSlugMap.Key))
                         {
                             // This is a plain substring replace, so an ID embedded in a longer
                             // token is rewritten as well. The sensitivity flag is carried over to
                             // the new value.
-                            var replacedValue = property.Value.Value.Replace(actionIdToSlugMap.Key, actionIdToSlugMap.Value);
-                            ((Dictionary<string, PropertyValue>)action.Properties)[property.Key] = new PropertyValue(replacedValue, property.Value.IsSensitive);
+                            var replacedValue = currentValue.Value.Replace(actionIdToSlugMap.Key, actionIdToSlugMap.Value);
+                            ((Dictionary<string, PropertyValue>)action.Properties)[property.Key] = new PropertyValue(replacedValue, currentValue.IsSensitive);
                         }
                     }
                 }
