@@ -137,13 +137,15 @@ public class StepsHydrator(
                 continue;
             }
 
+            // Cloned so that edits to the step's package cannot change the shared lookup
+            // entry.
+            var packageReference = templatePackage.DeepClone();
+
             // Runs before the clone is added, so deferred selection settings from the step land on
             // the added package.
-            HydratePackageReference(action, templatePackage);
+            HydratePackageReference(action, packageReference);
 
-            // Cloned so that later edits to the step's package cannot change the shared lookup
-            // entry.
-            action.Packages.Add(templatePackage.DeepClone());
+            action.Packages.Add(packageReference);
         }
     }
 
