@@ -109,7 +109,7 @@ namespace Octopus.Core.ServerTasks
         {
             var unscopedServerTaskQuery = (await serverTaskStore.QueryHelper())
                 .Select($"{nameof(ServerTaskSummary.Id)}, {nameof(ServerTaskSummary.Name)}, {nameof(ServerTaskSummary.Type)},")
-                .Select($"{nameof(ServerTaskSummary.ClusterNodeId)}, {nameof(ServerTaskSummary.CompletedTime)}, {nameof(ServerTaskSummary.CompletedTime)},")
+                .Select($"{nameof(ServerTaskSummary.ClusterNodeId)}, {nameof(ServerTaskSummary.CompletedTime)},")
                 .Select($"{nameof(ServerTaskSummary.Cancelled)}, {nameof(ServerTaskSummary.EnvironmentIds)}, {nameof(ServerTaskSummary.Queued)}")
                 .Select($"{nameof(ServerTaskSummary.QueueTime)}, {nameof(ServerTaskSummary.StartTime)}, {nameof(ServerTaskSummary.UserAgent)},")
                 .Select($"{nameof(ServerTaskSummary.UserId)}, {nameof(ServerTaskSummary.LastModified)}, {nameof(ServerTaskSummary.Lane)},")
