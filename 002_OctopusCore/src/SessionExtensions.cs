@@ -31,7 +31,9 @@ public static class SessionExtensions
 
         while (stats.TotalResults > tasks.Count)
         {
-            var moreTasks = query.Skip(tasks.Count).Statistics(out stats).Take(1024);
+            var moreTasks = query.Skip(tasks.Count).Statistics(out stats).Take(1024).ToList();
+            if (moreTasks.Count == 0)
+                break;
             tasks.AddRange(moreTasks);
         }
 
