@@ -39,7 +39,7 @@ namespace Octopus.Core.Spaces
             }
 
             // No conditions means no restriction, which happens for system models in a system
-            // request and for mixed models with no spaces selected.
+            // request.
             return returnExpression ?? (_ => true);
         }
 
@@ -70,8 +70,8 @@ namespace Octopus.Core.Spaces
                     yield return x => ((IMayHaveSpace)x).SpaceId != null;
                     break;
                 case SpaceSelection.SpecificSpaces:
-                    // A mixed model with no specific spaces falls through to yield break, leaving
-                    // at most the null-SpaceId condition.
+                    // A mixed model with no specific spaces keeps only the null-SpaceId condition,
+                    // or matches nothing when the system partition is not included either.
                     if (!isMixedScopeModel || hasSpecificSpaces)
                     {
                         // A space-only model asked for only the system partition can match
@@ -81,10 +81,15 @@ namespace Octopus.Core.Spaces
 
                         if (hasSpecificSpaces)
                             yield return ExpressionUtil.ParameterisedContains(specificSpaceIdsArray, (T x) => ((IMayHaveSpace)x).SpaceId);
+                        else
+                            yield return _ => false;
 
                         break;
                     }
-                    
+
+                    if (!spacePartitionsDefinition.IncludeSystemPartition)
+                        yield return _ => false;
+
                     yield break;
                 case SpaceSelection.DefaultSpace:
                 {

@@ -3,12 +3,19 @@ using Octopus.Core.Model;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Security.Permissions;
 using Octopus.Core.Security.Restrictions;
+using Octopus.Core.Spaces;
 
 namespace Octopus.Tests.Core.Security;
 
 public class SpaceRestrictionTests
 {
     public class SpaceDocument : IMayHaveSpace
+    {
+        public SpaceId SpaceId { get; init; } = null!;
+    }
+
+    [CanBeInSystemPartition]
+    public class MixedDocument : IMayHaveSpace
     {
         public SpaceId SpaceId { get; init; } = null!;
     }
@@ -29,6 +36,19 @@ public class SpaceRestrictionTests
         var result = new SpaceAccessRestrictionDecorator<SpaceDocument>(inner).CanDeleteDocumentType(principal);
 
         Assert.True(result.IsVetoed);
+    }
+
+    [Fact]
+    public void An_empty_list_of_specific_spaces_matches_no_document()
+    {
+        var noSpaces = SpacePartitionsDefinition.SpecificSpaces(Array.Empty<SpaceId>());
+        var inSpace = new SpaceId("Spaces-1");
+
+        var spaceFilter = new SpacePartitionFilter<SpaceDocument>(noSpaces).FilterConditionExpression<SpaceDocument>().Compile();
+        var mixedFilter = new SpacePartitionFilter<MixedDocument>(noSpaces).FilterConditionExpression<MixedDocument>().Compile();
+
+        Assert.False(spaceFilter(new SpaceDocument { SpaceId = inSpace }));
+        Assert.False(mixedFilter(new MixedDocument { SpaceId = inSpace }));
     }
 
     [Fact]
