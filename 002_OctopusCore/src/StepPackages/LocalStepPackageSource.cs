@@ -116,9 +116,10 @@ namespace Octopus.Core.StepPackages
                 {
                     using var filestream = File.Open(zipFilePath, FileMode.Open, FileAccess.Read, FileShare.Read);
                     // Allocated before the read; if the read fails, the catch returns a failure
-                    // and the field keeps this partly filled buffer.
-                    content = new byte[filestream.Length];
-                    await filestream.ReadExactlyAsync(content, cancellationToken);
+                    // and the field stays null.
+                    var buffer = new byte[filestream.Length];
+                    await filestream.ReadExactlyAsync(buffer, cancellationToken);
+                    content = buffer;
 
                     return Result<byte[]>.Success(content);
                 }
