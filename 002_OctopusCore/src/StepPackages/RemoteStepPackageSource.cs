@@ -59,7 +59,7 @@ namespace Octopus.Core.StepPackages
                 var url = GetIndexUrl();
 
                 // A null or undeserializable body is rethrown wrapped, so its
-                // JsonSerializationException is the inner exception matched by the filter below.
+                // JsonException is the inner exception matched by the filter below.
                 var indexResource = await GetIndexResource(url, cancellationToken);
 
                 var feedItems = indexResource.ToStepPackageIndex(logger)
@@ -67,7 +67,7 @@ namespace Octopus.Core.StepPackages
                     .ToList();
                 return Result<IReadOnlyList<IStepPackageFeedItem>>.Success(feedItems);
             }
-            catch (Exception ex) when (ex is HttpRequestException || ex.InnerException is JsonSerializationException)
+            catch (Exception ex) when (ex is HttpRequestException || ex.InnerException is JsonException)
             {
                 var errorString = new StringBuilder();
                 errorString.AppendLine("Error fetching package index.");
