@@ -78,7 +78,7 @@ public class CachingStepPackageRepository : ICachingReadOnlyStepPackageRepositor
 
         await using var innerRepository = innerRepositoryFactory();
 
-        var metadataResults = await innerRepository.Value.GetStepPackageMetadata(cacheMisses, cancellationToken);
+        var metadataResults = await innerRepository.Value.GetStepPackageMetadata(cacheMisses.Distinct().ToList(), cancellationToken);
 
         foreach (var metadata in metadataResults)
         {
