@@ -26,10 +26,9 @@ namespace Octopus.Core.StepPackages
         public SemanticVersion Version { get; }
 
         /// <summary>
-        /// A null version passes the null-forgiving operator and reaches the string overload as
-        /// null, which reports it as invalid.
+        /// A null version reaches the string overload as null, which reports it as invalid.
         /// </summary>
-        public static IResult<StepPackageIdentifier> TryCreate(string id, SemanticVersion? version) => TryCreate(id, version!.ToString());
+        public static IResult<StepPackageIdentifier> TryCreate(string id, SemanticVersion? version) => TryCreate(id, version?.ToString());
 
         /// <summary>
         /// Collects every error instead of stopping at the first, so one failure can report both a
