@@ -59,10 +59,12 @@ public class StepPackageInputsMigrator(
 
         // Replaces the script-side console with one that logs through Serilog; only a single
         // argument is forwarded.
-        engine.SetValue("console", (Action<object>)(obj =>
+        var console = new JsObject(engine);
+        console.Set("log", JsValue.FromObject(engine, (Action<object>)(obj =>
         {
             logger.Information("{Message:l}", obj.ToString());
-        }));
+        })));
+        engine.SetValue("console", console);
 
         // A package migration is only loaded when moving up a major; downgrades pass undefined and
         // leave the work to the migrator tool.

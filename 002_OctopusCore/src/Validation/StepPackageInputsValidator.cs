@@ -56,7 +56,9 @@ public class StepPackageInputsValidator : IStepPackageInputsValidator
         }
 
         //Give the validator access to `console.log` as a validator script author might throw it in unintentionally, should remain undocumented
-        engine.SetValue("console", (Action<object>)Console.WriteLine);
+        var console = new JsObject(engine);
+        console.Set("log", JsValue.FromObject(engine, (Action<object>)Console.WriteLine));
+        engine.SetValue("console", console);
 
         // This call blocks on the task and ignores the caller's cancellation token.
         var result = store.TryGetValidation(stepId, version, CancellationToken.None).GetAwaiter().GetResult() as ISuccessResult<string>;
