@@ -199,7 +199,7 @@ public class NonThrottledClusterWideMutex : INonThrottledClusterWideMutex
             {
                 await command.ExecuteNonQueryAsync(cancellationToken);
             }
-            catch (SqlException ex) when (ex.ErrorCode == -2146232060)
+            catch (SqlException ex) when (ex.ErrorCode == -2146232060 && cancellationToken.IsCancellationRequested)
             {
                 throw new OperationCanceledException(ex.Message, ex);
             }
