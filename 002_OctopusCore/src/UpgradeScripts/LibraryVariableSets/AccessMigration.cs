@@ -32,7 +32,7 @@ namespace Octopus.Core.UpgradeScripts.LibraryVariableSets
             {
                 // Matches on the legacy name derived from the source team, so two migrations for
                 // the same team share one Instance.
-                var knownMigrationOfThisTeam = instances.SingleOrDefault(t => t.SourceTeam.Name == Instance.LegacyName(spaceAccessData.Teams, migrationResult));
+                var knownMigrationOfThisTeam = instances.SingleOrDefault(t => t.NewTeamName == Instance.LegacyName(spaceAccessData.Teams, migrationResult));
 
                 if (knownMigrationOfThisTeam is null)
                 {
