@@ -85,8 +85,8 @@ namespace Octopus.Core.UpgradeScripts.LibraryVariableSets
             foreach (var space in otherSpaces)
             {
                 var newTeam = CreateCloneOfSourceTeamForThisSpace(space);
-                // The SpaceId is cleared explicitly before insert.
-                newTeam.SpaceId = null;
+                // The SpaceId is set to the target space before insert.
+                newTeam.SpaceId = space.Id;
 
                 lvsMigrationQueryExecutor.InsertTeam(newTeam);
 
