@@ -142,7 +142,7 @@ namespace Octopus.Core.UpgradeScripts.LibraryVariableSets
                     // Must have the presiding LVS Manger userRole
                     permissionsToUse.Add(PermissionForLvsMigration.LibraryVariableSetEdit);
                     userRoleName += "Manager";
-                    return GetOrCreate("userroles-libraryvariablesetviewer");
+                    return GetOrCreate("userroles-libraryvariablesetmanager");
             }
 
             // we got something we are not expecting to cope with. Must bail with an exception at this point.
