@@ -57,7 +57,7 @@ namespace Octopus.Core.UpgradeScripts
         {
             dynamic document = JsonConvert.DeserializeObject(json, jsonSettings)!;
 
-            var isTenantedDeploymentModeDefined = ((Type)document.GetType()).GetProperties().Any(p => p.Name.Equals("TenantedDeploymentMode", StringComparison.Ordinal));
+            var isTenantedDeploymentModeDefined = ((Newtonsoft.Json.Linq.JObject)document).Property("TenantedDeploymentMode") != null;
 
             if (isTenantedDeploymentModeDefined)
             {
