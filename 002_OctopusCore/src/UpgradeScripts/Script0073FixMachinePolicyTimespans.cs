@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using DbUp.Engine.Output;
 using Newtonsoft.Json;
 using Octopus.Core.Initialization;
@@ -54,7 +55,7 @@ namespace Octopus.Core.UpgradeScripts
                     // double and floored to whole hours. For example, "1.5:30" gives 1 hour and 30
                     // minutes, i.e. 01:30:00. Anything after a second colon is dropped, and
                     // seconds are always set to zero.
-                    var hours = Convert.ToInt32(Math.Floor(double.Parse(parts[0])));
+                    var hours = Convert.ToInt32(Math.Floor(double.Parse(parts[0], CultureInfo.InvariantCulture)));
                     var minutes = int.Parse(parts[1]);
 
                     var newHealthcheckInterval = new TimeSpan(hours, minutes, 0);
@@ -75,7 +76,7 @@ namespace Octopus.Core.UpgradeScripts
                     var parts = deleteMachinesElapsedTimeSpanMinutes.Split(':');
                     // Same conversion as for the health check interval: floored hours from the
                     // first part, whole minutes from the second, zero seconds.
-                    var hours = Convert.ToInt32(Math.Floor(double.Parse(parts[0])));
+                    var hours = Convert.ToInt32(Math.Floor(double.Parse(parts[0], CultureInfo.InvariantCulture)));
                     var minutes = int.Parse(parts[1]);
 
                     var newDeleteMachinesElapsedTimeSpan = new TimeSpan(hours, minutes, 0);

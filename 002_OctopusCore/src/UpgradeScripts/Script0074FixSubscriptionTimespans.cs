@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Globalization;
 using DbUp.Engine.Output;
 using Newtonsoft.Json;
 using Octopus.Core.Initialization;
@@ -47,10 +48,10 @@ namespace Octopus.Core.UpgradeScripts
                 dynamic elements = data.EventNotificationSubscription.EmailFrequencyPeriod.ToString().Split(':');
                 // The part before the first ':' may hold a fraction, such as "1.5" in "1.5:03:00";
                 // it is floored to whole days, so "1.5" gives 1 day and the fraction is dropped.
-                dynamic days = Convert.ToInt32(Math.Floor(double.Parse(elements[0])));
+                dynamic days = Convert.ToInt32(Math.Floor(double.Parse(elements[0], CultureInfo.InvariantCulture)));
                 // Only days and hours are kept; minutes and seconds in the stored value are set to
                 // zero. A value with no ':' makes elements[1] throw and stops the whole script.
-                var timeSpan = new TimeSpan(days, int.Parse(elements[1]), 0);
+                var timeSpan = new TimeSpan(days, int.Parse(elements[1]), 0, 0);
                 data.EventNotificationSubscription.EmailFrequencyPeriod = timeSpan;
                 requiresUpdate = true;
             }
