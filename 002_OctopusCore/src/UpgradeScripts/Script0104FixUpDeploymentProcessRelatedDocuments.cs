@@ -62,7 +62,7 @@ public class Script0104FixUpDeploymentProcessRelatedDocuments : DbCommandUpgrade
                 // The template id is added even for disabled actions in frozen processes.
                 var item = (string?)a.Properties?[SpecialVariables.Action.Template.Id];
                 if (item != null) existing.Add(item);
-                var disabled = a.IsDisabled as bool?;
+                var disabled = (bool?)a.IsDisabled;
                 // Disabled actions still contribute ids when the process is not frozen; only a
                 // disabled action in a frozen process skips its environment, channel and tenant
                 // tag ids.

@@ -86,7 +86,7 @@ public class Script0127FixUpDeploymentProcessRelatedDocuments : DbCommandUpgrade
                 // While IsDisabled is a shared property between step and action, we currently only use it to check whether the action is disabled. If we later
                 // start using it for eg the step, we will need to verify that the correct value is being cached in the index. See the logic in StepIndexer
                 // for the step disabled value.
-                if ((action.IsDisabled as bool?) == true && deploymentIsFrozen)
+                if ((bool?)action.IsDisabled == true && deploymentIsFrozen)
                 {
                     // We don't want a disabled action to prevent a feed from being deleted
                     continue;
