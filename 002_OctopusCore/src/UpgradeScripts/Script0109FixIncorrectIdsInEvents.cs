@@ -101,9 +101,8 @@ public class Script0109FixIncorrectIdsInEvents : DbCommandUpgradeScript
         var length = RetrieveIntSafely(deleteReference, "Length");
         if (referencedDocumentId == null || startIndex == null || length == null) return false;
 
-        // The bounds check allows StartIndex + Length to exceed the message length by one. That
-        // case still throws in Substring.
-        if (@event.Message == null || @event.Message.Length + 1 < startIndex + length ||
+        // The bounds check rejects an event whose StartIndex + Length exceeds the message length.
+        if (@event.Message == null || @event.Message.Length < startIndex + length ||
             !@event.Message.StartsWith("Rules and Rule Steps removed")) return false;
         var invalidId = @event.Message.Substring(startIndex.Value, length.Value);
         // A stored id contains a dash, so text without one cannot be the real id and the event is
