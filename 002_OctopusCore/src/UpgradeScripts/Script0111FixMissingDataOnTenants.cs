@@ -110,10 +110,9 @@ namespace Octopus.Core.UpgradeScripts
         public static (JObject, string) RepairTenant(JsonSerializerSettings jsonSettings, TenantForProcessing tenant, List<string> allEnvironments, List<string> allProjects, IUpgradeLog log)
         {
             var json = tenant?.JSON;
-            // The indexer on a JObject returns null for a missing key, so this line throws
-            // NullReferenceException rather than returning null when ProjectEnvironments is
-            // absent.
-            var projectEnvironments = json?["ProjectEnvironments"].ToObject<Dictionary<string, HashSet<string>>>();
+            // The indexer on a JObject returns null for a missing key, so this line yields null
+            // when ProjectEnvironments is absent.
+            var projectEnvironments = json?["ProjectEnvironments"]?.ToObject<Dictionary<string, HashSet<string>>>();
 
             if (json is null || projectEnvironments is null || projectEnvironments.Count == 0)
                 return (null, null);
