@@ -298,7 +298,7 @@ namespace Octopus.Core.UpgradeScripts
 
             // The old id is matched ignoring case. SingleOrDefault throws if two references of the
             // action share the same old id.
-            var newPackageReferenceId = deploymentAction.PackageReferences.SingleOrDefault(pkg => pkg.OriginalId.Equals(packageReferenceId, StringComparison.OrdinalIgnoreCase))?.NewId;
+            var newPackageReferenceId = deploymentAction.PackageReferences.SingleOrDefault(pkg => pkg.OriginalId != null && pkg.OriginalId.Equals(packageReferenceId, StringComparison.OrdinalIgnoreCase))?.NewId;
             if (newPackageReferenceId == null) // if no match found on package reference id, single step will have a single package reference; 
             {
                 // If the old id matches nothing, the fallback applies only when the action has
