@@ -35,10 +35,10 @@ namespace Octopus.Core.UpgradeScripts
             log.LogInformation("Migrating all team ScopedUserRole to new structure");
             var defaultSpaceId = commandExecutor.GetDefaultSpaceId();
             var middwayTeams = GetTeamsInPreviousStructure(commandExecutor).ToList();
-            var customSystemTeams = new List<(string TeamId, string UserRole)>
+            var customSystemTeams = new List<(string TeamId, string UserRole, string SystemUserRoleId)>
             {
-                (OctopusAdministratorsTeamId, OctopusAdministratorsSystem),
-                (OctopusManagersTeamId, OctopusManagersSystem)
+                (OctopusAdministratorsTeamId, OctopusAdministratorsSystem, "userroles-systemadministrator"),
+                (OctopusManagersTeamId, OctopusManagersSystem, "userroles-systemmanager")
             };
             foreach (var team in middwayTeams)
             {
@@ -48,19 +48,22 @@ namespace Octopus.Core.UpgradeScripts
                 UpdateTeam(team.Id, teamUpdated, commandExecutor);
                 // ToList materialises the lazy Select, so each role is projected once before any
                 // insert runs.
+                var fixedIdUsed = false;
                 foreach (var scopedUserRolesUpdated in MigrateTeamScopedUserRoles(team).ToList())
                 {
-                    // Built-in administrators and managers teams get no space and a fixed role id;
-                    // every other team's roles are placed in the default space with an allocated
-                    // id.
+                    // Built-in administrators and managers teams get no space, and their system
+                    // administrator or system manager role gets a fixed role id; every other role is
+                    // given an allocated id, and every other team's roles are placed in the default
+                    // space.
                     var spaceId = customSystemTeams.Any(x => x.TeamId == team.Id) ? null : defaultSpaceId;
-                    if (spaceId is null)
+                    if (spaceId is null && !fixedIdUsed && scopedUserRolesUpdated.UserRoleId == customSystemTeams.Single(x => x.TeamId == team.Id).SystemUserRoleId)
                     {
                         // Single cannot fail here, because a null space id is only chosen when the
                         // team id matched an entry in customSystemTeams.
                         var customSystem = customSystemTeams.Single(x => x.TeamId == team.Id);
-                        // The fixed id is reused for each role of the team, so a built-in team
-                        // holding more than one role would insert the same id twice.
+                        // The fixed id is used only once per team; any further role of a built-in
+                        // team gets an allocated id.
+                        fixedIdUsed = true;
                         CreateScopedUserRoles(customSystem.UserRole, team.Id, spaceId, scopedUserRolesUpdated, commandExecutor);
                     }
                     else
