@@ -66,7 +66,7 @@ namespace Octopus.Core.UpgradeScripts
                     foreach (JToken location in locations)
                     {
                         // Locations with a null or empty directives string are left as they are.
-                        var directives = location["directives"].Value<string>();
+                        var directives = (string)location["directives"];
                         if (!string.IsNullOrEmpty(directives))
                         {
                             var directivesObj = JsonConvert.DeserializeObject<JObject>(directives);
