@@ -124,6 +124,7 @@ namespace Octopus.Core.Util.Expressions
     class ParameterModifier : ExpressionVisitor
     {
         readonly Expression replacement;
+        readonly HashSet<ParameterExpression> innerParameters = new HashSet<ParameterExpression>();
 
         public ParameterModifier(Expression replacement)
         {
@@ -131,9 +132,23 @@ namespace Octopus.Core.Util.Expressions
         }
 
         /// <summary>
-        /// Every parameter in the tree is replaced, whichever lambda it came from, which assumes
+        /// Every parameter in the tree is replaced, except those bound by inner lambdas, which assumes
         /// each predicate has just one parameter.
         /// </summary>
-        protected override Expression VisitParameter(ParameterExpression node) => replacement;
+        protected override Expression VisitParameter(ParameterExpression node) => innerParameters.Contains(node) ? node : replacement;
+
+        protected override Expression VisitLambda<TDelegate>(Expression<TDelegate> node)
+        {
+            var added = node.Parameters.Where(p => innerParameters.Add(p)).ToList();
+            try
+            {
+                return base.VisitLambda(node);
+            }
+            finally
+            {
+                foreach (var p in added)
+                    innerParameters.Remove(p);
+            }
+        }
     }
 }
