@@ -15,7 +15,7 @@ namespace Octopus.Core.Validation
             {
                 // A URI ending in the index file name is rejected; the feed must point at the
                 // repository root.
-                if (feed.FeedUri.EndsWith(".yaml"))
+                if (feed.FeedUri != null && feed.FeedUri.EndsWith(".yaml"))
                     context.AddFailure(new FluentValidation.Results.ValidationFailure("FeedUri",
                         "The Helm URL provided should be the repository root and not the YAML index file. Please remove the file segment from the URL and try again."));
             });

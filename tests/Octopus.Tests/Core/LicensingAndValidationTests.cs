@@ -3,6 +3,7 @@ using Octopus.Core.Features.Licensing;
 using Octopus.Core.Features.Licensing.LicenseKeys;
 using Octopus.Core.Features.Licensing.Schemes.Policies;
 using Octopus.Core.Licensing;
+using Octopus.Core.Model.Docker;
 using Octopus.Core.Model.Policies;
 using Octopus.Core.Validation;
 
@@ -84,6 +85,14 @@ public class LicensingAndValidationTests
         Assert.True(validator.Validate("UTC").IsValid);
         var failure = Assert.Single(validator.Validate("Mars/Olympus").Errors);
         Assert.Contains("'Mars/Olympus' was not found", failure.ErrorMessage);
+    }
+
+    [Fact]
+    public void Helm_feed_without_a_uri_is_a_validation_failure()
+    {
+        var feed = new DockerFeed(new CalvaDor.MessageContracts.Features.Spaces.SpaceId("Spaces-1"), new CalvaDor.MessageContracts.Features.Feeds.FeedId("Feeds-1"), "Helm", "helm");
+
+        Assert.False(new HelmFeedValidator().Validate(feed).IsValid);
     }
 
 }
