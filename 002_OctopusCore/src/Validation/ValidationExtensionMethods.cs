@@ -321,7 +321,14 @@ namespace Octopus.Core.Validation
                                        .Must(properties =>
                                        {
                                            var hasValue = properties.TryGetValue(property, out var value) && value.HasValue;
-                                           if (hasValue && JArray.Parse(value.Value).Count == 0) return false;
+                                           try
+                                           {
+                                               if (hasValue && JArray.Parse(value.Value).Count == 0) return false;
+                                           }
+                                           catch (JsonReaderException)
+                                           {
+                                               return false;
+                                           }
                                            return true;
                                        }).OverridePropertyName(property).WithMessage(errorMessage);
         }
