@@ -144,8 +144,9 @@ namespace Octopus.Core.WebPortal
             }
             else
             {
-                // A failure is logged rather than thrown, so the caller does not see an exception.
+                // A failure is logged and then thrown, so the caller sees that registration failed.
                 logger.Error("Failed to register SSL certificate. {ErrorMessage}", errorMessage.ToString());
+                throw new ControlledFailureException("Failed to register SSL certificate. " + errorMessage);
             }
         }
 
