@@ -58,8 +58,8 @@ public static class AzureResourceGroupActionUtils
                 string valueJson;
                 if (value is JValue jValue)
                 {
-                    // A JSON null value has a null Value, so ToString throws here.
-                    valueJson = jValue.Value.ToString();
+                    // A JSON null value has a null Value, which is carried through as null.
+                    valueJson = jValue.Value?.ToString();
                 }
                 else
                 {
@@ -78,19 +78,24 @@ public static class AzureResourceGroupActionUtils
                 var type = parameterMetadata[parameterName];
                 switch (type)
                 {
+                    case var _ when evaluatedValueJson == null:
+                        // A null value is written as null, whatever the declared type.
+                        writer.WriteNull();
+                        break;
                     case "string":
                     case "securestring":
                         writer.WriteValue(evaluatedValueJson);
                         break;
                     case "int":
-                        // A value that does not parse is written as 0, not reported; "abc" becomes
-                        // 0.
-                        int.TryParse(evaluatedValueJson, out var intValue);
+                        // A value that does not parse is reported rather than written as 0.
+                        if (!int.TryParse(evaluatedValueJson, out var intValue))
+                            throw new System.FormatException($"Parameter '{parameterName}' value '{evaluatedValueJson}' is not a valid int.");
                         writer.WriteValue(intValue);
                         break;
                     case "bool":
-                        // Likewise an unparsable bool is written as false.
-                        bool.TryParse(evaluatedValueJson, out var boolValue);
+                        // Likewise an unparsable bool is reported rather than written as false.
+                        if (!bool.TryParse(evaluatedValueJson, out var boolValue))
+                            throw new System.FormatException($"Parameter '{parameterName}' value '{evaluatedValueJson}' is not a valid bool.");
                         writer.WriteValue(boolValue);
                         break;
                     default:
