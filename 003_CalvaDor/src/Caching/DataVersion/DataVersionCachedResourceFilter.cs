@@ -69,10 +69,10 @@ namespace CalvaDor.Caching.DataVersion
         private static bool AreCacheHeadersInvalidated(Microsoft.AspNetCore.Http.IHeaderDictionary requestHeader, string dataVersion, string authorizationHash)
         {
             var dataVersionMatches = requestHeader[ApiConstants.OctopusDataVersionHeaderName].Any(dataVersion.Equals);
-            // If the current authorization hash is null, this throws once the request carries that
+            // If the current authorization hash is null, it never matches the request's
             // header. A response cached for one user's permissions is not reused after those
             // permissions change.
-            var authorizationHashMatches = requestHeader[ApiConstants.OctopusAuthorizationHashHeaderName].Any(authorizationHash.Equals);
+            var authorizationHashMatches = requestHeader[ApiConstants.OctopusAuthorizationHashHeaderName].Any(h => authorizationHash != null && authorizationHash.Equals(h));
             return dataVersionMatches == false || authorizationHashMatches == false;
         }
     }

@@ -70,7 +70,7 @@ namespace CalvaDor.Web.Api.Rules
             if (!context.Request.Headers[ApiConstants.OctopusDataVersionHeaderName]
                     .Any(dataVersion.Equals)
                 || !context.Request.Headers[ApiConstants.OctopusAuthorizationHashHeaderName]
-                    .Any(authorizationHash.Equals))
+                    .Any(h => authorizationHash != null && authorizationHash.Equals(h)))
                 return true;
 
             return false;
