@@ -134,6 +134,7 @@ namespace CalvaDor.Caching.DataVersion
             
             // crypto.Hash is only available after the CryptoStream finishes the final block when
             // disposed. Reading it earlier needs that flush to have happened.
+            hashStream.FlushFinalBlock();
             return Convert.ToBase64String(crypto.Hash ?? throw new InvalidOperationException("Hash failed in " + GetType().Name + ".ComputeTag"));
         }
 
