@@ -180,10 +180,10 @@ namespace CalvaDor.Commands
                     VoteForRestart();
                 }
 
-                // A stored domain is rewritten even when --domain is not passed. If only the
-                // username was given, the existing domain is overwritten with the current value of
-                // the domain field, which is null.
-                if (setDomain || !string.IsNullOrEmpty(config.Value.CustomAccountDomain))
+                // The domain is written when --domain is passed or taken from the username. A new
+                // username without a domain clears a stored domain (a local or UPN account); a run
+                // that sets no username, such as a new password only, keeps it.
+                if (setDomain || (setUsername && !string.IsNullOrEmpty(config.Value.CustomAccountDomain)))
                 {
                     if (setDomain)
                         Logger.Information("Setting the custom account domain to {Domain}", domain);
