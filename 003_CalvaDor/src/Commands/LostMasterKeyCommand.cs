@@ -607,6 +607,16 @@ namespace CalvaDor.Commands
             }
         }
 
+        private static string GenerateRandomPassword()
+        {
+            var bytes = new byte[32];
+            using (var rng = RandomNumberGenerator.Create())
+            {
+                rng.GetBytes(bytes);
+            }
+            return Convert.ToBase64String(bytes);
+        }
+
         /// <summary>
         /// The caller's report receives the type total before streaming begins, and then one
         /// scrubbed or error entry per row handled.
@@ -680,11 +690,11 @@ namespace CalvaDor.Commands
                         {
                             user.EmailAddress = HashCalculator.Hash(user.EmailAddress);
                         }
-                        // External and identity logins are cleared, so after scrubbing only the
-                        // fixed password set below can sign in.
+                        // External and identity logins are cleared, and the password is replaced
+                        // with a random value that is not recorded anywhere.
                         user.ExternalIdentifiers.Clear();
                         user.Identities.Clear();
-                        user.SetPassword("Password01!");
+                        user.SetPassword(GenerateRandomPassword());
                     });
                 }
             }
