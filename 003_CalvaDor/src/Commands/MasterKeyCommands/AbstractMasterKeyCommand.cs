@@ -201,6 +201,7 @@ namespace CalvaDor.Commands.MasterKeyCommands
             var scrubPiiAction = lifetime.Resolve<ScrubPiiAction>();
             
             var results = await scrubPiiAction.Reset(cancellationToken);
+            await lifetime.Resolve<IMasterKeyTransactionProvider>().WriteTransaction.CommitAsync(cancellationToken);
             
             report.RecordResult(results);
         }
