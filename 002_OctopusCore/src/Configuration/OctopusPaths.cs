@@ -30,7 +30,13 @@ public class OctopusPaths : IOctopusPaths
     /// </summary>
     string HomeDirectory => homeConfiguration.HomeDirectory ?? throw new InvalidOperationException("Home directory is not configured");
 
-    string ClusterSharedOrHomeDirectory => pathConfiguration.Value.ClusterSharedDirectory ?? HomeDirectory;
+    /// <summary>
+    /// The path command stores a shared folder that lies inside the home folder relative to it.
+    /// </summary>
+    string? AbsolutePathToHomeDirectory(string? path) =>
+        path is null || homeConfiguration.HomeDirectory is null ? path : PathConverter.MakeAbsolute(homeConfiguration.HomeDirectory, path);
+
+    string ClusterSharedOrHomeDirectory => AbsolutePathToHomeDirectory(pathConfiguration.Value.ClusterSharedDirectory) ?? HomeDirectory;
 
     string AbsolutePathToClusterSharedOrHomeDirectory(string path) =>
         PathConverter.MakeAbsolute(ClusterSharedOrHomeDirectory, path);
@@ -40,7 +46,7 @@ public class OctopusPaths : IOctopusPaths
     /// folder.
     /// </summary>
     string ExecutionsClusterSharedOrClusterSharedOrHomeDirectory
-        => pathConfiguration.Value.ExecutionsClusterSharedDirectory ?? ClusterSharedOrHomeDirectory;
+        => AbsolutePathToHomeDirectory(pathConfiguration.Value.ExecutionsClusterSharedDirectory) ?? ClusterSharedOrHomeDirectory;
 
     string AbsolutePathToExecutionsClusterSharedOrClusterSharedOrHomeDirectory(string path) =>
         PathConverter.MakeAbsolute(ExecutionsClusterSharedOrClusterSharedOrHomeDirectory, path);

@@ -147,7 +147,9 @@ namespace CalvaDor.Commands
         /// </summary>
         string GetClusterSharedRootPath(PathConfiguration config)
         {
-            return config.ClusterSharedDirectory ?? homeConfiguration.Value.HomeDirectory;
+            return config.ClusterSharedDirectory is null
+                ? homeConfiguration.Value.HomeDirectory
+                : PathConverter.MakeAbsolute(homeConfiguration.Value.HomeDirectory, config.ClusterSharedDirectory);
         }
 
         /// <summary>

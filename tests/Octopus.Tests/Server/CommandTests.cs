@@ -5,9 +5,12 @@ using Octopus.Core.Features.Licensing;
 using Octopus.Core.Features.Licensing.LicenseKeys;
 using Octopus.Core.Features.ServerTasks;
 using Octopus.Core.Infrastructure.UnitsOfWork;
+using Octopus.Core.Initialization;
+using Octopus.Core.Model.Configuration;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Threading;
 using Octopus.Shared;
+using Octopus.Shared.Configuration;
 using Octopus.Shared.Configuration.Instances;
 using Octopus.Shared.Internals.Options;
 using Octopus.Shared.Startup;
@@ -116,5 +119,25 @@ public class CommandTests
 
         licenseChecker.DidNotReceiveWithAnyArgs().Check(default);
         licenseRepository.DidNotReceive().DeleteConfiguredLicense();
+    }
+
+    [Fact]
+    public async Task Path_command_and_server_resolve_paths_under_a_cluster_shared_directory_stored_inside_home_against_home()
+    {
+        var home = Substitute.For<IWritableHomeConfiguration>();
+        home.HomeDirectory.Returns("/srv/calvador");
+        var stored = new PathConfiguration { ClusterSharedDirectory = "Shared" };
+        var pathStore = Substitute.For<IPathConfigurationStore>();
+        pathStore.LoadPathConfiguration().Returns(stored);
+        var fileSystem = Substitute.For<IOctopusFileSystem>();
+        var command = new PathCommand(new Lazy<IStoreInitializer>(() => Substitute.For<IStoreInitializer>()), new Lazy<IPathConfigurationStore>(() => pathStore), instanceSelector,
+            new Lazy<IOctopusFileSystem>(() => fileSystem), new Lazy<IWritableHomeConfiguration>(() => home), Substitute.For<Serilog.ILogger>(), Substitute.For<ILogFileOnlyLogger>(),
+            new Lazy<INonThrottledClusterWideMutex>(() => mutex));
+
+        await Run(command, "--taskLogs=Logs");
+
+        fileSystem.Received(1).EnsureDirectoryExists("/srv/calvador/Shared/Logs");
+        Assert.Equal("Logs", stored.TaskLogDirectory);
+        Assert.Equal("/srv/calvador/Shared/Logs", new OctopusPaths(pathStore, home).TaskLogDirectory);
     }
 }
