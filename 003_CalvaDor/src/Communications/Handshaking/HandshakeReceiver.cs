@@ -42,7 +42,7 @@ namespace CalvaDor.Communications.Handshaking
                 foreach (var machine in machines)
                 {
                     machine.Squid = callerSquid;
-                    machine.CommunicationStyle = CommunicationStyle.TentaclePassive;
+                    machine.CommunicationStyle = CommunicationStyle.TentacleActive;
                 }
 
                 session.SaveChanges();
