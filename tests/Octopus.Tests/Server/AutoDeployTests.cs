@@ -1,3 +1,4 @@
+using CalvaDor.Communications.Lifecycles;
 using CalvaDor.Extensibility.HostServices.Diagnostics;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
@@ -8,7 +9,9 @@ using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.ScheduledJobs.Jobs.AutoDeployments;
 using Octopus.Core.Model.AutoDeploy;
+using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Events;
+using Octopus.Core.Model.Lifecycles;
 using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.Projects.ProjectTrigger;
 using MachineFilterBase = CalvaDor.ScheduledJobs.Jobs.AutoDeployments.MachineFilters.AutoDeployMachineFilter;
@@ -68,5 +71,19 @@ public class AutoDeployTests
         Assert.False(new AutoDeployMachineFilter([passes, refuses]).MeetsCriteria(machine, key, [], log));
         Assert.False(new AutoDeployMachineFilter([throws, passes]).MeetsCriteria(machine, key, [], log));
         Assert.Equal(3, passes.ReceivedCalls().Count());
+    }
+
+    [Fact]
+    public void Automatic_promotion_of_a_lifecycle_with_only_optional_phases_gives_no_environments()
+    {
+        var phase = new Phase { Name = "Production", IsOptionalPhase = true };
+        phase.AutomaticDeploymentTargets.Add(Production);
+        var lifecycle = new Lifecycle(Space, new LifecycleId("Lifecycles-1"), "Optional", "optional");
+        lifecycle.Phases.Add(phase);
+        var environments = new[] { new StaticDeploymentEnvironment(Space, Production, "Production", "production") };
+
+        var next = new LifecycleAutomaticPromotionEvaluator().EvaluateNextAutoDeployEnvironmentsForTenant(lifecycle, environments, [], null!, new ProjectId("Projects-1"));
+
+        Assert.Empty(next);
     }
 }

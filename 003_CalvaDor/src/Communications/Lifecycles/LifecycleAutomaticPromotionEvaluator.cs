@@ -35,6 +35,8 @@ namespace CalvaDor.Communications.Lifecycles
             var view = lifecycle.BuildPhaseView(environments);
             var extendedPhaseView = ExtendedPhase.GenerateExtendedPhases(view, false, deploymentsByEnvironment);
             var currentPhase = GetCurrentPhase(extendedPhaseView);
+            if (currentPhase == null)
+                return Enumerable.Empty<DeploymentEnvironmentId>().ToReferenceCollection();
 
             var possibleEnvironments = GetNextAutoDeployEnvironments(possibleDeployments, currentPhase, tenant, projectId);
             return possibleEnvironments;
@@ -71,12 +73,12 @@ namespace CalvaDor.Communications.Lifecycles
         /// </summary>
         static ExtendedPhase GetCurrentPhase(IReadOnlyList<ExtendedPhase> extendedPhaseView)
         {
-            // Last throws if no required phase comes before the ineligible ones.
+            // Returns null if no required phase comes before the ineligible ones.
             return extendedPhaseView
                 .TakeUntil(phase => phase.StartOfIneligiblePhases)
                 .Where(phase => !phase.IsOptionalPhase)
                 .TakeUntilIncluding(phase => !phase.PhaseProgression.Complete)
-                .Last();
+                .LastOrDefault();
         }
 
         static ReferenceCollection<DeploymentEnvironmentId> GetNextAutoDeployEnvironments(
