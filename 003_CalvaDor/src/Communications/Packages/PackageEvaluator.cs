@@ -157,9 +157,9 @@ namespace CalvaDor.Communications.Packages
 
                             foreach (var processAction in deploymentProcess.GetPackageActions())
                             {
-                                // The pushed id is compared with each step's raw package id,
-                                // without evaluating variables, unlike the match above.
-                                if (processAction.Packages.Any(pkg => packageId.Equals(pkg.PackageId, StringComparison.OrdinalIgnoreCase)))
+                                // The pushed id is compared with each step's package id,
+                                // after evaluating variables, as in the match above.
+                                if (processAction.Packages.Any(pkg => packageId.Equals(processAction.Properties.Evaluate(pkg.PackageId), StringComparison.OrdinalIgnoreCase)))
                                 {
                                     var latestStepVersion = release.SelectedPackages.FirstOrDefault(packageStepVersion =>
                                         packageStepVersion.ActionName == processAction.Name &&
