@@ -253,6 +253,7 @@ namespace CalvaDor.Diagnostics
             switch (fileName.ToLowerInvariant())
             {
                 case "octopus.server.manifest":
+                case "calvador.manifest":
                 case "octopus.server.exe.user.nlog":
                     return true;
                 default: return false;
