@@ -235,7 +235,7 @@ namespace CalvaDor.ExecutionsV2
         /// Wraps the incoming cancellation so that, once the operation token fires, the returned
         /// token cancels only after the given number of minutes (five unless a caller passes
         /// another value, as the cancelled-event path passes 1). The source token's registration is
-        /// disposed when this method returns, so a cancellation arriving after that is never
+        /// kept after this method returns, so a cancellation arriving later is still
         /// forwarded.
         /// </summary>
         async Task<IExecutionCancellation> DelayedCancellationToken(ProcessCompletionExecutionProps props, IExecutionCancellation executionCancellation, int cancellationTokenDelayInMinutes = 5)
@@ -243,7 +243,7 @@ namespace CalvaDor.ExecutionsV2
             // Deployments marked as cancelled should have a delay before invocation to allow deployments started afterwards to have locks instead of it completing the lock acquisition
 
             var cts = new CancellationTokenSource();
-            await using var registration = executionCancellation.OperationCancellationToken.Register(() =>
+            executionCancellation.OperationCancellationToken.Register(() =>
             {
                 cts.CancelAfter(TimeSpan.FromMinutes(cancellationTokenDelayInMinutes));
             });
