@@ -56,6 +56,12 @@ namespace CalvaDor.ExecutionsV2.Integrations.PackageAcquisition
         /// </summary>
         public async Task HandleToCompletion(RunPackageRetentionSideEffect sideEffect, ExecutionPlan executionPlan, CancellationToken cancellationToken)
         {
+            if (executionPlan == null)
+            {
+                await HandleToCompletion(sideEffect, cancellationToken).ConfigureAwait(false);
+                return;
+            }
+
             await OctoParallel.ForEach(
                     sideEffect.CalamariCommands.Select(Plan),
                     sideEffect.MaxParallelism,
