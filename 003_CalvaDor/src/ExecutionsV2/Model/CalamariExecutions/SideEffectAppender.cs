@@ -75,12 +75,20 @@ public class SideEffectAppender : ITaskLogAppender
     }
 
     /// <summary>
-    /// Only a task-log side effect empties the buffer; any other kind of side effect leaves the
-    /// events in place.
+    /// Only a task-log side effect removes the events it holds from the buffer; any other kind of
+    /// side effect leaves the events in place.
     /// </summary>
     public void ClearSideEffect(ISideEffect sideEffect)
     {
-        if (sideEffect is AppendToTaskLogSideEffect)
-            Clear();
+        if (sideEffect is AppendToTaskLogSideEffect appendSideEffect)
+        {
+            lock (logEventsLock)
+            {
+                var count = appendSideEffect.LogEvents.Count();
+                if (count > logEvents.Count)
+                    count = logEvents.Count;
+                logEvents.RemoveRange(0, count);
+            }
+        }
     }
 }
