@@ -154,20 +154,18 @@ namespace CalvaDor.ExecutionsV2.Model
                     var actionVariableScopedByProcessTemplateStepName = SpecialVariables.ReindexIndexedActionVariableByProcessTemplateStepName(variableName!, processTemplateStepName);
                     var usageVariableScopedByProcessTemplateUsageAndStepNames = SpecialVariables.ReindexIndexedActionVariableByProcessTemplateUsageAndStepNames(variableName!, processTemplateUsagesActionPrefix, processTemplateStepName);
 
-                    // If either reindexed name cannot be formed, this continue skips the
-                    // per-machine variables below for this output variable too, not just the
-                    // template names. The per-machine branch checks the same values with an if
-                    // instead.
-                    if (actionVariableScopedByProcessTemplateStepName is null || usageVariableScopedByProcessTemplateUsageAndStepNames is null)
-                        continue;
-
-                    // The step-name forms are also scoped to the consuming action, so two template
-                    // usages that share a step name do not see each other's values. The
-                    // usage-plus-step form already names the usage in the variable name, so it
-                    // needs no such scope.
-                    outputVariables.Add(new VariableDeclaration(processTemplateStepNameOutputVariable!, variable.Value, variable.IsSensitive, new ScopeSpecificationBuilder { { ScopeField.Mandatory, new ScopeValue(true.ToString()) }, { ScopeField.ProcessTemplateConsumingAction, new ScopeValue(processTemplateUsagesActionPrefix) } }));
-                    outputVariables.Add(new VariableDeclaration(actionVariableScopedByProcessTemplateStepName, variable.Value, variable.IsSensitive, new ScopeSpecificationBuilder { { ScopeField.Mandatory, new ScopeValue(true.ToString()) }, { ScopeField.ProcessTemplateConsumingAction, new ScopeValue(processTemplateUsagesActionPrefix) } }));
-                    outputVariables.Add(new VariableDeclaration(usageVariableScopedByProcessTemplateUsageAndStepNames, variable.Value, variable.IsSensitive, new ScopeSpecificationBuilder { { ScopeField.Mandatory, new ScopeValue(true.ToString()) } }));
+                    // The template names are only added when both reindexed names can be formed;
+                    // the per-machine variables below are still added either way.
+                    if (actionVariableScopedByProcessTemplateStepName is not null && usageVariableScopedByProcessTemplateUsageAndStepNames is not null)
+                    {
+                        // The step-name forms are also scoped to the consuming action, so two template
+                        // usages that share a step name do not see each other's values. The
+                        // usage-plus-step form already names the usage in the variable name, so it
+                        // needs no such scope.
+                        outputVariables.Add(new VariableDeclaration(processTemplateStepNameOutputVariable!, variable.Value, variable.IsSensitive, new ScopeSpecificationBuilder { { ScopeField.Mandatory, new ScopeValue(true.ToString()) }, { ScopeField.ProcessTemplateConsumingAction, new ScopeValue(processTemplateUsagesActionPrefix) } }));
+                        outputVariables.Add(new VariableDeclaration(actionVariableScopedByProcessTemplateStepName, variable.Value, variable.IsSensitive, new ScopeSpecificationBuilder { { ScopeField.Mandatory, new ScopeValue(true.ToString()) }, { ScopeField.ProcessTemplateConsumingAction, new ScopeValue(processTemplateUsagesActionPrefix) } }));
+                        outputVariables.Add(new VariableDeclaration(usageVariableScopedByProcessTemplateUsageAndStepNames, variable.Value, variable.IsSensitive, new ScopeSpecificationBuilder { { ScopeField.Mandatory, new ScopeValue(true.ToString()) } }));
+                    }
                 }
 
                 if (deploymentTarget != null) // Per machine variables
