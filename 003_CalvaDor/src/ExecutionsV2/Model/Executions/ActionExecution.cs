@@ -108,9 +108,8 @@ namespace CalvaDor.ExecutionsV2.Model.Executions
                                 actionCommand,
                                 taskLogResult.Value,
                                 actionExecutionProps.StepExecutionProps.TagTesterFactory);
-            // A run-condition error returns directly, without the completion path: no event is
-            // published and the target task log is not finished.
-            if (runConditionResult.HasError) return ExecutionOutcome.Failed(runConditionResult.Error);
+            // A run-condition error goes through the completion path, like other failures.
+            if (runConditionResult.HasError) return await GetFinalResultAndSetState(actionExecutionProps, ExecutionOutcome.Failed(runConditionResult.Error), executionCancellation);
             // A skipped action counts as complete, but it publishes no completion event.
             if (runConditionResult.Value is false) return await GetFinalResultAndSetState(actionExecutionProps, ExecutionOutcome.Complete(), executionCancellation, actionPassedRunConditionsCheck: false);
 
