@@ -333,10 +333,10 @@ namespace CalvaDor.ExecutionsV2.Model.Executions.CalamariCommandExecution
                     cancellationToken))
                 .ToArray();
 
-            // An empty start result means there is nothing left to send or wait for, so the
-            // execution completes immediately; otherwise it stays executing and the messages are
-            // dispatched.
-            return startCalamariExecutionMessages.Any() ? ExecutionOutcome.Executing(startCalamariExecutionMessages) : ExecutionOutcome.Complete(Array.Empty<NServiceBus.IMessage>());
+            // The outcome follows the state of the Calamari execution, so an empty start result
+            // only completes the step once the execution has actually completed; the messages are
+            // dispatched either way.
+            return ProcessCalamariExecutionOutcome(startCalamariExecutionMessages);
         }
 
         static CalamariExecutionProps GetCalamariExecutionProps(NewActionDispatcherExecutionProps newActionDispatcherExecutionProps)
