@@ -42,9 +42,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions
             var specificMachines = evaluatedVariables.GetStrings(SpecialVariables.Deployment.SpecificMachines);
             var excludedMachines = evaluatedVariables.GetStrings(SpecialVariables.Deployment.ExcludedMachines);
 
-            // The check is made on StepExecutionProps.ProcessExecutionId, but the command takes
-            // its id from ResilientStepExecutionProps, which may be null even after this check
-            // passes.
+            // The command is built with the id checked here.
             if (props.StepExecutionProps.ProcessExecutionId == null)
             {
                 return Result<HealthCheckCommand>.CreateError(KnownExecutionError.CreateGeneralError("Process execution ID is required."));
@@ -54,7 +52,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions
             // action and target's log.
             var command = new HealthCheckCommand(
                 healthCheckId,
-                props.StepExecutionProps.ResilientStepExecutionProps?.ProcessExecutionId!,
+                props.StepExecutionProps.ProcessExecutionId,
                 props.StepExecutionId,
                 props.MachineExecutionId,
                 healthCheckType,
