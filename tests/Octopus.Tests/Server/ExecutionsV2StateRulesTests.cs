@@ -2,6 +2,7 @@ using System.Reflection;
 using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.Executions;
+using CalvaDor.ExecutionsV2.Model.Executions.LongRunning;
 using Octopus.Common.MessageContracts.ServiceBus;
 using ScriptOutcome = CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ExecutionOutcome;
 
@@ -10,6 +11,7 @@ namespace Octopus.Tests.Server;
 public class ExecutionsV2StateRulesTests
 {
     record Note(string Text) : NServiceBus.IMessage;
+    record Progress(int Iteration) : ILongRunningProcessProgressUpdate;
 
     [Fact]
     public void A_script_exit_code_gives_success_only_for_zero_and_names_cancel_and_timeout_codes()
@@ -87,5 +89,19 @@ public class ExecutionsV2StateRulesTests
         Assert.True(failed.HasFailed);
         Assert.Equal("boom", failed.ExecutionError!.Message);
         Assert.True(fine.HasSucceeded);
+    }
+
+    [Fact]
+    public void A_progress_update_handled_before_a_gap_keeps_its_messages()
+    {
+        var operation = new LongRunningOperation();
+        var buffered = new List<Progress>();
+        Func<Progress, ExecutionOutcome> process = u => ExecutionOutcome.Executing().WithMessages(new Note(u.Iteration.ToString()));
+
+        operation.HandleProgressUpdate(new Progress(2), buffered, process);
+        var outcome = operation.HandleProgressUpdate(new Progress(0), buffered, process);
+
+        Assert.Equal([new Note("0")], outcome.Messages.Cast<Note>());
+        Assert.Equal([2], buffered.Select(u => u.Iteration));
     }
 }

@@ -86,8 +86,10 @@ namespace CalvaDor.ExecutionsV2.Model.Executions.LongRunning
                 if (!TryIncrementExpectedIteration(orderedUpdate.Iteration))
                 {
                     // An out-of-sequence or duplicate iteration stops the drain and stays in the
-                    // buffer, and outcomes already gathered in this pass are not returned.
-                    return ExecutionOutcome.Executing();
+                    // buffer, and outcomes already gathered in this pass are returned.
+                    return accumulatedOutcomes.Count == 0
+                        ? ExecutionOutcome.Executing()
+                        : ExecutionOutcome.Aggregate(accumulatedOutcomes.ToArray());
                 }
 
                 var outcome = processUpdate(orderedUpdate);
