@@ -203,8 +203,9 @@ public class NewActionDispatcherExecution : BaseDispatcherExecution
 
             case OidcTokenGenerationFailedServiceBusEvent oidcTokenGenerationFailedServiceBusEvent:
                 return IgnoreIfNotOfInterest(dispatcherExecutionProps, oidcTokenGenerationFailedServiceBusEvent.ActionExecutionId) ??
-                    GetFinalResultAndSetState(dispatcherExecutionProps,
-                        ExecutionOutcome.Failed(KnownExecutionError.CreateGeneralError(oidcTokenGenerationFailedServiceBusEvent.ErrorMessage.Value)));
+                    await ProcessExecutionOutcome(dispatcherExecutionProps,
+                        ExecutionOutcome.Failed(KnownExecutionError.CreateGeneralError(oidcTokenGenerationFailedServiceBusEvent.ErrorMessage.Value)),
+                        executionCancellation);
 
             // Order matters in this switch. While a lease is still in progress, every message goes
             // to the leasing execution first. After the lease completes, messages go to the action
@@ -299,7 +300,7 @@ public class NewActionDispatcherExecution : BaseDispatcherExecution
 
         if (propertiesUsedInDispatchActionOutcome.ExecutionOutcome.HasError)
         {
-            return GetFinalResultAndSetState(dispatcherExecutionProps, propertiesUsedInDispatchActionOutcome.ExecutionOutcome);
+            return await ProcessExecutionOutcome(dispatcherExecutionProps, propertiesUsedInDispatchActionOutcome.ExecutionOutcome, executionCancellation);
         }
 
         var propertiesUsedInDispatchAction = propertiesUsedInDispatchActionOutcome;
