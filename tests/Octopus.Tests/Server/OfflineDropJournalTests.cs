@@ -1,4 +1,5 @@
 using CalvaDor.Extensibility.HostServices.Diagnostics;
+using CalvaDor.Orchestration.Targets.OfflineDrop;
 using CalvaDor.Orchestration.Targets.OfflineDrop.Journal;
 using Octopus.Core.Threading;
 using Octopus.Shared.Util;
@@ -45,5 +46,21 @@ public sealed class OfflineDropJournalTests : IDisposable
         Journal().RemoveJournalEntries(new[] { "D1", "D3", "D9" }, log, CancellationToken.None);
 
         Assert.Equal(new[] { "D2" }, Journal().GetAllJournalEntries(log, CancellationToken.None).Select(e => e.Id));
+    }
+
+    [Fact]
+    public void Drop_retention_deletes_a_folder_shared_only_by_removed_deployments()
+    {
+        var journal = Substitute.For<IDeploymentJournal>();
+        var files = Substitute.For<IOctopusFileSystem>();
+        files.DirectoryExists(Arg.Any<string>()).Returns(true);
+        JournalEntry InFolder(string id, int day, string folder)
+            => new(id, "Environments-1", null!, "Projects-1", "App", "1.0." + day, "Web", new DateTime(2026, 1, day, 0, 0, 0, DateTimeKind.Utc), folder);
+        journal.GetAllJournalEntries(log, Arg.Any<CancellationToken>()).Returns(new List<JournalEntry> { InFolder("D1", 1, "/drop/shared"), InFolder("D2", 2, "/drop/shared"), InFolder("D3", 3, "/drop/D3") });
+
+        new RetentionPolicy(files, journal, Substitute.For<Octopus.Time.IClock>()).ApplyRetentionPolicy("Web", Octopus.Core.Resources.RetentionUnit.Items, 0, log);
+
+        files.Received().DeleteDirectory("/drop/shared", Arg.Any<DeletionOptions>());
+        files.DidNotReceive().DeleteDirectory("/drop/D3", Arg.Any<DeletionOptions>());
     }
 }

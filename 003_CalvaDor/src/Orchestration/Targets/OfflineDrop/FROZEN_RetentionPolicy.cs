@@ -39,10 +39,9 @@ namespace CalvaDor.Orchestration.Targets.OfflineDrop
 
             var deploymentsToDelete = GetDeploymentsToDelete(unit, quantity, deployments);
 
-            // A folder is kept if any other entry in the set still points to it, even when that
-            // entry is itself being deleted. Journal entries are removed whether or not their
-            // folder was deleted.
-            foreach (var deployment in deploymentsToDelete.Where(d => deployments.None(x => x.Id != d.Id && x.DroppedTo == d.DroppedTo)))
+            // A folder is kept if any entry in the set that is not being deleted still points to
+            // it. Journal entries are removed whether or not their folder was deleted.
+            foreach (var deployment in deploymentsToDelete.Where(d => deployments.None(x => x.DroppedTo == d.DroppedTo && deploymentsToDelete.None(y => y.Id == x.Id))))
             {
                 DeleteDropLocation(deployment, taskLog);
             }

@@ -35,8 +35,8 @@ namespace CalvaDor.Orchestration.Targets.OfflineDrop
             var deploymentsToBeDeleted = GetDeploymentsToDelete(unit, quantity, deployments);
 
             // if we have found deployments to remove, and there are other deployments that
-            // have been applied to the same directory, we don't delete
-            foreach (var deployment in deploymentsToBeDeleted.Where(d => deployments.None(x => x.Id != d.Id && x.DroppedTo == d.DroppedTo)))
+            // have been applied to the same directory and are kept, we don't delete
+            foreach (var deployment in deploymentsToBeDeleted.Where(d => deployments.None(x => x.DroppedTo == d.DroppedTo && deploymentsToBeDeleted.None(y => y.Id == x.Id))))
                 DeleteDropLocation(deployment, taskLog);
 
             // Every selected entry is removed from the journal, including entries whose folder was

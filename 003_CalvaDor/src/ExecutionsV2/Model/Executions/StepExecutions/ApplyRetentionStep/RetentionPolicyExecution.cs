@@ -243,7 +243,7 @@ namespace CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.ApplyRetentionSt
             // removed; a folder still used by a kept deployment stays. Distinct stops a folder
             // shared by several deleted deployments from getting more than one delete request.
             foreach (var droppedTo in deploymentsToDelete
-                         .Where(d => deployments.None(x => x.Id != d.Id && x.DroppedTo == d.DroppedTo))
+                         .Where(d => deployments.None(x => x.DroppedTo == d.DroppedTo && !DeploymentIdsToDelete.Contains(x.Id)))
                          .Select(d => d.DroppedTo)
                          .Distinct())
             {
