@@ -313,7 +313,7 @@ public class PackageAcquisitionExecution : StepExecutionBase
         }
         // This phase resumes after an asynchronous leasing reply, so it repeats the planning that
         // ProgressToTaskPlanning does inline when leasing completes at once.
-        AcquisitionTaskPlanExecutions = plannedAcquisitionTaskPlans.Select(plannedAcquisitionTaskPlan => new AcquisitionTaskPlanExecution(new AcquisitionTaskPlanExecutionId(), stepExecutionProps.ProcessExecutionId, Id, plannedAcquisitionTaskPlan)).ToList();
+        AcquisitionTaskPlanExecutions = plannedAcquisitionTaskPlans.Where(x => x.WorkItem != null).Select(plannedAcquisitionTaskPlan => new AcquisitionTaskPlanExecution(new AcquisitionTaskPlanExecutionId(), stepExecutionProps.ProcessExecutionId, Id, plannedAcquisitionTaskPlan)).ToList();
 
         return await ProgressToPackageRetention(stepExecutionProps, ct);
     }
@@ -458,9 +458,8 @@ public class PackageAcquisitionExecution : StepExecutionBase
             }
         }
 
-        // Plans with a null work item are dropped only on the frozen-methods path; the plans built
-        // after worker leasing in HandlePackageWorkerLeasingMessageTypes are kept without this
-        // filter.
+        // Plans with a null work item are dropped here, as they are for the plans built after
+        // worker leasing in HandlePackageWorkerLeasingMessageTypes.
         AcquisitionTaskPlanExecutions = plannedAcquisitionTaskPlans.Where(x => x.WorkItem != null).Select(plannedAcquisitionTaskPlan => new AcquisitionTaskPlanExecution(new AcquisitionTaskPlanExecutionId(), stepExecutionProps.ProcessExecutionId, Id, plannedAcquisitionTaskPlan)).ToList();
 
         return await ProgressToPackageRetention(stepExecutionProps, executionCancellation);
