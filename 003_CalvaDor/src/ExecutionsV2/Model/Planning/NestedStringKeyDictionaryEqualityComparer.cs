@@ -19,22 +19,23 @@ public class NestedStringKeyDictionaryEqualityComparer<T> : IStaticEqualityCompa
     }
 
     /// <summary>
-    /// The hash takes each outer key, then every inner key and value, in the order the dictionaries
-    /// enumerate them.
+    /// The hash takes each outer key, then every inner key and value, combined so that it does not
+    /// depend on the order the dictionaries enumerate them.
     /// </summary>
     public static int GetHashCode(Dictionary<string, Dictionary<string, T>> obj)
     {
-        HashCode hashCode = default;
+        int hashCode = 0;
         foreach ((string key, Dictionary<string, T> value) in obj)
         {
-            hashCode.Add(key);
+            int innerHashCode = 0;
             foreach ((string secondaryKey, T secondaryValue) in value)
             {
-                hashCode.Add(secondaryKey);
-                hashCode.Add(secondaryValue);
+                innerHashCode ^= HashCode.Combine(secondaryKey, secondaryValue);
             }
+
+            hashCode ^= HashCode.Combine(key, innerHashCode);
         }
 
-        return hashCode.ToHashCode();
+        return hashCode;
     }
 }
