@@ -66,14 +66,13 @@ public partial class PackageAcquisitionInformation : IEquatable<PackageAcquisiti
 
         if (AcquisitionInformation is not null)
         {
+            var entriesHash = 0;
             foreach (var entry in AcquisitionInformation)
             {
-                hashCode.Add(entry.Key);
-                if (entry.Value is not null)
-                {
-                    hashCode.Add(entry.Value);
-                }
+                entriesHash ^= HashCode.Combine(entry.Key, entry.Value);
             }
+
+            hashCode.Add(entriesHash);
         }
 
         return hashCode.ToHashCode();
