@@ -14,15 +14,16 @@ public class StringKeyCollectionEqualityComparer<T>
             static (value, otherValue) => EquatableHelpers.EnumerablesEqual(value, otherValue));
 
     /// <summary>
-    /// Each key is hashed with its collection's elements in enumeration order. Dictionaries that
-    /// are equal but enumerate their keys in a different order can get different hashes.
+    /// Each key is hashed with its collection's elements in enumeration order. The per-key hashes
+    /// are combined so that the order in which keys are enumerated does not matter.
     /// </summary>
     public static int GetHashCode(Dictionary<string, ICollection<T>> obj)
     {
-        var hashCode = new HashCode();
+        var combined = 0;
 
         foreach (var (key, collection) in obj)
         {
+            var hashCode = new HashCode();
             hashCode.Add(key);
             // Elements are hashed by their own hash codes. Types that don't override them will
             // break the rule that equal values hash equally.
@@ -30,8 +31,10 @@ public class StringKeyCollectionEqualityComparer<T>
             {
                 hashCode.Add(element);
             }
+
+            combined ^= hashCode.ToHashCode();
         }
 
-        return hashCode.ToHashCode();
+        return combined;
     }
 }
