@@ -3,6 +3,7 @@ using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.Executions;
 using CalvaDor.ExecutionsV2.Model.Executions.LongRunning;
+using CalvaDor.ExecutionsV2.Model.Planning;
 using Octopus.Common.MessageContracts.ServiceBus;
 using ScriptOutcome = CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ExecutionOutcome;
 
@@ -103,5 +104,22 @@ public class ExecutionsV2StateRulesTests
 
         Assert.Equal([new Note("0")], outcome.Messages.Cast<Note>());
         Assert.Equal([2], buffered.Select(u => u.Iteration));
+    }
+
+    [Fact]
+    public void Equal_planning_maps_built_in_another_order_hash_alike()
+    {
+        Dictionary<string, string> Info(params string[] keys) => keys.ToDictionary(k => k, k => k + "-value");
+        var nestedA = new Dictionary<string, Dictionary<string, string>> { ["a"] = Info("x", "y"), ["b"] = Info("z") };
+        var nestedB = new Dictionary<string, Dictionary<string, string>> { ["b"] = Info("z"), ["a"] = Info("y", "x") };
+        var listsA = new Dictionary<string, ICollection<string>> { ["a"] = ["1"], ["b"] = ["2"] };
+        var listsB = new Dictionary<string, ICollection<string>> { ["b"] = ["2"], ["a"] = ["1"] };
+        var setsA = new Dictionary<string, HashSet<string>> { ["a"] = ["1", "2"], ["b"] = ["3"] };
+        var setsB = new Dictionary<string, HashSet<string>> { ["b"] = ["3"], ["a"] = ["2", "1"] };
+
+        Assert.Equal(NestedStringKeyDictionaryEqualityComparer<string>.GetHashCode(nestedA), NestedStringKeyDictionaryEqualityComparer<string>.GetHashCode(nestedB));
+        Assert.Equal(StringKeyCollectionEqualityComparer<string>.GetHashCode(listsA), StringKeyCollectionEqualityComparer<string>.GetHashCode(listsB));
+        Assert.Equal(StringKeyHashSetEqualityComparer<string>.GetHashCode(setsA), StringKeyHashSetEqualityComparer<string>.GetHashCode(setsB));
+        Assert.Equal(new PackageAcquisitionInformation("ref", Info("x", "y")).GetHashCode(), new PackageAcquisitionInformation("ref", Info("y", "x")).GetHashCode());
     }
 }

@@ -14,19 +14,20 @@ public class StringKeyHashSetEqualityComparer<TValue>
 
     public static int GetHashCode(Dictionary<string, HashSet<TValue>> obj)
     {
-        var hashCode = new HashCode();
+        var hashCode = 0;
 
-        // Hashes follow enumeration order for both the keys and the set elements. Two sets that
-        // are equal but enumerate differently can hash differently.
+        // Hashes are combined commutatively for both the keys and the set elements, so
+        // enumeration order does not affect the result.
         foreach (var (key, set) in obj)
         {
-            hashCode.Add(key);
+            var setHash = 0;
             foreach (var element in set)
             {
-                hashCode.Add(element);
+                setHash = unchecked(setHash + EqualityComparer<TValue>.Default.GetHashCode(element!));
             }
+            hashCode = unchecked(hashCode + HashCode.Combine(key, setHash));
         }
 
-        return hashCode.ToHashCode();
+        return hashCode;
     }
 }
