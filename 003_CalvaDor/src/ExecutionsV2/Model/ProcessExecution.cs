@@ -569,6 +569,9 @@ public class ProcessExecution : IAggregate<ProcessExecutionId>
 
         var nextStepsResult = await ExecuteNextSteps(processExecutionProps, executionTaskControllerService, executionTaskControllerServiceProps, executionCancellation);
 
+        if (nextStepsResult.HasError)
+            return await FinaliseDeploymentDueToFailure(processExecutionProps, nextStepsResult.Error!, executionCancellation);
+
         if (executionCancellation.IsExecutionCancelling())
             return await FinaliseDeploymentDueToCancellation(processExecutionProps, executionCancellation);
 
@@ -668,6 +671,9 @@ public class ProcessExecution : IAggregate<ProcessExecutionId>
             ResumeCurrentStepsExecution = null;
             var taskControllerServiceProps = await GetExecutionTaskControllerServiceProps(processExecutionProps, executionCancellation.OperationCancellationToken);
             var nextStepsResult = await ExecuteNextSteps(processExecutionProps, executionTaskControllerService, taskControllerServiceProps, executionCancellation);
+
+            if (nextStepsResult.HasError)
+                return await FinaliseDeploymentDueToFailure(processExecutionProps, nextStepsResult.Error!, executionCancellation);
 
             if (executionCancellation.IsExecutionCancelling())
                 return await FinaliseDeploymentDueToCancellation(processExecutionProps, executionCancellation);
