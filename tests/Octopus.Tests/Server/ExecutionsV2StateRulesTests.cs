@@ -4,6 +4,7 @@ using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.Executions;
 using CalvaDor.ExecutionsV2.Model.Executions.LongRunning;
 using CalvaDor.ExecutionsV2.Model.Planning;
+using CalvaDor.ExecutionsV2.Model.StepPackages;
 using Octopus.Common.MessageContracts.ServiceBus;
 using ScriptOutcome = CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ExecutionOutcome;
 
@@ -121,5 +122,11 @@ public class ExecutionsV2StateRulesTests
         Assert.Equal(StringKeyCollectionEqualityComparer<string>.GetHashCode(listsA), StringKeyCollectionEqualityComparer<string>.GetHashCode(listsB));
         Assert.Equal(StringKeyHashSetEqualityComparer<string>.GetHashCode(setsA), StringKeyHashSetEqualityComparer<string>.GetHashCode(setsB));
         Assert.Equal(new PackageAcquisitionInformation("ref", Info("x", "y")).GetHashCode(), new PackageAcquisitionInformation("ref", Info("y", "x")).GetHashCode());
+    }
+
+    [Fact]
+    public void A_package_lookup_for_an_unknown_reference_gives_null()
+    {
+        Assert.Null(new PackageInformationRetriever([]).GetValue("unknown", "Registry"));
     }
 }

@@ -20,6 +20,6 @@ public class PackageInformationRetriever : IPackageInformationRetriever
     /// </summary>
     public string? GetValue(string referenceId, string property)
     {
-        return packageAcquisitionInformation.FirstOrDefault(x => x.ReferenceId.Equals(referenceId)).AcquisitionInformation[property];
+        return packageAcquisitionInformation.FirstOrDefault(x => x.ReferenceId.Equals(referenceId))?.AcquisitionInformation[property];
     }
 }
