@@ -195,14 +195,20 @@ namespace CalvaDor.ExecutionsV2.Model.WorkerLeasing
 
         public Dictionary<string, ExecutionsWorker>? GetPackageWorkerForActionId(string actionId)
         {
-            if (!ActionToPackageWorkersValue.ContainsKey(actionId))
-                return null;
-            return ActionToPackageWorkersValue[actionId];
+            lock (concurrencyLock)
+            {
+                if (!ActionToPackageWorkersValue.ContainsKey(actionId))
+                    return null;
+                return ActionToPackageWorkersValue[actionId];
+            }
         }
 
         public bool HasPackageWorkerForActionId(string actionId)
         {
-            return ActionToPackageWorkersValue.ContainsKey(actionId);
+            lock (concurrencyLock)
+            {
+                return ActionToPackageWorkersValue.ContainsKey(actionId);
+            }
         }
 
         public bool HasPackageWorkerForActionIdAndTarget(string actionId, ExecutionsDeploymentTarget? target)
@@ -215,7 +221,10 @@ namespace CalvaDor.ExecutionsV2.Model.WorkerLeasing
         {
             // The target id maps to the empty string the same way tracking does, so a step without
             // a target finds the worker recorded for it.
-            return ActionToPackageWorkersValue.TryGetValue(actionId, out var target) && target.ContainsKey(idFromType?.Value ?? "");
+            lock (concurrencyLock)
+            {
+                return ActionToPackageWorkersValue.TryGetValue(actionId, out var target) && target.ContainsKey(idFromType?.Value ?? "");
+            }
         }
 
         public ExecutionsWorker? GetPackageWorkerForActionAndTarget(
@@ -228,7 +237,10 @@ namespace CalvaDor.ExecutionsV2.Model.WorkerLeasing
 
         protected ExecutionsWorker? GetPackageWorkerForActionAndTarget(string actionId, MachineId? targetId)
         {
-            return ActionToPackageWorkersValue.TryGetValue(actionId, out var target) && target.TryGetValue(targetId?.Value ?? "", out var containerId) ? containerId : null;
+            lock (concurrencyLock)
+            {
+                return ActionToPackageWorkersValue.TryGetValue(actionId, out var target) && target.TryGetValue(targetId?.Value ?? "", out var containerId) ? containerId : null;
+            }
         }
 
         public void TrackWorkerForActionAndTargetOnlyAvailableInExecutionsV2Only(
