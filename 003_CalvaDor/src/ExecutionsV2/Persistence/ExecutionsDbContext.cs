@@ -425,9 +425,6 @@ namespace CalvaDor.ExecutionsV2.Persistence
 
             modelBuilder.Entity<DeploymentTargetDiscoveryStepExecution>().Navigation(d => d.NewActionDispatcherExecution);
 
-            // Worker leases are also mapped as a nullable JSON property below.
-            modelBuilder.Entity<ProcessExecution>().Navigation(d => d.WorkerLeases).AutoInclude();
-
             modelBuilder.Entity<PackageAcquisitionExecution>().Navigation(d => d.AcquisitionTaskPlanExecutions).AutoInclude();
 
             modelBuilder.Entity<PackageAcquisitionExecution>()
