@@ -25,7 +25,8 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 schema: "Executions",
                 table: "StepExecutionBase",
                 type: "char(16)",
-                nullable: false);
+                nullable: false,
+                defaultValue: "");
 
             // StartTime is the only nullable column of the three. A step that has been recorded
             // but not yet started has no start time, and rows that existed before this migration
@@ -46,7 +47,8 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 schema: "Executions",
                 table: "StepExecutionBase",
                 type: "char(55)",
-                nullable: false);
+                nullable: false,
+                defaultValue: "");
         }
 
         /// <inheritdoc />
