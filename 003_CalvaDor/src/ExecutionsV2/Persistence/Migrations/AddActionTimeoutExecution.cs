@@ -100,6 +100,13 @@ public class AddActionTimeoutExecution : Migration
             table: "BaseActionTimeoutExecution",
             column: "ActionExecutorExecutionId");
 
+        // The timeout table starts empty, so each executor Id carried over is wrapped in a timeout
+        // row with no timeout, keyed by its retry row's Id, and the retry row is pointed at it.
+        migrationBuilder.Sql(
+            "INSERT INTO [Executions].[BaseActionTimeoutExecution] ([Id], [ActionExecutorExecutionId], [Discriminator], [HasTimedOut], [IsCompleted]) SELECT [Id], [ActionTimeoutExecutionId], N'EventBasedActionTimeoutExecution', 0, [IsCompleted] FROM [Executions].[ActionRetryExecution] WHERE [ActionTimeoutExecutionId] IS NOT NULL;");
+        migrationBuilder.Sql(
+            "UPDATE [Executions].[ActionRetryExecution] SET [ActionTimeoutExecutionId] = [Id] WHERE [ActionTimeoutExecutionId] IS NOT NULL;");
+
         // Added last because it needs the renamed column and the new principal table. SQL Server
         // checks existing rows when the constraint is added, so every non-null
         // ActionTimeoutExecutionId must already match an Id in BaseActionTimeoutExecution or this
@@ -117,8 +124,8 @@ public class AddActionTimeoutExecution : Migration
 
     /// <summary>
     /// Reverses Up in the opposite order. Any timeout rows and ExecutionTimeout values on retry
-    /// rows are lost, and the renamed column keeps whatever Guids it holds when its meaning changes
-    /// back.
+    /// rows are lost, and the renamed column is set to the executor Id of each linked timeout row
+    /// before its meaning changes back.
     /// </summary>
     protected override void Down(MigrationBuilder migrationBuilder)
     {
@@ -128,6 +135,10 @@ public class AddActionTimeoutExecution : Migration
             "FK_ActionRetryExecution_BaseActionTimeoutExecution_ActionTimeoutExecutionId",
             "ActionRetryExecution",
             schema: "Executions");
+
+        // Point each retry row at the executor of its timeout row while that table still exists.
+        migrationBuilder.Sql(
+            "UPDATE r SET r.[ActionTimeoutExecutionId] = t.[ActionExecutorExecutionId] FROM [Executions].[ActionRetryExecution] r INNER JOIN [Executions].[BaseActionTimeoutExecution] t ON t.[Id] = r.[ActionTimeoutExecutionId];");
 
         // Dropping the table also removes its own foreign key to ActionExecutorExecution and its
         // index.
