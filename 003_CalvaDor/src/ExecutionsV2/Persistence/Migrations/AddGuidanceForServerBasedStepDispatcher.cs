@@ -22,8 +22,8 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 schema: "Executions");
 
             // From here down, the same six step fields are dropped from each of six guidance
-            // tables. This happens before the data migration at 249 runs, so that helper cannot
-            // read these values from the old tables. Once this has run, their contents are gone.
+            // tables. This happens before the data migration at 249 runs, which reads none of
+            // them. Once this has run, their contents are gone.
             migrationBuilder.DropColumn(
                 name: "ActionIsRequiredToRun",
                 table: "GuidanceForPackageRetentionExecution",
@@ -222,27 +222,27 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 schema: "Executions",
                 newName: "IX_BaseDispatcherExecution_GuidanceExecutionId");
 
-            // RelatedDocumentIds and IsGuidanceEnabled now exist on this table only, not on the
-            // guidance tables they were dropped from.
+            // The columns are the ones the data migration below fills and the model maps.
             migrationBuilder.CreateTable(
                 name: "GuidanceForOldActionDispatcherExecution",
                 schema: "Executions",
                 columns: table => new
                 {
                     Id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
-                    RelatedDocumentIds = table.Column<string>(type: "nvarchar(450)", maxLength: 450, nullable: false),
-                    IsGuidanceEnabled = table.Column<bool>(type: "bit", nullable: false),
-                    InterruptionExecutionId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
-                    ExecutionId = table.Column<Guid>(type: "uniqueidentifier", nullable: true),
-                    Status = table.Column<int>(type: "int", nullable: false),
-                    RowVersion = table.Column<byte[]>(type: "rowversion", rowVersion: true, nullable: false)
+                    ProcessExecutionId = table.Column<string>(type: "nvarchar(450)", maxLength: 450, nullable: false),
+                    IsCompleted = table.Column<bool>(type: "bit", nullable: false),
+                    ExecutionId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                    InterruptionExecutionId = table.Column<Guid>(type: "uniqueidentifier", nullable: true),
+                    RetryCount = table.Column<int>(type: "int", nullable: false),
+                    DataVersion = table.Column<byte[]>(type: "rowversion", rowVersion: true, nullable: false)
                 },
                 constraints: table =>
                 {
                     table.PrimaryKey("PK_GuidanceForOldActionDispatcherExecution", x => x.Id);
-                    // Because this is NoAction, deleting a BaseGuidanceInterruptionExecution row
-                    // fails while guidance rows still reference it. Remove the guidance rows
-                    // first.
+                    // InterruptionExecutionId is nullable, so a guidance row may exist without an
+                    // interruption. Because this is NoAction, deleting a
+                    // BaseGuidanceInterruptionExecution row fails while guidance rows still
+                    // reference it. Remove the guidance rows first.
                     table.ForeignKey(
                         name: "FK_GuidanceForOldActionDispatcherExecution_BaseGuidanceInterruptionExecution_InterruptionExecutionId",
                         column: x => x.InterruptionExecutionId,
@@ -250,9 +250,8 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                         principalTable: "BaseGuidanceInterruptionExecution",
                         principalColumn: "Id",
                         onDelete: ReferentialAction.NoAction);
-                    // ExecutionId is nullable, so a guidance row may exist before or without a
-                    // server action handler execution. Because this is NoAction, deleting a
-                    // handler execution that is still referenced fails rather than cascading.
+                    // Because this is NoAction, deleting a handler execution that is still
+                    // referenced fails rather than cascading.
                     table.ForeignKey(
                         name: "FK_GuidanceForOldActionDispatcherExecution_ServerActionHandlerExecution_ExecutionId",
                         column: x => x.ExecutionId,
