@@ -29,7 +29,8 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 schema: "Executions",
                 table: "ActionExecution",
                 type: "char(16)",
-                nullable: false);
+                nullable: false,
+                defaultValue: "");
 
             // StartTime is the only nullable column added here. Rows that already exist get NULL,
             // and readers must treat a missing start time as "not started or not recorded".
@@ -49,7 +50,8 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 schema: "Executions",
                 table: "ActionExecution",
                 type: "char(55)",
-                nullable: false);
+                nullable: false,
+                defaultValue: "");
         }
 
         /// <inheritdoc />
