@@ -16,7 +16,8 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 schema: "Executions",
                 table: "MachineExecution",
                 type: "char(16)",
-                nullable: false);
+                nullable: false,
+                defaultValue: "");
 
             // StartTime is nullable, so rows that already exist are left without a start time.
             migrationBuilder.AddColumn<DateTimeOffset>(
@@ -33,7 +34,8 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 schema: "Executions",
                 table: "MachineExecution",
                 type: "char(55)",
-                nullable: false);
+                nullable: false,
+                defaultValue: "");
         }
 
         /// <inheritdoc />
