@@ -26,7 +26,8 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 schema: "Executions",
                 table: "ProcessExecutions",
                 type: "char(16)",
-                nullable: false);
+                nullable: false,
+                defaultValue: "");
 
             // TraceId is char(32) for the same reason: a trace identifier is 16 bytes in hex, and
             // 16 × 2 = 32 characters. Both widths must match BuildTargetModel below and the model
@@ -36,7 +37,8 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 schema: "Executions",
                 table: "ProcessExecutions",
                 type: "char(32)",
-                nullable: false);
+                nullable: false,
+                defaultValue: "");
         }
 
         /// <inheritdoc />
