@@ -18,7 +18,8 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 schema: "Executions",
                 table: "TaskLogState",
                 type: "varbinary(max)",
-                nullable: false);
+                nullable: false,
+                defaultValue: new byte[0]);
 
             // This must come before the tables are dropped, because SQL Server refuses to drop a
             // table that a foreign key still references.
