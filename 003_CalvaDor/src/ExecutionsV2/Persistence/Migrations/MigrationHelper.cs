@@ -171,7 +171,6 @@ SELECT [Id]
       ,[HasCompleted]
       ,[HasPassedPrecheck]
       ,[CurrentScriptExecutionId]
-      ,[DataVersion]
       ,[BootstrapperScriptGeneratorName]
       ,[Error]
       ,[Platform]
@@ -214,7 +213,7 @@ SELECT NEWID(), [Id], [ServerTaskCorrelationId] FROM [Executions].[DeploymentExe
             // same deployment.
             migrationBuilder.Sql(@"
 INSERT INTO [Executions].[MachineExecution] (Id, DeploymentExecutionId, StepExecutionId, ServerTaskCorrelationId, MachineId)
-SELECT NEWID(), [CE].[DeploymentExecutionId], [SE].[Id], [CE].[ServerTaskCorrelationId], [CE].[MachineId] 
+SELECT [CE].[Id], [CE].[DeploymentExecutionId], [SE].[Id], [CE].[ServerTaskCorrelationId], [CE].[MachineId] 
 FROM [Executions].[CalamariExecution] AS [CE] INNER JOIN [Executions].[StepExecution] AS [SE]
 ON [CE].[DeploymentExecutionId] = [SE].[DeploymentExecutionId];
                 ");
@@ -227,13 +226,13 @@ FROM [Executions].[MachineExecution] AS [ME] INNER JOIN [Executions].[StepExecut
 ON [ME].[DeploymentExecutionId] = [SE].[DeploymentExecutionId];
                 ");
 
-            // Links each CalamariExecution to a MachineExecution through their shared
-            // DeploymentExecutionId.
+            // Links each CalamariExecution to the MachineExecution created from it, which
+            // shares its Id.
             migrationBuilder.Sql(@"
 UPDATE [Executions].[CalamariExecution]
 SET [MachineExecutionId] = [ME].[Id]
 FROM [Executions].[CalamariExecution] AS [CE] INNER JOIN [Executions].[MachineExecution] AS [ME]
-ON [CE].[DeploymentExecutionId] = [ME].[DeploymentExecutionId];
+ON [CE].[Id] = [ME].[Id];
                 ");
         }
 
@@ -431,6 +430,8 @@ BEGIN
     BEGIN
 
 		set @AcquisitionTaskPlanExecutionId = NEWID();
+		set @CalamariExecutionId = NULL;
+		set @CalamariFinishedSuccessfully = 0;
 
 		select 
 			top 1 
@@ -765,10 +766,10 @@ DROP TABLE #temp_entries;");
     '$.KnownExecutionError', 
     JSON_QUERY('{
         ""Id"": ""' + CAST(NEWID() AS NVARCHAR(36)) + '"",
-        ""Message"": ""' + JSON_VALUE(WorkerLeasingExecution, '$.FailureReason') + '"",
+        ""Message"": ""' + STRING_ESCAPE(JSON_VALUE(WorkerLeasingExecution, '$.FailureReason'), 'json') + '"",
         ""StackTrace"": null,
         ""ExceptionTypeFullName"": null,
-        ""OriginalErrorAsString"": ""' + JSON_VALUE(WorkerLeasingExecution, '$.FailureReason') + '"",
+        ""OriginalErrorAsString"": ""' + STRING_ESCAPE(JSON_VALUE(WorkerLeasingExecution, '$.FailureReason'), 'json') + '"",
         ""ErrorType"": ""GeneralError"",
         ""InnerErrorId"": null
     }')
