@@ -20,14 +20,8 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 table: "ActionExecutorExecution",
                 schema: "Executions");
 
-            // The old table is dropped rather than renamed, so its rows are discarded and not
-            // carried into the new table.
-            migrationBuilder.DropTable(
-                name: "BaseCalamariCommandExecution",
-                schema: "Executions");
-
             // The column keeps its values; only its name changes. The old constraint is already
-            // gone, so nothing ties the values to the dropped table at this point.
+            // gone, so nothing ties the values to the old table at this point.
             migrationBuilder.RenameColumn(
                 name: "CalamariCommandExecutionId",
                 table: "ActionExecutorExecution",
@@ -85,6 +79,15 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 table: "BaseCommandExecution",
                 column: "ProcessExecutionId");
 
+            // The old rows are copied into the new table before the old table is dropped.
+            migrationBuilder.Sql(
+                "INSERT INTO [Executions].[BaseCommandExecution] ([Id], [ExecutionCompletionReason], [ProcessExecutionId], [CalamariExecutionId], [IsRetryAttempt]) " +
+                "SELECT [Id], [ExecutionCompletionReason], [ProcessExecutionId], [CalamariExecutionId], [IsRetryAttempt] FROM [Executions].[BaseCalamariCommandExecution]");
+
+            migrationBuilder.DropTable(
+                name: "BaseCalamariCommandExecution",
+                schema: "Executions");
+
             // This is added last because the principal table must exist before the constraint can
             // refer to it. The database checks the constraint against the CommandExecutionId
             // values already in ActionExecutorExecution.
@@ -100,17 +103,12 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
-            // Down mirrors Up in the same order: it drops the constraint, then the table, then
-            // renames, then rebuilds. Running steps out of order would hit the same reference
-            // problems as in Up.
+            // Down mirrors Up in the same order: it drops the constraint, renames, rebuilds,
+            // copies the rows, then drops the table. Running steps out of order would hit the
+            // same reference problems as in Up.
             migrationBuilder.DropForeignKey(
                 name: "FK_ActionExecutorExecution_BaseCommandExecution_CommandExecutionId",
                 table: "ActionExecutorExecution",
-                schema: "Executions");
-
-            // Rows in the new table are discarded here, and the restored table starts empty.
-            migrationBuilder.DropTable(
-                name: "BaseCommandExecution",
                 schema: "Executions");
 
             migrationBuilder.RenameColumn(
@@ -161,6 +159,15 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 schema: "Executions",
                 table: "BaseCalamariCommandExecution",
                 column: "ProcessExecutionId");
+
+            // The rows in the new table are copied back before it is dropped.
+            migrationBuilder.Sql(
+                "INSERT INTO [Executions].[BaseCalamariCommandExecution] ([Id], [ExecutionCompletionReason], [IsRetryAttempt], [CalamariExecutionId], [ProcessExecutionId]) " +
+                "SELECT [Id], [ExecutionCompletionReason], [IsRetryAttempt], [CalamariExecutionId], [ProcessExecutionId] FROM [Executions].[BaseCommandExecution]");
+
+            migrationBuilder.DropTable(
+                name: "BaseCommandExecution",
+                schema: "Executions");
 
             // The name must match the one dropped at the start of Up, or a later Up would fail to
             // find the constraint.
