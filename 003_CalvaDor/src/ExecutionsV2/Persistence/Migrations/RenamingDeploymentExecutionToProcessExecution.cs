@@ -149,8 +149,8 @@ public partial class RenamingDeploymentExecutionToProcessExecution : Migration
     }
 
     /// <summary>
-    /// Reverses Up in the opposite order. No data is copied back: DeploymentExecutions is recreated
-    /// empty and ProcessExecutions is dropped with its rows.
+    /// Reverses Up. The ProcessExecutions rows are copied back into the recreated
+    /// DeploymentExecutions table before ProcessExecutions is dropped.
     /// </summary>
     protected override void Down(MigrationBuilder migrationBuilder)
     {
@@ -167,12 +167,6 @@ public partial class RenamingDeploymentExecutionToProcessExecution : Migration
         migrationBuilder.DropForeignKey(
             name: "FK_TaskLogState_ProcessExecutions_ProcessExecutionId",
             table: "TaskLogState",
-            schema: "Executions");
-
-        // ProcessExecutions is dropped without copying its rows, so every execution row is lost on
-        // rollback.
-        migrationBuilder.DropTable(
-            name: "ProcessExecutions",
             schema: "Executions");
 
         migrationBuilder.RenameColumn(
@@ -239,11 +233,22 @@ public partial class RenamingDeploymentExecutionToProcessExecution : Migration
                 table.PrimaryKey("PK_DeploymentExecutions", x => x.Id);
             });
 
-        // Re-adding these foreign keys checks existing child rows against the now-empty
-        // DeploymentExecutions table. Any non-null DeploymentExecutionId left in
-        // ProcessStepExecution, StepExecutionBase or TaskLogState makes this step fail.
-        // StepExecutionBase.DeploymentExecutionId is required, so any surviving StepExecutionBase
-        // row will fail the check.
+        // Copies the ProcessExecutions rows back before that table is dropped. The rowversion
+        // column DataVersion cannot be inserted explicitly, so copied rows get fresh values.
+        migrationBuilder.Sql(@"INSERT INTO [Executions].[DeploymentExecutions]
+    ([Id], [CancelledTime], [Created], [DeploymentPlanning], [FinalStepCompletedAt], [HasCompleted], [IsCancelled], [IsCancelling], [LastModified], [Name], [ServerTaskCorrelationId], [ServerTaskId], [SpaceId], [WorkerLeases])
+SELECT [Id], [CancelledTime], [Created], [DeploymentPlanning], [FinalStepCompletedAt], [HasCompleted], [IsCancelled], [IsCancelling], [LastModified], [Name], [ServerTaskCorrelationId], [ServerTaskId], [SpaceId], [WorkerLeases]
+FROM [Executions].[ProcessExecutions];");
+
+        migrationBuilder.DropTable(
+            name: "ProcessExecutions",
+            schema: "Executions");
+
+        // Re-adding these foreign keys checks existing child rows against the copied
+        // DeploymentExecutions rows. Any non-null DeploymentExecutionId left in
+        // ProcessStepExecution, StepExecutionBase or TaskLogState with no matching Id makes this
+        // step fail. StepExecutionBase.DeploymentExecutionId is required, so every
+        // StepExecutionBase row needs a matching Id.
         migrationBuilder.AddForeignKey(
             name: "FK_ProcessStepExecution_DeploymentExecutions_DeploymentExecutionId",
             table: "ProcessStepExecution",
