@@ -92,6 +92,10 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
             // columns are dropped, because it reads the old links and writes the new ones. If it
             // is moved after the drops, the existing links are lost.
             MigrationHelper.DataMigrationForReworkingTaskLogState(migrationBuilder);
+
+            // Each calamari execution keeps its task log state as its child state.
+            migrationBuilder.Sql(
+                "UPDATE [Executions].[CalamariExecution] SET [ChildTaskLogStateId] = [TaskLogStateId] WHERE [TaskLogStateId] IS NOT NULL");
             
             // Once these drops run, the old links survive only in whatever the data step copied
             // into the new columns.
@@ -120,9 +124,10 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
         }
 
         /// <summary>
-        /// This reverses the schema only. There is no data step here, so the values in
-        /// CorrelationId, DeploymentExecutionId, IsChildContextState and ChildTaskLogStateId are
-        /// discarded. The restored TaskLogStateId columns come back as null or empty strings.
+        /// This reverses the schema, and copies ChildTaskLogStateId back into the restored
+        /// CalamariExecution.TaskLogStateId. The values in CorrelationId, DeploymentExecutionId
+        /// and IsChildContextState are discarded. The restored DeploymentExecutions.TaskLogStateId
+        /// column comes back as null.
         /// </summary>
         protected override void Down(MigrationBuilder migrationBuilder)
         {
@@ -153,11 +158,6 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 "TaskLogState",
                 "Executions");
 
-            migrationBuilder.DropColumn(
-                name: "ChildTaskLogStateId",
-                "CalamariExecution",
-                "Executions");
-
             // On DeploymentExecutions, the restored link is nullable, so existing rows come back
             // as null.
             migrationBuilder.AddColumn<string>(
@@ -168,7 +168,7 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 nullable: true);
 
             // On CalamariExecution, the restored link is NOT NULL, so existing rows are filled
-            // with the empty-string default.
+            // from ChildTaskLogStateId before that column is dropped.
             migrationBuilder.AddColumn<string>(
                 "TaskLogStateId",
                 "CalamariExecution",
@@ -176,6 +176,14 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 schema: "Executions",
                 nullable: false,
                 defaultValue: "");
+
+            migrationBuilder.Sql(
+                "UPDATE [Executions].[CalamariExecution] SET [TaskLogStateId] = [ChildTaskLogStateId]");
+
+            migrationBuilder.DropColumn(
+                name: "ChildTaskLogStateId",
+                "CalamariExecution",
+                "Executions");
 
             // The indexes are recreated before the foreign keys so that each restored constraint
             // has an index on its referencing column.
