@@ -88,9 +88,10 @@ public class EmailSendingService : IEmailSendingService
         {
             mail.From = new MailAddress(config.SendEmailFrom);
         }
-        // To is added unconditionally, unlike Cc and Bcc, so an empty To list reaches
-        // MailAddressCollection.Add, which rejects an empty string.
-        mail.To.Add(distinctAddressesTo);
+        // To, Cc and Bcc are each added only when non-empty, since
+        // MailAddressCollection.Add rejects an empty string.
+        if (!string.IsNullOrEmpty(distinctAddressesTo))
+            mail.To.Add(distinctAddressesTo);
         if (!string.IsNullOrEmpty(distinctAddressesCc))
             mail.CC.Add(distinctAddressesCc);
         if (!string.IsNullOrEmpty(distinctAddressesBcc))

@@ -132,9 +132,10 @@ namespace CalvaDor.Orchestration.Deploy.Email
             log.Verbose($"Cc: {cc2}");
             log.Verbose($"Bcc: {bcc2}");
 
-            // To is added even when empty; MailAddressCollection.Add throws on an empty string, so
-            // a step with no recipients fails here. Cc and Bcc are skipped when empty.
-            message.To.Add(to);
+            // To, Cc and Bcc are each added only when non-empty, since MailAddressCollection.Add
+            // throws on an empty string.
+            if (!string.IsNullOrEmpty(to))
+                message.To.Add(to);
             if (!string.IsNullOrEmpty(cc2))
                 message.CC.Add(cc2);
             if (!string.IsNullOrEmpty(bcc2))

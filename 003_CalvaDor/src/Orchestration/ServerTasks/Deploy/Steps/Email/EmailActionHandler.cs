@@ -139,9 +139,10 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Email
                 IsBodyHtml = isHtml,
             };
 
-            // To is added even when empty; only CC and BCC are guarded, so how an empty To list
-            // behaves is left to MailAddressCollection.
-            message.To.Add(to);
+            // To, CC and BCC are each added only when non-empty, since MailAddressCollection.Add
+            // rejects an empty string.
+            if (!string.IsNullOrEmpty(to))
+                message.To.Add(to);
             if (!string.IsNullOrEmpty(cc))
                 message.CC.Add(cc);
             if (!string.IsNullOrEmpty(bcc))
