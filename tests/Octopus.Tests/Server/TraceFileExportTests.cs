@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using System.Formats.Tar;
 using System.Text;
 using CalvaDor.Infrastructure.OpenTelemetry;
@@ -13,6 +14,8 @@ using Octopus.Core.Persistence;
 using Octopus.Core.Security.Permissions;
 using Octopus.Diagnostics.OpenTelemetry;
 using Octopus.Time;
+using OpenTelemetry;
+using OpenTelemetry.Resources;
 using ZstdSharp;
 
 namespace Octopus.Tests.Server;
@@ -38,6 +41,26 @@ public class TraceFileExportTests
         var json = new StreamReader(entry, Encoding.UTF8).ReadToEnd();
 
         Assert.Contains("\"name\":\"trace-file-export-test\"", json);
+    }
+
+    [Fact]
+    public void A_span_whose_parent_came_from_another_process_keeps_its_parent_span_id()
+    {
+        using var source = new ActivitySource("otlp-remote-parent-test");
+        using var listener = new ActivityListener
+        {
+            ShouldListenTo = s => s == source,
+            Sample = (ref ActivityCreationOptions<ActivityContext> _) => ActivitySamplingResult.AllDataAndRecorded
+        };
+        ActivitySource.AddActivityListener(listener);
+        var parent = new ActivityContext(ActivityTraceId.CreateRandom(), ActivitySpanId.CreateRandom(), ActivityTraceFlags.Recorded, isRemote: true);
+        var activity = source.StartActivity("incoming-request", ActivityKind.Server, parent)!;
+        activity.Stop();
+        using var stream = new MemoryStream();
+
+        OtlpJsonTraceSerializer.Serialize(new Batch<Activity>([activity], 1), Resource.Empty, new OtlpJsonTraceSerializer.ByteBuffer(), stream, null);
+
+        Assert.Contains($"\"parentSpanId\":\"{parent.SpanId.ToHexString()}\"", Encoding.UTF8.GetString(stream.ToArray()));
     }
 
     [Fact]

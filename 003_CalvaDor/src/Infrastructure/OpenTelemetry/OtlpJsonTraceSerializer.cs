@@ -283,8 +283,8 @@ public static partial class OtlpJsonTraceSerializer
 
         writer.WriteString(Keys.TraceId, activity.TraceId.ToHexString());
         writer.WriteString(Keys.SpanId, activity.SpanId.ToHexString());
-        // A parent id is written only when one exists and the parent is not remote.
-        if (activity.ParentSpanId != default && !activity.HasRemoteParent)
+        // A parent id is written only when one exists.
+        if (activity.ParentSpanId != default)
         {
             writer.WriteString(Keys.ParentSpanId, activity.ParentSpanId.ToHexString());
         }
