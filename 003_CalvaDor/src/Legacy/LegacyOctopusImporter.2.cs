@@ -228,12 +228,14 @@ namespace CalvaDor.Legacy
                 {
                     Name = document.Name,
                     RetentionPolicyId = Map(document.RetentionPolicyId, RetentionPolicy.KeepAllId),
+                    ProjectGroupId = Map(document.ProjectGroupId),
                     Slug = document.Slug
                 };
 
                 project.Slug = Slugger.EnsureUniqueSlug(project.Slug, usedSlugs);
 
                 StoreMappedDocument(session, project, source);
+                projectGroupsByProjectId[project.Id] = project.ProjectGroupId;
             }, prj => prj.Name, p => p.Name);
 
             var snapshotCounters = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
