@@ -607,16 +607,6 @@ namespace CalvaDor.Commands
             }
         }
 
-        private static string GenerateRandomPassword()
-        {
-            var bytes = new byte[32];
-            using (var rng = RandomNumberGenerator.Create())
-            {
-                rng.GetBytes(bytes);
-            }
-            return Convert.ToBase64String(bytes);
-        }
-
         /// <summary>
         /// The caller's report receives the type total before streaming begins, and then one
         /// scrubbed or error entry per row handled.
@@ -694,7 +684,7 @@ namespace CalvaDor.Commands
                         // with a random value that is not recorded anywhere.
                         user.ExternalIdentifiers.Clear();
                         user.Identities.Clear();
-                        user.SetPassword(GenerateRandomPassword());
+                        user.SetPassword(Convert.ToBase64String(RandomNumberGenerator.GetBytes(48)) + "Aa1!");
                     });
                 }
             }
