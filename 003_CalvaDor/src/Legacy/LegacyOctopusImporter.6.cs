@@ -30,7 +30,7 @@ namespace CalvaDor.Legacy
             // Action names are compared without regard to case, so "Deploy" and "deploy" count as
             // a clash and the second one is made unique.
             var uniqueActionNames = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
-            foreach (var retrySourceStep in (IEnumerable)sourceProjectOrRelease.Steps)
+            foreach (dynamic retrySourceStep in (IEnumerable)sourceProjectOrRelease.Steps)
             {
                 string type = retrySourceStep["$type"];
                 string stepName = (string)retrySourceStep.Name;
