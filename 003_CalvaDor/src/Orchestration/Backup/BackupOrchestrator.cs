@@ -59,7 +59,7 @@ namespace CalvaDor.Orchestration.Backup
             if (!backupConfig.Retention.ShouldKeepForever)
             {
                 supervised.Activity.Info("Cleaning up old backups");
-                CleanOldBackups(backupConfig.BackupToDirectory, backupConfig.Retention.QuantityToKeep);
+                CleanOldBackups(PathHelper.ResolveRelativeDirectoryPath(backupConfig.BackupToDirectory), backupConfig.Retention.QuantityToKeep);
             }
 
             supervised.SucceedWithInfo("Backup complete");
@@ -101,8 +101,8 @@ namespace CalvaDor.Orchestration.Backup
             // share a name, and a clock change can break the sort order the cleanup depends on.
             var filename = clock.GetLocalTime().ToString("yyyyMMdd-HHmmss") + ".octobak";
 
-            // The export path resolves a relative directory, while cleanup enumerates
-            // BackupToDirectory as stored, so the two may point to different places.
+            // The export path resolves a relative directory, as cleanup does, so the two
+            // point to the same place.
             var path = Path.Combine(PathHelper.ResolveRelativeDirectoryPath(backupConfig.BackupToDirectory), filename);
             return path;
         }
