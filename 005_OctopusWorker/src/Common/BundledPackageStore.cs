@@ -95,7 +95,19 @@ namespace Octopus.Worker.Common
                 // Checked inside the lock so two threads cannot both convert into the same file.
                 if (!File.Exists(tarPath))
                 {
-                    ZipToTarConverter.Convert(GetBundlePackageFileAsZip(packageId), new FileStream(tarPath, FileMode.Create));
+                    try
+                    {
+                        using (var zip = GetBundlePackageFileAsZip(packageId))
+                        using (var tarStream = new FileStream(tarPath, FileMode.Create))
+                        {
+                            ZipToTarConverter.Convert(zip, tarStream);
+                        }
+                    }
+                    catch
+                    {
+                        File.Delete(tarPath);
+                        throw;
+                    }
                 }
             }
             return new FileStream(tarPath, FileMode.Open, FileAccess.Read, FileShare.Read);

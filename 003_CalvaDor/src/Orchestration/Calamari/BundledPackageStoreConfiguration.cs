@@ -86,13 +86,23 @@ namespace CalvaDor.Orchestration.Calamari
 
             var serverAssemblyDir = Path.GetDirectoryName(CalvaDorServer.Assembly.FullLocalPath());
             var tarPackageFile = Path.Combine(serverAssemblyDir, string.Format("{0}.{1}.tar.gz", packageId, version));
-            // An existing file is reused as is, so a partly written tar from an earlier failed
-            // conversion would be served.
+            // An existing file is reused as is; a failed conversion removes its partly written
+            // file so it is not served.
             if (!File.Exists(tarPackageFile))
             {
-                var zipPackageStream = GetBundlePackageFileAsZip(packageId);
-                var tarPackageStream = new FileStream(tarPackageFile, FileMode.Create);
-                ZipToTarConverter.Convert(zipPackageStream, tarPackageStream);
+                try
+                {
+                    using (var zipPackageStream = GetBundlePackageFileAsZip(packageId))
+                    using (var tarPackageStream = new FileStream(tarPackageFile, FileMode.Create))
+                    {
+                        ZipToTarConverter.Convert(zipPackageStream, tarPackageStream);
+                    }
+                }
+                catch
+                {
+                    File.Delete(tarPackageFile);
+                    throw;
+                }
             }
 
             // The caller owns the returned stream and must dispose it.
@@ -120,7 +130,7 @@ namespace CalvaDor.Orchestration.Calamari
                 .OrderByDescending(o => o.Version)
                 .Take(take)
                 .Select(p => p.Version)
-                .Select(p => p.Version.ToString())
+                .Select(p => p.ToString())
                 .ToArray();
         }
 
