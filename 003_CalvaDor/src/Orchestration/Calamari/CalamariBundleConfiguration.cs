@@ -56,7 +56,7 @@ namespace CalvaDor.Orchestration.Calamari
 
         /// <summary>
         /// Finish flushes the gzip trailer without closing memoryStream, so the stream can still be
-        /// returned. Its position is left at the end, and this method never rewinds it.
+        /// returned. Its position is rewound to the start before it is returned.
         /// </summary>
         Stream GetBundlePackageFileAsTar()
         {
@@ -67,6 +67,7 @@ namespace CalvaDor.Orchestration.Calamari
             ZipToTarConverter.Convert(GetBundlePackageFileAsZip(), gzipStream, null);
 
             gzipStream.Finish();
+            memoryStream.Position = 0;
 
             return memoryStream;
         }
