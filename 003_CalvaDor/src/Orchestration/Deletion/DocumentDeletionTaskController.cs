@@ -92,8 +92,8 @@ namespace CalvaDor.Orchestration.Deletion
                 var type = Type.GetType(documentType);
 
                 // The element type is only known at run time as a string, so the generic
-                // LoadRequired is bound by reflection.
-                var method = typeof(IRelationalTransaction).GetMethod("LoadRequired", new[] {typeof(string)});
+                // Load is bound by reflection.
+                var method = typeof(IRelationalTransaction).GetMethod("Load", new[] {typeof(string)});
                 var generic = method.MakeGenericMethod(new[] {type});
 
                 var doc = generic.Invoke(transaction, new object[] {documentId});
