@@ -116,10 +116,10 @@ namespace CalvaDor.Orchestration.Deploy.Acquire
 
         List<PackageToAcquire> CreatePackageAcquirers(List<PackageAcquisition> packageAcquisitions)
         {
-            // The key joins feed Id, package Id and version with no separator, so two acquisitions
+            // The key holds feed Id, package Id and version as separate parts, so two acquisitions
             // for the same package and version from the same feed collapse into the first one.
             var distinctPackageAcquisitions = packageAcquisitions
-                .Select(acquisition => new { acquisition, key = acquisition.Feed.Id + acquisition.Package.PackageId + acquisition.Package.Version })
+                .Select(acquisition => new { acquisition, key = new { FeedId = acquisition.Feed.Id, acquisition.Package.PackageId, Version = Convert.ToString(acquisition.Package.Version) } })
                 .GroupBy(a => a.key, a => a.acquisition)
                 .Select(g => g.First());
 
