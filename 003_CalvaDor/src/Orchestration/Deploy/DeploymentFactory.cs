@@ -80,6 +80,8 @@ namespace CalvaDor.Orchestration.Deploy
             // An empty tenant id means an untenanted deployment, and every later tenant check
             // branches on this null.
             var tenant = string.IsNullOrEmpty(deployment.TenantId) ? null : transaction.Load<Tenant>(deployment.TenantId);
+            if (tenant == null && !string.IsNullOrEmpty(deployment.TenantId))
+                throw new DeploymentCreationFailedException($"Couldn't find a tenant with the Id {deployment.TenantId}. Perhaps the tenant has been deleted?");
             var projectGroup = transaction.LoadRequired<ProjectGroup>(project.ProjectGroupId);
             var environment = transaction.LoadRequired<DeploymentEnvironment>(deployment.EnvironmentId);
             var deploymentProcess = transaction.LoadRequired<DeploymentProcess>(release.ProjectDeploymentProcessSnapshotId);
@@ -600,6 +602,9 @@ namespace CalvaDor.Orchestration.Deploy
             //Get the missing accounts by name
             var missingAccountsByName = GetMissingAccountsByName(missingAccounts, transaction);
             missingAccounts = missingAccounts.Except(missingAccountsByName.Select(a => a.Key)).ToArray();
+
+            if (missingAccountsByName.Any())
+                throw new DeploymentCreationFailedException($"The account value {string.Join(" and ", missingAccountsByName.Select(a => a.Key))} refers to an account by name rather than by Id. Select the account again so that its Id is used.");
 
             if (missingAccounts.Any())
                 throw new DeploymentCreationFailedException(missingAccounts.Length == 1
