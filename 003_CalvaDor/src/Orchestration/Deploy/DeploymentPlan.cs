@@ -470,7 +470,10 @@ namespace CalvaDor.Orchestration.Deploy
                 // they will run.
                 foreach (var step in State.PlannedSteps.Where(p => p.Condition == DeploymentStepCondition.Failure).ToList())
                 {
-                    log.Reinstate();
+                    using (log.WithinBlock(step.LogContext))
+                    {
+                        log.Reinstate();
+                    }
                     Manifest.UpdateStepStatusCode(step.Name, StepStatus.Pending);
                 }
 
