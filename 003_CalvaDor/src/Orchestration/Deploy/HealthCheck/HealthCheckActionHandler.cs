@@ -223,6 +223,10 @@ namespace CalvaDor.Orchestration.Deploy.HealthCheck
             log.Info($"Including the previously excluded machines in the deployment: {reIncludedMachines.ToCommaDelimitedNames()}");
             // Only the re-included ids are removed; other excluded ids keep their order.
             excludedMachineIds.RemoveAll(id => reIncludedMachines.Any(machine => machine.Id == id));
+            excludedMachineIds.AddRange(machines.Where(machine => machine.HasHealthStatusOfUnavailable())
+                                                .Select(machine => machine.Id)
+                                                .Except(excludedMachineIds)
+                                                .ToList());
             command.ReplaceGlobalVariable(
                 SpecialVariables.Deployment.AutomaticallyExcludedMachines,
                 string.Join(",", excludedMachineIds));
