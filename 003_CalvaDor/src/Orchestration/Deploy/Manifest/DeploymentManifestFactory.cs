@@ -211,12 +211,17 @@ namespace CalvaDor.Orchestration.Deploy.Manifest
 
                     foreach (var kvp in depricatedVariables)
                     {
-                        // Find the new name
-                        var variable = actionVariableCollection.FirstOrDefault(v => v.Name.Equals(kvp.Value));
-                        // Only add the deprecated name if its new version DOES exist, but the deprecated version DOESNT
-                        if (variable != null && !actionVariableCollection.Any(v => v.Name.Equals(kvp.Key)))
+                        // Find the new name and the deprecated one
+                        var variable = actionVariableCollection.FirstOrDefault(v => v.Name.Equals(kvp.Key));
+                        var deprecated = actionVariableCollection.FirstOrDefault(v => v.Name.Equals(kvp.Value));
+                        // Only add the deprecated name if its new version DOES exist, but the deprecated version DOESNT, and the other way round
+                        if (variable != null && deprecated == null)
                         {
-                            actionVariableCollection.Add(variable.DuplicateWithId(b => b.Name = kvp.Key));
+                            actionVariableCollection.Add(variable.DuplicateWithId(b => b.Name = kvp.Value));
+                        }
+                        else if (variable == null && deprecated != null)
+                        {
+                            actionVariableCollection.Add(deprecated.DuplicateWithId(b => b.Name = kvp.Key));
                         }
                     }
 
