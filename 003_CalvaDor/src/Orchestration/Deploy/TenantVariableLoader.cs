@@ -69,7 +69,7 @@ namespace CalvaDor.Orchestration.Deploy
             var tenantQuery = IsProvided(tenantId) || IsProvided(projectId) ? "TenantId IN @tenantId AND " : "";
             // Library set values are stored with a null environment, which separates them from
             // project values.
-            var query = $"{tenantQuery} (OwnerId IN @projectId {envFilter}) OR (OwnerId IN @librarySetIds AND EnvironmentId IS NULL)";
+            var query = $"{tenantQuery} ((OwnerId IN @projectId {envFilter}) OR (OwnerId IN @librarySetIds AND EnvironmentId IS NULL))";
 
             var queryBuilder = transaction.Query<TenantVariable>()
                 .Where(query)
