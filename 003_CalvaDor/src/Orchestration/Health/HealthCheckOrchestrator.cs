@@ -52,13 +52,13 @@ namespace CalvaDor.Orchestration.Health
         {
             this.store = store;
 
-            // A failing item aborts the operation, and completion always goes through
+            // A failing item lets the other machines continue, and completion always goes through
             // HealthCheckComplete so every machine gets a final state.
             supervised = RegisterAspect(new SupervisedActivity(config =>
             {
                 config
                     .Operation(HealthCheck)
-                        .OnFirstChanceItemFailure((id, message) => Intervention.Abort)
+                        .OnFirstChanceItemFailure((id, message) => Intervention.Continue)
                         .OnCompletion(HealthCheckComplete);
             }));
 
