@@ -72,10 +72,12 @@ namespace CalvaDor.Orchestration.Logging
 
             public void Dispose()
             {
+                bool isLastRef;
                 lock (refCountedLocks)
                 {
                     numberOfRefs--;
-                    if (numberOfRefs == 0)
+                    isLastRef = numberOfRefs == 0;
+                    if (isLastRef)
                     {
                         refCountedLocks.Remove(name);
                     }
@@ -85,9 +87,9 @@ namespace CalvaDor.Orchestration.Logging
                 // thread affinity.
                 @lock.ExitWriteLock();
 
-                // Reads the count outside the dictionary lock. The lock is disposed only when no
+                // Uses the count as read inside the dictionary lock. The lock is disposed only when no
                 // other caller holds a reference.
-                if (numberOfRefs == 0)
+                if (isLastRef)
                 {
                     @lock.Dispose();
                 }
