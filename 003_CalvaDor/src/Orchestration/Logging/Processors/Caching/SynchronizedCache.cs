@@ -56,7 +56,17 @@ namespace CalvaDor.Orchestration.Logging.Processors.Caching
             // with a specified value for period, then the Timer callback method will be
             // called repeatedly, according to the new timing. If the period argument is zero
             // (0) or Timeout.Infinite, then the Timer callback method will be called once.
-            evictionTimer.Change(delay, InfiniteTimeSpan);
+            var timer = evictionTimer;
+            if (timer == null)
+                return;
+            try
+            {
+                timer.Change(delay, InfiniteTimeSpan);
+            }
+            catch (ObjectDisposedException)
+            {
+                // The cache has been disposed; no further sweeps are needed.
+            }
         }
 
         /// <summary>
@@ -89,6 +99,8 @@ namespace CalvaDor.Orchestration.Logging.Processors.Caching
             
             lock (mutatingTheCache)
             {
+                if (cache == null)
+                    return;
                 // Entries that do not implement ICacheExpiry never expire here. They are removed
                 // only by DisposeAndEvict or Dispose.
                 foreach (var entry in cache.Where(x => x.Value is ICacheExpiry && ((ICacheExpiry)x.Value).Expires < now).ToArray())
