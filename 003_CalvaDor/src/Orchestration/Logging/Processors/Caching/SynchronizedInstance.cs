@@ -49,7 +49,7 @@ namespace CalvaDor.Orchestration.Logging.Processors.Caching
         {
             // Exit goes through the Instance property, so a second Dispose throws
             // ObjectDisposedException instead of exiting the monitor twice.
-            if (lockWasTaken)
+            if (isDiposing && lockWasTaken)
                 Monitor.Exit(Instance);
             isDisposed = true;
         }
