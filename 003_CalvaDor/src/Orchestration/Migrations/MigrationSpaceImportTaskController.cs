@@ -82,11 +82,16 @@ namespace CalvaDor.Orchestration.Migrations
             //maintenance-mode
             MaintenanceModeHelper.EnterMaintenanceModeIfRequired(store, eventStore, out var maintenanceModeUnguardedForSignin);
 
-            //migration
-            RunImportMigration();
-
-            //unmaintenance-mode
-            MaintenanceModeHelper.ExitMaintenanceModeIfRequired(store, eventStore, maintenanceModeUnguardedForSignin);
+            try
+            {
+                //migration
+                RunImportMigration();
+            }
+            finally
+            {
+                //unmaintenance-mode
+                MaintenanceModeHelper.ExitMaintenanceModeIfRequired(store, eventStore, maintenanceModeUnguardedForSignin);
+            }
         }
 
         void RunImportMigration()
@@ -100,10 +105,11 @@ namespace CalvaDor.Orchestration.Migrations
             var packageVersion = SemanticVersion.Parse(importArguments.PackageVersion);
             var package = builtInPackageRepository.GetIndexedPackage(importArguments.PackageId, packageVersion);
 
-            // A missing package is logged and the failure callback is not called.
+            // A missing package is logged and the failure callback is called.
             if (package == null)
             {
                 log.Error($"Failed to find the package '{importArguments.PackageId}.{importArguments.PackageVersion}'.");
+                MigrationHelper.MakeRequestCallbackIfAvailable(importArguments.FailureCallbackUri);
                 return;
             }
 

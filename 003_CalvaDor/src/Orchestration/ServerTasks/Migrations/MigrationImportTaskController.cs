@@ -141,8 +141,8 @@ public class MigrationImportTaskController(
         if (indexedPackage == null)
         {
             taskLog.Error($"Failed to find the package '{migration.PackageId}.{migration.PackageVersion}'.");
-            // A missing package is only logged as an error. The task does not throw and neither
-            // callback is made.
+            // A missing package is logged as an error and the failure callback is made.
+            MigrationHelper.MakeRequestCallbackIfAvailable(httpClient, migration.FailureCallbackUri);
             return;
         }
 
