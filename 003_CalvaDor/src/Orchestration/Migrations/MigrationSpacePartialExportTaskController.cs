@@ -89,8 +89,14 @@ namespace CalvaDor.Orchestration.Migrations
             MaintenanceModeHelper.EnterMaintenanceModeIfRequired(store, eventStore, out bool preExportMaintenanceMode);
             // RunExportMigration catches its own exceptions and reports them through the failure
             // callback. Because of that, control normally reaches the exit call below.
-            RunExportMigration();
-            MaintenanceModeHelper.ExitMaintenanceModeIfRequired(store, eventStore, preExportMaintenanceMode);
+            try
+            {
+                RunExportMigration();
+            }
+            finally
+            {
+                MaintenanceModeHelper.ExitMaintenanceModeIfRequired(store, eventStore, preExportMaintenanceMode);
+            }
         }
 
         void RunExportMigration()
