@@ -3,9 +3,14 @@ using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.Orchestration.PipelineSelector;
 using CalvaDor.Orchestration.PipelineSelector.V2PipelineCompatibilityDetector;
+using CalvaDor.Orchestration.PipelineSelector.V2PipelineCompatibilityDetector.Rules.Helpers;
+using CalvaDor.Orchestration.PipelineSelector.V2PipelineCompatibilityDetector.Rules.Performance;
+using CalvaDor.Orchestration.ServerTasks.Deploy;
 using Octopus.Core.ExecutionsV2;
+using Octopus.Core.Model.Machines.DeploymentTargets;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Model.ServerTasks;
+using Octopus.Core.Model.Tenants;
 using Octopus.Core.Persistence;
 using Octopus.FeatureToggles;
 
@@ -58,5 +63,23 @@ public class PipelineSelectorTests
     {
         Assert.False(await Select("Health", projectOptIn: true));
         Assert.False(await Select("Deploy", projectOptIn: null, resilient: false));
+    }
+
+    [Fact]
+    public async Task The_concurrency_rule_finds_no_incompatibility_in_a_process_without_steps()
+    {
+        var data = Substitute.For<ICompatibilityDetectorServerTaskDataProvider>();
+        var process = Substitute.For<IProcess>();
+        process.GetResolvedSteps().Returns(Array.Empty<DeploymentStep>());
+        data.GetProcess(Arg.Any<ServerTask>(), Arg.Any<CancellationToken>()).Returns(process);
+        var targets = Substitute.For<IDeploymentTargetFinder>();
+        targets.FindAll(Arg.Any<DeploymentTargetCriteria>(), Arg.Any<CancellationToken>()).Returns(new List<DeploymentTarget>());
+        var task = new ServerTask(new SpaceId("Spaces-1"), new ServerTaskId("ServerTasks-1"), "Deploy", "", DateTimeOffset.UtcNow, new ServerTaskWeight(1))
+            { ProjectId = new ProjectId("Projects-1") };
+
+        var result = await new ExecutionConcurrencyCompatibilityRule(data, Substitute.For<IReadOnlyDocumentStore<Tenant, string>>(), targets)
+            .DetectIncompatibilitiesWithV2Pipeline(task, CancellationToken.None);
+
+        Assert.False(result.IncompatibilityWithV2PipelineFound);
     }
 }

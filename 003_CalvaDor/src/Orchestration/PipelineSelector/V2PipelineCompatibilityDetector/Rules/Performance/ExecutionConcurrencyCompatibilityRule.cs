@@ -70,7 +70,7 @@ public class ExecutionConcurrencyCompatibilityRule : IV2PipelineCompatibilityRul
         var stepBatchesGroupedByParallelSteps = GetStepBatchesGroupedByParallelSteps(deploymentProcess);
         // The widest batch. For the S1 to S6 example below, the batch sizes are 2, 3 and 1, so
         // this gives 3.
-        var maxNumberOfParallelSteps = stepBatchesGroupedByParallelSteps.Max(x => x.Count);
+        var maxNumberOfParallelSteps = stepBatchesGroupedByParallelSteps.Select(x => x.Count).DefaultIfEmpty(0).Max();
         // Counts only batches with more than one step. For the S1 to S6 example, this gives 2.
         var numberOfParallelStepBatches = stepBatchesGroupedByParallelSteps.Count(z => z.Count > 1);
 

@@ -74,9 +74,8 @@ public class ExecutionConcurrencyInformationalRule : IV2PipelineCompatibilityRul
         }
 
         var stepBatchesGroupedByParallelSteps = GetStepBatchesGroupedByParallelSteps(process);
-        // Max throws on an empty sequence. This relies on the resolved process having at least one
-        // step, because GetStepBatchesGroupedByParallelSteps returns no batches otherwise.
-        var maxNumberOfParallelSteps = stepBatchesGroupedByParallelSteps.Max(x => x.Count);
+        // A process with no resolved steps has no batches, and then this is 0.
+        var maxNumberOfParallelSteps = stepBatchesGroupedByParallelSteps.Select(x => x.Count).DefaultIfEmpty(0).Max();
         // Only batches holding more than one step count as parallel, so a batch of one step is
         // excluded.
         var numberOfParallelStepBatches = stepBatchesGroupedByParallelSteps.Count(z => z.Count > 1);
