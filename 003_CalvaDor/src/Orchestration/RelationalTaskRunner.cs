@@ -37,6 +37,7 @@ namespace CalvaDor.Orchestration
         private readonly IBlockingThreadCoordinator blockingThreadCoordinator;
         bool complete;
         Stopwatch watch;
+        readonly ConcurrentDictionary<string, Stopwatch> taskWatches = new ConcurrentDictionary<string, Stopwatch>(StringComparer.OrdinalIgnoreCase);
 
         static readonly TimeSpan DefaultIntervalBetweenCancellationChecks = TimeSpan.FromSeconds(4);
 
@@ -98,9 +99,10 @@ namespace CalvaDor.Orchestration
             if (!runningTasks.TryAdd(task.Id, lazy))
                 throw new InvalidOperationException(string.Format("The task '{0}' appears to have been attempted to start twice - a new call to Execute was made while the task was already executing.", task.Id));
 
-            // One stopwatch is shared by the whole runner, so each Execute restarts it for all
+            // Each task gets its own stopwatch, so a later Execute does not restart the timing of
             // tasks still running.
             watch = Stopwatch.StartNew();
+            taskWatches[task.Id] = watch;
             lazy.Value.Start();
         }
 
@@ -164,7 +166,8 @@ namespace CalvaDor.Orchestration
                 // The stopwatch measures from when the RunningTask starts running, we want to know
                 // how long the task has been in Queued | Executing | Cancelling. We need to take
                 // into account if this task got queued for long periods of time.
-                var additionalTime = watch.Elapsed;
+                Stopwatch taskWatch;
+                var additionalTime = taskWatches.TryGetValue(taskId, out taskWatch) ? taskWatch.Elapsed : watch.Elapsed;
                 // Whole seconds are added to any duration already stored, so a task that was
                 // paused and requeued accumulates time across runs.
                 task.DurationSeconds += Convert.ToInt32(additionalTime.TotalSeconds);
@@ -176,6 +179,8 @@ namespace CalvaDor.Orchestration
             // Removed only after the state is committed, so the cancellation checker still sees
             // the task until its final state is saved.
             runningTasks.TryRemove(taskId, out taskController);
+            Stopwatch removedWatch;
+            taskWatches.TryRemove(taskId, out removedWatch);
             lifecycleEvaluator?.NotifyTaskSucceeded(taskId); //If other tasks are blocked and waiting for this one to succeed
             // Wakes the task queue so a waiting task can start without waiting for its next poll.
             blockingThreadCoordinator.Pulse("ServerTaskQueue"); //This task is completed, so check if the next task can be run
