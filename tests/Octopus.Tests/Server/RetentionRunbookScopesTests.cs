@@ -1,9 +1,11 @@
 using CalvaDor.MessageContracts.Features.Projects;
+using CalvaDor.MessageContracts.Features.Projects.Channels;
 using CalvaDor.MessageContracts.Features.Projects.Runbooks;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Git;
 using CalvaDor.Orchestration.ServerTasks.ApplyRetentionPolicies;
 using Octopus.Core.Git;
+using Octopus.Core.Model.Lifecycles;
 using Octopus.Core.Model.GitCredentials;
 using Octopus.Core.Model.Projects;
 using Octopus.Core.Persistence;
@@ -85,5 +87,25 @@ public class RetentionRunbookScopesTests
         Assert.Equal(("Projects-2", "refs/heads/main", "broken"), (fallbackId.ProjectId.Value, fallbackId.GitRef.Value, fallbackId.Slug));
         Assert.IsType<DefaultRunbookRetentionPolicy>(fallback.RunRetentionPolicy);
         await gitRefResolver.Received(1).Resolve(Arg.Any<IIdTinyType>(), Arg.Is<GitUnknownRef>(r => r.Value == "main"), Arg.Any<CancellationToken>());
+    }
+
+    [Fact]
+    public async Task Retention_finds_a_project_lifecycle_stored_by_name_in_the_project_space_when_spaces_share_the_name()
+    {
+        var lifecycles = Substitute.For<IReadOnlyDocumentStore<LifecycleBase, string>>();
+        var channels = Substitute.For<IReadOnlyDocumentStore<Channel, string>>();
+        LifecycleBase other = new Lifecycle(Space, new LifecycleId("Lifecycles-1"), "Default Lifecycle", "default-lifecycle");
+        LifecycleBase own = new Lifecycle(new SpaceId("Spaces-2"), new LifecycleId("Lifecycles-2"), "Default Lifecycle", "default-lifecycle");
+        var web = new Project(new SpaceId("Spaces-2"), new ProjectId("Projects-1"), "Web", "ProjectGroups-1", "default lifecycle");
+        ((IReadOnlyDocumentStore<Project, string>)projects).WithFullTableCache(Arg.Any<string?>(), Arg.Any<Func<Project, bool>?>()).Returns(projects);
+        channels.WithFullTableCache(Arg.Any<string?>(), Arg.Any<Func<Channel, bool>?>()).Returns(channels);
+        lifecycles.WithFullTableCache(Arg.Any<string?>(), Arg.Any<Func<LifecycleBase, bool>?>()).Returns(lifecycles);
+        projects.Query().Returns(_ => new[] { web }.AsQueryable());
+        channels.Query().Returns(_ => new[] { Channel.DefaultChannel(new SpaceId("Spaces-2"), new ProjectId("Projects-1"), new ChannelId("Channels-1")) }.AsQueryable());
+        lifecycles.Query().Returns(_ => new[] { other, own }.AsQueryable());
+
+        var scopes = await new RetentionPolicyLoader(projects, channels, lifecycles, Substitute.For<Serilog.ILogger>()).LoadRetentionPolicies(CancellationToken.None);
+
+        Assert.Same(own, Assert.Single(scopes).Lifecycle);
     }
 }

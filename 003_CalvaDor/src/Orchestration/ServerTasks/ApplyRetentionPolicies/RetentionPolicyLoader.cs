@@ -51,7 +51,7 @@ namespace CalvaDor.Orchestration.ServerTasks.ApplyRetentionPolicies
             // lifecycle.
             var lifecyclesById = lifecycles.ToDictionary(p => p.Id, StringComparer.OrdinalIgnoreCase);
             // when a channel does not specify a lifecycle, it uses the project's lifecycle, which is the lifecycle.Name
-            var lifecyclesByName = lifecycles.ToDictionary(p => p.Name, StringComparer.OrdinalIgnoreCase);
+            var lifecyclesByName = lifecycles.ToLookup(p => p.Name, StringComparer.OrdinalIgnoreCase);
 
             var scopes = channels
                 .Select(channel =>
@@ -67,11 +67,11 @@ namespace CalvaDor.Orchestration.ServerTasks.ApplyRetentionPolicies
                     }
 
                     var lifecycleId = channel.LifecycleId?.Value ?? project.LifecycleId;
-                    // The fallback id is tried first as an id, then as a lifecycle name, because a
-                    // project's lifecycle may be stored as a name. Lookups ignore case on both
-                    // keys.
+                    // The fallback id is tried first as an id, then as a lifecycle name in the
+                    // project's space, because a project's lifecycle may be stored as a name.
+                    // Lookups ignore case on both keys.
                     if (!lifecyclesById.TryGetValue(lifecycleId, out var lifecycle)
-                        && !lifecyclesByName.TryGetValue(lifecycleId, out lifecycle))
+                        && (lifecycle = lifecyclesByName[lifecycleId].FirstOrDefault(l => l.SpaceId == project.SpaceId)) == null)
                     {
                         logger.Warning("Cannot find lifecycle {LifecycleId} for channel {ChannelId} to load retention policies",
                             lifecycleId,
