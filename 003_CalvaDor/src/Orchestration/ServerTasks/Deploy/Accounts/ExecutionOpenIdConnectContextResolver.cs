@@ -104,8 +104,8 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Accounts
                 // pinned to a commit; otherwise the runbook is read from the database by owner id.
                 if (runbooksInGit && snapshot.GitReference?.GitCommit != null)
                 {
-                    // The snapshot's Git ref, not the commit, locates the runbook version.
-                    runbook = await runbookStore.GetAsync(new RunbookGitId(project.Id.ToProjectId(), snapshot.GitReference.GitRef.ToGitRef(), ownerIdValue), cancellationToken);
+                    // The snapshot's pinned commit, not the moving ref, locates the runbook version.
+                    runbook = await runbookStore.GetAsync(new RunbookGitId(project.Id.ToProjectId(), snapshot.GitReference.GitCommit.ToGitRef(), ownerIdValue), cancellationToken);
                 }
                 else
                 {

@@ -363,14 +363,14 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Accounts
                             var runbooksInGit = project.PersistenceSettings.HasRunbooksInGit();
                             var snapshot = await runbookRunSnapshotStore.GetAsync(command.Deployment.ExecutionSnapshotId.ToRunbookRunSnapshotId().Value, ctx);
                             var runbookOwnerId = command.Deployment.ExecutionOwnerId.ToRunbookRunOwnerId().Value;
-                            // Git-backed runbooks are loaded at the snapshot's ref only when a
-                            // commit was recorded; otherwise the database copy is used.
+                            // Git-backed runbooks are loaded at the snapshot's commit when one
+                            // was recorded; otherwise the database copy is used.
                             if (runbooksInGit && snapshot.GitReference?.GitCommit != null)
                             {
                                 runbook = await runbookStore.GetAsync(new RunbookGitId(project.Id.ToProjectId(),
                                     snapshot
                                         .GitReference
-                                        .GitRef.ToGitRef(), runbookOwnerId), ctx);
+                                        .GitCommit.ToGitRef(), runbookOwnerId), ctx);
                             }
                             else
                             {

@@ -405,7 +405,7 @@ public class FROZEN_ExecutionsSpaceAccountContributor : BaseSpaceAccountContribu
                 // snapshot has a commit. Otherwise it is loaded by database id.
                 if (runbooksInGit && runbookSnapshot.GitReference?.GitCommit != null)
                 {
-                    runbook = await runbookStore.GetAsync(new RunbookGitId(project.Id.ToProjectId(), runbookSnapshot.GitReference.GitRef.ToGitRef(), runbookRunOwnerId), ctx);
+                    runbook = await runbookStore.GetAsync(new RunbookGitId(project.Id.ToProjectId(), runbookSnapshot.GitReference.GitCommit.ToGitRef(), runbookRunOwnerId), ctx);
                 }
                 else
                 {
