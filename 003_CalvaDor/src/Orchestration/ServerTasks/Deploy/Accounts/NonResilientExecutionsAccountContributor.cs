@@ -189,11 +189,11 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Accounts
                                                                        return account.Details;
 
                                                                    oidcTokenResult.UpdateSensitiveValuesAndWriteLogs(taskLog);
-                                                                   if (account.Details is IOpenIdConnectAccountDetails openIdAccount)
+                                                                   if (oidcTokenResult.HasToken && account.Details is IOpenIdConnectAccountDetails openIdAccount)
                                                                    {
                                                                        // Copies the token onto the details so the step
                                                                        // package input sees the same JWT as the variable.
-                                                                       openIdAccount.Jwt = oidcTokenResult.Token.Value;
+                                                                       openIdAccount.Jwt = oidcTokenResult.Token!.Value;
                                                                    }
 
                                                                    return account.Details;
@@ -244,9 +244,9 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Accounts
                                                                                return account.Details;
 
                                                                            oidcTokenResult.UpdateSensitiveValuesAndWriteLogs(taskLog);
-                                                                           if (account.Details is IOpenIdConnectAccountDetails openIdAccount)
+                                                                           if (oidcTokenResult.HasToken && account.Details is IOpenIdConnectAccountDetails openIdAccount)
                                                                            {
-                                                                               openIdAccount.Jwt = oidcTokenResult.Token.Value;
+                                                                               openIdAccount.Jwt = oidcTokenResult.Token!.Value;
                                                                            }
 
                                                                            return account.Details;
