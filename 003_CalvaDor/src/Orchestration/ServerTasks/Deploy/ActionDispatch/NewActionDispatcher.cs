@@ -154,8 +154,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch
 
             var targetManifest = command.GetTargetManifest(tagTesterFactory, targetLogContext, executionsDeploymentTarget);
 
-            // This snapshot is taken before input migration and is still used to resolve container
-            // details below.
+            // This snapshot is taken before input migration and is passed to the migrator below.
             var variablesSnapshot = targetManifest.GetReadOnlyVariables();
 
             // Migration may rewrite inputs in the manifest, so later readers must take a fresh
@@ -186,7 +185,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch
             // A missing proxy password is passed as an empty string instead of null.
             targetLogContext.WithSensitiveValues(new ProxyPasswordMaskValuesProvider().GetProxyPasswordMaskValues(proxyConfiguration.CustomProxyPassword ?? string.Empty).ToArray());
 
-            var actionContainerDetails = await actionContainerDetailsService.ResolveDetailsFromVariables(variablesSnapshot, cancellationToken);
+            var actionContainerDetails = await actionContainerDetailsService.ResolveDetailsFromVariables(freshVariableSnapshotIncludingAnyInputMigration, cancellationToken);
 
             var executionTimeout = GetExecutionTimeout(freshVariableSnapshotIncludingAnyInputMigration);
 
