@@ -145,6 +145,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch.ServiceMessag
             existingAccount.Password = serviceAccountWithNewDetails.Password;
             existingAccount.ResourceManagementEndpointBaseUri = serviceAccountWithNewDetails.ResourceManagementEndpointBaseUri;
             existingAccount.SubscriptionNumber = serviceAccountWithNewDetails.SubscriptionNumber;
+            existingAccount.TenantId = serviceAccountWithNewDetails.TenantId;
             existingAccount.Name = serviceAccountWithNewDetails.Name;
         }
     }
