@@ -264,42 +264,45 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch.ServiceMessag
         async Task ValidateAccount(ScriptOutputAction action, VariableDictionary variableDictionary, IDeploymentTargetTypeProvider provider, CancellationToken cancellationToken)
         {
             var accountIdOrNames = GetAccountsToValidate(action, variableDictionary, provider).ToArray();
-            // Takes the first account matching any candidate, so when both candidates resolve,
-            // which one is validated depends on query order, not on yield order.
-            var account = await UnitOfWorkExecutor.Execute<IOctopusQueryExecutor, SpaceAccount>(async (queryExecutor, ct) =>
-                    await queryExecutor.Query<SpaceAccount>().FilterByIdOrName(accountIdOrNames).FirstOrDefaultAsync(ct)
+            // Every account matching any candidate is validated, since the endpoint builder may
+            // use either of them.
+            var accounts = await UnitOfWorkExecutor.Execute<IOctopusQueryExecutor, List<SpaceAccount>>(async (queryExecutor, ct) =>
+                    await queryExecutor.Query<SpaceAccount>().FilterByIdOrName(accountIdOrNames).ToListAsync(ct)
                 , cancellationToken, nameof(ValidateAccount));
 
-            // No matching account is not treated as an error here; the endpoint builder's own
-            // lookup decides what a missing account means.
-            if (account is null)
+            foreach (var account in accounts)
             {
-                return;
-            }
-            
-            if (!provider.SupportedAccountTypes.Contains(account.Details.AccountType))
-            {
-                throw new Exception($"{action.Name} is only able to use the following accounts: {string.Join(", ", provider.SupportedAccountTypes.Select(x => x.Value))}");
-            }
-            
-            var isEnvironmentScopeValid = IsAvailableInEnvironment(account, variableDictionary);
-            // Tenant scoping is always evaluated, even when the environment check already failed,
-            // so all reasons are reported together in one error.
-            var (isTenantScopeValid, tenantScopeFailureReasons) = await tenantScopingValidator.IsAvailableToTenant(account, new ImmutableVariableDictionary(variableDictionary), account.Name, account.Id, cancellationToken);
+                // No matching account is not treated as an error here; the endpoint builder's own
+                // lookup decides what a missing account means.
+                if (account is null)
+                {
+                    continue;
+                }
 
-            if (isEnvironmentScopeValid && isTenantScopeValid)
-            {
-                return;
+                if (!provider.SupportedAccountTypes.Contains(account.Details.AccountType))
+                {
+                    throw new Exception($"{action.Name} is only able to use the following accounts: {string.Join(", ", provider.SupportedAccountTypes.Select(x => x.Value))}");
+                }
+
+                var isEnvironmentScopeValid = IsAvailableInEnvironment(account, variableDictionary);
+                // Tenant scoping is always evaluated, even when the environment check already failed,
+                // so all reasons are reported together in one error.
+                var (isTenantScopeValid, tenantScopeFailureReasons) = await tenantScopingValidator.IsAvailableToTenant(account, new ImmutableVariableDictionary(variableDictionary), account.Name, account.Id, cancellationToken);
+
+                if (isEnvironmentScopeValid && isTenantScopeValid)
+                {
+                    continue;
+                }
+
+                var messages = new List<string>(tenantScopeFailureReasons);
+
+                if (!isEnvironmentScopeValid)
+                {
+                    messages.Add($"Account {account.Name} is not available in this environment");
+                }
+
+                ServiceMessageHandlerExtensionMethods.ActionNotValid(action.Name, messages);
             }
-
-            var messages = new List<string>(tenantScopeFailureReasons);
-
-            if (!isEnvironmentScopeValid)
-            {
-                messages.Add($"Account {account.Name} is not available in this environment");
-            }
-
-            ServiceMessageHandlerExtensionMethods.ActionNotValid(action.Name, messages);
         }
 
         async Task ValidateCertificates(IEnumerable<string> certificateIds, ScriptOutputAction action, VariableDictionary variableDictionary, CancellationToken cancellationToken)
