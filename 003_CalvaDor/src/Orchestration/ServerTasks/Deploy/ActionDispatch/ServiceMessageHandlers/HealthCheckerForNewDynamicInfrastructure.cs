@@ -131,9 +131,9 @@ public class HealthCheckerForNewDynamicInfrastructure
         // handling and failures were only recorded by ForEach.
         var healthCheckResult = healthCheckResults.First();
 
-        // Disabled machines are included along with Online ones; every other state goes to warn or
+        // Only Online machines are included; every other state goes to warn or
         // fail.
-        if (healthCheckResult.State is MachineStatus.Online or MachineStatus.Disabled)
+        if (healthCheckResult.State is MachineStatus.Online)
         {
             healthCheckCore.UpdateIncludedMachines(variables,
                 new List<DeploymentTarget> { machine },
