@@ -186,7 +186,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.CommandBuild
             DescribeCollection(result, "arguments", arguments, arg => arg.Name + " = " + arg.Value);
             DescribeCollection(result, "files", scriptFileResolver.Resolve(files.ToArray()), file => $"{file.Name} ({file.Contents.Length} bytes)");
             DescribeCollection(result, "tools", tools, tool => tool.ToolId ?? "");
-            DescribeCollection(result, "extra variables", extraVariables, extraVar => extraVar.Name + " = " + extraVar.Value);
+            DescribeCollection(result, "extra variables", extraVariables, extraVar => extraVar.Name + " = " + (extraVar.IsSensitive ? "********" : extraVar.Value));
             // The TimeSpan is formatted in its default form followed by "ms", so five seconds
             // prints as "00:00:05ms".
             result.AppendLine($"  isolation mutex timeout: {(isolationMutexTimeout.HasValue ? $"{isolationMutexTimeout}ms" : "(not specified)")}");
