@@ -62,7 +62,7 @@ public class ExecutionTargetFactory : IExecutionTargetFactory
         var proxy = await CreateProxy(machine, cancellationToken);
         var machinePolicy = await GetMachinePolicy(machine, cancellationToken);
         var tentacleEndpoint = kubernetesTentacleEndpoint.TentacleEndpointConfiguration;
-        var inGracePeriodSupported = tentacleEndpoint.TentacleCommunicationMode == ExecutionsTentacleCommunicationMode.TentaclePassive;
+        var inGracePeriodSupported = tentacleEndpoint.TentacleCommunicationMode == ExecutionsTentacleCommunicationMode.Polling;
         var logger = this.logger.ForExecutionsMachine<TentacleRemoteEndpointFacade>(machine);
         return new TentacleExecutionTarget(
             tentacleRemoteEndpointFacadeFactory.Create(tentacleEndpoint, machinePolicy, proxy, machine, logger),
