@@ -1,6 +1,13 @@
 using System.Text;
 using System.Text.RegularExpressions;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Calamari;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.CommandBuilders;
+using CalvaDor.Orchestration.ServerTasks.Deploy;
+using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.Immediate.BootstrapperScriptGenerators;
+using CalvaDor.Orchestration.ServerTasks.Deploy.ActionExecution.Immediate.ToolExtraction;
+using CalvaDor.Orchestration.ServerTasks.Deploy.DeploymentPackage;
 using CalvaDor.Orchestration.Targets.Scripting.Bootstrappers;
+using CalvaDor.Orchestration.Targets.Ssh;
 using Octostache;
 
 namespace Octopus.Tests.Server;
@@ -41,5 +48,16 @@ public class BootstrapperTests
             declarations);
         Assert.EndsWith($"\t\"{Base64("Second")}\")\n\t\tdecode_servicemessagevalue \"{Base64("2")}\"\n\t\t;;\n", declarations);
         Assert.DoesNotContain("\r", declarations.Replace(Environment.NewLine, ""));
+    }
+
+    [Fact]
+    public void Bash_cancel_without_setsid_kills_the_calamari_process_itself_as_no_process_group_was_started()
+    {
+        var calamari = new CalamariPackageVersion(new CalamariPackage(CalamariFlavours.CalamariStandard, "Calamari.linux-x64", "Calamari"), "1.0.0");
+
+        var script = new BashBootstrapperScriptGenerator(Substitute.For<IBashPaths>(), "linux-x64", Substitute.For<IToolExtractionStrategy>())
+            .ForToolExecution(calamari, null, "run-script", Array.Empty<Argument>(), [], null, null, new ExecutionTargetDetails { SupportsSetSid = false }, null)[Octopus.Variables.ScriptSyntax.Bash];
+
+        Assert.Contains("    kill $CALAMARI_PID\n", script);
     }
 }

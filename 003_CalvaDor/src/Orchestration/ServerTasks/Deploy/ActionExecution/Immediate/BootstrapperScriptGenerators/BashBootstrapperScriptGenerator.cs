@@ -162,7 +162,7 @@ trap ""cancel"" SIGTERM
 
 cancel() {{
     verbose ""Terminating Calamari PID $CALAMARI_PID""
-    {(isRunningDockerContainer ? "kill $CALAMARI_PID" : "kill -- -$CALAMARI_PID")}
+    {(isRunningDockerContainer || !supportsSetSid ? "kill $CALAMARI_PID" : "kill -- -$CALAMARI_PID")}
     exit 1
 }}
 
