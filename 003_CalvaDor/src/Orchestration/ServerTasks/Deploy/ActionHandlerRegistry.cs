@@ -45,7 +45,6 @@ public class ActionHandlerRegistry(IEnumerable<IActionHandler> actionHandlers, I
         }
 
         var actionHandlerVersion = SemVerFactory.CreateVersion(actionHandler.Version);
-        var passedVersion = SemVerFactory.CreateVersion(version);
-        return actionHandlerVersion.Major == passedVersion.Major;
+        return version == null || actionHandlerVersion.Major == SemVerFactory.CreateVersion(version).Major;
     }
 }
