@@ -22,9 +22,8 @@ public class DeploymentProcessActionsValidator
         ReferenceCollection skipActions)
     {
         // Don't allow the project to deploy itself
-        var deployReleaseAction =
-            deploymentProcess.GetAllResolvedEnabledActions().FirstOrDefault(a => a.IsDeployReleaseAction());
-        if (deployReleaseAction != null)
+        foreach (var deployReleaseAction in
+            deploymentProcess.GetAllResolvedEnabledActions().Where(a => a.IsDeployReleaseAction()))
         {
             // Compares the target project property to this project's id; a match means the process
             // would deploy itself.
