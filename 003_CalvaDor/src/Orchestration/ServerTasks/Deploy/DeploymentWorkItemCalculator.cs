@@ -235,7 +235,7 @@ public class DeploymentWorkItemCalculator : IDeploymentWorkItemCalculator
             .Set(ScopeField.Project, project.Id)
             .Set(ScopeField.ProcessOwner, project.Id)
             .Set(ScopeField.Channel, channel.Id)
-            .Set(ScopeField.IsRunbookRun, new ScopeValue(true.ToString()))
+            .Set(ScopeField.IsRunbookRun, new ScopeValue(false.ToString()))
             .Set(ScopeField.InPreview, new ScopeValue(true.ToString()))
             .SetUser();
 
