@@ -303,8 +303,8 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
             var actionsAndTargetRoles = relevantActionsForThisDeployment.Select(action => new
             {
                 action,
-                actionTargetRoles = targetRoles
-            });
+                actionTargetRoles = new ReferenceCollection(deploymentProcess.GetTargetRoles(action.Id, new ReadOnlyVariableCollection(variables), tagTesterFactory))
+            }).ToList();
 
             // Machines are chosen from the combined target roles of all relevant actions. When the
             // snapshot does not allow deployments to no targets, the validator gets the chance to
@@ -364,9 +364,9 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
             queryExecutor.AsSystemRunner().Update(execution);
 
             // An action is kept when it targets no roles, or when any of its roles matches a role
-            // on a chosen machine, ignoring case. Every action is given the same combined role
-            // list of all relevant actions. For example, roles {web, db} on a machine that has
-            // only "Web" keep every action.
+            // on a chosen machine, ignoring case. Each action is checked against its own target
+            // roles. For example, an action with roles {web, db} is kept on a machine that has
+            // only "Web".
             var actionAndTargetRolesThatApplyToTheEnvironment = actionsAndTargetRoles.Where(a =>
                                                                                                 a.actionTargetRoles.None()
                                                                                                 || a.actionTargetRoles.Any(actionRole =>
