@@ -105,10 +105,10 @@ public partial class ExecutionPlan
 
     public IReadOnlyList<PlannedStep> CurrentStepsWithFailureRunConditions()
     {
-        // Only steps whose condition is AlwaysRun are returned; steps with other conditions are
+        // Only steps whose condition is Failure are returned; steps with other conditions are
         // left out.
         return State.CurrentSteps
-            .Where(x => x.Condition == ExecutionStepCondition.AlwaysRun)
+            .Where(x => x.Condition == ExecutionStepCondition.Failure)
             .ToArray();
     }
 
