@@ -160,7 +160,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
                 if (!string.IsNullOrEmpty(project.ProjectTemplateDetails?.Slug.Value))
                 {
                     variableScope[ScopeField.IsProjectTemplate] = "True";
-                    variableScope[ScopeField.ProjectTemplateSlug] = "True";
+                    variableScope[ScopeField.ProjectTemplateSlug] = project.ProjectTemplateDetails!.Slug.Value;
                 }
             }
 
