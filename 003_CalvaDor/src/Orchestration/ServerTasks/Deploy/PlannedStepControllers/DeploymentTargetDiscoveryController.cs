@@ -133,12 +133,12 @@ public class DeploymentTargetDiscoveryController : IPlannedStepController
                     else
                     {
                         // Run conditions are checked only after authentication succeeds. A false
-                        // result returns from the whole loop, so later discovery actions in this
-                        // step are skipped too.
+                        // result skips this action only, and later discovery actions in this
+                        // step still decide for themselves.
                         var runConditionsMet = CheckRunConditionsAndProceed(planner, step, discoveryAction, variables, taskLog);
                         if (!runConditionsMet)
                         {
-                            return;
+                            continue;
                         }
 
                         var authentication = ((ISuccessResult<ITargetDiscoveryAuthenticationDetails>)authenticationDetailsResult).Value;

@@ -123,9 +123,9 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers
 
                     if (!runActionResult.Value)
                     {
-                        // Returns rather than continues: once the step should not proceed, the
-                        // remaining discovery actions are not run either.
-                        return;
+                        // Skips this action only; later discovery actions still decide for
+                        // themselves.
+                        continue;
                     }
 
                     // Safe only because the failure case continued above; any other result shape
@@ -206,7 +206,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.PlannedStepControllers
                 return stepStatus;
             }
 
-            // No error, but caller should abort.
+            // No error, but caller should skip this action.
             if (!stepStatus.Value && isFirstAction)
             {
                 return Result<bool>.CreateSuccess(false);
