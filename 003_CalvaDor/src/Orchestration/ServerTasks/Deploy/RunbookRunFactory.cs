@@ -195,11 +195,10 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
 
         protected override RunbookSnapshot GetPreviousRelease(IOctopusQueryExecutor queryExecutorAsUserWithAllPermissions, RunbookSnapshot release, Project project)
         {
-            // Picks the most recently assembled snapshot in the project other than this one; the
-            // query does not filter by runbook, so it may return a snapshot of another runbook in
-            // the same project. Returns null when none exists.
+            // Picks the most recently assembled snapshot of the same runbook in the project other
+            // than this one. Returns null when none exists.
             return queryExecutorAsUserWithAllPermissions.Query<RunbookSnapshot>()
-                                                        .Where(r => r.ProjectId == project.Id.ToProjectId() && r.Id != release.Id)
+                                                        .Where(r => r.ProjectId == project.Id.ToProjectId() && r.RunbookId == release.RunbookId && r.Id != release.Id)
                                                         .OrderByDescending(r => r.Assembled)
                                                         .FirstOrDefault();
         }
