@@ -27,11 +27,11 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.StepPackages
                 return new(this, ToolId + ".win-x64");
             }
 
-            // 32-bit ARM is served by the arm64 package, so both ARM platforms resolve to
-            // "node.linux-arm64".
+            // 32-bit ARM is served by its own package, so it resolves to
+            // "node.linux-arm".
             if (platform.Equals("linux-arm", StringComparison.OrdinalIgnoreCase))
             {
-                return new(this, ToolId + ".linux-arm64");
+                return new(this, ToolId + ".linux-arm");
             }
 
             if (platform.Equals("linux-arm64", StringComparison.OrdinalIgnoreCase))
