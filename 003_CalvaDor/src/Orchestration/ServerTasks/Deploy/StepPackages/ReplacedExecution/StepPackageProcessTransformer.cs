@@ -69,7 +69,8 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.StepPackages.ReplacedExecuti
                     taskLog.Verbose($"Mapped properties: " + Newtonsoft.Json.JsonConvert.SerializeObject(mappedDelta.Properties));
                     // The mapped properties are added on top of the existing action properties
                     // rather than replacing them.
-                    action.Properties.AddRange(mappedDelta.Properties);
+                    if (mappedDelta.Properties != null)
+                        action.Properties.AddRange(mappedDelta.Properties);
                     action.ActionType = mapper.RedirectedActionType;
                     // Clearing the version and inputs means a second pass no longer treats this
                     // action as coming from a step package.
