@@ -158,8 +158,8 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Acquire
                     action,
                     actionVariables,
                     actionPackages.Where(p => p.PackageAcquisitionLocation != PackageAcquisitionLocation.NotAcquired
-                                              || p.Feed != null && !p.Feed.PackageAcquisitionLocationOptions.All(l =>
-                                                  l == PackageAcquisitionLocation.NotAcquired))
+                                              && (p.Feed == null || !p.Feed.PackageAcquisitionLocationOptions.All(l =>
+                                                  l == PackageAcquisitionLocation.NotAcquired)))
                                   .Select(p => p.PackageIdentity)
                                   .ToList(),
                     package.PackageIdentity,
