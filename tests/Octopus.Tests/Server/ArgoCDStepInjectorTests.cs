@@ -53,7 +53,7 @@ public class ArgoCDStepInjectorTests
             steps.Select(s => Assert.Single(s.Actions).ActionType));
         Assert.Equal("Step 3.1: Waiting for pull requests to be merged for 'Update tags'", steps[0].Name);
         Assert.Equal("TriggerArgoCDSync-Actions-1", steps[1].Actions.Single().ActionId);
-        Assert.All(steps, s => Assert.Equal(ExecutionStepStartTrigger.StartWithPrevious, s.StartTrigger));
+        Assert.All(steps, s => Assert.Equal(ExecutionStepStartTrigger.StartAfterPrevious, s.StartTrigger));
         Assert.All(steps, s => Assert.Equal(ExecutionStepCondition.Always, s.Condition));
         Assert.Empty(asked);
     }

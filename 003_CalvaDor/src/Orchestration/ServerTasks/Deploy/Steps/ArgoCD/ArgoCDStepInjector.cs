@@ -70,7 +70,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.ArgoCD
                         StepId = step.Id + "." + (i + 1),
                         Name = displayName,
                         Condition = ExecutionStepCondition.Always,
-                        StartTrigger = ExecutionStepStartTrigger.StartWithPrevious,
+                        StartTrigger = ExecutionStepStartTrigger.StartAfterPrevious,
                         Actions = {injectedAction},
                     };
                 }).ToArray();
