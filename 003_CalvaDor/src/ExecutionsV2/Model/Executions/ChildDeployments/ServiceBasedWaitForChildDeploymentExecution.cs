@@ -227,7 +227,7 @@ public class ServiceBasedWaitForChildDeploymentExecution : BaseWaitForChildDeplo
                     var linkedInterruption = (await interruptionDocumentStore.Query()
                         .Where(x => x.TaskId == childTaskId)
                         .ToListAsync(ct))
-                        .FirstOrDefault(x => x.LinkedInterruptionIds.FirstOrDefault() == interruptionId);
+                        .FirstOrDefault(x => x.LinkedInterruptionIds.Contains(interruptionId));
 
                     // If there isn't a linked interruption (which shouldn't happen), assume we are done
                     if (linkedInterruption == null) return true;

@@ -605,10 +605,11 @@ ORDER BY
                         .Where(x => x.TaskId == childTaskId)
                         .ToListAsync(ct);
 
-                    // The match uses only the first linked ID of each child interruption. If no
-                    // child interruption matches, matchingInterruption is null and the next line
-                    // throws.
-                    var matchingInterruption = childInterruptions.FirstOrDefault(x => x.LinkedInterruptionIds.FirstOrDefault() == interruptionId);
+                    // The match uses any linked ID of each child interruption. If no child
+                    // interruption matches, there is nothing further to wait for.
+                    var matchingInterruption = childInterruptions.FirstOrDefault(x => x.LinkedInterruptionIds.Contains(interruptionId));
+                    if (matchingInterruption == null)
+                        return true;
 
                     foreach (var guidance in matchingInterruption.GetGuidance().feedback)
                     {
