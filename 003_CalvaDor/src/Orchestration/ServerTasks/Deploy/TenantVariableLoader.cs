@@ -108,15 +108,18 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
             }
             else if (IsProvided(tenantId))
             {
-                // A tenant filter makes GetTenants return exactly one tenant, so First is that
-                // tenant, or throws if the environment filter removed it.
-                var tenantProjectEnvironment = tenants.First();
-                var batches = tenantProjectEnvironment.ProjectEnvironments.Keys.BatchWithBlockSize(BatchBlockSize);
+                // A tenant filter makes GetTenants return exactly one tenant, so FirstOrDefault is that
+                // tenant, or null if the environment filter removed it.
+                var tenantProjectEnvironment = tenants.FirstOrDefault();
                 projects = new List<Project>();
-                foreach (var projectIds in batches)
+                if (tenantProjectEnvironment != null)
                 {
-                    var projectsResult = transaction.Query<Project>().Where("[Id] IN @projectIds").Parameter("projectIds", projectIds).ToList();
-                    projects.AddRangeUnique(projectsResult);
+                    var batches = tenantProjectEnvironment.ProjectEnvironments.Keys.BatchWithBlockSize(BatchBlockSize);
+                    foreach (var projectIds in batches)
+                    {
+                        var projectsResult = transaction.Query<Project>().Where("[Id] IN @projectIds").Parameter("projectIds", projectIds).ToList();
+                        projects.AddRangeUnique(projectsResult);
+                    }
                 }
             }
             else
