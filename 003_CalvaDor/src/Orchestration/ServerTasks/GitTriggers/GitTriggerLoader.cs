@@ -76,7 +76,7 @@ namespace CalvaDor.Orchestration.ServerTasks.GitTriggers
             var allProjects = await projectDocumentStore.TryGetManyAsync(gitTriggers.Select(t => t.ProjectId.Value).Distinct().ToArray(),
                                                                          cancellationToken);
             var allChannels = await channelDocumentStore.TryGetManyAsync(
-                gitTriggers.Select(t => ((CreateReleaseAction)t.Action).ChannelId.Value).Distinct().ToArray(), cancellationToken);
+                gitTriggers.Select(t => t.Action).OfType<CreateReleaseAction>().Select(a => a.ChannelId.Value).Distinct().ToArray(), cancellationToken);
 
             var result = new Dictionary<ProjectTrigger, GitTriggerLoadResult>();
             foreach (var gitTrigger in gitTriggers)
