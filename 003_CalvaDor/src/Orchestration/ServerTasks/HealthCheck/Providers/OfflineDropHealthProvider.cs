@@ -163,16 +163,16 @@ public class OfflineDropHealthProvider : IMachineHealthProvider, IMachineEntityU
     }
 
     /// <summary>
-    /// The exceptionHandling argument is ignored: both public entry points always use
-    /// TreatExceptionsAsErrors.
+    /// The exceptionHandling argument is passed on: both public entry points use the mode the
+    /// caller gives.
     /// </summary>
     public async Task<IMachineHealthSummary> PerformHealthCheckWithMachinePolicyAndSaveResult(Machine machine, CancellationToken cancellationToken, ExceptionHandling exceptionHandling = ExceptionHandling.TreatExceptionsAsErrors)
     {
-        return await PerformHealthCheckAndSaveResult(machine, cancellationToken, ExceptionHandling.TreatExceptionsAsErrors);
+        return await PerformHealthCheckAndSaveResult(machine, cancellationToken, exceptionHandling);
     }
 
     public async Task<IMachineHealthSummary> PerformHealthCheckWithHealthCheckTypeAndSaveResult(Machine machine, Core.Model.Policies.HealthCheckType healthCheckType, CancellationToken cancellationToken, ExceptionHandling exceptionHandling = ExceptionHandling.TreatExceptionsAsErrors)
     {
-        return await PerformHealthCheckAndSaveResult(machine, cancellationToken, ExceptionHandling.TreatExceptionsAsErrors);
+        return await PerformHealthCheckAndSaveResult(machine, cancellationToken, exceptionHandling);
     }
 }
