@@ -1,5 +1,8 @@
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
 using CalvaDor.Orchestration.ServerTasks.HealthCheck;
+using CalvaDor.Orchestration.ServerTasks.HealthCheck.Providers;
 using Octopus.Core.Model.Machines;
+using Octopus.Core.Orchestration.ServerTasks;
 using Octopus.Core.Orchestration.ServerTasks.HealthChecks;
 using Octopus.Versioning;
 
@@ -35,5 +38,18 @@ public class HealthCheckTests
         Assert.True(afterHealthy);
         Assert.False(collator.WasSuccessful());
         Assert.Equal(2, collator.Results.Count);
+    }
+
+    [Fact]
+    public void Health_check_of_an_old_windows_target_whose_script_reported_no_warnings_records_the_deprecation_warning()
+    {
+        var script = Substitute.For<IActionHandlerResult>();
+        script.OutputVariables.Returns(new[] { new OutputVariable("Octopus.HasWarnings", "False"), new OutputVariable("OSName", "Windows"),
+            new OutputVariable("OSVersion", "6.1.7601") }.ToDictionary(v => v.Name));
+        var result = ScriptRunResult.FromActionHandlerResult(script);
+
+        new PlatformDeprecationChecker(Substitute.For<ITaskLogStackFactory>()).Check(result);
+
+        Assert.Equal(MachineStatus.HasWarnings, result.GetMachineStatus());
     }
 }

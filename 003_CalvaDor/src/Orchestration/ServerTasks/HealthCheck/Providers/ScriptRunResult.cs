@@ -64,10 +64,10 @@ namespace CalvaDor.Orchestration.ServerTasks.HealthCheck.Providers
 
         public void SetHasWarnings(bool hasWarnings)
         {
-            // Uses Add, so calling this twice, or when the script already set HasWarnings, throws
-            // on the duplicate key.
-            outputVariables.Add(SpecialVariables.HasWarnings,
-                new OutputVariable(SpecialVariables.HasWarnings, hasWarnings.ToString(), false));
+            // Uses the indexer, so this overwrites any value the script or an earlier call set
+            // for HasWarnings.
+            outputVariables[SpecialVariables.HasWarnings] =
+                new OutputVariable(SpecialVariables.HasWarnings, hasWarnings.ToString(), false);
         }
         
         public string? GetDetails()
