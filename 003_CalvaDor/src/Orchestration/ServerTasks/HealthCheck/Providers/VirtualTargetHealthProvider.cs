@@ -249,17 +249,16 @@ namespace CalvaDor.Orchestration.ServerTasks.HealthCheck.Providers
         }
 
         /// <summary>
-        /// The exception handling argument is not forwarded, so the default handling always applies
-        /// here.
+        /// The exception handling argument is forwarded to the health check.
         /// </summary>
         public Task<IMachineHealthSummary> PerformHealthCheckWithMachinePolicyAndSaveResult(Machine machine, CancellationToken cancellationToken, ExceptionHandling exceptionHandling = ExceptionHandling.TreatExceptionsAsErrors)
         {
-            return PerformHealthCheckAndSaveResult(machine, cancellationToken);
+            return PerformHealthCheckAndSaveResult(machine, cancellationToken, exceptionHandling);
         }
 
         /// <summary>
-        /// The health check type and exception handling arguments are ignored; every type runs the
-        /// same check with default handling.
+        /// The health check type argument is ignored; every type runs the same check with the
+        /// given exception handling.
         /// </summary>
         public Task<IMachineHealthSummary> PerformHealthCheckWithHealthCheckTypeAndSaveResult(
             Machine machine, 
@@ -267,7 +266,7 @@ namespace CalvaDor.Orchestration.ServerTasks.HealthCheck.Providers
             CancellationToken cancellationToken,
             ExceptionHandling exceptionHandling = ExceptionHandling.TreatExceptionsAsErrors)
         {
-            return PerformHealthCheckAndSaveResult(machine, cancellationToken);
+            return PerformHealthCheckAndSaveResult(machine, cancellationToken, exceptionHandling);
         }
     }
 }
