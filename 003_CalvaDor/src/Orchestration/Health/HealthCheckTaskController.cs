@@ -104,9 +104,8 @@ namespace CalvaDor.Orchestration.Health
                 if (!teams.Any(x => x.TenantIds.Any())) return targets;
 
                 var authorizedTenantIds = teams.SelectMany(x => x.TenantIds).ToArray();
-                // Untenanted targets also land here, because an empty tenant set never intersects;
-                // they are removed once any team is tenant-scoped.
-                var targetsInRestrictedTenants = targets.Where(t => authorizedTenantIds.Intersect(t.TenantIds).None()).ToList();
+                // Untenanted targets are not filtered.
+                var targetsInRestrictedTenants = targets.Where(t => t.TenantIds.Any() && authorizedTenantIds.Intersect(t.TenantIds).None()).ToList();
                 Log.Verbose(
                     $"The following machines were excluded from the health check because the user does not have access to their tenants: {string.Join(", ", targetsInRestrictedTenants.Select(t => t.Name))}.");
                 return targets.Except(targetsInRestrictedTenants).ToList();

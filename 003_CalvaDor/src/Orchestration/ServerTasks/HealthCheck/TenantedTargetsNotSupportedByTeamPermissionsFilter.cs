@@ -87,10 +87,9 @@ namespace CalvaDor.Orchestration.ServerTasks.HealthCheck
                         .ToArray();
 
                     // A target is excluded only when none of its tenants is in any scope, so one
-                    // shared tenant keeps it; targets with no tenants at all always intersect
-                    // empty and are excluded too.
+                    // shared tenant keeps it; targets with no tenants at all are not filtered.
                     var targetsToExclude = targets.Where(t =>
-                        authorizedTenantIds.Intersect(t.TenantIds).None())
+                        t.TenantIds.Any() && authorizedTenantIds.Intersect(t.TenantIds).None())
                         .ToList();
                     taskLog.Verbose(
                         $"Excluding {targetsToExclude.Count} target{(targetsToExclude.Count == 1 ? "" : "s")} from the health check " +
