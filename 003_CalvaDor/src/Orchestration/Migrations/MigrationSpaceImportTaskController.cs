@@ -169,6 +169,7 @@ namespace CalvaDor.Orchestration.Migrations
             {
                 log.Error(ex, "Failed to perform the import migration.");
                 MigrationHelper.MakeRequestCallbackIfAvailable(importArguments.FailureCallbackUri);
+                throw;
             }
             finally
             {

@@ -230,6 +230,7 @@ public class MigrationImportTaskController(
         {
             taskLog.Error(ex, "Failed to perform the import migration.");
             MigrationHelper.MakeRequestCallbackIfAvailable(httpClient, migration.FailureCallbackUri);
+            throw;
         }
         finally
         {
