@@ -209,10 +209,11 @@ namespace CalvaDor.Orchestration.Migrations
             }
             catch (Exception e)
             {
-                // Failures are logged and reported through the failure callback, never rethrown,
-                // so the task itself finishes without an error.
+                // Failures are logged and reported through the failure callback, then rethrown,
+                // so the task itself fails.
                 log.Error(e, "Failed to perform the space-partial-export migration.");
                 MigrationHelper.MakeRequestCallbackIfAvailable(resource.FailureCallbackUri);
+                throw;
             }
             finally
             {

@@ -172,6 +172,7 @@ public class MigrationPartialExportTaskController : ITaskController
         {
             taskLog.Error(e, "Failed to perform the space-partial-export migration.");
             MigrationHelper.MakeRequestCallbackIfAvailable(httpClient, migration.FailureCallbackUri);
+            throw;
         }
         finally
         {
