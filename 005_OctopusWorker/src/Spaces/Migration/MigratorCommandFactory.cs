@@ -39,10 +39,10 @@ namespace Octopus.Worker.Spaces.Migration
             foreach (string projectName in projectNames)
             {
                 migratorArgsTemplate.Append(
-                    " --project=\"" + projectName + "\"");
+                    " --project=" + QuoteArg(projectName));
             }
-            migratorArgsTemplate.Append(" --password=\"" + password + "\"");
-            migratorArgsTemplate.Append(" --directory=\"" + migrationDirectory + "\"");
+            migratorArgsTemplate.Append(" --password=" + QuoteArg(password));
+            migratorArgsTemplate.Append(" --directory=" + QuoteArg(migrationDirectory));
             if (ignoreCertificates)
                 migratorArgsTemplate.Append(" --ignore-certificates");
             if (ignoreMachines)
@@ -73,8 +73,8 @@ namespace Octopus.Worker.Spaces.Migration
             var scriptBodyTemplate = LoadScript("MigratorSpaceImport.ps1");
             var migratorArgsTemplate = new StringBuilder(
                 " --instance=\"" + instanceSelector.GetCurrentInstance().InstanceName + "\"");
-            migratorArgsTemplate.Append(" --password=\"" + password + "\"");
-            migratorArgsTemplate.Append(" --directory=\"" + migrationDirectory + "\"");
+            migratorArgsTemplate.Append(" --password=" + QuoteArg(password));
+            migratorArgsTemplate.Append(" --directory=" + QuoteArg(migrationDirectory));
             if (isDryRun)
                 migratorArgsTemplate.Append(" --dry-run");
             if (overwriteExisting)
@@ -95,6 +95,11 @@ namespace Octopus.Worker.Spaces.Migration
                 .Build();
         }
         
+        static string QuoteArg(string value)
+        {
+            return "\"" + value.Replace("`", "``").Replace("\"", "`\"").Replace("$", "`$") + "\"";
+        }
+
         string LoadScript(string fileName)
         {
             var resource = GetType().Namespace + ".Scripts." + fileName;

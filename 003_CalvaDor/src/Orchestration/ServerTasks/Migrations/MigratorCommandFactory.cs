@@ -38,10 +38,10 @@ public class MigratorCommandFactory : IMigratorCommandFactory
         exportMigratorArgs.Append($" --instance=\"{instanceSelector.Current.InstanceName}\"");
         foreach (var project in projectNames)
         {
-            exportMigratorArgs.Append($" --project=\"{project}\"");
+            exportMigratorArgs.Append($" --project={QuoteArg(project)}");
         }
-        exportMigratorArgs.Append($" --password=\"{password}\"");
-        exportMigratorArgs.Append($" --directory=\"{migrationDirectory}\"");
+        exportMigratorArgs.Append($" --password={QuoteArg(password)}");
+        exportMigratorArgs.Append($" --directory={QuoteArg(migrationDirectory)}");
         if (ignoreCertificates) exportMigratorArgs.Append(" --ignore-certificates");
         if (ignoreMachines) exportMigratorArgs.Append(" --ignore-machines");
         if (ignoreDeployments) exportMigratorArgs.Append(" --ignore-deployments");
@@ -66,8 +66,8 @@ public class MigratorCommandFactory : IMigratorCommandFactory
 
         var importMigratorArgs = new StringBuilder();
         importMigratorArgs.Append($" --instance=\"{instanceSelector.Current.InstanceName}\"");
-        importMigratorArgs.Append($" --password=\"{password}\"");
-        importMigratorArgs.Append($" --directory=\"{migrationDirectory}\"");
+        importMigratorArgs.Append($" --password={QuoteArg(password)}");
+        importMigratorArgs.Append($" --directory={QuoteArg(migrationDirectory)}");
         if (isDryRun) importMigratorArgs.Append(" --dry-run");
         if (overwriteExisting) importMigratorArgs.Append(" --overwrite");
         importMigratorArgs.Append(" --include-tasklogs");
@@ -79,6 +79,13 @@ public class MigratorCommandFactory : IMigratorCommandFactory
             .ReplaceInScriptBody("{{MigratorExe}}", pathToMigratorExe)
             .ReplaceInScriptBody("{{MigratorArgs}}", args)
             .Build();
+    }
+
+    static string QuoteArg(string value)
+    {
+        if (OperatingSystem.IsWindows())
+            return "\"" + value.Replace("`", "``").Replace("\"", "`\"").Replace("$", "`$") + "\"";
+        return "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("$", "\\$").Replace("`", "\\`") + "\"";
     }
 
     string LoadScript(string fileName)
