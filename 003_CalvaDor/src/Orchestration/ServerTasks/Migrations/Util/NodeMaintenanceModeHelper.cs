@@ -48,7 +48,7 @@ internal class NodeMaintenanceModeHelper(
     }
 
     /// <summary>
-    /// Polls every 15 seconds until no unfinished task remains on another node. Cancellation ends
+    /// Polls every 15 seconds until no unfinished task other than the executing one remains. Cancellation ends
     /// the loop quietly, or throws from the delay, without ever returning a "finished" signal.
     /// </summary>
     public async Task WaitForOtherTasksToFinish(Action<string> logVerbose, CancellationToken cancellationToken, string executingTaskId = "")
@@ -71,11 +71,11 @@ internal class NodeMaintenanceModeHelper(
 
                 logVerbose(logMessage);
 
-                // Tasks on this node are excluded, including the one that is waiting, because it
-                // would otherwise count itself and wait forever.
+                // The task that is waiting is excluded, because it would otherwise count itself
+                // and wait forever.
                 var activeTaskCount = await queryExecutor.Query<ServerTask>()
                     .With(new ServerTasks.Filters.NotCompletedFilter())
-                    .Where(t => t.ServerNodeId != currentNode.Id)
+                    .Where(t => t.Id != executingTaskId)
                     .CountAsync(ct);
 
                 var canRun = activeTaskCount == 0;
