@@ -450,7 +450,7 @@ namespace CalvaDor.Orchestration.ServerTasks.ProcessRecurringScheduledDeployment
                 if (tenants != null && !tenants.Any())
                 {
                     taskLog.Error(
-                        $"Could not find any tenants to target when deploying to first environment for project {project.Name} in the {channel.Name} channel to {environment.Name}.");
+                        $"Could not find any tenants to target when deploying to first environment for project {project.Name} in {(channel == null ? "any" : "the " + channel.Name)} channel to {environment.Name}.");
                 }
                 else
                 {
@@ -467,14 +467,14 @@ namespace CalvaDor.Orchestration.ServerTasks.ProcessRecurringScheduledDeployment
                             if (latestReleaseInDestinationEnv != null && latestReleaseInDestinationEnv.Id == latestRelease.Id)
                             {
                                 taskLog.Info(
-                                    $"Skipping deployment of release [{latestRelease.Version}] to {environment.Name} for project {project.Name} in the {channel.Name} channel. Release is already current in {environment.Name} and trigger is configured not to re-deploy.");
+                                    $"Skipping deployment of release [{latestRelease.Version}] to {environment.Name} for project {project.Name} in {(channel == null ? "any" : "the " + channel.Name)} channel. Release is already current in {environment.Name} and trigger is configured not to re-deploy.");
                                 return;
                             }
                         }
                         
                         var deployment = await CreateDeployment(project, latestRelease, environment, null, variablesToInject, cancellationToken);
                         taskLog.Info(
-                            $"Queued a deployment of release [{latestRelease.Version}]({WebUrlResolver.ResolveReleaseWebUrl(latestRelease.SpaceId, latestRelease.Id)}) for project [{project.Name}]({project.Id}) in the {channel.Name} channel to {environment.Name}. [View deployment]({WebUrlResolver.ResolveDeploymentWebUrl(deployment.SpaceId, deployment.Id)}).");
+                            $"Queued a deployment of release [{latestRelease.Version}]({WebUrlResolver.ResolveReleaseWebUrl(latestRelease.SpaceId, latestRelease.Id)}) for project [{project.Name}]({project.Id}) in {(channel == null ? "any" : "the " + channel.Name)} channel to {environment.Name}. [View deployment]({WebUrlResolver.ResolveDeploymentWebUrl(deployment.SpaceId, deployment.Id)}).");
                     }
                     else
                     {
@@ -508,7 +508,7 @@ namespace CalvaDor.Orchestration.ServerTasks.ProcessRecurringScheduledDeployment
                         {
                             var deployment = await CreateDeployment(project, latestRelease, environment, tenant, variablesToInject, cancellationToken);
                             taskLog.Info(
-                                $"Queued a deployment of release [{latestRelease.Version}]({WebUrlResolver.ResolveReleaseWebUrl(latestRelease.SpaceId, latestRelease.Id)}) for project [{project.Name}]({project.Id}) in the {channel.Name} channel to {environment.Name} for the tenant {tenant.Name}. [View deployment]({WebUrlResolver.ResolveDeploymentWebUrl(deployment.SpaceId, deployment.Id)}).");
+                                $"Queued a deployment of release [{latestRelease.Version}]({WebUrlResolver.ResolveReleaseWebUrl(latestRelease.SpaceId, latestRelease.Id)}) for project [{project.Name}]({project.Id}) in {(channel == null ? "any" : "the " + channel.Name)} channel to {environment.Name} for the tenant {tenant.Name}. [View deployment]({WebUrlResolver.ResolveDeploymentWebUrl(deployment.SpaceId, deployment.Id)}).");
                         }
                     }
                 }
