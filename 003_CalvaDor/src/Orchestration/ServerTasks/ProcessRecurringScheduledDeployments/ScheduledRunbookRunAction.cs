@@ -375,7 +375,7 @@ namespace CalvaDor.Orchestration.ServerTasks.ProcessRecurringScheduledDeployment
                                 runbookRun,
                                 runbook.Id,
                                 clock.GetUtcTime(),
-                                isScheduledRunbookRun: false,
+                                isScheduledRunbookRun: true,
                                 User.SystemUser,
                                 new DefaultPromptedVariableValueProvider(),
                                 cancellationToken);
