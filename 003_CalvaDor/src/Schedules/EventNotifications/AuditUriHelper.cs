@@ -47,8 +47,8 @@ namespace CalvaDor.Schedules.EventNotifications
             foreach (var documentTypes in subscription.EventNotificationSubscription.Filter.DocumentTypes)
                 parameters.Add("documentTypes", documentTypes);
 
-            // The offset ends the timestamp, for example 2020-01-02T03:04:05.+10:00.
-            const string dateFormat = "yyyy-MM-ddTHH:mm:ss.zzz";
+            // The offset ends the timestamp, for example 2020-01-02T03:04:05.000+10:00.
+            const string dateFormat = "yyyy-MM-ddTHH:mm:ss.fffzzz";
 
             parameters.Add("from", startDate.ToString(dateFormat));
             parameters.Add("to", endDate.ToString(dateFormat));

@@ -50,8 +50,8 @@ public static class AuditUriHelper
             nameValueCollection.Add("documentTypes", documentType);
 
         // The offset is kept in the string so the audit screen reads the same instants the digest
-        // covered, e.g. "2024-03-05T14:07:09.+10:00".
-        const string dateTimeFormat = "yyyy-MM-ddTHH:mm:ss.zzz";
+        // covered, e.g. "2024-03-05T14:07:09.000+10:00".
+        const string dateTimeFormat = "yyyy-MM-ddTHH:mm:ss.fffzzz";
         nameValueCollection.Add("from", startDate.ToString(dateTimeFormat));
         nameValueCollection.Add("to", endDate.ToString(dateTimeFormat));
 
