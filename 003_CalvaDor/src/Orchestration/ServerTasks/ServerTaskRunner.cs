@@ -142,7 +142,7 @@ namespace CalvaDor.Orchestration.ServerTasks
                 running.Start();
                 // The worker is given the caller's token, but the work itself uses the running
                 // task's own token. That lets it be cancelled separately by the polling loop.
-                task = Task.Run(async () => await WorkerTask(running, cancellationToken), cancellationToken);
+                task = Task.Run(async () => await WorkerTask(running, cancellationToken));
             }
             catch
             {
