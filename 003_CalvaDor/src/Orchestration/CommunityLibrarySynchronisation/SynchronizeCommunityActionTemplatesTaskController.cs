@@ -321,7 +321,7 @@ namespace CalvaDor.Orchestration.CommunityLibrarySynchronisation
         /// <summary>
         /// RelativeOrAbsolute accepts both forms; a null url throws from the Uri constructor.
         /// </summary>
-        static bool IsAbsoluteUrl(string url) => new Uri(url, UriKind.RelativeOrAbsolute).IsAbsoluteUri;
+        static bool IsAbsoluteUrl(string url) => new Uri(url, UriKind.RelativeOrAbsolute) is { IsAbsoluteUri: true, IsFile: false };
 
         CommunityActionTemplateElement[] GetLatestCommunityTemplates()
         {

@@ -257,7 +257,8 @@ namespace CalvaDor.Orchestration.ServerTasks.SynchronizeCommunityActionTemplates
 
         static bool IsAbsoluteUrl(string url)
         {
-            return new Uri(url, UriKind.RelativeOrAbsolute).IsAbsoluteUri;
+            var uri = new Uri(url, UriKind.RelativeOrAbsolute);
+            return uri.IsAbsoluteUri && !uri.IsFile;
         }
     }
 }
