@@ -363,10 +363,11 @@ namespace CalvaDor.Orchestration.CommunityLibrarySynchronisation
                     else
                     {
                         result.EnsureSuccessStatusCode();
-                        // The ETag is kept only after a successful response, so a failed request
-                        // never replaces a good one.
-                        latestEtag = result.Headers.ETag;
                         communityActionTemplates = JsonConvert.DeserializeObject<CommunityActionTemplateElement[]>(result.Content.ReadAsStringAsync().Result);
+                        // The ETag is kept only after the body has been read, so a failed download
+                        // never replaces a good one.
+                        if (communityActionTemplates != null)
+                            latestEtag = result.Headers.ETag;
                     }
 
                     stopwatch.Stop();

@@ -85,11 +85,12 @@ namespace CalvaDor.Orchestration.ServerTasks.SynchronizeCommunityActionTemplates
                         // This throws for any other non-success status before the ETag is
                         // replaced, so a failed download never overwrites the last good tag.
                         response.EnsureSuccessStatusCode();
-                        latestEtag = response.Headers.ETag;
                         var responseText = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
                         // This can yield null for a body of "null", which would fail at the Length
                         // read below and be reported as a sync failure.
                         communityTemplates = JsonConvert.DeserializeObject<CommunityActionTemplateElement[]>(responseText, jsonSettings);
+                        if (communityTemplates != null)
+                            latestEtag = response.Headers.ETag;
                     }
                 }
                 finally
