@@ -90,7 +90,7 @@ namespace Octopus.Core.Features.ServerTasks
                     break;
                 case "UpdateCalamari":
                     var updateCalamariArgs = serverTaskRegistrations.GetArguments<UpdateCalamariTaskArguments>(task);
-                    ids.AddRange(updateCalamariArgs.MachineIds);
+                    ids.AddRange(updateCalamariArgs.MachineIds ?? []);
                     break;
                 case "Deploy":
                     var deploymentArgs = serverTaskRegistrations.GetArguments<DeploymentTaskArguments>(task);

@@ -74,7 +74,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Upgrade
         /// </summary>
         protected override async Task<List<Core.Model.Machines.Machine>> GetApplicableMachines(ITaskLog taskLog, CancellationToken cancellationToken)
         {
-            if (!arguments.MachineIds.Any())
+            if (arguments.MachineIds != null && !arguments.MachineIds.Any())
                 return new List<Core.Model.Machines.Machine>();
 
             return await UnitOfWorkExecutor.Execute(

@@ -202,9 +202,10 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestr
             IOctopusQueryExecutor queryExecutor,
             UpdateCalamariTaskArguments upgradeCalamariArgs)
         {
-            var (environments, tenantIds) = TranslateMachineIds(queryExecutor, upgradeCalamariArgs.MachineIds);
+            var machineIds = upgradeCalamariArgs.MachineIds ?? [];
+            var (environments, tenantIds) = TranslateMachineIds(queryExecutor, machineIds);
 
-            return upgradeCalamariArgs.MachineIds.Any()
+            return machineIds.Any()
                 ? HasMachineEditAndTaskCancelInAnyPermutation(principal, environments, tenantIds)
                 : HasTaskCancelInAnyPermutation(principal, environments, tenantIds);
         }

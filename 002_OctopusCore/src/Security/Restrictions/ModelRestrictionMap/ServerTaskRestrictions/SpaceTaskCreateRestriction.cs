@@ -222,7 +222,7 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestr
         {
             // Item1 is the machine write-access flag. Item2, the environments, is not used,
             // because TaskCreate is then checked in any scope.
-            var result = VerifyMachineAccess(principal, arguments.MachineIds, queryExecutor);
+            var result = VerifyMachineAccess(principal, arguments.MachineIds ?? [], queryExecutor);
 
             if (!result.Item1)
             {
