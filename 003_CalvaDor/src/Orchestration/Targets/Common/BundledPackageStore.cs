@@ -130,8 +130,19 @@ namespace CalvaDor.Orchestration.Targets.Common
             {
                 if (!File.Exists(tarFilePath))
                 {
-                    var zip = GetBundlePackageFileAsZip(packageId);
-                    ZipTools.ConvertFromTar(zip, new FileStream(tarFilePath, FileMode.Create));
+                    try
+                    {
+                        using (var zip = GetBundlePackageFileAsZip(packageId))
+                        using (var tarStream = new FileStream(tarFilePath, FileMode.Create))
+                        {
+                            ZipTools.ConvertFromTar(zip, tarStream);
+                        }
+                    }
+                    catch
+                    {
+                        File.Delete(tarFilePath);
+                        throw;
+                    }
                 }
             }
 
