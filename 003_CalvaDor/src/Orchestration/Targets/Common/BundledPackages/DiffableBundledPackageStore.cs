@@ -109,57 +109,67 @@ public class DiffableBundledPackageStore : IDiffableBundledPackageStore
         // GetTempFileName creates an empty file on disk, which is why the file is opened below
         // with FileMode.Open rather than created.
         var deltaTempFile = Path.GetTempFileName();
-        var signature = previouslyAcquiredPackageVersion.OctoSignature;
-
-        taskLog.Verbose("Calculating delta");
-        var deltaBuilder = new DeltaBuilder();
-        // The signature bytes describe the copy the machine already holds, and the delta is
-        // computed against them.
-        using (var memoryStream = new MemoryStream(signature))
+        var deltaReturned = false;
+        try
         {
-            var createDeltaStubFile = fileSystem.OpenFile(
-                filename: deltaTempFile,
-                mode: FileMode.Open,
-                access: FileAccess.ReadWrite,
-                share: FileShare.Read);
-            try
+            var signature = previouslyAcquiredPackageVersion.OctoSignature;
+
+            taskLog.Verbose("Calculating delta");
+            var deltaBuilder = new DeltaBuilder();
+            // The signature bytes describe the copy the machine already holds, and the delta is
+            // computed against them.
+            using (var memoryStream = new MemoryStream(signature))
             {
-                deltaBuilder.BuildDelta(originalStream,
-                                        new SignatureReader(memoryStream, new NullProgressReporter()),
-                                        new AggregateCopyOperationsDecorator(new BinaryDeltaWriter(createDeltaStubFile)));
+                var createDeltaStubFile = fileSystem.OpenFile(
+                    filename: deltaTempFile,
+                    mode: FileMode.Open,
+                    access: FileAccess.ReadWrite,
+                    share: FileShare.Read);
+                try
+                {
+                    deltaBuilder.BuildDelta(originalStream,
+                                            new SignatureReader(memoryStream, new NullProgressReporter()),
+                                            new AggregateCopyOperationsDecorator(new BinaryDeltaWriter(createDeltaStubFile)));
+                }
+                finally
+                {
+                    // The delta file is disposed before its length is read below, so the FileInfo
+                    // length includes everything written.
+                    if (createDeltaStubFile != null)
+                        await createDeltaStubFile.DisposeAsync();
+                }
             }
-            finally
+
+            // Reading Length throws on a non-seekable stream. That exception reaches the catch in
+            // GetStream, and the full package is sent instead.
+            var originalStreamSize = originalStream.Length;
+            var deltaFileSize = new FileInfo(deltaTempFile).Length;
+            // For a 2,000,000 byte package, a 500,000 byte delta gives 0.25 and is sent. A 1,600,000
+            // byte delta gives 0.8 and is not sent.
+            var deltaCompressionSamebytesMatchRatio = (double)deltaFileSize / (double)originalStreamSize;
+            activity?.SetTag("octopus.parameter.tooldiff", deltaCompressionSamebytesMatchRatio);
+
+            if (deltaCompressionSamebytesMatchRatio > 0.75)
             {
-                // The delta file is disposed before its length is read below, so the FileInfo
-                // length includes everything written.
-                if (createDeltaStubFile != null)
-                    await createDeltaStubFile.DisposeAsync();
+                taskLog.Verbose($"The delta file ({deltaFileSize:n0} bytes) is more than 95% the size of the original file ({originalStreamSize:n0} bytes) so delta will not be used.");
+                return null;
             }
+
+            taskLog.Verbose($"The delta file ({deltaFileSize:n0} bytes) is {deltaCompressionSamebytesMatchRatio:p2} the size of the original file ({originalStreamSize:n0} bytes), transferring delta...");
+
+            // The delta stream is opened with DeleteOnClose so the temporary file is removed once it has been sent.
+            var deltaStream = new FileStream(deltaTempFile, FileMode.Open, FileAccess.ReadWrite, FileShare.Read, 4096, FileOptions.DeleteOnClose);
+            deltaReturned = true;
+
+            // originalStream is disposed only when the delta is used. When null is returned, the
+            // caller still needs originalStream to send the full package.
+            await originalStream.DisposeAsync();
+            return deltaStream;
         }
-
-        // Reading Length throws on a non-seekable stream. That exception reaches the catch in
-        // GetStream, and the full package is sent instead.
-        var originalStreamSize = originalStream.Length;
-        var deltaFileSize = new FileInfo(deltaTempFile).Length;
-        // For a 2,000,000 byte package, a 500,000 byte delta gives 0.25 and is sent. A 1,600,000
-        // byte delta gives 0.8 and is not sent.
-        var deltaCompressionSamebytesMatchRatio = (double)deltaFileSize / (double)originalStreamSize;
-        activity?.SetTag("octopus.parameter.tooldiff", deltaCompressionSamebytesMatchRatio);
-
-        if (deltaCompressionSamebytesMatchRatio > 0.75)
+        finally
         {
-            taskLog.Verbose($"The delta file ({deltaFileSize:n0} bytes) is more than 95% the size of the original file ({originalStreamSize:n0} bytes) so delta will not be used.");
-            return null;
+            if (!deltaReturned)
+                File.Delete(deltaTempFile);
         }
-
-        taskLog.Verbose($"The delta file ({deltaFileSize:n0} bytes) is {deltaCompressionSamebytesMatchRatio:p2} the size of the original file ({originalStreamSize:n0} bytes), transferring delta...");
-
-        // originalStream is disposed only when the delta is used. When null is returned, the
-        // caller still needs originalStream to send the full package.
-        await originalStream.DisposeAsync();
-        return fileSystem.OpenFile(filename: deltaTempFile,
-                                   mode: FileMode.Open,
-                                   access: FileAccess.ReadWrite,
-                                   share: FileShare.Read);
     }
 }
