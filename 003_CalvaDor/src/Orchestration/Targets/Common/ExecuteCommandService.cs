@@ -38,10 +38,10 @@ namespace CalvaDor.Orchestration.Targets.Common
             if (result.WasSuccessful)
                 return result; 
 
-            // Picks the checks whose failure text contains a returned message name; this is a
-            // substring match, while the later check needs equality.
+            // Picks the checks whose failure text equals a returned message name, the same
+            // equality the later check needs.
             var preconditionChecksToRun = preconditionChecks?
-                .Where(check => result.ServiceMessages.Any(message => check.FailedServiceMessage?.Contains(message.Name) ?? false));
+                .Where(check => result.ServiceMessages.Any(message => check.FailedServiceMessage?.Equals(message.Name) ?? false));
 
             // When no check matches, the failed result goes back to the caller unchanged.
             if (preconditionChecksToRun.IsNullOrEmpty())
@@ -52,8 +52,7 @@ namespace CalvaDor.Orchestration.Targets.Common
                 if (preconditionCheck.FailedMessage != null)
                     log.Info(preconditionCheck.FailedMessage);
 
-                // Only an exact name match triggers a resolution; checks matched only by substring
-                // are logged and skipped.
+                // Only an exact name match triggers a resolution.
                 if (result.ServiceMessages.Any(message => preconditionCheck.FailedServiceMessage?.Equals(message.Name) ?? false))
                 {
                     var resolutionResult = preconditionCheck.ResolvePreconditionFailure();
