@@ -91,7 +91,7 @@ namespace CalvaDor.Orchestration.Targets.Scripting
         protected bool EnvironmentSupportsDynamicInfrastructure(string environmentId)
         {
             var environment = GetResourcesByIdOrName<DeploymentEnvironment>(environmentId);
-            return EnvironmentSupportsDynamicInfrastructure(environment);
+            return environment != null && EnvironmentSupportsDynamicInfrastructure(environment);
         }
         
         protected bool EnvironmentSupportsDynamicInfrastructure(DeploymentEnvironment environment)

@@ -88,7 +88,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch.ServiceMessag
             }, cancellationToken, nameof(EnvironmentSupportsDynamicInfrastructureAsync));
 
         static bool EnvironmentSupportsDynamicInfrastructure(DeploymentEnvironmentBase? environment)
-            => environment!.AllowDynamicInfrastructure;
+            => environment?.AllowDynamicInfrastructure == true;
 
         /// <summary>
         /// Runs the health check, delegating to the frozen implementation when the feature toggle is on.
