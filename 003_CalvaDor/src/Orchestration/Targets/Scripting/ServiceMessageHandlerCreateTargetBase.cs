@@ -94,7 +94,7 @@ namespace CalvaDor.Orchestration.Targets.Scripting
             using var transaction = store.BeginTransaction(context: "ServiceMessageHandlerCreateTargetBase.GetDefaultMachinePolicyId");
             
             // Only the first default policy is used; with none, the id is null.
-            var machinePolicies = transaction.Query<MachinePolicy>().Where(x => x.IsDefault).ToList();
+            var machinePolicies = transaction.Query<MachinePolicy>().Where(x => x.IsDefault && x.SpaceId == getSpaceId).ToList();
             var defaultMachinePolicy = machinePolicies.FirstOrDefault();
 
             return defaultMachinePolicy?.Id;
