@@ -274,10 +274,11 @@ namespace CalvaDor.Orchestration.Targets.Ssh.Connectivity
                     serviceMessageInProgress = true;
                 }
 
-                if (serviceMessageInProgress && IsEndOfServiceMessage(line))
+                if (serviceMessageInProgress)
                 {
-                    serviceMessageParser.Append(line!);
-                    serviceMessageInProgress = false;
+                    var isEndOfServiceMessage = IsEndOfServiceMessage(line);
+                    serviceMessageParser.Append(isEndOfServiceMessage ? line! : line + "\n");
+                    serviceMessageInProgress = !isEndOfServiceMessage;
                 }
 
             } while (HasSomethingToRead(stream, outputCallback) && !ShouldStopReading());
