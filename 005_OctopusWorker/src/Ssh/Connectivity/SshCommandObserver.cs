@@ -121,7 +121,7 @@ namespace Octopus.Worker.Ssh.Connectivity
             }
             catch (SshException exception)
             {
-                if (TransientExceptionMessages.Contains(exception.Message) && attemptCount < MaxRetryCount)
+                if (TransientExceptionMessages.Exists(m => exception.Message.Contains(m)) && attemptCount < MaxRetryCount)
                 {
                     log.Warn("SFTP connection lost. Reconnecting and attempting again.");
                     return PerformRequestWithRetry(client, action, ++attemptCount);

@@ -25,7 +25,7 @@ namespace CalvaDor.Orchestration.Targets.Ssh.Connectivity
 
         public static bool IsTransient(Exception ex)
         {
-            return TransientExceptionMessages.Contains(ex.Message);
+            return TransientExceptionMessages.Any(m => ex.Message.IndexOf(m, StringComparison.Ordinal) >= 0);
         }
     }
 }
