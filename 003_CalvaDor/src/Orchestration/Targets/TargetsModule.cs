@@ -73,7 +73,7 @@ namespace CalvaDor.Orchestration.Targets
             // ConsolidatedPackageFactory needs to be shared for the consolidated package to be built only once
             builder.RegisterType<ConsolidatedPackageFactory>()
                 .AsSelf()
-                .InstancePerLifetimeScope();
+                .InstancePerRootLifetimeScope();
 
             // With no lifetime given, Autofac defaults to per-dependency, so every resolve gets a
             // new stream provider.
