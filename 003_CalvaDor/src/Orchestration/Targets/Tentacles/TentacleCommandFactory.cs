@@ -79,7 +79,7 @@ namespace CalvaDor.Orchestration.Targets.Tentacles
                 // for each quote and break the string. For example, a"b`c becomes "a`"b``c". A
                 // null value is written as an empty string, but keys are inserted as they are, so
                 // they must already be valid environment variable names.
-                fragment.AppendLine($"$env:{environmentVariable.Key}=\"{environmentVariable.Value?.Replace("`", "``").Replace("\"", "`\"")}\"");
+                fragment.AppendLine($"$env:{environmentVariable.Key}=\"{environmentVariable.Value?.Replace("`", "``").Replace("\"", "`\"").Replace("$", "`$")}\"");
             }
             return fragment.ToString();
         }
