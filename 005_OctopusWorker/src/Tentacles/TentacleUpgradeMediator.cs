@@ -144,6 +144,10 @@ namespace Octopus.Worker.Tentacles
                 // decides the outcome.
                 log.Warn(e.PrettyPrint(printStackTrace: true));
             }
+            catch (TimeoutException e)
+            {
+                log.Warn(e.PrettyPrint(printStackTrace: true));
+            }
         }
 
         void UpgradeBegin(string installId, TargetManifest targetManifest)

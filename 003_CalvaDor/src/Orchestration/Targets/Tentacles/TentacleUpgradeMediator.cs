@@ -129,6 +129,10 @@ public class TentacleUpgradeMediator : ITentacleUpgradeMediator
             return;
 
         }
+        catch (TimeoutException ex)
+        {
+            taskLog.Warn(ex.PrettyPrint());
+        }
     }
 
     /// <summary>
