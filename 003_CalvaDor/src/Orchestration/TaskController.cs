@@ -103,7 +103,7 @@ namespace CalvaDor.Orchestration
 
         /// <summary>
         /// Each status check re-arms itself in the finally block, so exactly one reminder is
-        /// outstanding while the task is Queued or Executing; on a missing task or a finished state
+        /// outstanding while the task is Queued, Executing or Cancelling; on a missing task or a finished state
         /// the loop stops for good.
         /// </summary>
         public void Receive(TimeoutElapsedEvent timeout)
@@ -147,7 +147,7 @@ namespace CalvaDor.Orchestration
                 finally
                 {
                     // once a task is complete, it won't end up back in an executable state, so we don't need to check anymore
-                    if (serverTask != null && (serverTask.State == TaskState.Executing || serverTask.State == TaskState.Queued))
+                    if (serverTask != null && (serverTask.State == TaskState.Executing || serverTask.State == TaskState.Queued || serverTask.State == TaskState.Cancelling))
                     {
                         SetTimeout(StatusCheckInterval, CheckStatusTimeoutReminder);
                     }
