@@ -57,7 +57,7 @@ namespace CalvaDor.Orchestration.TaskQueue
                 {
                     result = await precondition.Check(task, cancellationToken);
                 }
-                catch (Exception exception)
+                catch (Exception exception) when (!(exception is OperationCanceledException && cancellationToken.IsCancellationRequested))
                 {
                     logger.Error(
                         exception,
