@@ -42,7 +42,7 @@ namespace CalvaDor.Orchestration.TentaclePackageRetention
             // into one entry whose tokens are the concatenation of both groups' tokens.
             var tokensByMachine = message.RetentionProcessing
                 .GroupBy(r => r.MachineId, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key,
-                    g => g.SelectMany(r => r.RetentionTokens));
+                    g => g.SelectMany(r => r.RetentionTokens), StringComparer.OrdinalIgnoreCase);
 
             var messages = new List<Guid>();
 
@@ -54,6 +54,9 @@ namespace CalvaDor.Orchestration.TentaclePackageRetention
 
                 foreach (var machine in machines)
                 {
+                    if (machine == null)
+                        continue;
+
                     IEnumerable<string> retentionTokens = tokensByMachine[machine.Id];
 
                     TentaclePerformRetentionProcessingCommand machineMessage =
