@@ -1,3 +1,4 @@
+using System.Linq;
 using Autofac;
 using Octopus.Core.Accounts;
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.Accounts;
@@ -10,11 +11,13 @@ namespace CalvaDor.Orchestration.TestAccount
     {
         protected override void Load(ContainerBuilder builder)
         {
-            // Every non-abstract scanned type is offered as IVerifyAccount, with a new instance
-            // for each resolve.
+            // Every non-abstract scanned type that implements IVerifyAccount is offered as IVerifyAccount,
+            // with a new instance for each resolve.
             builder.RegisterTypes(
                     AppDomainScanner
-                        .NonAbstractOctopusTypes)
+                        .NonAbstractOctopusTypes
+                        .Where(t => typeof(IVerifyAccount).IsAssignableFrom(t))
+                        .ToArray())
                 .As<IVerifyAccount>()
                 .InstancePerDependency();
             builder.RegisterType<AccountVerificationFactory>()
