@@ -7,7 +7,10 @@ using CalvaDor.Orchestration.ServerTasks.Deploy;
 using CalvaDor.Orchestration.Workers;
 using CalvaDor.Orchestration.Workers.WorkerPools;
 using Octopus.Core.ExecutionsV2.Machines;
+using Octopus.Core.Model.Machines;
+using Octopus.Core.Model.Machines.Workers;
 using Octopus.Core.Tasks;
+using Octopus.Diagnostics;
 
 namespace Octopus.Tests.Server;
 
@@ -64,6 +67,20 @@ public class WorkerReleaseTests
         await windows.Received(1).Discharge("Lease-2", "Workers-2", taskLog, Arg.Any<CancellationToken>());
         await linux.DidNotReceive().Discharge("Lease-2", Arg.Any<string>(), Arg.Any<ITaskLog>(), Arg.Any<CancellationToken>());
         leases.Received(1).Clear();
+    }
+
+    [Fact]
+    public async Task A_step_that_falls_back_to_the_built_in_worker_took_no_lease_so_disposing_its_releaser_discharges_nothing()
+    {
+        var factory = Substitute.For<IWorkerLeaserFactory>();
+        var leaser = Substitute.For<IWorkerLeaser>();
+        leaser.TryLeaseWorker("ServerTasks-1", Arg.Any<ILog>(), Arg.Any<CancellationToken>()).Returns(((WorkerTaskLease)null!, (Octopus.Core.Model.Machines.Workers.Worker)null!));
+        factory.GetLeaserForPool(Arg.Any<WorkerPoolId>(), Arg.Any<ExecutionsDeploymentTarget>(), Arg.Any<CancellationToken>()).Returns(leaser);
+
+        var releaser = await ReleaseWorkersILeased.NewWorkerReleaser(factory, Substitute.For<IEndpointService>(), "ServerTasks-1", null!).Lease(Substitute.For<ITaskLog>(), CancellationToken.None);
+        await releaser.DisposeAsync();
+
+        await leaser.DidNotReceiveWithAnyArgs().Discharge(default!, default!, default!, default);
     }
 
     [Fact]

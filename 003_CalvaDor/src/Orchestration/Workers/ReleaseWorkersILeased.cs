@@ -76,8 +76,8 @@ namespace CalvaDor.Orchestration.Workers
                 // Both values can be null when the leaser falls back to the built-in worker; the
                 // mapper gets that null as is.
                 Worker = MapFromWorkerToExecutionsWorker.Map(forDeploymentTargetWorker, endpointService);
-                // Set even when no lease was taken, so disposal depends on a non-null lease here.
-                iLeasedTheWorker = true;
+                // Set only when a lease was taken, so disposal has a non-null lease here.
+                iLeasedTheWorker = lease != null;
             }
 
             return this;
