@@ -196,7 +196,7 @@ namespace CalvaDor.ScheduledJobs.Jobs.AutoDeployments
                                                                       lifecycleProgressionEvaluator,
                                                                       lifecycleService,
                                                                       deploymentSummaryService,
-                                                                      GetTriggerVariables(trigger),
+                                                                      trigger is null ? Array.Empty<VariableDeclaration>() : GetTriggerVariables(trigger),
                                                                       new DefaultPromptedVariableValueProvider(),
                                                                       schedule.IsScheduled,
                                                                       null,
