@@ -285,6 +285,21 @@ public class ScheduledJobsTests
     }
 
     [Fact]
+    public async Task Bulk_deployment_cleanup_still_removes_an_old_bulk_task_whose_document_is_already_gone()
+    {
+        var old = ServerTask.CreateHistorical(ServerTaskState.Success, new SpaceId("Spaces-1"), new ServerTaskId("ServerTasks-1"), "BulkDeployment", "BulkDeployment", Now.AddDays(-91), false);
+        tasks.Query().Returns(_ => new[] { old }.AsQueryable());
+        var registrations = Substitute.For<IServerTaskRegistrations>();
+        registrations.GetControllerAndArgumentsForTask(old).Returns((typeof(object), (object)new BulkDeploymentTaskArguments("BulkDeployments-1")));
+        var bulkDeployments = Substitute.For<IDocumentStore<BulkDeployment, BulkDeploymentId>>();
+        bulkDeployments.GetAsync(default!, default).ReturnsForAnyArgs<BulkDeployment>(_ => throw new Octopus.Core.Model.Exceptions.EntityNotFoundException());
+
+        await new CleanupBulkDeploymentTasks(clock, registrations, bulkDeployments, tasks).Trigger(CancellationToken.None);
+
+        await tasks.Received(1).Remove(old, Arg.Any<CancellationToken>(), true);
+    }
+
+    [Fact]
     public async Task Retention_job_queues_a_task_for_each_running_space_whose_last_retention_is_finished()
     {
         Space NewSpace(int i) => new(new SpaceId("Spaces-" + i), "Space " + i, new SpaceSlug("space-" + i), i == 1);

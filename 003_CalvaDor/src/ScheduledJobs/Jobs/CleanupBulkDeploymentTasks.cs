@@ -6,6 +6,7 @@ using System.Threading.Tasks;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.ScheduledJobs.Scheduling;
 using Octopus.Core.Features.ServerTasks.TaskArguments;
+using Octopus.Core.Model.Exceptions;
 using Octopus.Core.Model.Projects.BulkDeployment;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Persistence;
@@ -59,10 +60,18 @@ public class CleanupBulkDeploymentTasks : IOnePerClusterJob
         foreach (var bulkDeploymentTask in bulkDeploymentTasksToDelete)
         {
             var bulkDeploymentId = GetBulkDeploymentIdFromServerTask(bulkDeploymentTask);
-            var bulkDeployment = await bulkDeploymentStore.GetAsync(bulkDeploymentId, cancellationToken);
+            BulkDeployment? bulkDeployment = null;
+            try
+            {
+                bulkDeployment = await bulkDeploymentStore.GetAsync(bulkDeploymentId, cancellationToken);
+            }
+            catch (EntityNotFoundException)
+            {
+                // The document is already gone; the task is still removed below.
+            }
             // The bulk deployment document is removed only when it still points back to this task;
             // the task itself is removed either way.
-            if (bulkDeploymentTask.Id.ToServerTaskId() == bulkDeployment.TaskId)
+            if (bulkDeployment != null && bulkDeploymentTask.Id.ToServerTaskId() == bulkDeployment.TaskId)
             {
                 await bulkDeploymentStore.Remove(bulkDeployment, cancellationToken, true);
             }
