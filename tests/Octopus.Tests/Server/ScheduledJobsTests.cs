@@ -18,6 +18,9 @@ using Octopus.Core.Infrastructure.UnitsOfWork;
 using Octopus.Core.MessageContracts.ServiceBus.DeletedSpacesCleanup;
 using Octopus.Core.Model.Clustering;
 using Octopus.Core.Model.Events;
+using Octopus.Core.Model.Kubernetes.ArgoCD;
+using CalvaDor.MessageContracts.Features.Kubernetes.ArgoCD;
+using Octopus.Core.Features.Kubernetes.ArgoCD;
 using Octopus.Core.Model.ServerTasks;
 using Octopus.Core.Model.Spaces;
 using Octopus.Core.Orchestration;
@@ -297,6 +300,28 @@ public class ScheduledJobsTests
         await new CleanupBulkDeploymentTasks(clock, registrations, bulkDeployments, tasks).Trigger(CancellationToken.None);
 
         await tasks.Received(1).Remove(old, Arg.Any<CancellationToken>(), true);
+    }
+
+    [Fact]
+    public async Task Argo_cd_sync_interruption_stays_pending_while_its_application_source_has_no_git_state_yet()
+    {
+        var interruption = new Interruption(new SpaceId("Spaces-1"), "Interruptions-1", "Verify", Octopus.Core.Resources.InterruptionType.ArgoCDApplicationSync, "Correlation-1", "ServerTasks-1", false);
+        var interruptions = Substitute.For<IDocumentStore<Interruption, string>>();
+        interruptions.Query().Returns(_ => new[] { interruption }.AsQueryable());
+        var syncs = Substitute.For<IDocumentStore<InterruptionArgoCDApplicationSync, InterruptionArgoCDApplicationSyncId>>();
+        syncs.Query().Returns(_ => new[] { new InterruptionArgoCDApplicationSync(new SpaceId("Spaces-1"), new InterruptionArgoCDApplicationSyncId(Guid.NewGuid()), "Interruptions-1", null,
+            [new ApplicationSourceCommitSha("ArgoCDGateways-1", "ArgoCDApplications-1", 0, "abc123")]) }.AsQueryable());
+        var applications = Substitute.For<IReadOnlyDocumentStore<ArgoCDApplication, ArgoCDApplicationId>>();
+        applications.Query().Returns(_ => Array.Empty<ArgoCDApplication>().AsQueryable());
+        var gitStates = Substitute.For<IReadOnlyDocumentStore<ArgoCDApplicationSourceGitState, ArgoCDApplicationSourceGitStateId>>();
+        gitStates.Query().Returns(_ => Array.Empty<ArgoCDApplicationSourceGitState>().AsQueryable());
+        var toggles = Substitute.For<IOctopusFeatureToggleSource>();
+        toggles.IsEnabled(default!, default, default).ReturnsForAnyArgs(true);
+
+        await new ProcessPendingArgoCDApplicationSyncInterruptionsJob(interruptions, syncs, applications, gitStates, clock, new VerifyArgoCDApplicationHealthFeatureToggle(toggles),
+            Substitute.For<IArgoCDApplicationHealthySyncConfiguration>(), Substitute.For<Serilog.ILogger>()).Trigger(CancellationToken.None);
+
+        Assert.Equal(InterruptionStatus.Pending, interruption.Status);
     }
 
     [Fact]

@@ -199,8 +199,8 @@ public class ProcessPendingArgoCDApplicationSyncInterruptionsJob : IOnePerCluste
             FormatAsString(pendingApplications, s => ApplicationStatusIsDebounced(s.Value, now)));
 
         // The result is true when all four lists are empty. If no git state rows were loaded, the
-        // dictionary is empty, this returns true, and the interruption is submitted as Synced.
-        return (pendingApplicationsForLogging.WaitingOnGitState == "" && pendingApplicationsForLogging.WaitingOnSyncState == "" && pendingApplicationsForLogging.WaitingOnHealthState == "" && pendingApplicationsForLogging.WaitingForDebounce == "",
+        // dictionary is empty, this returns false, and the interruption stays pending.
+        return (applicationSourceStatuses.Count > 0 && pendingApplicationsForLogging.WaitingOnGitState == "" && pendingApplicationsForLogging.WaitingOnSyncState == "" && pendingApplicationsForLogging.WaitingOnHealthState == "" && pendingApplicationsForLogging.WaitingForDebounce == "",
             pendingApplicationsForLogging);
     }
 
