@@ -325,6 +325,28 @@ public class ScheduledJobsTests
     }
 
     [Fact]
+    public async Task Pull_request_check_job_still_queues_a_check_for_a_later_space_when_an_earlier_space_has_one_running()
+    {
+        var interruptions = Substitute.For<IReadOnlyDocumentStore<Interruption, string>>();
+        interruptions.Query().Returns(_ => new[] { 1, 2 }.Select(i => new Interruption(new SpaceId("Spaces-" + i), "Interruptions-" + i, "Pull request", Octopus.Core.Resources.InterruptionType.PullRequestCompletion, "Correlation-" + i, "ServerTasks-" + i, false)).AsQueryable());
+        var spaces = Substitute.For<IReadOnlyDocumentStore<Space, string>>();
+        spaces.WithFullTableCache(Arg.Any<string?>(), Arg.Any<Func<Space, bool>?>()).Returns(spaces);
+        spaces.Query().Returns(_ => new[] { 1, 2 }.Select(i => new Space(new SpaceId("Spaces-" + i), "Space " + i, new SpaceSlug("space-" + i), i == 1)).AsQueryable());
+        var running = new ServerTask(new SpaceId("Spaces-1"), new ServerTaskId("ServerTasks-9"), "CheckPendingPullRequestCompletionInterruptions", "Check", Now, new ServerTaskWeight(1));
+        running.Queue();
+        tasks.Query().Returns(_ => new[] { running }.AsQueryable());
+        var toggles = Substitute.For<IOctopusFeatureToggleSource>();
+        toggles.IsEnabled(default!, default, default).ReturnsForAnyArgs(true);
+
+        await new ProcessPendingPullRequestCompletionInterruptionsJob(interruptions, spaces, factory, tasks, cleaner, coordinator, clock, Substitute.For<Serilog.ILogger>(),
+            new WaitForArgoCDPullRequestsFeatureToggle(toggles)).Trigger(CancellationToken.None);
+
+        await factory.Received(1).CheckPendingPullRequestCompletionInterruptions(Arg.Is<SpaceId>(id => id.Value == "Spaces-2"), Arg.Any<IEnumerable<InterruptionId>>(), Arg.Any<CancellationToken>());
+        await factory.ReceivedWithAnyArgs(1).CheckPendingPullRequestCompletionInterruptions(default!, default!, default);
+        coordinator.Received(1).Pulse("ServerTaskQueue");
+    }
+
+    [Fact]
     public async Task Retention_job_queues_a_task_for_each_running_space_whose_last_retention_is_finished()
     {
         Space NewSpace(int i) => new(new SpaceId("Spaces-" + i), "Space " + i, new SpaceSlug("space-" + i), i == 1);

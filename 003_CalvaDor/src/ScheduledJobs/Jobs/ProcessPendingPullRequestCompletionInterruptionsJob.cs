@@ -119,7 +119,7 @@ namespace CalvaDor.ScheduledJobs.Jobs
                         "CheckPendingPullRequestCompletionInterruptions",
                         space.Name,
                         spaceId);
-                    return;
+                    continue;
                 }
 
                 // Create task and add to queue for this space
