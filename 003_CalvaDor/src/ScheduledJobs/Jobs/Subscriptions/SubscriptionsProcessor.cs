@@ -83,8 +83,8 @@ namespace CalvaDor.ScheduledJobs.Jobs.Subscriptions
 
         /// <summary>
         /// Returns true at the first subscription with at least one matching event in its email or
-        /// webhook range. An exception for one subscription is logged and skipped, so a single bad
-        /// subscription cannot block the rest of the batch; it simply counts as having no work.
+        /// webhook range. An exception for one subscription is logged and counts as work being
+        /// required, so no watermarks are advanced here and the batch is handed to a server task.
         /// </summary>
         bool IsWorkRequiredForSubscriptions(IOctopusQueryExecutor queryExecutor, IEnumerable<Subscription> subscriptions, DateTimeOffset processingDate, long upToEventAutoId, ITaskLog taskLog)
         {
@@ -136,6 +136,7 @@ namespace CalvaDor.ScheduledJobs.Jobs.Subscriptions
                 catch (Exception ex)
                 {
                     taskLog.Error(ex, $"Failed to process subscription '{subscription.Name}'.");
+                    return true;
                 }
             }
             return false;
