@@ -48,9 +48,8 @@ namespace CalvaDor.Schedules.AutoDeployments
                 if (deploymentId == null)
                 {
                     log.Error($"Attempted to process event {@event.Id} expecting it to be a deployment, but did not find a related deployment id.");
-                    // This returns instead of continuing, so one event without a deployment id
-                    // stops processing for every later event in the batch.
-                    return;
+                    // Skip this event so that later events in the batch are still processed.
+                    continue;
                 }
 
                 // Try reaching out to all the things that are watching for a Successful Deployment.
