@@ -38,6 +38,10 @@ namespace CalvaDor.Schedules.AutoDeployments.Criteria
             {
                 // The roles are read inside the same transaction that loaded the deployment.
                 var previousDeployment = transaction.Load<Deployment>(deploymentId);
+                if (previousDeployment == null)
+                {
+                    return true;
+                }
                 var rolesInvolvedInDeployment = previousDeployment.GetRolesInvolvedInDeployment(transaction);
 
                 if (machine.AppliesToRoles(rolesInvolvedInDeployment))
