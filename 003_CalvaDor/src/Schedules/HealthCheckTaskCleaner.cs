@@ -64,13 +64,14 @@ namespace CalvaDor.Schedules
                 // Deletion is committed before the outstanding check, so old history is trimmed
                 // even when this call goes on to report running tasks.
                 DeleteFinishedTasks(numberToKeep, completed, session);
+                var spaceWebUrl = ResolveSpaceWebUrl(machinePolicy.SpaceId, session);
                 session.Commit();
 
                 // A queued or executing health check for this policy blocks a new one, so
                 // overlapping checks are not stacked up.
                 if (HasOutstandingTasks(completed))
                 {
-                    log.Warn($"Outstanding health checks in the '{ResolveSpaceWebUrl(machinePolicy.SpaceId, session)}' space, for the machine policy '{machinePolicy.Name}', were not completed before the next task was due to be scheduled. If this error persists, check the Tasks tab for any running health check tasks, and cancel them manually.");
+                    log.Warn($"Outstanding health checks in the '{spaceWebUrl}' space, for the machine policy '{machinePolicy.Name}', were not completed before the next task was due to be scheduled. If this error persists, check the Tasks tab for any running health check tasks, and cancel them manually.");
                     return CleanupResult.OutstandingTasksAreStillRunning;
                 }
 
@@ -80,7 +81,7 @@ namespace CalvaDor.Schedules
 
                 if (FinishedRecently(lastCompleted))
                 {
-                    log.Info($"The last health check in the '{ResolveSpaceWebUrl(machinePolicy.SpaceId, session)}' space, for the machine policy '{machinePolicy.Name}', finished only recently; waiting a little while before running again.");
+                    log.Info($"The last health check in the '{spaceWebUrl}' space, for the machine policy '{machinePolicy.Name}', finished only recently; waiting a little while before running again.");
                     return CleanupResult.LastTaskFinishedOnlyRecently;
                 }
                 return CleanupResult.Clean;
