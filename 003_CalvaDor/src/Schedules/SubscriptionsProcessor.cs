@@ -104,6 +104,7 @@ namespace CalvaDor.Schedules
                 catch (Exception ex)
                 {
                     log.Error(ex, $"Failed to process subscription '{subscription.Name}'.");
+                    return true;
                 }
             }
 
