@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using Octopus.Core.Extensions;
@@ -101,7 +102,7 @@ namespace CalvaDor.Tasks.Deploy
 
                 // Machines come from the index as IDs, are loaded one by one, and disabled ones
                 // are dropped, so steps only ever target enabled machines.
-                var machines = session.Query<MachinesByEnvironment.Result, MachinesByEnvironment>()
+                var machines = environment == null ? new List<Machine>() : session.Query<MachinesByEnvironment.Result, MachinesByEnvironment>()
                     .AsProjection<MachinesByEnvironment.Result>()
                     .Include(m => m.MachineId)
                     .Where(m => m.EnvironmentId == environment.Id)
@@ -111,11 +112,11 @@ namespace CalvaDor.Tasks.Deploy
                     .ToList();
 
                 var project = session.Load<Project>(deployment.ProjectId);
-                var group = session.Load<ProjectGroup>(project.ProjectGroupId);
+                var group = project == null ? null : session.Load<ProjectGroup>(project.ProjectGroupId);
 
                 // A group with no policy ID, including a blank one, falls back to the keep-all
                 // policy.
-                var retentionPolicy = string.IsNullOrWhiteSpace(group.RetentionPolicyId)
+                var retentionPolicy = group == null || string.IsNullOrWhiteSpace(group.RetentionPolicyId)
                                           ? session.Load<RetentionPolicy>(RetentionPolicy.KeepAllId)
                                           : session.Load<RetentionPolicy>(group.RetentionPolicyId);
 
