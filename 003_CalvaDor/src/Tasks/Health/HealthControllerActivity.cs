@@ -55,9 +55,9 @@ namespace CalvaDor.Tasks.Health
 
             EnsureNotCanceled();
             var healthResults = checkMessages.Select(x => x.Result).ToList();
-            // Results line up with distinct endpoints while the ids come from every machine, so
-            // the pairing by index only holds when no two machines share an endpoint.
-            StoreResults(healthResults, machinesToCheck.Select(x => x.Id).ToArray());
+            // Results line up with distinct endpoints, so each machine takes the result of its
+            // own endpoint.
+            StoreResults(machinesToCheck.Select(m => healthResults[Array.IndexOf(machineEndpoints, m.Endpoint)]).ToList(), machinesToCheck.Select(x => x.Id).ToArray());
 
             var summary = new LogSummaryActivity.Message
             {
@@ -109,16 +109,16 @@ namespace CalvaDor.Tasks.Health
                         machine.TentacleStatus.HealthStatus = result.Health.Status.HealthStatus;
                     }
 
-                    // Read even when Error is set, so a failed check must still carry a non-null
-                    // Health.
-                    machine.TentacleStatus.CurrentVersion = result.Health.CurrentVersion;
+                    // Left as before when a failed check carries no Health.
+                    if (result.Health != null)
+                        machine.TentacleStatus.CurrentVersion = result.Health.CurrentVersion;
                     // The timestamp is the task's start time, not the time each check finished; it
                     // is left as before when no task is current.
                     if (Core.Tasks.Executor.CurrentTask != null)
                         machine.TentacleStatus.Updated = Core.Tasks.Executor.CurrentTask.StartTime.GetValueOrDefault();
                     machine.TentacleStatus.Apps.Clear();
 
-                    if (result.Health.Apps != null)
+                    if (result.Health != null && result.Health.Apps != null)
                     {
                         foreach (var app in result.Health.Apps)
                         {
