@@ -71,6 +71,7 @@ namespace CalvaDor.Tasks.Retention
                     EnsureNotCanceled();
                     unitOfWork.InSession(session =>
                     {
+                        var deletedInBatch = 0;
                         foreach (var release in session.FindReleasesFromIndex(offset, BatchSize))
                         {
                             // Collected before the expiry test because whether any deployment
@@ -114,6 +115,7 @@ namespace CalvaDor.Tasks.Retention
                             deploymentIds.ForEach(session.Delete);
 
                             deleted++;
+                            deletedInBatch++;
 
                             if (deleted%500 == 0)
                             {
@@ -130,9 +132,9 @@ namespace CalvaDor.Tasks.Retention
                         if (session.GetLastModifiedReduceResultsCount<ReleasesByDate.ReduceResult>() < BatchSize)
                             itemsDeleted = false;
 
-                        // The offset advances by a full batch even when releases in it were
-                        // deleted, so the window is taken over whatever the index now returns.
-                        offset += BatchSize;
+                        // The offset advances only past the releases of the batch that were kept,
+                        // as the deleted ones no longer occupy positions in the index.
+                        offset += BatchSize - deletedInBatch;
                     });
                 }
                 while (itemsDeleted);
