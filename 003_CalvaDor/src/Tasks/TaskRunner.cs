@@ -73,9 +73,22 @@ namespace CalvaDor.Tasks
                 }
             }
 
-            // Built before the scope opens, so an unknown task name throws before any log is read
-            // or tag removed; the tag added above then stays in the set.
-            var message = CreateMessageToStartTask(task);
+            // Built before the scope opens, so an unknown task name throws before any log is read;
+            // the tag added above is removed again before the exception is rethrown.
+            StartControllerMessage message;
+            try
+            {
+                message = CreateMessageToStartTask(task);
+            }
+            catch
+            {
+                if (!string.IsNullOrEmpty(key))
+                {
+                    lock (currentlyRunningConcurrencyTags)
+                        currentlyRunningConcurrencyTags.Remove(key);
+                }
+                throw;
+            }
             using (var childScope = lifetimeScope.BeginLifetimeScope())
             {
                 // The log already stored for this task is passed to every save, so a restarted
@@ -217,6 +230,7 @@ namespace CalvaDor.Tasks
         private void CompleteTask(IActivityState state, IUnitOfWorkFactory unitOfWork, global::Octopus.Core.Model.Task task, ActivityElement originalLog)
         {
             var locked = false;
+            var key = task.ConcurrencyTag;
             try
             {
                 Monitor.Enter(GetLock(task), ref locked);
@@ -242,8 +256,9 @@ namespace CalvaDor.Tasks
                         task.ErrorMessage = state.Error.GetErrorSummary();
                     }
                 });
-
-                var key = task.ConcurrencyTag;
+            }
+            finally
+            {
                 var locked2 = false;
                 try
                 {
@@ -257,9 +272,6 @@ namespace CalvaDor.Tasks
                     if (locked2)
                         Monitor.Exit(currentlyRunningConcurrencyTags);
                 }
-            }
-            finally
-            {
                 if (locked)
                     Monitor.Exit(GetLock(task));
             }
