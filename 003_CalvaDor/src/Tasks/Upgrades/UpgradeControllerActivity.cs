@@ -73,20 +73,19 @@ namespace CalvaDor.Tasks.Upgrades
         {
             unitOfWork.InSession(session =>
             {
-                var machineIds = machines.Select(x => x.Id).ToArray();
+                var machineIds = machines.Where(m => results.Any(x => x.Success && x.TentacleUri == m.Uri)).Select(x => x.Id).ToArray();
 
                 foreach (var machine in machines)
                 {
-                    // A result, successful or not, counts as a match when its URI equals the
+                    // A successful result counts as a match when its URI equals the
                     // machine's URI.
-                    if (!results.Any(x => x.TentacleUri == machine.Uri))
+                    if (!results.Any(x => x.Success && x.TentacleUri == machine.Uri))
                         continue;
 
                     machine.NeedsUpgrading = false;
                 }
 
-                // The patch clears NeedsUpgrading for every machine in the batch, not only those
-                // with a result.
+                // The patch clears NeedsUpgrading only for machines with a successful result.
                 session.TempStorePatch<Machine>(session.TempStoreQuery<MachinesByNeedUpgrade.Result, MachinesByNeedUpgrade>().Where(x => x.MachineId.In(machineIds)),
                                             x => x.NeedsUpgrading = false);
             });
