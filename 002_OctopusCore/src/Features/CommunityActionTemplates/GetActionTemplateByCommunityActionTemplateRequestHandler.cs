@@ -14,7 +14,7 @@ using CalvaDor.Extensibility.Mediator;
 namespace Octopus.Core.Features.CommunityActionTemplates;
 
 /// <summary>
-/// Returns the installed template linked to a community template, read with full permissions.
+/// Returns the installed template linked to a community template, read with the caller's permissions.
 /// </summary>
 public class GetActionTemplateByCommunityActionTemplateRequestHandler : IHandleRequest<GetActionTemplateByCommunityActionTemplateRequest, GetActionTemplateByCommunityActionTemplateResponse>
 {
@@ -32,7 +32,6 @@ public class GetActionTemplateByCommunityActionTemplateRequestHandler : IHandleR
         // A request with no space ID looks in the default space.
         var spaceId = request.ActionTemplateSpaceId ?? DefaultIdentifiers.DefaultSpaceId;
         var actionTemplate = await actionTemplateDocumentStore
-            .AsUserWithAllPermissions()
             .ForSpace(spaceId)
             .Query()
             .Where(t => t.CommunityActionTemplateId == request.Id.Value)

@@ -32,7 +32,6 @@ namespace CalvaDor.Web.Api.Actions
             // same community template, so at most one link per community template is assumed.
             var actionTemplate = transaction
                 .ForSpaceContext(spacePartitions)
-                .AsUserWithAllPermissions()
                 .Query<ActionTemplate>()
                 .Where(x => x.CommunityActionTemplateId == id)
                 .Stream()
@@ -43,8 +42,8 @@ namespace CalvaDor.Web.Api.Actions
         }
 
         /// <summary>
-        /// No action-level permission is demanded; the query runs with all permissions for the
-        /// resolved space.
+        /// No action-level permission is demanded; the query runs with the caller's permissions in
+        /// the resolved space.
         /// </summary>
         protected override Permission ActionLevelPermission => Permission.None;
     }
