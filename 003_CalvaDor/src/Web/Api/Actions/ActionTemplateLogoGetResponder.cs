@@ -132,8 +132,7 @@ namespace CalvaDor.Web.Api.Actions
         }
 
         /// <summary>
-        /// Returns true whenever the type is registered, even when no resource exists for it, in
-        /// which case logo is null.
+        /// Returns true only when the type is registered and a bundled logo resource exists for it.
         /// </summary>
         bool TryByType(string typeOrId, out byte[] logo)
         {
@@ -147,7 +146,7 @@ namespace CalvaDor.Web.Api.Actions
             // to a name with underscores.
             logo = LogoResources.ResourceManager.GetObject(typeOrId.Replace(".", "_")) as byte[];
 
-            return true;
+            return logo != null;
         }
     }
 }
