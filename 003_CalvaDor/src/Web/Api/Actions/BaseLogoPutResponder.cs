@@ -44,6 +44,12 @@ namespace CalvaDor.Web.Api.Actions
                     return RejectionResponse.Response(rejectionMessage);
                 }
 
+                var imageFormat = file != null ? ImageFormatDetection.GetContentType(file.Value) : null;
+                if (file != null && imageFormat == null)
+                {
+                    return InvalidImageResponse.Response();
+                }
+
                 if (model.LogoAttachmentKey != null)
                 {
                     attachmentStore.Delete(model.LogoAttachmentKey);
@@ -53,13 +59,6 @@ namespace CalvaDor.Web.Api.Actions
 
                 if (file != null)
                 {
-                    var imageFormat = ImageFormatDetection.GetContentType(file.Value);
-                    
-                    if (imageFormat == null)
-                    {
-                        return InvalidImageResponse.Response();
-                    }
-
                     model.LogoAttachmentKey = AttachmentKeyGenerator.For(model, true);
                     model.LogoAttachmentMimeType = IsImageContentType(file.ContentType) ? file.ContentType : ("image/" + imageFormat.ToLowerInvariant());
                     attachmentStore.Put(model.LogoAttachmentKey, file.Value);
