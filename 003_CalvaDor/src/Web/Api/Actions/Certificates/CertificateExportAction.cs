@@ -132,6 +132,7 @@ namespace CalvaDor.Web.Api.Actions.Certificates
             }
 
             AuditPrivateKeyExport(certificate);
+            transaction.Commit();
 
             var exportedBytes = Convert.FromBase64String(certificate.CertificateData);
             
