@@ -56,7 +56,7 @@ namespace CalvaDor.Web.Api.Actions
 
         protected override Permission ActionLevelPermission
         {
-            get { return Permission.Public; }
+            get { return Permission.SpaceCreate; }
         }
 
         protected override IResponseProvider ExecuteRegistered()
