@@ -46,7 +46,7 @@ namespace CalvaDor.Web.Api.Actions
             this.authCache = authCache;
         }
 
-        protected override Permission ActionLevelPermission => Permission.UserEdit;
+        protected override Permission ActionLevelPermission => Permission.SpaceDelete;
 
         protected override Response Execute()
         {
@@ -59,6 +59,7 @@ namespace CalvaDor.Web.Api.Actions
                 return ErrorResponse.BadRequest("No ID was provided.");
             }
 
+            ServerTask task;
             using (var uowr = store.BeginTransaction())
             {
                 var resource = uowr.LoadRequired<Space>(id);
@@ -101,7 +102,7 @@ namespace CalvaDor.Web.Api.Actions
                 // the related data.
                 uowr.AsUserWithAllPermissions().Delete(resource);
 
-                var task = ServerTask.CreateDeleteSpaceTask();
+                task = ServerTask.CreateDeleteSpaceTask();
                 // The task is inserted in the same transaction as the delete, so a deleted space
                 // always has a cleanup task queued.
                 uowr.AsUserWithAllPermissions().Insert(task);
@@ -121,7 +122,7 @@ namespace CalvaDor.Web.Api.Actions
             // deleted.
             domainEventService.RaiseSpaceDeletedEvent(id);
 
-            var taskResource = ResourceMapper.ConvertTo<TaskResource>(new ServerTask(null), ResourceMapperMode.Write);
+            var taskResource = ResourceMapper.ConvertTo<TaskResource>(task, ResourceMapperMode.Write);
 
             return Response.AsOctopusJson(taskResource).WithStatusCode(HttpStatusCode.Accepted);
         }
