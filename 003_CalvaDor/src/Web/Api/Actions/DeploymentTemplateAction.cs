@@ -174,9 +174,10 @@ namespace CalvaDor.Web.Api.Actions
         {
             foreach (var libraryVariableSetSnapshot in libraryVariableSetSnapshots)
             {
-                var snapshotVariableSet = transaction.LoadRequired<VariableSet>(libraryVariableSetSnapshot.VariableSetSnapshotId);
-                var libraryVariableSet = transaction.LoadRequired<LibraryVariableSet>(libraryVariableSetSnapshot.LibraryVariableSetId);
-                var currentVariableSet = transaction.LoadRequired<VariableSet>(libraryVariableSet.VariableSetId);
+                var admin = transaction.AsUserWithAllPermissions();
+                var snapshotVariableSet = admin.LoadRequired<VariableSet>(libraryVariableSetSnapshot.VariableSetSnapshotId);
+                var libraryVariableSet = admin.LoadRequired<LibraryVariableSet>(libraryVariableSetSnapshot.LibraryVariableSetId);
+                var currentVariableSet = admin.LoadRequired<VariableSet>(libraryVariableSet.VariableSetId);
                 if (currentVariableSet.HasChangedSinceLastSnapshot(snapshotVariableSet))
                 {
                     return true;
