@@ -31,7 +31,7 @@ namespace CalvaDor.Web.Api.Actions
             this.spacePartition = spacePartition;
         }
 
-        protected override Permission ActionLevelPermission => Permission.None;
+        protected override Permission ActionLevelPermission => Permission.ConfigureServer;
 
         protected override IResponseProvider ExecuteRegistered()
         {
