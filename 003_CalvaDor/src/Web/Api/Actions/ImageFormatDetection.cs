@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Text;
 
 namespace CalvaDor.Web.Api.Actions
 {
@@ -19,7 +20,7 @@ namespace CalvaDor.Web.Api.Actions
         {
             try
             {
-                using (var bin = new BinaryReader(fileStream))
+                using (var bin = new BinaryReader(fileStream, new UTF8Encoding(), true))
                 {
                     // The buffer is as long as the longest signature in the table, and never
                     // longer.
