@@ -25,7 +25,7 @@ namespace CalvaDor.Web.Api.Actions.Infrastructure.Summary
             this.store = store;
         }
 
-        protected override Permission ActionLevelPermission { get; }
+        protected override Permission ActionLevelPermission { get; } = Permission.None;
 
         IReadOnlyList<WorkerPool> GetPools(IOctopusRelationalTransaction transaction)
             => store.FullTableCache.ForReadingOnly.Get<WorkerPool>(transaction)
