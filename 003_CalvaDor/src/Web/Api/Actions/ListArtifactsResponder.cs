@@ -98,12 +98,12 @@ namespace CalvaDor.Web.Api.Actions
                 .ThenBy("Id")
                 .ToList(skip, take, out var totalResults);
 
-            // The self link carries the regarding filter, while the template and paging links are
+            // The self and paging links carry the regarding filter, while the template is
             // built without it.
             return resultRegistration.ReturnOctopusJson(this,
                 Collection<ArtifactResource>(artifacts, take, totalResults, LinkCollection.Self(ResolveLink(Options.GetLinkTemplate(routeProvider), new {regarding}))
                     .Add("Template", ResolveLink(Options.GetLinkTemplate(routeProvider), (object)null)).Pagination(
-                        (s, t) => ResolveLink(Options.GetLinkTemplate(routeProvider), null, s, t), skip, Options.ItemsPerPage, totalResults)));
+                        (s, t) => ResolveLink(Options.GetLinkTemplate(routeProvider), null, s, t), skip, take, totalResults)));
         }
 
         private static readonly OctopusJsonRegistration<ResourceCollection<ArtifactResource>> resultRegistration = RegisterReturnedResponse<ResourceCollection<ArtifactResource>>(HttpStatusCode.OK);
