@@ -26,7 +26,7 @@ namespace CalvaDor.Web.Api.Actions
             this.routeProvider = routeProvider;
         }
 
-        protected override Permission ActionLevelPermission { get; }
+        protected override Permission ActionLevelPermission => Permission.None;
 
         protected override Response Execute()
         {
