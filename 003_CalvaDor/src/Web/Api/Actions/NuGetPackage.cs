@@ -71,8 +71,8 @@ namespace CalvaDor.Web.Api.Actions
             }
 
             var truncatedId = id.Replace("packages-", "");
-            // The version must hold a dot, and the id ends at the last hyphen before that dot, so
-            // "packages-Acme.Web-1.2.0" gives "Acme.Web" and "1.2.0".
+            // The version must hold a dot, and the id ends at the last hyphen before that dot after
+            // which a version parses, so "packages-Acme.Web-1.2.0" gives "Acme.Web" and "1.2.0".
             var lastDotIndex = truncatedId.LastIndexOf('.');
             if (lastDotIndex == -1)
             {
@@ -80,6 +80,17 @@ namespace CalvaDor.Web.Api.Actions
             }
 
             var hyphenAfterId = truncatedId.LastIndexOf('-', lastDotIndex);
+            var candidateHyphen = hyphenAfterId;
+            while (candidateHyphen > 0)
+            {
+                if (SemanticVersion.TryParse(truncatedId.Substring(candidateHyphen + 1), out version))
+                {
+                    hyphenAfterId = candidateHyphen;
+                    break;
+                }
+
+                candidateHyphen = truncatedId.LastIndexOf('-', candidateHyphen - 1);
+            }
             if (hyphenAfterId == -1)
             {
                 return false;
