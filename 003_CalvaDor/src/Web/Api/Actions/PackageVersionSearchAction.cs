@@ -109,13 +109,13 @@ namespace CalvaDor.Web.Api.Actions
                         // and the values that were parsed here.
                         var parameters = new Dictionary<string, object>(QueryDictionary)
                         {
-                            { "skip", s },
-                            { "take", t },
-                            { "id", feedId },
-                            { "packageId", packageId },
-                            { "preReleaseTag", preReleaseTag },
-                            { "includePreRelease", includePreRelease },
-                            { "versionRange", versionRange }
+                            ["skip"] = s,
+                            ["take"] = t,
+                            ["id"] = feedId,
+                            ["packageId"] = packageId,
+                            ["preReleaseTag"] = preReleaseTag,
+                            ["includePreRelease"] = includePreRelease,
+                            ["versionRange"] = versionRange
                         };
 
                         return ResolveLink(routeTemplate, parameters);
