@@ -26,7 +26,7 @@ namespace CalvaDor.Web.Api.Actions
         private static readonly BadRequestRegistration NoRequestBody = RegisterBadRequest("No request body was supplied.");
         private static readonly BadRequestRegistration InvalidModelRegistration = RegisterBadRequest("Model is invalid.");
 
-        protected override Permission ActionLevelPermission => default(Permission);
+        protected override Permission ActionLevelPermission => Permission.AdministerSystem;
 
         protected override IResponseProvider ExecuteRegistered()
         {
