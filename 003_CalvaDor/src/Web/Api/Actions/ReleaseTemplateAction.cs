@@ -107,12 +107,11 @@ namespace CalvaDor.Web.Api.Actions
 
             var latestReleasesInProject = transaction.ApplyChecksToResultsOnly().TableQuery<LatestProjectChannelRelease>().View(Release.LatestByProjectChannelView).Where("ProjectId", UnarySqlOperand.Equal, project.Id).ToList();
             
-            // Matches on the raw channelId query value, not channel.Id, so when the default
-            // channel was picked because no channelId came in, no last release is found and
-            // LastReleaseVersion stays unset. Single throws if the view holds more than one row
+            // Matches on the resolved channel's id, so a default channel picked when no channelId
+            // came in still finds its last release. Single throws if the view holds more than one row
             // for the same channel.
-            var lastReleaseForChannel = latestReleasesInProject.Any(x => x.ChannelId == channelId)
-              ? transaction.Load<Release>(latestReleasesInProject.Single(x => x.ChannelId == channelId).Id)
+            var lastReleaseForChannel = latestReleasesInProject.Any(x => x.ChannelId == channel.Id)
+              ? transaction.Load<Release>(latestReleasesInProject.Single(x => x.ChannelId == channel.Id).Id)
               : null;
 
             if (lastReleaseForChannel != null)
