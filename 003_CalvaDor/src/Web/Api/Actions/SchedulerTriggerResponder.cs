@@ -16,7 +16,7 @@ namespace CalvaDor.Web.Api.Actions
             this.scheduler = scheduler;
         }
 
-        protected override Permission ActionLevelPermission => Permission.Any;
+        protected override Permission ActionLevelPermission => Permission.AdministerSystem;
 
         protected override IResponseProvider ExecuteRegistered()
         {
