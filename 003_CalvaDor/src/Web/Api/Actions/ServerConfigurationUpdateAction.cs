@@ -26,7 +26,7 @@ namespace CalvaDor.Web.Api.Actions
             this.eventStore = eventStore;
         }
 
-        protected override Permission ActionLevelPermission => Permission.Public;
+        protected override Permission ActionLevelPermission => Permission.ConfigureServer;
 
         protected override Response Execute()
         {
