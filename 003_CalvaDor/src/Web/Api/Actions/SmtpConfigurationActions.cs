@@ -24,7 +24,7 @@ namespace CalvaDor.Web.Api.Actions
             this.transaction = transaction;
         }
 
-        protected override Permission ActionLevelPermission => Permission.Public;
+        protected override Permission ActionLevelPermission => Permission.ConfigureServer;
 
         protected override Response Execute()
         {
@@ -55,7 +55,7 @@ namespace CalvaDor.Web.Api.Actions
             this.validators = validators;
         }
 
-        protected override Permission ActionLevelPermission => Permission.Public;
+        protected override Permission ActionLevelPermission => Permission.ConfigureServer;
 
         protected override Response Execute()
         {
