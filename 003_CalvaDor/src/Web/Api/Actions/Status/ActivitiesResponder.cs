@@ -83,8 +83,8 @@ namespace CalvaDor.Web.Api.Actions.Status
                     // message id as a supervisee.
                     if (requestor != null)
                     {
-                        UpdateSupervisee(requestor, unknown);
-                        continue;
+                        if (UpdateSupervisee(requestor, unknown))
+                            continue;
                     }
                 }
 
