@@ -60,7 +60,7 @@ namespace CalvaDor.Web.Api.Actions
 
         public IRelationalTransaction Transaction { get; }
 
-        protected override Permission ActionLevelPermission => Permission.Unauthenticated;
+        protected override Permission ActionLevelPermission => Permission.TenantView;
 
         protected override Response Execute()
         {
