@@ -67,11 +67,12 @@ namespace CalvaDor.Web.Api.Actions
 
             var controller = new TenantVariableController(transaction, ResourceMapper, eventStore, tenantRoutes, libraryVariableSetRoutes, projectRoutes, spacePartition);
             controller.SetModel(OctopusPrincipal.LimitToSinglePartition(spacePartition), resource);
-            // Commit comes before the read-back, so the response reflects the committed state
-            // rather than pending changes.
+            // The read-back runs within the transaction just before commit, so the response reflects
+            // the state that is committed.
+            var stored = controller.GetResource(OctopusPrincipal.LimitToSinglePartition(spacePartition), id);
             transaction.Commit();
 
-            return tenantVariablesRegistration.ReturnOctopusJson(this, controller.GetResource(OctopusPrincipal.LimitToSinglePartition(spacePartition), id));
+            return tenantVariablesRegistration.ReturnOctopusJson(this, stored);
         }
     }
 }
