@@ -53,9 +53,8 @@ namespace CalvaDor.Web.Api.Actions
                 return ErrorResponse.BadRequest("You cannot deactivate your own account.");
             }
 
-            // Uniqueness is checked against the ID in the body, not the route ID, while the route
-            // ID selects the user loaded below.
-            if (!transaction.IsEmailAddressEmptyOrUnique(usernameResource.EmailAddress, usernameResource.Id))
+            // Uniqueness is checked against the route ID, which also selects the user loaded below.
+            if (!transaction.IsEmailAddressEmptyOrUnique(usernameResource.EmailAddress, userId))
             {
                 return ErrorResponse.BadRequest("Your email address is not available.");
             }

@@ -62,7 +62,7 @@ namespace CalvaDor.Web.Api.Actions.Users
 
             if (!ModelValidationResult.IsValid) return InvalidModelRegistration.Response(ModelValidationResult);
             if (!resource.IsActive && isUpdatingSelf) return CannotDeactiveOwnAccountRegistration.Response();
-            if (!transaction.AsUserWithAllPermissions().IsEmailAddressEmptyOrUnique(resource.EmailAddress, resource.Id))
+            if (!transaction.AsUserWithAllPermissions().IsEmailAddressEmptyOrUnique(resource.EmailAddress, id))
                 return EmailNotAvailable.Response();
 
             var user = transaction.LoadRequired<User>(id);
