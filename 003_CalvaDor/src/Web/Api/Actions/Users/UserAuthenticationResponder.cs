@@ -46,10 +46,10 @@ namespace CalvaDor.Web.Api.Actions.Users
             // user.
             var doesCurrentUserMatchTheId = OctopusPrincipal.Id.Equals(id, StringComparison.OrdinalIgnoreCase);
             
-            // Any one of these three permissions lets the caller edit identities for any user,
-            // whatever the id.
+            // UserEdit or ConfigureSecurity lets the caller edit identities for any user; UserModifyOwn
+            // only counts when the id is the caller's own.
             var hasUserModifyPrivileges = singlePartitionPrincipal.IsAuthorizedFor(Permission.UserEdit)
-                                          || singlePartitionPrincipal.IsAuthorizedFor(Permission.UserModifyOwn)
+                                          || (doesCurrentUserMatchTheId && singlePartitionPrincipal.IsAuthorizedFor(Permission.UserModifyOwn))
                                           || singlePartitionPrincipal.IsAuthorizedFor(Permission.ConfigureSecurity);
 
             var result = new UserAuthenticationResource
