@@ -45,7 +45,7 @@ namespace CalvaDor.Web.Api.Actions.Users
             this.validators = validators;
         }
 
-        protected override Permission? ActionLevelPermission => Permission.None;
+        protected override Permission? ActionLevelPermission => Permission.UserEdit;
 
         protected override IResponseProvider ExecuteRegistered()
         {
