@@ -8,7 +8,6 @@ using Octopus.Core.Resources;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Orchestration.Logging;
 using CalvaDor.Web.Infrastructure.Authentication;
-using Octopus.Time;
 using CalvaDor.Extensibility.Web.Extensions;
 
 namespace CalvaDor.Web.Controllers.Users
@@ -22,17 +21,14 @@ namespace CalvaDor.Web.Controllers.Users
         readonly IMediator mediator;
         readonly IUserSessionService userSessionService;
         readonly IOriginalClientIpAddressRetriever originalClientIpAddressRetriever;
-        readonly IClock clock;
 
         public LoginUserController(IMediator mediator,
             IUserSessionService userSessionService,
-            IOriginalClientIpAddressRetriever originalClientIpAddressRetriever,
-            IClock clock)
+            IOriginalClientIpAddressRetriever originalClientIpAddressRetriever)
         {
             this.mediator = mediator;
             this.userSessionService = userSessionService;
             this.originalClientIpAddressRetriever = originalClientIpAddressRetriever;
-            this.clock = clock;
         }
 
         [HttpPost]
@@ -47,8 +43,8 @@ namespace CalvaDor.Web.Controllers.Users
             // Cookies are written only after the login handler succeeds; if the handler throws, no
             // session cookie is sent.
             await userSessionService.CreateAndApplyAuthCookies(HttpContext, response.IdentificationToken, response.Expiry, Request.IsHttps, cancellationToken, command.State?.UsingSecureConnection);
-            // The expiry is based on the injected clock rather than system time.
-            Response.SetExpiresToAYear(clock.GetUtcTime());
+            // The response carries the session cookies, so no cache may keep it.
+            Response.Headers.CacheControl = "no-cache, no-store";
             return response.User;
         }
     }

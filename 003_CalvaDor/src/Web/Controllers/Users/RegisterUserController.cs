@@ -8,7 +8,6 @@ using Octopus.Core.Infrastructure.UnitsOfWork;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
 using CalvaDor.Web.Infrastructure.Authentication;
-using Octopus.Time;
 
 namespace CalvaDor.Web.Controllers.Users;
 
@@ -18,18 +17,15 @@ namespace CalvaDor.Web.Controllers.Users;
 /// </summary>
 public class RegisterUserController : SystemScopedApiController
 {
-    readonly IClock clock;
     readonly IMediator mediator;
     readonly ISystemScopedUnitOfWorkExecutorProvider unitOfWorkExecutorProvider;
     readonly IUserSessionService userSessionService;
 
     public RegisterUserController(
         IUserSessionService userSessionService,
-        IClock clock,
         IMediator mediator, ISystemScopedUnitOfWorkExecutorProvider unitOfWorkExecutorProvider)
     {
         this.userSessionService = userSessionService;
-        this.clock = clock;
         this.mediator = mediator;
         this.unitOfWorkExecutorProvider = unitOfWorkExecutorProvider;
     }
@@ -51,8 +47,8 @@ public class RegisterUserController : SystemScopedApiController
             response.Expiry,
             Request.IsHttps,
             cancellationToken);
-        // Sets the response's Expires header one year ahead of the current UTC time.
-        Response.SetExpiresToAYear(clock.GetUtcTime());
+        // The response carries the session cookies, so no cache may keep it.
+        Response.Headers.CacheControl = "no-cache, no-store";
         // The Location header is built from the new user's Self link; a user resource without that
         // link throws here.
         return Created(Url.Content(response.User.Links["Self"].ToString()), response.User);

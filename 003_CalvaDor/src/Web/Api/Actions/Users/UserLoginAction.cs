@@ -139,7 +139,7 @@ namespace CalvaDor.Web.Api.Actions.Users
                 .AsOctopusJson(userMapper.MapToResource(user))
                 .WithStatusCode(HttpStatusCode.OK)
                 .WithCookies(cookies)
-                .WithCacheForever();
+                .WithHeader("Cache-Control", "no-cache, no-store");
         }
 
 

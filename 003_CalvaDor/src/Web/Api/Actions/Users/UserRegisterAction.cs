@@ -82,7 +82,7 @@ namespace CalvaDor.Web.Api.Actions.Users
                     .WithCookies(BakeCookies(user))
                     .WithHeader("Location", Context.ToFullPath(userResource.Link("Self")))
                     .WithStatusCode(HttpStatusCode.Created)
-                    .WithCacheForever();
+                    .WithHeader("Cache-Control", "no-cache, no-store");
             }
         }
 
