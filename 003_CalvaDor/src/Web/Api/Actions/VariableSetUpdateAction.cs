@@ -184,7 +184,7 @@ namespace CalvaDor.Web.Api.Actions
                 // Incoming variables that reuse a hidden id are silently dropped rather than
                 // rejected. A blank or whitespace id gets a new GUID, so new variables never
                 // collide with each other.
-                if (!variablesToProcess.ContainsKey(v.Id))
+                if (v.Id == null || !variablesToProcess.ContainsKey(v.Id))
                 {
                     var variableDeclaration = new VariableDeclaration(
                         !string.IsNullOrWhiteSpace(v.Id) ? v.Id : Guid.NewGuid().ToString(),
@@ -229,7 +229,7 @@ namespace CalvaDor.Web.Api.Actions
                         // value is reused, but only if the caller could see the old variable. For
                         // a new id or one outside the caller's reach, the empty value is saved as
                         // given.
-                        if (string.IsNullOrEmpty(v.Value) && oldVariablesAccessible.TryGetValue(v.Id, out var accessibleVar))
+                        if (string.IsNullOrEmpty(v.Value) && v.Id != null && oldVariablesAccessible.TryGetValue(v.Id, out var accessibleVar))
                         {
                             variableBuilder.Value = accessibleVar.Value;
                             variableBuilder.Type = VariableType.Sensitive;
