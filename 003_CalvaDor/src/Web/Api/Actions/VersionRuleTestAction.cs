@@ -70,8 +70,8 @@ namespace CalvaDor.Web.Api.Actions
                 versionArg = Request.Query.version.HasValue ? Request.Query.version.Value : null;
                 versionRangeArg = Request.Query.versionRange.HasValue ? Request.Query.versionRange.Value : null;
                 preReleaseTagArg = Request.Query.preReleaseTag.HasValue ? Request.Query.preReleaseTag.Value : null;
-                // On GET the feed id is read from the packageId query parameter.
-                feedId = Request.Query.packageId.HasValue ? Request.Query.packageId.Value : null;
+                // On GET the feed id is read from the feedId query parameter.
+                feedId = Request.Query.feedId.HasValue ? Request.Query.feedId.Value : null;
                 // On GET, actions arrive as one comma-separated string, so "Deploy,Other" becomes
                 // a two-element array whose first entry is the step name.
                 actions = Request.Query.actions.HasValue ? new JArray(Request.Query.actions.Value.Split(',')) : null;
