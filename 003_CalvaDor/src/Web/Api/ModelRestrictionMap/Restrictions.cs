@@ -379,9 +379,9 @@ namespace CalvaDor.Web.Api.ModelRestrictionMap
                     // We are modifying an existing project connection
                     var oldEnvIds = unmodifiedProjectEnvironment[projectId];
 
-                    // An empty environment list is never checked, so replacing a project's
-                    // environments with none passes this step.
-                    if (currentEnvironmentIds.Any() && !new HashSet<string>(currentEnvironmentIds).SetEquals(oldEnvIds))
+                    // An empty environment list is checked as well, so replacing a project's
+                    // environments with none is still subject to the removal check.
+                    if (!new HashSet<string>(currentEnvironmentIds).SetEquals(oldEnvIds))
                     {
                         // There's been an attempt to change the environments to which a project is connected.
                         // Check that no environments are being added that the user isn't permitted to view.
@@ -416,9 +416,9 @@ namespace CalvaDor.Web.Api.ModelRestrictionMap
     {
         public Dictionary<string, ReferenceCollection> FetchData(Tenant model)
         {
-            // The dictionary is copied so the unmodified state is a separate collection from the
-            // model's own.
-            return model.ProjectEnvironments.ToDictionary(pe => pe.Key, pe => pe.Value);
+            // The dictionary and each environment list are copied so the unmodified state is a
+            // separate collection from the model's own.
+            return model.ProjectEnvironments.ToDictionary(pe => pe.Key, pe => new ReferenceCollection(pe.Value));
         }
     }
     
