@@ -90,7 +90,9 @@ namespace CalvaDor.Web.Api.ModelRestrictionMap
             // The caller's permission is checked in the system partition of the root principal,
             // not the current space, so space-level rights cannot grant AdministerSystem.
             return principal.GetRootPrincipal().LimitToSinglePartition(SystemPartition.Instance)
-                .HasPermission(Permission.AdministerSystem);
+                .HasPermission(Permission.AdministerSystem)
+                ? RestrictionResult.Allow()
+                : RestrictionResult.Veto("You cannot create or edit a role that grants the AdministerSystem permission unless you hold that permission yourself.");
         }
     }
 }
