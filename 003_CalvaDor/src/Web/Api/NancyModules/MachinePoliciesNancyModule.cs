@@ -37,7 +37,7 @@ namespace CalvaDor.Web.Api.NancyModules
                     .WithFilter((MachinePolicy parent, IQueryBuilder<Worker> q) => q.Where("[MachinePolicyId] = @machinePolicyId")
                         .Parameter("machinePolicyId", parent.Id))
                     .WithItemsPerPage(10)
-                    .WithLinkTemplate<ChildIndexResponseDescriptor<MachinePolicy, Worker, MachinePolicyResource, WorkerResource>, MachinePolicyRoutes>(r => r.Machines);
+                    .WithLinkTemplate<ChildIndexResponseDescriptor<MachinePolicy, Worker, MachinePolicyResource, WorkerResource>, MachinePolicyRoutes>(r => r.Workers);
 
             Get["/machinepolicies/all"] =
                 () => ListAll<MachinePolicy, MachinePolicyResource>("Name")
