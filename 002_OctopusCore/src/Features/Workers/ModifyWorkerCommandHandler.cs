@@ -8,7 +8,9 @@ using Octopus.Core.Features.Machines.MessageContracts;
 using Octopus.Core.Features.Workers.Mapping;
 using Octopus.Core.Features.Workers.MessageContracts;
 using Octopus.Core.Infrastructure.DomainEvents;
+using Octopus.Core.Model.Accounts.Spaces;
 using Octopus.Core.Model.Exceptions;
+using Octopus.Core.Model.Machines.Endpoints;
 using Octopus.Core.Model.Machines.Events;
 using Octopus.Core.Model.Machines.Workers;
 using Octopus.Core.Model.Policies;
@@ -41,6 +43,7 @@ namespace Octopus.Core.Features.Workers
         private readonly IMediator mediator;
         private readonly IDomainEventBroker domainEventBroker;
         private readonly ISlugProvider<Worker, string> slugProvider;
+        private readonly IReadOnlyDocumentStore<SpaceAccount, string> accountDocumentStore;
 
         public ModifyWorkerCommandHandler(IDocumentStore<Worker, string> workerDocumentStore,
             IReadOnlyDocumentStore<MachinePolicy, string> machinePolicyDocumentStore,
@@ -51,7 +54,8 @@ namespace Octopus.Core.Features.Workers
             IOctopusPrincipalInternal principal,
             IMediator mediator,
             IDomainEventBroker domainEventBroker,
-            ISlugProvider<Worker, string> slugProvider)
+            ISlugProvider<Worker, string> slugProvider,
+            IReadOnlyDocumentStore<SpaceAccount, string> accountDocumentStore)
         {
             this.workerDocumentStore = workerDocumentStore;
             this.machinePolicyDocumentStore = machinePolicyDocumentStore;
@@ -63,6 +67,7 @@ namespace Octopus.Core.Features.Workers
             this.mediator = mediator;
             this.domainEventBroker = domainEventBroker;
             this.slugProvider = slugProvider;
+            this.accountDocumentStore = accountDocumentStore;
         }
 
         /// <summary>
@@ -124,6 +129,13 @@ namespace Octopus.Core.Features.Workers
         {
             // The worker's current endpoint is passed in alongside the requested one.
             var endpoint = await endpointCreator.Create(command.Endpoint, worker.Endpoint, cancellationToken);
+            // As on create, a newly chosen SSH account must not be limited to environments or tenants.
+            if (endpoint is SshEndpoint sshEndpoint && sshEndpoint.AccountId != (worker.Endpoint as SshEndpoint)?.AccountId)
+            {
+                var account = await accountDocumentStore.AsUserWithAllPermissions().GetAsync(sshEndpoint.AccountId, cancellationToken);
+                if (account.EnvironmentIds.Any() || account.TenantIds.Any())
+                    throw new DomainException("The account applied to this endpoint is not available globally for the worker.");
+            }
             worker.ChangeEndpoint(endpoint);
         }
 

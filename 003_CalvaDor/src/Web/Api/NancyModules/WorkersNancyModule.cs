@@ -80,6 +80,7 @@ namespace CalvaDor.Web.Api.NancyModules
                         "Modifies an existing worker machine.")
                     .WithRule(new WorkersMustBeTentaclesOrSshRule())
                     .WithRule(new EndpointMappingWillBeAppliedRule())
+                    .WithRule(new AccountMustBeAccessibleGloballyRule())
                     .WithRule(new PassiveTentacleUriMustBeHttpsRule())
                     .WithRule(new ReconfigureCommunicationsRule())
                     .WithRule(new AssignDefaultMachinePolicyToMachinesRule())
