@@ -15,7 +15,7 @@ namespace CalvaDor.Web.Api.Rules
             if (((string) context.Request.Query.includeFrozen)?.ToLower() == "true")
                 return query;
 
-            return query.Where("[IsFrozen] = true");
+            return query.Where("[IsFrozen] = 0");
         }
 
         public KeyValuePair<string, object> QueryStringNameValuePair(ISpecialRuleContext context)
