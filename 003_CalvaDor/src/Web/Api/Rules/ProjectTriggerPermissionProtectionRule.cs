@@ -25,7 +25,7 @@ namespace CalvaDor.Web.Api.Rules
             base.BeforeMap(model, resource, context);
 
             // Triggers without a machine filter are not checked.
-            var filter = model.Filter as MachineFilter;
+            var filter = model?.Filter as MachineFilter;
             if (filter == null) return;
 
             var modelEnvIds = filter.EnvironmentIds;
