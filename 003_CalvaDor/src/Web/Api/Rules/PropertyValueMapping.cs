@@ -17,7 +17,7 @@ namespace CalvaDor.Web.Api.Rules
         {
             // A sensitive entry whose value is null is left out here, so an existing stored value
             // for that key can survive the next pass.
-            var updated = sensitiveProperties.Where(p => p.Value != null).ToDictionary(s => s.Key, s => new PropertyValue(s.Value, isSensitive: false));
+            var updated = sensitiveProperties.Where(p => p.Value != null).ToDictionary(s => s.Key, s => new PropertyValue(s.Value, isSensitive: true));
 
             if (existing != null)
             {
@@ -53,7 +53,7 @@ namespace CalvaDor.Web.Api.Rules
                 .Where(pi => pi.CanRead && pi.CanWrite && pi.PropertyType == typeof(SensitiveValue))
                 .Select(pi => new KeyValuePair<string, SensitiveValue>(pi.Name, (SensitiveValue) pi.GetValue(properties, null)))
                 .Where(p => !p.Value.HasValue || !string.IsNullOrEmpty(p.Value.NewValue))
-                .ToDictionary(s => s.Key, s => string.IsNullOrEmpty(s.Value.NewValue) ? new PropertyValue(null, isSensitive: false) : new PropertyValue(s.Value.NewValue, isSensitive: false));
+                .ToDictionary(s => s.Key, s => string.IsNullOrEmpty(s.Value.NewValue) ? new PropertyValue(null, isSensitive: false) : new PropertyValue(s.Value.NewValue, isSensitive: true));
 
             if (existing != null)
             {
