@@ -139,6 +139,8 @@ namespace CalvaDor.Web.Api.Rules
 
             // Now take unused scope values out too
             snapshot.ScopeValueDefinitions.RemoveWhere(s => !snapshot.Variables.Any(v => v.Scope.ContainsKey(s.Field) && v.Scope[s.Field].Contains(s.Id, StringComparer.OrdinalIgnoreCase)));
+
+            transaction.Update(snapshot);
         }
 
         IEnumerable<ScopeValueDefinition> GetScopeValueDefinitions(ScopeField field, IEnumerable<ReferenceDataItem> items)
@@ -185,10 +187,10 @@ namespace CalvaDor.Web.Api.Rules
 
         string CreateSnapshot(IHaveSnapshots snapshotted)
         {
-            // The source is written back before snapshotting, since Snapshot may change its state,
+            // The source is written back after snapshotting, since Snapshot may change its state,
             // such as its version.
-            transaction.Update(snapshotted);
             var snapshot = snapshotted.Snapshot();
+            transaction.Update(snapshotted);
             transaction.Insert(snapshot, snapshot.Id);
             return snapshot.Id;
         }
