@@ -37,7 +37,7 @@ namespace CalvaDor.Web.Api.Rules
                 {
                     var resourceEnvIds = resource.ProjectEnvironments[projectId];
 
-                    if (modelEnvIds.Any() && !new HashSet<string>(modelEnvIds).SetEquals(resourceEnvIds))
+                    if (!new HashSet<string>(modelEnvIds).SetEquals(resourceEnvIds))
                     {
                         if (envIdsVisibleToUser == null)
                         {
