@@ -62,9 +62,12 @@ namespace CalvaDor.Web.Api.Rules
                     return;
             }
 
-            // Runs even when validation above vetoed, since ValidateAndMap does not stop this
-            // method; the cast assumes trigger.Filter is already a ScheduleTriggerFilter.
-            if (resource.Filter is ScheduledTriggerFilterResource scheduledTriggerFilterResource)
+            // Skipped when validation above vetoed; the casts need trigger.Filter to be a
+            // ScheduleTriggerFilter.
+            if (context.VetoResponse != null)
+                return;
+
+            if (resource.Filter is ScheduledTriggerFilterResource scheduledTriggerFilterResource && trigger.Filter is ScheduleTriggerFilter)
             {
                 ((ScheduleTriggerFilter)trigger.Filter).CronExpression = ScheduledTriggerFilterToCronExpressionConverter.GetCronExpression(scheduledTriggerFilterResource);
                 ((ScheduleTriggerFilter)trigger.Filter).Timezone = scheduledTriggerFilterResource.Timezone;
