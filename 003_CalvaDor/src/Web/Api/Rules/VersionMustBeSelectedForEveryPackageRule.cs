@@ -74,6 +74,9 @@ namespace CalvaDor.Web.Api.Rules
                     continue;
                 }
 
+                if (string.IsNullOrEmpty(selected.Version))
+                    continue;
+
                 // At most one selection per step may omit the package reference name.
                 if (string.IsNullOrWhiteSpace(selected.PackageReferenceName)
                     && selectionsByStepName[selected.ActionName].Any(x => string.IsNullOrWhiteSpace(x.PackageReferenceName)))
