@@ -63,7 +63,7 @@ namespace CalvaDor.Web
             if (process is null) throw new Exception($"Unable to find process for project Id `{projectId}`");
             
             var summaries = source.ToList();
-            var results = summaries.Select(s => converter(s, process.AllActions.FirstOrDefault(a =>  actionIds(s).Contains(a.Id))?.Name))
+            var results = summaries.Select(s => converter(s, process.AllActions.FirstOrDefault(a =>  actionIds(s) == a.Id)?.Name))
                                   .Where(s => s != null)
                                   .ToList();
             
