@@ -24,10 +24,10 @@ namespace CalvaDor.Web.Controllers.ApprovalPolicies
         {
             var resource = await mediator.Do(command, cancellationToken);
             
-            // The Location is built only from the id, so id ApprovalPolicies-1 gives
-            // api/approvalpolicies/ApprovalPolicies-1, a relative path with no leading slash. The
+            // The Location is built from the request path and the id, so id ApprovalPolicies-1 gives
+            // an absolute path under the space's approvalpolicies collection. The
             // created resource is also the body.
-            return new CreatedResult<ApprovalPolicyResource>($"api/approvalpolicies/{resource.Id}", resource);
+            return new CreatedResult<ApprovalPolicyResource>($"{Request.PathBase}{Request.Path}/{resource.Id}", resource);
         }
     }
 }
