@@ -3,11 +3,13 @@ using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.DeploymentEnvironments;
 using CalvaDor.MessageContracts.Features.Kubernetes.ArgoCD;
 using CalvaDor.MessageContracts.Features.Kubernetes.KubernetesTinyTypes;
+using CalvaDor.MessageContracts.Features.Machines;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.Tenants;
 using CalvaDor.MessageContracts.Features.WorkerPools;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Endpoints;
 using CalvaDor.MessageContracts.Grpc;
 using CalvaDor.Orchestration.ServerTasks.AdHocScript;
 using Newtonsoft.Json.Linq;
@@ -25,6 +27,7 @@ using Octopus.Core.RelationalStorage;
 using Octopus.Core.Resources;
 using Octopus.Core.Security;
 using Octopus.Core.Security.Permissions;
+using Octopus.Core.Security.Restrictions;
 using Octopus.Core.Security.Restrictions.ModelRestrictionMap.ArgoCDRestrictions;
 using Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestrictions;
 using Octopus.Variables;
@@ -41,7 +44,7 @@ public class RestrictionTests
     {
         Permission.EnvironmentView => [PermissionScopeRelationship.Environments],
         Permission.MachineView or Permission.MachineEdit => [PermissionScopeRelationship.Environments, PermissionScopeRelationship.Tenants],
-        Permission.TaskCreate or Permission.DeploymentCreate => [PermissionScopeRelationship.Projects, PermissionScopeRelationship.Environments, PermissionScopeRelationship.Tenants],
+        Permission.TaskCreate or Permission.TaskCancel or Permission.DeploymentCreate => [PermissionScopeRelationship.Projects, PermissionScopeRelationship.Environments, PermissionScopeRelationship.Tenants],
         _ => [],
     };
 
@@ -68,6 +71,15 @@ public class RestrictionTests
     }
 
     static ServerTask Task(string name) => new(Space, new ServerTaskId("ServerTasks-1"), name, name, DateTimeOffset.UnixEpoch, TaskWeights.Normal);
+
+    static IReadOnlyDocumentStore<T, string> Store<T>(params T[] documents) where T : class, Octopus.Data.Model.IId<string>
+    {
+        var store = Substitute.For<IReadOnlyDocumentStore<T, string>>();
+        store.WithQueryContext(default!).ReturnsForAnyArgs(store);
+        store.WithFullTableCache().ReturnsForAnyArgs(store);
+        store.Query().Returns(documents.AsQueryable());
+        return store;
+    }
 
     [Fact]
     public void An_application_with_a_source_without_environment_and_tenant_is_not_shown_to_a_user_without_machine_view()
@@ -137,6 +149,34 @@ public class RestrictionTests
         });
 
         Assert.Throws<UserDoesNotHaveAccessException>(() => TaskCreateRestriction(arguments).CanCreate(task, principal, Substitute.For<IOctopusQueryExecutor>()));
+    }
+
+    [Fact]
+    public void Cancelling_a_script_on_a_role_whose_machine_is_tenanted_by_a_tag_needs_machine_edit_for_the_tagged_tenant()
+    {
+        var tenant = new Tenant(Space, new TenantId("Tenants-1"), "tenant", "tenant");
+        tenant.ChangeTenantTags(["TagSets-1/Tags-1"]);
+        var machine = new DeploymentTarget(Space, new MachineId("Machines-1"), "web01", "web01", Substitute.For<Endpoint>());
+        machine.ChangeRoles(["web"]);
+        machine.ChangeTenantTags(["TagSets-1/Tags-1"]);
+        var arguments = new ScriptTaskArguments("echo", ScriptSyntax.Bash);
+        arguments.TargetRoles.Add("web");
+        var registrations = Substitute.For<IServerTaskRegistrations>();
+        registrations.GetControllerAndArgumentsForTask(Arg.Any<ServerTask>()).Returns((typeof(object), arguments));
+        var task = Task("AdHocScript");
+        task.Cancel(true, DateTimeOffset.UnixEpoch);
+        var queryExecutor = Substitute.For<IOctopusQueryExecutor>();
+        queryExecutor.GetUnmodifiedOriginalDocument<ServerTask, string>(task).Returns(Task("AdHocScript"));
+        var restriction = new SpaceServerTaskViewAndEditRestriction(new RestrictionExpression(), new ModelAuthorizer(Substitute.For<IPermissionScopes>()),
+            registrations, new UnmodifiedDataProvider<ServerTask, string>(null!), Store(tenant), Store(machine));
+        // Machine edit only for another tenant.
+        var principal = Principal(new()
+        {
+            [Permission.MachineEdit] = [new RestrictedGrant(null!, null!, All<StaticDeploymentEnvironment>(), Only<Tenant>("Tenants-2"))],
+            [Permission.TaskCancel] = [new RestrictedGrant(All<Project>(), null!, All<StaticDeploymentEnvironment>(), All<Tenant>())],
+        });
+
+        Assert.True(restriction.CanUpdate(task, principal, queryExecutor).IsVetoed);
     }
 
     [Fact]

@@ -420,11 +420,12 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestr
             var machines = deploymentTargetDocumentStore.WithQueryContext(queryExecutor.QueryContext).AsUserWithAllPermissions().WithFullTableCache().Query().ToList()
                 .Where(m => m.AppliesToRoles(targetRoles)).ToArray();
 
-            // Environments are materialised here. Tenant ids are left lazy and may contain
-            // duplicates until the caller's Distinct.
+            // Environments are materialised here. Tenant ids, with tenant tags expanded to their
+            // tenants, are left lazy and may contain duplicates until the caller's Distinct.
+            var tenantTagResolver = new TenantTagResolver(tenantDocumentStore.WithQueryContext(queryExecutor.QueryContext).AsUserWithAllPermissions().WithFullTableCache().Query().ToList());
             return (
                 machines.SelectMany(m => m.EnvironmentIds).ToArray(),
-                machines.SelectMany(m => m.TenantIds)
+                machines.SelectMany(m => m.TenantIds).Concat(machines.SelectMany(m => m.TenantTags).SelectMany(tenantTagResolver.Resolve))
             );
         }
 

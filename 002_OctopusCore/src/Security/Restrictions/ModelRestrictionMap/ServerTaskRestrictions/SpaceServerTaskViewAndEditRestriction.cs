@@ -404,9 +404,10 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestr
                 .Where(m => m.AppliesToRoles(targetRoles))
                 .ToArray();
 
-            // Unlike TranslateMachineIds, tenant tags on role-matched machines are not expanded
-            // here, and duplicates are left for the caller's Distinct.
-            return (machines.SelectMany(m => m.EnvironmentIds).ToArray(), machines.SelectMany(m => m.TenantIds));
+            // As in TranslateMachineIds, tenant tags on role-matched machines are expanded to their
+            // tenants; duplicates are left for the caller's Distinct.
+            var tenantTagResolver = new TenantTagResolver(tenantDocumentStore.WithQueryContext(queryExecutor.QueryContext).AsUserWithAllPermissions().WithFullTableCache().Query().ToList());
+            return (machines.SelectMany(m => m.EnvironmentIds).ToArray(), machines.SelectMany(m => m.TenantIds).Concat(machines.SelectMany(m => m.TenantTags).SelectMany(tenantTagResolver.Resolve)));
         }
 
         /// <summary>

@@ -261,12 +261,14 @@ namespace CalvaDor.Web.Api.ModelRestrictionMap.ServerTaskRestrictions
         public static void TranslateTargetRoles(IFullTableCache cache, IOctopusQueryExecutor queryExecutor, ReferenceCollection targetRoleIds, HashSet<string> environmentIds, HashSet<string> tenantIds)
         {
             var targetRoles = new ReferenceCollection(targetRoleIds);
-            // This query is lazy and is enumerated twice, once for environments and once for
-            // tenants.
+            // This query is lazy and is enumerated once for environments, once for tenants and
+            // once for tenant tags.
             var machinesWithARole = cache.ForReadingOnly.Get<DeploymentTarget>(queryExecutor.AsUserWithAllPermissions()).Where(m => m.AppliesToRoles(targetRoles));
+            var tenantTagResolver = new TenantTagResolver(cache.ForReadingOnly.Get<Tenant>(queryExecutor.AsUserWithAllPermissions()));
 
             environmentIds.AddRange(machinesWithARole.SelectMany(m => m.EnvironmentIds));
             tenantIds.AddRange(machinesWithARole.SelectMany(m => m.TenantIds));
+            tenantIds.AddRange(machinesWithARole.Where(m => !m.TenantTags.IsNullOrEmpty()).SelectMany(m => m.TenantTags).SelectMany(t => tenantTagResolver.Resolve(t)));
         }
     }
 }
