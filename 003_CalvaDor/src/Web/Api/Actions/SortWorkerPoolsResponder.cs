@@ -27,7 +27,7 @@ namespace CalvaDor.Web.Api.Actions
             this.spacePartition = spacePartition;
         }
 
-        protected override Permission ActionLevelPermission { get; }
+        protected override Permission ActionLevelPermission { get; } = Permission.None;
 
         protected override Response Execute()
         {
