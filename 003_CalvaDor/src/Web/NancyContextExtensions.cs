@@ -55,7 +55,9 @@ namespace CalvaDor.Web
         {
             // Both forms are sent: the quoted name for older clients and the RFC 5987 UTF-8 form
             // for non-ASCII names.
-            return response.WithHeader("Content-Disposition", $"attachment; filename=\"{fileName}\"; filename*=UTF-8''{System.Uri.EscapeDataString(fileName)}");
+            var contentDisposition = new Microsoft.Net.Http.Headers.ContentDispositionHeaderValue("attachment");
+            contentDisposition.SetHttpFileName(fileName);
+            return response.WithHeader("Content-Disposition", contentDisposition.ToString());
         }
 
         public static Response AsCsv(this IResponseFormatter responseFormatter, IEnumerable records)

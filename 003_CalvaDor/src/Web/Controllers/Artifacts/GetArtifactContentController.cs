@@ -3,6 +3,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.StaticFiles;
+using Microsoft.Net.Http.Headers;
 using Octopus.Core.Features.Artifacts.MessageContracts;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.Extensibility.Web.Extensions;
@@ -35,7 +36,9 @@ namespace CalvaDor.Web.Controllers.Artifacts
             // percent-encoded name for non-ASCII names, so "ä.txt" becomes %C3%A4.txt.
             if (!IsHtmlFile(response.FileName))
             {
-                HttpContext.Response.Headers["Content-Disposition"] = $"attachment; filename=\"{response.FileName}\"; filename*=UTF-8''{Uri.EscapeDataString(response.FileName)}";
+                var contentDisposition = new ContentDispositionHeaderValue("attachment");
+                contentDisposition.SetHttpFileName(response.FileName);
+                HttpContext.Response.Headers["Content-Disposition"] = contentDisposition.ToString();
             }
             else
             {

@@ -21,8 +21,9 @@ namespace CalvaDor.Web.Infrastructure.Api
         public static IResponseProvider RequestFileToBeSavedAs(this IResponseProvider responseProvider, string fileName)
         {
             // https://www.greenbytes.de/tech/webdav/rfc6266.html#rfc.section.4.3
-            return responseProvider.WithHeader("Content-Disposition",
-                $"attachment; filename=\"{fileName}\"; filename*=UTF-8''{Uri.EscapeDataString(fileName)}");
+            var contentDisposition = new Microsoft.Net.Http.Headers.ContentDispositionHeaderValue("attachment");
+            contentDisposition.SetHttpFileName(fileName);
+            return responseProvider.WithHeader("Content-Disposition", contentDisposition.ToString());
         }
 
         private class WrappedResponse : IResponseProvider
