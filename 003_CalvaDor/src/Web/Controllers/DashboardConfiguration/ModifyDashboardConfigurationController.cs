@@ -29,7 +29,7 @@ namespace CalvaDor.Web.Controllers.DashboardConfiguration
         [BindValuesFromBody]
         [HttpPut("dashboardconfiguration")]
         [SwaggerResponse(200, Type = typeof(DashboardConfigurationResource), Description = "Successful response")]
-        public async Task<DashboardConfigurationResource> ModifyDashboardConfiguration([FromBody] ModifyDashboardConfigurationCommand command, [FromBody] CancellationToken cancellationToken)
+        public async Task<DashboardConfigurationResource> ModifyDashboardConfiguration([FromBody] ModifyDashboardConfigurationCommand command, CancellationToken cancellationToken)
             => (await mediator.Do(command, cancellationToken)).DashboardConfiguration;
     }
 }

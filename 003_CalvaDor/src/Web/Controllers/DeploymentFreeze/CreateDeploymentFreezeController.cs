@@ -23,7 +23,7 @@ namespace CalvaDor.Web.Controllers.DeploymentFreeze
         [HttpPost("deploymentfreezes")]
         public async Task<CreatedResult<CreateDeploymentFreezeResponse>> CreateDeploymentFreeze(
             [FromBody] CreateDeploymentFreezeCommand command,
-            [FromBody] CancellationToken cancellationToken)
+            CancellationToken cancellationToken)
         {
             var response = await mediator.Do(command, cancellationToken);
 

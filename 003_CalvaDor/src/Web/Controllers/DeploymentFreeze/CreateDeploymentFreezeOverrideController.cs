@@ -27,7 +27,7 @@ namespace CalvaDor.Web.Controllers.DeploymentFreeze
         [HttpPost("deployments/override")]
         public async Task<CreatedResult<CreateDeploymentFreezeOverrideResponse>> CreateDeploymentFreezeOverride(
             [FromBody] CreateDeploymentFreezeOverrideCommand command,
-            [FromBody] CancellationToken cancellationToken)
+            CancellationToken cancellationToken)
         {
             // The mediator handler decides whether the override is allowed. This action only wraps
             // its result.

@@ -21,7 +21,7 @@ namespace CalvaDor.Web.Controllers.DeploymentFreeze
         [HttpDelete("deploymentfreezes/{id}")]
         public async Task DeleteDeploymentFreeze(
             DeleteDeploymentFreezeCommand command,
-            [FromBody] CancellationToken cancellationToken) =>
+            CancellationToken cancellationToken) =>
             await mediator.Do(command, cancellationToken);
     }
 }

@@ -24,7 +24,7 @@ namespace CalvaDor.Web.Controllers.DeploymentFreeze
         [HttpPut("deploymentfreezes/{id}")]
         public async Task<ModifyDeploymentFreezeResponse> ModifyDeploymentFreeze(
             ModifyDeploymentFreezeCommand command,
-            [FromBody] CancellationToken cancellationToken) =>
+            CancellationToken cancellationToken) =>
             await mediator.Do(command, cancellationToken);
     }
 }

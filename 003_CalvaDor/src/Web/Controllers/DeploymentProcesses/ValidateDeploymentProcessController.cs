@@ -30,7 +30,7 @@ namespace CalvaDor.Web.Controllers.DeploymentProcesses
         [BindValuesFromBody]
         [HttpPost("projects/{projectId}/deploymentprocesses/validate")]
         public async Task<ValidateDeploymentProcessInDatabaseResponse> ValidateDeploymentProcessInDatabase([FromBody] ValidateDeploymentProcessInDatabaseCommand command,
-                                                                                                            [FromBody] CancellationToken cancellationToken)
+                                                                                                            CancellationToken cancellationToken)
             => await mediator.Do(command, cancellationToken);
 
         /// <summary>
@@ -41,7 +41,7 @@ namespace CalvaDor.Web.Controllers.DeploymentProcesses
         [BindValuesFromBody]
         [HttpPost("projects/{projectId}/{gitRef}/deploymentprocesses/validate")]
         public async Task<ValidateDeploymentProcessInGitResponse> ValidateDeploymentProcessInGit([FromBody] ValidateDeploymentProcessInGitCommand command,
-                                                                                                 [FromBody] CancellationToken cancellationToken)
+                                                                                                 CancellationToken cancellationToken)
             => await mediator.Do(command, cancellationToken);
     }
 }
