@@ -56,6 +56,7 @@ namespace CalvaDor.Web.Controllers.LegacyExtensibility
                     SameSite = cookieData.SameSite switch
                     {
                         ExtensionSameSiteMode.Unspecified => Microsoft.AspNetCore.Http.SameSiteMode.Lax,
+                        ExtensionSameSiteMode.Lax => Microsoft.AspNetCore.Http.SameSiteMode.Lax,
                         ExtensionSameSiteMode.None => Microsoft.AspNetCore.Http.SameSiteMode.None,
                         _ => Microsoft.AspNetCore.Http.SameSiteMode.Strict
                     }
