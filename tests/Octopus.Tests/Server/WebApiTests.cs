@@ -1,10 +1,13 @@
 using System.Reflection;
+using CalvaDor.Extensibility.Extensions.Infrastructure.Web.Api;
 using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.Web.Controllers.Artifacts;
 using CalvaDor.Web.Controllers.DeploymentProcesses;
+using CalvaDor.Web.Controllers.LegacyExtensibility;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ApplicationModels;
 using Microsoft.AspNetCore.Mvc.ApplicationParts;
 using Microsoft.AspNetCore.Mvc.Infrastructure;
 using Microsoft.Extensions.DependencyInjection;
@@ -33,6 +36,16 @@ public class WebApiTests
         return services.BuildServiceProvider().GetRequiredService<IActionDescriptorCollectionProvider>();
     }
 
+    class ListThingsAction : IAsyncApiAction
+    {
+        public Task<IOctoResponseProvider> ExecuteAsync(IOctoRequest request) => throw new NotImplementedException();
+    }
+
+    class ThingsEndpoints : RegistersEndpoints
+    {
+        public ThingsEndpoints() => Add("GET", "/things{?skip,take}", RouteCategory.Global, typeof(ListThingsAction), new SecuredEndpointInvocation(), "Lists things");
+    }
+
     [Fact]
     public void Every_controller_action_builds_so_the_web_host_can_start()
     {
@@ -59,5 +72,14 @@ public class WebApiTests
         var header = controller.Response.Headers.ContentDisposition.ToString();
         Assert.All(header, c => Assert.True(c < 128));
         Assert.Equal("Bericht ä.txt", Microsoft.Net.Http.Headers.ContentDispositionHeaderValue.Parse(header).FileNameStar.Value);
+    }
+
+    [Fact]
+    public void Extension_endpoint_with_several_query_parameters_is_routed_on_its_path_alone()
+    {
+        var actions = Actions(s => s.AddSingleton<IApplicationModelProvider>(new ExtensibilityApplicationModelProvider([new ThingsEndpoints()])),
+            typeof(ExtensibilityController<ListThingsAction>));
+
+        Assert.Equal("things", actions.ActionDescriptors.Items.Single().AttributeRouteInfo!.Template);
     }
 }

@@ -39,7 +39,7 @@ namespace CalvaDor.Web.Controllers.LegacyExtensibility
             string RewriteRoute(string path)
             {
                 // Kinda ugly, but basically we convert the query string parameter part of the route from `{?something}` to an empty string
-                path = Regex.Replace(path, @"{\?\w+}", string.Empty);
+                path = Regex.Replace(path, @"{\?[^}]+}", string.Empty);
                 // Finally, strip the leading slash
                 path = path.TrimStart('/');
 
