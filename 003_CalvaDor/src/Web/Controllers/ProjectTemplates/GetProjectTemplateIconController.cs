@@ -25,7 +25,7 @@ public class GetProjectTemplateIconController: SystemScopedApiController
     /// The icon is fetched for a given gitRef, so different branches can yield different icons for
     /// the same slug.
     /// </summary>
-    [HttpGet("platformhub/projecttemplates/{gitRef}/{slug}/icon")]
+    [HttpGet("platformhub/{gitRef}/projecttemplates/{slug}/icon")]
     public async Task<FileStreamResult> GetProjectTemplateIcon(GetProjectTemplateIconRequest request, CancellationToken cancellationToken)
     {
         var response = await mediator.Request(request, cancellationToken);
