@@ -61,17 +61,18 @@ namespace CalvaDor.Web.Infrastructure.Api
         /// </summary>
         protected IndexResponseDescriptor<TModel, TResource> Index<TModel, TResource>(string orderBy)
             where TModel : class, IId
+            where TResource : IResource
         {
-            return new IndexResponseDescriptor<TModel, TResource>(orderBy);
+            return new IndexResponseDescriptor<TModel, TResource>(orderBy, false);
         }
 
         protected ChildIndexResponseDescriptor<TParentModel, TChildModel, TParentResource, TResource> ChildIndex
             <TParentModel, TChildModel, TParentResource, TResource>(string orderBy)
             where TParentModel : class, IId
             where TChildModel : class, IId
-            where TResource : new()
+            where TResource : IResource, new()
         {
-            return new ChildIndexResponseDescriptor<TParentModel, TChildModel, TParentResource, TResource>(orderBy);
+            return new ChildIndexResponseDescriptor<TParentModel, TChildModel, TParentResource, TResource>(orderBy, false);
         }
 
         protected ListAllResponseDescriptor<TModel, TResource> ListAll<TModel, TResource>(string orderBy)
