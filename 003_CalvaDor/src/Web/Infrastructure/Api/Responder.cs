@@ -288,7 +288,7 @@ namespace CalvaDor.Web.Infrastructure.Api
             var rawValue = QueryString(queryValue);
 
             if (string.IsNullOrWhiteSpace(rawValue))
-                return null;
+                return Maybe<DateTimeOffset>.None;
 
             return DateTimeOffset.TryParse(rawValue, out var value) ? value.AsSome() : Maybe<DateTimeOffset>.None;
         }
