@@ -55,13 +55,19 @@ namespace CalvaDor.Web.Infrastructure.Authentication
             var authCookie = BuildAuthCookie(token, expiryTime, requestAppearsToBeHttps, forceSecureCookie);
             var antiForgeryCookie = BuildAntiforgeryCookie(token, expiryTime, requestAppearsToBeHttps, forceSecureCookie);
 
+            if (expiry == SessionExpiry.AtEndOfSession)
+            {
+                authCookie.Expires = null;
+                antiForgeryCookie.Expires = null;
+            }
+
             return new[] { authCookie, antiForgeryCookie };
         }
 
         /// <summary>
-        /// HttpOnly keeps the session payload out of page scripts. The expiry is written both
-        /// inside the encrypted payload and on the cookie, so a replayed cookie is still rejected
-        /// after its time.
+        /// HttpOnly keeps the session payload out of page scripts. The expiry is written inside the
+        /// encrypted payload and, unless the session ends with the browser, on the cookie, so a
+        /// replayed cookie is still rejected after its time.
         /// </summary>
         private OctoCookie BuildAuthCookie(Guid token, DateTimeOffset expiry, bool requestAppearsToBeHttps, bool? usingSecureConnection)
         {
