@@ -75,25 +75,30 @@ namespace CalvaDor.Web.Infrastructure.Authentication
 
             try
             {
-                if (activeBans.TryGetValue(key, out var banUntil))
+                lock (@lock)
                 {
-                    if (now < banUntil)
+                    if (activeBans.TryGetValue(key, out var banUntil))
                     {
-                        return InvalidLoginAction.Ban;
-                    }
+                        if (now < banUntil)
+                        {
+                            return InvalidLoginAction.Ban;
+                        }
 
-                    // An expired ban is dropped here as well as by the timer, so a request just
-                    // after expiry is not rejected while waiting for the next cleanup.
-                    activeBans.Remove(key);
+                        // An expired ban is dropped here as well as by the timer, so a request just
+                        // after expiry is not rejected while waiting for the next cleanup.
+                        activeBans.Remove(key);
+                    }
                 }
 
                 List<FailedAuthenticationAttempt> attempts;
                 lock (@lock)
                 {
-                    if (!trackedAttempts.TryGetAuthenticationAttemptsFromIpAddress(ipAddress, out attempts))
+                    if (!trackedAttempts.TryGetAuthenticationAttemptsFromIpAddress(ipAddress ?? UnknownIpAddress, out attempts))
                     {
                         return InvalidLoginAction.Allow;
                     }
+
+                    attempts = attempts.ToList();
                 }
 
                 // Example: at 12:10 the cutoff is 12:00, and an attempt made exactly at 12:00 is
@@ -119,14 +124,17 @@ namespace CalvaDor.Web.Infrastructure.Authentication
 
                     // Only reached after the commit succeeds; a failed store throws before the ban
                     // is recorded, and the semaphore is still released by the finally block.
-                    activeBans[key] = banUntilNow;
+                    lock (@lock)
+                    {
+                        activeBans[key] = banUntilNow;
+                    }
 
                     // we measure in minutes, so there's no need to track after a ban is issued
                     // since multiple threads can continue sneaking through with attempts until the ban
                     // takes, just make sure no new data is entered here
                     lock (@lock)
                     {
-                        trackedAttempts.StopTrackingIpAddress(ipAddress);
+                        trackedAttempts.StopTrackingIpAddress(ipAddress ?? UnknownIpAddress);
                     }
 
                     return InvalidLoginAction.Ban;
