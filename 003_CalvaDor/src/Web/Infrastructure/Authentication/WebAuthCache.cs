@@ -57,7 +57,7 @@ public class WebAuthCache : IWebAuthCache
         lock (cachedKeys)
         {
             // Non-string keys are ignored because only string keys are ever added here.
-            if (key is string k) cachedKeys.Remove(k);
+            if (key is string k && !cache.TryGetValue(k, out _)) cachedKeys.Remove(k);
         }
     }
 
