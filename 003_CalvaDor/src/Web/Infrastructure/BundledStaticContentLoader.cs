@@ -147,8 +147,11 @@ namespace CalvaDor.Web.Infrastructure
 
             using var stream = resource.CreateReadStream();
             var array = new byte[resource.Length];
-            // A single Read may return fewer bytes than Length; only the bytes read are decoded.
-            var read = stream.Read(array);
+            // Reads repeat until Length bytes arrive or the stream ends; only the bytes read are decoded.
+            var read = 0;
+            int chunk;
+            while (read < array.Length && (chunk = stream.Read(array, read, array.Length - read)) > 0)
+                read += chunk;
             return System.Text.Encoding.UTF8.GetString(array, 0, read);
         }
 
