@@ -85,14 +85,14 @@ namespace CalvaDor.Web.Infrastructure.Diagnostics
             // otherwise 80.
             writer.WriteInteger(context.Request.Host.Port ?? (context.Request.Scheme == "https" ? 443 : 80));
             writer.WriteText(context.User?.Identity!.Name!);
-            // The c-ip column gets the Host header host, not the remote address.
-            writer.WriteText(context.Request.Host.Host);
+            // The c-ip column gets the remote address of the client.
+            writer.WriteText(context.Connection.RemoteIpAddress?.ToString()!);
             writer.WriteInteger(context.Response?.StatusCode ?? 500);
             writer.WriteTimeTaken(elapsed);
-            // The x-forwarded-for field is written only when the header is present. Otherwise the
-            // line has one field fewer than the Fields directive declares.
-            if (context.Request.Headers.TryGetValue("X-Forwarded-For", out var forwardedForValues))
-                writer.WriteText(forwardedForValues.FirstOrDefault());
+            // The x-forwarded-for field is always written, empty when the header is absent, so the
+            // line matches the Fields directive.
+            context.Request.Headers.TryGetValue("X-Forwarded-For", out var forwardedForValues);
+            writer.WriteText(forwardedForValues.FirstOrDefault()!);
             writer.WriteNewline();
         }
 
