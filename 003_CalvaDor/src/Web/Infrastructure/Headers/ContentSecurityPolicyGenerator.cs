@@ -57,9 +57,11 @@ namespace CalvaDor.Web.Infrastructure.Headers
                 "https://i.ytimg.com",
                 "'self'"
             })));
-            // This value itself holds the script-src directive, so script-src settings live inside
-            // the frame-ancestors entry.
-            yield return new KeyValuePair<string, string>("frame-ancestors", $"{frameAncestors} script-src {this.BuildDomainList(settings.ScriptDomains)}{nonceString}https://experiences.vendor.example https://adora-cdn.com https://*.adora-cdn.com 'self' 'report-sample'");
+            // Framing ancestors and script sources are yielded as separate directives. An empty
+            // frame-ancestors value means framing is not restricted, so no directive is yielded.
+            if (!string.IsNullOrEmpty(frameAncestors))
+                yield return new KeyValuePair<string, string>("frame-ancestors", frameAncestors.TrimEnd(';'));
+            yield return new KeyValuePair<string, string>("script-src", $"{this.BuildDomainList(settings.ScriptDomains)}{nonceString}https://experiences.vendor.example https://adora-cdn.com https://*.adora-cdn.com 'self' 'report-sample'");
             yield return new KeyValuePair<string, string>("style-src", "inline: 'self' 'unsafe-inline'");
             yield return new KeyValuePair<string, string>("worker-src", "'self'");
             yield return new KeyValuePair<string, string>("frame-src", "youtube.com www.youtube.com calendly.com https://experiences.vendor.example");
