@@ -41,7 +41,7 @@ namespace CalvaDor.Web.Infrastructure
 
         public void BadRequest(HttpResponse response, string errorMessage, HttpStatusCode statusCode = HttpStatusCode.BadRequest)
         {
-            WriteErrorToResponse(response, (int) HttpStatusCode.BadRequest, ToErrorResponse(errorMessage));
+            WriteErrorToResponse(response, (int) statusCode, ToErrorResponse(errorMessage));
         }
 
         /// <summary>
