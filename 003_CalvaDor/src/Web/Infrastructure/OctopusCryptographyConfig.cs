@@ -60,10 +60,16 @@ namespace CalvaDor.Web.Infrastructure
         {
             using (var cryptoProvider = new AesCryptoServiceProvider())
             {
-                using (var transform = cryptoProvider.CreateEncryptor(key, iv))
+                cryptoProvider.GenerateIV();
+                var messageIv = cryptoProvider.IV;
+                using (var transform = cryptoProvider.CreateEncryptor(key, messageIv))
                 {
                     var dataAsBytes = Encoding.UTF8.GetBytes(data);
-                    return Convert.ToBase64String(transform.TransformFinalBlock(dataAsBytes, 0, dataAsBytes.Length));
+                    var cipherBytes = transform.TransformFinalBlock(dataAsBytes, 0, dataAsBytes.Length);
+                    var output = new byte[messageIv.Length + cipherBytes.Length];
+                    Buffer.BlockCopy(messageIv, 0, output, 0, messageIv.Length);
+                    Buffer.BlockCopy(cipherBytes, 0, output, messageIv.Length, cipherBytes.Length);
+                    return Convert.ToBase64String(output);
                 }
             }
         }
@@ -74,11 +80,17 @@ namespace CalvaDor.Web.Infrastructure
             {
                 using (var cryptoProvider = new AesCryptoServiceProvider())
                 {
-                    using (var transform = cryptoProvider.CreateDecryptor(key, iv))
+                    var dataAsBytes = Convert.FromBase64String(data);
+                    if (dataAsBytes.Length < iv.Length)
                     {
-                        var dataAsBytes = Convert.FromBase64String(data);
-                        return Encoding.UTF8.GetString(transform.TransformFinalBlock(dataAsBytes, 0,
-                            dataAsBytes.Length));
+                        return string.Empty;
+                    }
+                    var messageIv = new byte[iv.Length];
+                    Buffer.BlockCopy(dataAsBytes, 0, messageIv, 0, messageIv.Length);
+                    using (var transform = cryptoProvider.CreateDecryptor(key, messageIv))
+                    {
+                        return Encoding.UTF8.GetString(transform.TransformFinalBlock(dataAsBytes, messageIv.Length,
+                            dataAsBytes.Length - messageIv.Length));
                     }
                 }
             }
