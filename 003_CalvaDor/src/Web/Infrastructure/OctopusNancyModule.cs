@@ -217,18 +217,23 @@ namespace CalvaDor.Web.Infrastructure
 
         public string QualifyPublic(string path)
         {
-            // Default is plain http on port 80 at the request's Host header, with the request
-            // URL's host name used when that header is missing or blank.
+            // Default is the request URL's scheme and port at the request's Host header, with the
+            // request URL's host name used when that header is missing or blank.
             var host = Context.Request.Headers["Host"].FirstOrDefault();
             // if the original request came through without a host then Nancy will give us http://null/
             // in which case we should use the value from the request URL
             var builder = new UriBuilder
             {
-                Host = string.IsNullOrWhiteSpace(host) ? Context.Request.Url.HostName : host,
+                Host = Context.Request.Url.HostName,
                 Path = "/",
-                Port = 80,
-                Scheme = "http",
+                Port = Context.Request.Url.Port ?? -1,
+                Scheme = Context.Request.Url.Scheme,
             };
+            if (!string.IsNullOrWhiteSpace(host) && Uri.TryCreate(builder.Scheme + "://" + host, UriKind.Absolute, out var hostUri))
+            {
+                builder.Host = hostUri.Host;
+                builder.Port = hostUri.Port;
+            }
 
             var root = Context.Request.Headers["X-Forwarded-Root"].FirstOrDefault();
             if (!string.IsNullOrWhiteSpace(root) && Uri.TryCreate(root, UriKind.Absolute, out var url))
