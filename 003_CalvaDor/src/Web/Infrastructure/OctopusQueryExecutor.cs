@@ -335,6 +335,8 @@ namespace CalvaDor.Web.Infrastructure
             // Loads through the raw transaction so a hidden document can still reach Delete. There
             // it is checked and refused rather than treated as missing.
             var document = rawTransaction.Load<TDocument>(id);
+            if (document == null)
+                return;
             Delete(document, commandTimeoutSeconds);
         }
 
