@@ -64,32 +64,30 @@ namespace CalvaDor.Web.Infrastructure.Security
             if (grantsList.Any(r => !r.Scopes.Any()) || !environmentIds.Any() && !tenantIds.Any())
                 return query;
 
-            // An account with an empty EnvironmentIds or an empty TenantIds column always matches.
-            // Otherwise the inner group decides.
+            // The environment group and the tenant group must both match. Each group matches when
+            // its column is empty or holds any one granted id; the per-account check decides
+            // whether the permission is held in all of the account's environments and tenants.
             var where = new ConditionBuilder();
-            where.PushOr();
-            where.Condition("[EnvironmentIds] = ''");
-            where.Condition("[TenantIds] = ''");
-
-            // The inner group holds both the environment and the tenant conditions. With OR, any
-            // one granted id on the account is enough. With AND, every granted id must appear.
-            if (_anyEnv)
-            {
-                where.PushOr();
-            }
-            else
-            {
-                where.PushAnd();
-            }
+            where.PushAnd();
 
             // The pattern expects ids stored with a pipe on each side, so '%|Environments-1|%'
             // cannot match "Environments-10".
-            foreach (var env in environmentIds)
-                where.Condition("[EnvironmentIds] LIKE '%|", env, "|%'");
-            foreach (var tenant in tenantIds)
-                where.Condition("[TenantIds] LIKE '%|", tenant, "|%'");
-
-            where.Pop();
+            if (environmentIds.Any())
+            {
+                where.PushOr();
+                where.Condition("[EnvironmentIds] = ''");
+                foreach (var env in environmentIds)
+                    where.Condition("[EnvironmentIds] LIKE '%|", env, "|%'");
+                where.Pop();
+            }
+            if (tenantIds.Any())
+            {
+                where.PushOr();
+                where.Condition("[TenantIds] = ''");
+                foreach (var tenant in tenantIds)
+                    where.Condition("[TenantIds] LIKE '%|", tenant, "|%'");
+                where.Pop();
+            }
 
             where.Pop();
 
