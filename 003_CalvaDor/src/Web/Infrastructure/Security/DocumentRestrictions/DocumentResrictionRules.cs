@@ -38,7 +38,7 @@ namespace CalvaDor.Web.Infrastructure.Security.DocumentRestrictions
                 var localAccessors = InferredRestrictableProperties(type).Concat(ExplicitRestrictableProperties(type)).ToArray();
                 var arrayAccessors = InferredRestrictableArrayProperties(type).ToArray();
                 var remoteAccessors = RemoteRestrictableProperties(localAccessors).ToArray();
-                if (!localAccessors.Any() || !arrayAccessors.Any() || !remoteAccessors.Any())
+                if (localAccessors.Any() || arrayAccessors.Any() || remoteAccessors.Any())
                     Validators.Add(type, new DocumentRestrictionRule(map, localAccessors, arrayAccessors, remoteAccessors));
             }
         }
