@@ -15,6 +15,7 @@ namespace CalvaDor.Web.Infrastructure.Security.DocumentRestrictions
     public class DocumentRestrictionRule
     {
         private readonly PropertyRestrictionScope[] localAccessors;
+        private readonly EnumerablePropertyRestrictionScope[] arrayAccessors;
         private readonly ForeignPropertyRestrictionScope[] remoteAccessors;
         private readonly RestrictionSqlClause restrictionSqlClause;
         private readonly RestrictionValidation restrictionValidation;
@@ -22,6 +23,7 @@ namespace CalvaDor.Web.Infrastructure.Security.DocumentRestrictions
         public DocumentRestrictionRule(DocumentMap map, PropertyRestrictionScope[] localAccessors, EnumerablePropertyRestrictionScope[] arrayAccessors, ForeignPropertyRestrictionScope[] remoteAccessors)
         {
             this.localAccessors = localAccessors;
+            this.arrayAccessors = arrayAccessors;
             this.remoteAccessors = remoteAccessors;
             this.restrictionSqlClause = new RestrictionSqlClause(map, localAccessors, arrayAccessors, remoteAccessors);
             this.restrictionValidation = new RestrictionValidation(map.Type, localAccessors, arrayAccessors, remoteAccessors);
@@ -34,9 +36,10 @@ namespace CalvaDor.Web.Infrastructure.Security.DocumentRestrictions
         public string[] GetPropertyNamesForPermission(Permission permission)
         {
             IList<string> expected = PermissionInfo.GetSupportedRestrictions(permission);
-            var descriptiveNames = localAccessors.Concat(localAccessors).Concat(remoteAccessors).Where(p => expected.Contains(p.Scope, StringComparer.OrdinalIgnoreCase));
+            var descriptiveNames = localAccessors.Concat(remoteAccessors).Where(p => expected.Contains(p.Scope, StringComparer.OrdinalIgnoreCase)).Select(p => p.Description)
+                .Concat(arrayAccessors.Where(p => expected.Contains(p.Scope, StringComparer.OrdinalIgnoreCase)).Select(p => p.Description));
             // Distinct removes descriptions that occur more than once in the concatenated scopes.
-            return descriptiveNames.Select(p => p.Description).Distinct().ToArray();
+            return descriptiveNames.Distinct().ToArray();
         }
 
         /// <summary>
