@@ -65,7 +65,6 @@ namespace CalvaDor.Web.Infrastructure.Security
                 Permission.ProjectGroupViewAll,
                 Permission.LibraryVariableSetSummaryViewAll,
                 Permission.ProjectViewAll,
-                Permission.DeploymentEditAll,
                 Permission.NotificationSubscriptionView,
                 Permission.SystemAdministrator);
         }
