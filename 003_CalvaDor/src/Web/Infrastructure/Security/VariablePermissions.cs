@@ -157,8 +157,8 @@ namespace CalvaDor.Web.Infrastructure.Security
                     .Select(c => c.LifecycleId ?? project?.LifecycleId)
                     .Distinct(StringComparer.Ordinal);
 
-                // This throws when channels are scoped but lifecycles is null.
-                return lifecycles
+                // When lifecycles is null, no environments are derived from the channels.
+                return (lifecycles ?? Enumerable.Empty<Lifecycle>())
                     .Where(l => scopedLifecycleIds.Contains(l.Id))
                     .SelectMany(l => l.GetAllowedEnvironments(allEnvironments))
                     .Distinct()
