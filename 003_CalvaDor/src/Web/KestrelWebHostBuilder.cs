@@ -39,8 +39,8 @@ namespace CalvaDor.Web
                 options.AllowSynchronousIO = true;
 
                 // Binds each prefix by port only on all interfaces; the prefix host is ignored, so
-                // two prefixes on one port both bind that port.
-                foreach (var prefix in prefixes)
+                // prefixes sharing a port bind that port once, using the first such prefix.
+                foreach (var prefix in prefixes.GroupBy(p => p.Port).Select(g => g.First()))
                     options.ListenAnyIP(prefix.Port, listenOptions =>
                     {
                         // Only https prefixes get a certificate, looked up here while options are
