@@ -67,7 +67,7 @@ namespace CalvaDor.Web.Mapping
                 var sourceList = (IEnumerable<string>)value;
                 referenceCollection.ReplaceAll(sourceList);
             }
-            else if (typeof(TProperty).IsAssignableFrom(typeof(NamedReferenceItemCollection)))
+            else if (typeof(NamedReferenceItemCollection).IsAssignableFrom(typeof(TProperty)))
             {
                 var namedReferenceItemCollection = (NamedReferenceItemCollection)(object)getter((TSource)source);
                 if (namedReferenceItemCollection == null)
