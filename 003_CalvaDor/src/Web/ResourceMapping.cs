@@ -393,6 +393,13 @@ namespace CalvaDor.Web
                     return;
                 }
 
+                // The stored secret is never exposed; only whether a value exists is reported.
+                if (writer.PropertyType == typeof(SensitiveValue))
+                {
+                    writer.Set(target, new SensitiveValue { HasValue = value is string }, allowReuseExisting);
+                    return;
+                }
+
                 var converted = AmazingConverter.Convert(value, writer.PropertyType);
                 writer.Set(target, converted, allowReuseExisting);
             }

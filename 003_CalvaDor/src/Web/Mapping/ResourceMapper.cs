@@ -55,12 +55,12 @@ namespace CalvaDor.Web.Mapping
         {
             if (resource == null)
             {
-                throw new ResourceNotFoundException();
+                throw new ArgumentNullException(nameof(resource));
             }
 
             if (model == null)
             {
-                throw new ArgumentNullException(nameof(model));
+                throw new ResourceNotFoundException();
             }
 
             Apply(resource, model, mapping => ResourceToExistingModel(resource, model, mapping));
@@ -367,11 +367,8 @@ namespace CalvaDor.Web.Mapping
                 }
                 else if (writer.PropertyType == typeof(SensitiveValue))
                 {
-                    // Any value that is not a string leaves the target unchanged.
-                    if (value is string newValue)
-                    {
-                        writer.Set(target, newValue, allowReuseExisting);
-                    }
+                    // The stored secret is never exposed; only whether a value exists is reported.
+                    writer.Set(target, new SensitiveValue { HasValue = value is string }, allowReuseExisting);
                 }
                 else
                 {
