@@ -269,9 +269,9 @@ namespace CalvaDor.Web.Mapping
             var propertyAccessorType = typeof(PropertyAccessor<,>).MakeGenericType(types);
             var getterType = typeof(Func<,>).MakeGenericType(types);
             var setterType = typeof(Action<,>).MakeGenericType(types);
-            var getterMethod = property.GetGetMethod();
+            var getterMethod = property.GetGetMethod(true);
             var setterMethod = property.GetSetMethod();
-            // A property with no public getter or setter gets a null delegate, so a call through
+            // A property with no getter, or no public setter, gets a null delegate, so a call through
             // the missing side fails when it is used.
             var getter = getterMethod == null ? null : Delegate.CreateDelegate(getterType, getterMethod);
             var setter = setterMethod == null ? null : Delegate.CreateDelegate(setterType, setterMethod);
