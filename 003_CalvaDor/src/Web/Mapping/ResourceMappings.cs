@@ -1465,7 +1465,6 @@ namespace CalvaDor.Web.Mapping
                 where TResource : class where TModel : class
             {
                 var builder = mappings.Map<TResource, TModel>(baseMappingBuilders);
-                baseMappingBuilders.Add(builder);
                 // Plug-ins receive a wrapper rather than the builder itself.
                 return new PluginResourceMappingBuilder<TResource, TModel>(builder);
             }
