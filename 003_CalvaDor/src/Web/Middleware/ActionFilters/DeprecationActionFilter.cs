@@ -27,7 +27,7 @@ namespace CalvaDor.Web.Middleware.ActionFilters
         {
             // Only arguments whose runtime type carries ObsoleteAttribute are considered. Other
             // arguments never reach the deprecation index.
-            var possibleModels = context.ActionArguments.Select(x => x.Value).Where(t => t.GetType().GetCustomAttribute<ObsoleteAttribute>() != null).ToList();
+            var possibleModels = context.ActionArguments.Select(x => x.Value).Where(t => t != null && t.GetType().GetCustomAttribute<ObsoleteAttribute>() != null).ToList();
 
             // An obsolete type with no registered deprecation is skipped without error. Each Lazy
             // is only resolved when its type matches.
