@@ -51,9 +51,10 @@ namespace CalvaDor.Web.Middleware
             {
                 var options = StaticFileOptionsFactory.Create();
                 options.FileProvider = new EmbeddedFileProvider(clock, embeddedResourceFolder.Assembly, embeddedResourceFolder.Namespace);
-                // Leading slashes and dots are trimmed from the virtual directory, so "/./assets"
-                // becomes "assets".
-                options.RequestPath = embeddedResourceFolder.VirtualDirectory.TrimStart('/', '.');
+                // Leading slashes and dots are trimmed from the virtual directory and a single
+                // slash is put back, so "/./assets" becomes "/assets".
+                var virtualDirectory = embeddedResourceFolder.VirtualDirectory.TrimStart('/', '.');
+                options.RequestPath = virtualDirectory.Length == 0 ? PathString.Empty : new PathString("/" + virtualDirectory);
                 // Each static file middleware falls through to pipeline.Next, which moves to the
                 // next folder or, after the last one, to the outer next.
                 pipeline.Add(new StaticFileMiddleware((ctx) => pipeline.Next(ctx), hostingEnv, Options.Create(options), loggerFactory));
