@@ -4,10 +4,10 @@ namespace CalvaDor.Web;
 
 public static class RequestExtensions
 {
-    static readonly string[] MutatingVerbs = ["POST", "PUT", "DELETE"];
+    static readonly string[] MutatingVerbs = ["POST", "PUT", "PATCH", "DELETE"];
 
     /// <summary>
-    /// Case-sensitive match: "post" is not treated as mutating, and PATCH is not in the list.
+    /// Case-sensitive match: "post" is not treated as mutating.
     /// </summary>
     public static bool IsMutatingRequest(this string method) => MutatingVerbs.Contains(method);
 }

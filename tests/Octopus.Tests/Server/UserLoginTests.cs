@@ -5,6 +5,8 @@ using CalvaDor.Web.Infrastructure.Authentication;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Octopus.Core.Features.Users.MessageContracts;
+using Octopus.Core.Model.Users;
+using Octopus.Data.Model.User;
 using Octopus.Core.Resources;
 
 namespace Octopus.Tests.Server;
@@ -26,5 +28,17 @@ public class UserLoginTests
 
         Assert.Equal("no-cache, no-store", controller.Response.Headers.CacheControl.ToString());
         Assert.Empty(controller.Response.Headers.Expires.ToString());
+    }
+
+    [Fact]
+    public void Patch_from_a_cookie_session_without_an_antiforgery_token_is_refused()
+    {
+        var service = new UserSessionService(null!, null!, null!, null!, null!, null!);
+        var request = new DefaultHttpContext().Request;
+        request.Method = "PATCH";
+
+        var result = service.ValidateAntiforgeryTokenIfRequired(request, Substitute.For<IUser>(), AuthenticationSourceDescriptor.AuthCookie);
+
+        Assert.False(result.IsValidRequest);
     }
 }
