@@ -901,7 +901,7 @@ namespace CalvaDor.Web
                 })
                 .EnrichResource((cert, resource, context) =>
                 {
-                    resource.TenantTags.ReplaceAll(cert.TenantTags.Select(context.CanonicalTagNameMapper.GetCanonicalTagNameFromTagId));
+                    resource.TenantTags.ReplaceAll(cert.TenantTags.Select(context.CanonicalTagNameMapper.GetCanonicalTagNameFromTagId).NotNull());
                     resource.Thumbprint = cert.X509Certificate.Thumbprint;
                     resource.NotAfter = cert.X509Certificate.NotAfter;
                     resource.NotBefore = cert.X509Certificate.NotBefore;
