@@ -184,7 +184,7 @@ namespace CalvaDor.Web
             where TContext : class
         {
             var mapping = new ResourceMapping<TDerivedResource, TDerivedModel, TContext>();
-            var inheritedProperties = mappings;
+            var inheritedProperties = mappings.Select(CopyMapping).ToList();
             // Properties already mapped by the base keep their settings, including ignores and
             // reuse flags. Only names the base lacks are added from the derived types.
             var derivedProperties = CreatePropertyMappings<TDerivedResource, TDerivedModel>()
@@ -193,6 +193,28 @@ namespace CalvaDor.Web
                             y.Name != x.Name));
             mapping.mappings.AddRange(inheritedProperties.Concat(derivedProperties));
             return mapping;
+        }
+
+        static PropertyMapping CopyMapping(PropertyMapping source)
+        {
+            return new PropertyMapping
+            {
+                IsTrimmed = source.IsTrimmed,
+                IsToUpper = source.IsToUpper,
+                IsNormalized = source.IsNormalized,
+                AllowReuseExisting = source.AllowReuseExisting,
+                IsIgnored = source.IsIgnored,
+                ModelProperty = source.ModelProperty,
+                ResourceProperty = source.ResourceProperty,
+                IsDetailed = source.IsDetailed,
+                IsNotReadable = source.IsNotReadable,
+                IsWriteableOnCreate = source.IsWriteableOnCreate,
+                IsWriteable = source.IsWriteable,
+                IsId = source.IsId,
+                CanWriteModel = source.CanWriteModel,
+                CanWriteResource = source.CanWriteResource,
+                Name = source.Name
+            };
         }
 
         static IEnumerable<PropertyMapping> CreatePropertyMappings<TResource, TModel>()
@@ -525,9 +547,9 @@ namespace CalvaDor.Web
                     return;
                 }
 
-                // The test here is the reverse of the one above: it matches when the property type
-                // is NamedReferenceItemCollection itself or any type it can be assigned to.
-                if (typeof(TProperty).IsAssignableFrom(typeof(NamedReferenceItemCollection)))
+                // The test here matches only when the property type is
+                // NamedReferenceItemCollection itself.
+                if (typeof(TProperty) == typeof(NamedReferenceItemCollection))
                 {
                     var collection = (NamedReferenceItemCollection)(object)getter((TSource)source);
                     if (collection == null)
