@@ -29,8 +29,8 @@ public class CachingSwaggerProvider : ISwaggerProvider
     /// <inheritdoc />
     public OpenApiDocument GetSwagger(string documentName, string? host, string? basePath)
     {
-        // The key ignores all arguments, so the first document generated is served for every
-        // document name, host and base path until it expires.
+        // The key includes all arguments, so each document name, host and base path
+        // combination is cached separately until it expires.
         var document = cache.GetOrCreate(GetCacheKey(documentName, host, basePath), cacheEntry =>
         {
             // Sliding expiry: the document is only rebuilt after an hour with no requests.
@@ -41,5 +41,5 @@ public class CachingSwaggerProvider : ISwaggerProvider
         return document;
     }
 
-    private string GetCacheKey(string documentName, string? host, string? basePath) => "CalvaDor.Swagger.OpenApiDocument";
+    private string GetCacheKey(string documentName, string? host, string? basePath) => $"CalvaDor.Swagger.OpenApiDocument|{documentName}|{host}|{basePath}";
 }
