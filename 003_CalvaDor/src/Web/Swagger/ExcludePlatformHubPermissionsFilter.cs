@@ -2,8 +2,8 @@ using System.Collections.Generic;
 using System.Linq;
 using Octopus.Core.Resources;
 using Octopus.CoreUtilities.Extensions;
-using Microsoft.OpenApi.Any;
-using Microsoft.OpenApi.Models;
+using System.Text.Json.Nodes;
+using Microsoft.OpenApi;
 using Swashbuckle.AspNetCore.SwaggerGen;
 
 namespace CalvaDor.Web.Swagger
@@ -14,16 +14,16 @@ namespace CalvaDor.Web.Swagger
     /// </summary>
     public class ExcludePlatformHubPermissionsFilter : ISchemaFilter
     {
-        public void Apply(OpenApiSchema schema, SchemaFilterContext context)
+        public void Apply(IOpenApiSchema schema, SchemaFilterContext context)
         {
             // Matches on the simple type name, so any enum called Permission is filtered, whatever
             // its namespace.
             if (context.Type.IsEnum && context.Type.Name == nameof(Permission))
             {
-                // Enum members are emitted as OpenApiString values, so only string entries equal
+                // Enum members are emitted as JSON string values, so only string entries equal
                 // to the member name are removed.
-                schema.Enum.RemoveWhere(v => v is OpenApiString s && s.Value == Permission.PlatformHubSpaceCreate.ToString());
-                schema.Enum.RemoveWhere(v => v is OpenApiString s && s.Value == Permission.PlatformHubSpaceModify.ToString());
+                schema.Enum.RemoveWhere(v => v is JsonValue j && j.TryGetValue(out string s) && s == Permission.PlatformHubSpaceCreate.ToString());
+                schema.Enum.RemoveWhere(v => v is JsonValue j && j.TryGetValue(out string s) && s == Permission.PlatformHubSpaceModify.ToString());
             }
 
             // Catches dictionaries keyed by Permission: the generic type's full name contains both
