@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Microsoft.OpenApi.Models;
+using Microsoft.OpenApi;
 using Octopus.Core.Resources;
 
 namespace CalvaDor.Web.Swagger
@@ -15,21 +15,18 @@ namespace CalvaDor.Web.Swagger
             In = ParameterLocation.Header,
             Type = SecuritySchemeType.ApiKey,
             Name = ApiConstants.ApiKeyHttpHeaderName,
-            Reference = new OpenApiReference { Id = ApiKeyHeaderId, Type = ReferenceType.SecurityScheme },
         };
         public static readonly OpenApiSecurityScheme APIKeyQuery = new()
         {
             In = ParameterLocation.Query,
             Type = SecuritySchemeType.ApiKey,
             Name = ApiConstants.ApiKeyQueryName,
-            Reference = new OpenApiReference { Id = APIKeyQueryId, Type = ReferenceType.SecurityScheme },
         };
         public static readonly OpenApiSecurityScheme NugetApiKeyHeader = new()
         {
             In = ParameterLocation.Header,
             Type = SecuritySchemeType.ApiKey,
             Name = ApiConstants.NugetApiKeyHeaderName,
-            Reference = new OpenApiReference { Id = NugetApiKeyHeaderId, Type = ReferenceType.SecurityScheme },
         };
         /// <summary>
         /// Three separate requirements mean any one scheme authorises a request; listing all three
@@ -40,15 +37,15 @@ namespace CalvaDor.Web.Swagger
             new()
             {
                 // API key schemes take no scopes, so the list stays empty.
-                [APIKeyHeader] = []
+                [new OpenApiSecuritySchemeReference(ApiKeyHeaderId)] = []
             },
             new()
             {
-                [APIKeyQuery] = []
+                [new OpenApiSecuritySchemeReference(APIKeyQueryId)] = []
             },
             new()
             {
-                [NugetApiKeyHeader] = []
+                [new OpenApiSecuritySchemeReference(NugetApiKeyHeaderId)] = []
             }
         ];
 
