@@ -61,6 +61,12 @@ namespace CalvaDor.Web.Swagger
                 // You can use these in your swagger definitions to generate summaries/descriptions
                 // but you have to use Static Scanning .. 
                 var descriptor = operation?.ResponseDescriptorFactory();
+                if (descriptor == null)
+                {
+                    // Without a registered operation there is nothing to describe, so the route is left out.
+                    metadata.Ignore = true;
+                    return metadata;
+                }
                     
                 // Get the OpenAPI info
                 if (descriptor is IHaveDescription openApi)
