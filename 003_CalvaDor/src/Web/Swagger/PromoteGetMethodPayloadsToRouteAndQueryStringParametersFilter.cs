@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using Autofac;
@@ -41,7 +42,7 @@ namespace CalvaDor.Web.Swagger
 
             var parameters = operation.Parameters;
             if (parameters is null)
-                return;
+                parameters = operation.Parameters = new List<IOpenApiParameter>();
 
             var methodParameter = context.MethodInfo
                 .GetParameters()
