@@ -28,10 +28,10 @@ class RemovePayloadBodiesWhenAllPropertiesAreAlreadySatisfiedFilter : IOperation
         }
 
         // Properties not matched by any operation parameter are the ones only the body can carry.
-        // When Parameters is null, no property counts as body-only, so the body is dropped.
+        // When Parameters is null, every property counts as body-only, so the body is kept.
         var payloadSpecifiedProperties = message.GetProperties()
-            .Where(p => operation.Parameters != null
-                        && operation.Parameters.Where(param => IsMatching(param, p.Name)).None())
+            .Where(p => operation.Parameters == null
+                        || operation.Parameters.Where(param => IsMatching(param, p.Name)).None())
             .ToArray();
 
         if (payloadSpecifiedProperties.None() || payloadSpecifiedProperties.All(x => x.Name.Equals("SpaceId", StringComparison.OrdinalIgnoreCase)))
