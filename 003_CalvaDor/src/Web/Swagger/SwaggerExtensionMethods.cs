@@ -304,7 +304,7 @@ namespace CalvaDor.Web.Swagger
         /// </summary>
         private static readonly Dictionary<Type, OpenApiSchema> TinyTypeToJsonTypeMap = new()
         {
-            { typeof(int), new OpenApiSchema { Type = JsonSchemaType.Number } },
+            { typeof(int), new OpenApiSchema { Type = JsonSchemaType.Integer } },
             { typeof(string), new OpenApiSchema { Type = JsonSchemaType.String } },
             { typeof(Guid), new OpenApiSchema { Type = JsonSchemaType.String, Format = "uuid" } }
         };
