@@ -12,19 +12,26 @@ namespace Octopus.Worker.OfflineDrop
 
         public static void ExecuteInLock(string path, Action action)
         {
-            var updateLock = FileSystemLocks.GetOrAdd(path, new object());
-            try
+            while (true)
             {
+                var updateLock = FileSystemLocks.GetOrAdd(path, new object());
                 lock (updateLock)
                 {
-                    action();
+                    object current;
+                    if (!FileSystemLocks.TryGetValue(path, out current) || !ReferenceEquals(current, updateLock))
+                        continue;
+                    try
+                    {
+                        action();
+                    }
+                    finally
+                    {
+                        // Runs even when the action throws, so entries are not kept for every path ever
+                        // used.
+                        FileSystemLocks.TryRemove(path, out updateLock);
+                    }
+                    return;
                 }
-            }
-            finally
-            {
-                // Runs even when the action throws, so entries are not kept for every path ever
-                // used.
-                FileSystemLocks.TryRemove(path, out updateLock);
             }
         }
     }
