@@ -202,7 +202,7 @@ namespace Octopus.Worker.Ssh
                     .WithIsolation(ScriptIsolationLevel.NoIsolation)
                     .WithTargetManifest(targetManifest, sshPaths)
                     .WithTaskId(taskContext.TaskId)
-                    .Build();
+                    .InvokeWithBash(sshPaths, taskContext);
             }
 
             var variables = targetManifest.GetVariables();
