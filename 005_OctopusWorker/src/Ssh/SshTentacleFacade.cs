@@ -120,7 +120,8 @@ namespace Octopus.Worker.Ssh
 
         void RemoveWorkingDirectory()
         {
-            observer.ReadUntilComplete(connectionScope.SshClient, string.Format("rm -fr {0}", sshPaths.WorkingDirectory));
+            // Double quotes keep the path one word while the $HOME it starts with still expands.
+            observer.ReadUntilComplete(connectionScope.SshClient, string.Format("rm -fr \"{0}\"", sshPaths.WorkingDirectory));
         }
 
         /// <summary>
