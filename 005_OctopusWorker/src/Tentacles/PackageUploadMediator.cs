@@ -252,6 +252,10 @@ namespace Octopus.Worker.Tentacles
                             // and writes the result under the standard id.version.nupkg name.
                             result = tentacle.ExecuteCommand(commandFactory.ApplyDelta(nearestLocalPackage, packageDeltaFile, fullPathOnRemoteMachine, deltaFileName,
                                         string.Format("{0}.{1}.nupkg", acquisition.Package.PackageId, acquisition.Package.Version)));
+                            // A failed apply falls back to a full upload; a cancelled one is
+                            // returned so the caller's EnsureSuccessful still ends the step.
+                            if (!result.WasCancelled)
+                                result.EnsureSuccessful();
                         }
                         catch
                         {
