@@ -101,9 +101,9 @@ namespace Octopus.Migrator.Commands
             var metadataFilePath = Path.Combine(directory, "metadata.json");
             AssertFileExists(metadataFilePath, "Directory does not contain an Octopus export");
 
-            // The metadata file must be read with plain settings; only its Hello field is used to
+            // The metadata file must be read with the export settings; only its Hello field is used to
             // test the password.
-            var metadata = JsonConvert.DeserializeObject<ServerMetadata>(File.ReadAllText(Path.Combine(directory, "metadata.json")));
+            var metadata = JsonConvert.DeserializeObject<ServerMetadata>(File.ReadAllText(Path.Combine(directory, "metadata.json")), JsonSettings.ForExportedFiles(encryption));
             // A wrong password leaves Hello unreadable, so any other value is reported as a
             // password mismatch before data is touched.
             if (metadata.Hello != "Hello")
