@@ -84,9 +84,9 @@ namespace Octopus.Migrator.Commands
 
             var metadataFile = Path.Combine(directory, "metadata.json");
             AssertFileExists(metadataFile, "Directory does not contain an Octopus export");
-            // The metadata is read without the encryption settings; only the Hello field
+            // The metadata is read with the encryption settings; only the Hello field
             // comparison below decides whether the password matched.
-            var serverMetadata = JsonConvert.DeserializeObject<ServerMetadata>(File.ReadAllText(Path.Combine(directory, "metadata.json")));
+            var serverMetadata = JsonConvert.DeserializeObject<ServerMetadata>(File.ReadAllText(Path.Combine(directory, "metadata.json")), JsonSettings.ForExportedFiles(encryption));
             // Any value other than "Hello" is reported as a wrong password, before the store is
             // initialized or any document is read.
             if (serverMetadata.Hello != "Hello")
