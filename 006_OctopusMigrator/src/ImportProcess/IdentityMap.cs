@@ -69,7 +69,7 @@ namespace Octopus.Migrator.ImportProcess
 
                 // A destination document already holding this id wins, which keeps two identities
                 // from sharing one destination.
-                var existingDestinationIdentity = Identities.FirstOrDefault(i1 => i1.DestinationId == destinationId);
+                var existingDestinationIdentity = Identities.FirstOrDefault(i1 => i1 != i && i1.DestinationId == destinationId);
 
                   if (existingDestinationIdentity != null)
                 {

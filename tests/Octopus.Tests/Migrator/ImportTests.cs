@@ -37,4 +37,21 @@ public class ImportTests
         Assert.Equal("past the password check", (await Assert.ThrowsAsync<InvalidOperationException>(() => Import("right"))).Message);
         Assert.NotEqual("past the password check", (await Assert.ThrowsAnyAsync<Exception>(() => Import("wrong"))).Message);
     }
+
+    [Fact]
+    public void Translating_an_id_that_already_is_its_translation_keeps_it_mapped()
+    {
+        var map = new IdentityMap(Substitute.For<IRelationalTransaction>());
+        var project = new ImportedDocument(JObject.Parse("{'@metadata':{'Raven-Entity-Name':'Projects','@id':'Projects-1'},'Name':'Web'}"), JsonSerializer.CreateDefault(), null!);
+        var variables = new ImportedDocument(JObject.Parse("{'@metadata':{'Raven-Entity-Name':'VariableSets','@id':'variableset-Projects-1'}}"), JsonSerializer.CreateDefault(), null!);
+        var importer = Substitute.For<IImporter>();
+        importer.GetKeyForSource(project, null!).Returns(new KeyAndOwner { Key = "Web" });
+        importer.GetKeyForSource(variables, null!).Returns(new KeyAndOwner { Key = "variableset-Projects-1", OwnerId = "Projects-1" });
+        map.MatchImportedDocument(null!, importer, project, () => "Projects-1");
+        map.MatchImportedDocument(null!, importer, variables, () => "variableset-Projects-1");
+
+        map.TranslateId("variableset-");
+
+        Assert.Equal("variableset-Projects-1", map.Remap("variableset-Projects-1"));
+    }
 }
