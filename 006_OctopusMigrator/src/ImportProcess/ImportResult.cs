@@ -31,8 +31,11 @@ namespace Octopus.Migrator.ImportProcess
 
         public void Increment(ReplaceStatus status)
         {
-            // This overload takes no lock, unlike the other mutators.
-            currentSummary = currentSummary.Increment(status.Description);
+            // This overload takes the same lock as the other mutators.
+            lock (this)
+            {
+                currentSummary = currentSummary.Increment(status.Description);
+            }
         }
 
         public void Increment(ReplaceStatus status, string type)
