@@ -58,14 +58,14 @@ namespace Octopus.Migrator.ImportProcess
                             }
                         }
                         // Only the thread whose CompareExchange succeeds reports, so concurrent
-                        // segments don't log the same interval twice. The compare uses the elapsed
-                        // time, not the old deadline, so it only succeeds when the two happen to
-                        // match.
+                        // segments don't log the same interval twice. The compare uses the old
+                        // deadline, so only one thread moves it forward.
                         var elapsedMilliseconds = elapsed.ElapsedMilliseconds;
-                        if (elapsedMilliseconds > nextReportMilliseconds)
+                        var currentReportMilliseconds = Interlocked.Read(ref nextReportMilliseconds);
+                        if (elapsedMilliseconds > currentReportMilliseconds)
                         {
-                            var nextAfterUpdate = nextReportMilliseconds + (SqlMaximumActivityIntervalSeconds*1000L);
-                            if (Interlocked.CompareExchange(ref nextReportMilliseconds, nextAfterUpdate, elapsedMilliseconds) == elapsedMilliseconds)
+                            var nextAfterUpdate = currentReportMilliseconds + (SqlMaximumActivityIntervalSeconds*1000L);
+                            if (Interlocked.CompareExchange(ref nextReportMilliseconds, nextAfterUpdate, currentReportMilliseconds) == currentReportMilliseconds)
                             {
                                 // The result is discarded; the load only touches the transaction
                                 // so it doesn't sit idle longer than the interval.
