@@ -5,7 +5,7 @@ namespace Octopus.Manager.Server.PreReq
     /// </summary>
     public class WindowsAuthenticationPrerequisite : WindowsFeaturesPrerequisite
     {
-        public WindowsAuthenticationPrerequisite() : base(new[] { "IIS-CertProvider" })
+        public WindowsAuthenticationPrerequisite() : base(new[] { "IIS-WindowsAuthentication" })
         {
         }
 
