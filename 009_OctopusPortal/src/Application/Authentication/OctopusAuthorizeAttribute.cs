@@ -11,7 +11,7 @@ namespace Octopus.Portal.Application.Authentication
             var user = filterContext.HttpContext.User as OctopusPrincipal;
             if (user == null)
             {
-                if (filterContext.HttpContext.Request.ContentType == "application/json")
+                if ((filterContext.HttpContext.Request.ContentType ?? "").Split(';')[0].Trim().Equals("application/json", StringComparison.OrdinalIgnoreCase))
                 {
                     filterContext.Result = new JsonNetResult((int)System.Net.HttpStatusCode.Unauthorized, "Please include an API key", null, null);
                 }
@@ -23,7 +23,7 @@ namespace Octopus.Portal.Application.Authentication
 
             if (user != null && RestrictToAdministratorsOnly && !user.IsOctopusAdministrator())
             {
-                if (filterContext.HttpContext.Request.ContentType == "application/json")
+                if ((filterContext.HttpContext.Request.ContentType ?? "").Split(';')[0].Trim().Equals("application/json", StringComparison.OrdinalIgnoreCase))
                 {
                     filterContext.Result = new JsonNetResult((int)System.Net.HttpStatusCode.Unauthorized, "Only administrators can perform this action", null, null);
                 }

@@ -133,7 +133,7 @@ namespace Octopus.Portal.Application.Authentication
         static void FlashAndRedirectDisabledAccount(AuthorizationContext filterContext)
         {
             // JSON requests get a 401 response instead of a redirect to the login page.
-            if (filterContext.HttpContext.Request.ContentType == "application/json")
+            if ((filterContext.HttpContext.Request.ContentType ?? "").Split(';')[0].Trim().Equals("application/json", StringComparison.OrdinalIgnoreCase))
             {
                 filterContext.Result = new HttpUnauthorizedResult("Your API key is invalid.");
             }
