@@ -90,7 +90,7 @@ namespace Octopus.Portal.Areas.Api.Controllers
 		{
 			OctopusPrincipal.VerifyAuthorizedFor<ReleaseCreatePermission>(projectId);
 			var project = session.Load<Project>(projectId);
-			var releases = session.Query<Release>().Where(r => r.ProjectId == project.Id).Select(r => r.Version).ToList();
+			var releases = session.Query<Release>().Customize(c => c.WaitForNonStaleResultsAsOfLastWrite()).Where(r => r.ProjectId == project.Id && r.Version == resource.Version).Select(r => r.Version).ToList();
 			if (releases.Any(v => v == resource.Version))
 			{
 				ModelState.AddModelError("Version", string.Format("Release number '{0}' has already been used for this project, please choose a different version number", resource.Version));
