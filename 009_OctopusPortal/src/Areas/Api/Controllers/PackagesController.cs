@@ -79,7 +79,7 @@ namespace Octopus.Portal.Areas.Api.Controllers
             if (!string.IsNullOrWhiteSpace(releaseNotes))
             {
                 var markdown = new Markdown(new MarkdownOptions {AutoHyperlink = true, LinkEmails = true});
-                releaseNotes = markdown.Transform(releaseNotes.Trim());
+                releaseNotes = markdown.Transform(System.Web.HttpUtility.HtmlEncode(releaseNotes.Trim()));
                 sb.Append("<div class='markdown'>").Append(releaseNotes).Append("</div>");
             }
 
