@@ -55,7 +55,7 @@ namespace Octopus.Portal.Areas.Api.Controllers
         [HttpPut]
         public JsonNetResult Edit(ProjectGroupResource resource)
         {
-            OctopusPrincipal.VerifyAuthorizedFor<EnvironmentsEditPermission>(resource.Id);
+            OctopusPrincipal.VerifyIsOctopusAdministrator();
             var vm = session.Load<ProjectGroup>(resource.Id);
             resource.ApplyChanges(vm);
             return JsonNetSuccess(ProjectGroupResource.CreateFrom(vm));
