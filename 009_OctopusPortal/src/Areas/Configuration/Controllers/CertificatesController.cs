@@ -34,6 +34,7 @@ namespace Octopus.Portal.Areas.Configuration.Controllers
         }
 
         [HttpPost]
+        [ValidateAntiForgeryToken]
         public ActionResult GenerateNew(string id)
         {
             // The id is compared ignoring case, so differently cased ids from the form still
