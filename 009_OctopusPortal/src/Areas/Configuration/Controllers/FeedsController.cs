@@ -47,6 +47,7 @@ namespace Octopus.Portal.Areas.Configuration.Controllers
             return RedirectToAction("Index");
         }
 
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult Delete(string id)
         {
             var feed = session.Load<Feed>(id);
