@@ -96,6 +96,7 @@ namespace Octopus.Portal.Areas.Configuration.Controllers
             {
                 group.Users.Add(user.Id);
                 session.SaveChanges();
+                activeUserPrincipals.Invalidate();
             }
             
             return new JsonNetResult(200);
