@@ -45,7 +45,7 @@ namespace Octopus.Portal.Areas.Configuration.Controllers
             return RedirectToAction("Index");
         }
 
-        [HttpPost]
+        [HttpPost, ValidateAntiForgeryToken]
         public ActionResult Delete(string id)
         {
             var policy = session.Load<RetentionPolicy>(id);
