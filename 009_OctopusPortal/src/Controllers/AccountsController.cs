@@ -37,7 +37,7 @@ namespace Octopus.Portal.Controllers
                 return RedirectToAction("Register");
 
             if (User.Identity.IsAuthenticated)
-                return Redirect(string.IsNullOrWhiteSpace(returnUrl) ? "~/" : returnUrl);
+                return Redirect(string.IsNullOrWhiteSpace(returnUrl) || !Url.IsLocalUrl(returnUrl) ? "~/" : returnUrl);
 
             return View();
         }
