@@ -46,7 +46,7 @@ namespace Octopus.Portal.Controllers
 
             var model = new DeploymentDetailsViewModelBuilder(session).CreateFrom(project, release, deployment, task);
 
-            if (!OctopusPrincipal.IsAuthorizedFor<DeploymentViewLogPermission>(project.Id, deployment.EnvironmentId))
+            if (!OctopusPrincipal.IsAuthorizedFor<DeploymentViewLogPermission>(deployment.ProjectId, deployment.EnvironmentId))
             {
                 model.TaskOutput = null;
             }
@@ -131,6 +131,11 @@ namespace Octopus.Portal.Controllers
             var release = session.LoadReleaseByVersion(project.Id, releaseVersion);
             var deployment = session.Load<Deployment>(id);
             var task = session.Load<Task>(deployment.TaskId);
+            if (deployment.ReleaseId != release.Id)
+            {
+                return HttpNotFound();
+            }
+
             var step  = release.Steps.OfType<ManualStep>().First(s => s.Id == stepId);
 
             if (!string.IsNullOrWhiteSpace(step.AuthorizingGroupId))
