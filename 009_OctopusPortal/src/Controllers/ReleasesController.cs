@@ -63,6 +63,7 @@ namespace Octopus.Portal.Controllers
             return RedirectToAction("Show", new {slug, releaseVersion = model.Version});
         }
 
+        [ValidateAntiForgeryToken]
         [HttpPost]
         public ActionResult UpdateVariables(string slug, string releaseVersion)
         {
