@@ -23,7 +23,13 @@ namespace Octopus.Portal.Controllers
             name = name.Replace(":", ".");
             if (System.IO.Path.IsPathRooted(name) || name.StartsWith("/") || name.StartsWith("\\"))
                 throw new HttpException(404, "Not found");
-            return File(name, mime);
+            var root = System.IO.Path.GetFullPath(Server.MapPath("~/"));
+            if (!root.EndsWith("\\"))
+                root += "\\";
+            var fullPath = System.IO.Path.GetFullPath(System.IO.Path.Combine(root, name));
+            if (!fullPath.StartsWith(root + "Content\\", System.StringComparison.OrdinalIgnoreCase) || !System.IO.File.Exists(fullPath))
+                throw new HttpException(404, "Not found");
+            return File(fullPath, MimeMapping.GetMimeMapping(fullPath));
         }
 
         public ActionResult PublicCertificate()
