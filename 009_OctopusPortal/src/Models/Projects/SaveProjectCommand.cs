@@ -29,7 +29,7 @@ namespace Octopus.Portal.Models.Projects
         /// </summary>
         public bool IsNameInUse(EditProjectPostModel model)
         {
-            var otherProjects = session.Query<Project>().ToList().Where(p => p.Id != model.Id).ToList();
+            var otherProjects = session.Query<Project>().FetchAll().Where(p => p.Id != model.Id).ToList();
             return IsNameInUse(model.Name, otherProjects);
         }
 
@@ -37,7 +37,7 @@ namespace Octopus.Portal.Models.Projects
         {
             // The same list serves both the name check and the slug collision check below, so both
             // ignore the project being saved.
-            var otherProjects = session.Query<Project>().ToList().Where(p => p.Id != post.Id).ToList();
+            var otherProjects = session.Query<Project>().FetchAll().Where(p => p.Id != post.Id).ToList();
             if (IsNameInUse(post.Name, otherProjects))
                 throw new ValidationException(string.Format("The name {0} is already in use.", post.Name));
 

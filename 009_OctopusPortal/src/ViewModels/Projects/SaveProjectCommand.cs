@@ -23,13 +23,13 @@ namespace Octopus.Portal.ViewModels.Projects
         {
             // Loads all projects and filters in memory; the project being edited is excluded so it
             // can keep its own name.
-            var otherProjects = session.Query<Project>().ToList().Where(p => p.Id != model.Id).ToList();
+            var otherProjects = session.Query<Project>().FetchAll().Where(p => p.Id != model.Id).ToList();
             return IsNameInUse(model.Name, otherProjects);
         }
 
         public Project Execute(EditProjectPostModel post)
         {
-            var otherProjects = session.Query<Project>().ToList().Where(p => p.Id != post.Id).ToList();
+            var otherProjects = session.Query<Project>().FetchAll().Where(p => p.Id != post.Id).ToList();
             // A name that differs only in outer whitespace counts as taken; case still matters, so
             // "App" and "app" can coexist.
             if (IsNameInUse(post.Name, otherProjects))
