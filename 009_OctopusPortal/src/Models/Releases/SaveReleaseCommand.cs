@@ -29,6 +29,7 @@ namespace Octopus.Portal.Models.Releases
             else
             {
                 var release = session.Load<Release>(model.Id);
+                OctopusPrincipal.Current.VerifyAuthorizedFor<ReleaseCreatePermission>(release.ProjectId);
                 release.ReleaseNotes = model.ReleaseNotes;
                 release.Version = model.Version;
 
