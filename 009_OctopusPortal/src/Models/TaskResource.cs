@@ -38,12 +38,12 @@ namespace Octopus.Portal.Models
         public bool HasBeenPickedUpByProcessor { get; set; }
 
         /// <summary>
-        /// Queued, failed and timed-out states all count as completed; only Executing and
-        /// Cancelling count as running.
+        /// Failed and timed-out states count as completed; Queued, Executing and
+        /// Cancelling do not.
         /// </summary>
         public bool IsCompleted
         {
-            get { return State != TaskState.Cancelling && State != TaskState.Executing; }
+            get { return State != TaskState.Queued && State != TaskState.Cancelling && State != TaskState.Executing; }
         }
 
         public static TaskResource CreateFrom(Task task)
