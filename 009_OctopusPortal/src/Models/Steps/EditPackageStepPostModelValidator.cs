@@ -2,7 +2,7 @@ using FluentValidation;
 
 namespace Octopus.Portal.Models.Steps
 {
-    public class EditPackageStepPostModelValidator : AbstractValidator<EditPackageStepViewModel>
+    public class EditPackageStepPostModelValidator : AbstractValidator<EditPackageStepPostModel>
     {
         public EditPackageStepPostModelValidator()
         {

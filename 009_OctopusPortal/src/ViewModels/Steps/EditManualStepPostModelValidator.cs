@@ -3,10 +3,10 @@ using FluentValidation;
 namespace Octopus.Portal.ViewModels.Steps
 {
     /// <summary>
-    /// Typed on the view model, which derives from the post model, so the rules check Name and
+    /// Typed on the post model, from which the view model derives, so the rules check Name and
     /// Instructions on both.
     /// </summary>
-    public class EditManualStepPostModelValidator : AbstractValidator<EditManualStepViewModel>
+    public class EditManualStepPostModelValidator : AbstractValidator<EditManualStepPostModel>
     {
         public EditManualStepPostModelValidator()
         {
