@@ -42,7 +42,7 @@ namespace Octopus.Portal.ViewModels.Variables
                      }).ToList()
             };
 
-            Rebuild(model, project);
+            model = Rebuild(model, project);
 
             return model;
         }
@@ -56,7 +56,7 @@ namespace Octopus.Portal.ViewModels.Variables
             var steps = project.Steps.ToList();
 
 
-            var machines = session.Query<Machine>().ToList();
+            var machines = session.Query<Machine>().FetchAll();
 
 		    // With view permission in no environment the page is refused and null is returned, so
 		    // callers must handle null.
