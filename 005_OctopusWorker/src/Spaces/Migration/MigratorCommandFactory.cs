@@ -97,7 +97,9 @@ namespace Octopus.Worker.Spaces.Migration
         
         static string QuoteArg(string value)
         {
-            return "\"" + value.Replace("`", "``").Replace("\"", "`\"").Replace("$", "`$") + "\"";
+            // PowerShell also ends a double-quoted string at the curly quotes, and a null value
+            // gives an empty argument as before.
+            return "\"" + (value ?? "").Replace("`", "``").Replace("\"", "`\"").Replace("\u201C", "`\u201C").Replace("\u201D", "`\u201D").Replace("\u201E", "`\u201E").Replace("$", "`$") + "\"";
         }
 
         string LoadScript(string fileName)

@@ -83,8 +83,11 @@ public class MigratorCommandFactory : IMigratorCommandFactory
 
     static string QuoteArg(string value)
     {
+        // PowerShell also ends a double-quoted string at the curly quotes, and a null value
+        // gives an empty argument as before.
+        value ??= "";
         if (OperatingSystem.IsWindows())
-            return "\"" + value.Replace("`", "``").Replace("\"", "`\"").Replace("$", "`$") + "\"";
+            return "\"" + value.Replace("`", "``").Replace("\"", "`\"").Replace("\u201C", "`\u201C").Replace("\u201D", "`\u201D").Replace("\u201E", "`\u201E").Replace("$", "`$") + "\"";
         return "\"" + value.Replace("\\", "\\\\").Replace("\"", "\\\"").Replace("$", "\\$").Replace("`", "\\`") + "\"";
     }
 
