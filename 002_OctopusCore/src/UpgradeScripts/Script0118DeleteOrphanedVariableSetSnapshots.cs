@@ -10,7 +10,7 @@ using Octopus.Core.UpgradeScripts.Helpers;
 
 namespace Octopus.Core.UpgradeScripts;
 
-// We need to delete spurious/orphanded variable set snapshots and the best way to do this is to delete the snapshots which are not referenced by any release (Issue #31571)
+// We need to delete spurious/orphanded variable set snapshots and the best way to do this is to delete the snapshots which are not referenced by any release
 public class Script0118DeleteOrphanedVariableSetSnapshots : DbCommandUpgradeScript
 {
     /// <summary>

@@ -62,7 +62,7 @@ public class ProcessTemplateValidator : AbstractValidator<ProcessTemplate>, IDoc
         RuleForEach(b => b.Steps)
             .ChildRules(StepRules);
 
-        // Ids must be unique, we don't manually fix up duplicate ids because they may be depended on, see #22723
+        // Ids must be unique, we don't manually fix up duplicate ids because they may be depended on
         RuleFor(b => b.Steps)
             .MustHaveUniqueNamesIgnoreCase("Step name {0} is already in use by another step in this process template. Step names must be unique.",
                 "Step names {0} are already in use by other steps in this process template. Step names must be unique.")
@@ -71,7 +71,7 @@ public class ProcessTemplateValidator : AbstractValidator<ProcessTemplate>, IDoc
             .MustHaveUniqueSlugs("Step slug {0} is already used by another step in this deployment process. Step slugs must be unique.",
                 "Step slugs {0} are already used by other steps in this deployment process. Step slugs must be unique.");
 
-        // Ids must be unique, we don't manually fix up duplicate ids because they may be depended on, see #22723
+        // Ids must be unique, we don't manually fix up duplicate ids because they may be depended on
         RuleFor(b => b.AllActions)
             .MustHaveUniqueNamesIgnoreCase("Action name {0} is already in use by another action in this process template. Action names must be unique.",
                 "Action names {0} are already in use by other actions in this process template. Action names must be unique.")
@@ -227,7 +227,7 @@ public class ProcessTemplateValidator : AbstractValidator<ProcessTemplate>, IDoc
         stepValidator.RuleForEach(s => s.Actions)
             .ChildRules(ActionRules);
 
-        // Ids must be unique, we don't manually fix up duplicate ids because they may be depended on, see #22723
+        // Ids must be unique, we don't manually fix up duplicate ids because they may be depended on
         stepValidator.RuleFor(s => s.Actions)
             .MustHaveUniqueNamesIgnoreCase($"Action name {{0}} is already in use by another action in this {parentDocumentName}. Action names must be unique.",
                 $"Actions names {{0}} are already in use by other steps in this {parentDocumentName}. Action names must be unique.")
