@@ -1,8 +1,0 @@
-using System;
-
-namespace CalvaDor.Legacy
-{
-    public partial class LegacyOctopusImporter : ILegacyOctopusImporter, IDisposable
-    {
-    }
-}
