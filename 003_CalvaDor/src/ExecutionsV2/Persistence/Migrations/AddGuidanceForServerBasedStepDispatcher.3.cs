@@ -1,8 +1,0 @@
-using Microsoft.EntityFrameworkCore.Migrations;
-
-namespace CalvaDor.ExecutionsV2.Persistence.Migrations
-{
-    public partial class AddGuidanceForServerBasedStepDispatcher : Migration
-    {
-    }
-}

@@ -1,7 +1,0 @@
-using Microsoft.EntityFrameworkCore.Migrations;
-
-namespace CalvaDor.ExecutionsV2.Persistence.Migrations;
-
-public partial class AddResumableExecutions : Migration
-{
-}
