@@ -3,13 +3,10 @@ using CalvaDor.MessageContracts;
 
 namespace Octopus.Core.Resources;
 
-/// <summary>
-/// Writes the value with the given serializer as is. No sensitive values are blanked here.
-/// </summary>
-public class StepPackageInputsResourceJsonSerializer : IStepPackageInputsResourceJsonSerializer
+public interface IStepPackageInputsResourceJsonSerializer
 {
-    public void Serialize(JsonWriter writer, IMayBeFromAStepPackageResource value, JsonSerializer serializer)
-    {
-        serializer.Serialize(writer, value);
-    }
+    /// <summary>
+    /// Accepts a null value and writes to the given writer.
+    /// </summary>
+    void Serialize(JsonWriter writer, IMayBeFromAStepPackageResource? value, JsonSerializer serializer);
 }
