@@ -118,7 +118,7 @@ namespace CalvaDor.Commands.MasterKeyCommands
         protected async Task RecordEvent(string message, CancellationToken cancellationToken)
         {
             using var trans = await Store.BeginTransactionAsync(GetType().Name, cancellationToken);
-            await EventStore.StoreAsync(trans, Event.Build(EventCategory.ConfigChanged, (SpaceId?)null).Append(message), cancellationToken);
+            await EventStore.StoreAsync(trans, Event.Build(EventCategory.ConfigChanged, null).Append(message), cancellationToken);
             await trans.CommitAsync(cancellationToken);
         }
 
