@@ -70,7 +70,7 @@ namespace CalvaDor.Configuration.Machines
         public async Task ModifyFromResource(object config, CancellationToken cancellationToken)
         {
             var resource = (MachinesConfigurationSettings)config;
-            var machinesConfig = (MachinesConfiguration)await machinesConfigurationStore.GetConfigurationAsync(cancellationToken);
+            var machinesConfig = await machinesConfigurationStore.GetConfigurationAsync(cancellationToken);
             machinesConfig.AllowSha1Certificates = resource.AllowSha1Certificates;
             await machinesConfigurationStore.SetConfiguration(machinesConfig, cancellationToken);
         }

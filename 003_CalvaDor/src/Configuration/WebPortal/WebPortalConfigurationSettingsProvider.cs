@@ -42,7 +42,7 @@ namespace CalvaDor.Configuration.WebPortal
                     new ConfigurationValue<string>("Octopus.WebPortal.ListenPrefixes", string.Join(",", nodeWebPortalConfigurationStore.GetListenPrefixes()), nodeWebPortalConfigurationStore.GetListenPrefixes().Any(), "Listen prefixes"),
                     new ConfigurationValue<bool>("Octopus.WebPortal.ForceSSL", nodeWebPortalConfigurationStore.GetForceSSL(), true, "Force SSL"),
                     new ConfigurationValue<bool>("Octopus.WebPortal.RequestLoggingEnabled", nodeWebPortalConfigurationStore.GetRequestLoggingEnabled(), true, "Request logging enabled"),
-                    new ConfigurationValue<string>("Octopus.WebPortal.CorsWhitelist", ((IWebPortalConfigurationStore)ConfigurationDocumentStore).GetCorsWhitelist(), !String.IsNullOrWhiteSpace(((IWebPortalConfigurationStore)ConfigurationDocumentStore).GetCorsWhitelist()), "CORS Whitelist"),
+                    new ConfigurationValue<string>("Octopus.WebPortal.CorsWhitelist", ConfigurationDocumentStore.GetCorsWhitelist(), !String.IsNullOrWhiteSpace(ConfigurationDocumentStore.GetCorsWhitelist()), "CORS Whitelist"),
                     new ConfigurationValue<string>("Octopus.WebPortal.XFrameOptionAllowFrom", ConfigurationDocumentStore.GetXFrameOptionAllowFrom(), !String.IsNullOrWhiteSpace(ConfigurationDocumentStore.GetXFrameOptionAllowFrom()), "XFrameOptionAllowFrom"),
                     new ConfigurationValue<XFrameOption>("Octopus.WebPortal.XFrameOptions", ConfigurationDocumentStore.GetXFrameOptions(), true, "XFrameOptions"),
                     new ConfigurationValue<bool>("Octopus.WebPortal.HttpStrictTransportSecurityEnabled", ConfigurationDocumentStore.GetHttpStrictTransportSecurityEnabled(), true, "HTTP Strict Transport Security enabled"),
@@ -50,7 +50,7 @@ namespace CalvaDor.Configuration.WebPortal
                     new ConfigurationValue<bool>("Octopus.WebPortal.ContentSecurityPolicyEnabled", ConfigurationDocumentStore.GetContentSecurityPolicyEnabled(), true, "Content Security Policy header enabled"),
                     new ConfigurationValue<bool>("Octopus.WebPortal.UnsafeInlineScriptSourceEnabled", ConfigurationDocumentStore.GetUnsafeInlineScriptSourceEnabled(), true, "Content Security Policy script source 'unsafe-inline' enabled"),
                     new ConfigurationValue<string>("Octopus.WebPortal.ReferrerPolicy", ConfigurationDocumentStore.GetReferrerPolicy(), true, "HTTP Referrer Policy header"),
-                    new ConfigurationValue<string[]>("Octopus.WebPortal.Logging.TrustedProxies", ((IWebPortalConfigurationStore)ConfigurationDocumentStore).GetTrustedProxies(), true, "Trusted proxies")
+                    new ConfigurationValue<string[]>("Octopus.WebPortal.Logging.TrustedProxies", ConfigurationDocumentStore.GetTrustedProxies(), true, "Trusted proxies")
                 });
         }
 
