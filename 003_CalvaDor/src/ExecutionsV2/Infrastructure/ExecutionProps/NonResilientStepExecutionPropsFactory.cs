@@ -332,7 +332,7 @@ namespace CalvaDor.ExecutionsV2.Infrastructure.ExecutionProps
                 workerLeaserExecutorFactory,
                 configurationReadModel,
                 new ServiceBasedPackageWorkerLeasingExecutor(unitOfWorkExecutor),
-                (ResilientStepExecutionProps)null);
+                null);
 
             // The guidance toggle is checked on every interruption rather than once, so
             // interruptions raised later in a run follow the toggle's value at that moment.

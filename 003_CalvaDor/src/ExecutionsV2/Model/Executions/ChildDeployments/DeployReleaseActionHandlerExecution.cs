@@ -132,7 +132,7 @@ public class DeployReleaseActionHandlerExecution : ServerActionHandlerExecution
     {
         // The create part must also implement IMayHaveReleaseMetadata; otherwise this cast throws
         // on every start and every handled message.
-        return new(ExternalId, (IMayHaveReleaseMetadata)CreateChildDeploymentExecution, props);
+        return new(ExternalId, CreateChildDeploymentExecution, props);
     }
 }
 

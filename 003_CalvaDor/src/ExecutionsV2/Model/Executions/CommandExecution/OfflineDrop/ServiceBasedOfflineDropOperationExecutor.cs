@@ -77,7 +77,7 @@ public class ServiceBasedOfflineDropOperationExecutor : IOfflineDropOperationExe
                     var packageInstaller = genericPackageExtractor.GetExtractor(".nupkg");
                     // The bundle is always treated as a nupkg, whatever package type the version
                     // reports.
-                    await packageInstaller.Install(bundleStream, packagePath, (ILog)taskLog, true, token);
+                    await packageInstaller.Install(bundleStream, packagePath, taskLog, true, token);
                 }
 #nullable restore
 

@@ -59,7 +59,7 @@ public record RetentionPolicyExecutionProps(
     /// <summary>
     /// The cast throws InvalidCastException if the target is not an ExecutionsMachine.
     /// </summary>
-    public string ActionName => $"Apply retention policy on {((ExecutionsMachine)DeploymentTarget).Name}";
+    public string ActionName => $"Apply retention policy on {DeploymentTarget.Name}";
     /// <summary>
     /// Always true: retention work is never marked optional.
     /// </summary>
