@@ -57,12 +57,12 @@ public class FileBasedWriterBuilder : IWriterBuilder
     {
         // Without multi-node support, or for a rolled correlation id, all nodes share the single
         // combined log file.
-        if (!multiNodeSupport.IsEnabled || RollingLogAppender.IsRolledCorrelationId((CorrelationId)rootCorrelationId))
-            return fileBasedServerLog.GetFilePath((CorrelationId)rootCorrelationId);
+        if (!multiNodeSupport.IsEnabled || RollingLogAppender.IsRolledCorrelationId(rootCorrelationId))
+            return fileBasedServerLog.GetFilePath(rootCorrelationId);
 
         // Each node writes its own file inside the task's directory, which must exist before the
         // file is opened.
-        Directory.CreateDirectory(fileBasedServerLog.GetServerLogDirectoryForServerTask((CorrelationId)rootCorrelationId));
-        return fileBasedServerLog.GetServerLogPathForThisServerNode((CorrelationId)rootCorrelationId);
+        Directory.CreateDirectory(fileBasedServerLog.GetServerLogDirectoryForServerTask(rootCorrelationId));
+        return fileBasedServerLog.GetServerLogPathForThisServerNode(rootCorrelationId);
     }
 }

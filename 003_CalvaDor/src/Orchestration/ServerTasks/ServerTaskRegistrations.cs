@@ -61,7 +61,7 @@ namespace CalvaDor.Orchestration.ServerTasks
 
         private object GetArguments(ServerTask task, Type registrationArgumentsType)
         {
-            return ((JToken)task.Arguments).ToObject(registrationArgumentsType, serializer);
+            return task.Arguments.ToObject(registrationArgumentsType, serializer);
         }
 
         public T GetArguments<T>(ServerTask task) where T : class

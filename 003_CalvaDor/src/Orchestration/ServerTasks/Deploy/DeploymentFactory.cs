@@ -277,7 +277,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
             var processTemplateVariables = GetProcessTemplateVariables(asUserWithAllPermissions, release);
             var projectTemplateVariables = await GetProjectTemplateVariables(release, cancellationToken);
             var projectTemplateParameterValues = await GetProjectTemplateParameterValues(release, cancellationToken);
-            var releaseVariables = await variableSetDocumentStore.WithQueryContext(asUserWithAllPermissions.QueryContext).GetAsync((VariableSetIdentifier)new VariableSetDatabaseId(release.ProjectVariableSetSnapshotId), cancellationToken);
+            var releaseVariables = await variableSetDocumentStore.WithQueryContext(asUserWithAllPermissions.QueryContext).GetAsync(new VariableSetDatabaseId(release.ProjectVariableSetSnapshotId), cancellationToken);
 
             var requestedEnvironmentIds = previewRequests.Select(p => p.EnvironmentId).ToHashSet();
             // TryGetMany skips ids that are not found. The environments[...] lookup in

@@ -199,12 +199,12 @@ public class DeploymentWorkItemCalculator : IDeploymentWorkItemCalculator
         var changes = JsonConvert.SerializeObject(releaseResources);
 
         var workItems = releaseResources.SelectMany(pm => pm.WorkItems).OrderBy(wi => wi).Distinct().ToArray();
-        variables.Add((string)SpecialVariables.Deployment.WorkItems, JsonConvert.SerializeObject(workItems), false);
+        variables.Add(SpecialVariables.Deployment.WorkItems, JsonConvert.SerializeObject(workItems), false);
 
         var packageMetadatas = releaseResources.SelectMany(pm => pm.BuildInformation).Distinct().ToArray();
-        variables.Add((string)SpecialVariables.Deployment.PackageBuildInformation, JsonConvert.SerializeObject(packageMetadatas), false);
+        variables.Add(SpecialVariables.Deployment.PackageBuildInformation, JsonConvert.SerializeObject(packageMetadatas), false);
 
-        variables.Add((string)SpecialVariables.Deployment.PackageBuildMetadata, $"#{{{(string)SpecialVariables.Deployment.PackageBuildInformation}}}", false);
+        variables.Add(SpecialVariables.Deployment.PackageBuildMetadata, $"#{{{SpecialVariables.Deployment.PackageBuildInformation}}}", false);
 
         variables.Add(SpecialVariables.Deployment.Changes, changes, false);
     }

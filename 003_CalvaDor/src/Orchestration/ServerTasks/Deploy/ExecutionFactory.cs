@@ -288,12 +288,12 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
                                                           platformHubAccounts,
                                                           cancellationToken);
 
-            ValidateDeploymentProcessActions(project, environment, tenant, tenantTagTester, tagTesterFactory, createInfo, new ReadOnlyVariableCollection(variables), ((IExecution)execution).SkipActions, createInfo);
+            ValidateDeploymentProcessActions(project, environment, tenant, tenantTagTester, tagTesterFactory, createInfo, new ReadOnlyVariableCollection(variables), execution.SkipActions, createInfo);
 
             // The skip list is passed here as an array and to the validator above as a collection.
             // Both calls receive the same SkipActions.
             var relevantActionsForThisDeployment = deploymentProcess.GetAllResolvedEnabledActions()
-                                                                    .Where(x => AppliesToScenario(x, environment, tenantTagTester, tagTesterFactory, createInfo, new ReadOnlyVariableCollection(variables), ((IExecution)execution).SkipActions?.ToArray()))
+                                                                    .Where(x => AppliesToScenario(x, environment, tenantTagTester, tagTesterFactory, createInfo, new ReadOnlyVariableCollection(variables), execution.SkipActions?.ToArray()))
                                                                     .ToList();
 
             // Target roles are resolved with the unprompted manifest variables, so a role given by
@@ -339,11 +339,11 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
             // Both the tag ids and the resolved names are written as comma-joined lists. The names
             // are added only when at least one id matched a known tag, so the two lists can differ
             // in length.
-            if (((IExecution)execution).SpecificTargetTagIds.Any())
+            if (execution.SpecificTargetTagIds.Any())
             {
-                variables.AddOrReplace(new VariableDeclaration(SpecialVariables.Deployment.SpecificTargetTagIds, string.Join(",", ((IExecution)execution).SpecificTargetTagIds.Select(id => id.Value))));
+                variables.AddOrReplace(new VariableDeclaration(SpecialVariables.Deployment.SpecificTargetTagIds, string.Join(",", execution.SpecificTargetTagIds.Select(id => id.Value))));
 
-                var resolvedTagNames = await ResolveTagNamesFromIds(((IExecution)execution).SpecificTargetTagIds, cancellationToken);
+                var resolvedTagNames = await ResolveTagNamesFromIds(execution.SpecificTargetTagIds, cancellationToken);
                 if (resolvedTagNames.Any())
                 {
                     variables.AddOrReplace(new VariableDeclaration(SpecialVariables.Deployment.SpecificTargetTagNames, string.Join(",", resolvedTagNames)));
@@ -935,7 +935,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy
                                     if (spaceAccount != null)
                                         return (Account)spaceAccount;
 
-                                    return (Account?)await queryExecutor.Query<PlatformHubAccount>()
+                                    return await queryExecutor.Query<PlatformHubAccount>()
                                                                         .Where(a => a.Id == idOrName || a.Name == idOrName)
                                                                         .FirstOrDefaultAsync(ct);
                                 })

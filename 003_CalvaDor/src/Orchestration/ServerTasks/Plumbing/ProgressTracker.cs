@@ -45,7 +45,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Plumbing
                 currentValue++;
                 // Integer cast truncates, so 2 of 3 reports 66, not 67; a total of zero gives
                 // infinity or NaN before the cast.
-                var newPercentage = (int) (((double) currentValue/(double) total)*100);
+                var newPercentage = (int) (((double) currentValue/total)*100);
                 taskLog.UpdateProgressFormat(newPercentage, messageFormat, currentValue, total);
             }
         }

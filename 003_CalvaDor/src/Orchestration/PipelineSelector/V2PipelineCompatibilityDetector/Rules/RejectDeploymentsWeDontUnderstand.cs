@@ -267,7 +267,7 @@ namespace CalvaDor.Orchestration.PipelineSelector.V2PipelineCompatibilityDetecto
 
             // The process is cast to the resolved-steps interface; a process that does not
             // implement it throws here.
-            foreach (var step in ((IHaveResolvedSteps)process).GetResolvedSteps())
+            foreach (var step in process.GetResolvedSteps())
             {
                 incompatibilityReasons.AddRange(StepContainsElementsWeDontUnderstand(step, release, variablesWeNoLongerNeedToCheck));
             }

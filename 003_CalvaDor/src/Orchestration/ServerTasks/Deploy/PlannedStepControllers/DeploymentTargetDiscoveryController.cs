@@ -213,7 +213,7 @@ public class DeploymentTargetDiscoveryController : IPlannedStepController
         return execution.ExecutionType switch
         {
             ExecutionType.Deployment => (execution.Id.ToDeploymentId(), null),
-            ExecutionType.Runbook => ((DeploymentId?)null, execution.Id.ToRunbookRunId().ToRunbookRunId()),
+            ExecutionType.Runbook => (null, execution.Id.ToRunbookRunId().ToRunbookRunId()),
             _ => (null, null)
         };
     }

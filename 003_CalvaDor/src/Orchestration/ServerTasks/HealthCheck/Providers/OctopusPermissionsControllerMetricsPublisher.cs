@@ -192,13 +192,13 @@ namespace CalvaDor.Orchestration.ServerTasks.HealthCheck.Providers
                     WSAAvgReconciliationDurationSeconds: ParseFilteredIntMetric(lines, "octopus_reconciliation_duration_seconds_count", "controller_type=\"workloadserviceaccount\"", "result=\"success\"") is > 0 and var count
                                                          && ParseFilteredDoubleMetric(lines, "octopus_reconciliation_duration_seconds_sum", "controller_type=\"workloadserviceaccount\"", "result=\"success\"") is > 0 and var sum
                             ? sum / count
-                            : (double?)null,
+                            : null,
                     WSASuccessfulReconciliations: ParseFilteredIntMetric(lines, "octopus_reconciliation_duration_seconds_count", "controller_type=\"workloadserviceaccount\"", "result=\"success\""),
                     WSAFailedReconciliations: ParseFilteredIntMetric(lines, "octopus_reconciliation_duration_seconds_count", "controller_type=\"workloadserviceaccount\"", "result=\"failure\""),
                     CWSAAvgReconciliationDurationSeconds: ParseFilteredIntMetric(lines, "octopus_reconciliation_duration_seconds_count", "controller_type=\"clusterworkloadserviceaccount\"", "result=\"success\"") is > 0 and var cwsaCount
                                                           && ParseFilteredDoubleMetric(lines, "octopus_reconciliation_duration_seconds_sum", "controller_type=\"clusterworkloadserviceaccount\"", "result=\"success\"") is > 0 and var cwsaSum
                             ? cwsaSum / cwsaCount
-                            : (double?)null,
+                            : null,
                     CWSASuccessfulReconciliations: ParseFilteredIntMetric(lines, "octopus_reconciliation_duration_seconds_count", "controller_type=\"clusterworkloadserviceaccount\"", "result=\"success\""),
                     CWSAFailedReconciliations: ParseFilteredIntMetric(lines, "octopus_reconciliation_duration_seconds_count", "controller_type=\"clusterworkloadserviceaccount\"", "result=\"failure\"")
                 );

@@ -146,7 +146,7 @@ public class DiffableBundledPackageStore : IDiffableBundledPackageStore
             var deltaFileSize = new FileInfo(deltaTempFile).Length;
             // For a 2,000,000 byte package, a 500,000 byte delta gives 0.25 and is sent. A 1,600,000
             // byte delta gives 0.8 and is not sent.
-            var deltaCompressionSamebytesMatchRatio = (double)deltaFileSize / (double)originalStreamSize;
+            var deltaCompressionSamebytesMatchRatio = (double)deltaFileSize / originalStreamSize;
             activity?.SetTag("octopus.parameter.tooldiff", deltaCompressionSamebytesMatchRatio);
 
             if (deltaCompressionSamebytesMatchRatio > 0.75)

@@ -200,7 +200,7 @@ namespace CalvaDor.Orchestration.PipelineSelector.V2PipelineCompatibilityDetecto
                 else if (action.Properties.TryGetValue(SpecialVariables.Action.RunOnServer, out var runOnServerValue) && runOnServerValue.Value.Equals("True", StringComparison.OrdinalIgnoreCase))
                 {
                     // Worker pool defaults to DefaultWorkerPoolId if step is configured to run on server
-                    workerPoolIdsOrNamesInUse.Add(((TinyType<string>)defaultWorkerPoolId).Value.ToWorkerPoolIdOrName());
+                    workerPoolIdsOrNamesInUse.Add(defaultWorkerPoolId.Value.ToWorkerPoolIdOrName());
                 }
             }
 
@@ -224,7 +224,7 @@ namespace CalvaDor.Orchestration.PipelineSelector.V2PipelineCompatibilityDetecto
                 .Select(endpoint => !endpoint.DefaultWorkerPoolId.IsNullOrEmpty()
                     ? endpoint.DefaultWorkerPoolId.ToWorkerPoolIdOrName()
                     // Fallback to the default worker pool
-                    : ((TinyType<string>)defaultWorkerPoolId).Value.ToWorkerPoolIdOrName()).Distinct();
+                    : defaultWorkerPoolId.Value.ToWorkerPoolIdOrName()).Distinct();
         }
     }
 }

@@ -103,7 +103,7 @@ public class PackageWorkerLeasingExecution
         // dropped, so Result can be shorter than the input list or empty.
         Result = DependencyActionExecutions.Select(x => x.GetResult())
             .Where(s => s is not null)
-            .Select(s => (DependencyRequiredByAction)s!)
+            .Select(s => s!)
             .ToImmutableList();
 
         // Null tells the caller that leasing has finished and Result is now filled.
