@@ -48,8 +48,8 @@ namespace CalvaDor.ScheduledJobs.Jobs.AutoDeployments.MachineFilters
         {
             // The key's environment and tenant are cast to typed ids for the specification and for
             // the comparison below.
-            var environmentId = (DeploymentEnvironmentId)key.EnvironmentId;
-            var tenantId = (TenantId)key.TenantId;
+            var environmentId = key.EnvironmentId;
+            var tenantId = key.TenantId;
 
             // A null release id throws before any query runs.
             if (releaseId == null)
