@@ -117,7 +117,7 @@ namespace CalvaDor.Web.Mapping
         {
             // The enricher type must be registered in the container, or Resolve fails when the
             // mapping runs rather than here.
-            resourceEnricherFactories.Add(scope => (IResourceEnricher<TResource, TModel>)scope.Resolve<TResourceEnricher>());
+            resourceEnricherFactories.Add(scope => scope.Resolve<TResourceEnricher>());
             return this;
         }
 
@@ -140,7 +140,7 @@ namespace CalvaDor.Web.Mapping
         public ResourceMappingBuilder<TResource, TModel> EnrichModel<TModelEnricher>()
             where TModelEnricher : IModelEnricher<TResource, TModel>
         {
-            modelEnricherFactories.Add(scope => (IModelEnricher<TResource, TModel>)scope.Resolve<TModelEnricher>());
+            modelEnricherFactories.Add(scope => scope.Resolve<TModelEnricher>());
             return this;
         }
 

@@ -15,7 +15,7 @@ public class GetAllIconsController : SystemScopedApiController
     }
 
     [HttpGet("icons/all")]
-    [ResponseCache(Location = ResponseCacheLocation.Client, Duration = (int)(7 * 24 * 60 * 60) /*7 days*/)]
+    [ResponseCache(Location = ResponseCacheLocation.Client, Duration = 7 * 24 * 60 * 60 /*7 days*/)]
     public async Task<GetAllIconsResponse> GetAllIcons(GetAllIconsRequest request, CancellationToken cancellationToken)
         => await mediator.Request<GetAllIconsRequest, GetAllIconsResponse>(request, cancellationToken);
 }

@@ -15,7 +15,7 @@ public class GetIconCategoriesController : SystemScopedApiController
     }
 
     [HttpGet("icons/categories")]
-    [ResponseCache(Location = ResponseCacheLocation.Client, Duration = (int)(7 * 24 * 60 * 60) /*7 days*/)]
+    [ResponseCache(Location = ResponseCacheLocation.Client, Duration = 7 * 24 * 60 * 60 /*7 days*/)]
     public async Task<GetIconCategoriesResponse> GetIconCategories(GetIconCategoriesRequest request, CancellationToken cancellationToken)
         => await mediator.Request<GetIconCategoriesRequest, GetIconCategoriesResponse>(request, cancellationToken);
 }

@@ -63,7 +63,7 @@ public class RegisterUserController : SystemScopedApiController
         RegisterUserResponse? response = null;
         await unitOfWorkExecutorProvider.GetExecutor().Execute<IMediator>(async (handler, ct) => 
         { 
-            response = (RegisterUserResponse?)await handler.Do(command, ct);
+            response = await handler.Do(command, ct);
         }, cancellationToken, nameof(HandleRegisterUser));
 
         // The response is assigned inside the delegate; the null-forgiving operator assumes

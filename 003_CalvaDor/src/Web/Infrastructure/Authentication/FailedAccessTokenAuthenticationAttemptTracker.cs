@@ -82,7 +82,7 @@ namespace CalvaDor.Web.Infrastructure.Authentication
             var message = $"Too many failed api authentication attempts detected for IP address '{ipAddress}' and user agent '{userAgent}'. " +
                           $"Access token logins from this IP address will be banned until {banUntil:r}.";
 
-            return Event.Build(EventCategory.IpAddressBanned, (SpaceId)null).FromIpAddress(ipAddress).Append(message);
+            return Event.Build(EventCategory.IpAddressBanned, null).FromIpAddress(ipAddress).Append(message);
         }
 
 

@@ -29,7 +29,7 @@ namespace CalvaDor.Web.Infrastructure.Spaces
             // The system partition maps to a null id, so a request covering only the system
             // partition stamps a null SpaceId.
             var spaceIds = allSpacePartitions.All().Select(partition => partition.Visit(spacePartition => spacePartition.Space.Id,
-                systemPartition => (string) null)).ToArray();
+                systemPartition => null)).ToArray();
             
             // With exactly one partition its id is used without consulting the resource.
             if (spaceIds.Length == 1)
