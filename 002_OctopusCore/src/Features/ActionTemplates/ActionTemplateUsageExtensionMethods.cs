@@ -21,7 +21,7 @@ namespace Octopus.Core.Features.ActionTemplates
             var projectRoutes = Route.Api.ForSpace(source.Space.Id.ToSpaceId()).ForProject(projectPath);
             // Deployment processes link to the process template route, every other process type to
             // the runbook process route.
-            var processPath = (int)source.ProcessType == (int)ProcessType.Deployment
+            var processPath = source.ProcessType == (int)ProcessType.Deployment
                 ? projectRoutes.DeploymentProcess.GetTemplate
                 : projectRoutes.RunbookProcesses.Get;
 

@@ -143,10 +143,10 @@ namespace Octopus.Core.Features.ActionTemplates
                 select new ActionTemplateUsage
                 {
                     ActionTemplateId = property.Value.Value,
-                    RunbookName = processInfo.Item1.Match(_ => (string?)null, x => GetRunbookName(x, runbooksDictionary, versionControlledRunbookSnapshots, runbookNames)),
+                    RunbookName = processInfo.Item1.Match(_ => null, x => GetRunbookName(x, runbooksDictionary, versionControlledRunbookSnapshots, runbookNames)),
                     ProcessId = processInfo.Item1.Match(x => x.Id.ToLegacyStringId(), x => versionControlledFrozenRunbookIds.TryGetValue(x.Id.ToLegacyStringId(), out _) ? x.RunbookId : x.Id.ToLegacyStringId()),
-                    RunbookId = processInfo.Item1.Match(_ => (string?)null, x => x.RunbookId),
-                    DeploymentProcessId = processInfo.Item1.Match(x => x.Id.ToLegacyStringId(), _ => (string?)null),
+                    RunbookId = processInfo.Item1.Match(_ => null, x => x.RunbookId),
+                    DeploymentProcessId = processInfo.Item1.Match(x => x.Id.ToLegacyStringId(), _ => null),
                     ProcessType = processType,
                     Version = action.Properties[SpecialVariables.Action.Template.Version].Value,
                     ActionId = action.Id,

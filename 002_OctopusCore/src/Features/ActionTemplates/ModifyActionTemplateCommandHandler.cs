@@ -130,7 +130,7 @@ public class ModifyActionTemplateCommandHandler : IHandleCommand<ModifyActionTem
             // When both the old and new template are step-package based, the new inputs are mapped
             // against the existing package id, version and inputs; otherwise the raw inputs are
             // stored as they are.
-            var inputs = new StepPackageInputs((JObject)source.Inputs!.Value);
+            var inputs = new StepPackageInputs(source.Inputs!.Value);
             target.ChangeStepPackageInfo(source.StepPackageVersion,
                 target != null && target.Inputs != null && target.StepPackageVersion != null && target.IsFromStepPackage()
                     ? stepPackageInputsMapper.Map(target.StepPackageId!, target.StepPackageVersion!, inputs, target.Inputs)

@@ -120,7 +120,7 @@ public class ParentEnvironmentCreator
         return new EphemeralEnvironmentLifecycle(environment.SpaceId, lifecycleId.ToLifecycleId(), environment.Name,
             lifecycleSlug,
             environment,
-            (ReleaseRetentionPolicy?)null, (TentacleRetentionPolicy?)null);
+            null, null);
     }
 
     async Task<int> CalculateSortOrder(CancellationToken cancellationToken)

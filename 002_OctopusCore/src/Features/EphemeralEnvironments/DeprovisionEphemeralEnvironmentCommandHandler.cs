@@ -53,7 +53,7 @@ public class DeprovisionEphemeralEnvironmentCommandHandler : IHandleCommand<Depr
         // Only projects the environment reports as deprovisionable get a run. If there are none,
         // the environment is still marked and the response holds an empty list.
         var projectsToDeprovisionIn = ephemeralEnvironment.DeprovisionableProjects()
-            .Select(x => (string)x.Value)
+            .Select(x => x.Value)
             .ToList();
 
         var projects = await projectStore.GetManyAsync(projectsToDeprovisionIn, cancellationToken);

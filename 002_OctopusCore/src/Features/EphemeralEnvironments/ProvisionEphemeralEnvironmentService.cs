@@ -65,7 +65,7 @@ namespace Octopus.Core.Features.EphemeralEnvironments
 
             activity?.AddTag("octopus.project_id", project.Id);
             activity?.AddTag("octopus.environment_id", environment.Id);
-            activity?.AddTag("octopus.release_id", (object)release.Id);
+            activity?.AddTag("octopus.release_id", release.Id);
 
             // Only NotProvisioned and Deprovisioned environments go ahead. A failed one is skipped
             // here, so it changes state only through RetryProvisioningEphemeralEnvironment.

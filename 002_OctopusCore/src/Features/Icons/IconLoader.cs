@@ -92,8 +92,8 @@ namespace Octopus.Core.Features.Icons
             var maxSize = Math.Max(icon.IconWidth, icon.IconHeight) * 2;
 
             // Casting to int drops any fraction when the size difference is odd.
-            var xOffset = (int)((maxSize - icon.IconWidth) / 2);
-            var yOffset = (int)((maxSize - icon.IconHeight) / 2);
+            var xOffset = (maxSize - icon.IconWidth) / 2;
+            var yOffset = (maxSize - icon.IconHeight) / 2;
 
             // The colour is HTML-encoded because it comes from the caller and is placed inside an
             // attribute.

@@ -30,7 +30,7 @@ namespace Octopus.Core.Features.MachinePolicies
         {
             // Skip and take come from the shared optional pagination rules, so omitted values
             // follow that default rather than one chosen here.
-            var (skip, take) = ((IOptionalPaginationRequest)request).GetPaginationValues();
+            var (skip, take) = request.GetPaginationValues();
             // Ordering by name before paging keeps pages stable; the total count reflects the
             // filters, not just the returned page.
             var (machinePolicies, totalCount) = await machinePolicyDocumentStore.Query()

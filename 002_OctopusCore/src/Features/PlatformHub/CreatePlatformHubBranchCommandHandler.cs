@@ -28,7 +28,7 @@ public class CreatePlatformHubBranchCommandHandler(
     {
         processTemplatesLicenseChecker.CheckProcessTemplates();
 
-        var platformHubConnectionConfiguration = (PlatformHubConnectionConfiguration) await platformHubConnectionConfigurationDocumentStore.GetConfigurationAsync(cancellationToken);
+        var platformHubConnectionConfiguration = await platformHubConnectionConfigurationDocumentStore.GetConfigurationAsync(cancellationToken);
         // Creating a branch needs update rights on the connection, not just view rights.
         accessChecker.AssertCanUpdate(platformHubConnectionConfiguration);
 

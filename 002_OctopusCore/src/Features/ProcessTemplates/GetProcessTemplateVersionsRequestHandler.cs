@@ -32,7 +32,7 @@ public class GetProcessTemplateVersionsRequestHandler : IHandleRequest<GetProces
     {
         // Skip and take come from the request's optional paging values; the cast selects the
         // extension method for that interface.
-        var (skip, take) = ((IOptionalPaginationRequest)request).GetPaginationValues();
+        var (skip, take) = request.GetPaginationValues();
         var versions = await processTemplateVersionDocumentStore.Query()
             .Where(v => v.ProcessTemplate.Slug == request.Slug)
             .OrderByDescending(v => v.PublishedDate)

@@ -40,7 +40,7 @@ namespace Octopus.Core.Features.ProjectTemplates
             
             // A template with no stored set yields an empty set with a null collection and 0 as
             // the last argument, instead of failing.
-            variableSet ??= new ProjectTemplateVariableSet(request.TemplateSlug, variableSetId, (VariableCollection)null, 0);
+            variableSet ??= new ProjectTemplateVariableSet(request.TemplateSlug, variableSetId, null, 0);
 
             return new GetProjectTemplateSensitiveVariableSetResponse(variableSet.ToProjectTemplateVariablesResource());
         }

@@ -59,7 +59,7 @@ public class GetAllProjectsRequestHandler : IHandleRequest<GetAllProjectsRequest
         // query.
         var databaseProjectsDeploymentSettings = (await deploymentSettingsDocumentStore
             .TryGetManyAsync(databaseProjectSettingsId, cancellationToken))
-            .ToDictionary(settings => (DeploymentSettingsIdentifier)settings.Id);
+            .ToDictionary(settings => settings.Id);
             
         // Loaded for its side effect only: the result is discarded, and the query appears to exist
         // to warm the change tracker before the resource creator runs once per project.

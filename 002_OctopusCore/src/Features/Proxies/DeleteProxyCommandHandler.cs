@@ -76,7 +76,7 @@ namespace Octopus.Core.Features.Proxies
         {
             // Get all machines that reference the proxy
             var documentsUsingProxy = await relatedDocumentLoader
-                .Load<TDocument, string, Proxy, string>(store.AsUserWithAllPermissions(), [((IId<string>)proxy).Id], cancellationToken);
+                .Load<TDocument, string, Proxy, string>(store.AsUserWithAllPermissions(), [proxy.Id], cancellationToken);
 
             // Only endpoints that actually carry a proxy id are updated, since the related lookup
             // may return machines whose endpoint type has no proxy.

@@ -428,6 +428,6 @@ class GetReleaseDeploymentTemplateRequestHandler : IHandleRequest<MessageContrac
 
         // Re-keys the loaded sets by library variable set id so the caller can look them up
         // directly from each snapshot entry.
-        return libraryVariableSets.ToDictionary(set => set.Key, set => currentVariableSets[new VariableSetDatabaseId(set.Value)] as VariableSet);
+        return libraryVariableSets.ToDictionary(set => set.Key, set => currentVariableSets[new VariableSetDatabaseId(set.Value)]);
     }
 }

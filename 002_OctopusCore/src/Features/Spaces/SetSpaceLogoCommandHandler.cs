@@ -34,7 +34,7 @@ namespace Octopus.Core.Features.Spaces
                 throw new DomainException("Invalid or unsupported image provided.");
 
             var space = await spaceStore.GetAsync(command.Id.Value, cancellationToken);
-            var key = new LogoAttachmentKey(AttachmentKeyGenerator.For((IDocument)space, true));
+            var key = new LogoAttachmentKey(AttachmentKeyGenerator.For(space, true));
             var mimeType = new LogoAttachmentMimeType("image/" + imageFormat.ToLowerInvariant());
             var previousLogo = space.LogoAttachmentKey;
 

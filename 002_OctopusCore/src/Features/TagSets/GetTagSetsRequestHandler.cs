@@ -59,7 +59,7 @@ namespace Octopus.Core.Features.TagSets
 
             // The predicate matches everything; all filtering comes from the queryModifier, which
             // swaps in the query built above.
-            var (skip, take) = ((IOptionalPaginationRequest)request).GetPaginationValues();
+            var (skip, take) = request.GetPaginationValues();
             (List<TagSet> resources, int total) page = await query.ToListWithCountAsync(skip, take, cancellationToken);
 
             // A null resource list becomes an empty page, while total is still passed through.

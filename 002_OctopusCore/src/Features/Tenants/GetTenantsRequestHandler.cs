@@ -33,7 +33,7 @@ class GetTenantsRequestHandler :
 
     public async Task<GetTenantsResponse> Handle(GetTenantsRequest request, CancellationToken cancellationToken)
     {
-        var (skip, take) = ((IOptionalPaginationRequest)request).GetPaginationValues();
+        var (skip, take) = request.GetPaginationValues();
 
         var tenants = (await tenantsDocumentStore.WithFullTableCache().Query()
                 .OrderBy(x => x.Name)

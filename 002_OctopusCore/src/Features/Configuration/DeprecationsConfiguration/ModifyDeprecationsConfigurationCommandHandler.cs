@@ -73,7 +73,7 @@ public class ModifyDeprecationsConfigurationCommandHandler : IHandleCommand<Modi
         var newState = new Model.Deprecations.DeprecationsConfiguration.DeprecatedFeatureState
         {
             Enabled = commandValue.Value,
-            LastEnabledAt = commandValue.Value ? clock.GetUtcTime() : (DateTimeOffset?)null
+            LastEnabledAt = commandValue.Value ? clock.GetUtcTime() : null
         };
 
         return newState;

@@ -66,7 +66,7 @@ public class ListArgoCDApplicationsRequestHandler : IHandleRequest<ListArgoCDApp
         return new ListArgoCDApplicationsResponse(
             apps.data.Select(app => app.ToArgoCDApplicationResource(gitCredentialSelector)).ToArray(),
             gatewayTotal,
-            apps.filteredCount >= gatewayTotal ? (int?)null : apps.filteredCount
+            apps.filteredCount >= gatewayTotal ? null : apps.filteredCount
         );
     }
 }

@@ -45,7 +45,7 @@ namespace Octopus.Core.Features.Machines.DeploymentTargets
             // Each collection goes through object.ToString(), so the text depends on that type's
             // ToString override; if it only yields the type name, edits to these collections leave
             // the hash unchanged.
-            var string_concat_operands = new[] {((object)model.Roles).ToString(), ((object)model.EnvironmentIds).ToString(), ((object)model.TenantIds).ToString(), ((object)model.TenantTags).ToString()};
+            var string_concat_operands = new[] {model.Roles.ToString(), model.EnvironmentIds.ToString(), model.TenantIds.ToString(), model.TenantTags.ToString()};
 
             // string.GetHashCode is randomised per process, so this value is only comparable
             // within one process and must never be persisted or sent elsewhere.

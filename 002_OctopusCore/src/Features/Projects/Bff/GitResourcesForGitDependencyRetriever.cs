@@ -118,7 +118,7 @@ namespace Octopus.Core.Features.Projects.Bff
             // returns all references.
             var filteredReferences = !string.IsNullOrEmpty(request.SearchByName)
                 ? references
-                    .Where(x => ((GitRef?)x)!.ToShortName().Contains(request.SearchByName, StringComparison.InvariantCultureIgnoreCase))
+                    .Where(x => x!.ToShortName().Contains(request.SearchByName, StringComparison.InvariantCultureIgnoreCase))
                     .ToArray()
                 : references;
 

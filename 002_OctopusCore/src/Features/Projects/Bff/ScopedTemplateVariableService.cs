@@ -87,7 +87,7 @@ public class ScopedTemplateVariableService
         // ToDictionary throws if two stored variables share template, tenant and environment set,
         // so the store is expected to hold at most one variable per combination.
         return allVariables.ToDictionary(
-            v => (ScopedTenantVariableCombinationKey)new ScopedTenantVariableCombinationKey(v.VariableTemplateId, v.TenantId, v.VariableScopes.Select(vs => vs.EnvironmentId).ToHashSet()));
+            v => new ScopedTenantVariableCombinationKey(v.VariableTemplateId, v.TenantId, v.VariableScopes.Select(vs => vs.EnvironmentId).ToHashSet()));
     }
 
     /// <summary>

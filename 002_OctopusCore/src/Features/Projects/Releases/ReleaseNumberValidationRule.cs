@@ -66,7 +66,7 @@ namespace Octopus.Core.Features.Projects.Releases
 
             // With no earlier releases the mask is applied to a null version.
             if (releases.Count == 0)
-                return OctopusVersionMaskParser.ApplyMask(requestedVersion, (IVersion)null)
+                return OctopusVersionMaskParser.ApplyMask(requestedVersion, null)
                     .ToString();
 
             var matchingVersions = parsedMask.GetLatestMaskedVersions(releases.Select(r => r.Version).ToList());

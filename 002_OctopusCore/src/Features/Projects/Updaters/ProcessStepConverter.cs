@@ -255,7 +255,7 @@ public class ProcessStepConverter
         if (existing == null || !existing.IsFromStepPackage())
         {
             // The cast throws if the submitted inputs are not a JSON object.
-            return incoming.Inputs != null ? new StepPackageInputs((JObject)incoming.Inputs.Value) : null;
+            return incoming.Inputs != null ? new StepPackageInputs(incoming.Inputs.Value) : null;
         }
 
         var existingInputs = existing.Inputs;
@@ -278,7 +278,7 @@ public class ProcessStepConverter
             existingInputs = migrationResult.Inputs;
         }
 
-        var incomingInputs = new StepPackageInputs((JObject)incoming.Inputs.Value);
+        var incomingInputs = new StepPackageInputs(incoming.Inputs.Value);
 
         return stepPackageInputsMapper.Map(incoming.StepPackageId, incoming.StepPackageVersion, incomingInputs, existingInputs);
     }

@@ -164,7 +164,7 @@ namespace Octopus.Core.Features.Runbooks.Telemetry
             // refs/heads form for the same branch count as equal. The default branch is cast to
             // GitRef so both sides are normalised the same way.
             return runbookGitId.GitRef.ToCanonicalName()
-                .Equals(((GitRef)gitPersistenceSettings.DefaultBranch).ToCanonicalName(), StringComparison.OrdinalIgnoreCase);
+                .Equals(gitPersistenceSettings.DefaultBranch.ToCanonicalName(), StringComparison.OrdinalIgnoreCase);
         }
     }
 }

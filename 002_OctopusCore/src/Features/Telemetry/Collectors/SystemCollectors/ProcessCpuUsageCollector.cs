@@ -31,7 +31,7 @@ namespace Octopus.Core.Features.Telemetry.Collectors.SystemCollectors
             // Percentage is CPU time divided by wall-clock time since the process started. For
             // example, 30 minutes of CPU over 60 minutes of uptime gives 50. On more than one core
             // the result can exceed 100, and the cast truncates any fraction.
-            return (int)((double)currentProcess.TotalProcessorTime.Ticks / (double)(clock.GetLocalTime().Subtract(currentProcess.StartTime).Ticks) * 100d);
+            return (int)(currentProcess.TotalProcessorTime.Ticks / (double)(clock.GetLocalTime().Subtract(currentProcess.StartTime).Ticks) * 100d);
         }
     }
 }
