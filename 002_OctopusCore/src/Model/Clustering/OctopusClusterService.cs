@@ -206,7 +206,7 @@ namespace Octopus.Core.Model.Clustering
         {
             using var transaction = await store.BeginTransactionAsync("OctopusClusterService.GetAllActiveExecutionableNodes", cancellationToken, IsolationLevel.ReadCommitted);
             var executionCapableNodeStatusIds = (await transaction.Query<CalvaDorNodeStatus>().ToListAsync(cancellationToken))
-                .Where(status => ((ServiceMode)status.ServiceMode).HasFlag(ServiceMode.Executions) && status.IsAlive(clock.GetUtcTime()))
+                .Where(status => status.ServiceMode.HasFlag(ServiceMode.Executions) && status.IsAlive(clock.GetUtcTime()))
                 .Select(nodeStatus => nodeStatus.CalvaDorNodeId).ToArray();
             return (await transaction.Query<CalvaDorNode>().ToListAsync(cancellationToken))
                 .Where(node => executionCapableNodeStatusIds.Contains(node.Id)).ToList();

@@ -267,7 +267,7 @@ namespace Octopus.Core.Model.Projects
         {
             // Cast to the nullable type so the comparison is against null, not a value-typed
             // default.
-            if (idOrName == (ChannelIdOrName?)null)
+            if (idOrName == null)
             {
                 return false;
             }

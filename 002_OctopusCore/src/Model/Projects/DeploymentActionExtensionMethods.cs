@@ -198,7 +198,7 @@ public static class DeploymentActionExtensionMethods
     {
         if (action.IsFromStepPackage())
         {
-            var tokens = gitSourceReferencePaths.Select(path => action.Inputs.GetTokenAt(path) as JToken);
+            var tokens = gitSourceReferencePaths.Select(path => action.Inputs.GetTokenAt(path));
             return tokens.Any(IsProjectTypeGitSourceReferenceToken);
         }
 
@@ -216,7 +216,7 @@ public static class DeploymentActionExtensionMethods
 
         foreach (var path in gitSourceReferencePaths)
         {
-            var gitSourceReferenceToken = action.Inputs.GetTokenAt(path) as JToken;
+            var gitSourceReferenceToken = action.Inputs.GetTokenAt(path);
             if (IsProjectTypeGitSourceReferenceToken(gitSourceReferenceToken))
                 return gitSourceReferenceToken["referenceId"].ToString();
         }

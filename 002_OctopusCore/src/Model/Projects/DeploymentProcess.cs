@@ -61,7 +61,7 @@ public partial class DeploymentProcess : IProcess, IHaveResolvedSteps, IHaveOrde
     public ProjectPath? ProjectPath => Id switch
     {
         DeploymentProcessDatabaseId => ProjectId.ToProjectPath(),
-        DeploymentProcessGitId gitId => (gitId.ProjectId, (GitRef)gitId.GitRef).ToProjectPath(),
+        DeploymentProcessGitId gitId => (gitId.ProjectId, gitId.GitRef).ToProjectPath(),
         null => null,
         _ => throw new InvalidOperationException($"Unrecognised {nameof(DeploymentProcessIdentifier)} of type {Id.GetType()}")
     };

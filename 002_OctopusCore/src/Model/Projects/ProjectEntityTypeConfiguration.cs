@@ -37,12 +37,12 @@ namespace Octopus.Core.Model.Projects
             // concurrency checks, so a stale value does not make a save fail.
             builder.Property(p => p.DataVersion).IsRowVersion().IsConcurrencyToken(false);
 
-            ((EntityTypeBuilder)builder).Property("PrimaryFeatureToggleClientIdentifierSigningKey")
+            builder.Property("PrimaryFeatureToggleClientIdentifierSigningKey")
                 .HasConversion(featureToggleClientIdentifierSigningKeyConverter, featureToggleClientIdentifierSigningKeyComparer);
-            ((EntityTypeBuilder)builder).Property("ExpiringFeatureToggleClientIdentifierSigningKey")
+            builder.Property("ExpiringFeatureToggleClientIdentifierSigningKey")
                 .HasConversion(featureToggleClientIdentifierSigningKeyConverter, featureToggleClientIdentifierSigningKeyComparer);
 
-            ((EntityTypeBuilder)builder).Property("Json")
+            builder.Property("Json")
                 .HasConversion(jsonConverter, jsonComparer);
 
             // Tags are owned rows keyed by project and tag, so one project cannot hold the same

@@ -10,7 +10,7 @@ namespace Octopus.Core.Model.Projects
         [return: NotNullIfNotNull("value")]
         public static ProjectGroupId? ToProjectGroupId(this string value)
         {
-            return !string.IsNullOrWhiteSpace(value) ? new ProjectGroupId(value) : (ProjectGroupId?)null;
+            return !string.IsNullOrWhiteSpace(value) ? new ProjectGroupId(value) : null;
         }
     }
 }

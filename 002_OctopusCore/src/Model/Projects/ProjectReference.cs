@@ -119,7 +119,7 @@ public record GitProjectReference : ProjectReference
     /// </summary>
     public static GitProjectReference ForDefaultBranch(Project project) =>
         project.PersistenceSettings is GitPersistenceSettings gitPersistenceSettings
-            ? new GitProjectReference(project, (GitRef)gitPersistenceSettings.DefaultBranch)
+            ? new GitProjectReference(project, gitPersistenceSettings.DefaultBranch)
             : throw new ArgumentException("Cannot create GitProjectReference for non-Git project");
 
     public GitRef GitRef { get; }

@@ -17,7 +17,7 @@ namespace Octopus.Core.Model.Configuration.OpenTelemetry
         {
             // The cast assumes the base store returns this document type for this Id. Any other
             // type throws InvalidCastException.
-            return (OpenTelemetryTraceFileExportConfiguration)await GetConfigurationAsync(cancellationToken);
+            return await GetConfigurationAsync(cancellationToken);
         }
 
         /// <summary>

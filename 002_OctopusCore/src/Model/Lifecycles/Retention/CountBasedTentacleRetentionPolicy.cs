@@ -53,7 +53,7 @@ public class CountBasedTentacleRetentionPolicy : TentacleRetentionPolicy
         if (obj.GetType() != GetType()) return false;
 
         // The cast to the base type selects the typed Equals overload rather than this one.
-        return Equals((TentacleRetentionPolicy)(CountBasedTentacleRetentionPolicy)obj);
+        return Equals((CountBasedTentacleRetentionPolicy)obj);
     }
 
     public override int GetHashCode() => HashCode.Combine(Type, (int)Unit, QuantityToKeep);

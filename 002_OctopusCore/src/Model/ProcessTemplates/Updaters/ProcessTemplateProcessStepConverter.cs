@@ -222,7 +222,7 @@ namespace Octopus.Core.Model.ProcessTemplates.Updaters
             if (existing is null || !existing.IsFromStepPackage())
             {
                 return incoming.Inputs is not null
-                    ? new StepPackageInputs((JObject)incoming.Inputs.Value)
+                    ? new StepPackageInputs(incoming.Inputs.Value)
                     : null;
             }
 
@@ -246,7 +246,7 @@ namespace Octopus.Core.Model.ProcessTemplates.Updaters
             }
 
             // Here incoming inputs must be present and a JSON object. Otherwise the cast throws.
-            var incomingOctoPackInputs = new StepPackageInputs((JObject)incoming.Inputs!.Value);
+            var incomingOctoPackInputs = new StepPackageInputs(incoming.Inputs!.Value);
             return stepPackageInputsMapper.Map(incoming.StepPackageId, incoming.StepPackageVersion, incomingOctoPackInputs, existingInputs);
         }
     }

@@ -148,7 +148,7 @@ namespace Octopus.Core.Model.ProjectTemplates.Snapshot
                 action.Packages.DeepClone(),
                 action.GitDependencies.DeepClone(),
                 action.Condition,
-                (Dictionary<string, PropertyValue>)action.Properties.DeepClone(),
+                action.Properties.DeepClone(),
                 action.StepPackageVersion,
                 action.Inputs);
 

@@ -163,7 +163,7 @@ public partial class ProjectTemplateSnapshot
             else if (processTemplateUsagesBySlug.TryGetValue(slug, out var processTemplateUsage))
             {
                 // Cloned so the returned process does not share usage objects with this snapshot.
-                processElements.Add((ProcessTemplateUsage)processTemplateUsage.DeepClone());
+                processElements.Add(processTemplateUsage.DeepClone());
             }
             else
             {

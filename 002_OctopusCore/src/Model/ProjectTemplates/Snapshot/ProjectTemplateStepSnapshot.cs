@@ -72,7 +72,7 @@ namespace Octopus.Core.Model.ProjectTemplates.Snapshot
                 step.StartTrigger,
                 step.PackageRequirement,
                 step.Actions.Select(ProjectTemplateActionSnapshot.Create).ToList(),
-                (Dictionary<string, PropertyValue>)step.Properties.DeepClone());
+                step.Properties.DeepClone());
         }
 
         public string Id { get; init; }
