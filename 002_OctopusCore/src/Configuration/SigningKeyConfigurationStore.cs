@@ -28,7 +28,7 @@ namespace Octopus.Core.Configuration
         /// <summary>
         /// Get throws when the document is missing or has another type. It never returns null.
         /// </summary>
-        public SigningKeyConfiguration Get() => GetConfiguration() as SigningKeyConfiguration ?? throw new System.Exception("Signing key configuration not found");
+        public SigningKeyConfiguration Get() => GetConfiguration() ?? throw new System.Exception("Signing key configuration not found");
 
         public async Task Set(SigningKeyConfiguration configuration, CancellationToken cancellationToken) =>
             await SetConfiguration(configuration, cancellationToken);

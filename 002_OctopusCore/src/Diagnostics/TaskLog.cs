@@ -497,7 +497,7 @@ public class TaskLog : IChildContextTaskLog
             // once.
             if (cache.TryRemove(taskLog.CorrelationId, out var target))
             {
-                ((TaskLog)target).Finish();
+                target.Finish();
             }
         }
 

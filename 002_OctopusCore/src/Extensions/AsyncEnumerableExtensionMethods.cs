@@ -16,7 +16,7 @@ public static class AsyncEnumerableExtensionMethods
             // Encapsulate the value and index it comes with
             .Select((x, index) => (x, index))
             // Group values that have the same block number together
-            .GroupBy(x => (int) (x.index / blockSize), y => y.x)
+            .GroupBy(x => x.index / blockSize, y => y.x)
             // Convert the result to an async enumerable
             .Select(group => group.ToAsyncEnumerable());
 #pragma warning restore CA1305

@@ -18,7 +18,7 @@ namespace Octopus.Core.Extensions
         {
             // Every document must also implement IId<string>; the cast throws InvalidCastException
             // for one that does not.
-            return documents.Select(document => ((IId<string>)document).Id).ToReferenceCollection<T>();
+            return documents.Select(document => document.Id).ToReferenceCollection<T>();
         }
 
         public static ReferenceCollection<DeploymentEnvironmentIdOrName> Except(this ReferenceCollection<DeploymentEnvironmentIdOrName> references, IEnumerable<StaticDeploymentEnvironment> toExclude)

@@ -17,7 +17,7 @@ namespace Octopus.Core.Infrastructure
                 .ParametersToDictionary()
                 .ToDictionary(
                     x => x.Key,
-                    x => (object) FormatAdditionalParameterValue(x.Value));
+                    x => FormatAdditionalParameterValue(x.Value));
 
             // Skip and Take are set here, after the extra parameters, so they win over any
             // same-named property.

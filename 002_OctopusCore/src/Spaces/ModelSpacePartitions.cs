@@ -41,7 +41,7 @@ namespace Octopus.Core.Spaces
         {
             return Visit<ISpacePartition>(document.GetType(),
                     spacePartitions => spacePartitions.SingleOrDefault(p => p.Space.Id == ((IHaveSpace)document).SpaceId),
-                    partitions => partitions.SingleOrDefault(p => p.Visit(s => s.Space.Id, _ => (string)null) == ((IHaveSpace)document).SpaceId),
+                    partitions => partitions.SingleOrDefault(p => p.Visit(s => s.Space.Id, _ => null) == ((IHaveSpace)document).SpaceId),
                     () => SystemPartition.Instance)
                 .ToMaybe();
         }

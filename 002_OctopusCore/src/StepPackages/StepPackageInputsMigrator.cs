@@ -101,7 +101,7 @@ public class StepPackageInputsMigrator(
         // Nulls are cleaned from the script output before it is wrapped as the new inputs.
         var sanitizedJToken = StepPackageInputsMigrationJTokenHelpers.SanitizeNullsInJToken(jObject);
 
-        return new StepPackageInputsMigrationResult(targetVersion, new StepPackageInputs((JObject)JObject.FromObject(sanitizedJToken)));
+        return new StepPackageInputsMigrationResult(targetVersion, new StepPackageInputs(JObject.FromObject(sanitizedJToken)));
     }
 
     async Task<string> GetInputSchema(string stepId, string version, CancellationToken cancellationToken)

@@ -161,7 +161,7 @@ namespace Octopus.Core.StepPackages
         public IEnumerable<StepPackageIdentifier> GetLatestForAllMajorVersions(string packageId)
             => index
                    .Where(identifier => identifier.Id == packageId)
-                   .GroupBy(identifier => ((SemanticVersion)identifier.Version).Major)
+                   .GroupBy(identifier => identifier.Version.Major)
                    .Select(g => g.MaxBy(identifier => identifier.Version))
                    .WhereNotNull();
 
@@ -171,7 +171,7 @@ namespace Octopus.Core.StepPackages
         public StepPackageIdentifier? GetLatestForMajorVersion(string packageId, int majorVersion)
             => index
                .Where(identifier => identifier.Id == packageId)
-               .Where(identifier => ((SemanticVersion)identifier.Version).Major == majorVersion)
+               .Where(identifier => identifier.Version.Major == majorVersion)
                .MaxBy(identifier => identifier.Version);
 
         /// <summary>

@@ -76,7 +76,7 @@ namespace Octopus.Core.UpgradeScripts
         {
             // The properties are read through a typed dictionary so the validator can decide the
             // script source; only the raw JObject is edited.
-            var propertiesAsVariables = ((JToken)properties).ToObject<PropertiesDictionary>(JsonSerializer.Create(JsonSerialization.GetBasicWebResponseSerializerSettings()));
+            var propertiesAsVariables = properties.ToObject<PropertiesDictionary>(JsonSerializer.Create(JsonSerialization.GetBasicWebResponseSerializerSettings()));
             //script from package
             if (DeploymentActionValidator.IsScriptFromPackage(propertiesAsVariables))
                 return new [] {

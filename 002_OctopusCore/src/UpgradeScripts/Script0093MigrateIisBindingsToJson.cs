@@ -163,7 +163,7 @@ namespace Octopus.Core.UpgradeScripts
                     ipAddress = httpBindingSections.Length >= 1 ? httpBindingSections[0] ?? string.Empty : string.Empty,
                     port = httpBindingSections.Length >= 2 ? httpBindingSections[1] ?? string.Empty : string.Empty,
                     host = httpBindingSections.Length >= 3 ? httpBindingSections[2] ?? string.Empty : string.Empty,
-                    requireSni = bindingParts.Length >= 5 ? bindingParts[4] : (object)false,
+                    requireSni = bindingParts.Length >= 5 ? bindingParts[4] : false,
                     enabled = DetermineIfEnabled(bindingParts)
                 };
             }

@@ -218,7 +218,7 @@ namespace Octopus.Core.UpgradeScripts
         /// </summary>
         internal static JObject ConvertMachinePolicyJson(JObject originalJson)
         {
-            var json = (JToken)originalJson.DeepClone();
+            var json = originalJson.DeepClone();
 
             ConvertHealthCheckType(json);
             ConvertHealthCheckPolicy(json, TentacleEndpointHealthCheckPolicyPropertyName, PowerShellHealthCheckPolicyPropertyName);

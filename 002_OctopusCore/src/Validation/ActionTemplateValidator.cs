@@ -56,7 +56,7 @@ public class ActionTemplateValidator :
             {
                 // The rule is attached to Packages, so the whole template is read back from the
                 // parent context to reach its parameters.
-                var parameters = ((ActionTemplate)context.InstanceToValidate)
+                var parameters = context.InstanceToValidate
                     .Parameters
                     .Where(p => p.DisplaySettings.ContainsKey(ControlTypeDisplayExtensionMethods.DisplaySettingsKey) && p.DisplaySettings[ControlTypeDisplayExtensionMethods.DisplaySettingsKey] == "Package")
                     .ToList();

@@ -361,7 +361,7 @@ namespace Octopus.Core.Validation
 
                 // The parameter is looked up on the parent action, not on the package. The cast
                 // holds because this rule is only ever registered on DeploymentAction.
-                if (!((DeploymentAction)context.InstanceToValidate).Properties.TryGetValue(parameterName, out var parameterValue))
+                if (!context.InstanceToValidate.Properties.TryGetValue(parameterName, out var parameterValue))
                 {
                     context.AddFailure($"Package parameter '{parameterName}' is missing");
                     return;

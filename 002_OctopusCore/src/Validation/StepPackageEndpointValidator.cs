@@ -15,7 +15,7 @@ public class StepPackageEndpointValidator : AbstractValidator<StepPackageEndpoin
         RuleFor(x => x.Inputs)
             .CustomAsync(async (StepPackageInputs inputs, ValidationContext<StepPackageEndpoint> context, CancellationToken innerCancellationToken) =>
             {
-                var endpoint = context.InstanceToValidate as StepPackageEndpoint;
+                var endpoint = context.InstanceToValidate;
 
                 // Assumes the instance being validated is a StepPackageEndpoint and that
                 // Inputs.Value is set; otherwise this throws.

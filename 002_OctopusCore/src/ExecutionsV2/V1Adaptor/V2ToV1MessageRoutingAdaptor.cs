@@ -64,7 +64,7 @@ public class V2ToV1MessageRoutingAdaptor
     {
         await RouteMessages((ISideEffect)sideEffect,
               async (si) => await callIntegrator((T)si),
-              async (e) => (ISideEffect)await callHandler(e),
+              async (e) => await callHandler(e),
               cancellationToken);
     }
 }

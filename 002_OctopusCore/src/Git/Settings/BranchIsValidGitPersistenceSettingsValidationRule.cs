@@ -14,7 +14,7 @@ namespace Octopus.Core.Git.Settings
             errors = new List<string>();
             // A null default branch passes here, since the required-fields rule reports it. A set
             // branch is turned into its canonical reference name before the name check.
-            if (settings.DefaultBranch != null && !LibGit2Sharp.Reference.IsValidName(((GitRef)settings.DefaultBranch).ToCanonicalName()))
+            if (settings.DefaultBranch != null && !LibGit2Sharp.Reference.IsValidName(settings.DefaultBranch.ToCanonicalName()))
             {
                 errors.Add($"'{settings.DefaultBranch.Value}' is not a valid branch name.");
                 return false;

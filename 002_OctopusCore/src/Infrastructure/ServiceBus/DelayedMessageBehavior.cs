@@ -49,7 +49,7 @@ public class DelayedMessageBehavior : Behavior<IIncomingLogicalMessageContext>
 
         // Sends the same message instance from inside the incoming pipeline, so the send joins the
         // receive context rather than being a standalone send.
-        await ((IPipelineContext)context).Send(context.Message.Instance, sendOptions);
+        await context.Send(context.Message.Instance, sendOptions);
     }
 
     /// <summary>

@@ -42,7 +42,7 @@ namespace Octopus.Core.Packages.Docker
             // https://github.com/docker/cli/blob/c97ba43f8fda4d684888a63d062339cd9bacc71d/cli/command/search.go#L103
             // Dockerhub removed most of the search functionality from their v2 endpoint because it is such a high traffic endpoint
             // https://www.docker.com/changelog/new-docker-hub-api-endpoints
-            return await ((IPackageFeed) dockerHubV1Feed).SearchPackages(term, logger, cancellationToken, skip, take);
+            return await dockerHubV1Feed.SearchPackages(term, logger, cancellationToken, skip, take);
         }
 
         /// <summary>

@@ -33,7 +33,7 @@ namespace Octopus.Core.Packages.NuGet
         public async Task<int> Install(Stream packageStream, string directory, ILog log, bool suppressNestedScriptWarning, CancellationToken cancellationToken)
         {
             var resolver = new SuppliedDirectoryPackagePathResolver(directory);
-            var extractionContext = new PackageExtractionContext(PackageSaveMode.Files, XmlDocFileSaveMode.None, (ClientPolicyContext)null, NullLogger.Instance)
+            var extractionContext = new PackageExtractionContext(PackageSaveMode.Files, XmlDocFileSaveMode.None, null, NullLogger.Instance)
             {
                 CopySatelliteFiles = false
             };

@@ -45,7 +45,7 @@ namespace Octopus.Core.Persistence.Git
             return gitDocumentStore;
 
             void ApplyDecorator<TDecorator>() where TDecorator : IDocumentStore<TDocument, TKey> =>
-                gitDocumentStore = (IDocumentStore<TDocument, TKey>) lifetimeScope.Resolve<TDecorator>(TypedParameter.From(gitDocumentStore));
+                gitDocumentStore = lifetimeScope.Resolve<TDecorator>(TypedParameter.From(gitDocumentStore));
         }
     }
 }

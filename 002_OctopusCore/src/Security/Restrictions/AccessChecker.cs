@@ -115,7 +115,7 @@ namespace Octopus.Core.Security.Restrictions
             // give two OR branches.
             var perSpaceFilters = spacesContainingSomeViewPermissions
                 .Select(partition => (partition, expression: GetExpressionFilterConditionForViewingInPartition(partition.GetSpaceIdOrSystemId())))
-                .GroupBy(p => (Expression)p.expression,
+                .GroupBy(p => p.expression,
                     (expression, g) => new { expression, partitions = g.Select(e => e.partition).ToList() },
                     ExpressionEqualityComparer.Instance);
 

@@ -143,7 +143,7 @@ namespace Octopus.Core.UpgradeScripts.Helpers
 
                             ((dynamic) jObject).GrantedPermissions = JToken.FromObject(grantedPemissions);
 
-                            var updatedjsonString = JsonConvert.SerializeObject(jObject, JsonSettings) as string;
+                            var updatedjsonString = JsonConvert.SerializeObject(jObject, JsonSettings);
 
                             // The update runs on a new command from the factory while this reader
                             // is still open; the connection must allow that.

@@ -24,7 +24,7 @@ public static class MapFromRunbookRunToExecutionDto
             runbookRun.ProjectId,
             runbookRun.EnvironmentId,
             runbookRun.TenantId,
-            (ChannelId?)null,
+            null,
             runbookRun.DeployedById,
             runbookRun.TaskId,
             runbookRun.SkipActions,

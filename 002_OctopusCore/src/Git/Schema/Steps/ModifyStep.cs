@@ -57,6 +57,6 @@ public abstract class ModifyStep<TDocument, TKey> : IModifyStep where TDocument 
         var contents = context.OclSerializer.Serialize(oclDocument);
         // Writing needs a read-write file system; the cast throws if the operation only supports
         // reading.
-        await ((IReadWriteVirtualFileSystem)context.FileSystemOperation).WriteFile(FileName, contents, cancellationToken);
+        await context.FileSystemOperation.WriteFile(FileName, contents, cancellationToken);
     }
 }

@@ -19,6 +19,6 @@ public abstract class RemoveStep : IMigrationStep
         cancellationToken.ThrowIfCancellationRequested();
         // Deleting needs a read-write file system; the cast throws if the operation only supports
         // reading.
-        await ((IReadWriteVirtualFileSystem)context.FileSystemOperation).DeleteFile(FileName, cancellationToken);
+        await context.FileSystemOperation.DeleteFile(FileName, cancellationToken);
     }
 }

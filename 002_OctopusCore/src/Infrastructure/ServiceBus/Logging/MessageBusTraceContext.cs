@@ -299,7 +299,7 @@ public class MessageBusTraceContext : ILogEventEnricher
         var processingTime = CompletedAt.Value - StartedAt.Value;
 
         // Attach as many fields as "logical/standard" fields to the log as possible, with useful names for ELK
-        logger = logger.ForContext((ILogEventEnricher)this)
+        logger = logger.ForContext(this)
             .ForContext("SentAt", SentAt, false)
             .ForContext("DeliverAt", DeliverAt, false)
             .ForContext("DequeuedAt", DequeuedAt, false)

@@ -325,7 +325,7 @@ namespace Octopus.Core.Persistence.Database.Deletion
             // deletion.
             Veto(RelationshipIdentifier.AutomaticReleaseCreationToChannel,
                 "Channels that are used by an automatic release creation strategy cannot be remove until the strategy is updated.",
-                condition: (channel, doc) => (doc.Document as Project)?.ReleaseCreationStrategy.ChannelId == ((IId<string>)channel).Id,
+                condition: (channel, doc) => (doc.Document as Project)?.ReleaseCreationStrategy.ChannelId == channel.Id,
                 formatter: _ => "The project is configured with an automatic release creation (ARC) strategy using this Channel. Update or remove the ARC strategy before deleting this Channel.");
 
             // The team names are resolved through the scoped user roles, which are loaded with all

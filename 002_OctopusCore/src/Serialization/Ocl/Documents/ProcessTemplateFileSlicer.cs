@@ -27,12 +27,12 @@ public static class ProcessTemplateFileSlicer
         // modify the collection being enumerated.
         foreach (var block in GetStepBlocks(body))
         {
-            ((OclBody)body).Remove(block);
+            body.Remove(block);
         }
         
         foreach (var block in GetParameterBlocks(body))
         {
-            ((OclBody)body).Remove(block);
+            body.Remove(block);
         }
 
         return body;

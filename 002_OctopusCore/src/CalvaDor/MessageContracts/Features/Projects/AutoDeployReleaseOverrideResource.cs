@@ -32,7 +32,7 @@ namespace CalvaDor.MessageContracts.Features.Projects
         {
             public bool Equals(AutoDeployReleaseOverrideResource? x, AutoDeployReleaseOverrideResource? y)
             {
-                if ((object) x == (object) y) return true;
+                if (x == y) return true;
                 if (x == null) return false;
                 if (y == null) return false;
                 // Objects of different runtime types are never equal, even when their ids match.

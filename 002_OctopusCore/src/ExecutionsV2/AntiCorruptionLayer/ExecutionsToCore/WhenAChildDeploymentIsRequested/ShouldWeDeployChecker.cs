@@ -127,7 +127,7 @@ ORDER BY
                     var version = await reader.GetFieldValueAsync<string>(0, cancellationToken);
                     // ExternalId may be NULL on the task, so the active deployment can have no
                     // external id; it then never equals the requested one.
-                    Guid? externalId = await reader.IsDBNullAsync(1, cancellationToken) ? null : (Guid?)await reader.GetFieldValueAsync<Guid>(1, cancellationToken);
+                    Guid? externalId = await reader.IsDBNullAsync(1, cancellationToken) ? null : await reader.GetFieldValueAsync<Guid>(1, cancellationToken);
                     var serverTaskId = (await reader.GetFieldValueAsync<string>(2, cancellationToken)).ToServerTaskId();
                     var deploymentId = (await reader.GetFieldValueAsync<string>(3, cancellationToken)).ToDeploymentId();
 

@@ -37,8 +37,8 @@ namespace Octopus.Core.Persistence.Database.Indexes.Relationships
         {
             // Casts to IEnumerable<string> so LINQ Contains with the comparer is used; team ids
             // match ignoring case, so "teams-1" finds "Teams-1".
-            return ((IEnumerable<string>)subscription.EventNotificationSubscription.EmailTeams).Contains(team.Id, StringComparer.OrdinalIgnoreCase) ||
-                   ((IEnumerable<string>)subscription.EventNotificationSubscription.WebhookTeams).Contains(team.Id, StringComparer.OrdinalIgnoreCase);
+            return subscription.EventNotificationSubscription.EmailTeams.Contains(team.Id, StringComparer.OrdinalIgnoreCase) ||
+                   subscription.EventNotificationSubscription.WebhookTeams.Contains(team.Id, StringComparer.OrdinalIgnoreCase);
         }
     }
 }

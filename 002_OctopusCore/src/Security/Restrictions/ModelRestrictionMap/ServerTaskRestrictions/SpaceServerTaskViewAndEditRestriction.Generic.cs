@@ -136,7 +136,7 @@ namespace Octopus.Core.Security.Restrictions.ModelRestrictionMap.ServerTaskRestr
             // change into Cancelling or Canceled goes down the cancel path. Any other update,
             // including one that keeps an already cancelled state, uses the edit rules below.
             if (model.State != storedModel.State && (model.State == ServerTaskState.Cancelling || model.State == ServerTaskState.Canceled))
-                return CanCancelTask((ServerTask)model, principal, queryExecutor);
+                return CanCancelTask(model, principal, queryExecutor);
 
             RestrictionResult GetResultOnServerTaskType()
             {
