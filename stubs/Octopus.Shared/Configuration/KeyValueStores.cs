@@ -79,7 +79,7 @@ public abstract class DictionaryKeyValueStore : IWritableKeyValueStore
 
     public bool Set<TData>(string name, TData value, ProtectionLevel protectionLevel = ProtectionLevel.None)
     {
-        if (value == null) return Set(name, (string?)null, protectionLevel);
+        if (value == null) return Set(name, null, protectionLevel);
         var text = value switch
         {
             string s => s,

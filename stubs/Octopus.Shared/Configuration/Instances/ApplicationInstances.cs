@@ -344,7 +344,7 @@ public class ContributedKeyValueStore : IWritableKeyValueStore
             _ => JsonConvert.SerializeObject(value)
         }, protectionLevel);
 
-    public bool Remove(string name) => Set(name, (string?)null);
+    public bool Remove(string name) => Set(name, null);
 
     public bool Save() => false;
 }
