@@ -56,7 +56,7 @@ namespace Octopus.Manager.Core.Shared.CommonTabs {
             proxyConfiguration.CustomProxyPassword = proxyPassword;
             proxyConfiguration.UseDefaultProxy = useDefaultProxy;
 
-            ((Octopus.Shared.Configuration.IModifiableConfiguration)proxyConfiguration).Save();
+            proxyConfiguration.Save();
             OnPropertyChanged("HasChanged");
             // Reloading after saving clears HasChanged and shows the values as the configuration
             // now holds them, so the tab reflects what was actually stored.
