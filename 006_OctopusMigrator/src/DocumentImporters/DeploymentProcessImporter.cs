@@ -20,7 +20,7 @@ namespace Octopus.Migrator.DocumentImporters
         public override KeyAndOwner GetKeyForSource(ImportedDocument source, ImportContext context)
         {
             // Older exports may lack OwnerId, so the owner is worked out from the process id.
-            var owner = ((JToken)source.Json).Value<string>("OwnerId") ?? IdManipulation.OwnerFromDeploymentProcessId(source.SourceId);
+            var owner = source.Json.Value<string>("OwnerId") ?? IdManipulation.OwnerFromDeploymentProcessId(source.SourceId);
             // The "$" prefix keeps these keys apart from keys made any other way.
             var key = "$" + source.SourceId;
             return new KeyAndOwner
@@ -40,7 +40,7 @@ namespace Octopus.Migrator.DocumentImporters
         {
             var deploymentProcess = base.Convert(source, context, id, existing);
             if (deploymentProcess.OwnerId == null)
-                deploymentProcess.OwnerId = ((JToken)source.Json).Value<string>("ProjectId");
+                deploymentProcess.OwnerId = source.Json.Value<string>("ProjectId");
             if (deploymentProcess.OwnerId == null)
                 throw new Exception("No owner for " + source.SourceId);
 

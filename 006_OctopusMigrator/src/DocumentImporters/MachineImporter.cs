@@ -61,12 +61,12 @@ namespace Octopus.Migrator.DocumentImporters
         {
             // Old exports keep endpoint data at the machine's top level; it is rebuilt as an
             // endpoint object only when CommunicationStyle is there.
-            var tentacle = (string) ((JToken) source.Json).Value<string>("CommunicationStyle");
+            var tentacle = source.Json.Value<string>("CommunicationStyle");
             if (tentacle != null)
             {
-                var uri = (string)((JToken)source.Json).Value<string>("Uri");
-                var thumprint = (string)((JToken)source.Json).Value<string>("Thumbprint");
-                var matchingSquidId = (string)((JToken)source.Json).Value<string>("Squid");
+                var uri = source.Json.Value<string>("Uri");
+                var thumprint = source.Json.Value<string>("Thumbprint");
+                var matchingSquidId = source.Json.Value<string>("Squid");
                 if ((CommunicationStyle)CommunicationStyle.Parse(typeof (CommunicationStyle), tentacle) == CommunicationStyle.TentaclePassive)
                 {
                     destination.ChangeEndpoint(new ListeningTentacleEndpoint(uri, thumprint));

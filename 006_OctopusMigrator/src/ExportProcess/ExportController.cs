@@ -216,7 +216,7 @@ namespace Octopus.Migrator.ExportProcess
         private IExportDataSource GetDataSource()
         {
             var partialConfig = configuration as PartialExporterConfiguration;
-            return partialConfig == null ? (IExportDataSource)new UnfilteredExportDataSource(transaction) : new PartialExportDataSource(transaction, partialConfig);
+            return partialConfig == null ? new UnfilteredExportDataSource(transaction) : new PartialExportDataSource(transaction, partialConfig);
         }
 
         /// <summary>

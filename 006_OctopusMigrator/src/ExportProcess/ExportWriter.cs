@@ -47,7 +47,7 @@ namespace Octopus.Migrator.ExportProcess
                 if (serverTask != null)
                     filename = serverTask.Id + ".json";
                 else if (document != null)
-                    filename = (((INamed)document).Name ?? doc.Id?.ToString()) + ".json";
+                    filename = (document.Name ?? doc.Id?.ToString()) + ".json";
                 else
                     filename = doc.Id + ".json";
 
