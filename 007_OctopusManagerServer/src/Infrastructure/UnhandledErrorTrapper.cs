@@ -30,13 +30,13 @@ namespace Octopus.Manager.Server.Infrastructure
             {
                 e.Handled = true;
 
-                Dispatcher.CurrentDispatcher.BeginInvoke((Action)(() =>
+                Dispatcher.CurrentDispatcher.BeginInvoke(() =>
                 {
                     var log = new SystemLog(null);
                     log.Error(e.Exception);
                     
                     ErrorDialog.ShowDialog(e.Exception);
-                }));
+                });
             }
             else
             {

@@ -14,7 +14,7 @@ namespace Octopus.Manager.Server.Shared.Controls
 
         public object Target
         {
-            get { return (object)GetValue(TargetProperty); }
+            get { return GetValue(TargetProperty); }
             set { SetValue(TargetProperty, value); }
         }
 
