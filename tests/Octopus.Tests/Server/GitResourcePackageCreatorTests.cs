@@ -22,7 +22,7 @@ public class GitResourcePackageCreatorTests
         var fileSystem = Substitute.For<IReadOnlyFileSystem>();
         fileSystem.ListAllFilePaths(Arg.Any<CancellationToken>()).Returns(new ListFilePathsResult(Files, []));
         fileSystem.GetFileStream(Arg.Any<string>(), Arg.Any<CancellationToken>())
-            .Returns(call => (Stream)new MemoryStream(Encoding.UTF8.GetBytes("content of " + call.Arg<string>())));
+            .Returns(call => new MemoryStream(Encoding.UTF8.GetBytes("content of " + call.Arg<string>())));
         var repository = Substitute.For<IRawGitRepository>();
         repository.GetCommitReader(Arg.Any<GitRef>(), Arg.Any<IRepositoryGitCredential>(), Arg.Any<CancellationToken>())
             .Returns((new GitCommit("abc1234"), new GitCommit("abc1234"), fileSystem));
@@ -37,7 +37,7 @@ public class GitResourcePackageCreatorTests
             {
                 identity = call.Arg<PackageIdentity>();
                 await call.Arg<Func<Stream, CancellationToken, Task>>()(zip, CancellationToken.None);
-                return (StoredPackage)null!;
+                return null!;
             });
 
         var gitResource = new GitResourceIdentity("https://example.com/repo.git", new GitCommit("abc1234"), globPaths, new AnonymousGitRepositoryAccessCredential());

@@ -270,8 +270,8 @@ public class ScheduledJobsTests
         var other = Historical("ServerTasks-5", "Deploy", ServerTaskState.Success, 200);
         tasks.Query().Returns(_ => new[] { old, retried, recent, queued, other }.AsQueryable());
         var registrations = Substitute.For<IServerTaskRegistrations>();
-        registrations.GetControllerAndArgumentsForTask(old).Returns((typeof(object), (object)new BulkDeploymentTaskArguments("BulkDeployments-1")));
-        registrations.GetControllerAndArgumentsForTask(retried).Returns((typeof(object), (object)new BulkDeploymentTaskArguments("BulkDeployments-2")));
+        registrations.GetControllerAndArgumentsForTask(old).Returns((typeof(object), new BulkDeploymentTaskArguments("BulkDeployments-1")));
+        registrations.GetControllerAndArgumentsForTask(retried).Returns((typeof(object), new BulkDeploymentTaskArguments("BulkDeployments-2")));
         var bulkDeployments = Substitute.For<IDocumentStore<BulkDeployment, BulkDeploymentId>>();
         var oldBulk = Bulk("BulkDeployments-1", "ServerTasks-1");
         var retriedBulk = Bulk("BulkDeployments-2", "ServerTasks-9");
@@ -293,7 +293,7 @@ public class ScheduledJobsTests
         var old = ServerTask.CreateHistorical(ServerTaskState.Success, new SpaceId("Spaces-1"), new ServerTaskId("ServerTasks-1"), "BulkDeployment", "BulkDeployment", Now.AddDays(-91), false);
         tasks.Query().Returns(_ => new[] { old }.AsQueryable());
         var registrations = Substitute.For<IServerTaskRegistrations>();
-        registrations.GetControllerAndArgumentsForTask(old).Returns((typeof(object), (object)new BulkDeploymentTaskArguments("BulkDeployments-1")));
+        registrations.GetControllerAndArgumentsForTask(old).Returns((typeof(object), new BulkDeploymentTaskArguments("BulkDeployments-1")));
         var bulkDeployments = Substitute.For<IDocumentStore<BulkDeployment, BulkDeploymentId>>();
         bulkDeployments.GetAsync(default!, default).ReturnsForAnyArgs<BulkDeployment>(_ => throw new Octopus.Core.Model.Exceptions.EntityNotFoundException());
 

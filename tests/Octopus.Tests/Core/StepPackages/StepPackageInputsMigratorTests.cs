@@ -15,7 +15,7 @@ public class StepPackageInputsMigratorTests
         var store = Substitute.For<IStepPackageStore>();
         store.TryGetLatestVersionForMajorVersion("my-step", 1).Returns("1.0.0");
         store.TryGetInputSchema(Arg.Any<string>(), Arg.Any<string>(), Arg.Any<CancellationToken>())
-            .Returns((IResult<string>)Result<string>.Success("{}"));
+            .Returns(Result<string>.Success("{}"));
         var tools = Substitute.For<IStepFrameworkToolStore>();
         tools.GetMigrator(Arg.Any<CancellationToken>())
             .Returns("module.exports = function (inputs) { console.log('migrating'); return inputs; };");
