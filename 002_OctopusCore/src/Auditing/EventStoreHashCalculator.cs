@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Security.Cryptography;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Security.MasterKey;
@@ -33,10 +32,10 @@ namespace Octopus.Core.Auditing
 
         public EncryptedBytes ToCiphertext(byte[] plaintext)
         {
-            using var sha1 = SHA1.Create();
-            // The salt is prefixed to the plaintext and stored alongside the hash, so equal
-            // secrets give equal hashes only under the same salt.
-            var hash = sha1.ComputeHash(salt.Concat(plaintext).ToArray());
+            // A slow salted derivation rather than a plain hash, so weak secrets can't be guessed
+            // quickly from the audit trail. The salt is stored alongside the hash, so equal secrets
+            // give equal hashes only under the same salt.
+            var hash = Rfc2898DeriveBytes.Pbkdf2(plaintext, salt, 10000, HashAlgorithmName.SHA256, 20);
             return new EncryptedBytes(hash, salt);
         }
 

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Security.Cryptography;
 using Octopus.Core.RelationalStorage;
 using Octopus.Core.Security.MasterKey;
@@ -34,14 +33,11 @@ namespace CalvaDor.Auditing
 
         public EncryptedBytes ToCiphertext(byte[] plaintext)
         {
-            using (var hashProvider = new SHA1CryptoServiceProvider())
-            {
-                // The salt is put in front of the plaintext before hashing, so equal secrets hash
-                // alike only under the same salt.
-                var hash = hashProvider.ComputeHash(salt.Concat(plaintext).ToArray());
-                // The salt is stored next to the hash, the way an IV would be.
-                return new EncryptedBytes(hash, salt);
-            }
+            // A slow salted derivation rather than a plain hash, so weak secrets can't be guessed
+            // quickly from the audit log; equal secrets hash alike only under the same salt.
+            var hash = Rfc2898DeriveBytes.Pbkdf2(plaintext, salt, 10000, HashAlgorithmName.SHA256, 20);
+            // The salt is stored next to the hash, the way an IV would be.
+            return new EncryptedBytes(hash, salt);
         }
 
         public Stream WriteCiphertextTo(Stream stream)

@@ -189,6 +189,7 @@ public class CoreRulesTests
         Assert.Equal(first.Ciphertext, new EventStoreHashCalculator(salt).ToCiphertext(data).Ciphertext);
         Assert.NotEqual(first.Ciphertext, new EventStoreHashCalculator(new byte[] { 9 }).ToCiphertext(data).Ciphertext);
         Assert.Equal(salt, first.Salt);
+        Assert.NotEqual(System.Security.Cryptography.SHA1.HashData(salt.Concat(data).ToArray()), first.Ciphertext);
         Assert.Throws<NotSupportedException>(() => new EventStoreHashCalculator(salt).ToPlaintext(first));
     }
 
