@@ -1,3 +1,4 @@
+using System;
 using System.Diagnostics.CodeAnalysis;
 using Nancy;
 using Octopus.Core.Constants;
@@ -28,6 +29,8 @@ namespace CalvaDor.Web.Api.Actions
             var skip = QueryString<int>("skip");
 
             string userId = Parameters.userId;
+            if (!userId.Equals(OctopusPrincipal.Id, StringComparison.OrdinalIgnoreCase) && !OctopusPrincipal.IsOctopusAdministrator() && !OctopusPrincipal.IsAuthorizedFor(Permission.ApiKeyView))
+                return ErrorResponse.Forbidden("You can only list your own API keys unless you are an administrator or may view API keys.");
 
             int total;
             // Newest keys come first; Id breaks ties so keys created together keep a stable order
