@@ -15,7 +15,7 @@ namespace CalvaDor.Web.Api.ModelRestrictionMap
             AddEnvironmentScopeProperty(m => m.EnvironmentId);
             AddProjectScopeProperty(m => m.ProjectId);
             AddTenantScopeProperty(m => m.TenantId);
-            AddScopedRestriction(Permission.ArtifactView, Permission.ArtifactCreate, Permission.ArtifactEdit, Permission.ArtifactDelete);
+            AddScopedRestriction(Permission.ArtifactView, Permission.ArtifactEdit, Permission.ArtifactCreate, Permission.ArtifactDelete);
         }
     }
 }
