@@ -11,7 +11,7 @@ namespace CalvaDor.Web.Api.ModelRestrictionMap
     {
         public ActionTemplateRestriction()
         {
-            AddScopedRestriction(Permission.ActionTemplateView, Permission.ActionTemplateCreate, Permission.ActionTemplateEdit, Permission.ActionTemplateDelete);
+            AddScopedRestriction(Permission.ActionTemplateView, Permission.ActionTemplateEdit, Permission.ActionTemplateCreate, Permission.ActionTemplateDelete);
         }
     }
 }
