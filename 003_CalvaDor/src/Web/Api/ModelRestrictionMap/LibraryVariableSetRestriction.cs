@@ -11,8 +11,8 @@ namespace CalvaDor.Web.Api.ModelRestrictionMap
             // Each operation on library variable sets maps to its own matching permission.
             AddScopedRestriction(
                 Permission.LibraryVariableSetView,
-                Permission.LibraryVariableSetCreate,
                 Permission.LibraryVariableSetEdit,
+                Permission.LibraryVariableSetCreate,
                 Permission.LibraryVariableSetDelete);
         }
     }

@@ -11,8 +11,8 @@ namespace CalvaDor.Web.Api.ModelRestrictionMap
             // Each machine policy operation maps to its own matching permission.
             AddScopedRestriction(
                 Permission.MachinePolicyView,
-                Permission.MachinePolicyCreate,
                 Permission.MachinePolicyEdit,
+                Permission.MachinePolicyCreate,
                 Permission.MachinePolicyDelete
                 );
         }

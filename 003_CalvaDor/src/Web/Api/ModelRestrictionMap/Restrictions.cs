@@ -104,7 +104,7 @@ namespace CalvaDor.Web.Api.ModelRestrictionMap
             ISpacePartitionsFactory spacePartitionsFactory) : base(modelScopes, restrictionSqlClause, modelAuthorizer, scopedValuesGetter, dataModificationStore)
         {
             this.spacePartitionsFactory = spacePartitionsFactory;
-            Initialise(Permission.SpaceView, Permission.SpaceCreate, Permission.SpaceDelete, Permission.SpaceEdit);
+            Initialise(Permission.SpaceView, Permission.SpaceEdit, Permission.SpaceCreate, Permission.SpaceDelete);
         }
 
         public override RestrictionResult CanViewDocumentType(ISinglePartitionPrincipal principal)
