@@ -35,7 +35,7 @@ namespace CalvaDor.Web.Infrastructure.Api
 
         public class Responder : Responder<DeleteOnBackgroundResponseDescriptor<TModel, TResource>>
         {
-            protected override Permission ActionLevelPermission => Permission.Public;
+            protected override Permission ActionLevelPermission => Permission.None;
             private readonly IOctopusRelationalTransaction transaction;
             private readonly IDocumentUsageFinder usageFinder;
             private readonly IAttachmentStore attachments;
