@@ -1,3 +1,4 @@
+using System;
 using Nevermore;
 using Octopus.Core.Model.Users;
 using Octopus.Core.Resources;
@@ -14,6 +15,7 @@ namespace CalvaDor.Web.Api.Endpoints.ApiKeys
         /// </summary>
         private static readonly ParameterProperty<string> userIdParameter = RegisterParameter<string>("userId", "ID of the user");
 
+        static readonly ForbiddenRegistration forbiddenRegistration = RegisterForbidden("You can only list your own API keys unless you are an administrator or may view API keys.");
         static readonly OctopusJsonRegistration<Data.Resources.ResourceCollection<ApiKeyResource>> resultRegistration = RegisterReturnedResponse<Data.Resources.ResourceCollection<ApiKeyResource>>(Nancy.HttpStatusCode.OK);
         private readonly IRelationalTransaction transaction;
         private readonly RouteProvider routeProvider;
@@ -33,6 +35,8 @@ namespace CalvaDor.Web.Api.Endpoints.ApiKeys
             int skip = this.QueryString("skip", 0);
             int take = this.QueryString("take", Options.ItemsPerPage);
             var userId = userIdParameter.GetValue(this);
+            if (!userId.Equals(OctopusPrincipal.Id, StringComparison.OrdinalIgnoreCase) && !OctopusPrincipal.IsOctopusAdministrator() && !OctopusPrincipal.IsAuthorizedFor(Permission.ApiKeyView))
+                return forbiddenRegistration.Response();
             var items = transaction.Query<ApiKey>()
                 .Where("[UserId] = @userId")
                 .Parameter("userId", userId)
