@@ -15,14 +15,15 @@ namespace Octopus.Core.Features.BuildInformation
         }
 
         /// <summary>
-        /// Ids that match no record are skipped, because TryGetManyAsync returns only the records
-        /// it finds; an empty id list deletes nothing and still succeeds.
+        /// Ids that match no record in the command's space are skipped, because TryGetManyAsync
+        /// returns only the records it finds and those of other spaces are filtered out; an empty
+        /// id list deletes nothing and still succeeds.
         /// </summary>
         public async Task<BulkDeleteBuildInformationResponse> Handle(BulkDeleteBuildInformationCommand command, CancellationToken cancellationToken)
         {
             string[] idStrings = command.Ids.Select(id => id.Value).ToArray();
 
-            var buildInformationToDelete = await store.TryGetManyAsync(idStrings, cancellationToken);
+            var buildInformationToDelete = (await store.TryGetManyAsync(idStrings, cancellationToken)).Where(b => b.SpaceId == command.SpaceId);
             // Records are removed one at a time, so a failure partway leaves the earlier removals
             // in place.
             foreach (var persistenceModel in buildInformationToDelete)
