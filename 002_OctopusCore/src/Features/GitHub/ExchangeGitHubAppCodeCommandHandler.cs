@@ -9,8 +9,8 @@ using CalvaDor.Extensibility.Mediator;
 namespace Octopus.Core.Features.GitHub;
 
 /// <summary>
-/// Exchanges the code and then checks that the redirect address belongs to this server before
-/// handing it back to the caller.
+/// Checks that the redirect address belongs to this server, then exchanges the code and hands
+/// the address back to the caller.
 /// </summary>
 public class ExchangeGitHubAppCodeCommandHandler : IHandleCommand<ExchangeGitHubAppCodeCommand, ExchangeGitHubAppCodeResponse>
 {
@@ -25,10 +25,6 @@ public class ExchangeGitHubAppCodeCommandHandler : IHandleCommand<ExchangeGitHub
 
     public async Task<ExchangeGitHubAppCodeResponse> Handle(ExchangeGitHubAppCodeCommand command, CancellationToken cancellationToken)
     {
-        // The exchange runs before the redirect check, so the token is already stored even when
-        // the redirect is rejected.
-        await exchangeAccessCodeForTokenService.ExchangeCode(command.Code, cancellationToken);
-        
         var redirectUriString = command.RedirectUri;
 
         if (!Uri.TryCreate(redirectUriString, UriKind.Absolute, out var redirectUri))
@@ -44,6 +40,10 @@ public class ExchangeGitHubAppCodeCommandHandler : IHandleCommand<ExchangeGitHub
         {
             throw new DomainException($"Redirect URI '{command.RedirectUri}' does not match the URL for this Octopus instance ('{serverBaseUrl}')");
         }
+
+        // The exchange runs only after the redirect check, so no token is stored when the
+        // redirect is rejected.
+        await exchangeAccessCodeForTokenService.ExchangeCode(command.Code, cancellationToken);
         
         return new ExchangeGitHubAppCodeResponse(command.RedirectUri);
     }
