@@ -239,17 +239,18 @@ namespace Octopus.Core.Features.Projects
                 return;
             }
 
-            // For a project being converted, a user without view access is not blocked here, even
-            // when choosing a shared credential.
+            // For a project being converted there is no credential to keep, so choosing a shared
+            // credential without view access is blocked.
             if (project.PersistenceSettings is not GitPersistenceSettings existingSettings)
             {
+                errors.Add("Access to view Git credentials is required to connect the project to a Git credential.");
                 return;
             }
 
             // Keeping the same shared credential is allowed without view access, but pointing at a
-            // different one is not.
-            if (existingSettings.Credentials is ReferenceGitRepositoryAccessCredential refCredential
-                && referenceCredentialUsage.Id != refCredential.GitCredentialId.Value)
+            // different one, or at one where there was none, is not.
+            if (existingSettings.Credentials is not ReferenceGitRepositoryAccessCredential refCredential
+                || referenceCredentialUsage.Id != refCredential.GitCredentialId.Value)
             {
                 // Trying to set a new reference to a shared git credential
                 errors.Add("Access to view Git credentials is required to connect the project to a Git credential.");
