@@ -7,11 +7,11 @@ namespace Octopus.Core.Extensions
     {
         public static void AppendLines(this StringBuilder sb, IEnumerable<string> lines)
         {
-            // No separator is appended, so lines are concatenated unless each already ends with a
-            // newline.
+            // Each line is followed by a newline, so lines that already end with one gain a blank
+            // line after them.
             foreach (var line in lines)
             {
-                sb.Append(line);
+                sb.AppendLine(line);
             }
         }
     }
