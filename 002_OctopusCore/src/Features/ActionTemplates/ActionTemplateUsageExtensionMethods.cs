@@ -47,7 +47,7 @@ namespace Octopus.Core.Features.ActionTemplates
                         .Add("Project", projectRoutes.Get)
                         .Add("DeploymentProcess", projectRoutes.DeploymentProcess.Get)
                         .Add("Process", UrlTemplate.Resolve(processPath, new { id = source.ProcessId }))
-                        .Add("Web", projectRoutes.Get)
+                        .Add("Web", UrlTemplate.Resolve(Route.Web.ForSpace(source.Space.Id.ToSpaceId()).Projects.Show, new { id = source.ProjectId }))
             };
            
             return result;
