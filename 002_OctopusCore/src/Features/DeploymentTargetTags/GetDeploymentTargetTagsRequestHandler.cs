@@ -59,7 +59,8 @@ public class GetDeploymentTargetTagsRequestHandler : IHandleRequest<GetDeploymen
             .Select(t => new DeploymentTargetTagResource(t.Tag, t.SpaceId))
             .ToList();
 
-        // The count is the size of this page only, never the total number of matching tags.
-        return new GetDeploymentTargetTagsResponse(items, items.Count);
+        // The count is the total number of matching tags, not the size of this page, so callers
+        // can work out how many pages there are.
+        return new GetDeploymentTargetTagsResponse(items, await deploymentTargetTags.CountAsync(cancellationToken));
     }
 }
