@@ -161,11 +161,9 @@ public class RawEventStore : IRawEventStore
 
         CaptureSpace(@event, model);
 
-        // Here the event is streamed before the insert, while the synchronous overload streams
-        // after it; a failed insert still leaves the event in the stream.
-        this.auditStreamer.EventRaised(@event);
-
         await insertAsync(@event);
+
+        this.auditStreamer.EventRaised(@event);
     }
 
     public Event Store(IWriteQueryExecutor session, EventBuilder eventBuilder)
