@@ -17,6 +17,10 @@ namespace Octopus.Core.Defaults
             builder.RegisterType<DefaultGroupsInstaller>().AsSelf().AsImplementedInterfaces();
             builder.RegisterType<DefaultPermissionsInstaller>().AsSelf().AsImplementedInterfaces();
             builder.RegisterType<DefaultBackupConfigurationInstaller>().AsSelf().AsImplementedInterfaces();
+            builder.RegisterType<DefaultAzureCertificateInstaller>().AsSelf().AsImplementedInterfaces();
+            builder.RegisterType<DefaultSmtpConfigurationInstaller>().AsSelf().AsImplementedInterfaces();
+            builder.RegisterType<DefaultProjectGroupInstaller>().AsSelf().AsImplementedInterfaces();
+            builder.RegisterType<DefaultRetentionPoliciesInstaller>().AsSelf().AsImplementedInterfaces();
         }
     }
 }
