@@ -255,10 +255,10 @@ namespace Octopus.Core.Model.Projects
         }
 
         /// <summary>
-        /// With no tenant tag rules the channel applies to no tenant, not to all of them.
+        /// With no tenant tag rules the channel applies to every tenant.
         /// </summary>
         public bool AppliesToTenant(ITenantTagTester tenantTagTester)
-            => tenantTagTester.AreRulesSatisfied(TenantTags, matchWhenNoRulesExist: false);
+            => tenantTagTester.AreRulesSatisfied(TenantTags, matchWhenNoRulesExist: true);
 
         /// <summary>
         /// Case-insensitive match on either Id or Name.
