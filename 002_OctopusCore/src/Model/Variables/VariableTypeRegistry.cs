@@ -105,7 +105,7 @@ namespace Octopus.Core.Model.Variables
         class WorkerPoolVariableTypeProvider : IVariableTypeProvider
         {
             public VariableType VariableType => VariableType.WorkerPool;
-            public DocumentType? DocumentType => CalvaDor.Extensibility.Sashimi.Server.Contracts.DocumentType.Worker;
+            public DocumentType? DocumentType => CalvaDor.Extensibility.Sashimi.Server.Contracts.DocumentType.WorkerPool;
         }
     }
 }

@@ -1,9 +1,12 @@
+using CalvaDor.Extensibility.Sashimi.Server.Contracts;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
 using CalvaDor.MessageContracts.Features.Projects.Channels;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.MessageContracts.Features.TagSets;
 using CalvaDor.MessageContracts.Features.Tenants;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Model.Projects;
+using Octopus.Core.Model.Variables;
 using Octopus.Variables;
 
 namespace Octopus.Tests.Core.Model;
@@ -23,4 +26,12 @@ public class TenantAndVariableTypeLookupTests
         Assert.False(tagged.AppliesToTenant(tester));
     }
 
+    [Fact]
+    public void A_worker_pool_variable_refers_to_worker_pool_documents()
+    {
+        var registry = new VariableTypeRegistry(Array.Empty<IVariableTypeProvider>());
+
+        Assert.Equal(DocumentType.WorkerPool, registry.GetDocumentType(VariableType.WorkerPool));
+        Assert.Contains(VariableType.WorkerPool, registry.GetVariableTypesForDocument(DocumentType.WorkerPool));
+    }
 }
