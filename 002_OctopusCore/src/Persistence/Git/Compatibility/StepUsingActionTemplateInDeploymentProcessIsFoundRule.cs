@@ -87,9 +87,9 @@ namespace Octopus.Core.Persistence.Git.Compatibility
             var actionTemplateLookup = new List<TemplateVersion>();
 
             var actionTemplateFromDbList = await actionTemplateDocumentStore.GetManyAsync(actionTemplateIds, cancellationToken);
-            // Older versions are fetched with the current template ids as keys, the same ids
-            // passed to the template store.
-            var actionTemplateVersionFromDbList = await actionTemplateVersionDocumentStore.GetManyAsync(actionTemplateIds, cancellationToken);
+            // Older versions have ids of their own, so they are found through the current template
+            // id they were taken from.
+            var actionTemplateVersionFromDbList = actionTemplateVersionDocumentStore.Query().Where(t => actionTemplateIds.Contains(t.LatestActionTemplateId)).ToList();
 
             actionTemplateLookup.AddRange(actionTemplateFromDbList.Select(t => new TemplateVersion(
                 t.Id,
