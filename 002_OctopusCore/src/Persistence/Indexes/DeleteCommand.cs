@@ -42,14 +42,6 @@ namespace Octopus.Core.Persistence.Indexes
             // instead of recursing forever.
             seenBefore.Add(document.Id);
             
-            // Attachments and activity logs are removed before the references are checked, so a
-            // later veto still leaves them deleted.
-            if (document is IHaveAttachments withAttachments)
-                DeleteAttachments(withAttachments);
-
-            if (document is IHaveActivityLogs withActivityLogs)
-                DeleteActivityLogs(withActivityLogs);
-
             // Cascaded deletes run with full permissions; only the document the caller asked to
             // delete uses the caller's own executor.
             var writeTransaction = getExecutor(unrestricted); // transaction unrestricted == runner
@@ -98,6 +90,14 @@ namespace Octopus.Core.Persistence.Indexes
                     }
                 }
             }          
+
+            // Attachments and activity logs are removed only after every reference has been
+            // checked, so a veto leaves them in place.
+            if (document is IHaveAttachments withAttachments)
+                DeleteAttachments(withAttachments);
+
+            if (document is IHaveActivityLogs withActivityLogs)
+                DeleteActivityLogs(withActivityLogs);
 
             log.Verbose("Deleting: " + document.Id);
             // Written last, after every reference has been vetoed, handled or deleted.
