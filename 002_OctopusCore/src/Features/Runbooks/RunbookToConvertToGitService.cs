@@ -422,6 +422,7 @@ namespace Octopus.Core.Features.Runbooks
 
             var runbookProcessClone = cloner.Clone(runbookProcessToClone);
             runbookProcessClone.SetId(gitId);
+            runbookProcessClone.RunbookId = runbookId.ToLegacyStringId();
 
             return runbookProcessClone;
         }
