@@ -108,6 +108,7 @@ namespace Octopus.Core.Features.Subscriptions
                     switch (source.WebhookHeaderValue.SensitiveValue.Action)
                     {
                         case CalvaDor.MessageContracts.SensitiveValue.InboundAction.ClearExistingValue:
+                            target.WebhookHeaderValue = null;
                             break;
 
                         case CalvaDor.MessageContracts.SensitiveValue.InboundAction.UpdateNewValue:
