@@ -11,8 +11,8 @@ using CalvaDor.MessageContracts.Features.Spaces;
 namespace Octopus.Core.Features.Telemetry.Collectors.SpaceCollectors;
 
 /// <summary>
-/// Reports how many version-controlled projects use username and password credentials or a shared
-/// GitHub App connection credential.
+/// Reports how many version-controlled projects use a shared Git credential or a shared GitHub App
+/// connection credential.
 /// </summary>
 public class GitProjectsUsingSharedCredentialsCountCollector(IDocumentStore<Project, string> projectDocumentStore) : ISpaceTelemetryCollector
 {
@@ -53,7 +53,7 @@ public class GitProjectsUsingSharedCredentialsCountCollector(IDocumentStore<Proj
                 {
                     // The shared GitHub App connection credential is also counted by the GitHub
                     // App collector, so a project can add to both totals.
-                    case GitRepositoryAccessCredentialType.UsernamePassword:
+                    case GitRepositoryAccessCredentialType.ReferenceCredential:
                     case GitRepositoryAccessCredentialType.GitHubAppConnection:
                         gitProjectsUsingSharedCredentialsCount++;
                         break;
