@@ -50,7 +50,7 @@ public class TentacleCertificateSignatureAlgorithmCountCollector : ISpaceTelemet
     public async Task<KeyValuePair<string, object>> CollectForSpace(SpaceId spaceId, CancellationToken cancellationToken)
     {
         var tentacleCertificateSignatureAlgorithmCount = await GetTentacleCertificateSignatureAlgorithmCount(
-            deploymentTargetDocumentStore.ForSpace(spaceId), cancellationToken);
+            deploymentTargetDocumentStore.ForSpace(spaceId), cancellationToken, spaceId);
 
         // An empty result is sent as an empty string rather than an encoded "[]", so consumers
         // must treat empty as "no data".
@@ -73,7 +73,7 @@ public class TentacleCertificateSignatureAlgorithmCountCollector : ISpaceTelemet
     /// Executes raw SQL for counting deployment targets by tentacle certificate signature algorithm.
     /// </summary>
     async Task<List<TentacleCertificateSignatureAlgorithmCount>> GetTentacleCertificateSignatureAlgorithmCount(
-        IDocumentStore<DeploymentTarget, string> filteredDocumentStore, CancellationToken cancellationToken)
+        IDocumentStore<DeploymentTarget, string> filteredDocumentStore, CancellationToken cancellationToken, SpaceId? spaceId = null)
     {
         // Polling, listening and Kubernetes agent targets are included; other target types never
         // reach the grouping.
@@ -87,16 +87,18 @@ public class TentacleCertificateSignatureAlgorithmCountCollector : ISpaceTelemet
 FROM (SELECT JSON_VALUE([JSON], '$.Health.CertificateSignatureAlgorithm') as certificateSignatureAlgorithm
         FROM dbo.Machine
         WHERE DeploymentTargetType IN @deploymentTargetTypes
+          AND (@spaceId IS NULL OR SpaceId = @spaceId)
           AND EXISTS (SELECT * FROM OPENJSON([JSON], '$.Health'))
         ) as ta
 GROUP BY certificateSignatureAlgorithm";
 
-        // The filtered store decides the space scope through its query executor, so the same SQL
-        // serves one space or all spaces.
+        // Raw SQL is not scoped by the filtered store, so the space is filtered in the SQL; with no
+        // space it counts across all spaces.
         var result = await (await filteredDocumentStore.GetQueryExecutorAsync(cancellationToken)).DbContext.Database
             .SqlQueryRawAsync<TentacleCertificateSignatureAlgorithmCount>(sql, cancellationToken, new CommandParameterValues
             {
-                { "deploymentTargetTypes", new[] { pollingDeploymentTarget, listeningDeploymentTarget, kubernetesAgentDeploymentTarget } }
+                { "deploymentTargetTypes", new[] { pollingDeploymentTarget, listeningDeploymentTarget, kubernetesAgentDeploymentTarget } },
+                { "spaceId", spaceId }
             })
             .ToListAsync(cancellationToken);
 

@@ -47,7 +47,7 @@ public class TentacleVersionCountCollector : ISpaceTelemetryCollector
 
     public async Task<KeyValuePair<string, object>> CollectForSpace(SpaceId spaceId, CancellationToken cancellationToken)
     {
-        var tentacleVersionCounts = await GetTentacleVersionCount(deploymentTargetDocumentStore.ForSpace(spaceId), cancellationToken);
+        var tentacleVersionCounts = await GetTentacleVersionCount(deploymentTargetDocumentStore.ForSpace(spaceId), cancellationToken, spaceId);
         // No rows yields an empty string instead of serialized JSON.
         return tentacleVersionCounts.Any()
             ? new KeyValuePair<string, object>(TelemetryKey, UrlEncoder.Encode(JsonConvert.SerializeObject(tentacleVersionCounts)))
@@ -65,7 +65,7 @@ public class TentacleVersionCountCollector : ISpaceTelemetryCollector
     /// <summary>
     /// Executes raw SQL for counting deployment targets by tentacle version.
     /// </summary>
-    async Task<List<TentacleVersionCount>> GetTentacleVersionCount(IDocumentStore<DeploymentTarget, string> filteredDocumentStore, CancellationToken cancellationToken)
+    async Task<List<TentacleVersionCount>> GetTentacleVersionCount(IDocumentStore<DeploymentTarget, string> filteredDocumentStore, CancellationToken cancellationToken, SpaceId? spaceId = null)
     {
         // Only polling and listening targets are counted here; Kubernetes agent targets are left
         // out, unlike the certificate collectors.
@@ -78,16 +78,18 @@ public class TentacleVersionCountCollector : ISpaceTelemetryCollector
 FROM (SELECT JSON_VALUE([JSON], '$.Health.Version') as version
         FROM dbo.Machine
         WHERE DeploymentTargetType IN @deploymentTargetTypes
+          AND (@spaceId IS NULL OR SpaceId = @spaceId)
           AND EXISTS (SELECT * FROM OPENJSON([JSON], '$.Health'))
         ) as mv
 GROUP BY version";
 
-        // Scope comes from the filtered store's executor, so ForSpace and ForAllSpacePartitions
-        // share this SQL.
+        // Raw SQL is not scoped by the filtered store, so the space is filtered in the SQL; with no
+        // space it counts across all spaces.
         var result = await (await filteredDocumentStore.GetQueryExecutorAsync(cancellationToken)).DbContext.Database
             .SqlQueryRawAsync<TentacleVersionCount>(sql, cancellationToken, new CommandParameterValues
             {
-                { "deploymentTargetTypes", new[] { pollingDeploymentTarget, listeningDeploymentTarget } }
+                { "deploymentTargetTypes", new[] { pollingDeploymentTarget, listeningDeploymentTarget } },
+                { "spaceId", spaceId }
             })
             .ToListAsync(cancellationToken);
 

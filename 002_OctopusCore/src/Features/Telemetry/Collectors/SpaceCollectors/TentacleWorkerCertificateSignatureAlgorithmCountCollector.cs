@@ -49,7 +49,7 @@ public class TentacleWorkerCertificateSignatureAlgorithmCountCollector : ISpaceT
     public async Task<KeyValuePair<string, object>> CollectForSpace(SpaceId spaceId, CancellationToken cancellationToken)
     {
         var tentacleWorkerCertificateSignatureAlgorithmCount = await GetTentacleWorkerCertificateSignatureAlgorithmCount(
-            workerDocumentStore.ForSpace(spaceId), cancellationToken);
+            workerDocumentStore.ForSpace(spaceId), cancellationToken, spaceId);
 
         // An empty list is reported as an empty string, matching the other collectors.
         return tentacleWorkerCertificateSignatureAlgorithmCount.Any()
@@ -71,7 +71,7 @@ public class TentacleWorkerCertificateSignatureAlgorithmCountCollector : ISpaceT
     /// Executes raw SQL for counting workers by tentacle certificate signature algorithm.
     /// </summary>
     async Task<List<TentacleWorkerCertificateSignatureAlgorithmCount>> GetTentacleWorkerCertificateSignatureAlgorithmCount(
-        IDocumentStore<Worker, string> filteredDocumentStore, CancellationToken cancellationToken)
+        IDocumentStore<Worker, string> filteredDocumentStore, CancellationToken cancellationToken, SpaceId? spaceId = null)
     {
         // These target type ids are matched against the worker table's DeploymentTargetType
         // column.
@@ -85,6 +85,7 @@ public class TentacleWorkerCertificateSignatureAlgorithmCountCollector : ISpaceT
 FROM (SELECT JSON_VALUE([JSON], '$.Health.CertificateSignatureAlgorithm') as certificateSignatureAlgorithm
         FROM dbo.Worker
         WHERE DeploymentTargetType IN @deploymentTargetTypes
+          AND (@spaceId IS NULL OR SpaceId = @spaceId)
           AND EXISTS (SELECT * FROM OPENJSON([JSON], '$.Health'))
         ) as wa
 WHERE certificateSignatureAlgorithm IS NOT NULL
@@ -93,7 +94,8 @@ GROUP BY certificateSignatureAlgorithm";
         var result = await (await filteredDocumentStore.GetQueryExecutorAsync(cancellationToken)).DbContext.Database
             .SqlQueryRawAsync<TentacleWorkerCertificateSignatureAlgorithmCount>(sql, cancellationToken, new CommandParameterValues
             {
-                { "deploymentTargetTypes", new[] { pollingDeploymentTarget, listeningDeploymentTarget, kubernetesAgentDeploymentTarget } }
+                { "deploymentTargetTypes", new[] { pollingDeploymentTarget, listeningDeploymentTarget, kubernetesAgentDeploymentTarget } },
+                { "spaceId", spaceId }
             })
             .ToListAsync(cancellationToken);
 

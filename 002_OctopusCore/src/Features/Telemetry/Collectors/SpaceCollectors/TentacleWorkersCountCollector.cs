@@ -78,7 +78,7 @@ public class TentacleWorkerVersionCountCollector(IDocumentStore<Worker, string> 
     public async Task<KeyValuePair<string, object>> CollectForSpace(SpaceId spaceId, CancellationToken cancellationToken)
     {
         var filteredStore = workerDocumentStore.ForSpace(spaceId);
-        var results = await GetTentacleWorkerVersionCount(filteredStore, cancellationToken);
+        var results = await GetTentacleWorkerVersionCount(filteredStore, cancellationToken, spaceId);
         // The list is serialised to JSON and then URL-encoded so it travels as one string value;
         // no rows yield an empty string rather than "[]".
         if (results.Any()) return new(TelemetryKey, UrlEncoder.Encode(Newtonsoft.Json.JsonConvert.SerializeObject(results)));
@@ -97,7 +97,7 @@ public class TentacleWorkerVersionCountCollector(IDocumentStore<Worker, string> 
     /// Groups tentacle workers by the Health.Version held in their JSON document, giving one row
     /// per distinct version with its count.
     /// </summary>
-    private async Task<List<TentacleWorkerVersionCount>> GetTentacleWorkerVersionCount(IDocumentStore<Worker, string> filteredDocumentStore, CancellationToken cancellationToken)
+    private async Task<List<TentacleWorkerVersionCount>> GetTentacleWorkerVersionCount(IDocumentStore<Worker, string> filteredDocumentStore, CancellationToken cancellationToken, SpaceId? spaceId = null)
     {
         var targetTypeIds = new[] { PollingTentacleEndpoint.PollingTentacleDeploymentTargetType.Id, ListeningTentacleEndpoint.ListeningTentacleDeploymentTargetType.Id, KubernetesConstants.KubernetesTentacleDeploymentTargetType.Id };
 
@@ -111,11 +111,12 @@ public class TentacleWorkerVersionCountCollector(IDocumentStore<Worker, string> 
                 FROM (SELECT JSON_VALUE([JSON], '$.Health.Version') as version
                         FROM dbo.Worker
                         WHERE DeploymentTargetType IN @deploymentTargetTypes
+                          AND (@spaceId IS NULL OR SpaceId = @spaceId)
                           AND EXISTS (SELECT * FROM OPENJSON([JSON], '$.Health'))
                         ) as wv
                 GROUP BY version",
                 cancellationToken,
-                new CommandParameterValues { { "deploymentTargetTypes", targetTypeIds } })
+                new CommandParameterValues { { "deploymentTargetTypes", targetTypeIds }, { "spaceId", spaceId } })
             .ToListAsync(cancellationToken: cancellationToken);
     }
 }
