@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Octopus.Core.Extensions;
@@ -19,11 +20,12 @@ public class CustomUserRolesCountCollector : ISystemTelemetryCollector
     public string TelemetryKey => "customuserroles";
 
     /// <summary>
-    /// Counts every user role in the store under system context, whatever the name of the key says.
+    /// Counts the user roles in the store under system context that can be deleted; built-in roles
+    /// cannot be, so they are left out.
     /// </summary>
     public async Task<KeyValuePair<string, dynamic?>> Collect(CancellationToken cancellationToken)
     {
-        var count = await userRoleDocumentStore.ForSystemContext().Query().CountAsync(cancellationToken);
+        var count = await userRoleDocumentStore.ForSystemContext().Query().Where(r => r.CanBeDeleted).CountAsync(cancellationToken);
         return new KeyValuePair<string, dynamic?>(TelemetryKey, count);
     }
 }
