@@ -63,12 +63,12 @@ namespace Octopus.Core.Grpc.Stream
             // the workers, and cancelling here never cancels the caller's source.
             workerCancellationTokenSource =
                 CancellationTokenSource.CreateLinkedTokenSource(workerCancellationToken);
-            // Completing the outgoing channel on cancellation ends ReadAllAsync in the writer and
-            // makes later QueueMessage calls throw instead of waiting forever on a full queue.
-            workerCancellationTokenSource.Token.Register(CancellationCleanup);
             // At most 5 messages wait to be written. A sixth QueueMessage waits until the writer
             // takes one or the token is cancelled.
             outgoingMessageChannel = Channel.CreateBounded<TOutgoingMessage>(new BoundedChannelOptions(5));
+            // Completing the outgoing channel on cancellation ends ReadAllAsync in the writer and
+            // makes later QueueMessage calls throw instead of waiting forever on a full queue.
+            workerCancellationTokenSource.Token.Register(CancellationCleanup);
         }
 
 
