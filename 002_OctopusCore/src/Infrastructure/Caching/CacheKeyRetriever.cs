@@ -81,12 +81,11 @@ public class CacheKeyRetriever(IRawRelationalStore store, IIdAllocator idAllocat
             if (value is not null)
                 return value;
 
+            // Taken before the try, so a wait ended by cancellation releases nothing it never took.
+            await semaphore.WaitAsync(cancellationToken);
+
             try
             {
-                // Cancellation during the wait still runs finally and releases, as in the sync
-                // path.
-                await semaphore.WaitAsync(cancellationToken);
-
                 // Double-check after acquiring the lock, in case of a race with a concurrent consumer
                 value = await transaction.Query<CacheKey>()
                     .Where(x => x.KeyId == key)
