@@ -110,6 +110,11 @@ namespace Octopus.Core.Features.Tenants
             var tenantTags = tagSetTypeValidator.ValidateAndConvertTagAssignments(command.TenantTags.Select(t => t.ToTagCanonicalIdOrName()).ToList(), CalvaDor.MessageContracts.Features.TagSets.TagSetScopes.Tenant);
             existingTenant.ChangeTenantTags(tenantTags);
 
+            // Checked after ChangeProjectEnvironments so the new links are the ones validated, and
+            // before the disabled-changed event so a rejected edit publishes nothing; missing
+            // environments are reported before missing projects.
+            ProjectsAndEnvironmentsMustExist(existingTenant);
+
             // The disabled-changed event is published only when the flag actually flips; a command
             // repeating the current state publishes nothing.
             if (!existingTenant.IsDisabled && command.IsDisabled)
@@ -124,10 +129,6 @@ namespace Octopus.Core.Features.Tenants
                 await mediator.Publish(new TenantIsDisabledChangedEvent(existingTenant.Id.ToTenantId(), false, octopusPrincipal.Id.ToUserId(), existingTenant.SpaceId), cancellationToken);
                 logger.Information("Tenant {TenantId} has been enabled", existingTenant.Id);
             }
-
-            // Checked after ChangeProjectEnvironments so the new links are the ones validated;
-            // missing environments are reported before missing projects.
-            ProjectsAndEnvironmentsMustExist(existingTenant);
         }
 
         void ProjectsAndEnvironmentsMustExist(Model.Tenants.Tenant tenant)
