@@ -52,6 +52,8 @@ public class GitRepositoryAccessCredentialJsonConverter : InheritedClassConverte
         { GitRepositoryAccessCredentialType.Anonymous, typeof(AnonymousGitRepositoryAccessCredential) },
         { GitRepositoryAccessCredentialType.UsernamePassword, typeof(UsernamePasswordGitRepositoryAccessCredential) },
         { GitRepositoryAccessCredentialType.Reference, typeof(ReferenceGitRepositoryAccessCredential) },
+        { GitRepositoryAccessCredentialType.ReferenceCredential, typeof(ReferenceGitRepositoryAccessCredential) },
+        { GitRepositoryAccessCredentialType.PlatformHubReference, typeof(PlatformHub.PlatformHubReferenceGitRepositoryAccessCredential) },
         { GitRepositoryAccessCredentialType.GitHubAppConnection, typeof(GitHubAppConnectionGitRepositoryAccessCredential) }
     };
 

@@ -18,7 +18,7 @@ public record PlatformHubReferenceGitRepositoryAccessCredential : GitRepositoryA
     }
 
     [UsedImplicitly]
-    public override GitRepositoryAccessCredentialType Type { get; } = GitRepositoryAccessCredentialType.ReferenceCredential;
+    public override GitRepositoryAccessCredentialType Type { get; } = GitRepositoryAccessCredentialType.PlatformHubReference;
 
     public GitCredentialId GitCredentialId { get; private set; }
 

@@ -12,5 +12,6 @@ public enum GitRepositoryAccessCredentialType
     GitHubAppConnection,
     ReferenceCredential,
     GitCredentials,
-    Secure
+    Secure,
+    PlatformHubReference
 }
