@@ -352,9 +352,9 @@ namespace Octopus.Core.Model.Projects
             }
 
             var taskDescription = GetTaskDescription(project, release, environment, tenant);
-            // The task is created Pending and then immediately moved to a final state below, so it
+            // The task is created finished and then immediately moved to its final state below, so it
             // never appears as running.
-            var serverTask = Octopus.Core.Model.ServerTasks.ServerTask.CreateHistorical(Octopus.Core.Model.ServerTasks.ServerTaskState.New,
+            var serverTask = Octopus.Core.Model.ServerTasks.ServerTask.CreateHistorical(Octopus.Core.Model.ServerTasks.ServerTaskState.Success,
                 project.SpaceId,
                 serverTaskId,
                 "Deploy",

@@ -63,8 +63,8 @@ public static class ServerTaskStates
 }
 
 /// <summary>
-/// IsCompleted does not use the Completed group: New is not listed in its switch, so New counts as
-/// completed here, and any state not listed also returns true.
+/// IsCompleted does not use the Completed group: the Incomplete states are listed in its switch,
+/// and any state not listed returns true.
 /// </summary>
 public static class ServerTaskStateExtensionMethods
 {
@@ -76,7 +76,7 @@ public static class ServerTaskStateExtensionMethods
     public static bool IsCompleted(this ServerTaskState state) =>
         state switch
         {
-            ServerTaskState.Queued or ServerTaskState.Executing or ServerTaskState.Cancelling => false,
+            ServerTaskState.New or ServerTaskState.Queued or ServerTaskState.Executing or ServerTaskState.Cancelling => false,
             _ => true
         };
 
