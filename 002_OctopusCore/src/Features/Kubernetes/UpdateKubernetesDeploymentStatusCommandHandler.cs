@@ -71,6 +71,7 @@ namespace Octopus.Core.Features.Kubernetes
                 // older one.
                 record.ChangeStatus(command.Status);
                 record.ChangeData(command.Data);
+                record.ChangeCheckCount(command.CheckCount);
 
                 // To maintain backwards compatibility with the server, we only mark a resource for removal if it's requested
                 if (command.Remove)

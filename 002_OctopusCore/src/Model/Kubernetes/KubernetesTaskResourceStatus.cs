@@ -22,8 +22,8 @@ public class KubernetesTaskResourceStatus : Aggregate, ICanChangeSpace, IMayHave
     ICanBePersisted
 {
     /// <summary>
-    /// CheckCount and Removed are only set here. The only later change is MarkAsRemoved, which
-    /// turns Removed on and never back off.
+    /// CheckCount and Removed are first set here. Later, ChangeCheckCount takes a newer report's
+    /// count, and MarkAsRemoved turns Removed on and never back off.
     /// </summary>
     public KubernetesTaskResourceStatus(KubernetesTaskResourceStatusId id, SpaceId spaceId, string name, ServerTaskId taskId, MachineId targetId,
         string clusterName, string actionId, string stepName, string uuId, string kind, string group, string @namespace, string status, string data, int checkCount, bool removed)
@@ -71,6 +71,11 @@ public class KubernetesTaskResourceStatus : Aggregate, ICanChangeSpace, IMayHave
     public void ChangeData(string data)
     {
         Data = data;
+    }
+
+    public void ChangeCheckCount(int checkCount)
+    {
+        CheckCount = checkCount;
     }
 
     public void ChangeSpaceId(SpaceId spaceId)
