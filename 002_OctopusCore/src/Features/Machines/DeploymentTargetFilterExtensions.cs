@@ -90,14 +90,14 @@ namespace Octopus.Core.Features.Machines
                 var tenantTagMatcher = new TenantTagMatcher(transaction, tagNameMapper);
                 
                 // Each tag value that matches an existing set and tag by formatted name,
-                // case-insensitively, is mapped through the tag ID lookup; anything else is passed
-                // through unchanged.
+                // case-insensitively, is passed through unchanged; anything else is taken as a tag
+                // ID and mapped to its canonical name.
                 var tenantTags = tenantTagsCsv.Split(',').Select(
                     t => allTagSets.Value.Any(
                         set => set.Tags.Any(
                             tag => CanonicalTagName.FromParts(set.Name, tag.Name).FormattedName.Equals(t, StringComparison.InvariantCultureIgnoreCase)))
-                        ? tagNameMapper.GetCanonicalTagNameFromTagId(t)
-                        : t)
+                        ? t
+                        : tagNameMapper.GetCanonicalTagNameFromTagId(t))
                     .ToArray();
                 
                 var tenantIdsToAdd = tenantTagMatcher.MatchTenantsWithTags(null, tenantTags, allTenants)
