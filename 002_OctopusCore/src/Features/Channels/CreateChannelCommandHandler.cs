@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Octopus.Core.Extensions;
 using Octopus.Core.Features.Channels.Mapping;
 using Octopus.Core.Features.ProcessTemplates;
+using Octopus.Core.Features.Projects.Channels;
 using Octopus.Core.Features.Tags;
 using Octopus.Core.Model;
 using Octopus.Core.Model.Environments;
@@ -278,9 +279,9 @@ namespace Octopus.Core.Features.Channels
                 if (command.LifecycleId != null)
                 {
                     // Allow referencing the lifecycle even if the user doesn't have permissions to view the lifecycle directly (similar to DB projects needing access to variables)
-                    var channelLifecycle = await lifecycleDocumentStore
+                    var channelLifecycle = (await lifecycleDocumentStore
                         .AsUserWithAllPermissions("User may not have permission to view lifecycles directly but can still create a channel referencing the lifecycle.")
-                        .GetOrNullAsync(command.LifecycleId.Value, cancellationToken);
+                        .FindAsync(new[] { command.LifecycleId }, cancellationToken)).FirstOrDefault();
 
                     if (channelLifecycle == null)
                     {

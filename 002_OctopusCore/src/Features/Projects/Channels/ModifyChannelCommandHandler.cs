@@ -243,9 +243,9 @@ namespace Octopus.Core.Features.Projects.Channels
                 {
                     // Elevated because a user allowed to edit the channel may lack permission to
                     // view lifecycles.
-                    var lifecycle = await lifecycleDocumentStore
+                    var lifecycle = (await lifecycleDocumentStore
                                             .AsUserWithAllPermissions("User may not have permission to view lifecycles directly but can still modifying a channel referencing the lifecycle.")
-                                            .GetOrNullAsync(lifecycleIdOrName.Value, cancellationToken);
+                                            .FindAsync(new[] { lifecycleIdOrName }, cancellationToken)).FirstOrDefault();
                     if (lifecycle is null)
                     {
                         throw new DomainException($"Lifecycle '{lifecycleIdOrName}' could not be found.");
