@@ -42,10 +42,10 @@ public class Script0168MigrateConfigurationToFeed : DbCommandUpgradeScript
             // here just to be on the safe side.
             commandFactory.ExecuteNonQuery(InsertBuiltInFeedSql);
         }
-        else
+
         {
-            // These reads take place only when the feed already exists. Otherwise the inserted
-            // feed keeps its default values, and the settings are read again further down.
+            // These reads take place whether the feed existed or was just inserted, so the settings
+            // are carried onto the feed before the documents below are rewritten without them.
             var existingFeaturesConfiguration = commandFactory.ExecuteScalar<string>(SelectFeaturesSql);
             if (!string.IsNullOrWhiteSpace(existingFeaturesConfiguration))
             {
@@ -86,8 +86,7 @@ public class Script0168MigrateConfigurationToFeed : DbCommandUpgradeScript
             }
         }
 
-        // These reads cover the case where the feed was just inserted and the settings were never
-        // read above.
+        // The documents were already read above; these reads run only when one was missing there.
         if (oldFeaturesConfiguration == null)
         {
             var existingFeaturesConfiguration = commandFactory.ExecuteScalar<string>(SelectFeaturesSql);
