@@ -4,6 +4,7 @@ using CalvaDor.MessageContracts.Features.Spaces;
 using Octopus.Core.Model.Environments;
 using Octopus.Core.Model.Lifecycles;
 using Octopus.Core.Model.Lifecycles.Retention;
+using Octopus.Core.Model.ServerTasks;
 
 namespace Octopus.Tests.Core;
 
@@ -59,5 +60,22 @@ public class LifecycleProgressionTests
         Assert.Same(sevenDays, view[2].ReleaseRetentionPolicy);
         Assert.Same(sevenDays, view[3].ReleaseRetentionPolicy);
         Assert.Equal(new[] { "Environments-Staging", "Environments-Dr" }, view[2].OptionalDeploymentTargets.Select(e => e.Value));
+    }
+
+    [Fact]
+    public void A_newer_failed_deployment_after_a_success_leaves_the_phase_incomplete()
+    {
+        var dev = new DeploymentEnvironmentId("Environments-Dev");
+        var deployments = Substitute.For<IUnrestrictedDeploymentSummaries>();
+        deployments.UnrestrictedSummaries.Returns(new[]
+        {
+            new DeploymentSummary { EnvironmentId = dev, TaskState = ServerTaskState.Success, Created = DateTimeOffset.UtcNow.AddHours(-2) },
+            new DeploymentSummary { EnvironmentId = dev, TaskState = ServerTaskState.Failed, Created = DateTimeOffset.UtcNow.AddHours(-1) }
+        });
+
+        var progression = new CalvaDor.Communications.Lifecycles.LifecycleProgressionEvaluator().Evaluate(false, deployments, Environments("Dev", "Prod"), Lifecycle(Phase("Dev", null, "Dev"), Phase("Prod", null, "Prod")));
+
+        Assert.False(progression.Phases[0].Complete);
+        Assert.Equal("Dev", progression.CurrentPhase);
     }
 }

@@ -282,13 +282,13 @@ public class LifecycleProgressionEvaluator : ILifecycleProgressionEvaluator
     }
 
     /// <summary>
-    /// Maps each environment to its newest successful deployment by Created. Environments with no
-    /// success are absent from the dictionary.
+    /// Maps each environment to its newest deployment by Created, when that deployment succeeded
+    /// or is queued or executing after an earlier success. Other environments are absent from the
+    /// dictionary.
     /// </summary>
     static Dictionary<DeploymentEnvironmentId, DeploymentSummary> GetLatestSuccessfulDeploymentByEnvironment(IUnrestrictedDeploymentSummaries deployments)
     {
         return deployments.UnrestrictedSummaries
-            .Where(ds => ds.TaskState == ServerTaskState.Success)
             .GroupBy(d => d.EnvironmentId)
             .Select(g => new
             {
