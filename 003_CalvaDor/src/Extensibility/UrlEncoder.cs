@@ -7,8 +7,9 @@ namespace CalvaDor.Extensibility
     {
         public string UrlEncode(string value)
         {
-            // HttpUtility uses form encoding, so a space becomes '+' rather than "%20".
-            return HttpUtility.UrlEncode(value);
+            // HttpUtility uses form encoding, so a space becomes '+'; it is sent as "%20" instead,
+            // because UrlDecode keeps a '+' in a value without '%'.
+            return HttpUtility.UrlEncode(value).Replace("+", "%20");
         }
 
         public string UrlDecode(string value)
