@@ -1,4 +1,5 @@
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using CalvaDor.ExecutionsV2.Model;
 using CalvaDor.ExecutionsV2.Model.Cancellation;
 using CalvaDor.ExecutionsV2.Model.Executions;
@@ -6,6 +7,24 @@ using CalvaDor.ExecutionsV2.Model.Executions.LongRunning;
 using CalvaDor.ExecutionsV2.Model.Planning;
 using CalvaDor.ExecutionsV2.Model.StepPackages;
 using Octopus.Common.MessageContracts.ServiceBus;
+using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
+using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.OfflineDrop;
+using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus.TinyType;
+using CalvaDor.ExecutionsV2.Model.ExecutionProps;
+using CalvaDor.ExecutionsV2.Model.Executions.DelayExecutions;
+using CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.CollectOfflineDrop;
+using CalvaDor.ExecutionsV2.Model.UnresponsiveExecutions;
+using CalvaDor.Extensibility.HostServices.Diagnostics;
+using CalvaDor.Extensibility.Sashimi.Server.Contracts.Variables;
+using CalvaDor.MessageContracts.Diagnostics;
+using CalvaDor.MessageContracts.Features.Machines;
+using CalvaDor.MessageContracts.Features.Projects;
+using CalvaDor.MessageContracts.Features.ServerTasks;
+using NServiceBus;
+using NodaTime;
+using Octopus.Core.ExecutionsV2.Planning;
+using Octopus.FeatureToggles;
+using Octopus.Versioning;
 using ScriptOutcome = CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers.ExecutionOutcome;
 
 namespace Octopus.Tests.Server;
@@ -128,5 +147,36 @@ public class ExecutionsV2StateRulesTests
     public void A_package_lookup_for_an_unknown_reference_gives_null()
     {
         Assert.Null(new PackageInformationRetriever([]).GetValue("unknown", "Registry"));
+    }
+
+    [Fact]
+    public async Task A_retry_whose_delay_finishes_at_once_sends_later_messages_to_the_running_attempt()
+    {
+        var attempt = Substitute.For<BaseActionTimeoutExecution>(new ActionTimeoutExecutionId(), (TimeSpan?)null);
+        var failed = ExecutionOutcome.Failed(KnownExecutionError.CreateGeneralError("failed"));
+        attempt.Start(default!, default!).ReturnsForAnyArgs(failed, failed, ExecutionOutcome.Executing());
+        attempt.Handle(default!, default!, default!).ReturnsForAnyArgs(ExecutionOutcome.Executing());
+        var attempts = Substitute.For<IActionTimeoutExecutionFactory>();
+        attempts.Create(default!, default!, default, default!).ReturnsForAnyArgs(Result<BaseActionTimeoutExecution>.CreateSuccess(attempt));
+        var delay = Substitute.For<BaseDelayExecution>();
+        delay.Start(default!, default!).ReturnsForAnyArgs(ExecutionOutcome.Complete());
+        delay.Handle(default!, default!, default!).ReturnsForAnyArgs(ExecutionOutcome.Complete());
+        var delays = Substitute.For<IDelayExecutionFactory>();
+        delays.Create().Returns(delay);
+        var step = (StepExecutionProps)RuntimeHelpers.GetUninitializedObject(typeof(StepExecutionProps)) with
+        {
+            TaskLogFactory = Substitute.For<ITaskLogFactory>(), Clock = Substitute.For<IClock>(), ActionTimeoutExecutionFactory = attempts, DelayExecutionFactory = delays
+        };
+        var props = new NewActionDispatcherExecutionProps(new DispatcherExecutionProps(step, new StepExecutionId(), new MachineExecutionId(), new ActionExecutionId(), null!, null!,
+            new CorrelationId("root"), new CorrelationId("context"), new CorrelationId("action"), null, null, () => { }, null), null!, null!, null!);
+        var variables = Substitute.For<IActionAndTargetScopedVariables>();
+        variables.Get(default!, default).ReturnsForAnyArgs("3");
+        var cancellation = Substitute.For<IExecutionCancellation>();
+        var retry = ActionRetryExecution.Create(new PlannedAction { Name = "Run" }, variables, null!, null);
+
+        Assert.False((await retry.Start(props, cancellation)).IsComplete);
+        await retry.Handle(props, new Note("reply"), cancellation);
+
+        Assert.Equal(["Start", "Start", "Start", "Handle"], attempt.ReceivedCalls().Select(c => c.GetMethodInfo().Name));
     }
 }

@@ -191,12 +191,13 @@ namespace CalvaDor.ExecutionsV2.Model.Executions
             DelayExecution = newActionDispatcherExecutionProps.DispatcherExecutionProps.DelayExecutionFactory.Create();
             var outcome = await DelayExecution.Start(CreateDelayExecutionProps(RetryInterval, newActionDispatcherExecutionProps), executionCancellation);
             // An in-progress delay is resumed by later messages through HandleInternal; any other
-            // status moves straight on to the next attempt.
+            // status clears the delay and moves straight on to the next attempt.
             if (outcome.Status == ExecutionStatus.Executing)
             {
                 return outcome;
             }
 
+            DelayExecution = null;
             return await AttemptExecution(newActionDispatcherExecutionProps, executionCancellation);
         }
 
