@@ -179,4 +179,19 @@ public class ExecutionsV2StateRulesTests
 
         Assert.Equal(["Start", "Start", "Start", "Handle"], attempt.ReceivedCalls().Select(c => c.GetMethodInfo().Name));
     }
+
+    [Fact]
+    public async Task Offline_drop_collection_still_executing_keeps_its_side_effect_and_does_not_delete_the_staging_directory_yet()
+    {
+        var taskLogs = Substitute.For<ITaskLogFactory>();
+        taskLogs.Create(default!).ReturnsForAnyArgs(Substitute.For<ITaskLog>());
+        var props = new CollectOfflineDropAsArtifactExecutionProps(new ProcessExecutionId(), new StepExecutionId(), new CorrelationId("step"), taskLogs,
+            new ServerTaskId("ServerTasks-1"), new EventBasedCollectOfflineDropAsArtifactExecutor());
+        var execution = new CollectOfflineDropAsArtifactExecution(new CollectOfflineDropAsArtifactExecutionId(), new CorrelationId("drop"), new MachineId("Machines-1"), "C:/drop", "drop.zip");
+
+        var outcome = await execution.Start(props, Substitute.For<IExecutionCancellation>());
+
+        Assert.False(outcome.IsComplete);
+        Assert.IsType<OfflineDropCollectArtifactSideEffect>(Assert.Single(outcome.Messages));
+    }
 }

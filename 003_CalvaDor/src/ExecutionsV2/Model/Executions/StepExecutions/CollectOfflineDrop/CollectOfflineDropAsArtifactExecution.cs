@@ -90,12 +90,12 @@ namespace CalvaDor.ExecutionsV2.Model.Executions.StepExecutions.CollectOfflineDr
                 taskLog,
                 executionCancellation.OperationCancellationToken);
 
-            // On failure the staging directory is kept and the outcome is returned unchanged;
-            // otherwise deletion follows straight away.
-            if (result.HasError || result.HasFailed) return result;
+            // On failure, or while collection is still executing, the staging directory is kept
+            // and the outcome is returned unchanged; only a completed collection deletes it now.
+            if (!result.HasSucceeded) return result;
 
-            // Collection may also finish later through a succeeded event in Handle, which
-            // continues along this same path.
+            // Collection that is still executing finishes later through a succeeded event in
+            // Handle, which continues along this same path.
             return await ContinueAfterCollectingArtifact(props, executionCancellation);
         }
 
