@@ -194,4 +194,16 @@ public class ExecutionsV2StateRulesTests
         Assert.False(outcome.IsComplete);
         Assert.IsType<OfflineDropCollectArtifactSideEffect>(Assert.Single(outcome.Messages));
     }
+
+    [Fact]
+    public void A_package_staged_on_a_machine_for_each_of_several_actions_counts_as_acquired_for_them_all()
+    {
+        var version = VersionFactory.CreateVersion("1.0.0", VersionFormat.Semver);
+        var map = new AcquiredPackageMap();
+        map.Set(new ActionPackageReferenceName("Actions-1"), new StagedPackage("Acme.Web", version, "/staged/Acme.Web.1.0.0.nupkg"), "Machines-1");
+        map.Set(new ActionPackageReferenceName("Actions-2"), new StagedPackage("Acme.Web", version, "/staged/Acme.Web.1.0.0.nupkg"), "Machines-1");
+
+        Assert.True(map.HasPackageBeenAcquiredForMachine("Acme.Web", version, "Machines-1", ["Actions-1", "Actions-2"]));
+        Assert.False(map.HasPackageBeenAcquiredForMachine("Acme.Web", version, "Machines-1", ["Actions-1", "Actions-3"]));
+    }
 }

@@ -355,17 +355,17 @@ namespace CalvaDor.ExecutionsV2.Model.Planning
         }
 
         /// <summary>
-        /// True only if a single staged entry with a matching id and version has a key for this
-        /// machine under every given action. With empty actionIds, All is vacuously true, so any
-        /// matching package counts.
+        /// True only if, for every given action, a staged entry with a matching id and version has
+        /// a key for that action on this machine. With empty actionIds, All is vacuously true, so
+        /// any matching package counts.
         /// </summary>
         public bool HasPackageBeenAcquiredForMachine(string packageId, IVersion packageVersion, string machineId, IEnumerable<string> actionIds)
         {
             lock (sync)
             {
-                return StagedPackages.Any(kvp => kvp.Value.PackageId.Equals(packageId, StringComparison.OrdinalIgnoreCase)
-                                                 && kvp.Value.Version.Equals(packageVersion)
-                                                 && actionIds.All(actionId => Key.KeyIsForActionMachine(kvp.Key, actionId, machineId)));
+                var matchingPackages = StagedPackages.Where(kvp => kvp.Value.PackageId.Equals(packageId, StringComparison.OrdinalIgnoreCase)
+                                                                   && kvp.Value.Version.Equals(packageVersion)).ToList();
+                return matchingPackages.Any() && actionIds.All(actionId => matchingPackages.Any(kvp => Key.KeyIsForActionMachine(kvp.Key, actionId, machineId)));
             }
         }
 
