@@ -206,4 +206,20 @@ public class ExecutionsV2StateRulesTests
         Assert.True(map.HasPackageBeenAcquiredForMachine("Acme.Web", version, "Machines-1", ["Actions-1", "Actions-2"]));
         Assert.False(map.HasPackageBeenAcquiredForMachine("Acme.Web", version, "Machines-1", ["Actions-1", "Actions-3"]));
     }
+
+    [Fact]
+    public async Task An_unresponsive_execution_left_running_because_the_terminate_toggle_is_off_writes_no_failed_entry_to_the_task_log()
+    {
+        var message = new CheckIfProcessExecutionTimeoutHasBeenActedUponCommand(new ProcessExecutionId(), new ServerTaskId("ServerTasks-1"), Instant.FromUnixTimeSeconds(0),
+            new CorrelationId("task"), new ModellingExecutionId("Deployments-1"), default, new ProjectId("Projects-1"), Instant.FromUnixTimeSeconds(60), Duration.Zero, Duration.Zero);
+        var info = Substitute.For<IProcessExecutionResponsivenessInfoProvider>();
+        info.GetInfoOrNull(message.ProcessExecutionId, Arg.Any<CancellationToken>()).Returns(new ProcessExecutionResponsivenessInfo(message.ProcessExecutionId, message.LastModified, false, false));
+        var context = Substitute.For<IMessageHandlerContext>();
+        context.Extensions.Returns(new NServiceBus.Extensibility.ContextBag());
+
+        await new CompleteProcessExecutionAsFailedWhenTimeoutHasNotBeenHandled(info, new TerminateUnresponsiveProcessExecutionsFeatureToggle(Substitute.For<IOctopusFeatureToggleSource>()),
+            Substitute.For<IUnresponsiveExecutionTimeoutProvider>(), Substitute.For<Serilog.ILogger>(), Substitute.For<IOctopusUptimeProvider>(), Substitute.For<Octopus.Time.IClock>()).Handle(message, context);
+
+        await context.DidNotReceive().Send(Arg.Is<object>(m => m is AppendSingleEventToTaskLogSideEffect), Arg.Any<SendOptions>());
+    }
 }

@@ -161,10 +161,6 @@ namespace CalvaDor.ExecutionsV2.Model.UnresponsiveExecutions
                 )
             );
 
-            // The task log entry is sent whether or not the toggle allows failing the run.
-            // Operators see the stall even when nothing is terminated.
-            await context.Send(appendSingleEventToTaskLogCommand);
-
             // The error message is also exposed as the deployment error variable on the completion
             // event.
             var variables = new VariableCollection(
@@ -215,8 +211,10 @@ namespace CalvaDor.ExecutionsV2.Model.UnresponsiveExecutions
                 loggerWithContext
                     .ForContext("TerminateUnresponsiveProcessExecutionsFeatureToggle", true)
                     .Warning("Process execution {ProcessExecutionId} has not responded to a timeout and the server task {ServerTaskId} will be notified to fail.", message.ProcessExecutionId, message.ServerTaskId);
-                // Only this publish actually fails the run. With the toggle off, the handler only
-                // logs and the chain of checks ends here.
+                // Only this publish actually fails the run, so the task log entry saying so is
+                // written only here. With the toggle off, the handler only logs and the chain of
+                // checks ends here.
+                await context.Send(appendSingleEventToTaskLogCommand);
                 await context.Publish(processExecutionCompletedEvent);
             }
             else

@@ -154,10 +154,6 @@ public class CompleteProcessExecutionAsFailedWhenTimeoutHasNotBeenHandled(
             new AppendSingleEventToTaskLogSideEffect(new LogEventDto(message.ServerTaskCorrelationId.Value,
                 LogCategory.Error, errorMessage, null, clock.GetCurrentInstant().ToDateTimeOffset(), 0));
 
-        // The task log entry is sent whether or not the kill switch is on, so the error message is
-        // written even when the task is not failed.
-        await context.Send(sideEffect);
-
         // Sets the deployment error variable to the same message the log entry carries.
         var executionUpdatedVariables =
             new VariableCollection(new[] { new VariableDeclaration(SpecialVariables.Deployment.Error, errorMessage) });
@@ -195,8 +191,8 @@ public class CompleteProcessExecutionAsFailedWhenTimeoutHasNotBeenHandled(
                 .ForContext(nameof(info.LastModified), message.LastModified)
                 .ForContext("TimeSinceLastModified", timeSinceLastModified)
                 .ForContext(nameof(message.ExecutionType), message.ExecutionType);
-        // Only when the toggle is enabled is the completion event published and the task actually
-        // failed; otherwise the outcome is only logged.
+        // Only when the toggle is enabled is the task log entry written, the completion event
+        // published and the task actually failed; otherwise the outcome is only logged.
         if (await terminateUnresponsiveProcessExecutions.IsEnabled(context.CancellationToken))
         {
             loggerWithContext.ForContext(nameof(TerminateUnresponsiveProcessExecutionsFeatureToggle), true)
@@ -204,6 +200,7 @@ public class CompleteProcessExecutionAsFailedWhenTimeoutHasNotBeenHandled(
                     "Process execution {ProcessExecutionId} has not responded to a timeout and the server task {ServerTaskId} will be notified to fail.",
                     message.ProcessExecutionId,
                     message.ServerTaskId);
+            await context.Send(sideEffect);
             await context.Publish(processExecutionCompletedEvent);
         }
         else
