@@ -10,6 +10,7 @@ using Octopus.Platform.Deployment.Messages.Deploy.Steps;
 using Octopus.Platform.Deployment.Server.Manifest;
 using Octopus.Platform.Documents.Model.Environments;
 using Octopus.Platform.Documents.Model.Projects;
+using Octopus.Platform.Model;
 using Pipefish;
 using Pipefish.Core;
 using Pipefish.Supervision;
@@ -79,6 +80,15 @@ namespace CalvaDor.Orchestration.Deploy.Steps
         {
             var manifest = await deploymentManifestLoader.LoadDeploymentManifest(message.DeploymentId);
             var action = manifest.Project.GetStep(message.ActionId.StepId).FindAction(message.ActionId.Id);
+
+            // Kept in the persisted data because the done event, handled later, relays and
+            // collects under these ids.
+            Data = new TData
+            {
+                MachineId = message.TentacleId,
+                DeploymentActionId = message.ActionId.Id,
+                RelatedDocumentIds = new ReferenceCollection { message.DeploymentId, manifest.Project.Id, manifest.Environment.Id }
+            };
             
             // The run command is supervised with a ten-minute timeout.
             supervised.Notify(CreateTentacleRunCommand(message, manifest, manifest.Environment.FindMachine(message.TentacleId), action),new TimeSpan(0,10,0));
