@@ -1,3 +1,4 @@
+using CalvaDor.MessageContracts;
 using CalvaDor.MessageContracts.Features.Projects;
 using CalvaDor.MessageContracts.Features.ServerTasks;
 using CalvaDor.MessageContracts.Features.Spaces;
@@ -81,5 +82,28 @@ public class PipelineSelectorTests
             .DetectIncompatibilitiesWithV2Pipeline(task, CancellationToken.None);
 
         Assert.False(result.IncompatibilityWithV2PipelineFound);
+    }
+
+    [Fact]
+    public async Task The_overhead_rule_does_not_estimate_when_the_previous_similar_run_used_the_v2_pipeline()
+    {
+        var data = Substitute.For<ICompatibilityDetectorServerTaskDataProvider>();
+        var previous = new ServerTask(new SpaceId("Spaces-1"), new ServerTaskId("ServerTasks-0"), "Deploy", "", DateTimeOffset.UtcNow.AddHours(-1), new ServerTaskWeight(1));
+        previous.Queue();
+        previous.StartExecuting("1.0.0", DateTimeOffset.UtcNow.AddHours(-1), ExecutionPipeline.V2Resilient);
+        data.DeployedToMachineIdsOfMostRecentSuccessfulSimilarTask(Arg.Any<ServerTask>(), Arg.Any<CancellationToken>())
+            .Returns((new ReferenceCollection(), new ServerTaskId("ServerTasks-0")));
+        var serverTasks = Substitute.For<IReadOnlyDocumentStore<ServerTask, string>>();
+        serverTasks.GetOrNullAsync("ServerTasks-0", Arg.Any<CancellationToken>()).Returns(previous);
+        slugToggles.IsEnabled(Arg.Any<string>(), Arg.Any<bool>(), Arg.Any<CancellationToken>()).Returns(false);
+        var task = new ServerTask(new SpaceId("Spaces-1"), new ServerTaskId("ServerTasks-1"), "Deploy", "", DateTimeOffset.UtcNow, new ServerTaskWeight(1))
+            { ProjectId = new ProjectId("Projects-1") };
+
+        var result = await new ExcludeDeploymentsWithTooMuchStepOverheadCompatibilityRule(data, serverTasks,
+                new EepsRuleDisableExcludeDeploymentsWithTooMuchStepOverheadCompatibilityRuleFeatureToggle(slugToggles), Substitute.For<Serilog.ILogger>())
+            .DetectIncompatibilitiesWithV2Pipeline(task, CancellationToken.None);
+
+        Assert.False(result.IncompatibilityWithV2PipelineFound);
+        await data.DidNotReceiveWithAnyArgs().GetProcess(default!, default);
     }
 }

@@ -93,8 +93,7 @@ namespace CalvaDor.Orchestration.PipelineSelector.V2PipelineCompatibilityDetecto
             // We only need to check this if we're able to find the previous execution as GUIDs are unique, and this forces the exec V2 pipeline
             // if they're re-running a manually run execution.
             var wasUsingV2PipelineToDeployPreviously =
-                serverTask.ExecutionPipeline == ExecutionPipeline.V2Resilient;
-            // This reads the pipeline of the task being evaluated, not of the task loaded above.
+                mostRecentExecutionServerTaskForProject.ExecutionPipeline == ExecutionPipeline.V2Resilient;
             if (wasUsingV2PipelineToDeployPreviously)
                 return V2PipelineCompatibilityRuleResult.NoIncompatibilitiesFound();
 
