@@ -298,7 +298,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.ActionDispatch.ServiceMessag
         {
             var proxyOut = action.Properties.TryGetValue("defaultWorkerPool", out var value) ? value : null;
             // An unknown or missing pool yields null, so the target has no default worker pool.
-            return GetProxies(proxyOut).FirstOrDefault()?.Id;
+            return GetWorkerPools(proxyOut).FirstOrDefault()?.Id;
         }
 
         private string ValidateSkipTlsVerification(
