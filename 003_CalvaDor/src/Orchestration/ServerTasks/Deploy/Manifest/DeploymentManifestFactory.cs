@@ -272,11 +272,11 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Manifest
             }
 
             // A forced redeployment adds a second SkipIfAlreadyInstalled of False scoped by a
-            // Channel value of True. Both declarations are kept, and the scoped one is what
+            // Private value of True. Both declarations are kept, and the scoped one is what
             // overrides the unscoped default when both are present.
             if (execution.ForcePackageRedeployment)
             {
-                var scope = new ScopeSpecification(ScopeField.Channel, new ScopeValue(bool.TrueString));
+                var scope = new ScopeSpecification(ScopeField.Private, new ScopeValue(bool.TrueString));
                 result.Add(new VariableDeclaration(SpecialVariables.Action.Package.SkipIfAlreadyInstalled, bool.FalseString, scope: scope));
             }
         }
