@@ -1,3 +1,16 @@
+using CalvaDor.ExecutionsV2.Model;
+using CalvaDor.ExecutionsV2.Model.Planning;
+using CalvaDor.Extensibility.HostServices.Diagnostics;
+using CalvaDor.MessageContracts.Features.Projects;
+using CalvaDor.MessageContracts.Features.Projects.Channels;
+using CalvaDor.Orchestration.ServerTasks.Deploy;
+using Octopus.Core.ExecutionsV2.Connectivity;
+using Octopus.Core.ExecutionsV2.Executions;
+using Octopus.Core.ExecutionsV2.Planning;
+using Octopus.Core.Features.Kubernetes.ArgoCD.Executions;
+using Octopus.Core.Features.Tags;
+using Octopus.Core.Infrastructure.UnitsOfWork;
+using Octopus.Core.Tasks;
 using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.Model.ExecutionEnvironments;
 using CalvaDor.ExecutionsV2.Model.Process;
@@ -75,5 +88,27 @@ public class ArgoCDStepInjectorTests
             CancellationToken.None, name => new CorrelationId(name));
 
         Assert.Empty(steps);
+    }
+
+    [Fact]
+    public async Task Waiting_for_pull_requests_does_not_pause_the_deployment_when_the_argo_step_created_none()
+    {
+        toggles.IsEnabled(Arg.Any<string>(), Arg.Any<bool>(), Arg.Any<CancellationToken>()).Returns(true);
+        var argoAction = new ExecutionAction("Actions-1", "Update tags", ArgoCDActionNames.UpdateArgoCDApplicationImageTags, "3", "", "", null!, null!,
+            false, true, false, true, true, true, false, false, false, false, false, false, false, false,
+            null!, ExecutionActionCondition.Success, new ReferenceCollection(), new PropertiesDictionary(), [], null!, [], null, new ArgoCDActionCustomProperties());
+        var step = new ExecutionStep("Steps-1", "Update tags", "3", 3, false, ExecutionStepPackageRequirement.LetOctopusDecide,
+            ExecutionStepStartTrigger.StartAfterPrevious, ExecutionStepCondition.Success, new PropertiesDictionary(), [argoAction], "update-tags");
+        var plan = new ExecutionPlan(Substitute.For<IExecution>(), new ExecutionProcess("Projects-1", [step]), new DeploymentState(),
+            new DeploymentManifest(new VariableCollection(), new ProjectId("Projects-1"), new DeploymentEnvironmentId("Environments-1"), new ChannelId("Channels-1"), null!, new ReferenceCollection()),
+            new TenantTags(null!, null), "", new ExecutionEnvironment(new DeploymentEnvironmentId("Environments-1"), "Production", false),
+            new DeploymentConnectivityPolicy(), new ProjectId("Projects-1"), new ExecutionPlan.SyncRoot("sync"), "Deploy");
+        var command = new ActionCommand(new PlannedAction { ActionId = "Actions-1", TriggeringActionName = "Update tags" }, plan, null!);
+        var taskContext = Substitute.For<ITaskContext>();
+
+        await new WaitForArgoCDPullRequestsMergedActionHandler(taskContext, new TagTesterFactory(Substitute.For<IUnitOfWorkExecutor>()), null!, new WaitForArgoCDPullRequestsFeatureToggle(toggles))
+            .Execute(command, Substitute.For<ITaskLog>(), CancellationToken.None);
+
+        taskContext.DidNotReceive().Pause();
     }
 }

@@ -29,9 +29,6 @@ public class WaitForArgoCDPullRequestsMergedActionHandler(ITaskContext taskConte
             return;
 
         await CreateInterruption(command, taskLog, cancellationToken);
-        // Pause is still called when CreateInterruption returned early because there were no pull
-        // requests.
-        taskContext.Pause();
     }
 
     private async Task CreateInterruption(ActionCommand command, ITaskLog taskLog, CancellationToken cancellationToken)
@@ -48,8 +45,8 @@ public class WaitForArgoCDPullRequestsMergedActionHandler(ITaskContext taskConte
 
         var pullRequestDtos = InterruptionPullRequestDtoBuilder.FromArgoCDActions(customProperties, command.Action.TriggeringActionName, variables);
 
-        // With no pull requests, no interruption is created and no InterruptionId is stored in the
-        // action context.
+        // With no pull requests, no interruption is created, no InterruptionId is stored in the
+        // action context and the deployment is not paused.
         if (pullRequestDtos.Count == 0)
         {
             taskLog.Info("No pull requests were created, so there is nothing to wait for");
@@ -65,5 +62,8 @@ public class WaitForArgoCDPullRequestsMergedActionHandler(ITaskContext taskConte
         // The interruption id is kept in the action context under InterruptionIdKey, so later code
         // can find the interruption this pause is waiting on.
         command.Action.Context[InterruptionIdKey] = interruptionId.Value;
+        // The pause happens only after the interruption is created, so there is something to
+        // resume from.
+        taskContext.Pause();
     }
 }
