@@ -39,6 +39,14 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 table: "GuidanceForNewActionDispatcherExecution",
                 schema: "Executions");
 
+            // The interruption rows below are discarded, not copied to the new tables, so the
+            // guidance rows' links to them are cleared here; left in place, they would make the
+            // AddForeignKey calls at the end of this method fail.
+            migrationBuilder.Sql(@"UPDATE Executions.[GuidanceForActionDispatcherExecution] SET InterruptionExecutionId = NULL");
+            migrationBuilder.Sql(@"UPDATE Executions.[GuidanceForActionResumptionExecution] SET InterruptionExecutionId = NULL");
+            migrationBuilder.Sql(@"UPDATE Executions.[GuidanceForMachineRetentionExecution] SET InterruptionExecutionId = NULL");
+            migrationBuilder.Sql(@"UPDATE Executions.[GuidanceForNewActionDispatcherExecution] SET InterruptionExecutionId = NULL");
+
             // SQL Server will not drop a table that a foreign key still references, so this must
             // follow the four DropForeignKey calls. Any rows in it are discarded, not copied to
             // the new tables.
@@ -168,9 +176,9 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 table: "BaseWaitForGuidanceInterruptionExecution",
                 column: "ProcessExecutionId");
 
-            // Adding a foreign key checks the rows already in the table, so this fails if any
-            // InterruptionExecutionId in GuidanceForActionDispatcherExecution has no matching Id
-            // in the new, empty BaseGuidanceInterruptionExecution.
+            // Adding a foreign key checks the rows already in the table; the links cleared above
+            // leave no InterruptionExecutionId here without a matching Id in the new, empty
+            // BaseGuidanceInterruptionExecution.
             migrationBuilder.AddForeignKey(
                 name: "FK_GuidanceForActionDispatcherExecution_BaseGuidanceInterruptionExecution_InterruptionExecutionId",
                 schema: "Executions",

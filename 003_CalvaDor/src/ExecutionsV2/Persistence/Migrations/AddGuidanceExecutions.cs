@@ -34,6 +34,14 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 table: "GuidanceForNewActionDispatcherExecution",
                 schema: "Executions");
 
+            // The interruption rows go with the dropped tables, so the guidance rows' links to
+            // them are cleared here; left in place, they would make the AddForeignKey calls at the
+            // end of this method fail.
+            migrationBuilder.Sql(@"UPDATE Executions.[GuidanceForActionDispatcherExecution] SET InterruptionExecutionId = NULL");
+            migrationBuilder.Sql(@"UPDATE Executions.[GuidanceForActionResumptionExecution] SET InterruptionExecutionId = NULL");
+            migrationBuilder.Sql(@"UPDATE Executions.[GuidanceForMachineRetentionExecution] SET InterruptionExecutionId = NULL");
+            migrationBuilder.Sql(@"UPDATE Executions.[GuidanceForNewActionDispatcherExecution] SET InterruptionExecutionId = NULL");
+
             // Dropped only after all four foreign keys above are gone; reordering these steps
             // makes the drop fail on the referencing constraints.
             migrationBuilder.DropTable(
