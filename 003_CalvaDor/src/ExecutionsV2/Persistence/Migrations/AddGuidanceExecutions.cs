@@ -65,12 +65,12 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 columns: table => new
                 {
                     Id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
-                    ProcessExecutionId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
+                    ProcessExecutionId = table.Column<string>(type: "nvarchar(450)", maxLength: 450, nullable: false),
                     RowVersion = table.Column<byte[]>(type: "rowversion", rowVersion: true, nullable: false),
                     SpaceId = table.Column<string>(type: "nvarchar(55)", maxLength: 55, nullable: false),
                     HasError = table.Column<bool>(type: "bit", nullable: false),
                     Active = table.Column<bool>(type: "bit", nullable: false),
-                    ExecutionErrorId = table.Column<string>(type: "nvarchar(450)", maxLength: 450, nullable: false)
+                    ExecutionErrorId = table.Column<Guid>(type: "uniqueidentifier", nullable: false)
                 },
                 constraints: table =>
                 {
