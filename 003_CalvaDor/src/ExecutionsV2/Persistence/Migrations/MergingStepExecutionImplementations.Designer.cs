@@ -20,14 +20,25 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 schema: "Executions");
 
             migrationBuilder.DropColumn(
-                name: "StepCompleted",
+                name: "FailureOccurredAtStepLevel",
                 table: "StepExecutionBase",
                 schema: "Executions");
 
             migrationBuilder.RenameColumn(
-                name: "FailureOccurredAtStepLevel",
+                name: "StepCompleted",
                 table: "StepExecutionBase",
                 newName: "IsCompleted",
+                schema: "Executions");
+
+            migrationBuilder.AlterColumn<bool>(
+                name: "IsCompleted",
+                table: "StepExecutionBase",
+                type: "bit",
+                nullable: false,
+                defaultValue: false,
+                oldClrType: typeof(bool),
+                oldType: "bit",
+                oldNullable: true,
                 schema: "Executions");
 
             migrationBuilder.AddColumn<Guid>(
@@ -73,17 +84,27 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 schema: "Executions"
             );
 
-            migrationBuilder.RenameColumn(
+            migrationBuilder.AlterColumn<bool>(
                 name: "IsCompleted",
-                table: "StepExecutionBase",
-                newName: "FailureOccurredAtStepLevel",
-                schema: "Executions");
-
-            migrationBuilder.AddColumn<bool>(
-                name: "StepCompleted",
                 table: "StepExecutionBase",
                 type: "bit",
                 nullable: true,
+                oldClrType: typeof(bool),
+                oldType: "bit",
+                schema: "Executions");
+
+            migrationBuilder.RenameColumn(
+                name: "IsCompleted",
+                table: "StepExecutionBase",
+                newName: "StepCompleted",
+                schema: "Executions");
+
+            migrationBuilder.AddColumn<bool>(
+                name: "FailureOccurredAtStepLevel",
+                table: "StepExecutionBase",
+                type: "bit",
+                nullable: false,
+                defaultValue: false,
                 schema: "Executions");
 
             migrationBuilder.CreateTable(
