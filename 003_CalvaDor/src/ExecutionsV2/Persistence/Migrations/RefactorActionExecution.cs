@@ -110,7 +110,7 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 name: "TaskLogForActionAndTargetCorrelationId",
                 schema: "Executions",
                 table: "ActionExecutionBase",
-                newName: "WorkerLeasingExecution");
+                newName: "LogCorrelationId");
 
             // This rename frees the DeploymentTargetOnBehalfOf name, and the on-behalf-of flag was
             // dropped above, so no other column clashes with the restored names.
@@ -118,7 +118,7 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 name: "DeploymentTargetOnBehalfOf",
                 schema: "Executions",
                 table: "ActionExecutionBase",
-                newName: "LogCorrelationId");
+                newName: "WorkerLeasingExecution");
 
             migrationBuilder.RenameIndex(
                 name: "IX_ActionExecution_TransientErrorDetectionExecutionId",
