@@ -17,7 +17,7 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
             // This table is created first because the three tables after it hold foreign keys to
             // its Id, and a principal table must exist before a constraint can point at it. Its
             // nvarchar(450) key is 450 × 2 = 900 bytes, which fits SQL Server's index key size
-            // limit. RowVersionBytes is a rowversion column, so SQL Server assigns a new value on
+            // limit. DataVersion is a rowversion column, so SQL Server assigns a new value on
             // every update and the application never writes it; a stale value makes an update
             // match no row.
             migrationBuilder.CreateTable(
@@ -26,16 +26,16 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 columns: table => new
                 {
                     Id = table.Column<string>(type: "nvarchar(450)", nullable: false),
-                    RowVersionBytes = table.Column<byte[]>(
+                    DataVersion = table.Column<byte[]>(
                         type: "rowversion",
                         rowVersion: true,
                         nullable: false),
-                    JsonDataMigrated = table.Column<string>(type: "nvarchar(max)", nullable: false),
-                    ProcessExecutionSerializedErrorDetailsBytes = table.Column<byte[]>(type: "varbinary(max)", nullable: true),
-                    FinalizedProcessExecutionSerializedErrorDetailsBytes =
+                    TaskLogCorrelationId = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    ReleasePackageLocksOnWorkersOctoParallel = table.Column<byte[]>(type: "varbinary(max)", nullable: true),
+                    DischargePackageWorkersOctoParallel =
                         table.Column<byte[]>(type: "varbinary(max)", nullable: true),
                     ProcessExecutionId = table.Column<string>(type: "nvarchar(450)", maxLength: 450, nullable: false),
-                    ReservationUsed = table.Column<bool>(type: "bit", nullable: false)
+                    IsCompleted = table.Column<bool>(type: "bit", nullable: false)
                 },
                 constraints: table => { table.PrimaryKey("PK_ReleasePackageWorkersExecution", x => x.Id); });
 
@@ -47,19 +47,19 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 columns: table => new
                 {
                     Id = table.Column<string>(type: "nvarchar(450)", nullable: false),
-                    RowVersionBytes = table.Column<byte[]>(
+                    DataVersion = table.Column<byte[]>(
                         type: "rowversion",
                         rowVersion: true,
                         nullable: false),
-                    JsonDataMigrated = table.Column<string>(type: "nvarchar(max)", nullable: false),
-                    ProcessExecutionSerializedErrorDetails = table.Column<string>(type: "nvarchar(max)", nullable: false),
-                    FinalizedProcessExecutionSerializedErrorDetails =
+                    OctoParallelCorrelationId = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    LeasePoolId = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    LeaseId =
                         table.Column<string>(type: "nvarchar(max)", nullable: false),
-                    ProcessRunnerResult = table.Column<string>(type: "nvarchar(max)", nullable: false),
-                    OperationStateId = table.Column<bool>(type: "bit", nullable: true),
+                    WorkerId = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    Succeeded = table.Column<bool>(type: "bit", nullable: true),
                     ProcessExecutionId = table.Column<string>(type: "nvarchar(450)", maxLength: 450, nullable: false),
                     ReleasePackageWorkersExecutionId = table.Column<string>(type: "nvarchar(450)", nullable: true),
-                    ReservationUsed = table.Column<bool>(type: "bit", nullable: false)
+                    IsCompleted = table.Column<bool>(type: "bit", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -85,15 +85,15 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 columns: table => new
                 {
                     Id = table.Column<string>(type: "nvarchar(450)", nullable: false),
-                    RowVersionBytes = table.Column<byte[]>(
+                    DataVersion = table.Column<byte[]>(
                         type: "rowversion",
                         rowVersion: true,
                         nullable: false),
-                    JsonDataMigrated = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    CompletionType = table.Column<string>(type: "nvarchar(max)", nullable: false),
                     ErrorId = table.Column<Guid>(type: "uniqueidentifier", nullable: true),
                     ReleasePackageWorkersExecutionId = table.Column<string>(type: "nvarchar(450)", nullable: true),
                     ProcessExecutionId = table.Column<string>(type: "nvarchar(450)", maxLength: 450, nullable: false),
-                    ReservationUsed = table.Column<bool>(type: "bit", nullable: false)
+                    IsCompleted = table.Column<bool>(type: "bit", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -131,16 +131,16 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 columns: table => new
                 {
                     Id = table.Column<string>(type: "nvarchar(450)", nullable: false),
-                    RowVersionBytes = table.Column<byte[]>(
+                    DataVersion = table.Column<byte[]>(
                         type: "rowversion",
                         rowVersion: true,
                         nullable: false),
-                    JsonDataMigrated = table.Column<string>(type: "nvarchar(max)", nullable: false),
-                    ProcessRunnerResult = table.Column<string>(type: "nvarchar(max)", nullable: false),
-                    IsExclusive = table.Column<bool>(type: "bit", nullable: true),
+                    OctoParallelCorrelationId = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    WorkerId = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    Succeeded = table.Column<bool>(type: "bit", nullable: true),
                     ProcessExecutionId = table.Column<string>(type: "nvarchar(450)", maxLength: 450, nullable: false),
                     ReleasePackageWorkersExecutionId = table.Column<string>(type: "nvarchar(450)", nullable: true),
-                    ReservationUsed = table.Column<bool>(type: "bit", nullable: false)
+                    IsCompleted = table.Column<bool>(type: "bit", nullable: false)
                 },
                 constraints: table =>
                 {
