@@ -56,17 +56,17 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
 
             // ProcessExecutionId is capped at 450 characters so that it fits the 900-byte SQL
             // Server index key limit (450 × 2 bytes) and can carry the index created below.
-            // IntendedAgent is nvarchar(max) and cannot be an index key.
+            // CreatedInterruptionId is nvarchar(max) and cannot be an index key.
             migrationBuilder.CreateTable(
                 name: "BaseGuidanceInterruptionCreationExecution",
                 schema: "Executions",
                 columns: table => new
                 {
                     Id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
-                    InterruptionReason = table.Column<string>(type: "nvarchar(55)", maxLength: 55, nullable: false),
+                    Discriminator = table.Column<string>(type: "nvarchar(55)", maxLength: 55, nullable: false),
                     ProcessExecutionId = table.Column<string>(type: "nvarchar(450)", maxLength: 450, nullable: false),
-                    IntendedAgent = table.Column<string>(type: "nvarchar(max)", nullable: true),
-                    IsProcessCancelled = table.Column<bool>(type: "bit", nullable: false)
+                    CreatedInterruptionId = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    IsCompleted = table.Column<bool>(type: "bit", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -79,9 +79,10 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 columns: table => new
                 {
                     Id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
-                    InterruptionReason = table.Column<string>(type: "nvarchar(55)", maxLength: 55, nullable: false),
+                    Discriminator = table.Column<string>(type: "nvarchar(55)", maxLength: 55, nullable: false),
                     ProcessExecutionId = table.Column<string>(type: "nvarchar(450)", maxLength: 450, nullable: false),
-                    IsOrderlyMachineShutdown = table.Column<bool>(type: "bit", nullable: false)
+                    IsCompleted = table.Column<bool>(type: "bit", nullable: false),
+                    Outcome = table.Column<string>(type: "nvarchar(max)", nullable: true)
                 },
                 constraints: table =>
                 {
@@ -90,8 +91,8 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
 
             // Created last of the three because two of its foreign keys point at the tables above.
             // KnownExecutionError must already exist in the Executions schema. Its
-            // InterruptionReason holds at most 34 characters, against 55 in the other two tables,
-            // so a reason that fits there can be rejected here.
+            // Discriminator holds at most 34 characters, against 55 in the other two tables,
+            // so a type name that fits there can be rejected here.
             migrationBuilder.CreateTable(
                 name: "BaseGuidanceInterruptionExecution",
                 schema: "Executions",
@@ -99,13 +100,13 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 {
                     Id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
                     ExecutionErrorId = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
-                    IsOrderlyMachineShutdown = table.Column<bool>(type: "bit", nullable: false),
-                    RowVersion = table.Column<byte[]>(type: "rowversion", rowVersion: true, nullable: false),
-                    InterruptionReason = table.Column<string>(type: "nvarchar(34)", maxLength: 34, nullable: false),
+                    Result = table.Column<string>(type: "nvarchar(max)", nullable: true),
+                    DataVersion = table.Column<byte[]>(type: "rowversion", rowVersion: true, nullable: false),
+                    Discriminator = table.Column<string>(type: "nvarchar(34)", maxLength: 34, nullable: false),
                     ProcessExecutionId = table.Column<string>(type: "nvarchar(450)", maxLength: 450, nullable: false),
                     InterruptionCreationExecutionId = table.Column<Guid>(type: "uniqueidentifier", nullable: true),
                     WaitForInterruptionExecutionId = table.Column<Guid>(type: "uniqueidentifier", nullable: true),
-                    IsCancelled = table.Column<bool>(type: "bit", nullable: false)
+                    IsCompleted = table.Column<bool>(type: "bit", nullable: false)
                 },
                 constraints: table =>
                 {

@@ -66,10 +66,10 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 {
                     Id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
                     ProcessExecutionId = table.Column<string>(type: "nvarchar(450)", maxLength: 450, nullable: false),
-                    RowVersion = table.Column<byte[]>(type: "rowversion", rowVersion: true, nullable: false),
-                    SpaceId = table.Column<string>(type: "nvarchar(55)", maxLength: 55, nullable: false),
-                    HasError = table.Column<bool>(type: "bit", nullable: false),
-                    Active = table.Column<bool>(type: "bit", nullable: false),
+                    DataVersion = table.Column<byte[]>(type: "rowversion", rowVersion: true, nullable: false),
+                    Discriminator = table.Column<string>(type: "nvarchar(55)", maxLength: 55, nullable: false),
+                    IsCompleted = table.Column<bool>(type: "bit", nullable: false),
+                    IsInterruptionOutcomeRetryExecution = table.Column<bool>(type: "bit", nullable: false),
                     ExecutionErrorId = table.Column<Guid>(type: "uniqueidentifier", nullable: false)
                 },
                 constraints: table =>
