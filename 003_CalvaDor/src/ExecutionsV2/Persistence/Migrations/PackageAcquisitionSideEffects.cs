@@ -38,10 +38,10 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 columns: table => new
                 {
                     Id = table.Column<string>(type: "nvarchar(450)", nullable: false),
-                    Version = table.Column<byte[]>(type: "rowversion", rowVersion: true, nullable: false),
-                    ArgumentsJson = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    DataVersion = table.Column<byte[]>(type: "rowversion", rowVersion: true, nullable: false),
+                    AcquisitionTaskPlanExecutionId = table.Column<string>(type: "nvarchar(max)", nullable: false),
                     ProcessExecutionId = table.Column<string>(type: "nvarchar(450)", maxLength: 450, nullable: false),
-                    IsCodeExecution = table.Column<bool>(type: "bit", nullable: false)
+                    IsCompleted = table.Column<bool>(type: "bit", nullable: false)
                 },
                 constraints: table =>
                 {
@@ -58,17 +58,17 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 {
                     Id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
                     ProcessExecutionId = table.Column<string>(type: "nvarchar(450)", maxLength: 450, nullable: false),
-                    IsResolved = table.Column<bool>(type: "bit", nullable: false),
-                    SerializerVersion = table.Column<string>(type: "nvarchar(max)", nullable: false),
-                    IsCancelled = table.Column<bool>(type: "bit", nullable: false),
+                    IsGuidanceEnabled = table.Column<bool>(type: "bit", nullable: false),
+                    TaskLogCorrelationId = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    ActionIsRequiredToRun = table.Column<bool>(type: "bit", nullable: false),
                     ExecutionId = table.Column<string>(type: "nvarchar(450)", nullable: true),
-                    IsComplete = table.Column<bool>(type: "bit", nullable: false),
-                    RollVersion = table.Column<string>(type: "nvarchar(max)", nullable: false),
-                    ProcessExecutionDependenciesState = table.Column<string>(type: "nvarchar(max)", nullable: false),
-                    ProcessExecutionDependenciesStateLastPollResult = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    IsCompleted = table.Column<bool>(type: "bit", nullable: false),
+                    ServerTaskId = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    ActionName = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    RelatedDocumentIds = table.Column<string>(type: "nvarchar(max)", nullable: false),
                     InterruptionExecutionId = table.Column<Guid>(type: "uniqueidentifier", nullable: true),
-                    Phase = table.Column<int>(type: "int", nullable: false),
-                    Version = table.Column<byte[]>(type: "rowversion", rowVersion: true, nullable: false)
+                    RetryCount = table.Column<int>(type: "int", nullable: false),
+                    DataVersion = table.Column<byte[]>(type: "rowversion", rowVersion: true, nullable: false)
                 },
                 constraints: table =>
                 {
@@ -102,9 +102,9 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 {
                     Id = table.Column<Guid>(type: "uniqueidentifier", nullable: false),
                     ProcessExecutionId = table.Column<string>(type: "nvarchar(450)", maxLength: 450, nullable: false),
-                    ExecutionEncounteredTransientDependencyFailures = table.Column<bool>(type: "bit", nullable: false),
+                    IsCompleted = table.Column<bool>(type: "bit", nullable: false),
                     ExecutionId = table.Column<Guid>(type: "uniqueidentifier", nullable: true),
-                    Version = table.Column<byte[]>(type: "rowversion", rowVersion: true, nullable: false)
+                    DataVersion = table.Column<byte[]>(type: "rowversion", rowVersion: true, nullable: false)
                 },
                 constraints: table =>
                 {
@@ -127,13 +127,13 @@ namespace CalvaDor.ExecutionsV2.Persistence.Migrations
                 columns: table => new
                 {
                     Id = table.Column<string>(type: "nvarchar(450)", nullable: false),
-                    SerializerVersion = table.Column<string>(type: "nvarchar(max)", nullable: false),
-                    Version = table.Column<byte[]>(type: "rowversion", rowVersion: true, nullable: false),
-                    RollVersion = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    OctoParallelCorrelationId = table.Column<string>(type: "nvarchar(max)", nullable: false),
+                    DataVersion = table.Column<byte[]>(type: "rowversion", rowVersion: true, nullable: false),
+                    AcquisitionTaskPlanExecutionId = table.Column<string>(type: "nvarchar(max)", nullable: false),
                     TransientErrorDetectionExecutionId = table.Column<Guid>(type: "uniqueidentifier", nullable: true),
                     PackageAcquisitionExecutionId = table.Column<string>(type: "nvarchar(450)", nullable: true),
                     ProcessExecutionId = table.Column<string>(type: "nvarchar(450)", maxLength: 450, nullable: false),
-                    IsComplete = table.Column<bool>(type: "bit", nullable: false)
+                    IsCompleted = table.Column<bool>(type: "bit", nullable: false)
                 },
                 constraints: table =>
                 {
