@@ -110,17 +110,15 @@ namespace CalvaDor.Web.Api.Actions
                     interruption);
 
                 // The mutex is keyed per task, so concurrent submissions for interruptions of the
-                // same task update the task and linked interruptions one at a time.
+                // same task update the task and linked interruptions one at a time. Commit comes
+                // before the mutex is released, so the next submission reads the stored changes.
                 using (clusterWideMutex.Acquire($"Interruption submission: {interruption.TaskId}", "Another user is updating interruptions for this task", CancellationToken.None))
                 {
                     interruptionActions.UpdateTask(interruption, transaction);
                     interruptionActions.UpdateLinkedInterruptions(interruption, transaction);
                     transaction.Update(interruption);
+                    transaction.Commit();
                 }
-
-                // Commit comes after the mutex is released. Only after commit are the event, the
-                // task and the interruption changes stored.
-                transaction.Commit();
 
                 return interruptionRegistration.ReturnOctopusJson(this, ResourceMapper.ConvertTo<InterruptionResource>(interruption, ResourceMapperMode.Full));
             }
