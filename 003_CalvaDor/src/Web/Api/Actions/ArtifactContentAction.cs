@@ -116,7 +116,7 @@ namespace CalvaDor.Web.Api.Actions
             );
         }
         
-        static readonly string[] displayExtensionList = {"html", "htm"};
+        static readonly string[] displayExtensionList = {".html", ".htm"};
         static bool ShouldDisplayInline(string fileName)
         {
             // A null extension becomes empty and the extension is lower-cased, so the comparison
