@@ -41,7 +41,7 @@ namespace CalvaDor.Storage
 
         static void StoreOriginalJson(object target, RavenJObject json)
         {
-            OriginalJsonTable.Add(target, json);
+            OriginalJsonTable.AddOrUpdate(target, json);
         }
 
         static void DecrementEnabled()
