@@ -31,7 +31,7 @@ namespace Octopus.Core.Persistance
 
         static void StoreOriginalJson(object target, RavenJObject json)
         {
-            OriginalJsonTable.Add(target, json);
+            OriginalJsonTable.AddOrUpdate(target, json);
         }
 
         static void DecrementEnabled()
