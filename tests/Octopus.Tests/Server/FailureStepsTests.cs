@@ -2,7 +2,11 @@ using CalvaDor.ExecutionsV2.MessageContracts.ServiceBus;
 using CalvaDor.ExecutionsV2.Model.Planning;
 using CalvaDor.MessageContracts.Diagnostics;
 using CalvaDor.Orchestration.ServerTasks.Deploy;
+using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.DeployRelease;
+using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Email;
 using Octopus.Core.ExecutionsV2.Planning;
+using Octopus.Core.Model.Machines;
+using Octopus.Core.Orchestration;
 
 namespace Octopus.Tests.Server;
 
@@ -19,5 +23,15 @@ public class FailureStepsTests
         plan.CurrentSteps.Add(new PlannedStep(new CorrelationId("deploy")) { Name = "Deploy", Condition = ExecutionStepCondition.Success });
 
         Assert.Same(notify, Assert.Single(plan.CurrentStepsWithFailureRunConditions()));
+    }
+
+    [Fact]
+    public void A_deploy_release_or_email_step_runs_once_without_target_roles_and_once_per_target_with_them()
+    {
+        foreach (var definition in new IDeploymentActionDefinition[] { new DeployReleaseActionDefinition(), new EmailDeploymentActionDefinition() })
+        {
+            Assert.Equal(MachineSelection.None, definition.GetMachineSelection(new PlannedStep(new CorrelationId("s")), null!));
+            Assert.Equal(MachineSelection.AllInTargetRoles, definition.GetMachineSelection(new PlannedStep(new CorrelationId("s")) { HasTargetRoles = true }, null!));
+        }
     }
 }

@@ -38,9 +38,8 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.DeployRelease
 
         public MachineSelection GetMachineSelection(PlannedStep step, PlannedAction action)
         {
-            // Step and action are ignored, so every deploy-release action targets all deployment
-            // targets regardless of its settings.
-            return MachineSelection.AllDeploymentTargets;
+            // With target roles the release is deployed once per target in them; without, once.
+            return step.HasTargetRoles ? MachineSelection.AllInTargetRoles : MachineSelection.None;
         }
     }
 }

@@ -10,7 +10,7 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Email
 {
     /// <summary>
     /// Registers the email step as a built-in, user-facing step whose handler is
-    /// EmailActionHandler, run against every deployment target.
+    /// EmailActionHandler, run once unless the step has target roles.
     /// </summary>
     public class EmailDeploymentActionDefinition : IDeploymentActionDefinition
     {
@@ -29,8 +29,8 @@ namespace CalvaDor.Orchestration.ServerTasks.Deploy.Steps.Email
         public IEnumerable<string> Features => null;
         public MachineSelection GetMachineSelection(PlannedStep step, PlannedAction action)
         {
-            // Step and action are ignored: every email action targets all deployment targets.
-            return MachineSelection.AllDeploymentTargets;
+            // With target roles one email is sent per target in them; without, a single one.
+            return step.HasTargetRoles ? MachineSelection.AllInTargetRoles : MachineSelection.None;
         }
     }
 }
