@@ -1,4 +1,5 @@
 using CalvaDor.Extensibility.Sashimi.Server.Contracts.ActionHandlers;
+using CalvaDor.Orchestration.ServerTasks.Deploy.Steps.HealthCheck;
 using CalvaDor.Orchestration.ServerTasks.HealthCheck;
 using CalvaDor.Orchestration.ServerTasks.HealthCheck.Providers;
 using Octopus.Core.Model.Machines;
@@ -51,5 +52,13 @@ public class HealthCheckTests
         new PlatformDeprecationChecker(Substitute.For<ITaskLogStackFactory>()).Check(result);
 
         Assert.Equal(MachineStatus.HasWarnings, result.GetMachineStatus());
+    }
+
+    [Fact]
+    public void Health_check_step_whose_include_new_targets_setting_is_unset_does_not_include_them()
+    {
+        var core = new HealthCheckCore(null!, null!, null!, null!);
+
+        Assert.False(core.ShouldIncludeNewMachinesInDeployment(new Octostache.VariableDictionary()));
     }
 }

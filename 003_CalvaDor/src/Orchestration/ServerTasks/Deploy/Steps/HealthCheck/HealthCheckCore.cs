@@ -82,9 +82,8 @@ public class HealthCheckCore : IHealthCheckCore
     public bool ShouldIncludeNewMachinesInDeployment(Octostache.VariableDictionary variables)
     {
         var includeMachinesInDeployment = variables.Get(SpecialVariables.Action.HealthCheck.IncludeMachinesInDeployment, null);
-        // Only the IncludeCheckedMachines setting turns inclusion on. If the variable is unset, Get
-        // returns null, and the Equals call on it throws rather than returning false.
-        return includeMachinesInDeployment.Equals(HealthCheckIncludeMachinesInDeployment.IncludeCheckedMachines.ToString());
+        // Only the IncludeCheckedMachines setting turns inclusion on; an unset variable turns it off.
+        return string.Equals(includeMachinesInDeployment, HealthCheckIncludeMachinesInDeployment.IncludeCheckedMachines.ToString());
     }
 
     public IEnumerable<Planned<DeploymentTarget>> GetMachinePlans(IEnumerable<DeploymentTarget> availableMachines, ITaskLog taskLog)
