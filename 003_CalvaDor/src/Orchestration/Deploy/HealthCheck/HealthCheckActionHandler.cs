@@ -234,8 +234,8 @@ namespace CalvaDor.Orchestration.Deploy.HealthCheck
 
         static bool ShouldIncludeNewMachinesInDeployment(Octostache.VariableDictionary variables)
         {
-            // Only the exact value Yes enables inclusion of new machines; anything else means no.
-            return variables.Get(SpecialVariables.Action.HealthCheck.IncludeMachinesInDeployment).Equals(DeploymentStepProperties.HealthCheckIncludeMachinesInDeployment.Yes.ToString());
+            // Only the exact value Yes enables inclusion of new machines; anything else, or no value, means no.
+            return string.Equals(variables.Get(SpecialVariables.Action.HealthCheck.IncludeMachinesInDeployment), DeploymentStepProperties.HealthCheckIncludeMachinesInDeployment.Yes.ToString());
         }
 
         static IEnumerable<Planned<Machine>> GetMachinePlans(IEnumerable<Machine> availableMachines)
