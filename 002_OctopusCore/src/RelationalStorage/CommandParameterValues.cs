@@ -47,8 +47,11 @@ public class CommandParameterValues : IEnumerable<KeyValuePair<string, object>>
                 // on the key is dropped so it is never doubled.
                 var pattern = Regex.Escape("@" + key.TrimStart('@')) + @"(?=[^\w\$@#_]|$)";
 
-                // An empty collection yields "()", which is not valid SQL in an IN clause.
-                var replacementParameters = $"({string.Join(", ", parameters.Select(x => "@" + x.TrimStart('@')))})";
+                // An empty collection yields an empty subquery, since "()" is not valid SQL in an
+                // IN clause: "IN" then matches nothing and "NOT IN" matches every row.
+                var replacementParameters = parameters.Any()
+                    ? $"({string.Join(", ", parameters.Select(x => "@" + x.TrimStart('@')))})"
+                    : "(SELECT NULL WHERE 1 = 0)";
                 
                 sql = Regex.Replace(
                     sql,

@@ -53,6 +53,14 @@ public class RelationalStorageTests
         Assert.Equal(new[] { "@ids_1", "@ids_2" }, values.ToSqlParameterCollection().Select(p => p.ParameterName));
     }
 
+    [Fact]
+    public void An_empty_collection_parameter_expands_to_an_empty_subquery_rather_than_empty_parentheses()
+    {
+        var values = new CommandParameterValues { { "ids", Array.Empty<string>() } };
+
+        Assert.Equal("SELECT * FROM T WHERE Id IN (SELECT NULL WHERE 1 = 0)", values.PreprocessSql("SELECT * FROM T WHERE Id IN @ids"));
+    }
+
     public class WithVersions
     {
         public IVersion? Version { get; set; }
