@@ -67,7 +67,8 @@ namespace Octopus.Core.Features.Projects.Bff
                     .ToArray();
 
                 // On the connect path, the environment list for the project is replaced. Tenant
-                // variables are not removed here.
+                // variables are first trimmed to the new list, so none stays on a dropped environment.
+                await RemoveTenantVariables(tenant, command.ProjectId, newTenant.Environments, cancellationToken);
                 await ReplaceTenantEnvironments(tenant, command.ProjectId, newTenant.Environments, cancellationToken);
 
                 await PublishModifiedEvent(tenant, originallyConnectedProjects, cancellationToken);
