@@ -121,8 +121,7 @@ namespace Octopus.Core.Features.Accounts
                 .OfType<VariableSetUsage>()
                 .Where(x => x.OwnerType == VariableSetOwnerType.Project && !x.IsFrozen)
                 .ToList();
-            // Keeps only unfrozen project variable sets whose owning project is in scope. The ids
-            // kept here are what library variable sets are matched against next.
+            // Keeps only unfrozen project variable sets whose owning project is in scope.
             var scopedVariableSetsFromProject = anyVariableSetsFromProjects.Where(vs => scopedProjects.ContainsKey(vs.OwnerId.ToProjectId())).Select(vs => vs.Id)
                 .ToList();
 
@@ -130,9 +129,8 @@ namespace Octopus.Core.Features.Accounts
                 .OfType<LibraryVariableSetUsage>()
                 .Where(x => x.OwnerType == VariableSetOwnerType.LibraryVariableSet && !x.IsFrozen)
                 .ToList();
-            // A library variable set counts only if its Id equals one of the scoped project
-            // variable set ids.
-            var scopedLibraryVariableSets = anyLibraryVariableSets.Where(x => scopedVariableSetsFromProject.Any(u => u == x.Id)).ToList();
+            // A library variable set counts only if a scoped project includes it.
+            var scopedLibraryVariableSets = anyLibraryVariableSets.Where(x => scopedProjects.Values.Any(p => p.IncludedLibraryVariableSetIds.Contains(x.Id.Value))).ToList();
 
             // The owners of frozen sets are compared with FrozenRunbookProcessId, so a runbook
             // process whose frozen process owns one of these sets gives its snapshot.
@@ -205,7 +203,7 @@ namespace Octopus.Core.Features.Accounts
             var accountUsage = new AccountUsageResource();
             accountUsage.ProjectVariableSets = new List<ProjectVariableSetUsage>();
 
-            DetermineLibraryVariableSetUsage(anyVariableSets, scopedLibraryVariableSets, accountUsage);
+            DetermineLibraryVariableSetUsage(usages.Where(u => u.Relationship == "Project").Select(u => u.Document).OfType<VariableSetUsage>(), scopedLibraryVariableSets, accountUsage);
 
             // This must run before the release and snapshot variable passes. Those passes reuse an
             // existing project entry, so a project currently using the account keeps
@@ -506,9 +504,9 @@ namespace Octopus.Core.Features.Accounts
         }
 
         /// <summary>
-        /// Goes through the variable sets from the first query and records each matching scoped
-        /// library variable set once. A library set matched by several variable sets is added only
-        /// the first time.
+        /// Goes through every variable set in the usages, the library sets' own among them, and
+        /// records each matching scoped library variable set once. A library set matched by
+        /// several variable sets is added only the first time.
         /// </summary>
         private static void DetermineLibraryVariableSetUsage(IEnumerable<VariableSetUsage> anyVariableSets, List<LibraryVariableSetUsage> scopedLibraryVariableSets, AccountUsageResource accountUsage)
         {
