@@ -7,6 +7,7 @@ using CalvaDor.Web.Controllers.DeploymentProcesses;
 using CalvaDor.Web.Controllers.LegacyExtensibility;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ActionConstraints;
 using Microsoft.AspNetCore.Mvc.ApplicationModels;
 using Microsoft.AspNetCore.Mvc.ApplicationParts;
 using Microsoft.AspNetCore.Mvc.Infrastructure;
@@ -54,6 +55,16 @@ public class WebApiTests
         var actions = Actions(_ => { }, types).ActionDescriptors.Items;
 
         Assert.NotEmpty(actions);
+    }
+
+    [Fact]
+    public void Reading_one_platform_hub_account_by_id_matches_one_action()
+    {
+        var types = typeof(ValidateDeploymentProcessController).Assembly.GetTypes().Where(t => typeof(ControllerBase).IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters).ToArray();
+
+        var actions = Actions(_ => { }, types).ActionDescriptors.Items;
+
+        Assert.Single(actions, a => a.AttributeRouteInfo?.Template == "api/platformhub/accounts/{id}" && a.ActionConstraints!.OfType<HttpMethodActionConstraint>().Single().HttpMethods.Contains("GET"));
     }
 
     [Fact]
