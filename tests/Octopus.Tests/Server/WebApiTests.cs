@@ -4,6 +4,7 @@ using CalvaDor.Extensibility.Mediator;
 using CalvaDor.MessageContracts.Features.Spaces;
 using CalvaDor.Web.Controllers.Artifacts;
 using CalvaDor.Web.Controllers.DeploymentProcesses;
+using CalvaDor.Web.Controllers.Feeds;
 using CalvaDor.Web.Controllers.LegacyExtensibility;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -13,6 +14,7 @@ using Microsoft.AspNetCore.Mvc.ApplicationParts;
 using Microsoft.AspNetCore.Mvc.Infrastructure;
 using Microsoft.Extensions.DependencyInjection;
 using Octopus.Core.Features.Artifacts.MessageContracts;
+using Octopus.Core.Features.Feeds.MessageContracts;
 
 namespace Octopus.Tests.Server;
 
@@ -83,6 +85,18 @@ public class WebApiTests
         var header = controller.Response.Headers.ContentDisposition.ToString();
         Assert.All(header, c => Assert.True(c < 128));
         Assert.Equal("Bericht ä.txt", Microsoft.Net.Http.Headers.ContentDispositionHeaderValue.Parse(header).FileNameStar.Value);
+    }
+
+    [Fact]
+    public async Task Feed_listing_carries_the_client_version_from_the_user_agent()
+    {
+        var mediator = Substitute.For<IMediator>();
+        mediator.Request<GetFeedsRequest, GetFeedsResponse>(Arg.Any<GetFeedsRequest>(), Arg.Any<CancellationToken>()).Returns(new GetFeedsResponse(null!));
+        var request = new GetFeedsRequest(new SpaceId("Spaces-1"));
+
+        await new GetFeedsController(mediator).GetFeeds(request, "OctopusClient-dotnet/4.5.0 (Linux)", CancellationToken.None);
+
+        Assert.Equal("4.5.0", request.ClientVersion?.ToString());
     }
 
     [Fact]

@@ -28,8 +28,7 @@ namespace CalvaDor.Web.Controllers.Feeds
             [FromHeader(Name = "User-Agent")] string? userAgent,
             CancellationToken cancellationToken)
         {
-            // The User-Agent header is bound but not copied onto the request here, so this listing
-            // gets no client version.
+            request.ClientVersion = UserAgentParser.CallerOctopusClientVersion(userAgent);
             var response = await mediator.Request<GetFeedsRequest, GetFeedsResponse>(request, cancellationToken);
             return response.Feeds;
         }
