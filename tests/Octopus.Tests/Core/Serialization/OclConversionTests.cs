@@ -60,4 +60,13 @@ public class OclConversionTests
 
         Assert.Equal("first,second", second.Properties["Octopus.Action.Refs"].Value);
     }
+
+    [Fact]
+    public void Variable_ids_read_from_a_document_are_slugs_of_the_names()
+    {
+        var slugs = new UniqueSlugGenerator();
+
+        Assert.Equal("my-variable-1", slugs.GetUniqueSlug("My Variable"));
+        Assert.Equal("my-variable-2", slugs.GetUniqueSlug("My Variable"));
+    }
 }

@@ -36,7 +36,7 @@ public class ProjectVariablesOclTransform : IOclTransform<ProjectVariables>
         }
 
         var variableSet = oclSerializer.Deserialize<ProjectVariables>(ocl);
-        // Declarations sharing a name get distinct IDs, for example "Foo-1", then "Foo-2".
+        // Declarations sharing a name get distinct IDs, for example "foo-1", then "foo-2".
         var slugGenerator = new UniqueSlugGenerator();
         foreach (var declaration in variableSet.Variables)
         {
@@ -64,8 +64,8 @@ public class UniqueSlugGenerator
 
     public string GetUniqueSlug(string name)
     {
-        // The counter is keyed by the generated slug, but the result keeps the raw name. Two names
-        // that produce the same slug therefore share one counter.
+        // The counter is keyed by the generated slug, so two names that produce the same slug share
+        // one counter.
         var baseSlug = Shared.Util.SlugGenerator.GenerateSlug(name, _ => false);
 
         var nextIndex = 1;
@@ -78,7 +78,7 @@ public class UniqueSlugGenerator
             slugIndex[baseSlug] = nextIndex;
         }
 
-        // The first occurrence gets suffix 1 and each repeat increments it: "A-1", "A-2".
-        return $"{name}-{nextIndex}";
+        // The first occurrence gets suffix 1 and each repeat increments it: "a-1", "a-2".
+        return $"{baseSlug}-{nextIndex}";
     }
 }
