@@ -208,6 +208,21 @@ public class ExecutionsV2StateRulesTests
     }
 
     [Fact]
+    public void Package_acquisition_information_being_read_is_not_changed_by_a_package_set_meanwhile()
+    {
+        var version = VersionFactory.CreateVersion("1.0.0", VersionFormat.Semver);
+        var map = new AcquiredPackageMap();
+        map.Set(new ActionPackageReferenceName("Actions-1", "web", "ref-1"), new StagedPackage("Acme.Web", version, "/staged/Acme.Web.1.0.0.nupkg"), "Machines-1");
+
+        foreach (var _ in map.GetPackageAcquisitionInformationForAction("Actions-1", ""))
+        {
+            map.Set(new ActionPackageReferenceName("Actions-1", "api", "ref-2"), new StagedPackage("Acme.Api", version, "/staged/Acme.Api.1.0.0.nupkg"), "Machines-1");
+        }
+
+        Assert.Equal(2, map.GetPackageAcquisitionInformationForAction("Actions-1", "").Count());
+    }
+
+    [Fact]
     public async Task An_unresponsive_execution_left_running_because_the_terminate_toggle_is_off_writes_no_failed_entry_to_the_task_log()
     {
         var message = new CheckIfProcessExecutionTimeoutHasBeenActedUponCommand(new ProcessExecutionId(), new ServerTaskId("ServerTasks-1"), Instant.FromUnixTimeSeconds(0),

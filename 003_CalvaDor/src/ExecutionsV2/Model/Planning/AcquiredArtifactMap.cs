@@ -17,7 +17,7 @@ namespace CalvaDor.ExecutionsV2.Model.Planning
     /// <summary>
     /// Tracks packages and Git resources acquired for deployment steps, on the server and per
     /// target machine, and queues the package variables they produce. Public members take the sync
-    /// lock, except GetPackageAcquisitionInformationForAction, which reads without it.
+    /// lock.
     /// </summary>
     [GenerateIDeepCloneable]
     [GenerateIEquatable]
@@ -125,19 +125,23 @@ namespace CalvaDor.ExecutionsV2.Model.Planning
         }
 
         /// <summary>
-        /// Returns an empty sequence rather than null when nothing was recorded for the key. A
-        /// blank machineId falls back to the plain actionId key.
+        /// Returns an empty sequence rather than null when nothing was recorded for the key, and
+        /// otherwise a copy taken under the lock. A blank machineId falls back to the plain actionId
+        /// key.
         /// </summary>
         public IEnumerable<PackageAcquisitionInformation> GetPackageAcquisitionInformationForAction(string actionId, string machineId)
         {
             var key = BuildPackageAcquisitionInformationKey(actionId, machineId);
 
-            if (!PackageAcquisitionInformation.TryGetValue(key, out var packageAcquisitionListForKey))
+            lock (sync)
             {
-                return Enumerable.Empty<PackageAcquisitionInformation>();
-            }
+                if (!PackageAcquisitionInformation.TryGetValue(key, out var packageAcquisitionListForKey))
+                {
+                    return Enumerable.Empty<PackageAcquisitionInformation>();
+                }
 
-            return packageAcquisitionListForKey;
+                return packageAcquisitionListForKey.Select(x => x.DeepClone()).ToList();
+            }
         }
 
         public void Set(ActionPackageReferenceName actionPackageReference, Dictionary<string, PropertyValue>? additionalVariables = null)
