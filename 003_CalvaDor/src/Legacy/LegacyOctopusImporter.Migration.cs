@@ -194,6 +194,17 @@ namespace CalvaDor.Legacy
                     Name = document.Name,
                     Fingerprint = document.Fingerprint ?? string.Empty
                 };
+                machine.Roles.ReplaceAll((string[]) document.Roles);
+                machine.EnvironmentIds.ReplaceAll(MapAll((string[]) document.Environments));
+
+                // The scheme is always forced to https. The source port is kept unless a tentacle
+                // port is given.
+                var uri = new UriBuilder((string) document.Uri) { Scheme = "https" };
+                if (tentaclePort.HasValue)
+                {
+                    uri.Port = tentaclePort.Value;
+                }
+                machine.Uri = uri.Uri;
 
                 return machine;
             }, mach => mach.Name, m => m.Name);
