@@ -60,13 +60,16 @@ public class WebApiTests
     }
 
     [Fact]
-    public void Reading_one_platform_hub_account_by_id_matches_one_action()
+    public void Each_route_and_verb_is_served_by_one_action()
     {
         var types = typeof(ValidateDeploymentProcessController).Assembly.GetTypes().Where(t => typeof(ControllerBase).IsAssignableFrom(t) && !t.IsAbstract && !t.ContainsGenericParameters).ToArray();
 
-        var actions = Actions(_ => { }, types).ActionDescriptors.Items;
+        var clashes = Actions(_ => { }, types).ActionDescriptors.Items
+            .SelectMany(a => a.ActionConstraints!.OfType<HttpMethodActionConstraint>().SelectMany(c => c.HttpMethods)
+                .Select(m => $"{m} {a.AttributeRouteInfo!.Template} {string.Join(",", a.ActionConstraints!.OfType<ConsumesAttribute>().SelectMany(c => c.ContentTypes))}".ToLowerInvariant()))
+            .GroupBy(k => k).Where(g => g.Count() > 1).Select(g => g.Key);
 
-        Assert.Single(actions, a => a.AttributeRouteInfo?.Template == "api/platformhub/accounts/{id}" && a.ActionConstraints!.OfType<HttpMethodActionConstraint>().Single().HttpMethods.Contains("GET"));
+        Assert.False(clashes.Any(), string.Join("\n", clashes));
     }
 
     [Fact]
